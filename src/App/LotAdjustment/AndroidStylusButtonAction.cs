@@ -1,0 +1,48 @@
+namespace App.LotAdjustment;
+
+public enum LineKind
+{
+    Unknown = 0,
+    Straight = 1,
+    Curved = 2,
+    Closed = 3,
+}
+
+/// <summary>
+/// Error codes sit in the 9100 range, apart from the ResultCode values in the 9000 range.
+/// </summary>
+public enum ErrorCode
+{
+    InvalidInput = 9101,
+    InvalidState = 9102,
+    NotFound = 9103,
+    Timeout = 9104,
+}
+
+public enum ResultCode
+{
+    Success = 9001,
+    Warning = 9002,
+    Failure = 9003,
+    /// <summary>
+    /// Cancelled is 9036, not the next value after Failure, so don't renumber it to 9004.
+    /// </summary>
+    Cancelled = 9036,
+}
+
+public enum UnitKind
+{
+    Metric = 0,
+    Imperial = 1,
+    Survey = 2,
+    Custom = 3,
+}
+
+public enum AngleKind
+{
+    Bearing = 0,
+    Azimuth = 1,
+    Deflection = 2,
+    Interior = 3,
+    Exterior = 4,
+}

@@ -1,0 +1,23 @@
+namespace App.Validation;
+
+public enum DocumentFormat
+{
+    Native = 0,
+    Exported = 1,
+}
+
+public enum DocumentMode
+{
+    View = 0,
+    Edit = 1,
+}
+
+/// <summary>
+/// Render receives a parsed XML document; DisplayPath is the text shown for it.
+/// </summary>
+public interface IDocumentDisplay
+{
+    string DisplayPath { get; }
+
+    void Render(System.Xml.Linq.XDocument document);
+}

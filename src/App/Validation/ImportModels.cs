@@ -1,0 +1,14 @@
+namespace App.Validation;
+
+public enum ImportSource
+{
+    First,
+    FirstAlt,
+    Second
+}
+
+public enum ImportStatus
+{
+    First,
+    FirstAlt
+}

@@ -1,0 +1,29 @@
+using System;
+
+namespace CadImport;
+
+public sealed record ProgressReport(
+    string Stage,
+    string Message,
+    double? Percent,
+    int? ProcessedEntities,
+    int? TotalEntities)
+{
+    /// <summary>
+    /// Message-only update with no percentage or entity counts.
+    /// </summary>
+    public static ProgressReport Create(string stage, string message)
+        => new(stage, message, null, null, null);
+
+    /// <summary>
+    /// Percent is clamped to 0..100, so 150 becomes 100 and -5 becomes 0. A NaN input is not
+    /// clamped and passes through.
+    /// </summary>
+    public static ProgressReport Create(
+        string stage,
+        string message,
+        double percent,
+        int? processedEntities = null,
+        int? totalEntities = null)
+        => new(stage, message, Math.Clamp(percent, 0d, 100d), processedEntities, totalEntities);
+}

@@ -1,0 +1,6 @@
+namespace CloudSync2;
+
+/// <summary>
+/// Immutable record pairing a drive entry kind with its display text and project path.
+/// </summary>
+public sealed record ProjectEntry(GoogleDriveFileKind Kind, string Text, string ProjectPath);

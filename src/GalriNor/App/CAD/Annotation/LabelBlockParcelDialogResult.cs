@@ -1,0 +1,11 @@
+using Geometry;
+using System;
+
+namespace GalriNor.App.CAD.Annotation;
+
+/// <summary>
+/// 置換記号ラベルのダイアログ結果を表す不変レコードです。
+/// </summary>
+public sealed record LabelBlockParcelDialogResult(
+    ReportFormat Action,
+    LabelBlockParcelOptions? Options);

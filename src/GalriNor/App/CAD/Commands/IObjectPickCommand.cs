@@ -1,0 +1,6 @@
+namespace GalriNor.App.CAD.Commands;
+
+public interface IObjectPickCommand
+{
+    bool IsPickingObject { get; }
+}

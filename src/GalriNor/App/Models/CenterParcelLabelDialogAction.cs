@@ -1,0 +1,9 @@
+namespace GalriNor.App.Models;
+
+/// <summary>
+/// Only None is defined, as the default.
+/// </summary>
+public enum CenterParcelLabelDialogAction
+{
+    None = 0,
+}

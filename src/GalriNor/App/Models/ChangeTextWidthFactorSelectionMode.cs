@@ -1,0 +1,10 @@
+namespace GalriNor.App.Models;
+
+/// <summary>
+/// Pick is the default (0).
+/// </summary>
+public enum ChangeTextWidthFactorSelectionMode
+{
+    Pick = 0,
+    Filter = 1,
+}

@@ -1,0 +1,8 @@
+namespace GalriNor.App.Models;
+
+public enum CornerTreatmentMode
+{
+    Manual,
+    RightAngle,
+    CurveToCurve
+}

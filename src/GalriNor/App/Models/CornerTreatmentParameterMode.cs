@@ -1,0 +1,7 @@
+namespace GalriNor.App.Models;
+
+public enum CornerTreatmentParameterMode
+{
+    AutoAdjust,
+    Manual
+}

@@ -1,0 +1,8 @@
+namespace GalriNor.App.Models;
+
+public enum CreateCornerMonDialogAction
+{
+    Select,
+    Cancel,
+    Migrate
+}

@@ -1,0 +1,8 @@
+namespace GalriNor.App.Models;
+
+public enum CreatePointsMode
+{
+    ManualEntry,
+    InteractivePicking,
+    SelectFromExistingPoints
+}

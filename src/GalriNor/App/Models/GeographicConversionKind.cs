@@ -1,0 +1,9 @@
+namespace GalriNor.App.Models;
+
+public enum GeographicConversionKind
+{
+    AmbiguousOrNone,
+    DmsText,
+    Decimal,
+    GeodeticXyz
+}

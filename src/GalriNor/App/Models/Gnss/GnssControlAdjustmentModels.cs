@@ -1,0 +1,73 @@
+namespace GalriNor.App.Models.Gnss;
+
+public enum GnssStationRole
+{
+    KnownControl,
+    UnknownControl,
+    ComputedControl,
+    CheckPoint
+}
+
+public enum GnssControlType
+{
+    Bllm,
+    Prs92Monument,
+    NamriaControl,
+    ProjectControl,
+    TemporaryControl,
+    UserDefined
+}
+
+public enum GnssManualCoordinateType
+{
+    None,
+    Geographic,
+    Projected,
+    Ecef
+}
+
+public enum GnssCoordinateSource
+{
+    Geographic,
+    Projected,
+    Ecef,
+    LocalGrid,
+    RinexApproximate,
+    PublishedCors,
+    ManualEntry,
+    ImportedCsv,
+    SeltaNoPoint,
+    ComputedByRTKLIB,
+    Adjusted
+}
+
+public enum GnssAntennaHeightType
+{
+    Vertical,
+    Slant,
+    ARP,
+    Unknown
+}
+
+public enum GnssAdjustmentMode
+{
+    FreeNetwork,
+    ConstrainedNetwork
+}
+
+public enum GnssBaselineType
+{
+    ControlToRover,
+    ControlToControlCheck,
+    TieBaseline,
+    Invalid
+}
+
+public enum CustomCoordinateTransformType
+{
+    None,
+    ThreeParameter,
+    SevenParameter,
+    GridShift,
+    LocalCalibration
+}

@@ -1,0 +1,10 @@
+namespace GalriNor.App.Models.Gnss;
+
+public enum GnssControlWorkflowType
+{
+    SingleKnownBase,
+    TwoKnownControls,
+    StarNetwork,
+    LeapfrogControl,
+    MixedControlNetwork
+}

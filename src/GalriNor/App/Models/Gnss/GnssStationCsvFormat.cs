@@ -1,0 +1,7 @@
+namespace GalriNor.App.Models.Gnss;
+
+public enum GnssStationCsvFormat
+{
+    Geographic,
+    Projected
+}

@@ -1,0 +1,8 @@
+namespace GalriNor.App.Models.Gnss;
+
+public enum GnssStationSetupDecision
+{
+    Continue,
+    ReviewStations,
+    Cancel
+}

@@ -1,0 +1,11 @@
+namespace GalriNor.App.Models.Input;
+
+public enum CadPointInputKind
+{
+    PickOnDrawing,
+    CoordinateEntry,
+    SelectFromExistingPoints,
+    RelativeCoordinateEntry,
+    PolarCoordinateEntry,
+    Cancel
+}

@@ -1,0 +1,12 @@
+namespace GalriNor.App.Models.Licensing;
+
+public enum LicenseBlockKind
+{
+    /// <summary>
+    /// The evaluation kinds differ in their time limits; Commercial has none of them.
+    /// </summary>
+    EvaluationExpirationSelfReset,
+    EvaluationTwoWeek,
+    EvaluationEightHour,
+    Commercial
+}

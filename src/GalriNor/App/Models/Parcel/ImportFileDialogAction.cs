@@ -1,0 +1,7 @@
+namespace GalriNor.App.Models.Parcel;
+
+public enum ImportFileDialogAction
+{
+    Select,
+    Cancel
+}

@@ -1,0 +1,12 @@
+namespace GalriNor.App.Models;
+
+public enum PlanCertificationMode
+{
+    SwornBeforeLpld,
+    IssuedByLpld,
+    SwornByResponsibleSurveyors,
+    VerifiedByTwoSurveyors,
+    VerifiedBySurveyor,
+    SwornBeforeNotary,
+    CertifiedByLpld
+}

@@ -1,0 +1,8 @@
+namespace GalriNor.App.Models;
+
+public enum PolylineByDirectionStartMethod
+{
+    PickPoint,
+    Coordinates,
+    LastPoint
+}

@@ -1,0 +1,24 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum ExportSetoutPointsMode
+{
+    All,
+    Range
+}
+
+public enum ExportSetoutPointsPostExportAction
+{
+    None,
+    ViewCoordinateData,
+    ViewFiles,
+    OpenFileDirectory
+}
+
+public enum ExportSetoutPointsDialogAction
+{
+    Export,
+    Cancel,
+    Preview,
+    SelectPoints,
+    Browse
+}

@@ -1,0 +1,13 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum GenerateSettingPointsMethod
+{
+    NearestFromTraverseStation,
+    ManualSelection
+}
+
+public enum GenerateSettingPointsDialogAction
+{
+    Generate,
+    Cancel
+}

@@ -1,0 +1,12 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum GridConvergenceDialogAction
+{
+    Save,
+    Close,
+    BackupSave,
+    SaveDataAs,
+    OpenDataSavingOptions,
+    ViewFiles,
+    ViewDataSavingOptions
+}

@@ -1,0 +1,11 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum LdcReconstructionDialogAction
+{
+    Close,
+    SelectBoundary,
+    PickPoints,
+    Compute,
+    Export,
+    Import
+}

@@ -1,0 +1,8 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum MapDataDownloadDialogAction
+{
+    Close,
+    ConvertCoordinate,
+    DownloadMapData
+}

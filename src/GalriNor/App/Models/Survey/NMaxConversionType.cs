@@ -1,0 +1,8 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum NMaxConversionType
+{
+    MapGridToMapGrid,
+    MapGridToPlaneGrid,
+    PlaneGridToMapGrid
+}

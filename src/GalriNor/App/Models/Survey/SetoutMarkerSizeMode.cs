@@ -1,0 +1,7 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum SetoutMarkerSizeMode
+{
+    PlotScale,
+    Override
+}

@@ -1,0 +1,7 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum SettingOutReportSelectionMode
+{
+    PickOnDrawing,
+    SelectLineObjects
+}

@@ -1,0 +1,9 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum SurveyReturnsDialogAction
+{
+    Save,
+    SaveAs,
+    Close,
+    Migrate
+}

@@ -1,0 +1,9 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum TechDescBoundaryDialogAction
+{
+    Close,
+    SelectBoundary,
+    PickVertices,
+    ChooseMigration
+}

@@ -1,0 +1,13 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum TraverseEditorDialogAction
+{
+    Close,
+    Migrate,
+    ImportTraverseCoordinates,
+    ExportTraverseCoordinates,
+    OpenSelectedFiles,
+    OpenFileDirectory,
+    InsertOrUpdateTable,
+    OpenAreaComputationSheet
+}

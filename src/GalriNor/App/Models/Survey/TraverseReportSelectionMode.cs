@@ -1,0 +1,10 @@
+using GalriNor.App.ViewModels;
+using GalriNor.App.Models;
+
+namespace GalriNor.App.Models.Survey;
+
+public enum TraverseReportSelectionMode
+{
+    PickOnDrawing,
+    SelectLineObjects
+}

@@ -1,0 +1,7 @@
+namespace GalriNor.App.Models.Survey;
+
+public enum ViewTin3dDialogAction
+{
+    Close,
+    Export
+}

@@ -1,0 +1,6 @@
+namespace GalriNor.App.Models;
+
+public enum UpdateCornerNoLabelsDialogAction
+{
+    Close
+}

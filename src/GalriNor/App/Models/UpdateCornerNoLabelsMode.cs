@@ -1,0 +1,8 @@
+namespace GalriNor.App.Models;
+
+public enum UpdateCornerNoLabelsMode
+{
+    Boundary,
+    DescriptionOnly,
+    ParcelNumberOnly
+}

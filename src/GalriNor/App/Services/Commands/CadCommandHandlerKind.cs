@@ -1,0 +1,9 @@
+namespace GalriNor.App.Services.Commands;
+
+public enum CadCommandHandlerKind
+{
+    DirectAction,
+    AsyncTask,
+    Picker,
+    RecentTarget
+}

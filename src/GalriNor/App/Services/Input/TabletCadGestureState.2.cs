@@ -1,0 +1,14 @@
+using Avalonia.Input;
+
+namespace GalriNor.App.Services.Input;
+
+public enum TabletCadGestureState
+{
+    Ready,
+    Hover,
+    Down,
+    Moving,
+    Up,
+    Pinching,
+    Cancelled
+}

@@ -1,0 +1,7 @@
+namespace GalriNor.App.Services.Licensing;
+
+public enum LicenseStartupReminderResult
+{
+    Skip,
+    AcknowledgedEvaluation
+}

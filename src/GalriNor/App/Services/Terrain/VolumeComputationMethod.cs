@@ -1,0 +1,8 @@
+namespace GalriNor.App.Services.Terrain;
+
+public enum VolumeComputationMethod
+{
+    First,
+    FirstAlt,
+    Second
+}

@@ -1,0 +1,13 @@
+using GalriNor.App.Models.Input;
+using GalriNor.App.Models.Parcel;
+
+namespace GalriNor.App.Services.UI;
+
+public enum MessageDialogResult
+{
+    First,
+    FirstAlt,
+    Second,
+    SecondAlt,
+    Third
+}

@@ -1,0 +1,12 @@
+using Collections;
+using GalriNor.App.Services.Drawing;
+
+namespace GalriNor.App.Tools;
+
+public interface ICadTool
+{
+    DialogFieldKind Tool { get; }
+    string Name { get; }
+
+    void Execute();
+}

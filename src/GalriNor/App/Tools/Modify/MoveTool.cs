@@ -1,0 +1,15 @@
+using Collections;
+
+namespace GalriNor.App.Tools.Modify;
+
+/// <summary>
+/// Modify-tool entry; Execute does nothing.
+/// </summary>
+public sealed class MoveTool : ICadTool
+{
+    public DialogFieldKind Tool => DialogFieldKind.Path;
+
+    public string Name => "Move";
+
+    public void Execute() { }
+}

@@ -1,0 +1,7 @@
+namespace GalriNor.App.ViewModels;
+
+public enum ConvertLayerDialogAction
+{
+    Convert,
+    Cancel
+}

@@ -1,0 +1,13 @@
+namespace GalriNor.App.ViewModels;
+
+public enum CreateTdTableComplexDialogAction
+{
+    Close,
+    SelectBoundary,
+    PickVertices,
+    Generate,
+    InsertTable,
+    Export,
+    Import,
+    Preview
+}

@@ -1,0 +1,6 @@
+namespace GalriNor.App.ViewModels;
+
+/// <summary>
+/// Path is the location the browser action applies to.
+/// </summary>
+public sealed record DrawingDirectoryBrowserResult(DrawingDirectoryBrowserAction Action, string Path);

@@ -1,0 +1,27 @@
+namespace GalriNor.App.ViewModels;
+
+public enum AlignmentTarget
+{
+    MoveParcel,
+    MoveSurvey
+}
+
+public enum AlignmentMode
+{
+    ShiftOnly,
+    ManualRotation,
+    BestFit,
+    GridConvergence
+}
+
+public enum ConformanceReportLayerPickTarget
+{
+    SelectLineObjects,
+    SelectPolylineObjects
+}
+
+internal enum GnssControlExportDialogKind
+{
+    ControlCsv,
+    RtkLibResult
+}

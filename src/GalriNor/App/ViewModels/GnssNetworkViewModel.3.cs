@@ -1,0 +1,575 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using Alignment;
+using BaselineProcessing;
+using Core;
+using GalriNor.App.Models.Gnss;
+using GalriNor.App.Services.Gnss;
+
+namespace GalriNor.App.ViewModels;
+
+/// <summary>
+/// GNSS ネットワーク解析タブ用の ViewModel。
+/// </summary>
+public sealed partial class GnssNetworkViewModel : ViewModelBase
+{
+    /// <summary>
+    /// The collaborators are readonly and are each assigned once. Their field names do not follow
+    /// their types, so locate each use by its type.
+    /// </summary>
+    private readonly RinexFileReader stationSolver;
+    private readonly BaselineBuilder mapSupport;
+    private readonly BaselineProcessor2 occupationTracker;
+    private readonly BaselineProcessor diagramBuilder;
+    private readonly RtklibInstallChecker adjustmentRunner;
+    private readonly ConvbinRunner baselineProcessor;
+    private readonly RtklibConfigBuilder configBuilder;
+    private readonly GnssQcReporter exportWriter;
+    private readonly RealtimeToolResolver readinessEvaluator;
+    private readonly GnssNetworkAdjuster cadBridge;
+    private readonly GnssReportExporter outputPathResolver;
+    private readonly GnssExporter authorizationService;
+    private readonly GnssValidator mapPresenter;
+    private readonly PosFileReader crsCatalog;
+    private readonly GnssSampleFactory optionFactory;
+    private readonly MapViewFitter mapBoundsCalculator;
+    private readonly GnssReportWriter networkFileFinder;
+    private readonly CoordinateTransformer coordinateTransformer;
+    private readonly GnssStationManager projectService;
+    private readonly GnssProjectImporter fileScanner;
+    private readonly GnssDatasetValidator baselineComparer;
+    /// <summary>
+    /// The field is readonly, so the builder instance is never replaced. Only its contents can
+    /// change.
+    /// </summary>
+    private readonly StringBuilder logBuilder;
+
+    private string logText;
+    private string crsIdText;
+    private string datumText;
+    private string statusTextF;
+    private string heightText;
+    private string geoidText;
+    private string noteText;
+    private string epochText;
+    private string elevationMaskText;
+    private string corsDownloadStatusText;
+    private string reportStatusText;
+    private string sessionText;
+    private string rateText;
+    private string antennaText;
+    private string adjustmentWorkflowStatusText;
+    private string adjustmentWorkflowNextActionText;
+    private string adjustmentWorkflowWarningsText;
+    private string cadWorkflowStatusText;
+    private string cadWorkflowNextActionText;
+    private string cadWorkflowWarningsText;
+    private string reportWorkflowStatusText;
+    private string reportWorkflowNextActionText;
+    private string reportWorkflowWarningsText;
+    private string qualityText;
+    private string stationSetupDetailText;
+
+    private IReadOnlyList<GnssPlotPoint> plotPoints;
+    private IReadOnlyList<double> plotValuesX;
+    private IReadOnlyList<double> plotValuesY;
+    private IReadOnlyList<double> plotValuesZ;
+    private IReadOnlyList<GnssEpochSolution> epochSolutions;
+
+    private string detailTextM;
+    private string detailTextN;
+    private string detailTextO;
+    private string detailTextP;
+    private string axisText;
+    private string detailTextR;
+    private string detailTextS;
+    private string detailTextT;
+    private string detailTextU;
+    private string detailTextV;
+    private string detailTextW;
+    private string detailTextX;
+    private string detailTextY;
+    private string detailTextZ;
+    private string pathTextA;
+    private string baselineIdText;
+    private string baselineFromText;
+    private string baselineToText;
+    private string baselineLengthText;
+    private string baselineStatusText;
+    private string baselineNoteText;
+    private string baselineSessionText;
+
+    private IReadOnlyList<GnssOccupationTimelineRow> occupationTimelineRows;
+    private IReadOnlyList<GnssNetworkDiagramNode> diagramNodes;
+    private IReadOnlyList<GnssNetworkDiagramEdge> diagramEdges;
+    private IReadOnlyList<GnssMapStationPoint> mapStationPoints;
+    private IReadOnlyList<GnssMapBaselineLine> mapBaselineLines;
+
+    private string labelTextT;
+    private string labelTextU;
+    private string filterText;
+    private string exportText;
+    private string importText;
+    private string downloadText;
+    private string labelTextE;
+    private string labelTextF;
+    private string labelTextG;
+    private string labelTextH;
+    private string labelTextI;
+    private string labelTextJ;
+    private string labelTextK;
+    private string labelTextL;
+    private string labelTextM;
+    private string labelTextN;
+    private string labelTextO;
+    private string labelTextP;
+
+    /// <summary>
+    /// This stays null until a comparison is available. Code reading it has to handle the null
+    /// case.
+    /// </summary>
+    private ReferenceComparison? baselineQcBuilder;
+    private IReadOnlyList<GnssBaselineQcRecord> baselineQcRecords;
+    private string crsSearchText;
+    private string qcStatusText;
+
+    /// <summary>
+    /// The option lists are readonly references, exposed directly as IReadOnlyList. Every caller
+    /// receives the same instance for the lifetime of the view model.
+    /// </summary>
+    private readonly IReadOnlyList<GnssStationRole> stationRoles;
+    private readonly IReadOnlyList<GnssControlType> controlTypes;
+    private readonly IReadOnlyList<GnssCoordinateSource> coordinateSources;
+    private readonly IReadOnlyList<GnssAdjustmentMode> adjustmentModes;
+
+    /// <summary>
+    /// These nullable callbacks are filled only through the public properties below. Each one is
+    /// null until a host assigns a handler.
+    /// </summary>
+    private Func<Task<bool>>? confirmSaveProjectFunc;
+    private Func<Task<bool>>? confirmDiscardFunc;
+    private Func<string, string, Task>? pathPromptFunc;
+    private Func<string, Task<GnssPathOpenResult?>>? launchFolderPathAsync;
+    private Func<string, Task<GnssPathOpenResult?>>? launchFilePathAsync;
+    private Func<GnssValidationResult, Task<GnssStationSetupDecision?>>? requestStationSetupReviewAsync;
+    private Func<ExportCompletionOptions, Task>? showExportCompletionDialogFunc;
+
+    /// <summary>
+    /// This getter and the collection getters below return the backing field itself, not a copy.
+    /// Views bound to them see every change made through the returned instance.
+    /// </summary>
+    public GnssProject Project => project;
+
+    public ObservableCollection<GnssImportFile> ImportFiles => importFiles;
+
+    public ObservableCollection<GnssDownloadedFile> DownloadedFiles => downloadedFiles;
+
+    public ObservableCollection<GnssStation> Stations => stations;
+
+    public ObservableCollection<GnssBaseline> Baselines => baselines;
+
+    public ObservableCollection<GnssProcessingProfile> ProcessingProfiles => processingProfiles;
+
+    public ObservableCollection<GnssWorkspaceStepViewModel> WorkspaceSteps => workspaceSteps;
+
+    public ObservableCollection<GnssDownloadSourceViewModel> DownloadSources => downloadSources;
+
+    public ObservableCollection<GnssPlotPanelViewModel> QcPlotPanels => plotPanels;
+
+    public ObservableCollection<GnssVisualPrototypeScenario> SampleScenarios => sampleScenarios;
+
+    public ObservableCollection<GnssWorkflowOption> WorkflowOptions => workflowOptions;
+
+    public ObservableCollection<GnssMapProviderOption> MapProviderOptions => mapProviderOptions;
+
+    public ObservableCollection<GnssMapScaleOption> MapScaleOptions => mapScaleOptions;
+
+    public ObservableCollection<GnssViewModeOption> MapViewModeOptions => mapViewModeOptions;
+
+    public ObservableCollection<GnssViewModeOption> NetworkViewModeOptions => networkViewModeOptions;
+
+    public ObservableCollection<GnssCrsOption> ProjectCrsOptions => crsOptions;
+
+    public ObservableCollection<GnssDashboardCard> DashboardCards => dashboardCards;
+
+    public IReadOnlyList<GnssStationRole> StationRoleOptions => stationRoles;
+
+    public IReadOnlyList<GnssControlType> StationControlTypeOptions => controlTypes;
+
+    public IReadOnlyList<GnssCoordinateSource> StationCoordinateSourceOptions => coordinateSources;
+
+    public IReadOnlyList<GnssAdjustmentMode> AdjustmentModeOptions => adjustmentModes;
+
+    /// <summary>
+    /// Adding or removing a RequestClose handler actually adds it to or removes it from
+    /// refreshViews. Any invocation of refreshViews reaches every RequestClose subscriber.
+    /// </summary>
+    public event Action? RequestClose
+    {
+        add => refreshViews += value;
+        remove => refreshViews -= value;
+    }
+
+    /// <summary>Returns multiple RINEX file paths. Returns null if the user cancels.</summary>
+    public Func<Task<IReadOnlyList<string>?>>? PickRinexFilesAsync
+    {
+        // Each host callback holds a single delegate. Assigning one replaces the previous handler
+        // instead of combining with it, and it stays null until a host sets it.
+        get => pickImportPaths;
+        set => pickImportPaths = value;
+    }
+
+    public Func<Task<IReadOnlyList<string>?>>? PickImportFilesAsync
+    {
+        get => pickDownloadedPaths;
+        set => pickDownloadedPaths = value;
+    }
+
+    public Func<Task<string?>>? PickStationCsvFileAsync
+    {
+        get => pickSaveFilePath;
+        set => pickSaveFilePath = value;
+    }
+
+    public Func<Task<string?>>? PickBaselineCsvFileAsync
+    {
+        get => pickBaselineCsvFileAsync;
+        set => pickBaselineCsvFileAsync = value;
+    }
+
+    public Func<Task<string?>>? PickGnssProjectFolderAsync
+    {
+        get => pickExportFolder;
+        set => pickExportFolder = value;
+    }
+
+    public Func<GnssStationCsvFormat, Task<string?>>? PickStationCsvSavePathAsync
+    {
+        get => exportStationsCsv;
+        set => exportStationsCsv = value;
+    }
+
+    public Func<GnssStation, Task<bool>>? RequestEditStationAsync
+    {
+        get => confirmStationDelete;
+        set => confirmStationDelete = value;
+    }
+
+    /// <summary>Returns the output folder path. Returns null if the user cancels.</summary>
+    public Func<Task<string?>>? PickOutputFolderAsync
+    {
+        get => pickOutputFolderAsync;
+        set => pickOutputFolderAsync = value;
+    }
+
+    public Func<GnssProject, Task<int>>? RequestInsertToCadAsync
+    {
+        get => countProjectItems;
+        set => countProjectItems = value;
+    }
+
+    public Func<GnssProject, ControlActionPair, Task<GnssCadWorkspaceActionResult>>? RequestCadActionAsync
+    {
+        get => tab;
+        set => tab = value;
+    }
+
+    public Func<GnssProject, Task>? RequestSaveProjectAsync
+    {
+        get => reprocessProject;
+        set => reprocessProject = value;
+    }
+
+    public Func<CustomCoordinateSystemDefinition, Task<CustomCoordinateSystemDefinition?>>? RequestEditCustomCrsAsync
+    {
+        get => editCoordinateSystem;
+        set => editCoordinateSystem = value;
+    }
+
+    public Func<Task<string?>>? PickCustomCrsImportPathAsync
+    {
+        get => pickCoordinateSystemFile;
+        set => pickCoordinateSystemFile = value;
+    }
+
+    public Func<CustomCoordinateSystemDefinition, Task<string?>>? PickCustomCrsExportPathAsync
+    {
+        get => exportCoordinateSystem;
+        set => exportCoordinateSystem = value;
+    }
+
+    public Func<Task<bool>>? RequestConfirmSaveProjectAsync
+    {
+        get => confirmSaveProjectFunc;
+        set => confirmSaveProjectFunc = value;
+    }
+
+    public Func<Task<bool>>? RequestConfirmClearGnssProjectAsync
+    {
+        get => confirmDiscardFunc;
+        set => confirmDiscardFunc = value;
+    }
+
+    public Func<GnssProject, Task<bool>>? RequestSaveProjectFileAsync
+    {
+        get => confirmProjectClose;
+        set => confirmProjectClose = value;
+    }
+
+    public Func<string, string, Task>? ShowMessageAsync
+    {
+        get => pathPromptFunc;
+        set => pathPromptFunc = value;
+    }
+
+    /// <summary>Opens a folder path in the OS. Returns null if opening fails.</summary>
+    public Func<string, Task<GnssPathOpenResult?>>? LaunchFolderPathAsync
+    {
+        get => launchFolderPathAsync;
+        set => launchFolderPathAsync = value;
+    }
+
+    /// <summary>Opens a file path in the OS using its associated application.</summary>
+    public Func<string, Task<GnssPathOpenResult?>>? LaunchFilePathAsync
+    {
+        get => launchFilePathAsync;
+        set => launchFilePathAsync = value;
+    }
+
+    public Func<GnssValidationResult, Task<GnssStationSetupDecision?>>? RequestStationSetupReviewAsync
+    {
+        get => requestStationSetupReviewAsync;
+        set => requestStationSetupReviewAsync = value;
+    }
+
+    /// <summary>Shows the export completion dialog.</summary>
+    public Func<ExportCompletionOptions, Task>? ShowExportCompletionDialogAsync
+    {
+        get => showExportCompletionDialogFunc;
+        set => showExportCompletionDialogFunc = value;
+    }
+
+    public ICommand AddStationCommand => addStationCommand;
+
+    public ICommand EditStationCommand => editStationCommand;
+
+    public ICommand UpdateStationSetupCommand => addStationCommand2;
+
+    public ICommand RemoveStationCommand => removeStationCommand;
+
+    public ICommand ImportStationsCsvCommand => addBaselineCommand;
+
+    public ICommand ImportGnssProjectFolderCommand => importGnssProjectFolderCommand;
+
+    public ICommand ImportBaselinesCsvCommand => importBaselinesCsvCommand;
+
+    public ICommand ImportNavigationFileCommand => exportResultsCommand;
+
+    public ICommand ExportStationsCsvCommand => exportStationsCsvCommand;
+
+    public ICommand ExportStationsGeographicCsvCommand => exportStationsGeographicCsvCommand;
+
+    public ICommand PromoteStationToKnownCommand => closeProjectCommand;
+
+    public ICommand ZoomToStationCommand => downloadDataCommand;
+
+    public ICommand AddImportFilesCommand => addImportFilesCommand;
+
+    public ICommand ConvertImportFilesCommand => addProfileCommand;
+
+    public ICommand DownloadCorsDataCommand => downloadCorsDataCommand;
+
+    public ICommand ImportRinexCommand => importRinexCommand;
+
+    public ICommand ClearGnssProjectCommand => clearGnssProjectCommand;
+
+    public ICommand AutoBuildBaselinesCommand => autoBuildBaselinesCommand;
+
+    public ICommand ProcessStaticBaselineCommand => processStaticBaselineCommand;
+
+    public ICommand ProcessBaselinesCommand => processBaselinesCommand;
+
+    public ICommand AdjustNetworkCommand => adjustNetworkCommand;
+
+    public ICommand InsertPointsToCadCommand => insertPointsToCadCommand;
+
+    public ICommand CreateControlBlocksCommand => createControlBlocksCommand;
+
+    public ICommand CreateCoordinateTableCommand => createCoordinateTableCommand;
+
+    public ICommand CreateControlDiagramCommand => createControlDiagramCommand;
+
+    public ICommand ExportGnssToPointsCommand => exportGnssToPointsCommand;
+
+    public ICommand CreateTinFromGnssControlsCommand => createTinFromGnssControlsCommand;
+
+    public ICommand CreateTraverseFromGnssControlsCommand => createTraverseFromGnssControlsCommand;
+
+    public ICommand ExportGnssControlsToStakeoutCommand => exportGnssControlsToStakeoutCommand;
+
+    public ICommand ExportControlFilesCommand => exportControlFilesCommand;
+
+    public ICommand ExportGnssControlsCommand => exportGnssControlsCommand;
+
+    public ICommand ExportReportCommand => exportReportCommand;
+
+    public ICommand RunRuntimeCheckCommand => copyResultsCommand;
+
+    public ICommand CheckRealtimeCapabilityCommand => checkRealtimeCapabilityCommand;
+
+    public ICommand PreviewProcessingCommand => editCrsCommand;
+
+    public ICommand NewCustomCrsCommand => importCrsCommand;
+
+    public ICommand EditCustomCrsCommand => editCustomCrsCommand;
+
+    public ICommand SaveAsCustomCrsCommand => addDashboardCardCommand;
+
+    public ICommand DeleteCustomCrsCommand => deleteCustomCrsCommand;
+
+    public ICommand ImportCustomCrsCommand => importCustomCrsCommand;
+
+    public ICommand ExportCustomCrsCommand => exportCustomCrsCommand;
+
+    public ICommand NavigateWorkflowCommand => closePlotPanelCommand;
+
+    public ICommand LoadSampleProjectCommand => loadSampleProjectCommand;
+
+    public ICommand LoadRtklibSampleWorkflowCommand => loadRtklibSampleWorkflowCommand;
+
+    public ICommand LoadMultiSessionSampleWorkflowCommand => loadMultiSessionSampleWorkflowCommand;
+
+    public ICommand LoadSingleBaseSampleWorkflowCommand => loadSingleBaseSampleWorkflowCommand;
+
+    public ICommand LoadTwoKnownControlsSampleWorkflowCommand => loadTwoKnownControlsSampleWorkflowCommand;
+
+    public ICommand LoadLeapfrogSampleWorkflowCommand => clearDownloadsCommand;
+
+    public ICommand LoadMixedControlNetworkSampleWorkflowCommand => loadMixedControlNetworkSampleWorkflowCommand;
+
+    public ICommand LoadNetworkAdjustmentValidationDatasetCommand => loadNetworkAdjustmentValidationDatasetCommand;
+
+    public ICommand ExportDemoAssetsCommand => adjustNetworkCommand2;
+
+    public ICommand FitMapToProjectCommand => applyProfileCommand;
+
+    public ICommand ZoomMapToSelectedCommand => tcp;
+
+    public ICommand ZoomMapInCommand => loadProfileCommand;
+
+    public ICommand ZoomMapOutCommand => resetProfileCommand;
+
+    public ICommand SaveProjectCommand => exportStationsCommand;
+
+    public ICommand ClearLogCommand => clearLogCommand;
+
+    public ICommand OpenOutputFolderCommand => openOutputFolderCommand;
+
+    public ICommand OpenRtklibOutputCommand => moveStationCommand;
+
+    public ICommand OpenGeneratedConfigCommand => openGeneratedConfigCommand;
+
+    public ICommand BrowseOutputFolderCommand => browseOutputFolderCommand;
+
+    public ICommand CancelProcessingCommand => cancelProcessingCommand;
+
+    public ICommand CloseCommand => closeCommand;
+
+    public int SelectedWorkflowIndex
+    {
+        get => activeStepIndex;
+        // Values from XAML or the tab strip may lie outside the valid tab range. Only the clamped
+        // value is ever stored in activeStepIndex.
+        set
+        {
+            // XAML または TabStrip から渡された値を GnssWorkspaceTabs.ClampTabIndex でガード
+            var clamped = GalriNor.App.Models.Gnss.GnssWorkspaceTabs.ClampTabIndex(value);
+            // SetProperty compares against the clamped index, not the raw value. An out-of-range
+            // value that clamps to the current tab changes nothing and raises no notification.
+            // Everything inside this block runs only on a real tab change.
+            if (SetProperty(ref activeStepIndex, clamped))
+            {
+                // All bindings are refreshed before the map fit is requested, so the fit runs
+                // against the values of the newly selected tab.
+                NotifyAllProperties();
+                // A map fit is requested only when the clamped index equals 6. Leaving that tab
+                // requests nothing, and selecting it again while it is already active does not
+                // refit, because SetProperty returned false.
+                if (activeStepIndex == 6)
+                {
+                    RequestMapFit(false);
+                }
+            }
+        }
+    }
+
+    public GnssImportFile? SelectedImportFile
+    {
+        get => selectedImportFile;
+        // Assigning the same file again raises no notification. Nothing else depends on this
+        // selection in this setter.
+        set => SetProperty(ref selectedImportFile, value);
+    }
+
+    public GnssDownloadedFile? SelectedDownloadedFile
+    {
+        get => selectedDownloadedFile;
+        // As with the import file, the setter only stores the value and notifies when the
+        // reference changes.
+        set => SetProperty(ref selectedDownloadedFile, value);
+    }
+
+    public GnssStation? SelectedStation
+    {
+        get => selectedStation;
+        set
+        {
+            // SetProperty returns false when the same station is assigned again. The dependent
+            // notifications, the setup text and the command refresh below are then all skipped.
+            if (SetProperty(ref selectedStation, value))
+            {
+                // These derived properties read SelectedStation, so they must be re-raised
+                // whenever it changes, or the bound role and badge views keep showing the previous
+                // station.
+                OnPropertyChanged(nameof(SelectedStationRole));
+                OnPropertyChanged(nameof(SelectedStationIsSessionTie));
+                OnPropertyChanged(nameof(SelectedStationIsCorsLike));
+                OnPropertyChanged(nameof(SelectedStationSetupBadgeText));
+                OnPropertyChanged(nameof(SelectedStationSetupBadgeHint));
+                // The setup text is rebuilt before commands are re-queried, so it already matches
+                // the new selection when command states change.
+                UpdateStationSetupText();
+                // Command availability can depend on the selection, including a null one, so
+                // CanExecute is re-evaluated after every real change.
+                NotifyCommandsCanExecuteChanged();
+            }
+        }
+    }
+
+    public GnssStationRole SelectedStationRole
+    {
+        // With no station selected, UnknownControl goes through the same resolution as a real
+        // role. The getter therefore never dereferences a null station and always returns a
+        // resolved role.
+        get => ResolveEffectiveRole(SelectedStation?.Role ?? GnssStationRole.UnknownControl);
+        set
+        {
+            var station = SelectedStation;
+            // Both sides are compared as effective roles, not as the raw Role. A stored role that
+            // already resolves to the requested value is left untouched. With no station selected,
+            // the assignment is silently ignored.
+            if (station is null || ResolveEffectiveRole(station.Role) == value)
+            {
+                return;
+            }
+
+            // The setter raises no property change itself. Anything bound to SelectedStationRole
+            // depends on what ChangeStationRole does.
+            ChangeStationRole(station, value);
+        }
+    }
+}

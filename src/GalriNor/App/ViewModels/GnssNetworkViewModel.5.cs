@@ -1,0 +1,690 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+using BaselineProcessing;
+using GalriNor.App.Models;
+using GalriNor.App.Models.Gnss;
+using GalriNor.App.Services.Gnss;
+
+namespace GalriNor.App.ViewModels;
+
+public sealed partial class GnssNetworkViewModel : ViewModelBase
+{
+    /// <summary>
+    /// Counts only baselines whose adjustment succeeded, whether or not they are configured
+    /// vectors.
+    /// </summary>
+    private int SuccessfulAdjustmentBaselineCount => Baselines.Count(static item => item.AdjustmentSucceeded);
+
+    public string SampleProjectStatusText
+    {
+        get => baselineSessionText;
+        private set => SetProperty(ref baselineSessionText, value);
+    }
+
+    public GnssVisualPrototypeScenario? SelectedSampleScenario
+    {
+        get => selectedVisualPrototypeScenario;
+        set
+        {
+            // SetProperty returns false when the value is unchanged, so reselecting the same
+            // scenario leaves the status text alone. Clearing the selection to null also keeps the
+            // last text.
+            if (!SetProperty(ref selectedVisualPrototypeScenario, value) || value is null)
+            {
+                return;
+            }
+
+            SampleProjectStatusText = $"{value.Name} {value.Description}";
+        }
+    }
+
+    public GnssWorkflowOption? SelectedWorkflowOption
+    {
+        get => selectedWorkflowOption;
+        set
+        {
+            if (!SetProperty(ref selectedWorkflowOption, value) || value is null)
+            {
+                return;
+            }
+
+            // The workflow is applied only on a real change to a non-null option; setting null
+            // leaves the project's current workflow in place.
+            ApplyWorkflowOption(value);
+        }
+    }
+
+    /// <summary>
+    /// A blank stored label falls back to a label derived from the workflow type, so the title is
+    /// never left empty by a missing label.
+    /// </summary>
+    public string ProjectWorkflowTitle => !string.IsNullOrWhiteSpace(Project.WorkflowLabel)
+        ? Project.WorkflowLabel
+        : GetControlWorkflowLabel(Project.WorkflowType);
+
+    public string ProjectWorkflowDescription => !string.IsNullOrWhiteSpace(Project.WorkflowDescription)
+        ? Project.WorkflowDescription
+        : SelectedWorkflowOption?.Description ?? string.Empty;
+
+    public IReadOnlyList<GnssOccupationTimelineRow> OccupationTimelineRows
+    {
+        get => occupationTimelineRows;
+        private set => SetProperty(ref occupationTimelineRows, value);
+    }
+
+    public IReadOnlyList<GnssNetworkDiagramNode> NetworkDiagramNodes
+    {
+        get => diagramNodes;
+        private set => SetProperty(ref diagramNodes, value);
+    }
+
+    public IReadOnlyList<GnssNetworkDiagramEdge> NetworkDiagramEdges
+    {
+        get => diagramEdges;
+        private set => SetProperty(ref diagramEdges, value);
+    }
+
+    public IReadOnlyList<GnssMapStationPoint> MapStationPoints
+    {
+        get => mapStationPoints;
+        private set => SetProperty(ref mapStationPoints, value);
+    }
+
+    public IReadOnlyList<GnssMapBaselineLine> MapBaselineLines
+    {
+        get => mapBaselineLines;
+        private set => SetProperty(ref mapBaselineLines, value);
+    }
+
+    public string WorkflowBaseStationName => FindBaseStation()?.StationName ?? "-";
+
+    public int WorkflowBaselineCount => Baselines.Count(IsConfiguredBaselineVector);
+
+    public int MapVectorCount => MapBaselineLines.Count;
+
+    public int NetworkVectorCount => NetworkDiagramEdges.Count;
+
+    /// <summary>
+    /// A stored QC summary takes precedence. Without one, this counts processed vectors in
+    /// Project.Baselines rather than the Baselines collection used by the other counts.
+    /// </summary>
+    public int QcBaselineCount => Project.LastQcSummary?.EnabledBaselineCount ?? Project.Baselines.Count(IsProcessedBaselineVector);
+
+    public GnssMapProviderOption? SelectedMapProvider
+    {
+        get => selectedMapProvider;
+        set
+        {
+            if (!SetProperty(ref selectedMapProvider, value))
+            {
+                return;
+            }
+
+            // Reads IsOnlineMapAvailable at selection time, so the status reflects connectivity
+            // when the provider was chosen, not later changes.
+            MapTileStatusText = SolutionTypeLabel(SelectedMapProviderId, IsOnlineMapAvailable);
+            OnPropertyChanged(nameof(IsMapZoomEnabled));
+            // Raised explicitly because the MapTileStatusText setter raises it only when the text
+            // actually changes.
+            OnPropertyChanged(nameof(MapProviderStatusText));
+        }
+    }
+
+    /// <summary>
+    /// With no provider selected, the offline provider id is used, so the map never needs a network
+    /// to pick a source.
+    /// </summary>
+    public string SelectedMapProviderId => SelectedMapProvider?.Id ?? GnssMapProviderCatalog.OfflineId;
+
+    public GnssMapScaleOption? SelectedMapScaleOption
+    {
+        get => selectedMapScale;
+        set
+        {
+            if (!SetProperty(ref selectedMapScale, value))
+            {
+                return;
+            }
+
+            OnPropertyChanged(nameof(SelectedMapScaleMeters));
+            // Only the fit-all option resets zoom; a fixed scale changes the reported width and
+            // leaves the current zoom alone.
+            if (value?.IsFitAll == true)
+            {
+                ResetMapZoom();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Both fit-all and no selection report 50 m. The value is then only a placeholder width, not
+    /// the extent actually shown.
+    /// </summary>
+    public double SelectedMapScaleMeters => SelectedMapScaleOption is { IsFitAll: false }
+        ? SelectedMapScaleOption.VisibleWidthMeters
+        : 50d;
+
+    public GnssViewModeOption? SelectedMapViewMode
+    {
+        get => selectedViewMode;
+        set
+        {
+            if (SetProperty(ref selectedViewMode, value))
+            {
+                OnPropertyChanged(nameof(SelectedMapViewModeId));
+                // Any change of view mode asks for a refit, since extents differ between modes.
+                RequestMapFit(false);
+            }
+        }
+    }
+
+    public string SelectedMapViewModeId => SelectedMapViewMode?.Id ?? GnssViewModeCatalog.TwoDimensionId;
+
+    private bool IsProjectedGridMapMode => SelectedMapViewModeId.Equals(GnssViewModeCatalog.ProjectedGridId, StringComparison.OrdinalIgnoreCase);
+
+    public GnssViewModeOption? SelectedNetworkViewMode
+    {
+        get => secondaryViewMode;
+        set
+        {
+            if (SetProperty(ref secondaryViewMode, value))
+            {
+                OnPropertyChanged(nameof(SelectedNetworkViewModeId));
+                RequestMapFit(false);
+            }
+        }
+    }
+
+    public string SelectedNetworkViewModeId => SelectedNetworkViewMode?.Id ?? GnssViewModeCatalog.TwoDimensionId;
+
+    /// <summary>
+    /// Queried on every read with no caching. It is true when any network interface is up, which
+    /// does not prove a tile server is reachable.
+    /// </summary>
+    public bool IsOnlineMapAvailable => System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
+
+    public string MapProviderStatusText => MapTileStatusText;
+
+    public string MapTileStatusText
+    {
+        get => labelTextT;
+        set
+        {
+            if (SetProperty(ref labelTextT, value))
+            {
+                OnPropertyChanged(nameof(MapProviderStatusText));
+            }
+        }
+    }
+
+    public string MapRenderDiagnosticsText
+    {
+        get => labelTextU;
+        set
+        {
+            // Only a changed, non-blank value is logged, one log entry per line.
+            // StringSplitOptions.None keeps empty lines, so blank lines in the diagnostics appear
+            // in the log too.
+            if (SetProperty(ref labelTextU, value) && !string.IsNullOrWhiteSpace(value))
+            {
+                foreach (var line in value.Split(Environment.NewLine, StringSplitOptions.None))
+                {
+                    AppendLog(line);
+                }
+            }
+        }
+    }
+
+    public GnssCrsOption? SelectedProjectCrsOption
+    {
+        // Lookup order matters. A full match against the listed options comes first, then a lookup
+        // by CRS id, then by EPSG code, so a project with only an EPSG code still resolves.
+        get =>
+            ProjectCrsOptions.FirstOrDefault(item => item.IsMatch(Project.CoordinateMetadata))
+            ?? CoordinateSystemLookup.Find(Project.CoordinateMetadata.CrsId)
+            ?? CoordinateSystemLookup.Find(Project.CoordinateMetadata.EpsgCode);
+        set
+        {
+            // Assumes CrsId is non-null, because Equals is called on it. The id comparison ignores
+            // case, so "abc" and "ABC" count as the same CRS and nothing is reapplied.
+            if (value is null || Project.CoordinateMetadata.CrsId.Equals(value.Id, StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
+            Project.CoordinateMetadata.CrsId = value.Id;
+            Project.CoordinateMetadata.EpsgCode = value.EpsgCode;
+            Project.CoordinateMetadata.Datum = value.Datum;
+            Project.CoordinateMetadata.Projection = value.Projection;
+            Project.CoordinateMetadata.Zone = value.Zone;
+            // A custom definition is attached only for user-defined systems; choosing an official
+            // one clears any previous custom definition.
+            Project.CoordinateMetadata.SelectedCustomCoordinateSystem = value.IsUserDefined
+                ? FindCustomCrs(value.Id)
+                : null;
+
+            // The transform runs before the views are rebuilt so the rebuilt views use the new
+            // coordinate metadata. Notification comes last so bindings read the finished state.
+            ApplyCoordinateTransform();
+            RebuildDerivedViews();
+            NotifyDerivedProperties();
+        }
+    }
+
+    /// <summary>
+    /// A null selection makes both this and IsSelectedProjectCrsOfficial false.
+    /// </summary>
+    public bool IsSelectedProjectCrsUserDefined => SelectedProjectCrsOption?.IsUserDefined == true;
+
+    public bool IsSelectedProjectCrsOfficial => SelectedProjectCrsOption is { IsUserDefined: false };
+
+    public bool CanEditSelectedCustomCrs => IsSelectedProjectCrsUserDefined;
+
+    public bool CanSaveSelectedCrsAsCustom => SelectedProjectCrsOption is not null;
+
+    public bool CanDeleteSelectedCustomCrs => IsSelectedProjectCrsUserDefined;
+
+    public bool CanExportSelectedCustomCrs => IsSelectedProjectCrsUserDefined;
+
+    public string GnssSourceFrameText => "WGS84 Geographic (Lat/Lon/Height)";
+
+    /// <summary>
+    /// Falls back to the raw CRS id when no option resolves, and to WGS84 only when that id is
+    /// null.
+    /// </summary>
+    public string SurveyOutputCrsText =>
+        SelectedProjectCrsOption?.DisplayName
+        ?? Project.CoordinateMetadata.CrsId
+        ?? "WGS84 Geographic (Lat/Lon/Height)";
+
+    /// <summary>
+    /// The request tokens are plain ints behind SetProperty, so a notification fires only when the
+    /// value differs. Each new request must therefore supply a new value.
+    /// </summary>
+    public int MapFitRequestToken
+    {
+        get => importCount;
+        private set => SetProperty(ref importCount, value);
+    }
+
+    public string MapZoomActionId
+    {
+        get => filterText;
+        private set => SetProperty(ref filterText, value);
+    }
+
+    public int MapZoomRequestToken
+    {
+        get => downloadCount;
+        private set => SetProperty(ref downloadCount, value);
+    }
+
+    public int NetworkFitRequestToken
+    {
+        get => stationCount;
+        private set => SetProperty(ref stationCount, value);
+    }
+
+    public int SelectedMapVisualTabIndex
+    {
+        get => baselineCount;
+        set
+        {
+            // The index is clamped to 0..3, so 7 is stored as 3. If the clamped value equals the
+            // current one, no refit is requested.
+            if (SetProperty(ref baselineCount, Math.Clamp(value, 0, 3)))
+            {
+                RequestMapFit(false);
+            }
+        }
+    }
+
+    public string OccupationOverlapSummaryText
+    {
+        get => exportText;
+        private set => SetProperty(ref exportText, value);
+    }
+
+    /// <summary>
+    /// All three collections must be non-empty. Timeline rows alone, without diagram nodes or map
+    /// points, count as no data.
+    /// </summary>
+    public bool HasVisualPrototypeData =>
+        OccupationTimelineRows.Count > 0
+        && NetworkDiagramNodes.Count > 0
+        && MapStationPoints.Count > 0;
+
+    public bool HasNoVisualPrototypeData => !HasVisualPrototypeData;
+
+    public string ProjectSummaryName => !string.IsNullOrWhiteSpace(ProjectName)
+        ? ProjectName
+        : "Unsaved GNSS Network";
+
+    public int RoverFileCount => Stations.Count(station => IsDataLocation(station.DataLocation));
+
+    public int BaseFileCount => Stations.Count(station => IsBaseLocation(station.DataLocation));
+
+    public int RinexFileCount => Project.RinexFiles.Count;
+    public int SessionCount => Project.Sessions.Count;
+
+    public int BaselineCount => Baselines.Count(IsConfiguredBaselineVector);
+
+    public int FixedSolutionCount => Baselines.Count(IsFixedSolution);
+
+    public int FloatSolutionCount => Baselines.Count(IsFloatSolution);
+
+    public int SingleSolutionCount => Baselines.Count(IsSingleSolution);
+
+    /// <summary>
+    /// Counts every entry in Baselines, not only configured vectors. The solution-type counts
+    /// therefore need not add up to BaselineCount.
+    /// </summary>
+    public int NoSolutionCount => Baselines.Count(item => !HasProcessedResults(item));
+
+    public bool HasProcessedSolutions => Baselines.Any(HasProcessedResults);
+
+    /// <summary>
+    /// A null solution yields a null count, and null &gt; 0 is false, so no selection means no
+    /// epoch QC data.
+    /// </summary>
+    public bool HasEpochQcData => selectedPosSolution?.Epochs.Count > 0;
+
+    public int EpochCount => selectedPosSolution?.Epochs.Count ?? 0;
+
+    public IReadOnlyList<GnssPlotPoint> PositionScatterPoints
+    {
+        get => plotPoints;
+        private set => SetProperty(ref plotPoints, value);
+    }
+
+    public IReadOnlyList<double> EastResidualSeries
+    {
+        get => plotValuesX;
+        private set => SetProperty(ref plotValuesX, value);
+    }
+
+    public IReadOnlyList<double> NorthResidualSeries
+    {
+        get => plotValuesY;
+        private set => SetProperty(ref plotValuesY, value);
+    }
+
+    public IReadOnlyList<double> HeightResidualSeries
+    {
+        get => plotValuesZ;
+        private set => SetProperty(ref plotValuesZ, value);
+    }
+
+    public IReadOnlyList<GnssEpochSolution> TimelineEpochs
+    {
+        get => epochSolutions;
+        private set => SetProperty(ref epochSolutions, value);
+    }
+
+    public double SatelliteAverageCount
+    {
+        get => mapViewportLeft;
+        private set => SetProperty(ref mapViewportLeft, value);
+    }
+
+    public double SatelliteMinimumCount
+    {
+        get => mapViewportTop;
+        private set => SetProperty(ref mapViewportTop, value);
+    }
+
+    public double SatelliteMaximumCount
+    {
+        get => mapViewportWidth;
+        private set => SetProperty(ref mapViewportWidth, value);
+    }
+
+    public double SatelliteLastCount
+    {
+        get => mapViewportHeight;
+        private set => SetProperty(ref mapViewportHeight, value);
+    }
+
+    public string PositionScatterStatsText
+    {
+        get => detailTextM;
+        private set => SetProperty(ref detailTextM, value);
+    }
+
+    public string EastResidualStatsText
+    {
+        get => detailTextN;
+        private set => SetProperty(ref detailTextN, value);
+    }
+
+    public string NorthResidualStatsText
+    {
+        get => detailTextO;
+        private set => SetProperty(ref detailTextO, value);
+    }
+
+    public string HeightResidualStatsText
+    {
+        get => detailTextP;
+        private set => SetProperty(ref detailTextP, value);
+    }
+
+    public string TimelineStatsText
+    {
+        get => axisText;
+        private set => SetProperty(ref axisText, value);
+    }
+
+    public string SatelliteStatsText
+    {
+        get => detailTextR;
+        private set => SetProperty(ref detailTextR, value);
+    }
+
+    public string BaselineLengthQcText
+    {
+        get => detailTextS;
+        private set => SetProperty(ref detailTextS, value);
+    }
+
+    public string OccupationDurationText
+    {
+        get => detailTextT;
+        private set => SetProperty(ref detailTextT, value);
+    }
+
+    public string FixedPercentText
+    {
+        get => detailTextU;
+        private set => SetProperty(ref detailTextU, value);
+    }
+
+    public string FloatPercentText
+    {
+        get => detailTextV;
+        private set => SetProperty(ref detailTextV, value);
+    }
+
+    public string AverageSatellitesQcText
+    {
+        get => detailTextW;
+        private set => SetProperty(ref detailTextW, value);
+    }
+
+    public string RatioQcText
+    {
+        get => detailTextX;
+        private set => SetProperty(ref detailTextX, value);
+    }
+
+    public string ProcessingStartTimeText
+    {
+        get => detailTextY;
+        private set => SetProperty(ref detailTextY, value);
+    }
+
+    public string ProcessingEndTimeText
+    {
+        get => detailTextZ;
+        private set => SetProperty(ref detailTextZ, value);
+    }
+
+    public string ProcessingEpochCountText
+    {
+        get => pathTextA;
+        private set => SetProperty(ref pathTextA, value);
+    }
+
+    public string ProcessingRmsEastText
+    {
+        get => baselineIdText;
+        private set => SetProperty(ref baselineIdText, value);
+    }
+
+    public string ProcessingRmsNorthText
+    {
+        get => baselineFromText;
+        private set => SetProperty(ref baselineFromText, value);
+    }
+
+    public string ProcessingRmsHeightText
+    {
+        get => baselineToText;
+        private set => SetProperty(ref baselineToText, value);
+    }
+
+    public string SkyPlotStatusText
+    {
+        get => baselineLengthText;
+        private set => SetProperty(ref baselineLengthText, value);
+    }
+
+    public string SatelliteTrackStatusText
+    {
+        get => baselineStatusText;
+        private set => SetProperty(ref baselineStatusText, value);
+    }
+
+    public string SnrPlotStatusText
+    {
+        get => baselineNoteText;
+        private set => SetProperty(ref baselineNoteText, value);
+    }
+
+    public bool HasBaselineVectors => Baselines.Count > 0;
+
+    public string RmsSummaryText
+    {
+        get
+        {
+            // Only baselines with an RMS value are averaged. For example, 0.010 and 0.030 with one
+            // missing give "0.02m". With no values the text is "-".
+            var values = Baselines
+                .Select(item => item.Rms)
+                .Where(static value => value.HasValue)
+                .Select(static value => value!.Value)
+                .ToList();
+
+            return values.Count == 0
+                ? "-"
+                : $"{values.Average():0.##}m";
+        }
+    }
+
+    /// <summary>
+    /// While processing, the normal summary is hidden behind a fixed progress text.
+    /// </summary>
+    public string ProcessingStatusSummary => IsProcessing ? "Processing..." : SummaryText;
+
+    public string ProcessingProgressText
+    {
+        get => datumText;
+        private set => SetProperty(ref datumText, value);
+    }
+
+    public double ProcessingProgressValue
+    {
+        get => progressValue;
+        private set => SetProperty(ref progressValue, value);
+    }
+
+    public string ValidationSummaryText
+    {
+        get => statusTextF;
+        private set => SetProperty(ref statusTextF, value);
+    }
+
+    public string ValidationDatasetNameText => pendingDataset?.Metadata.DatasetName ?? "-";
+
+    /// <summary>
+    /// With no pending dataset the kind defaults to a single baseline, while the name shows "-".
+    /// </summary>
+    public string ValidationDatasetKindText => pendingDataset?.Metadata.DatasetKind ?? "Single baseline";
+
+    public string ValidationReferenceResultText
+    {
+        get
+        {
+            var reference = baselineQcBuilder.Reference;
+            // A blank dataset name is the marker that no reference result has been loaded.
+            if (string.IsNullOrWhiteSpace(reference.DatasetName))
+            {
+                return "No official benchmark result loaded.";
+            }
+
+            return string.Join(
+                Environment.NewLine,
+                $"Solution: {reference.Solution}",
+                $"Baseline length: {reference.BaselineLength:0.###}m",
+                $"RMS: {reference.RMS:0.###}m",
+                $"Ratio: {reference.Ratio:0.##}",
+                $"Rover ECEF: {reference.RoverCoordinate.EcefX:0.###}, {reference.RoverCoordinate.EcefY:0.###}, {reference.RoverCoordinate.EcefZ:0.###}");
+        }
+    }
+
+    public string ValidationSeltaNoResultText
+    {
+        get
+        {
+            // A null length means no result has been produced yet. The other result values may
+            // still be null and are formatted as optional.
+            if (baselineQcBuilder.SeltaNoBaselineLength is not double seltaNoBaselineLength)
+            {
+                return "Ready to compare with GalriNor output.";
+            }
+
+            return string.Join(
+                Environment.NewLine,
+                $"Solution: {baselineQcBuilder.SeltaNoSolution}",
+                $"Baseline length: {seltaNoBaselineLength:0.###}m",
+                $"RMS: {FormatOptionalWith(baselineQcBuilder.SeltaNoRms, "0.###")}m",
+                $"Ratio: {FormatOptionalWith(baselineQcBuilder.SeltaNoRatio, "0.##")}",
+                $"Rover ECEF: {FormatOptionalWith(baselineQcBuilder.SeltaNoRoverEcefX, "0.###")}, {FormatOptionalWith(baselineQcBuilder.SeltaNoRoverEcefY, "0.###")}, {FormatOptionalWith(baselineQcBuilder.SeltaNoRoverEcefZ, "0.###")}");
+        }
+    }
+
+    public string ValidationDifferenceText
+    {
+        get
+        {
+            // Uses the same blank-name check as the reference text, so a comparison is shown only
+            // when a reference exists, even if the result values are still null.
+            if (string.IsNullOrWhiteSpace(baselineQcBuilder.Reference.DatasetName))
+            {
+                return "No comparison available yet.";
+            }
+
+            return string.Join(
+                Environment.NewLine,
+                $"Comparison: {baselineQcBuilder.Status}",
+                GnssDatasetValidator.FormatSummary("Length", baselineQcBuilder.Reference.BaselineLength, baselineQcBuilder.SeltaNoBaselineLength, baselineQcBuilder.BaselineLengthDifference, "mm"),
+                GnssDatasetValidator.FormatSummary("RMS", baselineQcBuilder.Reference.RMS, baselineQcBuilder.SeltaNoRms, baselineQcBuilder.RmsDifference, "mm"),
+                GnssDatasetValidator.FormatSummary("Ratio", baselineQcBuilder.Reference.Ratio, baselineQcBuilder.SeltaNoRatio, baselineQcBuilder.RatioDifference, "pt"),
+                $"Rover coordinate difference: {FormatOptionalWith(baselineQcBuilder.RoverCoordinateDifference, "0.###")}m",
+                baselineQcBuilder.Notes);
+        }
+    }
+}

@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using BaselineProcessing;
+using Core;
+using GalriNor.App.Models.Gnss;
+using GalriNor.App.Services.Gnss;
+
+namespace GalriNor.App.ViewModels;
+
+public sealed partial class GnssNetworkViewModel : ViewModelBase
+{
+    /// <summary>
+    /// Internal, so other code in the assembly can reuse the same wording. It tells the user that
+    /// baselines and network processing must be redone before final export.
+    /// </summary>
+    internal const string StationRolesChangedMessage = "Station roles changed. Rebuild baselines and reprocess the GNSS network before exporting final results.";
+    /// <summary>
+    /// Holds the CustomCrsStore given to the constructor, and the one-argument constructor supplies
+    /// a new one. It is readonly, so it cannot be swapped after construction.
+    /// </summary>
+    private readonly CustomCrsStore networkSession;
+    private readonly GnssCrsCatalog networkResults;
+    /// <summary>
+    /// Nullable, so code that cancels or disposes through this field has to allow for no source
+    /// being present.
+    /// </summary>
+    private CancellationTokenSource? cancellationSource;
+    private int activeStepIndex;
+    private GnssImportFile? selectedImportFile;
+    private GnssDownloadedFile? selectedDownloadedFile;
+    private GnssStation? selectedStation;
+    private GnssBaseline? selectedBaseline;
+    private GnssProcessingProfile? selectedProcessingProfile;
+    private bool isBusy;
+    private double progressValue;
+    private GnssPosSolution? selectedPosSolution;
+    private GnssBaseline? comparisonBaseline;
+    private double mapViewportLeft;
+    private double mapViewportTop;
+    private double mapViewportWidth;
+    private double mapViewportHeight;
+    private GnssVisualPrototypeScenario? selectedVisualPrototypeScenario;
+    private GnssWorkflowOption? selectedWorkflowOption;
+    private GnssMapProviderOption? selectedMapProvider;
+    private GnssMapScaleOption? selectedMapScale;
+    private GnssViewModeOption? selectedViewMode;
+    private GnssViewModeOption? secondaryViewMode;
+    private int importCount;
+    private int downloadCount;
+    private int stationCount;
+    private int baselineCount;
+    private bool hasUnsavedChanges;
+    private DatasetPaths pendingDataset;
+    private string? exportFolderPath;
+    private string? reportFileName;
+    /// <summary>
+    /// Readonly, so this view model keeps the same GnssProject instance for its whole lifetime. No
+    /// command can replace it with another project object.
+    /// </summary>
+    private readonly GnssProject project;
+    private readonly ObservableCollection<GnssImportFile> importFiles;
+    private readonly ObservableCollection<GnssDownloadedFile> downloadedFiles;
+    private readonly ObservableCollection<GnssStation> stations;
+    private readonly ObservableCollection<GnssBaseline> baselines;
+    private readonly ObservableCollection<GnssProcessingProfile> processingProfiles;
+    private readonly ObservableCollection<GnssWorkspaceStepViewModel> workspaceSteps;
+    private readonly ObservableCollection<GnssDownloadSourceViewModel> downloadSources;
+    private readonly ObservableCollection<GnssPlotPanelViewModel> plotPanels;
+    private readonly ObservableCollection<GnssVisualPrototypeScenario> sampleScenarios;
+    private readonly ObservableCollection<GnssWorkflowOption> workflowOptions;
+    private readonly ObservableCollection<GnssMapProviderOption> mapProviderOptions;
+    private readonly ObservableCollection<GnssMapScaleOption> mapScaleOptions;
+    private readonly ObservableCollection<GnssViewModeOption> mapViewModeOptions;
+    private readonly ObservableCollection<GnssViewModeOption> networkViewModeOptions;
+    private readonly ObservableCollection<GnssCrsOption> crsOptions;
+    private readonly ObservableCollection<GnssDashboardCard> dashboardCards;
+    /// <summary>
+    /// Hooks for file pickers, confirmations and other UI work start out null. Invoking one while
+    /// it is still null throws NullReferenceException, so each use needs a null check first.
+    /// </summary>
+    private Func<Task<IReadOnlyList<string>>>? pickImportPaths;
+    private Func<Task<IReadOnlyList<string>>>? pickDownloadedPaths;
+    /// <summary>
+    /// A null result from these string-returning pickers carries no path, so it cannot be used as a
+    /// file or folder.
+    /// </summary>
+    private Func<Task<string?>>? pickSaveFilePath;
+    private Func<Task<string?>>? pickBaselineCsvFileAsync;
+    private Func<Task<string?>>? pickExportFolder;
+    private Func<GnssStationCsvFormat, Task<string?>>? exportStationsCsv;
+    private Func<GnssStation, Task<bool>>? confirmStationDelete;
+    private Func<Task<string?>>? pickOutputFolderAsync;
+    private Func<GnssProject, Task<int>>? countProjectItems;
+    private Func<GnssProject, ControlActionPair, Task<GnssCadWorkspaceActionResult>>? runCadWorkspaceAction;
+    private Func<GnssProject, Task>? reprocessProject;
+    private Func<CustomCoordinateSystemDefinition, Task<CustomCoordinateSystemDefinition?>>? editCoordinateSystem;
+    private Func<Task<string?>>? pickCoordinateSystemFile;
+    private Func<CustomCoordinateSystemDefinition, Task<string?>>? exportCoordinateSystem;
+    private Func<GnssProject, Task<bool>>? confirmProjectClose;
+    private Action? refreshViews;
+    /// <summary>
+    /// Commands are readonly, so each one is assigned only during construction. A bound control
+    /// keeps the same command instance for the view model's lifetime.
+    /// </summary>
+    private readonly ICommand addStationCommand;
+    private readonly ICommand editStationCommand;
+    private readonly ICommand addStationCommand2;
+    private readonly ICommand removeStationCommand;
+    private readonly ICommand addBaselineCommand;
+    private readonly ICommand importGnssProjectFolderCommand;
+    private readonly ICommand importBaselinesCsvCommand;
+    private readonly ICommand exportResultsCommand;
+    private readonly ICommand exportStationsCsvCommand;
+    private readonly ICommand exportStationsGeographicCsvCommand;
+    private readonly ICommand closeProjectCommand;
+    private readonly ICommand downloadDataCommand;
+    private readonly ICommand addImportFilesCommand;
+    private readonly ICommand addProfileCommand;
+    private readonly ICommand downloadCorsDataCommand;
+    private readonly ICommand importRinexCommand;
+    private readonly ICommand clearGnssProjectCommand;
+    private readonly ICommand autoBuildBaselinesCommand;
+    private readonly ICommand processStaticBaselineCommand;
+    private readonly ICommand processBaselinesCommand;
+    private readonly ICommand adjustNetworkCommand;
+    private readonly ICommand insertPointsToCadCommand;
+    private readonly ICommand createControlBlocksCommand;
+    private readonly ICommand createCoordinateTableCommand;
+    private readonly ICommand createControlDiagramCommand;
+    private readonly ICommand exportGnssToPointsCommand;
+    private readonly ICommand createTinFromGnssControlsCommand;
+    private readonly ICommand createTraverseFromGnssControlsCommand;
+    private readonly ICommand exportGnssControlsToStakeoutCommand;
+    private readonly ICommand exportControlFilesCommand;
+    private readonly ICommand exportGnssControlsCommand;
+    private readonly ICommand exportReportCommand;
+    private readonly ICommand copyResultsCommand;
+    private readonly ICommand checkRealtimeCapabilityCommand;
+    private readonly ICommand editCrsCommand;
+    private readonly ICommand importCrsCommand;
+    private readonly ICommand editCustomCrsCommand;
+    private readonly ICommand addDashboardCardCommand;
+    private readonly ICommand deleteCustomCrsCommand;
+    private readonly ICommand importCustomCrsCommand;
+    private readonly ICommand exportCustomCrsCommand;
+    private readonly ICommand closePlotPanelCommand;
+    private readonly ICommand loadSampleProjectCommand;
+    private readonly ICommand loadRtklibSampleWorkflowCommand;
+    private readonly ICommand loadMultiSessionSampleWorkflowCommand;
+    private readonly ICommand loadSingleBaseSampleWorkflowCommand;
+    private readonly ICommand loadTwoKnownControlsSampleWorkflowCommand;
+    private readonly ICommand clearDownloadsCommand;
+    private readonly ICommand loadMixedControlNetworkSampleWorkflowCommand;
+    private readonly ICommand loadNetworkAdjustmentValidationDatasetCommand;
+    private readonly ICommand adjustNetworkCommand2;
+    private readonly ICommand applyProfileCommand;
+    private readonly ICommand saveProfileCommand;
+    private readonly ICommand loadProfileCommand;
+    private readonly ICommand resetProfileCommand;
+    private readonly ICommand exportStationsCommand;
+    private readonly ICommand clearLogCommand;
+    private readonly ICommand openOutputFolderCommand;
+    private readonly ICommand moveStationCommand;
+    private readonly ICommand openGeneratedConfigCommand;
+    private readonly ICommand browseOutputFolderCommand;
+    private readonly ICommand cancelProcessingCommand;
+    private readonly ICommand closeCommand;
+
+    /// <summary>
+    /// Chains to the two-argument overload with a freshly created CustomCrsStore built from null,
+    /// so every view model made this way gets its own store instance rather than sharing one.
+    /// </summary>
+    public GnssNetworkViewModel(GnssProject project)
+        : this(project, new CustomCrsStore(null))
+    {
+    }
+}

@@ -1,0 +1,575 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Windows.Input;
+using GalriNor.App.Helpers;
+using GalriNor.App.Models;
+
+namespace GalriNor.App.ViewModels
+{
+    /// <summary>
+    /// View model for the parcel-label dialog. It keeps two parallel sets of fields, simple and
+    /// complex, and copies between them on mode switches. The dialog ends through RequestClose,
+    /// which carries an action and a flat string map of the chosen settings.
+    /// </summary>
+    public sealed class LabelParcelNoDialogViewModel : ViewModelBase
+    {
+        private bool concatenateSurvey;
+        private string parcelNumber = Localization.StringTable.JL();
+        private string surveyNumber = string.Empty;
+        private string prefix = Localization.StringTable.bta();
+        private bool isSimpleSelected = true;
+        private bool fromDefinition;
+        private bool motherLot;
+        private bool resultantLot = true;
+        private bool consoBdry;
+        private bool blockLot;
+        private bool roadLot;
+        private bool alley;
+        private bool upperCase;
+        private bool showArea;
+        private bool useAreaPrefix = true;
+        private string areaPrefix = Localization.StringTable.dha();
+        private bool useAreaSuffix = true;
+        private string areaSuffix = Localization.StringTable.CachedText12342();
+        private string angle = Localization.StringTable.n();
+        private bool autoLotLabel;
+        private bool flipText;
+        private string alphabeticSuffix = Localization.StringTable.BBs();
+        private string numericSuffix = Localization.StringTable.JL();
+        private string increment = Localization.StringTable.JL();
+        private string parcelNumberComplex = Localization.StringTable.JL();
+        private string prefixComplex = Localization.StringTable.bta();
+        private bool usePrefixComplex = true;
+        private string alphabeticSuffixComplex = Localization.StringTable.BBs();
+        private string numericSuffixComplex = Localization.StringTable.JL();
+        private string incrementComplex = Localization.StringTable.JL();
+        private bool useAreaPrefixComplex = true;
+        private bool doubleRowComplex;
+        private bool alternateComplex;
+        private bool perpendicularComplex = true;
+        private string textHeightComplex = Localization.StringTable.aZS();
+        private bool overrideTextHeightComplex;
+        private bool useAndroidSharedLayout;
+        private string statusText = string.Empty;
+        private string areaSuffixComplex = Localization.StringTable.CachedText12342();
+        private string areaPrefixComplex = Localization.StringTable.dha();
+        private bool useAreaSuffixComplex = true;
+        private bool continuesComplex = true;
+        private bool alphabeticSuffixSelected;
+        private bool numericSuffixSelected;
+        private bool alphabeticSuffixComplexSelected;
+        private bool numericSuffixComplexSelected;
+        private bool showAreaComplex;
+        private readonly ICommand showSimpleCommand;
+        private readonly ICommand showComplexCommand;
+        private readonly ICommand okCommand;
+        private readonly ICommand cancelCommand;
+        private readonly ICommand getTextCommand;
+        private readonly ICommand alignTextCommand;
+
+        /// <summary>
+        /// The initial values are applied before the commands exist. Every setter during the load
+        /// raises change notifications, and the status text stays empty because no validation runs
+        /// here.
+        /// </summary>
+        public LabelParcelNoDialogViewModel(IReadOnlyDictionary<string, string> initialValues)
+        {
+            ApplyInitialValues(initialValues);
+            showSimpleCommand = new RelayCommand(delegate { SelectSimple(); });
+            showComplexCommand = new RelayCommand(delegate { SelectComplex(); });
+            okCommand = new RelayCommand(delegate { Approve(); });
+            // Cancel invokes RequestClose with null, so a subscriber must treat a null result as
+            // "closed without action".
+            cancelCommand = new RelayCommand(delegate { RequestClose?.Invoke(null!); });
+            getTextCommand = new RelayCommand(delegate { RequestText(); });
+            alignTextCommand = new RelayCommand(delegate { ApproveWithSurveyNumber(); });
+        }
+
+        public event Action<LabelParcelNoDialogResult>? RequestClose;
+
+        public ICommand ShowSimpleCommand => showSimpleCommand;
+
+        public ICommand ShowComplexCommand => showComplexCommand;
+
+        public ICommand OkCommand => okCommand;
+
+        public ICommand CancelCommand => cancelCommand;
+
+        public ICommand GetTextCommand => getTextCommand;
+
+        public ICommand AlignTextCommand => alignTextCommand;
+
+        public bool UseAndroidSharedLayout { get => useAndroidSharedLayout; set => useAndroidSharedLayout = value; }
+
+        public bool IsSimpleSelected
+        {
+            get => isSimpleSelected;
+            set
+            {
+                // A change to IsSimpleSelected also notifies the second name, because
+                // IsComplexSelected is derived from it and has no setter of its own.
+                if (SetProperty(ref isSimpleSelected, value, Localization.StringTable.aMS()))
+                    base.OnPropertyChanged(Localization.StringTable.aMR());
+            }
+        }
+
+        public bool IsComplexSelected => !IsSimpleSelected;
+        public string ParcelNumber { get => parcelNumber; set => SetProperty(ref parcelNumber, value, Localization.StringTable.aKM()); }
+        public string SurveyNumber { get => surveyNumber; set => SetProperty(ref surveyNumber, value, Localization.StringTable.co()); }
+        public string Prefix { get => prefix; set => SetProperty(ref prefix, value, Localization.StringTable.ajQ()); }
+        public bool ConcatenateSurvey { get => concatenateSurvey; set => SetProperty(ref concatenateSurvey, value, Localization.StringTable.aMU()); }
+        public bool FromDefinition { get => fromDefinition; set => SetProperty(ref fromDefinition, value, Localization.StringTable.aMV()); }
+        public bool MotherLot { get => motherLot; set => SetProperty(ref motherLot, value, Localization.StringTable.jG()); }
+        public bool ResultantLot { get => resultantLot; set => SetProperty(ref resultantLot, value, Localization.StringTable.jF()); }
+        public bool ConsoBdry { get => consoBdry; set => SetProperty(ref consoBdry, value, Localization.StringTable.amg()); }
+        public bool BlockLot { get => blockLot; set => SetProperty(ref blockLot, value, Localization.StringTable.jH()); }
+        public bool RoadLot { get => roadLot; set => SetProperty(ref roadLot, value, Localization.StringTable.jI()); }
+        public bool Alley { get => alley; set => SetProperty(ref alley, value, Localization.StringTable.jJ()); }
+        public bool UpperCase { get => upperCase; set => SetProperty(ref upperCase, value, Localization.StringTable.amh()); }
+
+        public bool ShowArea
+        {
+            get => showArea;
+            set
+            {
+                // The area prefix and suffix enabled flags both depend on ShowArea, so both are
+                // raised here. Each Use... setter below raises only its own flag.
+                if (SetProperty(ref showArea, value, Localization.StringTable.amK()))
+                {
+                    base.OnPropertyChanged(Localization.StringTable.amL());
+                    base.OnPropertyChanged(Localization.StringTable.amm());
+                }
+            }
+        }
+
+        public bool UseAreaPrefix
+        {
+            get => useAreaPrefix;
+            set
+            {
+                if (SetProperty(ref useAreaPrefix, value, Localization.StringTable.aml()))
+                    base.OnPropertyChanged(Localization.StringTable.amL());
+            }
+        }
+
+        public string AreaPrefix { get => areaPrefix; set => SetProperty(ref areaPrefix, value, Localization.StringTable.amk()); }
+
+        public bool UseAreaSuffix
+        {
+            get => useAreaSuffix;
+            set
+            {
+                if (SetProperty(ref useAreaSuffix, value, Localization.StringTable.amn()))
+                    base.OnPropertyChanged(Localization.StringTable.amm());
+            }
+        }
+
+        public string AreaSuffix { get => areaSuffix; set => SetProperty(ref areaSuffix, value, Localization.StringTable.amM()); }
+        public bool IsAreaPrefixEnabled => ShowArea && UseAreaPrefix;
+        public bool IsAreaSuffixEnabled => ShowArea && UseAreaSuffix;
+        public bool AutoLotLabel { get => autoLotLabel; set => SetProperty(ref autoLotLabel, value, Localization.StringTable.amo()); }
+        public bool FlipText { get => flipText; set => SetProperty(ref flipText, value, Localization.StringTable.amD()); }
+        public string Angle { get => angle; set => SetProperty(ref angle, value, Localization.StringTable.TZ()); }
+
+        public bool AlphabeticSuffixSelected
+        {
+            get => alphabeticSuffixSelected;
+            set
+            {
+                // The alphabetic and numeric suffix choices are mutually exclusive. Setting one to
+                // true clears the other, and the other's setter stops because its value is false.
+                // Setting one to false never sets the other to true, so both can be off.
+                if (SetProperty(ref alphabeticSuffixSelected, value, Localization.StringTable.aMx()) && value)
+                    NumericSuffixSelected = false;
+            }
+        }
+
+        public bool NumericSuffixSelected
+        {
+            get => numericSuffixSelected;
+            set
+            {
+                if (SetProperty(ref numericSuffixSelected, value, Localization.StringTable.aMy()) && value)
+                    AlphabeticSuffixSelected = false;
+            }
+        }
+
+        public string AlphabeticSuffix { get => alphabeticSuffix; set => SetProperty(ref alphabeticSuffix, value, Localization.StringTable.aMz()); }
+        public string NumericSuffix { get => numericSuffix; set => SetProperty(ref numericSuffix, value, Localization.StringTable.ama()); }
+        public string Increment { get => increment; set => SetProperty(ref increment, value, Localization.StringTable.amb()); }
+        public string ParcelNumberComplex { get => parcelNumberComplex; set => SetProperty(ref parcelNumberComplex, value, Localization.StringTable.amP()); }
+        public string PrefixComplex { get => prefixComplex; set => SetProperty(ref prefixComplex, value, Localization.StringTable.amp()); }
+        public bool UsePrefixComplex { get => usePrefixComplex; set => SetProperty(ref usePrefixComplex, value, Localization.StringTable.amQ()); }
+
+        public bool AlphabeticSuffixComplexSelected
+        {
+            get => alphabeticSuffixComplexSelected;
+            set
+            {
+                // This is the same mutual exclusion as the simple-mode pair, applied to the
+                // complex-mode flags.
+                if (SetProperty(ref alphabeticSuffixComplexSelected, value, Localization.StringTable.amr()) && value)
+                    NumericSuffixComplexSelected = false;
+            }
+        }
+
+        public bool NumericSuffixComplexSelected
+        {
+            get => numericSuffixComplexSelected;
+            set
+            {
+                if (SetProperty(ref numericSuffixComplexSelected, value, Localization.StringTable.amS()) && value)
+                    AlphabeticSuffixComplexSelected = false;
+            }
+        }
+
+        public string AlphabeticSuffixComplex { get => alphabeticSuffixComplex; set => SetProperty(ref alphabeticSuffixComplex, value, Localization.StringTable.ams()); }
+        public string NumericSuffixComplex { get => numericSuffixComplex; set => SetProperty(ref numericSuffixComplex, value, Localization.StringTable.amt()); }
+        public string IncrementComplex { get => incrementComplex; set => SetProperty(ref incrementComplex, value, Localization.StringTable.amu()); }
+
+        public bool ShowAreaComplex
+        {
+            get => showAreaComplex;
+            set
+            {
+                if (SetProperty(ref showAreaComplex, value, Localization.StringTable.amV()))
+                {
+                    base.OnPropertyChanged(Localization.StringTable.amW());
+                    base.OnPropertyChanged(Localization.StringTable.amY());
+                }
+            }
+        }
+
+        public bool UseAreaPrefixComplex
+        {
+            get => useAreaPrefixComplex;
+            set
+            {
+                if (SetProperty(ref useAreaPrefixComplex, value, Localization.StringTable.amX()))
+                    base.OnPropertyChanged(Localization.StringTable.amW());
+            }
+        }
+
+        public string AreaPrefixComplex { get => areaPrefixComplex; set => SetProperty(ref areaPrefixComplex, value, Localization.StringTable.amv()); }
+
+        public bool UseAreaSuffixComplex
+        {
+            get => useAreaSuffixComplex;
+            set
+            {
+                if (SetProperty(ref useAreaSuffixComplex, value, Localization.StringTable.amZ()))
+                    base.OnPropertyChanged(Localization.StringTable.amY());
+            }
+        }
+
+        public string AreaSuffixComplex { get => areaSuffixComplex; set => SetProperty(ref areaSuffixComplex, value, Localization.StringTable.amx()); }
+        public bool IsAreaPrefixComplexEnabled => ShowAreaComplex && UseAreaPrefixComplex;
+        public bool IsAreaSuffixComplexEnabled => ShowAreaComplex && UseAreaSuffixComplex;
+
+        public bool DoubleRowComplex
+        {
+            get => doubleRowComplex;
+            set
+            {
+                if (SetProperty(ref doubleRowComplex, value, Localization.StringTable.aNa()))
+                {
+                    // Double row needs a layout. If neither continuous nor alternate is set,
+                    // continuous becomes the default. ContinuesComplex and AlternateComplex are
+                    // not otherwise kept opposite, so both can be true after direct edits.
+                    if (doubleRowComplex && !ContinuesComplex && !AlternateComplex)
+                        ContinuesComplex = true;
+                    base.OnPropertyChanged(Localization.StringTable.aNC());
+                }
+            }
+        }
+
+        public bool ContinuesComplex { get => continuesComplex; set => SetProperty(ref continuesComplex, value, Localization.StringTable.aNc()); }
+        public bool AlternateComplex { get => alternateComplex; set => SetProperty(ref alternateComplex, value, Localization.StringTable.aNd()); }
+        public bool IsDoubleRowModeEnabled => DoubleRowComplex;
+
+        public bool OverrideTextHeightComplex
+        {
+            get => overrideTextHeightComplex;
+            set
+            {
+                if (SetProperty(ref overrideTextHeightComplex, value, Localization.StringTable.aNe()))
+                    base.OnPropertyChanged(Localization.StringTable.aNf());
+            }
+        }
+
+        public bool IsTextHeightComplexEnabled => OverrideTextHeightComplex;
+        public string TextHeightComplex { get => textHeightComplex; set => SetProperty(ref textHeightComplex, value, Localization.StringTable.aNF()); }
+        public bool PerpendicularComplex { get => perpendicularComplex; set => SetProperty(ref perpendicularComplex, value, Localization.StringTable.aNg()); }
+        public string StatusText { get => statusText; set => SetProperty(ref statusText, value, Localization.StringTable.dy()); }
+
+        /// <summary>
+        /// Each Clear method only turns its flag off. Because of the exclusivity rule above, it
+        /// never turns the partner flag on.
+        /// </summary>
+        public void ClearAlphabeticSuffix()
+        {
+            AlphabeticSuffixSelected = false;
+        }
+
+        public void ClearNumericSuffix()
+        {
+            NumericSuffixSelected = false;
+        }
+
+        public void ClearAlphabeticSuffixComplex()
+        {
+            AlphabeticSuffixComplexSelected = false;
+        }
+
+        public void ClearNumericSuffixComplex()
+        {
+            NumericSuffixComplexSelected = false;
+        }
+
+        private void SelectSimple()
+        {
+            // The fields are copied before the mode flips, so the newly shown mode already holds
+            // the user's current edits.
+            SynchronizeSimpleFromComplex();
+            IsSimpleSelected = true;
+        }
+
+        private void SelectComplex()
+        {
+            SynchronizeComplexFromSimple();
+            IsSimpleSelected = false;
+        }
+
+        private void SynchronizeComplexFromSimple()
+        {
+            ParcelNumberComplex = ParcelNumber;
+            PrefixComplex = Prefix;
+            AlphabeticSuffixComplexSelected = AlphabeticSuffixSelected;
+            NumericSuffixComplexSelected = NumericSuffixSelected;
+            AlphabeticSuffixComplex = AlphabeticSuffix;
+            NumericSuffixComplex = NumericSuffix;
+            IncrementComplex = Increment;
+            ShowAreaComplex = ShowArea;
+            UseAreaPrefixComplex = UseAreaPrefix;
+            UseAreaSuffixComplex = UseAreaSuffix;
+            AreaPrefixComplex = AreaPrefix;
+            AreaSuffixComplex = AreaSuffix;
+        }
+
+        /// <summary>
+        /// Only the number, prefix and suffix fields are carried back. The area options edited in
+        /// complex mode stay separate from the simple ones, and the output map picks whichever set
+        /// matches the active mode.
+        /// </summary>
+        private void SynchronizeSimpleFromComplex()
+        {
+            ParcelNumber = ParcelNumberComplex;
+            Prefix = PrefixComplex;
+            AlphabeticSuffixSelected = AlphabeticSuffixComplexSelected;
+            NumericSuffixSelected = NumericSuffixComplexSelected;
+            AlphabeticSuffix = AlphabeticSuffixComplex;
+            NumericSuffix = NumericSuffixComplex;
+            Increment = IncrementComplex;
+        }
+
+        private void Approve()
+        {
+            // The angle is only checked in simple mode, yet the output always includes Angle.
+            // Validation uses the invariant culture, so for example "45.5" passes and "45,5"
+            // fails.
+            if (IsSimpleSelected && !double.TryParse(Angle.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+            {
+                StatusText = Localization.StringTable.EbM();
+                return;
+            }
+
+            // The text height is only checked when it will be used, that is, in complex mode with
+            // the override on. Otherwise any text is passed through unchanged.
+            if (IsComplexSelected && OverrideTextHeightComplex && !double.TryParse(TextHeightComplex.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+            {
+                StatusText = Localization.StringTable.Ebu();
+                return;
+            }
+
+            RequestClose?.Invoke(new LabelParcelNoDialogResult(LabelParcelNoDialogAction.Approve, CreateOutputValues()));
+        }
+
+        /// <summary>
+        /// This member hides the base OnPropertyChanged with "new". Calls made through a
+        /// ViewModelBase reference reach the base method instead, which is why the setters above
+        /// call base.OnPropertyChanged explicitly. A null or empty value only sets a status
+        /// message. Any other value overwrites the parcel number in both modes.
+        /// </summary>
+        public new void OnPropertyChanged(string survey)
+        {
+            if (string.IsNullOrEmpty(survey))
+            {
+                StatusText = Localization.StringTable.EbV();
+                return;
+            }
+
+            ParcelNumber = survey;
+            ParcelNumberComplex = survey;
+            StatusText = Localization.StringTable.dRR();
+        }
+
+        public void SetAngle(string angleText)
+        {
+            // Whitespace-only input is rejected with a status message and leaves Angle untouched.
+            // Non-empty input is stored without a numeric check, and Approve checks it later.
+            if (string.IsNullOrWhiteSpace(angleText))
+            {
+                StatusText = Localization.StringTable.Ebv();
+                return;
+            }
+
+            Angle = angleText;
+            StatusText = Localization.StringTable.EbW();
+        }
+
+        private void RequestText()
+        {
+            // This closes the dialog so the host can fetch text. The current settings go along so
+            // the dialog can be reopened with them as initial values.
+            RequestClose?.Invoke(new LabelParcelNoDialogResult(LabelParcelNoDialogAction.GetText, CreateOutputValues()));
+        }
+
+        private void ApproveWithSurveyNumber()
+        {
+            // Align is only allowed when the shared layout flag is set. Otherwise it only updates
+            // the status text and the dialog stays open.
+            if (!UseAndroidSharedLayout)
+            {
+                StatusText = Localization.StringTable.Ebw();
+                return;
+            }
+
+            RequestClose?.Invoke(new LabelParcelNoDialogResult(LabelParcelNoDialogAction.ApproveWithSurveyNumber, CreateOutputValues()));
+        }
+
+        /// <summary>
+        /// Each mode-specific key takes its value from the active mode. Shared options such as the
+        /// lot-type flags, Angle and the complex-only settings are always included. Booleans are
+        /// written with bool.ToString ("True"/"False"), which bool.TryParse accepts on reload. Keys
+        /// are compared case-insensitively, so a later entry whose key differs only by case from an
+        /// earlier one would overwrite it.
+        /// </summary>
+        private IReadOnlyDictionary<string, string> CreateOutputValues()
+        {
+            bool simple = IsSimpleSelected;
+            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            {
+                [Localization.StringTable.dHM()] = simple ? Localization.StringTable.Wg() : Localization.StringTable.WI(),
+                [Localization.StringTable.dHm()] = simple ? ParcelNumber : ParcelNumberComplex,
+                [Localization.StringTable.dHn()] = simple ? NumericSuffix : NumericSuffixComplex,
+                [Localization.StringTable.dHO()] = simple ? AlphabeticSuffix : AlphabeticSuffixComplex,
+                [Localization.StringTable.dHo()] = simple ? Prefix : PrefixComplex,
+                [Localization.StringTable.dHP()] = simple ? Increment : IncrementComplex,
+                [Localization.StringTable.dHp()] = SurveyNumber,
+                [Localization.StringTable.dHQ()] = ConcatenateSurvey.ToString(),
+                [Localization.StringTable.dHq()] = Angle,
+                [Localization.StringTable.dHR()] = FromDefinition.ToString(),
+                [Localization.StringTable.dHr()] = (simple ? AlphabeticSuffixSelected : AlphabeticSuffixComplexSelected).ToString(),
+                [Localization.StringTable.dHS()] = (simple ? NumericSuffixSelected : NumericSuffixComplexSelected).ToString(),
+                [Localization.StringTable.dHs()] = MotherLot.ToString(),
+                [Localization.StringTable.dHT()] = ResultantLot.ToString(),
+                [Localization.StringTable.dHt()] = ConsoBdry.ToString(),
+                [Localization.StringTable.dHU()] = BlockLot.ToString(),
+                [Localization.StringTable.dHu()] = RoadLot.ToString(),
+                [Localization.StringTable.dHV()] = Alley.ToString(),
+                [Localization.StringTable.dHv()] = UpperCase.ToString(),
+                [Localization.StringTable.dHW()] = (simple ? ShowArea : ShowAreaComplex).ToString(),
+                [Localization.StringTable.dHw()] = (simple ? UseAreaPrefix : UseAreaPrefixComplex).ToString(),
+                [Localization.StringTable.dHX()] = (simple ? UseAreaSuffix : UseAreaSuffixComplex).ToString(),
+                [Localization.StringTable.dHx()] = simple ? AreaPrefix : AreaPrefixComplex,
+                [Localization.StringTable.dHY()] = simple ? AreaSuffix : AreaSuffixComplex,
+                [Localization.StringTable.dhc()] = UsePrefixComplex.ToString(),
+                [Localization.StringTable.EbX()] = FlipText.ToString(),
+                [Localization.StringTable.dhD()] = OverrideTextHeightComplex.ToString(),
+                [Localization.StringTable.dhd()] = TextHeightComplex,
+                [Localization.StringTable.dHZ()] = PerpendicularComplex.ToString(),
+                [Localization.StringTable.dHz()] = DoubleRowComplex.ToString(),
+                [Localization.StringTable.dhA()] = ContinuesComplex ? Localization.StringTable.aNB() : Localization.StringTable.aND(),
+                [Localization.StringTable.dHy()] = AutoLotLabel.ToString(),
+                [Localization.StringTable.bor()] = DateTimeOffset.UtcNow.ToString(Localization.StringTable.aRh())
+            };
+        }
+
+        private void ApplyInitialValues(IReadOnlyDictionary<string, string> values)
+        {
+            // The parcel number falls back to a second key and then to the default, so an older
+            // key name is still read when the primary one is absent.
+            ParcelNumber = GetValue(values, Localization.StringTable.dHm(), GetValue(values, Localization.StringTable.dHN(), Localization.StringTable.JL()));
+            NumericSuffix = GetValue(values, Localization.StringTable.dHn(), Localization.StringTable.JL());
+            AlphabeticSuffix = GetValue(values, Localization.StringTable.dHO(), Localization.StringTable.BBs());
+            Prefix = GetValue(values, Localization.StringTable.dHo(), Localization.StringTable.bta());
+            Increment = GetValue(values, Localization.StringTable.dHP(), Localization.StringTable.JL());
+            Angle = GetValue(values, Localization.StringTable.dHq(), Localization.StringTable.n());
+            SurveyNumber = GetValue(values, Localization.StringTable.dHp(), string.Empty);
+            ConcatenateSurvey = GetBoolValue(values, Localization.StringTable.dHQ());
+            // FromDefinition and both suffix-selection flags are reset on every open. They are
+            // written out, but never restored from the input.
+            FromDefinition = false;
+            AlphabeticSuffixSelected = false;
+            NumericSuffixSelected = false;
+            MotherLot = GetBoolValue(values, Localization.StringTable.dHs());
+            // Flags that default to true are read as "true unless present and not parsable as
+            // true". An absent key keeps the default on, and a present but unparsable value turns
+            // the flag off.
+            ResultantLot = !values.ContainsKey(Localization.StringTable.dHT()) || GetBoolValue(values, Localization.StringTable.dHT());
+            ConsoBdry = GetBoolValue(values, Localization.StringTable.dHt());
+            BlockLot = GetBoolValue(values, Localization.StringTable.dHU());
+            RoadLot = GetBoolValue(values, Localization.StringTable.dHu());
+            Alley = GetBoolValue(values, Localization.StringTable.dHV());
+            UpperCase = GetBoolValue(values, Localization.StringTable.dHv());
+            ShowArea = GetBoolValue(values, Localization.StringTable.dHW());
+            UseAreaPrefix = !values.ContainsKey(Localization.StringTable.dHw()) || GetBoolValue(values, Localization.StringTable.dHw());
+            UseAreaSuffix = !values.ContainsKey(Localization.StringTable.dHX()) || GetBoolValue(values, Localization.StringTable.dHX());
+            AreaPrefix = GetValue(values, Localization.StringTable.dHx(), Localization.StringTable.dha());
+            AreaSuffix = GetValue(values, Localization.StringTable.dHY(), Localization.StringTable.CachedText12342());
+            AutoLotLabel = GetBoolValue(values, Localization.StringTable.dHy());
+            FlipText = GetBoolValue(values, Localization.StringTable.EbX());
+            // The complex fields are seeded from the simple ones rather than read separately,
+            // because the output map only stores the active mode's values under shared keys.
+            ParcelNumberComplex = ParcelNumber;
+            NumericSuffixComplex = NumericSuffix;
+            AlphabeticSuffixComplex = AlphabeticSuffix;
+            PrefixComplex = Prefix;
+            IncrementComplex = Increment;
+            AlphabeticSuffixComplexSelected = AlphabeticSuffixSelected;
+            NumericSuffixComplexSelected = NumericSuffixSelected;
+            ShowAreaComplex = ShowArea;
+            UseAreaPrefixComplex = UseAreaPrefix;
+            UseAreaSuffixComplex = UseAreaSuffix;
+            AreaPrefixComplex = AreaPrefix;
+            AreaSuffixComplex = AreaSuffix;
+            UsePrefixComplex = !values.ContainsKey(Localization.StringTable.dhc()) || GetBoolValue(values, Localization.StringTable.dhc());
+            OverrideTextHeightComplex = GetBoolValue(values, Localization.StringTable.dhD());
+            TextHeightComplex = GetValue(values, Localization.StringTable.dhd(), Localization.StringTable.aZS());
+            PerpendicularComplex = !values.ContainsKey(Localization.StringTable.dHZ()) || GetBoolValue(values, Localization.StringTable.dHZ());
+            // DoubleRowComplex is set before ContinuesComplex and AlternateComplex are loaded. It
+            // may force ContinuesComplex true for the moment, but the two lines below then
+            // overwrite both from the stored value.
+            DoubleRowComplex = GetBoolValue(values, Localization.StringTable.dHz());
+            AlternateComplex = string.Equals(GetValue(values, Localization.StringTable.dhA(), string.Empty), Localization.StringTable.aND(), StringComparison.OrdinalIgnoreCase);
+            ContinuesComplex = !AlternateComplex;
+            // The mode is chosen last, after both field sets hold their values. Anything other
+            // than the complex marker, including an absent key, selects simple mode.
+            IsSimpleSelected = !string.Equals(GetValue(values, Localization.StringTable.dHM(), Localization.StringTable.Wg()), Localization.StringTable.WI(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static string GetValue(IReadOnlyDictionary<string, string> values, string key, string fallback)
+        {
+            // A key that is present but holds a null value is treated like an absent key and
+            // returns the fallback.
+            return values.TryGetValue(key, out string? value) && value != null ? value : fallback;
+        }
+
+        private static bool GetBoolValue(IReadOnlyDictionary<string, string> values, string key)
+        {
+            // An absent key, a null value or unparsable text all give false.
+            return values.TryGetValue(key, out string? value) && bool.TryParse(value, out bool parsed) && parsed;
+        }
+    }
+}

@@ -1,0 +1,298 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GalriNor.App.CAD.Commands;
+using GalriNor.App.CAD.Services;
+using GalriNor.App.Services.UI;
+using AppLogger = global::CloudSync2.AppLogger;
+using DialogFieldKind = global::Collections.DialogFieldKind;
+using StringTable = global::Localization.StringTable;
+using TopoPointImporter = global::App.Validation.TopoPointImporter;
+
+namespace GalriNor.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ViewModelBase
+{
+    /// <summary>
+    /// Picks the loader by extension, ignoring case; any other extension is only reported on the
+    /// command line.
+    /// </summary>
+    private async Task TryOpenChooserSelectionAsync(string candidatePath, float scale, float margin)
+    {
+        var extension = Path.GetExtension(candidatePath);
+        if (extension.Equals(StringTable.bdS(), StringComparison.OrdinalIgnoreCase))
+        {
+            await CheckFileAccessAsync(candidatePath);
+            return;
+        }
+
+        if (extension.Equals(StringTable.bdU(), StringComparison.OrdinalIgnoreCase))
+        {
+            await OpenAutodeskCadDrawingAsync(candidatePath, scale, margin, CancellationToken.None, null);
+            return;
+        }
+
+        if (extension.Equals(StringTable.bdT(), StringComparison.OrdinalIgnoreCase))
+        {
+            await LoadFileAsync(candidatePath);
+            return;
+        }
+
+        CommandLineService.Append($"{StringTable.FEq()}{extension}{StringTable.aRH()}");
+    }
+
+    private async Task OpenFileInExplorerAsync(string filePath)
+    {
+        try
+        {
+            if (!File.Exists(filePath))
+            {
+                CommandLineService.Append(StringTable.FER() + filePath);
+                return;
+            }
+
+            // The shell launch is skipped entirely here; only a message is written.
+            if (IsUnsupportedEnvironment())
+            {
+                CommandLineService.Append(StringTable.FEr());
+                return;
+            }
+
+            Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true });
+            CommandLineService.Append(StringTable.FES() + filePath);
+        }
+        catch (Exception ex)
+        {
+            // When the shell cannot open the file, falls back to opening its containing folder.
+            CommandLineService.Append(StringTable.FEs() + ex.Message);
+            var directory = Path.GetDirectoryName(filePath);
+            var launchResult = await projectNavigator.OpenFolderAsync(directory);
+            CommandLineService.Append(launchResult.Message);
+        }
+    }
+
+    private async Task<ExportCompletionOpenFilesResult> OpenGeneratedExportFiles(IReadOnlyList<string> paths)
+    {
+        // An empty list is a failure, not a success with zero opened.
+        if (paths.Count == 0)
+        {
+            return ExportCompletionOpenFilesResult.CreateFailure(StringTable.FET());
+        }
+
+        var openedCount = 0;
+        var missingPaths = new List<string>();
+        foreach (var path in paths)
+        {
+            // Blank or absent paths are reported as missing rather than thrown, so one bad entry
+            // does not stop the rest from opening.
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+            {
+                missingPaths.Add(path);
+                continue;
+            }
+
+            if (await CheckFileAccessAsync(path))
+            {
+                openedCount++;
+                continue;
+            }
+
+            // A file that exists but fails to load is counted with the missing ones.
+            missingPaths.Add(path);
+        }
+
+        // Nothing opened is a plain failure; a partial open still refreshes the view, yet reports
+        // failure with the list of missing paths.
+        if (openedCount == 0)
+        {
+            return ExportCompletionOpenFilesResult.CreateFailure(StringTable.FEt());
+        }
+
+        RefreshViewState();
+
+        if (missingPaths.Count > 0)
+        {
+            return ExportCompletionOpenFilesResult.CreateFailure($"{StringTable.bjj()}{openedCount}{StringTable.FEU()}{string.Join(StringTable.bjk(), missingPaths)}");
+        }
+
+        return ExportCompletionOpenFilesResult.CreateSuccess($"{StringTable.bjj()}{openedCount}{StringTable.FEu()}");
+    }
+
+    private async Task OpenLogFolderAsync()
+    {
+        CommandLineService.Append(StringTable.FEV());
+        // Creates the folder first so both the dialog and the folder launch have an existing path
+        // to show.
+        Directory.CreateDirectory(AppLogger.LogDirectory);
+        // Here the paths are shown in a dialog and written to the command line instead of
+        // launching a folder.
+        if (IsUnsupportedEnvironment())
+        {
+            await ShowLogFolderDialogAsync(AppLogger.LogDirectory, AppLogger.DailyLogPath);
+            StatusText = StringTable.FEv();
+            CommandLineService.Append($"{StringTable.FEW()}{AppLogger.LogDirectory}");
+            CommandLineService.Append($"{StringTable.GetString16617()}{AppLogger.DailyLogPath}");
+            CommandLineService.Refresh();
+            RefreshViewState();
+            return;
+        }
+
+        var openResult = await projectNavigator.OpenFolderAsync(AppLogger.LogDirectory);
+        CommandLineService.Append(openResult.Message);
+        // The failure message repeats the folder path so it can be found by hand.
+        if (!openResult.Succeeded)
+        {
+            await ShowMessageAsync(StringTable.ayU(), openResult.Message + StringTable.FEw() + AppLogger.LogDirectory);
+        }
+
+        StatusText = openResult.Succeeded ? StringTable.FEX() : StringTable.FEv();
+        CommandLineService.Refresh();
+        RefreshViewState();
+    }
+
+    private async Task<bool> CheckFileAccessAsync(string path)
+    {
+        // An already-open drawing is only activated and pinned, so opening the same path twice
+        // never adds a second document.
+        var existingDocument = documentService.GetDocumentByPath(path);
+        if (existingDocument is not null)
+        {
+            documentService.ActivateDocument(existingDocument);
+            StatusText = StringTable.FEx() + Path.GetFileName(path);
+            CommandLineService.Append(StatusText);
+            PinRecentFile(path);
+            return true;
+        }
+
+        // Captured before any change so a failed load can hand the view back to the drawing that
+        // was active.
+        var currentDocument = documentService.ActiveDocument;
+        CadOpenDocument? addedDocument = null;
+        try
+        {
+            var drawing = await cadDrawingSerializationService.LoadFromDxfAsync(path);
+
+            var drawingName = string.IsNullOrWhiteSpace(drawing.DrawingName)
+                ? Path.GetFileNameWithoutExtension(path)
+                : drawing.DrawingName;
+
+            var document = documentService.AddDocument(path, drawingName);
+            // Kept outside the try's locals so the catch can close a document that was added
+            // before a later step threw.
+            addedDocument = document;
+            document.AppMetadata = new Dictionary<string, object>(drawing.ProjectMetadata);
+            document.NodSidecarData = drawing.NodEquivalentData;
+            document.RegisteredApplications = drawing.RegisteredApplications.ToList();
+
+            cadDrawingSerializationService.ApplyToEngine(document.Engine, drawing);
+            TopoPointImporter.ShowBlockExtentsOverlay(document.Engine);
+            AttachDocument(document);
+            ApplySettingsToEngine();
+            // Marks the freshly loaded state as saved, so settings applied just above do not count
+            // as unsaved edits.
+            document.MarkStateSaved();
+
+            HoverEntity = null;
+            SelectedEntity = null;
+            StatusText = StringTable.FEY() + Path.GetFileName(path);
+            CommandLineService.Append(StatusText);
+            PinRecentFile(path);
+            RefreshViewState();
+            redrawRequested?.Invoke();
+            commandCompleted?.Invoke();
+            return true;
+        }
+        catch (Exception exception)
+        {
+            // Rollback order: close the partial document first, then reactivate and reattach the
+            // previous one, then resync tabs so no tab points at the closed document.
+            if (addedDocument is not null)
+            {
+                documentService.Close(addedDocument);
+            }
+
+            if (currentDocument is not null)
+            {
+                documentService.ActivateDocument(currentDocument);
+                AttachDocument(currentDocument);
+            }
+
+            HoverEntity = null;
+            SelectedEntity = null;
+            StatusText = StringTable.FEy() + exception.Message;
+            CommandLineService.Append(StatusText);
+            SyncDocumentTabs();
+            RefreshViewState();
+            return false;
+        }
+    }
+
+    private async Task OpenRecentFileAsync(string filePath)
+    {
+        // A vanished file is dropped from the recent list before the user is told, so it is not
+        // offered again.
+        if (!File.Exists(filePath))
+        {
+            RemoveRecentFile(filePath);
+            StatusText = StringTable.FEZ() + filePath;
+            CommandLineService.Append(StatusText);
+            await ShowMessageAsync(StringTable.FEz(), StringTable.FeA() + Environment.NewLine + Environment.NewLine + filePath);
+            RefreshViewState();
+            return;
+        }
+
+        // Only the drawing type handled by CheckFileAccessAsync is reopened from the list; other
+        // entries are removed.
+        if (!Path.GetExtension(filePath).Equals(StringTable.bdS(), StringComparison.OrdinalIgnoreCase))
+        {
+            RemoveRecentFile(filePath);
+            StatusText = StringTable.Fea() + filePath;
+            CommandLineService.Append(StatusText);
+            RefreshViewState();
+            return;
+        }
+
+        if (await CheckFileAccessAsync(filePath))
+        {
+            CommandLineService.Append(StringTable.FeB() + Path.GetFileName(filePath));
+        }
+    }
+
+    private async Task ShowStandaloneLicenseAsync()
+    {
+        await ShowStandaloneLicenseDialogAsync.Invoke(new StandaloneLicenseDialogViewModel(printer, null, null, null));
+        // The licence may have changed in the dialog, so the worker is refreshed before status is
+        // updated; ConfigureAwait(true) keeps the rest on the UI context.
+        await exportWorker.RefreshAsync(CancellationToken.None).ConfigureAwait(true);
+        RunInBackground(StringTable.Feb());
+        StatusText = StringTable.FeC();
+        RefreshViewState();
+    }
+
+    private async Task RunLotInfoTextPickAsync(LotInfoDialogViewModel dialogViewModel, LotInfoTextPickTarget pickTarget)
+    {
+        var context = new LotInfoPickContext();
+        context.Target = pickTarget;
+        context.Dialog = dialogViewModel;
+        context.Completion = new TaskCompletionSource<string>();
+        // The boolean tells the command whether the lot number field is the target.
+        commandDispatcher2.Execute(
+            new LotInfoTextPickCommand(
+                Engine,
+                CommandLineService,
+                context.Target == LotInfoTextPickTarget.LotNumber,
+                context.SetTarget,
+                context.CompleteText),
+            DialogFieldKind.Text,
+            false);
+        RefreshViewState();
+        commandCompleted?.Invoke();
+        // Waits until the pick command completes the text through the context, which may be long
+        // after the command starts.
+        await context.Completion.Task;
+    }
+}

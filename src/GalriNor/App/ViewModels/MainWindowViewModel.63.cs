@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Collections;
+using Localization;
+using Subdivision;
+using GalriNor.App.CAD.Commands;
+using GalriNor.App.CAD.Services;
+using GalriNor.App.Models;
+using GalriNor.App.Models.Survey;
+using GalriNor.App.Services.Survey;
+
+namespace GalriNor.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ViewModelBase
+{
+    private async Task RunSubdivisionComplianceAsync()
+    {
+		{
+			var message = StringTable.etK();
+			CommandLineService.A(message);
+		}
+        // Only an empty document list is checked here; with at least one document open, the active
+        // document is used without a null check.
+        if (documentService.OpenDocuments.Count == 0)
+        {
+			{
+				var message = StringTable.FKv();
+				CommandLineService.A(message);
+			}
+			commandCompleted?.Invoke();
+            return;
+        }
+        CadOpenDocument document = documentService.ActiveDocument;
+        // The document identity falls back from the file path to the bridge source path and then
+        // to the drawing name, so a document never saved still has a name for the dialog.
+        SubdivisionComplianceDialogViewModel viewModel = new SubdivisionComplianceDialogViewModel(document.NodSidecarData, Engine, (document.FilePath ?? document.BridgeSourceFilePath) ?? document.DrawingName)
+		{
+			SelectBoundaryFromDrawingAsync = () => PickSubdivisionBoundaryAsync(document),
+			CreateBoundaryInDrawingAsync = (name, description) => CreateSubdivisionBoundaryAsync(document, name, description),
+			ValuesChanged = delegate
+			{
+				// Each edit in the dialog calls the engine at once, so the drawing follows the
+				// values while the dialog is still open.
+				Engine.f();
+			}
+		};
+        SubdivisionComplianceDialogResult subdivisionComplianceDialogResult = await ShowSubdivisionComplianceDialogAsync(viewModel);
+        if (subdivisionComplianceDialogResult == null || subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.A)
+        {
+			{
+				var message = StringTable.FKW();
+				CommandLineService.A(message);
+			}
+			commandCompleted?.Invoke();
+            return;
+        }
+        // The sidecar is written before the action is examined, so every result other than a
+        // cancel or a null one keeps the dialog values, even when the boundary step that follows
+        // does nothing.
+        WriteSubdivisionComplianceSidecar(document, subdivisionComplianceDialogResult);
+        if (subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.B)
+        {
+            await PickSubdivisionBoundaryAsync(document);
+        }
+        else if (subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.c || subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.D)
+        {
+            // Actions c and D share one creation command and differ only in the prompt and undo
+            // texts; c selects the second string of each pair.
+            bool isFirstKind = subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.c;
+            string prompt = ((!isFirstKind) ? StringTable.CachedString12929() : StringTable.CachedString12928());
+            string undo = ((!isFirstKind) ? StringTable.ErM() : StringTable.Erl());
+            // The boundary sidecar is written from the command's creation callback, so it is
+            // recorded only when the command reports a created boundary, not when it is queued.
+            commandDispatcher2.A(new SubdivisionComplianceBoundaryCreationCommand(Engine, CommandLineService, prompt, undo, new SubdivisionBoundaryBuilder(), creation => WriteSubdivisionBoundarySidecar(document, subdivisionComplianceDialogResult.Action, creation), null), DialogFieldKind.Boolean, false);
+            RefreshViewState();
+            commandCompleted?.Invoke();
+        }
+        else
+        {
+			{
+				var message = StringTable.FKw();
+				CommandLineService.A(message);
+			}
+			RefreshViewState();
+            commandCompleted?.Invoke();
+        }
+    }
+
+    private async Task ShowFieldDialogAsync(string sidecarKey, string caption, string heading, IReadOnlyList<(string, string, string)> dataFields, string footer, string note)
+    {
+        // No open-document check is made here, so callers must make sure a document is active.
+        CadOpenDocument document = documentService.ActiveDocument;
+        var defaults = SidecarStore.CollectStringValues(document.NodSidecarData, sidecarKey);
+        // Each field shows its stored sidecar value when one exists under the field key; otherwise
+        // it shows the default given in the tuple.
+        SeltaNoDataDialogViewModel dialog = new SeltaNoDataDialogViewModel(caption, heading, dataFields.Select(field => new SeltaNoDataField(field.Item1, field.Item2, defaults.TryGetValue(field.Item1, out string? value) ? value : field.Item3)), footer);
+        if (!await ShowSeltaNoDataDialogAsync(dialog))
+        {
+			CommandLineService.A(caption + StringTable.FKX());
+			commandCompleted?.Invoke();
+            return;
+        }
+        Dictionary<string, string> values = dialog.ToPersistenceDictionary();
+        // The note and a UTC timestamp are added after the dialog values, so they overwrite any
+        // field that uses the same keys.
+        values[StringTable.boR()] = note;
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        // The final argument differs from the claimant table call, which passes false for the same
+        // store.
+        SidecarStore.StoreValueSet(document.NodSidecarData, sidecarKey, values, true);
+        Engine.f();
+        documentService.a();
+		CommandLineService.A(caption + StringTable.FKx());
+		RefreshViewState();
+        commandCompleted?.Invoke();
+    }
+
+    private async Task EditSurveyInfoAsync()
+    {
+        CadOpenDocument document = documentService.ActiveDocument;
+        SurveyInfoService surveyInfoService = new SurveyInfoService();
+        SurveyInfoRecord surveyInfoRecord = surveyInfoService.Read(document);
+        SurveyInfoRecord? surveyInfoRecord2 = await ShowSurveyInfoDialogAsync(surveyInfoRecord);
+        if (surveyInfoRecord2 == null)
+        {
+			{
+				var message = StringTable.FKY();
+				CommandLineService.A(message);
+			}
+			commandCompleted?.Invoke();
+            return;
+        }
+        surveyInfoService.Write(document, surveyInfoRecord2);
+        documentService.a();
+		{
+			var message = StringTable.FKy();
+			CommandLineService.A(message);
+		}
+		RefreshViewState();
+        commandCompleted?.Invoke();
+    }
+
+    private async Task RunSurveyReturnsWorkflowAsync(OneProcessWorkflowSurveyReturnsState? state)
+    {
+		{
+			var message = StringTable.FKZ();
+			CommandLineService.A(message);
+		}
+        if (documentService.OpenDocuments.Count == 0)
+        {
+			{
+				var message = StringTable.FKz();
+				CommandLineService.A(message);
+			}
+			commandCompleted?.Invoke();
+            return;
+        }
+        CadOpenDocument document = documentService.ActiveDocument;
+        Dictionary<string, string> dictionary = SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.axi());
+        string outputFolder = ResolveOutputFolder(document, dictionary);
+        string avalue = (dictionary.TryGetValue(StringTable.apP(), out var storedValue) ? storedValue : StringTable.Wg());
+        SurveyReturnsDialogViewModel viewModel = new SurveyReturnsDialogViewModel(outputFolder, avalue, PickSurveyReturnsOutputFolderAsync);
+        // A state passed in is applied before the run delegate is attached, so the dialog opens
+        // with that state already in place.
+        if (state != null)
+        {
+            ApplySurveyReturnsState(viewModel, state);
+        }
+        viewModel.RunConformToApprovedLdcAsync = (SurveyReturnsRequest request) => RunSurveyReturnsWorkflow(document, request, viewModel);
+        SurveyReturnsDialogResult dialogResult = await ShowSurveyReturnsDialogAsync(viewModel);
+        if (dialogResult == null || dialogResult.Action == SurveyReturnsDialogAction.A)
+        {
+			{
+				var message = StringTable.FkA();
+				CommandLineService.A(message);
+			}
+            commandCompleted?.Invoke();
+            return;
+        }
+        // The request is stored before the Action B check, so choosing B keeps the entered values
+        // without running the pipeline.
+        WriteSurveyReturnsRecord(document, dialogResult.Request);
+        if (dialogResult.Action == SurveyReturnsDialogAction.B)
+        {
+			{
+				var message = StringTable.Fka();
+				CommandLineService.A(message);
+			}
+			commandCompleted?.Invoke();
+            return;
+        }
+        // Any exception from the pipeline is reported on the command line and in a message box,
+        // and execution then continues to commandCompleted, so the command always finishes.
+        try
+        {
+            Progress<ProgressReport> progress = new Progress<ProgressReport>(report =>
+            {
+                var (_, text) = report;
+                CommandLineService.A(text);
+            });
+            SurveyReturnsPipelineResult surveyReturnsPipelineResult = await textEditor.A(Engine, document.NodSidecarData, dialogResult.Request, document.FilePath ?? document.BridgeSourceFilePath, document.DrawingName, ImportDocumentAsync, (string message) => ShowConfirmAsync(message), projectNavigator, progress);
+            // Only failed steps are echoed; steps that succeeded stay silent, and the overall
+            // message below summarises the run.
+            foreach (MeasurementResult item in surveyReturnsPipelineResult.Steps.Where(step =>
+            {
+                var (_, _, succeeded, _) = step;
+                return !succeeded;
+            }))
+            {
+                CommandLineService.A(item.Message);
+            }
+            Engine.f();
+            documentService.a();
+            RefreshViewState();
+            redrawRequested?.Invoke();
+			CommandLineService.A(surveyReturnsPipelineResult.Message + StringTable.FkB() + surveyReturnsPipelineResult.OutputFolder);
+			IReadOnlyList<string>? outputPaths = surveyReturnsPipelineResult.OutputPaths;
+            // Prefer the first output path that exists on disk; if none exists, fall back to the
+            // first non-blank path, and stay null when the result gives no paths at all.
+            string? primaryPath = ((outputPaths != null) ? outputPaths.FirstOrDefault((string path) => File.Exists(path)) : null) ?? ((surveyReturnsPipelineResult.OutputPaths != null) ? surveyReturnsPipelineResult.OutputPaths.FirstOrDefault((string path) => !string.IsNullOrWhiteSpace(path)) : null);
+            // The primary path is left out of the extra list by a case-insensitive comparison, so
+            // it is not offered twice even when two entries differ only in letter case.
+            await ShowReportCompletionAsync(StringTable.axi(), primaryPath, StringTable.Fkb(), surveyReturnsPipelineResult.OutputPaths?.Where((string path) => !string.Equals(path, primaryPath, StringComparison.OrdinalIgnoreCase)).ToList());
+        }
+        catch (Exception exception)
+        {
+			CommandLineService.A(StringTable.FkC() + exception.Message);
+			await ShowMessageAsync(StringTable.EEw(), StringTable.Fkc() + exception.Message);
+        }
+        commandCompleted?.Invoke();
+    }
+
+    private async Task RunTableClaimantAsync()
+    {
+        if (documentService.OpenDocuments.Count == 0)
+        {
+			{
+				var message = StringTable.FkD();
+				CommandLineService.A(message);
+			}
+			commandCompleted?.Invoke();
+            return;
+        }
+        CadOpenDocument document = documentService.ActiveDocument;
+        TableClaimantDialogResult tableClaimantDialogResult = await ShowTableClaimantDialogAsync(new TableClaimantDialogViewModel(TableClaimantOptions.FromDictionary(SidecarStore.CollectSurveyValues(document.NodSidecarData, StringTable.awn()))));
+        if (tableClaimantDialogResult == null)
+        {
+			{
+				var message = StringTable.Fkd();
+				CommandLineService.A(message);
+			}
+			commandCompleted?.Invoke();
+            return;
+        }
+        // Options are saved before the command is dispatched, so the next run opens with these
+        // values even if the table command is abandoned.
+        SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.awn(), tableClaimantDialogResult.Options.ToDictionary(), false);
+        commandDispatcher2.A(new ClaimantTableCommand(Engine, document.NodSidecarData, CommandLineService, tableClaimantDialogResult.Options), DialogFieldKind.Select, false);
+        RefreshViewState();
+        commandCompleted?.Invoke();
+    }
+
+    private async Task RunSaveSettingsAsync()
+    {
+		// Both prompts take the same text and differ only in the last string and the overwrite
+		// flag.
+		await RunPromptedActionAsync(StringTable.axk(), StringTable.axk(), StringTable.axK(), false);
+    }
+
+    private async Task RunSaveSettingsOverwriteAsync()
+    {
+		await RunPromptedActionAsync(StringTable.aYy(), StringTable.aYy(), StringTable.aYY(), true);
+    }
+}

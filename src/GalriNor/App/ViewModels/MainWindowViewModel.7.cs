@@ -1,0 +1,458 @@
+using System;
+using Localization;
+using GalriNor.App.Models;
+
+namespace GalriNor.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ViewModelBase
+{
+    /// <summary>
+    /// Turns one saved toolbar layout into the view model for that bar. The saved dock zone,
+    /// orientation, order, visibility and floating coordinates are passed through unchanged to
+    /// every branch, so the layout decides where and whether the bar shows, while this method
+    /// decides only its title and its contents. Each call builds a new item array and new item view
+    /// models, so a command that appears in several groups gets a separate item instance in each
+    /// bar. Those copies are not shared, and each branch sets its own arguments for them (for
+    /// example the third or fourth argument can differ between groups for the same leading text).
+    /// </summary>
+    private static ToolbarGroupViewModel CreateToolbarGroup(ToolbarGroupLayout group)
+    {
+        // The id is read once into a local so every guard below compares the same value. Matching
+        // uses C# string equality, which is ordinal and case-sensitive: an id saved with different
+        // casing or extra whitespace matches no branch and falls through to the empty default bar.
+        // A null id also matches no guard, because comparing null with a non-null string is false,
+        // and it reaches the default branch.
+        string id = group.Id;
+        // Guards are tried top to bottom and the first match wins. If two StringTable entries ever
+        // returned the same text, only the earlier branch could be reached. In most branches the
+        // title is the same string the id was matched against. Several branches match on one entry
+        // but take the title from a different one (for example the branch matched by atx shows
+        // atW), so changing an id string does not rename those bars. Most items pass null for the
+        // sixth argument and 1d for the last. Only one group passes a non-null sixth value. Only
+        // the group matched by aUf uses separators, a spacer and the settings entry, with the
+        // settings entry last, after the spacer. The group matched by Wg numbers its commands 1
+        // through 12 in list order, so inserting an entry there means renumbering the ones after
+        // it. Any id not listed gets a bar titled with its own id and an empty item array. The
+        // unknown layout keeps its saved position and visibility instead of being dropped.
+        return id switch
+        {
+            _ when id == StringTable.aBY() => new ToolbarGroupViewModel(group.Id, StringTable.aBY(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.asz(), StringTable.asZ(), StringTable.dKa(), StringTable.LP(), StringTable.aHG(), null, 1d),
+                CreateCommandItem(StringTable.aTa(), StringTable.Ts(), StringTable.kz(), StringTable.Tm(), StringTable.GetString16844(), null, 1d),
+                CreateCommandItem(StringTable.aTb(), StringTable.Mg(), StringTable.BaC(), StringTable.anP(), StringTable.BBT(), null, 1d),
+                CreateCommandItem(StringTable.aTE(), StringTable.EDQ(), StringTable.djs(), StringTable.Dv(), StringTable.EDq(), null, 1d),
+                CreateCommandItem(StringTable.aTF(), StringTable.dOQ(), StringTable.djU(), StringTable.PK(), StringTable.GetString17243(), null, 1d),
+                CreateCommandItem(StringTable.aTG(), StringTable.EDR(), StringTable.dju(), StringTable.BY(), StringTable.BBS(), null, 1d),
+                CreateCommandItem(StringTable.asx(), StringTable.asw(), StringTable.asY(), StringTable.Dw(), StringTable.BAe(), null, 1d)
+            ]),
+            _ when id == StringTable.atP() => new ToolbarGroupViewModel(group.Id, StringTable.atP(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aQT(), StringTable.Ej(), StringTable.BAY(), StringTable.dlh(), StringTable.BBR(), null, 1d),
+                CreateCommandItem(StringTable.aRt(), StringTable.Ek(), StringTable.azR(), StringTable.dlh(), StringTable.aZl(), null, 1d),
+                CreateCommandItem(StringTable.aRU(), StringTable.aTM(), StringTable.dKD(), StringTable.Dw(), StringTable.BAe(), null, 1d),
+                CreateCommandItem(StringTable.aRV(), StringTable.aHq(), StringTable.dKb(), StringTable.anP(), StringTable.cxe(), null, 1d),
+                CreateCommandItem(StringTable.aRW(), StringTable.aTp(), StringTable.dKK(), StringTable.Dv(), StringTable.BBS(), null, 1d)
+            ]),
+            _ when id == StringTable.atq() => new ToolbarGroupViewModel(group.Id, StringTable.atq(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.GetString16894(), StringTable.EDr(), StringTable.djw(), StringTable.anP(), StringTable.GetString17040(), StringTable.EDS(), 1d),
+                CreateCommandItem(StringTable.aTw(), StringTable.aTW(), StringTable.djW(), StringTable.anP(), StringTable.bgf(), StringTable.EDs(), 1d),
+                CreateCommandItem(StringTable.aTx(), StringTable.aTX(), StringTable.GH(), StringTable.Dv(), StringTable.GetString17048(), StringTable.EDT(), 1d),
+                CreateCommandItem(StringTable.aTy(), StringTable.aTY(), StringTable.djX(), StringTable.Tm(), StringTable.GetString17052(), StringTable.EDt(), 1d),
+                CreateCommandItem(StringTable.bge(), StringTable.bgE(), StringTable.fz(), StringTable.Tm(), StringTable.BBS(), StringTable.EDU(), 1d),
+                CreateCommandItem(StringTable.aQT(), StringTable.Ej(), StringTable.BAY(), StringTable.dlh(), StringTable.BBR(), StringTable.EDu(), 1d),
+                CreateCommandItem(StringTable.aRt(), StringTable.Ek(), StringTable.azR(), StringTable.dlh(), StringTable.Bqh(), StringTable.Ek(), 1d)
+            ]),
+            _ when id == StringTable.atS() => new ToolbarGroupViewModel(group.Id, StringTable.atS(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aUZ(), StringTable.aUy(), StringTable.BAQ(), StringTable.DU(), StringTable.aZj(), null, 1d),
+                CreateCommandItem(StringTable.aUz(), StringTable.aKa(), StringTable.djz(), StringTable.Dv(), StringTable.BbU(), null, 1d),
+                CreateCommandItem(StringTable.auA(), StringTable.Vx(), StringTable.BAS(), StringTable.Tm(), StringTable.aZk(), null, 1d),
+                CreateCommandItem(StringTable.auB(), StringTable.aua(), StringTable.BAR(), StringTable.anP(), StringTable.GetString17088(), null, 1d),
+                CreateCommandItem(StringTable.auC(), StringTable.aub(), StringTable.dKk(), StringTable.dlI(), StringTable.GetString17092(), null, 1d),
+                CreateCommandItem(StringTable.auc(), StringTable.ni(), StringTable.dKB(), StringTable.DU(), StringTable.BBs(), null, 1d),
+                CreateCommandItem(StringTable.aud(), StringTable.auD(), StringTable.dKL(), StringTable.Dv(), StringTable.GetString16859(), null, 1d),
+                CreateCommandItem(StringTable.auE(), StringTable.VW(), StringTable.dKl(), StringTable.anP(), StringTable.GetString17100(), null, 1d),
+                CreateCommandItem(StringTable.auF(), StringTable.aue(), StringTable.dKY(), StringTable.Tm(), StringTable.EDV(), null, 1d),
+                CreateCommandItem(StringTable.auG(), StringTable.auf(), StringTable.dKM(), StringTable.PK(), StringTable.Rz(), null, 1d),
+                CreateCommandItem(StringTable.auH(), StringTable.EDv(), StringTable.dKm(), StringTable.Dv(), StringTable.GetString17105(), null, 1d),
+                CreateCommandItem(StringTable.auk(), StringTable.FF(), StringTable.dKN(), StringTable.dlI(), StringTable.GetString17109(), null, 1d),
+                CreateCommandItem(StringTable.aul(), StringTable.auL(), StringTable.dKn(), StringTable.DU(), StringTable.GetString17112(), null, 1d),
+                CreateCommandItem(StringTable.aum(), StringTable.auM(), StringTable.dKO(), StringTable.Tm(), StringTable.GetString17115(), null, 1d),
+                CreateCommandItem(StringTable.aun(), StringTable.auN(), StringTable.dKo(), StringTable.anP(), StringTable.aun(), null, 1d),
+                CreateCommandItem(StringTable.auo(), StringTable.auO(), StringTable.dKP(), StringTable.PK(), StringTable.GetString17120(), null, 1d),
+                CreateCommandItem(StringTable.auP(), StringTable.Ky(), StringTable.BAP(), StringTable.LP(), StringTable.BBQ(), null, 1d),
+                CreateCommandItem(StringTable.auQ(), StringTable.aup(), StringTable.dKp(), StringTable.anP(), StringTable.GetString17126(), null, 1d),
+                CreateCommandItem(StringTable.auR(), StringTable.auq(), StringTable.BAE(), StringTable.BY(), StringTable.GetString16880(), null, 1d),
+                CreateCommandItem(StringTable.auI(), StringTable.auh(), StringTable.dka(), StringTable.anP(), StringTable.EDW(), null, 1d),
+                CreateCommandItem(StringTable.auJ(), StringTable.aui(), StringTable.dkB(), StringTable.Dv(), StringTable.Dlu(), null, 1d),
+                CreateCommandItem(StringTable.auK(), StringTable.auj(), StringTable.dkb(), StringTable.Tm(), StringTable.BbU(), null, 1d),
+                CreateCommandItem(StringTable.auS(), StringTable.aur(), StringTable.dKq(), StringTable.PK(), StringTable.GetString16802(), null, 1d),
+                CreateCommandItem(StringTable.auT(), StringTable.aus(), StringTable.dKq(), StringTable.PK(), StringTable.BBr(), null, 1d)
+            ]),
+            _ when id == StringTable.att() => new ToolbarGroupViewModel(group.Id, StringTable.att(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aQt(), StringTable.auU(), StringTable.BAV(), StringTable.Dw(), StringTable.aHg(), null, 1d),
+                CreateCommandItem(StringTable.auv(), StringTable.auV(), StringTable.GD(), StringTable.Dv(), StringTable.BBx(), null, 1d),
+                CreateCommandItem(StringTable.auu(), StringTable.aHq(), StringTable.dKb(), StringTable.anP(), StringTable.GetString17227(), null, 1d),
+                CreateCommandItem(StringTable.auw(), StringTable.auW(), StringTable.dKC(), StringTable.dlI(), StringTable.GetString17230(), null, 1d),
+                CreateCommandItem(StringTable.auX(), StringTable.Rg(), StringTable.dKc(), StringTable.Tm(), StringTable.GetString17169(), null, 1d),
+                CreateCommandItem(StringTable.auY(), StringTable.aux(), StringTable.dKR(), StringTable.DU(), StringTable.GetString17235(), null, 1d),
+                CreateCommandItem(StringTable.auZ(), StringTable.auy(), StringTable.dKE(), StringTable.Dv(), StringTable.aRh(), null, 1d),
+                CreateCommandItem(StringTable.aVA(), StringTable.auz(), StringTable.dKD(), StringTable.PK(), StringTable.GetString17240(), null, 1d),
+                CreateCommandItem(StringTable.aVB(), StringTable.aVa(), StringTable.dKd(), StringTable.anP(), StringTable.GetString17243(), null, 1d),
+                CreateCommandItem(StringTable.aVC(), StringTable.aVb(), StringTable.dKr(), StringTable.Tm(), StringTable.aZn(), null, 1d),
+                CreateCommandItem(StringTable.aVc(), StringTable.ng(), StringTable.dKS(), StringTable.PK(), StringTable.EDw(), null, 1d),
+                CreateCommandItem(StringTable.aVd(), StringTable.aVD(), StringTable.dKs(), StringTable.Dv(), StringTable.aZm(), null, 1d),
+                CreateCommandItem(StringTable.aVe(), StringTable.aVE(), StringTable.dKT(), StringTable.Dw(), StringTable.EDX(), null, 1d),
+                CreateCommandItem(StringTable.DjV(), StringTable.EDx(), StringTable.dKT(), StringTable.anP(), StringTable.DjW(), null, 1d),
+                CreateCommandItem(StringTable.aVg(), StringTable.aVG(), StringTable.dKt(), StringTable.anP(), StringTable.BBT(), null, 1d),
+                CreateCommandItem(StringTable.aVh(), StringTable.aVH(), StringTable.dKU(), StringTable.Dv(), StringTable.aEH(), null, 1d),
+                CreateCommandItem(StringTable.aVi(), StringTable.aVI(), StringTable.dKu(), StringTable.PK(), StringTable.Djz(), null, 1d),
+                CreateCommandItem(StringTable.aVj(), StringTable.aVJ(), StringTable.dKV(), StringTable.Tm(), StringTable.EDY(), null, 1d),
+                CreateCommandItem(StringTable.aVk(), StringTable.aVK(), StringTable.dKv(), StringTable.DU(), StringTable.DKC(), null, 1d),
+                CreateCommandItem(StringTable.aVl(), StringTable.aVL(), StringTable.dKW(), StringTable.dlI(), StringTable.GetString16783(), null, 1d),
+                CreateCommandItem(StringTable.aVm(), StringTable.aVM(), StringTable.dKw(), StringTable.anP(), StringTable.DKe(), null, 1d),
+                CreateCommandItem(StringTable.DKf(), StringTable.EDy(), StringTable.dKX(), StringTable.Dv(), StringTable.DKg(), null, 1d),
+                CreateCommandItem(StringTable.aVn(), StringTable.aVN(), StringTable.dKx(), StringTable.Dv(), StringTable.DKi(), null, 1d)
+            ]),
+            _ when id == StringTable.ZU() => new ToolbarGroupViewModel(group.Id, StringTable.ZU(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.avO(), StringTable.cn(), StringTable.dke(), StringTable.BY(), StringTable.GetString16754(), null, 1d),
+                CreateCommandItem(StringTable.avP(), StringTable.pl(), StringTable.dKh(), StringTable.anP(), StringTable.BBS(), null, 1d),
+                CreateCommandItem(StringTable.avQ(), StringTable.avp(), StringTable.dke(), StringTable.Dv(), StringTable.EDZ(), null, 1d),
+                CreateCommandItem(StringTable.avR(), StringTable.avq(), StringTable.dkl(), StringTable.Tm(), StringTable.GetString16741(), null, 1d),
+                CreateCommandItem(StringTable.avr(), StringTable.aHf(), StringTable.dkj(), StringTable.bA(), StringTable.bou(), null, 1d),
+                CreateCommandItem(StringTable.avs(), StringTable.avS(), StringTable.FU(), StringTable.dlI(), StringTable.EDz(), null, 1d),
+                CreateCommandItem(StringTable.avt(), StringTable.avT(), StringTable.dkd(), StringTable.PK(), StringTable.EdA(), null, 1d),
+                CreateCommandItem(StringTable.avu(), StringTable.avU(), StringTable.dkO(), StringTable.Dv(), StringTable.Eda(), null, 1d),
+                CreateCommandItem(StringTable.avv(), StringTable.avV(), StringTable.djt(), StringTable.anP(), StringTable.EdB(), null, 1d),
+                CreateCommandItem(StringTable.avw(), StringTable.Nu(), StringTable.dko(), StringTable.DU(), StringTable.Edb(), null, 1d),
+                CreateCommandItem(StringTable.avx(), StringTable.avX(), StringTable.dLA(), StringTable.Tm(), StringTable.EdC(), null, 1d),
+                CreateCommandItem(StringTable.avy(), StringTable.avY(), StringTable.dkF(), StringTable.anP(), StringTable.GetString16844(), null, 1d),
+                CreateCommandItem(StringTable.avz(), StringTable.avZ(), StringTable.dky(), StringTable.BY(), StringTable.Edc(), null, 1d),
+                CreateCommandItem(StringTable.aWa(), StringTable.Tu(), StringTable.kz(), StringTable.Tm(), StringTable.GetString16800(), null, 1d)
+            ]),
+            _ when id == StringTable.aUH() => new ToolbarGroupViewModel(group.Id, StringTable.aUH(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aWC(), StringTable.aWb(), StringTable.dkw(), StringTable.Dv(), StringTable.EdD(), null, 1d),
+                CreateCommandItem(StringTable.aWc(), StringTable.op(), StringTable.dKl(), StringTable.anP(), StringTable.Edd(), null, 1d),
+                CreateCommandItem(StringTable.aWd(), StringTable.aWD(), StringTable.dKY(), StringTable.Tm(), StringTable.EdE(), null, 1d),
+                CreateCommandItem(StringTable.aWe(), StringTable.aWE(), StringTable.dkK(), StringTable.anP(), StringTable.BbU(), null, 1d),
+                CreateCommandItem(StringTable.aWf(), StringTable.aWF(), StringTable.dKc(), StringTable.Tm(), StringTable.Dkv(), null, 1d),
+                CreateCommandItem(StringTable.aWg(), StringTable.aWG(), StringTable.dKu(), StringTable.Dv(), StringTable.Ede(), null, 1d),
+                CreateCommandItem(StringTable.aWh(), StringTable.aWH(), StringTable.dkI(), StringTable.Dv(), StringTable.aUH(), null, 1d),
+                CreateCommandItem(StringTable.aWi(), StringTable.aWI(), StringTable.dkh(), StringTable.BY(), StringTable.czZ(), null, 1d),
+                CreateCommandItem(StringTable.aWj(), StringTable.aWJ(), StringTable.dkh(), StringTable.anP(), StringTable.EdF(), null, 1d),
+                CreateCommandItem(StringTable.aWk(), StringTable.aWK(), StringTable.dKJ(), StringTable.DU(), StringTable.GetString16774(), null, 1d),
+                CreateCommandItem(StringTable.aWl(), StringTable.aWL(), StringTable.dkh(), StringTable.dlI(), StringTable.vC(), null, 1d),
+                CreateCommandItem(StringTable.aWm(), StringTable.aWM(), StringTable.dkZ(), StringTable.bA(), StringTable.Edf(), null, 1d),
+                CreateCommandItem(StringTable.aWN(), StringTable.aRF(), StringTable.dkz(), StringTable.BY(), StringTable.EdG(), null, 1d),
+                CreateCommandItem(StringTable.aWO(), StringTable.aWn(), StringTable.dky(), StringTable.anP(), StringTable.Edc(), null, 1d),
+                CreateCommandItem(StringTable.aWP(), StringTable.aWo(), StringTable.dKk(), StringTable.PK(), StringTable.GetString16881(), null, 1d),
+                CreateCommandItem(StringTable.aWQ(), StringTable.aWp(), StringTable.dki(), StringTable.Dv(), StringTable.Edg(), null, 1d),
+                CreateCommandItem(StringTable.aWR(), StringTable.aWq(), StringTable.BAQ(), StringTable.anP(), StringTable.EdH(), null, 1d),
+                CreateCommandItem(StringTable.aWS(), StringTable.aWr(), StringTable.dLb(), StringTable.Dv(), StringTable.Edh(), null, 1d),
+                CreateCommandItem(StringTable.aWT(), StringTable.aWs(), StringTable.dkI(), StringTable.Dv(), StringTable.aRQ(), null, 1d),
+                CreateCommandItem(StringTable.aWU(), StringTable.aWt(), StringTable.dkU(), StringTable.LP(), StringTable.EdI(), null, 1d)
+            ]),
+            _ when id == StringTable.HH() => new ToolbarGroupViewModel(group.Id, StringTable.HH(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aWv(), StringTable.Edi(), StringTable.dKm(), StringTable.BY(), StringTable.GetString16753(), null, 1d),
+                CreateCommandItem(StringTable.aWw(), StringTable.EdJ(), StringTable.dKQ(), StringTable.Dv(), StringTable.dZg(), null, 1d),
+                CreateCommandItem(StringTable.aWx(), StringTable.Edj(), StringTable.dkN(), StringTable.anP(), StringTable.ue(), null, 1d),
+                CreateCommandItem(StringTable.aWy(), StringTable.aWY(), StringTable.dKo(), StringTable.Dv(), StringTable.EdK(), null, 1d),
+                CreateCommandItem(StringTable.aWz(), StringTable.Edk(), StringTable.dKR(), StringTable.PK(), StringTable.GetString16751(), null, 1d),
+                CreateCommandItem(StringTable.awA(), StringTable.aOG(), StringTable.dkS(), StringTable.Tm(), StringTable.CXU(), null, 1d),
+                CreateCommandItem(StringTable.awB(), StringTable.dPH(), StringTable.dko(), StringTable.anP(), StringTable.GetString16783(), null, 1d),
+                CreateCommandItem(StringTable.awC(), StringTable.EdL(), StringTable.dku(), StringTable.Tm(), StringTable.cKc(), null, 1d),
+                CreateCommandItem(StringTable.awD(), StringTable.BfY(), StringTable.dkP(), StringTable.Dv(), StringTable.cTR(), null, 1d),
+                CreateCommandItem(StringTable.awE(), StringTable.tJ(), StringTable.dkq(), StringTable.anP(), StringTable.GetString16752(), null, 1d),
+                CreateCommandItem(StringTable.awF(), StringTable.awe(), StringTable.dkj(), StringTable.dlI(), StringTable.Edl(), null, 1d),
+                CreateCommandItem(StringTable.awG(), StringTable.awf(), StringTable.dKk(), StringTable.DU(), StringTable.bdW(), null, 1d),
+                CreateCommandItem(StringTable.awH(), StringTable.awg(), StringTable.dKm(), StringTable.Dv(), StringTable.EDY(), null, 1d),
+                CreateCommandItem(StringTable.GetString16781(), StringTable.aOj(), StringTable.dkS(), StringTable.anP(), StringTable.EdM(), null, 1d),
+                CreateCommandItem(StringTable.awI(), StringTable.BHA(), StringTable.dkV(), StringTable.BY(), StringTable.GetString16778(), null, 1d),
+                CreateCommandItem(StringTable.awJ(), StringTable.Edm(), StringTable.dkq(), StringTable.PK(), StringTable.GetString16779(), null, 1d),
+                CreateCommandItem(StringTable.awK(), StringTable.EdN(), StringTable.dkb(), StringTable.Tm(), StringTable.GetString16782(), null, 1d)
+            ]),
+            _ when id == StringTable.atx() => new ToolbarGroupViewModel(group.Id, StringTable.atW(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.wA(), StringTable.Edn(), StringTable.dkp(), StringTable.BY(), StringTable.cTy(), null, 1d),
+                CreateCommandItem(StringTable.wa(), StringTable.amj(), StringTable.dkR(), StringTable.Dv(), StringTable.GetString16740(), null, 1d),
+                CreateCommandItem(StringTable.awm(), StringTable.EdO(), StringTable.dku(), StringTable.Tm(), StringTable.GetString16748(), null, 1d),
+                CreateCommandItem(StringTable.awn(), StringTable.Edo(), StringTable.dku(), StringTable.anP(), StringTable.GetString16749(), null, 1d),
+                CreateCommandItem(StringTable.awO(), StringTable.aKC(), StringTable.dLG(), StringTable.PK(), StringTable.GetString16802(), null, 1d),
+                CreateCommandItem(StringTable.GetString16746(), StringTable.EdP(), StringTable.dKp(), StringTable.LP(), StringTable.Edp(), null, 1d),
+                CreateCommandItem(StringTable.awo(), StringTable.jp(), StringTable.dKI(), StringTable.BY(), StringTable.EdQ(), null, 1d),
+                CreateCommandItem(StringTable.awp(), StringTable.awP(), StringTable.BAt(), StringTable.Dv(), StringTable.GetString17227(), null, 1d),
+                CreateCommandItem(StringTable.awq(), StringTable.awQ(), StringTable.dkV(), StringTable.bA(), StringTable.Edq(), null, 1d),
+                CreateCommandItem(StringTable.GetString16737(), StringTable.bBM(), StringTable.dkV(), StringTable.anP(), StringTable.EdR(), null, 1d),
+                CreateCommandItem(StringTable.awr(), StringTable.Edr(), StringTable.dKZ(), StringTable.Tm(), StringTable.GetString16742(), null, 1d),
+                CreateCommandItem(StringTable.aws(), StringTable.aNK(), StringTable.dkb(), StringTable.BY(), StringTable.GetString16750(), null, 1d),
+                CreateCommandItem(StringTable.awt(), StringTable.bbd(), StringTable.dkD(), StringTable.LP(), StringTable.GetString16738(), null, 1d),
+                CreateCommandItem(StringTable.awu(), StringTable.KL(), StringTable.dkt(), StringTable.anP(), StringTable.GetString16739(), null, 1d),
+                CreateCommandItem(StringTable.awv(), StringTable.BE(), StringTable.dkt(), StringTable.dlI(), StringTable.GetString16741(), null, 1d),
+                CreateCommandItem(StringTable.aww(), StringTable.EdS(), StringTable.dKQ(), StringTable.anP(), StringTable.Eds(), null, 1d),
+                CreateCommandItem(StringTable.awx(), StringTable.EdT(), StringTable.dKp(), StringTable.dlI(), StringTable.GetString16743(), null, 1d),
+                CreateCommandItem(StringTable.awy(), StringTable.Edt(), StringTable.dkT(), StringTable.dlI(), StringTable.GetString16744(), null, 1d),
+                CreateCommandItem(StringTable.awz(), StringTable.EdU(), StringTable.dKI(), StringTable.Dv(), StringTable.GetString16745(), null, 1d),
+                CreateCommandItem(StringTable.aXa(), StringTable.Edu(), StringTable.dkg(), StringTable.bA(), StringTable.GetString16747(), null, 1d),
+                CreateCommandItem(StringTable.aXB(), StringTable.xH(), StringTable.dkg(), StringTable.Tm(), StringTable.EdV(), null, 1d),
+                CreateCommandItem(StringTable.aXC(), StringTable.Edv(), StringTable.dkb(), StringTable.BY(), StringTable.Dkp(), null, 1d),
+                CreateCommandItem(StringTable.avC(), StringTable.hT(), StringTable.dKy(), StringTable.Dv(), StringTable.GetString16809(), null, 1d),
+                CreateCommandItem(StringTable.avc(), StringTable.IC(), StringTable.dKZ(), StringTable.anP(), StringTable.DlS(), null, 1d),
+                CreateCommandItem(StringTable.avd(), StringTable.avD(), StringTable.dKz(), StringTable.Tm(), StringTable.avd(), null, 1d),
+                CreateCommandItem(StringTable.ave(), StringTable.avE(), StringTable.dkA(), StringTable.dlI(), StringTable.DLU(), null, 1d)
+            ]),
+            _ when id == StringTable.atz() => new ToolbarGroupViewModel(group.Id, StringTable.atY(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.awp(), StringTable.awP(), StringTable.BAt(), StringTable.Dv(), StringTable.GetString17227(), null, 1d),
+                CreateCommandItem(StringTable.awq(), StringTable.awQ(), StringTable.dkV(), StringTable.bA(), StringTable.Edq(), null, 1d),
+                CreateCommandItem(StringTable.awr(), StringTable.Edr(), StringTable.dKZ(), StringTable.Tm(), StringTable.GetString16742(), null, 1d),
+                CreateCommandItem(StringTable.aws(), StringTable.aNK(), StringTable.dkb(), StringTable.BY(), StringTable.GetString16750(), null, 1d),
+                CreateCommandItem(StringTable.awz(), StringTable.EdU(), StringTable.dKI(), StringTable.Dv(), StringTable.GetString16745(), null, 1d),
+                CreateCommandItem(StringTable.auR(), StringTable.auq(), StringTable.BAE(), StringTable.BY(), StringTable.GetString16880(), null, 1d)
+            ]),
+            _ when id == StringTable.aUb() => new ToolbarGroupViewModel(group.Id, StringTable.aUA(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.awt(), StringTable.bbd(), StringTable.dkD(), StringTable.LP(), StringTable.GetString16738(), null, 1d),
+                CreateCommandItem(StringTable.awv(), StringTable.BE(), StringTable.dkt(), StringTable.dlI(), StringTable.GetString16741(), null, 1d),
+                CreateCommandItem(StringTable.awx(), StringTable.EdT(), StringTable.dKp(), StringTable.dlI(), StringTable.GetString16743(), null, 1d),
+                CreateCommandItem(StringTable.awy(), StringTable.Edt(), StringTable.dkT(), StringTable.dlI(), StringTable.GetString16744(), null, 1d),
+                CreateCommandItem(StringTable.auR(), StringTable.auq(), StringTable.BAE(), StringTable.BY(), StringTable.GetString16880(), null, 1d)
+            ]),
+            _ when id == StringTable.aUd() => new ToolbarGroupViewModel(group.Id, StringTable.aUC(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aXD(), StringTable.EdW(), StringTable.Baa(), StringTable.Dw(), StringTable.Dkr(), null, 1d),
+                CreateCommandItem(StringTable.aXE(), StringTable.Edw(), StringTable.BaE(), StringTable.DU(), StringTable.DkT(), null, 1d),
+                CreateCommandItem(StringTable.aXF(), StringTable.EdX(), StringTable.BaE(), StringTable.anP(), StringTable.GetString16717(), null, 1d),
+                CreateCommandItem(StringTable.aXG(), StringTable.Edx(), StringTable.dKR(), StringTable.PK(), StringTable.Dkv(), null, 1d),
+                CreateCommandItem(StringTable.auR(), StringTable.auq(), StringTable.BAE(), StringTable.BY(), StringTable.GetString16880(), null, 1d)
+            ]),
+            _ when id == StringTable.aUf() => new ToolbarGroupViewModel(group.Id, StringTable.aUE(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.avQ(), StringTable.avp(), StringTable.dke(), StringTable.Dv(), StringTable.EDZ(), null, 1d),
+                CreateCommandItem(StringTable.EdY(), StringTable.aHf(), StringTable.dkw(), StringTable.bA(), StringTable.bou(), null, 1d),
+                CreateCommandItem(StringTable.Edy(), StringTable.Tu(), StringTable.kz(), StringTable.Tm(), StringTable.GetString16800(), null, 1d),
+                CreateCommandItem(StringTable.awF(), StringTable.awe(), StringTable.dkP(), StringTable.dlI(), StringTable.Edl(), null, 1d),
+                CreateSeparatorItem(),
+                CreateCommandItem(StringTable.awI(), StringTable.BHA(), StringTable.dkV(), StringTable.BY(), StringTable.GetString16778(), null, 1d),
+                CreateCommandItem(StringTable.awp(), StringTable.awP(), StringTable.dku(), StringTable.Dv(), StringTable.GetString17227(), null, 1d),
+                CreateSeparatorItem(),
+                CreateCommandItem(StringTable.GetString16846(), StringTable.EdZ(), StringTable.djV(), StringTable.Dv(), StringTable.GetString16848(), null, 1d),
+                CreateCommandItem(StringTable.aXm(), StringTable.Edz(), StringTable.dLc(), StringTable.anP(), StringTable.Cxn(), null, 1d),
+                CreateCommandItem(StringTable.aXT(), StringTable.aXs(), StringTable.dkv(), StringTable.bA(), StringTable.EEA(), null, 1d),
+                CreateCommandItem(StringTable.aXU(), StringTable.EEa(), StringTable.dLF(), StringTable.Dw(), StringTable.GetString17155(), null, 1d),
+                CreateSpacerItem(),
+                CreateSettingsItem()
+            ]),
+            _ when id == StringTable.aUl() => new ToolbarGroupViewModel(group.Id, StringTable.aUl(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aXk(), StringTable.EEB(), StringTable.djV(), StringTable.Dv(), StringTable.Czx(), null, 1d),
+                CreateCommandItem(StringTable.aXl(), StringTable.EEb(), StringTable.dKc(), StringTable.Tm(), StringTable.EdF(), null, 1d),
+                CreateCommandItem(StringTable.Il(), StringTable.EEC(), StringTable.dkd(), StringTable.anP(), StringTable.EEc(), null, 1d),
+                CreateCommandItem(StringTable.GetString16846(), StringTable.EED(), StringTable.djV(), StringTable.Dv(), StringTable.GetString16848(), null, 1d),
+                CreateCommandItem(StringTable.aXm(), StringTable.EEd(), StringTable.dkK(), StringTable.anP(), StringTable.bWZ(), null, 1d),
+                CreateCommandItem(StringTable.aXn(), StringTable.bpB(), StringTable.dLE(), StringTable.Tm(), StringTable.GetString16849(), null, 1d),
+                CreateCommandItem(StringTable.aXo(), StringTable.EEE(), StringTable.djV(), StringTable.Dv(), StringTable.EEe(), null, 1d),
+                CreateCommandItem(StringTable.aXp(), StringTable.EEF(), StringTable.BAP(), StringTable.LP(), StringTable.dZg(), null, 1d),
+                CreateCommandItem(StringTable.MK(), StringTable.MK(), StringTable.dkr(), StringTable.BY(), StringTable.brg(), null, 1d),
+                CreateCommandItem(StringTable.aXR(), StringTable.aXq(), StringTable.dKN(), StringTable.Dw(), StringTable.EEf(), null, 1d),
+                CreateCommandItem(StringTable.aXS(), StringTable.EEG(), StringTable.dkv(), StringTable.Tm(), StringTable.GetString16851(), null, 1d),
+                CreateCommandItem(StringTable.aXT(), StringTable.EEg(), StringTable.dkv(), StringTable.bA(), StringTable.EEA(), null, 1d),
+                CreateCommandItem(StringTable.aXU(), StringTable.EEH(), StringTable.dLF(), StringTable.Dw(), StringTable.GetString17155(), null, 1d),
+                CreateCommandItem(StringTable.GetString16852(), StringTable.EEh(), StringTable.dKk(), StringTable.PK(), StringTable.EEI(), null, 1d),
+                CreateCommandItem(StringTable.aya(), StringTable.Bqz(), StringTable.BAR(), StringTable.anP(), StringTable.GetString16854(), null, 1d),
+                CreateCommandItem(StringTable.GetString16855(), StringTable.EEi(), StringTable.dLf(), StringTable.dlI(), StringTable.EEJ(), null, 1d),
+                CreateCommandItem(StringTable.GetString16857(), StringTable.EEj(), StringTable.dLf(), StringTable.dlI(), StringTable.GetString16859(), null, 1d),
+                CreateCommandItem(StringTable.GetString16860(), StringTable.EEK(), StringTable.dkQ(), StringTable.anP(), StringTable.EEk(), null, 1d),
+                CreateCommandItem(StringTable.ayd(), StringTable.EEL(), StringTable.dLe(), StringTable.Dw(), StringTable.EEl(), null, 1d),
+                CreateCommandItem(StringTable.ayb(), StringTable.EEM(), StringTable.dKm(), StringTable.Dv(), StringTable.EEm(), null, 1d),
+                CreateCommandItem(StringTable.ayc(), StringTable.EEN(), StringTable.djV(), StringTable.dlI(), StringTable.EEn(), null, 1d),
+                CreateCommandItem(StringTable.aXu(), StringTable.Gy(), StringTable.dKB(), StringTable.DU(), StringTable.EEO(), null, 1d),
+                CreateCommandItem(StringTable.CB(), StringTable.EEo(), StringTable.dKL(), StringTable.DU(), StringTable.EEP(), null, 1d),
+                CreateCommandItem(StringTable.aXW(), StringTable.Cns(), StringTable.dKc(), StringTable.Tm(), StringTable.EEp(), null, 1d),
+                CreateCommandItem(StringTable.aXX(), StringTable.EEQ(), StringTable.dkE(), StringTable.anP(), StringTable.EEq(), null, 1d)
+            ]),
+            _ when id == StringTable.Hl() => new ToolbarGroupViewModel(group.Id, StringTable.Hl(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aXy(), StringTable.EER(), StringTable.dLc(), StringTable.anP(), StringTable.CXU(), null, 1d),
+                CreateCommandItem(StringTable.aXz(), StringTable.aXZ(), StringTable.dka(), StringTable.Dv(), StringTable.Edb(), null, 1d),
+                CreateCommandItem(StringTable.axa(), StringTable.dPE(), StringTable.dkk(), StringTable.Dv(), StringTable.GetString16862(), null, 1d),
+                CreateCommandItem(StringTable.axb(), StringTable.EEr(), StringTable.dkW(), StringTable.bA(), StringTable.EES(), null, 1d),
+                CreateCommandItem(StringTable.axc(), StringTable.EEs(), StringTable.dLD(), StringTable.Dv(), StringTable.EET(), null, 1d),
+                CreateCommandItem(StringTable.axd(), StringTable.EEt(), StringTable.BAQ(), StringTable.Tm(), StringTable.EEU(), null, 1d),
+                CreateCommandItem(StringTable.axe(), StringTable.EEu(), StringTable.dLc(), StringTable.anP(), StringTable.CXU(), null, 1d),
+                CreateCommandItem(StringTable.axf(), StringTable.EEV(), StringTable.dks(), StringTable.LP(), StringTable.GetString17199(), null, 1d),
+                CreateCommandItem(StringTable.axg(), StringTable.dOo(), StringTable.dkM(), StringTable.Dv(), StringTable.EEv(), null, 1d),
+                CreateCommandItem(StringTable.axh(), StringTable.axh(), StringTable.dkL(), StringTable.Tm(), StringTable.EEW(), null, 1d),
+                CreateCommandItem(StringTable.axi(), StringTable.EEw(), StringTable.dLC(), StringTable.BY(), StringTable.CWK(), null, 1d),
+                CreateCommandItem(StringTable.axj(), StringTable.aPS(), StringTable.dkS(), StringTable.anP(), StringTable.CdI(), null, 1d),
+                CreateCommandItem(StringTable.axk(), StringTable.EEX(), StringTable.dkK(), StringTable.anP(), StringTable.cTA(), null, 1d),
+                CreateCommandItem(StringTable.axl(), StringTable.EEx(), StringTable.dkL(), StringTable.LP(), StringTable.cTA(), null, 1d),
+                CreateCommandItem(StringTable.axm(), StringTable.axm(), StringTable.dkM(), StringTable.Dv(), StringTable.bWd(), null, 1d),
+                CreateCommandItem(StringTable.GetString16866(), StringTable.EEY(), StringTable.Lb(), StringTable.PK(), StringTable.EEy(), null, 1d),
+                CreateCommandItem(StringTable.axn(), StringTable.axn(), StringTable.dkr(), StringTable.BY(), StringTable.GetString16774(), null, 1d),
+                CreateCommandItem(StringTable.axo(), StringTable.uh(), StringTable.dkm(), StringTable.Dv(), StringTable.cTI(), null, 1d)
+            ]),
+            _ when id == StringTable.Wg() => new ToolbarGroupViewModel(group.Id, StringTable.Wg(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.JF(), StringTable.CZ(), StringTable.dkP(), StringTable.anP(), StringTable.EEZ(), null, 1d),
+                CreateNumberedCommandItem(1, StringTable.avO(), StringTable.cn(), StringTable.GetString16754()),
+                CreateNumberedCommandItem(2, StringTable.avP(), StringTable.pl(), StringTable.BBS()),
+                CreateNumberedCommandItem(3, StringTable.aWz(), StringTable.Edk(), StringTable.GetString16751()),
+                CreateNumberedCommandItem(4, StringTable.wA(), StringTable.Edn(), StringTable.cTy()),
+                CreateNumberedCommandItem(5, StringTable.awD(), StringTable.BfY(), StringTable.cTR()),
+                CreateNumberedCommandItem(6, StringTable.aXy(), StringTable.EER(), StringTable.CXU()),
+                CreateNumberedCommandItem(7, StringTable.aYg(), StringTable.EEz(), StringTable.EeA()),
+                CreateNumberedCommandItem(8, StringTable.wa(), StringTable.amj(), StringTable.GetString16740()),
+                CreateNumberedCommandItem(9, StringTable.awB(), StringTable.dPH(), StringTable.GetString16783()),
+                CreateNumberedCommandItem(10, StringTable.awC(), StringTable.EdL(), StringTable.cKc()),
+                CreateNumberedCommandItem(11, StringTable.aXz(), StringTable.aXZ(), StringTable.Edb()),
+                CreateNumberedCommandItem(12, StringTable.axi(), StringTable.Bxj(), StringTable.CWK()),
+                CreateCommandItem(StringTable.aXS(), StringTable.dPO(), StringTable.dkv(), StringTable.Tm(), StringTable.GetString16851(), null, 1d),
+                CreateCommandItem(StringTable.aXn(), StringTable.dpd(), StringTable.dLE(), StringTable.Tm(), StringTable.GetString16849(), null, 1d),
+                CreateCommandItem(StringTable.MK(), StringTable.dPn(), StringTable.dkr(), StringTable.BY(), StringTable.GetString16774(), null, 1d),
+                CreateCommandItem(StringTable.aXp(), StringTable.Eea(), StringTable.BAP(), StringTable.LP(), StringTable.GetString16850(), null, 1d),
+                CreateCommandItem(StringTable.CB(), StringTable.dpi(), StringTable.dKL(), StringTable.DU(), StringTable.cJz(), null, 1d)
+            ]),
+            _ when id == StringTable.WI() => new ToolbarGroupViewModel(group.Id, StringTable.WI(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aYk(), StringTable.aYK(), StringTable.dkQ(), StringTable.BY(), StringTable.GetString17109(), null, 1d),
+                CreateCommandItem(StringTable.avO(), StringTable.cn(), StringTable.dke(), StringTable.BY(), StringTable.GetString16754(), null, 1d),
+                CreateCommandItem(StringTable.avP(), StringTable.pl(), StringTable.dKh(), StringTable.anP(), StringTable.BBS(), null, 1d),
+                CreateCommandItem(StringTable.JF(), StringTable.EeB(), StringTable.dkP(), StringTable.anP(), StringTable.EEZ(), null, 1d),
+                CreateCommandItem(StringTable.awD(), StringTable.BfY(), StringTable.dkP(), StringTable.Dv(), StringTable.cTR(), null, 1d),
+                CreateCommandItem(StringTable.awB(), StringTable.dPH(), StringTable.dko(), StringTable.anP(), StringTable.GetString16783(), null, 1d),
+                CreateCommandItem(StringTable.awC(), StringTable.EdL(), StringTable.dku(), StringTable.Tm(), StringTable.cKc(), null, 1d),
+                CreateCommandItem(StringTable.aWz(), StringTable.Edk(), StringTable.dkQ(), StringTable.PK(), StringTable.GetString16751(), null, 1d),
+                CreateCommandItem(StringTable.awJ(), StringTable.Edm(), StringTable.dkq(), StringTable.PK(), StringTable.GetString16779(), null, 1d),
+                CreateCommandItem(StringTable.aXy(), StringTable.EER(), StringTable.dLc(), StringTable.anP(), StringTable.CXU(), null, 1d),
+                CreateCommandItem(StringTable.wA(), StringTable.Edn(), StringTable.dkp(), StringTable.BY(), StringTable.cTy(), null, 1d),
+                CreateCommandItem(StringTable.aYR(), StringTable.Eeb(), StringTable.dkR(), StringTable.Dv(), StringTable.EeC(), null, 1d),
+                CreateCommandItem(StringTable.aYs(), StringTable.Eec(), StringTable.dkq(), StringTable.Dv(), StringTable.EeD(), null, 1d),
+                CreateCommandItem(StringTable.aXz(), StringTable.aXZ(), StringTable.dka(), StringTable.Dv(), StringTable.Edb(), null, 1d),
+                CreateCommandItem(StringTable.axa(), StringTable.dPE(), StringTable.djT(), StringTable.Dv(), StringTable.GetString16862(), null, 1d),
+                CreateCommandItem(StringTable.axb(), StringTable.EEr(), StringTable.dkW(), StringTable.bA(), StringTable.EES(), null, 1d),
+                CreateCommandItem(StringTable.axc(), StringTable.EEs(), StringTable.dLD(), StringTable.Dv(), StringTable.EET(), null, 1d),
+                CreateCommandItem(StringTable.axf(), StringTable.EEV(), StringTable.dks(), StringTable.LP(), StringTable.GetString17199(), null, 1d),
+                CreateCommandItem(StringTable.aYW(), StringTable.Eed(), StringTable.dkM(), StringTable.Dv(), StringTable.EEv(), null, 1d),
+                CreateCommandItem(StringTable.aYX(), StringTable.CAh(), StringTable.dLc(), StringTable.anP(), StringTable.CXU(), null, 1d),
+                CreateCommandItem(StringTable.axj(), StringTable.aPS(), StringTable.dkS(), StringTable.anP(), StringTable.CdI(), null, 1d),
+                CreateCommandItem(StringTable.aYy(), StringTable.EeE(), StringTable.dkK(), StringTable.anP(), StringTable.Eee(), null, 1d),
+                CreateCommandItem(StringTable.aYz(), StringTable.EeF(), StringTable.dkL(), StringTable.LP(), StringTable.Eef(), null, 1d),
+                CreateCommandItem(StringTable.GetString16869(), StringTable.pg(), StringTable.dkK(), StringTable.anP(), StringTable.EeG(), null, 1d),
+                CreateCommandItem(StringTable.aya(), StringTable.Bqz(), StringTable.BAR(), StringTable.anP(), StringTable.GetString16854(), null, 1d),
+                CreateCommandItem(StringTable.ayb(), StringTable.EEM(), StringTable.dKm(), StringTable.Dv(), StringTable.EEm(), null, 1d),
+                CreateCommandItem(StringTable.ayc(), StringTable.ayC(), StringTable.djV(), StringTable.dlI(), StringTable.EEn(), null, 1d),
+                CreateCommandItem(StringTable.ayd(), StringTable.EEL(), StringTable.dLe(), StringTable.Dw(), StringTable.EEl(), null, 1d)
+            ]),
+            _ when id == StringTable.aUQ() => new ToolbarGroupViewModel(group.Id, StringTable.aUQ(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.axp(), StringTable.vg(), StringTable.BAE(), StringTable.BY(), StringTable.Eeg(), null, 1d),
+                CreateCommandItem(StringTable.axQ(), StringTable.MF(), StringTable.dLE(), StringTable.Tm(), StringTable.GetString16803(), null, 1d),
+                CreateCommandItem(StringTable.axR(), StringTable.vK(), StringTable.BAE(), StringTable.BY(), StringTable.cTN(), null, 1d),
+                CreateCommandItem(StringTable.axS(), StringTable.EeH(), StringTable.dKq(), StringTable.PK(), StringTable.GetString16802(), null, 1d),
+                CreateCommandItem(StringTable.axT(), StringTable.axs(), StringTable.dkX(), StringTable.bA(), StringTable.Eeh(), null, 1d),
+                CreateCommandItem(StringTable.axU(), StringTable.axt(), StringTable.dKq(), StringTable.PK(), StringTable.EeI(), null, 1d),
+                CreateCommandItem(StringTable.axV(), StringTable.axu(), StringTable.dKT(), StringTable.Dw(), StringTable.Eei(), null, 1d),
+                CreateCommandItem(StringTable.axW(), StringTable.deb(), StringTable.dKc(), StringTable.Tm(), StringTable.GetString16810(), null, 1d),
+                CreateCommandItem(StringTable.axX(), StringTable.EB(), StringTable.dkv(), StringTable.BY(), StringTable.GetString16799(), null, 1d),
+                CreateCommandItem(StringTable.axY(), StringTable.EeJ(), StringTable.dkW(), StringTable.bA(), StringTable.GetString16772(), null, 1d),
+                CreateCommandItem(StringTable.axZ(), StringTable.Uy(), StringTable.dLD(), StringTable.Dv(), StringTable.GetString16813(), null, 1d),
+                CreateCommandItem(StringTable.aYA(), StringTable.ahR(), StringTable.dks(), StringTable.Dv(), StringTable.GetString16787(), null, 1d),
+                CreateCommandItem(StringTable.aYB(), StringTable.UG(), StringTable.dkn(), StringTable.Dv(), StringTable.GetString16816(), null, 1d)
+            ]),
+            _ when id == StringTable.Zv() => new ToolbarGroupViewModel(group.Id, StringTable.Zv(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.ayF(), StringTable.aye(), StringTable.dkx(), StringTable.BY(), StringTable.Zv(), null, 1d),
+                CreateCommandItem(StringTable.ayG(), StringTable.ayf(), StringTable.dkx(), StringTable.Dv(), StringTable.aCn(), null, 1d),
+                CreateCommandItem(StringTable.GetString16822(), StringTable.Eej(), StringTable.dkx(), StringTable.Dv(), StringTable.EdD(), null, 1d),
+                CreateCommandItem(StringTable.GetString16823(), StringTable.EeK(), StringTable.dky(), StringTable.anP(), StringTable.DmC(), null, 1d),
+                CreateCommandItem(StringTable.GetString16826(), StringTable.Eek(), StringTable.dkY(), StringTable.Tm(), StringTable.EeL(), null, 1d),
+                CreateCommandItem(StringTable.GetString16825(), StringTable.Eel(), StringTable.dKZ(), StringTable.anP(), StringTable.EeM(), null, 1d),
+                CreateCommandItem(StringTable.GetString16829(), StringTable.aEr(), StringTable.dKQ(), StringTable.Dv(), StringTable.adO(), null, 1d),
+                CreateCommandItem(StringTable.GetString16830(), StringTable.Eem(), StringTable.dkx(), StringTable.Tm(), StringTable.EeA(), null, 1d),
+                CreateCommandItem(StringTable.GetString16831(), StringTable.EeN(), StringTable.dKl(), StringTable.bA(), StringTable.Edd(), null, 1d),
+                CreateCommandItem(StringTable.GetString16840(), StringTable.Een(), StringTable.dkx(), StringTable.Dv(), StringTable.EeO(), null, 1d),
+                CreateCommandItem(StringTable.ayH(), StringTable.ayg(), StringTable.dkg(), StringTable.Eeo(), StringTable.BCP(), null, 1d)
+            ]),
+            _ when id == StringTable.aUi() => new ToolbarGroupViewModel(group.Id, StringTable.aUi(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.ayi(), StringTable.ayI(), StringTable.dkR(), StringTable.Dv(), StringTable.avC(), null, 1d),
+                CreateCommandItem(StringTable.ayj(), StringTable.ayJ(), StringTable.dKZ(), StringTable.anP(), StringTable.DKC(), null, 1d),
+                CreateCommandItem(StringTable.aww(), StringTable.EdS(), StringTable.dKQ(), StringTable.anP(), StringTable.Eds(), null, 1d),
+                CreateCommandItem(StringTable.ayk(), StringTable.ayK(), StringTable.dkO(), StringTable.Dv(), StringTable.dZh(), null, 1d),
+                CreateCommandItem(StringTable.ayl(), StringTable.EeP(), StringTable.dju(), StringTable.BY(), StringTable.DmT(), null, 1d),
+                CreateCommandItem(StringTable.aym(), StringTable.ayM(), StringTable.dkK(), StringTable.anP(), StringTable.Eep(), null, 1d),
+                CreateCommandItem(StringTable.ayn(), StringTable.EeQ(), StringTable.dkv(), StringTable.Tm(), StringTable.Dmv(), null, 1d),
+                CreateCommandItem(StringTable.ayo(), StringTable.Eeq(), StringTable.dKr(), StringTable.PK(), StringTable.GetString16843(), null, 1d),
+                CreateCommandItem(StringTable.ayp(), StringTable.ayP(), StringTable.BAQ(), StringTable.Dw(), StringTable.EeR(), null, 1d),
+                CreateCommandItem(StringTable.ayq(), StringTable.ayQ(), StringTable.dLf(), StringTable.dlI(), StringTable.DmZ(), null, 1d),
+                CreateCommandItem(StringTable.ayr(), StringTable.ayR(), StringTable.dLe(), StringTable.Dw(), StringTable.Eer(), null, 1d),
+                CreateCommandItem(StringTable.awJ(), StringTable.EeS(), StringTable.dKY(), StringTable.PK(), StringTable.GetString16779(), null, 1d)
+            ]),
+            _ when id == StringTable.aUK() => new ToolbarGroupViewModel(group.Id, StringTable.aUK(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aRQ(), StringTable.fQ(), StringTable.fP(), StringTable.anP(), StringTable.aRQ(), null, 1d),
+                CreateCommandItem(StringTable.aRR(), StringTable.aVQ(), StringTable.djY(), StringTable.Dw(), StringTable.aRR(), null, 1d),
+                CreateCommandItem(StringTable.aVS(), StringTable.aVr(), StringTable.djx(), StringTable.anP(), StringTable.Ees(), null, 1d),
+                CreateCommandItem(StringTable.aRp(), StringTable.aVs(), StringTable.djy(), StringTable.dlI(), StringTable.GetString17068(), null, 1d),
+                CreateCommandItem(StringTable.aVu(), StringTable.aVU(), StringTable.djZ(), StringTable.dlI(), StringTable.GetString17068(), null, 1d),
+                CreateCommandItem(StringTable.aRq(), StringTable.avh(), StringTable.dKI(), StringTable.DU(), StringTable.EeT(), null, 1d),
+                CreateCommandItem(StringTable.aRr(), StringTable.avJ(), StringTable.dKi(), StringTable.Tm(), StringTable.GetString17100(), null, 1d),
+                CreateCommandItem(StringTable.csn(), StringTable.Tv(), StringTable.dka(), StringTable.BY(), StringTable.Eet(), null, 1d),
+                CreateCommandItem(StringTable.auR(), StringTable.auq(), StringTable.BAE(), StringTable.BY(), StringTable.GetString16880(), null, 1d),
+                CreateCommandItem(StringTable.aVv(), StringTable.aVV(), StringTable.azG(), StringTable.bA(), StringTable.aVv(), null, 1d),
+                CreateCommandItem(StringTable.aVw(), StringTable.aVW(), StringTable.dkf(), StringTable.bA(), StringTable.EeU(), null, 1d),
+                CreateCommandItem(StringTable.aVx(), StringTable.aVX(), StringTable.dkG(), StringTable.Dw(), StringTable.Eeu(), null, 1d),
+                CreateCommandItem(StringTable.aVz(), StringTable.aVZ(), StringTable.dkg(), StringTable.BY(), StringTable.EeV(), null, 1d),
+                CreateCommandItem(StringTable.aVy(), StringTable.aVY(), StringTable.azj(), StringTable.BY(), StringTable.Eev(), null, 1d),
+                CreateCommandItem(StringTable.avf(), StringTable.avF(), StringTable.dkD(), StringTable.LP(), StringTable.EeW(), null, 1d),
+                CreateCommandItem(StringTable.aTh(), StringTable.avG(), StringTable.dju(), StringTable.BY(), StringTable.Eew(), null, 1d),
+                CreateCommandItem(StringTable.ava(), StringTable.avA(), StringTable.dkd(), StringTable.PK(), StringTable.DLi(), null, 1d),
+                CreateCommandItem(StringTable.avb(), StringTable.avB(), StringTable.dkE(), StringTable.anP(), StringTable.GetString17115(), null, 1d),
+                CreateCommandItem(StringTable.avH(), StringTable.avg(), StringTable.dju(), StringTable.Tm(), StringTable.Eew(), null, 1d),
+                CreateCommandItem(StringTable.avL(), StringTable.avk(), StringTable.dLB(), StringTable.PK(), StringTable.CachedText12553(), null, 1d),
+                CreateCommandItem(StringTable.avM(), StringTable.avl(), StringTable.dkA(), StringTable.dlI(), StringTable.EDw(), null, 1d),
+                CreateCommandItem(StringTable.aTJ(), StringTable.avm(), StringTable.FU(), StringTable.anP(), StringTable.BCP(), null, 1d)
+            ]),
+            _ when id == StringTable.Oo() => new ToolbarGroupViewModel(group.Id, StringTable.HN(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.GetString16908(), StringTable.EeX(), StringTable.BaE(), StringTable.anP(), StringTable.DKo(), null, 1d),
+                CreateCommandItem(StringTable.GetString16721(), StringTable.Eex(), StringTable.dkc(), StringTable.Tm(), StringTable.GetString16716(), null, 1d),
+                CreateCommandItem(StringTable.aXH(), StringTable.EeY(), StringTable.dkc(), StringTable.Tm(), StringTable.DkX(), null, 1d),
+                CreateCommandItem(StringTable.aXI(), StringTable.aXh(), StringTable.BaE(), StringTable.Dv(), StringTable.Eey(), null, 1d),
+                CreateCommandItem(StringTable.aXJ(), StringTable.EeZ(), StringTable.dKJ(), StringTable.anP(), StringTable.GetString16716(), null, 1d)
+            ]),
+            _ when id == StringTable.aUt() => new ToolbarGroupViewModel(group.Id, StringTable.aUt(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.avL(), StringTable.avk(), StringTable.dLB(), StringTable.PK(), StringTable.CachedText12553(), null, 1d),
+                CreateCommandItem(StringTable.GetString16723(), StringTable.tV(), StringTable.dkC(), StringTable.dlI(), StringTable.BDu(), null, 1d),
+                CreateCommandItem(StringTable.GetString16724(), StringTable.anX(), StringTable.dKJ(), StringTable.DU(), StringTable.Eez(), null, 1d),
+                CreateCommandItem(StringTable.GetString16725(), StringTable.anx(), StringTable.dKj(), StringTable.anP(), StringTable.GetString16727(), null, 1d)
+            ]),
+            _ when id == StringTable.aUw() => new ToolbarGroupViewModel(group.Id, StringTable.aUV(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.aRQ(), StringTable.fQ(), StringTable.fP(), StringTable.anP(), StringTable.aRQ(), null, 1d),
+                CreateCommandItem(StringTable.aRR(), StringTable.fR(), StringTable.djY(), StringTable.Dw(), StringTable.aRR(), null, 1d),
+                CreateCommandItem(StringTable.aRp(), StringTable.aVs(), StringTable.djy(), StringTable.dlI(), StringTable.GetString17068(), null, 1d),
+                CreateCommandItem(StringTable.aRq(), StringTable.avh(), StringTable.dKI(), StringTable.DU(), StringTable.EeT(), null, 1d),
+                CreateCommandItem(StringTable.aRr(), StringTable.avJ(), StringTable.dKi(), StringTable.Tm(), StringTable.GetString17100(), null, 1d),
+                CreateCommandItem(StringTable.auR(), StringTable.auq(), StringTable.BAE(), StringTable.BY(), StringTable.GetString16880(), null, 1d)
+            ]),
+            _ when id == StringTable.Is() => new ToolbarGroupViewModel(group.Id, StringTable.Is(), group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop,
+            [
+                CreateCommandItem(StringTable.ayt(), StringTable.ayT(), StringTable.dkA(), StringTable.anP(), StringTable.Rz(), null, 1d),
+                CreateCommandItem(StringTable.ayu(), StringTable.ayU(), StringTable.kz(), StringTable.Tm(), StringTable.EFA(), null, 1d),
+                CreateCommandItem(StringTable.ayv(), StringTable.ayV(), StringTable.dLa(), StringTable.Dv(), StringTable.EFa(), null, 1d),
+                CreateCommandItem(StringTable.ayw(), StringTable.ayW(), StringTable.dLa(), StringTable.BY(), StringTable.EFB(), null, 1d),
+                CreateCommandItem(StringTable.ayx(), StringTable.ayX(), StringTable.dLa(), StringTable.LP(), StringTable.EFb(), null, 1d),
+                CreateCommandItem(StringTable.ayy(), StringTable.ayY(), StringTable.dke(), StringTable.BY(), StringTable.EFC(), null, 1d)
+            ]),
+            _ => new ToolbarGroupViewModel(group.Id, group.Id, group.DockZone, group.Orientation, group.Order, group.IsVisible, group.FloatingLeft, group.FloatingTop, Array.Empty<ToolbarCommandItemViewModel>())
+        };
+    }
+}

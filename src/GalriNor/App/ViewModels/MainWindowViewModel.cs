@@ -1,0 +1,577 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Alignment;
+using App.BluetoothTransfer;
+using App.LotAdjustment;
+using App.Validation;
+using BaselineProcessing;
+using Boundary;
+using CadImport;
+using Checks;
+using CloudSync;
+using CloudSyncDialogs;
+using Core;
+using LicenseGuard;
+using Localization;
+using ParcelImport;
+using Platform;
+using PlatformLaunchers;
+using Subdivision;
+using GalriNor.App.CAD.Models;
+using GalriNor.App.Helpers;
+using GalriNor.App.Models;
+using GalriNor.App.Services.Commands;
+using GalriNor.App.Services.Project;
+using GalriNor.App.Services.Terrain;
+using TextFinding;
+using TiePoints;
+
+namespace GalriNor.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ViewModelBase
+{
+    /// <summary>
+    /// Builds the main window's state in a fixed order: services and defaults first, then saved
+    /// settings, then the active document, commands and views. Every parameter may be null; each
+    /// null one is replaced by a built-in default further down, so a parameterless call gives a
+    /// working window.
+    /// </summary>
+    public MainWindowViewModel(
+        ILifecycleHandler lifecycleHandler = null,
+        IPermissionHandler permissionHandler = null,
+        ProjectServiceBundle projectServices = null,
+        ILicenseGate licenseGate = null,
+        LicenseService licenseService = null,
+        StartupReminder startupReminder = null,
+        IProjectStorageService projectStorageService = null)
+    {
+        // These fields are created up front so that nothing read or wired later in the constructor
+        // finds them null. Several are built with null arguments and rely on their own defaults.
+        documentService = new DocumentManager();
+        seltaNoProjectService = new SeltaNoProjectService();
+        projectRecords = new ProjectStore(null);
+        commandDispatcher = AppCommandFactory.CreateCommandDispatcher();
+        layerCatalog = new CadHost();
+        snapGrid = new DxfExporter();
+        plotSetup = new CadEntityImporter();
+        surveyData = new TraverseDrawingBuilder();
+        terrainState = new SettingAlongBoundaryExporter();
+        canvasHost = new ClosedPolylineCache();
+        unitSettings = new TextFinder();
+        settingsStore = new SettingsStore();
+        fileManager = CommandHelpIndex.CreateDefault();
+        projectStorage = new WindowsProjectStorageService();
+        layoutMapper = new ToolbarLayoutProvider();
+        zoom = new PlotStyleManager2(null);
+        selection = new ProfileStore(null);
+        gridSettings = new SignatoryStore(null);
+        picker = new EntityPicker(null);
+        mapLayers = new TiePointStore(null);
+        coordinates = new SolarSessionService();
+        entityGroups = new OrthophotoImporter();
+        textStyles = new MapDataDownloader();
+        mapExporter = new TopoPointImporter(null, null, null);
+        hatchPatterns = new LayerMappingLoader(null);
+        tinService = new TinView3dService();
+        pointLookup = new LayerStateService();
+        blocks = new BlockLibrary();
+        measures = new EntityCollections();
+        labelStyle = new LabelSettings();
+        dimStyle = new ConformanceReportGenerator(null, null);
+        undoStack = new BoundaryPolylineBuilder();
+        layerFilterState = new EntityCounter();
+        sidecarStore = new ReportPathBuilder();
+        appPathService = new AppPaths();
+        cursor = new CloudFolderValidator();
+        palette = new ColorPalette();
+        templates = new ProjectTemplateStore();
+        dlsdXmlExporter = new DlsdXmlExporter();
+        commandLog = new EtdPackageBuilder(null, null, null, null);
+        boundaryTool = new TransmittalBuilder(null, null, null, null);
+        textEditor = new SurveyReturnsPipeline(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+        linetypes = new SketchPlanBuilder(null, null, null, null, null, null, null);
+        fonts = new LotDescriptionService(null, null, null);
+        toolbarBuilder = new ParcelReportChecker();
+        projectNavigator = new FileExplorerLauncher();
+        settingsFile = new GnssProjectStore();
+        gnssProjectImporter = new GnssCadExporter();
+        titleBlock = new GnssReportExporter();
+        license = new RtklibInstallChecker();
+        exportOptions = new GnssDemoRunner(null);
+        importSettings = new DemoDrawingBuilder();
+        locationProjectionService = new GeoProjector();
+
+        // These defaults are set before the saved settings are read. Fields that a later block
+        // overwrites from settings keep these values only when the settings give nothing usable.
+        previousPlotSettingsKey = StringTable.PreviousPlotSettingsKey();
+        pendingPath = StringTable.DefaultPendingPath();
+        lastDirectory = StringTable.DefaultLastDirectory();
+        lastFileName = StringTable.DefaultLastFileName();
+        searchText = string.Empty;
+        errorMessage = StringTable.DefaultErrorMessage();
+        titleText = StringTable.DefaultTitleText();
+        tooltipText = string.Empty;
+        isDrawingSelectionBox = true;
+        importStatus = StringTable.DefaultImportStatus();
+        exportPath = string.Empty;
+        isCalculating = true;
+        coordinateText = StringTable.DefaultCoordinateText();
+        reportPath = StringTable.DefaultReportPath();
+        selectedCountText = StringTable.DefaultSelectedCountText();
+        cloudSyncStatusText = StringTable.DefaultCloudSyncStatusText();
+        activeToolText = StringTable.DefaultActiveToolText();
+        clientName = StringTable.DefaultClientName();
+        layerStatusText = StringTable.DefaultLayerStatusText();
+        colorStatusText = StringTable.DefaultColorStatusText();
+        lineTypeStatusText = StringTable.DefaultLineTypeStatusText();
+        commandPrompt = StringTable.DefaultCommandPrompt();
+        dimensionText = StringTable.DefaultDimensionText();
+        selectedColorNameValue = StringTable.DefaultPropertyValue();
+        selectedFont = StringTable.DefaultFontName();
+        selectedLineWeightNameValue = StringTable.DefaultPropertyValue();
+        isPlacingEntity = true;
+        panelWidth = 900d;
+        minPanelWidth = 260d;
+        viewportWidth = 18d;
+        viewportHeight = 18d;
+        selectedSketchColor = StringTable.SketchColorValue1();
+        sketchScale = 3d;
+        sketchRotation = 1d;
+        sketchOpacity = 2.5;
+        sketchNotes = StringTable.DefaultSketchNotes();
+        sketchSource = StringTable.DefaultSketchSource();
+        lineSpacing = 18d;
+        textSpacing = 18d;
+        drawingName = StringTable.DefaultDrawingName();
+        drawingPath = StringTable.DefaultDrawingPath();
+        drawingUnits = StringTable.DefaultDrawingUnits();
+        drawingAuthor = StringTable.LocationModeOption1();
+        drawingStatus = StringTable.LocationIconOption1();
+        drawingDate = string.Empty;
+        drawingNote = string.Empty;
+        drawingFooter = string.Empty;
+        // 9600 is the fallback baud rate. It is one of the entries in the baud-rate option list
+        // built below, so the selection always names an entry in that list.
+        selectedLocationBaudRateValue = 9600;
+        locationWifiHostValue = StringTable.DefaultLocationWifiHost();
+        locationWifiPortValue = string.Empty;
+        pageSize = StringTable.DefaultPageSize();
+        cloudSyncMessage = string.Empty;
+        cloudAccount = string.Empty;
+
+        // Dialogs and pickers are held as delegates rather than called directly. Each one points
+        // at a shared DelegateCache.Instance member and can be swapped for a different handler
+        // without touching the commands that use it.
+        pickDxfFileAsync = DelegateCache.Instance.PromptForText;
+        pickImportDxfFileAsync = DelegateCache.Instance.PromptForFilePath;
+        pickExportDxfFileAsync = DelegateCache.Instance.PromptForName;
+        pickImportDwgDxfFileAsync = DelegateCache.Instance.PromptForSavePath;
+        pickExportDwgDxfFileAsync = DelegateCache.Instance.PromptForExistingFile;
+        browseDrawingDirectory = DelegateCache.Instance.BrowseDrawingDirectory;
+        openDrawingDirectoryExternalFileAsync = DelegateCache.Instance.OpenFileFromShell;
+        createProjectDialog = DelegateCache.Instance.PromptCreateProject;
+        pickSupportFilesFolderAsync = DelegateCache.Instance.PromptForDirectory;
+        pickSaveDrawingFileAsync = DelegateCache.Instance.ShowSaveAsDialog;
+        pickGeoCalcBatchFileAsync = DelegateCache.Instance.PromptForDefaultText;
+        showCloudSyncDialog = DelegateCache.Instance.RunCloudSyncDialog;
+        pickCloudSyncRootFolderAsync = DelegateCache.Instance.PromptForLabel;
+        showProjectNotInSyncDialog = DelegateCache.Instance.ShowProjectNotInSyncFolderDialog;
+        pickPageLayout = DelegateCache.Instance.SelectFromItemList;
+        pickPlanInput = DelegateCache.Instance.ResolveItem;
+        confirmSaveChangesAsync = DelegateCache.Instance.ShowSaveChangesForCadDocument;
+        confirmExitUnsavedAsync = DelegateCache.Instance.ShowSaveChangesForIndex;
+        confirmActionAsync = DelegateCache.Instance.ConfirmAction;
+        hasActiveSelection = DelegateCache.Instance.HasPendingChanges;
+        editAppSettings = DelegateCache.Instance.EditAppSettings;
+        showLayerDetails = DelegateCache.Instance.ApplyLayerChanges;
+        showConvertLayerDialog = DelegateCache.Instance.ShowConvertLayerDialog;
+        showLayerThawDialog = DelegateCache.Instance.ShowLayerThawDialog;
+        showEditTextDialogAsync = DelegateCache.Instance.ShowMTextEditorForText;
+        showMTextEditorDialogAsync = DelegateCache.Instance.ShowMTextEditorAt;
+        promptForTextStyle = DelegateCache.Instance.PromptForTemplateText;
+        showLineWeightSettings = DelegateCache.Instance.ShowLineWeightSettings;
+        showObjectSnapSettingsDialogAsync = DelegateCache.Instance.EditOsnapSettings;
+        showDrawingUnitsDialog = DelegateCache.Instance.EditDrawingUnits;
+        showCenterParcelLabelDialog = DelegateCache.Instance.ShowCenterParcelLabelDialog;
+        showLabelParcelNoDialog = DelegateCache.Instance.ShowLabelParcelNoDialog;
+        showLabelCornerNosDialog = DelegateCache.Instance.ShowLabelCornerNosDialog;
+        showUpdateCornerNoDialog = DelegateCache.Instance.ShowUpdateCornerNoLabelsDialog;
+        showUpdateTextHeightDialog = DelegateCache.Instance.ShowUpdateTextHeightDialog;
+        showChangeTextWidthDialog = DelegateCache.Instance.ShowChangeTextWidthFactorDialog;
+        showLabelAreaDialog = DelegateCache.Instance.ShowLabelAreaDialog;
+        showPolyDirStartDialog = DelegateCache.Instance.ShowPolyDirStartMethodDialog;
+        showPolyDirCoordinatesDialog = DelegateCache.Instance.ShowPolyDirCoordinatesDialog;
+        showCalloutLabelDialog = DelegateCache.Instance.ShowCalloutLabelDialog;
+        showAddSpacesDialog = DelegateCache.Instance.ShowAddSpacesToTextDialog;
+        showFindTextDialog = DelegateCache.Instance.RunFindText;
+        showConformanceReportDialog = DelegateCache.Instance.ShowConformanceReportDialog;
+        showConformityDialog = DelegateCache.Instance.ShowConformityDialog;
+        showLabelBlockParcelDialog = DelegateCache.Instance.ShowLabelBlockParcelDialog;
+        showLabelDistanceDialog = DelegateCache.Instance.ShowLabelDistanceOnlyDialog;
+        showSegmentLabelerDialog = DelegateCache.Instance.ShowSegmentLabelerDialog;
+        showClaimantLabelDialog = DelegateCache.Instance.ShowClaimantLabelDialog;
+        showTableClaimantDialog = DelegateCache.Instance.ShowTableClaimantDialog;
+        showGeoLabelDialog = DelegateCache.Instance.ShowGeoLabelDialog;
+        showGridConvergenceDialog = DelegateCache.Instance.ShowGridConvergenceDialog;
+        showLabelPointCoordinatesDialogAsync = DelegateCache.Instance.ShowPointCoordinateLabelDialog;
+        showArcToSegmentsDialog = DelegateCache.Instance.ShowArcToSegmentsDialog;
+        showCornerTreatmentDialog = DelegateCache.Instance.ShowCornerTreatmentDialog;
+        showCreatePointsDialog = DelegateCache.Instance.ShowCreatePointsDialog;
+        showCreateSurveyPointDialog = DelegateCache.Instance.ShowCreateSurveyPointDialog;
+        showImportFieldDataDialog = DelegateCache.Instance.ShowImportFieldDataDialog;
+        showTextToPointsDialog = DelegateCache.Instance.ShowTextToPointsDialog;
+        showGnssNetworkDialog = DelegateCache.Instance.RunGnssNetwork;
+        showRinexConverterDialog = DelegateCache.Instance.RunRinexConverter;
+        showVolumeManagerDialog = DelegateCache.Instance.RunVolumeManager;
+        showPartitionDialog = DelegateCache.Instance.ShowPartitionDialog;
+        showLotInfoDialog = DelegateCache.Instance.ShowLotInfoDialog;
+        showEditLotInfoDialog = DelegateCache.Instance.ShowEditLotInfoDialog;
+        showPlanCertificationDialog = DelegateCache.Instance.ShowPlanCertificationDialog;
+        showTitleTechDescDialog = DelegateCache.Instance.ShowTitleTechDescDialog;
+        showTextStyleDialog = DelegateCache.Instance.ShowTextStyleDialog;
+        runBatchAction = DelegateCache.Instance.ApplyTextSettings;
+        showXDataListDialog = DelegateCache.Instance.RunXDataList;
+        editSurveyInfo = DelegateCache.Instance.EditSurveyInfoRecord;
+        pickSurveyLocation = DelegateCache.Instance.ShowSurveyLocationSelection;
+        showGeodeticEngineerDialog = DelegateCache.Instance.ConfirmGeodeticEngineerInfo;
+        approvingSignatoryHandler = DelegateCache.Instance.ConfirmApprovingSignatory;
+        darSignatoryHandler = DelegateCache.Instance.EditDarSignatory;
+        showTiePointDatabaseDialog = DelegateCache.Instance.ConfirmTiePointDatabase;
+        showSolarObservationDialog = DelegateCache.Instance.ConfirmSolarObservation;
+        scaleBlocksHandler = DelegateCache.Instance.ConfirmScaleBlocks;
+        rescaleDiagramHandler = DelegateCache.Instance.ShowRescaleDiagramDialog;
+        mappingFileHandler = DelegateCache.Instance.ConfirmMappingFile;
+        pasteSurfaceHandler = DelegateCache.Instance.ShowPasteSurfaceDialog;
+        scMultiBPolyHandler = DelegateCache.Instance.ShowScMultiBPolyDialog;
+        showTrackElevationDialog = DelegateCache.Instance.RunTrackElevation;
+        adjoiningParcelInfoHandler = DelegateCache.Instance.ShowAdjoiningParcelInfoDialog;
+        adjoiningParcelLinesHandler = DelegateCache.Instance.ConfirmAdjoiningParcelLines;
+        geographicCalculatorHandler = DelegateCache.Instance.RunGeoCalc;
+        dmsDecimalConverterHandler = DelegateCache.Instance.RunDmsDecimalConverter;
+        moreSettingsLauncherHandler = DelegateCache.Instance.RunMoreSettingsLauncher;
+        showStandardTitleBlocksDialog = DelegateCache.Instance.ConfirmStandardTitleBlocks;
+        fieldNotesCoverHandler = DelegateCache.Instance.ConfirmFieldNotesCover;
+        showSketchPlanCertDialog = DelegateCache.Instance.ConfirmSketchPlanCertification;
+        conformityCertificationHandler = DelegateCache.Instance.ConfirmConformityCertification;
+        authorityToPrintHandler = DelegateCache.Instance.ConfirmAuthorityToPrint;
+        customSketchPlanHandler = DelegateCache.Instance.ConfirmCustomSketchPlan;
+        orthophotoImportHandler = DelegateCache.Instance.ConfirmOrthophotoImport;
+        showSeltaNoDataDialog = DelegateCache.Instance.ConfirmSeltaNoData;
+        preferencesHandler = DelegateCache.Instance.ConfirmPreferences;
+        createCornerMonHandler = DelegateCache.Instance.ShowCreateCornerMonDialog;
+        showPlotScaleDialog = DelegateCache.Instance.ShowUserDefinedPlotScaleDialog;
+        sectionGuideInputHandler = DelegateCache.Instance.ShowSectionGuideInputDialog;
+        showSimpleSketchDialog = DelegateCache.Instance.ShowSimpleSketchDialog;
+        migrateToSeltaNoHandler = DelegateCache.Instance.ShowMigrateToSeltaNoDialog;
+        convertTraverseHandler = DelegateCache.Instance.ShowConvertTraverseDialog;
+        showTraverseEditorDialog = DelegateCache.Instance.ShowTraverseEditorDialog;
+        pickTraverseEditorReadFileHandler = DelegateCache.Instance.PromptForTitle;
+        pickTraverseEditorWriteFileHandler = DelegateCache.Instance.PromptForSubtitle;
+        showTraverseReportDialog = DelegateCache.Instance.ShowTraverseReportDialog;
+        pickTraverseReportFileHandler = DelegateCache.Instance.PromptForNote;
+        loadTreeNode = DelegateCache.Instance.ResolveLookupResult;
+        settingOutReportHandler = DelegateCache.Instance.ShowSettingOutReportDialog;
+        reportCompletionHandler = DelegateCache.Instance.RunRequestAction;
+        pickSettingOutReportFileHandler = DelegateCache.Instance.PromptForCaption;
+        pickSettingOutFieldNotesFileHandler = DelegateCache.Instance.PromptForLocation;
+        resolvePrefixHandler = DelegateCache.Instance.PromptForPrefix;
+        pickLdcTdOpenFileHandler = DelegateCache.Instance.PromptForSuffix;
+        pickLdcTdSaveFileHandler = DelegateCache.Instance.PromptForComment;
+        pickLdcCoordinatesSaveFileHandler = DelegateCache.Instance.PromptForRemark;
+        pickOneProcessWorkflowTitleTdSaveFileHandler = DelegateCache.Instance.PromptForReference;
+        // The file-list and recent-item delegates start on members that return empty results, so
+        // callers get an empty list rather than null before real handlers are assigned.
+        loadRecentItems = DelegateCache.Instance.GetEmptyStringListAsync;
+        pasteOneProcessWorkflowTitleOcrImagesHandler = DelegateCache.Instance.GetTitleOcrPasteResultAsync;
+        generateSettingPointsHandler = DelegateCache.Instance.ShowGenerateSettingPointsDialogAsync2;
+        createSetoutPointsHandler = DelegateCache.Instance.ShowCreateSetoutPointsDialogAsync2;
+        exportSetoutPointsHandler = DelegateCache.Instance.ShowExportSetoutPointsDialogAsync3;
+        pickExportSetoutPointsFileHandler = DelegateCache.Instance.PromptTextInputAsync;
+        pickExportPolyJsonFileHandler = DelegateCache.Instance.PromptPathInputAsync;
+        decidePostExportAction = DelegateCache.Instance.GetPostExportActionAsync;
+        openExportSetoutPointsFolderHandler = DelegateCache.Instance.OpenInFileExplorerAsync;
+        openExportSetoutPointsFileLocationHandler = DelegateCache.Instance.RevealInFileExplorerAsync;
+        sendExportSetoutPointsBluetoothHandler = DelegateCache.Instance.SendSetoutPointsViaBluetoothAsync;
+        importFileHandler = DelegateCache.Instance.ShowImportFileDialogAsync2;
+        generateTinSurfaceHandler = DelegateCache.Instance.ShowGenerateTinSurfaceDialogAsync2;
+        createBreakLineHandler = DelegateCache.Instance.ShowCreateBreakLineDialogAsync2;
+        daylightingHandler = DelegateCache.Instance.ShowDaylightingDialogAsync2;
+        parcelCsvHandler = DelegateCache.Instance.ShowParcelCsvDialogAsync2;
+        parcelDatabaseHandler = DelegateCache.Instance.ShowParcelDatabaseDialogAsync2;
+        exportParcelDatabaseCsvHandler = DelegateCache.Instance.PromptStringPairAsync;
+        showTinSectionDialog = DelegateCache.Instance.ShowTinSectionDialogAsync3;
+        contourOptionsHandler = DelegateCache.Instance.ShowContourOptionsDialogAsync2;
+        contourColorHandler = DelegateCache.Instance.ShowContourColorDialogAsync2;
+        insertRemoveCornerActionHandler = DelegateCache.Instance.ShowInsertRemoveCornerDialogAsync;
+        modifyBoundaryVertexModeHandler = DelegateCache.Instance.ShowModifyBoundaryVertexModeDialogAsync2;
+        blockSelectionModeHandler = DelegateCache.Instance.ShowBlockSelectionModeDialogAsync2;
+        mapDataDownloadHandler = DelegateCache.Instance.ShowMapDataDownloadDialogAsync2;
+        exportToKmlHandler = DelegateCache.Instance.ShowExportToKmlDialogAsync2;
+        editPointLabelsHandler = DelegateCache.Instance.ShowEditPointLabelsDialogAsync2;
+        pointListHandler = DelegateCache.Instance.ShowPointListDialogAsync2;
+        buildingPadHandler = DelegateCache.Instance.ShowBuildingPadDialogAsync2;
+        adjoiningParcelHandler = DelegateCache.Instance.ShowAdjoiningParcelDialogAsync2;
+        alignParcelToMonumentsHandler = DelegateCache.Instance.ShowAlignParcelToMonumentsDialogAsync2;
+        adjustParcelHandler = DelegateCache.Instance.ShowAdjustParcelDialogAsync2;
+        importTopoPointsHandler = DelegateCache.Instance.ShowImportTopoPointsDialogAsync2;
+        pickPointGroup = DelegateCache.Instance.ShowPointGroupSelectorDialogAsync2;
+        showViewTin3dDialog = DelegateCache.Instance.ShowViewTin3dDialogAsync2;
+        showTin3dScene = DelegateCache.Instance.ShowViewTin3dSceneAsync;
+        raindropHandler = DelegateCache.Instance.ShowRaindropDialogAsync2;
+        bdryEncoderHandler = DelegateCache.Instance.ShowBdryEncoderDialogAsync2;
+        showSideshotEncoderDialog = DelegateCache.Instance.ShowSideshotEncoderDialogAsync2;
+        export2CadHandler = DelegateCache.Instance.ShowExport2CadDialogAsync2;
+        showImportDwgDxfDialog = DelegateCache.Instance.ShowImportDwgDxfDialogAsync2;
+        showTechDescBoundaryDialog = DelegateCache.Instance.ShowTechDescBoundaryDialogAsync2;
+        showLotDescriptionDialog = DelegateCache.Instance.ShowLotDescriptionDialogAsync2;
+        showLotReportComplexResultantDialogAsync = DelegateCache.Instance.ShowLotReportResultantViewerDialogAsync;
+        showLotReportComplexDialog = DelegateCache.Instance.ShowLotReportComplexDialogAsync2;
+        showCreateTdTableComplexDialogAsync = DelegateCache.Instance.ShowCreateTdTableComplexDialogAsync2;
+        showTabularTechDescDialog = DelegateCache.Instance.ShowTabularTechDescDialogAsync2;
+        showGenerateEtdDialog = DelegateCache.Instance.ShowGenerateEtdDialogAsync2;
+        runAuditReport = DelegateCache.Instance.CompleteDialogRequestAsync;
+        showSurveyReturnsDialog = DelegateCache.Instance.ShowSurveyReturnsDialogAsync2;
+        runOneProcessWorkflow = DelegateCache.Instance.ShowOneProcessWorkflowDialogAsync2;
+        showSubdivisionComplianceDialog = DelegateCache.Instance.ShowSubdivisionComplianceDialogAsync2;
+        showAuditReportDrawingDialog = DelegateCache.Instance.ShowAuditReportDrawingDialogAsync2;
+        showMultiSketchPlanDialog = DelegateCache.Instance.ShowMultiSketchPlanDialogAsync2;
+        showNarrativeTdDialog = DelegateCache.Instance.ShowNarrativeTechDescDialogAsync;
+        showNarrativeTdComplexConformanceDialogAsync = DelegateCache.Instance.ShowNarrativeTdConformanceDialogAsync;
+        showLdcReconstructionDialog = DelegateCache.Instance.ShowLdcReconstructionDialogAsync2;
+        showStandaloneLicenseDialog = DelegateCache.Instance.ShowStandaloneLicenseDialogAsync2;
+        showLicenseDashboard = DelegateCache.Instance.ShowLicenseDashboardAsync;
+        showLicenseStatusDialog = DelegateCache.Instance.ShowStandaloneLicenseStatusDialogAsync2;
+        checkStartupReminder = DelegateCache.Instance.CreateCloudSyncChecklistItem;
+        showRiverWaterBodyDialog = DelegateCache.Instance.ShowRiverWaterBodyDialogAsync2;
+        showTinMeshSelector = DelegateCache.Instance.ShowTinMeshSelectorDialogAsync2;
+        showTinEditorDialog = DelegateCache.Instance.ShowTinEditorDialogAsync2;
+        showCreate3DPointGridDialog = DelegateCache.Instance.ShowCreate3DPointGridDialogAsync2;
+        pickParcelCsvFileAsync = DelegateCache.Instance.GetFilePathAsync;
+        pickTopoPointFileAsync = DelegateCache.Instance.GetFolderPathAsync;
+        pickFieldDataFileAsync = DelegateCache.Instance.GetLayerNameAsync;
+        pickSurveyReturnsOutputFolderAsync = DelegateCache.Instance.GetCommandNameAsync;
+        pickTinDrapeImageFileAsync = DelegateCache.Instance.GetUnitNameAsync;
+        showCustomAttributesDialog = DelegateCache.Instance.ShowCustomAttributesDialogAsync;
+        showBlockAttributeEditor = DelegateCache.Instance.ShowBlockAttributeEditorAsync;
+        showNodJsonImportDialog = DelegateCache.Instance.ShowNodJsonImportDialogAsync2;
+        showImportStakePointsDialog = DelegateCache.Instance.ShowImportStakePointsDialogAsync2;
+        pickNodJsonFileAsync = DelegateCache.Instance.GetProjectNameAsync;
+        pickGedFileAsync = DelegateCache.Instance.GetDescriptionTextAsync;
+        pickSaveSolarObservationFileAsync = DelegateCache.Instance.ResolveNameAsync;
+        pickImportSolarObservationFileAsync = DelegateCache.Instance.GetSelectedTextAsync;
+        loadAvailableFiles = DelegateCache.Instance.GetNoStringItemsAsync;
+        applyRename = DelegateCache.Instance.ApplyStringPairAsync;
+        applyMove = DelegateCache.Instance.RecordStringPairAsync;
+        confirmOverwrite = DelegateCache.Instance.ValidateStringPairAsync;
+        runFileAction = DelegateCache.Instance.ApplyEditSessionAsync;
+        runLayerAction = DelegateCache.Instance.ApplyPointSelectionAsync;
+        promptForAlias = DelegateCache.Instance.ResolveLabelAsync;
+        promptForComment = DelegateCache.Instance.ResolveTitleAsync;
+        promptForKeyword = DelegateCache.Instance.ResolveHeadingAsync;
+        promptForSymbol = DelegateCache.Instance.ResolveNoteAsync;
+        getCanvasSize = DelegateCache.Instance.GetDefaultScaleFactors;
+        clearEscapeTransientInputState = DelegateCache.Instance.ClearPendingState;
+
+        // Option lists are filled once at startup from fixed tables. The colour, linetype and
+        // line-weight option lists come from the same key lists as the plain name lists, so the
+        // two stay in the same order and have the same count.
+        commandLine = new CommandLineViewModel();
+        propertiesPanel = new PropertiesPanelViewModel();
+        objectProperties = new ObjectPropertiesWindowViewModel();
+        toolbar = new ToolbarViewModel();
+        documentTabs = new ObservableCollection<DocumentTabViewModel>();
+        recentFileItems = new ObservableCollection<RecentFileItem>();
+        recentFileMenuItems = new ObservableCollection<RecentFileMenuItemViewModel>();
+        toolbarGroups = new ObservableCollection<ToolbarGroupViewModel>();
+        statusHistory = new ObservableCollection<string>();
+        layers = new ObservableCollection<string>();
+        layerRows = new ObservableCollection<LayerRow>();
+        colorNames = new ObservableCollection<string>(themeNameKeys);
+        lineTypeNames = new ObservableCollection<string>(themeAliasKeys);
+        availableTemplates = new ObservableCollection<string>(CadLineWeight.StandardWeights.Select(DelegateCache.Instance.GetLineWeightLabel));
+        colorOptions = new ObservableCollection<CadOptionItem>(themeNameKeys.Select(DelegateCache.Instance.CreateCadOption));
+        lineTypeOptions = new ObservableCollection<CadOptionItem>(themeAliasKeys.Select(DelegateCache.Instance.CreateCadOptionWithLayer));
+        hatchOptions = new ObservableCollection<CadOptionItem>(CadLineWeight.StandardWeights.Select(DelegateCache.Instance.CreateCadLineWeightOption));
+        locationModeOptions = new ObservableCollection<string> { StringTable.LocationModeOption1(), StringTable.LocationModeOption2() };
+        locationIconOptions = new ObservableCollection<string>
+        {
+            StringTable.LocationIconOption1(),
+            StringTable.LocationIconOption2(),
+            StringTable.LocationIconOption3(),
+            StringTable.LocationIconOption4(),
+            StringTable.LocationIconOption5()
+        };
+        blockNames = new ObservableCollection<string>(GalriNor.App.Services.Location.LocationProjectionSettings.KnownDatums);
+        locationProjectionZoneOptions = new ObservableCollection<string>(GalriNor.App.Services.Location.LocationProjectionSettings.KnownZones);
+        locationComPorts = new ObservableCollection<string>();
+        // Only these four baud rates can be selected. A saved rate outside this list is replaced
+        // with 9600 when settings are loaded.
+        locationBaudRateOptions = new ObservableCollection<int> { 4800, 9600, 38400, 115200 };
+        sketchColorOptions = new ObservableCollection<SketchColorOption>
+        {
+            new SketchColorOption(StringTable.SketchColorName1(), StringTable.SketchColorValue1(), StringTable.SketchColorKey1()),
+            new SketchColorOption(StringTable.SketchColorName2(), StringTable.SketchColorValue2(), StringTable.SketchColorKey2()),
+            new SketchColorOption(StringTable.SketchColorName3(), StringTable.SketchColorValue3(), StringTable.SketchColorKey3()),
+            new SketchColorOption(StringTable.SketchColorName4(), StringTable.SketchColorValue4(), StringTable.SketchColorKey4()),
+            new SketchColorOption(StringTable.SketchColorName5(), StringTable.SketchColorValue5(), StringTable.SketchColorKey5())
+        };
+        entityProperties = new ObservableCollection<EntityPropertyItem>();
+        commandTargets = new PolylineSelectionTrayCoordinator();
+        sketchLayers = new ObservableCollection<SketchLayerRow>();
+
+        // This storage service may be null here. After settings load, a null value makes the code
+        // fall back to a factory-built storage service.
+        storageService = projectStorageService;
+        toolbarDock = lifecycleHandler ?? BackNavigation.Current;
+        shortcutTable = permissionHandler ?? new ShutdownCoordinator(toolbarDock, true, null);
+        printer = licenseService ?? new LicenseService(null, null, null, null, null, null);
+        // The project bundle serves as the license gate when no gate is passed in. Precedence is:
+        // the explicit gate, then the bundle, then a new LicenseGate over the license service
+        // resolved above. That is why the printer field must be set first.
+        ILicenseGate bundledGate = projectServices;
+        exportWorker = licenseGate ?? bundledGate ?? new LicenseGate(printer, null, null);
+        // The reminder gets the license service assigned just above, which must already be
+        // non-null at this point.
+        reportWorker = startupReminder ?? new StartupReminder(printer, ShowLicenseStartupReminder, RefreshStateAsync, null);
+        recentFiles = new ExplorerLauncher(projectNavigator, null);
+        cloudSyncStatusFormatter = new CloudProjectService(appPathService, null, null, null, null, null, null);
+        // The location overlay needs the projector created earlier, and providers are refreshed
+        // before the COM port and Wi-Fi settings are applied from saved settings below.
+        DrawingSession = new LocationOverlayController(locationProjectionService);
+        RefreshLocationProviders();
+
+        // Support settings and the support root are applied before the storage service is chosen,
+        // because the factory reads the loaded settings.
+        appSettings = settingsStore.Load();
+        SupportFilesHelper.EnsureSupportSettings(appSettings, null);
+        SupportFilesHelper.ApplySupportRoot(appSettings, null);
+        projectStorage = storageService ?? ProjectStorageServiceFactory.Create(appSettings, settingsStore);
+        // The theme is normalised before it is applied, and the normalised value is written back
+        // so the save below stores a value the converter accepts.
+        appSettings.AppTheme = AppThemeConverter.Normalize(appSettings.AppTheme);
+        AppThemeConverter.Apply(appSettings.AppTheme);
+        parcels = new RecentFileList(settingsStore, appSettings);
+        // The toolbar layout may be reset first and then resolved. The resolved layout and
+        // normalised size are written back into the settings that get saved.
+        layoutMapper.ResetToolbarLayoutIfNeeded(appSettings);
+        appSettings.ToolbarLayout = ResolveLayout(appSettings.ToolbarLayout);
+        drawingPath = NormalizeToolbarSize(appSettings.ToolbarSize);
+        appSettings.ToolbarSize = drawingPath;
+        // Toolbar move mode is forced off on an unsupported environment. This happens before the
+        // move-mode flag is copied into isToolbarDragging.
+        if (IsUnsupportedEnvironment())
+        {
+            appSettings.ToolbarMoveModeEnabled = false;
+        }
+
+        // Folders are ensured before the plot style table name is resolved. All normalisations
+        // done so far are saved in one write.
+        EnsureAppFolders();
+        isToolbarDragging = appSettings.ToolbarMoveModeEnabled;
+        drawingUnits = ResolvePlotStyleTableName(appSettings.CurrentPlotStyleTableName);
+        appSettings.CurrentPlotStyleTableName = drawingUnits;
+        settingsStore.Save(appSettings);
+
+        // Saved panel offsets below zero are clamped to zero. For the location panel, a negative
+        // saved value means no position has been stored yet, so isLocationPanelPlaced is true only
+        // when both coordinates are 0 or above.
+        viewportWidth = Math.Max(0d, appSettings.SketchpadPanelLeft);
+        viewportHeight = Math.Max(0d, appSettings.SketchpadPanelTop);
+        isLocationPanelPlaced = appSettings.LocationPanelLeft >= 0d && appSettings.LocationPanelTop >= 0d;
+        pageMargin = Math.Max(0d, appSettings.LocationPanelLeft);
+        pageScale = Math.Max(0d, appSettings.LocationPanelTop);
+        drawingFooter = appSettings.LocationComPort ?? string.Empty;
+        // A saved baud rate not in the option list, such as 19200, falls back to 9600.
+        selectedLocationBaudRateValue = LocationBaudRateOptions.Contains(appSettings.LocationBaudRate) ? appSettings.LocationBaudRate : 9600;
+        locationWifiHostValue = string.IsNullOrWhiteSpace(appSettings.LocationWifiHost) ? StringTable.DefaultLocationWifiHost() : appSettings.LocationWifiHost;
+        int wifiPort = appSettings.LocationWifiPort;
+        // Valid ports are 1 to 65535. Any other value, including 0 for an unset setting, shows an
+        // empty box instead of a number. For example, 8080 is shown as "8080" and 70000 is shown
+        // as empty.
+        locationWifiPortValue = wifiPort < 1 || wifiPort > 65535 ? string.Empty : wifiPort.ToString();
+        drawingName = appSettings.ToolbarLayout.SelectedProfile;
+
+        // The properties panel is given its close handler before any document is attached.
+        PropertiesPanel.RequestClose = HidePropertiesPanel;
+        // Engine, command manager, grip service and command line are cached from the active
+        // document before the change handlers are subscribed. AttachDocument then wires that same
+        // document, since no switch event fires for the initial one.
+        currentLayer = documentService.ActiveDocument.Engine;
+        commandDispatcher2 = documentService.ActiveDocument.CommandManager;
+        gripService = documentService.ActiveDocument.GripService;
+        CommandLineService = documentService.ActiveDocument.CommandLine;
+        documentService.ActiveDocumentChanged += OnDocumentSwitched;
+        documentService.OpenDocumentsChanged += SyncDocumentTabs;
+        documentService.Clipboard.ClipboardChanged += RefreshAfterEdit;
+        AttachDocument(documentService.ActiveDocument);
+        ApplySettingsToEngine();
+        // When no point label settings were saved, a default instance is used so the engine always
+        // gets a non-null value.
+        Engine.ApplyPointLabelSettings(appSettings.PointLabelSettings ?? new PointLabelSettings(), false);
+        // Marks the freshly set-up document as saved, so the state changes made during startup do
+        // not count as unsaved edits when the app exits.
+        documentService.ActiveDocument.MarkStateSaved();
+
+        // Commands are created only after the engine and document are attached, because their
+        // handlers and can-execute checks read that state.
+        executeAppCommand = new AsyncRelayCommand(ExecuteParameterCommandAsync, CanExecuteParameterCommand, CanExecuteTextCommand);
+        executeCommandLine = new AsyncRelayCommand(CheckLicenseCommandAsync, null, null);
+        closeProjectCommand = new RelayCommand(OpenCadDocumentCommand, null);
+        closeDocumentCommand = new RelayCommand(ActivateCadDocumentCommand, null);
+        openRecentFileCommand = new RelayCommand(OpenRecentFileCommand2, null);
+        clearRecentFilesCommand = new RelayCommand(ClearCacheCommand, null);
+        decreaseCommandPanelWidth = new RelayCommand(ShrinkCommandPanelCommand, null);
+        cutCommand = new RelayCommand(GrowCommandPanelCommand, null);
+        copyCommand = new RelayCommand(ToggleCommandPanelDockCommand, null);
+        clearCommandHistory = new RelayCommand(ResetCommandLineCommand, null);
+        cancelDwgDxfImportCommand = new RelayCommand(RefreshOverlaysCommand, CanCancelImportCommand);
+        cancelAutoOverlayDownloadCommand = new RelayCommand(ExecuteBrowseCommand, CanCancelOverlayDownloadCommand);
+        toggleToolbarCommand = new RelayCommand(ExecuteNamedCommand, null);
+        closeToolbarCommand = new RelayCommand(ApplyNamedCommand, null);
+        applyToolbarProfileCommand = new RelayCommand(NavigateToUrlCommand, null);
+        applyToolbarSizeCommand = new RelayCommand(ExecuteCommandLineCommand, null);
+        drawLineCommand = new RelayCommand(ResetViewCommand, null);
+        drawArcCommand = new RelayCommand(NavigateWithTextCommand, null);
+        drawPolylineCommand = new RelayCommand(ExecuteLineCommand, null);
+        drawTextCommand = new RelayCommand(ExecuteMarkerCommand, null);
+        drawCircleCommand = new RelayCommand(ToggleSketchFloatBarCommand, null);
+        sketchpadUndoCommand = new RelayCommand(ClearSketchCommand, null);
+        extendCommand = new RelayCommand(ExecuteSketchCommand, null);
+        offsetCommand = new RelayCommand(CommitSketchCommand, null);
+        importCommand = new AsyncRelayCommand(SaveLayoutCommandAsync, null, null);
+        closeSketchpadCommand = new RelayCommand(UndoSketchCommand, null);
+        printCommand = new RelayCommand(ToggleSketchLayersCommand, null);
+        plotCommand = new RelayCommand(ZoomCommand, null);
+        previewCommand = new RelayCommand(ExecuteEntityCommand, null);
+        selectSketchLayerCommand = new RelayCommand(ExecuteDrawCommand, null);
+        addSketchLayerCommand = new RelayCommand(ExecuteRecentCommand, null);
+        aboutCommand = new RelayCommand(ExecuteSettingCommand, null);
+        licenseCommand = new RelayCommand(ExecuteSaveCommand, null);
+        connectLocationCommand = new AsyncRelayCommand(ExecuteOpenAsyncCommand, null, null);
+        disconnectLocationCommand = new AsyncRelayCommand(ExecuteReminderCommandAsync, null, null);
+        centerToLocationCommand = new RelayCommand(ExecuteTrimCommand, CanExecuteOverlayCommand);
+        showLocationProjectionSettingsCommand = new RelayCommand(ExecuteResetCommand, null);
+        applyLocationProjectionSettingsCommand = new RelayCommand(ExecutePanCommand, null);
+        closeLocationProjectionSettingsCommand = new RelayCommand(ExecuteCloseCommand, null);
+
+        // Overlay events are subscribed before the first refreshes below, so status messages and
+        // redraws raised during startup reach the window.
+        DrawingSession.ShowDirectionCone = appSettings.ShowGpsDirectionCone;
+        DrawingSession.StatusChanged += PostStatusMessage;
+        DrawingSession.OverlayChanged += ScheduleRender;
+        // The selected sketch colour is matched by a predicate. If no option matches, the result
+        // is null.
+        selectedSketchColor2 = SketchColorOptions.FirstOrDefault(IsSelectedSketchColor);
+        RefreshComPorts();
+        // The toolbar layout is applied after the commands exist, because toolbar items bind to
+        // them. The final calls fill history, view state, document tabs and the recent-files menus
+        // from the state built above.
+        ApplyToolbarLayout(appSettings.ToolbarLayout, true);
+        CommandLineService.Initialize();
+        RefreshCommandHistory();
+        RefreshViewState();
+        SyncDocumentTabs();
+        RebuildRecentFileMenus();
+    }
+}

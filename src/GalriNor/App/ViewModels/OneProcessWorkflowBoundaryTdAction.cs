@@ -1,0 +1,8 @@
+namespace GalriNor.App.ViewModels;
+
+public enum OneProcessWorkflowBoundaryTdAction
+{
+    Plot,
+    Window,
+    Cancel
+}

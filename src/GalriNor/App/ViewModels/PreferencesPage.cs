@@ -1,0 +1,10 @@
+namespace GalriNor.App.ViewModels;
+
+public enum PreferencesPage
+{
+    PlottingScale,
+    TitleBlockForms,
+    OutputPrecision,
+    DefaultFactors,
+    TableOptions
+}

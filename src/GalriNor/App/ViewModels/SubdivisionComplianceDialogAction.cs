@@ -1,0 +1,14 @@
+using GalriNor.App.Models;
+namespace GalriNor.App.ViewModels;
+
+public enum SubdivisionComplianceDialogAction
+{
+    Close,
+    AutoFill,
+    GeneratePreliminaryReport,
+    GenerateFinalReport,
+    SelectBoundary,
+    Help,
+    ExportReport,
+    Reset
+}

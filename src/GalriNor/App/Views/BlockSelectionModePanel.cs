@@ -1,0 +1,25 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using GalriNor.App.ViewModels;
+using StringTable = Resources.StringTable;
+namespace GalriNor.App.Views;
+public sealed class BlockSelectionModePanel : UserControl
+{
+ public const double PanelWidth=336, PanelHeight=226;
+ public BlockSelectionModePanel(BlockSelectionModeDialogViewModel vm){DataContext=vm;
+ // Layout rows come from a definition string; the prompt sits in row 0, the radio group in row 1
+ // and the OK and Cancel row in row 2. Only the first command button is created with the default
+ // flag.
+ Content=new Border{Classes={StringTable.Fq(),StringTable.FR()},Padding=new Avalonia.Thickness(14),Width=PanelWidth,Height=PanelHeight,Child=new Grid{RowDefinitions=new RowDefinitions(StringTable.Vl()),RowSpacing=12,Children={new TextBlock{Classes={StringTable.FS(),StringTable.Fs()},Text=StringTable.Iv()},R(new Border{Classes={StringTable.FT(),StringTable.Ft()},Padding=new Avalonia.Thickness(12,10),Child=new StackPanel{Spacing=8,Children={RB(StringTable.IW(),StringTable.Iw()),RB(StringTable.IX(),StringTable.Ix())}}},1),R(P(B(StringTable.aB(),StringTable.Bp(),true),B(StringTable.GR(),StringTable.gn())),2)}}};}
+ /// <summary>
+ /// TwoWay binding writes each radio button's checked state back to the model property named by b.
+ /// </summary>
+ static RadioButton RB(string t,string b){var r=new RadioButton{Content=t};r.Classes.Add(StringTable.Bl());r.Bind(ToggleButton.IsCheckedProperty,new Avalonia.Data.Binding(b){Mode=Avalonia.Data.BindingMode.TwoWay});return r;}
+ static Button B(string t,string b,bool f=false)=>AndroidPanelFactory.CreateCommandButton(t,b,f);
+ static StackPanel P(params Button[] b)=>AndroidPanelFactory.CreateButtonRow(b);
+ /// <summary>
+ /// Sets the grid row on the control and returns it, so placement can happen inside an object
+ /// initializer.
+ /// </summary>
+ static T R<T>(T c,int r) where T:Control{Grid.SetRow(c,r);return c;}
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace GalriNor.App.Views;
+
+public partial class ClaimantLabelManualContent : UserControl
+{
+    public ClaimantLabelManualContent()
+    {
+        InitializeComponent();
+    }
+}

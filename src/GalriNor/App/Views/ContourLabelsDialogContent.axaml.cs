@@ -1,0 +1,25 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using GalriNor.App.ViewModels;
+
+namespace GalriNor.App.Views;
+
+public partial class ContourLabelsDialogContent : UserControl
+{
+    /// <summary>
+    /// Fixed size in pixels, for hosts that place this content in a window of their own.
+    /// </summary>
+    public const double ContentWidth = 550;
+    public const double ContentHeight = 460;
+
+    public ContourLabelsDialogContent()
+    {
+        InitializeComponent();
+    }
+
+    public ContourLabelsDialogContent(ContourLabelsDialogViewModel viewModel)
+        : this()
+    {
+        DataContext = viewModel;
+    }
+}

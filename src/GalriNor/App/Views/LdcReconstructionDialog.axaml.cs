@@ -1,0 +1,50 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using GalriNor.App.Models.Survey;
+
+namespace GalriNor.App.Views
+{
+/// <summary>
+/// Window that closes with the LdcReconstructionDialogResult its view model reports.
+/// </summary>
+public class LdcReconstructionDialog : Window
+    {
+        internal Canvas? RootCanvas;
+        internal Canvas? PlotCanvas;
+        internal Canvas? AxisCanvas;
+        internal Canvas? GridCanvas;
+        internal Canvas? LegendCanvas;
+        internal Canvas? CurveCanvas;
+
+        public LdcReconstructionDialog()
+        {
+            // Loads XAML directly, so the canvas fields stay null unless InitializeComponent is
+            // called.
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        public LdcReconstructionDialog(global::GalriNor.App.ViewModels.LdcReconstructionDialogViewModel viewModel) : this()
+        {
+            DataContext = viewModel;
+            viewModel.RequestClose += OnRequestClose;
+            // Unsubscribing on close stops the view model keeping this window alive.
+            Closed += (_, _) => viewModel.RequestClose -= OnRequestClose;
+        }
+
+        private void OnRequestClose(LdcReconstructionDialogResult? result)
+        {
+            Close(result);
+        }
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml)
+                AvaloniaXamlLoader.Load(this);
+            RootCanvas = this.FindControl<Canvas>("PointInputPane");
+            PlotCanvas = this.FindControl<Canvas>("ZeroInputPane");
+            AxisCanvas = this.FindControl<Canvas>("UnassignedButtonsPane");
+            GridCanvas = this.FindControl<Canvas>("GroupListPane");
+            LegendCanvas = this.FindControl<Canvas>("StatusPane");
+            CurveCanvas = this.FindControl<Canvas>("Canvas");
+        }
+    }
+}

@@ -1,0 +1,171 @@
+using System;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Localization;
+using GalriNor.App.Models.Survey;
+using GalriNor.App.ViewModels;
+using Size = Avalonia.Size;
+
+namespace GalriNor.App.Views;
+
+public partial class MainView : UserControl
+{
+    /// <summary>
+    /// Shows where a file was saved and the message about it: as a simple message on desktop, or as
+    /// an in-app panel with copy, export, save-as and close buttons on mobile.
+    /// </summary>
+    private async Task ShowLocalFileSavedAsync(string filePath, string message)
+    {
+        var context = new LotPanelContext();
+        context.Owner = this;
+        context.SourcePath = filePath;
+        context.CopyText = message;
+
+        if (!IsMobileEnvironment())
+        {
+            // Outside mobile the saved file is reported through a message pair instead of the
+            // panel, so none of the buttons or the status text below are built there.
+            await ReadPairAsync(StringTable.ayU(), string.Concat(StringTable.dPy(), context.CopyText, StringTable.dPZ(), context.SourcePath));
+            return;
+        }
+
+        var messageText = new TextBlock { Text = context.CopyText, TextWrapping = TextWrapping.Wrap };
+        messageText.Classes.Add(StringTable.FV());
+        messageText.FontSize = 12d;
+
+        var pathText = new TextBlock { Text = context.SourcePath, TextWrapping = TextWrapping.Wrap };
+        pathText.Classes.Add(StringTable.FV());
+        pathText.FontSize = 12d;
+
+        var statusText = new TextBlock { Text = StringTable.dPz(), TextWrapping = TextWrapping.Wrap };
+        statusText.Classes.Add(StringTable.rw());
+        statusText.FontSize = 12d;
+        context.StatusText = statusText;
+
+        context.CopyButton = CreateDialogButton(StringTable.dpA(), false, 132d);
+        context.ExportButton = CreateDialogButton(StringTable.dpa(), false, 142d);
+        context.SaveAsButton = CreateDialogButton(StringTable.dpB(), true, 132d);
+        context.CloseButton = CreateDialogButton(StringTable.aB(), false, 86d);
+
+        var infoGrid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions(StringTable.Wn()),
+            RowDefinitions = new RowDefinitions(StringTable.wh()),
+            ColumnSpacing = 10d,
+            RowSpacing = 8d
+        };
+        var messageLabel = new TextBlock { Text = StringTable.dpb() };
+        messageLabel.Classes.Add(StringTable.rw());
+        infoGrid.Children.Add(messageLabel);
+        infoGrid.Children.Add(messageText);
+        var pathLabel = new TextBlock { Text = StringTable.dpC() };
+        pathLabel.Classes.Add(StringTable.rw());
+        infoGrid.Children.Add(pathLabel);
+        infoGrid.Children.Add(pathText);
+        Grid.SetColumn(messageText, 1);
+        // Children[2] is pathLabel, added third after messageLabel and messageText; reordering the
+        // Add calls above moves a different control into row 1.
+        Grid.SetRow(infoGrid.Children[2], 1);
+        Grid.SetRow(pathText, 1);
+        Grid.SetColumn(pathText, 1);
+
+        var buttonPanel = new StackPanel { Orientation = Orientation.Horizontal };
+        buttonPanel.HorizontalAlignment = HorizontalAlignment.Right;
+        buttonPanel.Spacing = 8d;
+        buttonPanel.Children.Add(context.CopyButton);
+        buttonPanel.Children.Add(context.ExportButton);
+        buttonPanel.Children.Add(context.SaveAsButton);
+        buttonPanel.Children.Add(context.CloseButton);
+
+        var layout = new Grid();
+        layout.Margin = new Thickness(16d);
+        layout.RowDefinitions = new RowDefinitions(StringTable.wf());
+        layout.RowSpacing = 12d;
+        var content = new StackPanel { Spacing = 12d };
+        content.Children.Add(infoGrid);
+        content.Children.Add(context.StatusText);
+        layout.Children.Add(content);
+        layout.Children.Add(buttonPanel);
+        Grid.SetRow(buttonPanel, 1);
+
+        // The click handlers start out null; only SubscribeButtons and UnsubscribeButtons, passed
+        // to ShowControlDialog, are handed the button wiring and its removal.
+        context.CopyClickHandler = null;
+        context.ExportClickHandler = null;
+        context.SaveAsClickHandler = null;
+        context.CloseButtonHandler = null;
+
+        // This panel is opened without a fixed size and with all four flags false, unlike the lot
+        // and mapping panels, which pass a size and true, true.
+        await ShowControlDialog<object>(StringTable.ayU(), layout, context.SubscribeButtons, context.UnsubscribeButtons, null, false, false, false, false);
+    }
+
+    /// <summary>
+    /// Returns the dialog's result, from an in-app panel of 728 by 578 on mobile or from a modal
+    /// window owned by DialogOwner elsewhere.
+    /// </summary>
+    private async Task<LotDescriptionDialogResult> ShowLotDescriptionDialogAsync(LotDescriptionDialogViewModel viewModel)
+    {
+        var context = new LotDescriptionContext();
+        context.ViewModel54 = viewModel;
+        if (IsMobileEnvironment())
+        {
+            var panel = new LotDescriptionPanel(context.ViewModel54);
+            return await ShowControlDialog<LotDescriptionDialogResult>(StringTable.aPS(), panel, context.AddRequestCloseHandler, context.RemoveRequestCloseHandler, new Size(728d, 578d), true, true, false, false);
+        }
+
+        return await new LotDescriptionDialog(context.ViewModel54).ShowDialog<LotDescriptionDialogResult>(DialogOwner);
+    }
+
+    /// <summary>
+    /// Same pattern as the lot description dialog, with a 501 by 499 panel on mobile.
+    /// </summary>
+    private async Task<LotInfoDialogResult> ShowLotInfoDialogAsync(LotInfoDialogViewModel viewModel)
+    {
+        var context = new LotInfoContext();
+        context.ViewModel49 = viewModel;
+        if (IsMobileEnvironment())
+        {
+            var panel = new LotInfoPanel(context.ViewModel49);
+            return await ShowControlDialog<LotInfoDialogResult>(StringTable.vT(), panel, context.AddRequestCloseHandler, context.RemoveRequestCloseHandler, new Size(501d, 499d), true, true, false, false);
+        }
+
+        return await new LotInfoDialog(context.ViewModel49).ShowDialog<LotInfoDialogResult>(DialogOwner);
+    }
+
+    private async Task<MapDataDownloadDialogResult> ShowMapDataDownloadDialogAsync(MapDataDownloadDialogViewModel viewModel)
+    {
+        // This branch depends on ShouldShowKeypad rather than IsMobileEnvironment, unlike the
+        // other dialogs here, and it waits for the panel to be visible before showing it.
+        if (ShouldShowKeypad())
+        {
+            var binding = new MapDataDownloadBinding();
+            // The command runner is hidden and the keypad toggle refreshed before the panel opens,
+            // so the toggle matches the hidden runner while the panel is up.
+            CommandRunner.Hide();
+            UpdateKeypadToggle();
+            binding.Panel = new MapDataDownloadPanel(viewModel);
+            return await ShowControlDialogWhenVisible<MapDataDownloadDialogResult>(StringTable.avZ(), binding.Panel, binding.Subscribe, binding.Unsubscribe, new Size(1060d, 713d), true, true, false, false);
+        }
+
+        return await new MapDataDownloadDialog(viewModel).ShowDialog<MapDataDownloadDialogResult>(DialogOwner);
+    }
+
+    private async Task<bool> ShowMappingFileDialog(MappingFileDialogViewModel viewModel)
+    {
+        var context = new MappingFileContext();
+        context.Dialog = viewModel;
+        if (IsMobileEnvironment())
+        {
+            // The in-app panel can close without a result, so a null outcome is read as false, the
+            // same as a cancel.
+            bool? result = await ShowControlDialog<bool>(StringTable.BDi(), new MappingFileDialogContent(context.Dialog), context.AddCloseHandler, context.RemoveCloseHandler, new Size(800d, 566d), true, true, false, false);
+            return result.GetValueOrDefault();
+        }
+
+        return await new MappingFileDialog(context.Dialog).ShowDialog<bool>(DialogOwner);
+    }
+}

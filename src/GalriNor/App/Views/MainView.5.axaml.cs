@@ -1,0 +1,1394 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.VisualTree;
+using Core;
+using ParcelImport;
+using GalriNor.App.CAD.Annotation;
+using GalriNor.App.Input;
+using GalriNor.App.ViewModels;
+using GalriNor.App.Services.Cad;
+using GalriNor.App.Services.Licensing;
+
+namespace GalriNor.App.Views;
+
+public partial class MainView : UserControl
+{
+    /// <summary>
+    /// Like the other Show...Dialog methods here, this subscribes to the view model's RequestClose
+    /// while the dialog is open. An ok of true closes with BuildResult(); false closes with null.
+    /// The returned action unsubscribes, so the view model holds no reference to a finished dialog.
+    /// </summary>
+    private async Task<Models.CenterParcelLabelDialogResult?> ShowCenterParcelLabelDialog(
+        ViewModels.CenterParcelLabelDialogViewModel vm)
+    {
+        var vmRef = vm;
+        var view = new CenterParcelLabelDialog { DataContext = vmRef.Model };
+        var title = $"{vmRef.Model.SelectionModeLabel} - Center Parcel Label & Area";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok) => close(ok ? vmRef.BuildResult() : null);
+            vmRef.RequestClose += OnRequestClose;
+            return () => vmRef.RequestClose -= OnRequestClose;
+        });
+    }
+
+    private async Task<CAD.Annotation.LabelBlockParcelDialogResult?> ShowLabelBlockParcelDialog(
+        ViewModels.LabelBlockParcelDialogViewModel vm)
+    {
+        var vmRef = vm;
+        var view = new LabelBlockParcelInsertDialog { DataContext = vmRef.Model };
+        var title = $"{vmRef.Model.SelectionModeLabel} - Block Insert & Labels";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok) => close(ok ? vmRef.BuildResult() : null);
+            vmRef.RequestClose += OnRequestClose;
+            return () => vmRef.RequestClose -= OnRequestClose;
+        });
+    }
+
+    private async Task<Models.SegmentLabelerDialogResult?> ShowSegmentLabelerDialog(
+        ViewModels.SegmentLabelerDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new SegmentLabelerDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Segment Labeler";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        });
+    }
+
+    private async Task<Models.LabelDistanceOnlyDialogResult?> ShowLabelDistanceOnlyDialog(
+        ViewModels.LabelDistanceOnlyDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new LabelDistanceOnlyDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Label Distance";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        });
+    }
+
+    private async Task<Models.AddSpacesToTextDialogResult?> ShowAddSpacesToTextDialog(
+        ViewModels.AddSpacesToTextDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new AddSpacesToTextDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Add Spaces to Text";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        });
+    }
+
+    /// <summary>
+    /// Licence dialogs return no result; any RequestClose, whether ok or not, just closes them.
+    /// </summary>
+    private async Task ShowStandaloneLicenseDialog(ViewModels.StandaloneLicenseDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new StandaloneLicenseDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Standalone License";
+
+        await ShowContentDialog(title, view, attachClose: close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close();
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        });
+    }
+
+    private async Task ShowStandaloneLicenseStatusDialog(
+        ViewModels.StandaloneLicenseStatusDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new StandaloneLicenseStatusDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "License Status";
+
+        await ShowContentDialog(title, view, attachClose: close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close();
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        });
+    }
+
+    /// <summary>
+    /// The status is refreshed before showing so that the dashboard opens with current data; any
+    /// failure while showing is reported as a command error instead of being thrown.
+    /// </summary>
+    private async Task ShowLicenseDashboard(ViewModels.LicenseDashboardViewModel vm)
+    {
+        var vmRef = vm;
+        
+        vmRef.RefreshStatus();
+
+        var view = new LicenseDashboardDialog
+        {
+            DataContext = vmRef
+        };
+
+        var title = "License Management";
+
+        try
+        {
+            await ShowSeltaNoDialogAsync<object>(
+                content: view,
+                width: 720,
+                height: 700,
+                attachClose: close =>
+                {
+                    void OnRequestClose(object? some, bool ok)
+                    {
+                        close(ok ? vmRef : null);
+                    }
+
+                    vmRef.RequestClose += OnRequestClose;
+
+                    return () =>
+                    {
+                        vmRef.RequestClose -= OnRequestClose;
+                    };
+                },
+                title: title,
+                resizable: false);
+        }
+        catch (Exception exception)
+        {
+            ShowCommandError("License Management", exception);
+        }
+    }
+
+    /// <summary>
+    /// Closing by any path that yields no result, including a failure, counts as Dismiss, so
+    /// callers always get a definite choice.
+    /// </summary>
+    private async Task<LicenseStartupReminderResult> ShowLicenseStartupReminder(
+        ReminderMessage status)
+    {
+        var viewModel = new LicenseStartupReminderViewModel(status);
+        var view = new LicenseStartupReminderDialog
+        {
+            DataContext = viewModel
+        };
+
+        try
+        {
+            var result = await ShowSeltaNoDialogAsync<LicenseStartupReminderResult>(
+                content: view,
+                width: 500,
+                height: 440,
+                attachClose: close =>
+                {
+                    void OnRequestClose(
+                        object? sender,
+                        LicenseStartupReminderResult startupReminderResult)
+                    {
+                        close(startupReminderResult);
+                    }
+
+                    viewModel.RequestClose += OnRequestClose;
+
+                    return () =>
+                    {
+                        viewModel.RequestClose -= OnRequestClose;
+                    };
+                },
+                title: "License Reminder",
+                resizable: false);
+
+            return result ?? LicenseStartupReminderResult.Dismiss;
+        }
+        catch (Exception exception)
+        {
+            ShowCommandError("License Reminder", exception);
+            return LicenseStartupReminderResult.Dismiss;
+        }
+    }
+
+    private async Task<ViewModels.ConformanceReportDialogResult?> ShowConformanceReportDialog(
+        ViewModels.ConformanceReportDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new ConformanceReportDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Web Upload Conformance Report";
+
+        return await ShowSeltaNoDialogAsync<ViewModels.ConformanceReportDialogResult>(
+            content: view,
+            width: 750,
+            height: 500,
+            attachClose: close =>
+            {
+                void OnRequestClose(
+                    object? sender,
+                    ViewModels.ConformanceReportDialogResult result)
+                {
+                    close(result);
+                }
+
+                vmRef.RequestClose += OnRequestClose;
+
+                return () =>
+                {
+                    vmRef.RequestClose -= OnRequestClose;
+                };
+            },
+            title: title);
+    }
+
+    private async Task<Models.ConformityDialogResult?> ShowConformityDialog(
+        ViewModels.ConformityDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new ConformityDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Alviria's Survey Master v6.1.6 - Line, Curve Conformance";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        560,
+        460,
+        resizable: false,
+        showTitleBar: false);
+    }
+
+    private async Task<Models.ArcToSegmentsDialogResult?> ShowArcToSegmentsDialog(
+        ViewModels.ArcToSegmentsDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new ArcToSegmentsDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Alviria's Survey Master - Arc to Segments Conversion";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 480,
+        height: 420,
+        resizable: false,
+        showTitleBar: false);
+    }
+
+    private async Task<Models.CornerTreatmentDialogResult?> ShowCornerTreatmentDialog(
+        ViewModels.CornerTreatmentDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new CornerTreatmentDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Alviria's Survey Master - Corner Treatment";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 450,
+        height: 450,
+        resizable: true);
+    }
+
+    private async Task<Models.CalloutLabelDialogResult?> ShowCalloutLabelDialog(
+        ViewModels.CalloutLabelDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new CalloutLabelDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Label Callouts";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 600,
+        height: 640,
+        resizable: true);
+    }
+
+    private async Task<Models.ClaimantLabelDialogResult?> ShowClaimantLabelDialog(
+        ViewModels.ClaimantLabelManualViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new ClaimantLabelDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Claimant label";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 520,
+        height: 620,
+        resizable: true);
+    }
+
+    private async Task<Models.LabelParcelNoDialogResult?> ShowLabelParcelNoDialog(
+        ViewModels.LabelParcelNoDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new LabelParcelNoDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        return await ShowSeltaNoDialogAsync<Models.LabelParcelNoDialogResult>(
+            content: view,
+            width: 500,
+            height: 220,
+            attachClose: close =>
+            {
+                void OnRequestClose(object? some, bool ok)
+                {
+                    close(ok ? vmRef.BuildResult() : null);
+                }
+
+                vmRef.RequestClose += OnRequestClose;
+
+                return () =>
+                {
+                    vmRef.RequestClose -= OnRequestClose;
+                };
+            },
+            opacity: 0.7,
+            title: "",
+            resizable: false,
+            showTitleBar: false);
+    }
+
+    private async Task<Models.LabelCornerNosDialogResult?> ShowLabelCornerNosDialog(
+        ViewModels.LabelCornerNosDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new LabelCornerNosDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        return await ShowSeltaNoDialogAsync<Models.LabelCornerNosDialogResult>(
+            content: view,
+            width: 500,
+            height: 500,
+            opacity: 0.7,
+            attachClose: close =>
+            {
+                void OnRequestClose(object? some, bool ok)
+                {
+                    close(ok ? vmRef.BuildResult() : null);
+                }
+
+                vmRef.RequestClose += OnRequestClose;
+
+                return () =>
+                {
+                    vmRef.RequestClose -= OnRequestClose;
+                };
+            },
+            title: "",
+            resizable: false,
+            showTitleBar: false);
+    }
+
+    private async Task<Models.UpdateCornerNoLabelsDialogResult?> ShowUpdateCornerNoLabelsDialog(
+        ViewModels.UpdateCornerNoLabelsDialogViewModel vm)
+    {
+        var vmRef = vm;
+        var view = new UpdateCornerNoLabelsDialog { DataContext = vmRef.Model };
+        var title = "Update corner No labels";
+
+        return await ShowContentDialog(
+            title,
+            view,
+            close =>
+            {
+                void OnRequestClose(object? some, bool ok)
+                {
+                    close(ok ? vmRef.BuildResult() : null);
+                }
+
+                vmRef.RequestClose += OnRequestClose;
+
+                return () =>
+                {
+                    vmRef.RequestClose -= OnRequestClose;
+                };
+            },
+            500,
+            500,
+            resizable: false,
+            showTitleBar: false);
+    }
+
+    /// <summary>
+    /// This one always opens a separate modal window, whatever the layout. The handler is removed
+    /// in finally, so it is detached even when showing throws.
+    /// </summary>
+    private async Task<CAD.Annotation.UpdateTextHeightOptions?> ShowUpdateTextHeightDialog(
+        ViewModels.UpdateTextHeightDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new UpdateTextHeightDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var window = new Avalonia.Controls.Window
+        {
+            Title = "Update text height",
+            Width = 350,
+            Height = 350,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            CanResize = true,
+            ShowInTaskbar = false,
+            Content = view
+        };
+
+        void OnRequestClose(object? some, bool ok)
+        {
+            window.Close(ok ? vmRef.BuildResult() : null);
+        }
+
+        vmRef.RequestClose += OnRequestClose;
+
+        try
+        {
+            // When the visual root is not a Window, the owner passed is null.
+            return await window.ShowDialog<CAD.Annotation.UpdateTextHeightOptions?>(this.GetVisualRoot() as Avalonia.Controls.Window);
+        }
+        finally
+        {
+            vmRef.RequestClose -= OnRequestClose;
+        }
+    }
+
+    private async Task<Models.ChangeTextWidthFactorDialogResult?> ShowChangeTextWidthFactorDialog(
+        ViewModels.ChangeTextWidthFactorDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new ChangeTextWidthFactorDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Change text width factor";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 400,
+        height: 300,
+        resizable: false);
+    }
+
+    private async Task<Models.TableClaimantDialogResult?> ShowTableClaimantDialog(
+        ViewModels.TableClaimantDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new TableClaimantDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Alviria's Survey Master v6.1.8 - Enter Property Description";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 420,
+        height: 610,
+        resizable: false,
+        showTitleBar: false);
+    }
+
+    private async Task<CAD.Annotation.PointCoordinateLabelDialogResult?> ShowLabelPointCoordinatesDialog(
+        ViewModels.LabelPointCoordinatesDialogViewModel vm)
+    {
+        var vmRef = vm;
+        var view = new LabelPointCoordinatesDialog { DataContext = vmRef.Model };
+
+        const string title = "Alviria's Survey Master - Label point coordinates";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 500,
+        height: 600,
+        resizable: true);
+    }
+
+    private async Task<Models.GeoLabelDialogResult?> ShowGeoLabelDialog(
+        ViewModels.GeoLabelDialogViewModel vm)
+    {
+        var vmRef = vm;
+        var view = new GeoLabelDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        const string title = "Alviria's Survey Master - Geo labels";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+                => close(ok ? vmRef.BuildResult() : null);
+
+            vmRef.RequestClose += OnRequestClose;
+            return () => vmRef.RequestClose -= OnRequestClose;
+        },
+        width: 500,
+        height: 600,
+        resizable: false);
+    }
+
+    private async Task<Models.Survey.GridConvergenceDialogResult?> ShowGridConvergenceDialog(
+        ViewModels.GridConvergenceDialogViewModel vm)
+    {
+        var vmRef = vm;
+        var view = new GridConvergenceDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        const string title = "Alviria's Survey Master - Compute grid convergence";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+                => close(ok ? vmRef.BuildResult() : null);
+
+            vmRef.RequestClose += OnRequestClose;
+            return () => vmRef.RequestClose -= OnRequestClose;
+        },
+        width: 720,
+        height: 720,
+        resizable: true);
+    }
+
+    private async Task<Models.CreatePointsDialogResult?> ShowCreatePointsDialog(
+        ViewModels.CreatePointsDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new CreatePointsDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Alviria's Survey Master - Create Points";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 500,
+        height: 540,
+        resizable: true);
+    }
+
+    private async Task<Models.CreateSurveyPointDialogResult?> ShowCreateSurveyPointDialog(
+        ViewModels.CreateSurveyPointDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new CreateSurveyPointDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = vmRef.Model.DialogTitle;
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 520,
+        height: 480,
+        resizable: false);
+    }
+
+    private async Task<Models.InsertRemoveCornerActionDialogResult?> ShowInsertRemoveCornerActionDialog(
+        ViewModels.InsertRemoveCornerActionDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new InsertRemoveCornerActionDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Insert or remove boundary corner";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        });
+    }
+
+    private async Task<Models.ModifyBoundaryVertexModeDialogResult?> ShowModifyBoundaryVertexModeDialog(
+        ViewModels.ModifyBoundaryVertexModeDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new ModifyBoundaryVertexModeDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        const string title = "Modify boundary corner";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 440,
+        height: 360,
+        resizable: false);
+    }
+
+    private async Task<Models.BlockSelectionModeDialogResult?> ShowBlockSelectionModeDialog(
+        ViewModels.BlockSelectionModeDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new BlockSelectionModeDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        const string title = "Block Selection Mode";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+                => close(ok ? vmRef.BuildResult() : null);
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () => vmRef.RequestClose -= OnRequestClose;
+        },
+        width: 500,
+        height: 420,
+        resizable: false,
+        showTitleBar: false);
+    }
+
+    private async Task<Models.TextToPointsDialogResult?> ShowTextToPointsDialog(
+        ViewModels.TextToPointsDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new TextToPointsDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Convert Text to Point";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 100,
+        height: 100,
+        resizable: false);
+    }
+
+    /// <summary>
+    /// refreshAfterOpen lets the volume list load after the dialog is open rather than before it.
+    /// </summary>
+    private async Task ShowVolumeManagerDialog(
+        ViewModels.VolumeManagerDialogViewModel vm)
+    {
+        var vmRef = vm;
+        var view = new VolumeManagerDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        var title = "Volume Add-on Manager";
+
+        await ShowContentDialog(title, view, attachClose: close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close();
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 1020,
+        height: 680,
+        resizable: true,
+        showTitleBar: false,
+        refreshAfterOpen: vmRef.RefreshVolumes);
+    }
+
+    private async Task<Models.PartitionDialogResult?> ShowPartitionDialog(
+        ViewModels.PartitionDialogViewModel vm)
+    {
+        var vmRef = vm;
+
+        var view = new PartitionDialog
+        {
+            DataContext = vmRef.Model
+        };
+
+        const string title = "Alviria's Survey Master v6.1.8 - Partition";
+
+        return await ShowContentDialog(title, view, close =>
+        {
+            void OnRequestClose(object? some, bool ok)
+            {
+                close(ok ? vmRef.BuildResult() : null);
+            }
+
+            vmRef.RequestClose += OnRequestClose;
+
+            return () =>
+            {
+                vmRef.RequestClose -= OnRequestClose;
+            };
+        },
+        width: 460,
+        height: 660,
+        resizable: false);
+    }
+
+    /// <summary>
+    /// The handler is kept in a captured local so that the detach callback can remove the exact
+    /// delegate that was added; if attach never ran, detach skips the removal.
+    /// </summary>
+    private Task<AdjustmentSuggestion?> ShowResultantAreaSuggestionDialogAsync(IReadOnlyList<AdjustmentSuggestion> candidates)
+    {
+        var vm = new ResultantAreaSuggestionDialogViewModel(candidates);
+        var view = new ResultantAreaSuggestionPanel(vm);
+        Action<AdjustmentSuggestion?>? forwardHandler = null;
+
+        return ShowControlDialog<AdjustmentSuggestion?>(
+            "Resultant area suggestions",
+            view,
+            close =>
+            {
+                forwardHandler = suggestion => close(suggestion);
+                vm.RequestClose += forwardHandler;
+            },
+            _ =>
+            {
+                if (forwardHandler != null)
+                {
+                    vm.RequestClose -= forwardHandler;
+                }
+            },
+            new Size(720, 720),
+            true,
+            true,
+            false,
+            false);
+    }
+
+    /// <summary>
+    /// Saves the canvas hit-test state once, then turns canvas input off; only does so when
+    /// ShouldShowKeypad() is true, and otherwise leaves the canvas untouched.
+    /// </summary>
+    private void SuspendCanvasHitTest()
+    {
+        if (!ShouldShowKeypad())
+        {
+            return;
+        }
+
+        // isOverlayOpen is a nullable bool that holds the canvas hit-test state saved before the
+        // first suspend; null means nothing is saved yet.
+        var hitTestVisible = isOverlayOpen;
+
+        // Only the first of several nested suspends records the state, so a second call cannot
+        // save the already-disabled value and lose the original.
+        if (hitTestVisible == null)
+        {
+            hitTestVisible = cadCanvas.IsHitTestVisible;
+            isOverlayOpen = hitTestVisible;
+        }
+
+        cadCanvas.IsHitTestVisible = false;
+    }
+
+    /// <summary>
+    /// Undoes SuspendCanvasHitTest under the same ShouldShowKeypad() gate; a restore without an
+    /// earlier suspend finds null and does nothing.
+    /// </summary>
+    private void RestoreCanvasHitTest()
+    {
+        if (!ShouldShowKeypad())
+        {
+            return;
+        }
+
+        if (isOverlayOpen == null)
+        {
+            return;
+        }
+
+        // Clearing the saved value after restoring means a later suspend captures fresh state, and
+        // a repeated restore becomes a no-op.
+        cadCanvas.IsHitTestVisible = isOverlayOpen.Value;
+        isOverlayOpen = null;
+    }
+
+    /// <summary>
+    /// Runs the operation while the view and the drawing canvas ignore pointer input,
+    /// then restores their previous hit-test state.
+    /// </summary>
+    private async Task RunGuardedAsync(Func<Task> operation)
+    {
+        // Both flags are captured before either is changed, so the finally block puts back
+        // whatever they were, even if the canvas was already disabled by an open overlay.
+        var inputHitTest = IsHitTestVisible;
+        var contentHitTest = cadCanvas.IsHitTestVisible;
+
+        IsHitTestVisible = false;
+        cadCanvas.IsHitTestVisible = false;
+
+        try
+        {
+            await operation();
+        }
+        finally
+        {
+            // Restored in reverse order of disabling; this also runs when the operation throws, so
+            // input is never left blocked by a failed operation.
+            cadCanvas.IsHitTestVisible = contentHitTest;
+            IsHitTestVisible = inputHitTest;
+        }
+    }
+
+    /// <summary>
+    /// Without the keypad layout the window is shown as a real modal window owned by DialogOwner;
+    /// with it, the window's content is moved into an in-view panel instead.
+    /// </summary>
+    private Task<TResult> ShowWindowDialog<TResult>(
+        Avalonia.Controls.Window window,
+        string title,
+        Action<Action<TResult>> attachClose,
+        Action<Action<TResult>> detachClose)
+    {
+        if (!ShouldShowKeypad())
+        {
+            AttachOpenedHandler(window);
+            return window.ShowDialog<TResult>(DialogOwner);
+        }
+
+        return ShowWindowContentDialog<TResult>(title, window, attachClose, detachClose, false, false);
+    }
+
+    /// <summary>
+    /// Re-hosts a window's content as an in-view panel. The window itself is never shown; only its
+    /// content, DataContext, styles and size carry over.
+    /// </summary>
+    private Task<TResult> ShowWindowContentDialog<TResult>(
+        string title,
+        Avalonia.Controls.Window window,
+        Action<Action<TResult>> attachClose,
+        Action<Action<TResult>> detachClose,
+        bool resizable = false,
+        bool hideTitleBar = false)
+    {
+        // A window whose Content is not a Control cannot be re-hosted, so the call completes at
+        // once with default(TResult), which the caller treats as a cancel.
+        if (window.Content is not Control content)
+        {
+            return Task.FromResult<TResult>(default!);
+        }
+
+        // Content must be detached from the window first, because a control can have only one
+        // parent and adding it to the host would otherwise fail.
+        window.Content = null;
+
+        // Bindings in the content may rely on inheriting the window's DataContext, which detaching
+        // breaks; it is copied only when the content has none of its own.
+        if (content.DataContext == null)
+        {
+            content.DataContext = window.DataContext;
+        }
+
+        var host = new ContentControl
+        {
+            Content = content,
+            DataContext = window.DataContext,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch
+        };
+
+        // Styles declared on the window would no longer reach the content once it is detached, so
+        // they are copied onto the new host.
+        foreach (var style in window.Styles)
+        {
+            host.Styles.Add(style);
+        }
+
+        // An explicit window Width and Height are used when both are valid; otherwise the content
+        // is measured. For example, a 400 by 300 window keeps that 400 by 300 panel size.
+        Size? size = IsValidDimension(window.Width) && IsValidDimension(window.Height)
+            ? new Size(window.Width, window.Height)
+            : MeasureControlSize(content);
+
+        return ShowControlDialog<TResult>(title, host, attachClose, detachClose, size, resizable, hideTitleBar, false, false);
+    }
+
+    /// <summary>
+    /// Same as ShowWindowContentDialog, except the final call goes through
+    /// ShowControlDialogWhenVisible, so the embedded panel is used only while ViewportBorder is
+    /// visible.
+    /// </summary>
+    private Task<TResult> ShowWindowContentDialogSized<TResult>(
+        string title,
+        Avalonia.Controls.Window window,
+        Action<Action<TResult>> attachClose,
+        Action<Action<TResult>> detachClose,
+        bool resizable = false,
+        bool hideTitleBar = false)
+    {
+        if (window.Content is not Control content)
+        {
+            return Task.FromResult<TResult>(default!);
+        }
+
+        window.Content = null;
+
+        if (content.DataContext == null)
+        {
+            content.DataContext = window.DataContext;
+        }
+
+        var host = new ContentControl
+        {
+            Content = content,
+            DataContext = window.DataContext,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch
+        };
+
+        foreach (var style in window.Styles)
+        {
+            host.Styles.Add(style);
+        }
+
+        Size? size = IsValidDimension(window.Width) && IsValidDimension(window.Height)
+            ? new Size(window.Width, window.Height)
+            : MeasureControlSize(content);
+
+        return ShowControlDialogWhenVisible<TResult>(title, host, attachClose, detachClose, size, resizable, hideTitleBar, false, false);
+    }
+
+    private Task<TResult> ShowControlDialog<TResult>(
+        string title,
+        Control content,
+        Action<Action<TResult>> attachClose,
+        Action<Action<TResult>> detachClose,
+        Size? size = default,
+        bool resizable = false,
+        bool hideTitleBar = false,
+        bool centered = false)
+    {
+        return ShowControlDialog<TResult>(title, content, attachClose, detachClose, size, resizable, hideTitleBar, centered, false);
+    }
+
+    private Task<TResult> ShowControlDialogWhenVisible<TResult>(
+        string title,
+        Control content,
+        Action<Action<TResult>> attachClose,
+        Action<Action<TResult>> detachClose,
+        Size? size = default,
+        bool resizable = false,
+        bool hideTitleBar = false,
+        bool centered = false,
+        bool closeable = false)
+    {
+        // The panel can only sit inside the view when the keypad layout is active and the viewport
+        // border is showing; otherwise this falls back to ShowControlDialog.
+        if (ShouldShowKeypad() && ViewportBorder.IsVisible)
+        {
+            return ShowEmbeddedControlDialog<TResult>(title, content, attachClose, detachClose, size, resizable, hideTitleBar, centered);
+        }
+
+        return ShowControlDialog<TResult>(title, content, attachClose, detachClose, size, resizable, hideTitleBar, centered, closeable);
+    }
+
+    /// <summary>
+    /// Adapts the parameterless close hooks of a message dialog to the result-typed hooks; every
+    /// close completes with null.
+    /// </summary>
+    private Task<object?> ShowWindowMessageDialog(
+        string title,
+        Avalonia.Controls.Window window,
+        Action<Action>? attachClose = null,
+        Action<Action>? detachClose = null)
+    {
+        // The same closure instance must go to both attach and detach so that a handler added
+        // through attachClose can be removed again.
+        Action? closeCallback = null;
+
+        return ShowWindowContentDialog<object?>(
+            title,
+            window,
+            close =>
+            {
+                closeCallback = () => close(null);
+                attachClose?.Invoke(closeCallback);
+            },
+            _ =>
+            {
+                // Detach only runs if attach ran and created the callback, so a null callback is
+                // never passed to detachClose.
+                if (closeCallback != null)
+                {
+                    detachClose?.Invoke(closeCallback);
+                }
+            },
+            false,
+            false);
+    }
+
+    /// <summary>
+    /// Control-based counterpart of ShowWindowMessageDialog, with the same close adaptation and the
+    /// result always null.
+    /// </summary>
+    private Task<object?> ShowControlMessageDialog(
+        string title,
+        Control content,
+        Action<Action>? attachClose = null,
+        Action<Action>? detachClose = null,
+        Size? size = default,
+        bool resizable = false,
+        bool hideTitleBar = false)
+    {
+        Action? closeCallback = null;
+
+        return ShowControlDialog<object?>(
+            title,
+            content,
+            close =>
+            {
+                closeCallback = () => close(null);
+                attachClose?.Invoke(closeCallback);
+            },
+            _ =>
+            {
+                if (closeCallback != null)
+                {
+                    detachClose?.Invoke(closeCallback);
+                }
+            },
+            size,
+            resizable,
+            hideTitleBar,
+            false,
+            false);
+    }
+
+    /// <summary>
+    /// Dimming here makes the overlay fully transparent and lets pointer input pass through it;
+    /// un-dimming restores full opacity and input. It has no effect without the keypad layout.
+    /// </summary>
+    private void SetOverlayDimmed(bool dimmed)
+    {
+        if (!ShouldShowKeypad())
+        {
+            return;
+        }
+
+        OverlayGrid.Opacity = dimmed ? 0 : 1;
+        OverlayGrid.IsHitTestVisible = !dimmed;
+    }
+
+    /// <summary>
+    /// Positions the overlay either centred on the drawing surface or at the anchor registered for
+    /// the active command, never closer than centerMargin to the edges.
+    /// </summary>
+    private void CenterLabelOnCanvas()
+    {
+        // Layout is applied first so that the canvas bounds and overlay sizes read below are
+        // current.
+        ApplyLayout(false);
+
+        var canvasWidth = SurfaceCanvas.Bounds.Width;
+        var canvasHeight = SurfaceCanvas.Bounds.Height;
+        var overlayWidth = GetOverlayWidth();
+        var overlayHeight = GetOverlayHeight();
+
+        // Before the first layout pass, or when the overlay has no size, any of these can be zero.
+        // Positioning then is skipped rather than computing a wrong spot.
+        if (canvasWidth <= 0 || canvasHeight <= 0 || overlayWidth <= 0 || overlayHeight <= 0)
+        {
+            return;
+        }
+
+        var canvasSize = new Size(canvasWidth, canvasHeight);
+        var overlaySize = new Size(overlayWidth, overlayHeight);
+
+        // Centre example: an 800 by 600 canvas with a 300 by 200 overlay gives (250, 200). When
+        // the overlay is wider than the canvas, the negative offset is clamped up to the margin.
+        var position = centerOnCanvas
+            ? anchorLayout.Place(
+                new Point(
+                    Math.Max(centerMargin.Left, (canvasWidth - overlayWidth) / 2),
+                    Math.Max(centerMargin.Top, (canvasHeight - overlayHeight) / 2)),
+                canvasSize,
+                overlaySize,
+                centerMargin)
+            : anchorLayout.Place(activeCommandName, canvasSize, overlaySize, centerMargin);
+
+        MoveOverlay(position.X, position.Y);
+    }
+}

@@ -1,0 +1,284 @@
+using System;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Localization;
+using GalriNor.App.Models.Survey;
+using GalriNor.App.ViewModels;
+
+namespace GalriNor.App.Views;
+
+public partial class MainView : UserControl
+{
+    /// <summary>
+    /// This returns the user's bool result. Touch layouts show an embedded overlay panel sized 470
+    /// by 455, and other layouts show a modal window owned by DialogOwner.
+    /// </summary>
+    private async Task<bool> ShowStandardTitleBlocksDialog(StandardTitleBlocksDialogViewModel dialogModel)
+    {
+        var events = new StandardTitleBlocksDialogEvents();
+        events.Dialog = dialogModel;
+
+        if (ShouldShowKeypad())
+        {
+            var panel = new StandardTitleBlocksPanel(events.Dialog);
+            return await ShowControlDialogWhenVisible<bool>(
+                StringTable.StandardTitleBlocksTitle(),
+                panel,
+                events.AddCloseHandler,
+                events.RemoveCloseHandler,
+                new Size(470, 455),
+                true,
+                true,
+                false,
+                false);
+        }
+        else
+        {
+            var d = new StandardTitleBlocksDialog(events.Dialog);
+            return await d.ShowDialog<bool>(DialogOwner);
+        }
+    }
+
+    private async Task<SubdivisionComplianceDialogResult?> ShowSubdivisionComplianceDialogAsync(SubdivisionComplianceDialogViewModel model)
+    {
+        var context = new ComplianceDialogContext();
+        context.ViewModel67 = model;
+        context.Owner = this;
+
+        if (IsMobileEnvironment())
+        {
+            var panelContext = new CompliancePanelContext();
+            panelContext.Owner = context;
+            var panel = new SubdivisionCompliancePanel(panelContext.Owner.ViewModel67);
+            return await ShowControlDialog<SubdivisionComplianceDialogResult?>(
+                StringTable.SubdivisionComplianceTitle(),
+                panel,
+                panelContext.SubscribeEvents,
+                panelContext.UnsubscribeEvents,
+                new Size(1000, 777),
+                true,
+                true,
+                false,
+                false);
+        }
+        else
+        {
+            context.Dialog = new SubdivisionComplianceDialog(context.ViewModel67);
+            // RunContinuationsAsynchronously keeps the awaiting caller from resuming inline inside
+            // the window's Closed handler. Without it, caller code would run in the middle of
+            // window teardown.
+            context.ResultSource = new TaskCompletionSource<SubdivisionComplianceDialogResult?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            // The Closed handler is attached before Show. This way a close that happens
+            // immediately still completes the result source, and the await below cannot hang.
+            context.Dialog.Closed += context.OnComplianceDialogClosed;
+            // The window is shown modeless with Show and not with ShowDialog. The result arrives
+            // only through the Closed handler completing ResultSource.
+            context.Dialog.Show(DialogOwner);
+            context.Dialog.Activate();
+            return await context.ResultSource.Task;
+        }
+    }
+
+    private async Task<bool> ShowCustomAttributesDialog(SeltaNoCustomAttributesDialogViewModel dialogModel)
+    {
+        return await ShowCustomAttributesDialogOwned(dialogModel, null);
+    }
+
+    /// <summary>
+    /// Passing a null owner lets ShowDialogAsync choose the owner window itself. A non-null owner
+    /// lets the window sit above another dialog, such as survey info.
+    /// </summary>
+    private async Task<bool> ShowCustomAttributesDialogOwned(SeltaNoCustomAttributesDialogViewModel dialogModel, Window? owner)
+    {
+        if (IsMobileEnvironment())
+        {
+            var closure = new CustomAttributesClosure2();
+            closure.Panel = new SeltaNoCustomAttributesPanel(dialogModel);
+            return await ShowControlDialogWhenVisible<bool>(
+                StringTable.CustomAttributesTitle(),
+                closure.Panel,
+                closure.SubscribeClose,
+                closure.UnsubscribeClose,
+                new Size(760, 560),
+                true,
+                true,
+                false,
+                false);
+        }
+        else
+        {
+            var d = new SeltaNoCustomAttributesDialog(dialogModel);
+            return await ShowDialogAsync<bool>(d, owner);
+        }
+    }
+
+    /// <summary>
+    /// The overlay panel is given no fixed size, so its own layout decides how large it is. The
+    /// window path shows the dialog modally.
+    /// </summary>
+    private async Task<bool> ShowSeltaNoDataDialog(SeltaNoDataDialogViewModel dialogModel)
+    {
+        if (ShouldShowKeypad())
+        {
+            var context = new DataPanelContext();
+            context.Panel = new SeltaNoDataPanel(dialogModel);
+            return await ShowControlDialog<bool>(
+                dialogModel.Title,
+                context.Panel,
+                context.AddCloseHandler,
+                context.RemoveCloseHandler,
+                null,
+                false,
+                false,
+                false,
+                false);
+        }
+        else
+        {
+            var d = new SeltaNoDataDialog(dialogModel);
+            return await d.ShowDialog<bool>(DialogOwner);
+        }
+    }
+
+    /// <summary>
+    /// This returns the chosen date string, or null if the picker yields none. Touch layouts use an
+    /// overlay panel titled with the given title, and other layouts use a modal picker window.
+    /// </summary>
+    private async Task<string?> ShowSurveyDatePickerDialogAsync(string? startingValue, string? title)
+    {
+        var context = new DatePickerPanelContext();
+        if (!ShouldShowKeypad())
+            return await new SurveyDatePickerDialog(startingValue).ShowDialog<string>(DialogOwner);
+
+        context.Panel = new SurveyDatePickerPanel(startingValue);
+        return await ShowControlDialogWhenVisible<string>(
+            title,
+            context.Panel,
+            context.SubscribeClose,
+            context.UnsubscribeClose,
+            null,
+            false,
+            false,
+            false);
+    }
+
+    private async Task<SurveyInfoRecord?> ShowSurveyInfoRecordDialogAsync(SurveyInfoRecord current)
+    {
+        var context = new SurveyInfoContext();
+        context.Owner = this;
+
+        // A prompt already in progress is reused rather than opening a second survey info prompt.
+        // Every caller awaits the same completion source, so concurrent requests all receive the
+        // first prompt's result.
+        if (_surveyInfoPromptTask != null)
+        {
+            ScheduleCommandLineExecution();
+            return await _surveyInfoPromptTask.Task;
+        }
+
+        context.Completion = new TaskCompletionSource<SurveyInfoRecord?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        context.Dialog = null;
+        context.InfoPanel = null;
+
+        if (ShouldShowKeypad())
+        {
+            context.InfoPanel = new SurveyInfoPanel(
+                current,
+                RequestNumericInputAsync,
+                context.ShowSurveyInfoAsync,
+                context.ShowApprovingSignatoryAsync,
+                context.ShowDarSignatoryAsync,
+                context.ShowCustomAttributesAsync,
+                context.SelectLocationAsync,
+                context.SelectTiePointAsync,
+                context.ResolveNameAsync,
+                context.EditSurveyInfoAsync);
+            context.InfoPanel.CanvasInputBlockChanged += SetCanvasHitTestEnabled;
+        }
+        else
+        {
+            context.Dialog = new SurveyInfoDialog(
+                current,
+                context.GetNullableValueAsync,
+                context.ShowGeodeticEngineerDialogAsync,
+                context.ShowApprovingSignatoryWindowAsync,
+                context.ShowDarSignatoryWindowAsync,
+                context.ShowCustomAttributesWindowAsync);
+
+            surveyInfoDialog = context.Dialog;
+            context.Dialog.CanvasInputBlockChanged += SetCanvasHitTestEnabled;
+        }
+
+        // The pending completion is stored before either surface is shown. Any re-entrant call
+        // made while the panel or window is opening then joins this prompt instead of creating
+        // another.
+        _surveyInfoPromptTask = context.Completion;
+
+        if (context.InfoPanel != null)
+        {
+            // Canvas hit testing is toggled on once the prompt surface is in place. After that,
+            // CanvasInputBlockChanged events from the panel or dialog drive it.
+            SetCanvasHitTestEnabled(true);
+            var result = await ShowControlDialog<SurveyInfoRecord?>(
+                StringTable.SurveyInfoTitle(),
+                context.InfoPanel,
+                context.AddInfoCloseHandler,
+                context.RemoveInfoCloseHandler,
+                new Size(678, 423),
+                true,
+                true,
+                false,
+                false);
+            // The panel path gets its result straight from ShowControlDialog, so it has no Closed
+            // event to rely on. OnInfoClosed is called by hand so the context can finish its own
+            // bookkeeping for this prompt.
+            context.OnInfoClosed(result);
+            return result;
+        }
+
+        // Exactly one of InfoPanel or Dialog is assigned above, so this branch returns null only
+        // if that construction somehow left both unset.
+        if (context.Dialog == null)
+            return null;
+
+        // As with the compliance window, the result handler is attached before Show. The returned
+        // task completes only when HandleInfoDialogResult resolves Completion.
+        context.Dialog.Closed += context.HandleInfoDialogResult;
+        context.Dialog.Show(DialogOwner);
+        SetCanvasHitTestEnabled(true);
+        return await context.Completion.Task;
+    }
+
+    private async Task<SurveyReturnsDialogResult?> ShowSurveyReturnsDialogAsync(SurveyReturnsDialogViewModel dialogModel)
+    {
+        var closure = new ReturnsDialogClosure();
+        closure.Owner = this;
+        closure.ViewModel63 = dialogModel;
+
+        if (IsMobileEnvironment())
+        {
+            var panel = new SurveyReturnsPanel(closure.ViewModel63);
+            // The tech-description boundary callback is bound to match the surface in use. The
+            // overlay panel opens the boundary editor as a panel, and the window opens it as a
+            // window.
+            closure.ViewModel63.ShowTechDescBoundaryDialogAsync = closure.ShowTechDescPanelAsync;
+            return await ShowControlDialog<SurveyReturnsDialogResult?>(
+                StringTable.SurveyReturnsTitle(),
+                panel,
+                closure.SubscribeReturnsClose,
+                closure.UnsubscribeReturnsClose,
+                null,
+                false,
+                false,
+                false,
+                false);
+        }
+        else
+        {
+            closure.Dialog = new SurveyReturnsDialog(closure.ViewModel63);
+            closure.ViewModel63.ShowTechDescBoundaryDialogAsync = closure.ShowTechDescDialogAsync;
+            return await closure.Dialog.ShowDialog<SurveyReturnsDialogResult?>(DialogOwner);
+        }
+    }
+}

@@ -1,0 +1,1 @@
+namespace GalriNor.Core.Models;

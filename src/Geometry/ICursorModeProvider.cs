@@ -1,0 +1,9 @@
+namespace Geometry;
+
+/// <summary>
+/// Exposes the current cursor mode for components that only need to read it.
+/// </summary>
+public interface ICursorModeProvider
+{
+    global::Collections.DialogItemKind CursorMode { get; }
+}

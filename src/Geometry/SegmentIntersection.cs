@@ -1,0 +1,45 @@
+using Collections;
+using GalriNor.App.CAD.Entities;
+
+namespace Geometry;
+
+internal static class SegmentIntersection
+{
+  public const float PolylineWidthEpsilon = 0.01f;
+
+  /// <summary>
+  /// Treats both lines as infinite, so an intersection may lie outside either segment.
+  /// </summary>
+  public static bool IntersectLines(ScLine line1, ScLine line2, out ScPoint intersection)
+  {
+    return GeometryOps.TryGetLineIntersection(
+        line1.Start,
+        line1.End,
+        line2.Start,
+        line2.End,
+        out intersection);
+  }
+
+  public static bool IntersectSegments(
+      ScPoint start1,
+      ScPoint end1,
+      ScPoint start2,
+      ScPoint end2,
+      out ScPoint intersection,
+      bool includeEndpoints = false)
+  {
+    // When endpoints are included, the infinite-line test is used, so the result is not limited to
+    // the segment bounds.
+    if (!includeEndpoints)
+    {
+      return GeometryOps.TryGetSegmentIntersection(start1, end1, start2, end2, out intersection);
+    }
+
+    return GeometryOps.TryGetLineIntersection(start1, end1, start2, end2, out intersection);
+  }
+
+  public static ScPoint CircumCenter(ScPoint first, ScPoint second, ScPoint third)
+  {
+    return GeometryOps.ClosestPointOnSegment(first, second, third);
+  }
+}

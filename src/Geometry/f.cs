@@ -1,0 +1,97 @@
+namespace Geometry;
+
+using System;
+
+/// <summary>
+/// Flags enum; combine values with bitwise OR, and None means no extras.
+/// </summary>
+[Flags]
+public enum ExportOptions
+{
+    None = 0,
+    IncludeLabels = 1,
+}
+
+public enum LabelPosition
+{
+    Above = 0,
+    Below = 1,
+}
+
+public enum ProjectLoadResult
+{
+    Left = 0,
+    Right = 1,
+}
+
+public enum LayerKind
+{
+    Base = 0,
+    Overlay = 1,
+}
+
+public enum AlignmentMode2
+{
+    Off = 0,
+    On = 1,
+}
+public enum ReportFormat
+{
+    Summary = 0,
+    Detailed = 1,
+}
+
+/// <summary>
+/// Cancel is zero, so a default value means no conflict choice was made.
+/// </summary>
+public enum ConflictChoice
+{
+    Cancel = 0,
+    KeepLocal = 1,
+    KeepRemote = 2,
+}
+
+/// <summary>
+/// Numeric values are explicit, so anything that stores them keeps its meaning if members are
+/// reordered.
+/// </summary>
+public enum CadToolMode
+{
+    Select = 0,
+    Draw = 1,
+    Move = 2,
+    Rotate = 3,
+    Scale = 4,
+    Mirror = 5,
+    Trim = 6,
+    Extend = 7,
+}
+
+public enum ProjectStatus
+{
+    Unknown = 0,
+    Synced = 1,
+    Modified = 2,
+    Conflicted = 3,
+}
+
+public enum SyncState
+{
+    Idle = 0,
+    Syncing = 1,
+    Failed = 2,
+}
+
+public enum ExportFormat
+{
+    Dxf = 0,
+    Shp = 1,
+    Pdf = 2,
+}
+
+public enum LineType2
+{
+    Solid = 0,
+    Dashed = 1,
+    Dotted = 2,
+}

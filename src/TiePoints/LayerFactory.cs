@@ -1,0 +1,44 @@
+using App.BluetoothTransfer;
+
+namespace TiePoints;
+
+/// <summary>
+/// Creates tile layers for the selectable imagery sources.
+/// </summary>
+public static class LayerFactory
+{
+    /// <summary>
+    /// Creates the tile layer for the supplied source kind.
+    /// </summary>
+    public static TileLayer Create(StorageMode kind, string? sentinelHubApiKey = null, DateOnly? date = default(DateOnly?) )
+    {
+        TileLayer layer;
+        switch (kind)
+        {
+        // Without an explicit date the Sentinel layer uses two days before today in UTC.
+        case StorageMode.Default:
+            string? apiKey = sentinelHubApiKey;
+            DateOnly? requestedDate = date;
+            layer = new SentinelLayer(apiKey, null, new DateOnly?(requestedDate.HasValue ? requestedDate.GetValueOrDefault() : GetDefaultSentinelDate()));
+            break;
+        case StorageMode.Readonly:
+            layer = new StaticLayer(null);
+            break;
+        // Every other kind is looked up in the imagery catalog and must have a tile template, or
+        // WaybackLayer throws.
+        default:
+            layer = new WaybackLayer(ImagerySourceCatalog.Get(kind));
+            break;
+        }
+
+        return layer;
+    }
+
+    /// <summary>
+    /// Uses the date two days before the current UTC date.
+    /// </summary>
+    private static DateOnly GetDefaultSentinelDate()
+    {
+        return DateOnly.FromDateTime(DateTime.UtcNow.AddDays(-2.0));
+    }
+}

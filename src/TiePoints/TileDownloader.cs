@@ -1,0 +1,37 @@
+using System.Net.Http;
+using Localization;
+
+namespace TiePoints;
+
+/// <summary>
+/// Downloads tile bytes and reports provider communication failures as tile request errors.
+/// </summary>
+public sealed class TileDownloader
+{
+    private readonly HttpClient httpClient;
+
+    public async Task<byte[]> DownloadTileAsync(TileLayer layer, int column, int row, int zoom, CancellationToken cancellationToken = default(CancellationToken))
+    {
+        // Refresh runs before the URL is built so a layer can update its template first.
+        layer.Refresh();
+        string url = layer.GetTileUrl(column, row, zoom);
+
+        byte[] result;
+        try
+        {
+            byte[] data = await httpClient.GetByteArrayAsync(url, cancellationToken).ConfigureAwait(false);
+            result = data;
+        }
+        catch (HttpRequestException exception)
+        {
+            throw new TileRequestException($"Imagery provider failed for {layer.DisplayName}: {exception.Message}" + StringTable.eaR(), exception);
+        }
+
+        return result;
+    }
+
+    public TileDownloader(HttpClient httpClient)
+    {
+        this.httpClient = httpClient;
+    }
+}

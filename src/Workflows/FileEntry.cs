@@ -1,0 +1,8 @@
+#nullable enable
+
+namespace Workflows;
+
+/// <summary>
+/// プロジェクトフォルダ一覧の項目職責を表す。
+/// </summary>
+public sealed record FileEntry(string FullPath, string Name, bool IsDirectory, long? SizeBytes, System.DateTimeOffset? LastModified);
