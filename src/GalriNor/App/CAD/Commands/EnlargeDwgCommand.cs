@@ -106,8 +106,8 @@ public sealed class EnlargeDwgCommand : ICadCommand, IObjectPickCommand, IUsesPo
         {
             // Matching is case-insensitive against both the full and the short option word;
             // anything that is not a known option re-prompts and leaves the state as it is.
-            if (text.Equals(StringTable.DistanceOption, StringComparison.OrdinalIgnoreCase)
-                || text.Equals(StringTable.DistanceOptionShort, StringComparison.OrdinalIgnoreCase))
+            if (text.Equals(StringTable.DistanceOption(), StringComparison.OrdinalIgnoreCase)
+                || text.Equals(StringTable.DistanceOptionShort(), StringComparison.OrdinalIgnoreCase))
             {
                 _step = EnlargeState.AwaitingFactor;
                 _snapReferencePoint = null;
