@@ -31,9 +31,16 @@ while True:
             listed.add(path[:-3])
     listed = {p for p in listed if os.path.exists('src/' + p)}
     write(head, listed)
-    subprocess.run(['dotnet', 'build', PROJ, '-nologo', '-v', 'q'], capture_output=True)
+    build = subprocess.run(['dotnet', 'build', PROJ, '-nologo', '-v', 'q'], capture_output=True, text=True).stdout
     subprocess.run(['../shared/census', PROJ] + STUBS, capture_output=True)
     bad = set()
+    for m in re.finditer(r'^\s*\S*?/src/(\S+?)\([\d,]+\): [^:]*error', build, re.M):
+        bad.add(m.group(1))
+        if m.group(1).endswith('.axaml'):
+            bad.add(m.group(1) + '.cs')
+    for m in re.finditer(r'error AXN\d+: .*?for type \'([\w.]+)\'', build):
+        found = subprocess.run(['grep', '-rl', '--include=*.axaml', f'x:Class="{m.group(1)}"', 'src'], capture_output=True, text=True).stdout.split()
+        bad |= {p[4:] for p in found}
     for line in open(os.environ.get('TMPDIR', '/tmp') + '/census.txt'):
         path = line.split('(')[0]
         if path.startswith('src/'):

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using GalriNor.App;
+using GalriNor.App.Resources;
 using GalriNor.App.Models.Gnss;
 using GalriNor.App.Services.Gnss;
 

@@ -1,20 +1,12 @@
 using System.Globalization;
-using GalriNor.App.BusinessLogic.Basecamp;
 using GalriNor.App.CAD.Entities;
-using GalriNor.App.Diagnostics;
 using GalriNor.App.Services.AutoCad;
 using GalriNor.App.Services.AutoCad.BoundaryPrep;
 using GalriNor.App.Services.AutoCad.ExecutionFramework;
 using GalriNor.App.Services.AutoCad.Nod;
 using GalriNor.App.Services.AutoCad.WorkflowMenus;
 using GalriNor.App.Services.CAD;
-using GalriNor.App.Services.CAD.Line;
-using GalriNor.App.Services.CAD.Qci;
-using GalriNor.App.Services.CAD.Query;
-using GalriNor.App.Services.CAD.Text;
 using GalriNor.App.Services.Commands;
-using GalriNor.App.Services.PropertyCardListing;
-using GalriNor.App.Services.QcRail;
 namespace Boundary
 {
     public sealed partial class BoundaryCleanup
@@ -126,7 +118,7 @@ namespace Boundary
         /// </summary>
         private static void WriteStats(
             GalriNor.App.CAD.Models.CadNodSidecarData sidecar,
-            AdjoiningLineUpdateResult summary,
+            MultipleSheetCleanupStats summary,
             bool boundarySurveyInTowerMultiple)
         {
             Subdivision.SidecarStore.StoreValueSet(

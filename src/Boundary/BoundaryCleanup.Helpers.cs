@@ -178,9 +178,9 @@ public sealed partial class BoundaryCleanup
 
         internal bool IsEligibleEntity(ScEntity entity)
         {
-            // An entity is eligible only if its layer is not in afto and it is not in the list.
+            // An entity is eligible only if its layer is not a reserved one and it is not in the list.
             // The list lookup is linear in the list's size.
-            return !afto.Contains(entity.LayerName) && !entities.Contains(entity);
+            return !IsReservedLayerName(entity.LayerName) && !entities.Contains(entity);
         }
     }
 

@@ -59,96 +59,11 @@ namespace CadImport
             return TryGetFormatFromPath(path, out string format) ? format : CadImageFormats.Unknown;
         }
 
-        /// <summary>
-        /// The whole read and conversion runs on a thread pool thread. The token is checked per
-        /// entity during conversion; a token already cancelled before start keeps the task from
-        /// running at all.
-        /// </summary>
-        public Task<CadDwgDxfImportResult> ImportDwgDxfAsync(string path, CancellationToken cancellationToken = default, IProgress<ProgressReport>? progress = null)
-        {
-            return Task.Run(() =>
-            {
-                {
-                            CadDocument document = ReadCadDocument(path, out List<string> readerMessages);
-                            return ImportCadDocument(document, path, readerMessages, cancellationToken, progress);
-                        }
-            }, cancellationToken);
-        }
-
-        public Task<IReadOnlyList<ScBlockAttributeDefinition>> ReadBlockAttributeDefinitionsAsync(string path, CancellationToken cancellationToken = default)
-        {
-            return Task.Run(() =>
-            {
-                {
-                            CadDocument document = ReadCadDocument(path, out _);
-                            return (IReadOnlyList<ScBlockAttributeDefinition>)CollectAttributeDefinitions(document);
-                        }
-            }, cancellationToken);
-        }
-
-        public Task<CadNodSidecarReadResult> ReadNodSidecarAsync(string? dwgOrDxfPath, CancellationToken cancellationToken = default)
-        {
-            var job = new SidecarReadJob
-            {
-                FilePath = dwgOrDxfPath,
-                CancelToken = cancellationToken
-            };
-            return Task.Run(() => job.ReadSidecar(), job.CancelToken);
-        }
-
         public Task<CadDwgDxfExportResult> ExportDwgDxfAsync(string path, CadDrawing template, string templateName, CancellationToken cancellationToken = default)
         {
             // A plain export passes no sidecar data, no registered applications and no metadata,
             // and metadata is switched off.
-            return ExportDwgDxfWithSidecarAsync(path, template, templateName, nodSidecarData: null, registeredApplications: null, appMetadata: null, includeMetadata: false, cancellationToken: cancellationToken);
-        }
-
-        public Task<CadDwgDxfExportResult> ExportDwgDxfWithSidecarAsync(
-            string path,
-            CadDrawing template,
-            string templateName,
-            CadNodSidecarData? nodSidecarData,
-            IEnumerable<string>? registeredApplications = null,
-            Dictionary<string, object?>? appMetadata = null,
-            bool includeMetadata = false,
-            CancellationToken cancellationToken = default)
-        {
-            var job = new DwgDxfExportJob
-            {
-                OutputPath = path,
-                Document2 = template,
-                DocumentName = templateName,
-                SidecarData = nodSidecarData,
-                RegisteredApps = registeredApplications,
-                ExtraXRecords = appMetadata,
-                IncludeMetadata = includeMetadata,
-                CancelToken = cancellationToken
-            };
-            return Task.Run(() => job.ExportDocument(), job.CancelToken);
-        }
-
-        public Task<byte[]> RenderPreviewPngAsync(string path, int width = 520, int height = 300, CancellationToken cancellationToken = default)
-        {
-            var job = new PreviewRenderJob
-            {
-                FilePath = path,
-                CancelToken = cancellationToken,
-                Width = width,
-                Height = height
-            };
-            return Task.Run(() => job.RenderPreviewBytes(), job.CancelToken);
-        }
-
-        public Task<CadDwgDxfPreviewResult> RenderPreviewResultAsync(string path, int width = 520, int height = 300, CancellationToken cancellationToken = default)
-        {
-            var job = new PreviewBuildJob
-            {
-                FilePath = path,
-                CancelToken = cancellationToken,
-                Width = width,
-                Height = height
-            };
-            return Task.Run(() => job.BuildPreview(), job.CancelToken);
+            return ExportDwgDxfWithSidecarAsync(path, template, templateName, nodSidecarData: null, foreignApplicationNames: null, nodForeignData: null, useGeodeticMetadataCarrier: false, cancellationToken: cancellationToken);
         }
 
         public Task<string> ReadDocumentTextAsync(string path, CancellationToken cancellationToken = default)

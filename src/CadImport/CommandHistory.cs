@@ -14,6 +14,8 @@ public sealed class CommandHistory
 
     private string currentPrompt = Localization.StringTable.Bbu();
 
+    private bool lineOpen;
+
     public event System.Action HistoryChanged;
 
     public System.Collections.Generic.IReadOnlyList<string> History => history;
@@ -39,6 +41,7 @@ public sealed class CommandHistory
     /// </summary>
     public void Record(string line)
     {
+        lineOpen = false;
         history.Add(line);
         UpdatePrompt(line);
         if (history.Count > 100)
@@ -48,6 +51,34 @@ public sealed class CommandHistory
 
         HistoryChanged?.Invoke();
     }
+
+    /// <summary>
+    /// Adds text to the line that the last Append began, or begins a new line when StartNewLine or
+    /// Record came last.
+    /// </summary>
+    public void Append(string text)
+    {
+        if (!lineOpen || history.Count == 0)
+        {
+            Record(text);
+            lineOpen = true;
+            return;
+        }
+
+        history[^1] += text;
+        UpdatePrompt(history[^1]);
+        HistoryChanged?.Invoke();
+    }
+
+    /// <summary>Ends the line that Append is adding to; the next Append begins a new line.</summary>
+    public void StartNewLine() => lineOpen = false;
+
+    public void WriteLine(string line) => Record(line);
+
+    public void AppendLog(string line) => Record(line);
+
+    /// <summary>Writes the current prompt again as the last line.</summary>
+    public void ShowPrompt() => Record(CurrentPrompt);
 
     public void Clear()
     {

@@ -1,5 +1,5 @@
 using GalriNor.App.CAD.Models;
-using GalriNor.App.Settings.Common;
+using GalriNor.App;
 
 namespace CadImport;
 
@@ -182,6 +182,73 @@ public sealed class LayerManager
         {
             SetCurrentLayer(AppConstants.RootLayerName);
         }
+    }
+
+    // The names below are the ones callers use for the same lookups and inserts as above.
+
+    public CadLayer? FindByName(string name) => FindLayer(name);
+
+    public CadLayer? TryFindByName(string name) => FindLayer(name);
+
+    public CadLayer? Get(string name) => FindLayer(name);
+
+    public CadLayer? A(string name) => FindLayer(name);
+
+    public CadLayer A(CadLayer layer) => ImportLayer(layer);
+
+    public CadLayer Add(CadLayer layer) => ImportLayer(layer);
+
+    public CadLayer Ensure(CadLayer layer) => ImportLayer(layer);
+
+    public CadLayer EnsureLayer(CadLayer layer) => ImportLayer(layer);
+
+    public CadLayer? Find(string name) => FindLayer(name);
+
+    public CadLayer? GetLayer(string name) => FindLayer(name);
+
+    public CadLayer? TryGet(string name) => FindLayer(name);
+
+    public CadLayer? TryGetLayer(string name) => FindLayer(name);
+
+    public bool Contains(string name) => FindLayer(name) is not null;
+
+    /// <summary>
+    /// The layer's lock state, or the fallback when no layer has that name.
+    /// </summary>
+    public bool IsLocked(string name, bool fallback) => FindLayer(name)?.IsLocked ?? fallback;
+
+    public CadLayer AddLayer(string name) => CreateLayer(name);
+
+    public CadLayer AddLayer(CadLayer layer) => ImportLayer(layer);
+
+    public CadLayer AddIfMissing(CadLayer layer) => ImportLayer(layer);
+
+    public CadLayer GetOrAdd(CadLayer layer) => ImportLayer(layer);
+
+    public CadLayer AddOrUpdate(CadLayer layer) => Upsert(layer);
+
+    public CadLayer AddOrUpdateLayer(CadLayer layer) => Upsert(layer);
+
+    public bool B(string name) => RemoveLayer(name);
+
+    public bool Delete(string name) => RemoveLayer(name);
+
+    /// <summary>
+    /// Adds the layer, or gives an existing layer of that name the source's colour, linetype and
+    /// line weight.
+    /// </summary>
+    public CadLayer Upsert(CadLayer source)
+    {
+        var existing = FindLayer(source.Name);
+        if (existing is null)
+        {
+            return ImportLayer(source);
+        }
+
+        existing.ColorName = source.ColorName;
+        existing.LineTypeName = source.LineTypeName;
+        existing.LineWeight = source.LineWeight;
+        return existing;
     }
 
     private string CreateUniqueName(string preferredName)

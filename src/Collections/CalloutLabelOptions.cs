@@ -8,6 +8,7 @@ namespace Collections
         None = 0,
         Ok = 1,
         Cancel = 2,
+        Start
     }
 
     public enum DialogLayout
@@ -63,10 +64,14 @@ namespace Collections
         Print = 12,
         Export = 13,
         Help = 14,
+        Corner = 15,
+        Position = 16,
+        VertexPoint = 17,
+        AttributePoint = 18,
     }
 
     /// <summary>
-    /// Values run contiguously from 0 to 104. Names ending in 2 avoid clashes with earlier members,
+    /// Values run contiguously from 0 to 112. Names ending in 2 avoid clashes with earlier members,
     /// and Unknown stays last.
     /// </summary>
     public enum DialogFieldKind
@@ -175,6 +180,14 @@ namespace Collections
         Parse = 101,
         Encode = 102,
         Decode = 103,
-        Unknown = 104,
+        Parcel2 = 104,
+        Polyline2 = 105,
+        Corner = 106,
+        Arc = 107,
+        RaindropTrace = 108,
+        PasteSurface = 109,
+        Draw = 110,
+        Create3DPointGrid = 111,
+        Unknown = 112,
     }
 }

@@ -4,6 +4,7 @@ using System.Text.Json;
 using BaselineProcessing;
 using CadImport;
 using Collections;
+using GalriNor.App;
 using GalriNor.App.CAD;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
@@ -540,12 +541,12 @@ public sealed class GnssCadExporter
     /// </summary>
     private static void EnsureLayers(CadDrawing document)
     {
-        document.Layers.Add(new CadLayer(FixedControlLayer, "3", "ByLayer", -1f));
-        document.Layers.Add(new CadLayer(AdjustedControlLayer, "4", "ByLayer", -1f));
-        document.Layers.Add(new CadLayer(UnknownControlLayer, "5", "ByLayer", -1f));
-        document.Layers.Add(new CadLayer(BaselinesLayer, "6", "ByLayer", -1f));
-        document.Layers.Add(new CadLayer(LabelsLayer, "7", "ByLayer", -1f));
-        document.Layers.Add(new CadLayer(TablesLayer, "7", "ByLayer", -1f));
+        document.Layers.ImportLayer(new CadLayer(FixedControlLayer, "3", "ByLayer", -1f));
+        document.Layers.ImportLayer(new CadLayer(AdjustedControlLayer, "4", "ByLayer", -1f));
+        document.Layers.ImportLayer(new CadLayer(UnknownControlLayer, "5", "ByLayer", -1f));
+        document.Layers.ImportLayer(new CadLayer(BaselinesLayer, "6", "ByLayer", -1f));
+        document.Layers.ImportLayer(new CadLayer(LabelsLayer, "7", "ByLayer", -1f));
+        document.Layers.ImportLayer(new CadLayer(TablesLayer, "7", "ByLayer", -1f));
     }
 
     private static void EnsureBlockDefinitions(CadDrawing document)

@@ -74,7 +74,8 @@ public enum LicenseFeature
     Third,
     ThirdAlt,
     Fourth,
-    FourthAlt
+    FourthAlt,
+    Import
 }
 
 public enum LicenseErrorKind

@@ -56,7 +56,7 @@ public sealed class ClaimantLabeler
             StringTable.ClaimantTextColor(),
             anchor.LineTypeName,
             anchor.LineWeight,
-            document.TextStyles.Find(anchor.StyleName) ?? document.TextStyles.CurrentStyle);
+            document.TextStyles.FindStyle(anchor.StyleName) ?? document.TextStyles.CurrentStyle);
 
         entity.SetTextProperties(
             anchor.StyleName,

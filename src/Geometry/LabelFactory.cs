@@ -40,7 +40,7 @@ public sealed class LabelFactory
 
     public static void EnsureLayer(CadDrawing canvas, string layerName, string defaultColor = "3 Green", bool enforceColor = false)
     {
-        var existing = canvas.Layers.Get(layerName);
+        var existing = canvas.Layers.FindLayer(layerName);
         if (existing is not null)
         {
             // An existing layer keeps its colour unless enforcement is requested, and the drawing
@@ -54,7 +54,7 @@ public sealed class LabelFactory
             return;
         }
 
-        canvas.Layers.Add(new CadLayer(layerName, defaultColor, ScLineType.Continuous, -1f));
+        canvas.Layers.ImportLayer(new CadLayer(layerName, defaultColor, ScLineType.Continuous, -1f));
         canvas.MarkDirty();
     }
 

@@ -221,10 +221,10 @@ public sealed class LabelGenerator
     {
         // The label style is created once per drawing and reused. A style that already exists
         // keeps its own settings.
-        CadTextStyle? style = document.TextStyles.Find(StringTable.LabelTextStyleName());
+        CadTextStyle? style = document.TextStyles.FindStyle(StringTable.LabelTextStyleName());
         if (style is null)
         {
-            style = document.TextStyles.Add(StringTable.LabelTextStyleName());
+            style = document.TextStyles.AddStyle(StringTable.LabelTextStyleName());
             style.FontName = StringTable.LabelFontName();
             style.WidthFactor = 1f;
             // A style height of zero leaves each text's own height in effect.
@@ -427,7 +427,7 @@ public sealed class LabelGenerator
 
         // A named style replaces the default style only when it exists in the drawing. Otherwise
         // the default style name is kept.
-        CadTextStyle? style = document.TextStyles.Find(options.TextStyleName);
+        CadTextStyle? style = document.TextStyles.FindStyle(options.TextStyleName);
         if (style is not null)
         {
             entity.ApplyTextStyle(style);

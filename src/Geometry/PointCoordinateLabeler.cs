@@ -88,7 +88,7 @@ public sealed class PointCoordinateLabeler
         // after it is placed. Later vertices then avoid earlier labels from this same call, so the
         // order of polylines and vertices affects where labels end up.
         List<TextBounds> occupied = GetExistingTextBounds(drawing, options.TextHeight).ToList();
-        CadTextStyle textStyle = drawing.TextStyles.A(options.TextStyleName)
+        CadTextStyle textStyle = drawing.TextStyles.FindStyle(options.TextStyleName)
             ?? drawing.TextStyles.CurrentStyle;
 
         foreach (ScPolyline polyline in distinctPolylines)
@@ -153,7 +153,7 @@ public sealed class PointCoordinateLabeler
         }
 
         LabelFactory.EnsureLayer(drawing, options.LayerName, StringTable.bhf(), false);
-        CadTextStyle textStyle = drawing.TextStyles.A(options.TextStyleName)
+        CadTextStyle textStyle = drawing.TextStyles.FindStyle(options.TextStyleName)
             ?? drawing.TextStyles.CurrentStyle;
         TextAttachmentPoint attachment = ResolveAttachment(
             point,

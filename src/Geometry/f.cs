@@ -65,6 +65,8 @@ public enum CadToolMode
     Mirror = 5,
     Trim = 6,
     Extend = 7,
+    Point2 = 8,
+    Relative = 9,
 }
 
 public enum ProjectStatus
@@ -94,4 +96,7 @@ public enum LineType2
     Solid = 0,
     Dashed = 1,
     Dotted = 2,
+    CurrentLayer,
+    SelectedObjects,
+    AllMatchingLayers
 }

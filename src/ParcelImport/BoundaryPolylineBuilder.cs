@@ -148,7 +148,7 @@ public sealed class BoundaryPolylineBuilder
     }
     private static void EnsureLayerExists(CadDrawing scCadDocumentService, string layerName)
     {
-        if (scCadDocumentService.Layers.Find(layerName) is not null)
+        if (scCadDocumentService.Layers.FindLayer(layerName) is not null)
         {
             return;
         }
@@ -158,7 +158,7 @@ public sealed class BoundaryPolylineBuilder
         CadLayer layer = string.Equals(layerName, "||||||", StringComparison.OrdinalIgnoreCase)
             ? new CadLayer("||||||", "||||||@", "|||||", -1f)
             : LayerStandards.CreateLayerFromName(layerName);
-        scCadDocumentService.Layers.Add(layer);
+        scCadDocumentService.Layers.ImportLayer(layer);
     }
     private static HashSet<string> CollectExistingClosedRegionSignatures(
         CadDrawing scCadDocumentService,

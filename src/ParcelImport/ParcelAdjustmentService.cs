@@ -124,7 +124,7 @@ public sealed partial class ParcelAdjustmentService
     {
         if (!NeedsAdjustment(reportData))
         {
-            return AdjustParcelSuggestionResult.NoSuggestion(StringTable.AdjWarn_NoActionRequired);
+            return AdjustParcelSuggestionResult.Failure(StringTable.AdjWarn_NoActionRequired);
         }
 
         // Lines shared with exactly one other lot come first, then the smallest transfer, then
@@ -149,7 +149,7 @@ public sealed partial class ParcelAdjustmentService
                 StringTable.AdjWarn_SuggestResult(lotNumber, lineNumber, areaText));
         }
 
-        return AdjustParcelSuggestionResult.NoSuggestion(StringTable.AdjWarn_SuggestNoResult);
+        return AdjustParcelSuggestionResult.Failure(StringTable.AdjWarn_SuggestNoResult);
     }
 
     public bool NeedsAdjustment(AdjustParcelReportData reportData)
@@ -475,7 +475,7 @@ public sealed partial class ParcelAdjustmentService
     {
         if (string.IsNullOrWhiteSpace(lotNumber) || string.IsNullOrWhiteSpace(lineNumber))
         {
-            return AdjustParcelSuggestionResult.NoSuggestion(string.Empty);
+            return AdjustParcelSuggestionResult.Failure(string.Empty);
         }
 
         var resultantArea = SumLayerArea(reportData, StringTable.ParcelAreas);
@@ -488,13 +488,13 @@ public sealed partial class ParcelAdjustmentService
         var areaDiff = resultantArea - targetArea;
         if (Math.Abs(areaDiff) < ReportGateThreshold)
         {
-            return AdjustParcelSuggestionResult.NoSuggestion(StringTable.AdjWarn_LotBalanced);
+            return AdjustParcelSuggestionResult.Failure(StringTable.AdjWarn_LotBalanced);
         }
 
         if (!reportData.AreasByLayer.TryGetValue(StringTable.ParcelAreas, out var parcelAreas) ||
             !parcelAreas.TryGetValue(lotNumber, out var lotArea))
         {
-            return AdjustParcelSuggestionResult.NoSuggestion(StringTable.AdjWarn_LotAreaUnavailable(lotNumber));
+            return AdjustParcelSuggestionResult.Failure(StringTable.AdjWarn_LotAreaUnavailable(lotNumber));
         }
 
         double areaToSubtract;
@@ -503,7 +503,7 @@ public sealed partial class ParcelAdjustmentService
             var decimalPart = lotArea - Math.Floor(lotArea);
             if (decimalPart < 0.5)
             {
-                return AdjustParcelSuggestionResult.NoSuggestion(StringTable.AdjWarn_LotAtOrBelowBoundary(lotNumber));
+                return AdjustParcelSuggestionResult.Failure(StringTable.AdjWarn_LotAtOrBelowBoundary(lotNumber));
             }
 
             areaToSubtract = lotArea - (Math.Floor(lotArea) + 0.5) + 0.01;
@@ -513,14 +513,14 @@ public sealed partial class ParcelAdjustmentService
             var adjacentLots = ResolveAdjacentNumericLot(reportData, lotNumber, lineNumber);
             if (adjacentLots.Count == 0 || !parcelAreas.TryGetValue(adjacentLots[0], out var adjacentArea))
             {
-                return AdjustParcelSuggestionResult.NoSuggestion(StringTable.AdjWarn_AdjacentAreaUnavailable(lineNumber, lotNumber));
+                return AdjustParcelSuggestionResult.Failure(StringTable.AdjWarn_AdjacentAreaUnavailable(lineNumber, lotNumber));
             }
 
             // A neighbour whose fraction is .5 or more already rounds up, so moving area to it
             // cannot raise the rounded total.
             if (adjacentArea - Math.Floor(adjacentArea) >= 0.5)
             {
-                return AdjustParcelSuggestionResult.NoSuggestion(StringTable.AdjWarn_AdjacentLotNoSurplus(lineNumber));
+                return AdjustParcelSuggestionResult.Failure(StringTable.AdjWarn_AdjacentLotNoSurplus(lineNumber));
             }
 
             areaToSubtract = Math.Floor(adjacentArea) + 0.5 - adjacentArea + 0.02;
@@ -528,7 +528,7 @@ public sealed partial class ParcelAdjustmentService
 
         if (areaToSubtract <= 0)
         {
-            return AdjustParcelSuggestionResult.NoSuggestion(StringTable.AdjWarn_CalcFailed);
+            return AdjustParcelSuggestionResult.Failure(StringTable.AdjWarn_CalcFailed);
         }
 
         var resultLotNumber = lotNumber;

@@ -232,7 +232,7 @@ public class ParcelEntityConverter
 
     private static void EnsureLayer(CadDrawing document, string name, string color, string lineType)
     {
-        document.Layers.A(new CadLayer(name, color, lineType, -1f));
+        document.Layers.ImportLayer(new CadLayer(name, color, lineType, -1f));
     }
 
     private static float GetTextHeight(CadDrawing document)

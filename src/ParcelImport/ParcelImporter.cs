@@ -329,10 +329,10 @@ public sealed class ParcelImporter
 	{
 		// Names not in the table get colour index 7.
 		int colorIndex = ParcelLayerColors.TryGetValue(name, out int color) ? color : 7;
-		CadLayer? existing = document.Layers.Find(name);
+		CadLayer? existing = document.Layers.FindLayer(name);
 		if (existing is null)
 		{
-			document.Layers.Add(new CadLayer(name, LayerStandards.ColorAciToName(colorIndex), StringTable.ContinuousLineTypeName(), -1f));
+			document.Layers.ImportLayer(new CadLayer(name, LayerStandards.ColorAciToName(colorIndex), StringTable.ContinuousLineTypeName(), -1f));
 			document.MarkDirty();
 		}
 		else

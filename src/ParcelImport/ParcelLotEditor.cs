@@ -344,8 +344,8 @@ public sealed class ParcelLotEditor
             LayerStandards.GetOrCreateLayer(drawing, layerName);
             return;
         }
-        bool layerExisted = drawing.Layers.A(layerName) != null;
-        drawing.Layers.A(new CadLayer(layerName, GetDefaultLayerColor(layerName), ScLineSettingsRules.DefaultLineType, -1f));
+        bool layerExisted = drawing.Layers.FindLayer(layerName) != null;
+        drawing.Layers.ImportLayer(new CadLayer(layerName, GetDefaultLayerColor(layerName), ScLineSettingsRules.DefaultLineType, -1f));
         if (!layerExisted)
         {
             drawing.MarkDirty();

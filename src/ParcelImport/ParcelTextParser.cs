@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Localization;
 using GalriNor.App.Models.Parcel;
 using GalriNor.App.Services.Parcel;
+using L = ParcelImport.OcrVisionWord;
 
 namespace ParcelImport;
 

@@ -320,7 +320,7 @@ public sealed class PolylineCornerTransfer
               layerName.Equals(StringTable.BoundaryTextLayer(), StringComparison.OrdinalIgnoreCase)
                 ? StringTable.Red()
                 : StringTable.White();
-        drawing.Layers.AddOrUpdateLayer(new CadLayer(
+        drawing.Layers.ImportLayer(new CadLayer(
             layerName,
             colorName,
             StringTable.DefaultLineType(),

@@ -114,8 +114,8 @@ public static class PolylineMath
         {
             var p = points[i];
             rounded.Add(new Point2D(
-                Math.Round(p.E, 2, MidpointRounding.AwayFromZero),
-                Math.Round(p.N, 2, MidpointRounding.AwayFromZero)));
+                Math.Round(p.East, 2, MidpointRounding.AwayFromZero),
+                Math.Round(p.North, 2, MidpointRounding.AwayFromZero)));
         }
         return rounded;
     }
@@ -129,7 +129,7 @@ public static class PolylineMath
         if (points == null || points.Count < 2) return (0, 0);
         var first = points[0];
         var last = points[^1];
-        return (last.E - first.E, last.N - first.N);
+        return (last.East - first.East, last.North - first.North);
     }
 
     /// <summary>
@@ -145,7 +145,7 @@ public static class PolylineMath
             // The modulo wraps the last point back to the first, closing the polygon without the
             // caller repeating it.
             var p2 = points[(i + 1) % points.Count];
-            sum += (p1.E * p2.N) - (p2.E * p1.N);
+            sum += (p1.East * p2.North) - (p2.East * p1.North);
         }
         // Abs makes the result independent of winding; clockwise points give a negative sum. A 10
         // by 10 square gives a sum of ±200 and area 100.
@@ -163,8 +163,8 @@ public static class PolylineMath
             _north = north;
         }
 
-        public double E => _east;
+        public double East => _east;
 
-        public double N => _north;
+        public double North => _north;
     }
 }

@@ -45,7 +45,7 @@ public sealed class ShortSegmentMarker
         bool createdLayer = false;
         if (!markerLayerExists)
         {
-            document.Layers.Add(new CadLayer(StringTable.bin(), StringTable.bhe(), StringTable.bHv(), 0f));
+            document.Layers.ImportLayer(new CadLayer(StringTable.bin(), StringTable.bhe(), StringTable.bHv(), 0f));
             createdLayer = true;
             document.MarkDirty();
         }

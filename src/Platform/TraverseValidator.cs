@@ -28,8 +28,8 @@ public static class TraverseValidator
             PolylineMath.Point2D p2 = points[i + 1];
             // Each end is rounded before subtracting, so the delta matches what the stored,
             // rounded coordinates show.
-            double dE = Math.Round(p2.E, decimalPrecision, MidpointRounding.ToEven) - Math.Round(p1.E, decimalPrecision, MidpointRounding.ToEven);
-            double dN = Math.Round(p2.N, decimalPrecision, MidpointRounding.ToEven) - Math.Round(p1.N, decimalPrecision, MidpointRounding.ToEven);
+            double dE = Math.Round(p2.East, decimalPrecision, MidpointRounding.ToEven) - Math.Round(p1.East, decimalPrecision, MidpointRounding.ToEven);
+            double dN = Math.Round(p2.North, decimalPrecision, MidpointRounding.ToEven) - Math.Round(p1.North, decimalPrecision, MidpointRounding.ToEven);
             double dist = Math.Round(Math.Sqrt((dE * dE) + (dN * dN)), distancePrecision, MidpointRounding.ToEven);
 
             // The deltas are turned back into a quadrant bearing so it can be compared field by

@@ -2,6 +2,7 @@ using Alignment;
 using Collections;
 using Localization;
 using System.Text.Json;
+using TiePoints;
 using Workflows;
 
 namespace PlatformLaunchers;

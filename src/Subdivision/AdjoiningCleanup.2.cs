@@ -263,8 +263,8 @@ namespace Subdivision
             EnsureLayerStyle(targetDrawing, StringTable.SectionLabelLayerName(), StringTable.AdjoiningLineColor(), StringTable.DefaultLineType());
             // The text style is reused if it exists, and its font is reset every time so labels
             // render the same on repeated runs.
-            var textStyle = targetDrawing.TextStyles.Find(StringTable.SectionLabelStyleName())
-                ?? targetDrawing.TextStyles.Create(StringTable.SectionLabelStyleName());
+            var textStyle = targetDrawing.TextStyles.FindStyle(StringTable.SectionLabelStyleName())
+                ?? targetDrawing.TextStyles.AddStyle(StringTable.SectionLabelStyleName());
             textStyle.FontName = StringTable.SectionLabelFontName();
             textStyle.FontStyle = StringTable.SectionLabelFontStyle();
             // The label height follows the drawing scale but is never below 0.001.
@@ -307,10 +307,10 @@ namespace Subdivision
             string colorName,
             string lineTypeName)
         {
-            var layer = drawing.Layers.Find(layerName);
+            var layer = drawing.Layers.FindLayer(layerName);
             if (layer == null)
             {
-                drawing.Layers.Add(new CadLayer(layerName, colorName, lineTypeName, -1f));
+                drawing.Layers.ImportLayer(new CadLayer(layerName, colorName, lineTypeName, -1f));
                 return;
             }
 

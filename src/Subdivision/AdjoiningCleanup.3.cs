@@ -86,7 +86,7 @@ namespace Subdivision
             // Runs after the deletions, so layers emptied by them count as having no entity and
             // can be removed too.
             var layerStatesChanged = ThawLayers(drawing, preserveFrozenLayers, hasBlockReferences, blockReferencedLayers);
-            log($"{global::Localization.StringTable.CachedString12826()}{entitiesToDelete.Count}{global::Localization.StringTable.CachedString12827()}{global::Localization.StringTable.CachedString12828()}{layerStatesChanged}{global::Localization.StringTable.SentenceEnd()}");
+            log($"{Localization.StringTable.CachedString12826()}{entitiesToDelete.Count}{Localization.StringTable.CachedString12827()}{Localization.StringTable.CachedString12828()}{layerStatesChanged}{Localization.StringTable.SentenceEnd()}");
             return new ExportLayerCleanupResult(entitiesToDelete.Count, layerStatesChanged);
         }
 
@@ -154,7 +154,7 @@ namespace Subdivision
                 if (drawing.Layers.RemoveLayer(layerName)) layerStatesChanged++;
             }
 
-            log($"{global::Localization.StringTable.CachedString12830()}{entitiesToDelete.Count}{global::Localization.StringTable.CachedString12831()}{global::Localization.StringTable.CachedString12832()}{constructionLayers.Count}{global::Localization.StringTable.CachedString12833()}{layerStatesChanged}{global::Localization.StringTable.SentenceEnd()}");
+            log($"{Localization.StringTable.CachedString12830()}{entitiesToDelete.Count}{Localization.StringTable.CachedString12831()}{Localization.StringTable.CachedString12832()}{constructionLayers.Count}{Localization.StringTable.CachedString12833()}{layerStatesChanged}{Localization.StringTable.SentenceEnd()}");
             return new ConstructionCleanupResult(constructionLayers.Count, entitiesToDelete.Count, layerStatesChanged);
         }
 
@@ -174,12 +174,12 @@ namespace Subdivision
                 var layer = sourceProject.Layers.FindLayer(copy.LayerName);
                 // When the source drawing has no layer of that name, a layer is built from the
                 // polyline's own colour, line type and weight.
-                buildingProject.Layers.AddLayer(layer is null ? new global::GalriNor.App.CAD.Models.CadLayer(copy.LayerName, copy.ColorName, copy.LineTypeName, copy.LineWeight) : CloneLayer(layer));
+                buildingProject.Layers.ImportLayer(layer is null ? new global::GalriNor.App.CAD.Models.CadLayer(copy.LayerName, copy.ColorName, copy.LineTypeName, copy.LineWeight) : CloneLayer(layer));
                 buildingProject.AddEntityInternal(copy);
                 copiedCount++;
             }
             // Nothing is logged when no polyline was copied.
-            if (copiedCount > 0) log($"{global::Localization.StringTable.CachedString12834()}{copiedCount}{global::Localization.StringTable.CachedString12835()}");
+            if (copiedCount > 0) log($"{Localization.StringTable.CachedString12834()}{copiedCount}{Localization.StringTable.CachedString12835()}");
             return copiedCount;
         }
 

@@ -274,7 +274,7 @@ namespace Subdivision
 
                 // The target layer is registered before each offset outline is added; this runs
                 // once per parcel, even when several parcels share a number.
-                drawing.Layers.A(new CadLayer(layerName, StringTable.bHV(), StringTable.bHv(), -1f));
+                drawing.Layers.ImportLayer(new CadLayer(layerName, StringTable.bHV(), StringTable.bHv(), -1f));
                 drawing.AddEntityInternal(offsetPolyline);
                 converted++;
             }
@@ -402,7 +402,7 @@ namespace Subdivision
                 copy.ResetIdentity();
                 // The layer is registered before the entity is added so the copy carries its
                 // source layer's colour, line type and weight into the target.
-                target.Layers.A(new CadLayer(copy.LayerName, copy.ColorName, copy.LineTypeName, copy.LineWeight));
+                target.Layers.ImportLayer(new CadLayer(copy.LayerName, copy.ColorName, copy.LineTypeName, copy.LineWeight));
                 target.AddEntityInternal(copy);
             }
 

@@ -1,4 +1,5 @@
 using System;
+using App.LotAdjustment;
 using System.Collections.Generic;
 using Collections;
 using Localization;

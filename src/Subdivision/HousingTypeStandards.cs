@@ -1,3 +1,5 @@
+using App.LotAdjustment;
+
 namespace Subdivision;
 
 /// <summary>

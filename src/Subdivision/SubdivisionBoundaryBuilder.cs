@@ -76,7 +76,7 @@ public sealed class SubdivisionBoundaryBuilder
         string layerName)
     {
         CadLayer? existingLayer =
-            document.Layers.A(layerName);
+            document.Layers.FindLayer(layerName);
         if (existingLayer is not null)
         {
             return;
@@ -90,7 +90,7 @@ public sealed class SubdivisionBoundaryBuilder
                 StringComparison.OrdinalIgnoreCase)
                 ? StringTable.bhF()
                 : StringTable.bhg();
-        document.Layers.A(
+        document.Layers.ImportLayer(
             new CadLayer(
                 layerName,
                 colorName,

@@ -561,7 +561,7 @@ public sealed class SurveyReturnsPipeline
 
     private static void FreezeLayer(CadDrawing document, string layerName, List<string> reportLines)
     {
-        CadLayer? layer = document.Layers.Find(layerName);
+        CadLayer? layer = document.Layers.FindLayer(layerName);
         if (layer == null)
         {
             reportLines.Add(StringTable.CWH() + layerName + StringTable.CWh());
@@ -588,10 +588,10 @@ public sealed class SurveyReturnsPipeline
     {
         // An existing style is reused, so repeated runs do not create duplicates. Only its font is
         // changed.
-        CadTextStyle style = document.TextStyles.Find(StringTable.bTL())
-            ?? document.TextStyles.GetOrCreate(StringTable.bTL());
+        CadTextStyle style = document.TextStyles.FindStyle(StringTable.bTL())
+            ?? document.TextStyles.AddStyle(StringTable.bTL());
         style.FontName = StringTable.bif();
-        document.TextStyles.SetActive(style.Name);
+        document.TextStyles.TrySetCurrentStyle(style.Name);
         document.MarkDirty();
         return StringTable.CWj();
     }

@@ -83,7 +83,7 @@ public sealed class TitleTableBuilder
         var tableWidth = columnWidths.Sum();
         // Adds one row for the header.
         var rowCount = tableRecords.Count + 1;
-        document.Layers.Add(new CadLayer(TableTitleTechDescKey, "250", "Continuous", -1));
+        document.Layers.ImportLayer(new CadLayer(TableTitleTechDescKey, "250", "Continuous", -1));
         document.SetCurrentLayer(TableTitleTechDescKey);
 
         var entities = new List<ScEntity>();

@@ -458,7 +458,7 @@ public sealed class AdjoiningParcelExecutor
 
     private static void AddLayer(CadDrawing document, string layerName, string color, string lineType)
     {
-        document.Layers.A(new CadLayer(layerName, color, lineType, -1f));
+        document.Layers.ImportLayer(new CadLayer(layerName, color, lineType, -1f));
     }
 
     private static void RemoveExistingAdjoiningArtifacts(CadDrawing document)
@@ -585,7 +585,7 @@ public sealed class AdjoiningParcelExecutor
             document.RemoveEntity(entity);
         }
 
-        var adjoiningLayer = document.Layers.A(StringTable.bvy());
+        var adjoiningLayer = document.Layers.FindLayer(StringTable.bvy());
         // When the drawing does not freeze the layer, the flag is set directly and the drawing is
         // marked changed.
         if (adjoiningLayer is not null && !document.SetLayerFrozen(adjoiningLayer, true))

@@ -1332,17 +1332,17 @@ public sealed class AdjoiningParcelWorkflow
     private static void EnsureBaseLayers(CadDrawing drawing)
     {
         // The temp-line layer is created frozen, so the helper lines stay hidden.
-        drawing.Layers.AddOrUpdate(new CadLayer(StringTable.bvy(), StringTable.bhe(), StringTable.bHv(), -1f) { IsFrozen = true });
-        drawing.Layers.AddOrUpdate(new CadLayer(StringTable.bbI(), StringTable.bhF(), StringTable.bHv(), -1f));
-        drawing.Layers.AddOrUpdate(new CadLayer(StringTable.bnZ(), StringTable.bHV(), StringTable.bhJ(), -1f));
+        drawing.Layers.ImportLayer(new CadLayer(StringTable.bvy(), StringTable.bhe(), StringTable.bHv(), -1f) { IsFrozen = true });
+        drawing.Layers.ImportLayer(new CadLayer(StringTable.bbI(), StringTable.bhF(), StringTable.bHv(), -1f));
+        drawing.Layers.ImportLayer(new CadLayer(StringTable.bnZ(), StringTable.bHV(), StringTable.bhJ(), -1f));
     }
 
     private static void EnsureAutomaticLayers(CadDrawing drawing)
     {
         EnsureBaseLayers(drawing);
-        drawing.Layers.AddOrUpdate(new CadLayer(StringTable.cJx(), StringTable.bHV(), StringTable.bHv(), -1f));
-        drawing.Layers.AddOrUpdate(new CadLayer(StringTable.cjI(), StringTable.bhG(), StringTable.bHv(), -1f));
-        drawing.Layers.AddOrUpdate(new CadLayer(StringTable.cJY(), StringTable.bhF(), StringTable.bhJ(), -1f));
+        drawing.Layers.ImportLayer(new CadLayer(StringTable.cJx(), StringTable.bHV(), StringTable.bHv(), -1f));
+        drawing.Layers.ImportLayer(new CadLayer(StringTable.cjI(), StringTable.bhG(), StringTable.bHv(), -1f));
+        drawing.Layers.ImportLayer(new CadLayer(StringTable.cJY(), StringTable.bhF(), StringTable.bhJ(), -1f));
     }
 
     private static void RemoveGeneratedFeatures(
@@ -2911,7 +2911,7 @@ public sealed class AdjoiningParcelWorkflow
                 existingEdge.LineWeight);
         }
 
-        var layer = drawing.Layers.Find(StringTable.bnZ());
+        var layer = drawing.Layers.FindLayer(StringTable.bnZ());
         return new RoadEdgeStyle(
             StringTable.bnZ(),
             layer?.ColorName ?? StringTable.bHV(),

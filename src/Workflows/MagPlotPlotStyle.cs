@@ -141,7 +141,7 @@ public sealed class PlotStyleResolver
 		if (IsByLayer(colorName))
 		{
 			// A layer that cannot be found falls back to a fixed colour name instead of failing.
-			colorName = drawing.Layers.FindData(entity.LayerName)?.ColorName ?? StringTable.bHV();
+			colorName = drawing.Layers.FindLayer(entity.LayerName)?.ColorName ?? StringTable.bHV();
 		}
 		return ColorPalette.ParseColorIndex(colorName);
 	}

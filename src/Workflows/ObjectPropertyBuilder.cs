@@ -675,7 +675,7 @@ public sealed class ObjectPropertyBuilder
                     {
                         // A style name not found in the document is ignored. No undo step is
                         // recorded for it.
-                        var style = _document.TextStyles.Find(value);
+                        var style = _document.TextStyles.FindStyle(value);
                         if (style is not null)
                         {
                             ApplyPropertyChange(() => text.ApplyTextStyle(style));

@@ -78,7 +78,7 @@ public sealed class PlotRenderer
         DrawSheet(canvas, sheetRect, colors);
         var plottable = new List<ScEntity>();
         // An entity whose layer cannot be found is treated as plottable.
-        plottable.AddRange(drawing.VisibleEntities.Where(entity => drawing.Layers.Find(entity.LayerName)?.IsPlotEnabled ?? true));
+        plottable.AddRange(drawing.VisibleEntities.Where(entity => drawing.Layers.FindLayer(entity.LayerName)?.IsPlotEnabled ?? true));
         IReadOnlyList<ScEntity> visibleEntities = new ListReadOnlyWrapper<ScEntity>(plottable);
         // Each early exit still draws the stamp and the guide, so the sheet always shows the same
         // frame.

@@ -9,13 +9,13 @@ public sealed class ResultantLotSplitter
     /// Returns only blocks that have a nonzero rounding difference and at least one candidate lot;
     /// keys compare case-insensitively.
     /// </summary>
-    public Dictionary<string, List<ResultantLotAdjustmentSuggestion>> GroupSplitsByBlock(ResultantLotData data)
+    public Dictionary<string, List<AreaAdjustmentSuggestion>> GroupSplitsByBlock(ResultantLotData data)
     {
-        Dictionary<string, List<ResultantLotAdjustmentSuggestion>> suggestions = new(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, List<AreaAdjustmentSuggestion>> suggestions = new(StringComparer.OrdinalIgnoreCase);
 
         foreach (string blockGroup in data.BlockLotAreas.Keys.OrderBy(ResultantLotCalculator.PadDigitGroups))
         {
-            List<ResultantLotAdjustmentSuggestion> blockSuggestions = GetSuggestionsForBlock(blockGroup, data);
+            List<AreaAdjustmentSuggestion> blockSuggestions = GetSuggestionsForBlock(blockGroup, data);
             if (blockSuggestions.Count > 0)
             {
                 suggestions[blockGroup] = blockSuggestions;
@@ -24,7 +24,7 @@ public sealed class ResultantLotSplitter
 
         return suggestions;
     }
-    private static List<ResultantLotAdjustmentSuggestion> GetSuggestionsForBlock(string blockNumber, ResultantLotData data)
+    private static List<AreaAdjustmentSuggestion> GetSuggestionsForBlock(string blockNumber, ResultantLotData data)
     {
         // A block missing from either dictionary gets no suggestions and is left out of the
         // result.
@@ -77,7 +77,7 @@ public sealed class ResultantLotSplitter
             rawSuggestions.Add(new ResultantLotCandidate(blockNumber, resultantLot.Key, resultantLot.Value, decimalPart, roundingDeviation, sharedSides, (int) (roundingDeviation * 1000)));
         }
 
-        List<ResultantLotAdjustmentSuggestion> finalSuggestions = [];
+        List<AreaAdjustmentSuggestion> finalSuggestions = [];
         int counter = 1;
 
         foreach (ResultantLotCandidate sug in rawSuggestions.OrderBy(s => s.Priority))
@@ -85,7 +85,7 @@ public sealed class ResultantLotSplitter
             // Moves the fraction just past .5 to 0.499 or 0.501, e.g. 250.62 gives 0.121 and a new
             // area of 250.499; a negative value means the area increases.
             double adjustment = needsAdjustment ? sug.DecimalPart - 0.499 : sug.DecimalPart - 0.501;
-            finalSuggestions.Add(new ResultantLotAdjustmentSuggestion(counter++, sug.BlockNumber, sug.ResultantLotNumber, sug.AdjustableSegments[0], adjustment, sug.CurrentArea, sug.CurrentArea - adjustment, blockTotalDifference, blockTotalDifference + adjustment, $"Adjust {sug.ResultantLotNumber} by {adjustment:F15} on {sug.AdjustableSegments[0]}", sug.Priority));
+            finalSuggestions.Add(new AreaAdjustmentSuggestion(counter++, sug.BlockNumber, sug.ResultantLotNumber, sug.AdjustableSegments[0], adjustment, sug.CurrentArea, sug.CurrentArea - adjustment, blockTotalDifference, blockTotalDifference + adjustment, $"Adjust {sug.ResultantLotNumber} by {adjustment:F15} on {sug.AdjustableSegments[0]}", sug.Priority));
         }
 
         return finalSuggestions;

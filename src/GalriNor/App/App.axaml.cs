@@ -111,8 +111,8 @@ public class App : global::Avalonia.Application
         AppLogger.RecordMessage("Loading theme from settings");
 
         try {
-            AppThemeConverter.Initialize(currentSettings.AppTheme);
-            AppLogger.WriteLog("Theme manager initialized with saved theme: " + AppThemeConverter.GetThemeName(currentSettings.AppTheme));
+            AppThemeConverter.ApplyTheme(currentSettings.AppTheme);
+            AppLogger.WriteLog("Theme manager initialized with saved theme: " + AppThemeConverter.ResolveTheme(currentSettings.AppTheme));
             AppLogger.RecordMessage("Application theme variant updated successfully");
         } catch (Exception ex2) {
             AppLogger.LogException(ex2, "Failed to update application theme variant - falling back to dark");

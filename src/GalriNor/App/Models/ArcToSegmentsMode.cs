@@ -5,6 +5,8 @@ public enum AdjoiningParcelInfoDialogAction
     Cancel = 0,
     Ok = 1,
     Edit = 2,
+    SelectPolygon,
+    SegmentLabeler
 }
 
 public enum AndroidStylusButtonAction
@@ -31,10 +33,13 @@ public enum ArcToSegmentsMode
 {
     SegmentCount = 0,
     SegmentLength = 1,
+    ChordLengthMax
 }
 
 public enum BlockSelectionMode
 {
     Pick = 0,
     List = 1,
+    All,
+    Manual
 }

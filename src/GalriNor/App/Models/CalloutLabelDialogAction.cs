@@ -6,4 +6,5 @@ namespace GalriNor.App.Models;
 public enum CalloutLabelDialogAction
 {
     None = 0,
+    Apply
 }

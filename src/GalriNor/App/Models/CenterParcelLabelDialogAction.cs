@@ -6,4 +6,5 @@ namespace GalriNor.App.Models;
 public enum CenterParcelLabelDialogAction
 {
     None = 0,
+    Label
 }

@@ -6,4 +6,5 @@ namespace GalriNor.App.Models;
 public enum ChangeTextWidthFactorDialogAction
 {
     None = 0,
+    Apply
 }

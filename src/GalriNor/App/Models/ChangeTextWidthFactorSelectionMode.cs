@@ -7,4 +7,6 @@ public enum ChangeTextWidthFactorSelectionMode
 {
     Pick = 0,
     Filter = 1,
+    CurrentSelection,
+    PickTextEntity
 }

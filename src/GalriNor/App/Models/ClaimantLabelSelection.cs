@@ -3,12 +3,16 @@ namespace GalriNor.App.Models;
 public enum ClaimantLabelParcelType
 {
     Interior,
-    Corner
+    Corner,
+    ResultantLot,
+    MotherLot
 }
 
 public enum ClaimantLabelDialogAction
 {
     Select,
     Cancel,
-    Return
+    Return,
+    Apply,
+    Get
 }

@@ -3,5 +3,7 @@ namespace GalriNor.App.Models;
 public enum CornerLabelSelectionMode
 {
     Nearest,
-    AllAttachedLabels
+    AllAttachedLabels,
+    ExistingEditableLabels,
+    SourcePolylineLabels
 }

@@ -4,5 +4,8 @@ public enum CornerTreatmentMode
 {
     Manual,
     RightAngle,
-    CurveToCurve
+    CurveToCurve,
+    Chamfer,
+    CornerLines,
+    FilletArc
 }

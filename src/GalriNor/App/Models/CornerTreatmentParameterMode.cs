@@ -3,5 +3,7 @@ namespace GalriNor.App.Models;
 public enum CornerTreatmentParameterMode
 {
     AutoAdjust,
-    Manual
+    Manual,
+    Radius,
+    Segment
 }

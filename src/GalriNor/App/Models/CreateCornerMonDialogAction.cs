@@ -4,5 +4,8 @@ public enum CreateCornerMonDialogAction
 {
     Select,
     Cancel,
-    Migrate
+    Migrate,
+    Preferences,
+    Close,
+    Ok
 }

@@ -4,5 +4,7 @@ public enum CreatePointsMode
 {
     ManualEntry,
     InteractivePicking,
-    SelectFromExistingPoints
+    SelectFromExistingPoints,
+    TinSurfaceElevations,
+    PolylineElevations
 }

@@ -4,19 +4,26 @@ public enum GeoLabelContentMode
 {
     CoordinatesOnly,
     NamesOnly,
-    NamesAndCoordinates
+    NamesAndCoordinates,
+    Both,
+    LatitudeOnly,
+    LongitudeOnly
 }
 
 public enum GeoLabelCoordinateFormat
 {
     DegreesMinutesSeconds,
-    Decimal
+    Decimal,
+    DecimalDegrees,
+    Dms
 }
 
 public enum GeoLabelTargetCoordinateSystem
 {
     CurrentGeoZone,
-    Other
+    Other,
+    Prs92,
+    Wgs84
 }
 
 public enum GeoLabelDrawingCoordinateSystem

@@ -5,5 +5,7 @@ public enum GeographicConversionKind
     AmbiguousOrNone,
     DmsText,
     Decimal,
-    GeodeticXyz
+    GeodeticXyz,
+    GeographicToGeocentric,
+    GeographicToGeographic
 }

@@ -3,24 +3,33 @@ namespace GalriNor.App.Models;
 public enum LabelBoundaryVertexSelectionMode
 {
     Single,
-    ScreenWindow
+    ScreenWindow,
+    All,
+    Specific
 }
 
 public enum LabelBoundaryCoordinateOrder
 {
     Ascending,
-    Descending
+    Descending,
+    EastingNorthing,
+    NorthingEasting
 }
 
 public enum LabelBoundaryCoordinateContentMode
 {
     PointNamesOnly,
     CoordinatesOnly,
-    PointNamesAndCoordinates
+    PointNamesAndCoordinates,
+    Coordinates,
+    Number,
+    Both
 }
 
 public enum LabelBoundaryCoordinateSourceMode
 {
     CurrentGeoZone,
-    CurrentProjectionZone
+    CurrentProjectionZone,
+    Select,
+    Pick
 }

@@ -4,12 +4,18 @@ public enum LabelDistanceOnlyMethod
 {
     InteractiveLineSelection,
     PointToPoint,
-    MostProbable
+    MostProbable,
+    PickPoints,
+    Segment,
+    Polyline
 }
 
 public enum LabelDistanceOnlyStyle
 {
     DefaultStyle,
     BoxedText,
-    LikeAreaLabeling
+    LikeAreaLabeling,
+    DistanceOnly,
+    BearingDistance,
+    AzimuthDistance
 }

@@ -4,5 +4,8 @@ public enum LabelParcelNoDialogAction
 {
     Select,
     Cancel,
-    Migrate
+    Migrate,
+    Approve,
+    GetText,
+    ApproveWithSurveyNumber
 }

@@ -3,5 +3,7 @@ namespace GalriNor.App.Models;
 public enum ModifyBoundaryVertexMode
 {
     Single,
-    All
+    All,
+    AllPointsInSelectedPointLayers,
+    SelectedPoint
 }

@@ -3,7 +3,9 @@ namespace GalriNor.App.Models;
 public enum PartitionOffsetMode
 {
     ProportionalDistribution,
-    FixedParallelToOppositeSide
+    FixedParallelToOppositeSide,
+    OffsetDistance,
+    OffsetArea
 }
 
 public enum PartitionMode
@@ -16,30 +18,42 @@ public enum PartitionSimpleOperation
 {
     None,
     AddDistance,
-    LocateCorner
+    LocateCorner,
+    Main,
+    Corrective,
+    Offset
 }
 
 public enum PartitionCutMethod
 {
     Parallel,
     Radial,
-    Angled
+    Angled,
+    SlideBearing,
+    SwingLine,
+    Subtract
 }
 
 public enum PartitionComplexMethod
 {
     PickPoints,
-    Automatic
+    Automatic,
+    ByPortions,
+    ByArea
 }
 
 public enum PartitionComplexDirection
 {
     Normal,
-    Reverse
+    Reverse,
+    SingleDirection,
+    Perpendicular
 }
 
 public enum PartitionDialogAction
 {
     Commit,
-    Migrate
+    Migrate,
+    CorrectiveAreaApplied,
+    OptionsApplied
 }

@@ -8,5 +8,11 @@ public enum PlanCertificationMode
     VerifiedByTwoSurveyors,
     VerifiedBySurveyor,
     SwornBeforeNotary,
-    CertifiedByLpld
+    CertifiedByLpld,
+    Titled,
+    Untitled,
+    Approved,
+    ConsoSub,
+    Correction,
+    DarJoint
 }

@@ -9,5 +9,6 @@ public enum SaveChangesChoice
 {
     Save,
     DontSave,
-    Cancel
+    Cancel,
+    Yes
 }

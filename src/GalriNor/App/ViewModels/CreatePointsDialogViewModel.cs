@@ -17,7 +17,7 @@ namespace GalriNor.App.ViewModels;
 /// </summary>
 public sealed class CreatePointsDialogViewModel : ViewModelBase
 {
-    private CreatePointsMode _mode = CreatePointsMode.Manual;
+    private CreatePointsMode _mode = CreatePointsMode.ManualEntry;
     private string _pointNumberText = "1";
     private string _elevationText = "0.0";
     private string _descriptionText = string.Empty;
@@ -71,51 +71,51 @@ public sealed class CreatePointsDialogViewModel : ViewModelBase
 
     public bool IsManual
     {
-        get => _mode == CreatePointsMode.Manual;
+        get => _mode == CreatePointsMode.ManualEntry;
         set
         {
             // The radio bindings set one of these to false when another is chosen, so false is
             // ignored and only true changes the mode.
             if (value)
             {
-                SetMode(CreatePointsMode.Manual);
+                SetMode(CreatePointsMode.ManualEntry);
             }
         }
     }
 
     public bool IsSurface
     {
-        get => _mode == CreatePointsMode.Surface;
+        get => _mode == CreatePointsMode.TinSurfaceElevations;
         set
         {
             if (value)
             {
-                SetMode(CreatePointsMode.Surface);
+                SetMode(CreatePointsMode.TinSurfaceElevations);
             }
         }
     }
 
     public bool IsPolyline
     {
-        get => _mode == CreatePointsMode.Polyline;
+        get => _mode == CreatePointsMode.PolylineElevations;
         set
         {
             if (value)
             {
-                SetMode(CreatePointsMode.Polyline);
+                SetMode(CreatePointsMode.PolylineElevations);
             }
         }
     }
 
     public bool IsElevationEnabled =>
-        _mode == CreatePointsMode.Manual ||
-        (_mode == CreatePointsMode.Polyline && !_useTinElevationForPolyline);
+        _mode == CreatePointsMode.ManualEntry ||
+        (_mode == CreatePointsMode.PolylineElevations && !_useTinElevationForPolyline);
 
     public bool IsTinEnabled =>
-        _mode == CreatePointsMode.Surface ||
-        (_mode == CreatePointsMode.Polyline && _useTinElevationForPolyline);
+        _mode == CreatePointsMode.TinSurfaceElevations ||
+        (_mode == CreatePointsMode.PolylineElevations && _useTinElevationForPolyline);
 
-    public bool IsPolylineTinElevationEnabled => _mode == CreatePointsMode.Polyline;
+    public bool IsPolylineTinElevationEnabled => _mode == CreatePointsMode.PolylineElevations;
 
     public bool HasStatus => !string.IsNullOrWhiteSpace(StatusText);
 
@@ -212,7 +212,7 @@ public sealed class CreatePointsDialogViewModel : ViewModelBase
         OnPropertyChanged(nameof(IsPolylineTinElevationEnabled));
         // The TIN option applies only to Polyline mode, so it is cleared when leaving that mode.
         // This keeps it from being sent in the result.
-        if (_mode != CreatePointsMode.Polyline && UseTinElevationForPolyline)
+        if (_mode != CreatePointsMode.PolylineElevations && UseTinElevationForPolyline)
         {
             UseTinElevationForPolyline = false;
         }
@@ -266,7 +266,7 @@ public sealed class CreatePointsDialogViewModel : ViewModelBase
 
         // An elevation is needed only when it is typed in. Otherwise the elevation stays 0.0 and
         // is ignored.
-        if (_mode == CreatePointsMode.Manual || (_mode == CreatePointsMode.Polyline && !UseTinElevationForPolyline))
+        if (_mode == CreatePointsMode.ManualEntry || (_mode == CreatePointsMode.PolylineElevations && !UseTinElevationForPolyline))
         {
             if (!TryParseNumber(ElevationText, out elevation))
             {
@@ -279,7 +279,7 @@ public sealed class CreatePointsDialogViewModel : ViewModelBase
         }
 
         // A TIN must be chosen whenever the elevation comes from a surface.
-        if (_mode == CreatePointsMode.Surface || (_mode == CreatePointsMode.Polyline && UseTinElevationForPolyline))
+        if (_mode == CreatePointsMode.TinSurfaceElevations || (_mode == CreatePointsMode.PolylineElevations && UseTinElevationForPolyline))
         {
             if (string.IsNullOrWhiteSpace(tinName))
             {

@@ -9,5 +9,10 @@ public enum CreateTdTableComplexDialogAction
     InsertTable,
     Export,
     Import,
-    Preview
+    Preview,
+    Preferences,
+    Insert,
+    Apply,
+    Ok,
+    Cancel
 }

@@ -4,5 +4,8 @@ public enum DrawingDirectoryBrowserAction
 {
     Open,
     Cancel,
-    Browse
+    Browse,
+    LoadScalc1,
+    LoadScalc1ViaImport,
+    OpenCad
 }

@@ -19,5 +19,6 @@ public enum ExportToKmlDialogAction
 public enum ImportDwgDxfDialogMode
 {
     Import,
-    Preview
+    Preview,
+    Open
 }

@@ -17,11 +17,14 @@ public enum AlignmentMode
 public enum ConformanceReportLayerPickTarget
 {
     SelectLineObjects,
-    SelectPolylineObjects
+    SelectPolylineObjects,
+    Setout,
+    Stake
 }
 
 internal enum GnssControlExportDialogKind
 {
     ControlCsv,
-    RtkLibResult
+    RtkLibResult,
+    Standard
 }

@@ -263,8 +263,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// </summary>
     private void ResolveCoordinateMetadata()
     {
-        var preset = networkResults.FindPreset(Project.CoordinateMetadata.CrsId)
-                     ?? networkResults.FindPreset(Project.CoordinateMetadata.EpsgCode);
+        var preset = networkResults.FindById(Project.CoordinateMetadata.CrsId)
+                     ?? networkResults.FindById(Project.CoordinateMetadata.EpsgCode);
         if (preset is not null)
         {
             Project.CoordinateMetadata.CrsId = preset.Id;
@@ -338,8 +338,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// </summary>
     private void RebuildProjectCrsOptions()
     {
-        var currentSelection = networkResults.FindPreset(Project.CoordinateMetadata.CrsId)
-                               ?? networkResults.FindPreset(Project.CoordinateMetadata.EpsgCode);
+        var currentSelection = networkResults.FindById(Project.CoordinateMetadata.CrsId)
+                               ?? networkResults.FindById(Project.CoordinateMetadata.EpsgCode);
         var selectedCustomDefinition = currentSelection is null
             ? FindCustomCrs(Project.CoordinateMetadata.CrsId)
             : null;
@@ -591,7 +591,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         var latitude = averageLatitude.Average(item => item.Latitude);
         var longitude = averageLatitude.Average(item => item.Longitude);
-        var suggested = networkResults.SuggestForLocation(latitude, longitude);
+        var suggested = networkResults.GetUtmOption(longitude, latitude);
         if (suggested is null)
         {
             SuggestedCrsText = GnssProjectCoordinateCatalog.DefaultSuggestedCenterText;

@@ -139,13 +139,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// Every delegate starts bound to a static default, so it can be invoked without a null check
     /// from the moment the view model exists.
     /// </summary>
-    private Func<Task<bool>> confirmProceedFunc = ReturnsFalseAsync;
+    private Func<Task<bool>> confirmSaveProjectFunc = ReturnsFalseAsync;
     private Func<Task<bool>> confirmDiscardFunc = ReturnsFalseTaskAsync;
     private Func<string, string, Task> pathPromptFunc = CompleteTaskAsync;
-    private Func<string, Task<GnssPathOpenResult>> launchFolderPathAsync = OpenGnssPathAsync;
-    private Func<string, Task<GnssPathOpenResult>> launchFilePathAsync = ProbeGnssPathAsync;
+    private Func<string, Task<GnssPathOpenResult>> launchFolderPathAsync = OpenFolderDefaultAsync;
+    private Func<string, Task<GnssPathOpenResult>> launchFilePathAsync = RevealFileDefaultAsync;
     private Func<GnssValidationResult, Task<GnssStationSetupDecision>> requestStationSetupReviewAsync = ContinueAfterValidation;
-    private Func<ExportCompletionOptions, Task> showExportCompletionAsync = CompleteMessageAsync;
+    private Func<ExportCompletionOptions, Task> showExportCompletionDialogFunc = CompleteMessageAsync;
 
     public GnssNetworkViewModel(GnssProject project, CustomCrsStore customCrsStore)
     {
@@ -276,7 +276,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         loadNetworkAdjustmentValidationDatasetCommand = new AsyncRelayCommand(StartTask22, CanRun38, null);
         adjustNetworkCommand2 = new RelayCommand(InvokeCommand14, CanRun39);
         applyProfileCommand = new RelayCommand(InvokeCommand15, CanRunWithPrototypeData01);
-        prototypeTaskCommand = new AsyncRelayCommand(StartTask23, CanRunWithPrototypeData02, null);
+        saveProfileCommand = new AsyncRelayCommand(StartTask23, CanRunWithPrototypeData02, null);
         loadProfileCommand = new RelayCommand(InvokeDialogA, CanRunWithPrototypeData03);
         resetProfileCommand = new RelayCommand(InvokeDialogB, CanRunWithPrototypeData04);
         exportStationsCommand = new AsyncRelayCommand(StartTaskWithFlag, CanRun40, null);
@@ -306,4 +306,17 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // Logged last, once all initial refreshes have finished.
         AppendLog(StringTable.ReadyLogText());
     }
+
+    // Answers given while no host has set its handler: confirmations decline, messages and the
+    // export completion need no reply, and a station setup with warnings goes on.
+    private static Task<bool> ReturnsFalseAsync() => Task.FromResult(false);
+
+    private static Task<bool> ReturnsFalseTaskAsync() => Task.FromResult(false);
+
+    private static Task CompleteTaskAsync(string title, string message) => Task.CompletedTask;
+
+    private static Task<GnssStationSetupDecision> ContinueAfterValidation(GnssValidationResult validationResult) =>
+        Task.FromResult(GnssStationSetupDecision.Continue);
+
+    private static Task CompleteMessageAsync(ExportCompletionOptions options) => Task.CompletedTask;
 }

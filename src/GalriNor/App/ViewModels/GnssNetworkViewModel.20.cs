@@ -19,13 +19,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 		option = SelectedProjectCrsOption;
 		if ((option != null && option.IsUserDefined ? 1 : 0) != 0)
 		{
-			networkSession.A(option.Id);
+			networkSession.Delete(option.Id);
 			Project.CustomCoordinateSystems.RemoveAll((CustomCoordinateSystemDefinition definition) => definition.Id == option.Id);
 			Project.CoordinateMetadata.SelectedCustomCoordinateSystem = null;
-			GnssCrsOption? baseOption = networkResults.a(option.BaseCrsId);
+			GnssCrsOption? baseOption = networkResults.FindById(option.BaseCrsId);
 			// If none of the base CRS, the project's EPSG code or EPSG:7844 resolves, the CRS
 			// fields stay as they were and only the custom selection is cleared.
-			if (((baseOption ?? networkResults.a(Project.CoordinateMetadata.EpsgCode)) ?? networkResults.a("EPSG:7844")) is GnssCrsOption fallback)
+			if (((baseOption ?? networkResults.FindById(Project.CoordinateMetadata.EpsgCode)) ?? networkResults.FindById("EPSG:7844")) is GnssCrsOption fallback)
 			{
 				Project.CoordinateMetadata.CrsId = fallback.Id;
 				Project.CoordinateMetadata.EpsgCode = fallback.EpsgCode;
@@ -80,7 +80,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 			return;
 		}
 
-		CustomCoordinateSystemDefinition saved = networkSession.A(edited);
+		CustomCoordinateSystemDefinition saved = networkSession.Save(edited);
 		ApplyCustomCrs(saved);
 		AppendLog("已保存自定义 CRS " + saved.Name);
 	}

@@ -129,7 +129,7 @@ namespace GalriNor.App.ViewModels
 
             try
             {
-                networkSession.A(definition, savePath);
+                networkSession.Export(definition, savePath);
                 AppendLog($"{StringTable.eZn()}{definition.Name}");
             }
             catch (Exception ex)

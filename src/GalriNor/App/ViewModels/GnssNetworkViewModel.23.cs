@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using GalriNor.App.Models.Gnss;
 using GalriNor.App.Services.Gnss;
 using GalriNor.App.Services.Shell;
-using StringTable = Localization.StringTable;
+using StringTable = global::Localization.StringTable;
 using LicenseFeature = Core.LicenseFeature;
 using CustomCrsStore = Core.CustomCrsStore;
 using LayerNames = BaselineProcessing.LayerNames;
@@ -110,10 +110,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         {
             // Fallback order: the project's EPSG code, then its CRS id, then a fixed option, then
             // the first listed option. Indexing [0] throws if the list is empty.
-            baseOption = networkResults.a(Project.CoordinateMetadata.EpsgCode)
-                         ?? networkResults.a(Project.CoordinateMetadata.CrsId)
-                         ?? networkResults.a(StringTable.ctM())
-                         ?? networkResults.a()[0];
+            baseOption = networkResults.FindById(Project.CoordinateMetadata.EpsgCode)
+                         ?? networkResults.FindById(Project.CoordinateMetadata.CrsId)
+                         ?? networkResults.FindById(StringTable.ctM())
+                         ?? networkResults.GetAll()[0];
         }
         else
         {
@@ -149,16 +149,16 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         FileExplorerLaunchResult result = await new FileExplorerLauncher().RevealFileAsync(path);
         // Success and failure both keep the launcher's message, which the caller logs.
         return result.Succeeded
-            ? GnssPathOpenResult.A(result.Message)
-            : GnssPathOpenResult.a(result.Message);
+            ? GnssPathOpenResult.Success(result.Message)
+            : GnssPathOpenResult.Failure(result.Message);
     }
 
     private static async Task<GnssPathOpenResult> OpenFolderDefaultAsync(string path)
     {
         FileExplorerLaunchResult result = await new FileExplorerLauncher().OpenFolderAsync(path);
         return result.Succeeded
-            ? GnssPathOpenResult.A(result.Message)
-            : GnssPathOpenResult.a(result.Message);
+            ? GnssPathOpenResult.Success(result.Message)
+            : GnssPathOpenResult.Failure(result.Message);
     }
 
     private async Task OpenProjectFolderAsync()

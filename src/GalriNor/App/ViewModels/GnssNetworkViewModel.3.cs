@@ -18,147 +18,6 @@ namespace GalriNor.App.ViewModels;
 public sealed partial class GnssNetworkViewModel : ViewModelBase
 {
     /// <summary>
-    /// The collaborators are readonly and are each assigned once. Their field names do not follow
-    /// their types, so locate each use by its type.
-    /// </summary>
-    private readonly RinexFileReader stationSolver;
-    private readonly BaselineBuilder mapSupport;
-    private readonly BaselineProcessor2 occupationTracker;
-    private readonly BaselineProcessor diagramBuilder;
-    private readonly RtklibInstallChecker adjustmentRunner;
-    private readonly ConvbinRunner baselineProcessor;
-    private readonly RtklibConfigBuilder configBuilder;
-    private readonly GnssQcReporter exportWriter;
-    private readonly RealtimeToolResolver readinessEvaluator;
-    private readonly GnssNetworkAdjuster cadBridge;
-    private readonly GnssReportExporter outputPathResolver;
-    private readonly GnssExporter authorizationService;
-    private readonly GnssValidator mapPresenter;
-    private readonly PosFileReader crsCatalog;
-    private readonly GnssSampleFactory optionFactory;
-    private readonly MapViewFitter mapBoundsCalculator;
-    private readonly GnssReportWriter networkFileFinder;
-    private readonly CoordinateTransformer coordinateTransformer;
-    private readonly GnssStationManager projectService;
-    private readonly GnssProjectImporter fileScanner;
-    private readonly GnssDatasetValidator baselineComparer;
-    /// <summary>
-    /// The field is readonly, so the builder instance is never replaced. Only its contents can
-    /// change.
-    /// </summary>
-    private readonly StringBuilder logBuilder;
-
-    private string logText;
-    private string crsIdText;
-    private string datumText;
-    private string statusTextF;
-    private string heightText;
-    private string geoidText;
-    private string noteText;
-    private string epochText;
-    private string elevationMaskText;
-    private string corsDownloadStatusText;
-    private string reportStatusText;
-    private string sessionText;
-    private string rateText;
-    private string antennaText;
-    private string adjustmentWorkflowStatusText;
-    private string adjustmentWorkflowNextActionText;
-    private string adjustmentWorkflowWarningsText;
-    private string cadWorkflowStatusText;
-    private string cadWorkflowNextActionText;
-    private string cadWorkflowWarningsText;
-    private string reportWorkflowStatusText;
-    private string reportWorkflowNextActionText;
-    private string reportWorkflowWarningsText;
-    private string qualityText;
-    private string stationSetupDetailText;
-
-    private IReadOnlyList<GnssPlotPoint> plotPoints;
-    private IReadOnlyList<double> plotValuesX;
-    private IReadOnlyList<double> plotValuesY;
-    private IReadOnlyList<double> plotValuesZ;
-    private IReadOnlyList<GnssEpochSolution> epochSolutions;
-
-    private string detailTextM;
-    private string detailTextN;
-    private string detailTextO;
-    private string detailTextP;
-    private string axisText;
-    private string detailTextR;
-    private string detailTextS;
-    private string detailTextT;
-    private string detailTextU;
-    private string detailTextV;
-    private string detailTextW;
-    private string detailTextX;
-    private string detailTextY;
-    private string detailTextZ;
-    private string pathTextA;
-    private string baselineIdText;
-    private string baselineFromText;
-    private string baselineToText;
-    private string baselineLengthText;
-    private string baselineStatusText;
-    private string baselineNoteText;
-    private string baselineSessionText;
-
-    private IReadOnlyList<GnssOccupationTimelineRow> occupationTimelineRows;
-    private IReadOnlyList<GnssNetworkDiagramNode> diagramNodes;
-    private IReadOnlyList<GnssNetworkDiagramEdge> diagramEdges;
-    private IReadOnlyList<GnssMapStationPoint> mapStationPoints;
-    private IReadOnlyList<GnssMapBaselineLine> mapBaselineLines;
-
-    private string labelTextT;
-    private string labelTextU;
-    private string filterText;
-    private string exportText;
-    private string importText;
-    private string downloadText;
-    private string labelTextE;
-    private string labelTextF;
-    private string labelTextG;
-    private string labelTextH;
-    private string labelTextI;
-    private string labelTextJ;
-    private string labelTextK;
-    private string labelTextL;
-    private string labelTextM;
-    private string labelTextN;
-    private string labelTextO;
-    private string labelTextP;
-
-    /// <summary>
-    /// This stays null until a comparison is available. Code reading it has to handle the null
-    /// case.
-    /// </summary>
-    private ReferenceComparison? baselineQcBuilder;
-    private IReadOnlyList<GnssBaselineQcRecord> baselineQcRecords;
-    private string crsSearchText;
-    private string qcStatusText;
-
-    /// <summary>
-    /// The option lists are readonly references, exposed directly as IReadOnlyList. Every caller
-    /// receives the same instance for the lifetime of the view model.
-    /// </summary>
-    private readonly IReadOnlyList<GnssStationRole> stationRoles;
-    private readonly IReadOnlyList<GnssControlType> controlTypes;
-    private readonly IReadOnlyList<GnssCoordinateSource> coordinateSources;
-    private readonly IReadOnlyList<GnssAdjustmentMode> adjustmentModes;
-
-    /// <summary>
-    /// These nullable callbacks are filled only through the public properties below. Each one is
-    /// null until a host assigns a handler.
-    /// </summary>
-    private Func<Task<bool>>? confirmSaveProjectFunc;
-    private Func<Task<bool>>? confirmDiscardFunc;
-    private Func<string, string, Task>? pathPromptFunc;
-    private Func<string, Task<GnssPathOpenResult?>>? launchFolderPathAsync;
-    private Func<string, Task<GnssPathOpenResult?>>? launchFilePathAsync;
-    private Func<GnssValidationResult, Task<GnssStationSetupDecision?>>? requestStationSetupReviewAsync;
-    private Func<ExportCompletionOptions, Task>? showExportCompletionDialogFunc;
-
-    /// <summary>
     /// This getter and the collection getters below return the backing field itself, not a copy.
     /// Views bound to them see every change made through the returned instance.
     /// </summary>
@@ -274,8 +133,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public Func<GnssProject, ControlActionPair, Task<GnssCadWorkspaceActionResult>>? RequestCadActionAsync
     {
-        get => tab;
-        set => tab = value;
+        get => runCadWorkspaceAction;
+        set => runCadWorkspaceAction = value;
     }
 
     public Func<GnssProject, Task>? RequestSaveProjectAsync
@@ -457,7 +316,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public ICommand FitMapToProjectCommand => applyProfileCommand;
 
-    public ICommand ZoomMapToSelectedCommand => tcp;
+    public ICommand ZoomMapToSelectedCommand => saveProfileCommand;
 
     public ICommand ZoomMapInCommand => loadProfileCommand;
 

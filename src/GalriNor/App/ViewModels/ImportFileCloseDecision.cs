@@ -21,5 +21,7 @@ public enum ImportFileCloseDecision
 {
     SaveAndClose,
     CloseWithoutSaving,
-    Cancel
+    Cancel,
+    Discard,
+    Save
 }

@@ -15,9 +15,9 @@ namespace GalriNor.App.ViewModels
     public sealed class LabelParcelNoDialogViewModel : ViewModelBase
     {
         private bool concatenateSurvey;
-        private string parcelNumber = Localization.StringTable.JL();
+        private string parcelNumber = global::Localization.StringTable.JL();
         private string surveyNumber = string.Empty;
-        private string prefix = Localization.StringTable.bta();
+        private string prefix = global::Localization.StringTable.bta();
         private bool isSimpleSelected = true;
         private bool fromDefinition;
         private bool motherLot;
@@ -29,31 +29,31 @@ namespace GalriNor.App.ViewModels
         private bool upperCase;
         private bool showArea;
         private bool useAreaPrefix = true;
-        private string areaPrefix = Localization.StringTable.dha();
+        private string areaPrefix = global::Localization.StringTable.dha();
         private bool useAreaSuffix = true;
-        private string areaSuffix = Localization.StringTable.CachedText12342();
-        private string angle = Localization.StringTable.n();
+        private string areaSuffix = global::Localization.StringTable.CachedText12342();
+        private string angle = global::Localization.StringTable.n();
         private bool autoLotLabel;
         private bool flipText;
-        private string alphabeticSuffix = Localization.StringTable.BBs();
-        private string numericSuffix = Localization.StringTable.JL();
-        private string increment = Localization.StringTable.JL();
-        private string parcelNumberComplex = Localization.StringTable.JL();
-        private string prefixComplex = Localization.StringTable.bta();
+        private string alphabeticSuffix = global::Localization.StringTable.BBs();
+        private string numericSuffix = global::Localization.StringTable.JL();
+        private string increment = global::Localization.StringTable.JL();
+        private string parcelNumberComplex = global::Localization.StringTable.JL();
+        private string prefixComplex = global::Localization.StringTable.bta();
         private bool usePrefixComplex = true;
-        private string alphabeticSuffixComplex = Localization.StringTable.BBs();
-        private string numericSuffixComplex = Localization.StringTable.JL();
-        private string incrementComplex = Localization.StringTable.JL();
+        private string alphabeticSuffixComplex = global::Localization.StringTable.BBs();
+        private string numericSuffixComplex = global::Localization.StringTable.JL();
+        private string incrementComplex = global::Localization.StringTable.JL();
         private bool useAreaPrefixComplex = true;
         private bool doubleRowComplex;
         private bool alternateComplex;
         private bool perpendicularComplex = true;
-        private string textHeightComplex = Localization.StringTable.aZS();
+        private string textHeightComplex = global::Localization.StringTable.aZS();
         private bool overrideTextHeightComplex;
         private bool useAndroidSharedLayout;
         private string statusText = string.Empty;
-        private string areaSuffixComplex = Localization.StringTable.CachedText12342();
-        private string areaPrefixComplex = Localization.StringTable.dha();
+        private string areaSuffixComplex = global::Localization.StringTable.CachedText12342();
+        private string areaPrefixComplex = global::Localization.StringTable.dha();
         private bool useAreaSuffixComplex = true;
         private bool continuesComplex = true;
         private bool alphabeticSuffixSelected;
@@ -109,24 +109,24 @@ namespace GalriNor.App.ViewModels
             {
                 // A change to IsSimpleSelected also notifies the second name, because
                 // IsComplexSelected is derived from it and has no setter of its own.
-                if (SetProperty(ref isSimpleSelected, value, Localization.StringTable.aMS()))
-                    base.OnPropertyChanged(Localization.StringTable.aMR());
+                if (SetProperty(ref isSimpleSelected, value, global::Localization.StringTable.aMS()))
+                    base.OnPropertyChanged(global::Localization.StringTable.aMR());
             }
         }
 
         public bool IsComplexSelected => !IsSimpleSelected;
-        public string ParcelNumber { get => parcelNumber; set => SetProperty(ref parcelNumber, value, Localization.StringTable.aKM()); }
-        public string SurveyNumber { get => surveyNumber; set => SetProperty(ref surveyNumber, value, Localization.StringTable.co()); }
-        public string Prefix { get => prefix; set => SetProperty(ref prefix, value, Localization.StringTable.ajQ()); }
-        public bool ConcatenateSurvey { get => concatenateSurvey; set => SetProperty(ref concatenateSurvey, value, Localization.StringTable.aMU()); }
-        public bool FromDefinition { get => fromDefinition; set => SetProperty(ref fromDefinition, value, Localization.StringTable.aMV()); }
-        public bool MotherLot { get => motherLot; set => SetProperty(ref motherLot, value, Localization.StringTable.jG()); }
-        public bool ResultantLot { get => resultantLot; set => SetProperty(ref resultantLot, value, Localization.StringTable.jF()); }
-        public bool ConsoBdry { get => consoBdry; set => SetProperty(ref consoBdry, value, Localization.StringTable.amg()); }
-        public bool BlockLot { get => blockLot; set => SetProperty(ref blockLot, value, Localization.StringTable.jH()); }
-        public bool RoadLot { get => roadLot; set => SetProperty(ref roadLot, value, Localization.StringTable.jI()); }
-        public bool Alley { get => alley; set => SetProperty(ref alley, value, Localization.StringTable.jJ()); }
-        public bool UpperCase { get => upperCase; set => SetProperty(ref upperCase, value, Localization.StringTable.amh()); }
+        public string ParcelNumber { get => parcelNumber; set => SetProperty(ref parcelNumber, value, global::Localization.StringTable.aKM()); }
+        public string SurveyNumber { get => surveyNumber; set => SetProperty(ref surveyNumber, value, global::Localization.StringTable.co()); }
+        public string Prefix { get => prefix; set => SetProperty(ref prefix, value, global::Localization.StringTable.ajQ()); }
+        public bool ConcatenateSurvey { get => concatenateSurvey; set => SetProperty(ref concatenateSurvey, value, global::Localization.StringTable.aMU()); }
+        public bool FromDefinition { get => fromDefinition; set => SetProperty(ref fromDefinition, value, global::Localization.StringTable.aMV()); }
+        public bool MotherLot { get => motherLot; set => SetProperty(ref motherLot, value, global::Localization.StringTable.jG()); }
+        public bool ResultantLot { get => resultantLot; set => SetProperty(ref resultantLot, value, global::Localization.StringTable.jF()); }
+        public bool ConsoBdry { get => consoBdry; set => SetProperty(ref consoBdry, value, global::Localization.StringTable.amg()); }
+        public bool BlockLot { get => blockLot; set => SetProperty(ref blockLot, value, global::Localization.StringTable.jH()); }
+        public bool RoadLot { get => roadLot; set => SetProperty(ref roadLot, value, global::Localization.StringTable.jI()); }
+        public bool Alley { get => alley; set => SetProperty(ref alley, value, global::Localization.StringTable.jJ()); }
+        public bool UpperCase { get => upperCase; set => SetProperty(ref upperCase, value, global::Localization.StringTable.amh()); }
 
         public bool ShowArea
         {
@@ -135,10 +135,10 @@ namespace GalriNor.App.ViewModels
             {
                 // The area prefix and suffix enabled flags both depend on ShowArea, so both are
                 // raised here. Each Use... setter below raises only its own flag.
-                if (SetProperty(ref showArea, value, Localization.StringTable.amK()))
+                if (SetProperty(ref showArea, value, global::Localization.StringTable.amK()))
                 {
-                    base.OnPropertyChanged(Localization.StringTable.amL());
-                    base.OnPropertyChanged(Localization.StringTable.amm());
+                    base.OnPropertyChanged(global::Localization.StringTable.amL());
+                    base.OnPropertyChanged(global::Localization.StringTable.amm());
                 }
             }
         }
@@ -148,29 +148,29 @@ namespace GalriNor.App.ViewModels
             get => useAreaPrefix;
             set
             {
-                if (SetProperty(ref useAreaPrefix, value, Localization.StringTable.aml()))
-                    base.OnPropertyChanged(Localization.StringTable.amL());
+                if (SetProperty(ref useAreaPrefix, value, global::Localization.StringTable.aml()))
+                    base.OnPropertyChanged(global::Localization.StringTable.amL());
             }
         }
 
-        public string AreaPrefix { get => areaPrefix; set => SetProperty(ref areaPrefix, value, Localization.StringTable.amk()); }
+        public string AreaPrefix { get => areaPrefix; set => SetProperty(ref areaPrefix, value, global::Localization.StringTable.amk()); }
 
         public bool UseAreaSuffix
         {
             get => useAreaSuffix;
             set
             {
-                if (SetProperty(ref useAreaSuffix, value, Localization.StringTable.amn()))
-                    base.OnPropertyChanged(Localization.StringTable.amm());
+                if (SetProperty(ref useAreaSuffix, value, global::Localization.StringTable.amn()))
+                    base.OnPropertyChanged(global::Localization.StringTable.amm());
             }
         }
 
-        public string AreaSuffix { get => areaSuffix; set => SetProperty(ref areaSuffix, value, Localization.StringTable.amM()); }
+        public string AreaSuffix { get => areaSuffix; set => SetProperty(ref areaSuffix, value, global::Localization.StringTable.amM()); }
         public bool IsAreaPrefixEnabled => ShowArea && UseAreaPrefix;
         public bool IsAreaSuffixEnabled => ShowArea && UseAreaSuffix;
-        public bool AutoLotLabel { get => autoLotLabel; set => SetProperty(ref autoLotLabel, value, Localization.StringTable.amo()); }
-        public bool FlipText { get => flipText; set => SetProperty(ref flipText, value, Localization.StringTable.amD()); }
-        public string Angle { get => angle; set => SetProperty(ref angle, value, Localization.StringTable.TZ()); }
+        public bool AutoLotLabel { get => autoLotLabel; set => SetProperty(ref autoLotLabel, value, global::Localization.StringTable.amo()); }
+        public bool FlipText { get => flipText; set => SetProperty(ref flipText, value, global::Localization.StringTable.amD()); }
+        public string Angle { get => angle; set => SetProperty(ref angle, value, global::Localization.StringTable.TZ()); }
 
         public bool AlphabeticSuffixSelected
         {
@@ -180,7 +180,7 @@ namespace GalriNor.App.ViewModels
                 // The alphabetic and numeric suffix choices are mutually exclusive. Setting one to
                 // true clears the other, and the other's setter stops because its value is false.
                 // Setting one to false never sets the other to true, so both can be off.
-                if (SetProperty(ref alphabeticSuffixSelected, value, Localization.StringTable.aMx()) && value)
+                if (SetProperty(ref alphabeticSuffixSelected, value, global::Localization.StringTable.aMx()) && value)
                     NumericSuffixSelected = false;
             }
         }
@@ -190,17 +190,17 @@ namespace GalriNor.App.ViewModels
             get => numericSuffixSelected;
             set
             {
-                if (SetProperty(ref numericSuffixSelected, value, Localization.StringTable.aMy()) && value)
+                if (SetProperty(ref numericSuffixSelected, value, global::Localization.StringTable.aMy()) && value)
                     AlphabeticSuffixSelected = false;
             }
         }
 
-        public string AlphabeticSuffix { get => alphabeticSuffix; set => SetProperty(ref alphabeticSuffix, value, Localization.StringTable.aMz()); }
-        public string NumericSuffix { get => numericSuffix; set => SetProperty(ref numericSuffix, value, Localization.StringTable.ama()); }
-        public string Increment { get => increment; set => SetProperty(ref increment, value, Localization.StringTable.amb()); }
-        public string ParcelNumberComplex { get => parcelNumberComplex; set => SetProperty(ref parcelNumberComplex, value, Localization.StringTable.amP()); }
-        public string PrefixComplex { get => prefixComplex; set => SetProperty(ref prefixComplex, value, Localization.StringTable.amp()); }
-        public bool UsePrefixComplex { get => usePrefixComplex; set => SetProperty(ref usePrefixComplex, value, Localization.StringTable.amQ()); }
+        public string AlphabeticSuffix { get => alphabeticSuffix; set => SetProperty(ref alphabeticSuffix, value, global::Localization.StringTable.aMz()); }
+        public string NumericSuffix { get => numericSuffix; set => SetProperty(ref numericSuffix, value, global::Localization.StringTable.ama()); }
+        public string Increment { get => increment; set => SetProperty(ref increment, value, global::Localization.StringTable.amb()); }
+        public string ParcelNumberComplex { get => parcelNumberComplex; set => SetProperty(ref parcelNumberComplex, value, global::Localization.StringTable.amP()); }
+        public string PrefixComplex { get => prefixComplex; set => SetProperty(ref prefixComplex, value, global::Localization.StringTable.amp()); }
+        public bool UsePrefixComplex { get => usePrefixComplex; set => SetProperty(ref usePrefixComplex, value, global::Localization.StringTable.amQ()); }
 
         public bool AlphabeticSuffixComplexSelected
         {
@@ -209,7 +209,7 @@ namespace GalriNor.App.ViewModels
             {
                 // This is the same mutual exclusion as the simple-mode pair, applied to the
                 // complex-mode flags.
-                if (SetProperty(ref alphabeticSuffixComplexSelected, value, Localization.StringTable.amr()) && value)
+                if (SetProperty(ref alphabeticSuffixComplexSelected, value, global::Localization.StringTable.amr()) && value)
                     NumericSuffixComplexSelected = false;
             }
         }
@@ -219,24 +219,24 @@ namespace GalriNor.App.ViewModels
             get => numericSuffixComplexSelected;
             set
             {
-                if (SetProperty(ref numericSuffixComplexSelected, value, Localization.StringTable.amS()) && value)
+                if (SetProperty(ref numericSuffixComplexSelected, value, global::Localization.StringTable.amS()) && value)
                     AlphabeticSuffixComplexSelected = false;
             }
         }
 
-        public string AlphabeticSuffixComplex { get => alphabeticSuffixComplex; set => SetProperty(ref alphabeticSuffixComplex, value, Localization.StringTable.ams()); }
-        public string NumericSuffixComplex { get => numericSuffixComplex; set => SetProperty(ref numericSuffixComplex, value, Localization.StringTable.amt()); }
-        public string IncrementComplex { get => incrementComplex; set => SetProperty(ref incrementComplex, value, Localization.StringTable.amu()); }
+        public string AlphabeticSuffixComplex { get => alphabeticSuffixComplex; set => SetProperty(ref alphabeticSuffixComplex, value, global::Localization.StringTable.ams()); }
+        public string NumericSuffixComplex { get => numericSuffixComplex; set => SetProperty(ref numericSuffixComplex, value, global::Localization.StringTable.amt()); }
+        public string IncrementComplex { get => incrementComplex; set => SetProperty(ref incrementComplex, value, global::Localization.StringTable.amu()); }
 
         public bool ShowAreaComplex
         {
             get => showAreaComplex;
             set
             {
-                if (SetProperty(ref showAreaComplex, value, Localization.StringTable.amV()))
+                if (SetProperty(ref showAreaComplex, value, global::Localization.StringTable.amV()))
                 {
-                    base.OnPropertyChanged(Localization.StringTable.amW());
-                    base.OnPropertyChanged(Localization.StringTable.amY());
+                    base.OnPropertyChanged(global::Localization.StringTable.amW());
+                    base.OnPropertyChanged(global::Localization.StringTable.amY());
                 }
             }
         }
@@ -246,24 +246,24 @@ namespace GalriNor.App.ViewModels
             get => useAreaPrefixComplex;
             set
             {
-                if (SetProperty(ref useAreaPrefixComplex, value, Localization.StringTable.amX()))
-                    base.OnPropertyChanged(Localization.StringTable.amW());
+                if (SetProperty(ref useAreaPrefixComplex, value, global::Localization.StringTable.amX()))
+                    base.OnPropertyChanged(global::Localization.StringTable.amW());
             }
         }
 
-        public string AreaPrefixComplex { get => areaPrefixComplex; set => SetProperty(ref areaPrefixComplex, value, Localization.StringTable.amv()); }
+        public string AreaPrefixComplex { get => areaPrefixComplex; set => SetProperty(ref areaPrefixComplex, value, global::Localization.StringTable.amv()); }
 
         public bool UseAreaSuffixComplex
         {
             get => useAreaSuffixComplex;
             set
             {
-                if (SetProperty(ref useAreaSuffixComplex, value, Localization.StringTable.amZ()))
-                    base.OnPropertyChanged(Localization.StringTable.amY());
+                if (SetProperty(ref useAreaSuffixComplex, value, global::Localization.StringTable.amZ()))
+                    base.OnPropertyChanged(global::Localization.StringTable.amY());
             }
         }
 
-        public string AreaSuffixComplex { get => areaSuffixComplex; set => SetProperty(ref areaSuffixComplex, value, Localization.StringTable.amx()); }
+        public string AreaSuffixComplex { get => areaSuffixComplex; set => SetProperty(ref areaSuffixComplex, value, global::Localization.StringTable.amx()); }
         public bool IsAreaPrefixComplexEnabled => ShowAreaComplex && UseAreaPrefixComplex;
         public bool IsAreaSuffixComplexEnabled => ShowAreaComplex && UseAreaSuffixComplex;
 
@@ -272,20 +272,20 @@ namespace GalriNor.App.ViewModels
             get => doubleRowComplex;
             set
             {
-                if (SetProperty(ref doubleRowComplex, value, Localization.StringTable.aNa()))
+                if (SetProperty(ref doubleRowComplex, value, global::Localization.StringTable.aNa()))
                 {
                     // Double row needs a layout. If neither continuous nor alternate is set,
                     // continuous becomes the default. ContinuesComplex and AlternateComplex are
                     // not otherwise kept opposite, so both can be true after direct edits.
                     if (doubleRowComplex && !ContinuesComplex && !AlternateComplex)
                         ContinuesComplex = true;
-                    base.OnPropertyChanged(Localization.StringTable.aNC());
+                    base.OnPropertyChanged(global::Localization.StringTable.aNC());
                 }
             }
         }
 
-        public bool ContinuesComplex { get => continuesComplex; set => SetProperty(ref continuesComplex, value, Localization.StringTable.aNc()); }
-        public bool AlternateComplex { get => alternateComplex; set => SetProperty(ref alternateComplex, value, Localization.StringTable.aNd()); }
+        public bool ContinuesComplex { get => continuesComplex; set => SetProperty(ref continuesComplex, value, global::Localization.StringTable.aNc()); }
+        public bool AlternateComplex { get => alternateComplex; set => SetProperty(ref alternateComplex, value, global::Localization.StringTable.aNd()); }
         public bool IsDoubleRowModeEnabled => DoubleRowComplex;
 
         public bool OverrideTextHeightComplex
@@ -293,15 +293,15 @@ namespace GalriNor.App.ViewModels
             get => overrideTextHeightComplex;
             set
             {
-                if (SetProperty(ref overrideTextHeightComplex, value, Localization.StringTable.aNe()))
-                    base.OnPropertyChanged(Localization.StringTable.aNf());
+                if (SetProperty(ref overrideTextHeightComplex, value, global::Localization.StringTable.aNe()))
+                    base.OnPropertyChanged(global::Localization.StringTable.aNf());
             }
         }
 
         public bool IsTextHeightComplexEnabled => OverrideTextHeightComplex;
-        public string TextHeightComplex { get => textHeightComplex; set => SetProperty(ref textHeightComplex, value, Localization.StringTable.aNF()); }
-        public bool PerpendicularComplex { get => perpendicularComplex; set => SetProperty(ref perpendicularComplex, value, Localization.StringTable.aNg()); }
-        public string StatusText { get => statusText; set => SetProperty(ref statusText, value, Localization.StringTable.dy()); }
+        public string TextHeightComplex { get => textHeightComplex; set => SetProperty(ref textHeightComplex, value, global::Localization.StringTable.aNF()); }
+        public bool PerpendicularComplex { get => perpendicularComplex; set => SetProperty(ref perpendicularComplex, value, global::Localization.StringTable.aNg()); }
+        public string StatusText { get => statusText; set => SetProperty(ref statusText, value, global::Localization.StringTable.dy()); }
 
         /// <summary>
         /// Each Clear method only turns its flag off. Because of the exclusivity rule above, it
@@ -380,7 +380,7 @@ namespace GalriNor.App.ViewModels
             // fails.
             if (IsSimpleSelected && !double.TryParse(Angle.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
             {
-                StatusText = Localization.StringTable.EbM();
+                StatusText = global::Localization.StringTable.EbM();
                 return;
             }
 
@@ -388,7 +388,7 @@ namespace GalriNor.App.ViewModels
             // the override on. Otherwise any text is passed through unchanged.
             if (IsComplexSelected && OverrideTextHeightComplex && !double.TryParse(TextHeightComplex.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
             {
-                StatusText = Localization.StringTable.Ebu();
+                StatusText = global::Localization.StringTable.Ebu();
                 return;
             }
 
@@ -405,13 +405,13 @@ namespace GalriNor.App.ViewModels
         {
             if (string.IsNullOrEmpty(survey))
             {
-                StatusText = Localization.StringTable.EbV();
+                StatusText = global::Localization.StringTable.EbV();
                 return;
             }
 
             ParcelNumber = survey;
             ParcelNumberComplex = survey;
-            StatusText = Localization.StringTable.dRR();
+            StatusText = global::Localization.StringTable.dRR();
         }
 
         public void SetAngle(string angleText)
@@ -420,12 +420,12 @@ namespace GalriNor.App.ViewModels
             // Non-empty input is stored without a numeric check, and Approve checks it later.
             if (string.IsNullOrWhiteSpace(angleText))
             {
-                StatusText = Localization.StringTable.Ebv();
+                StatusText = global::Localization.StringTable.Ebv();
                 return;
             }
 
             Angle = angleText;
-            StatusText = Localization.StringTable.EbW();
+            StatusText = global::Localization.StringTable.EbW();
         }
 
         private void RequestText()
@@ -441,7 +441,7 @@ namespace GalriNor.App.ViewModels
             // the status text and the dialog stays open.
             if (!UseAndroidSharedLayout)
             {
-                StatusText = Localization.StringTable.Ebw();
+                StatusText = global::Localization.StringTable.Ebw();
                 return;
             }
 
@@ -460,39 +460,39 @@ namespace GalriNor.App.ViewModels
             bool simple = IsSimpleSelected;
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
-                [Localization.StringTable.dHM()] = simple ? Localization.StringTable.Wg() : Localization.StringTable.WI(),
-                [Localization.StringTable.dHm()] = simple ? ParcelNumber : ParcelNumberComplex,
-                [Localization.StringTable.dHn()] = simple ? NumericSuffix : NumericSuffixComplex,
-                [Localization.StringTable.dHO()] = simple ? AlphabeticSuffix : AlphabeticSuffixComplex,
-                [Localization.StringTable.dHo()] = simple ? Prefix : PrefixComplex,
-                [Localization.StringTable.dHP()] = simple ? Increment : IncrementComplex,
-                [Localization.StringTable.dHp()] = SurveyNumber,
-                [Localization.StringTable.dHQ()] = ConcatenateSurvey.ToString(),
-                [Localization.StringTable.dHq()] = Angle,
-                [Localization.StringTable.dHR()] = FromDefinition.ToString(),
-                [Localization.StringTable.dHr()] = (simple ? AlphabeticSuffixSelected : AlphabeticSuffixComplexSelected).ToString(),
-                [Localization.StringTable.dHS()] = (simple ? NumericSuffixSelected : NumericSuffixComplexSelected).ToString(),
-                [Localization.StringTable.dHs()] = MotherLot.ToString(),
-                [Localization.StringTable.dHT()] = ResultantLot.ToString(),
-                [Localization.StringTable.dHt()] = ConsoBdry.ToString(),
-                [Localization.StringTable.dHU()] = BlockLot.ToString(),
-                [Localization.StringTable.dHu()] = RoadLot.ToString(),
-                [Localization.StringTable.dHV()] = Alley.ToString(),
-                [Localization.StringTable.dHv()] = UpperCase.ToString(),
-                [Localization.StringTable.dHW()] = (simple ? ShowArea : ShowAreaComplex).ToString(),
-                [Localization.StringTable.dHw()] = (simple ? UseAreaPrefix : UseAreaPrefixComplex).ToString(),
-                [Localization.StringTable.dHX()] = (simple ? UseAreaSuffix : UseAreaSuffixComplex).ToString(),
-                [Localization.StringTable.dHx()] = simple ? AreaPrefix : AreaPrefixComplex,
-                [Localization.StringTable.dHY()] = simple ? AreaSuffix : AreaSuffixComplex,
-                [Localization.StringTable.dhc()] = UsePrefixComplex.ToString(),
-                [Localization.StringTable.EbX()] = FlipText.ToString(),
-                [Localization.StringTable.dhD()] = OverrideTextHeightComplex.ToString(),
-                [Localization.StringTable.dhd()] = TextHeightComplex,
-                [Localization.StringTable.dHZ()] = PerpendicularComplex.ToString(),
-                [Localization.StringTable.dHz()] = DoubleRowComplex.ToString(),
-                [Localization.StringTable.dhA()] = ContinuesComplex ? Localization.StringTable.aNB() : Localization.StringTable.aND(),
-                [Localization.StringTable.dHy()] = AutoLotLabel.ToString(),
-                [Localization.StringTable.bor()] = DateTimeOffset.UtcNow.ToString(Localization.StringTable.aRh())
+                [global::Localization.StringTable.dHM()] = simple ? global::Localization.StringTable.Wg() : global::Localization.StringTable.WI(),
+                [global::Localization.StringTable.dHm()] = simple ? ParcelNumber : ParcelNumberComplex,
+                [global::Localization.StringTable.dHn()] = simple ? NumericSuffix : NumericSuffixComplex,
+                [global::Localization.StringTable.dHO()] = simple ? AlphabeticSuffix : AlphabeticSuffixComplex,
+                [global::Localization.StringTable.dHo()] = simple ? Prefix : PrefixComplex,
+                [global::Localization.StringTable.dHP()] = simple ? Increment : IncrementComplex,
+                [global::Localization.StringTable.dHp()] = SurveyNumber,
+                [global::Localization.StringTable.dHQ()] = ConcatenateSurvey.ToString(),
+                [global::Localization.StringTable.dHq()] = Angle,
+                [global::Localization.StringTable.dHR()] = FromDefinition.ToString(),
+                [global::Localization.StringTable.dHr()] = (simple ? AlphabeticSuffixSelected : AlphabeticSuffixComplexSelected).ToString(),
+                [global::Localization.StringTable.dHS()] = (simple ? NumericSuffixSelected : NumericSuffixComplexSelected).ToString(),
+                [global::Localization.StringTable.dHs()] = MotherLot.ToString(),
+                [global::Localization.StringTable.dHT()] = ResultantLot.ToString(),
+                [global::Localization.StringTable.dHt()] = ConsoBdry.ToString(),
+                [global::Localization.StringTable.dHU()] = BlockLot.ToString(),
+                [global::Localization.StringTable.dHu()] = RoadLot.ToString(),
+                [global::Localization.StringTable.dHV()] = Alley.ToString(),
+                [global::Localization.StringTable.dHv()] = UpperCase.ToString(),
+                [global::Localization.StringTable.dHW()] = (simple ? ShowArea : ShowAreaComplex).ToString(),
+                [global::Localization.StringTable.dHw()] = (simple ? UseAreaPrefix : UseAreaPrefixComplex).ToString(),
+                [global::Localization.StringTable.dHX()] = (simple ? UseAreaSuffix : UseAreaSuffixComplex).ToString(),
+                [global::Localization.StringTable.dHx()] = simple ? AreaPrefix : AreaPrefixComplex,
+                [global::Localization.StringTable.dHY()] = simple ? AreaSuffix : AreaSuffixComplex,
+                [global::Localization.StringTable.dhc()] = UsePrefixComplex.ToString(),
+                [global::Localization.StringTable.EbX()] = FlipText.ToString(),
+                [global::Localization.StringTable.dhD()] = OverrideTextHeightComplex.ToString(),
+                [global::Localization.StringTable.dhd()] = TextHeightComplex,
+                [global::Localization.StringTable.dHZ()] = PerpendicularComplex.ToString(),
+                [global::Localization.StringTable.dHz()] = DoubleRowComplex.ToString(),
+                [global::Localization.StringTable.dhA()] = ContinuesComplex ? global::Localization.StringTable.aNB() : global::Localization.StringTable.aND(),
+                [global::Localization.StringTable.dHy()] = AutoLotLabel.ToString(),
+                [global::Localization.StringTable.bor()] = DateTimeOffset.UtcNow.ToString(global::Localization.StringTable.aRh())
             };
         }
 
@@ -500,36 +500,36 @@ namespace GalriNor.App.ViewModels
         {
             // The parcel number falls back to a second key and then to the default, so an older
             // key name is still read when the primary one is absent.
-            ParcelNumber = GetValue(values, Localization.StringTable.dHm(), GetValue(values, Localization.StringTable.dHN(), Localization.StringTable.JL()));
-            NumericSuffix = GetValue(values, Localization.StringTable.dHn(), Localization.StringTable.JL());
-            AlphabeticSuffix = GetValue(values, Localization.StringTable.dHO(), Localization.StringTable.BBs());
-            Prefix = GetValue(values, Localization.StringTable.dHo(), Localization.StringTable.bta());
-            Increment = GetValue(values, Localization.StringTable.dHP(), Localization.StringTable.JL());
-            Angle = GetValue(values, Localization.StringTable.dHq(), Localization.StringTable.n());
-            SurveyNumber = GetValue(values, Localization.StringTable.dHp(), string.Empty);
-            ConcatenateSurvey = GetBoolValue(values, Localization.StringTable.dHQ());
+            ParcelNumber = GetValue(values, global::Localization.StringTable.dHm(), GetValue(values, global::Localization.StringTable.dHN(), global::Localization.StringTable.JL()));
+            NumericSuffix = GetValue(values, global::Localization.StringTable.dHn(), global::Localization.StringTable.JL());
+            AlphabeticSuffix = GetValue(values, global::Localization.StringTable.dHO(), global::Localization.StringTable.BBs());
+            Prefix = GetValue(values, global::Localization.StringTable.dHo(), global::Localization.StringTable.bta());
+            Increment = GetValue(values, global::Localization.StringTable.dHP(), global::Localization.StringTable.JL());
+            Angle = GetValue(values, global::Localization.StringTable.dHq(), global::Localization.StringTable.n());
+            SurveyNumber = GetValue(values, global::Localization.StringTable.dHp(), string.Empty);
+            ConcatenateSurvey = GetBoolValue(values, global::Localization.StringTable.dHQ());
             // FromDefinition and both suffix-selection flags are reset on every open. They are
             // written out, but never restored from the input.
             FromDefinition = false;
             AlphabeticSuffixSelected = false;
             NumericSuffixSelected = false;
-            MotherLot = GetBoolValue(values, Localization.StringTable.dHs());
+            MotherLot = GetBoolValue(values, global::Localization.StringTable.dHs());
             // Flags that default to true are read as "true unless present and not parsable as
             // true". An absent key keeps the default on, and a present but unparsable value turns
             // the flag off.
-            ResultantLot = !values.ContainsKey(Localization.StringTable.dHT()) || GetBoolValue(values, Localization.StringTable.dHT());
-            ConsoBdry = GetBoolValue(values, Localization.StringTable.dHt());
-            BlockLot = GetBoolValue(values, Localization.StringTable.dHU());
-            RoadLot = GetBoolValue(values, Localization.StringTable.dHu());
-            Alley = GetBoolValue(values, Localization.StringTable.dHV());
-            UpperCase = GetBoolValue(values, Localization.StringTable.dHv());
-            ShowArea = GetBoolValue(values, Localization.StringTable.dHW());
-            UseAreaPrefix = !values.ContainsKey(Localization.StringTable.dHw()) || GetBoolValue(values, Localization.StringTable.dHw());
-            UseAreaSuffix = !values.ContainsKey(Localization.StringTable.dHX()) || GetBoolValue(values, Localization.StringTable.dHX());
-            AreaPrefix = GetValue(values, Localization.StringTable.dHx(), Localization.StringTable.dha());
-            AreaSuffix = GetValue(values, Localization.StringTable.dHY(), Localization.StringTable.CachedText12342());
-            AutoLotLabel = GetBoolValue(values, Localization.StringTable.dHy());
-            FlipText = GetBoolValue(values, Localization.StringTable.EbX());
+            ResultantLot = !values.ContainsKey(global::Localization.StringTable.dHT()) || GetBoolValue(values, global::Localization.StringTable.dHT());
+            ConsoBdry = GetBoolValue(values, global::Localization.StringTable.dHt());
+            BlockLot = GetBoolValue(values, global::Localization.StringTable.dHU());
+            RoadLot = GetBoolValue(values, global::Localization.StringTable.dHu());
+            Alley = GetBoolValue(values, global::Localization.StringTable.dHV());
+            UpperCase = GetBoolValue(values, global::Localization.StringTable.dHv());
+            ShowArea = GetBoolValue(values, global::Localization.StringTable.dHW());
+            UseAreaPrefix = !values.ContainsKey(global::Localization.StringTable.dHw()) || GetBoolValue(values, global::Localization.StringTable.dHw());
+            UseAreaSuffix = !values.ContainsKey(global::Localization.StringTable.dHX()) || GetBoolValue(values, global::Localization.StringTable.dHX());
+            AreaPrefix = GetValue(values, global::Localization.StringTable.dHx(), global::Localization.StringTable.dha());
+            AreaSuffix = GetValue(values, global::Localization.StringTable.dHY(), global::Localization.StringTable.CachedText12342());
+            AutoLotLabel = GetBoolValue(values, global::Localization.StringTable.dHy());
+            FlipText = GetBoolValue(values, global::Localization.StringTable.EbX());
             // The complex fields are seeded from the simple ones rather than read separately,
             // because the output map only stores the active mode's values under shared keys.
             ParcelNumberComplex = ParcelNumber;
@@ -544,19 +544,19 @@ namespace GalriNor.App.ViewModels
             UseAreaSuffixComplex = UseAreaSuffix;
             AreaPrefixComplex = AreaPrefix;
             AreaSuffixComplex = AreaSuffix;
-            UsePrefixComplex = !values.ContainsKey(Localization.StringTable.dhc()) || GetBoolValue(values, Localization.StringTable.dhc());
-            OverrideTextHeightComplex = GetBoolValue(values, Localization.StringTable.dhD());
-            TextHeightComplex = GetValue(values, Localization.StringTable.dhd(), Localization.StringTable.aZS());
-            PerpendicularComplex = !values.ContainsKey(Localization.StringTable.dHZ()) || GetBoolValue(values, Localization.StringTable.dHZ());
+            UsePrefixComplex = !values.ContainsKey(global::Localization.StringTable.dhc()) || GetBoolValue(values, global::Localization.StringTable.dhc());
+            OverrideTextHeightComplex = GetBoolValue(values, global::Localization.StringTable.dhD());
+            TextHeightComplex = GetValue(values, global::Localization.StringTable.dhd(), global::Localization.StringTable.aZS());
+            PerpendicularComplex = !values.ContainsKey(global::Localization.StringTable.dHZ()) || GetBoolValue(values, global::Localization.StringTable.dHZ());
             // DoubleRowComplex is set before ContinuesComplex and AlternateComplex are loaded. It
             // may force ContinuesComplex true for the moment, but the two lines below then
             // overwrite both from the stored value.
-            DoubleRowComplex = GetBoolValue(values, Localization.StringTable.dHz());
-            AlternateComplex = string.Equals(GetValue(values, Localization.StringTable.dhA(), string.Empty), Localization.StringTable.aND(), StringComparison.OrdinalIgnoreCase);
+            DoubleRowComplex = GetBoolValue(values, global::Localization.StringTable.dHz());
+            AlternateComplex = string.Equals(GetValue(values, global::Localization.StringTable.dhA(), string.Empty), global::Localization.StringTable.aND(), StringComparison.OrdinalIgnoreCase);
             ContinuesComplex = !AlternateComplex;
             // The mode is chosen last, after both field sets hold their values. Anything other
             // than the complex marker, including an absent key, selects simple mode.
-            IsSimpleSelected = !string.Equals(GetValue(values, Localization.StringTable.dHM(), Localization.StringTable.Wg()), Localization.StringTable.WI(), StringComparison.OrdinalIgnoreCase);
+            IsSimpleSelected = !string.Equals(GetValue(values, global::Localization.StringTable.dHM(), global::Localization.StringTable.Wg()), global::Localization.StringTable.WI(), StringComparison.OrdinalIgnoreCase);
         }
 
         private static string GetValue(IReadOnlyDictionary<string, string> values, string key, string fallback)

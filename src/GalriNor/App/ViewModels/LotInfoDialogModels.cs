@@ -3,13 +3,17 @@ namespace GalriNor.App.ViewModels;
 public enum EditLotInfoDialogAction
 {
     Save,
-    Cancel
+    Cancel,
+    Select,
+    Update
 }
 
 public enum LotInfoDialogAction
 {
     Close,
-    Edit
+    Edit,
+    Accept,
+    PickText
 }
 
 public enum LotInfoTextPickTarget

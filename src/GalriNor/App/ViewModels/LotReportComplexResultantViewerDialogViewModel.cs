@@ -411,7 +411,7 @@ namespace GalriNor.App.ViewModels
             }
         }
 
-        private bool ApplySuggestion(ResultantLotSuggestion suggestion)
+        private bool ApplySuggestion(AreaAdjustmentSuggestion suggestion)
         {
             // Setting the block first repopulates the lots and lines. Each later setter then
             // overrides the default picked by that cascade, so this order must be kept.

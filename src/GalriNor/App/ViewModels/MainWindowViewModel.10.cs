@@ -18,7 +18,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var overlay = LocationOverlayPosition;
         if (overlay is null)
         {
-            CommandLineService.Print(StringTable.LocationNotAvailable());
+            CommandLineService.Record(StringTable.LocationNotAvailable());
             commandCompleted?.Invoke();
             return;
         }
@@ -26,7 +26,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var (canvasWidth, canvasHeight) = GetCanvasSize();
         if (canvasWidth <= 0 || canvasHeight <= 0)
         {
-            CommandLineService.Print(StringTable.LocationProviderUnavailable());
+            CommandLineService.Record(StringTable.LocationProviderUnavailable());
             return;
         }
 
@@ -39,7 +39,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             zoom,
             canvasWidth / 2f - overlay.WorldPoint.X * zoom,
             canvasHeight / 2f + overlay.WorldPoint.Y * zoom);
-        CommandLineService.Print(StringTable.ActualLocationViewed());
+        CommandLineService.Record(StringTable.ActualLocationViewed());
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
     }
@@ -419,7 +419,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             (float)SketchTextHeight,
             SketchNoteText);
         Engine.Sketchpad.ApplyStyle(SelectedSketchStyle);
-        CommandLineService.Print(StringTable.SketchtoolActivatedPrefix() + GetSketchToolName(tool) + StringTable.SketchtoolActivatedSuffix());
+        CommandLineService.Record(StringTable.SketchtoolActivatedPrefix() + GetSketchToolName(tool) + StringTable.SketchtoolActivatedSuffix());
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -434,7 +434,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Styles are stored trimmed and lower-cased so later comparisons see one form.
         SelectedSketchStyle = command.Trim().ToLowerInvariant();
-        CommandLineService.Print(StringTable.SketchtoolStylePrefix() + SelectedSketchStyle + StringTable.SketchtoolActivatedSuffix());
+        CommandLineService.Record(StringTable.SketchtoolStylePrefix() + SelectedSketchStyle + StringTable.SketchtoolActivatedSuffix());
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -463,7 +463,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void ClearSketchpad()
     {
         Engine.Sketchpad.ClearAll();
-        CommandLineService.Print(StringTable.SketchtoolCleared());
+        CommandLineService.Record(StringTable.SketchtoolCleared());
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -472,7 +472,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void UndoSketch()
     {
         Engine.Sketchpad.Undo();
-        CommandLineService.Print(StringTable.SketchtoolUndo());
+        CommandLineService.Record(StringTable.SketchtoolUndo());
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -481,7 +481,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void RedoSketch()
     {
         Engine.Sketchpad.Redo();
-        CommandLineService.Print(StringTable.SketchtoolRedo());
+        CommandLineService.Record(StringTable.SketchtoolRedo());
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

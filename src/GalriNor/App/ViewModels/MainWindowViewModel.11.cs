@@ -47,14 +47,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // An empty drawing has no extents, so the view is left unchanged.
         if (extents == null)
         {
-            CommandLineService.AddCommand(LangGlobal.Get("CAD_AlertNoEntities", "There are no entities to center."));
+            CommandLineService.Record(LangGlobal.Get("CAD_AlertNoEntities", "There are no entities to center."));
             return;
         }
 
         SaveCurrentView();
         // Forty units of margin keep the outer entities clear of the canvas edge.
         Engine.Viewport.FitToRect(extents.Value, canvasWidth, canvasHeight, 40f);
-        this.CommandLineService.AddCommand(LangGlobal.Get("CAD_ViewportCentered", "Viewport centered."));
+        this.CommandLineService.Record(LangGlobal.Get("CAD_ViewportCentered", "Viewport centered."));
 
         RefreshViewState();
         this.commandCompleted?.Invoke();
@@ -67,7 +67,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // unusable zoom scale.
         if (canvasWidth <= 0 || canvasHeight <= 0)
         {
-            CommandLineService.AddCommand(LangGlobal.Get("CAD_NativeViewportNotReady", "The native viewport is not ready."));
+            CommandLineService.Record(LangGlobal.Get("CAD_NativeViewportNotReady", "The native viewport is not ready."));
             return;
         }
 
@@ -76,14 +76,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // fitted, so the view is left as it is.
         if (bounds.Width <= 0 || bounds.Height <= 0)
         {
-            CommandLineService.AddCommand(LangGlobal.Get("CAD_AlertWindowZoomSecondPoint", "Specify a second corner to define the window zoom area."));
+            CommandLineService.Record(LangGlobal.Get("CAD_AlertWindowZoomSecondPoint", "Specify a second corner to define the window zoom area."));
             return;
         }
 
         // The current view is saved before fitting so it can be restored afterwards.
         SaveCurrentView();
         Engine.Viewport.FitToRect(bounds, canvasWidth, canvasHeight, 40f);
-        this.CommandLineService.AddCommand(LangGlobal.Get("CAD_WindowZoomApplied", "Viewport centered to the selected zoom window."));
+        this.CommandLineService.Record(LangGlobal.Get("CAD_WindowZoomApplied", "Viewport centered to the selected zoom window."));
         RefreshViewState();
         this.redrawRequested?.Invoke();
         this.commandCompleted?.Invoke();
@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         this.settingsStore.SaveSettings(this.appSettings);
         // Snap points are rebuilt after the toggle so an off state stops offering them at once.
         this.Engine.RefreshOsnapPoints();
-        this.CommandLineService.AddCommand(LangGlobal.Get("CAD_ToggleObjectSnap", "OSNAP ") + (Engine.OsnapSettings.Enabled ? LangGlobal.Get("Common_On", "ON") : LangGlobal.Get("Common_Off", "OFF")));
+        this.CommandLineService.Record(LangGlobal.Get("CAD_ToggleObjectSnap", "OSNAP ") + (Engine.OsnapSettings.Enabled ? LangGlobal.Get("Common_On", "ON") : LangGlobal.Get("Common_Off", "OFF")));
         OnPropertyChanged("IsObjectSnapEnabled");
     }
 
@@ -197,7 +197,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             this.StatusText = affectedCount != 0
                 ? $"{selectionMode}{LangGlobal.Get("CAD_SelectionToolAffectedPrefix", ": ")}{affectedCount}{LangGlobal.Get("CAD_SelectionToolAffectedSuffix", " objects processed.")}"
                 : selectionMode + LangGlobal.Get("CAD_SelectionToolNone", ": no objects found.");
-            this.CommandLineService.AddCommand(this.StatusText);
+            this.CommandLineService.Record(this.StatusText);
             this.RefreshViewState();
             this.redrawRequested?.Invoke();
             this.commandCompleted?.Invoke();
@@ -213,7 +213,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             selectionMode,
             selectedEntities.Count,
             modifiers.HasFlag(ExportOptions.IncludeLabels) ? LangGlobal.Get("Common_WithShiftSuffix", " with Shift") : string.Empty);
-        this.CommandLineService.AddCommand(this.StatusText);
+        this.CommandLineService.Record(this.StatusText);
 
         this.RefreshViewState();
         this.redrawRequested?.Invoke();
@@ -223,7 +223,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public void ShowReadyStatus()
     {
         this.StatusText = LangGlobal.Get("CAD_AlertSelectionControlsPanel", "Selection is managed from the right-side command controls panel.");
-        this.CommandLineService.AddCommand(this.StatusText);
+        this.CommandLineService.Record(this.StatusText);
         this.RefreshViewState();
         this.redrawRequested?.Invoke();
         this.commandCompleted?.Invoke();
@@ -237,7 +237,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // grips and selection stay unchanged.
         if (this.TryCancelTinGeneration())
         {
-            CommandLineService.AddCommand(LangGlobal.Get("CAD_EscapeIgnoredPostButtonCooldown", "ESC ignored because it occurred less than a second after pressing a post-processing button."));
+            CommandLineService.Record(LangGlobal.Get("CAD_EscapeIgnoredPostButtonCooldown", "ESC ignored because it occurred less than a second after pressing a post-processing button."));
             return Task.CompletedTask;
         }
 
@@ -267,7 +267,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Sketch preview and grip edit are cancelled before the dispatcher, so the command sees a
         // settled state when it is cancelled.
-        var handledByCommand = commandDispatcher2.CancelCurrent(true);
+        commandDispatcher2.ResetCommand(hadActiveCommandState, true);
+        var handledByCommand = hadActiveCommandState;
 
         // After a grip edit, Escape only ends the edit and keeps the selection; otherwise the
         // selection is cleared.
@@ -286,18 +287,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (hadSketch || hadGripEdit)
             {
                 StatusText = AppLang.Main_SelectionCleared;
-                CommandLineService.AddCommand(StatusText);
-                CommandLineService.EchoPromptFromCommand();
+                CommandLineService.Record(StatusText);
+                CommandLineService.Reset();
             }
             else if (hadObjectSelection)
             {
                 StatusText = LangGlobal.Get("CAD_ObjectSelectionCancelled", "Object selection cancelled.");
-                CommandLineService.AddCommand(StatusText);
-                CommandLineService.EchoPromptFromCommand();
+                CommandLineService.Record(StatusText);
+                CommandLineService.Reset();
             }
             else if (hadActiveCommandState)
             {
-                CommandLineService.EchoPromptFromCommand();
+                CommandLineService.Reset();
             }
         }
         else
@@ -315,7 +316,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // Apply only changes the engine and display; Save also writes a copy to the settings
         // store.
-        Engine.SetOsnapSettings(settings, false);
+        Engine.ApplyOsnapSettings(settings, false);
         ConfigureEntityDisplay(Engine);
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -323,7 +324,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public void SaveOsnapSettings(OsnapSettings settings)
     {
-        Engine.SetOsnapSettings(settings, false);
+        Engine.ApplyOsnapSettings(settings, false);
         appSettings.ObjectSnapSettings = CloneOsnapSettings(settings);
         settingsStore.SaveSettings(appSettings);
         ConfigureEntityDisplay(Engine);
@@ -385,7 +386,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // early.
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.AddCommand(LangGlobal.Get("CAD_LocationProjectionNoDocument", "There is no open drawing."));
+            CommandLineService.Record(LangGlobal.Get("CAD_LocationProjectionNoDocument", "There is no open drawing."));
             commandCompleted?.Invoke();
             return Task.CompletedTask;
         }
@@ -410,7 +411,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         document.Engine.RefreshOsnapPoints();
         documentService.RefreshActiveDocument();
-        CommandLineService.AddCommand(LangGlobal.Get("CAD_LocationProjectionApplied", "Location and projection settings applied."));
+        CommandLineService.Record(LangGlobal.Get("CAD_LocationProjectionApplied", "Location and projection settings applied."));
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

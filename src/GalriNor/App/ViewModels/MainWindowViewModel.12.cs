@@ -65,7 +65,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             $"{StringTable.PlotScaleStoredPrefix()}{result.PlotScale}{StringTable.CenterXLabel()}{result.CenterX}{StringTable.CenterYLabel()}{result.CenterY}{StringTable.PanelLabel()}{panelName}{StringTable.PlotScaleStoredSuffix()}");
         // Regenerate runs after the sidecar store so the drawing reflects the new metadata before
         // the document view refreshes.
-        Engine.Regenerate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -138,7 +138,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private Task SaveApprovingSignatory(ApprovingSignatoryRecord record) {
         SignatoryStore.WriteRecordToSidecar(documentService.ActiveDocument.NodSidecarData, record);
-        Engine.Regenerate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         CommandLineService.Record(StringTable.ApprovingSignatorySavedMessage());
         RefreshViewState();
@@ -175,7 +175,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.SidecarSourceKey()] = StringTable.TiePointSourceValue();
         values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripDateFormat());
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.TiePointSidecarFile(), values, true);
-        Engine.Regenerate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         CommandLineService.Record(StringTable.TiePointSavedMessage());
         RefreshViewState();
@@ -203,7 +203,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.SidecarSourceKey()] = StringTable.DocumentKeySourceValue();
         values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripDateFormat());
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.DocumentKeySidecarFile(), values, true);
-        Engine.Regenerate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -216,7 +216,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.SidecarSourceKey()] = StringTable.SidecarEntriesSourceValue();
         values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripDateFormat());
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.SidecarEntriesFile(), values, true);
-        Engine.Regenerate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 

@@ -15,7 +15,7 @@ using DuplicateRemover = Subdivision.DuplicateRemover;
 using NaturalStringComparer = Platform.NaturalStringComparer;
 using PlotScaleCalculator = Subdivision.PlotScaleCalculator;
 using SidecarStore = Subdivision.SidecarStore;
-using StringTable = Localization.StringTable;
+using StringTable = global::Localization.StringTable;
 using TextAnnotationTools = Geometry.TextAnnotationTools;
 
 namespace GalriNor.App.ViewModels;

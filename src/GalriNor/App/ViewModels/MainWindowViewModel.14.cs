@@ -399,7 +399,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // selected entities are ignored.
         viewModel.LoadRows(encoder.ReadPolylineRows(polyline, 2));
 
-        CommandLineService.AppendOutput("Selected polyline detected. Starting TechDescBoundary now.");
+        CommandLineService.Record("Selected polyline detected. Starting TechDescBoundary now.");
         return true;
     }
 
@@ -412,11 +412,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (entity is ScPolyline polyline)
         {
             viewModel.LoadRows(encoder.ReadPolylineRows(polyline, 2));
-            CommandLineService.AppendOutput("Selected polyline detected. Starting TechDescBoundary now.");
+            CommandLineService.Record("Selected polyline detected. Starting TechDescBoundary now.");
         }
         else
         {
-            CommandLineService.AppendOutput("Selected entity is not a polyline.");
+            CommandLineService.Record("Selected entity is not a polyline.");
         }
 
         // Fire-and-forget, so an exception inside RunBoundaryEncoderAsync is not observed here.
@@ -425,7 +425,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void StartSideshotStationPick(SideshotEncoderRequest request)
     {
-        CommandLineService.AppendOutput("Pick sideshot station point:");
+        CommandLineService.Record("Pick sideshot station point:");
         // The pick completes later through the callback. This method returns right after the
         // command starts, and the result is handled asynchronously in
         // CompleteSideshotStationAsync.

@@ -69,7 +69,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 new TitleOcrWorkflow(null, null)
                     .SaveTitleOcrResult(document, record);
 
-            CommandLineService.Log(result.Message);
+            CommandLineService.Record(result.Message);
 
             // The document is refreshed only after a successful save, so a failed save leaves the
             // displayed document untouched.
@@ -89,7 +89,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             ex is InvalidOperationException)
         {
             string message = $"Title OCR full-text save failed: {ex.Message}";
-            CommandLineService.Log(message);
+            CommandLineService.Record(message);
             return Task.FromResult(OneProcessWorkflowTitleOcrSaveResult.CreateFailed(message));
         }
     }
@@ -177,7 +177,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     document,
                     lotNumber);
 
-        CommandLineService.Log(result.Message);
+        CommandLineService.Record(result.Message);
 
         return Task.FromResult(result);
     }
@@ -272,14 +272,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (entity is null)
         {
-            CommandLineService.Log("Text not found: " + text);
+            CommandLineService.Record("Text not found: " + text);
             return;
         }
 
         // Replace makes the found entity the only selected one.
         Engine.Selection.Replace(Engine.Entities, entity);
 
-        CommandLineService.Log("Text selected: " + text);
+        CommandLineService.Record("Text selected: " + text);
 
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -303,7 +303,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (entity is null)
         {
-            CommandLineService.Log("Text not found in current drawing.");
+            CommandLineService.Record("Text not found in current drawing.");
             return;
         }
 
@@ -320,7 +320,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (entity is null)
         {
-            CommandLineService.Log("Text not found in current drawing.");
+            CommandLineService.Record("Text not found in current drawing.");
             return;
         }
 
@@ -334,7 +334,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (width <= 0 ||
             height <= 0)
         {
-            CommandLineService.Log("Unable to zoom to text. Canvas size is not available yet.");
+            CommandLineService.Record("Unable to zoom to text. Canvas size is not available yet.");
             RefreshViewState();
             redrawRequested?.Invoke();
             return;
@@ -389,7 +389,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 marginPixels: 32f);
         }
 
-        CommandLineService.Log("Text selected.");
+        CommandLineService.Record("Text selected.");
 
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -407,7 +407,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (entity is null)
         {
-            CommandLineService.Log("Text not found: " + text);
+            CommandLineService.Record("Text not found: " + text);
             return;
         }
 
@@ -466,7 +466,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 400d + (center.PreciseY * Engine.Viewport.PreciseZoomScale));
         }
 
-        CommandLineService.Log(
+        CommandLineService.Record(
             "CAD text located: " + text);
 
         RefreshViewState();
@@ -643,7 +643,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             values,
             true);
 
-        Engine.MarkCurrentDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -696,7 +696,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             values,
             true);
 
-        Engine.MarkCurrentDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 }

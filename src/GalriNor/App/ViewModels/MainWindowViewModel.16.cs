@@ -103,7 +103,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Store the record first, then flag the document as changed, then refresh the view. Every
         // writer below follows this order so the refresh sees the new record and a dirty document.
         SidecarStore.StoreValueSet(document.NodSidecarData, NodDocSidecarRegistry.DocumentProperties, values, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -122,7 +122,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The record name is the MultiSketchLabelParcelNo id, which differs from the registry
         // record names the other writers use. Readers must look it up under that same name.
         SidecarStore.StoreValueSet(document.NodSidecarData, CadXDataAppIds.MultiSketchLabelParcelNo, values, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -139,7 +139,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, NodDocSidecarRegistry.SidecarRevision, values, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -183,7 +183,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, CadXDataAppIds.CenterParcelLabel, xdata, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -216,7 +216,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.GetString16737(), xdata, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -242,7 +242,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, CadXDataAppIds.BdryEncoderSpec, xdata, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -258,7 +258,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // be written after drawing has run.
         var properties = encoder.BuildTemplateValues(request, result.LineCount, result.SkippedRowCount);
         SidecarStore.StoreValueSet(document.NodSidecarData, CadXDataAppIds.SideshotEncoderSpec, properties, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -294,7 +294,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, recordName, properties, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -333,7 +333,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.GetString16869(), properties, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -370,7 +370,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // so both receive identical values.
         SignatoryStore.WriteSidecarValues(document.NodSidecarData, properties, true, null);
         SidecarStore.StoreValueSet(document.NodSidecarData, NodDocSidecarRegistry.TdDescribableRecord, properties, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -509,7 +509,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, NodDocSidecarRegistry.WriteLotDescriptionSheet, properties, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -539,7 +539,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, CadCommandNames.Returns, properties, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -582,7 +582,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, CadCommandNames.MSketch, properties, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -615,7 +615,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // narrative record.
         SignatoryStore.WriteSidecarValues(document.NodSidecarData, properties, true, null);
         SidecarStore.StoreValueSet(document.NodSidecarData, CadCommandNames.NarrativeManager, properties, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -649,7 +649,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         SignatoryStore.WriteSidecarValues(document.NodSidecarData, properties, true, null);
         SidecarStore.StoreValueSet(document.NodSidecarData, CadCommandNames.GenerateNarrativeTdTable, properties, true);
-        Engine.MarkDocumentDirty();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 }

@@ -140,7 +140,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // refreshed view reads the newly stored values. This map is built fresh, so any earlier
         // keys the store keeps in this section are not read back here.
         SidecarStore.StoreValueSet(document.NodSidecarData, TaskTypes.LdcReconstruction, values, true);
-        Engine.Invalidate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -171,7 +171,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
 
         SidecarStore.StoreValueSet(document.NodSidecarData, TaskTypes.Partition, values, true);
-        Engine.Invalidate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -200,7 +200,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[ReportSidecarKeys.ReconstructionTimestamp] = DateTimeOffset.UtcNow.ToString("o");
 
         SidecarStore.StoreValueSet(document.NodSidecarData, TaskTypes.Subdivision, values, true);
-        Engine.Invalidate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -227,7 +227,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[ReportSidecarKeys.ReconstructionTimestamp] = DateTimeOffset.UtcNow.ToString("o");
 
         SidecarStore.StoreValueSet(document.NodSidecarData, TaskTypes.Subdivision, values, true);
-        Engine.Invalidate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
 
         CommandLineService.Record(
@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         SidecarStore.StoreValueSet(document.NodSidecarData, TaskTypes.Subdivision, values, true);
-        Engine.Invalidate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         // Null-conditional, so a missing redraw subscriber is simply skipped after the store and
         // refresh.
@@ -405,7 +405,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             TaskTypes.MigrateToSeltaNo,
             BuildMigrationSidecarValues(result, sourceMessage),
             true);
-        Engine.Invalidate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         RefreshViewState();
     }
@@ -507,7 +507,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             TaskTypes.ConvertTraverse,
             BuildTraverseSidecarValues(result, sourceMessage),
             true);
-        Engine.Invalidate();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         RefreshViewState();
     }

@@ -308,7 +308,7 @@ namespace GalriNor.App.ViewModels
             // The store call runs before the render and refresh calls so that they see the updated
             // metadata.
             SidecarStore.StoreValueSet(document.NodSidecarData, CadTraverseMetadataKeys.ModelNode, sidecarData, true);
-            Engine.RequestRender();
+            Engine.MarkDirty();
             documentService.RefreshActiveDocument();
             RefreshViewState();
             redrawRequested?.Invoke();
@@ -401,7 +401,7 @@ namespace GalriNor.App.ViewModels
             string field)
         {
             SidecarStore.StoreValueSet(document.NodSidecarData, CadTraverseMetadataKeys.ModelNode, BuildTraverseSidecarValues(result, field), true);
-            Engine.RequestRender();
+            Engine.MarkDirty();
             documentService.RefreshActiveDocument();
             RefreshViewState();
         }
@@ -480,7 +480,7 @@ namespace GalriNor.App.ViewModels
             string field)
         {
             SidecarStore.StoreValueSet(document.NodSidecarData, CadSetoutMetadataKeys.ModelNode, BuildSettingPointsValues(result, field), true);
-            Engine.RequestRender();
+            Engine.MarkDirty();
             documentService.RefreshActiveDocument();
             RefreshViewState();
         }
@@ -524,7 +524,7 @@ namespace GalriNor.App.ViewModels
             string field)
         {
             SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.axY(), BuildSetoutPointsValues(result, field), true);
-            Engine.RequestRender();
+            Engine.MarkDirty();
             documentService.RefreshActiveDocument();
             RefreshViewState();
         }

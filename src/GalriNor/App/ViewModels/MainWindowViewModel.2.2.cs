@@ -154,7 +154,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService.Record(result);
             RefreshViewState();
             redrawRequested?.Invoke();
-            documentService.Save();
+            documentService.RefreshActiveDocument();
             commandCompleted?.Invoke();
             return;
         }
@@ -175,7 +175,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             RefreshViewState();
             redrawRequested?.Invoke();
-            documentService.Save();
+            documentService.RefreshActiveDocument();
             commandCompleted?.Invoke();
             return;
         }
@@ -212,7 +212,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
         // The save runs even after a recorded exception, so anything already changed before the
         // failure is kept.
-        documentService.Save();
+        documentService.RefreshActiveDocument();
         commandCompleted?.Invoke();
     }
 
@@ -233,7 +233,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The whole style set is replaced, and open text is regenerated so existing text shows the
         // new styles.
         Engine.TextStyles.Load(result.Styles, result.CurrentStyleName);
-        Engine.RegenerateOpenText();
+        Engine.MarkDirty();
         CommandLineService.Record(StringTable.PropertiesEditorCurrentTextStyle() + Engine.TextStyles.CurrentStyleName);
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -259,7 +259,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        commandDispatcher2.Execute(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
+        commandDispatcher2.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -321,8 +321,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The session settings are stored and the drawing saved before the editor opens, so they
         // persist even if the editor is abandoned.
         SidecarStore.StoreValueSet(sidecar, section, values, true);
-        Engine.RegenerateOpenText();
-        documentService.Save();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
 
         var editorViewModel = new TinEditorDialogViewModel(
             Engine,

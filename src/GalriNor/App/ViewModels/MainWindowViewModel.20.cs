@@ -275,7 +275,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SidecarStore.StoreValueSet(activeDocument.NodSidecarData, SeltaNoSidecarKeys.SectionAdjoiningParcelInfoDialog, metadata, true);
         // Marks the document changed only after both writes, so the refresh sees the section with
         // the action code in it.
-        Engine.NotifyDocumentMutation();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
     }
 
@@ -413,7 +413,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Contour options are always written to the active document; no check here covers the case
         // of no open document.
         SidecarStore.StoreValueSet(documentService.ActiveDocument.NodSidecarData, SeltaNoSidecarKeys.SectionDetectionContourOptions, metadata, true);
-        Engine.NotifyDocumentMutation();
+        Engine.MarkDirty();
     }
 
     private void StartAlignMonumentSelection(AlignParcelToMonumentsDialogViewModel dialog)
@@ -438,7 +438,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             SeltaNoSidecarKeys.SectionAlignParcelToMonuments,
             dialog.BuildSettingsSnapshot(),
             true);
-        Engine.NotifyDocumentMutation();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         RefreshViewState();
     }
@@ -456,7 +456,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // in the sidecar's survey data.
         SidecarStore.StoreValueSet(activeDocument.NodSidecarData, SeltaNoSidecarKeys.SectionSolarObservation, metadata, true);
         activeDocument.NodSidecarData.SeltaNoData[SeltaNoSidecarKeys.SolarObservationSession] = coordinates.ToObjectDictionary(session);
-        Engine.NotifyDocumentMutation();
+        Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         CommandLineService.Record("太阳观测记录已保存。");
         RefreshViewState();

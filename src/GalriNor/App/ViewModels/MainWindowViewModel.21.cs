@@ -120,7 +120,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
                     if (meta.EvenlySpacedDeviationGrid == null)
                     {
-                        CommandLineService.WriteValidationError(
+                        CommandLineService.Record(
                             "[TIN3DM] No white-gap grid available after Rhino deviations.");
                     }
 
@@ -393,7 +393,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         var settings = new CopySelectedEntityDialogSettings
         {
-            Separator = uvu.CoordinateCopyDelimiter
+            Separator = appSettings.CoordinateCopyDelimiter
         };
         var dialog = new CopySelectedEntityDialog(settings);
         string? result = await dialog.ShowDialogAsync();
@@ -404,12 +404,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The chosen separator is normalized and saved before the copy, so it becomes the default
         // the next time the dialog opens.
-        uvu.CoordinateCopyDelimiter = NormalizeCoordinateCopyDelimiter(dialog.Separator);
+        appSettings.CoordinateCopyDelimiter = NormalizeCoordinateCopyDelimiter(dialog.Separator);
 
-        utq.Save(uvu);
+        settingsStore.Save(appSettings);
         // The stored setting is resolved to the actual delimiter characters and substituted into
         // the dialog's text.
-        string separator = ResolveDelimiterValue(uvu.CoordinateCopyDelimiter);
+        string separator = ResolveDelimiterValue(appSettings.CoordinateCopyDelimiter);
         await Context.SetClipboardTextAsync(ReplaceSeparators(result, separator));
         StatusMessage = "Copied selected point, thermal symbol, or GPS attributes to the clipboard.";
     }
@@ -444,7 +444,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private IReadOnlyList<ViewTin3dSurfaceOption> GetTinSurfaceOptions()
     {
-        return uun.GetSurfaceOptions(Engine);
+        return tinService.GetSurfaceOptions(Engine);
     }
 
     private Task<string?> SelectPointGroupAsync(IReadOnlyList<string> groupNames)
@@ -500,13 +500,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void SaveSentinelHubApiKey(string? apiKey)
     {
         string normalizedKey = apiKey?.Trim() ?? string.Empty;
-        if (string.Equals(uvu.SentinelHubApiKey, normalizedKey, StringComparison.Ordinal))
+        if (string.Equals(appSettings.SentinelHubApiKey, normalizedKey, StringComparison.Ordinal))
         {
             return;
         }
 
-        uvu.SentinelHubApiKey = normalizedKey;
-        utq.Save(uvu);
+        appSettings.SentinelHubApiKey = normalizedKey;
+        settingsStore.Save(appSettings);
     }
 
     /// <summary>
@@ -578,7 +578,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // and no layer.
             if (!record.HasValidCoordinates)
             {
-                CommandLineService.WriteWarning(StringTable.Eiw() + record.SourceFileName);
+                CommandLineService.Record(StringTable.Eiw() + record.SourceFileName);
             }
             else
             {

@@ -312,7 +312,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
                 lineWeight ?? entity.LineWeight);
         }
 
-        Engine.MarkDrawingDirty();
+        Engine.MarkDirty();
         CommandLineService.Record(string.Format(Str("props.entity.applied", "{0} item(s) properties applied"), entities.Count));
     }
 

@@ -93,9 +93,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
 
         var isRotating = gripService.IsRotatingText;
         StatusText = isRotating ? StringTable.CtrlZPolylineRotateCancelled() : StringTable.CtrlZPolylineRotateToolCancelled();
-        CommandLineService.WriteLine(StringTable.CmdRotateTextCancel());
-        CommandLineService.WriteLine(isRotating ? StringTable.MsgRotateTextCancel() : StringTable.MsgRotateTool());
-        CommandLineService.WriteLine(isRotating ? StringTable.MsgCancelledTextRotation() : StringTable.MsgCancelledToolText());
+        CommandLineService.Record(StringTable.CmdRotateTextCancel());
+        CommandLineService.Record(isRotating ? StringTable.MsgRotateTextCancel() : StringTable.MsgRotateTool());
+        CommandLineService.Record(isRotating ? StringTable.MsgCancelledTextRotation() : StringTable.MsgCancelledToolText());
 
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -117,7 +117,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         StatusText = gripService.LastCompletedEditWasTextRotation
             ? StringTable.CtrlZPolylineRotateCompleted()
             : StringTable.CtrlZPolylineRotateToolCompleted();
-        CommandLineService.WriteLine(StatusText);
+        CommandLineService.Record(StatusText);
 
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -132,7 +132,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         StatusText = gripService.IsRotatingText
             ? StringTable.CtrlZPolylineRotateStarted()
             : StringTable.CtrlZPolylineRotateToolStarted();
-        CommandLineService.WriteLine(StatusText);
+        CommandLineService.Record(StatusText);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -216,7 +216,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         // With no qualifying block, the command reports this and signals completion anyway, so the
         // command line does not wait on a command that never started.
         if (selected == null) {
-            CommandLineService.WriteLine(StringTable.NoBlockReferenceSelected());
+            CommandLineService.Record(StringTable.NoBlockReferenceSelected());
             commandCompleted?.Invoke();
             return Task.CompletedTask;
         }
@@ -441,7 +441,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             CheckCommandLicenseAsync = GetLicenseGate,
             ReportLicenseRequiredAsync = ShowLicenseBlockAsync,
             GetCanvasSize = GetCanvasSize,
-            InvalidateCanvas = () => Engine.InvalidateUi(),
+            InvalidateCanvas = () => redrawRequested?.Invoke(),
             RefreshShell = RefreshViewState,
             CancelCurrentCommandFromEscAsync = CancelActiveCommand,
         };

@@ -36,11 +36,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // 1.25 and 0.8 are reciprocals, so one ZOOM_IN followed by one ZOOM_OUT returns to
                 // the same scale, for example 2.0 * 1.25 * 0.8 = 2.0.
                 ZoomByFactor(1.25f);
-                CommandLineService.WriteLine("Zoomed in.");
+                CommandLineService.Record("Zoomed in.");
                 break;
             case "ZOOM_OUT":
                 ZoomByFactor(0.8f);
-                CommandLineService.WriteLine("Zoomed out.");
+                CommandLineService.Record("Zoomed out.");
                 break;
             case "ZOOM_WINDOW":
                 // Zoom window needs two picked corners, so it only restarts the dispatcher with
@@ -63,43 +63,43 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 appSettings.GridSettings = CloneGridSettings(Engine.GridSettings);
                 settingsStore.Save(appSettings);
                 Engine.MarkDirty();
-                CommandLineService.WriteLine("Grid " + (Engine.GridSettings.GridEnabled ? "on" : "off"));
+                CommandLineService.Record("Grid " + (Engine.GridSettings.GridEnabled ? "on" : "off"));
                 break;
             case "SNAP":
                 Engine.GridSettings.SnapToGridEnabled = !Engine.GridSettings.SnapToGridEnabled;
                 appSettings.GridSettings = CloneGridSettings(Engine.GridSettings);
                 settingsStore.Save(appSettings);
                 Engine.MarkDirty();
-                CommandLineService.WriteLine("Grid snap " + (Engine.GridSettings.SnapToGridEnabled ? "on" : "off"));
+                CommandLineService.Record("Grid snap " + (Engine.GridSettings.SnapToGridEnabled ? "on" : "off"));
                 break;
             case "OSNAP":
                 Engine.OsnapSettings.Enabled = !Engine.OsnapSettings.Enabled;
                 appSettings.ObjectSnapSettings = CloneOsnapSettings(Engine.OsnapSettings);
                 settingsStore.Save(appSettings);
                 Engine.MarkDirty();
-                CommandLineService.WriteLine("OSNAP " + (Engine.OsnapSettings.Enabled ? "on" : "off"));
+                CommandLineService.Record("OSNAP " + (Engine.OsnapSettings.Enabled ? "on" : "off"));
                 break;
             case "SC_TRACE_CLEAR":
                 Engine.TemporaryOverlays.Clear();
                 // The spatial index is rebuilt after clearing overlays so hit tests no longer find
                 // the removed traces.
                 Engine.RefreshSpatialIndex();
-                CommandLineService.WriteLine("Temporary traces cleared.");
+                CommandLineService.Record("Temporary traces cleared.");
                 break;
             case "SC_RENDER_DIAGNOSTICS":
                 var overlayOn = CadRenderDiagnostics.Toggle();
-                CommandLineService.WriteLine("Render diagnostics FPS overlay " + (overlayOn ? "on" : "off") + " (SC_RENDER_DIAGNOSTICS).");
+                CommandLineService.Record("Render diagnostics FPS overlay " + (overlayOn ? "on" : "off") + " (SC_RENDER_DIAGNOSTICS).");
                 break;
             case "SC_MAP_SYMBOL_ARROW":
                 ApplyCanvasTheme("ArrowMap");
-                CommandLineService.WriteLine("Symbol sketch theme: North arrow.");
+                CommandLineService.Record("Symbol sketch theme: North arrow.");
                 break;
             case "SC_MAP_SYMBOL_REFERENCE_GLYPH":
                 ApplyCanvasTheme("ReferenceGlyph");
-                CommandLineService.WriteLine("Symbol sketch theme: Reference glyph.");
+                CommandLineService.Record("Symbol sketch theme: Reference glyph.");
                 break;
             default:
-                CommandLineService.WriteLine(rawInput + " command is not available in Level 11.");
+                CommandLineService.Record(rawInput + " command is not available in Level 11.");
                 break;
         }
 
@@ -137,14 +137,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var canvasHeight = canvas.Item2;
         if (canvasWidth <= 0 || canvasHeight <= 0)
         {
-            CommandLineService.WriteLine("Zoom selection cancelled because the canvas size is unavailable.");
+            CommandLineService.Record("Zoom selection cancelled because the canvas size is unavailable.");
             return;
         }
 
         var selected = Engine.Selection.SelectedEntities;
         if (selected.Count == 0)
         {
-            CommandLineService.WriteLine("Select an entity before using SC_ZOOM_WINDOW.");
+            CommandLineService.Record("Select an entity before using SC_ZOOM_WINDOW.");
             return;
         }
 
@@ -160,7 +160,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // zooming to it would need an unbounded scale, so it is refused.
         if (bounds.Width <= 0 || bounds.Height <= 0)
         {
-            CommandLineService.WriteLine("Selected entity has no zoomable bounds.");
+            CommandLineService.Record("Selected entity has no zoomable bounds.");
             return;
         }
 
@@ -168,7 +168,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // 40 is the margin passed to ZoomToBounds so the selection is not drawn right against the
         // canvas edge.
         Engine.Viewport.ZoomToBounds(bounds, canvasWidth, canvasHeight, 40f);
-        CommandLineService.WriteLine("Zoomed to selection.");
+        CommandLineService.Record("Zoomed to selection.");
     }
 
     /// <summary>
@@ -180,7 +180,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var document = documentService.ActiveDocument;
         if (!document.HasPreviousView)
         {
-            CommandLineService.WriteLine("No previous view is available.");
+            CommandLineService.Record("No previous view is available.");
             return;
         }
 
@@ -195,7 +195,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         document.PreviousPanY = currentPanY;
         // This stays true after the swap, since the view just left is now the previous one.
         document.HasPreviousView = true;
-        CommandLineService.WriteLine("Restored previous view.");
+        CommandLineService.Record("Restored previous view.");
     }
 
     /// <summary>
@@ -251,7 +251,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void ResetCommandLine()
     {
         CommandLineService.Reset();
-        CommandLineService.ResetCommandHistory();
+        CommandLineService.Clear();
         RefreshCommandHistory();
         commandCompleted?.Invoke();
     }
@@ -775,7 +775,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void PostCommandLineMessage(string text)
     {
-        CommandLineService.WriteLine(text);
+        CommandLineService.Record(text);
     }
 
     private void RaiseOverlayRefresh()
@@ -785,7 +785,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void LogCommandLineMessage(string text)
     {
-        CommandLineService.WriteLine(text);
+        CommandLineService.Record(text);
     }
 
     private IReadOnlyCollection<string> GetRegisteredApplications()

@@ -34,7 +34,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         catch (Exception ex)
         {
             StatusText = ex.Message;
-            CommandLineService.A(StringTable.FBw() + ex.Message);
+            CommandLineService.Record(StringTable.FBw() + ex.Message);
             RefreshViewState();
             commandCompleted?.Invoke();
         }
@@ -60,12 +60,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void ExecuteScriptFile(string text)
     {
-        CommandLineService.A(text);
+        CommandLineService.Record(text);
     }
 
     private void ExecuteScriptText(string text)
     {
-        CommandLineService.A(text);
+        CommandLineService.Record(text);
     }
 
     private void ApplyExecutionResult(ScMultiBPolyExecutionResult result)
@@ -154,12 +154,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void ExecuteCommandFile(string text)
     {
-        CommandLineService.A(text);
+        CommandLineService.Record(text);
     }
 
     private void ExecuteCommandText(string text)
     {
-        CommandLineService.A(text);
+        CommandLineService.Record(text);
     }
 
     /// <summary>
@@ -168,7 +168,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private void ExecuteCommandInFolder(string text)
     {
-        CommandLineService.A(StringTable.ELW() + text);
+        CommandLineService.Record(StringTable.ELW() + text);
     }
 
     private void NotifyChanged()
@@ -231,7 +231,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void ExecuteCommandLine2(string text)
     {
-        CommandLineService.A(text);
+        CommandLineService.Record(text);
     }
 
     private sealed record MoreSettingsTarget(

@@ -30,7 +30,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // A closed dialog with no selection counts as cancelled, even if it was accepted.
         if (!accepted || selected is null)
         {
-            CommandLineService.A(StringTable.Fbg());
+            CommandLineService.Record(StringTable.Fbg());
             return;
         }
 
@@ -56,9 +56,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The raw selection is stored separately under the key read at the start, so the next run
         // opens the database dialog with this selection as the current one.
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.Cdf(), selected.a(), true);
-        document.Engine.f();
-        documentService.a();
-        CommandLineService.A(StringTable.FbI());
+        document.Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
+        CommandLineService.Record(StringTable.FbI());
     }
 
     /// <summary>
@@ -79,7 +79,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         bool accepted = await ShowTiePointDatabaseDialogAsync(databaseDialog);
         if (!accepted || selected is null)
         {
-            CommandLineService.A(StringTable.Fbi());
+            CommandLineService.Record(StringTable.Fbi());
             return;
         }
 
@@ -100,8 +100,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.awA(), values, true);
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.Cdf(), selected.a(), true);
         WriteLdcReconstructionSidecar(document, dialog.BuildRequest(), StringTable.Fbj());
-        documentService.a();
-        CommandLineService.A(StringTable.FbK());
+        documentService.RefreshActiveDocument();
+        CommandLineService.Record(StringTable.FbK());
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         double? pickedArea = await PickClosedPolylineAreaAsync();
         if (!pickedArea.HasValue)
         {
-            CommandLineService.A(StringTable.Fbk());
+            CommandLineService.Record(StringTable.Fbk());
             return;
         }
 
@@ -150,9 +150,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // its own key, so both the flat values and the named set carry the new area.
         SidecarStore.CopyAllValuesInto(document.NodSidecarData, values);
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.axp(), values, true);
-        Engine.f();
-        documentService.a();
-        CommandLineService.A(string.Concat(StringTable.FbM(), values[StringTable.vw()], StringTable.aRH()));
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
+        CommandLineService.Record(string.Concat(StringTable.FbM(), values[StringTable.vw()], StringTable.aRH()));
     }
 
     /// <summary>
@@ -165,7 +165,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SurveyLocationSelection? location = await ShowGeographicLocationDialogAsync(record);
         if (location is null)
         {
-            CommandLineService.A(StringTable.Fbm());
+            CommandLineService.Record(StringTable.Fbm());
             return;
         }
 
@@ -212,9 +212,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // flat values win.
         SidecarStore.CopyAllValuesInto(document.NodSidecarData, values);
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.axp(), values, true);
-        Engine.f();
-        documentService.a();
-        CommandLineService.A(StringTable.FbN());
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
+        CommandLineService.Record(StringTable.FbN());
     }
 
     /// <summary>
@@ -223,6 +223,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task RunPlotScalePickAsync(PreferencesPlotScalePickMode mode, string message)
     {
         PreferencesPlotScalePickResult result = await PickPlotScaleAsync(mode, message);
-        CommandLineService.A(result.Message);
+        CommandLineService.Record(result.Message);
     }
 }

@@ -56,7 +56,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.Cdf(), values, true);
         // Marking the engine dirty lets the close path offer a save for this change.
         Engine.MarkDirty();
-        documentService.NotifyActiveDocumentChanged();
+        documentService.RefreshActiveDocument();
         CommandLineService.Record(StringTable.FbO());
     }
 
@@ -85,7 +85,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SidecarStore.CopyAllValuesInto(document.NodSidecarData, plotValues);
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.pl(), plotValues, true);
         Engine.MarkDirty();
-        documentService.NotifyActiveDocumentChanged();
+        documentService.RefreshActiveDocument();
         CommandLineService.Record(StringTable.FbP() + result.PlottingScaleText);
     }
 
@@ -161,7 +161,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // removed.
         if (documentService.ActiveDocument == document)
         {
-            commandDispatcher2.CancelActiveCommand(false, true);
+            commandDispatcher2.ResetCommand(false, true);
         }
         documentService.CloseDocument(document);
         StatusText = StringTable.FCB() + document.DisplayName;

@@ -29,7 +29,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (ldcReconstructionDialogResult == null)
         {
             WriteLdcReconstructionSidecar(document, dialog.BuildRequest(), StringTable.cfP());
-            CommandLineService.A(StringTable.FCD());
+            CommandLineService.Record(StringTable.FCD());
             commandCompleted?.Invoke();
             return;
         }
@@ -71,14 +71,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // raised only when the check returns false.
                 if (!await CheckLdcAsync(dialog, document))
                 {
-                    CommandLineService.A(StringTable.FCD());
+                    CommandLineService.Record(StringTable.FCD());
                     commandCompleted?.Invoke();
                 }
 
                 break;
 
             default:
-                CommandLineService.A(StringTable.FCd());
+                CommandLineService.Record(StringTable.FCd());
                 RefreshViewState();
                 commandCompleted?.Invoke();
                 break;
@@ -92,7 +92,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // nothing is lost.
         if (activeDocument.IsDirtyAfterOptionalSave(true) && !await SaveDocumentAsync(activeDocument, projectPath, true))
         {
-            CommandLineService.A(StringTable.FCE());
+            CommandLineService.Record(StringTable.FCE());
             return;
         }
 
@@ -109,15 +109,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             // The status is refreshed before the transfer as well as reported after it.
             RefreshCloudSyncStatus();
-            CommandLineService.A(StringTable.FCf() + projectCopyResult.ProjectFilePath);
+            CommandLineService.Record(StringTable.FCf() + projectCopyResult.ProjectFilePath);
             CloudOperationResult result = await cloudSyncStatusFormatter.a(projectCopyResult.ProjectFilePath, CreateProgressReporter());
             string text = StringTable.FCG() + projectCopyResult.ProjectFilePath + StringTable.bji() + result.Message;
-            CommandLineService.A(result.Message);
+            CommandLineService.Record(result.Message);
             await ShowMessageAsync(StringTable.FCe(), text);
         }
         catch (Exception ex)
         {
-            CommandLineService.A(StringTable.FCg() + ex.Message);
+            CommandLineService.Record(StringTable.FCg() + ex.Message);
             await ShowMessageAsync(StringTable.FCH(), ex.Message);
         }
     }
@@ -209,19 +209,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Nothing to create when no required folder is missing, so the user is not prompted.
         if (syncInfo.FolderValidation.MissingRequiredFolders.Count == 0)
         {
-            CommandLineService.A(StringTable.FCK());
+            CommandLineService.Record(StringTable.FCK());
             return;
         }
 
         if (!await ShowConfirmationAsync(StringTable.FCk(), StringTable.FCL() + projectPath + StringTable.bji() + string.Join(StringTable.iR(), syncInfo.FolderValidation.MissingRequiredFolders)))
         {
-            CommandLineService.A(StringTable.FCl());
+            CommandLineService.Record(StringTable.FCl());
             return;
         }
 
         // Only runs after explicit confirmation listing every missing folder under the sync root.
         cursor.a(projectPath);
-        CommandLineService.A(StringTable.FCM());
+        CommandLineService.Record(StringTable.FCM());
         RefreshCloudSyncStatus();
     }
 
@@ -233,7 +233,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         bool isWifiSelected = IsWifiLocationProviderSelected;
         bool isAndroidSelected = IsAndroidLocationProviderSelected;
         await DrawingSession.B();
-        CommandLineService.A(isBluetoothSelected ? StringTable.EfG() : (isWifiSelected ? StringTable.Efi() : (isAndroidSelected ? StringTable.EfH() : StringTable.FCm())));
+        CommandLineService.Record(isBluetoothSelected ? StringTable.EfG() : (isWifiSelected ? StringTable.Efi() : (isAndroidSelected ? StringTable.EfH() : StringTable.FCm())));
         RefreshLocationState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

@@ -39,10 +39,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         CadOpenDocument activeDocument = this.documentService.ActiveDocument;
         OneProcessWorkflowTitleTechDescActionResult actionResult = new ProcessWorkflowRunner().A(activeDocument.Engine, activeDocument.NodSidecarData, courses);
-        this.CommandLineService.A(actionResult.Message);
+        this.CommandLineService.Record(actionResult.Message);
         if (actionResult.Success)
         {
-            this.documentService.a();
+            this.documentService.RefreshActiveDocument();
             this.RefreshViewState();
             (float width, float height) = this.GetCanvasSize();
             // A zero-sized canvas cannot be zoomed, so only a redraw is requested.
@@ -70,7 +70,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         if (!this.Engine.Entities.Contains(blockReference) || !blockReference.HasAttributes())
         {
-            this.CommandLineService.A(StringTable.FCn());
+            this.CommandLineService.Record(StringTable.FCn());
             this.commandCompleted?.Invoke();
             return;
         }
@@ -84,7 +84,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         BlockAttributeEditorResult? blockAttributeEditorResult = await this.ShowBlockAttributeEditorDialogAsync(new BlockAttributeEditorDialogViewModel(blockReference));
         if (blockAttributeEditorResult == null)
         {
-            this.CommandLineService.A(StringTable.FCo());
+            this.CommandLineService.Record(StringTable.FCo());
             this.commandCompleted?.Invoke();
             return;
         }
@@ -123,10 +123,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         // The undo action is pushed before the attributes are replaced, so undoing restores the
         // pre-edit state.
-        this.Engine.A((IUndoAction)undoAction);
+        this.Engine.PushUndo((IUndoAction)undoAction);
         blockReference.SetForeignXData((IEnumerable<ScBlockAttributeReference>)list);
-        this.Engine.f();
-        this.CommandLineService.A(StringTable.FCP());
+        this.Engine.MarkDirty();
+        this.CommandLineService.Record(StringTable.FCP());
         this.RefreshViewState();
         this.redrawRequested?.Invoke();
         this.commandCompleted?.Invoke();
@@ -158,11 +158,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         MTextEditorResult? mTextEditorResult = await this.ShowEditTextDialogAsync(textEntity);
         if (mTextEditorResult == null)
         {
-            this.CommandLineService.A(StringTable.eUQ());
+            this.CommandLineService.Record(StringTable.eUQ());
             this.commandCompleted?.Invoke();
             return;
         }
-        this.Engine.A((IUndoAction)undoAction);
+        this.Engine.PushUndo((IUndoAction)undoAction);
         // Multi-line text goes through the MText input handling, and single-line text has its
         // markers replaced instead.
         textEntity.SetLayerName(textEntity is ScMText ? MTextCommand.TryHandleTextInput(mTextEditorResult.Text) : mTextEditorResult.Text.Replace(StringTable.bMp(), string.Empty).Replace(StringTable.bjk(), StringTable.bDQ()));
@@ -177,8 +177,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
             multiLineText.SetForeignXData((IEnumerable<CadMTextParagraphFormat>)mTextEditorResult.ParagraphFormats);
         }
-        this.Engine.f();
-        this.CommandLineService.A(StringTable.eUq());
+        this.Engine.MarkDirty();
+        this.CommandLineService.Record(StringTable.eUq());
         this.RefreshViewState();
         this.redrawRequested?.Invoke();
         this.commandCompleted?.Invoke();
@@ -228,7 +228,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 AppLogger.LogException(ex, StringTable.FCT() + commandName);
             }
             this.StatusText = message;
-            this.CommandLineService.A(message == StringTable.EFS() ? message : (MainWindowViewModel.IsUnsupportedEnvironment() ? StringTable.FCU() + message : StringTable.FCt() + message));
+            this.CommandLineService.Record(message == StringTable.EFS() ? message : (MainWindowViewModel.IsUnsupportedEnvironment() ? StringTable.FCU() + message : StringTable.FCt() + message));
             this.RefreshViewState();
         }
         finally
@@ -266,7 +266,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (actionResult.Succeeded)
         {
             this.settingsFile.A(document.NodSidecarData, project, MainWindowViewModel.GetDocumentPath(document));
-            document.Engine.f();
+            document.Engine.MarkDirty();
             this.RefreshViewState();
             this.redrawRequested?.Invoke();
         }

@@ -252,7 +252,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             StatusText = StringTable.Export2CadSelectStatus();
             CommandLineService.Record(StringTable.CommandExport2CadSelectPrompt());
-            commandDispatcher2.Run(
+            commandDispatcher2.StartCommand(
                 new ExportSelectedToDxfSelectionCommand(Engine, CommandLineService, ProcessSelectedEntitiesAsync),
                 DialogFieldKind.Text,
                 false);

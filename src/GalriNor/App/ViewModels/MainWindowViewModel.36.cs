@@ -250,7 +250,7 @@ namespace GalriNor.App.ViewModels
             try
             {
                 CadDxfImportResult openedDocument = await layerCatalog.LoadDxfFileAsync(filePath, progress, cancellationToken);
-                newDocumentForRollback = documentService.AddDocument(filePath, openedDocument.DrawingName);
+                newDocumentForRollback = documentService.OpenFromFile(filePath, openedDocument.DrawingName);
 
                 CadDrawing engine = newDocumentForRollback.Engine;
                 ConfigureEntityDisplay(engine);
@@ -327,7 +327,7 @@ namespace GalriNor.App.ViewModels
             {
                 if (newDocumentForRollback is not null)
                 {
-                    documentService.RemoveDocument(newDocumentForRollback);
+                    documentService.CloseDocument(newDocumentForRollback);
                 }
                 // The previous document is brought back only if one was active before the load
                 // started.
@@ -346,7 +346,7 @@ namespace GalriNor.App.ViewModels
             {
                 if (newDocumentForRollback is not null)
                 {
-                    documentService.RemoveDocument(newDocumentForRollback);
+                    documentService.CloseDocument(newDocumentForRollback);
                 }
                 if (previousDocument is not null)
                 {

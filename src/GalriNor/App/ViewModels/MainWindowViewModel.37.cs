@@ -152,7 +152,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             var loaded = global::Subdivision.SidecarStore.ImportJsonFile(documentService.ActiveDocument.NodSidecarData, dialogResult.JsonFilePath);
             Engine.MarkDirty();
-            documentService.MarkActiveDocumentDirty();
+            documentService.RefreshActiveDocument();
             var summary = $"已读入 nod json {loaded} 条";
             CommandLineService.Record(summary);
 
@@ -163,7 +163,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 try
                 {
                     var mappingResult = hatchPatterns.ApplyToDrawing(Engine, null);
-                    documentService.MarkActiveDocumentDirty();
+                    documentService.RefreshActiveDocument();
                     CommandLineService.Record($"[JSON] 图层映射已应用 | 检查图层 {mappingResult.ProcessedLayers} 个 | 重命名 {mappingResult.RenamedLayers} 个 | 合并 {mappingResult.MergedLayers} 个 | 映射文件 {Path.GetFileName(mappingResult.MappingFilePath)}{StringTable.StatusSuffix()}");
 
                     // Only the first 20 messages are written. For example, 27 messages give 20

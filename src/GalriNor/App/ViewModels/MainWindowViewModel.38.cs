@@ -33,7 +33,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        var doc = this.documentService.A();
+        var doc = this.documentService.CreateUntitledDocument();
         doc.FilePath = pf;
         doc.DrawingName = Path.GetFileNameWithoutExtension(pf);
         this.AttachDocument(doc);
@@ -174,7 +174,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             // Build engine
             this.ShowDwgDxfProgress(StringTable.FEM(), StringTable.FEm(), 96);
-            newDoc = this.documentService.a(path, Result.DrawingName);
+            newDoc = this.documentService.OpenFromFile(path, Result.DrawingName);
             var NewEngine = newDoc.Engine;
             MainWindowViewModel.ConfigureEntityDisplay(NewEngine);
             this.ShowDwgDxfProgress(StringTable.FdM(), StringTable.FEN(), 97);
@@ -250,10 +250,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // document is handed back to the service before the previous one is reactivated and
             // re-attached, so the view never points at a discarded engine.
             if (newDoc is not null)
-                this.documentService.a(newDoc);
+                this.documentService.CloseDocument(newDoc);
             if (previousDocument is not null)
             {
-                this.documentService.A(previousDocument);
+                this.documentService.ActivateDocument(previousDocument);
                 this.AttachDocument(previousDocument);
             }
             this.HoverEntity = null;
@@ -269,10 +269,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // after state and tabs are refreshed, so the canvas already shows the restored
             // document while the dialog is open.
             if (newDoc is not null)
-                this.documentService.a(newDoc);
+                this.documentService.CloseDocument(newDoc);
             if (previousDocument is not null)
             {
-                this.documentService.A(previousDocument);
+                this.documentService.ActivateDocument(previousDocument);
                 this.AttachDocument(previousDocument);
             }
             this.HoverEntity = null;

@@ -42,7 +42,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        CommandLineService.Append($"{StringTable.FEq()}{extension}{StringTable.aRH()}");
+        CommandLineService.Record($"{StringTable.FEq()}{extension}{StringTable.aRH()}");
     }
 
     private async Task OpenFileInExplorerAsync(string filePath)
@@ -51,27 +51,27 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             if (!File.Exists(filePath))
             {
-                CommandLineService.Append(StringTable.FER() + filePath);
+                CommandLineService.Record(StringTable.FER() + filePath);
                 return;
             }
 
             // The shell launch is skipped entirely here; only a message is written.
             if (IsUnsupportedEnvironment())
             {
-                CommandLineService.Append(StringTable.FEr());
+                CommandLineService.Record(StringTable.FEr());
                 return;
             }
 
             Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true });
-            CommandLineService.Append(StringTable.FES() + filePath);
+            CommandLineService.Record(StringTable.FES() + filePath);
         }
         catch (Exception ex)
         {
             // When the shell cannot open the file, falls back to opening its containing folder.
-            CommandLineService.Append(StringTable.FEs() + ex.Message);
+            CommandLineService.Record(StringTable.FEs() + ex.Message);
             var directory = Path.GetDirectoryName(filePath);
             var launchResult = await projectNavigator.OpenFolderAsync(directory);
-            CommandLineService.Append(launchResult.Message);
+            CommandLineService.Record(launchResult.Message);
         }
     }
 
@@ -124,7 +124,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task OpenLogFolderAsync()
     {
-        CommandLineService.Append(StringTable.FEV());
+        CommandLineService.Record(StringTable.FEV());
         // Creates the folder first so both the dialog and the folder launch have an existing path
         // to show.
         Directory.CreateDirectory(AppLogger.LogDirectory);
@@ -134,15 +134,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             await ShowLogFolderDialogAsync(AppLogger.LogDirectory, AppLogger.DailyLogPath);
             StatusText = StringTable.FEv();
-            CommandLineService.Append($"{StringTable.FEW()}{AppLogger.LogDirectory}");
-            CommandLineService.Append($"{StringTable.GetString16617()}{AppLogger.DailyLogPath}");
-            CommandLineService.Refresh();
+            CommandLineService.Record($"{StringTable.FEW()}{AppLogger.LogDirectory}");
+            CommandLineService.Record($"{StringTable.GetString16617()}{AppLogger.DailyLogPath}");
+            CommandLineService.Reset();
             RefreshViewState();
             return;
         }
 
         var openResult = await projectNavigator.OpenFolderAsync(AppLogger.LogDirectory);
-        CommandLineService.Append(openResult.Message);
+        CommandLineService.Record(openResult.Message);
         // The failure message repeats the folder path so it can be found by hand.
         if (!openResult.Succeeded)
         {
@@ -150,7 +150,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         StatusText = openResult.Succeeded ? StringTable.FEX() : StringTable.FEv();
-        CommandLineService.Refresh();
+        CommandLineService.Reset();
         RefreshViewState();
     }
 
@@ -163,7 +163,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             documentService.ActivateDocument(existingDocument);
             StatusText = StringTable.FEx() + Path.GetFileName(path);
-            CommandLineService.Append(StatusText);
+            CommandLineService.Record(StatusText);
             PinRecentFile(path);
             return true;
         }
@@ -174,13 +174,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument? addedDocument = null;
         try
         {
-            var drawing = await cadDrawingSerializationService.LoadFromDxfAsync(path);
+            var drawing = await seltaNoProjectService.LoadDrawingAsync(path);
 
             var drawingName = string.IsNullOrWhiteSpace(drawing.DrawingName)
                 ? Path.GetFileNameWithoutExtension(path)
                 : drawing.DrawingName;
 
-            var document = documentService.AddDocument(path, drawingName);
+            var document = documentService.OpenFromFile(path, drawingName);
             // Kept outside the try's locals so the catch can close a document that was added
             // before a later step threw.
             addedDocument = document;
@@ -188,7 +188,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             document.NodSidecarData = drawing.NodEquivalentData;
             document.RegisteredApplications = drawing.RegisteredApplications.ToList();
 
-            cadDrawingSerializationService.ApplyToEngine(document.Engine, drawing);
+            seltaNoProjectService.SaveDrawing(document.Engine, drawing);
             TopoPointImporter.ShowBlockExtentsOverlay(document.Engine);
             AttachDocument(document);
             ApplySettingsToEngine();
@@ -199,7 +199,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             HoverEntity = null;
             SelectedEntity = null;
             StatusText = StringTable.FEY() + Path.GetFileName(path);
-            CommandLineService.Append(StatusText);
+            CommandLineService.Record(StatusText);
             PinRecentFile(path);
             RefreshViewState();
             redrawRequested?.Invoke();
@@ -224,7 +224,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             HoverEntity = null;
             SelectedEntity = null;
             StatusText = StringTable.FEy() + exception.Message;
-            CommandLineService.Append(StatusText);
+            CommandLineService.Record(StatusText);
             SyncDocumentTabs();
             RefreshViewState();
             return false;
@@ -239,7 +239,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             RemoveRecentFile(filePath);
             StatusText = StringTable.FEZ() + filePath;
-            CommandLineService.Append(StatusText);
+            CommandLineService.Record(StatusText);
             await ShowMessageAsync(StringTable.FEz(), StringTable.FeA() + Environment.NewLine + Environment.NewLine + filePath);
             RefreshViewState();
             return;
@@ -251,14 +251,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             RemoveRecentFile(filePath);
             StatusText = StringTable.Fea() + filePath;
-            CommandLineService.Append(StatusText);
+            CommandLineService.Record(StatusText);
             RefreshViewState();
             return;
         }
 
         if (await CheckFileAccessAsync(filePath))
         {
-            CommandLineService.Append(StringTable.FeB() + Path.GetFileName(filePath));
+            CommandLineService.Record(StringTable.FeB() + Path.GetFileName(filePath));
         }
     }
 
@@ -280,7 +280,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         context.Dialog = dialogViewModel;
         context.Completion = new TaskCompletionSource<string>();
         // The boolean tells the command whether the lot number field is the target.
-        commandDispatcher2.Execute(
+        commandDispatcher2.StartCommand(
             new LotInfoTextPickCommand(
                 Engine,
                 CommandLineService,

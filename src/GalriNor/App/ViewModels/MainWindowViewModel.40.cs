@@ -29,7 +29,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CancelDwgDxfImport();
         }
 
-        commandDispatcher2.A(false, true);
+        commandDispatcher2.ResetCommand(false, true);
         Engine.Selection.a(Engine.Entities);
         HoverEntity = null;
         IsPropertiesPanelVisible = false;
@@ -52,7 +52,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task SyncCloudAsync()
     {
-        CommandLineService.A(StringTable.Fec());
+        CommandLineService.Record(StringTable.Fec());
         string syncRoot = GetCloudSyncRoot();
         CloudOperationResult result = await cloudSyncStatusFormatter.A(
             syncRoot, ShowCloudSyncConflictDialogAsync, CreateProgressReporter(), CancellationToken.None);
@@ -63,7 +63,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task SyncActiveDocumentToCloudAsync()
     {
-        CommandLineService.A(StringTable.FeD());
+        CommandLineService.Record(StringTable.FeD());
         string syncRoot = GetCloudSyncRoot();
         CadOpenDocument document = documentService.ActiveDocument;
         string documentPath = GetActiveDocumentPath();
@@ -81,7 +81,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (cancelled)
         {
-            CommandLineService.A(StringTable.Fed());
+            CommandLineService.Record(StringTable.Fed());
             return;
         }
 
@@ -97,11 +97,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         string message = exportWorker.A(command, result);
         StatusText = message;
-        CommandLineService.A(string.Concat(command.Name, StringTable.bIz(), message));
-        CommandLineService.A(StringTable.ebT());
-        CommandLineService.A(StringTable.FeE());
-        CommandLineService.A(StringTable.Fee());
-        CommandLineService.a();
+        CommandLineService.Record(string.Concat(command.Name, StringTable.bIz(), message));
+        CommandLineService.Record(StringTable.ebT());
+        CommandLineService.Record(StringTable.FeE());
+        CommandLineService.Record(StringTable.Fee());
+        CommandLineService.Reset();
         // The block message is always written to the command line; the license dashboard opens
         // only when the gate result asks for it.
         if (!result.ShouldOpenLicenseDashboard)
@@ -128,7 +128,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The pick runs as an interactive tool; redraw and completion fire once when the tool
         // starts and again after the user answers, so the prompt and the result both reach the
         // screen.
-        commandDispatcher2.A(command, command.Tool, false);
+        commandDispatcher2.StartCommand(command, command.Tool, false);
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
         string layer = await command.LayerTask;
@@ -140,7 +140,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task<IReadOnlyList<ScEntity>> BuildRasterEntitiesAsync(CadDrawing drawing)
     {
         var command = new KmlExportSelectionCommand(drawing, CommandLineService);
-        commandDispatcher2.A(command, command.Tool, false);
+        commandDispatcher2.StartCommand(command, command.Tool, false);
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
         IReadOnlyList<ScEntity> selection = await command.SelectionTask;
@@ -152,7 +152,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task<MapDataDownloadArea> PickMapDataDownloadAreaAsync()
     {
         var command = new MapDataDownloadAreaSelectionCommand(CommandLineService);
-        commandDispatcher2.A(command, command.Tool, false);
+        commandDispatcher2.StartCommand(command, command.Tool, false);
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
         MapDataDownloadArea area = await command.SelectionTask;
@@ -174,7 +174,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // close before continuing, and null means the user kept it open.
         if (!sidecarStore.A(document))
         {
-            CommandLineService.A(StringTable.Feg());
+            CommandLineService.Record(StringTable.Feg());
             await ShowMessageAsync.Invoke(StringTable.Dqa(), StringTable.FeH());
             if (!await TryCloseDocumentAsync(document))
             {
@@ -184,7 +184,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The sidecar is read again because the step above may have written it.
         string reportPath = ReadSidecarValue(document);
-        CommandLineService.A(string.Concat(StringTable.Feh(), reportPath));
+        CommandLineService.Record(string.Concat(StringTable.Feh(), reportPath));
         return reportPath;
     }
 
@@ -208,7 +208,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             $"{StringTable.aZn()}{precision}", CultureInfo.InvariantCulture);
         stationRequest.StationEasting = point.PreciseX.ToString(
             $"{StringTable.aZn()}{precision}", CultureInfo.InvariantCulture);
-        CommandLineService.A(string.Concat(
+        CommandLineService.Record(string.Concat(
             StringTable.FeI(), stationRequest.StationNorthing, StringTable.CNV(), stationRequest.StationEasting));
         await RunSideshotEncoderAsync(stationRequest);
     }

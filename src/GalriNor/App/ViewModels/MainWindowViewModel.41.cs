@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (adjoiningParcelDialog.LastAction.Equals(StringTable.dRr(), StringComparison.OrdinalIgnoreCase))
         {
             CommandLineService.Record(StringTable.FeJ());
-            commandDispatcher2.A(new AdjParcelGetTextCommand(Engine, CommandLineService, text => ApplyAdjoiningParcelText(adjoiningParcelDialog, cadOpenDocument, text)), DialogFieldKind.Text, false);
+            commandDispatcher2.StartCommand(new AdjParcelGetTextCommand(Engine, CommandLineService, text => ApplyAdjoiningParcelText(adjoiningParcelDialog, cadOpenDocument, text)), DialogFieldKind.Text, false);
             commandCompleted?.Invoke();
             return;
         }
@@ -86,8 +86,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SidecarStore.StoreValueSet(cadOpenDocument.NodSidecarData, StringTable.bw(), sidecarData, true);
         // After the sidecar write, the engine, the document service and the view are updated in
         // this order; the same sequence follows every sidecar write in this file.
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
         if (!string.IsNullOrWhiteSpace(adjoiningParcelDialog.StatusMessage))
         {
@@ -98,14 +98,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (adjoiningParcelDialog.LastAction.Equals(StringTable.cJR(), StringComparison.OrdinalIgnoreCase))
         {
             CommandLineService.Record(StringTable.FeJ());
-            commandDispatcher2.A(new AdjParcelSegmentCommand(Engine, cadOpenDocument.NodSidecarData, CommandLineService, adjoiningParcelDialog.AdjoiningParcelText, adjoiningParcelDialog.IsTitleCase), DialogFieldKind.Text, false);
+            commandDispatcher2.StartCommand(new AdjParcelSegmentCommand(Engine, cadOpenDocument.NodSidecarData, CommandLineService, adjoiningParcelDialog.AdjoiningParcelText, adjoiningParcelDialog.IsTitleCase), DialogFieldKind.Text, false);
         }
         else if (adjoiningParcelDialog.LastAction.Equals(StringTable.cJt(), StringComparison.OrdinalIgnoreCase))
         {
             CommandLineService.Record(StringTable.FeJ());
             // The corner command passes a lot number, falling back to an empty string when none is
             // selected, and uses a read-only field kind where the segment command uses text.
-            commandDispatcher2.A(new AdjParcelCornerCommand(Engine, cadOpenDocument.NodSidecarData, CommandLineService, adjoiningParcelDialog.AdjoiningParcelText, adjoiningParcelDialog.SelectedLotNumber ?? string.Empty, adjoiningParcelDialog.IsTitleCase), DialogFieldKind.Readonly, false);
+            commandDispatcher2.StartCommand(new AdjParcelCornerCommand(Engine, cadOpenDocument.NodSidecarData, CommandLineService, adjoiningParcelDialog.AdjoiningParcelText, adjoiningParcelDialog.SelectedLotNumber ?? string.Empty, adjoiningParcelDialog.IsTitleCase), DialogFieldKind.Readonly, false);
         }
         else
         {
@@ -120,8 +120,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Dictionary<string, string> sidecarData = BuildTraverseSidecarValues(dialog, StringTable.Fek());
         sidecarData[StringTable.ETh()] = StringTable.FeL();
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.Ehj(), sidecarData, true);
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
         CommandLineService.Record(StringTable.Fel());
         await ShowMessageAsync(StringTable.Nu(), StringTable.FeM()).ConfigureAwait(continueOnCapturedContext: true);
@@ -167,8 +167,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The request is written with a status before the download starts, so the drawing keeps a
         // record even if the process stops mid-download.
         textStyles.A(document.NodSidecarData, request3, StringTable.FeO());
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         // Awaited before the try block, so a failure while starting the download is not caught by
         // the handlers below.
         CancellationTokenSource cancellationTokenSource = await StartAutoOverlayDownloadAsync().ConfigureAwait(continueOnCapturedContext: true);
@@ -177,8 +177,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         try
         {
             result = await textStyles.A(document, request3, progress, cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: true);
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             redrawRequested?.Invoke();
             CommandLineService.Record(StringTable.Feo());
@@ -194,8 +194,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // Cancellation writes its own status over the pending one and returns quietly, with no
             // message box.
             textStyles.A(document.NodSidecarData, request3, StringTable.FeP());
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             CommandLineService.Record(StringTable.FeP());
             return StringTable.FeP();
         }
@@ -206,8 +206,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             Exception ex2 = ex;
             string text = StringTable.Fep() + ex2.Message;
             textStyles.A(document.NodSidecarData, request3, text);
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             CommandLineService.Record(text);
             ResetAutoOverlayDownloadState();
             await ShowMessageAsync(StringTable.Vi(), text).ConfigureAwait(continueOnCapturedContext: true);
@@ -241,8 +241,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // nothing new to show.
             if (geSurveyGedImportResult.Success)
             {
-                Engine.f();
-                documentService.a();
+                Engine.MarkDirty();
+                documentService.RefreshActiveDocument();
                 RefreshViewState();
                 redrawRequested?.Invoke();
             }
@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // This refresh goes through the active document's engine rather than the Engine
             // property used elsewhere in this file.
-            documentService.ActiveDocument.Engine.f();
+            documentService.ActiveDocument.Engine.MarkDirty();
             RefreshViewState();
             redrawRequested?.Invoke();
         }

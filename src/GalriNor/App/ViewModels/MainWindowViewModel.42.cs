@@ -72,7 +72,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (result.Action == LabelParcelNoDialogAction.GetText)
         {
-            commandDispatcher2.A(new LabelParcelNoGetTextCommand(Engine, CommandLineService, value => ApplyLabelParcelNoText(doc, value)), DialogFieldKind.Toggle, false);
+            commandDispatcher2.StartCommand(new LabelParcelNoGetTextCommand(Engine, CommandLineService, value => ApplyLabelParcelNoText(doc, value)), DialogFieldKind.Toggle, false);
             RefreshViewState();
             commandCompleted?.Invoke();
 
@@ -88,7 +88,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 && bool.TryParse(wasVerticalText, out bool parsedWasVertical)
                 && parsedWasVertical;
 
-            commandDispatcher2.A(new LabelParcelNoAlignTextCommand(Engine, CommandLineService, wasVertical, value => ApplyLabelParcelNoAlignment(doc, value)), DialogFieldKind.Toggle, false);
+            commandDispatcher2.StartCommand(new LabelParcelNoAlignTextCommand(Engine, CommandLineService, wasVertical, value => ApplyLabelParcelNoAlignment(doc, value)), DialogFieldKind.Toggle, false);
             RefreshViewState();
             commandCompleted?.Invoke();
 
@@ -171,12 +171,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             // Only the immediate labelling path notifies the document service and requests a
             // redraw. The queued commands leave that to their callbacks.
-            documentService.a();
+            documentService.RefreshActiveDocument();
             redrawRequested?.Invoke();
         }
         else if (options.IsComplex)
         {
-            commandDispatcher2.A(
+            commandDispatcher2.StartCommand(
                 new LabelParcelNoComplexFenceCommand(
                     Engine,
                     CommandLineService,
@@ -187,7 +187,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else if (options.AutoLotLabel)
         {
-            commandDispatcher2.A(
+            commandDispatcher2.StartCommand(
                 new LabelParcelNoPolylineSelectionCommand(
                     Engine,
                     CommandLineService,
@@ -198,7 +198,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else
         {
-            commandDispatcher2.A(
+            commandDispatcher2.StartCommand(
                 new LabelParcelNoManualPointCommand(
                     Engine,
                     CommandLineService,
@@ -268,7 +268,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The document is only touched after the summary is written, so a failed reconstruction
         // leaves it unchanged apart from the status sidecar.
-        documentService.a();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
 
         redrawRequested?.Invoke();

@@ -26,7 +26,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		// or the sidecar is touched.
 		if (result.ConversionType == NMaxConversionType.A)
 		{
-			CommandLineService.Append(StringTable.FFS());
+			CommandLineService.Record(StringTable.FFS());
 			await ShowMessageAsync(StringTable.avV(), StringTable.FFs());
 			commandCompleted?.Invoke();
 			return;
@@ -35,7 +35,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		// before any migration runs.
 		if (result.ConvertExistingTraverse && !result.HasBackSightPoint)
 		{
-			CommandLineService.Append(StringTable.FFT());
+			CommandLineService.Record(StringTable.FFT());
 			await ShowMessageAsync(StringTable.avV(), StringTable.FFt());
 			commandCompleted?.Invoke();
 			return;
@@ -61,17 +61,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		// Marking the engine dirty makes the migrated entities and sidecar values be saved with
 		// the drawing.
 		Engine.MarkDirty();
-		documentService.Refresh();
+		documentService.RefreshActiveDocument();
 		RefreshViewState();
 		redrawRequested?.Invoke();
 		string text = ((result.ConversionType == NMaxConversionType.B) ? StringTable.BdB() : StringTable.BdA());
-		CommandLineService.Append(StringTable.FFy() + text + StringTable.ESh());
-		CommandLineService.Append(StringTable.Fes() + nMaxMigrationResult.Message);
+		CommandLineService.Record(StringTable.FFy() + text + StringTable.ESh());
+		CommandLineService.Record(StringTable.Fes() + nMaxMigrationResult.Message);
 		// Blank stat messages are skipped here and again in the dialog text below, so the command
 		// line and the dialog list the same entries.
 		foreach (string item in nMaxMigrationResult.Stats.Messages.Where((string message) => !string.IsNullOrWhiteSpace(message)))
 		{
-			CommandLineService.Append(StringTable.Fes() + item);
+			CommandLineService.Record(StringTable.Fes() + item);
 		}
 		// When the stats carry messages, the dialog text is the summary, a blank line, then every
 		// non-blank message on its own line.
@@ -98,13 +98,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			// context that was current when it was created.
 			Progress<string> progress = new Progress<string>(ExecuteScriptFile);
 			OneProcessWorkflowTitleOcrRunResult oneProcessWorkflowTitleOcrRunResult = await new TitleOcrWorkflow(null, null).RunOcrAsync(renderedPagePaths, progress, default);
-			CommandLineService.Append(oneProcessWorkflowTitleOcrRunResult.Message);
+			CommandLineService.Record(oneProcessWorkflowTitleOcrRunResult.Message);
 			return oneProcessWorkflowTitleOcrRunResult;
 		}
 		catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException || ex2 is HttpRequestException || ex2 is TaskCanceledException || ex2 is InvalidOperationException)
 		{
 			string text = StringTable.FFz() + ex2.Message;
-			CommandLineService.Append(text);
+			CommandLineService.Record(text);
 			return OneProcessWorkflowTitleOcrRunResult.CreateFailed(text, null, 0, 0, StringTable.Bqh());
 		}
 	}
@@ -113,7 +113,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 	{
 		if (documentService.OpenDocuments.Count == 0)
 		{
-			CommandLineService.Append(StringTable.FfA());
+			CommandLineService.Record(StringTable.FfA());
 			commandCompleted?.Invoke();
 			return;
 		}
@@ -130,7 +130,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			if (cadSimpleSketchDialog == null || cadSimpleSketchDialog.Action == SimpleSketchDialogAction.Cancel)
 			{
 				canvasHost.Clear();
-				CommandLineService.Append(StringTable.Ffa());
+				CommandLineService.Record(StringTable.Ffa());
 				commandCompleted?.Invoke();
 				break;
 			}
@@ -147,13 +147,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 	private async Task<SurveyReturnsChildWorkflowResult> RunSurveyReturnsWorkflow(CadOpenDocument document, SurveyReturnsRequest initialRequest, SurveyReturnsDialogViewModel dialogHost)
 	{
 		WriteSurveyReturnsRecord(document, initialRequest);
-		CommandLineService.Append(StringTable.FfB());
+		CommandLineService.Record(StringTable.FfB());
 		BoundaryTechDescService localService = new BoundaryTechDescService();
 		TechDescBoundaryDialogViewModel viewModel = new TechDescBoundaryDialogViewModel(document, localService);
 		TechDescBoundaryDialogResult? result = await dialogHost.ShowTechDescBoundaryDialogAsync(viewModel);
 		if (result is null)
 		{
-			CommandLineService.Append(StringTable.CXT());
+			CommandLineService.Record(StringTable.CXT());
 			RefreshViewState();
 			return new SurveyReturnsChildWorkflowResult(false, StringTable.Ffb());
 		}
@@ -184,12 +184,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 					changed = document.Engine.IsDirty;
 					break;
 			}
-			CommandLineService.Append(message);
+			CommandLineService.Record(message);
 		}
 		catch (Exception ex)
 		{
 			string message2 = StringTable.FfC() + ex.Message;
-			CommandLineService.Append(message2);
+			CommandLineService.Record(message2);
 			RefreshViewState();
 			return new SurveyReturnsChildWorkflowResult(false, message2);
 		}
@@ -197,7 +197,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		redrawRequested?.Invoke();
 		if (changed)
 		{
-			documentService.Refresh();
+			documentService.RefreshActiveDocument();
 		}
 		return new SurveyReturnsChildWorkflowResult(changed, message + StringTable.Ffc());
 	}
@@ -205,7 +205,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 	private async Task WriteSidecarAsync(CadOpenDocument document, TraverseEditorDialogResult dialogResult, string editorLabel, string message)
 	{
 		WriteTraverseSidecar(document, dialogResult, editorLabel);
-		CommandLineService.Append(StringTable.FfD() + editorLabel + StringTable.aRH());
+		CommandLineService.Record(StringTable.FfD() + editorLabel + StringTable.aRH());
 		await ShowMessageAsync(StringTable.aXZ(), message);
 		commandCompleted?.Invoke();
 	}
@@ -219,18 +219,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		if (!drawResult.Success)
 		{
 			WriteTraverseSidecar(document, dialogResult, StringTable.FfE());
-			CommandLineService.Append(StringTable.FfD() + drawResult.Message);
+			CommandLineService.Record(StringTable.FfD() + drawResult.Message);
 			await ShowMessageAsync(StringTable.aXZ(), drawResult.Message);
 			commandCompleted?.Invoke();
 			return;
 		}
 		WriteTraverseSidecar(document, dialogResult, StringTable.FFj());
-		documentService.Refresh();
+		documentService.RefreshActiveDocument();
 		RefreshViewState();
 		redrawRequested?.Invoke();
-		CommandLineService.Append(StringTable.eue() + drawResult.PlottingScale.ToString(StringTable.JI(), CultureInfo.InvariantCulture));
-		CommandLineService.Append(StringTable.euF() + drawResult.TraverseLineTypeScale.ToString(StringTable.JI(), CultureInfo.InvariantCulture));
-		CommandLineService.Append(drawResult.Message);
+		CommandLineService.Record(StringTable.eue() + drawResult.PlottingScale.ToString(StringTable.JI(), CultureInfo.InvariantCulture));
+		CommandLineService.Record(StringTable.euF() + drawResult.TraverseLineTypeScale.ToString(StringTable.JI(), CultureInfo.InvariantCulture));
+		CommandLineService.Record(drawResult.Message);
 		commandCompleted?.Invoke();
 	}
 
@@ -239,12 +239,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		if (dialogResult.Snapshot.SetAlongBoundary)
 		{
 			WriteTraverseSidecar(document, dialogResult, StringTable.Ffe());
-			CommandLineService.Append(StringTable.FfF());
+			CommandLineService.Record(StringTable.FfF());
 			// Begins an interactive set-along-boundary command and reports completion right away;
 			// the outcome is written later by HandleSetAlongBoundaryResult when the command's
 			// callback fires. The path falls back to BridgeSourceFilePath only when FilePath is
 			// null, not when it is blank.
-			commandDispatcher2.Start(new TraverseEditorSetAlongBoundaryCommand(Engine, document.NodSidecarData, CommandLineService, terrainState, document.FilePath ?? document.BridgeSourceFilePath, delegate(TraverseEditorSetAlongBoundaryResult r)
+			commandDispatcher2.StartCommand(new TraverseEditorSetAlongBoundaryCommand(Engine, document.NodSidecarData, CommandLineService, terrainState, document.FilePath ?? document.BridgeSourceFilePath, delegate(TraverseEditorSetAlongBoundaryResult r)
 			{
 				HandleSetAlongBoundaryResult(document, dialogResult, r);
 			}, false), DialogFieldKind.Text, false);
@@ -253,14 +253,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		else if (!dialogResult.Snapshot.PickOnScreen)
 		{
 			WriteTraverseSidecar(document, dialogResult, StringTable.FfH());
-			CommandLineService.Append(StringTable.Ffh());
+			CommandLineService.Record(StringTable.Ffh());
 			commandCompleted?.Invoke();
 		}
 		else if (TryValidateTraverseSnapshot(dialogResult.Snapshot, out var error))
 		{
 			WriteTraverseSidecar(document, dialogResult, StringTable.FfG());
-			CommandLineService.Append(StringTable.Ffg());
-			commandDispatcher2.Start(new TraverseEditorPickOnScreenCommand(Engine, document.NodSidecarData, CommandLineService, surveyData, dialogResult.Snapshot, delegate(TraverseEditorPickOnScreenResult r)
+			CommandLineService.Record(StringTable.Ffg());
+			commandDispatcher2.StartCommand(new TraverseEditorPickOnScreenCommand(Engine, document.NodSidecarData, CommandLineService, surveyData, dialogResult.Snapshot, delegate(TraverseEditorPickOnScreenResult r)
 			{
 				HandlePickOnScreenResult(document, r);
 			}), DialogFieldKind.Boolean, false);
@@ -269,7 +269,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		else
 		{
 			WriteTraverseSidecar(document, dialogResult, StringTable.Fff());
-			CommandLineService.Append(StringTable.FfD() + error);
+			CommandLineService.Record(StringTable.FfD() + error);
 			await ShowMessageAsync(StringTable.aXZ(), error);
 			commandCompleted?.Invoke();
 		}

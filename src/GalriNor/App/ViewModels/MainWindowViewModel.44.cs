@@ -123,7 +123,7 @@ namespace GalriNor.App.ViewModels
                     open_document.DrawingName = string.IsNullOrWhiteSpace(project_name) ? open_document.DrawingName : project_name;
                 }
 
-                await drawingFileService.SaveAsync(
+                await seltaNoProjectService.SaveProjectAsync(
                     file_path,
                     open_document.Engine,
                     open_document.DrawingName,
@@ -198,7 +198,7 @@ namespace GalriNor.App.ViewModels
         {
             CadOpenDocument active_document = documentService.ActiveDocument;
             settingsFile.WriteProject(active_document.NodSidecarData, project, GetDocumentPath(active_document));
-            active_document.Engine.Regenerate();
+            active_document.Engine.MarkDirty();
             await Task.CompletedTask;
         }
 

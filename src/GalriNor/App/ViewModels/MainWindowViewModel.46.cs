@@ -26,7 +26,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.A(StringTable.Ffz());
+            CommandLineService.Record(StringTable.Ffz());
             commandCompleted?.Invoke();
             return;
         }
@@ -73,7 +73,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged(StringTable.Eqk());
         OnPropertyChanged(StringTable.Ge());
         OnPropertyChanged(StringTable.JT());
-        CommandLineService.A(StringTable.FGA());
+        CommandLineService.Record(StringTable.FGA());
         RefreshViewState();
         redrawRequested?.Invoke();
     }
@@ -95,7 +95,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ApprovingSignatoryDialogViewModel dialog = new ApprovingSignatoryDialogViewModel(gridSettings, record, SaveApprovingSignatory, ShowConfirmationAsync, ShowMessageAsync);
         if (!(await offerSignatory(dialog)))
         {
-            CommandLineService.A(StringTable.FGa());
+            CommandLineService.Record(StringTable.FGa());
             commandCompleted?.Invoke();
         }
 
@@ -104,7 +104,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.A(StringTable.FGB());
+            CommandLineService.Record(StringTable.FGB());
             commandCompleted?.Invoke();
             return;
         }
@@ -113,12 +113,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ArcToSegmentsDialogResult? result = await ShowArcToSegmentsDialogAsync(dialog);
         if (result == null)
         {
-            CommandLineService.A(StringTable.ejU());
+            CommandLineService.Record(StringTable.ejU());
             commandCompleted?.Invoke();
         }
         else
         {
-            commandDispatcher2.A(new ArcToSegmentsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Revert);
+            commandDispatcher2.StartCommand(new ArcToSegmentsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Revert);
             RefreshViewState();
             commandCompleted?.Invoke();
         }
@@ -127,10 +127,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task ShowAuditReportAsync()
     {
-        CommandLineService.A(StringTable.FGb());
+        CommandLineService.Record(StringTable.FGb());
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.A(StringTable.FGC());
+            CommandLineService.Record(StringTable.FGC());
             commandCompleted?.Invoke();
             return;
         }
@@ -143,7 +143,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             SelectEntityByHandle,
             ZoomToEntityHandle);
         await ShowAuditReportDrawingDialogAsync(dialog);
-        CommandLineService.A(StringTable.FGc() + parcelAreaResult.Summary.FailCount + StringTable.bcX() + parcelAreaResult.Summary.WarningCount + StringTable.bcx() + parcelAreaResult.Summary.PassCount + StringTable.bcY() + parcelAreaResult.Summary.InfoCount);
+        CommandLineService.Record(StringTable.FGc() + parcelAreaResult.Summary.FailCount + StringTable.bcX() + parcelAreaResult.Summary.WarningCount + StringTable.bcx() + parcelAreaResult.Summary.PassCount + StringTable.bcY() + parcelAreaResult.Summary.InfoCount);
         commandCompleted?.Invoke();
     }
 
@@ -177,10 +177,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task StartBoundaryEncoderAsync()
     {
-        CommandLineService.A(StringTable.FGD());
+        CommandLineService.Record(StringTable.FGD());
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.A(StringTable.FGd());
+            CommandLineService.Record(StringTable.FGd());
             commandCompleted?.Invoke();
             return;
         }
@@ -203,7 +203,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (result == null || result.Action == BdryEncoderDialogAction.Cancel)
             {
                 WriteBoundaryEncoderRecord(documentService.ActiveDocument, dialogViewModel.BuildRequest());
-                CommandLineService.A(StringTable.FGE());
+                CommandLineService.Record(StringTable.FGE());
                 RefreshViewState();
                 commandCompleted?.Invoke();
                 break;
@@ -215,7 +215,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     {
                         BdryEncoderDrawResult drawResult = writer.Draw(activeDocument.Engine, activeDocument.NodSidecarData, result.Request.Rows, result.Request.TiePointNorthing, result.Request.TiePointEasting, result.Request.TiePointDescription, result.Request.UseCoordinates, result.Request.DrawTieLine);
                         WriteBoundaryEncoderRecord(activeDocument, dialogViewModel.BuildRequest());
-                        CommandLineService.A(drawResult.Message);
+                        CommandLineService.Record(drawResult.Message);
                         RefreshViewState();
                         // A failed draw falls through and the dialog reopens with the same view
                         // model, so the user can correct the input without losing it.
@@ -231,8 +231,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     // interactive pick command is started. That command only accepts polylines.
                     if (!TryApplyPolylineEncoding(dialogViewModel, writer))
                     {
-                        CommandLineService.A(StringTable.eOP());
-                        CommandManager.A(new BdryEncoderEntityPickCommand(Engine, CommandLineService, StringTable.FGe(), StringTable.eOP(), (ScEntity entity) => entity is ScPolyline, delegate (ScEntity entity)
+                        CommandLineService.Record(StringTable.eOP());
+                        CommandManager.StartCommand(new BdryEncoderEntityPickCommand(Engine, CommandLineService, StringTable.FGe(), StringTable.eOP(), (ScEntity entity) => entity is ScPolyline, delegate (ScEntity entity)
                         {
                             // The pick callback may run outside the UI thread, so the encoding is
                             // applied through the UI dispatcher.
@@ -253,10 +253,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task StartCalloutLabelAsync()
     {
-        CommandLineService.A(StringTable.eOA());
+        CommandLineService.Record(StringTable.eOA());
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.A(StringTable.FGF());
+            CommandLineService.Record(StringTable.FGF());
             commandCompleted?.Invoke();
             return;
         }
@@ -268,7 +268,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CalloutLabelDialogResult? calloutLabelDialogResult = await ShowCalloutLabelDialogAsync(dialogViewModel);
         if (calloutLabelDialogResult == null)
         {
-            CommandLineService.A(StringTable.FGf());
+            CommandLineService.Record(StringTable.FGf());
             commandCompleted?.Invoke();
         }
         else
@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // command sees the updated sidecar data.
             WriteSidecarRevision(activeDocument, dialogViewModel.ToDictionary());
             CalloutLabelCommand command = new CalloutLabelCommand(Engine, CommandLineService, calloutLabelDialogResult.Options, activeDocument.NodSidecarData);
-            commandDispatcher2.A(command, DialogFieldKind.Align);
+            commandDispatcher2.StartCommand(command, DialogFieldKind.Align);
             RefreshViewState();
             commandCompleted?.Invoke();
         }

@@ -31,9 +31,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
         await Task.CompletedTask;
-        if (commandDispatcher2.B(StringTable.awo()))
+        if (commandDispatcher2.TryRunCommandName(StringTable.awo()))
         {
-            documentService.a();
+            documentService.RefreshActiveDocument();
             redrawRequested?.Invoke();
         }
         else
@@ -63,7 +63,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         // The command is built with the chosen options. The view state is refreshed after dispatch
         // so widths changed by the command show up.
-        commandDispatcher2.A(new TextWidthFactorCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Split, true);
+        commandDispatcher2.StartCommand(new TextWidthFactorCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Split, true);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -95,7 +95,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             context.Options = result.Options ?? CreateDefaultClaimantLabelOptions();
             // Preview hands the context's callbacks to the command, so the text picked later is
             // fed back through the same context whose Owner is this view model.
-            commandDispatcher2.A(new ClaimantLabelGetTextCommand(Engine, CommandLineService, context.PostClaimantText, context.PostApply), DialogFieldKind.Disable, false);
+            commandDispatcher2.StartCommand(new ClaimantLabelGetTextCommand(Engine, CommandLineService, context.PostClaimantText, context.PostApply), DialogFieldKind.Disable, false);
             RefreshViewState();
             commandCompleted?.Invoke();
             return;
@@ -134,14 +134,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // Redraw only when labels were added; an empty run leaves the drawing untouched.
             if (num2 > 0)
             {
-                documentService.a();
+                documentService.RefreshActiveDocument();
                 redrawRequested?.Invoke();
             }
             RefreshViewState();
             commandCompleted?.Invoke();
             return;
         }
-        commandDispatcher2.A(new ClaimantLabelManualSourceTextCommand(Engine, CommandLineService, options, documentService.ActiveDocument.NodSidecarData), DialogFieldKind.Disable, false);
+        commandDispatcher2.StartCommand(new ClaimantLabelManualSourceTextCommand(Engine, CommandLineService, options, documentService.ActiveDocument.NodSidecarData), DialogFieldKind.Disable, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

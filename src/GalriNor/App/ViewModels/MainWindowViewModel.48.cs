@@ -21,14 +21,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // A null, empty or whitespace result leaves the current colour as it was.
         if (string.IsNullOrWhiteSpace(selectedColor))
         {
-            CommandLineService.AppendOutput("Color unchanged.");
+            CommandLineService.Record("Color unchanged.");
             return;
         }
 
         SelectedColorName = selectedColor;
         // The echoed name is read back from the engine after assignment, not from the picked
         // string.
-        CommandLineService.AppendOutput($"Color: {Engine.CurrentColorName}");
+        CommandLineService.Record($"Color: {Engine.CurrentColorName}");
         RefreshViewState();
         redrawRequested?.Invoke();
     }
@@ -48,17 +48,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task ShowCommandHistoryAsync()
     {
         // History is read-only here; no completion callback is raised after the viewer closes.
-        CommandLineService.AppendOutput("History.");
+        CommandLineService.Record("History.");
         await ShowTextViewerDialogAsync("Command History", CommandLineService.HistoryText, null);
     }
 
     private async Task CreateConformanceReportAsync()
     {
-        CommandLineService.AppendOutput("Conf.");
+        CommandLineService.Record("Conf.");
 
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.AppendOutput("No open drawings are available.");
+            CommandLineService.Record("No open drawings are available.");
             commandCompleted?.Invoke();
             return;
         }
@@ -77,7 +77,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             var dialogResult = await ShowConformanceReportDialogAsync(dialog);
             if (dialogResult is null)
             {
-                CommandLineService.AppendOutput("Cancelled.");
+                CommandLineService.Record("Cancelled.");
                 commandCompleted?.Invoke();
                 return;
             }
@@ -114,11 +114,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task CreateConformityNamesAsync()
     {
-        CommandLineService.AppendOutput("Conformity.");
+        CommandLineService.Record("Conformity.");
 
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.AppendOutput("No open drawings are available.");
+            CommandLineService.Record("No open drawings are available.");
             commandCompleted?.Invoke();
             return;
         }
@@ -127,7 +127,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var dialogResult = await ShowConformityDialogAsync(dialog);
         if (dialogResult is null)
         {
-            CommandLineService.AppendOutput("Cancelled.");
+            CommandLineService.Record("Cancelled.");
             commandCompleted?.Invoke();
             return;
         }
@@ -139,14 +139,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var pointRadius = ReadDoubleSetting2(sidecarProperties, ConformityNamesCommand.PointRadiusDocumentPropertyKey, 1000d);
         var pointGap = ReadDoubleSetting2(sidecarProperties, ConformityNamesCommand.PointGapDocumentPropertyKey, 2d);
 
-        commandDispatcher2.ExecuteCommand(new ConformityNamesCommand(Engine, CommandLineService, dialogResult.Name, dialogResult.Relationship, pointRadius, pointGap), DialogFieldKind.Extra, false);
+        commandDispatcher2.StartCommand(new ConformityNamesCommand(Engine, CommandLineService, dialogResult.Name, dialogResult.Relationship, pointRadius, pointGap), DialogFieldKind.Extra, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
 
     private async Task CreateConvertLayerAsync()
     {
-        CommandLineService.AppendOutput("ConvertLayer.");
+        CommandLineService.Record("ConvertLayer.");
 
         var dialog = new ConvertLayerDialogViewModel(Engine);
         var dialogResult = await ShowConvertLayerDialogAsync(dialog);
@@ -155,7 +155,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (dialogResult?.Action == ConvertLayerDialogAction.Create &&
             !string.IsNullOrWhiteSpace(dialogResult.DestinationLayer))
         {
-            commandDispatcher2.ExecuteCommand(new ConvertLayerCommand(
+            commandDispatcher2.StartCommand(new ConvertLayerCommand(
                     Engine,
                     CommandLineService,
                     dialogResult.DestinationLayer,
@@ -165,7 +165,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else
         {
-            CommandLineService.AppendOutput("Cancelled.");
+            CommandLineService.Record("Cancelled.");
             CommandLineService.Clear();
         }
 
@@ -184,7 +184,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (dialogResult is null || dialogResult.Action == MigrateToSeltaNoDialogAction.Cancel)
         {
-            CommandLineService.AppendOutput("Cancelled.");
+            CommandLineService.Record("Cancelled.");
             commandCompleted?.Invoke();
             return;
         }
@@ -225,7 +225,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (dialogResult is null || dialogResult.Action == ConvertTraverseDialogAction.Cancel)
         {
-            CommandLineService.AppendOutput("Cancelled.");
+            CommandLineService.Record("Cancelled.");
             commandCompleted?.Invoke();
             return;
         }
@@ -248,7 +248,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.AppendOutput("No open drawings are available.");
+            CommandLineService.Record("No open drawings are available.");
             commandCompleted?.Invoke();
             return;
         }
@@ -257,12 +257,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var dialogResult = await ShowCornerTreatmentDialogAsync(dialog);
         if (dialogResult is null)
         {
-            CommandLineService.AppendOutput("Cancelled.");
+            CommandLineService.Record("Cancelled.");
             commandCompleted?.Invoke();
             return;
         }
 
-        commandDispatcher2.ExecuteCommand(new CornerTreatmentCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Left, false);
+        commandDispatcher2.StartCommand(new CornerTreatmentCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Left, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

@@ -48,12 +48,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // This is written before the command is dispatched, so the start values are already in the
         // sidecar while the interactive tool is running.
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.aWT(), (IReadOnlyDictionary<string, string>)startValues, true);
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
 
         var command = new Create3DPointGridCommand(Engine, CommandLineService, fouResult);
-        commandDispatcher2.A(command, command.Tool, false);
+        commandDispatcher2.StartCommand(command, command.Tool, false);
         redrawRequested?.Invoke();
         // The UI is released as soon as the command is dispatched. This method keeps awaiting
         // Completion, so commandCompleted fires a second time at the end.
@@ -96,14 +96,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.aWT(), (IReadOnlyDictionary<string, string>)resultValues, true);
-        // Engine.f() runs after a successful grid only. The sidecar write above happens for every
+        // Engine.MarkDirty() runs after a successful grid only. The sidecar write above happens for every
         // outcome.
         if (gridExecution.Success)
         {
-            Engine.f();
+            Engine.MarkDirty();
         }
 
-        documentService.a();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -139,15 +139,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The base metadata is stored before the command starts. context.WritePolylineTo3DSidecar
         // is handed to the command and reads the same context.
         SidecarStore.StoreValueSet(context.Document.NodSidecarData, StringTable.FbF(), (IReadOnlyDictionary<string, string>)context.BaseMetadata, true);
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
         var command = new Create3DPolylineFromPointsCommand(
             Engine,
             CommandLineService,
             new PolylineTo3DOptions(viewModel.ZValue, viewModel.MakeTinable, viewModel.LayerName.Trim()),
             context.WritePolylineTo3DSidecar);
-        commandDispatcher2.A(command, DialogFieldKind.Unlock, false);
+        commandDispatcher2.StartCommand(command, DialogFieldKind.Unlock, false);
         commandCompleted?.Invoke();
     }
     private async Task CreateBreakLineAsync()
@@ -178,12 +178,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh()),
         };
         SidecarStore.StoreValueSet(context.Document.NodSidecarData, StringTable.aWg(), (IReadOnlyDictionary<string, string>)context.BaseMetadata, true);
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
 
         var command = new CreateBreaklineCommand(Engine, CommandLineService, options, context.WriteBreaklineSidecar);
-        commandDispatcher2.A(command, DialogFieldKind.Mirror, false);
+        commandDispatcher2.StartCommand(command, DialogFieldKind.Mirror, false);
         commandCompleted?.Invoke();
     }
     private async Task CreateCornerMonumentsAsync()
@@ -213,7 +213,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             else
             {
                 var createCornerMonResult = new CornerMonumentBuilder().CreateCornerMonuments(Engine, document.NodSidecarData, createCornerMonDialogResult.Options);
-                documentService.a();
+                documentService.RefreshActiveDocument();
                 redrawRequested?.Invoke();
                 CommandLineService.Record($"{StringTable.Fgo()}{createCornerMonResult.CornerMonumentCount}{StringTable.FgP()}{createCornerMonResult.BoundaryCornerMonumentCount}{StringTable.Fgp()}{createCornerMonResult.WipeoutCount}{StringTable.FgQ()}{createCornerMonResult.LabelCount}{StringTable.Fgq()}");
                 commandCompleted?.Invoke();
@@ -241,7 +241,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        commandDispatcher2.A(new CreatePointsCommand(Engine, CommandLineService, result.Options, documentService.ActiveDocument.NodSidecarData), DialogFieldKind.Pan, false);
+        commandDispatcher2.StartCommand(new CreatePointsCommand(Engine, CommandLineService, result.Options, documentService.ActiveDocument.NodSidecarData), DialogFieldKind.Pan, false);
         // Unlike the other commands, no sidecar write happens here. The sidecar data is passed to
         // the command instead.
         RefreshViewState();
@@ -275,13 +275,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The timestamp is formatted with the format string from StringTable.aRh(), in UTC.
         dictionary2[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.pl(), (IReadOnlyDictionary<string, string>)dictionary2, true);
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         CommandLineService.Record(StringTable.FgT() + maybe.Value.PlotScale.ToString(CultureInfo.InvariantCulture));
         // string.Format uses the invariant culture here too, so the echoed percentage matches the
         // stored text.
         CommandLineService.Record(string.Format(CultureInfo.InvariantCulture, StringTable.Fgt(), maybe.Value.DisplayPercentage));
-        commandDispatcher2.A(new CreateSectionSquareCommand(Engine, CommandLineService, maybe.Value.PlotScale, maybe.Value.DisplayPercentage), DialogFieldKind.Email, false);
+        commandDispatcher2.StartCommand(new CreateSectionSquareCommand(Engine, CommandLineService, maybe.Value.PlotScale, maybe.Value.DisplayPercentage), DialogFieldKind.Email, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

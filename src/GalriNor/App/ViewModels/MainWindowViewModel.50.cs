@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // A null entity list makes the command take its points from the screen instead of from
             // selected entities.
-            this.CommandManager.A(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, null, result.StartingPointNumber, result.MarkerSize), DialogFieldKind.Readonly, false);
+            this.CommandManager.StartCommand(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, null, result.StartingPointNumber, result.MarkerSize), DialogFieldKind.Readonly, false);
             this.commandCompleted?.Invoke();
             return;
         }
@@ -57,9 +57,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         this.CommandLineService.Record(StringTable.eLD());
         // Picking happens in a separate command; the setout points are only created inside the
         // callback once entities have been selected, and that callback signals completion again.
-        this.CommandManager.A(new ApmObjectSelectionCommand(this.Engine, this.CommandLineService, ReportOutputKind.SecondAlt, delegate(IReadOnlyList<ScEntity> entities)
+        this.CommandManager.StartCommand(new ApmObjectSelectionCommand(this.Engine, this.CommandLineService, ReportOutputKind.SecondAlt, delegate(IReadOnlyList<ScEntity> entities)
         {
-            this.CommandManager.A(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, entities, result.StartingPointNumber, result.MarkerSize), DialogFieldKind.Readonly, false);
+            this.CommandManager.StartCommand(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, entities, result.StartingPointNumber, result.MarkerSize), DialogFieldKind.Readonly, false);
             this.commandCompleted?.Invoke();
         }), DialogFieldKind.Text, false);
         // Completion is signalled right after queuing the selection command, without waiting for
@@ -86,7 +86,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        this.commandDispatcher2.A(new CreateSurveyPointCommand(this.CommandLineService, createSurveyPointDialogResult.Options), DialogFieldKind.Pan, false);
+        this.commandDispatcher2.StartCommand(new CreateSurveyPointCommand(this.CommandLineService, createSurveyPointDialogResult.Options), DialogFieldKind.Pan, false);
         this.RefreshViewState();
         this.commandCompleted?.Invoke();
     }
@@ -238,8 +238,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SidecarStore.SaveCustomAttributeRows(document.NodSidecarData, dialogViewModel.GetNonEmptyRows());
         // The engine and the document service are notified after the sidecar data changes and
         // before the view is refreshed.
-        this.Engine.f();
-        this.documentService.a();
+        this.Engine.MarkDirty();
+        this.documentService.RefreshActiveDocument();
         this.CommandLineService.Record(StringTable.FHa());
         this.RefreshViewState();
         this.commandCompleted?.Invoke();
@@ -275,8 +275,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The picker is given the confirmed record, which makes it available to the merge on the
         // next edit.
         this.picker.A(darSignatoryRecord);
-        this.Engine.f();
-        this.documentService.a();
+        this.Engine.MarkDirty();
+        this.documentService.RefreshActiveDocument();
         this.CommandLineService.Record(StringTable.FHc());
         this.RefreshViewState();
         this.commandCompleted?.Invoke();

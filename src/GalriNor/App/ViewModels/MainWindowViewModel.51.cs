@@ -23,8 +23,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 {
     public async Task DaylightingAsync()
     {
-        CommandLineService.WriteLine(StringTable.CommandDaylighting());
-        CommandLineService.WriteLine(StringTable.DaylightingUsageLine());
+        CommandLineService.Record(StringTable.CommandDaylighting());
+        CommandLineService.Record(StringTable.DaylightingUsageLine());
         DaylightingDialogResult? previousDialogResult = null;
         DaylightingSelectionState selectionState = DaylightingSelectionState.Empty;
 
@@ -42,9 +42,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // Keeps the dialog's current field values so the reopened dialog is rebuilt with
                 // them after the pick instead of starting from defaults.
                 previousDialogResult = dialogResult;
-                CommandLineService.WriteLine(StringTable.DaylightingPickReferencePolyline());
+                CommandLineService.Record(StringTable.DaylightingPickReferencePolyline());
                 var pickCommand = new DaylightingReferencePolylinePickCommand(Engine, CommandLineService);
-                commandDispatcher2.TryRun(pickCommand, DialogFieldKind.Pin, false);
+                commandDispatcher2.StartCommand(pickCommand, DialogFieldKind.Pin, false);
                 commandCompleted?.Invoke();
                 // The pick command runs through the dispatcher, and its selection task completes
                 // when the user picks or aborts; a null result clears the stored selection rather
@@ -60,7 +60,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             if (dialogResult is null || dialogResult.Action == DaylightingDialogAction.Cancel)
             {
-                CommandLineService.WriteLine(StringTable.DaylightingCanceled());
+                CommandLineService.Record(StringTable.DaylightingCanceled());
                 commandCompleted?.Invoke();
                 return;
             }
@@ -99,7 +99,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.DaylightingTitle(), BuildDaylightingMetadata(dialogResult, result), true);
             foreach (string line in result.Messages)
             {
-                CommandLineService.WriteLine(line);
+                CommandLineService.Record(line);
             }
 
             if (!result.Success)
@@ -113,10 +113,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             // Save and dirty-marking happen only on success, so a failed generation leaves the
             // document state untouched apart from the sidecar entry.
-            Engine.Save();
-            documentService.MarkActiveDocumentDirty();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
-            CommandLineService.WriteLine(StringTable.DaylightingCompletedStatus());
+            CommandLineService.Record(StringTable.DaylightingCompletedStatus());
             commandCompleted?.Invoke();
             // The loop exits after one generation; only the pick action repeats it.
             return;
@@ -129,7 +129,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadDrawingUnitsSettings? result = await ShowDrawingUnitsDialogAsync(dialogViewModel);
         if (result is null)
         {
-            CommandLineService.WriteLine(StringTable.DrawingUnitsCanceled());
+            CommandLineService.Record(StringTable.DrawingUnitsCanceled());
             return;
         }
 
@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // settings, and a redraw follows so dimensions and labels use the new formatting.
         Engine.ApplyDrawingUnits(result, true);
         StatusText = $"{StringTable.DrawingUnitsChangedStatus()}{result.LengthType} {result.LengthPrecision}, {result.AngleType} {result.AnglePrecision}.";
-        CommandLineService.WriteLine(StatusText);
+        CommandLineService.Record(StatusText);
         RefreshViewState();
         redrawRequested?.Invoke();
     }
@@ -176,12 +176,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public async Task EditLotInfoAsync()
     {
-        CommandLineService.WriteLine(StringTable.EditLotInfoPrompt());
+        CommandLineService.Record(StringTable.EditLotInfoPrompt());
         // Without an open document, ActiveDocument and its sidecar data below are not available,
         // so the command stops before creating the editor.
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.WriteLine(StringTable.NoDrawingIsOpen());
+            CommandLineService.Record(StringTable.NoDrawingIsOpen());
             commandCompleted?.Invoke();
             return;
         }
@@ -195,7 +195,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             EditLotInfoDialogResult? dialogResult = await ShowEditLotInfoDialogAsync(dialogViewModel);
             if (dialogResult is null)
             {
-                CommandLineService.WriteLine(StringTable.EditLotInfoClosed());
+                CommandLineService.Record(StringTable.EditLotInfoClosed());
                 commandCompleted?.Invoke();
                 return;
             }
@@ -205,7 +205,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // Bridges the callback-based pick command to await; TrySetResult tolerates the
                 // callback firing more than once.
                 var pickTaskSource = new TaskCompletionSource<PolylineLotRecord?>();
-                commandDispatcher2.TryRun(new EditLotInfoPickCommand(
+                commandDispatcher2.StartCommand(new EditLotInfoPickCommand(
                     Engine,
                     CommandLineService,
                     documentService.ActiveDocument.NodSidecarData,
@@ -252,7 +252,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     dialogResult.BlockNumber),
                 refreshLayoutNumbering: true);
 
-            CommandLineService.WriteLine(updateResult.Message);
+            CommandLineService.Record(updateResult.Message);
             await ShowMessageAsync(updateResult.Succeeded ? StringTable.EditLotInfoTitle() : StringTable.EditLotInfoFailedTitle(), updateResult.Message);
             // After a successful save the form and selection are cleared so the next save cannot
             // rewrite the same lot by accident; on failure both are kept for correction.
@@ -274,13 +274,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var dialogViewModel = new EditPointLabelsDialogViewModel(Engine, CommandLineService, settingsStore, appSettings, (PointLabeler?)null);
         if (await ShowEditPointLabelsDialogAsync(dialogViewModel))
         {
-            documentService.MarkActiveDocumentDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             redrawRequested?.Invoke();
         }
         else
         {
-            CommandLineService.WriteLine(StringTable.PointLabelsCanceled());
+            CommandLineService.Record(StringTable.PointLabelsCanceled());
         }
 
         commandCompleted?.Invoke();

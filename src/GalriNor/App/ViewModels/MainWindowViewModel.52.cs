@@ -79,8 +79,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
             // Engine and document state are refreshed only after a successful export, because a
             // failed export returns before this point and leaves the view untouched.
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             // A null Warnings list is treated as empty.
             foreach (string current in exportResult.Warnings ?? Array.Empty<string>())
@@ -136,7 +136,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService.Record(StringTable.FDF());
             // The callback passed here is the same one the already-selected path uses, so both
             // routes export identically.
-            commandDispatcher2.A(new ExportSelectedToDxfSelectionCommand(Engine, CommandLineService, ProcessSelectedEntitiesAsync), DialogFieldKind.Text, false);
+            commandDispatcher2.StartCommand(new ExportSelectedToDxfSelectionCommand(Engine, CommandLineService, ProcessSelectedEntitiesAsync), DialogFieldKind.Text, false);
             RefreshViewState();
             redrawRequested?.Invoke();
             // commandCompleted is not invoked in the else branch. Completion is left to

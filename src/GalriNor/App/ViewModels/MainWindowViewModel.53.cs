@@ -66,8 +66,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // the document is flagged changed and synced, and the view redrawn before results are
             // reported.
             Engine.Selection.SetSelection(Engine.Entities);
-            Engine.MarkDocumentChanged();
-            documentService.SynchronizeActiveDocument();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             redrawRequested?.Invoke();
 
@@ -160,7 +160,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            var exportResult = _traverseReportExporter.Export(Engine, activeDocument.NodSidecarData, dialogResult);
+            var exportResult = blocks.CreateTraverseReport(Engine, activeDocument.NodSidecarData, dialogResult);
 
             if (!exportResult.Success)
             {
@@ -171,8 +171,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
 
             Engine.Selection.SetSelection(Engine.Entities);
-            Engine.MarkDocumentChanged();
-            documentService.SynchronizeActiveDocument();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             redrawRequested?.Invoke();
 
@@ -259,8 +259,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // before cancelling are not lost; the document is marked changed for that reason.
                 SaveSentinelHubApiKey(dialogViewModel.SentinelHubApiKey);
                 SidecarStore.StoreValueSet(document.NodSidecarData, "KML_OPTS", dialogViewModel.ToSettingsDictionary(), true);
-                Engine.MarkDocumentChanged();
-                documentService.SynchronizeActiveDocument();
+                Engine.MarkDirty();
+                documentService.RefreshActiveDocument();
                 CommandLineService.Record("KML export cancelled.");
                 commandCompleted?.Invoke();
                 return;
@@ -375,8 +375,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     // Settings are stored only after the export succeeds; if it throws, the catch
                     // below leaves the sidecar untouched.
                     SidecarStore.StoreValueSet(document.NodSidecarData, "KML_OPTS", dialogViewModel.ToSettingsDictionary(), true);
-                    document.Engine.MarkDocumentChanged();
-                    documentService.SynchronizeActiveDocument();
+                    document.Engine.MarkDirty();
+                    documentService.RefreshActiveDocument();
                     RefreshViewState();
 
                     CommandLineService.Record($"Google Earth KML: datum={googleEarthRequest.Datum}, zone={googleEarthRequest.Zone}.");

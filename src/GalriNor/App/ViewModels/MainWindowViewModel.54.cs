@@ -53,8 +53,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             // The drawing is marked modified only after a successful export, because the report
             // step can change the drawing and its sidecar data.
-            Engine.MarkModified();
-            documentService.MarkActiveDocumentDirty();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             redrawRequested?.Invoke();
 
@@ -235,8 +235,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else
         {
-            Engine.MarkModified();
-            documentService.MarkActiveDocumentDirty();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
         }
 
@@ -282,7 +282,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // Manual selection hands off to an interactive command and returns at once.
             // commandCompleted fires here even though the mesh is built later by that command,
             // which receives WriteTinSidecar to store its own result.
-            commandDispatcher2.Execute(
+            commandDispatcher2.StartCommand(
                 new GenerateTinMeshSelectionCommand(Engine, CommandLineService, handler.Result, handler.WriteTinSidecar),
                 global::Collections.DialogFieldKind.Flip,
                 false);

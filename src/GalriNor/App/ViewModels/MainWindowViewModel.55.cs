@@ -45,7 +45,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The stored option map comes from the dialog view model, while the command runs with
         // result.Options; the two are built separately.
         SidecarStore.StoreValueSet(document.NodSidecarData, "geo_label", dialog.BuildOptionMap(), true);
-        commandDispatcher2.ExecuteCadCommand(new GeoLabelCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Clear2, false);
+        commandDispatcher2.StartCommand(new GeoLabelCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Clear2, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -76,8 +76,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SidecarStore.StoreValueSet(document.NodSidecarData, "geodetic_engineer_info", values, true);
         // Both the engine and the document service are marked modified, so the sidecar change is
         // treated as an unsaved edit.
-        Engine.MarkModified();
-        documentService.MarkActiveDocumentDirty();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         CommandLineService.Record("Geodetic engineer information saved. Stamp title block fields and NOD geodeticEngineer metadata are active.");
         RefreshViewState();
         commandCompleted?.Invoke();

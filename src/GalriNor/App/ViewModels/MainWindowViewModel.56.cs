@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The document is marked dirty and the view refreshed only after a successful import. The
         // failure paths above return first and leave the document state untouched.
-        documentService.MarkActiveDocumentDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
         CommandLineService.Record($"Done. Imported {result.ParcelCount} parcel point(s) and {result.LabelCount} text label object(s).");
 
@@ -251,10 +251,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             switch (dialogResult.Action)
             {
                 case LabelAreaDialogAction.Polyline:
-                    commandDispatcher2.LoadCommand(new LabelAreaPolylineSelectionCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
+                    commandDispatcher2.StartCommand(new LabelAreaPolylineSelectionCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
                     break;
                 case LabelAreaDialogAction.Corners:
-                    commandDispatcher2.LoadCommand(new LabelAreaPickCornersCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
+                    commandDispatcher2.StartCommand(new LabelAreaPickCornersCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
                     break;
                 default:
                     // Manual point placement needs picks in the drawing, so it is loaded as an
@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     // away.
                     if (dialogResult.Options.Mode == LabelAreaMode.ManualPoint)
                     {
-                        commandDispatcher2.LoadCommand(new LabelAreaManualPointCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
+                        commandDispatcher2.StartCommand(new LabelAreaManualPointCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
                     }
                     else
                     {
@@ -274,7 +274,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                         if (labeledCount > 0)
                         {
                             CommandLineService.Record($"{labeledCount} included polyline(s) labeled.");
-                            documentService.MarkActiveDocumentDirty();
+                            documentService.RefreshActiveDocument();
                             redrawRequested?.Invoke();
                         }
                         else
@@ -316,7 +316,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The block label command is loaded with DialogFieldKind.Deselect, where the label-area
         // commands use Enable.
-        commandDispatcher2.LoadCommand(new BlockParcelLabelCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Deselect, false);
+        commandDispatcher2.StartCommand(new BlockParcelLabelCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Deselect, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

@@ -80,7 +80,7 @@ private async Task GenerateLotDescriptionAsync()
             // picking.
             bool showCoords = HasPendingSidecarStatus(activeDoc.NodSidecarData);
 
-            CommandManager.Execute(
+            CommandManager.StartCommand(
                 new LotDescriptionInsertionPointCommand(
                     CommandLineService,
                     showCoords,
@@ -152,7 +152,7 @@ private async Task ShowLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? rest
                 () => completion.TrySetResult(),
                 false);
 
-            commandDispatcher2.Execute(
+            commandDispatcher2.StartCommand(
                 lotInfoCommand,
                 global::Collections.DialogFieldKind.Text,
                 allowWhenBusy: false);

@@ -59,8 +59,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // so only the request and status are saved here and nothing is fetched again.
                 textStyles.PersistRequest(document.NodSidecarData, request, statusMessage);
 
-                Engine.Redraw();
-                documentService.RequestRedraw();
+                Engine.MarkDirty();
+                documentService.RefreshActiveDocument();
 
                 CommandLineService.Record(StringTable.MainWindowCommandCadMapDataInserted());
                 RefreshViewState();
@@ -77,8 +77,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     request,
                     StringTable.MainWindowCommandCadMapDataPickRefinedArea());
 
-                Engine.Redraw();
-                documentService.RequestRedraw();
+                Engine.MarkDirty();
+                documentService.RefreshActiveDocument();
 
                 MapDataDownloadArea? refinedArea = await PickDownloadAreaAsync();
                 // The picked area overwrites SelectedArea even when the pick returns null, so
@@ -98,8 +98,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // The request is saved a second time so the drawing's sidecar holds the refined
                 // area and its status before the dialog reopens with them.
                 textStyles.PersistRequest(document.NodSidecarData, request, statusMessage);
-                Engine.Redraw();
-                documentService.RequestRedraw();
+                Engine.MarkDirty();
+                documentService.RefreshActiveDocument();
                 RefreshViewState();
                 // The dialog is rebuilt on each pass so it opens on the latest request and status
                 // message; only cancel, DownloadAndInsert or the fallback download leave the loop.
@@ -115,8 +115,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 progressPerspective,
                 CancellationToken.None);
 
-            Engine.Redraw();
-            documentService.RequestRedraw();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
 
             CommandLineService.Record(downloadResult.StatusMessage);

@@ -174,7 +174,7 @@ namespace GalriNor.App.ViewModels
             }
             // The engine takes the new settings first. The text recorded below is read back from
             // the engine, not from the dialog result.
-            Engine.A(objectSnapSettings, true);
+            Engine.ApplyOsnapSettings(objectSnapSettings, true);
             // A separate copy is stored, so the app settings and the engine do not share one
             // settings instance.
             appSettings.ObjectSnapSettings = CloneOsnapSettings(objectSnapSettings);
@@ -257,8 +257,8 @@ namespace GalriNor.App.ViewModels
             // steps use the same placement list.
             IReadOnlyList<ScRasterImage> readOnlyList = AddOrthophotoImages(vm.PreparedPlacements);
             WriteSidecarMetadata(cadOpenDocument.NodSidecarData, vm.PreparedPlacements);
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             // The count recorded is the number of images actually returned by AddOrthophotoImages.
             CommandLineService.Record(StringTable.FJy() + readOnlyList.Count + StringTable.FJZ());
             RefreshViewState();
@@ -299,8 +299,8 @@ namespace GalriNor.App.ViewModels
                 Engine.B(polyline);
                 // The engine and document service are updated before the view refresh and redraw,
                 // so the new parcel shows up on screen.
-                Engine.f();
-                documentService.a();
+                Engine.MarkDirty();
+                documentService.RefreshActiveDocument();
                 RefreshViewState();
                 redrawRequested?.Invoke();
                 CommandLineService.Record(StringTable.eQf());

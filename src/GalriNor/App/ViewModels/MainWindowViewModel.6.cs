@@ -9,6 +9,39 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
+    private ScEntity? activeEntity;
+    private string activeToolText;
+    private string clientName;
+    private string cloudSyncStatusText;
+    private string colorStatusText;
+    private string commandPrompt;
+    private string coordinateText;
+    private ToolbarCommandItemViewModel? defaultToolbarCommand;
+    private string dimensionText;
+    private string drawingAuthor;
+    private string drawingDate;
+    private string drawingFooter;
+    private string drawingNote;
+    private string drawingStatus;
+    private bool isCloudSyncing;
+    private bool isLocationOverlayEnabledValue;
+    private bool isLocationPanelVisibleValue;
+    private bool isLocationProjectionPanelVisibleValue;
+    private string layerStatusText;
+    private string lineTypeStatusText;
+    private string locationWifiHostValue;
+    private string locationWifiPortValue;
+    private string reportPath;
+    private string selectedColorNameValue;
+    private CadOptionItem? selectedColorOptionValue;
+    private string selectedCountText;
+    private string selectedFont;
+    private CadOptionItem? selectedHatch;
+    private LayerRow? selectedLayer;
+    private CadOptionItem? selectedLineWeight;
+    private string selectedLineWeightNameValue;
+    private int selectedLocationBaudRateValue;
+
     public bool IsLocationCoordinateReadoutVisible
     {
         get => isCloudSyncing;

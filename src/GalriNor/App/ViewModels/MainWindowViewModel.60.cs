@@ -18,12 +18,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 {
     private async Task RunPartitionWorkflowAsync(OneProcessWorkflowPartitionState? state)
     {
-        CommandLineService.WriteLine(StringTable.PartitionCommandStarted());
+        CommandLineService.Record(StringTable.PartitionCommandStarted());
         // With no open drawing there is no active document to hold the sidecar, so the command
         // stops before the dialog is shown.
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.WriteLine(StringTable.PartitionNoOpenDrawing());
+            CommandLineService.Record(StringTable.PartitionNoOpenDrawing());
             commandCompleted?.Invoke();
             return;
         }
@@ -39,7 +39,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         PartitionDialogResult? result = await ShowPartitionDialogAsync(dialog);
         if (result is null)
         {
-            CommandLineService.WriteLine(StringTable.PartitionCancelled());
+            CommandLineService.Record(StringTable.PartitionCancelled());
             commandCompleted?.Invoke();
             return;
         }
@@ -47,19 +47,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The sidecar is written before the partition command runs, so the chosen options are kept
         // in the drawing's metadata even if the command itself does nothing.
         WriteParcelPartitionSidecar(documentService.ActiveDocument, result.Options);
-        commandDispatcher2.Run(new PartitionWorkflowCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Parcel2, false);
+        commandDispatcher2.StartCommand(new PartitionWorkflowCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Parcel2, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
 
     private async Task PasteSurfaceAsync()
     {
-        CommandLineService.WriteLine(StringTable.PasteSurfaceStarted());
+        CommandLineService.Record(StringTable.PasteSurfaceStarted());
         var dialog = new PasteSurfaceDialogViewModel(Engine);
         PasteSurfaceDialogResult? result = await ShowPasteSurfaceDialogAsync(dialog);
         if (result is null)
         {
-            CommandLineService.WriteLine(StringTable.PasteSurfaceCancelled());
+            CommandLineService.Record(StringTable.PasteSurfaceCancelled());
             commandCompleted?.Invoke();
             return;
         }
@@ -80,7 +80,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            CommandLineService.WriteLine(StringTable.PasteSurfaceFailedPrefix() + ex.Message);
+            CommandLineService.Record(StringTable.PasteSurfaceFailedPrefix() + ex.Message);
             commandCompleted?.Invoke();
             return;
         }
@@ -109,14 +109,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.PasteSurfaceSection(), values, true);
 
-        Engine.Regenerate();
-        documentService.MarkActiveDocumentDirty();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
         redrawRequested?.Invoke();
-        CommandLineService.WriteLine(StringTable.PasteSurfaceCompleted());
-        CommandLineService.WriteLine(StringTable.PasteSurfaceTargetPrefix() + result.TargetMesh.TinName);
-        CommandLineService.WriteLine(StringTable.PasteSurfaceSourcePrefix() + result.SourceMesh.TinName);
-        CommandLineService.WriteLine(StringTable.PasteSurfaceResultPrefix() + pasteResult.Surface.Name);
+        CommandLineService.Record(StringTable.PasteSurfaceCompleted());
+        CommandLineService.Record(StringTable.PasteSurfaceTargetPrefix() + result.TargetMesh.TinName);
+        CommandLineService.Record(StringTable.PasteSurfaceSourcePrefix() + result.SourceMesh.TinName);
+        CommandLineService.Record(StringTable.PasteSurfaceResultPrefix() + pasteResult.Surface.Name);
         commandCompleted?.Invoke();
     }
 
@@ -125,10 +125,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The context object carries the document, source paths and service, so the dialog's check
         // callback can reach them after this method hands it off.
         var context = new CertificationCheckCall();
-        CommandLineService.WriteLine(StringTable.PlanCertificationStarted());
+        CommandLineService.Record(StringTable.PlanCertificationStarted());
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.WriteLine(StringTable.PlanCertificationNoOpenDrawing());
+            CommandLineService.Record(StringTable.PlanCertificationNoOpenDrawing());
             commandCompleted?.Invoke();
             return;
         }
@@ -144,13 +144,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         PlanCertificationDialogResult? result = await ShowPlanCertificationDialogAsync(dialog);
         if (result is null)
         {
-            CommandLineService.WriteLine(StringTable.PlanCertificationCancelled());
+            CommandLineService.Record(StringTable.PlanCertificationCancelled());
             commandCompleted?.Invoke();
             return;
         }
 
-        CommandLineService.WriteLine(StringTable.PlanCertificationModePrefix() + GetPlanCertificationText(result.Mode) + StringTable.ClosingSuffix());
-        commandDispatcher2.Run(
+        CommandLineService.Record(StringTable.PlanCertificationModePrefix() + GetPlanCertificationText(result.Mode) + StringTable.ClosingSuffix());
+        commandDispatcher2.StartCommand(
             new PlanCertificationCommand(Engine, CommandLineService, context.Document.NodSidecarData, result.Mode, null, workflowName, context.Names),
             DialogFieldKind.Extra,
             false);
@@ -165,12 +165,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string? plotStyle = await ShowPlotStyleManagerDialogAsync(drawingUnits);
         if (string.IsNullOrWhiteSpace(plotStyle))
         {
-            CommandLineService.WriteLine(StringTable.PlotStyleNotChanged());
+            CommandLineService.Record(StringTable.PlotStyleNotChanged());
             return;
         }
 
         SetPlotStyleTable(plotStyle);
-        CommandLineService.WriteLine(StringTable.PlotStyleSetPrefix() + plotStyle);
+        CommandLineService.Record(StringTable.PlotStyleSetPrefix() + plotStyle);
     }
 
     /// <summary>
@@ -182,13 +182,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var dialog = new PointListDialogViewModel(Engine, null);
         if (await ShowPointListDialogAsync(dialog))
         {
-            documentService.MarkActiveDocumentDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             redrawRequested?.Invoke();
         }
         else
         {
-            CommandLineService.WriteLine(StringTable.PointListNoChanges());
+            CommandLineService.Record(StringTable.PointListNoChanges());
         }
 
         commandCompleted?.Invoke();
@@ -196,10 +196,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task PolylineByDirectionAsync()
     {
-        CommandLineService.WriteLine(StringTable.PolylineByDirectionStarted());
+        CommandLineService.Record(StringTable.PolylineByDirectionStarted());
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.WriteLine(StringTable.PolylineByDirectionNoOpenDrawing());
+            CommandLineService.Record(StringTable.PolylineByDirectionNoOpenDrawing());
             commandCompleted?.Invoke();
             return;
         }
@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         PolylineByDirectionStartMethod? startMethod = await ShowPolyDirStartMethodDialogAsync(new PolyDirStartMethodDialogViewModel());
         if (!startMethod.HasValue)
         {
-            CommandLineService.WriteLine(StringTable.PolylineByDirectionCancelled());
+            CommandLineService.Record(StringTable.PolylineByDirectionCancelled());
             commandCompleted?.Invoke();
             return;
         }
@@ -220,7 +220,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 PolyDirCoordinatesDialogResult? coordinates = await ShowPolyDirCoordinatesDialogAsync(new PolyDirCoordinatesDialogViewModel());
                 if (coordinates is null)
                 {
-                    CommandLineService.WriteLine(StringTable.PolylineByDirectionCancelled());
+                    CommandLineService.Record(StringTable.PolylineByDirectionCancelled());
                     commandCompleted?.Invoke();
                     return;
                 }
@@ -252,12 +252,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     || !double.TryParse((holder.Selection.Northing ?? string.Empty).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out northing)
                     || !double.TryParse((holder.Selection.Easting ?? string.Empty).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out easting))
                 {
-                    CommandLineService.WriteLine(StringTable.TiePointNotSelected());
+                    CommandLineService.Record(StringTable.TiePointNotSelected());
                     commandCompleted?.Invoke();
                     return;
                 }
 
-                CommandLineService.WriteLine(StringTable.TiePointStartPrefix() + holder.Selection.MonumentName);
+                CommandLineService.Record(StringTable.TiePointStartPrefix() + holder.Selection.MonumentName);
                 options = CreatePolylineByDirectionOptions(PolylineByDirectionStartMethod.TiePoint, northing, easting, holder.Selection.MonumentName);
                 break;
             }
@@ -270,7 +270,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Unlike partition and certification, this command is dispatched with the final flag set
         // to true.
-        commandDispatcher2.Run(new PolylineByDirectionCommand(Engine, CommandLineService, options), DialogFieldKind.Polyline2, true);
+        commandDispatcher2.StartCommand(new PolylineByDirectionCommand(Engine, CommandLineService, options), DialogFieldKind.Polyline2, true);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -298,13 +298,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         request.Preferences.PlotScalePicker = request.PickPlotScale;
         if (addedMissing)
         {
-            Engine.Regenerate();
-            documentService.MarkActiveDocumentDirty();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
         }
 
         if (!await ShowPreferencesDialogAsync(request.Preferences))
         {
-            CommandLineService.WriteLine(StringTable.PreferencesCancelled());
+            CommandLineService.Record(StringTable.PreferencesCancelled());
             commandCompleted?.Invoke();
             return;
         }
@@ -317,9 +317,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         updated[StringTable.SourceKey()] = StringTable.PreferencesSource();
         updated[StringTable.UpdatedUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.TimestampFormat());
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.PreferencesSection(), updated, true);
-        Engine.Regenerate();
-        documentService.MarkActiveDocumentDirty();
-        CommandLineService.WriteLine(savedToFile ? StringTable.PreferencesSavedToFile() : StringTable.PreferencesSaved());
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
+        CommandLineService.Record(savedToFile ? StringTable.PreferencesSavedToFile() : StringTable.PreferencesSaved());
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -329,8 +329,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private async Task RaindropAsync()
     {
-        CommandLineService.WriteLine(StringTable.RaindropStarted());
-        CommandManager.Run(new RaindropCommand(Engine, CommandLineService), DialogFieldKind.RaindropTrace, true);
+        CommandLineService.Record(StringTable.RaindropStarted());
+        CommandManager.StartCommand(new RaindropCommand(Engine, CommandLineService), DialogFieldKind.RaindropTrace, true);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

@@ -80,8 +80,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             // The engine and document refresh happens only after a successful export, before the
             // adapter messages and sheet counts are logged.
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             // AdapterMessages may be null; it is treated as an empty list so the loop never
             // throws.
@@ -214,8 +214,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // Even on cancel the engine and view are refreshed, because the dialog may have
             // changed the drawing.
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             CommandLineService.Record(StringTable.FKD());
             commandCompleted?.Invoke();
@@ -224,12 +224,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (dialog.IsManualMode)
         {
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             // Manual mode hands control to an interactive command; commandCompleted is raised
             // below without waiting for that command to finish.
-            CommandManager.A(new DrawRiverManualCommand(Engine, document.NodSidecarData, CommandLineService, new AdjoiningParcelWorkflow()), DialogFieldKind.Boolean, false);
+            CommandManager.StartCommand(new DrawRiverManualCommand(Engine, document.NodSidecarData, CommandLineService, new AdjoiningParcelWorkflow()), DialogFieldKind.Boolean, false);
         }
         else
         {
@@ -266,8 +266,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             {
                 CommandLineService.Record(StringTable.bKQ() + result.CreatedCount.ToString(CultureInfo.InvariantCulture) + StringTable.FKF());
             }
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
         }
 
@@ -297,7 +297,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record(StringTable.FKg());
         // With nothing selected, an interactive selection command is started that calls
         // AddOrthophotoImages once the user has picked entities.
-        commandDispatcher2.A(new SavePartialSelectionCommand(Engine, CommandLineService, new Func<IReadOnlyList<ScEntity>, Task>(AddOrthophotoImages)), DialogFieldKind.Text, false);
+        commandDispatcher2.StartCommand(new SavePartialSelectionCommand(Engine, CommandLineService, new Func<IReadOnlyList<ScEntity>, Task>(AddOrthophotoImages)), DialogFieldKind.Text, false);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -344,7 +344,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (options.Mode == SelectionMode.Select)
         {
             CommandLineService.Record(StringTable.FKN());
-            CommandManager.A(new ScMultiBPolySelectionCommand(Engine, CommandLineService, options, new Action<ScMultiBPolyExecutionResult>(ApplyExecutionResult)), DialogFieldKind.Text, false);
+            CommandManager.StartCommand(new ScMultiBPolySelectionCommand(Engine, CommandLineService, options, new Action<ScMultiBPolyExecutionResult>(ApplyExecutionResult)), DialogFieldKind.Text, false);
             commandCompleted?.Invoke();
             return;
         }
@@ -352,7 +352,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // This immediate run refreshes the document and view but not the engine, unlike the other
         // commands in this file.
         ScMultiBPolyExecutionResult execution = undoStack.A(Engine, options, null, default);
-        documentService.a();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
         CommandLineService.Record(execution.Message);
         commandCompleted?.Invoke();

@@ -60,7 +60,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The command is queued on the dispatcher and runs on its own; completion is signalled
             // only through its Completed event, which is why a TaskCompletionSource is awaited
             // below.
-            commandDispatcher2.A(command, global::Collections.DialogFieldKind.Group2, false);
+            commandDispatcher2.StartCommand(command, global::Collections.DialogFieldKind.Group2, false);
 
             // The view is refreshed and the caller notified as soon as the command is queued,
             // before it finishes, so the command line is released while the user picks segments.
@@ -96,7 +96,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return;
             }
 
-            commandDispatcher2.A(
+            commandDispatcher2.StartCommand(
                 new TemporarySegmentLabelCommand(
                     Engine,
                     CommandLineService,

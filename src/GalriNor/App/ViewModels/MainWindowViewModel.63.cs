@@ -20,7 +20,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
 		{
 			var message = StringTable.etK();
-			CommandLineService.A(message);
+			CommandLineService.Record(message);
 		}
         // Only an empty document list is checked here; with at least one document open, the active
         // document is used without a null check.
@@ -28,7 +28,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
 			{
 				var message = StringTable.FKv();
-				CommandLineService.A(message);
+				CommandLineService.Record(message);
 			}
 			commandCompleted?.Invoke();
             return;
@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			{
 				// Each edit in the dialog calls the engine at once, so the drawing follows the
 				// values while the dialog is still open.
-				Engine.f();
+				Engine.MarkDirty();
 			}
 		};
         SubdivisionComplianceDialogResult subdivisionComplianceDialogResult = await ShowSubdivisionComplianceDialogAsync(viewModel);
@@ -52,7 +52,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
 			{
 				var message = StringTable.FKW();
-				CommandLineService.A(message);
+				CommandLineService.Record(message);
 			}
 			commandCompleted?.Invoke();
             return;
@@ -74,7 +74,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             string undo = ((!isFirstKind) ? StringTable.ErM() : StringTable.Erl());
             // The boundary sidecar is written from the command's creation callback, so it is
             // recorded only when the command reports a created boundary, not when it is queued.
-            commandDispatcher2.A(new SubdivisionComplianceBoundaryCreationCommand(Engine, CommandLineService, prompt, undo, new SubdivisionBoundaryBuilder(), creation => WriteSubdivisionBoundarySidecar(document, subdivisionComplianceDialogResult.Action, creation), null), DialogFieldKind.Boolean, false);
+            commandDispatcher2.StartCommand(new SubdivisionComplianceBoundaryCreationCommand(Engine, CommandLineService, prompt, undo, new SubdivisionBoundaryBuilder(), creation => WriteSubdivisionBoundarySidecar(document, subdivisionComplianceDialogResult.Action, creation), null), DialogFieldKind.Boolean, false);
             RefreshViewState();
             commandCompleted?.Invoke();
         }
@@ -82,7 +82,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
 			{
 				var message = StringTable.FKw();
-				CommandLineService.A(message);
+				CommandLineService.Record(message);
 			}
 			RefreshViewState();
             commandCompleted?.Invoke();
@@ -99,7 +99,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SeltaNoDataDialogViewModel dialog = new SeltaNoDataDialogViewModel(caption, heading, dataFields.Select(field => new SeltaNoDataField(field.Item1, field.Item2, defaults.TryGetValue(field.Item1, out string? value) ? value : field.Item3)), footer);
         if (!await ShowSeltaNoDataDialogAsync(dialog))
         {
-			CommandLineService.A(caption + StringTable.FKX());
+			CommandLineService.Record(caption + StringTable.FKX());
 			commandCompleted?.Invoke();
             return;
         }
@@ -111,9 +111,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The final argument differs from the claimant table call, which passes false for the same
         // store.
         SidecarStore.StoreValueSet(document.NodSidecarData, sidecarKey, values, true);
-        Engine.f();
-        documentService.a();
-		CommandLineService.A(caption + StringTable.FKx());
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
+		CommandLineService.Record(caption + StringTable.FKx());
 		RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -128,16 +128,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
 			{
 				var message = StringTable.FKY();
-				CommandLineService.A(message);
+				CommandLineService.Record(message);
 			}
 			commandCompleted?.Invoke();
             return;
         }
         surveyInfoService.Write(document, surveyInfoRecord2);
-        documentService.a();
+        documentService.RefreshActiveDocument();
 		{
 			var message = StringTable.FKy();
-			CommandLineService.A(message);
+			CommandLineService.Record(message);
 		}
 		RefreshViewState();
         commandCompleted?.Invoke();
@@ -147,13 +147,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
 		{
 			var message = StringTable.FKZ();
-			CommandLineService.A(message);
+			CommandLineService.Record(message);
 		}
         if (documentService.OpenDocuments.Count == 0)
         {
 			{
 				var message = StringTable.FKz();
-				CommandLineService.A(message);
+				CommandLineService.Record(message);
 			}
 			commandCompleted?.Invoke();
             return;
@@ -175,7 +175,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
 			{
 				var message = StringTable.FkA();
-				CommandLineService.A(message);
+				CommandLineService.Record(message);
 			}
             commandCompleted?.Invoke();
             return;
@@ -187,7 +187,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
 			{
 				var message = StringTable.Fka();
-				CommandLineService.A(message);
+				CommandLineService.Record(message);
 			}
 			commandCompleted?.Invoke();
             return;
@@ -199,7 +199,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             Progress<ProgressReport> progress = new Progress<ProgressReport>(report =>
             {
                 var (_, text) = report;
-                CommandLineService.A(text);
+                CommandLineService.Record(text);
             });
             SurveyReturnsPipelineResult surveyReturnsPipelineResult = await textEditor.A(Engine, document.NodSidecarData, dialogResult.Request, document.FilePath ?? document.BridgeSourceFilePath, document.DrawingName, ImportDocumentAsync, (string message) => ShowConfirmAsync(message), projectNavigator, progress);
             // Only failed steps are echoed; steps that succeeded stay silent, and the overall
@@ -210,13 +210,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return !succeeded;
             }))
             {
-                CommandLineService.A(item.Message);
+                CommandLineService.Record(item.Message);
             }
-            Engine.f();
-            documentService.a();
+            Engine.MarkDirty();
+            documentService.RefreshActiveDocument();
             RefreshViewState();
             redrawRequested?.Invoke();
-			CommandLineService.A(surveyReturnsPipelineResult.Message + StringTable.FkB() + surveyReturnsPipelineResult.OutputFolder);
+			CommandLineService.Record(surveyReturnsPipelineResult.Message + StringTable.FkB() + surveyReturnsPipelineResult.OutputFolder);
 			IReadOnlyList<string>? outputPaths = surveyReturnsPipelineResult.OutputPaths;
             // Prefer the first output path that exists on disk; if none exists, fall back to the
             // first non-blank path, and stay null when the result gives no paths at all.
@@ -227,7 +227,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         catch (Exception exception)
         {
-			CommandLineService.A(StringTable.FkC() + exception.Message);
+			CommandLineService.Record(StringTable.FkC() + exception.Message);
 			await ShowMessageAsync(StringTable.EEw(), StringTable.Fkc() + exception.Message);
         }
         commandCompleted?.Invoke();
@@ -239,7 +239,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
 			{
 				var message = StringTable.FkD();
-				CommandLineService.A(message);
+				CommandLineService.Record(message);
 			}
 			commandCompleted?.Invoke();
             return;
@@ -250,7 +250,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
 			{
 				var message = StringTable.Fkd();
-				CommandLineService.A(message);
+				CommandLineService.Record(message);
 			}
 			commandCompleted?.Invoke();
             return;
@@ -258,7 +258,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Options are saved before the command is dispatched, so the next run opens with these
         // values even if the table command is abandoned.
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.awn(), tableClaimantDialogResult.Options.ToDictionary(), false);
-        commandDispatcher2.A(new ClaimantTableCommand(Engine, document.NodSidecarData, CommandLineService, tableClaimantDialogResult.Options), DialogFieldKind.Select, false);
+        commandDispatcher2.StartCommand(new ClaimantTableCommand(Engine, document.NodSidecarData, CommandLineService, tableClaimantDialogResult.Options), DialogFieldKind.Select, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

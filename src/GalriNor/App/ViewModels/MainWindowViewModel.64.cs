@@ -155,7 +155,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService.Record(result);
             RefreshViewState();
             redrawRequested?.Invoke();
-            documentService.Save();
+            documentService.RefreshActiveDocument();
             commandCompleted?.Invoke();
             return;
         }
@@ -176,7 +176,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             RefreshViewState();
             redrawRequested?.Invoke();
-            documentService.Save();
+            documentService.RefreshActiveDocument();
             commandCompleted?.Invoke();
             return;
         }
@@ -213,7 +213,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
         // The save runs even after a recorded exception, so anything already changed before the
         // failure is kept.
-        documentService.Save();
+        documentService.RefreshActiveDocument();
         commandCompleted?.Invoke();
     }
 
@@ -235,7 +235,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The whole style set is replaced, and open text is regenerated so existing text shows the
         // new styles.
         Engine.TextStyles.Load(result.Styles, result.CurrentStyleName);
-        Engine.RegenerateOpenText();
+        Engine.MarkDirty();
         CommandLineService.Record(StringTable.PropertiesEditorCurrentTextStyle() + Engine.TextStyles.CurrentStyleName);
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // The command runs through the dispatcher rather than being called here.
-        commandDispatcher2.Execute(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
+        commandDispatcher2.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -324,8 +324,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The session settings are stored and the drawing saved before the editor opens, so they
         // persist even if the editor is later abandoned.
         SidecarStore.StoreValueSet(sidecar, section, values, true);
-        Engine.RegenerateOpenText();
-        documentService.Save();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
 
         // The editor gets callbacks for running commands, committing and resetting, so its edits
         // go through the main window's command handling.

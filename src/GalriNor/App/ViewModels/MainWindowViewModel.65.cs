@@ -17,7 +17,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 {
     private async Task RunTinSectionAsync()
     {
-        CommandLineService.A(StringTable.Fks());
+        CommandLineService.Record(StringTable.Fks());
         CadOpenDocument cadOpenDocument = documentService.ActiveDocument;
         // The variable receives the document's file path, falling back to BridgeSourceFilePath
         // when FilePath is null. Every TinSection command below receives this same value.
@@ -28,7 +28,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // signalled.
         if (result == null)
         {
-            CommandLineService.A(StringTable.FkT());
+            CommandLineService.Record(StringTable.FkT());
             commandCompleted?.Invoke();
             return;
         }
@@ -56,36 +56,36 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
             },
             true);
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
         switch (result.Action)
         {
             case TinSectionDialogAction.Profile:
-                commandDispatcher2.A(new TinSectionPickLineCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                commandDispatcher2.StartCommand(new TinSectionPickLineCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.OneStation:
-                commandDispatcher2.A(new TinSectionSelectObjectCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                commandDispatcher2.StartCommand(new TinSectionSelectObjectCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.SingleAlignment:
-                commandDispatcher2.A(new TinSectionPickAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                commandDispatcher2.StartCommand(new TinSectionPickAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.MultipleAlignment:
-                commandDispatcher2.A(new TinSectionMultipleAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                commandDispatcher2.StartCommand(new TinSectionMultipleAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.CreateCadDrawings:
-                commandDispatcher2.A(new TinSectionCreateCadDrawingsCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                commandDispatcher2.StartCommand(new TinSectionCreateCadDrawingsCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.ProfileAlignment:
-                commandDispatcher2.A(new TinSectionProfileAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                commandDispatcher2.StartCommand(new TinSectionProfileAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.LoadSaved:
-                commandDispatcher2.A(new TinSectionSelectSavedCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                commandDispatcher2.StartCommand(new TinSectionSelectSavedCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             // An unrecognised action only logs a message. The settings stored above stay in the
             // sidecar.
             default:
-                CommandLineService.A(StringTable.Fkv());
+                CommandLineService.Record(StringTable.Fkv());
                 break;
         }
         // This fires right after the command is handed to the dispatcher, not when the picking
@@ -117,7 +117,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             TitleTechDescDialogResult result = await ShowTitleTechDescDialogAsync.Invoke(request);
             if (result == null || result.Action == TitleTechDescDialogAction.Close)
             {
-                CommandLineService.A(StringTable.Fkw());
+                CommandLineService.Record(StringTable.Fkw());
                 return;
             }
 
@@ -146,7 +146,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // nor shown.
                 if (!string.IsNullOrWhiteSpace(summary))
                 {
-                    CommandLineService.A(summary);
+                    CommandLineService.Record(summary);
                     await ShowMessageAsync.Invoke(StringTable.bAW(), summary);
                 }
                 if (result.Action == TitleTechDescDialogAction.Generate)
@@ -158,7 +158,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
             catch (Exception ex)
             {
-                CommandLineService.A(StringTable.FkX() + ex.Message);
+                CommandLineService.Record(StringTable.FkX() + ex.Message);
                 await ShowMessageAsync.Invoke(StringTable.eQ(), StringTable.Fkx() + ex.Message);
             }
             // After Preview the next dialog starts with no preselected lot.
@@ -169,9 +169,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task RunTrackElevationAsync()
     {
-        CommandLineService.A(StringTable.FkY());
-        CommandLineService.A(StringTable.Fky());
-        CommandLineService.A(StringTable.FkZ());
+        CommandLineService.Record(StringTable.FkY());
+        CommandLineService.Record(StringTable.Fky());
+        CommandLineService.Record(StringTable.FkZ());
         TrackElevationDialogViewModel request = new TrackElevationDialogViewModel(Engine);
         // The dialog result is not checked. The value set below is stored however the dialog was
         // closed, and it records only the number of TIN surfaces on the view model.
@@ -188,8 +188,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
             },
             true);
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -198,7 +198,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.A(StringTable.FLb());
+            CommandLineService.Record(StringTable.FLb());
             commandCompleted?.Invoke();
             return;
         }
@@ -211,13 +211,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CadOpenDocument activeDocument = documentService.ActiveDocument;
             // This command is built from the active document's own engine and command line rather
             // than the view model's Engine and CommandLineService.
-            commandDispatcher2.A(new TransmittalCommand(activeDocument.Engine, activeDocument.CommandLine, activeDocument.NodSidecarData, boundaryTool, lotResult), DialogFieldKind.Deprecated, false);
+            commandDispatcher2.StartCommand(new TransmittalCommand(activeDocument.Engine, activeDocument.CommandLine, activeDocument.NodSidecarData, boundaryTool, lotResult), DialogFieldKind.Deprecated, false);
             RefreshViewState();
             commandCompleted?.Invoke();
         }
         catch (Exception ex)
         {
-            CommandLineService.A(StringTable.FLC() + ex.Message);
+            CommandLineService.Record(StringTable.FLC() + ex.Message);
             RefreshViewState();
             commandCompleted?.Invoke();
         }
@@ -225,7 +225,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task RunWorkflowAsync(OneProcessWorkflowTraverseState traverseState)
     {
-        CommandLineService.A(StringTable.eUZ());
+        CommandLineService.Record(StringTable.eUZ());
         CadOpenDocument document = documentService.ActiveDocument;
         // The dialog starts from an empty value set. It is filled from the workflow state only
         // when one is passed.
@@ -240,10 +240,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task RunUpdateCornerNoLabelsAsync()
     {
-        CommandLineService.A(StringTable.eOf());
+        CommandLineService.Record(StringTable.eOf());
         if (documentService.OpenDocuments.Count == 0)
         {
-            CommandLineService.A(StringTable.FLc());
+            CommandLineService.Record(StringTable.FLc());
             commandCompleted?.Invoke();
             return;
         }
@@ -255,7 +255,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         UpdateCornerNoLabelsDialogResult result = await ShowUpdateCornerNoLabelsDialogAsync.Invoke(request);
         if (result == null)
         {
-            CommandLineService.A(StringTable.FLD());
+            CommandLineService.Record(StringTable.FLD());
             commandCompleted?.Invoke();
             return;
         }
@@ -282,18 +282,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             && result.Options.TextStyle.Equals(StringTable.bTL(), StringComparison.OrdinalIgnoreCase);
         if (!isDefaultSelection)
         {
-            CommandLineService.A(StringTable.FLd());
+            CommandLineService.Record(StringTable.FLd());
         }
         // The document is marked and redrawn only when the dispatcher reports success. A failure
         // only logs a message.
-        if (commandDispatcher2.B(StringTable.GetString16737()))
+        if (commandDispatcher2.TryRunCommandName(StringTable.GetString16737()))
         {
-            documentService.a();
+            documentService.RefreshActiveDocument();
             redrawRequested?.Invoke();
         }
         else
         {
-            CommandLineService.A(StringTable.FLE());
+            CommandLineService.Record(StringTable.FLE());
         }
         RefreshViewState();
         commandCompleted?.Invoke();
@@ -307,7 +307,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         UserDefinedPlotScaleDialogResult result = await ShowUserDefinedPlotScaleDialogAsync.Invoke(request);
         if (result == null)
         {
-            CommandLineService.A(StringTable.eiH());
+            CommandLineService.Record(StringTable.eiH());
             commandCompleted?.Invoke();
             return;
         }
@@ -319,9 +319,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         dictionary[StringTable.boR()] = StringTable.aXl();
         dictionary[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
         SidecarStore.StoreValueSet(activeDocument.NodSidecarData, StringTable.pl(), (IReadOnlyDictionary<string, string>)dictionary, true);
-        Engine.f();
-        documentService.a();
-        CommandLineService.A(StringTable.ema() + result.PlottingScaleText);
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
+        CommandLineService.Record(StringTable.ema() + result.PlottingScaleText);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

@@ -18,13 +18,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 {
     public async Task ExecuteViewTin3dCommandAsync()
     {
-        this.CommandLineService.Record(Localization.StringTable.FLe());
+        this.CommandLineService.Record(global::Localization.StringTable.FLe());
 
         IReadOnlyList<ViewTin3dSurfaceOption> surfaceOptions = this.GetTinSurfaceOptions();
         if (surfaceOptions.Count == 0)
         {
-            this.CommandLineService.Record(Localization.StringTable.FLF());
-            await this.ShowMessageAsync(Localization.StringTable.bbZ(), Localization.StringTable.FLF());
+            this.CommandLineService.Record(global::Localization.StringTable.FLF());
+            await this.ShowMessageAsync(global::Localization.StringTable.bbZ(), global::Localization.StringTable.FLF());
             // With no surfaces the dialog can still open when ShowTinViewOptionsWhenNoTin is set,
             // so the user can reach options; otherwise the command ends here.
             if (!this.ShowTinViewOptionsWhenNoTin)
@@ -41,7 +41,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // and signals completion.
         if (dialogResult == null || dialogResult.Action == ViewTin3dDialogAction.Cancel)
         {
-            this.CommandLineService.Record(Localization.StringTable.FLf());
+            this.CommandLineService.Record(global::Localization.StringTable.FLf());
             this.commandCompleted?.Invoke();
             return;
         }
@@ -52,8 +52,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ScTinSurface? selectedTin = this.tinService.A(this.Engine, request.SelectedTinId);
         if (selectedTin == null)
         {
-            this.CommandLineService.Record(Localization.StringTable.bNe());
-            await this.ShowMessageAsync(Localization.StringTable.bbZ(), Localization.StringTable.bNe());
+            this.CommandLineService.Record(global::Localization.StringTable.bNe());
+            await this.ShowMessageAsync(global::Localization.StringTable.bbZ(), global::Localization.StringTable.bNe());
             this.commandCompleted?.Invoke();
             return;
         }
@@ -62,7 +62,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var drapeOptions = this.tinService.A(this.Engine, request, builderMessages);
         var tinSurface = selectedTin.Surface.A();
 
-        this.CommandLineService.Record(Localization.StringTable.FLG());
+        this.CommandLineService.Record(global::Localization.StringTable.FLG());
         // The scene is built on a worker thread; builderMessages were filled synchronously on the
         // line above, so they are logged before the build's own messages to keep the log in step
         // order.
@@ -81,14 +81,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // The last build message is taken as the failure reason; if the builder gave none, the
             // generic no-surface text is shown instead.
-            string failureMessage = buildResult.Messages.LastOrDefault() ?? Localization.StringTable.FLF();
-            await this.ShowMessageAsync(Localization.StringTable.bbZ(), failureMessage);
+            string failureMessage = buildResult.Messages.LastOrDefault() ?? global::Localization.StringTable.FLF();
+            await this.ShowMessageAsync(global::Localization.StringTable.bbZ(), failureMessage);
             this.commandCompleted?.Invoke();
             return;
         }
 
         await this.ShowViewTin3dViewerAsync(buildResult.Scene);
-        this.CommandLineService.Record(Localization.StringTable.FLg());
+        this.CommandLineService.Record(global::Localization.StringTable.FLg());
         this.commandCompleted?.Invoke();
     }
 
@@ -97,13 +97,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public async Task ExecuteVolumeManagerCommandAsync()
     {
-        this.CommandLineService.Record(Localization.StringTable.FLH());
+        this.CommandLineService.Record(global::Localization.StringTable.FLH());
 
         // ActiveDocument is read below with no null check, so the command stops while no drawing
         // is open.
         if (this.documentService.OpenDocuments.Count == 0)
         {
-            this.CommandLineService.Record(Localization.StringTable.FLh());
+            this.CommandLineService.Record(global::Localization.StringTable.FLh());
             this.commandCompleted?.Invoke();
             return;
         }
@@ -114,7 +114,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             this.documentService.ActiveDocument.NodSidecarData);
         await this.ShowVolumeManagerDialogAsync(dialogViewModel);
 
-        this.CommandLineService.Record(Localization.StringTable.FLI());
+        this.CommandLineService.Record(global::Localization.StringTable.FLI());
         this.commandCompleted?.Invoke();
     }
 
@@ -133,12 +133,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // an empty list that asks for an object pick on open.
         if (this.Engine.Selection.SelectedEntities.Count == 1)
         {
-            this.CommandLineService.Record(Localization.StringTable.FLi());
+            this.CommandLineService.Record(global::Localization.StringTable.FLi());
             listViewModel.ShowEntityData(this.Engine.Selection.SelectedEntities[0]);
         }
         else
         {
-            this.CommandLineService.Record(this.Engine.Selection.SelectedEntities.Count > 1 ? Localization.StringTable.FLj() : Localization.StringTable.FLJ());
+            this.CommandLineService.Record(this.Engine.Selection.SelectedEntities.Count > 1 ? global::Localization.StringTable.FLj() : global::Localization.StringTable.FLJ());
             listViewModel.ResetDisplay();
             listViewModel.ShouldPickObjectOnOpen = true;
         }
@@ -152,14 +152,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public async Task ExecuteCadDwgDxfPreviewCommandAsync()
     {
-        this.CommandLineService.Record(Localization.StringTable.FLK());
+        this.CommandLineService.Record(global::Localization.StringTable.FLK());
 
         // The temp subfolder is passed as the starting location for the file pick; 520 by 300 is
         // the size requested for the preview image.
-        string filePath = await this.plotSetup.B(Path.Combine(Path.GetTempPath(), Localization.StringTable.aqg()), default(CancellationToken));
+        string filePath = await this.plotSetup.B(Path.Combine(Path.GetTempPath(), global::Localization.StringTable.aqg()), default(CancellationToken));
         CadDwgDxfPreviewResult previewResult = await this.plotSetup.a(filePath, 520, 300, default(CancellationToken));
         // The log reports the PNG byte count from the preview result along with its summary.
-        this.CommandLineService.Record(Localization.StringTable.FLk() + Path.GetFileName(filePath) + Localization.StringTable.bIz() + previewResult.PngBytes.Length.ToString() + Localization.StringTable.FLL() + previewResult.Summary);
+        this.CommandLineService.Record(global::Localization.StringTable.FLk() + Path.GetFileName(filePath) + global::Localization.StringTable.bIz() + previewResult.PngBytes.Length.ToString() + global::Localization.StringTable.FLL() + previewResult.Summary);
         this.commandCompleted?.Invoke();
     }
 
@@ -168,13 +168,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public async Task ExecuteCadExportCommandAsync()
     {
-        this.CommandLineService.Record(Localization.StringTable.FLl());
+        this.CommandLineService.Record(global::Localization.StringTable.FLl());
 
-        string outDir = Path.Combine(Path.GetTempPath(), Localization.StringTable.aqg());
+        string outDir = Path.Combine(Path.GetTempPath(), global::Localization.StringTable.aqg());
         // CreateDirectory does nothing if the folder already exists, so repeated exports reuse it,
         // and a file with the same drawing name there is targeted again.
         Directory.CreateDirectory(outDir);
-        string filePath = Path.Combine(outDir, this.documentService.ActiveDocument.DrawingName + Localization.StringTable.FLM());
+        string filePath = Path.Combine(outDir, this.documentService.ActiveDocument.DrawingName + global::Localization.StringTable.FLM());
         CadOpenDocument doc = this.documentService.ActiveDocument;
         CadDwgDxfExportResult result = await this.plotSetup.A(
             filePath,
@@ -188,7 +188,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Each count comes from the export result rather than the document, so the log shows what
         // was actually written.
-        this.CommandLineService.Record(Localization.StringTable.FLm() + result.Format + Localization.StringTable.bIz() + result.FilePath + Localization.StringTable.bKD() + result.EntityCount.ToString() + Localization.StringTable.FLN() + result.ExportedXDataCount.ToString() + Localization.StringTable.FLn() + result.ExportedRegisteredAppCount.ToString() + Localization.StringTable.FLO() + (result.MetadataCarrierUsed ? Localization.StringTable.buD() : Localization.StringTable.GetString16681()) + Localization.StringTable.FLo());
+        this.CommandLineService.Record(global::Localization.StringTable.FLm() + result.Format + global::Localization.StringTable.bIz() + result.FilePath + global::Localization.StringTable.bKD() + result.EntityCount.ToString() + global::Localization.StringTable.FLN() + result.ExportedXDataCount.ToString() + global::Localization.StringTable.FLn() + result.ExportedRegisteredAppCount.ToString() + global::Localization.StringTable.FLO() + (result.MetadataCarrierUsed ? global::Localization.StringTable.buD() : global::Localization.StringTable.GetString16681()) + global::Localization.StringTable.FLo());
         this.commandCompleted?.Invoke();
     }
 
@@ -197,12 +197,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public async Task ExecuteCadImportCommandAsync()
     {
-        this.CommandLineService.Record(Localization.StringTable.FLP());
+        this.CommandLineService.Record(global::Localization.StringTable.FLP());
 
-        string filePath = await this.plotSetup.B(Path.Combine(Path.GetTempPath(), Localization.StringTable.aqg()), default(CancellationToken));
+        string filePath = await this.plotSetup.B(Path.Combine(Path.GetTempPath(), global::Localization.StringTable.aqg()), default(CancellationToken));
         // No progress reporter is passed, so the import runs without progress updates.
         CadDwgDxfImportResult importResult = await this.plotSetup.A(filePath, default(CancellationToken), (IProgress<ProgressReport>?)null);
-        this.CommandLineService.Record(Localization.StringTable.FLp() + Path.GetFileName(filePath) + Localization.StringTable.aRG() + importResult.Summary);
+        this.CommandLineService.Record(global::Localization.StringTable.FLp() + Path.GetFileName(filePath) + global::Localization.StringTable.aRG() + importResult.Summary);
         this.commandCompleted?.Invoke();
     }
 
@@ -226,6 +226,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        this.CommandLineService.Record(Localization.StringTable.FLQ());
+        this.CommandLineService.Record(global::Localization.StringTable.FLQ());
     }
 }

@@ -82,7 +82,7 @@ namespace GalriNor.App.ViewModels
                 // the command-line message together.
                 isToolbarVisible = true;
                 ReportCadCommandStatus(path, StringTable.FLT());
-                CommandLineService.A(StringTable.FLt());
+                CommandLineService.Record(StringTable.FLt());
                 RefreshViewState();
                 return true;
             }
@@ -417,8 +417,8 @@ namespace GalriNor.App.ViewModels
             // takes long or fails.
             if (commandName == StringTable.GetString17579())
             {
-                CommandLineService.A(StringTable.eFU());
-                CommandLineService.A(StringTable.eFu());
+                CommandLineService.Record(StringTable.eFU());
+                CommandLineService.Record(StringTable.eFu());
                 await CN();
                 return true;
             }

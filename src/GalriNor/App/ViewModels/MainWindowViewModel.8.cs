@@ -10,6 +10,8 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
+    private ToolbarDragState? dragState;
+
     private static ToolbarCommandItemViewModel CreateCommandItem(
         string label,
         string icon,

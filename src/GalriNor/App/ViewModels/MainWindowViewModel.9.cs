@@ -177,7 +177,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private void ShowStatusMessage()
     {
-        CommandLineService.Info(StringTable.GetString22188());
+        CommandLineService.Record(StringTable.GetString22188());
         StatusText = StringTable.GetString22188();
         RefreshViewState();
         commandCompleted?.Invoke();
@@ -306,7 +306,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public void ToggleSketchpad()
     {
-        CommandLineService.Info(StringTable.GetString22195());
+        CommandLineService.Record(StringTable.GetString22195());
         // The drawing options and style below are pushed on every toggle, both when opening and
         // when closing, so the sketch pad uses the current panel values.
         IsSketchpadPanelVisible = !IsSketchpadPanelVisible;
@@ -324,12 +324,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             Engine.Sketchpad.Disable();
             StatusText = StringTable.GetString22196();
-            CommandLineService.Info(StringTable.GetString22196());
+            CommandLineService.Record(StringTable.GetString22196());
         }
         else
         {
             StatusText = StringTable.GetString22197();
-            CommandLineService.Info(StringTable.GetString22198());
+            CommandLineService.Record(StringTable.GetString22198());
         }
 
         RefreshViewState();
@@ -350,7 +350,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         IsSketchpadPanelVisible = false;
         HoverEntity = null;
         StatusText = StringTable.GetString22199();
-        CommandLineService.Info(StringTable.GetString22199());
+        CommandLineService.Record(StringTable.GetString22199());
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -361,7 +361,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Settings are applied before the panel is shown, so it opens with current values.
         ApplyProjectionSettings();
         IsLocationProjectionPanelVisible = true;
-        CommandLineService.Info(StringTable.GetString22200());
+        CommandLineService.Record(StringTable.GetString22200());
         commandCompleted?.Invoke();
     }
 
@@ -374,7 +374,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             StatusText = StringTable.GetString22201();
             LocationStatusText = StatusText;
-            CommandLineService.Info(StatusText);
+            CommandLineService.Record(StatusText);
             commandCompleted?.Invoke();
             return;
         }
@@ -396,7 +396,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Message text, datum, separator text, zone, then closing text; for example datum "A" and
         // zone "B" give prefix + "A" + separator + "B" + suffix.
         StatusText = $"{StringTable.GetString22202()}{SelectedLocationProjectionDatum}{StringTable.GetString918()}{SelectedLocationProjectionZone}{StringTable.GetString4486()}";
-        CommandLineService.Info(StatusText);
+        CommandLineService.Record(StatusText);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

@@ -108,7 +108,7 @@ public sealed partial class MainWindowViewModel
                 (executionResult.ParcelLabelCount + executionResult.CornerLabelCount) + StringTable.eiG() +
                 executionResult.CornerMonumentCount + StringTable.aRH());
             // Runs only on success, followed by a redraw so new segments and labels appear.
-            documentService.a();
+            documentService.RefreshActiveDocument();
             redrawRequested?.Invoke();
             break;
         }
@@ -122,7 +122,7 @@ public sealed partial class MainWindowViewModel
         CommandLineService.Record(StringTable.Ffx());
         // Unlike the other workflows, this accesses the active document without first checking
         // that any document is open.
-        CommandManager.A(new AdjoiningParcelLinesCommand(Engine, documentService.ActiveDocument.NodSidecarData, CommandLineService), DialogFieldKind.Parcel2, false);
+        CommandManager.StartCommand(new AdjoiningParcelLinesCommand(Engine, documentService.ActiveDocument.NodSidecarData, CommandLineService), DialogFieldKind.Parcel2, false);
         commandCompleted?.Invoke();
         await Task.CompletedTask;
     }

@@ -278,8 +278,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Provenance is written to the document's sidecar under "TopoImport" before the view is
         // refreshed, so the record is in place when the drawing is next read.
         SidecarStore.StoreValueSet(documentService.ActiveDocument.NodSidecarData, "TopoImport", provenanceValues, true);
-        Engine.f();
-        documentService.a();
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
         RefreshViewState();
 
         CommandLineService.Record($"{L("CommandLog.ImportTopoPoints.ImportedImportedPrefix")}{result.CreatedPointBlockCount}{L("CommandLog.ImportTopoPoints.ImportedToken")}");

@@ -26,6 +26,8 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
+    private Func<(float, float)>? getCanvasSize;
+
     private sealed partial class DelegateCache
     {
         /// <summary>

@@ -31,6 +31,90 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
+    private int activeTabIndex;
+    private AppPaths appPathService;
+    private AppSettings appSettings;
+    private System.Threading.CancellationTokenSource? autoOverlayCancellation;
+    private BlockLibrary blocks;
+    private TransmittalBuilder boundaryTool;
+    private ClosedPolylineCache canvasHost;
+    private string cloudAccount;
+    private CloudProjectService cloudSyncStatusFormatter;
+    private System.Action? commandCompleted;
+    private CadCommandDispatcher commandDispatcher;
+    private EtdPackageBuilder commandLog;
+    private SolarSessionService coordinates;
+    private CloudFolderValidator cursor;
+    private ConformanceReportGenerator dimStyle;
+    private DlsdXmlExporter dlsdXmlExporter;
+    private DocumentManager documentService;
+    private string drawingUnits;
+    private System.Threading.CancellationTokenSource? dwgImportCancellation;
+    private OrthophotoImporter entityGroups;
+    private GnssDemoRunner exportOptions;
+    private ILicenseGate exportWorker;
+    private CommandHelpIndex fileManager;
+    private LotDescriptionService fonts;
+    private GnssCadExporter gnssProjectImporter;
+    private SignatoryStore gridSettings;
+    private LayerMappingLoader hatchPatterns;
+    private DemoDrawingBuilder importSettings;
+    private bool isDirty;
+    private bool isGridVisible;
+    private bool isLoading;
+    private bool isLocationPanelPlaced;
+    private bool isRefreshing;
+    private bool isSketchFloatBarPlaced;
+    private bool isToolbarVisible;
+    private LabelSettings labelStyle;
+    private long lastCloudStatusTimestamp;
+    private CadHost layerCatalog;
+    private EntityCounter layerFilterState;
+    private ToolbarLayoutProvider layoutMapper;
+    private RtklibInstallChecker license;
+    private SketchPlanBuilder linetypes;
+    private ObservableCollection<string> locationModeOptions;
+    private GeoProjector locationProjectionService;
+    private TopoPointImporter mapExporter;
+    private TiePointStore mapLayers;
+    private EntityCollections measures;
+    private System.Action? objectPropertiesChanged;
+    private System.Action? onUndoRequested;
+    private ColorPalette palette;
+    private RecentFileList parcels;
+    private int pendingOperationCount;
+    private EntityPicker picker;
+    private CadEntityImporter plotSetup;
+    private LayerStateService pointLookup;
+    private LicenseService printer;
+    private FileExplorerLauncher projectNavigator;
+    private ProjectStore projectRecords;
+    private ExplorerLauncher recentFiles;
+    private System.Action? redrawRequested;
+    private System.Threading.CancellationTokenSource? renderCancellation;
+    private StartupReminder reportWorker;
+    private ProfileStore selection;
+    private SeltaNoProjectService seltaNoProjectService;
+    private GnssProjectStore settingsFile;
+    private SettingsStore settingsStore;
+    private IPermissionHandler shortcutTable;
+    private ReportPathBuilder sidecarStore;
+    private DxfExporter snapGrid;
+    private IProjectStorageService? storageService;
+    private TraverseDrawingBuilder surveyData;
+    private ProjectTemplateStore templates;
+    private SettingAlongBoundaryExporter terrainState;
+    private SurveyReturnsPipeline textEditor;
+    private MapDataDownloader textStyles;
+    private TinView3dService tinService;
+    private GnssReportExporter titleBlock;
+    private ParcelReportChecker toolbarBuilder;
+    private ILifecycleHandler toolbarDock;
+    private BoundaryPolylineBuilder undoStack;
+    private TextFinder unitSettings;
+    private System.Func<System.Threading.Tasks.Task<bool>>? val;
+    private PlotStyleManager2 zoom;
+
     /// <summary>
     /// Builds the main window's state in a fixed order: services and defaults first, then saved
     /// settings, then the active document, commands and views. Every parameter may be null; each
@@ -568,7 +652,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // them. The final calls fill history, view state, document tabs and the recent-files menus
         // from the state built above.
         ApplyToolbarLayout(appSettings.ToolbarLayout, true);
-        CommandLineService.Initialize();
+        CommandLineService.Reset();
         RefreshCommandHistory();
         RefreshViewState();
         SyncDocumentTabs();

@@ -4,5 +4,8 @@ public enum OneProcessWorkflowBoundaryTdAction
 {
     Plot,
     Window,
-    Cancel
+    Cancel,
+    Load,
+    Preview,
+    Apply
 }

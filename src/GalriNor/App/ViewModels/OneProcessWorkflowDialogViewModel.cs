@@ -279,7 +279,7 @@ namespace GalriNor.App.ViewModels
             LoadFromSidecar();
 
             selectStepCommand = new RelayCommand(SelectStep, null);
-            previousCommand = new RelayCommand(GoToNextStep, null);
+            previousCommand = new RelayCommand(GoToNextStep);
             nextCommand = new RelayCommand(GoToPreviousStep, CanGoToNextStep);
             closeCommand = new RelayCommand(CloseDialog, null);
             runWorkflowActionCommand = new AsyncRelayCommand(ExecuteAsync, CanStart, null);

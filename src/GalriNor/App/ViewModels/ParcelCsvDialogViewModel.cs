@@ -28,7 +28,7 @@ public sealed class ParcelCsvDialogViewModel : ViewModelBase
     {
         this.pickCsvFileAsync = pickCsvFileAsync;
         browseCommand = new RelayCommand(BrowseAsync);
-        createCommand = new RelayCommand(CreateNew, CanCreateNew);
+        createCommand = new RelayCommand(CreateNew, (Predicate<object?>)CanCreateNew);
         cancelCommand = new RelayCommand(Close);
     }
 

@@ -45,7 +45,7 @@ namespace GalriNor.App.ViewModels
             // A blank name or the application's default name both load the localized default
             // table.
             table = manager.GetStyle(string.IsNullOrWhiteSpace(tableName) || tableName == AppLogic.DefaultPlotStyleTableName
-                ? Localization.StringTable.bHn()
+                ? global::Localization.StringTable.bHn()
                 : tableName);
 
             PopulateStyles();

@@ -7,6 +7,7 @@ using GalriNor.App.Helpers;
 
 using Localization;
 using PlatformLaunchers;
+using TiePoints;
 using Workflows;
 
 namespace GalriNor.App.ViewModels

@@ -18,10 +18,10 @@ namespace GalriNor.App.ViewModels;
 /// </summary>
 public sealed class ResultantLotSuggestionDialogViewModel : ViewModelBase
 {
-    private readonly Dictionary<string, List<ResultantLotImbalanceSuggestion>> _suggestionsByBlock;
+    private readonly Dictionary<string, List<AreaAdjustmentSuggestion>> _suggestionsByBlock;
     private readonly Dictionary<string, ScPolyline> _representativeLinesByBlockAndLot;
 
-    private List<ResultantLotImbalanceSuggestion> _filteredSuggestions = new();
+    private List<AreaAdjustmentSuggestion> _filteredSuggestions = new();
     private int _currentIndex;
     private string _selectedBlockFilter = ResultantLotSuggestionDialogStrings.AllBlocksFilter;
     private string _suggestionNumberText = ResultantLotSuggestionDialogStrings.NoSuggestionsAvailable;
@@ -39,7 +39,7 @@ public sealed class ResultantLotSuggestionDialogViewModel : ViewModelBase
     private readonly ObservableCollection<string> _lines = new();
 
     public ResultantLotSuggestionDialogViewModel(
-        Dictionary<string, List<ResultantLotImbalanceSuggestion>> suggestionsByBlock,
+        Dictionary<string, List<AreaAdjustmentSuggestion>> suggestionsByBlock,
         Dictionary<string, ScPolyline> representativeLinesByBlockAndLot,
         string? preselectedBlock)
     {
@@ -70,7 +70,7 @@ public sealed class ResultantLotSuggestionDialogViewModel : ViewModelBase
 
     public event Action<bool>? RequestClose;
 
-    public event Func<ResultantLotImbalanceSuggestion, bool>? ApplySuggestionRequested;
+    public event Func<AreaAdjustmentSuggestion, bool>? ApplySuggestionRequested;
 
     public ObservableCollection<string> BlockFilters => _blockFilters;
 
@@ -169,7 +169,7 @@ public sealed class ResultantLotSuggestionDialogViewModel : ViewModelBase
         // which leads to the empty state rather than an exception.
         _filteredSuggestions = SelectedBlockFilter == ResultantLotSuggestionDialogStrings.AllBlocksFilter
             ? _suggestionsByBlock.Values.SelectMany(items => items).ToList()
-            : _suggestionsByBlock.GetValueOrDefault(SelectedBlockFilter) ?? new List<ResultantLotImbalanceSuggestion>();
+            : _suggestionsByBlock.GetValueOrDefault(SelectedBlockFilter) ?? new List<AreaAdjustmentSuggestion>();
         // The index resets on every rebuild because the new list may be shorter than the old
         // position.
         _currentIndex = 0;
@@ -231,7 +231,7 @@ public sealed class ResultantLotSuggestionDialogViewModel : ViewModelBase
         CanApplySuggestion = false;
     }
 
-    private static string BuildProjectedReport(ResultantLotImbalanceSuggestion suggestion)
+    private static string BuildProjectedReport(AreaAdjustmentSuggestion suggestion)
     {
         var lines = new[]
         {

@@ -340,8 +340,8 @@ public sealed class RinexConverterViewModel : ViewModelBase
     {
         FileExplorerLaunchResult result = await new FileExplorerLauncher().OpenFolderAsync(folderPath);
         return result.Succeeded
-            ? GnssPathOpenResult.CreateSuccess(result.Message)
-            : GnssPathOpenResult.CreateFailure(result.Message);
+            ? GnssPathOpenResult.Success(result.Message)
+            : GnssPathOpenResult.Failure(result.Message);
     }
 
     private void RaiseCommandStates()

@@ -58,7 +58,7 @@ public sealed class ScMultiBPolyDialogViewModel : ViewModelBase
         // because SelectMode is not called for the default.
         StatusText = MultiBPolyStrings.SelectModeStatus;
 
-        ConvertCommand = new RelayCommand(Submit, null);
+        ConvertCommand = new RelayCommand(Submit);
         CancelCommand = new RelayCommand(Cancel, null);
     }
 

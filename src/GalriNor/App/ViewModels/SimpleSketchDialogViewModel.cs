@@ -4,6 +4,7 @@ using System.Windows.Input;
 using Alignment;
 using Subdivision;
 using GalriNor.App.Helpers;
+using GalriNor.App.Resources;
 
 namespace GalriNor.App.ViewModels;
 

@@ -12,7 +12,7 @@ public sealed class SplashWindowViewModel
     /// Parameterless constructor, usable by XAML previewers.
     /// </summary>
     public SplashWindowViewModel()
-        : this(global::Platform.AppInfoProvider.A())
+        : this(global::Platform.AppInfoProvider.Load())
     {
     }
 

@@ -11,7 +11,7 @@ using System.Windows.Input;
 using System.Threading.Tasks;
 using Alignment;
 using Platform;
-using static Localization.StringTable;
+using static global::Localization.StringTable;
 
 namespace GalriNor.App.ViewModels
 {

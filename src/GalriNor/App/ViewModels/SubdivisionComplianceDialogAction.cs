@@ -10,5 +10,12 @@ public enum SubdivisionComplianceDialogAction
     SelectBoundary,
     Help,
     ExportReport,
-    Reset
+    Reset,
+    Calculate,
+    SelectedBoundary,
+    CreateParkPlayground,
+    CreateCommunityFacilities,
+    CalculateRequirements,
+    CalculateFromDrawing,
+    GenerateReport
 }

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using CadImport;
 using Collections;
-using static Localization.StringTable;
+using static global::Localization.StringTable;
 
 namespace GalriNor.App.ViewModels;
 

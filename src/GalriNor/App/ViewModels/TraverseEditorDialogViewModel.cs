@@ -773,17 +773,17 @@ public sealed class TraverseEditorDialogViewModel : ViewModelBase
 
     private void Ok(object? parameter)
     {
-        requestClose?.Invoke(BuildResult(TraverseEditorDialogAction.Ok));
+        requestClose?.Invoke(BuildResult(TraverseEditorDialogAction.Save));
     }
 
     private void Draw(object? parameter)
     {
-        requestClose?.Invoke(BuildResult(TraverseEditorDialogAction.Draw));
+        requestClose?.Invoke(BuildResult(TraverseEditorDialogAction.Recalculate));
     }
 
     private void Read(object? parameter)
     {
-        requestClose?.Invoke(BuildResult(TraverseEditorDialogAction.Read));
+        requestClose?.Invoke(BuildResult(TraverseEditorDialogAction.Edit));
     }
 
     private void Close(object? parameter)
@@ -793,7 +793,7 @@ public sealed class TraverseEditorDialogViewModel : ViewModelBase
 
     private void Write(object? parameter)
     {
-        requestClose?.Invoke(BuildResult(TraverseEditorDialogAction.Write));
+        requestClose?.Invoke(BuildResult(TraverseEditorDialogAction.TraverseCoordinates));
     }
 
     private void OnRowsCollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)

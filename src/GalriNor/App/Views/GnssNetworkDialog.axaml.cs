@@ -27,7 +27,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using StringTable = Localization.StringTable;
+using StringTable = global::Localization.StringTable;
 
 namespace GalriNor.App.Views;
 

@@ -148,11 +148,6 @@ public partial class MainView : UserControl
         UpdateHoverTarget(stylusWorldX, stylusWorldY, stylusAction);
     }
 
-    private Task<string?> PromptDefaultNameAsync()
-    {
-        return ResolvePathAsync("GeoPAK TIN (.tin), Civil 3D DEM (.dem), or CSV (.csv)");
-    }
-
     /// <summary>
     /// The file name carries a local-time stamp down to the second, so two reports made in the same
     /// second get the same suggested name.
@@ -316,11 +311,11 @@ public partial class MainView : UserControl
         // running; otherwise the whole command is cancelled.
         if (IsAwaitingRawInput())
         {
-            CommandRunner.CancelInput();
+            CommandRunner.Show();
         }
         else
         {
-            CommandRunner.CancelCommand();
+            CommandRunner.Hide();
         }
 
         UpdateKeypadToggle();

@@ -97,13 +97,6 @@ namespace GalriNor.App.Views
             return await new CreateSetoutPointsDialog(closure.Dialog).ShowDialog<CreateSetoutPointsDialogResult>(DialogOwner);
         }
 
-        private async Task<CreateSurveyPointDialogResult> ShowCreateSurveyPointDialog(
-           CreateSurveyPointDialogViewModel settingsViewModel)
-        {
-            // Always opens a modal window, even on mobile, unlike the other dialogs here.
-            return await new CreateSurveyPointDialog(settingsViewModel).ShowDialog<CreateSurveyPointDialogResult>(DialogOwner);
-        }
-
         private async Task<bool> ShowCrossSectionSettingsDialogAsync(CrossSectionSettingsDialogViewModel settingsViewModel)
         {
             var closure = new CrossSectionClosure();
@@ -158,7 +151,7 @@ namespace GalriNor.App.Views
         }
 
         /// <summary>
-        /// The owner is used only on the window path and may be null there; ShowDialogForOwnerAsync
+        /// The owner is used only on the window path and may be null there; ShowModalDialogAsync
         /// receives it unchanged.
         /// </summary>
         private async Task<DarSignatoryRecord?> ShowDarSignatoryDialogInWindow(DarSignatoryRecord? existing, Window? owner)
@@ -180,7 +173,7 @@ namespace GalriNor.App.Views
             }
 
             var dialog = new DarSignatoryDialog(existing);
-            return await ShowDialogForOwnerAsync<DarSignatoryRecord?>(dialog, owner);
+            return await ShowModalDialogAsync<DarSignatoryRecord?>(dialog, owner);
         }
 
         private async Task<DaylightingDialogResult> ShowDaylightingDialogAsync(DaylightingDialogViewModel viewModel)

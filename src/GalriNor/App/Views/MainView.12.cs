@@ -42,7 +42,7 @@ public partial class MainView : UserControl
             await HandleCommandAsync(request);
             return;
         }
-        await selectionState.A(DialogOwner, request);
+        await selectionState.ShowCompletionDialogAsync(DialogOwner, request);
     }
 
     /// <summary>

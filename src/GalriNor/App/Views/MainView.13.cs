@@ -90,26 +90,6 @@ public partial class MainView : UserControl
         }
     }
 
-    private async Task<GridConvergenceDialogResult?> ShowGridConvergenceDialog(GridConvergenceDialogViewModel viewModel)
-    {
-        if (IsMobileEnvironment())
-        {
-            var panel = new GridConvergenceDialogContent(viewModel);
-            // The close event is wired on the view model, not the panel, because the view model
-            // raises the result.
-            return await ShowIosPickerPanelAsync<GridConvergenceDialogResult?>(
-                StringTable.ContrastSolveDistance(),
-                panel,
-                handler => viewModel.RequestClose += handler,
-                handler => viewModel.RequestClose -= handler,
-                new Size(620, 530),
-                true, true, false, false);
-        }
-
-        var dialog = new GridConvergenceDialog(viewModel);
-        return await dialog.ShowDialog<GridConvergenceDialogResult?>(DialogOwner);
-    }
-
     private async Task<ImportDwgDxfDialogResult?> ShowImportDwgDxfDialogAsync(ImportDwgDxfDialogViewModel viewModel)
     {
         try
@@ -231,23 +211,4 @@ public partial class MainView : UserControl
             true, true, false, false);
     }
 
-    private async Task<ImportStakePointsDialogResult?> ShowImportStakePointsDialog(ImportStakePointsDialogViewModel viewModel)
-    {
-        if (IsMobileEnvironment())
-        {
-            var panel = new ImportStakePointsDialogContent(viewModel);
-            // Here the close event comes from the panel itself, unlike the grid and field-data
-            // panels, and the trailing layout flags use their defaults.
-            return await ShowIosPickerPanelAsync<ImportStakePointsDialogResult?>(
-                StringTable.ImportStakePoints(),
-                panel,
-                handler => panel.RequestClose += handler,
-                handler => panel.RequestClose -= handler,
-                new Size(520, 420));
-        }
-        // The desktop dialog starts from the last stake-points path; the mobile panel is not given
-        // it.
-        var dialog = new ImportStakePointsDialog(viewModel, _lastImportStakePointsPath);
-        return await dialog.ShowDialog<ImportStakePointsDialogResult?>(DialogOwner);
-    }
 }

@@ -39,7 +39,7 @@ public partial class MainView : UserControl
         cadCanvas.CancelPendingInput();
         await viewModel.CancelActiveCommandAsync();
         ScheduleRefresh();
-        CommandRunner.TryResumeViewportAnimation();
+        CommandRunner.Hide();
         UpdateKeypadToggle();
         ScheduleLayoutUpdate();
     }
@@ -197,7 +197,7 @@ public partial class MainView : UserControl
         {
             viewModel.ExecuteCommandLine.Execute(null);
             ScheduleRefresh();
-            CommandRunner.TryResumeViewportAnimation();
+            CommandRunner.Hide();
             UpdateKeypadToggle();
             ScheduleLayoutUpdate();
             return;
@@ -205,7 +205,7 @@ public partial class MainView : UserControl
         if (commandKey == StringTable.aRo())
         {
             await LoadStateAsync(true);
-            CommandRunner.TryResumeViewportAnimation();
+            CommandRunner.Hide();
             UpdateKeypadToggle();
             return;
         }
@@ -252,7 +252,7 @@ public partial class MainView : UserControl
             {
                 viewModel.ExecuteCommandLine.Execute(null);
                 ScheduleRefresh();
-                CommandRunner.TryResumeViewportAnimation();
+                CommandRunner.Hide();
                 UpdateKeypadToggle();
             }
             else if (!TryApplyTextInput(commandKey, viewModel))

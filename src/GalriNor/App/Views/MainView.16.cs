@@ -85,11 +85,6 @@ namespace GalriNor.App.Views
             }
             return await new NarrativeTechnicalDescriptionDialog(vm).ShowDialog<NarrativeTechnicalDescriptionDialogResult?>(DialogOwner);
         }
-        /// <summary>
-        /// The current working directory is used as the starting text, so the user edits from it
-        /// rather than typing a full path.
-        /// </summary>
-        private async Task<string> PromptPathAsync(string title) => await PickSaveFileAsync(Environment.CurrentDirectory, title);
         private async Task<string> PromptNewFolderNameAsync(string parentFolder, string currentName) {
             // The same view model backs both the embedded content and the desktop window, so the
             // name rules are the same on both paths.

@@ -28,15 +28,6 @@ public partial class MainView : UserControl
         return await SaveImageAsync("Save Image", initialFolder, "PNG Image (*.png)");
     }
 
-    private async Task<string?> PickFolderAsync()
-    {
-        // The current project folder wins; the storage root is used only when there is no current
-        // folder, and null is passed on when there is no view model at all.
-        var folder = ViewModel?.GetCurrentFolder() ?? ViewModel?.ProjectStorageService.GetStorageRoot();
-        var selection = await ShowOpenFolderDialogAsync("Select Folder", folder, "LastSelectedFolder", "Select");
-        return selection?.Path;
-    }
-
     private async Task<string?> PickExternalFileAsync()
     {
         var options = new FilePickerOptions { Title = "Open Director File", StartFolder = NoText(), FileTypeFilter = ["*.sdr"], ShowPreview = false, AllowMultiple = false, RememberFolderSettingKey = "LastOpenDirectorFileFolder", FileTypeDisplayName = "Director Files (*.sdr)", AllowExternalFolderBrowse = false };
@@ -146,59 +137,9 @@ public partial class MainView : UserControl
             600);
     }
 
-    private async Task<OpenScalcFolderSelection?> PickOpenScalcFolderAsync(string? initialFolder)
-    {
-        // A blank or whitespace start folder falls back to the storage root. It shares its
-        // remembered-folder key with the SDR export, so browsing here changes where the next
-        // export opens.
-        return await ShowOpenFolderDialogAsync("Open .scalc Folder", string.IsNullOrWhiteSpace(initialFolder) ? ViewModel?.ProjectStorageService.GetStorageRoot() : initialFolder, "LastExportBackupSdrFolder", "Select");
-    }
-
     private async Task<IReadOnlyList<string>> LoadFilesAsync()
     {
         return await ReadStringListAltAsync();
-    }
-
-    private async Task<IReadOnlyList<string>?> PickMultipleFilesAsync()
-    {
-        // This list differs from the one in PickFilesAsync and uses its own remembered-folder key,
-        // so the two imports recall separate folders.
-        var options = new FilePickerOptions
-        {
-            Title = "Open CSV, DYN, NEZ, SVY, SCL, PCF, or SDR Files",
-            StartFolder = NoInitialFilePath(),
-            FileTypeFilter = ["*.svy", "*.surveycomputation", "*.nez", "*.csv", "*.dyn", "*.scl", "*.pcf", "*.sdr"],
-            ShowPreview = false,
-            AllowMultiple = true,
-            RememberFolderSettingKey = "LastImportSurveyDataFolder",
-            FileTypeDisplayName = "Survey Data Files"
-        };
-
-        if (IsMobileEnvironment())
-        {
-            var storage = ViewModel?.ProjectStorageService ?? new WindowsProjectStorageService();
-            var viewModel = new OpenScalcPreviewDialogViewModel(options.StartFolder, null, null, storage, options);
-            var content = new OpenScalcPreviewDialogContent
-            {
-                DataContext = viewModel,
-                BrowseFolderAsync = PickOpenScalcFolderAsync
-            };
-
-            // The same as the other multi-file picker: a null result from the dialog becomes an
-            // empty list, while the desktop path below may still return null.
-            return await ShowControlDialogWhenVisible<IReadOnlyList<string>>(
-                options.Title,
-                content,
-                handler => content.FilesSelected += handler,
-                handler => content.FilesSelected -= handler,
-                new Size(820, 500),
-                true,
-                true,
-                false,
-                false) ?? Array.Empty<string>();
-        }
-
-        return await CustomPickerPanelHost.PickFoldersAsync(this, options, null, 920, 600);
     }
 
     private async Task<string?> PickDocumentAsync()

@@ -156,7 +156,7 @@ public partial class MainView : UserControl
 
         // On desktop the report completion request is handed to layoutCalculator instead of being
         // shown in a local dialog.
-        await layoutCalculator.ShowDialogAsync(DialogOwner, request);
+        await layoutCalculator.ShowAsync(DialogOwner, request);
     }
 
 
@@ -248,9 +248,4 @@ public partial class MainView : UserControl
         }
     }
 
-    private async Task<bool> ShowRiverWaterBodyDialogAsync(RiverWaterBodyDialogViewModel vm)
-    {
-        var dialog = new RiverWaterBodyDialog(vm);
-        return await dialog.ShowDialog<bool>(DialogOwner);
-    }
 }

@@ -183,7 +183,7 @@ public partial class MainView : UserControl
             screen.X + 6f,
             screen.Y + 6f);
         Avalonia.Size overlaySize = cadCanvas.Bounds.Size;
-        Point clampedTopLeft = stylusTracker.ClampOverlayChildTopLeftToBounds(
+        Point clampedTopLeft = stylusTracker.ClampToBounds(
             desiredTopLeft,
             overlaySize,
             desired,
@@ -271,7 +271,7 @@ public partial class MainView : UserControl
         if (!ViewportBorder.IsVisible)
             return;
 
-        anchorLayout.MoveToLastAnchor(
+        anchorLayout.Store(
             activeCommandName,
             new Point(
                 Canvas.GetLeft(minimapBorder),
@@ -550,11 +550,11 @@ public partial class MainView : UserControl
         if (IsEventFromControl(e, cadCanvas))
         {
             activeInput = null;
-            CommandRunner.SetTarget(null);
+            CommandRunner.ReleaseTarget(null);
             if (IsAwaitingRawInput())
-                CommandRunner.ApplyRawInputMode();
+                CommandRunner.Show();
             else
-                CommandRunner.ApplyCommandMode();
+                CommandRunner.Hide();
             UpdateKeypadToggle();
         }
 

@@ -68,11 +68,6 @@ public partial class MainView : UserControl
         cadCanvas.InvalidateVisual();
     }
 
-    private async void OnViewAttached(object? sender, EventArgs e)
-    {
-        await LoadStateAsync(false);
-    }
-
     private async void OnLoaded(object? sender, RoutedEventArgs e)
     {
         // Each handler is removed before it is added, so repeated Loaded events never attach a

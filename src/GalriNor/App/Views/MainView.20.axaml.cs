@@ -217,46 +217,6 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// The plot dialog calls this through a delegate. The DialogCloseCode it returns tells the plot
-    /// dialog how page setup ended.
-    /// </summary>
-    private async Task<DialogCloseCode> ShowPlotPageSetupDialog(PlotPageSetupDialogViewModel dialogViewModel)
-    {
-        PlotPageSetupDialog dialogContent = new() { DataContext = dialogViewModel };
-
-        if (IsMobileEnvironment())
-        {
-            return await ShowControlDialogWhenVisible<DialogCloseCode>(
-                T("plot.页面设置.other.b", "页面设置"),
-                dialogContent,
-                setCallback => dialogViewModel.RequestClose += setCallback,
-                setCallback => dialogViewModel.RequestClose -= setCallback,
-                new Size(430, 330),
-                true,
-                true,
-                false,
-                false);
-        }
-
-        // The last argument is true here but false for the plot dialog and the lineweight editor.
-        Window standaloneDialog = CreateDialogWindow(T("plot.页面设置.other.b", "页面设置"), dialogContent, 430, 330, true);
-        void OnRequestClose(DialogCloseCode result)
-        {
-            standaloneDialog.Close(result);
-        }
-
-        dialogViewModel.RequestClose += OnRequestClose;
-        try
-        {
-            return await standaloneDialog.ShowDialog<DialogCloseCode>(DialogOwner);
-        }
-        finally
-        {
-            dialogViewModel.RequestClose -= OnRequestClose;
-        }
-    }
-
-    /// <summary>
     /// The plot dialog calls this with its built settings and shows a preview of the drawing under
     /// them.
     /// </summary>

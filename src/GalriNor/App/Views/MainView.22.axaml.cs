@@ -219,26 +219,4 @@ public partial class MainView : UserControl
         await dialog.ShowDialog(DialogOwner);
     }
 
-    private async Task CopyTextToClipboardAsync(string text)
-    {
-        var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-        // When there is no top level or it has no clipboard, the copy does nothing.
-        if (clipboard != null)
-        {
-            await clipboard.SetTextAsync(text);
-        }
-    }
-
-    private async Task<bool> ShowStandardTitleBlocksDialog(StandardTitleBlocksDialogViewModel viewModel)
-    {
-        if (ShouldShowKeypad())
-        {
-            var panel = new StandardTitleBlocksPanel(viewModel);
-            return await ShowControlDialogWhenVisible<bool>(StringTable.BTm(), panel,
-                close => viewModel.RequestClose += close,
-                close => viewModel.RequestClose -= close,
-                new Size(1100, 760), true, true, false, false);
-        }
-        return await new StandardTitleBlocksDialog(viewModel).ShowDialog<bool>(DialogOwner);
-    }
 }

@@ -12,21 +12,6 @@ namespace GalriNor.App.Views;
 
 public partial class MainView : UserControl
 {
-    private async Task<UserDefinedPlotScaleDialogResult?> ShowUserDefinedPlotScaleDialog(UserDefinedPlotScaleDialogViewModel vm)
-    {
-        return IsMobileEnvironment()
-            ? await ShowControlDialog<UserDefinedPlotScaleDialogResult?>(
-                vm.IsEditMode ? "\uC9C0\uC815 \uCD95\uCC99\uC218 \uD3B8\uC9D1" : "\uC9C0\uC815 \uCD95\uCC99\uC218 \uCD94\uAC00",
-                new UserDefinedPlotScalePanel(vm),
-                handler => vm.RequestClose += handler,
-                handler => vm.RequestClose -= handler,
-                new Size(304, 188),
-                true,
-                true,
-                false,
-                false)
-            : await new UserDefinedPlotScaleDialog(vm).ShowDialog<UserDefinedPlotScaleDialogResult?>(DialogOwner);
-    }
 
     private async Task<ViewTin3dDialogResult?> ShowViewTin3dDialogAsync(ViewTin3dDialogViewModel vm)
     {
@@ -67,27 +52,6 @@ public partial class MainView : UserControl
         // On desktop the viewer is modeless. This call returns at once and does not wait for the
         // window to close, unlike the mobile branch.
         new ViewTin3dViewerWindow(scene).Show(DialogOwner);
-    }
-
-    private async Task ShowVolumeManagerDialog(VolumeManagerDialogViewModel vm)
-    {
-        if (IsMobileEnvironment())
-        {
-            // The export-path callback is set only for the embedded panel. The desktop dialog path
-            // leaves whatever value the view model already has.
-            vm.RequestExportPathAsync = ChooseVolumeExportPathAsync;
-            await ShowControlMessageDialog(
-                "성토 및 토량 관리",
-                BuildPropertyPanel("성토 및 토량 관리", vm),
-                handler => vm.RequestClose += handler,
-                handler => vm.RequestClose -= handler,
-                null,
-                false,
-                false);
-            return;
-        }
-
-        await new VolumeManagerDialog(vm).ShowDialog(DialogOwner);
     }
 
     private async Task ShowXDataListDialog(XDataListViewModel vm)

@@ -102,12 +102,6 @@ public partial class MainView : UserControl
 		return null;
 	}
 
-	private async Task<string?> PickExportPathAsync(string text)
-	{
-		await ReadPairAsync(StringTable.dnp(), StringTable.dnQ());
-		return null;
-	}
-
 	/// <summary>
 	/// Closing an overlay refreshes the drawing summary so edits made in the panel show up.
 	/// </summary>

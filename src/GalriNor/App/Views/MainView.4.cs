@@ -63,7 +63,7 @@ public partial class MainView : UserControl
             ViewModel?.ExecuteCommandLine.Execute(null);
             e.Handled = true;
             ScheduleRefresh();
-            CommandRunner.a();
+            CommandRunner.Hide();
             UpdateKeypadToggle();
             ScheduleLayoutUpdate();
         }
@@ -72,7 +72,7 @@ public partial class MainView : UserControl
             // Escape reloads state with true, where the window-level handler passes false for the
             // same key.
             await LoadStateAsync(true);
-            CommandRunner.a();
+            CommandRunner.Hide();
             UpdateKeypadToggle();
             e.Handled = true;
         }
@@ -90,7 +90,7 @@ public partial class MainView : UserControl
     /// Closing is cancelled first and completed only through CloseDocumentAsync2, because an async
     /// handler cannot hold the close open while it awaits.
     /// </summary>
-    private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
+    internal async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
     {
         // During text editing, or with no view model, the close goes ahead unchanged.
         if (isTextEditing || ViewModel == null)
@@ -162,7 +162,7 @@ public partial class MainView : UserControl
             // handler still processes them.
             if (e.Key == Key.Enter || e.Key == Key.Escape)
             {
-                CommandRunner.a();
+                CommandRunner.Hide();
                 UpdateKeypadToggle();
             }
         }
@@ -183,7 +183,7 @@ public partial class MainView : UserControl
             else if (e.Key == Key.Escape)
             {
                 await LoadStateAsync(false);
-                CommandRunner.a();
+                CommandRunner.Hide();
                 UpdateKeypadToggle();
                 e.Handled = true;
             }
@@ -192,7 +192,7 @@ public partial class MainView : UserControl
                 ViewModel?.ExecuteCommandLine.Execute(null);
                 e.Handled = true;
                 ScheduleRefresh();
-                CommandRunner.a();
+                CommandRunner.Hide();
                 UpdateKeypadToggle();
                 ScheduleLayoutUpdate();
             }

@@ -40,21 +40,6 @@ public partial class MainView : UserControl
         });
     }
 
-    private async Task<CAD.Annotation.LabelBlockParcelDialogResult?> ShowLabelBlockParcelDialog(
-        ViewModels.LabelBlockParcelDialogViewModel vm)
-    {
-        var vmRef = vm;
-        var view = new LabelBlockParcelInsertDialog { DataContext = vmRef.Model };
-        var title = $"{vmRef.Model.SelectionModeLabel} - Block Insert & Labels";
-
-        return await ShowContentDialog(title, view, close =>
-        {
-            void OnRequestClose(object? some, bool ok) => close(ok ? vmRef.BuildResult() : null);
-            vmRef.RequestClose += OnRequestClose;
-            return () => vmRef.RequestClose -= OnRequestClose;
-        });
-    }
-
     private async Task<Models.SegmentLabelerDialogResult?> ShowSegmentLabelerDialog(
         ViewModels.SegmentLabelerDialogViewModel vm)
     {
@@ -128,64 +113,6 @@ public partial class MainView : UserControl
             void OnRequestClose(object? some, bool ok)
             {
                 close(ok ? vmRef.BuildResult() : null);
-            }
-
-            vmRef.RequestClose += OnRequestClose;
-
-            return () =>
-            {
-                vmRef.RequestClose -= OnRequestClose;
-            };
-        });
-    }
-
-    /// <summary>
-    /// Licence dialogs return no result; any RequestClose, whether ok or not, just closes them.
-    /// </summary>
-    private async Task ShowStandaloneLicenseDialog(ViewModels.StandaloneLicenseDialogViewModel vm)
-    {
-        var vmRef = vm;
-
-        var view = new StandaloneLicenseDialog
-        {
-            DataContext = vmRef.Model
-        };
-
-        var title = "Standalone License";
-
-        await ShowContentDialog(title, view, attachClose: close =>
-        {
-            void OnRequestClose(object? some, bool ok)
-            {
-                close();
-            }
-
-            vmRef.RequestClose += OnRequestClose;
-
-            return () =>
-            {
-                vmRef.RequestClose -= OnRequestClose;
-            };
-        });
-    }
-
-    private async Task ShowStandaloneLicenseStatusDialog(
-        ViewModels.StandaloneLicenseStatusDialogViewModel vm)
-    {
-        var vmRef = vm;
-
-        var view = new StandaloneLicenseStatusDialog
-        {
-            DataContext = vmRef.Model
-        };
-
-        var title = "License Status";
-
-        await ShowContentDialog(title, view, attachClose: close =>
-        {
-            void OnRequestClose(object? some, bool ok)
-            {
-                close();
             }
 
             vmRef.RequestClose += OnRequestClose;
@@ -975,37 +902,6 @@ public partial class MainView : UserControl
         refreshAfterOpen: vmRef.RefreshVolumes);
     }
 
-    private async Task<Models.PartitionDialogResult?> ShowPartitionDialog(
-        ViewModels.PartitionDialogViewModel vm)
-    {
-        var vmRef = vm;
-
-        var view = new PartitionDialog
-        {
-            DataContext = vmRef.Model
-        };
-
-        const string title = "Alviria's Survey Master v6.1.8 - Partition";
-
-        return await ShowContentDialog(title, view, close =>
-        {
-            void OnRequestClose(object? some, bool ok)
-            {
-                close(ok ? vmRef.BuildResult() : null);
-            }
-
-            vmRef.RequestClose += OnRequestClose;
-
-            return () =>
-            {
-                vmRef.RequestClose -= OnRequestClose;
-            };
-        },
-        width: 460,
-        height: 660,
-        resizable: false);
-    }
-
     /// <summary>
     /// The handler is kept in a captured local so that the detach callback can remove the exact
     /// delegate that was added; if attach never ran, detach skips the removal.
@@ -1084,33 +980,6 @@ public partial class MainView : UserControl
         // a repeated restore becomes a no-op.
         cadCanvas.IsHitTestVisible = isOverlayOpen.Value;
         isOverlayOpen = null;
-    }
-
-    /// <summary>
-    /// Runs the operation while the view and the drawing canvas ignore pointer input,
-    /// then restores their previous hit-test state.
-    /// </summary>
-    private async Task RunGuardedAsync(Func<Task> operation)
-    {
-        // Both flags are captured before either is changed, so the finally block puts back
-        // whatever they were, even if the canvas was already disabled by an open overlay.
-        var inputHitTest = IsHitTestVisible;
-        var contentHitTest = cadCanvas.IsHitTestVisible;
-
-        IsHitTestVisible = false;
-        cadCanvas.IsHitTestVisible = false;
-
-        try
-        {
-            await operation();
-        }
-        finally
-        {
-            // Restored in reverse order of disabling; this also runs when the operation throws, so
-            // input is never left blocked by a failed operation.
-            cadCanvas.IsHitTestVisible = contentHitTest;
-            IsHitTestVisible = inputHitTest;
-        }
     }
 
     /// <summary>
@@ -1380,14 +1249,14 @@ public partial class MainView : UserControl
         // Centre example: an 800 by 600 canvas with a 300 by 200 overlay gives (250, 200). When
         // the overlay is wider than the canvas, the negative offset is clamped up to the margin.
         var position = centerOnCanvas
-            ? anchorLayout.Place(
+            ? anchorLayout.ClampToBounds(
                 new Point(
                     Math.Max(centerMargin.Left, (canvasWidth - overlayWidth) / 2),
                     Math.Max(centerMargin.Top, (canvasHeight - overlayHeight) / 2)),
                 canvasSize,
                 overlaySize,
                 centerMargin)
-            : anchorLayout.Place(activeCommandName, canvasSize, overlaySize, centerMargin);
+            : anchorLayout.ResolvePoint(activeCommandName, canvasSize, overlaySize, centerMargin);
 
         MoveOverlay(position.X, position.Y);
     }

@@ -27,20 +27,6 @@ public partial class MainView : UserControl
         });
     }
 
-    private async Task<string?> PickDataFileAsync()
-    {
-        return await PickSingleFileAsync(new FilePickerOptions
-        {
-            Title = StringTable.dOw(),
-            StartFolder = NoInitialFilePath(),
-            FileTypeFilter = [StringTable.dOX()],
-            ShowPreview = false,
-            AllowMultiple = false,
-            RememberFolderSettingKey = StringTable.dOx(),
-            FileTypeDisplayName = StringTable.dOY(),
-        });
-    }
-
     private async Task<string?> PickSingleFileTypeAsync()
     {
         return await PickSingleFileAsync(new FilePickerOptions

@@ -329,8 +329,8 @@ namespace GalriNor.App.Views
             if (activeInput != null && IsDescendantOf((Control)activeInput, control))
             {
                 activeInput = null;
-                CommandRunner.A((IInputElement?)null);
-                CommandRunner.a();
+                CommandRunner.ReleaseTarget(null);
+                CommandRunner.Hide();
                 UpdateKeypadToggle();
             }
 
@@ -598,7 +598,7 @@ namespace GalriNor.App.Views
             }
 
             var wasVisible = CommandRunner.IsVisible;
-            CommandRunner.A(control);
+            CommandRunner.Attach(control);
             UpdateKeypadToggle();
 
             // The source is logged only on a change from hidden to shown.
@@ -620,11 +620,11 @@ namespace GalriNor.App.Views
             IInputElement? editingElement = activeOverlay;
             if (editingElement != null)
             {
-                CommandRunner.A(editingElement);
+                CommandRunner.ReleaseTarget(editingElement);
             }
             else
             {
-                CommandRunner.A((IInputElement)grid);
+                CommandRunner.ReleaseTarget(grid);
             }
 
             if (activeInput != null && IsDescendantOf((Control)activeInput, grid))
@@ -637,7 +637,7 @@ namespace GalriNor.App.Views
 
             if (refreshLayout)
             {
-                CommandRunner.a();
+                CommandRunner.Hide();
             }
 
             UpdateKeypadToggle();
@@ -665,7 +665,7 @@ namespace GalriNor.App.Views
                     }
                 }
 
-                CommandRunner.A();
+                CommandRunner.Show();
                 UpdateKeypadToggle();
                 return;
             }
@@ -677,7 +677,7 @@ namespace GalriNor.App.Views
                 ) && IsInteractiveVisible(textBox))
             {
                 FocusTextBox(textBox);
-                CommandRunner.A((Control)textBox);
+                CommandRunner.Attach((Control)textBox);
                 UpdateKeypadToggle();
             }
         }
@@ -686,7 +686,7 @@ namespace GalriNor.App.Views
         {
             if (sender is IInputElement element)
             {
-                CommandRunner.A(element);
+                CommandRunner.ReleaseTarget(element);
             }
 
             Dispatcher
@@ -706,7 +706,7 @@ namespace GalriNor.App.Views
             if (IsKeypadTarget(textBox))
             {
                 isActivating = false;
-                CommandRunner.A();
+                CommandRunner.Show();
                 UpdateKeypadToggle();
                 return;
             }
@@ -718,7 +718,7 @@ namespace GalriNor.App.Views
                 ) && IsInteractiveVisible(textBox))
             {
                 activeInput = textBox;
-                CommandRunner.A((Control)textBox);
+                CommandRunner.Attach((Control)textBox);
                 UpdateKeypadToggle();
             }
         }
@@ -740,14 +740,14 @@ namespace GalriNor.App.Views
             }
 
             FocusTextBox(textBox);
-            CommandRunner.A((Control)textBox);
+            CommandRunner.Attach((Control)textBox);
             UpdateKeypadToggle();
         }
 
         void FocusTextBox(TextBox textBox)
         {
             activeInput = textBox;
-            CommandRunner.A((Control)textBox);
+            CommandRunner.Attach((Control)textBox);
             textBox.Focus(NavigationMethod.Unspecified);
 
             // The caret is moved to the end so keypad input is added after the existing text.
@@ -783,7 +783,7 @@ namespace GalriNor.App.Views
         void FocusDefaultTarget()
         {
             activeInput = heightTextBox2;
-            CommandRunner.A((Control)heightTextBox2);
+            CommandRunner.Attach((Control)heightTextBox2);
             UpdateKeypadToggle();
 
             if (!IsMobileEnvironment())
@@ -860,7 +860,7 @@ namespace GalriNor.App.Views
             // when its flag is true, so the two never recurse into each other.
             ApplyLayout(deferVirtualKeypadResolution: false);
             Point position = anchorLayout
-                .A
+                .ClampToBounds
                 (
                     new Point(x, y),
 

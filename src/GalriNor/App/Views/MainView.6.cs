@@ -130,8 +130,8 @@ private async Task RunGuardedAsync(Func<Task> operation)
 		ViewportBorder.IsVisible = false;
 		ViewportBorder.IsHitTestVisible = false;
 		activeInput = null;
-		CommandRunner.A((IInputElement?)null);
-		CommandRunner.a();
+		CommandRunner.ReleaseTarget(null);
+		CommandRunner.Hide();
 		UpdateKeypadToggle();
 		SetOverlayDimmed(false);
 		RestoreCanvasHitTest();
@@ -162,7 +162,7 @@ private async Task RunGuardedAsync(Func<Task> operation)
 			Dispatcher.UIThread.Post(FocusContentHost, DispatcherPriority.Render);
 		}
 	}
-private async Task InitializeViewAsync()
+private async Task ReloadAsync()
 	{
 		// The flag is set before the first await so a second call made during startup doesn't run
 		// initialization again.

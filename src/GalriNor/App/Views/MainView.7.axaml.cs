@@ -18,24 +18,7 @@ namespace GalriNor.App.Views;
 
 public partial class MainView : UserControl
 {
-    private async Task<TechDescBoundaryDialogResult?> ShowTechDescBoundaryDialogAsync(TechDescBoundaryDialogViewModel viewModel)
-    {
-        var dialog = new TechDescBoundaryDialog(viewModel);
-        return await dialog.ShowDialog<TechDescBoundaryDialogResult?>(DialogOwner);
-    }
     
-    private async Task<LotDescriptionDialogResult?> ShowLotDescriptionDialogAsync(LotDescriptionDialogViewModel viewModel)
-    {
-        var dialog = new LotDescriptionDialog(viewModel);
-        return await dialog.ShowDialog<LotDescriptionDialogResult?>(DialogOwner);
-    }
-
-    private async Task<TabularTechDescDialogResult?> ShowTabularTechDescDialogAsync(TabularTechDescDialogViewModel viewModel)
-    {
-        var dialog = new TabularTechDescDialog(viewModel);
-        return await dialog.ShowDialog<TabularTechDescDialogResult?>(DialogOwner);
-    }
-
     private async Task<GenerateEtdDialogResult?> ShowGenerateEtdDialogAsync(GenerateEtdDialogViewModel viewModel)
     {
         var dialog = new GenerateEtdDialog(viewModel);
@@ -55,20 +38,6 @@ public partial class MainView : UserControl
                 .Where(path => !string.IsNullOrWhiteSpace(path))
                 .Select(path => Path.GetFileName(path))
                 .Where(name => !string.IsNullOrWhiteSpace(name)));
-    }
-
-    private async Task<NarrativeTechnicalDescriptionDialogResult?> ShowNarrativeTdDialogAsync(
-        NarrativeTechnicalDescriptionDialogViewModel viewModel)
-    {
-        var dialog = new NarrativeTechnicalDescriptionDialog(viewModel);
-        return await dialog.ShowDialog<NarrativeTechnicalDescriptionDialogResult?>(DialogOwner);
-    }
-
-    private async Task<NarrativeTechnicalDescriptionDialogResult?> ShowNarrativeTdComplexDialogAsync(
-        NarrativeTdComplexConformanceDialogViewModel viewModel)
-    {
-        var dialog = new NarrativeTdComplexConformanceDialog(viewModel);
-        return await dialog.ShowDialog<NarrativeTechnicalDescriptionDialogResult?>(DialogOwner);
     }
 
     private async Task<LdcReconstructionDialogResult?> ShowLdcReconstructionDialogAsync(
@@ -173,7 +142,7 @@ public partial class MainView : UserControl
         }
 
         dialog = new TiePointSelectionDialog(record);
-        return ShowDialogWithOwnerAsync<SurveyTiePointSelection?>(dialog, DialogOwner);
+        return ShowModalDialogAsync<SurveyTiePointSelection?>(dialog, DialogOwner);
     }
 
     private Task<string?> SelectSurveyorAsync(string? initialSurveyor)
@@ -196,7 +165,7 @@ public partial class MainView : UserControl
         }
 
         dialog = new SurveyorSelectionDialog(initialSurveyor);
-        return ShowDialogWithOwnerAsync<string?>(dialog, DialogOwner);
+        return ShowModalDialogAsync<string?>(dialog, DialogOwner);
     }
 
     /// <summary>
@@ -225,7 +194,7 @@ public partial class MainView : UserControl
         }
 
         dialog = new SurveyInfoMoreDialog(record);
-        return ShowDialogWithOwnerAsync<SurveyInfoRecord?>(dialog, DialogOwner);
+        return ShowModalDialogAsync<SurveyInfoRecord?>(dialog, DialogOwner);
     }
 
     /// <summary>

@@ -301,33 +301,45 @@ public partial class MainView : UserControl
         }
 
         var dialog = new ApprovingSignatoryDialog(vm);
-        return await ShowDialogWithOwnerAsync<bool>(dialog, owner);
+        return await ShowModalDialogAsync<bool>(dialog, owner);
     }
 
-    /// <summary>
-    /// On mobile the editor is shown as an overlay panel; elsewhere it opens as a modal window
-    /// owned by DialogOwner. A null result means no conversion was chosen.
-    /// </summary>
-    private async Task<ArcToSegmentsDialogResult?> ShowArcToSegmentsDialog(ArcToSegmentsDialogViewModel vm)
+    private async Task<bool> ShowGeodeticEngineerInfoDialog(GeodeticEngineerInfoDialogViewModel vm)
     {
-        if (IsMobileEnvironment())
+        // Keypad mode uses an overlay panel; the view model's RequestClose supplies the result.
+        if (ShouldShowKeypad())
         {
-            var panel = new ArcToSegmentsPanel(vm);
-            var overlayResult = await ShowControlDialog<ArcToSegmentsDialogResult?>(
-                "Arc to straight segments",
+            var panel = new GeodeticEngineerInfoPanel(vm);
+            return await ShowControlDialogWhenVisible<bool>(
+                "Geodetic engineer",
                 panel,
                 handler => vm.RequestClose += handler,
                 handler => vm.RequestClose -= handler,
-                new Size(299, 385),
+                null,
                 true,
                 true,
                 false,
                 false);
-            return overlayResult;
         }
 
-        var dialog = new ArcToSegmentsDialog(vm);
-        return await dialog.ShowDialog<ArcToSegmentsDialogResult?>(DialogOwner);
+        var dialog = new GeodeticEngineerInfoDialog(vm);
+        return await ShowModalDialogAsync<bool>(dialog);
+    }
+
+    private async Task ShowGeoCalcDialog(GeoCalcDialogViewModel vm)
+    {
+        var dialog = new GeoCalcDialog(vm);
+        if (IsMobileEnvironment())
+        {
+            await ShowWindowMessageDialog(
+                "Geographic calculator",
+                dialog,
+                handler => vm.RequestClose += handler,
+                handler => vm.RequestClose -= handler);
+            return;
+        }
+
+        await dialog.ShowDialog(DialogOwner);
     }
 
     private async Task ShowAuditReportDrawingDialogAsync(AuditReportDrawingDialogViewModel vm)

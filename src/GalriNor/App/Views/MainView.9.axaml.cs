@@ -923,16 +923,16 @@ namespace GalriNor.App.Views
         }
 
         /// <summary>
-        /// Picks the command input by dock side: propertiesTextBox unless the command panel is
+        /// Picks the command input by dock side: FloatingCommandBox unless the command panel is
         /// docked right, and also when there is no view model.
         /// </summary>
         private TextBox GetCommandInput()
         {
             if (!(ViewModel?.IsCommandPanelDockedRight ?? false))
             {
-                return propertiesTextBox;
+                return FloatingCommandBox;
             }
-            return NotesTextBox;
+            return DockedCommandBox;
         }
     }
 }

@@ -80,39 +80,6 @@ public partial class MainView : UserControl
         }
     }
 
-    private async Task<bool> ShowCustomAttributesDialog(SeltaNoCustomAttributesDialogViewModel dialogModel)
-    {
-        return await ShowCustomAttributesDialogOwned(dialogModel, null);
-    }
-
-    /// <summary>
-    /// Passing a null owner lets ShowDialogAsync choose the owner window itself. A non-null owner
-    /// lets the window sit above another dialog, such as survey info.
-    /// </summary>
-    private async Task<bool> ShowCustomAttributesDialogOwned(SeltaNoCustomAttributesDialogViewModel dialogModel, Window? owner)
-    {
-        if (IsMobileEnvironment())
-        {
-            var closure = new CustomAttributesClosure2();
-            closure.Panel = new SeltaNoCustomAttributesPanel(dialogModel);
-            return await ShowControlDialogWhenVisible<bool>(
-                StringTable.CustomAttributesTitle(),
-                closure.Panel,
-                closure.SubscribeClose,
-                closure.UnsubscribeClose,
-                new Size(760, 560),
-                true,
-                true,
-                false,
-                false);
-        }
-        else
-        {
-            var d = new SeltaNoCustomAttributesDialog(dialogModel);
-            return await ShowDialogAsync<bool>(d, owner);
-        }
-    }
-
     /// <summary>
     /// The overlay panel is given no fixed size, so its own layout decides how large it is. The
     /// window path shows the dialog modally.

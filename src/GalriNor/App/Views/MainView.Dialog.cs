@@ -126,38 +126,6 @@ public partial class MainView : UserControl
         await closeHandler.Window.ShowDialog(DialogOwner);
     }
 
-    /// <summary>
-    /// Embedded and windowed paths share one view model through the binder, so the caller reads the
-    /// same result type either way.
-    /// </summary>
-    private async Task<ModifyBoundaryVertexModeDialogResult> ShowModifyBoundaryVertexModeDialog(ModifyBoundaryVertexModeDialogViewModel model)
-    {
-        ModifyBoundaryVertexModeDialogBinder binder = new ModifyBoundaryVertexModeDialogBinder();
-        binder.ViewModel40 = model;
-        if (IsMobileEnvironment())
-        {
-            ModifyBoundaryVertexModePanel modifyBoundaryVertexModePanel = new ModifyBoundaryVertexModePanel(binder.ViewModel40);
-            ModifyBoundaryVertexModeDialogResult result =
-                await ShowControlDialog<ModifyBoundaryVertexModeDialogResult>(
-                    StringTable.ModifyBoundaryVertexModeTitle(),
-                    modifyBoundaryVertexModePanel,
-                    binder.Subscribe,
-                    binder.Unsubscribe,
-                    new Size(252, 174),
-                    true,
-                    true,
-                    false,
-                    false);
-            return result;
-        }
-
-        ModifyBoundaryVertexModeDialog dialog = new ModifyBoundaryVertexModeDialog(binder.ViewModel40);
-
-        ModifyBoundaryVertexModeDialogResult standaloneResult =
-            await dialog.ShowDialog<ModifyBoundaryVertexModeDialogResult>(DialogOwner);
-        return standaloneResult;
-    }
-
     private async Task ShowMoreSettingsLauncherDialog(MoreSettingsLauncherDialogViewModel model)
     {
         MoreSettingsLauncherEvents events = new MoreSettingsLauncherEvents();
@@ -216,42 +184,4 @@ public partial class MainView : UserControl
         return standaloneResult;
     }
 
-    private async Task<MultiSketchPlanDialogResult>
-        ShowMultiSketchPlanDialog(MultiSketchPlanDialogViewModel model)
-    {
-        if (IsMobileEnvironment())
-        {
-            // The embedded panel gets its pickers and info display from this view, since it has no
-            // window of its own to open them from.
-            MultiSketchPlanClosure closure = new MultiSketchPlanClosure();
-            closure.Panel = new MultiSketchPlanPanel(model)
-            {
-                PickSurveyDateAsync = PromptPathAsync,
-                PickFolderAsync = PickFolderAsync,
-                ShowInfoAsync = ReadPairAsync
-            };
-            MultiSketchPlanDialogResult result =
-                await ShowControlDialog<MultiSketchPlanDialogResult>(
-                    StringTable.MultiSketchPlanTitle(),
-                    closure.Panel,
-                    closure.SubscribeClose,
-                    closure.UnsubscribeClose,
-                    new Size(900, 400),
-                    true,
-                    true,
-                    false,
-                    false);
-            return result;
-        }
-
-        // The windowed dialog receives only the survey-date picker; folder picking and info
-        // messages are not assigned here.
-        MultiSketchPlanDialog dialog = new MultiSketchPlanDialog(model)
-        {
-            PickSurveyDateAsync = PickFilePathAsync
-        };
-        MultiSketchPlanDialogResult standaloneResult =
-            await dialog.ShowDialog<MultiSketchPlanDialogResult>(DialogOwner);
-        return standaloneResult;
-    }
 }

@@ -1,15 +1,162 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Alignment;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Input;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
+using Avalonia.Threading;
+using CadImport;
+using Checks;
+using GalriNor.App.CAD.Entities;
+using GalriNor.App.CAD.Models;
+using GalriNor.App.Models.Survey;
 using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views;
 
 public partial class MainView : UserControl
 {
+	// The view model the events below were wired to; ApplyViewModel compares it with the current
+	// DataContext.
+	private MainWindowViewModel? mainViewModel;
+
+	// On-screen keypad state: the box it types into, its repeat keys and its layers.
+	private readonly VirtualKeypadController CommandRunner = new();
+	private readonly DispatcherTimer longPressTimer = new();
+	private TextBox? activeInput;
+	private Button? zoomExtentsButton;
+	private bool isCommandActive;
+	private bool isKeypadVisible;
+	private bool isToolbarVisible;
+	private bool isActivating;
+	private bool isAutoSnapEnabled;
+	private string lastUsedFolder = string.Empty;
+	private Button? toolbarToggleButton;
+	private CancellationTokenSource? hoverCancellation;
+	private Point hoverAnchor;
+	private bool isStylusHovering;
+	private bool isStylusHoverEnabled;
+	private bool isStylusPending;
+	private double stylusWorldX;
+	private double stylusWorldY;
+	private string? stylusAction;
+	private DataGrid? propertyGrid;
+	private IInputElement? activeOverlay;
+
+	// In-canvas text editor (the overlay over the drawing).
+	private TaskCompletionSource<MTextEditorResult>? pendingResult;
+	private readonly List<CadMTextParagraphFormat> paragraphFormats = new();
+	private ScText? activeText;
+	private ScMText? activeMText;
+	private ScPoint insertionPoint;
+	private float insertionAngle;
+	private float insertionScale;
+	private float baseRotation;
+	private float baseTextHeight;
+	private bool isEditorOpen;
+	private bool isClosing;
+	private bool isSuspended;
+	private bool isTextUndoPending;
+	private bool isSyncingUi;
+	private bool isTextEditing;
+	private bool isTextSelecting;
+	private bool isMTextDirty;
+	private readonly TranslateTransform originTransform = new();
+	private bool isRefreshing;
+	private Point touchAnchor;
+	private double scrollOffsetX;
+	private double scrollOffsetY;
+
+	// Embedded dialog panel over the canvas.
+	private readonly AnchorLayoutEngine anchorLayout = new();
+	private string? activeCommandName;
+	private Thickness centerMargin;
+	private Size? measuredSize;
+	private bool isInitialized;
+	private bool isSyncing;
+	private bool centerOnCanvas;
+	private bool? isOverlayOpen;
+	private bool? pendingDialogResult;
+	private Action? pendingRefreshAction;
+	private Point dragAnchor;
+	private double dragOffsetX;
+	private double dragOffsetY;
+	private Panel? canvasHost;
+
+	// Pointer drags of the floating bar, sketchpad panel, location panel and toolbar groups.
+	private Action? deferredAction;
+	private bool isLongPressActive;
+	private Point longPressOrigin;
+	private double gripStartX;
+	private double gripStartY;
+	private double gripOffsetX;
+	private double gripOffsetY;
+	private bool hasCapturedPointer;
+	private Point pointerDownPosition;
+	private double panStartX;
+	private double panStartY;
+	private double zoomStartDistance;
+	private double _sketchpadPanelDragHeight;
+	private bool isZoomGesture;
+	private Point lastPointerPosition;
+	private double pointerDeltaX;
+	private double pointerDeltaY;
+	private double accumulatedX;
+	private double accumulatedY;
+	private CancellationTokenSource? longPressCancellation;
+	private bool isHoverActive;
+	private Point hoverPosition;
+	private bool isCursorCaptured;
+	private bool isTapPending;
+	private ToolbarGroupViewModel? activeToolbarGroup;
+	private Point stylusDownPosition;
+	private Point stylusLastPosition;
+
+	// Selection tray and its candidate popup.
+	private PolylineSelectionTrayCoordinator? stylusToolbarState;
+	private CadInputController? stylusScrollRegion;
+	private Popup? stylusPopup;
+	private StackPanel? stylusPanel;
+	private readonly AnchorLayoutEngine stylusTracker = new();
+	private Thickness stylusPadding;
+
+	// Toolbar tooltip popup.
+	private Popup? toolbarTooltipPopup;
+	private TextBlock? titleText;
+	private TextBlock? detailText;
+
+	// Windows and prompts this view keeps open or pending.
+	private ObjectPropertiesWindow? objectPropertiesWindow;
+	private SurveyInfoDialog? surveyInfoDialog;
+	private TaskCompletionSource<SurveyInfoRecord?>? _surveyInfoPromptTask;
+	private TrackElevationDialog? trackElevationDialog;
+	private TrackElevationDialogViewModel? trackElevationViewModel;
+	private string? _lastImportStakePointsPath;
+	private readonly ExportCompletionDialogs selectionState = new();
+	private readonly LayoutCalculator layoutCalculator = new();
+
+	// Startup runs once, after the view is loaded and has its view model.
+	private bool isFormatPanelOpen;
+	private bool isParagraphFormatVisible;
+
+	public MainView()
+	{
+		InitializeComponent();
+		OverlayBorder.RenderTransform = originTransform;
+		longPressTimer.Tick += OnRepeatTimerTick;
+		AttachedToVisualTree += OnViewAttached;
+		Loaded += OnLoaded;
+		Unloaded += OnViewDetached;
+		DataContextChanged += OnViewOpened;
+		SizeChanged += OnRootSizeChanged;
+		AddHandler(KeyDownEvent, OnKeyDownAsync, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+	}
+
 	/// <summary>
 	/// Null when the DataContext is not a MainWindowViewModel, so callers must check before use.
 	/// </summary>
@@ -20,6 +167,18 @@ public partial class MainView : UserControl
 	/// owner.
 	/// </summary>
 	private Window DialogOwner => TopLevel.GetTopLevel(this) as Window ?? throw new PlatformNotSupportedException("Native file dialogs require a desktop window owner.");
+
+	/// <summary>
+	/// True on phones and tablets, where dialogs are hosted inside this view instead of in their own
+	/// windows.
+	/// </summary>
+	private bool IsMobileEnvironment() => ViewModel?.IsMobileToolbarMode == true;
+
+	/// <summary>
+	/// True when the on-screen keypad layout is in use: on a mobile device with the tablet keypad
+	/// enabled in the settings.
+	/// </summary>
+	private bool ShouldShowKeypad() => IsMobileEnvironment() && ViewModel?.TabletKeypadEnabled != false;
 
 	/// <summary>
 	/// Built once and cached; later calls return the same popup, so the text blocks are reused.

@@ -62,7 +62,7 @@ public class MultiSketchPlanDialog : Window
                 // own a new dialog.
                 if (IsVisible)
                 {
-                    string? customFolder = await CustomPickerPanelHost.PickFolderByTitleAsync(this, Localization.StringTable.dqC(), ViewModel.SketchPlanLocation, Localization.StringTable.DSS(), Localization.StringTable.dqc(), 920, 600);
+                    string? customFolder = await CustomPickerPanelHost.PickFolderByTitleAsync(this, global::Localization.StringTable.dqC(), ViewModel.SketchPlanLocation, global::Localization.StringTable.DSS(), global::Localization.StringTable.dqc(), 920, 600);
                     if (!string.IsNullOrWhiteSpace(customFolder))
                     {
                         ViewModel.SketchPlanLocation = customFolder;
@@ -124,10 +124,10 @@ public class MultiSketchPlanDialog : Window
 
         // The error goes to the host hook and also to a local message box if the window is still
         // open.
-        await ShowInfoAsync(Localization.StringTable.dMr(), validationError!);
+        await ShowInfoAsync(global::Localization.StringTable.dMr(), validationError!);
         if (IsVisible)
         {
-            await ShowMessageAsync(Localization.StringTable.dMr(), validationError!);
+            await ShowMessageAsync(global::Localization.StringTable.dMr(), validationError!);
         }
     }
 
@@ -157,7 +157,7 @@ public class MultiSketchPlanDialog : Window
 
         Button okButton = new Button
         {
-            Content = Localization.StringTable.aB(),
+            Content = global::Localization.StringTable.aB(),
             Width = 90,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right
         };

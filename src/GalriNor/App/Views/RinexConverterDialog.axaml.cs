@@ -54,7 +54,7 @@ public partial class RinexConverterDialog : UserControl
             viewModel.PickReceiverFilesAsync = () => Task.FromResult<IReadOnlyList<string>>(Array.Empty<string>());
             viewModel.PickReceiverFolderAsync = () => Task.FromResult<string?>(null);
             viewModel.ShowConversionMessageAsync = (_, _, _) => Task.CompletedTask;
-            viewModel.OpenFolderPathAsync = _ => Task.FromResult(GnssPathOpenResult.Fail("Selected folder not found: /"));
+            viewModel.OpenFolderPathAsync = _ => Task.FromResult(GnssPathOpenResult.Failure("Selected folder not found: /"));
             viewModel.RequestClose -= OnRequestClose;
         };
     }
@@ -281,13 +281,13 @@ public partial class RinexConverterDialog : UserControl
         if (OperatingSystem.IsAndroid())
         {
             await CopyTextToClipboardAsync(folderPath);
-            return GnssPathOpenResult.Fail($"Folder path: {folderPath}");
+            return GnssPathOpenResult.Failure($"Folder path: {folderPath}");
         }
 
         FileExplorerLaunchResult result = await new FileExplorerLauncher().OpenFolderAsync(folderPath);
         return result.Succeeded
             ? GnssPathOpenResult.Success(result.Message)
-            : GnssPathOpenResult.Fail(result.Message);
+            : GnssPathOpenResult.Failure(result.Message);
     }
 
     private void OnRequestClose()

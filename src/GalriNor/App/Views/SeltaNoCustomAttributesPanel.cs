@@ -8,7 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.ViewModels;
-using ViewModelResources = Localization.StringTable;
+using ViewModelResources = global::Localization.StringTable;
 
 namespace GalriNor.App.Views;
 

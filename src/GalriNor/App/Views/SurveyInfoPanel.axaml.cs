@@ -69,7 +69,7 @@ public partial class SurveyInfoPanel : UserControl
     {
         // Named controls must be loaded before NormalizeSelectValues, BindSelectors, ShowTab and
         // ApplyPsuFieldLocking, all of which read those controls.
-        LoadNamedControls(true);
+        InitializeComponent(true);
         // Edits go to a clone, so the caller's record is unchanged until Save hands back Result.
         _result = current.CloneRecord();
         // Missing callbacks become no-ops, or the built-in dialogs for the selection actions. This

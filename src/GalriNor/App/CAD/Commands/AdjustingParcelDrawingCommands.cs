@@ -269,7 +269,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
         if (_deferCompletion)
         {
             _picked.Clear();
-            _editor.Selection.Clear(_editor.Entities);
+            _editor.Selection.DeselectAll(_editor.Entities);
             return;
         }
 
@@ -336,7 +336,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
         ScPolyline? polyline = candidates.OfType<ScPolyline>().FirstOrDefault(IsRectangular);
         if (polyline is not null)
         {
-            OnSelectionResult(new SingleItemList<ScEntity>(polyline), CadSelectionResultKind.Pick, isCrossing);
+            OnSelectionResult(new SingleItemList<ScEntity>(polyline), CadSelectionResultKind.Picked, isCrossing);
             // In immediate mode one accepted outline ends the command. In deferred mode picking
             // goes on until Enter or the tray finishes it.
             if (!_deferCompletion && _picked.Count >= 1)
@@ -346,14 +346,14 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
             return;
         }
 
-        OnSelectionResult(candidates, CadSelectionResultKind.Pick, isCrossing);
+        OnSelectionResult(candidates, CadSelectionResultKind.Picked, isCrossing);
     }
 
     public void SelectWindow(ScPoint firstCorner, ScPoint secondCorner, bool isCrossing)
     {
         OnSelectionResult(
             _editor.SelectEntitiesInBox(firstCorner, secondCorner, isCrossing).ToList(),
-            isCrossing ? CadSelectionResultKind.RubberCrossing : CadSelectionResultKind.RubberWindow,
+            isCrossing ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window,
             false);
     }
 

@@ -96,7 +96,7 @@ public sealed class AlignTextToSegmentCommand : ICadCommand, IObjectPickCommand
     /// </summary>
     public void Cancel2()
     {
-        _session.Selection.Clear(_session.Entities);
+        _session.Selection.DeselectAll(_session.Entities);
         IsComplete = true;
     }
 
@@ -128,7 +128,7 @@ public sealed class AlignTextToSegmentCommand : ICadCommand, IObjectPickCommand
 
         _text = text;
         _step = SegmentPickState.AwaitingSegment;
-        _session.Selection.Set(_session.Entities, text);
+        _session.Selection.SetSelection(_session.Entities, text);
         _context.Record("Text selected. Pick a line or polyline segment.");
     }
 
@@ -188,7 +188,7 @@ public sealed class AlignTextToSegmentCommand : ICadCommand, IObjectPickCommand
         }
 
         _text.SetRotationDegrees((float)rotation);
-        _session.Selection.Clear(_session.Entities);
+        _session.Selection.DeselectAll(_session.Entities);
         _session.MarkDirty();
         _context.Record("Aligned text." + " " + string.Format("Rotation: {0}.", rotation.ToString("0.000", System.Globalization.CultureInfo.CurrentCulture)));
         IsComplete = true;

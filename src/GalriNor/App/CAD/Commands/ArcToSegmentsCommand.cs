@@ -73,7 +73,7 @@ public sealed class ArcToSegmentsCommand : ICadCommand, IObjectPickCommand
         _document.RecordUndoCheckpoint();
         if (_options.EraseSourceArc) { _document.RemoveEntity(arc); }
         _document.AddEntityInternal(polyline);
-        _document.Selection.Replace(_document.Entities);
+        _document.Selection.ResetSelection(_document.Entities);
         _document.MarkDirty();
         _session.Record(StringTable.ejv());
         IsComplete = true;

@@ -92,7 +92,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
             {
                 _candidateEntities.Clear();
                 _candidateEntities.AddRange(_canvasController.VisibleEntities);
-                _canvasController.Selection.Replace(_canvasController.Entities, _candidateEntities);
+                _canvasController.Selection.SetSelectionRange(_canvasController.Entities, _candidateEntities);
                 _step = ArrayStage.AwaitingColumns;
                 _commandLine.Record($"{_candidateEntities.Count}{StringTable.ArraySelectionCountSuffix()}");
                 _commandLine.Record(StringTable.ArrayRowsPrompt());
@@ -184,7 +184,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
         // A single pick replaces any earlier candidates rather than adding to them.
         _candidateEntities.Clear();
         _candidateEntities.Add(entity);
-        _canvasController.Selection.Replace(_canvasController.Entities, _candidateEntities);
+        _canvasController.Selection.SetSelectionRange(_canvasController.Entities, _candidateEntities);
         _step = ArrayStage.AwaitingColumns;
         _commandLine.Record(StringTable.ArraySelectionReplacedPrompt());
         _commandLine.Record(StringTable.ArrayRowsPrompt());

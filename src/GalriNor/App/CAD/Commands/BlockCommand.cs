@@ -60,7 +60,7 @@ public sealed class BlockCommand : ICadCommand, IObjectSelectionCommand, IObject
             if (text.Equals(StringTable.IW(), StringComparison.OrdinalIgnoreCase)) {
                 _selectedEntities.Clear();
                 _selectedEntities.AddRange(_document.VisibleEntities.Where(static entity => entity is not ScBlockReference));
-                _document.Selection.Replace(_document.Entities, _selectedEntities);
+                _document.Selection.SetSelectionRange(_document.Entities, _selectedEntities);
                 _session.Record($"{_selectedEntities.Count}{StringTable.dAl()}");
                 ConfirmSelection();
                 return true;
@@ -101,10 +101,10 @@ public sealed class BlockCommand : ICadCommand, IObjectSelectionCommand, IObject
     {
         var entity = _document.HitTestEntity(point);
         IReadOnlyList<ScEntity> hits = entity is null ? Array.Empty<ScEntity>() : new SingleItemList<ScEntity>(entity);
-        OnSelectionResult(hits, CadSelectionResultKind.SingleObject, false);
+        OnSelectionResult(hits, CadSelectionResultKind.Picked, false);
     }
 
-    public void SelectWindow(ScPoint first, ScPoint second, bool crossingSelection) => OnSelectionResult(_document.QueryEntitiesInBox(first, second, crossingSelection), crossingSelection ? CadSelectionResultKind.CrossingWindow : CadSelectionResultKind.Window, false);
+    public void SelectWindow(ScPoint first, ScPoint second, bool crossingSelection) => OnSelectionResult(_document.QueryEntitiesInBox(first, second, crossingSelection), crossingSelection ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
 
     public void OnSelectionResult(IReadOnlyList<ScEntity> hits, CadSelectionResultKind kind, bool additive)
     {

@@ -107,7 +107,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         {
             selectedEntities.Clear();
             selectedEntities.AddRange(document.VisibleEntities.Where(entity => entity is not ScBlockReference));
-            document.Selection.Replace(document.Entities, selectedEntities);
+            document.Selection.SetSelectionRange(document.Entities, selectedEntities);
             command.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
             FinishSelection();
             return true;
@@ -155,7 +155,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         // no adding to it.
         selectedEntities.Clear();
         selectedEntities.Add(entity);
-        document.Selection.Replace(document.Entities, selectedEntities);
+        document.Selection.SetSelectionRange(document.Entities, selectedEntities);
         command.Record(StringTable.ObjectSelected());
         FinishSelection();
     }
@@ -164,7 +164,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
     {
         selectedEntities.Clear();
         selectedEntities.AddRange(document.SelectEntitiesInBox(first, second, crossing).Where(entity => entity is not ScBlockReference));
-        document.Selection.Replace(document.Entities, selectedEntities);
+        document.Selection.SetSelectionRange(document.Entities, selectedEntities);
         command.Record($"{(crossing ? StringTable.CrossingWindow() : StringTable.Window())}{StringTable.ObjectsSelectedSeparator()}{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
         FinishSelection();
     }

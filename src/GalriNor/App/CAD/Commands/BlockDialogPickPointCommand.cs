@@ -224,6 +224,6 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
 
     private void UpdateSelection()
     {
-        document.Selection.Replace(document.Entities, selectedEntities);
+        document.Selection.SetSelectionRange(document.Entities, selectedEntities);
     }
 }

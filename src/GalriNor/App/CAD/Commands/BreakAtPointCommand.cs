@@ -102,7 +102,7 @@ public sealed class BreakAtPointCommand : ICadCommand, IObjectPickCommand
         }
 
         // Clears the selection, which may still hold the removed source entity.
-        controller.Selection.TrySelectSingle(controller.Entities, null);
+        controller.Selection.SetSelection(controller.Entities, null);
         _cs.Record(message);
         IsComplete = true;
     }

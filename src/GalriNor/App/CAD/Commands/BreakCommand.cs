@@ -128,7 +128,7 @@ public sealed class BreakCommand : ICadCommand, IObjectPickCommand
                 }
 
                 // Clears the selection, which may still reference the removed entity.
-                controller.Selection.TrySelectSingle(controller.Entities, null);
+                controller.Selection.SetSelection(controller.Entities, null);
                 _cs.Record(message);
                 IsComplete = true;
                 break;

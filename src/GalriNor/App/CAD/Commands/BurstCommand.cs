@@ -130,7 +130,7 @@ public sealed class BurstCommand : ICadCommand, IObjectSelectionCommand, IObject
 		// visible entity.
 		if (rsNormalized.Equals(StringTable.SelectAllKeyword(), StringComparison.OrdinalIgnoreCase))
 		{
-			OnSelectionResult(drawing.VisibleEntities.ToList(), CadSelectionResultKind.Replace, false);
+			OnSelectionResult(drawing.VisibleEntities.ToList(), CadSelectionResultKind.Picked, false);
 			return true;
 		}
 		return false;
@@ -149,7 +149,7 @@ public sealed class BurstCommand : ICadCommand, IObjectSelectionCommand, IObject
 		ScEntity? rsPickedEntity = drawing.Selection.PickEntity(rpPoint, rsCandidates, rfSelectThreshold);
 		// A miss passes an empty list so the selection message still reports zero picked.
 		IReadOnlyList<ScEntity> rsPickedEntities = rsPickedEntity is null ? Array.Empty<ScEntity>() : new SingleItemList<ScEntity>(rsPickedEntity);
-		OnSelectionResult(rsPickedEntities, CadSelectionResultKind.Toggle, false);
+		OnSelectionResult(rsPickedEntities, CadSelectionResultKind.Picked, false);
 	}
 
 	/// <summary>

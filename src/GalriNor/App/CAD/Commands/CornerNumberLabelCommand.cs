@@ -36,9 +36,9 @@ public sealed class CornerNumberLabelCommand : EntityBatchCommand
 
     public override void Start2()
     {
-        prompt.Record(StringTable.Command_Prefix() + Name);
+        history.Record(StringTable.Command_Prefix() + Name);
         // Shows the scale read from the sidecar data before any labels are made.
-        prompt.Record(StringTable.Command_CornerNo_Settings() + Format(_action.ResolveNodScale(_nodData)));
+        history.Record(StringTable.Command_CornerNo_Settings() + Format(_action.ResolveNodScale(_nodData)));
 
         // A preselection that yields no labels falls through to an interactive prompt rather than
         // ending.
@@ -49,13 +49,13 @@ public sealed class CornerNumberLabelCommand : EntityBatchCommand
         }
 
         awaitingSelection = true;
-        prompt.Record(SelectionPrompt);
+        history.Record(SelectionPrompt);
     }
 
     protected override bool ProcessSelection(IReadOnlyList<ScEntity> selection)
     {
         var count = _action.CreatePointLabelsWithNod(document, GetClosedPolylines(selection), _nodData);
-        prompt.Record(StringTable.Command_CornerNo_Complete() + count + StringTable.Command_CornerNo_CompleteSuffix());
+        history.Record(StringTable.Command_CornerNo_Complete() + count + StringTable.Command_CornerNo_CompleteSuffix());
         // Returning false when nothing was labelled keeps the command waiting for another
         // selection.
         return count > 0;

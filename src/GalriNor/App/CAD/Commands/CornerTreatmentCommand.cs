@@ -236,7 +236,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
         IReadOnlyList<ScEntity> filtered = entity is null
             ? Array.Empty<ScEntity>()
             : new SingleItemList<ScEntity>(entity);
-        OnSelectionResult(filtered, CadSelectionResultKind.SinglePick, replaceMode);
+        OnSelectionResult(filtered, CadSelectionResultKind.Picked, replaceMode);
     }
 
     /// <summary>

@@ -101,7 +101,7 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
     public void SelectAt(ScPoint point) {
         var picked = _document.HitTestEntity(point);
         // A miss passes an empty list, so the selection helper still runs and reports the result.
-        OnSelectionResult(picked == null ? Array.Empty<ScEntity>() : new[] { picked }, CadSelectionResultKind.Object, false);
+        OnSelectionResult(picked == null ? Array.Empty<ScEntity>() : new[] { picked }, CadSelectionResultKind.Picked, false);
     }
 
     public void SelectWindow(ScPoint firstCorner, ScPoint secondCorner, bool crossing) {

@@ -85,7 +85,7 @@ public sealed class EraseCommand : ICadCommand, IObjectSelectionCommand, IObject
             ? Array.Empty<ScEntity>()
             : new SingleItemList<ScEntity>(hit);
 
-        OnSelectionResult(hits, CadSelectionResultKind.ReplaceSelection, false);
+        OnSelectionResult(hits, CadSelectionResultKind.Picked, false);
     }
 
     public void SelectWindow(ScPoint firstCorner, ScPoint secondCorner, bool crossing)

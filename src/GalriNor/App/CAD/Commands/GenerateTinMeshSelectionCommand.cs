@@ -184,7 +184,7 @@ public sealed class GenerateTinMeshSelectionCommand : TinCommandBase, IObjectSel
             return;
 
         var entity = Engine.HitTestEntity(point);
-        OnSelectionResult(entity is null ? Array.Empty<ScEntity>() : [entity], CadSelectionResultKind.Point, isCtrlPressed: false);
+        OnSelectionResult(entity is null ? Array.Empty<ScEntity>() : [entity], CadSelectionResultKind.Picked, isCtrlPressed: false);
     }
 
     public void SelectWindow(ScPoint firstPoint, ScPoint secondPoint, bool isCrossing)

@@ -139,7 +139,7 @@ public sealed class HatchCommand : ICadCommand, IObjectSelectionCommand, IObject
         if (selectedEntities.All(existing => existing.Id != entity.Id))
             selectedEntities.Add(entity);
 
-        editor.Selection.Replace(editor.Entities, selectedEntities);
+        editor.Selection.SetSelectionRange(editor.Entities, selectedEntities);
         prompt.Record($"{selectedEntities.Count}{StringTable.HatchSelectedCountSuffix()}");
         prompt.Record(StringTable.PromptSelectMoreObjects());
     }
@@ -192,7 +192,7 @@ public sealed class HatchCommand : ICadCommand, IObjectSelectionCommand, IObject
         // All hatches are added as one undo step, so a single undo removes every hatch from this
         // run.
         editor.AddEntitiesWithUndo(hatches, StringTable.HatchUndoName());
-        editor.Selection.ReplaceWith(editor.Entities);
+        editor.Selection.ResetSelection(editor.Entities);
         prompt.Record($"{hatches.Count}{StringTable.HatchCreatedCountSuffix()}");
         IsComplete = true;
     }

@@ -13,11 +13,11 @@ public interface IObjectSelectionCommand
     }
 
     /// <summary>
-    /// By default a pick is passed on as an exclusion result; implementers wanting other handling
+    /// By default a pick is passed on as a picked result; implementers wanting other handling
     /// override this method.
     /// </summary>
     void OnSelectionPicked(IReadOnlyList<ScEntity> entities, ScPoint clickPoint, bool additive)
     {
-        OnSelectionResult(entities, CadSelectionResultKind.Exclude, additive);
+        OnSelectionResult(entities, CadSelectionResultKind.Picked, additive);
     }
 }

@@ -96,7 +96,7 @@ public abstract class EntityBatchCommand : ICadCommand, IObjectSelectionCommand
     public virtual void OnSelectionResult(IReadOnlyList<ScEntity> entities, CadSelectionResultKind resultKind, bool addToSelection)
     {
         if (addToSelection)
-            document.Selection.Add(document.Entities, entities);
+            document.Selection.AddToSelection(document.Entities, entities);
         else
             document.Selection.Select(document.Entities, entities);
         history.Record($"{entities.Count}{StringTable.CmdObjectsSelectedSuffix()}{(addToSelection ? StringTable.CmdSelectionAdded() : StringTable.CmdSelectionSelected())}{StringTable.CmdSelectionForCommandSuffix()}");

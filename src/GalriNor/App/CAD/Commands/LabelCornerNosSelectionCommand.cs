@@ -39,8 +39,8 @@ public sealed class LabelCornerNosSelectionCommand : EntityBatchCommand
 
     public override void Start2()
     {
-        prompt.Record(StringTable.Command_Prefix() + Name);
-        prompt.Record(StringTable.Command_CornerNo_Settings() + Format(_action.ResolveNodScale(_nodData)));
+        history.Record(StringTable.Command_Prefix() + Name);
+        history.Record(StringTable.Command_CornerNo_Settings() + Format(_action.ResolveNodScale(_nodData)));
 
         if (document.Selection.SelectedEntities.Count > 0 && ProcessSelection(document.Selection.SelectedEntities))
         {
@@ -49,7 +49,7 @@ public sealed class LabelCornerNosSelectionCommand : EntityBatchCommand
         }
 
         awaitingSelection = true;
-        prompt.Record(SelectionPrompt);
+        history.Record(SelectionPrompt);
     }
 
     protected override bool ProcessSelection(IReadOnlyList<ScEntity> selection)
@@ -58,7 +58,7 @@ public sealed class LabelCornerNosSelectionCommand : EntityBatchCommand
         // add to the reported count.
         var polylines = selection.OfType<ScPolyline>().Where(polyline => IsParcelPolyline(polyline)).ToList();
         var count = _action.CreateCornerNumberLabels(document, polylines, _labelOptions, _nodData);
-        prompt.Record(StringTable.Command_CornerNo_Complete() + count + StringTable.Command_CornerNo_CompleteSuffix());
+        history.Record(StringTable.Command_CornerNo_Complete() + count + StringTable.Command_CornerNo_CompleteSuffix());
         return count > 0;
     }
 

@@ -151,7 +151,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
 
         // The selection is replaced before labelling, so it shows exactly the polylines just
         // labelled.
-        _context.Selection.ReplaceWith(_context.Entities, matches);
+        _context.Selection.SetSelectionRange(_context.Entities, matches);
         LabelClosedPolylines(matches);
         _host.Record(SelectionHelpers.BuildSelectionMessage(kind, matches.Count, _context.Selection.SelectedEntities.Count, false));
         PromptForSelection();

@@ -239,16 +239,16 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
     /// <summary>Starts the command.</summary>
     public override void Start2()
     {
-        status.Record(StringTable.ConvertLayerStarted());
+        history.Record(StringTable.ConvertLayerStarted());
         if (_picking)
         {
-            status.Record(StringTable.ConvertLayerChooseFile());
+            history.Record(StringTable.ConvertLayerChooseFile());
             return;
         }
 
         // With a file name already given, selection starts at once and the file prompt is skipped.
         awaitingSelection = true;
-        status.Record(SelectionPrompt);
+        history.Record(SelectionPrompt);
     }
 
     /// <summary>Accepts the conversion file name or forwards text input.</summary>
@@ -264,7 +264,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
             // Selection can only begin after a file name is known, so picking and selection are
             // never active at the same time.
             awaitingSelection = true;
-            status.Record(SelectionPrompt);
+            history.Record(SelectionPrompt);
             return true;
         }
 
@@ -286,7 +286,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
         // its own message, and the current selection is left as it was.
         if (entity is not ScPolyline { IsClosed: true })
         {
-            status.Record(entity is null ? StringTable.NoEntityFound() : StringTable.ConvertLayerNeedsClosedPolyline());
+            history.Record(entity is null ? StringTable.NoEntityFound() : StringTable.ConvertLayerNeedsClosedPolyline());
             return;
         }
 
@@ -296,7 +296,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
         // The Contains check keeps a repeated pick of the same polyline from being added twice.
         if (!entities.Contains((ScEntity)entity)) entities.Add((ScEntity)entity);
         document.Selection.SetSelection(document.Entities, entities);
-        status.Record(StringTable.ConvertLayerSelectedNext());
+        history.Record(StringTable.ConvertLayerSelectedNext());
     }
 
     /// <summary>Selects the entities inside the window.</summary>
@@ -315,7 +315,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
         // polylines found in the box.
         var entities = document.QueryEntitiesInBox(first, second, crossingMode).Where(e => e is ScPolyline { IsClosed: true }).ToList();
         document.Selection.SetSelection(document.Entities, entities);
-        status.Record($"{entities.Count}{StringTable.ConvertLayerSelectedClosedPolylines()}");
+        history.Record($"{entities.Count}{StringTable.ConvertLayerSelectedClosedPolylines()}");
     }
 
     /// <summary>Adds or removes the selected entities.</summary>
@@ -335,7 +335,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
         var matches = entities.Where(e => e is ScPolyline { IsClosed: true }).ToList();
         if (subtract) document.Selection.RemoveFromSelection(document.Entities, matches);
         else document.Selection.AddToSelection(document.Entities, matches);
-        status.Record(SelectionHelpers.BuildSelectionMessage(kind, matches.Count, document.Selection.SelectedEntities.Count(e => e is ScPolyline { IsClosed: true }), subtract));
+        history.Record(SelectionHelpers.BuildSelectionMessage(kind, matches.Count, document.Selection.SelectedEntities.Count(e => e is ScPolyline { IsClosed: true }), subtract));
     }
 
     /// <summary>Converts the layers of the selected entities.</summary>
@@ -346,7 +346,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
         // only closed polylines reach the conversion.
         IReadOnlyList<ScEntity> targets = _closedPolylineInput ? entities.OfType<ScPolyline>().Where(p => p.IsClosed).Cast<ScEntity>().ToList() : entities;
         int changed = _convertLayer.MoveEntitiesToLayer(document, targets, _convertFileName);
-        status.Record($"{changed}{StringTable.ConvertLayerResultMiddle()}{_convertFileName}{StringTable.ConvertLayerResultSuffix()}");
+        history.Record($"{changed}{StringTable.ConvertLayerResultMiddle()}{_convertFileName}{StringTable.ConvertLayerResultSuffix()}");
         // Returning false when nothing changed lets the base class treat an empty conversion as
         // having done no work.
         return changed > 0;

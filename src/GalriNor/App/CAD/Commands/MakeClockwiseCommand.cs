@@ -93,14 +93,14 @@ public sealed class MakeClockwiseCommand : ICadCommand, IObjectSelectionCommand,
     var picked = entity != null
         ? new[] { entity }
         : Array.Empty<ScEntity>();
-    this.OnSelectionResult(picked, CadSelectionResultKind.Replace, false);
+    this.OnSelectionResult(picked, CadSelectionResultKind.Picked, false);
   }
 
   public void SelectWindow(ScPoint first, ScPoint second, bool crossing)
   {
     this.OnSelectionResult(
         this.context.QueryEntitiesInBox(first, second, crossing),
-        crossing ? CadSelectionResultKind.PolylineWindowCrossing : CadSelectionResultKind.PolylineWindowInclusion,
+        crossing ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window,
         false);
   }
 

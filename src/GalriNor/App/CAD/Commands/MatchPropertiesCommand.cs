@@ -162,7 +162,7 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
 
             sourceEntity = entities[0];
             // Highlights the source so the user can see which object the properties come from.
-            controller.Selection.TrySelectSingle(controller.Entities, sourceEntity);
+            controller.Selection.SetSelection(controller.Entities, sourceEntity);
             _cs.Record(CADResources.CommandMatchPropertiesSelectTargetsPrompt);
             return;
         }

@@ -172,7 +172,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
         stretchEntities.Clear();
         // Entities touching the box, not only those inside it, are collected.
         stretchEntities.AddRange(drawing.QueryEntitiesInBox(start, end, true));
-        drawing.Selection.ApplySelection(drawing.Entities, stretchEntities);
+        drawing.Selection.SetSelectionRange(drawing.Entities, stretchEntities);
         output.Record($"{StringTable.StretchSelectedObjectsPrefix()}{stretchEntities.Count}{StringTable.SentenceEnd()}");
         step = StretchState.AwaitingBasePoint;
         output.Record(StringTable.StretchBasePointPrompt());
@@ -256,7 +256,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
 
             stretchEntities.Clear();
             stretchEntities.AddRange(entities);
-            drawing.Selection.ApplySelection(drawing.Entities, stretchEntities);
+            drawing.Selection.SetSelectionRange(drawing.Entities, stretchEntities);
             polygonBoundaryMode = false;
             polygonPoints.Clear();
             // Here the boundary is the union of the selected entities' cached bounds. When those
@@ -271,7 +271,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
 
         stretchEntities.Clear();
         stretchEntities.AddRange(entities);
-        drawing.Selection.ApplySelection(drawing.Entities, stretchEntities);
+        drawing.Selection.SetSelectionRange(drawing.Entities, stretchEntities);
         polygonBoundaryMode = false;
         polygonPoints.Clear();
         crossingBoundaryBounds = GetCombinedBounds(stretchEntities);
@@ -373,7 +373,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
         stretchEntities.Clear();
         // Only visible entities are candidates, so hidden ones are never stretched.
         stretchEntities.AddRange(drawing.VisibleEntities.Where(IntersectsStretchBoundary));
-        drawing.Selection.ApplySelection(drawing.Entities, stretchEntities);
+        drawing.Selection.SetSelectionRange(drawing.Entities, stretchEntities);
         output.Record($"{StringTable.StretchSelectedCrossingObjectsPrefix()}{stretchEntities.Count}{StringTable.SentenceEnd()}");
         step = StretchState.AwaitingBasePoint;
         output.Record(StringTable.StretchBasePointPrompt());

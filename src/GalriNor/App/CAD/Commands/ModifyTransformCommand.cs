@@ -117,7 +117,7 @@ public abstract class ModifyTransformCommand : ICadCommand, IObjectSelectionComm
         ScEntity? entity = drawing.HitTestEntity(modelPoint);
         // A miss still reports a pick result with a count of zero.
         IReadOnlyList<ScEntity> entities = entity != null ? new SingleItemList<ScEntity>(entity) : Array.Empty<ScEntity>();
-        OnSelectionResult(entities, CadSelectionResultKind.Pick, false);
+        OnSelectionResult(entities, CadSelectionResultKind.Picked, false);
     }
 
     public void SelectWindow(ScPoint firstPoint, ScPoint secondPoint, bool crossing)
@@ -149,7 +149,7 @@ public abstract class ModifyTransformCommand : ICadCommand, IObjectSelectionComm
                 }
             }
 
-            drawing.Selection.Add(drawing.Entities, sourceEntities);
+            drawing.Selection.AddToSelection(drawing.Entities, sourceEntities);
         }
 
         output.Record($"{DescribeSelectionKind(kind)}{StringTable.SelectionCountSeparator()}{sourceEntities.Count}{StringTable.SelectionTotalSeparator()}{selectedEntities.Count}{StringTable.CountSuffix()}");

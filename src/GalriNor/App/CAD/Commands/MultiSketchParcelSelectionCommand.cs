@@ -72,7 +72,7 @@ public sealed class MultiSketchParcelSelectionCommand : ICadCommand, IObjectSele
         collectedPolylines.Clear();
         // The selection starts empty each time, dropping both parcels collected earlier and any
         // existing selection in the drawing.
-        session.Selection.Clear(session.Entities);
+        session.Selection.DeselectAll(session.Entities);
     }
 
     public bool HandleTextInput(string value)
@@ -113,18 +113,18 @@ public sealed class MultiSketchParcelSelectionCommand : ICadCommand, IObjectSele
         // lines or text do not spoil the pick.
         if (anchor is not null)
         {
-            OnSelectionResult(new SingleItemList<ScEntity>(anchor), CadSelectionResultKind.Pick, add);
+            OnSelectionResult(new SingleItemList<ScEntity>(anchor), CadSelectionResultKind.Picked, add);
             return;
         }
 
-        OnSelectionResult(workspaceFirst, CadSelectionResultKind.Pick, add);
+        OnSelectionResult(workspaceFirst, CadSelectionResultKind.Picked, add);
     }
 
     public void SelectWindow(ScPoint firstCorner, ScPoint oppositeCorner, bool crossingWindow)
     {
         OnSelectionResult(
             session.SelectEntitiesInBox(firstCorner, oppositeCorner, crossingWindow).ToList(),
-            crossingWindow ? CadSelectionResultKind.WindowCrossing : CadSelectionResultKind.Window,
+            crossingWindow ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window,
             false);
     }
 

@@ -107,7 +107,7 @@ public sealed class PEditCommand : ICadCommand, IObjectPickCommand, IObjectSelec
                 _selectedEntities.Clear();
                 // Switching to selection mode clears the command's own list while this call
                 // operates on the document selection.
-                _document.Selection.SelectRange(_document.Entities);
+                _document.Selection.ResetSelection(_document.Entities);
                 _history.Record(StringTable.EUR());
                 return true;
             }
@@ -210,12 +210,12 @@ public sealed class PEditCommand : ICadCommand, IObjectPickCommand, IObjectSelec
     {
         ScEntity entity = _document.HitTestEntity(worldPoint);
         IReadOnlyList<ScEntity> picked = (entity != null) ? new SingleItemList<ScEntity>(entity) : Array.Empty<ScEntity>();
-        OnSelectionResult(picked, CadSelectionResultKind.Pick, replaceExisting: false);
+        OnSelectionResult(picked, CadSelectionResultKind.Picked, replaceExisting: false);
     }
 
     public void SelectWindow(ScPoint firstPoint, ScPoint secondPoint, bool allowCrossing)
     {
-        OnSelectionResult(_document.QueryEntitiesInBox(firstPoint, secondPoint, allowCrossing), allowCrossing ? CadSelectionResultKind.CrossingWindow : CadSelectionResultKind.Window, replaceExisting: false);
+        OnSelectionResult(_document.QueryEntitiesInBox(firstPoint, secondPoint, allowCrossing), allowCrossing ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, replaceExisting: false);
     }
 
     public void OnSelectionResult(IReadOnlyList<ScEntity> selectedEntities, CadSelectionResultKind selectionKind, bool replaceExisting)
@@ -227,7 +227,7 @@ public sealed class PEditCommand : ICadCommand, IObjectPickCommand, IObjectSelec
 
     public void OnSelectionPicked(IReadOnlyList<ScEntity> selectedEntities, ScPoint selectionReferencePoint, bool replaceExisting)
     {
-        OnSelectionResult(selectedEntities, CadSelectionResultKind.Pick, replaceExisting);
+        OnSelectionResult(selectedEntities, CadSelectionResultKind.Picked, replaceExisting);
     }
 
     public void HandlePointMove(ScPoint worldPoint)
@@ -496,7 +496,7 @@ public sealed class PEditCommand : ICadCommand, IObjectPickCommand, IObjectSelec
         _selectedEntities.Add(scPolyline2);
         // The document selection is reduced to the joined result, because the source entities it
         // replaced may no longer exist.
-        _document.Selection.SelectRange(_document.Entities, scPolyline2);
+        _document.Selection.SetSelection(_document.Entities, scPolyline2);
         _document.MarkDirty();
         _history.Record($"{StringTable.ejG()}{joinedSegmentCount}{StringTable.ejg()}");
         PromptMainMenu();

@@ -170,7 +170,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
         // square of side 10 gives -100 and reports 100.
         double area = Math.Abs(_polygonArea.ComputeSignedArea(polyline.Vertices));
         // The measured polyline becomes the current selection before the command completes.
-        _vm.Selection.Set(_vm.Entities, polyline);
+        _vm.Selection.SetSelection(_vm.Entities, polyline);
         Finish(area, $"{L.T("_PRCAREA", "Area = ")}{area.ToString(GalriNor.Infrastructure.AppCulture.NumberFormat)} m²");
     }
 

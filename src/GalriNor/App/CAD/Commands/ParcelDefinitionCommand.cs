@@ -439,7 +439,7 @@ namespace GalriNor.App.CAD.Commands
                     // Labels added this way skip the per-entity undo path that
                     // AddCornerNumberLabels uses; only the internal-point path calls this, and its
                     // surrounding snapshot covers them.
-                    engine.Selection.a(engine.Entities);
+                    engine.Selection.ResetSelection(engine.Entities);
                     createdCorners = newLabels.Count;
                 }
                 else

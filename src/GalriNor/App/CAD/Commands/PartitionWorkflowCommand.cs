@@ -12,7 +12,7 @@ using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.Models;
 using GalriNor.App.Services.Parcel;
-using T = Localization.StringTable;
+using T = global::Localization.StringTable;
 
 namespace GalriNor.App.CAD.Commands;
 
@@ -1017,7 +1017,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             });
         // The offset line is added as one undoable step.
         _drawing.AddEntitiesWithUndo(new SingleItemList<ScEntity>(solve.OffsetLine), T.eSY());
-        _drawing.Selection.ReplaceWith(_drawing.Entities);
+        _drawing.Selection.ResetSelection(_drawing.Entities);
         _history.Record(T.eSy());
         _history.Record(solve.Message);
         IsComplete = true;
@@ -1059,7 +1059,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         // Cut lines and labels are added as one undoable step, then the selection is replaced with
         // the drawing's entities.
         _drawing.AddEntitiesWithUndo(entities, T.cNe());
-        _drawing.Selection.ReplaceWith(_drawing.Entities);
+        _drawing.Selection.ResetSelection(_drawing.Entities);
     }
 
     private void CommitSubdivision(
@@ -1093,7 +1093,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         _history.Record($"{T.esE()}{remainderArea.ToString(T.mq())}{T.bQk()}");
         _history.Record($"{T.ese()}{entities.Count}");
         _drawing.AddEntitiesWithUndo(entities, T.esF());
-        _drawing.Selection.ReplaceWith(_drawing.Entities);
+        _drawing.Selection.ResetSelection(_drawing.Entities);
     }
 
     private static void DrawSegment(

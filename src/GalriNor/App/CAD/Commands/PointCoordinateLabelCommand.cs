@@ -97,7 +97,7 @@ public sealed class PointCoordinateLabelCommand : ICadCommand, ISnapPointProvide
     {
         S.ScEntity? entity = _cadRuntime.HitTestEntity(point);
         IReadOnlyList<S.ScEntity> hits = entity != null ? new SingleItemList<S.ScEntity>(entity) : Array.Empty<S.ScEntity>();
-        OnSelectionResult(hits, CadSelectionResultKind.A, false);
+        OnSelectionResult(hits, CadSelectionResultKind.Picked, false);
     }
     public void SelectWindow(S.ScPoint startPoint, S.ScPoint endPoint, bool crossing) => OnSelectionResult(_cadRuntime.QueryEntitiesInBox(startPoint, endPoint, crossing), crossing ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
     public void OnSelectionResult(IReadOnlyList<S.ScEntity> selectedEntities, CadSelectionResultKind operationKind, bool extendExistingSelection)

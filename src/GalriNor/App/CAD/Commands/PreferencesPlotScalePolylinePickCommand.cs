@@ -104,7 +104,7 @@ namespace GalriNor.App.CAD.Commands
                 .FirstOrDefault(IsValidSourcePolyline);
             if (collectedEntity is not null)
             {
-                OnSelectionResult(new[] { collectedEntity }, CadSelectionResultKind.Collected, removeFromSelection);
+                OnSelectionResult(new[] { collectedEntity }, CadSelectionResultKind.Picked, removeFromSelection);
                 return;
             }
 
@@ -116,7 +116,7 @@ namespace GalriNor.App.CAD.Commands
                 .FirstOrDefault(IsValidSourcePolyline);
             if (nearbyEntity is not null)
             {
-                OnSelectionResult(new[] { nearbyEntity }, CadSelectionResultKind.Collected, removeFromSelection);
+                OnSelectionResult(new[] { nearbyEntity }, CadSelectionResultKind.Picked, removeFromSelection);
                 return;
             }
 

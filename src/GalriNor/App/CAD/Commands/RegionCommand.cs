@@ -80,7 +80,7 @@ public sealed class RegionCommand : ICadCommand, IObjectSelectionCommand, IObjec
         if (selectedEntities.All(existing => existing.Id != entity.Id))
             selectedEntities.Add(entity);
 
-        editor.Selection.Replace(editor.Entities, selectedEntities);
+        editor.Selection.SetSelectionRange(editor.Entities, selectedEntities);
         prompt.Record($"{selectedEntities.Count}{StringTable.RegionSelectedCountSuffix()}");
         prompt.Record(StringTable.PromptSelectMoreObjects());
     }
@@ -139,7 +139,7 @@ public sealed class RegionCommand : ICadCommand, IObjectSelectionCommand, IObjec
         foreach (var region in regions)
             editor.AddEntityInternal(region);
 
-        editor.Selection.ReplaceWith(editor.Entities);
+        editor.Selection.ResetSelection(editor.Entities);
 
         prompt.Record($"{regions.Count}{StringTable.RegionCreatedCountSuffix()}");
         IsComplete = true;

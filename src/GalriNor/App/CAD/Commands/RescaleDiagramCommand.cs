@@ -98,7 +98,7 @@ public sealed class RescaleDiagramCommand : ICadCommand, IUsesPointInputSnapComm
         // layer to go on.
         LayerStandards.GetOrCreateLayer(drawing, StringTable.Cns());
         drawing.AddEntitiesWithUndo(rescaleDiagramResult.Entities, StringTable.eTz());
-        drawing.Selection.a(drawing.Entities);
+        drawing.Selection.ResetSelection(drawing.Entities);
     }
     /// <summary>
     /// The current culture is tried first, then the invariant one, so both "1,5" and "1.5" parse

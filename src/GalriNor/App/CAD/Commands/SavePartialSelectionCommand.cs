@@ -101,7 +101,7 @@ public sealed class SavePartialSelectionCommand : ICadCommand, IObjectSelectionC
     {
         var hit = _canvas.HitTestEntity(worldPt);
         IReadOnlyList<ScEntity> affected = hit is null ? [] : [hit];
-        OnSelectionResult(affected, CadSelectionResultKind.NonCrossing, false);
+        OnSelectionResult(affected, CadSelectionResultKind.Window, false);
     }
 
     public void SelectWindow(ScPoint p1, ScPoint p2, bool crossing)

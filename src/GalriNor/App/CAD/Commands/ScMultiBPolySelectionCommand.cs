@@ -119,7 +119,7 @@ public sealed class ScMultiBPolySelectionCommand : ICadCommand, IObjectSelection
         ScEntity? entity = _canvas.HitTestEntity(point);
         // A miss produces an empty payload, which still reports a selection count to the operator.
         IReadOnlyList<ScEntity> entities = entity is null ? [] : [entity];
-        OnSelectionResult(entities, CadSelectionResultKind.Pick, false);
+        OnSelectionResult(entities, CadSelectionResultKind.Picked, false);
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ public sealed class SegmentDistanceLabelCommand : EntityBatchCommand
             ToPlacement(_options.Style),
             StyleText(_options.Style),
             _preferences);
-        prompt.Record(count + StringTable.Command_DistanceLabel_Complete());
+        history.Record(count + StringTable.Command_DistanceLabel_Complete());
         return count > 0;
     }
 

@@ -65,7 +65,7 @@ public sealed class SelectCommand : ICadCommand, IObjectSelectionCommand
     {
         var hit = _canvas.HitTestEntity(worldPt);
         IReadOnlyList<ScEntity> affected = hit is not null ? [hit] : [];
-        OnSelectionResult(affected, CadSelectionResultKind.NonCrossing, isRemoving: false);
+        OnSelectionResult(affected, CadSelectionResultKind.Window, isRemoving: false);
     }
 
     public void SelectWindow(ScPoint p1, ScPoint p2, bool crossing)

@@ -68,7 +68,7 @@ namespace GalriNor.App.CAD.Commands
         public void Start2()
         {
             _selectedPolylines.Clear();
-            _page.Selection.a(_page.Entities);
+            _page.Selection.ResetSelection(_page.Entities);
             IsSelectingObjects = true;
             _shell.Record(StringTable.Fsi());
             _shell.Record(StringTable.FsJ());
@@ -113,7 +113,7 @@ namespace GalriNor.App.CAD.Commands
 
             // The pick does not merge with the page's existing selection. Only this command's own
             // list is combined with the new candidate.
-            OnSelectionResult(new SingleItemList<ScEntity>(polyline), CadSelectionResultKind.Pick, includeCurrentSelection: false);
+            OnSelectionResult(new SingleItemList<ScEntity>(polyline), CadSelectionResultKind.Picked, includeCurrentSelection: false);
         }
 
         public void SelectWindow(

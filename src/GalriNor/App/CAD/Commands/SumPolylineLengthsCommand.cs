@@ -78,7 +78,7 @@ public sealed class SumPolylineLengthsCommand : ICadCommand, IObjectSelectionCom
 
         if (input.Equals(StringTable.CommandOption_All, StringComparison.OrdinalIgnoreCase))
         {
-            OnSelectionResult(_hit.VisibleEntities.ToList(), CadSelectionResultKind.E, false);
+            OnSelectionResult(_hit.VisibleEntities.ToList(), CadSelectionResultKind.All, false);
             return true;
         }
 
@@ -90,10 +90,10 @@ public sealed class SumPolylineLengthsCommand : ICadCommand, IObjectSelectionCom
     public void SelectAt(ScPoint p)
     {
         var entity = _hit.HitTestEntity(p);
-        OnSelectionResult(entity is not null ? new[] { entity } : Array.Empty<ScEntity>(), CadSelectionResultKind.A, false);
+        OnSelectionResult(entity is not null ? new[] { entity } : Array.Empty<ScEntity>(), CadSelectionResultKind.Picked, false);
     }
 
-    public void SelectWindow(ScPoint a, ScPoint b, bool w) => OnSelectionResult(_hit.QueryEntitiesInBox(a, b, w), w ? CadSelectionResultKind.C : CadSelectionResultKind.B, false);
+    public void SelectWindow(ScPoint a, ScPoint b, bool w) => OnSelectionResult(_hit.QueryEntitiesInBox(a, b, w), w ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
 
     public void OnSelectionResult(IReadOnlyList<ScEntity> b, CadSelectionResultKind k, bool n)
     {

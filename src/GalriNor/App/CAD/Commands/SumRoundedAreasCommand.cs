@@ -87,7 +87,7 @@ public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionComman
 
             if (input.Equals(StringTable.CommandOption_All, StringComparison.OrdinalIgnoreCase))
             {
-                OnSelectionResult(_snapController.VisibleEntities.ToList(), CadSelectionResultKind.E, false);
+                OnSelectionResult(_snapController.VisibleEntities.ToList(), CadSelectionResultKind.All, false);
                 return true;
             }
 
@@ -120,10 +120,10 @@ public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionComman
     public void SelectAt(ScPoint p)
     {
         var entity = _snapController.HitTestEntity(p);
-        OnSelectionResult(entity is not null ? new[] { entity } : Array.Empty<ScEntity>(), CadSelectionResultKind.A, false);
+        OnSelectionResult(entity is not null ? new[] { entity } : Array.Empty<ScEntity>(), CadSelectionResultKind.Picked, false);
     }
 
-    public void SelectWindow(ScPoint a, ScPoint b, bool w) => OnSelectionResult(_snapController.SelectEntitiesInBox(a, b, w).ToList(), w ? CadSelectionResultKind.C : CadSelectionResultKind.B, false);
+    public void SelectWindow(ScPoint a, ScPoint b, bool w) => OnSelectionResult(_snapController.SelectEntitiesInBox(a, b, w).ToList(), w ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
 
     public void OnSelectionResult(IReadOnlyList<ScEntity> b, CadSelectionResultKind k, bool n)
     {

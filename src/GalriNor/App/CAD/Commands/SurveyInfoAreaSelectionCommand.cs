@@ -142,7 +142,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
             .Distinct()
             .ToList();
 
-        var kind = c ? CadSelectionResultKind.C : CadSelectionResultKind.B;
+        var kind = c ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window;
         // A window that contains no closed polylines leaves the current selection unchanged.
         if (hits.Count == 0)
         {

@@ -89,7 +89,7 @@ public sealed class TextToPointsCommand : TinCommandBase, IObjectPickCommand
 
         // The output layer is added before conversion on every successful pick, whether or not any
         // point is produced.
-        Engine.Layers.Add(new Models.CadLayer(Options.OutputLayerName, Options.OutputColorName, Localization.StringTable.Text8883(), -1f));
+        Engine.Layers.Add(new Models.CadLayer(Options.OutputLayerName, Options.OutputColorName, global::Localization.StringTable.Text8883(), -1f));
 
         var conversion = TextToPointsConversionService.ConvertTexts(sourceTexts, Options);
         foreach (var skipped in conversion.SkippedTexts)

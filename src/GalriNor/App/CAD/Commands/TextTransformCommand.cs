@@ -54,20 +54,20 @@ public sealed class TextTransformCommand : EntityBatchCommand
         var entity = document.HitTestEntity(point);
         if (entity is ScText text)
         {
-            document.Selection.Set(document.Entities, text);
-            Context.Record(GeoEdit0027.Cad.Commands0.TextTransformCommand.TextSelectedForEditInPropertiesPanel());
+            document.Selection.SetSelection(document.Entities, text);
+            history.Record(GeoEdit0027.Cad.Commands0.TextTransformCommand.TextSelectedForEditInPropertiesPanel());
             return;
         }
 
-        Context.Record(entity is null ? GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.NoEntityFoundPrompt() : GeoEdit0027.Cad.Commands0.TextTransformCommand.SelectedEntityIsNotText());
+        history.Record(entity is null ? GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.NoEntityFoundPrompt() : GeoEdit0027.Cad.Commands0.TextTransformCommand.SelectedEntityIsNotText());
     }
 
     public override void SelectWindow(ScPoint first, ScPoint second, bool crossing)
     {
         // A window also replaces the whole selection, keeping only text entities.
         var textEntities = document.QueryEntitiesInBox(first, second, crossing).Where(entity => entity is ScText).ToList();
-        document.Selection.Set(document.Entities, textEntities);
-        Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.TextEntitiesMatchedSelectionFrame(textEntities.Count));
+        document.Selection.SetSelectionRange(document.Entities, textEntities);
+        history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.TextEntitiesMatchedSelectionFrame(textEntities.Count));
     }
 
     public override void OnSelectionResult(IReadOnlyList<ScEntity> entities, CadSelectionResultKind kind, bool shiftPressed)
@@ -79,10 +79,10 @@ public sealed class TextTransformCommand : EntityBatchCommand
         }
         else
         {
-            document.Selection.Add(document.Entities, textEntities);
+            document.Selection.AddToSelection(document.Entities, textEntities);
         }
 
-        Context.Record(SelectionHelpers.BuildSelectionMessage(kind, textEntities.Count, document.Selection.SelectedEntities.Count(entity => entity is ScText), shiftPressed));
+        history.Record(SelectionHelpers.BuildSelectionMessage(kind, textEntities.Count, document.Selection.SelectedEntities.Count(entity => entity is ScText), shiftPressed));
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ public sealed class TextTransformCommand : EntityBatchCommand
     {
         var changed = _apply(_service, document, entities);
         // The custom completion message wins over the default adjusted-text message when given.
-        Context.Record(_completionMessage?.Invoke(changed) ?? GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.AdjustedTextPrompt(changed));
+        history.Record(_completionMessage?.Invoke(changed) ?? GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.AdjustedTextPrompt(changed));
         return changed > 0;
     }
 }

@@ -54,7 +54,7 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
 
     public override void Start2()
     {
-        Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.EnterWidthFactorPrompt());
+        history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.EnterWidthFactorPrompt());
         if (_options != null)
         {
             // For ClickedTexts a selection made before the command started is used at once and the
@@ -69,16 +69,16 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
                 }
 
                 awaitingSelection = true;
-                Context.Record(SelectionPrompt);
+                history.Record(SelectionPrompt);
                 return;
             }
 
             awaitingSelection = true;
-            Context.Record(SelectionPrompt);
+            history.Record(SelectionPrompt);
             return;
         }
 
-        Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.WidthFactorPrompt());
+        history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.WidthFactorPrompt());
     }
 
     public override bool HandleTextInput(string text)
@@ -89,13 +89,13 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
             // uses the invariant culture, so "0.8" is accepted whatever the locale.
             if (!float.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _widthFactor) || _widthFactor <= 0)
             {
-                Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.EnterValidPositiveWidthFactorPrompt());
+                history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.EnterValidPositiveWidthFactorPrompt());
                 return true;
             }
 
             _needsWidthFactor = false;
             awaitingSelection = true;
-            Context.Record(SelectionPrompt);
+            history.Record(SelectionPrompt);
             return true;
         }
 
@@ -119,7 +119,7 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
     {
         var textEntities = FilterEligibleEntities(entities).ToList();
         var changed = _service.ScaleTextWidth(document, textEntities, _widthFactor);
-        Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.AdjustedTextPrompt(changed));
+        history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.AdjustedTextPrompt(changed));
         return changed > 0;
     }
 
@@ -136,18 +136,18 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
         var entity = document.HitTestEntity(point);
         if (entity is null)
         {
-            Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.NoEntityFoundPrompt());
+            history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.NoEntityFoundPrompt());
             return;
         }
 
         if (!IsEligibleEntity(entity))
         {
-            Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.EntityIsNotText());
+            history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.EntityIsNotText());
             return;
         }
 
         var changed = _service.ScaleTextWidth(document, new[] { entity }, _widthFactor);
-        Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.AdjustedTextPrompt(changed));
+        history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.AdjustedTextPrompt(changed));
         // The command stays open after a pick that changed nothing, so the user can try another
         // text.
         IsComplete = changed > 0;
@@ -159,7 +159,7 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
         // at a time.
         if (_options?.SelectionMode == ChangeTextWidthFactorSelectionMode.NewlyCreatedText)
         {
-            Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.UseCommandLineSelectionHint());
+            history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.UseCommandLineSelectionHint());
             return;
         }
 
@@ -174,18 +174,18 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
             var entity = entities.FirstOrDefault();
             if (entity is null)
             {
-                Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.NoEntityFoundPrompt());
+                history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.NoEntityFoundPrompt());
                 return;
             }
 
             if (!IsEligibleEntity(entity))
             {
-                Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.EntityIsNotText());
+                history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.EntityIsNotText());
                 return;
             }
 
             var changed = _service.ScaleTextWidth(document, new[] { entity }, _widthFactor);
-            Context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.AdjustedTextPrompt(changed));
+            history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.AdjustedTextPrompt(changed));
             IsComplete = changed > 0;
             return;
         }
@@ -199,10 +199,10 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
         }
         else
         {
-            document.Selection.Add(document.Entities, eligible);
+            document.Selection.AddToSelection(document.Entities, [eligible]);
         }
 
-        Context.Record(SelectionHelpers.BuildSelectionMessage(kind, eligible.Count, document.Selection.SelectedEntities.Count(IsEligibleEntity), shiftPressed));
+        history.Record(SelectionHelpers.BuildSelectionMessage(kind, eligible.Count, document.Selection.SelectedEntities.Count(IsEligibleEntity), shiftPressed));
     }
 
     private IEnumerable<ScEntity> FilterEligibleEntities(IEnumerable<ScEntity> entities)

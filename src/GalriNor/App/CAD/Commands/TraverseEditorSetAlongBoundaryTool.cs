@@ -6,6 +6,7 @@ using Localization;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.Services.Survey;
+using GalriNor.App.Resources;
 using SkiaSharp;
 using System.Globalization;
 
@@ -246,7 +247,7 @@ public sealed class TraverseEditorSetAlongBoundaryCommand :
         ScEntity? hit = _document.HitTestEntity(point);
         if (hit is not null)
         {
-            OnSelectionResult(new SingleItemList<ScEntity>(hit), CadSelectionResultKind.Single, toggleExisting: false);
+            OnSelectionResult(new SingleItemList<ScEntity>(hit), CadSelectionResultKind.Picked, toggleExisting: false);
             return;
         }
 
@@ -256,7 +257,7 @@ public sealed class TraverseEditorSetAlongBoundaryCommand :
     public void SelectWindow(ScPoint startPoint, ScPoint endPoint, bool crossing)
     {
         var selection = _document.QueryEntitiesInBox(startPoint, endPoint, crossing);
-        OnSelectionResult(selection, crossing ? CadSelectionResultKind.CrossingWindow : CadSelectionResultKind.Window, toggleExisting: false);
+        OnSelectionResult(selection, crossing ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, toggleExisting: false);
     }
 
     public void OnSelectionResult(IReadOnlyList<ScEntity> entities, CadSelectionResultKind kind, bool toggleExisting)
@@ -274,7 +275,7 @@ public sealed class TraverseEditorSetAlongBoundaryCommand :
         _targetBoundary = boundary;
         // The selection is cleared and then only the chosen boundary is selected, so it is the
         // only entity highlighted.
-        _document.Selection.Clear(_document.Entities);
+        _document.Selection.DeselectAll(_document.Entities);
         _document.Selection.SelectAdditional(_document.Entities, boundary);
         _log.Record(kind + AppText.Get(": выбрана граница ", ": selected boundary ") + boundary.LayerName + ".");
         ActivatePointStep();

@@ -504,7 +504,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
         _document.RecordNamedUndoCheckpoint(CadTextLocalizer.Text("修剪或延伸嵌套块对象"));
         _document.AddBlockDefinition(updatedDefinition);
         hit.ParentBlockReference.ReplaceDefinition(updatedDefinition);
-        _document.Selection.Set(_document.Entities);
+        _document.Selection.ResetSelection(_document.Entities);
         _document.MarkDirty();
         message = CadTextLocalizer.Text("Trim/Extend finished.");
         return true;

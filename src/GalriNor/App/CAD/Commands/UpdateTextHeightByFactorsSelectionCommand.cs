@@ -24,18 +24,18 @@ public sealed class UpdateTextHeightByFactorsSelectionCommand : EntityBatchComma
     protected override string SelectionPrompt => StringTable.Fru();
     public override void Start2()
     {
-        asmi.Record(StringTable.EGx());
+        history.Record(StringTable.EGx());
         awaitingSelection = true;
-        asmi.Record(SelectionPrompt);
+        history.Record(SelectionPrompt);
     }
     protected override bool ProcessSelection(IReadOnlyList<S.ScEntity> selectedEntities)
     {
         // The selected entities are not passed on; the scope set in the constructor drives what is
         // updated.
         var result = _updater.UpdateTextHeights(document, _options, true);
-        asmi.Record(StringTable.EGZ() + result.TextCount + StringTable.EGz());
-        if (result.CircleCount > 0) asmi.Record(result.CircleCount + StringTable.EgA());
-        if (result.CalloutLeaderCount > 0) asmi.Record(result.CalloutLeaderCount + StringTable.Ega());
+        history.Record(StringTable.EGZ() + result.TextCount + StringTable.EGz());
+        if (result.CircleCount > 0) history.Record(result.CircleCount + StringTable.EgA());
+        if (result.CalloutLeaderCount > 0) history.Record(result.CalloutLeaderCount + StringTable.Ega());
         return true;
     }
 }

@@ -26,7 +26,7 @@ public sealed class ScHatch : ScEntity
         // ToList copies the input, and the transforms below replace elements of this list in
         // place. Clone passes this list back in, so the clone gets its own copy.
         this.vertices = boundaryVertices.ToList();
-        PatternName = string.IsNullOrWhiteSpace(patternName) ? Localization.StringTable.bRU() : patternName;
+        PatternName = string.IsNullOrWhiteSpace(patternName) ? global::Localization.StringTable.bRU() : patternName;
     }
 
     public IReadOnlyList<ScPoint> BoundaryVertices => this.vertices;

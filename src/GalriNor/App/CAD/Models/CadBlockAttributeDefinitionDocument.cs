@@ -22,11 +22,11 @@ public sealed class CadBlockAttributeDefinitionDocument
 
     public float RotationDegrees { get; set; }
 
-    public string Layer { get; set; } = Localization.StringTable.n();
+    public string Layer { get; set; } = global::Localization.StringTable.n();
 
-    public string Color { get; set; } = Localization.StringTable.bHx();
+    public string Color { get; set; } = global::Localization.StringTable.bHx();
 
-    public string LineType { get; set; } = Localization.StringTable.bHv();
+    public string LineType { get; set; } = global::Localization.StringTable.bHv();
 
     /// <summary>
     /// The default is -1 rather than 0, so an unset weight stays distinguishable from an explicit
@@ -34,11 +34,11 @@ public sealed class CadBlockAttributeDefinitionDocument
     /// </summary>
     public float LineWeight { get; set; } = -1f;
 
-    public string StyleName { get; set; } = Localization.StringTable.WS();
+    public string StyleName { get; set; } = global::Localization.StringTable.WS();
 
-    public string FontName { get; set; } = Localization.StringTable.aOp();
+    public string FontName { get; set; } = global::Localization.StringTable.aOp();
 
-    public string FontStyle { get; set; } = Localization.StringTable.biJ();
+    public string FontStyle { get; set; } = global::Localization.StringTable.biJ();
 
     /// <summary>
     /// A factor of 1 leaves glyph widths unscaled.
@@ -58,14 +58,14 @@ public sealed class CadBlockAttributeDefinitionDocument
 
     public bool IsPreset { get; set; }
 
-    public string HorizontalJustification { get; set; } = Localization.StringTable.bJZ();
+    public string HorizontalJustification { get; set; } = global::Localization.StringTable.bJZ();
 
-    public string VerticalJustification { get; set; } = Localization.StringTable.cHi();
+    public string VerticalJustification { get; set; } = global::Localization.StringTable.cHi();
 
     /// <summary>
     /// This shares its default string table entry with HorizontalJustification.
     /// </summary>
-    public string AttachmentPoint { get; set; } = Localization.StringTable.bJZ();
+    public string AttachmentPoint { get; set; } = global::Localization.StringTable.bJZ();
 
     public bool IsUpsideDown { get; set; }
 

@@ -20,7 +20,7 @@ public sealed class CadBlockDefinitionDocument
     /// The default unit comes from the localized string table, so it varies with the table rather
     /// than being a fixed literal.
     /// </summary>
-    public string Unit { get; set; } = Localization.StringTable.bPT();
+    public string Unit { get; set; } = global::Localization.StringTable.bPT();
 
     /// <summary>
     /// Exploding is allowed unless this flag is cleared.

@@ -48,7 +48,7 @@ namespace GalriNor.App.CAD.Models
         /// Seeded with one application name, so a new drawing already has an entry that XData can
         /// be registered under.
         /// </summary>
-        public List<string> RegisteredApplications { get; set; } = new List<string> { Localization.StringTable.bLc() };
+        public List<string> RegisteredApplications { get; set; } = new List<string> { global::Localization.StringTable.bLc() };
         public CadNodSidecarData NodEquivalentData { get; set; } = new CadNodSidecarData();
         public GalriNor.App.CAD.Sketching.SketchpadDocument Sketchpad { get; set; } = new GalriNor.App.CAD.Sketching.SketchpadDocument();
         /// <summary>

@@ -14,4 +14,6 @@ public enum CadSelectionResultKind
     CrossingPolygon = 6,
     All = 7,
     Cancelled = 8,
+    BoxLeftToRight = 9,
+    BoxRightToLeft = 10,
 }

@@ -11,7 +11,7 @@ namespace GalriNor.App.CAD.Services
     /// </summary>
     public sealed class CadDxfImportResult
     {
-        public string DrawingName { get; set; } = Localization.StringTable.ug();
+        public string DrawingName { get; set; } = global::Localization.StringTable.ug();
         public string SourceFilePath { get; set; } = string.Empty;
         public List<ScEntity> Entities { get; set; } = [];
         public List<ScBlockDefinition> BlockDefinitions { get; set; } = [];
@@ -19,10 +19,10 @@ namespace GalriNor.App.CAD.Services
         /// Starts with one layer already flagged current, so an empty drawing still has a layer to
         /// draw on. Its name comes from the same lookup as CurrentLayer.
         /// </summary>
-        public List<CadLayer> Layers { get; set; } = [new CadLayer(Localization.StringTable.n(), Localization.StringTable.CHW(), Localization.StringTable.bHv(), 0f) { IsCurrent = true }];
-        public string CurrentLayer { get; set; } = Localization.StringTable.n();
-        public string CurrentColor { get; set; } = Localization.StringTable.bHx();
-        public string CurrentLineType { get; set; } = Localization.StringTable.bHv();
+        public List<CadLayer> Layers { get; set; } = [new CadLayer(global::Localization.StringTable.n(), global::Localization.StringTable.CHW(), global::Localization.StringTable.bHv(), 0f) { IsCurrent = true }];
+        public string CurrentLayer { get; set; } = global::Localization.StringTable.n();
+        public string CurrentColor { get; set; } = global::Localization.StringTable.bHx();
+        public string CurrentLineType { get; set; } = global::Localization.StringTable.bHv();
         /// <summary>
         /// Negative marks a line weight that is not set explicitly, unlike DefaultLineWeight's
         /// zero.

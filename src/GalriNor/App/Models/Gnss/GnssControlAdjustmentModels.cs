@@ -5,7 +5,9 @@ public enum GnssStationRole
     KnownControl,
     UnknownControl,
     ComputedControl,
-    CheckPoint
+    CheckPoint,
+    Known,
+    Unknown
 }
 
 public enum GnssControlType
@@ -38,7 +40,10 @@ public enum GnssCoordinateSource
     ImportedCsv,
     SeltaNoPoint,
     ComputedByRTKLIB,
-    Adjusted
+    Adjusted,
+    RtkTransformed,
+    ConstrainedAdjustment,
+    StaticAdjustment
 }
 
 public enum GnssAntennaHeightType

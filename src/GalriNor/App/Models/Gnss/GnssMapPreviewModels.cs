@@ -157,21 +157,21 @@ public static class GnssWorkspaceTabs
         // range.
         return ClampTabIndex(selectedTab) switch
         {
-            TabIndex0 => Localization.StringTable.ayF(),
-            TabIndex1 => Localization.StringTable.GetString16822(),
-            TabIndex2 => Localization.StringTable.GetString16823(),
-            TabIndex3 => Localization.StringTable.GetString16824(),
-            TabIndex4 => Localization.StringTable.GetString16825(),
-            TabIndex5 => Localization.StringTable.GetString16826(),
-            TabIndex6 => Localization.StringTable.GetString16827(),
-            TabIndex7 => Localization.StringTable.GetString16828(),
-            TabIndex8 => Localization.StringTable.GetString16829(),
-            TabIndex9 => Localization.StringTable.GetString16830(),
-            TabIndex10 => Localization.StringTable.GetString16831(),
-            TabIndex11 => Localization.StringTable.GetString16840(),
-            TabIndex12 => Localization.StringTable.ayH(),
-            TabIndex13 => Localization.StringTable.ayF(),
-            _ => Localization.StringTable.ayF()
+            TabIndex0 => global::Localization.StringTable.ayF(),
+            TabIndex1 => global::Localization.StringTable.GetString16822(),
+            TabIndex2 => global::Localization.StringTable.GetString16823(),
+            TabIndex3 => global::Localization.StringTable.GetString16824(),
+            TabIndex4 => global::Localization.StringTable.GetString16825(),
+            TabIndex5 => global::Localization.StringTable.GetString16826(),
+            TabIndex6 => global::Localization.StringTable.GetString16827(),
+            TabIndex7 => global::Localization.StringTable.GetString16828(),
+            TabIndex8 => global::Localization.StringTable.GetString16829(),
+            TabIndex9 => global::Localization.StringTable.GetString16830(),
+            TabIndex10 => global::Localization.StringTable.GetString16831(),
+            TabIndex11 => global::Localization.StringTable.GetString16840(),
+            TabIndex12 => global::Localization.StringTable.ayH(),
+            TabIndex13 => global::Localization.StringTable.ayF(),
+            _ => global::Localization.StringTable.ayF()
         };
     }
 }

@@ -7,7 +7,7 @@ namespace GalriNor.App.Models.Gnss;
 
 public sealed class GnssProject
 {
-    public string ProjectName { get; set; } = Localization.StringTable.cxS();
+    public string ProjectName { get; set; } = global::Localization.StringTable.cxS();
     public string Description { get; set; } = string.Empty;
     public string Location { get; set; } = string.Empty;
 
@@ -17,8 +17,8 @@ public sealed class GnssProject
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public GnssControlWorkflowType WorkflowType { get; set; }
-    public string WorkflowLabel { get; set; } = Localization.StringTable.cxl();
-    public string WorkflowDescription { get; set; } = Localization.StringTable.DyX();
+    public string WorkflowLabel { get; set; } = global::Localization.StringTable.cxl();
+    public string WorkflowDescription { get; set; } = global::Localization.StringTable.DyX();
     /// <summary>
     /// Set to the current UTC time on construction; a value present in the loaded JSON replaces it.
     /// </summary>
@@ -44,7 +44,7 @@ public sealed class GnssProject
     public GnssProcessingSettings ProcessingSettings { get; set; } = new();
     public GnssCorsDownloadSettings CorsDownloadSettings { get; set; } = new();
     public List<GnssProcessingProfile> ProcessingProfiles { get; set; } = [];
-    public string ActiveProcessingProfileId { get; set; } = Localization.StringTable.DAN();
+    public string ActiveProcessingProfileId { get; set; } = global::Localization.StringTable.DAN();
     public GnssCoordinateMetadata CoordinateMetadata { get; set; } = new();
     public List<CustomCoordinateSystemDefinition> CustomCoordinateSystems { get; set; } = [];
     public GnssCadOutputSettings CadOutputSettings { get; set; } = new();
@@ -91,7 +91,7 @@ public sealed class GnssWorkflowOption
 public sealed class GnssCrsOption
 {
     public string Id { get; set; } = string.Empty;
-    public string Authority { get; set; } = Localization.StringTable.cUC();
+    public string Authority { get; set; } = global::Localization.StringTable.cUC();
     public string Code { get; set; } = string.Empty;
     public string EpsgCode { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
@@ -99,7 +99,7 @@ public sealed class GnssCrsOption
     public string Datum { get; set; } = string.Empty;
     public string Projection { get; set; } = string.Empty;
     public string Zone { get; set; } = string.Empty;
-    public string GroupName { get; set; } = Localization.StringTable.cUc();
+    public string GroupName { get; set; } = global::Localization.StringTable.cUc();
     public bool IsFavorite { get; set; }
     public bool RequiresDatumTransform { get; set; }
     public bool IsImplemented { get; set; }
@@ -109,13 +109,13 @@ public sealed class GnssCrsOption
     /// A non-blank Code gives Authority + separator + Code. With a blank Code, Id is shown only
     /// when Authority is non-blank, so a blank Authority and Code yield an empty string.
     /// </summary>
-    public string DisplayCode => !string.IsNullOrWhiteSpace(Code) ? Authority + Localization.StringTable.Bbe() + Code : !string.IsNullOrWhiteSpace(Authority) ? Id : string.Empty;
+    public string DisplayCode => !string.IsNullOrWhiteSpace(Code) ? Authority + global::Localization.StringTable.Bbe() + Code : !string.IsNullOrWhiteSpace(Authority) ? Id : string.Empty;
     /// <summary>
     /// User-defined systems always show GroupName and Name, even when a code exists. Others fall
     /// back to Name alone when DisplayCode is empty, otherwise GroupName, DisplayCode and Name
     /// joined by separators.
     /// </summary>
-    public string DisplayName => IsUserDefined ? GroupName + Localization.StringTable.bEL() + Name : string.IsNullOrWhiteSpace(DisplayCode) ? Name : $"{GroupName}{Localization.StringTable.bEL()}{DisplayCode}{Localization.StringTable.bDQ()}{Name}";
+    public string DisplayName => IsUserDefined ? GroupName + global::Localization.StringTable.bEL() + Name : string.IsNullOrWhiteSpace(DisplayCode) ? Name : $"{GroupName}{global::Localization.StringTable.bEL()}{DisplayCode}{global::Localization.StringTable.bDQ()}{Name}";
 }
 
 public sealed class GnssDatumDefinition

@@ -3,5 +3,6 @@ namespace GalriNor.App.Models.Parcel;
 public enum ImportFileDialogAction
 {
     Select,
-    Cancel
+    Cancel,
+    Ok
 }

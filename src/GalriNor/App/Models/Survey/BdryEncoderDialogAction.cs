@@ -5,5 +5,8 @@ public enum BdryEncoderDialogAction
     Close,
     SelectPolyline,
     PickPoints,
-    SegmentLabeler
+    SegmentLabeler,
+    SelectTiePoint,
+    DrawParcel,
+    FromPolyline
 }

@@ -3,5 +3,7 @@ namespace GalriNor.App.Models.Survey;
 public enum Create3DPointGridDialogAction
 {
     Create,
-    Cancel
+    Cancel,
+    Close,
+    Save
 }

@@ -4,11 +4,15 @@ public enum DaylightingDialogAction
 {
     Close,
     Apply,
-    Preview
+    Preview,
+    Select,
+    Generate
 }
 
 public enum DaylightingSlopeSegmentType
 {
     Cut,
-    Fill
+    Fill,
+    Slope,
+    Berm
 }

@@ -20,5 +20,8 @@ public enum ExportSetoutPointsDialogAction
     Cancel,
     Preview,
     SelectPoints,
-    Browse
+    Browse,
+    Close,
+    OpenFolder,
+    BluetoothSend
 }

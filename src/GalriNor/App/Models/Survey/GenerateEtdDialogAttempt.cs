@@ -5,17 +5,22 @@ namespace GalriNor.App.Models.Survey;
 public enum GenerateEtdProcedureType
 {
     Original,
-    Tangential
+    Tangential,
+    Complex,
+    Simple
 }
 
 public enum GenerateEtdProcessingMode
 {
     Automatically,
-    Manually
+    Manually,
+    RoadAlleyProcessing,
+    BlockProcessing
 }
 
 public enum GenerateEtdDialogAction
 {
     Generate,
-    Cancel
+    Cancel,
+    Confirm
 }

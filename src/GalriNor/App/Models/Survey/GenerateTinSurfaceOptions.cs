@@ -4,11 +4,15 @@ public enum GenerateTinSurfaceMeshType
 {
     Net,
     Standard,
-    TinShade
+    TinShade,
+    Delaunay,
+    Contour,
+    ModifiedDelaunay
 }
 
 public enum GenerateTinSurfaceDialogAction
 {
     Generate,
-    Cancel
+    Cancel,
+    Ok
 }

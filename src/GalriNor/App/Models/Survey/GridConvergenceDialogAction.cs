@@ -8,5 +8,10 @@ public enum GridConvergenceDialogAction
     SaveDataAs,
     OpenDataSavingOptions,
     ViewFiles,
-    ViewDataSavingOptions
+    ViewDataSavingOptions,
+    TiePointFromCollector,
+    BasePointFromDrawing,
+    Calculate,
+    ApplyRotation,
+    CopyResult
 }

@@ -7,5 +7,10 @@ public enum LdcReconstructionDialogAction
     PickPoints,
     Compute,
     Export,
-    Import
+    Import,
+    SelectTiePoint,
+    LoadTraverseData,
+    SaveTraverseData,
+    SaveCoordinates,
+    DrawParcel
 }

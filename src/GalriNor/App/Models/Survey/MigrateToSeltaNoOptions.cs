@@ -10,5 +10,7 @@ public enum MigrateToSeltaNoDialogAction
 public enum MigrateToSeltaNoSourceTab
 {
     ManualEntry,
-    Excel
+    Excel,
+    MigrateDrawing,
+    MigrateSurvey
 }

@@ -4,5 +4,8 @@ public enum NMaxConversionType
 {
     MapGridToMapGrid,
     MapGridToPlaneGrid,
-    PlaneGridToMapGrid
+    PlaneGridToMapGrid,
+    ConsolidationSubdivision,
+    Subdivision,
+    Parcel
 }

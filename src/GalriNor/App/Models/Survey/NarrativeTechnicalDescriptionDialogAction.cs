@@ -3,5 +3,7 @@ namespace GalriNor.App.Models.Survey;
 public enum NarrativeTechnicalDescriptionDialogAction
 {
     Close,
-    Export
+    Export,
+    Cancel,
+    Ok
 }

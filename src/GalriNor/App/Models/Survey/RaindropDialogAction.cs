@@ -3,5 +3,7 @@ namespace GalriNor.App.Models.Survey;
 public enum RaindropDialogAction
 {
     Close,
-    InitiatePoint
+    InitiatePoint,
+    Cancel,
+    Run
 }

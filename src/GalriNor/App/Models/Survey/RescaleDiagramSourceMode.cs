@@ -4,5 +4,7 @@ public enum RescaleDiagramSourceMode
 {
     ManualSelection,
     WholeDrawing,
-    Viewport
+    Viewport,
+    CurrentSelection,
+    BlocksOnLayer
 }

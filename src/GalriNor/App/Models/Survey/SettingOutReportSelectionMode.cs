@@ -3,5 +3,7 @@ namespace GalriNor.App.Models.Survey;
 public enum SettingOutReportSelectionMode
 {
     PickOnDrawing,
-    SelectLineObjects
+    SelectLineObjects,
+    Manual,
+    Automatic
 }

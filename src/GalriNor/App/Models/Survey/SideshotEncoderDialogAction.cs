@@ -4,5 +4,7 @@ public enum SideshotEncoderDialogAction
 {
     Close,
     InitiatePoint,
-    SegmentLabeler
+    SegmentLabeler,
+    PickStation,
+    Ok
 }

@@ -9,5 +9,14 @@ public enum TraverseEditorDialogAction
     OpenSelectedFiles,
     OpenFileDirectory,
     InsertOrUpdateTable,
-    OpenAreaComputationSheet
+    OpenAreaComputationSheet,
+    Cancel,
+    Pick,
+    PickStartingPoint,
+    PickBackSight,
+    Refresh,
+    Recalculate,
+    Edit,
+    TraverseCoordinates,
+    Save
 }

@@ -2,6 +2,7 @@ using System.Globalization;
 using Alignment;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.Services.Plotting;
+using TiePoints;
 using Workflows;
 
 namespace GalriNor.App.Services.Commands;

@@ -211,7 +211,7 @@ public sealed class CadCommandDispatcher
 
             switch (command.HandlerKind)
             {
-                case CadCommandHandlerKind.AwaitedCommand:
+                case CadCommandHandlerKind.LegacyPlaceholder:
                 {
                     var awaitedStopwatch = Stopwatch.StartNew();
                     executed = await RunCommandAsync(command, argument, context).ConfigureAwait(true);
@@ -228,7 +228,7 @@ public sealed class CadCommandDispatcher
                 }
                 // The name is echoed before starting, so if the start fails the failure text
                 // follows the echoed name on the same line.
-                case CadCommandHandlerKind.PendingCommand:
+                case CadCommandHandlerKind.Native:
                     context.CommandLine.Append(StringTable.Dzt() + command.Name);
                     if (!context.CadCommandManager.TryBeginCommand(command.Name))
                     {
@@ -241,13 +241,13 @@ public sealed class CadCommandDispatcher
 
                     executed = true;
                     break;
-                case CadCommandHandlerKind.Repeatable:
+                case CadCommandHandlerKind.FdToolsPlaceholder:
                     context.CommandLine.Append(StringTable.Dzt() + command.Name);
                     // Falls back to the command name when no separate view command is set.
                     context.RequestViewCommand(command.ViewCommand ?? command.Name);
                     executed = true;
                     break;
-                case CadCommandHandlerKind.Unsupported:
+                case CadCommandHandlerKind.FdToolsFallback:
                     handled = false;
                     displayResult = StringTable.efg();
                     context.CommandLine.Append(StringTable.Dzt() + command.Name);
@@ -362,7 +362,7 @@ public sealed class CadCommandDispatcher
         // Besides the repeatable flag, unsupported handlers and these specific names are never
         // stored or replayed by an empty Enter.
         return command.IsRepeatable &&
-               command.HandlerKind != CadCommandHandlerKind.Unsupported &&
+               command.HandlerKind != CadCommandHandlerKind.FdToolsFallback &&
                command.Name != StringTable.GetString16884() &&
                command.Name != StringTable.GetString16885() &&
                command.Name != StringTable.GetString16886() &&

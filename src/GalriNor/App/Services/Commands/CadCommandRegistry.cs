@@ -6,7 +6,7 @@
 
 using System.Collections.Generic;
 using Collections;
-using static Localization.StringTable;
+using static global::Localization.StringTable;
 
 namespace GalriNor.App.Services.Commands;
 

@@ -89,7 +89,7 @@ public sealed class ListCommand(
         var entity = _document.HitTestEntity(point);
         IReadOnlyList<ScEntity> targets = entity is null ? [] : [entity];
 
-        OnSelectionResult(targets, CadSelectionResultKind.OnPoint, false);
+        OnSelectionResult(targets, CadSelectionResultKind.Picked, false);
     }
 
     public void SelectWindow(ScPoint firstCorner, ScPoint secondCorner, bool isCrossingWindow)
@@ -113,7 +113,7 @@ public sealed class ListCommand(
         else
         {
             SelectAll(targets);
-            _document.Selection.SelectRange(_document.Entities, targets);
+            _document.Selection.SetSelectionRange(_document.Entities, targets);
         }
 
         _commandLine.Record(Count(targets.Count));

@@ -85,7 +85,7 @@ namespace GalriNor.App.Services.Inquiry
             if (_host.HitTestEntity(point) is ScPointEntity p && !_points.Contains(p)) _points.Add(p);
             // The drawing's selection is replaced with the collected points so the highlight
             // matches the list.
-            _host.Selection.Replace(_host.Entities, _points);
+            _host.Selection.SetSelectionRange(_host.Entities, _points);
             _out.Record($"{_points.Count}{StringTable.Info_PointsSelectedSuffix()}");
             _out.Record(StringTable.Prompt_PointsSelected());
         }
@@ -94,7 +94,7 @@ namespace GalriNor.App.Services.Inquiry
         {
             foreach (var p in _host.SelectEntitiesInBox(start, end, crossing).OfType<ScPointEntity>())
                 if (!_points.Contains(p)) _points.Add(p);
-            _host.Selection.Replace(_host.Entities, _points);
+            _host.Selection.SetSelectionRange(_host.Entities, _points);
             _out.Record($"{_points.Count}{StringTable.Info_PointsSelectedSuffix()}");
             _out.Record(StringTable.Prompt_PointsSelected());
         }

@@ -1,3 +1,4 @@
+using TiePoints;
 using Workflows;
 
 namespace GalriNor.App.Services.Plotting;

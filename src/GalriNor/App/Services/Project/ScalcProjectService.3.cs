@@ -211,8 +211,8 @@ switch (text)
 		jsonObject["rotation"] = geometry.RotationDegrees ?? 0f;
 		break;
 	case string kind when kind == StringTable.cgg():
-		// The terrain surface is serialized whole with the shared serializer options held in aixy.
-		jsonObject["surface"] = JsonSerializer.SerializeToNode(geometry.TinSurface, aixy);
+		// The terrain surface is serialized whole with the shared serializer options held in SerializerOptions.
+		jsonObject["surface"] = JsonSerializer.SerializeToNode(geometry.TinSurface, SerializerOptions);
 		break;
 	}
 	return jsonObject;

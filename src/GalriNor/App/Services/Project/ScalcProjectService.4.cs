@@ -444,7 +444,7 @@ public sealed partial class ScalcProjectService
             {
                 if (!IsReservedSurveyKey(item.Key) && item.Value != null)
                 {
-                    dictionary[item.Key] = JsonSerializer.SerializeToElement(item.Value, aixy);
+                    dictionary[item.Key] = JsonSerializer.SerializeToElement(item.Value, SerializerOptions);
                 }
             }
         }

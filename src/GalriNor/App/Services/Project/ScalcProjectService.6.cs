@@ -24,7 +24,7 @@ public sealed partial class ScalcProjectService
         // returns null, the later layouts are still tried.
         if (root.TryGetProperty(StringTable.cgF(), out _) && root.TryGetProperty(StringTable.biS(), out _))
         {
-            ScalcProject? project = JsonSerializer.Deserialize<ScalcProject>(json, aixy);
+            ScalcProject? project = JsonSerializer.Deserialize<ScalcProject>(json, SerializerOptions);
             if (project != null)
             {
                 CadDrawingDocument drawing = BuildDrawing(project, Path.GetFileNameWithoutExtension(filePath));
@@ -34,7 +34,7 @@ public sealed partial class ScalcProjectService
         }
         if (root.TryGetProperty(StringTable.btt(), out _))
         {
-            SeltaNoProjectFile? projectFile = JsonSerializer.Deserialize<SeltaNoProjectFile>(json, aixy);
+            SeltaNoProjectFile? projectFile = JsonSerializer.Deserialize<SeltaNoProjectFile>(json, SerializerOptions);
             if (projectFile?.Drawing != null)
             {
                 ReportDocumentSummary(StringTable.eBo(), filePath, projectFile.Drawing);
@@ -43,7 +43,7 @@ public sealed partial class ScalcProjectService
         }
         // This is the last fallback. JSON that parses but has an unrelated shape still reaches
         // this step.
-        CadDrawingDocument? plainDrawing = JsonSerializer.Deserialize<CadDrawingDocument>(json, aixy);
+        CadDrawingDocument? plainDrawing = JsonSerializer.Deserialize<CadDrawingDocument>(json, SerializerOptions);
         if (plainDrawing != null)
         {
             ReportDocumentSummary(StringTable.eBP(), filePath, plainDrawing);
@@ -58,7 +58,7 @@ public sealed partial class ScalcProjectService
         // new save. A missing or unreadable file gives null here, and the save goes ahead without
         // those settings.
         ScalcProject? existing = await ReadProjectAsync(filePath);
-        CadDrawingDocument document = documentWriter.A(project, sourceName, metadata);
+        CadDrawingDocument document = documentWriter.CreateDocument(project, sourceName, metadata);
         ReportDocumentSummary(StringTable.eBQ(), filePath, document);
         // A null sidecar is replaced with an empty one so the parcel records below always have a
         // container to go into.
@@ -71,7 +71,7 @@ public sealed partial class ScalcProjectService
         {
             document.NodEquivalentData.SeltaNoData[StringTable.bvE()] = parcelRecords;
         }
-        string contents = JsonSerializer.Serialize(BuildProject(document, existing), aixy);
+        string contents = JsonSerializer.Serialize(BuildProject(document, existing), SerializerOptions);
         await WriteTextAsync(filePath, contents);
         // This runs only after the write has returned, so a failed write leaves the drawing still
         // marked unsaved.
@@ -92,7 +92,7 @@ public sealed partial class ScalcProjectService
             {
                 return null;
             }
-            return JsonSerializer.Deserialize<ScalcProject>(json, aixy);
+            return JsonSerializer.Deserialize<ScalcProject>(json, SerializerOptions);
         }
         catch
         {

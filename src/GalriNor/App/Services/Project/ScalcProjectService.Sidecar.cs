@@ -266,7 +266,7 @@ public sealed partial class ScalcProjectService
             return JsonNode.Parse(element.GetRawText());
         }
 
-        return JsonSerializer.SerializeToNode(value, aixy);
+        return JsonSerializer.SerializeToNode(value, SerializerOptions);
     }
 
     private static Dictionary<string, object?> ReadJsonObjectValues(JsonObject obj)
@@ -375,7 +375,7 @@ public sealed partial class ScalcProjectService
             return null;
         }
 
-        return JsonSerializer.Deserialize<TinSurface>(dto, aixy);
+        return JsonSerializer.Deserialize<TinSurface>(dto, SerializerOptions);
     }
 
     private static JsonObject ToJsonPoint(ScPoint point, double? z = null) => new()

@@ -15,63 +15,9 @@ public sealed partial class ScalcProjectService
     public const string ProjectFormat = "SeltaNo Project";
     public const string FileExtension = ".scalc";
 
-    public async Task SaveAsync(
-        string filePath,
-        CadDrawing drawing,
-        string sourceName,
-        Dictionary<string, object?>? projectMetadata = null,
-        CadNodSidecarData? nodEquivalentData = null,
-        IEnumerable<string>? registeredApplications = null)
-    {
-        // The old file is read before anything is written, so its data can be carried into the new
-        // save. If the file exists but is not valid JSON, deserialization throws and the save
-        // stops before the file is touched.
-        var existingProject = File.Exists(filePath) ? await ReadProjectAsync(filePath) : null;
-        var document = documentWriter.CreateDocument(drawing, sourceName, projectMetadata ?? new Dictionary<string, object?>());
-        if (nodEquivalentData is not null)
-        {
-            document.NodEquivalentData = nodEquivalentData;
-        }
-
-        if (registeredApplications is not null)
-        {
-            document.RegisteredApplications = NormalizeApplicationNames(registeredApplications);
-        }
-
-        var project = BuildProject(document, existingProject);
-        // The whole file is overwritten in one call, so the earlier contents survive only through
-        // what BuildProject merged in.
-        await WriteTextAsync(filePath, JsonSerializer.Serialize(project, aixy));
-        ReportDocumentSummary("Completed project save.", filePath, document);
-    }
-
-    public async Task<CadDrawingDocument?> OpenAsync(string filePath)
-    {
-        var scalcProject = await ReadProjectAsync(filePath);
-        // Returns null when the JSON deserializes to null, for example a file holding the literal
-        // null.
-        return scalcProject is null ? null : BuildDrawing(scalcProject, Path.GetFileNameWithoutExtension(filePath));
-    }
-
     public void WriteDocument(CadDrawing drawing, CadDrawingDocument document)
     {
         documentWriter.ApplyDocument(drawing, document);
-    }
-
-    private async Task<ScalcProject?> ReadProjectAsync(string filePath)
-    {
-        var json = await ReadTextAsync(filePath);
-        return JsonSerializer.Deserialize<ScalcProject>(json, aixy);
-    }
-
-    private static async Task<string> ReadTextAsync(string filePath)
-    {
-        return await File.ReadAllTextAsync(filePath);
-    }
-
-    private static async Task WriteTextAsync(string filePath, string content)
-    {
-        await File.WriteAllTextAsync(filePath, content);
     }
 
     private static void ReportDocumentSummary(string prefix, string path, CadDrawingDocument drawing)
@@ -126,26 +72,6 @@ public sealed partial class ScalcProjectService
                 .OrderBy(name => name, StringComparer.OrdinalIgnoreCase));
 
         return new ListReadOnlyWrapper<string>(names);
-    }
-
-    /// <summary>
-    /// Yields the top-level entities first, then each block's entities in order. Each caller walks
-    /// the drawing again from the start.
-    /// </summary>
-    private static IEnumerable<CadEntityDocument> EnumerateEntities(CadDrawingDocument drawing)
-    {
-        foreach (var entity in drawing.Entities)
-        {
-            yield return entity;
-        }
-
-        foreach (var block in drawing.BlockDefinitions)
-        {
-            foreach (var entity in block.Entities)
-            {
-                yield return entity;
-            }
-        }
     }
 
     /// <summary>
@@ -236,12 +162,12 @@ public sealed partial class ScalcProjectService
                 ["currentLineweight"] = CadLineWeight.ToDisplayString(drawing.CurrentLineWeight),
                 ["defaultLineweight"] = CadLineWeight.ToDisplayString(drawing.DefaultLineWeight),
                 ["lineweightDisplayEnabled"] = drawing.LineWeightDisplayEnabled,
-                ["drawingUnits"] = JsonSerializer.SerializeToNode(drawing.DrawingUnits, aixy),
+                ["drawingUnits"] = JsonSerializer.SerializeToNode(drawing.DrawingUnits, SerializerOptions),
                 ["currentTextStyle"] = drawing.CurrentTextStyle,
-                ["pointDisplaySettings"] = JsonSerializer.SerializeToNode(drawing.PointDisplaySettings, aixy),
-                ["pointLabelSettings"] = JsonSerializer.SerializeToNode(drawing.PointLabelSettings, aixy),
-                ["gridSettings"] = JsonSerializer.SerializeToNode(drawing.GridSettings, aixy),
-                ["osnapSettings"] = JsonSerializer.SerializeToNode(drawing.SnapSettings, aixy)
+                ["pointDisplaySettings"] = JsonSerializer.SerializeToNode(drawing.PointDisplaySettings, SerializerOptions),
+                ["pointLabelSettings"] = JsonSerializer.SerializeToNode(drawing.PointLabelSettings, SerializerOptions),
+                ["gridSettings"] = JsonSerializer.SerializeToNode(drawing.GridSettings, SerializerOptions),
+                ["osnapSettings"] = JsonSerializer.SerializeToNode(drawing.SnapSettings, SerializerOptions)
             },
             ExtensionData = existingProject?.ExtensionData
         };
@@ -264,14 +190,14 @@ public sealed partial class ScalcProjectService
             DrawingName = GetChildString(project.Metadata, "projectName") ?? GetChildString(project.Metadata, "drawingName") ?? fallbackName,
             Layers = project.Layers.Count > 0
                 ? project.Layers.Select(ToCadLayer).ToList()
-                : [new CadLayer(CadLayerNames.Signatures, Models.CadColorNames.White, LineType.ContinuousName, 0f)
+                : [new CadLayer(CadLayerNames.Signatures, Models.CadColorNames.White, ScLineType.Continuous, 0f)
                 {
                     IsCurrent = true
                 }],
             TextStyles = project.TextStyles.Select(JsonToTextStyle).ToList(),
             CurrentLayer = GetChildString(project.AppSettings, "currentLayer") ?? CadLayerNames.Signatures,
             CurrentColor = GetChildString(project.AppSettings, "currentColor") ?? Models.CadColorNames.White,
-            CurrentLineType = GetChildString(project.AppSettings, "currentLinetype") ?? LineType.ContinuousName,
+            CurrentLineType = GetChildString(project.AppSettings, "currentLinetype") ?? ScLineType.Continuous,
             CurrentLineWeight = ParseLineWeight(GetChildString(project.AppSettings, "currentLineweight"), -1),
             DefaultLineWeight = ParseLineWeight(GetChildString(project.AppSettings, "defaultLineweight"), 0),
             LineWeightDisplayEnabled = ReadBoolProperty(project.AppSettings, "lineweightDisplayEnabled") ?? false,
@@ -310,7 +236,7 @@ public sealed partial class ScalcProjectService
         return new CadLayer(
             string.IsNullOrWhiteSpace(layer.Name) ? CadLayerNames.Signatures : layer.Name,
             FormatColorValue(layer.Color),
-            string.IsNullOrWhiteSpace(layer.Linetype) ? LineType.ContinuousName : layer.Linetype,
+            string.IsNullOrWhiteSpace(layer.Linetype) ? ScLineType.Continuous : layer.Linetype,
             (float)ParseLineWeight(layer.Lineweight, 0))
         {
             IsFrozen = layer.IsFrozen,

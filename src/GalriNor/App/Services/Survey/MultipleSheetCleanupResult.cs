@@ -5,4 +5,4 @@ namespace GalriNor.App.Services.Survey;
 /// <summary>
 /// Bundles the cleanup counters with the messages reported while the steps ran.
 /// </summary>
-public sealed record MultipleSheetCleanupResult(Boundary.w Counters, IReadOnlyList<string> Messages);
+public sealed record MultipleSheetCleanupResult(Boundary.MultipleSheetCleanupStats Counters, IReadOnlyList<string> Messages);

@@ -75,8 +75,8 @@ namespace GalriNor.App.Services.Terrain
             if (daylightPoints.Count == 0)
             {
                 return new DaylightingGenerationResult(
-                    Success: false, PointCount: 0, CutCount: 0, FillCount: 0,
-                    Messages: messages, Entities: Array.Empty<ScEntity>());
+                    Success: false, SlopeLinePointCount: 0, CutPointCount: 0, FillPointCount: 0,
+                    Messages: messages, CreatedEntities: Array.Empty<ScEntity>());
             }
 
             // Make sure the output layer exists.
@@ -106,11 +106,11 @@ namespace GalriNor.App.Services.Terrain
 
             return new DaylightingGenerationResult(
                 Success: true,
-                PointCount: daylightPoints.Count,
-                CutCount: cutCount,
-                FillCount: fillCount,
+                SlopeLinePointCount: daylightPoints.Count,
+                CutPointCount: cutCount,
+                FillPointCount: fillCount,
                 Messages: messages,
-                Entities: outputEntities);
+                CreatedEntities: outputEntities);
         }
 
         #region Projection methods
@@ -273,7 +273,7 @@ namespace GalriNor.App.Services.Terrain
             {
                 segment.Direction = isCut ? SlopeDirection.Cut : SlopeDirection.Fill;
 
-                if (segment.Type == DaylightingSlopeSegmentType.SLOPE)
+                if (segment.Type == DaylightingSlopeSegmentType.Slope)
                 {
                     var result = ProjectAlongSlopeRatio(
                         currentPoint, direction, segment, config.Surface, out var segmentDistance);
@@ -556,10 +556,10 @@ namespace GalriNor.App.Services.Terrain
             {
                 Type = segment.Type,
                 AppliesTo = applyType,
-                HorizontalRatio = segment.Type == DaylightingSlopeSegmentType.SLOPE ? segment.HorizontalRatio : 0.0,
-                VerticalRatio = segment.Type == DaylightingSlopeSegmentType.SLOPE ? segment.VerticalRatio : 0.0,
-                BermWidth = segment.Type == DaylightingSlopeSegmentType.BERM ? segment.BermWidth : 0.0,
-                BermSlope = segment.Type == DaylightingSlopeSegmentType.BERM ? segment.BermSlope : 0.0,
+                HorizontalRatio = segment.Type == DaylightingSlopeSegmentType.Slope ? segment.HorizontalRatio : 0.0,
+                VerticalRatio = segment.Type == DaylightingSlopeSegmentType.Slope ? segment.VerticalRatio : 0.0,
+                BermWidth = segment.Type == DaylightingSlopeSegmentType.Berm ? segment.BermWidth : 0.0,
+                BermSlope = segment.Type == DaylightingSlopeSegmentType.Berm ? segment.BermSlope : 0.0,
                 HeightLimit = segment.HeightLimit,
                 BermElevation = segment.BermElevation,
             };

@@ -129,8 +129,8 @@ public sealed class SurfacePasteService
             drawing.AddEntityInternal(entity);
         }
 
-        // Selects every entity in the drawing, not just the added ones.
-        drawing.Selection.Set(drawing.Entities);
+        // Clears the selection across the whole drawing.
+        drawing.Selection.ResetSelection(drawing.Entities);
         drawing.MarkDirty();
 
         return result;
@@ -294,7 +294,7 @@ public sealed class SurfacePasteService
         // 10. Re-calculate topology for the new full surface
         var triangulationService = new TriangulationService();
         // Done after all three lists are joined, so adjacency is rebuilt across the seams.
-        triangulationService.Topology(mergedTriangles);
+        triangulationService.RebuildAdjacency(mergedTriangles);
 
         // 11. Construct New Surface
         var timestamp = DateTimeOffset.UtcNow;

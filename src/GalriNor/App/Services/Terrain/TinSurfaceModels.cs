@@ -122,10 +122,10 @@ public sealed class TinTriangle
 /// </summary>
 public sealed class TinBreakline
 {
-    public string Name { get; set; } = Localization.StringTable.bJA();
+    public string Name { get; set; } = global::Localization.StringTable.bJA();
     public List<TinPoint> Vertices { get; set; } = new();
     public bool IsClosed { get; set; }
-	public string LayerName { get; set; } = Localization.StringTable.bkn();
+	public string LayerName { get; set; } = global::Localization.StringTable.bkn();
 }
 
 /// <summary>
@@ -133,7 +133,7 @@ public sealed class TinBreakline
 /// </summary>
 public sealed class TinBoundary
 {
-    public string Name { get; set; } = Localization.StringTable.BZW();
+    public string Name { get; set; } = global::Localization.StringTable.BZW();
     public List<TinPoint> Vertices { get; set; } = new();
     public bool IsOuter { get; set; } = true;
 }
@@ -145,7 +145,7 @@ public sealed class TinContour
 {
 	public double Elevation { get; set; }
 	public bool IsMajor { get; set; }
-	public string LayerName { get; set; } = Localization.StringTable.bkO();
+	public string LayerName { get; set; } = global::Localization.StringTable.bkO();
 	public List<TinPoint> Points { get; set; } = new();
 }
 
@@ -157,9 +157,9 @@ public sealed class TinContourLabel
 {
     public double Elevation { get; set; }
 	public bool IsMajor { get; set; }
-	public string LayerName { get; set; } = Localization.StringTable.bko();
+	public string LayerName { get; set; } = global::Localization.StringTable.bko();
 	public string Text { get; set; } = string.Empty;
-	public string TextStyleName { get; set; } = Localization.StringTable.WS();
+	public string TextStyleName { get; set; } = global::Localization.StringTable.WS();
 	public double TextHeight { get; set; } = 2.5;
     public TinPoint Position { get; set; }
     public double RotationDegrees { get; set; }
@@ -171,8 +171,8 @@ public sealed class TinContourLabel
 public sealed class TinSurface
 {
     public Guid Id { get; set; } = Guid.NewGuid();
-    public string Name { get; set; } = Localization.StringTable.bkP();
-	public string LayerName { get; set; } = Localization.StringTable.bkp();
+    public string Name { get; set; } = global::Localization.StringTable.bkP();
+	public string LayerName { get; set; } = global::Localization.StringTable.bkp();
 	public List<TinPoint> Vertices { get; set; } = new();
 	public List<TinTriangle> Triangles { get; set; } = new();
 	public List<TinBreakline> Breaklines { get; set; } = new();
@@ -233,10 +233,10 @@ public sealed class SurveyPoint
     public double Easting { get; set; }    // X
     public double Elevation { get; set; }  // Z
     public string Description { get; set; } = string.Empty;
-	public string PointGroup { get; set; } = Localization.StringTable.BHB();
-	public string LayerName { get; set; } = Localization.StringTable.biZ();
+	public string PointGroup { get; set; } = global::Localization.StringTable.BHB();
+	public string LayerName { get; set; } = global::Localization.StringTable.biZ();
 	public bool Tinable { get; set; } = true;
-	public string ColorName { get; set; } = Localization.StringTable.bHx();
+	public string ColorName { get; set; } = global::Localization.StringTable.bHx();
     public int? Sequence { get; set; }
 
     /// <summary>
@@ -251,9 +251,9 @@ public sealed class SurveyPoint
 /// </summary>
 public sealed class TinGenerationOptions
 {
-	public string SurfaceName { get; set; } = Localization.StringTable.bkP();
-	public string LayerName { get; set; } = Localization.StringTable.bkp();
-	public string MeshType { get; set; } = Localization.StringTable.bkQ();
+	public string SurfaceName { get; set; } = global::Localization.StringTable.bkP();
+	public string LayerName { get; set; } = global::Localization.StringTable.bkp();
+	public string MeshType { get; set; } = global::Localization.StringTable.bkQ();
 	public bool IncludeBreaklines { get; set; } = true;
 	public bool RebuildContours { get; set; }
 }

@@ -221,13 +221,13 @@ public sealed class TinView3dService
         // triangles.
         List<TinPoint> points = surface.Vertices.Count > 0
             ? surface.Vertices.ToList()
-            : surface.Triangles.SelectMany(t => new[] { t.A, t.B, t.C }).ToList();
+            : surface.Triangles.SelectMany(t => new[] { t.VertexA, t.VertexB, t.VertexC }).ToList();
 
         return new ViewTin3dRenderMesh
         {
             Points = points,
             Triangles = new ListReadOnlyWrapper<ViewTin3dTriangleMeshItem>(surface.Triangles
-                .Select(t => new ViewTin3dTriangleMeshItem(t.A, t.B, t.C, CalculateShade(t)))
+                .Select(t => new ViewTin3dTriangleMeshItem(t.VertexA, t.VertexB, t.VertexC, CalculateShade(t)))
                 .ToList()),
             Breaklines = new ListReadOnlyWrapper<ViewTin3dPolylineMeshItem>(surface.Breaklines
                 .Select(b => new ViewTin3dPolylineMeshItem(new ArrayReadOnlyList<TinPoint>(b.Vertices.ToArray()), b.IsClosed, false))
@@ -244,13 +244,13 @@ public sealed class TinView3dService
 
     private static double CalculateShade(TinTriangle triangle)
     {
-        double ux = triangle.B.X - triangle.A.X;
-        double uy = triangle.B.Y - triangle.A.Y;
-        double uz = triangle.B.Z - triangle.A.Z;
+        double ux = triangle.VertexB.X - triangle.VertexA.X;
+        double uy = triangle.VertexB.Y - triangle.VertexA.Y;
+        double uz = triangle.VertexB.Z - triangle.VertexA.Z;
 
-        double vx = triangle.C.X - triangle.A.X;
-        double vy = triangle.C.Y - triangle.A.Y;
-        double vz = triangle.C.Z - triangle.A.Z;
+        double vx = triangle.VertexC.X - triangle.VertexA.X;
+        double vy = triangle.VertexC.Y - triangle.VertexA.Y;
+        double vz = triangle.VertexC.Z - triangle.VertexA.Z;
 
         double nx = uy * vz - uz * vy;
         double ny = uz * vx - ux * vz;

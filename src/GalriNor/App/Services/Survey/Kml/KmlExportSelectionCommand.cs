@@ -104,7 +104,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
     {
         ScEntity? hit = engine.HitTestEntity(pointInput);
         // A miss passes an empty list, so the selection step still runs and reports a result.
-        OnSelectionResult(hit is null ? Array.Empty<ScEntity>() : new SingleItemList<ScEntity>(hit), CadSelectionResultKind.Object, addToSelection: false);
+        OnSelectionResult(hit is null ? Array.Empty<ScEntity>() : new SingleItemList<ScEntity>(hit), CadSelectionResultKind.Picked, addToSelection: false);
     }
 
     public void SelectWindow(ScPoint firstPoint, ScPoint secondPoint, bool crossingSelection)

@@ -1,0 +1,80 @@
+namespace Alignment;
+
+/// <summary>
+/// Fixed texts of the block-traverse run and the toolbar layout keys.
+/// </summary>
+public static class Labels
+{
+    public const string BlockTraverseSideshot = "Block traverse and sideshots";
+    public const string BlockTraverseSelectEntities = "Selecting survey entities";
+    public const string BlockTraverseExists = "A block named " + SurveyLayout.SideshotBlockName + " already exists.";
+    public const string BlockTraverseClassifyEntities = "Classifying survey entities";
+    public const string BlockTraverseNoEntities = "No survey entities found.";
+    public const string BlockTraverseNormalizeEntities = "Moved ";
+    public const string BlockTraverseNormalizeEntitiesDone = " into the block";
+    public const string BlockTraverseCreateDefinition = "Block definition created and inserted.";
+    public const string BlockTraverseFailed = "Block traverse failed: ";
+    public const string BlockTraverseCommit = "Block traverse sideshots";
+
+    // Block definition description and unit, then the reference's layer, colour and linetype.
+    public const string BlockTraverseDescription = "Traverse and sideshots";
+    public const string BlockTraverseDefinitionOption = "Unitless";
+    public const string BlockTraverseReferenceLayer = "0";
+    public const string BlockTraverseBasePoint = "ByLayer";
+    public const string BlockTraverseArbitraryPoint = "ByLayer";
+    public const string BlockTraverseBlockReference = "Block reference";
+
+    public const string CoordinateFormat = "F4";
+    public const string LineLabel = "Line";
+    public const string PolylineLabel = "Polyline";
+    public const string CircleLabel = "Circle";
+    public const string ArcLabel = "Arc";
+    public const string TextLabel = "Text";
+
+    /// <summary>
+    /// Profile names, group ids, dock zones and orientations stored in toolbar layouts.
+    /// </summary>
+    public static class Toolbar
+    {
+        public const string ActiveProfile = "Default";
+        public const string ClassicCadProfile = ToolbarLayoutProvider.ClassicCad;
+        public const string MinimalProfile = ToolbarLayoutProvider.Minimal;
+        public const string SurveyDraftingProfile = ToolbarLayoutProvider.SurveyDrafting;
+        public const string TabletFieldProfile = ToolbarLayoutProvider.TabletField;
+
+        public const string DockZoneTop = "Top";
+        public const string DockZoneLeft = "Left";
+        public const string DockZoneBottom = "Bottom";
+        public const string DockZoneRight = "Right";
+        public const string DockZoneFloating = "Floating";
+
+        public const string OrientationHorizontal = "Horizontal";
+        public const string OrientationVertical = "Vertical";
+
+        public const string GroupProposed = "Proposed";
+        public const string GroupSurfaces = "Surfaces";
+        public const string GroupPoints = "Points";
+        public const string GroupTins = "Tins";
+        public const string GroupWasteDump = "WasteDump";
+        public const string GroupSections = "Sections";
+        public const string GroupGradient = "Gradient";
+        public const string GroupPlaneAnalysis = "PlaneAnalysis";
+        public const string GroupNavigate = "Navigate";
+        public const string GroupRotate = "Rotate";
+        public const string GroupPositions = "Positions";
+        public const string GroupTinGrid = "TinGrid";
+        public const string GroupTinDepth = "TinDepth";
+        public const string GroupIsopachs = "Isopachs";
+        public const string GroupVolume = "Volume";
+        public const string GroupFill = "Fill";
+        public const string GroupCut = "Cut";
+        public const string GroupProfiles = "Profiles";
+        public const string GroupCrossSection = "CrossSection";
+        public const string GroupObjects = "Objects";
+        public const string GroupCurves = "Curves";
+        public const string GroupCivil3D = "Civil3D";
+        public const string GroupText = "Text";
+        public const string GroupDrafting = "Drafting";
+        public const string GroupViewCube = "ViewCube";
+    }
+}

@@ -1,0 +1,33 @@
+using GalriNor.App.CAD.Entities;
+using GalriNor.App.Models.Survey;
+
+namespace Alignment;
+
+/// <summary>
+/// A vertex of a parcel polyline collected for the parcel-to-monument alignment. PointNumber runs
+/// over all collected vertices; Index is the 1-based vertex position within its polyline.
+/// </summary>
+public sealed class ParcelVertexItem
+{
+    public ParcelVertexItem(int pointNumber, string prefix, int index, ScPoint vertex)
+    {
+        PointNumber = pointNumber;
+        Prefix = prefix;
+        Index = index;
+        Vertex = vertex;
+    }
+
+    public int PointNumber { get; }
+
+    public string Prefix { get; }
+
+    public int Index { get; }
+
+    public ScPoint Vertex { get; }
+
+    public PrecisePoint2d Point2d => new(Vertex.PreciseX, Vertex.PreciseY);
+
+    public string DisplayName => Prefix + PointNumber.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    public override string ToString() => DisplayName;
+}

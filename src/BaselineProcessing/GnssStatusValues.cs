@@ -1,0 +1,36 @@
+namespace BaselineProcessing;
+
+/// <summary>
+/// Solution status written on a processed baseline result and on epoch records.
+/// </summary>
+public static class GnssSolutionStatus
+{
+    public const string Fixed = "Fixed";
+    public const string Float = "Float";
+    public const string Single = "Single";
+    public const string Unknown = "Unknown";
+    public const string SolverFailed = "SolverFailed";
+}
+
+/// <summary>
+/// QC status of a baseline; Blocked and Failed are also matched as prefixes or parts of a status.
+/// </summary>
+public static class GnssBaselineStatus
+{
+    public const string Good = "Good";
+    public const string FloatSolution = "Float Solution";
+    public const string Blocked = "Blocked";
+    public const string MaskedOut = "Masked Out";
+    public const string NotSolved = "Not Solved";
+    public const string Failed = "Failed";
+}
+
+/// <summary>
+/// Coordinate status of an unknown control station.
+/// </summary>
+public static class GnssControlCoordinateStatus
+{
+    public const string NotSolved = "Not Solved";
+    public const string BlockedByMask = "Blocked By Mask";
+    public const string Failed = "Failed";
+}

@@ -1,0 +1,10 @@
+namespace BussinessLogic;
+
+/// <summary>
+/// Texts of the parcel import dialog looked up by key. Their text is not in the source, so each
+/// entry answers its key.
+/// </summary>
+internal static class Localization
+{
+    public static string L(string key) => key;
+}

@@ -1,0 +1,80 @@
+namespace GalriNor.App.Models.Report;
+
+/// <summary>
+/// Keys of the report, partition, subdivision and traverse-conversion records kept in the drawing's sidecar data.
+/// </summary>
+public static class ReportSidecarKeys
+{
+    public const string AdjustArea = "AdjustArea";
+    public const string AdjustmentAddsArea = "AdjustmentAddsArea";
+    public const string AdjustmentArea = "AdjustmentArea";
+    public const string AreaPerPortion = "AreaPerPortion";
+    public const string BackSightPoint = "BackSightPoint";
+    public const string ComplexDirection = "ComplexDirection";
+    public const string ComplexMethod = "ComplexMethod";
+    public const string ConvertExistingTraverse = "ConvertExistingTraverse";
+    public const string CutMethod = "CutMethod";
+    public const string DistributeRemainder = "DistributeRemainder";
+    public const string ErrorEast = "ErrorEast";
+    public const string ErrorNorth = "ErrorNorth";
+    public const string GeFromNMaxFile = "GeFromNMaxFile";
+    public const string GeFromNMaxFilePath = "GeFromNMaxFilePath";
+    public const string GrossArea = "GrossArea";
+    public const string LastDialog = "LastDialog";
+    public const string LastDialogAction = "LastDialogAction";
+    public const string LastDialogConvertTraverse = "LastDialogConvertTraverse";
+    public const string LastDialogMigrateToSeltaNo = "LastDialogMigrateToSeltaNo";
+    public const string LastDialogPartition = "LastDialogPartition";
+    public const string LastMessage = "LastMessage";
+    public const string LastOutcomeType = "LastOutcomeType";
+    public const string LastOutcomeValue = "LastOutcomeValue";
+    public const string LastProjectFilePath = "LastProjectFilePath";
+    public const string LastReportKind = "LastReportKind";
+    public const string LinearError = "LinearError";
+    public const string NMaxConversionType = "NMaxConversionType";
+    public const string NMaxConversionTypeConsolidationSubdivisionValue = "NMaxConversionTypeConsolidationSubdivisionValue";
+    public const string NMaxConversionTypeSubdivisionValue = "NMaxConversionTypeSubdivisionValue";
+    public const string NMaxDataSource = "NMaxDataSource";
+    public const string NMaxDataSourceConvertTraverseValue = "NMaxDataSourceConvertTraverseValue";
+    public const string NMaxDataSourceGeFileValue = "NMaxDataSourceGeFileValue";
+    public const string NumberOfPortions = "NumberOfPortions";
+    public const string OffsetMode = "OffsetMode";
+    public const string PartitionMode = "PartitionMode";
+    public const string ProjectDirectory = "ProjectDirectory";
+    public const string ReconstructionTimestamp = "ReconstructionTimestamp";
+    public const string ReferenceArea = "ReferenceArea";
+    public const string ReportProductType = "ReportProductType";
+    public const string RowCount = "RowCount";
+    public const string SimpleOperation = "SimpleOperation";
+    public const string SubdivisionAlleyAreaSqm = "SubdivisionAlleyAreaSqm";
+    public const string SubdivisionAverageLotSize = "SubdivisionAverageLotSize";
+    public const string SubdivisionBoundaryAreaSqm = "SubdivisionBoundaryAreaSqm";
+    public const string SubdivisionBoundaryResult = "SubdivisionBoundaryResult";
+    public const string SubdivisionCombinedNonSaleableAreaSqm = "SubdivisionCombinedNonSaleableAreaSqm";
+    public const string SubdivisionCommunityCenterAreaSqm = "SubdivisionCommunityCenterAreaSqm";
+    public const string SubdivisionDwellingUnits = "SubdivisionDwellingUnits";
+    public const string SubdivisionHousingType = "SubdivisionHousingType";
+    public const string SubdivisionLotCount = "SubdivisionLotCount";
+    public const string SubdivisionNonSaleableSummary = "SubdivisionNonSaleableSummary";
+    public const string SubdivisionParkPlaygroundAreaSqm = "SubdivisionParkPlaygroundAreaSqm";
+    public const string SubdivisionPreviewAreaHa = "SubdivisionPreviewAreaHa";
+    public const string SubdivisionPreviewAreaSqm = "SubdivisionPreviewAreaSqm";
+    public const string SubdivisionPreviewLotCount = "SubdivisionPreviewLotCount";
+    public const string SubdivisionRoadLotAreaSqm = "SubdivisionRoadLotAreaSqm";
+    public const string SubdivisionSizingMode = "SubdivisionSizingMode";
+    public const string SubdivisionTotalActualNonSaleableAreaSqm = "SubdivisionTotalActualNonSaleableAreaSqm";
+    public const string TargetArea = "TargetArea";
+    public const string TaskType = "TaskType";
+    public const string TieToCadastre = "TieToCadastre";
+    public const string TieToCadastreDescription = "TieToCadastreDescription";
+    public const string TieToCadastreEast = "TieToCadastreEast";
+    public const string TieToCadastreNorth = "TieToCadastreNorth";
+    public const string TraverseConversionMode = "TraverseConversionMode";
+    public const string TraverseSourceFormat = "TraverseSourceFormat";
+    public const string TraverseSourceType = "TraverseSourceType";
+    public const string TraverseTargetFormat = "TraverseTargetFormat";
+    public const string TraverseTargetType = "TraverseTargetType";
+    public const string WorkflowSelectionTypeId = "WorkflowSelectionTypeId";
+    public const string WorkflowSelectionValue = "WorkflowSelectionValue";
+    public const string WorkflowTypeDescription = "WorkflowTypeDescription";
+}

@@ -1,0 +1,18 @@
+namespace ParcelImport;
+
+/// <summary>
+/// Application name and value prefixes of the lot information XData that LotInfoBuilder reads.
+/// </summary>
+public static class LotInfoContract
+{
+    public const string AppTag = "AppTag";
+    public const string BlockDefaultPrefix = "BlockDefaultPrefix";
+    public const string BlockPrefix = "BlockPrefix";
+    public const string BlockSimplePrefix = "BlockSimplePrefix";
+    public const string LegacyApplicationName = "LegacyApplicationName";
+    public const string LegacyLotNumberPrefix = "LegacyLotNumberPrefix";
+    public const string ParcelProcedurePrefix = "ParcelProcedurePrefix";
+    public const string ParcelProcPrefix = "ParcelProcPrefix";
+    public const string ProcPrefix = "ProcPrefix";
+    public const string ProcXDataPrefix = "ProcXDataPrefix";
+}

@@ -1,0 +1,52 @@
+using GalriNor.App.Services.Terrain;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+public class TinTriangulationTests
+{
+    // A 10 x 10 square with four inner points. Without the breakline the Delaunay mesh joins
+    // (5,3)-(5,7); the breakline (1,5)-(9,5) crosses that edge, so the mesh must take it instead.
+    private static readonly TinPoint[] Points =
+    [
+        new(0, 0, 10), new(10, 0, 11), new(10, 10, 12), new(0, 10, 13),
+        new(5, 3, 14), new(5, 7, 15), new(1, 5, 16), new(9, 5, 17)
+    ];
+
+    private static readonly TinBreakline Breakline = new()
+    {
+        Vertices = [new TinPoint(1, 5, 16), new TinPoint(9, 5, 17)]
+    };
+
+    [Fact]
+    public void ConstrainedMeshKeepsTheBreaklineAsAnEdge()
+    {
+        var triangles = new TriangulationService().Triangulate2(Points, [Breakline], conformingDelaunay: false);
+
+        // 8 points, 4 of them on the hull: 2 * 8 - 4 - 2 = 10 triangles, no point added.
+        Assert.Equal(10, triangles.Count);
+        var edges = triangles.SelectMany(t => t.Edges).ToList();
+        var breaklineEdge = new TinEdge(Breakline.Vertices[0], Breakline.Vertices[1]);
+        Assert.Contains(edges, edge => edge.Matches(breaklineEdge, 1e-9));
+        Assert.DoesNotContain(edges, edge => edge.Matches(new TinEdge(Points[4], Points[5]), 1e-9));
+        Assert.All(triangles.SelectMany(t => new[] { t.VertexA, t.VertexB, t.VertexC }), vertex => Assert.Contains(vertex, Points));
+        Assert.Equal(100, triangles.Sum(t => t.Area2D), 9);
+    }
+
+    [Fact]
+    public void ConformingMeshCoversTheHullWithoutCrossingTheBreakline()
+    {
+        var triangles = new TriangulationService().Triangulate2(Points, [Breakline], conformingDelaunay: true);
+
+        Assert.Equal(100, triangles.Sum(t => t.Area2D), 9);
+        foreach (var edge in triangles.SelectMany(t => t.Edges))
+        {
+            // No edge passes from one side of y = 5 to the other between x = 1 and x = 9.
+            var crosses = (edge.Start.Y - 5) * (edge.End.Y - 5) < 0 &&
+                          Between(edge.Start.X + (5 - edge.Start.Y) * (edge.End.X - edge.Start.X) / (edge.End.Y - edge.Start.Y));
+            Assert.False(crosses);
+        }
+
+        static bool Between(double x) => x > 1 && x < 9;
+    }
+}
