@@ -38,8 +38,8 @@ while True:
         bad.add(m.group(1))
         if m.group(1).endswith('.axaml'):
             bad.add(m.group(1) + '.cs')
-    for m in re.finditer(r'error AXN\d+: .*?for type \'([\w.]+)\'', build):
-        found = subprocess.run(['grep', '-rl', '--include=*.axaml', f'x:Class="{m.group(1)}"', 'src'], capture_output=True, text=True).stdout.split()
+    for m in re.finditer(r'/generated/\S*?/([\w.]+)\.g\.cs\(\d+,\d+\): error|error AXN\d+: .*?for type \'([\w.]+)\'', build):
+        found = subprocess.run(['grep', '-rl', '--include=*.axaml', f'x:Class="{m.group(1) or m.group(2)}"', 'src'], capture_output=True, text=True).stdout.split()
         bad |= {p[4:] for p in found}
     for line in open(os.environ.get('TMPDIR', '/tmp') + '/census.txt'):
         path = line.split('(')[0]

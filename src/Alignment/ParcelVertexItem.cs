@@ -14,7 +14,7 @@ public sealed class ParcelVertexItem
         PointNumber = pointNumber;
         Prefix = prefix;
         Index = index;
-        Vertex = vertex;
+        Point = vertex;
     }
 
     public int PointNumber { get; }
@@ -23,11 +23,16 @@ public sealed class ParcelVertexItem
 
     public int Index { get; }
 
-    public ScPoint Vertex { get; }
+    /// <summary>
+    /// The vertex position; an applied alignment moves it through UpdatePoint.
+    /// </summary>
+    public ScPoint Point { get; private set; }
 
-    public PrecisePoint2d Point2d => new(Vertex.PreciseX, Vertex.PreciseY);
+    public PrecisePoint2d Point2d => new(Point.PreciseX, Point.PreciseY);
 
     public string DisplayName => Prefix + PointNumber.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    public void UpdatePoint(ScPoint point) => Point = point;
 
     public override string ToString() => DisplayName;
 }

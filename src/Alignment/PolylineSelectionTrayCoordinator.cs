@@ -120,7 +120,7 @@ namespace Alignment
             this.inputController?.SubmitInput(string.Empty);
         }
 
-        public void Confirm()
+        public void Cancel()
         {
             this.inputController?.ResetCommand(true, true);
         }

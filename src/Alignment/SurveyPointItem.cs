@@ -36,13 +36,18 @@ public sealed class SurveyPointItem
 
     public string Description { get; }
 
-    public PrecisePoint2d Point2d { get; }
+    /// <summary>
+    /// The mark position; an applied alignment moves it through UpdatePoint.
+    /// </summary>
+    public PrecisePoint2d Point2d { get; private set; }
 
     public double Error { get; }
 
     public string ObjectType { get; }
 
     public string DisplayName => string.IsNullOrWhiteSpace(Description) ? PointNumber : PointNumber + " " + Description;
+
+    public void UpdatePoint(PrecisePoint2d point) => Point2d = point;
 
     public override string ToString() => DisplayName;
 }

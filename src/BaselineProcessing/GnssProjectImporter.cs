@@ -11,7 +11,7 @@ using GalriNor.App.Services.Gnss;
 
 namespace BaselineProcessing;
 
-public sealed class GnssProjectImporter
+public sealed partial class GnssProjectImporter
 {
     internal const string HatanakaConverterMissingMessage = "Hatanaka compressed RINEX file detected.\n\nSeltaNo needs crx2rnx.exe to convert *.crx / *.d files to standard RINEX observation files.\n\nPlease install RNXCMP/crx2rnx or use already converted RINEX files.";
 
@@ -992,7 +992,7 @@ public sealed class GnssProjectImporter
                 OperatingSystem.IsAndroid()
             );
 
-        foreach (FileEntry entry in result.Entries)
+        foreach (Workflows.FileEntry entry in result.Entries)
         {
             if (entry.IsDirectory ||
                 string.IsNullOrWhiteSpace(

@@ -64,10 +64,7 @@ namespace GalriNor.App.Services.AutoCad.Nod
         public const string MonumentConfig = "MonumentConfig";
         public const string ConfigReadDia = "ConfigReadDia";
     }
-}
 
-namespace GalriNor.App.Services.CAD
-{
     /// <summary>
     /// Sidecar dictionaries consulted after the sections.
     /// </summary>

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using App.LotAdjustment;
+using App.Validation;
 using CadImport;
 using Localization;
 using GalriNor.App.CAD.Entities;

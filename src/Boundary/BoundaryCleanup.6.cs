@@ -5,7 +5,6 @@ using GalriNor.App.Services.AutoCad.BoundaryPrep;
 using GalriNor.App.Services.AutoCad.ExecutionFramework;
 using GalriNor.App.Services.AutoCad.Nod;
 using GalriNor.App.Services.AutoCad.WorkflowMenus;
-using GalriNor.App.Services.CAD;
 using GalriNor.App.Services.Commands;
 namespace Boundary
 {

@@ -1,3 +1,5 @@
+using App.Validation;
+
 namespace Boundary;
 
 /// <summary>

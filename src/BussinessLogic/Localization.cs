@@ -7,4 +7,9 @@ namespace BussinessLogic;
 internal static class Localization
 {
     public static string L(string key) => key;
+
+    /// <summary>
+    /// The entry of the prefix key followed by the value, as in a file-type label.
+    /// </summary>
+    public static string PrefixedValue(string prefixKey, string value) => $"{L(prefixKey)} {value}";
 }

@@ -14,6 +14,17 @@ namespace CadImport;
 
 public sealed class CadDrawing
 {
+    /// <summary>Layers and colours of the geo labels (point, parcel, area and claimant labels).</summary>
+    public const string GeoRootLayerName = "GeoLabel";
+    public const string GeoPointLayerName = GeoRootLayerName + "-Point";
+    public const string GeoParcelLayerName = GeoRootLayerName + "-Parcel";
+    public const string GeoAreaLayerName = GeoRootLayerName + "-Area";
+    public static string GeoClaimantLayerName => StringTable.ClaimantLayer();
+    public static string ClaimantLayerColor => StringTable.ClaimantLayerColor();
+    public static string TextLayerColor => StringTable.TextLayerColor1();
+    public const string LayerColor = "7 White";
+    public const string PointLayerColor = "7 White";
+
     private static readonly JsonSerializerOptions SnapshotJsonOptions = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase

@@ -44,7 +44,7 @@ public sealed class SegmentLoader
                     // (41.0 ft)" gives 41.0.
                     if (!string.IsNullOrWhiteSpace(lotKey) && !string.IsNullOrWhiteSpace(lineLabel) && !string.IsNullOrWhiteSpace(bearing) && ParcelNormalizer.TryGetLastNumber(rawDistance, out double distance))
                     {
-                        ReportValidator.AddSegment(output, new LineSegment { Source = DrawingSourceValues.AutoCad, SourcePath = file.Path, LotKey = lotKey, LineLabel = lineLabel, Bearing = bearing, Distance = distance, RawDistance = rawDistance });
+                        ReportValidator.AddSegment(output, new CloudSync2.LineSegment { Source = DrawingSourceValues.AutoCad, SourcePath = file.Path, LotKey = lotKey, LineLabel = lineLabel, Bearing = bearing, Distance = distance, RawDistance = rawDistance });
                     }
                 }
             }

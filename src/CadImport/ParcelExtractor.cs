@@ -74,7 +74,7 @@ public sealed class ParcelExtractor
 
                     if (TryParseDistanceAfterBearing(line, out double distance))
                     {
-                        ReportValidator.AddSegment(group, new LineSegment
+                        ReportValidator.AddSegment(group, new CloudSync2.LineSegment
                         {
                             Source = StringTable.CXU(),
                             SourcePath = file.Path,
@@ -91,7 +91,7 @@ public sealed class ParcelExtractor
                 }
                 else if (pendingBearing != null && TryParseDistanceLine(line, out double nextDistance))
                 {
-                    ReportValidator.AddSegment(group, new LineSegment
+                    ReportValidator.AddSegment(group, new CloudSync2.LineSegment
                     {
                         Source = StringTable.CXU(),
                         SourcePath = pendingBearing.SourcePath,

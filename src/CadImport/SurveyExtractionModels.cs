@@ -313,7 +313,7 @@ public sealed class CadParcelExtractor
                 // The modulo wraps the closing segment's end to vertex 0; the label then reads 4
                 // to 1.
                 var end = polyline.Vertices[(i + 1) % polyline.Vertices.Count];
-                ReportValidator.AddSegment(result, new LineSegment
+                ReportValidator.AddSegment(result, new CloudSync2.LineSegment
                 {
                     Source = StringTable.GetString17897(),
                     SourcePath = StringTable.GetString17896(),
@@ -421,7 +421,7 @@ public sealed class CadParcelExtractor
         return rows.OrderByDescending(row => row.Y).ToList();
     }
 
-    private static bool TryCreateSegment(LabelRow row, out LineSegment? segment)
+    private static bool TryCreateSegment(LabelRow row, out CloudSync2.LineSegment? segment)
     {
         segment = null;
         // A row needs label, bearing and distance columns in left-to-right order; header rows or
@@ -441,7 +441,7 @@ public sealed class CadParcelExtractor
             return false;
         }
 
-        segment = new LineSegment
+        segment = new CloudSync2.LineSegment
         {
             LineLabel = normalizedLabel,
             Bearing = bearing,

@@ -127,6 +127,37 @@ public sealed class TextStyleTable
         _currentStyleName = FindStyle(currentName)?.Name ?? _styles[0].Name;
     }
 
+    // The names below are the ones callers use for the same lookups, inserts and loads as above.
+
+    public CadTextStyle? A(string name) => FindStyle(name);
+
+    public void A(IEnumerable<CadTextStyle> styles, string currentName) => ReplaceStyles(styles, currentName);
+
+    public CadTextStyle B(string name) => AddStyle(name);
+
+    public CadTextStyle Add(string name) => AddStyle(name);
+
+    public CadTextStyle? Find(string name) => FindStyle(name);
+
+    public CadTextStyle? FindByName(string name) => FindStyle(name);
+
+    public CadTextStyle? Get(string name) => FindStyle(name);
+
+    public CadTextStyle? TryGetByName(string name) => FindStyle(name);
+
+    /// <summary>
+    /// The style of that name, added with the current style's settings when it is missing.
+    /// </summary>
+    public CadTextStyle GetOrCreate(string name) => FindStyle(name) ?? AddStyle(name);
+
+    public CadTextStyle GetModelTextStyle(string name) => GetOrCreate(name);
+
+    public void Load(IEnumerable<CadTextStyle> styles, string currentName) => ReplaceStyles(styles, currentName);
+
+    public void ReplaceAll(IEnumerable<CadTextStyle> styles) => ReplaceStyles(styles, _currentStyleName);
+
+    public bool TrySetCurrent(string name) => TrySetCurrentStyle(name);
+
     private string MakeUniqueName(string baseName)
     {
         if (FindStyle(baseName) == null)

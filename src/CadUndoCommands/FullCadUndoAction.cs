@@ -127,7 +127,7 @@ public class EntitiesUndoAction(
 
         // Without block definitions, this call is what applies the stored entity list to the
         // drawing.
-        editor.QueryEntitiesNearPolyline(beforeEntities);
+        editor.ReplaceEntities(beforeEntities);
     }
 
     public void Redo(CadDrawing editor)
@@ -141,7 +141,7 @@ public class EntitiesUndoAction(
         // If Capture never ran, afterEntities is null and Redo does nothing.
         if (afterEntities is not null)
         {
-            editor.QueryEntitiesNearPolyline(afterEntities);
+            editor.ReplaceEntities(afterEntities);
         }
     }
 }

@@ -7,6 +7,7 @@ using Alignment;
 using GalriNor.App.Services.Shell;
 using GalriNor.App.Services.UI;
 using Workflows;
+using TiePoints;
 
 namespace CloudSyncDialogs;
 

@@ -171,11 +171,11 @@ namespace Core {
             string category;
             GalriNor.App.Services.Commands.CadCommandHandlerKind kind = command.HandlerKind;
             switch (kind) {
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.B: category = Localization.StringTable.atq(); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.FdToolsPlaceholder: category = Localization.StringTable.atq(); break;
             // For kind a, the tool's ToString text is used as the category, with a table string as
             // the fallback when Tool is null.
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.a: category = command.Tool?.ToString() ?? Localization.StringTable.bqC(); break;
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.b: category = Localization.StringTable.cST(); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.Native: category = command.Tool?.ToString() ?? Localization.StringTable.bqC(); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.FdToolsFallback: category = Localization.StringTable.cST(); break;
             default: category = Localization.StringTable.Fu(); break;
             }
             return category;
@@ -186,7 +186,7 @@ namespace Core {
             string description = command.Description.Trim();
             // Kind b already counts as limited in IsLimited. Checking it first gives it its own
             // suffix instead of the general limited one.
-            if (command.HandlerKind == GalriNor.App.Services.Commands.CadCommandHandlerKind.b) {
+            if (command.HandlerKind == GalriNor.App.Services.Commands.CadCommandHandlerKind.FdToolsFallback) {
                 return description + Localization.StringTable.cSt();
             }
             if (IsLimited(command)) {
@@ -202,16 +202,16 @@ namespace Core {
                 steps.Add(Localization.StringTable.cSv() + command.MenuPath + Localization.StringTable.cSW());
             }
             // Kind a gets a different interaction step from every other kind.
-            steps.Add(command.HandlerKind == GalriNor.App.Services.Commands.CadCommandHandlerKind.a ? Localization.StringTable.cSX() : Localization.StringTable.cSw());
+            steps.Add(command.HandlerKind == GalriNor.App.Services.Commands.CadCommandHandlerKind.Native ? Localization.StringTable.cSX() : Localization.StringTable.cSw());
             steps.Add(Localization.StringTable.cSx());
             return steps;
         }
         private static System.Collections.Generic.IReadOnlyList<string> BuildPrompts(GalriNor.App.Services.Commands.CadCommandInfo command) {
             System.Collections.Generic.IReadOnlyList<string> prompts;
             switch (command.HandlerKind) {
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.a: prompts = new global::Collections.ArrayReadOnlyList<string>(new string[]{Localization.StringTable.cSY(), Localization.StringTable.cSy()}); break;
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.A: prompts = new global::Collections.SingleItemList<string>(Localization.StringTable.cSZ()); break;
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.B: prompts = new global::Collections.SingleItemList<string>(Localization.StringTable.cSz()); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.Native: prompts = new global::Collections.ArrayReadOnlyList<string>(new string[]{Localization.StringTable.cSY(), Localization.StringTable.cSy()}); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.LegacyPlaceholder: prompts = new global::Collections.SingleItemList<string>(Localization.StringTable.cSZ()); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.FdToolsPlaceholder: prompts = new global::Collections.SingleItemList<string>(Localization.StringTable.cSz()); break;
             default: prompts = new global::Collections.SingleItemList<string>(Localization.StringTable.csA()); break;
             }
             return prompts;
@@ -219,9 +219,9 @@ namespace Core {
         private static System.Collections.Generic.IReadOnlyList<string> BuildRequiredInputs(GalriNor.App.Services.Commands.CadCommandInfo command) {
             System.Collections.Generic.IReadOnlyList<string> inputs;
             switch (command.HandlerKind) {
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.a: inputs = new global::Collections.SingleItemList<string>(Localization.StringTable.csa()); break;
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.B: inputs = new global::Collections.SingleItemList<string>(Localization.StringTable.csB()); break;
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.b: inputs = new global::Collections.SingleItemList<string>(Localization.StringTable.csb()); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.Native: inputs = new global::Collections.SingleItemList<string>(Localization.StringTable.csa()); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.FdToolsPlaceholder: inputs = new global::Collections.SingleItemList<string>(Localization.StringTable.csB()); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.FdToolsFallback: inputs = new global::Collections.SingleItemList<string>(Localization.StringTable.csb()); break;
             default: inputs = new global::Collections.SingleItemList<string>(Localization.StringTable.csC()); break;
             }
             return inputs;
@@ -229,9 +229,9 @@ namespace Core {
         private static string BuildOutput(GalriNor.App.Services.Commands.CadCommandInfo command) {
             string output;
             switch (command.HandlerKind) {
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.a: output = Localization.StringTable.csc(); break;
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.B: output = Localization.StringTable.csD(); break;
-            case GalriNor.App.Services.Commands.CadCommandHandlerKind.b: output = Localization.StringTable.csd(); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.Native: output = Localization.StringTable.csc(); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.FdToolsPlaceholder: output = Localization.StringTable.csD(); break;
+            case GalriNor.App.Services.Commands.CadCommandHandlerKind.FdToolsFallback: output = Localization.StringTable.csd(); break;
             default: output = Localization.StringTable.csE(); break;
             }
             return output;
@@ -261,7 +261,7 @@ namespace Core {
         /// of two table phrases, compared case-insensitively.
         /// </summary>
         private static bool IsLimited(GalriNor.App.Services.Commands.CadCommandInfo command) {
-            return command.HandlerKind == GalriNor.App.Services.Commands.CadCommandHandlerKind.b || command.Description.Contains(Localization.StringTable.cse(), System.StringComparison.OrdinalIgnoreCase) || command.Description.Contains(Localization.StringTable.csF(), System.StringComparison.OrdinalIgnoreCase);
+            return command.HandlerKind == GalriNor.App.Services.Commands.CadCommandHandlerKind.FdToolsFallback || command.Description.Contains(Localization.StringTable.cse(), System.StringComparison.OrdinalIgnoreCase) || command.Description.Contains(Localization.StringTable.csF(), System.StringComparison.OrdinalIgnoreCase);
         }
         /// <summary>
         /// Hand-written documentation for a fixed set of commands. Aliases, menu path, category and

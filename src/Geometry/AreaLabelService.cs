@@ -742,4 +742,28 @@ namespace Geometry;
         }
 
         #endregion
-    }
+    
+        /// <summary>
+        /// Adds the new labels and removes the old labels they replace, as one undo step.
+        /// </summary>
+        private static void AddLabelEntity(CadDrawing drawing, IReadOnlyList<ScEntity> addedEntities, IReadOnlyList<ScEntity> removedEntities, string actionName)
+        {
+            if (addedEntities.Count == 0 && removedEntities.Count == 0)
+            {
+                return;
+            }
+
+            drawing.PushUndo(new w.PrimaryEntityGroup(actionName, drawing.Entities));
+            foreach (var entity in removedEntities)
+            {
+                drawing.RemoveEntity(entity);
+            }
+
+            foreach (var entity in addedEntities)
+            {
+                drawing.AddEntityInternal(entity);
+            }
+
+            drawing.MarkDirty();
+        }
+}

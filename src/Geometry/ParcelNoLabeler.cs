@@ -175,10 +175,10 @@ public sealed partial class ParcelNoLabeler
             location,
             options.UpperCase ? content.ToUpperInvariant() : content,
             new LabelCreationOptions(
-                Layer: BuiltinLayerNames.Parcel,
-                Height: MathF.Max(options.ParcelTextHeight, 0.001f),
-                Color: CadBlockTableRecord.ByLayerColor,
-                Attachment: TextAttachmentPoint.MiddleCenter,
+                LayerName: BuiltinLayerNames.Parcel,
+                TextHeight: MathF.Max(options.ParcelTextHeight, 0.001f),
+                ColorName: CadBlockTableRecord.ByLayerColor,
+                AttachmentPoint: TextAttachmentPoint.MiddleCenter,
                 RotationDegrees: options.RotationDegrees,
                 null));
 
@@ -216,10 +216,10 @@ public sealed partial class ParcelNoLabeler
             areaLocation,
             areaText,
             new LabelCreationOptions(
-                Layer: BuiltinLayerNames.AreaLabel,
-                Height: MathF.Max(options.AreaTextHeight, 0.001f),
-                Color: CadBlockTableRecord.ByLayerColor,
-                Attachment: TextAttachmentPoint.MiddleCenter,
+                LayerName: BuiltinLayerNames.AreaLabel,
+                TextHeight: MathF.Max(options.AreaTextHeight, 0.001f),
+                ColorName: CadBlockTableRecord.ByLayerColor,
+                AttachmentPoint: TextAttachmentPoint.MiddleCenter,
                 RotationDegrees: options.RotationDegrees,
                 null));
 
@@ -648,5 +648,29 @@ public sealed partial class ParcelNoLabeler
         return values.TryGetValue(key, out var value) && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)
             ? parsed
             : fallback;
+    }
+
+    /// <summary>
+    /// Removes the old entities and adds the new ones as one undo step.
+    /// </summary>
+    private static void ReplaceEntities(CadDrawing document, IReadOnlyList<ScEntity> addedEntities, IReadOnlyList<ScEntity> removedEntities, string actionName)
+    {
+        if (addedEntities.Count == 0 && removedEntities.Count == 0)
+        {
+            return;
+        }
+
+        document.PushUndo(new w.PrimaryEntityGroup(actionName, document.Entities));
+        foreach (var entity in removedEntities)
+        {
+            document.RemoveEntity(entity);
+        }
+
+        foreach (var entity in addedEntities)
+        {
+            document.AddEntityInternal(entity);
+        }
+
+        document.MarkDirty();
     }
 }

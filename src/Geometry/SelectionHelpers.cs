@@ -28,7 +28,7 @@ public static class SelectionHelpers
             // entry of the running list.
             HashSet<ScEntity> toRemove = new HashSet<ScEntity>(list);
             updated.RemoveAll(toRemove.Contains);
-            editor.Selection.B(editor.Entities, list);
+            editor.Selection.RemoveFromSelection(editor.Entities, list);
             return list;
         }
         // Contains keeps the running list free of duplicates when the same entity is picked again.
@@ -39,7 +39,7 @@ public static class SelectionHelpers
                 updated.Add(item);
             }
         }
-        editor.Selection.a(editor.Entities, list);
+        editor.Selection.AddToSelection(editor.Entities, list);
         return list;
     }
 
@@ -48,14 +48,14 @@ public static class SelectionHelpers
         string text = (isFence ? StringTable.dfw() : StringTable.dfW());
         string message = kind switch
         {
-            CadSelectionResultKind.a => StringTable.chh(), 
-            CadSelectionResultKind.B => StringTable.dfX(), 
-            CadSelectionResultKind.b => StringTable.BZV(), 
-            CadSelectionResultKind.C => StringTable.dAN(), 
-            CadSelectionResultKind.c => StringTable.dAn(), 
-            CadSelectionResultKind.D => StringTable.Xe(), 
-            CadSelectionResultKind.d => StringTable.dfx(), 
-            CadSelectionResultKind.E => StringTable.Wt(), 
+            CadSelectionResultKind.Picked => StringTable.chh(), 
+            CadSelectionResultKind.Window => StringTable.dfX(), 
+            CadSelectionResultKind.Crossing => StringTable.BZV(), 
+            CadSelectionResultKind.Fence => StringTable.dAN(), 
+            CadSelectionResultKind.WindowPolygon => StringTable.dAn(), 
+            CadSelectionResultKind.CrossingPolygon => StringTable.Xe(), 
+            CadSelectionResultKind.All => StringTable.dfx(), 
+            CadSelectionResultKind.Cancelled => StringTable.Wt(), 
             _ => StringTable.Vv(), 
         };
         // The summary reads as the kind message, then the selected count, then the fence or window

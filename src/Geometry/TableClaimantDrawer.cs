@@ -207,7 +207,7 @@ public sealed class TableClaimantDrawer
   private double GetTextHeight(CadNodSidecarData? lotData, string fieldName, double defaultValue)
   {
 
-    if (lotData is null || !_customDataService.TryGetValue(lotData, fieldName, out var raw))
+    if (lotData is null || !_customDataService.TryFindValue(lotData, fieldName, out var raw))
     {
 
       return defaultValue;

@@ -13,6 +13,7 @@ using GalriNor.App.Logging;
 using GalriNor.App.Services.Parcel;
 using SkiaSharp;
 using GalriNor.App.Models.Parcel;
+using TiePoints;
 
 namespace LicenseGuard;
 
@@ -21,6 +22,9 @@ namespace LicenseGuard;
 /// </summary>
 public sealed class ParcelSurveyService : ParcelEntityConverter
 {
+    // The prefix the block value is stored under in a parcel's XData (see ApplyMetadataToEntity).
+    private static readonly string ParcelMetadataPrefix = StringTable.CachedText12326();
+
     public static readonly string[] SearchableFieldNames =
     [
         ParcelKeys.Name,
@@ -143,8 +147,8 @@ public sealed class ParcelSurveyService : ParcelEntityConverter
         return new ParcelDatabaseSaveResult(
             Succeeded: true,
             Message: message,
-            SavedParcelCount: appliedEntities.Count,
-            SavedEntities: appliedEntities);
+            UpdatedCount: appliedEntities.Count,
+            UpdatedEntities: appliedEntities);
     }
 
     public EntitySelection? BuildPolylineGroup(CadDrawing drawing, ParcelEntry item)
@@ -569,7 +573,7 @@ public sealed class ParcelSurveyService : ParcelEntityConverter
 
         public void Undo(CadDrawing drawing)
         {
-            drawing.QueryEntitiesNearPolyline(_entitiesBefore);
+            drawing.ReplaceEntities(_entitiesBefore);
             CopyInto(_nodData, _nodDataBefore);
         }
 
@@ -577,7 +581,7 @@ public sealed class ParcelSurveyService : ParcelEntityConverter
         {
             if (_entitiesAfter is not null)
             {
-                drawing.QueryEntitiesNearPolyline(_entitiesAfter);
+                drawing.ReplaceEntities(_entitiesAfter);
             }
 
             if (_nodDataAfter is not null)

@@ -70,7 +70,7 @@ public sealed class BoundaryExtractor
         var outer = loops.OrderByDescending(l => l.Area).FirstOrDefault();
         return outer is null
             ? null
-            : new ScPolyline(outer.Points, layer, "ByLayer", "ByLayer", -1f, closed: true);
+            : new ScPolyline(outer.Points, layer, "ByLayer", "ByLayer", -1f, isClosed: true);
     }
 
     /// <summary>

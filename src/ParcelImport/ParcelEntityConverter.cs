@@ -12,6 +12,8 @@ public class ParcelEntityConverter
 {
     public const string ParcelLayerName = "SeltaNo.Parcel";
     public const string AdjoiningLayerName = "SeltaNo.AdjoiningParcel";
+    // Key of the 1-based part number in a partitioned lot's XData record.
+    public const string PartNumberKey = "SeltaNo.PartNumber";
 
     private readonly BearingMath _bearingMath = new BearingMath();
 

@@ -281,14 +281,14 @@ public sealed class ParcelImporter
 		double scale = 1000d;
 		double factor = 2d;
 
-		if (customDataService.TryGetContextValue(sidecar, StringTable.SurveyScaleDenominatorKey(),
+		if (customDataService.TryFindValue(sidecar, StringTable.SurveyScaleDenominatorKey(),
 				out string? scaleText) && double.TryParse(scaleText, NumberStyles.Float, CultureInfo.InvariantCulture,
 				out double parsedScale))
 		{
 			scale = parsedScale;
 		}
 
-		if (customDataService.TryGetContextValue(sidecar, StringTable.TextHeightFactorKey(),
+		if (customDataService.TryFindValue(sidecar, StringTable.TextHeightFactorKey(),
 				out string? factorText) && double.TryParse(factorText, NumberStyles.Float,
 				CultureInfo.InvariantCulture, out double parsedFactor))
 		{

@@ -34,8 +34,7 @@ public sealed class ParcelLotEditor
         }
         if (string.IsNullOrWhiteSpace(lotInfo.LayerName))
         {
-            LotInfoEntity updated = lotInfo.Clone();
-            updated.LayerName = polyline.LayerName;
+            LotInfoEntity updated = lotInfo with { LayerName = polyline.LayerName };
             lotInfo = updated;
         }
         return new PolylineLotRecord(polyline, lotInfo, fromXData);
@@ -215,7 +214,7 @@ public sealed class ParcelLotEditor
             [ParcelLotInfoRules.KeyLastUpdate] = DateTimeOffset.UtcNow.ToString(ParcelLotInfoRules.LastUpdateFormat)
         };
         // preserveExisting keeps keys already in the section that this set does not name.
-        SidecarStore.StoreValueSet(nodData, ParcelLotInfoRules.KeyValueDataSection, values, preserveExisting: true);
+        SidecarStore.StoreValueSet(nodData, ParcelLotInfoRules.KeyValueDataSection, values, mirrorToDictionary: true);
         List<Dictionary<string, object>> rows = ReadParcelRows(nodData.SeltaNoData.TryGetValue(ParcelLotInfoRules.NodSectionParcels, out object obj) ? obj : null);
         UpsertParcelRow(rows, lotInfo);
         // The same rows are written under three section names. The second and third get their own

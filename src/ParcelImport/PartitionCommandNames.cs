@@ -8,7 +8,7 @@ public static class PartitionCommandNames
     public static string GetPartitionCommand(ParcelPartitionOptions options)
     {
         // This mode returns its own command regardless of the operation and cut method.
-        if (options.Mode == PartitionMode.a)
+        if (options.Mode == PartitionMode.Complex)
         {
             return StringTable.cNu();
         }
@@ -17,12 +17,12 @@ public static class PartitionCommandNames
         // unguarded arm; unmatched combinations fall to the default command.
         var operation = options.SimpleOperation switch
         {
-            PartitionSimpleOperation.A when options.CutMethod == PartitionCutMethod.A => StringTable.cNV(),
-            PartitionSimpleOperation.A when options.CutMethod == PartitionCutMethod.a => StringTable.cNv(),
-            PartitionSimpleOperation.A when options.CutMethod == PartitionCutMethod.B => StringTable.cNW(),
-            PartitionSimpleOperation.a when options.CutMethod == PartitionCutMethod.a => StringTable.cNw(),
-            PartitionSimpleOperation.a => StringTable.cNX(),
-            PartitionSimpleOperation.B => StringTable.cNx(),
+            PartitionSimpleOperation.None when options.CutMethod == PartitionCutMethod.Parallel => StringTable.cNV(),
+            PartitionSimpleOperation.None when options.CutMethod == PartitionCutMethod.Radial => StringTable.cNv(),
+            PartitionSimpleOperation.None when options.CutMethod == PartitionCutMethod.Angled => StringTable.cNW(),
+            PartitionSimpleOperation.AddDistance when options.CutMethod == PartitionCutMethod.Radial => StringTable.cNw(),
+            PartitionSimpleOperation.AddDistance => StringTable.cNX(),
+            PartitionSimpleOperation.LocateCorner => StringTable.cNx(),
             _ => StringTable.cNY()
         };
 

@@ -66,7 +66,7 @@ public sealed class PolylineResampler
             outerBoundary.ColorName,
             outerBoundary.LineTypeName,
             outerBoundary.LineWeight,
-            closed: true);
+            isClosed: true);
     }
 
     private static double Distance(ScPoint a, ScPoint b)

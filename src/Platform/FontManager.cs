@@ -16,6 +16,23 @@ namespace Platform;
 /// </summary>
 public sealed class FontManager
 {
+    // Style names, as GetStyleName gives them for a typeface.
+    public const string RegularStyle = "Regular";
+    public const string BoldStyle = "Bold";
+    public const string ItalicStyle = "Italic";
+    public const string BoldItalicStyle = "BoldItalic";
+
+    // Families the text style dialog offers as portable fallbacks, and the style a drawing without
+    // styles starts from.
+    public const string DefaultFontFamily = DefaultLabelFontSettings.FontFamily;
+    public const string ArialFontFamily = "Arial";
+    public const string CalibriFontFamily = "Calibri";
+    public const string IsocpFontFamily = "isocp";
+    public const string Isocpeur1FontFamily = "isocpeur";
+    public const string Isocp1FontFamily = "isocp1";
+    public const string FallbackStandardShapeFontFamily = "txt";
+    public const string FallbackStandardStyle = "Standard";
+
     /// <summary>
     /// Lock guarding creation of the process-wide instance.
     /// </summary>

@@ -5,6 +5,7 @@ using Localization;
 using GalriNor.App.Services.Platform;
 using GalriNor.App.Services.Shell;
 using Workflows;
+using TiePoints;
 
 namespace PlatformLaunchers;
 

@@ -4,6 +4,7 @@ using GalriNor.App.CAD.Commands;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.Services.Plotting;
 using Workflows;
+using TiePoints;
 
 namespace PlatformLaunchers;
 
@@ -86,7 +87,7 @@ public sealed class PlotWindowSelectionTool : IPlotPreviewRenderer
             return;
         }
 
-        commandManager.Engine.A(settings, false);
+        commandManager.Engine.ApplyOsnapSettings(settings, false);
     }
 
     private void RestoreOsnap(OsnapSettings settings)
@@ -97,7 +98,7 @@ public sealed class PlotWindowSelectionTool : IPlotPreviewRenderer
             return;
         }
 
-        commandManager.Engine.A(settings, false);
+        commandManager.Engine.ApplyOsnapSettings(settings, false);
     }
 
     private static OsnapSettings CloneSettings(OsnapSettings source)

@@ -123,10 +123,10 @@ namespace Subdivision
 
         /// <summary>
         /// A layer is always kept if it is the default layer, the reserved layer, a layer holding a
-        /// survey marker block, or a member of ahal. The frozen-main and secondary rules apply only
+        /// survey marker block, or a member of ReservedLayerNames. The frozen-main and secondary rules apply only
         /// under their flags.
         /// </summary>
-        private static bool ShouldKeepLayer(string layerName, bool preserveFrozenLayers, bool hasBlockReferences, global::System.Collections.Generic.HashSet<string> blockReferencedLayers) => layerName.Equals(global::Localization.StringTable.DefaultLayerName(), global::System.StringComparison.OrdinalIgnoreCase) || layerName.Equals(global::Localization.StringTable.ReservedLayerName(), global::System.StringComparison.OrdinalIgnoreCase) || blockReferencedLayers.Contains(layerName) || ahal.Contains(layerName) || (preserveFrozenLayers && IsMainLayerName(layerName)) || (hasBlockReferences && IsSecondaryLayerName(layerName));
+        private static bool ShouldKeepLayer(string layerName, bool preserveFrozenLayers, bool hasBlockReferences, global::System.Collections.Generic.HashSet<string> blockReferencedLayers) => layerName.Equals(global::Localization.StringTable.DefaultLayerName(), global::System.StringComparison.OrdinalIgnoreCase) || layerName.Equals(global::Localization.StringTable.ReservedLayerName(), global::System.StringComparison.OrdinalIgnoreCase) || blockReferencedLayers.Contains(layerName) || ReservedLayerNames.Contains(layerName) || (preserveFrozenLayers && IsMainLayerName(layerName)) || (hasBlockReferences && IsSecondaryLayerName(layerName));
 
         /// <summary>
         /// Deletes every entity on a numbered layer, then the numbered layers themselves. Returns

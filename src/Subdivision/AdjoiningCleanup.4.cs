@@ -17,7 +17,7 @@ public sealed partial class AdjoiningCleanup
         List<ScBlockDefinition> ae = aa.BlockDefinitions.Select(aae => aae.Clone()).ToList();
         // A source with no layers would leave the target without a current layer, so a single
         // default layer marked current is supplied.
-        ab.LoadDocumentState(ac, ad.Count == 0 ? new List<CadLayer>(1) { new CadLayer(StringTable.n(), StringTable.CHW(), StringTable.bHv(), 0f) { IsCurrent = true } } : ad, aa.CurrentLayerName, aa.CurrentColorName, aa.CurrentLineTypeName, aa.CurrentLineWeight, aa.DefaultLineWeight, aa.LineWeightDisplayEnabled, aa.DrawingUnits.A(), CloneGridSettings(aa.GridSettings), CloneOsnapSettings(aa.OsnapSettings), aa.Viewport.ZoomScale, aa.Viewport.PanX, aa.Viewport.PanY, ae);
+        ab.LoadDocumentState(ac, ad.Count == 0 ? new List<CadLayer>(1) { new CadLayer(StringTable.n(), StringTable.CHW(), StringTable.bHv(), 0f) { IsCurrent = true } } : ad, aa.CurrentLayerName, aa.CurrentColorName, aa.CurrentLineTypeName, aa.CurrentLineWeight, aa.DefaultLineWeight, aa.LineWeightDisplayEnabled, aa.DrawingUnits.Clone(), CloneGridSettings(aa.GridSettings), CloneOsnapSettings(aa.OsnapSettings), aa.Viewport.ZoomScale, aa.Viewport.PanX, aa.Viewport.PanY, ae);
         // Text styles are replaced only when the source has some; otherwise the target keeps its
         // own.
         if (aa.TextStyles.Styles.Count > 0)
@@ -33,7 +33,7 @@ public sealed partial class AdjoiningCleanup
     {
 // Layers named with a parsable numeric prefix are always excluded; the main and secondary layers
 // are excluded only when their flags are set.
-return ahal.Contains(aa.LayerName) || (ab && IsMainLayerName(aa.LayerName)) || (ac && IsSecondaryLayerName(aa.LayerName)) || TryParsePrefixedNumber(aa.LayerName, out _);
+return ReservedLayerNames.Contains(aa.LayerName) || (ab && IsMainLayerName(aa.LayerName)) || (ac && IsSecondaryLayerName(aa.LayerName)) || TryParsePrefixedNumber(aa.LayerName, out _);
     }
     private static bool IsSurveyMarkerBlock(ScBlockReference aa)
     {

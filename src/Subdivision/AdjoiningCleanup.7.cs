@@ -6,38 +6,6 @@ namespace Subdivision
 {
     public sealed partial class AdjoiningCleanup
     {
-        private readonly partial struct SegmentWithNormal : IEquatable<SegmentWithNormal>
-        {
-            /// <summary>
-            /// Equality has no tolerance: both end points and both normal components must match
-            /// exactly. Two segments whose ends differ only by rounding noise count as different,
-            /// so using this type as a set or dictionary key will not merge near-duplicates.
-            /// </summary>
-            public bool Equals(SegmentWithNormal other)
-            {
-                // The doubles go through EqualityComparer<double>.Default, which uses
-                // double.Equals. So a NaN component equals another NaN, and 0.0 equals -0.0,
-                // unlike the == operator on NaN.
-                return EqualityComparer<ScPoint>.Default.Equals(startPoint, other.startPoint) &&
-                       EqualityComparer<ScPoint>.Default.Equals(endPoint, other.endPoint) &&
-                       EqualityComparer<double>.Default.Equals(ahax, other.ahax) &&
-                       EqualityComparer<double>.Default.Equals(ahay, other.ahay);
-            }
-
-            /// <summary>
-            /// The out parameters come in the order start, end, normal X, normal Y. Positional
-            /// patterns and tuple-style deconstruction depend on this order, so reordering silently
-            /// swaps values at call sites.
-            /// </summary>
-            public void Deconstruct(out ScPoint Start, out ScPoint End, out double NormalX, out double NormalY)
-            {
-                Start = this.Start;
-                End = this.End;
-                NormalX = this.NormalX;
-                NormalY = this.NormalY;
-            }
-        }
-
         /// <summary>
         /// Holds three independent flags from sampling a shape against a region. The constructor
         /// does not prevent combinations such as both AllPointsInside and AllPointsOutside being

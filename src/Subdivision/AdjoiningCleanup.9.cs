@@ -137,7 +137,7 @@ public sealed partial class AdjoiningCleanup
             // label position therefore follow the section frame only.
             BoundingBox2 bounds = ComputeBounds(sheet.SectionGuide.Vertices);
             string scaleText = ResolveScaleText(sheetData, bounds);
-            plotSettingsStore.WriteSettings(
+            plotScaleCalculator.WritePlottingMetadata(
                 sheetData,
                 StringTable.ayc(),
                 scaleText,
@@ -168,7 +168,7 @@ public sealed partial class AdjoiningCleanup
             TitleBlockInsertionResult titleBlockResult = await sheetWriter.InsertTitleBlockAsync(
                 sheetDrawing,
                 sheetData,
-                plotSettingsStore.ReadSettings(sheetData),
+                plotScaleCalculator.ReadPlottingSettings(sheetData),
                 new CommandOptions(
                     StringTable.ayc(),
                     StringTable.ayc(),
@@ -213,7 +213,7 @@ public sealed partial class AdjoiningCleanup
                 copiedPolylineCount);
             WriteSheetOutputs(sheetDrawing, sheetData, outputPath, sheet, sheetDrawing.Entities.Count, log);
 
-            await nodWriter.SaveAsync(
+            await _projectService.SaveAsync(
                 outputPath,
                 sheetDrawing,
                 Path.GetFileNameWithoutExtension(outputPath),

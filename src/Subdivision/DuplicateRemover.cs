@@ -82,8 +82,8 @@ public sealed class DuplicateRemover
         }
 
         return new DeleteDuplicatesResult(
-            DuplicatePolylineCount: duplicatePolylineCount,
-            DuplicateLineCount: duplicateLineCount);
+            PolylineCount: duplicatePolylineCount,
+            LineCount: duplicateLineCount);
     }
 
     /// <summary>

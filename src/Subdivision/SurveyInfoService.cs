@@ -17,6 +17,6 @@ public sealed class SurveyInfoService
     {
         SurveyInfoSidecar.WriteToSidecar(document.NodSidecarData, record);
         // Runs after the sidecar is updated so the engine sees the new values.
-        document.Engine.f();
+        document.Engine.MarkDirty();
     }
 }

@@ -4,6 +4,7 @@ using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.Services.Survey;
 using TiePoints;
+using TiePoints;
 
 namespace Subdivision;
 

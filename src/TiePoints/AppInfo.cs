@@ -8,6 +8,8 @@ public static class AppInfo
 {
     public const string ContactAddress = "+support@seltano.example";
     public const string UserAgentValue = "GalriNor/6.0 (SeltaNo CAD; +support@seltano.example)";
+    // Round-trip ISO 8601, used for the saved-at stamps in the drawing's sidecar data.
+    public const string DefaultTimestampFormat = "O";
     private static readonly string userAgent = BuildUserAgent();
 
     public static string UserAgent => userAgent;

@@ -13,7 +13,7 @@ public interface IFileLocator
     /// <summary>
     /// Follows the Try pattern: returns false and fills error instead of throwing.
     /// </summary>
-    bool TryResolve(string path, string baseFolder, out string resolvedPath, out string error);
+    bool TryCreateTargetDirectory(string? basePath, string? folderName, out string newFolderPath, out string errorMessage);
     string NormalizePath(string path);
 }
 

@@ -340,30 +340,32 @@ public sealed class TraverseDrawingBuilder
             ? BuildTraverseEditorDialogProposedEastingText(proposedPoint.Value)
             : draft.BackSightEasting;
 
-        // The draft is cloned so the caller's snapshot is left untouched and only the returned
+        // The draft is copied so the caller's snapshot is left untouched and only the returned
         // copy carries the pick results.
-        TraverseEditorDialogSnapshot pickOnScreenDraft = draft.Clone();
-        pickOnScreenDraft.PickOnScreen = true;
-        pickOnScreenDraft.Encoding = false;
-        pickOnScreenDraft.StartingNorthing = BuildTraverseEditorDialogProposedNorthingText(vertices[0]);
-        pickOnScreenDraft.StartingEasting = BuildTraverseEditorDialogProposedEastingText(vertices[0]);
-        pickOnScreenDraft.BackSightNorthing = proposedNorthing;
-        pickOnScreenDraft.BackSightEasting = proposedEasting;
-        // Row distances that fail to parse count as 0 in the total rather than failing the sum.
-        pickOnScreenDraft.TotalLength = rows
-            .Sum(row => TryParseDouble(row.Distance, out double distance) ? distance : 0)
-            .ToString(SeltaNoInputFormatService.Get(),
-                CultureInfo.InvariantCulture);
-        // The closure errors are the offset of the randomized closing point from the first vertex,
-        // as northing (Y) and easting (X). Their magnitude equals the clamped nominal radius,
-        // which is also reported as LinearError.
-        pickOnScreenDraft.ErrorNorthing = (proposedPreviewPoint.Y - vertices[0].Y)
-            .ToString(SeltaNoInputFormatService.Get(), CultureInfo.InvariantCulture);
-        pickOnScreenDraft.ErrorEasting = (proposedPreviewPoint.X - vertices[0].X)
-            .ToString(SeltaNoInputFormatService.Get(), CultureInfo.InvariantCulture);
-        pickOnScreenDraft.LinearError = Math.Max(0, nominalRadius).ToString(SeltaNoInputFormatService.Get(),
-            CultureInfo.InvariantCulture);
-        pickOnScreenDraft.Rows = rows;
+        TraverseEditorDialogSnapshot pickOnScreenDraft = draft with
+        {
+            PickOnScreen = true,
+            Encoding = false,
+            StartingNorthing = BuildTraverseEditorDialogProposedNorthingText(vertices[0]),
+            StartingEasting = BuildTraverseEditorDialogProposedEastingText(vertices[0]),
+            BackSightNorthing = proposedNorthing,
+            BackSightEasting = proposedEasting,
+            // Row distances that fail to parse count as 0 in the total rather than failing the sum.
+            TotalLength = rows
+                .Sum(row => TryParseDouble(row.Distance, out double distance) ? distance : 0)
+                .ToString(SeltaNoInputFormatService.Get(),
+                    CultureInfo.InvariantCulture),
+            // The closure errors are the offset of the randomized closing point from the first
+            // vertex, as northing (Y) and easting (X). Their magnitude equals the clamped nominal
+            // radius, which is also reported as LinearError.
+            ErrorNorthing = (proposedPreviewPoint.Y - vertices[0].Y)
+                .ToString(SeltaNoInputFormatService.Get(), CultureInfo.InvariantCulture),
+            ErrorEasting = (proposedPreviewPoint.X - vertices[0].X)
+                .ToString(SeltaNoInputFormatService.Get(), CultureInfo.InvariantCulture),
+            LinearError = Math.Max(0, nominalRadius).ToString(SeltaNoInputFormatService.Get(),
+                CultureInfo.InvariantCulture),
+            Rows = rows
+        };
 
         return new TraverseEditorPickOnScreenResult(
             true,

@@ -38,7 +38,7 @@ internal sealed class EntitySnapshotAction : IUndoAction
 
     public void Undo(CadDrawing workspace)
     {
-        workspace.QueryEntitiesNearPolyline(_beforeEntities);
+        workspace.ReplaceEntities(_beforeEntities);
         if (_targetNodData != null && _beforeNodData != null)
             CopySidecar(_targetNodData, _beforeNodData);
     }
@@ -47,7 +47,7 @@ internal sealed class EntitySnapshotAction : IUndoAction
     {
         // Redo does nothing to the entities until Capture has run.
         if (_afterEntities != null)
-            workspace.QueryEntitiesNearPolyline(_afterEntities);
+            workspace.ReplaceEntities(_afterEntities);
         if (_targetNodData != null && _afterNodData != null)
             CopySidecar(_targetNodData, _afterNodData);
     }

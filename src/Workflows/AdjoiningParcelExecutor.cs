@@ -15,6 +15,7 @@ using GalriNor.App.CAD.Enums;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.Models;
 using GalriNor.App.Services.Parcel;
+using PolylineMath = Geometry.PolylineMath;
 
 namespace Workflows;
 

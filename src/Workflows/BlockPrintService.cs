@@ -3,6 +3,7 @@ using PlatformLaunchers;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.Services.Plotting;
 using SkiaSharp;
+using TiePoints;
 
 namespace Workflows;
 

@@ -1,5 +1,6 @@
 using FileOpeners;
 using Localization;
+using TiePoints;
 
 namespace Workflows;
 

@@ -122,6 +122,43 @@ public sealed class PlotRenderer
         DrawPrintableArea(canvas, sheetRect, printableRect, colors);
     }
 
+    /// <summary>
+    /// Draws the plot onto a page of the given size in points, as the PDF and print output use it:
+    /// white paper, content mapped into the printable area at the plot scale, and no preview
+    /// frame.
+    /// </summary>
+    public void RenderPage(SKCanvas canvas, CadDrawing drawing, PlotSettings settings, float widthPoints, float heightPoints, float pointsPerMillimeter)
+    {
+        ArgumentNullException.ThrowIfNull(canvas);
+        ArgumentNullException.ThrowIfNull(drawing);
+        ArgumentNullException.ThrowIfNull(settings);
+
+        canvas.Clear(SKColors.White);
+        var sheetRect = new SKRect(0f, 0f, widthPoints, heightPoints);
+        SKRect printableRect = PlotLayout.Inset(sheetRect, pointsPerMillimeter);
+        List<ScEntity> visibleEntities = drawing.VisibleEntities.Where(entity => drawing.Layers.FindLayer(entity.LayerName)?.IsPlotEnabled ?? true).ToList();
+        if (visibleEntities.Count == 0)
+        {
+            return;
+        }
+
+        SKRect? modelBounds = PlotGeometry.ResolvePlotWindow(drawing, settings, visibleEntities);
+        if (modelBounds is not { Width: > 0, Height: > 0 })
+        {
+            return;
+        }
+
+        List<ScEntity> printableEntities = visibleEntities.Where(entity => entity.OverlapsRect(modelBounds.Value)).ToList();
+        if (printableEntities.Count == 0)
+        {
+            return;
+        }
+
+        ViewTransform modelMapping = PlotLayout.ComputeTransform(settings, printableRect, modelBounds.Value, pointsPerMillimeter);
+        SKRect paperRect = PlotLayout.TransformRect(modelMapping, modelBounds.Value);
+        DrawPlot(canvas, drawing, settings, printableEntities, modelMapping, printableRect, paperRect, sheetRect, pointsPerMillimeter);
+    }
+
     private void DrawPlot(
         SKCanvas canvas,
         CadDrawing drawing,
@@ -158,7 +195,7 @@ public sealed class PlotRenderer
             ScEntity.IsNavigationInteractionActive = false;
             // Both resolvers are swapped to plot-style lookups for this pass, so colour and
             // lineweight come from the plot settings rather than the on-screen display.
-            ScEntity.SetColorResolver(entity => _styleResolver.ResolveLineweight(drawing, entity, settings));
+            ScEntity.SetLineWeightResolver(entity => _styleResolver.ResolveLineweight(drawing, entity, settings));
             ScEntity.SetColorResolver((entity, appearanceEnabled) => _styleResolver.ResolveColor(drawing, entity, settings));
 
             canvas.Save();
@@ -196,7 +233,7 @@ public sealed class PlotRenderer
             // These resolvers go back to the drawing's own colour and lineweight lookups, as the
             // editor uses them, not to whatever was set before this call.
             ScEntity.SetColorResolver((entity, appearanceEnabled) => drawing.ResolveEntityColor(entity, appearanceEnabled));
-            ScEntity.SetColorResolver(entity => drawing.GetResolvedLineWeight(entity));
+            ScEntity.SetLineWeightResolver(entity => drawing.GetResolvedLineWeight(entity));
         }
     }
 

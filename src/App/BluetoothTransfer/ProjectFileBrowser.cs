@@ -8,6 +8,7 @@ using CloudSync2;
 using Localization;
 using Platform;
 using GalriNor.App.Services.Project;
+using TiePoints;
 using Workflows;
 
 namespace App.BluetoothTransfer;
@@ -88,7 +89,7 @@ public sealed class ProjectFileBrowser : IFileLocator
         {
             string resolvedFolderPath = ResolvePath(basePath);
             // The validator builds the final path; nothing is created when it rejects the name.
-            if (!FolderNameValidator.A(resolvedFolderPath, folderName, out string fullPath, out newFolderPath, out errorMessage))
+            if (!FolderNameValidator.TryValidateChildFolderName(resolvedFolderPath, folderName, out string fullPath, out newFolderPath, out errorMessage))
             {
                 return false;
             }

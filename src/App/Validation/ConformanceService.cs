@@ -65,7 +65,7 @@ public sealed class ConformanceService
         // The profile is resolved before preflight so a blocking failure can still report which
         // profile applied.
         LdcProfileResolution resolution = ResolveProfile(sidecarData, assignments);
-        LdcPreflightResult preflight = _polylineValidator.BuildReport(assignments);
+        ValidationReport preflight = _polylineValidator.BuildReport(assignments);
         // On blocking errors nothing is exported and the LDC_EXECUTION record is not written.
         if (preflight.HasBlockingErrors)
         {

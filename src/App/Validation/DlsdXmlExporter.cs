@@ -310,7 +310,7 @@ public sealed class DlsdXmlExporter
         {
             if (output.FileWriter is not null)
             {
-                output.FileWriter.Write(document);
+                output.FileWriter.Render(document);
             }
             else
             {

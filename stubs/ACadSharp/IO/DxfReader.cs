@@ -741,14 +741,14 @@ public class DxfReader : IDisposable
             Style = StyleByName(record.Str(7)),
             Normal = record.Pt(210, XYZ.AxisZ)
         };
-        if (record.Find(50) >= 0)
-        {
-            mText.Rotation = record.Dbl(50) * DegToRad;
-        }
-        else if (record.Find(11) >= 0)
+        if (record.Find(11) >= 0)
         {
             var direction = record.Pt(11);
             mText.Rotation = Math.Atan2(direction.Y, direction.X);
+        }
+        else if (record.Find(50) >= 0)
+        {
+            mText.Rotation = record.Dbl(50) * DegToRad;
         }
 
         return mText;

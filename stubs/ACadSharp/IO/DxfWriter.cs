@@ -534,8 +534,9 @@ public class DxfWriter : IDisposable
         Pair(7, mText.Style?.Name ?? TextStyle.DefaultName);
         Normal(mText.Normal);
         Pair(42, mText.HorizontalWidth);
+        // The rotation goes as the direction of the text, which every reader takes the same way.
         if (mText.Rotation != 0)
-            Pair(50, mText.Rotation * RadToDeg);
+            Point(11, new XYZ(Math.Cos(mText.Rotation), Math.Sin(mText.Rotation), 0));
         Pair(73, (short)mText.LineSpacingStyle);
         Pair(44, mText.LineSpacing);
     }

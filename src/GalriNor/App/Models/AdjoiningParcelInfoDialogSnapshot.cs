@@ -15,4 +15,15 @@ public sealed record AdjoiningParcelInfoDialogSnapshot(
     string SelectionInfo,
     string LotNumber,
     string SelectedLotEntityId,
-    string LastAction);
+    string LastAction)
+{
+    // Keys the dialog reads its starting values under. The plot scale is the primary label the
+    // host stores under StringTable.cp() in the legacy settings.
+    public static string SurveyNumberKey => nameof(SurveyNumber);
+
+    public static string PlotScaleKey => global::Localization.StringTable.cp();
+
+    public static string IncludeMonumentsKey => "IncludeMonuments";
+
+    public static string SearchCriteriaKey => "SearchCriteria";
+}

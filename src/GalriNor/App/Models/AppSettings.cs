@@ -16,16 +16,16 @@ public sealed class AppSettings
     public int CrosshairPercent { get; set; } = 20;
 
     /// <summary>
-    /// CreateCopy passes this through OsnapPickboxVisualSettings.ClampPickboxUi, so an out-of-range
+    /// CreateCopy passes this through OsnapPickboxVisualSettings.ClampPickboxSize, so an out-of-range
     /// stored value is corrected in every copy.
     /// </summary>
     public double PickboxSize { get; set; } = 10d;
 
     public double OsnapMarkerSize { get; set; } = 14d;
 
-    public string AppTheme { get; set; } = CadThemeProfiles.LightName;
+    public string AppTheme { get; set; } = global::Platform.AppThemeConverter.LightThemeName;
 
-    public string CanvasTheme { get; set; } = CadThemeProfiles.LightName;
+    public string CanvasTheme { get; set; } = global::Platform.AppThemeConverter.LightThemeName;
 
     public string ToolbarSize { get; set; } = ToolbarSizeOptions.Default;
 
@@ -44,8 +44,8 @@ public sealed class AppSettings
     /// </summary>
     public VirtualKeypadMode VirtualKeypadMode { get; set; } =
         OperatingSystem.IsAndroid()
-            ? VirtualKeypadMode.Full
-            : VirtualKeypadMode.Numeric;
+            ? VirtualKeypadMode.Pinned
+            : VirtualKeypadMode.Auto;
 
     public bool TabletKeypadAlphaUppercase { get; set; } = true;
 
@@ -176,9 +176,9 @@ public sealed class AppSettings
             DefaultLineWeight = DefaultLineWeight,
             CrosshairPercent = CrosshairPercent,
             PickboxSize =
-                OsnapPickboxVisualSettings.ClampPickboxUi(PickboxSize),
+                OsnapPickboxVisualSettings.ClampPickboxSize(PickboxSize),
             OsnapMarkerSize =
-                OsnapPickboxVisualSettings.ClampMarkerUi(OsnapMarkerSize),
+                OsnapPickboxVisualSettings.ClampOsnapMarkerSize(OsnapMarkerSize),
             AppTheme = AppTheme,
             CanvasTheme = CanvasTheme,
             ToolbarSize = ToolbarSize,

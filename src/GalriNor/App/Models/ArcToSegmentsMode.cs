@@ -6,7 +6,8 @@ public enum AdjoiningParcelInfoDialogAction
     Ok = 1,
     Edit = 2,
     SelectPolygon,
-    SegmentLabeler
+    SegmentLabeler,
+    RunSegmentLabeler
 }
 
 public enum AndroidStylusButtonAction
@@ -41,5 +42,6 @@ public enum BlockSelectionMode
     Pick = 0,
     List = 1,
     All,
-    Manual
+    Manual,
+    Window
 }

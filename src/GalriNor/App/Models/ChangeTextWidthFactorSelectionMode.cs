@@ -8,5 +8,7 @@ public enum ChangeTextWidthFactorSelectionMode
     Pick = 0,
     Filter = 1,
     CurrentSelection,
-    PickTextEntity
+    PickTextEntity,
+    ClickedTexts,
+    NewlyCreatedText
 }

@@ -5,7 +5,10 @@ public enum ClaimantLabelParcelType
     Interior,
     Corner,
     ResultantLot,
-    MotherLot
+    MotherLot,
+    Boundary,
+    Lot,
+    PolylineParcel
 }
 
 public enum ClaimantLabelDialogAction
@@ -14,5 +17,6 @@ public enum ClaimantLabelDialogAction
     Cancel,
     Return,
     Apply,
-    Get
+    Get,
+    Preview
 }

@@ -7,5 +7,7 @@ public enum CornerTreatmentMode
     CurveToCurve,
     Chamfer,
     CornerLines,
-    FilletArc
+    FilletArc,
+    Arc,
+    Lines
 }

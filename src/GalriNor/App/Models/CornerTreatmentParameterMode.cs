@@ -5,5 +5,6 @@ public enum CornerTreatmentParameterMode
     AutoAdjust,
     Manual,
     Radius,
-    Segment
+    Segment,
+    Segments
 }

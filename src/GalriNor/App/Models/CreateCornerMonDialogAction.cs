@@ -7,5 +7,6 @@ public enum CreateCornerMonDialogAction
     Migrate,
     Preferences,
     Close,
-    Ok
+    Ok,
+    OpenScalePreferences
 }

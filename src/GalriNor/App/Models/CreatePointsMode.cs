@@ -6,5 +6,7 @@ public enum CreatePointsMode
     InteractivePicking,
     SelectFromExistingPoints,
     TinSurfaceElevations,
-    PolylineElevations
+    PolylineElevations,
+    ExistingEntitiesSelection,
+    NodPoints
 }

@@ -3,5 +3,9 @@ namespace GalriNor.App.Models;
 public enum FilePickerSelectionKind
 {
     Selected,
-    Cancelled
+    Cancelled,
+    Any,
+    Directory,
+    File,
+    Folder
 }

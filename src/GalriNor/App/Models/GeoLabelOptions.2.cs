@@ -7,7 +7,8 @@ public enum GeoLabelContentMode
     NamesAndCoordinates,
     Both,
     LatitudeOnly,
-    LongitudeOnly
+    LongitudeOnly,
+    MultilineLabel
 }
 
 public enum GeoLabelCoordinateFormat
@@ -15,7 +16,8 @@ public enum GeoLabelCoordinateFormat
     DegreesMinutesSeconds,
     Decimal,
     DecimalDegrees,
-    Dms
+    Dms,
+    Mga
 }
 
 public enum GeoLabelTargetCoordinateSystem
@@ -23,11 +25,15 @@ public enum GeoLabelTargetCoordinateSystem
     CurrentGeoZone,
     Other,
     Prs92,
-    Wgs84
+    Wgs84,
+    Gauss,
+    Mga94Grid
 }
 
 public enum GeoLabelDrawingCoordinateSystem
 {
     Plane,
-    Grid
+    Grid,
+    LatitudeLongitude,
+    Mga94Grid
 }

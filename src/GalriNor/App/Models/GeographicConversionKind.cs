@@ -7,5 +7,9 @@ public enum GeographicConversionKind
     Decimal,
     GeodeticXyz,
     GeographicToGeocentric,
-    GeographicToGeographic
+    GeographicToGeographic,
+    PhToWgs,
+    WgsGeographicToGrid,
+    WgsGridToGeographic,
+    WgsToPh
 }

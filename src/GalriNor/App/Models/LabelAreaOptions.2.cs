@@ -5,7 +5,18 @@ public enum LabelAreaMode
     Simple,
     Detailed,
     DetailedActual,
-    CoveredByAreas
+    CoveredByAreas,
+    Area,
+    Converted,
+    Manual,
+    ManualPoint,
+    MotherLots,
+    ReferenceHectares,
+    RegularParcels,
+    ResultantLots,
+    RoadsAlleys,
+    XdArea,
+    XdStories
 }
 
 public enum LabelAreaDialogAction
@@ -13,5 +24,12 @@ public enum LabelAreaDialogAction
     Select,
     Cancel,
     Migrate,
-    Back
+    Back,
+    AlignWithSelectedBoundaryLine,
+    Apply,
+    Corners,
+    Manage,
+    PickCorners,
+    Polyline,
+    SelectPolylines
 }

@@ -13,7 +13,8 @@ public enum LabelBoundaryCoordinateOrder
     Ascending,
     Descending,
     EastingNorthing,
-    NorthingEasting
+    NorthingEasting,
+    NorthingThenEasting
 }
 
 public enum LabelBoundaryCoordinateContentMode
@@ -23,7 +24,9 @@ public enum LabelBoundaryCoordinateContentMode
     PointNamesAndCoordinates,
     Coordinates,
     Number,
-    Both
+    Both,
+    VertexAndCoordinates,
+    VertexOnly
 }
 
 public enum LabelBoundaryCoordinateSourceMode

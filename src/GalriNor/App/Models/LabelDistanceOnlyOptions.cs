@@ -7,7 +7,12 @@ public enum LabelDistanceOnlyMethod
     MostProbable,
     PickPoints,
     Segment,
-    Polyline
+    Polyline,
+    Calculated,
+    MeasuredOffCalculated,
+    PickedSegment,
+    SelectedSegment,
+    StationOffset
 }
 
 public enum LabelDistanceOnlyStyle
@@ -17,5 +22,9 @@ public enum LabelDistanceOnlyStyle
     LikeAreaLabeling,
     DistanceOnly,
     BearingDistance,
-    AzimuthDistance
+    AzimuthDistance,
+    BracketedArrowAssembly,
+    Calculated,
+    MeasuredOffCalculated,
+    Road
 }

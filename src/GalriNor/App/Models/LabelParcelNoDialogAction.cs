@@ -7,5 +7,6 @@ public enum LabelParcelNoDialogAction
     Migrate,
     Approve,
     GetText,
-    ApproveWithSurveyNumber
+    ApproveWithSurveyNumber,
+    AlignText
 }

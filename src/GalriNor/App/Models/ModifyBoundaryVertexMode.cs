@@ -5,5 +5,7 @@ public enum ModifyBoundaryVertexMode
     Single,
     All,
     AllPointsInSelectedPointLayers,
-    SelectedPoint
+    SelectedPoint,
+    Move,
+    Multiple
 }

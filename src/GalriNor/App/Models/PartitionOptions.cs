@@ -5,13 +5,18 @@ public enum PartitionOffsetMode
     ProportionalDistribution,
     FixedParallelToOppositeSide,
     OffsetDistance,
-    OffsetArea
+    OffsetArea,
+    Area,
+    Distance,
+    RightOfWay
 }
 
 public enum PartitionMode
 {
     Simple,
-    Complex
+    Complex,
+    Distribute,
+    Normal
 }
 
 public enum PartitionSimpleOperation
@@ -21,7 +26,11 @@ public enum PartitionSimpleOperation
     LocateCorner,
     Main,
     Corrective,
-    Offset
+    Offset,
+    Adjust,
+    AdjustArea,
+    LineBothSides,
+    LineSingleSide
 }
 
 public enum PartitionCutMethod
@@ -31,7 +40,10 @@ public enum PartitionCutMethod
     Angled,
     SlideBearing,
     SwingLine,
-    Subtract
+    Subtract,
+    AngleSweep,
+    FromVertex,
+    FrontOnly
 }
 
 public enum PartitionComplexMethod
@@ -39,7 +51,10 @@ public enum PartitionComplexMethod
     PickPoints,
     Automatic,
     ByPortions,
-    ByArea
+    ByArea,
+    Acreage,
+    AreaPerPortion,
+    ByCount
 }
 
 public enum PartitionComplexDirection
@@ -47,7 +62,11 @@ public enum PartitionComplexDirection
     Normal,
     Reverse,
     SingleDirection,
-    Perpendicular
+    Perpendicular,
+    FrontToRear,
+    Linear,
+    Parallel,
+    Polyline
 }
 
 public enum PartitionDialogAction

@@ -14,5 +14,20 @@ public enum PlanCertificationMode
     Approved,
     ConsoSub,
     Correction,
-    DarJoint
+    DarJoint,
+    AiManaged,
+    None,
+
+    // Short codes of the certification service's modes (a surface state lease, B mineral,
+    // b surface, C title, c report, D boundary and title block, A boundary only) and of the plan
+    // kinds A to F the plan type picker shows.
+    A,
+    a,
+    B,
+    b,
+    C,
+    c,
+    D,
+    E,
+    F
 }

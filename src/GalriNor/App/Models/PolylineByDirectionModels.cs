@@ -1,12 +1,5 @@
 namespace GalriNor.App.Models;
 
-public enum PolylineByDirectionStartMethod
-{
-    UsePrevPoint,
-    SpecifyCoordinates,
-    TieInPoint
-}
-
 public sealed record PolyDirCoordinatesDialogResult(double Northing, double Easting);
 
 public sealed record SegmentLabelerDialogResult(string LabelText);

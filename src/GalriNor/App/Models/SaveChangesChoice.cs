@@ -10,5 +10,7 @@ public enum SaveChangesChoice
     Save,
     DontSave,
     Cancel,
-    Yes
+    Yes,
+    Discard,
+    DoNotSave
 }

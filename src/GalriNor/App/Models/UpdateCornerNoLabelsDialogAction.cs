@@ -2,5 +2,6 @@ namespace GalriNor.App.Models;
 
 public enum UpdateCornerNoLabelsDialogAction
 {
-    Close
+    Close,
+    Confirm
 }

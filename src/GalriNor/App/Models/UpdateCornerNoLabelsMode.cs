@@ -4,5 +4,8 @@ public enum UpdateCornerNoLabelsMode
 {
     Boundary,
     DescriptionOnly,
-    ParcelNumberOnly
+    ParcelNumberOnly,
+    CurrentLayer,
+    SelectedObjects,
+    AllLabels
 }

@@ -239,7 +239,7 @@ namespace GalriNor.App.ViewModels
                 _selectedLine = string.Empty;
                 OnPropertyChanged(nameof(SelectedLine));
                 StatusText = precisionResult.Changed
-                    ? "No parcel polygon adjustment was found. " + precisionResult.GetMessage()
+                    ? "No parcel polygon adjustment was found. " + precisionResult.Describe()
                     : "No parcel polygon adjustment was found.";
                 return;
             }
@@ -254,7 +254,7 @@ namespace GalriNor.App.ViewModels
             LoadLines(selectedLot, preserveLine: preservedLine);
             string statusText = $"Loaded {ResultantLots.Count} resultant lot(s).";
             StatusText = precisionResult.Changed
-                ? statusText + " " + precisionResult.GetMessage()
+                ? statusText + " " + precisionResult.Describe()
                 : statusText;
         }
 

@@ -975,9 +975,20 @@ namespace GalriNor.App.ViewModels
       _restoreAndAddCommand.RaiseCanExecuteChanged();
     }
 
+    /// <summary>
+    /// Removes this session's markup, the error labels it drew, before the selection is merged, and
+    /// returns how many entities went. The selection itself stays in the drawing.
+    /// </summary>
+    private int RemoveEntities(IReadOnlyList<ScEntity> selection)
+    {
+      int removed = _adjustmentAdapter.DeleteEntitiesById(_modifier, _labelEntityIds);
+      _labelEntityIds.Clear();
+      return removed;
+    }
+
     private void RestoreDrawingSelection()
     {
-      _modifier.Selection.SetSelection(_modifier.Entities, _selectedParcelObjects);
+      _modifier.Selection.SetSelectionRange(_modifier.Entities, _selectedParcelObjects);
     }
 
     private void ClearSurveySelection()
@@ -1297,7 +1308,7 @@ namespace GalriNor.App.ViewModels
           _surveyPoints);
       _lastMatchedPairs = matchedPairs;
 
-      AlignmentErrorStats stats = _adjustmentAdapter.Summarize(matchedPairs);
+      AlignmentErrorStats stats = _adjustmentAdapter.ComputeErrorStats(matchedPairs);
       foreach (PairResult pair in matchedPairs)
       {
         Results.Add(new ApmResultRow(
@@ -1327,7 +1338,7 @@ namespace GalriNor.App.ViewModels
       Summary = GetAlignmentModeName() + ", rotation " + (result.RotationRadians * 180 / Math.PI).ToString("0.00", CultureInfo.InvariantCulture)
           + ObjectSelectionText.RmsPrefix + result.TranslationX.ToString("0.###", CultureInfo.InvariantCulture)
           + ObjectSelectionText.CommaSpace + result.TranslationY.ToString("0.###", CultureInfo.InvariantCulture)
-          + ObjectSelectionText.RmsError + stats.RmsError.ToString("0.###", CultureInfo.InvariantCulture)
+          + ObjectSelectionText.RmsError + stats.Rms.ToString("0.###", CultureInfo.InvariantCulture)
           + ObjectSelectionText.MaxErrorSummary + stats.MaxError.ToString("0.###", CultureInfo.InvariantCulture)
           + ".";
     }

@@ -323,20 +323,19 @@ public sealed class ContourOptionsDialogViewModel : ViewModelBase
         // re-queried after a change.
         if (!ValidateContourOptions(showStatus: true)) return;
 
-        // The interval fields are named in feet, but the decimals are passed through unchanged
-        // with no unit conversion.
+        // The decimals are passed through unchanged, with no unit conversion.
         _requestClose?.Invoke(new ContourOptionsDialogResult(
-            TinDxfHandle: surface.Id,
-            SelectedTinLayer: SelectedTinName,
-            State: new ContourOptionsUiState(
-                MinorIntervalFeet: (double)MinorInterval,
-                MajorIntervalFeet: (double)MajorInterval,
+            SurfaceEntityId: surface.Id,
+            TinName: SelectedTinName,
+            Options: new ContourOptionsUiState(
+                MinorInterval: (double)MinorInterval,
+                MajorInterval: (double)MajorInterval,
                 MinorLayer: MinorLayer.Trim(),
                 MajorLayer: MajorLayer.Trim(),
                 MinorLabelLayer: MinorLabelLayer.Trim(),
                 MajorLabelLayer: MajorLabelLayer.Trim(),
-                MinorColor: MinorColor,
-                MajorColor: MajorColor,
+                MinorColorIndex: MinorColor,
+                MajorColorIndex: MajorColor,
                 SmoothContours: SmoothContours,
                 SmoothingLevel: SmoothingLevel,
                 EraseExisting: EraseExisting,
@@ -344,14 +343,14 @@ public sealed class ContourOptionsDialogViewModel : ViewModelBase
                 LabelMajorContours: LabelOptions.LabelMajorContours,
                 LabelMajorOutside: LabelOptions.LabelMajorOutside,
                 LabelMajorInside: LabelOptions.LabelMajorInside,
-                MajorLabelIntervalFeet: (double)LabelOptions.MajorLabelInterval,
+                MajorLabelInterval: (double)LabelOptions.MajorLabelInterval,
                 LabelMajorBothEnds: LabelOptions.LabelMajorBothEnds,
                 LabelMinorContours: LabelOptions.LabelMinorContours,
                 LabelMinorOutside: LabelOptions.LabelMinorOutside,
                 LabelMinorInside: LabelOptions.LabelMinorInside,
-                MinorLabelIntervalFeet: (double)LabelOptions.MinorLabelInterval,
+                MinorLabelInterval: (double)LabelOptions.MinorLabelInterval,
                 LabelMinorBothEnds: LabelOptions.LabelMinorBothEnds,
-                LabelStyle: LabelOptions.SelectedTextStyle,
+                LabelTextStyle: LabelOptions.SelectedTextStyle,
                 LabelTextHeight: (double)LabelOptions.TextHeight)));
     }
 

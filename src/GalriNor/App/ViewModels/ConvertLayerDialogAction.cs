@@ -3,5 +3,8 @@ namespace GalriNor.App.ViewModels;
 public enum ConvertLayerDialogAction
 {
     Convert,
-    Cancel
+    Cancel,
+    Close,
+    Create,
+    SelectObjects
 }

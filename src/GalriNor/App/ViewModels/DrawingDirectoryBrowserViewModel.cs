@@ -11,6 +11,7 @@ using GalriNor.App.Helpers;
 using GalriNor.App.Localization;
 using GalriNor.App.Services;
 using GalriNor.App.Services.Project;
+using TiePoints;
 using Workflows;
 using Path = System.IO.Path;
 

@@ -4,7 +4,15 @@ public enum Export2CadDialogAction
 {
     Export,
     Cancel,
-    Browse
+    Browse,
+    Append,
+    ClearLogRequested,
+    ExportDwg,
+    ExportDxf,
+    ExportRequested,
+    LoadTablesRequested,
+    SaveAndOpen,
+    SelectObjects
 }
 
 public enum ExportToKmlDialogAction
@@ -13,12 +21,22 @@ public enum ExportToKmlDialogAction
     Cancel,
     Browse,
     Preview,
-    OpenFileDirectory
+    OpenFileDirectory,
+    A,
+    B,
+    C,
+    CopyShareableLink,
+    OpenInViewer,
+    RequestPdf,
+    Validate,
+    a,
+    b
 }
 
 public enum ImportDwgDxfDialogMode
 {
     Import,
     Preview,
-    Open
+    Open,
+    AppFile
 }

@@ -181,9 +181,9 @@ public sealed class ImportDwgDxfDialogViewModel : ViewModelBase, IDisposable
                 PreviewImage = null;
                 PreviewMessage = value.IsParentDirectory
                     ? "Double-click to open the parent folder."
-                    : value.GetDetailsText();
+                    : value.GetSummary();
                 IsPreviewMessageVisible = true;
-                ImportSummary = value.GetDetailsText();
+                ImportSummary = value.GetSummary();
                 StatusText = value.IsParentDirectory
                     ? "Double-click to open the parent folder."
                     : "Double-click to open this folder.";
@@ -506,7 +506,7 @@ public sealed class ImportDwgDxfDialogViewModel : ViewModelBase, IDisposable
         {
             if (!string.IsNullOrWhiteSpace(parentFolder))
             {
-                Files.Add(OpenScalcFileItem.ParentFolder(parentFolder));
+                Files.Add(OpenScalcFileItem.FromPath(parentFolder));
             }
         }
         else
@@ -516,7 +516,7 @@ public sealed class ImportDwgDxfDialogViewModel : ViewModelBase, IDisposable
 
         foreach (var directory in directories)
         {
-            Files.Add(OpenScalcFileItem.Folder(
+            Files.Add(OpenScalcFileItem.FromEntry(
                 directory.FullPath,
                 directory.DisplayName,
                 IsFavoriteFolder(directory.FullPath),
@@ -525,7 +525,7 @@ public sealed class ImportDwgDxfDialogViewModel : ViewModelBase, IDisposable
 
         foreach (var file in files)
         {
-            Files.Add(OpenScalcFileItem.File(
+            Files.Add(OpenScalcFileItem.FromFile(
                 file.FullPath,
                 file.DisplayName,
                 file.SizeBytes,

@@ -23,5 +23,6 @@ public enum ImportFileCloseDecision
     CloseWithoutSaving,
     Cancel,
     Discard,
-    Save
+    Save,
+    Close
 }

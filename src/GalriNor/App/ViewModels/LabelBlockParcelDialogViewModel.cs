@@ -232,12 +232,12 @@ public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
             : this.LabelFormat.Trim();
 
         LabelBlockParcelOptions result = new(
-            SelectionMode: this.selectionMode,
+            Mode: this.selectionMode,
             StartingBlockNumber: startingBlockNumber,
             ParcelNumber: this.ParcelNumber.Trim(),
             TextHeightMultiplier: textHeightMultiplier,
             LayerName: this.LayerName.Trim(),
-            TextStyle: string.IsNullOrWhiteSpace(this.SelectedTextStyle) ? "Standard" : this.SelectedTextStyle.Trim(),
+            TextStyleName: string.IsNullOrWhiteSpace(this.SelectedTextStyle) ? "Standard" : this.SelectedTextStyle.Trim(),
             LabelFormat: labelFormat,
             LabelSelectedOnly: this.LabelSelectedOnly,
             UseDoubleSpace: this.UseDoubleSpace,

@@ -324,11 +324,11 @@ public sealed class LabelBoundaryCoordinatesDialogViewModel : ViewModelBase
         string layerName = string.IsNullOrWhiteSpace(this.SelectedLayerName) ? "Text" : this.SelectedLayerName.Trim();
         // A style name not found in the drawing falls back to the drawing's current style, so the
         // result always names a style the drawing can resolve.
-        string textStyle = this.mainWindow.TextStyles.FindByName(this.SelectedTextStyleName) is null ? this.mainWindow.TextStyles.CurrentStyleName : this.SelectedTextStyleName;
+        string textStyle = this.mainWindow.TextStyles.FindStyle(this.SelectedTextStyleName) is null ? this.mainWindow.TextStyles.CurrentStyleName : this.SelectedTextStyleName;
 
         this.closeRequested?.Invoke(new LabelBoundaryCoordinatesDialogResult(new LabelBoundaryCoordinatesOptions(
             SourceMode: this.sourceMode,
-            VertexMode: this.vertexMode,
+            SelectionMode: this.vertexMode,
             ContentMode: this.contentMode,
             CoordinateOrder: this.coordinateOrder,
             CoordinatePrecision: precision,
@@ -340,7 +340,7 @@ public sealed class LabelBoundaryCoordinatesDialogViewModel : ViewModelBase
             CoordinateSuffix: this.CoordinateSuffix,
             TextHeight: textHeight,
             LayerName: layerName,
-            TextStyle: textStyle,
+            TextStyleName: textStyle,
             OffsetMultiplier: offsetMultiplier,
             RotationDegrees: rotationDegrees,
             Alignment: ParseAlignment(this.SelectedAlignment))));

@@ -118,7 +118,7 @@ public sealed class LayerPropertiesDialogViewModel : ViewModelBase
         // Deletion is silently refused for the default layer, the current layer, and any layer
         // still named by an entity; the name comparisons ignore case, like the other layer lookups
         // here.
-        if (row.Layer.Name.Equals(CadLayerManager.DefaultLayerName, StringComparison.OrdinalIgnoreCase) || row.Layer.IsCurrent || _host.Entities.Any(e => e.LayerName.Equals(row.Layer.Name, StringComparison.OrdinalIgnoreCase)))
+        if (row.Layer.Name.Equals(global::CadImport.AppConstants.RootLayerName, StringComparison.OrdinalIgnoreCase) || row.Layer.IsCurrent || _host.Entities.Any(e => e.LayerName.Equals(row.Layer.Name, StringComparison.OrdinalIgnoreCase)))
         {
             return;
         }
@@ -160,7 +160,7 @@ public sealed class LayerPropertiesDialogViewModel : ViewModelBase
 public sealed class LayerThawDialogViewModel : ViewModelBase
 {
     private readonly CadDrawing _host;
-    private readonly LayerManager _frozenService = new();
+    private readonly global::Geometry.LayerManager _frozenService = new();
     private readonly RelayCommand _thawCommand;
     private string? _selectedLayer;
     private readonly ICommand _thawCommandView;

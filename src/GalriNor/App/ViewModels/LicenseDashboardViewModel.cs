@@ -620,6 +620,44 @@ public sealed partial class LicenseDashboardViewModel : ViewModelBase
         await LoadDevicesAsync().ConfigureAwait(true);
     }
 
+    /// <summary>
+    /// GET of an admin endpoint with the admin token; the JSON reply is read into T. A failed
+    /// request reports the server's error message through onError and answers default.
+    /// </summary>
+    private Task<T?> RequestJsonAsync<T>(string path, string token, Action<string>? onError)
+    {
+        return SendJsonAsync<T>(new HttpRequestMessage(HttpMethod.Get, _backendBaseUrl + path), token, onError);
+    }
+
+    /// <summary>
+    /// POST of the payload as JSON to an admin endpoint with the admin token.
+    /// </summary>
+    private Task<T?> RequestJsonAsync<T>(string path, string token, object payload, Action<string>? onError)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, _backendBaseUrl + path)
+        {
+            Content = new StringContent(JsonSerializer.Serialize(payload, SJ), System.Text.Encoding.UTF8, "application/json")
+        };
+        return SendJsonAsync<T>(request, token, onError);
+    }
+
+    private async Task<T?> SendJsonAsync<T>(HttpRequestMessage request, string token, Action<string>? onError)
+    {
+        using (request)
+        {
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            using HttpResponseMessage response = await _httpClient.SendAsync(request).ConfigureAwait(true);
+            if (!response.IsSuccessStatusCode)
+            {
+                onError?.Invoke(await ReadErrorMessageAsync(response).ConfigureAwait(true));
+                return default;
+            }
+
+            string json = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
+            return JsonSerializer.Deserialize<T>(json, SJ);
+        }
+    }
+
     private static async Task<string> ReadErrorMessageAsync(HttpResponseMessage response)
     {
         try

@@ -107,7 +107,7 @@ public sealed class LotReportComplexDialogViewModel : ViewModelBase
             false);
         if (precisionApply.Changed)
         {
-            WriteCommandLine(precisionApply.A());
+            WriteCommandLine(precisionApply.Describe());
             requestRide?.Invoke();
         }
 

@@ -81,7 +81,7 @@ namespace GalriNor.App.ViewModels
             var precisionResult = ParcelPrecision.AdjustParcelPrecision(engine, cadNodData, true, false);
             if (precisionResult.Changed)
             {
-                WriteCommandLine(precisionResult.A());
+                WriteCommandLine(precisionResult.Describe());
             }
             var roundingResult = _adjuster.RoundLotCoordinates(engine, cadNodData, WriteCommandLine);
             if (precisionResult.Changed || roundingResult.ModifiedCount > 0)

@@ -35,7 +35,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // grows downward while world Y grows upward, so Y is added where X is subtracted. For
         // example, with an 800×600 canvas, zoom 2 and point (100, 50), the offsets are 400 − 200 =
         // 200 and 300 + 100 = 400.
-        Engine.Viewport.ZoomTo(
+        Engine.Viewport.SetView(
             zoom,
             canvasWidth / 2f - overlay.WorldPoint.X * zoom,
             canvasHeight / 2f + overlay.WorldPoint.Y * zoom);

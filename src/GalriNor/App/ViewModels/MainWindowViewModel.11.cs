@@ -15,7 +15,6 @@ using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Location;
-using GalriNor.Helpers;
 using GalriNor.App.Resources.Lang;
 
 namespace GalriNor.App.ViewModels;
@@ -53,7 +52,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         SaveCurrentView();
         // Forty units of margin keep the outer entities clear of the canvas edge.
-        Engine.Viewport.FitToRect(extents.Value, canvasWidth, canvasHeight, 40f);
+        Engine.Viewport.FitToBounds(extents.Value, canvasWidth, canvasHeight, 40f);
         this.CommandLineService.Record(LangGlobal.Get("CAD_ViewportCentered", "Viewport centered."));
 
         RefreshViewState();
@@ -82,7 +81,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The current view is saved before fitting so it can be restored afterwards.
         SaveCurrentView();
-        Engine.Viewport.FitToRect(bounds, canvasWidth, canvasHeight, 40f);
+        Engine.Viewport.FitToBounds(bounds, canvasWidth, canvasHeight, 40f);
         this.CommandLineService.Record(LangGlobal.Get("CAD_WindowZoomApplied", "Viewport centered to the selected zoom window."));
         RefreshViewState();
         this.redrawRequested?.Invoke();
@@ -113,7 +112,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // A copy is stored so later changes to the engine's settings do not alter the saved
         // settings object.
         this.appSettings.ObjectSnapSettings = this.CloneOsnapSettings(this.Engine.OsnapSettings);
-        this.settingsStore.SaveSettings(this.appSettings);
+        this.settingsStore.Save(this.appSettings);
         // Snap points are rebuilt after the toggle so an off state stops offering them at once.
         this.Engine.RefreshOsnapPoints();
         this.CommandLineService.Record(LangGlobal.Get("CAD_ToggleObjectSnap", "OSNAP ") + (Engine.OsnapSettings.Enabled ? LangGlobal.Get("Common_On", "ON") : LangGlobal.Get("Common_Off", "OFF")));
@@ -142,7 +141,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // A click on empty space clears the whole selection, whatever modifier flags are set.
         if (clicked == null)
         {
-            Engine.Selection.ClearSelection(Engine.Entities);
+            Engine.Selection.DeselectAll(Engine.Entities);
         }
         else if (modifiers.HasFlag(ExportOptions.IncludeLabels))
         {
@@ -150,7 +149,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else
         {
-            Engine.Selection.SelectEntities(Engine.Entities, new SingleItemList<ScEntity>(clicked));
+            Engine.Selection.AddToSelection(Engine.Entities, new SingleItemList<ScEntity>(clicked));
         }
 
         SelectedEntity = clicked;
@@ -274,7 +273,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // selection is cleared.
         if (!hadGripEdit)
         {
-            Engine.Selection.ClearSelection(Engine.Entities);
+            Engine.Selection.DeselectAll(Engine.Entities);
         }
 
         HoverEntity = null;
@@ -326,7 +325,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         Engine.ApplyOsnapSettings(settings, false);
         appSettings.ObjectSnapSettings = CloneOsnapSettings(settings);
-        settingsStore.SaveSettings(appSettings);
+        settingsStore.Save(appSettings);
         ConfigureEntityDisplay(Engine);
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -350,7 +349,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandManager.StartCommand(command, DialogFieldKind.Text, false);
         if (attachTray)
         {
-            PolylineSelectionTrayCoordinator.Attach(command, Engine, CommandManager);
+            PolylineSelectionTrayCoordinator.Begin(command, Engine, CommandManager);
         }
 
         commandCompleted?.Invoke();

@@ -67,14 +67,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     PreferencesPlotScalePickResult failure = new(false, msg, null, null, null);
                     // The tray is hidden on failure as well as on success so it never outlives the
                     // command.
-                    PolylineSelectionTrayCoordinator.HidePolylineSelectionTrayIfVisible();
+                    PolylineSelectionTrayCoordinator.End();
                     SavePlotScaleSidecar(failure, method);
                     tcs.TrySetResult(failure);
                 });
             CommandManager.StartCommand(polylineCommand, DialogFieldKind.Text, false);
             // The tray is scheduled only after StartCommand, because the command must already be
             // active when the tray attaches to it.
-            PolylineSelectionTrayCoordinator.ScheduleOnCommandStarted(polylineCommand, Engine, CommandManager);
+            PolylineSelectionTrayCoordinator.Begin(polylineCommand, Engine, CommandManager);
             // commandCompleted fires as soon as the command is started, not when the pick ends;
             // callers wait on the returned task for the outcome.
             commandCompleted?.Invoke();
@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string method,
         int pickedPolylineEntityId = 0)
     {
-        PolylineSelectionTrayCoordinator.HidePolylineSelectionTrayIfVisible();
+        PolylineSelectionTrayCoordinator.End();
         PreferencesPlotScalePickResult result = ComputePlotScale(pickedPolyline, precision, label, method);
         SavePlotScaleSidecar(result, method, pickedPolylineEntityId);
         completion.TrySetResult(result);
@@ -258,7 +258,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             if (polylineCommand is not null)
             {
-                PolylineSelectionTrayCoordinator.HidePolylineSelectionTrayIfVisible();
+                PolylineSelectionTrayCoordinator.End();
             }
 
             tcs.TrySetResult(value);
@@ -269,7 +269,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             onPicked: value => Done(value),
             onFailed: _ => Done(null));
         CommandManager.StartCommand(polylineCommand, DialogFieldKind.Text, false);
-        PolylineSelectionTrayCoordinator.ScheduleOnCommandStarted(polylineCommand, Engine, CommandManager);
+        PolylineSelectionTrayCoordinator.Begin(polylineCommand, Engine, CommandManager);
         commandCompleted?.Invoke();
         return await tcs.Task;
     }

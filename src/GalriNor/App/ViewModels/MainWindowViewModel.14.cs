@@ -10,7 +10,6 @@ using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
-using GalriNor.App.Services.Calculations;
 using GalriNor.App.Services.Project;
 
 namespace GalriNor.App.ViewModels;

@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // Replace makes the found entity the only selected one.
-        Engine.Selection.Replace(Engine.Entities, entity);
+        Engine.Selection.SetSelection(Engine.Entities, entity);
 
         CommandLineService.Record("Text selected: " + text);
 
@@ -291,7 +291,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // A null result clears the whole selection instead of logging a miss.
         if (result is null)
         {
-            Engine.Selection.Clear(Engine.Entities);
+            Engine.Selection.DeselectAll(Engine.Entities);
             RefreshViewState();
             redrawRequested?.Invoke();
             return;
@@ -307,7 +307,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        Engine.Selection.Replace(Engine.Entities, entity);
+        Engine.Selection.SetSelection(Engine.Entities, entity);
 
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -324,7 +324,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        Engine.Selection.Replace(Engine.Entities, entity);
+        Engine.Selection.SetSelection(Engine.Entities, entity);
 
         (float width,
          float height) = GetCanvasSize!();
@@ -360,7 +360,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The view is saved before each zoom so the previous view can be restored afterwards.
             SaveCurrentView();
 
-            Engine.Viewport.ZoomToBounds(
+            Engine.Viewport.FitToBounds(
                 zoomBounds,
                 width,
                 height,
@@ -382,7 +382,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             SaveCurrentView();
 
-            Engine.Viewport.ZoomToBounds(
+            Engine.Viewport.FitToBounds(
                 zoomBounds,
                 width,
                 height,
@@ -443,7 +443,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     Engine.Viewport.ZoomScale,
                     400f);
 
-            Engine.Viewport.ZoomToBounds(
+            Engine.Viewport.FitToBounds(
                 bounds,
                 preservedWidth,
                 preservedHeight,

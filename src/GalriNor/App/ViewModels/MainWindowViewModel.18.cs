@@ -10,7 +10,6 @@ using Localization;
 using Subdivision;
 using GalriNor.App.CAD.Commands;
 using GalriNor.App.CAD.Entities;
-using GalriNor.App.CAD.Layouts;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models.Survey;
@@ -51,7 +50,7 @@ namespace GalriNor.App.ViewModels
                 return;
             }
 
-            Engine.Selection.B(Engine.Entities);
+            Engine.Selection.DeselectAll(Engine.Entities);
             redrawRequested?.Invoke();
         }
 

@@ -11,7 +11,6 @@ using Subdivision;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
-using GalriNor.App.Services.Nod;
 using GalriNor.App.Services.Parcel;
 using GalriNor.App.Services.Setout;
 using GalriNor.App.Services.Shell;

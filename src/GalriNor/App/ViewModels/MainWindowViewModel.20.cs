@@ -150,7 +150,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The command must be started on the dispatcher before the tray coordinator attaches to
         // it.
         commandDispatcher2.StartCommand(command, DialogFieldKind.Text, false);
-        PolylineSelectionTrayCoordinator.Start(command, Engine, commandDispatcher2);
+        PolylineSelectionTrayCoordinator.Begin(command, Engine, commandDispatcher2);
         RefreshViewState();
         // Listeners are told the command step is finished as soon as the interactive command has
         // started, not when the selection is made; callers wait on the returned task for the
@@ -180,7 +180,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandDispatcher2.StartCommand(command, DialogFieldKind.Text, false);
         if (useSelectedParcel)
         {
-            PolylineSelectionTrayCoordinator.Start(command, Engine, commandDispatcher2);
+            PolylineSelectionTrayCoordinator.Begin(command, Engine, commandDispatcher2);
         }
 
         RefreshViewState();

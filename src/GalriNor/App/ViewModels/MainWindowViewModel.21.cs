@@ -14,7 +14,6 @@ using GalriNor.App.CAD.Services;
 using GalriNor.App.Services.Terrain;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
-using GalriNor.App.OverlayCalc;
 using TiePoints;
 
 namespace GalriNor.App.ViewModels;

@@ -349,7 +349,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
     }
 
     private Task RunInitialLoad() {
-        return RunStepAsync(0);
+        return ShowGnssNetworkAsync(0);
     }
 
     private Task<int> ImportGnssProject(GnssProject project) {
@@ -406,4 +406,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         // A document with no file path of its own falls back to the path it was bridged from.
         return document.FilePath ?? document.BridgeSourceFilePath;
     }
+
+    /// <summary>
+    /// Sketch-layer messages are looked up by key; no translation table ships with the program,
+    /// so the text given with the key is used.
+    /// </summary>
+    private static string Str(string key, string fallback) => fallback;
 }

@@ -167,7 +167,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SaveCurrentView();
         // 40 is the margin passed to ZoomToBounds so the selection is not drawn right against the
         // canvas edge.
-        Engine.Viewport.ZoomToBounds(bounds, canvasWidth, canvasHeight, 40f);
+        Engine.Viewport.FitToBounds(bounds, canvasWidth, canvasHeight, 40f);
         CommandLineService.Record("Zoomed to selection.");
     }
 

@@ -124,7 +124,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // recoverable.
         SaveCurrentView();
         // The 40f passed along with the canvas size is the margin used when fitting the bounds.
-        Engine.Viewport.A(bounds, width, height, 40f);
+        Engine.Viewport.FitToBounds(bounds, width, height, 40f);
         redrawRequested?.Invoke();
         RefreshViewState();
         return true;

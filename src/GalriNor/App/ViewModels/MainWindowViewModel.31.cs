@@ -98,7 +98,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            CloudProjectCopyResult projectCopyResult = cloudSyncStatusFormatter.B(projectPath);
+            CloudProjectCopyResult projectCopyResult = cloudSyncStatusFormatter.ImportProjectFile(projectPath);
             // Access to the copied project file is checked before any refresh or transfer, so an
             // unreadable copy stops here with its path shown.
             if (!await CheckFileAccessAsync(projectCopyResult.ProjectFilePath))
@@ -110,7 +110,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The status is refreshed before the transfer as well as reported after it.
             RefreshCloudSyncStatus();
             CommandLineService.Record(StringTable.FCf() + projectCopyResult.ProjectFilePath);
-            CloudOperationResult result = await cloudSyncStatusFormatter.a(projectCopyResult.ProjectFilePath, CreateProgressReporter());
+            CloudOperationResult result = await cloudSyncStatusFormatter.UploadProjectAsync(projectCopyResult.ProjectFilePath, CreateProgressReporter());
             string text = StringTable.FCG() + projectCopyResult.ProjectFilePath + StringTable.bji() + result.Message;
             CommandLineService.Record(result.Message);
             await ShowMessageAsync(StringTable.FCe(), text);
@@ -129,8 +129,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task<CloudSyncPanelState> GetCloudSyncPanelStateAsync()
     {
         string syncRoot = GetCloudSyncRoot();
-        SyncStatus syncInfo = cloudSyncStatusFormatter.a(syncRoot);
-        MailSettings connection = await cloudSyncStatusFormatter.B();
+        SyncStatus syncInfo = cloudSyncStatusFormatter.ResolveProject(syncRoot);
+        MailSettings connection = await cloudSyncStatusFormatter.GetCurrentAsync();
         // Not configured shows the connection message; configured but disconnected shows a fixed
         // text; connected shows the email, or a fallback when the email is blank.
         string statusText = connection.IsConfigured
@@ -205,7 +205,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task ImportDxfAsync()
     {
         string projectPath = GetCloudSyncRoot();
-        SyncStatus syncInfo = cloudSyncStatusFormatter.a(projectPath);
+        SyncStatus syncInfo = cloudSyncStatusFormatter.ResolveProject(projectPath);
         // Nothing to create when no required folder is missing, so the user is not prompted.
         if (syncInfo.FolderValidation.MissingRequiredFolders.Count == 0)
         {

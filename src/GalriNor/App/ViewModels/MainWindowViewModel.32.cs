@@ -26,7 +26,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task ExecuteCommandSilentlyAsync(string commandName)
     {
         this.UpdateSketchHover(commandName);
-        await this.commandDispatcher.A(commandName, this.BuildCommandContext(true), true);
+        await this.commandDispatcher.ExecuteAsync(commandName, this.BuildCommandContext(true), true);
     }
 
     private async Task<OneProcessWorkflowTitleTechDescActionResult> ApplyTitleTechDescAsync(IReadOnlyList<BoundaryCourse> courses)
@@ -74,7 +74,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             this.commandCompleted?.Invoke();
             return;
         }
-        this.Engine.Selection.A(this.Engine.Entities, blockReference);
+        this.Engine.Selection.SetSelection(this.Engine.Entities, blockReference);
         this.RefreshViewState();
         this.redrawRequested?.Invoke();
         // The undo snapshot is taken before the dialog opens, while the entities are still
@@ -151,7 +151,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             return;
         }
-        this.Engine.Selection.A(this.Engine.Entities, textEntity);
+        this.Engine.Selection.SetSelection(this.Engine.Entities, textEntity);
         this.RefreshViewState();
         this.redrawRequested?.Invoke();
         EntitiesUndoAction undoAction = new EntitiesUndoAction(StringTable.eUT(), this.Engine.Entities, null);
@@ -193,7 +193,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The short-circuit order matters: the CAD command is looked up and run only in the
             // unsupported environment, and only for matching keys. A false result from that run
             // falls through to the normal paths.
-            bool flag = MainWindowViewModel.IsUnsupportedEnvironment() && MainWindowViewModel.MatchesCommandKey(normalizedName) && this.commandDispatcher.A(commandName, out CadCommandInfo commandInfo) && await this.ExecuteCadCommandAsync(commandInfo, commandName);
+            bool flag = MainWindowViewModel.IsUnsupportedEnvironment() && MainWindowViewModel.MatchesCommandKey(normalizedName) && this.commandDispatcher.TryResolve(commandName, out CadCommandInfo commandInfo) && await this.ExecuteCadCommandAsync(commandInfo, commandName);
             if (flag)
             {
                 return;
@@ -202,14 +202,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // dispatcher can resolve it, and is never dispatched as a command.
             if (await this.EvaluateCommandAsync(commandName))
             {
-                if (this.commandDispatcher.A(commandName, out string resolvedInput))
+                if (this.commandDispatcher.TryExecute(commandName, out string resolvedInput))
                 {
                     this.SendCommandLineInput(commandName, resolvedInput, true, StringTable.aB());
                 }
                 return;
             }
             this.UpdateSketchHover(commandName);
-            await this.commandDispatcher.A(commandName, this.BuildCommandContext(silent), silent);
+            await this.commandDispatcher.ExecuteAsync(commandName, this.BuildCommandContext(silent), silent);
         }
         catch (Exception ex)
         {
@@ -261,11 +261,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument document = this.documentService.ActiveDocument;
         // The project is loaded from the document's sidecar data, and it is written back only when
         // the action succeeds; a failed action leaves the stored project untouched.
-        GnssProject project = this.settingsFile.A(document.NodSidecarData, document.DrawingName, MainWindowViewModel.GetDocumentPath(document));
+        GnssProject project = this.settingsFile.LoadProject(document.NodSidecarData, document.DrawingName, MainWindowViewModel.GetDocumentPath(document));
         GnssCadWorkspaceActionResult actionResult = await this.ExecuteProjectActionAsync(project, request);
         if (actionResult.Succeeded)
         {
-            this.settingsFile.A(document.NodSidecarData, project, MainWindowViewModel.GetDocumentPath(document));
+            this.settingsFile.SaveProject(document.NodSidecarData, project, MainWindowViewModel.GetDocumentPath(document));
             document.Engine.MarkDirty();
             this.RefreshViewState();
             this.redrawRequested?.Invoke();

@@ -31,7 +31,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         try
         {
             var activeDocument = documentService.ActiveDocument;
-            var exportResult = await plotSetup.ExportAsync(
+            var exportResult = await plotSetup.ExportDwgDxfWithSidecarAsync(
                 exportPath,
                 activeDocument.Engine,
                 activeDocument.DrawingName,
@@ -149,7 +149,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         try
         {
             var activeDocument = documentService.ActiveDocument;
-            var exportResult = await plotSetup.ExportAsync(
+            var exportResult = await plotSetup.ExportDwgDxfWithSidecarAsync(
                 exportPath,
                 activeDocument.Engine,
                 activeDocument.DrawingName,
@@ -196,7 +196,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         CommandLineService.Record(StringTable.CommandExportGnssProject());
         var activeDocument = documentService.ActiveDocument;
-        var gnssProject = settingsFile.Read(
+        var gnssProject = settingsFile.LoadProject(
             activeDocument.NodSidecarData,
             activeDocument.DrawingName,
             GetDocumentPath(activeDocument));

@@ -25,7 +25,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // createResult itself goes to storage unchanged.
         string pf = EnsureNativeExtension(createResult.ProjectFilePath);
         try {
-            await this.projectStorage.A(createResult, default);
+            await this.projectStorage.SaveProjectAsync(createResult, default);
         }
         catch (Exception ex) {
             StatusText = StringTable.FEH() + ex.Message;
@@ -224,7 +224,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // Fitting is skipped while the canvas has no size yet, for example before first
                 // layout, because a zero width or height cannot produce a scale.
                 if (canvasW > 0 && canvasH > 0)
-                    NewEngine.Viewport.A(dxfBdRect, canvasW, canvasH, 40f);
+                    NewEngine.Viewport.FitToBounds(dxfBdRect, canvasW, canvasH, 40f);
             }
 
             StatusText = StringTable.bjj() + dxfFileType + StringTable.bIz() + Path.GetFileName(path) + StringTable.aRG() + Result.Summary;

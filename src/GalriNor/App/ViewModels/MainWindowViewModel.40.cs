@@ -30,7 +30,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         commandDispatcher2.ResetCommand(false, true);
-        Engine.Selection.a(Engine.Entities);
+        Engine.Selection.DeselectAll(Engine.Entities);
         HoverEntity = null;
         IsPropertiesPanelVisible = false;
         IsLocationProjectionPanelVisible = false;
@@ -45,7 +45,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // resetting, so they reflect the emptied workspace.
         await DrawingSession.B();
         RefreshLocationState();
-        settingsStore.A(appSettings);
+        settingsStore.Save(appSettings);
         RefreshViewState();
         redrawRequested?.Invoke();
     }
@@ -54,7 +54,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         CommandLineService.Record(StringTable.Fec());
         string syncRoot = GetCloudSyncRoot();
-        CloudOperationResult result = await cloudSyncStatusFormatter.A(
+        CloudOperationResult result = await cloudSyncStatusFormatter.DownloadProjectResolvingAsync(
             syncRoot, ShowCloudSyncConflictDialogAsync, CreateProgressReporter(), CancellationToken.None);
         await HandleCloudResultAsync(StringTable.Lt(), result, false);
         RefreshCloudSyncStatus();
@@ -87,7 +87,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The dirty document has been saved (or was clean) before this point, so the upload
         // carries the on-disk version rather than a stale file.
-        CloudOperationResult result = await cloudSyncStatusFormatter.A(
+        CloudOperationResult result = await cloudSyncStatusFormatter.UploadProjectAsync(
             syncRoot, CreateProgressReporter(), CancellationToken.None);
         await HandleCloudResultAsync(StringTable.Lv(), result, false);
         RefreshCloudSyncStatus();
@@ -113,7 +113,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             new StandaloneLicenseDialogViewModel(printer, null, default(int?), default(TimeSpan?)));
         // After the dashboard closes, license state is reloaded on the UI context so the status
         // text and view refresh below run on that thread.
-        await exportWorker.a(CancellationToken.None).ConfigureAwait(true);
+        await exportWorker.RefreshAsync(CancellationToken.None).ConfigureAwait(true);
         RunInBackground(StringTable.FeF());
         StatusText = StringTable.FeC();
         RefreshViewState();

@@ -1,24 +1,11 @@
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GalriNor.App.CAD.Managed.Lisp;
 using GalriNor.App.CAD.Services;
-using GalriNor.App.Commands;
-using GalriNor.App.Configuration;
 using GalriNor.App.Models;
-using GalriNor.App.Models.CAD;
-using GalriNor.App.Models.Control;
 using GalriNor.App.Models.Gnss;
-using GalriNor.App.Models.RoadBridge;
 using GalriNor.App.Services;
 using GalriNor.App.Services.Gnss;
-using GalriNor.App.Services.RoadBridge;
-using GalriNor.App.Services.RoadDesign;
-using GalriNor.App.ViewModels.Control;
-using GalriNor.Core.Models.Cad;
-using GalriNor.Core.Models.Gnss;
-using GalriNor.CoreLayer.Engine;
-using GalriNor.CoreLayer.Contracts;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -180,7 +167,7 @@ namespace GalriNor.App.ViewModels
 
             try
             {
-                await projectStorage.CreateProjectAsync(create_result, CancellationToken.None);
+                await projectStorage.SaveProjectAsync(create_result, CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -197,7 +184,7 @@ namespace GalriNor.App.ViewModels
         private async Task OpenProjectAsync(global::GalriNor.App.Models.Gnss.GnssProject project)
         {
             CadOpenDocument active_document = documentService.ActiveDocument;
-            settingsFile.WriteProject(active_document.NodSidecarData, project, GetDocumentPath(active_document));
+            settingsFile.SaveProject(active_document.NodSidecarData, project, GetDocumentPath(active_document));
             active_document.Engine.MarkDirty();
             await Task.CompletedTask;
         }
@@ -210,7 +197,7 @@ namespace GalriNor.App.ViewModels
         {
             CadOpenDocument active_document = documentService.ActiveDocument;
             string project_file_path = GetDocumentPath(active_document);
-            settingsFile.WriteProject(active_document.NodSidecarData, project, project_file_path);
+            settingsFile.SaveProject(active_document.NodSidecarData, project, project_file_path);
             if (!await TryCloseDocumentAsync(active_document))
             {
                 return false;
@@ -228,7 +215,7 @@ namespace GalriNor.App.ViewModels
             // then the drawing is saved once more so the file holds the final settings.
             project.ProjectFilePath = project_file_path;
             global::BaselineProcessing.LayerNames.ApplyDefaults(project);
-            settingsFile.WriteProject(active_document.NodSidecarData, project, project_file_path);
+            settingsFile.SaveProject(active_document.NodSidecarData, project, project_file_path);
             return await SaveDocumentAsync(active_document, project_file_path, true);
         }
 

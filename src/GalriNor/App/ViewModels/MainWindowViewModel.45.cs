@@ -47,7 +47,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         try
         {
             // 执行文件操作
-            await projectStorage.A(createResult, default);
+            await projectStorage.SaveProjectAsync(createResult, default);
         }
         catch (Exception E)
         {

@@ -50,7 +50,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         appSettings = settings;
         // Normalises the chosen theme before the settings are stored and the theme is applied.
-        appSettings.AppTheme = AppThemeConverter.A(appSettings.AppTheme);
+        appSettings.AppTheme = AppThemeConverter.ResolveTheme(appSettings.AppTheme);
         SupportFilesHelper.EnsureSupportSettings(appSettings, null);
         SupportFilesHelper.ApplySupportRoot(appSettings, null);
         // An injected storage service takes priority. Otherwise storage is rebuilt from the new
@@ -64,8 +64,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ApplyToolbarLayout(appSettings.ToolbarLayout, false);
         // Settings are persisted only after toolbar size and layout have been normalised, so
         // stored values match what is displayed.
-        settingsStore.A(appSettings);
-        AppThemeConverter.a(appSettings.AppTheme);
+        settingsStore.Save(appSettings);
+        AppThemeConverter.ApplyTheme(appSettings.AppTheme);
         ApplySettingsToEngine();
         OnPropertyChanged(StringTable.EDg());
         OnPropertyChanged(StringTable.aQV());

@@ -6,7 +6,6 @@ using Geometry;
 using Localization;
 using GalriNor.App.CAD;
 using GalriNor.App.CAD.Commands;
-using GalriNor.App.Commands;
 using GalriNor.App.Models;
 using GalriNor.App.Services;
 using GalriNor.App.Services.Cloud;
@@ -149,7 +148,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public async Task CheckCloudStatusAsync()
     {
         CommandLineService.Record(StringTable.FGl());
-        MailSettings settings = await cloudSyncStatusFormatter.A();
+        MailSettings settings = await cloudSyncStatusFormatter.GetProjectsAsync();
         // The refresh happens before the message box, so the status indicator already matches what
         // the dialog reports.
         RefreshCloudSyncStatus();
@@ -180,7 +179,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // projects, a cancelled pick, success or an exception.
         try
         {
-            IReadOnlyList<CloudItemInfo> projects = await cloudSyncStatusFormatter.b();
+            IReadOnlyList<CloudItemInfo> projects = await cloudSyncStatusFormatter.ListProjectsAsync();
             if (projects.Count == 0)
             {
                 await ShowMessageAsync(StringTable.LS(), StringTable.FGQ());
@@ -195,7 +194,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The conflict dialog is passed as a callback, so conflicts are resolved
             // mid-operation. Progress is reported through the reporter while the project downloads
             // into the sync root.
-            CloudOperationResult result = await cloudSyncStatusFormatter.A(project, GetCloudSyncRoot(), ShowCloudSyncConflictDialogAsync, CreateProgressReporter());
+            CloudOperationResult result = await cloudSyncStatusFormatter.SyncProjectToFolderAsync(project, GetCloudSyncRoot(), ShowCloudSyncConflictDialogAsync, CreateProgressReporter());
             await HandleCloudResultAsync(StringTable.LS(), result, true);
         }
         catch (Exception ex)
@@ -227,9 +226,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string syncRoot = GetCloudSyncRoot();
         // Status is read before the refresh and the diagnostic run. Its text is recorded to the
         // command line only after the message box is dismissed.
-        SyncStatus status = cloudSyncStatusFormatter.a(syncRoot);
+        SyncStatus status = cloudSyncStatusFormatter.ResolveProject(syncRoot);
         RefreshCloudSyncStatus();
-        string result = await cloudSyncStatusFormatter.a(syncRoot, default(CancellationToken));
+        string result = await cloudSyncStatusFormatter.UploadProjectAsync(syncRoot, default(CancellationToken));
         await ShowMessageAsync(StringTable.FGs(), result);
         CommandLineService.Record(status.Text);
     }

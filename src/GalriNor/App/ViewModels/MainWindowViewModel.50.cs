@@ -13,7 +13,6 @@ using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
-using GalriNor.App.Preferences;
 using GalriNor.App.Services.Survey;
 using PolylineEntity = GalriNor.App.CAD.Entities.ScPolyline;
 

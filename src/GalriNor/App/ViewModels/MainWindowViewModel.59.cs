@@ -13,15 +13,12 @@ using GalriNor.App.CAD.Commands;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.Controls;
 using GalriNor.App.CAD.Models;
-using GalriNor.App.CAD.Rendering;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Rendering;
 using GalriNor.App.Services;
 using GalriNor.App.Services.Survey;
-using GalriNor.App.Dialogs;
-using GalriNor.App.Survey.NodInputOrchestration;
 using Alignment;
 using Localization;
 using ParcelImport;
@@ -178,7 +175,7 @@ namespace GalriNor.App.ViewModels
             // A separate copy is stored, so the app settings and the engine do not share one
             // settings instance.
             appSettings.ObjectSnapSettings = CloneOsnapSettings(objectSnapSettings);
-            settingsStore.A(appSettings);
+            settingsStore.Save(appSettings);
             // Entity display is reconfigured after the snap settings change, before the redraw is
             // requested.
             ConfigureEntityDisplay(Engine);

@@ -8,17 +8,12 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using GalriNor.App.CAD.Commands;
-using GalriNor.App.CAD.Export;
-using GalriNor.App.CAD.Panels;
-using GalriNor.App.CAD.Rendering;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.CAD.Tools;
 using GalriNor.App.Models;
-using GalriNor.App.Models.Cogo;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Rendering;
 using GalriNor.App.Services;
-using GalriNor.App.Services.Cogo;
 using GalriNor.App.Services.Survey;
 using GalriNor.App.Views;
 
@@ -262,7 +257,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 new StandaloneLicenseDialogViewModel(
                     printer));
 
-            await exportWorker.a();
+            await exportWorker.RefreshAsync();
 
             RunInBackground(
                 global::Localization.StringTable.FKr());
@@ -280,7 +275,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 new StandaloneLicenseDialogViewModel(
                     printer));
 
-            await exportWorker.a();
+            await exportWorker.RefreshAsync();
 
             RunInBackground(
                 global::Localization.StringTable.FKs());

@@ -34,7 +34,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
         }
 
-        bool persistCustomLayer = this.tinService.a(this.Engine);
+        bool persistCustomLayer = this.tinService.HasEmbeddedRaster(this.Engine);
         ViewTin3dDialogViewModel dialogViewModel = new ViewTin3dDialogViewModel(surfaceOptions, persistCustomLayer, this.PickTinDrapeImageFileAsync);
         ViewTin3dDialogResult? dialogResult = await this.ShowViewTin3dDialogAsync(dialogViewModel);
         // A null result is handled as a cancel, so closing the dialog without a choice still logs
@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ViewTin3dRequest request = dialogResult.Request;
         // The surface is looked up again by the chosen id because the dialog result only carries
         // the id, and the surface may no longer resolve by the time the dialog closes.
-        ScTinSurface? selectedTin = this.tinService.A(this.Engine, request.SelectedTinId);
+        ScTinSurface? selectedTin = this.tinService.FindSurface(this.Engine, request.SelectedTinId);
         if (selectedTin == null)
         {
             this.CommandLineService.Record(global::Localization.StringTable.bNe());
@@ -59,7 +59,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         List<string> builderMessages = new List<string>();
-        var drapeOptions = this.tinService.A(this.Engine, request, builderMessages);
+        var drapeOptions = this.tinService.BuildRasterDrape(this.Engine, request, builderMessages);
         var tinSurface = selectedTin.Surface.A();
 
         this.CommandLineService.Record(global::Localization.StringTable.FLG());
@@ -157,7 +157,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The temp subfolder is passed as the starting location for the file pick; 520 by 300 is
         // the size requested for the preview image.
         string filePath = await this.plotSetup.B(Path.Combine(Path.GetTempPath(), global::Localization.StringTable.aqg()), default(CancellationToken));
-        CadDwgDxfPreviewResult previewResult = await this.plotSetup.a(filePath, 520, 300, default(CancellationToken));
+        CadDwgDxfPreviewResult previewResult = await this.plotSetup.RenderPreviewResultAsync(filePath, 520, 300, default(CancellationToken));
         // The log reports the PNG byte count from the preview result along with its summary.
         this.CommandLineService.Record(global::Localization.StringTable.FLk() + Path.GetFileName(filePath) + global::Localization.StringTable.bIz() + previewResult.PngBytes.Length.ToString() + global::Localization.StringTable.FLL() + previewResult.Summary);
         this.commandCompleted?.Invoke();
@@ -176,7 +176,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Directory.CreateDirectory(outDir);
         string filePath = Path.Combine(outDir, this.documentService.ActiveDocument.DrawingName + global::Localization.StringTable.FLM());
         CadOpenDocument doc = this.documentService.ActiveDocument;
-        CadDwgDxfExportResult result = await this.plotSetup.A(
+        CadDwgDxfExportResult result = await this.plotSetup.ExportDwgDxfWithSidecarAsync(
             filePath,
             this.Engine,
             doc.DrawingName,
@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         string filePath = await this.plotSetup.B(Path.Combine(Path.GetTempPath(), global::Localization.StringTable.aqg()), default(CancellationToken));
         // No progress reporter is passed, so the import runs without progress updates.
-        CadDwgDxfImportResult importResult = await this.plotSetup.A(filePath, default(CancellationToken), (IProgress<ProgressReport>?)null);
+        CadDwgDxfImportResult importResult = await this.plotSetup.ImportDwgDxfAsync(filePath, default(CancellationToken), (IProgress<ProgressReport>?)null);
         this.CommandLineService.Record(global::Localization.StringTable.FLp() + Path.GetFileName(filePath) + global::Localization.StringTable.aRG() + importResult.Summary);
         this.commandCompleted?.Invoke();
     }

@@ -39,7 +39,7 @@ namespace GalriNor.App.ViewModels
                     // The fixed avQ command is tried first. If the dispatcher doesn't know it, or
                     // running it returns false, InitializeAsync runs instead. Either way the
                     // command counts as recognised.
-                    if (commandDispatcher.A(StringTable.avQ(), out CadCommandInfo commandInfo)
+                    if (commandDispatcher.TryResolve(StringTable.avQ(), out CadCommandInfo commandInfo)
                         && await ExecuteCadCommandAsync(commandInfo, StringTable.avQ()))
                         return true;
 

@@ -8,10 +8,7 @@ using System.Text.Json;
 using Avalonia.Input;
 using Avalonia.Threading;
 using SkiaSharp;
-using GalriNor.App.Printing;
 using GalriNor.App.Services;
-using GalriNor.Forecast;
-using GalriNor.Inverse;
 
 namespace GalriNor.App.ViewModels;
 

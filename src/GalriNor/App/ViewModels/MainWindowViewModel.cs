@@ -31,6 +31,7 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
+    private LocationOverlayController DrawingSession { get; }
     private int activeTabIndex;
     private AppPaths appPathService;
     private AppSettings appSettings;
@@ -533,8 +534,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         projectStorage = storageService ?? ProjectStorageServiceFactory.Create(appSettings, settingsStore);
         // The theme is normalised before it is applied, and the normalised value is written back
         // so the save below stores a value the converter accepts.
-        appSettings.AppTheme = AppThemeConverter.Normalize(appSettings.AppTheme);
-        AppThemeConverter.Apply(appSettings.AppTheme);
+        appSettings.AppTheme = AppThemeConverter.ResolveTheme(appSettings.AppTheme);
+        AppThemeConverter.ApplyTheme(appSettings.AppTheme);
         parcels = new RecentFileList(settingsStore, appSettings);
         // The toolbar layout may be reset first and then resolved. The resolved layout and
         // normalised size are written back into the settings that get saved.

@@ -40,7 +40,7 @@ public sealed class MappingFileDialogViewModel : ViewModelBase
         // Row choice lists are read once here, so files added later do not appear in rows until a
         // new dialog is built.
         _adcosCodes = _mappingFileService.ListMappingNames();
-        _baseUnitCodes = MappingFileService.BaseUnitCodes;
+        _baseUnitCodes = MappingFileService.KnownObjects;
 
         ReadCommand = new AsyncRelayCommand(_ => ReadMappingAsync(), null, null);
         SaveCommand = new AsyncRelayCommand(_ => SaveMappingAsync(), null, null);

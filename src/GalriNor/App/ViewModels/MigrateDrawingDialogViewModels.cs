@@ -28,7 +28,7 @@ public sealed class MappingFileRowViewModel : ViewModelBase
     /// text entries.
     /// </summary>
     public MappingFileRowViewModel()
-        : this(MappingEntry.Empty, Array.Empty<string>(), MappingFileService.DefaultTextObjects)
+        : this(MappingEntry.Empty, Array.Empty<string>(), MappingFileService.KnownObjects)
     {
     }
 
@@ -534,7 +534,7 @@ public sealed class FieldNotesCoverDialogViewModel : ViewModelBase
     {
         var normalized = (value ?? string.Empty).Trim();
         var fileName = Path.GetFileNameWithoutExtension(
-            normalized.EndsWith(Text.DrawingExtension, StringComparison.Ordinal)
+            normalized.EndsWith(global::CadImport.CadEntityImporter.DwgExtension, StringComparison.Ordinal)
                 ? normalized.TrimEnd('.')
                 : normalized);
         return fileName;

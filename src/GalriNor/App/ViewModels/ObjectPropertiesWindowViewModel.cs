@@ -4,6 +4,7 @@ namespace GalriNor.App.ViewModels
     using Collections;
     using Platform;
     using GalriNor.App.CAD.Entities;
+    using GalriNor.App.Editor.Properties;
     using GalriNor.App.Models.Properties;
     using System;
     using System.Collections.Generic;
@@ -100,22 +101,22 @@ namespace GalriNor.App.ViewModels
 
             // WholeDrawing filters only visible entities, and any other scope filters the current
             // selection, so hidden entities are never picked.
-            var candidateEntities = result.ApplyScope == Models.Selection.QuickSelectApplyScope.WholeDrawing
+            var candidateEntities = result.ApplyScope == Models.Selection.QuickSelectApplyScope.EntireDrawing
                 ? _document.VisibleEntities.ToList()
                 : _document.Selection.SelectedEntities;
 
-            var matchedEntities = _entityQuery.Filter(candidateEntities, result.Filter);
+            var matchedEntities = _entityQuery.Matches(candidateEntities, result.Filter);
             // Exclude keeps the candidates that did not match. Every other mode makes the matches
             // the new selection.
             IReadOnlyList<ScEntity> nextSelection = result.ApplyMode switch
             {
-                Models.Selection.QuickSelectApplyMode.ExcludeFromSelection =>
+                Models.Selection.QuickSelectApplyMode.Exclude =>
                     new ListReadOnlyWrapper<ScEntity>(candidateEntities.Except(matchedEntities).ToList()),
                 _ => matchedEntities,
             };
 
             // Returns the size of the new selection, and 0 when no drawing is attached.
-            _document.Selection.ReplaceSelection(_document.Entities, nextSelection);
+            _document.Selection.SetSelectionRange(_document.Entities, nextSelection);
             _requestRender?.Invoke();
             return nextSelection.Count;
         }

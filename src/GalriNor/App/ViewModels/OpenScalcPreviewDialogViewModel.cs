@@ -158,7 +158,7 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
             {
                 _previewRequestId++;
                 PreviewEngine = null;
-                PreviewMessage = value.GetBrowseHint();
+                PreviewMessage = value.GetSummary();
                 IsPreviewMessageVisible = true;
                 RaiseCommandStates();
                 return;
@@ -469,13 +469,13 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
         var parentDirectory = GetParentDirectory(FolderPath);
         if (parentDirectory is not null)
         {
-            Files.Add(OpenScalcFileItem.CreateParentDirectory(parentDirectory.FullName));
+            Files.Add(OpenScalcFileItem.FromPath(parentDirectory.FullName));
         }
 
         foreach (var directory in directories)
         {
             Files.Add(
-                OpenScalcFileItem.CreateDirectory(
+                OpenScalcFileItem.FromEntry(
                     directory.FullPath,
                     directory.DisplayName,
                     IsFavoriteFolderPath(directory.FullPath),
@@ -486,7 +486,7 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
         {
             if (HasCustomFilter)
             {
-                Files.Add(OpenScalcFileItem.CreateCustom(
+                Files.Add(OpenScalcFileItem.FromFileWithTypeText(
                     file.FullPath,
                     file.DisplayName,
                     _options!.FileTypeDisplayName,
@@ -495,11 +495,11 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
             }
             else if (CadEntityImporter.TryGetFormatFromPath(file.FullPath, out _))
             {
-                Files.Add(OpenScalcFileItem.CreateDocument(file.FullPath, file.DisplayName, file.SizeBytes, file.LastModified));
+                Files.Add(OpenScalcFileItem.FromFile(file.FullPath, file.DisplayName, file.SizeBytes, file.LastModified));
             }
             else
             {
-                Files.Add(OpenScalcFileItem.CreateDrawing(file.FullPath, file.DisplayName, file.SizeBytes, file.LastModified));
+                Files.Add(OpenScalcFileItem.FromFileByExtension(file.FullPath, file.DisplayName, file.SizeBytes, file.LastModified));
             }
         }
 
@@ -1200,7 +1200,7 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
     {
         return options?.HasCustomFilter == true
             ? FileFilter.Create(options.FileTypeFilter, options.FileNamePatterns)
-            : FileFilter.Create([SeltaNoProjectFileService.FileExtension], null);
+            : FileFilter.Create([ScalcProjectService.FileExtension], null);
     }
 
     private static void AddDirectory(List<OpenScalcDirectoryMetadata> directories, OpenScalcDirectoryMetadata directory)

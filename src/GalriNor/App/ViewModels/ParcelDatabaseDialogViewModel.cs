@@ -36,7 +36,7 @@ public sealed class ParcelDatabaseDialogViewModel : ViewModelBase
     private readonly ObservableCollection<ParcelDatabaseRowViewModel> filteredRows;
     private readonly IReadOnlyList<string> searchFieldOptions;
     private string searchText = string.Empty;
-    private string selectedSearchField = ParcelSurveyService.ClaimantFieldName;
+    private string selectedSearchField = ParcelKeys.Claimant;
     private string oldClaimant = string.Empty;
     private string newClaimant = string.Empty;
 
@@ -181,7 +181,7 @@ public sealed class ParcelDatabaseDialogViewModel : ViewModelBase
             // filter always has a field to match against.
             if (SetProperty(
                     ref selectedSearchField,
-                    string.IsNullOrWhiteSpace(value) ? ParcelSurveyService.ClaimantFieldName : value))
+                    string.IsNullOrWhiteSpace(value) ? ParcelKeys.Claimant : value))
             {
                 RefreshFilteredRows();
             }
@@ -244,7 +244,7 @@ public sealed class ParcelDatabaseDialogViewModel : ViewModelBase
         var parcels = service.BuildParcelRows(document, nodData);
         foreach (var parcel in parcels)
         {
-            var vm = ParcelDatabaseRowViewModel.FromModel(parcel);
+            var vm = ParcelDatabaseRowViewModel.FromExtracted(parcel);
             vm.PropertyChanged += OnRowPropertyChanged;
             Rows.Add(vm);
         }
@@ -262,9 +262,9 @@ public sealed class ParcelDatabaseDialogViewModel : ViewModelBase
         {
             query = SelectedSearchField switch
             {
-                ParcelSurveyService.ClaimantFieldName => query.Where(r => r.Claimant.Contains(SearchText, StringComparison.OrdinalIgnoreCase)),
-                ParcelSurveyService.AreaFieldName => query.Where(r => r.Area.Contains(SearchText, StringComparison.OrdinalIgnoreCase)),
-                ParcelSurveyService.LayerFieldName => query.Where(r => r.Layer.Contains(SearchText, StringComparison.OrdinalIgnoreCase)),
+                ParcelKeys.Claimant => query.Where(r => r.Claimant.Contains(SearchText, StringComparison.OrdinalIgnoreCase)),
+                ParcelKeys.Area => query.Where(r => r.Area.Contains(SearchText, StringComparison.OrdinalIgnoreCase)),
+                ParcelKeys.Layer => query.Where(r => r.Layer.Contains(SearchText, StringComparison.OrdinalIgnoreCase)),
                 _ => query.Where(r => r.ParcelNo.Contains(SearchText, StringComparison.OrdinalIgnoreCase))
             };
         }
@@ -466,7 +466,7 @@ public sealed class ParcelDatabaseDialogViewModel : ViewModelBase
 
         foreach (var row in Rows)
         {
-            row.CommitCurrentValues();
+            row.CommitEdits();
         }
 
         HasUnsavedEdits = false;
@@ -493,7 +493,7 @@ public sealed class ParcelDatabaseDialogViewModel : ViewModelBase
         // An empty entity list leaves the current selection alone rather than clearing it.
         if (entities.Count > 0)
         {
-            document.Selection.Select(document.Entities, entities);
+            document.Selection.SetSelectionRange(document.Entities, entities);
             refreshCanvas();
         }
     }

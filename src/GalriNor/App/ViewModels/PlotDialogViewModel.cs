@@ -8,6 +8,7 @@ using Collections;
 using PlatformLaunchers;
 using GalriNor.App.Helpers;
 using GalriNor.App.Services.Plotting;
+using TiePoints;
 using Workflows;
 using SkiaSharp;
 

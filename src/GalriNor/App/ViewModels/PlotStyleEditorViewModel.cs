@@ -44,7 +44,7 @@ namespace GalriNor.App.ViewModels
             showLineweightEditor = showLineweightEditorAsync;
             // A blank name or the application's default name both load the localized default
             // table.
-            table = manager.GetStyle(string.IsNullOrWhiteSpace(tableName) || tableName == AppLogic.DefaultPlotStyleTableName
+            table = manager.GetStyle(string.IsNullOrWhiteSpace(tableName) || tableName == global::Localization.StringTable.DefaultPlotStyleTableName()
                 ? global::Localization.StringTable.bHn()
                 : tableName);
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using PlatformLaunchers;
 using GalriNor.App.Helpers;
+using TiePoints;
 using Workflows;
 
 namespace GalriNor.App.ViewModels;

@@ -30,7 +30,7 @@ public sealed class PolylineSelectionTrayViewModel : ViewModelBase
         RemoveCommand  = new RelayCommand(p => { if (p is PolylineTrayItem item) controller.RemovePolyline(item.Entity); });
         // Confirm is enabled only while HasSelection is true; the HasSelection setter raises
         // CanExecuteChanged so the button updates.
-        ConfirmCommand = new RelayCommand(_ => controller.Confirm(), _ => HasSelection);
+        ConfirmCommand = new RelayCommand(_ => controller.SubmitEmptyInput(), _ => HasSelection);
         CancelCommand  = new RelayCommand(_ => controller.Cancel());
 
         // The handler is run once right after subscribing so the tray reflects a selection that
@@ -83,9 +83,9 @@ public sealed class PolylineSelectionTrayViewModel : ViewModelBase
         items.Clear();
         // Rows are sorted by the coordinator's index, and each label uses that same index, e.g.
         // index 3 gives "Polyline 3".
-        foreach (var pl in controller.SelectedPolylines.OrderBy(controller.IndexOf))
+        foreach (var pl in controller.SelectedPolylines.OrderBy(controller.IndexOfPolyline))
         {
-            int idx = controller.IndexOf(pl);
+            int idx = controller.IndexOfPolyline(pl);
             items.Add(new PolylineTrayItem(idx, "Polyline " + idx, pl));
         }
 

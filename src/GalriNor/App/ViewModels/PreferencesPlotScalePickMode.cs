@@ -3,5 +3,11 @@ namespace GalriNor.App.ViewModels;
 public enum PreferencesPlotScalePickMode
 {
     PickFromList,
-    Custom
+    Custom,
+    DrawReflist,
+    LineText,
+    PickPoints,
+    Polyline,
+    PolylineScaleLineAndLotCenter,
+    SelectPolyline
 }

@@ -7,5 +7,9 @@ public enum ProjectNotInSyncFolderDialogResult
 {
     MoveToDocuments,
     KeepLocation,
-    Cancel
+    Cancel,
+    AllowAll,
+    MoveAndRetry,
+    MoveCopyOriginalAndStop,
+    ThisTime
 }

@@ -27,7 +27,7 @@ public sealed class PropertiesPanelViewModel:
     private Action requestClose;
     private readonly PolylineVertexSelector objectReader = new PolylineVertexSelector();
     private readonly EntityQuery quickSelect = new EntityQuery();
-    private string selectedProperty = PropertyItem.NotApplicable;
+    private string selectedProperty = ObjectPropertyKinds.NoSelection;
     private readonly ObservableCollection<ObjectPropertySection> sections = new ObservableCollection<ObjectPropertySection>();
 
     public PropertiesPanelViewModel()
@@ -117,7 +117,7 @@ public sealed class PropertiesPanelViewModel:
 
         // The new set replaces the selection outright; in CurrentSelection scope the result is
         // always a subset of the old selection.
-        drawing.Selection.SelectEntities(drawing.Entities, selectedEntities);
+        drawing.Selection.SetSelectionRange(drawing.Entities, selectedEntities);
         projectChanged?.Invoke();
         // The count reflects what was committed, which in Exclude mode is the non-matching
         // remainder.

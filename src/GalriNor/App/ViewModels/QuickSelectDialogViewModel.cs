@@ -328,7 +328,7 @@ public sealed class QuickSelectDialogViewModel:
         // defaults to Equals.
         return propertyName == SurveyObjectProperties.Description || propertyName == SurveyObjectProperties.Name
             ? FilterOperator.Contains
-            : FilterOperator.Equals;
+            : FilterOperator.Equal;
     }
 
     private void OkRequested(object parameter)

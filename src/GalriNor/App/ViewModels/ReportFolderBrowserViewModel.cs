@@ -1,5 +1,6 @@
 using System.Windows.Input;
 using GalriNor.App.Helpers;
+using TiePoints;
 using Workflows;
 
 namespace GalriNor.App.ViewModels;

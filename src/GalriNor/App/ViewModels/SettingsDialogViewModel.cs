@@ -104,7 +104,7 @@ public sealed class SettingsDialogViewModel : ViewModelBase
     public SettingsDialogViewModel(AppSettings current)
     {
         static ObservableCollection<string> StringObservable(IEnumerable<string> items) => new(items);
-        lineWeightOptions = StringObservable(CadLineWeight.Choices.Select(static value => CadLineWeight.ToDisplayString(value)));
+        lineWeightOptions = StringObservable(CadLineWeight.StandardValues.Select(static value => CadLineWeight.ToDisplayString(value)));
         // Yields "Automatic" first, then "5%" through "100%" in steps of 5: 1 × 5 up to 20 × 5.
         crosshairOptions = StringObservable(new[] { CadCanvas.CrosshairAutomaticValue }
             .Concat(Enumerable.Range(1, 20).Select(static value => $"{value * 5}%")));
@@ -118,9 +118,9 @@ public sealed class SettingsDialogViewModel : ViewModelBase
         // A stored 0 means automatic. Any other value is shown as "N%". A value that is not a
         // multiple of 5, such as 37, gives "37%", which matches no entry in the list.
         selectedCrosshairSize = current.CrosshairPercent == 0 ? CadCanvas.CrosshairAutomaticValue : $"{current.CrosshairPercent}%";
-        selectedPickboxSize = $"{OsnapPickboxVisualSettings.Clamp(current.PickboxSize):0.#}";
-        selectedOsnapMarkerSize = $"{OsnapPickboxVisualSettings.ClampOsnap(current.OsnapMarkerSize):0.#}";
-        selectedAppTheme = AppThemeConverter.Normalize(current.AppTheme);
+        selectedPickboxSize = $"{OsnapPickboxVisualSettings.ClampPickboxSize(current.PickboxSize):0.#}";
+        selectedOsnapMarkerSize = $"{OsnapPickboxVisualSettings.ClampOsnapMarkerSize(current.OsnapMarkerSize):0.#}";
+        selectedAppTheme = AppThemeConverter.ResolveTheme(current.AppTheme);
         // A stored canvas theme outside the list falls back to "Auto". The match is
         // case-sensitive, so "light" also falls back.
         selectedCanvasTheme = CanvasThemeOptions.Contains(current.CanvasTheme) ? current.CanvasTheme : "Auto";
@@ -430,9 +430,9 @@ public sealed class SettingsDialogViewModel : ViewModelBase
         {
             DefaultLineWeight = CadLineWeight.TryParse(SelectedLineWeight, out int lineWeight) ? lineWeight : 0,
             CrosshairPercent = ParseCrosshairPercent(SelectedCrosshairSize),
-            PickboxSize = OsnapPickboxVisualSettings.Clamp(ParseSize(SelectedPickboxSize, OsnapPickboxVisualSettings.DefaultPickboxSize)),
-            OsnapMarkerSize = OsnapPickboxVisualSettings.ClampOsnap(ParseSize(SelectedOsnapMarkerSize, OsnapPickboxVisualSettings.DefaultOsnapMarkerSize)),
-            AppTheme = AppThemeConverter.Normalize(SelectedAppTheme),
+            PickboxSize = OsnapPickboxVisualSettings.ClampPickboxSize(ParseSize(SelectedPickboxSize, OsnapPickboxVisualSettings.DefaultPickboxSize)),
+            OsnapMarkerSize = OsnapPickboxVisualSettings.ClampOsnapMarkerSize(ParseSize(SelectedOsnapMarkerSize, OsnapPickboxVisualSettings.DefaultOsnapMarkerSize)),
+            AppTheme = AppThemeConverter.ResolveTheme(SelectedAppTheme),
             CanvasTheme = string.IsNullOrWhiteSpace(SelectedCanvasTheme) ? "Auto" : SelectedCanvasTheme,
             ToolbarSize = ToolbarSizeOptions.Contains(SelectedToolbarSize) ? SelectedToolbarSize : "Small",
             ToolbarMoveModeEnabled = ToolbarMoveModeEnabled,

@@ -361,6 +361,72 @@ public sealed partial class SolarObservationDialogViewModel : ViewModelBase
         StatusText = "Loaded default observation set.";
     }
 
+    /// <summary>
+    /// Adds the typed reading as a new observation row. Position, time and horizontal angle are
+    /// required and the angles must parse; otherwise the user is told and nothing is added.
+    /// </summary>
+    private async Task AddObservationAsync()
+    {
+        var position = InputPosition?.Trim() ?? string.Empty;
+        var time = InputTime?.Trim() ?? string.Empty;
+        var horizontalAngle = InputHorizontalAngle?.Trim() ?? string.Empty;
+        var verticalAngle = InputVerticalAngle?.Trim() ?? string.Empty;
+        if (position.Length == 0 || time.Length == 0 || horizontalAngle.Length == 0)
+        {
+            await _showMessageAsync("Solar Observation", "Enter the position, time and horizontal angle of the observation.");
+            return;
+        }
+
+        if (!_calculationService.TryParseAngle(horizontalAngle, out _)
+            || (verticalAngle.Length > 0 && !_calculationService.TryParseAngle(verticalAngle, out _)))
+        {
+            await _showMessageAsync("Solar Observation", "The observation angles could not be read.");
+            return;
+        }
+
+        Observations.Add(new SolarObservationRecord
+        {
+            Position = position,
+            Time = time,
+            HorizontalAngle = horizontalAngle,
+            VerticalAngle = verticalAngle
+        });
+        ClearInputFields();
+        StatusText = $"Observation {Observations.Count} added.";
+    }
+
+    /// <summary>
+    /// Computes the baseline azimuth from the current inputs and observations with the selected
+    /// method, and shows the result and its working. A failed calculation keeps the earlier
+    /// results and reports why.
+    /// </summary>
+    private async Task CalculateAsync()
+    {
+        SolarObservationCalculationResult result;
+        try
+        {
+            result = _calculationService.CalculateBaseline(GetCurrentSession());
+        }
+        catch (Exception ex) when (ex is FormatException or ArgumentException or InvalidOperationException)
+        {
+            StatusText = "Calculation failed: " + ex.Message;
+            await _showMessageAsync("Solar Observation", StatusText);
+            return;
+        }
+
+        if (!result.Success)
+        {
+            StatusText = "Calculation failed: " + result.ErrorMessage;
+            await _showMessageAsync("Solar Observation", StatusText);
+            return;
+        }
+
+        FinalAzimuthDecimal = result.BaselineAzimuth.ToString("F6", CultureInfo.InvariantCulture);
+        FinalAzimuthDms = result.BaselineAzimuthDms;
+        CalculationLog = result.DetailedCalculations;
+        StatusText = "Calculation complete.";
+    }
+
     private async Task LoadExampleAsync()
     {
         // The sample set depends on the method selected at the moment of loading.

@@ -9,6 +9,7 @@ using SkiaSharp;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.UI;
 using GalriNor.App.Services.Survey;
+using Alignment;
 
 namespace GalriNor.App.ViewModels;
 

@@ -7,6 +7,7 @@ using Avalonia.Media;
 using CloudSync2;
 using Collections;
 using Platform;
+using FontManager = Platform.FontManager;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.Helpers;
 using GalriNor.App.Models;

@@ -63,7 +63,7 @@ public sealed class TinMeshSelectorDialogViewModel : ViewModelBase
 
         // The default layer is the TIN surface layer if it exists, then the first layer that holds
         // any surface, then simply the first layer; it stays null when the drawing has no layers.
-        _selectedLayer = Layers.FirstOrDefault(static item => item.Equals(SurveyCadConstants.TinSurfaceLayerName, StringComparison.OrdinalIgnoreCase))
+        _selectedLayer = Layers.FirstOrDefault(static item => item.Equals(global::Localization.StringTable.TinDefaultLayerName(), StringComparison.OrdinalIgnoreCase))
             ?? Layers.FirstOrDefault(item => _allSurfaces.Any(surface => surface.LayerName.Equals(item, StringComparison.OrdinalIgnoreCase)))
             ?? Layers.FirstOrDefault();
 

@@ -84,9 +84,9 @@ namespace GalriNor.App.ViewModels
         /// </summary>
         public bool HasCommandItems => Items.Count > 0;
 
-        public bool IsLayersGroup => string.Equals(Id, ToolbarLayoutService.LayersGroupId, StringComparison.Ordinal);
+        public bool IsLayersGroup => string.Equals(Id, global::Alignment.MenuNames.LayersMenu, StringComparison.Ordinal);
 
-        public bool IsPropertiesGroup => string.Equals(Id, ToolbarLayoutService.PropertiesGroupId, StringComparison.Ordinal);
+        public bool IsPropertiesGroup => string.Equals(Id, global::Alignment.MenuNames.PropertiesMenu, StringComparison.Ordinal);
 
         public bool ShowsCadPropertyControls => IsLayersGroup || IsPropertiesGroup;
 
@@ -118,7 +118,7 @@ namespace GalriNor.App.ViewModels
 
         public bool IsHorizontal => Orientation == Orientation.Horizontal;
 
-        public bool IsFloating => DockZone.Equals(ToolbarLayoutService.FloatingZone, StringComparison.OrdinalIgnoreCase);
+        public bool IsFloating => DockZone.Equals(global::Alignment.Labels.Toolbar.DockZoneFloating, StringComparison.OrdinalIgnoreCase);
 
         public bool IsBeingDragged
         {
@@ -269,6 +269,11 @@ namespace GalriNor.App.ViewModels
         public double WidthMultiplier => widthMultiplier;
 
         public bool HasIcon => !string.IsNullOrWhiteSpace(IconKey);
+
+        /// <summary>
+        /// A button with a step number shows the number in place of its icon.
+        /// </summary>
+        public bool IsStepIcon => StepNumber.HasValue;
 
         public bool IsStandardIconVisible => !IsStepIcon && HasIcon;
 

@@ -8,54 +8,9 @@ using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views;
 
-public class AdjoiningParcelInfoDialog : Window
+public partial class AdjoiningParcelInfoDialog : Window
 {
     private bool isClosed;
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas ParcelCanvas;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.CheckBox CheckBoxOne;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.CheckBox CheckBoxTwo;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.CheckBox CheckBoxThree;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.CheckBox CheckBoxFour;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.CheckBox CheckBoxFive;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.CheckBox CheckBoxSix;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas SecondCanvas;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBlock TextBlockOne;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBox TextBoxOne;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBlock TextBlockTwo;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBox TextBoxTwo;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas ThirdCanvas;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBlock TextBlockThree;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBox TextBoxThree;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBlock TextBlockFour;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBox TextBoxFour;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas FourthCanvas;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Button ButtonOne;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Button ButtonTwo;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Button ButtonThree;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Button ButtonFour;
 
     public AdjoiningParcelInfoDialog()
     {
@@ -158,38 +113,5 @@ public class AdjoiningParcelInfoDialog : Window
         {
             ExceptionDispatchInfo.Capture(ex).Throw();
         }
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        global::Avalonia.Controls.INameScope s = global::Avalonia.Controls.NameScopeExtensions.FindNameScope((global::Avalonia.LogicalTree.ILogical)this);
-        ParcelCanvas = (global::Avalonia.Controls.Canvas)(s?.Find(global::Localization.StringTable.CO()));
-        CheckBoxOne = (global::Avalonia.Controls.CheckBox)(s?.Find(global::Localization.StringTable.Co()));
-        CheckBoxTwo = (global::Avalonia.Controls.CheckBox)(s?.Find(global::Localization.StringTable.CP()));
-        CheckBoxThree = (global::Avalonia.Controls.CheckBox)(s?.Find(global::Localization.StringTable.Cp()));
-        CheckBoxFour = (global::Avalonia.Controls.CheckBox)(s?.Find(global::Localization.StringTable.CQ()));
-        CheckBoxFive = (global::Avalonia.Controls.CheckBox)(s?.Find(global::Localization.StringTable.Cq()));
-        CheckBoxSix = (global::Avalonia.Controls.CheckBox)(s?.Find(global::Localization.StringTable.CR()));
-        SecondCanvas = (global::Avalonia.Controls.Canvas)(s?.Find(global::Localization.StringTable.Cr()));
-        TextBlockOne = (global::Avalonia.Controls.TextBlock)(s?.Find(global::Localization.StringTable.CS()));
-        TextBoxOne = (global::Avalonia.Controls.TextBox)(s?.Find(global::Localization.StringTable.Cs()));
-        TextBlockTwo = (global::Avalonia.Controls.TextBlock)(s?.Find(global::Localization.StringTable.CT()));
-        TextBoxTwo = (global::Avalonia.Controls.TextBox)(s?.Find(global::Localization.StringTable.Ct()));
-        ThirdCanvas = (global::Avalonia.Controls.Canvas)(s?.Find(global::Localization.StringTable.CU()));
-        TextBlockThree = (global::Avalonia.Controls.TextBlock)(s?.Find(global::Localization.StringTable.Cu()));
-        TextBoxThree = (global::Avalonia.Controls.TextBox)(s?.Find(global::Localization.StringTable.CV()));
-        TextBlockFour = (global::Avalonia.Controls.TextBlock)(s?.Find(global::Localization.StringTable.Cv()));
-        TextBoxFour = (global::Avalonia.Controls.TextBox)(s?.Find(global::Localization.StringTable.CW()));
-        FourthCanvas = (global::Avalonia.Controls.Canvas)(s?.Find(global::Localization.StringTable.Cw()));
-        ButtonOne = (global::Avalonia.Controls.Button)(s?.Find(global::Localization.StringTable.CX()));
-        ButtonTwo = (global::Avalonia.Controls.Button)(s?.Find(global::Localization.StringTable.Cx()));
-        ButtonThree = (global::Avalonia.Controls.Button)(s?.Find(global::Localization.StringTable.Bc()));
-        ButtonFour = (global::Avalonia.Controls.Button)(s?.Find(global::Localization.StringTable.CY()));
     }
 }

@@ -54,6 +54,6 @@ public partial class BlockAttributeEditorDialog : Window
 
     private void OnHelpClick(object sender, RoutedEventArgs e)
     {
-        CommandHelpDialogService.ShowCommandHelp(this, Resources.StringTable.Il());
+        CommandHelpDialogService.ShowCommandHelp(this, global::Localization.StringTable.Il());
     }
 }

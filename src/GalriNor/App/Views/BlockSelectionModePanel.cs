@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using GalriNor.App.ViewModels;
-using StringTable = Resources.StringTable;
+using StringTable = Localization.StringTable;
 namespace GalriNor.App.Views;
 public sealed class BlockSelectionModePanel : UserControl
 {

@@ -6,9 +6,13 @@ namespace GalriNor.App.Views;
 
 public partial class GeoCalcDialog : Window
 {
+    public GeoCalcDialog()
+    {
+        InitializeComponent();
+    }
+
     /// <summary>
-    /// Relies on a parameterless constructor declared elsewhere in the partial class to load the
-    /// markup.
+    /// Relies on the parameterless constructor to load the markup.
     /// </summary>
     public GeoCalcDialog(GalriNor.App.ViewModels.GeoCalcDialogViewModel vm)
         : this()

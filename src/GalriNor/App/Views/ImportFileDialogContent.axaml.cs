@@ -81,10 +81,10 @@ public partial class ImportFileDialogContent : UserControl
     {
         return new FilePickerOptions
         {
-            Title = Model.Localization.L("dialogs.import.image.title"),
-            FileTypeFilter = [Model.Localization.L("dialogs.import.image.filter")],
+            Title = BussinessLogic.Localization.L("dialogs.import.image.title"),
+            FileTypeFilter = [BussinessLogic.Localization.L("dialogs.import.image.filter")],
             ShowPreview = false,
-            FileTypeDisplayName = Model.Localization.L("dialogs.import.image.display"),
+            FileTypeDisplayName = BussinessLogic.Localization.L("dialogs.import.image.display"),
             RememberFolderSettingKey = AppSettingKeys.ImportImageLastFolder,
             AllowExternalFolderBrowse = false
         };
@@ -122,18 +122,18 @@ public partial class ImportFileDialogContent : UserControl
     {
         return new FilePickerOptions
         {
-            Title = Model.Localization.L("dialogs.import.source.title"),
+            Title = BussinessLogic.Localization.L("dialogs.import.source.title"),
             FileTypeFilter = [
-                Model.Localization.L("dialogs.shared.type.all"),
-                Model.Localization.L("dialogs.import.type.dwg"),
-                Model.Localization.L("dialogs.import.type.dxf"),
-                Model.Localization.L("dialogs.import.type.csv"),
-                Model.Localization.L("dialogs.import.type.txt"),
-                Model.Localization.L("dialogs.import.type.vex")
+                BussinessLogic.Localization.L("dialogs.shared.type.all"),
+                BussinessLogic.Localization.L("dialogs.import.type.dwg"),
+                BussinessLogic.Localization.L("dialogs.import.type.dxf"),
+                BussinessLogic.Localization.L("dialogs.import.type.csv"),
+                BussinessLogic.Localization.L("dialogs.import.type.txt"),
+                BussinessLogic.Localization.L("dialogs.import.type.vex")
             ],
             ShowPreview = false,
             AllowMultiple = true,
-            FileTypeDisplayName = Model.Localization.L("dialogs.import.source.display"),
+            FileTypeDisplayName = BussinessLogic.Localization.L("dialogs.import.source.display"),
             RememberFolderSettingKey = AppSettingKeys.ImportDataSourceLastFolder,
             AllowExternalFolderBrowse = false
         };
@@ -164,7 +164,7 @@ public partial class ImportFileDialogContent : UserControl
             }
 
             // Files are copied one at a time, in drop order, so the image list keeps that order.
-            string imagePath = await CopyStorageFileToTempAsync(file, Model.AutoCoreConstants.ImportOcrDragImageSubfolder);
+            string imagePath = await CopyStorageFileToTempAsync(file, AutoCoreConstants.ImportOcrDragImageSubfolder);
             if (!string.IsNullOrWhiteSpace(imagePath))
             {
                 imageFilePaths.Add(imagePath);

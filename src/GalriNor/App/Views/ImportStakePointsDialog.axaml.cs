@@ -31,11 +31,11 @@ public partial class ImportStakePointsDialog : Window
             this,
             new FilePickerOptions
             {
-                Title = Model.Localization.L("dialogs.import.point.title"),
+                Title = BussinessLogic.Localization.L("dialogs.import.point.title"),
                 StartFolder = GetDialogStartFolder(),
                 FileTypeFilter = [AutoCoreConstants.StakePointCsvPickerPattern],
                 ShowPreview = false,
-                FileTypeDisplayName = Model.Localization.PrefixedValue("dialogs.against.type.prefix", Model.Localization.L("dialogs.shared.file-type.csv")),
+                FileTypeDisplayName = BussinessLogic.Localization.PrefixedValue("dialogs.against.type.prefix", BussinessLogic.Localization.L("dialogs.shared.file-type.csv")),
                 RememberFolderSettingKey = AppSettingKeys.ImportStakePointLastFolder,
                 AllowExternalFolderBrowse = false
             },
@@ -67,7 +67,7 @@ public partial class ImportStakePointsDialog : Window
         string filePath = ViewModel.CsvFilePath.Trim();
         if (string.IsNullOrWhiteSpace(filePath))
         {
-            ViewModel.PreviewStatus = Model.Localization.L("dialogs.import.point.error.file-required");
+            ViewModel.PreviewStatus = BussinessLogic.Localization.L("dialogs.import.point.error.file-required");
             return;
         }
 
@@ -75,7 +75,7 @@ public partial class ImportStakePointsDialog : Window
         // confirmation. Errors keep the dialog open and show the reason instead.
         if (!File.Exists(filePath))
         {
-            ViewModel.PreviewStatus = Model.Localization.L("dialogs.import.point.error.file-missing");
+            ViewModel.PreviewStatus = BussinessLogic.Localization.L("dialogs.import.point.error.file-missing");
             return;
         }
 

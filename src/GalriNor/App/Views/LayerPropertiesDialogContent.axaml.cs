@@ -13,7 +13,7 @@ namespace GalriNor.App.Views
 /// Code-behind for the layer properties grid; name edits are driven through the LayerRow bound to
 /// each cell.
 /// </summary>
-public class LayerPropertiesDialogContent : UserControl
+public partial class LayerPropertiesDialogContent : UserControl
     {
         public const double DesignWidth = 960;
         public const double DesignHeight = 520;
@@ -85,10 +85,6 @@ public class LayerPropertiesDialogContent : UserControl
                 e.Handled = true;
             }
         }
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-        }
+
     }
 }

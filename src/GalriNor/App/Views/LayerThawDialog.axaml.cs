@@ -9,14 +9,8 @@ namespace GalriNor.App.Views
 /// <summary>
 /// Window that shows the thaw view model and closes with its LayerThawDialogResult.
 /// </summary>
-public class LayerThawDialog : Window
+public partial class LayerThawDialog : Window
     {
-        internal Canvas? HeaderCanvas;
-        internal ListBox? LayerList;
-        internal Canvas? ContentCanvas;
-        internal Button? ConfirmButton;
-        internal Button? CancelButton;
-
         public LayerThawDialog()
         {
             InitializeComponent();
@@ -34,8 +28,8 @@ public class LayerThawDialog : Window
         private void OnMessageRequested(string title, string message)
         {
             var textBlock = new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-            // The OK text comes from UiTextHelper so it follows the UI language.
-            var okButton = new Button { Content = UiTextHelper.Get("LayerThawDialog.Ok"), Width = 82, HorizontalAlignment = HorizontalAlignment.Right };
+            // The OK text comes from Strings so it follows the UI language.
+            var okButton = new Button { Content = Strings.Get("LayerThawDialog.Ok"), Width = 82, HorizontalAlignment = HorizontalAlignment.Right };
             var messageWindow = new Window
             {
                 Title = title,
@@ -63,19 +57,6 @@ public class LayerThawDialog : Window
             // Not awaited: the handler returns at once while the message stays modal to this
             // window.
             messageWindow.ShowDialog(this);
-        }
-        /// <summary>
-        /// HeaderCanvas and ContentCanvas both look up "Canvas", so they refer to the same control.
-        /// </summary>
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-            HeaderCanvas = this.FindControl<Canvas>("Canvas");
-            LayerList = this.FindControl<ListBox>("LayerListBox");
-            ContentCanvas = this.FindControl<Canvas>("Canvas");
-            ConfirmButton = this.FindControl<Button>("OkButton");
-            CancelButton = this.FindControl<Button>("CancelButton");
         }
 
         private void OnRequestClose(LayerThawDialogResult? result)

@@ -7,15 +7,8 @@ namespace GalriNor.App.Views
 /// <summary>
 /// Window that closes with the LdcReconstructionDialogResult its view model reports.
 /// </summary>
-public class LdcReconstructionDialog : Window
+public partial class LdcReconstructionDialog : Window
     {
-        internal Canvas? RootCanvas;
-        internal Canvas? PlotCanvas;
-        internal Canvas? AxisCanvas;
-        internal Canvas? GridCanvas;
-        internal Canvas? LegendCanvas;
-        internal Canvas? CurveCanvas;
-
         public LdcReconstructionDialog()
         {
             // Loads XAML directly, so the canvas fields stay null unless InitializeComponent is
@@ -35,16 +28,6 @@ public class LdcReconstructionDialog : Window
         {
             Close(result);
         }
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-            RootCanvas = this.FindControl<Canvas>("PointInputPane");
-            PlotCanvas = this.FindControl<Canvas>("ZeroInputPane");
-            AxisCanvas = this.FindControl<Canvas>("UnassignedButtonsPane");
-            GridCanvas = this.FindControl<Canvas>("GroupListPane");
-            LegendCanvas = this.FindControl<Canvas>("StatusPane");
-            CurveCanvas = this.FindControl<Canvas>("Canvas");
-        }
+
     }
 }

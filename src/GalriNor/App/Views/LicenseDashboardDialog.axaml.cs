@@ -7,7 +7,7 @@ namespace GalriNor.App.Views
 /// <summary>
 /// Window hosting the licence overview.
 /// </summary>
-public class LicenseDashboardDialog : Window
+public partial class LicenseDashboardDialog : Window
     {
         public LicenseDashboardDialog()
         {
@@ -20,10 +20,6 @@ public class LicenseDashboardDialog : Window
             // Close is used directly as the handler, so a RequestClose closes with no result.
             viewModel.RequestClose += Close;
         }
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-        }
+
     }
 }

@@ -6,7 +6,7 @@ namespace GalriNor.App.Views
 /// <summary>
 /// Licence overview view; DesignWidth and DesignHeight give its layout size.
 /// </summary>
-public class LicenseDashboardView : UserControl
+public partial class LicenseDashboardView : UserControl
     {
         public const double DesignWidth = 1090;
         public const double DesignHeight = 920;
@@ -15,10 +15,6 @@ public class LicenseDashboardView : UserControl
         {
             InitializeComponent();
         }
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-        }
+
     }
 }

@@ -9,13 +9,8 @@ namespace GalriNor.App.Views
 /// <summary>
 /// Startup reminder whose Close result tells the caller to purchase or stop reminding.
 /// </summary>
-public class LicenseStartupReminderDialog : Window
+public partial class LicenseStartupReminderDialog : Window
     {
-        internal TextBlock? TitleText;
-        internal TextBlock? MessageText;
-        internal Button? SecondaryButton;
-        internal Button? PrimaryButton;
-
         public LicenseStartupReminderDialog()
         {
             InitializeComponent();
@@ -44,14 +39,6 @@ public class LicenseStartupReminderDialog : Window
         {
             Close(LicenseStartupReminderResult.Purchase);
         }
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-            TitleText = this.FindControl<TextBlock>("TitleTextBlock");
-            MessageText = this.FindControl<TextBlock>("MessageTextBlock");
-            SecondaryButton = this.FindControl<Button>("SecondaryButton");
-            PrimaryButton = this.FindControl<Button>("PurchaseButton");
-        }
+
     }
 }

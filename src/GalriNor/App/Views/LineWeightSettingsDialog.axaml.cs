@@ -9,11 +9,8 @@ namespace GalriNor.App.Views
 /// <summary>
 /// Line-weight settings window; closes with null on cancel or a LineWeightSettingsResult on OK.
 /// </summary>
-public class LineWeightSettingsDialog : Window
+public partial class LineWeightSettingsDialog : Window
     {
-        internal CheckBox? DisplayEnabledCheckBox;
-        internal ComboBox? LineWeightComboBox;
-
         public LineWeightSettingsDialog()
         {
             InitializeComponent();
@@ -49,12 +46,6 @@ public class LineWeightSettingsDialog : Window
             // A missing selection is passed on as an empty string, not null.
             Close(new LineWeightSettingsResult(IsDisplayEnabled, DefaultLineWeight ?? string.Empty));
         }
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-            DisplayEnabledCheckBox = this.FindControl<CheckBox>("DisplayCheckBox");
-            LineWeightComboBox = this.FindControl<ComboBox>("LineWeightComboBox");
-        }
+
     }
 }

@@ -40,11 +40,6 @@ public partial class LotReportComplexDialog : Window
         };
     }
 
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private async Task CopyTextAsync(string text)
     {
         // With no top level or clipboard available, copying silently does nothing.

@@ -6,7 +6,7 @@ using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views;
 
-public class MultiSketchPlanDialog : Window
+public partial class MultiSketchPlanDialog : Window
 {
     /// <summary>
     /// Backing delegate for RequestClose. The add and remove accessors combine delegates, so every
@@ -187,14 +187,6 @@ public class MultiSketchPlanDialog : Window
         if (IsVisible)
         {
             Close(result);
-        }
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
         }
     }
 

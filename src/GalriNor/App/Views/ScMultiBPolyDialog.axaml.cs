@@ -6,6 +6,11 @@ namespace GalriNor.App.Views;
 
 public partial class ScMultiBPolyDialog : Window
 {
+    public ScMultiBPolyDialog()
+    {
+        InitializeComponent();
+    }
+
     public ScMultiBPolyDialog(ScMultiBPolyDialogViewModel viewModel) : this()
     {
         DataContext = viewModel;

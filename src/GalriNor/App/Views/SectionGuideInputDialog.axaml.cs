@@ -9,6 +9,11 @@ namespace GalriNor.App.Views;
 
 public partial class SectionGuideInputDialog : Window
 {
+    public SectionGuideInputDialog()
+    {
+        InitializeComponent();
+    }
+
     public SectionGuideInputDialog(SectionGuideInputDialogViewModel viewModel)
         : this()
     {

@@ -15,6 +15,11 @@ public partial class SectionGuideInputPanel : UserControl
 
     public event Action<SectionGuideInputDialogResult?>? RequestClose;
 
+    public SectionGuideInputPanel()
+    {
+        InitializeComponent();
+    }
+
     public SectionGuideInputPanel(SectionGuideInputDialogViewModel viewModel)
         : this()
     {

@@ -4,7 +4,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalriNor.App.ViewModels;
-using StringTable = Resources.StringTable;
+using StringTable = Localization.StringTable;
 
 namespace GalriNor.App.Views;
 

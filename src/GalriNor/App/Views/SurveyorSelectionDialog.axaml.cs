@@ -6,15 +6,8 @@ using Localization;
 
 namespace GalriNor.App.Views;
 
-public class SurveyorSelectionDialog : Avalonia.Controls.Window
+public partial class SurveyorSelectionDialog : Avalonia.Controls.Window
 {
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.ComboBox? SurveyorComboBox;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBox? SurveyorInput;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBlock? StatusText;
-
     private readonly Subdivision.SurveyorCatalogStore surveyorStore = new(null);
     private System.Collections.Generic.List<string> surveyorNames = [];
 
@@ -129,20 +122,5 @@ public class SurveyorSelectionDialog : Avalonia.Controls.Window
         {
             SurveyorComboBox.SelectedIndex = 0;
         }
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
-        var nameScope = this.FindNameScope();
-        SurveyorComboBox = (global::Avalonia.Controls.ComboBox?)nameScope?.Find(StringTable.Bxg());
-        SurveyorInput = (global::Avalonia.Controls.TextBox?)nameScope?.Find(StringTable.BxH());
-        StatusText = (global::Avalonia.Controls.TextBlock?)nameScope?.Find(StringTable.ys());
     }
 }

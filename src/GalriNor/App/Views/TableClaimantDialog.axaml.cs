@@ -5,7 +5,7 @@ using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views;
 
-public class TableClaimantDialog : Window
+public partial class TableClaimantDialog : Window
 {
     public TableClaimantDialog()
     {
@@ -17,16 +17,6 @@ public class TableClaimantDialog : Window
     {
         DataContext = viewModel;
         viewModel.RequestClose += OnRequestClose;
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 
     private void OnRequestClose(TableClaimantDialogResult result)

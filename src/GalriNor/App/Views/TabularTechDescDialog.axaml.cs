@@ -5,17 +5,8 @@ using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views;
 
-public class TabularTechDescDialog : Window
+public partial class TabularTechDescDialog : Window
 {
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas? HeaderCanvas;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas? BodyCanvas;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas? FooterCanvas;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas? SummaryCanvas;
-
     public TabularTechDescDialog()
     {
         InitializeComponent();
@@ -32,21 +23,5 @@ public class TabularTechDescDialog : Window
     private void OnRequestClose(TabularTechDescDialogResult result)
     {
         Close(result);
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
-        var nameScope = this.FindNameScope();
-        HeaderCanvas = (global::Avalonia.Controls.Canvas?)nameScope?.Find(StringTable.Dd());
-        BodyCanvas = (global::Avalonia.Controls.Canvas?)nameScope?.Find(StringTable.Bdz());
-        FooterCanvas = (global::Avalonia.Controls.Canvas?)nameScope?.Find(StringTable.BEA());
-        SummaryCanvas = (global::Avalonia.Controls.Canvas?)nameScope?.Find(StringTable.BEa());
     }
 }

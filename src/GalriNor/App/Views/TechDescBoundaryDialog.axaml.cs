@@ -6,13 +6,8 @@ using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views;
 
-public class TechDescBoundaryDialog : Window
+public partial class TechDescBoundaryDialog : Window
 {
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas? TopCanvas;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.Canvas? BottomCanvas;
-
     public TechDescBoundaryDialog()
     {
         InitializeComponent();
@@ -29,19 +24,5 @@ public class TechDescBoundaryDialog : Window
     private void OnRequestClose(TechDescBoundaryDialogResult result)
     {
         Close(result);
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
-        var nameScope = this.FindNameScope();
-        TopCanvas = (global::Avalonia.Controls.Canvas?)nameScope?.Find(StringTable.CO());
-        BottomCanvas = (global::Avalonia.Controls.Canvas?)nameScope?.Find(StringTable.Cr());
     }
 }

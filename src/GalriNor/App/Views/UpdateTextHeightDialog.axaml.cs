@@ -7,7 +7,7 @@ using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views;
 
-public class UpdateTextHeightDialog : Window
+public partial class UpdateTextHeightDialog : Window
 {
     public UpdateTextHeightDialog()
     {
@@ -26,14 +26,5 @@ public class UpdateTextHeightDialog : Window
 
         e.Handled = true;
         Close(null);
-    }
-
-    [SuppressMessage("Style", "IDE1006", Justification = "Generated code")]
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
     }
 }

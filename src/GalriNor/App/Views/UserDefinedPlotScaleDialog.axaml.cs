@@ -13,11 +13,8 @@ using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views;
 
-public class UserDefinedPlotScaleDialog : Window
+public partial class UserDefinedPlotScaleDialog : Window
 {
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    internal global::Avalonia.Controls.TextBox PlotScaleInput;
-
     public UserDefinedPlotScaleDialog()
     {
         InitializeComponent();
@@ -119,17 +116,6 @@ public class UserDefinedPlotScaleDialog : Window
         }
 
         await validationDialog.ShowDialog(this);
-    }
-
-    [SuppressMessage("Style", "IDE1006", Justification = "Generated code")]
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
-        var nameScope = this.FindNameScope();
-        this.PlotScaleInput = nameScope is null ? null : nameScope.Find<global::Avalonia.Controls.TextBox>(StringTable.bbv());
     }
 
     private void Window_Opened(object? sender, EventArgs e)

@@ -7,7 +7,7 @@ using GalriNor.App.Models.Survey;
 
 namespace GalriNor.App.Views;
 
-public class ViewTin3dDialog : Window
+public partial class ViewTin3dDialog : Window
 {
     public ViewTin3dDialog()
     {
@@ -24,14 +24,5 @@ public class ViewTin3dDialog : Window
     private void CloseWithResult(ViewTin3dDialogResult result)
     {
         Close(result);
-    }
-
-    [SuppressMessage("Style", "IDE1006", Justification = "Generated code")]
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.15.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
     }
 }

@@ -417,7 +417,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
         }
 
         _picked.Add(polyline);
-        _editor.Selection.Select(_editor.Entities, polyline);
+        _editor.Selection.SetSelection(_editor.Entities, polyline);
     }
 
     /// <summary>

@@ -101,7 +101,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
         var matchedPolylines = selectedEntities.Where(entity => entity is S.ScPolyline).ToList();
         // Extending adds to the drawing selection; otherwise it is replaced with only the
         // polylines.
-        if (extendExistingSelection) _cadRuntime.Selection.B(_cadRuntime.Entities, matchedPolylines); else _cadRuntime.Selection.SetSelectionRange(_cadRuntime.Entities, matchedPolylines);
+        if (extendExistingSelection) _cadRuntime.Selection.AddToSelection(_cadRuntime.Entities, matchedPolylines); else _cadRuntime.Selection.SetSelectionRange(_cadRuntime.Entities, matchedPolylines);
         _output.Record(SelectionHelpers.BuildSelectionMessage(operationKind, matchedPolylines.Count, _cadRuntime.Selection.SelectedEntities.Count(entity => entity is S.ScPolyline), extendExistingSelection));
     }
     public void HandlePointMove(S.ScPoint point) { }

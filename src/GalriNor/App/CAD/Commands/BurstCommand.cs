@@ -146,7 +146,7 @@ public sealed class BurstCommand : ICadCommand, IObjectSelectionCommand, IObject
 		// The pick tolerance is in screen pixels, so dividing by zoom gives drawing units; at
 		// least one pixel is used. Example: tolerance 5 at zoom 2 gives 2.5 units.
 		float rfSelectThreshold = MathF.Max(1F, drawing.PickToleranceScreenPixels) / drawing.Viewport.ZoomScale;
-		ScEntity? rsPickedEntity = drawing.Selection.PickEntity(rpPoint, rsCandidates, rfSelectThreshold);
+		ScEntity? rsPickedEntity = drawing.Selection.PickEntityAt(rpPoint, rsCandidates, rfSelectThreshold);
 		// A miss passes an empty list so the selection message still reports zero picked.
 		IReadOnlyList<ScEntity> rsPickedEntities = rsPickedEntity is null ? Array.Empty<ScEntity>() : new SingleItemList<ScEntity>(rsPickedEntity);
 		OnSelectionResult(rsPickedEntities, CadSelectionResultKind.Picked, false);

@@ -248,7 +248,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
         _selectedEntities.Clear();
         // Cancelling clears this command's own selection list and hands the document's entities to
         // the document selection.
-        _document.Selection.SetSingle(_document.Entities);
+        _document.Selection.ResetSelection(_document.Entities);
     }
 
     /// <summary>
@@ -320,7 +320,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
         var polyline = _editService.ArcToPolyline(arc, _options.ParameterValue, _options.UseSegments);
         _document.AddEntityInternal(polyline);
         _document.RemoveEntity(arc);
-        _document.Selection.SetSingle(_document.Entities);
+        _document.Selection.ResetSelection(_document.Entities);
         _document.MarkDirty();
         _prompt.Record("Done.");
         _prompt.Record("溙X波");

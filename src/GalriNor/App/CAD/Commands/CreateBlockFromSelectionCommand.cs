@@ -47,7 +47,7 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
         _pendingSelection.Clear();
         if (_fixedMode == BlockSelectionMode.Window) {
             _pendingSelection.AddRange(BlockBuilder.GetVisibleUnlockedEntities(_document));
-            _document.Selection.Select(_document.Entities, _pendingSelection);
+            _document.Selection.SetSelectionRange(_document.Entities, _pendingSelection);
             _actions.Record("Select endpoint for window crossing selection");
             ProcessCollectedSelection();
             return;

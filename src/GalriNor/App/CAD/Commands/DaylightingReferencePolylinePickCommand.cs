@@ -74,7 +74,7 @@ public sealed class DaylightingReferencePolylinePickCommand : ICadCommand, IObje
         }
 
         // The chosen polyline becomes the current selection before the result is published.
-        workspace.Selection.A(workspace.Entities, [polyline]);
+        workspace.Selection.SetSelectionRange(workspace.Entities, [polyline]);
         commandLine.Record(MainWindow.LogDaylightingReferencePolylineSelected + polyline.LayerName);
         IsComplete = true;
         completion.TrySetResult(polyline);

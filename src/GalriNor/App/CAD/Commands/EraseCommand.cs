@@ -105,7 +105,7 @@ public sealed class EraseCommand : ICadCommand, IObjectSelectionCommand, IObject
             // The HashSet gives constant-time membership checks while removing from the picked
             // list.
             _pickedEntities.RemoveAll(removeSet.Contains);
-            _host.Selection.RemoveEntities(_host.Entities, entities);
+            _host.Selection.RemoveFromSelection(_host.Entities, entities);
         }
         else
         {
@@ -119,7 +119,7 @@ public sealed class EraseCommand : ICadCommand, IObjectSelectionCommand, IObject
                 }
             }
 
-            _host.Selection.AddEntities(_host.Entities, entities);
+            _host.Selection.AddToSelection(_host.Entities, entities);
         }
 
         _message.Record($"{_pickedEntities.Count}{StringTable.SelectedObjectsCountSuffix}");
@@ -143,7 +143,7 @@ public sealed class EraseCommand : ICadCommand, IObjectSelectionCommand, IObject
 
         // The highlighted selection is replaced with exactly the picked list, so
         // DeleteSelectedEntities removes only those entities.
-        _host.Selection.SetEntities(_host.Entities, _pickedEntities);
+        _host.Selection.SetSelectionRange(_host.Entities, _pickedEntities);
         var deletedCount = _host.DeleteSelectedEntities();
         _message.Record($"{deletedCount}{StringTable.DeletedObjectsSuffix}");
         IsSelectingObjects = false;

@@ -63,7 +63,7 @@ public sealed class GenerateTinMeshCommand : TinCommandBase, IAsyncCompletingCad
     {
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
-        var progress = new Progress<string>(msg => CommandLine.Record(msg));
+        IProgress<string> progress = new Progress<string>(msg => CommandLine.Record(msg));
 
         try
         {

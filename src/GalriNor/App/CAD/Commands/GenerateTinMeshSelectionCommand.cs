@@ -88,7 +88,7 @@ public sealed class GenerateTinMeshSelectionCommand : TinCommandBase, IObjectSel
     {
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
-        var progress = new Progress<string>(message => CommandLine.Record(message));
+        IProgress<string> progress = new Progress<string>(message => CommandLine.Record(message));
 
         // Inputs are collected on the calling thread, before the background task, so the entity
         // list is read while the drawing is not being changed by the mesh build.
@@ -116,7 +116,7 @@ public sealed class GenerateTinMeshSelectionCommand : TinCommandBase, IObjectSel
                 Engine,
                 surface,
                 false);
-            Engine.Selection.SetOnly(Engine.Entities);
+            Engine.Selection.ResetSelection(Engine.Entities);
             progress.Report("Building TIN mesh...");
 
             var result = new TinMeshGenerationResult(

@@ -493,6 +493,17 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
         return false;
     }
 
+    /// <summary>
+    /// The calculator's centre coordinate when it parses to a finite number, otherwise the vertex
+    /// average.
+    /// </summary>
+    private static double MidpointPreferringCoordinateOrAverage(string? coordinate, double average)
+    {
+        return double.TryParse(coordinate, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value)
+            ? value
+            : average;
+    }
+
     private static string FormatPoint(ScPoint point)
     {
         return point.PreciseX.ToString(StringTable.PlotScaleNumberFormat(), CultureInfo.InvariantCulture) + StringTable.PointSeparator() + point.PreciseY.ToString(StringTable.PlotScaleNumberFormat(), CultureInfo.InvariantCulture);

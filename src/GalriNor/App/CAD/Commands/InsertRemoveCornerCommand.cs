@@ -233,7 +233,7 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
         var cornerLabelsMoved = MoveExistingCornerLabels(oldLayerName);
         WriteNodMetadata(mutation, areaLabelsUpdated, lotNumberLabelsUpdated, cornerLabelsMoved, metadataUpdated);
         // After the edit, the whole drawing is selected, not just the edited polyline.
-        _drawing.Selection.Select(_drawing.Entities);
+        _drawing.Selection.ResetSelection(_drawing.Entities);
         _drawing.MarkDirty();
         _textSink.Record(mutation.Message);
         if (areaLabelsUpdated > 0)

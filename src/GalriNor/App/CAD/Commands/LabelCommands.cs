@@ -98,7 +98,7 @@ public abstract class EntityBatchCommand : ICadCommand, IObjectSelectionCommand
         if (addToSelection)
             document.Selection.AddToSelection(document.Entities, entities);
         else
-            document.Selection.Select(document.Entities, entities);
+            document.Selection.SetSelectionRange(document.Entities, entities);
         history.Record($"{entities.Count}{StringTable.CmdObjectsSelectedSuffix()}{(addToSelection ? StringTable.CmdSelectionAdded() : StringTable.CmdSelectionSelected())}{StringTable.CmdSelectionForCommandSuffix()}");
     }
 

@@ -240,7 +240,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
             }
 
             // Every entity in the drawing is selected after adding, not just the new labels.
-            _workspace.Selection.SelectOnly(_workspace.Entities);
+            _workspace.Selection.ResetSelection(_workspace.Entities);
             _workspace.MarkDirty();
         }
 

@@ -136,7 +136,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
         // Removing only shrinks the selection and never labels or removes labels.
         if (removeFromSelection)
         {
-            _context.Selection.RemoveRange(_context.Entities, matches);
+            _context.Selection.RemoveFromSelection(_context.Entities, matches);
             _host.Record(SelectionHelpers.BuildSelectionMessage(kind, matches.Count, _context.Selection.SelectedEntities.Count, removeFromSelection));
             PromptForSelection();
             return;

@@ -5,6 +5,7 @@ using Localization;
 using SkiaSharp;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
+using LayerManager = Geometry.LayerManager;
 
 namespace GalriNor.App.CAD.Commands;
 

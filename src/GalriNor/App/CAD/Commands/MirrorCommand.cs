@@ -108,7 +108,7 @@ public sealed class MirrorCommand : ModifyTransformCommand
 			}
 			// When sources are erased the mirrored copies become the selection, so it does not
 			// point at removed entities.
-			drawing.Selection.ReplaceSelection(drawing.Entities, rsMirrored);
+			drawing.Selection.SetSelectionRange(drawing.Entities, rsMirrored);
 			output.Record(StringTable.MirrorCompletedSourceErasedMessage());
 		}
 		else

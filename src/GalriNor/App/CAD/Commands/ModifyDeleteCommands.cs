@@ -358,7 +358,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
             output.Record($"{changedCount}{StringTable.StretchedObjectCountSuffix()}");
         }
 
-        drawing.Selection.ClearSelection(drawing.Entities);
+        drawing.Selection.ResetSelection(drawing.Entities);
         IsComplete = true;
     }
 
@@ -722,7 +722,7 @@ public sealed class AlignCommand : ModifyTransformCommand
             entity.Translate(firstTarget.X - firstSource.X, firstTarget.Y - firstSource.Y);
         }
 
-        drawing.Selection.ClearSelection(drawing.Entities);
+        drawing.Selection.ResetSelection(drawing.Entities);
         drawing.MarkDirty();
         output.Record($"{selectedEntities.Count}{StringTable.AlignedObjectCountSuffix()}");
         IsComplete = true;

@@ -136,7 +136,7 @@ public abstract class ModifyTransformCommand : ICadCommand, IObjectSelectionComm
         {
             HashSet<ScEntity> replaceSet = new(sourceEntities);
             selectedEntities.RemoveAll(replaceSet.Contains);
-            drawing.Selection.RemoveMany(drawing.Entities, sourceEntities);
+            drawing.Selection.RemoveFromSelection(drawing.Entities, sourceEntities);
         }
         else
         {

@@ -16,3 +16,23 @@ internal static class ParcelCadLayers
     public const string CornerMeasurements = CornerLabelPrefix + "Measurements";
     public const string SurveyBorder = nameof(SurveyBorder);
 }
+
+/// <summary>
+/// Layers whose corner labels are primary labels when a corner is inserted or removed.
+/// </summary>
+internal static class InsertRemoveCornerYAxisVerticalMode
+{
+    public const string ViewportRelativeLabel = nameof(ViewportRelativeLabel);
+    public const string VerticalLabel = nameof(VerticalLabel);
+    public const string BottomLabel = nameof(BottomLabel);
+    public const string MiddleLabel = nameof(MiddleLabel);
+}
+
+/// <summary>
+/// Corner actions typed at the insert/remove corner prompt; a reply matches by prefix.
+/// </summary>
+internal static class InsertRemoveCornerEditEngine
+{
+    public const string Add = "ADD";
+    public const string Remove = "REMOVE";
+}

@@ -61,7 +61,7 @@ namespace GalriNor.App.CAD.Commands
         public void Start2()
         {
             _source = null;
-            _drawing.Selection.ReplaceEntities(_drawing.Entities);
+            _drawing.Selection.ResetSelection(_drawing.Entities);
             IsSelectingObjects = true;
             _history.Record(StringTable.CmdPlotScaleSelectPolyline());
         }
@@ -158,7 +158,7 @@ namespace GalriNor.App.CAD.Commands
                     if (ReferenceEquals(_source, polyline))
                     {
                         _source = null;
-                        _drawing.Selection.RemoveEntities(_drawing.Entities, new[] { polyline });
+                        _drawing.Selection.RemoveFromSelection(_drawing.Entities, new[] { polyline });
                     }
 
                     continue;
@@ -167,7 +167,7 @@ namespace GalriNor.App.CAD.Commands
                 // The first valid polyline ends the command at once; later entities in the result
                 // are ignored.
                 _source = polyline;
-                _drawing.Selection.AddEntities(_drawing.Entities, new[] { polyline });
+                _drawing.Selection.AddToSelection(_drawing.Entities, new[] { polyline });
                 _history.Record(StringTable.CmdPlotScalePolylineAccepted());
                 CompleteWithVertices();
                 return;

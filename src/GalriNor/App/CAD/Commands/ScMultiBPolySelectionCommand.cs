@@ -80,7 +80,7 @@ public sealed class ScMultiBPolySelectionCommand : ICadCommand, IObjectSelection
     public void Start2()
     {
         // Every entity in the drawing is selected at start.
-        _canvas.Selection.Select(_canvas.Entities);
+        _canvas.Selection.ResetSelection(_canvas.Entities);
         _isSelecting = true;
         _output.Record(StringTable.SelectLinesPolylinesOrPressEnter());
     }

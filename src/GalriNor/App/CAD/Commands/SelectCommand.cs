@@ -78,9 +78,9 @@ public sealed class SelectCommand : ICadCommand, IObjectSelectionCommand
     {
         // This tool changes the canvas selection directly, with no local list.
         if (isRemoving)
-            _canvas.Selection.SubtractSelection(_canvas.Entities, affected);
+            _canvas.Selection.RemoveFromSelection(_canvas.Entities, affected);
         else
-            _canvas.Selection.AddSelection(_canvas.Entities, affected);
+            _canvas.Selection.AddToSelection(_canvas.Entities, affected);
 
         // The first count is the number of entities affected, not the number whose selection state
         // changed.

@@ -457,10 +457,10 @@ namespace GalriNor.App.CAD.Commands
             // The previous picks are deselected on the page before the list is replaced, so the
             // page highlight follows only the new picks. The page is then marked dirty so it
             // redraws.
-            _page.Selection.B(_page.Entities, _selectedPolylines.Cast<ScEntity>().ToList());
+            _page.Selection.AddToSelection(_page.Entities, _selectedPolylines.Cast<ScEntity>().ToList());
             _selectedPolylines.Clear();
             _selectedPolylines.AddRange(polylines);
-            _page.Selection.A(_page.Entities, polylines.Cast<ScEntity>().ToList());
+            _page.Selection.SetSelectionRange(_page.Entities, polylines.Cast<ScEntity>().ToList());
             _page.MarkDirty();
         }
 

@@ -211,6 +211,6 @@ public sealed class SubdivisionComplianceBoundaryPickCommand : ICadCommand, IObj
     private void SyncDocumentSelection()
     {
         // Keeps the document's highlighted selection the same as the collected boundaries.
-        _document.Selection.ReselectBy(_document.Entities, _boundaries);
+        _document.Selection.SetSelectionRange(_document.Entities, _boundaries);
     }
 }

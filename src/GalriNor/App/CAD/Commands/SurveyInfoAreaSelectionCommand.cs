@@ -163,14 +163,10 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     {
         // Clears the drawing's highlight for the old picks before storing the new ones. It then
         // highlights the new picks and marks the view for redraw.
-        _snapController.Selection.B(
-            _snapController.Entities,
-            _selectedPolylines.Cast<ScEntity>().ToList());
+        _snapController.Selection.AddToSelection(_snapController.Entities, _selectedPolylines.Cast<ScEntity>().ToList());
         _selectedPolylines.Clear();
         _selectedPolylines.AddRange(newSelection);
-        _snapController.Selection.A(
-            _snapController.Entities,
-            newSelection.Cast<ScEntity>().ToList());
+        _snapController.Selection.SetSelectionRange(_snapController.Entities, newSelection.Cast<ScEntity>().ToList());
         _snapController.MarkDirty();
     }
 

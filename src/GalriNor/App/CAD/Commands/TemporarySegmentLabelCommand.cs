@@ -30,10 +30,10 @@ public sealed class TemporarySegmentLabelCommand : EntityBatchCommand, IAsyncCom
     public event EventHandler? Completed;
     public override void Start2()
     {
-        asmi.Record(StringTable.FrT());
-        if (_shouldPromptForRawTextInput) { asmi.Record(StringTable.Frt()); return; }
+        history.Record(StringTable.FrT());
+        if (_shouldPromptForRawTextInput) { history.Record(StringTable.Frt()); return; }
         awaitingSelection = true;
-        asmi.Record(SelectionPrompt);
+        history.Record(SelectionPrompt);
     }
     public override bool HandleTextInput(string? input)
     {
@@ -43,7 +43,7 @@ public sealed class TemporarySegmentLabelCommand : EntityBatchCommand, IAsyncCom
             _forcedText = input!.Trim();
             _shouldPromptForRawTextInput = false;
             awaitingSelection = true;
-            asmi.Record(SelectionPrompt);
+            history.Record(SelectionPrompt);
             return true;
         }
         bool handled = base.HandleTextInput(input);
@@ -59,7 +59,7 @@ public sealed class TemporarySegmentLabelCommand : EntityBatchCommand, IAsyncCom
     protected override bool ProcessSelection(IReadOnlyList<S.ScEntity> selectedEntities)
     {
         int count = _preview.AddTextLabels(document, SegmentLabeler2.CollectSegments(selectedEntities), _forcedText);
-        asmi.Record(count + StringTable.FrU());
+        history.Record(count + StringTable.FrU());
         // Returning false when nothing was labeled lets the base class treat the selection as
         // unproductive.
         return count > 0;

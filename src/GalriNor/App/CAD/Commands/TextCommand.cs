@@ -3,7 +3,7 @@ namespace GalriNor.App.CAD.Commands;
 using CadImport;
 using Collections;
 using Geometry;
-using Localization;
+using global::Localization;
 using SkiaSharp;
 using System.Globalization;
 using GalriNor.App.CAD.Entities;

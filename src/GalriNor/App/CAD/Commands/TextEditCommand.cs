@@ -94,7 +94,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
         }
 
         _selectedText = txt;
-        _engine.Selection.Select(_engine.Entities, txt);
+        _engine.Selection.SetSelection(_engine.Entities, txt);
 
         if (_requestDialogEdit != null)
         {

@@ -20,14 +20,14 @@ public sealed class TextHeightCommand : EntityBatchCommand
     protected override string SelectionPrompt => string.Empty;
     public override void Start2()
     {
-        asmi.Record(StringTable.EGx());
+        history.Record(StringTable.EGx());
         // Runs the update in Start2 and completes immediately, so ProcessSelection is never
         // meaningful and only returns true.
         var result = _updater.UpdateTextHeights(document, _nodData, true, true);
-        asmi.Record(StringTable.EGZ() + result.TextCount + StringTable.EGz());
+        history.Record(StringTable.EGZ() + result.TextCount + StringTable.EGz());
         // Circle and leader counts are reported only when nonzero.
-        if (result.CircleCount > 0) asmi.Record(result.CircleCount + StringTable.EgA());
-        if (result.CalloutLeaderCount > 0) asmi.Record(result.CalloutLeaderCount + StringTable.Ega());
+        if (result.CircleCount > 0) history.Record(result.CircleCount + StringTable.EgA());
+        if (result.CalloutLeaderCount > 0) history.Record(result.CalloutLeaderCount + StringTable.Ega());
         IsComplete = true;
     }
     protected override bool ProcessSelection(IReadOnlyList<S.ScEntity> selectedEntities) { return true; }

@@ -75,7 +75,7 @@ public sealed class TextTransformCommand : EntityBatchCommand
         var textEntities = entities.Where(entity => entity is ScText).ToList();
         if (shiftPressed)
         {
-            document.Selection.Subtract(document.Entities, textEntities);
+            document.Selection.RemoveFromSelection(document.Entities, textEntities);
         }
         else
         {

@@ -195,11 +195,11 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
         // message counts only eligible entities in the whole selection.
         if (shiftPressed)
         {
-            document.Selection.Subtract(document.Entities, eligible);
+            document.Selection.RemoveFromSelection(document.Entities, eligible);
         }
         else
         {
-            document.Selection.AddToSelection(document.Entities, [eligible]);
+            document.Selection.AddToSelection(document.Entities, eligible);
         }
 
         history.Record(SelectionHelpers.BuildSelectionMessage(kind, eligible.Count, document.Selection.SelectedEntities.Count(IsEligibleEntity), shiftPressed));

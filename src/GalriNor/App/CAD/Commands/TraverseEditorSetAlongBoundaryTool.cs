@@ -276,7 +276,7 @@ public sealed class TraverseEditorSetAlongBoundaryCommand :
         // The selection is cleared and then only the chosen boundary is selected, so it is the
         // only entity highlighted.
         _document.Selection.DeselectAll(_document.Entities);
-        _document.Selection.SelectAdditional(_document.Entities, boundary);
+        _document.Selection.AddToSelection(_document.Entities, [boundary]);
         _log.Record(kind + AppText.Get(": выбрана граница ", ": selected boundary ") + boundary.LayerName + ".");
         ActivatePointStep();
     }

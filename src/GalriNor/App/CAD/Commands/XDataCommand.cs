@@ -80,7 +80,7 @@ public sealed class XDataCommand : ICadCommand, IObjectPickCommand
             case Stage.AwaitingAppName:
                 // A blank name falls back to the document's current text style name, which serves
                 // as the drawing application name here.
-                xdata.ApplicationName = string.IsNullOrWhiteSpace(text) ? DocumentSettings.Current.TextStyleName : text;
+                xdata.ApplicationName = string.IsNullOrWhiteSpace(text) ? drawing.TextStyles.CurrentStyleName : text;
                 stage = Stage.AwaitingTypeCode;
                 history.Record("Enter XDATA group code. Blank ends XDATA.");
                 return true;
@@ -182,7 +182,7 @@ public sealed class XDataCommand : ICadCommand, IObjectPickCommand
     {
         // Delete throws away the gathered items and writes a fixed four-item group in their place,
         // then applies it like a normal finish.
-        xdata.ApplicationName = string.IsNullOrWhiteSpace(xdata.ApplicationName) ? DocumentSettings.Current.TextStyleName : xdata.ApplicationName;
+        xdata.ApplicationName = string.IsNullOrWhiteSpace(xdata.ApplicationName) ? drawing.TextStyles.CurrentStyleName : xdata.ApplicationName;
         xdata.Items.Clear();
         xdata.Items.Add(CadXDataItem.FromLongInteger(2));
         xdata.Items.Add(CadXDataItem.FromLongInteger(5));
@@ -200,7 +200,7 @@ public sealed class XDataCommand : ICadCommand, IObjectPickCommand
             IsComplete = true;
             return;
         }
-        xdata.ApplicationName = string.IsNullOrWhiteSpace(xdata.ApplicationName) ? DocumentSettings.Current.TextStyleName : xdata.ApplicationName;
+        xdata.ApplicationName = string.IsNullOrWhiteSpace(xdata.ApplicationName) ? drawing.TextStyles.CurrentStyleName : xdata.ApplicationName;
         // The checkpoint must come before SetXData so undo restores the entity's previous XDATA.
         drawing.RecordUndoCheckpoint();
         entity.SetXData(xdata);

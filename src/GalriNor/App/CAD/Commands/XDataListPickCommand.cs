@@ -76,7 +76,7 @@ public sealed class XDataListPickCommand : ICadCommand, IObjectPickCommand, IAsy
 
         // The picked entity becomes the only selection before the callback runs, so the callback
         // sees it selected.
-        drawing.Selection.SelectOnly(drawing.Entities, entity);
+        drawing.Selection.SetSelection(drawing.Entities, entity);
         Settle(entity, "XDATA: selected entity.");
     }
 

@@ -105,7 +105,7 @@ public sealed class ScBlockReference : ScEntity
 	/// </summary>
 	private bool HasUniformScale => MathF.Abs(MathF.Abs(ScaleX) - MathF.Abs(ScaleY)) <= 0.0001f;
 
-	public ScBlockReference(ScBlockDefinition definition, ScPoint insertionPoint, float scale, float rotationDegrees, string layerName, string colorName, string lineTypeName, float lineWeight)
+	public ScBlockReference(ScBlockDefinition definition, ScPoint insertionPoint, float scale, float rotationDegrees, string layerName, string colorName, string lineTypeName, float lineWeight = CadLineWeight.ByLayer)
 		: this(definition, insertionPoint, scale, scale, rotationDegrees, layerName, colorName, lineTypeName, lineWeight, null)
 	{
 	}
@@ -405,6 +405,11 @@ public sealed class ScBlockReference : ScEntity
 		}
 		return true;
 	}
+
+	/// <summary>Copies of the effective attributes; the same as ResolveDrawColor.</summary>
+	public IReadOnlyList<ScBlockAttributeReference> GetAttributes(bool includeConstants = false) => ResolveDrawColor(includeConstants);
+
+	public IReadOnlyList<ScBlockAttributeReference> GetAttributeReferences(bool includeHidden = false) => ResolveDrawColor(includeHidden);
 
 	public IReadOnlyList<ScBlockAttributeReference> ResolveDrawColor(bool includeHidden = false)
 	{

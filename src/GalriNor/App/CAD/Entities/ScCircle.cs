@@ -10,7 +10,7 @@ public sealed class ScCircle : ScEntity
     private ScPoint center;
     private float radius;
 
-    public ScCircle(ScPoint center, float radius, string layerName, string colorName, string lineTypeName, float lineWeight)
+    public ScCircle(ScPoint center, float radius, string layerName, string colorName, string lineTypeName, float lineWeight = CadLineWeight.ByLayer)
         : base(layerName, colorName, lineTypeName, lineWeight)
     {
         Center = center;

@@ -6,7 +6,7 @@ namespace GalriNor.App.CAD.Entities;
 
 public sealed class ScDText : ScText
 {
-    public ScDText(ScPoint point, string text, float height, string layerName, string colorName, string lineTypeName, float lineWeight, CadTextStyle? textStyle = null)
+    public ScDText(ScPoint point, string text, float height, string layerName, string colorName, string lineTypeName, float lineWeight = CadLineWeight.ByLayer, CadTextStyle? textStyle = null)
         : base(point, text, height, layerName, colorName, lineTypeName, lineWeight, textStyle)
     {
     }

@@ -11,7 +11,7 @@ public sealed class ScDonut : ScEntity
     private float innerRadius;
     private float outerRadius;
 
-    public ScDonut(ScPoint center, float innerRadius, float outerRadius, string layerName, string colorName, string lineTypeName, float lineWeight)
+    public ScDonut(ScPoint center, float innerRadius, float outerRadius, string layerName, string colorName, string lineTypeName, float lineWeight = CadLineWeight.ByLayer)
         : base(layerName, colorName, lineTypeName, lineWeight)
     {
         Center = center;

@@ -13,7 +13,7 @@ public sealed class ScLine : ScEntity
     private ScPoint end;
 
     public ScLine(ScPoint start, ScPoint end,
-        string layerName, string colorName, string lineTypeName, float lineWeight)
+        string layerName, string colorName, string lineTypeName, float lineWeight = CadLineWeight.ByLayer)
         : base(layerName, colorName, lineTypeName, lineWeight)
     {
         Start = start;

@@ -17,7 +17,7 @@ public sealed class ScPolyline : ScEntity
     private const int MinArcSegments = 8;
     private const int MaxArcSegments = 720;
 
-    public ScPolyline(IEnumerable<ScPoint> vertices, string layerName, string colorName, string lineTypeName, float lineWeight, bool isClosed = false, float constantWidth = 0f, IEnumerable<float>? segmentWidths = null, IEnumerable<float>? bulges = null)
+    public ScPolyline(IEnumerable<ScPoint> vertices, string layerName, string colorName = "ByLayer", string lineTypeName = "ByLayer", float lineWeight = CadLineWeight.ByLayer, bool isClosed = false, float constantWidth = 0f, IEnumerable<float>? segmentWidths = null, IEnumerable<float>? bulges = null)
         : base(layerName, colorName, lineTypeName, lineWeight)
     {
         IsClosed = isClosed;
@@ -39,6 +39,9 @@ public sealed class ScPolyline : ScEntity
     /// three or more vertices, so 4 closed vertices give 4 segments and 2 vertices always give 1.
     /// </summary>
     public int SegmentCount => _vertices.Count < 2 ? 0 : _vertices.Count - 1 + (IsClosed && _vertices.Count > 2 ? 1 : 0);
+
+    /// <summary>Opens or closes the polyline; the same as ResolveDrawColor.</summary>
+    public void SetClosed(bool isClosed) => ResolveDrawColor(isClosed);
 
     public void ResolveDrawColor(bool isClosed)
     {

@@ -34,5 +34,6 @@ public enum TextVerticalJustification
     Baseline,
     Bottom,
     Middle,
-    Top
+    Top,
+    AtBasePoint
 }

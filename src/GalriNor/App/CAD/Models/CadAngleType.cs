@@ -10,5 +10,6 @@ public enum CadAngleType
     Gradians = 2,
     Radians = 3,
     SurveyorUnits = 4,
-    SurveyorsUnits
+    SurveyorsUnits,
+    SurveyorsBearing = 6
 }

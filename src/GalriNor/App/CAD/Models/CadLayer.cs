@@ -3,6 +3,12 @@ using Localization;
 namespace GalriNor.App.CAD.Models;
 public sealed class CadLayer
 {
+/// <summary>Layer of the setout point markers.</summary>
+public const string SetoutPointsName = "SetoutPoints";
+
+/// <summary>Layer of the technical description table.</summary>
+public const string TdTableName = "TdTable";
+
 public CadLayer() : this(StringTable.n(), StringTable.CHW(), StringTable.bHv()) { }
 
 public CadLayer(string name, string colorName = "Black", string lineTypeName = "Continuous", float lineWeight = 0f)

@@ -10,4 +10,6 @@ public enum CadLengthType
     Engineering = 2,
     Architectural = 3,
     Fractional = 4,
+    Feet = 5,
+    US_Feet = 6
 }

@@ -7,4 +7,6 @@ public enum CadRenderingPerformanceProfile
 {
     Quality = 0,
     Performance = 1,
+    AndroidTablet = 2,
+    Desktop = 3
 }

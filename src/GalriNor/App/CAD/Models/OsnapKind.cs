@@ -14,4 +14,7 @@ public enum OsnapKind
     Perpendicular = 6,
     Nearest = 7,
     Tangent = 8,
+    Grid = 9,
+    Insertion = 10,
+    Point = 11
 }

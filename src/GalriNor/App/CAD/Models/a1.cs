@@ -122,9 +122,9 @@ public sealed class CadBlockAttributeReferenceDocument
 
     private string _tag = string.Empty;
     private string _value = string.Empty;
-    private string _layer = CadDefaultLayer.Name;
-    private string _color = CadColorDefaults.ByLayerColorCode;
-    private string _lineType = CadLineTypeDefaults.Continuous;
+    private string _layer = global::Localization.StringTable.n();
+    private string _color = global::Localization.StringTable.bHx();
+    private string _lineType = ScLineType.Continuous;
     /// <summary>
     /// The default of -1 means ByLayer, as the property summary states.
     /// </summary>
@@ -263,7 +263,7 @@ public sealed class CadDxfSidecarDocument
     /// </summary>
     public List<CadLayer> Layers { get; set; } =
     [
-        new CadLayer(CadDefaultLayer.Name, "", CadLineTypeDefaults.Continuous, 0f) { IsCurrent = true }
+        new CadLayer(global::Localization.StringTable.n(), "", ScLineType.Continuous, 0f) { IsCurrent = true }
     ];
 
     /// <summary>
@@ -319,9 +319,9 @@ public sealed class CadSidecarDrawingSettings
         set => _lineWeightDisplayEnabled = value;
     }
 
-    private string _currentLayer = CadDefaultLayer.Name;
-    private string _currentColor = CadColorDefaults.ByLayerColorCode;
-    private string _currentLineType = CadLineTypeDefaults.Continuous;
+    private string _currentLayer = global::Localization.StringTable.n();
+    private string _currentColor = global::Localization.StringTable.bHx();
+    private string _currentLineType = ScLineType.Continuous;
     /// <summary>
     /// A value of -1 follows the ByLayer convention used by attribute line weights. By contrast,
     /// DefaultLineWeight starts at 0.
@@ -333,6 +333,37 @@ public sealed class CadSidecarDrawingSettings
 
 public sealed class CadNodSidecarData
 {
+    /// <summary>Section, keys and values of the certification record that CertificationService stores.</summary>
+    public const string CertificationSectionName = nameof(CertificationSectionName);
+    public const string DrawingEditVersionKey = nameof(DrawingEditVersionKey);
+    public const string CertificationSourceTypeKey = nameof(CertificationSourceTypeKey);
+    public const string CertificationModeKey = nameof(CertificationModeKey);
+    public const string CertificationFileKey = nameof(CertificationFileKey);
+    public const string CertificationEntityCountKey = nameof(CertificationEntityCountKey);
+    public const string CertificationInsertionStateKey = nameof(CertificationInsertionStateKey);
+    public const string CertificationInsertedAtKey = nameof(CertificationInsertedAtKey);
+    public const string CertificationInsertionPointXKey = nameof(CertificationInsertionPointXKey);
+    public const string CertificationInsertionPointYKey = nameof(CertificationInsertionPointYKey);
+    public const string CertificationInsertionStateManual = nameof(CertificationInsertionStateManual);
+    public const string CertificationInsertionStateInserted = nameof(CertificationInsertionStateInserted);
+    public const string DrawingEditVersionValue = "1";
+    public const string CertificationSourceTypeValue = "Dxf";
+
+    /// <summary>Keys of the values that commands store in the sidecar about their last run.</summary>
+    public static class Keys
+    {
+        public const string LastSetoutCommand = nameof(LastSetoutCommand);
+        public const string LastDrawingLayer = nameof(LastDrawingLayer);
+        public const string LastSetoutStartNumber = nameof(LastSetoutStartNumber);
+        public const string LastSetoutCircleDiameterMode = nameof(LastSetoutCircleDiameterMode);
+        public const string LastSetoutCircleDiameterOverride = nameof(LastSetoutCircleDiameterOverride);
+        public const string LastSetoutTextSizeMode = nameof(LastSetoutTextSizeMode);
+        public const string LastSetoutTextSizeOverride = nameof(LastSetoutTextSizeOverride);
+        public const string LastSetoutPointsCreated = nameof(LastSetoutPointsCreated);
+        public const string LastTdCommand = nameof(LastTdCommand);
+        public const string LastRunTimestampUtc = nameof(LastRunTimestampUtc);
+    }
+
     public string ApplicationName
     {
         get => _applicationName;

@@ -8,7 +8,8 @@ public enum SketchStrokeKind
     Pen,
     Brush,
     Marker,
-    Calligraphy
+    Calligraphy,
+    Freehand
 }
 
 public enum SketchTool

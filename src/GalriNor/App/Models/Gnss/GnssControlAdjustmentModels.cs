@@ -7,7 +7,8 @@ public enum GnssStationRole
     ComputedControl,
     CheckPoint,
     Known,
-    Unknown
+    Unknown,
+    BaseReference
 }
 
 public enum GnssControlType
@@ -43,7 +44,16 @@ public enum GnssCoordinateSource
     Adjusted,
     RtkTransformed,
     ConstrainedAdjustment,
-    StaticAdjustment
+    StaticAdjustment,
+    ComputedPath,
+    External,
+    FieldKnownJson,
+    ManualEcef,
+    ManualProjected,
+    ManualWgs84,
+    None,
+    RinexFallback,
+    RinexHeader
 }
 
 public enum GnssAntennaHeightType
@@ -57,7 +67,8 @@ public enum GnssAntennaHeightType
 public enum GnssAdjustmentMode
 {
     FreeNetwork,
-    ConstrainedNetwork
+    ConstrainedNetwork,
+    MinimallyConstrained
 }
 
 public enum GnssBaselineType

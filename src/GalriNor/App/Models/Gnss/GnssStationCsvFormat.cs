@@ -3,5 +3,6 @@ namespace GalriNor.App.Models.Gnss;
 public enum GnssStationCsvFormat
 {
     Geographic,
-    Projected
+    Projected,
+    Utm
 }

@@ -7,5 +7,16 @@ public enum CadPointInputKind
     SelectFromExistingPoints,
     RelativeCoordinateEntry,
     PolarCoordinateEntry,
-    Cancel
+    Cancel,
+    Absolute,
+    Coordinate,
+    Direction,
+    Displacement,
+    Distance,
+    Double,
+    Enter,
+    Invalid,
+    Keyword,
+    None,
+    Relative
 }

@@ -8,5 +8,12 @@ public enum LicenseBlockKind
     EvaluationExpirationSelfReset,
     EvaluationTwoWeek,
     EvaluationEightHour,
-    Commercial
+    Commercial,
+    Expired,
+    InternalError,
+    None,
+    PaidUntilExpired,
+    Revoked,
+    UnknownError,
+    Unlicensed
 }

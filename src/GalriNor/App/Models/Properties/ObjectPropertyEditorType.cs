@@ -8,5 +8,19 @@ public enum ObjectPropertyEditorType
     Checkbox,
     Coordinate,
     Unit,
-    XDataName
+    XDataName,
+    Boolean,
+    CheckBox,
+    Color,
+    Decimal,
+    EditableList,
+    Integer,
+    LayerList,
+    LayerPicker,
+    LineTypePicker,
+    List,
+    None,
+    Picker,
+    ScalePicker,
+    Text
 }

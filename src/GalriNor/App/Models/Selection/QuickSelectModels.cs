@@ -28,17 +28,22 @@ public enum FilterOperator
     GreaterThanOrEqual,
     LessThanOrEqual,
     Wildcard,
-    SelectAll
+    SelectAll,
+    Contains
 }
 
 public enum QuickSelectApplyMode
 {
     ApplyToAll,
-    SelectedOnly
+    SelectedOnly,
+    Include,
+    Exclude
 }
 
 public enum QuickSelectApplyScope
 {
     Property,
-    Check
+    Check,
+    EntireDrawing,
+    CurrentSelection
 }

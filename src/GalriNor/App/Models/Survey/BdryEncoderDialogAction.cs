@@ -8,5 +8,9 @@ public enum BdryEncoderDialogAction
     SegmentLabeler,
     SelectTiePoint,
     DrawParcel,
-    FromPolyline
+    FromPolyline,
+    Cancel,
+    EditHeader,
+    PickEntity,
+    Write
 }

@@ -4,5 +4,11 @@ public enum ConvertTraverseDialogAction
 {
     Import,
     ExportCsv,
-    Cancel
+    Cancel,
+    ApplyPresets,
+    Back,
+    Continue,
+    CreateProfile,
+    EditBackSight,
+    ShowCalculation
 }

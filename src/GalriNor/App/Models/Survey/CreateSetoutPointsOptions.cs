@@ -3,7 +3,8 @@ namespace GalriNor.App.Models.Survey;
 public enum CreateSetoutPointsCreationMethod
 {
     PickPoints,
-    SelectObjects
+    SelectObjects,
+    PickOnScreen
 }
 
 public enum CreateSetoutPointsDialogAction

@@ -6,7 +6,9 @@ public enum DaylightingDialogAction
     Apply,
     Preview,
     Select,
-    Generate
+    Generate,
+    Cancel,
+    PickReferencePolyline
 }
 
 public enum DaylightingSlopeSegmentType

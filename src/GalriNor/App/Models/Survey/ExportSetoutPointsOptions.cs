@@ -11,7 +11,10 @@ public enum ExportSetoutPointsPostExportAction
     None,
     ViewCoordinateData,
     ViewFiles,
-    OpenFileDirectory
+    OpenFileDirectory,
+    OpenContainingDirectory,
+    OpenFile,
+    SendBluetooth
 }
 
 public enum ExportSetoutPointsDialogAction

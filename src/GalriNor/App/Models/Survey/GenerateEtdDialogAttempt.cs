@@ -7,7 +7,9 @@ public enum GenerateEtdProcedureType
     Original,
     Tangential,
     Complex,
-    Simple
+    Simple,
+    Euclid,
+    Regular
 }
 
 public enum GenerateEtdProcessingMode
@@ -15,7 +17,9 @@ public enum GenerateEtdProcessingMode
     Automatically,
     Manually,
     RoadAlleyProcessing,
-    BlockProcessing
+    BlockProcessing,
+    Independent,
+    Proposed
 }
 
 public enum GenerateEtdDialogAction

@@ -9,5 +9,8 @@ public enum GenerateSettingPointsMethod
 public enum GenerateSettingPointsDialogAction
 {
     Generate,
-    Cancel
+    Cancel,
+    Clear,
+    Ok,
+    Output
 }

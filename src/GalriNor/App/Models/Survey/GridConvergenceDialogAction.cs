@@ -13,5 +13,12 @@ public enum GridConvergenceDialogAction
     BasePointFromDrawing,
     Calculate,
     ApplyRotation,
-    CopyResult
+    CopyResult,
+    ApplyToImportedGeometry,
+    ApplyToSelectedGeometry,
+    ApplyToSidecarGeometry,
+    Cancel,
+    KeepGnssPreprocessOpen,
+    None,
+    SaveOnly
 }

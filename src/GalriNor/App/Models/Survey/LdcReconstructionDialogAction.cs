@@ -12,5 +12,11 @@ public enum LdcReconstructionDialogAction
     LoadTraverseData,
     SaveTraverseData,
     SaveCoordinates,
-    DrawParcel
+    DrawParcel,
+    BatchMode,
+    CommandLineDraw,
+    CommandLinePreview,
+    Draw,
+    Preview,
+    PreviewDraw
 }

@@ -3,5 +3,6 @@ namespace GalriNor.App.Models.Survey;
 public enum LotDescriptionDialogAction
 {
     Close,
-    Migrate
+    Migrate,
+    Cancel
 }

@@ -4,5 +4,13 @@ public enum MapDataDownloadDialogAction
 {
     Close,
     ConvertCoordinate,
-    DownloadMapData
+    DownloadMapData,
+    Cancel,
+    Continue,
+    Download,
+    DownloadAndInsert,
+    RefineArea,
+    A,
+    B,
+    a
 }

@@ -4,7 +4,13 @@ public enum MigrateToSeltaNoDialogAction
 {
     Start,
     Cancel,
-    Export
+    Export,
+    AddFiles,
+    ApplyPresets,
+    DoMigration,
+    No,
+    ShowTextScalePanel,
+    Yes
 }
 
 public enum MigrateToSeltaNoSourceTab
@@ -12,5 +18,7 @@ public enum MigrateToSeltaNoSourceTab
     ManualEntry,
     Excel,
     MigrateDrawing,
-    MigrateSurvey
+    MigrateSurvey,
+    ConvertTraverse,
+    OldData
 }

@@ -7,5 +7,6 @@ public enum NMaxConversionType
     PlaneGridToMapGrid,
     ConsolidationSubdivision,
     Subdivision,
-    Parcel
+    Parcel,
+    None
 }

@@ -86,4 +86,29 @@ public sealed class OrthophotoMetadata
     /// Сообщение валидации распознавания системы координат источника.
     /// </summary>
     public string ValidationMessage { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The raster's world extent: the bounds read from the file when present, otherwise the extent
+    /// spanned from the anchor (Longitude, Latitude at the top-left pixel) by the pixel scale in
+    /// degrees. False when neither is known.
+    /// </summary>
+    public bool CalculateSourceBounds(int imageWidth, int imageHeight, out GeoWorldBounds bounds)
+    {
+        if (WorldBounds is { } worldBounds)
+        {
+            bounds = worldBounds;
+            return true;
+        }
+
+        if (HasGeoLocation && PixelScaleXDegrees is > 0 && PixelScaleYDegrees is > 0 && imageWidth > 0 && imageHeight > 0)
+        {
+            var minX = Longitude!.Value;
+            var maxY = Latitude!.Value;
+            bounds = new GeoWorldBounds(minX, maxY - imageHeight * PixelScaleYDegrees.Value, minX + imageWidth * PixelScaleXDegrees.Value, maxY);
+            return true;
+        }
+
+        bounds = default;
+        return false;
+    }
 }

@@ -5,5 +5,6 @@ public enum SettingOutReportSelectionMode
     PickOnDrawing,
     SelectLineObjects,
     Manual,
-    Automatic
+    Automatic,
+    All
 }

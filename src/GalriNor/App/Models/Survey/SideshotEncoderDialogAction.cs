@@ -6,5 +6,7 @@ public enum SideshotEncoderDialogAction
     InitiatePoint,
     SegmentLabeler,
     PickStation,
-    Ok
+    Ok,
+    Cancel,
+    InsertLabelType
 }

@@ -8,6 +8,12 @@ namespace GalriNor.App.Models.Survey;
 
 public sealed class SurveyInfoRecord
 {
+    /// <summary>
+    /// The stored subdivision tie type that marks a subdivision with resultant lots; the simple
+    /// sketch dialog writes its flag as bool text, so this is the text of true.
+    /// </summary>
+    public const string SubdithTypeTieResultant = "True";
+
     private string motherLotNo = string.Empty;
     private string surveyNo = string.Empty;
     private string motherLotClaimant = string.Empty;

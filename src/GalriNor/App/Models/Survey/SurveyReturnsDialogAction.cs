@@ -5,5 +5,7 @@ public enum SurveyReturnsDialogAction
     Save,
     SaveAs,
     Close,
-    Migrate
+    Migrate,
+    Cancel,
+    CreateReport
 }

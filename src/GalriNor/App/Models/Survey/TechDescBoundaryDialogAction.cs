@@ -5,5 +5,10 @@ public enum TechDescBoundaryDialogAction
     Close,
     SelectBoundary,
     PickVertices,
-    ChooseMigration
+    ChooseMigration,
+    BuildSurveyReticule,
+    DrawBoundary,
+    PickOnScreen,
+    UseCurrentBoundary,
+    ValidateSkeleton
 }

@@ -11,5 +11,19 @@ public enum TinSectionDialogAction
     Import,
     Create,
     ViewProfile,
-    Close
+    Close,
+    PickSectionLine,
+    SelectObject,
+    PickAlignment,
+    GenerateSections,
+    UseSection,
+    CreateCadDrawings,
+    PickProfileAlignment,
+    Generate,
+    LoadSaved,
+    MultipleAlignment,
+    OneStation,
+    Profile,
+    ProfileAlignment,
+    SingleAlignment
 }

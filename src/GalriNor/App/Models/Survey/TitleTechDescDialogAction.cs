@@ -5,5 +5,10 @@ public enum TitleTechDescDialogAction
     Close,
     Generate,
     ConvertCoordinates,
-    Export
+    Export,
+    RefreshBoundary,
+    RefreshOct,
+    Save,
+    Preview,
+    Print
 }

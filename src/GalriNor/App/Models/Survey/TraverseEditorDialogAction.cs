@@ -18,5 +18,6 @@ public enum TraverseEditorDialogAction
     Recalculate,
     Edit,
     TraverseCoordinates,
-    Save
+    Save,
+    Reload
 }

@@ -6,5 +6,8 @@ namespace GalriNor.App.Models.Survey;
 public enum TraverseReportSelectionMode
 {
     PickOnDrawing,
-    SelectLineObjects
+    SelectLineObjects,
+    Manual,
+    Automatic,
+    All
 }

@@ -3,5 +3,7 @@ namespace GalriNor.App.Models.Survey;
 public enum ViewTin3dDialogAction
 {
     Close,
-    Export
+    Export,
+    Plot,
+    Cancel
 }

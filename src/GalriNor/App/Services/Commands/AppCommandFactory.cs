@@ -76,7 +76,7 @@ public static class AppCommandFactory
                     bool turnOn = !layer.IsOn;
                     // Visibility goes through the engine rather than being set on the layer
                     // itself, so whatever the engine does on a visibility change still happens.
-                    context.Engine.SetLayerVisibility(layer, turnOn);
+                    context.Engine.SetLayerVisible(layer, turnOn);
                     // The message is prefix + on/off text + suffix. It is built from turnOn, so it
                     // reports the state just applied, not the previous one.
                     context.CommandLine.WriteLine(StringTable.LayerToggledPrefix() + (turnOn ? StringTable.OnText() : StringTable.OffText()) + StringTable.LayerToggledSuffix());

@@ -108,7 +108,7 @@ public sealed class ListCommand(
         {
             var targetSet = new HashSet<ScEntity>(targets);
             _inquiryTargets.RemoveAll(targetSet.Contains);
-            _document.Selection.UnselectRange(_document.Entities, targets);
+            _document.Selection.RemoveFromSelection(_document.Entities, targets);
         }
         else
         {

@@ -3,5 +3,10 @@ namespace GalriNor.App.Services.Licensing;
 public enum LicenseStartupReminderResult
 {
     Skip,
-    AcknowledgedEvaluation
+    AcknowledgedEvaluation,
+    Dismiss,
+    DontShowAgain,
+    None,
+    Purchase,
+    RenewalRequested
 }

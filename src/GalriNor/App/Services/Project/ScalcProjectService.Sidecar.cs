@@ -8,7 +8,7 @@ using GalriNor.App.CAD.Enums;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.Models.Scalc;
 using GalriNor.App.Services.Terrain;
-using StringTable = global::Resources.StringTable;
+using StringTable = global::Localization.StringTable;
 
 namespace GalriNor.App.Services.Project;
 

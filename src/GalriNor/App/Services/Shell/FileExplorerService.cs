@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Localization;
+using TiePoints;
 using GalriNor.App.Services.Shell;
 using Workflows;
 

@@ -80,7 +80,7 @@ public sealed class PolylineTo3DService
     {
         return new CadXData
         {
-            ApplicationName = TinSurfaceService.ApplicationName,
+            ApplicationName = global::Localization.StringTable.TinXDataAppName(),
             Items = new System.Collections.Generic.List<CadXDataItem>(7)
             {
                 CadXDataItem.FromString($"SCSA_TIN_TINABLE={options.MakeTinable}"),

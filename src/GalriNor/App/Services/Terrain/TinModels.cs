@@ -29,7 +29,7 @@ public sealed class ContourGenerationOptions
     public bool LabelMinorInside { get; set; }
     public double MinorLabelInterval { get; set; } = 50.0;
     public bool LabelMinorBothEnds { get; set; } = true;
-    public string LabelTextStyle { get; set; } = AppState.DefaultTextStyleName;
+    public string LabelTextStyle { get; set; } = global::Localization.StringTable.DefaultTextStyleName();
     public double LabelTextHeight { get; set; } = 2.5;
 }
 

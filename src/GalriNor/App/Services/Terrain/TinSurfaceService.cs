@@ -17,6 +17,14 @@ public sealed class TinSurfaceService
     private const string DefaultTinLayerPrefix = "TIN_Mesh";
     private const int MaxNameLength = 255;
 
+    // Mesh types the TIN dialog offers, and the names a new surface starts from; NameBase is the
+    // prefix NextUniqueSurfaceName numbers from.
+    public const string MeshTypeDelaunay = "Delaunay";
+    public const string MeshTypeContour = "Contour";
+    public const string MeshTypeModifiedDelaunay = "ModifiedDelaunay";
+    public const string NameBase = "TIN";
+    public static string DefaultName => NameBase + StringTable.TinNameIndexSeparator() + "1";
+
     private readonly TriangulationService triangulationService = new();
     private readonly ContourGenerationService contourGenerationService = new();
 

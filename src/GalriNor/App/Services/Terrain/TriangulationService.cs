@@ -265,6 +265,66 @@ public sealed class TriangulationService
     }
 
     /// <summary>
+    /// Gives every vertex without a usable elevation (NaN or infinite Z) the mean elevation of its
+    /// neighbours along the mesh edges, repeating until no such vertex can gain one. Measured
+    /// elevations are left as they are.
+    /// </summary>
+    public void SmoothElevations(List<TinTriangle> triangles)
+    {
+        var neighbours = new Dictionary<(double X, double Y), HashSet<(double X, double Y)>>();
+        var elevations = new Dictionary<(double X, double Y), double>();
+        foreach (var triangle in triangles)
+        {
+            TinPoint[] corners = [triangle.VertexA, triangle.VertexB, triangle.VertexC];
+            for (var i = 0; i < 3; i++)
+            {
+                var key = (corners[i].X, corners[i].Y);
+                elevations[key] = corners[i].Z;
+                if (!neighbours.TryGetValue(key, out var set))
+                {
+                    neighbours[key] = set = [];
+                }
+
+                set.Add((corners[(i + 1) % 3].X, corners[(i + 1) % 3].Y));
+                set.Add((corners[(i + 2) % 3].X, corners[(i + 2) % 3].Y));
+            }
+        }
+
+        var missing = elevations.Keys.Where(key => !double.IsFinite(elevations[key])).ToList();
+        while (missing.Count > 0)
+        {
+            var filled = new Dictionary<(double X, double Y), double>();
+            foreach (var key in missing)
+            {
+                var known = neighbours[key].Select(n => elevations[n]).Where(double.IsFinite).ToList();
+                if (known.Count > 0)
+                {
+                    filled[key] = known.Average();
+                }
+            }
+
+            if (filled.Count == 0)
+            {
+                break;
+            }
+
+            foreach (var (key, z) in filled)
+            {
+                elevations[key] = z;
+            }
+
+            missing = missing.Where(key => !filled.ContainsKey(key)).ToList();
+        }
+
+        foreach (var triangle in triangles)
+        {
+            triangle.VertexA = triangle.VertexA with { Z = elevations[(triangle.VertexA.X, triangle.VertexA.Y)] };
+            triangle.VertexB = triangle.VertexB with { Z = elevations[(triangle.VertexB.X, triangle.VertexB.Y)] };
+            triangle.VertexC = triangle.VertexC with { Z = elevations[(triangle.VertexC.X, triangle.VertexC.Y)] };
+        }
+    }
+
+    /// <summary>
     /// Takes no action when there are no breaklines. Otherwise it collects breakline edge keys at
     /// the same 6-decimal precision used for adjacency.
     /// </summary>

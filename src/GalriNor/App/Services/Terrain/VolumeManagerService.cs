@@ -166,8 +166,8 @@ public sealed class VolumeManagerService
         {
             // A missing endpoint becomes the origin, which usually gives a degenerate profile that
             // is then skipped.
-            TinPoint startPoint = section.StartPoint?.A() ?? new TinPoint(0d, 0d, 0d);
-            TinPoint endPoint = section.EndPoint?.A() ?? new TinPoint(0d, 0d, 0d);
+            TinPoint startPoint = section.StartPoint?.ToTinPoint() ?? new TinPoint(0d, 0d, 0d);
+            TinPoint endPoint = section.EndPoint?.ToTinPoint() ?? new TinPoint(0d, 0d, 0d);
             SectionProfile baseProfile = crossSectionService.BuildStraightProfile(volumeSurfaceSelection.SurfaceEntity.Surface, startPoint, endPoint, sampleInterval, 1d, null);
             baseProfile.Station = section.StationNumber;
             // A station whose base profile has fewer than two points is dropped when computing

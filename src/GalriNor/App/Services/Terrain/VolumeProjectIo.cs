@@ -34,8 +34,8 @@ public sealed class VolumeTinMeshInfo
 
     public string Layer { get; set; }
     public string ObjectIdHandle { get; set; }
-    public string DisplayColor { get; set; } = global::Resources.StringTable.bHx();
-    public string LineStyle { get; set; } = global::Resources.StringTable.bHv();
+    public string DisplayColor { get; set; } = global::Localization.StringTable.bHx();
+    public string LineStyle { get; set; } = global::Localization.StringTable.bHv();
 
     /// <summary>
     /// When the selection has no object handle, the entity id string is stored instead, so
@@ -46,7 +46,7 @@ public sealed class VolumeTinMeshInfo
         TINName = selection.SurfaceName,
         Layer = selection.Layer,
         ObjectIdHandle = string.IsNullOrWhiteSpace(selection.ObjectHandle)
-            ? selection.EntityId.ToString(global::Resources.StringTable.BBt())
+            ? selection.EntityId.ToString(global::Localization.StringTable.BBt())
             : selection.ObjectHandle,
         DisplayColor = selection.DisplayColor,
         LineStyle = selection.LineStyle
@@ -103,7 +103,7 @@ public sealed class VolumeSectionProfileData
     {
         return new VolumeSectionProfileData
         {
-            UniqueId = source.UniqueId ?? Guid.NewGuid().ToString(global::Resources.StringTable.BBt()),
+            UniqueId = source.UniqueId ?? Guid.NewGuid().ToString(global::Localization.StringTable.BBt()),
             SectionLineHandle = source.SectionLineHandle,
             StationNumber = source.StationNumber,
             SectionName = source.SectionName,
@@ -122,8 +122,8 @@ public sealed class VolumeTinProfileData
     public string TINName { get; set; }
     public string SurfaceHandle { get; set; }
     public string SurfaceName { get; set; }
-    public string DisplayColor { get; set; } = global::Resources.StringTable.bHx();
-    public string LineStyle { get; set; } = global::Resources.StringTable.bHv();
+    public string DisplayColor { get; set; } = global::Localization.StringTable.bHx();
+    public string LineStyle { get; set; } = global::Localization.StringTable.bHv();
     public bool IsBase { get; set; }
     public VolumePoint3DData StartPoint { get; set; }
     public VolumePoint3DData EndPoint { get; set; }
@@ -141,7 +141,7 @@ public sealed class VolumeTinProfileData
     {
         var profile = new SectionProfile
         {
-            SurfaceName = this.SurfaceName ?? this.TINName ?? section.SectionName ?? global::Resources.StringTable.aaP(),
+            SurfaceName = this.SurfaceName ?? this.TINName ?? section.SectionName ?? global::Localization.StringTable.aaP(),
             Station = section.StationNumber
         };
 

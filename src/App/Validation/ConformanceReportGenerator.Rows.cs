@@ -1,0 +1,18 @@
+namespace App.Validation
+{
+    public sealed partial class ConformanceReportGenerator
+    {
+        /// <summary>
+        /// One report row: a setout point and the nearest stake found for it, or no stake when
+        /// none lay within the search radius. Deltas are stake minus setout.
+        /// </summary>
+        private sealed record ValidationIssue(
+            SurveyPoint2 SetoutPoint,
+            SurveyPoint2? StakePoint,
+            double? DeltaNorthing,
+            double? DeltaEasting,
+            double? Distance,
+            bool IsWithinTolerance,
+            string Remarks);
+    }
+}

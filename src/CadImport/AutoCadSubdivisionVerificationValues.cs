@@ -1,0 +1,32 @@
+namespace GalriNor.Core.Models;
+
+/// <summary>
+/// Severity of a subdivision verification finding.
+/// </summary>
+public static class VerificationSeverityValues
+{
+    public const string Ok = "OK";
+    public const string Warning = "Warning";
+    public const string Error = "Error";
+}
+
+/// <summary>
+/// Category of a subdivision verification finding.
+/// </summary>
+public static class VerificationCategoryValues
+{
+    public const string AutoCadLineCompare = "AutoCAD line compare";
+    public const string LotCheck = "Lot check";
+    public const string Drawing = "Drawing";
+}
+
+/// <summary>
+/// Where the compared line data came from.
+/// </summary>
+public static class DrawingSourceValues
+{
+    public const string Manual = "Manual";
+    public const string AutoCad = "AutoCAD";
+    public const string Autocad = AutoCad;
+    public const string Generated = "Generated";
+}

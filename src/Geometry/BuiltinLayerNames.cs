@@ -1,0 +1,12 @@
+namespace Geometry;
+
+/// <summary>
+/// Layer names of the parcel number and area labels and of the road and alley lots.
+/// </summary>
+public static class BuiltinLayerNames
+{
+    public const string Alley = "Alley";
+    public const string AreaLabel = "AreaLabel";
+    public const string Parcel = "Parcel";
+    public const string Road = "Road";
+}

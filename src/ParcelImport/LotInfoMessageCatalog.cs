@@ -1,0 +1,9 @@
+namespace ParcelImport;
+
+/// <summary>
+/// Messages of the lot information tools.
+/// </summary>
+public static class LotInfoMessageCatalog
+{
+    public const string LwSingleShotClosedPolylineRequired = "LwSingleShotClosedPolylineRequired";
+}
