@@ -234,7 +234,7 @@ internal sealed class AlignmentBuilder
         }
 
         if (settings.DrawingCoordinateSystem.Equals(StringTable.TargetGda2020(), StringComparison.OrdinalIgnoreCase)
-            && !GridConvergenceCalculator.LooksLikeMetricDrawingCoordinate(anchorPoint.Point))
+            && !GridConvergenceCalculator.IsWithinUtmBounds(anchorPoint.Point))
         {
             return ApmAlignmentResult.Invalid(StringTable.AlignGridMetricAnchorRequired());
         }
@@ -310,6 +310,37 @@ internal sealed class AlignmentBuilder
         // 3.54.
         double rms = Math.Sqrt(pairs.Sum(static v => v.Error * v.Error) / pairs.Count);
         return new AlignmentErrorStats(pairs.Count, rms, worst.Error, worst);
+    }
+
+    /// <summary>
+    /// Moves the targets by the solved alignment: the rotation about the drawing origin, then the
+    /// translation, the same transform ApmAlignmentResult.Transform applies to a point. With
+    /// moveToSetupLayer the moved entities are also put on the setup layer.
+    /// </summary>
+    public void ApplyResult(CadDrawing drawing, IReadOnlyList<ScEntity> targets, ApmAlignmentResult result, string setupLayerName, bool moveToSetupLayer)
+    {
+        if (!result.IsValid)
+        {
+            return;
+        }
+
+        double degrees = result.RotationRadians * 180d / Math.PI;
+        var origin = new ScPoint(0d, 0d);
+        foreach (ScEntity entity in targets)
+        {
+            if (degrees != 0d)
+            {
+                entity.RotateAbout(origin, degrees);
+            }
+
+            entity.Translate(result.TranslationX, result.TranslationY);
+            if (moveToSetupLayer && !string.IsNullOrWhiteSpace(setupLayerName))
+            {
+                entity.SetLayerName(setupLayerName);
+            }
+        }
+
+        drawing.MarkDirty();
     }
 
     public int RemoveMatchingEntities(CadDrawing drawing, IReadOnlyDictionary<Guid, ScEntity> snapshots)

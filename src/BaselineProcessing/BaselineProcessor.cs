@@ -406,7 +406,7 @@ public sealed class BaselineProcessor
         return !double.IsNaN(x) && !double.IsNaN(y) && !double.IsNaN(z);
     }
 
-    private static string GetRtklibFolder(GnssProject project) => LayerNames.GetProjectPaths(project).RtklibFolder;
+    private static string GetRtklibFolder(GnssProject project) => LayerNames.GetLayout(project).RtklibFolder;
 
     /// <summary>
     /// Invalid filename characters are replaced with '_'. A blank name becomes "RTKLIB_Session".

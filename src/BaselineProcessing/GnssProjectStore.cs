@@ -67,9 +67,9 @@ public sealed class GnssProjectStore
 		// The path is written to the caller's project before cloning, so both the live object and
 		// the saved copy carry the full project file path.
 		ApplyProjectFilePath(project, projectFilePath);
-		if (LayerNames.A(project))
+		if (LayerNames.HasProjectFolder(project))
 		{
-			LayerNames.a(project);
+			LayerNames.Ensure(project);
 		}
 		// The time is set on the caller's project, so the saved copy and the object in use show
 		// the same modification time.

@@ -34,3 +34,24 @@ public static class GnssControlCoordinateStatus
     public const string BlockedByMask = "Blocked By Mask";
     public const string Failed = "Failed";
 }
+
+/// <summary>
+/// Ids of the GNSS view modes; the sample factory also shows them as the option names.
+/// </summary>
+public static class GnssViewModeIds
+{
+    public const string GeographicMap = "Geographic Map";
+    public const string LocalGridMap = "Local Grid Map";
+    public const string NetworkDiagram = "Network Diagram";
+    public const string GridDiagram = "Grid Diagram";
+}
+
+/// <summary>
+/// Ids of the GNSS map providers.
+/// </summary>
+public static class GnssMapProviderIds
+{
+    public const string AvaloniaMaps = "avalonia-maps";
+    public const string PrototypeGenerated = "Prototype Generated";
+    public const string OpenStreetMap = "openstreetmap";
+}

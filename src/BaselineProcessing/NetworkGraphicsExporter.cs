@@ -15,7 +15,7 @@ public sealed class NetworkGraphicsExporter
     {
         // The file names are derived from the project name plus a fixed suffix per drawing, so
         // each export overwrites the previous files for that project.
-        var graphicsDirectory = LayerNames.a(project).GraphicsFolder;
+        var graphicsDirectory = LayerNames.Ensure(project).GraphicsFolder;
         var baseName = SanitizeFileName(project.ProjectName);
         var result = new GnssNetworkGraphicsExportResult
         {

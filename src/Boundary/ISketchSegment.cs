@@ -7,6 +7,6 @@ namespace Boundary;
 /// True cuando el segmento es tie-line.
 /// </param>
 public sealed record ISketchSegment(
-    double StartX, double StartY,
-    double EndX, double EndY,
+    double X1, double Y1,
+    double X2, double Y2,
     bool IsTieLine);

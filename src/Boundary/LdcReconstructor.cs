@@ -165,7 +165,7 @@ public sealed class LdcReconstructor
                 out var startNorth,
                 out var error))
         {
-            return LdcCalculationResult.A(error ?? StringTable.CCF(), request.Rows);
+            return LdcCalculationResult.Failure(error ?? StringTable.CCF(), request.Rows);
         }
 
         var rows = request.Rows.ToList();
@@ -269,9 +269,7 @@ public sealed class LdcReconstructor
         // Marks the moved vertex as fixed, except for the tie row.
         if (fixMovedVertex && !string.Equals(edited[vertexIndex].From.Trim(), StringTable.bou(), StringComparison.OrdinalIgnoreCase))
         {
-            var moved = edited[vertexIndex].Clone();
-            moved.Fixed = true;
-            edited[vertexIndex] = moved;
+            edited[vertexIndex] = edited[vertexIndex] with { Fixed = true };
         }
 
         // The course of the previous row ends at the moved vertex, so its bearing and distance are
@@ -300,7 +298,7 @@ public sealed class LdcReconstructor
             .ToList();
         // A polyline needs at least two vertices.
         if (vertices.Count < 2)
-            return LdcParcelCreationResult.A(StringTable.CCH());
+            return LdcParcelCreationResult.Failure(StringTable.CCH());
 
         LayerStandards.GetOrCreateLayer(drawing, StringTable.bhK());
         LayerStandards.GetOrCreateLayer(drawing, StringTable.bhk());
@@ -914,9 +912,11 @@ public sealed class LdcReconstructor
                 continue;
 
             var vertex = verticesWithDup[i];
-            var updated = row.Clone();
-            updated.Northing = Round(vertex.North, precision).ToString(StringTable.aZn() + precision, CultureInfo.CurrentCulture);
-            updated.Easting = Round(vertex.East, precision).ToString(StringTable.aZn() + precision, CultureInfo.CurrentCulture);
+            var updated = row with
+            {
+                Northing = Round(vertex.North, precision).ToString(StringTable.aZn() + precision, CultureInfo.CurrentCulture),
+                Easting = Round(vertex.East, precision).ToString(StringTable.aZn() + precision, CultureInfo.CurrentCulture)
+            };
             rows[rowIndex] = updated;
         }
     }
@@ -1297,13 +1297,15 @@ public sealed class LdcReconstructor
         var deltaNorth = endNorth - startNorth;
         var distance = Math.Sqrt(deltaEast * deltaEast + deltaNorth * deltaNorth);
         var bearing = CoordinateConverter.ToDegreesMinutes(deltaEast, deltaNorth);
-        var updated = start.Clone();
-        updated.Ns = bearing.Item1.ToString(CultureInfo.InvariantCulture);
-        updated.Degrees = bearing.Item2.ToString(StringTable.x(), CultureInfo.InvariantCulture);
-        updated.Minutes = bearing.Item3.ToString(StringTable.x(), CultureInfo.InvariantCulture);
-        updated.Ew = bearing.Item4.ToString(CultureInfo.InvariantCulture);
-        // The distance is always written with three decimals, whatever precision is configured.
-        updated.Distance = Round(distance, 3).ToString(StringTable.aZn() + 3, CultureInfo.CurrentCulture);
+        var updated = start with
+        {
+            Ns = bearing.Item1.ToString(CultureInfo.InvariantCulture),
+            Degrees = bearing.Item2.ToString(StringTable.x(), CultureInfo.InvariantCulture),
+            Minutes = bearing.Item3.ToString(StringTable.x(), CultureInfo.InvariantCulture),
+            Ew = bearing.Item4.ToString(CultureInfo.InvariantCulture),
+            // The distance is always written with three decimals, whatever precision is configured.
+            Distance = Round(distance, 3).ToString(StringTable.aZn() + 3, CultureInfo.CurrentCulture)
+        };
         rows[fromRowIndex] = updated;
         return true;
     }

@@ -55,7 +55,7 @@ public sealed class LotDescriptionService
         ArgumentNullException.ThrowIfNull(document);
         ArgumentNullException.ThrowIfNull(request);
 
-        var extraction = new ParcelExtractor().ExtractParcels(document);
+        var extraction = new global::App.LotAdjustment.ParcelExtractor().ExtractParcels(document);
         var lots = _lsService.BuildLotDescriptions(document, extraction, request.Procedure, null);
         if (lots.Count > 0)
             return LotDescriptionValidationResult.Valid;
@@ -89,7 +89,7 @@ public sealed class LotDescriptionService
         var metadata = BuildMetadataDictionary(sidecar, request);
 
         // Extract parcel/survey context.
-        var extraction = new ParcelExtractor().ExtractParcels(document);
+        var extraction = new global::App.LotAdjustment.ParcelExtractor().ExtractParcels(document);
 
         // Identify and enrich lots.
         List<string> lsWarnings = [];

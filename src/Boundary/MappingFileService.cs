@@ -14,6 +14,11 @@ public sealed class MappingFileService
 
 	public const string DefaultFileName = "Mapfile";
 
+	/// <summary>
+	/// A mapping name that asks for spot heights only: no mapping, no linework.
+	/// </summary>
+	public const string SpotHeightTokenValue = "SpotHeight";
+
 	public static readonly IReadOnlyList<string> ObjectTypeNames =
 	[
 		global::Localization.StringTable.VW(),

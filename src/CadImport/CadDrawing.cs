@@ -25,6 +25,9 @@ public sealed class CadDrawing
     public const string LayerColor = "7 White";
     public const string PointLayerColor = "7 White";
 
+    /// <summary>The solid linetype name.</summary>
+    public const string Continuous = "Continuous";
+
     private static readonly JsonSerializerOptions SnapshotJsonOptions = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase

@@ -600,7 +600,7 @@ public sealed partial class CadEntityImporter
             RectangleWidth = source.Width,
             HorizontalWidth = source.Width,
             LineSpacingStyle = LineSpacingStyleType.AtLeast,
-            AttachmentPoint = ToAttachmentPointFromType(source.AttachmentPoint),
+            AttachmentPoint = ToAttachmentPoint(source.AttachmentPoint),
             Style = GetOrCreateTextStyle(document, source.StyleName, source.FontName, source.Height, source.WidthFactor, source.FontStyle)
         };
     }

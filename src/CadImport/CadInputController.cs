@@ -1258,7 +1258,7 @@ public sealed class CadInputController
             // Drawing tools clear the selection only when started by the user (announce). Silent
             // tool switches keep it.
             if (announce && IsDrawingTool(tool))
-                engine.Selection.ClearOf(engine.Entities);
+                engine.Selection.DeselectAll(engine.Entities);
             if (announce && IsRepeatableTool(tool))
                 currentTask = tool;
             // Unannounced switches do not start the command. They only reset the prompt, as for
@@ -1318,7 +1318,7 @@ public sealed class CadInputController
         // objects.
         if (upper == StringTable.GetString16884() || upper == StringTable.GetString17670())
         {
-            engine.Selection.ClearOf(engine.Entities);
+            engine.Selection.DeselectAll(engine.Entities);
             ResetCommand(announce: true, restoreSelect: true);
             return true;
         }
@@ -1392,7 +1392,7 @@ public sealed class CadInputController
         {
             // "Previous" reuses the entities currently flagged as selected in the drawing and
             // never appends.
-            DeliverSelection(selectionCommand, engine.Selection.GetSelected(engine.Entities), CadSelectionResultKind.Previous, false);
+            DeliverSelection(selectionCommand, engine.Selection.GetSelectedEntities(engine.Entities), CadSelectionResultKind.Previous, false);
             return true;
         }
 
@@ -1400,7 +1400,7 @@ public sealed class CadInputController
         {
             // "Last" searches only visible entities. With none found, an empty list leads to the
             // "no last object" message.
-            ScEntity? last = engine.Selection.FindLast(engine.Entities, engine.IsEntityVisible);
+            ScEntity? last = engine.Selection.FindLastEntity(engine.Entities, engine.IsEntityVisible);
             IReadOnlyList<ScEntity> lastSelection = last is not null
                 ? new SingleItemList<ScEntity>(last)
                 : Array.Empty<ScEntity>();
@@ -1518,7 +1518,7 @@ public sealed class CadInputController
 
     private void SelectObject(IObjectSelectionCommand selectionCommand, ScPoint point, bool append)
     {
-        // Candidates are collected with the pixel tolerance. PickBest then narrows them using the
+        // Candidates are collected with the pixel tolerance. PickEntityAt then narrows them using the
         // world-unit tolerance computed below.
         IReadOnlyList<ScEntity> candidates = engine.HitTestEntities(point, engine.PickToleranceScreenPixels);
         IPolylineTraySelectionCommand? trayCommand = selectionCommand as IPolylineTraySelectionCommand;
@@ -1543,10 +1543,10 @@ public sealed class CadInputController
             }
 
             // A single new candidate goes straight to the command as a Pick result and skips
-            // PickBest.
+            // PickEntityAt.
             if (polylines.Count == 1)
             {
-                ((IObjectSelectionCommand)trayCommand).OnSelectionResult(polylines, CadSelectionResultKind.Pick, false);
+                ((IObjectSelectionCommand)trayCommand).OnSelectionResult(polylines, CadSelectionResultKind.Picked, false);
                 return;
             }
         }
@@ -1555,7 +1555,7 @@ public sealed class CadInputController
         // pixel. For example, 5 px at a zoom scale of 2 gives 2.5 world units, and 0 px at zoom 4
         // gives 0.25.
         float tolerance = MathF.Max(1f, engine.PickToleranceScreenPixels) / engine.Viewport.ZoomScale;
-        ScEntity? picked = engine.Selection.PickBest(point, candidates, tolerance);
+        ScEntity? picked = engine.Selection.PickEntityAt(point, candidates, tolerance);
         IReadOnlyList<ScEntity> selected = picked is not null
             ? new SingleItemList<ScEntity>(picked)
             : Array.Empty<ScEntity>();
@@ -1570,7 +1570,7 @@ public sealed class CadInputController
                 return;
             }
 
-            DeliverSelection(selectionCommand, selected, CadSelectionResultKind.Pick, append);
+            DeliverSelection(selectionCommand, selected, CadSelectionResultKind.Picked, append);
             return;
         }
 
@@ -2230,10 +2230,10 @@ public sealed class CadInputController
     private LayerPickCommand CreateLayerPickCommand(
         string prompt,
         DialogFieldKind toolKind,
-        Action<LayerManager, CadDrawing, CommandHistory, ScEntity> layerAction)
+        Action<global::Geometry.LayerManager, CadDrawing, CommandHistory, ScEntity> layerAction)
     {
         // One LayerManager is created per command and shared by every pick through the closure.
-        LayerManager layers = new();
+        global::Geometry.LayerManager layers = new();
         return new LayerPickCommand(
             engine,
             commandLine,

@@ -9,6 +9,13 @@ public sealed record ProgressReport(
     int? ProcessedEntities,
     int? TotalEntities)
 {
+    // Stages and the common message of a DWG/DXF import.
+    public const string ImportStage = "Importing DWG/DXF";
+    public const string ImportOpenDocumentStage = "Opening document";
+    public const string ImportVectorPrepareStage = "Preparing vectors";
+    public const string ImportRestoreBlockDefinitionsStage = "Restoring block definitions";
+    public const string ImportConvertEntitiesStage = "Converting entities";
+
     /// <summary>
     /// Message-only update with no percentage or entity counts.
     /// </summary>

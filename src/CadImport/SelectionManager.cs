@@ -194,6 +194,17 @@ public sealed class SelectionManager
     }
 
     /// <summary>
+    /// Called after the drawing's entity list was replaced or extended: selected entities no
+    /// longer in the list are dropped and the selection flags are set again for the new list.
+    /// </summary>
+    public void NotifyEntitySetChanged(IReadOnlyList<ScEntity> entities)
+    {
+        var present = new HashSet<ScEntity>(entities);
+        _selectedEntities.RemoveAll(entity => !present.Contains(entity));
+        RefreshSelectionFlags(entities);
+    }
+
+    /// <summary>
     /// Updates only the selection list; the saved ids and the entity's IsSelected flag are left as
     /// they are.
     /// </summary>

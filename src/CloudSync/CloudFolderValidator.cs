@@ -1,7 +1,6 @@
 using System.IO;
 using CloudSync2;
 using GalriNor.App.Services.Cloud;
-using GalriNor.App.Services.Configuration;
 
 namespace CloudSync;
 

@@ -8,6 +8,19 @@ namespace CloudSync2;
 
 public sealed class ParcelNormalizer
 {
+    /// <summary>
+    /// Extensions of the report files that are read as plain text. Matching is case-sensitive,
+    /// as ReportFileReader expects.
+    /// </summary>
+    public static readonly HashSet<string> aoas = new(StringComparer.Ordinal)
+    {
+        ".txt",
+        ".csv",
+        ".tsv",
+        ".json",
+        ".xml"
+    };
+
     public static readonly HashSet<string> NumericParcelTypes = new(StringComparer.OrdinalIgnoreCase)
     {
         StringTable.ParcelTypeName2(),

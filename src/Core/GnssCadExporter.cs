@@ -241,7 +241,7 @@ public sealed class GnssCadExporter
                 "Traverse control file could not be created because the selected control points are unavailable.");
         }
 
-        var folder = LayerNames.ForProject(project).CadFolder;
+        var folder = LayerNames.GetLayout(project).CadFolder;
         var path = Path.Combine(folder, "gnss_traverse_control.txt");
         string[] lines =
         [
@@ -269,7 +269,7 @@ public sealed class GnssCadExporter
             return new GnssStakeoutExportResult(string.Empty, string.Empty, 0);
         }
 
-        var folder = LayerNames.ForProject(project).CadFolder;
+        var folder = LayerNames.GetLayout(project).CadFolder;
         // A skipped format returns an empty path in the result.
         var csvPath = includeCsv ? Path.Combine(folder, "gnss_stakeout_points.csv") : string.Empty;
         var jsonPath = includeJson ? Path.Combine(folder, "gnss_stakeout_points.json") : string.Empty;

@@ -330,8 +330,7 @@ public sealed class LocationOverlayController
 		if (_projectionService.TryLocate(location, out var projection, out var projectionStatus))
 		{
 			// The heading is set on a clone, leaving the object returned by TryLocate unchanged.
-			var optimizedProjection = projection.Clone();
-			optimizedProjection.HeadingDegrees = GetDisplayHeading(location);
+			var optimizedProjection = projection with { HeadingDegrees = GetDisplayHeading(location) };
 			LatestWorldLocation = optimizedProjection;
 			SetStatus(projectionStatus);
 		}
@@ -388,8 +387,7 @@ public sealed class LocationOverlayController
 		_lastDirectionUpdateTick = now;
 		// The heading is applied to a copy, and the property is reassigned rather than the shared
 		// instance being mutated.
-		var optimizedDirectionUpdate = latestWorldLocation.Clone();
-		optimizedDirectionUpdate.HeadingDegrees = targetHeading;
+		var optimizedDirectionUpdate = latestWorldLocation with { HeadingDegrees = targetHeading };
 		LatestWorldLocation = optimizedDirectionUpdate;
 		_overlayChanged?.Invoke();
 	}

@@ -32,7 +32,7 @@ public sealed class StartupReminder
         global::System.Func<global::System.DateTime> getLocalNow = null) {
         this.getSnapshotAsync = getSnapshotAsync;
         // Without a dialog the result is always Dismissed, so the renewal page is never opened.
-        this.showReminderAsync = showReminderAsync ?? (_ => System.Threading.Tasks.Task.FromResult(LicenseStartupReminderResult.Dismissed));
+        this.showReminderAsync = showReminderAsync ?? (_ => System.Threading.Tasks.Task.FromResult(LicenseStartupReminderResult.Dismiss));
         this.openRenewalAsync = openRenewalAsync ?? (() => System.Threading.Tasks.Task.CompletedTask);
         this.getLocalNow = getLocalNow ?? (() => global::System.DateTime.Now);
     }

@@ -111,11 +111,11 @@ public sealed class CoordinateLabelGripHandler
                 // and moves its end by the same delta, so they follow the label.
                 if (editingBoxGrip && entityId == grip.EntityId)
                 {
-                    leader.SetStart(leaderPoints.Start.Translate(deltaX, deltaY));
+                    leader.SetStart(leaderPoints.FirstLeader.Translate(deltaX, deltaY));
                 }
                 else
                 {
-                    leader.SetEnd(leaderPoints.End.Translate(deltaX, deltaY));
+                    leader.SetEnd(leaderPoints.SecondLeader.Translate(deltaX, deltaY));
                 }
             }
         }

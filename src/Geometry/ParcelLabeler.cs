@@ -5,8 +5,6 @@ using GalriNor.App.CAD.Annotation;
 using GalriNor.App.CAD.Enums;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
-using GalriNor.App.CAD.Operations;
-using GalriNor.App.XData;
 using System;
 using System.Collections.Generic;
 using System.Linq;

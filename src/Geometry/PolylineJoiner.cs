@@ -134,7 +134,7 @@ internal static class PolylineJoiner
         // copies the template's style and all candidates are removed.
         if (primary is not null && drawing.Entities.Contains(primary))
         {
-            primary.ReplaceGeometry(points);
+            primary.SetForeignXData(points);
             primary.SetClosed(isClosed);
             if (primary.IsClosed) EnsureClockwiseOrientation(primary);
             foreach (var entity in candidates.Where(d => !ReferenceEquals(d, primary)).Distinct().ToList())
@@ -282,8 +282,8 @@ internal static class PolylineJoiner
         // backwards flips its curvature direction.
         var widths = BuildOrientedSegmentMetrics(polyline.SegmentWidths, count, reverse: false);
         var bulges = BuildOrientedSegmentMetrics(polyline.Bulges, count, reverse: true);
-        polyline.ReplaceGeometry(ordered);
-        polyline.SetSegmentMetrics(widths);
+        polyline.SetForeignXData(ordered);
+        polyline.SetForeignXData(widths);
         polyline.SetBulges(bulges);
         polyline.SetClosed(isClosed);
     }

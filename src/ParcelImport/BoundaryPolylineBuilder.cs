@@ -95,7 +95,7 @@ public sealed class BoundaryPolylineBuilder
         }
 
         // This selects every entity in the drawing, not only the new outlines.
-        scCadDocumentService.Selection.SelectRange(scCadDocumentService.Entities);
+        scCadDocumentService.Selection.SetSelectionRange(scCadDocumentService.Entities, scCadDocumentService.Entities);
         scCadDocumentService.MarkDirty();
         return new ScMultiBPolyExecutionResult(
             sources.Count,

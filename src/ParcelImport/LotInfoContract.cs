@@ -14,5 +14,6 @@ public static class LotInfoContract
     public const string ParcelProcedurePrefix = "ParcelProcedurePrefix";
     public const string ParcelProcPrefix = "ParcelProcPrefix";
     public const string ProcPrefix = "ProcPrefix";
-    public const string ProcXDataPrefix = "ProcXDataPrefix";
+    // The prefix ParcelSurveyService stores the block value under, so the block written there is read back here.
+    public static string ProcXDataPrefix => Localization.StringTable.CachedText12326();
 }

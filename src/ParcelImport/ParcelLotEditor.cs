@@ -5,12 +5,9 @@ using Collections;
 using Localization;
 using Platform;
 using Subdivision;
-using GalriNor.App.CAD.Document;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
-using GalriNor.App.CAD.Nod;
 using GalriNor.App.Infrastructure.History;
-using GalriNor.App.Services.Layers;
 using GalriNor.App.Services.Parcel;
 
 namespace ParcelImport;

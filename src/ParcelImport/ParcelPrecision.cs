@@ -162,3 +162,17 @@ public static class ParcelPrecision
 
     private sealed record VertexRecord(ScPolyline Polyline, int VertexIndex, ScPoint RoundedPoint);
 }
+
+/// <summary>
+/// The boundary layers whose polylines ParcelPrecision rounds. File-local, so it does not clash
+/// with the GNSS project layout class of the same name.
+/// </summary>
+file static class LayerNames
+{
+    public const string BorderLayer = nameof(BorderLayer);
+    public const string LotNumberLayer = nameof(LotNumberLayer);
+    public const string LotLine = DrawingLayerNames.LotLine;
+    public const string PurchaseArea = nameof(PurchaseArea);
+    public const string RightOfWay = nameof(RightOfWay);
+    public const string ExistingBoundary = nameof(ExistingBoundary);
+}

@@ -76,7 +76,7 @@ public sealed class PolylineCornerTransfer
             relabeled = AddVertexLabels(drawing, nodData, transferred, parcelNumber, sourceLabelMode == StringTable.XAngle());
         }
 
-        drawing.Selection.SetSelection(drawing.Entities);
+        drawing.Selection.ResetSelection(drawing.Entities);
         drawing.MarkDirty();
 
         var messages = new List<string>();
@@ -350,8 +350,8 @@ public sealed class PolylineCornerTransfer
         // Reversing travel direction flips each arc's side, so bulges are negated; widths are only
         // reordered.
         List<float> bulges = ReversedSegmentValues(polyline.Bulges, segmentCount, true);
-        polyline.SetVertices(vertices);
-        polyline.SetSegmentWidths(widths);
+        polyline.SetForeignXData(vertices);
+        polyline.SetForeignXData(widths);
         polyline.SetBulges(bulges);
         // The vertex and segment setters are applied first so the draw colour is resolved from the
         // final geometry.

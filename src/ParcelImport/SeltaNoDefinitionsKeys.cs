@@ -25,6 +25,6 @@ public static class SeltaNoDefinitionsKeys
     public const string Procedure = "Procedure";
     public const string SchemaVersion = "SchemaVersion";
     public const string SchemaVersionCamel = "SchemaVersionCamel";
-    public const string SchemaVersionValue = "SchemaVersionValue";
+    public const string SchemaVersionValue = "1";
     public const string XdataApplication = "XdataApplication";
 }

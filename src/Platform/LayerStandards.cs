@@ -1,7 +1,6 @@
 using System.Globalization;
 using CadImport;
 using GalriNor.App.CAD.Layers;
-using GalriNor.App.CAD.Linetypes;
 using GalriNor.App.CAD.Models;
 
 namespace Platform;
@@ -41,7 +40,7 @@ public static class LayerStandards
         new(TieLine, 6, CadLineTypeCatalog.Continuous, -1f);
 
     public static readonly LayerInfo TitleBlockLayer =
-        new(CadLayer.TitleBlockLayerName, 1, CadLineTypeCatalog.Continuous, -1f);
+        new(Localization.StringTable.CadPlottingTitleBlockLayer(), 1, CadLineTypeCatalog.Continuous, -1f);
 
     public static readonly LayerInfo RedParcelsLayer =
         new(RedParcels, 1, CadLineTypeCatalog.Continuous, -1f);
@@ -102,7 +101,7 @@ public static class LayerStandards
 
     public static CadLayer GetOrCreateLayer(CadDrawing store, string layerName)
     {
-        var resolvedName = string.IsNullOrWhiteSpace(layerName) ? CadLayer.DefaultLayerName : layerName.Trim();
+        var resolvedName = string.IsNullOrWhiteSpace(layerName) ? Localization.StringTable.DefaultLayerName() : layerName.Trim();
         // This lookup must run before ResolveLayer, which creates the layer when it is missing;
         // checking afterwards would always find it and never mark the drawing dirty.
         var existingLayer = store.Layers.FindLayer(resolvedName);
@@ -119,7 +118,7 @@ public static class LayerStandards
 
     public static CadLayer ResolveLayer(LayerManager layers, string layerName)
     {
-        var resolvedName = string.IsNullOrWhiteSpace(layerName) ? CadLayer.DefaultLayerName : layerName.Trim();
+        var resolvedName = string.IsNullOrWhiteSpace(layerName) ? Localization.StringTable.DefaultLayerName() : layerName.Trim();
         var existingLayer = layers.FindLayer(resolvedName);
         if (existingLayer is not null)
         {
@@ -137,7 +136,7 @@ public static class LayerStandards
                 -1f));
         }
 
-        return layers.ImportLayer(definition.CreateCadLayer());
+        return layers.ImportLayer(definition.ToCadLayer());
     }
 
     /// <summary>
@@ -146,7 +145,7 @@ public static class LayerStandards
     /// </summary>
     public static CadLayer CreateLayerFromName(string layerName)
     {
-        var resolvedName = string.IsNullOrWhiteSpace(layerName) ? CadLayer.DefaultLayerName : layerName.Trim();
+        var resolvedName = string.IsNullOrWhiteSpace(layerName) ? Localization.StringTable.DefaultLayerName() : layerName.Trim();
         if (!TryGetLayerSpec(resolvedName, out var definition))
         {
             return new CadLayer(
@@ -156,7 +155,7 @@ public static class LayerStandards
                 -1f);
         }
 
-        return definition.CreateCadLayer();
+        return definition.ToCadLayer();
     }
 
     /// <summary>
@@ -165,7 +164,7 @@ public static class LayerStandards
     /// </summary>
     public static CadLayer EnsureDefaultLayer(CadDrawing store)
     {
-        var existingLayer = store.Layers.FindLayer(CadLayer.TitleBlockLayerName);
+        var existingLayer = store.Layers.FindLayer(Localization.StringTable.CadPlottingTitleBlockLayer());
         if (existingLayer is not null)
         {
             // Color and line type are overwritten on every call, and the drawing is marked dirty
@@ -180,7 +179,7 @@ public static class LayerStandards
             return existingLayer;
         }
 
-        var layer = store.Layers.ImportLayer(TitleBlockLayer.CreateCadLayer());
+        var layer = store.Layers.ImportLayer(TitleBlockLayer.ToCadLayer());
         store.MarkDirty();
         return layer;
     }
@@ -221,7 +220,7 @@ public static class LayerStandards
             return existingLayer;
         }
 
-        var layer = store.Layers.ImportLayer(definition.CreateCadLayer());
+        var layer = store.Layers.ImportLayer(definition.ToCadLayer());
         store.MarkDirty();
         return layer;
     }

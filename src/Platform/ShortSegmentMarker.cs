@@ -67,7 +67,7 @@ public sealed class ShortSegmentMarker
         if (shortSegments.Count > 0)
         {
             // Selection is replaced with every entity in the drawing, not just the new markers.
-            document.Selection.ReplaceWith(document.Entities);
+            document.Selection.SetSelectionRange(document.Entities, document.Entities);
             document.MarkDirty();
         }
 

@@ -163,7 +163,7 @@ return ab != null&&(ab.Equals(StringTable.CachedString12873(), StringComparison.
         return GetAnchorPoint(aa);
     }
     private static double ComputeDrawingScale(CadDrawing aa, CadNodSidecarData ab) {
-        List<double> ac = aa.Entities.OfType<ScText>().Where(aae => IsSheetNumberText(aae.Text)).Select(aae => aae.Size).OrderBy(aae => aae).ToList();
+        List<double> ac = aa.Entities.OfType<ScText>().Where(aae => IsSheetNumberText(aae.Text)).Select(aae => (double)aae.Height).OrderBy(aae => aae).ToList();
         // Takes the median of the sorted sheet-number text heights, so a few oversized or
         // undersized labels do not shift the scale. With an even count it picks the upper middle
         // value.

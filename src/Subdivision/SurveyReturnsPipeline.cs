@@ -9,7 +9,7 @@ using App.Validation;
 using Boundary;
 using CadImport;
 using Localization;
-using LotAdjustment;
+using App.LotAdjustment;
 using GalriNor.App.CAD.Commands;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
@@ -485,7 +485,7 @@ public sealed class SurveyReturnsPipeline
         {
             // Remove returns false for a layer that is already absent. The drawing is marked dirty
             // only when something was actually removed.
-            if (document.Layers.Remove(layerName))
+            if (document.Layers.RemoveLayer(layerName))
             {
                 removedLayerCount++;
                 document.MarkDirty();

@@ -27,7 +27,7 @@ public sealed class TdTableExporter
         string? activeDocumentPath = null)
     {
         var engine = new TechnicalDescriptionTableBuilder(null, null);
-        TechnicalDescriptionTableResult outcome = engine.Generate(
+        TechnicalDescriptionTableResult outcome = engine.Create(
             returnResult,
             nod,
             tiePoint,

@@ -71,7 +71,7 @@ public sealed class TextFinder : ITextFinder
             // Checkpoint first, then the edit, then the dirty flag; reversing the first two would
             // leave nothing to undo back to.
             drawing.RecordUndoCheckpoint();
-            text.SetText(replaced);
+            text.SetLayerName(replaced);
             drawing.MarkDirty();
             return true;
         }
@@ -110,7 +110,7 @@ public sealed class TextFinder : ITextFinder
             // entities, not the ones found above.
             if (!TryFindDefinitionText(copiedTextDefinition, textEntityId, out ScText? copiedText))
                 return false;
-            copiedText.SetText(replaced);
+            copiedText.SetLayerName(replaced);
             return drawing.ReplaceBlockDefinitionWithUndo(
                 copiedTextDefinition,
                 StringTable.OperationBlockEditName());
@@ -181,7 +181,7 @@ public sealed class TextFinder : ITextFinder
             {
                 // `replaced` is scoped to this loop pass, so each queued action keeps its own
                 // value.
-                operations.Add(() => text.SetText(replaced));
+                operations.Add(() => text.SetLayerName(replaced));
                 count++;
                 continue;
             }
@@ -261,7 +261,7 @@ public sealed class TextFinder : ITextFinder
                     continue;
                 }
 
-                blockInternalText.SetText(replacement.Value);
+                blockInternalText.SetLayerName(replacement.Value);
                 copiedReplacementCount++;
             }
 
@@ -300,9 +300,9 @@ public sealed class TextFinder : ITextFinder
                 ? StringTable.MTextKindName()
                 : StringTable.TextKindName(),
             layerName: text.LayerName,
-            space: text.EnsureHandle(),
+            handle: text.EnsureHandle(),
             bounds: TryGetFiniteBounds(text.GetCachedBounds()),
-            selectionPoint: text.InsertionPoint);
+            insertionPoint: text.InsertionPoint);
     }
 
     private static void AddAttributeMatches(
@@ -338,12 +338,12 @@ public sealed class TextFinder : ITextFinder
                             StringComparison.OrdinalIgnoreCase)
                             ? block.LayerName
                             : attribute.LayerName,
-                    space: block.EnsureHandle(),
+                    handle: block.EnsureHandle(),
                     bounds: TryGetFiniteBounds(
                         block.GetCachedBounds()),
-                    selectionPoint: point,
+                    insertionPoint: point,
                     blockAttributeIndex: index,
-                    blockAttributeTag: attribute.Tag));
+                    attributeTag: attribute.Tag));
         }
     }
 
@@ -369,9 +369,9 @@ public sealed class TextFinder : ITextFinder
                     displayText: Normalize(match.Text.TextString),
                     entityType: StringTable.BlockKindName(),
                     layerName: match.LayerName,
-                    space: block.EnsureHandle(),
+                    handle: block.EnsureHandle(),
                     bounds: TryGetFiniteBounds(textInContext.GetCachedBounds()),
-                    selectionPoint: textInContext.InsertionPoint,
+                    insertionPoint: textInContext.InsertionPoint,
                     blockDefinitionId: match.Definition.Id,
                     blockTextEntityId: match.Text.Id));
         }
@@ -445,7 +445,7 @@ public sealed class TextFinder : ITextFinder
         // Height is scaled along the text's vertical direction (rotation + 90°), so a non-uniform
         // block scale distorts it correctly; the 0.001 floor keeps it positive if the scale
         // collapses to zero.
-        transformed.SetHeight(
+        transformed.SetLineTypeScale(
             (float)Math.Max(
                 text.Height *
                 transform.TransformScale(text.RotationDegrees + 90.0),
@@ -457,7 +457,7 @@ public sealed class TextFinder : ITextFinder
             text is ScMText sourceMText)
         {
             // Width is scaled along the text's own baseline direction, again floored at 0.001.
-            transformedMText.SetWidth(
+            transformedMText.SetLineTypeScale(
                 (float)Math.Max(
                     sourceMText.Width *
                     transform.TransformScale(text.RotationDegrees),

@@ -2,6 +2,7 @@ using SkiaSharp;
 using GalriNor.App.Services.Platform;
 using GalriNor.App.Services.Plotting;
 using GalriNor.App.Services.Shell;
+using Workflows;
 
 namespace TiePoints;
 

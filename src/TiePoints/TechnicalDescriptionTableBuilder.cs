@@ -92,7 +92,7 @@ public sealed class TechnicalDescriptionTableBuilder
         // the result.
         if (options.RequireLotInformation && missingLotInformation.Count > 0)
         {
-            return TechnicalDescriptionTableResult.A(
+            return TechnicalDescriptionTableResult.Failure(
                 StringTable.CxI(),
                 sourcePolylines.Count,
                 missingLotInformation.Count);
@@ -107,7 +107,7 @@ public sealed class TechnicalDescriptionTableBuilder
 
         if (sourcePolylines.Count == 0)
         {
-            return TechnicalDescriptionTableResult.A(
+            return TechnicalDescriptionTableResult.Failure(
                 StringTable.Cxi(),
                 0,
                 missingLotInformation.Count);
@@ -637,7 +637,7 @@ public sealed class TechnicalDescriptionTableBuilder
             .Where(definition => !replacedDefinitions.ContainsKey(definition.Name))
             .ToList();
         definitions.AddRange(replacedDefinitions.Values);
-        document.AddEntities(definitions);
+        document.SetBlockDefinitions(definitions);
         document.MarkDirty();
         return updatedCount;
     }
@@ -1262,7 +1262,7 @@ public sealed class TechnicalDescriptionTableBuilder
         // The new definitions are added after the kept ones. The references added below must be
         // able to resolve their block names against this list.
         keptDefinitions.AddRange(definitions);
-        document.AddEntities(keptDefinitions);
+        document.SetBlockDefinitions(keptDefinitions);
         foreach (var entity in blockReferences)
         {
             // The new references bypass the public add path, so only the undo action pushed above

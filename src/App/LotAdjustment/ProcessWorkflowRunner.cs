@@ -155,7 +155,7 @@ public sealed class ProcessWorkflowRunner
                 ScColors.YellowGreenish,
                 CadDrawing.Continuous,
                 -1,
-                closed: true)
+                isClosed: true)
         };
         // A tie line is drawn only when the monument corner lies more than 0.000001 units from the
         // start, which avoids a zero-length line.

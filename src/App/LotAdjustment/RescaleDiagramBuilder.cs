@@ -1,4 +1,5 @@
 using CadImport;
+using Localization;
 using Subdivision;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Enums;

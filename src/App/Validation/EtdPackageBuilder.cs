@@ -18,18 +18,18 @@ public sealed class EtdPackageBuilder
     private static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
     private static readonly TextInfo TextInfo = CultureInfo.CurrentCulture.TextInfo;
 
-    private readonly ParcelExtractor _parcelExtractor;
+    private readonly global::App.LotAdjustment.ParcelExtractor _parcelExtractor;
     private readonly PolylineOrdering _polylineOrdering;
     private readonly EtdConformanceCorrector _conformanceCorrector;
     private readonly PlanCsvWriter _planCsvWriter;
 
     public EtdPackageBuilder(
-        ParcelExtractor? parcelExtractor = null,
+        global::App.LotAdjustment.ParcelExtractor? parcelExtractor = null,
         PolylineOrdering? polylineOrdering = null,
         EtdConformanceCorrector? conformanceCorrector = null,
         PlanCsvWriter? planCsvWriter = null)
     {
-        _parcelExtractor = parcelExtractor ?? new ParcelExtractor();
+        _parcelExtractor = parcelExtractor ?? new global::App.LotAdjustment.ParcelExtractor();
         _polylineOrdering = polylineOrdering ?? new PolylineOrdering();
         _conformanceCorrector = conformanceCorrector ?? new EtdConformanceCorrector(null);
         _planCsvWriter = planCsvWriter ?? new PlanCsvWriter();

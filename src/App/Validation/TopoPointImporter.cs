@@ -203,7 +203,7 @@ public sealed class TopoPointImporter
         progress?.Report("Preparing point import.");
         // The previous import's extents overlay is removed on the UI thread before the background
         // work starts, so a stale overlay is not shown during a long import.
-        await RunOnUiThreadAsync(() => drawing.TemporaryOverlays.ClearImportedPointExtentsOverlays(), cancellationToken);
+        await RunOnUiThreadAsync(() => drawing.TemporaryOverlays.ClearExtents(), cancellationToken);
 
         var blockSize = ResolveBlockSize(request);
         // The definitions are copied here, on the calling thread, so the background preparation
@@ -229,7 +229,7 @@ public sealed class TopoPointImporter
         ArgumentNullException.ThrowIfNull(drawing);
         ArgumentNullException.ThrowIfNull(request);
 
-        drawing.TemporaryOverlays.ClearImportedPointExtentsOverlays();
+        drawing.TemporaryOverlays.ClearExtents();
         var blockSize = ResolveBlockSize(request);
         var preparation = PrepareImport(request, blockSize, [.. drawing.BlockDefinitions], progress, cancellationToken);
         return ApplyPreparedImport(drawing, request, preparation, progress, cancellationToken);
@@ -387,7 +387,7 @@ public sealed class TopoPointImporter
         CadDrawing drawing,
         TopoImportSummary preparation)
     {
-        drawing.TemporaryOverlays.ClearImportedPointExtentsOverlays();
+        drawing.TemporaryOverlays.ClearExtents();
         // The undo snapshot is pushed before any layer, definition or entity is added, so undoing
         // restores the drawing as it was before the import.
         drawing.PushUndo(new FullCadUndoAction(
@@ -426,7 +426,7 @@ public sealed class TopoPointImporter
                 CadColorValues.ImportedPointPinkLine,
                 CadColorValues.ImportedPointPinkText
             ]);
-            drawing.TemporaryOverlays.SetImportedPointExtentsOverlay(displayedOverlay);
+            drawing.TemporaryOverlays.SetExtents(displayedOverlay);
         }
 
         drawing.MarkDirty();
@@ -474,7 +474,7 @@ public sealed class TopoPointImporter
 
         // The bounds are fitted with a margin of 40, which is passed in the same units as the
         // canvas size.
-        drawing.Viewport.FitBounds(bounds, request.CanvasWidth, request.CanvasHeight, 40);
+        drawing.Viewport.FitToBounds(bounds, request.CanvasWidth, request.CanvasHeight, 40);
         return true;
     }
 
@@ -627,7 +627,7 @@ public sealed class TopoPointImporter
 
         if (overlay.IsValid)
         {
-            drawing.TemporaryOverlays.SetImportedPointExtentsOverlay(overlay);
+            drawing.TemporaryOverlays.SetExtents(overlay);
         }
     }
 

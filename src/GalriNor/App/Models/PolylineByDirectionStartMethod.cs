@@ -4,5 +4,9 @@ public enum PolylineByDirectionStartMethod
 {
     PickPoint,
     Coordinates,
-    LastPoint
+    LastPoint,
+    TiePoint,
+    KeyIn,
+    PickOnScreen,
+    State
 }

@@ -344,7 +344,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return;
         }
 
-        string processingFolder = LayerNames.GetProcessingTools(Project).RtklibFolder;
+        string processingFolder = LayerNames.GetLayout(Project).RtklibFolder;
         // Output and config share the rover_base stem, so each baseline's .pos and .conf sit side
         // by side in the RTKLIB folder.
         string stem = SanitizeFileName(roverStation.StationName) + "_" + SanitizeFileName(baseStation.StationName);

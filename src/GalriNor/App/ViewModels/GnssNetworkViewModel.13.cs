@@ -477,7 +477,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private static GnssBaselineResult WriteBaselineLog(GnssProject project, GnssBaseline baseline, string error)
     {
-        string rtklibFolder = LayerNames.a(project).RtklibFolder;
+        string rtklibFolder = LayerNames.Ensure(project).RtklibFolder;
         // The stem is From + separator + To after sanitising, so the same pair always maps to the
         // same file, and an existing log for that pair is overwritten.
         string safeFileStem = SanitizeFileName(baseline.FromStationName) + StringTable.Bbc() + SanitizeFileName(baseline.ToStationName);

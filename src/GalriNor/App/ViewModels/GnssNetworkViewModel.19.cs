@@ -208,7 +208,7 @@ namespace GalriNor.App.ViewModels
                         ConvbinExecutablePath = Project.ProcessingSettings.ConvbinExecutablePath,
                         InputPath = file.SourcePath,
                         ReceiverFormat = file.ReceiverFormat,
-                        OutputFolder = string.IsNullOrWhiteSpace(OutputFolder) ? LayerNames.A(new[] { StringTable.eyx() }) : OutputFolder,
+                        OutputFolder = string.IsNullOrWhiteSpace(OutputFolder) ? LayerNames.ResolveOutputFolder(new[] { StringTable.eyx() }) : OutputFolder,
                         MarkerName = file.MarkerName,
                         ReceiverInfo = file.ReceiverType,
                         AntennaInfo = file.AntennaType,
@@ -217,7 +217,7 @@ namespace GalriNor.App.ViewModels
 
                     // The default token means a conversion cannot be cancelled from here; only the
                     // timeout ends it.
-                    var conversionResult = await baselineProcessor.A(
+                    var conversionResult = await baselineProcessor.RunAsync(
                         request,
                         new Progress<string>(AppendLog),
                         default);

@@ -48,7 +48,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 		PushStateToProject(true);
 		string outputFolder;
 		// The CORS folder takes precedence, then the project output folder.
-		outputFolder = ((!string.IsNullOrWhiteSpace(CorsOutputFolder)) ? CorsOutputFolder : (string.IsNullOrWhiteSpace(OutputFolder) ? LayerNames.A(new string[] { "GNSS" }) : OutputFolder));
+		outputFolder = ((!string.IsNullOrWhiteSpace(CorsOutputFolder)) ? CorsOutputFolder : (string.IsNullOrWhiteSpace(OutputFolder) ? LayerNames.ResolveOutputFolder(new string[] { "GNSS" }) : OutputFolder));
 		Project.CorsDownloadSettings.OutputFolder = outputFolder;
 		GnssDownloadedFile downloaded;
 		downloaded = new GnssDownloadedFile
@@ -186,9 +186,9 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
 	private async Task<bool> TrySaveProjectAsync()
 	{
-		if (LayerNames.A(Project))
+		if (LayerNames.HasProjectFolder(Project))
 		{
-			LayerNames.a(Project);
+			LayerNames.Ensure(Project);
 			RaiseStatusProperties();
 			return true;
 		}
@@ -207,16 +207,16 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 		}
 
 		PushStateToProject(true);
-		// A confirmed dialog still counts as cancelled unless the LayerNames.A check passes
+		// A confirmed dialog still counts as cancelled unless the LayerNames.HasProjectFolder check passes
 		// afterwards.
-		if ((!(await RequestSaveProjectFileAsync(Project))) || !LayerNames.A(Project))
+		if ((!(await RequestSaveProjectFileAsync(Project))) || !LayerNames.HasProjectFolder(Project))
 		{
 			AppendLog("已取消保存项目。");
 			RaiseStatusProperties();
 			return false;
 		}
 
-		LayerNames.a(Project);
+		LayerNames.Ensure(Project);
 		RaiseStatusProperties();
 		AppendLog("项目已保存：" + Project.OutputFolder);
 		return true;

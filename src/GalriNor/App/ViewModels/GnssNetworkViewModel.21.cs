@@ -53,7 +53,7 @@ namespace GalriNor.App.ViewModels
                 await ShowExportCompletionDialogAsync(new ExportCompletionOptions(
                     dialogKind == GnssControlExportDialogKind.Standard ? StringTable.eZj() : StringTable.eZJ(),
                     dialogKind == GnssControlExportDialogKind.Standard ? StringTable.eZk() : StringTable.eZK(),
-                    LayerNames.B(this.Project).CadFolder,
+                    LayerNames.GetLayout(this.Project).CadFolder,
                     ListControlExportPaths(exportCompletionBase),
                     null,
                     false));
@@ -87,7 +87,7 @@ namespace GalriNor.App.ViewModels
                 await ShowExportCompletionDialogAsync(new ExportCompletionOptions(
                     StringTable.eZm(),
                     StringTable.eZN(),
-                    LayerNames.B(this.Project).RootFolder,
+                    LayerNames.GetLayout(this.Project).RootFolder,
                     ListReportExportPaths(result),
                     null,
                     false));

@@ -163,13 +163,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private async Task OpenProjectFolderAsync()
     {
-        if (!LayerNames.A(Project))
+        if (!LayerNames.HasProjectFolder(Project))
         {
             AppendLog(StringTable.ezj());
             return;
         }
 
-        string rootFolder = LayerNames.a(Project).RootFolder;
+        string rootFolder = LayerNames.Ensure(Project).RootFolder;
         // Status properties are raised before the folder check, so they refresh even when the
         // folder is missing.
         RaiseStatusProperties();

@@ -199,7 +199,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         set => launchFilePathAsync = value;
     }
 
-    public Func<GnssValidationResult, Task<GnssStationSetupDecision?>>? RequestStationSetupReviewAsync
+    public Func<GnssValidationResult, Task<GnssStationSetupDecision>>? RequestStationSetupReviewAsync
     {
         get => requestStationSetupReviewAsync;
         set => requestStationSetupReviewAsync = value;

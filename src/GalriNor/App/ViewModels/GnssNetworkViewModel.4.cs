@@ -236,8 +236,8 @@ namespace GalriNor.App.ViewModels
                 : StringTable.dVU();
 
         public string GnssOutputPathText =>
-            LayerNames.A(Project)
-                ? LayerNames.B(Project).RootFolder
+            LayerNames.HasProjectFolder(Project)
+                ? LayerNames.GetLayout(Project).RootFolder
                 : StringTable.dVu();
 
         public string CorsSourceName
@@ -956,8 +956,8 @@ namespace GalriNor.App.ViewModels
         }
 
         public string CadOutputFolderText =>
-            LayerNames.A(Project)
-                ? LayerNames.B(Project).CadFolder
+            LayerNames.HasProjectFolder(Project)
+                ? LayerNames.GetLayout(Project).CadFolder
                 : StringTable.dvc();
 
         /// <summary>

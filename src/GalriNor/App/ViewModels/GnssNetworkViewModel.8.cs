@@ -74,7 +74,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             dataset.ReferenceResult.ReferenceBaseCoordinate.EcefX,
             dataset.ReferenceResult.ReferenceBaseCoordinate.EcefY,
             dataset.ReferenceResult.ReferenceBaseCoordinate.EcefZ);
-        var outputFolder = LayerNames.BuildOutputFolder(new[] { dataset.DatasetId });
+        var outputFolder = LayerNames.ResolveOutputFolder(new[] { dataset.DatasetId });
 
         Project.ProjectName = StringTable.SampleProjectNamePrefix() + dataset.Metadata.DatasetName;
         Project.Description = StringTable.SampleProjectDescription();

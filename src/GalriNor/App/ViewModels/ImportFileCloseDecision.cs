@@ -7,8 +7,6 @@ using SkiaSharp;
 using GalriNor.App.Controls;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Parcel;
-using GalriNor.App.Services.Bim360;
-using GalriNor.App.Services.GoogleDrive;
 using GalriNor.App.Services.Licensing;
 using GalriNor.App.Services.Survey;
 

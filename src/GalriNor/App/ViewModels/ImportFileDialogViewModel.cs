@@ -150,7 +150,7 @@ namespace GalriNor.App.ViewModels
         {
             // The records are copied again for the result, so later changes to this dialog do not
             // alter what the caller received.
-            return new ImportFileDialogResult(action, FilePath, LabelParcelNumber, LabelSurveyNumber, LabelClaimant, DefineParcel, SelectedParcelType, OcrLotNumber, OcrSurveyPlan, OcrClaimant, OcrArea, OcrImages.Count, OcrCoordinates.Count, _lotRecords.Select(record => record with { }).ToArray());
+            return new ImportFileDialogResult(action, FilePath, LabelParcelNumber, LabelSurveyNumber, LabelClaimant, DefineParcel, SelectedParcelType, OcrLotNumber, OcrSurveyPlan, OcrClaimant, OcrArea, OcrImages.Count, OcrCoordinates.Count, _lotRecords.Select(record => record.Clone()).ToArray());
         }
 
         public void AddOcrImages(IEnumerable<string> paths)
@@ -374,7 +374,7 @@ namespace GalriNor.App.ViewModels
         private void SetLotRecords(IReadOnlyList<ImportFileLotRecord> records)
         {
             _lotRecords.Clear();
-            _lotRecords.AddRange(records.Select(record => record with { }));
+            _lotRecords.AddRange(records.Select(record => record.Clone()));
             RefreshRecordList(_lotRecords.Count > 0 ? 0 : -1);
             if (_lotRecords.Count > 0) LoadRecord(0); else ClearSelectedRecord();
             _hasUnsavedOcrRecordChanges = false;

@@ -343,7 +343,7 @@ public sealed class LabelBoundaryCoordinatesDialogViewModel : ViewModelBase
             TextStyleName: textStyle,
             OffsetMultiplier: offsetMultiplier,
             RotationDegrees: rotationDegrees,
-            Alignment: ParseAlignment(this.SelectedAlignment))));
+            AttachmentPoint: ParseAlignment(this.SelectedAlignment))));
     }
 
     private void ShowValidationError(string message)

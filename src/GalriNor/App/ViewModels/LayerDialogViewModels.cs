@@ -118,7 +118,7 @@ public sealed class LayerPropertiesDialogViewModel : ViewModelBase
         // Deletion is silently refused for the default layer, the current layer, and any layer
         // still named by an entity; the name comparisons ignore case, like the other layer lookups
         // here.
-        if (row.Layer.Name.Equals(global::CadImport.AppConstants.RootLayerName, StringComparison.OrdinalIgnoreCase) || row.Layer.IsCurrent || _host.Entities.Any(e => e.LayerName.Equals(row.Layer.Name, StringComparison.OrdinalIgnoreCase)))
+        if (row.Layer.Name.Equals(global::GalriNor.App.AppConstants.RootLayerName, StringComparison.OrdinalIgnoreCase) || row.Layer.IsCurrent || _host.Entities.Any(e => e.LayerName.Equals(row.Layer.Name, StringComparison.OrdinalIgnoreCase)))
         {
             return;
         }

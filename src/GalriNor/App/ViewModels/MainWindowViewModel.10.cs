@@ -406,19 +406,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // active session.
         if (!Engine.Sketchpad.IsEnabled)
         {
-            Engine.Sketchpad.Enter();
+            Engine.Sketchpad.Enable();
             IsSketchpadPanelVisible = true;
         }
 
         SelectedSketchTool = tool;
-        Engine.Sketchpad.SetTool(tool);
-        Engine.Sketchpad.ApplyProperties(
+        Engine.Sketchpad.SetActiveTool(tool);
+        Engine.Sketchpad.SetCurrentProperties(
             SelectedSketchColor,
             (float)SketchThickness,
             (float)SketchOpacity,
             (float)SketchTextHeight,
             SketchNoteText);
-        Engine.Sketchpad.ApplyStyle(SelectedSketchStyle);
+        Engine.Sketchpad.SetStyle(SelectedSketchStyle);
         CommandLineService.Record(StringTable.SketchtoolActivatedPrefix() + GetSketchToolName(tool) + StringTable.SketchtoolActivatedSuffix());
         RefreshViewState();
         redrawRequested?.Invoke();
@@ -462,7 +462,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void ClearSketchpad()
     {
-        Engine.Sketchpad.ClearAll();
+        Engine.Sketchpad.ClearItems();
         CommandLineService.Record(StringTable.SketchtoolCleared());
         RefreshViewState();
         redrawRequested?.Invoke();

@@ -103,7 +103,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // so no stale entity stays highlighted.
         this.HoverEntity = this.SuppressObjectPreHighlight || !this.IsPickboxVisible
             ? null
-            : Engine.GetEntityAt(point, (float)this.PickboxSize);
+            : Engine.HitTestEntityWithTolerance(point, (float)this.PickboxSize);
     }
 
     public void ToggleObjectSnap()
@@ -132,7 +132,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public void PerformSelectionAt(ScPoint point, ExportOptions modifiers = ExportOptions.None)
     {
-        var hitCandidates = Engine.GetEntitiesAt(point, (float)PickboxSize);
+        var hitCandidates = Engine.HitTestEntities(point, (float)PickboxSize);
         // The pickbox is in screen pixels, so dividing by the zoom scale converts it to drawing
         // units; the size is never allowed below one pixel.
         float tolerance = MathF.Max(1f, (float)PickboxSize) / Engine.Viewport.ZoomScale;
@@ -204,7 +204,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // Entities are always gathered by crossing here, whatever label selectionMode shows.
-        var selectedEntities = this.Engine.GetEntitiesInCrossingSelection(start, end);
+        var selectedEntities = this.Engine.QueryEntitiesInBox(start, end, true);
         this.Engine.ApplySelection(selectedEntities, modifiers.HasFlag(ExportOptions.IncludeLabels));
 
         this.StatusText = string.Format(
@@ -245,21 +245,21 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The state is captured before anything is cancelled, because the status message chosen
         // afterwards depends on what was active beforehand.
         var hadSketch = Engine.Sketchpad.IsEnabled;
-        var hadGripEdit = gripService.IsEditing;
+        var hadGripEdit = gripService.ActiveGrip is not null;
         var hadObjectSelection = Engine.Selection.SelectedEntities.Count > 0;
         var hadActiveCommandState = commandDispatcher2.HasActiveCommandState;
 
         if (Engine.Sketchpad.HasActiveOperation)
         {
-            Engine.Sketchpad.CancelCurrentPreview();
+            Engine.Sketchpad.CancelActiveOperation();
         }
 
         if (Engine.Sketchpad.IsEnabled)
         {
-            Engine.Sketchpad.DisableMode();
+            Engine.Sketchpad.Disable();
         }
 
-        if (gripService.IsEditing)
+        if (gripService.ActiveGrip is not null)
         {
             gripService.CancelEdit();
         }

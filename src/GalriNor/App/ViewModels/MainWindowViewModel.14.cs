@@ -29,29 +29,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public Task StartPartitionAsync()
     {
-        return ExecutePartitionWorkflowAsync((OneProcessWorkflowPartitionState?)null);
-    }
-
-    private Task RunPartitionWorkflowAsync(OneProcessWorkflowPartitionState? workflowState)
-    {
-        return ExecutePartitionWorkflowAsync(workflowState);
-    }
-
-    private async Task ExecutePartitionWorkflowAsync(OneProcessWorkflowPartitionState? workflowState)
-    {
-        var viewModel = new PartitionDialogViewModel();
-        if (workflowState != null)
-        {
-            ApplyPartitionStateToDialog(viewModel, workflowState);
-        }
-
-        PartitionSpec? result = await Dialogs!.ShowPartitionAsync(viewModel);
-        if (result == null)
-        {
-            return;
-        }
-
-        await ExecutePartitionAsync(result);
+        return RunPartitionWorkflowAsync(null);
     }
 
     internal static void ApplyPartitionStateToDialog(PartitionDialogViewModel viewModel, OneProcessWorkflowPartitionState workflowState)
@@ -119,23 +97,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return ExecuteAdjustParcelWorkflowAsync(workflowState);
     }
 
-    private async Task ExecuteAdjustParcelWorkflowAsync(OneProcessWorkflowAdjustParcelState? workflowState)
-    {
-        var viewModel = new AdjustParcelDialogViewModel();
-        if (workflowState != null)
-        {
-            ApplyAdjustParcelStateToDialog(viewModel, workflowState);
-        }
-
-        AdjustParcelSpec? result = await Dialogs!.ShowAdjustParcelAsync(viewModel);
-        if (result == null)
-        {
-            return;
-        }
-
-        await ExecuteAdjustParcelAsync(result);
-    }
-
     internal static void ApplyAdjustParcelStateToDialog(AdjustParcelDialogViewModel viewModel, OneProcessWorkflowAdjustParcelState workflowState)
     {
         SetTextWithUndo(workflowState.TargetArea, value => viewModel.TargetAreaName = value);
@@ -177,29 +138,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public Task StartLotInfoAsync()
     {
-        return ExecuteLotInfoWorkflowAsync((OneProcessWorkflowLotInfoState?)null);
+        return ShowLotInfoWorkflowAsync(null);
     }
 
     private Task RunLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? workflowState)
     {
-        return ExecuteLotInfoWorkflowAsync(workflowState);
-    }
-
-    private async Task ExecuteLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? workflowState)
-    {
-        var viewModel = new LotInfoDialogViewModel();
-        if (workflowState != null)
-        {
-            ApplyLotInfoStateToDialog(viewModel, workflowState);
-        }
-
-        LotInfoSpec? result = await Dialogs!.ShowLotInfoAsync(viewModel);
-        if (result == null)
-        {
-            return;
-        }
-
-        await ExecuteLotInfoAsync(result);
+        return ShowLotInfoWorkflowAsync(workflowState);
     }
 
     internal static void ApplyLotInfoStateToDialog(LotInfoDialogViewModel viewModel, OneProcessWorkflowLotInfoState workflowState)
@@ -441,65 +385,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public Task StartBoundaryTdAsync()
     {
-        return ExecuteBoundaryTdWorkflowAsync((OneProcessWorkflowBoundaryTdState?)null, OneProcessWorkflowBoundaryTdAction.ShowDialog);
+        return ExportTechDescBoundaryAsync(null, OneProcessWorkflowBoundaryTdAction.ShowDialog);
     }
 
     private Task RunBoundaryTdWorkflowAsync(OneProcessWorkflowBoundaryTdState? workflowState, OneProcessWorkflowBoundaryTdAction action)
     {
-        return ExecuteBoundaryTdWorkflowAsync(workflowState, action);
-    }
-
-    private async Task ExecuteBoundaryTdWorkflowAsync(OneProcessWorkflowBoundaryTdState? workflowState, OneProcessWorkflowBoundaryTdAction action)
-    {
-        var viewModel = new TechDescBoundaryDialogViewModel();
-        if (workflowState != null)
-        {
-            ApplyBoundaryTdStateToDialog(viewModel, workflowState);
-        }
-
-        // Finishing a measurement keeps only the rows flagged as selected. It replaces whatever
-        // ApplyBoundaryTdStateToDialog loaded, and leaves those rows in place when none are
-        // selected.
-        if (action == OneProcessWorkflowBoundaryTdAction.FinishMeasureSelectedPolyline)
-        {
-            TechDescBoundaryLineRow[] selectedRows = (workflowState?.Rows ?? Array.Empty<OneProcessWorkflowBoundaryTdRow>())
-                .Where(row => row.IsSelected)
-                .Select(row => new TechDescBoundaryLineRow
-                {
-                    IsSelected = true,
-                    MeasuredBearing = row.MeasuredBearing ?? string.Empty,
-                    MeasuredDistance = row.MeasuredDistance ?? string.Empty,
-                    PlanLabel = row.PlanLabel ?? string.Empty,
-                    PlanBearing = row.PlanBearing ?? string.Empty,
-                    PlanDistance = row.PlanDistance ?? string.Empty,
-                    Notes = row.Notes ?? string.Empty
-                })
-                .ToArray();
-
-            if (selectedRows.Length > 0)
-            {
-                viewModel.Rows.Clear();
-                foreach (TechDescBoundaryLineRow row in selectedRows)
-                {
-                    viewModel.Rows.Add(row);
-                }
-
-                // The grid is padded to at least 13 rows so the dialog always shows that many
-                // editable lines. Longer lists are not cut.
-                while (viewModel.Rows.Count < 13)
-                {
-                    viewModel.Rows.Add(new TechDescBoundaryLineRow());
-                }
-            }
-        }
-
-        TechDescBoundarySpec? result = await Dialogs!.ShowBoundaryTechDescAsync(viewModel);
-        if (result == null)
-        {
-            return;
-        }
-
-        await ExecuteBoundaryTechDescAsync(result);
+        return ExportTechDescBoundaryAsync(workflowState, action);
     }
 
     internal static void ApplyBoundaryTdStateToDialog(TechDescBoundaryDialogViewModel viewModel, OneProcessWorkflowBoundaryTdState workflowState)
@@ -577,51 +468,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public Task StartSurveyReturnsAsync()
     {
-        return ExecuteSurveyReturnsWorkflowAsync((OneProcessWorkflowSurveyReturnsState?)null);
+        return RunSurveyReturnsWorkflowAsync(null);
     }
 
-    private Task RunSurveyReturnsWorkflowAsync(OneProcessWorkflowSurveyReturnsState? workflowState)
-    {
-        return ExecuteSurveyReturnsWorkflowAsync(workflowState);
-    }
-
-    private async Task ExecuteSurveyReturnsWorkflowAsync(OneProcessWorkflowSurveyReturnsState? workflowState)
-    {
-        // Without a dialog host only the prefilled path can run. The interactive path dereferences
-        // Dialogs, so it must return here instead.
-        if (Dialogs == null && workflowState == null) return;
-
-        string boundaryActiveDirectory = ResolveActiveDirectory(DocumentManager.ActiveDocument?.ActiveDirectory ?? string.Empty);
-        SurveyReturnsSpec? spec = null;
-
-        if (workflowState == null)
-        {
-            var dialogVm = new SurveyReturnsDialogViewModel();
-            spec = await Dialogs!.ShowSurveyReturnsAsync(dialogVm, boundaryActiveDirectory);
-            if (spec == null) return;
-        }
-        else
-        {
-            // A prefilled run must not stop to ask for missing reduced levels, so it uses the
-            // workflow default and turns the prompt off.
-            spec = new SurveyReturnsSpec(
-                workflowState.InputPath,
-                workflowState.OutputDirectory,
-                workflowState.DefaultReducedLevel,
-                PromptMissingReducedLevel: false);
-
-            // The unit prompt still runs on the prefilled path; cancelling it aborts the run with
-            // nothing executed.
-            UnitDialogViewModel unit = await PromptUnitsAsync();
-            if (!unit.HasSelection) return;
-
-            await RunSurveyReturnsAsync(spec, boundaryActiveDirectory, unit.SelectedUnit);
-            return;
-        }
-
-        UnitDialogViewModel interactiveUnit = await PromptUnitsAsync();
-        if (!interactiveUnit.HasSelection) return;
-
-        await RunSurveyReturnsAsync(spec, boundaryActiveDirectory, interactiveUnit.SelectedUnit);
-    }
 }

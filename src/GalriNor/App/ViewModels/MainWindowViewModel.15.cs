@@ -27,7 +27,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // The report folder is applied before the procedure check, so it is prefilled even when
         // the procedure type is unrecognised.
-        SetIfNotEmpty(request.ReportFilesLocation, value => dialog.ReportFilesLocation = value);
+        SetIfPresent(request.ReportFilesLocation, value => dialog.ReportFilesLocation = value);
         string procedureType = request.ProcedureType?.Trim() ?? string.Empty;
 
         // A trimmed, case-insensitive "Subdivision" sets only the complex flag and returns early.

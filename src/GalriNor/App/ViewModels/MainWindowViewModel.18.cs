@@ -573,5 +573,17 @@ namespace GalriNor.App.ViewModels
                 [CadTraverseMetadataKeys.UpdatedUtc] = DateTimeOffset.UtcNow.ToString(CadSurveyValueFormats.DateTimeOffsetRoundTrip)
             };
         }
+
+        /// <summary>
+        /// Hands a saved value to the dialog only when it holds text, so blank saved values leave the
+        /// dialog's own value in place.
+        /// </summary>
+        private static void SetIfPresent(string? value, Action<string> apply)
+        {
+            if (!string.IsNullOrWhiteSpace(value))
+            {
+                apply(value);
+            }
+        }
     }
 }

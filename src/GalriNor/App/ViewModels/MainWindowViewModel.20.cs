@@ -304,10 +304,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     public Task OpenAdjoiningParcelAsync()
-        => RunAdjoiningParcelWorkflowAsync(null);
+        => ExecuteAdjoiningParcelWorkflowAsync(null!);
 
     private Task RunAdjoiningParcelFromWorkflowAsync(OneProcessWorkflowAdjoiningParcelState workflowState)
-        => RunAdjoiningParcelWorkflowAsync(workflowState);
+        => ExecuteAdjoiningParcelWorkflowAsync(workflowState);
 
     /// <summary>
     /// Each group of radio options falls back to a default when the saved value is missing or not
@@ -345,9 +345,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // Empty saved labels leave the dialog's current values in place instead of clearing them.
-        ApplyWhenNotEmpty(state.PredefinedAdjoiningLabel, value => dialog.SelectedPredefinedOption = value);
-        ApplyWhenNotEmpty(state.AdjoiningText, value => dialog.AdjoiningParcelText = value);
-        ApplyWhenNotEmpty(state.SelectedLotNumber, value => dialog.SelectedLotNumber = value);
+        SetIfPresent(state.PredefinedAdjoiningLabel, value => dialog.SelectedPredefinedOption = value);
+        SetIfPresent(state.AdjoiningText, value => dialog.AdjoiningParcelText = value);
+        SetIfPresent(state.SelectedLotNumber, value => dialog.SelectedLotNumber = value);
 
         // Rows are replaced, not merged, so the dialog shows only the saved rows.
         dialog.Rows.Clear();

@@ -199,10 +199,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public Task RunActiveCommandAsync()
     {
-        // When no user command is active, null is passed on, and RunCommandAsync handles that
+        // When no user command is active, null is passed on, and ShowCommandHelpAsync handles that
         // case.
         var commandName = commandDispatcher2.IsUserCommandActive ? commandDispatcher2.CurrentCommandName : null;
-        return RunCommandAsync(commandName);
+        return ShowCommandHelpAsync(commandName);
     }
 
     /// <summary>

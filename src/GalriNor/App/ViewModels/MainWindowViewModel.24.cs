@@ -89,7 +89,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         var row = SketchLayerRows.FirstOrDefault((item) => item.Id == layerId);
         // The requested state is the inverse of the row's cached flag. If the sketchpad rejects
         // the change, nothing is logged or redrawn.
-        if (row == null || !Engine.Sketchpad.SetLayerVisibility(layerId, !row.IsVisible)) {
+        if (row == null || !Engine.Sketchpad.SetLayerVisible(layerId, !row.IsVisible)) {
             return;
         }
 
@@ -138,7 +138,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
     }
 
     private void ClearActiveSketchLayer() {
-        Engine.Sketchpad.CreateLayer((string?)null);
+        Engine.Sketchpad.AddLayer((string?)null);
         IsSketchLayersExpanded = true;
         CommandLineService.Record(Str("sk.layer.created", "Created a new sketch layer."));
         RefreshViewState();

@@ -713,12 +713,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private Task ExecuteOpenAsyncCommand(object parameter)
     {
-        return ResetAsync();
+        return ApplyLocationSettingsAsync();
     }
 
     private Task ExecuteReminderCommandAsync(object parameter)
     {
-        return ApplyProjectionAsync();
+        return StopLocationOverlayOnExitAsync();
     }
 
     private void ExecuteTrimCommand(object parameter)

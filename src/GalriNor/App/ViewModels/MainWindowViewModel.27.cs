@@ -191,8 +191,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string key,
         string label,
         string defaultValue,
-        IReadOnlyDictionary<string, string> values,
-        IReadOnlyList<string>? options = null)
+        IReadOnlyList<string>? options,
+        IReadOnlyDictionary<string, string> values)
     {
         // A stored value for the key wins over the default, even when the stored value is empty or
         // whitespace.

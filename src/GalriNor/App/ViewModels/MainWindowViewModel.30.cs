@@ -177,12 +177,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             IsLocationPanelVisible = true;
         }
-        DrawingSession.SetProvider(SelectedLocationProvider);
-        DrawingSession.ConfigureSerial(SelectedLocationComPort, SelectedLocationBaudRate);
+        DrawingSession.SelectProvider(SelectedLocationProvider);
+        DrawingSession.SetBluetoothPort(SelectedLocationComPort, SelectedLocationBaudRate);
         // The parsed port is reused for the session, the saved settings and the log message; a
         // value below 1 is reported as an invalid port instead of an address.
         int num = ParseWifiPort();
-        DrawingSession.ConfigureWifi(LocationWifiHost, num);
+        DrawingSession.SetWifiEndpoint(LocationWifiHost, num);
         SaveLocationSettings(num);
         if (IsBluetoothLocationProviderSelected)
         {
@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService.Record(StringTable.eCu());
         }
         // The provider, serial and Wi-Fi settings take effect only after this restart.
-        await DrawingSession.RestartAsync();
+        await DrawingSession.StartTrackingAsync();
         RefreshLocationState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

@@ -187,13 +187,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // assignments as written.
         CloudSyncViewModel result = new CloudSyncViewModel
         {
-            LoginAsync = SignOutAsync,
-            LogoutAsync = UploadCloudAsync,
+            LoginAsync = SelectCloudSyncRootAsync,
+            LogoutAsync = RunConfirmedCloudActionAsync,
             ChangeSyncFolderAsync = ExportDxfAsync,
             CreateMissingFoldersAsync = ImportDxfAsync,
-            CloudProjectsAsync = DownloadCloudAsync,
-            PullLatestAsync = OpenDocumentAsync2,
-            PushSeltaNoFolderAsync = SaveDocumentAsync3,
+            CloudProjectsAsync = OpenCloudProjectAsync,
+            PullLatestAsync = SyncCloudAsync,
+            PushSeltaNoFolderAsync = SyncActiveDocumentToCloudAsync,
             SyncStatusAsync = CreateDocumentAsync,
             OpenSyncFolderAsync = PrintDocumentAsync,
             RefreshStateAsync = GetCloudSyncPanelStateAsync
@@ -232,7 +232,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         bool isBluetoothSelected = IsBluetoothLocationProviderSelected;
         bool isWifiSelected = IsWifiLocationProviderSelected;
         bool isAndroidSelected = IsAndroidLocationProviderSelected;
-        await DrawingSession.B();
+        await DrawingSession.StopOverlayAsync();
         CommandLineService.Record(isBluetoothSelected ? StringTable.EfG() : (isWifiSelected ? StringTable.Efi() : (isAndroidSelected ? StringTable.EfH() : StringTable.FCm())));
         RefreshLocationState();
         redrawRequested?.Invoke();

@@ -38,7 +38,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return OneProcessWorkflowTitleTechDescActionResult.A(StringTable.FCN());
         }
         CadOpenDocument activeDocument = this.documentService.ActiveDocument;
-        OneProcessWorkflowTitleTechDescActionResult actionResult = new ProcessWorkflowRunner().A(activeDocument.Engine, activeDocument.NodSidecarData, courses);
+        OneProcessWorkflowTitleTechDescActionResult actionResult = new ProcessWorkflowRunner().AddTraverseToDrawing(activeDocument.Engine, activeDocument.NodSidecarData, courses);
         this.CommandLineService.Record(actionResult.Message);
         if (actionResult.Success)
         {
@@ -141,49 +141,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         await this.EditBlockAttributesCoreAsync(blockReference);
     }
 
-    /// <summary>
-    /// Same snapshot-then-confirm pattern as the attribute edit. Text that is not in the drawing is
-    /// ignored silently, without raising completion.
-    /// </summary>
-    private async void OnTextEditRequested(ScText textEntity)
-    {
-        if (!this.Engine.Entities.Contains(textEntity))
-        {
-            return;
-        }
-        this.Engine.Selection.SetSelection(this.Engine.Entities, textEntity);
-        this.RefreshViewState();
-        this.redrawRequested?.Invoke();
-        EntitiesUndoAction undoAction = new EntitiesUndoAction(StringTable.eUT(), this.Engine.Entities, null);
-        MTextEditorResult? mTextEditorResult = await this.ShowEditTextDialogAsync(textEntity);
-        if (mTextEditorResult == null)
-        {
-            this.CommandLineService.Record(StringTable.eUQ());
-            this.commandCompleted?.Invoke();
-            return;
-        }
-        this.Engine.PushUndo((IUndoAction)undoAction);
-        // Multi-line text goes through the MText input handling, and single-line text has its
-        // markers replaced instead.
-        textEntity.SetLayerName(textEntity is ScMText ? MTextCommand.TryHandleTextInput(mTextEditorResult.Text) : mTextEditorResult.Text.Replace(StringTable.bMp(), string.Empty).Replace(StringTable.bjk(), StringTable.bDQ()));
-        if (textEntity is ScMText multiLineText)
-        {
-            float? textHeight = mTextEditorResult.TextHeight;
-            // A missing or non-positive height from the editor leaves the current height
-            // unchanged.
-            if (textHeight.HasValue && textHeight.Value > 0f)
-            {
-                ((ScText)multiLineText).SetLineTypeScale(textHeight.Value);
-            }
-            multiLineText.SetForeignXData((IEnumerable<CadMTextParagraphFormat>)mTextEditorResult.ParagraphFormats);
-        }
-        this.Engine.MarkDirty();
-        this.CommandLineService.Record(StringTable.eUq());
-        this.RefreshViewState();
-        this.redrawRequested?.Invoke();
-        this.commandCompleted?.Invoke();
-    }
-
     private async Task SwitchProfileAsync(string commandName, bool silent)
     {
         try
@@ -247,7 +204,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // command. The input box is cleared first in either case.
         if (this.Engine.Sketchpad.IsEnabled && string.IsNullOrWhiteSpace(inputText))
         {
-            this.Engine.Sketchpad.B();
+            this.Engine.Sketchpad.TryCommitOperation();
             this.RefreshViewState();
             this.redrawRequested?.Invoke();
             this.commandCompleted?.Invoke();

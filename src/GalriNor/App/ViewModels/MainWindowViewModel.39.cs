@@ -45,36 +45,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record($"{StringTable.FEq()}{extension}{StringTable.aRH()}");
     }
 
-    private async Task OpenFileInExplorerAsync(string filePath)
-    {
-        try
-        {
-            if (!File.Exists(filePath))
-            {
-                CommandLineService.Record(StringTable.FER() + filePath);
-                return;
-            }
-
-            // The shell launch is skipped entirely here; only a message is written.
-            if (IsUnsupportedEnvironment())
-            {
-                CommandLineService.Record(StringTable.FEr());
-                return;
-            }
-
-            Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true });
-            CommandLineService.Record(StringTable.FES() + filePath);
-        }
-        catch (Exception ex)
-        {
-            // When the shell cannot open the file, falls back to opening its containing folder.
-            CommandLineService.Record(StringTable.FEs() + ex.Message);
-            var directory = Path.GetDirectoryName(filePath);
-            var launchResult = await projectNavigator.OpenFolderAsync(directory);
-            CommandLineService.Record(launchResult.Message);
-        }
-    }
-
     private async Task<ExportCompletionOpenFilesResult> OpenGeneratedExportFiles(IReadOnlyList<string> paths)
     {
         // An empty list is a failure, not a success with zero opened.
@@ -158,7 +128,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // An already-open drawing is only activated and pinned, so opening the same path twice
         // never adds a second document.
-        var existingDocument = documentService.GetDocumentByPath(path);
+        var existingDocument = documentService.FindOpenDocument(path);
         if (existingDocument is not null)
         {
             documentService.ActivateDocument(existingDocument);
@@ -212,7 +182,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // previous one, then resync tabs so no tab points at the closed document.
             if (addedDocument is not null)
             {
-                documentService.Close(addedDocument);
+                documentService.CloseDocument(addedDocument);
             }
 
             if (currentDocument is not null)

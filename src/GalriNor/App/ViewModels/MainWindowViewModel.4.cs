@@ -379,5 +379,5 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// rebuilt on each access.
     /// </summary>
     public IEnumerable<ToolbarCommandItemViewModel> LeftToolbarCommandItems =>
-        LeftToolbarGroups.SelectMany(group => group.CommandItems);
+        LeftToolbarGroups.SelectMany(group => group.Items);
 }

@@ -37,13 +37,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         IsLocationPanelVisible = false;
         if (Engine.Sketchpad.IsEnabled || IsSketchpadPanelVisible)
         {
-            Engine.Sketchpad.a();
+            Engine.Sketchpad.Disable();
             IsSketchpadPanelVisible = false;
         }
 
         // Settings are saved and the view refreshed only after the drawing session has finished
         // resetting, so they reflect the emptied workspace.
-        await DrawingSession.B();
+        await DrawingSession.StopOverlayAsync();
         RefreshLocationState();
         settingsStore.Save(appSettings);
         RefreshViewState();
@@ -161,7 +161,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return area;
     }
 
-    private async Task<string> GetReportOutputPath(CadOpenDocument document)
+    private async Task<string> GetDocumentNameAsync(CadOpenDocument document)
     {
         string suggestedPath = ReadSidecarValue(document);
         // Outside Android a file picker supplies the path, seeded with the stored sidecar value.

@@ -151,7 +151,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The previous request is read before the new one is stored so it can be merged into the
         // new request.
         MapDataDownloadRequest previousRequest = textStyles.A(document.NodSidecarData);
-        MapDataDownloadArea area = await PickDownloadAreaAsync().ConfigureAwait(continueOnCapturedContext: true);
+        MapDataDownloadArea area = await PickMapDataDownloadAreaAsync().ConfigureAwait(continueOnCapturedContext: true);
         if (area == null || !area.IsValid)
         {
             CommandLineService.Record(StringTable.Fen());

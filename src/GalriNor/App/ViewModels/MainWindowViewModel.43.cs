@@ -20,7 +20,7 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
-	private async Task ApplyMigrationAsync(CadOpenDocument document, MigrateToSeltaNoDialogResult result)
+	private async Task ProcessMigrationAsync(CadOpenDocument document, MigrateToSeltaNoDialogResult result)
 	{
 		// Conversion type A is only reported to the user and ends the command before the drawing
 		// or the sidecar is touched.

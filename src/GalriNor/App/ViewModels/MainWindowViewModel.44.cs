@@ -66,7 +66,7 @@ namespace GalriNor.App.ViewModels
         /// Writes the dialog's current snapshot to a user-picked file. Cancel, success and failure
         /// all end with commandCompleted.
         /// </summary>
-        private async Task SaveTraverseDialogAsync(CadOpenDocument document, TraverseEditorDialogViewModel dialog, global::GalriNor.App.Models.Survey.TraverseEditorDialogResult result)
+        private async Task WriteTraverseSidecarAsync(CadOpenDocument document, TraverseEditorDialogViewModel dialog, global::GalriNor.App.Models.Survey.TraverseEditorDialogResult result)
         {
             string? file_path = await PickTraverseEditorWriteFileAsync();
             if (string.IsNullOrWhiteSpace(file_path))

@@ -16,7 +16,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Saves the given entities as a new project file. Every exit path, including each early return
     /// and failure, invokes commandCompleted exactly once so the command pipeline is released.
     /// </summary>
-    private async Task ProcessSelectedEntitiesAsync(IReadOnlyList<ScEntity> entities)
+    private async Task SaveSelectedEntitiesAsProjectAsync(IReadOnlyList<ScEntity> entities)
     {
         if (documentService.OpenDocuments.Count == 0)
         {

@@ -25,6 +25,45 @@ namespace GalriNor.App.ViewModels
 {
     public sealed partial class MainWindowViewModel : ViewModelBase
     {
+        // Toolbar sizes as the settings store keeps them.
+        private const string ToolbarSizeSmall = "Small";
+        private const string ToolbarSizeMedium = "Medium";
+        private const string ToolbarSizeLarge = "Large";
+
+        // Toolbar profiles as the layout provider names them; a layout edited by hand is Custom.
+        private const string ToolbarProfileClassicCad = ToolbarLayoutProvider.ClassicCad;
+        private const string ToolbarProfileMinimal = ToolbarLayoutProvider.Minimal;
+        private const string ToolbarProfileSurveyDrafting = ToolbarLayoutProvider.SurveyDrafting;
+        private const string ToolbarProfileTabletField = ToolbarLayoutProvider.TabletField;
+        private static string ToolbarProfileCustom => StringTable.ProfileCustom();
+
+        // Toolbar group ids, the menu names the layout provider gives its groups.
+        private const string ToolbarFileId = MenuNames.FileMenu;
+        private const string ToolbarEditId = MenuNames.EditMenu;
+        private const string ToolbarViewId = MenuNames.ViewMenu;
+        private const string ToolbarDrawId = MenuNames.DrawMenu;
+        private const string ToolbarModifyId = MenuNames.ModifyMenu;
+        private const string ToolbarParcelId = MenuNames.ParcelMenu;
+        private const string ToolbarLabelsId = MenuNames.LabelMenu;
+        private const string ToolbarLabelToolsId = MenuNames.LabelToolsMenu;
+        private const string ToolbarTextToolsId = MenuNames.TextToolsMenu;
+        private const string ToolbarLayerQuickToolsId = MenuNames.LayerQuickToolsMenu;
+        private const string ToolbarSeltaNoQuickToolsId = MenuNames.SeltaNoQuickToolsMenu;
+        private const string ToolbarSeltaNoId = MenuNames.SeltaNoMenu;
+        private const string ToolbarTinId = MenuNames.TinMenu;
+        private const string ToolbarUtilitiesId = MenuNames.UtilitiesMenu;
+        private const string ToolbarToolsId = MenuNames.ToolsMenu;
+        private const string ToolbarPlanId = MenuNames.PlanMenu;
+        private const string ToolbarReportId = MenuNames.ReportMenu;
+        private const string ToolbarSimpleId = MenuNames.SimpleMenu;
+        private const string ToolbarComplexId = MenuNames.ComplexMenu;
+        private const string ToolbarFieldworkId = MenuNames.FieldworkMenu;
+        private const string ToolbarGnssId = MenuNames.GnssMenu;
+        private const string ToolbarLayersId = MenuNames.LayersMenu;
+        private const string ToolbarPropertiesId = MenuNames.PropertiesMenu;
+        private const string ToolbarSnapDraftingId = MenuNames.SnapDraftingMenu;
+        private const string ToolbarHelpId = MenuNames.HelpMenu;
+
         private SketchTool activeSketchTool;
         private string cloudSyncMessage;
         private PositionFix cloudSyncState;
@@ -361,10 +400,10 @@ namespace GalriNor.App.ViewModels
 
         public void SetVirtualKeypadPinned(bool value)
         {
-            // Unpinning selects Hidden, not Auto.
+            // Unpinning selects Off, not Auto.
             SetVirtualKeypadMode(value
                 ? VirtualKeypadMode.Pinned
-                : VirtualKeypadMode.Hidden);
+                : VirtualKeypadMode.Off);
         }
 
         public void SetVirtualKeypadMode(VirtualKeypadMode value)
@@ -374,7 +413,7 @@ namespace GalriNor.App.ViewModels
             // stored mode is always a defined member.
             if (!Enum.IsDefined(value))
             {
-                value = OperatingSystem.IsAndroid() ? VirtualKeypadMode.Auto : VirtualKeypadMode.Hidden;
+                value = OperatingSystem.IsAndroid() ? VirtualKeypadMode.Auto : VirtualKeypadMode.Off;
             }
 
             if (appSettings.VirtualKeypadMode == value)

@@ -30,9 +30,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Dictionary<string, string> settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // The three sections are merged in order into one case-insensitive map; if a key appears
         // in more than one section, the later section decides its value, with geo_label last.
-        MergeEntries(settings, SidecarStore.CollectStringValues(document.NodSidecarData, "project_info"));
-        MergeEntries(settings, SidecarStore.CollectStringValues(document.NodSidecarData, "coordinate_system"));
-        MergeEntries(settings, SidecarStore.CollectStringValues(document.NodSidecarData, "geo_label"));
+        MergeMetadataValues(settings, SidecarStore.CollectStringValues(document.NodSidecarData, "project_info"));
+        MergeMetadataValues(settings, SidecarStore.CollectStringValues(document.NodSidecarData, "coordinate_system"));
+        MergeMetadataValues(settings, SidecarStore.CollectStringValues(document.NodSidecarData, "geo_label"));
         GeoLabelDialogViewModel dialog = new GeoLabelDialogViewModel(settings);
         GeoLabelDialogResult result = await ShowGeoLabelDialogAsync(dialog);
         if (result == null)
@@ -167,7 +167,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 CommandLineService.Record("Grid convergence correction scheduled after loading the imported CAD geometry.");
                 // Only ApplyToImportedGeometry awaits a tie-point selection here; the other apply
                 // actions just record that work is scheduled.
-                await SelectTiePointAsync();
+                await OpenTiePointDatabaseAsync();
                 break;
 
             case GridConvergenceDialogAction.None:

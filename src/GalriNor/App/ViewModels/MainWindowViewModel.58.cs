@@ -80,7 +80,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 Engine.MarkDirty();
                 documentService.RefreshActiveDocument();
 
-                MapDataDownloadArea? refinedArea = await PickDownloadAreaAsync();
+                MapDataDownloadArea? refinedArea = await PickMapDataDownloadAreaAsync();
                 // The picked area overwrites SelectedArea even when the pick returns null, so
                 // cancelling the pick clears any earlier selection from the request.
                 request = request with

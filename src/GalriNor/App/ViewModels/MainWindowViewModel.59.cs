@@ -205,29 +205,29 @@ namespace GalriNor.App.ViewModels
             {
                 ActionHandlers = new OneProcessWorkflowActionHandlers
                 {
-                    RunTitleOcrAsync = ProcessSelectedEntitiesAsync,
+                    RunTitleOcrAsync = TryRunOneProcessWorkflowTitleOcrAsync,
                     PickTitleOcrImagesAsync = PickOneProcessWorkflowTitleOcrImagesAsync,
                     PasteTitleOcrImagesAsync = PasteOneProcessWorkflowTitleOcrImagesAsync,
                     OpenTitleOcrFileAsync = OpenFileInShell,
                     SaveTitleOcrReviewedValuesAsync = SaveTitleOcr,
                     WriteTitleTdFileAsync = AddOrthophotoImages,
-                    DrawTitleParcelAsync = ProcessSelectedEntitiesAsync,
+                    DrawTitleParcelAsync = ApplyTitleTechDescAsync,
                     LoadAdjoiningFromTitleTdAsync = LoadAdjoiningTitleAsync,
-                    ShowSurveyInfoAsync = ApplyLocationProjectionAsync,
-                    ShowImportFileAsync = ImportFileOverload,
-                    ShowPreferencesAsync = ShowWorkflowPreferencesAsync,
-                    ApplyLocationProjectionAsync = ApplyWorkflowLocationProjectionAsync,
-                    ShowTiePointDatabaseAsync = SelectTiePointAsync,
-                    ShowMoreSettingsAsync = ConfirmSettingsAsync,
+                    ShowSurveyInfoAsync = EditSurveyInfoAsync,
+                    ShowImportFileAsync = ImportOneProcessPointsAsync,
+                    ShowPreferencesAsync = ApplyPreferencesWorkflowAsync,
+                    ApplyLocationProjectionAsync = ApplyLocationProjectionWorkflowAsync,
+                    ShowTiePointDatabaseAsync = OpenTiePointDatabaseAsync,
+                    ShowMoreSettingsAsync = OpenMoreSettingsLauncherDialogAsync,
                     ShowPartitionAsync = RunPartitionWorkflowAsync,
                     ShowLabelParcelNoAsync = StartLabelParcelNoWorkflow,
-                    ShowParcelDatabaseAsync = RunReloadWorkflowAsync,
+                    ShowParcelDatabaseAsync = RunParcelDatabaseAsync,
                     ShowLotInfoAsync = RunLotInfoWorkflowAsync,
-                    ShowLdcReconstructionAsync = CommitChangesAsync,
+                    ShowLdcReconstructionAsync = StartLdcReconstructionAsync,
                     ShowTechDescBoundaryAsync = RunBoundaryTdWorkflowAsync,
-                    ShowLabelAreaAsync = ExecuteCommandAsync,
+                    ShowLabelAreaAsync = LabelAreaAsync,
                     ShowAdjustParcelAsync = RunAdjustParcelWorkflowAsync,
-                    ShowAdjoiningParcelAsync = ShowWorkflowAdjoiningParcelAsync,
+                    ShowAdjoiningParcelAsync = ExecuteAdjoiningParcelWorkflowAsync,
                     ShowTraverseEditorAsync = StartWorkflowAsync,
                     ShowSurveyReturnsAsync = RunSurveyReturnsWorkflowAsync
                 }
@@ -252,11 +252,11 @@ namespace GalriNor.App.ViewModels
             }
             // Images are added from the prepared placements before the metadata is written. Both
             // steps use the same placement list.
-            IReadOnlyList<ScRasterImage> readOnlyList = AddOrthophotoImages(vm.PreparedPlacements);
+            IReadOnlyList<ScRasterImage> readOnlyList = InsertOrthophotoImages(vm.PreparedPlacements);
             WriteSidecarMetadata(cadOpenDocument.NodSidecarData, vm.PreparedPlacements);
             Engine.MarkDirty();
             documentService.RefreshActiveDocument();
-            // The count recorded is the number of images actually returned by AddOrthophotoImages.
+            // The count recorded is the number of images actually returned by InsertOrthophotoImages.
             CommandLineService.Record(StringTable.FJy() + readOnlyList.Count + StringTable.FJZ());
             RefreshViewState();
             commandCompleted?.Invoke();
@@ -293,7 +293,7 @@ namespace GalriNor.App.ViewModels
                 // name passed on the next line.
                 converter.CreateBaseLayer(Engine);
                 ScPolyline polyline = converter.CreatePolyline(readOnlyList, StringTable.HH(), true);
-                Engine.B(polyline);
+                Engine.AddEntityWithUndo(polyline);
                 // The engine and document service are updated before the view refresh and redraw,
                 // so the new parcel shows up on screen.
                 Engine.MarkDirty();

@@ -138,7 +138,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (OperatingSystem.IsAndroid())
             {
                 documentPath = document.DrawingName;
-                outputFolder = LayerNames.A();
+                outputFolder = LayerNames.ResolveOutputFolder();
                 CommandLineService.Record(StringTable.Fjw() + outputFolder);
             }
             else
@@ -146,7 +146,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 await ShowMessageAsync(StringTable.ayf(), StringTable.FjX());
                 // On other platforms the user is told, and the drawing is exported; the path is
                 // then read again from the active document because the export can change it.
-                await ExportDocumentAsync2();
+                await SaveDocumentAsAsync();
                 documentPath = GetDocumentPath(documentService.ActiveDocument);
             }
         }
@@ -286,18 +286,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         IReadOnlyList<ScEntity> selectedEntities = Engine.Selection.SelectedEntities;
         // An existing selection is saved straight away. That path returns without raising
-        // commandCompleted here and leaves it to AddOrthophotoImages.
+        // commandCompleted here and leaves it to SaveSelectedEntitiesAsProjectAsync.
         if (selectedEntities.Count > 0)
         {
-            await AddOrthophotoImages(selectedEntities);
+            await SaveSelectedEntitiesAsProjectAsync(selectedEntities);
             return;
         }
 
         StatusText = StringTable.FKG();
         CommandLineService.Record(StringTable.FKg());
         // With nothing selected, an interactive selection command is started that calls
-        // AddOrthophotoImages once the user has picked entities.
-        commandDispatcher2.StartCommand(new SavePartialSelectionCommand(Engine, CommandLineService, new Func<IReadOnlyList<ScEntity>, Task>(AddOrthophotoImages)), DialogFieldKind.Text, false);
+        // SaveSelectedEntitiesAsProjectAsync once the user has picked entities.
+        commandDispatcher2.StartCommand(new SavePartialSelectionCommand(Engine, CommandLineService, new Func<IReadOnlyList<ScEntity>, Task>(SaveSelectedEntitiesAsProjectAsync)), DialogFieldKind.Text, false);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

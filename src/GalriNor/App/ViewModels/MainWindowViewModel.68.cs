@@ -37,13 +37,13 @@ namespace GalriNor.App.ViewModels
 
                     ReportCadCommandStatus(path, StringTable.FLs());
                     // The fixed avQ command is tried first. If the dispatcher doesn't know it, or
-                    // running it returns false, InitializeAsync runs instead. Either way the
+                    // running it returns false, ShowGeodeticEngineerInfoAsync runs instead. Either way the
                     // command counts as recognised.
                     if (commandDispatcher.TryResolve(StringTable.avQ(), out CadCommandInfo commandInfo)
                         && await ExecuteCadCommandAsync(commandInfo, StringTable.avQ()))
                         return true;
 
-                    await InitializeAsync();
+                    await ShowGeodeticEngineerInfoAsync();
                     return true;
                 }
             }
@@ -62,7 +62,7 @@ namespace GalriNor.App.ViewModels
                 commandName == StringTable.GetString16755() ||
                 commandName == StringTable.GetString16756())
             {
-                await ApplyLocationProjectionAsync();
+                await EditSurveyInfoAsync();
                 return true;
             }
 
@@ -94,52 +94,52 @@ namespace GalriNor.App.ViewModels
                 commandName == StringTable.GetString16982() ||
                 commandName == StringTable.GetString16983())
             {
-                // The status is reported before InitializeAsync starts, so it is visible while
+                // The status is reported before ShowGeodeticEngineerInfoAsync starts, so it is visible while
                 // initialisation runs.
                 ReportCadCommandStatus(path, StringTable.FLU());
-                await InitializeAsync();
+                await ShowGeodeticEngineerInfoAsync();
                 return true;
             }
 
             if (commandName == StringTable.avR())
             {
-                await RunStartupChecksAsync();
+                await ShowApprovingSignatoryAsync();
                 return true;
             }
 
             if (commandName == StringTable.avr())
             {
-                await SelectTiePointAsync();
+                await OpenTiePointDatabaseAsync();
                 return true;
             }
 
             if (commandName == StringTable.EFm())
             {
-                await ConfirmSettingsAsync();
+                await OpenMoreSettingsLauncherDialogAsync();
                 return true;
             }
 
             if (commandName == StringTable.avt())
             {
-                await ApplySettingsAsync();
+                await EditCustomAttributesAsync();
                 return true;
             }
 
             if (commandName == StringTable.avu())
             {
-                await RunSurveyStartupAsync();
+                await LoadNodJsonAsync();
                 return true;
             }
 
             if (commandName == StringTable.avv())
             {
-                await RunSupportRefreshAsync();
+                await MigrateExistingDrawingAsync();
                 return true;
             }
 
             if (commandName == StringTable.avw())
             {
-                await RunTraverseConversionAsync();
+                await ConvertOldDataTraverseAsync();
                 return true;
             }
 
@@ -168,7 +168,7 @@ namespace GalriNor.App.ViewModels
                 commandName == StringTable.aWa() ||
                 commandName == StringTable.GetString16801())
             {
-                await SyncProjectAsync();
+                await OpenExplorerAsync();
                 return true;
             }
 
@@ -176,39 +176,39 @@ namespace GalriNor.App.ViewModels
                 commandName == StringTable.aTi() ||
                 commandName == StringTable.GetString16704())
             {
-                await SignInAsync();
+                await ShowCloudSyncAsync();
                 return true;
             }
 
             if (commandName == StringTable.GetString16706())
             {
-                await SignOutAsync();
+                await SelectCloudSyncRootAsync();
                 return true;
             }
 
             if (commandName == StringTable.GetString16707())
             {
-                await UploadCloudAsync();
+                await RunConfirmedCloudActionAsync();
                 return true;
             }
 
             if (commandName == StringTable.GetString16708())
             {
-                await DownloadCloudAsync();
+                await OpenCloudProjectAsync();
                 return true;
             }
 
             if (commandName == StringTable.GetString16710() ||
                 commandName == StringTable.GetString16709())
             {
-                await SaveDocumentAsync3();
+                await SyncActiveDocumentToCloudAsync();
                 return true;
             }
 
             if (commandName == StringTable.GetString16712() ||
                 commandName == StringTable.GetString16711())
             {
-                await OpenDocumentAsync2();
+                await SyncCloudAsync();
                 return true;
             }
 
@@ -251,7 +251,7 @@ namespace GalriNor.App.ViewModels
             if (commandName == StringTable.GetString17640() ||
                 commandName == StringTable.GetString16796())
             {
-                await RunReloadWorkflowAsync();
+                await RunParcelDatabaseAsync();
                 return true;
             }
 
@@ -271,14 +271,14 @@ namespace GalriNor.App.ViewModels
             if (commandName == StringTable.dab() ||
                 commandName == StringTable.GetString16740())
             {
-                await ExecuteCommandAsync();
+                await LabelAreaAsync();
                 return true;
             }
 
             if (commandName == StringTable.GetString16783() ||
                 commandName == StringTable.dAX())
             {
-                await RunOpenDocumentWorkflowAsync();
+                await ExecuteAdjoiningParcelLinesAsync();
                 return true;
             }
 
@@ -428,20 +428,20 @@ namespace GalriNor.App.ViewModels
                 commandName == StringTable.DMx())
             {
                 // Step index 0 is shared by three command names. The ayH branch further down uses
-                // index 12 on the same RunStepAsync.
-                await RunStepAsync(0);
+                // index 12 on the same ShowGnssNetworkAsync.
+                await ShowGnssNetworkAsync(0);
                 return true;
             }
 
             if (commandName == StringTable.EFl())
             {
-                await InitializeAsync6();
+                await OpenRinexConverterAsync();
                 return true;
             }
 
             if (commandName == StringTable.ayH())
             {
-                await RunStepAsync(12);
+                await ShowGnssNetworkAsync(12);
                 return true;
             }
 

@@ -311,7 +311,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // when closing, so the sketch pad uses the current panel values.
         IsSketchpadPanelVisible = !IsSketchpadPanelVisible;
         HoverEntity = null;
-        Engine.Sketchpad.SetDrawingOptions(
+        Engine.Sketchpad.SetCurrentProperties(
             SelectedSketchColor,
             (float)SketchThickness,
             (float)SketchOpacity,
@@ -390,7 +390,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         NotifyLocationPropertiesChanged();
         // Entity state is reset and the overlay refreshed after the new settings are in place, so
         // derived positions use the new datum and zone.
-        document.Engine.ResetEntityState();
+        document.Engine.RefreshSpatialIndex();
         DrawingSession.RefreshLocationOverlay();
         RefreshLocationState();
         // Message text, datum, separator text, zone, then closing text; for example datum "A" and

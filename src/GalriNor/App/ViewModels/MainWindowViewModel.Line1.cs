@@ -75,7 +75,7 @@ public sealed partial class MainWindowViewModel
                 defaultInterpolatedStringHandler.AppendFormatted(filter.Options.ParcelLayerName);
                 defaultInterpolatedStringHandler.AppendLiteral(global::Localization.StringTable.ParcelsProcessedSuffix());
                 commandLineService2.Record(defaultInterpolatedStringHandler.ToStringAndClear());
-                this.documentService.MarkActiveDocumentModified();
+                this.documentService.RefreshActiveDocument();
             }
             this.RefreshViewState();
             this.redrawRequested?.Invoke();

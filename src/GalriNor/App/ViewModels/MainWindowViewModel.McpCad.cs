@@ -59,13 +59,13 @@ public sealed partial class MainWindowViewModel
                     await InitializeDocumentAsync(document);
                     break;
                 case SimpleSketchDialogAction.SegmentLabeler:
-                    await RefreshSelectionAsync();
+                    await StartTemporarySegmentLabelerAsync();
                     break;
                 case SimpleSketchDialogAction.Location:
                     await RefreshDocumentAsync(document);
                     break;
                 case SimpleSketchDialogAction.GeodeticEngineer:
-                    await InitializeAsync();
+                    await ShowGeodeticEngineerInfoAsync();
                     break;
                 case SimpleSketchDialogAction.TiePoint:
                     await ApplyDocumentSettingsAsync(document);
@@ -105,13 +105,13 @@ public sealed partial class MainWindowViewModel
                 await InitializeDocumentAsync(document);
                 return true;
             case SimpleSketchDialogAction.SegmentLabeler:
-                await RefreshSelectionAsync();
+                await StartTemporarySegmentLabelerAsync();
                 return true;
             case SimpleSketchDialogAction.Location:
                 await RefreshDocumentAsync(document);
                 return true;
             case SimpleSketchDialogAction.GeodeticEngineer:
-                await InitializeAsync();
+                await ShowGeodeticEngineerInfoAsync();
                 return true;
             case SimpleSketchDialogAction.TiePoint:
                 await ApplyDocumentSettingsAsync(document);
@@ -162,7 +162,7 @@ public sealed partial class MainWindowViewModel
                 await CommitTraverseAsync(document, dialog, result);
                 break;
             case TraverseEditorDialogAction.TraverseCoordinates:
-                await WriteTraverseSidecarAsync(document, result);
+                await WriteTraverseSidecarAsync(document, dialog, result);
                 break;
             case TraverseEditorDialogAction.PickStartingPoint:
                 // Starting point and backsight share one picker; the flag selects backsight when
@@ -184,7 +184,7 @@ public sealed partial class MainWindowViewModel
     {
         // The overlay is hidden before the panel flags are cleared, so the view never shows panels
         // for an overlay still drawn.
-        await DrawingSession.HideOverlayAsync();
+        await DrawingSession.StopOverlayAsync();
         IsLocationPanelVisible = false;
         IsLocationProjectionPanelVisible = false;
         IsLocationOverlayEnabled = false;

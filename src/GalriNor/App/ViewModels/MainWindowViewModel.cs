@@ -474,10 +474,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         layerRows = new ObservableCollection<LayerRow>();
         colorNames = new ObservableCollection<string>(themeNameKeys);
         lineTypeNames = new ObservableCollection<string>(themeAliasKeys);
-        availableTemplates = new ObservableCollection<string>(CadLineWeight.StandardWeights.Select(DelegateCache.Instance.GetLineWeightLabel));
+        availableTemplates = new ObservableCollection<string>(CadLineWeight.SelectableValues.Select(DelegateCache.Instance.GetLineWeightLabel));
         colorOptions = new ObservableCollection<CadOptionItem>(themeNameKeys.Select(DelegateCache.Instance.CreateCadOption));
         lineTypeOptions = new ObservableCollection<CadOptionItem>(themeAliasKeys.Select(DelegateCache.Instance.CreateCadOptionWithLayer));
-        hatchOptions = new ObservableCollection<CadOptionItem>(CadLineWeight.StandardWeights.Select(DelegateCache.Instance.CreateCadLineWeightOption));
+        hatchOptions = new ObservableCollection<CadOptionItem>(CadLineWeight.SelectableValues.Select(DelegateCache.Instance.CreateCadLineWeightOption));
         locationModeOptions = new ObservableCollection<string> { StringTable.LocationModeOption1(), StringTable.LocationModeOption2() };
         locationIconOptions = new ObservableCollection<string>
         {

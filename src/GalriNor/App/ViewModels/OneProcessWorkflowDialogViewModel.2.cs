@@ -140,7 +140,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         if (!IsLastStep) GoToStep(SelectedStepIndex + 1);
     }
 
-    public IReadOnlyList<BoundaryCourse> GetTechDescRows() => [.. TitleTechDescRows.Select(row => new BoundaryCourse{ From = row.From, To = row.To, Ns = row.Ns, Degrees = row.Degrees, Minutes = row.Minutes, Ew = row.Ew, Distance = row.Distance, Adjoining = row.Adjoining })];
+    public IReadOnlyList<BoundaryCourse> GetTechDescRows() => [.. TitleTechDescRows.Select(row => new BoundaryCourse(row.From, row.To, row.Ns, row.Degrees, row.Minutes, row.Ew, row.Distance, row.Adjoining))];
 
     private void ApplyTitleExtraction(TitleOcrExtractionResult extraction)
     {

@@ -53,35 +53,6 @@ namespace GalriNor.App.ViewModels
                 && knownKeys.Contains(Path.GetExtension(path));
         }
 
-        private async Task RunGuardedActionAsync(string? startText, Func<Task> handler, string endText)
-        {
-            // IsBusy is set before the handler runs and is always cleared in finally, even when
-            // the handler throws.
-            IsBusy = true;
-            if (!string.IsNullOrWhiteSpace(startText))
-            {
-                StatusText = startText;
-            }
-            try
-            {
-                await handler();
-                // The end text replaces the status only after the handler succeeds. On failure,
-                // the error goes to the app's transient status instead of StatusText.
-                if (!string.IsNullOrWhiteSpace(endText))
-                {
-                    StatusText = endText;
-                }
-            }
-            catch (Exception ex)
-            {
-                App.SetTransientStatus(StatusText, StatusTone, $"{App.CurrentStatusSourceLabel}: failed to {startText.Trim().TrimEnd('.').ToLowerInvariant()}: {ex.Message}", AppStatusTone.Error);
-            }
-            finally
-            {
-                IsBusy = false;
-            }
-        }
-
         // 2026-04-12: Carry app preferences into the first-class workflow window.
         internal OneProcessWorkflowPreferencesState BuildPreferencesState()
         {
@@ -238,12 +209,7 @@ namespace GalriNor.App.ViewModels
             var rows = new List<OneProcessWorkflowAdjoiningParcelRow>();
             // Rows are copied into new objects so the dialog state does not share the grid's
             // editable row instances.
-            rows.AddRange(AdjoiningRows.Select(row => new OneProcessWorkflowAdjoiningParcelRow
-            {
-                From = row.From,
-                To = row.To,
-                AdjoiningParcel = row.AdjoiningParcel
-            }));
+            rows.AddRange(AdjoiningRows.Select(row => new OneProcessWorkflowAdjoiningParcelRow(row.From, row.To, row.AdjoiningParcel)));
             return new OneProcessWorkflowAdjoiningParcelState(
                 fieldNotesDefault,
                 projectionDefault,
@@ -262,11 +228,14 @@ namespace GalriNor.App.ViewModels
         {
             var rows = new List<OneProcessWorkflowBoundaryTdRow>();
             // Only From and To are carried over from the LDC bearing rows.
-            rows.AddRange(LdcRows.Select(row => new OneProcessWorkflowBoundaryTdRow
-            {
-                From = row.From,
-                To = row.To
-            }));
+            rows.AddRange(LdcRows.Select(row => new OneProcessWorkflowBoundaryTdRow(
+                row.From,
+                row.To,
+                string.Empty,
+                string.Empty,
+                string.Empty,
+                string.Empty,
+                string.Empty)));
             return new OneProcessWorkflowBoundaryTdState(
                 BoundaryLotNumber,
                 ApplyConformance,
@@ -290,16 +259,13 @@ namespace GalriNor.App.ViewModels
         {
             var rows = new List<OneProcessWorkflowTraverseRow>();
             // Every field is copied by value, so later grid edits do not change the snapshot.
-            rows.AddRange(TraverseRows.Select(row => new OneProcessWorkflowTraverseRow
-            {
-                BearingDegrees = row.BearingDegrees,
-                BearingMinutes = row.BearingMinutes,
-                BearingSeconds = row.BearingSeconds,
-                Distance = row.Distance,
-                SwingRight = row.SwingRight,
-                From = row.From,
-                To = row.To
-            }));
+            rows.AddRange(TraverseRows.Select(row => new OneProcessWorkflowTraverseRow(
+                row.Station,
+                row.Backsight,
+                row.Foresight,
+                row.Angle,
+                row.Distance,
+                row.Description)));
             return new OneProcessWorkflowTraverseState(
                 TraverseAzimuthFormat,
                 TraverseDistancePrecision,

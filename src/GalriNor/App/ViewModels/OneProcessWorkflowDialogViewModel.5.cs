@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using TiePoints;
 
@@ -7,6 +8,27 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
 {
+    // Status texts of the action router and the title OCR toolbar.
+    private const string CoreUnknownActionText = "Unknown action";
+    private const string CoreActionFailedSeparatorText = " failed: ";
+    private const string CoreOpenTitleOcrFileUnavailableStatusPrefix = "Opening title OCR files is not available: ";
+    private const string CoreOpenTitleOcrFilesUnavailableStatusText = "Pasting title OCR images is not available.";
+    private const string CoreAddedStatusPrefix = "Added ";
+    private const string CoreImageSingularSuffix = " image(s). ";
+    private const string CoreToolbarPasteNoChangeText = "No images were added.";
+
+    /// <summary>
+    /// The adjoining rows the current title technical description gives: one per row with a From
+    /// or To station, with its adjoining parcel.
+    /// </summary>
+    private IReadOnlyList<ParcelBoundary> BuildBearingRecords()
+    {
+        return TitleTechDescRows
+            .Where(row => !string.IsNullOrWhiteSpace(row.From) || !string.IsNullOrWhiteSpace(row.To))
+            .Select(row => new ParcelBoundary(row.From ?? string.Empty, row.To ?? string.Empty, row.Adjoining ?? string.Empty))
+            .ToList();
+    }
+
     private async Task ExecuteAsync(object? input)
     {
         // A null input still runs, under the unknown-action name.

@@ -54,7 +54,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (lower.Contains(StringTable.FMQ(), StringComparison.OrdinalIgnoreCase))
         {
-            await ImportFileAsync(command);
+            await OpenImportFileAsync(command);
         }
         else if (lower.Contains(StringTable.FMq(), StringComparison.OrdinalIgnoreCase))
         {
@@ -76,15 +76,15 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         {
             // The OCR path can be null when no page is selected. RunOcrAsync receives it
             // unchanged.
-            await RunOcrAsync(command, SelectedTitleOcrPage?.RawTextPath, StringTable.FMT());
+            await OpenTitleOcrPathAsync(SelectedTitleOcrPage?.RawTextPath ?? string.Empty, command, StringTable.FMT());
         }
         else if (lower.Contains(StringTable.FMt(), StringComparison.OrdinalIgnoreCase))
         {
-            await RunOcrAsync(command, titleOcrResult?.CombinedDebugPath, StringTable.FMU());
+            await OpenTitleOcrPathAsync(titleOcrResult?.CombinedDebugPath ?? string.Empty, command, StringTable.FMU());
         }
         else if (lower.Contains(StringTable.FMu(), StringComparison.OrdinalIgnoreCase))
         {
-            await RunOcrAsync(command, emptyStatusText, StringTable.FMV());
+            await OpenTitleOcrPathAsync(emptyStatusText ?? string.Empty, command, StringTable.FMV());
         }
         else if (lower.Contains(StringTable.FMv(), StringComparison.OrdinalIgnoreCase))
         {
@@ -120,7 +120,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (lower.Contains(StringTable.FMz(), StringComparison.OrdinalIgnoreCase))
         {
-            await ValidateLotInfoAsync(command);
+            await OpenLotInfoAsync(command);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.FmA(), StringTable.Fma(), StringTable.FmB(), StringTable.Fmb(), StringTable.FmC() }))
         {
@@ -128,7 +128,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.cmO(), StringTable.FmD(), StringTable.Fmd(), StringTable.FmE(), StringTable.Fme(), StringTable.FmF() }))
         {
-            await ScanTitlePagesAsync(command);
+            await RunTitleOcrStepAsync(command);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmf(), StringTable.FmG() }))
         {
@@ -172,11 +172,11 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.EMO(), StringTable.FmP() }))
         {
-            await ExtractAdjoiningAsync(command);
+            await OpenAdjoiningParcelAsync(command);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmp(), StringTable.FmQ() }))
         {
-            await CalculateAdjustAsync(command);
+            await OpenAdjustParcelAsync(command);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmq(), StringTable.FmR(), StringTable.Fmr() }))
         {

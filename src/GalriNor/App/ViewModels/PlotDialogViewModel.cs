@@ -1096,7 +1096,7 @@ public sealed class PlotDialogViewModel : ViewModelBase
             return null;
         }
 
-        return _drawing.Viewport.FromCanvasRect(width, height);
+        return _drawing.Viewport.GetVisibleWorldRect((float)width, (float)height);
     }
     /// <summary>
     /// Raises change notices for all four paper preview values together, because each one depends

@@ -59,7 +59,7 @@ public sealed class PolyDirStartMethodDialogViewModel : ViewModelBase
             // the fallback when neither is set, including when all three are false.
             if (IsCoordinatesSelected) return PolylineByDirectionStartMethod.Coordinates;
             if (IsTiePointSelected)    return PolylineByDirectionStartMethod.TiePoint;
-            return PolylineByDirectionStartMethod.Pick;
+            return PolylineByDirectionStartMethod.PickPoint;
         }
     }
 

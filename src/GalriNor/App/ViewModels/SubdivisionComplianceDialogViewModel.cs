@@ -28,7 +28,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
     private readonly ReportWriter reportWriter = new();
     private readonly IReadOnlyList<string> housingTypeOptions;
     private string grossArea = string.Empty;
-    private string selectedHousingType = HousingTypeCatalog.HousingTypes[0];
+    private string selectedHousingType = HousingTypeCatalog.HousingTypeLabels[0];
     private bool isByLotCount = true;
     private bool isByAverageLotSize;
     private string numberOfLots = StringTable.CachedString27();
@@ -73,7 +73,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         this.nodData = nodData;
         this.document = document;
         this.sourceFileName = sourceFileName;
-        housingTypeOptions = HousingTypeCatalog.HousingTypes;
+        housingTypeOptions = HousingTypeCatalog.HousingTypeLabels;
         // Restore runs before any command exists and assigns most backing fields directly, so
         // restoring does not trigger recalculation or persist a half-restored set.
         RestorePreservedValues();
@@ -314,7 +314,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         double parksPercent = SelectedHousingType.StartsWith(StringTable.CachedString23449(), StringComparison.OrdinalIgnoreCase)
             ? 0.30d
             : 0.25d;
-        int lotCount = housingTypeCatalog.EstimateLotCount(
+        int lotCount = housingTypeCatalog.CalculateLotCount(
             grossAreaHectares * 10_000d,
             averageLotSizeValue,
             parksPercent);
@@ -348,7 +348,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         // The density decides the housing type. When a non-blank classification differs, the
         // selection is overwritten through its backing field, so the SelectedHousingType setter
         // does not run its recount and persist a second time; the standards are refilled directly.
-        string classifiedType = housingTypeCatalog.GetDisplayName(housingTypeCatalog.ClassifyByDensity(densityValue));
+        string classifiedType = housingTypeCatalog.GetHousingTypeLabel(housingTypeCatalog.ClassifyHousingType(densityValue));
         if (!string.IsNullOrWhiteSpace(classifiedType) && SelectedHousingType != classifiedType)
         {
             selectedHousingType = classifiedType;
@@ -363,7 +363,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
     /// </summary>
     private void PopulateStandardCompliance()
     {
-        HousingTypeStandards housingTypeDefaults = HousingTypeStandards.For(housingTypeCatalog.ParseHousingType(SelectedHousingType));
+        HousingTypeStandards housingTypeDefaults = HousingTypeStandards.CreateDefault(housingTypeCatalog.ParseHousingType(SelectedHousingType));
         InterconnectingRoad = housingTypeDefaults.InterconnectingRoad.ToString(StringTable.CachedString1333()) + StringTable.CachedString13281();
         MajorRoad = housingTypeDefaults.MajorRoad.ToString(StringTable.CachedString1333()) + StringTable.CachedString13281();
         MinorRoad = housingTypeDefaults.MinorRoad.ToString(StringTable.CachedString1333()) + StringTable.CachedString13281();
@@ -596,7 +596,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
             return false;
         }
 
-        result = housingTypeCatalog.Calculate(
+        result = housingTypeCatalog.CreatePlan(
             grossAreaHectares,
             lotCount,
             dwellingUnits,

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using SkiaSharp;
 using GalriNor.App.CAD.Entities;
-using GalriNor.App.UI;
 using GalriNor.App.Services.Survey;
 using Alignment;
 

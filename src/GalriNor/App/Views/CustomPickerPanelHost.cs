@@ -22,6 +22,13 @@ namespace GalriNor.App.Views;
 internal static partial class CustomPickerPanelHost
 {
     internal const string VirtualKeyboardHostName = "customPickerVirtualKeyboardHost";
+    // Style classes of the picker overlay and its dialogs; the app styles select on them.
+    private const string CustomPickerPanelOverlay = "customPickerPanelOverlay";
+    private const string CustomPickerPanelBorder = "customPickerPanelBorder";
+    private const string CustomPickerPanelDialogText = "customPickerPanelDialogText";
+    private const string CustomPickerPanelPrimaryButton = "customPickerPanelPrimaryButton";
+    private const string CustomPickerPanelNeutralButton = "customPickerPanelNeutralButton";
+    private const string CustomPickerPanelDangerButton = "customPickerPanelDangerButton";
     internal static event Action<Control>? PanelOpened;
     internal static event Action<Control>? PanelClosing;
     private static readonly IFilePicker s_customFilePickerService = new PlatformFilePickerService();
@@ -398,6 +405,37 @@ internal static partial class CustomPickerPanelHost
         return string.Join(Environment.NewLine + Environment.NewLine, lines);
     }
 
+    /// <summary>
+    /// Shows the content in an overlay over the control's outermost panel and completes with the
+    /// value the content reports through its close event; the overlay is removed first.
+    /// </summary>
+    private static async Task<T?> ShowInlineDialogAsync<T>(Control control, Control content, Action<Action<T?>> subscribe, Action<Action<T?>> unsubscribe, double maxWidth, double maxHeight)
+    {
+        var panel = GetRequiredRootPanel(control) ?? throw new InvalidOperationException("Unable to find a panel to host the picker.");
+        var completion = new TaskCompletionSource<T?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var overlay = CreateFullSizeGrid(control);
+        overlay.Children.Add(CreatePanelBorder(control, content, maxWidth, maxHeight));
+
+        void OnClose(T? result)
+        {
+            PanelClosing?.Invoke(overlay);
+            panel.Children.Remove(overlay);
+            completion.TrySetResult(result);
+        }
+
+        subscribe(OnClose);
+        panel.Children.Add(overlay);
+        PanelOpened?.Invoke(overlay);
+        try
+        {
+            return await completion.Task;
+        }
+        finally
+        {
+            unsubscribe(OnClose);
+        }
+    }
+
     private static Grid CreateFullSizeGrid(Control control)
     {
         var overlay = new Grid
@@ -496,7 +534,7 @@ internal static partial class CustomPickerPanelHost
         }
 
         var bridge = new SettingsStore();
-        return new AndroidProjectStorageService(bridge.GetDefaultProjectsRoot(), bridge, null);
+        return new AndroidProjectStorageService(bridge.Load(), bridge, null);
     }
 
     /// <summary>
@@ -528,7 +566,7 @@ internal static partial class CustomPickerPanelHost
             catch
             {
                 var bridge = new SettingsStore();
-                return new AndroidProjectStorageService(bridge.GetDefaultProjectsRoot(), bridge, null).GetStorageRoot();
+                return new AndroidProjectStorageService(bridge.Load(), bridge, null).GetStorageRoot();
             }
         }
 

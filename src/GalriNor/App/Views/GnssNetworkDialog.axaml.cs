@@ -1,4 +1,3 @@
-using GalriNor.App.IO;
 using GalriNor.App.Helpers;
 using GalriNor.App.Localization;
 using GalriNor.App.Models;
@@ -503,7 +502,7 @@ public partial class GnssNetworkDialog : UserControl
             && start is GnssPickerStart.DefaultProjects or GnssPickerStart.DefaultProjectsAlt
             && LayerNames.HasProjectFolder(project))
         {
-            var projectStartFolder = LayerNames.GetProjectFolder(project).RootFolder;
+            var projectStartFolder = LayerNames.GetLayout(project).RootFolder;
             if (Directory.Exists(projectStartFolder))
             {
                 return projectStartFolder;
@@ -969,6 +968,127 @@ public partial class GnssNetworkDialog : UserControl
 
         Grid.SetRowSpan(overlay, RootGrid.RowDefinitions.Count);
         return overlay;
+    }
+
+    /// <summary>
+    /// Shows the content in an overlay over this panel and completes with the value the content
+    /// reports through its close event.
+    /// </summary>
+    private async Task<T?> ShowPanelHostAsync<T>(string title, Control content, Action<Action<T?>> subscribe, Action<Action<T?>> unsubscribe, double maxWidth, double maxHeight)
+    {
+        var completion = new TaskCompletionSource<T?>();
+        void OnClose(T? result) => completion.TrySetResult(result);
+
+        var overlay = CreatePanelOverlay();
+        overlay.Children.Add(CustomPickerHost(new DockPanel
+        {
+            Children =
+            {
+                CreateOverlayTitle(title),
+                content
+            }
+        }, maxWidth, maxHeight));
+        subscribe(OnClose);
+        RootGrid.Children.Add(overlay);
+        try
+        {
+            return await completion.Task;
+        }
+        finally
+        {
+            unsubscribe(OnClose);
+            RootGrid.Children.Remove(overlay);
+        }
+    }
+
+    /// <summary>
+    /// Shows the content in a modal window owned by the host window and completes with the value
+    /// the content reports; closing the window from its frame gives the default value.
+    /// </summary>
+    private async Task<T?> ShowWindowHostAsync<T>(string title, Control content, Action<Action<T?>> subscribe, Action<Action<T?>> unsubscribe, double width, double height)
+    {
+        var window = new Window
+        {
+            Title = title,
+            Width = width,
+            Height = height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = content
+        };
+
+        void OnClose(T? result) => window.Close(result);
+        subscribe(OnClose);
+        try
+        {
+            return await window.ShowDialog<T?>(GetHostWindow());
+        }
+        finally
+        {
+            unsubscribe(OnClose);
+            window.Content = null;
+        }
+    }
+
+    /// <summary>
+    /// Shows a dialog window's content in an overlay instead of the window, for hosts without
+    /// separate windows, and completes with the value the dialog reports.
+    /// </summary>
+    private Task<T?> ShowDialogPanelAsync<T>(Window window, Action<Action<T?>> subscribe, Action<Action<T?>> unsubscribe)
+    {
+        var content = window.Content as Control ?? new Panel();
+        window.Content = null;
+        return ShowPanelHostAsync(window.Title ?? string.Empty, content, subscribe, unsubscribe, 920, 640);
+    }
+
+    /// <summary>
+    /// Shows the body with one button per choice over this panel and completes with the value of
+    /// the button pressed. The default choice also answers Enter.
+    /// </summary>
+    private async Task<T> ShowChoiceDialogAsync<T>(string title, IEnumerable<Control> body, IEnumerable<(string Text, T Value, bool IsDefault)> choices)
+    {
+        var completion = new TaskCompletionSource<T>();
+        var buttons = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Spacing = 8
+        };
+        foreach (var choice in choices)
+        {
+            var button = new Button { Content = choice.Text, IsDefault = choice.IsDefault, MinWidth = 84 };
+            var value = choice.Value;
+            button.Click += (_, _) => completion.TrySetResult(value);
+            buttons.Children.Add(button);
+        }
+
+        var panel = new StackPanel { Spacing = 10, Margin = new Thickness(16) };
+        panel.Children.Add(CreateOverlayTitle(title));
+        panel.Children.AddRange(body);
+        panel.Children.Add(buttons);
+
+        var overlay = CreatePanelOverlay();
+        overlay.Children.Add(CustomPickerHost(panel, 560, 480));
+        RootGrid.Children.Add(overlay);
+        try
+        {
+            return await completion.Task;
+        }
+        finally
+        {
+            RootGrid.Children.Remove(overlay);
+        }
+    }
+
+    private static TextBlock CreateOverlayTitle(string title)
+    {
+        var text = new TextBlock
+        {
+            Text = title,
+            FontWeight = FontWeight.SemiBold,
+            Margin = new Thickness(0, 0, 0, 8)
+        };
+        DockPanel.SetDock(text, Dock.Top);
+        return text;
     }
 
     private Border CustomPickerHost(Control content, double maxWidth, double maxHeight = 640)

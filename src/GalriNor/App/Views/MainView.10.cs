@@ -96,6 +96,42 @@ public partial class MainView
         return await window.ShowDialog<bool>(DialogOwner);
     }
 
+    /// <summary>
+    /// Mobile shows the report as an in-app panel, desktop as a modal window. A layer-pick request
+    /// ends the dialog with a result carrying the pick target, just as a close request does.
+    /// </summary>
+    private async Task<ConformanceReportDialogResult> ShowConformanceReportDialog(ConformanceReportDialogViewModel viewModel)
+    {
+        if (IsMobileEnvironment())
+        {
+            var panel = new ConformanceReportPanel(viewModel);
+            Action<ConformanceReportDialogResult>? closeHandler = null;
+            Action<ConformanceReportLayerPickTarget>? layerPickHandler = null;
+            return await ShowControlDialog<ConformanceReportDialogResult>(StringTable.ConformanceReportWindowTitle(),
+                panel,
+                complete =>
+                {
+                    closeHandler = complete;
+                    // The pick target is wrapped in a result, so the caller learns from that
+                    // result which layer to pick after the dialog has returned.
+                    layerPickHandler = target => complete(new ConformanceReportDialogResult(target));
+                    viewModel.RequestClose += closeHandler;
+                    viewModel.LayerPickRequested += layerPickHandler;
+                },
+                _ =>
+                {
+                    // Unsubscribing here removes the same delegates that were added on open.
+                    // Without it the view model would keep invoking a completion callback from a
+                    // dialog that has already closed.
+                    viewModel.RequestClose -= closeHandler;
+                    viewModel.LayerPickRequested -= layerPickHandler;
+                },
+                new Size(522, 300), true, true, false, false);
+        }
+        var dialog = new ConformanceReportDialog(viewModel);
+        return await dialog.ShowDialog<ConformanceReportDialogResult>(DialogOwner);
+    }
+
     private async Task<bool> ShowConformityCertificationDialog(ConformityCertificationDialogViewModel viewModel)
     {
         // This branch is chosen by ShouldShowKeypad rather than by IsMobileEnvironment, unlike the
@@ -113,6 +149,21 @@ public partial class MainView
         }
         var dialog = new ConformityCertificationSettingsDialog(viewModel);
         return await dialog.ShowDialog<bool>(DialogOwner);
+    }
+
+    private async Task<ConformityDialogResult> ShowConformityDialog(ConformityDialogViewModel viewModel)
+    {
+        if (IsMobileEnvironment())
+        {
+            var panel = new ConformityPanel(viewModel);
+            return await ShowControlDialog<ConformityDialogResult>(StringTable.ConformityWindowTitle(),
+                panel,
+                handler => viewModel.RequestClose += handler,
+                handler => viewModel.RequestClose -= handler,
+                LargeDialogSize, true, true, false, false);
+        }
+        var dialog = new ConformityDialog(viewModel);
+        return await dialog.ShowDialog<ConformityDialogResult>(DialogOwner);
     }
 
     /// <summary>

@@ -97,6 +97,13 @@ namespace GalriNor.App.Views
             return await new CreateSetoutPointsDialog(closure.Dialog).ShowDialog<CreateSetoutPointsDialogResult>(DialogOwner);
         }
 
+        private async Task<CreateSurveyPointDialogResult> ShowCreateSurveyPointDialog(
+           CreateSurveyPointDialogViewModel settingsViewModel)
+        {
+            // Always opens a modal window, even on mobile, unlike the other dialogs here.
+            return await new CreateSurveyPointDialog(settingsViewModel).ShowDialog<CreateSurveyPointDialogResult>(DialogOwner);
+        }
+
         private async Task<bool> ShowCrossSectionSettingsDialogAsync(CrossSectionSettingsDialogViewModel settingsViewModel)
         {
             var closure = new CrossSectionClosure();
@@ -151,7 +158,7 @@ namespace GalriNor.App.Views
         }
 
         /// <summary>
-        /// The owner is used only on the window path and may be null there; ShowModalDialogAsync
+        /// The owner is used only on the window path and may be null there; ShowDialogForOwnerAsync
         /// receives it unchanged.
         /// </summary>
         private async Task<DarSignatoryRecord?> ShowDarSignatoryDialogInWindow(DarSignatoryRecord? existing, Window? owner)

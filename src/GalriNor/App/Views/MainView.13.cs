@@ -34,7 +34,7 @@ public partial class MainView : UserControl
         }
 
         var dialog = new GeographicLocationDialog(info);
-        return await ShowOwnedDialogAsync<SurveyLocationSelection?>(dialog, DialogOwner);
+        return await ShowModalDialogAsync<SurveyLocationSelection?>(dialog, DialogOwner);
     }
 
     private async Task ProcessGnssNetworkAsync(GnssNetworkViewModel viewModel)
@@ -88,6 +88,26 @@ public partial class MainView : UserControl
         {
             dialog.RequestClosePanel -= closeDesktopWindow;
         }
+    }
+
+    private async Task<GridConvergenceDialogResult?> ShowGridConvergenceDialog(GridConvergenceDialogViewModel viewModel)
+    {
+        if (IsMobileEnvironment())
+        {
+            var panel = new GridConvergenceDialogContent(viewModel);
+            // The close event is wired on the view model, not the panel, because the view model
+            // raises the result.
+            return await ShowIosPickerPanelAsync<GridConvergenceDialogResult?>(
+                StringTable.ContrastSolveDistance(),
+                panel,
+                handler => viewModel.RequestClose += handler,
+                handler => viewModel.RequestClose -= handler,
+                new Size(620, 530),
+                true, true, false, false);
+        }
+
+        var dialog = new GridConvergenceDialog(viewModel);
+        return await dialog.ShowDialog<GridConvergenceDialogResult?>(DialogOwner);
     }
 
     private async Task<ImportDwgDxfDialogResult?> ShowImportDwgDxfDialogAsync(ImportDwgDxfDialogViewModel viewModel)

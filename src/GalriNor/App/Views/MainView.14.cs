@@ -37,6 +37,26 @@ namespace GalriNor.App.Views
             return await new ImportTopoPointsDialog(binding.Dialog).ShowDialog<ImportTopoPointsDialogResult>(DialogOwner);
         }
 
+        private async Task<InsertRemoveCornerActionDialogResult> ShowInsertRemoveCornerActionDialog(InsertRemoveCornerActionDialogViewModel viewModel)
+        {
+            // This follows the same pattern as the topo import. The binder holds the view model,
+            // and both the panel and the window are built from binder.ViewModel39.
+            InsertRemoveCornerActionDialogBinder binder = new InsertRemoveCornerActionDialogBinder();
+            binder.ViewModel39 = viewModel;
+            if (IsMobileEnvironment())
+            {
+                // This panel takes the view model through its constructor rather than through
+                // DataContext, as the distance, corner-number and parcel-number panels also do.
+                InsertRemoveCornerActionPanel content = new InsertRemoveCornerActionPanel(binder.ViewModel39);
+                // Unlike every other panel in this file, this call passes a null size and false
+                // for all four flags. Check which of these values ShowControlDialogWhenVisible
+                // expects before copying the arguments from a neighbouring method.
+                return await ShowControlDialogWhenVisible<InsertRemoveCornerActionDialogResult>(StringTable.aJn(), content, binder.Subscribe, binder.Unsubscribe, null, false, false, false, false);
+            }
+
+            return await new InsertRemoveCornerActionDialog(binder.ViewModel39).ShowDialog<InsertRemoveCornerActionDialogResult>(DialogOwner);
+        }
+
         private async Task<LabelAreaDialogResult> ShowLabelAreaDialogAsync(LabelAreaDialogViewModel viewModel)
         {
             LabelAreaDialogSubscriber subscriber = new LabelAreaDialogSubscriber();
@@ -71,5 +91,45 @@ namespace GalriNor.App.Views
             return await new LabelBlockParcelDialog(handlers.ViewModel19).ShowDialog<LabelBlockParcelDialogResult>(DialogOwner);
         }
 
+        private async Task<LabelCornerNosDialogResult> ShowLabelCornerNosDialog(LabelCornerNosDialogViewModel viewModel)
+        {
+            LabelCornerNosDialogBinder binder = new LabelCornerNosDialogBinder();
+            binder.ViewModel31 = viewModel;
+            if (IsMobileEnvironment())
+            {
+                LabelCornerNosDialogContent content = new LabelCornerNosDialogContent(binder.ViewModel31);
+                // This is the smallest requested panel, at 230 by 360.
+                return await ShowControlDialogWhenVisible<LabelCornerNosDialogResult>(StringTable.dPY(), content, binder.Subscribe, binder.Unsubscribe, new Size(230.0, 360.0), true, true, false, false);
+            }
+
+            return await new LabelCornerNosDialog(binder.ViewModel31).ShowDialog<LabelCornerNosDialogResult>(DialogOwner);
+        }
+
+        private async Task<LabelDistanceOnlyDialogResult> ShowLabelDistanceOnlyDialog(LabelDistanceOnlyDialogViewModel viewModel)
+        {
+            LabelDistanceOnlyHandlers handlers = new LabelDistanceOnlyHandlers();
+            handlers.ViewModel21 = viewModel;
+            if (IsMobileEnvironment())
+            {
+                LabelDistanceOnlyDialogContent content = new LabelDistanceOnlyDialogContent(handlers.ViewModel21);
+                return await ShowControlDialogWhenVisible<LabelDistanceOnlyDialogResult>(StringTable.aLT(), content, handlers.Subscribe, handlers.Unsubscribe, new Size(445.0, 265.0), true, true, false, false);
+            }
+
+            return await new LabelDistanceOnlyDialog(handlers.ViewModel21).ShowDialog<LabelDistanceOnlyDialogResult>(DialogOwner);
+        }
+
+        private async Task<LabelParcelNoDialogResult> ShowLabelParcelNoDialog(LabelParcelNoDialogViewModel viewModel)
+        {
+            LabelParcelNoDialogBinder binder = new LabelParcelNoDialogBinder();
+            binder.ViewModel30 = viewModel;
+            if (IsMobileEnvironment())
+            {
+                LabelParcelNoPanel content = new LabelParcelNoPanel(binder.ViewModel30);
+                // This is the tallest requested panel, at 596 by 784.
+                return await ShowControlDialogWhenVisible<LabelParcelNoDialogResult>(StringTable.aML(), content, binder.Subscribe, binder.Unsubscribe, new Size(596.0, 784.0), true, true, false, false);
+            }
+
+            return await new LabelParcelNoDialog(binder.ViewModel30).ShowDialog<LabelParcelNoDialogResult>(DialogOwner);
+        }
     }
 }

@@ -36,6 +36,18 @@ public partial class MainView : UserControl
 		return await new ConvertTraverseDialog(vm).ShowDialog<ConvertTraverseDialogResult>(DialogOwner);
 	}
 
+	private async Task<CornerTreatmentDialogResult?> ShowCornerTreatmentDialog(CornerTreatmentDialogViewModel vm)
+	{
+		if (IsMobileEnvironment())
+		{
+			CornerTreatmentPanel panel = new CornerTreatmentPanel(vm);
+			// A null size and all-false flags are passed, so the panel size comes from the helper
+			// rather than a fixed value.
+			return await DoOwner<CornerTreatmentDialogResult>(StringTable.nB(), panel, close => vm.RequestClose += close, close => vm.RequestClose -= close, null, false, false, false, false);
+		}
+		return await new CornerTreatmentDialog(vm).ShowDialog<CornerTreatmentDialogResult>(DialogOwner);
+	}
+
 	private async Task<Create3DPointGridDialogResult?> ShowCreate3DPointGridDialogAsync(Create3DPointGridDialogViewModel vm)
 	{
 		if (IsMobileEnvironment())
@@ -78,4 +90,14 @@ public partial class MainView : UserControl
 		return await new CreateCornerMonDialog(vm).ShowDialog<CreateCornerMonDialogResult>(DialogOwner);
 	}
 
+	private async Task<Models.CreatePointsDialogResult?> ShowCreatePointsDialog(CreatePointsDialogViewModel vm)
+	{
+		if (IsMobileEnvironment())
+		{
+			// The view model is set as DataContext instead of being passed to a constructor.
+			CreatePointsDialogContent content = new CreatePointsDialogContent { DataContext = vm };
+			return await DoOwner<Models.CreatePointsDialogResult>(StringTable.op(), content, close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(650.0, 280.0), true, true, false, false);
+		}
+		return await new CreatePointsDialog(vm).ShowDialog<Models.CreatePointsDialogResult>(DialogOwner);
+	}
 }

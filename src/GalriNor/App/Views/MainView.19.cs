@@ -150,6 +150,26 @@ public partial class MainView
         return await new SectionGuideInputDialog(viewModelSource).ShowDialog<SectionGuideInputDialogResult?>(DialogOwner);
     }
 
+    private async Task<SegmentLabelerDialogResult> ShowSegmentLabelerDialog(SegmentLabelerDialogViewModel viewModelSource)
+    {
+        if (IsMobileEnvironment())
+        {
+            var body = new SegmentLabelerPanel(viewModelSource);
+            return await ShowControlDialog<SegmentLabelerDialogResult>(
+                StringTable.SegmentLabelerDialogTitle(),
+                body,
+                handler => viewModelSource.RequestClose += handler,
+                handler => viewModelSource.RequestClose -= handler,
+                new Size(509, 327),
+                true,
+                true,
+                false,
+                false);
+        }
+
+        return await new SegmentLabelerDialog(viewModelSource).ShowDialog<SegmentLabelerDialogResult>(DialogOwner);
+    }
+
     private async Task<SettingOutReportDialogResult> ShowSettingOutReportDialogAsync(SettingOutReportDialogViewModel viewModelSource)
     {
         if (IsMobileEnvironment())

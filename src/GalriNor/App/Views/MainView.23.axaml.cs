@@ -107,6 +107,42 @@ public partial class MainView : UserControl
         return await dialog.ShowDialog<TinSectionDialogResult>(DialogOwner);
     }
 
+    /// <summary>
+    /// No mobile branch here: the window dialog is used on every platform.
+    /// </summary>
+    private async Task<UpdateCornerNoLabelsDialogResult> ShowUpdateCornerNoLabelsDialog(
+        UpdateCornerNoLabelsDialogViewModel dialogVm)
+    {
+        var dialog = new UpdateCornerNoLabelsDialog(dialogVm);
+
+        return await dialog.ShowDialog<UpdateCornerNoLabelsDialogResult>(DialogOwner);
+    }
+
+    private async Task<UpdateTextHeightOptions> ShowUpdateTextHeightDialog(
+        UpdateTextHeightDialogViewModel dialogVm)
+    {
+        if (IsMobileEnvironment())
+        {
+            // Text height uses a generated property panel rather than a dedicated content control,
+            // with no preferred size and no resizing. A background click does not close it, so the
+            // user must close it through the view model's RequestClose.
+            return await ShowHostOwnedMenuDialogAsync<UpdateTextHeightOptions>(
+                title: MenuDialogTitles.UpdateTextHeight,
+                content: BuildPropertyPanel(MenuDialogTitles.UpdateTextHeight, dialogVm),
+                registerResult: handler => dialogVm.RequestClose += handler,
+                unregisterResult: handler => dialogVm.RequestClose -= handler,
+                preferredSize: null,
+                canResize: false,
+                closeOnBackgroundClick: false,
+                false,
+                false);
+        }
+
+        var dialog = new UpdateTextHeightDialog(dialogVm);
+
+        return await dialog.ShowDialog<UpdateTextHeightOptions>(DialogOwner);
+    }
+
     private async Task<UserDefinedPlotScaleDialogResult> ShowUserDefinedPlotScaleDialog(
         UserDefinedPlotScaleDialogViewModel dialogVm)
     {

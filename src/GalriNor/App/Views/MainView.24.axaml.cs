@@ -54,6 +54,27 @@ public partial class MainView : UserControl
         new ViewTin3dViewerWindow(scene).Show(DialogOwner);
     }
 
+    private async Task ShowVolumeManagerDialog(VolumeManagerDialogViewModel vm)
+    {
+        if (IsMobileEnvironment())
+        {
+            // The export-path callback is set only for the embedded panel. The desktop dialog path
+            // leaves whatever value the view model already has.
+            vm.RequestExportPathAsync = ChooseVolumeExportPathAsync;
+            await ShowControlMessageDialog(
+                "성토 및 토량 관리",
+                BuildPropertyPanel("성토 및 토량 관리", vm),
+                handler => vm.RequestClose += handler,
+                handler => vm.RequestClose -= handler,
+                null,
+                false,
+                false);
+            return;
+        }
+
+        await new VolumeManagerDialog(vm).ShowDialog(DialogOwner);
+    }
+
     private async Task ShowXDataListDialog(XDataListViewModel vm)
     {
         vm.PickObjectAsync = ReadEntityAsync;

@@ -56,6 +56,20 @@ namespace GalriNor.App.Views
             return closure.Value;
         }
 
+        public async Task<AddSpacesToTextDialogResult?> ShowAddSpacesToTextDialog(AddSpacesToTextDialogViewModel viewModel)
+        {
+            AddSpacesClosure closure = new();
+            closure.ViewModel22 = viewModel;
+            // On mobile the dialog is hosted as an in-view panel with the given size. On desktop
+            // it is a modal window owned by DialogOwner.
+            if (IsMobileEnvironment())
+            {
+                return await ShowControlDialog<AddSpacesToTextDialogResult?>(StringTable.BE(), new AddSpacesToTextDialogContent(closure.ViewModel22), closure.Subscribe, closure.Unsubscribe, new Size(340.0, 205.0), true, true, false, false);
+            }
+
+            return await new AddSpacesToTextDialog(closure.ViewModel22).ShowDialog<AddSpacesToTextDialogResult?>(DialogOwner);
+        }
+
         public async Task<bool> ShowAdjoiningParcelDialogAsync(AdjoiningParcelDialogViewModel viewModel)
         {
             AdjoiningParcelBinding binding = new();

@@ -304,6 +304,32 @@ public partial class MainView : UserControl
         return await ShowModalDialogAsync<bool>(dialog, owner);
     }
 
+    /// <summary>
+    /// On mobile the editor is shown as an overlay panel; elsewhere it opens as a modal window
+    /// owned by DialogOwner. A null result means no conversion was chosen.
+    /// </summary>
+    private async Task<ArcToSegmentsDialogResult?> ShowArcToSegmentsDialog(ArcToSegmentsDialogViewModel vm)
+    {
+        if (IsMobileEnvironment())
+        {
+            var panel = new ArcToSegmentsPanel(vm);
+            var overlayResult = await ShowControlDialog<ArcToSegmentsDialogResult?>(
+                "Arc to straight segments",
+                panel,
+                handler => vm.RequestClose += handler,
+                handler => vm.RequestClose -= handler,
+                new Size(299, 385),
+                true,
+                true,
+                false,
+                false);
+            return overlayResult;
+        }
+
+        var dialog = new ArcToSegmentsDialog(vm);
+        return await dialog.ShowDialog<ArcToSegmentsDialogResult?>(DialogOwner);
+    }
+
     private async Task<bool> ShowGeodeticEngineerInfoDialog(GeodeticEngineerInfoDialogViewModel vm)
     {
         // Keypad mode uses an overlay panel; the view model's RequestClose supplies the result.

@@ -33,6 +33,42 @@ namespace GalriNor.App.Views
             // false to match the window path.
             return result ?? false;
         }
+        private async Task<CalloutLabelDialogResult?> ShowCalloutLabelDialog(CalloutLabelDialogViewModel viewModel)
+        {
+            if (!IsMobileEnvironment())
+            {
+                var dialog = new CalloutLabelDialog(viewModel);
+                return await dialog.ShowDialog<CalloutLabelDialogResult?>(DialogOwner);
+            }
+
+            var panel = new CalloutLabelContent { DataContext = viewModel };
+            // Nullable result types pass straight through, so a null here means the dialog was
+            // dismissed without a choice.
+            return await ShowEmbeddedDialogAsync<CalloutLabelDialogResult>(ShellUiText.AutomationIds.CalloutLabelDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(540, 458), true, true, false, false);
+        }
+        private async Task<CenterParcelLabelDialogResult?> ShowCenterParcelLabelDialog(CenterParcelLabelDialogViewModel viewModel)
+        {
+            if (!IsMobileEnvironment())
+            {
+                var dialog = new CenterParcelLabelDialog(viewModel);
+                return await dialog.ShowDialog<CenterParcelLabelDialogResult?>(DialogOwner);
+            }
+
+            // Both the parcel label and building pad dialogs reuse the generic property panel and
+            // pass no size, unlike the dialogs with dedicated content.
+            return await ShowEmbeddedDialogAsync<CenterParcelLabelDialogResult>(ShellUiText.AutomationIds.CenterParcelLabelDialog, BuildPropertyPanel(ShellUiText.AutomationIds.CenterParcelLabelDialog, viewModel), handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, null, false, false, false, false);
+        }
+        private async Task<ChangeTextWidthFactorDialogResult?> ShowChangeTextWidthFactorDialog(ChangeTextWidthFactorDialogViewModel viewModel)
+        {
+            if (!IsMobileEnvironment())
+            {
+                var dialog = new ChangeTextWidthFactorDialog(viewModel);
+                return await dialog.ShowDialog<ChangeTextWidthFactorDialogResult?>(DialogOwner);
+            }
+
+            var panel = new ChangeTextWidthFactorDialogContent(viewModel);
+            return await ShowEmbeddedDialogAsync<ChangeTextWidthFactorDialogResult>(ShellUiText.AutomationIds.ChangeTextWidthFactorDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(560, 318), true, true, false, false);
+        }
         private async Task<bool> ShowBuildingPadDialogAsync(BuildingPadDialogViewModel viewModel)
         {
             if (!IsMobileEnvironment())
@@ -67,6 +103,17 @@ namespace GalriNor.App.Views
             var panel = new BdryEncoderDialogContent(viewModel);
             // The boundary encoder asks for the largest panel of these dialogs, 1268 by 662.
             return await ShowEmbeddedDialogAsync<BdryEncoderDialogResult>(ShellUiText.AutomationIds.BdryEncoderDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(1268, 662), true, true, false, false);
+        }
+        private async Task<BlockSelectionModeDialogResult?> ShowBlockSelectionModeDialog(BlockSelectionModeDialogViewModel viewModel)
+        {
+            if (!IsMobileEnvironment())
+            {
+                var dialog = new BlockSelectionModeDialog(viewModel);
+                return await dialog.ShowDialog<BlockSelectionModeDialogResult?>(DialogOwner);
+            }
+
+            var panel = new BlockSelectionModePanel(viewModel);
+            return await ShowEmbeddedDialogAsync<BlockSelectionModeDialogResult>(ShellUiText.AutomationIds.BlockSelectionModeDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(336, 226), true, true, false, false);
         }
     }
 }

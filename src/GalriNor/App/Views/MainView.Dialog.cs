@@ -126,6 +126,38 @@ public partial class MainView : UserControl
         await closeHandler.Window.ShowDialog(DialogOwner);
     }
 
+    /// <summary>
+    /// Embedded and windowed paths share one view model through the binder, so the caller reads the
+    /// same result type either way.
+    /// </summary>
+    private async Task<ModifyBoundaryVertexModeDialogResult> ShowModifyBoundaryVertexModeDialog(ModifyBoundaryVertexModeDialogViewModel model)
+    {
+        ModifyBoundaryVertexModeDialogBinder binder = new ModifyBoundaryVertexModeDialogBinder();
+        binder.ViewModel40 = model;
+        if (IsMobileEnvironment())
+        {
+            ModifyBoundaryVertexModePanel modifyBoundaryVertexModePanel = new ModifyBoundaryVertexModePanel(binder.ViewModel40);
+            ModifyBoundaryVertexModeDialogResult result =
+                await ShowControlDialog<ModifyBoundaryVertexModeDialogResult>(
+                    StringTable.ModifyBoundaryVertexModeTitle(),
+                    modifyBoundaryVertexModePanel,
+                    binder.Subscribe,
+                    binder.Unsubscribe,
+                    new Size(252, 174),
+                    true,
+                    true,
+                    false,
+                    false);
+            return result;
+        }
+
+        ModifyBoundaryVertexModeDialog dialog = new ModifyBoundaryVertexModeDialog(binder.ViewModel40);
+
+        ModifyBoundaryVertexModeDialogResult standaloneResult =
+            await dialog.ShowDialog<ModifyBoundaryVertexModeDialogResult>(DialogOwner);
+        return standaloneResult;
+    }
+
     private async Task ShowMoreSettingsLauncherDialog(MoreSettingsLauncherDialogViewModel model)
     {
         MoreSettingsLauncherEvents events = new MoreSettingsLauncherEvents();

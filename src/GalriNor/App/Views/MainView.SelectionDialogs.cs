@@ -59,5 +59,31 @@ namespace GalriNor.App.Views
                 .ShowDialog<TextStyleDialogResult>(DialogOwner);
         }
 
+        /// <summary>
+        /// The mobile panel passes no size and false for all four flags, so it takes the host's
+        /// default layout unlike the fixed-size panels elsewhere.
+        /// </summary>
+        private async Task<TextToPointsDialogResult?> ShowTextToPointsDialog(
+            TextToPointsDialogViewModel dialogViewModel)
+        {
+            if (IsMobileEnvironment())
+            {
+                // The view model's RequestClose event supplies the result; the handler is detached
+                // again through the second lambda so the panel does not stay subscribed after
+                // closing.
+                return await ShowControlDialog<TextToPointsDialogResult>(
+                    "Points from Text",
+                    BuildPropertyPanel("Points from Text", dialogViewModel),
+                    handler => dialogViewModel.RequestClose += handler,
+                    handler => dialogViewModel.RequestClose -= handler,
+                    null,
+                    false,
+                    false,
+                    false,
+                    false);
+            }
+
+            return await new TextToPointsDialog(dialogViewModel).ShowDialog<TextToPointsDialogResult>(DialogOwner);
+        }
     }
 }

@@ -57,7 +57,7 @@ namespace GalriNor.App.Views
                 var dialog = new TiePointDatabaseDialog(dialogViewModel);
                 // The desktop path goes through ShowOwnedDialogAsync rather than calling
                 // ShowDialog directly.
-                dialogResult = await ShowOwnedDialogAsync<bool>(dialog, DialogOwner);
+                dialogResult = await ShowModalDialogAsync<bool>(dialog, DialogOwner);
             }
 
             return dialogResult;

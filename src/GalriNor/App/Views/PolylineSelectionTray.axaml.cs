@@ -47,7 +47,7 @@ public partial class PolylineSelectionTray : UserControl
             return;
         }
 
-        var restoredPoint = _placementService.Restore(
+        var restoredPoint = _placementService.ResolvePoint(
             TrayPlacementKey,
             availableBounds.Value,
             Bounds.Size,
@@ -94,7 +94,7 @@ public partial class PolylineSelectionTray : UserControl
         var availableBounds = TryGetPlacementBounds();
         if (availableBounds is not null)
         {
-            nextPoint = _placementService.Clamp(
+            nextPoint = _placementService.ClampToBounds(
                 nextPoint,
                 availableBounds.Value,
                 Bounds.Size,
@@ -122,7 +122,7 @@ public partial class PolylineSelectionTray : UserControl
         var availableBounds = TryGetPlacementBounds();
         if (availableBounds is not null)
         {
-            _placementService.SaveClamped(
+            _placementService.Store(
                 TrayPlacementKey,
                 new Point(_trayTransform.X, _trayTransform.Y),
                 availableBounds.Value,

@@ -20,7 +20,6 @@ using GalriNor.App.Models;
 using GalriNor.App.Services.Gnss;
 using GalriNor.App.Services.Project;
 using GalriNor.App.Services.Shell;
-using GalriNor.App.Services.Ui;
 using GalriNor.App.ViewModels;
 using SC = GalriNor;
 
@@ -235,7 +234,7 @@ public partial class RinexConverterDialog : UserControl
             Width = 480,
             SizeToContent = SizeToContent.Height,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Background = TryFindResource(AppConstants.ThemeSurfaceBackgroundResourceKey, out object? background) && background is IBrush brush ? brush : Background
+            Background = this.TryFindResource(AppConstants.ThemeSurfaceBackgroundResourceKey, out object? background) && background is IBrush brush ? brush : Background
         };
 
         Button openButton = new() { Content = RinexConverterStrings.OpenOutputFolderButtonText, MinWidth = 142, HorizontalAlignment = HorizontalAlignment.Right };
@@ -339,13 +338,57 @@ public partial class RinexConverterDialog : UserControl
         ReceiverComboBox.IsDropDownOpen = true;
     }
 
+    /// <summary>
+    /// Shows the content in an overlay over this panel and completes with the value the content
+    /// reports through its close event; the overlay is removed before the task completes.
+    /// </summary>
+    private async Task<T?> ShowModalPanelHostAsync<T>(string title, Control content, Action<Action<T?>> subscribe, Action<Action<T?>> unsubscribe)
+    {
+        TaskCompletionSource<T?> completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        Grid overlay = new() { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
+        if (this.TryFindResource(AppConstants.ThemeSurfaceBackgroundResourceKey, out object? background) && background is IBrush brush)
+        {
+            overlay.Background = brush;
+        }
+        Grid.SetRowSpan(overlay, RootGrid.RowDefinitions.Count);
+
+        TextBlock titleText = new() { Text = title, Classes = { "panelTitle" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        DockPanel.SetDock(titleText, Dock.Top);
+        overlay.Children.Add(new Border
+        {
+            MaxWidth = 920,
+            MaxHeight = 600,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            Classes = { "floatingActionCard" },
+            Child = new DockPanel { Children = { titleText, content } }
+        });
+
+        void OnClose(T? result)
+        {
+            RootGrid.Children.Remove(overlay);
+            completion.TrySetResult(result);
+        }
+
+        subscribe(OnClose);
+        RootGrid.Children.Add(overlay);
+        try
+        {
+            return await completion.Task;
+        }
+        finally
+        {
+            unsubscribe(OnClose);
+        }
+    }
+
     private async Task ShowCustomConversionMessageAsync(string title, string message, string outputFolderPath)
     {
         // Continuations run asynchronously so the awaiting code does not resume inside the close
         // button's click handler.
         TaskCompletionSource completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
         Grid overlay = new() { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
-        if (TryFindResource(AppConstants.ThemeSurfaceBackgroundResourceKey, out object? background) && background is IBrush brush)
+        if (this.TryFindResource(AppConstants.ThemeSurfaceBackgroundResourceKey, out object? background) && background is IBrush brush)
         {
             overlay.Background = brush;
         }

@@ -77,6 +77,62 @@ namespace GalriNor.App.CAD.Commands
             ApplyRadius(distance); // distance = 반지름
         }
 
+        /// <summary>
+        /// Before the center: a typed point sets it. After it: Enter takes the last value of the
+        /// current mode, D and R switch to diameter or radius entry, and a number is applied in
+        /// the current mode.
+        /// </summary>
+        public bool HandleTextInput(string raw)
+        {
+            var text = raw.Trim();
+            if (_firstPoint == null)
+            {
+                if (CommandHistory.TryParsePoint(text, out var center))
+                {
+                    HandlePointInput(center);
+                }
+                else
+                {
+                    ShowModePrompt();
+                }
+
+                return true;
+            }
+
+            if (text.Length == 0)
+            {
+                var last = _mode == CircleEntryMode.Diameter ? GetLastDiameterDefault() : s_lastRadius;
+                if (last.HasValue)
+                {
+                    ApplyValue(last.Value);
+                }
+                else
+                {
+                    ShowModePrompt();
+                }
+
+                return true;
+            }
+
+            if (text.Equals("D", System.StringComparison.OrdinalIgnoreCase) || text.Equals("R", System.StringComparison.OrdinalIgnoreCase))
+            {
+                _mode = text.Equals("D", System.StringComparison.OrdinalIgnoreCase) ? CircleEntryMode.Diameter : CircleEntryMode.Radius;
+                ShowModePrompt();
+                return true;
+            }
+
+            if (float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value))
+            {
+                ApplyValue(value);
+            }
+            else
+            {
+                ShowModePrompt();
+            }
+
+            return true;
+        }
+
         public void HandlePointMove(ScPoint worldPoint)
         {
             _cursorPos = worldPoint;

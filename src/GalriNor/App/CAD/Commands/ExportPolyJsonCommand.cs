@@ -48,6 +48,24 @@ public sealed partial class ExportPolyJsonCommand : ICadCommand, IObjectSelectio
     public bool IsSelectingObjects { get; private set; }
     public bool IsPickingObject => IsSelectingObjects;
 
+    /// <summary>
+    /// Polylines already selected are exported at once; otherwise the command waits for a
+    /// selection confirmed with Enter.
+    /// </summary>
+    public void Start2()
+    {
+        _commandLine.Record(StringTable.CmdStartedPrefix() + Name);
+        _polylines.Clear();
+        _polylines.AddRange(_document.GetSelectedEntities().OfType<ScPolyline>().Where(PolylineExporter.IsPolyline));
+        if (_polylines.Count > 0)
+        {
+            _ = ExportAsync();
+            return;
+        }
+
+        IsSelectingObjects = true;
+    }
+
     public bool HandleTextInput(string raw)
     {
         // Only an empty or whitespace line confirms the selection; any other text is declined so

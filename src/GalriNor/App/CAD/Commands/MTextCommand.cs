@@ -74,6 +74,8 @@ public sealed partial class MTextCommand : ICadCommand, ISnapPointProvider
     public ScPoint OppositeCorner => oppositeCorner.GetValueOrDefault();
     public float EditorTextHeight => CurrentTextHeight();
     public ScPoint? SnapReferencePoint => firstCorner;
+    /// <summary>Typed input is text content once both corners are picked; before that it is an option.</summary>
+    public bool AcceptsRawTextInput => IsEditorReady;
 
     public void Start2()
     {

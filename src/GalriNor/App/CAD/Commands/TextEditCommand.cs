@@ -75,7 +75,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
         // Multi-line text keeps its paragraph markup after normalizing; single-line text has "\P"
         // removed and carriage returns turned into spaces, because it holds only one line.
         _selectedText.SetLayerName(_selectedText is ScMText
-            ? MTextCommand.NormalizeText(input)
+            ? MTextCommand.NormalizeLineBreaksForStorage(input)
             : input.Replace("\\P", string.Empty).Replace("\r", " "));
 
         _engine.MarkDirty();
@@ -140,7 +140,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
             null));
 
         _selectedText.SetLayerName(_selectedText is ScMText
-            ? MTextCommand.NormalizeText(result.Text)
+            ? MTextCommand.NormalizeLineBreaksForStorage(result.Text)
             : result.Text.Replace("\\P", string.Empty).Replace("\r", " "));
 
         if (_selectedText is ScMText mtxt)

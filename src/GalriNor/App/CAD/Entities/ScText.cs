@@ -37,7 +37,7 @@ public abstract class ScText : ScEntity
     /// <summary>
     /// Gets the width and height of the text box before alignment.
     /// </summary>
-    protected abstract (float, float) GetTextBoxSize();
+    protected abstract (float width, float height) GetTextBoxSize();
 
     protected ScText(
         ScPoint insertionPoint,
@@ -511,7 +511,7 @@ public abstract class ScText : ScEntity
         clone.VerticalJustification = VerticalJustification;
         clone.AttachmentPoint = AttachmentPoint;
         CopyStateTo(clone);
-        ((ScEntity)clone).NotifyGeometryChanged();
+        clone.NotifyGeometryChanged();
     }
 
     protected float MeasureTextWidth(string value)

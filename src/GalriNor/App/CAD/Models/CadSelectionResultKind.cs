@@ -16,4 +16,6 @@ public enum CadSelectionResultKind
     Cancelled = 8,
     BoxLeftToRight = 9,
     BoxRightToLeft = 10,
+    Previous = 11,
+    Last = 12,
 }

@@ -5,6 +5,12 @@ namespace GalriNor.App.Models.Gnss;
 
 public sealed class GnssCoordinateMetadata
 {
+    // Coordinate metadata of the sample projects.
+    public const string PrototypeProjectedCrsId = "LOCAL-PROTOTYPE-GRID";
+    public const string PrototypeDatum = "PRS92";
+    public const string PrototypeProjection = "Transverse Mercator";
+    public const string PrototypeTransformReady = "Ready";
+
     /// <summary>
     /// Defaults come from the localized StringTable, so the initial text depends on the active
     /// language.

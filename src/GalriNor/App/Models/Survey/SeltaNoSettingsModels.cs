@@ -62,6 +62,10 @@ public sealed class SeltaNoDataField : INotifyPropertyChanged
 /// </summary>
 public static class SurveyInfoOptions
 {
+    /// <summary>Registration status values that lock parts of the survey information panel.</summary>
+    public const string NewIssuance = "NEW ISSUANCE";
+    public const string PatentIssued = "PATENT";
+
     public static readonly string[] PairedOptions = ["Yes", "No"];
     public static readonly string[] MainOptions = [
         "2024",
