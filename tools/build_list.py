@@ -2,8 +2,9 @@
 """Keeps src/GalriNor.csproj's "not yet in the build" list: a file is listed while it has a compile
 error with what is in. Each round builds, runs ../shared/census, lists every src/ file with an
 error (an .axaml goes with its code-behind) and repeats until the rest compiles.
---retry: first takes every listed file back in, so that all that compiles now comes in."""
-import os, re, subprocess, sys
+--retry: first takes every listed file back in, so that all that compiles now comes in.
+Files in the "stays out" group (they repeat another file) are left alone."""
+import os, re, shutil, subprocess, sys
 os.chdir(os.path.join(os.path.dirname(os.path.abspath(__file__)), '..'))
 PROJ = 'src/GalriNor.csproj'
 STUBS = ['stubs/ACadSharp/ACadSharp.csproj', 'stubs/TriangleNet/TriangleNet.csproj']
@@ -31,10 +32,11 @@ while True:
             listed.add(path[:-3])
     listed = {p for p in listed if os.path.exists('src/' + p)}
     write(head, listed)
+    shutil.rmtree('src/obj/Debug/net10.0/generated', ignore_errors=True)
     build = subprocess.run(['dotnet', 'build', PROJ, '-nologo', '-v', 'q'], capture_output=True, text=True).stdout
     subprocess.run(['../shared/census', PROJ] + STUBS, capture_output=True)
     bad = set()
-    for m in re.finditer(r'^\s*\S*?/src/(\S+?)\([\d,]+\): [^:]*error', build, re.M):
+    for m in re.finditer(r'^\s*\S*?/src/(\S+?)(?:\([\d,]+\))?\s*: [^:]*error', build, re.M):
         bad.add(m.group(1))
         if m.group(1).endswith('.axaml'):
             bad.add(m.group(1) + '.cs')

@@ -1099,7 +1099,7 @@ internal sealed class AlignmentBuilder
                 line.SetEnd(result.Transform(line.End));
                 break;
             case ScPolyline parcelPolyline:
-                parcelPolyline.SetVertices(parcelPolyline.Vertices.Select<ScPoint, ScPoint>(result.Transform).ToList());
+                parcelPolyline.SetForeignXData(parcelPolyline.Vertices.Select<ScPoint, ScPoint>(result.Transform).ToList());
                 break;
             case ScCircle circle:
                 circle.SetCenter(result.Transform(circle.Center));
@@ -1133,10 +1133,10 @@ internal sealed class AlignmentBuilder
                 line.SetEndpoints(lineSnap.Start, lineSnap.End);
                 return true;
             case ScPolyline polyline when snapshot is ScPolyline polyLineSnap:
-                polyline.SetVertices(polyLineSnap.Vertices);
+                polyline.SetForeignXData(polyLineSnap.Vertices);
                 polyline.SetClosed(polyLineSnap.IsClosed);
                 polyline.SetConstantWidth(polyLineSnap.ConstantWidth);
-                polyline.SetSegmentWidths(polyLineSnap.SegmentWidths);
+                polyline.SetForeignXData(polyLineSnap.SegmentWidths);
                 polyline.SetBulges(polyLineSnap.Bulges);
                 return true;
             case ScCircle circle when snapshot is ScCircle circleSnap:
@@ -1156,7 +1156,7 @@ internal sealed class AlignmentBuilder
                 // outright, so any rotate and translate applied to the block is undone in one
                 // step.
                 blockReference.SetTransform(blockSnap.InsertionPoint, blockSnap.ScaleX, blockSnap.ScaleY, blockSnap.RotationDegrees);
-                blockReference.ReplaceAttributes(blockSnap.Attributes);
+                blockReference.SetForeignXData(blockSnap.Attributes);
                 return true;
             default:
                 return false;
@@ -1165,16 +1165,16 @@ internal sealed class AlignmentBuilder
 
     private static void RollbackTextEntity(ScText text, ScText snapshot)
     {
-        text.SetTextString(snapshot.TextString);
+        text.SetLayerName(snapshot.TextString);
         text.SetInsertionPoint(snapshot.InsertionPoint);
-        text.SetHeight(snapshot.Height);
+        text.SetLineTypeScale(snapshot.Height);
         text.SetRotationDegrees(snapshot.RotationDegrees);
         text.SetWidthFactor(snapshot.WidthFactor);
         text.SetObliqueAngle(snapshot.ObliqueAngle);
         text.SetAttachmentPoint(snapshot.AttachmentPoint);
         if (text is ScMText mText && snapshot is ScMText msTextSnap)
         {
-            mText.SetWidth(msTextSnap.Width);
+            mText.SetLineTypeScale(msTextSnap.Width);
         }
     }
 

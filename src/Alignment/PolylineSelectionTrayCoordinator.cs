@@ -101,7 +101,7 @@ namespace Alignment
             {
                 return;
             }
-            ((IObjectSelectionCommand)this.command).OnSelectionResult((IReadOnlyList<ScEntity>)new SingleItemList<ScEntity>((ScEntity)p), CadSelectionResultKind.Pick, false);
+            ((IObjectSelectionCommand)this.command).OnSelectionResult((IReadOnlyList<ScEntity>)new SingleItemList<ScEntity>((ScEntity)p), CadSelectionResultKind.Picked, false);
             this.NotifySelectionChanged();
         }
 
@@ -111,7 +111,7 @@ namespace Alignment
             {
                 return;
             }
-            ((IObjectSelectionCommand)this.command).OnSelectionResult((IReadOnlyList<ScEntity>)new SingleItemList<ScEntity>((ScEntity)p), CadSelectionResultKind.Pick, true);
+            ((IObjectSelectionCommand)this.command).OnSelectionResult((IReadOnlyList<ScEntity>)new SingleItemList<ScEntity>((ScEntity)p), CadSelectionResultKind.Picked, true);
             this.NotifySelectionChanged();
         }
 

@@ -70,3 +70,14 @@ public static class GnssCsvExchangeService
 /// One text written to an export drawing: position, content, layer and text height.
 /// </summary>
 public sealed record PointLabel(double East, double North, double Elevation, string Text, string Layer, double Height);
+
+/// <summary>
+/// The files one control export wrote: the control coordinate CSV, the station data, the control
+/// coordinate table DXF and the control JSON copy, then the diagram and table drawings.
+/// </summary>
+public sealed record GnssControlExportResult(string CsvPath, string StationDataPath, string DxfPath, string JsonPath)
+{
+    public string ControlDiagramDxfPath { get; init; } = string.Empty;
+
+    public string CoordinateTableDxfPath { get; init; } = string.Empty;
+}

@@ -55,3 +55,49 @@ public static class GnssMapProviderIds
     public const string PrototypeGenerated = "Prototype Generated";
     public const string OpenStreetMap = "openstreetmap";
 }
+
+/// <summary>
+/// Status a station takes from a valid RINEX observation file.
+/// </summary>
+public enum GnssResultStatus
+{
+    RINEXObserved
+}
+
+/// <summary>
+/// Fixed values of the GNSS report tables.
+/// </summary>
+public static class GnssReportTextTable
+{
+    /// <summary>
+    /// Antenna reference point, the point a vertical antenna height is measured to.
+    /// </summary>
+    public const string ARPLabelValue = "ARP";
+}
+
+/// <summary>
+/// File naming of the prototype scenario SVG captures.
+/// </summary>
+public static class GnssPrototypeVisualContracts
+{
+    public const string SvgCapturePrefix = "gnss-prototype-";
+    public const string SvgCaptureExtension = ".svg";
+}
+
+/// <summary>
+/// One map tile: zoom level, column and row.
+/// </summary>
+public readonly record struct TileXYZC(int Z, int X, int Y);
+
+/// <summary>
+/// The PNG and PDF files of one network graphics export.
+/// </summary>
+public sealed class GnssNetworkGraphicsExportResult
+{
+    public string NetworkPlotPngPath { get; init; } = string.Empty;
+    public string NetworkPlotPdfPath { get; init; } = string.Empty;
+    public string BaselineMapPngPath { get; init; } = string.Empty;
+    public string BaselineMapPdfPath { get; init; } = string.Empty;
+    public string ErrorEllipsePngPath { get; init; } = string.Empty;
+    public string ErrorEllipsePdfPath { get; init; } = string.Empty;
+}

@@ -750,20 +750,40 @@ public sealed partial class BoundaryCleanup
 
             // Zero-length segments are skipped, so an exploded polyline never yields degenerate
             // lines.
-            if (ScPoint.PreciseDistance(start, end) <= ScPoint.CloseTolerance)
+            if (ScPoint.PreciseDistance(start, end) <= 1e-9)
             {
                 continue;
             }
 
-            yield return new ScLine(
+            var line = new ScLine(
                 start,
                 end,
                 polyline.LayerName,
                 polyline.ColorName,
                 polyline.LineTypeName,
-                polyline.Thickness,
-                polyline.AngleToleranceRadians,
-                polyline.XData);
+                polyline.LineWeight);
+            line.SetLineTypeScale(polyline.LineTypeScale);
+            line.SetXData(polyline.XData);
+            yield return line;
         }
     }
+
+    private static bool IsOnLinesLayer(ScEntity entity)
+        => entity.LayerName.Equals(ParcelLineAdjoin, StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsOnLinesLayerA(ScLine line) => IsOnLinesLayer(line);
+
+    private static bool IsOnLinesLayerMatch2(ScLine line) => IsOnLinesLayer(line);
+
+    // The adjoining parcel copies are the polylines on the adjoining parcel line layer.
+    private static bool IsOnCgLLayer(ScPolyline polyline) => IsOnLinesLayer(polyline);
+
+    // Adjoining parcel numbers left inside an adjoining copy are the work copies counted in
+    // AdjoiningParcelNoDeleted.
+    private static bool IsOnBbiLayer(ScEntity entity)
+        => entity.LayerName.Equals(AdjoiningParcelNoLayer, StringComparison.OrdinalIgnoreCase);
+
+    // The closed outline on the boundary layer is the one the section guides are trimmed to.
+    private static bool IsClosedCgeLayer(ScPolyline polyline)
+        => polyline.IsClosed && polyline.LayerName.Equals(StringTable.Cge(), StringComparison.OrdinalIgnoreCase);
 }

@@ -88,8 +88,8 @@ public sealed partial class BoundaryCleanup
     // 円弧を短い線分へ分割する
     private static IEnumerable<ScPoint> EnumerateArcPoints(ScArc arc, int pointCount)
     {
-        double startAngle = arc.StartAngle;
-        double endAngle = arc.EndAngle;
+        double startAngle = arc.StartAngleDegrees;
+        double endAngle = arc.StartAngleDegrees + arc.SweepAngleDegrees;
 
         // When the end angle is not past the start (within 1e-6), 360 is added so the sweep runs
         // counterclockwise across zero. For example, 350→10 becomes 350→370, a 20° sweep. Equal

@@ -82,7 +82,7 @@ public sealed partial class BoundaryCleanup
         }
 
         // The whole drawing is selected after cleanup.
-        document.Selection.Create(document.Entities);
+        document.Selection.SetSelectionRange(document.Entities, document.Entities);
         document.MarkDirty();
 
         WriteStats(state.sidecarData, state.counterTarget, applyInitialProjectScale);
@@ -101,19 +101,19 @@ public sealed partial class BoundaryCleanup
         {
             writeMessage?.Invoke("Section finalization: TBL-ATT layer not found.");
             return new FinalizeSectionSheetResult(
-                TextLayersMoved: 0,
-                TblAttributeLayerDeleted: false,
+                ErasedEntityCount: 0,
+                LayerDeleted: false,
                 Warning: "TBL-ATT layer not found.");
         }
 
         document.PushUndo(new EntitiesUndoAction("Finalize section sheet", document.Entities, document.BlockDefinitions));
 
-        // Only plain text, multiline text and attribute references are removed. Other entities on
-        // TBL-ATT stay and may stop the layer deletion below.
+        // Only plain text and multiline text are removed. Other entities on TBL-ATT stay and may
+        // stop the layer deletion below.
         var textAttributes = document.Entities
             .Where(entity =>
                 entity.LayerName.Equals("TBL-ATT", StringComparison.OrdinalIgnoreCase) &&
-                (entity is ScDText or ScMText or ScBlockAttributeReference))
+                (entity is ScDText or ScMText))
             .ToList();
 
         foreach (var textAttribute in textAttributes)
@@ -228,7 +228,7 @@ public sealed partial class BoundaryCleanup
                 continue;
             }
 
-            block.ReplaceAttributes(syncedAttributes);
+            block.SetForeignXData(syncedAttributes);
             markersUpdated++;
             textsUpdated += syncedAttributes.Count;
         }

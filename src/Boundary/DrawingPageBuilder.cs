@@ -139,7 +139,7 @@ private static IEnumerable<ScBlockAttributeReference> ApplyAttributeValues(
                         ? editCounter.ToString(System.Globalization.CultureInfo.InvariantCulture)
                         : attribute.UsesPointSequenceCount
                             ? sequenceCount.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                            : attribute.PreviewValue;
+                            : attribute.DefaultValue;
         yield return new ScBlockAttributeReference(
             attribute.Tag,
             value,
@@ -158,9 +158,9 @@ private static IEnumerable<ScBlockAttributeReference> ApplyAttributeValues(
             attribute.IsUpsideDown,
             attribute.IsBackwards,
             attribute.WidthFactor,
-            attribute.Value,
-            attribute.BindingPath,
-            attribute.AttributeFlags);
+            attribute.TextWidth,
+            attribute.FontName,
+            attribute.FontStyle);
     }
 }
 

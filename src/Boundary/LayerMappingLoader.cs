@@ -298,7 +298,7 @@ public sealed class LayerMappingLoader
         // is not reported.
         if (!sourceLayer.IsCurrent
             && !sourceLayer.Name.Equals(DefPntLayerName, StringComparison.OrdinalIgnoreCase)
-            && !drawing.Layers.IsLayerInUse(sourceLayer.Name))
+            && !drawing.Entities.Any(entity => entity.LayerName.Equals(sourceLayer.Name, StringComparison.OrdinalIgnoreCase)))
         {
             messages.Add(
                 $"Source layer '{sourceLayer.Name}' is no longer in use after moving {movedCount} entities.");

@@ -315,7 +315,7 @@ public sealed class LdcCorrectionResolver
                 correction = boundarySegment.Correction;
                 // For example, an azimuth of 300 plus 180 gives 480, which normalizes to 120.
                 var flippedBearing = NormalizeAzimuth(correction.Bearing.Azimuth + 180d);
-                correction.Bearing = CreateBearingData(flippedBearing);
+                correction = correction with { Bearing = CreateBearingData(flippedBearing) };
             }
 
             return true;
@@ -1030,7 +1030,7 @@ public sealed class LdcCorrectionResolver
         }
 
         correction = reversedCorrection;
-        correction.Bearing = CreateBearingData(reversedCorrection.Bearing.Azimuth + 180d);
+        correction = correction with { Bearing = CreateBearingData(reversedCorrection.Bearing.Azimuth + 180d) };
         return true;
     }
 

@@ -8,6 +8,7 @@ using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Survey;
 using CadDrawing = CadImport.CadDrawing;
 using GeoMath = Subdivision.GeoMath;
+using ImportStatus = App.Validation.ImportStatus;
 using NameFormatter = App.Validation.NameFormatter;
 using SegmentCorrector = Subdivision.SegmentCorrector;
 using StringTable = Localization.StringTable;

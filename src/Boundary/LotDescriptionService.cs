@@ -104,14 +104,15 @@ public sealed class LotDescriptionService
 
         // Build the lot description pages.
         var buildResult = await _renderingService.BuildDescriptionAsync(document, sidecar, request, metadata, lots, correctionsResult, sourceLidMarkupInsertionPoint);
-        // The build result is cloned rather than changed in place, so the instance returned by the
+        // The build result is copied rather than changed in place, so the instance returned by the
         // rendering service is never altered. Duplicates are dropped case-insensitively, and the
         // first spelling of each message is kept.
         if (lsWarnings.Count > 0)
         {
-            var mergedBuildResult = buildResult.Clone();
-            mergedBuildResult.MissingMetadata = [..buildResult.MissingMetadata.Concat(lsWarnings).Distinct(StringComparer.OrdinalIgnoreCase)];
-            buildResult = mergedBuildResult;
+            buildResult = buildResult with
+            {
+                MissingMetadata = [..buildResult.MissingMetadata.Concat(lsWarnings).Distinct(StringComparer.OrdinalIgnoreCase)]
+            };
         }
 
         // These diagnostic lines are always produced, even when nothing is missing, because the
@@ -120,9 +121,10 @@ public sealed class LotDescriptionService
         IReadOnlyList<string> missingMetadata = CollectMissingMetadataWarnings(sidecar, metadata, request, lots, correctionsResult);
         if (missingMetadata.Count > 0)
         {
-            var mergedBuildResult = buildResult.Clone();
-            mergedBuildResult.MissingMetadata = [..buildResult.MissingMetadata.Concat(missingMetadata).Distinct(StringComparer.OrdinalIgnoreCase)];
-            buildResult = mergedBuildResult;
+            buildResult = buildResult with
+            {
+                MissingMetadata = [..buildResult.MissingMetadata.Concat(missingMetadata).Distinct(StringComparer.OrdinalIgnoreCase)]
+            };
         }
 
         return new LotDescriptionPreparedResult(true, buildResult, correctionsResult, string.Empty);

@@ -57,10 +57,10 @@ namespace Boundary {
       // success, even when the companion import or the title block pass finds nothing.
       if (conversionType == NMaxConversionType.None) return NMaxMigrationResult.Failure(StringTable.CJv());
 
-      // B drawings use the three-way polyline mapping, which includes the tie line layer. Every
-      // other type uses the proxy mapping, which also moves text and lines.
+      // Consolidation-subdivision drawings use the three-way polyline mapping, which includes the
+      // tie line layer. Every other type uses the proxy mapping, which also moves text and lines.
       var stats = conversionType switch {
-        NMaxConversionType.B
+        NMaxConversionType.ConsolidationSubdivision
           => NormalizePolylineLayers(drawing),
         _ => NormalizeProxyConventions(drawing)
       };

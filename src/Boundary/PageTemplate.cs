@@ -1,4 +1,5 @@
 using global::GalriNor.App.Services;
+using global::App.Validation;
 
 namespace Boundary
 {

@@ -4,6 +4,7 @@ using global::GalriNor.App.Services;
 using global::Alignment;
 using global::Platform;
 using global::Localization;
+using global::App.Validation;
 
 namespace Boundary
 {

@@ -30,3 +30,20 @@ public static class DrawingSourceValues
     public const string Autocad = AutoCad;
     public const string Generated = "Generated";
 }
+
+/// <summary>
+/// Read status of a report source file, as the report file reader sets it.
+/// </summary>
+public static class ReadStatusValues
+{
+    public static string Read => Localization.StringTable.BDO();
+}
+
+/// <summary>
+/// File types of report source files: the extension with its leading dot. AutoCAD subdivision
+/// records come as XML exports.
+/// </summary>
+public static class FileTypeValues
+{
+    public const string Autocad = ".xml";
+}

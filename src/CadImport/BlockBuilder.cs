@@ -122,7 +122,7 @@ public static class BlockBuilder
             // entity in the drawing.
             case TextFindScope.All:
                 drawing.AddBlockDefinitionWithUndo(definition, description);
-                drawing.Selection.ReplaceWith(drawing.Entities);
+                drawing.Selection.SetSelectionRange(drawing.Entities, drawing.Entities);
                 break;
             case TextFindScope.Layer:
                 // A null reference is passed, so the copied entities are replaced without a new

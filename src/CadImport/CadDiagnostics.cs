@@ -146,7 +146,7 @@ internal static class CadDiagnostics
             .Count(group => group.Count() > 1);
         var xDataReferences = entities
             .OfType<ScBlockReference>()
-            .Count(reference => reference.XData.ApplicationName.Equals(CadXDataHelper.DefaultApplicationName, StringComparison.OrdinalIgnoreCase));
+            .Count(reference => reference.XData.ApplicationName.Equals(CadXData.DefaultApplicationName, StringComparison.OrdinalIgnoreCase));
 
         builder.AppendLine("[CadEngine]");
         builder.AppendLine("entities=" + entities.Count.ToString(CultureInfo.InvariantCulture));
@@ -185,7 +185,7 @@ internal static class CadDiagnostics
 
         // Only block references whose XData application name matches the default, ignoring case,
         // are listed. The XData count above uses the same filter.
-        foreach (var reference in entities.OfType<ScBlockReference>().Where(reference => reference.XData.ApplicationName.Equals(CadXDataHelper.DefaultApplicationName, StringComparison.OrdinalIgnoreCase)).Take(8))
+        foreach (var reference in entities.OfType<ScBlockReference>().Where(reference => reference.XData.ApplicationName.Equals(CadXData.DefaultApplicationName, StringComparison.OrdinalIgnoreCase)).Take(8))
         {
             builder.AppendLine("[XDataReference]");
             AppendEntity(builder, "  Entity", reference);

@@ -78,7 +78,7 @@ public sealed class CadDrawingFileService
             GridSettings = CloneGridSettings(drawing.GridSettings),
             SnapSettings = CloneOsnapSettings(drawing.OsnapSettings),
             XData = new CadXData(),
-            Sketchpad = drawing.Sketchpad.d(),
+            Sketchpad = drawing.Sketchpad.ToDocument(),
             ProjectMetadata = ((projectMetadata == null) ? new Dictionary<string, object>() : new Dictionary<string, object>(projectMetadata))
         };
     }
@@ -123,10 +123,10 @@ public sealed class CadDrawingFileService
             drawing.TextStyles.A(document.TextStyles, document.CurrentTextStyle);
         }
         // Block definitions are added only after the document state has been loaded.
-        drawing.AddEntities(list);
+        drawing.SetBlockDefinitions(list);
         drawing.SetPointDisplayStyle(document.PointDisplaySettings?.StyleName ?? StringTable.bMo(), document.PointDisplaySettings?.Size ?? 5f, document.PointDisplaySettings?.IsScreenRelative ?? true);
         drawing.ApplyPointLabelSettings(document.PointLabelSettings ?? new PointLabelSettings());
-        drawing.Sketchpad.A(document.Sketchpad);
+        drawing.Sketchpad.LoadDocument(document.Sketchpad);
         // Loading counts as a clean state, so a freshly opened file is not reported as modified.
         drawing.MarkSaved();
     }

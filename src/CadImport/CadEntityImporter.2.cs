@@ -33,7 +33,7 @@ public sealed partial class CadEntityImporter
 
             // Inserts nested inside a definition are expanded, so a definition can hold references
             // to other definitions.
-            foreach (var converted in ConvertEntity(entity, context.Diagnostics, context, expandInserts: true))
+            foreach (var converted in ConvertEntity(entity, context.Diagnostics, context, blockAttribute: true))
             {
                 // Definition entities are stored relative to the base point, and every insert
                 // places them by its own transform.
@@ -145,7 +145,7 @@ public sealed partial class CadEntityImporter
             // recurse through this fallback again.
             foreach (var child in insert.Explode())
             {
-                exploded.AddRange(ConvertEntity(child, diagnostics, context, expandInserts: false));
+                exploded.AddRange(ConvertEntity(child, diagnostics, context, blockAttribute: false));
             }
 
             // An explode that yields no convertible children returns an empty list with no
@@ -243,7 +243,7 @@ public sealed partial class CadEntityImporter
         {
             // The annotation is converted alongside the leader and is not nested in it, so it is
             // imported as a separate entity.
-            converted.AddRange(ConvertEntity(leader.AssociatedAnnotation, diagnostics, context, expandInserts: false));
+            converted.AddRange(ConvertEntity(leader.AssociatedAnnotation, diagnostics, context, blockAttribute: false));
         }
 
         // A leader is counted only when it produced a line or an annotation.
@@ -372,11 +372,11 @@ public sealed partial class CadEntityImporter
             horizontalJustification: ToHorizontalJustification(attribute.HorizontalAlignment),
             verticalJustification: ToVerticalJustification(attribute.VerticalAlignment),
             attachmentPoint: ToAttachmentPoint(attribute.HorizontalAlignment, attribute.VerticalAlignment),
-            mirroredX: attribute.Mirror.HasFlag(TextMirrorFlag.UpsideDown),
-            mirroredY: attribute.Mirror.HasFlag(TextMirrorFlag.Backward),
+            isUpsideDown: attribute.Mirror.HasFlag(TextMirrorFlag.UpsideDown),
+            isBackwards: attribute.Mirror.HasFlag(TextMirrorFlag.Backward),
             widthFactor: ClampToFloat(attribute.WidthFactor <= 0 ? 1.0 : attribute.WidthFactor),
-            styleFileName: styleFileName,
-            styleFontFamily: styleFontFamily);
+            fontName: styleFileName,
+            fontStyle: styleFontFamily);
     }
 
     private static ScBlockAttributeReference? ToBlockAttributeReference(AttributeEntity attribute, BlockInsertTransform transform)
@@ -404,16 +404,16 @@ public sealed partial class CadEntityImporter
             layer.LineTypeName,
             layer.LineWeight,
             attribute.Style?.Name ?? "Standard",
-            visible: !attribute.Flags.HasFlag(AttributeFlags.Hidden),
+            isVisible: !attribute.Flags.HasFlag(AttributeFlags.Hidden),
             horizontalJustification: ToHorizontalJustification(attribute.HorizontalAlignment),
             verticalJustification: ToVerticalJustification(attribute.VerticalAlignment),
             attachmentPoint: ToAttachmentPoint(attribute.HorizontalAlignment, attribute.VerticalAlignment),
-            mirroredX: attribute.Mirror.HasFlag(TextMirrorFlag.UpsideDown),
-            mirroredY: attribute.Mirror.HasFlag(TextMirrorFlag.Backward),
+            isUpsideDown: attribute.Mirror.HasFlag(TextMirrorFlag.UpsideDown),
+            isBackwards: attribute.Mirror.HasFlag(TextMirrorFlag.Backward),
             widthFactor: ClampToFloat(attribute.WidthFactor <= 0 ? 1.0 : attribute.WidthFactor),
-            rotationDegrees: null,
-            styleFileName: styleFileName,
-            styleFontFamily: styleFontFamily);
+            textWidth: null,
+            fontName: styleFileName,
+            fontStyle: styleFontFamily);
     }
 
     private static List<ScEntity> ImportExploded(Entity entity, ImportStatistics diagnostics, BlockDefinitionResolver context, string kind)
@@ -432,7 +432,7 @@ public sealed partial class CadEntityImporter
             var exploded = new List<ScEntity>();
             foreach (var child in children)
             {
-                exploded.AddRange(ConvertEntity(child, diagnostics, context, expandInserts: false));
+                exploded.AddRange(ConvertEntity(child, diagnostics, context, blockAttribute: false));
             }
 
             // Only hatches are counted as skipped when nothing converts. Other kinds leave that

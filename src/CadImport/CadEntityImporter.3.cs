@@ -15,7 +15,7 @@ public sealed partial class CadEntityImporter
     {
         var converter = new LwVertexPointConverter { Polyline = entity };
         var vertices = entity.Vertices.Select(converter.ConvertVertex).ToList();
-        var startWidths = entity.Vertices.Select(vertex => (float)vertex.StartWidth).ToList();
+        var bulges = entity.Vertices.Select(vertex => (float)vertex.Bulge).ToList();
         var endWidths = entity.Vertices.Select(vertex => (float)vertex.EndWidth).ToList();
         return new ScPolyline(
             vertices,
@@ -26,14 +26,14 @@ public sealed partial class CadEntityImporter
             entity.IsClosed,
             ClampToFloat(entity.ConstantWidth),
             endWidths,
-            startWidths);
+            bulges);
     }
 
     private static ScPolyline? ConvertPolyline2D(Polyline2D entity, LayerStyleKey layer)
     {
         var converter = new Vertex2DPointConverter { Polyline = entity };
         var vertices = entity.Vertices.Select(converter.ConvertVertex2D).ToList();
-        var startWidths = entity.Vertices.Select(vertex => (float)vertex.StartWidth).ToList();
+        var bulges = entity.Vertices.Select(vertex => (float)vertex.Bulge).ToList();
         var endWidths = entity.Vertices.Select(vertex => (float)vertex.EndWidth).ToList();
         return new ScPolyline(
             vertices,
@@ -44,7 +44,7 @@ public sealed partial class CadEntityImporter
             entity.IsClosed,
             ClampToFloat(Math.Max(entity.StartWidth, entity.EndWidth)),
             endWidths,
-            startWidths);
+            bulges);
     }
 
     private static ScArc? ConvertArc(Arc entity, LayerStyleKey layer)

@@ -398,7 +398,7 @@ public sealed partial class CadEntityImporter
         float scale = Math.Max((Math.Abs(insert.ScaleX) + Math.Abs(insert.ScaleY)) / 2f, 0.001f);
         // Attribute positions are stored relative to the block, so they are mapped through the
         // insert's own transform into world coordinates before export.
-        ScPoint transformed = insert.CreateTransform().ToWorld(source.Position);
+        ScPoint transformed = insert.CreateTransform().TransformPoint(source.Position);
         float height = source.Height * scale;
         // Attribute rotation is relative to the insert. Example: 15° on an insert rotated 30°
         // exports as 45°.
@@ -474,7 +474,7 @@ public sealed partial class CadEntityImporter
             verticalJustification,
             ToAttachmentPoint(ToHorizontalAlignment(horizontalJustification), ToVerticalAlignment(verticalJustification)));
 
-        return probe.ToUcsInsertionPoint();
+        return probe.NotifyGeometryChanged();
     }
 
     private static void ApplyEntityProperties(
@@ -578,7 +578,7 @@ public sealed partial class CadEntityImporter
         return new TextEntity
         {
             Value = source.TextString,
-            InsertPoint = ToXyz(source.ToUcsInsertionPoint()),
+            InsertPoint = ToXyz(source.NotifyGeometryChanged()),
             AlignmentPoint = ToXyz(source.InsertionPoint),
             Height = source.Height,
             Rotation = ToRadians(source.RotationDegrees),

@@ -104,7 +104,7 @@ public sealed partial class CadEntityImporter
 
     private static List<string> CollectApplicationNames(CadDrawing plan, IEnumerable<string>? registeredApplications)
     {
-        var entityAppIds = plan.Entities.SelectMany(entity => entity.ExtendedData.Select(record => record.AppName));
+        var entityAppIds = plan.Entities.SelectMany(entity => entity.ForeignXData.Prepend(entity.XData).Select(record => record.ApplicationName));
         return NormalizeAppNames((registeredApplications ?? Array.Empty<string>()).Concat(entityAppIds));
     }
 

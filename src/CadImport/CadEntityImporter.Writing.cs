@@ -376,7 +376,7 @@ public sealed partial class CadEntityImporter
         // Continuous returns null so the entity keeps its inherited line type and no table entry
         // is made for it.
         if (normalized.Equals(
-            StandardLayer.Continuous,
+            CadDrawing.Continuous,
             StringComparison.OrdinalIgnoreCase))
         {
             return null;
@@ -837,5 +837,23 @@ public sealed partial class CadEntityImporter
                 => formattable.ToString(null, CultureInfo.InvariantCulture),
             _ => value.ToString() ?? string.Empty,
         };
+    }
+
+    /// <summary>
+    /// Splits text into consecutive pieces of at most chunkLength characters; empty text gives
+    /// one empty piece so the record still holds an entry.
+    /// </summary>
+    private static IEnumerable<string> ChunkText(string text, int chunkLength)
+    {
+        if (string.IsNullOrEmpty(text))
+        {
+            yield return string.Empty;
+            yield break;
+        }
+
+        for (int start = 0; start < text.Length; start += chunkLength)
+        {
+            yield return text.Substring(start, Math.Min(chunkLength, text.Length - start));
+        }
     }
 }

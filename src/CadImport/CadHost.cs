@@ -1447,7 +1447,7 @@ public sealed class CadHost {
             return new CadLayer(layerName, Sc.Get("color.white"), Sc.Get("cad.dxf.byLayer"), 0f);
         }
 
-        return spec.CreateLayer();
+        return spec.ToCadLayer();
     }
 
     private static void AddLayerIfMissing(Dictionary<string, CadLayer> layersByName, CadLayer layer) {

@@ -104,7 +104,7 @@ public sealed class DwgEnlargementEngine
         // All results are added through one undo entry, so a single undo removes the whole
         // enlargement.
         drawing.AddEntitiesWithUndo(result, StringTable.deC());
-        drawing.Selection.a(drawing.Entities);
+        drawing.Selection.ResetSelection(drawing.Entities);
         drawing.MarkDirty();
         return EnlargeDwgResult.Succeed(
             result.Count,

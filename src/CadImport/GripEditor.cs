@@ -45,6 +45,8 @@ public sealed partial class GripEditor
 
     public CadGripPoint? ActiveGrip => _activeGrip;
 
+    public bool IsEditing => _activeGrip != null;
+
     public bool IsRotatingText => _activeGrip is { GripType: DialogCommandKind.Print, Entity: ScText };
 
     /// <summary>
@@ -229,7 +231,7 @@ public sealed partial class GripEditor
         {
             // Reapplies the entity snapshot from BeginEdit. Selection is restored afterwards so it
             // points to the restored entities.
-            _editor.QueryEntitiesNearPolyline(_beforeEntities);
+            _editor.ReplaceEntities(_beforeEntities);
             RestoreSelection();
         }
 
@@ -492,13 +494,13 @@ public sealed partial class GripEditor
         // was empty, the entity of the active grip is selected instead.
         if (selectedIds != null && selectedIds.Count > 0)
         {
-            _editor.Selection.Select(_editor.Entities, _editor.Entities.Where(entity => selectedIds.Contains(entity.Id)));
+            _editor.Selection.SetSelectionRange(_editor.Entities, _editor.Entities.Where(entity => selectedIds.Contains(entity.Id)));
             return;
         }
 
         var activeEntityId = _activeGrip?.EntityId;
         if (activeEntityId.HasValue)
-            _editor.Selection.Select(_editor.Entities, _editor.Entities.FirstOrDefault(entity => entity.Id == activeEntityId.Value));
+            _editor.Selection.SetSelection(_editor.Entities, _editor.Entities.FirstOrDefault(entity => entity.Id == activeEntityId.Value));
     }
 
     /// <summary>

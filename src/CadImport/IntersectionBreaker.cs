@@ -63,7 +63,7 @@ public static class IntersectionBreaker
             }
         }
 
-        document.Selection.SetSelection(document.Entities);
+        document.Selection.SetSelection(document.Entities, null);
         document.MarkDirty();
 
         int touchedEntityCount = changes.Count;

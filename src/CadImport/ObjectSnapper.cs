@@ -33,7 +33,7 @@ public sealed class ObjectSnapper
     /// </summary>
     public CadSnapResult? FindSnap(SKPoint screenPoint, float toleranceScreenPixels, ScPoint? basePoint)
     {
-        ScPoint cursorPoint = _state.Viewport.ToCadPoint(screenPoint);
+        ScPoint cursorPoint = _state.Viewport.ScreenToWorld(screenPoint);
         return FindBestSnap(screenPoint, cursorPoint, toleranceScreenPixels, basePoint);
     } // FindSnap
 
@@ -59,7 +59,7 @@ public sealed class ObjectSnapper
 
         foreach (CadSnapResult candidate in ResolveCandidates(cursorPoint, basePoint))
         {
-            float candidateDistance = GetScreenDistance(screenPoint, _state.Viewport.ToScreenPoint(candidate.Point));
+            float candidateDistance = GetScreenDistance(screenPoint, _state.Viewport.WorldToScreen(candidate.Point));
             int candidatePriority = GetPriority(candidate.Kind);
             // Candidates are produced from a square search box, so corners of that box can lie
             // farther than the tolerance; this filters them to a true circle in screen pixels.

@@ -292,8 +292,8 @@ public sealed class CadParcelExtractor
             .GroupBy(parcel => parcel.Handle, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
-        // Only polylines on the layers listed in aoar are used.
-        foreach (var polyline in drawing.Entities.OfType<ScPolyline>().Where(item => ParcelNormalizer.aoar.Contains(item.LayerName)))
+        // Only polylines on the parcel layers are used.
+        foreach (var polyline in drawing.Entities.OfType<ScPolyline>().Where(item => ParcelNormalizer.ParcelLayerNames.Contains(item.LayerName)))
         {
             var handle = polyline.EnsureHandle();
             parcelsByHandle.TryGetValue(handle, out var parcel);

@@ -21,6 +21,17 @@ public sealed class ParcelNormalizer
         ".xml"
     };
 
+    // Layers of the generated subdivision drawing: the changed (new) boundaries and the dashed
+    // previous lots. Parcel polylines are read from these layers.
+    public const string ChangedBoundaryLayer = "ChangedBoundary";
+    public const string DashedLotLayer = "DashedLot";
+
+    public static readonly HashSet<string> ParcelLayerNames = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ChangedBoundaryLayer,
+        DashedLotLayer
+    };
+
     public static readonly HashSet<string> NumericParcelTypes = new(StringComparer.OrdinalIgnoreCase)
     {
         StringTable.ParcelTypeName2(),

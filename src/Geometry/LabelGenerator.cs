@@ -20,9 +20,9 @@ public sealed class LabelGenerator
     #region Lot Labels
 
     /// <summary>
-    /// The minimum label height is the arrow scale factor from the sidecar preferences.
+    /// The label scale is the arrow scale factor from the sidecar preferences; label heights derive from it.
     /// </summary>
-    public double MinimumTextHeight(CadNodSidecarData? nodData) => PreferencesSidecar.GetArrowScaleFactor(nodData, null);
+    public double ResolveNodScale(CadNodSidecarData? nodData) => PreferencesSidecar.GetArrowScaleFactor(nodData, null);
 
     public int CreatePointLabels(
         CadDrawing document,
@@ -35,7 +35,7 @@ public sealed class LabelGenerator
         CadNodSidecarData? nodData)
     {
         List<ScEntity> created = [];
-        float textHeight = ToTextHeight(MinimumTextHeight(nodData));
+        float textHeight = ToTextHeight(ResolveNodScale(nodData));
 
         foreach (ScPolyline boundary in boundaries.Where(static boundary => boundary.Vertices.Count >= 2))
         {
@@ -73,7 +73,7 @@ public sealed class LabelGenerator
         CadNodSidecarData? nodData = null)
     {
         List<ScEntity> created = [];
-        float textHeight = ToTextHeight(MinimumTextHeight(nodData));
+        float textHeight = ToTextHeight(ResolveNodScale(nodData));
         string textLayerName = options.TextLayerName;
         LabelFactory.EnsureLayer(document, textLayerName, GetTextLayerColor(textLayerName), true);
         // Existing text already on the target layer is seeded into the spacing list, so new corner

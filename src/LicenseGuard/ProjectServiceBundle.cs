@@ -1,8 +1,8 @@
 namespace LicenseGuard;
 
 /// <summary>
-/// The project services handed to the main window model. The bundle serves as the licence gate
-/// when no gate is passed in.
+/// The services a host hands to the main window in one object. It answers licence questions
+/// itself, so the main window uses it as its licence gate when no separate gate is given.
 /// </summary>
 public interface ProjectServiceBundle : ILicenseGate
 {

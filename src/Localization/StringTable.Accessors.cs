@@ -14253,6 +14253,8 @@ namespace Localization
         public static string aph() => Cache[41850] ?? LoadString(41850, 0, 0);
         public static string dsi() => Cache[41851] ?? LoadString(41851, 0, 0);
         public static string dtP() => Cache[41852] ?? LoadString(41852, 0, 0);
+        public static string EDC() => Cache[41862] ?? LoadString(41862, 0, 0);
+        public static string EDb() => Cache[41863] ?? LoadString(41863, 0, 0);
 
         private static readonly Dictionary<string, int> TextKeys = new()
         {
@@ -14267,6 +14269,6 @@ namespace Localization
             ["Survey.Kml.SelectionStatus.Accepted"] = 41861,
         };
 
-        internal const int EntryCount = 41862;
+        internal const int EntryCount = 41864;
     }
 }

@@ -150,4 +150,5 @@ public enum PermissionScope
     Public = 12,
     Private = 13,
     Custom = 14,
+    Extended = 15,
 }

@@ -25,6 +25,17 @@ public sealed class CustomDataService
     public const string SeltaNoDictionaryName = "SeltaNo";
 
     /// <summary>
+    /// Keys of the drawing scale values kept in the custom data: the survey scale denominator and
+    /// the text height factor applied to it.
+    /// </summary>
+    public static class Keys
+    {
+        public static string Denominator => Localization.StringTable.SurveyScaleDenominatorKey();
+
+        public static string Scale => Localization.StringTable.TextHeightFactorKey();
+    }
+
+    /// <summary>
     /// A missing dictionary gives an empty list, never null.
     /// </summary>
     public IReadOnlyList<KeyValueEntry> GetCustomDataEntries(CadNodSidecarData XDataSidecar)

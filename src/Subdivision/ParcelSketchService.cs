@@ -23,28 +23,28 @@ public sealed class ParcelSketchService
         if (polylines.Count == 0)
         {
             adjoiningResult = AutoSketchAdjoiningExecutionResult.Create(
-                createdCount: 0,
-                updatedCount: 0,
-                removedCount: 0,
-                skippedNearRoadCount: 0,
-                skippedNestedFarLandCount: 0,
-                skippedInternalEdgeCount: 0,
-                littleLittleCreated: false,
+                selectedLotCount: 0,
+                adjoiningSegmentCount: 0,
+                parcelLabelCount: 0,
+                cornerLabelCount: 0,
+                resultantLotCount: 0,
+                cornerMonumentCount: 0,
+                tempLabelUsed: false,
                 "目前沒有量測線資料，已略過毗鄰地界繪製。");
         }
         else
         {
-            adjoiningResult = new AdjoiningParcelExecutor().A(
+            adjoiningResult = new AdjoiningParcelExecutor().Execute(
                 doc,
                 nodSidecar,
                 polylines,
                 qiType,
                 fixMeters,
-                skipRoadEdgeNearby: true,
-                enableAddAutoRepeat: !wantDrawRiver,
-                materializeToDoc: false,
-                postWorkflowTrivialCleanup: true,
-                emitAdjoiningHostNote: true);
+                labelCornerNumbers: true,
+                labelParcelNumberAndArea: !wantDrawRiver,
+                createConsolidationBoundary: false,
+                performCleanup: true,
+                addCornerMonuments: true);
         }
 
         return new SimpleSketchAutoPipelineResult(cleanedTextCount, adjoiningResult);

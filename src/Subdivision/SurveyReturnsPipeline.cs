@@ -468,7 +468,7 @@ public sealed class SurveyReturnsPipeline
         int blockDefinitionCount = document.BlockDefinitions.Count;
         if (blockDefinitionCount > 0)
         {
-            document.AddEntities(Array.Empty<ScBlockDefinition>());
+            document.SetBlockDefinitions(Array.Empty<ScBlockDefinition>());
         }
 
         int removedLayerCount = 0;

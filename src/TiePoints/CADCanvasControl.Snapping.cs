@@ -24,7 +24,7 @@ public sealed class ObjectSnapResolver
             // Tolerance is clamped to at least 1 screen pixel, so a zero or negative setting still
             // allows a snap. inputController may be null, in which case no reference point is
             // passed.
-            var osnap = engine.SnapService.TrySnap(
+            var osnap = engine.SnapService.FindBestSnap(
                 screenPoint,
                 worldPoint,
                 MathF.Max(engine.OsnapSettings.SnapToleranceScreenPixels, 1f),
@@ -46,7 +46,7 @@ public sealed class ObjectSnapResolver
         // grid result always counts as snapped and carries no entity id.
         if (engine.GridSettings.SnapToGridEnabled)
         {
-            CadSnapResult gridSnapped = engine.SnapService.TrySnapToGrid(worldPoint);
+            CadSnapResult gridSnapped = engine.SnapService.SnapToGrid(worldPoint);
 
             snappedPoint = gridSnapped.Point;
 

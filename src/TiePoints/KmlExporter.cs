@@ -302,7 +302,7 @@ public sealed class KmlExporter
                     new XElement(
                         NS + "GroundOverlay",
                         new XElement(NS + "name", string.Create(CultureInfo.InvariantCulture, $"{zoom}/{tileX}/{tileY}")),
-                        new XElement(NS + "Icon", new XElement(NS + "href", basemap.A(zoom, tileX, tileY))),
+                        new XElement(NS + "Icon", new XElement(NS + "href", basemap.BuildTileUrl(zoom, tileX, tileY))),
                         new XElement(
                             NS + "LatLonBox",
                             new XElement(NS + "north", FormatDegrees(LatitudeFromTileY(tileY, zoom))),

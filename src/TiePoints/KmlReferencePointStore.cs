@@ -77,9 +77,8 @@ public sealed class KmlReferencePointStore
             return KmlReferencePointSaveResult.Fail("That reference point name already exists. Use a different name.");
         }
 
-        // A clone is stored so later edits to the caller's record do not change the saved list.
-        var copy = record.Clone();
-        copy.ReferenceName = record.ReferenceName.Trim();
+        // A copy is stored so later edits to the caller's record do not change the saved list.
+        var copy = record with { ReferenceName = record.ReferenceName.Trim() };
         records.Add(copy);
         Write(records);
         return KmlReferencePointSaveResult.Ok("Reference point saved.");

@@ -19,15 +19,15 @@ public static class LayerFactory
         case StorageMode.Default:
             string? apiKey = sentinelHubApiKey;
             DateOnly? requestedDate = date;
-            layer = new SentinelLayer(apiKey, null, new DateOnly?(requestedDate.HasValue ? requestedDate.GetValueOrDefault() : GetDefaultSentinelDate()));
+            layer = new SentinelHubBasemap(apiKey, null, new DateOnly?(requestedDate.HasValue ? requestedDate.GetValueOrDefault() : GetDefaultSentinelDate()));
             break;
         case StorageMode.Readonly:
-            layer = new StaticLayer(null);
+            layer = new EsriWorldImagery(null);
             break;
         // Every other kind is looked up in the imagery catalog and must have a tile template, or
         // WaybackLayer throws.
         default:
-            layer = new WaybackLayer(ImagerySourceCatalog.Get(kind));
+            layer = new WaybackLayer(ImagerySourceCatalog.FindBySource(kind));
             break;
         }
 

@@ -154,7 +154,7 @@ public sealed class SurveyPlanUpdater(
                 continue;
             }
 
-            reference.ReplaceAttributes(updatedAttributes);
+            reference.SetForeignXData(updatedAttributes);
             updatedCount += observableChangeCount;
         }
 

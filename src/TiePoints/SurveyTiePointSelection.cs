@@ -29,6 +29,13 @@ public sealed class SurveyTiePointSelection
     public string Projection { get; set; } = string.Empty;
     public string Bearing { get; set; } = string.Empty;
 
+    /// <summary>
+    /// How the tie point is named in the dialogs: the monument, then its municipality or city and
+    /// province, comma-separated, leaving out blank parts. Derived, so it is not stored.
+    /// </summary>
+    public string Description => string.Join(", ",
+        new[] { MonumentName, MunCity, Province }.Where(static part => !string.IsNullOrWhiteSpace(part)).Select(static part => part.Trim()));
+
     public SurveyTiePointSelection Clone() => (SurveyTiePointSelection)MemberwiseClone();
 
     /// <summary>
@@ -71,4 +78,8 @@ public sealed class SurveyTiePointSelection
     }
 
     public static SurveyTiePointSelection A(IReadOnlyDictionary<string, string>? values) => FromValues(values);
+
+    public Dictionary<string, string> ToValues() => ToDictionary();
+
+    public Dictionary<string, string> a() => ToDictionary();
 }

@@ -12,9 +12,9 @@ public sealed class TileDownloader
 
     public async Task<byte[]> DownloadTileAsync(TileLayer layer, int column, int row, int zoom, CancellationToken cancellationToken = default(CancellationToken))
     {
-        // Refresh runs before the URL is built so a layer can update its template first.
-        layer.Refresh();
-        string url = layer.GetTileUrl(column, row, zoom);
+        // Validate runs before the URL is built so a misconfigured layer fails before any request.
+        layer.Validate();
+        string url = layer.GetTileUrl(zoom, column, row);
 
         byte[] result;
         try

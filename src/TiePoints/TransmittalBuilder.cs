@@ -58,8 +58,7 @@ public sealed class TransmittalBuilder
                 loadResult.Entities.Select(static entity => entity.Clone()),
                 StringTable.eab(),
                 StringTable.bPT(),
-                enforceBasePointOrigin: true,
-                modelSpaceAttributeDefinitions: modelSpaceAttributeDefinitions),
+                attributeDefinitions: modelSpaceAttributeDefinitions),
             loadResult.BlockDefinitions.Select(static definition => definition.Clone()).ToList(),
             loadResult.Summary);
     }

@@ -16,7 +16,7 @@ public sealed class WaybackCatalog
     private static readonly TimeSpan CacheLifetime = TimeSpan.FromHours(12);
 
     private readonly SemaphoreSlim mutex = new(1, 1);
-    private EsriWaybackRelease? cache;
+    private ImageryRelease? cache;
     private DateTime cacheTimestampUtc;
 
     public static WaybackCatalog Shared => SharedInstance;
@@ -24,7 +24,7 @@ public sealed class WaybackCatalog
     /// <summary>
     /// Returns the newest catalog entry that has a valid metadata URL and release date.
     /// </summary>
-    public async Task<EsriWaybackRelease?> GetLatestReleaseAsync(HttpClient httpClient, CancellationToken cancellationToken)
+    public async Task<ImageryRelease?> GetLatestReleaseAsync(HttpClient httpClient, CancellationToken cancellationToken)
     {
         // Fast path without the lock: a cached release younger than 12 hours is returned before
         // any waiting, so most calls never touch the semaphore.
@@ -43,11 +43,11 @@ public sealed class WaybackCatalog
                 return cache;
             }
 
-            EsriWaybackRelease? result;
+            ImageryRelease? result;
             try
             {
                 string json = await httpClient.GetStringAsync(StringTable.eaO(), cancellationToken).ConfigureAwait(false);
-                EsriWaybackRelease? latest = ParseLatestRelease(json);
+                ImageryRelease? latest = ParseLatestRelease(json);
                 if (latest is not null)
                 {
                     // Only a successful parse replaces the cache; an empty or unusable catalog
@@ -80,16 +80,17 @@ public sealed class WaybackCatalog
     /// <summary>
     /// Parses an Esri Wayback catalog and selects the newest usable release by item date.
     /// </summary>
-    internal static EsriWaybackRelease? ParseLatestRelease(string json)
+    internal static ImageryRelease? ParseLatestRelease(string json)
     {
         using JsonDocument document = JsonDocument.Parse(json);
-        EsriWaybackRelease? latest = null;
+        ImageryRelease? latest = null;
         foreach (JsonProperty entry in document.RootElement.EnumerateObject())
         {
             JsonElement value = entry.Value;
             string itemDate = GetString(value, "itemDate");
             string metadataUrl = GetString(value, "metadataLayerUrl");
             string layerName = GetString(value, "layerName");
+            string tileUrlTemplate = GetString(value, "itemURL");
             // Entries without a metadata URL or a recognizable date are skipped; if no entry
             // qualifies the result is null.
             if (metadataUrl.Length != 0 && TryParseReleaseDate(itemDate, out DateOnly releaseDate))
@@ -98,7 +99,7 @@ public sealed class WaybackCatalog
                 // enumerated wins.
                 if (latest is null || releaseDate > latest.ReleaseDate)
                 {
-                    latest = new EsriWaybackRelease(entry.Name, releaseDate, itemDate, metadataUrl, layerName);
+                    latest = new ImageryRelease(entry.Name, releaseDate, layerName.Length != 0 ? layerName : itemDate, tileUrlTemplate, metadataUrl);
                 }
             }
         }
@@ -109,7 +110,7 @@ public sealed class WaybackCatalog
     /// <summary>
     /// Queries the release metadata for the imagery at the given point and builds its tile path.
     /// </summary>
-    public async Task<string?> GetTileTemplateAsync(HttpClient httpClient, EsriWaybackRelease release, double latitude, double longitude, CancellationToken cancellationToken)
+    public async Task<string?> GetTileTemplateAsync(HttpClient httpClient, ImageryRelease release, double latitude, double longitude, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(release.MetadataUrl))
         {

@@ -63,7 +63,7 @@ public sealed class WipeoutCornerService
             .ToList();
 
         UpdateModelspaceEntityGroups(document, wipeouts);
-        document.Selection.SelectMany(document.Entities);
+        document.Selection.ResetSelection(document.Entities);
         document.MarkDirty();
         AddSummaryFieldsIfAvailable(nodData, targets.Count, wipeouts.Count);
         return new WipeoutCornerResult(

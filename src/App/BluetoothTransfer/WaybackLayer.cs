@@ -20,15 +20,15 @@ public sealed class WaybackLayer : TileLayer
     public int MaxZoom => source.MaxZoom;
 
     /// <summary>
-    /// Nothing to refresh because the tile template is fixed when the layer is built.
+    /// Nothing to check here because the tile template is checked when the layer is built.
     /// </summary>
-    public void Refresh()
+    public void Validate()
     {
     }
 
-    public string GetTileUrl(int column, int row, int zoom)
+    public string GetTileUrl(int zoom, int x, int y)
     {
-        return source.GetTileUrl(column, row, zoom);
+        return source.FormatTileUrl(zoom, y, x);
     }
 
     public WaybackLayer(ImagerySource source)

@@ -164,4 +164,17 @@ public readonly record struct MapPoint(double X, double Y);
 /// <summary>
 /// An edge vector of a placed orthophoto in the drawing plane.
 /// </summary>
-public readonly record struct MapVector(double X, double Y);
+public readonly record struct MapVector(double X, double Y)
+{
+    public double Length => Math.Sqrt(X * X + Y * Y);
+
+    /// <summary>
+    /// The vector turned counter-clockwise by the given angle in radians.
+    /// </summary>
+    public MapVector Rotate(double radians)
+    {
+        double cos = Math.Cos(radians);
+        double sin = Math.Sin(radians);
+        return new MapVector(X * cos - Y * sin, X * sin + Y * cos);
+    }
+}

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.IO;
-using GalriNor.App.CAD.Model;
 using CadImport;
 using Collections;
 using TiePoints;

@@ -1,5 +1,5 @@
 using CadImport;
-using Localization;
+using GalriNor.App.Localization;
 using Subdivision;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Enums;

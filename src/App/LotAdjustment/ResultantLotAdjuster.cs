@@ -60,12 +60,12 @@ public sealed class ResultantLotAdjuster
         var data = resultantLotCalculator.BuildResultantLots(context);
         if (!data.PolylinesByKey.TryGetValue(parcelLotNumber, out var targetPolyline))
         {
-            return ResultantLotAdjustmentApplyResult.Error(parcelLotNumber + StringTable.AdjustmentGeometryTargetLotNumberNotFoundSuffix());
+            return ResultantLotAdjustmentApplyResult.Failure(parcelLotNumber + StringTable.AdjustmentGeometryTargetLotNumberNotFoundSuffix());
         }
 
         if (!TryParseTargetEdge(targetPolyline, adjustmentTargetLotNumber, out var selectedEdgeStartIndex, out var selectedEdgeEndIndex))
         {
-            return ResultantLotAdjustmentApplyResult.Error(StringTable.AdjustmentGeometryTargetLotNumberNotFoundPrefix() + adjustmentTargetLotNumber + StringTable.AdjustmentGeometryTargetParcelEdgeNotFoundSuffix() + parcelLotNumber + StringTable.AdjustmentGeometryTargetEdgeMessageSuffix());
+            return ResultantLotAdjustmentApplyResult.Failure(StringTable.AdjustmentGeometryTargetLotNumberNotFoundPrefix() + adjustmentTargetLotNumber + StringTable.AdjustmentGeometryTargetParcelEdgeNotFoundSuffix() + parcelLotNumber + StringTable.AdjustmentGeometryTargetEdgeMessageSuffix());
         }
 
         var parcelAreaSquareMeters = Math.Abs(global::Boundary.SurveyBuilder.ComputeArea(targetPolyline.Vertices));
@@ -73,7 +73,7 @@ public sealed class ResultantLotAdjuster
         // Otherwise the lot would vanish or invert.
         if (adjustmentSquareMeters == 0d || Math.Abs(adjustmentSquareMeters) >= parcelAreaSquareMeters)
         {
-            return ResultantLotAdjustmentApplyResult.Error(StringTable.AdjustmentGeometryTargetLotNumberNotFoundArea());
+            return ResultantLotAdjustmentApplyResult.Failure(StringTable.AdjustmentGeometryTargetLotNumberNotFoundArea());
         }
 
         var (applyMode, anchorLotNumber) = ResolveApplyMode(targetPolyline, selectedEdgeStartIndex, selectedEdgeEndIndex, data.PolylinesByKey);
@@ -103,7 +103,7 @@ public sealed class ResultantLotAdjuster
         {
             if (anchorLotNumber == null)
             {
-                return ResultantLotAdjustmentApplyResult.Error(StringTable.AdjustmentGeometryTargetParcelEdgeRequired());
+                return ResultantLotAdjustmentApplyResult.Failure(StringTable.AdjustmentGeometryTargetParcelEdgeRequired());
             }
 
             var linkedEdgeResult = ApplyLinkedAdjustment(targetPolyline, selectedEdgeStartIndex, selectedEdgeEndIndex, anchorLotNumber, adjustmentSquareMeters, data.PolylinesByKey, log);
@@ -139,7 +139,7 @@ public sealed class ResultantLotAdjuster
     {
         if (!TryGetDesiredEdgeLengths(polyline, startIndex, endIndex, adjustmentSquareMeters, out var desiredStart, out var desiredEnd))
         {
-            return ResultantLotAdjustmentApplyResult.Error(StringTable.AdjustmentGeometrySingleEdgeLengthFailed());
+            return ResultantLotAdjustmentApplyResult.Failure(StringTable.AdjustmentGeometrySingleEdgeLengthFailed());
         }
 
         var startPoint = polyline.Vertices[startIndex];
@@ -206,7 +206,7 @@ public sealed class ResultantLotAdjuster
         var remainingArea = Math.Abs(global::Boundary.SurveyBuilder.ComputeArea(polyline.Vertices)) - adjustmentSquareMeters;
         if (remainingArea <= 0d)
         {
-            return ResultantLotAdjustmentApplyResult.Error(StringTable.CachedText12309());
+            return ResultantLotAdjustmentApplyResult.Failure(StringTable.CachedText12309());
         }
 
         var adjustedPoint = CalculateLinkedSliderPointByAreaSearch(polyline, adjacentEdgeLotNumber, adjacentPolyline, remainingArea, log);
@@ -214,7 +214,7 @@ public sealed class ResultantLotAdjuster
         // treated here as failure.
         if (AreClose(adjustedPoint, default, 1e-9))
         {
-            return ResultantLotAdjustmentApplyResult.Error(StringTable.CachedText12310());
+            return ResultantLotAdjustmentApplyResult.Failure(StringTable.CachedText12310());
         }
 
         // The target lot's corner is set first. The other lots are then matched against the

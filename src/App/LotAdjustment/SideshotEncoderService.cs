@@ -37,11 +37,11 @@ public sealed partial class SideshotEncoder
             !TryParseCoordinate(request.StationEasting, out var sx))
         {
             return new SideshotEncoderDrawResult(
-                Succeeded: false,
+                Success: false,
                 Message: "測站點座標尚未填寫，無法繪圖。",
-                DrawnLineCount: 0,
-                DrawnCircleCount: 0,
-                DrawnTextCount: 0,
+                LineCount: 0,
+                CircleCount: 0,
+                TextCount: 0,
                 SkippedRowCount: request.Rows.Count);
         }
 
@@ -83,11 +83,11 @@ public sealed partial class SideshotEncoder
         var textCount = entities.OfType<ScText>().Count();
 
         return new SideshotEncoderDrawResult(
-            Succeeded: true,
+            Success: true,
             Message: $"已繪製 Sideshot {entities.Count / 3} 條視線（距離文字、視線線與目標圓點），圖層 {SurveyWorkflowDefaults.SideshotLayerName}。隱藏行 / 未填座標已略過。",
-            DrawnLineCount: lineCount,
-            DrawnCircleCount: circleCount,
-            DrawnTextCount: textCount,
+            LineCount: lineCount,
+            CircleCount: circleCount,
+            TextCount: textCount,
             SkippedRowCount: skipped);
     }
 

@@ -7,8 +7,8 @@ namespace App.Validation
         /// none lay within the search radius. Deltas are stake minus setout.
         /// </summary>
         private sealed record ValidationIssue(
-            SurveyPoint2 SetoutPoint,
-            SurveyPoint2? StakePoint,
+            global::App.LotAdjustment.SurveyPoint2 SetoutPoint,
+            global::App.LotAdjustment.SurveyPoint2? StakePoint,
             double? DeltaNorthing,
             double? DeltaEasting,
             double? Distance,

@@ -31,7 +31,7 @@ namespace App.Validation
 
             if (!TryCreateOptions(request, out ConformanceReportOptions options, out var validationError))
             {
-                return ConformanceReportResult.A(
+                return ConformanceReportResult.Failure(
                     validationError,
                     StringTable.Bqh(),
                     StringTable.Bqh(),
@@ -43,14 +43,14 @@ namespace App.Validation
             var messages = new List<string>();
             // Only the setout layer lookup receives the messages list; the stake layer lookup is
             // given none.
-            IReadOnlyList<SurveyPoint2> setoutPoints = layerFilter.A(drawing, options.SetoutLayer, messages);
-            IReadOnlyList<SurveyPoint2> stakePoints = layerFilter.A(drawing, options.StakeLayer);
+            IReadOnlyList<global::App.LotAdjustment.SurveyPoint2> setoutPoints = layerFilter.ExtractPoints(drawing, options.SetoutLayer, messages);
+            IReadOnlyList<global::App.LotAdjustment.SurveyPoint2> stakePoints = layerFilter.ExtractPoints(drawing, options.StakeLayer);
 
             // Setout points are checked before stake points, so when both layers are empty only
             // the setout error is reported.
             if (setoutPoints.Count == 0)
             {
-                return ConformanceReportResult.A(
+                return ConformanceReportResult.Failure(
                     StringTable.bsB() + options.SetoutLayer + StringTable.blZ(),
                     options.SetoutLayer,
                     options.StakeLayer,
@@ -61,7 +61,7 @@ namespace App.Validation
 
             if (stakePoints.Count == 0)
             {
-                return ConformanceReportResult.A(
+                return ConformanceReportResult.Failure(
                     StringTable.bsb() + options.StakeLayer + StringTable.blZ(),
                     options.SetoutLayer,
                     options.StakeLayer,
@@ -109,18 +109,18 @@ namespace App.Validation
             }
 
             return new ConformanceReportResult(
-                IsSuccess: true,
+                Success: true,
                 Message: StringTable.bsD(),
                 SetoutLayer: options.SetoutLayer,
                 StakeLayer: options.StakeLayer,
                 SetoutPointCount: setoutPoints.Count,
                 StakePointCount: stakePoints.Count,
-                FoundCount: foundCount,
-                OutOfToleranceCount: outOfToleranceCount,
-                SummaryPath: reportSummaryPath,
-                PdfPath: reportPdfPath,
+                MatchedCount: foundCount,
+                FailedToleranceCount: outOfToleranceCount,
+                OutputPath: reportSummaryPath,
+                DocumentPath: reportPdfPath,
                 ReportLines: reportLines,
-                Messages: messages);
+                Diagnostics: messages);
         }
 
         public static bool TryValidate(ConformanceReportRequest request, out string errorMessage)
@@ -193,7 +193,7 @@ namespace App.Validation
             return true;
         }
 
-        private static ValidationIssue CreateMatch(SurveyPoint2 setoutPoint, SurveyPoint2? stakePoint, double tolerance)
+        private static ValidationIssue CreateMatch(global::App.LotAdjustment.SurveyPoint2 setoutPoint, global::App.LotAdjustment.SurveyPoint2? stakePoint, double tolerance)
         {
             if (stakePoint is null)
             {
@@ -228,12 +228,12 @@ namespace App.Validation
                     : StringTable.bsH());
         }
 
-        private static SurveyPoint2? FindNearestStake(
-            SurveyPoint2 setoutPoint,
-            IReadOnlyList<SurveyPoint2> stakePoints,
+        private static global::App.LotAdjustment.SurveyPoint2? FindNearestStake(
+            global::App.LotAdjustment.SurveyPoint2 setoutPoint,
+            IReadOnlyList<global::App.LotAdjustment.SurveyPoint2> stakePoints,
             double? searchRadius)
         {
-            SurveyPoint2? bestCandidate = null;
+            global::App.LotAdjustment.SurveyPoint2? bestCandidate = null;
             double bestDistance = double.MaxValue;
 
             foreach (var candidate in stakePoints)
@@ -258,7 +258,7 @@ namespace App.Validation
             return bestCandidate;
         }
 
-        private static double Distance(SurveyPoint2 first, SurveyPoint2 second)
+        private static double Distance(global::App.LotAdjustment.SurveyPoint2 first, global::App.LotAdjustment.SurveyPoint2 second)
         {
             double deltaNorthing = first.Northing - second.Northing;
             double deltaEasting = first.Easting - second.Easting;

@@ -119,9 +119,9 @@ public sealed class CornerMonumentBuilder
 
     private static void EnsureTextResources(CadDrawing document)
     {
-        LayerStandards.GetOrCreateLayer(document, LayerStandards.EasementLayer);
-        LayerStandards.GetOrCreateLayer(document, LayerStandards.TieLineSpecLayer);
-        LayerStandards.GetOrCreateLayer(document, LayerStandards.ParcelBdryLayer);
+        LayerStandards.GetOrCreateLayer(document, LayerStandards.EasementLayer.Name);
+        LayerStandards.GetOrCreateLayer(document, LayerStandards.TieLineSpecLayer.Name);
+        LayerStandards.GetOrCreateLayer(document, LayerStandards.ParcelBdryLayer.Name);
 
         document.Layers.A(new CadLayer(StringTable.bTk(), StringTable.bHV(), StringTable.bHv(), -1));
 
@@ -303,15 +303,17 @@ public sealed class CornerMonumentBuilder
             ReadSidecarValue(sidecar, StringTable.bTp()),
             StringTable.bTQ());
 
-        var resolved = options.Clone();
         // Whitespace-only labels from the caller count as absent and are replaced from the
         // sidecar. The resolved copy, not the caller's options, is what gets persisted.
-        resolved.BoundaryMonumentLabel = string.IsNullOrWhiteSpace(options.BoundaryMonumentLabel)
-            ? boundaryFromSidecar
-            : options.BoundaryMonumentLabel;
-        resolved.NewMonumentLabel = string.IsNullOrWhiteSpace(options.NewMonumentLabel)
-            ? newFromSidecar
-            : options.NewMonumentLabel;
+        var resolved = options with
+        {
+            BoundaryMonumentLabel = string.IsNullOrWhiteSpace(options.BoundaryMonumentLabel)
+                ? boundaryFromSidecar
+                : options.BoundaryMonumentLabel,
+            NewMonumentLabel = string.IsNullOrWhiteSpace(options.NewMonumentLabel)
+                ? newFromSidecar
+                : options.NewMonumentLabel
+        };
         return resolved;
     }
 

@@ -245,7 +245,7 @@ namespace App.Validation {
             }
             var buildResult =
                 entityCollections.A(drawing, sidecarData,
-                        SettingOutReportSelectionMode.A);
+                        SettingOutReportSelectionMode.All);
             if (buildResult.AdapterMessages is not null) {
                 messages.AddRange(buildResult.AdapterMessages);
             }

@@ -50,7 +50,7 @@ public sealed class RedParcelCreator
             var text = GetParcelText(source);
             if (!string.IsNullOrWhiteSpace(text) && TryGetCenter(source, out var center))
             {
-                var redText = new ScDText(center, text, roadWidth, StringTable.RedParcelLayerName(), LayerStandards.RedParcelSpec.ColorName, StringTable.RedParcelTextLinetype(), -1f, document.TextStyles.CurrentStyle);
+                var redText = new ScDText(center, text, roadWidth, StringTable.RedParcelLayerName(), LayerStandards.RedParcelsLayer.ColorName, StringTable.RedParcelTextLinetype(), -1f, document.TextStyles.CurrentStyle);
                 redText.SetJustification(TextHorizontalJustification.Center, TextVerticalJustification.Middle);
                 createdEntities.Add(redText);
             }
@@ -63,7 +63,7 @@ public sealed class RedParcelCreator
             document.AddEntityInternal(entity);
         }
 
-        document.Selection.SelectOnly(document.Entities);
+        document.Selection.ResetSelection(document.Entities);
         document.PushUndo(undoService);
         return new CreateRedParcelsResult(sourceParcels.Count, sourceLayer, lineTypeScale, createdEntities);
     }
@@ -76,7 +76,7 @@ public sealed class RedParcelCreator
             source.Vertices.Select(vertex => new ScPoint(vertex.PreciseX, vertex.PreciseY, 0)),
             StringTable.RedParcelLayerName(),
             StringTable.RedParcelBoundaryColor(),
-            LayerStandards.RedParcelSpec.Linetype,
+            LayerStandards.RedParcelsLayer.Linetype,
             source.LineWeight,
             isClosed: source.IsClosed,
             constantWidth: source.ConstantWidth,
@@ -145,7 +145,7 @@ public sealed class RedParcelCreator
 
     private double ReadDouble(CadNodSidecarData? sidecar, string key, double fallback)
     {
-        if (!_fields.TryGetString(sidecar, key, out var value))
+        if (sidecar is null || !_fields.TryFindValue(sidecar, key, out var value))
         {
             return fallback;
         }

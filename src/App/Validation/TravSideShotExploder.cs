@@ -48,7 +48,7 @@ public static class TravSideShotExploder
         int removedCount = RemoveCleanupReferences(database);
         // Purges after removal, so definitions used only by removed helpers count as unused.
         int purgedCount = PurgeUnusedBlockDefinitions(database);
-        database.Selection.a(database.Entities);
+        database.Selection.ResetSelection(database.Entities);
         database.MarkDirty();
 
         return new global::GalriNor.App.Services.Survey.ExplodeTravSideShotResult(
@@ -102,7 +102,7 @@ public static class TravSideShotExploder
         int value = database.BlockDefinitions.Count - list.Count;
         if (value > 0)
         {
-            database.AddEntities(list);
+            database.SetBlockDefinitions(list);
         }
 
         return value;

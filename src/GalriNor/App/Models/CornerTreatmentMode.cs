@@ -8,6 +8,6 @@ public enum CornerTreatmentMode
     Chamfer,
     CornerLines,
     FilletArc,
-    Arc,
-    Lines
+    Arc = FilletArc,
+    Lines = CornerLines
 }

@@ -6,5 +6,5 @@ public enum CornerTreatmentParameterMode
     Manual,
     Radius,
     Segment,
-    Segments
+    Segments = Segment
 }

@@ -4,17 +4,17 @@ public enum LabelBoundaryVertexSelectionMode
 {
     Single,
     ScreenWindow,
-    All,
-    Specific
+    Specific = Single,
+    All = ScreenWindow
 }
 
 public enum LabelBoundaryCoordinateOrder
 {
     Ascending,
     Descending,
-    EastingNorthing,
-    NorthingEasting,
-    NorthingThenEasting
+    EastingNorthing = Ascending,
+    NorthingEasting = Descending,
+    NorthingThenEasting = Descending
 }
 
 public enum LabelBoundaryCoordinateContentMode
@@ -22,17 +22,17 @@ public enum LabelBoundaryCoordinateContentMode
     PointNamesOnly,
     CoordinatesOnly,
     PointNamesAndCoordinates,
-    Coordinates,
-    Number,
-    Both,
-    VertexAndCoordinates,
-    VertexOnly
+    Number = PointNamesOnly,
+    VertexOnly = PointNamesOnly,
+    Coordinates = CoordinatesOnly,
+    Both = PointNamesAndCoordinates,
+    VertexAndCoordinates = PointNamesAndCoordinates
 }
 
 public enum LabelBoundaryCoordinateSourceMode
 {
     CurrentGeoZone,
     CurrentProjectionZone,
-    Select,
-    Pick
+    Select = CurrentGeoZone,
+    Pick = CurrentProjectionZone
 }

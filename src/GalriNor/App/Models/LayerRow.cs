@@ -56,7 +56,7 @@ public sealed class LayerRow : ViewModelBase
     /// <summary>
     /// Built once from the standard weights, so every row shares the same option instances.
     /// </summary>
-    private static readonly CadOptionItem[] LineWeightOptionCache = CadLineWeight.StandardLineWeights
+    private static readonly CadOptionItem[] LineWeightOptionCache = CadLineWeight.StandardValues
         .Select(value => new CadOptionItem(
             CadLineWeight.ToDisplayString(value),
             null,
@@ -450,7 +450,7 @@ public sealed class LayerRow : ViewModelBase
         }
 
         var hydratedOptions = new CadOptionItem[ColorOptionCache.Length + 1];
-        hydratedOptions[0] = new CadOptionItem(Layer.ColorName, Layer.ColorName, SwatchBindingPath: null, SwatchThickness: 1.0);
+        hydratedOptions[0] = new CadOptionItem(Layer.ColorName, Layer.ColorName, previewText: null, strokeThickness: 1.0);
         Array.Copy(ColorOptionCache, 0, hydratedOptions, 1, ColorOptionCache.Length);
         return hydratedOptions;
     }

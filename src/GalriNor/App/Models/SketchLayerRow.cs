@@ -64,9 +64,9 @@ public sealed class SketchLayerRow : ViewModelBase
 
     public string LockIconBrushKey => IsLocked ? DrawingAssetKeys.DangerBrush : DrawingAssetKeys.MutedBrush;
 
-    public string VisibilityStatusText => IsVisible ? Localization.VisibleStatus : Localization.HiddenStatus;
+    public string VisibilityStatusText => IsVisible ? "Visible" : "Hidden";
 
-    public string LockStatusText => IsLocked ? Localization.LockedStatus : Localization.UnlockedStatus;
+    public string LockStatusText => IsLocked ? "Locked" : "Unlocked";
 
     /// <summary>
     /// Call after the layer's name, visibility or lock changes outside this row. The derived icon

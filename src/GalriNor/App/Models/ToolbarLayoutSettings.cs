@@ -3,7 +3,7 @@ namespace GalriNor.App.Models;
 public sealed class ToolbarLayoutSettings
 {
     public int LayoutVersion { get; set; }
-    public string SelectedProfile { get; set; } = ToolbarLayoutCatalog.DefaultProfileId;
+    public string SelectedProfile { get; set; } = global::Alignment.Labels.Toolbar.ActiveProfile;
     public List<ToolbarGroupLayout> Groups { get; set; } = new();
 
     /// <summary>
@@ -27,8 +27,8 @@ public sealed class ToolbarGroupLayout
     /// <summary>
     /// New groups dock to the top and lay out horizontally until a saved layout says otherwise.
     /// </summary>
-    public string DockZone { get; set; } = ToolbarLayoutCatalog.DockZones.Top;
-    public string Orientation { get; set; } = ToolbarLayoutCatalog.Orientation.Horizontal;
+    public string DockZone { get; set; } = global::Alignment.Labels.Toolbar.DockZoneTop;
+    public string Orientation { get; set; } = global::Alignment.Labels.Toolbar.OrientationHorizontal;
     public int Order { get; set; }
     /// <summary>
     /// Null means no size is stored for this group.

@@ -43,7 +43,6 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         selectedWorkflowOption = WorkflowOptions.FirstOrDefault(option => option.WorkflowType == Project.WorkflowType) ?? selectedWorkflowOption;
         NotifyWorkflowChanged();
         OnPropertyChanged(nameof(SelectedWorkflowOption));
-        OnPropertyChanged(nameof(SelectedWorkflowOptionWorkflowType));
 
         ImportFiles.Clear();
         DownloadedFiles.Clear();
@@ -246,7 +245,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         station.CoordinateSource = GnssCoordinateSource.ComputedByRTKLIB;
         station.CoordinateStatus = result.Success ? "Adjusted ECEF available" : station.CoordinateStatus;
         station.Status = result.Success ? "Adjusted coordinate available: " + result.SolutionStatus : station.Status;
-        var (latitude, longitude, ellipsoidalHeight) = sum.EcefToGeodetic(roverX, roverY, roverZ);
+        var (latitude, longitude, ellipsoidalHeight) = coordinateTransformer.EcefToGeodetic(roverX, roverY, roverZ);
         station.AdjustedLatitude = latitude;
         station.AdjustedLongitude = longitude;
         station.AdjustedEllipsoidalHeight = ellipsoidalHeight;
@@ -254,7 +253,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         station.GeographicCoordinate.Longitude = longitude;
         station.GeographicCoordinate.EllipsoidHeight = ellipsoidalHeight;
         // The whole project is transformed again after every single result.
-        sum.TransformProject(Project);
+        coordinateTransformer.TransformProject(Project);
     }
 
     private void WriteBaselineStationCoordinates(GnssBaseline baseline)

@@ -32,10 +32,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             result.RoverEcefY is { } roverY &&
             result.RoverEcefZ is { } roverZ)
         {
-            (latitude, longitude, double height) = sum.EcefToGeodetic(roverX, roverY, roverZ);
+            (latitude, longitude, double height) = coordinateTransformer.EcefToGeodetic(roverX, roverY, roverZ);
             // The zone is picked only between 51 and 52 at 126°E: a longitude of 125.5 projects in
             // zone 51, and 127.0 in zone 52.
-            var (utmEasting, utmNorthing, _) = sum.ProjectToUtm(
+            var (utmEasting, utmNorthing, _) = coordinateTransformer.ProjectToUtm(
                 latitude.Value,
                 longitude.Value,
                 height,
@@ -260,8 +260,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private static string BuildAdjustmentSummary(GnssNetworkAdjustmentResult result)
     {
-        // Every station not marked fixed counts as adjusted.
-        int adjustedStationCount = result.Stations.Count(station => !station.IsFixed);
+        // Every station that is not one of the fixed controls counts as adjusted.
+        int adjustedStationCount = Math.Max(0, result.Stations.Count - result.FixedControlCount);
         var builder = new StringBuilder();
         builder.AppendLine("Network adjustment completed.");
         builder.AppendLine();
@@ -285,8 +285,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private string BuildStatusSummary()
     {
         IReadOnlyList<ControlPoint> controlPoints = GnssCadExporter.BuildControlPoints(Project);
-        int fixedCount = controlPoints.Count(point => point.Kind == ControlPointKind.Fixed);
-        int adjustedCount = controlPoints.Count(point => point.Kind == ControlPointKind.Adjusted);
+        int fixedCount = controlPoints.Count(point => point.Kind == SubscriptionStatus.First);
+        int adjustedCount = controlPoints.Count(point => point.Kind == SubscriptionStatus.FirstAlt);
         return string.Join(Environment.NewLine, new[]
         {
             "Control export",
@@ -320,7 +320,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // Runs before Project is read below, so the profile, tool paths and file lists see the
         // state pushed here.
         PushStateToProject(true);
-        GnssProcessingProfile profile = SelectedProcessingProfile ?? sub.GetActiveProfile(Project);
+        GnssProcessingProfile profile = SelectedProcessingProfile ?? rtklibConfigBuilder.GetActiveProfile(Project);
         GnssBaseline? baseline = SelectedBaseline ?? Baselines.FirstOrDefault(item => item.IsEnabled);
         if (baseline is null)
         {
@@ -340,7 +340,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         if (!LayerNames.TryGetValidatedToolPaths(Project))
         {
-            ProcessingCommandPreview = "RTKLIB not installed. Set RTKLIB folder with rnx2rkp.exe before running this baseline.";
+            ProcessingCommandPreview = "RTKLIB not installed. Set RTKLIB folder with rnx2rtkp.exe before running this baseline.";
             return;
         }
 
@@ -352,7 +352,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         string configPath = Path.Combine(processingFolder, stem + ".conf");
         // The base observation path goes before the rover's, and project navigation files come
         // before the profile's product files.
-        IReadOnlyList<string> arguments = sub.BuildCommandArguments(
+        IReadOnlyList<string> arguments = rtklibConfigBuilder.BuildCommandArguments(
             profile,
             outputPath,
             configPath,
@@ -360,7 +360,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             roverStation.RinexObservationPath,
             Project.NavigationFilePaths.Concat(profile.ProductFilePaths));
         // This only builds the command text for display; nothing is run here.
-        ProcessingCommandPreview = sub.JoinArguments(Project.ProcessingSettings.Rnx2RtkpExecutablePath, arguments);
+        ProcessingCommandPreview = rtklibConfigBuilder.JoinArguments(Project.ProcessingSettings.Rnx2RtkpExecutablePath, arguments);
     }
 
     private async Task ViewOutputPosAsync()

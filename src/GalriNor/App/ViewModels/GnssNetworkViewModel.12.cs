@@ -11,51 +11,6 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class GnssNetworkViewModel : ViewModelBase
 {
-    private static Task<GnssPathOpenResult> OpenGnssPathAsync(string? path)
-    {
-        // An existing directory is answered as unrecognized without probing; a null or blank path
-        // still goes to the catalog service.
-        return !string.IsNullOrWhiteSpace(path) && Directory.Exists(path)
-            ? Task.FromResult(GnssPathOpenResult.Unrecognized(path))
-            : ProbeGnssPathAsync(path);
-    }
-
-    /// <summary>
-    /// The result object is updated in place and returned. Sessions are inferred only when none
-    /// were selected, and alignment runs only when there are both selected and added sessions. The
-    /// finalize state is inferred after alignment so it reflects the aligned project. Duplicate
-    /// station ids are repaired last.
-    /// </summary>
-    private static async Task<GnssPathOpenResult> ProbeGnssPathAsync(string? path)
-    {
-        var result = await new GnssFileCatalogService().OpenPathResultAsync(path);
-        if (!result.IsSuccess || result.Load is null)
-        {
-            return result;
-        }
-
-        var load = result.Load;
-        if (load.SelectedSessions.Count == 0)
-        {
-            load.SelectedSessions = BaseAxisFieldProcessingService.InferSelectedSessions(load.AddedBaselines);
-        }
-
-        if (load.SelectedSessions.Count > 0 && load.AddedSessions.Count > 0)
-        {
-            BaseAxisFieldProcessingService.ImportAndAlignSessions(
-                load.Project,
-                load.AddedSessions,
-                load.SelectedSessions,
-                updateSourceReceivers: false,
-                configureSessionProfiles: false);
-        }
-
-        load.AccumulatedFinalizeState = BaseAxisFieldProcessingService.InferAccumulatedFinalizeState(load.Project);
-        load.RepairedDuplicateStations = GnssProjectConsistencyRepair.ResolveDuplicateStationIds(load.Project);
-
-        return result;
-    }
-
     /// <summary>
     /// The view lists are copied into new project lists. With includeBaselines false,
     /// Project.Baselines keeps its current contents. The derived views are rebuilt last because
@@ -70,7 +25,6 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             RaiseStatusProperties();
         }
 
-        ProjectSync.NormalizeProject(Project);
         Project.ImportFiles = ImportFiles.ToList();
         Project.DownloadedFiles = DownloadedFiles.ToList();
         Project.Stations = Stations.ToList();
@@ -123,7 +77,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             Baselines.Add(baseline);
         }
 
-        SelectedStation = Stations.FirstOrDefault(station => !station.IsSkeleton) ?? Stations.FirstOrDefault();
+        SelectedStation = Stations.FirstOrDefault(station => HasObservationFile(station) || station.HasValidCoordinate) ?? Stations.FirstOrDefault();
         SelectedBaseline = Baselines.FirstOrDefault();
     }
 
@@ -212,12 +166,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
                      .Concat(ProcessingProfiles)
                      .DistinctBy(item => item.ProfileId, StringComparer.OrdinalIgnoreCase))
         {
-            // Only profiles that already use precise products, or one of the three precise catalog
-            // profiles, get the path. Those three are switched on here even if they were off.
-            if (!profile.UsePreciseProducts &&
-                !profile.ProfileId.Equals(GnssProcessingProfileCatalog.PreciseStandardProfileId, StringComparison.OrdinalIgnoreCase) &&
-                !profile.ProfileId.Equals(GnssProcessingProfileCatalog.PreciseRtkProfileId, StringComparison.OrdinalIgnoreCase) &&
-                !profile.ProfileId.Equals(GnssProcessingProfileCatalog.PrecisePpkProfileId, StringComparison.OrdinalIgnoreCase))
+            // Only profiles that use precise products get the path.
+            if (!profile.UsePreciseProducts)
             {
                 continue;
             }
@@ -227,8 +177,6 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             {
                 profile.ProductFilePaths.Add(path);
             }
-
-            profile.UsePreciseProducts = true;
         }
     }
 
@@ -251,8 +199,6 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         {
             DashboardCards.Add(card);
         }
-        OnPropertyChanged(nameof(CanRunVisualProcessing));
-        OnPropertyChanged(nameof(CanRunAdjustment));
         (FitMapToProjectCommand as RelayCommand)?.RaiseCanExecuteChanged();
     }
 
@@ -296,19 +242,29 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
                 }
                 else
                 {
-                    Project.CoordinateMetadata.CrsId = GnssProjectCoordinateCatalog.DefaultCrsId;
-                    Project.CoordinateMetadata.EpsgCode = GnssProjectCoordinateCatalog.DefaultEpsgCode;
+                    Project.CoordinateMetadata.CrsId = DefaultCoordinateMetadata.CrsId;
+                    Project.CoordinateMetadata.EpsgCode = DefaultCoordinateMetadata.EpsgCode;
                 }
             }
         }
     }
+
+    /// <summary>
+    /// A fresh metadata object, read for the CRS id and EPSG code a new project starts with.
+    /// </summary>
+    private static readonly GnssCoordinateMetadata DefaultCoordinateMetadata = new();
+
+    // Texts of the CRS suggestion made from the stations' mean position.
+    private const string NoCrsSuggestionText = "No station position is available to suggest a CRS.";
+    private const string NoCrsForCenterText = "No CRS is available for the network centre.";
+    private const string SuggestedCrsPrefix = "Suggested CRS: ";
 
     private void ApplyCoordinateTransform()
     {
         // Metadata is resolved before Apply so the transform uses normalized ids. The pending
         // manual coordinate type is cleared on every station only after Apply.
         ResolveCoordinateMetadata();
-        CoordinateService.Apply(Project);
+        coordinateTransformer.TransformProject(Project);
         foreach (var station in Project.Stations)
         {
             station.ClearPendingManualCoordinateType();
@@ -322,11 +278,6 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     {
         OnPropertyChanged(nameof(CrsSearchText));
         OnPropertyChanged(nameof(ProjectCrsOptions));
-        OnPropertyChanged(nameof(ProjectCrsOptionsVisibility));
-        OnPropertyChanged(nameof(NoProjectCrsMatchesVisibility));
-        OnPropertyChanged(nameof(NoProjectCrsMatchesText));
-        OnPropertyChanged(nameof(SelectedCustomCrsDeleteButtonVisibility));
-        OnPropertyChanged(nameof(SelectedCustomCrsEditButtonVisibility));
         RefreshLocalizedText();
         RefreshCustomCrsCommands();
     }
@@ -334,8 +285,11 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// <summary>
     /// The search is capped at 240 results. The current preset is pinned first when the search
     /// hides it. A custom definition is pinned only when no preset matched. Later entries that
-    /// Matches an existing one are skipped, so no option appears twice.
+    /// have the id of an earlier one are skipped, so no option appears twice.
     /// </summary>
+    private static bool IsSameCrs(string? firstId, string? secondId) =>
+        !string.IsNullOrWhiteSpace(firstId) && string.Equals(firstId, secondId, StringComparison.OrdinalIgnoreCase);
+
     private void RebuildProjectCrsOptions()
     {
         var currentSelection = networkResults.FindById(Project.CoordinateMetadata.CrsId)
@@ -346,7 +300,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         var filteredOptions = networkResults.Search(CrsSearchText, 240);
 
         ProjectCrsOptions.Clear();
-        if (currentSelection is not null && !filteredOptions.Any(option => option.Matches(currentSelection)))
+        if (currentSelection is not null && !filteredOptions.Any(option => IsSameCrs(option.Id, currentSelection.Id)))
         {
             ProjectCrsOptions.Add(currentSelection);
         }
@@ -357,7 +311,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         foreach (var option in filteredOptions)
         {
-            if (!ProjectCrsOptions.Any(item => item.Matches(option)))
+            if (!ProjectCrsOptions.Any(item => IsSameCrs(item.Id, option.Id)))
             {
                 ProjectCrsOptions.Add(option);
             }
@@ -365,125 +319,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         OnPropertyChanged(nameof(CrsSearchText));
         OnPropertyChanged(nameof(ProjectCrsOptions));
-        OnPropertyChanged(nameof(ProjectCrsOptionsVisibility));
         RefreshCustomCrsCommands();
-    }
-
-    private async Task LoadProjectAsync()
-    {
-        var definition = networkSession.CreateDefault();
-        var saved = await _customCoordinateSystemEditorWindowService.ShowEditorAsync(this, definition, true);
-        if (saved is null)
-        {
-            return;
-        }
-
-        ApplyCustomCrs(saved);
-        ApplyCoordinateTransform();
-        RebuildDerivedViews();
-    }
-
-    private async Task ImportFilesAsync()
-    {
-        var selectedDefinition = FindCustomCrs(Project.CoordinateMetadata.CrsId);
-        if (selectedDefinition is null)
-        {
-            return;
-        }
-
-        var saved = await _customCoordinateSystemEditorWindowService.ShowEditorAsync(this, selectedDefinition, false);
-        if (saved is null)
-        {
-            return;
-        }
-
-        ApplyCustomCrs(saved);
-        ApplyCoordinateTransform();
-        RebuildDerivedViews();
-    }
-
-    private async Task SaveProjectAsync3()
-    {
-        var selectedDefinition = FindCustomCrs(Project.CoordinateMetadata.CrsId) ?? networkSession.CreateDefault();
-        var clone = global::Core.CustomCrsStore.CloneDefinition(selectedDefinition) ?? new CustomCoordinateSystemDefinition();
-        // The copy gets a fresh id, "custom-" plus 32 hex digits, and the source name with a fixed
-        // suffix.
-        clone.Id = $"custom-{Guid.NewGuid():N}";
-        clone.DisplayName = $"{selectedDefinition.DisplayName} 副本";
-        clone.LongName = clone.DisplayName;
-
-        var saved = await _customCoordinateSystemEditorWindowService.ShowEditorAsync(this, clone, true);
-        if (saved is null)
-        {
-            return;
-        }
-
-        ApplyCustomCrs(saved);
-        ApplyCoordinateTransform();
-        RebuildDerivedViews();
-    }
-
-    /// <summary>
-    /// Each imported definition is upserted and applied in turn. An empty import changes nothing.
-    /// Read and parse failures go only to debug output.
-    /// </summary>
-    private async Task ValidateProjectAsync()
-    {
-        var file = await _openDialogService.PickCustomCoordinateSystemImportFileAsync(this);
-
-        if (file is null)
-        {
-            return;
-        }
-
-        try
-        {
-            var payloadText = await _openDialogService.ReadTextFromStorageFileAsync(file);
-            var definitions = networkSession.ImportFromText(payloadText);
-            foreach (var definition in definitions)
-            {
-                ApplyCustomCrs(definition);
-            }
-
-            if (definitions.Count == 0)
-            {
-                return;
-            }
-
-            Project.CoordinateMetadata.SelectedCustomCoordinateSystem = global::Core.CustomCrsStore.CloneDefinition(definitions[0]);
-            ApplyCoordinateTransform();
-            RebuildDerivedViews();
-        }
-        catch (Exception ex)
-        {
-            System.Diagnostics.Debug.WriteLine($"[GNSS CRS IMPORT] {ex}");
-        }
-    }
-
-    /// <summary>
-    /// Write failures go only to debug output.
-    /// </summary>
-    private async Task DiscoverFilesAsync()
-    {
-        var selectedDefinition = FindCustomCrs(Project.CoordinateMetadata.CrsId);
-        var file = await _saveDialogService.PickCustomCoordinateSystemExportFileAsync(
-            this,
-            $"{EnsureDefaultSuffix(selectedDefinition?.DisplayName ?? GnssProjectCoordinateCatalog.DefaultProjectName)}.{CustomCoordinateSystemFileService.TransferFileExtension.TrimStart('.')}");
-
-        if (file is null)
-        {
-            return;
-        }
-
-        try
-        {
-            var json = networkSession.ExportToText(selectedDefinition);
-            await _saveDialogService.WriteTextToStorageFileAsync(file, json);
-        }
-        catch (Exception ex)
-        {
-            System.Diagnostics.Debug.WriteLine($"[GNSS CRS EXPORT] {ex}");
-        }
     }
 
     /// <summary>
@@ -560,11 +396,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// Contains, not EndsWith: "net.sccs.old" is left unchanged, while "net" gets the transfer
     /// extension appended.
     /// </summary>
+    private const string CustomCrsTransferExtension = ".sccs";
+
     private static string EnsureDefaultSuffix(string value)
     {
-        if (!value.Contains(".sccs", StringComparison.OrdinalIgnoreCase))
+        if (!value.Contains(CustomCrsTransferExtension, StringComparison.OrdinalIgnoreCase))
         {
-            return value + CustomCoordinateSystemFileService.TransferFileExtension;
+            return value + CustomCrsTransferExtension;
         }
 
         return value;
@@ -585,7 +423,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         if (averageLatitude.Count == 0)
         {
-            SuggestedCrsText = GnssProjectCoordinateCatalog.DefaultSuggestedCrsText;
+            SuggestedCrsText = NoCrsSuggestionText;
             return;
         }
 
@@ -594,11 +432,11 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         var suggested = networkResults.GetUtmOption(longitude, latitude);
         if (suggested is null)
         {
-            SuggestedCrsText = GnssProjectCoordinateCatalog.DefaultSuggestedCenterText;
+            SuggestedCrsText = NoCrsForCenterText;
             return;
         }
 
-        SuggestedCrsText = $"{GnssProjectCoordinateCatalog.SuggestedCrsPrefix}{suggested.DisplayCode} {suggested.Name}";
+        SuggestedCrsText = $"{SuggestedCrsPrefix}{suggested.DisplayCode} {suggested.Name}";
         AppendLog(SuggestedCrsText);
         // The suggestion is written only when asked and when the current CRS counts as unset, so a
         // CRS the user chose is never overwritten.
@@ -624,15 +462,15 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         var epsg = Project.CoordinateMetadata.EpsgCode;
 
         return string.IsNullOrWhiteSpace(crsId) ||
-               crsId.Equals(GnssProjectCoordinateCatalog.DefaultCrsId, StringComparison.OrdinalIgnoreCase) ||
-               crsId.Equals(GnssStationCoordinateSystems.Wgs84, StringComparison.OrdinalIgnoreCase) ||
+               crsId.Equals(DefaultCoordinateMetadata.CrsId, StringComparison.OrdinalIgnoreCase) ||
+               crsId.Equals(global::BaselineProcessing.CoordinateTransformer.Wgs84Geographic, StringComparison.OrdinalIgnoreCase) ||
                string.IsNullOrWhiteSpace(epsg) ||
-               epsg.Equals(GnssProjectCoordinateCatalog.DefaultEpsgCode, StringComparison.OrdinalIgnoreCase);
+               epsg.Equals(DefaultCoordinateMetadata.EpsgCode, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
     /// Latitude and longitude are each resolved on their own through adjusted, known, raw and then
-    /// geographic values, so the pair can come from different sources. The projection fallback runs
+    /// geographic values, so the pair can come from different sources. The ECEF fallback runs
     /// only when either axis is still null; a station with neither yields null and is left out of
     /// the suggestion.
     /// </summary>
@@ -652,14 +490,14 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return (latitude.Value, longitude.Value);
         }
 
-        var projected = CoordinateService.TryProjectStationToWgs84(station);
-        if (projected is null)
+        var ecef = coordinateTransformer.ResolveEcefCoordinate(station);
+        if (ecef is null)
         {
             return null;
         }
 
-        var wgs84 = CoordinateService.GaussKrugerInverse(projected.Value.Item1, projected.Value.Item2, projected.Value.Item3);
-        return (wgs84.Item1, wgs84.Item2);
+        var wgs84 = coordinateTransformer.EcefToGeodetic(ecef.Value.X, ecef.Value.Y, ecef.Value.Z);
+        return (wgs84.Latitude, wgs84.Longitude);
     }
 
     private void ResetMapZoom()

@@ -84,11 +84,11 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         Project.Stations.Clear();
         Project.Sessions.Clear();
         Project.Baselines.Clear();
-        // Profiles from the project and from the view model are merged by Id, so a profile that
+        // Profiles from the project and from the view model are merged by ProfileId, so a profile that
         // appears in both lists is cleared only once.
         foreach (GnssProcessingProfile profile in Project.ProcessingProfiles
                      .Concat(ProcessingProfiles)
-                     .DistinctBy(profile => profile.Id))
+                     .DistinctBy(profile => profile.ProfileId))
         {
             profile.ProductFilePaths.Clear();
         }
@@ -441,7 +441,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // been processed. Ties in processing order are broken by station names, ignoring case.
         List<GnssBaseline> ordered = currentBaselines
             .Where(baseline => baseline.Result != null)
-            .OrderBy(baseline => baseline.EffectiveProcessingOrder)
+            .OrderBy(baseline => baseline.ProcessingOrder)
             .ThenBy(baseline => baseline.FromStationName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(baseline => baseline.ToStationName, StringComparer.OrdinalIgnoreCase)
             .ToList();

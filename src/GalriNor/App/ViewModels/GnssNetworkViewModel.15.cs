@@ -30,7 +30,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         // Bounds are fitted to a fixed nominal 1000 x 600 view, not the control's actual size. The
         // scale shown here therefore matches BuildMapScaleText, which uses the same size.
-        var bounds = mapBoundsCalculator.BuildFitBounds(MapStationPoints, MapBaselineLines, 1000, 600, IsProjectedGridMapMode);
+        var bounds = mapBoundsCalculator.FitBoundsToStations(MapStationPoints, MapBaselineLines, 1000, 600, IsProjectedGridMapMode);
         return $"H = {bounds.MinEasting:0.000}-{bounds.MaxEasting:0.000} m；V = {bounds.MinNorthing:0.000}-{bounds.MaxNorthing:0.000} m" +
                $"\u3002\u56fe\u9762\u8303\u56f4 = {bounds.Width:0.000} x {bounds.Height:0.000} m；\u6bd4\u4f8b = {bounds.Scale:0.#}" +
                $"\uFF1B\u70B9 {bounds.StationCount} \u4e2A\uFF1B\u7ebf {bounds.BaselineCount}";
@@ -43,7 +43,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return "当前显示 0 个点";
         }
 
-        var bounds = mapBoundsCalculator.BuildFitBounds(MapStationPoints, MapBaselineLines, 1000, 600, IsProjectedGridMapMode);
+        var bounds = mapBoundsCalculator.FitBoundsToStations(MapStationPoints, MapBaselineLines, 1000, 600, IsProjectedGridMapMode);
         return $"当前显示 {bounds.Scale:0.#} 个点";
     }
 
@@ -51,7 +51,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     {
         // Prefers the first enabled baseline that solved successfully and falls back to the first
         // enabled one. The duration comes from the result, then the overlap, then zero.
-        var baseline = project.Baselines.FirstOrDefault(item => item.IsEnabled && item.Result?.Succeeded == true)
+        var baseline = project.Baselines.FirstOrDefault(item => item.IsEnabled && item.Result?.Success == true)
             ?? project.Baselines.FirstOrDefault(item => item.IsEnabled);
         var elapsedSeconds = baseline?.Result?.OccupationDurationSeconds
             ?? baseline?.OverlapDurationSeconds
@@ -76,14 +76,14 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             BaselineQcRecords = Array.Empty<GnssBaselineQcRecord>();
             QcSummaryText = "暂无质量评价";
             SummaryText = "暂无质量评价";
-            UpdateQcPanels(exportWriter.BuildNetworkQcSummary(Project));
+            UpdateQcPanels(exportWriter.BuildQcSummary(Project));
             UpdateWorkspaceStatuses();
             return;
         }
 
         // The summary and records are built before ComputeSolutionStatistics. That call may load a
         // pos solution onto a result and copy statistics into it.
-        var qcSummary = exportWriter.BuildNetworkQcSummary(Project);
+        var qcSummary = exportWriter.BuildQcSummary(Project);
         BaselineQcRecords = exportWriter.BuildBaselineQcRecords(Project);
         ComputeSolutionStatistics();
         // Counts any enabled baseline that has a result, failed ones included, so it can exceed
@@ -276,7 +276,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             }
 
             var posPath = baseline.Result?.OutputPosPath ?? baseline.OutputPosPath;
-            if (!string.IsNullOrWhiteSpace(posPath) && crsCatalog.TryRead(posPath, out var loaded, out _))
+            if (!string.IsNullOrWhiteSpace(posPath) && crsCatalog.TryLoadSolution(posPath, out var loaded, out _))
             {
                 // A loaded solution is kept on the result so later refreshes skip the file read. A
                 // baseline with no result re-reads the file on every call.

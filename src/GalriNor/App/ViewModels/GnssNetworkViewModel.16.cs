@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
+using BaselineProcessing;
 using Localization;
 using GalriNor.App.Models.Gnss;
 using GalriNor.App.Services.Gnss;
@@ -84,8 +85,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         SetWorkspaceStatus(1, $"{ImportFiles.Count}{StringTable.dZj()}");
         SetWorkspaceStatus(6, MapBaselineLines.Count == 0 ? StringTable.dZk() : $"{MapBaselineLines.Count}{StringTable.dZK()}");
         SetWorkspaceStatus(2, $"{DownloadedFiles.Count}{StringTable.dZL()}");
-        SetWorkspaceStatus(3, $"{Stations.Count(x => x.IsUsedInNetwork)}{StringTable.dZl()}");
-        SetWorkspaceStatus(4, $"{Baselines.Count(x => x.IsSelectedForAdjustment)}{StringTable.dZM()}");
+        SetWorkspaceStatus(3, $"{Stations.Count(static x => x.Use)}{StringTable.dZl()}");
+        SetWorkspaceStatus(4, $"{Baselines.Count(IsSelectedForAdjustment)}{StringTable.dZM()}");
         SetWorkspaceStatus(5, BuildBaselineCountText(true));
         SetWorkspaceStatus(7, BuildBaselineCountText(false));
         // A missing QC summary or adjustment result shows a fixed text instead.
@@ -221,9 +222,9 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         var importReady = mapPresenter.Validate(Project);
         var networkReady = mapPresenter.ValidateForAdjustment(Project);
         var cadReady = mapPresenter.ValidateAdjustmentResult(Project);
-        var selectedBaselineCount = Baselines.Count(x => x.IsSelectedForAdjustment);
-        var successfulBaselineCount = Baselines.Count(x => x.IsAdjustmentBaseline);
-        var skippedBaselineCount = Baselines.Count(x => x.IsSkipped);
+        var selectedBaselineCount = Baselines.Count(IsSelectedForAdjustment);
+        var successfulBaselineCount = Baselines.Count(HasSucceededResult);
+        var skippedBaselineCount = Baselines.Count(static x => x.IsEnabled && x.IsBlocked);
 
         // Skipped baselines take precedence over the success counts. For example, with 3 of 5
         // selected baselines successful and none skipped, the partial text reads with 3 and 5.
@@ -301,12 +302,12 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Steps are found by their Index value, not by position. An unknown index is ignored without
+    /// Steps are found by their TabIndex value, not by position. An unknown index is ignored without
     /// error.
     /// </summary>
     private void SetWorkspaceStatus(int index, string status)
     {
-        var step = WorkspaceSteps.FirstOrDefault(x => x.Index == index);
+        var step = WorkspaceSteps.FirstOrDefault(x => x.TabIndex == index);
         if (step is not null)
         {
             step.Status = status;
@@ -319,7 +320,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// </summary>
     private string BuildBaselineCountText(bool fixedOnly)
     {
-        var selectedBaselines = Baselines.Where(x => x.IsSelectedForAdjustment);
+        var selectedBaselines = Baselines.Where(IsSelectedForAdjustment);
         if (fixedOnly)
         {
             selectedBaselines = selectedBaselines.Take(1);
@@ -331,7 +332,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return StringTable.dZz();
         }
 
-        var fixedCount = items.Count(x => x.IsFixSolution);
+        var fixedCount = items.Count(IsFixSolution);
         return $"{fixedCount}{StringTable.BBL()}{items.Count}{StringTable.dzA()}";
     }
 
@@ -340,11 +341,11 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // The density text counts baselines that have a maximum epoch spacing against the
         // successful count taken from the QC summary.
         var densityText = Baselines.Count != 0
-            ? $"{Baselines.Count(x => x.MaxEpochSpacingSeconds.HasValue)}{StringTable.dza()}{qcSummary.SuccessfulBaselineCount}{StringTable.dzB()}"
+            ? $"{Baselines.Count(static x => x.Result is { EpochCount: > 1 })}{StringTable.dza()}{qcSummary.SuccessfulBaselineCount}{StringTable.dzB()}"
             : StringTable.dzb();
 
-        var intervalText = Baselines.Any(x => x.ProcessingRateSeconds > 0)
-            ? $"{Baselines.Count(x => x.ProcessingRateSeconds > 0)}{StringTable.dzc()}"
+        var intervalText = Baselines.Any(x => ProcessingRateSeconds(x) > 0)
+            ? $"{Baselines.Count(x => ProcessingRateSeconds(x) > 0)}{StringTable.dzc()}"
             : StringTable.dzC();
 
         var epochText = HasEpochQcData
@@ -377,8 +378,44 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// <summary>
     /// Quality labels are matched ordinally and ignoring case.
     /// </summary>
+    /// <summary>
+    /// A baseline takes part in the adjustment when it is enabled and not blocked.
+    /// </summary>
+    private static bool IsSelectedForAdjustment(GnssBaseline baseline) => baseline.IsEnabled && !baseline.IsBlocked;
+
+    private static bool HasSucceededResult(GnssBaseline baseline) => baseline.IsEnabled && baseline.Result?.Success == true;
+
+    private static bool IsFixSolution(GnssBaseline baseline) =>
+        baseline.Result?.Success == true &&
+        string.Equals(baseline.Result.SolutionStatus, GnssSolutionStatus.Fixed, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The observation interval of the baseline's rover station, or 0 when it is unknown.
+    /// </summary>
+    private double ProcessingRateSeconds(GnssBaseline baseline) =>
+        FindStationByName(baseline.ToStationName)?.ObservationIntervalSeconds ?? 0;
+
     private static int CountMatchingEpochs(IEnumerable<GnssEpochSolution> solutions, string quality) =>
-        solutions.Count(x => string.Equals(x.Quality, quality, StringComparison.OrdinalIgnoreCase));
+        solutions.Count(x => string.Equals(x.SolutionStatus, quality, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// The solution status label the POS reader gives an epoch for a quality code: 1 fixed,
+    /// 2 float, 4 PPP, 5 single, 6 SBAS; any other or missing code gets the default label.
+    /// </summary>
+    private static string InterpretSolutionStatus(int? qualityCode) => qualityCode switch
+    {
+        1 => "Fix",
+        2 => "Float",
+        4 => "PPP",
+        5 => "Single",
+        6 => "SBAS",
+        _ => "????"
+    };
+
+    /// <summary>
+    /// Unit shown after the residual and scatter statistics, all of which are in metres.
+    /// </summary>
+    private static string BuildMetricUnit() => "m";
 
     /// <summary>
     /// An empty input gives 0 rather than throwing. For example, 3 and 4 give sqrt((9 + 16) / 2) ≈

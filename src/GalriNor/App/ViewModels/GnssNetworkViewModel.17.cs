@@ -9,6 +9,21 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class GnssNetworkViewModel : ViewModelBase
 {
+    // Texts of the baseline and station coordinate summaries.
+    private const string BaseCoordinateUnavailableMessage = "Base coordinate unavailable";
+    private const string RoverCoordinateUnavailableMessage = "Rover coordinate unavailable";
+    private const string RoverCoordinateNotGeneratedMessage = "Rover coordinate not generated yet";
+    private const string RoverCoordinateQualityUnavailableMessage = "ECEF coordinate unavailable";
+    private const string RoverComputedQualityUnavailableText = "Geographic coordinate unavailable";
+    private const string StaticResultsSummarySolutionPlaceholderText = "-";
+    private static readonly string CoordinateLineSeparator = Environment.NewLine;
+
+    // Status a baseline keeps until it is processed (GnssBaseline's initial Status), and the
+    // solution types the solution label tells apart.
+    private const string QueuedBaselineStatus = "-";
+    private const string StandardSolutionType = "standard";
+    private const string PppArSolutionType = "ppp-ar";
+
     private static string DescribeStationCoordinates(GnssStation? station)
     {
         if (station == null)
@@ -62,7 +77,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
         else if (TryGetRoverEcef(result, out var ecefX, out var ecefY, out var ecefZ))
         {
-            var (latitude, longitude, ellipsoidHeight) = sum.EcefToGeodetic(ecefX, ecefY, ecefZ);
+            var (latitude, longitude, ellipsoidHeight) = coordinateTransformer.EcefToGeodetic(ecefX, ecefY, ecefZ);
             parts.Add($"N {latitude:F6}, E {longitude:F6}, H {ellipsoidHeight:F3} m");
         }
 
@@ -102,7 +117,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return RoverComputedQualityUnavailableText;
         }
 
-        var (latitude, longitude, ellipsoidHeight) = sum.EcefToGeodetic(ecefX, ecefY, ecefZ);
+        var (latitude, longitude, ellipsoidHeight) = coordinateTransformer.EcefToGeodetic(ecefX, ecefY, ecefZ);
         return $"N {latitude:F6}, E {longitude:F6}, H {ellipsoidHeight:F3} m";
     }
 
@@ -268,12 +283,12 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// </summary>
     private static string SolutionTypeLabel(string solutionType, bool useDualFrequency)
     {
-        if (solutionType.Equals(GnssAnalysisService.SolutionStandard, StringComparison.OrdinalIgnoreCase))
+        if (solutionType.Equals(StandardSolutionType, StringComparison.OrdinalIgnoreCase))
         {
             return useDualFrequency ? "G + C + E" : "G";
         }
 
-        if (solutionType.Equals(GnssAnalysisService.SolutionPppAr, StringComparison.OrdinalIgnoreCase))
+        if (solutionType.Equals(PppArSolutionType, StringComparison.OrdinalIgnoreCase))
         {
             return "G";
         }
@@ -385,11 +400,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private void RaiseSummaryPropertiesChanged()
     {
-        OnPropertyChanged(nameof(StaticResultsAnalysisLog));
         OnPropertyChanged(nameof(ValidationSummaryText));
-        OnPropertyChanged(nameof(BaselineAdjustmentCheckItems));
-        OnPropertyChanged(nameof(GnssReferenceStatusCode));
-        OnPropertyChanged(nameof(GnssReferenceStatusText));
     }
 
     private string BuildValidationSummary(GnssBaseline? baseline)
@@ -509,7 +520,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
 
         return baseline.Result != null ||
-               !baseline.Status.Equals(GnssAnalysisService.QueuedStatus, StringComparison.OrdinalIgnoreCase) ||
+               !baseline.Status.Equals(QueuedBaselineStatus, StringComparison.OrdinalIgnoreCase) ||
                HasSolutionType(baseline) ||
                IsFixedBaseline(baseline);
     }

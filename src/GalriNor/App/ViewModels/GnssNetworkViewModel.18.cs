@@ -213,6 +213,27 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, str));
     }
 
+    /// <summary>
+    /// A rooted path is tried as given; a relative one under the application folder first and
+    /// then under the current directory.
+    /// </summary>
+    private static IEnumerable<string> EnumerateCandidatePaths(string str)
+    {
+        if (string.IsNullOrWhiteSpace(str))
+        {
+            yield break;
+        }
+
+        if (Path.IsPathRooted(str))
+        {
+            yield return str;
+            yield break;
+        }
+
+        yield return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, str));
+        yield return Path.GetFullPath(str);
+    }
+
     private string ResolveReportFolder()
     {
         var str = !string.IsNullOrWhiteSpace(Project.OutputFolder) ? Project.OutputFolder : Project.ProcessingSettings.OutputFolder;
@@ -304,7 +325,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     {
         // Only used baselines starting at the station count. A used baseline ending there does
         // not.
-        return station.Use && station.IsKnownControl && Baselines.Any(baseline => baseline.Use && string.Equals(baseline.FromStationName, station.StationName, StringComparison.OrdinalIgnoreCase));
+        return station.Use && station.IsKnownControl && Baselines.Any(baseline => baseline.IsEnabled && string.Equals(baseline.FromStationName, station.StationName, StringComparison.OrdinalIgnoreCase));
     }
 
     private bool IsSelectedBaseline(GnssBaseline gnssBaseline)
@@ -396,6 +417,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             get => isTutorialData;
             init => isTutorialData = value;
         }
+
+        /// <summary>
+        /// True when the header gave an approximate ECEF position (FormatEcefPosition writes
+        /// "unknown" when any axis is missing).
+        /// </summary>
+        public bool HasCalculableEcef =>
+            !string.IsNullOrWhiteSpace(approxXyz) && !string.Equals(approxXyz, "unknown", StringComparison.OrdinalIgnoreCase);
 
         public override string ToString()
         {

@@ -79,16 +79,16 @@ namespace GalriNor.App.ViewModels
             try
             {
                 // A failed pre-check returns before any project state is pushed or logged.
-                if (!await ValidateProjectAsync2())
+                if (!await TrySaveProjectAsync())
                 {
                     return;
                 }
 
                 PushStateToProject(true);
                 AppendLog(StringTable.eyk());
-                AppendLog($"{StringTable.eyL()}{Project.Stations.Count(DelegateCache.Instance.IsStationUsed)}");
-                AppendLog($"{StringTable.eyl()}{Project.Baselines.Count(DelegateCache.Instance.IsSucceededEnabled)}");
-                var result = mapPresenter.a(Project);
+                AppendLog($"{StringTable.eyL()}{Project.Stations.Count(static station => station.Use)}");
+                AppendLog($"{StringTable.eyl()}{Project.Baselines.Count(static baseline => baseline.IsEnabled && baseline.Result?.Success == true)}");
+                var result = mapPresenter.ValidateForAdjustment(Project);
                 LogValidationResult(result);
                 // An invalid project stops here: the summary text is replaced and the errors are
                 // shown, and the adjustment is not run.
@@ -97,12 +97,12 @@ namespace GalriNor.App.ViewModels
                     SummaryText = StringTable.eyM();
                     AppendLog(StringTable.eym());
                     NotifyWorkspaceProperties();
-                    await OpenFileAsync(SummarizeValidationErrors(result));
+                    await ReportProcessingFailureAsync(SummarizeValidationErrors(result));
                     return;
                 }
 
                 AppendLog(StringTable.eyN());
-                var networkResult = cadBridge.A(Project);
+                var networkResult = cadBridge.Adjust(Project);
                 SummaryText = networkResult.Summary;
                 AppendLog(networkResult.Success
                     ? StringTable.eyO() + networkResult.Summary
@@ -135,14 +135,14 @@ namespace GalriNor.App.ViewModels
                 }
                 else
                 {
-                    await OpenFileAsync(string.IsNullOrWhiteSpace(networkResult.Summary) ? StringTable.eyU() : networkResult.Summary);
+                    await ReportProcessingFailureAsync(string.IsNullOrWhiteSpace(networkResult.Summary) ? StringTable.eyU() : networkResult.Summary);
                 }
             }
             catch (Exception exception)
             {
                 // Any exception from validation, adjustment or refresh ends here and is shown by
                 // message only.
-                await OpenFileAsync(exception.Message);
+                await ReportProcessingFailureAsync(exception.Message);
             }
         }
 

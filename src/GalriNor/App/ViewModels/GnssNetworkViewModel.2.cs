@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text;
@@ -22,7 +23,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 {
     private readonly RinexFileReader stationSolver = new();
     private readonly BaselineBuilder mapSupport = new();
-    private readonly BaselineProcessor2 occupationTracker = new();
+    private readonly RtklibBaselineSolver occupationTracker = new();
     private readonly BaselineProcessor diagramBuilder = new();
     private readonly RtklibInstallChecker adjustmentRunner = new();
     private readonly ConvbinRunner baselineProcessor = new();
@@ -198,7 +199,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // Prefers an option matching IsProjectWorkflowType, then the first option. The selection
         // stays null only when the factory returns no options; the same rule applies to each
         // selection below.
-        selectedWorkflowOption = WorkflowOptions.FirstOrDefault(IsProjectWorkflowType)
+        selectedWorkflowOption = WorkflowOptions.FirstOrDefault(IsProjectWorkflow)
             ?? WorkflowOptions.FirstOrDefault();
         mapProviderOptions = new ObservableCollection<GnssMapProviderOption>(optionFactory.GetMapProviderOptions());
         selectedMapProvider = MapProviderOptions.FirstOrDefault(IsDefaultMapProvider) ?? MapProviderOptions.FirstOrDefault();
@@ -219,79 +220,78 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         dashboardCards = new ObservableCollection<GnssDashboardCard>();
         // Falls back to the first profile when none matches IsActiveProfile, and stays null only
         // if the project has no profiles.
-        SelectedProcessingProfile = ProcessingProfiles.FirstOrDefault(IsActiveProfile)
+        SelectedProcessingProfile = ProcessingProfiles.FirstOrDefault(IsActiveProcessingProfile)
             ?? ProcessingProfiles.FirstOrDefault();
 
-        // A null second argument leaves the command always enabled; otherwise the predicate
-        // decides when it can run.
-        addStationCommand = new RelayCommand(InvokeCommand01, null);
-        editStationCommand = new AsyncRelayCommand(StartTask01, CanRun01, null);
-        addStationCommand2 = new RelayCommand(InvokeCommand02, CanRunWithSelection01);
-        removeStationCommand = new RelayCommand(InvokeCommand03, CanRunWithSelection02);
-        addBaselineCommand = new AsyncRelayCommand(StartTask02, CanRun02, null);
-        importGnssProjectFolderCommand = new AsyncRelayCommand(Export, CanRun03, null);
-        importBaselinesCsvCommand = new AsyncRelayCommand(InvokeCommand04, CanRun04, null);
-        exportResultsCommand = new AsyncRelayCommand(StartTask04, CanRun05, null);
-        exportStationsCsvCommand = new AsyncRelayCommand(StartExportStationsProjected, CanRun06, null);
-        exportStationsGeographicCsvCommand = new AsyncRelayCommand(StartExportStationsGeographic, CanRun07, null);
-        closeProjectCommand = new RelayCommand(InvokeCommand05, CanRunWithSelection03);
-        downloadDataCommand = new RelayCommand(InvokeCommand06, CanRunWithSelection04);
-        addImportFilesCommand = new AsyncRelayCommand(StartTask05, CanRun08, null);
-        addProfileCommand = new AsyncRelayCommand(StartTask06, CanRun09, null);
-        downloadCorsDataCommand = new AsyncRelayCommand(StartTask07, CanRun10, null);
-        importRinexCommand = new AsyncRelayCommand(StartTask08, CanRun11, null);
-        clearGnssProjectCommand = new AsyncRelayCommand(StartTask09, CanRun12, null);
-        autoBuildBaselinesCommand = new RelayCommand(InvokeCommand07, CanRun13);
-        processStaticBaselineCommand = new AsyncRelayCommand(StartTask10, CanRunSelectedBaseline, null);
-        processBaselinesCommand = new AsyncRelayCommand(StartTask11, CanRunReadyBaselines, null);
-        adjustNetworkCommand = new AsyncRelayCommand(StartTask12, CanRun14, null);
-        insertPointsToCadCommand = new AsyncRelayCommand(StartTask13, CanRun15, null);
-        createControlBlocksCommand = new AsyncRelayCommand(StartTaskFormatA, CanRun16, null);
-        createCoordinateTableCommand = new AsyncRelayCommand(StartTaskFormatB, CanRun17, null);
-        createControlDiagramCommand = new AsyncRelayCommand(StartTaskFormatC, CanRun18, null);
-        exportGnssToPointsCommand = new AsyncRelayCommand(StartTaskFormatD, CanRun19, null);
-        createTinFromGnssControlsCommand = new AsyncRelayCommand(StartTaskFormatE, CanRun20, null);
-        createTraverseFromGnssControlsCommand = new AsyncRelayCommand(StartTaskFormatF, CanRun21, null);
-        exportGnssControlsToStakeoutCommand = new AsyncRelayCommand(StartTaskFormatG, CanRun22, null);
-        exportControlFilesCommand = new AsyncRelayCommand(StartExportDialogA, CanRun23, null);
-        exportGnssControlsCommand = new AsyncRelayCommand(StartExportDialogB, CanRun24, null);
-        exportReportCommand = new AsyncRelayCommand(StartTask14, CanRun25, null);
-        copyResultsCommand = new AsyncRelayCommand(StartTask15, CanRun26, null);
-        checkRealtimeCapabilityCommand = new RelayCommand(InvokeCommand08, CanRun27);
-        editCrsCommand = new RelayCommand(InvokeCommand09, CanRun28);
-        importCrsCommand = new AsyncRelayCommand(StartTask16, CanRun29, null);
-        editCustomCrsCommand = new AsyncRelayCommand(StartTask17, CanEditSelectedCustomCrs2, null);
-        addDashboardCardCommand = new AsyncRelayCommand(StartTask18, CanSaveSelectedCrsAsCustom2, null);
-        deleteCustomCrsCommand = new AsyncRelayCommand(StartTask19, CanDeleteSelectedCustomCrs2, null);
-        importCustomCrsCommand = new AsyncRelayCommand(StartTask20, CanRun30, null);
-        exportCustomCrsCommand = new AsyncRelayCommand(StartTask21, CanExportSelectedCustomCrs2, null);
-        closePlotPanelCommand = new RelayCommand(InvokeCommand10, null);
-        loadSampleProjectCommand = new RelayCommand(InvokeCommand11, CanRun31);
-        loadRtklibSampleWorkflowCommand = new RelayCommand(InvokeCommand12, CanRun32);
-        loadMultiSessionSampleWorkflowCommand = new RelayCommand(InvokeCommand13, CanRun33);
-        loadSingleBaseSampleWorkflowCommand = new RelayCommand(SetWorkflowSingleKnownBase, CanRun34);
-        loadTwoKnownControlsSampleWorkflowCommand = new RelayCommand(SetWorkflowTwoKnownControls, CanRun35);
-        clearDownloadsCommand = new RelayCommand(SetWorkflowLeapfrog, CanRun36);
-        loadMixedControlNetworkSampleWorkflowCommand = new RelayCommand(SetWorkflowMixedNetwork, CanRun37);
-        loadNetworkAdjustmentValidationDatasetCommand = new AsyncRelayCommand(StartTask22, CanRun38, null);
-        adjustNetworkCommand2 = new RelayCommand(InvokeCommand14, CanRun39);
-        applyProfileCommand = new RelayCommand(InvokeCommand15, CanRunWithPrototypeData01);
-        saveProfileCommand = new AsyncRelayCommand(StartTask23, CanRunWithPrototypeData02, null);
-        loadProfileCommand = new RelayCommand(InvokeDialogA, CanRunWithPrototypeData03);
-        resetProfileCommand = new RelayCommand(InvokeDialogB, CanRunWithPrototypeData04);
-        exportStationsCommand = new AsyncRelayCommand(StartTaskWithFlag, CanRun40, null);
-        clearLogCommand = new RelayCommand(InvokeCommand16, null);
-        // No predicate, so opening the output folder is always enabled.
-        openOutputFolderCommand = new AsyncRelayCommand(StartTask24, null, null);
-        // Enabled only when the output position file exists; the generated-config command below
-        // likewise requires its config file.
-        moveStationCommand = new AsyncRelayCommand(StartTask25, OutputPosFileExists, null);
-        openGeneratedConfigCommand = new AsyncRelayCommand(StartTask26, ConfigFileExists, null);
-        browseOutputFolderCommand = new AsyncRelayCommand(StartTask27, CanRun41, null);
-        // Enabled only while IsBusy is true, so cancelling is offered only during a running
-        // operation.
-        cancelProcessingCommand = new RelayCommand(CancelCurrentOperation, _ => IsBusy);
-        closeCommand = new RelayCommand(RaiseStateChanged, null);
+        // Each command runs its step of the view; a command with a predicate is enabled only while
+        // no processing runs and the step has what it needs.
+        addStationCommand = new RelayCommand(_ => AddStation());
+        editStationCommand = new AsyncRelayCommand(_ => EditStationAsync(), _ => IsIdleWithStation());
+        addStationCommand2 = new RelayCommand(_ => SaveSelectedStation(), _ => IsIdleWithStation());
+        removeStationCommand = new RelayCommand(_ => RemoveSelectedStation(), _ => IsIdleWithStation());
+        addBaselineCommand = new AsyncRelayCommand(_ => ImportStationCsvFileAsync(), _ => !IsProcessing);
+        importGnssProjectFolderCommand = new AsyncRelayCommand(_ => ImportGnssProjectFolderAsync(), _ => !IsProcessing);
+        importBaselinesCsvCommand = new AsyncRelayCommand(_ => ImportBaselineCsvAsync(), _ => !IsProcessing);
+        exportResultsCommand = new AsyncRelayCommand(_ => ImportNavigationFilesAsync(), _ => !IsProcessing);
+        exportStationsCsvCommand = new AsyncRelayCommand(_ => ImportStationsCsvAsync(GnssStationCsvFormat.Projected), _ => !IsProcessing && Stations.Count > 0);
+        exportStationsGeographicCsvCommand = new AsyncRelayCommand(_ => ImportStationsCsvAsync(GnssStationCsvFormat.Geographic), _ => !IsProcessing && Stations.Count > 0);
+        closeProjectCommand = new RelayCommand(_ => ChangeStationRole(SelectedStation!, GnssStationRole.KnownControl), _ => IsIdleWithStation());
+        downloadDataCommand = new RelayCommand(_ => ShowStationMap(), _ => IsIdleWithStation());
+        addImportFilesCommand = new AsyncRelayCommand(_ => ImportFilesAsync(), _ => !IsProcessing);
+        addProfileCommand = new AsyncRelayCommand(_ => ConvertImportFilesAsync(), _ => !IsProcessing && ImportFiles.Count > 0);
+        downloadCorsDataCommand = new AsyncRelayCommand(_ => QueueCorsDownloadAsync(), _ => !IsProcessing);
+        importRinexCommand = new AsyncRelayCommand(_ => ImportRinexFilesAsync(), _ => !IsProcessing);
+        clearGnssProjectCommand = new AsyncRelayCommand(_ => ClearProjectAsync(), _ => !IsProcessing);
+        autoBuildBaselinesCommand = new RelayCommand(_ => ReloadNetwork(), _ => !IsProcessing && Stations.Count > 1);
+        processStaticBaselineCommand = new AsyncRelayCommand(_ => ProcessSelectedBaselineAsync(), _ => !IsProcessing && CanProcessSelectedBaseline);
+        processBaselinesCommand = new AsyncRelayCommand(_ => ProcessBaselinesAsync(), _ => !IsProcessing && HasReadyBaselinesForProcessing);
+        adjustNetworkCommand = new AsyncRelayCommand(_ => RunAdjustmentAsync(), _ => !IsProcessing && HasProcessedSolutions);
+        // The CAD outputs go through one action, told apart by the licensed feature they use.
+        insertPointsToCadCommand = new AsyncRelayCommand(_ => RunCadActionAsync(LicenseFeature.First), _ => IsIdleWithStations());
+        createControlBlocksCommand = new AsyncRelayCommand(_ => RunCadActionAsync(LicenseFeature.FirstAlt), _ => IsIdleWithStations());
+        createCoordinateTableCommand = new AsyncRelayCommand(_ => RunCadActionAsync(LicenseFeature.Second), _ => IsIdleWithStations());
+        createControlDiagramCommand = new AsyncRelayCommand(_ => RunCadActionAsync(LicenseFeature.SecondAlt), _ => IsIdleWithStations());
+        exportGnssToPointsCommand = new AsyncRelayCommand(_ => RunCadActionAsync(LicenseFeature.Third), _ => IsIdleWithStations());
+        createTinFromGnssControlsCommand = new AsyncRelayCommand(_ => RunCadActionAsync(LicenseFeature.ThirdAlt), _ => IsIdleWithStations());
+        createTraverseFromGnssControlsCommand = new AsyncRelayCommand(_ => RunCadActionAsync(LicenseFeature.Fourth), _ => IsIdleWithStations());
+        exportGnssControlsToStakeoutCommand = new AsyncRelayCommand(_ => RunCadActionAsync(LicenseFeature.FourthAlt), _ => IsIdleWithStations());
+        exportControlFilesCommand = new AsyncRelayCommand(_ => ExportControlsAsync(GnssControlExportDialogKind.Standard), _ => IsIdleWithStations());
+        exportGnssControlsCommand = new AsyncRelayCommand(_ => ExportControlsAsync(GnssControlExportDialogKind.ControlCsv), _ => IsIdleWithStations());
+        exportReportCommand = new AsyncRelayCommand(_ => ExportReportAsync(), _ => !IsProcessing);
+        copyResultsCommand = new AsyncRelayCommand(_ => CheckRuntimeAsync(), _ => !IsProcessing);
+        checkRealtimeCapabilityCommand = new RelayCommand(_ => UpdateRealtimeStatus(), _ => !IsProcessing);
+        editCrsCommand = new RelayCommand(_ => UpdateProcessingPreview(), _ => !IsProcessing);
+        importCrsCommand = new AsyncRelayCommand(_ => CreateCustomCrsFromSelectionAsync(), _ => !IsProcessing);
+        editCustomCrsCommand = new AsyncRelayCommand(_ => ApplyUserDefinedCrsAsync(), _ => !IsProcessing && CanEditSelectedCustomCrs);
+        addDashboardCardCommand = new AsyncRelayCommand(_ => SaveSelectedCrsAsCustomAsync(), _ => !IsProcessing && CanSaveSelectedCrsAsCustom);
+        deleteCustomCrsCommand = new AsyncRelayCommand(_ => DeleteCustomCrsAsync(), _ => !IsProcessing && CanDeleteSelectedCustomCrs);
+        importCustomCrsCommand = new AsyncRelayCommand(_ => ImportCustomCrsAsync(), _ => !IsProcessing);
+        exportCustomCrsCommand = new AsyncRelayCommand(_ => ExportCoordinatesFromCustomCrsAsync(), _ => !IsProcessing && CanExportSelectedCustomCrs);
+        closePlotPanelCommand = new RelayCommand(parameter => SetWorkflowIndex(parameter!));
+        loadSampleProjectCommand = new RelayCommand(_ => LoadSampleProject(), _ => !IsProcessing);
+        loadRtklibSampleWorkflowCommand = new AsyncRelayCommand(_ => LoadSampleProjectAsync(), _ => !IsProcessing);
+        loadMultiSessionSampleWorkflowCommand = new RelayCommand(_ => LoadWorkflowProject(GnssControlWorkflowType.StarNetwork), _ => !IsProcessing);
+        loadSingleBaseSampleWorkflowCommand = new RelayCommand(_ => LoadWorkflowProject(GnssControlWorkflowType.SingleKnownBase), _ => !IsProcessing);
+        loadTwoKnownControlsSampleWorkflowCommand = new RelayCommand(_ => LoadWorkflowProject(GnssControlWorkflowType.TwoKnownControls), _ => !IsProcessing);
+        clearDownloadsCommand = new RelayCommand(_ => LoadWorkflowProject(GnssControlWorkflowType.LeapfrogControl), _ => !IsProcessing);
+        loadMixedControlNetworkSampleWorkflowCommand = new RelayCommand(_ => LoadWorkflowProject(GnssControlWorkflowType.MixedControlNetwork), _ => !IsProcessing);
+        loadNetworkAdjustmentValidationDatasetCommand = new RelayCommand(_ => ApplySingleKnownBaseWorkflow(), _ => !IsProcessing);
+        adjustNetworkCommand2 = new AsyncRelayCommand(_ => ExportReportAsync2(), _ => !IsProcessing);
+        applyProfileCommand = new RelayCommand(_ => RequestMapFit(true), _ => HasVisualPrototypeData);
+        saveProfileCommand = new AsyncRelayCommand(_ => RequireSelectionAsync(), _ => HasVisualPrototypeData);
+        loadProfileCommand = new RelayCommand(_ => SetMapZoomAction(GnssMapZoomActions.ZoomIn), _ => HasVisualPrototypeData);
+        resetProfileCommand = new RelayCommand(_ => SetMapZoomAction(GnssMapZoomActions.ZoomOut), _ => HasVisualPrototypeData);
+        exportStationsCommand = new AsyncRelayCommand(_ => PushAndSaveProjectAsync(true), _ => !IsProcessing);
+        clearLogCommand = new RelayCommand(_ => ClearLog());
+        openOutputFolderCommand = new AsyncRelayCommand(_ => OpenProjectFolderAsync());
+        // The two output views are enabled only once the selected baseline's file exists.
+        moveStationCommand = new AsyncRelayCommand(_ => ViewOutputPosAsync(), _ => File.Exists(SelectedBaseline?.OutputPosPath));
+        openGeneratedConfigCommand = new AsyncRelayCommand(_ => ViewConfigAsync(), _ => File.Exists(SelectedBaseline?.ConfigPath));
+        browseOutputFolderCommand = new AsyncRelayCommand(_ => BrowseOutputFolderAsync(), _ => !IsProcessing);
+        // Cancelling is offered only while processing runs.
+        cancelProcessingCommand = new RelayCommand(_ => cancellationSource?.Cancel(), _ => IsProcessing);
+        // Closing raises the view's RequestClose, whose handlers are kept in refreshViews.
+        closeCommand = new RelayCommand(_ => refreshViews?.Invoke());
 
         // The refresh steps run only after every collection, selection and command has been
         // assigned, so each of them sees the fully built state.
@@ -305,6 +305,38 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         RefreshStaticResults();
         // Logged last, once all initial refreshes have finished.
         AppendLog(StringTable.ReadyLogText());
+    }
+
+    // The starting choices of the option lists.
+    private static bool IsDefaultMapProvider(GnssMapProviderOption option)
+        => option.Id.Equals(StringTable.DefaultMapProviderId(), StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsDefaultMapScale(GnssMapScaleOption option) => option.IsFitAll;
+
+    private static bool IsDefaultViewMode(GnssViewModeOption option)
+        => option.Id.Equals(GnssViewModeIds.GeographicMap, StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsAlternateViewMode(GnssViewModeOption option)
+        => option.Id.Equals(GnssViewModeIds.NetworkDiagram, StringComparison.OrdinalIgnoreCase);
+
+    private bool IsIdleWithStation() => !IsProcessing && SelectedStation is not null;
+
+    private bool IsIdleWithStations() => !IsProcessing && Stations.Count > 0;
+
+    /// <summary>
+    /// Takes the selected station out of the network view and the project.
+    /// </summary>
+    private void RemoveSelectedStation()
+    {
+        if (SelectedStation is not GnssStation station)
+        {
+            return;
+        }
+
+        Stations.Remove(station);
+        PushStateToProject();
+        SelectedStation = Stations.FirstOrDefault();
+        AppendLog(station.StationName);
     }
 
     // Answers given while no host has set its handler: confirmations decline, messages and the

@@ -142,16 +142,16 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 			PushStateToProject(true);
 			if (RequestCadActionAsync == null)
 			{
-				await OpenFileAsync("当前程序未连接 ACadSharp 输出服务，无法执行 CAD 操作。");
+				await ReportProcessingFailureAsync("当前程序未连接 ACadSharp 输出服务，无法执行 CAD 操作。");
 				return;
 			}
 
 			GnssValidationResult validation;
-			validation = mapPresenter.B(Project);
+			validation = mapPresenter.Validate(Project);
 			LogValidationResult(validation);
 			if (!validation.IsValid)
 			{
-				await OpenFileAsync(SummarizeValidationErrors(validation));
+				await ReportProcessingFailureAsync(SummarizeValidationErrors(validation));
 				return;
 			}
 
@@ -167,7 +167,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 			await ProcessNetworkAsync(true);
 			if (!result.Succeeded)
 			{
-				await OpenFileAsync(result.Message);
+				await ReportProcessingFailureAsync(result.Message);
 				return;
 			}
 
@@ -180,7 +180,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 		}
 		catch (Exception ex)
 		{
-			await OpenFileAsync(ex.Message);
+			await ReportProcessingFailureAsync(ex.Message);
 		}
 	}
 

@@ -14,13 +14,13 @@ namespace GalriNor.App.ViewModels
         /// <summary>
         /// The export runs only after both the project check and the map validation pass. Any
         /// exception, including one from reprocessing or the dialog, ends up as a message passed to
-        /// OpenFileAsync and is not rethrown.
+        /// ReportProcessingFailureAsync and is not rethrown.
         /// </summary>
         private async Task ExportControlsAsync(GnssControlExportDialogKind dialogKind)
         {
             try
             {
-                if (!await this.ValidateProjectAsync2())
+                if (!await this.TrySaveProjectAsync())
                 {
                     return;
                 }
@@ -28,18 +28,18 @@ namespace GalriNor.App.ViewModels
                 // State is pushed before validating, so the validator and exporter see the current
                 // edits and not the last saved project.
                 this.PushStateToProject(true);
-                var validationResult = this.mapPresenter.B(this.Project);
+                var validationResult = this.mapPresenter.Validate(this.Project);
                 this.LogValidationResult(validationResult);
 
                 // When validation fails, no control files are written and no reprocessing runs.
                 if (!validationResult.IsValid)
                 {
-                    await this.OpenFileAsync(SummarizeValidationErrors(validationResult));
+                    await this.ReportProcessingFailureAsync(SummarizeValidationErrors(validationResult));
                     return;
                 }
 
                 // The default token means this export cannot be cancelled.
-                var exportCompletionBase = await this.authorizationService.alkk(this.Project, default(System.Threading.CancellationToken));
+                var exportCompletionBase = await this.authorizationService.ExportControlFilesAsync(this.Project, default(System.Threading.CancellationToken));
                 this.AppendLog(StringTable.eZh() + Path.GetFileName(exportCompletionBase.CsvPath) + StringTable.iR() + Path.GetFileName(exportCompletionBase.JsonPath) + StringTable.iR() + Path.GetFileName(exportCompletionBase.DxfPath) + StringTable.iR() + Path.GetFileName(exportCompletionBase.ControlDiagramDxfPath) + StringTable.iR() + Path.GetFileName(exportCompletionBase.CoordinateTableDxfPath) + StringTable.aRH());
                 this.UpdateWorkspaceStatuses();
                 this.NotifyDownloadProperties();
@@ -60,14 +60,14 @@ namespace GalriNor.App.ViewModels
             }
             catch (Exception ex)
             {
-                await this.OpenFileAsync(ex.Message);
+                await this.ReportProcessingFailureAsync(ex.Message);
             }
         }
         private async Task ExportReportAsync()
         {
             try
             {
-                if (!await this.ValidateProjectAsync2())
+                if (!await this.TrySaveProjectAsync())
                 {
                     return;
                 }
@@ -76,7 +76,7 @@ namespace GalriNor.App.ViewModels
                 // The QC summary is refreshed after the push and before the report is generated.
                 this.RefreshQcSummary();
 
-                var result = await this.outputPathResolver.a(this.Project, default(System.Threading.CancellationToken));
+                var result = await this.outputPathResolver.ExportReportAsync(this.Project, default(System.Threading.CancellationToken));
                 this.AppendLog($"{StringTable.eZL()}{Path.GetFileName(result.HtmlPath)}{StringTable.iR()}{Path.GetFileName(result.TextPath)}{StringTable.iR()}{Path.GetFileName(result.PdfPath)}{StringTable.iR()}{Path.GetFileName(result.BaselineCsvPath)}{StringTable.iR()}{Path.GetFileName(result.AdjustmentJsonPath)}{StringTable.iR()}{Path.GetFileName(result.ControlJsonPath)}");
                 this.AppendLog($"{StringTable.eZl()}{Path.GetFileName(result.NetworkPlotPngPath)}{StringTable.iR()}{Path.GetFileName(result.BaselineMapPngPath)}{StringTable.iR()}{Path.GetFileName(result.ErrorEllipsePngPath)}{StringTable.aRH()}");
                 this.UpdateReportStatus();
@@ -94,7 +94,7 @@ namespace GalriNor.App.ViewModels
             }
             catch (Exception ex)
             {
-                await this.OpenFileAsync(ex.Message);
+                await this.ReportProcessingFailureAsync(ex.Message);
             }
         }
         /// <summary>
@@ -155,7 +155,7 @@ namespace GalriNor.App.ViewModels
                 return;
             }
 
-            var result = await fileScanner.a(Project, csvPath, default(System.Threading.CancellationToken));
+            var result = await fileScanner.ImportBaselineCsvAsync(Project, csvPath, default(System.Threading.CancellationToken));
 
             // The view reloads from the imported project before the push, so the push writes back
             // state that already includes the new baselines.
@@ -189,7 +189,7 @@ namespace GalriNor.App.ViewModels
             // State is pushed first so the CSV reflects the current edits. The logged count is all
             // stations in the project. WriteAllTextAsync replaces any existing file at savePath.
             PushStateToProject(true);
-            var csvText = projectService.A(Project, format);
+            var csvText = projectService.ExportStationsCsv(Project, format);
             await File.WriteAllTextAsync(savePath, csvText);
 
             AppendLog($"{StringTable.CcL()}{Project.Stations.Count}{StringTable.eZo()}{format}{StringTable.eZP()}{savePath}");

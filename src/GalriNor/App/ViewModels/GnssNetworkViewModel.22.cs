@@ -123,7 +123,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // The view's current state is pushed into the project first, because LoadFromProject below
         // rebuilds the view from the project after the CSV is merged in.
         PushStateToProject(true);
-        var result = await fileScanner.LoadIntoProjectFromFileAsync(Project, path, CancellationToken.None);
+        var result = await fileScanner.ImportStationFolderCsvAsync(Project, path, CancellationToken.None);
 
         LoadFromProject();
         SuggestCrsFromStations(true);
@@ -158,7 +158,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return;
         }
 
-        var result = await fileScanner.ImportAsync(Project, path, CancellationToken.None);
+        var result = await fileScanner.ImportProjectFolderAsync(Project, path, CancellationToken.None);
+        // The folder import covers observation and navigation files; precise products are
+        // gathered from the same folder here.
+        IReadOnlyList<string> preciseProductFiles = FindPreciseProductFiles(path);
 
         LoadFromProject();
         SuggestCrsFromStations(true);
@@ -175,7 +178,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             AddOrUpdateImportFile(navigationPath, StringTable.NavigationFileKind(), StringTable.RinexContentType(), StringTable.UnsupportedStatus());
         }
 
-        foreach (var precisePath in result.PreciseProductFilePaths)
+        foreach (var precisePath in preciseProductFiles)
         {
             AddOrUpdateImportFile(precisePath, StringTable.PreciseFileKind(), DescribeFileExtension(precisePath), StringTable.PreciseProductStatus());
             // Precise product files are also recorded as product paths, not only listed.
@@ -188,7 +191,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         NotifyBaselineCommands();
         RefreshQcSummary();
 
-        AppendLog($"{StringTable.ProjectFolderImportLoadedPrefix()}{Path.GetFileName(path)}{StringTable.NameValueSeparator()}{result.StationCount}{StringTable.ProjectFolderImportObservationMiddle()}{result.ObservationFileCount}{StringTable.ProjectFolderImportNavigationMiddle()}{result.NavigationFileCount}{StringTable.ProjectFolderImportPreciseMiddle()}{result.PreciseProductFileCount}{StringTable.ProjectFolderImportLoadedSuffix()}");
+        AppendLog($"{StringTable.ProjectFolderImportLoadedPrefix()}{Path.GetFileName(path)}{StringTable.NameValueSeparator()}{result.StationCount}{StringTable.ProjectFolderImportObservationMiddle()}{result.ObservationFileCount}{StringTable.ProjectFolderImportNavigationMiddle()}{result.NavigationFileCount}{StringTable.ProjectFolderImportPreciseMiddle()}{preciseProductFiles.Count}{StringTable.ProjectFolderImportLoadedSuffix()}");
         foreach (var diagnostic in result.Diagnostics)
         {
             AppendLog(diagnostic);
@@ -204,6 +207,48 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
 
         await ProcessNetworkAsync(true);
+    }
+
+    private static readonly string[] PreciseProductExtensions = [".sp3", ".clk", ".erp", ".bia", ".eph"];
+
+    /// <summary>
+    /// Precise orbit, clock, earth-rotation and bias files anywhere under the folder, in path
+    /// order; an unreadable folder gives an empty list.
+    /// </summary>
+    private static IReadOnlyList<string> FindPreciseProductFiles(string folder)
+    {
+        try
+        {
+            return Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+                .Where(file => PreciseProductExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
+                .OrderBy(file => file, StringComparer.OrdinalIgnoreCase)
+                .ToList();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return [];
+        }
+    }
+
+    /// <summary>
+    /// Two paths name the same file when their full forms are equal, ignoring case; a blank path
+    /// matches nothing.
+    /// </summary>
+    private static bool IsSameFile(string? first, string? second)
+    {
+        if (string.IsNullOrWhiteSpace(first) || string.IsNullOrWhiteSpace(second))
+        {
+            return false;
+        }
+
+        try
+        {
+            return string.Equals(Path.GetFullPath(first), Path.GetFullPath(second), StringComparison.OrdinalIgnoreCase);
+        }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+        {
+            return string.Equals(first.Trim(), second.Trim(), StringComparison.OrdinalIgnoreCase);
+        }
     }
 
     /// <summary>

@@ -9,15 +9,34 @@ using StringTable = global::Localization.StringTable;
 using LicenseFeature = Core.LicenseFeature;
 using CustomCrsStore = Core.CustomCrsStore;
 using LayerNames = BaselineProcessing.LayerNames;
+using GnssProjectFolderImportResult = BaselineProcessing.GnssProjectFolderImportResult;
 using FileExplorerLauncher = App.BluetoothTransfer.FileExplorerLauncher;
 
 namespace GalriNor.App.ViewModels;
 
 public sealed partial class GnssNetworkViewModel : ViewModelBase
 {
+    /// <summary>
+    /// Writes one SVG capture per prototype scenario into the default GNSS output folder and logs
+    /// each written file; a failure is reported like other processing failures.
+    /// </summary>
     private async Task ExportReportAsync2()
     {
-        await BuildToolReport(LicenseFeature.Import);
+        try
+        {
+            string folder = LayerNames.ResolveOutputFolder("GNSS", "Prototype captures");
+            IReadOnlyList<string> written = await Task.Run(() => networkFileFinder.ExportScenarioReports(folder));
+            foreach (string path in written)
+            {
+                AppendLog(path);
+            }
+
+            AppendLog($"{written.Count} prototype capture(s) written to {folder}");
+        }
+        catch (Exception ex)
+        {
+            await ReportProcessingFailureAsync(ex.Message);
+        }
     }
 
     private async Task RunProcessingAsync(string folderName, string sampleName, string projectName, string description, string location, string notes, string statusText, string logLabel)
@@ -60,7 +79,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         // Must run after the reset and before LoadFromProject, which pulls the scanned data into
         // the view model.
-        GnssProjectFolderImportResult result = await fileScanner.A(Project, folder);
+        GnssProjectFolderImportResult result = await fileScanner.ImportProjectFolderAsync(Project, folder);
         LoadFromProject();
         SelectDefaultProcessingProfile();
         SuggestCrsFromStations(true);

@@ -12,7 +12,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 {
     private async Task ProcessSelectedBaselineAsync()
     {
-        if (!await ValidateProjectAsync2()) return;
+        if (!await TrySaveProjectAsync()) return;
 
         EnsureSelectedBaseline();
         PushStateToProject(false);
@@ -61,7 +61,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             ProcessingProgressText = StringTable.ezX();
             // Mock solving always uses index 0 here. The batch path passes the loop index.
             GnssBaselineResult result = Project.ProcessingSettings.UseDeterministicMockProcessing
-                ? diagramBuilder.Solve(Project, fallbackSelection, 0)
+                ? diagramBuilder.ProcessBaseline(Project, fallbackSelection, 0)
                 : await occupationTracker.SolveAsync(Project, fallbackSelection, new Progress<string>(AppendLog), cancellationSource.Token);
             ProcessingProgressValue = 85;
             ProcessingProgressText = result.Success ? StringTable.ezx() : StringTable.DBm();
@@ -94,7 +94,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private async Task ProcessBaselinesAsync()
     {
-        if (!await ValidateProjectAsync2()) return;
+        if (!await TrySaveProjectAsync()) return;
 
         var readyBaselines = Baselines.Where(HasCompletedStatus).ToList();
         AppendLog(StringTable.ezL() + readyBaselines.Count);
@@ -107,7 +107,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // reproducible.
         var referencedBaselines = projectBaselines
             .Where(HasCompletedStatus)
-            .OrderBy(static b => b.EffectiveProcessingOrder)
+            .OrderBy(static b => b.ProcessingOrder)
             .ThenBy(static b => b.FromStationName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(static b => b.ToStationName, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -197,7 +197,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
                 try
                 {
                     result = Project.ProcessingSettings.UseDeterministicMockProcessing
-                        ? diagramBuilder.Solve(Project, workingBaseline, index)
+                        ? diagramBuilder.ProcessBaseline(Project, workingBaseline, index)
                         : await occupationTracker.SolveAsync(Project, workingBaseline, progress, cancellationSource.Token);
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)

@@ -395,10 +395,6 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
                 // whenever it changes, or the bound role and badge views keep showing the previous
                 // station.
                 OnPropertyChanged(nameof(SelectedStationRole));
-                OnPropertyChanged(nameof(SelectedStationIsSessionTie));
-                OnPropertyChanged(nameof(SelectedStationIsCorsLike));
-                OnPropertyChanged(nameof(SelectedStationSetupBadgeText));
-                OnPropertyChanged(nameof(SelectedStationSetupBadgeHint));
                 // The setup text is rebuilt before commands are re-queried, so it already matches
                 // the new selection when command states change.
                 UpdateStationSetupText();

@@ -891,7 +891,7 @@ namespace GalriNor.App.ViewModels
                 // The names are copied into a fresh list per read, in control order and with
                 // duplicates kept.
                 List<string> names = new();
-                names.AddRange(CadIntegrationControls.Select(control => control.PointName));
+                names.AddRange(CadIntegrationControls.Select(control => control.PointNumber));
                 return new ListReadOnlyWrapper<string>(names);
             }
         }
@@ -923,31 +923,27 @@ namespace GalriNor.App.ViewModels
         }
 
         /// <summary>
-        /// The status text must match exactly apart from letter case. Any other wording is not
-        /// counted.
+        /// Counts by the class the CAD exporter gives each control: fixed (known), adjusted, or
+        /// unknown; every control falls in exactly one of the three.
         /// </summary>
         public int CadFixedControlCount =>
-            CadIntegrationControls.Count(control => string.Equals(control.IntegratedSolutionStatus, "Fixed", StringComparison.OrdinalIgnoreCase));
+            CadIntegrationControls.Count(control => control.Kind == SubscriptionStatus.First);
 
         public int CadAdjustedControlCount =>
-            CadIntegrationControls.Count(control => string.Equals(control.IntegratedSolutionStatus, "GNSS adjusted", StringComparison.OrdinalIgnoreCase));
+            CadIntegrationControls.Count(control => control.Kind == SubscriptionStatus.FirstAlt);
 
-        /// <summary>
-        /// This count matches on SelectionStatus rather than IntegratedSolutionStatus, so a control
-        /// can be counted here and also as fixed or adjusted.
-        /// </summary>
         public int CadUnknownControlCount =>
-            CadIntegrationControls.Count(control => string.Equals(control.SelectionStatus, "Receiver-derived unknown", StringComparison.OrdinalIgnoreCase));
+            CadIntegrationControls.Count(control => control.Kind == SubscriptionStatus.Second);
 
         public string CadAverageRmsText
         {
             get
             {
                 var values = CadIntegrationControls
-                    .Where(control => control.Accuracy2DMeters.HasValue)
-                    .Select(control => control.Accuracy2DMeters!.Value)
+                    .Where(control => control.Rms.HasValue)
+                    .Select(control => control.Rms!.Value)
                     .ToList();
-                // Only controls that carry a 2D accuracy enter the mean. For example, 0.010 and
+                // Only controls that carry an RMS enter the mean. For example, 0.010 and
                 // 0.020 give "0.015 m adjusted-control accuracy".
                 return values.Count == 0
                     ? "No adjusted CAD control is available yet."
@@ -1001,10 +997,10 @@ namespace GalriNor.App.ViewModels
         /// of both counts.
         /// </summary>
         public int AdjustmentKnownControlCount =>
-            Stations.Count(station => station.StationRole == GnssStationRole.Known);
+            Stations.Count(station => station.Role == GnssStationRole.KnownControl);
 
         public int AdjustmentUnknownControlCount =>
-            Stations.Count(station => station.StationRole == GnssStationRole.Unknown);
+            Stations.Count(station => station.Role == GnssStationRole.UnknownControl);
 
         /// <summary>
         /// With no stored adjustment result, each successful baseline is counted as three

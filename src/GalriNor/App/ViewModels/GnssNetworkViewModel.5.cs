@@ -16,7 +16,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// Counts only baselines whose adjustment succeeded, whether or not they are configured
     /// vectors.
     /// </summary>
-    private int SuccessfulAdjustmentBaselineCount => Baselines.Count(static item => item.AdjustmentSucceeded);
+    private int SuccessfulAdjustmentBaselineCount => Baselines.Count(HasSucceededResult);
 
     public string SampleProjectStatusText
     {
@@ -105,6 +105,34 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public int MapVectorCount => MapBaselineLines.Count;
 
+    /// <summary>
+    /// The map can be zoomed once there is data to show and a map provider is chosen.
+    /// </summary>
+    public bool IsMapZoomEnabled => HasVisualPrototypeData && SelectedMapProvider is not null;
+
+    // Baseline and station tests the counts and lookups of this view use.
+    private static bool IsConfiguredBaselineVector(GnssBaseline baseline)
+        => baseline.IsEnabled
+            && !string.IsNullOrWhiteSpace(baseline.FromStationName)
+            && !string.IsNullOrWhiteSpace(baseline.ToStationName);
+
+    private static bool HasProcessedResults(GnssBaseline baseline) => baseline.Result is { Success: true };
+
+    private static bool IsProcessedBaselineVector(GnssBaseline baseline)
+        => IsConfiguredBaselineVector(baseline) && HasProcessedResults(baseline);
+
+    private static bool IsFixedSolution(GnssBaseline baseline) => HasSolution(baseline, GnssSolutionStatus.Fixed);
+
+    private static bool IsFloatSolution(GnssBaseline baseline) => HasSolution(baseline, GnssSolutionStatus.Float);
+
+    private static bool IsSingleSolution(GnssBaseline baseline) => HasSolution(baseline, GnssSolutionStatus.Single);
+
+    private static bool HasSolution(GnssBaseline baseline, string solutionStatus)
+        => HasProcessedResults(baseline)
+            && baseline.Result!.SolutionStatus.Equals(solutionStatus, StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsBaseStation(GnssStation station) => station.Role == GnssStationRole.KnownControl;
+
     public int NetworkVectorCount => NetworkDiagramEdges.Count;
 
     /// <summary>
@@ -137,7 +165,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// With no provider selected, the offline provider id is used, so the map never needs a network
     /// to pick a source.
     /// </summary>
-    public string SelectedMapProviderId => SelectedMapProvider?.Id ?? GnssMapProviderCatalog.OfflineId;
+    public string SelectedMapProviderId => SelectedMapProvider?.Id ?? GnssMapProviderIds.PrototypeGenerated;
 
     public GnssMapScaleOption? SelectedMapScaleOption
     {
@@ -181,9 +209,9 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
     }
 
-    public string SelectedMapViewModeId => SelectedMapViewMode?.Id ?? GnssViewModeCatalog.TwoDimensionId;
+    public string SelectedMapViewModeId => SelectedMapViewMode?.Id ?? GnssViewModeIds.GeographicMap;
 
-    private bool IsProjectedGridMapMode => SelectedMapViewModeId.Equals(GnssViewModeCatalog.ProjectedGridId, StringComparison.OrdinalIgnoreCase);
+    private bool IsProjectedGridMapMode => SelectedMapViewModeId.Equals(GnssViewModeIds.LocalGridMap, StringComparison.OrdinalIgnoreCase);
 
     public GnssViewModeOption? SelectedNetworkViewMode
     {
@@ -198,7 +226,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
     }
 
-    public string SelectedNetworkViewModeId => SelectedNetworkViewMode?.Id ?? GnssViewModeCatalog.TwoDimensionId;
+    public string SelectedNetworkViewModeId => SelectedNetworkViewMode?.Id ?? GnssViewModeIds.NetworkDiagram;
 
     /// <summary>
     /// Queried on every read with no caching. It is true when any network interface is up, which
@@ -243,9 +271,9 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // Lookup order matters. A full match against the listed options comes first, then a lookup
         // by CRS id, then by EPSG code, so a project with only an EPSG code still resolves.
         get =>
-            ProjectCrsOptions.FirstOrDefault(item => item.IsMatch(Project.CoordinateMetadata))
-            ?? CoordinateSystemLookup.Find(Project.CoordinateMetadata.CrsId)
-            ?? CoordinateSystemLookup.Find(Project.CoordinateMetadata.EpsgCode);
+            ProjectCrsOptions.FirstOrDefault(item => IsSameCrs(item.Id, Project.CoordinateMetadata.CrsId))
+            ?? networkResults.FindById(Project.CoordinateMetadata.CrsId)
+            ?? networkResults.FindById(Project.CoordinateMetadata.EpsgCode);
         set
         {
             // Assumes CrsId is non-null, because Equals is called on it. The id comparison ignores
@@ -363,9 +391,15 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         ? ProjectName
         : "Unsaved GNSS Network";
 
-    public int RoverFileCount => Stations.Count(station => IsDataLocation(station.DataLocation));
+    /// <summary>
+    /// Stations with an observation file, split by role: known control stations count as base
+    /// files, every other station as a rover file.
+    /// </summary>
+    public int RoverFileCount => Stations.Count(station => HasObservationFile(station) && !IsBaseStation(station));
 
-    public int BaseFileCount => Stations.Count(station => IsBaseLocation(station.DataLocation));
+    public int BaseFileCount => Stations.Count(station => HasObservationFile(station) && IsBaseStation(station));
+
+    private static bool HasObservationFile(GnssStation station) => !string.IsNullOrWhiteSpace(station.RinexObservationPath);
 
     public int RinexFileCount => Project.RinexFiles.Count;
     public int SessionCount => Project.Sessions.Count;

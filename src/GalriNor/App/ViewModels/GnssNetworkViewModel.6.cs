@@ -4,9 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using GalriNor.App.Models.Gnss;
-using GnssLocalization = GalriNor.App.Localization.Abbreviations.GNSS;
-using CommonConstants = GalriNor.App.Localization.Abbreviations.Common;
-using GnssUi = GalriNor.App.Localization.GnssUiTextCatalog;
+using CommonConstants = GalriNor.App.ViewModels.GnssNetworkTextFormats;
+using GnssUi = GalriNor.App.ViewModels.GnssNetworkUiText;
 
 namespace GalriNor.App.ViewModels;
 
@@ -132,85 +131,85 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     public string StaticResultsSummaryBaseStationText
     {
         get => importText;
-        private set => SetProperty(ref importText, value, GnssUi.StaticResultsBaseStation);
+        private set => SetProperty(ref importText, value);
     }
 
     public string StaticResultsSummaryBaseCoordinateText
     {
         get => downloadText;
-        private set => SetProperty(ref downloadText, value, GnssUi.ReportTableBaseCoordinate);
+        private set => SetProperty(ref downloadText, value);
     }
 
     public string StaticResultsSummaryBaseGeographicText
     {
         get => labelTextE;
-        private set => SetProperty(ref labelTextE, value, GnssUi.GeographicLabel);
+        private set => SetProperty(ref labelTextE, value);
     }
 
     public string StaticResultsSummaryBaseSurveyCoordinateText
     {
         get => labelTextF;
-        private set => SetProperty(ref labelTextF, value, GnssUi.StaticResultsBaseCoordinates);
+        private set => SetProperty(ref labelTextF, value);
     }
 
     public string StaticResultsSummaryBaseEcefText
     {
         get => labelTextG;
-        private set => SetProperty(ref labelTextG, value, GnssUi.EcefLabel);
+        private set => SetProperty(ref labelTextG, value);
     }
 
     public string StaticResultsSummaryRoverStationText
     {
         get => labelTextH;
-        private set => SetProperty(ref labelTextH, value, CommonConstants.StationColumn);
+        private set => SetProperty(ref labelTextH, value);
     }
 
     public string StaticResultsSummaryComputedCoordinateText
     {
         get => labelTextI;
-        private set => SetProperty(ref labelTextI, value, GnssUi.ProjectedSettingsSampleComputedRoverCoordinate);
+        private set => SetProperty(ref labelTextI, value);
     }
 
     public string StaticResultsSummaryRoverGeographicText
     {
         get => labelTextJ;
-        private set => SetProperty(ref labelTextJ, value, CommonConstants.LatitudeShort);
+        private set => SetProperty(ref labelTextJ, value);
     }
 
     public string StaticResultsSummaryRoverSurveyCoordinateText
     {
         get => labelTextK;
-        private set => SetProperty(ref labelTextK, value, GnssUi.StaticResultsRoverSurveyCoordinateLabel);
+        private set => SetProperty(ref labelTextK, value);
     }
 
     public string StaticResultsSummaryRoverEcefText
     {
         get => labelTextL;
-        private set => SetProperty(ref labelTextL, value, GnssUi.StaticResultsRoverEcefLabel);
+        private set => SetProperty(ref labelTextL, value);
     }
 
     public string StaticResultsSummaryBaselineLengthText
     {
         get => labelTextM;
-        private set => SetProperty(ref labelTextM, value, GnssLocalization.BaselineLength);
+        private set => SetProperty(ref labelTextM, value);
     }
 
     public string StaticResultsSummarySolutionText
     {
         get => labelTextN;
-        private set => SetProperty(ref labelTextN, value, GnssLocalization.SolutionType);
+        private set => SetProperty(ref labelTextN, value);
     }
 
     public string StaticResultsSummaryRatioText
     {
         get => labelTextO;
-        private set => SetProperty(ref labelTextO, value, GnssLocalization.Ratio);
+        private set => SetProperty(ref labelTextO, value);
     }
 
     public string StaticResultsSummaryRmsText
     {
         get => labelTextP;
-        private set => SetProperty(ref labelTextP, value, GnssLocalization.Rms);
+        private set => SetProperty(ref labelTextP, value);
     }
 
     public string SelectedBaselineBaseObservationText =>
@@ -247,13 +246,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     public string StationSetupStatusText
     {
         get => qualityText;
-        private set => SetProperty(ref qualityText, value, GnssLocalization.StepStation);
+        private set => SetProperty(ref qualityText, value);
     }
 
     public string StationSetupDetailText
     {
         get => stationSetupDetailText;
-        private set => SetProperty(ref stationSetupDetailText, value, GnssLocalization.WorkflowGuidance);
+        private set => SetProperty(ref stationSetupDetailText, value);
     }
 
     public string SelectedBaselineBaseCoordinateText
@@ -304,7 +303,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             var ecefX = result.RoverEcefX.Value;
             var ecefY = result.RoverEcefY.Value;
             var ecefZ = result.RoverEcefZ.Value;
-            var (latitude, longitude, ellipsoidHeight) = sum.EcefToGeodetic(ecefX, ecefY, ecefZ);
+            var (latitude, longitude, ellipsoidHeight) = coordinateTransformer.EcefToGeodetic(ecefX, ecefY, ecefZ);
 
             // Falls back to a generic rover label only if the baseline has no destination name.
             return $"{sourceBaseline?.ToStationName ?? GnssUi.ReportSummaryRoverFallback}{GnssUi.ReportSummaryMetricPrefix}{latitude.ToString(CommonConstants.DecimalCoordinate7Format)}° / {longitude.ToString(CommonConstants.DecimalCoordinate7Format)}° / {ellipsoidHeight.ToString(CommonConstants.DecimalMeter3Format)} WGS84 / ECEF {ecefX.ToString(CommonConstants.DecimalMeter3Format)} / {ecefY.ToString(CommonConstants.DecimalMeter3Format)} / {ecefZ.ToString(CommonConstants.DecimalMeter3Format)}";
@@ -430,7 +429,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// Falls back to the Project title when no workspace step is active.
     /// </summary>
     public string CurrentStepTitle =>
-        WorkspaceSteps.FirstOrDefault(IsActiveTab)?.Title ?? GnssLocalization.Project;
+        WorkspaceSteps.FirstOrDefault(IsActiveTab)?.Title ?? GnssUi.ProjectStepTitle;
 
     /// <summary>
     /// Checks run in workflow order and the first unmet step is returned, so later steps are never
@@ -463,7 +462,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             }
 
             // Baselines exist but none are enabled for use, so the user is sent back to review.
-            if (!Baselines.Any(item => item.Use))
+            if (!Baselines.Any(item => item.IsEnabled))
             {
                 return GnssUi.WorkflowReviewStationsAndBaselines;
             }
@@ -597,7 +596,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private static void CopyStationFields(GnssStation target, GnssStation editor)
     {
-        var identityChanged = !string.Equals(target.CoordinateSource, editor.CoordinateSource, StringComparison.Ordinal);
+        var identityChanged = target.CoordinateSource != editor.CoordinateSource;
         var geographicChanged = !AreCoordinatesEqual(target.Latitude, editor.Latitude) ||
             !AreCoordinatesEqual(target.Longitude, editor.Longitude) ||
             !AreCoordinatesEqual(target.EllipsoidHeight, editor.EllipsoidHeight);

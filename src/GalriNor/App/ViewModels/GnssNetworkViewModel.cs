@@ -178,4 +178,25 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         : this(project, new CustomCrsStore(null))
     {
     }
+
+    /// <summary>
+    /// Brings the network views in line with the project after a change. With rebuildBaselines the
+    /// baseline vectors are rebuilt from the stations first, keeping the vectors that still fit
+    /// and their results; otherwise the current state is pushed to the project and the derived
+    /// views, QC summary and statuses are refreshed.
+    /// </summary>
+    private Task ProcessNetworkAsync(bool rebuildBaselines)
+    {
+        if (rebuildBaselines)
+        {
+            ReloadNetwork();
+            return Task.CompletedTask;
+        }
+
+        PushStateToProject(true);
+        RefreshQcSummary();
+        UpdateWorkspaceStatuses();
+        RefreshStaticResults();
+        return Task.CompletedTask;
+    }
 }

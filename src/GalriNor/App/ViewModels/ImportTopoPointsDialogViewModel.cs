@@ -36,7 +36,7 @@ public sealed class ImportTopoPointsDialogViewModel : ViewModelBase
         this.browsePointFileAsync = browsePointFileAsync;
         // Without a group picker the default group name is returned every time the add-group
         // command runs.
-        this.selectPointGroupAsync = selectPointGroupAsync ?? (static () => Task.FromResult<string?>(StringTable.DefaultPointGroup()));
+        this.selectPointGroupAsync = selectPointGroupAsync ?? (static () => Task.FromResult<string?>(StringTable.DefaultPointGroupName()));
         this.importAsync = importAsync;
 
         // Blank mapping names are skipped; the default mapping stays first in the list and

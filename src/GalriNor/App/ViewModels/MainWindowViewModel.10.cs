@@ -450,7 +450,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The raw colour is kept even when it matches no listed option; the option selection only
         // changes on a match, compared ignoring case.
         SelectedSketchColor = colorHex;
-        var match = SketchColorOptions.FirstOrDefault(option => string.Equals(option.ColorHex, colorHex, StringComparison.OrdinalIgnoreCase));
+        var match = SketchColorOptions.FirstOrDefault(option => string.Equals(option.Color, colorHex, StringComparison.OrdinalIgnoreCase));
         if (match is not null)
         {
             SetProperty(ref selectedSketchColor2, match, StringTable.SelectedSketchColorOptionPropertyName());

@@ -111,10 +111,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Engine.OsnapSettings.Enabled = !Engine.OsnapSettings.Enabled;
         // A copy is stored so later changes to the engine's settings do not alter the saved
         // settings object.
-        this.appSettings.ObjectSnapSettings = this.CloneOsnapSettings(this.Engine.OsnapSettings);
+        this.appSettings.ObjectSnapSettings = CloneOsnapSettings(this.Engine.OsnapSettings);
         this.settingsStore.Save(this.appSettings);
         // Snap points are rebuilt after the toggle so an off state stops offering them at once.
-        this.Engine.RefreshOsnapPoints();
+        this.Engine.RefreshSpatialIndex();
         this.CommandLineService.Record(LangGlobal.Get("CAD_ToggleObjectSnap", "OSNAP ") + (Engine.OsnapSettings.Enabled ? LangGlobal.Get("Common_On", "ON") : LangGlobal.Get("Common_Off", "OFF")));
         OnPropertyChanged("IsObjectSnapEnabled");
     }
@@ -136,7 +136,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The pickbox is in screen pixels, so dividing by the zoom scale converts it to drawing
         // units; the size is never allowed below one pixel.
         float tolerance = MathF.Max(1f, (float)PickboxSize) / Engine.Viewport.ZoomScale;
-        var clicked = Engine.Selection.GetTopMostByLayerHierarchy(point, hitCandidates, tolerance);
+        var clicked = Engine.Selection.PickEntityAt(point, hitCandidates, tolerance);
 
         // A click on empty space clears the whole selection, whatever modifier flags are set.
         if (clicked == null)
@@ -145,7 +145,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else if (modifiers.HasFlag(ExportOptions.IncludeLabels))
         {
-            Engine.Selection.ToggleSelection(Engine.Entities, new SingleItemList<ScEntity>(clicked));
+            // The modifier toggles the clicked entity: a selected one is removed, any other added.
+            if (Engine.Selection.SelectedEntities.Contains(clicked))
+            {
+                Engine.Selection.RemoveFromSelection(Engine.Entities, new SingleItemList<ScEntity>(clicked));
+            }
+            else
+            {
+                Engine.Selection.AddToSelection(Engine.Entities, new SingleItemList<ScEntity>(clicked));
+            }
         }
         else
         {
@@ -371,12 +379,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public Task ShowPreferencesAsync(PreferencesPage page = PreferencesPage.PlottingScale)
     {
-        return this.RunPreferencesFlowAsync(page, (OneProcessWorkflowPreferencesState?)null);
+        return this.ShowPreferencesAsync((OneProcessWorkflowPreferencesState?)null, page);
     }
 
     private Task ApplyPreferencesWorkflowAsync(OneProcessWorkflowPreferencesState workflowState)
     {
-        return this.RunPreferencesFlowAsync(PreferencesPage.PlottingScale, workflowState);
+        return this.ShowPreferencesAsync(workflowState, PreferencesPage.PlottingScale);
     }
 
     private Task ApplyLocationProjectionWorkflowAsync(OneProcessWorkflowLocationProjectionState state)
@@ -408,7 +416,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             this.RefreshLocationState();
         }
 
-        document.Engine.RefreshOsnapPoints();
+        document.Engine.RefreshSpatialIndex();
         documentService.RefreshActiveDocument();
         CommandLineService.Record(LangGlobal.Get("CAD_LocationProjectionApplied", "Location and projection settings applied."));
         RefreshViewState();

@@ -53,14 +53,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             polylineCommand = new SimpleSketchPlotScalePolylinePickCommand(
                 Engine,
                 CommandLineService,
-                onPicked: (picked, label, precision) => CompletePlotScalePick(
+                complete: (picked, label, precision) => CompletePlotScalePick(
                     tcs,
                     picked,
                     precision,
                     label,
                     method,
                     polylineCommand!.LastPickedPolylineEntityId),
-                onFailed: msg =>
+                fail: msg =>
                 {
                     // A failed result carries no scale or centre, so SavePlotScaleSidecar writes
                     // nothing for it.
@@ -85,7 +85,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             TaskCreationOptions.RunContinuationsAsynchronously);
         PreferencesPlotScalePointPickCommand command = new(
             CommandLineService,
-            onPicked: (picked, _) =>
+            complete: (picked, _) =>
             {
                 // Unlike the polyline path, the two-point result comes from
                 // ApplyPreferencesTwoPointPlotScale and no entity id is stored.
@@ -93,7 +93,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 SavePlotScaleSidecar(result, method);
                 twoPointTcs.TrySetResult(result);
             },
-            onFailed: msg =>
+            cancel: msg =>
             {
                 PreferencesPlotScalePickResult failure = new(false, msg, null, null, null);
                 SavePlotScaleSidecar(failure, method);
@@ -266,8 +266,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         polylineCommand = new SimpleSketchClosedPolylineAreaPickCommand(
             Engine,
             CommandLineService,
-            onPicked: value => Done(value),
-            onFailed: _ => Done(null));
+            complete: value => Done(value),
+            fail: _ => Done(null));
         CommandManager.StartCommand(polylineCommand, DialogFieldKind.Text, false);
         PolylineSelectionTrayCoordinator.Begin(polylineCommand, Engine, CommandManager);
         commandCompleted?.Invoke();

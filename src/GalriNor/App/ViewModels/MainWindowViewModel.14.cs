@@ -18,12 +18,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 {
     private static ClaimantLabelOptions CreateDefaultClaimantLabelOptions()
     {
-        // The default has an empty lot number and a plain lot with neither partition nor
-        // consolidation flags set.
+        // The default has an empty claimant text and a plain lot with neither title case nor the
+        // parcel-definition source set.
         return new ClaimantLabelOptions(
-            LotNumber: string.Empty,
-            IsPartition: false,
-            IsConsolidation: false,
+            ClaimantText: string.Empty,
+            IsTitleCase: false,
+            FromParcelDefinition: false,
             ParcelType: ClaimantLabelParcelType.Lot);
     }
 

@@ -364,7 +364,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 zoomBounds,
                 width,
                 height,
-                marginPixels: 32f);
+                margin: 32f);
         }
         else
         {
@@ -386,7 +386,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 zoomBounds,
                 width,
                 height,
-                marginPixels: 32f);
+                margin: 32f);
         }
 
         CommandLineService.Record("Text selected.");
@@ -447,7 +447,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 bounds,
                 preservedWidth,
                 preservedHeight,
-                marginPixels: 40f);
+                margin: 40f);
         }
         else
         {
@@ -484,7 +484,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return false;
             }
 
-            return string.Equals(scText.TextValue, text, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(scText.Text, text, StringComparison.OrdinalIgnoreCase);
         });
     }
 

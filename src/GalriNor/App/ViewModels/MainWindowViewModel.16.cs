@@ -425,7 +425,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private static string? ExtractEntityLabel(ScEntity entity)
     {
-        foreach (var line in entity.XData.Items.Select(static item => item.DisplayValue))
+        foreach (var line in entity.XData.Items.Select(DelegateCache.Instance.GetXDataStringValue))
         {
             if (string.IsNullOrWhiteSpace(line))
             {

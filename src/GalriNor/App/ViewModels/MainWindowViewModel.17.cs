@@ -533,7 +533,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private static int CountPolylines(IEnumerable<ScEntity> entities)
     {
         // Counts only polylines that IsPolylineOnBoundaryLayer accepts, and no other entity types.
-        return entities.OfType<ScPolyline>().Count(IsPolylineOnBoundaryLayer);
+        return entities.OfType<ScPolyline>().Count(DelegateCache.Instance.IsPolylineOnBoundaryLayer);
     }
 
     private Task ShowReportCompletionAsync(

@@ -13,7 +13,6 @@ using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models.Survey;
-using GalriNor.App.Services.CAD;
 using GalriNor.App.Services.Survey;
 
 namespace GalriNor.App.ViewModels
@@ -195,7 +194,7 @@ namespace GalriNor.App.ViewModels
                 // highest index reported by ParseBracketedIndex over all keys is used instead, and
                 // 0 when the dictionary is empty, so rows are still read back from older or
                 // partial metadata.
-                savedRowCount = sidecarData.Keys.Select(ParseBracketedIndex).DefaultIfEmpty(0).Max();
+                savedRowCount = sidecarData.Keys.Select(DelegateCache.Instance.ParseBracketedIndex).DefaultIfEmpty(0).Max();
             }
 
             List<TraverseEditorRowSnapshot> rows = [];

@@ -458,7 +458,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private List<string> GetTinSurfaceNames()
     {
         return new TinSurfaceService().GetTinSurfaces(Engine)
-            .Select(surface => surface.Name)
+            .Select(surface => surface.Surface.Name)
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(name => name, StringComparer.OrdinalIgnoreCase)

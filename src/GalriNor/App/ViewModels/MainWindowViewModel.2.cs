@@ -999,16 +999,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The log line joins localized text fragments with the two counts and the root path,
             // in that order. Reordering the arguments would misalign the numbers with their
             // labels.
-            global::CloudSync2.AppLogger.WriteLog($"{global::Localization.Resources.StringTable.EDA()}{result.CreatedFolders.Count}{global::Localization.Resources.StringTable.EDa()}{result.ExistingFolders.Count}{global::Localization.Resources.StringTable.EDB()}{appPathService.SeltaNoRoot}");
+            global::CloudSync2.AppLogger.WriteLog($"{global::Localization.StringTable.EDA()}{result.CreatedFolders.Count}{global::Localization.StringTable.EDa()}{result.ExistingFolders.Count}{global::Localization.StringTable.EDB()}{appPathService.SeltaNoRoot}");
         }
         catch (Exception e)
         {
             // Only e.Message is shown to the user, so inner exceptions and the stack trace appear
             // only in the log written next.
-            StatusText = global::Localization.Resources.StringTable.EDb() + e.Message;
+            StatusText = global::Localization.StringTable.EDb() + e.Message;
             // The full exception is logged after the status text is set, so the user sees the
             // message even if the logging call throws.
-            global::CloudSync2.AppLogger.LogException(e, global::Localization.Resources.StringTable.EDC());
+            global::CloudSync2.AppLogger.LogException(e, global::Localization.StringTable.EDC());
         }
     }
 }

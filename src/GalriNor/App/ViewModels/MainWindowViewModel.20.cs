@@ -259,7 +259,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The executor writes the dialog snapshot into the sidecar with no polyline, no segment
         // records and a zero count, so only the dialog fields are stored. The lot and survey
         // numbers are passed with the null-forgiving operator.
-        new AdjoiningParcelExecutor().Write(
+        new AdjoiningParcelExecutor().StoreAdjoiningParcelInfoStyleSidecarData(
             activeDocument.NodSidecarData,
             (ScPolyline?)null,
             snapshot,

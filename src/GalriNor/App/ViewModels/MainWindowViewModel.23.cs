@@ -9,6 +9,7 @@ using CloudSync2;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
+using GalriNor.App.Models;
 
 namespace GalriNor.App.ViewModels;
 
@@ -240,7 +241,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 item.DisplayName,
                 isEnabled: true,
                 command: item.OpenCommand,
-                fileItem: item,
+                commandParameter: item,
                 toolTip: item.ToolTip));
         }
 

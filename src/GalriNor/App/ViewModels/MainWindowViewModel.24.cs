@@ -409,7 +409,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
 
     /// <summary>
     /// Sketch-layer messages are looked up by key; no translation table ships with the program,
-    /// so the text given with the key is used.
+    /// so the text given with the key is used, or the key itself when none is given.
     /// </summary>
-    private static string Str(string key, string fallback) => fallback;
+    private static string Str(string key, string? fallback = null) => fallback ?? key;
 }

@@ -256,7 +256,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             SaveDrawingAsync = SaveDocumentAsync,
             SaveDrawingAsAsync = SaveDocumentAsAsync,
             ShowSavePartialAsync = SavePartialSelectionAsync,
-            CloseDrawingAsync = () => CloseDocumentAsync(documentService.ActiveDocument),
+            CloseDrawingAsync = OpenActiveDocumentAsync,
             ImportDrawingAsync = ExecuteCadImportCommandAsync,
             ExportDrawingAsync = ExecuteCadExportCommandAsync,
             ShowImportDwgDxfAsync = ImportDwgDxfModelSpaceAsync,
@@ -341,8 +341,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             ShowGenerateEtdAsync = GenerateEtdAsync,
             CheckReportConsistencyAsync = RunDocumentCheckAsync,
             ShowSurveyInfoAsync = EditSurveyInfoAsync,
-            ShowPreferencesAsync = () => ShowPreferencesAsync(null, default),
-            ShowPreferencesPageAsync = page => ShowPreferencesAsync(null, page),
+            ShowPreferencesAsync = () => ShowPreferencesAsync(),
+            ShowPreferencesPageAsync = page => ShowPreferencesAsync(page),
             ShowUserDefinedPlotScaleAsync = RunUserDefinedPlotScaleAsync,
             ShowSimpleSketchAsync = AdvanceCombinedOneProcessWorkflowAsync,
             ShowCreateSectionSquareAsync = CreateSectionSquareAsync,
@@ -359,7 +359,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             ShowConvertLdxAsync = MigrateExistingDrawingAsync,
             ShowConvertTraverseAsync = ConvertOldDataTraverseAsync,
             ShowTraverseEditorAsync = StartDefaultWorkflowAsync,
-            ShowExportTraverseReportAsync = GenerateTraverseReportAsync,
+            ShowExportTraverseReportAsync = ExportTraverseReportAsync,
             ShowExportDlsdXmlAsync = exportSelectedCadEntitiesToDlsdXmlDialogAsync,
             ShowExportSettingOutReportAsync = GenerateSettingOutReportAsync,
             ShowReportCompletionDialogAsync = ShowReportCompletionDialogAsync,
@@ -409,7 +409,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             ShowAdjoiningParcelAsync = OpenAdjoiningParcelAsync,
             ShowAlignParcelToMonumentsAsync = StartAlignParcelToMonumentsAsync,
             ShowAdjustParcelAsync = StartAdjustParcelAsync,
-            OpenDrawingDirectoryAsync = OpenExplorerAsync,
+            OpenDrawingDirectoryAsync = async () =>
+            {
+                var browseResult = await ShowDrawingDirectoryBrowserAsync!(ResolveProjectFilePath(documentService.ActiveDocument));
+                if (browseResult is not null)
+                {
+                    await HandleDirectoryBrowseAsync(browseResult);
+                }
+            },
             ShowTextStyleAsync = AssignTextStyleAsync,
             ShowCommandHistoryAsync = ShowCommandHistoryAsync,
             ShowLicenseDashboardAsync = OpenLicenseDashboardAsync,

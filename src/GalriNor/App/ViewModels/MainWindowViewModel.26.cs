@@ -80,7 +80,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 CommandLineService.Record("OSNAP " + (Engine.OsnapSettings.Enabled ? "on" : "off"));
                 break;
             case "SC_TRACE_CLEAR":
-                Engine.TemporaryOverlays.Clear();
+                Engine.TemporaryOverlays.ClearExtents();
                 // The spatial index is rebuilt after clearing overlays so hit tests no longer find
                 // the removed traces.
                 Engine.RefreshSpatialIndex();
@@ -378,8 +378,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // Both sizes are clamped and written back into the settings first, so the engine and every
         // label raised below see values in range.
-        appSettings.PickboxSize = OsnapPickboxVisualSettings.Clamp(appSettings.PickboxSize);
-        appSettings.OsnapMarkerSize = OsnapPickboxVisualSettings.ClampGlyph(appSettings.OsnapMarkerSize);
+        appSettings.PickboxSize = OsnapPickboxVisualSettings.ClampPickboxSize(appSettings.PickboxSize);
+        appSettings.OsnapMarkerSize = OsnapPickboxVisualSettings.ClampOsnapMarkerSize(appSettings.OsnapMarkerSize);
         Engine.SetDefaultLineWeight(appSettings.DefaultLineWeight);
         Engine.PickToleranceScreenPixels = (float)appSettings.PickboxSize;
         // A settings file with no grid or osnap section falls back to the defaults instead of
@@ -528,7 +528,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private Task CheckLicenseCommandAsync(object parameter)
     {
-        return ReloadAsync();
+        return SubmitCommandLineAsync();
     }
 
     private void OpenCadDocumentCommand(object parameter)
@@ -543,7 +543,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         if (parameter is CadOpenDocument document)
         {
-            OpenDocumentAsync(document);
+            _ = CloseDocumentAsync(document);
         }
     }
 
@@ -668,7 +668,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private Task SaveLayoutCommandAsync(object parameter)
     {
-        return InitializeAsync2();
+        return CaptureScreenshotAsync();
     }
 
     private void UndoSketchCommand(object parameter)

@@ -119,7 +119,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Settings are saved before validation, so a folder that fails the check is still kept and
         // the user only gets a warning.
         settingsStore.Save(appSettings);
-        SyncStatus input = cloudSyncStatusFormatter.Evaluate(appSettings.CloudSync.SyncRootPath);
+        SyncStatus input = cloudSyncStatusFormatter.ResolveProject(appSettings.CloudSync.SyncRootPath);
         CommandLineService.Record(StringTable.Fbr() + input.SyncRootPath);
         if (!input.FolderValidation.IsValid)
         {
@@ -130,7 +130,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task OpenActiveDocumentAsync()
     {
-        await OpenDocumentAsync(documentService.ActiveDocument);
+        await CloseDocumentAsync(documentService.ActiveDocument);
     }
 
     private async Task CloseDocumentAsync(CadOpenDocument document)
@@ -213,13 +213,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // The dialog session is ended on both the cancel path and the confirm path, and always
             // before the alignment is applied.
-            EndAlignParcelDialogSession(dialog);
+            SaveAlignParcelSettings(dialog);
             CommandLineService.Record(StringTable.FCC());
             commandCompleted?.Invoke();
             return;
         }
-        EndAlignParcelDialogSession(dialog);
-        if (!(await ApplyAlignParcelToMonumentsAsync(dialog)))
+        SaveAlignParcelSettings(dialog);
+        if (!(await HandleAlignParcelToMonumentsActionAsync(dialog)))
         {
             CommandLineService.Record(StringTable.FCc());
             commandCompleted?.Invoke();

@@ -154,15 +154,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         List<CloudSyncChecklistItemViewModel> list = new List<CloudSyncChecklistItemViewModel>();
-        list.AddRange(syncInfo.FolderValidation.Checklist.Select((ChecklistItem item) => new CloudSyncChecklistItemViewModel
-        {
-            Label = item.Label,
-            Detail = item.Detail,
-            IsPresent = item.IsPresent,
-            IsRequired = item.IsRequired,
-            IsOptional = item.IsOptional,
-            IsSeltaNo = item.IsSeltaNo
-        }));
+        list.AddRange(syncInfo.FolderValidation.Checklist.Select(DelegateCache.Instance.CreateCloudSyncChecklistItem));
         return new CloudSyncPanelState(
             syncInfo.SyncRootPath,
             syncInfo.DisplaySyncRootPath,
@@ -195,7 +187,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             PullLatestAsync = SyncCloudAsync,
             PushSeltaNoFolderAsync = SyncActiveDocumentToCloudAsync,
             SyncStatusAsync = CreateDocumentAsync,
-            OpenSyncFolderAsync = PrintDocumentAsync,
+            OpenSyncFolderAsync = OpenExplorerAsync,
             RefreshStateAsync = GetCloudSyncPanelStateAsync
         };
         result.ApplyPanelState(panelState);
@@ -220,7 +212,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // Only runs after explicit confirmation listing every missing folder under the sync root.
-        cursor.a(projectPath);
+        cursor.EnsureFolderStructure(projectPath);
         CommandLineService.Record(StringTable.FCM());
         RefreshCloudSyncStatus();
     }

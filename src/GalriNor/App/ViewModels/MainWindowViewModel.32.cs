@@ -157,7 +157,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
             // Input handled by evaluation is forwarded as resolved command-line input when the
             // dispatcher can resolve it, and is never dispatched as a command.
-            if (await this.EvaluateCommandAsync(commandName))
+            if (await this.TryRunCadCommandAsync(commandName))
             {
                 if (this.commandDispatcher.TryExecute(commandName, out string resolvedInput))
                 {

@@ -241,7 +241,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The dialog is reopened without awaiting, because Resume runs inside a command callback
         // once the user's pick or selection has finished.
-        void Resume() => _ = ReopenAlignParcelToMonumentsDialogAsync(dialog);
+        void Resume() => _ = RunAlignParcelToMonumentsAsync(dialog);
 
         // Each interactive case starts a CAD command and returns true straight away. The dialog
         // reopens later from the command's callback, not from here.
@@ -383,7 +383,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     CommandLineService.Record("Grid convergence settings saved.");
                 }
 
-                await ReopenAlignParcelToMonumentsDialogAsync(dialog);
+                await RunAlignParcelToMonumentsAsync(dialog);
                 return true;
             }
 

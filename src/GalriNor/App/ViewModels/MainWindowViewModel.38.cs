@@ -61,7 +61,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // A null result means the editor was cancelled. The pending command is reset instead of
         // committed, but the view refresh and completion events still fire in both branches.
         if (d == null) {
-            textTarget.ResetCommand(true);
+            textTarget.ResetCommand(true, true);
             RefreshViewState();
             this.redrawRequested?.Invoke();
             this.commandCompleted?.Invoke();
@@ -90,7 +90,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The sync folder is created first so the file browser is never asked to open a
             // missing path.
             Directory.CreateDirectory(folderPath);
-            var result = await this.recentFiles.A(folderPath);
+            var result = await this.recentFiles.LaunchAsync(folderPath);
             CommandLineService.Record(result.Message);
             if (result.Succeeded)
                 return;
@@ -119,14 +119,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (isNativeFile) {
             CommandLineService.Record(StringTable.FEl() + path);
 
-            var importCancellation = await this.StartImportAsync(path, StringTable.Ts());
+            var importCancellation = await this.BeginDwgDxfImportProgressAsync(StringTable.Ts(), path);
             var progress = new System.Progress<ProgressReport>(this.ApplyDwgDxfProgress);
             var (canvasW, canvasH) = this.GetCanvasSize();
 
             // Native files skip the engine build and rollback below. The finally still clears
             // import state if loading throws, and the exception itself propagates to the caller.
             try {
-                await this.A(path, canvasW, canvasH, importCancellation.Token, progress);
+                await this.LoadDxfFileAsync(path, progress, importCancellation.Token, canvasW, canvasH);
             }
             finally {
                 this.ResetDwgDxfImportState();
@@ -153,7 +153,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         try {
             CommandLineService.Record(StringTable.FEl() + path);
             CommandLineService.Record(StringTable.FdL());
-            var cancelDwgDxf = await this.StartImportAsync(path, StringTable.Ts());
+            var cancelDwgDxf = await this.BeginDwgDxfImportProgressAsync(StringTable.Ts(), path);
 
             var Progress = new System.Progress<ProgressReport>(this.ApplyDwgDxfProgress);
             var Sw = Stopwatch.StartNew();

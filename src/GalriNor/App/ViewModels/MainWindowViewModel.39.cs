@@ -32,7 +32,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (extension.Equals(StringTable.bdU(), StringComparison.OrdinalIgnoreCase))
         {
-            await OpenAutodeskCadDrawingAsync(candidatePath, scale, margin, CancellationToken.None, null);
+            await LoadDxfFileAsync(candidatePath, null, CancellationToken.None, scale, margin);
             return;
         }
 
@@ -238,7 +238,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The licence may have changed in the dialog, so the worker is refreshed before status is
         // updated; ConfigureAwait(true) keeps the rest on the UI context.
         await exportWorker.RefreshAsync(CancellationToken.None).ConfigureAwait(true);
-        RunInBackground(StringTable.Feb());
+        AppLogger.WriteLog(StringTable.Feb());
         StatusText = StringTable.FeC();
         RefreshViewState();
     }

@@ -133,7 +133,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private ObservableCollection<ToolbarGroupViewModel> toolbarGroups;
 
     private readonly ObservableCollection<DocumentTabViewModel> documentTabs;
-    private readonly ObservableCollection<string> locationProviderOptions;
+    private readonly ObservableCollection<string> locationProviderOptions = new();
 
     public Func<ImportDwgDxfDialogViewModel, Task<ImportDwgDxfDialogResult>>? ShowImportDwgDxfDialogAsync { get => showImportDwgDxfDialog; set => showImportDwgDxfDialog = value; }
     public Func<TechDescBoundaryDialogViewModel, Task<TechDescBoundaryDialogResult>>? ShowTechDescBoundaryDialogAsync { get => showTechDescBoundaryDialog; set => showTechDescBoundaryDialog = value; }

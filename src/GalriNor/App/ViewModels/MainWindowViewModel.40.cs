@@ -95,7 +95,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task ShowLicenseBlockAsync(CadCommandInfo command, LicenseGateResult result)
     {
-        string message = exportWorker.A(command, result);
+        string message = exportWorker.BuildMessage(command, result);
         StatusText = message;
         CommandLineService.Record(string.Concat(command.Name, StringTable.bIz(), message));
         CommandLineService.Record(StringTable.ebT());
@@ -114,7 +114,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // After the dashboard closes, license state is reloaded on the UI context so the status
         // text and view refresh below run on that thread.
         await exportWorker.RefreshAsync(CancellationToken.None).ConfigureAwait(true);
-        RunInBackground(StringTable.FeF());
+        global::CloudSync2.AppLogger.WriteLog(StringTable.FeF());
         StatusText = StringTable.FeC();
         RefreshViewState();
     }
@@ -172,7 +172,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // On Android the path comes from the sidecar; if it cannot be prepared, the document must
         // close before continuing, and null means the user kept it open.
-        if (!sidecarStore.A(document))
+        if (!sidecarStore.HasSourcePath(document))
         {
             CommandLineService.Record(StringTable.Feg());
             await ShowMessageAsync.Invoke(StringTable.Dqa(), StringTable.FeH());
@@ -199,15 +199,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         int precision = SideshotEncoder.ReadPrecisionSetting(documentService.ActiveDocument.NodSidecarData);
-        // The clone keeps the caller's request unchanged while the station coordinates are filled
-        // from the picked point.
-        SideshotEncoderRequest stationRequest = request.Clone();
-        // Northing is the point's Y and easting its X, formatted with the document precision in
-        // invariant culture so the decimal separator does not depend on locale.
-        stationRequest.StationNorthing = point.PreciseY.ToString(
-            $"{StringTable.aZn()}{precision}", CultureInfo.InvariantCulture);
-        stationRequest.StationEasting = point.PreciseX.ToString(
-            $"{StringTable.aZn()}{precision}", CultureInfo.InvariantCulture);
+        // The copy keeps the caller's request unchanged while the station coordinates are filled
+        // from the picked point. Northing is the point's Y and easting its X, formatted with the
+        // document precision in invariant culture so the decimal separator does not depend on
+        // locale.
+        SideshotEncoderRequest stationRequest = request with
+        {
+            StationNorthing = point.PreciseY.ToString($"{StringTable.aZn()}{precision}", CultureInfo.InvariantCulture),
+            StationEasting = point.PreciseX.ToString($"{StringTable.aZn()}{precision}", CultureInfo.InvariantCulture)
+        };
         CommandLineService.Record(string.Concat(
             StringTable.FeI(), stationRequest.StationNorthing, StringTable.CNV(), stationRequest.StationEasting));
         await RunSideshotEncoderAsync(stationRequest);

@@ -36,7 +36,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // before it is shown.
         var dialog = new AlignParcelToMonumentsDialogViewModel(new AlignmentBuilder(), Engine, activeDocument.NodSidecarData);
         dialog.DrawingRefreshRequested += NotifyChanged;
-        await RunAlignParcelToMonumentsDialogAsync(dialog);
+        await RunAlignParcelToMonumentsAsync(dialog);
     }
 
     private async Task OpenSettingsAsync()

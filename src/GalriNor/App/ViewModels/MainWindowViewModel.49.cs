@@ -37,7 +37,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The second argument tags the run state. The result block below replaces it with one of
         // three outcomes, chosen from Success, then Cancelled, then neither.
-        var startValues = A(fouResult, StringTable.FgD());
+        var startValues = BuildCreate3DPointGridMetadata(fouResult, StringTable.FgD());
         startValues[StringTable.bWe()] = StringTable.Fgd();
         startValues[StringTable.FgE()] = StringTable.Fge();
         startValues[StringTable.FgF()] = StringTable.Fgf();
@@ -60,7 +60,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
 
         var gridExecution = await command.Completion;
-        var resultValues = A(
+        var resultValues = BuildCreate3DPointGridMetadata(
             fouResult,
             gridExecution.Success
                 ? StringTable.bYc()
@@ -208,7 +208,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             {
                 // After the plotting-scale page closes, the loop reopens the monument dialog
                 // instead of ending the command.
-                await A(PreferencesPage.PlottingScale);
+                await ShowPreferencesAsync(PreferencesPage.PlottingScale);
             }
             else
             {

@@ -145,7 +145,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             if (createTdTableComplexDialogResult.Action == CreateTdTableComplexDialogAction.SetPlotScale)
             {
-                await this.A(PreferencesPage.PlottingScale);
+                await this.ShowPreferencesAsync(PreferencesPage.PlottingScale);
                 continue;
             }
 

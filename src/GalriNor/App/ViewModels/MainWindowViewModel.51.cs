@@ -250,7 +250,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     dialogResult.LotNumber,
                     dialogResult.Claimant,
                     dialogResult.BlockNumber),
-                refreshLayoutNumbering: true);
+                recordUndo: true);
 
             CommandLineService.Record(updateResult.Message);
             await ShowMessageAsync(updateResult.Succeeded ? StringTable.EditLotInfoTitle() : StringTable.EditLotInfoFailedTitle(), updateResult.Message);

@@ -169,13 +169,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Dictionary<string, string> sidecarMetadata = SidecarStore.CollectStringValues(cadOpenDocument.NodSidecarData, StringTable.axZ());
         ExportSetoutPointsDialogViewModel dialogViewModel = CreateExportSetoutPointsDialog(cadOpenDocument, sidecarMetadata);
         ExportSetoutPointsDialogResult exportSetoutPointsDialogResult = await ShowExportSetoutPointsDialogAsync(dialogViewModel);
-        if (exportSetoutPointsDialogResult == null || exportSetoutPointsDialogResult.Action == ExportSetoutPointsDialogAction.a)
+        if (exportSetoutPointsDialogResult == null || exportSetoutPointsDialogResult.Action == ExportSetoutPointsDialogAction.Cancel)
         {
             CommandLineService.Record(StringTable.FHX());
             commandCompleted?.Invoke();
             return;
         }
-        if (exportSetoutPointsDialogResult.Action == ExportSetoutPointsDialogAction.b)
+        if (exportSetoutPointsDialogResult.Action == ExportSetoutPointsDialogAction.OpenFolder)
         {
             string folderPath = ResolveExportFolder(exportSetoutPointsDialogResult.OutputFilePath, cadOpenDocument);
             // The folder is created first so the file explorer can open it even before any export
@@ -190,7 +190,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             commandCompleted?.Invoke();
             return;
         }
-        if (exportSetoutPointsDialogResult.Action == ExportSetoutPointsDialogAction.C)
+        if (exportSetoutPointsDialogResult.Action == ExportSetoutPointsDialogAction.BluetoothSend)
         {
             // With no path chosen in the dialog, the default path is derived from the mode and the
             // point range, so it should match the path the export would have produced.
@@ -202,7 +202,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 commandCompleted?.Invoke();
                 return;
             }
-            await RunPostExportActionAsync(ExportSetoutPointsPostExportAction.b, savePath);
+            await RunPostExportActionAsync(ExportSetoutPointsPostExportAction.SendBluetooth, savePath);
             commandCompleted?.Invoke();
             return;
         }
@@ -223,13 +223,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             text = ResolveExportSetoutOutputPath(cadOpenDocument, sidecarMetadata, exportSetoutPointsDialogResult.Mode, exportSetoutPointsDialogResult.StartPoint, exportSetoutPointsDialogResult.EndPoint);
         }
-        // The dialog result is cloned before the resolved path and decimal places are set, so the
-        // original result object is left unchanged.
-        ExportSetoutPointsDialogResult exportSetoutPointsDialogResult2 = exportSetoutPointsDialogResult.Clone();
-        exportSetoutPointsDialogResult2.OutputFilePath = text;
-        exportSetoutPointsDialogResult2.DecimalPlaces = arg;
-        exportSetoutPointsDialogResult = exportSetoutPointsDialogResult2;
-        SetoutPointsExportResult setoutPointsExportResult = labelStyle.A(Engine, new SetoutPointsExportOptions(exportSetoutPointsDialogResult.Mode, exportSetoutPointsDialogResult.StartPoint, exportSetoutPointsDialogResult.EndPoint, exportSetoutPointsDialogResult.OutputFilePath, exportSetoutPointsDialogResult.DecimalPlaces));
+        // The dialog result is copied with the resolved path and decimal places, so the original
+        // result object is left unchanged.
+        exportSetoutPointsDialogResult = exportSetoutPointsDialogResult with { OutputFilePath = text, DecimalPlaces = arg };
+        SetoutPointsExportResult setoutPointsExportResult = labelStyle.Export(Engine, new SetoutPointsExportOptions(exportSetoutPointsDialogResult.Mode, exportSetoutPointsDialogResult.StartPoint, exportSetoutPointsDialogResult.EndPoint, exportSetoutPointsDialogResult.OutputFilePath, exportSetoutPointsDialogResult.DecimalPlaces));
         CommandLineService.Record(setoutPointsExportResult.Message);
         if (!setoutPointsExportResult.Succeeded)
         {

@@ -65,7 +65,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // A successful export can add entities to the drawing, so everything is reselected,
             // the document is flagged changed and synced, and the view redrawn before results are
             // reported.
-            Engine.Selection.SetSelection(Engine.Entities);
+            Engine.Selection.SetSelectionRange(Engine.Entities, Engine.Entities);
             Engine.MarkDirty();
             documentService.RefreshActiveDocument();
             RefreshViewState();
@@ -120,109 +120,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             CommandLineService.Record("SettingOutReport failed: " + ex.Message);
             await ShowMessageAsync("Export error", "SettingOutReport failed: " + ex.Message);
-            commandCompleted?.Invoke();
-        }
-    }
-
-    /// <summary>
-    /// Same flow as the setting-out report; the completion summary never lists field notes here,
-    /// even though a field-notes picker is supplied to the dialog.
-    /// </summary>
-    private async Task GenerateTraverseReportAsync()
-    {
-        CommandLineService.Record("Opening traverse report dialog.");
-
-        if (documentService.OpenDocuments.Count == 0)
-        {
-            CommandLineService.Record("TraverseReport cancelled because no CAD document is open.");
-            commandCompleted?.Invoke();
-            return;
-        }
-
-        var activeDocument = documentService.ActiveDocument;
-        var dialogViewModel = new TraverseReportDialogViewModel(
-            GetProjectExportPath(activeDocument),
-            BuildDefaultSavePath(activeDocument),
-            EntityCollections.FindAll(Engine.Entities),
-            EntityCollections.FindAll(Engine.Selection.SelectedEntities),
-            EntityCollections.FindLayers(Engine.Entities),
-            PickTraverseReportFileAsync,
-            PickTraverseFieldNotesFileAsync);
-
-        var dialogResult = await ShowTraverseReportDialogAsync(dialogViewModel);
-
-        if (dialogResult is null)
-        {
-            CommandLineService.Record("TraverseReport cancelled.");
-            commandCompleted?.Invoke();
-            return;
-        }
-
-        try
-        {
-            var exportResult = blocks.CreateTraverseReport(Engine, activeDocument.NodSidecarData, dialogResult);
-
-            if (!exportResult.Success)
-            {
-                CommandLineService.Record(exportResult.Message);
-                await ShowMessageAsync("Export error", exportResult.Message);
-                commandCompleted?.Invoke();
-                return;
-            }
-
-            Engine.Selection.SetSelection(Engine.Entities);
-            Engine.MarkDirty();
-            documentService.RefreshActiveDocument();
-            RefreshViewState();
-            redrawRequested?.Invoke();
-
-            foreach (var adapterMessage in exportResult.AdapterMessages ?? Array.Empty<string>())
-            {
-                CommandLineService.Record(adapterMessage);
-            }
-
-            CommandLineService.Record(exportResult.Message);
-            CommandLineService.Record($"TraverseReport complete. Pages: {exportResult.PageCount}.");
-
-            if (dialogResult.OpenFolderAfterExport && !string.IsNullOrWhiteSpace(exportResult.OutputPath))
-            {
-                var directoryPath = Path.GetDirectoryName(exportResult.OutputPath);
-
-                if (!string.IsNullOrWhiteSpace(directoryPath))
-                {
-                    var explorerResult = await projectNavigator.OpenFolderAsync(directoryPath);
-
-                    if (!explorerResult.Succeeded)
-                    {
-                        CommandLineService.Record(explorerResult.Message);
-                    }
-                }
-            }
-
-            // The traverse completion passes null for extra files, unlike the setting-out report.
-            await ShowReportCompletionAsync(
-                "TraverseReport complete",
-                exportResult.OutputPath,
-                "The traverse report was exported.",
-                null);
-            commandCompleted?.Invoke();
-        }
-        catch (IOException ex)
-        {
-            CommandLineService.Record("TraverseReport failed: " + ex.Message);
-            await ShowMessageAsync("Export error", "TraverseReport.csv is open in Excel or locked by another process. Close it and try again.\n" + ex.Message);
-            commandCompleted?.Invoke();
-        }
-        catch (UnauthorizedAccessException ex)
-        {
-            CommandLineService.Record("TraverseReport failed: " + ex.Message);
-            await ShowMessageAsync("Export error", "Windows blocked writing TraverseReport.csv. Choose another folder or check file permissions.\n" + ex.Message);
-            commandCompleted?.Invoke();
-        }
-        catch (Exception ex)
-        {
-            CommandLineService.Record("TraverseReport failed: " + ex.Message);
-            await ShowMessageAsync("Export error", "TraverseReport failed: " + ex.Message);
             commandCompleted?.Invoke();
         }
     }
@@ -298,7 +195,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // in both cases the options are saved and the external map is opened on
                 // OutputFilePath.
                 SidecarStore.StoreValueSet(document.NodSidecarData, "KML_OPTS", dialogViewModel.ToSettingsDictionary(), true);
-                var launchResult = pointLookup.OpenInExternalMap(document, dialogViewModel.OutputFilePath);
+                var launchResult = pointLookup.OpenMap(document, dialogViewModel.OutputFilePath);
                 CommandLineService.Record(launchResult.Message);
 
                 if (!launchResult.Success)

@@ -33,10 +33,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // The setting is saved before the engine is updated, so the stored value matches
                 // what the engine will show.
                 settingsStore.Save(appSettings);
-                Engine.DefaultLineWeight = (float)defaultOrdinal;
+                Engine.SetDefaultLineWeight((float)defaultOrdinal);
             }
 
-            Engine.LineWeightDisplayEnabled = result.IsDisplayEnabled;
+            Engine.SetLineWeightDisplay(result.IsDisplayEnabled);
             // Display settings are reapplied after both engine values change, so entities pick up
             // the new toggle and the new default in one pass.
             ConfigureEntityDisplay(Engine);
@@ -86,7 +86,7 @@ private async Task GenerateLotDescriptionAsync()
                     showCoords,
                     point => Dispatcher.UIThread.Post(() => _ = RunLotDescriptionAsync(activeDoc, result.Request, point))),
                 global::Collections.DialogFieldKind.Deprecated,
-                allowWhenBusy: false);
+                false);
             RefreshViewState();
         }
 private async Task ShowLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? restoredState)
@@ -155,7 +155,7 @@ private async Task ShowLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? rest
             commandDispatcher2.StartCommand(
                 lotInfoCommand,
                 global::Collections.DialogFieldKind.Text,
-                allowWhenBusy: false);
+                false);
 
             // commandCompleted is raised before the command finishes, because the loop stays
             // parked at the await below while the command runs.
@@ -268,7 +268,7 @@ private async Task GenerateContoursAsync()
 
             // The surface is matched by name, ignoring case. When several match, the first in
             // entity order is used.
-            ScTinSurface? surface = Engine.Entities.OfType<ScTinSurface>().FirstOrDefault(s => string.Equals(s.Name, result.TinName, StringComparison.OrdinalIgnoreCase));
+            ScTinSurface? surface = Engine.Entities.OfType<ScTinSurface>().FirstOrDefault(s => string.Equals(s.Surface.Name, result.TinName, StringComparison.OrdinalIgnoreCase));
             if (surface == null)
             {
                 CommandLineService.Record(StringTable.FiX() + result.TinName + StringTable.blZ());

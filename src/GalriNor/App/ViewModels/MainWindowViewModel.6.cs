@@ -485,9 +485,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        // Groups are added by ascending DisplayOrder; OrderBy is stable, so groups with equal
+        // Groups are added by ascending Order; OrderBy is stable, so groups with equal
         // order keep their saved sequence.
-        foreach (var group in toolbarLayout.Groups.OrderBy(group => group.DisplayOrder))
+        foreach (var group in toolbarLayout.Groups.OrderBy(group => group.Order))
         {
             var groupViewModel = CreateToolbarGroup(group);
             ToolbarGroups.Add(groupViewModel);

@@ -217,19 +217,20 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     documentService.ActiveDocument.NodSidecarData,
                     global::Localization.StringTable.EiP());
 
-            // The cast picks the dictionary overload of A for the collected sidecar values.
+            // The cast picks the dictionary overload of SessionFromValues for the collected sidecar
+            // values.
             var trialSessions =
-                coordinates.A(
+                coordinates.SessionFromValues(
                     (IReadOnlyDictionary<string, string>)trialResults);
 
             var solarDialog =
                 new SolarObservationDialogViewModel(
                     coordinates,
                     trialSessions,
-                    A,
+                    SaveSolarObservationSessionAsync,
                     PickSaveSolarObservationFileAsync,
                     PickImportSolarObservationFileAsync,
-                    ResetAndShowLicenseAsync,
+                    SetDmsDecimalConverterAsync,
                     ShowTextViewerAsync,
                     ShowMessageAsync);
 
@@ -259,7 +260,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             await exportWorker.RefreshAsync();
 
-            RunInBackground(
+            global::CloudSync2.AppLogger.WriteLog(
                 global::Localization.StringTable.FKr());
 
             StatusText =
@@ -277,7 +278,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             await exportWorker.RefreshAsync();
 
-            RunInBackground(
+            global::CloudSync2.AppLogger.WriteLog(
                 global::Localization.StringTable.FKs());
 
             StatusText =
@@ -298,15 +299,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             try
             {
-                await exportWorker.A(CancellationToken.None);
+                await exportWorker.InitializeAsync(CancellationToken.None);
 
-                await reportWorker.A();
+                await reportWorker.RunStartupCheckAsync();
 
                 // If the reminder was already shown this session, the export flow is skipped and
                 // only a background message runs.
                 if (reportWorker.HasShownReminderThisAppSession)
                 {
-                    RunInBackground(
+                    global::CloudSync2.AppLogger.WriteLog(
                         global::Localization.StringTable.FKT());
                     CommandLineService.Reset();
                     RefreshViewState();
@@ -315,9 +316,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
                 // When this check is false the method returns without refreshing the view or
                 // resetting the command line.
-                if (!exportWorker.A())
+                if (!exportWorker.IsActivated())
                 {
-                    RunInBackground(
+                    global::CloudSync2.AppLogger.WriteLog(
                         global::Localization.StringTable.FKt());
                     return;
                 }

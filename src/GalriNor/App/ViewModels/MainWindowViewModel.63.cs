@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			}
 		};
         SubdivisionComplianceDialogResult subdivisionComplianceDialogResult = await ShowSubdivisionComplianceDialogAsync(viewModel);
-        if (subdivisionComplianceDialogResult == null || subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.A)
+        if (subdivisionComplianceDialogResult == null || subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.Close)
         {
 			{
 				var message = StringTable.FKW();
@@ -61,15 +61,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // cancel or a null one keeps the dialog values, even when the boundary step that follows
         // does nothing.
         WriteSubdivisionComplianceSidecar(document, subdivisionComplianceDialogResult);
-        if (subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.B)
+        if (subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.SelectBoundary)
         {
             await PickSubdivisionBoundaryAsync(document);
         }
-        else if (subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.c || subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.D)
+        else if (subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.CreateParkPlayground || subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.CreateCommunityFacilities)
         {
-            // Actions c and D share one creation command and differ only in the prompt and undo
-            // texts; c selects the second string of each pair.
-            bool isFirstKind = subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.c;
+            // The park/playground and community-facility actions share one creation command and
+            // differ only in the prompt and undo texts; park/playground selects the second string of each pair.
+            bool isFirstKind = subdivisionComplianceDialogResult.Action == SubdivisionComplianceDialogAction.CreateParkPlayground;
             string prompt = ((!isFirstKind) ? StringTable.CachedString12929() : StringTable.CachedString12928());
             string undo = ((!isFirstKind) ? StringTable.ErM() : StringTable.Erl());
             // The boundary sidecar is written from the command's creation callback, so it is
@@ -171,7 +171,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         viewModel.RunConformToApprovedLdcAsync = (SurveyReturnsRequest request) => RunSurveyReturnsWorkflow(document, request, viewModel);
         SurveyReturnsDialogResult dialogResult = await ShowSurveyReturnsDialogAsync(viewModel);
-        if (dialogResult == null || dialogResult.Action == SurveyReturnsDialogAction.A)
+        if (dialogResult == null || dialogResult.Action == SurveyReturnsDialogAction.Cancel)
         {
 			{
 				var message = StringTable.FkA();
@@ -180,10 +180,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             commandCompleted?.Invoke();
             return;
         }
-        // The request is stored before the Action B check, so choosing B keeps the entered values
+        // The request is stored before the Save check, so choosing Save keeps the entered values
         // without running the pipeline.
         WriteSurveyReturnsRecord(document, dialogResult.Request);
-        if (dialogResult.Action == SurveyReturnsDialogAction.B)
+        if (dialogResult.Action == SurveyReturnsDialogAction.Save)
         {
 			{
 				var message = StringTable.Fka();
@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 var (_, text) = report;
                 CommandLineService.Record(text);
             });
-            SurveyReturnsPipelineResult surveyReturnsPipelineResult = await textEditor.A(Engine, document.NodSidecarData, dialogResult.Request, document.FilePath ?? document.BridgeSourceFilePath, document.DrawingName, ImportDocumentAsync, (string message) => ShowConfirmAsync(message), projectNavigator, progress);
+            SurveyReturnsPipelineResult surveyReturnsPipelineResult = await textEditor.RunAsync(Engine, document.NodSidecarData, dialogResult.Request, document.FilePath ?? document.BridgeSourceFilePath, document.DrawingName, ImportDocumentAsync, (string message) => ShowConfirmAsync(message), projectNavigator, progress);
             // Only failed steps are echoed; steps that succeeded stay silent, and the overall
             // message below summarises the run.
             foreach (MeasurementResult item in surveyReturnsPipelineResult.Steps.Where(step =>

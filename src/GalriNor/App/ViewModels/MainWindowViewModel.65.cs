@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // caller is released either way.
         try
         {
-            TransmittalInfo lotResult = await boundaryTool.A();
+            TransmittalInfo lotResult = await boundaryTool.LoadDefinitionAsync();
             CadOpenDocument activeDocument = documentService.ActiveDocument;
             // This command is built from the active document's own engine and command line rather
             // than the view model's Engine and CommandLineService.

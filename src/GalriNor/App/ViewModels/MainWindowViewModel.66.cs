@@ -214,15 +214,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         if (this.IsLocationPanelVisible)
         {
-            await this.PersistStateAsync();
+            await this.ApplyLocationProviderAsync();
             return;
         }
 
-        await this.SetVisibleAsync(false);
+        await this.SetLocationPanelVisibilityAsync(false);
         // No path through this method invokes commandCompleted.
         if (this.IsAndroidLocationProviderSelected)
         {
-            await this.ResetAsync();
+            await this.ApplyLocationSettingsAsync();
             return;
         }
 

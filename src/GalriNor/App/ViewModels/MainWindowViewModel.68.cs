@@ -71,7 +71,7 @@ namespace GalriNor.App.ViewModels
                 commandName == StringTable.avP() ||
                 commandName == StringTable.GetString16757())
             {
-                await A(PreferencesPage.PlottingScale);
+                await ShowPreferencesAsync(PreferencesPage.PlottingScale);
                 return true;
             }
 
@@ -305,96 +305,96 @@ namespace GalriNor.App.ViewModels
             if (commandName == StringTable.Czx() ||
                 commandName == StringTable.EFO())
             {
-                // From here on, each branch maps one or two aliases onto a single RunCommandAsync2
+                // From here on, each branch maps one or two aliases onto a single ExecuteCommandSilentlyAsync
                 // call with a fixed command string.
-                await RunCommandAsync2(StringTable.aXk());
+                await ExecuteCommandSilentlyAsync(StringTable.aXk());
                 return true;
             }
 
             if (commandName == StringTable.EFR() ||
                 commandName == StringTable.GetString16759())
             {
-                await RunCommandAsync2(StringTable.aXl());
+                await ExecuteCommandSilentlyAsync(StringTable.aXl());
                 return true;
             }
 
             if (commandName == StringTable.EFi() ||
                 commandName == StringTable.EFq())
             {
-                await RunCommandAsync2(StringTable.aXm());
+                await ExecuteCommandSilentlyAsync(StringTable.aXm());
                 return true;
             }
 
             if (commandName == StringTable.EFr() ||
                 commandName == StringTable.GetString16849())
             {
-                await RunCommandAsync2(StringTable.aXn());
+                await ExecuteCommandSilentlyAsync(StringTable.aXn());
                 return true;
             }
 
             if (commandName == StringTable.EFK())
             {
-                await RunCommandAsync2(StringTable.aXo());
+                await ExecuteCommandSilentlyAsync(StringTable.aXo());
                 return true;
             }
 
             if (commandName == StringTable.EFJ() ||
                 commandName == StringTable.GetString16850())
             {
-                await RunCommandAsync2(StringTable.aXp());
+                await ExecuteCommandSilentlyAsync(StringTable.aXp());
                 return true;
             }
 
             if (commandName == StringTable.EFk() ||
                 commandName == StringTable.GetString16774())
             {
-                await RunCommandAsync2(StringTable.MK());
+                await ExecuteCommandSilentlyAsync(StringTable.MK());
                 return true;
             }
 
             if (commandName == StringTable.EFo())
             {
-                await RunCommandAsync2(StringTable.aXR());
+                await ExecuteCommandSilentlyAsync(StringTable.aXR());
                 return true;
             }
 
             if (commandName == StringTable.EFp() ||
                 commandName == StringTable.GetString16851())
             {
-                await RunCommandAsync2(StringTable.aXS());
+                await ExecuteCommandSilentlyAsync(StringTable.aXS());
                 return true;
             }
 
             if (commandName == StringTable.EFP())
             {
-                await RunCommandAsync2(StringTable.aXT());
+                await ExecuteCommandSilentlyAsync(StringTable.aXT());
                 return true;
             }
 
             if (commandName == StringTable.EFj() ||
                 commandName == StringTable.GetString17155())
             {
-                await RunCommandAsync2(StringTable.aXU());
+                await ExecuteCommandSilentlyAsync(StringTable.aXU());
                 return true;
             }
 
             if (commandName == StringTable.EFM())
             {
-                await RunCommandAsync2(StringTable.aXu());
+                await ExecuteCommandSilentlyAsync(StringTable.aXu());
                 return true;
             }
 
             if (commandName == StringTable.cJz() ||
                 commandName == StringTable.EFQ())
             {
-                await RunCommandAsync2(StringTable.CB());
+                await ExecuteCommandSilentlyAsync(StringTable.CB());
                 return true;
             }
 
             if (commandName == StringTable.GetString16776() ||
                 commandName == StringTable.GetString16777())
             {
-                await RunCommandAsync2(StringTable.aXW());
+                await ExecuteCommandSilentlyAsync(StringTable.aXW());
                 return true;
             }
 
@@ -403,7 +403,7 @@ namespace GalriNor.App.ViewModels
             if (commandName == StringTable.aXX() ||
                 commandName == StringTable.bgX())
             {
-                await RunCommandAsync2(StringTable.aXX());
+                await ExecuteCommandSilentlyAsync(StringTable.aXX());
                 return true;
             }
 

@@ -28,7 +28,7 @@ public sealed partial class MainWindowViewModel
         {
             ApplyAdjoiningParcelStateToDialog(dialogViewModel, parcelState);
         }
-        await RunAdjoiningParcelDialogAsync(cadOpenDocument, dialogViewModel);
+        await NewAdjParcelInMainAsync(dialogViewModel, cadOpenDocument);
     }
 
     private async Task ExecuteAdjoiningParcelInfoAsync()
@@ -49,8 +49,8 @@ public sealed partial class MainWindowViewModel
         // primary label.
         legacySettings[StringTable.cp()] = SidecarStore.GetPrimaryLabel(cadOpenDocument.NodSidecarData);
         var dialogViewModel = new AdjoiningParcelInfoDialogViewModel(defaultSettings, legacySettings);
-        dialogViewModel.SelectPolygonFromDrawingAsync = () => SelectAdjoiningPolygonAsync(cadOpenDocument);
-        dialogViewModel.RunSegmentLabelerAsync = UpdateStatusAsync;
+        dialogViewModel.SelectPolygonFromDrawingAsync = () => OpenAdjoiningParcelInfoTrayCommandAsync(cadOpenDocument);
+        dialogViewModel.RunSegmentLabelerAsync = StartTemporarySegmentLabelerAsync;
         // The dialog is reshown until the user cancels or execution succeeds. Selection, labeler
         // runs, validation failures and execution failures all loop back with the same view model,
         // so user entries persist between rounds.
@@ -70,20 +70,20 @@ public sealed partial class MainWindowViewModel
                 var currentDialogViewModel = dialogViewModel;
                 // Polygon picking happens with the dialog closed; the result is fed back into the
                 // same view model before reopening.
-                AdjoiningParcelInfoSelectionResult adjoiningParcelInfoSelectionResult = await SelectAdjoiningPolygonAsync(cadOpenDocument);
+                AdjoiningParcelInfoSelectionResult adjoiningParcelInfoSelectionResult = await OpenAdjoiningParcelInfoTrayCommandAsync(cadOpenDocument);
                 currentDialogViewModel.ApplySelectionResult(adjoiningParcelInfoSelectionResult);
                 continue;
             }
 
             if (dialogResult.Action == AdjoiningParcelInfoDialogAction.RunSegmentLabeler)
             {
-                await UpdateStatusAsync();
+                await StartTemporarySegmentLabelerAsync();
                 continue;
             }
 
             IReadOnlyList<ScPolyline> sourcePolylines;
             string validationMessage;
-            if (!TryResolveAdjoiningSourcePolylines(dialogResult.Snapshot, out sourcePolylines, out validationMessage))
+            if (!TryReadSelectedLotFromCommands(dialogResult.Snapshot, out sourcePolylines, out validationMessage))
             {
                 CommandLineService.Record(validationMessage);
                 await ShowMessageAsync(StringTable.CZ(), validationMessage);
@@ -92,9 +92,9 @@ public sealed partial class MainWindowViewModel
 
             // The selection is persisted before execution, so it is kept even if execution then
             // fails and the dialog reopens.
-            PersistAdjoiningDialogSelection(cadOpenDocument, dialogResult);
+            SaveAdjoiningParcelInfoDialogState(cadOpenDocument, dialogResult);
 
-            var executionResult = new AdjoiningParcelExecutor().A(Engine, cadOpenDocument.NodSidecarData, sourcePolylines, dialogResult.Snapshot);
+            var executionResult = new AdjoiningParcelExecutor().Execute(Engine, cadOpenDocument.NodSidecarData, sourcePolylines, dialogResult.Snapshot);
             CommandLineService.Record(executionResult.Message);
             if (!executionResult.Succeeded)
             {

@@ -279,7 +279,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // the imported blocks.
         redrawRequested?.Invoke();
         progress.Report($"{L("CommandLog.ImportTopoPoints.ImportedImportedPrefix")}{result.CreatedPointBlockCount}{L("CommandLog.ImportTopoPoints.ImportComplete")}{result.ParseWarnings.Count}{L("CommandLog.ImportTopoPoints.CompleteWarningsSuffix")}");
-        return new ImportTopoPointsDialogResult(ImportTopoPointsDialogAction.a, request);
+        return new ImportTopoPointsDialogResult(ImportTopoPointsDialogAction.Import, request);
     }
 
     /// <summary>
@@ -290,13 +290,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task ConfirmExitAndCloseAsync()
     {
         CommandLineService.Record(L("MainWindow.Command.CloseRequested"));
-        bool proceed = await shortcutTable.A(new ShutdownContext
+        bool proceed = await shortcutTable.CheckAsync(new ShutdownContext
         {
             OpenDocuments = documentService.OpenDocuments,
             ConfirmUnsavedChangesAsync = ConfirmExitUnsavedAsync,
             SaveDocumentAsync = TryCloseDocumentAsync,
             IsExitBlocked = IsApplicationExitBlocked,
-            CleanupBeforeExitAsync = ResetWorkspaceAsync,
+            CleanupBeforeExitAsync = StopLocationOverlayOnExitAsync,
             RequestCloseMainWindow = RaiseOverlayRefresh,
             ReportStatus = LogCommandLineMessage
         });

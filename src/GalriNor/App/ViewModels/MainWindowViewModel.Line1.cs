@@ -174,7 +174,7 @@ public sealed partial class MainWindowViewModel
         // without invoking commandCompleted in this method.
         if (result.Action == global::Collections.DialogResultKind.Ok)
         {
-            await this.OpenPreferencesAsync(PreferencesPage.PlottingScale);
+            await this.ShowPreferencesAsync(PreferencesPage.PlottingScale);
             await this.RunMeasureOperationAsync();
             return;
         }
@@ -253,7 +253,7 @@ public sealed partial class MainWindowViewModel
         // The dashboard is awaited, so the background log and status text update only after it
         // closes.
         await this.ShowLicenseDashboardDialogAsync.Invoke(new LicenseDashboardViewModel(this.printer, null));
-        this.RunInBackground(global::Localization.StringTable.LicenseDashboardClosedLog());
+        global::CloudSync2.AppLogger.WriteLog(global::Localization.StringTable.LicenseDashboardClosedLog());
         this.StatusText = global::Localization.StringTable.LicenseDashboardStatus();
         this.RefreshViewState();
     }

@@ -25,7 +25,7 @@ public sealed partial class MainWindowViewModel
                 await ImportFileAsync(projectPath);
                 break;
             case ProjectNotInSyncFolderDialogResult.MoveCopyOriginalAndStop:
-                await PrintDocumentAsync();
+                await OpenExplorerAsync();
                 break;
             default:
                 CommandLineService.Record(StringTable.ContinuingOutsideManagedProjectsFolder());
@@ -56,19 +56,19 @@ public sealed partial class MainWindowViewModel
             switch (action)
             {
                 case SimpleSketchDialogAction.UserScale:
-                    await InitializeDocumentAsync(document);
+                    await EditUserDefinedPlotScaleAsync(document);
                     break;
                 case SimpleSketchDialogAction.SegmentLabeler:
                     await StartTemporarySegmentLabelerAsync();
                     break;
                 case SimpleSketchDialogAction.Location:
-                    await RefreshDocumentAsync(document);
+                    await LoadSurveyLocationFromDatabaseAsync(document);
                     break;
                 case SimpleSketchDialogAction.GeodeticEngineer:
                     await ShowGeodeticEngineerInfoAsync();
                     break;
                 case SimpleSketchDialogAction.TiePoint:
-                    await ApplyDocumentSettingsAsync(document);
+                    await EditTiePointDatabaseAsync(document);
                     break;
                 default:
                     // Unhandled actions are only logged, with the action name ahead of the
@@ -102,19 +102,19 @@ public sealed partial class MainWindowViewModel
                 ScheduleRefresh();
                 return false;
             case SimpleSketchDialogAction.UserScale:
-                await InitializeDocumentAsync(document);
+                await EditUserDefinedPlotScaleAsync(document);
                 return true;
             case SimpleSketchDialogAction.SegmentLabeler:
                 await StartTemporarySegmentLabelerAsync();
                 return true;
             case SimpleSketchDialogAction.Location:
-                await RefreshDocumentAsync(document);
+                await LoadSurveyLocationFromDatabaseAsync(document);
                 return true;
             case SimpleSketchDialogAction.GeodeticEngineer:
                 await ShowGeodeticEngineerInfoAsync();
                 return true;
             case SimpleSketchDialogAction.TiePoint:
-                await ApplyDocumentSettingsAsync(document);
+                await EditTiePointDatabaseAsync(document);
                 return true;
             case SimpleSketchDialogAction.GetArea:
                 // GetArea and AddArea differ only in the flag passed, false and true.

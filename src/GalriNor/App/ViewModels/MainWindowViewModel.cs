@@ -427,7 +427,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         showStandaloneLicenseDialog = DelegateCache.Instance.ShowStandaloneLicenseDialogAsync2;
         showLicenseDashboard = DelegateCache.Instance.ShowLicenseDashboardAsync;
         showLicenseStatusDialog = DelegateCache.Instance.ShowStandaloneLicenseStatusDialogAsync2;
-        checkStartupReminder = DelegateCache.Instance.CreateCloudSyncChecklistItem;
+        checkStartupReminder = DelegateCache.Instance.ShowLicenseStartupReminderAsync;
         showRiverWaterBodyDialog = DelegateCache.Instance.ShowRiverWaterBodyDialogAsync2;
         showTinMeshSelector = DelegateCache.Instance.ShowTinMeshSelectorDialogAsync2;
         showTinEditorDialog = DelegateCache.Instance.ShowTinEditorDialogAsync2;
@@ -518,7 +518,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         exportWorker = licenseGate ?? bundledGate ?? new LicenseGate(printer, null, null);
         // The reminder gets the license service assigned just above, which must already be
         // non-null at this point.
-        reportWorker = startupReminder ?? new StartupReminder(printer, ShowLicenseStartupReminder, RefreshStateAsync, null);
+        reportWorker = startupReminder ?? new StartupReminder(printer, ShowLicenseStartupReminder, OpenLicenseDashboardAsync, null);
         recentFiles = new ExplorerLauncher(projectNavigator, null);
         cloudSyncStatusFormatter = new CloudProjectService(appPathService, null, null, null, null, null, null);
         // The location overlay needs the projector created earlier, and providers are refreshed

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using App.LotAdjustment;
 using TiePoints;
 
 namespace GalriNor.App.ViewModels;
@@ -16,6 +17,9 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     private const string CoreAddedStatusPrefix = "Added ";
     private const string CoreImageSingularSuffix = " image(s). ";
     private const string CoreToolbarPasteNoChangeText = "No images were added.";
+    private const string CorePickTitleOcrImagesUnavailableStatusText = "Choosing title OCR images is not available.";
+    private const string CoreDrawTitleParcelUnavailableStatusText = "Drawing the title parcel is not available.";
+    private const string CoreTitleOcrResetStatusText = "Title OCR results were cleared.";
 
     /// <summary>
     /// The adjoining rows the current title technical description gives: one per row with a From
@@ -95,6 +99,51 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
             addedCount > 0
                 ? $"{CoreAddedStatusPrefix}{addedCount}{CoreImageSingularSuffix}{result.Message}"
                 : CoreToolbarPasteNoChangeText);
+    }
+
+    private async Task PickTitleOcrImagesAsync(string targetId)
+    {
+        if (ActionHandlers.PickTitleOcrImagesAsync == null)
+        {
+            SetStatus(targetId, CorePickTitleOcrImagesUnavailableStatusText);
+            return;
+        }
+
+        // A null result means the picker was cancelled; nothing changes and nothing is saved.
+        IReadOnlyList<string>? paths = await ActionHandlers.PickTitleOcrImagesAsync();
+        if (paths is null)
+        {
+            return;
+        }
+
+        var addedCount = AddPagesFromFiles(paths);
+        SaveWorkflow();
+        SetStatus(
+            targetId,
+            addedCount > 0
+                ? $"{CoreAddedStatusPrefix}{addedCount}{CoreImageSingularSuffix}"
+                : CoreToolbarPasteNoChangeText);
+    }
+
+    private async Task DrawTitleParcelAsync(string targetId)
+    {
+        if (ActionHandlers.DrawTitleParcelAsync == null)
+        {
+            SetStatus(targetId, CoreDrawTitleParcelUnavailableStatusText);
+            return;
+        }
+
+        OneProcessWorkflowTitleTechDescActionResult result = await ActionHandlers.DrawTitleParcelAsync(GetTechDescRows());
+        SaveWorkflow();
+        SetStatus(targetId, result.Message);
+    }
+
+    private Task ResetTitleOcrAsync(string targetId)
+    {
+        ResetTitleOcrState();
+        SaveWorkflow();
+        SetStatus(targetId, CoreTitleOcrResetStatusText);
+        return Task.CompletedTask;
     }
 
     private async Task LoadAdjoiningFromTitleTdAsync(string targetId)

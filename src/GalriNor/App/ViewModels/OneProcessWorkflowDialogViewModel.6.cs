@@ -25,15 +25,15 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         // longer command that only contains this text falls through to them.
         if (lower == StringTable.FMM())
         {
-            await ResetAsync(command);
+            await ResetTitleOcrAsync(command);
         }
         else if (lower.Contains(StringTable.FMm(), StringComparison.OrdinalIgnoreCase))
         {
-            await RunBoundaryTdActionAsync(command, OneProcessWorkflowBoundaryTdAction.Load);
+            await RunBoundaryTdActionAsync(command, OneProcessWorkflowBoundaryTdAction.ShowDialog);
         }
         else if (lower.Contains(StringTable.FMN(), StringComparison.OrdinalIgnoreCase))
         {
-            await RunBoundaryTdActionAsync(command, OneProcessWorkflowBoundaryTdAction.Preview);
+            await RunBoundaryTdActionAsync(command, OneProcessWorkflowBoundaryTdAction.ShowDialog);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.FMn() }))
         {
@@ -41,20 +41,20 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.FMO() }))
         {
-            await HandleInputAsync(command);
+            await DrawTitleParcelAsync(command);
         }
         else if (lower.Contains(StringTable.FMo(), StringComparison.OrdinalIgnoreCase))
         {
-            await SaveGridAsync(command);
+            await SaveTitleOcrReviewedValuesStepAsync(command);
         }
         else if (lower == StringTable.FMP() ||
                  lower.Contains(StringTable.FMp(), StringComparison.OrdinalIgnoreCase))
         {
-            await ValidateInputAsync(command);
+            await PasteTitleOcrImagesToolbarButtonAsync(command);
         }
         else if (lower.Contains(StringTable.FMQ(), StringComparison.OrdinalIgnoreCase))
         {
-            await OpenImportFileAsync(command);
+            await PickTitleOcrImagesAsync(command);
         }
         else if (lower.Contains(StringTable.FMq(), StringComparison.OrdinalIgnoreCase))
         {
@@ -92,7 +92,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (lower.Contains(StringTable.FMw(), StringComparison.OrdinalIgnoreCase))
         {
-            await ExportAsync(command);
+            await LoadAdjoiningFromTitleTdAsync(command);
         }
         else if (lower.Contains(StringTable.FMX(), StringComparison.OrdinalIgnoreCase))
         {
@@ -132,7 +132,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmf(), StringTable.FmG() }))
         {
-            await LoadSurveyFileAsync(command);
+            await OpenImportFileAsync(command);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmg() }))
         {
@@ -144,11 +144,11 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmh(), StringTable.FmI(), StringTable.Fmi() }))
         {
-            await ImportTitleFileAsync(command);
+            await ApplyLocationProjectionStepAsync(command);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.FmJ(), StringTable.Fmj(), StringTable.FmK() }))
         {
-            await PreviewOcrPagesAsync(command);
+            await OpenPartitionAsync(command);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmk() }))
         {
@@ -156,11 +156,11 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.FmL(), StringTable.Fml() }))
         {
-            await ProcessBearingGridAsync(command);
+            await OpenTraverseEditorAsync(command);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.FmM() }))
         {
-            await RunBoundaryTdActionAsync(command, OneProcessWorkflowBoundaryTdAction.Apply);
+            await RunBoundaryTdActionAsync(command, OneProcessWorkflowBoundaryTdAction.CreateTechDescBoundary);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmm(), StringTable.FmN() }))
         {
@@ -168,7 +168,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmn(), StringTable.FmO(), StringTable.Fmo() }))
         {
-            await ConvertBoundaryAsync(command);
+            await OpenLabelParcelNoAsync(command);
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.EMO(), StringTable.FmP() }))
         {
@@ -180,7 +180,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (MatchesAnyPattern(lower, new[] { StringTable.Fmq(), StringTable.FmR(), StringTable.Fmr() }))
         {
-            await SaveDraftAsync(command);
+            await OpenSurveyReturnsAsync(command);
         }
         else
         {

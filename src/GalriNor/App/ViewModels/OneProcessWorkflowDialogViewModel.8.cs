@@ -1,6 +1,7 @@
 using Avalonia.Media.Imaging;
 using System;
 using System.Threading.Tasks;
+using App.LotAdjustment;
 using Localization;
 using GalriNor.App.Services.Survey;
 

@@ -460,7 +460,7 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
 
             unsupportedEntryCount++;
             AppLogger.WriteLog(
-                $"Skip entry. Source: {entry.Source}, Path: {entry.FullPath}, Name: {entry.DisplayName}, Reason: {(IsFolderPicker ? "Not a directory" : "Unsupported extension")}");
+                $"Skip entry. Path: {entry.FullPath}, Name: {entry.DisplayName}, Reason: {(IsFolderPicker ? "Not a directory" : "Unsupported extension")}");
         }
 
         directories = directories.OrderBy(i => i.DisplayName, StringComparer.OrdinalIgnoreCase).ToList();
@@ -504,11 +504,11 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
         }
 
         AppLogger.WriteLog(
-            $"Refresh folder. RequestedRawFolder: '{requestedFolder}', Folder: '{FolderPath}', Mode: {GetOpenPickerSummary()}, LocalEnumerated: {enumerationResult.Diagnostics.LocalEnumerated}, AndroidEnumerated: {enumerationResult.Diagnostics.AndroidDirectEnumerated}, SafEnumerated: {enumerationResult.Diagnostics.SafEnumerated}, PublicEnumerated: {enumerationResult.Diagnostics.PublicStorageEnumerated}, RawDirectories: {enumerationResult.Diagnostics.RawDirectoryCount}, RawFiles: {enumerationResult.Diagnostics.RawFileCount}, Filter: {_fileFilter.NormalizedFilterSummary}, FilteredFiles: {files.Count}, SkippedFiles: {unsupportedEntryCount}, VisibleItems: {Files.Count}, Errors: {string.Join(" | ", enumerationResult.Diagnostics.Errors)}");
+            $"Refresh folder. RequestedRawFolder: '{requestedFolder}', Folder: '{FolderPath}', Mode: {GetOpenPickerSummary()}, ListedEntries: {enumerationResult.Entries.Count}, Directories: {directories.Count}, Filter: {_fileFilter.NormalizedFilterSummary}, FilteredFiles: {files.Count}, SkippedFiles: {unsupportedEntryCount}, VisibleItems: {Files.Count}");
 
-        // If no source could be read, the listing is treated as a read failure rather than an
-        // empty folder. The selection is cleared.
-        if (!enumerationResult.Diagnostics.AnySourceEnumerated)
+        // A folder that does not exist on disk and gave no entries through any listing is treated
+        // as a read failure rather than an empty folder. The selection is cleared.
+        if (enumerationResult.Entries.Count == 0 && !Directory.Exists(FolderPath))
         {
             PreviewEngine = null;
             PreviewMessage = Strings.OpenScalcPreview_FolderReadFailed;
@@ -521,7 +521,7 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
         // subfolders either. Files never count in that mode.
         if (files.Count == 0 && (!IsFolderPicker || directories.Count == 0))
         {
-            FolderListMessage = (!IsFolderPicker && !HasCustomFilter && ShouldShowAndroidSafNoProjectHint(enumerationResult.Diagnostics.SafEnumerated))
+            FolderListMessage = (!IsFolderPicker && !HasCustomFilter && ShouldShowAndroidSafNoProjectHint(enumerationResult.Entries.Count > 0))
                 ? Strings.OpenScalcPreview_ChooseOuterFolderHint
                 : NoMatchesMessage;
             IsFolderListMessageVisible = true;
@@ -1292,10 +1292,10 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
     /// The hint appears only on Android public storage, when the folder was not read through SAF
     /// and the path points inside an "Android/file" area.
     /// </summary>
-    private bool ShouldShowAndroidSafNoProjectHint(bool safEnumerated)
+    private bool ShouldShowAndroidSafNoProjectHint(bool anyEntryListed)
     {
         return _storageService.IsAndroidPublicStorage &&
-               !safEnumerated &&
+               !anyEntryListed &&
                FolderPath.Replace('\\', '/').Contains("Android/file", StringComparison.OrdinalIgnoreCase);
     }
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using App.LotAdjustment;
 using CadImport;
 using Localization;
 using Subdivision;

@@ -53,8 +53,8 @@ public sealed class ApprovingSignatoryPanel : UserControl
         Canvas roleBand = new() { Width = 410, Height = 40 };
         Label(roleBand, Strings.ApprovingSignatoryDialogCategory, 18, 9, 112);
         var role = Combo(
-            nameof(ApprovingSignatoryDialogViewModel.AuthorityCategoryOptions),
-            nameof(ApprovingSignatoryDialogViewModel.SelectedAuthorityCategory),
+            nameof(ApprovingSignatoryDialogViewModel.RegionalOffices),
+            nameof(ApprovingSignatoryDialogViewModel.SelectedRegionalOffice),
             250);
         At(roleBand, role, 140, 6);
         At(contents, roleBand, 25, 3);
@@ -75,7 +75,7 @@ public sealed class ApprovingSignatoryPanel : UserControl
         {
             Width = 410,
             Height = 349,
-            Background = Brush(Style.PanelBackground)
+            Background = Brush(UiStyles.PanelBackgroundResource)
         });
 
         TextBlock sectionTitle = new()
@@ -86,27 +86,26 @@ public sealed class ApprovingSignatoryPanel : UserControl
         };
         At(section, sectionTitle, 17, 20);
 
-        Label(section, Strings.Surname, 69, 57, 55);
+        Label(section, "Region", 69, 57, 55);
         // Fields here share one width of 260, so only the label geometry varies per row; rows step
         // by about 31.
-        Field(section, nameof(ApprovingSignatoryDialogViewModel.Surname), 130, 54);
-        Label(section, Strings.GeodeticEngineerInfoFirstName, 63, 88, 61);
-        Field(section, nameof(ApprovingSignatoryDialogViewModel.FirstName), 130, 85);
-        Label(section, Strings.GeodeticEngineerInfoTitleColumnHeader, 65, 120, 59);
-        Field(section, nameof(ApprovingSignatoryDialogViewModel.Title), 130, 117);
-        Label(section, Strings.GeodeticEngineerInfoRankColumnHeader, 30, 151, 94);
-        Field(section, nameof(ApprovingSignatoryDialogViewModel.Rank), 130, 148);
-        Label(section, Strings.LicenseNumber, 67, 183, 57);
-        Field(section, nameof(ApprovingSignatoryDialogViewModel.LicenseNumber), 130, 180);
-        Label(section, Strings.GeodeticProfessionalAuthorityCategoryColumnHeader, 30, 214, 94);
-        Field(section, nameof(ApprovingSignatoryDialogViewModel.AuthorityCategory), 130, 211);
-        // The email row reuses the license number label string.
-        Label(section, Strings.LicenseNumber, 67, 245, 57);
-        Field(section, nameof(ApprovingSignatoryDialogViewModel.EmailAddress), 130, 242);
-        Label(section, Strings.RevisionDate, 30, 277, 94);
-        Field(section, nameof(ApprovingSignatoryDialogViewModel.RevisionDate), 130, 274);
-        Label(section, Strings.ApprovingSignatoryColumnManner, 25, 308, 99);
-        Field(section, nameof(ApprovingSignatoryDialogViewModel.FormOfSignatureCode), 130, 305);
+        Field(section, nameof(ApprovingSignatoryDialogViewModel.Region), 130, 54);
+        Label(section, "Address", 63, 88, 61);
+        Field(section, nameof(ApprovingSignatoryDialogViewModel.Address), 130, 85);
+        Label(section, "Division", 65, 120, 59);
+        Field(section, nameof(ApprovingSignatoryDialogViewModel.Division), 130, 117);
+        Label(section, "Name chief", 30, 151, 94);
+        Field(section, nameof(ApprovingSignatoryDialogViewModel.NameChief), 130, 148);
+        Label(section, "Position chief", 67, 183, 57);
+        Field(section, nameof(ApprovingSignatoryDialogViewModel.PositionChief), 130, 180);
+        Label(section, "Name ARD", 30, 214, 94);
+        Field(section, nameof(ApprovingSignatoryDialogViewModel.NameArd), 130, 211);
+        Label(section, "Position ARD", 67, 245, 57);
+        Field(section, nameof(ApprovingSignatoryDialogViewModel.PosArd), 130, 242);
+        Label(section, "LRA name", 30, 277, 94);
+        Field(section, nameof(ApprovingSignatoryDialogViewModel.LraName), 130, 274);
+        Label(section, "Admin", 25, 308, 99);
+        Field(section, nameof(ApprovingSignatoryDialogViewModel.Admin), 130, 305);
 
         // The section spans 49 to 398, and the action band at 404 sits just below it.
         At(contents, section, 25, 49);
@@ -118,10 +117,10 @@ public sealed class ApprovingSignatoryPanel : UserControl
 
         // Buttons are 90 wide on a 105 step, filling 0 to 405 of the 410 band; the top offset of
         // -2 lifts them slightly above the band.
-        Action(actionsBand, Strings.MainMenuAbout, nameof(ApprovingSignatoryDialogViewModel.ShowAboutCommand), 0, -2, Theme.DialogAccentBackgroundResource);
-        Action(actionsBand, Strings.MainMenuHelp, nameof(ApprovingSignatoryDialogViewModel.ShowHelpCommand), 105, -2, Theme.HelpBackgroundResource);
-        Action(actionsBand, Strings.GeodeticAbbreviationsTitle, nameof(ApprovingSignatoryDialogViewModel.ShowAbbreviationsCommand), 210, -2, Theme.AbbreviationsBackgroundResource, Theme.DialogAccentForegroundResource);
-        Action(actionsBand, Strings.SaveData, nameof(ApprovingSignatoryDialogViewModel.SaveCommand), 315, -2, Theme.LinkBackgroundResource);
+        Action(actionsBand, "Add", nameof(ApprovingSignatoryDialogViewModel.AddCommand), 0, -2, UiStyles.DialogAccentBackgroundResource);
+        Action(actionsBand, "Update", nameof(ApprovingSignatoryDialogViewModel.UpdateCommand), 105, -2, UiStyles.HelpBackgroundResource);
+        Action(actionsBand, "Remove", nameof(ApprovingSignatoryDialogViewModel.RemoveCommand), 210, -2, UiStyles.AbbreviationsBackgroundResource, UiStyles.DialogAccentForegroundResource);
+        Action(actionsBand, "OK", nameof(ApprovingSignatoryDialogViewModel.OkCommand), 315, -2, UiStyles.LinkBackgroundResource);
 
         At(contents, actionsBand, 27, 404);
     }
@@ -131,7 +130,7 @@ public sealed class ApprovingSignatoryPanel : UserControl
         TextBlock label = new()
         {
             Text = text,
-            Classes = { Style.Sharp },
+            Classes = { UiStyles.SharpClass },
             Width = width,
             Height = 20,
             FontSize = 12,
@@ -174,7 +173,7 @@ public sealed class ApprovingSignatoryPanel : UserControl
     {
         // Only the button using the dialog accent background gets the factory's cancel styling, so
         // changing that resource key also changes which button is treated that way.
-        Button button = AndroidPanelFactory.CreateButton(text, backgroundResource == Theme.DialogAccentBackgroundResource);
+        Button button = AndroidPanelFactory.CreateButton(text, backgroundResource == UiStyles.DialogAccentBackgroundResource);
         button.Width = 90;
         button.Height = 40;
         button.MinWidth = 90;

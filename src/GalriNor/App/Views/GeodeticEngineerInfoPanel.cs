@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia;
 using Avalonia.Data;
+using GalriNor.App.Models.Survey;
 using GalriNor.App.ViewModels;
 
 /// <summary>
@@ -30,7 +31,7 @@ public sealed class GeodeticEngineerInfoPanel : UserControl
         // The outer canvas is 40 larger than the surface in each direction (799 vs 759, 712 vs
         // 672), leaving a 20 margin on every side that matches the offset set next.
         Canvas root = new() { Width = 799, Height = 712 };
-        Border surface = new() { Classes = { Style.Dialog }, Width = 759, Height = 672, Padding = new(0) };
+        Border surface = new() { Classes = { UiStyles.DialogClass }, Width = 759, Height = 672, Padding = new(0) };
         Canvas.SetLeft(surface, 20);
         Canvas.SetTop(surface, 20);
         Canvas contents = new() { Width = 759, Height = 672 };
@@ -47,7 +48,7 @@ public sealed class GeodeticEngineerInfoPanel : UserControl
         Label(roleBand, Strings.GeodeticEngineerInfoUserCategory, 10, 9, 180);
         // The combo binds both its item list and its selection by name; the selected item must be
         // one of the listed items for the selection to show.
-        ComboBox role = Combo(nameof(GeodeticEngineerInfoDialogViewModel.UserCategories), nameof(GeodeticEngineerInfoDialogViewModel.SelectedUserCategory), 489);
+        ComboBox role = Combo(nameof(GeodeticEngineerInfoDialogViewModel.ProfileNames), nameof(GeodeticEngineerInfoDialogViewModel.SelectedProfileName), 489);
         At(roleBand, role, 205, 5);
         At(contents, roleBand, 20, 10);
     }
@@ -59,21 +60,20 @@ public sealed class GeodeticEngineerInfoPanel : UserControl
         // Labels are right-aligned in a box ending just left of the field column, e.g. 71 + 62 =
         // 133 before the field at 140; keep left + width below the field's left edge when changing
         // text widths.
-        Label(firmBand, Strings.GeodeticFirmName, 71, 48, 62); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmName), 140, 45, 554);
-        Label(firmBand, Strings.InvoiceEmail, 56, 82, 78); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmEmail), 140, 80, 554);
-        Label(firmBand, Strings.GeodeticEngineerInfoFirstName, 61, 118, 75); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmTelephoneA), 140, 115, 210);
-        Label(firmBand, Strings.GeodeticFax, 441, 118, 52); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmFaxA), 500, 115, 194);
-        Label(firmBand, Strings.GeodeticTelephone, 61, 152, 75); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmTelephoneB), 140, 150, 210);
-        Label(firmBand, Strings.GeodeticFax2, 400, 152, 96); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmFaxB), 500, 150, 194);
-        Label(firmBand, Strings.GeodeticSubmittedBy, 26, 188, 112); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmSubmittedBy), 140, 185, 210);
-        Label(firmBand, Strings.GeodeticLicenseNumber, 355, 188, 140); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmLicenseNumber), 500, 185, 194);
-        // The three address lines reuse one label string and differ only in the bound property.
-        Label(firmBand, Strings.GeodeticFirmAddress1, 27, 222, 110); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmAddress1), 140, 220, 210);
-        Label(firmBand, Strings.GeodeticFirmAddress1, 385, 222, 110); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmAddress2), 500, 220, 194);
-        Label(firmBand, Strings.GeodeticFirmSuburb, 61, 258, 75); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmSuburb), 140, 255, 210);
-        Label(firmBand, Strings.GeodeticFirmCity, 425, 258, 70); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmCity), 500, 255, 194);
-        Label(firmBand, Strings.GeodeticFirmAddress1, 29, 292, 110); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmAddress3), 140, 290, 210);
-        Label(firmBand, Strings.GeodeticFirmCountry, 450, 292, 45); Field(firmBand, nameof(GeodeticEngineerInfoDialogViewModel.FirmCountry), 500, 290, 194);
+        Label(firmBand, "Name", 71, 48, 62); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.Name), 140, 45, 554);
+        Label(firmBand, "Firm", 56, 82, 78); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.Gefirm), 140, 80, 554);
+        Label(firmBand, "PRC no.", 61, 118, 75); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.PrcNo), 140, 115, 210);
+        Label(firmBand, "PRC date", 441, 118, 52); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.DatePrc), 500, 115, 194);
+        Label(firmBand, "PTR no.", 61, 152, 75); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.PtrNo), 140, 150, 210);
+        Label(firmBand, "PTR date", 400, 152, 96); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.DatePtr), 500, 150, 194);
+        Label(firmBand, "Res. cert. no.", 26, 188, 112); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.ResCertNo), 140, 185, 210);
+        Label(firmBand, "Res. cert. date", 355, 188, 140); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.DateRes), 500, 185, 194);
+        Label(firmBand, "Issued at", 27, 222, 110); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.Issuedat), 140, 220, 210);
+        Label(firmBand, "TIN", 385, 222, 110); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.Tin), 500, 220, 194);
+        Label(firmBand, "Instrument type", 61, 258, 75); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.InsType), 140, 255, 210);
+        Label(firmBand, "Maker", 425, 258, 70); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.Maker), 500, 255, 194);
+        Label(firmBand, "Model", 29, 292, 110); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.Model), 140, 290, 210);
+        Label(firmBand, "Serial no.", 450, 292, 45); Field(firmBand, "Current." + nameof(GeodeticEngineerProfile.SerialNo), 500, 290, 194);
         At(contents, firmBand, 20, 60);
     }
     static void AddAuthority(Canvas contents)
@@ -81,12 +81,12 @@ public sealed class GeodeticEngineerInfoPanel : UserControl
         // Title offsets differ from the firm band (10, 5 versus 20, 10), so the two section
         // headings do not line up exactly.
         Canvas authorityBand = Band(719, 195, Strings.GeodeticEngineerInfoAuthoritySectionTitle, 10, 5);
-        Label(authorityBand, Strings.GeodeticEngineerFirstName, 10, 42, 125); Field(authorityBand, nameof(GeodeticEngineerInfoDialogViewModel.GeodeticEngineerFirstName), 140, 40, 210);
-        Label(authorityBand, Strings.GeodeticEngineerLastName, 415, 42, 80); Field(authorityBand, nameof(GeodeticEngineerInfoDialogViewModel.GeodeticEngineerLastName), 500, 40, 194);
-        Label(authorityBand, Strings.GeodeticEngineerLicense, 74, 78, 60); Field(authorityBand, nameof(GeodeticEngineerInfoDialogViewModel.GeodeticEngineerLicense), 140, 75, 210);
-        Label(authorityBand, Strings.GeodeticEngineerExpiryDate, 380, 78, 115); Field(authorityBand, nameof(GeodeticEngineerInfoDialogViewModel.GeodeticEngineerExpiryDate), 500, 75, 194);
-        Label(authorityBand, Strings.LicensedSurveyorFirstName, 28, 112, 106); Field(authorityBand, nameof(GeodeticEngineerInfoDialogViewModel.LicensedSurveyorFirstName), 140, 110, 210);
-        Label(authorityBand, Strings.LicensedSurveyorLastName, 445, 112, 50); Field(authorityBand, nameof(GeodeticEngineerInfoDialogViewModel.LicensedSurveyorLastName), 500, 110, 194);
+        Label(authorityBand, "LMB cert.", 10, 42, 125); Field(authorityBand, "Current." + nameof(GeodeticEngineerProfile.LMBcert), 140, 40, 210);
+        Label(authorityBand, "LMB date", 415, 42, 80); Field(authorityBand, "Current." + nameof(GeodeticEngineerProfile.LMBdate), 500, 40, 194);
+        Label(authorityBand, "Address", 74, 78, 60); Field(authorityBand, "Current." + nameof(GeodeticEngineerProfile.GeAddress), 140, 75, 210);
+        Label(authorityBand, "Province", 380, 78, 115); Field(authorityBand, "Current." + nameof(GeodeticEngineerProfile.GeProvince), 500, 75, 194);
+        Label(authorityBand, "Email", 28, 112, 106); Field(authorityBand, "Current." + nameof(GeodeticEngineerProfile.GeEmail), 140, 110, 210);
+        Label(authorityBand, "Contact no.", 445, 112, 50); Field(authorityBand, "Current." + nameof(GeodeticEngineerProfile.GeContactNo), 500, 110, 194);
         // 394 + 195 = 589, leaving a small gap above the status line at 592.
         At(contents, authorityBand, 20, 394);
     }
@@ -97,7 +97,7 @@ public sealed class GeodeticEngineerInfoPanel : UserControl
     static Canvas Band(double width, double height, string title, double labelLeft, double labelTop)
     {
         Canvas band = new() { Width = width, Height = height };
-        Border outline = new() { Classes = { Style.SectionBorder }, Width = width, Height = height };
+        Border outline = new() { Classes = { UiStyles.SectionBorderClass }, Width = width, Height = height };
         band.Children.Add(outline);
         TextBlock label = new() { Text = title, FontWeight = FontWeight.Bold, FontSize = 13 };
         At(band, label, labelLeft, labelTop);
@@ -105,7 +105,7 @@ public sealed class GeodeticEngineerInfoPanel : UserControl
     }
     static void Label(Canvas band, string text, double left, double top, double width)
     {
-        TextBlock label = new() { Text = text, Classes = { Style.Sharp }, Width = width, Height = 20, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Right };
+        TextBlock label = new() { Text = text, Classes = { UiStyles.SharpClass }, Width = width, Height = 20, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Right };
         At(band, label, left, top);
     }
     static void Field(Canvas band, string property, double left, double top, double width)
@@ -132,7 +132,7 @@ public sealed class GeodeticEngineerInfoPanel : UserControl
     }
     static void Action(Canvas band, string text, string command, double left, double top, bool cancel = false)
     {
-        // The flag passed here selects the factory's cancel styling; only the about button sets
+        // The flag passed here selects the factory's cancel styling; only the cancel button sets
         // it.
         Button button = AndroidPanelFactory.CreateButton(text, cancel);
         // Min sizes are pinned to the same values so the theme cannot shrink the button below the
@@ -149,20 +149,19 @@ public sealed class GeodeticEngineerInfoPanel : UserControl
     {
         // Character ellipsis keeps a long hint on one 18-high line instead of spilling over the
         // buttons that start 20 below.
-        TextBlock status = new() { Width = 719, Height = 18, Classes = { Style.Sharp }, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
-        status.Bind(TextBlock.TextProperty, new Binding(nameof(GeodeticEngineerInfoDialogViewModel.StatementHint)));
-        // Visibility comes from a separate flag, so the hint text can be set while the line stays
-        // hidden.
-        status.Bind(Visual.IsVisibleProperty, new Binding(nameof(GeodeticEngineerInfoDialogViewModel.ShowSubmissionStatus)));
+        TextBlock status = new() { Width = 719, Height = 18, Classes = { UiStyles.SharpClass }, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
+        status.Bind(TextBlock.TextProperty, new Binding(nameof(GeodeticEngineerInfoDialogViewModel.StatusMessage)));
+        status.Bind(Visual.IsVisibleProperty, new Binding(nameof(GeodeticEngineerInfoDialogViewModel.HasStatusMessage)));
         At(contents, status, 20, 592);
     }
     static void AddStatus(Canvas contents)
     {
         Canvas actionsBand = new() { Width = 699, Height = 40 };
-        Action(actionsBand, Strings.MainMenuAbout, nameof(GeodeticEngineerInfoDialogViewModel.ShowAboutCommand), 49, 0, true);
-        Action(actionsBand, Strings.MainMenuHelp, nameof(GeodeticEngineerInfoDialogViewModel.ShowHelpCommand), 189, 0);
-        Action(actionsBand, Strings.GeodeticAbbreviationsTitle, nameof(GeodeticEngineerInfoDialogViewModel.ShowAbbreviationsCommand), 329, 0);
-        Action(actionsBand, Strings.SaveData, nameof(GeodeticEngineerInfoDialogViewModel.SaveCommand), 469, 0);
+        Action(actionsBand, "Add", nameof(GeodeticEngineerInfoDialogViewModel.AddCommand), 0, 0);
+        Action(actionsBand, "Update", nameof(GeodeticEngineerInfoDialogViewModel.UpdateCommand), 140, 0);
+        Action(actionsBand, "Remove", nameof(GeodeticEngineerInfoDialogViewModel.RemoveCommand), 280, 0);
+        Action(actionsBand, "OK", nameof(GeodeticEngineerInfoDialogViewModel.OkCommand), 420, 0);
+        Action(actionsBand, "Cancel", nameof(GeodeticEngineerInfoDialogViewModel.CancelCommand), 560, 0, true);
         // The band runs 612 to 652, inside the 672-high surface.
         At(contents, actionsBand, 30, 612);
     }

@@ -67,7 +67,7 @@ public partial class ImportFileDialog : Window
         var path = await RequestOpenTextFilePathAsync();
 
         if (!string.IsNullOrWhiteSpace(path))
-            ViewModel?.AddPath(path);
+            ViewModel?.OnPropertyChanged(path);
     }
 
     /// <summary>

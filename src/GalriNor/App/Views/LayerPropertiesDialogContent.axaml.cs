@@ -85,6 +85,5 @@ public partial class LayerPropertiesDialogContent : UserControl
                 e.Handled = true;
             }
         }
-
     }
 }

@@ -18,6 +18,5 @@ public partial class LayerThawDialogContent : UserControl
         {
             DataContext = viewModel;
         }
-
     }
 }

@@ -28,6 +28,5 @@ public partial class LdcReconstructionDialog : Window
         {
             Close(result);
         }
-
     }
 }

@@ -21,6 +21,5 @@ public partial class LdcReconstructionDialogContent : UserControl
         {
             DataContext = viewModel;
         }
-
     }
 }

@@ -20,6 +20,5 @@ public partial class LicenseDashboardDialog : Window
             // Close is used directly as the handler, so a RequestClose closes with no result.
             viewModel.RequestClose += Close;
         }
-
     }
 }

@@ -15,6 +15,5 @@ public partial class LicenseDashboardView : UserControl
         {
             InitializeComponent();
         }
-
     }
 }

@@ -39,6 +39,5 @@ public partial class LicenseStartupReminderDialog : Window
         {
             Close(LicenseStartupReminderResult.Purchase);
         }
-
     }
 }

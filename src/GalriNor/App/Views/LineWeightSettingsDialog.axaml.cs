@@ -46,6 +46,5 @@ public partial class LineWeightSettingsDialog : Window
             // A missing selection is passed on as an empty string, not null.
             Close(new LineWeightSettingsResult(IsDisplayEnabled, DefaultLineWeight ?? string.Empty));
         }
-
     }
 }

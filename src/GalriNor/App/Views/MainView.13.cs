@@ -97,7 +97,7 @@ public partial class MainView : UserControl
             var panel = new GridConvergenceDialogContent(viewModel);
             // The close event is wired on the view model, not the panel, because the view model
             // raises the result.
-            return await ShowIosPickerPanelAsync<GridConvergenceDialogResult?>(
+            return await ShowControlDialog<GridConvergenceDialogResult?>(
                 StringTable.ContrastSolveDistance(),
                 panel,
                 handler => viewModel.RequestClose += handler,
@@ -150,7 +150,7 @@ public partial class MainView : UserControl
         if (IsMobileEnvironment())
         {
             var panel = new ImportFieldDataPanel(viewModel);
-            return await ShowIosPickerPanelAsync<ImportFieldDataDialogResult?>(
+            return await ShowControlDialog<ImportFieldDataDialogResult?>(
                 StringTable.ImportFieldData(),
                 panel,
                 handler => viewModel.RequestClose += handler,
@@ -183,7 +183,7 @@ public partial class MainView : UserControl
             viewModel.MessageRequested += messageHandler;
             try
             {
-                return await ShowIosPickerPanelAsync<ImportFileDialogResult?>(
+                return await ShowControlDialog<ImportFileDialogResult?>(
                     StringTable.ImportFile(),
                     panel,
                     handler => viewModel.RequestClose += handler,

@@ -17,7 +17,7 @@ public partial class MainView : UserControl
 		{
 			// The helper receives attach and detach lambdas so it can subscribe to RequestClose
 			// while the panel is shown and unsubscribe afterwards.
-			return await DoOwner<ConvertLayerDialogResult>(StringTable.NQ(), new ConvertLayerDialogContent(vm), close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(506.0, 175.0), true, true, false, false);
+			return await ShowControlDialog<ConvertLayerDialogResult>(StringTable.NQ(), new ConvertLayerDialogContent(vm), close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(506.0, 175.0), true, true, false, false);
 		}
 		return await new ConvertLayerDialog(vm).ShowDialog<ConvertLayerDialogResult>(DialogOwner);
 	}
@@ -43,7 +43,7 @@ public partial class MainView : UserControl
 			CornerTreatmentPanel panel = new CornerTreatmentPanel(vm);
 			// A null size and all-false flags are passed, so the panel size comes from the helper
 			// rather than a fixed value.
-			return await DoOwner<CornerTreatmentDialogResult>(StringTable.nB(), panel, close => vm.RequestClose += close, close => vm.RequestClose -= close, null, false, false, false, false);
+			return await ShowControlDialog<CornerTreatmentDialogResult>(StringTable.nB(), panel, close => vm.RequestClose += close, close => vm.RequestClose -= close, null, false, false, false, false);
 		}
 		return await new CornerTreatmentDialog(vm).ShowDialog<CornerTreatmentDialogResult>(DialogOwner);
 	}
@@ -53,7 +53,7 @@ public partial class MainView : UserControl
 		if (IsMobileEnvironment())
 		{
 			// The same title string serves as the panel header and the dialog title.
-			return await DoOwner<Create3DPointGridDialogResult>(StringTable.aWs(), BuildPropertyPanel(StringTable.aWs(), vm), close => vm.RequestClose += close, close => vm.RequestClose -= close, null, false, false, false, false);
+			return await ShowControlDialog<Create3DPointGridDialogResult>(StringTable.aWs(), BuildPropertyPanel(StringTable.aWs(), vm), close => vm.RequestClose += close, close => vm.RequestClose -= close, null, false, false, false, false);
 		}
 		return await new Create3DPointGridDialog(vm).ShowDialog<Create3DPointGridDialogResult>(DialogOwner);
 	}
@@ -68,7 +68,7 @@ public partial class MainView : UserControl
 			vm.ValidationFailed += validationHandler;
 			try
 			{
-				return await DoOwner<CreateBreakLineDialogResult>(StringTable.OM(), new CreateBreakLineDialogContent(vm), close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(470.0, 260.0), true, true, false, false);
+				return await ShowControlDialog<CreateBreakLineDialogResult>(StringTable.OM(), new CreateBreakLineDialogContent(vm), close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(470.0, 260.0), true, true, false, false);
 			}
 			finally
 			{
@@ -85,7 +85,7 @@ public partial class MainView : UserControl
 		if (ShouldShowKeypad())
 		{
 			CreateCornerMonPanel panel = new CreateCornerMonPanel(vm);
-			return await DoOwner<CreateCornerMonDialogResult>(StringTable.dPO(), panel, close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(440.0, 437.0), true, true, false, false);
+			return await ShowControlDialog<CreateCornerMonDialogResult>(StringTable.dPO(), panel, close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(440.0, 437.0), true, true, false, false);
 		}
 		return await new CreateCornerMonDialog(vm).ShowDialog<CreateCornerMonDialogResult>(DialogOwner);
 	}
@@ -96,7 +96,7 @@ public partial class MainView : UserControl
 		{
 			// The view model is set as DataContext instead of being passed to a constructor.
 			CreatePointsDialogContent content = new CreatePointsDialogContent { DataContext = vm };
-			return await DoOwner<Models.CreatePointsDialogResult>(StringTable.op(), content, close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(650.0, 280.0), true, true, false, false);
+			return await ShowControlDialog<Models.CreatePointsDialogResult>(StringTable.op(), content, close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(650.0, 280.0), true, true, false, false);
 		}
 		return await new CreatePointsDialog(vm).ShowDialog<Models.CreatePointsDialogResult>(DialogOwner);
 	}

@@ -33,7 +33,7 @@ public partial class MainView : UserControl
 
         if (IsMobileEnvironment())
         {
-            return await ShowMacSheetAsync<DrawingDirectoryBrowserResult>(
+            return await ShowControlDialog<DrawingDirectoryBrowserResult>(
                 "瀏覽圖檔目錄",
                 content,
                 handler => browserViewModel.RequestClose += handler,
@@ -57,7 +57,7 @@ public partial class MainView : UserControl
     {
         if (!IsMobileEnvironment()) return await new EditLotInfoDialog(viewModel).ShowDialog<EditLotInfoDialogResult>(DialogOwner);
         EditLotInfoDialogContent content = new(viewModel);
-        return await ShowMacSheetAsync<EditLotInfoDialogResult>(
+        return await ShowControlDialog<EditLotInfoDialogResult>(
             "宗地資料",
             content,
             handler => viewModel.RequestClose += handler,
@@ -84,7 +84,7 @@ public partial class MainView : UserControl
         // On mobile, the panel lives inside the main window, so the picker uses the main dialog
         // owner.
         viewModel.SelectColorIndexAsync = index => ShowIntDialogInOwnerAsync(index, DialogOwner);
-        bool? result = await ShowMacSheetAsync<bool>(
+        bool? result = await ShowControlDialog<bool>(
             "編輯點標籤",
             panel,
             handler => viewModel.RequestClose += handler,
@@ -112,7 +112,7 @@ public partial class MainView : UserControl
                 message,
                 [("確定", true, true), ("離開", false, false)],
                 value => closeCallback?.Invoke(value));
-            bool? result = await ShowMacSheetAsync<bool?>(
+            bool? result = await ShowControlDialog<bool?>(
                 title,
                 sheet,
                 handler => closeCallback = handler,
@@ -227,7 +227,7 @@ public partial class MainView : UserControl
             DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(1) };
             timer.Tick += (_, _) => OnCountdownTick();
             timer.Start();
-            SaveChangesChoice? result = await ShowMacSheetAsync<SaveChangesChoice?>(
+            SaveChangesChoice? result = await ShowControlDialog<SaveChangesChoice?>(
                 "郵件送出中",
                 prompt,
                 handler => closeCallback = handler,

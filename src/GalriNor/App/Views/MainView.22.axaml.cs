@@ -27,7 +27,7 @@ public partial class MainView : UserControl
         {
             var vm = new SettingsDialogViewModel(settings);
             var panel = new AppSettingsView { DataContext = vm };
-            return await ShowHostedDialogAsync<AppSettings?>(StringTable.Fr(), panel,
+            return await ShowControlDialog<AppSettings?>(StringTable.Fr(), panel,
                 close => panel.RequestClose += close,
                 close => panel.RequestClose -= close,
                 new Size(1180, 620), true, true, false, false);
@@ -42,7 +42,7 @@ public partial class MainView : UserControl
             // The hosted panel and the window share one view model, so its RequestClose ends the
             // hosted dialog.
             var panel = new SideshotEncoderPanel(viewModel);
-            return await ShowHostedDialogAsync<SideshotEncoderDialogResult?>(StringTable.axs(), panel,
+            return await ShowControlDialog<SideshotEncoderDialogResult?>(StringTable.axs(), panel,
                 close => viewModel.RequestClose += close,
                 close => viewModel.RequestClose -= close,
                 new Size(520, 380), true, true, false, false);
@@ -83,7 +83,7 @@ public partial class MainView : UserControl
                     }
                 }
             };
-            return await ShowHostedDialogAsync<SimpleSketchDialogResult?>(StringTable.vg(), panel,
+            return await ShowControlDialog<SimpleSketchDialogResult?>(StringTable.vg(), panel,
                 close => viewModel.RequestClose += close,
                 close => viewModel.RequestClose -= close,
                 new Size(903, 700), true, true, false, false);

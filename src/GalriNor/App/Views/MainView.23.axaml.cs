@@ -42,14 +42,14 @@ public partial class MainView : UserControl
             // The panel closes when the view model raises RequestClose. The handler is attached
             // through registerResult and detached through unregisterResult, so the result arrives
             // through the same event the window dialog uses.
-            return await ShowHostOwnedMenuDialogAsync<TinMeshSelectionResult>(
+            return await ShowControlDialog<TinMeshSelectionResult>(
                 title: MenuDialogTitles.TinMeshSelector,
                 content: dialogContent,
-                registerResult: handler => dialogVm.RequestClose += handler,
-                unregisterResult: handler => dialogVm.RequestClose -= handler,
-                preferredSize: new Size(500, 363),
-                canResize: true,
-                closeOnBackgroundClick: true,
+                attachClose: handler => dialogVm.RequestClose += handler,
+                detachClose: handler => dialogVm.RequestClose -= handler,
+                size: new Size(500, 363),
+                resizable: true,
+                hideTitleBar: true,
                 false,
                 false);
         }
@@ -80,14 +80,14 @@ public partial class MainView : UserControl
             {
                 var dialogContent = new TinSectionDialogContent(dialogVm);
 
-                return await ShowHostOwnedMenuDialogAsync<TinSectionDialogResult>(
+                return await ShowControlDialog<TinSectionDialogResult>(
                     title: MenuDialogTitles.TinSectionSettings,
                     content: dialogContent,
-                    registerResult: handler => dialogVm.RequestClose += handler,
-                    unregisterResult: handler => dialogVm.RequestClose -= handler,
-                    preferredSize: new Size(930, 692),
-                    canResize: true,
-                    closeOnBackgroundClick: true,
+                    attachClose: handler => dialogVm.RequestClose += handler,
+                    detachClose: handler => dialogVm.RequestClose -= handler,
+                    size: new Size(930, 692),
+                    resizable: true,
+                    hideTitleBar: true,
                     false,
                     false);
             }
@@ -126,14 +126,14 @@ public partial class MainView : UserControl
             // Text height uses a generated property panel rather than a dedicated content control,
             // with no preferred size and no resizing. A background click does not close it, so the
             // user must close it through the view model's RequestClose.
-            return await ShowHostOwnedMenuDialogAsync<UpdateTextHeightOptions>(
+            return await ShowControlDialog<UpdateTextHeightOptions>(
                 title: MenuDialogTitles.UpdateTextHeight,
                 content: BuildPropertyPanel(MenuDialogTitles.UpdateTextHeight, dialogVm),
-                registerResult: handler => dialogVm.RequestClose += handler,
-                unregisterResult: handler => dialogVm.RequestClose -= handler,
-                preferredSize: null,
-                canResize: false,
-                closeOnBackgroundClick: false,
+                attachClose: handler => dialogVm.RequestClose += handler,
+                detachClose: handler => dialogVm.RequestClose -= handler,
+                size: null,
+                resizable: false,
+                hideTitleBar: false,
                 false,
                 false);
         }
@@ -150,14 +150,14 @@ public partial class MainView : UserControl
         {
             var dialogContent = new UserDefinedPlotScaleDialogContent(dialogVm);
 
-            return await ShowHostOwnedMenuDialogAsync<UserDefinedPlotScaleDialogResult>(
+            return await ShowControlDialog<UserDefinedPlotScaleDialogResult>(
                 title: MenuDialogTitles.UserDefinedPlotScale,
                 content: dialogContent,
-                registerResult: handler => dialogVm.RequestClose += handler,
-                unregisterResult: handler => dialogVm.RequestClose -= handler,
-                preferredSize: new Size(500, 270),
-                canResize: false,
-                closeOnBackgroundClick: true,
+                attachClose: handler => dialogVm.RequestClose += handler,
+                detachClose: handler => dialogVm.RequestClose -= handler,
+                size: new Size(500, 270),
+                resizable: false,
+                hideTitleBar: true,
                 false,
                 false);
         }
@@ -179,11 +179,11 @@ public partial class MainView : UserControl
             return await ShowControlDialogWhenVisible<TitleTechDescDialogResult>(
                 title: MenuDialogTitles.EditTitleBlock,
                 content: panel,
-                registerResult: handler => dialogVm.RequestClose += handler,
-                unregisterResult: handler => dialogVm.RequestClose -= handler,
-                preferredSize: new Size(705, 450),
-                canResize: true,
-                closeOnBackgroundClick: true,
+                attachClose: handler => dialogVm.RequestClose += handler,
+                detachClose: handler => dialogVm.RequestClose -= handler,
+                size: new Size(705, 450),
+                resizable: true,
+                hideTitleBar: true,
                 false,
                 false);
         }
@@ -200,14 +200,14 @@ public partial class MainView : UserControl
         {
             var panel = new TraverseReportPanel(dialogVm);
 
-            return await ShowHostOwnedMenuDialogAsync<TraverseReportDialogResult>(
+            return await ShowControlDialog<TraverseReportDialogResult>(
                 title: MenuDialogTitles.TraverseReport,
                 content: panel,
-                registerResult: handler => dialogVm.RequestClose += handler,
-                unregisterResult: handler => dialogVm.RequestClose -= handler,
-                preferredSize: new Size(700, 430),
-                canResize: true,
-                closeOnBackgroundClick: true,
+                attachClose: handler => dialogVm.RequestClose += handler,
+                detachClose: handler => dialogVm.RequestClose -= handler,
+                size: new Size(700, 430),
+                resizable: true,
+                hideTitleBar: true,
                 false,
                 false);
         }
@@ -224,14 +224,14 @@ public partial class MainView : UserControl
         {
             var panel = new TraverseEditorPanel(dialogVm);
 
-            return await ShowHostOwnedMenuDialogAsync<TraverseEditorDialogResult>(
+            return await ShowControlDialog<TraverseEditorDialogResult>(
                 title: MenuDialogTitles.TraverseDataEditor,
                 content: panel,
-                registerResult: handler => dialogVm.RequestClose += handler,
-                unregisterResult: handler => dialogVm.RequestClose -= handler,
-                preferredSize: new Size(928, 504),
-                canResize: true,
-                closeOnBackgroundClick: true,
+                attachClose: handler => dialogVm.RequestClose += handler,
+                detachClose: handler => dialogVm.RequestClose -= handler,
+                size: new Size(928, 504),
+                resizable: true,
+                hideTitleBar: true,
                 false,
                 false);
         }

@@ -27,39 +27,23 @@ public partial class MainView : UserControl
     /// </summary>
     private async Task ShowLicenseDashboard(ViewModels.LicenseDashboardViewModel vm)
     {
-        var vmRef = vm;
-        
-        vmRef.RefreshStatus();
-
-        var view = new LicenseDashboardDialog
-        {
-            DataContext = vmRef
-        };
-
-        var title = "License Management";
-
+        vm.RefreshStatus();
         try
         {
-            await ShowSeltaNoDialogAsync<object>(
-                content: view,
-                width: 720,
-                height: 700,
-                attachClose: close =>
-                {
-                    void OnRequestClose(object? some, bool ok)
-                    {
-                        close(ok ? vmRef : null);
-                    }
+            var binder = new LicenseDashboardBinder { ViewModel23 = vm };
+            if (IsMobileEnvironment())
+            {
+                await ShowWindowContentDialog<object?>(
+                    "License Management",
+                    new LicenseDashboardDialog { DataContext = vm },
+                    binder.Subscribe,
+                    binder.Unsubscribe,
+                    true,
+                    false);
+                return;
+            }
 
-                    vmRef.RequestClose += OnRequestClose;
-
-                    return () =>
-                    {
-                        vmRef.RequestClose -= OnRequestClose;
-                    };
-                },
-                title: title,
-                resizable: false);
+            await new LicenseDashboardDialog(vm).ShowDialog(DialogOwner);
         }
         catch (Exception exception)
         {
@@ -74,38 +58,22 @@ public partial class MainView : UserControl
     private async Task<LicenseStartupReminderResult> ShowLicenseStartupReminder(
         ReminderMessage status)
     {
-        var viewModel = new LicenseStartupReminderViewModel(status);
-        var view = new LicenseStartupReminderDialog
-        {
-            DataContext = viewModel
-        };
-
         try
         {
-            var result = await ShowSeltaNoDialogAsync<LicenseStartupReminderResult>(
-                content: view,
-                width: 500,
-                height: 440,
-                attachClose: close =>
-                {
-                    void OnRequestClose(
-                        object? sender,
-                        LicenseStartupReminderResult startupReminderResult)
-                    {
-                        close(startupReminderResult);
-                    }
+            var dialog = new LicenseStartupReminderDialog(status);
+            if (IsMobileEnvironment())
+            {
+                return await ShowWindowContentDialog<LicenseStartupReminderResult>(
+                    status.Title,
+                    dialog,
+                    _ => { },
+                    _ => { },
+                    false,
+                    false);
+            }
 
-                    viewModel.RequestClose += OnRequestClose;
-
-                    return () =>
-                    {
-                        viewModel.RequestClose -= OnRequestClose;
-                    };
-                },
-                title: "License Reminder",
-                resizable: false);
-
-            return result ?? LicenseStartupReminderResult.Dismiss;
+            return await dialog.ShowDialog<LicenseStartupReminderResult?>(DialogOwner)
+                ?? LicenseStartupReminderResult.Dismiss;
         }
         catch (Exception exception)
         {
@@ -117,115 +85,61 @@ public partial class MainView : UserControl
     private async Task<Models.ClaimantLabelDialogResult?> ShowClaimantLabelDialog(
         ViewModels.ClaimantLabelManualViewModel vm)
     {
-        var vmRef = vm;
-
-        var view = new ClaimantLabelDialog
+        var binder = new ClaimantLabelManualBinder { ViewModel29 = vm };
+        if (IsMobileEnvironment())
         {
-            DataContext = vmRef.Model
-        };
+            return await ShowControlDialogWhenVisible<Models.ClaimantLabelDialogResult>(
+                "Claimant label",
+                new ClaimantLabelManualPanel(vm),
+                binder.Subscribe,
+                binder.Unsubscribe,
+                new Size(520, 620),
+                true,
+                true,
+                false,
+                false);
+        }
 
-        var title = "Claimant label";
-
-        return await ShowContentDialog(title, view, close =>
-        {
-            void OnRequestClose(object? some, bool ok)
-            {
-                close(ok ? vmRef.BuildResult() : null);
-            }
-
-            vmRef.RequestClose += OnRequestClose;
-
-            return () =>
-            {
-                vmRef.RequestClose -= OnRequestClose;
-            };
-        },
-        width: 520,
-        height: 620,
-        resizable: true);
-    }
-
-    private async Task<Models.TableClaimantDialogResult?> ShowTableClaimantDialog(
-        ViewModels.TableClaimantDialogViewModel vm)
-    {
-        var vmRef = vm;
-
-        var view = new TableClaimantDialog
-        {
-            DataContext = vmRef.Model
-        };
-
-        var title = "Alviria's Survey Master v6.1.8 - Enter Property Description";
-
-        return await ShowContentDialog(title, view, close =>
-        {
-            void OnRequestClose(object? some, bool ok)
-            {
-                close(ok ? vmRef.BuildResult() : null);
-            }
-
-            vmRef.RequestClose += OnRequestClose;
-
-            return () =>
-            {
-                vmRef.RequestClose -= OnRequestClose;
-            };
-        },
-        width: 420,
-        height: 610,
-        resizable: false,
-        showTitleBar: false);
+        return await new ClaimantLabelManualDialog(vm).ShowDialog<Models.ClaimantLabelDialogResult?>(DialogOwner);
     }
 
     private async Task<CAD.Annotation.PointCoordinateLabelDialogResult?> ShowLabelPointCoordinatesDialog(
         ViewModels.LabelPointCoordinatesDialogViewModel vm)
     {
-        var vmRef = vm;
-        var view = new LabelPointCoordinatesDialog { DataContext = vmRef.Model };
-
-        const string title = "Alviria's Survey Master - Label point coordinates";
-
-        return await ShowContentDialog(title, view, close =>
+        var binder = new LabelPointCoordinatesDialogBinder { ViewModel35 = vm };
+        if (IsMobileEnvironment())
         {
-            void OnRequestClose(object? some, bool ok)
-            {
-                close(ok ? vmRef.BuildResult() : null);
-            }
+            return await ShowControlDialogWhenVisible<CAD.Annotation.PointCoordinateLabelDialogResult>(
+                "Label point coordinates",
+                new LabelPointCoordinatesDialogContent { DataContext = vm },
+                binder.Subscribe,
+                binder.Unsubscribe,
+                new Size(500, 600),
+                true,
+                true,
+                false,
+                false);
+        }
 
-            vmRef.RequestClose += OnRequestClose;
-
-            return () =>
-            {
-                vmRef.RequestClose -= OnRequestClose;
-            };
-        },
-        width: 500,
-        height: 600,
-        resizable: true);
+        return await new LabelPointCoordinatesDialog(vm).ShowDialog<CAD.Annotation.PointCoordinateLabelDialogResult?>(DialogOwner);
     }
 
     private async Task<Models.GeoLabelDialogResult?> ShowGeoLabelDialog(
         ViewModels.GeoLabelDialogViewModel vm)
     {
-        var vmRef = vm;
-        var view = new GeoLabelDialog
+        var closure = new GeoLabelClosure { ViewModel36 = vm };
+        if (IsMobileEnvironment())
         {
-            DataContext = vmRef.Model
-        };
+            return await ShowWindowContentDialog<Models.GeoLabelDialogResult>(
+                "Geo labels",
+                new GeoLabelDialog { DataContext = vm },
+                closure.Subscribe,
+                closure.Unsubscribe,
+                false,
+                false);
+        }
 
-        const string title = "Alviria's Survey Master - Geo labels";
-
-        return await ShowContentDialog(title, view, close =>
-        {
-            void OnRequestClose(object? some, bool ok)
-                => close(ok ? vmRef.BuildResult() : null);
-
-            vmRef.RequestClose += OnRequestClose;
-            return () => vmRef.RequestClose -= OnRequestClose;
-        },
-        width: 500,
-        height: 600,
-        resizable: false);
+        return await new GeoLabelDialog(vm).ShowDialog<Models.GeoLabelDialogResult?>(DialogOwner);
     }
 
     /// <summary>

@@ -265,7 +265,7 @@ public partial class MainView : UserControl
             view,
             width: 900,
             height: 680,
-            canResize: true);
+            resizable: true);
 
         DialogCloseCode result = default;
 

@@ -44,7 +44,7 @@ namespace GalriNor.App.Views
             var panel = new CalloutLabelContent { DataContext = viewModel };
             // Nullable result types pass straight through, so a null here means the dialog was
             // dismissed without a choice.
-            return await ShowEmbeddedDialogAsync<CalloutLabelDialogResult>(ShellUiText.AutomationIds.CalloutLabelDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(540, 458), true, true, false, false);
+            return await ShowControlDialog<CalloutLabelDialogResult>(ShellUiText.AutomationIds.CalloutLabelDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(540, 458), true, true, false, false);
         }
         private async Task<CenterParcelLabelDialogResult?> ShowCenterParcelLabelDialog(CenterParcelLabelDialogViewModel viewModel)
         {
@@ -56,7 +56,7 @@ namespace GalriNor.App.Views
 
             // Both the parcel label and building pad dialogs reuse the generic property panel and
             // pass no size, unlike the dialogs with dedicated content.
-            return await ShowEmbeddedDialogAsync<CenterParcelLabelDialogResult>(ShellUiText.AutomationIds.CenterParcelLabelDialog, BuildPropertyPanel(ShellUiText.AutomationIds.CenterParcelLabelDialog, viewModel), handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, null, false, false, false, false);
+            return await ShowControlDialog<CenterParcelLabelDialogResult>(ShellUiText.AutomationIds.CenterParcelLabelDialog, BuildPropertyPanel(ShellUiText.AutomationIds.CenterParcelLabelDialog, viewModel), handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, null, false, false, false, false);
         }
         private async Task<ChangeTextWidthFactorDialogResult?> ShowChangeTextWidthFactorDialog(ChangeTextWidthFactorDialogViewModel viewModel)
         {
@@ -67,7 +67,7 @@ namespace GalriNor.App.Views
             }
 
             var panel = new ChangeTextWidthFactorDialogContent(viewModel);
-            return await ShowEmbeddedDialogAsync<ChangeTextWidthFactorDialogResult>(ShellUiText.AutomationIds.ChangeTextWidthFactorDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(560, 318), true, true, false, false);
+            return await ShowControlDialog<ChangeTextWidthFactorDialogResult>(ShellUiText.AutomationIds.ChangeTextWidthFactorDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(560, 318), true, true, false, false);
         }
         private async Task<bool> ShowBuildingPadDialogAsync(BuildingPadDialogViewModel viewModel)
         {
@@ -78,7 +78,7 @@ namespace GalriNor.App.Views
             }
 
             var panel = BuildPropertyPanel(ShellUiText.AutomationIds.BuildingPadDialog, viewModel);
-            bool? result = await ShowEmbeddedDialogAsync<bool>(
+            bool? result = await ShowControlDialog<bool>(
                 ShellUiText.AutomationIds.BuildingPadDialog,
                 panel,
                 handler => viewModel.RequestClose += handler,
@@ -102,7 +102,7 @@ namespace GalriNor.App.Views
 
             var panel = new BdryEncoderDialogContent(viewModel);
             // The boundary encoder asks for the largest panel of these dialogs, 1268 by 662.
-            return await ShowEmbeddedDialogAsync<BdryEncoderDialogResult>(ShellUiText.AutomationIds.BdryEncoderDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(1268, 662), true, true, false, false);
+            return await ShowControlDialog<BdryEncoderDialogResult>(ShellUiText.AutomationIds.BdryEncoderDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(1268, 662), true, true, false, false);
         }
         private async Task<BlockSelectionModeDialogResult?> ShowBlockSelectionModeDialog(BlockSelectionModeDialogViewModel viewModel)
         {
@@ -113,7 +113,7 @@ namespace GalriNor.App.Views
             }
 
             var panel = new BlockSelectionModePanel(viewModel);
-            return await ShowEmbeddedDialogAsync<BlockSelectionModeDialogResult>(ShellUiText.AutomationIds.BlockSelectionModeDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(336, 226), true, true, false, false);
+            return await ShowControlDialog<BlockSelectionModeDialogResult>(ShellUiText.AutomationIds.BlockSelectionModeDialog, panel, handler => viewModel.RequestClose += handler, handler => viewModel.RequestClose -= handler, new Size(336, 226), true, true, false, false);
         }
     }
 }

@@ -181,6 +181,127 @@ public partial class MainView : UserControl
 	private bool ShouldShowKeypad() => IsMobileEnvironment() && ViewModel?.TabletKeypadEnabled != false;
 
 	/// <summary>
+	/// Shows content as a dialog and completes with the result passed to the close callback that
+	/// attachClose receives. With the keypad layout the content sits in the panel over the canvas;
+	/// otherwise it gets its own window owned by DialogOwner. Closing the window or the panel any
+	/// other way gives default(TResult).
+	/// </summary>
+	private async Task<TResult> ShowControlDialog<TResult>(
+		string title,
+		Control content,
+		Action<Action<TResult>> attachClose,
+		Action<Action<TResult>> detachClose,
+		Size? size,
+		bool resizable,
+		bool hideTitleBar,
+		bool centered,
+		bool closeable)
+	{
+		if (ShouldShowKeypad())
+		{
+			return await ShowEmbeddedControlDialog<TResult>(title, content, attachClose, detachClose, size, resizable, hideTitleBar, centered);
+		}
+
+		var window = new Window
+		{
+			Title = title,
+			Content = content,
+			CanResize = resizable,
+			ShowInTaskbar = false,
+			WindowStartupLocation = WindowStartupLocation.CenterOwner,
+			SystemDecorations = hideTitleBar && !closeable ? SystemDecorations.BorderOnly : SystemDecorations.Full
+		};
+		if (size is Size preferred)
+		{
+			window.Width = preferred.Width;
+			window.Height = preferred.Height;
+		}
+		else
+		{
+			window.SizeToContent = SizeToContent.WidthAndHeight;
+		}
+
+		TResult result = default!;
+		Action<TResult> close = value =>
+		{
+			result = value;
+			window.Close();
+		};
+		attachClose(close);
+		try
+		{
+			await ShowModalDialogAsync<object?>(window);
+		}
+		finally
+		{
+			detachClose(close);
+			window.Content = null;
+		}
+
+		return result;
+	}
+
+	/// <summary>
+	/// Hosts content in the movable panel over the dimmed canvas until the close callback runs.
+	/// The panel's position is remembered per title.
+	/// </summary>
+	private async Task<TResult> ShowEmbeddedControlDialog<TResult>(
+		string title,
+		Control content,
+		Action<Action<TResult>> attachClose,
+		Action<Action<TResult>> detachClose,
+		Size? size,
+		bool resizable,
+		bool hideTitleBar,
+		bool centered)
+	{
+		var completion = new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+		Action<TResult> close = value => completion.TrySetResult(value);
+		attachClose(close);
+		activeCommandName = title;
+		centerOnCanvas = centered;
+		measuredSize = size;
+		isInitialized = size.HasValue;
+		contentHost.Content = content;
+		ShowPanel();
+		CenterLabelOnCanvas();
+		try
+		{
+			return await completion.Task;
+		}
+		finally
+		{
+			detachClose(close);
+			contentHost.Content = null;
+			measuredSize = null;
+			isInitialized = false;
+			ViewportBorder.IsVisible = false;
+			ViewportBorder.IsHitTestVisible = false;
+			SetOverlayDimmed(false);
+			RestoreCanvasHitTest();
+			isToolbarVisible = true;
+			ScheduleLayoutUpdate();
+		}
+	}
+
+	/// <summary>
+	/// Dialog windows get the program's icon once they open.
+	/// </summary>
+	private static void AttachOpenedHandler(Window window)
+	{
+		window.Opened += (_, _) => WindowIconHelper.ApplyIcon(window);
+	}
+
+	/// <summary>
+	/// A dialog that failed to open is reported on the command line and in the log.
+	/// </summary>
+	private void ShowCommandError(string title, Exception exception)
+	{
+		CloudSync2.AppLogger.LogException(exception, title);
+		ViewModel?.CommandLineService.Record(title + ": " + exception.Message);
+	}
+
+	/// <summary>
 	/// Built once and cached; later calls return the same popup, so the text blocks are reused.
 	/// </summary>
 	private Popup BuildTooltipPopup()

@@ -28,33 +28,36 @@ public sealed class DmsDecimalConverterPanel : UserControl
             ColumnSpacing = 10
         };
         conversionGrid.Children.Add(new TextBlock { Text = "Decimal degrees", Classes = { "label" }, VerticalAlignment = VerticalAlignment.Center });
-        TextBox decimalDegreesTextBox = AndroidPanelFactory.CreateBoundTextBox("0.000000");
+        TextBox decimalDegreesTextBox = AndroidPanelFactory.CreateBoundTextBox(nameof(DmsDecimalConverterDialogViewModel.DecimalValue));
+        decimalDegreesTextBox.Watermark = "0.000000";
         Grid.SetColumn(decimalDegreesTextBox, 1);
         conversionGrid.Children.Add(decimalDegreesTextBox);
         TextBlock dmsLabel = new() { Text = "DMS (DDD-MM-SSSsss)", Classes = { "label" }, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetRow(dmsLabel, 1);
         conversionGrid.Children.Add(dmsLabel);
-        TextBox dmsTextBox = AndroidPanelFactory.CreateBoundTextBox("0-00-00.000");
+        TextBox dmsTextBox = AndroidPanelFactory.CreateBoundTextBox(nameof(DmsDecimalConverterDialogViewModel.DmsValue));
+        dmsTextBox.Watermark = "0-00-00.000";
         Grid.SetRow(dmsTextBox, 1);
         Grid.SetColumn(dmsTextBox, 1);
         conversionGrid.Children.Add(dmsTextBox);
 
-        TextBlock validationMessage = SeltaNoAndroidPanelHelpers.CreateWrappedText("ValidationMessage");
-        // The message is shown only while HasValidationMessage is true, so an empty message takes
+        TextBlock validationMessage = SeltaNoAndroidPanelHelpers.CreateWrappedText(nameof(DmsDecimalConverterDialogViewModel.StatusText));
+        // The message is shown only while HasStatus is true, so an empty message takes
         // no space in the stack.
-        validationMessage.Bind(Visual.IsVisibleProperty, new Binding(nameof(DmsDecimalConverterDialogViewModel.HasValidationMessage)));
+        validationMessage.Bind(Visual.IsVisibleProperty, new Binding(nameof(DmsDecimalConverterDialogViewModel.HasStatus)));
 
         StackPanel body = new() { Spacing = 12 };
         body.Children.Add(conversionGrid);
         body.Children.Add(validationMessage);
         body.Children.Add(AndroidPanelFactory.CreateControlRow(new Control[]
         {
-            AndroidPanelFactory.CreateCommandButton("Calculate", nameof(DmsDecimalConverterDialogViewModel.CalculateCommand), false),
-            AndroidPanelFactory.CreateCommandButton("Copy", nameof(DmsDecimalConverterDialogViewModel.CopyAllCommand), false),
-            AndroidPanelFactory.CreateCommandButton("Cancel", nameof(DmsDecimalConverterDialogViewModel.CancelCommand), false)
+            AndroidPanelFactory.CreateCommandButton("DMS -> Decimal", nameof(DmsDecimalConverterDialogViewModel.ConvertDmsToDecimalCommand), false),
+            AndroidPanelFactory.CreateCommandButton("Decimal -> DMS", nameof(DmsDecimalConverterDialogViewModel.ConvertDecimalToDmsCommand), false),
+            SeltaNoAndroidPanelHelpers.CreateAsyncButton("Copy", () => TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(viewModel.DecimalValue + "\t" + viewModel.DmsValue) ?? System.Threading.Tasks.Task.CompletedTask),
+            AndroidPanelFactory.CreateCommandButton("Cancel", nameof(DmsDecimalConverterDialogViewModel.CloseCommand), false)
         }));
 
-        Content = SeltaNoAndroidPanelHelpers.CreateCard(viewModel.Title, body);
+        Content = SeltaNoAndroidPanelHelpers.CreateCard("DMS <-> Decimal Degree Conversion", body);
     }
 }
 
@@ -79,14 +82,14 @@ public sealed class MoreSettingsLauncherPanel : UserControl
         }
 
         Content = WrapWithTitle(
-            viewModel.Title,
+            Localization.StringTable.MoreSettingsTitle(),
             new StackPanel
             {
                 Spacing = 10,
                 Children =
                 {
                     optionPanel,
-                    CreateActionPanel(CreateButton("Cancel", nameof(MoreSettingsLauncherDialogViewModel.CancelCommand), false))
+                    CreateActionPanel(CreateButton("Cancel", nameof(MoreSettingsLauncherDialogViewModel.CloseCommand), false))
                 }
             });
     }
@@ -131,53 +134,53 @@ public sealed class StandardTitleBlocksPanel : UserControl
         Canvas canvas = MoreSettingsPanelFactory.CreateCanvas(470, 455);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Title block", 24, 18, 422, 80);
         MoreSettingsPanelFactory.AddLabel(canvas, "Left:", 36, 41, 130);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.TopLeftText), 174, 35, 250);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.DrawingName), 174, 35, 250);
         MoreSettingsPanelFactory.AddLabel(canvas, "Right:", 36, 67, 130);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.TopRightText), 174, 61, 250);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.Description), 174, 61, 250);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Left column", 24, 108, 205, 86);
         MoreSettingsPanelFactory.AddLabel(canvas, "Top:", 36, 132, 96);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.LeftColumnTop), 136, 127, 76);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.Width), 136, 127, 76);
         MoreSettingsPanelFactory.AddLabel(canvas, "Bottom:", 36, 158, 96);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.LeftColumnBottom), 136, 153, 76);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.Height), 136, 153, 76);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Right column", 241, 108, 205, 86);
         MoreSettingsPanelFactory.AddLabel(canvas, "Top:", 253, 132, 70);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.RightColumnTop), 327, 127, 102);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.ScaleBarDeltaX), 327, 127, 102);
         MoreSettingsPanelFactory.AddLabel(canvas, "Bottom:", 253, 158, 70);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.RightColumnBottom), 327, 153, 102);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(StandardTitleBlocksDialogViewModel.ScaleBarDeltaY), 327, 153, 102);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Bottom", 24, 204, 422, 52);
         MoreSettingsPanelFactory.AddLabel(canvas, "Left:", 36, 227, 130);
         // The bottom left value is shown as bound text, not an editable box, unlike the other
         // fields on this form.
-        MoreSettingsPanelFactory.AddBoundText(canvas, nameof(StandardTitleBlocksDialogViewModel.BottomLeftText), 174, 227, 96, true);
+        MoreSettingsPanelFactory.AddBoundText(canvas, nameof(StandardTitleBlocksDialogViewModel.ReferenceScale), 174, 227, 96, true);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Column alignment", 24, 266, 422, 52);
         // Each choice is bound to its own view model property. Which one is on is kept by those
         // properties, not by this layout.
         MoreSettingsPanelFactory.AddRadioButton(
             canvas,
             "Corner sign",
-            nameof(StandardTitleBlocksDialogViewModel.UseCornerSignSupplement),
+            nameof(StandardTitleBlocksDialogViewModel.IsDenrTemplate),
             52,
             286);
         MoreSettingsPanelFactory.AddRadioButton(
             canvas,
             "Dot",
-            nameof(StandardTitleBlocksDialogViewModel.UseDotSupplement),
+            nameof(StandardTitleBlocksDialogViewModel.IsLraTemplate),
             164,
             286);
         MoreSettingsPanelFactory.AddRadioButton(
             canvas,
             "None",
-            nameof(StandardTitleBlocksDialogViewModel.NoColumnSupplement),
+            nameof(StandardTitleBlocksDialogViewModel.IsUserDefineTemplate),
             252,
             286);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "System notes", 24, 328, 422, 68);
         MoreSettingsPanelFactory.AddLabel(canvas, "Line 1:", 38, 357, 130);
-        MoreSettingsPanelFactory.AddComboBox(canvas, nameof(StandardTitleBlocksDialogViewModel.SystemNoteLine1), "DescriptionOptions", 174, 352, 160);
-        // The Insert button lines up with the combo box at y 352 and starts after its right edge
+        MoreSettingsPanelFactory.AddComboBox(canvas, nameof(StandardTitleBlocksDialogViewModel.DeleteNames), nameof(StandardTitleBlocksDialogViewModel.SelectedDeleteName), 174, 352, 160);
+        // The Delete button lines up with the combo box at y 352 and starts after its right edge
         // (174 + 160 = 334, plus a 12 gap).
-        MoreSettingsPanelFactory.AddButton(canvas, "Insert", nameof(StandardTitleBlocksDialogViewModel.InsertSystemNoteCommand), 346, 352, 75, 28, "compact");
-        MoreSettingsPanelFactory.AddButton(canvas, "OK", nameof(StandardTitleBlocksDialogViewModel.OkCommand), 128, 410, 100, 32, "default");
-        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(StandardTitleBlocksDialogViewModel.CancelCommand), 244, 410, 100, 32, "cancel");
+        MoreSettingsPanelFactory.AddButton(canvas, "Delete", nameof(StandardTitleBlocksDialogViewModel.DeleteCommand), 346, 352, 75, 28, "compact");
+        MoreSettingsPanelFactory.AddButton(canvas, "OK", nameof(StandardTitleBlocksDialogViewModel.SaveCommand), 128, 410, 100, 32, "default");
+        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(StandardTitleBlocksDialogViewModel.CloseCommand), 244, 410, 100, 32, "cancel");
         return canvas;
     }
 }
@@ -196,12 +199,12 @@ public sealed class FieldNotesCoverPanel : UserControl
         Canvas canvas = MoreSettingsPanelFactory.CreateCanvas(480, 235);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Field notes labels", 16, 16, 448, 100);
         MoreSettingsPanelFactory.AddLabel(canvas, "Left:", 28, 42, 130);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(FieldNotesCoverDialogViewModel.LeftLabels), 166, 36, 274);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(FieldNotesCoverDialogViewModel.DrawingName), 166, 36, 274);
         MoreSettingsPanelFactory.AddLabel(canvas, "Right:", 28, 75, 130);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(FieldNotesCoverDialogViewModel.RightLabels), 166, 69, 274);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(FieldNotesCoverDialogViewModel.Description), 166, 69, 274);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Description", 16, 128, 448, 64);
-        MoreSettingsPanelFactory.AddButton(canvas, "OK", nameof(FieldNotesCoverDialogViewModel.OkCommand), 132, 148, 100, 32, "default");
-        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(FieldNotesCoverDialogViewModel.CancelCommand), 248, 148, 100, 32, "cancel");
+        MoreSettingsPanelFactory.AddButton(canvas, "OK", nameof(FieldNotesCoverDialogViewModel.SaveCommand), 132, 148, 100, 32, "default");
+        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(FieldNotesCoverDialogViewModel.CloseCommand), 248, 148, 100, 32, "cancel");
         Content = canvas;
     }
 }
@@ -220,17 +223,17 @@ public sealed class AuthorityToPrintPanel : UserControl
         Canvas canvas = MoreSettingsPanelFactory.CreateCanvas(520, 276);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Signature blocks", 16, 16, 488, 160);
         MoreSettingsPanelFactory.AddLabel(canvas, "Left 1:", 36, 57, 50);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(AuthorityToPrintDialogViewModel.LeftBlock1), 98, 52, 386);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(AuthorityToPrintDialogViewModel.Line1), 98, 52, 386);
         MoreSettingsPanelFactory.AddLabel(canvas, "Left 2:", 36, 85, 50);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(AuthorityToPrintDialogViewModel.LeftBlock2), 98, 80, 386);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(AuthorityToPrintDialogViewModel.Line2), 98, 80, 386);
         MoreSettingsPanelFactory.AddLabel(canvas, "Right 1:", 36, 113, 50);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(AuthorityToPrintDialogViewModel.RightBlock1), 98, 108, 386);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(AuthorityToPrintDialogViewModel.Line3), 98, 108, 386);
         MoreSettingsPanelFactory.AddLabel(canvas, "Right 2:", 36, 141, 50);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(AuthorityToPrintDialogViewModel.RightBlock2), 98, 136, 386);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(AuthorityToPrintDialogViewModel.Line4), 98, 136, 386);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Description", 16, 192, 488, 68);
         // The buttons at y 216 sit inside the Description group, which runs from y 192 to 260.
         MoreSettingsPanelFactory.AddButton(canvas, "OK", nameof(AuthorityToPrintDialogViewModel.OkCommand), 154, 216, 100, 32, "default");
-        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(AuthorityToPrintDialogViewModel.CancelCommand), 270, 216, 100, 32, "cancel");
+        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(AuthorityToPrintDialogViewModel.CloseCommand), 270, 216, 100, 32, "cancel");
         Content = canvas;
     }
 }
@@ -256,12 +259,12 @@ public sealed class ConformityCertificationSettingsPanel : UserControl
             Padding = new Thickness(8, 6),
             Classes = { "certificationTextBox" }
         };
-        // Two-way, so edits flow back to Text before OK is run.
-        certificationTextBox.Bind(TextBox.TextProperty, new Binding(nameof(ConformityCertificationDialogViewModel.Text), BindingMode.TwoWay));
+        // Two-way, so edits flow back to CertificationText before OK is run.
+        certificationTextBox.Bind(TextBox.TextProperty, new Binding(nameof(ConformityCertificationDialogViewModel.CertificationText), BindingMode.TwoWay));
         MoreSettingsPanelFactory.PlaceControl(canvas, certificationTextBox, 32, 44);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Description", 16, 264, 608, 72);
-        MoreSettingsPanelFactory.AddButton(canvas, "OK", nameof(ConformityCertificationDialogViewModel.OkCommand), 200, 288, 110, 32, "default");
-        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(ConformityCertificationDialogViewModel.CancelCommand), 330, 288, 110, 32, "cancel");
+        MoreSettingsPanelFactory.AddButton(canvas, "OK", nameof(ConformityCertificationDialogViewModel.SaveCommand), 200, 288, 110, 32, "default");
+        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(ConformityCertificationDialogViewModel.CloseCommand), 330, 288, 110, 32, "cancel");
         Content = canvas;
     }
 }
@@ -276,17 +279,16 @@ public sealed class CustomSketchPlanPanel : UserControl
         Canvas canvas = MoreSettingsPanelFactory.CreateCanvas(490, 390);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Target area", 16, 16, 458, 172);
         MoreSettingsPanelFactory.AddLabel(canvas, "Left lot area label:", 30, 53, 120);
-        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(CustomSketchPlanDialogViewModel.TargetAreaLeftLabel), 161, 47, 288);
+        MoreSettingsPanelFactory.AddTextBox(canvas, nameof(CustomSketchPlanDialogViewModel.DrawingName), 161, 47, 288);
         MoreSettingsPanelFactory.AddLabel(canvas, "Right lot area label:", 30, 92, 120);
-        // The second binding name is passed where the other combo boxes pass their item source.
         MoreSettingsPanelFactory.AddComboBox(
             canvas,
-            nameof(CustomSketchPlanDialogViewModel.TargetAreaRightLabel),
-            nameof(CustomSketchPlanDialogViewModel.SupportsTargetAreaRightLabel),
+            nameof(CustomSketchPlanDialogViewModel.PaperSizes),
+            nameof(CustomSketchPlanDialogViewModel.SelectedPaperSize),
             161,
             86,
             288);
-        // The note's text comes from TargetAreaLabelNote, so its wording follows the view model.
+        // The note's text comes from Hint, so its wording follows the view model.
         // Its 42 height leaves room for wrapped lines before the next group at y 200.
         TextBlock note = new()
         {
@@ -297,15 +299,15 @@ public sealed class CustomSketchPlanPanel : UserControl
             TextWrapping = TextWrapping.Wrap,
             Classes = { "marker" }
         };
-        note.Bind(TextBlock.TextProperty, new Binding(nameof(CustomSketchPlanDialogViewModel.TargetAreaLabelNote)));
+        note.Bind(TextBlock.TextProperty, new Binding(nameof(CustomSketchPlanDialogViewModel.Hint)));
         MoreSettingsPanelFactory.PlaceControl(canvas, note, 30, 132);
         MoreSettingsPanelFactory.AddSectionHeader(canvas, "Grid reference description", 16, 200, 458, 76);
         MoreSettingsPanelFactory.AddLabel(canvas, "Description:", 30, 232, 120);
-        MoreSettingsPanelFactory.AddComboBox(canvas, nameof(CustomSketchPlanDialogViewModel.GridReferenceDescription), "DescriptionOptions", 161, 227, 190);
-        // Insert sits right of the 190-wide combo box (161 + 190 = 351, with a gap to 368).
-        MoreSettingsPanelFactory.AddButton(canvas, "Insert", nameof(CustomSketchPlanDialogViewModel.InsertGridReferenceDescriptionCommand), 368, 227, 82, 28, "compact");
-        MoreSettingsPanelFactory.AddButton(canvas, "OK", nameof(CustomSketchPlanDialogViewModel.OkCommand), 132, 304, 100, 32, "default");
-        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(CustomSketchPlanDialogViewModel.CancelCommand), 252, 304, 100, 32, "cancel");
+        MoreSettingsPanelFactory.AddComboBox(canvas, nameof(CustomSketchPlanDialogViewModel.DeleteNames), nameof(CustomSketchPlanDialogViewModel.SelectedDeleteName), 161, 227, 190);
+        // Delete sits right of the 190-wide combo box (161 + 190 = 351, with a gap to 368).
+        MoreSettingsPanelFactory.AddButton(canvas, "Delete", nameof(CustomSketchPlanDialogViewModel.DeleteCommand), 368, 227, 82, 28, "compact");
+        MoreSettingsPanelFactory.AddButton(canvas, "OK", nameof(CustomSketchPlanDialogViewModel.SaveCommand), 132, 304, 100, 32, "default");
+        MoreSettingsPanelFactory.AddButton(canvas, "Cancel", nameof(CustomSketchPlanDialogViewModel.CloseCommand), 252, 304, 100, 32, "cancel");
         Content = canvas;
     }
 }
@@ -357,8 +359,8 @@ public sealed class SketchPlanCertificationSettingsPanel : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        buttons.Children.Add(MoreSettingsPanelFactory.CreateButton("OK", nameof(SketchPlanCertificationDialogViewModel.OkCommand), 122, 34, "default"));
-        buttons.Children.Add(MoreSettingsPanelFactory.CreateButton("Cancel", nameof(SketchPlanCertificationDialogViewModel.CancelCommand), 122, 34, "cancel"));
+        buttons.Children.Add(MoreSettingsPanelFactory.CreateButton("OK", nameof(SketchPlanCertificationDialogViewModel.SaveCommand), 122, 34, "default"));
+        buttons.Children.Add(MoreSettingsPanelFactory.CreateButton("Cancel", nameof(SketchPlanCertificationDialogViewModel.CloseCommand), 122, 34, "cancel"));
         buttonsBorder.Child = buttons;
         Grid.SetRow(buttonsBorder, 1);
         root.Children.Add(buttonsBorder);
@@ -374,8 +376,8 @@ public sealed class SketchPlanCertificationSettingsPanel : UserControl
             ColumnSpacing = 12
         };
         Button button = MoreSettingsPanelFactory.CreateButton(
-            "Edit settings",
-            nameof(SketchPlanCertificationDialogViewModel.ShowSettingsListCommand),
+            "Add",
+            nameof(SketchPlanCertificationDialogViewModel.AddCommand),
             202,
             38,
             "default");
@@ -402,7 +404,7 @@ public sealed class SketchPlanCertificationSettingsPanel : UserControl
 
         itemsControl.Bind(
             ItemsControl.ItemsSourceProperty,
-            new Binding(nameof(SketchPlanCertificationDialogViewModel.Entries)));
+            new Binding(nameof(SketchPlanCertificationDialogViewModel.Templates)));
 
         // MaxHeight keeps the list inside its row. The root is 446 high; taking away the 56 button
         // strip and 8 row spacing leaves 382. Taking away the 38 picker button and 10 spacing
@@ -440,13 +442,13 @@ public sealed class SketchPlanCertificationSettingsPanel : UserControl
         nameLabel.TextAlignment = TextAlignment.Left;
         form.Children.Add(nameLabel);
 
-        TextBox nameBox = MoreSettingsPanelFactory.CreateTextBox(nameof(CertificationTemplateRow.DisplayName), 0, 28);
+        TextBox nameBox = MoreSettingsPanelFactory.CreateTextBox(nameof(CertificationTemplateRow.Status), 0, 28);
         Grid.SetRow(nameBox, 1);
         form.Children.Add(nameBox);
 
-        // The button has no caption text here. It shares row 1 with the name box and sits in the
+        // The button shares row 1 with the name box and sits in the
         // Auto column, so the name box takes the remaining width.
-        Button certifyButton = MoreSettingsPanelFactory.CreateButton(string.Empty, nameof(SketchPlanCertificationDialogViewModel.ToggleRowSelectionCommand), 84, 28, "compact");
+        Button certifyButton = MoreSettingsPanelFactory.CreateButton("Remove", nameof(CertificationTemplateRow.RemoveCommand), 84, 28, "compact");
         Grid.SetRow(certifyButton, 1);
         Grid.SetColumn(certifyButton, 1);
         form.Children.Add(certifyButton);
@@ -457,7 +459,7 @@ public sealed class SketchPlanCertificationSettingsPanel : UserControl
         Grid.SetRow(certificationLabel, 2);
         form.Children.Add(certificationLabel);
 
-        TextBox certificationBox = MoreSettingsPanelFactory.CreateTextBox(nameof(CertificationTemplateRow.CertificationText), 0, 78);
+        TextBox certificationBox = MoreSettingsPanelFactory.CreateTextBox(nameof(CertificationTemplateRow.Text), 0, 78);
         // Multi-line entry is allowed: Enter adds a new line and long lines wrap inside the 78
         // high box.
         certificationBox.AcceptsReturn = true;

@@ -27,6 +27,6 @@ public partial class TrackElevationDialog : Window
     /// </summary>
     public void HandlePointPicked(ScPoint point)
     {
-        ViewModel?.ShowElevationAt(point);
+        ViewModel?.UpdateElevation(point);
     }
 }

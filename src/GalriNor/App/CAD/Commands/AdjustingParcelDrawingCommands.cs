@@ -614,7 +614,7 @@ public sealed class AdjoiningParcelInfoCommand : ICadCommand, IObjectPickCommand
     {
         // Polyline is checked for null as well, because a true result is not taken as a promise of
         // a non-null out value.
-        if (!AdjoiningParcelExecutor.TryResolvePolyline(
+        if (!AdjoiningParcelExecutor.TryValidateSelection(
                 _editor.HitTestEntityWithTolerance(point, _editor.PickToleranceScreenPixels),
                 _dialog,
                 out ScPolyline? polyline,

@@ -75,8 +75,8 @@ public sealed class ArcCommand : ICadCommand
 
         var format = UnitFormatters.Create(_editor.DrawingUnits);
         _context.Record(StringTable.GetArcCreated() +
-                        format.Length.Format(radius) + StringTable.GetRadiusLabelJa() +
-                        format.Angle.Format(endAngle));
+                        format.Length.FormatLength(radius) + StringTable.GetRadiusLabelJa() +
+                        format.Angle.FormatAngle(endAngle));
         _isComplete = true;
     }
 

@@ -43,12 +43,12 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
         _output.Record(StringTable.eOO());
         // Only this mode combination batch-labels; an existing selection that yields no labels
         // falls back to interactive selection.
-        if (_options.SourceMode == GalriNor.App.Models.LabelBoundaryCoordinateSourceMode.A && _options.SelectionMode == GalriNor.App.Models.LabelBoundaryVertexSelectionMode.a)
+        if (_options.SourceMode == GalriNor.App.Models.LabelBoundaryCoordinateSourceMode.Select && _options.SelectionMode == GalriNor.App.Models.LabelBoundaryVertexSelectionMode.All)
         {
             if (_cadRuntime.Selection.SelectedEntities.Count > 0 && LabelSelectedPolylines(_cadRuntime.Selection.SelectedEntities)) { IsComplete = true; return; }
             _isSelectingVertices = true; _output.Record(StringTable.eOo()); return;
         }
-        _output.Record(_options.SourceMode == GalriNor.App.Models.LabelBoundaryCoordinateSourceMode.a ? StringTable.eOp() : StringTable.eOP());
+        _output.Record(_options.SourceMode == GalriNor.App.Models.LabelBoundaryCoordinateSourceMode.Pick ? StringTable.eOp() : StringTable.eOP());
     }
     public bool HandleTextInput(string? input)
     {
@@ -85,7 +85,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
         if (entity is not S.ScPolyline polyline) { _output.Record(entity is null ? StringTable.eOU() : StringTable.emk()); return; }
         // In whole-boundary mode a pick labels that polyline immediately and keeps waiting for
         // more.
-        if (_options.SelectionMode == GalriNor.App.Models.LabelBoundaryVertexSelectionMode.a) { int labeled = _placer.CreateBoundaryLabels(_cadRuntime, new SingleItemList<S.ScPolyline>(polyline), _options); _output.Record(labeled + StringTable.eOu());
+        if (_options.SelectionMode == GalriNor.App.Models.LabelBoundaryVertexSelectionMode.All) { int labeled = _placer.CreateBoundaryLabels(_cadRuntime, new SingleItemList<S.ScPolyline>(polyline), _options); _output.Record(labeled + StringTable.eOu());
             return; }
         // Otherwise the polyline is held so following clicks label single vertices on it.
         _selectedPolyline = polyline;
@@ -124,10 +124,10 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
         return bestIndex;
     }
     private static LabelBoundaryCoordinatesOptions CreateDefaultOptions(CadDrawing cadRuntime) => new(
-        GalriNor.App.Models.LabelBoundaryCoordinateSourceMode.A,
-        GalriNor.App.Models.LabelBoundaryVertexSelectionMode.a,
-        GalriNor.App.Models.LabelBoundaryCoordinateContentMode.a,
-        GalriNor.App.Models.LabelBoundaryCoordinateOrder.A,
+        GalriNor.App.Models.LabelBoundaryCoordinateSourceMode.Select,
+        GalriNor.App.Models.LabelBoundaryVertexSelectionMode.All,
+        GalriNor.App.Models.LabelBoundaryCoordinateContentMode.Coordinates,
+        GalriNor.App.Models.LabelBoundaryCoordinateOrder.EastingNorthing,
         2,
         1,
         string.Empty,

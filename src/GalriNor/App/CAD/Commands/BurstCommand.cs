@@ -240,7 +240,7 @@ public sealed class BurstCommand : ICadCommand, IObjectSelectionCommand, IObject
 		}
 
 		// The returned count drives the message; when it is zero the command still ends.
-		int rnChangedCount = drawing.AddEntities(rsBlocks);
+		int rnChangedCount = drawing.ExplodeBlockReferences(rsBlocks);
 		if (rnChangedCount == 0)
 		{
 			output.Record(StringTable.BurstNothingChangedMessage());

@@ -76,9 +76,9 @@ namespace GalriNor.App.CAD.Commands
         {
             ScEntity? entity = _session.HitTestEntity(worldPoint);
 
-            // Misses and entities that fail LayerFilter.IsPointClass keep the command waiting for
+            // Misses and entities that fail LayerFilter.IsPointSource keep the command waiting for
             // another pick.
-            if ((entity is null) || (!LayerFilter.IsPointClass(entity)))
+            if ((entity is null) || (!LayerFilter.IsPointSource(entity)))
             {
                 _prompt.Record(StringTable.ConformanceReportLayerPickCommand_ObjectNotFound());
                 return;

@@ -73,7 +73,7 @@ namespace GalriNor.App.CAD.Commands
 
             try
             {
-                var result = _insertionService.Insert(_session, _data, worldPoint);
+                var result = _insertionService.BuildEntities(_session, _data, worldPoint);
                 _prompt.Record(result.Message);
                 foreach (string warning in result.Warnings)
                 {

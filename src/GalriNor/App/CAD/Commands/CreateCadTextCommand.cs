@@ -115,7 +115,7 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
     }
 
     private string GetText(string key) {
-        return _lookup.TryGetValue(_nod, key, out var value) ? value : string.Empty;
+        return _lookup.TryFindValue(_nod, key, out var value) ? value : string.Empty;
     }
 
     /// <summary>

@@ -414,7 +414,7 @@ public sealed class CreatePointsCommand : TinCommandBase, IObjectPickCommand, IU
             new ScPoint(0, 0, 0),
             CadPointSymbolDefinition.Definition.Entities,
             CadStyleDefaults.PointDefinitionDescription,
-            true);
+            allowExplode: true);
     }
 
     /// <summary>

@@ -107,11 +107,11 @@ public sealed class CreateTdTableCommand : ICadCommand, IUsesPointInputSnapComma
             MainWindow.CreateTdTableCommandName,
             MainWindow.CreateTdTableCommandName,
             MainWindow.Unitary.LinkMSettingName,
-            LowerOrderPoints: null,
-            ExcludeNameTagPolylines: false,
+            SourcePolylines: null,
+            RequireLotInformation: false,
             tableStyle,
             getActiveDocumentPath());
-        var result = tableService.A(
+        var result = tableService.Create(
             workspace, 
             sidecarData, 
             placementPoint, 

@@ -59,7 +59,7 @@ public sealed class ExplodeTravSideShotCommand : ICadCommand, IObjectPickCommand
             return;
         }
 
-        if (!TravSideShotExploder.IsTraverseSideShotBlock(blockReference))
+        if (!TravSideShotExploder.IsTravSideShot(blockReference))
         {
             _message.Record(StringTable.SelectedBlockIsNotTraverseSideShot);
             IsComplete = true;
@@ -68,7 +68,7 @@ public sealed class ExplodeTravSideShotCommand : ICadCommand, IObjectPickCommand
 
         try
         {
-            var result = TravSideShotExploder.Apply(_host, blockReference);
+            var result = TravSideShotExploder.ExplodeTravSideShot(_host, blockReference);
             _message.Record(result.Message);
 
             if (result.Success)

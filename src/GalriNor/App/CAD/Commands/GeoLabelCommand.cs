@@ -80,8 +80,8 @@ public sealed class GeoLabelCommand : ICadCommand, ISnapPointProvider, IUsesPoin
     }
 
     /// <summary>
-    /// Defaults use MGA94 grid as both drawing and target system, a multiline label and GDA epochs
-    /// for both epoch fields.
+    /// Defaults use MGA94 grid as both drawing and target system, a multiline label and the
+    /// dialog's default tie-point northing and easting.
     /// </summary>
     private static GeoLabelOptions CreateDefaultOptions()
     {

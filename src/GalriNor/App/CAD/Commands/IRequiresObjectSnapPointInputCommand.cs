@@ -14,7 +14,7 @@ public interface IRequiresObjectSnapPointInputCommand
     void OnSnapPointRequested();
 
     /// <summary>
-    /// By default, any snap result is accepted except one of kind OsnapKind.E.
+    /// By default, any snap result is accepted except a grid snap, which is not an object snap.
     /// </summary>
-    bool AcceptsSnapResult(CadSnapResult result) => result.Kind != OsnapKind.E;
+    bool AcceptsSnapResult(CadSnapResult result) => result.Kind != OsnapKind.Grid;
 }

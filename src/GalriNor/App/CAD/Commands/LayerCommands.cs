@@ -296,7 +296,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
         var entities = document.Selection.SelectedEntities.Where(e => e is ScPolyline { IsClosed: true }).ToList();
         // The Contains check keeps a repeated pick of the same polyline from being added twice.
         if (!entities.Contains((ScEntity)entity)) entities.Add((ScEntity)entity);
-        document.Selection.SetSelection(document.Entities, entities);
+        document.Selection.SetSelectionRange(document.Entities, entities);
         history.Record(StringTable.ConvertLayerSelectedNext());
     }
 
@@ -315,7 +315,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
         // A window pick replaces the whole selection instead of adding to it, keeping only closed
         // polylines found in the box.
         var entities = document.QueryEntitiesInBox(first, second, crossingMode).Where(e => e is ScPolyline { IsClosed: true }).ToList();
-        document.Selection.SetSelection(document.Entities, entities);
+        document.Selection.SetSelectionRange(document.Entities, entities);
         history.Record($"{entities.Count}{StringTable.ConvertLayerSelectedClosedPolylines()}");
     }
 

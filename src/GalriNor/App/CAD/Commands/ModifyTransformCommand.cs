@@ -207,7 +207,7 @@ public abstract class ModifyTransformCommand : ICadCommand, IObjectSelectionComm
     /// </summary>
     protected void FinishSelection()
     {
-        drawing.Selection.Refresh(drawing.Entities);
+        drawing.Selection.NotifyEntitySetChanged(drawing.Entities);
         IsComplete = true;
     }
 

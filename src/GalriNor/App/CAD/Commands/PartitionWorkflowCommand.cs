@@ -377,7 +377,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             _boundary != null &&
             _selectedCutPortions.Count > 0)
         {
-            var chain = _tracer.GetSelectedChain(
+            var chain = _tracer.GetEdgeChain(
                 _boundary.Boundary,
                 _selectedCutPortions);
             DrawPointPolyline(
@@ -435,7 +435,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         // This must call the same kind of split as FinishCut, so that the preview matches what
         // will be committed.
         var found = IsAngleSweep()
-            ? _tracer.TrySplitByAngleSweep(
+            ? _tracer.TryExtendToBoundary(
                 _boundary.Boundary,
                 _firstLinePoint,
                 preview,
@@ -843,7 +843,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             return;
         }
 
-        var portionIndex = _tracer.FindPortionIndex(
+        var portionIndex = _tracer.FindNearestEdgeIndex(
             _boundary.Boundary,
             point);
         if (portionIndex < 0)
@@ -864,7 +864,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         }
 
         // The tracer may refuse an edge; on refusal the list is left for the user to continue.
-        if (!_tracer.TryAddPortion(
+        if (!_tracer.TryAppendAdjacentEdge(
                 _selectedCutPortions,
                 portionIndex,
                 _boundary.Boundary.Count))
@@ -896,7 +896,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
 
         // The offset needs a source chain of at least two points; a shorter chain ends the
         // command.
-        if (_tracer.GetSelectedChain(_boundary.Boundary, _selectedCutPortions).Count < 2)
+        if (_tracer.GetEdgeChain(_boundary.Boundary, _selectedCutPortions).Count < 2)
         {
             _history.Record(T.cOk());
             IsComplete = true;

@@ -38,7 +38,7 @@ public sealed class RetrieveCustomDataCommand : ICadCommand {
         var text = input.Trim();
         // A key that is found but holds a null or empty value is reported the same way as a
         // missing key.
-        if (customDataService.A(workingNod, text, out var value) && !string.IsNullOrEmpty(value)) {
+        if (customDataService.TryFindValue(workingNod, text, out var value) && !string.IsNullOrEmpty(value)) {
             history.Record($"{StringTable.etB()}{text}{StringTable.dBG()}{value}");
         }
         else {

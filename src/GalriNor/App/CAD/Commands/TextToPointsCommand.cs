@@ -13,25 +13,25 @@ public sealed class TextToPointsCommand : TinCommandBase, IObjectPickCommand
     private readonly TextToPointsConversionService TextToPointsConversionService = new();
 
     /// <summary>
-    /// Defaults keep the original text, move it to the archive layer and include both single-line
-    /// and multiline text.
+    /// Defaults include both single-line and multiline text; the options that the command does not
+    /// set start as in the text-to-points dialog.
     /// </summary>
     public TextToPointsCommand(CadDrawing engine, CommandHistory commandLine)
         : this(
             engine,
             commandLine,
             new TextToPointsOptions(
+                SelectSourceLayerFromText: true,
                 IncludeSingleLineText: true,
                 IncludeMultilineText: true,
-                UseTextRotation: true,
-                KeepOriginalText: true,
-                MoveOriginalTextToArchive: true,
-                OutputPointPrefix: "測",
+                NumericTextOnly: true,
+                TrimTextBeforeParsing: true,
                 OutputLayerName: "測IС",
                 OutputColorName: "黄色",
-                OutputPointScale: 2.0d,
-                EnableInlinePointNumberLabels: false,
-                ArchiveLayerName: "文字データIQ"))
+                PointStyleName: global::Localization.StringTable.bMo(),
+                PointSize: 2.0d,
+                CreateElevationLabels: false,
+                LabelLayerName: global::Localization.StringTable.bMK()))
     {
     }
 

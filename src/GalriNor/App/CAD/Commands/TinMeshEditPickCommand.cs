@@ -6,8 +6,6 @@ using Localization;
 using SkiaSharp;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Rendering;
-using GalriNor.App.CAD.Snapping;
-using GalriNor.App.CAD.ViewModels;
 using GalriNor.App.Services.Terrain;
 
 namespace GalriNor.App.CAD.Commands;

@@ -50,7 +50,7 @@ public sealed class TinSectionCreateCadDrawingsCommand : TinSectionCommandBase, 
     public override void Start2()
     {
         CommandLine.Record(StringTable.PickSectionStart());
-        if (ResolveSurfaces(out var exactPoints))
+        if (TryLoadTinSectionAlignmentFromSidecar(out var exactPoints))
         {
             surfaceResults = BuildSectionGroups(exactPoints);
             // With no section groups there is nothing to place, so the command ends without asking

@@ -28,10 +28,10 @@ public sealed class TinSectionMultipleAlignmentCommand : TinSectionCommandBase, 
     {
         CommandLine.Record(StringTable.PickSectionStart());
         // On success the command finishes inside Start2, so HandlePointInput is never reached.
-        if (ResolveSurfaces(out var exactPoints))
+        if (TryLoadTinSectionAlignmentFromSidecar(out var exactPoints))
         {
             CommandLine.Record(StringTable.Text29275());
-            this.CreateSection(exactPoints);
+            this.CreateManySectionDrawings(exactPoints);
             IsComplete = true;
             return;
         }
@@ -52,7 +52,7 @@ public sealed class TinSectionMultipleAlignmentCommand : TinSectionCommandBase, 
         }
 
         var points = GetSectionPoints(entity!);
-        this.CreateSection(points);
+        this.CreateManySectionDrawings(points);
         IsComplete = true;
     }
 }

@@ -370,6 +370,10 @@ public sealed class CadNodSidecarData
         set => _applicationName = value;
     }
 
+    /// <summary>Keys of the custom-data values that commands look up in this sidecar.</summary>
+    [JsonIgnore]
+    public CadNodSidecarConfigKeys Config => CadNodSidecarConfigKeys.Instance;
+
     public Dictionary<string, Dictionary<string, object?>> Dictionaries
     {
         get => _dictionaries;

@@ -40,13 +40,17 @@ internal sealed class SeltaNoCadMetadataPayload
     public const string OpaquePoint2DKind = "Point2D";
     public const string OpaqueToStringKind = "ToString";
 
+    // Metadata record text of boolean values, the same as the JSON literals.
+    public const string BooleanTrue = "true";
+    public const string BooleanFalse = "false";
+
     public int ExportVersion { get; set; }
 
     public CadNodSidecarData NamedObjectDictionary { get; set; } = new();
 
     public Dictionary<string, object?> SeltaNoData { get; set; } = new();
 
-    public List<string> RegisteredApplications { get; set; } = [CadCompletion.Constants.CadExtensionData.RegisteredAppName];
+    public List<string> RegisteredApplications { get; set; } = [AppName];
 
     public Dictionary<string, object?> AppMetadata { get; set; } = new();
 

@@ -163,7 +163,7 @@ public sealed class GnssScatterPlotControl : Control {
         lastPointerPosition = e.GetPosition(this);
         // Capture keeps move and release events arriving while the pointer drags outside the
         // control.
-        _ = e.Pointer.Capture(this);
+        e.Pointer.Capture(this);
         e.Handled = true;
     }
 
@@ -185,7 +185,7 @@ public sealed class GnssScatterPlotControl : Control {
         base.OnPointerReleased(e);
         // Any release ends panning, whichever button was released.
         isPanning = false;
-        _ = e.Pointer.Capture(null);
+        e.Pointer.Capture(null);
     }
 
     /// <summary>

@@ -6,8 +6,6 @@ public enum GnssStationRole
     UnknownControl,
     ComputedControl,
     CheckPoint,
-    Known,
-    Unknown,
     BaseReference
 }
 

@@ -115,7 +115,7 @@ public sealed class GnssCrsOption
     /// back to Name alone when DisplayCode is empty, otherwise GroupName, DisplayCode and Name
     /// joined by separators.
     /// </summary>
-    public string DisplayName => IsUserDefined ? GroupName + global::Localization.StringTable.bEL() + Name : string.IsNullOrWhiteSpace(DisplayCode) ? Name : $"{GroupName}{global::Localization.StringTable.bEL()}{DisplayCode}{global::Localization.StringTable.bDQ()}{Name}";
+    public string DisplayName => IsUserDefined ? GroupName + global::Localization.StringTable.bEL() + Name : string.IsNullOrWhiteSpace(DisplayCode) ? Name : $"{GroupName}{(global::Localization.StringTable.bEL())}{DisplayCode}{(global::Localization.StringTable.bDQ())}{Name}";
 }
 
 public sealed class GnssDatumDefinition

@@ -13,12 +13,20 @@ public sealed record MapDataDownloadArea(
     double WestEastMax)
 {
     /// <summary>
+    /// Extent along the first corner coordinate (the drawing's X).
+    /// </summary>
+    public double Width => NorthSouthMax - NorthSouthMin;
+
+    /// <summary>
+    /// Extent along the second corner coordinate (the drawing's Y).
+    /// </summary>
+    public double Height => WestEastMax - WestEastMin;
+
+    /// <summary>
     /// Only finite corners spanning a non-zero width and height make a usable area.
     /// </summary>
     public bool IsValid =>
-        double.IsFinite(NorthSouthMin) && double.IsFinite(WestEastMin)
-        && double.IsFinite(NorthSouthMax) && double.IsFinite(WestEastMax)
-        && NorthSouthMax > NorthSouthMin && WestEastMax > WestEastMin;
+        double.IsFinite(Width) && double.IsFinite(Height) && Width > 0 && Height > 0;
 
     public string DisplayText => string.Format(
         CultureInfo.InvariantCulture,

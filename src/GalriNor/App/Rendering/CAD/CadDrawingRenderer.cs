@@ -81,7 +81,7 @@ public sealed class CadDrawingRenderer
         ScEntity.ActiveRenderingOptions = engine.RenderingOptions;
         ScEntity.SetColorResolver(engine.ResolveEntityColor);
 
-        SKRect visibleWorldBounds = engine.Viewport.GetVisibleWorldBounds(
+        SKRect visibleWorldBounds = engine.Viewport.GetVisibleWorldRect(
             drawingSize.Width,
             drawingSize.Height);
 

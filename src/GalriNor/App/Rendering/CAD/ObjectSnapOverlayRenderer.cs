@@ -15,7 +15,7 @@ public sealed class ObjectSnapOverlayRenderer
     public void DrawSnapMarker(SKCanvas canvas, CadDrawing p, CadSnapResult? snap, bool interacting, double markerSizePx)
     {
         if (snap is not CadSnapResult snapPoint) return;
-        SKPoint center = p.Viewport.CurrentToScreen(snapPoint.Point);
+        SKPoint center = p.Viewport.WorldToScreen(snapPoint.Point);
         // Clamps the requested size to 4..48 px. For example, 60 becomes 48 and 2 becomes 4.
         float s = (float)Math.Clamp(markerSizePx, 4, 48);
         using var ink = new SKPaint

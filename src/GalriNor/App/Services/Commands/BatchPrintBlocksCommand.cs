@@ -59,7 +59,7 @@ public sealed class BatchPrintBlocksCommand : IAppCommand
         if (result.SuccessCount == 0 && result.FailureCount == 0)
         {
             context.CommandLine.AppendLog(AppSettingsService.IsZhCn() ? "命令已取消。" : "Command Cancelled");
-            context.CommandLine.LogCommandCompleted();
+            context.CommandLine.ShowPrompt();
             return;
         }
 
@@ -81,7 +81,7 @@ public sealed class BatchPrintBlocksCommand : IAppCommand
                 result.OutputPaths.Skip(1).ToList(),
                 true));
         }
-        context.CommandLine.LogCommandCompleted();
+        context.CommandLine.ShowPrompt();
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ public sealed class BlockTraverseSideshotCommand : IAppCommand
     public Task ExecuteAsync(AppCommandContext context, string argument)
     {
         context.CommandLine.AppendLog(AppSettingsService.IsZhCn() ? $"开始命令 {context.CommandLine.CurrentPrompt}" : $"BEGAN {context.CommandLine.CurrentPrompt}");
-        injector.Execute(context.Engine, context.CommandLine.AppendLog);
+        injector.Build(context.Engine, context.CommandLine.AppendLog);
         context.InvalidateCanvas();
         context.RefreshShell();
         return Task.CompletedTask;

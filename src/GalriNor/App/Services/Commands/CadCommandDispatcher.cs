@@ -74,7 +74,7 @@ public sealed class CadCommandDispatcher
 
         // The untrimmed text goes to the active command first. A typed command name is therefore
         // only started when no active command accepts the input.
-        if (context.CadCommandManager.TryHandleCommandLineInput(commandText))
+        if (context.CadCommandManager.TrySendTextToCommand(commandText))
         {
             context.RefreshShell();
             context.InvalidateCanvas();
@@ -91,7 +91,7 @@ public sealed class CadCommandDispatcher
             {
                 // The input is passed on as command data rather than being reported as an unknown
                 // command.
-                context.CadCommandManager.BeginHestiaNonLineNumericPendingWhenDimensionPointSet(command);
+                context.CadCommandManager.SubmitInput(command);
                 context.RefreshShell();
                 context.InvalidateCanvas();
                 return;
@@ -142,7 +142,7 @@ public sealed class CadCommandDispatcher
     {
         if (context.CadCommandManager.IsUserCommandActive)
         {
-            context.CadCommandManager.CancelUserCommand();
+            context.CadCommandManager.ResetCommand(announce: true, restoreSelect: true);
             context.RefreshShell();
             context.InvalidateCanvas();
             return;
@@ -230,7 +230,7 @@ public sealed class CadCommandDispatcher
                 // follows the echoed name on the same line.
                 case CadCommandHandlerKind.Native:
                     context.CommandLine.Append(StringTable.Dzt() + command.Name);
-                    if (!context.CadCommandManager.TryBeginCommand(command.Name))
+                    if (!context.CadCommandManager.TryRunCommandName(command.Name))
                     {
                         handled = false;
                         displayResult = StringTable.efg();

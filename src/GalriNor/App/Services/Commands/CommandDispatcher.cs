@@ -34,7 +34,7 @@ public sealed class CommandDispatcher
         // line acts as finishing that command.
         if (string.IsNullOrWhiteSpace(normalized))
         {
-            context.CadCommandManager.FinishCurrentCommand();
+            context.CadCommandManager.HandleEnter();
             context.RefreshShell();
             context.InvalidateCanvas();
             return;
@@ -44,7 +44,7 @@ public sealed class CommandDispatcher
         if (!commands.TryGetValue(commandName, out IAppCommand? command))
         {
             // Unknown names are passed on as the whole normalized line, argument included.
-            context.CadCommandManager.Send(normalized);
+            context.CadCommandManager.SubmitInput(normalized);
             context.RefreshShell();
             context.InvalidateCanvas();
             return;

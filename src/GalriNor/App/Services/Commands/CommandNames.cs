@@ -13,4 +13,5 @@ internal static class CommandNames
     public const string BatchPrintBlocks = "BATCHPRINTBLOCKS";
     public const string BatchPrintBlocksAlias = "BATCHPRINTBLOCKSALIAS";
     public const string BlkTraSideshot = "BLKTRASIDESHOT";
+    public const string About = "ABOUT";
 }

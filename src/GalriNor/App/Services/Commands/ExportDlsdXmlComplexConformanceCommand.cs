@@ -86,7 +86,7 @@ public sealed class ExportDlsdXmlComplexConformanceCommand : IAppCommand
                 context.CommandLine.Record(StringTable.FHs());
                 // Pending changes are committed only after a successful export, before the
                 // completion dialog is shown.
-                context.Engine.CommitPendingChanges();
+                context.Engine.MarkDirty();
                 await context.ShowReportCompletionDialogAsync(new ReportCompletionRequest(
                     StringTable.GetString16864(),
                     result.OutputPath ?? defaultCoordinateOutputPath,

@@ -28,7 +28,7 @@ public sealed class FieldNotesAppCommand : IAppCommand
 
         // The null-forgiving operators rely on CanExecute having checked Engine and
         // CadCommandManager first.
-        context.CadCommandManager!.Execute(
+        context.CadCommandManager!.StartCommand(
             new FieldNotesCommand(
                 context.Engine!,
                 context.ActiveNodData,

@@ -46,7 +46,7 @@ public sealed class ImportBlformCommand : IAppCommand
         // command takes over instead of inserting.
         if (RequiresPlottingSetup(plottingSettings))
         {
-            context.CadCommandManager!.Execute(
+            context.CadCommandManager!.StartCommand(
                 new ImportBlformPlottingSetupCommand(
                     context.Engine!,
                     context.ActiveNodData,

@@ -50,7 +50,7 @@ public sealed class InsertRemoveCornerAppCommand : IAppCommand
                 : "Remove";
         }
 
-        context.CadCommandManager!.Execute(
+        context.CadCommandManager!.StartCommand(
             new InsertRemoveCornerCommand(
                 context.Engine!,
                 context.CommandLine,

@@ -92,7 +92,7 @@ public sealed class LdcComplexConformanceCommand : IAppCommand
                     false));
             }
 
-            context.Engine!.RefreshDrawings();
+            context.Engine!.RefreshSpatialIndex();
         }
 
         // The command line is reset whether the check succeeded or not.

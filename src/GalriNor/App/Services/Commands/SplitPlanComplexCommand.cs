@@ -31,7 +31,7 @@ public sealed class SplitPlanComplexCommand : IAppCommand
         // With no open document the folder name falls back to "Plan".
         var sectionFolder = Path.GetFileNameWithoutExtension(documentPath ?? "Plan");
 
-        var result = await service.WriteAsync(
+        var result = await service.SplitPlanAsync(
             context.Engine,
             context.ActiveNodData,
             documentPath,

@@ -17,7 +17,7 @@ public sealed class ZoomExtentsCommand : IAppCommand
     public Task ExecuteAsync(AppCommandContext context, string? argument)
     {
         var (width, height) = context.GetCanvasSize();
-        SKRect? extents = context.Engine.GetExtents();
+        SKRect? extents = context.Engine.GetSelectionBounds();
         // Zero-size canvas is treated like empty extents, since fitting into it cannot produce a
         // view.
         if (!extents.HasValue || width <= 0 || height <= 0)
@@ -27,7 +27,7 @@ public sealed class ZoomExtentsCommand : IAppCommand
         }
 
         // 40 is passed as the margin argument when fitting the extents to the canvas.
-        context.Engine.Viewport.FitExtents(extents.Value, width, height, 40f);
+        context.Engine.Viewport.FitToBounds(extents.Value, width, height, 40f);
         context.CommandLine.Record("Zoomed extents.");
         // Writes the prompt text directly rather than calling Reset.
         context.CommandLine.Record("Command: ");

@@ -1,5 +1,4 @@
 using GalriNor.App.Models;
-using GalriNor.App.Models.ProjectPackage;
 
 namespace GalriNor.App.Services.Gnss
 {

@@ -9,6 +9,11 @@ namespace GalriNor.App.Services.Gnss;
 /// </summary>
 public sealed class GnssReferenceResult
 {
+    /// <summary>
+    /// Number format shared by the reference values and the comparison summaries.
+    /// </summary>
+    public const string NumberFormat = "0.0000";
+
     public string DatasetName { get; set; } = string.Empty;
     public string Solution { get; set; } = string.Empty;
     public int EpochCount { get; set; }

@@ -75,10 +75,10 @@ public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
         _host.Record(StringTable.CbN() + _formatter.Length.FormatLength(dz));
         _host.Record(StringTable.cRR() + _formatter.Length.FormatLength(dx));
         _host.Record(StringTable.edB() + _formatter.Length.FormatLength(dy));
-        _host.Record(StringTable.CEg() + _formatter.Angle.A(dx, dy));
+        _host.Record(StringTable.CEg() + _formatter.Angle.FormatQuadrantBearing(dx, dy));
         // Atan2(dx, dy), with the arguments swapped from the usual order, measures clockwise from
         // north. For example, dx=1 and dy=0 gives 90, which is due east.
-        _host.Record(StringTable.LoadString18554() + _formatter.Angle.A(NormalizeAngle(Math.Atan2(dx, dy) * 180.0 / Math.PI)));
+        _host.Record(StringTable.LoadString18554() + _formatter.Angle.FormatAngle(NormalizeAngle(Math.Atan2(dx, dy) * 180.0 / Math.PI)));
 
         IsComplete = true;
     }

@@ -14,7 +14,7 @@ public sealed record EditLotInfoUpdateResult(
     {
         return new EditLotInfoUpdateResult(
             Succeeded: true,
-            Message: App.SharedUiText("Updated object LotInfo data.", "Updated object LotInfo data."),
+            Message: global::GalriNor.App.Resources.AppText.Get("Updated object LotInfo data.", "Updated object LotInfo data."),
             LotInfo: lotInfo);
     }
 

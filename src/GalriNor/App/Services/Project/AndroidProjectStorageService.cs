@@ -200,7 +200,7 @@ namespace GalriNor.App.Services.Project
 				this.appSettings.AndroidProjectStorage.ProjectRootBookmark = NormalizeProjectRootPath(folderBookmark);
 			}
 			this.appSettings.AndroidProjectStorage.UserSelectedFolder = isUserSelectedFolder;
-			this.appSettingsService.A(this.appSettings);
+			this.appSettingsService.Save(this.appSettings);
 		}
 
 		/// <summary>
@@ -269,7 +269,7 @@ namespace GalriNor.App.Services.Project
 			this.appSettings.AndroidProjectStorage.ProjectRootPath = Path.GetFullPath(projectRootPath);
 			this.appSettings.AndroidProjectStorage.ProjectRootBookmark = string.Empty;
 			this.appSettings.AndroidProjectStorage.UserSelectedFolder = false;
-			this.appSettingsService.A(this.appSettings);
+			this.appSettingsService.Save(this.appSettings);
 		}
 
 		/// <summary>
@@ -442,7 +442,7 @@ namespace GalriNor.App.Services.Project
 				MoveProjectDirectoryContents(currentRootFullPath, targetRootFullPath);
 				TryRemoveEmptyDirectory(currentRootFullPath);
 				MigrateProjectRootPath(currentRootFullPath, targetRootFullPath);
-				this.appSettingsService.A(this.appSettings);
+				this.appSettingsService.Save(this.appSettings);
 				AppLogger.WriteLog(StringTable.eBI() + targetRootFullPath + StringTable.aRH());
 				return true;
 			}

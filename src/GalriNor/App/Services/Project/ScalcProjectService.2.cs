@@ -7,9 +7,7 @@ using System.Text.Json.Nodes;
 using Localization;
 using GalriNor.App.CAD;
 using GalriNor.App.CAD.Entities;
-using GalriNor.App.CAD.Exchange.AcadRuntime;
 using GalriNor.App.CAD.Models;
-using GalriNor.App.CAD.Objects;
 using GalriNor.App.Models.Scalc;
 
 namespace GalriNor.App.Services.Project;

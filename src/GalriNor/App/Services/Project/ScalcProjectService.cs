@@ -98,7 +98,7 @@ public sealed partial class ScalcProjectService
 
         // One XData item holding the marker anywhere in its value is enough for a match.
         return entity.XData.Items.Any(item =>
-            item.Value.Contains(WorkspaceCoordinateCompatibility.LayerMarker, StringComparison.OrdinalIgnoreCase));
+            item.StringValue?.Contains(WorkspaceCoordinateCompatibility.LayerMarker, StringComparison.OrdinalIgnoreCase) == true);
     }
 
     private static ScalcProject BuildProject(CadDrawingDocument drawing, ScalcProject? existingProject)
@@ -222,7 +222,7 @@ public sealed partial class ScalcProjectService
         drawing.ProjectMetadata[ScalcMetadataNames.Units] = project.Units;
         drawing.ProjectMetadata[ScalcMetadataNames.DrawingUnits] = project.CadDrawingUnits.Clone();
         ExtractMetadata(drawing.ProjectMetadata, project.CoordinateSystem);
-        drawing.CurrentTextStyle = GetChildString(project.AppSettings, "currentTextStyle") ?? TextStyle.StandardStyleName;
+        drawing.CurrentTextStyle = GetChildString(project.AppSettings, "currentTextStyle") ?? global::Localization.StringTable.StandardStyleName();
         // Blocks are converted before entities, and entities that convert to null are dropped.
         drawing.BlockDefinitions = project.Blocks.Select(ExportBlockDefinition).ToList();
         drawing.Entities = project.Entities.Select(ExportEntity).OfType<CadEntityDocument>().ToList();

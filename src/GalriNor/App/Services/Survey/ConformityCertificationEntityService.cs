@@ -9,7 +9,7 @@ namespace GalriNor.App.Services.Survey;
 /// </summary>
 public sealed record ConformityCertificationEntityBuildResult(
     IReadOnlyList<ScEntity> Entities,
-    IReadOnlyList<Claimant> Claimants,
+    IReadOnlyList<ConformityClaimantBlock> Claimants,
     IReadOnlyList<string> Warnings);
 
 /// <summary>

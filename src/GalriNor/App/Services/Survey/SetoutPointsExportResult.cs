@@ -2,7 +2,6 @@ using App.LotAdjustment;
 using System;
 using System.Collections.Generic;
 using GalriNor.App.CAD.Entities;
-using GalriNor.App.CAD.Model;
 
 namespace GalriNor.App.Services.Survey;
 /// <summary>

@@ -158,7 +158,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
         {
             // The drawing's selection is set to the accepted objects, so they stay highlighted
             // after the command ends.
-            engine.Selection.SetSelection(engine.Entities, prerequisiteSelection);
+            engine.Selection.SetSelectionRange(engine.Entities, prerequisiteSelection);
             statusBar.Record($"{prerequisiteSelection.Count}{StringTable.Text("Survey.Kml.SelectionStatus.Accepted")}");
             // A copy is returned so later changes to prerequisiteSelection do not reach the
             // awaiting caller.
