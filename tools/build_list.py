@@ -44,6 +44,8 @@ while True:
         found = subprocess.run(['grep', '-rl', '--include=*.axaml', f'x:Class="{m.group(1) or m.group(2)}"', 'src'], capture_output=True, text=True).stdout.split()
         bad |= {p[4:] for p in found}
     for line in open(os.environ.get('TMPDIR', '/tmp') + '/census.txt'):
+        if ': CS8795:' in line:
+            continue  # [GeneratedRegex] parts: the census runs no regex generator, the build does
         path = line.split('(')[0]
         if path.startswith('src/'):
             bad.add(path[4:])

@@ -98,7 +98,7 @@ public sealed class ColorPalette
             text.Append("; thence ").Append(course.Measure.BearingText).Append(", ").Append(course.Measure.DistanceText).Append(" m to ");
             text.Append(course.ToIndex == 1 ? "the point of beginning" : "corner " + course.ToIndex.ToString(CultureInfo.InvariantCulture));
         }
-        text.Append(", containing an area of ").Append(AreaCalculator.PolylineArea(parcel).ToString("N2", CultureInfo.InvariantCulture)).Append(" square meters.");
+        text.Append(", containing an area of ").Append(Math.Abs(AreaCalculator.PolylineArea(parcel)).ToString("N2", CultureInfo.InvariantCulture)).Append(" square meters.");
         return text.ToString();
     }
 

@@ -11,6 +11,7 @@ using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Project;
+using GalriNor.App.Services.Report;
 
 namespace GalriNor.App.ViewModels;
 
@@ -99,7 +100,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     internal static void ApplyAdjustParcelStateToDialog(AdjustParcelDialogViewModel viewModel, OneProcessWorkflowAdjustParcelState workflowState)
     {
-        SetTextWithUndo(workflowState.TargetArea, value => viewModel.TargetAreaName = value);
+        SetIfPresent(workflowState.TargetArea, value => viewModel.SelectedResultantLot = value);
 
         string resultsText = BuildAdjustParcelSummary(workflowState);
         if (!string.IsNullOrWhiteSpace(resultsText))
@@ -167,8 +168,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             viewModel.SelectedParcelClass = viewModel.ParcelClasses.First(p => string.Equals(p, workflowParcelClass, StringComparison.OrdinalIgnoreCase));
         }
 
-        SetTextWithUndo(workflowState.LotNumber, value => viewModel.LotNumber = value);
-        SetTextWithUndo(workflowState.Claimant, value => viewModel.Claimant = value);
+        SetIfPresent(workflowState.LotNumber, value => viewModel.LotNumber = value);
+        SetIfPresent(workflowState.Claimant, value => viewModel.Claimant = value);
     }
 
     /// <summary>
@@ -397,27 +398,28 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         viewModel.ApplyConformance = workflowState.ApplyConformance;
 
-        SetTextWithUndo(workflowState.SelectedLotNumber, value => viewModel.LotNumber = value);
+        SetIfPresent(workflowState.SelectedLotNumber, value => viewModel.LotNumber = value);
 
         // Rows with every text field blank are dropped. If none remain, the dialog keeps its
         // default rows, including its own padding.
         TechDescBoundaryLineRow[] rows = workflowState.Rows
             .Where(row =>
-                !string.IsNullOrWhiteSpace(row.MeasuredBearing) ||
-                !string.IsNullOrWhiteSpace(row.MeasuredDistance) ||
-                !string.IsNullOrWhiteSpace(row.PlanLabel) ||
-                !string.IsNullOrWhiteSpace(row.PlanBearing) ||
-                !string.IsNullOrWhiteSpace(row.PlanDistance) ||
-                !string.IsNullOrWhiteSpace(row.Notes))
+                !string.IsNullOrWhiteSpace(row.From) ||
+                !string.IsNullOrWhiteSpace(row.To) ||
+                !string.IsNullOrWhiteSpace(row.Ns) ||
+                !string.IsNullOrWhiteSpace(row.Degrees) ||
+                !string.IsNullOrWhiteSpace(row.Minutes) ||
+                !string.IsNullOrWhiteSpace(row.Ew) ||
+                !string.IsNullOrWhiteSpace(row.Distance))
             .Select(row => new TechDescBoundaryLineRow
             {
-                IsSelected = row.IsSelected,
-                MeasuredBearing = row.MeasuredBearing ?? string.Empty,
-                MeasuredDistance = row.MeasuredDistance ?? string.Empty,
-                PlanLabel = row.PlanLabel ?? string.Empty,
-                PlanBearing = row.PlanBearing ?? string.Empty,
-                PlanDistance = row.PlanDistance ?? string.Empty,
-                Notes = row.Notes ?? string.Empty
+                From = row.From ?? string.Empty,
+                To = row.To ?? string.Empty,
+                Ns = row.Ns ?? string.Empty,
+                Degrees = row.Degrees ?? string.Empty,
+                Minutes = row.Minutes ?? string.Empty,
+                Ew = row.Ew ?? string.Empty,
+                Distance = row.Distance ?? string.Empty
             })
             .ToArray();
 
@@ -455,15 +457,26 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private static string ResolveActiveDirectory(string activeDirectory)
     {
-        if (!string.IsNullOrWhiteSpace(activeDirectory) && Directory.Exists(activeDirectory))
-        {
-            // The enumeration is lazy and Any stops at the first match, so large folders are not
-            // listed in full.
-            if (Directory.Exists(Path.Combine(activeDirectory, "Returns")) ||
-                Directory.EnumerateFiles(activeDirectory, "*Adj.txt", SearchOption.TopDirectoryOnly).Any())
-                return activeDirectory;
-        }
-        return ResolvedPaths.ReturnsRoot;
+        if (!string.IsNullOrWhiteSpace(activeDirectory) && HasSurveyReturnsSidecarFiles(activeDirectory))
+            return activeDirectory;
+        return Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            SettingsService.DefaultProjectFolderName,
+            "Returns");
+    }
+
+    /// <summary>
+    /// A folder holds survey-returns files when it has a Returns subfolder or a top-level file
+    /// ending in Adj.txt; a missing folder holds none.
+    /// </summary>
+    private static bool HasSurveyReturnsSidecarFiles(string directory)
+    {
+        if (!Directory.Exists(directory))
+            return false;
+        // The enumeration is lazy and Any stops at the first match, so large folders are not
+        // listed in full.
+        return Directory.Exists(Path.Combine(directory, "Returns")) ||
+               Directory.EnumerateFiles(directory, "*Adj.txt", SearchOption.TopDirectoryOnly).Any();
     }
 
     public Task StartSurveyReturnsAsync()

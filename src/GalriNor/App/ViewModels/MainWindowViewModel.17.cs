@@ -221,7 +221,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[ReportSidecarKeys.SubdivisionPreviewAreaSqm] = areaSqm.ToString("0.###", CultureInfo.InvariantCulture);
         values[ReportSidecarKeys.SubdivisionPreviewAreaHa] = areaHa.ToString("0.####", CultureInfo.InvariantCulture);
         values[ReportSidecarKeys.SubdivisionPreviewLotCount] = lotCount.ToString(CultureInfo.InvariantCulture);
-        values[ReportSidecarKeys.LastDialogAction] = SubdivisionComplianceDialogAction.Commit.ToString();
+        values[ReportSidecarKeys.LastDialogAction] = SubdivisionComplianceDialogAction.CalculateFromDrawing.ToString();
         values[ReportSidecarKeys.LastDialog] = TaskTypes.Subdivision;
         values[ReportSidecarKeys.LastMessage] = ReportWorkflowSelections.SubdivisionAreaPreview;
         values[ReportSidecarKeys.ReconstructionTimestamp] = DateTimeOffset.UtcNow.ToString("o");
@@ -247,7 +247,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var values = SidecarStore.CollectStringValues(document.NodSidecarData, TaskTypes.Subdivision);
         values[ReportSidecarKeys.LastDialogAction] = action.ToString();
         values[ReportSidecarKeys.LastDialog] = TaskTypes.Subdivision;
-        values[ReportSidecarKeys.SubdivisionBoundaryResult] = action == SubdivisionComplianceDialogAction.CreateBoundary
+        values[ReportSidecarKeys.SubdivisionBoundaryResult] = action == SubdivisionComplianceDialogAction.RetracementNeatenBoundaryBySurveyComplianceTool
             ? StringTable.CachedString12928()
             : StringTable.CachedString12929();
         values[ReportSidecarKeys.SubdivisionBoundaryAreaSqm] =
@@ -393,6 +393,55 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             new BackSightPickCommand(Engine, CommandLineService, tolerance, handler.WriteMigrationSidecar, handler.PostMigration),
             DialogFieldKind.Choice,
             false);
+    }
+
+    /// <summary>
+    /// Carries a migration's dialog answers through the back-sight pick: a picked point is
+    /// recorded with the answers, and a cancelled pick ends the command.
+    /// </summary>
+    private sealed class MigrateSeltaNoHandler
+    {
+        public MainWindowViewModel Owner = null!;
+        public MigrateToSeltaNoDialogResult Result = null!;
+        public bool ShouldPost;
+
+        public void WriteMigrationSidecar(ScPoint point)
+        {
+            Owner.WriteMigrationSidecar(Owner.documentService.ActiveDocument, Result, FormatBackSight(point));
+        }
+
+        public void PostMigration()
+        {
+            Owner.CommandLineService.Record("Cancelled.");
+            // On the mobile layout the view is refreshed on the UI thread after the pick ends.
+            if (ShouldPost)
+            {
+                Avalonia.Threading.Dispatcher.UIThread.Post(Owner.RefreshViewState);
+            }
+            else
+            {
+                Owner.RefreshViewState();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Carries a traverse conversion's dialog answers through the back-sight pick.
+    /// </summary>
+    private sealed class ConvertTraverseHandler
+    {
+        public MainWindowViewModel Owner = null!;
+        public ConvertTraverseDialogResult Result = null!;
+
+        public void WriteConvertTraverseSidecar(ScPoint point)
+        {
+            Owner.WriteTraverseConversionSidecar(Owner.documentService.ActiveDocument, Result, FormatBackSight(point));
+        }
+    }
+
+    private static string FormatBackSight(ScPoint point)
+    {
+        return string.Format(CultureInfo.InvariantCulture, "BackSight {0:F3},{1:F3}", point.PreciseY, point.PreciseX);
     }
 
     private void WriteMigrationSidecar(

@@ -104,12 +104,12 @@ namespace GalriNor.App.ViewModels
 
             TraverseEditorRowSnapshot[] rows = workflowState.Rows
                 .Select(row => new TraverseEditorRowSnapshot(
-                    row.StationOccupied,
-                    row.StationObserved,
-                    row.Azimuth,
+                    row.Station,
+                    row.Foresight,
+                    row.Angle,
                     row.Distance,
-                    row.Northing,
-                    row.Easting))
+                    string.Empty,
+                    string.Empty))
                 .Where(row => !string.IsNullOrWhiteSpace(row.StationOccupied)
                     || !string.IsNullOrWhiteSpace(row.StationObserved)
                     || !string.IsNullOrWhiteSpace(row.Azimuth)
@@ -318,8 +318,24 @@ namespace GalriNor.App.ViewModels
         private void PostToUiThread(TraverseEditorDialogViewModel dialog)
         {
             Dispatcher.UIThread.Post(
-                () => RestoreTraverseEditorDialogBehindCadCommand(dialog),
+                () => _ = RestoreTraverseEditorDialogBehindCadCommand(dialog),
                 DispatcherPriority.Background);
+        }
+
+        /// <summary>
+        /// Shows the traverse editor again with the edits it held when the pick started, and hands
+        /// its answer to the same save step as the first showing.
+        /// </summary>
+        private async Task RestoreTraverseEditorDialogBehindCadCommand(TraverseEditorDialogViewModel dialog)
+        {
+            TraverseEditorDialogResult result = await ShowTraverseEditorDialogAsync.Invoke(dialog);
+            await SaveTraverseDialogAsync(documentService.ActiveDocument, dialog, result);
+        }
+
+        /// <summary>Command names of the traverse editor's on-screen picks.</summary>
+        private static class SearchPickCoordinator
+        {
+            public const string StationOccupiedPrompt = "StationOccupiedPrompt";
         }
 
         private void HandleSetAlongBoundaryResult(

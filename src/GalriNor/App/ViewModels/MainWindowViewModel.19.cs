@@ -379,18 +379,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public Task ImportFileAsync()
     {
-        return ImportFileWorkflowAsync(null);
+        return ImportOneProcessPointsAsync(null);
     }
 
     private Task ImportFileOverload(OneProcessWorkflowImportFileState? workflowState)
     {
-        return ImportFileWorkflowAsync(workflowState);
+        return ImportOneProcessPointsAsync(workflowState);
     }
 
     internal static void ApplyImportFileState(ImportFileDialogViewModel viewModel, OneProcessWorkflowImportFileState state)
     {
-        SetDialogText(state.TextFilePath, value => viewModel.TextFilePath = value);
-        SetDialogText(state.DataSource, value => viewModel.DataSource = value);
+        SetIfPresent(state.TextFilePath, value => viewModel.FilePath = value);
+        SetIfPresent(state.DataSource, value => viewModel.DataSource = value);
 
         viewModel.LabelParcelNumber = state.LabelParcelNumber;
         viewModel.LabelSurveyNumber = state.LabelSurveyNumber;

@@ -999,7 +999,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The log line joins localized text fragments with the two counts and the root path,
             // in that order. Reordering the arguments would misalign the numbers with their
             // labels.
-            global::CloudSync2.AppLogger.WriteLog($"{global::Localization.StringTable.EDA()}{result.CreatedFolders.Count}{global::Localization.StringTable.EDa()}{result.ExistingFolders.Count}{global::Localization.StringTable.EDB()}{appPathService.SeltaNoRoot}");
+            global::CloudSync2.AppLogger.WriteLog($"{(global::Localization.StringTable.EDA())}{result.CreatedFolders.Count}{(global::Localization.StringTable.EDa())}{result.ExistingFolders.Count}{(global::Localization.StringTable.EDB())}{appPathService.SeltaNoRoot}");
         }
         catch (Exception e)
         {

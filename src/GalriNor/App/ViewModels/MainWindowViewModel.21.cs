@@ -8,6 +8,7 @@ using Avalonia.Threading;
 using Collections;
 using Localization;
 using Platform;
+using Subdivision;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
@@ -69,30 +70,31 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public async Task RefreshTinSurfacesAsync()
     {
-        CadOpenDocument pdfDocument = Engine.GetActiveDocument();
-        // Export needs both an open CAD document and at least one entity. An empty drawing stops
-        // here with a status hint.
-        if (pdfDocument.CadDocument == null || pdfDocument.Entities.Count == 0)
+        CadOpenDocument pdfDocument = documentService.ActiveDocument;
+        // Export needs an open drawing with at least one entity. An empty drawing stops here with
+        // a status hint.
+        if (pdfDocument == null || pdfDocument.Engine.Entities.Count == 0)
         {
-            StatusMessage = "Export is available after a CAD drawing or entities tag project has been opened.";
+            StatusText = "Export is available after a CAD drawing or entities tag project has been opened.";
             return;
         }
 
-        string projectName = ResolveExportProjectName(pdfDocument);
-        var dialog = new ExportToKmlDialogViewModel(new ExportToKmlDialogSettings
-        {
-            ProjectName = projectName,
-            Format = CadExportFormat.Kmz
-        });
-        string? fullPath = await ExportToKmlAsync(pdfDocument, dialog);
-        // A null or blank path means the export was cancelled or not written, so the status
+        // The dialog opens on the options stored with the drawing, as the export command does.
+        var settings = SidecarStore.CollectStringValues(pdfDocument.NodSidecarData, "KML_OPTS");
+        var dialog = new ExportToKmlDialogViewModel(
+            pdfDocument.Engine.Layers.Layers.Select(layer => layer.Name),
+            GetDefaultExportPath(pdfDocument, settings),
+            settings,
+            appSettings.SentinelHubApiKey);
+        string? status = await ExportToKmlAsync(pdfDocument, dialog);
+        // A null or blank status means the export was cancelled or not written, so the status
         // message is left unchanged.
-        if (string.IsNullOrWhiteSpace(fullPath))
+        if (string.IsNullOrWhiteSpace(status))
         {
             return;
         }
 
-        StatusMessage = $"Export saved to {Path.GetFileName(fullPath)}.";
+        StatusText = status;
     }
 
     private IReadOnlyList<ViewTin3dSurfaceOption> GetTinSurfaceOptions()

@@ -228,9 +228,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         appSettings.CanvasTheme = theme;
         settingsStore.Save(appSettings);
-        // The theme brush is a derived property, so it is raised by name after the setting
+        // The dark-canvas flag is a derived property, so it is raised by name after the setting
         // changes.
-        OnPropertyChanged(nameof(CanvasThemeBrush));
+        OnPropertyChanged(nameof(IsDarkCanvas));
     }
 
     private void SendCommandLineInput(string commandText, string displayText, bool isEcho, string source)
@@ -361,7 +361,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private static void ConfigureEntityDisplay(CadDrawing drawing)
     {
-        ScEntity.SetColorResolver(new Func<ScEntity, int>(drawing.GetResolvedLineWeight));
+        ScEntity.SetLineWeightResolver(new Func<ScEntity, int>(drawing.GetResolvedLineWeight));
         ScEntity.SetColorResolver(new Func<ScEntity, bool, SKColor>(drawing.ResolveEntityColor));
         ScEntity.LineWeightDisplayEnabled = drawing.LineWeightDisplayEnabled;
 
@@ -386,19 +386,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // null.
         Engine.ApplyGridSettings(appSettings.GridSettings ?? new GridSettings(), false);
         Engine.ApplyOsnapSettings(appSettings.ObjectSnapSettings ?? new OsnapSettings(), false);
-        OnPropertyChanged(nameof(CanvasThemeBrush));
+        OnPropertyChanged(nameof(IsDarkCanvas));
         OnPropertyChanged(nameof(OsnapMarkerSize));
-        OnPropertyChanged(nameof(PickboxSizeLabel));
-        OnPropertyChanged(nameof(OsnapMarkerSizeLabel));
-        OnPropertyChanged(nameof(PickboxSizeIsXs));
-        OnPropertyChanged(nameof(PickboxSizeIsSmall));
-        OnPropertyChanged(nameof(PickboxSizeIsMedium));
-        OnPropertyChanged(nameof(PickboxSizeIsLarge));
-        OnPropertyChanged(nameof(OsnapMarkerSizeIsSmall));
-        OnPropertyChanged(nameof(OsnapMarkerSizeIsStandard));
-        OnPropertyChanged(nameof(OsnapMarkerSizeIsLarge));
-        OnPropertyChanged(nameof(PickboxSizeOptionSummary));
-        OnPropertyChanged(nameof(OsnapMarkerSizeOptionSummary));
+        OnPropertyChanged(nameof(PickboxSize));
         ApplyAndroidStylusSettings();
     }
 

@@ -105,11 +105,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         switch (result.Action)
         {
-            case DrawingDirectoryBrowserAction.OpenInApp:
+            case DrawingDirectoryBrowserAction.LoadScalc1ViaImport:
                 await LoadFileAsync(result.Path);
                 return;
 
-            case DrawingDirectoryBrowserAction.OpenExternally:
+            case DrawingDirectoryBrowserAction.OpenCad:
                 FileOpenResult openResult = await OpenDrawingDirectoryExternalFileAsync(result.Path);
                 CommandLineService.Record(openResult.Message);
                 if (!openResult.Succeeded)
@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 }
                 return;
 
-            case DrawingDirectoryBrowserAction.OpenProject:
+            case DrawingDirectoryBrowserAction.LoadScalc1:
                 // A true result means the project was handled, so the not-found message is shown
                 // only when the check returns false.
                 if (await CheckFileAccessAsync(result.Path))

@@ -294,7 +294,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            vm.OnPropertyChanged(
+            vm.LoadTraverseData(
                 await File.ReadAllTextAsync(path));
 
             CommandLineService.Record(StringTable.FFl() + Path.GetFileName(path) + StringTable.aRH());

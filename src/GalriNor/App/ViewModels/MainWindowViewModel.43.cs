@@ -22,9 +22,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 {
 	private async Task ProcessMigrationAsync(CadOpenDocument document, MigrateToSeltaNoDialogResult result)
 	{
-		// Conversion type A is only reported to the user and ends the command before the drawing
+		// Conversion type None is only reported to the user and ends the command before the drawing
 		// or the sidecar is touched.
-		if (result.ConversionType == NMaxConversionType.A)
+		if (result.ConversionType == NMaxConversionType.None)
 		{
 			CommandLineService.Record(StringTable.FFS());
 			await ShowMessageAsync(StringTable.avV(), StringTable.FFs());
@@ -64,7 +64,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		documentService.RefreshActiveDocument();
 		RefreshViewState();
 		redrawRequested?.Invoke();
-		string text = ((result.ConversionType == NMaxConversionType.B) ? StringTable.BdB() : StringTable.BdA());
+		string text = ((result.ConversionType == NMaxConversionType.ConsolidationSubdivision) ? StringTable.BdB() : StringTable.BdA());
 		CommandLineService.Record(StringTable.FFy() + text + StringTable.ESh());
 		CommandLineService.Record(StringTable.Fes() + nMaxMigrationResult.Message);
 		// Blank stat messages are skipped here and again in the dialog text below, so the command
@@ -127,7 +127,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			SimpleSketchDialogViewModel dialogViewModel = new SimpleSketchDialogViewModel(document.NodSidecarData, isLoading);
 			SimpleSketchDialogResult cadSimpleSketchDialog = await ShowSimpleSketchDialogAsync(dialogViewModel);
 			isLoading = dialogViewModel.IsAutoSketch;
-			if (cadSimpleSketchDialog == null || cadSimpleSketchDialog.Action == SimpleSketchDialogAction.Cancel)
+			if (cadSimpleSketchDialog == null || cadSimpleSketchDialog.Action == SimpleSketchDialogAction.Close)
 			{
 				canvasHost.Clear();
 				CommandLineService.Record(StringTable.Ffa());

@@ -143,7 +143,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 break;
             }
 
-            if (createTdTableComplexDialogResult.Action == CreateTdTableComplexDialogAction.SetPlotScale)
+            if (createTdTableComplexDialogResult.Action == CreateTdTableComplexDialogAction.Preferences)
             {
                 await this.ShowPreferencesAsync(PreferencesPage.PlottingScale);
                 continue;
@@ -157,16 +157,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             string text2;
             switch (createTdTableComplexDialogResult.Action)
             {
-                case CreateTdTableComplexDialogAction.CreateTable:
+                case CreateTdTableComplexDialogAction.Generate:
                     text2 = StringTable.Fgw();
                     break;
                 case CreateTdTableComplexDialogAction.InsertTable:
                     text2 = StringTable.FgX();
                     break;
-                case CreateTdTableComplexDialogAction.UpdateTable:
+                case CreateTdTableComplexDialogAction.Apply:
                     text2 = StringTable.Fgx();
                     break;
-                case CreateTdTableComplexDialogAction.ExportTable:
+                case CreateTdTableComplexDialogAction.Export:
                     text2 = StringTable.FgY();
                     break;
                 default:

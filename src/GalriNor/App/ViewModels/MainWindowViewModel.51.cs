@@ -200,7 +200,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return;
             }
 
-            if (dialogResult.Action == EditLotInfoDialogAction.PickPolyline)
+            if (dialogResult.Action == EditLotInfoDialogAction.Select)
             {
                 // Bridges the callback-based pick command to await; TrySetResult tolerates the
                 // callback firing more than once.
@@ -232,7 +232,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             // Any action other than pick or save just reopens the dialog; only closing it (null
             // result) ends the command.
-            if (dialogResult.Action != EditLotInfoDialogAction.SaveInfo)
+            if (dialogResult.Action != EditLotInfoDialogAction.Update)
             {
                 continue;
             }

@@ -105,7 +105,7 @@ private async Task ShowLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? rest
 
             // A pick request runs the on-screen text pick and reopens the dialog, with no parcel
             // command started. A pick action with no target falls through to the normal path.
-            if (result.Action == LotInfoDialogAction.PickOnScreen && result.TextPickTarget != null)
+            if (result.Action == LotInfoDialogAction.PickText && result.TextPickTarget != null)
             {
                 await RunLotInfoTextPickAsync(dialog, result.TextPickTarget.Value);
                 continue;

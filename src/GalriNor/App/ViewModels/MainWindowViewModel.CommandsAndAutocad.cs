@@ -42,7 +42,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         IReadOnlyList<ControlPoint> controlPoints = GnssCadExporter.BuildControlPoints(project);
         // CreateBlocks is the only action allowed to run with no control points, because it builds
         // block definitions from the engine alone and never reads the project.
-        if (controlPoints.Count == 0 && request.Action != LicenseFeature.CreateBlocks)
+        if (controlPoints.Count == 0 && request.Action != LicenseFeature.FirstAlt)
         {
             return new GnssCadWorkspaceActionResult(false, L("GNSS.HolderCad.NoFiles"), 0);
         }
@@ -59,7 +59,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 string message = $"{L("GNSS.CAD.ImportProjectPointsComplete")}{result.StationCount}{L("GNSS.CAD.ImportProjectPointsOverlay")}";
                 return new GnssCadWorkspaceActionResult(importedProjectPoints, message, result.CreatedEntityCount);
             }
-            case LicenseFeature.CreateBlocks:
+            case LicenseFeature.FirstAlt:
             {
                 GnssBlockCreationResult result = gnssProjectImporter.CreateBlockDefinitions(Engine);
                 // A zero or negative block count still counts as success, since finding nothing to
@@ -69,7 +69,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     : $"{L("GNSS.CAD.CreatedBlocksComplete")}{result.CreatedBlockCount}{L("GNSS.CAD.CreatedBlocksSuffix")}";
                 return new GnssCadWorkspaceActionResult(true, message, result.CreatedBlockCount);
             }
-            case LicenseFeature.Table:
+            case LicenseFeature.Second:
             {
                 // The null argument is passed on as is, and its meaning is decided inside the
                 // importer.
@@ -83,7 +83,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     : $"{L("GNSS.CAD.TableInsertedComplete")}{result.RowCount}{L("GNSS.CAD.TableRowsSuffix")}";
                 return new GnssCadWorkspaceActionResult(insertedTable, message, result.CreatedEntityCount);
             }
-            case LicenseFeature.Diagram:
+            case LicenseFeature.SecondAlt:
             {
                 GnssCadDiagramResult result = gnssProjectImporter.ImportControlDiagram(Engine, project, null);
                 bool insertedDiagram = result.CreatedEntityCount > 0;
@@ -94,7 +94,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     : $"{L("GNSS.CAD.DiagramInsertedComplete")}{result.StationCount}{L("GNSS.CAD.ItemsSuffix")}";
                 return new GnssCadWorkspaceActionResult(insertedDiagram, message, result.CreatedEntityCount);
             }
-            case LicenseFeature.ExportPointDatabase:
+            case LicenseFeature.Third:
             {
                 GnssPointDatabaseExportResult result = gnssProjectImporter.ExportPointDatabase(Engine, project);
                 // The export succeeds only when at least one point was written to the group, and
@@ -103,14 +103,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 string message = $"{L("GNSS.CAD.ExportPointDatabaseComplete")}{result.PointCount}{L("GNSS.CAD.GroupToken")}{result.PointGroupName}{L("GNSS.CAD.ExportPointDatabaseSuffix")}";
                 return new GnssCadWorkspaceActionResult(exportedPoints, message, result.PointCount);
             }
-            case LicenseFeature.IntegrateTin:
+            case LicenseFeature.ThirdAlt:
             {
                 // The TIN step supplies its own message, so only the point count is read here to
                 // decide success.
                 GnssTinIntegrationResult result = gnssProjectImporter.IntegrateWithTin(Engine, project);
                 return new GnssCadWorkspaceActionResult(result.PointCount > 0, result.Message, result.PointCount);
             }
-            case LicenseFeature.TraverseControlFile:
+            case LicenseFeature.Fourth:
             {
                 (string firstControlName, string secondControlName) = ResolvePointNumbers(controlPoints, request.ControlA, request.ControlB);
 
@@ -126,7 +126,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // whatever the file holds.
                 return new GnssCadWorkspaceActionResult(exportResult.Succeeded, exportResult.Message, exportResult.Succeeded ? 2 : 0, exportResult.FilePath);
             }
-            case LicenseFeature.ExportStakeout:
+            case LicenseFeature.FourthAlt:
             {
                 // The stakeout export does reuse the point-database "complete" prefix, and success
                 // means at least one point was exported.

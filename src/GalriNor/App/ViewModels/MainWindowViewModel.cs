@@ -175,7 +175,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandLog = new EtdPackageBuilder(null, null, null, null);
         boundaryTool = new TransmittalBuilder(null, null, null, null);
         textEditor = new SurveyReturnsPipeline(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
-        linetypes = new SketchPlanBuilder(null, null, null, null, null, null, null);
+        linetypes = new SketchPlanBuilder();
         fonts = new LotDescriptionService(null, null, null);
         toolbarBuilder = new ParcelReportChecker();
         projectNavigator = new FileExplorerLauncher();

@@ -17,5 +17,7 @@ public enum SubdivisionComplianceDialogAction
     CreateCommunityFacilities,
     CalculateRequirements,
     CalculateFromDrawing,
-    GenerateReport
+    GenerateReport,
+    RetracementNeatenBoundaryBySurveyComplianceTool,
+    ProposedSubdivisionPartitionBoundariesBySurveyComplianceTool
 }

@@ -12,8 +12,8 @@ namespace GalriNor.App.Views;
 public sealed class ConvertTraversePanel : UserControl
 {
     /// <summary>
-    /// This is raised with the view model's result for Back, EditBackSight or Continue. The panel
-    /// does not close itself.
+    /// This is raised with the view model's result for Cancel (Back), ApplyPresets (the back-sight
+    /// pick) or Continue. The panel does not close itself.
     /// </summary>
     public event Action<ConvertTraverseDialogResult>? RequestClose;
 
@@ -25,14 +25,14 @@ public sealed class ConvertTraversePanel : UserControl
         string title = SeltaNoAndroidResources.Strings["HeaderDataFieldsTitle"];
         var content = new StackPanel { Spacing = 10 };
         content.Children.Add(CreateFieldGrid(
-            (SeltaNoAndroidResources.Strings["Label"], nameof(ConvertTraverseDialogViewModel.TraverseLabel)),
-            (SeltaNoAndroidResources.Strings["Bearings"], nameof(ConvertTraverseDialogViewModel.TraverseBearingUnits)),
-            (SeltaNoAndroidResources.Strings["Precision"], nameof(ConvertTraverseDialogViewModel.PrecisionImportSummary))));
-        content.Children.Add(CreateCheckBox(SeltaNoAndroidResources.Strings["IncludeBackSightInTraverseReport"], nameof(ConvertTraverseDialogViewModel.IncludeBackSightInReport)));
+            (SeltaNoAndroidResources.Strings["Label"], nameof(ConvertTraverseDialogViewModel.SupportedBlockNames)),
+            (SeltaNoAndroidResources.Strings["Bearings"], nameof(ConvertTraverseDialogViewModel.SourceTraverseLayer)),
+            (SeltaNoAndroidResources.Strings["Precision"], nameof(ConvertTraverseDialogViewModel.TargetTraverseLayers))));
+        content.Children.Add(CreateCheckBox(SeltaNoAndroidResources.Strings["IncludeBackSightInTraverseReport"], nameof(ConvertTraverseDialogViewModel.HasBackSightPoint)));
         content.Children.Add(CreateHeader(SeltaNoAndroidResources.Strings["TraverseObservations"]));
         content.Children.Add(CreateButtonRow(
-            CreateAction(SeltaNoAndroidResources.Strings["Back"], () => RequestClose?.Invoke(viewModel.BuildResult(ConvertTraverseDialogAction.Back))),
-            CreateAction(viewModel.BackSightButtonText, () => RequestClose?.Invoke(viewModel.BuildResult(ConvertTraverseDialogAction.EditBackSight))),
+            CreateAction(SeltaNoAndroidResources.Strings["Back"], () => RequestClose?.Invoke(viewModel.BuildResult(ConvertTraverseDialogAction.Cancel))),
+            CreateAction(viewModel.BackSightButtonText, () => RequestClose?.Invoke(viewModel.BuildResult(ConvertTraverseDialogAction.ApplyPresets))),
             CreateAction(SeltaNoAndroidResources.Strings["Continue"], () => RequestClose?.Invoke(viewModel.BuildResult(ConvertTraverseDialogAction.Continue)), true)));
 
         Content = CreateHeaderedPanel(title, content);
@@ -45,7 +45,7 @@ public sealed class ConvertTraversePanel : UserControl
         SeltaNoAndroidPanelHelpers.CreateBoundCheckBox(text, property);
 
     private static TextBlock CreateHeader(string text) =>
-        SeltaNoAndroidPanelHelpers.CreateWrappedText(text);
+        new() { Text = text, Classes = { "ItemMeta" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
 
     private static Button CreateAction(string text, Action click, bool isPrimary = false) =>
         SeltaNoAndroidPanelHelpers.CreateActionButton(text, click, isPrimary);

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using GalriNor.App.Services.CrossSection;
 using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views;

@@ -57,29 +57,27 @@ public sealed class DarSignatoryPanel : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
 
-        // Only the first path uses nameof; the rest are literal property names on
-        // DarSignatoryRecord, which a rename would not update.
         grid.Children.Add(BuildSection("Primary Signatory", BuildFieldStrip(
-            ("Registration Number", nameof(DarSignatoryRecord.RegistrationNumber)),
-            ("Name", "Name"),
-            ("Position", "Position"),
-            ("Company", "Company"),
-            ("Address", "Address"),
-            ("Phone", "Phone"),
-            ("Email", "Email"),
-            ("Date Signed", "DateSigned"))));
+            ("Name", nameof(DarSignatoryRecord.NameGalbedor)),
+            ("Position", nameof(DarSignatoryRecord.PosGalbedor)),
+            ("Issued At", nameof(DarSignatoryRecord.IssuedAtGalbedor)),
+            ("Res. Cert. Date", nameof(DarSignatoryRecord.DateResGalbedor)),
+            ("Res. Cert. No.", nameof(DarSignatoryRecord.ResCertGalbedor)),
+            ("Employee ID", nameof(DarSignatoryRecord.EmpIDGalbedor)),
+            ("Office", nameof(DarSignatoryRecord.AdOfcGalbedor)),
+            ("ID Date", nameof(DarSignatoryRecord.DateIDGalbedor)))));
 
-        // The secondary group mirrors the primary labels but binds to properties prefixed with
-        // Secondary, placed in the second column.
+        // The secondary group mirrors the primary labels but binds to the Director properties,
+        // placed in the second column.
         var right = BuildSection("Secondary Signatory", BuildFieldStrip(
-            ("Registration Number", "SecondaryRegistrationNumber"),
-            ("Name", "SecondaryName"),
-            ("Position", "SecondaryPosition"),
-            ("Company", "SecondaryCompany"),
-            ("Address", "SecondaryAddress"),
-            ("Phone", "SecondaryPhone"),
-            ("Email", "SecondaryEmail"),
-            ("Date Signed", "SecondaryDateSigned")));
+            ("Name", nameof(DarSignatoryRecord.NameDirector)),
+            ("Position", nameof(DarSignatoryRecord.PosDirector)),
+            ("Issued At", nameof(DarSignatoryRecord.IssuedAtDirector)),
+            ("Res. Cert. Date", nameof(DarSignatoryRecord.DateResDirector)),
+            ("Res. Cert. No.", nameof(DarSignatoryRecord.ResCertDirector)),
+            ("Employee ID", nameof(DarSignatoryRecord.EmpIDDirector)),
+            ("Office", nameof(DarSignatoryRecord.AdOfcDirector)),
+            ("ID Date", nameof(DarSignatoryRecord.DateIDDirector))));
         Grid.SetColumn(right, 1);
         grid.Children.Add(right);
 

@@ -4,7 +4,6 @@ using GalriNor.App.Models;
 using GalriNor.App.Models.Gnss;
 using GalriNor.App.Services.Gnss;
 using GalriNor.App.Services.Project;
-using GalriNor.App.Services.Settings;
 using GalriNor.App.Services.Shell;
 using GalriNor.App.ViewModels;
 using Alignment;

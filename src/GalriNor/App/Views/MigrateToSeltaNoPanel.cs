@@ -55,8 +55,8 @@ public sealed class MigrateToSeltaNoPanel : UserControl
         AddCanvasControl(canvas, tabs, 12, 12);
         // Yes and No are both 104 wide. They sit at x 105 and 240, which leaves a 31-pixel gap
         // between them. Only Yes gets the primary style.
-        AddCanvasControl(canvas, CreateActionButton(SeltaNoAndroidResources.Strings["Yes"], MigrateToSeltaNoDialogAction.Yes, true), 105, 312);
-        AddCanvasControl(canvas, CreateActionButton(SeltaNoAndroidResources.Strings["No"], MigrateToSeltaNoDialogAction.No), 240, 312);
+        AddCanvasControl(canvas, CreateActionButton(SeltaNoAndroidResources.Strings["Yes"], MigrateToSeltaNoDialogAction.DoMigration, true), 105, 312);
+        AddCanvasControl(canvas, CreateActionButton(SeltaNoAndroidResources.Strings["No"], MigrateToSeltaNoDialogAction.Cancel), 240, 312);
         return canvas;
     }
 
@@ -75,11 +75,11 @@ public sealed class MigrateToSeltaNoPanel : UserControl
         AddSection(canvas, SeltaNoAndroidResources.Strings["StationNumbering"], 6, 6, 412, 80);
         // Both radio buttons share one GroupName, so checking one clears the other. Each still
         // writes back through its own two-way bound property.
-        AddRadioButton(canvas, SeltaNoAndroidResources.Strings["Automatic"], nameof(MigrateToSeltaNoDialogViewModel.UseAutomaticStationNumbering), 31, 41, 106);
-        AddRadioButton(canvas, SeltaNoAndroidResources.Strings["ManualStartingWithTwo"], nameof(MigrateToSeltaNoDialogViewModel.UseManualStartingWithTwo), 206, 41, 204);
+        AddRadioButton(canvas, SeltaNoAndroidResources.Strings["Automatic"], nameof(MigrateToSeltaNoDialogViewModel.IsSubdivision), 31, 41, 106);
+        AddRadioButton(canvas, SeltaNoAndroidResources.Strings["ManualStartingWithTwo"], nameof(MigrateToSeltaNoDialogViewModel.IsConsolidationSubdivision), 206, 41, 204);
 
         AddSection(canvas, SeltaNoAndroidResources.Strings["Options"], 6, 105, 412, 80);
-        AddCheckBox(canvas, SeltaNoAndroidResources.Strings["ConvertDualDirectionLinesToZeroLength"], nameof(MigrateToSeltaNoDialogViewModel.ConvertDualDirectionLinesToZeroLength), 31, 135, 195);
+        AddCheckBox(canvas, SeltaNoAndroidResources.Strings["ConvertDualDirectionLinesToZeroLength"], nameof(MigrateToSeltaNoDialogViewModel.ConvertExistingTraverse), 31, 135, 195);
         // The text scale button sits beside the checkbox inside the Options section, whose box
         // spans y 105 to 185.
         AddCanvasControl(canvas, CreateTextScaleControl(), 226, 130);
@@ -105,7 +105,7 @@ public sealed class MigrateToSeltaNoPanel : UserControl
         // The section box spans y 72 to 190. The checkbox, label, text box and Apply button inside
         // it are placed between y 106 and 173.
         AddSection(canvas, SeltaNoAndroidResources.Strings["DwgDxfTextScale"], 6, 72, 412, 118);
-        AddCheckBox(canvas, SeltaNoAndroidResources.Strings["MultipleDrawingUnitsReadMe"], nameof(MigrateToSeltaNoDialogViewModel.ApplyIndividualDrawingTextScales), 31, 106, 170);
+        AddCheckBox(canvas, SeltaNoAndroidResources.Strings["MultipleDrawingUnitsReadMe"], nameof(MigrateToSeltaNoDialogViewModel.FromGedFile), 31, 106, 170);
         var scaleLabel = new TextBlock
         {
             Text = SeltaNoAndroidResources.Strings["TextScale"],
@@ -116,7 +116,7 @@ public sealed class MigrateToSeltaNoPanel : UserControl
         };
         // The label, text box and Apply button all bind IsEnabled to the same property, so the
         // whole text scale row turns on and off together.
-        scaleLabel.Bind(InputElement.IsEnabledProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.IsTextScaleEditable)));
+        scaleLabel.Bind(InputElement.IsEnabledProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.IsGedFileInputEnabled)));
         AddCanvasControl(canvas, scaleLabel, 31, 146);
 
         var textBox = new TextBox
@@ -128,15 +128,14 @@ public sealed class MigrateToSeltaNoPanel : UserControl
             FontFamily = new FontFamily(SeltaNoAndroidTheme.FontFamilyName),
             FontSize = 12
         };
-        // This binding is two-way on the raw text. Parsing or validation of the typed scale is
-        // left to the view model.
-        textBox.Bind(TextBox.TextProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.SharedTextScaleText), BindingMode.TwoWay));
-        textBox.Bind(InputElement.IsEnabledProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.IsTextScaleEditable)));
+        // This binding is two-way on the raw text; the view model keeps the path as typed.
+        textBox.Bind(TextBox.TextProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.GeSurveyFilePath), BindingMode.TwoWay));
+        textBox.Bind(InputElement.IsEnabledProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.IsGedFileInputEnabled)));
         AddCanvasControl(canvas, textBox, 96, 142);
 
         var applyButton = CreateSimpleButton(SeltaNoAndroidResources.Strings["ApplyToAll"], 104, 31);
-        applyButton.Bind(Button.CommandProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.ApplyTextScaleToAllCommand)));
-        applyButton.Bind(InputElement.IsEnabledProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.IsTextScaleEditable)));
+        applyButton.Bind(Button.CommandProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.BrowseGedFileCommand)));
+        applyButton.Bind(InputElement.IsEnabledProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.IsGedFileInputEnabled)));
         AddCanvasControl(canvas, applyButton, 306, 138);
 
         return canvas;
@@ -157,7 +156,7 @@ public sealed class MigrateToSeltaNoPanel : UserControl
         var control = new RadioButton
         {
             Content = label,
-            GroupName = nameof(MigrateToSeltaNoDialogViewModel.UseAutomaticStationNumbering),
+            GroupName = nameof(MigrateToSeltaNoDialogViewModel.IsSubdivision),
             Width = width,
             Height = 24,
             FontFamily = new FontFamily(SeltaNoAndroidTheme.FontFamilyName),
@@ -201,15 +200,15 @@ public sealed class MigrateToSeltaNoPanel : UserControl
         var button = CreateSimpleButton(SeltaNoAndroidResources.Strings["ChangeDwgDxfTextScale"], 184, 42);
         // Binding Content replaces the literal caption passed in, once the binding resolves to a
         // value.
-        button.Bind(ContentControl.ContentProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.SharedTextScaleDisplayText)));
-        button.Bind(InputElement.IsEnabledProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.ShowTextScaleOption)));
-        // This button closes the dialog with the ShowTextScalePanel action instead of opening
-        // anything itself, so the host has to handle that action.
+        button.Bind(ContentControl.ContentProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.BackSightButtonText)));
+        button.Bind(InputElement.IsEnabledProperty, new Binding(nameof(MigrateToSeltaNoDialogViewModel.CanPickBackSight)));
+        // This button closes the dialog with the ApplyPresets action instead of opening anything
+        // itself; the host then starts the back-sight pick.
         button.Click += (_, _) =>
         {
             if (DataContext is MigrateToSeltaNoDialogViewModel vm)
             {
-                RequestClose?.Invoke(vm.CreateResult(MigrateToSeltaNoDialogAction.ShowTextScalePanel));
+                RequestClose?.Invoke(vm.CreateResult(MigrateToSeltaNoDialogAction.ApplyPresets));
             }
         };
         return button;

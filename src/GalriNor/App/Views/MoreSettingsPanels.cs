@@ -82,7 +82,7 @@ public sealed class MoreSettingsLauncherPanel : UserControl
         }
 
         Content = WrapWithTitle(
-            Localization.StringTable.MoreSettingsTitle(),
+            global::Localization.StringTable.MoreSettingsTitle(),
             new StackPanel
             {
                 Spacing = 10,

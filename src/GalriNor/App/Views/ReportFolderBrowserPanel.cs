@@ -44,7 +44,7 @@ public sealed class ReportFolderBrowserPanel : UserControl
             Classes = { "app-copy" },
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding(nameof(ReportFolderBrowserViewModel.FullPath))
+            [!TextBlock.TextProperty] = new Binding(nameof(ReportFolderBrowserViewModel.CurrentFolder))
         });
 
         // Header row is a fixed 34 high and sits outside the ListBox, so it stays put while the
@@ -58,20 +58,18 @@ public sealed class ReportFolderBrowserPanel : UserControl
         // alone misaligns headers with cells.
         var headerHost = BuildHeaderGrid();
         headerHost.Background = Brushes.Transparent;
-        AddHeader(headerHost, nameof(ReportFolderItemViewModel.FolderName), 0);
-        AddHeader(headerHost, nameof(ReportFolderItemViewModel.Modified), 1);
-        AddHeader(headerHost, nameof(ReportFolderItemViewModel.FolderSize), 2);
-        // Fourth header text comes from a view-model constant, unlike the other three which reuse
-        // property names as titles.
-        AddHeader(headerHost, ReportFolderBrowserViewModel.LocalDriveSizeColumn, 3);
+        AddHeader(headerHost, nameof(ReportFolderItemViewModel.Name), 0);
+        AddHeader(headerHost, nameof(ReportFolderItemViewModel.DateModified), 1);
+        AddHeader(headerHost, nameof(ReportFolderItemViewModel.Size), 2);
+        AddHeader(headerHost, nameof(ReportFolderItemViewModel.Type), 3);
         listHost.Children.Add(headerHost);
 
         // SelectedItem binds TwoWay so the view model sees the user's choice, which Open and
-        // Delete act on.
+        // Open With act on.
         var list = new ListBox
         {
             ItemTemplate = new FuncDataTemplate<ReportFolderItemViewModel>((_, _) => BuildRow()),
-            [!Avalonia.Controls.ItemsControl.ItemsSourceProperty] = new Binding(nameof(ReportFolderBrowserViewModel.ReportFolders)),
+            [!Avalonia.Controls.ItemsControl.ItemsSourceProperty] = new Binding(nameof(ReportFolderBrowserViewModel.Items)),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding(nameof(ReportFolderBrowserViewModel.SelectedItem)) { Mode = BindingMode.TwoWay },
             MinHeight = 320
         };
@@ -106,11 +104,12 @@ public sealed class ReportFolderBrowserPanel : UserControl
             HorizontalAlignment = HorizontalAlignment.Right,
             Spacing = 8
         };
-        actions.Children.Add(Action("Set Reports Folder", nameof(ReportFolderBrowserViewModel.SetReportsFolderCommand), minWidth: 118));
+        actions.Children.Add(Action("Set Reports Folder", nameof(ReportFolderBrowserViewModel.CopyPathCommand), minWidth: 118));
         actions.Children.Add(Action("Open", nameof(ReportFolderBrowserViewModel.OpenCommand), isDefault: true, 92));
-        actions.Children.Add(Action("New Folder", nameof(ReportFolderBrowserViewModel.CreateNewFolderCommand), minWidth: 132));
-        actions.Children.Add(Action("Delete", nameof(ReportFolderBrowserViewModel.DeleteFolderCommand), minWidth: 96));
-        actions.Children.Add(Action("Cancel", nameof(ReportFolderBrowserViewModel.CancelCommand), minWidth: 84));
+        actions.Children.Add(Action("Open With", nameof(ReportFolderBrowserViewModel.OpenWithCommand), minWidth: 96));
+        actions.Children.Add(Action("Up", nameof(ReportFolderBrowserViewModel.UpCommand), minWidth: 84));
+        actions.Children.Add(Action("Refresh", nameof(ReportFolderBrowserViewModel.RefreshCommand), minWidth: 96));
+        actions.Children.Add(Action("Close", nameof(ReportFolderBrowserViewModel.CloseCommand), minWidth: 84));
         Grid.SetRow(actions, 3);
         grid.Children.Add(actions);
 
@@ -157,10 +156,10 @@ public sealed class ReportFolderBrowserPanel : UserControl
         var grid = BuildHeaderGrid();
         // A 1 unit top and bottom margin separates rows; header cells have none.
         grid.Margin = new Thickness(0, 1);
-        AddCell(grid, nameof(ReportFolderItemViewModel.FolderName), 0);
-        AddCell(grid, nameof(ReportFolderItemViewModel.Modified), 1);
-        AddCell(grid, nameof(ReportFolderItemViewModel.FolderSize), 2);
-        AddCell(grid, nameof(ReportFolderItemViewModel.LocalDriveSize), 3);
+        AddCell(grid, nameof(ReportFolderItemViewModel.Name), 0);
+        AddCell(grid, nameof(ReportFolderItemViewModel.DateModified), 1);
+        AddCell(grid, nameof(ReportFolderItemViewModel.Size), 2);
+        AddCell(grid, nameof(ReportFolderItemViewModel.Type), 3);
         return grid;
     }
 

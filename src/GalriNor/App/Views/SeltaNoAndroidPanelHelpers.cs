@@ -50,7 +50,7 @@ internal static class SeltaNoAndroidPanelHelpers
     {
         var panel = new StackPanel { Spacing = 6 };
         // Names listed here are never given editors on any target, whatever its type.
-        var skip = new HashSet<string> { nameof(IDialogResultAccessor.DialogResult), nameof(SeltaNoInputDialogViewModel.Title), nameof(SeltaNoFromGeometricPointsDialogViewModel.ScaleFactor), nameof(SeltaNoOffsetDistanceDialogViewModel.IsPercent), nameof(SeltaNoOffsetDistanceDialogViewModel.OffsetValue), nameof(SeltaNoTransformByAnchorDialogViewModel.UseObjectOrigin), nameof(SeltaNoTransformByAnchorDialogViewModel.Angle) };
+        var skip = new HashSet<string> { "DialogResult", "Title", "ScaleFactor", "IsPercent", "OffsetValue", "UseObjectOrigin", "Angle" };
         foreach (var property in target.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
         {
             // Only public read-write instance properties get editors; command properties are

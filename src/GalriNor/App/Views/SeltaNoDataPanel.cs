@@ -37,9 +37,9 @@ public sealed class SeltaNoDataPanel : UserControl
             }
             : new TextBlock { IsVisible = false });
         body.Children.Add(Buttons(
-            Button(viewModel.CancelText, viewModel.ClearValues),
-            Button(viewModel.ClearText, () => RequestClose?.Invoke(false)),
-            Button(viewModel.SaveText, () => RequestClose?.Invoke(true), true)));
+            Button("Clear", viewModel.ClearValues),
+            Button("Cancel", () => RequestClose?.Invoke(false)),
+            Button("OK", () => RequestClose?.Invoke(true), true)));
         Content = Panel(title, body);
     }
 

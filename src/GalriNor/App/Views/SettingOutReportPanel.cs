@@ -23,7 +23,7 @@ public sealed class SettingOutReportPanel : UserControl
 
     private static Control BuildContent()
     {
-        // Row 4 is star-sized so the range-details text absorbs spare height and the OK/Cancel row
+        // Row 4 is star-sized so the status text absorbs spare height and the Export/Cancel row
         // stays at the bottom.
         var form = new Grid
         {
@@ -34,8 +34,8 @@ public sealed class SettingOutReportPanel : UserControl
         form.Children.Add(new TextBlock { Text = "Setting Out Report", Classes = { "app-section-title" }, FontWeight = Avalonia.Media.FontWeight.SemiBold });
 
         var range = new StackPanel { Spacing = 8 };
-        range.Children.Add(RadioButton("Select By Job", nameof(SettingOutReportDialogViewModel.SelectByJobSelected)));
-        range.Children.Add(RadioButton("Select By Reference Line", nameof(SettingOutReportDialogViewModel.SelectByReferenceLineSelected)));
+        range.Children.Add(RadioButton("Automatic", nameof(SettingOutReportDialogViewModel.IsAutomaticSelected)));
+        range.Children.Add(RadioButton("Manual", nameof(SettingOutReportDialogViewModel.IsManualSelected)));
         var rangeSection = Section("Report Range", range);
         Grid.SetRow(rangeSection, 1);
         form.Children.Add(rangeSection);
@@ -47,26 +47,26 @@ public sealed class SettingOutReportPanel : UserControl
             RowSpacing = 8,
             ColumnSpacing = 8
         };
-        // Rows 0 and 1 pair Start with "First" and End with "Last"; the watermark word matches the
-        // command each row's button runs.
-        AddRangeRow(grid, 0, "Start", nameof(SettingOutReportDialogViewModel.StartValue), "First", nameof(SettingOutReportDialogViewModel.UseFirstCommand));
-        AddRangeRow(grid, 1, "End", nameof(SettingOutReportDialogViewModel.EndValue), "Last", nameof(SettingOutReportDialogViewModel.UseLastCommand));
+        // Row 0 is the report file and row 1 the field notes file; each row's button browses for
+        // its own file.
+        AddRangeRow(grid, 0, "Report", nameof(SettingOutReportDialogViewModel.OutputFilePath), "Report file", nameof(SettingOutReportDialogViewModel.BrowseReportCommand));
+        AddRangeRow(grid, 1, "Field notes", nameof(SettingOutReportDialogViewModel.FieldNotesFilePath), "Field notes file", nameof(SettingOutReportDialogViewModel.BrowseFieldNotesCommand));
         Grid.SetRow(grid, 2);
         form.Children.Add(grid);
 
-        var addNorthing = CheckBox("Also Show Northing and Easting", nameof(SettingOutReportDialogViewModel.AlsoShowNorthingAndEasting));
+        var addNorthing = CheckBox("Open folder after export", nameof(SettingOutReportDialogViewModel.OpenFolderAfterExport));
         Grid.SetRow(addNorthing, 3);
         form.Children.Add(addNorthing);
 
-        var details = Label(nameof(SettingOutReportDialogViewModel.RangeDetails));
-        // Top alignment keeps the details text under the checkbox rather than centred in the
+        var details = Label(nameof(SettingOutReportDialogViewModel.StatusMessage));
+        // Top alignment keeps the status text under the checkbox rather than centred in the
         // stretched row.
         details.VerticalAlignment = VerticalAlignment.Top;
         Grid.SetRow(details, 4);
         form.Children.Add(details);
 
         var actions = Buttons(
-            Button("OK", nameof(SettingOutReportDialogViewModel.OkCommand), true),
+            Button("Export", nameof(SettingOutReportDialogViewModel.ExportCommand), true),
             Button("Cancel", nameof(SettingOutReportDialogViewModel.CancelCommand)));
         Grid.SetRow(actions, 5);
         form.Children.Add(actions);
@@ -96,8 +96,8 @@ public sealed class SettingOutReportPanel : UserControl
         Grid.SetColumn(value, 1);
         grid.Children.Add(value);
 
-        // Button text is the literal "BHM xx.xxx" for both rows; only the bound command differs.
-        var button = Button("BHM xx.xxx", commandBinding);
+        // Button text is the same for both rows; only the bound command differs.
+        var button = Button("Browse...", commandBinding);
         // Both buttons get the same minimum width so the Auto column stays stable.
         button.MinWidth = 96;
         Grid.SetRow(button, row);

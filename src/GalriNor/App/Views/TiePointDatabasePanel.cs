@@ -87,8 +87,8 @@ public sealed class TiePointDatabasePanel : UserControl
             Spacing = 8,
             Children =
             {
-                BuildCommandButton("Monuments found", nameof(TiePointDatabaseDialogViewModel.MonumentsFoundText), 164, 30),
-                BuildCommandButton("Angular misclosure", nameof(TiePointDatabaseDialogViewModel.MisclosureText), 164, 30)
+                BuildCommandButton("Select from database", nameof(TiePointDatabaseDialogViewModel.SelectFromDatabaseCommand), 164, 30),
+                BuildCommandButton("Add", nameof(TiePointDatabaseDialogViewModel.AddCommand), 164, 30)
             }
         });
         statsContent.Children.Add(new StackPanel
@@ -98,10 +98,10 @@ public sealed class TiePointDatabasePanel : UserControl
             Spacing = 8,
             Children =
             {
-                BuildCommandButton("P-Km Error", nameof(TiePointDatabaseDialogViewModel.PKmErrorText), 84, 30),
-                BuildCommandButton("Index 2", nameof(TiePointDatabaseDialogViewModel.Index2Text), 84, 30),
-                BuildCommandButton("OK", nameof(TiePointDatabaseDialogViewModel.ProjectionFactorText), 84, 30, accent: true),
-                BuildCommandButton("Surveyors K1", nameof(TiePointDatabaseDialogViewModel.SurveyorK1Text), 84, 30)
+                BuildCommandButton("Update", nameof(TiePointDatabaseDialogViewModel.UpdateCommand), 84, 30),
+                BuildCommandButton("Delete", nameof(TiePointDatabaseDialogViewModel.DeleteCommand), 84, 30),
+                BuildCommandButton("OK", nameof(TiePointDatabaseDialogViewModel.OkCommand), 84, 30, accent: true),
+                BuildCommandButton("Close", nameof(TiePointDatabaseDialogViewModel.CloseCommand), 84, 30)
             }
         });
         statsBorder.Child = statsContent;
@@ -123,10 +123,8 @@ public sealed class TiePointDatabasePanel : UserControl
             RowSpacing = 6,
             ColumnSpacing = 10
         };
-        AddLabeledControl(grid, "AD_Co-Ordinates", BuildComboBox(nameof(TiePointDatabaseDialogViewModel.AdjustmentCoordinateTypes), nameof(TiePointDatabaseDialogViewModel.SelectedAdjustmentCoordinateType)), 0);
-        // This selected-item path is a literal string, so renaming the view model property will
-        // not flag it and the binding will silently stop updating.
-        AddLabeledControl(grid, "AD_Datums", BuildComboBox(nameof(TiePointDatabaseDialogViewModel.AdjustmentDatums), "SelectedAdjustmentDatum"), 1);
+        AddLabeledControl(grid, "Survey", BuildComboBox(nameof(TiePointDatabaseDialogViewModel.SurveyEntries), nameof(TiePointDatabaseDialogViewModel.SelectedSurvey)), 0);
+        AddLabeledControl(grid, "Monument", BuildComboBox(nameof(TiePointDatabaseDialogViewModel.MonumentNames), nameof(TiePointDatabaseDialogViewModel.SelectedMonumentName)), 1);
         return SectionGroup("AD_Adj Parms", grid);
     }
 
@@ -141,22 +139,21 @@ public sealed class TiePointDatabasePanel : UserControl
             RowSpacing = 5,
             ColumnSpacing = 10
         };
-        AddLabeledControl(grid, "AD_Datums", BuildShortText(nameof(TiePointDatabaseDialogViewModel.GpsDatumText)), 0);
-        AddLabeledControl(grid, "CT_GDA Datum", BuildShortText(nameof(TiePointDatabaseDialogViewModel.GdaDatumText)), 1);
-        AddLabeledControl(grid, "CT_Manual K Factor", BuildShortText(nameof(TiePointDatabaseDialogViewModel.ManualKFactorText)), 2);
-        AddLabeledControl(grid, "Easting", BuildShortText(nameof(TiePointDatabaseDialogViewModel.EastingText)), 3);
-        AddLabeledControl(grid, "Northing", BuildShortText(nameof(TiePointDatabaseDialogViewModel.NorthingText)), 4);
-        AddLabeledControl(grid, "Ellipsoidal Height", BuildShortText(nameof(TiePointDatabaseDialogViewModel.EllipsoidalHeightText)), 5);
-        AddLabeledControl(grid, "Orthometric Height", BuildShortText(nameof(TiePointDatabaseDialogViewModel.OrthometricHeightText)), 6);
-        AddLabeledControl(grid, "Normal Grav 1", BuildShortText(nameof(TiePointDatabaseDialogViewModel.NormalGrav1Text)), 7);
-        AddLabeledControl(grid, "Normal Grav 2", BuildShortText(nameof(TiePointDatabaseDialogViewModel.NormalGrav2Text)), 8);
-        AddLabeledControl(grid, "Geoid Model", BuildShortText(nameof(TiePointDatabaseDialogViewModel.GeoidModelText)), 9);
+        AddLabeledControl(grid, "Monument name", BuildShortText(nameof(TiePointDatabaseDialogViewModel.MonumentName)), 0);
+        AddLabeledControl(grid, "Survey project no.", BuildShortText(nameof(TiePointDatabaseDialogViewModel.SurveyProjectNo)), 1);
+        AddLabeledControl(grid, "Mun./City", BuildShortText(nameof(TiePointDatabaseDialogViewModel.MunCity)), 2);
+        AddLabeledControl(grid, "Easting", BuildShortText(nameof(TiePointDatabaseDialogViewModel.Easting)), 3);
+        AddLabeledControl(grid, "Northing", BuildShortText(nameof(TiePointDatabaseDialogViewModel.Northing)), 4);
+        AddLabeledControl(grid, "Latitude", BuildShortText(nameof(TiePointDatabaseDialogViewModel.Latitude)), 5);
+        AddLabeledControl(grid, "Longitude", BuildShortText(nameof(TiePointDatabaseDialogViewModel.Longitude)), 6);
+        AddLabeledControl(grid, "Province", BuildShortText(nameof(TiePointDatabaseDialogViewModel.Province)), 7);
+        AddLabeledControl(grid, "Projection", BuildShortText(nameof(TiePointDatabaseDialogViewModel.Projection)), 8);
+        AddLabeledControl(grid, "Bearing", BuildShortText(nameof(TiePointDatabaseDialogViewModel.Bearing)), 9);
         return SectionGroup("CT_Choose Ties", grid);
     }
 
     /// <summary>
-    /// The text is shown or hidden through the IsXyhFormat property reached via its own DataContext
-    /// path, while its text binds directly to TieLogText.
+    /// The status text is shown only while the view model has a status.
     /// </summary>
     private static TextBlock BuildTieLogSection()
     {
@@ -166,8 +163,8 @@ public sealed class TiePointDatabasePanel : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         text.Classes.Add("label");
-        text.Bind(TextBlock.TextProperty, new Binding(nameof(TiePointDatabaseDialogViewModel.TieLogText), BindingMode.Default));
-        text.Bind(Visual.IsVisibleProperty, new Binding("DataContext.IsXyhFormat", BindingMode.Default));
+        text.Bind(TextBlock.TextProperty, new Binding(nameof(TiePointDatabaseDialogViewModel.StatusText), BindingMode.Default));
+        text.Bind(Visual.IsVisibleProperty, new Binding(nameof(TiePointDatabaseDialogViewModel.HasStatus), BindingMode.Default));
         return text;
     }
 

@@ -15,31 +15,31 @@ public sealed class TraverseReportPanel : UserControl
         const string title = "Traverse Report";
         var form = new StackPanel { Spacing = 12 };
 
-        // The two radio buttons bind to separate bool properties; keeping exactly one set is left
-        // to the view model.
+        // The two radio buttons bind to separate bool properties; the view model clears one when
+        // the other is set.
         form.Children.Add(Section("Report Range", new StackPanel
         {
             Spacing = 8,
             Children =
             {
-                RadioButton("Combined Line/Area Traverse Select By Selected Jobs", nameof(TraverseReportDialogViewModel.CombinedAreaLineSelected)),
-                RadioButton("Line Traverse", nameof(TraverseReportDialogViewModel.LineTraverseSelected)),
-                Label(nameof(TraverseReportDialogViewModel.CombinedRangeDetails))
+                RadioButton("Automatic", nameof(TraverseReportDialogViewModel.IsAutomaticSelected)),
+                RadioButton("Manual", nameof(TraverseReportDialogViewModel.IsManualSelected)),
+                Label(nameof(TraverseReportDialogViewModel.StatusMessage))
             }
         }));
 
-        form.Children.Add(Section("Land Details", new StackPanel
+        form.Children.Add(Section("Output", new StackPanel
         {
             Spacing = 8,
             Children =
             {
-                Row("Land Area", Textbox(nameof(TraverseReportDialogViewModel.LandArea)), Button("Sq MT", nameof(TraverseReportDialogViewModel.LandAreaUnitCommand), false)),
-                CheckBox("Also Show Northing and Easting", nameof(TraverseReportDialogViewModel.AlsoShowNorthingAndEasting))
+                Row("Report", Textbox(nameof(TraverseReportDialogViewModel.OutputFilePath)), Button("Browse...", nameof(TraverseReportDialogViewModel.BrowseCommand), false)),
+                CheckBox("Open folder after export", nameof(TraverseReportDialogViewModel.OpenFolderAfterExport))
             }
         }));
 
         form.Children.Add(Buttons(
-            Button("OK", nameof(TraverseReportDialogViewModel.OkCommand), true),
+            Button("Export", nameof(TraverseReportDialogViewModel.ExportCommand), true),
             Button("Cancel", nameof(TraverseReportDialogViewModel.CancelCommand))));
 
         Content = Dialog(title, form);

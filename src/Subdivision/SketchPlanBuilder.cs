@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CadImport;
+using GalriNor.App.CAD.Entities;
+using GalriNor.App.CAD.Models;
+using GalriNor.App.Models.Survey;
+using GalriNor.App.Services.Project;
+using GalriNor.App.Services.Survey;
+
+namespace Subdivision;
+
+/// <summary>
+/// Builds one sketch plan per parcel: a project drawing holding the parcel's boundary with a
+/// bearing and distance label on each line and, as the dialog asks, its parcel number and area.
+/// The parcels are the closed polylines of the drawing, or the picked boundary lines when the
+/// dialog chose to process a selection. A parcel that cannot be written is counted as failed and
+/// the others go on.
+/// </summary>
+public sealed class SketchPlanBuilder
+{
+    private const string SketchLayer = "SKETCH_PLAN";
+    private readonly SeltaNoProjectService projectService;
+
+    public SketchPlanBuilder(SeltaNoProjectService? projectService = null)
+    {
+        this.projectService = projectService ?? new SeltaNoProjectService();
+    }
+
+    public async Task<MultiSketchPlanGenerationResult> GenerateAsync(
+        CadDrawing drawing,
+        CadNodSidecarData sidecar,
+        MultiSketchPlanDialogResult options,
+        string? drawingFilePath,
+        Action<string>? executeScript,
+        IReadOnlyList<ScPolyline>? selectedBoundaryLines)
+    {
+        ArgumentNullException.ThrowIfNull(drawing);
+        ArgumentNullException.ThrowIfNull(options);
+        List<ScPolyline> parcels = (selectedBoundaryLines ?? SurveyReportDocument.Parcels(drawing.Entities).ToList())
+            .Where(polyline => polyline.IsClosed && polyline.Vertices.Count > 2)
+            .ToList();
+        string folder = ResolveOutputFolder(options, drawingFilePath);
+        if (parcels.Count == 0)
+        {
+            return new MultiSketchPlanGenerationResult(false, "No parcel (closed polyline) was found for the sketch plans.", folder, 0, 0, 0, Array.Empty<string>(), Array.Empty<string>());
+        }
+
+        Directory.CreateDirectory(folder);
+        // Label height follows the plot scale: 1:1000 gives 2.5 units, as on the plotted sheet.
+        float textHeight = (float)(ParseScale(options.FixedScale) / 400.0);
+        string stem = string.IsNullOrWhiteSpace(drawingFilePath) ? "SketchPlan" : Path.GetFileNameWithoutExtension(drawingFilePath);
+        var outputFiles = new List<string>();
+        var messages = new List<string>();
+        int number = 0;
+        foreach (ScPolyline parcel in parcels)
+        {
+            number++;
+            string label = string.IsNullOrWhiteSpace(options.BlockNo)
+                ? number.ToString(CultureInfo.InvariantCulture)
+                : options.BlockNo + "-" + number.ToString(CultureInfo.InvariantCulture);
+            string path = Path.Combine(folder, stem + "_SP_" + label + SeltaNoProjectService.ProjectFileExtension);
+            try
+            {
+                CadDrawing sketch = BuildSketch(parcel, label, options, textHeight);
+                await projectService.SaveProjectAsync(path, sketch, Path.GetFileNameWithoutExtension(path), null, sidecar, null);
+                outputFiles.Add(path);
+                executeScript?.Invoke("Sketch plan " + label + ": " + path);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+            {
+                messages.Add("Sketch plan " + label + " failed: " + ex.Message);
+            }
+        }
+
+        int failed = parcels.Count - outputFiles.Count;
+        string message = outputFiles.Count.ToString(CultureInfo.InvariantCulture) + " of " + parcels.Count.ToString(CultureInfo.InvariantCulture) + " sketch plan(s) generated.";
+        return new MultiSketchPlanGenerationResult(failed == 0, message, folder, parcels.Count, outputFiles.Count, failed, outputFiles, messages);
+    }
+
+    private static CadDrawing BuildSketch(ScPolyline parcel, string label, MultiSketchPlanDialogResult options, float textHeight)
+    {
+        var sketch = new CadDrawing();
+        var entities = new List<ScEntity> { new ScPolyline(parcel.Vertices, SketchLayer, isClosed: true, bulges: parcel.Bulges) };
+        foreach (SurveyReportDocument.Course course in SurveyReportDocument.Courses(parcel))
+        {
+            var middle = new ScPoint((course.From.PreciseX + course.To.PreciseX) / 2.0, (course.From.PreciseY + course.To.PreciseY) / 2.0);
+            entities.Add(new ScDText(middle, course.Measure.BearingText + "  " + course.Measure.DistanceText, textHeight, SketchLayer, "ByLayer", "ByLayer"));
+        }
+
+        ScPoint centre = new(parcel.Vertices.Average(v => v.PreciseX), parcel.Vertices.Average(v => v.PreciseY));
+        if (options.LabelParcelNo)
+        {
+            entities.Add(new ScDText(centre, label, textHeight * 1.5f, SketchLayer, "ByLayer", "ByLayer"));
+        }
+        if (options.LabelArea)
+        {
+            string area = Math.Abs(AreaCalculator.PolylineArea(parcel)).ToString("N2", CultureInfo.InvariantCulture) + " sq m";
+            entities.Add(new ScDText(centre.Translate(0.0, -2.0 * textHeight), area, textHeight, SketchLayer, "ByLayer", "ByLayer"));
+        }
+        sketch.AddEntities(entities);
+        return sketch;
+    }
+
+    private static string ResolveOutputFolder(MultiSketchPlanDialogResult options, string? drawingFilePath)
+    {
+        if (!string.IsNullOrWhiteSpace(options.SketchPlanLocation))
+        {
+            return options.SketchPlanLocation;
+        }
+        string? folder = string.IsNullOrWhiteSpace(drawingFilePath) ? null : Path.GetDirectoryName(drawingFilePath);
+        return Path.Combine(folder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SketchPlans");
+    }
+
+    private static double ParseScale(string? text)
+    {
+        string value = (text ?? string.Empty).Trim();
+        int colon = value.IndexOf(':');
+        if (colon >= 0)
+        {
+            value = value[(colon + 1)..];
+        }
+        return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double scale) && scale > 0 ? scale : 1000.0;
+    }
+}

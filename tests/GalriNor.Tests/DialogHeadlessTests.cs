@@ -1,0 +1,89 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using GalriNor.App.Models;
+using GalriNor.App.ViewModels;
+using GalriNor.App.Views;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+public class DialogHeadlessTests
+{
+    /// <summary>
+    /// Opens the arc-to-segments dialog over an owner window, types a segment count into its value
+    /// box and clicks OK: the view model gets the typed value and the dialog closes with it.
+    /// </summary>
+    [AvaloniaFact]
+    public void ArcToSegmentsDialogReturnsTheTypedSegmentCount()
+    {
+        var owner = new Window { Width = 800, Height = 600 };
+        owner.Show();
+        var viewModel = new ArcToSegmentsDialogViewModel();
+        var dialog = new ArcToSegmentsDialog(viewModel);
+        var shown = dialog.ShowDialog<ArcToSegmentsDialogResult?>(owner);
+        Dispatcher.UIThread.RunJobs();
+
+        TypeInto(dialog, ValueBox(dialog), "8");
+        Assert.Equal("8", viewModel.ValueText);
+        Click(dialog, ButtonWithText(dialog, "OK"));
+
+        Assert.True(shown.IsCompleted);
+        var result = shown.Result;
+        Assert.NotNull(result);
+        Assert.Equal(ArcToSegmentsMode.SegmentCount, result!.Options.Mode);
+        Assert.Equal(8d, result.Options.Value);
+        Assert.True(result.Options.PreserveSourceProperties);
+        Assert.False(dialog.IsVisible);
+    }
+
+    /// <summary>
+    /// A segment count under two is refused: the dialog stays open and shows the view model's
+    /// status text.
+    /// </summary>
+    [AvaloniaFact]
+    public void ArcToSegmentsDialogStaysOpenOnATooSmallCount()
+    {
+        var owner = new Window { Width = 800, Height = 600 };
+        owner.Show();
+        var viewModel = new ArcToSegmentsDialogViewModel();
+        var dialog = new ArcToSegmentsDialog(viewModel);
+        var shown = dialog.ShowDialog<ArcToSegmentsDialogResult?>(owner);
+        Dispatcher.UIThread.RunJobs();
+
+        TypeInto(dialog, ValueBox(dialog), "1");
+        Click(dialog, ButtonWithText(dialog, "OK"));
+
+        Assert.False(shown.IsCompleted);
+        Assert.True(dialog.IsVisible);
+        Assert.NotEmpty(viewModel.StatusText);
+        Assert.Contains(dialog.GetVisualDescendants().OfType<TextBox>(), box => box.Text == viewModel.StatusText);
+        dialog.Close();
+    }
+
+    private static TextBox ValueBox(Window dialog) =>
+        dialog.GetVisualDescendants().OfType<TextBox>().First(box => box.Text == "1");
+
+    private static Button ButtonWithText(Window dialog, string text) =>
+        dialog.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, text));
+
+    private static void TypeInto(Window window, TextBox box, string text)
+    {
+        box.Focus();
+        box.SelectAll();
+        window.KeyTextInput(text);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Click(Window window, Control control)
+    {
+        var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
