@@ -393,6 +393,40 @@ public sealed class SketchpadModel
         return layer.Id;
     }
 
+    /// <summary>
+    /// Copies a layer and its items into a new layer placed above all others, which becomes the
+    /// active layer. The copies get new ids; an unknown layer id copies nothing and returns false.
+    /// </summary>
+    public bool DuplicateLayer(global::System.Guid layerId)
+    {
+        CanvasLayer source = layers.FirstOrDefault(layer => layer.Id == layerId);
+        if (source == null)
+        {
+            return false;
+        }
+
+        CanvasLayer copy = new CanvasLayer
+        {
+            Name = source.Name + " copy",
+            IsVisible = source.IsVisible,
+            IsLocked = source.IsLocked,
+            ZOrder = layers.Max(layer => layer.ZOrder) + 1
+        };
+        layers.Add(copy);
+        foreach (CanvasItem item in items.Where(item => item.LayerId == layerId).ToList())
+        {
+            CanvasItem clone = item.Clone();
+            clone.Id = global::System.Guid.NewGuid();
+            clone.LayerId = copy.Id;
+            items.Add(clone);
+        }
+
+        activeLayerId = copy.Id;
+        RaiseItemsChanged();
+        Changed?.Invoke();
+        return true;
+    }
+
     public bool RemoveLayer(global::System.Guid layerId)
     {
         // The last layer can never be removed, so layers[0] below always exists.

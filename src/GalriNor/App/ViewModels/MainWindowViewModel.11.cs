@@ -42,7 +42,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public void ZoomExtents(float canvasWidth, float canvasHeight)
     {
-        var extents = Engine.GetExtents();
+        var extents = Engine.GetSelectionBounds();
         // An empty drawing has no extents, so the view is left unchanged.
         if (extents == null)
         {

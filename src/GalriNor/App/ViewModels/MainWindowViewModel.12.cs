@@ -300,6 +300,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void ScheduleRefresh() {
         // Background priority lets pending input and rendering run before the refresh.
-        Dispatcher.UIThread.Post(new Action(RunOperationAsync2), DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(new Action(RefreshViewState), DispatcherPriority.Background);
     }
 }

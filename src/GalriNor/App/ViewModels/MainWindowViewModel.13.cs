@@ -89,7 +89,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             {
                 // Unlike the polyline path, the two-point result comes from
                 // ApplyPreferencesTwoPointPlotScale and no entity id is stored.
-                PreferencesPlotScalePickResult result = ApplyPreferencesTwoPointPlotScale(picked);
+                PreferencesPlotScalePickResult result = ApplyPreferencesTwoPointPlotScale(picked, method);
                 SavePlotScaleSidecar(result, method);
                 twoPointTcs.TrySetResult(result);
             },
@@ -186,6 +186,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             Engine.MarkDirty();
             documentService.RefreshActiveDocument();
         }
+    }
+
+    /// <summary>
+    /// The two picked points span the box the plot scale is fitted to; the centre is written with
+    /// three decimals.
+    /// </summary>
+    private static PreferencesPlotScalePickResult ApplyPreferencesTwoPointPlotScale(IReadOnlyList<ScPoint> picked, string method)
+    {
+        return ComputePlotScale(picked, 3, method, method);
     }
 
     private static PreferencesPlotScalePickResult ComputePlotScale(

@@ -129,6 +129,37 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         documentService.RefreshActiveDocument();
     }
 
+    /// <summary>
+    /// Runs the center-parcel-label command: the dialog opens on the options stored with the
+    /// drawing, the chosen options are stored again, and the labelling command is started.
+    /// </summary>
+    private async Task RunAnnotationOperationAsync()
+    {
+        if (documentService.OpenDocuments.Count == 0)
+        {
+            commandCompleted?.Invoke();
+            return;
+        }
+
+        CadOpenDocument document = documentService.ActiveDocument;
+        var dialog = new CenterParcelLabelDialogViewModel(
+            Engine,
+            SidecarStore.CollectStringValues(document.NodSidecarData, CadXDataAppIds.CenterParcelLabel));
+        CenterParcelLabelDialogResult? result = ShowCenterParcelLabelDialogAsync is null
+            ? null
+            : await ShowCenterParcelLabelDialogAsync(dialog);
+        if (result is null || result.Action != CenterParcelLabelDialogAction.Label)
+        {
+            commandCompleted?.Invoke();
+            return;
+        }
+
+        WriteCenterParcelLabels(document, result.Options);
+        commandDispatcher2.StartCommand(new global::GalriNor.App.CAD.Commands.CenterParcelLabelCommand(Engine, CommandLineService), DialogFieldKind.Ungroup, false);
+        RefreshViewState();
+        commandCompleted?.Invoke();
+    }
+
     private void WriteCenterParcelLabels(
         CadOpenDocument document,
         CenterParcelLabelOptions options)

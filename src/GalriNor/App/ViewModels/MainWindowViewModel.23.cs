@@ -525,8 +525,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ExecuteAppCommand.RaiseCanExecuteChanged();
         OnPropertyChanged(nameof(ZoomText));
         OnPropertyChanged(nameof(SelectedCountText));
-        OnPropertyChanged(nameof(WorldCoordinateText));
-        OnPropertyChanged(nameof(ObjectSnapStatusText));
+        OnPropertyChanged(nameof(CoordinateText));
+        OnPropertyChanged(nameof(IsOsnapEnabled));
         OnPropertyChanged(nameof(EntityCountText));
         UpdateLayerToggle();
         // Runs last, after all the view state above has been updated.

@@ -283,7 +283,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         } else {
             // Blank targets fall back to the engine's current values. The weight, however, is
             // always passed, so it may be -1.
-            Engine.SetCurrentProperties(
+            Engine.ApplyActiveProperties(
                 string.IsNullOrWhiteSpace(targetLayer) ? Engine.CurrentLayerName : targetLayer!,
                 string.IsNullOrWhiteSpace(targetColor) ? Engine.CurrentColorName : targetColor!,
                 string.IsNullOrWhiteSpace(targetLineType) ? Engine.CurrentLineTypeName : targetLineType!,
@@ -303,7 +303,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         }
 
         // One checkpoint is taken before the loop, so the whole batch undoes as a single step.
-        Engine.MarkUndoCheckpoint();
+        Engine.RecordUndoCheckpoint();
         foreach (var entity in entities) {
             entity.SetProperties(
                 string.IsNullOrWhiteSpace(layerName) ? entity.LayerName : layerName!,

@@ -34,7 +34,7 @@ namespace GalriNor.App.ViewModels
             CadOpenDocument? newDocumentForRollback = null;
             try
             {
-                CadDxfImportResult openedDocument = await layerCatalog.LoadDxfFileAsync(filePath, progress, cancellationToken);
+                CadDxfImportResult openedDocument = await layerCatalog.ImportAsync(filePath, progress, cancellationToken);
                 newDocumentForRollback = documentService.OpenFromFile(filePath, openedDocument.DrawingName);
 
                 CadDrawing engine = newDocumentForRollback.Engine;
@@ -42,7 +42,7 @@ namespace GalriNor.App.ViewModels
                 engine.LoadDocumentState(
                     openedDocument.Entities,
                     openedDocument.Layers.Count == 0
-                        ? new List<CadLayer> { new CadLayer(LocalizationService.Current.DefaultLayerName, "#FFFFFF", "Solid", 0f) { IsCurrent = true } }
+                        ? new List<CadLayer> { new CadLayer(StringTable.DefaultLayerName(), "#FFFFFF", "Solid", 0f) { IsCurrent = true } }
                         : openedDocument.Layers,
                     openedDocument.CurrentLayer,
                     openedDocument.CurrentColor,
@@ -85,7 +85,7 @@ namespace GalriNor.App.ViewModels
                     // Fitting needs a positive view size; with a zero width or height the loaded
                     // viewport is kept. 40 is passed as the fit margin.
                     if (viewWidth > 0f && viewHeight > 0f) {
-                        engine.Viewport.FitToWorldBounds(worldBounds, viewWidth, viewHeight, 40f);
+                        engine.Viewport.FitToBounds(worldBounds, viewWidth, viewHeight, 40f);
                     }
                 }
 
@@ -100,7 +100,7 @@ namespace GalriNor.App.ViewModels
                 // the one built above.
                 CommandLineService.Record(
                     openedDocument.Entities.Count == 0
-                        ? openedDocument.Diagnostics.GetSummary()
+                        ? openedDocument.Diagnostics.BuildSummary()
                         : diagnosticsSummary);
                 LogImportSummary(openedDocument.Diagnostics);
                 PinRecentFile(filePath);
@@ -143,7 +143,7 @@ namespace GalriNor.App.ViewModels
                 RefreshViewState();
                 SyncDocumentTabs();
                 commandCompleted?.Invoke();
-                await ShowMessageAsync(GetString("Msg_LoadFailed"), GetString("Msg_LoadFileError") + ex.Message + StringTable.ErrorMessageSuffix());
+                await ShowMessageAsync(Sc.Get("Msg_LoadFailed"), Sc.Get("Msg_LoadFileError") + ex.Message + StringTable.ErrorMessageSuffix());
             }
         }
     }

@@ -45,7 +45,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            var import = await layerCatalog.ImportDxfAsync(path, progress, cancellationToken);
+            var import = await layerCatalog.ImportAsync(path, progress, cancellationToken);
             foreach (var layer in import.Layers)
                 before.Layers.Add(layer);
 
@@ -64,7 +64,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // When no entities come in, the diagnostics summary replaces the opened-file message,
             // so an empty import says why.
             StatusText = import.Entities.Count == 0
-                ? import.Diagnostics.GetSummary()
+                ? import.Diagnostics.BuildSummary()
                 : "矢量图框已打开: " + Path.GetFileName(path) + " | " + import.Diagnostics.BuildOpenStatusText();
             CommandLineService.Record(StatusText);
             PrintImportDiagnostics(import.Diagnostics);
@@ -162,7 +162,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // marks, stay in place. The outer handler would report the whole read as failed.
                 try
                 {
-                    var mappingResult = hatchPatterns.ApplyToDrawing(Engine, null);
+                    var mappingResult = hatchPatterns.ApplyMapping(Engine, null);
                     documentService.RefreshActiveDocument();
                     CommandLineService.Record($"[JSON] 图层映射已应用 | 检查图层 {mappingResult.ProcessedLayers} 个 | 重命名 {mappingResult.RenamedLayers} 个 | 合并 {mappingResult.MergedLayers} 个 | 映射文件 {Path.GetFileName(mappingResult.MappingFilePath)}{StringTable.StatusSuffix()}");
 
@@ -203,6 +203,41 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             ? StringTable.GnssNothingImported()
             : StringTable.ImportedCountPrefix() + importedCount + StringTable.ImportedCountSuffix());
         CommandLineService.Reset();
+    }
+
+    /// <summary>
+    /// One deferred toolbar rebuild. It is superseded as soon as a newer request changes the
+    /// generation that activeTabIndex holds.
+    /// </summary>
+    private sealed class RefreshRequest
+    {
+        public int Generation;
+        public MainWindowViewModel Owner = null!;
+
+        public bool IsCurrent => Generation == Owner.activeTabIndex;
+
+        public void RunRefresh()
+        {
+            if (IsCurrent)
+            {
+                Owner.UpdateDefaultToolbarCommand();
+            }
+        }
+    }
+
+    /// <summary>One toolbar group waiting to be added by a deferred rebuild.</summary>
+    private sealed class GroupLayoutClosure
+    {
+        public RefreshRequest Request = null!;
+        public ToolbarGroupViewModel Group3 = null!;
+
+        public void AddGroupIfCurrent()
+        {
+            if (Request.IsCurrent)
+            {
+                Request.Owner.ToolbarGroups.Add(Group3);
+            }
+        }
     }
 
     private async Task ApplyToolbarLayoutAsync(ToolbarLayoutSettings layout, int generation)

@@ -23,6 +23,16 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
+    /// <summary>
+    /// The text picked on the drawing is attached to the dialog, which then opens again on the UI
+    /// thread with it.
+    /// </summary>
+    private void ApplyAdjoiningParcelText(AdjoiningParcelDialogViewModel adjoiningParcelDialog, CadOpenDocument cadOpenDocument, string text)
+    {
+        adjoiningParcelDialog.Attach(text);
+        Dispatcher.UIThread.Post(() => _ = NewAdjParcelInMainAsync(adjoiningParcelDialog, cadOpenDocument));
+    }
+
     private async Task NewAdjParcelInMainAsync(AdjoiningParcelDialogViewModel adjoiningParcelDialog, CadOpenDocument cadOpenDocument)
     {
         // A cancelled or dismissed dialog ends the command here, before anything is written to the
@@ -44,7 +54,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         // Read before the dictionary is built because its count is stored among the settings
         // below.
-        IReadOnlyList<AdjoiningParcel> otherParcelLabels = adjoiningParcelDialog.A();
+        IReadOnlyList<AdjoiningParcel> otherParcelLabels = adjoiningParcelDialog.GetRowData();
         // Keys are compared case-insensitively, so two keys differing only in case would collide
         // and the later one would win. Booleans are stored as lowercase "true"/"false", and null
         // dialog choices become empty strings so every value is a non-null string.
@@ -157,7 +167,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService.Record(StringTable.Fen());
             return StringTable.Fen();
         }
-        MapDataDownloadRequest request3 = BuildMapDataRequest(previousRequest, request, area, dialog.GetSelectedTileSource(), dialog.SentinelHubApiKey);
+        MapDataDownloadRequest request3 = CreateImageryDownloadRequest(previousRequest, request, area, dialog.GetSelectedTileSource(), dialog.SentinelHubApiKey);
         // The request is written with a status before the download starts, so the drawing keeps a
         // record even if the process stops mid-download.
         textStyles.PersistRequest(document.NodSidecarData, request3, StringTable.FeO());
@@ -165,7 +175,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         documentService.RefreshActiveDocument();
         // Awaited before the try block, so a failure while starting the download is not caught by
         // the handlers below.
-        CancellationTokenSource cancellationTokenSource = await StartAutoOverlayDownloadAsync().ConfigureAwait(continueOnCapturedContext: true);
+        CancellationTokenSource cancellationTokenSource = await BeginAutoOverlayProgressAsync().ConfigureAwait(continueOnCapturedContext: true);
         Progress<MapDataDownloadProgress> progress = new(OnMapDownloadProgress);
         MapDataDownloadResult result;
         try

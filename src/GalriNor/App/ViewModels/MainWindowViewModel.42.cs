@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using Avalonia.Platform.Storage;
 using BaselineProcessing;
 using Boundary;
@@ -50,6 +51,50 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record(StringTable.FFG() + (result.Passed ? StringTable.bsh() : StringTable.bsH()) + StringTable.bEL() + result.Status);
         // Reset runs only after every line, including each per-item message, has been recorded.
         CommandLineService.Reset();
+    }
+
+    /// <summary>
+    /// A queued labelling command hands back the options it used; they are stored as the label
+    /// header, the same way the definition path stores them, and the drawing is redrawn.
+    /// </summary>
+    private void PersistLabelParcelNoOptions(CadOpenDocument doc, LabelParcelNoOptions options)
+    {
+        WriteSidecarHeader(doc, options.ToAttributes());
+        documentService.RefreshActiveDocument();
+        redrawRequested?.Invoke();
+        RefreshViewState();
+    }
+
+    /// <summary>
+    /// Text picked on the drawing becomes the parcel number, and the dialog opens again on the UI
+    /// thread with it; a cancelled pick reopens it unchanged.
+    /// </summary>
+    private void ApplyLabelParcelNoText(CadOpenDocument doc, string? value)
+    {
+        Dispatcher.UIThread.Post(() => _ = ReopenLabelParcelNoDialogAsync(doc, vm =>
+        {
+            if (!string.IsNullOrWhiteSpace(value))
+                vm.ParcelNumber = value.Trim();
+        }));
+    }
+
+    /// <summary>
+    /// The angle taken from the aligned text goes into the dialog, which then opens again.
+    /// </summary>
+    private void ApplyLabelParcelNoAlignment(CadOpenDocument doc, string? value)
+    {
+        Dispatcher.UIThread.Post(() => _ = ReopenLabelParcelNoDialogAsync(doc, vm =>
+        {
+            if (!string.IsNullOrWhiteSpace(value))
+                vm.Angle = value.Trim();
+        }));
+    }
+
+    private Task ReopenLabelParcelNoDialogAsync(CadOpenDocument doc, Action<LabelParcelNoDialogViewModel> apply)
+    {
+        var vm = new LabelParcelNoDialogViewModel(SidecarStore.CollectStringValues(doc.NodSidecarData, StringTable.ParcelNoSettingsKey()));
+        apply(vm);
+        return ApplyLabelParcelNoDialogAsync(doc, vm);
     }
 
     /// <summary>
@@ -140,7 +185,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 visualParcelCount =
                     visualService.LabelPolylinesWithOptions(
                         Engine,
-                        Engine.Entities.OfType<ScPolyline>().Where(entity => entity.Closed),
+                        Engine.Entities.OfType<ScPolyline>().Where(entity => entity.IsClosed),
                         visualOptions);
             }
 
@@ -179,7 +224,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     Engine,
                     CommandLineService,
                     options,
-                    value => ApplyComplexParcelNoOptions(doc, value)),
+                    value => PersistLabelParcelNoOptions(doc, value)),
                 DialogFieldKind.Toggle,
                 false);
         }
@@ -190,7 +235,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     Engine,
                     CommandLineService,
                     options,
-                    value => ApplyAutoLotParcelNoOptions(doc, value)),
+                    value => PersistLabelParcelNoOptions(doc, value)),
                 DialogFieldKind.Toggle,
                 false);
         }
@@ -201,7 +246,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     Engine,
                     CommandLineService,
                     options,
-                    value => ApplyManualParcelNoOptions(doc, value)),
+                    value => PersistLabelParcelNoOptions(doc, value)),
                 DialogFieldKind.Toggle,
                 false);
         }

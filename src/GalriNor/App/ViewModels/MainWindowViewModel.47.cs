@@ -67,6 +67,28 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
     }
 
+    /// <summary>
+    /// Carries the previewed claimant options through the text pick: the picked text reopens the
+    /// dialog with it as the claimant text, and a cancelled pick reopens it unchanged.
+    /// </summary>
+    private sealed class ClaimantLabelContext
+    {
+        public MainWindowViewModel Owner = null!;
+        public ClaimantLabelOptions Options = null!;
+
+        public void PostClaimantText(string text)
+        {
+            ClaimantLabelOptions options = Options with { ClaimantText = text ?? string.Empty };
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => _ = Owner.StartClaimantLabelAsync(options));
+        }
+
+        public void PostApply()
+        {
+            ClaimantLabelOptions options = Options;
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => _ = Owner.StartClaimantLabelAsync(options));
+        }
+    }
+
     public async Task StartClaimantLabelAsync(ClaimantLabelOptions initialOptions)
     {
         ClaimantLabelContext context = new ClaimantLabelContext();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -7,6 +8,7 @@ using Alignment;
 using Localization;
 using Subdivision;
 using GalriNor.App.CAD.Commands;
+using GalriNor.App.CAD.Services;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Terrain;
 
@@ -255,6 +257,30 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         commandCompleted?.Invoke();
+    }
+
+    /// <summary>
+    /// Carries the TIN dialog's answers through a manual selection: when the mesh is built, the
+    /// settings are stored with the drawing again and the counts are reported.
+    /// </summary>
+    private sealed class TinGenerationHandler
+    {
+        public MainWindowViewModel Owner = null!;
+        public CadOpenDocument Document = null!;
+        public GenerateTinSurfaceDialogResult? Result;
+
+        public void WriteTinSidecar(TinMeshGenerationResult generated)
+        {
+            if (Result != null)
+            {
+                Owner.ApplyGenerateTinSurface(Document, Result, StringTable.Fdh());
+            }
+
+            Owner.CommandLineService.Record(
+                "TIN surface built from " + generated.PointCount.ToString(CultureInfo.InvariantCulture) +
+                " point(s) and " + generated.BreaklineCount.ToString(CultureInfo.InvariantCulture) + " breakline(s).");
+            Owner.redrawRequested?.Invoke();
+        }
     }
 
     private async Task GenerateTinSurfaceAsync()

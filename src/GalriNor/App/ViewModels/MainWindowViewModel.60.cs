@@ -10,6 +10,7 @@ using GalriNor.App.CAD.Commands;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
+using GalriNor.App.Services.Survey;
 using GalriNor.App.Services.Terrain;
 
 namespace GalriNor.App.ViewModels;
@@ -120,6 +121,65 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
     }
 
+    /// <summary>
+    /// Carries the document, its source folders and the certification service to the dialog's
+    /// check button.
+    /// </summary>
+    private sealed class CertificationCheckCall
+    {
+        public CadOpenDocument Document = null!;
+        public IReadOnlyList<string> Names = Array.Empty<string>();
+        public global::Alignment.CertificationService Service = null!;
+
+        public CertificationCheckResult RunCertificationCheck()
+        {
+            return Service.CheckCertification(Document.NodSidecarData, Names);
+        }
+    }
+
+    /// <summary>
+    /// Keeps the tie point that the database dialog hands back through its save callback.
+    /// </summary>
+    private sealed class TiePointSelectionHolder
+    {
+        public SurveyTiePointSelection? Selection;
+
+        public Task CaptureSelection(SurveyTiePointSelection selection)
+        {
+            Selection = selection;
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>
+    /// Lets the preferences dialog start a plot-scale pick on the drawing through this view model.
+    /// </summary>
+    private sealed class PlotScalePickRequest
+    {
+        public MainWindowViewModel Owner = null!;
+        public PreferencesDialogViewModel Preferences = null!;
+
+        public Task<PreferencesPlotScalePickResult> PickPlotScale(PreferencesPlotScalePickMode mode)
+        {
+            return Owner.PickPlotScaleAsync(mode, Preferences.PaperSize);
+        }
+    }
+
+    /// <summary>
+    /// Reloads the active drawing from its file, for the certification dialog's title-info step.
+    /// A drawing that was never saved, or whose file is gone, cannot be reloaded.
+    /// </summary>
+    private async Task RefreshRecentProjectsAsync()
+    {
+        string? path = documentService.ActiveDocument?.FilePath;
+        if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path))
+        {
+            throw new System.IO.FileNotFoundException("The drawing has no file to reload.", path);
+        }
+
+        await LoadFileAsync(path, false);
+    }
+
     private async Task PlanCertificationAsync()
     {
         // The context object carries the document, source paths and service, so the dialog's check
@@ -137,8 +197,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         context.Names = CollectSourcePaths(context.Document);
         // The workflow name comes from the collected source paths, so it is taken before the
         // dialog opens and is passed unchanged to the command.
-        string workflowName = ExtractDatumName(context.Names);
-        context.Service = new CertificationService(null);
+        string workflowName = PickPreferredSurveyReturnsSidecarRoot(context.Names);
+        context.Service = new global::Alignment.CertificationService(null);
 
         var dialog = new PlanCertificationDialogViewModel(RefreshRecentProjectsAsync, context.RunCertificationCheck, ShowMessageAsync);
         PlanCertificationDialogResult? result = await ShowPlanCertificationDialogAsync(dialog);

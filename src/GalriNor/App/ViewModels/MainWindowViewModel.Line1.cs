@@ -6,6 +6,22 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel
 {
+    /// <summary>
+    /// Holds the corner-number options chosen in the dialog and tells which polylines are parcel
+    /// boundaries under them: closed, at least three vertices, on the parcel layer (case ignored).
+    /// </summary>
+    private sealed class ClosedParcelPolylineFilter
+    {
+        public global::GalriNor.App.Models.LabelCornerNosOptions Options = null!;
+
+        public bool IsParcelPolyline(global::GalriNor.App.CAD.Entities.ScPolyline polyline)
+        {
+            return polyline.IsClosed &&
+                polyline.Vertices.Count >= 3 &&
+                polyline.LayerName.Equals(Options.ParcelLayerName, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
     private async Task LabelCornerNosAsync()
     {
         ClosedParcelPolylineFilter filter = new ClosedParcelPolylineFilter();
@@ -175,7 +191,7 @@ public sealed partial class MainWindowViewModel
         if (result.Action == global::Collections.DialogResultKind.Ok)
         {
             await this.ShowPreferencesAsync(PreferencesPage.PlottingScale);
-            await this.RunMeasureOperationAsync();
+            await this.LabelPointCoordinatesAsync();
             return;
         }
         // Any other action reaches this point and needs Options. A null Options is reported the

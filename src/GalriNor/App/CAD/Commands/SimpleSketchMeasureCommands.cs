@@ -61,6 +61,16 @@ namespace GalriNor.App.CAD.Commands
 
         public IReadOnlyList<ScPolyline> SelectedPolylines => _selectedPolylines;
 
+        /// <summary>
+        /// The drawing handle of the last polyline picked, read as the hexadecimal number it is;
+        /// 0 when nothing is picked or the polyline has no handle yet.
+        /// </summary>
+        public int LastPickedPolylineEntityId =>
+            _selectedPolylines.Count > 0
+            && int.TryParse(_selectedPolylines[^1].Handle, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out int handle)
+                ? handle
+                : 0;
+
         public bool DeferCompletion => true;
 
         public bool PreservesSelectionAfterEnd => true;
