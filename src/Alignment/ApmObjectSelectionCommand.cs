@@ -14,8 +14,8 @@ namespace Alignment;
 
 /// <summary>
 /// Gathers objects for the align-parcel-to-monuments steps. The kind says what a step takes:
-/// parcels (closed polylines) for First, survey points for FirstAlt, and any object but a block
-/// reference otherwise. Picks and windows add to the selection; an empty entry returns the list.
+/// parcels or boundaries (closed polylines) for First and Third, survey points for FirstAlt and
+/// Second, and any object but a block reference for SecondAlt. Picks and windows add to the selection; an empty entry returns the list.
 /// </summary>
 internal sealed class ApmObjectSelectionCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand
 {
@@ -117,8 +117,8 @@ internal sealed class ApmObjectSelectionCommand : ICadCommand, IObjectSelectionC
     {
         return kind switch
         {
-            ReportOutputKind.First => entity is ScPolyline { IsClosed: true },
-            ReportOutputKind.FirstAlt => entity is ScPointEntity,
+            ReportOutputKind.First or ReportOutputKind.Third => entity is ScPolyline { IsClosed: true },
+            ReportOutputKind.FirstAlt or ReportOutputKind.Second => entity is ScPointEntity,
             _ => entity is not ScBlockReference
         };
     }

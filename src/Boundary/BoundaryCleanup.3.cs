@@ -775,6 +775,11 @@ public sealed partial class BoundaryCleanup
 
     private static bool IsOnLinesLayerMatch2(ScLine line) => IsOnLinesLayer(line);
 
+    // The split boundaries are the parcel outlines on the parcel layer, the same polylines
+    // RemoveMatchingPolylines deletes where they cross a right of way.
+    private static bool IsOnCglLayer(ScPolyline polyline)
+        => polyline.LayerName.Equals(StringTable.ParcelLayer(), StringComparison.OrdinalIgnoreCase);
+
     // The adjoining parcel copies are the polylines on the adjoining parcel line layer.
     private static bool IsOnCgLLayer(ScPolyline polyline) => IsOnLinesLayer(polyline);
 

@@ -14,7 +14,7 @@ namespace Boundary;
 
 public sealed partial class BoundaryCleanup
 {
-    private const string ParcelLineAdjoin = "AdjoiningParcelLine";
+    internal const string ParcelLineAdjoin = "AdjoiningParcelLine";
     private const string AdjoiningParcelNoLayer = "AdjoiningParcelNo";
     private const string SheetMatchLineLayer = "SheetMatchLine";
     private const double VertexBreakGapFeet = 0.1d;

@@ -396,7 +396,7 @@ public sealed class PointCoordinateLabeler
             0.01);
         foreach (ScText text in drawing.Entities.OfType<ScText>())
         {
-            SkiaSharp.SKRect bounds = text.GetCachedBounds();
+            SkiaSharp.SKRect bounds = ((ScEntity)text).GetCachedBounds();
             if (bounds.IsEmpty)
             {
                 continue;

@@ -4,8 +4,6 @@ using GalriNor.App.CAD.Annotation;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Enums;
 using GalriNor.App.CAD.Models;
-using GalriNor.App.Commands.Shared;
-using GalriNor.App.Commands.Drawing;
 using GalriNor.App.Models;
 using System.Globalization;
 using System.Text.Json.Nodes;

@@ -9,7 +9,6 @@ using Subdivision;
 using GalriNor.App.CAD;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
-using GalriNor.App.Logging;
 using GalriNor.App.Services.Parcel;
 using SkiaSharp;
 using GalriNor.App.Models.Parcel;

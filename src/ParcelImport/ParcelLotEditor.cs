@@ -7,7 +7,6 @@ using Platform;
 using Subdivision;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
-using GalriNor.App.Infrastructure.History;
 using GalriNor.App.Services.Parcel;
 
 namespace ParcelImport;

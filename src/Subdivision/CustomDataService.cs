@@ -9,7 +9,6 @@ using Collections;
 using ParcelImport;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
-using GalriNor.App.Services.Cad;
 using GalriNor.App.Services.Survey;
 
 namespace Subdivision;

@@ -301,7 +301,7 @@ public sealed class TextFinder : ITextFinder
                 : StringTable.TextKindName(),
             layerName: text.LayerName,
             handle: text.EnsureHandle(),
-            bounds: TryGetFiniteBounds(text.GetCachedBounds()),
+            bounds: TryGetFiniteBounds(((ScEntity)text).GetCachedBounds()),
             insertionPoint: text.InsertionPoint);
     }
 
@@ -340,7 +340,7 @@ public sealed class TextFinder : ITextFinder
                             : attribute.LayerName,
                     handle: block.EnsureHandle(),
                     bounds: TryGetFiniteBounds(
-                        block.GetCachedBounds()),
+                        ((ScEntity)block).GetCachedBounds()),
                     insertionPoint: point,
                     blockAttributeIndex: index,
                     attributeTag: attribute.Tag));
@@ -370,7 +370,7 @@ public sealed class TextFinder : ITextFinder
                     entityType: StringTable.BlockKindName(),
                     layerName: match.LayerName,
                     handle: block.EnsureHandle(),
-                    bounds: TryGetFiniteBounds(textInContext.GetCachedBounds()),
+                    bounds: TryGetFiniteBounds(((ScEntity)textInContext).GetCachedBounds()),
                     insertionPoint: textInContext.InsertionPoint,
                     blockDefinitionId: match.Definition.Id,
                     blockTextEntityId: match.Text.Id));

@@ -223,7 +223,7 @@ public sealed class BlockPrintService
 
         // Blocks with zero width or height are skipped because they would yield an empty plot
         // window.
-        var extents = reference.GetCachedBounds();
+        var extents = ((ScEntity)reference).GetCachedBounds();
         if (extents.Width <= 1e-6f || extents.Height <= 1e-6f)
         {
             return;

@@ -663,7 +663,7 @@ public sealed class ObjectPropertyBuilder
                     value =>
                     {
                         ApplyPropertyChange(() => text.SetLayerName(text is ScMText
-                            ? MTextCommand.TryHandleTextInput(value)
+                            ? MTextCommand.NormalizeLineBreaksForStorage(value)
                             : value.Replace("\\~", string.Empty).Replace("\\X", " ")));
                         return true;
                     }),

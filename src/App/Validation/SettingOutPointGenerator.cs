@@ -211,6 +211,176 @@ namespace App.Validation
                 : GenerateAutomatically(document, sidecar, isResultantSurvey, activeDocumentPath);
         }
 
+        /// <summary>
+        /// The survey-returns run has no dialog: it generates automatically with the resultant-survey
+        /// flag its caller has already worked out.
+        /// </summary>
+        public GenerateSettingPointsResult Generate(
+            CadDrawing document,
+            CadNodSidecarData sidecar,
+            bool isResultantSurvey,
+            string? activeDocumentPath)
+        {
+            ArgumentNullException.ThrowIfNull(document);
+            ArgumentNullException.ThrowIfNull(sidecar);
+            return GenerateAutomatically(document, sidecar, isResultantSurvey, activeDocumentPath);
+        }
+
+        /// <summary>
+        /// Places a setting circle on every lot corner: the resultant lots for a resultant survey,
+        /// otherwise the mother lot and consolidation boundary. Setting circles already on a corner
+        /// (and repeats) are replaced; the others are kept and tagged.
+        /// </summary>
+        private static GenerateSettingPointsResult GenerateAutomatically(
+            CadDrawing document,
+            CadNodSidecarData sidecar,
+            bool isResultantSurvey,
+            string? activeDocumentPath)
+        {
+            var lotPolylines = isResultantSurvey
+                ? GetPolylinesOnLayer(document, StringTable.jF()).ToList()
+                : GetPolylinesOnLayer(document, StringTable.jG()).Concat(GetPolylinesOnLayer(document, StringTable.jq())).ToList();
+            if (lotPolylines.Count == 0)
+            {
+                return GenerateSettingPointsResult.Failure("No lot polyline was found to generate setting points from.");
+            }
+
+            var cornerMarkers = BuildVertexMarkers(lotPolylines, isResultantSurvey);
+            var cornerPointKeys = CollectVertexKeys(document);
+            cornerPointKeys.UnionWith(cornerMarkers.Keys);
+            var replaced = CollectCirclesToReplace(document, cornerPointKeys);
+            foreach (var circle in replaced)
+            {
+                document.RemoveEntity(circle);
+            }
+
+            EnsureLayer(document, StringTable.bxj(), StringTable.bhe());
+            var created = 0;
+            var placed = new HashSet<PointKey>(IndexSettingCircles(document).Keys);
+            foreach (var polyline in lotPolylines)
+            {
+                foreach (var vertex in polyline.Vertices)
+                {
+                    var key = PointKey.FromPoint(vertex);
+                    if (placed.Add(key) && cornerMarkers.TryGetValue(key, out var marker))
+                    {
+                        document.AddEntityInternal(CreateSettingCircle(vertex, marker.LotNumber, marker.VertexIndex));
+                        created++;
+                    }
+                }
+            }
+
+            return CompleteGeneration(document, sidecar, cornerMarkers, ReadStoredMarkers(sidecar), isResultantSurvey, activeDocumentPath, created, replaced.Count);
+        }
+
+        /// <summary>
+        /// Places a setting circle on the lot corner nearest to each point of the selected entities.
+        /// Corners that already carry a setting circle get no second one.
+        /// </summary>
+        private static GenerateSettingPointsResult GenerateFromManualSelection(
+            CadDrawing document,
+            CadNodSidecarData sidecar,
+            string? activeDocumentPath)
+        {
+            var selected = document.Selection.SelectedEntities.ToList();
+            if (selected.Count == 0)
+            {
+                return GenerateSettingPointsResult.Failure("No entity is selected for the setting points.");
+            }
+
+            var lotPolylines = GetPolylinesOnLayer(document, StringTable.jF())
+                .Concat(GetPolylinesOnLayer(document, StringTable.jG()))
+                .Concat(GetPolylinesOnLayer(document, StringTable.jq()))
+                .ToList();
+            if (lotPolylines.Count == 0)
+            {
+                return GenerateSettingPointsResult.Failure("No lot polyline was found to generate setting points from.");
+            }
+
+            var existing = IndexSettingCircles(document);
+            var selectedMarkers = new Dictionary<PointKey, LotVertex>();
+            EnsureLayer(document, StringTable.bxj(), StringTable.bhe());
+            var created = 0;
+            foreach (var point in selected.SelectMany(GetEntityPoints))
+            {
+                // The nearest vertex over every lot polyline is the corner meant by this point.
+                ScPoint? nearest = null;
+                foreach (var polyline in lotPolylines)
+                {
+                    var candidate = FindClosestVertex(polyline, point, out _);
+                    if (nearest is null || ScPoint.PreciseDistance(candidate, point) < ScPoint.PreciseDistance(nearest.Value, point))
+                    {
+                        nearest = candidate;
+                    }
+                }
+
+                if (nearest is null || !TryFindTraverseVertex(nearest.Value, lotPolylines, out var lotNumber, out var vertexIndex))
+                {
+                    continue;
+                }
+
+                var key = PointKey.FromPoint(nearest.Value);
+                selectedMarkers.TryAdd(key, new LotVertex(lotNumber, vertexIndex));
+                if (!existing.ContainsKey(key))
+                {
+                    var circle = CreateSettingCircle(nearest.Value, lotNumber, vertexIndex);
+                    existing.Add(key, circle);
+                    document.AddEntityInternal(circle);
+                    created++;
+                }
+            }
+
+            // The survey type stored with the drawing is kept as it is: the later settings set wins,
+            // as in Generate.
+            var settings = SidecarStore.CollectStringValues(sidecar, StringTable.pl());
+            foreach (var kvp in SidecarStore.CollectStringValues(sidecar, StringTable.axb()))
+            {
+                settings[kvp.Key] = kvp.Value;
+            }
+            var isResultantSurvey = settings.TryGetValue(StringTable.apP(), out var storedType)
+                && storedType.Trim().Equals(StringTable.WI(), StringComparison.OrdinalIgnoreCase);
+            return CompleteGeneration(document, sidecar, selectedMarkers, ReadStoredMarkers(sidecar), isResultantSurvey, activeDocumentPath, created, 0);
+        }
+
+        /// <summary>
+        /// Tags the setting circles, builds one record per circle against its nearest traverse
+        /// station, and writes the records to the JSON file beside the drawing and to the sidecar.
+        /// </summary>
+        private static GenerateSettingPointsResult CompleteGeneration(
+            CadDrawing document,
+            CadNodSidecarData sidecar,
+            IReadOnlyDictionary<PointKey, LotVertex> cornerMarkers,
+            IReadOnlyDictionary<PointKey, LotVertex> lineMarkers,
+            bool isResultantSurvey,
+            string? activeDocumentPath,
+            int createdCount,
+            int removedCount)
+        {
+            RegisterXDataApplication(sidecar);
+            var settingCircles = GetSettingCircles(document);
+            TagExistingCorners(settingCircles, cornerMarkers, lineMarkers);
+            var skippedCorners = new List<string>();
+            var rows = BuildRecords(settingCircles, GetCornerCircles(document), sidecar, cornerMarkers, lineMarkers, skippedCorners);
+            var warnings = new List<string>();
+            var jsonPath = WriteSetoutJson(GetSetoutJsonPath(activeDocumentPath), rows, warnings);
+            var settings = SidecarStore.CollectStringValues(sidecar, StringTable.pl());
+            var surveyType = settings.TryGetValue(StringTable.bTP(), out var typeValue) && !string.IsNullOrWhiteSpace(typeValue)
+                ? typeValue
+                : StringTable.bTQ();
+            SaveSidecar(sidecar, rows, jsonPath, surveyType, isResultantSurvey);
+
+            var message = new StringBuilder()
+                .Append(createdCount.ToString(CultureInfo.InvariantCulture)).Append(" setting point(s) created, ")
+                .Append(rows.Count.ToString(CultureInfo.InvariantCulture)).Append(" exported, ")
+                .Append((removedCount + skippedCorners.Count).ToString(CultureInfo.InvariantCulture)).Append(" skipped or removed.");
+            foreach (var line in skippedCorners.Concat(warnings))
+            {
+                message.Append(' ').Append(line);
+            }
+
+            return new GenerateSettingPointsResult(true, message.ToString(), createdCount, rows.Count, removedCount + skippedCorners.Count, jsonPath);
+        }
+
         private static IReadOnlyList<ScCircle> GetCornerCircles(CadDrawing document)
             => [.. document.Entities.OfType<ScCircle>().Where(circle => circle.LayerName.Equals(StringTable.bbJ(), StringComparison.OrdinalIgnoreCase))];
 

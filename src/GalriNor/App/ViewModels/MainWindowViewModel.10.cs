@@ -372,6 +372,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
     }
 
+    /// <summary>
+    /// Asks the view to redraw the canvas.
+    /// </summary>
+    public void MarkHostDirty()
+    {
+        redrawRequested?.Invoke();
+    }
+
     private static (double Left, double Top) ClampPanelPosition(
         double left,
         double top,
@@ -505,7 +513,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        Engine.Sketchpad.ClearHover();
+        gripService?.ClearHover();
         HoverEntity = null;
     }
 

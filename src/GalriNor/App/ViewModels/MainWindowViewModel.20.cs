@@ -416,6 +416,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Engine.MarkDirty();
     }
 
+    /// <summary>
+    /// The selected monuments are loaded as the survey points of the alignment, and the dialog
+    /// opens again.
+    /// </summary>
+    private void ApplyAlignMonumentSelection(AlignParcelToMonumentsDialogViewModel dialog, IReadOnlyList<ScEntity> entities)
+    {
+        dialog.LoadSurveySelection(entities);
+        _ = RunAlignParcelToMonumentsAsync(dialog);
+    }
+
     private void StartAlignMonumentSelection(AlignParcelToMonumentsDialogViewModel dialog)
     {
         var command = new ApmObjectSelectionCommand(

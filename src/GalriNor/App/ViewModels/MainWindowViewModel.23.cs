@@ -79,12 +79,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Dispatcher.UIThread.Post(() =>
         {
             // Runs later at background priority, so the reading is taken after the pending first
-            // render. It is kept only if the engine still shows the imported document, matched by
-            // reference or by document id. If the user has switched or closed it, -1 is stored so
-            // the log does not credit another drawing's memory to this import.
+            // render. It is kept only if the imported document is still the active one, matched
+            // by its drawing name. If the user has switched or closed it, -1 is stored so the log
+            // does not credit another drawing's memory to this import.
             report.MemoryAfterFirstRenderBytes =
-                ReferenceEquals(Engine?.Document, report.Document)
-                || string.Equals(Engine?.Document.DocumentId, documentId, StringComparison.Ordinal)
+                string.Equals(documentService.OpenDocuments.Count > 0 ? documentService.ActiveDocument.DrawingName : null, documentId, StringComparison.Ordinal)
                     ? GC.GetTotalMemory(forceFullCollection: false)
                     : -1L;
         }, DispatcherPriority.Background);

@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
     }
 
     private void OnZoomWindowRequested(ScPoint first, ScPoint second) {
-        ZoomToWindow(first, second);
+        ZoomWindow(first, second);
     }
 
     /// <summary>

@@ -176,9 +176,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
     }
 
-    private Task<string> ExportMapAsync()
+    private Task<string?> ExportMapAsync()
     {
-        return GetCommonColorName(mapExporter.GetPointLayerCandidates(Engine));
+        return SelectPointGroupAsync(mapExporter.GetPointLayerCandidates(Engine));
     }
 
     private void OnMapDownloadProgress(MapDataDownloadProgress progress)

@@ -136,7 +136,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         /// FileOpenerService.Current holds at call time and returns that task unchanged, so any
         /// failure or result comes from that service.
         /// </summary>
-        internal Task<FileOpenResult> OpenFileFromShell(string path) => FileOpenerService.Current.OpenAsync(path);
+        internal Task<FileOpenResult> OpenFileFromShell(string path) => FileOpenerService.Current.OpenFileAsync(path);
 
         /// <summary>
         /// Null means project creation was cancelled.

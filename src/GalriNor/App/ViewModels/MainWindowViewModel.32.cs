@@ -141,7 +141,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         await this.EditBlockAttributesCoreAsync(blockReference);
     }
 
-    private async Task SwitchProfileAsync(string commandName, bool silent)
+    internal async Task SwitchProfileAsync(string commandName, bool silent)
     {
         try
         {

@@ -37,16 +37,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     ? document.DrawingName
                     : Path.GetFileNameWithoutExtension(document.FilePath);
 
-                var builder = new LotDescriptionFileBuilder();
-                // Builds the description off the UI thread so a large drawing doesn't freeze the
-                // window. Only Build runs in the background; anything that touches the document
-                // waits for Complete.
-                var preparedResult = await Task.Run(() => builder.Build(Engine, request, point, workingDirectory, drawingFileName));
+                var builder = fonts;
+                // Prepares the description off the UI thread so a large drawing doesn't freeze the
+                // window. Only PrepareAsync runs in the background; anything that touches the
+                // document waits for Finish.
+                var preparedResult = await Task.Run(() => builder.PrepareAsync(Engine, document.NodSidecarData, request, point, workingDirectory, drawingFileName));
 
-                // Complete runs on the UI thread because it writes into the open document. It
-                // consumes the result prepared by Build, so the same builder instance must be used
-                // for both steps.
-                var result = await Dispatcher.UIThread.InvokeAsync(() => builder.Complete(Engine, document, request, preparedResult));
+                // Finish runs on the UI thread because it writes into the open document. It
+                // consumes the result prepared by PrepareAsync, so the same service instance must
+                // be used for both steps.
+                var result = await Dispatcher.UIThread.InvokeAsync(() => builder.Finish(Engine, document.NodSidecarData, request, point, preparedResult));
                 if (!result.Succeeded)
                 {
                     CommandLineService.Record(result.ErrorMessage);
@@ -97,7 +97,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (pipelineEnabled)
         {
-            var polylines = canvasHost.GetParcelPolylines(Engine);
+            var polylines = canvasHost.GetClosedPolylines(Engine);
             pipelineResult = new ParcelSketchService().BuildAutoSketch(
                 Engine,
                 document.NodSidecarData,
@@ -160,7 +160,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         redrawRequested?.Invoke();
-        canvasHost.RefreshWorkspace();
+        canvasHost.Clear();
     }
 
     private async Task RunGenerateTinSurfaceAsync(TinSurfaceService service, CadOpenDocument document, GenerateTinSurfaceDialogResult options)

@@ -102,7 +102,7 @@ namespace GalriNor.App.ViewModels
                     openedDocument.Entities.Count == 0
                         ? openedDocument.Diagnostics.BuildSummary()
                         : diagnosticsSummary);
-                LogImportSummary(openedDocument.Diagnostics);
+                ReportImportResult(openedDocument.Diagnostics);
                 PinRecentFile(filePath);
                 RefreshViewState();
                 SyncDocumentTabs();

@@ -65,9 +65,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // so an empty import says why.
             StatusText = import.Entities.Count == 0
                 ? import.Diagnostics.BuildSummary()
-                : "矢量图框已打开: " + Path.GetFileName(path) + " | " + import.Diagnostics.BuildOpenStatusText();
+                : "矢量图框已打开: " + Path.GetFileName(path) + " | " + import.Diagnostics.BuildSummary();
             CommandLineService.Record(StatusText);
-            PrintImportDiagnostics(import.Diagnostics);
+            ReportImportResult(import.Diagnostics);
             RefreshViewState();
             redrawRequested?.Invoke();
             commandCompleted?.Invoke();

@@ -243,6 +243,34 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         RefreshViewState();
     }
 
+    /// <summary>
+    /// Carries a lot-information text pick: the picked text goes into the targeted dialog field,
+    /// and the pick's end, picked or not, completes the wait.
+    /// </summary>
+    private sealed class LotInfoPickContext
+    {
+        public LotInfoTextPickTarget Target;
+        public LotInfoDialogViewModel Dialog = null!;
+        public TaskCompletionSource<string> Completion = null!;
+
+        public void SetTarget(string text)
+        {
+            if (Target == LotInfoTextPickTarget.LotNumber)
+            {
+                Dialog.LotNumber = text;
+            }
+            else
+            {
+                Dialog.Claimant = text;
+            }
+        }
+
+        public void CompleteText(string? text)
+        {
+            Completion.TrySetResult(text ?? string.Empty);
+        }
+    }
+
     private async Task RunLotInfoTextPickAsync(LotInfoDialogViewModel dialogViewModel, LotInfoTextPickTarget pickTarget)
     {
         var context = new LotInfoPickContext();

@@ -321,6 +321,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool IsAndroidPlotOutputFolderUserSelected => appSettings.AndroidPlotOutputFolderUserSelected;
 
     /// <summary>
+    /// The storage-access bookmark of the project root on Android, or null when none is stored.
+    /// </summary>
+    public string? GetActiveScalcAndroidSafBookmark()
+    {
+        var bookmark = appSettings.AndroidProjectStorage?.ProjectRootBookmark;
+        return string.IsNullOrWhiteSpace(bookmark) ? null : bookmark;
+    }
+
+    /// <summary>
     /// A blank or whitespace path is ignored, and neither the folder nor the user-selected flag
     /// changes. Otherwise the path is made absolute, so a relative input resolves against the
     /// current working directory, and the result is saved at once.

@@ -212,10 +212,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
 	private async Task ApplyTraverseResultAsync(CadOpenDocument document, TraverseEditorDialogResult dialogResult)
 	{
-		// The traverse sidecar is written before drawing, so a state is saved even if DrawTraverse
+		// The traverse sidecar is written before drawing, so a state is saved even if BuildTraverseDrawing
 		// throws; each outcome below writes it again with its own label.
 		WriteTraverseSidecar(document, dialogResult, StringTable.Ffd());
-		TraverseEditorDrawResult drawResult = surveyData.DrawTraverse(Engine, document.NodSidecarData, dialogResult.Snapshot);
+		TraverseEditorDrawResult drawResult = surveyData.BuildTraverseDrawing(Engine, document.NodSidecarData, dialogResult.Snapshot);
 		if (!drawResult.Success)
 		{
 			WriteTraverseSidecar(document, dialogResult, StringTable.FfE());

@@ -127,7 +127,7 @@ namespace GalriNor.App.ViewModels
 
                 // A document with no FilePath falls back to BridgeSourceFilePath as its context
                 // path.
-                open_document.CommandManager.SetDrawingContext(
+                open_document.CommandManager.SetClipboardText(
                     open_document.DrawingName,
                     open_document.FilePath ?? open_document.BridgeSourceFilePath);
                 PinRecentFile(file_path);

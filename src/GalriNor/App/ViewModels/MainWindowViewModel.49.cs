@@ -7,6 +7,7 @@ using Collections;
 using Localization;
 using Subdivision;
 using GalriNor.App.CAD.Commands;
+using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Terrain;
@@ -108,6 +109,61 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
     }
+    /// <summary>
+    /// Carries the stored building-pad settings to the command: the created 3D polyline is
+    /// recorded beside them under the same sidecar name.
+    /// </summary>
+    private sealed class PolylineContext
+    {
+        public MainWindowViewModel Owner = null!;
+        public CadOpenDocument Document = null!;
+        public Dictionary<string, string> BaseMetadata = new(StringComparer.OrdinalIgnoreCase);
+
+        public void WritePolylineTo3DSidecar(PolylineTo3DResult result)
+        {
+            var metadata = new Dictionary<string, string>(BaseMetadata, StringComparer.OrdinalIgnoreCase)
+            {
+                ["Handle"] = result.Polyline.Handle ?? string.Empty,
+                ["PointCount"] = result.PointCount.ToString(CultureInfo.InvariantCulture),
+                ["IsClosed"] = result.IsClosed.ToString().ToLowerInvariant(),
+                ["LayerName"] = result.LayerName
+            };
+            Owner.StoreCreatedLineSidecar(Document, StringTable.FbF(), metadata);
+        }
+    }
+
+    /// <summary>
+    /// Carries the stored breakline settings to the command: the created breakline is recorded
+    /// beside them under the same sidecar name.
+    /// </summary>
+    private sealed class BreaklineContext
+    {
+        public MainWindowViewModel Owner = null!;
+        public CadOpenDocument Document = null!;
+        public Dictionary<string, string> BaseMetadata = new(StringComparer.OrdinalIgnoreCase);
+
+        public void WriteBreaklineSidecar(CreateBreaklineResult result)
+        {
+            var metadata = new Dictionary<string, string>(BaseMetadata, StringComparer.OrdinalIgnoreCase)
+            {
+                ["Handle"] = result.Polyline.Handle ?? string.Empty,
+                ["PointCount"] = result.PointCount.ToString(CultureInfo.InvariantCulture),
+                ["IsClosed"] = result.IsClosed.ToString().ToLowerInvariant(),
+                ["LayerName"] = result.LayerName
+            };
+            Owner.StoreCreatedLineSidecar(Document, StringTable.aWg(), metadata);
+        }
+    }
+
+    private void StoreCreatedLineSidecar(CadOpenDocument document, string name, IReadOnlyDictionary<string, string> metadata)
+    {
+        SidecarStore.StoreValueSet(document.NodSidecarData, name, metadata, true);
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
+        RefreshViewState();
+        redrawRequested?.Invoke();
+    }
+
     private async Task CreateBuildingPadAsync()
     {
         var context = new PolylineContext();
@@ -145,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var command = new Create3DPolylineFromPointsCommand(
             Engine,
             CommandLineService,
-            new PolylineTo3DOptions(viewModel.ZValue, viewModel.MakeTinable, viewModel.LayerName.Trim()),
+            new PolylineTo3DOptions((double)viewModel.ZValue, viewModel.MakeTinable, viewModel.LayerName.Trim()),
             context.WritePolylineTo3DSidecar);
         commandDispatcher2.StartCommand(command, DialogFieldKind.Unlock, false);
         commandCompleted?.Invoke();

@@ -58,7 +58,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // callback once entities have been selected, and that callback signals completion again.
         this.CommandManager.StartCommand(new ApmObjectSelectionCommand(this.Engine, this.CommandLineService, ReportOutputKind.SecondAlt, delegate(IReadOnlyList<ScEntity> entities)
         {
-            this.CommandManager.StartCommand(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, entities, result.StartingPointNumber, result.MarkerSize), DialogFieldKind.Readonly, false);
+            this.CommandManager.StartCommand(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, null, result.StartingPointNumber, result.MarkerSize), DialogFieldKind.Readonly, false);
             this.commandCompleted?.Invoke();
         }), DialogFieldKind.Text, false);
         // Completion is signalled right after queuing the selection command, without waiting for

@@ -223,14 +223,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record($"Selected DWG/DXF files: {importDialog.CadFileCount}");
         CommandLineService.Record("Selected file: " + result.FilePath);
         // Mode compared to the enum's default (zero) value picks LoadFileAsync; every other mode
-        // goes through ProcessPathAsync.
+        // goes through ImportFileAsync.
         if (result.Mode == default(ImportDwgDxfDialogMode))
         {
             await LoadFileAsync(result.FilePath);
         }
         else
         {
-            await ProcessPathAsync(result.FilePath);
+            await ImportFileAsync(result.FilePath);
         }
     }
 }

@@ -74,7 +74,7 @@ private async Task GenerateLotDescriptionAsync()
             // validation is still recorded.
             WriteLotDescriptionRecord(activeDoc, result.Request);
             CommandLineService.Record(StringTable.Fin());
-            var validation = fonts.ValidateLotDescriptionRequest(activeDoc.Engine, result.Request);
+            var validation = fonts.Validate(activeDoc.Engine, result.Request);
             if (!validation.IsValid) { CommandLineService.Record(validation.Message); commandCompleted?.Invoke(); return; }
             // When the sidecar data has a pending status, coordinates are shown during point
             // picking.
@@ -256,7 +256,7 @@ private async Task GenerateContoursAsync()
             Dictionary<string, string> storedSettings = global::Subdivision.SidecarStore.CollectStringValues(documentService.ActiveDocument.NodSidecarData, StringTable.Ein());
             ContourOptionsDialogViewModel dialog = new ContourOptionsDialogViewModel(Engine, storedSettings)
             {
-                ShowAciColorSelectorAsync = PickAciColorAsync
+                ShowAciColorSelectorAsync = SelectContourColorAsync
             };
             ContourOptionsDialogResult? result = await ShowContourOptionsDialogAsync(dialog);
             if (result == null)
@@ -311,7 +311,7 @@ private async Task GenerateContoursAsync()
                     new GalriNor.App.Services.Terrain.ContourWorkflowService().Generate(Engine, surface, request);
                 // Options are applied only after generation returns without error, so a failed run
                 // leaves them as they were.
-                ApplyContourOptions(result.Options);
+                SaveContourOptionsState(result.Options);
                 // Erase counts are reported only when something was erased.
                 if (output.ErasedContourCount > 0)
                     CommandLineService.Record(string.Concat(StringTable.cLv(), output.ErasedContourCount, StringTable.Fix()));

@@ -16,6 +16,45 @@ namespace GalriNor.App.ViewModels;
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
     /// <summary>
+    /// Lets the user pick the parcel polylines to make sketch plans for. Finishing with nothing
+    /// picked, or cancelling, gives null.
+    /// </summary>
+    private Task<IReadOnlyList<ScPolyline>?> PickAutomapLinesForSketchPlanAsync()
+    {
+        var completion = new TaskCompletionSource<IReadOnlyList<ScPolyline>?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        commandDispatcher2.StartCommand(
+            new global::GalriNor.App.CAD.Commands.MultiSketchParcelSelectionCommand(
+                Engine,
+                CommandLineService,
+                polylines => completion.TrySetResult(polylines.Count == 0 ? null : polylines)),
+            global::Collections.DialogFieldKind.Text,
+            false);
+        RefreshViewState();
+        return completion.Task;
+    }
+
+    /// <summary>
+    /// Opens every output file with its default program; the result fails when any file could not
+    /// be opened, and its message lists the failures.
+    /// </summary>
+    private async Task<ExportCompletionOpenFilesResult> OpenExportOutputFilesAsync(IReadOnlyList<string> filePaths)
+    {
+        var failures = new List<string>();
+        foreach (string path in filePaths)
+        {
+            var opened = await global::Workflows.FileOpenerService.Current.OpenFileAsync(path);
+            if (!opened.Succeeded)
+            {
+                failures.Add(opened.Message);
+            }
+        }
+
+        return failures.Count == 0
+            ? ExportCompletionOpenFilesResult.CreateSuccess(filePaths.Count + " file(s) opened.")
+            : new ExportCompletionOpenFilesResult(false, string.Join(Environment.NewLine, failures));
+    }
+
+    /// <summary>
     /// Runs the map data download dialog in a loop so the user can refine the area any number of
     /// times before downloading or cancelling.
     /// </summary>

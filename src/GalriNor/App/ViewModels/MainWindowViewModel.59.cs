@@ -253,7 +253,7 @@ namespace GalriNor.App.ViewModels
             // Images are added from the prepared placements before the metadata is written. Both
             // steps use the same placement list.
             IReadOnlyList<ScRasterImage> readOnlyList = InsertOrthophotoImages(vm.PreparedPlacements);
-            WriteSidecarMetadata(cadOpenDocument.NodSidecarData, vm.PreparedPlacements);
+            WriteOrthophotoSidecar(cadOpenDocument.NodSidecarData, vm.PreparedPlacements);
             Engine.MarkDirty();
             documentService.RefreshActiveDocument();
             // The count recorded is the number of images actually returned by InsertOrthophotoImages.

@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 var (_, text) = report;
                 CommandLineService.Record(text);
             });
-            SurveyReturnsPipelineResult surveyReturnsPipelineResult = await textEditor.RunAsync(Engine, document.NodSidecarData, dialogResult.Request, document.FilePath ?? document.BridgeSourceFilePath, document.DrawingName, ImportDocumentAsync, (string message) => ShowConfirmAsync(message), projectNavigator, progress);
+            SurveyReturnsPipelineResult surveyReturnsPipelineResult = await textEditor.RunAsync(Engine, document.NodSidecarData, dialogResult.Request, document.FilePath ?? document.BridgeSourceFilePath, document.DrawingName, FlushSurveyReturnsHostAsync, (string message) => ShowConfirmAsync(message), projectNavigator, progress);
             // Only failed steps are echoed; steps that succeeded stay silent, and the overall
             // message below summarises the run.
             foreach (MeasurementResult item in surveyReturnsPipelineResult.Steps.Where(step =>
@@ -261,6 +261,30 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandDispatcher2.StartCommand(new ClaimantTableCommand(Engine, document.NodSidecarData, CommandLineService, tableClaimantDialogResult.Options), DialogFieldKind.Select, false);
         RefreshViewState();
         commandCompleted?.Invoke();
+    }
+
+    /// <summary>
+    /// Between survey-returns steps the drawing's changes are handed to the document list and the
+    /// view, so later steps read the state that earlier ones left.
+    /// </summary>
+    private Task FlushSurveyReturnsHostAsync()
+    {
+        Engine.MarkDirty();
+        documentService.RefreshActiveDocument();
+        RefreshViewState();
+        redrawRequested?.Invoke();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Asks the user to confirm a survey-returns step; with no confirmation host attached the step
+    /// is not confirmed.
+    /// </summary>
+    private Task<bool> ShowConfirmAsync(string message)
+    {
+        return ShowConfirmationAsync is null
+            ? Task.FromResult(false)
+            : ShowConfirmationAsync(StringTable.SurveyReturnsTitle(), message);
     }
 
     private async Task RunSaveSettingsAsync()

@@ -267,8 +267,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // True only when every lot category is on, with no prefix, suffix or custom height, and
         // with the stock layer and text style (case-insensitive). Any other combination gets the
         // extra notice.
-        bool isDefaultSelection = result.Options.Mode == Models.UpdateCornerNoLabels.UpdateCornerNoLabelsMode.Update
-            && result.Options.SelectionMode == Models.UpdateCornerNoLabels.UpdateCornerNoLabelsSelectionMode.AllLots
+        bool isDefaultSelection = result.Options.Mode == Models.UpdateCornerNoLabelsMode.AllLabels
+            && result.Options.SelectionMode == Models.CornerLabelSelectionMode.ExistingEditableLabels
             && result.Options.MotherLot
             && result.Options.ResultantLot
             && result.Options.ConsolidationBoundary

@@ -287,7 +287,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// callbacks. When exit is refused or cancelled, it signals command completion so the command
     /// line is released.
     /// </summary>
-    private async Task ConfirmExitAndCloseAsync()
+    internal async Task ConfirmExitAndCloseAsync()
     {
         CommandLineService.Record(L("MainWindow.Command.CloseRequested"));
         bool proceed = await shortcutTable.CheckAsync(new ShutdownContext

@@ -82,7 +82,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         /// A new sender is built for each send, with null passed to its constructor.
         /// </summary>
         internal Task<SetoutPointsBluetoothSendResult> SendSetoutPointsViaBluetoothAsync(string path) =>
-            new BluetoothSender(null).SendAsync(path);
+            new BluetoothSender(null).SendSetoutFileAsync(path);
 
         internal Task<ImportFileDialogResult?> ShowImportFileDialogAsync2(ImportFileDialogViewModel dialog) =>
             Task.FromResult<ImportFileDialogResult?>(null);

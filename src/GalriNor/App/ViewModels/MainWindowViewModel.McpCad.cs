@@ -13,7 +13,7 @@ public sealed partial class MainWindowViewModel
         {
             CurrentProjectPath = projectPath,
             ManagedProjectsPath = appPathService.ProjectsRoot,
-            ManagedProjectsDisplayPath = appPathService.GetDisplayPath(appPathService.ProjectsRoot)
+            ManagedProjectsDisplayPath = GetDisplayPath(appPathService.ProjectsRoot)
         };
 
         ProjectNotInSyncFolderDialogResult result = await ShowProjectNotInSyncFolderDialogAsync(dialog);
@@ -124,7 +124,7 @@ public sealed partial class MainWindowViewModel
                 await SetDocumentFlagAsync(document, true);
                 return true;
             case SimpleSketchDialogAction.Generate:
-                await ExecuteDocumentCommandAsync(document);
+                await RunSimpleSketchAutoPipelineAsync(document);
                 return false;
             default:
                 return false;

@@ -17,5 +17,8 @@ public enum SimpleSketchDialogAction
     TiePoint,
     GetArea,
     AddArea,
-    Generate
+    Generate,
+    ExportDxf,
+    ExportSvg,
+    ExportKmz
 }

@@ -741,7 +741,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         ValuesChanged?.Invoke();
     }
 
-    private SubdivisionComplianceDialogResult BuildResult(SubdivisionComplianceDialogAction action)
+    internal SubdivisionComplianceDialogResult BuildResult(SubdivisionComplianceDialogAction action)
     {
         return new SubdivisionComplianceDialogResult(
             action,

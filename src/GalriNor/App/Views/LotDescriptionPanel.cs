@@ -144,8 +144,8 @@ public sealed class LotDescriptionPanel : UserControl
 
     private static void BuildButtons(Canvas root)
     {
-        AddButton(root, Models.Localization.UiStrings.OkButton, "OK", 182, 535, true);
-        AddButton(root, Models.Localization.UiStrings.CancelButton, "Cancel", 341, 535);
+        AddButton(root, Models.Localization.UiStrings.OkButton, nameof(LotDescriptionDialogViewModel.OkCommand), 182, 535, true);
+        AddButton(root, Models.Localization.UiStrings.CancelButton, nameof(LotDescriptionDialogViewModel.CloseCommand), 341, 535);
     }
 
     /// <summary>
@@ -247,8 +247,8 @@ public sealed class LotDescriptionPanel : UserControl
     }
 
     /// <summary>
-    /// Buttons carry an action string rather than a click handler; what "OK" and "Cancel" do is
-    /// left to the factory and the host.
+    /// Buttons carry the name of the view-model command they bind to rather than a click handler;
+    /// the view model then raises RequestClose for the host.
     /// </summary>
     private static void AddButton(Canvas parent, string content, string action, double left, double top, bool isDefault = false)
     {

@@ -194,7 +194,7 @@ public partial class MainView : UserControl
             // Any exception is reported on the command line and not rethrown, so a UI event
             // handler never brings down the app. If the throw happens before TrySetResult, the
             // awaiting command gets no result from this call.
-            ViewModel?.CommandLineService.AppendLine("MTEXT editor error: " + ex.Message);
+            ViewModel?.CommandLineService.Record("MTEXT editor error: " + ex.Message);
         }
         finally
         {

@@ -4,6 +4,7 @@ using Alignment;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Core;
 using Geometry;
 using Platform;
@@ -149,6 +150,75 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
+    /// Stylus hover: the latest world position is kept and one update is queued; later moves
+    /// before it runs only replace the position.
+    /// </summary>
+    private void QueueWorldPointer(double worldX, double worldY, LicenseSource action)
+    {
+        stylusWorldX = worldX;
+        stylusWorldY = worldY;
+        stylusAction = action.ToString();
+        if (isStylusPending)
+        {
+            return;
+        }
+
+        isStylusPending = true;
+        Dispatcher.UIThread.Post(ShowDefaultPanels);
+    }
+
+    /// <summary>
+    /// The hover preview follows the stylus while it hovers; when it leaves the screen the hover
+    /// state is cleared.
+    /// </summary>
+    private void UpdateHoverTarget(double worldX, double worldY, string? action)
+    {
+        isStylusHovering = action != nameof(LicenseSource.Second);
+        if (!isStylusHovering)
+        {
+            ViewModel?.ClearHoverAndRefresh();
+            return;
+        }
+
+        ViewModel?.UpdateHoverPreview(new ScPoint((float)worldX, (float)worldY, 0f));
+    }
+
+    /// <summary>
+    /// A pressed stylus button ends the hover preview, so the pen acts on the drawing directly.
+    /// </summary>
+    private void HandleStylusButton(ActivationStatus button, bool pressed)
+    {
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (pressed)
+            {
+                isStylusHovering = false;
+                ViewModel?.ClearHoverAndRefresh();
+            }
+        });
+    }
+
+    /// <summary>
+    /// The eraser end of the stylus clears the hover preview.
+    /// </summary>
+    private void HandleStylusEraser()
+    {
+        Dispatcher.UIThread.Post(() =>
+        {
+            isStylusHovering = false;
+            ViewModel?.ClearHoverAndRefresh();
+        });
+    }
+
+    private void HideToolbarTooltip()
+    {
+        if (toolbarTooltipPopup is not null)
+        {
+            toolbarTooltipPopup.IsOpen = false;
+        }
+    }
+
+    /// <summary>
     /// The file name carries a local-time stamp down to the second, so two reports made in the same
     /// second get the same suggested name.
     /// </summary>
@@ -161,7 +231,7 @@ public partial class MainView : UserControl
 
     private Task<string?> PromptDefaultFolderAsync()
     {
-        return ResolvePathAsync("Drawing");
+        return PickFieldDataFileAsync("Drawing");
     }
 
     private Task<string?> PromptTimestampedPathAsync(string? text)
@@ -173,7 +243,7 @@ public partial class MainView : UserControl
 
     private Task<string?> PromptDefaultPathAsync()
     {
-        return ResolvePathAsync("GeoPAK TIN (.tin), Civil 3D DEM (.dem), or CSV (.csv)");
+        return PickFieldDataFileAsync("GeoPAK TIN (.tin), Civil 3D DEM (.dem), or CSV (.csv)");
     }
 
     private Task<string?> PromptSetoutPathAsync()
@@ -230,7 +300,7 @@ public partial class MainView : UserControl
     {
         if (ViewModel?.IsLocationPanelVisible ?? false)
         {
-            ViewModel.SetLocationPanelSize(gripBorder.Bounds.Width, gripBorder.Bounds.Height);
+            ViewModel.ShowLocationPanel(gripBorder.Bounds.Width, gripBorder.Bounds.Height);
         }
     }
 
@@ -238,8 +308,8 @@ public partial class MainView : UserControl
     {
         if (ViewModel?.IsSketchpadPanelVisible ?? false)
         {
-            ViewModel.SetSketchpadPanelSize(dialogBorder.Bounds.Width, dialogBorder.Bounds.Height);
-            ViewModel.SetSketchpadHostSize(toolbarBorder.Bounds.Width, toolbarBorder.Bounds.Height);
+            ViewModel.DragSketchpadPanel(dialogBorder.Bounds.Width, dialogBorder.Bounds.Height);
+            ViewModel.ShowSketchFloatBar(toolbarBorder.Bounds.Width, toolbarBorder.Bounds.Height);
         }
     }
 
@@ -353,6 +423,6 @@ public partial class MainView : UserControl
 
     private Task<string?> PromptPathAsync(string? path)
     {
-        return PromptTextAsync("Path", path);
+        return PickSaveFileAsync(path ?? string.Empty, "Path");
     }
 }

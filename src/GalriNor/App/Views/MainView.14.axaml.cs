@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using GalriNor.App.CAD.Commands;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
+using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Plotting;
 using GalriNor.App.Services.Shell;
@@ -23,6 +24,10 @@ public partial class MainView : UserControl
 {
     private sealed partial class AlignParcelClosure
     {
+        public AlignParcelToMonumentsDialogViewModel Dialog = default!;
+        public AlignParcelToMonumentsDialog Dialog2 = default!;
+        public TaskCompletionSource<bool> CompletionSource = default!;
+
         /// <summary>
         /// Subscribing and unsubscribing through the closure lets the caller detach the same
         /// delegate it attached, so a reopened dialog does not keep old handlers.
@@ -161,6 +166,72 @@ public partial class MainView : UserControl
                 Owner.ViewModel67.RequestCreateBoundary -= BoundaryCreateRelay;
         }
     }
+    /// <summary>
+    /// The dialog's result for the given action, built from the view model's current values.
+    /// </summary>
+    private static SubdivisionComplianceDialogResult BuildSubdivisionComplianceResult(SubdivisionComplianceDialogViewModel viewModel, SubdivisionComplianceDialogAction action)
+        => viewModel.BuildResult(action);
+
+    private sealed class DialogClosure
+    {
+        public MainView View = default!;
+        public double? Value;
+
+        /// <summary>
+        /// Lets the user pick a parcel area on the drawing; the value stays null until a pick
+        /// completes.
+        /// </summary>
+        internal async Task LoadValueAsync()
+        {
+            if (View.ViewModel is { } viewModel)
+            {
+                Value = await viewModel.PickParcelAreaAsync();
+            }
+        }
+    }
+
+    private sealed class AdjoiningParcelBinding
+    {
+        public AdjoiningParcelDialogViewModel Dialog = default!;
+        internal void Subscribe(Action<bool> handler) => Dialog.RequestClose += handler;
+        internal void Unsubscribe(Action<bool> handler) => Dialog.RequestClose -= handler;
+    }
+
+    private sealed class AdjoiningParcelInfoBinding
+    {
+        public MainView View = default!;
+        public AdjoiningParcelInfoDialogViewModel Dialog = default!;
+        internal void Subscribe(Action<AdjoiningParcelInfoDialogResult?> handler) => Dialog.RequestClose += handler;
+        internal void Unsubscribe(Action<AdjoiningParcelInfoDialogResult?> handler) => Dialog.RequestClose -= handler;
+    }
+
+    /// <summary>
+    /// On mobile the info panel stays open while the user works on the drawing; the drawing
+    /// actions run with the keypad and overlay set aside, through the view's guard.
+    /// </summary>
+    private sealed class AdjoiningParcelSelectionFlow
+    {
+        public AdjoiningParcelInfoBinding InfoBinding = default!;
+        public Func<Task<AdjoiningParcelInfoSelectionResult>> SelectionProvider = default!;
+        public Func<Task> ConfirmAction = default!;
+
+        internal async Task<AdjoiningParcelInfoSelectionResult> RunSelectionAsync()
+        {
+            AdjoiningParcelInfoSelectionResult result = default!;
+            await InfoBinding.View.RunGuardedAsync(async () => result = await SelectionProvider());
+            return result;
+        }
+
+        internal Task ShowAdjoiningLinesAsync() => InfoBinding.View.RunGuardedAsync(ConfirmAction);
+    }
+
+    private sealed class AdjoiningParcelLinesBinding
+    {
+        public AdjoiningParcelLinesDialogViewModel Dialog = default!;
+        internal void Subscribe(Action<bool> handler) => Dialog.RequestClose += handler;
+        internal void Unsubscribe(Action<bool> handler) => Dialog.RequestClose -= handler;
+    }
+
     private sealed class SubdivisionActionHandler
     {
         public Action<SubdivisionComplianceDialogResult> Handler = default!;
@@ -184,8 +255,8 @@ public partial class MainView : UserControl
         {
             Handler(MainView.BuildSubdivisionComplianceResult(Parent.Owner.ViewModel67,
                 boundaryName.Equals(StringTable.CachedString12928(), StringComparison.OrdinalIgnoreCase)
-                    ? SubdivisionComplianceDialogAction.SelectSite
-                    : SubdivisionComplianceDialogAction.SelectSetback));
+                    ? SubdivisionComplianceDialogAction.CreateParkPlayground
+                    : SubdivisionComplianceDialogAction.CreateCommunityFacilities));
             return Task.CompletedTask;
         }
     }
@@ -357,7 +428,7 @@ public partial class MainView : UserControl
         {
             // ??= reuses one callback delegate if the pick runs again on the same context.
             var cmd = new XDataListPickCommand(ViewModel71.Engine, ViewModel71.CommandLineService, EntityHandler ??= OnEntityPicked);
-            ViewModel71.CommandManager.Execute(cmd, DialogFieldKind.Text, false);
+            ViewModel71.CommandManager.StartCommand(cmd, DialogFieldKind.Text, false);
             // The canvas is redrawn before the wait, so command feedback shows while the user
             // picks.
             Owner.cadCanvas.InvalidateVisual();
@@ -395,7 +466,7 @@ public partial class MainView : UserControl
         internal void UnsubscribeClose(Action<bool?> handler) => ViewModel72.RequestClose -= handler;
         internal void InvalidatePlot() => Owner.cadCanvas.InvalidateVisual();
         internal void ApplyOsnap(OsnapSettings s) => Owner.ViewModel?.ApplyOsnapSettings(s);
-        internal void RemoveOsnap(OsnapSettings s) => Owner.ViewModel?.RemoveOsnapSettings(s);
+        internal void RemoveOsnap(OsnapSettings s) => Owner.ViewModel?.ApplyOsnapSettings(s);
     }
     private sealed class PlotDialogCloseHandler
     {
@@ -498,10 +569,13 @@ public partial class MainView : UserControl
         /// <summary>
         /// Asks the owning view for text, starting from the suggested plot style name.
         /// </summary>
-        internal async Task<string?> ReadTextAsync(string suggestedName) => await Owner.ReadTextAltAsync(suggestedName);
+        internal async Task<string?> ReadTextAsync(string suggestedName) => await Owner.ReadMappedTextAsync(suggestedName);
         /// <summary>
         /// Passing null sets the view model's plot style table to null.
         /// </summary>
         internal void SetStatus(string? plotStyleName) => Owner.ViewModel?.SetPlotStyleTable(plotStyleName);
+        internal void SubscribeClosePanel(Action<string> handler) => Manager.RequestClosePanel += handler;
+        internal void UnsubscribeClosePanel(Action<string> handler) => Manager.RequestClosePanel -= handler;
+        internal void CloseWithResult(string p) => OwnerWindow.Close(p);
     }
 }

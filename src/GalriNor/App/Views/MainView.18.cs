@@ -112,6 +112,18 @@ public partial class MainView : UserControl
         return await dialog.ShowDialog<RaindropDialogResult>(DialogOwner);
     }
 
+    /// <summary>
+    /// The folder action of the report completion panel: the report's folder is shown with the
+    /// file selected, and the explorer's message is passed on for both outcomes.
+    /// </summary>
+    private async Task<GalriNor.App.Services.UI.ReportCompletionActionResult> ShowReportCompletionAsync(string filePath)
+    {
+        var result = await OpenFileInExplorerAsync(filePath);
+        return result.Succeeded
+            ? GalriNor.App.Services.UI.ReportCompletionActionResult.CreateSuccess(result.Message)
+            : GalriNor.App.Services.UI.ReportCompletionActionResult.CreateFailure(result.Message);
+    }
+
     private async Task ShowReportCompletionDialogAsync(ReportCompletionRequest request)
     {
         if (IsMobileEnvironment())

@@ -21,7 +21,7 @@ public partial class MainView : UserControl
 {
     private Task<string> PickFilePathAsync(string initialPath)
     {
-        return PromptTextAsync(StringTable.vP(), initialPath);
+        return PickSaveFileAsync(initialPath, StringTable.vP());
     }
 
     private void InitializeScrollers()
@@ -102,6 +102,15 @@ public partial class MainView : UserControl
         await ReloadAsync();
     }
 
+    /// <summary>
+    /// The mobile panels hand text here (report text, a validation message, a created file's
+    /// path); it is shown in a message dialog.
+    /// </summary>
+    private Task HandleMessageAsync(string message)
+    {
+        return ReadPairAsync(StringTable.SituationNote(), message);
+    }
+
     private async Task<bool> ShowLotReportViewerDialogAsync(LotReportComplexResultantViewerDialogViewModel vm)
     {
         if (IsMobileEnvironment())
@@ -112,7 +121,7 @@ public partial class MainView : UserControl
             vm.RequestFindTextAsync = PromptDefaultFolderAsync;
             // This panel gets no text-selection callback, unlike the triangulation report panel.
             vm.RequestSelectReportText = null;
-            vm.RequestPrintReportAsync = PromptSaveLocationAsync;
+            vm.RequestPrintReportAsync = PromptFileNameAsync;
             vm.RequestShowSuggestionsAsync = ShowLotSuggestionDialogAsync;
 
             // Kept outside the lambdas so the detach step can remove the same delegate that the
@@ -150,7 +159,7 @@ public partial class MainView : UserControl
             vm.RequestSaveReportAsync = PromptTimestampedPathAsync;
             vm.RequestFindTextAsync = PromptDefaultPathAsync;
             vm.RequestSelectReportText = host.SelectReportText;
-            vm.RequestPrintReportAsync = PromptExportPathAsync;
+            vm.RequestPrintReportAsync = PromptFileNameAsync;
 
             await ShowControlMessageDialog("Справка. Триангуляция", host,
                 close => vm.RequestClose += close,
@@ -201,12 +210,12 @@ public partial class MainView : UserControl
 
     private sealed class AndroidReportCompletionLauncher : IReportCompletionHandler
     {
-        private readonly IFileOpener fileOpener;
+        private readonly TiePoints.IFileOpener fileOpener;
         private readonly Func<string, Task> copyTextHandler;
         private readonly Func<string, Task<ReportCompletionActionResult>> completionHandler;
 
         public AndroidReportCompletionLauncher(
-            IFileOpener fileOpener,
+            TiePoints.IFileOpener fileOpener,
             Func<string, Task> copyTextHandler,
             Func<string, Task<ReportCompletionActionResult>> completionHandler)
         {
@@ -219,7 +228,7 @@ public partial class MainView : UserControl
         {
             // Null, empty or whitespace-only paths fail early with a message and call no handler.
             if (string.IsNullOrWhiteSpace(filePath))
-                return ReportCompletionActionResult.Failure("Нет пути к созданному файлу.");
+                return ReportCompletionActionResult.CreateFailure("Нет пути к созданному файлу.");
 
             // Falls back to the raw path when GetFullPath rejects it, so an odd path still gets
             // passed on and is not turned into a failure.
@@ -236,7 +245,7 @@ public partial class MainView : UserControl
             // The show action only hands the path to the copy-text handler; its success message
             // assumes that handler starts the mail send.
             await copyTextHandler(normalizedFilePath);
-            return ReportCompletionActionResult.Success("Открыто почтовое приложение для отправки созданного документа.");
+            return ReportCompletionActionResult.CreateSuccess("Открыто почтовое приложение для отправки созданного документа.");
         }
 
         public Task<ReportCompletionActionResult> HandleFolderAsync(string filePath)
@@ -250,8 +259,8 @@ public partial class MainView : UserControl
             // The opener's message is passed through for both outcomes, so the caller shows
             // whatever text the platform gave.
             return result.Succeeded
-                ? ReportCompletionActionResult.Success(result.Message)
-                : ReportCompletionActionResult.Failure(result.Message);
+                ? ReportCompletionActionResult.CreateSuccess(result.Message)
+                : ReportCompletionActionResult.CreateFailure(result.Message);
         }
     }
 }

@@ -20,8 +20,8 @@ public partial class MainView : UserControl
             return await ShowControlDialog<PasteSurfaceDialogResult?>(
                 T("other.根据粘贴数据创建地表模型.other.C", "创建地表模型"),
                 new PasteSurfaceDialogContent(dialogViewModel),
-                setCallback => dialogViewModel.CreateSurfaceRequested += setCallback,
-                setCallback => dialogViewModel.CreateSurfaceRequested -= setCallback,
+                setCallback => dialogViewModel.RequestClose += setCallback,
+                setCallback => dialogViewModel.RequestClose -= setCallback,
                 new Size(438, 224),
                 true,
                 true,
@@ -39,14 +39,14 @@ public partial class MainView : UserControl
         PermissionsDialogContent panelContent = new() { DataContext = panelViewModel };
         // The overlay gives a callback that is only known inside the attach lambda. It is captured
         // here so the detach lambda can remove the same delegate it added.
-        Action<bool>? closeHandler = null;
+        Action? closeHandler = null;
 
         await ShowControlDialog<bool>(
             T("other.活跃硬件.other.b", "授权码"),
             panelContent,
             setCallback =>
             {
-                closeHandler = setCallback;
+                closeHandler = () => setCallback(true);
                 panelContent.RequestClose += closeHandler;
             },
             setCallback =>
@@ -92,21 +92,21 @@ public partial class MainView : UserControl
             value,
             PickSettingsFileAsync,
             ReadPairAsync,
+            ShowPlotStyleWizardAsync,
             ReadMappedTextAsync,
-            ReadTextAltAsync,
-            ReadTextSecondAsync,
+            ShowPlotStyleManagerAsync,
             ShowPlotPageSetupDialog,
             settings => ApplyPlotSettingsAsync(drawing, settings),
-            SetPlotStatus,
+            tableName => ViewModel?.SetPlotStyleTable(tableName),
             null,
-            ReadTextResultAsync,
+            ReadThirdTextAsync,
             T("plot.dialog.text", string.Empty),
             null,
             null,
-            GetPreviewDragDistancePixels,
-            ViewModel?.PersistedUiSettings,
-            UpdatePersistedUiSettings,
-            RunSelectionDialogAsync);
+            GetCanvasSize,
+            ViewModel?.GetPreviousPlotSettings(),
+            settings => ViewModel?.SavePreviousPlotSettings(settings),
+            ShowReportCompletionDialogAsync);
 
         // Each pass builds a fresh PlotDialog around the same view model, so settings survive a
         // window pick. The loop only ends when the dialog closes without a pending window pick.
@@ -167,8 +167,8 @@ public partial class MainView : UserControl
                 commandManager,
                 () => ViewModel?.MarkHostDirty(),
                 ScheduleLayoutUpdate,
-                settings => dialogViewModel.SnapSettings = settings,
-                settings => dialogViewModel.OsnapSettings = settings);
+                settings => ViewModel?.ApplyOsnapSettings(settings),
+                settings => ViewModel?.ApplyOsnapSettings(settings));
             // The pick is bounded by the current plot settings. The returned rectangle may be
             // null, and it is passed on as is before the dialog reopens.
             SKRect? selectionRectangle = await selectionTool.RenderPreviewBoundsAsync(dialogViewModel.BuildPlotSettings(), default);
@@ -281,4 +281,10 @@ public partial class MainView : UserControl
             dialogOwner.RequestClose -= OnRequestClose;
         }
     }
+
+    /// <summary>
+    /// Text for a plot dialog key. No catalog holds these keys, so the text given beside the key
+    /// is the answer.
+    /// </summary>
+    private static string T(string key, string fallback) => fallback;
 }

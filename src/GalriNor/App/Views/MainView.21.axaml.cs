@@ -20,7 +20,7 @@ public partial class MainView : UserControl
         PlotStyleManager2 styleManager = new PlotStyleManager2(null);
         closure.Editor = new PlotStyleEditor
         {
-            DataContext = new PlotStyleEditorViewModel(styleManager, styleText, JoinNonEmptyPaths)
+            DataContext = new PlotStyleEditorViewModel(styleManager, styleText, ShowPlotLineweightEditorAsync)
         };
         if (IsMobileEnvironment())
         {
@@ -53,7 +53,7 @@ public partial class MainView : UserControl
         PlotStyleManager2 styleManager = new PlotStyleManager2(null);
         closure.Manager = new PlotStyleManager
         {
-            DataContext = new PlotStyleManagerViewModel(styleManager, styleText, ReadMappedTextAsync, closure.ReadTextAsync, SuggestFileNameAsync, ConfirmAsync, ReadThirdTextAsync, PickPlotStyleTableFileAsync, OpenFolderAsync, ReadPairAsync, closure.SetStatus, IsMobileEnvironment())
+            DataContext = new PlotStyleManagerViewModel(styleManager, styleText, ShowPlotStyleWizardAsync, closure.ReadTextAsync, (title, name) => PickSaveFileAsync(name, title), ConfirmAsync, ReadThirdTextAsync, PickPlotStyleTableFileAsync, OpenFolderAsync, ReadPairAsync, closure.SetStatus, IsMobileEnvironment())
         };
         if (IsMobileEnvironment())
         {
@@ -86,7 +86,7 @@ public partial class MainView : UserControl
             // Each tuple gives a label, the same second flag the desktop buttons pass to
             // CreateDialogButton, and the value to return. The third button returns null, the same
             // as on the desktop path.
-            Control content = BuildChoiceButtonPanel<string>(StringTable.dpg(),
+            Control content = BuildChoiceLayout<string>(null, StringTable.dpg(),
             [
                 (StringTable.dpH(), true, StringTable.Pk()),
                 (StringTable.dph(), false, StringTable.dnt()),
@@ -214,5 +214,35 @@ public partial class MainView : UserControl
         }
 
         return await new PolyDirCoordinatesDialog(holder.ViewModel17).ShowDialog<PolyDirCoordinatesDialogResult>(DialogOwner);
+    }
+
+    private sealed class PointGroupSelectorBinding
+    {
+        public PointGroupSelectorDialogViewModel Dialog = null!;
+
+        internal void Subscribe(Action<string> handler)
+        {
+            Dialog.RequestClose += handler;
+        }
+
+        internal void Unsubscribe(Action<string> handler)
+        {
+            Dialog.RequestClose -= handler;
+        }
+    }
+
+    private sealed class PointListBinding
+    {
+        public PointListDialogViewModel Dialog = null!;
+
+        internal void Subscribe(Action<bool> handler)
+        {
+            Dialog.RequestClose += handler;
+        }
+
+        internal void Unsubscribe(Action<bool> handler)
+        {
+            Dialog.RequestClose -= handler;
+        }
     }
 }

@@ -59,7 +59,7 @@ public partial class MainView : UserControl
             var panel = new SimpleSketchDialogContent
             {
                 DataContext = viewModel,
-                PickSurveyDateAsync = value => PickSurveyDateAsync(value),
+                PickSurveyDateAsync = value => ShowSurveyDatePickerDialogAsync(value, StringTable.vg()),
                 RunInlineActionAsync = async action =>
                 {
                     switch (action)
@@ -78,7 +78,7 @@ public partial class MainView : UserControl
                             break;
                         default:
                             // Every action not handled above goes to the view model's dispatcher.
-                            await viewModel.CommandDispatcher.DispatchAsync(action);
+                            viewModel.ExecuteAction(action);
                             break;
                     }
                 }
@@ -151,17 +151,17 @@ public partial class MainView : UserControl
                     // license panel while this dialog's own task keeps waiting for RequestClose.
                     showStatusHandler = () => _ = ShowStandaloneLicenseStatusDialog(new StandaloneLicenseStatusDialogViewModel());
                     viewModel.RequestClose += closeHandler;
-                    viewModel.CopyRequested += copyHandler;
+                    viewModel.RequestCopy += copyHandler;
                     // The detach callback must remove the same delegate instances that were
                     // attached, so the handlers are captured in outer locals here rather than
                     // created again when detaching.
-                    viewModel.ShowStatusRequested += showStatusHandler;
+                    viewModel.RequestShowStatus += showStatusHandler;
                 },
                 close =>
                 {
                     viewModel.RequestClose -= closeHandler;
-                    viewModel.CopyRequested -= copyHandler;
-                    viewModel.ShowStatusRequested -= showStatusHandler;
+                    viewModel.RequestCopy -= copyHandler;
+                    viewModel.RequestShowStatus -= showStatusHandler;
                 },
                 new Size(997, 760), true, true, false);
             return;
@@ -199,14 +199,14 @@ public partial class MainView : UserControl
                     // with a fresh view model.
                     openLicenseFormHandler = () => _ = ShowStandaloneLicenseDialog(new StandaloneLicenseDialogViewModel());
                     viewModel.RequestClose += closeHandler;
-                    viewModel.CopyRequested += copyHandler;
-                    viewModel.OpenLicenseFormRequested += openLicenseFormHandler;
+                    viewModel.RequestCopy += copyHandler;
+                    viewModel.RequestOpenLicenseForm += openLicenseFormHandler;
                 },
                 close =>
                 {
                     viewModel.RequestClose -= closeHandler;
-                    viewModel.CopyRequested -= copyHandler;
-                    viewModel.OpenLicenseFormRequested -= openLicenseFormHandler;
+                    viewModel.RequestCopy -= copyHandler;
+                    viewModel.RequestOpenLicenseForm -= openLicenseFormHandler;
                 },
                 null, false, false, false);
             return;

@@ -3,16 +3,12 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Collections;
 using Avalonia.Input;
+using Localization;
 using ACadSharp;
 using ACadSharp.IO;
-using GalriNor.App.Abstractions;
 using GalriNor.App.CAD.Annotation;
-using GalriNor.App.CAD.Geometry;
 using GalriNor.App.Models;
-using GalriNor.App.Models.Ic2Tdr;
 using GalriNor.App.Models.Survey;
-using GalriNor.App.Models.Sql;
-using GalriNor.App.Models.Workflow;
 using GalriNor.App.Services;
 using GalriNor.App.ViewModels;
 using System.Diagnostics.CodeAnalysis;
@@ -57,6 +53,15 @@ public partial class MainView : UserControl
         var dialog = new TinMeshSelectorDialog(dialogVm);
 
         return await dialog.ShowDialog<TinMeshSelectionResult>(DialogOwner);
+    }
+
+    /// <summary>
+    /// Messages raised by a hosted panel are shown in a message dialog; a panel that gives no
+    /// title gets the general note title.
+    /// </summary>
+    private void RelayStatusMessage(string? title, string message)
+    {
+        _ = ReadPairAsync(title ?? StringTable.SituationNote(), message);
     }
 
     private async Task<TinSectionDialogResult> ShowTinSectionDialogAsync(
@@ -138,9 +143,18 @@ public partial class MainView : UserControl
                 false);
         }
 
-        var dialog = new UpdateTextHeightDialog(dialogVm);
-
-        return await dialog.ShowDialog<UpdateTextHeightOptions>(DialogOwner);
+        var dialog = new UpdateTextHeightDialog { DataContext = dialogVm };
+        // The view model's close request carries the result that ends ShowDialog.
+        Action<UpdateTextHeightOptions?> closeHandler = result => dialog.Close(result);
+        dialogVm.RequestClose += closeHandler;
+        try
+        {
+            return await dialog.ShowDialog<UpdateTextHeightOptions>(DialogOwner);
+        }
+        finally
+        {
+            dialogVm.RequestClose -= closeHandler;
+        }
     }
 
     private async Task<UserDefinedPlotScaleDialogResult> ShowUserDefinedPlotScaleDialog(
@@ -148,7 +162,7 @@ public partial class MainView : UserControl
     {
         if (IsMobileEnvironment())
         {
-            var dialogContent = new UserDefinedPlotScaleDialogContent(dialogVm);
+            var dialogContent = new UserDefinedPlotScalePanel(dialogVm);
 
             return await ShowControlDialog<UserDefinedPlotScaleDialogResult>(
                 title: MenuDialogTitles.UserDefinedPlotScale,

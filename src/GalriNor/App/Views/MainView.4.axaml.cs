@@ -33,7 +33,13 @@ public partial class MainView : UserControl
 
     private Task<SaveChangesChoice> PromptSaveChanges(int index)
     {
-        return ShowSaveChangesPromptAsync();
+        // index is the number of open documents with unsaved changes.
+        return ShowSaveChangesDialogAsync(
+            CadMessageCatalog.SaveChangesTitle,
+            CadMessageCatalog.SaveChangesToDrawingPrompt,
+            index.ToString(System.Globalization.CultureInfo.CurrentCulture),
+            CadMessageCatalog.SaveAction,
+            CadMessageCatalog.DontSaveAction);
     }
 
     private static Control BuildSaveChangesPromptLayout(string message, TextBlock detailBlock, Action<SaveChangesChoice> onChoice)
@@ -91,9 +97,9 @@ public partial class MainView : UserControl
         return grid;
     }
 
-    private Task<bool> ConfirmAsync()
+    private Task<bool> ConfirmAsync(string title, string message)
     {
-        return RunConfirmDialogAsync();
+        return ShowConformanceConfirmAsync(title, message);
     }
 
     private static Button CreateDialogButton(string text, bool isDefault = false, double minWidth = 86d)
@@ -352,7 +358,7 @@ public partial class MainView : UserControl
         }
         catch (Exception ex)
         {
-            ViewModel?.CommandLineService.AppendMessage(CadMessageCatalog.FailedToOpenInlineMTextEditor + ex.Message);
+            ViewModel?.CommandLineService.Record(CadMessageCatalog.FailedToOpenInlineMTextEditor + ex.Message);
             // On failure the editor is closed again, so the overlay is not left half-open.
             CommitEditor(null);
         }

@@ -87,7 +87,7 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// Closing is cancelled first and completed only through CloseDocumentAsync2, because an async
+    /// Closing is cancelled first and completed only through ConfirmExitAndCloseAsync, because an async
     /// handler cannot hold the close open while it awaits.
     /// </summary>
     internal async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
@@ -115,7 +115,7 @@ public partial class MainView : UserControl
         isMTextDirty = true;
         try
         {
-            await ViewModel.CloseDocumentAsync2();
+            await ViewModel.ConfirmExitAndCloseAsync();
         }
         finally
         {
@@ -233,6 +233,29 @@ public partial class MainView : UserControl
 
         result = await new FileExplorerLauncher().RevealFileAsync(filePath);
         return result;
+    }
+
+    /// <summary>
+    /// Shows the folder in the platform's file browser, with the file selected when one is given.
+    /// </summary>
+    private Task<FileExplorerLaunchResult> SelectFileInExplorerAsync(string folderPath, string? filePath)
+    {
+        var launcher = new FileExplorerLauncher();
+        return string.IsNullOrWhiteSpace(filePath)
+            ? launcher.OpenFolderAsync(folderPath)
+            : launcher.RevealFileAsync(filePath);
+    }
+
+    /// <summary>
+    /// Focus is set once pending layout has run, with the caret at the end of the text.
+    /// </summary>
+    private async Task FocusInputAsync(TextBox textBox)
+    {
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            textBox.Focus();
+            textBox.CaretIndex = textBox.Text?.Length ?? 0;
+        }, DispatcherPriority.Background);
     }
 
     private async Task<FileExplorerLaunchResult> OpenFolderInExplorerAsync(string folderPath)

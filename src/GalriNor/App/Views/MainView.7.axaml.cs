@@ -87,7 +87,7 @@ public partial class MainView : UserControl
             return false;
         }
 
-        ViewModel?.CommandLineService.HideSurveyInfoDetail(StringTable.SurveyInfoClosedPrompt());
+        ViewModel?.CommandLineService.Record(StringTable.SurveyInfoClosedPrompt());
         ScheduleCommandLineExecution();
         return true;
     }
@@ -109,7 +109,7 @@ public partial class MainView : UserControl
 
         // Reached only when the dialog object exists but is hidden. The prompt then tells the user
         // the panel is hidden rather than closed.
-        ViewModel?.CommandLineService.HideSurveyInfoDetail(StringTable.SurveyInfoHiddenPrompt());
+        ViewModel?.CommandLineService.Record(StringTable.SurveyInfoHiddenPrompt());
     }
 
     /// <summary>
@@ -403,7 +403,7 @@ public partial class MainView : UserControl
         if (!string.IsNullOrWhiteSpace(record.TpSurveyProjectNo) && !string.IsNullOrWhiteSpace(record.TpMonumentName))
         {
             var survey = surveys.FirstOrDefault(entry =>
-                string.Equals(entry.ProjectNo, record.TpSurveyProjectNo, StringComparison.OrdinalIgnoreCase));
+                string.Equals(entry.SurveyProjectNo, record.TpSurveyProjectNo, StringComparison.OrdinalIgnoreCase));
             if (survey != null)
             {
                 // Setting the survey raises SelectionChanged, which already loads the monuments.

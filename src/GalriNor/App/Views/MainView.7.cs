@@ -139,7 +139,7 @@ namespace GalriNor.App.Views
             closure.Dialog = viewModel;
             if (IsMobileEnvironment())
             {
-                return await ShowControlDialog<bool>(StringTable.EB(), new AlignParcelToMonumentsPanel(closure.Dialog), closure.SubscribeClose, closure.UnsubscribeClose, new Size(420.0, 800.0), true, true, false, allowSplitView: true);
+                return await ShowControlDialog<bool>(StringTable.EB(), new AlignParcelToMonumentsDialogContent { DataContext = closure.Dialog }, closure.SubscribeClose, closure.UnsubscribeClose, new Size(420.0, 800.0), true, true, false, allowSplitView: true);
             }
 
             // This window is shown modeless so the drawing stays usable while aligning. The task
@@ -157,7 +157,7 @@ namespace GalriNor.App.Views
             NullableBoolEventRelay relay = new();
             relay.Callback = null;
             // Only the second button answers true, so any other choice keeps the existing file.
-            Control content = BuildChoiceButtonsPanel<bool>(message, [
+            Control content = BuildChoiceLayout<bool>(null, message, [
                 (StringTable.GR(), false, false),
                 (StringTable.dMD(), true, true)
             ], relay.Raise);

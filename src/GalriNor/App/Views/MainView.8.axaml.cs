@@ -16,7 +16,6 @@ using Platform;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Shell;
 using GalriNor.App.ViewModels;
-using GalriNor.App.Views.Controls;
 using Workflows;
 
 namespace GalriNor.App.Views;
@@ -102,41 +101,8 @@ public partial class MainView : UserControl
             return null;
         }
 
-        var view = new MultiSketchPlanDialogView
-        {
-            DataContext = viewModel
-        };
-
-        var window = CreateDialogWindow(
-            viewModel.Title,
-            view,
-            1160,
-            780);
-
-        // Minimum size matches the size passed above; keep both in step if the dialog dimensions
-        // change.
-        window.CanResize = true;
-        window.MinWidth = 1160;
-        window.MinHeight = 780;
-        window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-
-        void Close() => window.Close();
-
-        // The view model closes the window through this event; the result is read from
-        // viewModel.DialogResult after ShowDialog completes, so it must be set before the event is
-        // raised.
-        viewModel.CloseRequested += Close;
-
-        try
-        {
-            await window.ShowDialog(owner);
-            return viewModel.DialogResult;
-        }
-        finally
-        {
-            viewModel.CloseRequested -= Close;
-            window.Close();
-        }
+        // The dialog closes itself with its result when nothing else handles its close request.
+        return await new MultiSketchPlanDialog(viewModel).ShowDialog<MultiSketchPlanDialogResult?>(owner);
     }
     
     private async Task<bool> ShowCustomAttributesDialog(
@@ -155,30 +121,8 @@ public partial class MainView : UserControl
         SeltaNoCustomAttributesDialogViewModel viewModel,
         Window owner)
     {
-        var view = new SeltaNoCustomAttributesDialogView
-        {
-            DataContext = viewModel
-        };
-
-        var window = new SortableCustomAttributesDialogWindow(
-            viewModel.Title,
-            view,
-            viewModel);
-
-        void Close() => window.Close();
-
-        viewModel.CloseRequested += Close;
-
-        try
-        {
-            await window.ShowDialog(owner);
-            return viewModel.DialogResult;
-        }
-        finally
-        {
-            viewModel.CloseRequested -= Close;
-            window.Close();
-        }
+        // OK closes the window with true and Cancel with false; the title bar leaves false.
+        return await new SeltaNoCustomAttributesDialog(viewModel).ShowDialog<bool>(owner);
     }
 
     private async Task<BlockAttributeEditorResult?> ShowBlockAttributeEditor(
@@ -190,41 +134,13 @@ public partial class MainView : UserControl
             return null;
         }
 
-        var view = new BlockAttributeEditorDialogView
-        {
-            DataContext = viewModel
-        };
-
-        var window = CreateDialogWindow(
-            viewModel.Title,
-            view,
-            1160,
-            780);
-
-        window.CanResize = true;
-        window.MinWidth = 1160;
-        window.MinHeight = 780;
-        window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-
-        void Close() => window.Close();
-
-        viewModel.CloseRequested += Close;
-
-        try
-        {
-            await window.ShowDialog(owner);
-            return viewModel.DialogResult;
-        }
-        finally
-        {
-            viewModel.CloseRequested -= Close;
-            window.Close();
-        }
+        // The window closes itself with the result the view model reports through RequestClose.
+        return await new BlockAttributeEditorDialog(viewModel).ShowDialog<BlockAttributeEditorResult?>(owner);
     }
 
     private async Task ShowFindText(FindTextViewModel viewModel)
     {
-        var view = new FindTextView
+        var view = new FindTextDialogContent
         {
             DataContext = viewModel
         };
@@ -243,7 +159,16 @@ public partial class MainView : UserControl
 
         // The owner comes from the visual root and may be null when this view is not hosted in a
         // Window.
-        await window.ShowDialog(this.GetVisualRoot() as Window);
+        // The view model's close request closes the window.
+        viewModel.RequestClose += window.Close;
+        try
+        {
+            await window.ShowDialog(this.GetVisualRoot() as Window);
+        }
+        finally
+        {
+            viewModel.RequestClose -= window.Close;
+        }
     }
 
     private async Task<DialogCloseCode> ShowPlotPageSetupDialog(
@@ -255,17 +180,17 @@ public partial class MainView : UserControl
             return default;
         }
 
-        var view = new PlotPageSetupDialogView
+        var view = new PlotPageSetupDialog
         {
             DataContext = viewModel
         };
 
         var window = CreateDialogWindow(
-            viewModel.Title,
+            "Page Setup",
             view,
             width: 900,
             height: 680,
-            resizable: true);
+            canResize: true);
 
         DialogCloseCode result = default;
 
@@ -278,7 +203,7 @@ public partial class MainView : UserControl
             window.Close();
         }
 
-        viewModel.CloseRequested += Close;
+        viewModel.RequestClose += Close;
 
         try
         {
@@ -289,7 +214,7 @@ public partial class MainView : UserControl
         }
         finally
         {
-            viewModel.CloseRequested -= Close;
+            viewModel.RequestClose -= Close;
             window.Close();
         }
     }
@@ -439,32 +364,8 @@ public partial class MainView : UserControl
             return null;
         }
 
-        var view = new ImportStakePointsDialogView
-        {
-            DataContext = viewModel
-        };
-
-        var window = CreateDialogWindow(
-            viewModel.Title,
-            view,
-            760,
-            300);
-
-        void Close() => window.Close();
-
-        viewModel.CloseRequested += Close;
-
-        try
-        {
-            await window.ShowDialog(owner);
-
-            return viewModel.DialogResult;
-        }
-        finally
-        {
-            viewModel.CloseRequested -= Close;
-            window.Close();
-        }
+        // The window closes itself with the entered result, or null on cancel.
+        return await new ImportStakePointsDialog(viewModel).ShowDialog<ImportStakePointsDialogResult?>(owner);
     }
 
     private async Task<string?> PickFolderAsync()

@@ -183,6 +183,28 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
+    /// Copies the text when there is any and reports the copy on the command line.
+    /// </summary>
+    private async Task CopyTextIfAvailableAsync(string text, string copiedMessage)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            return;
+        }
+
+        await CopyTextToClipboardAsync(text);
+        ViewModel?.CommandLineService.Record(copiedMessage);
+    }
+
+    /// <summary>
+    /// Gives focus back to the hosted message dialog, which stays open after a copy.
+    /// </summary>
+    private void ResetMessageDialogState()
+    {
+        FocusContentHost();
+    }
+
+    /// <summary>
     /// Returns the entered text (empty string if the box is empty) on OK, or null on Cancel or any
     /// other close.
     /// </summary>
@@ -251,7 +273,8 @@ public partial class MainView : UserControl
     private async Task<bool> PromptForYesNoCancelAsync(string name, string title)
     {
         Action<bool?>? closeHandler = null;
-        var content = CreateChoiceContent<bool>(
+        var content = BuildChoiceLayout<bool>(
+            null,
             "Confirm: " + name,
             [
                 ("Cancel", false, false),

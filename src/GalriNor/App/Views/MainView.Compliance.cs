@@ -152,7 +152,7 @@ public partial class MainView : UserControl
         {
             context.InfoPanel = new SurveyInfoPanel(
                 current,
-                RequestNumericInputAsync,
+                ShowValueDialogAsync,
                 context.ShowSurveyInfoAsync,
                 context.ShowApprovingSignatoryAsync,
                 context.ShowDarSignatoryAsync,
@@ -246,6 +246,36 @@ public partial class MainView : UserControl
             closure.Dialog = new SurveyReturnsDialog(closure.ViewModel63);
             closure.ViewModel63.ShowTechDescBoundaryDialogAsync = closure.ShowTechDescDialogAsync;
             return await closure.Dialog.ShowDialog<SurveyReturnsDialogResult?>(DialogOwner);
+        }
+    }
+
+    private sealed class StandardTitleBlocksDialogEvents
+    {
+        public StandardTitleBlocksDialogViewModel Dialog = null!;
+
+        internal void AddCloseHandler(Action<bool> handler)
+        {
+            Dialog.RequestClose += handler;
+        }
+
+        internal void RemoveCloseHandler(Action<bool> handler)
+        {
+            Dialog.RequestClose -= handler;
+        }
+    }
+
+    private sealed class DataPanelContext
+    {
+        public SeltaNoDataPanel Panel = null!;
+
+        internal void AddCloseHandler(Action<bool> handler)
+        {
+            Panel.RequestClose += handler;
+        }
+
+        internal void RemoveCloseHandler(Action<bool> handler)
+        {
+            Panel.RequestClose -= handler;
         }
     }
 }

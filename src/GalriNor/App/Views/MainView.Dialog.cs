@@ -216,4 +216,80 @@ public partial class MainView : UserControl
         return standaloneResult;
     }
 
+    /// <summary>
+    /// Relays the message panel's close button to the dialog host's close handler.
+    /// </summary>
+    private sealed class ButtonClickRelay
+    {
+        public Button Button = null!;
+        public Action<object>? ClickHandler;
+
+        internal void Subscribe(Action<object> handler)
+        {
+            ClickHandler = handler;
+            Button.Click += OnClick;
+        }
+
+        internal void Unsubscribe(Action<object> handler)
+        {
+            Button.Click -= OnClick;
+            ClickHandler = null;
+        }
+
+        private void OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            ClickHandler?.Invoke(null!);
+        }
+    }
+
+    private sealed class WindowCloseHandler
+    {
+        public Window Window = null!;
+
+        internal void OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            Window.Close();
+        }
+    }
+
+    /// <summary>
+    /// Passes the launcher view model's close request on to the dialog host's close handler.
+    /// </summary>
+    private sealed class MoreSettingsLauncherEvents
+    {
+        public MoreSettingsLauncherDialogViewModel Dialog = null!;
+        public Action<object>? CloseRelay;
+
+        internal void AddCloseHandler(Action<object> handler)
+        {
+            CloseRelay = handler;
+            Dialog.RequestClose += OnRequestClose;
+        }
+
+        internal void RemoveCloseHandler(Action<object> handler)
+        {
+            Dialog.RequestClose -= OnRequestClose;
+            CloseRelay = null;
+        }
+
+        private void OnRequestClose()
+        {
+            CloseRelay?.Invoke(null!);
+        }
+    }
+
+    private sealed class MigrateToSeltaNoBinding
+    {
+        public MigrateToSeltaNoPanel Panel = null!;
+
+        internal void Subscribe(Action<MigrateToSeltaNoDialogResult> handler)
+        {
+            Panel.RequestClose += handler;
+        }
+
+        internal void Unsubscribe(Action<MigrateToSeltaNoDialogResult> handler)
+        {
+            Panel.RequestClose -= handler;
+        }
+    }
 }

@@ -19,13 +19,13 @@ public partial class MainView
 {
     /// <summary>
     /// Opens the folder that holds a finished report in a browser dialog. A missing, malformed or
-    /// absent path returns Back with a message instead of throwing, so callers always get a result.
+    /// absent path returns a failure with a message instead of throwing, so callers always get a result.
     /// </summary>
     private async Task<ReportCompletionActionResult> ShowCompletedReportActionDialogAsync(string? reportPath)
     {
         if (string.IsNullOrWhiteSpace(reportPath))
         {
-            return ReportCompletionActionResult.Back(StringTable.ReportPathMissing());
+            return ReportCompletionActionResult.CreateFailure(StringTable.ReportPathMissing());
         }
 
         string normalizedPath;
@@ -35,7 +35,7 @@ public partial class MainView
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
-            return ReportCompletionActionResult.Back(StringTable.ReportPathInvalid());
+            return ReportCompletionActionResult.CreateFailure(StringTable.ReportPathInvalid());
         }
 
         // A file path resolves to its containing folder, and an existing directory is used as is.
@@ -48,7 +48,7 @@ public partial class MainView
         {
             // folderPath is null only when the normalized path has no parent, for example a root.
             // The message then shows the normalized path instead.
-            return ReportCompletionActionResult.Back($"{StringTable.ReportFolderNotFoundPrefix()}{folderPath ?? normalizedPath}");
+            return ReportCompletionActionResult.CreateFailure($"{StringTable.ReportFolderNotFoundPrefix()}{folderPath ?? normalizedPath}");
         }
 
         // At a filesystem root GetParent returns null, so the folder serves as its own parent and
@@ -83,8 +83,8 @@ public partial class MainView
             false,
             false);
 
-        // Completed is returned whenever the dialog ends, however it was closed.
-        return ReportCompletionActionResult.Completed(StringTable.ReportFolderBrowserClosed());
+        // Success is returned whenever the dialog ends, however it was closed.
+        return ReportCompletionActionResult.CreateSuccess(StringTable.ReportFolderBrowserClosed());
     }
 
     /// <summary>
@@ -218,7 +218,7 @@ public partial class MainView
         // When the user has picked the folder explicitly, the SAF bookmark is ignored. The
         // bookmark is used as the start only when nothing is selected in the working selection.
         var isFolderUserSelected = ViewModel?.IsAndroidPlotOutputFolderUserSelected ?? false;
-        var workingSelection = ViewModel?.GetScalcFolderPath() ?? string.Empty;
+        var workingSelection = ViewModel?.GetAndroidPlotOutputFolderPath() ?? string.Empty;
         var activeSafBookmark = isFolderUserSelected ? null : ViewModel?.GetActiveScalcAndroidSafBookmark();
         var initialPath = string.IsNullOrWhiteSpace(workingSelection) && !string.IsNullOrWhiteSpace(activeSafBookmark)
             ? activeSafBookmark
@@ -228,7 +228,7 @@ public partial class MainView
         // its current user-selected flag unchanged.
         if (ProjectPaths.TryVerifyWritable(initialPath, out var initialFailureReason))
         {
-            ViewModel?.UsePreferredScalcFolderPath(initialPath, ViewModel?.IsAndroidPlotOutputFolderUserSelected ?? false);
+            ViewModel?.SetAndroidPlotOutputFolder(initialPath, ViewModel?.IsAndroidPlotOutputFolderUserSelected ?? false);
             return ProjectPaths.CreateUniqueFilePath(initialPath, fileName);
         }
 
@@ -263,7 +263,7 @@ public partial class MainView
         }
 
         // A folder picked here is always recorded as user-selected.
-        ViewModel?.UsePreferredScalcFolderPath(workspacePath, true);
+        ViewModel?.SetAndroidPlotOutputFolder(workspacePath, true);
         return ProjectPaths.CreateUniqueFilePath(workspacePath, fileName);
     }
 

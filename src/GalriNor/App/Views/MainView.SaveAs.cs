@@ -15,7 +15,7 @@ public partial class MainView : UserControl
         // file-type list below does not apply there.
         if (IsMobileEnvironment())
         {
-            return await PickTemplatePathAsync(fileName);
+            return await PromptForScalcAndroidFolderChoiceAsync(fileName);
         }
 
         // The last option uses an empty pattern, and the T90 pattern is the default, so T90 is
@@ -70,7 +70,7 @@ public partial class MainView : UserControl
         // Without a view model, the Windows storage service is used, so the dialog still has a
         // provider to browse with.
         IProjectStorageService storageProvider = ViewModel?.ProjectStorageService ?? new WindowsProjectStorageService();
-        string startFolder = ViewModel?.GetCurrentProjectFolder();
+        string startFolder = ViewModel?.GetActiveDocumentDirectory();
         // Only Android public storage gets the storage root as a fallback. On other providers a
         // missing project folder stays null or blank, and the dialog view model receives it that
         // way.
@@ -166,7 +166,7 @@ public partial class MainView : UserControl
     {
         // The storage root is used only when the project folder is null; an empty or whitespace
         // folder string is passed on as is, unlike the whitespace check in ShowSaveAsDialogAsync.
-        string startFolder = ViewModel?.GetCurrentProjectFolder() ?? ViewModel?.ProjectStorageService.GetStorageRoot();
+        string startFolder = ViewModel?.GetActiveDocumentDirectory() ?? ViewModel?.ProjectStorageService.GetStorageRoot();
         // This shares PickFolderKey with PickSupportFolderAsync, so both pickers use the same
         // remembered-folder setting.
         OpenScalcFolderSelection selection = await ShowOpenFolderDialogAsync(

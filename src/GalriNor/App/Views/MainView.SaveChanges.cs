@@ -16,10 +16,8 @@ using GalriNor.App.CAD.Services;
 using GalriNor.App.CAD.Tools;
 using GalriNor.App.Services.Shell;
 using GalriNor.App.Services.UI;
-using GalriNor.App.Utility;
 using GalriNor.App.ViewModels;
 using System.Text.Json;
-using static GalriNor.App.Utility.GetAllWindowsControlValues;
 using Avalonia.Input;
 using ACadSharp.Entities;
 using Collections;
@@ -33,11 +31,11 @@ namespace GalriNor.App.Views
         /// so callers never see a missing choice.
         /// </summary>
         private async Task<SaveChangesChoice> ShowCustomSaveChangesDialogAsync(
+            string heading,
             string title,
             string message,
             string saveText,
-            string discardText,
-            string heading)
+            string discardText)
         {
             // The layout's buttons invoke this delegate, and the hosted dialog subscribes its own
             // close handler to it; if nothing is subscribed yet, a click is ignored.

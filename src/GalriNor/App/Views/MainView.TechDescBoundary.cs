@@ -16,10 +16,8 @@ using GalriNor.App.CAD.Services;
 using GalriNor.App.CAD.Tools;
 using GalriNor.App.Services.Shell;
 using GalriNor.App.Services.UI;
-using GalriNor.App.Utility;
 using GalriNor.App.ViewModels;
 using System.Text.Json;
-using static GalriNor.App.Utility.GetAllWindowsControlValues;
 using Avalonia.Input;
 using ACadSharp.Entities;
 

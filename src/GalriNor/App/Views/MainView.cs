@@ -30,7 +30,7 @@ namespace GalriNor.App.Views
                 mainViewModel.CanvasInvalidationRequested -= RedrawCanvas2;
                 mainViewModel.CommandInputFocusRequested -= ScheduleLayoutUpdate;
                 mainViewModel.RequestApplicationClose -= CloseHostWindow;
-                mainViewModel.RequestObjectPropertiesWindow -= ProcessPendingUpdatesAsync;
+                mainViewModel.RequestObjectPropertiesWindow -= ShowObjectProperties;
                 mainViewModel.PropertyChanged -= OnViewModelPropertyChanged;
                 // CommandLine is unhooked from the old view model's instance; if CommandLine could
                 // be swapped on the view model in the meantime, the handler on the earlier
@@ -62,38 +62,38 @@ namespace GalriNor.App.Views
             // shows the dialog or picker. The pairing is by assignment, not by name: several
             // targets carry names unlike the callback they fill, so check the target's code before
             // renaming or reusing either side.
-            mainViewModel.PickDxfFileAsync = RequestTextInputAsync;
-            mainViewModel.PickImportDxfFileAsync = GetSelectedFolderAsync;
+            mainViewModel.PickDxfFileAsync = PickSingleFileTypeAsync;
+            mainViewModel.PickImportDxfFileAsync = PickImportPathAsync;
             mainViewModel.PickExportDxfFileAsync = PickFolderPathAsync;
-            mainViewModel.PickImportDwgDxfFileAsync = ReadFileTextAsync;
+            mainViewModel.PickImportDwgDxfFileAsync = PickDwgDxfPathAsync;
             mainViewModel.PickExportDwgDxfFileAsync = PickExportPathAsync;
             mainViewModel.ShowDrawingDirectoryBrowserAsync =
-                BrowseDrawingDirectoryAsync;
+                ShowDrawingDirectoryBrowserAsync;
             mainViewModel.OpenDrawingDirectoryExternalFileAsync =
                 OpenDrawingDirectoryExternalFileAsync;
             mainViewModel.ShowCreateProjectDialogAsync =
-                CreateProjectAsync;
-            mainViewModel.PickSupportFilesFolderAsync = ReadTextValueAsync;
+                ShowCreateProjectDialogAsync;
+            mainViewModel.PickSupportFilesFolderAsync = PromptProjectPickerPathAsync;
             mainViewModel.PickSaveDrawingFileAsync = ShowSaveAsDialogAsync;
-            mainViewModel.ShowCloudSyncDialogAsync = ShowCloudSyncDialog;
+            mainViewModel.ShowCloudSyncDialogAsync = ShowCloudSyncDialogAsync;
             mainViewModel.PickCloudSyncRootFolderAsync =
-                PickFileAsync;
+                PromptPathAsync;
             mainViewModel.ShowProjectNotInSyncFolderDialogAsync =
                 ShowProjectNotInSyncFolderDialog;
             mainViewModel.ShowCloudProjectsDialogAsync =
-                JoinNonEmptyPaths;
+                ShowCloudProjectsDialogAsync;
             mainViewModel.ShowCloudSyncConflictDialogAsync =
-                ImportSourceAsync;
+                ShowCloudSyncConflictDialogAsync;
             mainViewModel.ConfirmSaveChangesAsync = PromptSaveForOpenDocument;
             mainViewModel.ConfirmExitUnsavedAsync = PromptSaveChanges;
             // ConfirmAsync also serves ShowConfirmationAsync further down, so both exit
             // confirmation and general confirmations share one prompt.
-            mainViewModel.ConfirmExitApplicationAsync = ConfirmAsync;
+            mainViewModel.ConfirmExitApplicationAsync = () => ConfirmAsync("Exit", "Exit the application?");
             // Replaces the always-false default set during teardown; exit blocking is decided by
             // this view while it is bound.
             mainViewModel.IsApplicationExitBlocked = TryExecuteCommandLine;
             mainViewModel.ShowSettingsDialogAsync = EditAppSettingsAsync;
-            mainViewModel.ShowLayerPropertiesDialogAsync = RunDialogRequestAsync;
+            mainViewModel.ShowLayerPropertiesDialogAsync = RunLayerPropertiesDialogAsync;
             mainViewModel.ShowConvertLayerDialogAsync = ShowConvertLayerDialogAsync;
             mainViewModel.ShowLayerThawDialogAsync = ShowLayerThawDialogAsync;
             mainViewModel.ShowEditTextDialogAsync = ShowMTextEditorAsync;
@@ -167,7 +167,7 @@ namespace GalriNor.App.Views
             mainViewModel.ShowExportCompletionDialogAsync =
                 RunCommandDialogAsync;
             mainViewModel.ShowReportCompletionDialogAsync =
-                RunSelectionDialogAsync;
+                ShowReportCompletionDialogAsync;
             mainViewModel.ShowNarrativeTechnicalDescriptionDialogAsync =
                 ShowNarrativeTdDialogAsync;
             mainViewModel.ShowNarrativeTdComplexConformanceDialogAsync =
@@ -194,7 +194,7 @@ namespace GalriNor.App.Views
             mainViewModel.ShowMappingFileDialogAsync = ShowMappingFileDialog;
             mainViewModel.ShowPasteSurfaceDialogAsync = ShowPasteSurfaceDialog;
             mainViewModel.ShowScMultiBPolyDialogAsync = ShowScMultiBPolyDialog;
-            mainViewModel.ShowTrackElevationDialogAsync = ShowTrackElevationDialog;
+            mainViewModel.ShowTrackElevationDialogAsync = ShowTrackElevationDialogAsync;
             mainViewModel.ShowAdjoiningParcelInfoDialogAsync =
                 ShowAdjoiningParcelInfoDialogAsync;
             mainViewModel.ShowAdjoiningParcelLinesDialogAsync =
@@ -231,9 +231,9 @@ namespace GalriNor.App.Views
             mainViewModel.ShowConvertTraverseDialogAsync = ShowConvertTraverseDialog;
             mainViewModel.ShowTraverseEditorDialogAsync = ShowTraverseEditorDialog;
             mainViewModel.PickTraverseEditorReadFileAsync =
-                GetLastSavedPathAsync;
+                PickDataFileAsync;
             mainViewModel.PickTraverseEditorWriteFileAsync =
-                GetDefaultFolderAsync;
+                PickDefaultSavePathAsync;
             mainViewModel.ShowTraverseReportDialogAsync =
                 ShowTraverseReportDialogAsync;
             mainViewModel.PickTraverseReportFileAsync =
@@ -246,17 +246,17 @@ namespace GalriNor.App.Views
                 PickDataFilePathAsync;
             mainViewModel.PickSettingOutFieldNotesFileAsync =
                 PickPdfPathAsync;
-            mainViewModel.PickLdcReportFileAsync = PickReportPathAsync;
-            mainViewModel.PickLdcTdOpenFileAsync = GetWorkingFolderAsync;
-            mainViewModel.PickLdcTdSaveFileAsync = PickTemplateFolderAsync;
+            mainViewModel.PickLdcReportFileAsync = PickReportSavePathAsync;
+            mainViewModel.PickLdcTdOpenFileAsync = PickDocumentFileAsync;
+            mainViewModel.PickLdcTdSaveFileAsync = ImportFileAsync;
             mainViewModel.PickLdcCoordinatesSaveFileAsync =
-                PickImageFileAsync;
+                PromptSaveFileAsync;
             mainViewModel.PickOneProcessWorkflowTitleTdSaveFileAsync =
-                PickSpreadsheetPathAsync;
+                PickFilePathAsync;
             mainViewModel.PickOneProcessWorkflowTitleOcrImagesAsync =
                 PickFilesAsync;
             mainViewModel.PasteOneProcessWorkflowTitleOcrImagesAsync =
-                RunTitleOcrPasteAsync;
+                PasteOneProcessWorkflowTitleOcrSourceFromSystemClipboardAsync;
             mainViewModel.ShowGenerateSettingPointsDialogAsync =
                 ShowGenerateSettingPointsDialogAsync;
             mainViewModel.ShowCreateSetoutPointsDialogAsync =
@@ -264,19 +264,19 @@ namespace GalriNor.App.Views
             mainViewModel.ShowExportSetoutPointsDialogAsync =
                 ShowExportSetoutPointsDialogAsync2;
             mainViewModel.PickExportSetoutPointsFileAsync =
-                PickLogFileAsync;
+                ExportFileAsync;
             mainViewModel.PickExportPolyJsonFileAsync =
-                PickBackupFileAsync;
+                PromptForScalcAndroidFolderChoiceAsync;
             mainViewModel.ShowExportSetoutPointsCompleteDialogAsync =
                 ShowExportSetoutPostExportAsync;
             mainViewModel.OpenExportSetoutPointsFolderAsync =
-                OpenInFileExplorerAsync;
+                OpenFileInExplorerAsync;
             mainViewModel.OpenExportSetoutPointsFileLocationAsync =
                 OpenFolderInExplorerAsync;
-            // The only target here that is not an instance member of this view; it is a static
-            // method on SetoutPointsBluetoothSendService.
+            // The only target here that is not a member of this view; it is the send method of a
+            // Bluetooth sender made for this view.
             mainViewModel.SendExportSetoutPointsBluetoothAsync =
-                SetoutPointsBluetoothSendService.SendOneTextFileAsync;
+                new global::App.LotAdjustment.BluetoothSender().SendSetoutFileAsync;
             mainViewModel.ShowImportFileDialogAsync = ShowImportFileDialogAsync;
             mainViewModel.ShowGenerateTinSurfaceDialogAsync =
                 ShowGenerateTinSurfaceDialogAsync;
@@ -286,10 +286,10 @@ namespace GalriNor.App.Views
             mainViewModel.ShowParcelCsvDialogAsync = ShowParcelCsvDialogAsync;
             mainViewModel.ShowParcelDatabaseDialogAsync = ShowParcelDatabaseDialogAsync;
             mainViewModel.ExportParcelDatabaseCsvAsync =
-                ReadPairTextAsync;
+                WriteTextToPickedFileAsync;
             mainViewModel.ShowTinSectionDialogAsync = ShowTinSectionDialogAsync2;
             mainViewModel.ShowTinMeshSelectorDialogAsync = ShowTinMeshSelectorDialogAsync;
-            mainViewModel.ShowTinEditorDialogAsync = ShowTinEditorDialog;
+            mainViewModel.ShowTinEditorDialogAsync = ShowTinEditorDialogAsync;
             mainViewModel.ShowCreate3DPointGridDialogAsync =
                 ShowCreate3DPointGridDialogAsync;
             mainViewModel.ShowImportFieldDataDialogAsync =
@@ -349,32 +349,32 @@ namespace GalriNor.App.Views
                 ShowMultiSketchPlanDialog;
             mainViewModel.ShowGeographicCalculatorDialogAsync =
                 ShowGeoCalcDialog;
-            mainViewModel.PickParcelCsvFileAsync = ReadSavePathAsync;
-            mainViewModel.PickGeoCalcBatchFileAsync = ReadDefaultPathAsync;
-            mainViewModel.PickTopoPointFileAsync = ReadSelectedPathAsync;
+            mainViewModel.PickParcelCsvFileAsync = PickImportFileAsync;
+            mainViewModel.PickGeoCalcBatchFileAsync = PickProjectFileAsync;
+            mainViewModel.PickTopoPointFileAsync = PickExternalFileAsync;
             mainViewModel.PickFieldDataFileAsync = PromptSetoutPathAsync;
             mainViewModel.PickSurveyReturnsOutputFolderAsync =
-                ReadFolderPathAsync;
-            mainViewModel.PickTinDrapeImageFileAsync = ReadOutputPathAsync;
-            mainViewModel.PickNodJsonFileAsync = ReadDialogTextAsync;
-            mainViewModel.PickGedFileAsync = ReadLayerNameAsync;
+                PickProjectFolderAsync;
+            mainViewModel.PickTinDrapeImageFileAsync = PickSavedPathAsync;
+            mainViewModel.PickNodJsonFileAsync = PickWorkingFileAsync;
+            mainViewModel.PickGedFileAsync = PickExportFileAsync;
             mainViewModel.PickSaveSolarObservationFileAsync =
-                ReadUserTextAsync;
+                PickImageSavePathAsync;
             mainViewModel.PickImportSolarObservationFileAsync =
-                ReadUserInputAsync;
-            mainViewModel.PickOrthophotoFilesAsync = ReadStringListAsync;
+                PickDocumentAsync;
+            mainViewModel.PickOrthophotoFilesAsync = PickMultipleFilesAsync;
             mainViewModel.ShowMessageAsync = ReadPairAsync;
-            mainViewModel.ShowLogFolderDialogAsync = ReadPairAltAsync;
+            mainViewModel.ShowLogFolderDialogAsync = ShowLocalFileSavedAsync;
             mainViewModel.ShowConfirmationAsync = ConfirmAsync;
-            mainViewModel.ShowCommandHelpDialogAsync = ExecuteCommandAsync;
+            mainViewModel.ShowCommandHelpDialogAsync = ShowCommandHelpAsync;
             mainViewModel.ShowPlotDialogAsync = ApplyProjectPageAsync;
             mainViewModel.ShowPlotStyleWizardDialogAsync =
-                ReadMappedTextAsync;
+                ShowPlotStyleWizardAsync;
             mainViewModel.ShowPlotStyleEditorDialogAsync =
-                ReadTextAltAsync;
+                ReadMappedTextAsync;
             mainViewModel.ShowPlotStyleManagerDialogAsync =
-                ReadTextSecondAsync;
-            mainViewModel.SaveCanvasScreenshotAsync = PickCsvPathAsync;
+                ShowPlotStyleManagerAsync;
+            mainViewModel.SaveCanvasScreenshotAsync = SaveViewAsImageAsync;
             // The view model asks the view for the canvas size on demand instead of holding a copy
             // of it.
             mainViewModel.GetCanvasSize = GetCanvasSize;
@@ -384,7 +384,7 @@ namespace GalriNor.App.Views
             mainViewModel.CanvasInvalidationRequested += RedrawCanvas2;
             mainViewModel.CommandInputFocusRequested += ScheduleLayoutUpdate;
             mainViewModel.RequestApplicationClose += CloseHostWindow;
-            mainViewModel.RequestObjectPropertiesWindow += ProcessPendingUpdatesAsync;
+            mainViewModel.RequestObjectPropertiesWindow += ShowObjectProperties;
             mainViewModel.PropertyChanged += OnViewModelPropertyChanged;
             // Subscribes to the CommandLine instance present now; the same instance must be the
             // one unhooked later in teardown.

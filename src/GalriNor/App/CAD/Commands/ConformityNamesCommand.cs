@@ -20,6 +20,9 @@ public sealed class ConformityNamesCommand : ICadCommand,
     IUsesPointInputSnapCommand
 {
     private const string CommandAlias = "Conformity";
+    /// <summary>Keys of the point radius and gap in the drawing's "Conformity" settings.</summary>
+    public const string PointRadiusDocumentPropertyKey = "PointRadius";
+    public const string PointGapDocumentPropertyKey = "PointGap";
     private const double ReferenceHeight = 1000d;
     private const double ReferencePreparationFactor = 2d;
     private const double TextHeightGap = 0.6d;

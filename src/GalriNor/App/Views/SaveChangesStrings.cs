@@ -1,0 +1,9 @@
+namespace GalriNor.App.Views;
+
+/// <summary>
+/// Texts of the hosted unsaved-changes panel.
+/// </summary>
+internal static class SaveChangesStrings
+{
+    public const string NotNow = "Not now";
+}

@@ -1,0 +1,116 @@
+using System.Runtime.CompilerServices;
+using CadImport;
+using Checks;
+using GalriNor.App.CAD.Entities;
+using GalriNor.App.CAD.Services;
+using GalriNor.App.Services.Commands;
+using GalriNor.App.Services.Licensing;
+using LicenseGuard;
+using Localization;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+[Collection(UserFolderCollection.Name)]
+public class CommandLineTests
+{
+    /// <summary>
+    /// On an open document's canvas model, LINE typed with two points and Enter adds one line
+    /// between them; a word that is no command is echoed as unknown and draws nothing.
+    /// </summary>
+    [Fact]
+    public void TypedLineWithPointsAddsALineAndUnknownWordsAreReported()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        CadInputController input = document.CommandManager;
+
+        input.SubmitInput(StringTable.GetString5323());
+        Assert.True(input.IsUserCommandActive);
+        input.SubmitInput("0,0");
+        input.SubmitInput("10,5");
+        input.SubmitInput("");
+
+        var line = Assert.IsType<ScLine>(Assert.Single(document.Engine.Entities));
+        Assert.Equal((0d, 0d, 10d, 5d), (line.Start.PreciseX, line.Start.PreciseY, line.End.PreciseX, line.End.PreciseY));
+        Assert.False(input.IsUserCommandActive);
+
+        input.SubmitInput("qqzx");
+        Assert.Equal(StringTable.GetString18916() + "QQZX", document.CommandLine.History[^1]);
+        Assert.Single(document.Engine.Entities);
+    }
+
+    /// <summary>
+    /// Through the main window's command dispatcher, with the licence gate unlicensed: LINE, which
+    /// requires a licence, is refused and reported with the gate's result and starts nothing; the
+    /// licence-exempt ESC runs its handler; an unknown name is reported as not handled.
+    /// </summary>
+    [Fact]
+    public async Task DispatcherRefusesLicensedCommandsRunsExemptOnesAndReportsUnknownNames()
+    {
+        using var home = new UserFolderScope();
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        var gate = new LicenseGate(new LicenseService(null, null, null, null, null, null), null, null);
+        await gate.InitializeAsync();
+        var reported = new List<(CadCommandInfo Command, LicenseGateResult Result)>();
+        var recorded = new List<(string Name, bool Handled)>();
+        int cancels = 0;
+        AppCommandContext context = CreateContext(new Dictionary<string, object>
+        {
+            [nameof(AppCommandContext.Engine)] = document.Engine,
+            [nameof(AppCommandContext.CadCommandManager)] = document.CommandManager,
+            [nameof(AppCommandContext.CommandLine)] = document.CommandLine,
+            [nameof(AppCommandContext.ActiveNodData)] = document.NodSidecarData,
+            [nameof(AppCommandContext.CheckCommandLicenseAsync)] = (Func<CadCommandInfo, Task<LicenseGateResult>>)(command => gate.EvaluateAsync(command)),
+            [nameof(AppCommandContext.ReportLicenseRequiredAsync)] = (Func<CadCommandInfo, LicenseGateResult, Task>)((command, result) =>
+            {
+                reported.Add((command, result));
+                return Task.CompletedTask;
+            }),
+            [nameof(AppCommandContext.RecordCommandExecution)] = (Action<string, string, bool, string>)((_, name, handled, _) => recorded.Add((name, handled))),
+            [nameof(AppCommandContext.CancelCurrentCommandFromEscAsync)] = (Func<Task>)(() =>
+            {
+                cancels++;
+                return Task.CompletedTask;
+            }),
+            [nameof(AppCommandContext.RefreshShell)] = (Action)(() => { }),
+            [nameof(AppCommandContext.InvalidateCanvas)] = (Action)(() => { }),
+            [nameof(AppCommandContext.RequestViewCommand)] = (Action<string>)(_ => { }),
+        });
+        CadCommandDispatcher dispatcher = AppCommandFactory.CreateCommandDispatcher();
+
+        await dispatcher.ExecuteAsync(StringTable.GetString5323(), context);
+        var (refusedCommand, refusal) = Assert.Single(reported);
+        Assert.True(refusedCommand.RequiresLicense);
+        Assert.False(refusal.IsAllowed);
+        Assert.Equal((refusedCommand.Name, false), recorded[^1]);
+        Assert.False(document.CommandManager.IsUserCommandActive);
+        Assert.Empty(document.Engine.Entities);
+
+        Assert.True(dispatcher.TryResolve(StringTable.GetString16884(), out CadCommandInfo escape));
+        Assert.False(escape.RequiresLicense);
+        await dispatcher.ExecuteAsync(StringTable.GetString16884(), context);
+        Assert.Equal(1, cancels);
+        Assert.Equal((escape.Name, true), recorded[^1]);
+        Assert.Single(reported);
+
+        await dispatcher.ExecuteAsync("qqzx", context);
+        Assert.False(recorded[^1].Handled);
+        Assert.Equal(StringTable.efA() + "QQZX", document.CommandLine.History[^1]);
+        Assert.Single(reported);
+    }
+
+    /// <summary>
+    /// The context has dozens of required hooks for dialogs; the dispatcher paths used here need
+    /// only the ones given, so the rest stay unset.
+    /// </summary>
+    private static AppCommandContext CreateContext(Dictionary<string, object> members)
+    {
+        var context = (AppCommandContext)RuntimeHelpers.GetUninitializedObject(typeof(AppCommandContext));
+        foreach ((string name, object value) in members)
+        {
+            typeof(AppCommandContext).GetProperty(name)!.SetValue(context, value);
+        }
+
+        return context;
+    }
+}

@@ -1,0 +1,45 @@
+using Xunit;
+
+namespace GalriNor.Tests;
+
+/// <summary>
+/// Points HOME and the XDG data/config folders, which .NET reads for the special folders on
+/// Linux, at a fresh temp folder, and puts them back on dispose. Tests that use it share one
+/// collection so they never run at the same time.
+/// </summary>
+internal sealed class UserFolderScope : IDisposable
+{
+    private static readonly string[] Variables = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME"];
+    private readonly Dictionary<string, string?> _saved = new();
+
+    public UserFolderScope()
+    {
+        Root = Directory.CreateTempSubdirectory("galrinor_home_").FullName;
+        foreach (string name in Variables)
+        {
+            _saved[name] = Environment.GetEnvironmentVariable(name);
+        }
+
+        Environment.SetEnvironmentVariable("HOME", Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
+    }
+
+    public string Root { get; }
+
+    public void Dispose()
+    {
+        foreach ((string name, string? value) in _saved)
+        {
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        Directory.Delete(Root, recursive: true);
+    }
+}
+
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class UserFolderCollection
+{
+    public const string Name = "User folders";
+}
