@@ -28,7 +28,7 @@ public sealed class AngleFormatter
             CadAngleType.DegreesMinutesSeconds => FormatDms(normalized),
             CadAngleType.Gradians => (normalized * 10.0 / 9.0).ToString($"F{_settings.AnglePrecision}", CultureInfo.InvariantCulture) + " Gons",
             CadAngleType.Radians => (normalized * Math.PI / 180.0).ToString($"F{_settings.AnglePrecision}", CultureInfo.InvariantCulture) + " rad",
-            CadAngleType.SurveyorsBearing => FormatSurveyorsBearing(normalized),
+            CadAngleType.SurveyorUnits => FormatSurveyorsBearing(normalized),
             _ => normalized.ToString($"F{_settings.AnglePrecision}", CultureInfo.InvariantCulture)
         };
     }

@@ -351,12 +351,12 @@ public sealed class CadInputController
 
         switch (result.Kind)
         {
-            case CadPointInputKind.Coordinate:
-            case CadPointInputKind.Displacement:
+            case CadPointInputKind.Absolute:
+            case CadPointInputKind.Relative:
                 HandlePointPick(result.Point);
                 return true;
 
-            case CadPointInputKind.Direction:
+            case CadPointInputKind.Distance:
                 // A direction entry needs a snap reference. Without one, or with a zero-length
                 // direction, two messages are recorded and no point is picked.
                 if (TryCreateDirectionPoint(result.Distance, out ScPoint directionPoint))

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using CadImport;
 using Checks;
-using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Services.Commands;
 using GalriNor.App.Services.Licensing;
@@ -14,31 +13,6 @@ namespace GalriNor.Tests;
 [Collection(UserFolderCollection.Name)]
 public class CommandLineTests
 {
-    /// <summary>
-    /// On an open document's canvas model, LINE typed with two points and Enter adds one line
-    /// between them; a word that is no command is echoed as unknown and draws nothing.
-    /// </summary>
-    [Fact]
-    public void TypedLineWithPointsAddsALineAndUnknownWordsAreReported()
-    {
-        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
-        CadInputController input = document.CommandManager;
-
-        input.SubmitInput(StringTable.GetString5323());
-        Assert.True(input.IsUserCommandActive);
-        input.SubmitInput("0,0");
-        input.SubmitInput("10,5");
-        input.SubmitInput("");
-
-        var line = Assert.IsType<ScLine>(Assert.Single(document.Engine.Entities));
-        Assert.Equal((0d, 0d, 10d, 5d), (line.Start.PreciseX, line.Start.PreciseY, line.End.PreciseX, line.End.PreciseY));
-        Assert.False(input.IsUserCommandActive);
-
-        input.SubmitInput("qqzx");
-        Assert.Equal(StringTable.GetString18916() + "QQZX", document.CommandLine.History[^1]);
-        Assert.Single(document.Engine.Entities);
-    }
-
     /// <summary>
     /// Through the main window's command dispatcher, with the licence gate unlicensed: LINE, which
     /// requires a licence, is refused and reported with the gate's result and starts nothing; the

@@ -197,10 +197,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        // An active Advanced tool is applied to everything in the window instead of selecting it.
+        // An active Advanced tool (erase) is applied to everything in the window instead of
+        // selecting it; a right-to-left drag also takes what the box crosses.
         if (this.commandDispatcher2.CurrentTool == DialogFieldKind.Advanced)
         {
-            int affectedCount = this.Engine.ApplyActiveToolInWindow(start, end);
+            int affectedCount = this.Engine.RemoveEntitiesWithUndo(
+                this.Engine.SelectEntitiesInBox(start, end, !Intersections.IsXAscending(start, end)),
+                global::Localization.StringTable.EraseCommand);
             this.StatusText = affectedCount != 0
                 ? $"{selectionMode}{LangGlobal.Get("CAD_SelectionToolAffectedPrefix", ": ")}{affectedCount}{LangGlobal.Get("CAD_SelectionToolAffectedSuffix", " objects processed.")}"
                 : selectionMode + LangGlobal.Get("CAD_SelectionToolNone", ": no objects found.");

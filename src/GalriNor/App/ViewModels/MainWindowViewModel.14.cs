@@ -105,9 +105,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string resultsText = BuildAdjustParcelSummary(workflowState);
         if (!string.IsNullOrWhiteSpace(resultsText))
         {
-            // The summary text is passed as the property name, so this raises a change
-            // notification named after the summary rather than storing it anywhere on the dialog.
-            viewModel.OnPropertyChanged(resultsText);
+            // The summary is shown as the dialog's status line.
+            viewModel.ActivateFromReport(resultsText);
         }
     }
 

@@ -66,7 +66,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CadOpenDocument document = documentService.ActiveDocument!;
 
             OneProcessWorkflowTitleOcrSaveResult result =
-                new TitleOcrWorkflow(null, null)
+                new OneProcessWorkflowTitleOcrService(null, null)
                     .SaveTitleOcrResult(document, record);
 
             CommandLineService.Record(result.Message);

@@ -646,6 +646,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// The project folder of the active drawing, where pickers start.
+    /// </summary>
+    public string GetCurrentProjectFolder() => ResolveProjectFilePath(documentService.ActiveDocument);
+
+    /// <summary>
     /// Same directory and stem rules as GetReportOutputPath; only the file suffix differs.
     /// </summary>
     private static string GetProjectExportPath(CadOpenDocument document)

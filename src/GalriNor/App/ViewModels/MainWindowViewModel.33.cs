@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using CadImport;
 using Collections;
 using Localization;
 using GalriNor.App.CAD.Commands;
 using GalriNor.App.CAD.Entities;
+using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
 
 namespace GalriNor.App.ViewModels;
@@ -219,6 +222,54 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// This is also the callback given to the selection command below. Finishing a selection
     /// re-enters here with the picked entities and reopens the dialog.
     /// </summary>
+    /// <summary>
+    /// Writes the chosen entities, with the layers they sit on, to a DWG or DXF file of their own,
+    /// carrying the drawing's sidecar data; the source drawing is left untouched. With nothing
+    /// chosen, the whole drawing is written.
+    /// </summary>
+    private async Task ProcessEntitiesForDocumentAsync(CadOpenDocument document, IReadOnlyList<ScEntity> entities, string outputPath)
+    {
+        if (!TryPrepareExportPath(outputPath, out var exportPath, out var errorMessage))
+        {
+            CommandLineService.Record(errorMessage);
+            await ShowMessageAsync(StringTable.ExportPathErrorTitle(), errorMessage);
+            return;
+        }
+
+        IReadOnlyList<ScEntity> chosen = entities.Count > 0 ? entities : document.Engine.Entities;
+        var drawing = new CadDrawing();
+        foreach (string layerName in chosen.Select(entity => entity.LayerName).Distinct(StringComparer.OrdinalIgnoreCase))
+        {
+            CadLayer? layer = document.Engine.Layers.FindLayer(layerName);
+            if (layer != null)
+            {
+                drawing.Layers.ImportLayer(layer);
+            }
+        }
+        drawing.AddEntities(chosen.Select(entity => entity.Clone()));
+
+        try
+        {
+            var exportResult = await plotSetup.ExportDwgDxfWithSidecarAsync(
+                exportPath,
+                drawing,
+                document.DrawingName,
+                document.NodSidecarData,
+                document.RegisteredApplications,
+                document.AppMetadata,
+                false,
+                default);
+            StatusText = StringTable.SpatialCadExported() + exportResult.Format + StringTable.ArrowSeparator() + Path.GetFileName(exportResult.FilePath);
+            CommandLineService.Record(StatusText);
+        }
+        catch (Exception ex)
+        {
+            StatusText = StringTable.DwgDxfExportFailed() + ex.Message;
+            CommandLineService.Record(StatusText);
+            await ShowMessageAsync(StringTable.DwgDxfExportFailedTitle(), ex.Message);
+        }
+    }
+
     public async Task ProcessSelectedEntitiesAsync(IReadOnlyList<ScEntity> selectedEntities)
     {
         // Checked before ActiveDocument is read, so an empty document list never reaches that

@@ -97,7 +97,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			// OCR progress lines are passed to ExecuteScriptFile; Progress<T> posts them to the
 			// context that was current when it was created.
 			Progress<string> progress = new Progress<string>(ExecuteScriptFile);
-			OneProcessWorkflowTitleOcrRunResult oneProcessWorkflowTitleOcrRunResult = await new TitleOcrWorkflow(null, null).RunOcrAsync(renderedPagePaths, progress, default);
+			OneProcessWorkflowTitleOcrRunResult oneProcessWorkflowTitleOcrRunResult = await new OneProcessWorkflowTitleOcrService(null, null).RunOcrAsync(renderedPagePaths, progress, default);
 			CommandLineService.Record(oneProcessWorkflowTitleOcrRunResult.Message);
 			return oneProcessWorkflowTitleOcrRunResult;
 		}

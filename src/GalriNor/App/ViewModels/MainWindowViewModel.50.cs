@@ -222,7 +222,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// The confirmation step is passed in, so the dialog can be swapped for another implementation
     /// of the same delegate.
     /// </summary>
-    private async Task EditCustomAttributesAsync(Func<SeltaNoCustomAttributesDialogViewModel, Task<bool>> confirmChange)
+    internal async Task EditCustomAttributesAsync(Func<SeltaNoCustomAttributesDialogViewModel, Task<bool>> confirmChange)
     {
         CadOpenDocument document = this.documentService.ActiveDocument;
         SeltaNoCustomAttributesDialogViewModel dialogViewModel = new SeltaNoCustomAttributesDialogViewModel(SidecarStore.LoadCustomAttributeRows(document.NodSidecarData));
@@ -249,7 +249,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         await this.EditDarSignatoryAsync(this.ShowDarSignatoryDialogAsync);
     }
 
-    private async Task EditDarSignatoryAsync(Func<DarSignatoryRecord, Task<DarSignatoryRecord?>> queue)
+    internal async Task EditDarSignatoryAsync(Func<DarSignatoryRecord, Task<DarSignatoryRecord?>> queue)
     {
         CadOpenDocument document = this.documentService.ActiveDocument;
         // Values from the picker are merged into the record read from the drawing, so the dialog

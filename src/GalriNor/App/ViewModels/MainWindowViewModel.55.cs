@@ -83,7 +83,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
     }
 
-    private async Task ShowGeodeticEngineerInfoAsync()
+    internal async Task ShowGeodeticEngineerInfoAsync()
     {
         await ShowApprovingSignatoryDialogAsync2(ShowGeodeticEngineerInfoDialogAsync);
     }

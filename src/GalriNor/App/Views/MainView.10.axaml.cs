@@ -762,7 +762,7 @@ public partial class MainView : UserControl
         }
 
         activeMText.SetParagraphFormat(paragraphIndex, format);
-        ViewModel.Engine.InvalidateCurrentWorkspaceSceneCache();
+        ViewModel.Engine.MarkDirty();
         cadCanvas.InvalidateVisual();
     }
 

@@ -116,7 +116,7 @@ public partial class MainView
                     // result which layer to pick after the dialog has returned.
                     layerPickHandler = target => complete(new ConformanceReportDialogResult(target));
                     viewModel.RequestClose += closeHandler;
-                    viewModel.LayerPickRequested += layerPickHandler;
+                    viewModel.RequestLayerPick += layerPickHandler;
                 },
                 _ =>
                 {
@@ -124,7 +124,7 @@ public partial class MainView
                     // Without it the view model would keep invoking a completion callback from a
                     // dialog that has already closed.
                     viewModel.RequestClose -= closeHandler;
-                    viewModel.LayerPickRequested -= layerPickHandler;
+                    viewModel.RequestLayerPick -= layerPickHandler;
                 },
                 new Size(522, 300), true, true, false, false);
         }

@@ -231,5 +231,70 @@ namespace GalriNor.App.Views
             // Uses the untyped ShowDialog overload because this dialog returns no result.
             await dialog.ShowDialog(DialogOwner);
         }
+
+        private sealed class CreateSetoutPointsBinding
+        {
+            public CreateSetoutPointsDialogViewModel Dialog = null!;
+
+            internal void Subscribe(Action<CreateSetoutPointsDialogResult> handler) => Dialog.RequestClose += handler;
+            internal void Unsubscribe(Action<CreateSetoutPointsDialogResult> handler) => Dialog.RequestClose -= handler;
+        }
+
+        private sealed class CrossSectionClosure
+        {
+            public CrossSectionSettingsDialogViewModel Dialog = null!;
+
+            internal void Subscribe(Action<bool> handler) => Dialog.RequestClose += handler;
+            internal void Unsubscribe(Action<bool> handler) => Dialog.RequestClose -= handler;
+        }
+
+        private sealed class CustomSketchPlanClosure
+        {
+            public CustomSketchPlanDialogViewModel Dialog = null!;
+
+            internal void AddCloseHandler(Action<bool> handler) => Dialog.RequestClose += handler;
+            internal void RemoveCloseHandler(Action<bool> handler) => Dialog.RequestClose -= handler;
+        }
+
+        private sealed class DarSignatoryClosure2
+        {
+            public DarSignatoryPanel Panel = null!;
+
+            internal void AddCloseHandler(Action<DarSignatoryRecord?> handler) => Panel.RequestClose += handler;
+            internal void RemoveCloseHandler(Action<DarSignatoryRecord?> handler) => Panel.RequestClose -= handler;
+        }
+
+        private sealed class DaylightingBinding
+        {
+            public DaylightingDialogViewModel Dialog = null!;
+
+            internal void Subscribe(Action<DaylightingDialogResult> handler) => Dialog.RequestClose += handler;
+            internal void Unsubscribe(Action<DaylightingDialogResult> handler) => Dialog.RequestClose -= handler;
+        }
+
+        /// <summary>
+        /// The converter's close request carries no result, so it is relayed as a null result to
+        /// the hosted dialog; the relay is kept so the same delegate is removed again.
+        /// </summary>
+        private sealed class DmsConverterClosure
+        {
+            public DmsDecimalConverterDialogViewModel Dialog = null!;
+            public Action? CloseRelay;
+
+            internal void AddCloseHandler(Action<object> handler)
+            {
+                CloseRelay = () => handler(null!);
+                Dialog.RequestClose += CloseRelay;
+            }
+
+            internal void RemoveCloseHandler(Action<object> handler)
+            {
+                if (CloseRelay != null)
+                {
+                    Dialog.RequestClose -= CloseRelay;
+                    CloseRelay = null;
+                }
+            }
+        }
     }
 }

@@ -55,7 +55,7 @@ public partial class MainView : UserControl
         binding.View = this;
         // Default result, so the caller still gets a defined action when the dialog is dismissed
         // without a choice.
-        binding.PostExportAction = ExportSetoutPointsPostExportAction.A;
+        binding.PostExportAction = ExportSetoutPointsPostExportAction.None;
         Window window;
         // A window is only created on desktop; on mobile binding.Window stays null and the content
         // goes into a control dialog instead.
@@ -224,5 +224,64 @@ public partial class MainView : UserControl
         }
         FieldNotesCoverDialog fieldNotesCoverDialog = new FieldNotesCoverDialog(context.Dialog);
         return await fieldNotesCoverDialog.ShowDialog<bool>(DialogOwner);
+    }
+
+    private sealed class Export2CadContext
+    {
+        public Export2CadPanel Panel = null!;
+
+        internal void AddRequestCloseHandler(System.Action<Export2CadDialogResult?> handler) => Panel.RequestClose += handler;
+        internal void RemoveRequestCloseHandler(System.Action<Export2CadDialogResult?> handler) => Panel.RequestClose -= handler;
+    }
+
+    /// <summary>
+    /// Holds the chosen post-export action. Each button records its action, closes the desktop
+    /// window when there is one and reports the action to the hosted dialog.
+    /// </summary>
+    private sealed class ExportSetoutPostExportBinding
+    {
+        public MainView View = null!;
+        public ExportSetoutPointsPostExportAction PostExportAction;
+        public Window? Window;
+        public System.Action<ExportSetoutPointsPostExportAction>? OnComplete;
+
+        internal void Subscribe(System.Action<ExportSetoutPointsPostExportAction> handler) => OnComplete += handler;
+        internal void Unsubscribe(System.Action<ExportSetoutPointsPostExportAction> handler) => OnComplete -= handler;
+
+        internal void OnOptionOneClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Choose(ExportSetoutPointsPostExportAction.OpenFile);
+        internal void OnOptionTwoClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Choose(ExportSetoutPointsPostExportAction.OpenContainingDirectory);
+        internal void OnOptionThreeClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Choose(ExportSetoutPointsPostExportAction.SendBluetooth);
+        internal void OnOptionFourClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Choose(ExportSetoutPointsPostExportAction.None);
+
+        private void Choose(ExportSetoutPointsPostExportAction action)
+        {
+            PostExportAction = action;
+            Window?.Close();
+            OnComplete?.Invoke(action);
+        }
+    }
+
+    private sealed class ExportSetoutPointsBinding
+    {
+        public ExportSetoutPointsDialogViewModel Dialog = null!;
+
+        internal void Subscribe(System.Action<ExportSetoutPointsDialogResult> handler) => Dialog.RequestClose += handler;
+        internal void Unsubscribe(System.Action<ExportSetoutPointsDialogResult> handler) => Dialog.RequestClose -= handler;
+    }
+
+    private sealed class ExportToKmlBinding
+    {
+        public ExportToKmlPanel Panel = null!;
+
+        internal void Subscribe(System.Action<ExportToKmlDialogResult> handler) => Panel.RequestClose += handler;
+        internal void Unsubscribe(System.Action<ExportToKmlDialogResult> handler) => Panel.RequestClose -= handler;
+    }
+
+    private sealed class FieldNotesCoverContext
+    {
+        public FieldNotesCoverDialogViewModel Dialog = null!;
+
+        internal void AddCloseHandler(System.Action<bool> handler) => Dialog.RequestClose += handler;
+        internal void RemoveCloseHandler(System.Action<bool> handler) => Dialog.RequestClose -= handler;
     }
 }

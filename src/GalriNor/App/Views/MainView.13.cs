@@ -123,8 +123,8 @@ public partial class MainView : UserControl
                 {
                     DataContext = viewModel,
                     BrowseCadFileAsync = PickImportDwgDxfFileAsync,
-                    BrowseFileAsync = ReadFileTextAsync,
-                    BrowseFolderAsync = SelectOpenScalcFolderAsync
+                    BrowseFileAsync = PickDwgDxfPathAsync,
+                    BrowseFolderAsync = PickOpenScalcFolderAsync
                 };
                 return await ShowControlDialog<ImportDwgDxfDialogResult?>(
                     StringTable.ImportDwgDxf(),
@@ -163,19 +163,48 @@ public partial class MainView : UserControl
         return await dialog.ShowDialog<ImportFieldDataDialogResult?>(DialogOwner);
     }
 
+    /// <summary>
+    /// Asked when the hosted import panel closes with unsaved edits: the same three choices as the
+    /// desktop dialog's prompt. A dismissed prompt counts as Cancel.
+    /// </summary>
+    private async Task<ImportFileCloseDecision> ConfirmImportFileCloseAsync()
+    {
+        Action<ImportFileCloseDecision?>? onChoice = null;
+        var content = BuildChoiceLayout<ImportFileCloseDecision?>(
+            null,
+            StringTable.ImportFile(),
+            [
+                ("保存せずに終了", false, ImportFileCloseDecision.Close),
+                ("保存して終了", true, ImportFileCloseDecision.Save),
+                ("キャンセル", false, ImportFileCloseDecision.Cancel)
+            ],
+            decision => onChoice?.Invoke(decision));
+        var result = await ShowControlDialogWhenVisible<ImportFileCloseDecision?>(
+            StringTable.ImportFile(),
+            content,
+            handler => onChoice += handler,
+            handler => onChoice -= handler,
+            new Size(430, 180),
+            true,
+            true,
+            false,
+            false);
+        return result ?? ImportFileCloseDecision.Cancel;
+    }
+
     private async Task<ImportFileDialogResult?> ShowImportFileDialogAsync(ImportFileDialogViewModel viewModel)
     {
         if (IsMobileEnvironment())
         {
             // These callbacks are assigned only on mobile, where the view model asks the host for
             // file paths and close confirmation; the desktop dialog is expected to supply its own.
-            viewModel.RequestOpenTextFilePathAsync = () => PickImportTextFileAsync();
-            viewModel.RequestSaveTextFilePathAsync = () => PickExportTextFileAsync();
-            viewModel.RequestCloseDecisionAsync = static () => ConfirmImportFileCloseAsync();
+            viewModel.RequestOpenTextFilePathAsync = () => PickImportPathAsync();
+            viewModel.RequestSaveTextFilePathAsync = () => PickDefaultSavePathAsync();
+            viewModel.RequestCloseDecisionAsync = () => ConfirmImportFileCloseAsync();
             ImportFileDialogContent panel = new ImportFileDialogContent(viewModel)
             {
-                PickImagesAsync = PickFilesAsync2,
-                PickDataSourceFileAsync = () => PickImportDataSourceFileAsync()
+                PickImagesAsync = PickMultipleFilesAsync,
+                PickDataSourceFileAsync = () => PickSavedPathAsync()
             };
             // Kept in a local so the same delegate instance can be removed in the finally block
             // once the panel closes, whatever the result.

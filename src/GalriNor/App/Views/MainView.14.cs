@@ -115,7 +115,18 @@ namespace GalriNor.App.Views
                 return await ShowControlDialogWhenVisible<LabelDistanceOnlyDialogResult>(StringTable.aLT(), content, handlers.Subscribe, handlers.Unsubscribe, new Size(445.0, 265.0), true, true, false, false);
             }
 
-            return await new LabelDistanceOnlyDialog(handlers.ViewModel21).ShowDialog<LabelDistanceOnlyDialogResult>(DialogOwner);
+            // The desktop window hosts the same content; the view model's close request ends it.
+            Window window = CreateDialogWindow(StringTable.aLT(), new LabelDistanceOnlyDialogContent(handlers.ViewModel21), 445.0, 265.0, false);
+            Action<LabelDistanceOnlyDialogResult> closeHandler = result => window.Close(result);
+            handlers.ViewModel21.RequestClose += closeHandler;
+            try
+            {
+                return await window.ShowDialog<LabelDistanceOnlyDialogResult>(DialogOwner);
+            }
+            finally
+            {
+                handlers.ViewModel21.RequestClose -= closeHandler;
+            }
         }
 
         private async Task<LabelParcelNoDialogResult> ShowLabelParcelNoDialog(LabelParcelNoDialogViewModel viewModel)
@@ -130,6 +141,14 @@ namespace GalriNor.App.Views
             }
 
             return await new LabelParcelNoDialog(binder.ViewModel30).ShowDialog<LabelParcelNoDialogResult>(DialogOwner);
+        }
+
+        private sealed class ImportTopoPointsBinding
+        {
+            public ImportTopoPointsDialogViewModel Dialog = null!;
+
+            internal void Subscribe(Action<ImportTopoPointsDialogResult?> handler) => Dialog.RequestClose += handler;
+            internal void Unsubscribe(Action<ImportTopoPointsDialogResult?> handler) => Dialog.RequestClose -= handler;
         }
     }
 }

@@ -168,4 +168,108 @@ public partial class MainView : UserControl
 
         return await new MappingFileDialog(context.Dialog).ShowDialog<bool>(DialogOwner);
     }
+
+    /// <summary>
+    /// State of the saved-file panel: the file, its message and the four buttons. The buttons
+    /// are wired while the panel is shown and unwired when it closes.
+    /// </summary>
+    private sealed class LotPanelContext
+    {
+        public MainView Owner = null!;
+        public string SourcePath = string.Empty;
+        public string CopyText = string.Empty;
+        public TextBlock StatusText = null!;
+        public Button CopyButton = null!;
+        public Button ExportButton = null!;
+        public Button SaveAsButton = null!;
+        public Button CloseButton = null!;
+        public EventHandler<Avalonia.Interactivity.RoutedEventArgs>? CopyClickHandler;
+        public EventHandler<Avalonia.Interactivity.RoutedEventArgs>? ExportClickHandler;
+        public EventHandler<Avalonia.Interactivity.RoutedEventArgs>? SaveAsClickHandler;
+        public EventHandler<Avalonia.Interactivity.RoutedEventArgs>? CloseButtonHandler;
+
+        internal void SubscribeButtons(Action<object> close)
+        {
+            // Copy puts the file's path on the clipboard.
+            CopyClickHandler = async (_, _) =>
+            {
+                await Owner.CopyTextToClipboardAsync(SourcePath);
+                StatusText.Text = SourcePath;
+            };
+            // Export hands the file to the platform's default app.
+            ExportClickHandler = async (_, _) =>
+            {
+                var result = await global::Workflows.FileOpenerService.Current.OpenFileAsync(SourcePath);
+                StatusText.Text = result.Message;
+            };
+            // Save As copies the file to a path the user picks.
+            SaveAsClickHandler = async (_, _) =>
+            {
+                var target = await Owner.PickReportSavePathAsync(System.IO.Path.GetFileName(SourcePath));
+                if (string.IsNullOrWhiteSpace(target))
+                {
+                    return;
+                }
+
+                try
+                {
+                    System.IO.File.Copy(SourcePath, target, true);
+                    StatusText.Text = target;
+                }
+                catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+                {
+                    StatusText.Text = ex.Message;
+                }
+            };
+            CloseButtonHandler = (_, _) => close(null!);
+            CopyButton.Click += CopyClickHandler;
+            ExportButton.Click += ExportClickHandler;
+            SaveAsButton.Click += SaveAsClickHandler;
+            CloseButton.Click += CloseButtonHandler;
+        }
+
+        internal void UnsubscribeButtons(Action<object> close)
+        {
+            CopyButton.Click -= CopyClickHandler;
+            ExportButton.Click -= ExportClickHandler;
+            SaveAsButton.Click -= SaveAsClickHandler;
+            CloseButton.Click -= CloseButtonHandler;
+            CopyClickHandler = null;
+            ExportClickHandler = null;
+            SaveAsClickHandler = null;
+            CloseButtonHandler = null;
+        }
+    }
+
+    private sealed class LotDescriptionContext
+    {
+        public LotDescriptionDialogViewModel ViewModel54 = null!;
+
+        internal void AddRequestCloseHandler(Action<LotDescriptionDialogResult> handler) => ViewModel54.RequestClose += handler;
+        internal void RemoveRequestCloseHandler(Action<LotDescriptionDialogResult> handler) => ViewModel54.RequestClose -= handler;
+    }
+
+    private sealed class LotInfoContext
+    {
+        public LotInfoDialogViewModel ViewModel49 = null!;
+
+        internal void AddRequestCloseHandler(Action<LotInfoDialogResult?> handler) => ViewModel49.RequestClose += handler;
+        internal void RemoveRequestCloseHandler(Action<LotInfoDialogResult?> handler) => ViewModel49.RequestClose -= handler;
+    }
+
+    private sealed class MapDataDownloadBinding
+    {
+        public MapDataDownloadPanel Panel = null!;
+
+        internal void Subscribe(Action<MapDataDownloadDialogResult> handler) => Panel.RequestClose += handler;
+        internal void Unsubscribe(Action<MapDataDownloadDialogResult> handler) => Panel.RequestClose -= handler;
+    }
+
+    private sealed class MappingFileContext
+    {
+        public MappingFileDialogViewModel Dialog = null!;
+
+        internal void AddCloseHandler(Action<bool> handler) => Dialog.RequestClose += handler;
+        internal void RemoveCloseHandler(Action<bool> handler) => Dialog.RequestClose -= handler;
+    }
 }

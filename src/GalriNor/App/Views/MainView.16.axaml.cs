@@ -16,15 +16,8 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CloudSync2;
 using GalriNor.App.Models;
-using GalriNor.App.Services.Bluetooth;
-using GalriNor.App.Services.Export;
-using GalriNor.App.Services.Image;
-using GalriNor.App.Services.Bootstrap;
 using GalriNor.App.Services.Geometry;
-using GalriNor.App.Services.Manual;
 using GalriNor.App.Services.Project;
-using GalriNor.App.Services.Sc400;
-using GalriNor.App.Services.Solver;
 using GalriNor.App.ViewModels;
 
 namespace GalriNor.App.Views
@@ -76,8 +69,8 @@ namespace GalriNor.App.Views
             string? result = await ShowControlDialogWhenVisible<string>(
                 Title,
                 panel,
-                handler => panel.CloseRequested += handler,
-                handler => panel.CloseRequested -= handler,
+                handler => panel.RequestClose += handler,
+                handler => panel.RequestClose -= handler,
                 new Size(820, 500),
                 true, true, false, false);
 
@@ -141,8 +134,8 @@ namespace GalriNor.App.Views
                 var result = await ShowControlDialogWhenVisible<SaveAsDialogResult>(
                     DialogTitle,
                     panel,
-                    handler => panel.CloseRequested += handler,
-                    handler => panel.CloseRequested -= handler,
+                    handler => panel.RequestClose += handler,
+                    handler => panel.RequestClose -= handler,
                     new Size(920, 560),
                     true, true, false, false);
 
@@ -231,8 +224,8 @@ namespace GalriNor.App.Views
                 var result = await ShowControlDialog<SaveAsDialogResult>(
                     "Export",
                     panel,
-                    handler => panel.CloseRequested += handler,
-                    handler => panel.CloseRequested -= handler,
+                    handler => panel.RequestClose += handler,
+                    handler => panel.RequestClose -= handler,
                     new Size(860, 552),
                     true, true, false);
 

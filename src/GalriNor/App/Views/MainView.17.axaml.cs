@@ -66,8 +66,8 @@ public partial class MainView : UserControl
             return await ShowControlDialogWhenVisible<IReadOnlyList<string>>(
                 options.Title,
                 content,
-                handler => content.FilesSelected += handler,
-                handler => content.FilesSelected -= handler,
+                handler => content.RequestCloseImages += handler,
+                handler => content.RequestCloseImages -= handler,
                 new Size(820, 500),
                 true,
                 true,
@@ -89,12 +89,12 @@ public partial class MainView : UserControl
         {
             // Storage access is requested before the dialog view model is built, so the browser
             // can list the current folder when it first shows.
-            await StorageAccessHolder.Current.EnsureAccessAsync();
+            await StorageAccessHolder.Current.RequestStorageAccessAsync();
             var storage = ViewModel?.ProjectStorageService ?? new WindowsProjectStorageService();
             // There are no filter options here, so the mobile browser is not limited to the
             // extensions the desktop path allows.
             var viewModel = new OpenScalcPreviewDialogViewModel(
-                ViewModel?.GetCurrentFolder(),
+                ViewModel?.GetCurrentProjectFolder(),
                 null,
                 null,
                 storage,
@@ -110,8 +110,8 @@ public partial class MainView : UserControl
             return await ShowControlDialog<string>(
                 "Export SDR...",
                 content,
-                handler => content.FileSelected += handler,
-                handler => content.FileSelected -= handler,
+                handler => content.RequestClose += handler,
+                handler => content.RequestClose -= handler,
                 new Size(820, 500),
                 true,
                 true,
@@ -125,7 +125,7 @@ public partial class MainView : UserControl
             new FilePickerOptions
             {
                 Title = "Export SDR...",
-                StartFolder = ViewModel?.GetCurrentFolder(),
+                StartFolder = ViewModel?.GetCurrentProjectFolder(),
                 FileTypeFilter = ["*.sdr", "*.slr", "*.slrplus"],
                 ShowPreview = true,
                 AllowMultiple = false,
@@ -139,7 +139,7 @@ public partial class MainView : UserControl
 
     private async Task<IReadOnlyList<string>> LoadFilesAsync()
     {
-        return await ReadStringListAltAsync();
+        return await PickMultipleFilesAsync();
     }
 
     private async Task<string?> PickDocumentAsync()

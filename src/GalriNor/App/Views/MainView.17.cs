@@ -40,16 +40,36 @@ public partial class MainView : UserControl
         }
 
         OrthophotoImportPanel importPanel = new(info_metadata);
+        Action<bool>? closeHandler = null;
         return await ShowControlDialogWhenVisible<bool>(StringTable.avY(), importPanel, (_) =>
         {
             // The view model can close the embedded panel itself through RequestClose, which
-            // always reports false; the second callback clears it so a stale close action is not
+            // always reports false; the second callback removes it so a stale close action is not
             // left behind.
-            info_metadata.RequestClose = () => _(false);
+            closeHandler = _ignored => _(false);
+            info_metadata.RequestClose += closeHandler;
         }, (_) =>
         {
-            info_metadata.RequestClose = null;
+            info_metadata.RequestClose -= closeHandler;
         }, new Avalonia.Size(1036, 632), true, true, false, false);
+    }
+
+    /// <summary>
+    /// The parcel calculator opened from the partition dialog: an in-view panel on mobile, a modal
+    /// window elsewhere. Null means the calculator was closed without a result.
+    /// </summary>
+    private async Task<ParcelCalculatorResult?> ShowParcelCalculatorDialogAsync(ParcelCalculatorDialogViewModel viewModel)
+    {
+        if (IsMobileEnvironment())
+        {
+            ParcelCalculatorPanel panel = new() { DataContext = viewModel };
+            return await ShowControlDialogWhenVisible<ParcelCalculatorResult?>("Parcel Calculator", panel,
+                handler => viewModel.RequestClose += handler,
+                handler => viewModel.RequestClose -= handler,
+                null, true, true, false, false);
+        }
+
+        return await new ParcelCalculatorDialog(viewModel).ShowDialog<ParcelCalculatorResult?>(DialogOwner);
     }
 
     private async Task<bool?> ShowOneProcessWorkflowDialogAsync(OneProcessWorkflowDialogViewModel executionViewModel)

@@ -60,7 +60,7 @@ public partial class MainView : UserControl
         {
             // The export-path callback is set only for the embedded panel. The desktop dialog path
             // leaves whatever value the view model already has.
-            vm.RequestExportPathAsync = ChooseVolumeExportPathAsync;
+            vm.RequestExportPathAsync = request => PickReportSavePathAsync(request.SuggestedFileName);
             await ShowControlMessageDialog(
                 "성토 및 토량 관리",
                 BuildPropertyPanel("성토 및 토량 관리", vm),
@@ -92,7 +92,7 @@ public partial class MainView : UserControl
                 true,
                 true);
             if (vm.ShouldPickObjectOnOpen)
-                Dispatcher.UIThread.Post(() => _ = ClickSelectCurveButtonAndCloseAsync(), DispatcherPriority.Background);
+                Dispatcher.UIThread.Post(() => _ = vm.PickAndShowAsync(), DispatcherPriority.Background);
 
             await hostTask;
             // The main view layout is refreshed after the embedded panel closes, as it is in the
@@ -123,6 +123,25 @@ public partial class MainView : UserControl
             vm.RequestClose -= window.Close;
             ScheduleLayoutUpdate();
         }
+    }
+
+    /// <summary>
+    /// A held toolbar group turns into a drag: the view captures the pointer and the view model
+    /// starts moving the group from the geometry captured at the press.
+    /// </summary>
+    private void AnimateToolbarGroup(ToolbarGroupViewModel group, Point pointerView, Point pointerOnButton, double buttonWidth, double buttonHeight)
+    {
+        isCursorCaptured = true;
+        isTapPending = false;
+        activeToolbarGroup = group;
+        ViewModel?.BeginToolbarDrag(
+            group.Id,
+            pointerView.X,
+            pointerView.Y,
+            pointerOnButton.X,
+            pointerOnButton.Y,
+            buttonWidth,
+            buttonHeight);
     }
 
     private async Task RunToolbarGroupDragAsync(ToolbarGroupViewModel group, Point startPoint, Point endPoint, double deltaX, double deltaY, CancellationToken cancellationToken)

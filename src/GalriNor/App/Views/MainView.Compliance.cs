@@ -278,4 +278,102 @@ public partial class MainView : UserControl
             Panel.RequestClose -= handler;
         }
     }
+
+    /// <summary>
+    /// State of one survey info prompt: the panel or window that shows it, the completion that
+    /// every caller awaits, and the actions the form offers. The panel's actions show their
+    /// dialogs the way the view shows them elsewhere; the window's actions show them over the
+    /// survey info window they are given.
+    /// </summary>
+    private sealed class SurveyInfoContext
+    {
+        public MainView Owner = null!;
+        public TaskCompletionSource<SurveyInfoRecord?> Completion = null!;
+        public SurveyInfoDialog? Dialog;
+        public SurveyInfoPanel? InfoPanel;
+
+        internal Task ShowSurveyInfoAsync() =>
+            Owner.ViewModel?.ShowGeodeticEngineerInfoAsync() ?? Task.CompletedTask;
+
+        internal Task ShowApprovingSignatoryAsync() =>
+            Owner.ViewModel?.ShowApprovingSignatoryDialogAsync2(Owner.ShowApprovingSignatoryDialog) ?? Task.CompletedTask;
+
+        internal Task ShowDarSignatoryAsync() =>
+            Owner.ViewModel?.EditDarSignatoryAsync(Owner.ShowDarSignatoryDialog) ?? Task.CompletedTask;
+
+        internal Task ShowCustomAttributesAsync() =>
+            Owner.ViewModel?.EditCustomAttributesAsync(Owner.ShowCustomAttributesDialog) ?? Task.CompletedTask;
+
+        internal async Task<SurveyLocationSelection> SelectLocationAsync(SurveyInfoRecord record) =>
+            (await Owner.SelectSurveyLocationAsync(record))!;
+
+        internal async Task<SurveyTiePointSelection> SelectTiePointAsync(SurveyInfoRecord record) =>
+            (await Owner.SelectTiePointAsync(record))!;
+
+        internal async Task<string> ResolveNameAsync(string surveyor) =>
+            (await Owner.SelectSurveyorAsync(surveyor))!;
+
+        internal async Task<SurveyInfoRecord> EditSurveyInfoAsync(SurveyInfoRecord record) =>
+            (await Owner.EditSurveyInfoMoreAsync(record))!;
+
+        internal Task<double?> GetNullableValueAsync() => Owner.ShowValueDialogAsync();
+
+        internal Task ShowGeodeticEngineerDialogAsync(Window owner) => ShowSurveyInfoAsync();
+
+        internal Task ShowApprovingSignatoryWindowAsync(Window owner) =>
+            Owner.ViewModel?.ShowApprovingSignatoryDialogAsync2(vm => Owner.ShowApprovingSignatoryDialogInWindow(vm, owner)) ?? Task.CompletedTask;
+
+        internal Task ShowDarSignatoryWindowAsync(Window owner) =>
+            Owner.ViewModel?.EditDarSignatoryAsync(record => Owner.ShowDarSignatoryDialogInWindow(record, owner)) ?? Task.CompletedTask;
+
+        internal Task ShowCustomAttributesWindowAsync(Window owner) =>
+            Owner.ViewModel?.EditCustomAttributesAsync(vm => Owner.ShowCustomAttributesDialogOwned(vm, owner)) ?? Task.CompletedTask;
+
+        internal void AddInfoCloseHandler(Action<SurveyInfoRecord?> handler)
+        {
+            InfoPanel!.RequestClose += handler;
+        }
+
+        internal void RemoveInfoCloseHandler(Action<SurveyInfoRecord?> handler)
+        {
+            InfoPanel!.RequestClose -= handler;
+        }
+
+        /// <summary>
+        /// Ends the prompt: the canvas takes input again, the next request opens a new prompt and
+        /// every caller waiting on this one gets the result.
+        /// </summary>
+        internal void OnInfoClosed(SurveyInfoRecord? result)
+        {
+            if (InfoPanel != null)
+            {
+                InfoPanel.CanvasInputBlockChanged -= Owner.SetCanvasHitTestEnabled;
+            }
+
+            Owner.SetCanvasHitTestEnabled(false);
+            if (ReferenceEquals(Owner._surveyInfoPromptTask, Completion))
+            {
+                Owner._surveyInfoPromptTask = null;
+            }
+
+            Completion.TrySetResult(result);
+        }
+
+        internal void HandleInfoDialogResult(object? sender, EventArgs e)
+        {
+            if (Dialog == null)
+            {
+                return;
+            }
+
+            Dialog.Closed -= HandleInfoDialogResult;
+            Dialog.CanvasInputBlockChanged -= Owner.SetCanvasHitTestEnabled;
+            if (ReferenceEquals(Owner.surveyInfoDialog, Dialog))
+            {
+                Owner.surveyInfoDialog = null;
+            }
+
+            OnInfoClosed(Dialog.Result);
+        }
+    }
 }

@@ -171,7 +171,7 @@ public partial class MainView
             false);
     }
 
-    private Task<FileOpenResult> OpenDrawingDirectoryExternalFileAsync(string filePath) =>
+    private Task<FileOpenResult> OpenLocalFileAsync(string filePath) =>
         global::Workflows.FileOpenerService.Current.OpenFileAsync(filePath);
 
     /// <summary>

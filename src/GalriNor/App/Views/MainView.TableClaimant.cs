@@ -13,7 +13,6 @@ using GalriNor.App.Models.Survey;
 using GalriNor.App.CAD;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
-using GalriNor.App.CAD.Tools;
 using GalriNor.App.Services.Shell;
 using GalriNor.App.Services.UI;
 using GalriNor.App.ViewModels;

@@ -70,7 +70,7 @@ namespace GalriNor.App.Views
             mainViewModel.ShowDrawingDirectoryBrowserAsync =
                 ShowDrawingDirectoryBrowserAsync;
             mainViewModel.OpenDrawingDirectoryExternalFileAsync =
-                OpenDrawingDirectoryExternalFileAsync;
+                OpenLocalFileAsync;
             mainViewModel.ShowCreateProjectDialogAsync =
                 ShowCreateProjectDialogAsync;
             mainViewModel.PickSupportFilesFolderAsync = PromptProjectPickerPathAsync;

@@ -20,6 +20,12 @@ public sealed class MapDataDownloadPanel : UserControl
 
     public event Action<MapDataDownloadDialogResult>? RequestClose;
 
+    public MapDataDownloadPanel(MapDataDownloadDialogViewModel viewModel)
+    {
+        DataContext = viewModel;
+        Content = BuildContent(viewModel);
+    }
+
     /// <summary>
     /// Every control is placed at a fixed pixel position on a 1060 by 713 canvas, so moving or
     /// resizing one control may mean adjusting its neighbours by hand. The view model is used

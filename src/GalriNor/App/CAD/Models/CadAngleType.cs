@@ -10,6 +10,5 @@ public enum CadAngleType
     Gradians = 2,
     Radians = 3,
     SurveyorUnits = 4,
-    SurveyorsUnits,
-    SurveyorsBearing = 6
+    SurveyorsUnits = SurveyorUnits,
 }

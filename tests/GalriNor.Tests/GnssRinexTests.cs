@@ -1,0 +1,80 @@
+using BaselineProcessing;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+public class GnssRinexTests
+{
+    /// <summary>
+    /// A RINEX observation header gives the marker, receiver, antenna, approximate position and
+    /// start time; the missing end time is taken from the last epoch record after the header.
+    /// </summary>
+    [Fact]
+    public async Task ObservationHeaderAndEpochsAreRead()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"base_{Guid.NewGuid():N}.24o");
+        try
+        {
+            File.WriteAllLines(path,
+            [
+                Header("     3.04           OBSERVATION DATA    M", "RINEX VERSION / TYPE"),
+                Header("BM-12", "MARKER NAME"),
+                Header("5012345             TRIMBLE R12         6.10", "REC # / TYPE / VERS"),
+                Header("1440912345          TRM115000.00    NONE", "ANT # / TYPE"),
+                Header("  -3178544.1234  5369612.4321  1594325.9876", "APPROX POSITION XYZ"),
+                Header("        1.5000        0.0000        0.0000", "ANTENNA: DELTA H/E/N"),
+                Header("  2024     3     5    10     0    0.0000000     GPS", "TIME OF FIRST OBS"),
+                Header("", "END OF HEADER"),
+                "> 2024 03 05 10 00  0.0000000  0 12",
+                "G01  22345678.123",
+                "> 2024 03 05 11 30 15.0000000  0 12",
+                "G01  22345679.456",
+            ]);
+
+            var file = await new RinexFileReader().ReadFileAsync(path);
+
+            Assert.True(file.IsValidObservationFile);
+            Assert.Equal("BM-12", file.MarkerName);
+            Assert.Equal("TRIMBLE R12", file.ReceiverType);
+            Assert.Equal(("1440912345", "TRM115000.00    NONE"), (file.AntennaSerial, file.AntennaType));
+            Assert.Equal((-3178544.1234, 5369612.4321, 1594325.9876), (file.ApproxEcefX!.Value, file.ApproxEcefY!.Value, file.ApproxEcefZ!.Value));
+            Assert.Equal(1.5, file.AntennaInfo.DeltaH);
+            Assert.Equal(new DateTimeOffset(2024, 3, 5, 10, 0, 0, TimeSpan.Zero), file.ObservationStart);
+            Assert.Equal(new DateTimeOffset(2024, 3, 5, 11, 30, 15, TimeSpan.Zero), file.ObservationEnd);
+            Assert.Empty(file.Warnings);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    /// <summary>
+    /// A missing file and a header that never ends come back as invalid with warnings, not as
+    /// exceptions; a nameless header takes the file name as its marker.
+    /// </summary>
+    [Fact]
+    public async Task MissingOrIncompleteFilesComeBackInvalidWithWarnings()
+    {
+        var reader = new RinexFileReader();
+        var missing = await reader.ReadFileAsync(Path.Combine(Path.GetTempPath(), $"none_{Guid.NewGuid():N}.24o"));
+        Assert.False(missing.IsValidObservationFile);
+        Assert.Single(missing.Warnings);
+
+        string path = Path.Combine(Path.GetTempPath(), $"rover_{Guid.NewGuid():N}.24o");
+        try
+        {
+            File.WriteAllLines(path, [Header("  2024     3     5    10     0    0.0000000     GPS", "TIME OF FIRST OBS"), "garbage"]);
+            var incomplete = await reader.ReadFileAsync(path);
+            Assert.False(incomplete.IsValidObservationFile);
+            Assert.Equal(Path.GetFileNameWithoutExtension(path), incomplete.MarkerName);
+            Assert.Equal(2, incomplete.Warnings.Count);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    private static string Header(string content, string label) => content.PadRight(60) + label;
+}
