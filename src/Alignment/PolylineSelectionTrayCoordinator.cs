@@ -105,6 +105,20 @@ namespace Alignment
             this.NotifySelectionChanged();
         }
 
+        /// <summary>
+        /// Picks one of several overlapping polylines offered to the user; false while no command
+        /// holds the tray, so the offer stays open.
+        /// </summary>
+        public bool TryAttachByLayerDisambiguation(ScPolyline p)
+        {
+            if (this.command == null)
+            {
+                return false;
+            }
+            this.SelectPolyline(p);
+            return true;
+        }
+
         public void RemovePolyline(ScPolyline p)
         {
             if (this.command == null)

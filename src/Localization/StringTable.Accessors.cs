@@ -14255,6 +14255,9 @@ namespace Localization
         public static string dtP() => Cache[41852] ?? LoadString(41852, 0, 0);
         public static string EDC() => Cache[41862] ?? LoadString(41862, 0, 0);
         public static string EDb() => Cache[41863] ?? LoadString(41863, 0, 0);
+        public static string EDA() => Cache[41864] ?? LoadString(41864, 0, 0);
+        public static string EDB() => Cache[41865] ?? LoadString(41865, 0, 0);
+        public static string EDa() => Cache[41866] ?? LoadString(41866, 0, 0);
 
         private static readonly Dictionary<string, int> TextKeys = new()
         {
@@ -14269,6 +14272,6 @@ namespace Localization
             ["Survey.Kml.SelectionStatus.Accepted"] = 41861,
         };
 
-        internal const int EntryCount = 41864;
+        internal const int EntryCount = 41867;
     }
 }

@@ -171,6 +171,73 @@ public sealed class StorageBootstrapper(SupportFilesPreparer? supportFilesPrepar
         }
     }
 
+    /// <summary>
+    /// Puts the Android storage defaults into the settings, creates the SeltaNo, SupportFiles and
+    /// Projects folders, copies support files left in the old public folder without overwriting,
+    /// then the bundled ones, and logs every step. A storage failure is reported in ErrorMessage
+    /// rather than thrown; the caller saves the settings.
+    /// </summary>
+    public async Task<AndroidFileSystemInitializationResult> InitializeAndroidFileSystemAsync(
+        AppSettings settings,
+        SettingsStore settingsStore,
+        Func<string, Task> logAsync,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        ArgumentNullException.ThrowIfNull(logAsync);
+
+        ApplyAndroidDefaults(settings);
+        var result = new AndroidFileSystemInitializationResult
+        {
+            PackageName = PackageName,
+            SeltaNoRoot = SeltaNoRoot,
+            SupportFilesRoot = SupportFilesRoot,
+            DefaultProjectsRoot = DefaultProjectsRoot,
+            OldSupportFilesRoot = OldPublicSupportFilesRoot
+        };
+
+        try
+        {
+            Directory.CreateDirectory(result.SeltaNoRoot);
+            Directory.CreateDirectory(result.SupportFilesRoot);
+            Directory.CreateDirectory(result.DefaultProjectsRoot);
+            result.CreatedRequiredFolders = true;
+            result.SeltaNoRootExists = Directory.Exists(result.SeltaNoRoot);
+            result.SupportFilesRootExists = Directory.Exists(result.SupportFilesRoot);
+            result.DefaultProjectsRootExists = Directory.Exists(result.DefaultProjectsRoot);
+            result.SeltaNoRootWritable = IsWritableFolder(result.SeltaNoRoot);
+            result.SupportFilesRootWritable = IsWritableFolder(result.SupportFilesRoot);
+            result.DefaultProjectsRootWritable = IsWritableFolder(result.DefaultProjectsRoot);
+
+            await LogStorageRootsAsync(result, logAsync);
+            await LogDirectoryAsync("[Android] SeltaNo root", result.SeltaNoRoot, logAsync);
+            await LogDirectoryAsync("[Android] SupportFiles root", result.SupportFilesRoot, logAsync);
+            await LogDirectoryAsync("[Android] Projects root", result.DefaultProjectsRoot, logAsync);
+
+            result.OldSupportFilesFound = Directory.Exists(result.OldSupportFilesRoot);
+            if (result.OldSupportFilesFound)
+            {
+                result.LegacyMigration = CopyMissingSupportFiles(result.OldSupportFilesRoot, result.SupportFilesRoot, cancellationToken);
+            }
+
+            string bundledSupportFiles = Path.Combine(AppContext.BaseDirectory, "SupportFiles");
+            if (Directory.Exists(bundledSupportFiles))
+            {
+                result.BundledCopy = await supportFilesPreparer.PrepareSupportFilesAsync(bundledSupportFiles, true, logAsync, cancellationToken);
+            }
+
+            result.ActiveSupportFilesPathUsesGalriNor = SupportFileLocator.Shared.SupportFilesRoot
+                .Contains(StandaloneFolderName, StringComparison.OrdinalIgnoreCase);
+            await LogMigrationAsync(result, logAsync);
+        }
+        catch (Exception exception) when (IsStorageException(exception))
+        {
+            result.ErrorMessage = exception.Message;
+        }
+
+        return result;
+    }
+
     private static async Task LogStorageRootsAsync(AndroidFileSystemInitializationResult result, Func<string, Task> logAsync)
     {
         await logAsync("[Android] Storage policy");

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using CadImport;
 using Checks;
+using Core;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Services.Commands;
 using GalriNor.App.Services.Licensing;
@@ -13,6 +14,32 @@ namespace GalriNor.Tests;
 [Collection(UserFolderCollection.Name)]
 public class CommandLineTests
 {
+    /// <summary>
+    /// On an open document's canvas model, typed LINE starts the command and a typed coordinate
+    /// becomes the chain's first point; a malformed coordinate is reported and leaves it; after
+    /// ESC, a word that is no command is echoed as unknown.
+    /// </summary>
+    [Fact]
+    public void TypedLineTakesTypedPointsAndUnknownWordsAreReported()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        CadInputController input = document.CommandManager;
+
+        input.SubmitInput(StringTable.GetString5323());
+        Assert.True(input.IsUserCommandActive);
+        input.SubmitInput("3,4.5");
+        Assert.Equal((3d, 4.5d), (input.SnapReferencePoint!.Value.PreciseX, input.SnapReferencePoint.Value.PreciseY));
+        input.SubmitInput("3,x");
+        Assert.Equal(Loc.MfPointBadInput, document.CommandLine.History[^1]);
+        Assert.Equal(3d, input.SnapReferencePoint!.Value.PreciseX);
+
+        input.SubmitInput(StringTable.GetString16884());
+        Assert.False(input.IsUserCommandActive);
+        input.SubmitInput("qqzx");
+        Assert.Equal(StringTable.GetString18916() + "qqzx", document.CommandLine.History[^1]);
+        Assert.Empty(document.Engine.Entities);
+    }
+
     /// <summary>
     /// Through the main window's command dispatcher, with the licence gate unlicensed: LINE, which
     /// requires a licence, is refused and reported with the gate's result and starts nothing; the

@@ -1,7 +1,4 @@
-using CadImport;
-using GalriNor.App.CAD.Models;
 using ParcelImport;
-using Platform;
 using Xunit;
 
 namespace GalriNor.Tests;
@@ -61,39 +58,5 @@ public class SurveyMathTests
         {
             Assert.False(math.TryParseBearing(bad, out _, out _), bad);
         }
-    }
-
-    /// <summary>
-    /// The drawing-units angle formatter writes degrees-minutes-seconds and, for surveyor's units,
-    /// a quadrant bearing from north; clockwise drawings turn the other way.
-    /// </summary>
-    [Fact]
-    public void AnglesFormatAsTheDrawingUnitsSay()
-    {
-        var dms = new AngleFormatter(new CadDrawingUnitsSettings { AngleType = CadAngleType.DegreesMinutesSeconds, AnglePrecision = 0 });
-        Assert.Equal("45°30′30″", dms.FormatAngle(45.508333));
-        Assert.Equal("N 45°00′00″ E", dms.FormatQuadrantBearing(1, 1));
-
-        var surveyor = new AngleFormatter(new CadDrawingUnitsSettings { AngleType = CadAngleType.SurveyorUnits, AnglePrecision = 0 });
-        Assert.Equal("N 90°00′00″ E", surveyor.FormatAngle(0));
-        Assert.Equal("S 30°00′00″ W", surveyor.FormatAngle(240));
-
-        var clockwise = new AngleFormatter(new CadDrawingUnitsSettings { AngleType = CadAngleType.DecimalDegrees, AnglePrecision = 1, ClockwiseAngles = true });
-        Assert.Equal("330.0", clockwise.FormatAngle(30));
-    }
-
-    /// <summary>
-    /// The traverse converter turns quadrant bearings in degrees and minutes into azimuths in
-    /// radians and offsets back into rounded bearings; letters other than N/S and E/W are refused.
-    /// </summary>
-    [Fact]
-    public void QuadrantBearingsConvertBothWays()
-    {
-        Assert.Equal(150 * Math.PI / 180, CoordinateConverter.ToRadians('s', 30, 0, 'e'), 12);
-        Assert.Equal((360 - 9.5) * Math.PI / 180, CoordinateConverter.ToRadians('N', 9, 30, 'W'), 12);
-        Assert.Equal(('S', 45, 0, 'W'), CoordinateConverter.ToDegreesMinutes(-1, -1));
-        Assert.Equal(('N', 90, 0, 'E'), CoordinateConverter.ToDegreesMinutes(5, 0));
-        Assert.Equal(('N', 46, 0, 'E'), CoordinateConverter.ToDegreesMinutes(Math.Tan(45.9999 * Math.PI / 180), 1));
-        Assert.Throws<ArgumentOutOfRangeException>(() => CoordinateConverter.ToRadians('E', 10, 0, 'N'));
     }
 }

@@ -14,6 +14,9 @@ internal sealed class UserFolderScope : IDisposable
 
     public UserFolderScope()
     {
+        // The log settles its folder on first use; settle it first so it stays out of the temp
+        // folder, which is deleted on dispose.
+        _ = CloudSync2.AppLogger.LogDirectory;
         Root = Directory.CreateTempSubdirectory("galrinor_home_").FullName;
         foreach (string name in Variables)
         {

@@ -1,7 +1,7 @@
 using Collections;
 using GalriNor.App.Services.Drawing;
 
-namespace GalriNor.App.Tools;
+namespace GalriNor.App.CAD.Tools;
 
 public interface ICadTool
 {

@@ -259,7 +259,7 @@ public sealed partial class LicenseDashboardViewModel : ViewModelBase
 
     private string AdminTokenTrimmed => AdminToken.Trim();
 
-    private void UpdateCommandStates()
+    internal void UpdateCommandStates()
     {
         ((AsyncRelayCommand)LoadMetricsCommand).RaiseCanExecuteChanged();
         ((AsyncRelayCommand)LoadRegionStatsCommand).RaiseCanExecuteChanged();

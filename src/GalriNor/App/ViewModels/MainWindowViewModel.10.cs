@@ -468,7 +468,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
     }
 
-    private void ClearSketchpad()
+    internal void ClearSketchpad()
     {
         Engine.Sketchpad.ClearItems();
         CommandLineService.Record(StringTable.SketchtoolCleared());

@@ -94,7 +94,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
     }
 
-    private void CommitChanges()
+    internal void CommitChanges()
     {
         // Resetting the active command is what ends it; the refresh and notifications that follow
         // report the ended state.

@@ -66,7 +66,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// no longer in the drawing, or that has no attributes, ends the command with a message and
     /// nothing changed.
     /// </summary>
-    private async Task EditBlockAttributesCoreAsync(ScBlockReference blockReference)
+    internal async Task EditBlockAttributesCoreAsync(ScBlockReference blockReference)
     {
         if (!this.Engine.Entities.Contains(blockReference) || !blockReference.HasAttributes())
         {

@@ -73,7 +73,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         this.commandCompleted?.Invoke();
     }
 
-    private async void OnTextEditRequested(ScText mt) {
+    internal async void OnTextEditRequested(ScText mt) {
         var textTarget = this.commandDispatcher2;
         var d = await this.ShowEditTextDialogAsync(mt);
         // The dialog result is passed on even when it is null; the dispatcher decides how to treat

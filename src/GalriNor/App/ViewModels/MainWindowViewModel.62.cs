@@ -286,7 +286,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             RefreshViewState();
         }
-        private async Task CheckLicenseReminderAsync()
+        internal async Task CheckLicenseReminderAsync()
         {
             // isDirty doubles as a once-only guard: it is set before any await, so a second call
             // during the check returns at once, and it is never cleared, even after an exception.

@@ -78,55 +78,55 @@ public partial class MainView : UserControl
     /// </summary>
     private void ForwardPointPicked(ScPoint location)
     {
-        ViewModel?.SetMouseLocation(location);
-        trackElevationDialog?.SetMouseLocation(location);
-        trackElevationViewModel?.SetMouseLocation(location);
+        ViewModel?.UpdateCoordinateText(location);
+        trackElevationDialog?.HandlePointPicked(location);
+        trackElevationViewModel?.UpdateElevation(location);
     }
 
     private void ForwardPointHovered(ScPoint p)
     {
-        ViewModel?.HandleMouseClick(p);
+        ViewModel?.UpdateHoverPreview(p);
     }
 
     /// <summary>
-    /// Moving vertices changes geometry without a layout pass, so the canvas is invalidated
-    /// explicitly to repaint.
+    /// The selection changes without a layout pass, so the canvas is invalidated explicitly to
+    /// repaint.
     /// </summary>
     private void ForwardPointChanged(ScPoint point, ExportOptions options)
     {
-        ViewModel?.MoveVerticesByPrecisionInput(point, options);
+        ViewModel?.PerformSelectionAt(point, options);
         cadCanvas.InvalidateVisual();
     }
 
     private void ForwardSegmentChanged(ScPoint originalPoint, ScPoint newPoint, ExportOptions options)
     {
-        ViewModel?.MoveVerticesByPrecisionInput(originalPoint, newPoint, options);
+        ViewModel?.CompleteSelectionBox(originalPoint, newPoint, options);
         cadCanvas.InvalidateVisual();
     }
 
     private void ForwardTextChanged(ScText text)
     {
-        ViewModel?.BeginEditText(text);
+        ViewModel?.OnTextEditRequested(text);
     }
 
     private void ForwardBlockSelected(ScBlockReference blockRef)
     {
-        ViewModel?.BeginEditInsertPoint(blockRef);
+        _ = ViewModel?.EditBlockAttributesCoreAsync(blockRef);
     }
 
     private void RefreshSummary()
     {
-        ViewModel?.RefreshSummary();
+        ViewModel?.RefreshViewState();
     }
 
     private void ResetSelection()
     {
-        ViewModel?.ResetSelection();
+        ViewModel?.RefreshViewState();
     }
 
     private void ClearSketch()
     {
-        ViewModel?.ClearSketch();
+        ViewModel?.ClearSketchpad();
     }
 
     private void CommitChanges()
@@ -136,7 +136,7 @@ public partial class MainView : UserControl
 
     private void RebuildPreview()
     {
-        ViewModel?.RebuildPreview();
+        ViewModel?.RefreshViewState();
     }
 
     /// <summary>
@@ -315,7 +315,7 @@ public partial class MainView : UserControl
 
     private void RefreshCanvas()
     {
-        ViewModel?.RefreshDrawing();
+        ViewModel?.RefreshViewState();
         cadCanvas.InvalidateVisual();
     }
 

@@ -27,6 +27,9 @@ public partial class MainView : UserControl
 {
     private sealed partial class PromptContext
     {
+        public TextBox TextBox = null!;
+        public Action<string>? Callback;
+
         /// <summary>
         /// A click reports null instead of the text, which the callback receives as a cancelled
         /// prompt.
@@ -237,7 +240,7 @@ public partial class MainView : UserControl
         /// </summary>
         internal void HandleClick(object? sender, RoutedEventArgs e)
         {
-            Context.Editor.a(Polyline);
+            Context.Editor.SelectPolyline(Polyline);
             Context.View.HideCandidatePopup();
         }
     }
@@ -388,7 +391,7 @@ public partial class MainView : UserControl
             // the first movement delta is measured from where the pointer rested.
             View.stylusDownPosition = View.hoverPosition;
             View.stylusLastPosition = View.stylusDownPosition;
-            View.ViewModel.A(Group.Id, StartPoint.X, StartPoint.Y, EndPoint.X, EndPoint.Y, DeltaX, DeltaY);
+            View.ViewModel.BeginToolbarDrag(Group.Id, StartPoint.X, StartPoint.Y, EndPoint.X, EndPoint.Y, DeltaX, DeltaY);
         }
     }
 

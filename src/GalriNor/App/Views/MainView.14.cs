@@ -97,12 +97,24 @@ namespace GalriNor.App.Views
             binder.ViewModel31 = viewModel;
             if (IsMobileEnvironment())
             {
-                LabelCornerNosDialogContent content = new LabelCornerNosDialogContent(binder.ViewModel31);
+                // The options are all check boxes plus OK and Close, so the generated property panel
+                // serves as the dialog content.
+                Control content = BuildPropertyPanel(StringTable.dPY(), binder.ViewModel31);
                 // This is the smallest requested panel, at 230 by 360.
                 return await ShowControlDialogWhenVisible<LabelCornerNosDialogResult>(StringTable.dPY(), content, binder.Subscribe, binder.Unsubscribe, new Size(230.0, 360.0), true, true, false, false);
             }
 
-            return await new LabelCornerNosDialog(binder.ViewModel31).ShowDialog<LabelCornerNosDialogResult>(DialogOwner);
+            Window window = CreateDialogWindow(StringTable.dPY(), BuildPropertyPanel(StringTable.dPY(), binder.ViewModel31), 230.0, 360.0, true);
+            Action<LabelCornerNosDialogResult> closeHandler = result => window.Close(result);
+            binder.Subscribe(closeHandler);
+            try
+            {
+                return await window.ShowDialog<LabelCornerNosDialogResult>(DialogOwner);
+            }
+            finally
+            {
+                binder.Unsubscribe(closeHandler);
+            }
         }
 
         private async Task<LabelDistanceOnlyDialogResult> ShowLabelDistanceOnlyDialog(LabelDistanceOnlyDialogViewModel viewModel)

@@ -285,7 +285,7 @@ public partial class MainView : UserControl
             return;
         }
         SettingsStore settingsStore = new SettingsStore();
-        AppSettings appSettings = settingsStore.LoadOrCreateDefault();
+        AppSettings appSettings = settingsStore.Load();
         // Either a finished prompt or already-granted permissions means no prompt is needed; a
         // grant found without the saved flag is persisted so later starts skip the check.
         if (appSettings.AndroidPermissionsPromptCompleted || permissions.RequiredPermissionsGranted)
@@ -299,12 +299,12 @@ public partial class MainView : UserControl
             return;
         }
         isStylusHoverEnabled = true;
-        await RunBackgroundTasksAsync();
+        await ShowPermissionsDialogAsync();
         if (permissions.RequiredPermissionsGranted)
         {
             // Settings are reloaded after the await so changes saved while the prompt was open are
             // not overwritten by the stale copy.
-            appSettings = settingsStore.LoadOrCreateDefault();
+            appSettings = settingsStore.Load();
             appSettings.AndroidPermissionsPromptCompleted = true;
             settingsStore.Save(appSettings);
         }

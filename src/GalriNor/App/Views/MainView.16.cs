@@ -80,8 +80,8 @@ namespace GalriNor.App.Views
         }
         private async Task<NarrativeTechnicalDescriptionDialogResult?> ShowNarrativeTdDialogAsync(NarrativeTechnicalDescriptionDialogViewModel vm) {
             if (IsMobileEnvironment()) {
-                var panel = new NarrativeTechnicalDescriptionPanel(vm);
-                return await ShowControlDialog<NarrativeTechnicalDescriptionDialogResult?>(StringTable.BEO(), panel, handler => vm.RequestClose += handler, handler => vm.RequestClose -= handler, new Size(448, 462), true, true, false, false);
+                // The dialog window's content is hosted in the in-app panel.
+                return await ShowWindowContentDialogSized<NarrativeTechnicalDescriptionDialogResult?>(StringTable.BEO(), new NarrativeTechnicalDescriptionDialog(vm), handler => vm.RequestClose += handler, handler => vm.RequestClose -= handler, true, true);
             }
             return await new NarrativeTechnicalDescriptionDialog(vm).ShowDialog<NarrativeTechnicalDescriptionDialogResult?>(DialogOwner);
         }
@@ -100,7 +100,7 @@ namespace GalriNor.App.Views
         private async Task<NodJsonImportDialogResult?> ShowNodJsonImportDialog(NodJsonImportDialogViewModel vm) {
             // Both callbacks are set before the branch so the embedded panel and the modal window
             // get the same file-picking and message hooks.
-            vm.PickJsonFileAsync = ReadDialogTextAsync;
+            vm.PickJsonFileAsync = PickWorkingFileAsync;
             vm.ShowMessageAsync = ReadPairAsync;
             // This branch checks ShouldShowKeypad rather than IsMobileEnvironment, so the embedded
             // panel follows the keypad decision, unlike the other dialogs here.

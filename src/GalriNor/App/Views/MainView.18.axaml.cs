@@ -17,7 +17,8 @@ public partial class MainView : UserControl
 		{
 			// The helper receives attach and detach lambdas so it can subscribe to RequestClose
 			// while the panel is shown and unsubscribe afterwards.
-			return await ShowControlDialog<ConvertLayerDialogResult>(StringTable.NQ(), new ConvertLayerDialogContent(vm), close => vm.RequestClose += close, close => vm.RequestClose -= close, new Size(506.0, 175.0), true, true, false, false);
+			ConvertLayerDialogClosure closure = new ConvertLayerDialogClosure { ViewModel11 = vm };
+			return await ShowControlDialog<ConvertLayerDialogResult>(StringTable.NQ(), new ConvertLayerDialogContent(vm), closure.Subscribe, closure.Unsubscribe, new Size(506.0, 175.0), true, true, false, false);
 		}
 		return await new ConvertLayerDialog(vm).ShowDialog<ConvertLayerDialogResult>(DialogOwner);
 	}

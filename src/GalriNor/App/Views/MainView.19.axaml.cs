@@ -28,7 +28,7 @@ public partial class MainView : UserControl
         DrawingDirectoryBrowserContent content = new()
         {
             DataContext = browserViewModel,
-            RequestNewFolderNameAsync = initialName => PromptNewFolderNameAsync(initialName)
+            RequestNewFolderNameAsync = initialName => PromptNewFolderNameAsync(browserViewModel.CurrentFolder, initialName ?? string.Empty)
         };
 
         if (IsMobileEnvironment())
@@ -44,7 +44,7 @@ public partial class MainView : UserControl
                 false);
         }
 
-        return await new DrawingDirectoryBrowserDialog(browserViewModel, initialName => PromptNewFolderNameAsync(initialName))
+        return await new DrawingDirectoryBrowserDialog(browserViewModel, initialName => PromptNewFolderNameAsync(browserViewModel.CurrentFolder, initialName ?? string.Empty))
             .ShowDialog<DrawingDirectoryBrowserResult>(DialogOwner);
     }
 
@@ -108,7 +108,8 @@ public partial class MainView : UserControl
             // it here. The choice sheet calls it through this variable. After the unsubscribe
             // lambda clears it, a late click does nothing because of the null-conditional call.
             Action<bool?> closeCallback = null;
-            Control sheet = MacChoiceSheet<bool>(
+            Control sheet = BuildChoiceLayout<bool>(
+                null,
                 message,
                 [("確定", true, true), ("離開", false, false)],
                 value => closeCallback?.Invoke(value));
@@ -232,7 +233,7 @@ public partial class MainView : UserControl
                 prompt,
                 handler => closeCallback = handler,
                 _ => closeCallback = null,
-                MacWorkpageSheetSize,
+                SaveChangesDialogSize,
                 true,
                 true,
                 false,

@@ -47,7 +47,7 @@ public partial class MainView
         {
             // On mobile only the title and the bare path are shown, through the replace prompt;
             // the desktop message puts the prefix text in front of the path.
-            return await ConfirmReplaceAsync(StringTable.DiscardChangesTitle(), path);
+            return await ShowConformanceConfirmAsync(StringTable.DiscardChangesTitle(), path);
         }
 
         return await ConfirmAsync(StringTable.DiscardChangesTitle(), string.Concat(StringTable.DiscardChangesMessagePrefix(), path));
@@ -81,7 +81,7 @@ public partial class MainView
 
         // The button callback closes the window with the chosen value, which becomes the result
         // that ShowDialog returns.
-        window.Content = CreateButtonDialog(header, prompt, choices, choice => window.Close(choice));
+        window.Content = BuildChoiceLayout(header, prompt, choices, choice => window.Close(choice));
         // If the window is closed without pressing a button, ShowDialog returns the default value
         // of SaveChangesChoice, which need not be Cancel.
         return await window.ShowDialog<SaveChangesChoice>(DialogOwner);

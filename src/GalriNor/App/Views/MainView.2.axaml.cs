@@ -105,7 +105,7 @@ public partial class MainView : UserControl
         // The animation is posted at Loaded priority so it runs after the newly visible tray has
         // been laid out.
         Dispatcher.UIThread.Post(
-            selectionTray.AnimateBubbles,
+            selectionTray.UpdatePosition,
             DispatcherPriority.Loaded);
     }
 
@@ -131,7 +131,7 @@ public partial class MainView : UserControl
 
         foreach (ScPolyline pl in e.Candidates)
         {
-            int layerNumber = coordinator.GetLayerDisplayNumber(pl);
+            int layerNumber = coordinator.IndexOfPolyline(pl);
             // Each button's handler captures its own polyline through this local.
             ScPolyline captured = pl;
             Button btn = new Button

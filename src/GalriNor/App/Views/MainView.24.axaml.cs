@@ -271,4 +271,64 @@ public partial class MainView : UserControl
             };
         }
     }
+
+    private partial class XamlClosure_26
+    {
+        /// <summary>
+        /// Looks a resource up by the key the bound value names; an unknown key gives no value.
+        /// </summary>
+        private sealed class ResourceKeyConverter : Avalonia.Data.Converters.IValueConverter
+        {
+            public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
+            {
+                if (value is string key && Application.Current is { } application
+                    && application.TryFindResource(key, application.ActualThemeVariant, out var resource))
+                {
+                    return resource;
+                }
+
+                return AvaloniaProperty.UnsetValue;
+            }
+
+            public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
+                => AvaloniaProperty.UnsetValue;
+        }
+
+        private static Control BuildContentTemplateContent(IServiceProvider serviceProvider)
+            => new ContentControl { [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(".") };
+
+        private static Control BuildCadOptionItemContent(IServiceProvider serviceProvider)
+        {
+            var panel = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6 };
+            panel.Children.Add(new Border
+            {
+                Width = 12,
+                Height = 12,
+                [!Border.BackgroundProperty] = new Avalonia.Data.Binding(nameof(CadOptionItem.ColorName)) { Converter = new CadColorBrushConverter() }
+            });
+            panel.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(CadOptionItem.Name)) });
+            return panel;
+        }
+
+        private static Control BuildCadOptionItemDetailContent(IServiceProvider serviceProvider)
+        {
+            var panel = (StackPanel)BuildCadOptionItemContent(serviceProvider);
+            panel.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(CadOptionItem.PreviewText)) });
+            return panel;
+        }
+
+        private static Control BuildCadOptionItemCompactContent(IServiceProvider serviceProvider)
+            => new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(CadOptionItem.Name)) };
+
+        private static Control BuildLayerRowContent(IServiceProvider serviceProvider)
+            => new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(LayerRow.EditableName)) };
+
+        private static Control BuildLayerRowDetailContent(IServiceProvider serviceProvider)
+        {
+            var panel = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6 };
+            panel.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(LayerRow.EditableName)) });
+            panel.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(LayerRow.Status)) });
+            return panel;
+        }
+    }
 }

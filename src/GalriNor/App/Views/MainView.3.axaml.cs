@@ -167,7 +167,7 @@ public partial class MainView : UserControl
                 StringTable.FolderAccessPrompt + folderPath);
         }
 
-        return ConfirmReplaceAsync(StringTable.FolderAccessTitle, folderPath);
+        return ShowConformanceConfirmAsync(StringTable.FolderAccessTitle, folderPath);
     }
 
     /// <summary>

@@ -38,7 +38,7 @@ public partial class MainView : UserControl
 			// On mobile, these callbacks only show a "not available" message and resolve to null.
 			dialog.RequestFindTextAsync = PromptDefaultNameAsync;
 			dialog.RequestPrintReportAsync = PromptFileNameAsync;
-			dialog.RequestShowSuggestionsAsync = JoinNonEmptyPaths;
+			dialog.RequestShowSuggestionsAsync = ShowResultantAreaSuggestionDialogAsync;
 			// Kept outside both delegates so the unsubscribe step can detach the same instance
 			// that was attached.
 			Action? closeHandler = null;
@@ -62,7 +62,8 @@ public partial class MainView : UserControl
 		AdjustParcelDialog adjustParcelDialog = new AdjustParcelDialog(dialog);
 		// The suggestions callback is bound to this window instance, so a reused view model must
 		// be rebound on each open.
-		dialog.RequestShowSuggestionsAsync = (IReadOnlyList<AdjustmentSuggestion> suggestions) => adjustParcelDialog.ShowSuggestionsAsync(suggestions);
+		ResultantAreaSuggestionHandler suggestionHandler = new ResultantAreaSuggestionHandler { ViewModel3 = dialog, Dialog = adjustParcelDialog };
+		dialog.RequestShowSuggestionsAsync = async (IReadOnlyList<AdjustmentSuggestion> suggestions) => await suggestionHandler.ShowSuggestionDialog(suggestions);
 		await adjustParcelDialog.ShowDialog(DialogOwner);
 		return true;
 	}
@@ -76,7 +77,7 @@ public partial class MainView : UserControl
 		}, delegate(Action<bool> handler)
 		{
 			lotSuggestion.RequestClose -= handler;
-		}, null, finalOnly: false, spaceAfterHeading: false, fillViewportHeight: false);
+		}, null, false, false, false);
 		// A dismissal without a value (null) is treated as false.
 		return flag.GetValueOrDefault();
 	}
@@ -107,6 +108,7 @@ public partial class MainView : UserControl
 	/// </summary>
 	private async Task CloseOverlayAsync()
 	{
-		await ViewModel.RefreshSummary();
+		ViewModel?.RefreshViewState();
+		await Task.CompletedTask;
 	}
 }

@@ -11,9 +11,7 @@ using Avalonia.VisualTree;
 using Core;
 using ParcelImport;
 using GalriNor.App.CAD.Annotation;
-using GalriNor.App.Input;
 using GalriNor.App.ViewModels;
-using GalriNor.App.Services.Cad;
 using GalriNor.App.Services.Licensing;
 
 namespace GalriNor.App.Views;
@@ -27,7 +25,7 @@ public partial class MainView : UserControl
     /// </summary>
     private async Task ShowLicenseDashboard(ViewModels.LicenseDashboardViewModel vm)
     {
-        vm.RefreshStatus();
+        vm.UpdateCommandStates();
         try
         {
             var binder = new LicenseDashboardBinder { ViewModel23 = vm };

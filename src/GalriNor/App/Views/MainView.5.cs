@@ -220,4 +220,12 @@ public partial class MainView : UserControl
             StringTable.bIJ(),
             true);
     }
+
+    private sealed class OpenScalcImagesBinding
+    {
+        public OpenScalcPreviewDialogContent Preview = null!;
+
+        internal void Subscribe(Action<IReadOnlyList<string>> handler) => Preview.RequestCloseImages += handler;
+        internal void Unsubscribe(Action<IReadOnlyList<string>> handler) => Preview.RequestCloseImages -= handler;
+    }
 }

@@ -771,13 +771,17 @@ namespace GalriNor.App.Views
                 return;
             }
 
-            global::Platform.BackNavigation
-                .Current
-                .B();
-
+            // The app's own keypad serves text input on mobile, so once focus has settled the
+            // system keyboard is turned off for the focused box.
             Dispatcher
                 .UIThread
-                .Post(DelegateCache.Instance.ResetCurrent, DispatcherPriority.Background);
+                .Post(() =>
+                {
+                    if (activeInput is InputElement input)
+                    {
+                        InputMethod.SetIsInputMethodEnabled(input, false);
+                    }
+                }, DispatcherPriority.Background);
         }
 
         void FocusDefaultTarget()
@@ -901,6 +905,108 @@ namespace GalriNor.App.Views
             return minimapBorder.Height > 0
                 ? minimapBorder.Height
                 : minimapBorder.MaxHeight;
+        }
+
+        /// <summary>
+        /// A panel opened in the picker host: its text boxes get the keypad hooks and the first
+        /// editable one takes focus.
+        /// </summary>
+        private sealed class ControlRefreshState
+        {
+            public Control Root = null!;
+            public MainView Owner = null!;
+
+            internal void FocusFirstTextBox()
+            {
+                Owner.HookEditableDescendants(Root);
+                var textBox = Root.GetVisualDescendants()
+                    .OfType<TextBox>()
+                    .FirstOrDefault(box => box.IsEnabled && !box.IsReadOnly && box.IsEffectivelyVisible);
+                if (textBox != null)
+                {
+                    Owner.FocusTextBox(textBox);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A container made by an items control, once it is in the visual tree: its text boxes
+        /// get the keypad hooks.
+        /// </summary>
+        private sealed class ContainerPreparedState
+        {
+            public MainView Owner = null!;
+            public Control Target = null!;
+
+            internal void ApplyFocus() => Owner.HookEditableDescendants(Target);
+        }
+
+        /// <summary>
+        /// A newly selected tab: the content it shows gets the keypad hooks.
+        /// </summary>
+        private sealed class ControlRefocusRequest
+        {
+            public MainView Owner = null!;
+            public Control? Target;
+
+            internal void ApplyFocus()
+            {
+                if (Target != null)
+                {
+                    Owner.HookEditableDescendants(Target);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A cell editor, once laid out: its text box takes focus unless focus is already inside
+        /// the editor.
+        /// </summary>
+        private sealed class DataGridFocusHandler
+        {
+            public MainView Owner = null!;
+            public DataGrid? Grid;
+            public Control Target = null!;
+
+            internal void HandleFocusChange()
+            {
+                var focused = TopLevel.GetTopLevel(Target)?.FocusManager?.GetFocusedElement() as Control;
+                if (focused != null && (focused == Target || IsDescendantOf(focused, Target)))
+                {
+                    return;
+                }
+
+                if (Owner.FindEditor(Target, out TextBox? textBox, out _) && textBox != null)
+                {
+                    Owner.FocusTextBox(textBox);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A grid that lost focus: when focus has left the grid for good, its edit state and keypad
+        /// target are released.
+        /// </summary>
+        private sealed class DataGridFocusGuard
+        {
+            public MainView Owner = null!;
+            public DataGrid? Grid;
+
+            internal void GuardFocus()
+            {
+                if (Grid == null)
+                {
+                    return;
+                }
+
+                var focused = TopLevel.GetTopLevel(Grid)?.FocusManager?.GetFocusedElement() as Control;
+                if (focused != null && (focused == Grid || IsDescendantOf(focused, Grid)))
+                {
+                    return;
+                }
+
+                Owner.EndGridEdit(Grid, refreshLayout: false);
+            }
         }
     }
 }

@@ -169,9 +169,9 @@ private async Task ReloadAsync()
 		if (isFormatPanelOpen && !isParagraphFormatVisible && ViewModel is MainWindowViewModel viewModel)
 		{
 			isParagraphFormatVisible = true;
-			await viewModel.InitializeAsync7();
+			await viewModel.CheckLicenseReminderAsync();
 			await MigratePublicSupportFiles();
-			await RunStartupAsync2();
+			await RequestAndroidPermissionsAsync();
 		}
 	}
 private async Task<string?> SaveViewAsImageAsync(string fileName)
@@ -196,5 +196,38 @@ private async Task<string?> SaveViewAsImageAsync(string fileName)
 		}
 		await Dispatcher.UIThread.InvokeAsync(new Action(context.SaveViewAsBitmap));
 		return context.FilePath;
+	}
+
+	/// <summary>
+	/// One press-and-hold on a repeat button: the button is highlighted, then its key is sent
+	/// again and again until the hold is cancelled.
+	/// </summary>
+	private sealed class ButtonHighlightController
+	{
+		public CancellationToken CancelToken;
+		public Button HighlightButton = null!;
+		public MainView Owner = null!;
+		public IPointer Pointer = null!;
+		public string TargetId = string.Empty;
+
+		internal void ApplyHighlight() => HighlightButton.Classes.Add(StringTable.aRP());
+
+		internal async Task ApplyHighlightAsync()
+		{
+			while (!CancelToken.IsCancellationRequested)
+			{
+				await Owner.SubmitInputAsync(TargetId);
+				try
+				{
+					await Task.Delay(80, CancelToken);
+				}
+				catch (OperationCanceledException)
+				{
+					return;
+				}
+			}
+		}
+
+		internal bool RemoveHighlight() => HighlightButton.Classes.Remove(StringTable.aRP());
 	}
 }

@@ -139,7 +139,7 @@ namespace GalriNor.App.Views
             closure.Dialog = viewModel;
             if (IsMobileEnvironment())
             {
-                return await ShowControlDialog<bool>(StringTable.EB(), new AlignParcelToMonumentsDialogContent { DataContext = closure.Dialog }, closure.SubscribeClose, closure.UnsubscribeClose, new Size(420.0, 800.0), true, true, false, allowSplitView: true);
+                return await ShowControlDialog<bool>(StringTable.EB(), new AlignParcelToMonumentsDialogContent { DataContext = closure.Dialog }, closure.SubscribeClose, closure.UnsubscribeClose, new Size(420.0, 800.0), true, true, false, true);
             }
 
             // This window is shown modeless so the drawing stays usable while aligning. The task

@@ -316,14 +316,14 @@ namespace GalriNor.App.Views
                 string? bc = ba.Tag as string;
                 if (bc != null && string.Equals(bc, StringTable.aRn(), StringComparison.OrdinalIgnoreCase))
                 {
-                    bb.Click -= new EventHandler<RoutedEventArgs>(this.OnCommandPanelAction);
+                    bb.Click -= new EventHandler<RoutedEventArgs>(this.OnUnifiedNumericMuteChecked);
                     bb.RemoveHandler<PointerPressedEventArgs>(InputElement.PointerPressedEvent, new EventHandler<PointerPressedEventArgs>(this.OnRepeatButtonPressed));
-                    bb.RemoveHandler<PointerReleasedEventArgs>(InputElement.PointerReleasedEvent, new EventHandler<PointerReleasedEventArgs>(this.OnRepeatButtonReleased));
+                    bb.RemoveHandler<PointerReleasedEventArgs>(InputElement.PointerReleasedEvent, new EventHandler<PointerReleasedEventArgs>(this.OnRepeatButtonPointerReleased));
                     bb.PointerCaptureLost -= new EventHandler<PointerCaptureLostEventArgs>(this.OnPointerCaptureLost);
                     bb.LostFocus -= new EventHandler<RoutedEventArgs>(this.OnButtonLostFocus);
                     bb.DetachedFromVisualTree -= new EventHandler<VisualTreeAttachmentEventArgs>(this.OnButtonDetached);
                     bb.AddHandler<PointerPressedEventArgs>(InputElement.PointerPressedEvent, new EventHandler<PointerPressedEventArgs>(this.OnRepeatButtonPressed), RoutingStrategies.Tunnel, true);
-                    bb.AddHandler<PointerReleasedEventArgs>(InputElement.PointerReleasedEvent, new EventHandler<PointerReleasedEventArgs>(this.OnRepeatButtonReleased), RoutingStrategies.Tunnel, true);
+                    bb.AddHandler<PointerReleasedEventArgs>(InputElement.PointerReleasedEvent, new EventHandler<PointerReleasedEventArgs>(this.OnRepeatButtonPointerReleased), RoutingStrategies.Tunnel, true);
                     bb.PointerCaptureLost += new EventHandler<PointerCaptureLostEventArgs>(this.OnPointerCaptureLost);
                     bb.LostFocus += new EventHandler<RoutedEventArgs>(this.OnButtonLostFocus);
                     bb.DetachedFromVisualTree += new EventHandler<VisualTreeAttachmentEventArgs>(this.OnButtonDetached);
@@ -698,7 +698,7 @@ namespace GalriNor.App.Views
             if (bd.IsRightButtonPressed)
             {
                 bc.Handled = true;
-                ExecuteActionAsync(bb);
+                _ = SubmitInputAsync(bb);
                 return;
             }
             bool bf = bd.IsLeftButtonPressed;

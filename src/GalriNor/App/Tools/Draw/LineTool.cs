@@ -1,6 +1,6 @@
 using Collections;
 
-namespace GalriNor.App.Tools.Draw;
+namespace GalriNor.App.CAD.Tools.Draw;
 
 /// <summary>
 /// Draw-tool entry; Execute does nothing.

@@ -1,6 +1,6 @@
 using Collections;
 
-namespace GalriNor.App.Tools.Modify;
+namespace GalriNor.App.CAD.Tools.Modify;
 
 /// <summary>
 /// Modify-tool entry; Execute does nothing.
