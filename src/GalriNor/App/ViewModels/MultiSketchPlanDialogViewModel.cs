@@ -312,6 +312,204 @@ namespace GalriNor.App.ViewModels
             }
         }
 
+        /// <summary>
+        /// Survey, time, line-table and client inputs of the hosted panel (MultiSketchPlanPanel).
+        /// They hold what the user enters; TryBuildResult does not read them.
+        /// </summary>
+        public ObservableCollection<string> HorizontalDatumOptions { get; } = new();
+
+        private bool _legalDescription;
+
+        public bool LegalDescription
+        {
+            get => _legalDescription;
+            set => SetProperty(ref _legalDescription, value);
+        }
+
+        private bool _dedication;
+
+        public bool Dedication
+        {
+            get => _dedication;
+            set => SetProperty(ref _dedication, value);
+        }
+
+        private string _dedicationText = string.Empty;
+
+        public string DedicationText
+        {
+            get => _dedicationText;
+            set => SetProperty(ref _dedicationText, value);
+        }
+
+        private string _horizontalDatum = string.Empty;
+
+        public string HorizontalDatum
+        {
+            get => _horizontalDatum;
+            set => SetProperty(ref _horizontalDatum, value);
+        }
+
+        private bool _canEditSurvey = true;
+
+        public bool CanEditSurvey
+        {
+            get => _canEditSurvey;
+            set => SetProperty(ref _canEditSurvey, value);
+        }
+
+        private bool _use12HourClock;
+
+        public bool Use12HourClock
+        {
+            get => _use12HourClock;
+            set => SetProperty(ref _use12HourClock, value);
+        }
+
+        private bool _use24HourClock;
+
+        public bool Use24HourClock
+        {
+            get => _use24HourClock;
+            set => SetProperty(ref _use24HourClock, value);
+        }
+
+        private string _timePrepared = string.Empty;
+
+        public string TimePrepared
+        {
+            get => _timePrepared;
+            set => SetProperty(ref _timePrepared, value);
+        }
+
+        private bool _canEditTime = true;
+
+        public bool CanEditTime
+        {
+            get => _canEditTime;
+            set => SetProperty(ref _canEditTime, value);
+        }
+
+        private bool _shortFileSystemName;
+
+        public bool ShortFileSystemName
+        {
+            get => _shortFileSystemName;
+            set => SetProperty(ref _shortFileSystemName, value);
+        }
+
+        private bool _longFileSystemName;
+
+        public bool LongFileSystemName
+        {
+            get => _longFileSystemName;
+            set => SetProperty(ref _longFileSystemName, value);
+        }
+
+        private bool _insertUnFiledNote;
+
+        public bool InsertUnFiledNote
+        {
+            get => _insertUnFiledNote;
+            set => SetProperty(ref _insertUnFiledNote, value);
+        }
+
+        private bool _am;
+
+        public bool AM
+        {
+            get => _am;
+            set => SetProperty(ref _am, value);
+        }
+
+        private bool _pm;
+
+        public bool PM
+        {
+            get => _pm;
+            set => SetProperty(ref _pm, value);
+        }
+
+        private bool _useWholeNumbers;
+
+        public bool UseWholeNumbers
+        {
+            get => _useWholeNumbers;
+            set => SetProperty(ref _useWholeNumbers, value);
+        }
+
+        private bool _useFeet;
+
+        public bool UseFeet
+        {
+            get => _useFeet;
+            set => SetProperty(ref _useFeet, value);
+        }
+
+        private string _lineTableWholeNumbers = string.Empty;
+
+        public string LineTableWholeNumbers
+        {
+            get => _lineTableWholeNumbers;
+            set => SetProperty(ref _lineTableWholeNumbers, value);
+        }
+
+        private bool _includeRadii;
+
+        public bool IncludeRadii
+        {
+            get => _includeRadii;
+            set => SetProperty(ref _includeRadii, value);
+        }
+
+        private bool _includeCorners;
+
+        public bool IncludeCorners
+        {
+            get => _includeCorners;
+            set => SetProperty(ref _includeCorners, value);
+        }
+
+        private bool _includeCurves;
+
+        public bool IncludeCurves
+        {
+            get => _includeCurves;
+            set => SetProperty(ref _includeCurves, value);
+        }
+
+        private string _clientReferenceNo = string.Empty;
+
+        public string ClientReferenceNo
+        {
+            get => _clientReferenceNo;
+            set => SetProperty(ref _clientReferenceNo, value);
+        }
+
+        private bool _canEditClientReference = true;
+
+        public bool CanEditClientReference
+        {
+            get => _canEditClientReference;
+            set => SetProperty(ref _canEditClientReference, value);
+        }
+
+        private string _clientName = string.Empty;
+
+        public string ClientName
+        {
+            get => _clientName;
+            set => SetProperty(ref _clientName, value);
+        }
+
+        private bool _createSubFolder;
+
+        public bool CreateSubFolder
+        {
+            get => _createSubFolder;
+            set => SetProperty(ref _createSubFolder, value);
+        }
+
         public bool IsBlockSelectionEnabled => IsComplex;
 
         /// <summary>

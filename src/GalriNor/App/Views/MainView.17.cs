@@ -194,29 +194,13 @@ public partial class MainView : UserControl
             // dialog ends.
             viewModelExtension.ShowParcelCalculatorAsync = async areaToMatchAcres =>
                 await ShowParcelCalculatorDialogAsync(areaToMatchAcres);
-            // The view model raises ProcessSelectedFile as a signal; file processing runs after
-            // the UI has handled the change. The handler is async void, so an exception it throws
-            // is not observed by this method.
-            PropertyChangedEventHandler propertyChangedHandler = async (_, changedProperty) =>
-            {
-                if (changedProperty.PropertyName == nameof(PartitionDialogViewModel.ProcessSelectedFile))
-                {
-                    await viewModelExtension.ProcessSelectedFileAfterUiAsync();
-                }
-            };
-            viewModelExtension.PropertyChanged += propertyChangedHandler;
-
             try
             {
                 return await ShowControlDialog<PartitionDialogResult?>(
                     StringTable.aWz(),
                     embeddedPanel,
-                    (_) =>
-                    {
-                    },
-                    (_) =>
-                    {
-                    },
+                    close => viewModelExtension.RequestClose += close,
+                    close => viewModelExtension.RequestClose -= close,
                     GetPartitionDialogSize(viewModelExtension),
                     true,
                     true,
@@ -225,9 +209,6 @@ public partial class MainView : UserControl
             }
             finally
             {
-                // Unsubscribe before the view model outlives the panel; otherwise a later dialog
-                // on the same view model would process the file twice.
-                viewModelExtension.PropertyChanged -= propertyChangedHandler;
                 viewModelExtension.ShowParcelCalculatorAsync = null;
             }
         }

@@ -75,7 +75,7 @@ public partial class MainView
         var choices = new ArrayReadOnlyList<(string Label, bool IsPrimary, SaveChangesChoice Result)>(new (string Label, bool IsPrimary, SaveChangesChoice Result)[]
         {
             (saveOptionLabel, true, SaveChangesChoice.Save),
-            (discardOptionLabel, false, SaveChangesChoice.DoNotSave),
+            (discardOptionLabel, false, SaveChangesChoice.Discard),
             (StringTable.Cancel(), false, SaveChangesChoice.Cancel),
         });
 

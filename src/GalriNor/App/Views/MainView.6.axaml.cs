@@ -771,13 +771,13 @@ namespace GalriNor.App.Views
                 return;
             }
 
-            // The app's own keypad serves text input on mobile, so once focus has settled the
-            // system keyboard is turned off for the focused box.
+            // While the app's own keypad serves text input on mobile, the system keyboard is
+            // turned off for the focused box once focus has settled.
             Dispatcher
                 .UIThread
                 .Post(() =>
                 {
-                    if (activeInput is InputElement input)
+                    if (CommandRunner.Mode != VirtualKeypadMode.Off && activeInput is InputElement input)
                     {
                         InputMethod.SetIsInputMethodEnabled(input, false);
                     }

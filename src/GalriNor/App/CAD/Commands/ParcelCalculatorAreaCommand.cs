@@ -5,6 +5,7 @@ using Geometry;
 using ParcelImport;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.Services.Parcel;
+using L = GalriNor.App.Resources.Lang.LangGlobal;
 
 namespace GalriNor.App.CAD.Commands;
 

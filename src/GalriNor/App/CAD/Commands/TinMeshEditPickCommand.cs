@@ -5,7 +5,6 @@ using Geometry;
 using Localization;
 using SkiaSharp;
 using GalriNor.App.CAD.Entities;
-using GalriNor.App.CAD.Rendering;
 using GalriNor.App.Services.Terrain;
 
 namespace GalriNor.App.CAD.Commands;

@@ -7,4 +7,6 @@ namespace GalriNor.App.Resources.Lang;
 internal static class LangGlobal
 {
     public static string Get(string key, string fallback) => fallback;
+
+    public static string T(string key, string fallback) => Get(key, fallback);
 }
