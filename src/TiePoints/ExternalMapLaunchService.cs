@@ -59,6 +59,20 @@ namespace TiePoints
             }
         }
 
+        /// <summary>
+        /// The link is the file URI of the latest KMZ export; the caller puts it on the clipboard.
+        /// </summary>
+        public ExternalMapLaunchResult CopyShareableLink(GalriNor.App.CAD.Services.CadOpenDocument document, string? preferredOutputPath)
+        {
+            var kmzPath = ResolveLatestKmzPath(document, preferredOutputPath);
+            if (string.IsNullOrWhiteSpace(kmzPath))
+            {
+                return ExternalMapLaunchResult.FromFailure("No KMZ export was found. Export a KMZ first, then copy its link.");
+            }
+
+            return ExternalMapLaunchResult.FromSuccess(new Uri(kmzPath).AbsoluteUri);
+        }
+
         public ExternalMapLaunchResult OpenQgis()
         {
             var configuration = GetOrCreateConfiguration();

@@ -100,6 +100,11 @@ public sealed class AppSettings
     public string SentinelHubApiKey { get; set; } = string.Empty;
 
     /// <summary>
+    /// Name of the separator put between values when selected coordinates are copied.
+    /// </summary>
+    public string CoordinateCopyDelimiter { get; set; } = "Comma";
+
+    /// <summary>
     /// Список последних открытых проектов.
     /// </summary>
     public List<string> RecentFiles { get; set; } = new();
@@ -216,6 +221,7 @@ public sealed class AppSettings
             LocationWifiPort = LocationWifiPort,
             LastSetoutExportFolder = LastSetoutExportFolder ?? string.Empty,
             SentinelHubApiKey = SentinelHubApiKey ?? string.Empty,
+            CoordinateCopyDelimiter = CoordinateCopyDelimiter ?? "Comma",
             RecentFiles = RecentFiles.ToList(),
             OpenProjectFavoriteFolders = OpenProjectFavoriteFolders.ToList(),
             FilePickerLastFolders = new Dictionary<string, string>(FilePickerLastFolders ?? new()),

@@ -475,5 +475,5 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     public Task ExportDocumentActionAsync()
-        => ExportDocumentAsync();
+        => ExportDwgDxfBridgeAsync();
 }

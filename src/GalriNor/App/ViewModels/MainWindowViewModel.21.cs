@@ -31,42 +31,71 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
 
+    /// <summary>
+    /// Puts text on the system clipboard; set by the view.
+    /// </summary>
+    public Func<string, Task>? CopyTextToClipboardAsync { get; set; }
+
+    private static readonly string[] CoordinateCopyDelimiters = ["Comma", "Tab", "Space", "Semicolon"];
+
     public async Task RefreshLayersAsync2()
     {
         // With nothing in the copy buffer the command does nothing, not even a status message.
-        if (CoordinatesCopy.Count == 0)
+        if (!documentService.Clipboard.HasEntities)
         {
             return;
         }
 
-        if (SelectedEntities.Count == 0)
+        if (Engine.Selection.SelectedEntities.Count == 0)
         {
-            StatusMessage = "Select one already imported point, GPS, or thermal symbol first.";
+            StatusText = "Select one already imported point, GPS, or thermal symbol first.";
             return;
         }
 
-        var settings = new CopySelectedEntityDialogSettings
-        {
-            Separator = appSettings.CoordinateCopyDelimiter
-        };
-        var dialog = new CopySelectedEntityDialog(settings);
-        string? result = await dialog.ShowDialogAsync();
-        if (result == null)
+        // The separator is chosen in the option dialog, which opens on the saved choice.
+        string? chosenSeparator = ShowOptionSelectorDialogAsync is null
+            ? null
+            : await ShowOptionSelectorDialogAsync("Copy coordinates", CoordinateCopyDelimiters, NormalizeCoordinateCopyDelimiter(appSettings.CoordinateCopyDelimiter));
+        if (chosenSeparator == null)
         {
             return;
         }
 
         // The chosen separator is normalized and saved before the copy, so it becomes the default
         // the next time the dialog opens.
-        appSettings.CoordinateCopyDelimiter = NormalizeCoordinateCopyDelimiter(dialog.Separator);
+        appSettings.CoordinateCopyDelimiter = NormalizeCoordinateCopyDelimiter(chosenSeparator);
 
         settingsStore.Save(appSettings);
         // The stored setting is resolved to the actual delimiter characters and substituted into
-        // the dialog's text.
+        // the copied text, whose values are joined by tabs.
         string separator = ResolveDelimiterValue(appSettings.CoordinateCopyDelimiter);
-        await Context.SetClipboardTextAsync(ReplaceSeparators(result, separator));
-        StatusMessage = "Copied selected point, thermal symbol, or GPS attributes to the clipboard.";
+        string result = string.Join(Environment.NewLine, Engine.Selection.SelectedEntities
+            .OfType<ScPointEntity>()
+            .Select(point => string.Join('\t',
+                point.Position.PreciseX.ToString(CultureInfo.InvariantCulture),
+                point.Position.PreciseY.ToString(CultureInfo.InvariantCulture))));
+        if (CopyTextToClipboardAsync is not null)
+        {
+            await CopyTextToClipboardAsync(ReplaceSeparators(result, separator));
+        }
+        StatusText = "Copied selected point, thermal symbol, or GPS attributes to the clipboard.";
     }
+
+    /// <summary>
+    /// Returns one of the known separator names, matched ignoring case; anything else is Comma.
+    /// </summary>
+    private static string NormalizeCoordinateCopyDelimiter(string? delimiter)
+        => CoordinateCopyDelimiters.FirstOrDefault(name => string.Equals(name, delimiter?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? CoordinateCopyDelimiters[0];
+
+    private static string ResolveDelimiterValue(string delimiter) => NormalizeCoordinateCopyDelimiter(delimiter) switch
+    {
+        "Tab" => "\t",
+        "Space" => " ",
+        "Semicolon" => ";",
+        _ => ","
+    };
+
+    private static string ReplaceSeparators(string text, string separator) => text.Replace("\t", separator);
 
     public async Task RefreshTinSurfacesAsync()
     {

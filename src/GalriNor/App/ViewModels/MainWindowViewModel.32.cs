@@ -62,6 +62,34 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// Writes the title technical description calls to a text file the user picks, through the
+    /// same runner that draws them.
+    /// </summary>
+    private async Task<OneProcessWorkflowTitleTechDescActionResult> WriteTitleTdFileAsync(IReadOnlyList<BoundaryCourse> courses)
+    {
+        if (this.documentService.OpenDocuments.Count == 0)
+        {
+            return OneProcessWorkflowTitleTechDescActionResult.A(StringTable.FCN());
+        }
+        CadOpenDocument activeDocument = this.documentService.ActiveDocument;
+        string? outputPath = this.PickOneProcessWorkflowTitleTdSaveFileAsync is null
+            ? null
+            : await this.PickOneProcessWorkflowTitleTdSaveFileAsync(activeDocument.DrawingName + ".txt");
+        if (string.IsNullOrWhiteSpace(outputPath))
+        {
+            return OneProcessWorkflowTitleTechDescActionResult.Failure("Title technical description export was cancelled.");
+        }
+        OneProcessWorkflowTitleTechDescActionResult actionResult = new ProcessWorkflowRunner().ExportCallsToFile(activeDocument.NodSidecarData, courses, outputPath);
+        this.CommandLineService.Record(actionResult.Message);
+        if (actionResult.Success)
+        {
+            this.Engine.MarkDirty();
+            this.documentService.RefreshActiveDocument();
+        }
+        return actionResult;
+    }
+
+    /// <summary>
     /// Edits the attributes of a block reference in place as one undoable step. A reference that is
     /// no longer in the drawing, or that has no attributes, ends the command with a message and
     /// nothing changed.

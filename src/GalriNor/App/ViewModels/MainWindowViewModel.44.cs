@@ -257,7 +257,7 @@ namespace GalriNor.App.ViewModels
             string output_ext = Path.GetExtension(target_file_path);
             if (output_ext.Equals(".nez", StringComparison.OrdinalIgnoreCase))
             {
-                await SaveFileAsync(target_file_path, true);
+                await SaveDocumentAsync(active_document, target_file_path, true);
                 return;
             }
 

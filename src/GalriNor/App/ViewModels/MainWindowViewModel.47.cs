@@ -187,7 +187,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService.Record(StringTable.FGO());
             return;
         }
-        await cloudSyncStatusFormatter.a();
+        await cloudSyncStatusFormatter.InitializeAsync();
         RefreshCloudSyncStatus();
         await ShowMessageAsync(StringTable.FGN(), StringTable.FGo());
         CommandLineService.Record(StringTable.FGP());
@@ -236,7 +236,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public async Task ShowCloudSyncAsync()
     {
         CommandLineService.Record(StringTable.FGr());
-        CloudSyncViewModel syncViewModel = await GetCloudSyncViewModelAsync();
+        CloudSyncViewModel syncViewModel = await CreateCloudSyncViewModelAsync();
         await ShowCloudSyncDialogAsync(syncViewModel);
         RefreshCloudSyncStatus();
         commandCompleted?.Invoke();
@@ -250,7 +250,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // command line only after the message box is dismissed.
         SyncStatus status = cloudSyncStatusFormatter.ResolveProject(syncRoot);
         RefreshCloudSyncStatus();
-        string result = await cloudSyncStatusFormatter.UploadProjectAsync(syncRoot, default(CancellationToken));
+        string result = (await cloudSyncStatusFormatter.UploadProjectAsync(syncRoot, null, default(CancellationToken))).Message;
         await ShowMessageAsync(StringTable.FGs(), result);
         CommandLineService.Record(status.Text);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -210,7 +211,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             else if (dialogResult.Action == ExportToKmlDialogAction.CopyShareableLink)
             {
                 SidecarStore.StoreValueSet(document.NodSidecarData, "KML_OPTS", dialogViewModel.ToSettingsDictionary(), true);
-                var launchResult = pointLookup.CopyShareableLink();
+                var launchResult = pointLookup.CopyShareableLink(document, dialogViewModel.OutputFilePath);
+                if (launchResult.Success && CopyTextToClipboardAsync is not null)
+                {
+                    await CopyTextToClipboardAsync(launchResult.Message);
+                }
                 CommandLineService.Record(launchResult.Message);
 
                 if (!launchResult.Success)
@@ -247,7 +252,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // Entries are counted before writing so an empty drawing reports "Nothing to
                 // export." and skips the exporter; the count is also the "entities" figure in the
                 // status text, distinct from ExportedCount.
-                var entriesToExport = await GetExportableEntriesAsync(document.Engine);
+                var entriesToExport = await GetExportableEntriesAsync(document.Engine, request);
 
                 if (entriesToExport.Count == 0)
                 {
@@ -308,4 +313,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
         }
     }
+
+    /// <summary>
+    /// The features the KML exporter would write for these options; skipped entities are left out.
+    /// </summary>
+    private static Task<IReadOnlyList<SurveyLotRecord>> GetExportableEntriesAsync(global::CadImport.CadDrawing drawing, KmlExportOptions options)
+        => Task.Run(() => new FeatureExtractor().Extract(drawing, options, out _));
 }

@@ -76,8 +76,8 @@ private async Task GenerateLotDescriptionAsync()
             CommandLineService.Record(StringTable.Fin());
             var validation = fonts.Validate(activeDoc.Engine, result.Request);
             if (!validation.IsValid) { CommandLineService.Record(validation.Message); commandCompleted?.Invoke(); return; }
-            // When the sidecar data has a pending status, coordinates are shown during point
-            // picking.
+            // When the sidecar already holds a placed lot description, the point pick moves it
+            // instead of placing a new one.
             bool showCoords = HasPendingSidecarStatus(activeDoc.NodSidecarData);
 
             CommandManager.StartCommand(
@@ -89,6 +89,14 @@ private async Task GenerateLotDescriptionAsync()
                 false);
             RefreshViewState();
         }
+
+        /// <summary>
+        /// True when a lot description was placed before, so the insertion point moves it instead
+        /// of placing a new one.
+        /// </summary>
+        private static bool HasPendingSidecarStatus(CadNodSidecarData sidecar)
+            => global::Subdivision.SidecarStore.CollectStringValues(sidecar, global::Boundary.AppGlobals.LOT_DESCRIPTION_LAYER)
+                .ContainsKey(global::Boundary.AppGlobals.KEY_INSERTION_X);
 private async Task ShowLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? restoredState)
         {
             CommandLineService.Record(StringTable.eqT());
@@ -323,7 +331,7 @@ private async Task GenerateContoursAsync()
                 CommandLineService.Record(string.Concat(StringTable.Fiz(), output.MinorContourCount));
                 if (output.LabelCount > 0)
                     CommandLineService.Record(string.Concat(StringTable.FJA(), output.LabelCount));
-                documentService.CloseUtilityTextForegroundEditors();
+                documentService.RefreshActiveDocument();
                 RefreshViewState();
                 redrawRequested?.Invoke();
             }

@@ -210,7 +210,7 @@ namespace GalriNor.App.ViewModels
                     PasteTitleOcrImagesAsync = PasteOneProcessWorkflowTitleOcrImagesAsync,
                     OpenTitleOcrFileAsync = OpenFileInShell,
                     SaveTitleOcrReviewedValuesAsync = SaveTitleOcr,
-                    WriteTitleTdFileAsync = AddOrthophotoImages,
+                    WriteTitleTdFileAsync = WriteTitleTdFileAsync,
                     DrawTitleParcelAsync = ApplyTitleTechDescAsync,
                     LoadAdjoiningFromTitleTdAsync = LoadAdjoiningTitleAsync,
                     ShowSurveyInfoAsync = EditSurveyInfoAsync,

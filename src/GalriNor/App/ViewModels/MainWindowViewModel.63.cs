@@ -298,4 +298,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
 		await RunPromptedActionAsync(StringTable.aYy(), StringTable.aYy(), StringTable.aYY(), true);
     }
+
+    /// <summary>
+    /// Writes the prompt to the command line and runs the named command. An overwriting action
+    /// runs only after the user confirms it.
+    /// </summary>
+    private async Task RunPromptedActionAsync(string commandName, string title, string prompt, bool overwrite)
+    {
+        CommandLineService.Record(prompt);
+        if (overwrite && (ShowConfirmationAsync is null || !await ShowConfirmationAsync(title, prompt)))
+        {
+            return;
+        }
+
+        await ExecuteCommandSilentlyAsync(commandName);
+    }
 }

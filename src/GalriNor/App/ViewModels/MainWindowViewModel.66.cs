@@ -60,13 +60,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         List<string> builderMessages = new List<string>();
         var drapeOptions = this.tinService.BuildRasterDrape(this.Engine, request, builderMessages);
-        var tinSurface = selectedTin.Surface.A();
+        var tinSurface = selectedTin.Surface.Clone();
 
         this.CommandLineService.Record(global::Localization.StringTable.FLG());
         // The scene is built on a worker thread; builderMessages were filled synchronously on the
         // line above, so they are logged before the build's own messages to keep the log in step
         // order.
-        ViewTin3dBuildResult buildResult = await Task.Run(() => ViewTin3dSceneBuilder.A(tinSurface, drapeOptions, request));
+        ViewTin3dBuildResult buildResult = await Task.Run(() => this.tinService.BuildSceneFromSurface(tinSurface, drapeOptions, request.Exaggeration));
         foreach (string message in builderMessages)
         {
             this.CommandLineService.Record(message);

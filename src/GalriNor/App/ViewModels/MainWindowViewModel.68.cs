@@ -53,7 +53,7 @@ namespace GalriNor.App.ViewModels
             // change which workflow a shared name starts.
             if (commandName == StringTable.EFH())
             {
-                await Cf();
+                await ExecuteAdjoiningParcelInfoAsync();
                 return true;
             }
 
@@ -145,19 +145,19 @@ namespace GalriNor.App.ViewModels
 
             if (commandName == StringTable.avx())
             {
-                await Cd();
+                await ExecuteCommandSilentlyAsync(StringTable.avx());
                 return true;
             }
 
             if (commandName == StringTable.avy())
             {
-                await Cl();
+                await ImportOrthophotosAsync();
                 return true;
             }
 
             if (commandName == StringTable.avz())
             {
-                await CM();
+                await OpenMapDataDownloadDialogAsync();
                 return true;
             }
 
@@ -285,7 +285,7 @@ namespace GalriNor.App.ViewModels
             if (commandName == StringTable.cKc() ||
                 commandName == StringTable.dAx())
             {
-                await Ck();
+                await OpenAdjoiningParcelAsync();
                 return true;
             }
 
@@ -409,17 +409,17 @@ namespace GalriNor.App.ViewModels
 
             if (commandName == StringTable.aWC())
             {
-                await CN();
+                await ImportTopoPointsAsync();
                 return true;
             }
 
-            // The two command-line writes go out before CN is awaited, so they appear even if CN
+            // The two command-line writes go out before ImportTopoPointsAsync is awaited, so they appear even if it
             // takes long or fails.
             if (commandName == StringTable.GetString17579())
             {
                 CommandLineService.Record(StringTable.eFU());
                 CommandLineService.Record(StringTable.eFu());
-                await CN();
+                await ImportTopoPointsAsync();
                 return true;
             }
 

@@ -11,7 +11,6 @@ using Subdivision;
 using GalriNor.App.CAD.Commands;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Layers;
-using GalriNor.App.CAD.Objects;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Localization;
 using GalriNor.App.Models;

@@ -50,6 +50,30 @@ namespace GalriNor.App.ViewModels
         private bool _labelParcelNo = true;
         private bool _labelArea = true;
         private bool _labelClaimant = true;
+        private bool _legalDescription;
+        private bool _dedication;
+        private string _dedicationText = string.Empty;
+        private string _horizontalDatum = string.Empty;
+        private bool _canEditSurvey = true;
+        private bool _use12HourClock;
+        private bool _use24HourClock;
+        private string _timePrepared = string.Empty;
+        private bool _canEditTime = true;
+        private bool _shortFileSystemName;
+        private bool _longFileSystemName;
+        private bool _insertUnFiledNote;
+        private bool _am;
+        private bool _pm;
+        private bool _useWholeNumbers;
+        private bool _useFeet;
+        private string _lineTableWholeNumbers = string.Empty;
+        private bool _includeRadii;
+        private bool _includeCorners;
+        private bool _includeCurves;
+        private string _clientReferenceNo = string.Empty;
+        private bool _canEditClientReference = true;
+        private string _clientName = string.Empty;
+        private bool _createSubFolder;
 
         /// <summary>
         /// The order matters. Certification statuses must be loaded before ApplyExistingValues,
@@ -316,9 +340,7 @@ namespace GalriNor.App.ViewModels
         /// Survey, time, line-table and client inputs of the hosted panel (MultiSketchPlanPanel).
         /// They hold what the user enters; TryBuildResult does not read them.
         /// </summary>
-        public ObservableCollection<string> HorizontalDatumOptions { get; } = new();
-
-        private bool _legalDescription;
+        public ObservableCollection<string> HorizontalDatumOptions { get; } = new(TiePoints.PhilippineGridConverter.SupportedDatums);
 
         public bool LegalDescription
         {
@@ -326,15 +348,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _legalDescription, value);
         }
 
-        private bool _dedication;
-
         public bool Dedication
         {
             get => _dedication;
             set => SetProperty(ref _dedication, value);
         }
-
-        private string _dedicationText = string.Empty;
 
         public string DedicationText
         {
@@ -342,15 +360,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _dedicationText, value);
         }
 
-        private string _horizontalDatum = string.Empty;
-
         public string HorizontalDatum
         {
             get => _horizontalDatum;
             set => SetProperty(ref _horizontalDatum, value);
         }
-
-        private bool _canEditSurvey = true;
 
         public bool CanEditSurvey
         {
@@ -358,15 +372,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _canEditSurvey, value);
         }
 
-        private bool _use12HourClock;
-
         public bool Use12HourClock
         {
             get => _use12HourClock;
             set => SetProperty(ref _use12HourClock, value);
         }
-
-        private bool _use24HourClock;
 
         public bool Use24HourClock
         {
@@ -374,15 +384,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _use24HourClock, value);
         }
 
-        private string _timePrepared = string.Empty;
-
         public string TimePrepared
         {
             get => _timePrepared;
             set => SetProperty(ref _timePrepared, value);
         }
-
-        private bool _canEditTime = true;
 
         public bool CanEditTime
         {
@@ -390,15 +396,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _canEditTime, value);
         }
 
-        private bool _shortFileSystemName;
-
         public bool ShortFileSystemName
         {
             get => _shortFileSystemName;
             set => SetProperty(ref _shortFileSystemName, value);
         }
-
-        private bool _longFileSystemName;
 
         public bool LongFileSystemName
         {
@@ -406,15 +408,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _longFileSystemName, value);
         }
 
-        private bool _insertUnFiledNote;
-
         public bool InsertUnFiledNote
         {
             get => _insertUnFiledNote;
             set => SetProperty(ref _insertUnFiledNote, value);
         }
-
-        private bool _am;
 
         public bool AM
         {
@@ -422,15 +420,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _am, value);
         }
 
-        private bool _pm;
-
         public bool PM
         {
             get => _pm;
             set => SetProperty(ref _pm, value);
         }
-
-        private bool _useWholeNumbers;
 
         public bool UseWholeNumbers
         {
@@ -438,15 +432,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _useWholeNumbers, value);
         }
 
-        private bool _useFeet;
-
         public bool UseFeet
         {
             get => _useFeet;
             set => SetProperty(ref _useFeet, value);
         }
-
-        private string _lineTableWholeNumbers = string.Empty;
 
         public string LineTableWholeNumbers
         {
@@ -454,15 +444,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _lineTableWholeNumbers, value);
         }
 
-        private bool _includeRadii;
-
         public bool IncludeRadii
         {
             get => _includeRadii;
             set => SetProperty(ref _includeRadii, value);
         }
-
-        private bool _includeCorners;
 
         public bool IncludeCorners
         {
@@ -470,15 +456,11 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _includeCorners, value);
         }
 
-        private bool _includeCurves;
-
         public bool IncludeCurves
         {
             get => _includeCurves;
             set => SetProperty(ref _includeCurves, value);
         }
-
-        private string _clientReferenceNo = string.Empty;
 
         public string ClientReferenceNo
         {
@@ -486,23 +468,17 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref _clientReferenceNo, value);
         }
 
-        private bool _canEditClientReference = true;
-
         public bool CanEditClientReference
         {
             get => _canEditClientReference;
             set => SetProperty(ref _canEditClientReference, value);
         }
 
-        private string _clientName = string.Empty;
-
         public string ClientName
         {
             get => _clientName;
             set => SetProperty(ref _clientName, value);
         }
-
-        private bool _createSubFolder;
 
         public bool CreateSubFolder
         {

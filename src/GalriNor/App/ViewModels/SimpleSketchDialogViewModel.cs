@@ -95,6 +95,11 @@ public sealed class SimpleSketchDialogViewModel : ViewModelBase
         remove => _requestClose -= value;
     }
 
+    /// <summary>
+    /// The drawing's sidecar this dialog reads and writes; the sketch exports carry it along.
+    /// </summary>
+    public CAD.Models.CadNodSidecarData NodSidecar => nodSidecar;
+
     public ICommand SelectPolylineCommand { get; }
 
     public ICommand PickPointsCommand { get; }

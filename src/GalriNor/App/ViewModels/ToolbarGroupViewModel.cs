@@ -181,6 +181,11 @@ namespace GalriNor.App.ViewModels
 
     public sealed partial class ToolbarCommandItemViewModel : ViewModelBase
     {
+        /// <summary>
+        /// Name of the toolbar toggle that shows or hides the block-handles layer.
+        /// </summary>
+        public static string BllLocationCommandName => global::Localization.StringTable.GetString16719();
+
         private readonly string commandName;
         private readonly string displayName;
         private bool isToggleActive;

@@ -99,6 +99,7 @@ namespace GalriNor.App.Views
             mainViewModel.ShowEditTextDialogAsync = ShowMTextEditorAsync;
             mainViewModel.ShowMTextEditorDialogAsync = ShowMTextEditorInBoundsAsync;
             mainViewModel.ShowOptionSelectorDialogAsync = ShowChoiceDialogAsync;
+            mainViewModel.CopyTextToClipboardAsync = CopyTextToClipboardAsync;
             mainViewModel.ShowLineWeightSettingsDialogAsync = ShowLineWeightSettingsDialogAsync;
             mainViewModel.ShowObjectSnapSettingsDialogAsync =
                 ShowOsnapSettingsDialogAsync;
