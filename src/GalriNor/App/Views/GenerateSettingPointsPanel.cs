@@ -67,14 +67,14 @@ public sealed class GenerateSettingPointsPanel : UserControl
         Canvas.SetTop(labelBorder, 12);
         canvas.Children.Add(labelBorder);
 
-        var thvRadio = CreateRadioButton(LocalizationStrings.ThvCoordinatesRadio, nameof(GenerateSettingPointsDialogViewModel.UseTHVCoordinates));
+        var thvRadio = CreateRadioButton(LocalizationStrings.ThvCoordinatesRadio, nameof(GenerateSettingPointsDialogViewModel.IsNearestFromTraverseStation));
         thvRadio.Width = 280;
         thvRadio.TabIndex = 0;
         Canvas.SetLeft(thvRadio, 30);
         Canvas.SetTop(thvRadio, 40);
         canvas.Children.Add(thvRadio);
 
-        var geoRadio = CreateRadioButton(LocalizationStrings.GeodeticCoordinatesRadio, nameof(GenerateSettingPointsDialogViewModel.UseGeodeticCoordinates));
+        var geoRadio = CreateRadioButton(LocalizationStrings.GeodeticCoordinatesRadio, nameof(GenerateSettingPointsDialogViewModel.IsManualSelection));
         geoRadio.Width = 240;
         geoRadio.TabIndex = 1;
         Canvas.SetLeft(geoRadio, 30);
