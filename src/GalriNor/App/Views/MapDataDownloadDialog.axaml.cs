@@ -10,6 +10,11 @@ public partial class MapDataDownloadDialog : Window
 {
     public event Action<MapDataDownloadDialogResult>? RequestClose;
 
+    public MapDataDownloadDialog()
+    {
+        InitializeComponent();
+    }
+
     public MapDataDownloadDialog(MapDataDownloadDialogViewModel vm)
     {
         InitializeComponent();

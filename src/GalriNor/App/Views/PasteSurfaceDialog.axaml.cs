@@ -16,6 +16,11 @@ namespace GalriNor.App.Views
         /// <summary>
         /// Unhooked on Closed so a reused view model does not call Close on a dead window.
         /// </summary>
+        public PasteSurfaceDialog()
+        {
+            InitializeComponent();
+        }
+
         public PasteSurfaceDialog(PasteSurfaceDialogViewModel vm)
         {
             InitializeComponent();
