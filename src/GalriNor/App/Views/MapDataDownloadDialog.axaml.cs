@@ -19,6 +19,7 @@ public partial class MapDataDownloadDialog : Window
     {
         InitializeComponent();
         DataContext = vm;
+        PanelHost.Content = new MapDataDownloadPanel(vm);
     }
 
     private MapDataDownloadDialogViewModel? ViewModel => DataContext as MapDataDownloadDialogViewModel;
