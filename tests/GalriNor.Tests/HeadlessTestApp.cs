@@ -1,22 +1,16 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(GalriNor.Tests.HeadlessTestApp))]
 
 namespace GalriNor.Tests;
 
 /// <summary>
-/// The application the headless UI tests run in: the Fluent theme on the headless platform, without
-/// the program's own startup.
+/// The headless UI tests run inside the program's own application (its App.axaml themes and
+/// resources, its framework start-up) on Avalonia's headless platform.
 /// </summary>
-public class HeadlessTestApp : Application
+public static class HeadlessTestApp
 {
-    public override void Initialize()
-    {
-        Styles.Add(new FluentTheme());
-    }
-
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<GalriNor.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
