@@ -424,7 +424,7 @@ internal sealed class AlignmentBuilder
             // point.
             PrecisePoint2d anchor = target == ExportTarget.FirstAlt ? pair.MovingPointAfterTransform : pair.SurveyPoint.Point2d;
             string color = pair.Error > errorThreshold ? StringTable.AlignParcelErrorLabelColor() : StringTable.AlignParcelOkLabelColor();
-            string labelText = pair.Error.ToString(StringTable.AlignParcelErrorFormat(), CultureInfo.InvariantCulture);
+            string labelText = pair.Error.ToString(CultureInfo.InvariantCulture);
 
             ScDText label = new ScDText(
                 new ScPoint(
@@ -513,22 +513,22 @@ internal sealed class AlignmentBuilder
             [StringTable.AlignParcelGridRotationDirection()] = settings.RotationDirection,
             [StringTable.AlignParcelGridWizardSpatialDescription()] = settings.TiePointDescription,
             [StringTable.AlignParcelGridWizardProjection()] = settings.TiePointProjection,
-            [StringTable.AlignParcelGridWizardNorthing()] = settings.TiePointNorthing.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture),
-            [StringTable.AlignParcelGridWizardEasting()] = settings.TiePointEasting.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture),
-            [StringTable.AlignParcelGridTiePointLatitudeDeg()] = settings.TiePointLatitudeDeg.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture),
-            [StringTable.AlignParcelGridTiePointLongitudeDeg()] = settings.TiePointLongitudeDeg.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture),
-            [StringTable.AlignParcelGridMetersPerSecondLatitude()] = settings.MetersPerSecondLatitude.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture),
-            [StringTable.AlignParcelGridMetersPerSecondLongitude()] = settings.MetersPerSecondLongitude.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture),
+            [StringTable.AlignParcelGridWizardNorthing()] = settings.TiePointNorthing.ToString(CultureInfo.InvariantCulture),
+            [StringTable.AlignParcelGridWizardEasting()] = settings.TiePointEasting.ToString(CultureInfo.InvariantCulture),
+            [StringTable.AlignParcelGridTiePointLatitudeDeg()] = settings.TiePointLatitudeDeg.ToString(CultureInfo.InvariantCulture),
+            [StringTable.AlignParcelGridTiePointLongitudeDeg()] = settings.TiePointLongitudeDeg.ToString(CultureInfo.InvariantCulture),
+            [StringTable.AlignParcelGridMetersPerSecondLatitude()] = settings.MetersPerSecondLatitude.ToString(CultureInfo.InvariantCulture),
+            [StringTable.AlignParcelGridMetersPerSecondLongitude()] = settings.MetersPerSecondLongitude.ToString(CultureInfo.InvariantCulture),
             [StringTable.AlignParcelGridSource()] = StringTable.NodSourceAlignParcelGridConvergence(),
-            [StringTable.AlignParcelGridUpdatedUtc()] = DateTimeOffset.UtcNow.ToString(StringTable.SaveNoteUtcFormat(), CultureInfo.InvariantCulture)
+            [StringTable.AlignParcelGridUpdatedUtc()] = DateTimeOffset.UtcNow.ToString(CultureInfo.InvariantCulture)
         };
 
         if (result != null)
         {
-            values[StringTable.AlignParcelGridLatitudeUsed()] = result.LatitudeUsedDeg.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture);
-            values[StringTable.AlignParcelGridLongitudeUsed()] = result.LongitudeUsedDeg.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture);
-            values[StringTable.AlignParcelGridConvergence()] = result.ConvergenceDeg.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture);
-            values[StringTable.AlignParcelGridAppliedRotation()] = result.AppliedRotationDeg.ToString(StringTable.AlignParcelDecimalSevenFormat(), CultureInfo.InvariantCulture);
+            values[StringTable.AlignParcelGridLatitudeUsed()] = result.LatitudeUsedDeg.ToString(CultureInfo.InvariantCulture);
+            values[StringTable.AlignParcelGridLongitudeUsed()] = result.LongitudeUsedDeg.ToString(CultureInfo.InvariantCulture);
+            values[StringTable.AlignParcelGridConvergence()] = result.ConvergenceDeg.ToString(CultureInfo.InvariantCulture);
+            values[StringTable.AlignParcelGridAppliedRotation()] = result.AppliedRotationDeg.ToString(CultureInfo.InvariantCulture);
         }
 
         return values;

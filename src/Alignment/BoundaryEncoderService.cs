@@ -253,17 +253,17 @@ public sealed class BoundaryEncoderService
 
     public static string FormatCoordinate(double value)
     {
-        return value.ToString(StringTable.FlexibleNumberFormat(), CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 
     public static string FormatDistance(double value)
     {
-        return value.ToString(StringTable.FlexibleNumberFormat(), CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 
     public static string FormatPreciseValue(double value)
     {
-        return value.ToString(StringTable.PrecisionUsMetricFormat(), CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 
     private static void RefreshBearingAndDistanceFields(IList<BdryEncoderRowSnapshot> rows, IReadOnlyDictionary<int, BdryEncoderPoint>? precisePoints = null)
@@ -294,8 +294,8 @@ public sealed class BoundaryEncoderService
                 rows[index] = rows[index] with
                 {
                     Ns = bearing.NorthSouth,
-                    Degrees = bearing.Degrees.ToString(StringTable.BearingDmsIntegerFormat(), CultureInfo.InvariantCulture),
-                    Minutes = bearing.Minutes.ToString(StringTable.BearingDmsIntegerFormat(), CultureInfo.InvariantCulture),
+                    Degrees = bearing.Degrees.ToString(CultureInfo.InvariantCulture),
+                    Minutes = bearing.Minutes.ToString(CultureInfo.InvariantCulture),
                     Ew = bearing.EastWest,
                     Distance = FormatDistance(bearing.Distance)
                 };

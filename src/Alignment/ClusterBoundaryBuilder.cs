@@ -154,7 +154,7 @@ namespace Alignment
                 }
 
                 var (width, height, averageSize) = GetGuideExtents(sectionGuide);
-                log($"{StringTable.bqR()}{width.ToString(StringTable.mq())}{StringTable.bqr()}{height.ToString(StringTable.mq())}{StringTable.bqS()}{averageSize.ToString(StringTable.mq())}{StringTable.bqs()}");
+                log($"{StringTable.bqR()}{width.ToString()}{StringTable.bqr()}{height.ToString()}{StringTable.bqS()}{averageSize.ToString()}{StringTable.bqs()}");
 
                 boundaryCount += CreateClusterBoundariesForLots(document, clusterResultantLots, clusterLayer, number, averageSize, log);
             }
@@ -202,7 +202,7 @@ namespace Alignment
             log(StringTable.Bqh());
             log(StringTable.bqu());
             log($"{StringTable.bqT()}{clusterNumber}{StringTable.bIz()}{lots.Count}{StringTable.bqV()}");
-            log($"{StringTable.bqv()}{averageSize.ToString(StringTable.mq())}{StringTable.bqW()}");
+            log($"{StringTable.bqv()}{averageSize.ToString()}{StringTable.bqW()}");
             log(StringTable.Bqh());
             log(StringTable.bqw());
 
@@ -895,14 +895,14 @@ namespace Alignment
             }
 
             double averageArea = lots.Sum(GetPolylineArea) / lots.Count;
-            log($"{StringTable.brL()}{averageArea.ToString(StringTable.mq())}");
+            log($"{StringTable.brL()}{averageArea.ToString()}");
 
             // The guide's average side squared approximates its area. For example, a 100 × 60
             // guide gives 80² = 6400, so each group may hold up to 7680 in area. averageArea is
             // passed in but is not used in the grouping test.
             double guideArea = averageSize * averageSize;
             double areaLimit = guideArea * 1.2;
-            log($"{StringTable.brl()}{guideArea.ToString(StringTable.mq())}{StringTable.brM()}");
+            log($"{StringTable.brl()}{guideArea.ToString()}{StringTable.brM()}");
 
             var groups = new List<List<ScPolyline>>();
             var visited = new HashSet<Guid>();
@@ -1089,7 +1089,7 @@ namespace Alignment
                 int columns = Math.Max(1, (int)Math.Ceiling(width / cellSize));
                 int rows = Math.Max(1, (int)Math.Ceiling(height / cellSize));
 
-                log($"{StringTable.brR()}{columns}{StringTable.brr()}{rows}{StringTable.brS()}{cellSize.ToString(StringTable.mq())}{StringTable.brs()}{lots.Count}{StringTable.bRL()}");
+                log($"{StringTable.brR()}{columns}{StringTable.brr()}{rows}{StringTable.brS()}{cellSize.ToString()}{StringTable.brs()}{lots.Count}{StringTable.bRL()}");
 
                 double cellWidth = columns == 0 ? width : width / columns;
                 double cellHeight = rows == 0 ? height : height / rows;

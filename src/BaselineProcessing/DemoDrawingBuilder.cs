@@ -35,7 +35,7 @@ namespace BaselineProcessing
                 new ScPointEntity(origin, StringTable.cvU(), StringTable.bHx(), StringTable.bHv(), -1f, new CadPointDisplaySettings { StyleName = StringTable.Vx(), Size = 8.0f, IsScreenRelative = true }, 0),
                 new ScPointEntity(roverLocal, StringTable.cvU(), StringTable.bHx(), StringTable.bHv(), -1f, new CadPointDisplaySettings { StyleName = StringTable.Vx(), Size = 8.0f, IsScreenRelative = true }, localZ),
                 new ScDText(origin.Translate(1.5, 1.5), StringTable.cvu() + runResult.Expected.BaseStationName, 2.5f, StringTable.cvU(), StringTable.bHx(), StringTable.bHv(), -1f, null),
-                new ScDText(roverLocal.Translate(1.5, 1.5), $"{StringTable.cvV()}{runResult.Expected.RoverStationName}{StringTable.bDQ()}{runResult.SolutionStatus}{StringTable.bOI()}{runResult.Latitude.ToString(StringTable.cvv())}{StringTable.iR()}{runResult.Longitude.ToString(StringTable.cvv())}", 2.5f, StringTable.cvU(), StringTable.bHx(), StringTable.bHv(), -1f, null)
+                new ScDText(roverLocal.Translate(1.5, 1.5), $"{StringTable.cvV()}{runResult.Expected.RoverStationName}{StringTable.bDQ()}{runResult.SolutionStatus}{StringTable.bOI()}{runResult.Latitude.ToString()}{StringTable.iR()}{runResult.Longitude.ToString()}", 2.5f, StringTable.cvU(), StringTable.bHx(), StringTable.bHv(), -1f, null)
             };
 
             // All five entities go in as one undoable step; the return value is always five.

@@ -76,14 +76,14 @@ public sealed class RtklibConfigBuilder
         {
             text = ReplaceOrAppendConfigLine(text, StringTable.Dab(), StringTable.DaC());
             text = ReplaceOrAppendConfigLine(text, StringTable.Dac(), roverStation.AntennaType);
-            text = ReplaceOrAppendConfigLine(text, StringTable.DaD(), roverStation.AntennaHeight.ToString(StringTable.cuN(), CultureInfo.InvariantCulture));
+            text = ReplaceOrAppendConfigLine(text, StringTable.DaD(), roverStation.AntennaHeight.ToString(CultureInfo.InvariantCulture));
             text = ReplaceOrAppendConfigLine(text, StringTable.Dad(), StringTable.n());
             text = ReplaceOrAppendConfigLine(text, StringTable.DaE(), StringTable.n());
         }
         if (baseStation is not null)
         {
             text = ReplaceOrAppendConfigLine(text, StringTable.Dae(), baseStation.AntennaType);
-            text = ReplaceOrAppendConfigLine(text, StringTable.DaF(), baseStation.AntennaHeight.ToString(StringTable.cuN(), CultureInfo.InvariantCulture));
+            text = ReplaceOrAppendConfigLine(text, StringTable.DaF(), baseStation.AntennaHeight.ToString(CultureInfo.InvariantCulture));
             text = ReplaceOrAppendConfigLine(text, StringTable.Daf(), StringTable.n());
             text = ReplaceOrAppendConfigLine(text, StringTable.DaG(), StringTable.n());
             // Base coordinates come from the first complete source found. When none can be
@@ -92,9 +92,9 @@ public sealed class RtklibConfigBuilder
             if (TryGetBaseCoordinate(baseStation, out var x, out var y, out var z))
             {
                 text = ReplaceOrAppendConfigLine(text, StringTable.Dag(), StringTable.DAU());
-                text = ReplaceOrAppendConfigLine(text, StringTable.DaH(), x.ToString(StringTable.cuN(), CultureInfo.InvariantCulture));
-                text = ReplaceOrAppendConfigLine(text, StringTable.Dah(), y.ToString(StringTable.cuN(), CultureInfo.InvariantCulture));
-                text = ReplaceOrAppendConfigLine(text, StringTable.DaI(), z.ToString(StringTable.cuN(), CultureInfo.InvariantCulture));
+                text = ReplaceOrAppendConfigLine(text, StringTable.DaH(), x.ToString(CultureInfo.InvariantCulture));
+                text = ReplaceOrAppendConfigLine(text, StringTable.Dah(), y.ToString(CultureInfo.InvariantCulture));
+                text = ReplaceOrAppendConfigLine(text, StringTable.DaI(), z.ToString(CultureInfo.InvariantCulture));
             }
             else
                 text = ReplaceOrAppendConfigLine(text, StringTable.Dag(), StringTable.DaC());
@@ -229,7 +229,7 @@ public sealed class RtklibConfigBuilder
     /// Text is parsed with invariant culture, so "15.5" parses and "15,5" does not. Text that fails
     /// to parse is replaced with the given fallback rather than raising an error.
     /// </summary>
-    private static string FormatNumber(string text, string fallback) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value.ToString(StringTable.JI(), CultureInfo.InvariantCulture) : fallback;
+    private static string FormatNumber(string text, string fallback) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value.ToString(CultureInfo.InvariantCulture) : fallback;
     private static bool TryGetBaseCoordinate(GnssStation station, out double x, out double y, out double z)
     {
         // Each axis falls through its own chain independently, so x, y and z may come from

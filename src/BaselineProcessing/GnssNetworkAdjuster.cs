@@ -239,7 +239,7 @@ public sealed partial class GnssNetworkAdjuster
                 StringTable.BBk(),
                 residual.ToStationName,
                 StringTable.bIz(),
-                residual.ResidualLength.ToString(StringTable.cuN()),
+                residual.ResidualLength.ToString(),
                 StringTable.bQO()));
         }
 

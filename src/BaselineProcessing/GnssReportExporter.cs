@@ -150,7 +150,7 @@ public sealed class GnssReportExporter
         builder.AppendLine("Adjusted control report");
         foreach (var row in GnssCadExporter.BuildControlPoints(project))
         {
-            builder.AppendLine($"{row.PointNumber} | Lat={row.Latitude.ToString(StringTable.AngularCoordinateFormat())} | Lon={row.Longitude.ToString(StringTable.AngularCoordinateFormat())} | EllH={row.EllipsoidalHeight:0.0000} | Easting={row.Easting:0.0000} | Northing={row.Northing:0.0000} | Elevation={row.Elevation:0.0000} | Source={row.CoordinateSource} | Status={row.Status} | Solution={row.Solution}");
+            builder.AppendLine($"{row.PointNumber} | Lat={row.Latitude.ToString()} | Lon={row.Longitude.ToString()} | EllH={row.EllipsoidalHeight:0.0000} | Easting={row.Easting:0.0000} | Northing={row.Northing:0.0000} | Elevation={row.Elevation:0.0000} | Source={row.CoordinateSource} | Status={row.Status} | Solution={row.Solution}");
         }
         builder.AppendLine();
         builder.AppendLine("Control comparison report");
@@ -250,7 +250,7 @@ public sealed class GnssReportExporter
         builder.AppendLine(StringTable.HtmlControlTableOpen());
         foreach (var row in GnssCadExporter.BuildControlPoints(project))
         {
-            builder.AppendLine($"{rowOpen}{Escape(row.PointNumber)}{cellBreak}{row.Latitude.ToString(StringTable.AngularCoordinateFormat())}{cellBreak}{row.Longitude.ToString(StringTable.AngularCoordinateFormat())}{cellBreak}{row.EllipsoidalHeight:0.0000}{cellBreak}{row.Easting:0.0000}{cellBreak}{row.Northing:0.0000}{cellBreak}{row.Elevation:0.0000}{cellBreak}{Escape(row.CoordinateSource.ToString())}{cellBreak}{Escape(row.Status)}{cellBreak}{Escape(row.Solution)}{rowClose}");
+            builder.AppendLine($"{rowOpen}{Escape(row.PointNumber)}{cellBreak}{row.Latitude.ToString()}{cellBreak}{row.Longitude.ToString()}{cellBreak}{row.EllipsoidalHeight:0.0000}{cellBreak}{row.Easting:0.0000}{cellBreak}{row.Northing:0.0000}{cellBreak}{row.Elevation:0.0000}{cellBreak}{Escape(row.CoordinateSource.ToString())}{cellBreak}{Escape(row.Status)}{cellBreak}{Escape(row.Solution)}{rowClose}");
         }
         builder.AppendLine(StringTable.HtmlComparisonTableOpen());
         foreach (var comparison in project.AdjustmentResult?.CoordinateComparisons ?? [])

@@ -159,7 +159,7 @@ public sealed class NetworkGraphicsExporter
 
             var midpointX = (from.X + to.X) / 2;
             var midpointY = (from.Y + to.Y) / 2;
-            var label = length.Value.ToString(StringTable.CachedText12566()) + StringTable.Cxk();
+            var label = length.Value.ToString() + StringTable.Cxk();
             // The label box is 68×21 px, centred horizontally on the midpoint and sitting just
             // above it.
             var background = new SKRect(midpointX - 34, midpointY - 18, midpointX + 34, midpointY + 3);

@@ -60,7 +60,7 @@ public sealed partial class BoundaryCleanup
                 double roundedOffset = Math.Round(offset / 0.02) * 0.02;
                 // The key concatenates the two rounded values, so only lines with the same snapped
                 // direction and offset are compared with each other.
-                string key = roundedAngle.ToString(StringTable.bLJ()) + StringTable.Bbd() + roundedOffset.ToString(StringTable.bLJ());
+                string key = roundedAngle.ToString() + StringTable.Bbd() + roundedOffset.ToString();
                 if (!groups.TryGetValue(key, out var group))
                 {
                     group = new List<LineInterval>();

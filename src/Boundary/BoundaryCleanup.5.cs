@@ -566,7 +566,7 @@ public sealed partial class BoundaryCleanup
         double roundedY = Math.Round( point.PreciseY / precision ) * precision;
         double roundedZ = Math.Round( point.PreciseZ / precision ) * precision;
 
-        return $"{roundedX.ToString( Localization.StringTable.bLJ() )}{Localization.StringTable.BBj()}{roundedY.ToString( Localization.StringTable.bLJ() )}{Localization.StringTable.BBj()}{roundedZ.ToString( Localization.StringTable.bLJ() )}";
+        return $"{roundedX.ToString()}{Localization.StringTable.BBj()}{roundedY.ToString()}{Localization.StringTable.BBj()}{roundedZ.ToString()}";
     }
 
     private static bool IsSegmentStraight(ScPolyline polyline, int segmentIndex)

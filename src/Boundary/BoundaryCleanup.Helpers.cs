@@ -104,7 +104,7 @@ public sealed partial class BoundaryCleanup
             counterTarget.ClusterLabelsAdded = clusterLabelResult.LabelsAdded;
             counterTarget.ClusterLabelsRemoved = clusterLabelResult.ExistingLabelsRemoved;
             // The text height is formatted with a format string from the string table.
-            Report($"{StringTable.LookupString24057()}{clusterLabelResult.ExistingLabelsRemoved}{StringTable.LookupString24058()}{clusterLabelResult.LabelsAdded}{StringTable.LookupString24059()}{clusterLabelResult.OutsideSheetNoRemoved}{StringTable.LookupString24060()}{clusterLabelResult.TextHeight.ToString(StringTable.bOP())}");
+            Report($"{StringTable.LookupString24057()}{clusterLabelResult.ExistingLabelsRemoved}{StringTable.LookupString24058()}{clusterLabelResult.LabelsAdded}{StringTable.LookupString24059()}{clusterLabelResult.OutsideSheetNoRemoved}{StringTable.LookupString24060()}{clusterLabelResult.TextHeight.ToString()}");
         }
 
         internal void ApplyClusterLayerDelete()

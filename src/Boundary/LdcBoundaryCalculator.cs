@@ -795,7 +795,7 @@ public sealed class LdcBoundaryCalculator
 
     private static string FormatDistance(double value, int precision)
     {
-        return value.ToString(StringTable.aZn() + precision, CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -1478,13 +1478,13 @@ public sealed class LdcBoundaryCalculator
         double rounded = Math.Round(value, precision + 1);
 
         decimal exact = decimal.Parse(
-            rounded.ToString(StringTable.aZn() + (precision + 1), CultureInfo.InvariantCulture),
+            rounded.ToString(CultureInfo.InvariantCulture),
             CultureInfo.InvariantCulture);
 
         // ToEven is deliberate here. Changing it to AwayFromZero would change stored distances at
         // every exact midpoint.
         return Math.Round(exact, precision, MidpointRounding.ToEven)
-            .ToString(StringTable.aHG() + precision, CultureInfo.InvariantCulture);
+            .ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -1684,7 +1684,7 @@ public sealed class LdcBoundaryCalculator
         List<string> lines = new List<string>
         {
             StringTable.Cbj(),
-            StringTable.CbK() + DateTime.Now.ToString(StringTable.bLx()),
+            StringTable.CbK() + DateTime.Now.ToString(),
             StringTable.bcv() + projectName,
             StringTable.Cbk() + precision + StringTable.CbL(),
             StringTable.Cbl(),

@@ -992,7 +992,7 @@ public sealed class LdcCorrectionResolver
         return new LdcBearingData(
             ns,
             d.ToString(CultureInfo.InvariantCulture),
-            m.ToString(StringTable.bPB(), CultureInfo.InvariantCulture),
+            m.ToString(CultureInfo.InvariantCulture),
             ew,
             azimuth);
     }

@@ -620,9 +620,9 @@ public sealed class LdcReconstructor
                 || actual.Item3 != course.LatitudeMinutes)
             {
                 error = StringTable.CCT() + (i + 1) + StringTable.CCt()
-                    + course.LatitudeHemisphere + course.LatitudeDegrees.ToString(StringTable.x()) + StringTable.bDQ() + course.LatitudeMinutes.ToString(StringTable.x()) + course.LongitudeHemisphere
+                    + course.LatitudeHemisphere + course.LatitudeDegrees.ToString() + StringTable.bDQ() + course.LatitudeMinutes.ToString() + course.LongitudeHemisphere
                     + StringTable.CCU()
-                    + actual.Item1 + actual.Item2.ToString(StringTable.x()) + StringTable.bDQ() + actual.Item3.ToString(StringTable.x()) + actual.Item4
+                    + actual.Item1 + actual.Item2.ToString() + StringTable.bDQ() + actual.Item3.ToString() + actual.Item4
                     + StringTable.aRH();
                 return false;
             }
@@ -633,7 +633,7 @@ public sealed class LdcReconstructor
             // only the displayed digits need to agree.
             if (Math.Abs(actualDistance - expectedDistance) > 1e-9)
             {
-                error = StringTable.CCT() + (i + 1) + StringTable.CCu() + expectedDistance.ToString(StringTable.aZn() + distancePrecision, CultureInfo.CurrentCulture) + StringTable.CCU() + actualDistance.ToString(StringTable.aZn() + distancePrecision, CultureInfo.CurrentCulture) + StringTable.aRH();
+                error = StringTable.CCT() + (i + 1) + StringTable.CCu() + expectedDistance.ToString(CultureInfo.CurrentCulture) + StringTable.CCU() + actualDistance.ToString(CultureInfo.CurrentCulture) + StringTable.aRH();
                 return false;
             }
         }
@@ -682,7 +682,7 @@ public sealed class LdcReconstructor
         }
         else if (!IsTargetArea(area, targetArea, tolerance))
         {
-            var areaText = area.ToString(StringTable.aZn() + Math.Max(0, tolerance), CultureInfo.CurrentCulture);
+            var areaText = area.ToString(CultureInfo.CurrentCulture);
             message = StringTable.CCv() + areaText + StringTable.CCW() + targetArea + StringTable.bKp();
         }
 
@@ -914,8 +914,8 @@ public sealed class LdcReconstructor
             var vertex = verticesWithDup[i];
             var updated = row with
             {
-                Northing = Round(vertex.North, precision).ToString(StringTable.aZn() + precision, CultureInfo.CurrentCulture),
-                Easting = Round(vertex.East, precision).ToString(StringTable.aZn() + precision, CultureInfo.CurrentCulture)
+                Northing = Round(vertex.North, precision).ToString(CultureInfo.CurrentCulture),
+                Easting = Round(vertex.East, precision).ToString(CultureInfo.CurrentCulture)
             };
             rows[rowIndex] = updated;
         }
@@ -1300,11 +1300,11 @@ public sealed class LdcReconstructor
         var updated = start with
         {
             Ns = bearing.Item1.ToString(CultureInfo.InvariantCulture),
-            Degrees = bearing.Item2.ToString(StringTable.x(), CultureInfo.InvariantCulture),
-            Minutes = bearing.Item3.ToString(StringTable.x(), CultureInfo.InvariantCulture),
+            Degrees = bearing.Item2.ToString(CultureInfo.InvariantCulture),
+            Minutes = bearing.Item3.ToString(CultureInfo.InvariantCulture),
             Ew = bearing.Item4.ToString(CultureInfo.InvariantCulture),
             // The distance is always written with three decimals, whatever precision is configured.
-            Distance = Round(distance, 3).ToString(StringTable.aZn() + 3, CultureInfo.CurrentCulture)
+            Distance = Round(distance, 3).ToString(CultureInfo.CurrentCulture)
         };
         rows[fromRowIndex] = updated;
         return true;

@@ -135,8 +135,8 @@ public sealed class LotDescriptionBuilder
         if (template.HasCoordinates && lot.Polyline.Vertices.Count > 0)
         {
             var firstVertex = lot.Polyline.Vertices[0];
-            AddText(entities, pager, StringTable.NorthingLabel() + firstVertex.PreciseY.ToString(StringTable.FixedPointFormat() + coordinateDecimals, CultureInfo.CurrentCulture), new ScPoint(position.CurrentX + template.CoordCenterX, position.CurrentY + template.LineDy, 0.0), 2f, TextAttachmentPoint.MiddleCenter, StringTable.DefaultTextColor());
-            AddText(entities, pager, StringTable.CachedText12517() + firstVertex.PreciseX.ToString(StringTable.FixedPointFormat() + coordinateDecimals, CultureInfo.CurrentCulture), new ScPoint(position.CurrentX + template.CoordCenterX, position.CurrentY - template.LineDy, 0.0), 2f, TextAttachmentPoint.MiddleCenter, StringTable.DefaultTextColor());
+            AddText(entities, pager, StringTable.NorthingLabel() + firstVertex.PreciseY.ToString(CultureInfo.CurrentCulture), new ScPoint(position.CurrentX + template.CoordCenterX, position.CurrentY + template.LineDy, 0.0), 2f, TextAttachmentPoint.MiddleCenter, StringTable.DefaultTextColor());
+            AddText(entities, pager, StringTable.CachedText12517() + firstVertex.PreciseX.ToString(CultureInfo.CurrentCulture), new ScPoint(position.CurrentX + template.CoordCenterX, position.CurrentY - template.LineDy, 0.0), 2f, TextAttachmentPoint.MiddleCenter, StringTable.DefaultTextColor());
         }
 
         var lotBearing = BuildTieLine(lot, lotFields, correctionResolver, out var correctionChanged);
@@ -197,7 +197,7 @@ public sealed class LotDescriptionBuilder
             lastDistancePoint = distancePoint;
         }
 
-        var areaText = area.ToString(StringTable.AreaFormat(), CultureInfo.CurrentCulture);
+        var areaText = area.ToString(CultureInfo.CurrentCulture);
         // The area shares a line with the distance of the last side written. With no sides it
         // falls back to half a row below the lot's top line.
         AddText(entities, pager, areaText, new ScPoint(position.CurrentX + template.AreaCenterX, lastDistancePoint.PreciseY, 0.0), 2f, TextAttachmentPoint.MiddleCenter, StringTable.DefaultTextColor());

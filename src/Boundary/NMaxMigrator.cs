@@ -486,7 +486,7 @@ namespace Boundary {
       sidecarData.SeltaNoData[StringTable.Cji()] = new Dictionary<string, object?> {
         [StringTable.CjJ()] = titleBlock.BlockName,
         [StringTable.Cjj()] = titleBlock.Handle,
-        [StringTable.CjK()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh(), CultureInfo.InvariantCulture),
+        [StringTable.CjK()] = DateTimeOffset.UtcNow.ToString(CultureInfo.InvariantCulture),
         [StringTable.Cjk()] = savedCount,
         [StringTable.bSx()] = captured
       };
@@ -593,10 +593,10 @@ namespace Boundary {
       var minPrecision = 0;
       // Both elevations are formatted with their own precision. For example, "RL=12.345" gives
       // 12.345 with precision 3.
-      if (TryParseElevation(minText, out var minValue, out minPrecision)) AddField(fields, StringTable.CKo(), minValue.ToString(StringTable.aZn() + minPrecision.ToString(), CultureInfo.InvariantCulture), StringTable.bLF());
+      if (TryParseElevation(minText, out var minValue, out minPrecision)) AddField(fields, StringTable.CKo(), minValue.ToString(CultureInfo.InvariantCulture), StringTable.bLF());
       var maxPrecision = 0;
       if (TryParseElevation(maxText, out var maxValue, out maxPrecision)) {
-        AddField(fields, StringTable.CKP(), maxValue.ToString(StringTable.aZn() + maxPrecision.ToString(), CultureInfo.InvariantCulture), StringTable.bLe());
+        AddField(fields, StringTable.CKP(), maxValue.ToString(CultureInfo.InvariantCulture), StringTable.bLe());
       }
 
       // The larger precision is stored once for both, and only when it is above zero.

@@ -622,7 +622,7 @@ public sealed class CadDrawing
         {
             candidate = !name.Equals(StringTable.ddU(), StringComparison.OrdinalIgnoreCase)
                 ? $"{name}{suffix}"
-                : $"{name}{StringTable.Bbc()}{suffix.ToString(StringTable.chE())}";
+                : $"{name}{StringTable.Bbc()}{suffix.ToString()}";
             suffix++;
         }
         while (this.FindBlockDefinition(candidate) != null);

@@ -321,7 +321,7 @@ public sealed class CadParcelExtractor
                     LineLabel = (i + 1) + StringTable.BBk() + ((i + 1) % polyline.Vertices.Count + 1),
                     Bearing = FormatBearing(start, end),
                     Distance = ScPoint.PreciseDistance(start, end),
-                    RawDistance = ScPoint.PreciseDistance(start, end).ToString(StringTable.JI(), System.Globalization.CultureInfo.InvariantCulture),
+                    RawDistance = ScPoint.PreciseDistance(start, end).ToString(System.Globalization.CultureInfo.InvariantCulture),
                     Layer = polyline.LayerName,
                     Handle = handle
                 });

@@ -881,7 +881,7 @@ public sealed class LicenseService : ILicenseClient
         if (reason == StringTable.ERh())
         {
             return record.PaidUntilUtc.HasValue
-                ? string.Concat(StringTable.eDk(), record.PaidUntilUtc.Value.ToUniversalTime().ToString(StringTable.bdy()), StringTable.ecC())
+                ? string.Concat(StringTable.eDk(), record.PaidUntilUtc.Value.ToUniversalTime().ToString(), StringTable.ecC())
                 : StringTable.eDK();
         }
 
@@ -964,7 +964,7 @@ public sealed class LicenseService : ILicenseClient
             return "not recorded";
         }
 
-        return value.Value.ToUniversalTime().ToString(StringTable.aRh());
+        return value.Value.ToUniversalTime().ToString();
     }
 
     private static string NormalizePlan(string plan)

@@ -1190,7 +1190,7 @@ public sealed class CloudProjectService : ICloudProjectService
         var directoryPath = Path.GetDirectoryName(path) ?? string.Empty;
         var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(path);
         var extension = Path.GetExtension(path);
-        var timestamp = DateTimeOffset.Now.ToString(StringTable.egc());
+        var timestamp = DateTimeOffset.Now.ToString();
         var safeSuffix = string.IsNullOrWhiteSpace(suffix)
             ? StringTable.egD()
             : suffix.Trim().Replace(' ', '_');
@@ -1273,7 +1273,7 @@ public sealed class CloudProjectService : ICloudProjectService
 
         for (var suffix = 1; suffix < 1000; suffix++)
         {
-            var candidate = _storageRoots.ResolvePath(projectName + StringTable.egE() + suffix.ToString(StringTable.chE()));
+            var candidate = _storageRoots.ResolvePath(projectName + StringTable.egE() + suffix.ToString());
             if (!Directory.Exists(candidate))
             {
                 return candidate;
@@ -1331,7 +1331,7 @@ public sealed class CloudProjectService : ICloudProjectService
             rootPath,
             StringTable.egf(),
             StringTable.egG(),
-            DateTimeOffset.UtcNow.ToString(StringTable.aQE()));
+            DateTimeOffset.UtcNow.ToString());
         var relativePath = Path.GetRelativePath(rootPath, localPath);
         var conflictPath = Path.Combine(conflictFolder, relativePath);
         Directory.CreateDirectory(Path.GetDirectoryName(conflictPath)!);
@@ -1342,7 +1342,7 @@ public sealed class CloudProjectService : ICloudProjectService
     {
         var parent = Path.GetDirectoryName(projectPath) ?? projectPath;
         var name = Path.GetFileName(projectPath);
-        return Path.Combine(parent, $"{name}{StringTable.egE()}{DateTimeOffset.Now.ToString(StringTable.aQE())}");
+        return Path.Combine(parent, $"{name}{StringTable.egE()}{DateTimeOffset.Now.ToString()}");
     }
 
     private static string? FindProjectFile(string projectFolder)
@@ -1399,7 +1399,7 @@ public sealed class CloudProjectService : ICloudProjectService
     /// </summary>
     private static string NormalizeChecksum(string? checksum) => checksum ?? string.Empty;
 
-    private static string FormatTimestamp(DateTimeOffset? value) => value?.ToLocalTime().ToString(StringTable.bLx()) ?? StringTable.egH();
+    private static string FormatTimestamp(DateTimeOffset? value) => value?.ToLocalTime().ToString() ?? StringTable.egH();
 
     /// <summary>
     /// Messages containing any of three markers are replaced by a fixed message. All others are

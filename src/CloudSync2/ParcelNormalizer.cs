@@ -418,18 +418,18 @@ public sealed class ParcelNormalizer
 
     public static string FormatDecimal(double value)
     {
-        return value.ToString(StringTable.DecimalFormat(), CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 
     public static string FormatRoundedNumber(double value)
     {
         // Midpoints go to the nearest even number, so 2.5 becomes 2 and 3.5 becomes 4.
-        return Math.Round(value, 0, MidpointRounding.ToEven).ToString(StringTable.RoundedNumberFormat(), CultureInfo.CurrentCulture);
+        return Math.Round(value, 0, MidpointRounding.ToEven).ToString(CultureInfo.CurrentCulture);
     }
 
     public static string FormatInvariantNumber(double value)
     {
-        return value.ToString(StringTable.InvariantNumberFormat(), CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 
     public static string FormatNullableNumber(double? value)

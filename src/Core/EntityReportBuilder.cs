@@ -299,7 +299,7 @@ public sealed class EntityReportBuilder
     {
         // The value is rounded to 6 places, with midpoints rounded away from zero, before
         // formatting. The invariant culture keeps the decimal separator the same on every machine.
-        return Math.Round(value, 6, MidpointRounding.AwayFromZero).ToString(StringTable.bTq(), CultureInfo.InvariantCulture);
+        return Math.Round(value, 6, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture);
     }
 
     private static string GetPolylineKindName(ScPolyline polyline)

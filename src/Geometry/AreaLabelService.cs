@@ -102,7 +102,7 @@ namespace Geometry;
 
             bool success = true;
             var message = StringTable.dHc()
-                          + area.ToString(StringTable.dHD())
+                          + area.ToString()
                           + StringTable.aRH()
                           + detectedNote;
             return new GalriNor.App.CAD.Annotation.AreaLabelOperationResult(
@@ -249,7 +249,7 @@ namespace Geometry;
             bool success = true;
             return new GalriNor.App.CAD.Annotation.AreaLabelOperationResult(
                 success,
-                StringTable.dHc() + area.ToString(StringTable.dHD()) + StringTable.aRH(),
+                StringTable.dHc() + area.ToString() + StringTable.aRH(),
                 1);
         }
 
@@ -292,7 +292,7 @@ namespace Geometry;
             return new GalriNor.App.CAD.Annotation.AreaLabelOperationResult(
                 success,
                 StringTable.dHc()
-                + area.ToString(StringTable.dHD())
+                + area.ToString()
                 + StringTable.aRH(),
                 1);
         }
@@ -685,7 +685,7 @@ namespace Geometry;
             string prefixPart = prefix ?? string.Empty;
             // Current culture is used here, so the decimal separator follows the user's locale
             // while option values are parsed with invariant culture.
-            string formatted = area.ToString(StringTable.aHG() + System.Math.Max(0, decimalPlaces), CultureInfo.CurrentCulture);
+            string formatted = area.ToString(CultureInfo.CurrentCulture);
 
             string result = prefixPart + formatted;
 

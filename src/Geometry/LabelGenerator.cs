@@ -303,7 +303,7 @@ public sealed class LabelGenerator
             foreach (ScPoint vertex in boundary.Vertices)
             {
                 // Northing (Y) is written before easting (X).
-                string text = $"{StringTable.CoordinateLabelPrefix()}{vertex.Y.ToString(StringTable.CoordinateFormat())}{StringTable.CoordinateLabelSeparator()}{vertex.X.ToString(StringTable.CoordinateFormat())}";
+                string text = $"{StringTable.CoordinateLabelPrefix()}{vertex.Y.ToString()}{StringTable.CoordinateLabelSeparator()}{vertex.X.ToString()}";
                 // The text is offset one text height up and right of the vertex. The box width is
                 // ten text heights.
                 created.Add(_labelFactory.CreateMText(document, vertex.Translate(textHeight, textHeight), text, textHeight * 10f, new LabelCreationOptions(
@@ -443,8 +443,8 @@ public sealed class LabelGenerator
     {
         // The precision value is appended to the fixed-point prefix to form the format string.
         // Invariant culture keeps the decimal point the same on every locale.
-        string eastingText = options.EastingPrefix + vertex.X.ToString($"{StringTable.FixedPointFormatPrefix()}{options.CoordinatePrecision}", System.Globalization.CultureInfo.InvariantCulture) + options.CoordinateSuffix;
-        string northingText = options.NorthingPrefix + vertex.Y.ToString($"{StringTable.FixedPointFormatPrefix()}{options.CoordinatePrecision}", System.Globalization.CultureInfo.InvariantCulture) + options.CoordinateSuffix;
+        string eastingText = options.EastingPrefix + vertex.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + options.CoordinateSuffix;
+        string northingText = options.NorthingPrefix + vertex.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + options.CoordinateSuffix;
 
         return options.CoordinateOrder == LabelBoundaryCoordinateOrder.NorthingThenEasting
             ? [northingText, eastingText]

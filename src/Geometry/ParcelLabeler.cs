@@ -43,7 +43,7 @@ public sealed class ParcelLabeler
         return _labeling.CreateLabels(
             database,
             parcels,
-            polyline => $"{PolylineMath.AbsoluteArea(polyline).ToString(StringTable.CDB())}{StringTable.bQk()}",
+            polyline => $"{PolylineMath.AbsoluteArea(polyline).ToString()}{StringTable.bQk()}",
             StringTable.hT(),
             LabelFactory.GetDefaultTextHeight(database),
             StringTable.hT());

@@ -172,7 +172,7 @@ public sealed class PointCoordinateLabeler
             textStyle);
         // All entities of one label share this group id in their XData, so the frame, fill, leader
         // and text lines can be found together later.
-        string groupId = Guid.NewGuid().ToString(StringTable.aHG());
+        string groupId = Guid.NewGuid().ToString();
         List<ScEntity> entities = [];
         TextBounds? frameBounds = null;
         if (options.DrawBoundingBox)
@@ -285,7 +285,7 @@ public sealed class PointCoordinateLabeler
     // 坐标点位置格式化
     public string FormatPointText(ScPoint point)
     {
-        return $"{StringTable.byO()}{point.X.ToString(StringTable.bJd())}{StringTable.dgs()}{point.Y.ToString(StringTable.bJd())}";
+        return $"{StringTable.byO()}{point.X.ToString()}{StringTable.dgs()}{point.Y.ToString()}";
     }
 
     private static List<(string Text, bool IsNorthing)> BuildLines(
@@ -350,8 +350,8 @@ public sealed class PointCoordinateLabeler
             [
                 CadXDataItem.FromString(role),
                 CadXDataItem.FromString(StringTable.dGI() + groupId),
-                CadXDataItem.FromString(StringTable.bSG() + point.PreciseX.ToString(StringTable.aZl(), System.Globalization.CultureInfo.InvariantCulture)),
-                CadXDataItem.FromString(StringTable.bSg() + point.PreciseY.ToString(StringTable.aZl(), System.Globalization.CultureInfo.InvariantCulture))
+                CadXDataItem.FromString(StringTable.bSG() + point.PreciseX.ToString(System.Globalization.CultureInfo.InvariantCulture)),
+                CadXDataItem.FromString(StringTable.bSg() + point.PreciseY.ToString(System.Globalization.CultureInfo.InvariantCulture))
             ]);
     }
 

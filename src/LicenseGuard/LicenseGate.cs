@@ -194,7 +194,7 @@ public class LicenseGate : ILicenseGate
             // With no snapshot or no paid-until date, the fallback label is used instead.
             DateTimeOffset? paidUntil = CurrentState.Snapshot?.PaidUntilUtc;
             string paidUntilLabel = paidUntil.HasValue
-                ? string.Concat(StringTable.ecb(), paidUntil.Value.ToUniversalTime().ToString(StringTable.BSv()), StringTable.ecC())
+                ? string.Concat(StringTable.ecb(), paidUntil.Value.ToUniversalTime().ToString(), StringTable.ecC())
                 : StringTable.ecB();
             return string.Concat(command.Name, StringTable.ecc(), paidUntilLabel, StringTable.ecD());
         }

@@ -195,7 +195,7 @@ public class ParcelEntityConverter
         }
 
         // The area is formatted with a fixed pattern and suffix from the string table.
-        var areaText = record.Area.ToString(StringTable.JI()) + StringTable.bQk();
+        var areaText = record.Area.ToString() + StringTable.bQk();
         entities.Add(new ScMText(center.Translate(0f, -textHeight * 3f), areaText, textHeight, textHeight * 20f, StringTable.hT(), "CONTINUOUS", StringTable.bHv(), -1f, null));
 
         foreach (var corner in record.Corners)

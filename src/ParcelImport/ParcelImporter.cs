@@ -212,7 +212,7 @@ public sealed class ParcelImporter
 
 		Dictionary<string, object> entry = new(StringComparer.OrdinalIgnoreCase)
 		{
-			[StringTable.PolylineColumn()] = polyline.Id.ToString(StringTable.IdFormat()),
+			[StringTable.PolylineColumn()] = polyline.Id.ToString(),
 			[StringTable.HandleColumn()] = polyline.EnsureHandle(),
 			[StringTable.LayerColumn()] = polyline.LayerName,
 			[StringTable.DefinedAsColumn()] = definedAs,
@@ -223,7 +223,7 @@ public sealed class ParcelImporter
 			[StringTable.AreaColumn()] = areaSquareMetres,
 			[StringTable.SourceColumn()] = StringTable.ParcelXDataAppName(),
 			[StringTable.DecisionColumn()] = StringTable.ParcelGenerationSheet(),
-			[StringTable.GeneratedUtcColumn()] = DateTimeOffset.UtcNow.ToString(StringTable.UtcTimestampFormat())
+			[StringTable.GeneratedUtcColumn()] = DateTimeOffset.UtcNow.ToString()
 		};
 
 		// Existing rows are copied into new case-insensitive dictionaries, and a stored value of
@@ -262,7 +262,7 @@ public sealed class ParcelImporter
 			[StringTable.LabelParcelNumberColumn()] = options.LabelParcelNumber.ToString(CultureInfo.InvariantCulture),
 			[StringTable.LabelSurveyNumberColumn()] = options.LabelSurveyNumber.ToString(CultureInfo.InvariantCulture),
 			[StringTable.LabelClaimantColumn()] = options.LabelClaimant.ToString(CultureInfo.InvariantCulture),
-			[StringTable.SavedUtcColumn()] = DateTimeOffset.UtcNow.ToString(StringTable.UtcTimestampFormat())
+			[StringTable.SavedUtcColumn()] = DateTimeOffset.UtcNow.ToString()
 		};
 
 		SidecarStore.StoreValueSet(sidecar, StringTable.ParcelGenerationSheet(), data, true);

@@ -83,7 +83,7 @@ public sealed class ParcelLotEditor
         }
         // Area is the absolute value of the signed area, so the result does not depend on vertex
         // winding. For a 10 by 20 rectangle it is 200 whichever way the vertices run.
-        LotInfoEntity lotInfo = new LotInfoEntity(polyline.Id.ToString(StringTable.aHG()), polyline.EnsureHandle(), text, details.LotNumber.Trim(), details.Claimant.Trim(), priorityNumber, objectCount, StripBlockPrefix(details.BlockNumber), Math.Abs(LotInfoBuilder.PolygonSignedArea(polyline.Vertices)));
+        LotInfoEntity lotInfo = new LotInfoEntity(polyline.Id.ToString(), polyline.EnsureHandle(), text, details.LotNumber.Trim(), details.Claimant.Trim(), priorityNumber, objectCount, StripBlockPrefix(details.BlockNumber), Math.Abs(LotInfoBuilder.PolygonSignedArea(polyline.Vertices)));
         WriteLotXData(polyline, lotInfo);
         WriteSidecarLotInfo(nodData, lotInfo);
         drawing.MarkDirty();
@@ -241,7 +241,7 @@ public sealed class ParcelLotEditor
         {
             rows.AddRange(ReadParcelRows(value2));
         }
-        string entityId = polyline.Id.ToString(StringTable.aHG());
+        string entityId = polyline.Id.ToString();
         string handle = polyline.EnsureHandle();
         Dictionary<string, object>? dictionary = rows.FirstOrDefault((Dictionary<string, object> row) => string.Equals(Convert.ToString(row.GetValueOrDefault(ParcelLotInfoRules.KeyEntityId), CultureInfo.InvariantCulture), entityId, StringComparison.OrdinalIgnoreCase) || string.Equals(Convert.ToString(row.GetValueOrDefault(ParcelLotInfoRules.KeyHandle), CultureInfo.InvariantCulture), handle, StringComparison.OrdinalIgnoreCase));
         if (dictionary == null)

@@ -318,10 +318,10 @@ namespace ParcelImport
             // boundary[0] is the vertex nearest the click after tracing, and serves as the
             // fallback for choosing which piece is the cut.
             ScPoint origin = boundary[0];
-            log.Add(StringTable.cnB() + origin.X.ToString(StringTable.bOP()) + StringTable.iR() + origin.Y.ToString(StringTable.bOP()) + StringTable.Bbb());
-            log.Add(StringTable.cnb() + targetArea.ToString(StringTable.mq()));
+            log.Add(StringTable.cnB() + origin.X.ToString() + StringTable.iR() + origin.Y.ToString() + StringTable.Bbb());
+            log.Add(StringTable.cnb() + targetArea.ToString());
             log.Add(StringTable.cnC());
-            log.Add(StringTable.cnc() + targetArea.ToString(StringTable.mq()) + StringTable.cnD() + .1.ToString(StringTable.mq()) + StringTable.cnd() + Perimeter(boundary).ToString(StringTable.mq()));
+            log.Add(StringTable.cnc() + targetArea.ToString() + StringTable.cnD() + .1.ToString() + StringTable.cnd() + Perimeter(boundary).ToString());
             // Three stages run in sequence, each starting from the previous best: bisection along
             // the perimeter, then coarse sampling with local zoom, then golden-section search. A
             // later stage only replaces the answer when its error is strictly lower.
@@ -348,16 +348,16 @@ namespace ParcelImport
             // allows 50; target 0.5 allows 0.1.
             if (areaError > Math.Max(.1, targetArea * .1))
             {
-                log.Add(StringTable.cnF() + areaError.ToString(StringTable.mq()));
+                log.Add(StringTable.cnF() + areaError.ToString());
                 return PartitionSubdivisionSolveResult.Failure(StringTable.cnf(), log);
             }
 
             log.Add(StringTable.cnG());
-            log.Add(StringTable.cng() + split.LineStart.X.ToString(StringTable.bOP()) + StringTable.iR() + split.LineStart.Y.ToString(StringTable.bOP()) + StringTable.cnH() + split.LineEnd.X.ToString(StringTable.bOP()) + StringTable.iR() + split.LineEnd.Y.ToString(StringTable.bOP()) + StringTable.Bbb());
-            log.Add(StringTable.cnh() + split.CutArea.ToString(StringTable.mq()) + StringTable.cnI());
-            log.Add(StringTable.cni() + split.RemainderArea.ToString(StringTable.mq()) + StringTable.cnI());
-            log.Add(StringTable.cnJ() + targetArea.ToString(StringTable.mq()) + StringTable.cnI());
-            log.Add(StringTable.cnj() + areaError.ToString(StringTable.mq()) + StringTable.cnI());
+            log.Add(StringTable.cng() + split.LineStart.X.ToString() + StringTable.iR() + split.LineStart.Y.ToString() + StringTable.cnH() + split.LineEnd.X.ToString() + StringTable.iR() + split.LineEnd.Y.ToString() + StringTable.Bbb());
+            log.Add(StringTable.cnh() + split.CutArea.ToString() + StringTable.cnI());
+            log.Add(StringTable.cni() + split.RemainderArea.ToString() + StringTable.cnI());
+            log.Add(StringTable.cnJ() + targetArea.ToString() + StringTable.cnI());
+            log.Add(StringTable.cnj() + areaError.ToString() + StringTable.cnI());
             return new PartitionSubdivisionSolveResult(true, StringTable.cnK(), log, split.LineStart, split.LineEnd, new ScPolyline(split.CutPolygon, StringTable.jF(), StringTable.bHx(), StringTable.bHv(), -1, true, 0, null, null), new ScPolyline(split.RemainderPolygon, StringTable.jF(), StringTable.bHx(), StringTable.bHv(), -1, true, 0, null, null), split.CutArea, split.RemainderArea, areaError, totalArea);
         }
 
@@ -381,7 +381,7 @@ namespace ParcelImport
             }
 
             ScPoint origin = boundary[0];
-            log.Add(StringTable.cnl() + pivot.X.ToString(StringTable.bOP()) + StringTable.iR() + pivot.Y.ToString(StringTable.bOP()) + StringTable.Bbb());
+            log.Add(StringTable.cnl() + pivot.X.ToString() + StringTable.iR() + pivot.Y.ToString() + StringTable.Bbb());
             log.Add(StringTable.cnM());
             double bestAngle = 0;
             double bestError = double.MaxValue;
@@ -438,17 +438,17 @@ namespace ParcelImport
 
             if (bestError > Math.Max(.1, targetArea * .1))
             {
-                log.Add(StringTable.cnF() + bestError.ToString(StringTable.mq()));
+                log.Add(StringTable.cnF() + bestError.ToString());
                 return PartitionSubdivisionSolveResult.Failure(StringTable.cnm(), log);
             }
 
             log.Add(StringTable.cnG());
-            log.Add(StringTable.cnN() + (bestAngle * 180 / Math.PI).ToString(StringTable.bOP()) + StringTable.cnn());
-            log.Add(StringTable.cng() + bestSplit.LineStart.X.ToString(StringTable.bOP()) + StringTable.iR() + bestSplit.LineStart.Y.ToString(StringTable.bOP()) + StringTable.cnH() + bestSplit.LineEnd.X.ToString(StringTable.bOP()) + StringTable.iR() + bestSplit.LineEnd.Y.ToString(StringTable.bOP()) + StringTable.Bbb());
-            log.Add(StringTable.cnh() + bestSplit.CutArea.ToString(StringTable.mq()) + StringTable.cnI());
-            log.Add(StringTable.cni() + bestSplit.RemainderArea.ToString(StringTable.mq()) + StringTable.cnI());
-            log.Add(StringTable.cnJ() + targetArea.ToString(StringTable.mq()) + StringTable.cnI());
-            log.Add(StringTable.cnj() + bestError.ToString(StringTable.mq()) + StringTable.cnI());
+            log.Add(StringTable.cnN() + (bestAngle * 180 / Math.PI).ToString() + StringTable.cnn());
+            log.Add(StringTable.cng() + bestSplit.LineStart.X.ToString() + StringTable.iR() + bestSplit.LineStart.Y.ToString() + StringTable.cnH() + bestSplit.LineEnd.X.ToString() + StringTable.iR() + bestSplit.LineEnd.Y.ToString() + StringTable.Bbb());
+            log.Add(StringTable.cnh() + bestSplit.CutArea.ToString() + StringTable.cnI());
+            log.Add(StringTable.cni() + bestSplit.RemainderArea.ToString() + StringTable.cnI());
+            log.Add(StringTable.cnJ() + targetArea.ToString() + StringTable.cnI());
+            log.Add(StringTable.cnj() + bestError.ToString() + StringTable.cnI());
             return new PartitionSubdivisionSolveResult(true, StringTable.cnO(), log, bestSplit.LineStart, bestSplit.LineEnd, new ScPolyline(bestSplit.CutPolygon, StringTable.jF(), StringTable.bHx(), StringTable.bHv(), -1, true, 0, null, null), new ScPolyline(bestSplit.RemainderPolygon, StringTable.jF(), StringTable.bHx(), StringTable.bHv(), -1, true, 0, null, null), bestSplit.CutArea, bestSplit.RemainderArea, bestError, totalArea);
         }
 
@@ -471,10 +471,10 @@ namespace ParcelImport
             }
 
             ScPoint origin = boundary[0];
-            log.Add(StringTable.cnB() + origin.X.ToString(StringTable.bOP()) + StringTable.iR() + origin.Y.ToString(StringTable.bOP()) + StringTable.Bbb());
-            log.Add(StringTable.cnb() + targetArea.ToString(StringTable.mq()));
+            log.Add(StringTable.cnB() + origin.X.ToString() + StringTable.iR() + origin.Y.ToString() + StringTable.Bbb());
+            log.Add(StringTable.cnb() + targetArea.ToString());
             log.Add(StringTable.cnp());
-            log.Add(StringTable.cnc() + targetArea.ToString(StringTable.mq()) + StringTable.cnD() + .1.ToString(StringTable.mq()) + StringTable.cnd() + Perimeter(boundary).ToString(StringTable.mq()));
+            log.Add(StringTable.cnc() + targetArea.ToString() + StringTable.cnD() + .1.ToString() + StringTable.cnd() + Perimeter(boundary).ToString());
             double? distance = this.SolveAlongGuide(boundary, guideLine, targetArea, origin, cutSidePoint, log);
             if (!distance.HasValue)
             {
@@ -490,9 +490,9 @@ namespace ParcelImport
                 return PartitionSubdivisionSolveResult.Failure(StringTable.cnq(), log);
             }
 
-            log.Add(StringTable.cnR() + tangent.X.ToString(StringTable.bOP()) + StringTable.iR() + tangent.Y.ToString(StringTable.bOP()) + StringTable.Bbb());
-            log.Add(StringTable.cnr() + normal.X.ToString(StringTable.bOP()) + StringTable.iR() + normal.Y.ToString(StringTable.bOP()) + StringTable.Bbb());
-            log.Add(StringTable.cnS() + dot.ToString(StringTable.byK()));
+            log.Add(StringTable.cnR() + tangent.X.ToString() + StringTable.iR() + tangent.Y.ToString() + StringTable.Bbb());
+            log.Add(StringTable.cnr() + normal.X.ToString() + StringTable.iR() + normal.Y.ToString() + StringTable.Bbb());
+            log.Add(StringTable.cnS() + dot.ToString());
             PartitionSplitResult split = this.SplitAlongDirection(boundary, anchor, normal, origin, cutSidePoint, targetArea, log, true);
             if (!split.Success)
             {
@@ -502,16 +502,16 @@ namespace ParcelImport
             double areaError = Math.Abs(split.CutArea - targetArea);
             if (areaError > Math.Max(.1, targetArea * .1))
             {
-                log.Add(StringTable.cnF() + areaError.ToString(StringTable.mq()));
+                log.Add(StringTable.cnF() + areaError.ToString());
                 return PartitionSubdivisionSolveResult.Failure(StringTable.cns(), log);
             }
 
             log.Add(StringTable.cnG());
-            log.Add(StringTable.cng() + split.LineStart.X.ToString(StringTable.bOP()) + StringTable.iR() + split.LineStart.Y.ToString(StringTable.bOP()) + StringTable.cnH() + split.LineEnd.X.ToString(StringTable.bOP()) + StringTable.iR() + split.LineEnd.Y.ToString(StringTable.bOP()) + StringTable.Bbb());
-            log.Add(StringTable.cnh() + split.CutArea.ToString(StringTable.mq()) + StringTable.cnI());
-            log.Add(StringTable.cni() + split.RemainderArea.ToString(StringTable.mq()) + StringTable.cnI());
-            log.Add(StringTable.cnJ() + targetArea.ToString(StringTable.mq()) + StringTable.cnI());
-            log.Add(StringTable.cnj() + areaError.ToString(StringTable.mq()) + StringTable.cnI());
+            log.Add(StringTable.cng() + split.LineStart.X.ToString() + StringTable.iR() + split.LineStart.Y.ToString() + StringTable.cnH() + split.LineEnd.X.ToString() + StringTable.iR() + split.LineEnd.Y.ToString() + StringTable.Bbb());
+            log.Add(StringTable.cnh() + split.CutArea.ToString() + StringTable.cnI());
+            log.Add(StringTable.cni() + split.RemainderArea.ToString() + StringTable.cnI());
+            log.Add(StringTable.cnJ() + targetArea.ToString() + StringTable.cnI());
+            log.Add(StringTable.cnj() + areaError.ToString() + StringTable.cnI());
             return new PartitionSubdivisionSolveResult(true, StringTable.cnT(), log, split.LineStart, split.LineEnd, new ScPolyline(split.CutPolygon, StringTable.jF(), StringTable.bHx(), StringTable.bHv(), -1, true, 0, null, null), new ScPolyline(split.RemainderPolygon, StringTable.jF(), StringTable.bHx(), StringTable.bHv(), -1, true, 0, null, null), split.CutArea, split.RemainderArea, areaError, totalArea);
         }
 
@@ -614,7 +614,7 @@ namespace ParcelImport
 
                     if (error < .1)
                     {
-                        log.Add(StringTable.cnu() + (iteration + 1) + StringTable.cnV() + error.ToString(StringTable.mq()));
+                        log.Add(StringTable.cnu() + (iteration + 1) + StringTable.cnV() + error.ToString());
                         return middle;
                     }
 
@@ -631,7 +631,7 @@ namespace ParcelImport
                 }
             }
 
-            log.Add(StringTable.cnv() + bestError.ToString(StringTable.mq()) + StringTable.cnW());
+            log.Add(StringTable.cnv() + bestError.ToString() + StringTable.cnW());
             return best;
         }
 
@@ -693,7 +693,7 @@ namespace ParcelImport
                 step /= 10;
             }
 
-            log.Add(StringTable.cnY() + bestError.ToString(StringTable.mq()) + StringTable.cnW());
+            log.Add(StringTable.cnY() + bestError.ToString() + StringTable.cnW());
             // No valid sample at all leaves bestError at MaxValue; the negated check also treats
             // NaN as failure.
             if (!(bestError < double.MaxValue))
@@ -751,7 +751,7 @@ namespace ParcelImport
                 }
             }
 
-            log.Add(StringTable.cnZ() + bestError.ToString(StringTable.mq()) + StringTable.cnW());
+            log.Add(StringTable.cnZ() + bestError.ToString() + StringTable.cnW());
             if (!(bestError < double.MaxValue))
             {
                 return null;
@@ -832,7 +832,7 @@ namespace ParcelImport
                 step /= 8;
             }
 
-            log.Add(StringTable.cOB() + bestError.ToString(StringTable.mq()) + StringTable.cnW());
+            log.Add(StringTable.cOB() + bestError.ToString() + StringTable.cnW());
             if (!(bestError < double.MaxValue))
             {
                 return null;
@@ -1063,9 +1063,9 @@ namespace ParcelImport
             log.Add(StringTable.cOD());
             log.Add(StringTable.cOC());
             log.Add(StringTable.cOd());
-            log.Add(StringTable.cOE() + targetArea.ToString(StringTable.bOP()) + StringTable.bQk());
+            log.Add(StringTable.cOE() + targetArea.ToString() + StringTable.bQk());
             double totalArea = Math.Abs(this.bearingMath.ComputeSignedArea(boundary));
-            log.Add(StringTable.cOe() + totalArea.ToString(StringTable.bOP()) + StringTable.bQk());
+            log.Add(StringTable.cOe() + totalArea.ToString() + StringTable.bQk());
             // The strip must be strictly between 0 and the whole parcel area.
             if (targetArea <= 0)
             {
@@ -1074,7 +1074,7 @@ namespace ParcelImport
 
             if (targetArea >= totalArea)
             {
-                return PartitionOffsetSolveResult.Failure(StringTable.cOf() + targetArea.ToString(StringTable.mq()) + StringTable.cOG() + totalArea.ToString(StringTable.mq()) + StringTable.bKp(), log);
+                return PartitionOffsetSolveResult.Failure(StringTable.cOf() + targetArea.ToString() + StringTable.cOG() + totalArea.ToString() + StringTable.bKp(), log);
             }
 
             if (!this.SolveOffsetDistance(boundary, edges, referencePoint, initialOffset, targetArea, log, out double offset, out double achievedArea))
@@ -1082,15 +1082,15 @@ namespace ParcelImport
                 return PartitionOffsetSolveResult.Failure(StringTable.cOg(), log);
             }
 
-            log.Add(StringTable.cOH() + offset.ToString(StringTable.bOP()) + StringTable.cOh() + targetArea.ToString(StringTable.bOP()) + StringTable.cOI() + achievedArea.ToString(StringTable.bOP()) + StringTable.cOi());
+            log.Add(StringTable.cOH() + offset.ToString() + StringTable.cOh() + targetArea.ToString() + StringTable.cOI() + achievedArea.ToString() + StringTable.cOi());
             return this.BuildOffsetResult(boundary, edges, referencePoint, offset, targetArea, log);
         }
 
         private PartitionOffsetSolveResult BuildOffsetResult(IReadOnlyList<ScPoint> boundary, IReadOnlyList<int> edges, ScPoint referencePoint, double offset, double targetArea, List<string> log)
         {
             double totalArea = Math.Abs(this.bearingMath.ComputeSignedArea(boundary));
-            log.Add(StringTable.cOe() + totalArea.ToString(StringTable.bOP()) + StringTable.bQk());
-            log.Add(StringTable.cOJ() + offset.ToString(StringTable.bOP()));
+            log.Add(StringTable.cOe() + totalArea.ToString() + StringTable.bQk());
+            log.Add(StringTable.cOJ() + offset.ToString());
             if (boundary.Count < 3 || totalArea <= .001)
             {
                 return PartitionOffsetSolveResult.Failure(StringTable.cOj(), log);
@@ -1126,13 +1126,13 @@ namespace ParcelImport
             // The gap is only meaningful for the tolerance solve; for a plain offset the target is
             // 0 and the gap is reported as 0.
             double targetGap = targetArea > 0 ? Math.Abs(stripArea - targetArea) : 0;
-            log.Add(StringTable.cOl() + referencePoint.X.ToString(StringTable.bOP()) + StringTable.iR() + referencePoint.Y.ToString(StringTable.bOP()) + StringTable.Bbb());
-            log.Add(StringTable.cOM() + signedOffset.ToString(StringTable.bOP()));
-            log.Add(StringTable.cOm() + stripArea.ToString(StringTable.bOP()) + StringTable.bQk());
-            log.Add(StringTable.cni() + remainderArea.ToString(StringTable.bOP()) + StringTable.bQk());
+            log.Add(StringTable.cOl() + referencePoint.X.ToString() + StringTable.iR() + referencePoint.Y.ToString() + StringTable.Bbb());
+            log.Add(StringTable.cOM() + signedOffset.ToString());
+            log.Add(StringTable.cOm() + stripArea.ToString() + StringTable.bQk());
+            log.Add(StringTable.cni() + remainderArea.ToString() + StringTable.bQk());
             if (targetArea > 0)
             {
-                log.Add(StringTable.cON() + targetGap.ToString(StringTable.bOP()) + StringTable.bQk());
+                log.Add(StringTable.cON() + targetGap.ToString() + StringTable.bQk());
             }
 
             log.Add(StringTable.cOn() + offsetLine.Count);
@@ -1180,7 +1180,7 @@ namespace ParcelImport
                 }
             }
 
-            log.Add(StringTable.cOo() + high.ToString(StringTable.bOP()) + StringTable.cOP() + area.ToString(StringTable.bOP()) + StringTable.cOp() + limit.ToString(StringTable.bOP()) + StringTable.aRH());
+            log.Add(StringTable.cOo() + high.ToString() + StringTable.cOP() + area.ToString() + StringTable.cOp() + limit.ToString() + StringTable.aRH());
             // The target was never reached within the cap, so no bracket exists.
             if (area < targetArea - tolerance)
             {
@@ -1713,7 +1713,7 @@ namespace ParcelImport
             PartitionCandidate second = hits[1];
             if (writeLog)
             {
-                log.Add(StringTable.cOS() + first.Point.X.ToString(StringTable.bOP()) + StringTable.iR() + first.Point.Y.ToString(StringTable.bOP()) + StringTable.cOs() + second.Point.X.ToString(StringTable.bOP()) + StringTable.iR() + second.Point.Y.ToString(StringTable.bOP()) + StringTable.bKp());
+                log.Add(StringTable.cOS() + first.Point.X.ToString() + StringTable.iR() + first.Point.Y.ToString() + StringTable.cOs() + second.Point.X.ToString() + StringTable.iR() + second.Point.Y.ToString() + StringTable.bKp());
             }
 
             // The two pieces walk the outline in opposite directions between the same two hits, so
@@ -1795,10 +1795,10 @@ namespace ParcelImport
 
             if (writeLog)
             {
-                log.Add(StringTable.cOW() + totalArea.ToString(StringTable.mq()) + StringTable.cnI());
-                log.Add(StringTable.cOw() + firstArea.ToString(StringTable.mq()) + StringTable.cOX() + secondArea.ToString(StringTable.mq()) + StringTable.cOx() + (firstArea + secondArea).ToString(StringTable.mq()));
-                log.Add(StringTable.cOY() + cutArea.ToString(StringTable.mq()) + StringTable.cnI());
-                log.Add(StringTable.cOy() + remainderArea.ToString(StringTable.mq()) + StringTable.cnI());
+                log.Add(StringTable.cOW() + totalArea.ToString() + StringTable.cnI());
+                log.Add(StringTable.cOw() + firstArea.ToString() + StringTable.cOX() + secondArea.ToString() + StringTable.cOx() + (firstArea + secondArea).ToString());
+                log.Add(StringTable.cOY() + cutArea.ToString() + StringTable.cnI());
+                log.Add(StringTable.cOy() + remainderArea.ToString() + StringTable.cnI());
                 log.Add(StringTable.cOZ() + reason + StringTable.aRH());
             }
 
@@ -1903,7 +1903,7 @@ namespace ParcelImport
 
             if (targetArea >= totalArea)
             {
-                error = StringTable.coA() + targetArea.ToString(StringTable.mq()) + StringTable.coa() + totalArea.ToString(StringTable.mq()) + StringTable.bKp();
+                error = StringTable.coA() + targetArea.ToString() + StringTable.coa() + totalArea.ToString() + StringTable.bKp();
                 return false;
             }
 

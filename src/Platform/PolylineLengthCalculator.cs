@@ -54,7 +54,7 @@ public sealed class PolylineLengthCalculator
         return total;
     }
 
-    public string FormatLength(double length) => length.ToString(StringTable.LengthFormat(), CultureInfo.CurrentCulture);
+    public string FormatLength(double length) => length.ToString(CultureInfo.CurrentCulture);
 
     public static double BulgeSegmentLength(ScPoint start, ScPoint end, float bulge)
     {

@@ -43,6 +43,6 @@ public sealed class RoundedAreaCalculator
     public string FormatRounded(double value, int decimals)
     {
         decimals = Math.Clamp(decimals, 0, 15);
-        return value.ToString(StringTable.FixedPointFormatPrefix() + decimals.ToString(CultureInfo.InvariantCulture), CultureInfo.CurrentCulture);
+        return value.ToString(CultureInfo.CurrentCulture);
     }
 }

@@ -246,7 +246,7 @@ namespace Subdivision
       // A positive scale stored in the sidecar wins. Zero, negative or unparsable values fall back
       // to a scale computed from the bounds.
       if (double.TryParse(LookupSidecarValue(sidecar, StringTable.cp()), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result) && result > 0.0)
-        return result.ToString(StringTable.n(), CultureInfo.InvariantCulture);
+        return result.ToString(CultureInfo.InvariantCulture);
       string scaleName = PlotScaleCalculator.ResolvePlotScaleName(bounds.MaxDistance, null);
       return scaleName.Equals(StringTable.CHX(), StringComparison.OrdinalIgnoreCase) ? StringTable.iE() : scaleName;
     }
@@ -313,7 +313,7 @@ namespace Subdivision
       values[StringTable.bSH()] = StringTable.CachedString12890();
       // The timestamp is UTC with invariant culture, so output does not depend on the machine's
       // locale or time zone.
-      values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh(), CultureInfo.InvariantCulture);
+      values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(CultureInfo.InvariantCulture);
     }
 
     private static Dictionary<string, object> BuildSidecarDictionary(CadDrawing drawing, SheetBoundary sheet, string activeDocumentPath)

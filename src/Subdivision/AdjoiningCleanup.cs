@@ -104,9 +104,9 @@ namespace Subdivision
                 var dx = sheetCenter.PreciseX - guideCenter.PreciseX;
                 var dy = sheetCenter.PreciseY - guideCenter.PreciseY;
 
-                log($"{StringTable.CachedString12735()}{sheet.SheetNumber}{StringTable.CachedString12736()}{sheetCenter.PreciseX.ToString(StringTable.iF())}{StringTable.iR()}{sheetCenter.PreciseY.ToString(StringTable.iF())}{StringTable.Bbb()}");
-                log($"{StringTable.CachedString12737()}{guideCenter.PreciseX.ToString(StringTable.iF())}{StringTable.iR()}{guideCenter.PreciseY.ToString(StringTable.iF())}{StringTable.Bbb()}");
-                log($"{StringTable.CachedString12738()}{dx.ToString(StringTable.iF())}{StringTable.iR()}{dy.ToString(StringTable.iF())}{StringTable.Bbb()}");
+                log($"{StringTable.CachedString12735()}{sheet.SheetNumber}{StringTable.CachedString12736()}{sheetCenter.PreciseX.ToString()}{StringTable.iR()}{sheetCenter.PreciseY.ToString()}{StringTable.Bbb()}");
+                log($"{StringTable.CachedString12737()}{guideCenter.PreciseX.ToString()}{StringTable.iR()}{guideCenter.PreciseY.ToString()}{StringTable.Bbb()}");
+                log($"{StringTable.CachedString12738()}{dx.ToString()}{StringTable.iR()}{dy.ToString()}{StringTable.Bbb()}");
 
                 // Guides already within LineTolerance of the sheet centre are left alone rather
                 // than moved by a rounding-sized step.
@@ -279,7 +279,7 @@ namespace Subdivision
                 converted++;
             }
 
-            log($"{StringTable.CachedString12785()}{converted}{StringTable.CachedString12786()}{sheetNumber}{StringTable.CachedString12787()}{offsetDistance.ToString(StringTable.JI(), CultureInfo.InvariantCulture)}{StringTable.aRH()}");
+            log($"{StringTable.CachedString12785()}{converted}{StringTable.CachedString12786()}{sheetNumber}{StringTable.CachedString12787()}{offsetDistance.ToString(CultureInfo.InvariantCulture)}{StringTable.aRH()}");
 
             return converted;
         }

@@ -170,7 +170,7 @@ public static class GeoMath
             angleUnit.IndexOf(R.CDD(), StringComparison.OrdinalIgnoreCase) >= 0 ||
             angleUnit.Contains('.', StringComparison.Ordinal);
         if (isDecimalUnit)
-            return $"{angle.ToString(R.iF())}{R.X()}";
+            return $"{angle.ToString()}{R.X()}";
 
         // The cast truncates toward zero. Callers pass a quadrant angle in 0..90, so this is the
         // floor.
@@ -195,7 +195,7 @@ public static class GeoMath
                 minute = 0;
                 degree++;
             }
-            return $"{degree.ToString(R.bPB())}{R.X()}{minute.ToString(R.bPB())}{R.Y()}{second.ToString(R.bPB())}{R.BBK()}";
+            return $"{degree.ToString()}{R.X()}{minute.ToString()}{R.Y()}{second.ToString()}{R.BBK()}";
         }
         else
         {
@@ -207,7 +207,7 @@ public static class GeoMath
                 degree += minute / 60;
                 minute %= 60;
             }
-            return $"{degree.ToString(R.bPB())}{R.X()}{minute.ToString(R.bPB())}{R.Y()}";
+            return $"{degree.ToString()}{R.X()}{minute.ToString()}{R.Y()}";
         }
     }
 
@@ -297,8 +297,8 @@ public static class GeoMath
         // stored as 1.2349999 still rounds as 1.235. Example: 1.235 at 2 decimals passes through
         // "1.235" and becomes 1.24 under ToEven.
         var rounded = Math.Round(value, decimals + 1);
-        var rounder = decimal.Parse(rounded.ToString(R.aZn() + (decimals + 1), FormattingCulture), FormattingCulture);
-        return decimal.Round(rounder, decimals, MidpointRounding.ToEven).ToString(R.aHG() + decimals, FormattingCulture);
+        var rounder = decimal.Parse(rounded.ToString(FormattingCulture), FormattingCulture);
+        return decimal.Round(rounder, decimals, MidpointRounding.ToEven).ToString(FormattingCulture);
     }
 
     public static int ReadPrecision(IReadOnlyDictionary<string, string> settings) =>

@@ -110,7 +110,7 @@ public sealed class PlotScaleCalculator
         {
             return new SurveyPlottingPickResult(
                 false,
-                $"{StringTable.rl()}{label}{StringTable.CVZ()}{maxSpan.ToString(StringTable.CDB())}{StringTable.EGU()}");
+                $"{StringTable.rl()}{label}{StringTable.CVZ()}{maxSpan.ToString()}{StringTable.EGU()}");
         }
 
         var format = "F" + Math.Max(0, precision).ToString(CultureInfo.InvariantCulture);

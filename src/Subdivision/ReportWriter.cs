@@ -29,7 +29,7 @@ public sealed class ReportWriter
         builder.AppendLine(StringTable.CachedString12935());
         builder.AppendLine(StringTable.CachedString12936());
         builder.AppendLine(StringTable.CachedString12935());
-        builder.AppendLine(StringTable.CbK() + DateTime.Now.ToString(StringTable.bLx()));
+        builder.AppendLine(StringTable.CbK() + DateTime.Now.ToString());
         builder.AppendLine(StringTable.CachedString12937() + layout.Regulation);
         builder.AppendLine();
 

@@ -66,7 +66,7 @@ public sealed class SubdivisionBoundaryBuilder
         return new SubdivisionBoundaryCreationResult(
             true,
             polylineName + StringTable.CachedString12933() +
-            traceResult.Area.ToString(StringTable.mq()) + StringTable.CachedString12934() +
+            traceResult.Area.ToString() + StringTable.CachedString12934() +
             layerName + StringTable.Y(),
             traceResult.Area);
     }

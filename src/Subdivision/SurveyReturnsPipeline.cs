@@ -154,7 +154,7 @@ public sealed class SurveyReturnsPipeline
             return new SurveyReturnsPipelineResult(false, StringTable.EzI(), steps, reportLines, root);
         }
 
-        ReportStep(1, $"{StringTable.Ezi()}{plotting.PlotScale.ToString(StringTable.JI(), CultureInfo.InvariantCulture)}{StringTable.EzJ()}{FormatPoint(plotting.Center)}{StringTable.CBL()}{plotting.CenterSource}{StringTable.aRH()}");
+        ReportStep(1, $"{StringTable.Ezi()}{plotting.PlotScale.ToString(CultureInfo.InvariantCulture)}{StringTable.EzJ()}{FormatPoint(plotting.Center)}{StringTable.CBL()}{plotting.CenterSource}{StringTable.aRH()}");
 
         // Cleanup must run before the title block goes in. It removes every block reference in the
         // drawing, so running it afterwards would delete the new title block and make step 1.1
@@ -187,14 +187,14 @@ public sealed class SurveyReturnsPipeline
 
         double centerX = plotting.Center.PreciseX;
         double centerY = plotting.Center.PreciseY;
-        RecordStep(steps, 2d, StringTable.Ezl(), $"{StringTable.EzM()}{plotting.CenterSource}{StringTable.Ezm()}{centerX.ToString(StringTable.JI(), CultureInfo.InvariantCulture)}{StringTable.bxs()}{centerY.ToString(StringTable.JI(), CultureInfo.InvariantCulture)}{StringTable.aRH()}");
+        RecordStep(steps, 2d, StringTable.Ezl(), $"{StringTable.EzM()}{plotting.CenterSource}{StringTable.Ezm()}{centerX.ToString(CultureInfo.InvariantCulture)}{StringTable.bxs()}{centerY.ToString(CultureInfo.InvariantCulture)}{StringTable.aRH()}");
         ReportStep(20, steps[^1].Message);
 
         double plottingScale = plotting.PlotScale;
         // The text height factor is the plot scale divided by 1000. For example, scale 500 gives
         // 0.5.
         double scaleHeight = plottingScale / 1000d;
-        RecordStep(steps, 3d, StringTable.EzN(), $"{StringTable.Ezn()}{plotting.PlotScaleSource}{StringTable.EzO()}{plottingScale.ToString(StringTable.JI(), CultureInfo.InvariantCulture)}{StringTable.Ezo()}{scaleHeight.ToString(StringTable.JI(), CultureInfo.InvariantCulture)}{StringTable.aRH()}");
+        RecordStep(steps, 3d, StringTable.EzN(), $"{StringTable.Ezn()}{plotting.PlotScaleSource}{StringTable.EzO()}{plottingScale.ToString(CultureInfo.InvariantCulture)}{StringTable.Ezo()}{scaleHeight.ToString(CultureInfo.InvariantCulture)}{StringTable.aRH()}");
         ReportStep(30, steps[^1].Message);
 
         // The anchors are offset from the centre in fractions of the plot scale, so the layout
@@ -616,7 +616,7 @@ public sealed class SurveyReturnsPipeline
             [StringTable.CWm()] = StringTable.bLI(),
             [StringTable.boR()] = StringTable.axi(),
             [StringTable.bSH()] = StringTable.CWN(),
-            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh()),
+            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(),
         };
     }
 
@@ -739,12 +739,12 @@ public sealed class SurveyReturnsPipeline
 
     private static string FormatPoint(ScPoint point)
     {
-        return $"{StringTable.BbB()}{point.PreciseX.ToString(StringTable.JI(), CultureInfo.InvariantCulture)}{StringTable.iR()}{point.PreciseY.ToString(StringTable.JI(), CultureInfo.InvariantCulture)}{StringTable.Bbb()}";
+        return $"{StringTable.BbB()}{point.PreciseX.ToString(CultureInfo.InvariantCulture)}{StringTable.iR()}{point.PreciseY.ToString(CultureInfo.InvariantCulture)}{StringTable.Bbb()}";
     }
 
     private static string FormatNumber(double value)
     {
-        return value.ToString(StringTable.aRx(), CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -755,7 +755,7 @@ public sealed class SurveyReturnsPipeline
     {
         if (!(Math.Abs(number - Math.Round(number)) < 0.0001))
         {
-            return number.ToString(StringTable.bdX(), CultureInfo.InvariantCulture);
+            return number.ToString(CultureInfo.InvariantCulture);
         }
 
         return ((int)Math.Round(number)).ToString(CultureInfo.InvariantCulture);

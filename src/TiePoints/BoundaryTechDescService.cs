@@ -551,7 +551,7 @@ public sealed class BoundaryTechDescService
             [StringTable.CXW()] = StringTable.bpk(),
             [StringTable.boR()] = StringTable.aXy(),
             [StringTable.bSH()] = (applyConformance ? StringTable.CXX() : StringTable.CXw()),
-            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
         };
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.bOb(), values, true);
     }
@@ -705,8 +705,8 @@ public sealed class BoundaryTechDescService
             From = from,
             To = to,
             NS = northSouth,
-            Degrees = degrees.ToString(StringTable.x(), CultureInfo.InvariantCulture),
-            Minutes = minutes.ToString(StringTable.x(), CultureInfo.InvariantCulture),
+            Degrees = degrees.ToString(CultureInfo.InvariantCulture),
+            Minutes = minutes.ToString(CultureInfo.InvariantCulture),
             EW = eastWest,
             Distance = FormatDistance(distance, decimals),
             FromY = Math.Round(request.FromY, decimals, MidpointRounding.ToEven),
@@ -802,7 +802,7 @@ public sealed class BoundaryTechDescService
                 wholeDegrees++;
             }
 
-            return (wholeDegrees.ToString(StringTable.x(), CultureInfo.InvariantCulture), truncatedMinutes.ToString(StringTable.x(), CultureInfo.InvariantCulture));
+            return (wholeDegrees.ToString(CultureInfo.InvariantCulture), truncatedMinutes.ToString(CultureInfo.InvariantCulture));
         }
 
         int degrees = wholeDegrees;
@@ -815,7 +815,7 @@ public sealed class BoundaryTechDescService
             degrees++;
         }
 
-        return (degrees.ToString(StringTable.x(), CultureInfo.InvariantCulture), roundedMinutes.ToString(StringTable.x(), CultureInfo.InvariantCulture));
+        return (degrees.ToString(CultureInfo.InvariantCulture), roundedMinutes.ToString(CultureInfo.InvariantCulture));
     }
 
     private static string NormalizeFormat(string format)
@@ -863,8 +863,8 @@ public sealed class BoundaryTechDescService
         // final tie break on the printed digits rather than on binary noise. For example, 12.345
         // with decimals=2 gives 12.345, then 12.34.
         double rounded = Math.Round(distance, decimals + 1);
-        decimal roundedDecimal = Math.Round(decimal.Parse(rounded.ToString(StringTable.aZn() + (decimals + 1).ToString(), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture), decimals, MidpointRounding.ToEven);
-        return roundedDecimal.ToString(StringTable.aHG() + decimals.ToString(), CultureInfo.InvariantCulture);
+        decimal roundedDecimal = Math.Round(decimal.Parse(rounded.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture), decimals, MidpointRounding.ToEven);
+        return roundedDecimal.ToString(CultureInfo.InvariantCulture);
     }
 
     private static double ComputeArea(GalriNor.App.CAD.Entities.ScPolyline lotPolyline)

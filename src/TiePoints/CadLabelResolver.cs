@@ -104,7 +104,7 @@ internal static class CadLabelResolver
                 StringTable.Cxb(),
                 courseLabel,
                 StringTable.Cxd(),
-                tolerance.ToString(StringTable.BBU(), CultureInfo.InvariantCulture)));
+                tolerance.ToString(CultureInfo.InvariantCulture)));
     }
 
     public static string FormatReport(

@@ -2024,7 +2024,7 @@ public sealed class TitleOcrExtractor
 		string text = CleanValue(value).Replace(StringTable.BBj(), string.Empty);
 		if (double.TryParse(text, out var result))
 		{
-			return result.ToString(StringTable.Jg());
+			return result.ToString();
 		}
 		return text;
 	}

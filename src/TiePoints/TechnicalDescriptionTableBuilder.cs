@@ -191,7 +191,7 @@ public sealed class TechnicalDescriptionTableBuilder
                 var area = Math.Round(GetPolylineArea(polyline), 0, MidpointRounding.ToEven);
                 var lotLineText = string.Concat(
                     StringTable.Cxj(),
-                    area.ToString(StringTable.CxK(), CultureInfo.InvariantCulture),
+                    area.ToString(CultureInfo.InvariantCulture),
                     StringTable.CHx());
                 subjectNameLines.Add(lotLineText);
             }
@@ -426,7 +426,7 @@ public sealed class TechnicalDescriptionTableBuilder
         values[StringTable.Cxw()] = (tableRows.Count > 0).ToString().ToLowerInvariant();
         values[StringTable.boR()] = options.CommandName;
         values[StringTable.bSH()] = hasExistingTable ? StringTable.Cxx() : StringTable.CxX();
-        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh(), CultureInfo.InvariantCulture);
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(CultureInfo.InvariantCulture);
         SidecarStore.StoreValueSet(nodData, options.StorageNodeName, values, true);
 
         var status = hasExistingTable ? StringTable.Cxy() : StringTable.CxY();
@@ -848,7 +848,7 @@ public sealed class TechnicalDescriptionTableBuilder
         if (showArea)
         {
             var lotLineText = StringTable.Cxj()
-                + Math.Round(GetPolylineArea(polyline), 0, MidpointRounding.ToEven).ToString(StringTable.CxK(), CultureInfo.InvariantCulture)
+                + Math.Round(GetPolylineArea(polyline), 0, MidpointRounding.ToEven).ToString(CultureInfo.InvariantCulture)
                 + StringTable.CHx();
             subjectNameLines.Add(lotLineText);
         }

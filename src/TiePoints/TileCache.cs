@@ -231,7 +231,7 @@ public sealed class TileCache
             Directory.CreateDirectory(Path.GetDirectoryName(cachePath)!);
             // Written under a unique temporary name, then moved, so readers never see a partial
             // file; the move replaces an existing tile.
-            string text = cachePath + Localization.StringTable.aqD() + Guid.NewGuid().ToString(Localization.StringTable.aHG());
+            string text = cachePath + Localization.StringTable.aqD() + Guid.NewGuid().ToString();
             File.WriteAllBytes(text, data);
             File.Move(text, cachePath, overwrite: true);
         }

@@ -1025,7 +1025,7 @@ public sealed class TitleBlockBuilder
         // A value within 1e-9 of an integer is treated as whole so it takes the whole-number
         // format.
         bool isWholeNumber = Math.Abs(parsed - Math.Round(parsed)) < 1e-9d;
-        return parsed.ToString(isWholeNumber ? StringTable.CxK() : StringTable.Czm(), CultureInfo.InvariantCulture);
+        return parsed.ToString(CultureInfo.InvariantCulture);
     }
 
     private static bool HasFullVersionNormalTitleBlockLimit(IReadOnlyList<ScEntity> entities)
@@ -1081,7 +1081,7 @@ public sealed class TitleBlockBuilder
         int decimals = int.TryParse(FirstNonEmpty(metadata, StringTable.BNz()), NumberStyles.Integer, CultureInfo.InvariantCulture, out int explicitDecimals)
             ? Math.Clamp(explicitDecimals, 0, 8)
             : 2;
-        return coordinate.ToString(StringTable.aHG() + decimals, CultureInfo.CurrentCulture);
+        return coordinate.ToString(CultureInfo.CurrentCulture);
     }
 
     private static bool IsAliasedConsultant(IReadOnlyDictionary<string, string> metadata)

@@ -543,7 +543,7 @@ public sealed class TitleTechDescService
                 [A.CwD()] = A.bpL(),
                 [A.boR()] = A.cCU(),
                 [A.bSH()] = A.cCu(),
-                [A.bor()] = DateTimeOffset.UtcNow.ToString(A.aRh(), CultureInfo.InvariantCulture),
+                [A.bor()] = DateTimeOffset.UtcNow.ToString(CultureInfo.InvariantCulture),
             },
             true);
     }
@@ -645,8 +645,8 @@ public sealed class TitleTechDescService
             From = from,
             To = to,
             NS = ns,
-            Degrees = degrees.ToString(A.x(), CultureInfo.InvariantCulture),
-            Minutes = minutes.ToString(A.x(), CultureInfo.InvariantCulture),
+            Degrees = degrees.ToString(CultureInfo.InvariantCulture),
+            Minutes = minutes.ToString(CultureInfo.InvariantCulture),
             EW = ew,
             Distance = FormatDistance(distance, decimalPlaces),
             FromY = line.FromY,
@@ -776,7 +776,7 @@ public sealed class TitleTechDescService
             degrees++;
         }
 
-        return new Bearing(ns, degrees.ToString(A.x(), CultureInfo.InvariantCulture), minutes.ToString(A.x(), CultureInfo.InvariantCulture), ew);
+        return new Bearing(ns, degrees.ToString(CultureInfo.InvariantCulture), minutes.ToString(CultureInfo.InvariantCulture), ew);
     }
 
     private static int GetDistanceDecimalPlaces(CadNodSidecarData document)
@@ -814,12 +814,12 @@ public sealed class TitleTechDescService
     private static string FormatDistance(double value, int decimalPlaces)
     {
         var preciseRounded = Math.Round(value, decimalPlaces + 1);
-        var rounded = Math.Round(decimal.Parse(preciseRounded.ToString(A.aZn() + (decimalPlaces + 1).ToString(), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture), decimalPlaces, MidpointRounding.ToEven);
+        var rounded = Math.Round(decimal.Parse(preciseRounded.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture), decimalPlaces, MidpointRounding.ToEven);
         // Rounds once to decimalPlaces + 1 and then to decimalPlaces with banker's rounding, so a
         // binary double near a midpoint rounds by its visible digits. For example, with 2 places,
         // 12.345 is first fixed at three digits and then rounds to 12.34 (ToEven) rather than
         // drifting on float error.
-        return rounded.ToString(A.aHG() + decimalPlaces.ToString(), CultureInfo.InvariantCulture);
+        return rounded.ToString(CultureInfo.InvariantCulture);
     }
 
     private static double CalculateArea(ScPolyline polyline)

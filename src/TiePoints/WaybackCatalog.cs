@@ -185,7 +185,7 @@ public sealed class WaybackCatalog
         DateTime parsed;
         if (DateTime.TryParseExact(raw, StringTable.cFN(), CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed))
         {
-            display = parsed.ToString(StringTable.BSv(), CultureInfo.InvariantCulture);
+            display = parsed.ToString(CultureInfo.InvariantCulture);
             return true;
         }
 
@@ -229,6 +229,6 @@ public sealed class WaybackCatalog
     {
         // Invariant culture keeps the decimal point a dot regardless of device locale, which the
         // query string needs.
-        return value.ToString(StringTable.aZl(), CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 }

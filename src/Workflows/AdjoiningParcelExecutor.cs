@@ -213,7 +213,7 @@ public sealed class AdjoiningParcelExecutor
                 StringTable.cid(),
                 new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {
-                    [StringTable.CVD()] = string.Join(StringTable.BBj(), selectedLots.Select(lot => lot.Id.ToString(StringTable.aHG()))),
+                    [StringTable.CVD()] = string.Join(StringTable.BBj(), selectedLots.Select(lot => lot.Id.ToString())),
                     [StringTable.Hn()] = string.Join(StringTable.BBj(), selectedLots.Select(lot => lot.EnsureHandle())),
                 },
                 true);
@@ -405,7 +405,7 @@ public sealed class AdjoiningParcelExecutor
                     : StringTable.cik() + (string.IsNullOrWhiteSpace(lotNumber) ? string.Empty : StringTable.ciL() + lotNumber + StringTable.Bbb()),
                 [StringTable.cS()] = lotNumber,
                 [StringTable.jC()] = claimant,
-                [StringTable.CVD()] = selectedLot?.Id.ToString(StringTable.aHG()) ?? string.Empty,
+                [StringTable.CVD()] = selectedLot?.Id.ToString() ?? string.Empty,
                 [StringTable.Hn()] = selectedLot?.EnsureHandle() ?? string.Empty,
                 [StringTable.cil()] = StringTable.bLc(),
                 [StringTable.ciM()] = StringTable.cim(),
@@ -413,7 +413,7 @@ public sealed class AdjoiningParcelExecutor
                 [StringTable.bSK()] = cornerMonumentCount.ToString(CultureInfo.InvariantCulture),
                 [StringTable.boR()] = StringTable.JF(),
                 [StringTable.bSH()] = StringTable.cin(),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh()),
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(),
             },
             true);
 
@@ -723,9 +723,9 @@ public sealed class AdjoiningParcelExecutor
             {
                 // Vertices are keyed by coordinates rounded to six places, so a corner shared by
                 // adjacent lots gets only one monument.
-                var key = Math.Round(vertex.PreciseX, 6).ToString(StringTable.bLJ())
+                var key = Math.Round(vertex.PreciseX, 6).ToString()
                     + StringTable.BBj()
-                    + Math.Round(vertex.PreciseY, 6).ToString(StringTable.bLJ());
+                    + Math.Round(vertex.PreciseY, 6).ToString();
                 if (placedVertices.Add(key))
                 {
                     monuments.Add(CreateMonumentCircle(vertex, radius));
@@ -1220,7 +1220,7 @@ public sealed class AdjoiningParcelExecutor
             {
                 [StringTable.cK()] = StringTable.bLI(),
                 [StringTable.ciq()] = created ? StringTable.cir() : StringTable.ciR(),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh()),
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(),
             },
             true);
     }
@@ -1234,7 +1234,7 @@ public sealed class AdjoiningParcelExecutor
             {
                 [StringTable.cK()] = StringTable.bLI(),
                 [StringTable.ciq()] = created ? StringTable.cir() : StringTable.ciR(),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh()),
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(),
             },
             true);
     }
@@ -1272,7 +1272,7 @@ public sealed class AdjoiningParcelExecutor
                 [StringTable.CAN()] = resultantLotCount.ToString(CultureInfo.InvariantCulture),
                 [StringTable.bSK()] = monumentCount.ToString(CultureInfo.InvariantCulture),
                 [StringTable.bSH()] = StringTable.ciw(),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh()),
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(),
             },
             true);
     }
@@ -1647,7 +1647,7 @@ public sealed class AdjoiningParcelExecutor
                 }
 
                 recordLines.Add((new AdjoiningParcelSegmentRecord(
-                    lot.Id.ToString(StringTable.aHG()),
+                    lot.Id.ToString(),
                     lot.EnsureHandle(),
                     lotNumber,
                     adjoiningLabel,
@@ -1655,9 +1655,9 @@ public sealed class AdjoiningParcelExecutor
                     ((vertexIndex + 1) % lot.Vertices.Count) + 1,
                     start,
                     end,
-                    matchedLot?.Id.ToString(StringTable.aHG()) ?? string.Empty,
+                    matchedLot?.Id.ToString() ?? string.Empty,
                     matchedLot?.EnsureHandle() ?? string.Empty,
-                    adjoiningLine.Id.ToString(StringTable.aHG()),
+                    adjoiningLine.Id.ToString(),
                     string.Empty), adjoiningLine));
             }
         }
@@ -1767,7 +1767,7 @@ public sealed class AdjoiningParcelExecutor
             StringTable.Wz()));
         var area = Math.Abs(ComputeSignedArea(lot));
         var areaText = StringTable.ciX()
-            + area.ToString($"{StringTable.aHG()}{areaDecimals}", CultureInfo.InvariantCulture)
+            + area.ToString(CultureInfo.InvariantCulture)
             + StringTable.CHx();
         var areaLabel = labelFactory.CreateText(document, center.Translate(0d, -(1.5 * textHeight)), areaText, new LabelCreationOptions(
             StringTable.hT(),
@@ -1906,13 +1906,13 @@ public sealed class AdjoiningParcelExecutor
 
     private static string FormatLineKey(double firstX, double firstY, double secondX, double secondY)
     {
-        return firstX.ToString(StringTable.iF())
+        return firstX.ToString()
             + StringTable.BBj()
-            + firstY.ToString(StringTable.iF())
+            + firstY.ToString()
             + StringTable.Bbd()
-            + secondX.ToString(StringTable.iF())
+            + secondX.ToString()
             + StringTable.BBj()
-            + secondY.ToString(StringTable.iF());
+            + secondY.ToString();
     }
 
     private static ScPoint SnapPoint(ScPoint point, double precision)
@@ -2176,7 +2176,7 @@ public sealed class AdjoiningParcelExecutor
         var selectionMethodValue = json[StringTable.bVw()]?.GetValue<string>() ?? string.Empty;
         // The stored id is compared with the lot Guid and the stored handle with the lot handle,
         // so a match on either one counts.
-        return handleValue.Equals(selectedLot.Id.ToString(StringTable.aHG()), StringComparison.OrdinalIgnoreCase)
+        return handleValue.Equals(selectedLot.Id.ToString(), StringComparison.OrdinalIgnoreCase)
             || selectionMethodValue.Equals(selectedLot.EnsureHandle(), StringComparison.OrdinalIgnoreCase);
     }
 

@@ -242,16 +242,16 @@ public sealed class AdjoiningParcelWorkflow
             [StringTable.bD()] = parcelName
         };
         // Coordinates are stored in invariant culture so they read back the same in any locale.
-        values[StringTable.cJU()] = point.PreciseX.ToString(StringTable.aZl(), CultureInfo.InvariantCulture);
-        values[StringTable.cJu()] = point.PreciseY.ToString(StringTable.aZl(), CultureInfo.InvariantCulture);
+        values[StringTable.cJU()] = point.PreciseX.ToString(CultureInfo.InvariantCulture);
+        values[StringTable.cJu()] = point.PreciseY.ToString(CultureInfo.InvariantCulture);
         values[StringTable.bSH()] = StringTable.cJV();
-        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.StoreValueSet(sidecarData, StringTable.bw(), values, true);
 
         var message = StringTable.cJv() +
-                      point.PreciseX.ToString(StringTable.mq()) +
+                      point.PreciseX.ToString() +
                       StringTable.iR() +
-                      point.PreciseY.ToString(StringTable.mq()) +
+                      point.PreciseY.ToString() +
                       StringTable.Bbb();
         return AdjoiningParcelOperationResult.CreateSuccess(message, 1);
     }
@@ -370,10 +370,10 @@ public sealed class AdjoiningParcelWorkflow
                 [StringTable.Clg()] = StringTable.cja(),
                 [StringTable.cjB()] = centreline.Count.ToString(CultureInfo.InvariantCulture),
                 [StringTable.cjb()] = createEasement.ToString().ToLowerInvariant(),
-                [StringTable.cjC()] = easementWidth.ToString(StringTable.aZl(), CultureInfo.InvariantCulture),
+                [StringTable.cjC()] = easementWidth.ToString(CultureInfo.InvariantCulture),
                 [StringTable.ChO()] = entities.Count.ToString(CultureInfo.InvariantCulture),
                 [StringTable.bSH()] = StringTable.cjc(),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
             },
             true);
         return DrawRiverWorkflowResult.CreateSuccess(StringTable.cjD(), entities.Count);
@@ -638,9 +638,9 @@ public sealed class AdjoiningParcelWorkflow
 
     private static string FormatPointKey(TrimSplitPoint point)
     {
-        return Math.Round(point.Point.PreciseX, 9).ToString(StringTable.aZl()) +
+        return Math.Round(point.Point.PreciseX, 9).ToString() +
                StringTable.BBj() +
-               Math.Round(point.Point.PreciseY, 9).ToString(StringTable.aZl());
+               Math.Round(point.Point.PreciseY, 9).ToString();
     }
 
     private static bool TryIntersectSegments(
@@ -1722,7 +1722,7 @@ public sealed class AdjoiningParcelWorkflow
 
         var label = new ScDText(
             new ScPoint(midpoint.PreciseX + -Math.Sin(angle) * textHeight, midpoint.PreciseY + Math.Cos(angle) * textHeight, 0d),
-            string.Concat(StringTable.cji(), width.ToString(StringTable.JI(), CultureInfo.InvariantCulture), StringTable.cjJ()),
+            string.Concat(StringTable.cji(), width.ToString(CultureInfo.InvariantCulture), StringTable.cjJ()),
             (float)textHeight,
             StringTable.cJY(),
             StringTable.bHx(),
@@ -2985,20 +2985,20 @@ public sealed class AdjoiningParcelWorkflow
             [StringTable.cKd()] = definitions.Count.ToString(CultureInfo.InvariantCulture),
             [StringTable.cKE()] = savedCount.ToString(CultureInfo.InvariantCulture),
             [StringTable.bSH()] = StringTable.cKe(),
-            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
         };
         if (automaticOptions != null)
         {
             values[StringTable.cKF()] = automaticOptions.AutomaticCreation.ToString().ToLowerInvariant();
             values[StringTable.CB()] = automaticOptions.DrawRiver.ToString().ToLowerInvariant();
             values[StringTable.CC()] = automaticOptions.CreateRiverEasement.ToString().ToLowerInvariant();
-            values[StringTable.CD()] = automaticOptions.RiverEasementWidth.ToString(StringTable.aZl(), CultureInfo.InvariantCulture);
+            values[StringTable.CD()] = automaticOptions.RiverEasementWidth.ToString(CultureInfo.InvariantCulture);
             values[StringTable.Ce()] = automaticOptions.DrawWaterBody.ToString().ToLowerInvariant();
             values[StringTable.CF()] = automaticOptions.CreateWaterBodyEasement.ToString().ToLowerInvariant();
-            values[StringTable.Cf()] = automaticOptions.WaterBodyEasementWidth.ToString(StringTable.aZl(), CultureInfo.InvariantCulture);
+            values[StringTable.Cf()] = automaticOptions.WaterBodyEasementWidth.ToString(CultureInfo.InvariantCulture);
             values[StringTable.CH()] = automaticOptions.DrawRoad.ToString().ToLowerInvariant();
             values[StringTable.CI()] = automaticOptions.CreateRoadEdge.ToString().ToLowerInvariant();
-            values[StringTable.CJ()] = automaticOptions.RoadRightOfWayWidth.ToString(StringTable.aZl(), CultureInfo.InvariantCulture);
+            values[StringTable.CJ()] = automaticOptions.RoadRightOfWayWidth.ToString(CultureInfo.InvariantCulture);
             values[StringTable.Ck()] = automaticOptions.RunEasementTrimmer.ToString().ToLowerInvariant();
         }
 
@@ -3037,7 +3037,7 @@ public sealed class AdjoiningParcelWorkflow
                 [StringTable.bv()] = toVertex.ToString(CultureInfo.InvariantCulture),
                 [StringTable.bD()] = parcelName,
                 [StringTable.bSH()] = StringTable.cKG(),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
             },
             true);
     }

@@ -34,7 +34,7 @@ namespace Workflows
 		{
 			// The invariant culture keeps the decimal separator the same whatever the device
 			// locale is.
-			return value.ToString(StringTable.cGq(), CultureInfo.InvariantCulture);
+			return value.ToString(CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>

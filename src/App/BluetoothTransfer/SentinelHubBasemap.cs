@@ -39,7 +39,7 @@ public sealed class SentinelHubBasemap : TileLayer
             DateOnly endDate = mosaicEndDate.GetValueOrDefault();
             // The window spans the 90 days up to and including the end date.
             DateOnly startDate = endDate.AddDays(-90);
-            m_timeRange = startDate.ToString(StringTable.BSv(), CultureInfo.InvariantCulture) + StringTable.BBL() + endDate.ToString(StringTable.BSv(), CultureInfo.InvariantCulture);
+            m_timeRange = startDate.ToString(CultureInfo.InvariantCulture) + StringTable.BBL() + endDate.ToString(CultureInfo.InvariantCulture);
         } else {
             m_timeRange = string.Empty;
         }

@@ -82,7 +82,7 @@ public sealed class ResultantLotAdjuster
         log?.Invoke(StringTable.ReGeomRecordAdjustmentSeparator());
         log?.Invoke(StringTable.ReGeomRecordTargetLotNumberPrefix() + parcelLotNumber);
         log?.Invoke(StringTable.ReGeomRecordTargetParcelEdgePrefix() + adjustmentTargetLotNumber);
-        log?.Invoke(StringTable.ReGeomRecordAdjustmentAreaPrefix() + adjustmentSquareMeters.ToString(StringTable.GetAdjustmentGeometryAreaNumberFormat()));
+        log?.Invoke(StringTable.ReGeomRecordAdjustmentAreaPrefix() + adjustmentSquareMeters.ToString());
         log?.Invoke(StringTable.ReGeomRecordAssumedApplyModePrefix() + applyMode);
 
         string adjustGeometryMessage;
@@ -426,7 +426,7 @@ public sealed class ResultantLotAdjuster
             }
         }
 
-        log?.Invoke(StringTable.CachedText12317() + originalArea.ToString(StringTable.GetAdjustmentGeometryAreaNumberFormat()) + StringTable.CachedText12318() + desiredArea.ToString(StringTable.GetAdjustmentGeometryAreaNumberFormat()) + StringTable.CachedText12319() + bestError.ToString(StringTable.GetAdjustmentGeometryAreaNumberFormat()));
+        log?.Invoke(StringTable.CachedText12317() + originalArea.ToString() + StringTable.CachedText12318() + desiredArea.ToString() + StringTable.CachedText12319() + bestError.ToString());
         return bestPoint;
     }
 

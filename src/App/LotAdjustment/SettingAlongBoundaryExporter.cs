@@ -110,14 +110,14 @@ public sealed class SettingAlongBoundaryExporter
                 rows.Add(new TraverseRow(
                     vertex.LotNumber,
                     vertex.VertexIndex.ToString(CultureInfo.InvariantCulture),
-                    azimuth.ToString(StringTable.CachedText12411(), CultureInfo.InvariantCulture),
-                    distance.ToString(StringTable.CachedText10680(), CultureInfo.InvariantCulture),
-                    point.PreciseY.ToString(StringTable.CachedText10680(), CultureInfo.InvariantCulture),
-                    point.PreciseX.ToString(StringTable.CachedText10680(), CultureInfo.InvariantCulture),
+                    azimuth.ToString(CultureInfo.InvariantCulture),
+                    distance.ToString(CultureInfo.InvariantCulture),
+                    point.PreciseY.ToString(CultureInfo.InvariantCulture),
+                    point.PreciseX.ToString(CultureInfo.InvariantCulture),
                     pointDescription,
                     marked.Key,
-                    marked.Value.PreciseY.ToString(StringTable.CachedText10680(), CultureInfo.InvariantCulture),
-                    marked.Value.PreciseX.ToString(StringTable.CachedText10680(), CultureInfo.InvariantCulture),
+                    marked.Value.PreciseY.ToString(CultureInfo.InvariantCulture),
+                    marked.Value.PreciseX.ToString(CultureInfo.InvariantCulture),
                     targetDescription));
             }
         }
@@ -389,7 +389,7 @@ public sealed class SettingAlongBoundaryExporter
                 [StringTable.CachedText12422()] = jsonPath ?? string.Empty,
                 [StringTable.CachedText9654()] = StringTable.CachedText5147(),
                 [StringTable.CachedText9998()] = rows.Count > 0 ? StringTable.CachedText10613() : StringTable.CachedText12423(),
-                [StringTable.CachedText9655()] = DateTimeOffset.UtcNow.ToString(StringTable.CachedText4487())
+                [StringTable.CachedText9655()] = DateTimeOffset.UtcNow.ToString()
             },
             true);
     }

@@ -11,7 +11,7 @@ namespace App.LotAdjustment
         {
             // Separators and the AreaToSubtract format string come from StringTable; other fields
             // are inserted with their default formatting.
-            return $"{BlockNumber}{StringTable.bEL()}{ResultantLotNumber}{StringTable.CachedText12341()}{LineNumber}{StringTable.bIz()}{AreaToSubtract.ToString(StringTable.mq())}{StringTable.CachedText12342()}";
+            return $"{BlockNumber}{StringTable.bEL()}{ResultantLotNumber}{StringTable.CachedText12341()}{LineNumber}{StringTable.bIz()}{AreaToSubtract.ToString()}{StringTable.CachedText12342()}";
         }
     }
 

@@ -27,7 +27,7 @@ public sealed class BatchConverter
         var builder = new System.Text.StringBuilder();
         builder.AppendLine(Localization.StringTable.bYl());
         builder.AppendLine(Localization.StringTable.bYM());
-        builder.AppendLine($"{Localization.StringTable.bYm()}{DateTime.Now.ToString(Localization.StringTable.bLx())}");
+        builder.AppendLine($"{Localization.StringTable.bYm()}{DateTime.Now.ToString()}");
         builder.AppendLine($"{Localization.StringTable.bYN()}{options.SourceCoordinateSystem}");
         builder.AppendLine($"{Localization.StringTable.bYn()}{options.DestinationCoordinateSystem}");
         if (!string.IsNullOrWhiteSpace(options.PhilippineDatum))
@@ -121,7 +121,7 @@ public sealed class BatchConverter
 
         // The invariant culture keeps the time stamp in the file name independent of the user's
         // regional settings; two runs with the same stamp write to the same path.
-        var stamp = DateTime.Now.ToString(Localization.StringTable.bYu(), CultureInfo.InvariantCulture);
+        var stamp = DateTime.Now.ToString(CultureInfo.InvariantCulture);
         var reportPath = Path.Combine(Path.GetTempPath(), $"{Localization.StringTable.bYV()}{stamp}{Localization.StringTable.aIz()}");
         File.WriteAllText(reportPath, builder.ToString());
 

@@ -339,7 +339,7 @@ namespace App.Validation
 
         private static string FormatNumber(double value)
         {
-            return value.ToString(StringTable.iF(), CultureInfo.InvariantCulture);
+            return value.ToString(CultureInfo.InvariantCulture);
         }
 
         private static class ReportPackageWriter

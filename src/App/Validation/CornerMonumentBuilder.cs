@@ -391,7 +391,7 @@ public sealed class CornerMonumentBuilder
     }
 
     private static string BuildEntitySignature(ScEntity entity)
-        => string.Create(CultureInfo.InvariantCulture, $"{entity.GetType().FullName}{StringTable.Bbd()}{entity.GetBounds().Left.ToString(StringTable.bTq(), CultureInfo.InvariantCulture)}{StringTable.BBj()}{entity.GetBounds().Top.ToString(StringTable.bTq(), CultureInfo.InvariantCulture)}{StringTable.BBj()}{entity.GetBounds().Right.ToString(StringTable.bTq(), CultureInfo.InvariantCulture)}{StringTable.BBj()}{entity.GetBounds().Bottom.ToString(StringTable.bTq(), CultureInfo.InvariantCulture)}");
+        => string.Create(CultureInfo.InvariantCulture, $"{entity.GetType().FullName}{StringTable.Bbd()}{entity.GetBounds().Left.ToString(CultureInfo.InvariantCulture)}{StringTable.BBj()}{entity.GetBounds().Top.ToString(CultureInfo.InvariantCulture)}{StringTable.BBj()}{entity.GetBounds().Right.ToString(CultureInfo.InvariantCulture)}{StringTable.BBj()}{entity.GetBounds().Bottom.ToString(CultureInfo.InvariantCulture)}");
 
     private static void AssignEntityIndices(CadDrawing document, IReadOnlyList<ScEntity> outputEntities)
     {
@@ -508,8 +508,8 @@ public sealed class CornerMonumentBuilder
             items.Add(CadXDataItem.FromString(StringTable.bSf() + parentEnd.Value.ToString(CultureInfo.InvariantCulture)));
         }
 
-        items.Add(CadXDataItem.FromString(StringTable.bSG() + point.PreciseX.ToString(StringTable.aZl(), CultureInfo.InvariantCulture)));
-        items.Add(CadXDataItem.FromString(StringTable.bSg() + point.PreciseY.ToString(StringTable.aZl(), CultureInfo.InvariantCulture)));
+        items.Add(CadXDataItem.FromString(StringTable.bSG() + point.PreciseX.ToString(CultureInfo.InvariantCulture)));
+        items.Add(CadXDataItem.FromString(StringTable.bSg() + point.PreciseY.ToString(CultureInfo.InvariantCulture)));
         items.Add(CadXDataItem.FromDouble(point.PreciseX));
         items.Add(CadXDataItem.FromDouble(point.PreciseY));
 
@@ -538,7 +538,7 @@ public sealed class CornerMonumentBuilder
             || item.LayerName.Equals(StringTable.bhl(), StringComparison.OrdinalIgnoreCase);
 
     private static string BuildCoordinateKey(ScPoint point)
-        => string.Create(CultureInfo.InvariantCulture, $"{point.PreciseX.ToString(StringTable.biV(), CultureInfo.InvariantCulture)}{StringTable.BBj()}{point.PreciseY.ToString(StringTable.biV(), CultureInfo.InvariantCulture)}");
+        => string.Create(CultureInfo.InvariantCulture, $"{point.PreciseX.ToString(CultureInfo.InvariantCulture)}{StringTable.BBj()}{point.PreciseY.ToString(CultureInfo.InvariantCulture)}");
 
     private static void Write(
         CadNodSidecarData sidecar,
@@ -565,7 +565,7 @@ public sealed class CornerMonumentBuilder
                 [StringTable.bTU()] = result.LabelCount.ToString(CultureInfo.InvariantCulture),
                 [StringTable.bTu()] = result.DuplicateTextRemovedCount.ToString(CultureInfo.InvariantCulture),
                 [StringTable.bTV()] = result.DuplicateObjectRemovedCount.ToString(CultureInfo.InvariantCulture),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh(), CultureInfo.InvariantCulture)
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(CultureInfo.InvariantCulture)
             },
             true);
     }

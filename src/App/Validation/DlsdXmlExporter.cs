@@ -153,7 +153,7 @@ public sealed class DlsdXmlExporter
         };
         parityValues[StringTable.bUU()] = includeCorrections ? StringTable.WI() : StringTable.Wg();
         parityValues[StringTable.boR()] = StringTable.axg();
-        parityValues[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh(), Invariant);
+        parityValues[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(Invariant);
         // The export details are written to the sidecar before the XML file is written. They
         // therefore remain even if the write fails.
         SidecarStore.StoreValueSet(sidecar, StringTable.bUT(), parityValues, true);
@@ -240,7 +240,7 @@ public sealed class DlsdXmlExporter
             [StringTable.boR()] = StringTable.aYW(),
             [StringTable.bSH()] = StringTable.bub()
         };
-        parityValues[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh(), Invariant);
+        parityValues[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(Invariant);
         SidecarStore.StoreValueSet(sidecar, StringTable.bUx(), parityValues, true);
 
         // Closure records are left out of this document.
@@ -963,7 +963,7 @@ public sealed class DlsdXmlExporter
             // different threshold and output.
             int ratio = closure > 0d ? (int)(pathLength / closure) : 0;
             // When no survey date is stored, today's date is used.
-            string surveyDate = ResolveValue(entries, StringTable.BFZ(), DateTime.Today.ToString(StringTable.BSv(), Invariant));
+            string surveyDate = ResolveValue(entries, StringTable.BFZ(), DateTime.Today.ToString(Invariant));
 
             root.Add(new XElement(
                 StringTable.bux(),
@@ -1023,7 +1023,7 @@ public sealed class DlsdXmlExporter
             rounded = 0d;
         }
 
-        return rounded.ToString(StringTable.aZn() + digits.ToString(), Invariant);
+        return rounded.ToString(Invariant);
     }
 
     private static XElement CreateCourseElement(int recordNo, int courseNo, string degrees, string minutes, string? second, string distance, ScPoint point, string deltaX, string deltaY, int precision)
@@ -1041,8 +1041,8 @@ public sealed class DlsdXmlExporter
 
         course.Add(
             new XElement(StringTable.IC(), distance),
-            new XElement(StringTable.hZ(), GetY(point).ToString(StringTable.aZn() + precision.ToString(), Invariant)),
-            new XElement(StringTable.hz(), GetX(point).ToString(StringTable.aZn() + precision.ToString(), Invariant)),
+            new XElement(StringTable.hZ(), GetY(point).ToString(Invariant)),
+            new XElement(StringTable.hz(), GetX(point).ToString(Invariant)),
             new XElement(StringTable.bVD(), deltaX),
             new XElement(StringTable.YG(), deltaY));
         return course;
@@ -1110,7 +1110,7 @@ public sealed class DlsdXmlExporter
             double closure = Distance(points[points.Count - 1], points[0]);
             double deltaY = GetY(points[points.Count - 1]) - GetY(points[0]);
             double deltaX = GetX(points[points.Count - 1]) - GetX(points[0]);
-            string surveyDate = ResolveValue(entries, StringTable.BFZ(), DateTime.Today.ToString(StringTable.BSv(), Invariant));
+            string surveyDate = ResolveValue(entries, StringTable.BFZ(), DateTime.Today.ToString(Invariant));
 
             XElement record = new(
                 StringTable.bux(),
@@ -1127,7 +1127,7 @@ public sealed class DlsdXmlExporter
                 // infinite ratio.
                 string ratio = closure <= 1e-07
                     ? StringTable.n()
-                    : Math.Round(pathLength / closure, 0, MidpointRounding.ToEven).ToString(StringTable.bdx(), Invariant);
+                    : Math.Round(pathLength / closure, 0, MidpointRounding.ToEven).ToString(Invariant);
                 record.Add(new XElement(StringTable.bVA(), ratio));
             }
 
@@ -1872,9 +1872,9 @@ public sealed class DlsdXmlExporter
         DegreeMinuteSecond dms = GeoMath.QuadrantToDms(azimuth, includeSeconds);
         return new DmsCoordinate(
             dms.NS,
-            padDegrees ? dms.Degree.ToString(StringTable.bPB(), Invariant) : dms.Degree.ToString(Invariant),
-            dms.Minute.ToString(StringTable.bPB(), Invariant),
-            dms.Second.ToString(StringTable.bPB(), Invariant),
+            padDegrees ? dms.Degree.ToString(Invariant) : dms.Degree.ToString(Invariant),
+            dms.Minute.ToString(Invariant),
+            dms.Second.ToString(Invariant),
             dms.EW);
     }
 
@@ -1895,7 +1895,7 @@ public sealed class DlsdXmlExporter
 
     private static string FormatFixed(double value, int digits)
     {
-        return value.ToString(StringTable.aZn() + Math.Clamp(digits, 0, 8).ToString(), Invariant);
+        return value.ToString(Invariant);
     }
 
     private static string FormatCoordinate(double value, int digits)
@@ -1903,12 +1903,12 @@ public sealed class DlsdXmlExporter
         // Coordinates allow up to 10 decimals, while FormatFixed allows 8. Rounding is away from
         // zero before formatting.
         digits = Math.Clamp(digits, 0, 10);
-        return Math.Round(value, digits, MidpointRounding.AwayFromZero).ToString(StringTable.aZn() + digits.ToString(), Invariant);
+        return Math.Round(value, digits, MidpointRounding.AwayFromZero).ToString(Invariant);
     }
 
     private static string FormatCoordinateText(double value)
     {
-        return value.ToString(StringTable.bVS(), Invariant);
+        return value.ToString(Invariant);
     }
 
     private static double Distance(ScPoint start, ScPoint end)

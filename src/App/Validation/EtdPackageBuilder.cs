@@ -743,8 +743,8 @@ public sealed class EtdPackageBuilder
 
         return new DmsBearing(
             northSouth,
-            degrees.ToString(StringTable.DmsPartFormat(), Culture),
-            minutes.ToString(StringTable.DmsPartFormat(), Culture),
+            degrees.ToString(Culture),
+            minutes.ToString(Culture),
             eastWest);
     }
 
@@ -754,7 +754,7 @@ public sealed class EtdPackageBuilder
         // This formats without rounding first, so .NET's own formatting decides midpoints;
         // coordinates instead round away from zero explicitly. The two can differ in the last
         // digit for the same value.
-        return value.ToString(StringTable.FixedPointFormatPrefix() + decimals.ToString(), Culture);
+        return value.ToString(Culture);
     }
 
     private static string ToCoordinateString(double value, int decimals)
@@ -763,7 +763,7 @@ public sealed class EtdPackageBuilder
         // caps plan values at 8, so the 10 only matters if this is called with a larger value.
         decimals = Math.Clamp(decimals, 0, 10);
         double rounded = Math.Round(value, decimals, MidpointRounding.AwayFromZero);
-        return rounded.ToString($"{StringTable.FixedPointFormatPrefix()}{decimals}", Culture);
+        return rounded.ToString(Culture);
     }
 
     private static double CalculateBearing(ScPoint start, ScPoint end)
@@ -957,8 +957,8 @@ public sealed class EtdPackageBuilder
     {
         double area = CalculateArea(drawing);
         return useDetailedFormat
-            ? area.ToString(StringTable.DetailedAreaFormat(), Culture)
-            : area.ToString(StringTable.AreaFormat(), Culture);
+            ? area.ToString(Culture)
+            : area.ToString(Culture);
     }
 
     private static double CalculateArea(ScPolyline drawing)
@@ -1115,7 +1115,7 @@ public sealed class EtdPackageBuilder
             [StringTable.OutputFileCountKey()] = outputCount.ToString(Culture),
             [StringTable.GeneratorKey()] = StringTable.EtdFolderName(),
             [StringTable.VersionKey()] = StringTable.VersionValue(),
-            [StringTable.GeneratedAtKey()] = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripDateFormat(), Culture)
+            [StringTable.GeneratedAtKey()] = DateTimeOffset.UtcNow.ToString(Culture)
         };
     }
 

@@ -740,8 +740,8 @@ public sealed partial class ParcelLabelSynchronizer
             CadXDataItem.FromString(StringTable.bSF() + vertexIndex.ToString(CultureInfo.InvariantCulture)),
             CadXDataItem.FromLongInteger(cornerNumber),
             CadXDataItem.FromString(StringTable.bSf() + cornerNumber.ToString(CultureInfo.InvariantCulture)),
-            CadXDataItem.FromString(StringTable.bSG() + vertex.PreciseX.ToString(StringTable.aZl(), CultureInfo.InvariantCulture)),
-            CadXDataItem.FromString(StringTable.bSg() + vertex.PreciseY.ToString(StringTable.aZl(), CultureInfo.InvariantCulture)),
+            CadXDataItem.FromString(StringTable.bSG() + vertex.PreciseX.ToString(CultureInfo.InvariantCulture)),
+            CadXDataItem.FromString(StringTable.bSg() + vertex.PreciseY.ToString(CultureInfo.InvariantCulture)),
             CadXDataItem.FromDouble(vertex.PreciseX),
             CadXDataItem.FromDouble(vertex.PreciseY)
         };
@@ -1222,7 +1222,7 @@ public sealed partial class ParcelLabelSynchronizer
             [StringTable.bVL()] = parcelNo,
             [StringTable.bVm()] = claimantName,
             [StringTable.bVx()] = areaSquareMeters,
-            [StringTable.bVY()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh(), CultureInfo.InvariantCulture),
+            [StringTable.bVY()] = DateTimeOffset.UtcNow.ToString(CultureInfo.InvariantCulture),
             [StringTable.bVy()] = vertices,
             [StringTable.bVZ()] = segments,
             [StringTable.bVz()] = StringTable.bvA()
@@ -1253,7 +1253,7 @@ public sealed partial class ParcelLabelSynchronizer
                 [StringTable.bvb()] = polyline.EnsureHandle(),
                 [StringTable.bvC()] = polyline.LayerName,
                 [StringTable.bvc()] = parcelNo,
-                [StringTable.bvD()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh(), CultureInfo.InvariantCulture),
+                [StringTable.bvD()] = DateTimeOffset.UtcNow.ToString(CultureInfo.InvariantCulture),
                 [StringTable.bvd()] = StringTable.bvA()
             },
             true);
@@ -1522,9 +1522,7 @@ public sealed partial class ParcelLabelSynchronizer
     {
         // The area is formatted in the current culture, so the decimal separator follows the
         // user's locale.
-        string text = format.Prefix + areaSquareMeters.ToString(
-            StringTable.aHG() + format.DecimalPlaces.ToString(CultureInfo.InvariantCulture),
-            CultureInfo.CurrentCulture);
+        string text = format.Prefix + areaSquareMeters.ToString(CultureInfo.CurrentCulture);
         if (!string.IsNullOrWhiteSpace(format.Units))
         {
             return text + StringTable.bDQ() + format.Units;

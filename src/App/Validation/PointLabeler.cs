@@ -424,7 +424,7 @@ public sealed class PointLabeler
         // depend on the machine locale.
         if (settings.LabelElevation && source.HasElevation)
         {
-            labels.Add(source.Elevation.ToString(StringTable.iF(), CultureInfo.InvariantCulture));
+            labels.Add(source.Elevation.ToString(CultureInfo.InvariantCulture));
         }
 
         if (settings.LabelDescription && !string.IsNullOrWhiteSpace(source.Description))

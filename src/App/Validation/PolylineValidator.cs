@@ -137,12 +137,12 @@ namespace App.Validation
             // difference of 1 or more is reported.
             if (firstLayerArea > 0 && secondLayerArea > 0 && Math.Abs(firstLayerArea - secondLayerArea) > AreaTolerance)
             {
-                issues.Add(global::Boundary.ValidationIssue.a($"{Localization.StringTable.CAy()}{firstLayerArea.ToString(Localization.StringTable.bdx())}{Localization.StringTable.CAZ()}{secondLayerArea.ToString(Localization.StringTable.bdx())}{Localization.StringTable.bKp()}"));
+                issues.Add(global::Boundary.ValidationIssue.a($"{Localization.StringTable.CAy()}{firstLayerArea.ToString()}{Localization.StringTable.CAZ()}{secondLayerArea.ToString()}{Localization.StringTable.bKp()}"));
             }
 
             if (firstLayerArea > 0 && partsTotal > 0 && Math.Abs(firstLayerArea - partsTotal) > AreaTolerance)
             {
-                issues.Add(global::Boundary.ValidationIssue.a($"{Localization.StringTable.CAz()}{partsTotal.ToString(Localization.StringTable.bdx())}{Localization.StringTable.CaA()}{firstLayerArea.ToString(Localization.StringTable.bdx())}{Localization.StringTable.bKp()}"));
+                issues.Add(global::Boundary.ValidationIssue.a($"{Localization.StringTable.CAz()}{partsTotal.ToString()}{Localization.StringTable.CaA()}{firstLayerArea.ToString()}{Localization.StringTable.bKp()}"));
             }
         }
 
@@ -204,7 +204,7 @@ namespace App.Validation
                 // Coordinates are bucketed to 0.001 before comparison. Points at x=1.0004 and
                 // x=1.0001 both become 1000 and count as duplicates, while 1.0004 and 1.0006
                 // become 1000 and 1001 and do not.
-                string key = $"{Math.Round(vertex.PreciseX / 0.001).ToString(Localization.StringTable.anA())}{Localization.StringTable.Bbd()}{Math.Round(vertex.PreciseY / 0.001).ToString(Localization.StringTable.anA())}";
+                string key = $"{Math.Round(vertex.PreciseX / 0.001).ToString()}{Localization.StringTable.Bbd()}{Math.Round(vertex.PreciseY / 0.001).ToString()}";
                 // Add returns false when the key is already present, so the first repeat ends the
                 // scan. A closing vertex that repeats the start vertex is also reported.
                 if (!seen.Add(key))

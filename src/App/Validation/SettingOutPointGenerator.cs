@@ -548,7 +548,7 @@ namespace App.Validation
         private static string FormatFixed(double value, int decimals)
         {
             var rounded = System.Math.Round(value, decimals);
-            return rounded.ToString($"{StringTable.aZn()}{decimals}", CultureInfo.InvariantCulture);
+            return rounded.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -568,7 +568,7 @@ namespace App.Validation
             // printed digits and not the binary double.
             var parsed = decimal.Parse(preRounded.ToString(format + interiorDecimals.ToString(), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
             var rounded = System.Math.Round(parsed, decimals, MidpointRounding.ToEven);
-            return rounded.ToString($"{StringTable.aZn()}{decimals}", CultureInfo.InvariantCulture);
+            return rounded.ToString(CultureInfo.InvariantCulture);
         }
 
         private static ScCircle CreateSettingCircle(ScPoint center, string lotNumber, int vertexIndex)
@@ -1031,7 +1031,7 @@ namespace App.Validation
                 [StringTable.bYC()] = jsonPath ?? string.Empty,
                 [StringTable.boR()] = StringTable.axb(),
                 [StringTable.bSH()] = StringTable.bYc(),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
             }, true);
         }
     }

@@ -139,7 +139,7 @@ public sealed class ContourOptionsDialogViewModel : ViewModelBase
     }
     public string MajorIntervalText
     {
-        get => _majorInterval.ToString(StringTable.BJH(), CultureInfo.InvariantCulture);
+        get => _majorInterval.ToString(CultureInfo.InvariantCulture);
         set
         {
             // Unparsable text is ignored, so the property keeps its previous value; zero or
@@ -166,7 +166,7 @@ public sealed class ContourOptionsDialogViewModel : ViewModelBase
     }
     public string MinorIntervalText
     {
-        get => _minorInterval.ToString(StringTable.BJH(), CultureInfo.InvariantCulture);
+        get => _minorInterval.ToString(CultureInfo.InvariantCulture);
         set
         {
             if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var d))
@@ -369,7 +369,7 @@ public sealed class ContourOptionsDialogViewModel : ViewModelBase
             return StringTable.dst();
         var min = surface.Surface.Vertices.Min(v => v.Z);
         var max = surface.Surface.Vertices.Max(v => v.Z);
-        return $"{StringTable.dsU()}{min.ToString(StringTable.BJH(), CultureInfo.InvariantCulture)}{StringTable.CBJ()}{max.ToString(StringTable.BJH(), CultureInfo.InvariantCulture)}";
+        return $"{StringTable.dsU()}{min.ToString(CultureInfo.InvariantCulture)}{StringTable.CBJ()}{max.ToString(CultureInfo.InvariantCulture)}";
     }
 
     private async Task SelectMajorColorAsync()

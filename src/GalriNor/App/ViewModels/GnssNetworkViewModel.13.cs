@@ -21,13 +21,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         AppendLog(StringTable.dxy());
         // Values use the current culture, so decimal and group separators follow the user's
         // locale.
-        AppendLog(StringTable.djd() + bounds.MinEasting.ToString(StringTable.JI(), CultureInfo.CurrentCulture));
-        AppendLog(StringTable.dxZ() + bounds.MaxEasting.ToString(StringTable.JI(), CultureInfo.CurrentCulture));
-        AppendLog(StringTable.dxz() + bounds.MinNorthing.ToString(StringTable.JI(), CultureInfo.CurrentCulture));
-        AppendLog(StringTable.dYA() + bounds.MaxNorthing.ToString(StringTable.JI(), CultureInfo.CurrentCulture));
-        AppendLog(StringTable.dYa() + bounds.Width.ToString(StringTable.JI(), CultureInfo.CurrentCulture));
-        AppendLog(StringTable.dYB() + bounds.Height.ToString(StringTable.JI(), CultureInfo.CurrentCulture));
-        AppendLog(StringTable.dYb() + bounds.Scale.ToString(StringTable.biV(), CultureInfo.CurrentCulture));
+        AppendLog(StringTable.djd() + bounds.MinEasting.ToString(CultureInfo.CurrentCulture));
+        AppendLog(StringTable.dxZ() + bounds.MaxEasting.ToString(CultureInfo.CurrentCulture));
+        AppendLog(StringTable.dxz() + bounds.MinNorthing.ToString(CultureInfo.CurrentCulture));
+        AppendLog(StringTable.dYA() + bounds.MaxNorthing.ToString(CultureInfo.CurrentCulture));
+        AppendLog(StringTable.dYa() + bounds.Width.ToString(CultureInfo.CurrentCulture));
+        AppendLog(StringTable.dYB() + bounds.Height.ToString(CultureInfo.CurrentCulture));
+        AppendLog(StringTable.dYb() + bounds.Scale.ToString(CultureInfo.CurrentCulture));
         AppendLog(StringTable.dYC() + bounds.StationCount);
         AppendLog(StringTable.dYc() + bounds.BaselineCount);
         if (bounds.IsLargeNetworkExtent) AppendLog(StringTable.DCc());
@@ -45,7 +45,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     {
         // LogText is rebuilt from the whole builder on every call, so the cost of each call grows
         // with the length of the log.
-        logBuilder.AppendLine(StringTable.Bbg() + DateTime.Now.ToString(StringTable.dYD()) + StringTable.btH() + message);
+        logBuilder.AppendLine(StringTable.Bbg() + DateTime.Now.ToString() + StringTable.btH() + message);
         LogText = logBuilder.ToString();
         // Only non-empty lines are counted, and a message that contains line breaks counts as
         // several lines.

@@ -259,13 +259,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
 
         string length = result.BaselineLength.HasValue
-            ? result.BaselineLength.Value.ToString(StringTable.LengthFormat()) + StringTable.MeterSuffix()
+            ? result.BaselineLength.Value.ToString() + StringTable.MeterSuffix()
             : StringTable.NotAvailable();
         string rms = result.Rms.HasValue
-            ? result.Rms.Value.ToString(StringTable.RmsFormat()) + StringTable.MeterSuffix()
+            ? result.Rms.Value.ToString() + StringTable.MeterSuffix()
             : StringTable.NotAvailable();
         string ratio = result.Ratio.HasValue
-            ? result.Ratio.Value.ToString(StringTable.CachedText12566(), CultureInfo.InvariantCulture)
+            ? result.Ratio.Value.ToString(CultureInfo.InvariantCulture)
             : StringTable.NotAvailable();
         return $"{result.SolutionStatus}{StringTable.LengthPrefix()}{length}{StringTable.RmsPrefix()}{rms}{StringTable.RatioPrefix()}{ratio}";
     }

@@ -477,7 +477,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         var rms = RootMeanSquare(values);
         var minimum = values.Min();
         var maximum = values.Max();
-        return $"{StringTable.dyl()}{values.Count}{StringTable.dze()}{average.ToString(StringTable.cUT())}{StringTable.bDQ()}{label}{StringTable.DDZ()}{rms.ToString(StringTable.cUT())}{StringTable.bDQ()}{label}{StringTable.dyn()}{minimum.ToString(StringTable.cUT())}{StringTable.bDQ()}{label}{StringTable.dyO()}{maximum.ToString(StringTable.cUT())}{StringTable.bDQ()}{label}";
+        return $"{StringTable.dyl()}{values.Count}{StringTable.dze()}{average.ToString()}{StringTable.bDQ()}{label}{StringTable.DDZ()}{rms.ToString()}{StringTable.bDQ()}{label}{StringTable.dyn()}{minimum.ToString()}{StringTable.bDQ()}{label}{StringTable.dyO()}{maximum.ToString()}{StringTable.bDQ()}{label}";
     }
 
     private static string FormatEpochTime(GnssEpochSolution solution)
@@ -486,7 +486,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // used, or the placeholder when that is blank.
         if (solution.GpstWeek.HasValue && solution.GpstSeconds.HasValue)
         {
-            return $"{StringTable.dzF()}{solution.GpstWeek.Value}{StringTable.bnH()}{solution.GpstSeconds.Value.ToString(StringTable.cUT())}{StringTable.bTa()}";
+            return $"{StringTable.dzF()}{solution.GpstWeek.Value}{StringTable.bnH()}{solution.GpstSeconds.Value.ToString()}{StringTable.bTa()}";
         }
 
         return string.IsNullOrWhiteSpace(solution.TimeText)
@@ -499,7 +499,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // Zero and negative values show the placeholder, unlike FormatOptionalValue, which prints
         // any value present.
         return value > 0
-            ? $"{value.ToString(StringTable.cUT())}{StringTable.Cxk()}"
+            ? $"{value.ToString()}{StringTable.Cxk()}"
             : StringTable.BBk();
     }
 
@@ -508,14 +508,14 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // This ToString overload formats with the current culture, so the decimal separator
         // follows the user's locale.
         return value.HasValue
-            ? $"{value.Value.ToString(StringTable.cUT())}{StringTable.Cxk()}"
+            ? $"{value.Value.ToString()}{StringTable.Cxk()}"
             : StringTable.BBk();
     }
 
     private static string FormatOptionalUnits(double? value)
     {
         return value.HasValue
-            ? $"{value.Value.ToString(StringTable.CachedText12566())}{StringTable.BBz()}"
+            ? $"{value.Value.ToString()}{StringTable.BBz()}"
             : StringTable.BBk();
     }
 
@@ -523,7 +523,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     {
         // This formats with the invariant culture, and a null value falls back to its own text
         // rather than the common placeholder.
-        return value?.ToString(StringTable.DbT(), CultureInfo.InvariantCulture) ?? StringTable.dzf();
+        return value?.ToString(CultureInfo.InvariantCulture) ?? StringTable.dzf();
     }
 
     private static string FormatDurationText(double? seconds)
@@ -535,7 +535,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
 
         var span = TimeSpan.FromSeconds(seconds.Value);
-        return $"{span.ToString(StringTable.czK(), CultureInfo.InvariantCulture)}{StringTable.bKD()}{seconds.Value.ToString(StringTable.bdX())}{StringTable.dzG()}";
+        return $"{span.ToString()}{StringTable.bKD()}{seconds.Value.ToString()}{StringTable.dzG()}";
     }
 
     private static string FormatOptionalWith(

@@ -35,8 +35,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return $"{StringTable.EAg()}{errorText}{StringTable.CWp()}{defaultPath1}{StringTable.iR()}{defaultPath}{StringTable.iR()}{defaultPath2}";
         }
 
-        var str1 = baseline.Result.FixedPercentage.HasValue ? $"{baseline.Result.FixedPercentage.Value.ToString(StringTable.CachedText12566())}{StringTable.BBz()}" : StringTable.BBk();
-        var str2 = baseline.Result.Rms.HasValue ? $"{baseline.Result.Rms.Value.ToString(StringTable.cuN())}{StringTable.Cxk()}" : StringTable.BBk();
+        var str1 = baseline.Result.FixedPercentage.HasValue ? $"{baseline.Result.FixedPercentage.Value.ToString()}{StringTable.BBz()}" : StringTable.BBk();
+        var str2 = baseline.Result.Rms.HasValue ? $"{baseline.Result.Rms.Value.ToString()}{StringTable.Cxk()}" : StringTable.BBk();
         return $"{StringTable.EAH()}{baseline.FromStationName}{StringTable.BBk()}{baseline.ToStationName}{StringTable.bDQ()}{baseline.Result.SolutionStatus}{StringTable.EAh()}{str1}{StringTable.EAI()}{str2}{StringTable.bIZ()}{defaultPath1}{StringTable.iR()}{defaultPath}{StringTable.iR()}{defaultPath2}{StringTable.aRH()}";
     }
 

@@ -302,8 +302,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         SampleProjectStatusText = StringTable.LoadedSamplePrefix() + dataset.Metadata.DatasetName + StringTable.SentenceEnd();
         AppendLog($"{StringTable.LoadedSamplePrefix()}{dataset.Metadata.DatasetName}{StringTable.LoadedSampleFixtureInfix()}{dataset.DatasetId}{StringTable.SentenceEnd()}");
         // The duration is logged in minutes, for example 3570 s gives 59.5.
-        AppendLog($"{StringTable.ObservationWindowPrefix()}{observationStart.ToString(StringTable.DateTimeMinuteFormat())}{StringTable.ObservationWindowTo()}{observationEnd.ToString(StringTable.DateTimeMinuteFormat())}{StringTable.ObservationDurationInfix()}{(durationSeconds / 60d).ToString(StringTable.CachedText12566())}{StringTable.MinutesSuffix()}");
-        AppendLog($"{StringTable.ReferenceSolutionPrefix()}{dataset.ReferenceResult.Solution}{StringTable.BaselineLengthInfix()}{dataset.ReferenceResult.BaselineLength.ToString(StringTable.ThreeDecimalFormat())}{StringTable.RmsInfix()}{dataset.ReferenceResult.RMS.ToString(StringTable.ThreeDecimalFormat())}{StringTable.RatioInfix()}{dataset.ReferenceResult.Ratio.ToString(StringTable.CachedText12566())}{StringTable.SentenceEnd()}");
+        AppendLog($"{StringTable.ObservationWindowPrefix()}{observationStart.ToString()}{StringTable.ObservationWindowTo()}{observationEnd.ToString()}{StringTable.ObservationDurationInfix()}{(durationSeconds / 60d).ToString()}{StringTable.MinutesSuffix()}");
+        AppendLog($"{StringTable.ReferenceSolutionPrefix()}{dataset.ReferenceResult.Solution}{StringTable.BaselineLengthInfix()}{dataset.ReferenceResult.BaselineLength.ToString()}{StringTable.RmsInfix()}{dataset.ReferenceResult.RMS.ToString()}{StringTable.RatioInfix()}{dataset.ReferenceResult.Ratio.ToString()}{StringTable.SentenceEnd()}");
     }
 
     private void EnsureProcessingProfile(DatasetPaths dataset)

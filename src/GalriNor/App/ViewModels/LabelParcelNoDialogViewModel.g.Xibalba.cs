@@ -492,7 +492,7 @@ namespace GalriNor.App.ViewModels
                 [global::Localization.StringTable.dHz()] = DoubleRowComplex.ToString(),
                 [global::Localization.StringTable.dhA()] = ContinuesComplex ? global::Localization.StringTable.aNB() : global::Localization.StringTable.aND(),
                 [global::Localization.StringTable.dHy()] = AutoLotLabel.ToString(),
-                [global::Localization.StringTable.bor()] = DateTimeOffset.UtcNow.ToString(global::Localization.StringTable.aRh())
+                [global::Localization.StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
             };
         }
 

@@ -90,7 +90,7 @@ public sealed class LabelPointCoordinatesDialogViewModel : ViewModelBase
         this.textFactor = Value(values, StringTable.pL(), Value(values, StringTable.bOr(), StringTable.aZr()));
         // A stored height wins over the computed one, so a height the user typed earlier survives
         // reopening even if it no longer matches scale times factor.
-        this.textHeight = Value(values, StringTable.Kh(), ComputeTextHeight(this.plotScale, this.textFactor).ToString(StringTable.JI(), CultureInfo.InvariantCulture));
+        this.textHeight = Value(values, StringTable.Kh(), ComputeTextHeight(this.plotScale, this.textFactor).ToString(CultureInfo.InvariantCulture));
         this.northingPrefix = Value(values, StringTable.akx(), this.northingPrefix);
         this.northingSuffix = Value(values, StringTable.Ebx(), this.northingSuffix);
         this.eastingPrefix = Value(values, StringTable.akw(), this.eastingPrefix);
@@ -444,7 +444,7 @@ public sealed class LabelPointCoordinatesDialogViewModel : ViewModelBase
             // with a factor of 2.5 gives 1.25. The height is recomputed only when both inputs
             // parse as positive, otherwise the last height stays so a half-typed value does not
             // wipe it.
-            this.TextHeight = (scale * factor / 1000.0).ToString(StringTable.JI(), CultureInfo.InvariantCulture);
+            this.TextHeight = (scale * factor / 1000.0).ToString(CultureInfo.InvariantCulture);
         }
     }
 

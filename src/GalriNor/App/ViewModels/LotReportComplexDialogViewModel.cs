@@ -426,7 +426,7 @@ public sealed class LotReportComplexDialogViewModel : ViewModelBase
         SelectedLine = suggestion.LineNumber;
         // Formatted with the invariant culture; TryParseArea tries that culture first, so the
         // value round-trips regardless of the user's locale.
-        AreaToSubtract = suggestion.AreaToSubtract.ToString(StringTable.mq(), CultureInfo.InvariantCulture);
+        AreaToSubtract = suggestion.AreaToSubtract.ToString(CultureInfo.InvariantCulture);
         SetStatus(suggestion.Message);
         WriteCommandLine(suggestion.Message);
     }

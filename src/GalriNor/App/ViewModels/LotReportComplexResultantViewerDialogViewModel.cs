@@ -197,7 +197,7 @@ namespace GalriNor.App.ViewModels
             var previousLine = SelectedLine;
             _report = _reportBuilder.BuildReport(_drawing);
             ReportContent = _report.ReportText;
-            ReportGeneratedText = $"{(isInitial ? StringTable.drd() : StringTable.drD())}{StringTable.drE()}{DateTime.Now.ToString(StringTable.bLx())}";
+            ReportGeneratedText = $"{(isInitial ? StringTable.drd() : StringTable.drD())}{StringTable.drE()}{DateTime.Now.ToString()}";
             ReportPathText = StringTable.ECY();
             PopulateBlockNumbers(previousBlock, previousLot, previousLine);
             SetStatus(_report.Data.ResultantParcels.Count == 0 ? StringTable.EcA() : $"{StringTable.bQb()}{_report.Data.ResultantParcels.Count}{StringTable.ECz()}");
@@ -420,7 +420,7 @@ namespace GalriNor.App.ViewModels
             SelectedLine = suggestion.LineNumber;
             // The area is formatted with invariant culture so that TryParseArea's first, invariant
             // attempt reads it back.
-            AreaToSubtractText = suggestion.AreaToSubtract.ToString(StringTable.bLJ(), CultureInfo.InvariantCulture);
+            AreaToSubtractText = suggestion.AreaToSubtract.ToString(CultureInfo.InvariantCulture);
             return ApplyAdjustment();
         }
 

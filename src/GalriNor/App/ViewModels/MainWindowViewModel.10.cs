@@ -222,7 +222,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
 
             return StringTable.LocationActiveAccuracyPrefix()
-                + accuracy.ToString(StringTable.CachedText12566())
+                + accuracy.ToString()
                 + StringTable.LocationActiveAccuracySuffix();
         }
 
@@ -246,13 +246,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // world position is available.
         LocationCoordinateReadout = worldLocation is not null
             ? StringTable.LocationReadoutWorldPrefix()
-                + worldLocation.WorldPoint.X.ToString(StringTable.WorldCoordinateFormat())
+                + worldLocation.WorldPoint.X.ToString()
                 + StringTable.LocationReadoutWorldSeparator()
-                + worldLocation.WorldPoint.Y.ToString(StringTable.WorldCoordinateFormat())
+                + worldLocation.WorldPoint.Y.ToString()
             : StringTable.LocationReadoutGeoPrefix()
-                + latest.Latitude.ToString(StringTable.GeoCoordinateFormat())
+                + latest.Latitude.ToString()
                 + StringTable.LocationReadoutGeoSeparator()
-                + latest.Longitude.ToString(StringTable.GeoCoordinateFormat());
+                + latest.Longitude.ToString();
         IsLocationCoordinateReadoutVisible = true;
     }
 
@@ -624,6 +624,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // A day or more shows the date instead of a relative count.
-        return timestamp.ToLocalTime().ToString(StringTable.RelativeTimeDateFormat());
+        return timestamp.ToLocalTime().ToString();
     }
 }

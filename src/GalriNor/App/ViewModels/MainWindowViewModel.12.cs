@@ -59,7 +59,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.SidecarSourceKey()] = StringTable.PreferencesSourceValue();
         // Round-trip UTC timestamp records when this value set was last written, alongside the
         // source tag above.
-        values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripDateFormat());
+        values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.PlotScaleSidecarFile(), values, true);
         LogMessage(
             $"{StringTable.PlotScaleStoredPrefix()}{result.PlotScale}{StringTable.CenterXLabel()}{result.CenterX}{StringTable.CenterYLabel()}{result.CenterY}{StringTable.PanelLabel()}{panelName}{StringTable.PlotScaleStoredSuffix()}");
@@ -173,7 +173,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // selection's values only; earlier keys not in the selection are not merged in.
         Dictionary<string, string> values = selection.ToDictionary();
         values[StringTable.SidecarSourceKey()] = StringTable.TiePointSourceValue();
-        values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripDateFormat());
+        values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.TiePointSidecarFile(), values, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var values = SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.DocumentKeySidecarFile());
         values[StringTable.DocumentKeyName()] = value;
         values[StringTable.SidecarSourceKey()] = StringTable.DocumentKeySourceValue();
-        values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripDateFormat());
+        values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.DocumentKeySidecarFile(), values, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
@@ -214,7 +214,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void SaveSidecarEntries(Dictionary<string, string> values) {
         var document = documentService.ActiveDocument;
         values[StringTable.SidecarSourceKey()] = StringTable.SidecarEntriesSourceValue();
-        values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.RoundTripDateFormat());
+        values[StringTable.SavedAtUtcKey()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.SidecarEntriesFile(), values, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();

@@ -155,7 +155,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 factoring[StringTable.EGT()] = $"{polylineEntityId}{StringTable.EGt()}";
             }
 
-            factoring[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+            factoring[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
             // The merged values are copied into the sidecar data and then also stored as a named
             // set, keeping both forms in step.
             SidecarStore.CopyAllValuesInto(doc.NodSidecarData, factoring);
@@ -229,7 +229,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             bool success = false;
             return new PreferencesPlotScalePickResult(
                 success,
-                $"{StringTable.rl()}{label}{StringTable.CVZ()}{maxSpanFeet.ToString(StringTable.CDB())}{StringTable.EGU()}",
+                $"{StringTable.rl()}{label}{StringTable.CVZ()}{maxSpanFeet.ToString()}{StringTable.EGU()}",
                 null,
                 null,
                 null);
@@ -241,8 +241,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         double centerY = minY + ((maxY - minY) / 2.0);
         // Centre text uses the current culture and the command's precision, so the stored strings
         // depend on the user's locale.
-        string xText = centerX.ToString($"{StringTable.aHG()}{precision}", CultureInfo.CurrentCulture);
-        string yText = centerY.ToString($"{StringTable.aHG()}{precision}", CultureInfo.CurrentCulture);
+        string xText = centerX.ToString(CultureInfo.CurrentCulture);
+        string yText = centerY.ToString(CultureInfo.CurrentCulture);
         bool successReturn = true;
         return new PreferencesPlotScalePickResult(
             successReturn,

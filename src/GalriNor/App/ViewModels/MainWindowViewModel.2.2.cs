@@ -80,7 +80,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             title,
             extension,
             result.ApprovedSurveyPlanNo,
-            result.ApprovedDate.ToString(StringTable.TabularLongDate(), CultureInfo.InvariantCulture),
+            result.ApprovedDate.ToString(CultureInfo.InvariantCulture),
             result.GeodeticEngineerName,
             result.PrcRegistrationNumber,
             result.PrcRegistrationDate,
@@ -317,7 +317,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.UseLayerKey()] = selection.UseLayer ? StringTable.TrueValue() : StringTable.TinEditorUseLayerFalseValue();
         values[StringTable.StatusKey()] = StringTable.TinEditorStatusValue();
         // The timestamp is taken in UTC, so it does not depend on the machine's time zone.
-        values[StringTable.UpdatedAtKey()] = DateTimeOffset.UtcNow.ToString(StringTable.TimestampFormat());
+        values[StringTable.UpdatedAtKey()] = DateTimeOffset.UtcNow.ToString();
         // The session settings are stored and the drawing saved before the editor opens, so they
         // persist even if the editor is abandoned.
         SidecarStore.StoreValueSet(sidecar, section, values, true);

@@ -156,10 +156,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             Datum = options.Datum,
             Zone = options.Zone,
             DoNotUseReferencePoint = options.DoNotUseReferencePoint,
-            DrawingNorth = options.ReferenceNorthing.ToString(StringTable.aZl(), CultureInfo.InvariantCulture),
-            DrawingEast = options.ReferenceEasting.ToString(StringTable.aZl(), CultureInfo.InvariantCulture),
-            GoogleEarthLatitude = options.ReferenceLatitude.ToString(StringTable.aZl(), CultureInfo.InvariantCulture),
-            GoogleEarthLongitude = options.ReferenceLongitude.ToString(StringTable.aZl(), CultureInfo.InvariantCulture),
+            DrawingNorth = options.ReferenceNorthing.ToString(CultureInfo.InvariantCulture),
+            DrawingEast = options.ReferenceEasting.ToString(CultureInfo.InvariantCulture),
+            GoogleEarthLatitude = options.ReferenceLatitude.ToString(CultureInfo.InvariantCulture),
+            GoogleEarthLongitude = options.ReferenceLongitude.ToString(CultureInfo.InvariantCulture),
             SatelliteImagery = true,
             ImagerySourceOverride = imagerySource,
             SentinelHubApiKey = sentinelHubApiKey,
@@ -206,7 +206,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         sidecar.SeltaNoData[StringTable.Eiq()] = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
             [StringTable.EiR()] = StringTable.avy(),
-            [StringTable.Eir()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh()),
+            [StringTable.Eir()] = DateTimeOffset.UtcNow.ToString(),
             [StringTable.EiS()] = true,
             [StringTable.asE()] = StringTable.Eis(),
             [StringTable.EiT()] = placements

@@ -126,7 +126,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         return
         [
-            (StringTable.CachedText12554(), StringTable.StampItem1ToolTip(), DateTime.Today.ToString(StringTable.StampDateFormat(), CultureInfo.InvariantCulture)),
+            (StringTable.CachedText12554(), StringTable.StampItem1ToolTip(), DateTime.Today.ToString(CultureInfo.InvariantCulture)),
             (StringTable.GridStampText1(), StringTable.GridStampText1(), StringTable.DefaultItemCommand()),
             (StringTable.GridStampText2(), StringTable.GridStampText2(), StringTable.DefaultItemCommand()),
             (StringTable.StampItem4Text(), StringTable.StampItem4Text(), StringTable.DefaultItemCommand()),
@@ -240,7 +240,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // the log reads the on prefix, then 45 in the angle format, then the on suffix.
         var state = Engine.PolarTrackingEnabled
             ? StringTable.PolarTrackingOnPrefix()
-                + Engine.PolarTrackingAngleDegrees.ToString(StringTable.AngleFormat())
+                + Engine.PolarTrackingAngleDegrees.ToString()
                 + StringTable.PolarTrackingOnSuffix()
             : StringTable.OffText();
         CommandLineService.Record(StringTable.PolarTrackingPrefix() + state);
@@ -352,9 +352,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             && progress.TotalEntities is int total
             && total > 0
                 ? StringTable.EntityProgressPrefix()
-                    + processed.ToString(StringTable.CountFormat())
+                    + processed.ToString()
                     + StringTable.CountSeparator()
-                    + total.ToString(StringTable.CountFormat())
+                    + total.ToString()
                 : string.Empty;
     }
 
@@ -423,9 +423,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             && progress.TotalItems is int total
             && total > 0
                 ? StringTable.AutoOverlayItemPrefix()
-                    + current.ToString(StringTable.CountFormat())
+                    + current.ToString()
                     + StringTable.CountSeparator()
-                    + total.ToString(StringTable.CountFormat())
+                    + total.ToString()
                 : string.Empty;
     }
 

@@ -50,7 +50,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.hm()] = dialog.TiePointDescription;
         values[StringTable.boR()] = StringTable.aWv();
         values[StringTable.FbH()] = StringTable.Fbh();
-        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
 
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.aWv(), values, true);
         // The raw selection is stored separately under the key read at the start, so the next run
@@ -95,7 +95,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.hm()] = dialog.TiePointDescription;
         values[StringTable.boR()] = StringTable.awA();
         values[StringTable.FbJ()] = StringTable.Fbh();
-        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
 
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.awA(), values, true);
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.Cdf(), selected.a(), true);
@@ -138,13 +138,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
         }
 
-        values[StringTable.vw()] = totalArea.ToString(StringTable.bdx(), CultureInfo.CurrentCulture);
+        values[StringTable.vw()] = totalArea.ToString(CultureInfo.CurrentCulture);
         // The second entry is derived from the formatted area just written, so it must follow that
         // assignment.
         values[StringTable.avC()] = string.Concat(values[StringTable.vw()], StringTable.CHx());
         values[StringTable.boR()] = StringTable.axp();
         values[StringTable.EGS()] = additive ? StringTable.Fbl() : StringTable.FbL();
-        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
 
         // Every value is copied into the shared sidecar data before the area set is stored under
         // its own key, so both the flat values and the named set carry the new area.
@@ -186,7 +186,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.bxB()] = location.UrbanCode;
         values[StringTable.boR()] = StringTable.axp();
         values[StringTable.EGS()] = StringTable.aAN();
-        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
 
         // The record is read from the sidecar data before any writes, so fields other than the
         // location ones keep their stored values.

@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.BrU()] = selected.Description;
         values[StringTable.boR()] = StringTable.axp();
         values[StringTable.EGS()] = StringTable.Bmw();
-        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
         // The merged set is stored under two keys, so both value sets end up holding identical
         // tie-point data.
         SidecarStore.CopyAllValuesInto(document.NodSidecarData, values);
@@ -75,7 +75,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         values[StringTable.cp()] = result.PlottingScaleText;
         values[StringTable.boR()] = StringTable.axp();
         values[StringTable.EGS()] = StringTable.BrV();
-        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.CopyAllValuesInto(document.NodSidecarData, values);
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.axp(), values, true);
         // The plot value set is kept in step with the main set, so the same scale text goes into

@@ -69,7 +69,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             [StringTable.FDy()] = result.MatchedCount.ToString(CultureInfo.InvariantCulture),
             [StringTable.FDZ()] = result.FailedToleranceCount.ToString(CultureInfo.InvariantCulture),
             [StringTable.boR()] = StringTable.axn(),
-            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh(), CultureInfo.InvariantCulture)
+            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(CultureInfo.InvariantCulture)
         };
         // The figures are stored only after a successful report, so a failed run leaves the
         // earlier stored values in place.

@@ -233,10 +233,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             MainWindowViewModel.FinishImport(Result.Diagnostics, StringTable.Ts(), Sw);
             this.LogImportSummary(Result.Diagnostics);
             CommandLineService.Record(StringTable.FEO()
-                + Result.Entities.Count.ToString(StringTable.bdx()) + StringTable.Fdp()
-                + Result.Layers.Count.ToString(StringTable.bdx()) + StringTable.FdQ()
-                + Result.BlockDefinitions.Count.ToString(StringTable.bdx()) + StringTable.Fdq()
-                + Result.Diagnostics.TotalElapsedMs.ToString(StringTable.n()) + StringTable.aqp());
+                + Result.Entities.Count.ToString() + StringTable.Fdp()
+                + Result.Layers.Count.ToString() + StringTable.FdQ()
+                + Result.BlockDefinitions.Count.ToString() + StringTable.Fdq()
+                + Result.Diagnostics.TotalElapsedMs.ToString() + StringTable.aqp());
 
             this.PinRecentFile(path);
             this.RefreshViewState();

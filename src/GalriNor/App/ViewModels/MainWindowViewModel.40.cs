@@ -205,8 +205,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // locale.
         SideshotEncoderRequest stationRequest = request with
         {
-            StationNorthing = point.PreciseY.ToString($"{StringTable.aZn()}{precision}", CultureInfo.InvariantCulture),
-            StationEasting = point.PreciseX.ToString($"{StringTable.aZn()}{precision}", CultureInfo.InvariantCulture)
+            StationNorthing = point.PreciseY.ToString(CultureInfo.InvariantCulture),
+            StationEasting = point.PreciseX.ToString(CultureInfo.InvariantCulture)
         };
         CommandLineService.Record(string.Concat(
             StringTable.FeI(), stationRequest.StationNorthing, StringTable.CNV(), stationRequest.StationEasting));

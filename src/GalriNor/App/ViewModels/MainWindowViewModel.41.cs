@@ -83,7 +83,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             [StringTable.boR()] = StringTable.awC(),
             [StringTable.bSH()] = StringTable.Fej(),
             [StringTable.Clg()] = adjoiningParcelDialog.LastAction,
-            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
         };
         // The settings are stored before the follow-up commands are queued, so those commands read
         // the values saved for this run from the same sidecar data.
@@ -271,12 +271,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             redrawRequested?.Invoke();
         }
         CommandLineService.Record(StringTable.FeU() + result.SolutionStatus);
-        CommandLineService.Record(StringTable.Feu() + result.Latitude.ToString(StringTable.cuQ()) + StringTable.iR() + result.Longitude.ToString(StringTable.cuQ()) + StringTable.iR() + result.EllipsoidalHeight.ToString(StringTable.cuN()) + StringTable.Cxk());
+        CommandLineService.Record(StringTable.Feu() + result.Latitude.ToString() + StringTable.iR() + result.Longitude.ToString() + StringTable.iR() + result.EllipsoidalHeight.ToString() + StringTable.Cxk());
         // Rms may be null; it is formatted with the invariant culture and the empty result is then
         // passed to GetPathOrPlaceholder.
-        CommandLineService.Record(StringTable.FeV() + GetPathOrPlaceholder(result.Rms?.ToString(StringTable.cuN(), CultureInfo.InvariantCulture) ?? string.Empty) + StringTable.Cxk());
-        CommandLineService.Record(StringTable.Fev() + result.BaselineLength.ToString(StringTable.cuN()) + StringTable.Cxk());
-        CommandLineService.Record(StringTable.FeW() + (result.Comparison.Passed ? StringTable.bsh() : StringTable.bsH()) + StringTable.Few() + result.Comparison.HorizontalErrorMeters.ToString(StringTable.cuN()) + StringTable.FeX() + result.Comparison.VerticalErrorMeters.ToString(StringTable.cuN()) + StringTable.bKh());
+        CommandLineService.Record(StringTable.FeV() + GetPathOrPlaceholder(result.Rms?.ToString(CultureInfo.InvariantCulture) ?? string.Empty) + StringTable.Cxk());
+        CommandLineService.Record(StringTable.Fev() + result.BaselineLength.ToString() + StringTable.Cxk());
+        CommandLineService.Record(StringTable.FeW() + (result.Comparison.Passed ? StringTable.bsh() : StringTable.bsH()) + StringTable.Few() + result.Comparison.HorizontalErrorMeters.ToString() + StringTable.FeX() + result.Comparison.VerticalErrorMeters.ToString() + StringTable.bKh());
         // The summary line depends on result.Pass, a separate flag from result.Success, which
         // decided the import above.
         CommandLineService.Record(result.Pass ? (StringTable.FeY() + num + StringTable.Fey() + StringTable.cvU() + StringTable.aRH()) : (StringTable.Fex() + GetPathOrPlaceholder(result.ErrorMessage)));

@@ -304,8 +304,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 [StringTable.bYB()] =
                     StringTable.bLc(),
                 [StringTable.bor()] =
-                    DateTimeOffset.UtcNow.ToString(
-                        StringTable.aRh())
+                    DateTimeOffset.UtcNow.ToString()
             },
             true);
 

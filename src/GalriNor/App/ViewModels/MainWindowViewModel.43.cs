@@ -228,8 +228,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		documentService.RefreshActiveDocument();
 		RefreshViewState();
 		redrawRequested?.Invoke();
-		CommandLineService.Record(StringTable.eue() + drawResult.PlottingScale.ToString(StringTable.JI(), CultureInfo.InvariantCulture));
-		CommandLineService.Record(StringTable.euF() + drawResult.TraverseLineTypeScale.ToString(StringTable.JI(), CultureInfo.InvariantCulture));
+		CommandLineService.Record(StringTable.eue() + drawResult.PlottingScale.ToString(CultureInfo.InvariantCulture));
+		CommandLineService.Record(StringTable.euF() + drawResult.TraverseLineTypeScale.ToString(CultureInfo.InvariantCulture));
 		CommandLineService.Record(drawResult.Message);
 		commandCompleted?.Invoke();
 	}

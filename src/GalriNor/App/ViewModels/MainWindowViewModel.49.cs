@@ -190,7 +190,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             [StringTable.dSz()] = viewModel.LayerName.Trim(),
             [StringTable.boR()] = StringTable.aWP(),
             [StringTable.bSH()] = StringTable.FgN(),
-            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh()),
+            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(),
         };
         // The base metadata is stored before the command starts. context.WritePolylineTo3DSidecar
         // is handed to the command and reads the same context.
@@ -231,7 +231,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             [StringTable.bLi()] = result.IsTinable.ToString().ToLowerInvariant(),
             [StringTable.boR()] = StringTable.aWg(),
             [StringTable.bSH()] = StringTable.FgN(),
-            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh()),
+            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(),
         };
         SidecarStore.StoreValueSet(context.Document.NodSidecarData, StringTable.aWg(), (IReadOnlyDictionary<string, string>)context.BaseMetadata, true);
         Engine.MarkDirty();
@@ -329,7 +329,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         dictionary2[StringTable.Fgs()] = maybe.Value.DisplayPercentage.ToString(CultureInfo.InvariantCulture);
         dictionary2[StringTable.boR()] = StringTable.aya();
         // The timestamp is formatted with the format string from StringTable.aRh(), in UTC.
-        dictionary2[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        dictionary2[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.pl(), (IReadOnlyDictionary<string, string>)dictionary2, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();

@@ -267,7 +267,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Two extra entries are added next to the signatory fields: a fixed value and a UTC
         // timestamp written in the format given by the string table.
         dictionary[StringTable.boR()] = StringTable.FHC();
-        dictionary[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        dictionary[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
         // The value set is written back under the same key it was read from, so the next edit
         // reads these values again.
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.FHB(), dictionary, true);

@@ -106,7 +106,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             [StringTable.SourceTrianglesKeptKey()] = pasteResult.SourceTrianglesKept.ToString(CultureInfo.InvariantCulture),
             [StringTable.GapTrianglesKey()] = pasteResult.GapTriangles.ToString(CultureInfo.InvariantCulture),
             [StringTable.SourceKey()] = StringTable.PasteSurfaceSource(),
-            [StringTable.UpdatedUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.TimestampFormat()),
+            [StringTable.UpdatedUtcKey()] = DateTimeOffset.UtcNow.ToString(),
         };
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.PasteSurfaceSection(), values, true);
 
@@ -375,7 +375,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         bool savedToFile = PreferencesSidecar.SavePreferences(updated, (SupportFileLocator?)null);
         // The source and timestamp keys mark which command last wrote this section.
         updated[StringTable.SourceKey()] = StringTable.PreferencesSource();
-        updated[StringTable.UpdatedUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.TimestampFormat());
+        updated[StringTable.UpdatedUtcKey()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.PreferencesSection(), updated, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();

@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             [StringTable.Clg()] = dialog.LastAction,
             [StringTable.ETh()] = StringTable.FKB(),
             [StringTable.FKb()] = dialog.IsManualMode ? StringTable.FKc() : StringTable.FKC(),
-            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
         }, true);
 
         if (!accepted)
@@ -336,7 +336,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             [StringTable.FKl()] = StringTable.FKM(),
             [StringTable.boR()] = StringTable.awG(),
             [StringTable.ETh()] = StringTable.FKm(),
-            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+            [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
         }, true);
 
         // In Select mode, boundary building waits on an interactive command whose result goes to

@@ -107,7 +107,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The note and a UTC timestamp are added after the dialog values, so they overwrite any
         // field that uses the same keys.
         values[StringTable.boR()] = note;
-        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        values[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
         // The final argument differs from the claimant table call, which passes false for the same
         // store.
         SidecarStore.StoreValueSet(document.NodSidecarData, sidecarKey, values, true);

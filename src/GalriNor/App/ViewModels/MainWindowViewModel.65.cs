@@ -53,7 +53,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 [StringTable.bAI()] = result.VerticalExaggeration.ToString(CultureInfo.InvariantCulture),
                 [StringTable.bAu()] = result.ProfileVerticalExaggeration.ToString(CultureInfo.InvariantCulture),
                 [StringTable.ETh()] = result.Action == TinSectionDialogAction.Generate ? StringTable.FkV() : StringTable.Fku(),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
             },
             true);
         Engine.MarkDirty();
@@ -185,7 +185,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 [StringTable.bWe()] = StringTable.FLA(),
                 [StringTable.FLa()] = request.TinSurfaces.Count.ToString(CultureInfo.InvariantCulture),
                 [StringTable.ETh()] = StringTable.FLB(),
-                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh())
+                [StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
             },
             true);
         Engine.MarkDirty();
@@ -317,7 +317,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Dictionary<string, string> dictionary = SidecarStore.CollectStringValues(activeDocument.NodSidecarData, StringTable.pl());
         dictionary[StringTable.cp()] = result.PlottingScaleText;
         dictionary[StringTable.boR()] = StringTable.aXl();
-        dictionary[StringTable.bor()] = DateTimeOffset.UtcNow.ToString(StringTable.aRh());
+        dictionary[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.StoreValueSet(activeDocument.NodSidecarData, StringTable.pl(), (IReadOnlyDictionary<string, string>)dictionary, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();

@@ -62,7 +62,7 @@ public sealed partial class MainWindowViewModel
             // The scale is only logged here. CreateCornerNumberLabels receives the same sidecar
             // data.
             double value = labelGenerator.ResolveNodScale(cadOpenDocument.NodSidecarData);
-            this.CommandLineService.Record(global::Localization.StringTable.NodScalePrefix() + value.ToString(global::Localization.StringTable.ScaleFormat(), global::System.Globalization.CultureInfo.InvariantCulture));
+            this.CommandLineService.Record(global::Localization.StringTable.NodScalePrefix() + value.ToString(global::System.Globalization.CultureInfo.InvariantCulture));
             int num = labelGenerator.CreateCornerNumberLabels(this.Engine, candidateParcelBoundaries, filter.Options, cadOpenDocument.NodSidecarData);
             global::CadImport.CommandHistory commandLineService = this.CommandLineService;
             // The handler's length and hole-count arguments are only initial size hints, so

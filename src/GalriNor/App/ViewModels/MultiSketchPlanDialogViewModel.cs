@@ -37,13 +37,13 @@ namespace GalriNor.App.ViewModels
         /// The offset is kept as text so the user can type freely. TryBuildResult parses it and
         /// writes back a normalized form.
         /// </summary>
-        private string _offsetMultiplier = DefaultOffsetMultiplier.ToString(StringTable.Jg(), CultureInfo.InvariantCulture);
+        private string _offsetMultiplier = DefaultOffsetMultiplier.ToString(CultureInfo.InvariantCulture);
         private string _selectedCertificationStatus = string.Empty;
         /// <summary>
         /// The date text is kept separately from SelectedDate. Values loaded in ApplyExistingValues
         /// are never parsed back into SelectedDate, which stays at the current time.
         /// </summary>
-        private string _datePrepared = DateTime.Today.ToString(StringTable.wm(), CultureInfo.CurrentCulture);
+        private string _datePrepared = DateTime.Today.ToString(CultureInfo.CurrentCulture);
         private DateTimeOffset _selectedDate = DateTimeOffset.Now;
         private string _approvedSurveyNo = string.Empty;
         private string _selectedBlockNo = string.Empty;
@@ -125,7 +125,7 @@ namespace GalriNor.App.ViewModels
                 // hand survives until another date is picked.
                 if (SetProperty(ref _selectedDate, value, StringTable.wD()))
                 {
-                    DatePrepared = _selectedDate.Date.ToString(StringTable.wm(), CultureInfo.CurrentCulture);
+                    DatePrepared = _selectedDate.Date.ToString(CultureInfo.CurrentCulture);
                 }
             }
         }
@@ -525,7 +525,7 @@ namespace GalriNor.App.ViewModels
                 offsetMultiplier = DefaultOffsetMultiplier;
             }
 
-            OffsetMultiplier = offsetMultiplier.ToString(StringTable.Jg(), CultureInfo.InvariantCulture);
+            OffsetMultiplier = offsetMultiplier.ToString(CultureInfo.InvariantCulture);
 
             if (string.IsNullOrWhiteSpace(SelectedCertificationStatus))
             {
@@ -535,7 +535,7 @@ namespace GalriNor.App.ViewModels
 
             if (string.IsNullOrWhiteSpace(DatePrepared))
             {
-                DatePrepared = SelectedDate.Date.ToString(StringTable.wm(), CultureInfo.CurrentCulture);
+                DatePrepared = SelectedDate.Date.ToString(CultureInfo.CurrentCulture);
             }
 
             pResult = new MultiSketchPlanDialogResult(

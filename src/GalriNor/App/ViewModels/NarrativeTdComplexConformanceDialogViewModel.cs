@@ -177,9 +177,7 @@ public sealed class NarrativeTdComplexConformanceDialogViewModel : ViewModelBase
             SelectedBlock = SelectedBlock ?? string.Empty,
             UseConformance = true,
             ApprovedSurveyPlanNo = ApprovedSurveyPlanNo.Trim(),
-            ApprovedDate = (ApprovedDate ?? DateTimeOffset.Now).ToString(
-                StringTable.wI(),
-                CultureInfo.InvariantCulture),
+            ApprovedDate = (ApprovedDate ?? DateTimeOffset.Now).ToString(CultureInfo.InvariantCulture),
             GeodeticEngineerName = GeodeticEngineerName.Trim(),
             PrcRegistrationNo = PrcRegistrationNo.Trim(),
             PrcRegistrationDate = PrcRegistrationDate.Trim(),

@@ -154,7 +154,7 @@ public sealed class NarrativeTechnicalDescriptionDialogViewModel : ViewModelBase
                 ? StringTable.WI()
                 : StringTable.Wg(),
             ApprovedSurveyPlanNo = ApprovedSurveyPlanNo.Trim(),
-            ApprovedDate = (ApprovedDate ?? DateTimeOffset.Now).ToString(StringTable.wI(), CultureInfo.InvariantCulture),
+            ApprovedDate = (ApprovedDate ?? DateTimeOffset.Now).ToString(CultureInfo.InvariantCulture),
             GeodeticEngineerName = GeodeticEngineerName.Trim(),
             PrcRegistrationNo = PrcRegistrationNo.Trim(),
             PrcRegistrationDate = PrcRegistrationDate.Trim(),

@@ -206,7 +206,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
         // Empty or unparsable text shows 0 in the numeric control, but the text itself is kept.
         // Validation reads the text, so it still reports the error.
         get => (decimal?)ParseNullable(ManualLatitude) ?? 0m;
-        set => ManualLatitude = value.ToString(StringTable.cvv(), CultureInfo.InvariantCulture);
+        set => ManualLatitude = value.ToString(CultureInfo.InvariantCulture);
     }
     public string ManualLongitude
     {
@@ -216,7 +216,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
     public decimal ManualLongitudeValue
     {
         get => (decimal?)ParseNullable(ManualLongitude) ?? 0m;
-        set => ManualLongitude = value.ToString(StringTable.cvv(), CultureInfo.InvariantCulture);
+        set => ManualLongitude = value.ToString(CultureInfo.InvariantCulture);
     }
     public string NorthRotation
     {
@@ -226,7 +226,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
     public decimal NorthRotationValue
     {
         get => (decimal?)ParseNullable(NorthRotation) ?? 0m;
-        set => NorthRotation = value.ToString(StringTable.BJH(), CultureInfo.InvariantCulture);
+        set => NorthRotation = value.ToString(CultureInfo.InvariantCulture);
     }
     public string TransparencyText
     {
@@ -238,9 +238,9 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
         get => ParseNullable(TransparencyText) ?? 0;
         // Values from the control are clamped before being written back as text, so 150 is stored
         // as 100. Typed text is not clamped here; ValidateInputs rejects it when out of range.
-        set => TransparencyText = Math.Clamp(value, 0, 100).ToString(StringTable.n(), CultureInfo.InvariantCulture);
+        set => TransparencyText = Math.Clamp(value, 0, 100).ToString(CultureInfo.InvariantCulture);
     }
-    public string TransparencyDisplay => TransparencyPercent.ToString(StringTable.n()) + StringTable.BBz();
+    public string TransparencyDisplay => TransparencyPercent.ToString() + StringTable.BBz();
     public string OffsetX
     {
         get => offsetX;
@@ -249,7 +249,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
     public decimal OffsetXValue
     {
         get => (decimal?)ParseNullable(OffsetX) ?? 0m;
-        set => OffsetX = value.ToString(StringTable.BJH(), CultureInfo.InvariantCulture);
+        set => OffsetX = value.ToString(CultureInfo.InvariantCulture);
     }
     public string OffsetY
     {
@@ -259,7 +259,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
     public decimal OffsetYValue
     {
         get => (decimal?)ParseNullable(OffsetY) ?? 0m;
-        set => OffsetY = value.ToString(StringTable.BJH(), CultureInfo.InvariantCulture);
+        set => OffsetY = value.ToString(CultureInfo.InvariantCulture);
     }
     public string? TargetLayer
     {
@@ -325,10 +325,10 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
         }
         // Projected metadata and geographic metadata use different number formats and labels for
         // the same fields.
-        MetadataLatitude = metadata.HasGeoLocation ? (!metadata.IsGeographic ? StringTable.ENL() + metadata.Latitude.GetValueOrDefault().ToString(StringTable.mq()) + StringTable.Cxk() : StringTable.ENl() + metadata.Latitude.GetValueOrDefault().ToString(StringTable.bLJ()) + StringTable.X()) : StringTable.cGi();
-        MetadataLongitude = metadata.HasGeoLocation ? (!metadata.IsGeographic ? StringTable.ENM() + metadata.Longitude.GetValueOrDefault().ToString(StringTable.mq()) + StringTable.Cxk() : StringTable.ENm() + metadata.Longitude.GetValueOrDefault().ToString(StringTable.bLJ()) + StringTable.X()) : StringTable.cGi();
+        MetadataLatitude = metadata.HasGeoLocation ? (!metadata.IsGeographic ? StringTable.ENL() + metadata.Latitude.GetValueOrDefault().ToString() + StringTable.Cxk() : StringTable.ENl() + metadata.Latitude.GetValueOrDefault().ToString() + StringTable.X()) : StringTable.cGi();
+        MetadataLongitude = metadata.HasGeoLocation ? (!metadata.IsGeographic ? StringTable.ENM() + metadata.Longitude.GetValueOrDefault().ToString() + StringTable.Cxk() : StringTable.ENm() + metadata.Longitude.GetValueOrDefault().ToString() + StringTable.X()) : StringTable.cGi();
         MetadataCaptureDate = string.IsNullOrWhiteSpace(metadata.CaptureDate) ? StringTable.cGi() : metadata.CaptureDate!;
-        MetadataPixelSize = metadata.PixelSizeMeters.HasValue ? metadata.PixelSizeMeters.Value.ToString(StringTable.iF()) + StringTable.cFl() : StringTable.cGi();
+        MetadataPixelSize = metadata.PixelSizeMeters.HasValue ? metadata.PixelSizeMeters.Value.ToString() + StringTable.cFl() : StringTable.cGi();
         MetadataImageSize = metadata.WidthPixels > 0 && metadata.HeightPixels > 0 ? GetImageSizeText(metadata) : StringTable.bHP();
         MetadataStatusMessage = string.IsNullOrWhiteSpace(metadata.ProjectionName)
             ? metadata.ValidationMessage
@@ -458,7 +458,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
             return false;
         if (value < min || value > max)
         {
-            message = label + StringTable.ENQ() + min.ToString(StringTable.n()) + StringTable.CBJ() + max.ToString(StringTable.n()) + StringTable.ENq();
+            message = label + StringTable.ENQ() + min.ToString() + StringTable.CBJ() + max.ToString() + StringTable.ENq();
             return false;
         }
         message = null;
@@ -478,8 +478,8 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
         return true;
     }
 
-    private static string FormatNullable(double? value) => value?.ToString(StringTable.cvv(), CultureInfo.InvariantCulture) ?? string.Empty;
-    private static string FormatWhole(double? value) => value?.ToString(StringTable.cUT(), CultureInfo.InvariantCulture) ?? string.Empty;
+    private static string FormatNullable(double? value) => value?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+    private static string FormatWhole(double? value) => value?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
 
     private static string GetImageSizeText(OrthophotoMetadata metadata)
     {
@@ -490,7 +490,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
             // 1000 m.
             var widthMeters = metadata.WidthPixels * metadata.PixelSizeMeters.Value;
             var heightMeters = metadata.HeightPixels * metadata.PixelSizeMeters.Value;
-            text += StringTable.bKD() + widthMeters.ToString(StringTable.anA()) + StringTable.bqr() + heightMeters.ToString(StringTable.anA()) + StringTable.bqs();
+            text += StringTable.bKD() + widthMeters.ToString() + StringTable.bqr() + heightMeters.ToString() + StringTable.bqs();
         }
         return text;
     }

@@ -52,7 +52,7 @@ namespace GalriNor.App.ViewModels
         /// <summary>
         /// A file with no modification time shows placeholder text instead of an empty cell.
         /// </summary>
-        public string LastModifiedText => lastModified?.ToString(StringTable.bdy()) ?? StringTable.bHP();
+        public string LastModifiedText => lastModified?.ToString() ?? StringTable.bHP();
 
         public bool IsCurrent
         {

@@ -146,7 +146,7 @@ namespace GalriNor.App.ViewModels
         {
             // Invariant culture keeps the decimal separator the same whatever the user's locale
             // is.
-            return value.ToString(StringTable.aRx(), CultureInfo.InvariantCulture);
+            return value.ToString(CultureInfo.InvariantCulture);
         }
 
         private void RefreshGroups()

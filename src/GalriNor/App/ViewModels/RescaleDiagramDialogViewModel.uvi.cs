@@ -247,7 +247,7 @@ public sealed class RescaleDiagramDialogViewModel : ViewModelBase
 
         // Resulting scale is plot scale divided by rescale factor. For example, 500 / 2 gives 250.
         var ratio = plotScaleValue / rescaleFactorValue;
-        return StringTable.Epm() + ratio.ToString(StringTable.JI());
+        return StringTable.Epm() + ratio.ToString();
     }
 
     private static bool TryParsePositive(string? text, out double value)

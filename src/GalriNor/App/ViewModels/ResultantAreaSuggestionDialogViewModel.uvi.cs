@@ -134,7 +134,7 @@ public sealed class ResultantAreaSuggestionDialogViewModel : ViewModelBase
             LineNumber = current.LineNumber;
             // Formatted with the invariant culture so the decimal separator does not follow the
             // user's locale.
-            AreaToSubtractText = current.AreaToSubtract.ToString(StringTable.mq(), CultureInfo.InvariantCulture);
+            AreaToSubtractText = current.AreaToSubtract.ToString(CultureInfo.InvariantCulture);
             ProjectedReport = current.ProjectedReport;
         }
 

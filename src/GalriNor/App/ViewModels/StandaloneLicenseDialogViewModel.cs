@@ -368,7 +368,7 @@ public sealed class StandaloneLicenseDialogViewModel : ViewModelBase
                 return StringTable.ERI();
             }
 
-            return StringTable.ERi() + snapshot.PaidUntilUtc.Value.ToLocalTime().ToString(StringTable.BvW());
+            return StringTable.ERi() + snapshot.PaidUntilUtc.Value.ToLocalTime().ToString();
         }
 
         if (summary.Contains(StringTable.ERJ(), StringComparison.OrdinalIgnoreCase))
@@ -444,7 +444,7 @@ public sealed class StandaloneLicenseDialogViewModel : ViewModelBase
             return label + statusSuffix;
         }
 
-        return label + StringTable.ERB() + paidUntil.Value.ToLocalTime().ToString(StringTable.wI()) + statusSuffix;
+        return label + StringTable.ERB() + paidUntil.Value.ToLocalTime().ToString() + statusSuffix;
     }
 
     /// <summary>

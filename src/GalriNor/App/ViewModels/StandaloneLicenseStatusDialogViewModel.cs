@@ -121,7 +121,7 @@ namespace GalriNor.App.ViewModels
             // Dialog times are converted to the local zone, while the diagnostics block uses
             // formatUtc so its values stay comparable across machines.
             var local = value.Value.ToLocalTime();
-            return local.ToString(StringTable.ERO()) + StringTable.ERo();
+            return local.ToString() + StringTable.ERo();
         }
 
         private static string formatRemaining(DateTimeOffset? expiry)
@@ -146,8 +146,8 @@ namespace GalriNor.App.ViewModels
             // 2 and 05, and 3 hours 7 minutes shows 3 and 07. The casts to int truncate rather
             // than round.
             return remaining.TotalDays >= 1
-                ? $"{(int)remaining.TotalDays}{StringTable.ERp()}{remaining.Hours.ToString(StringTable.bPB())}{StringTable.ERQ()}"
-                : $"{(int)remaining.TotalHours}{StringTable.ERP()}{remaining.Minutes.ToString(StringTable.bPB())}{StringTable.bKh()}";
+                ? $"{(int)remaining.TotalDays}{StringTable.ERp()}{remaining.Hours.ToString()}{StringTable.ERQ()}"
+                : $"{(int)remaining.TotalHours}{StringTable.ERP()}{remaining.Minutes.ToString()}{StringTable.bKh()}";
         }
 
         private static string FormatDiagnostics(StandaloneLicenseDiagnostics diagnostics)
@@ -183,7 +183,7 @@ namespace GalriNor.App.ViewModels
             }
 
             var utc = value.Value.ToUniversalTime();
-            return utc.ToString(StringTable.ERY());
+            return utc.ToString();
         }
 
         /// <summary>

@@ -344,7 +344,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         // The guard above ensures the area is positive, so this division never divides by zero.
         double densityValue = dwellingUnits / grossAreaHectares;
 
-        Density = densityValue.ToString(StringTable.CachedString1333());
+        Density = densityValue.ToString();
 
         // The density decides the housing type. When a non-blank classification differs, the
         // selection is overwritten through its backing field, so the SelectedHousingType setter
@@ -365,14 +365,14 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
     private void PopulateStandardCompliance()
     {
         HousingTypeStandards housingTypeDefaults = HousingTypeStandards.CreateDefault(housingTypeCatalog.ParseHousingType(SelectedHousingType));
-        InterconnectingRoad = housingTypeDefaults.InterconnectingRoad.ToString(StringTable.CachedString1333()) + StringTable.CachedString13281();
-        MajorRoad = housingTypeDefaults.MajorRoad.ToString(StringTable.CachedString1333()) + StringTable.CachedString13281();
-        MinorRoad = housingTypeDefaults.MinorRoad.ToString(StringTable.CachedString1333()) + StringTable.CachedString13281();
-        Alley = housingTypeDefaults.Alley.ToString(StringTable.CachedString1333()) + StringTable.CachedString13281();
-        MaxBlockNoAlley = housingTypeDefaults.MaxBlockLengthWithoutAlley.ToString(StringTable.CachedString4108()) + StringTable.CachedString13281();
-        MaxBlockWithAlley = housingTypeDefaults.MaxBlockLengthWithAlley.ToString(StringTable.CachedString4108()) + StringTable.CachedString13281();
-        MaxRowHouse = housingTypeDefaults.MaxRowHouseLength.ToString(StringTable.CachedString4108()) + StringTable.CachedString23451() + housingTypeDefaults.MaxRowHouseUnits + StringTable.CachedString23452();
-        MaxAlleyLength = housingTypeDefaults.MaxAlleyPathwalkLength.ToString(StringTable.CachedString4108()) + StringTable.CachedString13281();
+        InterconnectingRoad = housingTypeDefaults.InterconnectingRoad.ToString() + StringTable.CachedString13281();
+        MajorRoad = housingTypeDefaults.MajorRoad.ToString() + StringTable.CachedString13281();
+        MinorRoad = housingTypeDefaults.MinorRoad.ToString() + StringTable.CachedString13281();
+        Alley = housingTypeDefaults.Alley.ToString() + StringTable.CachedString13281();
+        MaxBlockNoAlley = housingTypeDefaults.MaxBlockLengthWithoutAlley.ToString() + StringTable.CachedString13281();
+        MaxBlockWithAlley = housingTypeDefaults.MaxBlockLengthWithAlley.ToString() + StringTable.CachedString13281();
+        MaxRowHouse = housingTypeDefaults.MaxRowHouseLength.ToString() + StringTable.CachedString23451() + housingTypeDefaults.MaxRowHouseUnits + StringTable.CachedString23452();
+        MaxAlleyLength = housingTypeDefaults.MaxAlleyPathwalkLength.ToString() + StringTable.CachedString13281();
         Regulation = housingTypeCatalog.ParseHousingType(SelectedHousingType) == default
             ? StringTable.CachedString23454()
             : StringTable.CachedString23453();
@@ -453,7 +453,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         if (result.HasSelection)
         {
             double hectares = result.AreaSqm / 10_000d;
-            GrossArea = hectares.ToString(StringTable.CachedString9598()) + StringTable.CachedString22405() + result.AreaSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedString22406() + result.PolylineCount + StringTable.CachedString22407();
+            GrossArea = hectares.ToString() + StringTable.CachedString22405() + result.AreaSqm.ToString() + StringTable.CachedString22406() + result.PolylineCount + StringTable.CachedString22407();
             RecalculateLotCount();
             PersistPreservedValues(SubdivisionComplianceDialogAction.SelectedBoundary);
             return;
@@ -516,9 +516,9 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         result.ActualRoadLotAreaSqm = actualAreas.RoadLotAreaSqm;
         result.ActualAlleyAreaSqm = actualAreas.AlleyAreaSqm;
         result.ActualNonSaleableAreaSqm = actualAreas.CombinedNonSaleableAreaSqm;
-        ActualRoadLot = actualAreas.RoadLotAreaSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedText12342();
-        ActualAlley = actualAreas.AlleyAreaSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedText12342();
-        ActualNonSaleable = StringTable.CachedString22416() + actualAreas.CombinedNonSaleableAreaSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedText12342();
+        ActualRoadLot = actualAreas.RoadLotAreaSqm.ToString() + StringTable.CachedText12342();
+        ActualAlley = actualAreas.AlleyAreaSqm.ToString() + StringTable.CachedText12342();
+        ActualNonSaleable = StringTable.CachedString22416() + actualAreas.CombinedNonSaleableAreaSqm.ToString() + StringTable.CachedText12342();
         // Compliance is judged from the result after the measured areas are set; the required-area
         // fields are not refreshed here.
         ApplyComplianceResult(result);
@@ -609,15 +609,15 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
 
     private void ApplyRequiredAreas(ComplianceResult result)
     {
-        RequiredParks = result.RequiredParksPlaygroundSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedText12342();
-        RequiredParksPercent = result.ParksPlaygroundPercent.ToString(StringTable.CachedString1333()) + StringTable.CachedString5563();
-        RequiredCommunity = result.RequiredCommunityFacilitiesSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedText12342();
-        RequiredCommunityPercent = result.CommunityFacilitiesPercent.ToString(StringTable.CachedString1333()) + StringTable.CachedString5563();
+        RequiredParks = result.RequiredParksPlaygroundSqm.ToString() + StringTable.CachedText12342();
+        RequiredParksPercent = result.ParksPlaygroundPercent.ToString() + StringTable.CachedString5563();
+        RequiredCommunity = result.RequiredCommunityFacilitiesSqm.ToString() + StringTable.CachedText12342();
+        RequiredCommunityPercent = result.CommunityFacilitiesPercent.ToString() + StringTable.CachedString5563();
         // Open space is given in square metres only for the default regulation type; other types
         // show fixed text in its place.
         if (result.RegulationType == default)
         {
-            RequiredOpenSpace = result.RequiredOpenSpaceSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedText12342();
+            RequiredOpenSpace = result.RequiredOpenSpaceSqm.ToString() + StringTable.CachedText12342();
             RequiredOpenSpacePercent = StringTable.CachedString23465();
         }
         else
@@ -626,12 +626,12 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
             RequiredOpenSpacePercent = StringTable.CachedString5533();
         }
 
-        RequiredRoads = result.EstimatedRoadAreaSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedText12342();
-        RequiredRoadsPercent = result.RoadPercent.ToString(StringTable.CachedString1333()) + StringTable.CachedString5563();
-        RequiredTotal = result.TotalRequiredNonSaleableSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedText12342();
-        RequiredTotalPercent = result.NonSaleablePercent.ToString(StringTable.CachedString1333()) + StringTable.CachedString5563();
-        RequiredSaleable = result.MaximumSaleableSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedText12342();
-        RequiredSaleablePercent = result.SaleablePercent.ToString(StringTable.CachedString1333()) + StringTable.CachedString5563();
+        RequiredRoads = result.EstimatedRoadAreaSqm.ToString() + StringTable.CachedText12342();
+        RequiredRoadsPercent = result.RoadPercent.ToString() + StringTable.CachedString5563();
+        RequiredTotal = result.TotalRequiredNonSaleableSqm.ToString() + StringTable.CachedText12342();
+        RequiredTotalPercent = result.NonSaleablePercent.ToString() + StringTable.CachedString5563();
+        RequiredSaleable = result.MaximumSaleableSqm.ToString() + StringTable.CachedText12342();
+        RequiredSaleablePercent = result.SaleablePercent.ToString() + StringTable.CachedString5563();
     }
 
     private void ApplyComplianceResult(ComplianceResult result)
@@ -642,13 +642,13 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
             // For a compliant result, a positive excess is shown with its amount and zero excess
             // gets its own text; a shortfall is shown only when not compliant.
             Difference = result.ExcessSqm > 0d
-                ? StringTable.CachedString4135() + result.ExcessSqm.ToString(StringTable.CachedString1333()) + StringTable.CachedString23469()
+                ? StringTable.CachedString4135() + result.ExcessSqm.ToString() + StringTable.CachedString23469()
                 : StringTable.CachedString23468();
             return;
         }
 
         ComplianceStatus = StringTable.CachedString23470();
-        Difference = StringTable.CachedString5533() + result.DeficiencySqm.ToString(StringTable.CachedString1333()) + StringTable.CachedString23471();
+        Difference = StringTable.CachedString5533() + result.DeficiencySqm.ToString() + StringTable.CachedString23471();
     }
 
     private SubdivisionLayout BuildReportSnapshot()
@@ -735,7 +735,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         values[StringTable.CachedString3392()] = Difference.Trim();
         values[StringTable.CachedString12025()] = action.ToString();
         values[StringTable.CachedString9998()] = StringTable.CachedString23472();
-        values[StringTable.CachedString9655()] = DateTimeOffset.UtcNow.ToString(StringTable.CachedString4487());
+        values[StringTable.CachedString9655()] = DateTimeOffset.UtcNow.ToString();
         SidecarStore.StoreValueSet(nodData, StringTable.CachedString5221(), values, true);
         // Notifies the host after every store, so the drawing can be marked as changed.
         ValuesChanged?.Invoke();

@@ -461,7 +461,7 @@ public sealed class UpdateTextHeightDialogViewModel : ViewModelBase
         }
 
         // Invariant culture keeps the preview separator stable whatever the user's locale.
-        return (plotScale * factor / 1000.0).ToString(StringTable.JI(), CultureInfo.InvariantCulture);
+        return (plotScale * factor / 1000.0).ToString(CultureInfo.InvariantCulture);
     }
 
     private void UpdateComputedHeights()

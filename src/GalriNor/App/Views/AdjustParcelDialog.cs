@@ -59,7 +59,7 @@ public partial class AdjustParcelDialog : Avalonia.Controls.Window
 
     private async Task<string?> SaveReportAsync(string reportText)
     {
-        var fileName = $"{StringTable.dlr()}{DateTime.Now.ToString(StringTable.aQE())}{StringTable.aIz()}";
+        var fileName = $"{StringTable.dlr()}{DateTime.Now.ToString()}{StringTable.aIz()}";
         var path = await CustomPickerPanelHost.SaveFileAsync(this, StringTable.aSd(), fileName, null,
             new ArrayReadOnlyList<GalriNor.App.ViewModels.SaveAsFileTypeOption>(
             [
@@ -145,7 +145,7 @@ public partial class AdjustParcelDialog : Avalonia.Controls.Window
     {
         // The timestamp in the name keeps print files from overwriting each other, but two calls
         // with the same formatted time share one path.
-        var tempPath = Path.Combine(Path.GetTempPath(), $"{StringTable.dlR()}{DateTime.Now.ToString(StringTable.aQE())}{StringTable.aIz()}");
+        var tempPath = Path.Combine(Path.GetTempPath(), $"{StringTable.dlR()}{DateTime.Now.ToString()}{StringTable.aIz()}");
         await File.WriteAllTextAsync(tempPath, reportText);
         return tempPath;
     }

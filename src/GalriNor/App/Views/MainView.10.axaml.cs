@@ -640,7 +640,7 @@ public partial class MainView : UserControl
         isSyncingUi = true;
         try
         {
-            heightTextBox.Text = height.ToString(StringTable.aRx(), CultureInfo.InvariantCulture);
+            heightTextBox.Text = height.ToString(CultureInfo.InvariantCulture);
         }
         finally
         {

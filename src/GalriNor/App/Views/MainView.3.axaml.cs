@@ -135,7 +135,7 @@ public partial class MainView : UserControl
             var probePath = Path.Combine(
                 folderPath,
                 StringTable.WriteProbePrefix +
-                Guid.NewGuid().ToString(StringTable.WriteProbeGuidFormat) +
+                Guid.NewGuid().ToString() +
                 StringTable.WriteProbeExtension);
 
             File.WriteAllText(probePath, StringTable.WriteProbeContent);
@@ -340,7 +340,7 @@ public partial class MainView : UserControl
         var filePath = Path.Combine(
             folder,
             StringTable.TempImagePrefix +
-            DateTime.Now.ToString(StringTable.TempImageTimestampFormat) +
+            DateTime.Now.ToString() +
             StringTable.TempImageExtension);
 
         bitmap.Save(filePath);

@@ -69,7 +69,7 @@ public sealed class SurveyDatePickerPanel : UserControl
             DateTime selectedDate = calendar.SelectedDate?.Date ?? DateTime.Today;
             // The date is formatted with the current culture, so the result depends on the user's
             // locale settings.
-            requestClose?.Invoke(selectedDate.ToString(StringTable.wm(), System.Globalization.CultureInfo.CurrentCulture));
+            requestClose?.Invoke(selectedDate.ToString(System.Globalization.CultureInfo.CurrentCulture));
         };
         return button;
     }

@@ -203,7 +203,7 @@ public sealed class LabelParcelNoOptions
 			[global::Localization.StringTable.dHZ()] = IsPerpendicular.ToString(),
 			[global::Localization.StringTable.dHz()] = IsDoubleRow.ToString(),
 			[global::Localization.StringTable.dhA()] = IsContinuesMode ? global::Localization.StringTable.aNB() : global::Localization.StringTable.aND(),
-			[global::Localization.StringTable.bor()] = DateTimeOffset.UtcNow.ToString(global::Localization.StringTable.aRh())
+			[global::Localization.StringTable.bor()] = DateTimeOffset.UtcNow.ToString()
         };
     }
 }

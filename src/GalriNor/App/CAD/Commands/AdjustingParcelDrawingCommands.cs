@@ -262,7 +262,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
         IsSelectingObjects = true;
         _log.Record(StringTable.SelectAdjoiningLinesPrompt());
         _log.Record(StringTable.PickTolerancePrefix()
-            + GetPickToleranceScreenPixels().ToString(StringTable.ToleranceFormat())
+            + GetPickToleranceScreenPixels().ToString()
             + StringTable.PickToleranceSuffix());
         // Deferred mode always starts from an empty selection and ignores anything preselected, so
         // a tray-driven session does not inherit earlier picks.
@@ -450,7 +450,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
             }
 
             _log.Record(
-                $"{StringTable.CandidateDiagnosticPrefix()}{polyline.Id.ToString(StringTable.GuidFormat())}" +
+                $"{StringTable.CandidateDiagnosticPrefix()}{polyline.Id.ToString()}" +
                 $"{StringTable.TypeLabel()}{polyline.GetType().Name}" +
                 $"{StringTable.LayerLabel()}{polyline.LayerName}" +
                 $"{StringTable.ClosedLabel()}{polyline.IsClosed}" +
@@ -467,7 +467,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
             summary,
             _picked.Count == 1 ? normalizedParcelNumbers : string.Empty,
             string.Join(StringTable.LineSeparator(),
-                _picked.Select(polyline => polyline.Id.ToString(StringTable.GuidFormat()))),
+                _picked.Select(polyline => polyline.Id.ToString())),
             string.Join(StringTable.LineSeparator(), _picked.Select(polyline => polyline.EnsureHandle())),
             _picked.Count != 1
                 ? $"{_picked.Count}{StringTable.MultipleLinesSelectedSuffix()}"
@@ -492,9 +492,9 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
     private void LogDiagnostics(ScPoint point, IReadOnlyList<ScEntity> entities)
     {
         _log.Record(
-            $"{StringTable.PickDiagnosticPrefix()}{point.PreciseX.ToString(StringTable.CoordinateFormat())}" +
-            $"{StringTable.ListSeparator()}{point.PreciseY.ToString(StringTable.CoordinateFormat())}" +
-            $"{StringTable.ToleranceLabel()}{GetPickToleranceScreenPixels().ToString(StringTable.ToleranceFormat())}" +
+            $"{StringTable.PickDiagnosticPrefix()}{point.PreciseX.ToString()}" +
+            $"{StringTable.ListSeparator()}{point.PreciseY.ToString()}" +
+            $"{StringTable.ToleranceLabel()}{GetPickToleranceScreenPixels().ToString()}" +
             $"{StringTable.CandidateCountLabel()}{entities.Count}{StringTable.DiagnosticSuffix()}");
 
         if (entities.Count == 0)
@@ -521,7 +521,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
             }
 
             _log.Record(
-                $"{StringTable.EntityDiagnosticPrefix()}{entity.Id.ToString(StringTable.GuidFormat())}" +
+                $"{StringTable.EntityDiagnosticPrefix()}{entity.Id.ToString()}" +
                 $"{StringTable.TypeLabel()}{entity.GetType().Name}" +
                 $"{StringTable.LayerLabel()}{entity.LayerName}" +
                 $"{StringTable.GeometryLabel()}{geometry}" +

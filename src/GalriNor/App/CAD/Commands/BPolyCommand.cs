@@ -70,12 +70,12 @@ namespace GalriNor.App.CAD.Commands
                 {
                     _session.BoundaryGapTolerance = tol;
                     _asking = false;
-                    _prompt.Record(StringTable.BPolyCommand_ToleranceSet() + tol.ToString(StringTable.ToleranceFormat()) + StringTable.MillimeterUnit());
+                    _prompt.Record(StringTable.BPolyCommand_ToleranceSet() + tol.ToString() + StringTable.MillimeterUnit());
                     _prompt.Record(StringTable.BPolyCommand_ClickPromptShort());
                     return true;
                 }
                 _prompt.Record(StringTable.BPolyCommand_ToleranceInvalid());
-                _prompt.Record(StringTable.BPolyCommand_ToleranceAskAgain() + _session.BoundaryGapTolerance.ToString(StringTable.ToleranceFormat()) + StringTable.DefaultValueSuffix());
+                _prompt.Record(StringTable.BPolyCommand_ToleranceAskAgain() + _session.BoundaryGapTolerance.ToString() + StringTable.DefaultValueSuffix());
                 return true;
             }
 
@@ -86,7 +86,7 @@ namespace GalriNor.App.CAD.Commands
                 trimmed == StringTable.BPolyCommand_Keyword_BGAP3())
             {
                 _asking = true;
-                _prompt.Record(StringTable.BPolyCommand_ToleranceAskAgain() + _session.BoundaryGapTolerance.ToString(StringTable.ToleranceFormat()) + StringTable.DefaultValueSuffix());
+                _prompt.Record(StringTable.BPolyCommand_ToleranceAskAgain() + _session.BoundaryGapTolerance.ToString() + StringTable.DefaultValueSuffix());
                 return true;
             }
 

@@ -135,7 +135,7 @@ public sealed class BoundaryEncoderCommand : ICadCommand, ISnapPointProvider, IU
         if (_startPoint is null)
         {
             _startPoint = point;
-            _output.Record($"{StringTable.BoundaryEncoderStartPrefix()}{point.X.ToString(StringTable.NumberFormat())}{StringTable.CoordinateYLabel()}{point.Y.ToString(StringTable.NumberFormat())}");
+            _output.Record($"{StringTable.BoundaryEncoderStartPrefix()}{point.X.ToString()}{StringTable.CoordinateYLabel()}{point.Y.ToString()}");
             PromptForSegment();
         }
     }
@@ -195,7 +195,7 @@ public sealed class BoundaryEncoderCommand : ICadCommand, ISnapPointProvider, IU
         // The closure error reported here comes from the builder result, and the area comes from
         // the parcel record.
         _output.Record(
-            $"{StringTable.BoundaryEncoderCreatedPolygonPrefix()}{parcel.Area.ToString(StringTable.NumberFormat())}{StringTable.BoundaryEncoderClosureErrorLabel()}{result.ClosureError.ToString(StringTable.ClosureErrorFormat())}");
+            $"{StringTable.BoundaryEncoderCreatedPolygonPrefix()}{parcel.Area.ToString()}{StringTable.BoundaryEncoderClosureErrorLabel()}{result.ClosureError.ToString()}");
         IsComplete = true;
     }
 

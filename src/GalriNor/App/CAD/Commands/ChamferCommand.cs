@@ -66,7 +66,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
     public void Start2()
     {
         _status.Record(StringTable.ChamferStarted());
-        _status.Record($"{StringTable.ChamferSettingsPrefix()}{distanceOne.ToString(StringTable.NumberFormat())}{StringTable.ChamferSettingsDistanceTwo()}{distanceTwo.ToString(StringTable.NumberFormat())}{StringTable.ChamferSettingsTrim()}{(trimMode ? StringTable.TrimLabel() : StringTable.NoTrimLabel())}");
+        _status.Record($"{StringTable.ChamferSettingsPrefix()}{distanceOne.ToString()}{StringTable.ChamferSettingsDistanceTwo()}{distanceTwo.ToString()}{StringTable.ChamferSettingsTrim()}{(trimMode ? StringTable.TrimLabel() : StringTable.NoTrimLabel())}");
         PromptState();
     }
 
@@ -94,7 +94,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
             inputState = ChamferStep.AwaitingDistance;
             // The prompt shows the remembered first distance because an empty answer in
             // AwaitingDistance falls back to it.
-            _status.Record($"{StringTable.FirstDistancePrompt()}{rememberedDistanceOne.ToString(StringTable.NumberFormat())}{StringTable.PromptSuffix()}");
+            _status.Record($"{StringTable.FirstDistancePrompt()}{rememberedDistanceOne.ToString()}{StringTable.PromptSuffix()}");
             return true;
         }
 
@@ -103,7 +103,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
             // The angle option first asks for a distance, then for the angle, and only then
             // switches the mode to DistanceAndAngle.
             inputState = ChamferStep.AwaitingFirstDistance;
-            _status.Record($"{StringTable.AngleFirstDistancePrompt()}{distanceOne.ToString(StringTable.NumberFormat())}{StringTable.PromptSuffix()}");
+            _status.Record($"{StringTable.AngleFirstDistancePrompt()}{distanceOne.ToString()}{StringTable.PromptSuffix()}");
             return true;
         }
 
@@ -258,7 +258,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
             {
                 distanceOne = rememberedDistanceOne;
                 inputState = ChamferStep.AwaitingSecondDistance;
-                _status.Record($"{StringTable.SecondDistancePrompt()}{rememberedDistanceTwo.ToString(StringTable.NumberFormat())}{StringTable.PromptSuffix()}");
+                _status.Record($"{StringTable.SecondDistancePrompt()}{rememberedDistanceTwo.ToString()}{StringTable.PromptSuffix()}");
                 return true;
             }
 
@@ -269,7 +269,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
                 distanceOne = value;
                 rememberedDistanceOne = value;
                 inputState = ChamferStep.AwaitingSecondDistance;
-                _status.Record($"{StringTable.SecondDistancePrompt()}{rememberedDistanceTwo.ToString(StringTable.NumberFormat())}{StringTable.PromptSuffix()}");
+                _status.Record($"{StringTable.SecondDistancePrompt()}{rememberedDistanceTwo.ToString()}{StringTable.PromptSuffix()}");
                 return true;
             }
 
@@ -297,7 +297,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
             // Finishing the second distance always switches back to the two-distance mode.
             state = ChamferMode.Distances;
             inputState = ChamferStep.Picking;
-            _status.Record($"{StringTable.DistancesSetPrefix()}{distanceOne.ToString(StringTable.NumberFormat())}{StringTable.DistanceSeparator()}{distanceTwo.ToString(StringTable.NumberFormat())}{StringTable.MessageSuffix()}");
+            _status.Record($"{StringTable.DistancesSetPrefix()}{distanceOne.ToString()}{StringTable.DistanceSeparator()}{distanceTwo.ToString()}{StringTable.MessageSuffix()}");
             PromptState();
             return true;
         }
@@ -317,7 +317,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
             }
 
             inputState = ChamferStep.AwaitingAngle;
-            _status.Record($"{StringTable.AnglePrompt()}{angle.ToString(StringTable.NumberFormat())}{StringTable.PromptSuffix()}");
+            _status.Record($"{StringTable.AnglePrompt()}{angle.ToString()}{StringTable.PromptSuffix()}");
             return true;
         }
 
@@ -343,7 +343,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
 
             state = ChamferMode.DistanceAndAngle;
             inputState = ChamferStep.Picking;
-            _status.Record($"{StringTable.DistanceAngleSetPrefix()}{distanceOne.ToString(StringTable.NumberFormat())}{StringTable.AngleSeparator()}{angle.ToString(StringTable.NumberFormat())}{StringTable.MessageSuffix()}");
+            _status.Record($"{StringTable.DistanceAngleSetPrefix()}{distanceOne.ToString()}{StringTable.AngleSeparator()}{angle.ToString()}{StringTable.MessageSuffix()}");
             PromptState();
             return true;
         }

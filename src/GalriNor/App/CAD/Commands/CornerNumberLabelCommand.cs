@@ -61,5 +61,5 @@ public sealed class CornerNumberLabelCommand : EntityBatchCommand
         return count > 0;
     }
 
-    private static string Format(double value) => value.ToString(StringTable.NumberFormat(), CultureInfo.InvariantCulture);
+    private static string Format(double value) => value.ToString(CultureInfo.InvariantCulture);
 }

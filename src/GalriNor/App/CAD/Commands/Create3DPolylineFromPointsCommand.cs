@@ -55,7 +55,7 @@ public sealed class Create3DPolylineFromPointsCommand : TinCommandBase, IObjectP
     {
         CommandLine.Record(StringTable.enLLine3DCommand1);
         CommandLine.Record(StringTable.enLLine3DCommand2);
-        CommandLine.Record(StringTable.enCurrentZValue + _options.ZValue.ToString(StringTable.enCoordinateFormat, CultureInfo.InvariantCulture));
+        CommandLine.Record(StringTable.enCurrentZValue + _options.ZValue.ToString(CultureInfo.InvariantCulture));
         CommandLine.Record($"{StringTable.enCurrentTinableFlag}{_options.MakeTinable}");
         CommandLine.Record(StringTable.enTargetLayer + _options.LayerName);
         CommandLine.Record(StringTable.enJoinPrompt);
@@ -73,9 +73,9 @@ public sealed class Create3DPolylineFromPointsCommand : TinCommandBase, IObjectP
             var scPoint = new ScPoint(point.PreciseX, point.PreciseY, _options.ZValue);
             _pickedPoints.Add(scPoint);
             CommandLine.Record(StringTable.enPointStored
-                + _pickedPoints.Count + "): (" + scPoint.PreciseX.ToString(StringTable.enCoordinateFormat, CultureInfo.CurrentCulture)
-                + ", " + scPoint.PreciseY.ToString(StringTable.enCoordinateFormat, CultureInfo.CurrentCulture)
-                + ", " + scPoint.PreciseZ.ToString(StringTable.enCoordinateFormat, CultureInfo.CurrentCulture) + ")");
+                + _pickedPoints.Count + "): (" + scPoint.PreciseX.ToString(CultureInfo.CurrentCulture)
+                + ", " + scPoint.PreciseY.ToString(CultureInfo.CurrentCulture)
+                + ", " + scPoint.PreciseZ.ToString(CultureInfo.CurrentCulture) + ")");
             CommandLine.Record(_pickedPoints.Count == 1
                 ? StringTable.enPointNext
                 : StringTable.enPointNextOrDone);
@@ -247,9 +247,9 @@ public sealed class Create3DPolylineFromPointsCommand : TinCommandBase, IObjectP
             _pickedPoints.Add(point);
             CommandLine.Record(StringTable.enPointStored
                 + _pickedPoints.Count + "): ("
-                + point.PreciseX.ToString(StringTable.enCoordinateFormat, CultureInfo.CurrentCulture) + ", "
-                + point.PreciseY.ToString(StringTable.enCoordinateFormat, CultureInfo.CurrentCulture) + ", "
-                + point.PreciseZ.ToString(StringTable.enCoordinateFormat, CultureInfo.CurrentCulture) + ")");
+                + point.PreciseX.ToString(CultureInfo.CurrentCulture) + ", "
+                + point.PreciseY.ToString(CultureInfo.CurrentCulture) + ", "
+                + point.PreciseZ.ToString(CultureInfo.CurrentCulture) + ")");
             CommandLine.Record(StringTable.enLPickJoin3DPrompt);
             return;
         }

@@ -46,7 +46,7 @@ public sealed class DonutCommand : ICadCommand
     public void Start2()
     {
         _commandHost.Record(StringTable.elS());
-        _commandHost.Record($"{StringTable.els()}{_defaultInnerDiameter.ToString(StringTable.aRx())}{StringTable.edo()}");
+        _commandHost.Record($"{StringTable.els()}{_defaultInnerDiameter.ToString()}{StringTable.edo()}");
     }
 
     public bool HandleTextInput(string input)
@@ -57,7 +57,7 @@ public sealed class DonutCommand : ICadCommand
             if (string.IsNullOrWhiteSpace(input))
             {
                 _innerDiameter = _defaultInnerDiameter;
-                _commandHost.Record($"{StringTable.elT()}{_defaultOuterDiameter.ToString(StringTable.aRx())}{StringTable.edo()}");
+                _commandHost.Record($"{StringTable.elT()}{_defaultOuterDiameter.ToString()}{StringTable.edo()}");
                 return true;
             }
 
@@ -68,14 +68,14 @@ public sealed class DonutCommand : ICadCommand
             {
                 _innerDiameter = parsedInner;
                 _defaultInnerDiameter = parsedInner;
-                _commandHost.Record($"{StringTable.elT()}{_defaultOuterDiameter.ToString(StringTable.aRx())}{StringTable.edo()}");
+                _commandHost.Record($"{StringTable.elT()}{_defaultOuterDiameter.ToString()}{StringTable.edo()}");
                 return true;
             }
 
             // Invalid input is consumed with return true, so it is not passed to other handlers
             // and the same prompt repeats.
             _commandHost.Record(StringTable.elt());
-            _commandHost.Record($"{StringTable.els()}{_defaultInnerDiameter.ToString(StringTable.aRx())}{StringTable.edo()}");
+            _commandHost.Record($"{StringTable.els()}{_defaultInnerDiameter.ToString()}{StringTable.edo()}");
             return true;
         }
 
@@ -97,7 +97,7 @@ public sealed class DonutCommand : ICadCommand
             }
 
             _commandHost.Record(StringTable.elu());
-            _commandHost.Record($"{StringTable.elT()}{_defaultOuterDiameter.ToString(StringTable.aRx())}{StringTable.edo()}");
+            _commandHost.Record($"{StringTable.elT()}{_defaultOuterDiameter.ToString()}{StringTable.edo()}");
             return true;
         }
 

@@ -77,9 +77,9 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
             _workspace.Record(
                 StringTable.EditBoundaryCoordinatesCurrentVertex() + vi
                 + StringTable.EditBoundaryCoordinatesVertexSeparator()
-                + v.PreciseX.ToString(StringTable.CoordinateFormat())
+                + v.PreciseX.ToString()
                 + StringTable.EditBoundaryCoordinatesCommaSeparator()
-                + v.PreciseY.ToString(StringTable.CoordinateFormat())
+                + v.PreciseY.ToString()
                 + StringTable.EditBoundaryCoordinatesCoordinatePrompt());
             return true;
         }

@@ -487,7 +487,7 @@ public sealed class EnlargeDwgCommand : ICadCommand, IObjectPickCommand, IUsesPo
 
     private static string FormatRatio(double ratio)
     {
-        return ratio.ToString(StringTable.RatioFormat, CultureInfo.InvariantCulture);
+        return ratio.ToString(CultureInfo.InvariantCulture);
     }
 
     private bool TryConfirmFromSnapReference()

@@ -46,7 +46,7 @@ public sealed class FilletCommand : ICadCommand, IObjectPickCommand
     public void Start2()
     {
         _prompts.Record(StringTable.FilletStarted());
-        _prompts.Record($"{StringTable.FilletSettingsPrefix()}{(_trimMode ? StringTable.TrimKeyword() : StringTable.NoTrimKeyword())}{StringTable.RadiusSettingLabel()}{_filletRadius.ToString(StringTable.RadiusFormat())}");
+        _prompts.Record($"{StringTable.FilletSettingsPrefix()}{(_trimMode ? StringTable.TrimKeyword() : StringTable.NoTrimKeyword())}{StringTable.RadiusSettingLabel()}{_filletRadius.ToString()}");
         WritePickPrompt();
     }
 
@@ -61,7 +61,7 @@ public sealed class FilletCommand : ICadCommand, IObjectPickCommand
                 // unchanged local value.
                 _filletRadius = pickedEntityRadius;
                 _stage = FilletPromptState.Picking;
-                _prompts.Record($"{StringTable.RadiusSetPrefix()}{_filletRadius.ToString(StringTable.RadiusFormat())}{StringTable.PickPromptSuffix()}");
+                _prompts.Record($"{StringTable.RadiusSetPrefix()}{_filletRadius.ToString()}{StringTable.PickPromptSuffix()}");
                 WritePickPrompt();
                 return true;
             }
@@ -74,7 +74,7 @@ public sealed class FilletCommand : ICadCommand, IObjectPickCommand
                 // Only a successfully parsed radius updates the shared default.
                 pickedEntityRadius = radius;
                 _stage = FilletPromptState.Picking;
-                _prompts.Record($"{StringTable.RadiusSetPrefix()}{_filletRadius.ToString(StringTable.RadiusFormat())}{StringTable.PickPromptSuffix()}");
+                _prompts.Record($"{StringTable.RadiusSetPrefix()}{_filletRadius.ToString()}{StringTable.PickPromptSuffix()}");
                 WritePickPrompt();
                 return true;
             }
@@ -119,7 +119,7 @@ public sealed class FilletCommand : ICadCommand, IObjectPickCommand
         if (value.Equals(StringTable.RadiusOption(), StringComparison.OrdinalIgnoreCase) || value.Equals(StringTable.RadiusKeyword(), StringComparison.OrdinalIgnoreCase))
         {
             _stage = FilletPromptState.RadiusInput;
-            _prompts.Record($"{StringTable.RadiusPromptPrefix()}{pickedEntityRadius.ToString(StringTable.RadiusFormat())}{StringTable.PromptSuffix()}");
+            _prompts.Record($"{StringTable.RadiusPromptPrefix()}{pickedEntityRadius.ToString()}{StringTable.PromptSuffix()}");
             return true;
         }
 

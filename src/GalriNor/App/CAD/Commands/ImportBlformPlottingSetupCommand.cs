@@ -302,12 +302,12 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
         _plotScaleCalculator.WritePlottingMetadata(
             _sidecar,
             StringTable.CadPlottingCommandName(),
-            plotScale.ToString(StringTable.PlotScaleNumberFormat(), CultureInfo.InvariantCulture),
+            plotScale.ToString(CultureInfo.InvariantCulture),
             savePoint,
             StringTable.CadPlottingLayerPlotMetadata(),
             GetLegacyLayerMappedNameOrDefault(StringTable.CadPlottingLegacyLayerScale(), StringTable.CadPlottingDefaultScaleLayerName()));
         // The scale goes to the sidecar of this drawing only, not to the shared preferences.
-        _history.Record(StringTable.CadPlottingMessageSavedThisDrawingOnly() + plotScale.ToString(StringTable.PlotScaleNumberFormat(), CultureInfo.InvariantCulture));
+        _history.Record(StringTable.CadPlottingMessageSavedThisDrawingOnly() + plotScale.ToString(CultureInfo.InvariantCulture));
         _ = InsertTitleBlockFromSidecarAsync();
     }
 
@@ -415,7 +415,7 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
         {
             _history.Record(
                 StringTable.CadPlottingMessageInsertingTitleBlock() +
-                settings.PlotScale.ToString(StringTable.PlotScaleNumberFormat(), CultureInfo.InvariantCulture) +
+                settings.PlotScale.ToString(CultureInfo.InvariantCulture) +
                 StringTable.CadPlottingMessageInsertingTitleBlockSuffix());
             _history.Record(StringTable.CadPlottingMessageTitleBlockWorking());
             TitleBlockInsertionResult result = await _titleBlockInserter.InsertTitleBlockAsync(
@@ -460,7 +460,7 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
     {
         // The prompt shows the current scale or a default denominator as the value being replaced.
         string currentValue = PlotScaleCalculator.HasValidPlotScale(_currentSettings)
-            ? _currentSettings.PlotScale.ToString(StringTable.PlotScaleNumberFormat(), CultureInfo.InvariantCulture)
+            ? _currentSettings.PlotScale.ToString(CultureInfo.InvariantCulture)
             : StringTable.CadPlottingCurrentDefaultDenominator();
         _history.Record(StringTable.CadPlottingPromptPlotDenominator() + currentValue + StringTable.CadPlottingPromptPlotDenominatorSuffix());
     }
@@ -506,7 +506,7 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
 
     private static string FormatPoint(ScPoint point)
     {
-        return point.PreciseX.ToString(StringTable.PlotScaleNumberFormat(), CultureInfo.InvariantCulture) + StringTable.PointSeparator() + point.PreciseY.ToString(StringTable.PlotScaleNumberFormat(), CultureInfo.InvariantCulture);
+        return point.PreciseX.ToString(CultureInfo.InvariantCulture) + StringTable.PointSeparator() + point.PreciseY.ToString(CultureInfo.InvariantCulture);
     }
 
     private void RaiseCompletedIfComplete()

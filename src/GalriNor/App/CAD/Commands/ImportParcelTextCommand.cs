@@ -115,7 +115,7 @@ public sealed class ImportParcelTextCommand : ICadCommand
         _canvas.AddEntityWithUndo(polyline);
         _polylineFactory.DrawParcel(_canvas, parcel);
         _output.Record(
-            $"{StringTable.ImportParcelTextCreatedPrefix()}{parcel.Courses.Count}{StringTable.ImportParcelTextAreaLabel()}{parcel.Area.ToString(StringTable.NumberFormat())}{StringTable.ImportParcelTextCreatedSuffix()}");
+            $"{StringTable.ImportParcelTextCreatedPrefix()}{parcel.Courses.Count}{StringTable.ImportParcelTextAreaLabel()}{parcel.Area.ToString()}{StringTable.ImportParcelTextCreatedSuffix()}");
         IsComplete = true;
         return true;
     }

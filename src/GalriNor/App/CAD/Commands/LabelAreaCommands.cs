@@ -67,7 +67,7 @@ public sealed class LabelAreaManualPointCommand : ICadCommand, IUsesPointInputSn
 
     public void HandlePointInput(ScPoint point)
     {
-        _prompts.Record($"{StringTable.emH()}{point.X.ToString(StringTable.mq())}{StringTable.iR()}{point.Y.ToString(StringTable.mq())}{StringTable.bqp()}");
+        _prompts.Record($"{StringTable.emH()}{point.X.ToString()}{StringTable.iR()}{point.Y.ToString()}{StringTable.bqp()}");
         // A failed label is reported in the history rather than thrown, so the command stays
         // active for the next click.
         try

@@ -500,7 +500,7 @@ public sealed class BlockParcelLabelCommand : ICadCommand, ISnapPointProvider
         if (value.Equals(StringTable.ModeHeightMultiplier(), StringComparison.OrdinalIgnoreCase) || value.Equals(StringTable.ModeHeightMultiplierDots(), StringComparison.OrdinalIgnoreCase))
         {
             _waitingMultiplier = true;
-            _history.Record($"{StringTable.CmdCurrentTextHeightMultiplierPrefix()}{_options.TextHeightMultiplier.ToString(StringTable.MultiplierNumberFormat())}{StringTable.CmdEnterNewValueSuffix()}");
+            _history.Record($"{StringTable.CmdCurrentTextHeightMultiplierPrefix()}{_options.TextHeightMultiplier.ToString()}{StringTable.CmdEnterNewValueSuffix()}");
             return true;
         }
         if (value.Equals(StringTable.ModeDone(), StringComparison.OrdinalIgnoreCase) || value.Equals(StringTable.ShortcutDone(), StringComparison.OrdinalIgnoreCase))

@@ -73,5 +73,5 @@ public sealed class LabelCornerNosSelectionCommand : EntityBatchCommand
             polyline.LayerName.Equals(_labelOptions.ParcelLayerName, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string Format(double value) => value.ToString(StringTable.NumberFormat(), CultureInfo.InvariantCulture);
+    private static string Format(double value) => value.ToString(CultureInfo.InvariantCulture);
 }

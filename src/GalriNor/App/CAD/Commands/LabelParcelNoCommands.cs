@@ -139,7 +139,7 @@ public sealed class LabelParcelNoAlignTextCommand : ICadCommand, IObjectPickComm
             num += 180.0;
         }
         num = NormalizeDegrees(num);
-        _pickCompleted(num.ToString(StringTable.mq(), CultureInfo.InvariantCulture));
+        _pickCompleted(num.ToString(CultureInfo.InvariantCulture));
         IsComplete = true;
     }
 

@@ -136,8 +136,8 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
         for (var index = 0; index < candidates.Count; index++)
         {
             var item = candidates[index];
-            AppendLog($"{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingIndex}{index}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingHandle}{item.Source.Handle}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingFrom}{FormatPoint(item.Start)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingTo}{FormatPoint(item.End)}{StringTable.ListSeparator()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingMid}{FormatPoint(item.Midpoint)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingLength}{item.Length.ToString(StringTable.LogNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingAngle}{ToDegrees(item.AngleRadians).ToString(StringTable.LogNumberFormat)}");
-            _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackSegmentIndex}{index + 1}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStart}{item.Start.PreciseX.ToString(StringTable.PanelNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{item.Start.PreciseY.ToString(StringTable.PanelNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartClose}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentEnd}{item.End.PreciseX.ToString(StringTable.PanelNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{item.End.PreciseY.ToString(StringTable.PanelNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentLength}{item.Length.ToString(StringTable.PanelNumberFormat)}{StringTable.TextSeparator}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentAngle}{ToDegrees(item.AngleRadians).ToString(StringTable.PanelNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentSemicolon}");
+            AppendLog($"{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingIndex}{index}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingHandle}{item.Source.Handle}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingFrom}{FormatPoint(item.Start)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingTo}{FormatPoint(item.End)}{StringTable.ListSeparator()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingMid}{FormatPoint(item.Midpoint)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingLength}{item.Length.ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentRemainingAngle}{ToDegrees(item.AngleRadians).ToString()}");
+            _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackSegmentIndex}{index + 1}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStart}{item.Start.PreciseX.ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{item.Start.PreciseY.ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartClose}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentEnd}{item.End.PreciseX.ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{item.End.PreciseY.ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentLength}{item.Length.ToString()}{StringTable.TextSeparator}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentAngle}{ToDegrees(item.AngleRadians).ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentSemicolon}");
         }
 
         _status.Record(StringTable.LabelParcelNoComplexFenceFeedbackSegmentListFooter);
@@ -194,7 +194,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
         {
             var gap = Math.Abs(Dot(Subtract(candidates[index + 1].Midpoint, candidates[index].Midpoint), normal));
             consecutiveSegmentGap.Add(gap);
-            AppendLog($"{StringTable.LabelParcelNoComplexFenceFeedbackGapPrefix}{index}{StringTable.LabelParcelNoComplexFenceFeedbackGapSeparator}{index + 1}{StringTable.LabelParcelNoComplexFenceFeedbackGapValue}{gap.ToString(StringTable.LogNumberFormat)}");
+            AppendLog($"{StringTable.LabelParcelNoComplexFenceFeedbackGapPrefix}{index}{StringTable.LabelParcelNoComplexFenceFeedbackGapSeparator}{index + 1}{StringTable.LabelParcelNoComplexFenceFeedbackGapValue}{gap.ToString()}");
         }
 
         // With a single boundary there are no gaps, so the average boundary length stands in as
@@ -202,12 +202,12 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
         var estimatedAverageGap = consecutiveSegmentGap.Count > 0 ? consecutiveSegmentGap.Average() : averageLength;
 
         _status.Record(StringTable.LabelParcelNoComplexFenceFeedbackLayoutHeader);
-        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackFenceStart}{anchorPoint.PreciseX.ToString(StringTable.PanelNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{anchorPoint.PreciseY.ToString(StringTable.PanelNumberFormat)}{StringTable.CoordinateClose}");
-        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackFenceEnd}{FencePoints[^1].PreciseX.ToString(StringTable.PanelNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{FencePoints[^1].PreciseY.ToString(StringTable.PanelNumberFormat)}{StringTable.CoordinateClose}");
-        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackFirstMidpoint}{candidates[0].Midpoint.PreciseX.ToString(StringTable.PanelNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{candidates[0].Midpoint.PreciseY.ToString(StringTable.PanelNumberFormat)}{StringTable.CoordinateClose}");
-        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackLastMidpoint}{candidates[^1].Midpoint.PreciseX.ToString(StringTable.PanelNumberFormat)}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{candidates[^1].Midpoint.PreciseY.ToString(StringTable.PanelNumberFormat)}{StringTable.CoordinateClose}");
-        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackAverageGap}{estimatedAverageGap.ToString(StringTable.PanelNumberFormat)}");
-        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackAverageLength}{averageLength.ToString(StringTable.PanelNumberFormat)}");
+        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackFenceStart}{anchorPoint.PreciseX.ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{anchorPoint.PreciseY.ToString()}{StringTable.CoordinateClose}");
+        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackFenceEnd}{FencePoints[^1].PreciseX.ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{FencePoints[^1].PreciseY.ToString()}{StringTable.CoordinateClose}");
+        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackFirstMidpoint}{candidates[0].Midpoint.PreciseX.ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{candidates[0].Midpoint.PreciseY.ToString()}{StringTable.CoordinateClose}");
+        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackLastMidpoint}{candidates[^1].Midpoint.PreciseX.ToString()}{StringTable.LabelParcelNoComplexFenceFeedbackSegmentStartComma}{candidates[^1].Midpoint.PreciseY.ToString()}{StringTable.CoordinateClose}");
+        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackAverageGap}{estimatedAverageGap.ToString()}");
+        _status.Record($"{StringTable.LabelParcelNoComplexFenceFeedbackAverageLength}{averageLength.ToString()}");
 
         // With n boundaries there are n + 1 gaps, counting the space before the first and after
         // the last. Double row doubles this, so 3 boundaries give 4 or 8 labels.
@@ -328,7 +328,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
         var parcelText = _labelFactory.CreateText(_workspace, parcelNumberPosition, _options.UpperCase ? labelText.ToUpperInvariant() : labelText, new LabelCreationOptions(StringTable.CadLabelParcelLayerName, MathF.Max(_options.ParcelTextHeight, 0.001f), StringTable.LabelParcelNoLabelPlacementOptionAutomaticDesc, TextAttachmentPoint.MiddleCenter, (float)ToDegrees(angleRadians), null));
         LabelFactory.EnsureLayer(_workspace, StringTable.CadLabelParcelLayerName, StringTable.CadLabelParcelLayerColor, false);
 
-        AppendLog($"{StringTable.GenericPlotting}{index + 1}{StringTable.LabelParcelNoComplexFenceLabelLogIndex}{index}{StringTable.LabelParcelNoComplexFenceLabelLogParcel}{labelText}{StringTable.FieldSeparator}{StringTable.LabelParcelNoComplexFenceLabelLogSource}{placement.Source.Handle}{StringTable.LabelParcelNoComplexFenceLabelLogMid}{FormatPoint(placement.Midpoint)}{StringTable.LabelParcelNoComplexFenceLabelLogParcelPosition}{FormatPoint(parcelNumberPosition)}{StringTable.LabelParcelNoComplexFenceLabelLogAreaPosition}{FormatPoint(areaPosition)}{StringTable.ListSeparator()}{StringTable.LabelParcelNoComplexFenceLabelLogSegmentAngle}{ToDegrees(placement.AngleRadians).ToString(StringTable.LogNumberFormat)}{StringTable.LabelParcelNoComplexFenceLabelLogTextAngle}{ToDegrees(angleRadians).ToString(StringTable.LogNumberFormat)}");
+        AppendLog($"{StringTable.GenericPlotting}{index + 1}{StringTable.LabelParcelNoComplexFenceLabelLogIndex}{index}{StringTable.LabelParcelNoComplexFenceLabelLogParcel}{labelText}{StringTable.FieldSeparator}{StringTable.LabelParcelNoComplexFenceLabelLogSource}{placement.Source.Handle}{StringTable.LabelParcelNoComplexFenceLabelLogMid}{FormatPoint(placement.Midpoint)}{StringTable.LabelParcelNoComplexFenceLabelLogParcelPosition}{FormatPoint(parcelNumberPosition)}{StringTable.LabelParcelNoComplexFenceLabelLogAreaPosition}{FormatPoint(areaPosition)}{StringTable.ListSeparator()}{StringTable.LabelParcelNoComplexFenceLabelLogSegmentAngle}{ToDegrees(placement.AngleRadians).ToString()}{StringTable.LabelParcelNoComplexFenceLabelLogTextAngle}{ToDegrees(angleRadians).ToString()}");
 
         // Area tracing probes at the label midpoint, which lies between boundaries, so the traced
         // region is the parcel being labelled.
@@ -395,7 +395,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
         LabelFactory.EnsureLayer(_workspace, StringTable.CadLabelAreaLayerName, StringTable.CadLabelAreaLayerColor, false);
         var areaText = FormatArea(trace.Area);
         areaEntity = _labelFactory.CreateText(_workspace, textPosition, areaText, new LabelCreationOptions(StringTable.CadLabelAreaLayerName, MathF.Max(_options.AreaTextHeight, 0.001f), StringTable.LabelParcelNoLabelPlacementOptionAutomaticDesc, TextAttachmentPoint.MiddleCenter, (float)ToDegrees(angleRadians), null));
-        AppendLog($"{StringTable.LabelParcelNoComplexFenceAreaLogPrefix}{trace.Area.ToString(StringTable.LogNumberFormat)}{StringTable.LabelParcelNoComplexFenceAreaLogSuffix}{areaText}{StringTable.SentenceEnd()}");
+        AppendLog($"{StringTable.LabelParcelNoComplexFenceAreaLogPrefix}{trace.Area.ToString()}{StringTable.LabelParcelNoComplexFenceAreaLogSuffix}{areaText}{StringTable.SentenceEnd()}");
 
         return true;
     }
@@ -410,7 +410,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
 
         // A negative decimal-place option is clamped to 0. The area is formatted in the current
         // culture, unlike the log, which uses invariant formatting.
-        areaText += area.ToString($"{StringTable.AreaFormatPrefix}{Math.Max(0, _options.AreaDecimalPlaces)}", CultureInfo.CurrentCulture);
+        areaText += area.ToString(CultureInfo.CurrentCulture);
 
         if (_options.UseAreaSuffix)
         {
@@ -829,7 +829,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
                 Directory.CreateDirectory(folderPath);
             }
 
-            File.AppendAllText(_logPath, $"{DateTime.Now.ToString(StringTable.LogTimestampFormat)}{StringTable.TextSeparator}{text}{Environment.NewLine}");
+            File.AppendAllText(_logPath, $"{DateTime.Now.ToString()}{StringTable.TextSeparator}{text}{Environment.NewLine}");
         }
         catch
         {
@@ -844,7 +844,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
     private static string BuildLogPath()
     {
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.LogFolderName);
-        return Path.Combine(folder, $"{StringTable.LogFilePrefix}{DateTime.Now.ToString(StringTable.LogFileTimestampFormat)}{StringTable.LogFileExtension}");
+        return Path.Combine(folder, $"{StringTable.LogFilePrefix}{DateTime.Now.ToString()}{StringTable.LogFileExtension}");
     }
 
     private static bool SegmentsProperlyIntersect(
@@ -979,6 +979,6 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
 
     private static string FormatPoint(ScPoint point)
     {
-        return $"{StringTable.PointOpen}{point.PreciseX.ToString(StringTable.LogNumberFormat)}{StringTable.ListSeparator()}{point.PreciseY.ToString(StringTable.LogNumberFormat)}{StringTable.PointClose}";
+        return $"{StringTable.PointOpen}{point.PreciseX.ToString()}{StringTable.ListSeparator()}{point.PreciseY.ToString()}{StringTable.PointClose}";
     }
 }

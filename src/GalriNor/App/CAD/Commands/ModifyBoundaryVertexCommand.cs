@@ -385,7 +385,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
             [StringTable.NodKeyLotCount()] = _selectedBoundaries.Count.ToString(CultureInfo.InvariantCulture),
             [StringTable.NodKeyModifiedVertices()] = modifiedVertexCount.ToString(CultureInfo.InvariantCulture),
             [StringTable.NodKeyIntersectionToleranceMeters()] = StringTable.ModifyBoundaryVertexLogIntersectionTolerance(),
-            [StringTable.NodKeyTimestamp()] = DateTimeOffset.UtcNow.ToString(StringTable.InvariantFileTimestampFormat())
+            [StringTable.NodKeyTimestamp()] = DateTimeOffset.UtcNow.ToString()
         }, true);
     }
 

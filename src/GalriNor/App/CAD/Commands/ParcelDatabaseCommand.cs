@@ -37,7 +37,7 @@ public sealed class ParcelDatabaseCommand(CadDrawing state,
             {
                 // Each record becomes one history line: lot, survey number and claimant joined by
                 // the separator, then the area in the localized number format.
-                commandHost.Record($"{record.LotNumber}{StringTable.ParcelInfoSeparator()}{record.SurveyNumber}{StringTable.ParcelInfoSeparator()}{record.Claimant}{StringTable.ParcelInfoAreaSeparator()}{record.Area.ToString(StringTable.AreaNumberFormat())}");
+                commandHost.Record($"{record.LotNumber}{StringTable.ParcelInfoSeparator()}{record.SurveyNumber}{StringTable.ParcelInfoSeparator()}{record.Claimant}{StringTable.ParcelInfoAreaSeparator()}{record.Area.ToString()}");
             }
         }
 

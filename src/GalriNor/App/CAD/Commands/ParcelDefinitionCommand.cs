@@ -242,7 +242,7 @@ namespace GalriNor.App.CAD.Commands
             {
                 cornerPoints.Add(point);
                 cursorPreview = null;
-                commandLine.Record(StringTable.bOf() + cornerPoints.Count + StringTable.eQq() + point.PreciseX.ToString(StringTable.JI()) + StringTable.bxs() + point.PreciseY.ToString(StringTable.JI()));
+                commandLine.Record(StringTable.bOf() + cornerPoints.Count + StringTable.eQq() + point.PreciseX.ToString() + StringTable.bxs() + point.PreciseY.ToString());
                 commandLine.Record(StringTable.eqd() + (cornerPoints.Count + 1) + StringTable.Bbe());
                 return;
             }

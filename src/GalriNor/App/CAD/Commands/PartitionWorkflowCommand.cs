@@ -295,13 +295,13 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             case WorkflowState.PickingPolyline:
                 _strips.Add(point);
                 _previewPoint = null;
-                _history.Record($"{T.erL()}{_strips.Count}{T.erl()}{point.X.ToString(T.bOP())}{T.iR()}{point.Y.ToString(T.bOP())}{T.Bbb()}");
+                _history.Record($"{T.erL()}{_strips.Count}{T.erl()}{point.X.ToString()}{T.iR()}{point.Y.ToString()}{T.Bbb()}");
                 _history.Record($"{T.erM()}{_strips.Count + 1}{T.erm()}");
                 break;
             case WorkflowState.AwaitingPolylineConfirm:
                 _sidePoint = point;
                 _hasSidePoint = true;
-                _history.Record($"{T.erN()}{point.X.ToString(T.bOP())}{T.iR()}{point.Y.ToString(T.bOP())}{T.Bbb()}");
+                _history.Record($"{T.erN()}{point.X.ToString()}{T.iR()}{point.Y.ToString()}{T.Bbb()}");
                 SolveSubdivision();
                 break;
         }
@@ -492,7 +492,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         if (UsesVertexCut())
         {
             _history.Record(T.erO());
-            _history.Record($"{T.ero()}{ResolveCurrentAreaTarget().ToString(T.mq())}{T.cnI()}");
+            _history.Record($"{T.ero()}{ResolveCurrentAreaTarget().ToString()}{T.cnI()}");
             _history.Record(T.erP());
         }
         else if (_options.Mode == PartitionMode.Simple &&
@@ -515,8 +515,8 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
     private void StartBoundarySelection(ScPoint point)
     {
         _selectionPoint = point;
-        _history.Record($"{T.erS()}{point.X.ToString(T.bOP())}{T.iR()}{point.Y.ToString(T.bOP())}{T.Bbb()}");
-        _history.Record($"{T.ers()}{point.X.ToString(T.bOP())}{T.iR()}{point.Y.ToString(T.bOP())}{T.bKp()}");
+        _history.Record($"{T.erS()}{point.X.ToString()}{T.iR()}{point.Y.ToString()}{T.Bbb()}");
+        _history.Record($"{T.ers()}{point.X.ToString()}{T.iR()}{point.Y.ToString()}{T.bKp()}");
         // The boundary is traced from the clicked point; every later step needs a successful trace
         // with a source polyline.
         _boundary = _tracer.TracePartitionAt(_drawing, point, false);
@@ -536,11 +536,11 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         _history.Record(T.ert());
         _history.Record(T.erU());
         _history.Record($"{T.eru()}{_boundary.Boundary.Count}");
-        _history.Record($"{T.Cwr()}{_boundary.Area.ToString(T.mq())}{T.cnI()}");
-        _history.Record($"{T.erV()}{_boundary.Perimeter.ToString(T.mq())}{T.ErA()}");
+        _history.Record($"{T.Cwr()}{_boundary.Area.ToString()}{T.cnI()}");
+        _history.Record($"{T.erV()}{_boundary.Perimeter.ToString()}{T.ErA()}");
         _history.Record(T.erv());
         _history.Record($"{T.erW()}{_boundary.ClosestVertexIndex}{T.aRH()}");
-        _history.Record($"{T.erw()}{_boundary.Boundary[0].X.ToString(T.bOP())}{T.iR()}{_boundary.Boundary[0].Y.ToString(T.bOP())}{T.Bbb()}");
+        _history.Record($"{T.erw()}{_boundary.Boundary[0].X.ToString()}{T.iR()}{_boundary.Boundary[0].Y.ToString()}{T.Bbb()}");
 
         var target = ResolveCurrentAreaTarget();
         // In area-target modes the target must be strictly between 0 and the parcel area,
@@ -554,7 +554,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
 
         if (IsAreaTargetMode() && target >= _boundary.Area)
         {
-            _history.Record($"{T.coA()}{target.ToString(T.mq())}{T.coa()}{_boundary.Area.ToString(T.mq())}{T.bKp()}");
+            _history.Record($"{T.coA()}{target.ToString()}{T.coa()}{_boundary.Area.ToString()}{T.bKp()}");
             IsComplete = true;
             return;
         }
@@ -591,12 +591,12 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         // A perpendicular cut first reports the anchor-to-target offset and then the target area;
         // an angle sweep reports only the target area.
         _history.Record(!IsAngleSweep()
-            ? $"{T.erY()}{(point.X - _firstLinePoint.X).ToString(T.bOP())}{T.iR()}{(point.Y - _firstLinePoint.Y).ToString(T.bOP())}{T.Bbb()}"
-            : $"{T.ery()}{ResolveCurrentAreaTarget().ToString(T.mq())}{T.ens()}");
+            ? $"{T.erY()}{(point.X - _firstLinePoint.X).ToString()}{T.iR()}{(point.Y - _firstLinePoint.Y).ToString()}{T.Bbb()}"
+            : $"{T.ery()}{ResolveCurrentAreaTarget().ToString()}{T.ens()}");
 
         if (!IsAngleSweep())
         {
-            _history.Record($"{T.ery()}{ResolveCurrentAreaTarget().ToString(T.mq())}{T.ens()}");
+            _history.Record($"{T.ery()}{ResolveCurrentAreaTarget().ToString()}{T.ens()}");
         }
     }
 
@@ -621,11 +621,11 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             return;
         }
 
-        _history.Record($"{T.erz()}{_boundary.Area.ToString(T.mq())}{T.bQk()}");
+        _history.Record($"{T.erz()}{_boundary.Area.ToString()}{T.bQk()}");
         _history.Record(T.czm() + (_options.ComplexDirection == PartitionComplexDirection.Linear ? T.eSa() : T.eSA()));
         _history.Record(T.ckt() + (_options.ComplexMethod == PartitionComplexMethod.AreaPerPortion ? T.BgD() : T.BgE()));
         _history.Record(T.eSB() + string.Join(T.iR(), areas
-            .Select(area => area.ToString(T.mq(), CultureInfo.InvariantCulture))));
+            .Select(area => area.ToString(CultureInfo.InvariantCulture))));
 
         if (_options.ComplexDirection == PartitionComplexDirection.Linear)
         {
@@ -659,7 +659,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             totalWidth += ScPoint.PreciseDistance(_strips[index - 1], _strips[index]);
         }
 
-        _history.Record($"{T.eSd()}{_strips.Count}{T.eSE()}{totalWidth.ToString(T.mq())}");
+        _history.Record($"{T.eSd()}{_strips.Count}{T.eSE()}{totalWidth.ToString()}");
         ContinueComplexSubdivision();
     }
 
@@ -708,7 +708,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
                 _firstLineTarget.PreciseX - _firstLinePoint.PreciseX,
                 _firstLineTarget.PreciseY - _firstLinePoint.PreciseY,
                 0d));
-            _history.Record($"{T.eSF()}{direction.X.ToString(T.bOP())}{T.iR()}{direction.Y.ToString(T.bOP())}{T.Bbb()}");
+            _history.Record($"{T.eSF()}{direction.X.ToString()}{T.iR()}{direction.Y.ToString()}{T.Bbb()}");
         }
         else
         {
@@ -730,7 +730,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         for (var index = 0; index < cutCount; index++)
         {
             var area = areas[index];
-            _history.Record($"{T.eSH()}{index + 1}{T.BBL()}{cutCount}{T.eSh()}{area.ToString(T.mq())}{T.eSI()}");
+            _history.Record($"{T.eSH()}{index + 1}{T.BBL()}{cutCount}{T.eSh()}{area.ToString()}{T.eSI()}");
 
             var split = _options.ComplexDirection == PartitionComplexDirection.Polyline
                 ? _tracer.SolveSplitAlongPolyline(remaining, start, _strips, area)
@@ -749,8 +749,8 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
                 return;
             }
 
-            _history.Record($"{T.eSJ()}{index + 1}{T.eSj()}{split.LineStart.X.ToString(T.bOP())}{T.iR()}{split.LineStart.Y.ToString(T.bOP())}{T.cnH()}{split.LineEnd.X.ToString(T.bOP())}{T.iR()}{split.LineEnd.Y.ToString(T.bOP())}{T.Bbb()}");
-            _history.Record($"{T.eSK()}{index + 1}{T.bIz()}{split.CutArea.ToString(T.mq())}{T.eSk()}{split.Difference.ToString(T.mq())}");
+            _history.Record($"{T.eSJ()}{index + 1}{T.eSj()}{split.LineStart.X.ToString()}{T.iR()}{split.LineStart.Y.ToString()}{T.cnH()}{split.LineEnd.X.ToString()}{T.iR()}{split.LineEnd.Y.ToString()}{T.Bbb()}");
+            _history.Record($"{T.eSK()}{index + 1}{T.bIz()}{split.CutArea.ToString()}{T.eSk()}{split.Difference.ToString()}");
             results.Add(split);
             // Each following cut works on the lot chosen here, and its search starts again from
             // that lot's first vertex.
@@ -818,7 +818,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         }
 
         CommitSplit(_boundary.SourcePolyline, split);
-        _history.Record($"{(IsAngleSweep() ? T.eSn() : T.eSN())}{T.eSO()}{split.CutArea.ToString(T.mq())}{T.bQk()}");
+        _history.Record($"{(IsAngleSweep() ? T.eSn() : T.eSN())}{T.eSO()}{split.CutArea.ToString()}{T.bQk()}");
         IsComplete = true;
     }
 
@@ -932,8 +932,8 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         _cutWidth = offset.PreviewDistance > 0
             ? offset.PreviewDistance
             : 1;
-        _history.Record($"{T.eST()}{_cutWidth.ToString(T.mq())}");
-        _history.Record($"{T.eSt()}{offset.StripArea.ToString(T.mq())}{T.bQk()}");
+        _history.Record($"{T.eST()}{_cutWidth.ToString()}");
+        _history.Record($"{T.eSt()}{offset.StripArea.ToString()}{T.bQk()}");
 
         // Area mode then waits for a strip area and solves with this width as the starting
         // estimate; distance mode waits for a width.
@@ -945,7 +945,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         }
 
         _state = WorkflowState.AwaitingOffsetDistance;
-        _history.Record($"{T.eSu()}{_cutWidth.ToString(T.mq())}{T.edo()}");
+        _history.Record($"{T.eSu()}{_cutWidth.ToString()}{T.edo()}");
     }
 
     private void ApplyOffset(double distance)
@@ -1085,12 +1085,12 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         _history.Record(T.esD());
         for (var index = 0; index < splits.Count; index++)
         {
-            _history.Record($"{T.bSQ()}{index + 1}{T.esd()}{splits[index].CutArea.ToString(T.mq())}{T.bQk()}");
+            _history.Record($"{T.bSQ()}{index + 1}{T.esd()}{splits[index].CutArea.ToString()}{T.bQk()}");
         }
 
         // The signed area depends on vertex winding, so its absolute value is reported.
         var remainderArea = Math.Abs(_bearingMath.ComputeSignedArea(remainder));
-        _history.Record($"{T.esE()}{remainderArea.ToString(T.mq())}{T.bQk()}");
+        _history.Record($"{T.esE()}{remainderArea.ToString()}{T.bQk()}");
         _history.Record($"{T.ese()}{entities.Count}");
         _drawing.AddEntitiesWithUndo(entities, T.esF());
         _drawing.Selection.ResetSelection(_drawing.Entities);
@@ -1158,9 +1158,9 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         };
 
         var text = T.esf() +
-                         offset.PreviewDistance.ToString(T.CDB()) +
+                         offset.PreviewDistance.ToString() +
                          T.esG() +
-                         offset.StripArea.ToString(T.CDB());
+                         offset.StripArea.ToString();
         var textBounds = new SKRect();
         textPaint.MeasureText(text, ref textBounds);
         // The callout sits 12 pixels right of and below the cursor and is padded by 6 pixels
@@ -1214,9 +1214,9 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         };
 
         var text = T.esg() +
-                         split.CutArea.ToString(T.CDB()) +
+                         split.CutArea.ToString() +
                          T.esH() +
-                         split.RemainderArea.ToString(T.CDB());
+                         split.RemainderArea.ToString();
         var textBounds = new SKRect();
         textPaint.MeasureText(text, ref textBounds);
         var rect = SKRect.Create(
@@ -1242,7 +1242,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
 
         yield return new ScDText(
             cutPoint,
-            $"{T.FsH()}{split.CutArea.ToString(T.bdx())}{T.CHx()}",
+            $"{T.FsH()}{split.CutArea.ToString()}{T.CHx()}",
             2.5f,
             T.hT(),
             T.bHx(),
@@ -1252,7 +1252,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         // The target line sits 3.75 units below the cut area label.
         yield return new ScDText(
             cutPoint.Translate(0f, -3.75f),
-            $"{T.Fsh()}{ResolveCurrentAreaTarget().ToString(T.bdx())}{T.Bbb()}",
+            $"{T.Fsh()}{ResolveCurrentAreaTarget().ToString()}{T.Bbb()}",
             2f,
             T.hT(),
             T.bHx(),
@@ -1261,7 +1261,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             null);
         yield return new ScDText(
             remainderPoint,
-            $"{T.FsI()}{split.RemainderArea.ToString(T.bdx())}{T.CHx()}",
+            $"{T.FsI()}{split.RemainderArea.ToString()}{T.CHx()}",
             2.5f,
             T.hT(),
             T.bHx(),
@@ -1303,7 +1303,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             // A portion equal to the total is allowed here; it yields count 1 and leftover 0.
             if (_options.AreaPerPortion > totalArea)
             {
-                error = $"{T.esI()}{_options.AreaPerPortion.ToString(T.mq())}{T.esi()}{totalArea.ToString(T.mq())}{T.bKp()}";
+                error = $"{T.esI()}{_options.AreaPerPortion.ToString()}{T.esi()}{totalArea.ToString()}{T.bKp()}";
                 return areas;
             }
 

@@ -250,13 +250,13 @@ public sealed class PolygonCommand : ICadCommand, ISnapPointProvider
         }
 
         _document.AddEntityWithUndo(polygon);
-        _prompt.Record(StringTable.PromptPolygonCreatedWithRadiusPrefix() + radius.ToString(StringTable.PromptDistanceFloatFormat()));
+        _prompt.Record(StringTable.PromptPolygonCreatedWithRadiusPrefix() + radius.ToString());
         IsComplete = true;
     }
 
     private void PromptForPolarRadius()
     {
         float radius = _lastRadius.HasValue ? _lastRadius.GetValueOrDefault() : 0f;
-        _prompt.Record(_lastRadius.HasValue ? (StringTable.PromptEnterPolygonRadiusPrefix() + radius.ToString(StringTable.PromptDistanceFloatFormat()) + StringTable.PromptEnterToAccept()) : StringTable.PromptSpecifyRadiusOfPolygonOrTypeU());
+        _prompt.Record(_lastRadius.HasValue ? (StringTable.PromptEnterPolygonRadiusPrefix() + radius.ToString() + StringTable.PromptEnterToAccept()) : StringTable.PromptSpecifyRadiusOfPolygonOrTypeU());
     }
 }

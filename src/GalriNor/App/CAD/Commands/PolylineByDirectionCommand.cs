@@ -106,7 +106,7 @@ public sealed class PolylineByDirectionCommand : ICadCommand, ISnapPointProvider
                                   !string.IsNullOrWhiteSpace(_options.TiePointName)
                 ? string.Concat(StringTable.PolylineStartSourceStatePrefix(), _options.TiePointName, StringTable.PolylineStartSourceStateSuffix())
                 : StringTable.PolylineStartSourceManual();
-            _output.Record($"{startSource}{StringTable.PolylineStartXLabel()}{start.X.ToString(StringTable.NumberFormat())}{StringTable.CoordinateYLabel()}{start.Y.ToString(StringTable.NumberFormat())}");
+            _output.Record($"{startSource}{StringTable.PolylineStartXLabel()}{start.X.ToString()}{StringTable.CoordinateYLabel()}{start.Y.ToString()}");
             AdvanceWithInitialCourses();
             return;
         }
@@ -211,7 +211,7 @@ public sealed class PolylineByDirectionCommand : ICadCommand, ISnapPointProvider
         {
             _points.Add(point);
             _preview = point;
-            _output.Record($"{StringTable.PolylineStartPrefix()}{point.X.ToString(StringTable.NumberFormat())}{StringTable.CoordinateYLabel()}{point.Y.ToString(StringTable.NumberFormat())}");
+            _output.Record($"{StringTable.PolylineStartPrefix()}{point.X.ToString()}{StringTable.CoordinateYLabel()}{point.Y.ToString()}");
             AdvanceWithInitialCourses();
         }
     }
@@ -361,9 +361,9 @@ public sealed class PolylineByDirectionCommand : ICadCommand, ISnapPointProvider
         }
 
         _points.Add(next);
-        _messages.Add($"{description}{StringTable.PolylineNumberConnector()}{distance.ToString(StringTable.NumberFormat())}");
+        _messages.Add($"{description}{StringTable.PolylineNumberConnector()}{distance.ToString()}");
         _preview = next;
-        _output.Record($"{StringTable.PolylinePointPrefix()}{_points.Count}{StringTable.PolylinePointXLabel()}{next.X.ToString(StringTable.NumberFormat())}{StringTable.CoordinateYLabel()}{next.Y.ToString(StringTable.NumberFormat())}");
+        _output.Record($"{StringTable.PolylinePointPrefix()}{_points.Count}{StringTable.PolylinePointXLabel()}{next.X.ToString()}{StringTable.CoordinateYLabel()}{next.Y.ToString()}");
         return true;
     }
 

@@ -103,7 +103,7 @@ Items = new List<CadXDataItem>(16) {
 CadXDataItem.FromString(StringTable.Text29105()),
 CadXDataItem.FromString(StringTable.Text29106()),
 CadXDataItem.FromString(StringTable.Text9191() + tinSurface.Surface.Name),
-CadXDataItem.FromString(StringTable.Text29107() + tinSurface.Id.ToString(StringTable.Text5551())),
+CadXDataItem.FromString(StringTable.Text29107() + tinSurface.Id.ToString()),
 CadXDataItem.FromString(StringTable.Text29108() + start.X.ToString(CultureInfo.InvariantCulture)),
 CadXDataItem.FromString(StringTable.Text29109() + start.Y.ToString(CultureInfo.InvariantCulture)),
 CadXDataItem.FromString(StringTable.Text29110() + start.Z.ToString(CultureInfo.InvariantCulture)),
@@ -115,7 +115,7 @@ CadXDataItem.FromString(StringTable.Text29114() + trace.StepLength.ToString(Cult
 CadXDataItem.FromString(StringTable.Text29115() + trace.MaxSteps.ToString(CultureInfo.InvariantCulture)),
 CadXDataItem.FromString(StringTable.Text29116() + trace.StopReason),
 CadXDataItem.FromString(StringTable.Text29117() + trace.StartPointAdjusted.ToString(CultureInfo.InvariantCulture)),
-CadXDataItem.FromString(StringTable.Text29118() + DateTimeOffset.UtcNow.ToString(StringTable.Text4487()))
+CadXDataItem.FromString(StringTable.Text29118() + DateTimeOffset.UtcNow.ToString())
 }
 };
 }
@@ -335,7 +335,7 @@ if (options.AddElevationLabel) {
 ScPoint labelPoint = new ScPoint(x + options.OffsetX, y + options.OffsetY, 0d);
 // The format string is built from LabelPrecision; Start2 rejects a negative precision when labels
 // are on. Text height is clamped to at least 0.001.
-ScDText label = new ScDText(labelPoint, elevation.ToString(StringTable.Text5331() + options.LabelPrecision, CultureInfo.InvariantCulture), (Single)Math.Max(options.TextHeight, 0.001d), StringTable.Text27728(), StringTable.Text8882(), StringTable.Text8883(), -1f, textStyle);
+ScDText label = new ScDText(labelPoint, elevation.ToString(CultureInfo.InvariantCulture), (Single)Math.Max(options.TextHeight, 0.001d), StringTable.Text27728(), StringTable.Text8882(), StringTable.Text8883(), -1f, textStyle);
 label.SetRotationDegrees((Single)options.RotationDegrees);
 entities.Add(label);
 labelCount++;

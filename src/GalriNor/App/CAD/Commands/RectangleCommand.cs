@@ -197,7 +197,7 @@ public sealed class RectangleCommand : ICadCommand, ISnapPointProvider, ICoordin
         }
         if (input == StringTable.aZl() || input == StringTable.epu()) {
             state = InputState.AwaitingRotation;
-            history.Record(StringTable.eQb() + rotation.ToString(StringTable.aRx()) + StringTable.edo());
+            history.Record(StringTable.eQb() + rotation.ToString() + StringTable.edo());
             return true;
         }
 

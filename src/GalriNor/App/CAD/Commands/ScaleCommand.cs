@@ -127,7 +127,7 @@ public sealed class ScaleCommand : ModifyTransformCommand
 
     protected override void PromptForDestination()
     {
-        output.Record(StringTable.Modify_EnterScale + _lastScale.ToString(StringTable.Format_Scale) + StringTable.Prompt_DefaultSuffix);
+        output.Record(StringTable.Modify_EnterScale + _lastScale.ToString() + StringTable.Prompt_DefaultSuffix);
     }
 
     protected override void ApplyTransform(ScPoint worldPt)
@@ -195,7 +195,7 @@ public sealed class ScaleCommand : ModifyTransformCommand
 
         drawing.ScaleEntities(selectedEntities, basePoint!.Value, scale);
 
-        output.Record(selectedEntities.Count + StringTable.Scale_DoneObjectsByScale + scale.ToString(StringTable.Format_Scale) + StringTable.Modify_DoneSuffix);
+        output.Record(selectedEntities.Count + StringTable.Scale_DoneObjectsByScale + scale.ToString() + StringTable.Modify_DoneSuffix);
         FinishSelection();
     }
 

@@ -119,9 +119,9 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
         }
 
         _output.Record(StringTable.LabelAreaLabelCenterPrefix()
-            + point.X.ToString(StringTable.CoordinateFormat())
+            + point.X.ToString()
             + StringTable.CoordinateSeparator()
-            + point.Y.ToString(StringTable.CoordinateFormat())
+            + point.Y.ToString()
             + StringTable.LabelAreaLabelCenterSuffix());
         // A labelling failure is reported into the history and the prompt is repeated, so one bad
         // pick does not end the command.

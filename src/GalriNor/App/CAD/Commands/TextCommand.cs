@@ -159,7 +159,7 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
         _output.Record(StringTable.TextCommandCurrentTextStylePrefix()
             + _plane.TextStyles.CurrentStyleName
             + StringTable.TextCommandCurrentHeightPrefix()
-            + GetHeightDefault().ToString(StringTable.TextValueFormat(), CultureInfo.CurrentCulture)
+            + GetHeightDefault().ToString(CultureInfo.CurrentCulture)
             + StringTable.TextCommandStatusSuffix());
         _output.Record(StringTable.TextCommandEnterNow());
     }
@@ -355,14 +355,14 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
     private void PromptHeight()
     {
         _output.Record(StringTable.TextCommandHeightPromptPrefix()
-            + GetHeightDefault().ToString(StringTable.TextValueFormat(), CultureInfo.CurrentCulture)
+            + GetHeightDefault().ToString(CultureInfo.CurrentCulture)
             + StringTable.PromptDefaultSuffix());
     }
 
     private void PromptRotation()
     {
         _output.Record(StringTable.TextCommandRotationPromptPrefix()
-            + sessionDefaultRotation.ToString(StringTable.TextValueFormat(), CultureInfo.CurrentCulture)
+            + sessionDefaultRotation.ToString(CultureInfo.CurrentCulture)
             + StringTable.PromptDefaultSuffix());
     }
 

@@ -227,7 +227,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
         if (selectedSourcePoint is null)
         {
             selectedSourcePoint = source;
-            CommandLine.Record($"{StringTable.Text29166()}{source.X.ToString(StringTable.CoordinateFormat())}{StringTable.CoordinateSeparator()}{source.Y.ToString(StringTable.CoordinateFormat())}{StringTable.CoordinateSuffix()}");
+            CommandLine.Record($"{StringTable.Text29166()}{source.X.ToString()}{StringTable.CoordinateSeparator()}{source.Y.ToString()}{StringTable.CoordinateSuffix()}");
             CommandLine.Record(StringTable.Text29167());
             // An empty failure here is a non-final signal. It matches the retry branch in
             // HandlePointInput because selectedSourcePoint is now set, so the command stays open
@@ -235,7 +235,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
             return TinEditResult.Fail(string.Empty);
         }
 
-        CommandLine.Record($"{StringTable.Text29168()}{source.X.ToString(StringTable.CoordinateFormat())}{StringTable.CoordinateSeparator()}{source.Y.ToString(StringTable.CoordinateFormat())}{StringTable.CoordinateSuffix()}");
+        CommandLine.Record($"{StringTable.Text29168()}{source.X.ToString()}{StringTable.CoordinateSeparator()}{source.Y.ToString()}{StringTable.CoordinateSuffix()}");
         return tinMeshEditingService.InsertBreakline(selectedSourcePoint.Value, source);
     }
 
@@ -358,7 +358,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
 
             case PickStage.FirstPoint:
                 swapAxisFirstPoint = point;
-                CommandLine.Record($"{StringTable.Text29181()}{point.PreciseX.ToString(StringTable.CoordinateFormat())}{StringTable.CoordinateSeparator()}{point.PreciseY.ToString(StringTable.CoordinateFormat())}{StringTable.CoordinateSuffix()}");
+                CommandLine.Record($"{StringTable.Text29181()}{point.PreciseX.ToString()}{StringTable.CoordinateSeparator()}{point.PreciseY.ToString()}{StringTable.CoordinateSuffix()}");
                 CommandLine.Record(StringTable.Text29182());
                 step = PickStage.SecondPoint;
                 return;
@@ -373,7 +373,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
                     return;
                 }
 
-                CommandLine.Record($"{StringTable.Text29183()}{firstPoint.PreciseX.ToString(StringTable.LineCoordinateFormat())}{StringTable.CoordinateSeparator()}{firstPoint.PreciseY.ToString(StringTable.LineCoordinateFormat())}{StringTable.PointPairSeparator()}{point.PreciseX.ToString(StringTable.LineCoordinateFormat())}{StringTable.CoordinateSeparator()}{point.PreciseY.ToString(StringTable.LineCoordinateFormat())}{StringTable.CoordinateSuffix()}");
+                CommandLine.Record($"{StringTable.Text29183()}{firstPoint.PreciseX.ToString()}{StringTable.CoordinateSeparator()}{firstPoint.PreciseY.ToString()}{StringTable.PointPairSeparator()}{point.PreciseX.ToString()}{StringTable.CoordinateSeparator()}{point.PreciseY.ToString()}{StringTable.CoordinateSuffix()}");
                 swapAxisPreviewPoint = null;
                 ApplyResult(tinMeshEditingService.DeleteEdgesCrossingSegment(firstPoint, point));
                 return;

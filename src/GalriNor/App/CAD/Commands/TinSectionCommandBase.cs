@@ -109,7 +109,7 @@ public abstract class TinSectionCommandBase : TinCommandBase
         var profiles = new List<(TinSectionSurfaceSelection Selection, SectionProfile Profile)>();
         var sectionName = useProfileGridSpacing
             ? StringTable.Text29188()
-            : StringTable.SectionNamePrefix() + DateTime.Now.ToString(StringTable.SectionNameDateFormat());
+            : StringTable.SectionNamePrefix() + DateTime.Now.ToString();
         foreach (var item in surfaces)
         {
             // More than two points means a polyline alignment. With two points, or fewer, only the
@@ -201,7 +201,7 @@ public abstract class TinSectionCommandBase : TinCommandBase
             var firstProfile = profiles[0].Profile;
             DrawSectionLine(firstProfile.StartPoint, firstProfile.EndPoint, true);
             var gridOrigin = GetNextGridOrigin(firstProfile.StartPoint, entityCount);
-            var title = StringTable.StationTitlePrefix() + firstProfile.StationNumber.ToString(StringTable.StationNumberFormat());
+            var title = StringTable.StationTitlePrefix() + firstProfile.StationNumber.ToString();
             entityCount += DrawProfileEntities(profiles, gridOrigin, title, false);
             generatedVolumeSections.Add(CreateVolumeSectionProfileData(profiles));
         }
@@ -319,7 +319,7 @@ public abstract class TinSectionCommandBase : TinCommandBase
             var plotOrigin = gridOrigin.Translate(column * spacing, -(row * spacing));
             var profiles = generated[i];
             var firstProfile = profiles[0].Profile;
-            var title = StringTable.StationTitlePrefix() + firstProfile.StationNumber.ToString(StringTable.StationNumberFormat());
+            var title = StringTable.StationTitlePrefix() + firstProfile.StationNumber.ToString();
             entityCount += DrawProfileEntities(profiles, plotOrigin, title, false);
             generatedVolumeSections.Add(CreateVolumeSectionProfileData(generated[i]));
         }
@@ -467,13 +467,13 @@ public abstract class TinSectionCommandBase : TinCommandBase
         {
             [StringTable.DrawingKey()] = project.DrawingName ?? string.Empty,
             [StringTable.Text29210()] = project.AlignmentName ?? string.Empty,
-            [StringTable.Text29211()] = project.GeneratedDate.ToString(StringTable.IsoDateTimeFormat(), CultureInfo.InvariantCulture),
+            [StringTable.Text29211()] = project.GeneratedDate.ToString(CultureInfo.InvariantCulture),
             [StringTable.Text29212()] = project.BaseTINMesh?.TINName ?? string.Empty,
             [StringTable.Text29213()] = project.Sections.Count.ToString(CultureInfo.InvariantCulture),
             [StringTable.LookupString23877()] = jsonPath,
             [StringTable.Text29214()] = editableJsonPath,
             [StringTable.Text29215()] = csvPath,
-            [StringTable.UpdatedUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.IsoDateTimeFormat())
+            [StringTable.UpdatedUtcKey()] = DateTimeOffset.UtcNow.ToString()
         };
 
         // The values are stored under one key. They point at the exported files and carry the
@@ -513,14 +513,14 @@ public abstract class TinSectionCommandBase : TinCommandBase
             var point3D = point.Location3D ?? new VolumePoint3DData { Z = point.Elevation };
             writer.WriteLine(string.Join(
                 ',',
-                station.ToString(StringTable.RoundTripNumberFormat(), CultureInfo.InvariantCulture),
+                station.ToString(CultureInfo.InvariantCulture),
                 EscapeCsv(profile.SurfaceName ?? profile.TINName ?? string.Empty),
-                point.Distance.ToString(StringTable.RoundTripNumberFormat(), CultureInfo.InvariantCulture),
-                point.Offset.ToString(StringTable.RoundTripNumberFormat(), CultureInfo.InvariantCulture),
-                point.Elevation.ToString(StringTable.RoundTripNumberFormat(), CultureInfo.InvariantCulture),
-                point3D.X.ToString(StringTable.RoundTripNumberFormat(), CultureInfo.InvariantCulture),
-                point3D.Y.ToString(StringTable.RoundTripNumberFormat(), CultureInfo.InvariantCulture),
-                point3D.Z.ToString(StringTable.RoundTripNumberFormat(), CultureInfo.InvariantCulture)));
+                point.Distance.ToString(CultureInfo.InvariantCulture),
+                point.Offset.ToString(CultureInfo.InvariantCulture),
+                point.Elevation.ToString(CultureInfo.InvariantCulture),
+                point3D.X.ToString(CultureInfo.InvariantCulture),
+                point3D.Y.ToString(CultureInfo.InvariantCulture),
+                point3D.Z.ToString(CultureInfo.InvariantCulture)));
         }
     }
 
@@ -752,7 +752,7 @@ public abstract class TinSectionCommandBase : TinCommandBase
         {
             entities.Add(new ScDText(
                 new ScPoint(startPoint.X + distance, startPoint.Y - textHeight * 2.5, 0),
-                distance.ToString($"{StringTable.FixedPointFormatPrefix()}{distanceDecimals}", CultureInfo.InvariantCulture),
+                distance.ToString(CultureInfo.InvariantCulture),
                 textHeight,
                 distanceLayerName,
                 StringTable.ByLayerColor(),
@@ -771,7 +771,7 @@ public abstract class TinSectionCommandBase : TinCommandBase
             var y = startPoint.Y + ((elevation - minElevation) * verticalExaggeration);
             entities.Add(new ScDText(
                 new ScPoint(startPoint.X - textHeight * 10, y, 0),
-                elevation.ToString($"{StringTable.FixedPointFormatPrefix()}{elevationDecimals}", CultureInfo.InvariantCulture),
+                elevation.ToString(CultureInfo.InvariantCulture),
                 textHeight, elevationLayerName, StringTable.ByLayerColor(), StringTable.ByLayerLineStyle(), -1, null));
         }
     }
@@ -805,7 +805,7 @@ public abstract class TinSectionCommandBase : TinCommandBase
             [
                 CadXDataItem.FromString(role),
                 CadXDataItem.FromString(StringTable.Text29224()),
-                CadXDataItem.FromString($"{StringTable.Text29118()}{DateTimeOffset.UtcNow.ToString(StringTable.IsoDateTimeFormat())}")
+                CadXDataItem.FromString($"{StringTable.Text29118()}{DateTimeOffset.UtcNow.ToString()}")
             ]
         };
     }
@@ -845,8 +845,8 @@ public abstract class TinSectionCommandBase : TinCommandBase
         {
             [StringTable.SourceKey()] = source,
             [StringTable.Text29226()] = pointsJson,
-            [StringTable.TotalLengthKey()] = CrossSectionService.ComputePolylineLength(points).ToString(StringTable.RoundTripNumberFormat(), CultureInfo.InvariantCulture),
-            [StringTable.UpdatedUtcKey()] = DateTimeOffset.UtcNow.ToString(StringTable.IsoDateTimeFormat())
+            [StringTable.TotalLengthKey()] = CrossSectionService.ComputePolylineLength(points).ToString(CultureInfo.InvariantCulture),
+            [StringTable.UpdatedUtcKey()] = DateTimeOffset.UtcNow.ToString()
         }, false);
     }
 

@@ -50,7 +50,7 @@ public sealed class TinSectionPickAlignmentCommand : TinSectionCommandBase, IObj
         this.StoreSidecar(points, selectedEntity.GetType().Name);
         // Length is the summed polyline length of the extracted points, formatted with the
         // localized length format.
-        CommandLine.Record(StringTable.Text29271() + selectedEntity.GetType().Name + StringTable.Text29272() + length.ToString(StringTable.LengthFormat()) + StringTable.Text29273());
+        CommandLine.Record(StringTable.Text29271() + selectedEntity.GetType().Name + StringTable.Text29272() + length.ToString() + StringTable.Text29273());
         CommandLine.Record(StringTable.Text29274());
         IsComplete = true;
     }

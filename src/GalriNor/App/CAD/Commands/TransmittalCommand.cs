@@ -99,7 +99,7 @@ public sealed class TransmittalCommand : ICadCommand, IUsesPointInputSnapCommand
             {
                 commandLine.Record(StringTable.CommandTransmittalRemovedPrefix() + layoutEntityCount + StringTable.CommandTransmittalRemovedSuffix());
             }
-            commandLine.Record(StringTable.CommandTransmittalComplete() + StringTable.TransmittalBlockName() + StringTable.CommandTransmittalInsertedAt() + Format(worldPoint) + StringTable.ScaleLabel() + scale.ToString(StringTable.CoordinateFormat(), CultureInfo.InvariantCulture) + StringTable.SentenceEnd());
+            commandLine.Record(StringTable.CommandTransmittalComplete() + StringTable.TransmittalBlockName() + StringTable.CommandTransmittalInsertedAt() + Format(worldPoint) + StringTable.ScaleLabel() + scale.ToString(CultureInfo.InvariantCulture) + StringTable.SentenceEnd());
             // Attributes with no data are listed but do not stop the insert.
             if (attributeResult.MissingFields.Count > 0)
             {
@@ -153,9 +153,9 @@ public sealed class TransmittalCommand : ICadCommand, IUsesPointInputSnapCommand
     {
         // Invariant culture keeps the decimal separator the same whatever the user's locale.
         return StringTable.CoordinatePrefix()
-            + point.X.ToString(StringTable.CoordinateFormat(), CultureInfo.InvariantCulture)
+            + point.X.ToString(CultureInfo.InvariantCulture)
             + StringTable.ListSeparator()
-            + point.Y.ToString(StringTable.CoordinateFormat(), CultureInfo.InvariantCulture)
+            + point.Y.ToString(CultureInfo.InvariantCulture)
             + StringTable.CoordinateSuffix();
     }
 }

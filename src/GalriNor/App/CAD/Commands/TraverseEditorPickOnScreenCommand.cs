@@ -412,7 +412,7 @@ public sealed class TraverseEditorPickOnScreenCommand : ICadCommand, ISnapPointP
 
     private static string FormatScale(double value)
     {
-        return value.ToString(StringTable.JI(), CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 
     private void BeginLengthEntry()

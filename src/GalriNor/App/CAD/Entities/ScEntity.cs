@@ -726,7 +726,7 @@ namespace GalriNor.App.CAD.Entities
         }
         private static string CreateHandle(Guid guid)
         {
-            string source = guid == Guid.Empty ? Guid.NewGuid().ToString(StringTable.aHG()) : guid.ToString(StringTable.aHG());
+            string source = guid == Guid.Empty ? Guid.NewGuid().ToString() : guid.ToString();
             // The handle is the first 8 characters of the formatted Guid, with leading zeros
             // stripped and the rest upper-cased.
             string handle = source.Substring(0, Math.Min(source.Length, 8));

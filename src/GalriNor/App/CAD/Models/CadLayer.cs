@@ -105,7 +105,7 @@ public static class CadLineWeight
             ByLayer => StringTable.bHx(),
             ByBlock => StringTable.bHw(),
             Default => StringTable.BHB(),
-            _ => (normalized / 100f).ToString(StringTable.BJH()) + StringTable.dhz(),
+            _ => (normalized / 100f).ToString() + StringTable.dhz(),
         };
     }
 

@@ -19,7 +19,7 @@ public static bool Toggle()
     return Enabled;
 }
 
-public static string FormatNumber(double value) => value.ToString(StringTable.biV(), CultureInfo.InvariantCulture);
+public static string FormatNumber(double value) => value.ToString(CultureInfo.InvariantCulture);
 
 public static string FormatPoint(ScPoint point) => FormatNumber(point.PreciseX) + StringTable.iR() + FormatNumber(point.PreciseY);
 

@@ -29,7 +29,7 @@ public static class CadRenderDiagnostics
     public static int TextLodSkipCount { get; set; }
 
     public static string OverlayText =>
-        $"{StringTable.dIb()}{FramesPerSecond.ToString(StringTable.n())}{StringTable.dIC()}{lastFrameMilliseconds.ToString(StringTable.CachedText12566())}{StringTable.dIc()}" +
+        $"{StringTable.dIb()}{FramesPerSecond.ToString()}{StringTable.dIC()}{lastFrameMilliseconds.ToString()}{StringTable.dIc()}" +
         $"{StringTable.dID()}{lastLatestCount}{StringTable.BBL()}{lastVisibleCount}{StringTable.dId()}" +
         $"{StringTable.dIE()}{lastTextRenderCount}{StringTable.dIe()}{lastTextLodSkipCount}{StringTable.dIF()}" +
         $"{lastTextMeasurementCount}{StringTable.dIf()}{StringTable.dIG()}{lastBlockRenderCount}" +

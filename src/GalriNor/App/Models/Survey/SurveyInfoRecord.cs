@@ -428,7 +428,7 @@ public sealed class SurveyInfoRecord
             CultureInfo.InvariantCulture,
             DateTimeStyles.None,
             out var date)
-            ? date.ToString(StringTable.BSv(), CultureInfo.InvariantCulture)
+            ? date.ToString(CultureInfo.InvariantCulture)
             : fallback;
     }
 

@@ -121,7 +121,7 @@ public sealed class ImportedPointsExtentsOverlayRenderer
         DrawLabel(
             canvas,
             bounds,
-            StringTable.DRd() + overlay.PointCount.ToString(StringTable.bdx()),
+            StringTable.DRd() + overlay.PointCount.ToString(),
             StringTable.DRE(),
             strokeColor,
             labelFillColor,

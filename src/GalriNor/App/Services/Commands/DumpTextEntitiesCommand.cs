@@ -192,7 +192,7 @@ public sealed class DumpTextEntitiesCommand : IAppCommand
 
     private static string Format(double value)
     {
-        return value.ToString(StringTable.JI(), CultureInfo.InvariantCulture);
+        return value.ToString(CultureInfo.InvariantCulture);
     }
 
     private static string Format(string value)

@@ -130,7 +130,7 @@ public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
             degrees++;
         }
 
-        return northSouth + StringTable.bDQ() + degrees.ToString(StringTable.x()) + StringTable.BBk() + minutes.ToString(StringTable.x()) + StringTable.BBk() + secondsRaw.ToString(StringTable.x()) + StringTable.bDQ() + eastWest;
+        return northSouth + StringTable.bDQ() + degrees.ToString() + StringTable.BBk() + minutes.ToString() + StringTable.BBk() + secondsRaw.ToString() + StringTable.bDQ() + eastWest;
     }
 
     private static double NormalizeAngle(double degrees)

@@ -37,7 +37,7 @@ namespace GalriNor.App.Services.Inquiry
             _styleName = _host.PointDisplaySettings.StyleName;
             _size = _host.PointDisplaySettings.Size;
             _out.Record(StringTable.Prompt_CurrentPointStyle());
-            _out.Record($"{StringTable.Prompt_PointStyleOrEnter()}{_styleName}{StringTable.Prompt_SizeFormat()}{_size.ToString(StringTable.Format_Distance3_Invariant())}{StringTable.Prompt_MembershipFormat()}{(_host.PointDisplaySettings.IsScreenRelative ? StringTable.Member_ScaleDependent() : StringTable.Member_ScaleIndependent())}");
+            _out.Record($"{StringTable.Prompt_PointStyleOrEnter()}{_styleName}{StringTable.Prompt_SizeFormat()}{_size.ToString()}{StringTable.Prompt_MembershipFormat()}{(_host.PointDisplaySettings.IsScreenRelative ? StringTable.Member_ScaleDependent() : StringTable.Member_ScaleIndependent())}");
             _out.Record(StringTable.Prompt_PointStyleInput());
         }
 
@@ -49,7 +49,7 @@ namespace GalriNor.App.Services.Inquiry
                 // An empty entry keeps the current style name.
                 if (!string.IsNullOrWhiteSpace(text)) _styleName = text;
                 _mode = PointStyleStep.EnteringSize;
-                _out.Record(StringTable.Prompt_PointSize() + _size.ToString(StringTable.Format_Distance3_Invariant()) + StringTable.Prompt_PointSizeSuffix());
+                _out.Record(StringTable.Prompt_PointSize() + _size.ToString() + StringTable.Prompt_PointSizeSuffix());
                 return true;
             }
             if (_mode == PointStyleStep.EnteringSize)
@@ -59,7 +59,7 @@ namespace GalriNor.App.Services.Inquiry
                     // Rejected sizes keep the step at size entry, and the prompt shows the
                     // drawing's stored size, not a value typed earlier.
                     if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var size) || size <= 0f)
-                    { _out.Record(StringTable.Info_SizeMustBePositive()); _out.Record(StringTable.Prompt_PointSize() + _host.PointDisplaySettings.Size.ToString(StringTable.Format_Distance3_Invariant()) + StringTable.Prompt_PointSizeSuffix()); return true; }
+                    { _out.Record(StringTable.Info_SizeMustBePositive()); _out.Record(StringTable.Prompt_PointSize() + _host.PointDisplaySettings.Size.ToString() + StringTable.Prompt_PointSizeSuffix()); return true; }
                     _size = size;
                 }
                 _mode = PointStyleStep.EnteringScreenMode;
@@ -72,7 +72,7 @@ namespace GalriNor.App.Services.Inquiry
             // The drawing is changed only here, after all three answers, so cancelling earlier
             // leaves the display style untouched.
             _host.SetPointDisplayStyle(_styleName, _size, screenRelative);
-            _out.Record($"{StringTable.Info_PointStyleSetPrefix()}{_styleName}{StringTable.Prompt_SizeFormat()}{_size.ToString(StringTable.Format_Distance3_Invariant())}{StringTable.Prompt_MembershipFormat()}{(screenRelative ? StringTable.Member_ScaleDependent() : StringTable.Member_ScaleIndependent())}{StringTable.Format_Set()}");
+            _out.Record($"{StringTable.Info_PointStyleSetPrefix()}{_styleName}{StringTable.Prompt_SizeFormat()}{_size.ToString()}{StringTable.Prompt_MembershipFormat()}{(screenRelative ? StringTable.Member_ScaleDependent() : StringTable.Member_ScaleIndependent())}{StringTable.Format_Set()}");
             IsComplete = true;
             return true;
         }

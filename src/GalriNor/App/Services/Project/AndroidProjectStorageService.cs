@@ -500,12 +500,12 @@ namespace GalriNor.App.Services.Project
 			// falls back to a GUID suffix so a name is always returned.
 			for(int index = 1; index < 1000; index++)
 			{
-				string nextCandidatePath = Path.Combine(parentPath, $"{fileName}{StringTable.eBJ()}{index.ToString(StringTable.chE())}{extension}");
+				string nextCandidatePath = Path.Combine(parentPath, $"{fileName}{StringTable.eBJ()}{index.ToString()}{extension}");
 				if(File.Exists(nextCandidatePath) == false && Directory.Exists(nextCandidatePath) == false)
 					return nextCandidatePath;
 			}
 
-			return Path.Combine(parentPath, $"{fileName}{StringTable.eBJ()}{Guid.NewGuid().ToString(StringTable.aHG())}{extension}");
+			return Path.Combine(parentPath, $"{fileName}{StringTable.eBJ()}{Guid.NewGuid().ToString()}{extension}");
 		}
 
 		/// <summary>

@@ -212,13 +212,13 @@ public sealed partial class ScalcProjectService
         // An empty Guid yields no usable id, so the handle falls back to the index formatted with
         // the shared format string.
         var handle = id == Guid.Empty
-            ? index.ToString(StringTable.BAe(), CultureInfo.InvariantCulture)
-            : id.ToString(StringTable.aHG()).Substring(0, 8).TrimStart('0').ToUpperInvariant();
+            ? index.ToString(CultureInfo.InvariantCulture)
+            : id.ToString().Substring(0, 8).TrimStart('0').ToUpperInvariant();
 
         // Trimming leading zeros can empty the handle when the first eight id characters are all
         // zeros; the index is used then so the handle is never blank.
         return prefix + (string.IsNullOrWhiteSpace(handle)
-            ? index.ToString(StringTable.BAe(), CultureInfo.InvariantCulture)
+            ? index.ToString(CultureInfo.InvariantCulture)
             : handle);
     }
 

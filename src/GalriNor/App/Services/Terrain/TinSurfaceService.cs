@@ -365,7 +365,7 @@ public sealed class TinSurfaceService
             CadXDataItem.FromString(StringTable.TinLayerAppHeader() + surface.LayerName),
             CadXDataItem.FromString(StringTable.TinMeshTypeAppHeader() + surface.Metadata.GetValueOrDefault(StringTable.MeshTypeMetadataKey(), StringTable.TinDefaultMeshType())),
             CadXDataItem.FromString(StringTable.TinGeneratorAppItem()),
-            CadXDataItem.FromString(StringTable.TinUpdatedAppHeader() + surface.UpdatedAt.ToString(StringTable.IsoRoundTripDateTimeFormat()))
+            CadXDataItem.FromString(StringTable.TinUpdatedAppHeader() + surface.UpdatedAt.ToString())
         ];
 
         // Metadata is written in case-insensitive key order so the XDATA layout does not depend on

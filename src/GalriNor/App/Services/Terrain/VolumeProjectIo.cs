@@ -46,7 +46,7 @@ public sealed class VolumeTinMeshInfo
         TINName = selection.SurfaceName,
         Layer = selection.Layer,
         ObjectIdHandle = string.IsNullOrWhiteSpace(selection.ObjectHandle)
-            ? selection.EntityId.ToString(global::Localization.StringTable.BBt())
+            ? selection.EntityId.ToString()
             : selection.ObjectHandle,
         DisplayColor = selection.DisplayColor,
         LineStyle = selection.LineStyle
@@ -103,7 +103,7 @@ public sealed class VolumeSectionProfileData
     {
         return new VolumeSectionProfileData
         {
-            UniqueId = source.UniqueId ?? Guid.NewGuid().ToString(global::Localization.StringTable.BBt()),
+            UniqueId = source.UniqueId ?? Guid.NewGuid().ToString(),
             SectionLineHandle = source.SectionLineHandle,
             StationNumber = source.StationNumber,
             SectionName = source.SectionName,
