@@ -332,12 +332,9 @@ public sealed class PointCoordinateLabeler
 
     private static string FormatCoordinate(double value, PointCoordinateLabelOptions options)
     {
-        // The precision is appended to a format prefix chosen by NumberFormat, and formatting uses
-        // the invariant culture so the decimal separator does not depend on the machine's locale.
-        string format = options.NumberFormat == PointCoordinateNumberFormat.Number
-            ? StringTable.aHG() + options.Precision
-            : StringTable.aZn() + options.Precision;
-        return value.ToString(format, System.Globalization.CultureInfo.InvariantCulture);
+        // Formatting uses the invariant culture so the decimal separator does not depend on the
+        // machine's locale.
+        return value.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private static CadXData CreateXData(

@@ -203,7 +203,7 @@ public sealed class SurveyLocationCatalog
     {
         // Non-numeric input is left-padded to six with zeros; if formatting still yields under six
         // characters the raw value is returned.
-        string text = (int.TryParse(value, out var result) ? result.ToString(UrbanCodeFormat, CultureInfo.InvariantCulture) : value.PadLeft(6, '0'));
+        string text = (int.TryParse(value, out var result) ? result.ToString(CultureInfo.InvariantCulture) : value.PadLeft(6, '0'));
         if (text.Length < 6)
         {
             return value;

@@ -1122,14 +1122,13 @@ public sealed class AdjoiningParcelExecutor
             second = start;
         }
 
-        var format = StringTable.aZl();
-        return SnapToFingerprint(first.PreciseX).ToString(format, CultureInfo.InvariantCulture)
+        return SnapToFingerprint(first.PreciseX).ToString(CultureInfo.InvariantCulture)
             + StringTable.BBj()
-            + SnapToFingerprint(first.PreciseY).ToString(format, CultureInfo.InvariantCulture)
+            + SnapToFingerprint(first.PreciseY).ToString(CultureInfo.InvariantCulture)
             + StringTable.BBk()
-            + SnapToFingerprint(second.PreciseX).ToString(format, CultureInfo.InvariantCulture)
+            + SnapToFingerprint(second.PreciseX).ToString(CultureInfo.InvariantCulture)
             + StringTable.BBj()
-            + SnapToFingerprint(second.PreciseY).ToString(format, CultureInfo.InvariantCulture);
+            + SnapToFingerprint(second.PreciseY).ToString(CultureInfo.InvariantCulture);
     }
 
     private static double SnapToFingerprint(double value)

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using CadImport;
 using Checks;
 using Core;
+using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Services.Commands;
 using GalriNor.App.Services.Licensing;
@@ -16,7 +17,8 @@ public class CommandLineTests
 {
     /// <summary>
     /// On an open document's canvas model, typed LINE starts the command and a typed coordinate
-    /// becomes the chain's first point; a malformed coordinate is reported and leaves it; after
+    /// becomes the chain's first point; a malformed coordinate is reported and leaves it; the next
+    /// point adds a line with a handle; after
     /// ESC, a word that is no command is echoed as unknown.
     /// </summary>
     [Fact]
@@ -32,12 +34,16 @@ public class CommandLineTests
         input.SubmitInput("3,x");
         Assert.Equal(Loc.MfPointBadInput, document.CommandLine.History[^1]);
         Assert.Equal(3d, input.SnapReferencePoint!.Value.PreciseX);
+        input.SubmitInput("6,8.5");
+        var line = Assert.IsType<ScLine>(Assert.Single(document.Engine.Entities));
+        Assert.Equal((3d, 4.5d, 6d, 8.5d), (line.Start.PreciseX, line.Start.PreciseY, line.End.PreciseX, line.End.PreciseY));
+        Assert.False(string.IsNullOrEmpty(line.Handle));
 
         input.SubmitInput(StringTable.GetString16884());
         Assert.False(input.IsUserCommandActive);
         input.SubmitInput("qqzx");
         Assert.Equal(StringTable.GetString18916() + "qqzx", document.CommandLine.History[^1]);
-        Assert.Empty(document.Engine.Entities);
+        Assert.Single(document.Engine.Entities);
     }
 
     /// <summary>

@@ -99,11 +99,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _ = Math.Max(width, height);
 
         SurveyPlottingPickResult pickResult = new PlotScaleCalculator().ComputePlotPick(lastPickPoints, pickMessage, string.Empty, pickPointCount);
-        string coordinateFormat = StringTable.CoordinateFormat();
         LogMessage(
-            $"{pickMessage}{StringTable.BoundsXLabel()}{minX.ToString(coordinateFormat)}{StringTable.XRangeSeparator()}{maxX.ToString(coordinateFormat)}" +
-            $"{StringTable.BoundsYLabel()}{minY.ToString(coordinateFormat)}{StringTable.YRangeSeparator()}{maxY.ToString(coordinateFormat)}" +
-            $"{StringTable.WidthLabel()}{width.ToString(coordinateFormat)}{StringTable.HeightLabel()}{height.ToString(coordinateFormat)}" +
+            $"{pickMessage}{StringTable.BoundsXLabel()}{minX.ToString()}{StringTable.XRangeSeparator()}{maxX.ToString()}" +
+            $"{StringTable.BoundsYLabel()}{minY.ToString()}{StringTable.YRangeSeparator()}{maxY.ToString()}" +
+            $"{StringTable.WidthLabel()}{width.ToString()}{StringTable.HeightLabel()}{height.ToString()}" +
             $"{StringTable.PanelLabel()}{panelName}{StringTable.PlotScaleLabel()}{pickResult.PlotScale ?? StringTable.EmptyValuePlaceholder()}{StringTable.TrailingMark()}");
 
         if (!pickResult.Success) {
