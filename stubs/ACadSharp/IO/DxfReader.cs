@@ -560,7 +560,7 @@ public class DxfReader : IDisposable
                 break;
             case "LEADER":
                 var leader = new Leader { Normal = record.Pt(210, XYZ.AxisZ) };
-                for (int p = record.HeadEnd; p < record.XDataStart; p++)
+                for (int p = record.HasSubclassMarkers ? record.HeadEnd : 1; p < record.XDataStart; p++)
                 {
                     if (record.Pairs[p].Code == 10)
                         leader.Vertices.Add(record.PointAt(p));
@@ -640,7 +640,7 @@ public class DxfReader : IDisposable
             Normal = record.Pt(210, XYZ.AxisZ)
         };
         LwPolyline.Vertex? vertex = null;
-        for (int p = record.HeadEnd; p < record.XDataStart; p++)
+        for (int p = record.HasSubclassMarkers ? record.HeadEnd : 1; p < record.XDataStart; p++)
         {
             var pair = record.Pairs[p];
             switch (pair.Code)

@@ -286,12 +286,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private static string EnsureDxfExtension(string path)
     {
         string extension = Path.GetExtension(path);
-        // Paths already ending in .sdx or .dwg are returned unchanged; any other extension is
-        // replaced with .sdx.
-        return extension.Equals(".sdx", StringComparison.OrdinalIgnoreCase)
+        // Paths already ending in .dxf or .dwg are returned unchanged; any other extension is
+        // replaced with .dxf.
+        return extension.Equals(".dxf", StringComparison.OrdinalIgnoreCase)
                || extension.Equals(".dwg", StringComparison.OrdinalIgnoreCase)
             ? path
-            : Path.ChangeExtension(path, ".sdx");
+            : Path.ChangeExtension(path, ".dxf");
     }
 
     private string GetDefaultSavePath(CadOpenDocument document)
@@ -403,8 +403,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            // Export uses the extension rule above: .sdx and .dwg are kept, anything else becomes
-            // .sdx.
+            // Export uses the extension rule above: .dxf and .dwg are kept, anything else becomes
+            // .dxf.
             fullPath = Path.GetFullPath(EnsureDxfExtension(path.Trim()));
             string? directory = Path.GetDirectoryName(fullPath);
             if (string.IsNullOrWhiteSpace(directory))

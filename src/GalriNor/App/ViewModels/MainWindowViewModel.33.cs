@@ -84,7 +84,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Writes DXF through snapGrid. Failures are logged but show no dialog. This method never fires
     /// commandCompleted, so callers must do it.
     /// </summary>
-    public async Task LoadFileAsync(string path, bool pinRecent = true)
+    public async Task LoadFileAsync(string path, bool pinRecent)
     {
         try
         {

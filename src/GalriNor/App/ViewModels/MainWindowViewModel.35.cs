@@ -106,7 +106,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         switch (result.Action)
         {
             case DrawingDirectoryBrowserAction.LoadScalc1ViaImport:
-                await LoadFileAsync(result.Path);
+                await ImportFileAsync(result.Path);
                 return;
 
             case DrawingDirectoryBrowserAction.OpenCad:

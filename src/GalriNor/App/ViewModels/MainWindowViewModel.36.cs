@@ -35,7 +35,7 @@ namespace GalriNor.App.ViewModels
             try
             {
                 CadDxfImportResult openedDocument = await layerCatalog.ImportAsync(filePath, progress, cancellationToken);
-                newDocumentForRollback = documentService.OpenFromFile(filePath, openedDocument.DrawingName);
+                newDocumentForRollback = documentService.OpenBridgeDocument(filePath, openedDocument.DrawingName);
 
                 CadDrawing engine = newDocumentForRollback.Engine;
                 ConfigureEntityDisplay(engine);

@@ -174,7 +174,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             // Build engine
             this.ShowDwgDxfProgress(StringTable.FEM(), StringTable.FEm(), 96);
-            newDoc = this.documentService.OpenFromFile(path, Result.DrawingName);
+            newDoc = this.documentService.OpenBridgeDocument(path, Result.DrawingName);
             var NewEngine = newDoc.Engine;
             MainWindowViewModel.ConfigureEntityDisplay(NewEngine);
             this.ShowDwgDxfProgress(StringTable.FdM(), StringTable.FEN(), 97);

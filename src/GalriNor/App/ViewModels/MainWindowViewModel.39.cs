@@ -38,7 +38,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (extension.Equals(StringTable.bdT(), StringComparison.OrdinalIgnoreCase))
         {
-            await LoadFileAsync(candidatePath);
+            await ImportFileAsync(candidatePath);
             return;
         }
 

@@ -222,11 +222,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record("Selected folder: " + importDialog.FolderPath);
         CommandLineService.Record($"Selected DWG/DXF files: {importDialog.CadFileCount}");
         CommandLineService.Record("Selected file: " + result.FilePath);
-        // Mode compared to the enum's default (zero) value picks LoadFileAsync; every other mode
+        // Mode compared to the enum's default (zero) value picks OpenDocumentAsync; every other mode
         // goes through ImportFileAsync.
         if (result.Mode == default(ImportDwgDxfDialogMode))
         {
-            await LoadFileAsync(result.FilePath);
+            await OpenDocumentAsync(result.FilePath, null, default);
         }
         else
         {
