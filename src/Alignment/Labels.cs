@@ -5,31 +5,31 @@ namespace Alignment;
 /// </summary>
 public static class Labels
 {
-    public const string BlockTraverseSideshot = "Block traverse and sideshots";
-    public const string BlockTraverseSelectEntities = "Selecting survey entities";
-    public const string BlockTraverseExists = "A block named " + SurveyLayout.SideshotBlockName + " already exists.";
-    public const string BlockTraverseClassifyEntities = "Classifying survey entities";
-    public const string BlockTraverseNoEntities = "No survey entities found.";
-    public const string BlockTraverseNormalizeEntities = "Moved ";
-    public const string BlockTraverseNormalizeEntitiesDone = " into the block";
-    public const string BlockTraverseCreateDefinition = "Block definition created and inserted.";
-    public const string BlockTraverseFailed = "Block traverse failed: ";
-    public const string BlockTraverseCommit = "Block traverse sideshots";
+    public const string BlockTraverseSideshot = nameof(BlockTraverseSideshot);
+    public const string BlockTraverseSelectEntities = nameof(BlockTraverseSelectEntities);
+    public const string BlockTraverseExists = nameof(BlockTraverseExists);
+    public const string BlockTraverseClassifyEntities = nameof(BlockTraverseClassifyEntities);
+    public const string BlockTraverseNoEntities = nameof(BlockTraverseNoEntities);
+    public const string BlockTraverseNormalizeEntities = nameof(BlockTraverseNormalizeEntities);
+    public const string BlockTraverseNormalizeEntitiesDone = nameof(BlockTraverseNormalizeEntitiesDone);
+    public const string BlockTraverseCreateDefinition = nameof(BlockTraverseCreateDefinition);
+    public const string BlockTraverseFailed = nameof(BlockTraverseFailed);
+    public const string BlockTraverseCommit = nameof(BlockTraverseCommit);
 
     // Block definition description and unit, then the reference's layer, colour and linetype.
-    public const string BlockTraverseDescription = "Traverse and sideshots";
+    public const string BlockTraverseDescription = nameof(BlockTraverseDescription);
     public const string BlockTraverseDefinitionOption = "Unitless";
     public const string BlockTraverseReferenceLayer = "0";
     public const string BlockTraverseBasePoint = "ByLayer";
     public const string BlockTraverseArbitraryPoint = "ByLayer";
-    public const string BlockTraverseBlockReference = "Block reference";
+    public const string BlockTraverseBlockReference = nameof(BlockTraverseBlockReference);
 
     public const string CoordinateFormat = "F4";
-    public const string LineLabel = "Line";
-    public const string PolylineLabel = "Polyline";
-    public const string CircleLabel = "Circle";
-    public const string ArcLabel = "Arc";
-    public const string TextLabel = "Text";
+    public const string LineLabel = nameof(LineLabel);
+    public const string PolylineLabel = nameof(PolylineLabel);
+    public const string CircleLabel = nameof(CircleLabel);
+    public const string ArcLabel = nameof(ArcLabel);
+    public const string TextLabel = nameof(TextLabel);
 
     /// <summary>
     /// Profile names, group ids, dock zones and orientations stored in toolbar layouts.

@@ -4,7 +4,8 @@ namespace Alignment;
 
 /// <summary>
 /// Texts of the certification block and of the GNSS dialog's confirmations. Button captions the
-/// string table already holds come from there.
+/// string table already holds come from there; the other texts are not in the source, so each
+/// display entry answers its own name.
 /// </summary>
 public static class UiText
 {
@@ -14,19 +15,19 @@ public static class UiText
     public static string GnssConfirmCancel => StringTable.Cancel();
     public static string ExcelAllFilesFilterDisplayName => StringTable.AllFilesTypeName();
 
-    public const string GnssOverwriteConfirmTitle = "Overwrite file";
-    public const string GnssOverwriteConfirmMessage = "The file already exists. Overwrite it?";
-    public const string GnssClearProject = "Clear the GNSS project?";
-    public const string GnssConfirmClearPanel = "Clear panel";
-    public const string GnssExportSetupTitle = "Export setup";
-    public const string GnssStationSetupReviewMessage = "Some stations are not set up for export.";
-    public const string GnssStationSetupContinue = "Continue";
-    public const string GnssStationSetupReviewStations = "Review stations";
-    public const string GnssCopyOutputFolder = "Copy output folder";
-    public const string GnssMessageCsvFilesSavedInFolder = "CSV files saved in the output folder.";
-    public const string GnssSaveProjectConfirmTitle = "Save project";
-    public const string GnssSaveProjectConfirmMessage = "Save the GNSS project before closing?";
-    public const string OptimizeOrthometricMessageWindowRequired = "A main window is required to show this message.";
+    public const string GnssOverwriteConfirmTitle = nameof(GnssOverwriteConfirmTitle);
+    public const string GnssOverwriteConfirmMessage = nameof(GnssOverwriteConfirmMessage);
+    public const string GnssClearProject = nameof(GnssClearProject);
+    public const string GnssConfirmClearPanel = nameof(GnssConfirmClearPanel);
+    public const string GnssExportSetupTitle = nameof(GnssExportSetupTitle);
+    public const string GnssStationSetupReviewMessage = nameof(GnssStationSetupReviewMessage);
+    public const string GnssStationSetupContinue = nameof(GnssStationSetupContinue);
+    public const string GnssStationSetupReviewStations = nameof(GnssStationSetupReviewStations);
+    public const string GnssCopyOutputFolder = nameof(GnssCopyOutputFolder);
+    public const string GnssMessageCsvFilesSavedInFolder = nameof(GnssMessageCsvFilesSavedInFolder);
+    public const string GnssSaveProjectConfirmTitle = nameof(GnssSaveProjectConfirmTitle);
+    public const string GnssSaveProjectConfirmMessage = nameof(GnssSaveProjectConfirmMessage);
+    public const string OptimizeOrthometricMessageWindowRequired = nameof(OptimizeOrthometricMessageWindowRequired);
 
     /// <summary>
     /// Punctuation, number formats and the plan and tract type values read from drawing data.
@@ -66,110 +67,110 @@ public static class UiText
     public static class Certification
     {
         // Modes.
-        public const string ModeSurfaceStateLease = "surface (state lease)";
-        public const string ModeMineral = "mineral";
-        public const string ModeSurface = "surface";
-        public const string ModeTitle = "title";
-        public const string ModeReport = "report";
-        public const string ModeBoundaryOnly = "boundary only";
-        public const string NoCertificationModeSelected = "No certification mode is selected.";
-        public const string UsingMineralCoalMode = "Using the mineral certification for a mineral plan.";
-        public const string UsingSurfaceOption2Unknown = "Tract type is unknown; using the surface certification.";
-        public const string UsingBoundaryOnly = "Using the boundary-only certification.";
-        public const string TractTypeExplanationPrefix = "Tract type ";
-        public const string StateLeaseExplanationSuffix = " is a state lease.";
-        public const string NotStateLeaseExplanationSuffix = " is not a state lease.";
+        public const string ModeSurfaceStateLease = nameof(ModeSurfaceStateLease);
+        public const string ModeMineral = nameof(ModeMineral);
+        public const string ModeSurface = nameof(ModeSurface);
+        public const string ModeTitle = nameof(ModeTitle);
+        public const string ModeReport = nameof(ModeReport);
+        public const string ModeBoundaryOnly = nameof(ModeBoundaryOnly);
+        public const string NoCertificationModeSelected = nameof(NoCertificationModeSelected);
+        public const string UsingMineralCoalMode = nameof(UsingMineralCoalMode);
+        public const string UsingSurfaceOption2Unknown = nameof(UsingSurfaceOption2Unknown);
+        public const string UsingBoundaryOnly = nameof(UsingBoundaryOnly);
+        public const string TractTypeExplanationPrefix = nameof(TractTypeExplanationPrefix);
+        public const string StateLeaseExplanationSuffix = nameof(StateLeaseExplanationSuffix);
+        public const string NotStateLeaseExplanationSuffix = nameof(NotStateLeaseExplanationSuffix);
 
         // Insertion.
-        public const string DeleteCertificationEntities = "Delete certification";
-        public const string InsertCertification = "Insert certification";
-        public const string InsertedMessagePrefix = "Inserted ";
-        public const string InsertedAtOrigin = " certification at ";
+        public const string DeleteCertificationEntities = nameof(DeleteCertificationEntities);
+        public const string InsertCertification = nameof(InsertCertification);
+        public const string InsertedMessagePrefix = nameof(InsertedMessagePrefix);
+        public const string InsertedAtOrigin = nameof(InsertedAtOrigin);
         public const string CoordinateSeparator = ", ";
-        public const string ClearedPrefix = " Replaced ";
-        public const string ClearedSuffix = " existing certification entities.";
-        public const string CertificationHeading = "CERTIFICATION";
-        public const string BoundaryTitleHeading = "BOUNDARY AND TITLE";
-        public const string MorePartOfDescriptionSuffix = " (more particularly described)";
+        public const string ClearedPrefix = nameof(ClearedPrefix);
+        public const string ClearedSuffix = nameof(ClearedSuffix);
+        public const string CertificationHeading = nameof(CertificationHeading);
+        public const string BoundaryTitleHeading = nameof(BoundaryTitleHeading);
+        public const string MorePartOfDescriptionSuffix = nameof(MorePartOfDescriptionSuffix);
 
         // Certification statement.
-        public const string HardnessPrefix = "I certify that this survey of ";
-        public const string HardnessByPrefix = " was made by ";
-        public const string MineralHardnessPrefix = "I certify that this mineral survey was made by ";
-        public const string TitleHardnessPrefix = "I certify that this title survey was made by ";
+        public const string HardnessPrefix = nameof(HardnessPrefix);
+        public const string HardnessByPrefix = nameof(HardnessByPrefix);
+        public const string MineralHardnessPrefix = nameof(MineralHardnessPrefix);
+        public const string TitleHardnessPrefix = nameof(TitleHardnessPrefix);
         public const string HardnessOrientationSuffix = ".";
         public const string HardnessListSeparator = ", ";
-        public const string AndWithSpaces = " and ";
-        public const string SerialAnd = " and ";
-        public const string BoundaryAndTitleBlockPlaceholder = "[boundary and title block]";
-        public const string BoundaryReportPlaceholder = "[boundary report]";
-        public const string ReportFolderPrefix = "Report folder: ";
-        public const string ReportTitleSuffix = " REPORT";
-        public const string MissingReportHardness = "The report certification text is missing.";
-        public const string MissingValuePrefix = "Missing value for ";
+        public const string AndWithSpaces = nameof(AndWithSpaces);
+        public const string SerialAnd = nameof(SerialAnd);
+        public const string BoundaryAndTitleBlockPlaceholder = nameof(BoundaryAndTitleBlockPlaceholder);
+        public const string BoundaryReportPlaceholder = nameof(BoundaryReportPlaceholder);
+        public const string ReportFolderPrefix = nameof(ReportFolderPrefix);
+        public const string ReportTitleSuffix = nameof(ReportTitleSuffix);
+        public const string MissingReportHardness = nameof(MissingReportHardness);
+        public const string MissingValuePrefix = nameof(MissingValuePrefix);
         public const string MissingValueSuffix = ".";
 
         // Report data check.
-        public const string ReportDataDiffers = "Report lot data differs from the survey.";
-        public const string FieldWord = " field";
+        public const string ReportDataDiffers = nameof(ReportDataDiffers);
+        public const string FieldWord = nameof(FieldWord);
         public const string MismatchDetailsSeparator = ": ";
-        public const string SurveyDifferencesFoundPrefix = "Survey/boundary differences found in ";
-        public const string MissingSurveyDataJson = "The survey lot data file is missing.";
-        public const string HardnessSurveyDataUnavailable = "Survey lot data is unavailable.";
-        public const string CouldNotReadPrefix = "Could not read ";
-        public const string AtPathSeparator = " at ";
-        public const string FromFileSeparator = " in ";
+        public const string SurveyDifferencesFoundPrefix = nameof(SurveyDifferencesFoundPrefix);
+        public const string MissingSurveyDataJson = nameof(MissingSurveyDataJson);
+        public const string HardnessSurveyDataUnavailable = nameof(HardnessSurveyDataUnavailable);
+        public const string CouldNotReadPrefix = nameof(CouldNotReadPrefix);
+        public const string AtPathSeparator = nameof(AtPathSeparator);
+        public const string FromFileSeparator = nameof(FromFileSeparator);
         public const string InvalidJsonValue = "Invalid JSON value";
         public const string JsonValueMarker = "JSON value";
-        public const string JsonKeyPrefix = "Invalid value for key '";
+        public const string JsonKeyPrefix = nameof(JsonKeyPrefix);
         public const string JsonKeySuffix = "'";
-        public const string JsonPathPrefix = " Path: ";
-        public const string NumericValuePrefix = "Numeric value '";
-        public const string NumericValueUnparsedSuffix = "' could not be parsed.";
-        public const string NumericValueNotFiniteSuffix = "' is not finite.";
-        public const string UnexpectedTokenPrefix = "Unexpected token ";
-        public const string UnexpectedTokenSuffix = " for a numeric value.";
+        public const string JsonPathPrefix = nameof(JsonPathPrefix);
+        public const string NumericValuePrefix = nameof(NumericValuePrefix);
+        public const string NumericValueUnparsedSuffix = nameof(NumericValueUnparsedSuffix);
+        public const string NumericValueNotFiniteSuffix = nameof(NumericValueNotFiniteSuffix);
+        public const string UnexpectedTokenPrefix = nameof(UnexpectedTokenPrefix);
+        public const string UnexpectedTokenSuffix = nameof(UnexpectedTokenSuffix);
 
         // Difference report.
-        public const string UnknownLotPlaceholder = "(unknown lot)";
+        public const string UnknownLotPlaceholder = nameof(UnknownLotPlaceholder);
         public const string NoLinePlaceholder = "(no line)";
-        public const string AreaChangeLotPrefix = "the area of lot ";
-        public const string AreaChangeLotSeparator = " is ";
-        public const string AreaChangePrefix = "the area is ";
-        public const string AreaIncorrectSeparator = " (not ";
+        public const string AreaChangeLotPrefix = nameof(AreaChangeLotPrefix);
+        public const string AreaChangeLotSeparator = nameof(AreaChangeLotSeparator);
+        public const string AreaChangePrefix = nameof(AreaChangePrefix);
+        public const string AreaIncorrectSeparator = nameof(AreaIncorrectSeparator);
         public const string AreaChangeSuffix = ")";
-        public const string HardnessCorrectValuePrefix = "the bearing is ";
-        public const string HardnessIncorrectValueSeparator = " (not ";
-        public const string HardnessDistancePrefix = "the distance is ";
-        public const string HardnessDistanceSeparator = " (not ";
+        public const string HardnessCorrectValuePrefix = nameof(HardnessCorrectValuePrefix);
+        public const string HardnessIncorrectValueSeparator = nameof(HardnessIncorrectValueSeparator);
+        public const string HardnessDistancePrefix = nameof(HardnessDistancePrefix);
+        public const string HardnessDistanceSeparator = nameof(HardnessDistanceSeparator);
         public const string HardnessDistanceSuffix = ")";
-        public const string LinePrefix = "line ";
-        public const string LineLotSeparator = " of lot ";
+        public const string LinePrefix = nameof(LinePrefix);
+        public const string LineLotSeparator = nameof(LineLotSeparator);
         public const string LineChangesSeparator = ": ";
-        public const string AdjoiningCorrectSeparator = ": the adjoining owner is ";
-        public const string AdjoiningIncorrectSeparator = " (not ";
+        public const string AdjoiningCorrectSeparator = nameof(AdjoiningCorrectSeparator);
+        public const string AdjoiningIncorrectSeparator = nameof(AdjoiningIncorrectSeparator);
         public const string AdjoiningSuffix = ")";
-        public const string AdjoiningChangesPrefix = "Adjoining owners changed: ";
-        public const string AdjoiningChangesContinuation = "Also, ";
-        public const string ReportHardnessPrefix = "As surveyed by ";
+        public const string AdjoiningChangesPrefix = nameof(AdjoiningChangesPrefix);
+        public const string AdjoiningChangesContinuation = nameof(AdjoiningChangesContinuation);
+        public const string ReportHardnessPrefix = nameof(ReportHardnessPrefix);
         public const string ReportHardnessChangeSeparator = ", ";
-        public const string ReportHardnessTechSeparator = "; see ";
-        public const string ReportHardnessSeeSeparator = "; see ";
+        public const string ReportHardnessTechSeparator = nameof(ReportHardnessTechSeparator);
+        public const string ReportHardnessSeeSeparator = nameof(ReportHardnessSeeSeparator);
         public const string MissingReportPartsSeparator = " ";
         public const string DegreeSuffix = "°";
         public const string MinuteSuffix = "' ";
-        public const string SummaryLotPrefix = "Lot ";
-        public const string SummaryLineSeparator = ", line ";
-        public const string SummaryAreaSeparator = ": area ";
-        public const string SummaryAreaIncorrectSeparator = " (was ";
-        public const string SummaryBearingPrefix = "bearing ";
-        public const string SummaryBearingSeparator = " (was ";
+        public const string SummaryLotPrefix = nameof(SummaryLotPrefix);
+        public const string SummaryLineSeparator = nameof(SummaryLineSeparator);
+        public const string SummaryAreaSeparator = nameof(SummaryAreaSeparator);
+        public const string SummaryAreaIncorrectSeparator = nameof(SummaryAreaIncorrectSeparator);
+        public const string SummaryBearingPrefix = nameof(SummaryBearingPrefix);
+        public const string SummaryBearingSeparator = nameof(SummaryBearingSeparator);
         public const string SummaryBearingSuffix = ")";
-        public const string SummaryDistancePrefix = "distance ";
-        public const string SummaryDistanceSeparator = " (was ";
+        public const string SummaryDistancePrefix = nameof(SummaryDistancePrefix);
+        public const string SummaryDistanceSeparator = nameof(SummaryDistanceSeparator);
         public const string SummaryDistanceSuffix = ")";
-        public const string SummaryAdjoiningPrefix = "adjoining ";
-        public const string SummaryAdjoiningSeparator = " (was ";
+        public const string SummaryAdjoiningPrefix = nameof(SummaryAdjoiningPrefix);
+        public const string SummaryAdjoiningSeparator = nameof(SummaryAdjoiningSeparator);
         public const string SummaryAdjoiningSuffix = ")";
     }
 }

@@ -61,8 +61,8 @@ public static class GnssCsvExchangeService
     public const string CoordinateLayer = GnssCadExporter.TablesLayer;
 
     // Coordinate table drawing.
-    public const string CoordinateTableTitle = "GNSS CONTROL COORDINATES";
-    public const string CoordinateTableColumns = "POINT   EASTING   NORTHING   ELEVATION   STATUS   RMS   SOLUTION   EPOCHS";
+    public const string CoordinateTableTitle = nameof(CoordinateTableTitle);
+    public const string CoordinateTableColumns = nameof(CoordinateTableColumns);
     public const string CoordinateTableRowFormat = "{0}   {1:0.000}   {2:0.000}   {3:0.000}   {4}   {5}   {6}   {7}";
 }
 

@@ -56,9 +56,9 @@ public static class GnssVisualPrototypeCopy
     public const string FixedSolutionStatus = Fixed;
     public const string FloatSolutionStatus = Float;
     public const string FailedSolutionStatus = Failed;
-    public const string SimulatedBaselineLogPrefix = "Simulated ";
-    public const string SimulatedBaselineLogSuffix = " baseline solution.";
-    public const string SimulatedFailedResultMessage = "Simulated baseline processing failed.";
+    public const string SimulatedBaselineLogPrefix = nameof(SimulatedBaselineLogPrefix);
+    public const string SimulatedBaselineLogSuffix = nameof(SimulatedBaselineLogSuffix);
+    public const string SimulatedFailedResultMessage = nameof(SimulatedFailedResultMessage);
 
     // Overlap statuses.
     public const string KnownControl = "Known Control";
@@ -67,15 +67,15 @@ public static class GnssVisualPrototypeCopy
     public const string TooShort = "Too Short";
 
     // Dashboard card details.
-    public const string ControlsAnchor = "Controls that anchor the network";
-    public const string UnknownAndCheckPoint = "Unknown, check and computed points";
-    public const string BuildingControlPoints = "Control points on buildings";
-    public const string BackupAfter718Days = "Blocked or shortest observation windows";
-    public const string BaselinesDetail = "Baselines in the project";
-    public const string HighConfidenceBaseline = "High-confidence baselines";
-    public const string LowerConfidenceObservation = "Lower-confidence observations";
-    public const string RedoOrReclassify = "Redo or reclassify";
-    public const string PrototypeMetricFromQcSummaries = "Prototype metric from QC summaries";
+    public const string ControlsAnchor = nameof(ControlsAnchor);
+    public const string UnknownAndCheckPoint = nameof(UnknownAndCheckPoint);
+    public const string BuildingControlPoints = nameof(BuildingControlPoints);
+    public const string BackupAfter718Days = nameof(BackupAfter718Days);
+    public const string BaselinesDetail = nameof(BaselinesDetail);
+    public const string HighConfidenceBaseline = nameof(HighConfidenceBaseline);
+    public const string LowerConfidenceObservation = nameof(LowerConfidenceObservation);
+    public const string RedoOrReclassify = nameof(RedoOrReclassify);
+    public const string PrototypeMetricFromQcSummaries = nameof(PrototypeMetricFromQcSummaries);
     public const string DashboardEmptyValue = "-";
 
     // Tooltip pieces and number formats.

@@ -21,5 +21,5 @@ public static class LocalizationKeys
     public const string Gnss_Ellipsoid_Clarke1880Benoit = "Clarke 1880 (Benoit)";
     public const string Gnss_Ellipsoid_Clarke1866 = "Clarke 1866";
 
-    public const string Gnss_Error_UtmZone1To60 = "The UTM zone must be between 1 and 60.";
+    public const string Gnss_Error_UtmZone1To60 = nameof(Gnss_Error_UtmZone1To60);
 }

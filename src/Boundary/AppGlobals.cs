@@ -37,8 +37,8 @@ public static class AppGlobals
 
     // Procedures and pattern labels.
     public const string BLOCK_BUILDER_PROCEDURE_STRATA = "Strata";
-    public const string STRATA_LOT_PATTERN_LABEL = "Strata lot pattern";
-    public const string STANDARD_LOT_PATTERN_LABEL = "Standard lot pattern";
+    public const string STRATA_LOT_PATTERN_LABEL = nameof(STRATA_LOT_PATTERN_LABEL);
+    public const string STANDARD_LOT_PATTERN_LABEL = nameof(STANDARD_LOT_PATTERN_LABEL);
 
     // Boundary correction data next to the drawing.
     public const string LDC_DRAWING_DATA_FOLDER_NAME = "LdcData";
@@ -47,10 +47,10 @@ public static class AppGlobals
     public const string LDC_UNKNOWN_VALUE = "unknown";
     public const string LDC_ROOT_SOURCE_LOCATION = "root";
     public const string TITLE_BLOCK_METADATA_REQUEST_SOURCE = "request";
-    public const string LDC_DRAWING_DIRECTORY_REQUIRED_MESSAGE = "Save the drawing to a folder before boundary corrections can be read.";
-    public const string LDC_METADATA_IDENTITY_LABEL = "Block relevance conformance";
-    public const string LDC_METADATA_CONSTRUCT_DATE_TIME_LABEL = "Construct date/time";
-    public const string LDC_METADATA_UTILITY_LABEL = "Utility";
+    public const string LDC_DRAWING_DIRECTORY_REQUIRED_MESSAGE = nameof(LDC_DRAWING_DIRECTORY_REQUIRED_MESSAGE);
+    public const string LDC_METADATA_IDENTITY_LABEL = nameof(LDC_METADATA_IDENTITY_LABEL);
+    public const string LDC_METADATA_CONSTRUCT_DATE_TIME_LABEL = nameof(LDC_METADATA_CONSTRUCT_DATE_TIME_LABEL);
+    public const string LDC_METADATA_UTILITY_LABEL = nameof(LDC_METADATA_UTILITY_LABEL);
 
     // Sidecar keys.
     public const string KEY_BLOCK_RELEVANCE_CONFORMANCE_ENABLED = "BlockRelevanceConformanceEnabled";

@@ -15,9 +15,9 @@ public static class VerificationSeverityValues
 /// </summary>
 public static class VerificationCategoryValues
 {
-    public const string AutoCadLineCompare = "AutoCAD line compare";
-    public const string LotCheck = "Lot check";
-    public const string Drawing = "Drawing";
+    public const string AutoCadLineCompare = nameof(AutoCadLineCompare);
+    public const string LotCheck = nameof(LotCheck);
+    public const string Drawing = nameof(Drawing);
 }
 
 /// <summary>

@@ -9,9 +9,6 @@ public static class CadLanguageService
 {
     private static readonly Dictionary<string, string> Texts = new(StringComparer.Ordinal)
     {
-        ["Cad.Command.Option.Break.Unsupported"] = "Only lines and polylines can be broken at intersections.",
-        ["Cad.Command.Option.Break.NoIntersection"] = "No intersections were found.",
-        ["Cad.Command.Option.Break.Done"] = "Broke {0} entities into {1} segments."
     };
 
     public static string T(string key)

@@ -5,8 +5,8 @@ namespace CadImport;
 
 /// <summary>
 /// Keyed texts of the text-DXF reader: the DXF group values it matches (section, table and entity
-/// names), the defaults it fills in, and its progress and diagnostic messages. A key that is not
-/// listed comes back as the key itself.
+/// names) and the defaults it fills in. Its progress and diagnostic messages are not in the
+/// source: a key that is not listed comes back as the key itself.
 /// </summary>
 public static class Sc
 {
@@ -57,46 +57,6 @@ public static class Sc
         ["cad.dxf.paragraphToken"] = "\\P",
         ["cad.dxf.relativeScaleSuffix"] = "x",
         ["cad.inventoryValuesSeparator"] = ": ",
-
-        // Progress.
-        ["progress.reading"] = "Reading DXF",
-        ["progress.parsing"] = "Parsing DXF",
-        ["progress.splittingPairs"] = "Splitting group code pairs",
-        ["progress.parsingTables"] = "Parsing tables",
-        ["progress.extractingLayers"] = "Extracting layers",
-        ["progress.parsingBlocks"] = "Parsing blocks",
-        ["progress.extractingBlocks"] = "Extracting block definitions",
-        ["progress.parsingEntities"] = "Parsing entities",
-        ["progress.extractingEntities"] = "Extracting entities",
-        ["progress.importedEntities"] = "Imported entities",
-        ["progress.countEntities"] = "Counting entities",
-
-        // Sidecar errors.
-        ["msg.sccad_file_is_empty"] = "The sidecar file is empty.",
-        ["msg.sccad_invalid_format"] = "The sidecar file is not valid JSON.",
-        ["msg.sccad_root_must_be_object"] = "The sidecar root must be a JSON object.",
-        ["msg.sccad_invalid_schema"] = "The sidecar schema version is missing or invalid.",
-        ["msg.sccad_unsupported_schema"] = "Unsupported sidecar schema version {0}.",
-        ["cadDxfImport.invalidSidecarFormat"] = "The sidecar format is invalid.",
-        ["cad.DxfImport.SidecarLoadFailed"] = "The sidecar could not be loaded; defaults are used.",
-
-        // Diagnostics.
-        ["cad.dxf.bLOCKSSection"] = "BLOCKS section found.",
-        ["cad.dxf.extractedBlockEntityTextHandle"] = "Extracted block {0}.",
-        ["cad.dxf.skippingAnonymousBlockDefinitionName"] = "Skipping anonymous block definition {0}.",
-        ["cad.dxf.attributeDefinitionBlockAtTextHeightRotation"] = "Attribute definition in block {0}: tag {1}, text height {2}, height {3}, at {4},{5}, rotation {6}.",
-        ["cad.dxf.adjustedSegmentedMTextRun"] = "Adjusted segmented text run ({0}) \"{1}\": first point {2},{3}, align point {4},{5}, height {6}, width {7}.",
-        ["cad.dxf.extractedEntityCodeInsertAtMUnderlinedoversizeExplodedimensionMTextAligndimension"] = "Extracted text in block {0} \"{1}\": first point {2},{3}, align point {4},{5}, codes 72={6} 73={7}, align point too far: {8}, insertion {9},{10}, {11}.",
-        ["cad.dxf.extractedMTextEntity"] = "Extracted MTEXT in block {0} \"{1}\": at {2},{3}, width {4}, height {5}, rotation {6}.",
-        ["cad.dxf.insertReferencesBlock"] = "INSERT references block {0} at {1},{2}, scale {3},{4}, rotation {5}.",
-        ["cad.dxf.targetBlockUnavailableAfterDxfImport"] = "Block {0} is not available after the DXF import; the insert is dropped.",
-        ["cad.dxf.insertAttributeTransformed"] = "Attribute of block {0} transformed: tag {1}, height {2}, scale {3},{4}, new height {5}, at {6},{7}, rotation {8}.",
-        ["cad.dxf.insertEntityTargetBlockInsertPoint"] = "Inserted block {0} with base point {1},{2}: points {3}, bounds {4}.",
-        ["cad.dxf.createdMissingLayer"] = "Created missing layer {0}.",
-        ["cad.dxf.mTextFormattingRemoved"] = "MTEXT formatting removed: {0}; unknown codes: {1}.",
-        ["cad.dxf.entityDataIncomplete"] = "Entity data is incomplete.",
-        ["cad.dxf.missingRenderableGeometry"] = "No renderable geometry.",
-        ["cad.dxf.nonFiniteGeometryCoordinates"] = "Geometry has non-finite coordinates."
     };
 
     public static string Get(string key)

@@ -16,8 +16,6 @@ public static class UiTextKeys
 
     private static readonly Dictionary<string, string> Texts = new(StringComparer.Ordinal)
     {
-        [TitleBlockInsertionTemplatePrefix] = "No title block template for '",
-        [TitleBlockInsertionTemplateSupport] = "' in the support folder ",
         [TitleBlockInsertionTemplateDwgName] = ". "
     };
 
@@ -66,7 +64,7 @@ public static class UiTextKeys
     public const string DefaultBuiltInTitleBlockName = "BuiltInTitleBlock";
     public const string LegacyTitleBlockName = "KhungTen";
     public const string TbinfoAttributeTag = "TBINFO";
-    public const string ScaleBarBlockDescription = "Scale bar";
+    public const string ScaleBarBlockDescription = nameof(ScaleBarBlockDescription);
     public const string Neutral = "Unitless";
 
     // XData.
@@ -98,16 +96,16 @@ public static class UiTextKeys
     public const string InvariantScaleFormat = "0.###";
 
     // Undo entries and result texts.
-    public const string RemoveTitleBlocksUndoText = "Remove title blocks";
-    public const string ScaleBarUndoActionText = "Insert scale bar";
+    public const string RemoveTitleBlocksUndoText = nameof(RemoveTitleBlocksUndoText);
+    public const string ScaleBarUndoActionText = nameof(ScaleBarUndoActionText);
     public const string TitleBlockResultAttributeSuffix = ".";
-    public const string ScaleBarSkippedByOptionsMessage = "Scale bar not requested.";
-    public const string ScaleBarInsertedWithTitleBlockMessage = " Scale bar inserted.";
-    public const string ScaleBarNotInsertedPrefix = " Scale bar not inserted: ";
-    public const string BuiltInTitleBlockCleanedPrefix = " Removed ";
-    public const string BuiltInTitleBlockCleanedSuffix = " earlier title blocks.";
-    public const string StaticTitleFallbackSuppressedPrefix = " Suppressed ";
-    public const string StaticTitleFallbackSuppressedSuffix = " static title texts.";
+    public const string ScaleBarSkippedByOptionsMessage = nameof(ScaleBarSkippedByOptionsMessage);
+    public const string ScaleBarInsertedWithTitleBlockMessage = nameof(ScaleBarInsertedWithTitleBlockMessage);
+    public const string ScaleBarNotInsertedPrefix = nameof(ScaleBarNotInsertedPrefix);
+    public const string BuiltInTitleBlockCleanedPrefix = nameof(BuiltInTitleBlockCleanedPrefix);
+    public const string BuiltInTitleBlockCleanedSuffix = nameof(BuiltInTitleBlockCleanedSuffix);
+    public const string StaticTitleFallbackSuppressedPrefix = nameof(StaticTitleFallbackSuppressedPrefix);
+    public const string StaticTitleFallbackSuppressedSuffix = nameof(StaticTitleFallbackSuppressedSuffix);
 
     /// <summary>
     /// Containers of the support drawing's workflow settings, and the fallback title text.

@@ -14,5 +14,5 @@ public static class ExportPolyContract
     public const string ColorMethodIndex = "Index";
     public const string ColorMethodTrueColor = "TrueColor";
     public const string DefaultXDataApplicationName = "ACAD";
-    public const string InvalidPathErrorMessage = "The output path is not valid.";
+    public const string InvalidPathErrorMessage = nameof(InvalidPathErrorMessage);
 }

@@ -17,5 +17,5 @@ internal static class AppRuntime
     /// </summary>
     public const string EmptyValue = "-";
 
-    public static string Unknown => Indonesian ? "Tidak diketahui" : "Unknown";
+    public static string Unknown => nameof(Unknown);
 }

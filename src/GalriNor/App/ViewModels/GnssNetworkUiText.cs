@@ -5,46 +5,46 @@ namespace GalriNor.App.ViewModels;
 /// </summary>
 internal static class GnssNetworkUiText
 {
-    public const string RunningCalculation = "Calculating...";
-    public const string CalculationCompleted = "Calculation completed.";
-    public const string LastRunFailed = "The last calculation failed.";
-    public const string NotCalculatedYet = "Not calculated yet.";
+    public const string RunningCalculation = nameof(RunningCalculation);
+    public const string CalculationCompleted = nameof(CalculationCompleted);
+    public const string LastRunFailed = nameof(LastRunFailed);
+    public const string NotCalculatedYet = nameof(NotCalculatedYet);
 
-    public const string BaselineReadinessNoReadyBaseline = "No baseline is ready for processing.";
-    public const string BaselineReadinessBaseObservation = "base observation file";
-    public const string BaselineReadinessRoverObservation = "rover observation file";
-    public const string BaselineReadinessNavigation = "known base coordinates";
-    public const string BaselineReadinessReady = "Ready to process.";
-    public const string BaselineReadinessNotReadyPrefix = "Missing: ";
+    public const string BaselineReadinessNoReadyBaseline = nameof(BaselineReadinessNoReadyBaseline);
+    public const string BaselineReadinessBaseObservation = nameof(BaselineReadinessBaseObservation);
+    public const string BaselineReadinessRoverObservation = nameof(BaselineReadinessRoverObservation);
+    public const string BaselineReadinessNavigation = nameof(BaselineReadinessNavigation);
+    public const string BaselineReadinessReady = nameof(BaselineReadinessReady);
+    public const string BaselineReadinessNotReadyPrefix = nameof(BaselineReadinessNotReadyPrefix);
     public const string BaselineReadinessNotReadySuffix = ".";
 
-    public const string MockProcessingSampleResult = "Sample result from deterministic mock processing.";
-    public const string NoNavigationFilesSelected = "No navigation files selected.";
-    public const string ExactNavigationFileRequired = "A navigation file for the observation period is required.";
+    public const string MockProcessingSampleResult = nameof(MockProcessingSampleResult);
+    public const string NoNavigationFilesSelected = nameof(NoNavigationFilesSelected);
+    public const string ExactNavigationFileRequired = nameof(ExactNavigationFileRequired);
 
-    public const string SelectBaselineBaseMessage = "Select a baseline to show its base station.";
-    public const string SelectSuccessfulBaselineMessage = "Select a successfully processed baseline.";
+    public const string SelectBaselineBaseMessage = nameof(SelectBaselineBaseMessage);
+    public const string SelectSuccessfulBaselineMessage = nameof(SelectSuccessfulBaselineMessage);
     public const string ReportSummaryMetricPrefix = ": ";
-    public const string ReportSummaryRoverFallback = "Rover";
+    public const string ReportSummaryRoverFallback = nameof(ReportSummaryRoverFallback);
     public const string ReportSummaryToMiddle = " -> ";
-    public const string ReportSummaryBaselinePrefix = " | Solution: ";
-    public const string ReportSummaryGenerateFilesPrefix = "Log: ";
-    public const string ReportSummaryGenerateFilesMiddle = " | Position output: ";
+    public const string ReportSummaryBaselinePrefix = nameof(ReportSummaryBaselinePrefix);
+    public const string ReportSummaryGenerateFilesPrefix = nameof(ReportSummaryGenerateFilesPrefix);
+    public const string ReportSummaryGenerateFilesMiddle = nameof(ReportSummaryGenerateFilesMiddle);
     public const string ReportUnavailable = "-";
     public const string RatioFormat = "0.0";
-    public const string ResultsDefaultMessage = "No processing result yet.";
-    public const string GnssProcessingFailedDefault = "GNSS processing failed.";
+    public const string ResultsDefaultMessage = nameof(ResultsDefaultMessage);
+    public const string GnssProcessingFailedDefault = nameof(GnssProcessingFailedDefault);
 
-    public const string WorkflowStartProjectOrImport = "Start a project or import field data.";
-    public const string WorkflowAddRinexFiles = "Add RINEX observation files.";
-    public const string WorkflowCreateStations = "Create stations from the observation files.";
-    public const string WorkflowBuildBaselines = "Build baselines.";
-    public const string WorkflowReviewStationsAndBaselines = "Review stations and enable at least one baseline.";
-    public const string WorkflowRunProcessing = "Run baseline processing.";
-    public const string WorkflowCreateReport = "Create the report.";
-    public const string WorkflowReady = "The workflow is complete.";
+    public const string WorkflowStartProjectOrImport = nameof(WorkflowStartProjectOrImport);
+    public const string WorkflowAddRinexFiles = nameof(WorkflowAddRinexFiles);
+    public const string WorkflowCreateStations = nameof(WorkflowCreateStations);
+    public const string WorkflowBuildBaselines = nameof(WorkflowBuildBaselines);
+    public const string WorkflowReviewStationsAndBaselines = nameof(WorkflowReviewStationsAndBaselines);
+    public const string WorkflowRunProcessing = nameof(WorkflowRunProcessing);
+    public const string WorkflowCreateReport = nameof(WorkflowCreateReport);
+    public const string WorkflowReady = nameof(WorkflowReady);
 
-    public const string ProjectStepTitle = "Project";
+    public const string ProjectStepTitle = nameof(ProjectStepTitle);
 }
 
 /// <summary>

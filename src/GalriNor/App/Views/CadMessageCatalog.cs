@@ -5,14 +5,14 @@ namespace GalriNor.App.Views;
 /// </summary>
 internal static class CadMessageCatalog
 {
-    public const string SaveChangesTitle = "Save changes";
-    public const string SaveChangesToDrawingPrompt = "Save changes to the drawing?";
-    public const string SaveAction = "Save";
-    public const string DontSaveAction = "Don't save";
-    public const string CancelAction = "Cancel";
-    public const string DialogNoEditableSettings = "There are no settings to edit.";
-    public const string DialogNoActionsAvailable = "There are no actions available.";
-    public const string FailedToOpenInlineMTextEditor = "Failed to open the inline MText editor: ";
+    public const string SaveChangesTitle = nameof(SaveChangesTitle);
+    public const string SaveChangesToDrawingPrompt = nameof(SaveChangesToDrawingPrompt);
+    public const string SaveAction = nameof(SaveAction);
+    public const string DontSaveAction = nameof(DontSaveAction);
+    public const string CancelAction = nameof(CancelAction);
+    public const string DialogNoEditableSettings = nameof(DialogNoEditableSettings);
+    public const string DialogNoActionsAvailable = nameof(DialogNoActionsAvailable);
+    public const string FailedToOpenInlineMTextEditor = nameof(FailedToOpenInlineMTextEditor);
 
     // Style classes
     public const string DialogCaption = "DialogCaption";

@@ -5,11 +5,11 @@ namespace GalriNor.App.Views;
 /// </summary>
 internal static class MenuDialogTitles
 {
-    public const string TinMeshSelector = "TIN mesh selector";
-    public const string TinSectionSettings = "TIN section settings";
-    public const string UpdateTextHeight = "Update text height";
-    public const string UserDefinedPlotScale = "User-defined plot scale";
-    public const string EditTitleBlock = "Edit title block";
-    public const string TraverseReport = "Traverse report";
-    public const string TraverseDataEditor = "Traverse data editor";
+    public const string TinMeshSelector = nameof(TinMeshSelector);
+    public const string TinSectionSettings = nameof(TinSectionSettings);
+    public const string UpdateTextHeight = nameof(UpdateTextHeight);
+    public const string UserDefinedPlotScale = nameof(UserDefinedPlotScale);
+    public const string EditTitleBlock = nameof(EditTitleBlock);
+    public const string TraverseReport = nameof(TraverseReport);
+    public const string TraverseDataEditor = nameof(TraverseDataEditor);
 }

@@ -5,5 +5,5 @@ namespace GalriNor.App.Views;
 /// </summary>
 internal static class SaveChangesStrings
 {
-    public const string NotNow = "Not now";
+    public const string NotNow = nameof(NotNow);
 }

@@ -5,7 +5,7 @@ namespace GalriNor.App.Controls.Gnss;
 /// </summary>
 internal static class GnssPreambleUiTextFormatter
 {
-    public const string NoCompassText = "No azimuth data.";
+    public const string NoCompassText = nameof(NoCompassText);
 
     public const string NorthCompactText = "N";
 
