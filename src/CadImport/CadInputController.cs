@@ -474,9 +474,8 @@ public sealed class CadInputController
 
         if (activeCommand is PolylineCommand polylineCommand && polylineCommand.CanFinish)
         {
-            // The same string is one of the Left tool names. Sending it here as command text
-            // finishes the polyline. It is never matched as a command name on this path.
-            polylineCommand.HandleTextInput(StringTable.GetString5331());
+            // Empty input is what finishes the polyline (open).
+            polylineCommand.HandleTextInput(string.Empty);
             CompleteIfFinished();
             RaiseStateChanged();
             return;
@@ -484,7 +483,7 @@ public sealed class CadInputController
 
         if (activeCommand is SplineCommand splineCommand)
         {
-            splineCommand.HandleTextInput(StringTable.GetString5331());
+            splineCommand.HandleTextInput(string.Empty);
             CompleteIfFinished();
             RaiseStateChanged();
             return;
@@ -540,7 +539,7 @@ public sealed class CadInputController
     {
         if (activeCommand is PolylineCommand polylineCommand)
         {
-            polylineCommand.HandleTextInput(StringTable.GetString5331());
+            polylineCommand.HandleTextInput(string.Empty);
             CompleteIfFinished();
             RaiseStateChanged();
         }

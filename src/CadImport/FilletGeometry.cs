@@ -150,7 +150,7 @@ internal static class FilletGeometry
             selectedLine.ColorName,
             selectedLine.LineTypeName,
             selectedLine.LineWeight);
-        arc.SetLineTypeScale(selectedLine.LineTypeScale);
+        ((ScEntity)arc).SetLineTypeScale(selectedLine.LineTypeScale);
 
         result = new FilletGeometryResult(
             intersection,

@@ -154,6 +154,7 @@ public partial class MainView : UserControl
 		Unloaded += OnViewDetached;
 		DataContextChanged += OnViewOpened;
 		SizeChanged += OnRootSizeChanged;
+		cadCanvas.SegmentChanged += ForwardSegmentChanged;
 		AddHandler(KeyDownEvent, OnKeyDownAsync, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 	}
 

@@ -64,11 +64,12 @@ public sealed class ArcCommand : ICadCommand
         }
 
         var startAngle = GetAngle(center, _p1.Value);
-        // Despite its name, this holds the sweep measured counter-clockwise from start to end.
-        // Wrapping non-positive values by 360 keeps it in (0, 360], e.g. start 350 and end 10 give
-        // 20.
+        // Despite its name, this holds the sweep from start to end. Wrapping non-positive values
+        // by 360 keeps it in (0, 360], e.g. start 350 and end 10 give 20; points picked clockwise
+        // take the clockwise (negative) sweep, so the arc passes through the second point.
         var endAngle = GetAngle(center, p) - startAngle;
         if (endAngle <= 0) endAngle += 360;
+        if ((_p2.Value.X - _p1.Value.X) * (p.Y - _p1.Value.Y) < (_p2.Value.Y - _p1.Value.Y) * (p.X - _p1.Value.X)) endAngle -= 360;
 
         _editor.AddEntityWithUndo(new ScArc(center, radius, startAngle, endAngle,
             _editor.CurrentLayerName, _editor.CurrentColorName, _editor.CurrentLineTypeName, _editor.CurrentLineWeight));

@@ -297,9 +297,11 @@ public sealed class RectangleCommand : ICadCommand, ISnapPointProvider, ICoordin
             new(corner.X, corner.Y, 0f),
             new(origin.X, corner.Y, 0f)
         };
-        // Chamfering happens before rotation, in the axis-aligned frame, so the cut distances
-        // follow the rectangle's own sides.
-        var vertices = (chamferFirst > 0f || chamferSecond > 0f) ? ApplyChamfer(list, chamferFirst, chamferSecond) : list;
+        // Chamfering and filleting happen before rotation, in the axis-aligned frame, so the cut
+        // distances follow the rectangle's own sides. A fillet cuts each corner back by the radius
+        // and bulges the cut into a quarter arc (tan 22.5 degrees), turned the way the corners run.
+        var vertices = filletRadius > 0f ? ApplyChamfer(list, filletRadius, filletRadius) : (chamferFirst > 0f || chamferSecond > 0f) ? ApplyChamfer(list, chamferFirst, chamferSecond) : list;
+        var bulge = MathF.Tan(MathF.PI / 8f) * MathF.Sign((corner.X - origin.X) * (corner.Y - origin.Y));
         if (rotation != 0f) {
             for (var i = 0; i < vertices.Count; i++) {
                 vertices[i] = vertices[i].RotateAround(origin, rotation);
@@ -312,7 +314,9 @@ public sealed class RectangleCommand : ICadCommand, ISnapPointProvider, ICoordin
             drawing.CurrentLineTypeName,
             drawing.CurrentLineWeight,
             true,
-            lineWidth
+            lineWidth,
+            null,
+            filletRadius > 0f ? new[] { bulge, 0f, bulge, 0f, bulge, 0f, bulge, 0f } : null
         );
     }
     /// <summary>

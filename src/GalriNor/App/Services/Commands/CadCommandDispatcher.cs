@@ -38,7 +38,7 @@ public sealed class CadCommandDispatcher
         // name lookup.
         var command = commandText.Trim();
         TraceDecision(command, StringTable.eFz());
-        // An empty Enter cancels an active user command or repeats the last repeatable one, so it
+        // An empty Enter ends an active user command or repeats the last repeatable one, so it
         // must be handled before any resolution.
         if (string.IsNullOrWhiteSpace(command))
         {
@@ -142,7 +142,7 @@ public sealed class CadCommandDispatcher
     {
         if (context.CadCommandManager.IsUserCommandActive)
         {
-            context.CadCommandManager.ResetCommand(announce: true, restoreSelect: true);
+            context.CadCommandManager.HandleEnter();
             context.RefreshShell();
             context.InvalidateCanvas();
             return;

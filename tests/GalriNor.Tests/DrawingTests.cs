@@ -1,0 +1,138 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using CadImport;
+using GalriNor.App.CAD.Entities;
+using GalriNor.App.CAD.Services;
+using GalriNor.App.Services.UI;
+using GalriNor.App.ViewModels;
+using GalriNor.App.Views;
+using Localization;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+[Collection(UserFolderCollection.Name)]
+public class DrawingTests
+{
+    /// <summary>
+    /// In the main window: PLINE's typed points and a bare Enter in the command box leave one open
+    /// polyline; MOVE takes a mouse pick, Enter, a base and a target; a mouse drag spans a
+    /// selection window; dragging a grip moves that vertex. The unlicensed gate refuses PLINE and
+    /// MOVE typed as names in the box (both need a licence), so those two start on the document's
+    /// command manager; their points and Enters are typed into the box.
+    /// </summary>
+    [AvaloniaFact]
+    public void MainWindowDrawsWithTypedPointsEnterAndTheMouse()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        TextBox commandBox = window.GetVisualDescendants().OfType<TextBox>().First(box => box.Name == "DockedCommandBox");
+        CadCanvas canvas = window.GetVisualDescendants().OfType<CadCanvas>().Single();
+        CadInputController commands = viewModel.CommandManager;
+        viewModel.Engine.Viewport.SetView(10.0, 100.0, 300.0);
+        Point Screen(double x, double y)
+        {
+            (double sx, double sy) = viewModel.Engine.Viewport.WorldToScreenCoords(new ScPoint(x, y, 0d));
+            return canvas.TranslatePoint(new Point(sx, sy), window)!.Value;
+        }
+
+        void Type(string text)
+        {
+            commandBox.Focus();
+            if (text.Length > 0)
+            {
+                window.KeyTextInput(text);
+            }
+
+            window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        void Drag(Point from, Point to)
+        {
+            window.MouseDown(from, MouseButton.Left);
+            window.MouseMove(to);
+            window.MouseUp(to, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        commands.SubmitInput(StringTable.GetString5604());
+        foreach (string text in new[] { "0,0", "10,0", "10,10", "" })
+        {
+            Type(text);
+        }
+
+        var polyline = Assert.IsType<ScPolyline>(Assert.Single(viewModel.Engine.Entities));
+        Assert.Equal(3, polyline.Vertices.Count);
+        Assert.False(polyline.IsClosed);
+        Assert.False(commands.IsUserCommandActive);
+
+        commands.SubmitInput(StringTable.GetString5559());
+        Drag(Screen(5, 0), Screen(5, 0));
+        foreach (string text in new[] { "", "0,0", "1,2" })
+        {
+            Type(text);
+        }
+
+        Assert.Equal((1d, 2d), (polyline.Vertices[0].PreciseX, polyline.Vertices[0].PreciseY));
+        Assert.False(commands.IsUserCommandActive);
+
+        viewModel.Engine.Selection.DeselectAll(viewModel.Engine.Entities);
+        Drag(Screen(0, 0), Screen(12, 13));
+        Assert.Contains(polyline, viewModel.Engine.Selection.SelectedEntities);
+        Drag(Screen(11, 2), Screen(20, 4));
+        Assert.Equal((20d, 4d), (polyline.Vertices[1].PreciseX, polyline.Vertices[1].PreciseY));
+        window.Hide();
+    }
+
+    /// <summary>
+    /// Typed into an open document's command manager: FILLET R 2 on two lines meeting at a corner
+    /// gives an arc tangent to both; ARC through three points passes through the second whichever
+    /// way they run; RECTANG F 1 gives corners rounded with radius 1.
+    /// </summary>
+    [Fact]
+    public void FilletArcAndRoundedRectangleGiveTheirGeometry()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        CadInputController input = document.CommandManager;
+        document.Engine.Viewport.SetView(20.0, 0.0, 0.0);
+        void Type(params string[] texts)
+        {
+            foreach (string text in texts)
+            {
+                input.SubmitInput(text);
+            }
+        }
+
+        (double X, double Y)[] Points(ScEntity entity) => entity.GetGripPoints().Select(grip => (Math.Round(grip.WorldPoint.PreciseX, 4), Math.Round(grip.WorldPoint.PreciseY, 4))).ToArray();
+
+        Type(StringTable.GetString5323(), "0,5", "0,0", "5,0", "");
+        Type(StringTable.GetString5331(), StringTable.RadiusOption(), "2");
+        input.HandlePointPick(new ScPoint(0d, 4d));
+        input.HandlePointPick(new ScPoint(4d, 0d));
+        var fillet = Assert.Single(document.Engine.Entities.OfType<ScArc>());
+        Assert.Equal((2d, 2d), Points(fillet)[3]);
+        Assert.Equal([(0d, 2d), (2d, 0d)], new[] { Points(fillet)[0], Points(fillet)[2] }.Order());
+        document.Engine.ReplaceEntities([]);
+
+        Type(StringTable.GetString5549(), "0,0", "1,1", "2,0");
+        Type(StringTable.GetString5549(), "2,0", "1,1", "0,0");
+        Assert.Equal([(1d, 1d), (1d, 1d)], document.Engine.Entities.Select(arc => Points(arc)[1]));
+        document.Engine.ReplaceEntities([]);
+
+        Type(StringTable.GetString17088(), "F", "1", "0,0", "4,3");
+        Type(StringTable.GetString17088(), "F", "0", "");
+        var rectangle = Assert.IsType<ScPolyline>(Assert.Single(document.Engine.Entities));
+        Assert.Equal(8, rectangle.Vertices.Count);
+        Assert.All(rectangle.GetSegmentPoints(0), point => Assert.Equal(1d, ScPoint.PreciseDistance(point, new ScPoint(1d, 1d)), 4));
+        Assert.All(rectangle.GetSegmentPoints(4), point => Assert.Equal(1d, ScPoint.PreciseDistance(point, new ScPoint(3d, 2d)), 4));
+    }
+}
