@@ -255,11 +255,12 @@ public sealed partial class GnssNetworkAdjuster
 
     /// <summary>
     /// Each pass sets "to" = "from" + delta for every successful baseline whose "from" station has
-    /// coordinates. Known-control stations are never overwritten. The loop repeats so that later
-    /// passes can reach stations that are several baselines away from control.
+    /// coordinates, once per station. Known-control stations are never overwritten. The loop
+    /// repeats so that later passes can reach stations that are several baselines away from control.
     /// </summary>
     private static void InitializeUnknownStationsFromBaselines(IReadOnlyList<GnssStation> stations, IReadOnlyList<GnssBaseline> baselines)
     {
+        var initialized = new HashSet<GnssStation>();
         bool changed;
         do
         {
@@ -280,7 +281,7 @@ public sealed partial class GnssNetworkAdjuster
                     continue;
                 }
 
-                if (!IsKnownControl(toStation))
+                if (!IsKnownControl(toStation) && initialized.Add(toStation))
                 {
                     toStation.ApproxEcefX = fromCoordinates.X.Value + baseline.Result.DeltaEcefX.Value;
                     toStation.ApproxEcefY = fromCoordinates.Y.Value + baseline.Result.DeltaEcefY.Value;

@@ -442,7 +442,7 @@ public sealed class GnssReportExporter
         var root = ResolveReportRoot(project);
         var path = Path.Combine(root, SanitizeFileName(project.ProjectName) + ".GnssBaselineResults.csv");
         var builder = new StringBuilder();
-        builder.AppendLine("Base,Rover,Length_m,Duration,Solution,Ratio,RMS_m,Fixed_pct,Fixed_epochs,Epochs,PDOP,Sats,Residual_RMS_m,Status,Float_reason");
+        builder.AppendLine("Base,Rover,Length_m,Duration,Solution,Final_quality,Ratio,RMS_m,Fixed_pct,Fixed_epochs,Epochs,PDOP,Sats,Residual_RMS_m,Status,Float_reason");
 
         // The CSV, the JSON and the PDF summary each build a fresh set of QC records from the
         // project as it is at call time.

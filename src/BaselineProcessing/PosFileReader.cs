@@ -5,6 +5,9 @@ namespace BaselineProcessing;
 
 public sealed class PosFileReader
 {
+    /// <summary>The solution status an epoch with quality 1 (fixed) gets.</summary>
+    public const string FixedStatus = "Fix";
+
     public bool TryLoadSolution(string filePath, out GnssPosSolution solution, out string message)
     {
         solution = new GnssPosSolution
@@ -232,7 +235,7 @@ public sealed class PosFileReader
         // EpochSummary starts with.
         return quality switch
         {
-            1 => "Fix",
+            1 => FixedStatus,
             2 => "Float",
             4 => "PPP",
             5 => "Single",

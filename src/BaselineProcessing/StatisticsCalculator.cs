@@ -47,7 +47,7 @@ public static class StatisticsCalculator
         }
 
         statistics.EpochCount = epochs.Count;
-        statistics.FixedEpochCount = CountByStatus(epochs, GnssSolutionStatus.Fixed.ToString());
+        statistics.FixedEpochCount = CountByStatus(epochs, PosFileReader.FixedStatus);
         statistics.FloatEpochCount = CountByStatus(epochs, GnssSolutionStatus.Float.ToString());
         statistics.SingleEpochCount = CountByStatus(epochs, GnssSolutionStatus.Single.ToString());
         statistics.FixedPercentage = Percentage(statistics.FixedEpochCount, epochs.Count);
@@ -96,8 +96,8 @@ public static class StatisticsCalculator
 
     private static int CountByStatus(IEnumerable<GnssEpochSolution> epochs, string status)
     {
-        // Status strings are compared without regard to case against the enum names, so
-        // "FIX"-style labels that differ from those names are not counted.
+        // Status strings are compared without regard to case against the labels PosFileReader
+        // gives the epochs.
         return epochs.Count(x => x.SolutionStatus.Equals(status, StringComparison.OrdinalIgnoreCase));
     }
 

@@ -83,8 +83,8 @@ public sealed class GoogleDriveAuthorizer : ICodeReceiver
                         .ConfigureAwait(false);
 
                     if (requestTarget is null ||
-                        (!requestTarget.Contains("/favicon.ico", StringComparison.Ordinal) &&
-                         !requestTarget.Contains("/robots.txt", StringComparison.Ordinal)))
+                        requestTarget.Contains("/favicon.ico", StringComparison.Ordinal) ||
+                        requestTarget.Contains("/robots.txt", StringComparison.Ordinal))
                     {
                         await WriteHtmlResponseAsync(client, FailurePage, linked.Token)
                             .ConfigureAwait(false);

@@ -5787,7 +5787,7 @@ namespace Localization
         public static string GnssActionPrefix() => Cache[34106] ?? LoadString(34106, 0, 0);
         public static string GnssBaselineInsufficientOverlapShort() => Cache[34107] ?? LoadString(34107, 0, 0);
         public static string GnssBaselineNoOverlapShort() => Cache[34108] ?? LoadString(34108, 0, 0);
-        public static string GnssBaselineReadyShort() => Cache[34109] ?? LoadString(34109, 0, 0);
+        public static string GnssBaselineReadyShort() => cIo();
         public static string GnssDemoName() => Cache[34110] ?? LoadString(34110, 0, 0);
         public static string GnssInputsReset() => Cache[34111] ?? LoadString(34111, 0, 0);
         public static string GnssManageCorsNetwork() => Cache[34112] ?? LoadString(34112, 0, 0);

@@ -17,7 +17,7 @@ namespace TiePoints;
 public sealed class KmlExporter
 {
     private static readonly XNamespace NS = "http://www.opengis.net/kml/2.2";
-    private const int MaxMapTiles = 32;
+    internal const int MaxMapTiles = 32;
     private readonly PhilippineGridConverter _reprojector = new();
     private readonly FeatureExtractor _entityCollector = new();
     private readonly LayerColorFormatter _styleBuilder = new();

@@ -4,11 +4,12 @@ using Localization;
 namespace TiePoints;
 
 /// <summary>
-/// Downloads tile bytes and reports provider communication failures as tile request errors.
+/// Downloads tile bytes through the tile cache and reports provider communication failures as tile
+/// request errors.
 /// </summary>
 public sealed class TileDownloader
 {
-    private readonly HttpClient httpClient;
+    private readonly TileCache tileCache;
 
     public async Task<byte[]> DownloadTileAsync(TileLayer layer, int column, int row, int zoom, CancellationToken cancellationToken = default(CancellationToken))
     {
@@ -19,8 +20,8 @@ public sealed class TileDownloader
         byte[] result;
         try
         {
-            byte[] data = await httpClient.GetByteArrayAsync(url, cancellationToken).ConfigureAwait(false);
-            result = data;
+            byte[]? data = await tileCache.GetTileAsync(url, zoom, column, row, cancellationToken).ConfigureAwait(false);
+            result = data!;
         }
         catch (HttpRequestException exception)
         {
@@ -30,8 +31,8 @@ public sealed class TileDownloader
         return result;
     }
 
-    public TileDownloader(HttpClient httpClient)
+    public TileDownloader(TileCache tileCache)
     {
-        this.httpClient = httpClient;
+        this.tileCache = tileCache;
     }
 }

@@ -179,14 +179,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // assignments as written.
         CloudSyncViewModel result = new CloudSyncViewModel
         {
-            LoginAsync = SelectCloudSyncRootAsync,
+            LoginAsync = CheckCloudStatusAsync,
             LogoutAsync = RunConfirmedCloudActionAsync,
             ChangeSyncFolderAsync = ExportDxfAsync,
             CreateMissingFoldersAsync = ImportDxfAsync,
             CloudProjectsAsync = OpenCloudProjectAsync,
             PullLatestAsync = SyncCloudAsync,
             PushSeltaNoFolderAsync = SyncActiveDocumentToCloudAsync,
-            SyncStatusAsync = CreateDocumentAsync,
+            SyncStatusAsync = GetCloudSyncPanelStateAsync,
             OpenSyncFolderAsync = OpenExplorerAsync,
             RefreshStateAsync = GetCloudSyncPanelStateAsync
         };

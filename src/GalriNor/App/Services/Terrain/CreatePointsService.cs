@@ -6,6 +6,9 @@ using CadLayer = GalriNor.App.CAD.Models.CadLayer;
 namespace GalriNor.App.Services.Terrain;
 public sealed class CreatePointsService
 {
+    /// <summary>Application name of the point XDATA; TinSurfaceService reads it back.</summary>
+    public const string XDataApplicationName = "GALRINOR";
+
     /// <summary>
     /// Shared by every entity this service creates: a circle of size 2 in drawing units, not
     /// screen-relative.
@@ -53,7 +56,7 @@ public sealed class CreatePointsService
     {
         return new CadXData
         {
-            ApplicationName = "GALRINOR",
+            ApplicationName = XDataApplicationName,
             Items =
             [
                 CadXDataItem.FromString($"Point#={point.PointNumber}"),

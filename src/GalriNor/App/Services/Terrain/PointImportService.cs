@@ -76,9 +76,7 @@ public sealed class PointImportService
             {
                 case "PNEZD":
                     if (parts.Length < 4) return false;
-                    // In PNEZD the second field is easting and the third northing, the reverse of
-                    // PENDZ.
-                    number = parts[0]; easting = Parse(parts[1]); northing = Parse(parts[2]); elevation = Parse(parts[3]);
+                    number = parts[0]; northing = Parse(parts[1]); easting = Parse(parts[2]); elevation = Parse(parts[3]);
                     description = parts.Length > 4 ? string.Join(" ", parts.Skip(4)) : string.Empty;
                     break;
                 case "PNEZ":

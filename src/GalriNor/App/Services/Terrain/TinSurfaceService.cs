@@ -396,7 +396,8 @@ public sealed class TinSurfaceService
         var applicationName = entity.XData.ApplicationName;
         if (applicationName != StringTable.SurveyCoordinatePointAppName()
             && applicationName != StringTable.SurveyPointAppName()
-            && applicationName != StringTable.SurveyPointAppHeadersAppName())
+            && applicationName != StringTable.SurveyPointAppHeadersAppName()
+            && applicationName != CreatePointsService.XDataApplicationName)
             return false;
 
         double? easting = null;
@@ -423,9 +424,9 @@ public sealed class TinSurfaceService
             if (string.IsNullOrWhiteSpace(text))
                 continue;
 
-            // Keys are split at the first colon only, so a value that contains a colon is kept
-            // whole.
-            var separatorIndex = text.IndexOf(':');
+            // Keys are split at the first colon or equals sign (the point writers' Key=value), so a
+            // value that contains one is kept whole.
+            var separatorIndex = text.IndexOfAny([':', '=']);
             if (separatorIndex < 0)
                 continue;
 
@@ -433,20 +434,20 @@ public sealed class TinSurfaceService
             var value = text[(separatorIndex + 1)..].Trim();
 
             var upperKey = key.ToUpperInvariant();
-            if (upperKey == StringTable.TinPointNumberHeader())
+            if (upperKey == StringTable.TinPointNumberHeader() || upperKey == "POINT#")
                 pointNumber = value;
-            else if (upperKey == StringTable.TinDescriptionHeader())
+            else if (upperKey == StringTable.TinDescriptionHeader() || upperKey == "DESCRIPTION")
                 description = value;
-            else if (upperKey == StringTable.TinPointGroupHeader())
+            else if (upperKey == StringTable.TinPointGroupHeader() || upperKey == "GROUP")
                 group = string.IsNullOrWhiteSpace(value) ? StringTable.DefaultPointGroupName() : value;
-            else if (upperKey == StringTable.TinEastingHeader())
+            else if (upperKey == StringTable.TinEastingHeader() || upperKey == "EASTING")
                 easting = ParseDouble(value);
-            else if (upperKey == StringTable.TinNorthingHeader())
+            else if (upperKey == StringTable.TinNorthingHeader() || upperKey == "NORTHING")
                 northing = ParseDouble(value);
-            else if (upperKey == StringTable.TinZHeader())
+            else if (upperKey == StringTable.TinZHeader() || upperKey == "ELEVATION")
                 elevation = ParseDouble(value);
-            else if (upperKey == StringTable.TinTinableHeader())
-                tinable = !value.Equals(StringTable.FalseValue(), StringComparison.OrdinalIgnoreCase);
+            else if (upperKey == StringTable.TinTinableHeader() || upperKey == "TINABLE")
+                tinable = !value.Equals(StringTable.FalseValue(), StringComparison.OrdinalIgnoreCase) && !value.Equals(bool.FalseString, StringComparison.OrdinalIgnoreCase);
             else if (upperKey == StringTable.TinSequenceHeader() && int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedSequence))
                 sequence = parsedSequence;
         }

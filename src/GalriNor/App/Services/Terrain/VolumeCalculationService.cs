@@ -115,7 +115,7 @@ public sealed class VolumeCalculationService
 
         // Outside the design profile's offset range the original elevation is returned, so those
         // offsets have zero delta and add neither cut nor fill.
-        if (distance <= resultPoints[0].Distance || distance >= resultPoints[^1].Distance)
+        if (distance < resultPoints[0].Distance || distance > resultPoints[^1].Distance)
         {
             return fallback;
         }

@@ -633,10 +633,10 @@ public sealed class VolumeManagerService
 
         double rawMinDistance = rawPoints[0].Distance;
         double rawMaxDistance = rawPoints[rawPoints.Count - 1].Distance;
-        // Offsets at or beyond either end of the overlay profile return the base elevation, so the
-        // delta there is zero. Where the overlay is shorter than the base, that stretch adds
-        // neither cut nor fill.
-        if (offsetDistance <= rawMinDistance || offsetDistance >= rawMaxDistance)
+        // Offsets beyond either end of the overlay profile return the base elevation, so the delta
+        // there is zero. Where the overlay is shorter than the base, that stretch adds neither cut
+        // nor fill.
+        if (offsetDistance < rawMinDistance || offsetDistance > rawMaxDistance)
         {
             return sampleElevation;
         }

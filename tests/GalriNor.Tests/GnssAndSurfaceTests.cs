@@ -1,0 +1,108 @@
+using BaselineProcessing;
+using CadImport;
+using GalriNor.App.CAD.Entities;
+using GalriNor.App.CAD.Services;
+using GalriNor.App.Models.Gnss;
+using GalriNor.App.ViewModels;
+using Localization;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+public class GnssAndSurfaceTests
+{
+    /// <summary>
+    /// From the GNSS view model's adjust command: a known base A and rovers B and C joined by three
+    /// fixed baselines (millimetre misclosures) adjust; both rovers come out within 1 cm of their
+    /// true positions.
+    /// </summary>
+    [Fact]
+    public async Task ThreeStationNetworkAdjustsRoversWithinACentimetre()
+    {
+        var truth = new Dictionary<string, (double X, double Y, double Z)>
+        {
+            ["A"] = CoordinateConverter.GeodeticToEcef(14.6, 121.0, 50),
+            ["B"] = CoordinateConverter.GeodeticToEcef(14.61, 121.01, 60),
+            ["C"] = CoordinateConverter.GeodeticToEcef(14.595, 121.02, 45),
+        };
+        var project = new GnssProject { ProjectFilePath = Path.Combine(Path.GetTempPath(), "net20.gnss") };
+        project.Stations =
+        [
+            new GnssStation { StationName = "A", IsKnownControl = true, Role = GnssStationRole.KnownControl, CoordinateSource = GnssCoordinateSource.ManualWgs84, KnownLatitude = 14.6, KnownLongitude = 121.0, KnownEllipsoidalHeight = 50, Latitude = 14.6, Longitude = 121.0, EllipsoidHeight = 50 },
+            new GnssStation { StationName = "B", ApproxEcefX = truth["B"].X + 3, ApproxEcefY = truth["B"].Y - 2, ApproxEcefZ = truth["B"].Z + 1 },
+            new GnssStation { StationName = "C", ApproxEcefX = truth["C"].X - 5, ApproxEcefY = truth["C"].Y + 4, ApproxEcefZ = truth["C"].Z },
+        ];
+        project.Baselines = [Baseline("A", "B", 0.004, -0.003, 0.002), Baseline("A", "C", -0.003, 0.002, 0), Baseline("B", "C", 0.002, 0, -0.004)];
+        var viewModel = new GnssNetworkViewModel(project) { ShowMessageAsync = (_, _) => Task.CompletedTask };
+
+        Assert.True(viewModel.AdjustNetworkCommand.CanExecute(null));
+        await Task.Run(() => viewModel.AdjustNetworkCommand.Execute(null)).WaitAsync(TimeSpan.FromSeconds(30));
+
+        GnssNetworkAdjustmentResult result = project.AdjustmentResult!;
+        Assert.True(result.Success);
+        Assert.Equal(3, result.DegreesOfFreedom);
+        foreach (string rover in new[] { "B", "C" })
+        {
+            GnssAdjustedStation station = result.Stations.Single(item => item.StationName == rover);
+            double error = Math.Sqrt(Math.Pow(station.EcefX - truth[rover].X, 2) + Math.Pow(station.EcefY - truth[rover].Y, 2) + Math.Pow(station.EcefZ - truth[rover].Z, 2));
+            Assert.True(error < 0.01, $"{rover} is {error:F4} m off");
+        }
+
+        GnssBaseline Baseline(string from, string to, double dx, double dy, double dz) => new()
+        {
+            FromStationName = from,
+            ToStationName = to,
+            Result = new GnssBaselineResult
+            {
+                Success = true,
+                SolutionStatus = GnssSolutionStatus.Fixed,
+                DeltaEcefX = truth[to].X - truth[from].X + dx,
+                DeltaEcefY = truth[to].Y - truth[from].Y + dy,
+                DeltaEcefZ = truth[to].Z - truth[from].Z + dz,
+                Rms = 0.005
+            }
+        };
+    }
+
+    /// <summary>
+    /// Through the command line: a 25-point PNEZD file (z = 100 + 0.01 E + 0.02 N, one bad row) is
+    /// imported and a TIN is generated from the imported points; it spans the 40 x 40 m square
+    /// at the points' eastings and northings, with every vertex on the plane.
+    /// </summary>
+    [Fact]
+    public async Task ImportedPointsMakeATin()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"points_{Guid.NewGuid():N}.csv");
+        var lines = new List<string> { "99,bad,2000,100,BAD" };
+        for (int number = 0; number < 25; number++)
+        {
+            double northing = 5000 + 10 * (number / 5), easting = 2000 + 10 * (number % 5);
+            lines.Add(FormattableString.Invariant($"{number + 1},{northing},{easting},{Plane(easting, northing)},TOPO"));
+        }
+
+        File.WriteAllLines(path, lines);
+        try
+        {
+            var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+            document.CommandManager.SubmitInput(StringTable.GetString4996());
+            document.CommandManager.SubmitInput(path);
+            document.CommandManager.SubmitInput(StringTable.GetString5007());
+            for (int wait = 0; wait < 100 && !document.Engine.Entities.OfType<ScTinSurface>().Any(); wait++)
+            {
+                await Task.Delay(50);
+            }
+
+            var surface = Assert.Single(document.Engine.Entities.OfType<ScTinSurface>()).Surface;
+            Assert.Equal(25, surface.Vertices.Count);
+            Assert.Equal(1600, surface.Triangles.Sum(triangle => triangle.Area2D), 6);
+            Assert.Equal((2000d, 2040d), (surface.Vertices.Min(vertex => vertex.X), surface.Vertices.Max(vertex => vertex.X)));
+            Assert.All(surface.Vertices, vertex => Assert.Equal(Plane(vertex.X, vertex.Y), vertex.Z, 6));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+
+        static double Plane(double easting, double northing) => 100 + 0.01 * easting + 0.02 * northing;
+    }
+}
