@@ -388,6 +388,7 @@ public sealed class SolarSessionService
             .Replace("°", " ", StringComparison.OrdinalIgnoreCase)
             .Replace("′", " ", StringComparison.OrdinalIgnoreCase)
             .Replace("″", " ", StringComparison.OrdinalIgnoreCase)
+            .Replace(";", " ", StringComparison.OrdinalIgnoreCase)
             .Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         if (spaceParts.Length >= 3 && spaceParts.All(IsNumeric))
@@ -395,9 +396,8 @@ public sealed class SolarSessionService
             return ParseDegreesMinuteSecond(spaceParts[0], spaceParts[1], spaceParts[2]);
         }
 
-        // Any text that fits none of the formats, including the semicolon-separated sample values,
-        // reaches double.Parse. It throws FormatException there, which TryParseAngle turns into
-        // false.
+        // Any text that fits none of the formats reaches double.Parse. It throws FormatException
+        // there, which TryParseAngle turns into false.
         return double.Parse(trimmed, CultureInfo.InvariantCulture);
     }
 
@@ -415,9 +415,10 @@ public sealed class SolarSessionService
                    .Replace("PM", string.Empty)
                    .Trim();
 
-        // Colons win over dots as separators, so "8.30" is read as 8:30 (8.5 h), not as 8.3 h.
-        var parts = text.Contains(':')
-            ? text.Split(':', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        // Colons and semicolons win over dots as separators, so "8.30" is read as 8:30 (8.5 h),
+        // not as 8.3 h, and "8;20;9.1" as 8:20:09.1.
+        var parts = text.Contains(':') || text.Contains(';')
+            ? text.Split([':', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             : text.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         if (parts.Length >= 1)

@@ -1,18 +1,18 @@
 namespace App.LotAdjustment;
 
 /// <summary>
-/// XData of point blocks: the application name and the "key=value" items. The prefixes carry
-/// the "=" themselves, so an item is the prefix followed by its value, the form the point
-/// creation command writes.
+/// XData of point blocks as the point import writes them (TopoPointImporter): its application
+/// name and its items, in its order. The prefixes carry the ":" themselves, so an item is the
+/// prefix followed by its value.
 /// </summary>
 public static class CadPointBlockXData
 {
-    public const string ApplicationName = "Point_Label";
-    public const string PointNumberPrefix = "Name=";
-    public const string ElevationPrefix = "Elevation=";
-    public const string CodePrefix = "Code=";
-    public const string DescriptionPrefix = "Description=";
-    public const string PointGroupPrefix = "Group=";
+    public const string ApplicationName = App.Validation.TopoPointImporter.ImportPointsCommand;
+    public const string PointGroupPrefix = "@PID:";
+    public const string PointTypePrefix = "@PTYPE:";
+    public const string TinablePrefix = "@TINABLE:";
+    public const string PointNumberPrefix = "@CODE:";
+    public const string DescriptionPrefix = "@DESC:";
     public const string ValueSeparator = "";
 }
 

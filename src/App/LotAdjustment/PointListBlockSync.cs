@@ -143,10 +143,10 @@ public sealed class PointListBlockSync
         
         // Read before SetXData replaces the whole XData set, so the current values can be carried
         // over.
-        var currentNumber = TryGetXDataValue(blockReference.XData, CadPointBlockXData.PointNumberPrefix, "Default");
-        var currentDescription = TryGetXDataValue(blockReference.XData, CadPointBlockXData.DescriptionPrefix, string.Empty);
+        var currentType = TryGetXDataValue(blockReference.XData, CadPointBlockXData.PointTypePrefix, "Default");
+        var currentTinable = TryGetXDataValue(blockReference.XData, CadPointBlockXData.TinablePrefix, string.Empty);
         
-        blockReference.SetXData(BuildPointXData(editedEntry.PointNumber, editedEntry.Description, editedEntry.PointGroup, editedEntry.Elevation, currentNumber, currentDescription));
+        blockReference.SetXData(BuildPointXData(editedEntry.PointNumber, editedEntry.Description, editedEntry.PointGroup, editedEntry.Elevation, currentType, currentTinable));
     }
 
     private static void CreateNewPoint(CadDrawing modelSpace, PointListNewEntry newEntry, ScBlockDefinition template)
@@ -198,16 +198,16 @@ public sealed class PointListBlockSync
             ScPoint.PreciseDistance(text.InsertionPoint, pointReference.InsertionPoint) <= maxDistance);
     }
 
-    private static CadXData BuildPointXData(string pointNumber, string description, string pointGroup, double elevation, string currentNumber, string currentDescription)
+    private static CadXData BuildPointXData(string pointNumber, string description, string pointGroup, double elevation, string currentType, string currentTinable)
     {
         return new CadXData
         {
             ApplicationName = CadPointBlockXData.ApplicationName,
             Items =
             [
-                CadXDataItem.FromString($"{CadPointBlockXData.ElevationPrefix}{pointGroup}"),
-                CadXDataItem.FromString($"{CadPointBlockXData.CodePrefix}{currentNumber}"),
-                CadXDataItem.FromString($"{CadPointBlockXData.PointGroupPrefix}{currentDescription}"),
+                CadXDataItem.FromString($"{CadPointBlockXData.PointGroupPrefix}{pointGroup}"),
+                CadXDataItem.FromString($"{CadPointBlockXData.PointTypePrefix}{currentType}"),
+                CadXDataItem.FromString($"{CadPointBlockXData.TinablePrefix}{currentTinable}"),
                 CadXDataItem.FromString($"{CadPointBlockXData.PointNumberPrefix}{pointNumber}"),
                 CadXDataItem.FromString($"{CadPointBlockXData.DescriptionPrefix}{description}"),
                 CadXDataItem.FromDouble(elevation)

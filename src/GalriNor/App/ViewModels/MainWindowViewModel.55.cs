@@ -1,14 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
+using Alignment;
 using CloudSync2;
 using Collections;
 using Subdivision;
 using GalriNor.App.CAD.Commands;
+using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Gnss;
 using GalriNor.App.Models.Survey;
+using GalriNor.App.Services.Survey;
 
 namespace GalriNor.App.ViewModels;
 
@@ -136,6 +140,20 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Dictionary<string, string> dictionary = SidecarStore.CollectStringValues(document.NodSidecarData, "grid_convergence");
         GridConvergenceDialogViewModel gridConvergenceDialog = new GridConvergenceDialogViewModel(dictionary);
         GridConvergenceDialogResult result = await ShowGridConvergenceDialogAsync(gridConvergenceDialog);
+        // Calculate runs the calculator on the dialog's settings and base point, puts the result in
+        // the dialog and shows it again.
+        while (result?.Action == GridConvergenceDialogAction.Calculate)
+        {
+            double.TryParse(gridConvergenceDialog.BasePointEasting, NumberStyles.Float, CultureInfo.InvariantCulture, out double easting);
+            double.TryParse(gridConvergenceDialog.BasePointNorthing, NumberStyles.Float, CultureInfo.InvariantCulture, out double northing);
+            ApmGridConvergenceResult convergence = new GridConvergenceCalculator().Calculate(ApmGridConvergenceSettings.FromDictionary(gridConvergenceDialog.ExportSettings()), new ScPoint(easting, northing, 0d));
+            gridConvergenceDialog.LatitudeUsed = convergence.LatitudeUsedDeg.ToString("F6", CultureInfo.InvariantCulture);
+            gridConvergenceDialog.LongitudeUsed = convergence.LongitudeUsedDeg.ToString("F6", CultureInfo.InvariantCulture);
+            gridConvergenceDialog.Convergence = convergence.ConvergenceDeg.ToString("F6", CultureInfo.InvariantCulture);
+            gridConvergenceDialog.AppliedRotation = convergence.AppliedRotationDeg.ToString("F6", CultureInfo.InvariantCulture);
+            result = await ShowGridConvergenceDialogAsync(gridConvergenceDialog);
+        }
+
         // Null and an explicit Cancel are treated alike, and nothing is written to the sidecar in
         // either case.
         if (result == null || result.Action == GridConvergenceDialogAction.Cancel)

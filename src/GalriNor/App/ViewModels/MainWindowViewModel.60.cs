@@ -210,8 +210,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         CommandLineService.Record(StringTable.PlanCertificationModePrefix() + GetPlanCertificationText(result.Mode) + StringTable.ClosingSuffix());
+        // The dialog's Titled is the service's title mode C; the dialog's other modes name no mode
+        // of the service and are passed as they are.
         commandDispatcher2.StartCommand(
-            new PlanCertificationCommand(Engine, CommandLineService, context.Document.NodSidecarData, result.Mode, null, workflowName, context.Names),
+            new PlanCertificationCommand(Engine, CommandLineService, context.Document.NodSidecarData, result.Mode == PlanCertificationMode.Titled ? PlanCertificationMode.C : result.Mode, null, workflowName, context.Names),
             DialogFieldKind.Extra,
             false);
         RefreshViewState();

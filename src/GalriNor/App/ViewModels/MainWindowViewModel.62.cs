@@ -145,7 +145,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 var dialogResult = await ShowSideshotEncoderDialogAsync(dialogViewModel);
 
                 if (dialogResult == null ||
-                    dialogResult.Action == SideshotEncoderDialogAction.Cancel)
+                    dialogResult.Action is SideshotEncoderDialogAction.Cancel or SideshotEncoderDialogAction.Close)
                 {
                     CommandLineService.Record(global::Localization.StringTable.FKp());
                     commandCompleted?.Invoke();
@@ -154,7 +154,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
                 // Picking a station happens on the canvas, so the dialog loop ends here and the
                 // pick is handed the current request to continue from.
-                if (dialogResult.Action == SideshotEncoderDialogAction.InsertLabelType)
+                if (dialogResult.Action is SideshotEncoderDialogAction.InsertLabelType or SideshotEncoderDialogAction.PickStation)
                 {
                     StartSideshotStationPick(dialogResult.Request);
                     break;

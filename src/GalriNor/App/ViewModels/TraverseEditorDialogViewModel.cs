@@ -681,11 +681,7 @@ public sealed class TraverseEditorDialogViewModel : ViewModelBase
                 continue;
             }
 
-            var azimuthRadians = azimuth * Math.PI / 180d;
-            var deltaNorthing = distance * Math.Cos(azimuthRadians);
-            var deltaEasting = distance * Math.Sin(azimuthRadians);
-            northing += deltaNorthing;
-            easting += deltaEasting;
+            (northing, easting) = ApplyTraverseVector(northing, easting, azimuth, distance);
             row.Northing = northing.ToString(EncodingSettings.CoordinateFormat, CultureInfo.InvariantCulture);
             row.Easting = easting.ToString(EncodingSettings.CoordinateFormat, CultureInfo.InvariantCulture);
         }

@@ -1,0 +1,114 @@
+using System.Reflection;
+using Avalonia.Headless.XUnit;
+using GalriNor.App.Models.Survey;
+using GalriNor.App.ViewModels;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+/// <summary>
+/// Survey tools run from their handlers in the main window's view model, with the dialogs answered
+/// as a user would.
+/// </summary>
+[Collection(UserFolderCollection.Name)]
+public class SurveyToolTests
+{
+    /// <summary>
+    /// Four legs typed into the traverse editor (azimuths from south) miss the start by N 0.02,
+    /// E -0.03; the compass adjustment closes the loop and moves the first station to N 899.995.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TraverseEditorShowsClosureAndCompassAdjustsTheLegs()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        TraverseEditorDialogViewModel? editor = null;
+        (string, string)? closure = null;
+        viewModel.ShowTraverseEditorDialogAsync = dialog =>
+        {
+            editor = dialog;
+            dialog.Encoding = true;
+            dialog.StartingTraverseNumber = "1";
+            dialog.StartingNorthing = "1000";
+            dialog.StartingEasting = "1000";
+            dialog.LoadRows([Leg("0", "100"), Leg("90", "100"), Leg("180", "100.02"), Leg("270", "99.97")]);
+            closure = (dialog.ErrorNorthing, dialog.ErrorEasting);
+            dialog.CompassAdjustment = true;
+            dialog.AdjustCommand.Execute(null);
+            return Task.FromResult(dialog.BuildResult(TraverseEditorDialogAction.Close));
+        };
+
+        await Handler(viewModel, "RunWorkflowAsync", [typeof(OneProcessWorkflowTraverseState)], [null]);
+
+        Assert.Equal(("0.020", "-0.030"), closure);
+        Assert.Equal(("899.995", "1000.007"), (editor!.Rows[0].Northing, editor.Rows[0].Easting));
+        Assert.Equal(("1000.000", "1000.000"), (editor.Rows[3].Northing, editor.Rows[3].Easting));
+        Assert.Equal("0.000", editor.LinearError);
+    }
+
+    /// <summary>
+    /// Points imported from a file (one bad line is skipped) show in the point list with their
+    /// number, description and group, and an edited point stays in the list after Apply.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ImportedPointsShowInThePointListAndStayAfterApply()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        string file = Path.Combine(home.Root, "points.csv");
+        File.WriteAllLines(file, ["P1,1000,2000,10.5,TREE", "P2,1010,2020,11,POST", "P3,x,2030,12,BAD"]);
+        var request = new ImportTopoPointsRequest { PointFile = file, PointFormat = "NEZ", PointGroup = "TOPO", BlockSize = "1", MappingFile = "" };
+        await Handler(viewModel, "ImportTopoPointsAsync", [typeof(ImportTopoPointsRequest), typeof(IProgress<string>)], request, new Progress<string>());
+        var lists = new List<string[]>();
+        viewModel.ShowPointListDialogAsync = dialog =>
+        {
+            lists.Add([.. dialog.AllRows.Select(row => $"{row.PointNumber} {row.Northing} {row.Description} {row.Group}")]);
+            if (lists.Count == 1)
+            {
+                dialog.AllRows[0].Description = "OAK";
+                dialog.AllRows[0].Northing = "1005";
+                dialog.ApplyCommand.Execute(null);
+            }
+
+            return Task.FromResult(true);
+        };
+
+        await Handler(viewModel, "ShowPointListAsync", Type.EmptyTypes);
+        await Handler(viewModel, "ShowPointListAsync", Type.EmptyTypes);
+
+        Assert.Equal(["P1 1000 TREE TOPO", "P2 1010 POST TOPO"], lists[0]);
+        Assert.Equal(["P1 1005 OAK TOPO", "P2 1010 POST TOPO"], lists[1]);
+    }
+
+    /// <summary>
+    /// Calculate in the grid convergence dialog shows the convergence of its base point when the
+    /// dialog opens again: 0.5 degrees east of the zone's meridian at 14.5 N it is
+    /// atan(tan 0.5 * sin 14.5) = 0.125193 degrees.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task GridConvergenceCalculateShowsTheResultInTheDialog()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        var shown = new List<string>();
+        viewModel.ShowGridConvergenceDialogAsync = dialog =>
+        {
+            shown.Add($"{dialog.Convergence} {dialog.LatitudeUsed} {dialog.LongitudeUsed}");
+            GridConvergenceDialogResult? result = null;
+            dialog.RequestClose += closed => result = closed;
+            dialog.BasePointEasting = "553896.7816";
+            dialog.BasePointNorthing = "1603546.4413";
+            (shown.Count == 1 ? dialog.CalculateCommand : dialog.CloseCommand).Execute(null);
+            return Task.FromResult(result);
+        };
+
+        await Handler(viewModel, "ShowGridConvergenceAsync", Type.EmptyTypes);
+
+        Assert.Equal(["0.000000  ", "0.125193 14.500000 125.500000"], shown);
+    }
+
+    private static TraverseEditorRowSnapshot Leg(string azimuth, string distance) => new("", "", azimuth, distance, "", "");
+
+    private static Task Handler(MainWindowViewModel viewModel, string name, Type[] parameters, params object?[] arguments) =>
+        (Task)typeof(MainWindowViewModel).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, parameters)!.Invoke(viewModel, arguments)!;
+}
