@@ -32,7 +32,8 @@ public static class Labels
     public const string TextLabel = "Text";
 
     /// <summary>
-    /// Profile names, group ids, dock zones and orientations stored in toolbar layouts.
+    /// Profile names, group ids, dock zones and orientations stored in toolbar layouts. The group ids
+    /// are the menu labels, in the order the default profile lists the groups.
     /// </summary>
     public static class Toolbar
     {
@@ -51,30 +52,30 @@ public static class Labels
         public const string OrientationHorizontal = "Horizontal";
         public const string OrientationVertical = "Vertical";
 
-        public const string GroupProposed = "Proposed";
-        public const string GroupSurfaces = "Surfaces";
-        public const string GroupPoints = "Points";
-        public const string GroupTins = "Tins";
-        public const string GroupWasteDump = "WasteDump";
-        public const string GroupSections = "Sections";
-        public const string GroupGradient = "Gradient";
-        public const string GroupPlaneAnalysis = "PlaneAnalysis";
-        public const string GroupNavigate = "Navigate";
-        public const string GroupRotate = "Rotate";
-        public const string GroupPositions = "Positions";
-        public const string GroupTinGrid = "TinGrid";
-        public const string GroupTinDepth = "TinDepth";
-        public const string GroupIsopachs = "Isopachs";
-        public const string GroupVolume = "Volume";
-        public const string GroupFill = "Fill";
-        public const string GroupCut = "Cut";
-        public const string GroupProfiles = "Profiles";
-        public const string GroupCrossSection = "CrossSection";
-        public const string GroupObjects = "Objects";
-        public const string GroupCurves = "Curves";
-        public const string GroupCivil3D = "Civil3D";
-        public const string GroupText = "Text";
-        public const string GroupDrafting = "Drafting";
-        public const string GroupViewCube = "ViewCube";
+        public static readonly string GroupProposed = MenuNames.MenuLabels[0];
+        public static readonly string GroupSurfaces = MenuNames.MenuLabels[1];
+        public static readonly string GroupPoints = MenuNames.MenuLabels[2];
+        public static readonly string GroupTins = MenuNames.MenuLabels[3];
+        public static readonly string GroupWasteDump = MenuNames.MenuLabels[4];
+        public static readonly string GroupSections = MenuNames.MenuLabels[5];
+        public static readonly string GroupGradient = MenuNames.MenuLabels[6];
+        public static readonly string GroupPlaneAnalysis = MenuNames.MenuLabels[7];
+        public static readonly string GroupNavigate = MenuNames.MenuLabels[8];
+        public static readonly string GroupRotate = MenuNames.MenuLabels[9];
+        public static readonly string GroupPositions = MenuNames.MenuLabels[10];
+        public static readonly string GroupTinGrid = MenuNames.MenuLabels[11];
+        public static readonly string GroupTinDepth = MenuNames.MenuLabels[12];
+        public static readonly string GroupIsopachs = MenuNames.MenuLabels[13];
+        public static readonly string GroupVolume = MenuNames.MenuLabels[14];
+        public static readonly string GroupFill = MenuNames.MenuLabels[15];
+        public static readonly string GroupCut = MenuNames.MenuLabels[16];
+        public static readonly string GroupProfiles = MenuNames.MenuLabels[17];
+        public static readonly string GroupCrossSection = MenuNames.MenuLabels[18];
+        public static readonly string GroupObjects = MenuNames.MenuLabels[19];
+        public static readonly string GroupCurves = MenuNames.MenuLabels[20];
+        public static readonly string GroupCivil3D = MenuNames.MenuLabels[21];
+        public static readonly string GroupText = MenuNames.MenuLabels[22];
+        public static readonly string GroupDrafting = MenuNames.MenuLabels[23];
+        public static readonly string GroupViewCube = MenuNames.MenuLabels[24];
     }
 }

@@ -33,8 +33,8 @@ namespace GalriNor.App
                 return 0;
             }
 
-            // Unlike the switch above, this one does not return; startup continues after logging
-            // the shutdown.
+            // Unlike the switch above, this one does not return; startup continues, and the
+            // shutdown is logged when the process ends.
             if (args.Any(arg => string.Equals(arg, StringTable.dlQ(), StringComparison.OrdinalIgnoreCase)))
             {
                 AppLogger.LogShutdown();

@@ -10,21 +10,21 @@ namespace GalriNor.App.ViewModels;
 
 /// <summary>
 /// Help browser whose visible list is always the catalog search for the current text and category,
-/// with "전체" meaning no category filter.
+/// with the catalog's all-categories entry (StringTable.Wt) meaning no category filter.
 /// </summary>
 public sealed class CommandHelpBrowserViewModel : ViewModelBase
 {
     private readonly CommandHelpIndex helpCatalog;
     private string searchText = string.Empty;
-    private string selectedCategory = "전체";
+    private string selectedCategory = global::Localization.StringTable.Wt();
     private CommandHelpEntry? selectedEntry;
 
     public CommandHelpBrowserViewModel(CommandHelpIndex helpCatalog, string? initialCommand = null)
     {
         this.helpCatalog = helpCatalog;
-        // "전체" goes first, ahead of the sorted catalog categories, so it stays at the top of the
-        // list.
-        Categories.Add("전체");
+        // The all-categories entry goes first, ahead of the sorted catalog categories, so it
+        // stays at the top of the list.
+        Categories.Add(global::Localization.StringTable.Wt());
 
         foreach (string category in this.helpCatalog.Entries
                      .Select(static item => item.Category)
@@ -115,7 +115,7 @@ public sealed class CommandHelpBrowserViewModel : ViewModelBase
         }
 
         // A match clears both filters so the entry is listed whatever filter was active.
-        SelectedCategory = "전체";
+        SelectedCategory = global::Localization.StringTable.Wt();
         SearchText = string.Empty;
         // A refresh runs only when the setters above did not already bring the entry into the
         // list.

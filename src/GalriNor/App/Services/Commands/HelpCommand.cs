@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Localization;
 
 namespace GalriNor.App.Services.Commands;
 
@@ -10,7 +11,7 @@ public sealed class HelpCommand : IAppCommand
 {
     private readonly IReadOnlyCollection<string> _aliases = new[] { "?" };
 
-    public string Name => "HELP";
+    public string Name => StringTable.GetString5291();
 
     public IReadOnlyCollection<string> Aliases => _aliases;
 

@@ -1,0 +1,70 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using GalriNor.App;
+using GalriNor.App.Services.Commands;
+using GalriNor.App.ViewModels;
+using GalriNor.App.Views;
+using Localization;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+[Collection(UserFolderCollection.Name)]
+public class CommandRoutingTests
+{
+    /// <summary>
+    /// The standalone-licence command, a licence-exempt registry command handled by an app
+    /// command, typed by its registry name into the main window's command line: its handler opens
+    /// the standalone-licence dialog, and once that closes the command is recorded as handled.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task LegacyCommandTypedByItsRegistryNameOpensItsDialog()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(AppCommandFactory.CreateCommandDispatcher().TryResolve(StringTable.GetString5295(), out CadCommandInfo command));
+        Assert.Equal(CadCommandHandlerKind.LegacyPlaceholder, command.HandlerKind);
+        // The unlicensed start shows the same dialog as a reminder; it is closed first.
+        for (int quiet = 0; quiet < 10; quiet++)
+        {
+            foreach (StandaloneLicenseDialog reminder in window.OwnedWindows.OfType<StandaloneLicenseDialog>().ToList())
+            {
+                reminder.Close();
+                quiet = 0;
+            }
+
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.Empty(window.OwnedWindows.OfType<StandaloneLicenseDialog>());
+
+        TextBox commandBox = window.GetVisualDescendants().OfType<TextBox>().First(box => box.Name == "DockedCommandBox");
+        commandBox.Focus();
+        window.KeyTextInput(StringTable.GetString5295());
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        for (int wait = 0; wait < 100 && !window.OwnedWindows.OfType<StandaloneLicenseDialog>().Any(); wait++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        StandaloneLicenseDialog dialog = Assert.Single(window.OwnedWindows.OfType<StandaloneLicenseDialog>());
+        dialog.Close();
+        for (int wait = 0; wait < 100 && viewModel.CommandLine.ExecutedCommands.All(item => item.ResolvedCommand != command.Name); wait++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.Contains(viewModel.CommandLine.ExecutedCommands, item => item.ResolvedCommand == command.Name && item.Succeeded);
+        window.Hide();
+    }
+}
