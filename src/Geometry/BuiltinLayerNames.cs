@@ -7,6 +7,6 @@ public static class BuiltinLayerNames
 {
     public const string Alley = "Alley";
     public const string AreaLabel = "AreaLabel";
-    public const string Parcel = "Parcel";
+    public static string Parcel => Localization.StringTable.Wz();
     public const string Road = "Road";
 }

@@ -8,7 +8,7 @@ public static class ParcelKeys
     public const string AdfnLotArea = "AdfnLotArea";
     public const string AdfnLotNo = "AdfnLotNo";
     public const string AdfnLotNoTag = "AdfnLotNoTag";
-    public const string App = ParcelImport.LotInfoContract.LegacyApplicationName;
+    public static string App => ParcelImport.LotInfoContract.LegacyApplicationName;
     public const string Application = "Application";
     public const string Area = "Area";
     public const string Block = "Block";

@@ -7,10 +7,10 @@ public static class DeedLandConstants
 {
     public const string DefaultClaimantFallback = "";
     public const string DefaultSimpleLotNumber = "1";
-    public const string LayerBoundary = "LayerBoundary";
-    public const string LayerLabel = "LayerLabel";
-    public const string LayerMarking = "LayerMarking";
-    public const string LayerOnLineToLineInside = "LayerOnLineToLineInside";
-    public const string LayerOnLineToLineOutside = "LayerOnLineToLineOutside";
-    public const string LayerOnLineToPoint = "LayerOnLineToPoint";
+    public static string LayerBoundary => Localization.StringTable.jG();
+    public static string LayerLabel => Localization.StringTable.jF();
+    public static string LayerMarking => Localization.StringTable.jq();
+    public static string LayerOnLineToLineInside => Localization.StringTable.jI();
+    public static string LayerOnLineToLineOutside => Localization.StringTable.jJ();
+    public static string LayerOnLineToPoint => Localization.StringTable.jH();
 }

@@ -9,7 +9,7 @@ public static class LotInfoContract
     public const string BlockDefaultPrefix = "BlockDefaultPrefix";
     public const string BlockPrefix = "BlockPrefix";
     public const string BlockSimplePrefix = "BlockSimplePrefix";
-    public const string LegacyApplicationName = "LegacyApplicationName";
+    public static string LegacyApplicationName => Localization.StringTable.bLc();
     public const string LegacyLotNumberPrefix = "LegacyLotNumberPrefix";
     public const string ParcelProcedurePrefix = "ParcelProcedurePrefix";
     public const string ParcelProcPrefix = "ParcelProcPrefix";

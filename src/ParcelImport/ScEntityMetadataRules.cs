@@ -5,5 +5,5 @@ namespace ParcelImport;
 /// </summary>
 public static class ScEntityMetadataRules
 {
-    public const string XDataNamespace = "XDataNamespace";
+    public static string XDataNamespace => Localization.StringTable.bLc();
 }

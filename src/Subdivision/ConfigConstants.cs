@@ -6,7 +6,7 @@ namespace Subdivision
     public static class ConfigConstants
     {
         public const string CustomDescriptionSuffix = "_Description";
-        public const string DefaultStationDescription = "DefaultStationDescription";
+        public static string DefaultStationDescription => Localization.StringTable.mh();
         public const string FileTimestampFormat = "O";
         public const string JsonPropertyAttributeTag = "JsonPropertyAttributeTag";
         public const string JsonPropertyDescription = "JsonPropertyDescription";
@@ -43,7 +43,7 @@ namespace Subdivision
         public const string SidecarKeySpecialDiameter = "SidecarKeySpecialDiameter";
         public const string SidecarKeySpecialZero = "SidecarKeySpecialZero";
         public const string SidecarKeyStationCategory = "SidecarKeyStationCategory";
-        public const string SidecarKeyStationDescription = "SidecarKeyStationDescription";
+        public static string SidecarKeyStationDescription => Localization.StringTable.cp();
         public const string SidecarKeyStationDescriptionKetentuan = "SidecarKeyStationDescriptionKetentuan";
         public const string SidecarKeyStationIdentity = "SidecarKeyStationIdentity";
         public const string SidecarKeyStationLabel = "SidecarKeyStationLabel";

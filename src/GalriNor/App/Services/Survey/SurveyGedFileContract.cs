@@ -24,7 +24,7 @@ public static class SurveyGedFileContract
 /// </summary>
 public static class SurveyXDataSchema
 {
-    public const string ApplicationName = LotInfoContract.LegacyApplicationName;
+    public static string ApplicationName => LotInfoContract.LegacyApplicationName;
 
     public const string SourceGuiGedImport = LotInfoContract.AppTag;
 }
