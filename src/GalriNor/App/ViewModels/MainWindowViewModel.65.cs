@@ -105,8 +105,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument activeDocument = documentService.ActiveDocument;
         TitleTechDescService workflow = new TitleTechDescService();
         string selectedLot = null;
-        // The dialog reopens until it is closed or cancelled, or until Generate runs without
-        // throwing. Print, Preview and failed actions all come back here.
+        // The dialog reopens until it is closed or cancelled, or until Generate or Save runs without
+        // throwing. The refresh, Print, Preview and failed actions all come back here.
         while (true)
         {
             // A new view model is built on every pass. Only the lot number carries over, and the
@@ -130,12 +130,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 switch (result.Action)
                 {
                     case TitleTechDescDialogAction.Generate:
+                    case TitleTechDescDialogAction.Save:
                         summary = workflow.SaveTitleTechDescRequest(activeDocument, result.Request);
                         break;
                     case TitleTechDescDialogAction.Print:
+                    case TitleTechDescDialogAction.RefreshBoundary:
                         summary = workflow.BuildSummary(activeDocument);
                         break;
                     case TitleTechDescDialogAction.Preview:
+                    case TitleTechDescDialogAction.RefreshOct:
                         summary = workflow.ClearTitleData(activeDocument);
                         break;
                     default:
@@ -149,7 +152,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     CommandLineService.Record(summary);
                     await ShowMessageAsync.Invoke(StringTable.bAW(), summary);
                 }
-                if (result.Action == TitleTechDescDialogAction.Generate)
+                if (result.Action is TitleTechDescDialogAction.Generate or TitleTechDescDialogAction.Save)
                 {
                     RefreshViewState();
                     commandCompleted?.Invoke();
@@ -161,8 +164,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 CommandLineService.Record(StringTable.FkX() + ex.Message);
                 await ShowMessageAsync.Invoke(StringTable.eQ(), StringTable.Fkx() + ex.Message);
             }
-            // After Preview the next dialog starts with no preselected lot.
-            if (result.Action == TitleTechDescDialogAction.Preview)
+            // After Preview or RefreshOct the next dialog starts with no preselected lot.
+            if (result.Action is TitleTechDescDialogAction.Preview or TitleTechDescDialogAction.RefreshOct)
                 selectedLot = null;
         }
     }

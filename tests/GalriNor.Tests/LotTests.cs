@@ -1,0 +1,152 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using GalriNor.App.CAD.Entities;
+using GalriNor.App.Models.Survey;
+using GalriNor.App.Services.Commands;
+using GalriNor.App.ViewModels;
+using GalriNor.App.Views;
+using Localization;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+[Collection(UserFolderCollection.Name)]
+public class LotTests
+{
+    /// <summary>
+    /// Three closed polylines (30x20, 30x20, 15x20) are made into lots 1-3 with the lot-info
+    /// command, answering its dialog through the view model and picking each outline and its
+    /// first corner on the command line; the tech desc along the boundary then lists the three
+    /// lots, lot 1 with area 600 and courses 20/30/20/30.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task LotInfoMakesLotsThatTheBoundaryTechDescLists()
+    {
+        using var home = new UserFolderScope();
+        var vm = new MainWindowViewModel(null, null, null, null, null, null, null);
+        foreach (var (left, right) in new[] { (0d, 30d), (30d, 60d), (60d, 75d) })
+        {
+            vm.Engine.AddEntityWithUndo(new ScPolyline(
+                [new ScPoint(left, 0, 0), new ScPoint(right, 0, 0), new ScPoint(right, 20, 0), new ScPoint(left, 20, 0)], "0", isClosed: true));
+        }
+
+        var lotNumbers = new Queue<string>(["1", "2", "3"]);
+        int shown = 0;
+        vm.ShowLotInfoDialogAsync = dialog =>
+        {
+            shown++;
+            var closed = new TaskCompletionSource<LotInfoDialogResult?>();
+            // The workflow shows the same view model again, so earlier handlers stay attached.
+            dialog.RequestClose += result => closed.TrySetResult(result);
+            if (lotNumbers.Count == 0)
+            {
+                dialog.CloseCommand.Execute(null);
+                return closed.Task;
+            }
+
+            dialog.LotNumber = lotNumbers.Dequeue();
+            dialog.SelectedParcelClass = StringTable.jG();
+            dialog.OkCommand.Execute(null);
+            return closed.Task;
+        };
+        Task lotInfo = vm.StartLotInfoAsync();
+        string[][] lots = [["0,10", "0,0"], ["45,20", "30,0"], ["75,10", "60,0"]];
+        for (int lot = 0; lot < lots.Length; lot++)
+        {
+            await Settle(() => shown > lot);
+            foreach (string pick in lots[lot])
+            {
+                vm.CommandManager.SubmitInput(pick);
+            }
+        }
+
+        await Settle(() => lotInfo.IsCompleted);
+        Assert.True(lotInfo.IsCompleted);
+
+        TechDescBoundaryDialogViewModel? techDesc = null;
+        vm.ShowTechDescBoundaryDialogAsync = dialog =>
+        {
+            techDesc = dialog;
+            return Task.FromResult<TechDescBoundaryDialogResult>(null!);
+        };
+        await vm.StartBoundaryTdAsync();
+
+        Assert.NotNull(techDesc);
+        Assert.Equal(["1", "2", "3"], techDesc!.LotNumbers);
+        Assert.Equal("1", techDesc.LotNumber);
+        Assert.Equal(600d, techDesc.Area);
+        // The first row ties the lot to its reference point; the courses follow.
+        Assert.Equal(["20", "30", "20", "30"], techDesc.Rows.Skip(1).Take(4).Select(row => row.Distance));
+    }
+
+    /// <summary>
+    /// The one-process workflow dialog, opened from the main window's handler: clicking the
+    /// parcel-structure step and then its lot-info button runs the lot-info workflow, whose
+    /// dialog opens; the workflow reports the action finished.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task OneProcessDialogRunsTheSelectedStepsAction()
+    {
+        using var home = new UserFolderScope();
+        var vm = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var owner = new Window { Width = 800, Height = 600 };
+        owner.Show();
+        OneProcessWorkflowDialog? window = null;
+        vm.ShowOneProcessWorkflowDialogAsync = dialogViewModel =>
+        {
+            window = new OneProcessWorkflowDialog(dialogViewModel);
+            return window.ShowDialog<bool?>(owner);
+        };
+        int lotInfoDialogs = 0;
+        vm.ShowLotInfoDialogAsync = _ =>
+        {
+            lotInfoDialogs++;
+            return Task.FromResult<LotInfoDialogResult?>(null);
+        };
+        var context = (AppCommandContext)typeof(MainWindowViewModel)
+            .GetMethod("BuildCommandContext", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(vm, [false])!;
+        Task workflow = context.ShowOneProcessWorkflowAsync();
+        Dispatcher.UIThread.RunJobs();
+        var dialog = (OneProcessWorkflowDialogViewModel)window!.DataContext!;
+
+        // The dialog is taller than the headless screen, so its buttons are pressed through the
+        // command and parameter they carry.
+        Press(window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, dialog.Steps[3].DisplayText)));
+        Assert.Equal(3, dialog.SelectedStepIndex);
+        Button lotInfo = window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.CommandParameter, OneProcessWorkflowActions.LotInfo));
+        Assert.True(lotInfo.IsEffectivelyVisible);
+        Press(lotInfo);
+        await Settle(() => lotInfoDialogs > 0 && !dialog.IsBusy);
+
+        Assert.Equal(1, lotInfoDialogs);
+        Assert.Equal(OneProcessWorkflowActions.LotInfo + StringTable.FNF(), dialog.StatusText);
+        window.Close();
+        await Settle(() => workflow.IsCompleted);
+        Assert.True(workflow.IsCompleted);
+    }
+
+    private static async Task Settle(Func<bool> done)
+    {
+        for (int wait = 0; wait < 200 && !done(); wait++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Press(Button button)
+    {
+        Assert.True(button.Command!.CanExecute(button.CommandParameter));
+        button.Command.Execute(button.CommandParameter);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
