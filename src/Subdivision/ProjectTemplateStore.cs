@@ -7,11 +7,13 @@ using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Services.Survey;
 using Localization;
+using ParcelImport;
 
 namespace Subdivision;
 
 /// <summary>
-/// The tabular technical description: one table per lot (closed polyline) with its corners,
+/// The tabular technical description: one table per lot (a closed polyline that lot information
+/// marks, under its lot number) with its corners,
 /// bearings and distances and its area, under the plan details of the request. Road lots and
 /// alleys are told apart by the layers that the area summary uses for them; every other lot is a
 /// resultant lot, and a block lot when it lies on the selected block's layer (every resultant lot
@@ -23,7 +25,7 @@ public sealed class ProjectTemplateStore
     {
         ArgumentNullException.ThrowIfNull(document);
         ArgumentNullException.ThrowIfNull(request);
-        List<ScPolyline> lots = SurveyReportDocument.Parcels(document.Engine.Entities).ToList();
+        List<ScPolyline> lots = SurveyReportDocument.Parcels(document.Engine.Entities).Where(lot => LotInfoBuilder.TryReadLotInfo(lot, out _)).ToList();
         if (lots.Count == 0)
         {
             return TabularTechDescExportResult.CreateFailure("No lot (closed polyline) was found in the drawing.");
@@ -44,12 +46,11 @@ public sealed class ProjectTemplateStore
         AddIfPresent(report, "Approved", request.ApprovedDateText);
         AddIfPresent(report, "Procedure", request.Procedure);
         AddIfPresent(report, "Block", request.SelectedBlock);
-        int lotNumber = 0;
         foreach (ScPolyline lot in lots)
         {
-            lotNumber++;
+            LotInfoBuilder.TryReadLotInfo(lot, out var lotInfo);
             double area = Math.Abs(AreaCalculator.PolylineArea(lot));
-            report.Paragraph("Lot " + lotNumber.ToString(CultureInfo.InvariantCulture) + " (" + lot.LayerName + "), area "
+            report.Paragraph("Lot " + lotInfo.LotNumber + " (" + lot.LayerName + "), area "
                 + area.ToString("N2", CultureInfo.InvariantCulture) + " sq m", bold: true);
             report.Table(
                 new[] { "Line", "Bearing", "Distance", "Northing", "Easting" },

@@ -15,10 +15,11 @@ namespace Subdivision;
 
 /// <summary>
 /// Builds one sketch plan per parcel: a project drawing holding the parcel's boundary with a
-/// bearing and distance label on each line and, as the dialog asks, its parcel number and area.
-/// The parcels are the closed polylines of the drawing, or the picked boundary lines when the
-/// dialog chose to process a selection. A parcel that cannot be written is counted as failed and
-/// the others go on.
+/// bearing and distance label on each line and, as the dialog asks, its parcel number and area,
+/// then the certification status and the date prepared. The parcels are the closed polylines on
+/// the lot layers of the chosen procedure, or the picked boundary lines when the dialog chose to
+/// process a selection. Labels follow the fixed scale, or the drawing's plot scale when the scale
+/// is not fixed. A parcel that cannot be written is counted as failed and the others go on.
 /// </summary>
 public sealed class SketchPlanBuilder
 {
@@ -40,7 +41,9 @@ public sealed class SketchPlanBuilder
     {
         ArgumentNullException.ThrowIfNull(drawing);
         ArgumentNullException.ThrowIfNull(options);
-        List<ScPolyline> parcels = (selectedBoundaryLines ?? SurveyReportDocument.Parcels(drawing.Entities).ToList())
+        bool complexProcedure = options.Procedure.Equals(Localization.StringTable.WI(), StringComparison.OrdinalIgnoreCase);
+        List<ScPolyline> parcels = (selectedBoundaryLines ?? SurveyReportDocument.Parcels(drawing.Entities)
+                .Where(polyline => new ParcelImport.LotInfoBuilder().HasLayerName(polyline.LayerName, complexProcedure)).ToList())
             .Where(polyline => polyline.IsClosed && polyline.Vertices.Count > 2)
             .ToList();
         string folder = ResolveOutputFolder(options, drawingFilePath);
@@ -51,7 +54,8 @@ public sealed class SketchPlanBuilder
 
         Directory.CreateDirectory(folder);
         // Label height follows the plot scale: 1:1000 gives 2.5 units, as on the plotted sheet.
-        float textHeight = (float)(ParseScale(options.FixedScale) / 400.0);
+        bool fixedScale = options.ScaleMode.Equals(Localization.StringTable.Wm(), StringComparison.OrdinalIgnoreCase);
+        float textHeight = (float)(ParseScale(fixedScale ? options.FixedScale : SidecarStore.GetPrimaryLabel(sidecar)) / 400.0);
         string stem = string.IsNullOrWhiteSpace(drawingFilePath) ? "SketchPlan" : Path.GetFileNameWithoutExtension(drawingFilePath);
         var outputFiles = new List<string>();
         var messages = new List<string>();
@@ -101,6 +105,8 @@ public sealed class SketchPlanBuilder
             string area = Math.Abs(AreaCalculator.PolylineArea(parcel)).ToString("N2", CultureInfo.InvariantCulture) + " sq m";
             entities.Add(new ScDText(centre.Translate(0.0, -2.0 * textHeight), area, textHeight, SketchLayer, "ByLayer", "ByLayer"));
         }
+        entities.Add(new ScDText(centre.Translate(0.0, -4.0 * textHeight), options.CertificationStatus, textHeight, SketchLayer, "ByLayer", "ByLayer"));
+        entities.Add(new ScDText(centre.Translate(0.0, -6.0 * textHeight), options.DatePrepared, textHeight, SketchLayer, "ByLayer", "ByLayer"));
         sketch.AddEntities(entities);
         return sketch;
     }

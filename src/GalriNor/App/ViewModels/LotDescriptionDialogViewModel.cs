@@ -12,28 +12,17 @@ namespace GalriNor.App.ViewModels;
 /// <summary>
 /// Dialog state for the lot description. The fields load from the lot description record stored in
 /// the drawing, under the keys the main window writes it with, so the dialog reopens with the last
-/// answers. The fields follow the request in order and are handed on as entered; OK hands back a Close result and Cancel a
-/// Cancel result, both carrying the request built from the current values.
+/// answers. A field is handed on to the request member of its own name; fields whose names no
+/// request member shares are not handed on. OK hands back a Close result and Cancel a Cancel
+/// result, both carrying the request built from the current values.
 /// </summary>
 public sealed class LotDescriptionDialogViewModel : ViewModelBase
 {
     public LotDescriptionDialogViewModel(CadNodSidecarData sidecarData)
     {
         var values = SidecarStore.CollectStringValues(sidecarData, NodDocSidecarRegistry.WriteLotDescriptionSheet);
-        TerrainLotNumber = GetValue(values, CadXDataAppIds.TdDescribableApprovedPlanNo);
-        TerrainPostalCode = GetValue(values, CadXDataAppIds.LotDescriptionCaseNo);
-        TerrainAddress = GetValue(values, CadXDataAppIds.LotDescriptionZone);
-        TerrainMunicipality = GetValue(values, CadXDataAppIds.LotDescriptionRuralCode);
-        TerrainLotNumberInGroup = GetValue(values, CadXDataAppIds.LotDescriptionBarangay);
-        TerrainPropertyId = GetValue(values, CadXDataAppIds.LotDescriptionMunicipalityCity);
-        TerrainCounty = GetValue(values, CadXDataAppIds.LotDescriptionProvince);
-        TerrainLotAreaHectares = GetValue(values, CadXDataAppIds.LotDescriptionDateSurveyed);
-        TerrainLotAreaSquareMeters = GetValue(values, CadXDataAppIds.TdDescribableApprovedDate);
-        CompileTransferPlace = GetValue(values, CadXDataAppIds.LotDescriptionPreparedBy);
-        CompileTransferReason = GetValue(values, CadXDataAppIds.LotDescriptionCheckedBy);
+        TerrainMunicipality = GetValue(values, CadXDataAppIds.LotDescriptionMunicipalityCity);
         CheckedByPosition = GetValue(values, CadXDataAppIds.LotDescriptionCheckedByPosition);
-        CompileMergedParcelsRatio = GetValue(values, CadXDataAppIds.TdDescribableApprovingSignatory);
-        CompileContributories = GetValue(values, CadXDataAppIds.TdDescribableOfficialDesignation);
         LotNumberLines = GetValue(values, CadXDataAppIds.LotNumberLineLimit);
         LotNumberTextHeight = GetValue(values, CadXDataAppIds.LotNumberTextHeight);
         ClaimantLines = GetValue(values, CadXDataAppIds.ClaimantLineLimit);
@@ -130,20 +119,8 @@ public sealed class LotDescriptionDialogViewModel : ViewModelBase
     {
         return new LotDescriptionRequest
         {
-            SurveyNumber = TerrainLotNumber,
-            CaseNumber = TerrainPostalCode,
-            Zone = TerrainAddress,
-            RuralCode = TerrainMunicipality,
-            Barangay = TerrainLotNumberInGroup,
-            MunicipalityCity = TerrainPropertyId,
-            Province = TerrainCounty,
-            DateSurveyed = TerrainLotAreaHectares,
-            DateApproved = TerrainLotAreaSquareMeters,
-            PreparedBy = CompileTransferPlace,
-            CheckedBy = CompileTransferReason,
+            MunicipalityCity = TerrainMunicipality,
             CheckedByPosition = CheckedByPosition,
-            ApprovedBy = CompileMergedParcelsRatio,
-            ApprovedByPosition = CompileContributories,
             Procedure = CompileTransferRatioValues ? StringTable.WI() : StringTable.Wg(),
             FormType = IsTransferEqually ? StringTable.AlternateFormType() : string.Empty,
             LotNumberLines = LotNumberLines,
