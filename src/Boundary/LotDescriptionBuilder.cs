@@ -119,9 +119,6 @@ public sealed class LotDescriptionBuilder
         List<string> missingTemplates)
     {
         var corrections = 0;
-        // Coordinates are written only on templates that have them. Decimals default to 2 and are
-        // capped at 8.
-        var coordinateDecimals = template.HasCoordinates ? ReadInt(lotFields, StringTable.CoordinateDecimalsKey(), 2) : 0;
         var belongingSubdivision = FormatLotLabel(lot);
         var claimant = string.IsNullOrWhiteSpace(lot.Claimant) ? StringTable.MissingValue() : lot.Claimant;
         var area = ComputeArea(lot.Polyline);

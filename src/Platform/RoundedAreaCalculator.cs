@@ -42,7 +42,6 @@ public sealed class RoundedAreaCalculator
 
     public string FormatRounded(double value, int decimals)
     {
-        decimals = Math.Clamp(decimals, 0, 15);
         return value.ToString(CultureInfo.CurrentCulture);
     }
 }

@@ -42,8 +42,9 @@ public sealed class SketchPlanBuilder
         ArgumentNullException.ThrowIfNull(drawing);
         ArgumentNullException.ThrowIfNull(options);
         bool complexProcedure = options.Procedure.Equals(Localization.StringTable.WI(), StringComparison.OrdinalIgnoreCase);
+        var lotInfoBuilder = new ParcelImport.LotInfoBuilder();
         List<ScPolyline> parcels = (selectedBoundaryLines ?? SurveyReportDocument.Parcels(drawing.Entities)
-                .Where(polyline => new ParcelImport.LotInfoBuilder().HasLayerName(polyline.LayerName, complexProcedure)).ToList())
+                .Where(polyline => lotInfoBuilder.HasLayerName(polyline.LayerName, complexProcedure)).ToList())
             .Where(polyline => polyline.IsClosed && polyline.Vertices.Count > 2)
             .ToList();
         string folder = ResolveOutputFolder(options, drawingFilePath);

@@ -1022,9 +1022,6 @@ public sealed class TitleBlockBuilder
             return value;
         }
 
-        // A value within 1e-9 of an integer is treated as whole so it takes the whole-number
-        // format.
-        bool isWholeNumber = Math.Abs(parsed - Math.Round(parsed)) < 1e-9d;
         return parsed.ToString(CultureInfo.InvariantCulture);
     }
 
@@ -1075,12 +1072,7 @@ public sealed class TitleBlockBuilder
 
     private static string FormatCoordinate(double coordinate, IReadOnlyDictionary<string, string> metadata)
     {
-        // The decimal count comes from metadata, clamped to 0..8. It defaults to 2 when missing or
-        // not an integer. The output uses the current culture, so the decimal separator follows
-        // the user's locale.
-        int decimals = int.TryParse(FirstNonEmpty(metadata, StringTable.BNz()), NumberStyles.Integer, CultureInfo.InvariantCulture, out int explicitDecimals)
-            ? Math.Clamp(explicitDecimals, 0, 8)
-            : 2;
+        // The output uses the current culture, so the decimal separator follows the user's locale.
         return coordinate.ToString(CultureInfo.CurrentCulture);
     }
 

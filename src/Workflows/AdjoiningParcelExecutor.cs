@@ -1756,7 +1756,6 @@ public sealed class AdjoiningParcelExecutor
         var center = ComputeCentroid(lot);
         var textHeight = GetScaledTextSize(sidecar, StringTable.btB(), 2f);
         var areaTextHeight = textHeight * 0.8f;
-        var areaDecimals = GetSidecarInt(sidecar, StringTable.BnA(), 0);
         var numberLabel = labelFactory.CreateText(document, center, StringTable.bta() + lotNumber, new LabelCreationOptions(
             StringTable.Wz(),
             textHeight,
@@ -2210,16 +2209,6 @@ public sealed class AdjoiningParcelExecutor
     private static double GetSidecarDouble(CadNodSidecarData sidecar, string key, double defaultValue)
     {
         if (!double.TryParse(GetSurveyPlanValue(sidecar, key), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
-        {
-            return defaultValue;
-        }
-
-        return value;
-    }
-
-    private static int GetSidecarInt(CadNodSidecarData sidecar, string key, int defaultValue)
-    {
-        if (!int.TryParse(GetSurveyPlanValue(sidecar, key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
         {
             return defaultValue;
         }

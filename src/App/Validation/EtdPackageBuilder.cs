@@ -750,10 +750,6 @@ public sealed class EtdPackageBuilder
 
     private static string ToPreciseString(double value, int decimals)
     {
-        decimals = Math.Clamp(decimals, 0, 8);
-        // This formats without rounding first, so .NET's own formatting decides midpoints;
-        // coordinates instead round away from zero explicitly. The two can differ in the last
-        // digit for the same value.
         return value.ToString(Culture);
     }
 

@@ -198,11 +198,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        int precision = SideshotEncoder.ReadPrecisionSetting(documentService.ActiveDocument.NodSidecarData);
         // The copy keeps the caller's request unchanged while the station coordinates are filled
-        // from the picked point. Northing is the point's Y and easting its X, formatted with the
-        // document precision in invariant culture so the decimal separator does not depend on
-        // locale.
+        // from the picked point. Northing is the point's Y and easting its X, formatted in
+        // invariant culture so the decimal separator does not depend on locale.
         SideshotEncoderRequest stationRequest = request with
         {
             StationNorthing = point.PreciseY.ToString(CultureInfo.InvariantCulture),
