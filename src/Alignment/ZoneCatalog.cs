@@ -60,4 +60,6 @@ internal static class ZoneCatalog
     /// (125°). That zone uses the same string-table name as the default Zone in the settings.
     /// </summary>
     public static TransverseMercatorZone FindZone(string name) => Zones.FirstOrDefault(zone => zone.ZoneName.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? Zones[^1];
+
+    public static TransverseMercatorZone ZoneAt(int index) => Zones.ElementAtOrDefault(index) ?? Zones[^1];
 }

@@ -81,9 +81,11 @@ public class SurveyToolTests
     }
 
     /// <summary>
-    /// Calculate in the grid convergence dialog shows the convergence of its base point when the
-    /// dialog opens again: 0.5 degrees east of the zone's meridian at 14.5 N it is
-    /// atan(tan 0.5 * sin 14.5) = 0.125193 degrees.
+    /// Calculate in the grid convergence dialog shows the convergence of its base point in the
+    /// zone picked from its list when the dialog opens again: 0.5 degrees east of zone III's
+    /// meridian (121) at 14.5 N it is atan(tan 0.5 * sin 14.5) = 0.125193 degrees, negated grid to
+    /// true, the same from a plane tie point at that position, and nothing for an unreadable
+    /// northing.
     /// </summary>
     [AvaloniaFact]
     public async Task GridConvergenceCalculateShowsTheResultInTheDialog()
@@ -91,20 +93,37 @@ public class SurveyToolTests
         using var home = new UserFolderScope();
         var viewModel = new MainWindowViewModel();
         var shown = new List<string>();
+        Action<GridConvergenceDialogViewModel>[] edits =
+        [
+            dialog => (dialog.SelectedZone, dialog.BasePointEasting, dialog.BasePointNorthing) = (dialog.ZoneOptions[2], "553896.7816", "1603546.4413"),
+            dialog => dialog.IsGridToTrue = true,
+            dialog => (dialog.IsPlaneCoordinateSystem, dialog.TiePointEasting, dialog.TiePointNorthing, dialog.TiePointLatitude, dialog.TiePointLongitude) = (true, "553896.7816", "1603546.4413", "14.5", "121.5"),
+            dialog => dialog.BasePointNorthing = "abc",
+        ];
         viewModel.ShowGridConvergenceDialogAsync = dialog =>
         {
-            shown.Add($"{dialog.Convergence} {dialog.LatitudeUsed} {dialog.LongitudeUsed}");
+            shown.Add($"{dialog.Convergence} {dialog.AppliedRotation} {dialog.LatitudeUsed} {dialog.LongitudeUsed} {dialog.StatusText}");
             GridConvergenceDialogResult? result = null;
             dialog.RequestClose += closed => result = closed;
-            dialog.BasePointEasting = "553896.7816";
-            dialog.BasePointNorthing = "1603546.4413";
-            (shown.Count == 1 ? dialog.CalculateCommand : dialog.CloseCommand).Execute(null);
+            if (shown.Count <= edits.Length)
+            {
+                edits[shown.Count - 1](dialog);
+            }
+
+            (shown.Count <= edits.Length ? dialog.CalculateCommand : dialog.CloseCommand).Execute(null);
             return Task.FromResult(result);
         };
 
         await Handler(viewModel, "ShowGridConvergenceAsync", Type.EmptyTypes);
 
-        Assert.Equal(["0.000000  ", "0.125193 14.500000 125.500000"], shown);
+        Assert.Equal(
+        [
+            "0.000000 0.000000   ",
+            "0.125193 0.125193 14.500000 121.500000 ",
+            "0.125193 -0.125193 14.500000 121.500000 ",
+            "0.125193 -0.125193 14.500000 121.500000 ",
+            "    abc",
+        ], shown);
     }
 
     private static TraverseEditorRowSnapshot Leg(string azimuth, string distance) => new("", "", azimuth, distance, "", "");

@@ -13,6 +13,7 @@ using GalriNor.App.Models;
 using GalriNor.App.Models.Gnss;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Survey;
+using Localization;
 
 namespace GalriNor.App.ViewModels;
 
@@ -141,16 +142,33 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         GridConvergenceDialogViewModel gridConvergenceDialog = new GridConvergenceDialogViewModel(dictionary);
         GridConvergenceDialogResult result = await ShowGridConvergenceDialogAsync(gridConvergenceDialog);
         // Calculate runs the calculator on the dialog's settings and base point, puts the result in
-        // the dialog and shows it again.
+        // the dialog and shows it again. A base point that does not parse, or settings the
+        // calculator rejects, leave the result empty and put the text or the calculator's message
+        // in the status.
         while (result?.Action == GridConvergenceDialogAction.Calculate)
         {
-            double.TryParse(gridConvergenceDialog.BasePointEasting, NumberStyles.Float, CultureInfo.InvariantCulture, out double easting);
-            double.TryParse(gridConvergenceDialog.BasePointNorthing, NumberStyles.Float, CultureInfo.InvariantCulture, out double northing);
-            ApmGridConvergenceResult convergence = new GridConvergenceCalculator().Calculate(ApmGridConvergenceSettings.FromDictionary(gridConvergenceDialog.ExportSettings()), new ScPoint(easting, northing, 0d));
-            gridConvergenceDialog.LatitudeUsed = convergence.LatitudeUsedDeg.ToString("F6", CultureInfo.InvariantCulture);
-            gridConvergenceDialog.LongitudeUsed = convergence.LongitudeUsedDeg.ToString("F6", CultureInfo.InvariantCulture);
-            gridConvergenceDialog.Convergence = convergence.ConvergenceDeg.ToString("F6", CultureInfo.InvariantCulture);
-            gridConvergenceDialog.AppliedRotation = convergence.AppliedRotationDeg.ToString("F6", CultureInfo.InvariantCulture);
+            ApmGridConvergenceResult? convergence = null;
+            gridConvergenceDialog.StatusText = string.Empty;
+            if (!double.TryParse(gridConvergenceDialog.BasePointEasting, NumberStyles.Float, CultureInfo.InvariantCulture, out double easting))
+                gridConvergenceDialog.StatusText = gridConvergenceDialog.BasePointEasting;
+            else if (!double.TryParse(gridConvergenceDialog.BasePointNorthing, NumberStyles.Float, CultureInfo.InvariantCulture, out double northing))
+                gridConvergenceDialog.StatusText = gridConvergenceDialog.BasePointNorthing;
+            else
+            {
+                try
+                {
+                    convergence = new GridConvergenceCalculator().Calculate(BuildGridConvergenceSettings(gridConvergenceDialog), new ScPoint(easting, northing, 0d));
+                }
+                catch (InvalidOperationException ex)
+                {
+                    gridConvergenceDialog.StatusText = ex.Message;
+                }
+            }
+
+            gridConvergenceDialog.LatitudeUsed = convergence?.LatitudeUsedDeg.ToString("F6", CultureInfo.InvariantCulture) ?? string.Empty;
+            gridConvergenceDialog.LongitudeUsed = convergence?.LongitudeUsedDeg.ToString("F6", CultureInfo.InvariantCulture) ?? string.Empty;
+            gridConvergenceDialog.Convergence = convergence?.ConvergenceDeg.ToString("F6", CultureInfo.InvariantCulture) ?? string.Empty;
+            gridConvergenceDialog.AppliedRotation = convergence?.AppliedRotationDeg.ToString("F6", CultureInfo.InvariantCulture) ?? string.Empty;
             result = await ShowGridConvergenceDialogAsync(gridConvergenceDialog);
         }
 
@@ -207,6 +225,32 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         RefreshViewState();
         commandCompleted?.Invoke();
+    }
+
+    /// <summary>
+    /// The dialog's five zones and the calculator's five zones are in the same order. Numbers
+    /// that do not parse become 0, so an unusable plane scale gets the calculator's own message.
+    /// </summary>
+    private static ApmGridConvergenceSettings BuildGridConvergenceSettings(GridConvergenceDialogViewModel dialog)
+    {
+        static double Parse(string text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : 0d;
+        ApmGridConvergenceSettings settings = new ApmGridConvergenceSettings
+        {
+            Zone = ZoneCatalog.ZoneAt(dialog.ZoneOptions.IndexOf(dialog.SelectedZone)).ZoneName,
+            TiePointDescription = dialog.TiePointDescription,
+            TiePointProjection = dialog.TiePointProjection,
+            TiePointNorthing = Parse(dialog.TiePointNorthing),
+            TiePointEasting = Parse(dialog.TiePointEasting),
+            TiePointLatitudeDeg = Parse(dialog.TiePointLatitude),
+            TiePointLongitudeDeg = Parse(dialog.TiePointLongitude),
+            MetersPerSecondLatitude = Parse(dialog.MetersPerSecondLatitude),
+            MetersPerSecondLongitude = Parse(dialog.MetersPerSecondLongitude)
+        };
+        if (dialog.IsPlaneCoordinateSystem)
+            settings.DrawingCoordinateSystem = StringTable.ZD();
+        if (dialog.IsGridToTrue)
+            settings.RotationDirection = StringTable.bol();
+        return settings;
     }
 
     private async Task ImportDwgDxfModelSpaceAsync()
