@@ -110,7 +110,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     }
 
     /// <summary>Indicates whether datum selection is available for the chosen source.</summary>
-    public bool IsDatumEnabled => SelectedSource == StringTable.bYw() || SelectedSource == StringTable.BUB();
+    public bool IsDatumEnabled => SelectedSource == CoordinateConverter.GridCoordinatesName || SelectedSource == CoordinateConverter.GeographicCoordinatesName;
 
     /// <summary>Indicates whether batch-file conversion is enabled.</summary>
     public bool IsBatchConversion
@@ -265,22 +265,14 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
         SelectedDestination = null!;
         SelectedDatum = null!;
 
-        switch (SelectedSource)
+        // An unrecognised or empty source adds nothing. The destination then stays null, and
+        // BuildOptions rejects the request.
+        foreach (var candidate in CoordinateConverter.CoordinateSystemNames)
         {
-            // An unrecognised or empty source adds nothing. The destination then stays null, and
-            // BuildOptions rejects the request.
-            case var source when source == StringTable.bYW():
-                _destinationOptions.Add(StringTable.bYv());
-                break;
-            case var source when source == StringTable.bYv():
-                _destinationOptions.Add(StringTable.bYW());
-                break;
-            case var source when source == StringTable.bYw():
-                _destinationOptions.Add(StringTable.BUB());
-                break;
-            case var source when source == StringTable.BUB():
-                _destinationOptions.Add(StringTable.bYw());
-                break;
+            if (CoordinateConverter.TryGetConversionKind(SelectedSource, candidate, out _))
+            {
+                _destinationOptions.Add(candidate);
+            }
         }
 
         // With a single option per source, the first entry is selected automatically so the user
