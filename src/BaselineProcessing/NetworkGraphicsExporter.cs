@@ -350,7 +350,7 @@ public sealed class NetworkGraphicsExporter
 
     private static SKColor Color(string value)
     {
-        return SKColor.Parse(value);
+        return SKColor.TryParse(value, out SKColor color) ? color : default;
     }
 
     private static string GetVectorColor(string solutionStatus)

@@ -1,3 +1,4 @@
+using Alignment;
 using BaselineProcessing;
 using CadImport;
 using GalriNor.App.CAD.Entities;
@@ -104,5 +105,54 @@ public class GnssAndSurfaceTests
         }
 
         static double Plane(double easting, double northing) => 100 + 0.01 * easting + 0.02 * northing;
+    }
+
+    /// <summary>
+    /// From the GNSS view model's export report command: a project with two fixed baselines
+    /// (382 and 249 of 400 epochs fixed) writes the HTML, PDF, text, CSV and JSON reports and the
+    /// plots it lists, and the HTML shows each baseline's fixed percentage.
+    /// </summary>
+    [Fact]
+    public async Task ExportReportWritesTheReportsWithEachBaselinesFixedPercentage()
+    {
+        string folder = Directory.CreateTempSubdirectory("gnss_report_").FullName;
+        try
+        {
+            var project = new GnssProject { ProjectName = "Net", ProjectFilePath = Path.Combine(folder, "net.gnss") };
+            project.Stations =
+            [
+                new GnssStation { StationName = "A", IsKnownControl = true, Role = GnssStationRole.KnownControl, CoordinateSource = GnssCoordinateSource.ManualWgs84, KnownLatitude = 14.6, KnownLongitude = 121.0, KnownEllipsoidalHeight = 50, Latitude = 14.6, Longitude = 121.0, EllipsoidHeight = 50 },
+                new GnssStation { StationName = "B", Latitude = 14.61, Longitude = 121.01, EllipsoidHeight = 60 },
+                new GnssStation { StationName = "C", Latitude = 14.595, Longitude = 121.02, EllipsoidHeight = 45 },
+            ];
+            project.Baselines = [Fixed("B", 382, 95.5), Fixed("C", 249, 62.25)];
+            var finished = new TaskCompletionSource<ExportCompletionOptions?>();
+            var viewModel = new GnssNetworkViewModel(project)
+            {
+                ShowMessageAsync = (_, _) => Task.FromResult(finished.TrySetResult(null)),
+                ShowExportCompletionDialogAsync = options => Task.FromResult(finished.TrySetResult(options)),
+            };
+
+            viewModel.ExportReportCommand.Execute(null);
+            ExportCompletionOptions? completion = await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+            Assert.NotNull(completion);
+            IReadOnlyList<string> paths = completion!.OutputFilePaths!;
+            Assert.All(paths, path => Assert.True(new FileInfo(path).Length > 0, path));
+            string html = File.ReadAllText(paths[0]);
+            Assert.Contains("95.5000", html);
+            Assert.Contains("62.2500", html);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+
+        static GnssBaseline Fixed(string rover, int fixedEpochs, double fixedPercentage) => new()
+        {
+            FromStationName = "A",
+            ToStationName = rover,
+            Result = new GnssBaselineResult { Success = true, SolutionStatus = GnssSolutionStatus.Fixed, EpochCount = 400, FixedEpochCount = fixedEpochs, FixedPercentage = fixedPercentage, DeltaEcefX = 100, DeltaEcefY = 200, DeltaEcefZ = 300 },
+        };
     }
 }
