@@ -7,6 +7,7 @@ using Alignment;
 using GalriNor.App.Helpers;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services;
+using TiePoints;
 
 namespace GalriNor.App.ViewModels;
 
@@ -128,21 +129,9 @@ public sealed class MapDataDownloadDialogViewModel : ViewModelBase
         Strings.Get("csii._8")
     ];
 
-    private readonly ObservableCollection<string> datumOptions =
-    [
-        Strings.Get("csii._9"),
-        Strings.Get("csii._a2")
-    ];
+    private readonly ObservableCollection<string> datumOptions = new(PhilippineGridConverter.SupportedDatums);
 
-    private readonly ObservableCollection<string> zoneOptions =
-    [
-        Strings.Get("csii._b2"),
-        Strings.Get("csii._12"),
-        Strings.Get("csii._a"),
-        Strings.Get("csii._14"),
-        Strings.Get("csii._15"),
-        Strings.Get("csii._16")
-    ];
+    private readonly ObservableCollection<string> zoneOptions = new(PhilippineGridConverter.SupportedZones);
 
     private readonly ObservableCollection<string> referencePointOptions = [];
 
@@ -779,12 +768,12 @@ public sealed class MapDataDownloadDialogViewModel : ViewModelBase
         {
             Zone = longitude switch
             {
-                < 118 => Strings.Get("csii._b2"),
-                < 120 => Strings.Get("csii._12"),
-                < 122 => Strings.Get("csii._a"),
-                < 124 => Strings.Get("csii._14"),
-                < 126 => Strings.Get("csii._15"),
-                _ => Strings.Get("csii._16")
+                < 118 => PhilippineGridConverter.SupportedZones[0],
+                < 120 => PhilippineGridConverter.SupportedZones[1],
+                < 122 => PhilippineGridConverter.SupportedZones[2],
+                < 124 => PhilippineGridConverter.SupportedZones[3],
+                < 126 => PhilippineGridConverter.SupportedZones[4],
+                _ => PhilippineGridConverter.SupportedZones[5]
             };
         }
     }
