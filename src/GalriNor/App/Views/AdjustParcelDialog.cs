@@ -102,7 +102,7 @@ public partial class AdjustParcelDialog : Avalonia.Controls.Window
             Content = new Grid
             {
                 Margin = new Avalonia.Thickness(16),
-                RowDefinitions = new Avalonia.Controls.RowDefinitions(StringTable.Wn()),
+                RowDefinitions = new Avalonia.Controls.RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
                 Children =
                 {
                     box,

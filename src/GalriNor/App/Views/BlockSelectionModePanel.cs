@@ -7,10 +7,10 @@ public sealed class BlockSelectionModePanel : UserControl
 {
  public const double PanelWidth=336, PanelHeight=226;
  public BlockSelectionModePanel(BlockSelectionModeDialogViewModel vm){DataContext=vm;
- // Layout rows come from a definition string; the prompt sits in row 0, the radio group in row 1
+ // The prompt sits in row 0, the radio group in row 1
  // and the OK and Cancel row in row 2. Only the first command button is created with the default
  // flag.
- Content=new Border{Classes={StringTable.Fq(),StringTable.FR()},Padding=new Avalonia.Thickness(14),Width=PanelWidth,Height=PanelHeight,Child=new Grid{RowDefinitions=new RowDefinitions(StringTable.Vl()),RowSpacing=12,Children={new TextBlock{Classes={StringTable.FS(),StringTable.Fs()},Text=StringTable.Iv()},R(new Border{Classes={StringTable.FT(),StringTable.Ft()},Padding=new Avalonia.Thickness(12,10),Child=new StackPanel{Spacing=8,Children={RB(StringTable.IW(),StringTable.Iw()),RB(StringTable.IX(),StringTable.Ix())}}},1),R(P(B(StringTable.aB(),StringTable.Bp(),true),B(StringTable.GR(),StringTable.gn())),2)}}};}
+ Content=new Border{Classes={StringTable.Fq(),StringTable.FR()},Padding=new Avalonia.Thickness(14),Width=PanelWidth,Height=PanelHeight,Child=new Grid{RowDefinitions=new RowDefinitions{new RowDefinition(GridLength.Auto),new RowDefinition(GridLength.Auto),new RowDefinition(GridLength.Auto)},RowSpacing=12,Children={new TextBlock{Classes={StringTable.FS(),StringTable.Fs()},Text=StringTable.Iv()},R(new Border{Classes={StringTable.FT(),StringTable.Ft()},Padding=new Avalonia.Thickness(12,10),Child=new StackPanel{Spacing=8,Children={RB(StringTable.IW(),nameof(vm.IsAllSelected)),RB(StringTable.IX(),nameof(vm.IsManualSelected))}}},1),R(P(B(StringTable.aB(),nameof(vm.OkCommand),true),B(StringTable.GR(),nameof(vm.CancelCommand))),2)}}};}
  /// <summary>
  /// TwoWay binding writes each radio button's checked state back to the model property named by b.
  /// </summary>

@@ -31,7 +31,7 @@ public partial class MainView
             var content = new Grid
             {
                 Margin = new Thickness(14),
-                RowDefinitions = new RowDefinitions(StringTable.ConfirmDialogRowDefinitions()),
+                RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) },
                 RowSpacing = 10,
                 Children =
                 {
@@ -75,7 +75,7 @@ public partial class MainView
         var windowContent = new Grid
         {
             Margin = new Thickness(14),
-            RowDefinitions = new RowDefinitions(StringTable.ConfirmDialogRowDefinitions()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) },
             RowSpacing = 10,
             Children =
             {

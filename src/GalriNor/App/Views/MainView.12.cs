@@ -102,8 +102,8 @@ public partial class MainView : UserControl
         TextBlock child = textBlock;
         Grid grid = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions(StringTable.Wn()),
-            RowDefinitions = new RowDefinitions(StringTable.wh()),
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             ColumnSpacing = 10.0,
             RowSpacing = 7.0,
             Margin = new Thickness(0.0, 0.0, 0.0, 14.0)
@@ -163,7 +163,7 @@ public partial class MainView : UserControl
         Grid grid3 = new Grid
         {
             Margin = new Thickness(18.0),
-            RowDefinitions = new RowDefinitions(StringTable.Vl())
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) }
         };
         grid3.Children.Add(child);
         grid3.Children.Add(grid);

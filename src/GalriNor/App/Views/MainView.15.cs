@@ -52,8 +52,8 @@ public partial class MainView : UserControl
 
         var infoGrid = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions(StringTable.Wn()),
-            RowDefinitions = new RowDefinitions(StringTable.wh()),
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             ColumnSpacing = 10d,
             RowSpacing = 8d
         };
@@ -82,7 +82,7 @@ public partial class MainView : UserControl
 
         var layout = new Grid();
         layout.Margin = new Thickness(16d);
-        layout.RowDefinitions = new RowDefinitions(StringTable.wf());
+        layout.RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) };
         layout.RowSpacing = 12d;
         var content = new StackPanel { Spacing = 12d };
         content.Children.Add(infoGrid);

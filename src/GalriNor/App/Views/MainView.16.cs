@@ -38,7 +38,7 @@ namespace GalriNor.App.Views
                 // The result is trimmed, so whitespace-only input comes back as an empty string,
                 // the same as Cancel on the desktop path.
                 ok.Click += (_, _) => onResult?.Invoke(input.Text?.Trim() ?? string.Empty);
-                var grid = new Grid { RowDefinitions = new RowDefinitions(StringTable.dpc()), RowSpacing = 8, Margin = new Thickness(14),
+                var grid = new Grid { RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) }, RowSpacing = 8, Margin = new Thickness(14),
                     Children = { new TextBlock { Text = StringTable.BqJ(), Classes = { StringTable.FV() } }, input,
                         new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
                             Spacing = 8, Children = { cancel, ok } } } };
@@ -59,7 +59,7 @@ namespace GalriNor.App.Views
             // with the type's default, which is null for string.
             cancelButton.Click += (_, _) => dialog.Close(string.Empty);
             okButton.Click += (_, _) => dialog.Close(box.Text?.Trim() ?? string.Empty);
-            var content = new Grid { RowDefinitions = new RowDefinitions(StringTable.dpc()), RowSpacing = 8, Margin = new Thickness(14),
+            var content = new Grid { RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) }, RowSpacing = 8, Margin = new Thickness(14),
                 Children = { new TextBlock { Text = StringTable.BqJ(), Classes = { StringTable.FV() } }, box,
                     new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
                         Spacing = 8, Children = { cancelButton, okButton } } } };

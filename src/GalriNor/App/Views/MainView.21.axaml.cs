@@ -114,7 +114,7 @@ public partial class MainView : UserControl
         thirdButton.Click += handlers.OnCloseClick;
         Grid grid = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.Wn()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) },
             RowSpacing = 10.0
         };
         TextBlock messageText = new TextBlock
@@ -134,8 +134,8 @@ public partial class MainView : UserControl
         buttonPanel.Children.Add(thirdButton);
         grid.Children.Add(messageText);
         grid.Children.Add(buttonPanel);
-        // The message sits in row 0 and the buttons in row 1 of the row layout taken from the
-        // string table. Both children must be added before the row is set.
+        // The message sits in row 0 and the buttons in row 1. Both children must be added before the
+        // row is set.
         Grid.SetRow(buttonPanel, 1);
         Border border = new Border();
         border.Classes.Add(StringTable.Fq());

@@ -357,8 +357,8 @@ public partial class MainView : UserControl
 
         var grid = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions(StringTable.TiePointColumnDefinitions()),
-            RowDefinitions = new RowDefinitions(StringTable.TiePointRowDefinitions()),
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             ColumnSpacing = 12,
             RowSpacing = 8
         };
@@ -495,8 +495,8 @@ public partial class MainView : UserControl
 
         var inputGrid = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions(StringTable.SurveyorColumnDefinitions()),
-            RowDefinitions = new RowDefinitions(StringTable.TwoRowDefinitions()),
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             ColumnSpacing = 10,
             RowSpacing = 10
         };
@@ -507,7 +507,7 @@ public partial class MainView : UserControl
 
         var layout = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.SurveyorPanelRowDefinitions()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             RowSpacing = 12
         };
         layout.Children.Add(CreateHeading(StringTable.SurveyorDialogTitle(), StringTable.SurveyorDialogSubtitle()));

@@ -299,7 +299,7 @@ public partial class MainView : UserControl
 
         var layout = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.Vl()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) },
             RowSpacing = 14
         };
         layout.Children.Add(titleBlock);

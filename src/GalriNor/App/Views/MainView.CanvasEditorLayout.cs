@@ -59,7 +59,7 @@ public partial class MainView
     {
         var panel = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.Vl()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             RowSpacing = 12
         };
         panel.Children.Add(CreateHeading(title, description));

@@ -56,7 +56,7 @@ public partial class MainView : UserControl
                 Margin = new Thickness(16),
                 MinWidth = 420,
                 MinHeight = 190,
-                RowDefinitions = new RowDefinitions(StringTable.MessageRowDefinitions()),
+                RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) },
                 RowSpacing = 14
             };
             panel.Children.Add(messageScrollViewer);
@@ -112,7 +112,7 @@ public partial class MainView : UserControl
         Grid dialogPanel = new Grid
         {
             Margin = new Thickness(16),
-            RowDefinitions = new RowDefinitions(StringTable.MessageRowDefinitions())
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) }
         };
         dialogPanel.Children.Add(dialogTextBlock);
         dialogPanel.Children.Add(closeButton);

@@ -31,11 +31,11 @@ public sealed class ReportCompletionPanel : UserControl
     {
         var root = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.wL()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             RowSpacing = 10
         };
 
-        var completionMessage = BuildTextBlock(StringTable.Hj());
+        var completionMessage = BuildTextBlock(nameof(ReportCompletionDialogViewModel.Message));
         Grid.SetRow(completionMessage, 0);
         root.Children.Add(completionMessage);
 
@@ -46,10 +46,10 @@ public sealed class ReportCompletionPanel : UserControl
         // Buttons are added in this order and the strip is right-aligned, so the last (emphasized)
         // button sits at the right end when they fit on one line.
         var pickerActions = BuildCenteredCtaActionStrip(
-            BuildActionButton(StringTable.Bol(), StringTable.BoM()),
-            BuildActionButton(StringTable.LY(), StringTable.CachedString6681()),
-            BuildActionButton(StringTable.Bom(), StringTable.Bon()),
-            BuildActionButton(StringTable.aB(), StringTable.Bp(), emphasized: true));
+            BuildActionButton(StringTable.Bol(), nameof(ReportCompletionDialogViewModel.OpenFileCommand)),
+            BuildActionButton(StringTable.LY(), nameof(ReportCompletionDialogViewModel.OpenFolderCommand)),
+            BuildActionButton(StringTable.Bom(), nameof(ReportCompletionDialogViewModel.CopyPathCommand)),
+            BuildActionButton(StringTable.aB(), nameof(ReportCompletionDialogViewModel.OkCommand), emphasized: true));
         Grid.SetRow(pickerActions, 2);
         root.Children.Add(pickerActions);
         return root;
@@ -59,30 +59,28 @@ public sealed class ReportCompletionPanel : UserControl
     {
         var root = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions(StringTable.Wn()),
-            RowDefinitions = new RowDefinitions(StringTable.aRC()),
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             ColumnSpacing = 10,
             RowSpacing = 5,
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
 
-        AddHintedChoiceRow(root, 0, StringTable.aBY(), StringTable.PJ());
-        // The same string is used as label and binding path here, so the caption text must also be
-        // a valid view-model property path.
-        AddHintedChoiceRow(root, 1, StringTable.aAN(), StringTable.aAN());
+        AddHintedChoiceRow(root, 0, StringTable.aBY(), nameof(ReportCompletionDialogViewModel.FileName));
+        AddHintedChoiceRow(root, 1, StringTable.aAN(), nameof(ReportCompletionDialogViewModel.Location));
 
         // Shown only while the bound flag is true; placed in column 1 so it lines up under the
         // hint text rather than the captions.
-        var decimalError = BuildTextBlock(StringTable.Bok());
+        var decimalError = BuildTextBlock(nameof(ReportCompletionDialogViewModel.AdditionalFilesText));
         decimalError.Classes.Add(StringTable.rw());
-        decimalError.Bind(IsVisibleProperty, new Avalonia.Data.Binding(StringTable.BoL()));
+        decimalError.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ReportCompletionDialogViewModel.HasAdditionalFiles)));
         Grid.SetRow(decimalError, 2);
         Grid.SetColumn(decimalError, 1);
         root.Children.Add(decimalError);
 
-        var helpText = BuildTextBlock(StringTable.ME());
+        var helpText = BuildTextBlock(nameof(ReportCompletionDialogViewModel.StatusMessage));
         helpText.Classes.Add(StringTable.kE());
-        helpText.Bind(IsVisibleProperty, new Avalonia.Data.Binding(StringTable.yk()));
+        helpText.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ReportCompletionDialogViewModel.HasStatusMessage)));
         Grid.SetRow(helpText, 3);
         Grid.SetColumnSpan(helpText, 2);
         root.Children.Add(helpText);
@@ -162,7 +160,7 @@ public sealed class ReportCompletionPanel : UserControl
 
         var layout = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.wh()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             RowSpacing = 10
         };
 
@@ -205,7 +203,7 @@ public sealed class ReportCompletionPanel : UserControl
         // would also pick it up.
         if (text == StringTable.Bom())
         {
-            button.Bind(IsVisibleProperty, new Avalonia.Data.Binding(StringTable.BoN()));
+            button.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ReportCompletionDialogViewModel.IsCopyPathVisible)));
         }
 
         return button;

@@ -62,7 +62,7 @@ namespace GalriNor.App.Views
             var next = new MenuItem
                 { Header = StringTable.BVv() };
             next.Bind(MenuItem.CommandProperty,
-                new Avalonia.Data.Binding(StringTable.Bq()));
+                new Avalonia.Data.Binding(nameof(SolarObservationDialogViewModel.CloseCommand)));
             file.Items.Add(rec);
             file.Items.Add(new Separator());
             file.Items.Add(next);
@@ -80,13 +80,13 @@ namespace GalriNor.App.Views
         private static void AddModeToolbar(Canvas canvas)
         {
             var toolbar = CreateGroup(StringTable.BSH(), 836, 58);
-            AddRadioButton(toolbar, StringTable.BSh(), StringTable.BSi(), 190, 17,
+            AddRadioButton(toolbar, StringTable.BSh(), nameof(SolarObservationDialogViewModel.IsPagasaMethod), 190, 17,
                 205);
-            AddRadioButton(toolbar, StringTable.BSJ(), StringTable.BSj(), 450, 17,
+            AddRadioButton(toolbar, StringTable.BSJ(), nameof(SolarObservationDialogViewModel.IsSolarEphemerisMethod), 450, 17,
                 220);
             // Empty text plus a binding path makes this a bound readout. The binding replaces the
             // text whenever the view model value changes.
-            AddLabel(toolbar, string.Empty, 16, 38, 804, StringTable.BSK(), 10, true);
+            AddLabel(toolbar, string.Empty, 16, 38, 804, nameof(SolarObservationDialogViewModel.CalculationMethodDescription), 10, true);
             Place(canvas, toolbar, 10, 28);
         }
 
@@ -95,23 +95,23 @@ namespace GalriNor.App.Views
             // The input group spans x 10 to 294, leaving an 8-pixel gap before the list group,
             // which starts at 302.
             var panel = CreateGroup(StringTable.BSk(), 284, 342);
-            AddLabeledField(panel, StringTable.BVW(), StringTable.YG(), 12, 23, null, 126, 140, true);
-            AddLabeledField(panel, StringTable.BVw(), StringTable.YH(), 12, 49, StringTable.BSj(), 126, 140, true);
-            AddLabeledField(panel, StringTable.BSM(), StringTable.abL(), 12, 75, StringTable.BSj(), 126, 140, true);
-            AddLabeledField(panel, StringTable.BVX(), StringTable.BSN(), 12, 101, StringTable.BSj(), 126, 140, true);
-            AddLabeledField(panel, StringTable.BVx(), StringTable.BSO(), 12, 127, null, 126, 140, true);
-            AddLabeledField(panel, StringTable.BVY(), StringTable.BSP(), 12, 153, null, 126, 140, true);
-            AddLabeledField(panel, StringTable.BVy(), StringTable.BSQ(), 12, 179, null, 126, 140, true);
+            AddLabeledField(panel, StringTable.BVW(), nameof(SolarObservationDialogViewModel.Latitude), 12, 23, null, 126, 140, true);
+            AddLabeledField(panel, StringTable.BVw(), nameof(SolarObservationDialogViewModel.Longitude), 12, 49, nameof(SolarObservationDialogViewModel.IsSolarEphemerisMethod), 126, 140, true);
+            AddLabeledField(panel, StringTable.BSM(), nameof(SolarObservationDialogViewModel.Elevation), 12, 75, nameof(SolarObservationDialogViewModel.IsSolarEphemerisMethod), 126, 140, true);
+            AddLabeledField(panel, StringTable.BVX(), nameof(SolarObservationDialogViewModel.Temperature), 12, 101, nameof(SolarObservationDialogViewModel.IsSolarEphemerisMethod), 126, 140, true);
+            AddLabeledField(panel, StringTable.BVx(), nameof(SolarObservationDialogViewModel.InitialReading), 12, 127, null, 126, 140, true);
+            AddLabeledField(panel, StringTable.BVY(), nameof(SolarObservationDialogViewModel.FinalReading), 12, 153, null, 126, 140, true);
+            AddLabeledField(panel, StringTable.BVy(), nameof(SolarObservationDialogViewModel.MeanReading), 12, 179, null, 126, 140, true);
             // The last two rows use a 75-wide value box so that a caption and combo box fit at x
             // 205 on the same rows.
-            AddLabeledField(panel, StringTable.BVZ(), StringTable.BSR(), 12, 205, StringTable.BSi(), 126, 75, true);
-            AddCaption(panel, StringTable.BSr(), 205, 208, 70, StringTable.BSi());
-            AddComboBox(panel, StringTable.BSS(), StringTable.BSs(), 205, 231, 61,
-                StringTable.BSi());
-            AddLabeledField(panel, StringTable.BST(), StringTable.BSt(), 12, 231,
-                StringTable.BSi(), 126, 75, true);
-            AddLabeledField(panel, StringTable.BSU(), StringTable.BSu(), 12, 259, null, 126, 140, true);
-            AddLabeledField(panel, StringTable.BSV(), StringTable.BSW(), 12, 287, null, 126, 140, true);
+            AddLabeledField(panel, StringTable.BVZ(), nameof(SolarObservationDialogViewModel.Npd2Pm), 12, 205, nameof(SolarObservationDialogViewModel.IsPagasaMethod), 126, 75, true);
+            AddCaption(panel, StringTable.BSr(), 205, 208, 70, nameof(SolarObservationDialogViewModel.IsPagasaMethod));
+            AddComboBox(panel, nameof(SolarObservationDialogViewModel.ReferenceTimeOptions), nameof(SolarObservationDialogViewModel.ReferenceTime), 205, 231, 61,
+                nameof(SolarObservationDialogViewModel.IsPagasaMethod));
+            AddLabeledField(panel, StringTable.BST(), nameof(SolarObservationDialogViewModel.HourVariation), 12, 231,
+                nameof(SolarObservationDialogViewModel.IsPagasaMethod), 126, 75, true);
+            AddLabeledField(panel, StringTable.BSU(), nameof(SolarObservationDialogViewModel.Pr), 12, 259, null, 126, 140, true);
+            AddLabeledField(panel, StringTable.BSV(), nameof(SolarObservationDialogViewModel.ObservationDateText), 12, 287, null, 126, 140, true);
             Place(canvas, panel, 10, 96);
         }
 
@@ -127,16 +127,16 @@ namespace GalriNor.App.Views
             Place(panel, listHost, 12, 23);
             var readout = CreatePanel(StringTable.BsA(), 140, 254, true);
             AddCaption(readout, StringTable.Fi(), 10, 16, 115, null);
-            AddComboBox(readout, StringTable.Bsa(), StringTable.BsB(), 10,
+            AddComboBox(readout, nameof(SolarObservationDialogViewModel.PositionOptions), nameof(SolarObservationDialogViewModel.InputPosition), 10,
                 34, 120, null);
             AddCaption(readout, StringTable.Bsb(), 10, 61, 125, null);
-            AddTextBox(readout, StringTable.BsC(), 10, 78, 120, true, false, null);
+            AddTextBox(readout, nameof(SolarObservationDialogViewModel.InputTime), 10, 78, 120, true, false, null);
             AddCaption(readout, StringTable.Bsc(), 10, 103, 122, null);
-            AddTextBox(readout, StringTable.BsD(), 10, 120, 120,
+            AddTextBox(readout, nameof(SolarObservationDialogViewModel.InputHorizontalAngle), 10, 120, 120,
                 true, false, null);
             AddCaption(readout, StringTable.Bsd(), 10, 145, 120, null);
-            AddTextBox(readout, StringTable.BsE(), 10, 162, 120, true, false, null);
-            AddButton(readout, StringTable.FN(), StringTable.Bse(), 10, 188, 56, 26,
+            AddTextBox(readout, nameof(SolarObservationDialogViewModel.InputVerticalAngle), 10, 162, 120, true, false, null);
+            AddButton(readout, StringTable.FN(), nameof(SolarObservationDialogViewModel.AddObservationCommand), 10, 188, 56, 26,
                 true);
             AddButton(readout, StringTable.Et(), StringTable.BVz(), 72, 188, 58,
                 26, false);
@@ -153,7 +153,7 @@ namespace GalriNor.App.Views
             AddButton(commands, StringTable.Bsh(), StringTable.BsI(), 274, 18, 88, 28);
             AddButton(commands, StringTable.Hl(), StringTable.Bsi(), 370, 18, 68,
                 28);
-            AddButton(commands, StringTable.BQ(), StringTable.Bq(), 446, 18, 64, 28);
+            AddButton(commands, StringTable.BQ(), nameof(SolarObservationDialogViewModel.CloseCommand), 446, 18, 64, 28);
             Place(panel, commands, 12, 277);
             Place(canvas, panel, 302, 96);
         }
@@ -162,11 +162,11 @@ namespace GalriNor.App.Views
         {
             var root = new Grid
             {
-                RowDefinitions = new RowDefinitions(StringTable.Bva())
+                RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) }
             };
-            // The header grid and every row use the same column definition string, so header and
+            // The header grid and every row use the same four star columns, so header and
             // cell columns line up.
-            var headers = new Grid { ColumnDefinitions = new ColumnDefinitions(StringTable.BvB()) };
+            var headers = new Grid { ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) } };
             AddHeader(headers, StringTable.BSX(), 0);
             AddHeader(headers, StringTable.BSx(), 1);
             AddHeader(headers, StringTable.BSY(), 2);
@@ -179,11 +179,11 @@ namespace GalriNor.App.Views
                     CreateRow(item), false)
             };
             list.Bind(ItemsControl.ItemsSourceProperty,
-                new Avalonia.Data.Binding(StringTable.BSZ()));
+                new Avalonia.Data.Binding(nameof(SolarObservationDialogViewModel.Observations)));
             // TwoWay keeps the list selection and the view model's selected item in sync in both
             // directions, so a selection set in code also highlights the row.
             list.Bind(SelectingItemsControl.SelectedItemProperty, new Avalonia.Data.Binding(
-                StringTable.BSz())
+                nameof(SolarObservationDialogViewModel.SelectedObservation))
                 { Mode = Avalonia.Data.BindingMode.TwoWay });
             // Row 0 holds the headers and row 1 holds the list, following the row definitions of
             // the root grid.
@@ -195,7 +195,7 @@ namespace GalriNor.App.Views
         private static Control CreateRow(SolarObservationRecord record)
         {
             // The row height is fixed at 24 so every row matches the fixed-height list host.
-            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions(StringTable.BvB()), Height = 24 };
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) }, Height = 24 };
             AddCell(grid, record?.Position, 0);
             AddCell(grid, record?.Time, 1);
             AddCell(grid, record?.HorizontalAngle, 2);
@@ -214,7 +214,7 @@ namespace GalriNor.App.Views
         private static void AddLogPanel(Canvas canvas)
         {
             var panel = CreateGroup(StringTable.BsJ(), 538, 142);
-            var logs = CreateTextBox(StringTable.Bsj(), 510, 104);
+            var logs = CreateTextBox(nameof(SolarObservationDialogViewModel.CalculationLog), 510, 104);
             // The log is display-only, but it is still bound TwoWay through CreateTextBox.
             logs.IsReadOnly = true;
             logs.AcceptsReturn = true;
@@ -236,10 +236,10 @@ namespace GalriNor.App.Views
             var panel = CreateGroup(StringTable.BsK(), 290, 142);
             var output = CreatePanel(string.Empty, 264, 116, false);
             AddCaption(output, StringTable.Bvb(), 12, 8, 190);
-            AddTextBox(output, StringTable.BsL(), 12, 27, 240,
+            AddTextBox(output, nameof(SolarObservationDialogViewModel.FinalAzimuthDecimal), 12, 27, 240,
                 true, true);
             AddCaption(output, StringTable.BvC(), 12, 53, 180);
-            AddTextBox(output, StringTable.BsM(), 12, 72, 240,
+            AddTextBox(output, nameof(SolarObservationDialogViewModel.FinalAzimuthDms), 12, 72, 240,
                 true, true);
             AddText(output, StringTable.Bvc(), 12, 98, 240,
                 34, 10, true, true);
@@ -260,7 +260,7 @@ namespace GalriNor.App.Views
             // bound to the status value.
             if (footer.Child is TextBlock text)
             {
-                text.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(StringTable.dy()));
+                text.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(SolarObservationDialogViewModel.StatusText)));
             }
             // Placed at 596, so its 24-pixel height ends exactly at the panel's 620-pixel bottom.
             Place(canvas, footer, 0, 596);
