@@ -8,10 +8,12 @@ using Avalonia.VisualTree;
 using GalriNor.App.Models;
 using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
+using Localization;
 using Xunit;
 
 namespace GalriNor.Tests;
 
+[Collection(UserFolderCollection.Name)]
 public class DialogHeadlessTests
 {
     /// <summary>
@@ -85,5 +87,34 @@ public class DialogHeadlessTests
         window.MouseDown(centre, MouseButton.Left);
         window.MouseUp(centre, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>
+    /// The message box every error path shows, through the main window's message callback: it
+    /// opens over the main window with the message and its close button, and clicking that button
+    /// closes it and completes the call.
+    /// </summary>
+    [AvaloniaFact]
+    public void MessageBoxShowsTheMessageAndReturnsOnItsCloseButton()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var shown = viewModel.ShowMessageAsync!(StringTable.SituationNote(), StringTable.ExternalWorkspaceRootRequired());
+        Dispatcher.UIThread.RunJobs();
+        Window box = window.OwnedWindows.Single(owned => owned.Title == StringTable.SituationNote());
+        Assert.Contains(box.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == StringTable.ExternalWorkspaceRootRequired() && text.IsVisible);
+        Button close = Assert.Single(box.GetVisualDescendants().OfType<Button>());
+        Assert.Equal(StringTable.Close(), close.Content);
+        Assert.False(shown.IsCompleted);
+
+        Click(box, close);
+
+        Assert.True(shown.IsCompletedSuccessfully);
+        Assert.False(box.IsVisible);
+        window.Hide();
     }
 }
