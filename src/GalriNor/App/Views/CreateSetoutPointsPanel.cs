@@ -11,8 +11,8 @@ using GalriNor.App.ViewModels;
 namespace GalriNor.App.Views;
 
 /// <summary>
-/// Builds the set-out point creation panel entirely in code; every text and binding path comes from
-/// StringTable, so field names on the view model must match those returned strings.
+/// Builds the set-out point creation panel entirely in code; every text comes from StringTable and
+/// every binding path names a view-model member.
 /// </summary>
 public sealed class CreateSetoutPointsPanel : UserControl
 {
@@ -29,21 +29,21 @@ public sealed class CreateSetoutPointsPanel : UserControl
         {
             Spacing = 10
         };
-        content.Children.Add(CreateData(StringTable.Pp(), CreateInput(StringTable.PQ())));
+        content.Children.Add(CreateData(StringTable.Pp(), CreateInput(nameof(CreateSetoutPointsDialogViewModel.StartingPointNumber))));
         StackPanel modeOptions = new()
         {
             Spacing = 6
         };
-        modeOptions.Children.Add(CreateRadio(StringTable.PR(), StringTable.Pr()));
-        modeOptions.Children.Add(CreateRadio(StringTable.NT(), StringTable.PS()));
+        modeOptions.Children.Add(CreateRadio(StringTable.PR(), nameof(CreateSetoutPointsDialogViewModel.IsPickPoints)));
+        modeOptions.Children.Add(CreateRadio(StringTable.NT(), nameof(CreateSetoutPointsDialogViewModel.IsSelectObjects)));
         content.Children.Add(CreateCard(StringTable.Pq(), modeOptions));
         // Card order here is the visual top-to-bottom order; the settings grid sits between the
         // mode choice and the description.
         content.Children.Add(CreateSettingsGrid());
-        content.Children.Add(CreateDescription(StringTable.dy()));
+        content.Children.Add(CreateDescription(nameof(CreateSetoutPointsDialogViewModel.StatusText)));
         content.Children.Add(CreateActionRow(
-            CreateButton(StringTable.Pk(), StringTable.Pz(), true),
-            CreateButton(StringTable.GR(), StringTable.gn())));
+            CreateButton(StringTable.Pk(), nameof(CreateSetoutPointsDialogViewModel.CreateCommand), true),
+            CreateButton(StringTable.GR(), nameof(CreateSetoutPointsDialogViewModel.CancelCommand))));
 
         Content = CreateCardFrame(content);
     }
@@ -55,8 +55,8 @@ public sealed class CreateSetoutPointsPanel : UserControl
         {
             Spacing = 12
         };
-        panel.Children.Add(CreateGridRow(StringTable.PT(), StringTable.Pu(), StringTable.Pv(), StringTable.PW(), StringTable.Pt()));
-        panel.Children.Add(CreateGridRow(StringTable.PX(), StringTable.PY(), StringTable.Py(), StringTable.PZ(), StringTable.Px()));
+        panel.Children.Add(CreateGridRow(StringTable.PT(), nameof(CreateSetoutPointsDialogViewModel.IsCircleDiameterPlotScale), nameof(CreateSetoutPointsDialogViewModel.IsCircleDiameterOverride), nameof(CreateSetoutPointsDialogViewModel.CircleDiameterOverride), StringTable.Pt()));
+        panel.Children.Add(CreateGridRow(StringTable.PX(), nameof(CreateSetoutPointsDialogViewModel.IsTextSizePlotScale), nameof(CreateSetoutPointsDialogViewModel.IsTextSizeOverride), nameof(CreateSetoutPointsDialogViewModel.TextSizeOverride), StringTable.Px()));
 
         return CreateCard(title, panel);
     }
@@ -78,7 +78,7 @@ public sealed class CreateSetoutPointsPanel : UserControl
             FontSize = 13,
             VerticalAlignment = VerticalAlignment.Center
         };
-        unitsText.Bind(TextBlock.TextProperty, new Binding(StringTable.Pw()));
+        unitsText.Bind(TextBlock.TextProperty, new Binding(nameof(CreateSetoutPointsDialogViewModel.MarkerSizeUnit)));
 
         StackPanel rowPanel = new()
         {
@@ -174,7 +174,7 @@ public sealed class CreateSetoutPointsPanel : UserControl
     private static Grid CreateData(string label, Control content)
     {
         Grid grid = AndroidPanelFactory.CreateLabeledField(label, content, null);
-        grid.ColumnDefinitions = new ColumnDefinitions(StringTable.wj());
+        grid.ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) };
         // Adjusts the label only when CreateLabeledField places a TextBlock first; any other
         // layout is left untouched.
         if (grid.Children.Count > 0 && grid.Children[0] is TextBlock textBlock)

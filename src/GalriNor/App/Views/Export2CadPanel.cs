@@ -34,7 +34,7 @@ public sealed class Export2CadPanel : UserControl
         this.viewModel = viewModel;
         this.pickOutputFileAsync = pickOutputFileAsync;
         DataContext = viewModel;
-        outputFileBox = AndroidPanelFactory.CreateBoundTextBox(StringTable.Um());
+        outputFileBox = AndroidPanelFactory.CreateBoundTextBox(nameof(Export2CadDialogViewModel.OutputFilePath));
         // A MinWidth of 0 lets the stretched box shrink within its row, so a long path does not
         // push the row wider.
         outputFileBox.MinWidth = 0;
@@ -53,16 +53,16 @@ public sealed class Export2CadPanel : UserControl
         highlightsGrid.Columns.Add(new DataGridTextColumn
         {
             Header = StringTable.sg(),
-            Binding = new Binding(StringTable.Ux()),
+            Binding = new Binding(nameof(Export2CadPreviewItem.EntityType)),
             Width = new DataGridLength(160),
         });
         highlightsGrid.Columns.Add(new DataGridTextColumn
         {
             Header = StringTable.HN(),
-            Binding = new Binding(StringTable.ih()),
+            Binding = new Binding(nameof(Export2CadPreviewItem.LayerName)),
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
         });
-        highlightsGrid.Bind(DataGrid.ItemsSourceProperty, new Binding(StringTable.UX()));
+        highlightsGrid.Bind(DataGrid.ItemsSourceProperty, new Binding(nameof(Export2CadDialogViewModel.PreviewItems)));
 
         var bodyText = StringTable.UG();
         var panel = new StackPanel
@@ -78,7 +78,7 @@ public sealed class Export2CadPanel : UserControl
             StringTable.vG(),
             outputFileBox,
             SaveButton()));
-        panel.Children.Add(CheckBox(StringTable.Un(), StringTable.UO()));
+        panel.Children.Add(CheckBox(StringTable.Un(), nameof(Export2CadDialogViewModel.OpenFolderAfterExport)));
         panel.Children.Add(StatusText(StringTable.Uk(), StringTable.UL()));
         panel.Children.Add(ContentBox(StringTable.Uw(), highlightsGrid));
         // The first and third buttons both raise ClearLogRequested; the two close buttons return a

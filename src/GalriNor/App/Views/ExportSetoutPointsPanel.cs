@@ -23,37 +23,37 @@ public sealed class ExportSetoutPointsPanel : UserControl
     {
         DataContext = viewModel;
 
-        TextBox minimumInputCornearWidthBox = CreateInput(StringTable.uC(), 88);
+        TextBox minimumInputCornearWidthBox = CreateInput(nameof(ExportSetoutPointsDialogViewModel.StartPoint), 88);
         // Both corner boxes bind IsEnabled to the same path, so they turn on and off together.
         minimumInputCornearWidthBox.Bind(
             InputElement.IsEnabledProperty,
-            new Binding(StringTable.uc()));
-        TextBox minimumInputCornearMidPointDistanceBox = CreateInput(StringTable.ud(), 88);
+            new Binding(nameof(ExportSetoutPointsDialogViewModel.IsRangeEnabled)));
+        TextBox minimumInputCornearMidPointDistanceBox = CreateInput(nameof(ExportSetoutPointsDialogViewModel.EndPoint), 88);
         minimumInputCornearMidPointDistanceBox.Bind(
             InputElement.IsEnabledProperty,
-            new Binding(StringTable.uc()));
-        TextBox minimumInputCornearRadiusBox = CreateInput(StringTable.Um());
-        Button previewButton = CreateButton(StringTable.PG(), StringTable.Pg(), width: 92);
+            new Binding(nameof(ExportSetoutPointsDialogViewModel.IsRangeEnabled)));
+        TextBox minimumInputCornearRadiusBox = CreateInput(nameof(ExportSetoutPointsDialogViewModel.OutputFilePath));
+        Button previewButton = CreateButton(StringTable.PG(), nameof(ExportSetoutPointsDialogViewModel.BrowseCommand), width: 92);
 
         Grid leftTab = new()
         {
-            RowDefinitions = new RowDefinitions(StringTable.wh()),
-            ColumnDefinitions = new ColumnDefinitions(StringTable.Wn()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto) },
             RowSpacing = 5,
             ColumnSpacing = 10
         };
         // The first radio takes row 0 and column 0 by default, since no Grid position is set on
         // it.
-        leftTab.Children.Add(CreateRadio(StringTable.Uz(), StringTable.uA()));
+        leftTab.Children.Add(CreateRadio(StringTable.Uz(), nameof(ExportSetoutPointsDialogViewModel.IsAllMode)));
         // Inner grid lays out radio, label, box, label, box across columns 0 to 4; its column
-        // definition string needs at least five columns or the later items collapse into the last
+        // definitions need at least five columns or the later items collapse into the last
         // column.
         Grid minimumInputCornearWidthGrid = new()
         {
-            ColumnDefinitions = new ColumnDefinitions(StringTable.wK()),
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
             ColumnSpacing = 8
         };
-        minimumInputCornearWidthGrid.Children.Add(CreateRadio(StringTable.ua(), StringTable.uB()));
+        minimumInputCornearWidthGrid.Children.Add(CreateRadio(StringTable.ua(), nameof(ExportSetoutPointsDialogViewModel.IsRangeMode)));
         minimumInputCornearWidthGrid.Children.Add(CreatePanelData(StringTable.ub(), 1));
         minimumInputCornearWidthGrid.Children.Add(SetColumn(minimumInputCornearWidthBox, 2));
         minimumInputCornearWidthGrid.Children.Add(CreatePanelData(StringTable.uD(), 3));
@@ -66,8 +66,8 @@ public sealed class ExportSetoutPointsPanel : UserControl
 
         Grid radiusSelectionGrid = new()
         {
-            RowDefinitions = new RowDefinitions(StringTable.wh()),
-            ColumnDefinitions = new ColumnDefinitions(StringTable.Wn()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
             RowSpacing = 7,
             ColumnSpacing = 8
         };
@@ -80,11 +80,11 @@ public sealed class ExportSetoutPointsPanel : UserControl
         // SetRow and SetColumn return the control they were given, so placement can be chained
         // inline while adding children.
         radiusSelectionGrid.Children.Add(SetRow(CreatePanelData(StringTable.uF(), 0), 1));
-        radiusSelectionGrid.Children.Add(SetRow(SetColumn(CreateInput(StringTable.uf(), 56), 1), 1));
+        radiusSelectionGrid.Children.Add(SetRow(SetColumn(CreateInput(nameof(ExportSetoutPointsDialogViewModel.DecimalPlaces), 56), 1), 1));
         Grid radiusSelection = radiusSelectionGrid;
         Grid rightTab = new()
         {
-            ColumnDefinitions = new ColumnDefinitions(StringTable.wk()),
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
             ColumnSpacing = 12
         };
         rightTab.Children.Add(CreateBorder(StringTable.UZ(), leftTab));
@@ -93,7 +93,7 @@ public sealed class ExportSetoutPointsPanel : UserControl
 
         Grid panelData = new()
         {
-            RowDefinitions = new RowDefinitions(StringTable.wh()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             RowSpacing = 7
         };
         // The radius box stays in row 0, with the preview button below it in row 1.
@@ -103,7 +103,7 @@ public sealed class ExportSetoutPointsPanel : UserControl
 
         Grid layout = new()
         {
-            RowDefinitions = new RowDefinitions(StringTable.wL()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
             RowSpacing = 10
         };
         layout.Children.Add(rightTab);
@@ -111,8 +111,8 @@ public sealed class ExportSetoutPointsPanel : UserControl
         // The action row goes in row 2, so the layout row definitions must supply at least three
         // rows.
         layout.Children.Add(SetRow(CreateActionRow(
-            CreateButton(StringTable.QF(), StringTable.Qf(), true, 86),
-            CreateButton(StringTable.BQ(), StringTable.Bq(), width: 78)), 2));
+            CreateButton(StringTable.QF(), nameof(ExportSetoutPointsDialogViewModel.ExportCommand), true, 86),
+            CreateButton(StringTable.BQ(), nameof(ExportSetoutPointsDialogViewModel.CloseCommand), width: 78)), 2));
 
         Content = CreateBorderFrame(layout);
     }

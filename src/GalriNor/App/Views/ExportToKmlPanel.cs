@@ -36,18 +36,18 @@ public sealed class ExportToKmlPanel : UserControl
         this.currentProjectName = string.IsNullOrWhiteSpace(currentProjectName) ? StringTable.ug() : currentProjectName;
         // Every binding created by the factory helpers resolves against this view model.
         this.DataContext = model;
-        var languageComboBox = CreateComboBox(StringTable.uP(), StringTable.up());
+        var languageComboBox = CreateComboBox(nameof(ExportToKmlDialogViewModel.LayerOptions), nameof(ExportToKmlDialogViewModel.SelectedLayer));
         // The second combo box's enabled state follows a view model property, not local logic.
-        languageComboBox.Bind(InputElement.IsEnabledProperty, new Binding(StringTable.uQ(), BindingMode.Default));
-        var folderPathBox = CreateTextBox(StringTable.Um());
+        languageComboBox.Bind(InputElement.IsEnabledProperty, new Binding(nameof(ExportToKmlDialogViewModel.IsLayerSelectionEnabled), BindingMode.Default));
+        var folderPathBox = CreateTextBox(nameof(ExportToKmlDialogViewModel.OutputFilePath));
         // Clearing MinWidth and stretching lets the path box shrink and grow with its grid column
         // and not push the browse button out.
         folderPathBox.MinWidth = 0;
         folderPathBox.HorizontalAlignment = HorizontalAlignment.Stretch;
         var content = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.BPf()),
-            ColumnDefinitions = new ColumnDefinitions(StringTable.BPG()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
             RowSpacing = 14,
             ColumnSpacing = 14,
             Margin = new Thickness(14)
@@ -135,13 +135,13 @@ public sealed class ExportToKmlPanel : UserControl
     }
     private Control CreateOutputSection(TextBox folderPathBox, ComboBox languageComboBox)
     {
-        var folderBox = CreateComboBox(StringTable.uO(), StringTable.uo());
+        var folderBox = CreateComboBox(nameof(ExportToKmlDialogViewModel.ScopeOptions), nameof(ExportToKmlDialogViewModel.ExportScope));
         folderBox.Width = 210;
         languageComboBox.Width = 210;
         var grid = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.wh()),
-            ColumnDefinitions = new ColumnDefinitions(StringTable.BPg()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
             RowSpacing = 10,
             ColumnSpacing = 10
         };
@@ -157,19 +157,19 @@ public sealed class ExportToKmlPanel : UserControl
     {
         var grid = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.wK()),
-            ColumnDefinitions = new ColumnDefinitions(StringTable.zi()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
             RowSpacing = 10,
             ColumnSpacing = 10
         };
         AddLabel(grid, StringTable.uR(), 0, 0);
-        AddToGrid(grid, CreateComboBox(StringTable.ur(), StringTable.qN()), 0, 1);
+        AddToGrid(grid, CreateComboBox(nameof(ExportToKmlDialogViewModel.ProjectionOptions), nameof(ExportToKmlDialogViewModel.Projection)), 0, 1);
         AddLabel(grid, StringTable.uS(), 1, 0);
-        AddToGrid(grid, CreateComboBox(StringTable.us(), StringTable.qM()), 1, 1);
+        AddToGrid(grid, CreateComboBox(nameof(ExportToKmlDialogViewModel.DatumOptions), nameof(ExportToKmlDialogViewModel.Datum)), 1, 1);
         AddLabel(grid, StringTable.uT(), 2, 0);
-        AddToGrid(grid, CreateComboBox(StringTable.ut(), StringTable.qO()), 2, 1);
+        AddToGrid(grid, CreateComboBox(nameof(ExportToKmlDialogViewModel.ZoneOptions), nameof(ExportToKmlDialogViewModel.Zone)), 2, 1);
         AddLabel(grid, StringTable.uU(), 3, 0);
-        AddToGrid(grid, CreateComboBox(StringTable.uV(), StringTable.uv()), 3, 1);
+        AddToGrid(grid, CreateComboBox(nameof(ExportToKmlDialogViewModel.ImagerySourceOptions), nameof(ExportToKmlDialogViewModel.SelectedImagerySource)), 3, 1);
         var detailsLabel = new TextBlock
         {
             Text = StringTable.uW()
@@ -178,11 +178,11 @@ public sealed class ExportToKmlPanel : UserControl
         detailsLabel.VerticalAlignment = VerticalAlignment.Center;
         // The caption and the format box bind visibility to the same property, so they appear and
         // hide together.
-        detailsLabel.Bind(Visual.IsVisibleProperty, new Binding(StringTable.uw(), BindingMode.Default));
+        detailsLabel.Bind(Visual.IsVisibleProperty, new Binding(nameof(ExportToKmlDialogViewModel.IsSentinelHubKeyVisible), BindingMode.Default));
         AddToGrid(grid, detailsLabel, 4, 0);
-        var formatBox = CreateTextBox(StringTable.uX());
+        var formatBox = CreateTextBox(nameof(ExportToKmlDialogViewModel.SentinelHubApiKey));
         formatBox.Watermark = StringTable.ux();
-        formatBox.Bind(Visual.IsVisibleProperty, new Binding(StringTable.uw(), BindingMode.Default));
+        formatBox.Bind(Visual.IsVisibleProperty, new Binding(nameof(ExportToKmlDialogViewModel.IsSentinelHubKeyVisible), BindingMode.Default));
         AddToGrid(grid, formatBox, 4, 1);
         return grid;
     }
@@ -190,29 +190,29 @@ public sealed class ExportToKmlPanel : UserControl
     {
         var grid = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions(StringTable.BPH()),
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
             ColumnSpacing = 18
         };
         var objectsPanel = new StackPanel { Spacing = 4 };
-        objectsPanel.Children.Add(CreateCheckBox(StringTable.uy(), StringTable.uZ()));
-        objectsPanel.Children.Add(CreateCheckBox(StringTable.uz(), StringTable.VA()));
-        objectsPanel.Children.Add(CreateCheckBox(StringTable.Va(), StringTable.VB()));
-        objectsPanel.Children.Add(CreateCheckBox(StringTable.Vb(), StringTable.VC()));
+        objectsPanel.Children.Add(CreateCheckBox(StringTable.uy(), nameof(ExportToKmlDialogViewModel.IncludeLabels)));
+        objectsPanel.Children.Add(CreateCheckBox(StringTable.uz(), nameof(ExportToKmlDialogViewModel.IncludeLotNames)));
+        objectsPanel.Children.Add(CreateCheckBox(StringTable.Va(), nameof(ExportToKmlDialogViewModel.IncludeClaimantNames)));
+        objectsPanel.Children.Add(CreateCheckBox(StringTable.Vb(), nameof(ExportToKmlDialogViewModel.IncludeOpenGeometry)));
         var stylePanel = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.aRC()),
-            ColumnDefinitions = new ColumnDefinitions(StringTable.BPh()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
             RowSpacing = 10,
             ColumnSpacing = 10
         };
         AddLabel(stylePanel, StringTable.Vc(), 0, 0);
-        AddToGrid(stylePanel, CreateComboBox(StringTable.VD(), StringTable.Vd()), 0, 1);
+        AddToGrid(stylePanel, CreateComboBox(nameof(ExportToKmlDialogViewModel.ColorOptions), nameof(ExportToKmlDialogViewModel.LineColor)), 0, 1);
         AddLabel(stylePanel, StringTable.VE(), 1, 0);
-        AddToGrid(stylePanel, CreateComboBox(StringTable.VD(), StringTable.Ve()), 1, 1);
+        AddToGrid(stylePanel, CreateComboBox(nameof(ExportToKmlDialogViewModel.ColorOptions), nameof(ExportToKmlDialogViewModel.FillColor)), 1, 1);
         AddLabel(stylePanel, StringTable.VF(), 2, 0);
-        AddToGrid(stylePanel, CreateTextBox(StringTable.Vf()), 2, 1);
+        AddToGrid(stylePanel, CreateTextBox(nameof(ExportToKmlDialogViewModel.LineWidth)), 2, 1);
         AddLabel(stylePanel, StringTable.VG(), 3, 0);
-        AddToGrid(stylePanel, CreateTextBox(StringTable.Vg()), 3, 1);
+        AddToGrid(stylePanel, CreateTextBox(nameof(ExportToKmlDialogViewModel.FillOpacity)), 3, 1);
         grid.Children.Add(objectsPanel);
         Grid.SetColumn(stylePanel, 1);
         grid.Children.Add(stylePanel);
@@ -222,15 +222,15 @@ public sealed class ExportToKmlPanel : UserControl
     {
         var footer = new Grid
         {
-            RowDefinitions = new RowDefinitions(StringTable.We()),
-            ColumnDefinitions = new ColumnDefinitions(StringTable.wf()),
+            RowDefinitions = new RowDefinitions { new RowDefinition(GridLength.Auto) },
+            ColumnDefinitions = new ColumnDefinitions { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
             ColumnSpacing = 12
         };
         // The footer sets its own row and span because it is added to the outer grid directly and
         // not through CreateGroupBox.
         Grid.SetRow(footer, 3);
         Grid.SetColumnSpan(footer, 2);
-        var footerText = CreateTextBlock(StringTable.dy());
+        var footerText = CreateTextBlock(nameof(ExportToKmlDialogViewModel.StatusText));
         footerText.TextWrapping = TextWrapping.NoWrap;
         // Long status messages are trimmed to one line with an ellipsis, so the footer height
         // never changes.

@@ -37,54 +37,54 @@ public sealed class ImportFieldDataPanel : UserControl
         Canvas.SetLeft(connectionSection, 25);
         Canvas.SetTop(connectionSection, 23);
         connectionSection.Children.Add(Place(Label(StringTable.Vq(), 68), 1, 39));
-        connectionSection.Children.Add(Place(ContentBox(StringTable.VR(), 250), 77, 37));
-        connectionSection.Children.Add(Place(ActionButton(StringTable.PG(), StringTable.Pg(), width: 80, height: 35), 345, 34));
+        connectionSection.Children.Add(Place(ContentBox(nameof(ImportFieldDataDialogViewModel.FieldDataPath), 250), 77, 37));
+        connectionSection.Children.Add(Place(ActionButton(StringTable.PG(), nameof(ImportFieldDataDialogViewModel.BrowseCommand), width: 80, height: 35), 345, 34));
         // The caption is given twice: as fixed content and as a content binding. When the binding
         // resolves, it replaces the fixed caption.
-        connectionSection.Children.Add(Place(ActionButton(StringTable.Vr(), StringTable.VS(), primary: true, width: 405, height: 40, semiBold: true, contentBinding: StringTable.Vs()), 20, 81));
+        connectionSection.Children.Add(Place(ActionButton(StringTable.Vr(), nameof(ImportFieldDataDialogViewModel.ReceiveBluetoothCommand), primary: true, width: 405, height: 40, semiBold: true, contentBinding: nameof(ImportFieldDataDialogViewModel.ReceiveBluetoothButtonText)), 20, 81));
         connectionSection.Children.Add(Place(StatusText(), 20, 124));
 
         var fileSection = Section(StringTable.VT(), 268, 185);
         Canvas.SetLeft(fileSection, 25);
         Canvas.SetTop(fileSection, 172);
         fileSection.Children.Add(Place(Label(StringTable.Vt(), 56), 28, 29));
-        fileSection.Children.Add(Place(Combo(StringTable.VU(), StringTable.Vu(), width: 139), 110, 24));
+        fileSection.Children.Add(Place(Combo(nameof(ImportFieldDataDialogViewModel.Formats), nameof(ImportFieldDataDialogViewModel.SelectedFormat), width: 139), 110, 24));
         fileSection.Children.Add(Place(Label(StringTable.VV(), 85), 20, 69));
-        fileSection.Children.Add(Place(ContentBox(StringTable.Kh(), 140), 110, 64));
+        fileSection.Children.Add(Place(ContentBox(nameof(ImportFieldDataDialogViewModel.TextHeight), 140), 110, 64));
         fileSection.Children.Add(Place(Label(StringTable.Vv(), 53), 20, 109));
         // Both radios share one group name, so checking one clears the other; each also writes its
         // own state back through its two-way binding.
         fileSection.Children.Add(Place(
-            Radio(StringTable.VW(), StringTable.Vw(), StringTable.VX(), 63),
+            Radio(StringTable.VW(), nameof(ImportFieldDataDialogViewModel.IsPointObject), StringTable.VX(), 63),
             110,
             106));
         fileSection.Children.Add(Place(
-            Radio(StringTable.Vx(), StringTable.VY(), StringTable.VX(), 67),
+            Radio(StringTable.Vx(), nameof(ImportFieldDataDialogViewModel.IsCircleObject), StringTable.VX(), 67),
             182,
             107));
         fileSection.Children.Add(Place(Label(StringTable.Vy(), 82), 20, 138));
-        fileSection.Children.Add(Place(Combo(StringTable.VZ(), StringTable.Vz(), width: 139), 110, 133));
+        fileSection.Children.Add(Place(Combo(nameof(ImportFieldDataDialogViewModel.PointColors), nameof(ImportFieldDataDialogViewModel.SelectedPointColor), width: 139), 110, 133));
 
         var coordinateSection = Section(StringTable.vA(), 145, 98);
         Canvas.SetLeft(coordinateSection, 319);
         Canvas.SetTop(coordinateSection, 186);
         // These two radios use their own group name, separate from the file-section pair above, so
         // a choice here never clears a choice there.
-        coordinateSection.Children.Add(Place(Radio(StringTable.va(), StringTable.vB(), StringTable.vb(), 72), 25, 35));
-        coordinateSection.Children.Add(Place(Radio(StringTable.vC(), StringTable.vc(), StringTable.vb(), 72), 25, 60));
+        coordinateSection.Children.Add(Place(Radio(StringTable.va(), nameof(ImportFieldDataDialogViewModel.Is2D), StringTable.vb(), 72), 25, 35));
+        coordinateSection.Children.Add(Place(Radio(StringTable.vC(), nameof(ImportFieldDataDialogViewModel.Is3D), StringTable.vb(), 72), 25, 60));
 
         canvas.Children.Add(connectionSection);
         canvas.Children.Add(fileSection);
         canvas.Children.Add(coordinateSection);
         // Placed on the root canvas instead of inside the coordinate section, so its coordinates
         // are measured from the panel's own top-left corner.
-        canvas.Children.Add(Place(Check(StringTable.vD(), StringTable.vd(), 143), 320, 291));
+        canvas.Children.Add(Place(Check(StringTable.vD(), nameof(ImportFieldDataDialogViewModel.CreateLineworks), 143), 320, 291));
         canvas.Children.Add(Place(
-            ActionButton(StringTable.aB(), StringTable.Bp(), true, width: 125, height: 40, semiBold: true),
+            ActionButton(StringTable.aB(), nameof(ImportFieldDataDialogViewModel.OkCommand), true, width: 125, height: 40, semiBold: true),
             102,
             370));
         canvas.Children.Add(Place(
-            ActionButton(StringTable.BQ(), StringTable.Bq(), width: 125, height: 40),
+            ActionButton(StringTable.BQ(), nameof(ImportFieldDataDialogViewModel.CloseCommand), width: 125, height: 40),
             253,
             370));
 
@@ -135,7 +135,7 @@ public sealed class ImportFieldDataPanel : UserControl
         radio.Bind(ToggleButton.IsCheckedProperty, new Binding(binding, BindingMode.TwoWay));
         // Every input here binds IsEnabled to the same property, so the whole form enables and
         // disables together.
-        radio.Bind(InputElement.IsEnabledProperty, new Binding(StringTable.vE()));
+        radio.Bind(InputElement.IsEnabledProperty, new Binding(nameof(ImportFieldDataDialogViewModel.IsInputEnabled)));
         return radio;
     }
 
@@ -143,7 +143,7 @@ public sealed class ImportFieldDataPanel : UserControl
     {
         var check = new CheckBox { Content = label, Classes = { StringTable.Bl() }, FontSize = 12, Width = width, Height = 24, MinHeight = 24 };
         check.Bind(ToggleButton.IsCheckedProperty, new Binding(binding, BindingMode.TwoWay));
-        check.Bind(InputElement.IsEnabledProperty, new Binding(StringTable.vE()));
+        check.Bind(InputElement.IsEnabledProperty, new Binding(nameof(ImportFieldDataDialogViewModel.IsInputEnabled)));
         return check;
     }
 
@@ -153,8 +153,8 @@ public sealed class ImportFieldDataPanel : UserControl
         // so an empty status line can still take up space.
         var text = Label(string.Empty, 405);
         text.FontSize = 11;
-        text.Bind(TextBlock.TextProperty, new Binding(StringTable.ve()));
-        text.Bind(Visual.IsVisibleProperty, new Binding(StringTable.vF()));
+        text.Bind(TextBlock.TextProperty, new Binding(nameof(ImportFieldDataDialogViewModel.BluetoothReceiveStatusText)));
+        text.Bind(Visual.IsVisibleProperty, new Binding(nameof(ImportFieldDataDialogViewModel.IsBluetoothReceiveStatusVisible)));
         return text;
     }
 
@@ -166,7 +166,7 @@ public sealed class ImportFieldDataPanel : UserControl
         box.MinHeight = 27;
         box.FontSize = 12;
         box.Padding = new Avalonia.Thickness(5, 2);
-        box.Bind(InputElement.IsEnabledProperty, new Binding(StringTable.vE()));
+        box.Bind(InputElement.IsEnabledProperty, new Binding(nameof(ImportFieldDataDialogViewModel.IsInputEnabled)));
         return box;
     }
 
@@ -178,7 +178,7 @@ public sealed class ImportFieldDataPanel : UserControl
         combo.MinHeight = 28;
         combo.FontSize = 12;
         combo.Padding = new Avalonia.Thickness(5, 1);
-        combo.Bind(InputElement.IsEnabledProperty, new Binding(StringTable.vE()));
+        combo.Bind(InputElement.IsEnabledProperty, new Binding(nameof(ImportFieldDataDialogViewModel.IsInputEnabled)));
         return combo;
     }
 

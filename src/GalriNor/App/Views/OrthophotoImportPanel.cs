@@ -81,10 +81,10 @@ public sealed class OrthophotoImportPanel : UserControl
             BorderBrush = ResolveBrush(StringTable.SurfaceBorder()),
             BorderThickness = new Avalonia.Thickness(1)
         };
-        listBox.Bind(ItemsControl.ItemsSourceProperty, new Binding(StringTable.OrthophotoImagesProperty()));
+        listBox.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(OrthophotoImportDialogViewModel.Orthophotos)));
         // The list allows multiple selection, but this binding carries only the single
         // SelectedItem value, not the whole selection.
-        listBox.Bind(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty, new Binding(StringTable.SelectedOrthophotoImageProperty(), BindingMode.TwoWay));
+        listBox.Bind(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty, new Binding(nameof(OrthophotoImportDialogViewModel.SelectedOrthophoto), BindingMode.TwoWay));
         // A null item renders as empty text instead of throwing. Long paths are cut with an
         // ellipsis so the fixed list width is kept. The final true lets the template reuse
         // containers.
@@ -193,15 +193,15 @@ public sealed class OrthophotoImportPanel : UserControl
             Child = new Image
             {
                 Stretch = Stretch.Uniform,
-                [!Image.SourceProperty] = new Binding(StringTable.PreviewImageSourceProperty())
+                [!Image.SourceProperty] = new Binding(nameof(OrthophotoImportDialogViewModel.PreviewImage))
             }
         };
         AddControl(canvas, border, 361, 420);
 
         // Save uses the accent style to mark it as the primary action, while Close uses the
         // ordinary ribbon style.
-        AddButton(canvas, StringTable.OrthoSave(), StringTable.SaveCommandName(), 707, 559, 150, 35, accent: true);
-        AddButton(canvas, StringTable.OrthoClose(), StringTable.CloseCommandName(), 865, 557, 132, 35);
+        AddButton(canvas, StringTable.OrthoSave(), nameof(OrthophotoImportDialogViewModel.PrepareCommand), 707, 559, 150, 35, accent: true);
+        AddButton(canvas, StringTable.OrthoClose(), nameof(OrthophotoImportDialogViewModel.CloseCommand), 865, 557, 132, 35);
 
         // The text starts empty and is filled by the bound file-info property. It spans nearly the
         // full design width, 1006 of 1036.

@@ -70,7 +70,7 @@ public sealed class SimpleSketchPanel : UserControl
         root.Children.Add(Card(parametersHeader, parameters));
 
         // Only the first button of the final row is created as primary.
-        root.Children.Add(SplitButtons(Command(StringTable.aB(), StringTable.Bp(), true), Command(StringTable.Wd(), StringTable.WE()), Command(StringTable.BQ(), StringTable.Bq())));
+        root.Children.Add(SplitButtons(Command(StringTable.aB(), nameof(SimpleSketchDialogViewModel.OkCommand), true), Command(StringTable.Wd(), StringTable.WE()), Command(StringTable.BQ(), nameof(SimpleSketchDialogViewModel.CloseCommand))));
         // The whole form sits in one scrollable section with scroll bars shown only when the
         // content overflows.
         Content = Scroll(title, root);

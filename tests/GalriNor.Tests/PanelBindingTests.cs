@@ -1,0 +1,82 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using GalriNor.App.CAD.Entities;
+using GalriNor.App.ViewModels;
+using GalriNor.App.Views;
+using Localization;
+using Xunit;
+
+namespace GalriNor.Tests;
+
+[Collection(UserFolderCollection.Name)]
+public class PanelBindingTests
+{
+    /// <summary>
+    /// A closed 30x20 lot is exported with the KML export panel: the path and line width typed
+    /// into the panel reach the view model, its default button runs the export, and the written
+    /// file holds the lot with the typed width and an area of 600.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task KmlExportPanelExportsTheLotToTheTypedPath()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        viewModel.Engine.AddEntityWithUndo(new ScPolyline(
+            [new ScPoint(500000, 1600000, 0), new ScPoint(500030, 1600000, 0), new ScPoint(500030, 1600020, 0), new ScPoint(500000, 1600020, 0)], StringTable.ceP(), isClosed: true));
+        string path = Path.Combine(home.Root, "lot.kml");
+        ExportToKmlDialogViewModel? shown = null;
+        viewModel.ShowExportToKmlDialogAsync = dialog =>
+        {
+            // After an export the command shows the dialog again; that second showing is closed.
+            if (shown is not null)
+            {
+                return Task.FromResult<ExportToKmlDialogResult>(null!);
+            }
+
+            shown = dialog;
+            var panel = new ExportToKmlPanel(dialog);
+            var window = new Window { Content = panel, Width = ExportToKmlPanel.DialogWidth, Height = ExportToKmlPanel.DialogHeight };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var closed = new TaskCompletionSource<ExportToKmlDialogResult>();
+            panel.RequestClose += result => closed.TrySetResult(result);
+            TypeInto(window, BoxShowing(window, dialog.OutputFilePath), path);
+            TypeInto(window, BoxShowing(window, dialog.LineWidth), "3");
+            Click(window, window.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, StringTable.NT())));
+            window.Close();
+            return closed.Task;
+        };
+
+        await (Task)typeof(MainWindowViewModel).GetMethod("ExportToKmlAsync", BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
+
+        Assert.Equal((path, "3"), (shown!.OutputFilePath, shown.LineWidth));
+        string kml = File.ReadAllText(path);
+        Assert.Contains("<width>3</width>", kml);
+        Assert.Contains("<value>600.00</value>", kml);
+    }
+
+    private static TextBox BoxShowing(Window window, string text) =>
+        window.GetVisualDescendants().OfType<TextBox>().First(box => box.IsEffectivelyVisible && box.Text == text);
+
+    private static void TypeInto(Window window, TextBox box, string text)
+    {
+        box.Focus();
+        box.SelectAll();
+        window.KeyTextInput(text);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Click(Window window, Control control)
+    {
+        var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
