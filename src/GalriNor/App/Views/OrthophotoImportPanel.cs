@@ -18,9 +18,8 @@ public sealed class OrthophotoImportPanel : UserControl
     public OrthophotoImportPanel(OrthophotoImportDialogViewModel viewModel)
     {
         // The view model is set as DataContext before the content exists, so every binding built
-        // below resolves against it as soon as the controls attach. Binding paths are strings from
-        // StringTable, so a path that names no view-model property fails only at runtime, not at
-        // compile time.
+        // below resolves against it as soon as the controls attach. Paths still taken from
+        // StringTable name no view-model property, so they bind to nothing at runtime.
         DataContext = viewModel;
         // The canvas always lays out at its fixed design size. Uniform scaling keeps its aspect
         // ratio. DownOnly means it only shrinks and never grows past the design size. For example,
