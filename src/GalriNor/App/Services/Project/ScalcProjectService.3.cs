@@ -81,138 +81,136 @@ JsonObject jsonObject=new JsonObject();
 // A LINE flagged as a ray is written as RAY so it gets the origin/direction layout below; every
 // other type goes through ExpandKeyCode before matching, so the case labels must use the expanded
 // names.
-string text=((entity.EntityType=="LINE" && geometry.IsRay)?"RAY":ExpandKeyCode(entity.EntityType));
+string text=((entity.EntityType==StringTable.cgG() && geometry.IsRay)?StringTable.auN():ExpandKeyCode(entity.EntityType));
 switch (text)
 	{
-	case "LWPOLY":
+	case string kind when kind == StringTable.bJa():
 		// Vertices are written only when there are at least two; with fewer, only start, end and
 		// arrow size are saved, so a reader must fall back to those.
 		if (geometry.Vertices != null && geometry.Vertices.Count >= 2)
 		{
-			jsonObject["vertices"] = new JsonArray(geometry.Vertices.Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
+			jsonObject[StringTable.cgH()] = new JsonArray(geometry.Vertices.Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
 		}
-		jsonObject["start"] = ToJsonPoint(geometry.Start ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["end"] = ToJsonPoint(geometry.End ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["arrowSize"] = geometry.ArrowSize ?? 1f;
+		jsonObject[StringTable.cgh()] = ToJsonPoint(geometry.Start ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cgI()] = ToJsonPoint(geometry.End ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cgi()] = geometry.ArrowSize ?? 1f;
 		break;
-	case "LINE":
-		jsonObject["start"] = ToJsonPoint(geometry.Start ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["end"] = ToJsonPoint(geometry.End ?? new ScPoint(0f, 0f, 0f), null);
+	case string kind when kind == StringTable.aUy():
+		jsonObject[StringTable.cgh()] = ToJsonPoint(geometry.Start ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cgI()] = ToJsonPoint(geometry.End ?? new ScPoint(0f, 0f, 0f), null);
 		break;
-	case "POLYLINE":
-		jsonObject["vertices"] = new JsonArray((geometry.Vertices ?? new List<ScPoint>()).Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
-		jsonObject["isClosed"] = geometry.IsClosed;
+	case string kind when kind == StringTable.aKa():
+		jsonObject[StringTable.cgH()] = new JsonArray((geometry.Vertices ?? new List<ScPoint>()).Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
+		jsonObject[StringTable.cgJ()] = geometry.IsClosed;
 		// A constant width of zero or less is not written, so absence means no constant width.
 		if (geometry.ConstantWidth.HasValue && geometry.ConstantWidth.Value > 0f)
 		{
-			jsonObject["constantWidth"] = geometry.ConstantWidth;
+			jsonObject[StringTable.cgK()] = geometry.ConstantWidth;
 		}
 		if (geometry.SegmentWidths != null && geometry.SegmentWidths.Count > 0)
 		{
-			jsonObject["segmentWidths"] = new JsonArray(geometry.SegmentWidths.Select((float width) => JsonValue.Create(width)).ToArray());
+			jsonObject[StringTable.cgk()] = new JsonArray(geometry.SegmentWidths.Select((float width) => JsonValue.Create(width)).ToArray());
 		}
 		// Bulges are omitted when every value is within float.Epsilon of zero, so an all-straight
 		// polyline saves no bulge array; a missing array must be read as all zero.
 		if (geometry.Bulges != null && geometry.Bulges.Count > 0 && geometry.Bulges.Any((float b) => Math.Abs(b) > float.Epsilon))
 		{
-			jsonObject["bulges"] = new JsonArray(geometry.Bulges.Select((float bulge) => JsonValue.Create(bulge)).ToArray());
+			jsonObject[StringTable.cgL()] = new JsonArray(geometry.Bulges.Select((float bulge) => JsonValue.Create(bulge)).ToArray());
 		}
 		break;
-	case "CIRCLE":
-		jsonObject["center"] = ToJsonPoint(geometry.Center ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["radius"] = geometry.Radius ?? 0f;
+	case string kind when kind == StringTable.Vx():
+		jsonObject[StringTable.Cwo()] = ToJsonPoint(geometry.Center ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cgl()] = geometry.Radius ?? 0f;
 		break;
-	case "ARC":
-		jsonObject["center"] = ToJsonPoint(geometry.Center ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["radius"] = geometry.Radius ?? 0f;
-		jsonObject["startAngle"] = geometry.StartAngleDegrees ?? 0f;
-		jsonObject["sweepAngle"] = geometry.SweepAngleDegrees ?? 0f;
+	case string kind when kind == StringTable.ni():
+		jsonObject[StringTable.Cwo()] = ToJsonPoint(geometry.Center ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cgl()] = geometry.Radius ?? 0f;
+		jsonObject[StringTable.cgM()] = geometry.StartAngleDegrees ?? 0f;
+		jsonObject[StringTable.cgN()] = geometry.SweepAngleDegrees ?? 0f;
 		break;
-	case "POINT":
+	case string kind when kind == StringTable.VW():
 		// Only points carry an elevation into the saved position, defaulting to 0 when absent.
-		jsonObject["position"] = ToJsonPoint(geometry.Position ?? new ScPoint(0f, 0f, 0f), geometry.PointElevation ?? 0.0);
-		jsonObject["styleName"] = geometry.PointStyleName ?? StringTable.bMo();
-		jsonObject["size"] = geometry.PointSize ?? 5f;
-		jsonObject["sizeIsScreenRelative"] = geometry.PointSizeIsScreenRelative ?? true;
+		jsonObject[StringTable.cgO()] = ToJsonPoint(geometry.Position ?? new ScPoint(0f, 0f, 0f), geometry.PointElevation ?? 0.0);
+		jsonObject[StringTable.cgP()] = geometry.PointStyleName ?? StringTable.bMo();
+		jsonObject[StringTable.cgp()] = geometry.PointSize ?? 5f;
+		jsonObject[StringTable.cgQ()] = geometry.PointSizeIsScreenRelative ?? true;
 		break;
-	case "HATCH":
-		jsonObject["pattern"] = geometry.PatternName ?? StringTable.bRU();
-		jsonObject["points"] = new JsonArray((geometry.BoundaryVertices ?? new List<ScPoint>()).Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
+	case string kind when kind == StringTable.auf():
+		jsonObject[StringTable.cgr()] = geometry.PatternName ?? StringTable.bRU();
+		jsonObject[StringTable.cgR()] = new JsonArray((geometry.BoundaryVertices ?? new List<ScPoint>()).Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
 		break;
-	case "ELLIPSE":
-		jsonObject["center"] = ToJsonPoint(geometry.Center ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["majorRadius"] = geometry.MajorRadius ?? 0f;
-		jsonObject["minorRadius"] = geometry.MinorRadius ?? 0f;
-		jsonObject["rotation"] = geometry.RotationDegrees ?? 0f;
+	case string kind when kind == StringTable.auL():
+		jsonObject[StringTable.Cwo()] = ToJsonPoint(geometry.Center ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cgS()] = geometry.MajorRadius ?? 0f;
+		jsonObject[StringTable.cgs()] = geometry.MinorRadius ?? 0f;
+		jsonObject[StringTable.cgT()] = geometry.RotationDegrees ?? 0f;
 		break;
-	case "RAY":
-	case "XLINE":
+	case string kind when kind == StringTable.auN() || kind == StringTable.auM():
 		jsonObject[StringTable.cgt()] = ToJsonPoint(geometry.Position ?? new ScPoint(0f, 0f, 0f), null);
 		jsonObject[StringTable.cgU()] = geometry.DirectionX;
 		jsonObject[StringTable.cgu()] = geometry.DirectionY;
 		break;
-	case "DONUT":
-		jsonObject["center"] = ToJsonPoint(geometry.Center ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["innerRadius"] = geometry.InnerRadius ?? 0f;
-		jsonObject["outerRadius"] = geometry.OuterRadius ?? 0f;
+	case string kind when kind == StringTable.auO():
+		jsonObject[StringTable.Cwo()] = ToJsonPoint(geometry.Center ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cgV()] = geometry.InnerRadius ?? 0f;
+		jsonObject[StringTable.cgv()] = geometry.OuterRadius ?? 0f;
 		break;
-	case "TEXT":
-	case "MTEXT":
-		jsonObject["insert"] = ToJsonPoint(geometry.InsertionPoint ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["value"] = geometry.Text ?? string.Empty;
-		jsonObject["height"] = geometry.Height ?? 12f;
-		jsonObject["rotation"] = geometry.RotationDegrees ?? 0f;
-		jsonObject["style"] = geometry.StyleName ?? StringTable.WS();
-		jsonObject["fontName"] = geometry.FontName ?? StringTable.aOp();
-		jsonObject["fontStyle"] = geometry.FontStyle ?? StringTable.biJ();
-		jsonObject["widthFactor"] = geometry.WidthFactor ?? 1f;
-		jsonObject["obliqueAngle"] = geometry.ObliqueAngle ?? 0f;
-		jsonObject["isUpsideDown"] = geometry.IsUpsideDown ?? false;
-		jsonObject["isBackwards"] = geometry.IsBackwards ?? false;
-		jsonObject["horizontalAlignment"] = geometry.HorizontalJustification ?? TextHorizontalJustification.Left.ToString();
-		jsonObject["verticalAlignment"] = geometry.VerticalJustification ?? TextVerticalJustification.Baseline.ToString();
-		jsonObject["attachmentPoint"] = geometry.AttachmentPoint ?? TextAttachmentPoint.Left.ToString();
+	case string kind when kind == StringTable.Ky() || kind == StringTable.Kz():
+		jsonObject[StringTable.cgW()] = ToJsonPoint(geometry.InsertionPoint ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cgw()] = geometry.Text ?? string.Empty;
+		jsonObject[StringTable.cgX()] = geometry.Height ?? 12f;
+		jsonObject[StringTable.cgT()] = geometry.RotationDegrees ?? 0f;
+		jsonObject[StringTable.cgx()] = geometry.StyleName ?? StringTable.WS();
+		jsonObject[StringTable.cgy()] = geometry.FontName ?? StringTable.aOp();
+		jsonObject[StringTable.cgZ()] = geometry.FontStyle ?? StringTable.biJ();
+		jsonObject[StringTable.cgz()] = geometry.WidthFactor ?? 1f;
+		jsonObject[StringTable.cHA()] = geometry.ObliqueAngle ?? 0f;
+		jsonObject[StringTable.cHa()] = geometry.IsUpsideDown ?? false;
+		jsonObject[StringTable.cHB()] = geometry.IsBackwards ?? false;
+		jsonObject[StringTable.cHb()] = geometry.HorizontalJustification ?? TextHorizontalJustification.Left.ToString();
+		jsonObject[StringTable.cHC()] = geometry.VerticalJustification ?? TextVerticalJustification.Baseline.ToString();
+		jsonObject[StringTable.cHc()] = geometry.AttachmentPoint ?? TextAttachmentPoint.Left.ToString();
 		// TEXT and MTEXT share the fields above; only the expanded MTEXT type goes on to write a
 		// wrapping width and paragraph formats.
-		if (ExpandKeyCode(entity.EntityType) != "MTEXT")
+		if (ExpandKeyCode(entity.EntityType) != StringTable.Kz())
 		{
 			break;
 		}
-		jsonObject["width"] = geometry.Width ?? 120f;
+		jsonObject[StringTable.bSw()] = geometry.Width ?? 120f;
 		if (geometry.ParagraphFormats.Count > 0)
 		{
-			jsonObject["paragraphFormats"] = new JsonArray(geometry.ParagraphFormats.Select(ToJsonParagraphFormat).ToArray());
+			jsonObject[StringTable.cHD()] = new JsonArray(geometry.ParagraphFormats.Select(ToJsonParagraphFormat).ToArray());
 		}
 		break;
-	case "IMAGE":
-		jsonObject["sourceFile"] = geometry.SourceFilePath ?? string.Empty;
-		jsonObject["insert"] = ToJsonPoint(geometry.InsertionPoint ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["uVector"] = ToJsonPoint(geometry.WidthVector ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["vVector"] = ToJsonPoint(geometry.HeightVector ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["imageSizeX"] = geometry.ImageWidthPixels ?? 0;
-		jsonObject["imageSizeY"] = geometry.ImageHeightPixels ?? 0;
-		jsonObject["transparency"] = geometry.TransparencyPercent ?? 0f;
+	case string kind when kind == StringTable.ahw():
+		jsonObject[StringTable.cHf()] = geometry.SourceFilePath ?? string.Empty;
+		jsonObject[StringTable.cgW()] = ToJsonPoint(geometry.InsertionPoint ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cHG()] = ToJsonPoint(geometry.WidthVector ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cHg()] = ToJsonPoint(geometry.HeightVector ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cHH()] = geometry.ImageWidthPixels ?? 0;
+		jsonObject[StringTable.cHh()] = geometry.ImageHeightPixels ?? 0;
+		jsonObject[StringTable.cHI()] = geometry.TransparencyPercent ?? 0f;
 		break;
 	case string kind when kind == StringTable.FF():
-		jsonObject["vertices"] = new JsonArray((geometry.Vertices ?? new List<ScPoint>()).Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
+		jsonObject[StringTable.cgH()] = new JsonArray((geometry.Vertices ?? new List<ScPoint>()).Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
 		break;
 	case string kind when kind == StringTable.cfH():
-		jsonObject["points"] = new JsonArray((geometry.BoundaryVertices ?? new List<ScPoint>()).Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
+		jsonObject[StringTable.cgR()] = new JsonArray((geometry.BoundaryVertices ?? new List<ScPoint>()).Select((ScPoint point) => ToJsonPoint(point, null)).ToArray());
 		break;
 	case string kind when kind == StringTable.bPv():
-		jsonObject["blockName"] = geometry.BlockName ?? string.Empty;
-		jsonObject["insert"] = ToJsonPoint(geometry.InsertionPoint ?? new ScPoint(0f, 0f, 0f), null);
-		jsonObject["scale"] = new JsonObject
+		jsonObject[StringTable.cHd()] = geometry.BlockName ?? string.Empty;
+		jsonObject[StringTable.cgW()] = ToJsonPoint(geometry.InsertionPoint ?? new ScPoint(0f, 0f, 0f), null);
+		jsonObject[StringTable.cHE()] = new JsonObject
 		{
-			["x"] = geometry.ScaleX ?? 1f,
-			["y"] = geometry.ScaleY ?? (geometry.ScaleX ?? 1f),
-			["z"] = 1f
+			[StringTable.brr()] = geometry.ScaleX ?? 1f,
+			[StringTable.bhY()] = geometry.ScaleY ?? (geometry.ScaleX ?? 1f),
+			[StringTable.CYI()] = 1f
 		};
-		jsonObject["rotation"] = geometry.RotationDegrees ?? 0f;
+		jsonObject[StringTable.cgT()] = geometry.RotationDegrees ?? 0f;
 		break;
 	case string kind when kind == StringTable.cgg():
 		// The terrain surface is serialized whole with the shared serializer options held in SerializerOptions.
-		jsonObject["surface"] = JsonSerializer.SerializeToNode(geometry.TinSurface, SerializerOptions);
+		jsonObject[ScalcConstants.Terrain] = JsonSerializer.SerializeToNode(geometry.TinSurface, SerializerOptions);
 		break;
 	}
 	return jsonObject;

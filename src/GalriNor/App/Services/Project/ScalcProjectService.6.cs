@@ -22,7 +22,7 @@ public sealed partial class ScalcProjectService
         JsonElement root = document.RootElement;
         // Both keys must be present before this is read as a full project. If deserialization
         // returns null, the later layouts are still tried.
-        if (root.TryGetProperty(StringTable.cgF(), out _) && root.TryGetProperty(StringTable.biS(), out _))
+        if (root.TryGetProperty(SerializerOptions.PropertyNamingPolicy!.ConvertName(nameof(ScalcProject.Format)), out _) && root.TryGetProperty(SerializerOptions.PropertyNamingPolicy!.ConvertName(nameof(ScalcProject.SchemaVersion)), out _))
         {
             ScalcProject? project = JsonSerializer.Deserialize<ScalcProject>(json, SerializerOptions);
             if (project != null)
@@ -88,7 +88,7 @@ public sealed partial class ScalcProjectService
         {
             string json = await ReadTextAsync(filePath);
             using JsonDocument document = JsonDocument.Parse(json);
-            if (!document.RootElement.TryGetProperty(StringTable.cgF(), out _))
+            if (!document.RootElement.TryGetProperty(SerializerOptions.PropertyNamingPolicy!.ConvertName(nameof(ScalcProject.Format)), out _))
             {
                 return null;
             }
