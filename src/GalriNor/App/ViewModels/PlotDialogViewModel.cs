@@ -6,6 +6,7 @@ using Alignment;
 using CadImport;
 using Collections;
 using PlatformLaunchers;
+using Localization;
 using GalriNor.App.Helpers;
 using GalriNor.App.Services.Plotting;
 using TiePoints;
@@ -69,7 +70,7 @@ public sealed class PlotDialogViewModel : ViewModelBase
     private string _selectedPaperUnit = "Inches";
     private string _modelUnitText = "1";
     private bool _scaleLineweights;
-    private string _selectedPlotStyleTable = "None";
+    private string _selectedPlotStyleTable = StringTable.ip();
     private string _selectedShadePlot = "As Displayed";
     private string _selectedShadedQuality = "Normal";
     private string _dpiText = "300";
@@ -496,9 +497,9 @@ public sealed class PlotDialogViewModel : ViewModelBase
         get => _selectedPlotStyleTable;
         set
         {
-            var normalized = string.IsNullOrWhiteSpace(value) ? "None" : value;
+            var normalized = string.IsNullOrWhiteSpace(value) ? StringTable.ip() : value;
             // Picking the "<None>" entry opens the plot style wizard and keeps the current table.
-            // The plain "None" value is the one that clears the table.
+            // The StringTable.ip() value is the one that clears the table.
             if (normalized.Equals(NonePlotStyleName, StringComparison.OrdinalIgnoreCase))
             {
                 _ = RunPlotStyleWizardAsync();
@@ -507,9 +508,9 @@ public sealed class PlotDialogViewModel : ViewModelBase
 
             if (SetProperty(ref _selectedPlotStyleTable, normalized))
             {
-                // Only a real table name is passed on as the current table. "None" is never passed
+                // Only a real table name is passed on as the current table. StringTable.ip() is never passed
                 // on.
-                if (!normalized.Equals("None", StringComparison.OrdinalIgnoreCase))
+                if (!normalized.Equals(StringTable.ip(), StringComparison.OrdinalIgnoreCase))
                 {
                     _setCurrentPlotStyleTable?.Invoke(normalized);
                 }
@@ -521,7 +522,7 @@ public sealed class PlotDialogViewModel : ViewModelBase
     }
 
     public bool CanEditPlotStyle =>
-        !SelectedPlotStyleTable.Equals("None", StringComparison.OrdinalIgnoreCase) &&
+        !SelectedPlotStyleTable.Equals(StringTable.ip(), StringComparison.OrdinalIgnoreCase) &&
         !SelectedPlotStyleTable.Equals(NonePlotStyleName, StringComparison.OrdinalIgnoreCase);
 
     public string SelectedShadePlot
@@ -728,7 +729,7 @@ public sealed class PlotDialogViewModel : ViewModelBase
         ModelUnitText = FormatNumber(Math.Max(settings.ModelUnits, 0.001), "0.000");
         ScaleLineweights = settings.ScaleLineweights;
 
-        var plotStyleTable = string.IsNullOrWhiteSpace(settings.PlotStyleTableName) ? "None" : settings.PlotStyleTableName;
+        var plotStyleTable = string.IsNullOrWhiteSpace(settings.PlotStyleTableName) ? StringTable.ip() : settings.PlotStyleTableName;
         AddIfMissing(PlotStyleTables, plotStyleTable);
         SelectedPlotStyleTable = plotStyleTable;
 
@@ -929,7 +930,7 @@ public sealed class PlotDialogViewModel : ViewModelBase
         else
         {
             // Reloading the list even when editing is cancelled picks up tables the manager may
-            // have added or removed. A selection that no longer exists becomes "None".
+            // have added or removed. A selection that no longer exists becomes StringTable.ip().
             LoadPlotStyleTables(SelectedPlotStyleTable);
         }
     }
@@ -1259,10 +1260,10 @@ public sealed class PlotDialogViewModel : ViewModelBase
             _plotStyleTables.Add(styleName);
         }
 
-        var normalizedDefault = string.IsNullOrWhiteSpace(selectedName) ? "None" : selectedName;
-        // A name that is not in the reloaded list becomes "None". The field is written directly so
+        var normalizedDefault = string.IsNullOrWhiteSpace(selectedName) ? StringTable.ip() : selectedName;
+        // A name that is not in the reloaded list becomes StringTable.ip(). The field is written directly so
         // the wizard and current table callbacks in the setter are not triggered.
-        _selectedPlotStyleTable = _plotStyleTables.Contains(normalizedDefault) ? normalizedDefault : "None";
+        _selectedPlotStyleTable = _plotStyleTables.Contains(normalizedDefault) ? normalizedDefault : StringTable.ip();
         OnPropertyChanged(nameof(SelectedPlotStyleTable));
         OnPropertyChanged(nameof(CanEditPlotStyle));
         (EditPlotStyleCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
