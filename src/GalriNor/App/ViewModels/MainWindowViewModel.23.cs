@@ -10,6 +10,7 @@ using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
+using Localization;
 
 namespace GalriNor.App.ViewModels;
 
@@ -259,21 +260,21 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // A document with a path or any entities gets a generated "Untitled-N" title, where N is
         // one more than the number of open documents. Otherwise the drawing name is used. Either
-        // way ".sdx" is appended.
+        // way the native extension StringTable.bdS() is appended.
         string title = !string.IsNullOrWhiteSpace(document.FilePath)
             || document.Engine.Entities.Count != 0
                 ? $"Untitled-{documentService.OpenDocuments.Count + 1}"
                 : document.DrawingName;
-        return $"{title}.sdx";
+        return $"{title}{StringTable.bdS()}";
     }
 
     private static string EnsureNativeExtension(string path)
     {
         // Path.ChangeExtension replaces any existing extension, or appends one if there is none.
-        // For example, "a/b.txt" becomes "a/b.sdx".
-        return Path.GetExtension(path).Equals(".sdx", StringComparison.OrdinalIgnoreCase)
+        // For example, "a/b.txt" becomes "a/b" with the StringTable.bdS() extension.
+        return Path.GetExtension(path).Equals(StringTable.bdS(), StringComparison.OrdinalIgnoreCase)
             ? path
-            : Path.ChangeExtension(path, ".sdx");
+            : Path.ChangeExtension(path, StringTable.bdS());
     }
 
     private static string EnsureDwgExtension(string path)
