@@ -138,14 +138,14 @@ public sealed class ProjectFileBrowser : IFileLocator
                 return;
             }
 
-            foreach (string directory in System.IO.Directory.EnumerateDirectories(path, StringTable.bW()))
+            foreach (string directory in System.IO.Directory.EnumerateDirectories(path))
             {
                 System.IO.DirectoryInfo directoryInfo = new System.IO.DirectoryInfo(directory);
                 // Root-like directories have an empty Name, so the full path is shown instead.
                 entries.Add(new FileEntry(directoryInfo.FullName, string.IsNullOrWhiteSpace(directoryInfo.Name) ? directoryInfo.FullName : directoryInfo.Name, true, null, GetDirectoryLastWriteTime(directoryInfo.FullName)));
             }
 
-            foreach (string file in System.IO.Directory.EnumerateFiles(path, StringTable.bW()))
+            foreach (string file in System.IO.Directory.EnumerateFiles(path))
             {
                 System.IO.FileInfo fileInfo = new System.IO.FileInfo(file);
                 entries.Add(new FileEntry(fileInfo.FullName, string.IsNullOrWhiteSpace(fileInfo.Name) ? fileInfo.FullName : fileInfo.Name, false, fileInfo.Exists ? new long?(fileInfo.Length) : null, fileInfo.Exists ? ((DateTimeOffset?)fileInfo.LastWriteTime) : null));
