@@ -213,8 +213,8 @@ public sealed partial class CadEntityImporter
             ScArc arc => new Arc(
                 ToXyz(arc.Center),
                 arc.Radius,
-                ToRadians(arc.StartAngleDegrees),
-                ToRadians(arc.StartAngleDegrees + arc.SweepAngleDegrees)),
+                ToRadians(arc.StartAngleDegrees + Math.Min(arc.SweepAngleDegrees, 0f)),
+                ToRadians(arc.StartAngleDegrees + Math.Max(arc.SweepAngleDegrees, 0f))),
             ScDText text => BuildTextEntity(text, document),
             ScMText multiline => BuildMText(multiline, document),
             ScBlockReference blockReference => BuildInsert(blockReference, document, layers, createdBlocks, report),
