@@ -1342,7 +1342,7 @@ public sealed class CloudProjectService : ICloudProjectService
     {
         var parent = Path.GetDirectoryName(projectPath) ?? projectPath;
         var name = Path.GetFileName(projectPath);
-        return Path.Combine(parent, $"{name}{StringTable.egE()}{DateTimeOffset.Now.ToString()}");
+        return Path.Combine(parent, $"{name}{StringTable.egE()}{DateTime.Now.Ticks}");
     }
 
     private static string? FindProjectFile(string projectFolder)

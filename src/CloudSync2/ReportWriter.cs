@@ -22,7 +22,7 @@ public sealed class ReportWriter
 
         // The name is stamped with local time, so runs within the same time step overwrite each
         // other while later runs create new files.
-        var fileStem = baseName + StringTable.GetString17804() + DateTime.Now.ToString();
+        var fileStem = baseName + StringTable.GetString17804() + DateTime.Now.Ticks;
         var textPath = Path.Combine(report.AuditOutputDirectory, fileStem + StringTable.aIz());
         var jsonPath = Path.Combine(report.AuditOutputDirectory, fileStem + StringTable.bIF());
 

@@ -119,9 +119,9 @@ public sealed class BatchConverter
         builder.AppendLine($"{Localization.StringTable.bYt()}{successCount}");
         builder.AppendLine($"{Localization.StringTable.bYU()}{errorCount}");
 
-        // The invariant culture keeps the time stamp in the file name independent of the user's
-        // regional settings; two runs with the same stamp write to the same path.
-        var stamp = DateTime.Now.ToString(CultureInfo.InvariantCulture);
+        // The time stamp in the file name is the clock's tick count, which holds only digits; two
+        // runs with the same stamp write to the same path.
+        var stamp = DateTime.Now.Ticks;
         var reportPath = Path.Combine(Path.GetTempPath(), $"{Localization.StringTable.bYV()}{stamp}{Localization.StringTable.aIz()}");
         File.WriteAllText(reportPath, builder.ToString());
 

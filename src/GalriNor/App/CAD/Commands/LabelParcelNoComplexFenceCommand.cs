@@ -844,7 +844,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
     private static string BuildLogPath()
     {
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.LogFolderName);
-        return Path.Combine(folder, $"{StringTable.LogFilePrefix}{DateTime.Now.ToString()}{StringTable.LogFileExtension}");
+        return Path.Combine(folder, $"{StringTable.LogFilePrefix}{DateTime.Now.Ticks}{StringTable.LogFileExtension}");
     }
 
     private static bool SegmentsProperlyIntersect(
