@@ -1,8 +1,14 @@
 using System.Reflection;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.Services.Commands;
 using GalriNor.App.ViewModels;
+using GalriNor.App.Views;
+using Localization;
 using Xunit;
 
 namespace GalriNor.Tests;
@@ -83,4 +89,108 @@ public class DrawingFileTests
         Assert.All(entities.OfType<ScPolyline>(), polyline => Assert.True(polyline.IsClosed && polyline.Vertices.Count == 4 && polyline.LayerName == "LOTS"));
         Assert.Equal(copies, entities.OfType<ScPolyline>().Count());
     }
+
+    /// <summary>
+    /// The four-entity DXF with an ARC on LOTS and a LEADER on NOTES added, opened through the
+    /// Import DWG/DXF dialog in Open mode and saved with SAVE into a new project: the saved project
+    /// opens again in a fresh window with all six entities, same geometry and layers.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task SavedDrawingReopensWithItsEntitiesAndLayers()
+    {
+        using var home = new UserFolderScope();
+        string source = Path.Combine(home.Root, "site.dxf");
+        File.WriteAllText(source, Dxf.Replace("0\nENDSEC", "0\nARC\n8\nLOTS\n10\n20\n20\n5\n40\n3\n50\n0\n51\n90\n" +
+            "0\nLEADER\n8\nNOTES\n76\n3\n10\n2\n20\n2\n10\n4\n20\n6\n10\n8\n20\n6\n0\nENDSEC"));
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        viewModel.ShowCreateProjectDialogAsync = _ => Task.FromResult<GalriNor.App.Models.CreateProjectResult?>(new(home.Root, "Job", "site"));
+        viewModel.ShowImportDwgDxfDialogAsync = dialog =>
+        {
+            ImportDwgDxfDialogResult? result = null;
+            dialog.RequestClose += closed => result = closed;
+            dialog.FolderPath = home.Root;
+            dialog.SelectedFile = dialog.Files.Single(file => file.FullPath == source);
+            dialog.IsOpenMode = true;
+            dialog.ImportCommand.Execute(null);
+            return Task.FromResult(result!);
+        };
+        await Commands(viewModel).ShowImportDwgDxfAsync();
+        List<string> opened = viewModel.Engine.Entities.Select(Describe).Order().ToList();
+        await Commands(viewModel).SaveDrawingAsync();
+
+        string saved = Assert.Single(Directory.GetFiles(Path.Combine(home.Root, "Job")));
+        var reopened = new MainWindowViewModel(null, null, null, null, null, null, null);
+        Assert.True(await (Task<bool>)typeof(MainWindowViewModel)
+            .GetMethod("CheckFileAccessAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(reopened, [saved])!);
+        Assert.Equal(6, opened.Count);
+        Assert.Equal(opened, reopened.Engine.Entities.Select(Describe).Order());
+    }
+
+    /// <summary>
+    /// PLOT from the main window on a drawn line: the plot dialog's first OK with its default
+    /// settings asks for the PDF's name, writes the PDF and, once its completion box is closed,
+    /// closes.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task PlotDialogFirstOkWithDefaultSettingsWritesThePdf()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        await Settle();
+        foreach (Window reminder in window.OwnedWindows.ToList())
+        {
+            reminder.Close();
+        }
+
+        viewModel.CommandManager.SubmitInput(StringTable.GetString5323());
+        viewModel.CommandManager.SubmitInput("0,0");
+        viewModel.CommandManager.SubmitInput("40,25");
+        viewModel.CommandManager.SubmitInput(StringTable.GetString16884());
+        Task plot = Commands(viewModel).ShowPlotDialogAsync();
+        await Settle();
+        Window plotWindow = window.OwnedWindows.Single(owned => owned.Content is PlotDialog);
+        ((PlotDialogViewModel)((Control)plotWindow.Content!).DataContext!).OkCommand.Execute(null);
+        await Settle();
+        SaveAsDialogContent picker = window.GetVisualDescendants().OfType<SaveAsDialogContent>().Single();
+        ((SaveAsDialogViewModel)picker.DataContext!).SetFolderFromPicker(home.Root, home.Root);
+        picker.GetVisualDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Settle(() => window.OwnedWindows.Count > 1);
+
+        string pdf = Assert.Single(Directory.GetFiles(home.Root, "*.pdf", SearchOption.AllDirectories));
+        Assert.StartsWith("%PDF", File.ReadAllText(pdf));
+        foreach (Window completion in window.OwnedWindows.Where(owned => owned != plotWindow).ToList())
+        {
+            completion.Close();
+        }
+
+        await Settle();
+        Assert.True(plot.IsCompleted);
+        Assert.DoesNotContain(plotWindow, window.OwnedWindows);
+        window.Hide();
+    }
+
+    private static AppCommandContext Commands(MainWindowViewModel viewModel) => (AppCommandContext)typeof(MainWindowViewModel)
+        .GetMethod("BuildCommandContext", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, [false])!;
+
+    private static async Task Settle(Func<bool>? done = null)
+    {
+        for (int pass = 0; pass < 20 || (done?.Invoke() == false && pass < 500); pass++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    private static string Describe(ScEntity entity) => $"{entity.GetType().Name} {entity.LayerName} " + entity switch
+    {
+        ScLine line => $"{line.Start} {line.End}",
+        ScPolyline polyline => $"{polyline.IsClosed} {string.Join(" ", polyline.Vertices)}",
+        ScArc arc => $"{arc.Center} {arc.Radius} {arc.StartAngleDegrees} {arc.SweepAngleDegrees}",
+        ScCircle circle => $"{circle.Center} {circle.Radius}",
+        ScDText text => $"{text.Text} {text.InsertionPoint} {text.Height}",
+        ScLeader leader => string.Join(" ", leader.Vertices),
+        _ => string.Empty
+    };
 }
