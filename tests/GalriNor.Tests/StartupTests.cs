@@ -59,6 +59,6 @@ public class StartupTests
 
         Assert.Equal(string.Empty, viewModel.CommandLine.InputText);
         Assert.Contains(viewModel.CommandLine.ExecutedCommands, item => item.ResolvedCommand == escape.Name && item.Succeeded);
-        window.Close();
+        window.Hide();
     }
 }
