@@ -151,7 +151,7 @@ public sealed class CadCommandDispatcher
         // The stored name is looked up again so that a command that was removed or is no longer
         // repeatable is not replayed. In that case a plain Enter only starts a new line.
         if (_lastRepeatCommandName is not null &&
-            _registry.TryGetCommand(_lastRepeatCommandName, out var repeatCommand) &&
+            TryResolveByName(_lastRepeatCommandName, out var repeatCommand, out _) &&
             IsRepeatableCommand(repeatCommand))
         {
             // A repeat passes the bare name as the command text and no argument, so any earlier
@@ -171,7 +171,20 @@ public sealed class CadCommandDispatcher
         // the registry only ever sees names.
         var (executionName, resolvedArgument) = SplitCommand(input);
         argument = resolvedArgument;
-        return _registry.TryGetCommand(executionName, out commandInfo!);
+        if (_registry.TryGetCommand(executionName, out commandInfo!))
+        {
+            return true;
+        }
+
+        // A name only a registered handler carries runs that handler as a legacy command with the
+        // registry's defaults, so it still passes the licence check.
+        if (!_commands.TryGetValue(CadCommandInfo.NormalizeName(executionName), out var handler))
+        {
+            return false;
+        }
+
+        commandInfo = new CadCommandInfo(executionName, CadCommandHandlerKind.LegacyPlaceholder, handler.Name);
+        return true;
     }
 
     private async Task ExecuteCoreAsync(CadCommandInfo command, string commandText, string? argument, AppCommandContext context)
