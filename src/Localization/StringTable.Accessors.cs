@@ -1043,7 +1043,7 @@ namespace Localization
         public static string AdjoiningTextColor() => Cache[29362] ?? LoadString(29362, 0, 0);
         public static string AdjoiningTextKey() => Cache[29363] ?? LoadString(29363, 0, 0);
         public static string AdjoiningTextLayerName() => Cache[29364] ?? LoadString(29364, 0, 0);
-        public static string AdjustParcelName() => Cache[29365] ?? LoadString(29365, 0, 0);
+        public static string AdjustParcelName() => EFn();
         public static string AdjustParcelTypeKey() => Cache[29366] ?? LoadString(29366, 0, 0);
         public static string AdjustTargetAreaKey() => Cache[29367] ?? LoadString(29367, 0, 0);
         public static string AdjustToleranceKey() => Cache[29368] ?? LoadString(29368, 0, 0);
@@ -1240,7 +1240,7 @@ namespace Localization
         public static string BBL() => Cache[29559] ?? LoadString(29559, 0, 0);
         public static string BBQ() => Cache[29560] ?? LoadString(29560, 0, 0);
         public static string BBR() => Cache[29561] ?? LoadString(29561, 0, 0);
-        public static string BBS() => Cache[29562] ?? LoadString(29562, 0, 0);
+        public static string BBS() => GetString5548();
         public static string BBT() => Cache[29563] ?? LoadString(29563, 0, 0);
         public static string BBU() => Cache[29564] ?? LoadString(29564, 0, 0);
         public static string BBX() => Cache[29565] ?? LoadString(29565, 0, 0);
@@ -3047,8 +3047,8 @@ namespace Localization
         public static string ConvertLayerSelectedClosedPolylines() => Cache[31366] ?? LoadString(31366, 0, 0);
         public static string ConvertLayerSelectedNext() => Cache[31367] ?? LoadString(31367, 0, 0);
         public static string ConvertLayerStarted() => Cache[31368] ?? LoadString(31368, 0, 0);
-        public static string ConvertLdxName() => Cache[31369] ?? LoadString(31369, 0, 0);
-        public static string ConvertTraverseName() => Cache[31370] ?? LoadString(31370, 0, 0);
+        public static string ConvertLdxName() => avv();
+        public static string ConvertTraverseName() => avw();
         public static string CookieCutterCleanupAllLotsAndDefineCommonMotherLot() => Cache[31371] ?? LoadString(31371, 0, 0);
         public static string CookieCutterConcatenateSurveyNumber() => Cache[31372] ?? LoadString(31372, 0, 0);
         public static string CookieCutterCreateConsolidationBoundary() => Cache[31373] ?? LoadString(31373, 0, 0);
@@ -3173,7 +3173,7 @@ namespace Localization
         public static string CurrentLineWeightPrefix() => Cache[31492] ?? LoadString(31492, 0, 0);
         public static string CurrentPlotStyleEditorName() => Cache[31493] ?? LoadString(31493, 0, 0);
         public static string CurrentSelectionCountPrefix() => Cache[31494] ?? LoadString(31494, 0, 0);
-        public static string CustomAttributesName() => Cache[31495] ?? LoadString(31495, 0, 0);
+        public static string CustomAttributesName() => avt();
         public static string CustomAttributesTitle() => Cache[31496] ?? LoadString(31496, 0, 0);
         public static string CustomCrsImportFailed() => Cache[31497] ?? LoadString(31497, 0, 0);
         public static string CustomCrsImportedPrefix() => Cache[31498] ?? LoadString(31498, 0, 0);
@@ -3956,7 +3956,7 @@ namespace Localization
         public static string EFC() => Cache[32275] ?? LoadString(32275, 0, 0);
         public static string EFH() => Cache[32276] ?? LoadString(32276, 0, 0);
         public static string EFI() => Cache[32277] ?? LoadString(32277, 0, 0);
-        public static string EFJ() => Cache[32278] ?? LoadString(32278, 0, 0);
+        public static string EFJ() => GetString5127();
         public static string EFK() => Cache[32279] ?? LoadString(32279, 0, 0);
         public static string EFL() => Cache[32280] ?? LoadString(32280, 0, 0);
         public static string EFM() => Cache[32281] ?? LoadString(32281, 0, 0);
@@ -3964,21 +3964,21 @@ namespace Localization
         public static string EFO() => Cache[32283] ?? LoadString(32283, 0, 0);
         public static string EFP() => Cache[32284] ?? LoadString(32284, 0, 0);
         public static string EFQ() => Cache[32285] ?? LoadString(32285, 0, 0);
-        public static string EFR() => Cache[32286] ?? LoadString(32286, 0, 0);
+        public static string EFR() => GetString5119();
         public static string EFS() => Cache[32287] ?? LoadString(32287, 0, 0);
         public static string EFa() => Cache[32288] ?? LoadString(32288, 0, 0);
         public static string EFb() => Cache[32289] ?? LoadString(32289, 0, 0);
         public static string EFh() => Cache[32290] ?? LoadString(32290, 0, 0);
         public static string EFi() => Cache[32291] ?? LoadString(32291, 0, 0);
         public static string EFj() => Cache[32292] ?? LoadString(32292, 0, 0);
-        public static string EFk() => Cache[32293] ?? LoadString(32293, 0, 0);
-        public static string EFl() => Cache[32294] ?? LoadString(32294, 0, 0);
-        public static string EFm() => Cache[32295] ?? LoadString(32295, 0, 0);
+        public static string EFk() => GetShortString1268();
+        public static string EFl() => GetString5264();
+        public static string EFm() => GetString4977();
         public static string EFn() => Cache[32296] ?? LoadString(32296, 0, 0);
         public static string EFo() => Cache[32297] ?? LoadString(32297, 0, 0);
-        public static string EFp() => Cache[32298] ?? LoadString(32298, 0, 0);
+        public static string EFp() => GetString5132();
         public static string EFq() => Cache[32299] ?? LoadString(32299, 0, 0);
-        public static string EFr() => Cache[32300] ?? LoadString(32300, 0, 0);
+        public static string EFr() => GetString5123();
         public static string EGL() => Cache[32301] ?? LoadString(32301, 0, 0);
         public static string EGM() => Cache[32302] ?? LoadString(32302, 0, 0);
         public static string EGO() => Cache[32303] ?? LoadString(32303, 0, 0);
@@ -5798,7 +5798,7 @@ namespace Localization
         public static string GnssProjectExportedSeparator() => Cache[34117] ?? LoadString(34117, 0, 0);
         public static string GnssReloadStarting() => Cache[34118] ?? LoadString(34118, 0, 0);
         public static string GnssSolutionNone() => Cache[34119] ?? LoadString(34119, 0, 0);
-        public static string GnssWorkspaceMode12Name() => Cache[34120] ?? LoadString(34120, 0, 0);
+        public static string GnssWorkspaceMode12Name() => ayH();
         public static string GnssWorkspaceName() => GetString5262();
         public static string Gp() => Cache[34122] ?? LoadString(34122, 0, 0);
         public static string Gr() => Cache[34123] ?? LoadString(34123, 0, 0);
@@ -5925,7 +5925,7 @@ namespace Localization
         public static string ImportFilePattern1() => Cache[34244] ?? LoadString(34244, 0, 0);
         public static string ImportFilePattern2() => Cache[34245] ?? LoadString(34245, 0, 0);
         public static string ImportFileTypeName() => Cache[34246] ?? LoadString(34246, 0, 0);
-        public static string ImportNodJsonName() => Cache[34247] ?? LoadString(34247, 0, 0);
+        public static string ImportNodJsonName() => avu();
         public static string ImportParcelTextAreaLabel() => Cache[34248] ?? LoadString(34248, 0, 0);
         public static string ImportParcelTextCancelHint() => Cache[34249] ?? LoadString(34249, 0, 0);
         public static string ImportParcelTextCommandName() => Cache[34250] ?? LoadString(34250, 0, 0);
@@ -5940,7 +5940,7 @@ namespace Localization
         public static string ImportStartedPrefix() => Cache[34259] ?? LoadString(34259, 0, 0);
         public static string ImportStatusPrefix() => Cache[34260] ?? LoadString(34260, 0, 0);
         public static string ImportSummarySeparator() => Cache[34261] ?? LoadString(34261, 0, 0);
-        public static string ImportTopoPointsName() => Cache[34262] ?? LoadString(34262, 0, 0);
+        public static string ImportTopoPointsName() => aWC();
         public static string ImportUndoLabelPrefix() => Cache[34263] ?? LoadString(34263, 0, 0);
         public static string ImportValidationFailedPrefix() => Cache[34264] ?? LoadString(34264, 0, 0);
         public static string ImportedCountPrefix() => Cache[34265] ?? LoadString(34265, 0, 0);
@@ -6098,7 +6098,7 @@ namespace Localization
         public static string LabelLayerColor() => Cache[34417] ?? LoadString(34417, 0, 0);
         public static string LabelLayerName() => Cache[34418] ?? LoadString(34418, 0, 0);
         public static string LabelLineType() => Cache[34419] ?? LoadString(34419, 0, 0);
-        public static string LabelParcelNoAlias() => Cache[34420] ?? LoadString(34420, 0, 0);
+        public static string LabelParcelNoAlias() => cTy();
         public static string LabelParcelNoComplexFenceAreaLogPrefix => Cache[34421] ?? LoadString(34421, 0, 0);
         public static string LabelParcelNoComplexFenceAreaLogSuffix => Cache[34422] ?? LoadString(34422, 0, 0);
         public static string LabelParcelNoComplexFenceCommandComplete => Cache[34423] ?? LoadString(34423, 0, 0);
@@ -6179,7 +6179,7 @@ namespace Localization
         public static string LabelParcelNoFinishedSuffix() => Cache[34498] ?? LoadString(34498, 0, 0);
         public static string LabelParcelNoHeader() => Cache[34499] ?? LoadString(34499, 0, 0);
         public static string LabelParcelNoLabelPlacementOptionAutomaticDesc => Cache[34500] ?? LoadString(34500, 0, 0);
-        public static string LabelParcelNoName() => Cache[34501] ?? LoadString(34501, 0, 0);
+        public static string LabelParcelNoName() => daB();
         public static string LabelParcelNoNoDocument() => Cache[34502] ?? LoadString(34502, 0, 0);
         public static string LabelParcelNoNoVisibleObjectFound() => Cache[34503] ?? LoadString(34503, 0, 0);
         public static string LabelParcelNoPolylineSelectionCommand() => Cache[34504] ?? LoadString(34504, 0, 0);
@@ -6407,10 +6407,10 @@ namespace Localization
         public static string LotFileBlockSeparator() => Cache[34726] ?? LoadString(34726, 0, 0);
         public static string LotFileLotSeparator() => Cache[34727] ?? LoadString(34727, 0, 0);
         public static string LotGroupName() => Cache[34728] ?? LoadString(34728, 0, 0);
-        public static string LotInfoAlias() => Cache[34729] ?? LoadString(34729, 0, 0);
+        public static string LotInfoAlias() => cTR();
         public static string LotInfoClaimantKey() => Cache[34730] ?? LoadString(34730, 0, 0);
         public static string LotInfoLotNumberKey() => Cache[34731] ?? LoadString(34731, 0, 0);
-        public static string LotInfoName() => Cache[34732] ?? LoadString(34732, 0, 0);
+        public static string LotInfoName() => awD();
         public static string LotInfoSurveyNumberKey() => Cache[34733] ?? LoadString(34733, 0, 0);
         public static string LotJsonKey1() => Cache[34734] ?? LoadString(34734, 0, 0);
         public static string LotJsonKey2() => Cache[34735] ?? LoadString(34735, 0, 0);
@@ -6491,7 +6491,7 @@ namespace Localization
         public static string MainWindowMenuMorePlotBoundaryMappingFile() => Cache[34810] ?? LoadString(34810, 0, 0);
         public static string MakeContoursName() => Cache[34811] ?? LoadString(34811, 0, 0);
         public static string MapBaselineLinesLabel() => Cache[34812] ?? LoadString(34812, 0, 0);
-        public static string MapDataDownloadName() => Cache[34813] ?? LoadString(34813, 0, 0);
+        public static string MapDataDownloadName() => avz();
         public static string MapLinesLabel() => Cache[34814] ?? LoadString(34814, 0, 0);
         public static string MapStationPointsLabel() => Cache[34815] ?? LoadString(34815, 0, 0);
         public static string MapStatusDefaultText() => Cache[34816] ?? LoadString(34816, 0, 0);
@@ -6843,7 +6843,7 @@ namespace Localization
         public static string OrthoUnitScale() => Cache[35162] ?? LoadString(35162, 0, 0);
         public static string OrthoUnitScaleCaption() => Cache[35163] ?? LoadString(35163, 0, 0);
         public static string OrthophotoImagesProperty() => Cache[35164] ?? LoadString(35164, 0, 0);
-        public static string OrthophotoImportName() => Cache[35165] ?? LoadString(35165, 0, 0);
+        public static string OrthophotoImportName() => avy();
         public static string OtJobJ() => Cache[35166] ?? LoadString(35166, 0, 0);
         public static string OtherQcStatusKey() => Cache[35167] ?? LoadString(35167, 0, 0);
         public static string OtherQcStatusText() => Cache[35168] ?? LoadString(35168, 0, 0);
@@ -7328,7 +7328,7 @@ namespace Localization
         public static string RadiusPromptPrefix() => Cache[35647] ?? LoadString(35647, 0, 0);
         public static string RadiusSetPrefix() => Cache[35648] ?? LoadString(35648, 0, 0);
         public static string RadiusSettingLabel() => Cache[35649] ?? LoadString(35649, 0, 0);
-        public static string RaindropName() => GetString5017();
+        public static string RaindropName() => Cache[35650] ?? LoadString(35650, 0, 0);
         public static string RaindropStarted() => Cache[35651] ?? LoadString(35651, 0, 0);
         public static string RaindropTitle() => Cache[35652] ?? LoadString(35652, 0, 0);
         public static string RangeEndGroupName() => Cache[35653] ?? LoadString(35653, 0, 0);
@@ -8638,7 +8638,7 @@ namespace Localization
         public static string aTB() => Cache[36957] ?? LoadString(36957, 0, 0);
         public static string aTE() => Cache[36958] ?? LoadString(36958, 0, 0);
         public static string aTF() => Cache[36959] ?? LoadString(36959, 0, 0);
-        public static string aTG() => Cache[36960] ?? LoadString(36960, 0, 0);
+        public static string aTG() => GetString4692();
         public static string aTJ() => Cache[36961] ?? LoadString(36961, 0, 0);
         public static string aTK() => Cache[36962] ?? LoadString(36962, 0, 0);
         public static string aTM() => Cache[36963] ?? LoadString(36963, 0, 0);
@@ -8648,7 +8648,7 @@ namespace Localization
         public static string aTa() => Cache[36967] ?? LoadString(36967, 0, 0);
         public static string aTb() => Cache[36968] ?? LoadString(36968, 0, 0);
         public static string aTh() => Cache[36969] ?? LoadString(36969, 0, 0);
-        public static string aTi() => Cache[36970] ?? LoadString(36970, 0, 0);
+        public static string aTi() => GetString4697();
         public static string aTp() => Cache[36971] ?? LoadString(36971, 0, 0);
         public static string aTw() => Cache[36972] ?? LoadString(36972, 0, 0);
         public static string aTx() => Cache[36973] ?? LoadString(36973, 0, 0);
@@ -8734,7 +8734,7 @@ namespace Localization
         public static string aWT() => Cache[37053] ?? LoadString(37053, 0, 0);
         public static string aWU() => Cache[37054] ?? LoadString(37054, 0, 0);
         public static string aWY() => Cache[37055] ?? LoadString(37055, 0, 0);
-        public static string aWa() => Cache[37056] ?? LoadString(37056, 0, 0);
+        public static string aWa() => GetString4993();
         public static string aWb() => Cache[37057] ?? LoadString(37057, 0, 0);
         public static string aWc() => Cache[37058] ?? LoadString(37058, 0, 0);
         public static string aWd() => Cache[37059] ?? LoadString(37059, 0, 0);
@@ -9092,10 +9092,10 @@ namespace Localization
         public static string avJ() => Cache[37411] ?? LoadString(37411, 0, 0);
         public static string avL() => Cache[37412] ?? LoadString(37412, 0, 0);
         public static string avM() => Cache[37413] ?? LoadString(37413, 0, 0);
-        public static string avO() => Cache[37414] ?? LoadString(37414, 0, 0);
-        public static string avP() => Cache[37415] ?? LoadString(37415, 0, 0);
+        public static string avO() => GetString4968();
+        public static string avP() => GetString4970();
         public static string avQ() => Cache[37416] ?? LoadString(37416, 0, 0);
-        public static string avR() => Cache[37417] ?? LoadString(37417, 0, 0);
+        public static string avR() => GetString4974();
         public static string avS() => Cache[37418] ?? LoadString(37418, 0, 0);
         public static string avT() => Cache[37419] ?? LoadString(37419, 0, 0);
         public static string avU() => Cache[37420] ?? LoadString(37420, 0, 0);
@@ -9117,7 +9117,7 @@ namespace Localization
         public static string avm() => Cache[37436] ?? LoadString(37436, 0, 0);
         public static string avp() => Cache[37437] ?? LoadString(37437, 0, 0);
         public static string avq() => Cache[37438] ?? LoadString(37438, 0, 0);
-        public static string avr() => Cache[37439] ?? LoadString(37439, 0, 0);
+        public static string avr() => GetString4975();
         public static string avs() => Cache[37440] ?? LoadString(37440, 0, 0);
         public static string avt() => Cache[37441] ?? LoadString(37441, 0, 0);
         public static string avu() => Cache[37442] ?? LoadString(37442, 0, 0);
@@ -11253,7 +11253,7 @@ namespace Localization
         public static string csk() => Cache[39572] ?? LoadString(39572, 0, 0);
         public static string csl() => Cache[39573] ?? LoadString(39573, 0, 0);
         public static string csm() => Cache[39574] ?? LoadString(39574, 0, 0);
-        public static string csn() => Cache[39575] ?? LoadString(39575, 0, 0);
+        public static string csn() => GetString15471();
         public static string cso() => Cache[39576] ?? LoadString(39576, 0, 0);
         public static string csp() => Cache[39577] ?? LoadString(39577, 0, 0);
         public static string csq() => Cache[39578] ?? LoadString(39578, 0, 0);
@@ -11383,8 +11383,8 @@ namespace Localization
         public static string dAN() => Cache[39702] ?? LoadString(39702, 0, 0);
         public static string dAO() => Cache[39703] ?? LoadString(39703, 0, 0);
         public static string dAQ() => Cache[39704] ?? LoadString(39704, 0, 0);
-        public static string dAW() => Cache[39705] ?? LoadString(39705, 0, 0);
-        public static string dAX() => Cache[39706] ?? LoadString(39706, 0, 0);
+        public static string dAW() => GetString5043();
+        public static string dAX() => GetString5046();
         public static string dAY() => Cache[39707] ?? LoadString(39707, 0, 0);
         public static string dAc() => Cache[39708] ?? LoadString(39708, 0, 0);
         public static string dAl() => Cache[39709] ?? LoadString(39709, 0, 0);
@@ -11800,7 +11800,7 @@ namespace Localization
         public static string dZy() => Cache[40119] ?? LoadString(40119, 0, 0);
         public static string dZz() => Cache[40120] ?? LoadString(40120, 0, 0);
         public static string daB() => Cache[40121] ?? LoadString(40121, 0, 0);
-        public static string dab() => Cache[40122] ?? LoadString(40122, 0, 0);
+        public static string dab() => GetShortString2341();
         public static string dav() => Cache[40123] ?? LoadString(40123, 0, 0);
         public static string dbI() => Cache[40124] ?? LoadString(40124, 0, 0);
         public static string dbO() => Cache[40125] ?? LoadString(40125, 0, 0);
@@ -14258,6 +14258,10 @@ namespace Localization
         public static string EDA() => Cache[41864] ?? LoadString(41864, 0, 0);
         public static string EDB() => Cache[41865] ?? LoadString(41865, 0, 0);
         public static string EDa() => Cache[41866] ?? LoadString(41866, 0, 0);
+        public static string AboutName() => Cache[41867] ?? LoadString(41867, 0, 0);
+        public static string BatchPrintBlocksAlias() => Cache[41868] ?? LoadString(41868, 0, 0);
+        public static string BatchPrintBlocksName() => Cache[41869] ?? LoadString(41869, 0, 0);
+        public static string BlkTraSideshotName() => Cache[41870] ?? LoadString(41870, 0, 0);
 
         private static readonly Dictionary<string, int> TextKeys = new()
         {
@@ -14272,6 +14276,6 @@ namespace Localization
             ["Survey.Kml.SelectionStatus.Accepted"] = 41861,
         };
 
-        internal const int EntryCount = 41867;
+        internal const int EntryCount = 41871;
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Localization;
 
 namespace GalriNor.App.Services.Commands;
 
@@ -10,7 +11,7 @@ public sealed class NewDrawingCommand : IAppCommand
 {
     private readonly IReadOnlyCollection<string> _aliases = System.Array.Empty<string>();
 
-    public string Name => "NEWDRAWING";
+    public string Name => StringTable.GetString4679();
 
     public IReadOnlyCollection<string> Aliases => _aliases;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Localization;
 
 namespace GalriNor.App.Services.Commands;
 
@@ -8,7 +9,7 @@ public sealed class OpenDxfCommand : IAppCommand
 {
     private readonly IReadOnlyCollection<string> _aliases = new[] { "open", "openDXF" };
 
-    public string Name => "open";
+    public string Name => StringTable.GetString4681();
 
     public IReadOnlyCollection<string> Aliases => _aliases;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Localization;
 
 namespace GalriNor.App.Services.Commands;
 
@@ -12,7 +13,7 @@ public sealed class SaveDrawingCommand : IAppCommand
     private readonly IReadOnlyCollection<string> _aliases = Array.Empty<string>();
 
     /// <summary>
-    /// One class serves both "save" and "saveas"; the flag picks the name and which save routine
+    /// One class serves both save and save as; the flag picks the name and which save routine
     /// runs.
     /// </summary>
     public SaveDrawingCommand(bool saveAs)
@@ -20,7 +21,7 @@ public sealed class SaveDrawingCommand : IAppCommand
         SaveAs = saveAs;
     }
 
-    public string Name => SaveAs ? "saveas" : "save";
+    public string Name => SaveAs ? StringTable.GetString4683() : StringTable.GetString4682();
 
     public IReadOnlyCollection<string> Aliases => _aliases;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Localization;
 
 namespace GalriNor.App.Services.Commands;
 
@@ -7,7 +8,7 @@ public sealed class SavePartialCommand : IAppCommand
 {
     private readonly IReadOnlyCollection<string> _aliases = new[] { "partial" };
 
-    public string Name => "savepartial";
+    public string Name => StringTable.GetString4684();
 
     public IReadOnlyCollection<string> Aliases => _aliases;
 
