@@ -272,7 +272,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             ShowCloudProjectsAsync = OpenCloudProjectAsync,
             PushCurrentProjectToCloudAsync = SyncActiveDocumentToCloudAsync,
             PullLatestCloudProjectAsync = SyncCloudAsync,
-            ShowCloudSyncStatusAsync = GetCloudSyncPanelStateAsync,
+            ShowCloudSyncStatusAsync = CheckCloudStatusAsync,
             ShowPlotStyleManagerAsync = ManagePlotStylesAsync,
             ShowCurrentPlotStyleEditorAsync = EditPlotStyleAsync,
             ExitApplicationAsync = ConfirmExitAndCloseAsync,

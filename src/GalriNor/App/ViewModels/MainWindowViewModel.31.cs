@@ -181,7 +181,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             LoginAsync = CheckCloudStatusAsync,
             LogoutAsync = RunConfirmedCloudActionAsync,
-            ChangeSyncFolderAsync = ExportDxfAsync,
+            ChangeSyncFolderAsync = SelectCloudSyncRootAsync,
             CreateMissingFoldersAsync = ImportDxfAsync,
             CloudProjectsAsync = OpenCloudProjectAsync,
             PullLatestAsync = SyncCloudAsync,
