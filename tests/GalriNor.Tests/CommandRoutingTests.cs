@@ -67,4 +67,55 @@ public class CommandRoutingTests
         Assert.Contains(viewModel.CommandLine.ExecutedCommands, item => item.ResolvedCommand == command.Name && item.Succeeded);
         window.Hide();
     }
+
+    /// <summary>
+    /// A toolbar button named by a short entry that no registry command carries (the lot
+    /// information button): its handler carries the entry, so pressing the button unlicensed
+    /// reaches the licence gate, which refuses it with its message and the licence dialog, and the
+    /// run is recorded as refused instead of answering "unknown command".
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ToolbarButtonNamedOnlyByItsHandlerReachesTheLicenceGate()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        string name = StringTable.awD();
+        Assert.False(CadCommandRegistry.CreateDefault().TryGetCommand(name, out _));
+        // The unlicensed start shows the licence dialog as a reminder; it is closed first.
+        for (int quiet = 0; quiet < 10; quiet++)
+        {
+            foreach (StandaloneLicenseDialog reminder in window.OwnedWindows.OfType<StandaloneLicenseDialog>().ToList())
+            {
+                reminder.Close();
+                quiet = 0;
+            }
+
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Button button = window.GetVisualDescendants().OfType<Button>().First(item => Equals(item.CommandParameter, name));
+        button.Command!.Execute(button.CommandParameter);
+        for (int wait = 0; wait < 100 && !window.OwnedWindows.OfType<StandaloneLicenseDialog>().Any(); wait++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.StartsWith(name, viewModel.StatusText);
+        Assert.Single(window.OwnedWindows.OfType<StandaloneLicenseDialog>()).Close();
+        for (int wait = 0; wait < 100 && viewModel.CommandLine.ExecutedCommands.All(item => item.ResolvedCommand != name); wait++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        var refused = Assert.Single(viewModel.CommandLine.ExecutedCommands, item => item.ResolvedCommand == name);
+        Assert.False(refused.Succeeded);
+        Assert.Equal(StringTable.efF(), refused.Result);
+        window.Hide();
+    }
 }
