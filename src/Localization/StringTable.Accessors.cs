@@ -11384,7 +11384,7 @@ namespace Localization
         public static string dAO() => Cache[39703] ?? LoadString(39703, 0, 0);
         public static string dAQ() => Cache[39704] ?? LoadString(39704, 0, 0);
         public static string dAW() => GetString5043();
-        public static string dAX() => GetString5046();
+        public static string dAX() => Cache[39706] ?? LoadString(39706, 0, 0);
         public static string dAY() => Cache[39707] ?? LoadString(39707, 0, 0);
         public static string dAc() => Cache[39708] ?? LoadString(39708, 0, 0);
         public static string dAl() => Cache[39709] ?? LoadString(39709, 0, 0);
