@@ -243,15 +243,15 @@ public sealed class BoundaryTechDescService
         ScPoint firstVertex = lotPolyline.Vertices[0];
         // The first course always runs from the tie point to vertex 0, so line index 0 is the tie
         // line and line i+1 is polyline segment i. CollectAdjoiningLabels relies on this offset.
-        AddLine(lines, StringTable.bou(), StringTable.JL(), tiePointX, tiePointY, firstVertex.PreciseX, firstVertex.PreciseY, decimals, document.NodSidecarData);
+        AddLine(lines, StringTable.bou(), 1.ToString(CultureInfo.InvariantCulture), tiePointX, tiePointY, firstVertex.PreciseX, firstVertex.PreciseY, decimals, document.NodSidecarData);
         for (int i = 0; i < lotPolyline.SegmentCount; i++)
         {
             if (lotPolyline.TryGetSegment(i, out var segmentStart, out var segmentEnd))
             {
-                // The last segment's "to" station wraps to the closing label once i+2 exceeds the
+                // The last segment's "to" station wraps to vertex 1 once i+2 exceeds the
                 // vertex count. A segment that TryGetSegment rejects leaves a gap in numbering,
                 // and later labels shift against segments.
-                AddLine(lines, (i + 1).ToString(CultureInfo.InvariantCulture), i + 2 > lotPolyline.Vertices.Count ? StringTable.JL() : (i + 2).ToString(CultureInfo.InvariantCulture), segmentStart.PreciseX, segmentStart.PreciseY, segmentEnd.PreciseX, segmentEnd.PreciseY, decimals, document.NodSidecarData);
+                AddLine(lines, (i + 1).ToString(CultureInfo.InvariantCulture), i + 2 > lotPolyline.Vertices.Count ? 1.ToString(CultureInfo.InvariantCulture) : (i + 2).ToString(CultureInfo.InvariantCulture), segmentStart.PreciseX, segmentStart.PreciseY, segmentEnd.PreciseX, segmentEnd.PreciseY, decimals, document.NodSidecarData);
             }
         }
 

@@ -216,7 +216,7 @@ public sealed class TitleTechDescService
         AppendGeneratedLine(
             lines,
             A.bou(),
-            A.JL(),
+            1.ToString(CultureInfo.InvariantCulture),
             eastWest,
             survey,
             firstVertex.PreciseX,
@@ -234,11 +234,11 @@ public sealed class TitleTechDescService
                 continue;
             }
 
-            // The last segment closes back to the first vertex, so its To label is the start label
+            // The last segment closes back to the first vertex, so its To label is vertex 1
             // instead of a vertex number past the end. For example, with 4 vertices, segment index
-            // 3 gives To = start, not "5".
+            // 3 gives To = "1", not "5".
             var to = index + 2 > polyline.Vertices.Count
-                ? A.JL()
+                ? 1.ToString(CultureInfo.InvariantCulture)
                 : (index + 2).ToString(System.Globalization.CultureInfo.InvariantCulture);
             AppendGeneratedLine(
                 lines,

@@ -30,44 +30,7 @@ public class LotTests
     {
         using var home = new UserFolderScope();
         var vm = new MainWindowViewModel(null, null, null, null, null, null, null);
-        foreach (var (left, right) in new[] { (0d, 30d), (30d, 60d), (60d, 75d) })
-        {
-            vm.Engine.AddEntityWithUndo(new ScPolyline(
-                [new ScPoint(left, 0, 0), new ScPoint(right, 0, 0), new ScPoint(right, 20, 0), new ScPoint(left, 20, 0)], "0", isClosed: true));
-        }
-
-        var lotNumbers = new Queue<string>(["1", "2", "3"]);
-        int shown = 0;
-        vm.ShowLotInfoDialogAsync = dialog =>
-        {
-            shown++;
-            var closed = new TaskCompletionSource<LotInfoDialogResult?>();
-            // The workflow shows the same view model again, so earlier handlers stay attached.
-            dialog.RequestClose += result => closed.TrySetResult(result);
-            if (lotNumbers.Count == 0)
-            {
-                dialog.CloseCommand.Execute(null);
-                return closed.Task;
-            }
-
-            dialog.LotNumber = lotNumbers.Dequeue();
-            dialog.SelectedParcelClass = StringTable.jG();
-            dialog.OkCommand.Execute(null);
-            return closed.Task;
-        };
-        Task lotInfo = vm.StartLotInfoAsync();
-        string[][] lots = [["0,10", "0,0"], ["45,20", "30,0"], ["75,10", "60,0"]];
-        for (int lot = 0; lot < lots.Length; lot++)
-        {
-            await Settle(() => shown > lot);
-            foreach (string pick in lots[lot])
-            {
-                vm.CommandManager.SubmitInput(pick);
-            }
-        }
-
-        await Settle(() => lotInfo.IsCompleted);
-        Assert.True(lotInfo.IsCompleted);
+        await MakeLots(vm);
 
         TechDescBoundaryDialogViewModel? techDesc = null;
         vm.ShowTechDescBoundaryDialogAsync = dialog =>
@@ -130,6 +93,96 @@ public class LotTests
         window.Close();
         await Settle(() => workflow.IsCompleted);
         Assert.True(workflow.IsCompleted);
+    }
+
+    /// <summary>
+    /// Title TD on lot 1 of the three lots that the lot-info command makes: Save on the grid
+    /// exactly as the program fills it stores the record and answers with the save message.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TitleTechDescSavesTheGeneratedGrid()
+    {
+        using var home = new UserFolderScope();
+        var vm = new MainWindowViewModel(null, null, null, null, null, null, null);
+        await MakeLots(vm);
+
+        var messages = new List<string>();
+        vm.ShowMessageAsync = (_, message) =>
+        {
+            messages.Add(message);
+            return Task.CompletedTask;
+        };
+        int shown = 0;
+        string[] reopened = [];
+        vm.ShowTitleTechDescDialogAsync = dialog =>
+        {
+            shown++;
+            var closed = new TaskCompletionSource<TitleTechDescDialogResult?>();
+            dialog.RequestClose += result => closed.TrySetResult(result);
+            if (shown == 1)
+            {
+                dialog.SelectedLotNumber = "1";
+                dialog.SaveCommand.Execute(null);
+            }
+            else
+            {
+                reopened = dialog.Rows.Take(5).Select(row => row.To).ToArray();
+                dialog.CloseCommand.Execute(null);
+            }
+
+            return closed.Task;
+        };
+        MethodInfo titleTd = typeof(MainWindowViewModel).GetMethod("RunTitleTechDescAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await (Task)titleTd.Invoke(vm, null)!;
+
+        // Save returned on the first showing with the save message; opening it again shows the
+        // saved lot, whose tie line and closing course both end at corner 1.
+        Assert.Equal([StringTable.cCS()], messages);
+        await (Task)titleTd.Invoke(vm, null)!;
+        Assert.Equal(2, shown);
+        Assert.Equal(["1", "2", "3", "4", "1"], reopened);
+    }
+
+    private static async Task MakeLots(MainWindowViewModel vm)
+    {
+        foreach (var (left, right) in new[] { (0d, 30d), (30d, 60d), (60d, 75d) })
+        {
+            vm.Engine.AddEntityWithUndo(new ScPolyline(
+                [new ScPoint(left, 0, 0), new ScPoint(right, 0, 0), new ScPoint(right, 20, 0), new ScPoint(left, 20, 0)], "0", isClosed: true));
+        }
+
+        var lotNumbers = new Queue<string>(["1", "2", "3"]);
+        int shown = 0;
+        vm.ShowLotInfoDialogAsync = dialog =>
+        {
+            shown++;
+            var closed = new TaskCompletionSource<LotInfoDialogResult?>();
+            // The workflow shows the same view model again, so earlier handlers stay attached.
+            dialog.RequestClose += result => closed.TrySetResult(result);
+            if (lotNumbers.Count == 0)
+            {
+                dialog.CloseCommand.Execute(null);
+                return closed.Task;
+            }
+
+            dialog.LotNumber = lotNumbers.Dequeue();
+            dialog.SelectedParcelClass = StringTable.jG();
+            dialog.OkCommand.Execute(null);
+            return closed.Task;
+        };
+        Task lotInfo = vm.StartLotInfoAsync();
+        string[][] lots = [["0,10", "0,0"], ["45,20", "30,0"], ["75,10", "60,0"]];
+        for (int lot = 0; lot < lots.Length; lot++)
+        {
+            await Settle(() => shown > lot);
+            foreach (string pick in lots[lot])
+            {
+                vm.CommandManager.SubmitInput(pick);
+            }
+        }
+
+        await Settle(() => lotInfo.IsCompleted);
+        Assert.True(lotInfo.IsCompleted);
     }
 
     private static async Task Settle(Func<bool> done)
