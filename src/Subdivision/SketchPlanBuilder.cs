@@ -18,12 +18,13 @@ namespace Subdivision;
 /// bearing and distance label on each line and, as the dialog asks, its parcel number and area,
 /// then the certification status and the date prepared. The parcels are the closed polylines on
 /// the lot layers of the chosen procedure, or the picked boundary lines when the dialog chose to
-/// process a selection. Labels follow the fixed scale, or the drawing's plot scale when the scale
-/// is not fixed. A parcel that cannot be written is counted as failed and the others go on.
+/// process a selection, that lot information marks; each plan is labelled and named by its lot
+/// number and drawn on the parcel's layer. Labels follow the fixed scale, or the drawing's plot
+/// scale when the scale is not fixed. A parcel that cannot be written is counted as failed and
+/// the others go on.
 /// </summary>
 public sealed class SketchPlanBuilder
 {
-    private const string SketchLayer = "SKETCH_PLAN";
     private readonly SeltaNoProjectService projectService;
 
     public SketchPlanBuilder(SeltaNoProjectService? projectService = null)
@@ -45,12 +46,12 @@ public sealed class SketchPlanBuilder
         var lotInfoBuilder = new ParcelImport.LotInfoBuilder();
         List<ScPolyline> parcels = (selectedBoundaryLines ?? SurveyReportDocument.Parcels(drawing.Entities)
                 .Where(polyline => lotInfoBuilder.HasLayerName(polyline.LayerName, complexProcedure)).ToList())
-            .Where(polyline => polyline.IsClosed && polyline.Vertices.Count > 2)
+            .Where(polyline => polyline.IsClosed && polyline.Vertices.Count > 2 && ParcelImport.LotInfoBuilder.TryReadLotInfo(polyline, out _))
             .ToList();
         string folder = ResolveOutputFolder(options, drawingFilePath);
         if (parcels.Count == 0)
         {
-            return new MultiSketchPlanGenerationResult(false, "No parcel (closed polyline) was found for the sketch plans.", folder, 0, 0, 0, Array.Empty<string>(), Array.Empty<string>());
+            return new MultiSketchPlanGenerationResult(false, Localization.StringTable.Cxi(), folder, 0, 0, 0, Array.Empty<string>(), Array.Empty<string>());
         }
 
         Directory.CreateDirectory(folder);
@@ -60,54 +61,54 @@ public sealed class SketchPlanBuilder
         string stem = string.IsNullOrWhiteSpace(drawingFilePath) ? "SketchPlan" : Path.GetFileNameWithoutExtension(drawingFilePath);
         var outputFiles = new List<string>();
         var messages = new List<string>();
-        int number = 0;
         foreach (ScPolyline parcel in parcels)
         {
-            number++;
+            ParcelImport.LotInfoBuilder.TryReadLotInfo(parcel, out var lotInfo);
             string label = string.IsNullOrWhiteSpace(options.BlockNo)
-                ? number.ToString(CultureInfo.InvariantCulture)
-                : options.BlockNo + "-" + number.ToString(CultureInfo.InvariantCulture);
+                ? lotInfo.LotNumber
+                : options.BlockNo + "-" + lotInfo.LotNumber;
             string path = Path.Combine(folder, stem + "_SP_" + label + SeltaNoProjectService.ProjectFileExtension);
             try
             {
                 CadDrawing sketch = BuildSketch(parcel, label, options, textHeight);
                 await projectService.SaveProjectAsync(path, sketch, Path.GetFileNameWithoutExtension(path), null, sidecar, null);
                 outputFiles.Add(path);
-                executeScript?.Invoke("Sketch plan " + label + ": " + path);
+                executeScript?.Invoke(path);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
             {
-                messages.Add("Sketch plan " + label + " failed: " + ex.Message);
+                messages.Add(ex.Message);
             }
         }
 
         int failed = parcels.Count - outputFiles.Count;
-        string message = outputFiles.Count.ToString(CultureInfo.InvariantCulture) + " of " + parcels.Count.ToString(CultureInfo.InvariantCulture) + " sketch plan(s) generated.";
+        string message = outputFiles.Count.ToString(CultureInfo.InvariantCulture);
         return new MultiSketchPlanGenerationResult(failed == 0, message, folder, parcels.Count, outputFiles.Count, failed, outputFiles, messages);
     }
 
     private static CadDrawing BuildSketch(ScPolyline parcel, string label, MultiSketchPlanDialogResult options, float textHeight)
     {
         var sketch = new CadDrawing();
-        var entities = new List<ScEntity> { new ScPolyline(parcel.Vertices, SketchLayer, isClosed: true, bulges: parcel.Bulges) };
+        string sketchLayer = parcel.LayerName;
+        var entities = new List<ScEntity> { new ScPolyline(parcel.Vertices, sketchLayer, isClosed: true, bulges: parcel.Bulges) };
         foreach (SurveyReportDocument.Course course in SurveyReportDocument.Courses(parcel))
         {
             var middle = new ScPoint((course.From.PreciseX + course.To.PreciseX) / 2.0, (course.From.PreciseY + course.To.PreciseY) / 2.0);
-            entities.Add(new ScDText(middle, course.Measure.BearingText + "  " + course.Measure.DistanceText, textHeight, SketchLayer, "ByLayer", "ByLayer"));
+            entities.Add(new ScDText(middle, course.Measure.BearingText + "  " + course.Measure.DistanceText, textHeight, sketchLayer, "ByLayer", "ByLayer"));
         }
 
         ScPoint centre = new(parcel.Vertices.Average(v => v.PreciseX), parcel.Vertices.Average(v => v.PreciseY));
         if (options.LabelParcelNo)
         {
-            entities.Add(new ScDText(centre, label, textHeight * 1.5f, SketchLayer, "ByLayer", "ByLayer"));
+            entities.Add(new ScDText(centre, label, textHeight * 1.5f, sketchLayer, "ByLayer", "ByLayer"));
         }
         if (options.LabelArea)
         {
-            string area = Math.Abs(AreaCalculator.PolylineArea(parcel)).ToString("N2", CultureInfo.InvariantCulture) + " sq m";
-            entities.Add(new ScDText(centre.Translate(0.0, -2.0 * textHeight), area, textHeight, SketchLayer, "ByLayer", "ByLayer"));
+            string area = Math.Abs(AreaCalculator.PolylineArea(parcel)).ToString("N2", CultureInfo.InvariantCulture) + Localization.StringTable.CHx();
+            entities.Add(new ScDText(centre.Translate(0.0, -2.0 * textHeight), area, textHeight, sketchLayer, "ByLayer", "ByLayer"));
         }
-        entities.Add(new ScDText(centre.Translate(0.0, -4.0 * textHeight), options.CertificationStatus, textHeight, SketchLayer, "ByLayer", "ByLayer"));
-        entities.Add(new ScDText(centre.Translate(0.0, -6.0 * textHeight), options.DatePrepared, textHeight, SketchLayer, "ByLayer", "ByLayer"));
+        entities.Add(new ScDText(centre.Translate(0.0, -4.0 * textHeight), options.CertificationStatus, textHeight, sketchLayer, "ByLayer", "ByLayer"));
+        entities.Add(new ScDText(centre.Translate(0.0, -6.0 * textHeight), options.DatePrepared, textHeight, sketchLayer, "ByLayer", "ByLayer"));
         sketch.AddEntities(entities);
         return sketch;
     }
