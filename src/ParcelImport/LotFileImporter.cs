@@ -19,7 +19,7 @@ public sealed class LotFileImporter
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
         {
-            return ImportFileParseResult.Failure("The lot file was not found: " + path);
+            return ImportFileParseResult.Failure(path);
         }
 
         return ParseText(File.ReadAllText(path), path);
@@ -40,7 +40,7 @@ public sealed class LotFileImporter
             {
                 if (record.Coordinates.Count > 0 || !string.IsNullOrWhiteSpace(record.LotNumber))
                 {
-                    warnings.Add("Lot " + record.DisplayName + " has fewer than three corners and was skipped.");
+                    warnings.Add(record.DisplayName);
                 }
 
                 continue;
@@ -88,18 +88,21 @@ public sealed class LotFileImporter
         ArgumentNullException.ThrowIfNull(lot);
         if (lot.Coordinates.Count < 3)
         {
-            throw new InvalidOperationException("Lot " + lot.DisplayName + " needs at least three corners.");
+            throw new InvalidOperationException(lot.DisplayName);
         }
 
         int duplicate = lot.Coordinates.GroupBy(row => row.CornerNumber).Where(group => group.Count() > 1).Select(group => group.Key).FirstOrDefault();
         if (duplicate != 0)
         {
-            throw new InvalidOperationException("Lot " + lot.DisplayName + " lists corner " + duplicate.ToString(CultureInfo.InvariantCulture) + " more than once.");
+            throw new InvalidOperationException(lot.DisplayName + " " + duplicate.ToString(CultureInfo.InvariantCulture));
         }
 
-        if (lot.Coordinates.Any(row => !double.IsFinite(row.Northing) || !double.IsFinite(row.Easting)))
+        // The same message LotRecordBuilder gives for a northing or easting that is not a number.
+        ImportFileCoordinateRow? invalid = lot.Coordinates.FirstOrDefault(row => !double.IsFinite(row.Northing) || !double.IsFinite(row.Easting));
+        if (invalid is not null)
         {
-            throw new InvalidOperationException("Lot " + lot.DisplayName + " has a coordinate that is not a number.");
+            throw new InvalidOperationException((double.IsFinite(invalid.Northing) ? StringTable.InvalidEastingPrefix() : StringTable.InvalidNorthingPrefix())
+                + invalid.CornerNumber.ToString(CultureInfo.InvariantCulture) + StringTable.InvalidValueSuffix());
         }
     }
 

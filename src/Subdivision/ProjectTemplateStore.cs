@@ -28,7 +28,7 @@ public sealed class ProjectTemplateStore
         List<ScPolyline> lots = SurveyReportDocument.Parcels(document.Engine.Entities).Where(lot => LotInfoBuilder.TryReadLotInfo(lot, out _)).ToList();
         if (lots.Count == 0)
         {
-            return TabularTechDescExportResult.CreateFailure("No lot (closed polyline) was found in the drawing.");
+            return TabularTechDescExportResult.CreateFailure(StringTable.Cxi());
         }
 
         string roadLayer = StringTable.jI();
@@ -41,19 +41,19 @@ public sealed class ProjectTemplateStore
             ? resultant.Count
             : resultant.Count(lot => lot.LayerName.Equals(request.SelectedBlock, StringComparison.OrdinalIgnoreCase));
 
-        var report = new SurveyReportDocument.Builder().Heading("Technical description");
-        AddIfPresent(report, "Approved survey plan no.", request.ApprovedSurveyPlanNo);
-        AddIfPresent(report, "Approved", request.ApprovedDateText);
-        AddIfPresent(report, "Procedure", request.Procedure);
-        AddIfPresent(report, "Block", request.SelectedBlock);
+        var report = new SurveyReportDocument.Builder().Heading(StringTable.CYa());
+        AddIfPresent(report, request.ApprovedSurveyPlanNo);
+        AddIfPresent(report, request.ApprovedDateText);
+        AddIfPresent(report, request.Procedure);
+        AddIfPresent(report, request.SelectedBlock);
         foreach (ScPolyline lot in lots)
         {
             LotInfoBuilder.TryReadLotInfo(lot, out var lotInfo);
             double area = Math.Abs(AreaCalculator.PolylineArea(lot));
-            report.Paragraph("Lot " + lotInfo.LotNumber + " (" + lot.LayerName + "), area "
-                + area.ToString("N2", CultureInfo.InvariantCulture) + " sq m", bold: true);
+            report.Paragraph(lotInfo.LotNumber + " (" + lot.LayerName + ") " + StringTable.Cxj()
+                + area.ToString("N2", CultureInfo.InvariantCulture) + StringTable.CHx(), bold: true);
             report.Table(
-                new[] { "Line", "Bearing", "Distance", "Northing", "Easting" },
+                new[] { StringTable.aUZ(), StringTable.bXO(), StringTable.bso(), string.Empty, string.Empty },
                 SurveyReportDocument.Courses(lot).Select(course => (IReadOnlyList<string>)new[]
                 {
                     course.FromIndex.ToString(CultureInfo.InvariantCulture) + "-" + course.ToIndex.ToString(CultureInfo.InvariantCulture),
@@ -63,17 +63,17 @@ public sealed class ProjectTemplateStore
                     course.From.PreciseX.ToString("F3", CultureInfo.InvariantCulture)
                 }));
         }
-        AddIfPresent(report, "Geodetic engineer", request.GeodeticEngineerName);
-        AddIfPresent(report, "PRC registration no.", request.PrcRegistrationNumber);
-        AddIfPresent(report, "PRC registration date", request.PrcRegistrationDate);
-        AddIfPresent(report, "Approved by", request.ApprovingSignatory);
-        AddIfPresent(report, "Position", request.OfficialDesignation);
+        AddIfPresent(report, request.GeodeticEngineerName);
+        AddIfPresent(report, request.PrcRegistrationNumber);
+        AddIfPresent(report, request.PrcRegistrationDate);
+        AddIfPresent(report, request.ApprovingSignatory);
+        AddIfPresent(report, request.OfficialDesignation);
 
         string outputPath = BuildOutputPath(document, request);
         report.Save(outputPath);
         return new TabularTechDescExportResult(
             true,
-            "Tabular technical description written for " + lots.Count.ToString(CultureInfo.InvariantCulture) + " lot(s).",
+            lots.Count.ToString(CultureInfo.InvariantCulture),
             outputPath,
             lots.Count,
             resultant.Count,
@@ -99,11 +99,11 @@ public sealed class ProjectTemplateStore
         return Path.Combine(folder, stem + "_" + suffix + ".docx");
     }
 
-    private static void AddIfPresent(SurveyReportDocument.Builder document, string label, string? value)
+    private static void AddIfPresent(SurveyReportDocument.Builder document, string? value)
     {
         if (!string.IsNullOrWhiteSpace(value))
         {
-            document.Paragraph(label + ": " + value);
+            document.Paragraph(value);
         }
     }
 }

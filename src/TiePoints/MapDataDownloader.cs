@@ -70,14 +70,15 @@ public sealed class MapDataDownloader
         MapDataDownloadArea? area = request.SelectedArea;
         if (area == null || !area.IsValid)
         {
-            const string noArea = "No valid download area is selected.";
+            // The map data dialog's own message for a download without a valid area.
+            string noArea = GalriNor.App.Strings.Get("csii._u");
             progress?.Report(new MapDataDownloadProgress(noArea, 0));
             return new MapDataDownloadResult(false, noArea, false);
         }
 
         if (!request.SatelliteImagery)
         {
-            string message = "Map data for " + area.DisplayText + " was not downloaded: the map data servers are not reachable from this program.";
+            string message = area.DisplayText;
             progress?.Report(new MapDataDownloadProgress(message, 100));
             PersistRequest(document.NodSidecarData, request, message);
             return new MapDataDownloadResult(false, message, false);

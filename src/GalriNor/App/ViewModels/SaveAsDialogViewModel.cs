@@ -59,6 +59,7 @@ public sealed class SaveAsFolderEntry
 /// </summary>
 public sealed class SaveAsDialogViewModel : ViewModelBase
 {
+    private const string EnterFileName = nameof(EnterFileName);
     private readonly IProjectStorageService _storageService;
     private readonly Stack<string> _history = new();
     private readonly RelayCommand _backCommand;
@@ -216,7 +217,7 @@ public sealed class SaveAsDialogViewModel : ViewModelBase
         }
 
         if (!_storageService.IsAndroidPublicStorage && !Directory.Exists(CurrentFolder))
-            StatusMessage = $"Folder not found: {CurrentFolder}";
+            StatusMessage = CurrentFolder;
         _upCommand.RaiseCanExecuteChanged();
         _backCommand.RaiseCanExecuteChanged();
     }
@@ -246,13 +247,13 @@ public sealed class SaveAsDialogViewModel : ViewModelBase
         string name = FileName?.Trim() ?? string.Empty;
         if (name.Length == 0)
         {
-            StatusMessage = "Enter a file name.";
+            StatusMessage = EnterFileName;
             return false;
         }
 
         if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
         {
-            StatusMessage = $"Invalid file name: {name}";
+            StatusMessage = name;
             return false;
         }
 
@@ -299,13 +300,13 @@ public sealed class SaveAsDialogViewModel : ViewModelBase
     {
         if (NewFolderNameRequested is null)
             return;
-        string? name = await NewFolderNameRequested("New folder", string.Empty);
+        string? name = await NewFolderNameRequested(CurrentFolder, string.Empty);
         name = name?.Trim();
         if (string.IsNullOrEmpty(name))
             return;
         if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
         {
-            StatusMessage = $"Invalid folder name: {name}";
+            StatusMessage = name;
             return;
         }
 
