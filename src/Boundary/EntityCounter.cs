@@ -19,6 +19,8 @@ namespace Boundary;
 /// </summary>
 public sealed class EntityCounter
 {
+    private const string NoOutputFile = nameof(NoOutputFile);
+    private const string NoLot = nameof(NoLot);
     private const float PageWidth = 595f;
     private const float PageHeight = 842f;
     private const float Margin = 48f;
@@ -40,14 +42,14 @@ public sealed class EntityCounter
         ArgumentNullException.ThrowIfNull(drawing);
         if (string.IsNullOrWhiteSpace(outputPath))
         {
-            return LdcReportExportResult.Failure("No output file was given for the LDC report.");
+            return LdcReportExportResult.Failure(NoOutputFile);
         }
 
         List<ScPolyline> motherLots = LotsOnLayer(drawing, StringTable.jG());
         List<ScPolyline> resultantLots = LotsOnLayer(drawing, StringTable.jF());
         if (motherLots.Count + resultantLots.Count == 0)
         {
-            return LdcReportExportResult.Failure("No mother lot or resultant lot polyline was found for the LDC report.");
+            return LdcReportExportResult.Failure(NoLot);
         }
 
         var pages = new List<LdcReportDocument>();
@@ -74,7 +76,7 @@ public sealed class EntityCounter
 
         return new LdcReportExportResult(
             true,
-            "LDC report written with " + total.ToString(CultureInfo.InvariantCulture) + " sheet(s): " + outputPath,
+            outputPath,
             outputPath,
             total,
             motherLots.Count,
@@ -96,9 +98,9 @@ public sealed class EntityCounter
     {
         var lines = new List<string>
         {
-            "Lot " + LotNumber(lot) + " (" + lot.LayerName + ")",
+            LotNumber(lot) + " (" + lot.LayerName + ")",
             string.Empty,
-            "Corner\tNorthing\tEasting",
+            "\t\t",
         };
         for (int i = 0; i < lot.Vertices.Count; i++)
         {
@@ -108,7 +110,8 @@ public sealed class EntityCounter
         }
 
         lines.Add(string.Empty);
-        lines.Add("Line\tBearing\tDistance");
+        // The course headings of the technical description table.
+        lines.Add(StringTable.aUZ() + "\t" + StringTable.bXO() + "\t" + StringTable.bso());
         foreach (SurveyReportDocument.Course course in SurveyReportDocument.Courses(lot))
         {
             lines.Add(course.FromIndex.ToString(CultureInfo.InvariantCulture) + "-" + course.ToIndex.ToString(CultureInfo.InvariantCulture)
@@ -133,7 +136,7 @@ public sealed class EntityCounter
             {
                 SKCanvas canvas = document.BeginPage(PageWidth, PageHeight);
                 float y = Margin;
-                canvas.DrawText("Sheet " + page.PageNumber.ToString(CultureInfo.InvariantCulture) + " of " + page.TotalPages.ToString(CultureInfo.InvariantCulture), Margin, y, font, paint);
+                canvas.DrawText(page.PageNumber.ToString(CultureInfo.InvariantCulture) + "/" + page.TotalPages.ToString(CultureInfo.InvariantCulture), Margin, y, font, paint);
                 y += 2 * LineHeight;
                 foreach (string line in lines.Skip(start).Take(linesPerPage))
                 {

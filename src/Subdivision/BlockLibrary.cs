@@ -17,6 +17,9 @@ namespace Subdivision;
 /// </summary>
 public sealed class BlockLibrary
 {
+    private const string NoOutputFile = nameof(NoOutputFile);
+    private const string NoTraverse = nameof(NoTraverse);
+
     public TraverseReportExportResult ExportTraverseReport(CadDrawing drawing, CadNodSidecarData sidecar, TraverseReportDialogResult dialogResult) =>
         CreateTraverseReport(drawing, sidecar, dialogResult);
 
@@ -26,7 +29,7 @@ public sealed class BlockLibrary
         ArgumentNullException.ThrowIfNull(dialogResult);
         if (string.IsNullOrWhiteSpace(dialogResult.OutputFilePath))
         {
-            return TraverseReportExportResult.Failure("No output file was given for the traverse report.");
+            return TraverseReportExportResult.Failure(NoOutputFile);
         }
 
         // Picked and manual modes use the current selection; the others take the whole drawing.
@@ -38,17 +41,17 @@ public sealed class BlockLibrary
         List<ScPolyline> traverses = SurveyReportDocument.Traverses(source).ToList();
         if (traverses.Count == 0)
         {
-            return TraverseReportExportResult.Failure("No traverse (open polyline) was found for the traverse report.");
+            return TraverseReportExportResult.Failure(NoTraverse);
         }
 
-        var document = new SurveyReportDocument.Builder().Heading("Traverse report");
+        var document = new SurveyReportDocument.Builder();
         int traverseNumber = 0;
         foreach (ScPolyline traverse in traverses)
         {
             traverseNumber++;
-            document.Paragraph("Traverse " + traverseNumber.ToString(CultureInfo.InvariantCulture) + " (" + traverse.LayerName + ")", bold: true);
+            document.Paragraph(traverseNumber.ToString(CultureInfo.InvariantCulture) + " (" + traverse.LayerName + ")", bold: true);
             document.Table(
-                new[] { "From", "To", "Bearing", "Distance", "Northing", "Easting" },
+                new[] { string.Empty, string.Empty, Localization.StringTable.bXO(), Localization.StringTable.bso(), string.Empty, string.Empty },
                 SurveyReportDocument.Courses(traverse).Select(course => (IReadOnlyList<string>)new[]
                 {
                     course.FromIndex.ToString(CultureInfo.InvariantCulture),
@@ -65,7 +68,7 @@ public sealed class BlockLibrary
             document.Save(dialogResult.OutputFilePath);
             return new TraverseReportExportResult(
                 true,
-                "Traverse report written for " + traverses.Count.ToString(CultureInfo.InvariantCulture) + " traverse(s): " + dialogResult.OutputFilePath,
+                dialogResult.OutputFilePath,
                 dialogResult.OutputFilePath,
                 traverses.Count,
                 traverses.Count);

@@ -13,12 +13,15 @@ namespace Subdivision;
 
 /// <summary>
 /// The narrative technical description: for each parcel (closed polyline) of the drawing, one
-/// paragraph that walks its boundary from corner 1 by bearing and distance back to the point of
-/// beginning and gives its area, under the plan details of the request and above the signatories.
+/// paragraph that lists its courses from corner 1 by bearing and distance back to corner 1 and
+/// gives its area, under the plan details of the request and above the signatories.
 /// The two sidecar groups name the value lists of the drawing that are printed with the heading.
 /// </summary>
 public sealed class ColorPalette
 {
+    private const string NoOutputFile = nameof(NoOutputFile);
+    private const string NoParcel = nameof(NoParcel);
+
     public NarrativeTechnicalDescriptionExportResult A(
         CadDrawing drawing,
         CadNodSidecarData sidecar,
@@ -32,17 +35,18 @@ public sealed class ColorPalette
         ArgumentNullException.ThrowIfNull(request);
         if (string.IsNullOrWhiteSpace(outputPath))
         {
-            return NarrativeTechnicalDescriptionExportResult.CreateFailure("No output file was given for the technical description.");
+            return NarrativeTechnicalDescriptionExportResult.CreateFailure(NoOutputFile);
         }
 
         List<ScPolyline> parcels = SurveyReportDocument.Parcels(drawing.Entities).ToList();
         if (parcels.Count == 0)
         {
-            return NarrativeTechnicalDescriptionExportResult.CreateFailure("No parcel (closed polyline) was found in the drawing.");
+            return NarrativeTechnicalDescriptionExportResult.CreateFailure(NoParcel);
         }
 
         var document = new SurveyReportDocument.Builder();
-        document.Heading(string.IsNullOrWhiteSpace(heading) ? "Technical description" : heading);
+        // Without a heading of its own, the technical description table's title.
+        document.Heading(string.IsNullOrWhiteSpace(heading) ? Localization.StringTable.CYa() : heading);
         var groupValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (string group in new[] { primaryGroup, secondaryGroup }.Where(g => !string.IsNullOrWhiteSpace(g)).Distinct(StringComparer.OrdinalIgnoreCase))
         {
@@ -55,24 +59,24 @@ public sealed class ColorPalette
         {
             document.Paragraph(item.Key + ": " + item.Value);
         }
-        AddIfPresent(document, "Approved survey plan no.", request.ApprovedSurveyPlanNo);
-        AddIfPresent(document, "Approved", request.ApprovedDate);
-        AddIfPresent(document, "Block", request.SelectedBlock);
+        AddIfPresent(document, request.ApprovedSurveyPlanNo);
+        AddIfPresent(document, request.ApprovedDate);
+        AddIfPresent(document, request.SelectedBlock);
 
         int parcelNumber = 0;
         foreach (ScPolyline parcel in parcels)
         {
             parcelNumber++;
-            document.Paragraph("Parcel " + parcelNumber.ToString(CultureInfo.InvariantCulture), bold: true);
+            document.Paragraph(parcelNumber.ToString(CultureInfo.InvariantCulture), bold: true);
             document.Paragraph(Narrative(parcel));
         }
 
         document.Paragraph(string.Empty);
-        AddIfPresent(document, "Geodetic engineer", request.GeodeticEngineerName);
-        AddIfPresent(document, "PRC registration no.", request.PrcRegistrationNo);
-        AddIfPresent(document, "PRC registration date", request.PrcRegistrationDate);
-        AddIfPresent(document, "Approved by", request.ApprovingSignatoryName);
-        AddIfPresent(document, "Position", request.ApprovingSignatoryPosition);
+        AddIfPresent(document, request.GeodeticEngineerName);
+        AddIfPresent(document, request.PrcRegistrationNo);
+        AddIfPresent(document, request.PrcRegistrationDate);
+        AddIfPresent(document, request.ApprovingSignatoryName);
+        AddIfPresent(document, request.ApprovingSignatoryPosition);
 
         try
         {
@@ -85,28 +89,30 @@ public sealed class ColorPalette
 
         return new NarrativeTechnicalDescriptionExportResult(
             true,
-            "Technical description written for " + parcels.Count.ToString(CultureInfo.InvariantCulture) + " parcel(s).",
+            parcels.Count.ToString(CultureInfo.InvariantCulture),
             outputPath,
             parcels.Count);
     }
 
     private static string Narrative(ScPolyline parcel)
     {
-        var text = new StringBuilder("Beginning at corner 1");
+        // The courses and the area, with the distance unit and the area label and unit of the
+        // technical description table.
+        var text = new StringBuilder();
         foreach (SurveyReportDocument.Course course in SurveyReportDocument.Courses(parcel))
         {
-            text.Append("; thence ").Append(course.Measure.BearingText).Append(", ").Append(course.Measure.DistanceText).Append(" m to ");
-            text.Append(course.ToIndex == 1 ? "the point of beginning" : "corner " + course.ToIndex.ToString(CultureInfo.InvariantCulture));
+            text.Append(course.FromIndex.ToString(CultureInfo.InvariantCulture)).Append('-').Append(course.ToIndex.ToString(CultureInfo.InvariantCulture))
+                .Append(' ').Append(course.Measure.BearingText).Append(", ").Append(course.Measure.DistanceText).Append(Localization.StringTable.Cxk()).Append("; ");
         }
-        text.Append(", containing an area of ").Append(Math.Abs(AreaCalculator.PolylineArea(parcel)).ToString("N2", CultureInfo.InvariantCulture)).Append(" square meters.");
+        text.Append(Localization.StringTable.Cxj()).Append(Math.Abs(AreaCalculator.PolylineArea(parcel)).ToString("N2", CultureInfo.InvariantCulture)).Append(Localization.StringTable.CHx());
         return text.ToString();
     }
 
-    private static void AddIfPresent(SurveyReportDocument.Builder document, string label, string? value)
+    private static void AddIfPresent(SurveyReportDocument.Builder document, string? value)
     {
         if (!string.IsNullOrWhiteSpace(value))
         {
-            document.Paragraph(label + ": " + value);
+            document.Paragraph(value);
         }
     }
 }

@@ -19,6 +19,9 @@ namespace Subdivision;
 /// </summary>
 public sealed class EntityCollections
 {
+    private const string NoOutputFile = nameof(NoOutputFile);
+    private const string NoTraverse = nameof(NoTraverse);
+
     /// <summary>Number of traverses among <paramref name="entities"/>.</summary>
     public static int FindAll(IEnumerable<ScEntity> entities) => SurveyReportDocument.Traverses(entities).Count();
 
@@ -35,23 +38,23 @@ public sealed class EntityCollections
         ArgumentNullException.ThrowIfNull(dialogResult);
         if (string.IsNullOrWhiteSpace(dialogResult.OutputFilePath))
         {
-            return SettingOutReportExportResult.CreateFailure("No output file was given for the setting-out report.");
+            return SettingOutReportExportResult.CreateFailure(NoOutputFile);
         }
 
         List<ScPolyline> traverses = SelectTraverses(drawing, dialogResult.SelectionMode);
         if (traverses.Count == 0)
         {
-            return SettingOutReportExportResult.CreateFailure("No traverse (open polyline) was found for the setting-out report.");
+            return SettingOutReportExportResult.CreateFailure(NoTraverse);
         }
 
-        var document = new SurveyReportDocument.Builder().Heading("Setting-out report");
+        var document = new SurveyReportDocument.Builder();
         int traverseNumber = 0;
         foreach (ScPolyline traverse in traverses)
         {
             traverseNumber++;
-            document.Paragraph("Traverse " + traverseNumber.ToString(CultureInfo.InvariantCulture) + " (" + traverse.LayerName + ")", bold: true);
+            document.Paragraph(traverseNumber.ToString(CultureInfo.InvariantCulture) + " (" + traverse.LayerName + ")", bold: true);
             document.Table(
-                new[] { "Station", "Northing", "Easting", "To", "Bearing", "Distance" },
+                new[] { string.Empty, string.Empty, string.Empty, string.Empty, Localization.StringTable.bXO(), Localization.StringTable.bso() },
                 StationRows(traverse));
         }
 
@@ -67,7 +70,7 @@ public sealed class EntityCollections
 
             return new SettingOutReportExportResult(
                 true,
-                "Setting-out report written for " + traverses.Count.ToString(CultureInfo.InvariantCulture) + " traverse(s): " + dialogResult.OutputFilePath,
+                dialogResult.OutputFilePath,
                 dialogResult.OutputFilePath,
                 fieldNotesPath,
                 traverses.Count,
@@ -85,11 +88,11 @@ public sealed class EntityCollections
         List<ScPolyline> traverses = SelectTraverses(drawing, mode);
         if (traverses.Count == 0)
         {
-            return SettingOutFieldNotesBuildResult.CreateFailure("No traverse (open polyline) was found for the field notes.");
+            return SettingOutFieldNotesBuildResult.CreateFailure(NoTraverse);
         }
 
         List<string> lines = traverses.SelectMany(FieldNoteLines).ToList();
-        return new SettingOutFieldNotesBuildResult(true, lines.Count.ToString(CultureInfo.InvariantCulture) + " field-note line(s) built.", lines);
+        return new SettingOutFieldNotesBuildResult(true, lines.Count.ToString(CultureInfo.InvariantCulture), lines);
     }
 
     private static List<ScPolyline> SelectTraverses(CadDrawing drawing, SettingOutReportSelectionMode mode)
