@@ -30,7 +30,7 @@ public sealed partial class GnssProjectImporter
     private sealed class K : Exception
     {
         public K()
-            : base("No converter is available for the compressed observation file.")
+            : base(nameof(K))
         {
         }
     }

@@ -31,7 +31,7 @@ public sealed partial class BoundaryCleanup
         internal void ApplyTextStyleResults()
         {
             counterTarget.TextStylesUpdated = ApplyTextStyleDefaults(processingContext);
-            Report($"Text styles updated: {counterTarget.TextStylesUpdated}");
+            Report($"{nameof(counterTarget.TextStylesUpdated)}: {counterTarget.TextStylesUpdated}");
         }
 
         internal void ApplyAttributeSyncResults()
@@ -39,7 +39,7 @@ public sealed partial class BoundaryCleanup
             AttributeSyncResult attributeSyncResult = SyncBlockAttributes(processingContext);
             counterTarget.BlocksSynchronized = attributeSyncResult.BlocksProcessed;
             counterTarget.AttributesSynchronized = attributeSyncResult.AttributesSynchronized;
-            Report($"Blocks synchronized: {attributeSyncResult.BlocksProcessed}, attributes: {attributeSyncResult.AttributesSynchronized}");
+            Report($"{nameof(counterTarget.BlocksSynchronized)}: {attributeSyncResult.BlocksProcessed}, {nameof(counterTarget.AttributesSynchronized)}: {attributeSyncResult.AttributesSynchronized}");
         }
 
         // The initial project-scale build runs the same wipeout, match line, connection and
@@ -102,9 +102,9 @@ public sealed record AdjoiningParcelLineOverlayCleanupResult(
     int LinesOnPolylinesRemoved)
 {
     public string Summary =>
-        $"Adjoining heavy lines: circles removed {CirclesRemoved}, wipeouts removed {WipeoutsRemoved}, "
-        + $"polygonised circles removed {DiscretizedCirclesRemoved}, polylines exploded {DecomposedPolylines} "
-        + $"into {SegmentLinesCreated} lines, exact duplicates removed {ExactDuplicatesRemoved}, "
-        + $"duplicates removed {DuplicateLinesRemoved}, covered lines removed {CoveredLinesRemoved}, "
-        + $"lines on polylines removed {LinesOnPolylinesRemoved} (frame {FrameLinesRemoved}, boundary {BoundaryLinesRemoved}, area {AreaLinesRemoved}).";
+        $"{nameof(CirclesRemoved)} {CirclesRemoved}, {nameof(WipeoutsRemoved)} {WipeoutsRemoved}, "
+        + $"{nameof(DiscretizedCirclesRemoved)} {DiscretizedCirclesRemoved}, {nameof(DecomposedPolylines)} {DecomposedPolylines}, "
+        + $"{nameof(SegmentLinesCreated)} {SegmentLinesCreated}, {nameof(ExactDuplicatesRemoved)} {ExactDuplicatesRemoved}, "
+        + $"{nameof(DuplicateLinesRemoved)} {DuplicateLinesRemoved}, {nameof(CoveredLinesRemoved)} {CoveredLinesRemoved}, "
+        + $"{nameof(LinesOnPolylinesRemoved)} {LinesOnPolylinesRemoved} ({nameof(FrameLinesRemoved)} {FrameLinesRemoved}, {nameof(BoundaryLinesRemoved)} {BoundaryLinesRemoved}, {nameof(AreaLinesRemoved)} {AreaLinesRemoved})";
 }

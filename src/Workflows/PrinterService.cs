@@ -48,7 +48,7 @@ public sealed class PrinterService : IItemCatalog
 /// </summary>
 public sealed class PrintService : IPrintService
 {
-    private const string DirectPrintingUnavailable = "Direct printing is not available. Plot to PDF instead.";
+    private const string DirectPrintingUnavailable = nameof(DirectPrintingUnavailable);
 
     private readonly IItemCatalog printers;
 
@@ -64,7 +64,7 @@ public sealed class PrintService : IPrintService
         PrinterInfo? printer = printers.GetItems()
             .FirstOrDefault(item => string.Equals(item.Name, printerName, System.StringComparison.OrdinalIgnoreCase));
         return printer is null
-            ? PrinterCapabilities.Create(printerName, "The printer was not found: " + printerName)
+            ? PrinterCapabilities.Create(printerName, printerName)
             : new PrinterCapabilities(printer.Name, printer.IsValid, printer.Status, SupportsColor: true, MaximumCopies: 1, IsOfflineOrUnavailable: false);
     }
 

@@ -119,7 +119,7 @@ public sealed class GeoTiffCrs
                     ? new GeoTiffCompatibility(true, false, UnitKind.Metric, string.Empty)
                     : new GeoTiffCompatibility(true, true, UnitKind.Survey, string.Empty);
             default:
-                return new GeoTiffCompatibility(false, false, UnitKind.Metric, "Unsupported GeoTIFF coordinate system type: " + SystemType);
+                return new GeoTiffCompatibility(false, false, UnitKind.Metric, SystemType.ToString());
         }
     }
 }

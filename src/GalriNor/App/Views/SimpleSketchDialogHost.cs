@@ -32,6 +32,7 @@ public partial class MainView
 /// </summary>
 public sealed class SimpleSketchDialogHost
 {
+    private const string NoPolylines = nameof(NoPolylines);
     private const string KmlSettingsSection = "KML_OPTS";
     private readonly Func<MainWindowViewModel?> getMainViewModel;
     private readonly Func<string, Task<string>> pickFilePathAsync;
@@ -63,11 +64,11 @@ public sealed class SimpleSketchDialogHost
                 viewModel.NodSidecar,
                 null);
             lastDxfPath = string.IsNullOrWhiteSpace(result.DxfPath) ? path : result.DxfPath;
-            main.CommandLineService.Record($"Sketch DXF written: {lastDxfPath} ({result.EntityCount} entities).");
+            main.CommandLineService.Record($"{lastDxfPath} ({result.EntityCount})");
         }
         catch (Exception ex)
         {
-            main.CommandLineService.Record("Sketch DXF export failed: " + ex.Message);
+            main.CommandLineService.Record(ex.Message);
         }
     }
 
@@ -88,11 +89,11 @@ public sealed class SimpleSketchDialogHost
         try
         {
             await File.WriteAllTextAsync(wldPath, "0,0 0,0\r\n1,0 1,0\r\n");
-            main?.CommandLineService.Record("Sketch world file written: " + wldPath);
+            main?.CommandLineService.Record(wldPath);
         }
         catch (Exception ex)
         {
-            main?.CommandLineService.Record("Sketch world file export failed: " + ex.Message);
+            main?.CommandLineService.Record(ex.Message);
         }
     }
 
@@ -111,18 +112,18 @@ public sealed class SimpleSketchDialogHost
         var polylines = main.Engine.VisibleEntities.OfType<ScPolyline>().Where(x => x.Vertices.Count >= 2).ToList();
         if (polylines.Count == 0)
         {
-            main.CommandLineService.Record("Sketch SVG: no polylines to export.");
+            main.CommandLineService.Record(NoPolylines);
             return;
         }
 
         try
         {
             await File.WriteAllTextAsync(path, BuildSvg(polylines), Encoding.UTF8);
-            main.CommandLineService.Record($"Sketch SVG written: {path} ({polylines.Count} polylines).");
+            main.CommandLineService.Record($"{path} ({polylines.Count})");
         }
         catch (Exception ex)
         {
-            main.CommandLineService.Record("Sketch SVG export failed: " + ex.Message);
+            main.CommandLineService.Record(ex.Message);
         }
     }
 
@@ -177,11 +178,11 @@ public sealed class SimpleSketchDialogHost
                 }
             }
 
-            main.CommandLineService.Record($"Sketch KMZ written: {path} ({result.ExportedCount} features).");
+            main.CommandLineService.Record($"{path} ({result.ExportedCount})");
         }
         catch (Exception ex)
         {
-            main.CommandLineService.Record("Sketch KMZ export failed: " + ex.Message);
+            main.CommandLineService.Record(ex.Message);
         }
         finally
         {

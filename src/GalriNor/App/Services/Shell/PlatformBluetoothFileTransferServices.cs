@@ -26,8 +26,10 @@ public static class PlatformBluetoothFileTransferServices
 /// </summary>
 public sealed class UnsupportedBluetoothFileTransferService : IBluetoothFileTransferService
 {
+    private const string NotSupported = nameof(NotSupported);
+
     public Task<BluetoothFileTransferResult> SendFileAsync(string filePath, CancellationToken cancellationToken = default)
     {
-        return Task.FromResult(BluetoothFileTransferResult.Failure("Bluetooth file transfer is not supported on this platform."));
+        return Task.FromResult(BluetoothFileTransferResult.Failure(NotSupported));
     }
 }

@@ -19,6 +19,9 @@ public sealed record ComplexCornerMonResult(int MonumentCount, int ResultantLotP
 /// </summary>
 public sealed class ComplexCornerCalculator
 {
+    private const string NoResultantLot = nameof(NoResultantLot);
+    private const string NoBoundaryCorner = nameof(NoBoundaryCorner);
+
     public ComplexCornerMonResult Calculate(CadDrawing drawing, CadNodSidecarData sidecar)
     {
         int resultantLotCount = drawing.Entities
@@ -27,7 +30,7 @@ public sealed class ComplexCornerCalculator
         // Without resultant lots there is nothing complex to mark, and the drawing is left as it is.
         if (resultantLotCount == 0)
         {
-            return new ComplexCornerMonResult(0, 0, "No resultant lot polylines were found.");
+            return new ComplexCornerMonResult(0, 0, NoResultantLot);
         }
 
         var saved = new CreateCornerMonDialogViewModel(PreferencesSidecar.LoadMergedPreferences(sidecar, null));
@@ -44,6 +47,6 @@ public sealed class ComplexCornerCalculator
         return new ComplexCornerMonResult(
             monumentCount,
             resultantLotCount,
-            monumentCount == 0 ? "No boundary corners were found for the resultant lots." : string.Empty);
+            monumentCount == 0 ? NoBoundaryCorner : string.Empty);
     }
 }

@@ -31,6 +31,7 @@ public static class FieldDataPoint
 /// </summary>
 public sealed class ImportFieldDataService
 {
+    private const string ImportFieldData = nameof(ImportFieldData);
     public const string SettingsFileName = "ImportFieldDataSettings.json";
     public const string PointLayerName = "FieldDataPoints";
     public const string LabelLayerName = "FieldDataPointNumbers";
@@ -96,14 +97,14 @@ public sealed class ImportFieldDataService
         var errors = new List<string>();
         if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
         {
-            errors.Add("File not found: " + filePath);
+            errors.Add(filePath);
             return new ImportFieldDataParseResult(points, errors);
         }
 
         string normalizedFormat = (format ?? string.Empty).Trim().ToUpperInvariant();
         if (normalizedFormat is not ("SIMA" or "CSV"))
         {
-            errors.Add("The " + format + " format cannot be read.");
+            errors.Add(format);
             return new ImportFieldDataParseResult(points, errors);
         }
 
@@ -125,7 +126,7 @@ public sealed class ImportFieldDataService
             else if (normalizedFormat == "CSV" ? !(index == 0 && points.Count == 0) : IsSimaCoordinateRecord(fields))
             {
                 // A CSV header line, and SIMA records other than coordinates, are skipped quietly.
-                errors.Add($"Line {index + 1}: {line}");
+                errors.Add($"{index + 1}: {line}");
             }
         }
 
@@ -171,7 +172,7 @@ public sealed class ImportFieldDataService
             lineworkCount = 1;
         }
 
-        drawing.AddEntitiesWithUndo(entities, "Import field data");
+        drawing.AddEntitiesWithUndo(entities, ImportFieldData);
         return new ImportFieldDataExecutionResult(
             parsed.Points.Count,
             entities.Count - lineworkCount,

@@ -23,6 +23,9 @@ namespace GalriNor.App.Services.Survey;
 /// </summary>
 public sealed class OneProcessWorkflowTitleOcrService
 {
+    private const string NoTitlePages = nameof(NoTitlePages);
+    private const string NoText = nameof(NoText);
+    private const string NoDrawingFolder = nameof(NoDrawingFolder);
     private const string SidecarListName = "TitleOcr";
     private const string JsonFileName = "TitleTechDesc.json";
 
@@ -43,7 +46,7 @@ public sealed class OneProcessWorkflowTitleOcrService
         IReadOnlyList<string> paths = (pagePaths ?? Array.Empty<string>()).Where(path => !string.IsNullOrWhiteSpace(path)).ToList();
         if (paths.Count == 0)
         {
-            return OneProcessWorkflowTitleOcrRunResult.CreateFailed("No title pages to read.");
+            return OneProcessWorkflowTitleOcrRunResult.CreateFailed(NoTitlePages);
         }
 
         var pages = new List<TitleOcrPageItem>();
@@ -52,12 +55,12 @@ public sealed class OneProcessWorkflowTitleOcrService
         {
             cancellationToken.ThrowIfCancellationRequested();
             var page = new TitleOcrPageItem { FilePath = paths[i], PageNumber = i + 1 };
-            progress?.Report("OCR page " + page.PageNumber.ToString(CultureInfo.InvariantCulture) + " of " + paths.Count.ToString(CultureInfo.InvariantCulture) + ": " + Path.GetFileName(page.FilePath));
+            progress?.Report(page.PageNumber.ToString(CultureInfo.InvariantCulture) + "/" + paths.Count.ToString(CultureInfo.InvariantCulture) + ": " + Path.GetFileName(page.FilePath));
             try
             {
                 if (!ocr.IsSupportedImage(page.FilePath))
                 {
-                    page.ErrorMessage = "Not a supported image: " + page.FilePath;
+                    page.ErrorMessage = page.FilePath;
                 }
                 else
                 {
@@ -65,7 +68,7 @@ public sealed class OneProcessWorkflowTitleOcrService
                     page.OcrText = vision.Text ?? string.Empty;
                     if (string.IsNullOrWhiteSpace(page.OcrText))
                     {
-                        page.ErrorMessage = "No text was recognised.";
+                        page.ErrorMessage = NoText;
                     }
                 }
             }
@@ -85,7 +88,7 @@ public sealed class OneProcessWorkflowTitleOcrService
         List<TitleOcrPageItem> completed = pages.Where(page => string.IsNullOrWhiteSpace(page.ErrorMessage)).ToList();
         if (completed.Count == 0)
         {
-            return OneProcessWorkflowTitleOcrRunResult.CreateFailed("OCR gave no text for any title page.", pages, 0, failed);
+            return OneProcessWorkflowTitleOcrRunResult.CreateFailed(NoText, pages, 0, failed);
         }
 
         TitleOcrExtractionResult extraction = extractor.Extract(completed);
@@ -94,7 +97,7 @@ public sealed class OneProcessWorkflowTitleOcrService
             pages,
             completed.Count,
             failed,
-            "OCR read " + completed.Count.ToString(CultureInfo.InvariantCulture) + " of " + pages.Count.ToString(CultureInfo.InvariantCulture) + " title page(s).");
+            completed.Count.ToString(CultureInfo.InvariantCulture) + "/" + pages.Count.ToString(CultureInfo.InvariantCulture));
     }
 
     public OneProcessWorkflowTitleOcrSaveResult SaveTitleOcrResult(CadOpenDocument document, TitleOcrRecord record)
@@ -105,7 +108,7 @@ public sealed class OneProcessWorkflowTitleOcrService
         string? folder = string.IsNullOrWhiteSpace(source) ? record.FallbackDirectory : Path.GetDirectoryName(source);
         if (string.IsNullOrWhiteSpace(folder))
         {
-            return OneProcessWorkflowTitleOcrSaveResult.CreateFailed("The drawing has no folder to save the title record in.");
+            return OneProcessWorkflowTitleOcrSaveResult.CreateFailed(NoDrawingFolder);
         }
 
         string path = Path.Combine(folder, JsonFileName);
@@ -131,6 +134,6 @@ public sealed class OneProcessWorkflowTitleOcrService
         };
         SidecarStore.StoreValueSet(document.NodSidecarData, SidecarListName, values, false);
         document.Engine.MarkDirty();
-        return new OneProcessWorkflowTitleOcrSaveResult(true, "Title record saved: " + path, path);
+        return new OneProcessWorkflowTitleOcrSaveResult(true, path, path);
     }
 }
