@@ -27,11 +27,11 @@ public sealed record CadXmlExportMetadata(
     /// </summary>
     public IEnumerable<string> EnumerateMessages()
     {
-        yield return $"LDC available: {LdcAvailable} ({LdcAvailability.Value}, from {LdcAvailability.Source})";
-        yield return $"Line count: {LineCount.Value} (from {LineCount.Source})";
-        yield return $"Correction request: {CorrectionRequest.Value} (from {CorrectionRequest.Source})";
-        yield return $"Reference: {ReferenceValue.Value} (from {ReferenceValue.Source})";
-        yield return $"Polylines: {ResultantLotCount} resultant lots, {RoadLotCount} road lots, {AlleyCount} alleys, {TempLineCount} temporary lines";
+        yield return $"{nameof(LdcAvailable)}: {LdcAvailable} ({LdcAvailability.Value}, {LdcAvailability.Source})";
+        yield return $"{nameof(LineCount)}: {LineCount.Value} ({LineCount.Source})";
+        yield return $"{nameof(CorrectionRequest)}: {CorrectionRequest.Value} ({CorrectionRequest.Source})";
+        yield return $"{nameof(ReferenceValue)}: {ReferenceValue.Value} ({ReferenceValue.Source})";
+        yield return $"{nameof(ResultantLotCount)} {ResultantLotCount}, {nameof(RoadLotCount)} {RoadLotCount}, {nameof(AlleyCount)} {AlleyCount}, {nameof(TempLineCount)} {TempLineCount}";
     }
 }
 

@@ -37,12 +37,12 @@ public sealed record LdcProfileResolution(
     {
         var lines = new List<string>
         {
-            $"Conformance: {Conformance.Value} ({Conformance.Source}), enabled: {ConformanceEnabled}",
-            $"Lot count: {LotCount.Value} ({LotCount.Source})",
-            $"Survey procedure: {SurveyProcedure.Value} ({SurveyProcedure.Source})",
-            $"Process resultant: {ProcessResultant.Value} ({ProcessResultant.Source})",
-            $"Layers: background {BackgroundCount}, lots {LotsCount}, notes {NotesCount}, text {TextCount}",
-            $"Dictionaries: cached {Evidence.HasCachedDictionary}, DXF {Evidence.HasDxfDictionary}; processing tables: mother lot {Evidence.HasMotherLotProcessingTable}, resultant lot {Evidence.HasResultantLotProcessingTable}; workspace marker {Evidence.HasWorkspaceMarker}"
+            $"{nameof(Conformance)}: {Conformance.Value} ({Conformance.Source}), {nameof(ConformanceEnabled)}: {ConformanceEnabled}",
+            $"{nameof(LotCount)}: {LotCount.Value} ({LotCount.Source})",
+            $"{nameof(SurveyProcedure)}: {SurveyProcedure.Value} ({SurveyProcedure.Source})",
+            $"{nameof(ProcessResultant)}: {ProcessResultant.Value} ({ProcessResultant.Source})",
+            $"{nameof(BackgroundCount)} {BackgroundCount}, {nameof(LotsCount)} {LotsCount}, {nameof(NotesCount)} {NotesCount}, {nameof(TextCount)} {TextCount}",
+            $"{nameof(Evidence.HasCachedDictionary)} {Evidence.HasCachedDictionary}, {nameof(Evidence.HasDxfDictionary)} {Evidence.HasDxfDictionary}; {nameof(Evidence.HasMotherLotProcessingTable)} {Evidence.HasMotherLotProcessingTable}, {nameof(Evidence.HasResultantLotProcessingTable)} {Evidence.HasResultantLotProcessingTable}; {nameof(Evidence.HasWorkspaceMarker)} {Evidence.HasWorkspaceMarker}"
         };
 
         foreach ((string fileName, Dictionary<string, int> counts) in Evidence.EntityCounts)

@@ -21,13 +21,18 @@ namespace GalriNor.App.Views;
 /// </summary>
 public partial class MainView
 {
+    // Choice texts answer their own names, as Strings does.
+    private const string DownloadAsCopy = nameof(DownloadAsCopy);
+    private const string OverwriteLocal = nameof(OverwriteLocal);
+    private const string KeepLocal = nameof(KeepLocal);
+
     private async Task<LayerThawDialogResult> ShowLayerThawDialogAsync(CadDrawing drawing)
     {
         var closure = new LayerThawClosure { ViewModel12 = new LayerThawDialogViewModel(drawing) };
         if (IsMobileEnvironment())
         {
             return await ShowControlDialog<LayerThawDialogResult>(
-                "Thaw layers",
+                string.Empty,
                 new LayerThawDialogContent(closure.ViewModel12),
                 closure.Subscribe,
                 closure.Unsubscribe,
@@ -48,7 +53,7 @@ public partial class MainView
         {
             // The layer list has no close request of its own; the panel's close button ends it.
             await ShowControlDialog<object?>(
-                "Layer properties",
+                string.Empty,
                 new LayerPropertiesDialogContent(viewModel),
                 _ => { },
                 _ => { },
@@ -84,7 +89,7 @@ public partial class MainView
         {
             Action? close = null;
             await ShowControlDialog<bool>(
-                "Cloud sync",
+                string.Empty,
                 new CloudSyncDialogContent { DataContext = viewModel },
                 handler =>
                 {
@@ -124,11 +129,11 @@ public partial class MainView
             .ToList();
         var content = BuildChoiceLayout<CloudItemInfo?>(
             null,
-            "Choose the cloud project to open.",
+            string.Empty,
             choices,
             choice => callback?.Invoke(choice));
         return await ShowControlDialog<CloudItemInfo?>(
-            "Cloud projects",
+            string.Empty,
             content,
             handler => callback += handler,
             handler => callback -= handler,
@@ -147,20 +152,20 @@ public partial class MainView
     private async Task<GoogleDriveKind> ShowCloudSyncConflictDialogAsync(ProjectConflict conflict)
     {
         Action<GoogleDriveKind>? callback = null;
-        var message = $"{conflict.ProjectName}: {conflict.ConflictingFiles.Count} local file(s) differ from the cloud."
+        var message = $"{conflict.ProjectName}: {conflict.ConflictingFiles.Count}"
             + Environment.NewLine + string.Join(Environment.NewLine, conflict.ConflictingFiles.Take(8));
         var content = BuildChoiceLayout<GoogleDriveKind>(
-            "Sync conflict",
+            string.Empty,
             message,
             [
-                ("Download as copy", true, GoogleDriveKind.SecondAlt),
-                ("Overwrite local", false, GoogleDriveKind.Second),
-                ("Keep local", false, GoogleDriveKind.FirstAlt),
+                (DownloadAsCopy, true, GoogleDriveKind.SecondAlt),
+                (OverwriteLocal, false, GoogleDriveKind.Second),
+                (KeepLocal, false, GoogleDriveKind.FirstAlt),
                 ("Cancel", false, GoogleDriveKind.First)
             ],
             choice => callback?.Invoke(choice));
         return await ShowControlDialog<GoogleDriveKind>(
-            "Sync conflict",
+            string.Empty,
             content,
             handler => callback += handler,
             handler => callback -= handler,
@@ -211,7 +216,7 @@ public partial class MainView
         {
             Action? close = null;
             await ShowControlDialog<bool>(
-                "TIN editor",
+                string.Empty,
                 new TinEditorDialogContent(viewModel),
                 handler =>
                 {
@@ -239,7 +244,7 @@ public partial class MainView
         {
             var panel = new GenerateSettingPointsPanel(viewModel);
             return await ShowControlDialog<GenerateSettingPointsDialogResult>(
-                "Generate setting-out points",
+                string.Empty,
                 panel,
                 handler => panel.RequestClose += handler,
                 handler => panel.RequestClose -= handler,
@@ -259,7 +264,7 @@ public partial class MainView
         if (IsMobileEnvironment())
         {
             return await ShowControlDialog<GenerateTinSurfaceDialogResult>(
-                "Generate TIN surface",
+                string.Empty,
                 new GenerateTinSurfaceDialogContent(viewModel),
                 handler => viewModel.RequestClose += handler,
                 handler => viewModel.RequestClose -= handler,
