@@ -133,7 +133,7 @@ public static class UiText
 
         // Difference report.
         public const string UnknownLotPlaceholder = nameof(UnknownLotPlaceholder);
-        public const string NoLinePlaceholder = "(no line)";
+        public const string NoLinePlaceholder = nameof(NoLinePlaceholder);
         public const string AreaChangeLotPrefix = nameof(AreaChangeLotPrefix);
         public const string AreaChangeLotSeparator = nameof(AreaChangeLotSeparator);
         public const string AreaChangePrefix = nameof(AreaChangePrefix);
