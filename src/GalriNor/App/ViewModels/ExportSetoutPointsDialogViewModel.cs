@@ -91,11 +91,11 @@ public sealed class ExportSetoutPointsDialogViewModel : ViewModelBase
 		{
 			// The mode flags depend on Mode, so they are re-raised only when the value actually
 			// changes.
-			if (SetProperty(ref mode, value, StringTable.aEd()))
+			if (SetProperty(ref mode, value, nameof(Mode)))
 			{
-				OnPropertyChanged(StringTable.uA());
-				OnPropertyChanged(StringTable.uB());
-				OnPropertyChanged(StringTable.uc());
+				OnPropertyChanged(nameof(IsAllMode));
+				OnPropertyChanged(nameof(IsRangeMode));
+				OnPropertyChanged(nameof(IsRangeEnabled));
 			}
 		}
 	}
@@ -110,7 +110,7 @@ public sealed class ExportSetoutPointsDialogViewModel : ViewModelBase
 		}
 		set
 		{
-			SetProperty(ref startPoint, value, StringTable.uC());
+			SetProperty(ref startPoint, value, nameof(StartPoint));
 		}
 	}
 
@@ -122,7 +122,7 @@ public sealed class ExportSetoutPointsDialogViewModel : ViewModelBase
 		}
 		set
 		{
-			SetProperty(ref endPoint, value, StringTable.ud());
+			SetProperty(ref endPoint, value, nameof(EndPoint));
 		}
 	}
 
@@ -134,7 +134,7 @@ public sealed class ExportSetoutPointsDialogViewModel : ViewModelBase
 		}
 		set
 		{
-			SetProperty(ref outputFilePath, value, StringTable.Um());
+			SetProperty(ref outputFilePath, value, nameof(OutputFilePath));
 		}
 	}
 
@@ -146,7 +146,7 @@ public sealed class ExportSetoutPointsDialogViewModel : ViewModelBase
 		}
 		set
 		{
-			SetProperty(ref decimalPlaces, value, StringTable.uf());
+			SetProperty(ref decimalPlaces, value, nameof(DecimalPlaces));
 		}
 	}
 

@@ -14,6 +14,6 @@ public partial class AdjustParcelDialog : Avalonia.Controls.Window
         }
 
         var nameScope = this.FindNameScope();
-        ReportTextBox = nameScope?.Find<global::Avalonia.Controls.TextBox>(nameof(ReportTextBox));
+        ReportTextBox = nameScope?.Find<global::Avalonia.Controls.TextBox>(global::Localization.StringTable.de());
     }
 }
