@@ -108,16 +108,16 @@ public sealed class ExportToKmlPanel : UserControl
     }
     private void HandleAction(ExportToKmlDialogAction action)
     {
-        // Actions A and C close the dialog without validating anything and pass a null request, so
+        // RequestPdf and Cancel close the dialog without validating anything and pass a null request, so
         // the receiver must not expect options for these two.
-        if (action is ExportToKmlDialogAction.A or ExportToKmlDialogAction.C)
+        if (action is ExportToKmlDialogAction.RequestPdf or ExportToKmlDialogAction.Cancel)
         {
             this.RequestClose?.Invoke(new ExportToKmlDialogResult(action, null));
             return;
         }
-        // Only action b checks the imagery key first; a key error stops here, and the export
+        // Only Export checks the imagery key first; a key error stops here, and the export
         // options are not built.
-        if (action == ExportToKmlDialogAction.b && !this.model.ValidateSentinelHubKey(out var selectionError))
+        if (action == ExportToKmlDialogAction.Export && !this.model.ValidateSentinelHubKey(out var selectionError))
         {
             this.model.StatusText = selectionError;
             return;
@@ -241,11 +241,11 @@ public sealed class ExportToKmlPanel : UserControl
         // The first button is the default button. The action tags, not the button order, decide
         // what HandleAction does.
         var actions = CreateButtonRow(
-            CreateActionButton(StringTable.NT(), GalriNor.App.ViewModels.ExportToKmlDialogAction.a, true),
-            CreateActionButton(StringTable.VI(), GalriNor.App.ViewModels.ExportToKmlDialogAction.B),
-            CreateActionButton(StringTable.Vi(), GalriNor.App.ViewModels.ExportToKmlDialogAction.b),
-            CreateActionButton(StringTable.VJ(), GalriNor.App.ViewModels.ExportToKmlDialogAction.C),
-            CreateActionButton(StringTable.BQ(), GalriNor.App.ViewModels.ExportToKmlDialogAction.A));
+            CreateActionButton(StringTable.NT(), GalriNor.App.ViewModels.ExportToKmlDialogAction.Validate, true),
+            CreateActionButton(StringTable.VI(), GalriNor.App.ViewModels.ExportToKmlDialogAction.Preview),
+            CreateActionButton(StringTable.Vi(), GalriNor.App.ViewModels.ExportToKmlDialogAction.Export),
+            CreateActionButton(StringTable.VJ(), GalriNor.App.ViewModels.ExportToKmlDialogAction.RequestPdf),
+            CreateActionButton(StringTable.BQ(), GalriNor.App.ViewModels.ExportToKmlDialogAction.Cancel));
         // The buttons sit in the second footer column, and the status text takes the first.
         Grid.SetColumn(actions, 1);
         footer.Children.Add(actions);
