@@ -10,8 +10,8 @@ namespace GalriNor.App.ViewModels;
 public sealed partial class SolarObservationDialogViewModel : ViewModelBase
 {
     private const string AboutText = "Solar Observation Baseline Azimuth Calculator v3.0\n\nSupports PAGASA almanac and solar ephemeris calculation methods.\n\nTime examples: 2:30:15 PM, 2.30.15, 14.30.15\nAngle examples: 175.44.30, 175°44'30\", 175.7417";
-    private const string CalculationMethodPagasa = "PAGASA";
-    private const string CalculationMethodSolarEphemeris = "SolarEphemeris";
+    private const string CalculationMethodPagasa = "태양 적경-적위-엔오트";
+    private const string CalculationMethodSolarEphemeris = "태양 고도-방위";
 
     private readonly SolarSessionService _calculationService;
     private readonly Func<SolarObservationSession, Task> _exportHandlerAsync;
