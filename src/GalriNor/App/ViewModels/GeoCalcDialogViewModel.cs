@@ -81,7 +81,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
         {
             // SetProperty returns true only on an actual change, so reselecting the same source
             // keeps the current destination, datum and result.
-            if (SetProperty(ref _selectedSource, value, StringTable.xw()))
+            if (SetProperty(ref _selectedSource, value, nameof(SelectedSource)))
             {
                 UpdateDestinationOptions();
                 ClearResult();
@@ -95,7 +95,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
         get => _selectedDestination;
         set
         {
-            if (SetProperty(ref _selectedDestination, value, StringTable.xY()))
+            if (SetProperty(ref _selectedDestination, value, nameof(SelectedDestination)))
             {
                 ClearResult();
             }
@@ -106,7 +106,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string SelectedDatum
     {
         get => _selectedDatum;
-        set => SetProperty(ref _selectedDatum, value, StringTable.xz());
+        set => SetProperty(ref _selectedDatum, value, nameof(SelectedDatum));
     }
 
     /// <summary>Indicates whether datum selection is available for the chosen source.</summary>
@@ -118,12 +118,12 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
         get => _isBatchConversion;
         set
         {
-            if (SetProperty(ref _isBatchConversion, value, StringTable.YB()))
+            if (SetProperty(ref _isBatchConversion, value, nameof(IsBatchConversion)))
             {
                 // These notifications are raised here because the input-enable flags are computed
                 // from IsBatchConversion and have no setters to raise their own.
-                OnPropertyChanged(StringTable.YD());
-                OnPropertyChanged(StringTable.Ye());
+                OnPropertyChanged(nameof(IsBatchFileInputEnabled));
+                OnPropertyChanged(nameof(IsPointInputEnabled));
                 ((AsyncRelayCommand)BrowseCommand).RaiseCanExecuteChanged();
                 ClearResult();
             }
@@ -140,7 +140,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public bool GenerateReport
     {
         get => _generateReport;
-        set => SetProperty(ref _generateReport, value, StringTable.YC());
+        set => SetProperty(ref _generateReport, value, nameof(GenerateReport));
     }
 
     private string _batchFilePath = string.Empty;
@@ -149,7 +149,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string BatchFilePath
     {
         get => _batchFilePath;
-        set => SetProperty(ref _batchFilePath, value, StringTable.Yd());
+        set => SetProperty(ref _batchFilePath, value, nameof(BatchFilePath));
     }
 
     private string _pointName = string.Empty;
@@ -158,7 +158,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string PointName
     {
         get => _pointName;
-        set => SetProperty(ref _pointName, value, StringTable.YF());
+        set => SetProperty(ref _pointName, value, nameof(PointName));
     }
 
     private string _latitude = string.Empty;
@@ -167,7 +167,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string Latitude
     {
         get => _latitude;
-        set => SetProperty(ref _latitude, value, StringTable.YG());
+        set => SetProperty(ref _latitude, value, nameof(Latitude));
     }
 
     private string _longitude = string.Empty;
@@ -176,7 +176,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string Longitude
     {
         get => _longitude;
-        set => SetProperty(ref _longitude, value, StringTable.YH());
+        set => SetProperty(ref _longitude, value, nameof(Longitude));
     }
 
     private string _height = string.Empty;
@@ -185,7 +185,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string Height
     {
         get => _height;
-        set => SetProperty(ref _height, value, StringTable.YI());
+        set => SetProperty(ref _height, value, nameof(Height));
     }
 
     private string _resultName = string.Empty;
@@ -194,7 +194,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string ResultName
     {
         get => _resultName;
-        set => SetProperty(ref _resultName, value, StringTable.Yj());
+        set => SetProperty(ref _resultName, value, nameof(ResultName));
     }
 
     private string _resultLatitude = string.Empty;
@@ -203,7 +203,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string ResultLatitude
     {
         get => _resultLatitude;
-        set => SetProperty(ref _resultLatitude, value, StringTable.YK());
+        set => SetProperty(ref _resultLatitude, value, nameof(ResultLatitude));
     }
 
     private string _resultLongitude = string.Empty;
@@ -212,7 +212,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string ResultLongitude
     {
         get => _resultLongitude;
-        set => SetProperty(ref _resultLongitude, value, StringTable.Yk());
+        set => SetProperty(ref _resultLongitude, value, nameof(ResultLongitude));
     }
 
     private string _resultHeight = string.Empty;
@@ -221,14 +221,14 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
     public string ResultHeight
     {
         get => _resultHeight;
-        set => SetProperty(ref _resultHeight, value, StringTable.YL());
+        set => SetProperty(ref _resultHeight, value, nameof(ResultHeight));
     }
 
     /// <summary>Indicates whether the result group is enabled.</summary>
     public bool ResultGroupEnabled
     {
         get => _resultGroupEnabled;
-        set => SetProperty(ref _resultGroupEnabled, value, StringTable.YJ());
+        set => SetProperty(ref _resultGroupEnabled, value, nameof(ResultGroupEnabled));
     }
 
     /// <summary>Indicates whether the latest result can be copied back into the input fields.</summary>
@@ -282,7 +282,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
             SelectedDestination = _destinationOptions[0];
         }
 
-        OnPropertyChanged(StringTable.xZ());
+        OnPropertyChanged(nameof(IsDatumEnabled));
     }
 
     private async Task BrowseBatchFileAsync(object? _)
@@ -357,7 +357,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
         ResultHeight = result.DisplayHeight;
         // HasValidResult depends on the result fields, so its change is announced explicitly after
         // they are set.
-        OnPropertyChanged(StringTable.dup());
+        OnPropertyChanged(nameof(HasValidResult));
         _useAsInputCommand.RaiseCanExecuteChanged();
     }
 
@@ -391,7 +391,7 @@ public sealed class GeoCalcDialogViewModel : ViewModelBase
         ResultLongitude = string.Empty;
         ResultHeight = string.Empty;
         ResultGroupEnabled = false;
-        OnPropertyChanged(StringTable.dup());
+        OnPropertyChanged(nameof(HasValidResult));
         _useAsInputCommand.RaiseCanExecuteChanged();
     }
 

@@ -66,7 +66,7 @@ namespace GalriNor.App.ViewModels
             get => _selectedProfileName;
             set
             {
-                if (!SetProperty(ref _selectedProfileName, value, StringTable.YS()))
+                if (!SetProperty(ref _selectedProfileName, value, nameof(SelectedProfileName)))
                 {
                     return;
                 }
@@ -91,9 +91,9 @@ namespace GalriNor.App.ViewModels
             {
                 // HasStatusMessage is derived from StatusMessage, so its change is raised only
                 // when the message itself changed.
-                if (SetProperty(ref _statusMessage, value, StringTable.ME()))
+                if (SetProperty(ref _statusMessage, value, nameof(StatusMessage)))
                 {
-                    OnPropertyChanged(StringTable.yk());
+                    OnPropertyChanged(nameof(HasStatusMessage));
                 }
             }
         }
@@ -259,7 +259,7 @@ namespace GalriNor.App.ViewModels
         private void SetCurrent(GeodeticEngineerProfile profile)
         {
             Current = profile;
-            OnPropertyChanged(StringTable.BYo());
+            OnPropertyChanged(nameof(Current));
         }
 
         private void UpdateCommandStates()
