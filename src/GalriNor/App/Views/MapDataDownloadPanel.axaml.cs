@@ -63,15 +63,15 @@ public sealed class MapDataDownloadPanel : UserControl
         AddGroupBox(root, StringTable.uY(), 15d, 15d, 360d, 175d, 25d, 7d);
 
         AddLabel(root, StringTable.uR(), 25d, 39d, 78d, TextAlignment.Left);
-        AddComboBox(root, StringTable.ur(), StringTable.qN(), 126d, 31d, 249d);
+        AddComboBox(root, nameof(MapDataDownloadDialogViewModel.ProjectionOptions), nameof(MapDataDownloadDialogViewModel.Projection), 126d, 31d, 249d);
 
         AddLabel(root, StringTable.uS(), 43d, 70d, 58d, TextAlignment.Left);
-        AddComboBox(root, StringTable.us(), StringTable.qM(), 126d, 69d, 249d);
+        AddComboBox(root, nameof(MapDataDownloadDialogViewModel.DatumOptions), nameof(MapDataDownloadDialogViewModel.Datum), 126d, 69d, 249d);
 
         AddLabel(root, StringTable.uT(), 50d, 109d, 50d, TextAlignment.Left);
-        AddComboBox(root, StringTable.ut(), StringTable.qO(), 126d, 109d, 244d);
+        AddComboBox(root, nameof(MapDataDownloadDialogViewModel.ZoneOptions), nameof(MapDataDownloadDialogViewModel.Zone), 126d, 109d, 244d);
 
-        AddCheckBox(root, StringTable.BCv(), StringTable.BCW(), 126d, 145d, 236d);
+        AddCheckBox(root, StringTable.BCv(), nameof(MapDataDownloadDialogViewModel.DoNotUseReferencePoint), 126d, 145d, 236d);
     }
 
     private static void AddCurrentLocationGroup(Canvas root)
@@ -89,29 +89,29 @@ public sealed class MapDataDownloadPanel : UserControl
 
         // Binding IsEnabled on the inner canvas enables or disables every control in this group
         // together, because children inherit the effective enabled state.
-        canvas.Bind(Canvas.IsEnabledProperty, new global::Avalonia.Data.Binding(StringTable.BCw(), global::Avalonia.Data.BindingMode.Default));
+        canvas.Bind(Canvas.IsEnabledProperty, new global::Avalonia.Data.Binding(nameof(MapDataDownloadDialogViewModel.IsReferencePointEnabled), global::Avalonia.Data.BindingMode.Default));
 
         // 現在地を中心に周辺地図を取得
         AddLabel(canvas, StringTable.BCX(), 15d, 31d, 120d, TextAlignment.Left);
-        AddComboBox(canvas, StringTable.aJu(), StringTable.BCx(), 20d, 58d, 320d);
+        AddComboBox(canvas, nameof(MapDataDownloadDialogViewModel.ReferencePointOptions), nameof(MapDataDownloadDialogViewModel.ReferencePoint), 20d, 58d, 320d);
 
         // 緯度・経度から地図を取得
         AddLabel(canvas, StringTable.aJw(), 15d, 98d, 160, TextAlignment.Left);
 
         AddLabel(canvas, StringTable.aOh(), 19d, 128d, 24d, TextAlignment.Left);
-        AddTextBox(canvas, StringTable.BCY(), 53d, 125d, 132);
+        AddTextBox(canvas, nameof(MapDataDownloadDialogViewModel.DrawingNorth), 53d, 125d, 132);
         AddLabel(canvas, StringTable.hL(), 192d, 128d, 24d, TextAlignment.Left);
-        AddTextBox(canvas, StringTable.BCy(), 220d, 125d, 120d);
+        AddTextBox(canvas, nameof(MapDataDownloadDialogViewModel.DrawingEast), 220d, 125d, 120d);
 
         AddLabel(canvas, StringTable.BCZ(), 15d, 165d, 260d, TextAlignment.Left);
 
         AddLabel(canvas, StringTable.BCz(), 15d, 195d, 35, TextAlignment.Left);
-        AddTextBox(canvas, StringTable.BcA(), 53d, 192d, 132);
+        AddTextBox(canvas, nameof(MapDataDownloadDialogViewModel.GoogleEarthLatitude), 53d, 192d, 132);
         AddLabel(canvas, StringTable.Bca(), 183d, 195d, 35, TextAlignment.Left);
-        AddTextBox(canvas, StringTable.BcB(), 220d, 192d, 120);
+        AddTextBox(canvas, nameof(MapDataDownloadDialogViewModel.GoogleEarthLongitude), 220d, 192d, 120);
 
         Button currentLocationButton = CreateButton(StringTable.Bcb(), 310d, 40d);
-        currentLocationButton.Bind(Button.CommandProperty, new global::Avalonia.Data.Binding(StringTable.BcC(), global::Avalonia.Data.BindingMode.Default));
+        currentLocationButton.Bind(Button.CommandProperty, new global::Avalonia.Data.Binding(nameof(MapDataDownloadDialogViewModel.AddReferencePointCommand), global::Avalonia.Data.BindingMode.Default));
         Place(canvas, currentLocationButton, 25d, 235d);
 
         // The inner canvas sits at 15,190, the same origin as the group box drawn above it, so
@@ -125,12 +125,12 @@ public sealed class MapDataDownloadPanel : UserControl
         // 取得地図の種類 (Group3)
         AddGroupBox(root, StringTable.cH(), 15d, 491d, 360d, 176d, 25d, 483d);
 
-        AddCheckBox(root, StringTable.Bcc(), StringTable.BcD(), 35d, 521d, 190d);
-        AddCheckBox(root, StringTable.Bcd(), StringTable.BcE(), 35d, 556d, 220d);
-        AddCheckBox(root, StringTable.Bce(), StringTable.BcF(), 35d, 586d, 190d);
+        AddCheckBox(root, StringTable.Bcc(), nameof(MapDataDownloadDialogViewModel.SimplifyGeometry), 35d, 521d, 190d);
+        AddCheckBox(root, StringTable.Bcd(), nameof(MapDataDownloadDialogViewModel.MergeWithExistingLayers), 35d, 556d, 220d);
+        AddCheckBox(root, StringTable.Bce(), nameof(MapDataDownloadDialogViewModel.RemoveDuplicates), 35d, 586d, 190d);
 
         AddLabel(root, StringTable.lz(), 31d, 624d, 76d, TextAlignment.Left);
-        AddTextBox(root, StringTable.Ez(), 117d, 622d, 75);
+        AddTextBox(root, nameof(MapDataDownloadDialogViewModel.Tolerance), 117d, 622d, 75);
     }
 
     private static void AddScaleGroup(Canvas root)
@@ -138,9 +138,9 @@ public sealed class MapDataDownloadPanel : UserControl
         // 縮尺 (Group4)
         AddGroupBox(root, StringTable.Bcf(), 390d, 15d, 360d, 120d, 400d, 7d);
 
-        AddCheckBox(root, StringTable.BcG(), StringTable.Bcg(), 410d, 35d, 190d);
+        AddCheckBox(root, StringTable.BcG(), nameof(MapDataDownloadDialogViewModel.SatelliteImagery), 410d, 35d, 190d);
         AddLabel(root, StringTable.BcH(), 410d, 65d, 60d, TextAlignment.Left);
-        AddComboBox(root, StringTable.Bch(), StringTable.BcI(), 480d, 62d, 250);
+        AddComboBox(root, nameof(MapDataDownloadDialogViewModel.SatelliteSourceOptions), nameof(MapDataDownloadDialogViewModel.SatelliteSource), 480d, 62d, 250);
     }
 
     private static void AddAreaGroup(Canvas root)
@@ -148,21 +148,21 @@ public sealed class MapDataDownloadPanel : UserControl
         // 領域 (Group5)
         AddGroupBox(root, StringTable.Bci(), 390d, 145d, 360d, 165d, 400d, 137d);
 
-        AddCheckBox(root, StringTable.BcJ(), StringTable.Bcj(), 410d, 175d, 160d);
-        AddCheckBox(root, StringTable.BcK(), StringTable.Bck(), 605d, 175d, 140d);
+        AddCheckBox(root, StringTable.BcJ(), nameof(MapDataDownloadDialogViewModel.DownloadDem), 410d, 175d, 160d);
+        AddCheckBox(root, StringTable.BcK(), nameof(MapDataDownloadDialogViewModel.AddHillshade), 605d, 175d, 140d);
 
         // The same label string is used in the scale group, so changing that string changes both
         // labels.
         AddLabel(root, StringTable.BcH(), 410d, 205d, 60d, TextAlignment.Left);
-        AddComboBox(root, StringTable.BcL(), StringTable.Bcl(), 500d, 202d, 230);
+        AddComboBox(root, nameof(MapDataDownloadDialogViewModel.DemSourceOptions), nameof(MapDataDownloadDialogViewModel.DemSource), 500d, 202d, 230);
 
         AddLabel(root, StringTable.BcM(), 410d, 240d, 80d, TextAlignment.Left);
-        AddComboBox(root, StringTable.Bcm(), StringTable.BcN(), 500d, 237d, 100);
+        AddComboBox(root, nameof(MapDataDownloadDialogViewModel.DemResolutionOptions), nameof(MapDataDownloadDialogViewModel.DemResolution), 500d, 237d, 100);
 
         AddLabel(root, StringTable.kB(), 615d, 240d, 45d, TextAlignment.Left);
-        AddTextBox(root, StringTable.Bcn(), 665d, 237d, 60);
+        AddTextBox(root, nameof(MapDataDownloadDialogViewModel.DemLayer), 665d, 237d, 60);
 
-        AddCheckBox(root, StringTable.BcO(), StringTable.Bco(), 410d, 265d, 205d);
+        AddCheckBox(root, StringTable.BcO(), nameof(MapDataDownloadDialogViewModel.CreateDemPointGrid), 410d, 265d, 205d);
     }
 
     private static void AddDatasetGroup(Canvas root)
@@ -170,14 +170,13 @@ public sealed class MapDataDownloadPanel : UserControl
         // データセット (Group6)
         AddGroupBox(root, StringTable.BcW(), 390d, 305d, 360d, 235d, 400d, 297d);
 
-        AddCheckBox(root, StringTable.BcP(), StringTable.Bcp(), 410d, 335d, 190d);
-        AddCheckBox(root, StringTable.BcQ(), StringTable.Bcq(), 410d, 370d, 220d);
-        AddCheckBox(root, StringTable.BcR(), StringTable.Bcr(), 410d, 400d, 230d);
+        AddCheckBox(root, StringTable.BcP(), nameof(MapDataDownloadDialogViewModel.RoadsAndStreets), 410d, 335d, 190d);
+        AddCheckBox(root, StringTable.BcQ(), nameof(MapDataDownloadDialogViewModel.Buildings), 410d, 370d, 220d);
+        AddCheckBox(root, StringTable.BcR(), nameof(MapDataDownloadDialogViewModel.WaterFeatures), 410d, 400d, 230d);
 
-        AddCheckBox(root, StringTable.BcS(), StringTable.Bcs(), 410d, 430d, 245d);
-        AddCheckBox(root, StringTable.BcT(), StringTable.Bct(), 410d, 460d, 220d);
-        // The same string is passed as both label and bound path.
-        AddCheckBox(root, StringTable.BcU(), StringTable.BcU(), 410d, 490d, 160d);
+        AddCheckBox(root, StringTable.BcS(), nameof(MapDataDownloadDialogViewModel.AdministrativeBoundaries), 410d, 430d, 245d);
+        AddCheckBox(root, StringTable.BcT(), nameof(MapDataDownloadDialogViewModel.LandUse), 410d, 460d, 220d);
+        AddCheckBox(root, StringTable.BcU(), nameof(MapDataDownloadDialogViewModel.Railways), 410d, 490d, 160d);
     }
 
     private static void AddOutputGroup(Canvas root)
@@ -185,7 +184,7 @@ public sealed class MapDataDownloadPanel : UserControl
         // 出力先 (Group7)
         AddGroupBox(root, StringTable.BDd(), 390d, 546d, 360d, 167d, 400d, 538d);
 
-        AddCheckBox(root, StringTable.Bcw(), StringTable.BcX(), 410d, 576d, 260d);
+        AddCheckBox(root, StringTable.Bcw(), nameof(MapDataDownloadDialogViewModel.AutoCreateLayers), 410d, 576d, 260d);
 
         AddLabel(root, StringTable.Bcx(), 410d, 615d, 80d, TextAlignment.Left);
         AddTextBox(root, StringTable.BcY(), 500d, 612d, 225);
@@ -210,7 +209,7 @@ public sealed class MapDataDownloadPanel : UserControl
         viewerButton.Click += (_, _) => RequestClose?.Invoke(viewModel.ToDialogResult(MapDataDownloadDialogAction.a));
         Place(root, viewerButton, 783d, 57d);
 
-        TextBlock statusView = CreateBoundTextBlock(StringTable.BDF(), 240d, 80d);
+        TextBlock statusView = CreateBoundTextBlock(nameof(MapDataDownloadDialogViewModel.AreaMessage), 240d, 80d);
         Place(root, statusView, 783d, 120d);
 
         // Passing true selects the primary style class, which marks this as the main action.
@@ -236,11 +235,11 @@ public sealed class MapDataDownloadPanel : UserControl
         };
         // The value is read on a fixed 0 to 100 range, so the bound property must be scaled to
         // percent. When the indeterminate binding is true, the value is not shown.
-        progressBar.Bind(ProgressBar.ValueProperty, new global::Avalonia.Data.Binding(StringTable.BDg(), global::Avalonia.Data.BindingMode.Default));
-        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new global::Avalonia.Data.Binding(StringTable.BDH(), global::Avalonia.Data.BindingMode.Default));
+        progressBar.Bind(ProgressBar.ValueProperty, new global::Avalonia.Data.Binding(nameof(MapDataDownloadDialogViewModel.ProgressValue), global::Avalonia.Data.BindingMode.Default));
+        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new global::Avalonia.Data.Binding(nameof(MapDataDownloadDialogViewModel.IsProgressIndeterminate), global::Avalonia.Data.BindingMode.Default));
         Place(root, progressBar, 783d, 248d);
 
-        TextBlock logView = CreateBoundTextBlock(StringTable.dy(), 240d, 255d);
+        TextBlock logView = CreateBoundTextBlock(nameof(MapDataDownloadDialogViewModel.StatusText), 240d, 255d);
         Place(root, logView, 783d, 292d);
 
         Button closeButton = CreateButton(StringTable.BQ(), 240d, 50d);
