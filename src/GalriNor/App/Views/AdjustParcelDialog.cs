@@ -59,7 +59,7 @@ public partial class AdjustParcelDialog : Avalonia.Controls.Window
 
     private async Task<string?> SaveReportAsync(string reportText)
     {
-        var fileName = $"{StringTable.dlr()}{DateTime.Now.ToString()}{StringTable.aIz()}";
+        var fileName = $"{StringTable.dlr()}{DateTime.Now.Ticks}{StringTable.aIz()}";
         var path = await CustomPickerPanelHost.SaveFileAsync(this, StringTable.aSd(), fileName, null,
             new ArrayReadOnlyList<GalriNor.App.ViewModels.SaveAsFileTypeOption>(
             [
@@ -144,8 +144,8 @@ public partial class AdjustParcelDialog : Avalonia.Controls.Window
     private static async Task<string?> PrintReportAsync(string reportText)
     {
         // The timestamp in the name keeps print files from overwriting each other, but two calls
-        // with the same formatted time share one path.
-        var tempPath = Path.Combine(Path.GetTempPath(), $"{StringTable.dlR()}{DateTime.Now.ToString()}{StringTable.aIz()}");
+        // in the same tick share one path.
+        var tempPath = Path.Combine(Path.GetTempPath(), $"{StringTable.dlR()}{DateTime.Now.Ticks}{StringTable.aIz()}");
         await File.WriteAllTextAsync(tempPath, reportText);
         return tempPath;
     }
