@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        if (result.CreationMethod == CreateSetoutPointsCreationMethod.PickOnScreen)
+        if (result.CreationMethod is CreateSetoutPointsCreationMethod.PickPoints or CreateSetoutPointsCreationMethod.PickOnScreen)
         {
             // A null entity list makes the command take its points from the screen instead of from
             // selected entities.
