@@ -314,7 +314,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // Any action other than the export actions is logged as a cancel.
-        if (result.Action is Export2CadDialogAction.ExportDwg or Export2CadDialogAction.ExportDxf or Export2CadDialogAction.ExportRequested)
+        if (result.Action is Export2CadDialogAction.Export or Export2CadDialogAction.ExportDwg or Export2CadDialogAction.ExportDxf or Export2CadDialogAction.ExportRequested)
         {
             // Receives the dialog's path unchanged, not the DWG-extension form stored above.
             await ProcessEntitiesForDocumentAsync(activeDocument, selectedEntities, result.OutputFilePath);

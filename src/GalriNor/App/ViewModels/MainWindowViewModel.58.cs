@@ -79,7 +79,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             };
 
             MapDataDownloadDialogResult? result = await ShowMapDataDownloadDialogAsync(dialog);
-            if (result is null)
+            if (result is null || result.Action == MapDataDownloadDialogAction.Cancel)
             {
                 CommandLineService.Record(StringTable.MainWindowCommandCadDownloadMapDataCancelled());
                 // Every path that leaves a command method calls commandCompleted so the caller

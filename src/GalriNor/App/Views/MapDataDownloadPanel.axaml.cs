@@ -204,9 +204,9 @@ public sealed class MapDataDownloadPanel : UserControl
         Button viewerButton = CreateButton(StringTable.BDE(), 240d, 50d);
         viewerButton.FontWeight = FontWeight.SemiBold;
         viewerButton.Bind(Button.IsEnabledProperty, new global::Avalonia.Data.Binding(StringTable.BDe(), global::Avalonia.Data.BindingMode.Default));
-        // Closes with action a through ToDialogResult; this button does no download of its own and
+        // Closes with the Continue action through ToDialogResult; this button does no download of its own and
         // is enabled only while the bound flag allows it.
-        viewerButton.Click += (_, _) => RequestClose?.Invoke(viewModel.ToDialogResult(MapDataDownloadDialogAction.a));
+        viewerButton.Click += (_, _) => RequestClose?.Invoke(viewModel.ToDialogResult(MapDataDownloadDialogAction.Continue));
         Place(root, viewerButton, 783d, 57d);
 
         TextBlock statusView = CreateBoundTextBlock(nameof(MapDataDownloadDialogViewModel.AreaMessage), 240d, 80d);
@@ -219,10 +219,10 @@ public sealed class MapDataDownloadPanel : UserControl
         executeButton.Click += async (_, _) =>
         {
             // RunDownloadAsync returning true keeps the dialog open, so only a false result closes
-            // it with action B. The handler is async void, so anything thrown after the await is
+            // it with the Download action. The handler is async void, so anything thrown after the await is
             // not seen by a caller.
             if (await viewModel.RunDownloadAsync()) return;
-            RequestClose?.Invoke(viewModel.ToDialogResult(MapDataDownloadDialogAction.B));
+            RequestClose?.Invoke(viewModel.ToDialogResult(MapDataDownloadDialogAction.Download));
         };
         Place(root, executeButton, 783d, 205d);
 
@@ -245,8 +245,8 @@ public sealed class MapDataDownloadPanel : UserControl
         Button closeButton = CreateButton(StringTable.BQ(), 240d, 50d);
         closeButton.Bind(Button.IsEnabledProperty, new global::Avalonia.Data.Binding(StringTable.BDh(), global::Avalonia.Data.BindingMode.Default));
         // The first click during a download goes to CancelDownload; when that returns true the
-        // dialog stays open, and only a false return closes it with action A.
-        closeButton.Click += (_, _) => { if (!viewModel.CancelDownload()) RequestClose?.Invoke(viewModel.ToDialogResult(MapDataDownloadDialogAction.A)); };
+        // dialog stays open, and only a false return closes it with the Cancel action.
+        closeButton.Click += (_, _) => { if (!viewModel.CancelDownload()) RequestClose?.Invoke(viewModel.ToDialogResult(MapDataDownloadDialogAction.Cancel)); };
         Place(root, closeButton, 787d, 602d);
     }
 

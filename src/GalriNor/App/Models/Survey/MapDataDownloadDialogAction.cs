@@ -9,8 +9,5 @@ public enum MapDataDownloadDialogAction
     Continue,
     Download,
     DownloadAndInsert,
-    RefineArea,
-    A,
-    B,
-    a
+    RefineArea
 }
