@@ -73,7 +73,7 @@ public class DialogHeadlessTests
     private static Button ButtonWithText(Window dialog, string text) =>
         dialog.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, text));
 
-    private static void TypeInto(Window window, TextBox box, string text)
+    internal static void TypeInto(Window window, TextBox box, string text)
     {
         box.Focus();
         box.SelectAll();
@@ -81,7 +81,7 @@ public class DialogHeadlessTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    private static void Click(Window window, Control control)
+    internal static void Click(Window window, Control control)
     {
         var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
         window.MouseDown(centre, MouseButton.Left);

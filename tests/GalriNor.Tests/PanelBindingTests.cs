@@ -12,6 +12,7 @@ using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
 using Localization;
 using Xunit;
+using static GalriNor.Tests.DialogHeadlessTests;
 
 namespace GalriNor.Tests;
 
@@ -120,20 +121,4 @@ public class PanelBindingTests
 
     private static TextBox BoxShowing(Window window, string text) =>
         window.GetVisualDescendants().OfType<TextBox>().First(box => box.IsEffectivelyVisible && box.Text == text);
-
-    private static void TypeInto(Window window, TextBox box, string text)
-    {
-        box.Focus();
-        box.SelectAll();
-        window.KeyTextInput(text);
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static void Click(Window window, Control control)
-    {
-        var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(centre, MouseButton.Left);
-        window.MouseUp(centre, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-    }
 }
