@@ -7,9 +7,6 @@ public enum Export2CadDialogAction
     Browse,
     Append,
     ClearLogRequested,
-    ExportDwg,
-    ExportDxf,
-    ExportRequested,
     LoadTablesRequested,
     SaveAndOpen,
     SelectObjects
@@ -22,15 +19,10 @@ public enum ExportToKmlDialogAction
     Browse,
     Preview,
     OpenFileDirectory,
-    A,
-    B,
-    C,
     CopyShareableLink,
     OpenInViewer,
     RequestPdf,
-    Validate,
-    a,
-    b
+    Validate
 }
 
 public enum ImportDwgDxfDialogMode

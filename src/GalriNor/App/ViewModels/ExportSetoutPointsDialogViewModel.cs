@@ -222,7 +222,7 @@ public sealed class ExportSetoutPointsDialogViewModel : ViewModelBase
 
 	private void OnClose(object? parameter)
 	{
-		RequestClose?.Invoke(BuildResult(ExportSetoutPointsDialogAction.Close));
+		RequestClose?.Invoke(BuildResult(ExportSetoutPointsDialogAction.Cancel));
 	}
 
 	private void OnExport(object? parameter)

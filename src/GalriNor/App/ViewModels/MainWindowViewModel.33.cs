@@ -313,8 +313,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        // Any action other than the export actions is logged as a cancel.
-        if (result.Action is Export2CadDialogAction.Export or Export2CadDialogAction.ExportDwg or Export2CadDialogAction.ExportDxf or Export2CadDialogAction.ExportRequested)
+        // Any action other than the export action is logged as a cancel.
+        if (result.Action == Export2CadDialogAction.Export)
         {
             // Receives the dialog's path unchanged, not the DWG-extension form stored above.
             await ProcessEntitiesForDocumentAsync(activeDocument, selectedEntities, result.OutputFilePath);

@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        if (result.CreationMethod is CreateSetoutPointsCreationMethod.PickPoints or CreateSetoutPointsCreationMethod.PickOnScreen)
+        if (result.CreationMethod == CreateSetoutPointsCreationMethod.PickPoints)
         {
             // A null entity list makes the command take its points from the screen instead of from
             // selected entities.

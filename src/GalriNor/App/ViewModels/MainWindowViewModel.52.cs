@@ -169,7 +169,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Dictionary<string, string> sidecarMetadata = SidecarStore.CollectStringValues(cadOpenDocument.NodSidecarData, StringTable.axZ());
         ExportSetoutPointsDialogViewModel dialogViewModel = CreateExportSetoutPointsDialog(cadOpenDocument, sidecarMetadata);
         ExportSetoutPointsDialogResult exportSetoutPointsDialogResult = await ShowExportSetoutPointsDialogAsync(dialogViewModel);
-        if (exportSetoutPointsDialogResult == null || exportSetoutPointsDialogResult.Action is ExportSetoutPointsDialogAction.Cancel or ExportSetoutPointsDialogAction.Close)
+        if (exportSetoutPointsDialogResult == null || exportSetoutPointsDialogResult.Action == ExportSetoutPointsDialogAction.Cancel)
         {
             CommandLineService.Record(StringTable.FHX());
             commandCompleted?.Invoke();

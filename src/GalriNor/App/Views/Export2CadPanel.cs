@@ -85,7 +85,7 @@ public sealed class Export2CadPanel : UserControl
         // null result.
         panel.Children.Add(Row(
             ActionButton(StringTable.Gr(), Export2CadDialogAction.ClearLogRequested),
-            ActionButton(StringTable.QF(), Export2CadDialogAction.ExportRequested, primaryAction: true),
+            ActionButton(StringTable.QF(), Export2CadDialogAction.Export, primaryAction: true),
             ActionButton(StringTable.aB(), Export2CadDialogAction.ClearLogRequested),
             CloseButton(StringTable.GR()),
             CloseButton(StringTable.BQ())));

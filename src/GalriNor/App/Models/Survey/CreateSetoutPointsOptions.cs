@@ -3,8 +3,7 @@ namespace GalriNor.App.Models.Survey;
 public enum CreateSetoutPointsCreationMethod
 {
     PickPoints,
-    SelectObjects,
-    PickOnScreen
+    SelectObjects
 }
 
 public enum CreateSetoutPointsDialogAction

@@ -24,7 +24,6 @@ public enum ExportSetoutPointsDialogAction
     Preview,
     SelectPoints,
     Browse,
-    Close,
     OpenFolder,
     BluetoothSend
 }
