@@ -32,17 +32,7 @@ public class CommandRoutingTests
         Assert.True(AppCommandFactory.CreateCommandDispatcher().TryResolve(StringTable.GetString5295(), out CadCommandInfo command));
         Assert.Equal(CadCommandHandlerKind.LegacyPlaceholder, command.HandlerKind);
         // The unlicensed start shows the same dialog as a reminder; it is closed first.
-        for (int quiet = 0; quiet < 10; quiet++)
-        {
-            foreach (StandaloneLicenseDialog reminder in window.OwnedWindows.OfType<StandaloneLicenseDialog>().ToList())
-            {
-                reminder.Close();
-                quiet = 0;
-            }
-
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
+        await CloseReminders(window);
 
         Assert.Empty(window.OwnedWindows.OfType<StandaloneLicenseDialog>());
 
@@ -85,17 +75,7 @@ public class CommandRoutingTests
         string name = StringTable.awD();
         Assert.False(CadCommandRegistry.CreateDefault().TryGetCommand(name, out _));
         // The unlicensed start shows the licence dialog as a reminder; it is closed first.
-        for (int quiet = 0; quiet < 10; quiet++)
-        {
-            foreach (StandaloneLicenseDialog reminder in window.OwnedWindows.OfType<StandaloneLicenseDialog>().ToList())
-            {
-                reminder.Close();
-                quiet = 0;
-            }
-
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
+        await CloseReminders(window);
 
         Button button = window.GetVisualDescendants().OfType<Button>().First(item => Equals(item.CommandParameter, name));
         button.Command!.Execute(button.CommandParameter);
@@ -117,5 +97,20 @@ public class CommandRoutingTests
         Assert.False(refused.Succeeded);
         Assert.Equal(StringTable.efF(), refused.Result);
         window.Hide();
+    }
+
+    private static async Task CloseReminders(Window window)
+    {
+        for (int quiet = 0; quiet < 10; quiet++)
+        {
+            foreach (StandaloneLicenseDialog reminder in window.OwnedWindows.OfType<StandaloneLicenseDialog>().ToList())
+            {
+                reminder.Close();
+                quiet = 0;
+            }
+
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
     }
 }

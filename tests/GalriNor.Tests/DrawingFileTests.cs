@@ -45,37 +45,26 @@ public class DrawingFileTests
             projectDialogs++;
             return Task.FromResult<GalriNor.App.Models.CreateProjectResult?>(null);
         };
-        viewModel.ShowImportDwgDxfDialogAsync = dialog =>
-        {
-            ImportDwgDxfDialogResult? result = null;
-            dialog.RequestClose += closed => result = closed;
-            dialog.FolderPath = home.Root;
-            dialog.SelectedFile = dialog.Files.Single(file => file.FullPath == picked);
-            dialog.IsOpenMode = openMode;
-            dialog.ImportCommand.Execute(null);
-            return Task.FromResult(result!);
-        };
-        AppCommandContext Commands() => (AppCommandContext)typeof(MainWindowViewModel)
-            .GetMethod("BuildCommandContext", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, [false])!;
+        viewModel.ShowImportDwgDxfDialogAsync = dialog => AnswerImportDialog(dialog, home.Root, picked, openMode);
 
-        await Commands().ShowImportDwgDxfAsync();
+        await Commands(viewModel).ShowImportDwgDxfAsync();
         AssertSiteEntities(viewModel.Engine.Entities, 1);
         var opened = viewModel.Engine;
 
-        await Commands().SaveDrawingAsync();
+        await Commands(viewModel).SaveDrawingAsync();
         Assert.Equal(1, projectDialogs);
         Assert.Equal(Dxf, File.ReadAllText(source));
 
         openMode = false;
-        await Commands().ShowImportDwgDxfAsync();
+        await Commands(viewModel).ShowImportDwgDxfAsync();
         Assert.Same(opened, viewModel.Engine);
         AssertSiteEntities(viewModel.Engine.Entities, 2);
         Assert.Equal(Dxf, File.ReadAllText(source));
 
         picked = Path.Combine(home.Root, "out.dxf");
-        await Commands().ExportDwgDxfAsync();
+        await Commands(viewModel).ExportDwgDxfAsync();
         openMode = true;
-        await Commands().ShowImportDwgDxfAsync();
+        await Commands(viewModel).ShowImportDwgDxfAsync();
         Assert.NotSame(opened, viewModel.Engine);
         AssertSiteEntities(viewModel.Engine.Entities, 2);
     }
@@ -104,16 +93,7 @@ public class DrawingFileTests
             "0\nLEADER\n8\nNOTES\n76\n3\n10\n2\n20\n2\n10\n4\n20\n6\n10\n8\n20\n6\n0\nENDSEC"));
         var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
         viewModel.ShowCreateProjectDialogAsync = _ => Task.FromResult<GalriNor.App.Models.CreateProjectResult?>(new(home.Root, "Job", "site"));
-        viewModel.ShowImportDwgDxfDialogAsync = dialog =>
-        {
-            ImportDwgDxfDialogResult? result = null;
-            dialog.RequestClose += closed => result = closed;
-            dialog.FolderPath = home.Root;
-            dialog.SelectedFile = dialog.Files.Single(file => file.FullPath == source);
-            dialog.IsOpenMode = true;
-            dialog.ImportCommand.Execute(null);
-            return Task.FromResult(result!);
-        };
+        viewModel.ShowImportDwgDxfDialogAsync = dialog => AnswerImportDialog(dialog, home.Root, source, true);
         await Commands(viewModel).ShowImportDwgDxfAsync();
         List<string> opened = viewModel.Engine.Entities.Select(Describe).Order().ToList();
         await Commands(viewModel).SaveDrawingAsync();
@@ -169,6 +149,19 @@ public class DrawingFileTests
         Assert.True(plot.IsCompleted);
         Assert.DoesNotContain(plotWindow, window.OwnedWindows);
         window.Hide();
+    }
+
+    /// <summary>The Import DWG/DXF dialog answered like a user: the file picked in its folder, the
+    /// mode chosen, Import pressed.</summary>
+    private static Task<ImportDwgDxfDialogResult> AnswerImportDialog(ImportDwgDxfDialogViewModel dialog, string folder, string path, bool openMode)
+    {
+        ImportDwgDxfDialogResult? result = null;
+        dialog.RequestClose += closed => result = closed;
+        dialog.FolderPath = folder;
+        dialog.SelectedFile = dialog.Files.Single(file => file.FullPath == path);
+        dialog.IsOpenMode = openMode;
+        dialog.ImportCommand.Execute(null);
+        return Task.FromResult(result!);
     }
 
     private static AppCommandContext Commands(MainWindowViewModel viewModel) => (AppCommandContext)typeof(MainWindowViewModel)
