@@ -55,7 +55,7 @@ public class PanelBindingTests
             return closed.Task;
         };
 
-        await (Task)typeof(MainWindowViewModel).GetMethod("ExportToKmlAsync", BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
+        await Run(viewModel, "ExportToKmlAsync");
 
         Assert.Equal((path, "3"), (shown!.OutputFilePath, shown.LineWidth));
         string kml = File.ReadAllText(path);
