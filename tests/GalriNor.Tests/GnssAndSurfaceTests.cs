@@ -1,15 +1,24 @@
+using System.Reflection;
 using Alignment;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using BaselineProcessing;
 using CadImport;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models.Gnss;
+using GalriNor.App.Services.Terrain;
 using GalriNor.App.ViewModels;
+using GalriNor.App.Views;
 using Localization;
 using Xunit;
+using static GalriNor.Tests.DialogHeadlessTests;
 
 namespace GalriNor.Tests;
 
+[Collection(UserFolderCollection.Name)]
 public class GnssAndSurfaceTests
 {
     /// <summary>
@@ -154,5 +163,43 @@ public class GnssAndSurfaceTests
             ToStationName = rover,
             Result = new GnssBaselineResult { Success = true, SolutionStatus = GnssSolutionStatus.Fixed, EpochCount = 400, FixedEpochCount = fixedEpochs, FixedPercentage = fixedPercentage, DeltaEcefX = 100, DeltaEcefY = 200, DeltaEcefZ = 300 },
         };
+    }
+
+    /// <summary>
+    /// The TIN editor as its command opens it, over a 32-triangle TIN of a 5 x 5 point grid picked
+    /// in the mesh selector: Delete triangle, then a pick inside one triangle, and the editor's
+    /// statistics line reads 31 triangles.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TinEditorStatisticsShowTheCountAfterATriangleIsDeleted()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var points = Enumerable.Range(0, 25).Select(number => new TinPoint(10 * (number % 5), 10 * (number / 5), 100)).ToList();
+        TinSurface surface = new TinSurfaceService().BuildSurface(points, null, new TinGenerationOptions());
+        viewModel.Engine.AddEntityWithUndo(new ScTinSurface(surface, surface.LayerName, StringTable.ceP(), StringTable.ceP(), 0.25f));
+
+        var editing = (Task)typeof(MainWindowViewModel).GetMethod("EditTinSurfaceAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, null)!;
+        Dispatcher.UIThread.RunJobs();
+        Window selector = window.OwnedWindows.OfType<TinMeshSelectorDialog>().Single();
+        Click(selector, selector.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "OK")));
+        Window editor = window.OwnedWindows.OfType<TinEditorDialog>().Single();
+        var editorViewModel = (TinEditorDialogViewModel)editor.DataContext!;
+        TextBlock statistics = editor.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == editorViewModel.StatisticsText);
+        string Statistics(int triangles) => StringTable.TinEditMode_StatisticsPrefix_35C41430 + triangles + StringTable.TinEditMode_DeletedEdgeSeparator_CFACA9BA + 0;
+        Assert.Equal(Statistics(32), statistics.Text);
+
+        Click(editor, editor.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Delete triangle")));
+        viewModel.CommandManager.SubmitInput("12,3");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(31, viewModel.Engine.Entities.OfType<ScTinSurface>().Single().Surface.Triangles.Count);
+        Assert.Equal(Statistics(31), statistics.Text);
+        editorViewModel.CloseCommand.Execute(null);
+        await editing.WaitAsync(TimeSpan.FromSeconds(10));
+        window.Hide();
     }
 }

@@ -218,11 +218,11 @@ public sealed class TinEditorDialogViewModel : ViewModelBase
     {
         // These strings are raised as property names, so they must equal the Is...Mode property
         // names or the bindings will not refresh.
-        OnPropertyChanged(StringTable.TinEditMode_IsFlipEdgeMode_C234EF5E);
-        OnPropertyChanged(StringTable.TinEditMode_IsDeleteEdgeMode_424D318A);
-        OnPropertyChanged(StringTable.TinEditMode_IsDeleteTriangleMode_E3F7A46F);
-        OnPropertyChanged(StringTable.TinEditMode_IsAddEdgeMode_7F859403);
-        OnPropertyChanged(StringTable.TinEditMode_IsClearMode_DDB984D4);
+        OnPropertyChanged(nameof(IsFlipEdgeMode));
+        OnPropertyChanged(nameof(IsDeleteEdgeMode));
+        OnPropertyChanged(nameof(IsDeleteTriangleMode));
+        OnPropertyChanged(nameof(IsAddEdgeMode));
+        OnPropertyChanged(nameof(IsClearMode));
     }
 
     private void CompletePicking(TinEditResult result)
@@ -254,8 +254,8 @@ public sealed class TinEditorDialogViewModel : ViewModelBase
     /// </summary>
     private void RefreshUndoState()
     {
-        OnPropertyChanged(StringTable.TinEditMode_StatisticsText_8D3D0416);
-        OnPropertyChanged(StringTable.TinEditMode_CanUndo_720DE765);
+        OnPropertyChanged(nameof(StatisticsText));
+        OnPropertyChanged(nameof(CanUndo));
         _undoCommand.RaiseCanExecuteChanged();
     }
 }
