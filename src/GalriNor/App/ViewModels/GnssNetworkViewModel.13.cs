@@ -222,7 +222,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             // The backing field is set directly, and the change is raised by hand, before the
             // option is applied to the project.
             selectedWorkflowOption = option;
-            OnPropertyChanged(StringTable.aAg());
+            OnPropertyChanged(nameof(SelectedWorkflowOption));
             ApplyWorkflowOption(option);
             return;
         }

@@ -130,7 +130,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.ProjectName != value)
                 {
                     Project.ProjectName = value;
-                    OnPropertyChanged(StringTable.aAf());
+                    OnPropertyChanged(nameof(ProjectName));
                     NotifyAllProperties();
                 }
             }
@@ -144,7 +144,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.Description != value)
                 {
                     Project.Description = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aAm());
+                    OnPropertyChanged(nameof(ProjectDescription));
                     NotifyAllProperties();
                 }
             }
@@ -158,7 +158,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.Location != value)
                 {
                     Project.Location = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aAn());
+                    OnPropertyChanged(nameof(ProjectLocation));
                     NotifyAllProperties();
                 }
             }
@@ -172,7 +172,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.GeoidModel != value)
                 {
                     Project.GeoidModel = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aAM());
+                    OnPropertyChanged(nameof(GeoidModel));
                     NotifyAllProperties();
                 }
             }
@@ -186,7 +186,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.Notes != value)
                 {
                     Project.Notes = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aAo());
+                    OnPropertyChanged(nameof(ProjectNotes));
                     NotifyAllProperties();
                 }
             }
@@ -203,7 +203,7 @@ namespace GalriNor.App.ViewModels
                     // The project-level output folder mirrors the processing setting, keeping both
                     // paths equal after every change here.
                     Project.OutputFolder = Project.ProcessingSettings.OutputFolder;
-                    OnPropertyChanged(StringTable.aGr());
+                    OnPropertyChanged(nameof(OutputFolder));
                     RaiseStatusProperties();
                     NotifyAllProperties();
                 }
@@ -217,7 +217,7 @@ namespace GalriNor.App.ViewModels
             {
                 // A null search becomes empty, and the option list is rebuilt only when the text
                 // actually changed.
-                if (SetProperty(ref crsSearchText, value ?? string.Empty, StringTable.aAV()))
+                if (SetProperty(ref crsSearchText, value ?? string.Empty))
                 {
                     RebuildProjectCrsOptions();
                 }
@@ -227,7 +227,7 @@ namespace GalriNor.App.ViewModels
         public string SuggestedCrsText
         {
             get => qcStatusText;
-            private set => SetProperty(ref qcStatusText, value, StringTable.aaJ());
+            private set => SetProperty(ref qcStatusText, value);
         }
 
         public string ProjectPathText =>
@@ -250,7 +250,7 @@ namespace GalriNor.App.ViewModels
                     // The download settings raise only their own property and do not refresh the
                     // other bound properties.
                     Project.CorsDownloadSettings.SourceName = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aBk());
+                    OnPropertyChanged(nameof(CorsSourceName));
                 }
             }
         }
@@ -263,7 +263,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CorsDownloadSettings.StationId != value)
                 {
                     Project.CorsDownloadSettings.StationId = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aBl());
+                    OnPropertyChanged(nameof(CorsStationId));
                 }
             }
         }
@@ -276,7 +276,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CorsDownloadSettings.ObservationDate != value)
                 {
                     Project.CorsDownloadSettings.ObservationDate = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aBm());
+                    OnPropertyChanged(nameof(CorsObservationDate));
                 }
             }
         }
@@ -293,7 +293,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CorsDownloadSettings.DurationHours != hours)
                 {
                     Project.CorsDownloadSettings.DurationHours = hours;
-                    OnPropertyChanged(StringTable.aBN());
+                    OnPropertyChanged(nameof(CorsDurationHours));
                 }
             }
         }
@@ -306,7 +306,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CorsDownloadSettings.OutputFolder != value)
                 {
                     Project.CorsDownloadSettings.OutputFolder = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aBO());
+                    OnPropertyChanged(nameof(CorsOutputFolder));
                 }
             }
         }
@@ -319,7 +319,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CorsDownloadSettings.IncludeObservationFile != value)
                 {
                     Project.CorsDownloadSettings.IncludeObservationFile = value;
-                    OnPropertyChanged(StringTable.aBP());
+                    OnPropertyChanged(nameof(IncludeCorsObservationFile));
                 }
             }
         }
@@ -332,7 +332,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CorsDownloadSettings.IncludeBroadcastNavigation != value)
                 {
                     Project.CorsDownloadSettings.IncludeBroadcastNavigation = value;
-                    OnPropertyChanged(StringTable.aBQ());
+                    OnPropertyChanged(nameof(IncludeBroadcastNavigation));
                 }
             }
         }
@@ -345,7 +345,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CorsDownloadSettings.IncludePreciseOrbitClock != value)
                 {
                     Project.CorsDownloadSettings.IncludePreciseOrbitClock = value;
-                    OnPropertyChanged(StringTable.aBR());
+                    OnPropertyChanged(nameof(IncludePreciseOrbitClock));
                 }
             }
         }
@@ -358,7 +358,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.ProcessingSettings.Rnx2RtkpExecutablePath != value)
                 {
                     Project.ProcessingSettings.Rnx2RtkpExecutablePath = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aGK());
+                    OnPropertyChanged(nameof(RtklibPath));
                 }
             }
         }
@@ -371,7 +371,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.ProcessingSettings.RtklibDirectory != value)
                 {
                     Project.ProcessingSettings.RtklibDirectory = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aGJ());
+                    OnPropertyChanged(nameof(RtklibDirectory));
                 }
             }
         }
@@ -384,7 +384,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.ProcessingSettings.ConvbinExecutablePath != value)
                 {
                     Project.ProcessingSettings.ConvbinExecutablePath = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aGL());
+                    OnPropertyChanged(nameof(ConvbinPath));
                 }
             }
         }
@@ -397,7 +397,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.ProcessingSettings.StaticConfigTemplatePath != value)
                 {
                     Project.ProcessingSettings.StaticConfigTemplatePath = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aGM());
+                    OnPropertyChanged(nameof(StaticConfigTemplatePath));
                 }
             }
         }
@@ -410,7 +410,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.ProcessingSettings.BuildRedundantUnknownBaselines != value)
                 {
                     Project.ProcessingSettings.BuildRedundantUnknownBaselines = value;
-                    OnPropertyChanged(StringTable.aci());
+                    OnPropertyChanged(nameof(BuildRedundantUnknownBaselines));
                 }
             }
         }
@@ -423,7 +423,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.ProcessingSettings.AutoDiscoverNavigationFiles != value)
                 {
                     Project.ProcessingSettings.AutoDiscoverNavigationFiles = value;
-                    OnPropertyChanged(StringTable.acj());
+                    OnPropertyChanged(nameof(AutoDiscoverNavigationFiles));
                 }
             }
         }
@@ -440,7 +440,7 @@ namespace GalriNor.App.ViewModels
                     // copy is read or compared, so the two stay equal only when changed through
                     // this property.
                     Project.ProcessingSettings.InsertCoordinateTable = value;
-                    OnPropertyChanged(StringTable.afp());
+                    OnPropertyChanged(nameof(InsertCoordinateTable));
                 }
             }
         }
@@ -453,7 +453,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CadOutputSettings.InsertStationPoints != value)
                 {
                     Project.CadOutputSettings.InsertStationPoints = value;
-                    OnPropertyChanged(StringTable.afm());
+                    OnPropertyChanged(nameof(InsertStationPoints));
                 }
             }
         }
@@ -466,7 +466,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CadOutputSettings.InsertStationLabels != value)
                 {
                     Project.CadOutputSettings.InsertStationLabels = value;
-                    OnPropertyChanged(StringTable.afn());
+                    OnPropertyChanged(nameof(InsertStationLabels));
                 }
             }
         }
@@ -479,7 +479,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CadOutputSettings.InsertBaselineLines != value)
                 {
                     Project.CadOutputSettings.InsertBaselineLines = value;
-                    OnPropertyChanged(StringTable.afo());
+                    OnPropertyChanged(nameof(InsertBaselineLines));
                 }
             }
         }
@@ -492,7 +492,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CadOutputSettings.ControlLayerName != value)
                 {
                     Project.CadOutputSettings.ControlLayerName = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.dVV());
+                    OnPropertyChanged(nameof(ControlLayerName));
                 }
             }
         }
@@ -505,7 +505,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CadOutputSettings.BaselineLayerName != value)
                 {
                     Project.CadOutputSettings.BaselineLayerName = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.dVv());
+                    OnPropertyChanged(nameof(BaselineLayerName));
                 }
             }
         }
@@ -521,7 +521,7 @@ namespace GalriNor.App.ViewModels
                     // The transform is reapplied before notifying, so derived properties raised
                     // next see the updated coordinates.
                     ApplyCoordinateTransform();
-                    OnPropertyChanged(StringTable.aAX());
+                    OnPropertyChanged(nameof(CoordinateDatum));
                     NotifyDerivedProperties();
                 }
             }
@@ -536,7 +536,7 @@ namespace GalriNor.App.ViewModels
                 {
                     Project.CoordinateMetadata.Projection = value ?? string.Empty;
                     ApplyCoordinateTransform();
-                    OnPropertyChanged(StringTable.aAx());
+                    OnPropertyChanged(nameof(CoordinateProjection));
                     NotifyDerivedProperties();
                 }
             }
@@ -551,7 +551,7 @@ namespace GalriNor.App.ViewModels
                 {
                     Project.CoordinateMetadata.Zone = value ?? string.Empty;
                     ApplyCoordinateTransform();
-                    OnPropertyChanged(StringTable.aAY());
+                    OnPropertyChanged(nameof(CoordinateZone));
                     NotifyDerivedProperties();
                 }
             }
@@ -565,7 +565,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.CoordinateMetadata.TransformStatus != value)
                 {
                     Project.CoordinateMetadata.TransformStatus = value ?? string.Empty;
-                    OnPropertyChanged(StringTable.aai());
+                    OnPropertyChanged(nameof(CoordinateTransformStatus));
                 }
             }
         }
@@ -580,7 +580,7 @@ namespace GalriNor.App.ViewModels
                     Project.CoordinateMetadata.LocalGrid.OriginStationName = value ?? string.Empty;
                     ApplyCoordinateTransform();
                     RebuildDerivedViews();
-                    OnPropertyChanged(StringTable.aAZ());
+                    OnPropertyChanged(nameof(LocalGridOriginStationName));
                 }
             }
         }
@@ -599,7 +599,7 @@ namespace GalriNor.App.ViewModels
                     // listeners read values that already reflect the new origin.
                     ApplyCoordinateTransform();
                     RebuildDerivedViews();
-                    OnPropertyChanged(StringTable.aAz());
+                    OnPropertyChanged(nameof(LocalGridOriginEasting));
                 }
             }
         }
@@ -614,7 +614,7 @@ namespace GalriNor.App.ViewModels
                     Project.CoordinateMetadata.LocalGrid.OriginNorthing = value;
                     ApplyCoordinateTransform();
                     RebuildDerivedViews();
-                    OnPropertyChanged(StringTable.aaA());
+                    OnPropertyChanged(nameof(LocalGridOriginNorthing));
                 }
             }
         }
@@ -629,7 +629,7 @@ namespace GalriNor.App.ViewModels
                     Project.CoordinateMetadata.LocalGrid.RotationAngleDegrees = value;
                     ApplyCoordinateTransform();
                     RebuildDerivedViews();
-                    OnPropertyChanged(StringTable.aaB());
+                    OnPropertyChanged(nameof(LocalGridRotationAngleDegrees));
                 }
             }
         }
@@ -647,7 +647,7 @@ namespace GalriNor.App.ViewModels
                     Project.CoordinateMetadata.LocalGrid.ScaleFactor = scaleFactor;
                     ApplyCoordinateTransform();
                     RebuildDerivedViews();
-                    OnPropertyChanged(StringTable.aab());
+                    OnPropertyChanged(nameof(LocalGridScaleFactor));
                 }
             }
         }
@@ -663,7 +663,7 @@ namespace GalriNor.App.ViewModels
                 if (Project.ProcessingSettings.ProcessTimeoutMinutes != minutes)
                 {
                     Project.ProcessingSettings.ProcessTimeoutMinutes = minutes;
-                    OnPropertyChanged(StringTable.aGV());
+                    OnPropertyChanged(nameof(ProcessTimeoutMinutes));
                 }
             }
         }
@@ -679,7 +679,7 @@ namespace GalriNor.App.ViewModels
                 if (Math.Abs(Project.ProcessingSettings.DefaultObservationStdMeters - standardDeviation) > double.Epsilon)
                 {
                     Project.ProcessingSettings.DefaultObservationStdMeters = standardDeviation;
-                    OnPropertyChanged(StringTable.aGU());
+                    OnPropertyChanged(nameof(DefaultObservationStdMeters));
                 }
             }
         }
@@ -693,7 +693,7 @@ namespace GalriNor.App.ViewModels
                 {
                     // The stored warning threshold is never below 0.001 m.
                     Project.ProcessingSettings.HighResidualWarningMeters = Math.Max(0.001, value);
-                    OnPropertyChanged(StringTable.aGT());
+                    OnPropertyChanged(nameof(HighResidualWarningMeters));
                 }
             }
         }
@@ -705,7 +705,7 @@ namespace GalriNor.App.ViewModels
             {
                 // A change in busy state also refreshes the dependent properties and every
                 // command's CanExecute, so commands disable while processing runs.
-                if (SetProperty(ref isBusy, value, StringTable.dVW()))
+                if (SetProperty(ref isBusy, value))
                 {
                     OnPropertyChanged(StringTable.agq());
                     OnPropertyChanged(StringTable.acT());
@@ -719,7 +719,7 @@ namespace GalriNor.App.ViewModels
         public string LogText
         {
             get => logText;
-            private set => SetProperty(ref logText, value, StringTable.agt());
+            private set => SetProperty(ref logText, value);
         }
 
         public string SummaryText
@@ -728,7 +728,7 @@ namespace GalriNor.App.ViewModels
             private set
             {
                 // Every bound property is refreshed only when the summary text actually changes.
-                if (SetProperty(ref crsIdText, value, StringTable.dVw()))
+                if (SetProperty(ref crsIdText, value))
                 {
                     NotifyAllProperties();
                 }
@@ -738,121 +738,121 @@ namespace GalriNor.App.ViewModels
         public string RuntimeStatusText
         {
             get => heightText;
-            private set => SetProperty(ref heightText, value, StringTable.aGm());
+            private set => SetProperty(ref heightText, value);
         }
 
         public string RealtimeStatusText
         {
             get => geoidText;
-            private set => SetProperty(ref geoidText, value, StringTable.aGw());
+            private set => SetProperty(ref geoidText, value);
         }
 
         public string ProcessingCommandPreview
         {
             get => noteText;
-            private set => SetProperty(ref noteText, value, StringTable.aDS());
+            private set => SetProperty(ref noteText, value);
         }
 
         public string QcSummaryText
         {
             get => epochText;
-            private set => SetProperty(ref epochText, value, StringTable.aer());
+            private set => SetProperty(ref epochText, value);
         }
 
         public IReadOnlyList<GnssBaselineQcRecord> BaselineQcRecords
         {
             get => baselineQcRecords;
-            private set => SetProperty(ref baselineQcRecords, value, StringTable.adp());
+            private set => SetProperty(ref baselineQcRecords, value);
         }
 
         public string EpochDiagnosticsText
         {
             get => elevationMaskText;
-            private set => SetProperty(ref elevationMaskText, value, StringTable.aeS());
+            private set => SetProperty(ref elevationMaskText, value);
         }
 
         public string CorsDownloadStatusText
         {
             get => corsDownloadStatusText;
-            private set => SetProperty(ref corsDownloadStatusText, value, StringTable.aBT());
+            private set => SetProperty(ref corsDownloadStatusText, value);
         }
 
         public string ReportStatusText
         {
             get => reportStatusText;
-            private set => SetProperty(ref reportStatusText, value, StringTable.aGc());
+            private set => SetProperty(ref reportStatusText, value);
         }
 
         public string StaticWorkflowStatusText
         {
             get => sessionText;
-            private set => SetProperty(ref sessionText, value, StringTable.dVX());
+            private set => SetProperty(ref sessionText, value);
         }
 
         public string StaticWorkflowNextActionText
         {
             get => rateText;
-            private set => SetProperty(ref rateText, value, StringTable.dVx());
+            private set => SetProperty(ref rateText, value);
         }
 
         public string StaticWorkflowWarningsText
         {
             get => antennaText;
-            private set => SetProperty(ref antennaText, value, StringTable.dVY());
+            private set => SetProperty(ref antennaText, value);
         }
 
         public string AdjustmentWorkflowStatusText
         {
             get => adjustmentWorkflowStatusText;
-            private set => SetProperty(ref adjustmentWorkflowStatusText, value, StringTable.dVy());
+            private set => SetProperty(ref adjustmentWorkflowStatusText, value);
         }
 
         public string AdjustmentWorkflowNextActionText
         {
             get => adjustmentWorkflowNextActionText;
-            private set => SetProperty(ref adjustmentWorkflowNextActionText, value, StringTable.dVZ());
+            private set => SetProperty(ref adjustmentWorkflowNextActionText, value);
         }
 
         public string AdjustmentWorkflowWarningsText
         {
             get => adjustmentWorkflowWarningsText;
-            private set => SetProperty(ref adjustmentWorkflowWarningsText, value, StringTable.dVz());
+            private set => SetProperty(ref adjustmentWorkflowWarningsText, value);
         }
 
         public string CadWorkflowStatusText
         {
             get => cadWorkflowStatusText;
-            private set => SetProperty(ref cadWorkflowStatusText, value, StringTable.afi());
+            private set => SetProperty(ref cadWorkflowStatusText, value);
         }
 
         public string CadWorkflowNextActionText
         {
             get => cadWorkflowNextActionText;
-            private set => SetProperty(ref cadWorkflowNextActionText, value, StringTable.afd());
+            private set => SetProperty(ref cadWorkflowNextActionText, value);
         }
 
         public string CadWorkflowWarningsText
         {
             get => cadWorkflowWarningsText;
-            private set => SetProperty(ref cadWorkflowWarningsText, value, StringTable.afJ());
+            private set => SetProperty(ref cadWorkflowWarningsText, value);
         }
 
         public string ReportWorkflowStatusText
         {
             get => reportWorkflowStatusText;
-            private set => SetProperty(ref reportWorkflowStatusText, value, StringTable.dvA());
+            private set => SetProperty(ref reportWorkflowStatusText, value);
         }
 
         public string ReportWorkflowNextActionText
         {
             get => reportWorkflowNextActionText;
-            private set => SetProperty(ref reportWorkflowNextActionText, value, StringTable.dva());
+            private set => SetProperty(ref reportWorkflowNextActionText, value);
         }
 
         public string ReportWorkflowWarningsText
         {
             get => reportWorkflowWarningsText;
-            private set => SetProperty(ref reportWorkflowWarningsText, value, StringTable.dvB());
+            private set => SetProperty(ref reportWorkflowWarningsText, value);
         }
 
         /// <summary>

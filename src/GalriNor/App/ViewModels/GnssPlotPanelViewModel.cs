@@ -18,7 +18,7 @@ public sealed class GnssPlotPanelViewModel : ViewModelBase
         }
         set
         {
-            SetProperty(ref status, value, StringTable.aaQ());
+            SetProperty(ref status, value);
         }
     }
 

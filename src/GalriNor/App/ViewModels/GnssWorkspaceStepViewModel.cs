@@ -24,6 +24,6 @@ public sealed class GnssWorkspaceStepViewModel : ViewModelBase
     public string Status
     {
         get => status;
-        set => SetProperty(ref status, value, StringTable.aaQ());
+        set => SetProperty(ref status, value);
     }
 }
