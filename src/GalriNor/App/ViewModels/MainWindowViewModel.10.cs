@@ -76,10 +76,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Raises change notifications after the field is set so bindings read the new value.
         drawingAuthor = DrawingSession.SelectedProviderName;
-        OnPropertyChanged(StringTable.LocationProviderPropertyName1());
-        OnPropertyChanged(StringTable.LocationProviderPropertyName2());
-        OnPropertyChanged(StringTable.LocationProviderPropertyName3());
-        OnPropertyChanged(StringTable.LocationProviderPropertyName4());
+        OnPropertyChanged(nameof(SelectedLocationProvider));
+        OnPropertyChanged(nameof(IsBluetoothLocationProviderSelected));
+        OnPropertyChanged(nameof(IsAndroidLocationProviderSelected));
+        OnPropertyChanged(nameof(IsWifiLocationProviderSelected));
     }
 
     private int ParseWifiPort()
@@ -461,7 +461,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var match = SketchColorOptions.FirstOrDefault(option => string.Equals(option.Color, colorHex, StringComparison.OrdinalIgnoreCase));
         if (match is not null)
         {
-            SetProperty(ref selectedSketchColor2, match, StringTable.SelectedSketchColorOptionPropertyName());
+            SetProperty(ref selectedSketchColor2, match, nameof(SelectedSketchColorOption));
         }
 
         redrawRequested?.Invoke();

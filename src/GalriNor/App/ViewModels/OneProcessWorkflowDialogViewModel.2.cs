@@ -19,44 +19,44 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     public string TraverseBackSightNorthing { get => GetPropertyValue(StringTable.NorthingDefault(), StringTable.TraverseBackSightNorthing()); set => SetPropertyValue(value, StringTable.TraverseBackSightNorthing()); }
     public string TraverseBackSightEasting { get => GetPropertyValue(StringTable.EastingDefault(), StringTable.TraverseBackSightEasting()); set => SetPropertyValue(value, StringTable.TraverseBackSightEasting()); }
     public string SurveyReturnsOutputFolder { get => GetPropertyValue(StringTable.CommonDefault(), StringTable.SurveyReturnsOutputDirectory()); set => SetPropertyValue(value, StringTable.SurveyReturnsOutputDirectory()); }
-    public string TitleType { get => headerTextFormat; set => SetProperty(ref headerTextFormat, value, StringTable.TitleType()); }
-    public string RegistrationStatus { get => apiKeyDefault; set => SetProperty(ref apiKeyDefault, value, StringTable.RegistrationStatus()); }
-    public string ParcelType { get => parcelTypeValue; set => SetProperty(ref parcelTypeValue, value, StringTable.PlottingParcelType()); }
-    public bool PlotParcelNumber { get => isSurveyInfoEnabled; set => SetProperty(ref isSurveyInfoEnabled, value, StringTable.PlottingParcelNumber()); }
-    public bool PlotSurveyNumber { get => isOcrEnabled; set => SetProperty(ref isOcrEnabled, value, StringTable.PlottingSurveyNumber()); }
-    public bool PlotClaimant { get => isLocationEnabled; set => SetProperty(ref isLocationEnabled, value, StringTable.PlottingClaimant()); }
-    public bool PlotDefineParcel { get => isParcelEnabled; set => SetProperty(ref isParcelEnabled, value, StringTable.PlottingDefineParcel()); }
-    public bool ApplyConformance { get => applyConformanceFlag; set => SetProperty(ref applyConformanceFlag, value, StringTable.TraverseApplyConformance()); }
-    public bool AutomaticAdjoiningCreation { get => automaticAdjoiningCreationFlag; set => SetProperty(ref automaticAdjoiningCreationFlag, value, StringTable.TraverseAutomaticAdjoiningCreation()); }
-    public bool FromParcelDefinition { get => fromParcelDefinitionFlag; set => SetProperty(ref fromParcelDefinitionFlag, value, StringTable.TraverseFromParcelDefinition()); }
-    public bool CreateRiverSymbol { get => canGoNext; set => SetProperty(ref canGoNext, value, StringTable.TraverseCreateRiverSymbol()); }
-    public bool CreateWaterBodySymbol { get => canClose; set => SetProperty(ref canClose, value, StringTable.TraverseCreateWaterBody()); }
-    public bool CreateRoadSymbol { get => canAddRows; set => SetProperty(ref canAddRows, value, StringTable.TraverseCreateRoadSymbol()); }
-    public bool CleanupAndDefineMotherLot { get => cleanupAndDefineMotherLot; set => SetProperty(ref cleanupAndDefineMotherLot, value, StringTable.CookieCutterCleanupAllLotsAndDefineCommonMotherLot()); }
-    public bool CreateConsolidationBoundary { get => createConsolidationBoundary; set => SetProperty(ref createConsolidationBoundary, value, StringTable.CookieCutterCreateConsolidationBoundary()); }
-    public bool DistributeRemainder { get => distributeRemainder; set => SetProperty(ref distributeRemainder, value, StringTable.CookieCutterDistributeRemainder()); }
-    public bool ConcatenateSurveyNo { get => concatenateSurveyNo; set => SetProperty(ref concatenateSurveyNo, value, StringTable.CookieCutterConcatenateSurveyNumber()); }
-    public bool LabelMotherLot { get => isFieldsRefreshing; set => SetProperty(ref isFieldsRefreshing, value, StringTable.CookieCutterLabelMotherLot()); }
-    public bool LabelResultantLot { get => canInsertRows; set => SetProperty(ref canInsertRows, value, StringTable.CookieCutterLabelResultantLot()); }
+    public string TitleType { get => headerTextFormat; set => SetProperty(ref headerTextFormat, value); }
+    public string RegistrationStatus { get => apiKeyDefault; set => SetProperty(ref apiKeyDefault, value); }
+    public string ParcelType { get => parcelTypeValue; set => SetProperty(ref parcelTypeValue, value); }
+    public bool PlotParcelNumber { get => isSurveyInfoEnabled; set => SetProperty(ref isSurveyInfoEnabled, value); }
+    public bool PlotSurveyNumber { get => isOcrEnabled; set => SetProperty(ref isOcrEnabled, value); }
+    public bool PlotClaimant { get => isLocationEnabled; set => SetProperty(ref isLocationEnabled, value); }
+    public bool PlotDefineParcel { get => isParcelEnabled; set => SetProperty(ref isParcelEnabled, value); }
+    public bool ApplyConformance { get => applyConformanceFlag; set => SetProperty(ref applyConformanceFlag, value); }
+    public bool AutomaticAdjoiningCreation { get => automaticAdjoiningCreationFlag; set => SetProperty(ref automaticAdjoiningCreationFlag, value); }
+    public bool FromParcelDefinition { get => fromParcelDefinitionFlag; set => SetProperty(ref fromParcelDefinitionFlag, value); }
+    public bool CreateRiverSymbol { get => canGoNext; set => SetProperty(ref canGoNext, value); }
+    public bool CreateWaterBodySymbol { get => canClose; set => SetProperty(ref canClose, value); }
+    public bool CreateRoadSymbol { get => canAddRows; set => SetProperty(ref canAddRows, value); }
+    public bool CleanupAndDefineMotherLot { get => cleanupAndDefineMotherLot; set => SetProperty(ref cleanupAndDefineMotherLot, value); }
+    public bool CreateConsolidationBoundary { get => createConsolidationBoundary; set => SetProperty(ref createConsolidationBoundary, value); }
+    public bool DistributeRemainder { get => distributeRemainder; set => SetProperty(ref distributeRemainder, value); }
+    public bool ConcatenateSurveyNo { get => concatenateSurveyNo; set => SetProperty(ref concatenateSurveyNo, value); }
+    public bool LabelMotherLot { get => isFieldsRefreshing; set => SetProperty(ref isFieldsRefreshing, value); }
+    public bool LabelResultantLot { get => canInsertRows; set => SetProperty(ref canInsertRows, value); }
     /// <summary>
     /// TraverseByTraverse and TraverseSetAlongBoundary share one backing flag. Raising the change
     /// for the partner keeps both bound radio buttons in sync.
     /// </summary>
-    public bool TraverseByTraverse { get => canDeleteRows; set { if (SetProperty(ref canDeleteRows, value, StringTable.TraverseMethodIsTraverseByTraverse())) OnPropertyChanged(StringTable.TraverseSetAlongBoundary()); } }
+    public bool TraverseByTraverse { get => canDeleteRows; set { if (SetProperty(ref canDeleteRows, value)) OnPropertyChanged(nameof(TraverseSetAlongBoundary)); } }
     /// <summary>
     /// Only a true value acts here, because radio buttons also write false when deselected. Writing
     /// false would otherwise flip the shared flag back.
     /// </summary>
     public bool TraverseSetAlongBoundary { get => !canDeleteRows; set { if (value) TraverseByTraverse = false; } }
-    public bool TraverseEncoding { get => isDefaultsApplied; set { if (SetProperty(ref isDefaultsApplied, value, StringTable.TraverseMethodIsUsingEncoding())) OnPropertyChanged(StringTable.TraversePickOnScreen()); } }
+    public bool TraverseEncoding { get => isDefaultsApplied; set { if (SetProperty(ref isDefaultsApplied, value)) OnPropertyChanged(nameof(TraversePickOnScreen)); } }
     public bool TraversePickOnScreen { get => !isDefaultsApplied; set { if (value) TraverseEncoding = false; } }
     /// <summary>
     /// Compass and transit use separate flags, so both can be false at once. Setting either one to
     /// true clears the other.
     /// </summary>
-    public bool TraverseCompassAdjustment { get => isPreviewVisible; set { if (SetProperty(ref isPreviewVisible, value, StringTable.TraverseUsingCompassAdjustment())) { if (value) TraverseTransitAdjustment = false; } } }
-    public bool TraverseTransitAdjustment { get => isValidationPending; set { if (SetProperty(ref isValidationPending, value, StringTable.TraverseUsingTransitAdjustment()) && value) TraverseCompassAdjustment = false; } }
-    public bool SimpleSurveyReturns { get => canGoPrevious; set { if (SetProperty(ref canGoPrevious, value, StringTable.SurveyReturnsIsSimpleFormat())) OnPropertyChanged(StringTable.ComplexSurveyReturns()); } }
+    public bool TraverseCompassAdjustment { get => isPreviewVisible; set { if (SetProperty(ref isPreviewVisible, value)) { if (value) TraverseTransitAdjustment = false; } } }
+    public bool TraverseTransitAdjustment { get => isValidationPending; set { if (SetProperty(ref isValidationPending, value) && value) TraverseCompassAdjustment = false; } }
+    public bool SimpleSurveyReturns { get => canGoPrevious; set { if (SetProperty(ref canGoPrevious, value)) OnPropertyChanged(nameof(ComplexSurveyReturns)); } }
     public bool ComplexSurveyReturns { get => !canGoPrevious; set { if (value) SimpleSurveyReturns = false; } }
     /// <summary>
     /// This setter and the ones below it follow the radio-group pattern. The getter compares the
@@ -83,9 +83,9 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     /// A change of selection reloads the preview and re-raises the OCR availability flags, such as
     /// whether the raw OCR text can be opened.
     /// </summary>
-    public WorkflowTitleOcrPage? SelectedTitleOcrPage { get => selectedTitleOcrPage; set { if (SetProperty(ref selectedTitleOcrPage, value, StringTable.SelectedTitleOcrPage())) { RefreshPreview(); RaiseTitleOcrNotifications(); } } }
-    public Bitmap? TitleOcrPreviewImage { get => ocrPreviewBitmap; private set { if (SetProperty(ref ocrPreviewBitmap, value, StringTable.TitleOcrPreviewImage())) { OnPropertyChanged(StringTable.HasTitleOcrPreviewImage()); OnPropertyChanged(StringTable.IsTitleOcrPreviewMessageVisible()); } } }
-    public string TitleOcrPreviewMessage { get => footerPrefix; private set { if (SetProperty(ref footerPrefix, value, StringTable.TitleOcrPreviewMessage())) { OnPropertyChanged(StringTable.IsTitleOcrPreviewMessageVisible()); } } }
+    public WorkflowTitleOcrPage? SelectedTitleOcrPage { get => selectedTitleOcrPage; set { if (SetProperty(ref selectedTitleOcrPage, value)) { RefreshPreview(); RaiseTitleOcrNotifications(); } } }
+    public Bitmap? TitleOcrPreviewImage { get => ocrPreviewBitmap; private set { if (SetProperty(ref ocrPreviewBitmap, value)) { OnPropertyChanged(nameof(HasTitleOcrPreviewImage)); OnPropertyChanged(nameof(IsTitleOcrPreviewMessageVisible)); } } }
+    public string TitleOcrPreviewMessage { get => footerPrefix; private set { if (SetProperty(ref footerPrefix, value)) { OnPropertyChanged(nameof(IsTitleOcrPreviewMessageVisible)); } } }
     public bool HasTitleOcrPreviewImage => TitleOcrPreviewImage is not null;
     /// <summary>
     /// The message area shows whenever no image is loaded, even if the message text is empty, and
@@ -96,13 +96,13 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     public bool CanOpenTitleParserDebug => !string.IsNullOrWhiteSpace(titleOcrResult?.CombinedDebugPath);
     public bool CanOpenTitleOcrDebug => !string.IsNullOrWhiteSpace(emptyStatusText);
 
-    public WorkflowBearingRow? SelectedTitleTechDescRow { get => selectedTitleTechDescRow; set => SetProperty(ref selectedTitleTechDescRow, value, StringTable.TitleTechnicalDescriptionRowIndex()); }
+    public WorkflowBearingRow? SelectedTitleTechDescRow { get => selectedTitleTechDescRow; set => SetProperty(ref selectedTitleTechDescRow, value); }
 
-    public WorkflowBearingRow? SelectedLdcRow { get => selectedLdcRow; set => SetProperty(ref selectedLdcRow, value, StringTable.LdcRowIndex()); }
+    public WorkflowBearingRow? SelectedLdcRow { get => selectedLdcRow; set => SetProperty(ref selectedLdcRow, value); }
 
-    public WorkflowTraverseRow? SelectedTraverseRow { get => selectedTraverseRow; set => SetProperty(ref selectedTraverseRow, value, StringTable.TraverseRowIndex()); }
+    public WorkflowTraverseRow? SelectedTraverseRow { get => selectedTraverseRow; set => SetProperty(ref selectedTraverseRow, value); }
 
-    public WorkflowAdjoiningRow? SelectedAdjoiningRow { get => selectedAdjoiningRow; set => SetProperty(ref selectedAdjoiningRow, value, StringTable.AdjoiningRowIndex()); }
+    public WorkflowAdjoiningRow? SelectedAdjoiningRow { get => selectedAdjoiningRow; set => SetProperty(ref selectedAdjoiningRow, value); }
 
     public void GoToStep(int index)
     {

@@ -31,9 +31,9 @@ namespace GalriNor.App.ViewModels
 
         private void RaiseTitleOcrNotifications()
         {
-            OnPropertyChanged(StringTable.BFt());
-            OnPropertyChanged(StringTable.BFV());
-            OnPropertyChanged(StringTable.BFw());
+            OnPropertyChanged(nameof(CanOpenSelectedTitleRawOcr));
+            OnPropertyChanged(nameof(CanOpenTitleParserDebug));
+            OnPropertyChanged(nameof(CanOpenTitleOcrDebug));
         }
 
         private static IEnumerable<string> SplitSupportedPaths(string? pathList)
@@ -569,7 +569,7 @@ namespace GalriNor.App.ViewModels
         {
             // The step change is refused when the index is out of range or SetProperty reports no
             // change. Reselecting the current step therefore raises nothing and does not save.
-            if (index < 0 || index >= Steps.Count || !SetProperty(ref selectedStepIndex, index, StringTable.Emb()))
+            if (index < 0 || index >= Steps.Count || !SetProperty(ref selectedStepIndex, index, nameof(SelectedStepIndex)))
             {
                 return;
             }
@@ -592,7 +592,7 @@ namespace GalriNor.App.ViewModels
         // 2026-04-12: Refresh the properties that depend on step context.
         private void RaiseDerivedProperties()
         {
-            OnPropertyChanged(StringTable.BFE());
+            OnPropertyChanged(nameof(HeaderText));
             OnPropertyChanged(StringTable.BFe());
             OnPropertyChanged(StringTable.BFF());
             OnPropertyChanged(StringTable.BIK());
@@ -649,58 +649,58 @@ namespace GalriNor.App.ViewModels
             // only notified on a real change.
             if (ocrImagePathValue == value) return;
             ocrImagePathValue = value;
-            OnPropertyChanged(StringTable.BGA());
-            OnPropertyChanged(StringTable.BGB());
+            OnPropertyChanged(nameof(OcrSourceReviewed));
+            OnPropertyChanged(nameof(OcrSourceTextFile));
         }
 
         private void SetPartitionMotherLot(string value)
         {
             if (secondaryTextValue == value) return;
             secondaryTextValue = value;
-            OnPropertyChanged(StringTable.Bga());
-            OnPropertyChanged(StringTable.BgB());
-            OnPropertyChanged(StringTable.Bgb());
+            OnPropertyChanged(nameof(PartitionSimple));
+            OnPropertyChanged(nameof(PartitionComplex));
+            OnPropertyChanged(nameof(PartitionOffset));
         }
 
         private void SetPartitionPortionLabel(string value)
         {
             if (surveyDateDefault == value) return;
             surveyDateDefault = value;
-            OnPropertyChanged(StringTable.Bgd());
-            OnPropertyChanged(StringTable.Bge());
+            OnPropertyChanged(nameof(SubdivisionByArea));
+            OnPropertyChanged(nameof(SubdivisionByPortions));
         }
 
         private void SetParcelLabelPrefix(string value)
         {
             if (plottingScaleDefault == value) return;
             plottingScaleDefault = value;
-            OnPropertyChanged(StringTable.Bgr());
-            OnPropertyChanged(StringTable.BgS());
+            OnPropertyChanged(nameof(SuffixAlphabetic));
+            OnPropertyChanged(nameof(SuffixNumeric));
         }
 
         private void SetLotInfoSurveyNumber(string value)
         {
             if (mapSurveyorDefault == value) return;
             mapSurveyorDefault = value;
-            OnPropertyChanged(StringTable.Bgw());
-            OnPropertyChanged(StringTable.BgX());
+            OnPropertyChanged(nameof(LotInfoSimple));
+            OnPropertyChanged(nameof(LotInfoComplex));
         }
 
         private void SetAdjoiningSource(string value)
         {
             if (fieldNotesDefault == value) return;
             fieldNotesDefault = value;
-            OnPropertyChanged(StringTable.BHr());
-            OnPropertyChanged(StringTable.BHS());
-            OnPropertyChanged(StringTable.BHs());
+            OnPropertyChanged(nameof(AdjoiningAttachSegment));
+            OnPropertyChanged(nameof(AdjoiningAttachCorner));
+            OnPropertyChanged(nameof(AdjoiningAttachTable));
         }
 
         private void SetAdjoiningLabel(string value)
         {
             if (projectionDefault == value) return;
             projectionDefault = value;
-            OnPropertyChanged(StringTable.BHW());
-            OnPropertyChanged(StringTable.BHw());
+            OnPropertyChanged(nameof(AdjoiningCaseUpper));
+            OnPropertyChanged(nameof(AdjoiningCaseTitle));
         }
     }
 }

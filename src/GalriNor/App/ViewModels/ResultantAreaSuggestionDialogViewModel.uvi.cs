@@ -56,37 +56,37 @@ public sealed class ResultantAreaSuggestionDialogViewModel : ViewModelBase
     public string HeaderText
     {
         get => headerText;
-        private set => SetProperty(ref headerText, value, StringTable.BFE());
+        private set => SetProperty(ref headerText, value);
     }
 
     public string DescriptionText
     {
         get => descriptionText;
-        private set => SetProperty(ref descriptionText, value, StringTable.Pa());
+        private set => SetProperty(ref descriptionText, value);
     }
 
     public string LotNumber
     {
         get => lotNumber;
-        private set => SetProperty(ref lotNumber, value, StringTable.cS());
+        private set => SetProperty(ref lotNumber, value);
     }
 
     public string LineNumber
     {
         get => lineNumber;
-        private set => SetProperty(ref lineNumber, value, StringTable.BPy());
+        private set => SetProperty(ref lineNumber, value);
     }
 
     public string AreaToSubtractText
     {
         get => areaToSubtractText;
-        private set => SetProperty(ref areaToSubtractText, value, StringTable.dQ());
+        private set => SetProperty(ref areaToSubtractText, value);
     }
 
     public string ProjectedReport
     {
         get => projectedReport;
-        private set => SetProperty(ref projectedReport, value, StringTable.BPz());
+        private set => SetProperty(ref projectedReport, value);
     }
 
     /// <summary>

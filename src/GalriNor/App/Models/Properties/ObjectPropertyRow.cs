@@ -123,7 +123,7 @@ public sealed class ObjectPropertyRow : INotifyPropertyChanged
             }
 
             _value = value;
-            OnPropertyChanged(StringTable.IQ());
+            OnPropertyChanged(nameof(Value));
         }
     }
 
@@ -143,8 +143,8 @@ public sealed class ObjectPropertyRow : INotifyPropertyChanged
             _editableValue = value;
             // Two change notifications are raised because EditValue forwards to EditableValue and
             // both may be bound.
-            OnPropertyChanged(StringTable.Dxo());
-            OnPropertyChanged(StringTable.DxP());
+            OnPropertyChanged(nameof(EditableValue));
+            OnPropertyChanged(nameof(EditValue));
         }
     }
 
@@ -180,7 +180,7 @@ public sealed class ObjectPropertyRow : INotifyPropertyChanged
             _booleanValue = value;
             Value = value ? StringTable.cGL() : StringTable.bST();
             EditableValue = Value;
-            OnPropertyChanged(StringTable.Dxp());
+            OnPropertyChanged(nameof(BooleanValue));
         }
     }
 
@@ -212,7 +212,7 @@ public sealed class ObjectPropertyRow : INotifyPropertyChanged
             }
 
             // Raised even on failure so a bound picker snaps back to the restored option.
-            OnPropertyChanged(StringTable.DxQ());
+            OnPropertyChanged(nameof(SelectedOption));
         }
     }
 
