@@ -53,25 +53,25 @@ public sealed class AuthorityToPrintDialogViewModel : ViewModelBase
     public string Line1
     {
         get => _line1;
-        set => SetProperty(ref _line1, value, StringTable.Hs());
+        set => SetProperty(ref _line1, value);
     }
 
     public string Line2
     {
         get => _line2;
-        set => SetProperty(ref _line2, value, StringTable.Ht());
+        set => SetProperty(ref _line2, value);
     }
 
     public string Line3
     {
         get => _line3;
-        set => SetProperty(ref _line3, value, StringTable.Hu());
+        set => SetProperty(ref _line3, value);
     }
 
     public string Line4
     {
         get => _line4;
-        set => SetProperty(ref _line4, value, StringTable.Hv());
+        set => SetProperty(ref _line4, value);
     }
 
     private void LoadLines()

@@ -94,109 +94,109 @@ public sealed class CenterParcelLabelDialogViewModel : ViewModelBase
     public bool MotherLot
     {
         get => motherLot;
-        set => SetProperty(ref motherLot, value, StringTable.CenterParcelLabelMotherPreferenceKey());
+        set => SetProperty(ref motherLot, value);
     }
 
     public bool ResultantLot
     {
         get => resultantLot;
-        set => SetProperty(ref resultantLot, value, StringTable.CenterParcelLabelResultantPreferenceKey());
+        set => SetProperty(ref resultantLot, value);
     }
 
     public bool ConsolidationBoundary
     {
         get => consolidationBoundary;
-        set => SetProperty(ref consolidationBoundary, value, StringTable.CenterParcelLabelBoundaryPreferenceKey());
+        set => SetProperty(ref consolidationBoundary, value);
     }
 
     public bool BlockLot
     {
         get => blockLot;
-        set => SetProperty(ref blockLot, value, StringTable.CenterParcelLabelBlockPreferenceKey());
+        set => SetProperty(ref blockLot, value);
     }
 
     public bool RoadLot
     {
         get => roadLot;
-        set => SetProperty(ref roadLot, value, StringTable.CenterParcelLabelRoadPreferenceKey());
+        set => SetProperty(ref roadLot, value);
     }
 
     public bool Alley
     {
         get => alley;
-        set => SetProperty(ref alley, value, StringTable.CenterParcelLabelAlleyPreferenceKey());
+        set => SetProperty(ref alley, value);
     }
 
     public string SelectedTextLayer
     {
         get => selectedTextLayer;
-        set => SetProperty(ref selectedTextLayer, value, StringTable.CenterParcelLabelTextLayerPreferenceKey());
+        set => SetProperty(ref selectedTextLayer, value);
     }
 
     public string SelectedTextStyle
     {
         get => selectedTextStyle;
-        set => SetProperty(ref selectedTextStyle, value, StringTable.CenterParcelLabelTextStylePreferenceKey());
+        set => SetProperty(ref selectedTextStyle, value);
     }
 
     public string TextHeight
     {
         get => textHeight;
-        set => SetProperty(ref textHeight, value, StringTable.CenterParcelLabelHeightPreferenceKey());
+        set => SetProperty(ref textHeight, value);
     }
 
     public bool UseXDataParcelNo
     {
         get => useXDataParcelNo;
-        set => SetProperty(ref useXDataParcelNo, value, StringTable.CenterParcelLabelUseXDataPreferenceKey());
+        set => SetProperty(ref useXDataParcelNo, value);
     }
 
     public bool StripLotPrefix
     {
         get => stripLotPrefix;
-        set => SetProperty(ref stripLotPrefix, value, StringTable.CenterParcelLabelStripPrefixPreferenceKey());
+        set => SetProperty(ref stripLotPrefix, value);
     }
 
     public bool StripCommaSuffix
     {
         get => stripCommaSuffix;
-        set => SetProperty(ref stripCommaSuffix, value, StringTable.CenterParcelLabelStripSuffixPreferenceKey());
+        set => SetProperty(ref stripCommaSuffix, value);
     }
 
     public bool AllowBaseNumberMatch
     {
         get => allowBaseNumberMatch;
-        set => SetProperty(ref allowBaseNumberMatch, value, StringTable.CenterParcelLabelAllowBaseNumberPreferenceKey());
+        set => SetProperty(ref allowBaseNumberMatch, value);
     }
 
     public bool UseCentroid
     {
         get => useCentroid;
-        set => SetProperty(ref useCentroid, value, StringTable.CenterParcelLabelCentroidPreferenceKey());
+        set => SetProperty(ref useCentroid, value);
     }
 
     public bool UseInteriorGridFallback
     {
         get => useInteriorGridFallback;
-        set => SetProperty(ref useInteriorGridFallback, value, StringTable.CenterParcelLabelGridFallbackPreferenceKey());
+        set => SetProperty(ref useInteriorGridFallback, value);
     }
 
     public bool UseBoundingBoxFallback
     {
         get => useBoundingBoxFallback;
-        set => SetProperty(ref useBoundingBoxFallback, value, StringTable.CenterParcelLabelBBoxFallbackPreferenceKey());
+        set => SetProperty(ref useBoundingBoxFallback, value);
     }
 
     public bool CenterHorizontal
     {
         get => centerHorizontal;
-        set => SetProperty(ref centerHorizontal, value, StringTable.CenterParcelLabelCenterHorizontalPreferenceKey());
+        set => SetProperty(ref centerHorizontal, value);
     }
 
     public bool MiddleVertical
     {
         get => middleVertical;
-        set => SetProperty(ref middleVertical, value, StringTable.CenterParcelLabelMiddleVerticalPreferenceKey());
+        set => SetProperty(ref middleVertical, value);
     }
 
     /// <summary>
@@ -208,7 +208,7 @@ public sealed class CenterParcelLabelDialogViewModel : ViewModelBase
         get => preserveRotation;
         set
         {
-            if (SetProperty(ref preserveRotation, value, StringTable.CenterParcelLabelPreserveRotationPreferenceKey()))
+            if (SetProperty(ref preserveRotation, value))
             {
                 OnPropertyChanged(nameof(IsRotationEnabled));
             }
@@ -226,25 +226,25 @@ public sealed class CenterParcelLabelDialogViewModel : ViewModelBase
     public string RotationDegrees
     {
         get => rotationDegrees;
-        set => SetProperty(ref rotationDegrees, value, StringTable.CenterParcelLabelRotationPreferenceKey());
+        set => SetProperty(ref rotationDegrees, value);
     }
 
     public string OffsetX
     {
         get => offsetX;
-        set => SetProperty(ref offsetX, value, StringTable.CenterParcelLabelOffsetXPreferenceKey());
+        set => SetProperty(ref offsetX, value);
     }
 
     public string OffsetY
     {
         get => offsetY;
-        set => SetProperty(ref offsetY, value, StringTable.CenterParcelLabelOffsetYPreferenceKey());
+        set => SetProperty(ref offsetY, value);
     }
 
     public string StatusText
     {
         get => statusText;
-        set => SetProperty(ref statusText, value, StringTable.CenterParcelLabelStatusPreferenceKey());
+        set => SetProperty(ref statusText, value);
     }
 
     /// <summary>

@@ -57,7 +57,7 @@ public sealed class ChangeTextWidthFactorDialogViewModel : ViewModelBase
     {
         get => widthFactor;
         // A null value is stored as empty, so the Trim in Submit never sees null.
-        set => SetProperty(ref widthFactor, value ?? string.Empty, StringTable.ChangeTextWidthFactorPreferenceKey());
+        set => SetProperty(ref widthFactor, value ?? string.Empty);
     }
 
     public bool PickTextEntitySelected
@@ -68,7 +68,7 @@ public sealed class ChangeTextWidthFactorDialogViewModel : ViewModelBase
             // Choosing this mode clears the other one. Clearing passes false, so the paired setter
             // does not recurse back. Unchecking leaves both false, which Submit treats as
             // PickTextEntity.
-            if (SetProperty(ref pickTextEntitySelected, value, StringTable.ChangeTextWidthPickSelectionPreferenceKey()) && value)
+            if (SetProperty(ref pickTextEntitySelected, value) && value)
             {
                 CurrentSelectionSelected = false;
             }
@@ -81,7 +81,7 @@ public sealed class ChangeTextWidthFactorDialogViewModel : ViewModelBase
         set
         {
             // Mirror of PickTextEntitySelected: setting this true clears pick mode.
-            if (SetProperty(ref currentSelectionSelected, value, StringTable.ChangeTextWidthCurrentSelectionPreferenceKey()) && value)
+            if (SetProperty(ref currentSelectionSelected, value) && value)
             {
                 PickTextEntitySelected = false;
             }
@@ -91,32 +91,31 @@ public sealed class ChangeTextWidthFactorDialogViewModel : ViewModelBase
     public bool IncludeText
     {
         get => includeText;
-        set => SetProperty(ref includeText, value, StringTable.ChangeTextWidthIncludeTextPreferenceKey());
+        set => SetProperty(ref includeText, value);
     }
 
     public bool IncludeMText
     {
         get => includeMText;
-        set => SetProperty(ref includeMText, value, StringTable.ChangeTextWidthIncludeMTextPreferenceKey());
+        set => SetProperty(ref includeMText, value);
     }
 
     public string SelectedLayerFilter
     {
         get => selectedLayerFilter;
-        set => SetProperty(ref selectedLayerFilter, value, StringTable.ChangeTextWidthLayerFilterPreferenceKey());
+        set => SetProperty(ref selectedLayerFilter, value);
     }
 
     public string SelectedTextStyleFilter
     {
         get => selectedTextStyleFilter;
-        set => SetProperty(ref selectedTextStyleFilter, value, StringTable.ChangeTextWidthStyleFilterPreferenceKey());
+        set => SetProperty(ref selectedTextStyleFilter, value);
     }
 
     public string StatusText
     {
         get => statusText;
-        // This uses the same preference key as the parcel-label dialog's status.
-        set => SetProperty(ref statusText, value, StringTable.CenterParcelLabelStatusPreferenceKey());
+        set => SetProperty(ref statusText, value);
     }
 
     private void Submit()

@@ -53,7 +53,7 @@ public sealed class ConformityCertificationDialogViewModel : ViewModelBase
     public string CertificationText
     {
         get => _certificationText;
-        set => SetProperty(ref _certificationText, value, StringTable.MG());
+        set => SetProperty(ref _certificationText, value);
     }
 
     private string LoadStoredText(string fallbackAsInitial)

@@ -60,19 +60,19 @@ namespace GalriNor.App.ViewModels
         public string DrawingName
         {
             get => drawingName;
-            set => SetProperty(ref drawingName, value, StringTable.rq());
+            set => SetProperty(ref drawingName, value);
         }
 
         public string SelectedPaperSize
         {
             get => selectedPaperSize;
-            set => SetProperty(ref selectedPaperSize, value, StringTable.rS());
+            set => SetProperty(ref selectedPaperSize, value);
         }
 
         public string? SelectedDeleteName
         {
             get => selectedDeleteName;
-            set => SetProperty(ref selectedDeleteName, value, StringTable.rU());
+            set => SetProperty(ref selectedDeleteName, value);
         }
 
         private async Task SaveAsync()

@@ -189,55 +189,55 @@ namespace GalriNor.App.ViewModels
         {
             get => _selectedZone;
             // A null from the picker falls back to the first option rather than storing null.
-            set => SetProperty(ref _selectedZone, value ?? ZoneOptions[0], StringTable.Zn());
+            set => SetProperty(ref _selectedZone, value ?? ZoneOptions[0]);
         }
 
         public string SelectedFormat
         {
             get => _selectedFormat;
-            set => SetProperty(ref _selectedFormat, value ?? FormatOptions[0], StringTable.Vu());
+            set => SetProperty(ref _selectedFormat, value ?? FormatOptions[0]);
         }
 
         public string TiePointLatitude
         {
             get => _tiePointLatitude;
-            set => SetProperty(ref _tiePointLatitude, value ?? string.Empty, StringTable.ZJ());
+            set => SetProperty(ref _tiePointLatitude, value ?? string.Empty);
         }
 
         public string TiePointLongitude
         {
             get => _tiePointLongitude;
-            set => SetProperty(ref _tiePointLongitude, value ?? string.Empty, StringTable.ZK());
+            set => SetProperty(ref _tiePointLongitude, value ?? string.Empty);
         }
 
         public string TiePointNorthing
         {
             get => _northing;
-            set => SetProperty(ref _northing, value ?? string.Empty, StringTable.hk());
+            set => SetProperty(ref _northing, value ?? string.Empty);
         }
 
         public string TiePointEasting
         {
             get => _easting;
-            set => SetProperty(ref _easting, value ?? string.Empty, StringTable.hl());
+            set => SetProperty(ref _easting, value ?? string.Empty);
         }
 
         public string ParallelConstant
         {
             get => _parallelConstant;
-            set => SetProperty(ref _parallelConstant, value ?? string.Empty, StringTable.Zl());
+            set => SetProperty(ref _parallelConstant, value ?? string.Empty);
         }
 
         public string MeridianConstant
         {
             get => _meridianConstant;
-            set => SetProperty(ref _meridianConstant, value ?? string.Empty, StringTable.Zm());
+            set => SetProperty(ref _meridianConstant, value ?? string.Empty);
         }
 
         public string StatusText
         {
             get => _statusText;
-            set => SetProperty(ref _statusText, value ?? string.Empty, StringTable.dy());
+            set => SetProperty(ref _statusText, value ?? string.Empty);
         }
 
         /// <summary>
@@ -344,24 +344,24 @@ namespace GalriNor.App.ViewModels
             }
 
             _drawingCoordinateSystem = system;
-            OnPropertyChanged(StringTable.Zc());
-            OnPropertyChanged(StringTable.Zd());
+            OnPropertyChanged(nameof(IsGridCoordinateSystem));
+            OnPropertyChanged(nameof(IsPlaneCoordinateSystem));
             UpdateEnabledStates();
         }
 
         private void SetTargetCoordinateSystem(GeoLabelTargetCoordinateSystem system)
         {
             _targetCoordinateSystem = system;
-            OnPropertyChanged(StringTable.ZG());
-            OnPropertyChanged(StringTable.ZH());
+            OnPropertyChanged(nameof(IsPrs92Target));
+            OnPropertyChanged(nameof(IsWgs84Target));
         }
 
         private void SetContentMode(GeoLabelContentMode mode)
         {
             _contentMode = mode;
-            OnPropertyChanged(StringTable.ZQ());
-            OnPropertyChanged(StringTable.Zq());
-            OnPropertyChanged(StringTable.Zr());
+            OnPropertyChanged(nameof(IsLatitudeOnly));
+            OnPropertyChanged(nameof(IsLongitudeOnly));
+            OnPropertyChanged(nameof(IsBoth));
         }
 
         private void UpdateEnabledStates()
@@ -373,8 +373,8 @@ namespace GalriNor.App.ViewModels
             {
                 IsTargetCoordinateEnabled = isGrid;
                 IsPlaneSettingsEnabled = !isGrid;
-                OnPropertyChanged(StringTable.ZE());
-                OnPropertyChanged(StringTable.Zh());
+                OnPropertyChanged(nameof(IsTargetCoordinateEnabled));
+                OnPropertyChanged(nameof(IsPlaneSettingsEnabled));
             }
         }
 

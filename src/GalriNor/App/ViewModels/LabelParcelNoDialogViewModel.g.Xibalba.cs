@@ -109,24 +109,24 @@ namespace GalriNor.App.ViewModels
             {
                 // A change to IsSimpleSelected also notifies the second name, because
                 // IsComplexSelected is derived from it and has no setter of its own.
-                if (SetProperty(ref isSimpleSelected, value, global::Localization.StringTable.aMS()))
-                    base.OnPropertyChanged(global::Localization.StringTable.aMR());
+                if (SetProperty(ref isSimpleSelected, value))
+                    base.OnPropertyChanged(nameof(IsComplexSelected));
             }
         }
 
         public bool IsComplexSelected => !IsSimpleSelected;
-        public string ParcelNumber { get => parcelNumber; set => SetProperty(ref parcelNumber, value, global::Localization.StringTable.aKM()); }
-        public string SurveyNumber { get => surveyNumber; set => SetProperty(ref surveyNumber, value, global::Localization.StringTable.co()); }
-        public string Prefix { get => prefix; set => SetProperty(ref prefix, value, global::Localization.StringTable.ajQ()); }
-        public bool ConcatenateSurvey { get => concatenateSurvey; set => SetProperty(ref concatenateSurvey, value, global::Localization.StringTable.aMU()); }
-        public bool FromDefinition { get => fromDefinition; set => SetProperty(ref fromDefinition, value, global::Localization.StringTable.aMV()); }
-        public bool MotherLot { get => motherLot; set => SetProperty(ref motherLot, value, global::Localization.StringTable.jG()); }
-        public bool ResultantLot { get => resultantLot; set => SetProperty(ref resultantLot, value, global::Localization.StringTable.jF()); }
-        public bool ConsoBdry { get => consoBdry; set => SetProperty(ref consoBdry, value, global::Localization.StringTable.amg()); }
-        public bool BlockLot { get => blockLot; set => SetProperty(ref blockLot, value, global::Localization.StringTable.jH()); }
-        public bool RoadLot { get => roadLot; set => SetProperty(ref roadLot, value, global::Localization.StringTable.jI()); }
-        public bool Alley { get => alley; set => SetProperty(ref alley, value, global::Localization.StringTable.jJ()); }
-        public bool UpperCase { get => upperCase; set => SetProperty(ref upperCase, value, global::Localization.StringTable.amh()); }
+        public string ParcelNumber { get => parcelNumber; set => SetProperty(ref parcelNumber, value); }
+        public string SurveyNumber { get => surveyNumber; set => SetProperty(ref surveyNumber, value); }
+        public string Prefix { get => prefix; set => SetProperty(ref prefix, value); }
+        public bool ConcatenateSurvey { get => concatenateSurvey; set => SetProperty(ref concatenateSurvey, value); }
+        public bool FromDefinition { get => fromDefinition; set => SetProperty(ref fromDefinition, value); }
+        public bool MotherLot { get => motherLot; set => SetProperty(ref motherLot, value); }
+        public bool ResultantLot { get => resultantLot; set => SetProperty(ref resultantLot, value); }
+        public bool ConsoBdry { get => consoBdry; set => SetProperty(ref consoBdry, value); }
+        public bool BlockLot { get => blockLot; set => SetProperty(ref blockLot, value); }
+        public bool RoadLot { get => roadLot; set => SetProperty(ref roadLot, value); }
+        public bool Alley { get => alley; set => SetProperty(ref alley, value); }
+        public bool UpperCase { get => upperCase; set => SetProperty(ref upperCase, value); }
 
         public bool ShowArea
         {
@@ -135,10 +135,10 @@ namespace GalriNor.App.ViewModels
             {
                 // The area prefix and suffix enabled flags both depend on ShowArea, so both are
                 // raised here. Each Use... setter below raises only its own flag.
-                if (SetProperty(ref showArea, value, global::Localization.StringTable.amK()))
+                if (SetProperty(ref showArea, value))
                 {
-                    base.OnPropertyChanged(global::Localization.StringTable.amL());
-                    base.OnPropertyChanged(global::Localization.StringTable.amm());
+                    base.OnPropertyChanged(nameof(IsAreaPrefixEnabled));
+                    base.OnPropertyChanged(nameof(IsAreaSuffixEnabled));
                 }
             }
         }
@@ -148,29 +148,29 @@ namespace GalriNor.App.ViewModels
             get => useAreaPrefix;
             set
             {
-                if (SetProperty(ref useAreaPrefix, value, global::Localization.StringTable.aml()))
-                    base.OnPropertyChanged(global::Localization.StringTable.amL());
+                if (SetProperty(ref useAreaPrefix, value))
+                    base.OnPropertyChanged(nameof(IsAreaPrefixEnabled));
             }
         }
 
-        public string AreaPrefix { get => areaPrefix; set => SetProperty(ref areaPrefix, value, global::Localization.StringTable.amk()); }
+        public string AreaPrefix { get => areaPrefix; set => SetProperty(ref areaPrefix, value); }
 
         public bool UseAreaSuffix
         {
             get => useAreaSuffix;
             set
             {
-                if (SetProperty(ref useAreaSuffix, value, global::Localization.StringTable.amn()))
-                    base.OnPropertyChanged(global::Localization.StringTable.amm());
+                if (SetProperty(ref useAreaSuffix, value))
+                    base.OnPropertyChanged(nameof(IsAreaSuffixEnabled));
             }
         }
 
-        public string AreaSuffix { get => areaSuffix; set => SetProperty(ref areaSuffix, value, global::Localization.StringTable.amM()); }
+        public string AreaSuffix { get => areaSuffix; set => SetProperty(ref areaSuffix, value); }
         public bool IsAreaPrefixEnabled => ShowArea && UseAreaPrefix;
         public bool IsAreaSuffixEnabled => ShowArea && UseAreaSuffix;
-        public bool AutoLotLabel { get => autoLotLabel; set => SetProperty(ref autoLotLabel, value, global::Localization.StringTable.amo()); }
-        public bool FlipText { get => flipText; set => SetProperty(ref flipText, value, global::Localization.StringTable.amD()); }
-        public string Angle { get => angle; set => SetProperty(ref angle, value, global::Localization.StringTable.TZ()); }
+        public bool AutoLotLabel { get => autoLotLabel; set => SetProperty(ref autoLotLabel, value); }
+        public bool FlipText { get => flipText; set => SetProperty(ref flipText, value); }
+        public string Angle { get => angle; set => SetProperty(ref angle, value); }
 
         public bool AlphabeticSuffixSelected
         {
@@ -180,7 +180,7 @@ namespace GalriNor.App.ViewModels
                 // The alphabetic and numeric suffix choices are mutually exclusive. Setting one to
                 // true clears the other, and the other's setter stops because its value is false.
                 // Setting one to false never sets the other to true, so both can be off.
-                if (SetProperty(ref alphabeticSuffixSelected, value, global::Localization.StringTable.aMx()) && value)
+                if (SetProperty(ref alphabeticSuffixSelected, value) && value)
                     NumericSuffixSelected = false;
             }
         }
@@ -190,17 +190,17 @@ namespace GalriNor.App.ViewModels
             get => numericSuffixSelected;
             set
             {
-                if (SetProperty(ref numericSuffixSelected, value, global::Localization.StringTable.aMy()) && value)
+                if (SetProperty(ref numericSuffixSelected, value) && value)
                     AlphabeticSuffixSelected = false;
             }
         }
 
-        public string AlphabeticSuffix { get => alphabeticSuffix; set => SetProperty(ref alphabeticSuffix, value, global::Localization.StringTable.aMz()); }
-        public string NumericSuffix { get => numericSuffix; set => SetProperty(ref numericSuffix, value, global::Localization.StringTable.ama()); }
-        public string Increment { get => increment; set => SetProperty(ref increment, value, global::Localization.StringTable.amb()); }
-        public string ParcelNumberComplex { get => parcelNumberComplex; set => SetProperty(ref parcelNumberComplex, value, global::Localization.StringTable.amP()); }
-        public string PrefixComplex { get => prefixComplex; set => SetProperty(ref prefixComplex, value, global::Localization.StringTable.amp()); }
-        public bool UsePrefixComplex { get => usePrefixComplex; set => SetProperty(ref usePrefixComplex, value, global::Localization.StringTable.amQ()); }
+        public string AlphabeticSuffix { get => alphabeticSuffix; set => SetProperty(ref alphabeticSuffix, value); }
+        public string NumericSuffix { get => numericSuffix; set => SetProperty(ref numericSuffix, value); }
+        public string Increment { get => increment; set => SetProperty(ref increment, value); }
+        public string ParcelNumberComplex { get => parcelNumberComplex; set => SetProperty(ref parcelNumberComplex, value); }
+        public string PrefixComplex { get => prefixComplex; set => SetProperty(ref prefixComplex, value); }
+        public bool UsePrefixComplex { get => usePrefixComplex; set => SetProperty(ref usePrefixComplex, value); }
 
         public bool AlphabeticSuffixComplexSelected
         {
@@ -209,7 +209,7 @@ namespace GalriNor.App.ViewModels
             {
                 // This is the same mutual exclusion as the simple-mode pair, applied to the
                 // complex-mode flags.
-                if (SetProperty(ref alphabeticSuffixComplexSelected, value, global::Localization.StringTable.amr()) && value)
+                if (SetProperty(ref alphabeticSuffixComplexSelected, value) && value)
                     NumericSuffixComplexSelected = false;
             }
         }
@@ -219,21 +219,21 @@ namespace GalriNor.App.ViewModels
             get => numericSuffixComplexSelected;
             set
             {
-                if (SetProperty(ref numericSuffixComplexSelected, value, global::Localization.StringTable.amS()) && value)
+                if (SetProperty(ref numericSuffixComplexSelected, value) && value)
                     AlphabeticSuffixComplexSelected = false;
             }
         }
 
-        public string AlphabeticSuffixComplex { get => alphabeticSuffixComplex; set => SetProperty(ref alphabeticSuffixComplex, value, global::Localization.StringTable.ams()); }
-        public string NumericSuffixComplex { get => numericSuffixComplex; set => SetProperty(ref numericSuffixComplex, value, global::Localization.StringTable.amt()); }
-        public string IncrementComplex { get => incrementComplex; set => SetProperty(ref incrementComplex, value, global::Localization.StringTable.amu()); }
+        public string AlphabeticSuffixComplex { get => alphabeticSuffixComplex; set => SetProperty(ref alphabeticSuffixComplex, value); }
+        public string NumericSuffixComplex { get => numericSuffixComplex; set => SetProperty(ref numericSuffixComplex, value); }
+        public string IncrementComplex { get => incrementComplex; set => SetProperty(ref incrementComplex, value); }
 
         public bool ShowAreaComplex
         {
             get => showAreaComplex;
             set
             {
-                if (SetProperty(ref showAreaComplex, value, global::Localization.StringTable.amV()))
+                if (SetProperty(ref showAreaComplex, value))
                 {
                     base.OnPropertyChanged(global::Localization.StringTable.amW());
                     base.OnPropertyChanged(global::Localization.StringTable.amY());
@@ -246,24 +246,24 @@ namespace GalriNor.App.ViewModels
             get => useAreaPrefixComplex;
             set
             {
-                if (SetProperty(ref useAreaPrefixComplex, value, global::Localization.StringTable.amX()))
+                if (SetProperty(ref useAreaPrefixComplex, value))
                     base.OnPropertyChanged(global::Localization.StringTable.amW());
             }
         }
 
-        public string AreaPrefixComplex { get => areaPrefixComplex; set => SetProperty(ref areaPrefixComplex, value, global::Localization.StringTable.amv()); }
+        public string AreaPrefixComplex { get => areaPrefixComplex; set => SetProperty(ref areaPrefixComplex, value); }
 
         public bool UseAreaSuffixComplex
         {
             get => useAreaSuffixComplex;
             set
             {
-                if (SetProperty(ref useAreaSuffixComplex, value, global::Localization.StringTable.amZ()))
+                if (SetProperty(ref useAreaSuffixComplex, value))
                     base.OnPropertyChanged(global::Localization.StringTable.amY());
             }
         }
 
-        public string AreaSuffixComplex { get => areaSuffixComplex; set => SetProperty(ref areaSuffixComplex, value, global::Localization.StringTable.amx()); }
+        public string AreaSuffixComplex { get => areaSuffixComplex; set => SetProperty(ref areaSuffixComplex, value); }
         public bool IsAreaPrefixComplexEnabled => ShowAreaComplex && UseAreaPrefixComplex;
         public bool IsAreaSuffixComplexEnabled => ShowAreaComplex && UseAreaSuffixComplex;
 
@@ -272,7 +272,7 @@ namespace GalriNor.App.ViewModels
             get => doubleRowComplex;
             set
             {
-                if (SetProperty(ref doubleRowComplex, value, global::Localization.StringTable.aNa()))
+                if (SetProperty(ref doubleRowComplex, value))
                 {
                     // Double row needs a layout. If neither continuous nor alternate is set,
                     // continuous becomes the default. ContinuesComplex and AlternateComplex are
@@ -284,8 +284,8 @@ namespace GalriNor.App.ViewModels
             }
         }
 
-        public bool ContinuesComplex { get => continuesComplex; set => SetProperty(ref continuesComplex, value, global::Localization.StringTable.aNc()); }
-        public bool AlternateComplex { get => alternateComplex; set => SetProperty(ref alternateComplex, value, global::Localization.StringTable.aNd()); }
+        public bool ContinuesComplex { get => continuesComplex; set => SetProperty(ref continuesComplex, value); }
+        public bool AlternateComplex { get => alternateComplex; set => SetProperty(ref alternateComplex, value); }
         public bool IsDoubleRowModeEnabled => DoubleRowComplex;
 
         public bool OverrideTextHeightComplex
@@ -293,15 +293,15 @@ namespace GalriNor.App.ViewModels
             get => overrideTextHeightComplex;
             set
             {
-                if (SetProperty(ref overrideTextHeightComplex, value, global::Localization.StringTable.aNe()))
+                if (SetProperty(ref overrideTextHeightComplex, value))
                     base.OnPropertyChanged(global::Localization.StringTable.aNf());
             }
         }
 
         public bool IsTextHeightComplexEnabled => OverrideTextHeightComplex;
-        public string TextHeightComplex { get => textHeightComplex; set => SetProperty(ref textHeightComplex, value, global::Localization.StringTable.aNF()); }
-        public bool PerpendicularComplex { get => perpendicularComplex; set => SetProperty(ref perpendicularComplex, value, global::Localization.StringTable.aNg()); }
-        public string StatusText { get => statusText; set => SetProperty(ref statusText, value, global::Localization.StringTable.dy()); }
+        public string TextHeightComplex { get => textHeightComplex; set => SetProperty(ref textHeightComplex, value); }
+        public bool PerpendicularComplex { get => perpendicularComplex; set => SetProperty(ref perpendicularComplex, value); }
+        public string StatusText { get => statusText; set => SetProperty(ref statusText, value); }
 
         /// <summary>
         /// Each Clear method only turns its flag off. Because of the exclusivity rule above, it

@@ -199,10 +199,10 @@ public sealed class LabelPointCoordinatesDialogViewModel : ViewModelBase
         set { if (value) { this.SetAlignment(PointCoordinateHorizontalAlignment.Right); } }
     }
 
-    public bool IncludeNorthing { get => this.includeNorthing; set => this.SetProperty(ref this.includeNorthing, value, StringTable.aNZ()); }
-    public bool IncludeEasting { get => this.includeEasting; set => this.SetProperty(ref this.includeEasting, value, StringTable.aNz()); }
-    public bool PromptForTextLocation { get => this.promptForTextLocation; set => this.SetProperty(ref this.promptForTextLocation, value, StringTable.ECA()); }
-    public bool AddLeader { get => this.addLeader; set => this.SetProperty(ref this.addLeader, value, StringTable.aNS()); }
+    public bool IncludeNorthing { get => this.includeNorthing; set => this.SetProperty(ref this.includeNorthing, value); }
+    public bool IncludeEasting { get => this.includeEasting; set => this.SetProperty(ref this.includeEasting, value); }
+    public bool PromptForTextLocation { get => this.promptForTextLocation; set => this.SetProperty(ref this.promptForTextLocation, value); }
+    public bool AddLeader { get => this.addLeader; set => this.SetProperty(ref this.addLeader, value); }
     public ObservableCollection<string> BoundingBoxColorOptions { get; }
 
     public bool DrawBoundingBox
@@ -212,36 +212,36 @@ public sealed class LabelPointCoordinatesDialogViewModel : ViewModelBase
         {
             // Both dependent visibility flags are raised only on a real change, since
             // ShowBoundingBoxOptions and ShowFillColor read this value.
-            if (this.SetProperty(ref this.drawBoundingBox, value, StringTable.anC()))
+            if (this.SetProperty(ref this.drawBoundingBox, value))
             {
-                this.OnPropertyChanged(StringTable.anc());
-                this.OnPropertyChanged(StringTable.ang());
+                this.OnPropertyChanged(nameof(ShowBoundingBoxOptions));
+                this.OnPropertyChanged(nameof(ShowFillColor));
             }
         }
     }
 
-    public bool FilletBoundingBox { get => this.filletBoundingBox; set => this.SetProperty(ref this.filletBoundingBox, value, StringTable.jM()); }
+    public bool FilletBoundingBox { get => this.filletBoundingBox; set => this.SetProperty(ref this.filletBoundingBox, value); }
 
     /// <summary>
     /// Blank input falls back to the first built-in color instead of leaving the box with no color.
     /// </summary>
-    public string BoundingBoxColor { get => this.boundingBoxColor; set => this.SetProperty(ref this.boundingBoxColor, string.IsNullOrWhiteSpace(value) ? StringTable.bHx() : value, StringTable.ane()); }
+    public string BoundingBoxColor { get => this.boundingBoxColor; set => this.SetProperty(ref this.boundingBoxColor, string.IsNullOrWhiteSpace(value) ? StringTable.bHx() : value); }
 
     public bool FillBoundingBox
     {
         get => this.fillBoundingBox;
         set
         {
-            if (this.SetProperty(ref this.fillBoundingBox, value, StringTable.anf()))
+            if (this.SetProperty(ref this.fillBoundingBox, value))
             {
                 // Only the fill-color visibility depends on this flag, so just that one notice is
                 // raised.
-                this.OnPropertyChanged(StringTable.ang());
+                this.OnPropertyChanged(nameof(ShowFillColor));
             }
         }
     }
 
-    public string BoundingBoxFillColor { get => this.boundingBoxFillColor; set => this.SetProperty(ref this.boundingBoxFillColor, string.IsNullOrWhiteSpace(value) ? StringTable.bHx() : value, StringTable.anH()); }
+    public string BoundingBoxFillColor { get => this.boundingBoxFillColor; set => this.SetProperty(ref this.boundingBoxFillColor, string.IsNullOrWhiteSpace(value) ? StringTable.bHx() : value); }
     public bool ShowBoundingBoxOptions => this.DrawBoundingBox;
     public bool ShowFillColor => this.DrawBoundingBox && this.FillBoundingBox;
 
@@ -250,7 +250,7 @@ public sealed class LabelPointCoordinatesDialogViewModel : ViewModelBase
         get => this.precision;
         set
         {
-            if (this.SetProperty(ref this.precision, value ?? string.Empty, StringTable.Tx()))
+            if (this.SetProperty(ref this.precision, value ?? string.Empty))
             {
                 // The numeric twin only raises its change notice when the parsed value really
                 // moves, so typing "02" after "2" leaves the spinner alone. Unparsable text maps
@@ -260,7 +260,7 @@ public sealed class LabelPointCoordinatesDialogViewModel : ViewModelBase
                 if (this.precisionValue != parsedPrecision)
                 {
                     this.precisionValue = parsedPrecision;
-                    this.OnPropertyChanged(StringTable.ana());
+                    this.OnPropertyChanged(nameof(PrecisionValue));
                 }
             }
         }
@@ -275,36 +275,36 @@ public sealed class LabelPointCoordinatesDialogViewModel : ViewModelBase
             // above 8 settles at 8. The text mirror is then rewritten as a plain integer so the
             // two properties agree without looping back through the Precision setter.
             var clamped = Math.Clamp(Math.Truncate(value), 0m, 8m);
-            if (this.SetProperty(ref this.precisionValue, clamped, StringTable.ana()))
+            if (this.SetProperty(ref this.precisionValue, clamped))
             {
                 this.precision = ((int)clamped).ToString(CultureInfo.InvariantCulture);
-                this.OnPropertyChanged(StringTable.Tx());
+                this.OnPropertyChanged(nameof(Precision));
             }
         }
     }
 
-    public string NorthingPrefix { get => this.northingPrefix; set => this.SetProperty(ref this.northingPrefix, value ?? string.Empty, StringTable.akx()); }
-    public string NorthingSuffix { get => this.northingSuffix; set => this.SetProperty(ref this.northingSuffix, value ?? string.Empty, StringTable.Ebx()); }
-    public string EastingPrefix { get => this.eastingPrefix; set => this.SetProperty(ref this.eastingPrefix, value ?? string.Empty, StringTable.akw()); }
-    public string EastingSuffix { get => this.eastingSuffix; set => this.SetProperty(ref this.eastingSuffix, value ?? string.Empty, StringTable.EbY()); }
+    public string NorthingPrefix { get => this.northingPrefix; set => this.SetProperty(ref this.northingPrefix, value ?? string.Empty); }
+    public string NorthingSuffix { get => this.northingSuffix; set => this.SetProperty(ref this.northingSuffix, value ?? string.Empty); }
+    public string EastingPrefix { get => this.eastingPrefix; set => this.SetProperty(ref this.eastingPrefix, value ?? string.Empty); }
+    public string EastingSuffix { get => this.eastingSuffix; set => this.SetProperty(ref this.eastingSuffix, value ?? string.Empty); }
     /// <summary>
     /// Editing scale or factor recomputes the height, overwriting any height typed by hand.
     /// </summary>
-    public string PlotScale { get => this.plotScale; set { if (this.SetProperty(ref this.plotScale, value ?? string.Empty, StringTable.cp())) { UpdateTextHeight(); } } }
-    public string TextFactor { get => this.textFactor; set { if (this.SetProperty(ref this.textFactor, value ?? string.Empty, StringTable.pL())) { UpdateTextHeight(); } } }
-    public string TextHeight { get => this.textHeight; set => this.SetProperty(ref this.textHeight, value ?? string.Empty, StringTable.Kh()); }
-    public string LayerName { get => this.layerName; set => this.SetProperty(ref this.layerName, value ?? string.Empty, StringTable.ih()); }
-    public string SelectedTextStyle { get => this.selectedTextStyle; set => this.SetProperty(ref this.selectedTextStyle, value ?? string.Empty, StringTable.jU()); }
-    public string RotationDegrees { get => this.rotationDegrees; set => this.SetProperty(ref this.rotationDegrees, value ?? string.Empty, StringTable.Kf()); }
-    public string LineSpacingFactor { get => this.lineSpacingFactor; set => this.SetProperty(ref this.lineSpacingFactor, value ?? string.Empty, StringTable.Eby()); }
-    public string XOffset { get => this.xOffset; set => this.SetProperty(ref this.xOffset, value ?? string.Empty, StringTable.EbZ()); }
-    public string YOffset { get => this.yOffset; set => this.SetProperty(ref this.yOffset, value ?? string.Empty, StringTable.Ebz()); }
+    public string PlotScale { get => this.plotScale; set { if (this.SetProperty(ref this.plotScale, value ?? string.Empty)) { UpdateTextHeight(); } } }
+    public string TextFactor { get => this.textFactor; set { if (this.SetProperty(ref this.textFactor, value ?? string.Empty)) { UpdateTextHeight(); } } }
+    public string TextHeight { get => this.textHeight; set => this.SetProperty(ref this.textHeight, value ?? string.Empty); }
+    public string LayerName { get => this.layerName; set => this.SetProperty(ref this.layerName, value ?? string.Empty); }
+    public string SelectedTextStyle { get => this.selectedTextStyle; set => this.SetProperty(ref this.selectedTextStyle, value ?? string.Empty); }
+    public string RotationDegrees { get => this.rotationDegrees; set => this.SetProperty(ref this.rotationDegrees, value ?? string.Empty); }
+    public string LineSpacingFactor { get => this.lineSpacingFactor; set => this.SetProperty(ref this.lineSpacingFactor, value ?? string.Empty); }
+    public string XOffset { get => this.xOffset; set => this.SetProperty(ref this.xOffset, value ?? string.Empty); }
+    public string YOffset { get => this.yOffset; set => this.SetProperty(ref this.yOffset, value ?? string.Empty); }
 
     public string StatusText
     {
         get => this.statusText;
         // HasStatus is derived from this text, so it is notified alongside it.
-        set { if (this.SetProperty(ref this.statusText, value ?? string.Empty, StringTable.dy())) { this.OnPropertyChanged(StringTable.dZ()); } }
+        set { if (this.SetProperty(ref this.statusText, value ?? string.Empty)) { this.OnPropertyChanged(nameof(HasStatus)); } }
     }
 
     public bool HasStatus => !string.IsNullOrWhiteSpace(this.StatusText);
@@ -410,30 +410,30 @@ public sealed class LabelPointCoordinatesDialogViewModel : ViewModelBase
         this.mode = value;
         // Switching mode clears any earlier validation message.
         this.StatusText = string.Empty;
-        this.OnPropertyChanged(StringTable.aNR());
-        this.OnPropertyChanged(StringTable.aNq());
+        this.OnPropertyChanged(nameof(IsManualMode));
+        this.OnPropertyChanged(nameof(IsPolylineMode));
     }
 
     private void SetOrder(PointCoordinateOrder value)
     {
         this.order = value;
-        this.OnPropertyChanged(StringTable.aNu());
-        this.OnPropertyChanged(StringTable.aNv());
+        this.OnPropertyChanged(nameof(IsNorthingThenEasting));
+        this.OnPropertyChanged(nameof(IsEastingThenNorthing));
     }
 
     private void SetFormat(PointCoordinateNumberFormat value)
     {
         this.format = value;
-        this.OnPropertyChanged(StringTable.aNX());
-        this.OnPropertyChanged(StringTable.aNY());
+        this.OnPropertyChanged(nameof(IsFixedFormat));
+        this.OnPropertyChanged(nameof(IsNumberFormat));
     }
 
     private void SetAlignment(PointCoordinateHorizontalAlignment value)
     {
         this.alignment = value;
-        this.OnPropertyChanged(StringTable.ECF());
-        this.OnPropertyChanged(StringTable.ECf());
-        this.OnPropertyChanged(StringTable.ECG());
+        this.OnPropertyChanged(nameof(IsAutoAlignment));
+        this.OnPropertyChanged(nameof(IsLeftAlignment));
+        this.OnPropertyChanged(nameof(IsRightAlignment));
     }
 
     private void UpdateTextHeight()

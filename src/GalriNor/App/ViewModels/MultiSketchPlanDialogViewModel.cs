@@ -95,25 +95,25 @@ namespace GalriNor.App.ViewModels
         public string FixedScale
         {
             get => _fixedScale;
-            set => SetProperty(ref _fixedScale, value, StringTable.Wo());
+            set => SetProperty(ref _fixedScale, value);
         }
 
         public string OffsetMultiplier
         {
             get => _offsetMultiplier;
-            set => SetProperty(ref _offsetMultiplier, value, StringTable.WZ());
+            set => SetProperty(ref _offsetMultiplier, value);
         }
 
         public string SelectedCertificationStatus
         {
             get => _selectedCertificationStatus;
-            set => SetProperty(ref _selectedCertificationStatus, value, StringTable.wc());
+            set => SetProperty(ref _selectedCertificationStatus, value);
         }
 
         public string DatePrepared
         {
             get => _datePrepared;
-            set => SetProperty(ref _datePrepared, value, StringTable.BdX());
+            set => SetProperty(ref _datePrepared, value);
         }
 
         public DateTimeOffset SelectedDate
@@ -123,7 +123,7 @@ namespace GalriNor.App.ViewModels
             {
                 // DatePrepared is rewritten only when the date actually changes, so text typed by
                 // hand survives until another date is picked.
-                if (SetProperty(ref _selectedDate, value, StringTable.wD()))
+                if (SetProperty(ref _selectedDate, value))
                 {
                     DatePrepared = _selectedDate.Date.ToString(CultureInfo.CurrentCulture);
                 }
@@ -133,43 +133,43 @@ namespace GalriNor.App.ViewModels
         public string ApprovedSurveyNo
         {
             get => _approvedSurveyNo;
-            set => SetProperty(ref _approvedSurveyNo, value, StringTable.wE());
+            set => SetProperty(ref _approvedSurveyNo, value);
         }
 
         public string SketchPlanLocation
         {
             get => _sketchPlanLocation;
-            set => SetProperty(ref _sketchPlanLocation, value, StringTable.wG());
+            set => SetProperty(ref _sketchPlanLocation, value);
         }
 
         public bool OpenFolderAfterProcessing
         {
             get => _openFolderAfterProcessing;
-            set => SetProperty(ref _openFolderAfterProcessing, value, StringTable.wH());
+            set => SetProperty(ref _openFolderAfterProcessing, value);
         }
 
         public bool LabelParcelNo
         {
             get => _labelParcelNo;
-            set => SetProperty(ref _labelParcelNo, value, StringTable.wA());
+            set => SetProperty(ref _labelParcelNo, value);
         }
 
         public bool LabelArea
         {
             get => _labelArea;
-            set => SetProperty(ref _labelArea, value, StringTable.wa());
+            set => SetProperty(ref _labelArea, value);
         }
 
         public bool LabelClaimant
         {
             get => _labelClaimant;
-            set => SetProperty(ref _labelClaimant, value, StringTable.wB());
+            set => SetProperty(ref _labelClaimant, value);
         }
 
         public string SelectedBlockNo
         {
             get => _selectedBlockNo;
-            set => SetProperty(ref _selectedBlockNo, value, StringTable.Wj());
+            set => SetProperty(ref _selectedBlockNo, value);
         }
 
         public bool IsSimple
@@ -179,7 +179,7 @@ namespace GalriNor.App.ViewModels
             {
                 // Clearing IsComplex through its property also runs its own block refresh. The
                 // second refresh here then leaves the list empty and the selection blank.
-                if (SetProperty(ref _isSimple, value, StringTable.WH()) && value)
+                if (SetProperty(ref _isSimple, value) && value)
                 {
                     IsComplex = false;
                     RefreshBlockChoices();
@@ -195,7 +195,7 @@ namespace GalriNor.App.ViewModels
                 // Unlike the other flags, clearing this one still refreshes the block choices and
                 // notifies the dependent property, so block selection empties as soon as it is
                 // turned off.
-                if (SetProperty(ref _isComplex, value, StringTable.Wi()))
+                if (SetProperty(ref _isComplex, value))
                 {
                     if (value)
                     {
@@ -203,11 +203,11 @@ namespace GalriNor.App.ViewModels
                         // Going through IsSimple would call back into this setter and refresh the
                         // block choices a second time.
                         _isSimple = false;
-                        OnPropertyChanged(StringTable.WH());
+                        OnPropertyChanged(nameof(IsSimple));
                     }
 
                     RefreshBlockChoices();
-                    OnPropertyChanged(StringTable.WK());
+                    OnPropertyChanged(nameof(IsBlockSelectionEnabled));
                 }
             }
         }
@@ -219,10 +219,10 @@ namespace GalriNor.App.ViewModels
             {
                 // Turning a scale flag on also raises change for the dependent property, so
                 // IsFixedScaleEnabled updates in the view.
-                if (SetProperty(ref _isScaleVariable, value, StringTable.WM()) && value)
+                if (SetProperty(ref _isScaleVariable, value) && value)
                 {
                     IsScaleFixed = false;
-                    OnPropertyChanged(StringTable.WP());
+                    OnPropertyChanged(nameof(IsFixedScaleEnabled));
                 }
             }
         }
@@ -232,15 +232,15 @@ namespace GalriNor.App.ViewModels
             get => _isScaleFixed;
             set
             {
-                if (SetProperty(ref _isScaleFixed, value, StringTable.WN()))
+                if (SetProperty(ref _isScaleFixed, value))
                 {
                     if (value)
                     {
                         _isScaleVariable = false;
-                        OnPropertyChanged(StringTable.WM());
+                        OnPropertyChanged(nameof(IsScaleVariable));
                     }
 
-                    OnPropertyChanged(StringTable.WP());
+                    OnPropertyChanged(nameof(IsFixedScaleEnabled));
                 }
             }
         }
@@ -254,7 +254,7 @@ namespace GalriNor.App.ViewModels
             {
                 // If every paper flag ends up false, TryBuildResult falls through to the legal
                 // value.
-                if (SetProperty(ref _isPaperLegal, value, StringTable.WQ()) && value)
+                if (SetProperty(ref _isPaperLegal, value) && value)
                 {
                     IsPaperA3 = false;
                     IsPaperStandard = false;
@@ -267,7 +267,7 @@ namespace GalriNor.App.ViewModels
             get => _isPaperA3;
             set
             {
-                if (SetProperty(ref _isPaperA3, value, StringTable.Wr()) && value)
+                if (SetProperty(ref _isPaperA3, value) && value)
                 {
                     IsPaperLegal = false;
                     IsPaperStandard = false;
@@ -280,7 +280,7 @@ namespace GalriNor.App.ViewModels
             get => _isPaperStandard;
             set
             {
-                if (SetProperty(ref _isPaperStandard, value, StringTable.Ws()) && value)
+                if (SetProperty(ref _isPaperStandard, value) && value)
                 {
                     IsPaperLegal = false;
                     IsPaperA3 = false;
@@ -293,7 +293,7 @@ namespace GalriNor.App.ViewModels
             get => _isSketchAll;
             set
             {
-                if (SetProperty(ref _isSketchAll, value, StringTable.WU()) && value)
+                if (SetProperty(ref _isSketchAll, value) && value)
                 {
                     IsSketchSingle = false;
                 }
@@ -305,7 +305,7 @@ namespace GalriNor.App.ViewModels
             get => _isSketchSingle;
             set
             {
-                if (SetProperty(ref _isSketchSingle, value, StringTable.WV()) && value)
+                if (SetProperty(ref _isSketchSingle, value) && value)
                 {
                     IsSketchAll = false;
                 }
@@ -317,7 +317,7 @@ namespace GalriNor.App.ViewModels
             get => _isUpper;
             set
             {
-                if (SetProperty(ref _isUpper, value, StringTable.WX()) && value)
+                if (SetProperty(ref _isUpper, value) && value)
                 {
                     IsTitle = false;
                 }
@@ -329,7 +329,7 @@ namespace GalriNor.App.ViewModels
             get => _isTitle;
             set
             {
-                if (SetProperty(ref _isTitle, value, StringTable.WY()) && value)
+                if (SetProperty(ref _isTitle, value) && value)
                 {
                     IsUpper = false;
                 }

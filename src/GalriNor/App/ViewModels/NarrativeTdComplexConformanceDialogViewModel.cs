@@ -72,7 +72,7 @@ public sealed class NarrativeTdComplexConformanceDialogViewModel : ViewModelBase
     {
         get;
         // Null is stored as an empty string so BuildRequest can call Trim without a null check.
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.XP());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public DateTimeOffset? ApprovedDate
@@ -80,37 +80,37 @@ public sealed class NarrativeTdComplexConformanceDialogViewModel : ViewModelBase
         get;
         // Assigning null resets to now, so the getter never returns null in practice despite the
         // nullable type.
-        set => SetProperty(ref field, value ?? DateTimeOffset.Now, StringTable.BEF());
+        set => SetProperty(ref field, value ?? DateTimeOffset.Now);
     } = DateTimeOffset.Now;
 
     public string GeodeticEngineerName
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEH());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public string PrcRegistrationNo
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEI());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public string PrcRegistrationDate
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEJ());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public string ApprovingSignatoryName
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEk());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public string ApprovingSignatoryPosition
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEl());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public bool ProcessByBlocks
@@ -120,7 +120,7 @@ public sealed class NarrativeTdComplexConformanceDialogViewModel : ViewModelBase
         {
             // Returning when nothing changed stops the two mode setters from calling each other
             // without end.
-            if (!SetProperty(ref field, value, StringTable.BED()))
+            if (!SetProperty(ref field, value))
             {
                 return;
             }
@@ -145,7 +145,7 @@ public sealed class NarrativeTdComplexConformanceDialogViewModel : ViewModelBase
         get;
         set
         {
-            if (!SetProperty(ref field, value, StringTable.BEe()))
+            if (!SetProperty(ref field, value))
             {
                 return;
             }
@@ -162,7 +162,7 @@ public sealed class NarrativeTdComplexConformanceDialogViewModel : ViewModelBase
     public string? SelectedBlock
     {
         get;
-        set => SetProperty(ref field, value, StringTable.BEd());
+        set => SetProperty(ref field, value);
     }
 
     private NarrativeTechnicalDescriptionRequest BuildRequest()

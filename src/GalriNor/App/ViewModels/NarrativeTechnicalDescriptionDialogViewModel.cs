@@ -51,43 +51,43 @@ public sealed class NarrativeTechnicalDescriptionDialogViewModel : ViewModelBase
     public string ApprovedSurveyPlanNo
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.XP());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public DateTimeOffset? ApprovedDate
     {
         get;
-        set => SetProperty(ref field, value ?? DateTimeOffset.Now, StringTable.BEF());
+        set => SetProperty(ref field, value ?? DateTimeOffset.Now);
     } = DateTimeOffset.Now;
 
     public string GeodeticEngineerName
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEH());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public string PrcRegistrationNo
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEI());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public string PrcRegistrationDate
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEJ());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public string ApprovingSignatoryName
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEk());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public string ApprovingSignatoryPosition
     {
         get;
-        set => SetProperty(ref field, value ?? string.Empty, StringTable.BEl());
+        set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public bool IsSimpleProcedure
@@ -95,7 +95,7 @@ public sealed class NarrativeTechnicalDescriptionDialogViewModel : ViewModelBase
         get;
         set
         {
-            if (SetProperty(ref field, value, StringTable.BEQ()))
+            if (SetProperty(ref field, value))
             {
                 // Setting one flag on clears the other; setting a flag off leaves both false, and
                 // BuildRequest then sends simple.
@@ -109,7 +109,7 @@ public sealed class NarrativeTechnicalDescriptionDialogViewModel : ViewModelBase
         get;
         set
         {
-            if (SetProperty(ref field, value, StringTable.BEq()))
+            if (SetProperty(ref field, value))
             {
                 if (value) IsSimpleProcedure = false;
             }
@@ -119,19 +119,19 @@ public sealed class NarrativeTechnicalDescriptionDialogViewModel : ViewModelBase
     public bool IsProgressVisible
     {
         get;
-        private set => SetProperty(ref field, value, StringTable.BES());
+        private set => SetProperty(ref field, value);
     } = false;
 
     public double ProgressValue
     {
         get;
-        private set => SetProperty(ref field, value, StringTable.BDg());
+        private set => SetProperty(ref field, value);
     } = 0;
 
     public string StatusText
     {
         get;
-        private set => SetProperty(ref field, value, StringTable.dy());
+        private set => SetProperty(ref field, value);
     } = string.Empty;
 
     private void BeginCreate()

@@ -31,13 +31,13 @@ public sealed class NewFolderNameDialogViewModel : ViewModelBase
     public string FolderName
     {
         get => folderName;
-        set => SetProperty(ref folderName, value ?? string.Empty, StringTable.BEv());
+        set => SetProperty(ref folderName, value ?? string.Empty);
     }
 
     public string ValidationMessage
     {
         get;
-        private set => SetProperty(ref field, value ?? string.Empty, StringTable.Gp());
+        private set => SetProperty(ref field, value ?? string.Empty);
     } = string.Empty;
 
     public ICommand CreateCommand { get; }

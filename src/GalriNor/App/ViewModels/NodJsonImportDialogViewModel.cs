@@ -40,12 +40,12 @@ public sealed class NodJsonImportDialogViewModel : ViewModelBase
     public string JsonFilePath
     {
         get => jsonFilePath;
-        set => SetProperty(ref jsonFilePath, value ?? string.Empty, StringTable.BeB());
+        set => SetProperty(ref jsonFilePath, value ?? string.Empty);
     }
 
     public bool ApplyLayerMapping
     {
         get => applyLayerMapping;
-        set => SetProperty(ref applyLayerMapping, value, StringTable.BeC());
+        set => SetProperty(ref applyLayerMapping, value);
     }
 }

@@ -72,9 +72,9 @@ public sealed class RescaleDiagramDialogViewModel : ViewModelBase
         {
             // The second notification keeps views bound to the derived enabled state in step when
             // the mode changes.
-            if (SetProperty(ref sourceModeIndex, value, StringTable.BPk()))
+            if (SetProperty(ref sourceModeIndex, value))
             {
-                OnPropertyChanged(StringTable.BPm());
+                OnPropertyChanged(nameof(IsSourceLayerEnabled));
                 StatusText = BuildPreview();
             }
         }
@@ -92,7 +92,7 @@ public sealed class RescaleDiagramDialogViewModel : ViewModelBase
         set
         {
             // Null is stored as empty so parsing and trimming never see null.
-            if (SetProperty(ref rescaleFactor, value ?? string.Empty, StringTable.BPO()))
+            if (SetProperty(ref rescaleFactor, value ?? string.Empty))
             {
                 StatusText = BuildPreview();
             }
@@ -102,13 +102,13 @@ public sealed class RescaleDiagramDialogViewModel : ViewModelBase
     public string SourceLayerName
     {
         get => sourceLayerName;
-        set => SetProperty(ref sourceLayerName, value ?? string.Empty, StringTable.BPM());
+        set => SetProperty(ref sourceLayerName, value ?? string.Empty);
     }
 
     public string TargetLayerName
     {
         get => targetLayerName;
-        set => SetProperty(ref targetLayerName, value ?? string.Empty, StringTable.BPN());
+        set => SetProperty(ref targetLayerName, value ?? string.Empty);
     }
 
     public string PlotScale
@@ -116,7 +116,7 @@ public sealed class RescaleDiagramDialogViewModel : ViewModelBase
         get => plotScale;
         set
         {
-            if (SetProperty(ref plotScale, value ?? string.Empty, StringTable.cp()))
+            if (SetProperty(ref plotScale, value ?? string.Empty))
             {
                 StatusText = BuildPreview();
             }
@@ -128,7 +128,7 @@ public sealed class RescaleDiagramDialogViewModel : ViewModelBase
         get => textFactor;
         set
         {
-            if (SetProperty(ref textFactor, value ?? string.Empty, StringTable.pL()))
+            if (SetProperty(ref textFactor, value ?? string.Empty))
             {
                 StatusText = BuildPreview();
             }
@@ -138,37 +138,37 @@ public sealed class RescaleDiagramDialogViewModel : ViewModelBase
     public bool CreateBoundingCircle
     {
         get => createBoundingCircle;
-        set => SetProperty(ref createBoundingCircle, value, StringTable.BPq());
+        set => SetProperty(ref createBoundingCircle, value);
     }
 
     public bool CreateScaleText
     {
         get => createScaleText;
-        set => SetProperty(ref createScaleText, value, StringTable.BPr());
+        set => SetProperty(ref createScaleText, value);
     }
 
     public bool ScaleTextAndBlocks
     {
         get => scaleTextAndBlocks;
-        set => SetProperty(ref scaleTextAndBlocks, value, StringTable.BPs());
+        set => SetProperty(ref scaleTextAndBlocks, value);
     }
 
     public bool PreserveLayerStyleOptions
     {
         get => preserveLayerStyleOptions;
-        set => SetProperty(ref preserveLayerStyleOptions, value, StringTable.BPt());
+        set => SetProperty(ref preserveLayerStyleOptions, value);
     }
 
     public bool MakeTargetLayerCurrent
     {
         get => makeTargetLayerCurrent;
-        set => SetProperty(ref makeTargetLayerCurrent, value, StringTable.BPu());
+        set => SetProperty(ref makeTargetLayerCurrent, value);
     }
 
     public string StatusText
     {
         get => statusText;
-        set => SetProperty(ref statusText, value ?? string.Empty, StringTable.dy());
+        set => SetProperty(ref statusText, value ?? string.Empty);
     }
 
     /// <summary>

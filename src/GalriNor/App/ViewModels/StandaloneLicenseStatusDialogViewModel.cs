@@ -61,16 +61,16 @@ namespace GalriNor.App.ViewModels
         public ICommand OpenLicenseFormCommand { get; }
         public ICommand CloseCommand { get; }
 
-        public string Summary { get => summary; private set => SetProperty(ref summary, value, StringTable.eR()); }
-        public string LicenseType { get => licenseType; private set => SetProperty(ref licenseType, value, StringTable.Bss()); }
-        public string Activated { get => activated; private set => SetProperty(ref activated, value, StringTable.Bst()); }
-        public string Expires { get => expires; private set => SetProperty(ref expires, value, StringTable.Bsu()); }
-        public string LastHandshake { get => lastHandshake; private set => SetProperty(ref lastHandshake, value, StringTable.Bsv()); }
-        public string LeaseExpires { get => leaseExpires; private set => SetProperty(ref leaseExpires, value, StringTable.Bsw()); }
-        public string LeaseRemaining { get => leaseRemaining; private set => SetProperty(ref leaseRemaining, value, StringTable.Bsx()); }
-        public string HardwareIdHash { get => hardwareIdHash; private set => SetProperty(ref hardwareIdHash, value, StringTable.Bsy()); }
-        public string Email { get => email; private set => SetProperty(ref email, value, StringTable.aPj()); }
-        public string Diagnostics { get => diagnostics; private set => SetProperty(ref diagnostics, value, StringTable.adz()); }
+        public string Summary { get => summary; private set => SetProperty(ref summary, value); }
+        public string LicenseType { get => licenseType; private set => SetProperty(ref licenseType, value); }
+        public string Activated { get => activated; private set => SetProperty(ref activated, value); }
+        public string Expires { get => expires; private set => SetProperty(ref expires, value); }
+        public string LastHandshake { get => lastHandshake; private set => SetProperty(ref lastHandshake, value); }
+        public string LeaseExpires { get => leaseExpires; private set => SetProperty(ref leaseExpires, value); }
+        public string LeaseRemaining { get => leaseRemaining; private set => SetProperty(ref leaseRemaining, value); }
+        public string HardwareIdHash { get => hardwareIdHash; private set => SetProperty(ref hardwareIdHash, value); }
+        public string Email { get => email; private set => SetProperty(ref email, value); }
+        public string Diagnostics { get => diagnostics; private set => SetProperty(ref diagnostics, value); }
 
         public async Task RefreshAsync()
         {

@@ -126,7 +126,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
     public ICommand HelpBlocksCommand { get; }
     public IReadOnlyList<string> HousingTypeOptions => housingTypeOptions;
     public string SuggestedReportFileName => string.IsNullOrWhiteSpace(sourceFileName) ? StringTable.CachedString12969() : Path.GetFileNameWithoutExtension(sourceFileName) + StringTable.CachedString12970();
-    public string GrossArea { get => grossArea; set => SetProperty(ref grossArea, value ?? string.Empty, StringTable.CachedString7531()); }
+    public string GrossArea { get => grossArea; set => SetProperty(ref grossArea, value ?? string.Empty); }
     public string SelectedHousingType
     {
         get => selectedHousingType;
@@ -136,8 +136,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
             // empty.
             if (SetProperty(
                 ref selectedHousingType,
-                string.IsNullOrWhiteSpace(value) ? HousingTypeOptions[0] : value,
-                StringTable.CachedString7534()))
+                string.IsNullOrWhiteSpace(value) ? HousingTypeOptions[0] : value))
             {
                 // Standards are refilled before the lot count is recomputed, because the recount
                 // can reclassify the housing type by density and refill them again.
@@ -153,7 +152,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         get => isByLotCount;
         set
         {
-            if (SetProperty(ref isByLotCount, value, StringTable.CachedString7537()))
+            if (SetProperty(ref isByLotCount, value))
             {
                 // The two mode flags are kept mutually exclusive only when one is switched on.
                 // Switching one off does not switch the other on, so both can be false; every
@@ -179,7 +178,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         get => isByAverageLotSize;
         set
         {
-            if (SetProperty(ref isByAverageLotSize, value, StringTable.CachedString7538()))
+            if (SetProperty(ref isByAverageLotSize, value))
             {
                 if (value)
                 {
@@ -200,47 +199,47 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
     /// count is derived, and RecalculateLotCount writes the backing field directly so this setter's
     /// logic is bypassed.
     /// </summary>
-    public string NumberOfLots { get => numberOfLots; set { if (SetProperty(ref numberOfLots, value ?? string.Empty, StringTable.CachedString7543()) && IsByLotCount) { CalculateDwellingUnitDensity(); PersistPreservedValues(SubdivisionComplianceDialogAction.Calculate); } } }
+    public string NumberOfLots { get => numberOfLots; set { if (SetProperty(ref numberOfLots, value ?? string.Empty) && IsByLotCount) { CalculateDwellingUnitDensity(); PersistPreservedValues(SubdivisionComplianceDialogAction.Calculate); } } }
 
-    public string AverageLotSize { get => averageLotSize; set { if (SetProperty(ref averageLotSize, value ?? string.Empty, StringTable.CachedString7546())) { RecalculateLotCount(); PersistPreservedValues(SubdivisionComplianceDialogAction.Calculate); } } }
+    public string AverageLotSize { get => averageLotSize; set { if (SetProperty(ref averageLotSize, value ?? string.Empty)) { RecalculateLotCount(); PersistPreservedValues(SubdivisionComplianceDialogAction.Calculate); } } }
 
-    public string NumberOfDwellingUnits { get => numberOfDwellingUnits; set { if (SetProperty(ref numberOfDwellingUnits, value ?? string.Empty, StringTable.CachedString7548())) { CalculateDwellingUnitDensity(); PersistPreservedValues(SubdivisionComplianceDialogAction.Calculate); } } }
-    public string Density { get => density; set => SetProperty(ref density, value ?? string.Empty, StringTable.CachedString7551()); }
-    public string Regulation { get => regulation; set => SetProperty(ref regulation, value ?? string.Empty, StringTable.CachedString7553()); }
+    public string NumberOfDwellingUnits { get => numberOfDwellingUnits; set { if (SetProperty(ref numberOfDwellingUnits, value ?? string.Empty)) { CalculateDwellingUnitDensity(); PersistPreservedValues(SubdivisionComplianceDialogAction.Calculate); } } }
+    public string Density { get => density; set => SetProperty(ref density, value ?? string.Empty); }
+    public string Regulation { get => regulation; set => SetProperty(ref regulation, value ?? string.Empty); }
 
-    public string InterconnectingRoad { get => interconnectingRoad; set => SetProperty(ref interconnectingRoad, value ?? string.Empty, StringTable.CachedString7558()); }
+    public string InterconnectingRoad { get => interconnectingRoad; set => SetProperty(ref interconnectingRoad, value ?? string.Empty); }
 
-    public string MajorRoad { get => majorRoad; set => SetProperty(ref majorRoad, value ?? string.Empty, StringTable.CachedString7560()); }
-    public string MinorRoad { get => minorRoad; set => SetProperty(ref minorRoad, value ?? string.Empty, StringTable.CachedString7562()); }
-    public string Alley { get => alley; set => SetProperty(ref alley, value ?? string.Empty, StringTable.CachedString1006()); }
+    public string MajorRoad { get => majorRoad; set => SetProperty(ref majorRoad, value ?? string.Empty); }
+    public string MinorRoad { get => minorRoad; set => SetProperty(ref minorRoad, value ?? string.Empty); }
+    public string Alley { get => alley; set => SetProperty(ref alley, value ?? string.Empty); }
 
-    public string MaxBlockNoAlley { get => maxBlockNoAlley; set => SetProperty(ref maxBlockNoAlley, value ?? string.Empty, StringTable.CachedString7567()); }
-    public string MaxBlockWithAlley { get => maxBlockWithAlley; set => SetProperty(ref maxBlockWithAlley, value ?? string.Empty, StringTable.CachedString7569()); }
-    public string MaxRowHouse { get => maxRowHouse; set => SetProperty(ref maxRowHouse, value ?? string.Empty, StringTable.CachedString7571()); }
-    public string MaxAlleyLength { get => maxAlleyLength; set => SetProperty(ref maxAlleyLength, value ?? string.Empty, StringTable.CachedString7573()); }
-    public string RequiredParks { get => requiredParks; set => SetProperty(ref requiredParks, value ?? string.Empty, StringTable.CachedString7576()); }
+    public string MaxBlockNoAlley { get => maxBlockNoAlley; set => SetProperty(ref maxBlockNoAlley, value ?? string.Empty); }
+    public string MaxBlockWithAlley { get => maxBlockWithAlley; set => SetProperty(ref maxBlockWithAlley, value ?? string.Empty); }
+    public string MaxRowHouse { get => maxRowHouse; set => SetProperty(ref maxRowHouse, value ?? string.Empty); }
+    public string MaxAlleyLength { get => maxAlleyLength; set => SetProperty(ref maxAlleyLength, value ?? string.Empty); }
+    public string RequiredParks { get => requiredParks; set => SetProperty(ref requiredParks, value ?? string.Empty); }
 
-    public string RequiredParksPercent { get => requiredParksPercent; set => SetProperty(ref requiredParksPercent, value ?? string.Empty, StringTable.CachedString7577()); }
-    public string RequiredCommunity { get => requiredCommunity; set => SetProperty(ref requiredCommunity, value ?? string.Empty, StringTable.CachedString7579()); }
+    public string RequiredParksPercent { get => requiredParksPercent; set => SetProperty(ref requiredParksPercent, value ?? string.Empty); }
+    public string RequiredCommunity { get => requiredCommunity; set => SetProperty(ref requiredCommunity, value ?? string.Empty); }
 
-    public string RequiredCommunityPercent { get => requiredCommunityPercent; set => SetProperty(ref requiredCommunityPercent, value ?? string.Empty, StringTable.CachedString7580()); }
-    public string RequiredOpenSpace { get => requiredOpenSpace; set => SetProperty(ref requiredOpenSpace, value ?? string.Empty, StringTable.CachedString7582()); }
+    public string RequiredCommunityPercent { get => requiredCommunityPercent; set => SetProperty(ref requiredCommunityPercent, value ?? string.Empty); }
+    public string RequiredOpenSpace { get => requiredOpenSpace; set => SetProperty(ref requiredOpenSpace, value ?? string.Empty); }
 
-    public string RequiredOpenSpacePercent { get => requiredOpenSpacePercent; set => SetProperty(ref requiredOpenSpacePercent, value ?? string.Empty, StringTable.CachedString7583()); }
-    public string RequiredRoads { get => requiredRoads; set => SetProperty(ref requiredRoads, value ?? string.Empty, StringTable.CachedString7585()); }
+    public string RequiredOpenSpacePercent { get => requiredOpenSpacePercent; set => SetProperty(ref requiredOpenSpacePercent, value ?? string.Empty); }
+    public string RequiredRoads { get => requiredRoads; set => SetProperty(ref requiredRoads, value ?? string.Empty); }
 
-    public string RequiredRoadsPercent { get => requiredRoadsPercent; set => SetProperty(ref requiredRoadsPercent, value ?? string.Empty, StringTable.CachedString7586()); }
-    public string RequiredTotal { get => requiredTotal; set => SetProperty(ref requiredTotal, value ?? string.Empty, StringTable.CachedString7588()); }
+    public string RequiredRoadsPercent { get => requiredRoadsPercent; set => SetProperty(ref requiredRoadsPercent, value ?? string.Empty); }
+    public string RequiredTotal { get => requiredTotal; set => SetProperty(ref requiredTotal, value ?? string.Empty); }
 
-    public string RequiredTotalPercent { get => requiredTotalPercent; set => SetProperty(ref requiredTotalPercent, value ?? string.Empty, StringTable.CachedString7589()); }
-    public string RequiredSaleable { get => requiredSaleable; set => SetProperty(ref requiredSaleable, value ?? string.Empty, StringTable.CachedString7591()); }
+    public string RequiredTotalPercent { get => requiredTotalPercent; set => SetProperty(ref requiredTotalPercent, value ?? string.Empty); }
+    public string RequiredSaleable { get => requiredSaleable; set => SetProperty(ref requiredSaleable, value ?? string.Empty); }
 
-    public string RequiredSaleablePercent { get => requiredSaleablePercent; set => SetProperty(ref requiredSaleablePercent, value ?? string.Empty, StringTable.CachedString7592()); }
-    public string ActualRoadLot { get => actualRoadLot; set => SetProperty(ref actualRoadLot, value ?? string.Empty, StringTable.CachedString7597()); }
-    public string ActualAlley { get => actualAlley; set => SetProperty(ref actualAlley, value ?? string.Empty, StringTable.CachedString7599()); }
-    public string ActualNonSaleable { get => actualNonSaleable; set => SetProperty(ref actualNonSaleable, value ?? string.Empty, StringTable.CachedString7601()); }
-    public string ComplianceStatus { get => complianceStatus; set => SetProperty(ref complianceStatus, value ?? string.Empty, StringTable.CachedString7608()); }
-    public string Difference { get => difference; set => SetProperty(ref difference, value ?? string.Empty, StringTable.CachedString3392()); }
+    public string RequiredSaleablePercent { get => requiredSaleablePercent; set => SetProperty(ref requiredSaleablePercent, value ?? string.Empty); }
+    public string ActualRoadLot { get => actualRoadLot; set => SetProperty(ref actualRoadLot, value ?? string.Empty); }
+    public string ActualAlley { get => actualAlley; set => SetProperty(ref actualAlley, value ?? string.Empty); }
+    public string ActualNonSaleable { get => actualNonSaleable; set => SetProperty(ref actualNonSaleable, value ?? string.Empty); }
+    public string ComplianceStatus { get => complianceStatus; set => SetProperty(ref complianceStatus, value ?? string.Empty); }
+    public string Difference { get => difference; set => SetProperty(ref difference, value ?? string.Empty); }
 
     private void RestorePreservedValues()
     {
@@ -284,8 +283,8 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
 
     private void RaiseDivisionPropertiesChanged()
     {
-        OnPropertyChanged(StringTable.CachedString7542());
-        OnPropertyChanged(StringTable.CachedString7545());
+        OnPropertyChanged(nameof(IsNumberOfLotsEnabled));
+        OnPropertyChanged(nameof(IsAverageLotSizeEnabled));
         RecalculateLotCount();
     }
 
@@ -321,7 +320,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
             parksPercent);
         // The derived count carries a suffix, which GetRequestedLotCount removes before parsing.
         numberOfLots = $"{lotCount}{StringTable.CachedString23450()}";
-        OnPropertyChanged(StringTable.CachedString7543());
+        OnPropertyChanged(nameof(NumberOfLots));
         CalculateDwellingUnitDensity();
     }
 
@@ -353,7 +352,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
         if (!string.IsNullOrWhiteSpace(classifiedType) && SelectedHousingType != classifiedType)
         {
             selectedHousingType = classifiedType;
-            OnPropertyChanged(StringTable.CachedString7534());
+            OnPropertyChanged(nameof(SelectedHousingType));
             PopulateStandardCompliance();
         }
     }
