@@ -17,8 +17,8 @@ internal static class TextWidthFactorCommand
     public static string EnterValidPositiveWidthFactorPrompt() => nameof(EnterValidPositiveWidthFactorPrompt);
     public static string EntityIsNotText() => nameof(EntityIsNotText);
     public static string UseCommandLineSelectionHint() => nameof(UseCommandLineSelectionHint);
-    public static string AllLayers() => nameof(AllLayers);
-    public static string AllStyles() => nameof(AllStyles);
+    public static string AllLayers() => global::Localization.StringTable.ChangeTextWidthAllVisibleLayers();
+    public static string AllStyles() => global::Localization.StringTable.ChangeTextWidthAllTextStyles();
 }
 
 /// <summary>
