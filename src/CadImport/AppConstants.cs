@@ -6,9 +6,9 @@ namespace GalriNor.App;
 /// </summary>
 public static class AppConstants
 {
-    public const string RootLayerName = "0";
-    public const string DefaultLayerColor = "White";
-    public const string DefaultLayerLineType = "Continuous";
+    public static string RootLayerName => global::Localization.StringTable.n();
+    public static string DefaultLayerColor => global::Localization.StringTable.CHW();
+    public static string DefaultLayerLineType => global::Localization.StringTable.bHv();
     public const string LayerPrefix = "Layer";
     public const string SettingsFileName = "settings.json";
     public const string DefaultPlotStyleName = PlatformLaunchers.PlotStyleManager2.DefaultCtbFileName;
