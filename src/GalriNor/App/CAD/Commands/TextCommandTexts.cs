@@ -17,8 +17,8 @@ internal static class TextWidthFactorCommand
     public static string EnterValidPositiveWidthFactorPrompt() => nameof(EnterValidPositiveWidthFactorPrompt);
     public static string EntityIsNotText() => nameof(EntityIsNotText);
     public static string UseCommandLineSelectionHint() => nameof(UseCommandLineSelectionHint);
-    public static string AllLayers() => nameof(AllLayers);
-    public static string AllStyles() => nameof(AllStyles);
+    public static string AllLayers() => Localization.StringTable.ChangeTextWidthAllVisibleLayers();
+    public static string AllStyles() => Localization.StringTable.ChangeTextWidthAllTextStyles();
 }
 
 /// <summary>
