@@ -7,7 +7,7 @@ namespace GalriNor.App.Models.Editing;
 public static class SurveyDiagramTemplate
 {
     public const string ResultantLot = "ResultantLot";
-    public const string ResultantCadEntities = "Rescale";
+    public static string ResultantCadEntities => global::Localization.StringTable.Cns();
     public const string ResultantColorRgb = "#FF0000";
     public const string ResultantTextColorRgb = "#FF0000";
 
