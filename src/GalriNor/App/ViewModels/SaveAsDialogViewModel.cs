@@ -258,7 +258,7 @@ public sealed class SaveAsDialogViewModel : ViewModelBase
         }
 
         string extension = GetExtension(SelectedFileType);
-        if (extension.Length > 0 && !name.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
+        if (extension.Length > 0 && !Path.HasExtension(name))
             name += extension;
 
         result = new SaveAsDialogResult(Path.Combine(CurrentFolder, name), SelectedFileType?.Kind ?? default);
