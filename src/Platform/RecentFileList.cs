@@ -130,7 +130,7 @@ public sealed class RecentFileList
             return false;
         }
 
-        return Path.GetExtension(normalized).Equals(StringTable.bdS(), StringComparison.OrdinalIgnoreCase);
+        return Path.ChangeExtension(normalized, StringTable.bdS()).Equals(normalized, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool TryNormalizeRawPath(string? path, out string normalized)

@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalriNor.App.CAD.Entities;
+using GalriNor.App.Models;
 using GalriNor.App.Services.Commands;
 using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
@@ -81,11 +82,12 @@ public class DrawingFileTests
 
     /// <summary>
     /// The four-entity DXF with an ARC on LOTS and a LEADER on NOTES added, opened through the
-    /// Import DWG/DXF dialog in Open mode and saved with SAVE into a new project: the saved project
-    /// opens again in a fresh window with all six entities, same geometry and layers.
+    /// Import DWG/DXF dialog in Open mode and saved with SAVE into a new project: a fresh main
+    /// window lists the saved drawing in its Recent Files menu, and choosing that entry opens it
+    /// with all six entities, same geometry and layers.
     /// </summary>
     [AvaloniaFact]
-    public async Task SavedDrawingReopensWithItsEntitiesAndLayers()
+    public async Task SavedDrawingReopensFromRecentFilesWithItsEntitiesAndLayers()
     {
         using var home = new UserFolderScope();
         string source = Path.Combine(home.Root, "site.dxf");
@@ -100,10 +102,18 @@ public class DrawingFileTests
 
         string saved = Assert.Single(Directory.GetFiles(Path.Combine(home.Root, "Job")));
         var reopened = new MainWindowViewModel(null, null, null, null, null, null, null);
-        Assert.True(await (Task<bool>)typeof(MainWindowViewModel)
-            .GetMethod("CheckFileAccessAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(reopened, [saved])!);
+        var window = new MainWindow { DataContext = reopened };
+        window.Show();
+        await Settle();
+        MenuItem recentFiles = window.GetVisualDescendants().OfType<MenuItem>().Single(item => item.Name == "RecentFilesMenu");
+        recentFiles.Open();
+        await Settle();
+        MenuItem entry = recentFiles.Items.OfType<MenuItem>().Single(item => item.CommandParameter is RecentFileItem file && file.FilePath == saved);
+        entry.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Settle(() => reopened.Engine.Entities.Count > 0);
         Assert.Equal(6, opened.Count);
         Assert.Equal(opened, reopened.Engine.Entities.Select(Describe).Order());
+        window.Hide();
     }
 
     /// <summary>
