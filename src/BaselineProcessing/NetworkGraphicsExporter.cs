@@ -84,7 +84,7 @@ public sealed class NetworkGraphicsExporter
         using var subtitlePaint = TextPaint(StringTable.cXb(), 15, false);
         using var metadataPaint = TextPaint(StringTable.cXC(), 13, false);
         using var panelPaint = new SKPaint { Color = Color(StringTable.cXc()), IsAntialias = true };
-        using var borderPaint = new SKPaint { Color = Color(StringTable.cXD()), IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 1.4f };
+        using var borderPaint = new SKPaint { Color = Color(StringTable.cXD(), SKColors.Black), IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 1.4f };
 
         canvas.DrawText(title, 36, 48, titlePaint);
         canvas.DrawText(subtitle, 36, 76, subtitlePaint);
@@ -334,23 +334,23 @@ public sealed class NetworkGraphicsExporter
 
     private static SKPaint TextPaint(string color, float strokeWidth)
     {
-        return new SKPaint { Color = Color(color), IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = strokeWidth };
+        return new SKPaint { Color = Color(color, SKColors.Black), IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = strokeWidth };
     }
 
     private static SKPaint TextPaint(string color, float textSize, bool bold)
     {
         return new SKPaint
         {
-            Color = Color(color),
+            Color = Color(color, SKColors.Black),
             IsAntialias = true,
             Typeface = FontManager.Shared.GetTypeface(StringTable.Be(), bold ? StringTable.biI() : StringTable.biJ()),
             TextSize = textSize
         };
     }
 
-    private static SKColor Color(string value)
+    private static SKColor Color(string value, SKColor fallback = default)
     {
-        return SKColor.TryParse(value, out SKColor color) ? color : default;
+        return SKColor.TryParse(value, out SKColor color) ? color : fallback;
     }
 
     private static string GetVectorColor(string solutionStatus)
