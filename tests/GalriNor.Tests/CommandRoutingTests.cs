@@ -99,6 +99,48 @@ public class CommandRoutingTests
         window.Hide();
     }
 
+    /// <summary>
+    /// The title technical description command, named only by its handler, typed into the main
+    /// window's command line: the dispatcher resolves it and, unlicensed, the licence gate refuses
+    /// it with its message and the licence dialog, and the run is recorded as refused.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TypedTitleTechDescCommandReachesTheLicenceGate()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        const string name = "SCA.RunTitleTechDesc";
+        Assert.True(AppCommandFactory.CreateCommandDispatcher().TryResolve(name, out CadCommandInfo command));
+        Assert.Equal(CadCommandHandlerKind.LegacyPlaceholder, command.HandlerKind);
+        await CloseReminders(window);
+
+        TextBox commandBox = window.GetVisualDescendants().OfType<TextBox>().First(box => box.Name == "DockedCommandBox");
+        commandBox.Focus();
+        window.KeyTextInput(name);
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        for (int wait = 0; wait < 100 && !window.OwnedWindows.OfType<StandaloneLicenseDialog>().Any(); wait++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.StartsWith(command.Name, viewModel.StatusText);
+        Assert.Single(window.OwnedWindows.OfType<StandaloneLicenseDialog>()).Close();
+        for (int wait = 0; wait < 100 && viewModel.CommandLine.ExecutedCommands.All(item => item.ResolvedCommand != command.Name); wait++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        var refused = Assert.Single(viewModel.CommandLine.ExecutedCommands, item => item.ResolvedCommand == command.Name);
+        Assert.False(refused.Succeeded);
+        Assert.Equal(StringTable.efF(), refused.Result);
+        window.Hide();
+    }
+
     private static async Task CloseReminders(Window window)
     {
         for (int quiet = 0; quiet < 10; quiet++)

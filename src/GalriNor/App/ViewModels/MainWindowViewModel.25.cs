@@ -330,6 +330,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             ShowBdryEncoderAsync = StartBoundaryEncoderAsync,
             ShowSideshotEncoderAsync = RunSideshotEncoderAsync,
             ShowTechDescBoundaryAsync = StartBoundaryTdAsync,
+            ShowTitleTechDescAsync = RunTitleTechDescAsync,
             ShowLotDescriptionAsync = GenerateLotDescriptionAsync,
             ShowReportLdcAsync = ExportLdcReportAsync,
             ShowLotReportComplexResultantAsync = GenerateLotReportResultantAsync,

@@ -208,6 +208,7 @@ public sealed class AppCommandContext
     public required Func<Task> ShowBdryEncoderAsync { get; init; }
     public required Func<Task> ShowSideshotEncoderAsync { get; init; }
     public required Func<Task> ShowTechDescBoundaryAsync { get; init; }
+    public required Func<Task> ShowTitleTechDescAsync { get; init; }
     public required Func<Task> ShowLotDescriptionAsync { get; init; }
     public required Func<Task> ShowReportLdcAsync { get; init; }
     public required Func<Task> ShowLotReportComplexResultantAsync { get; init; }

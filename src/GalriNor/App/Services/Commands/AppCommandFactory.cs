@@ -377,6 +377,7 @@ public static class AppCommandFactory
                     return Task.CompletedTask;
                 }, [StringTable.RetrieveCustomDataAlias()]),
                 new SimpleCallbackCommand(StringTable.TechDescBoundaryName(), context => context.ShowTechDescBoundaryAsync(), [StringTable.TechDescBoundaryAlias()]),
+                new SimpleCallbackCommand("SCA.RunTitleTechDesc", context => context.ShowTitleTechDescAsync(), []),
                 new SimpleCallbackCommand(StringTable.TraverseEditorName(), context => context.ShowTraverseEditorAsync(), []),
                 new SimpleCallbackCommand(StringTable.ExportTraverseReportName(), context => context.ShowExportTraverseReportAsync(), [StringTable.GetString16862()]),
                 new SimpleCallbackCommand(StringTable.ExportSettingOutReportName(), context => context.ShowExportSettingOutReportAsync(), [StringTable.GetString16863()]),
