@@ -12,7 +12,7 @@ using GalriNor.App.Models.Survey;
 namespace Subdivision;
 
 /// <summary>
-/// The narrative technical description: for each parcel (closed polyline) of the drawing, one
+/// The narrative technical description: for each lot (closed polyline with lot info), one
 /// paragraph that lists its courses from corner 1 by bearing and distance back to corner 1 and
 /// gives its area, under the plan details of the request and above the signatories.
 /// The two sidecar groups name the value lists of the drawing that are printed with the heading.
@@ -38,7 +38,7 @@ public sealed class ColorPalette
             return NarrativeTechnicalDescriptionExportResult.CreateFailure(NoOutputFile);
         }
 
-        List<ScPolyline> parcels = SurveyReportDocument.Parcels(drawing.Entities).ToList();
+        List<ScPolyline> parcels = SurveyReportDocument.Parcels(drawing.Entities).Where(parcel => ParcelImport.LotInfoBuilder.TryReadLotInfo(parcel, out _)).ToList();
         if (parcels.Count == 0)
         {
             return NarrativeTechnicalDescriptionExportResult.CreateFailure(NoParcel);
@@ -63,11 +63,10 @@ public sealed class ColorPalette
         AddIfPresent(document, request.ApprovedDate);
         AddIfPresent(document, request.SelectedBlock);
 
-        int parcelNumber = 0;
         foreach (ScPolyline parcel in parcels)
         {
-            parcelNumber++;
-            document.Paragraph(parcelNumber.ToString(CultureInfo.InvariantCulture), bold: true);
+            ParcelImport.LotInfoBuilder.TryReadLotInfo(parcel, out var lotInfo);
+            document.Paragraph(lotInfo.LotNumber, bold: true);
             document.Paragraph(Narrative(parcel));
         }
 
