@@ -77,7 +77,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             : await this.PickOneProcessWorkflowTitleTdSaveFileAsync(activeDocument.DrawingName + ".txt");
         if (string.IsNullOrWhiteSpace(outputPath))
         {
-            return OneProcessWorkflowTitleTechDescActionResult.Failure("Title technical description export was cancelled.");
+            return OneProcessWorkflowTitleTechDescActionResult.Failure(StringTable.Fkw());
         }
         OneProcessWorkflowTitleTechDescActionResult actionResult = new ProcessWorkflowRunner().ExportCallsToFile(activeDocument.NodSidecarData, courses, outputPath);
         this.CommandLineService.Record(actionResult.Message);

@@ -10,16 +10,16 @@ namespace GalriNor.App.ViewModels;
 public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
 {
     // Status texts of the action router and the title OCR toolbar.
-    private const string CoreUnknownActionText = "Unknown action";
-    private const string CoreActionFailedSeparatorText = " failed: ";
-    private const string CoreOpenTitleOcrFileUnavailableStatusPrefix = "Opening title OCR files is not available: ";
-    private const string CoreOpenTitleOcrFilesUnavailableStatusText = "Pasting title OCR images is not available.";
-    private const string CoreAddedStatusPrefix = "Added ";
-    private const string CoreImageSingularSuffix = " image(s). ";
-    private const string CoreToolbarPasteNoChangeText = "No images were added.";
-    private const string CorePickTitleOcrImagesUnavailableStatusText = "Choosing title OCR images is not available.";
-    private const string CoreDrawTitleParcelUnavailableStatusText = "Drawing the title parcel is not available.";
-    private const string CoreTitleOcrResetStatusText = "Title OCR results were cleared.";
+    private const string CoreUnknownActionText = nameof(CoreUnknownActionText);
+    private const string CoreActionFailedSeparatorText = nameof(CoreActionFailedSeparatorText);
+    private const string CoreOpenTitleOcrFileUnavailableStatusPrefix = nameof(CoreOpenTitleOcrFileUnavailableStatusPrefix);
+    private const string CoreOpenTitleOcrFilesUnavailableStatusText = nameof(CoreOpenTitleOcrFilesUnavailableStatusText);
+    private const string CoreAddedStatusPrefix = nameof(CoreAddedStatusPrefix);
+    private const string CoreImageSingularSuffix = nameof(CoreImageSingularSuffix);
+    private const string CoreToolbarPasteNoChangeText = nameof(CoreToolbarPasteNoChangeText);
+    private const string CorePickTitleOcrImagesUnavailableStatusText = nameof(CorePickTitleOcrImagesUnavailableStatusText);
+    private const string CoreDrawTitleParcelUnavailableStatusText = nameof(CoreDrawTitleParcelUnavailableStatusText);
+    private const string CoreTitleOcrResetStatusText = nameof(CoreTitleOcrResetStatusText);
 
     /// <summary>
     /// The adjoining rows the current title technical description gives: one per row with a From

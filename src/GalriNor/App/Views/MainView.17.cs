@@ -63,7 +63,7 @@ public partial class MainView : UserControl
         if (IsMobileEnvironment())
         {
             ParcelCalculatorPanel panel = new() { DataContext = viewModel };
-            return await ShowControlDialogWhenVisible<ParcelCalculatorResult?>("Parcel Calculator", panel,
+            return await ShowControlDialogWhenVisible<ParcelCalculatorResult?>(nameof(ParcelCalculatorDialog), panel,
                 handler => viewModel.RequestClose += handler,
                 handler => viewModel.RequestClose -= handler,
                 null, true, true, false, false);
