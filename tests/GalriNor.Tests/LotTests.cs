@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalriNor.App.CAD.Entities;
+using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Commands;
 using GalriNor.App.ViewModels;
@@ -141,6 +142,37 @@ public class LotTests
         await (Task)titleTd.Invoke(vm, null)!;
         Assert.Equal(2, shown);
         Assert.Equal(["1", "2", "3", "4", "1"], reopened);
+    }
+
+    /// <summary>
+    /// Partition by area 250 of lot 1 (30x20), its dialog answered through the view model: the lot
+    /// is picked inside the part to cut off, near its lower-left corner, and the line direction
+    /// along its base; the line drawn runs at y = 25/3 across the lot, leaving 250 below it.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task PartitionByAreaCutsTheAreaOffOnThePickedSide()
+    {
+        using var home = new UserFolderScope();
+        var vm = new MainWindowViewModel(null, null, null, null, null, null, null);
+        await MakeLots(vm);
+        vm.ShowPartitionDialogAsync = dialog =>
+        {
+            var closed = new TaskCompletionSource<PartitionDialogResult?>();
+            dialog.RequestClose += result => closed.TrySetResult(result);
+            dialog.MainAreaText = "250";
+            dialog.ApplyCommand.Execute(null);
+            return closed.Task;
+        };
+        await vm.StartPartitionAsync();
+        foreach (string pick in new[] { "5,5", "0,0", "30,0", "15,4" })
+        {
+            vm.CommandManager.SubmitInput(pick);
+        }
+
+        ScLine cut = Assert.Single(vm.Engine.Entities.OfType<ScLine>());
+        Assert.Equal((0d, 30d), (Math.Min(cut.Start.PreciseX, cut.End.PreciseX), Math.Max(cut.Start.PreciseX, cut.End.PreciseX)));
+        Assert.Equal(250d, 30 * cut.Start.PreciseY, 3);
+        Assert.Equal(250d, 30 * cut.End.PreciseY, 3);
     }
 
     private static async Task MakeLots(MainWindowViewModel vm)
