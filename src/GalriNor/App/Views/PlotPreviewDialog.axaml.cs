@@ -1,5 +1,10 @@
+using System.IO;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
+using GalriNor.App.ViewModels;
+using SkiaSharp;
+using Workflows;
 
 namespace GalriNor.App.Views;
 
@@ -10,6 +15,30 @@ public partial class PlotPreviewDialog : UserControl
     public PlotPreviewDialog()
     {
         InitializeComponent();
+        DataContextChanged += (_, _) => RenderPreview();
+    }
+
+    /// <summary>
+    /// Draws the view model's drawing under its plot settings with the plot preview renderer and
+    /// shows the picture.
+    /// </summary>
+    private void RenderPreview()
+    {
+        if (DataContext is not PlotPreviewDialogViewModel viewModel)
+        {
+            PreviewImage.Source = null;
+            return;
+        }
+
+        using var bitmap = new SKBitmap(580, 440);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            new PlotRenderer().Plot(canvas, viewModel.Engine, viewModel.Settings, new SKSize(bitmap.Width, bitmap.Height));
+        }
+
+        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        using var stream = new MemoryStream(png.ToArray());
+        PreviewImage.Source = new Bitmap(stream);
     }
 
     /// <summary>
