@@ -133,7 +133,7 @@ public class DrawingFileTests
         Window plotWindow = window.OwnedWindows.Single(owned => owned.Content is PlotDialog);
         ((PlotDialogViewModel)((Control)plotWindow.Content!).DataContext!).OkCommand.Execute(null);
         await Settle();
-        SaveAsDialogContent picker = window.GetVisualDescendants().OfType<SaveAsDialogContent>().Single();
+        SaveAsDialogContent picker = plotWindow.GetVisualDescendants().OfType<SaveAsDialogContent>().Single();
         ((SaveAsDialogViewModel)picker.DataContext!).SetFolderFromPicker(home.Root, home.Root);
         picker.GetVisualDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Settle(() => window.OwnedWindows.Count > 1);
@@ -164,10 +164,10 @@ public class DrawingFileTests
         return Task.FromResult(result!);
     }
 
-    private static AppCommandContext Commands(MainWindowViewModel viewModel) => (AppCommandContext)typeof(MainWindowViewModel)
+    internal static AppCommandContext Commands(MainWindowViewModel viewModel) => (AppCommandContext)typeof(MainWindowViewModel)
         .GetMethod("BuildCommandContext", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, [false])!;
 
-    private static async Task Settle(Func<bool>? done = null)
+    internal static async Task Settle(Func<bool>? done = null)
     {
         for (int pass = 0; pass < 20 || (done?.Invoke() == false && pass < 500); pass++)
         {

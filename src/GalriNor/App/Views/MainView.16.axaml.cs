@@ -106,7 +106,7 @@ namespace GalriNor.App.Views
             // result is logged whether or not a path came back.
             if (!IsMobileEnvironment())
             {
-                var selectedPath = await CustomPickerPanelHost.SaveFileAsync(this, DialogTitle, suggestedFileName, initialFolder, FileTypes, DefaultFileType, OkButtonText, 760, 560);
+                var selectedPath = await CustomPickerPanelHost.SaveFileAsync(savePickerHost ?? this, DialogTitle, suggestedFileName, initialFolder, FileTypes, DefaultFileType, OkButtonText, 760, 560);
 
                 AppLogger.WriteLog($"[SaveAsDialog result] kind={DialogTitle}, filePath={selectedPath ?? "null"}");
                 return selectedPath;

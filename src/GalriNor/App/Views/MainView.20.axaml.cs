@@ -13,6 +13,12 @@ using Workflows;
 namespace GalriNor.App.Views;
 public partial class MainView : UserControl
 {
+    /// <summary>
+    /// The open desktop plot window's content: a modal window keeps the main window from taking
+    /// input, so the save picker its OK asks for is hosted there.
+    /// </summary>
+    private Control? savePickerHost;
+
     private async Task<PasteSurfaceDialogResult?> ShowPasteSurfaceDialog(PasteSurfaceDialogViewModel dialogViewModel)
     {
         if (IsMobileEnvironment())
@@ -140,12 +146,14 @@ public partial class MainView : UserControl
                 }
 
                 dialogViewModel.RequestClose += OnRequestClose;
+                savePickerHost = plotDialog;
                 try
                 {
                     await standaloneDialog.ShowDialog<bool?>(DialogOwner);
                 }
                 finally
                 {
+                    savePickerHost = null;
                     // Unsubscribing in finally keeps a closed window from staying subscribed to
                     // the view model, which is reused on the next pass.
                     dialogViewModel.RequestClose -= OnRequestClose;
