@@ -65,9 +65,9 @@ public sealed class ObjectPropertyRow : INotifyPropertyChanged
         EditorType = editorType;
         PropertyType = propertyType ?? typeof(string);
 
-        // Only checkbox rows parse the initial text into a boolean; other editor types leave
-        // BooleanValue false.
-        if (editorType == ObjectPropertyEditorType.CheckBox)
+        // Only checkbox and boolean rows parse the initial text into a boolean; other editor
+        // types leave BooleanValue false.
+        if (editorType is ObjectPropertyEditorType.CheckBox or ObjectPropertyEditorType.Boolean)
         {
             _booleanValue = ParseBooleanValue(value);
         }
@@ -96,15 +96,15 @@ public sealed class ObjectPropertyRow : INotifyPropertyChanged
     /// </summary>
     public bool IsEditable { get => ApplyValue is not null; }
 
-    public bool IsPicker { get => IsEditable && EditorType is ObjectPropertyEditorType.Picker or ObjectPropertyEditorType.LineTypePicker or ObjectPropertyEditorType.ScalePicker; }
+    public bool IsPicker { get => IsEditable && EditorType is ObjectPropertyEditorType.Picker or ObjectPropertyEditorType.LineTypePicker or ObjectPropertyEditorType.ScalePicker or ObjectPropertyEditorType.List or ObjectPropertyEditorType.EditableList; }
 
-    public bool IsTextEditor { get => IsEditable && EditorType is ObjectPropertyEditorType.Text or ObjectPropertyEditorType.Integer; }
+    public bool IsTextEditor { get => IsEditable && EditorType is ObjectPropertyEditorType.Text or ObjectPropertyEditorType.Integer or ObjectPropertyEditorType.Decimal; }
 
-    public bool IsCheckBoxEditor { get => IsEditable && EditorType == ObjectPropertyEditorType.CheckBox; }
+    public bool IsCheckBoxEditor { get => IsEditable && EditorType is ObjectPropertyEditorType.CheckBox or ObjectPropertyEditorType.Boolean; }
 
     public bool IsColorEditor { get => IsEditable && EditorType == ObjectPropertyEditorType.Color; }
 
-    public bool IsLayerEditor { get => IsEditable && EditorType == ObjectPropertyEditorType.LayerPicker; }
+    public bool IsLayerEditor { get => IsEditable && EditorType is ObjectPropertyEditorType.LayerPicker or ObjectPropertyEditorType.LayerList; }
 
     public bool IsNumericEditor { get => IsEditable && EditorType == ObjectPropertyEditorType.Numeric; }
 
@@ -221,8 +221,8 @@ public sealed class ObjectPropertyRow : INotifyPropertyChanged
     /// </summary>
     public bool TryCommitEdit()
     {
-        // Only text and integer rows commit through this path; checkbox and picker rows apply as
-        // soon as they change.
+        // Only text, integer and decimal rows commit through this path; checkbox and picker rows
+        // apply as soon as they change.
         if (!IsTextEditor)
         {
             return false;
