@@ -20,6 +20,8 @@ public partial class MapDataDownloadDialog : Window
         InitializeComponent();
         DataContext = vm;
         PanelHost.Content = new MapDataDownloadPanel(vm);
+        // The panel's own buttons close through its RequestClose, which this window answers.
+        ((MapDataDownloadPanel)PanelHost.Content).RequestClose += Close;
     }
 
     private MapDataDownloadDialogViewModel? ViewModel => DataContext as MapDataDownloadDialogViewModel;
