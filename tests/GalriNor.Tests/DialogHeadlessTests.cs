@@ -5,11 +5,13 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using GalriNor.App.CAD.Entities;
 using GalriNor.App.Models;
 using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
 using Localization;
 using Xunit;
+using static GalriNor.Tests.DrawingFileTests;
 
 namespace GalriNor.Tests;
 
@@ -116,5 +118,93 @@ public class DialogHeadlessTests
         Assert.True(shown.IsCompletedSuccessfully);
         Assert.False(box.IsVisible);
         window.Hide();
+    }
+
+    /// <summary>
+    /// PLOT on a drawn line, answered in its windows: the plot window's OK button asks for the
+    /// PDF's name in a picker over the plot window, and the name typed there with Save writes the
+    /// PDF.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task PlotWindowOkWritesThePdfUnderTheTypedName()
+    {
+        using var home = new UserFolderScope();
+        var (viewModel, window) = await MainWindowWithLine();
+        Task plot = Commands(viewModel).ShowPlotDialogAsync();
+        await Settle();
+        Window plotWindow = window.OwnedWindows.Single(owned => owned.Content is PlotDialog);
+
+        Click(plotWindow, ButtonWithText(plotWindow, "OK"));
+        await Settle();
+        SaveAsDialogContent picker = plotWindow.GetVisualDescendants().OfType<SaveAsDialogContent>().Single();
+        var pickerModel = (SaveAsDialogViewModel)picker.DataContext!;
+        pickerModel.SetFolderFromPicker(home.Root, home.Root);
+        TypeInto(plotWindow, picker.GetVisualDescendants().OfType<TextBox>().First(box => box.Text == pickerModel.FileName), "site plan");
+        Click(plotWindow, picker.GetVisualDescendants().OfType<Button>().First(button => button.IsDefault));
+        await Settle(() => window.OwnedWindows.Count > 1);
+
+        Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(home.Root, "site plan.pdf")));
+        foreach (Window completion in window.OwnedWindows.Where(owned => owned != plotWindow).ToList())
+        {
+            completion.Close();
+        }
+
+        await Settle();
+        Assert.True(plot.IsCompleted);
+        window.Hide();
+    }
+
+    /// <summary>
+    /// OBJECTPROPERTIES on a line picked on the canvas: the properties window lists its Type,
+    /// Layer and StartX rows, and 5.5 typed into StartX with Enter moves the line's start.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task PropertiesWindowListsThePickedLineAndEditsItsStart()
+    {
+        using var home = new UserFolderScope();
+        var (viewModel, window) = await MainWindowWithLine();
+        ScLine line = viewModel.Engine.Entities.OfType<ScLine>().Single();
+        var pick = viewModel.Engine.Viewport.WorldToScreen(new ScPoint(20, 12.5, 0));
+        Control canvas = window.GetVisualDescendants().OfType<GalriNor.App.Services.UI.CadCanvas>().Single();
+        Point at = canvas.TranslatePoint(new Point(pick.X, pick.Y), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Commands(viewModel).ShowObjectProperties();
+        await Settle();
+        ObjectPropertiesWindow properties = window.OwnedWindows.OfType<ObjectPropertiesWindow>().Single();
+
+        Grid Row(string name) => properties.GetVisualDescendants().OfType<Grid>().Single(row => row.Children.OfType<TextBlock>().FirstOrDefault()?.Text == name);
+        Assert.Contains(Row("Type").Children.OfType<TextBlock>(), value => value.Text == "Line" && value.IsEffectivelyVisible);
+        Assert.Equal(line.LayerName, Row("Layer").Children.OfType<ComboBox>().Single(box => box.IsEffectivelyVisible).SelectedItem);
+        TextBox startX = Row("StartX").Children.OfType<TextBox>().Single(box => box.IsEffectivelyVisible);
+        TypeInto(properties, startX, "5.5");
+        properties.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        await Settle();
+
+        Assert.Equal((5.5, 0d, 40d, 25d), (line.Start.PreciseX, line.Start.PreciseY, line.End.PreciseX, line.End.PreciseY));
+        properties.Close();
+        window.Hide();
+    }
+
+    /// <summary>A shown main window, its start-up reminders closed, with a line drawn from 0,0 to
+    /// 40,25 through the line command.</summary>
+    private static async Task<(MainWindowViewModel, MainWindow)> MainWindowWithLine()
+    {
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        await Settle();
+        foreach (Window reminder in window.OwnedWindows.ToList())
+        {
+            reminder.Close();
+        }
+
+        foreach (string input in new[] { StringTable.GetString5323(), "0,0", "40,25", StringTable.GetString16884() })
+        {
+            viewModel.CommandManager.SubmitInput(input);
+        }
+
+        await Settle();
+        return (viewModel, window);
     }
 }
