@@ -16,6 +16,7 @@ using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.ViewModels;
+using Localization;
 
 namespace GalriNor.App.Views;
 
@@ -155,7 +156,29 @@ public partial class MainView : UserControl
 		DataContextChanged += OnViewOpened;
 		SizeChanged += OnRootSizeChanged;
 		cadCanvas.SegmentChanged += ForwardSegmentChanged;
+		// The cursor's drawing point goes to the coordinate readout on every move over the canvas.
+		cadCanvas.PointerMoved += (_, e) =>
+		{
+			Point cursor = e.GetPosition(cadCanvas);
+			if (ViewModel?.Engine is { } engine)
+				ForwardPointPicked(engine.Viewport.ScreenToWorld(cursor.X, cursor.Y));
+		};
 		AddHandler(KeyDownEvent, OnKeyDownAsync, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+		// Presses, moves and releases anywhere in the view reach the view's drag and editor
+		// handling, also those the canvas, the command boxes and buttons handle themselves.
+		AddHandler(PointerPressedEvent, OnCanvasPointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel, true);
+		AddHandler(PointerMovedEvent, OnCanvasPointerMoved, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+		AddHandler(PointerReleasedEvent, OnCanvasPointerReleased, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+		// The keypad's layer tabs and special keys carry the names the keypad code compares with;
+		// its Enter key submits the command line.
+		zoomOutButton.Tag = fitButton.Tag = StringTable.aRK();
+		cancelButton.Tag = panButton.Tag = StringTable.aQS();
+		confirmButton.Tag = windowButton.Tag = StringTable.aRk();
+		keypadEscapeKey.Tag = StringTable.aRo();
+		keypadBackspaceKey.Tag = StringTable.aRn();
+		keypadClearKey.Tag = StringTable.BBo();
+		keypadSpaceKey.Tag = StringTable.BBn();
+		keypadEnterKey.Click += OnCommandLineTextChanged;
 	}
 
 	/// <summary>
