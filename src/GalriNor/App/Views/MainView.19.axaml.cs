@@ -25,10 +25,11 @@ public partial class MainView : UserControl
         // When there is no view model, the browser falls back to Windows project storage.
         IProjectStorageService storageService = ViewModel?.ProjectStorageService ?? new WindowsProjectStorageService();
         DrawingDirectoryBrowserViewModel browserViewModel = new(startDirectory, new ProjectFileBrowser(storageService));
+        // The prompt answers with the new folder's full path; the browser takes the folder's name.
         DrawingDirectoryBrowserContent content = new()
         {
             DataContext = browserViewModel,
-            RequestNewFolderNameAsync = initialName => PromptNewFolderNameAsync(browserViewModel.CurrentFolder, initialName ?? string.Empty)
+            RequestNewFolderNameAsync = async initialName => System.IO.Path.GetFileName(await PromptNewFolderNameAsync(browserViewModel.CurrentFolder, initialName ?? string.Empty))
         };
 
         if (IsMobileEnvironment())
@@ -44,7 +45,10 @@ public partial class MainView : UserControl
                 false);
         }
 
-        return await new DrawingDirectoryBrowserDialog(browserViewModel, initialName => PromptNewFolderNameAsync(browserViewModel.CurrentFolder, initialName ?? string.Empty))
+        // The content above answers the view model's requests while it holds it, from outside
+        // any window here; the dialog's own content answers them instead.
+        content.DataContext = null;
+        return await new DrawingDirectoryBrowserDialog(browserViewModel, async initialName => System.IO.Path.GetFileName(await PromptNewFolderNameAsync(browserViewModel.CurrentFolder, initialName ?? string.Empty)))
             .ShowDialog<DrawingDirectoryBrowserResult>(DialogOwner);
     }
 
