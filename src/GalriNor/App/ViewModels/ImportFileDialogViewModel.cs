@@ -96,7 +96,9 @@ namespace GalriNor.App.ViewModels
         public Func<Task<string?>> RequestOpenTextFilePathAsync { get => _requestOpenTextFilePathAsync; set => _requestOpenTextFilePathAsync = value; }
         public Func<Task<string?>> RequestSaveTextFilePathAsync { get => _requestSaveTextFilePathAsync; set => _requestSaveTextFilePathAsync = value; }
         public Func<Task<ImportFileCloseDecision>> RequestCloseDecisionAsync { get => _requestCloseDecisionAsync; set => _requestCloseDecisionAsync = value; }
-        public IReadOnlyList<ImportFileLotRecord> LotRecords => _lotRecords;
+        // A new array per read: the list is refilled in place, and a list control shown the same
+        // instance again after the change notice would not look at it anew.
+        public IReadOnlyList<ImportFileLotRecord> LotRecords => _lotRecords.ToArray();
 
         public string FilePath { get => _filePath; set => SetProperty(ref _filePath, value ?? string.Empty, nameof(FilePath)); }
         public bool LabelParcelNumber { get => _labelParcelNumber; set => SetProperty(ref _labelParcelNumber, value, nameof(LabelParcelNumber)); }
