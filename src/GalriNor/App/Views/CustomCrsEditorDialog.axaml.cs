@@ -26,7 +26,18 @@ public partial class CustomCrsEditorDialog : Window
 
     public CustomCrsEditorDialog(CustomCoordinateSystemDefinition? seed) : this()
     {
-        DataContext = new CustomCrsEditorViewModel(seed);
+        var viewModel = new CustomCrsEditorViewModel(seed);
+        DataContext = viewModel;
+        // A calibration raises Definition with the same instance and changes the residuals in
+        // place; the bindings are read again so the window shows the computed grid and residuals.
+        viewModel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(CustomCrsEditorViewModel.Definition))
+            {
+                DataContext = null;
+                DataContext = viewModel;
+            }
+        };
     }
 
     private CustomCrsEditorViewModel? ViewModel => DataContext as CustomCrsEditorViewModel;
