@@ -86,7 +86,7 @@ public sealed class DaylightingDialogViewModel : ViewModelBase
         // Select closes the dialog with the current settings so the caller can pick a polyline and
         // reopen the dialog with a selection state; it skips validation because no polyline may be
         // chosen yet.
-        SelectPolylineCommand = new RelayCommand(_ => _requestClose?.Invoke(CreateResult(DaylightingDialogAction.Select, waitForSelection: false)));
+        SelectPolylineCommand = new RelayCommand(_ => _requestClose?.Invoke(CreateResult(DaylightingDialogAction.PickReferencePolyline, waitForSelection: false)));
         AddSlopeCommand = new RelayCommand(_ => AddRow(new DaylightingSlopeRowViewModel(DaylightingSlopeSegmentType.Slope)));
         AddBermCommand = new RelayCommand(_ => AddRow(new DaylightingSlopeRowViewModel(DaylightingSlopeSegmentType.Berm)));
         DeleteRowCommand = new RelayCommand(_ => DeleteSelectedRow(), _ => SelectedSlope is not null);
