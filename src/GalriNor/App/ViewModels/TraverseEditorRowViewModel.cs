@@ -596,7 +596,7 @@ public sealed class UpdateCornerNoLabelsDialogViewModel : ViewModelBase
         TextHeight = GetField(
             initialFields,
             nameof(TextHeight),
-            "0.10 m");
+            "0.10");
 
         SelectedLabelLayer = GetField(
             initialFields,
