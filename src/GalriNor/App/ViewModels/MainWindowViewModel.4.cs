@@ -359,9 +359,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public ICommand SelectSketchStyleCommand => drawPolylineCommand;
     public ICommand SelectSketchSwatchCommand => drawTextCommand;
     public ICommand ToggleSketchFloatBarOrientationCommand => drawCircleCommand;
-    public ICommand SketchpadUndoCommand => sketchpadUndoCommand;
-    public ICommand SketchpadRedoCommand => extendCommand;
-    public ICommand SketchpadClearCommand => offsetCommand;
+    public ICommand SketchpadUndoCommand => extendCommand;
+    public ICommand SketchpadRedoCommand => offsetCommand;
+    public ICommand SketchpadClearCommand => sketchpadUndoCommand;
     public AsyncRelayCommand SketchpadScreenshotCommand => importCommand;
     public ICommand CloseSketchpadCommand => closeSketchpadCommand;
     public ICommand ToggleSketchLayersPanelCommand => printCommand;
