@@ -298,7 +298,7 @@ public partial class MainView : UserControl
         object? sender,
         PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == StringTable.VirtualKeypadModePropertyName())
+        if (e.PropertyName == nameof(MainWindowViewModel.VirtualKeypadMode))
         {
             MainWindowViewModel? vm = ViewModel;
             if (vm != null)
@@ -308,7 +308,7 @@ public partial class MainView : UserControl
             }
         }
 
-        if (e.PropertyName == StringTable.TabletKeypadAlphaUppercasePropertyName())
+        if (e.PropertyName == nameof(MainWindowViewModel.TabletKeypadAlphaUppercase))
         {
             MainWindowViewModel? vm = ViewModel;
             if (vm != null)
@@ -320,7 +320,7 @@ public partial class MainView : UserControl
             }
         }
 
-        if (e.PropertyName == StringTable.LocationPanelVisiblePropertyName())
+        if (e.PropertyName == nameof(MainWindowViewModel.IsLocationPanelVisible))
         {
             if (ViewModel?.IsLocationPanelVisible == true)
             {
@@ -332,7 +332,7 @@ public partial class MainView : UserControl
             }
         }
 
-        if (e.PropertyName == StringTable.SketchpadPanelVisiblePropertyName())
+        if (e.PropertyName == nameof(MainWindowViewModel.IsSketchpadPanelVisible))
         {
             if (ViewModel?.IsSketchpadPanelVisible != true)
                 return;
