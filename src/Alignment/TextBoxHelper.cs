@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Localization;
 
 namespace Alignment;
 
@@ -16,7 +17,8 @@ public static class TextBoxHelper
   }
 
   /// <summary>
-  /// The key is a Key enum name, or literal text for any other name. It returns false only when the
+  /// The key is a keypad key's name (Enter, Backspace and Escape by their string-table entries), a
+  /// Key enum name, or literal text for any other name. It returns false only when the
   /// box cannot be edited; every handled key reports true.
   /// </summary>
   public static bool ApplyKeyCommand(TextBox textBox, string key)
@@ -28,7 +30,7 @@ public static class TextBoxHelper
 
     switch (key)
     {
-      case nameof(Key.Enter):
+      case var _ when key == StringTable.aRO():
         // Enter is consumed even on single-line boxes, so it never reaches other handlers.
         if (textBox.AcceptsReturn)
         {
@@ -38,10 +40,10 @@ public static class TextBoxHelper
       case nameof(Key.Tab):
         textBox.Focus();
         return true;
-      case nameof(Key.Back):
+      case var _ when key == StringTable.aRn():
         DeleteBackward(textBox);
         return true;
-      case nameof(Key.Escape):
+      case var _ when key == StringTable.aRo():
         // Escape clears the whole text, not just the selection.
         textBox.Text = string.Empty;
         textBox.CaretIndex = 0;
