@@ -1,9 +1,11 @@
+using System.Globalization;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalriNor.App.CAD.Entities;
@@ -114,6 +116,72 @@ public class PanelBindingTests
 
         Assert.True(rangeEnabled);
         Assert.Equal(["2,5.00,25.00,0.000,A,E,,,\"\"", "3,15.00,25.00,0.000,A,E,,,\"\""], File.ReadAllLines(path));
+    }
+
+    /// <summary>
+    /// A traverse typed into the LDC reconstruction rows: the tie course and the first course get
+    /// their bearings, two more courses are typed whole and the tie point goes in its boxes. The
+    /// typed rows reach the view model, and Calculate closes the three courses from the tie point:
+    /// the area of the right triangle shows and the preview draws its three sides.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task LdcReconstructionRowsTypedInTheGridAreCalculated()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        LdcReconstructionDialogViewModel? shown = null;
+        int drawnSides = 0;
+        viewModel.ShowLdcReconstructionDialogAsync = dialog =>
+        {
+            shown = dialog;
+            var window = new LdcReconstructionDialog(dialog);
+            var closed = new TaskCompletionSource<LdcReconstructionDialogResult>();
+            dialog.RequestClose += result => closed.TrySetResult(result);
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var grid = window.GetVisualDescendants().OfType<ItemsControl>().First(items => items.ItemsSource == dialog.Rows);
+            var rowBoxes = grid.GetVisualDescendants().OfType<TextBox>().ToList();
+            var tiePoint = window.GetVisualDescendants().OfType<TextBox>().Except(rowBoxes).ToList();
+            TypeInto(window, tiePoint[0], "1000");
+            TypeInto(window, tiePoint[1], "2000");
+            // Each row holds From, To, Northing, Easting, Ns, Degrees, Minutes, Ew and Distance.
+            string?[][] rows =
+            [
+                [StringTable.bou(), null, null, null, "N", "10", "00", "E", "50"],
+                [null, null, null, null, "N", "45", "00", "E", "100"],
+                ["2", "3", null, null, "S", "45", "00", "E", "100"],
+                ["3", "1", null, null, "S", "90", "00", "W", "141.42"],
+            ];
+            for (int row = 0; row < rows.Length; row++)
+            {
+                for (int cell = 0; cell < rows[row].Length; cell++)
+                {
+                    if (rows[row][cell] is string text)
+                    {
+                        TypeInto(window, rowBoxes[row * 9 + cell], text);
+                    }
+                }
+            }
+
+            // The form is taller than the window, so each button is scrolled into view first.
+            Button calculate = window.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Calculate"));
+            calculate.BringIntoView();
+            Dispatcher.UIThread.RunJobs();
+            Click(window, calculate);
+            drawnSides = window.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().Count(path => path.Data is LineGeometry);
+            Button close = window.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Close"));
+            close.BringIntoView();
+            Dispatcher.UIThread.RunJobs();
+            Click(window, close);
+            return closed.Task;
+        };
+
+        await Run(viewModel, "StartLdcReconstructionAsync");
+
+        Assert.Equal(("2", "3", "141.42"), (shown!.Rows[2].From, shown.Rows[2].To, shown.Rows[3].Distance));
+        Assert.InRange(double.Parse(shown.Area, CultureInfo.CurrentCulture), 4999.9, 5000.1);
+        Assert.Equal(3, shown.PreviewSegments.Count);
+        Assert.Equal(3, drawnSides);
     }
 
     private static Task Run(MainWindowViewModel viewModel, string handler) =>
