@@ -147,7 +147,7 @@ public class PanelBindingTests
             // Each row holds From, To, Northing, Easting, Ns, Degrees, Minutes, Ew and Distance.
             string?[][] rows =
             [
-                [StringTable.bou(), null, null, null, "N", "10", "00", "E", "50"],
+                [null, null, null, null, "N", "10", "00", "E", "50"],
                 [null, null, null, null, "N", "45", "00", "E", "100"],
                 ["2", "3", null, null, "S", "45", "00", "E", "100"],
                 ["3", "1", null, null, "S", "90", "00", "W", "141.42"],

@@ -7,6 +7,7 @@ using GalriNor.App.CAD.Entities;
 using GalriNor.App.Helpers;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Survey;
+using Localization;
 
 namespace GalriNor.App.ViewModels;
 
@@ -65,11 +66,11 @@ public sealed class LdcReconstructionDialogViewModel : ViewModelBase
         _coordinatePrecision = Math.Clamp(coordinatePrecision, 0, 10);
         _traverseDistancePrecision = Math.Clamp(traverseDistancePrecision, 0, 10);
 
-        // Seeds the tie line ("BDY" to "1") and one course, loaded as clean so a fresh window does
-        // not report unsaved edits.
+        // Seeds the tie line (StringTable.bou() to "1") and one course, loaded as clean so a fresh
+        // window does not report unsaved edits.
         ReplaceRows(new[]
         {
-            new LdcReconstructionRowSnapshot("BDY", "1", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, false),
+            new LdcReconstructionRowSnapshot(StringTable.bou(), "1", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, false),
             new LdcReconstructionRowSnapshot("1", "2", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, false)
         },
         hasUnsavedEdits: false);
