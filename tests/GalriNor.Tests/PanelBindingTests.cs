@@ -133,6 +133,13 @@ public class PanelBindingTests
         int drawnSides = 0;
         viewModel.ShowLdcReconstructionDialogAsync = dialog =>
         {
+            // Close with unsaved rows asks whether to save them and shows the dialog again; that
+            // second showing is dismissed.
+            if (shown is not null)
+            {
+                return Task.FromResult<LdcReconstructionDialogResult>(null!);
+            }
+
             shown = dialog;
             var window = new LdcReconstructionDialog(dialog);
             var closed = new TaskCompletionSource<LdcReconstructionDialogResult>();

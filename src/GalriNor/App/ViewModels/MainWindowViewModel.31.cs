@@ -39,6 +39,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         WriteLdcReconstructionSidecar(document, ldcReconstructionDialogResult.Request, ldcReconstructionDialogResult.Action.ToString());
         switch (ldcReconstructionDialogResult.Action)
         {
+            case LdcReconstructionDialogAction.SelectTiePoint:
             case LdcReconstructionDialogAction.Preview:
                 await ReconstructLdcForDocumentAsync(document, dialog);
                 // Recursion rather than a loop; each round awaits the previous action first, so
@@ -46,26 +47,31 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 await ReconstructLdcAsync(dialog);
                 break;
 
+            case LdcReconstructionDialogAction.LoadTraverseData:
             case LdcReconstructionDialogAction.CommandLinePreview:
                 await ValidateLdcAsync(dialog);
                 await ReconstructLdcAsync(dialog);
                 break;
 
+            case LdcReconstructionDialogAction.SaveTraverseData:
             case LdcReconstructionDialogAction.Draw:
                 await TryApplyLdcAsync(dialog, document);
                 await ReconstructLdcAsync(dialog);
                 break;
 
+            case LdcReconstructionDialogAction.SaveCoordinates:
             case LdcReconstructionDialogAction.CommandLineDraw:
                 await ApplyLdcAsync(dialog, document);
                 await ReconstructLdcAsync(dialog);
                 break;
 
+            case LdcReconstructionDialogAction.DrawParcel:
             case LdcReconstructionDialogAction.PreviewDraw:
                 await ExportLdcAsync(dialog, document);
                 await ReconstructLdcAsync(dialog);
                 break;
 
+            case LdcReconstructionDialogAction.Close:
             case LdcReconstructionDialogAction.BatchMode:
                 // Batch mode does not re-show the dialog; the completion message and callback are
                 // raised only when the check returns false.
