@@ -87,10 +87,10 @@ public sealed class SketchPlanCertificationDialogViewModel : ViewModelBase
 
         if (_templates.Count == 0)
         {
-            _templates.Add(new CertificationTemplateRow("Field Notes Validated", string.Empty));
-            _templates.Add(new CertificationTemplateRow("Mathematically Closed", string.Empty));
-            _templates.Add(new CertificationTemplateRow("Consistent with the standard", string.Empty));
-            _templates.Add(new CertificationTemplateRow("Rated on vertices and lines", string.Empty));
+            _templates.Add(new CertificationTemplateRow("Field Notes Validated", string.Empty, RemoveTemplate));
+            _templates.Add(new CertificationTemplateRow("Mathematically Closed", string.Empty, RemoveTemplate));
+            _templates.Add(new CertificationTemplateRow("Consistent with the standard", string.Empty, RemoveTemplate));
+            _templates.Add(new CertificationTemplateRow("Rated on vertices and lines", string.Empty, RemoveTemplate));
         }
 
         SelectedTemplate = _templates.FirstOrDefault();
