@@ -121,19 +121,11 @@ public class CommandRoutingTests
         commandBox.Focus();
         window.KeyTextInput(name);
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        for (int wait = 0; wait < 100 && !window.OwnedWindows.OfType<StandaloneLicenseDialog>().Any(); wait++)
-        {
-            await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
-        }
+        await DrawingFileTests.Settle(() => window.OwnedWindows.OfType<StandaloneLicenseDialog>().Any());
 
         Assert.StartsWith(command.Name, viewModel.StatusText);
         Assert.Single(window.OwnedWindows.OfType<StandaloneLicenseDialog>()).Close();
-        for (int wait = 0; wait < 100 && viewModel.CommandLine.ExecutedCommands.All(item => item.ResolvedCommand != command.Name); wait++)
-        {
-            await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
-        }
+        await DrawingFileTests.Settle(() => viewModel.CommandLine.ExecutedCommands.Any(item => item.ResolvedCommand == command.Name));
 
         var refused = Assert.Single(viewModel.CommandLine.ExecutedCommands, item => item.ResolvedCommand == command.Name);
         Assert.False(refused.Succeeded);

@@ -151,6 +151,7 @@ public class DialogHeadlessTests
 
         await Settle();
         Assert.True(plot.IsCompleted);
+        Assert.DoesNotContain(plotWindow, window.OwnedWindows);
         window.Hide();
     }
 

@@ -116,51 +116,6 @@ public class DrawingFileTests
         window.Hide();
     }
 
-    /// <summary>
-    /// PLOT from the main window on a drawn line: the plot dialog's first OK with its default
-    /// settings asks for the PDF's name, writes the PDF and, once its completion box is closed,
-    /// closes.
-    /// </summary>
-    [AvaloniaFact]
-    public async Task PlotDialogFirstOkWithDefaultSettingsWritesThePdf()
-    {
-        using var home = new UserFolderScope();
-        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
-        await Settle();
-        foreach (Window reminder in window.OwnedWindows.ToList())
-        {
-            reminder.Close();
-        }
-
-        viewModel.CommandManager.SubmitInput(StringTable.GetString5323());
-        viewModel.CommandManager.SubmitInput("0,0");
-        viewModel.CommandManager.SubmitInput("40,25");
-        viewModel.CommandManager.SubmitInput(StringTable.GetString16884());
-        Task plot = Commands(viewModel).ShowPlotDialogAsync();
-        await Settle();
-        Window plotWindow = window.OwnedWindows.Single(owned => owned.Content is PlotDialog);
-        ((PlotDialogViewModel)((Control)plotWindow.Content!).DataContext!).OkCommand.Execute(null);
-        await Settle();
-        SaveAsDialogContent picker = plotWindow.GetVisualDescendants().OfType<SaveAsDialogContent>().Single();
-        ((SaveAsDialogViewModel)picker.DataContext!).SetFolderFromPicker(home.Root, home.Root);
-        picker.GetVisualDescendants().OfType<Button>().First(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Settle(() => window.OwnedWindows.Count > 1);
-
-        string pdf = Assert.Single(Directory.GetFiles(home.Root, "*.pdf", SearchOption.AllDirectories));
-        Assert.StartsWith("%PDF", File.ReadAllText(pdf));
-        foreach (Window completion in window.OwnedWindows.Where(owned => owned != plotWindow).ToList())
-        {
-            completion.Close();
-        }
-
-        await Settle();
-        Assert.True(plot.IsCompleted);
-        Assert.DoesNotContain(plotWindow, window.OwnedWindows);
-        window.Hide();
-    }
-
     /// <summary>The Import DWG/DXF dialog answered like a user: the file picked in its folder, the
     /// mode chosen, Import pressed.</summary>
     private static Task<ImportDwgDxfDialogResult> AnswerImportDialog(ImportDwgDxfDialogViewModel dialog, string folder, string path, bool openMode)
