@@ -1,4 +1,11 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using BaselineProcessing;
+using GalriNor.App.Models.Gnss;
+using GalriNor.App.ViewModels;
+using GalriNor.App.Views;
 using Xunit;
 
 namespace GalriNor.Tests;
@@ -74,6 +81,61 @@ public class GnssRinexTests
         {
             File.Delete(path);
         }
+    }
+
+    /// <summary>
+    /// The GNSS workspace window on a saved network (known base A, rovers B and C, three fixed
+    /// baselines) with its baselines step in view: after Adjust network the list still holds the
+    /// base-to-rover baselines the star layout rebuilds, with their results.
+    /// </summary>
+    [AvaloniaFact]
+    public void AdjustKeepsTheProcessedBaselinesInTheWorkspaceList()
+    {
+        var truth = new Dictionary<string, (double X, double Y, double Z)>
+        {
+            ["A"] = CoordinateConverter.GeodeticToEcef(14.6, 121.0, 50),
+            ["B"] = CoordinateConverter.GeodeticToEcef(14.61, 121.01, 60),
+            ["C"] = CoordinateConverter.GeodeticToEcef(14.595, 121.02, 45),
+        };
+        string folder = Directory.CreateTempSubdirectory("gnss_adjust_").FullName;
+        try
+        {
+            var start = new DateTimeOffset(2024, 3, 5, 8, 0, 0, TimeSpan.Zero);
+            var project = new GnssProject { ProjectName = "Net", ProjectFilePath = Path.Combine(folder, "net.gnss") };
+            project.Stations =
+            [
+                new GnssStation { StationName = "A", IsKnownControl = true, Role = GnssStationRole.KnownControl, CoordinateSource = GnssCoordinateSource.ManualWgs84, KnownLatitude = 14.6, KnownLongitude = 121.0, KnownEllipsoidalHeight = 50, Latitude = 14.6, Longitude = 121.0, EllipsoidHeight = 50, ObservationStart = start, ObservationEnd = start.AddHours(3) },
+                new GnssStation { StationName = "B", ApproxEcefX = truth["B"].X + 3, ApproxEcefY = truth["B"].Y, ApproxEcefZ = truth["B"].Z, ObservationStart = start, ObservationEnd = start.AddHours(3) },
+                new GnssStation { StationName = "C", ApproxEcefX = truth["C"].X - 5, ApproxEcefY = truth["C"].Y, ApproxEcefZ = truth["C"].Z, ObservationStart = start, ObservationEnd = start.AddHours(3) },
+            ];
+            project.Baselines = [Fixed("A", "B"), Fixed("A", "C"), Fixed("B", "C")];
+            var viewModel = new GnssNetworkViewModel(project) { SelectedWorkflowIndex = 4 };
+            var window = new Window { Content = new GnssNetworkDialog(viewModel), Width = 1280, Height = 820 };
+            window.Show();
+            viewModel.ShowMessageAsync = (_, _) => Task.CompletedTask;
+            Dispatcher.UIThread.RunJobs();
+            ListBox list = window.GetVisualDescendants().OfType<ListBox>().Single(box => ReferenceEquals(box.ItemsSource, viewModel.Baselines));
+
+            viewModel.AdjustNetworkCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(project.AdjustmentResult!.Success);
+            Assert.Equal(["A-B", "A-C"], list.Items.Cast<GnssBaseline>().Select(baseline => $"{baseline.FromStationName}-{baseline.ToStationName}"));
+            Assert.All(list.Items.Cast<GnssBaseline>(), baseline => Assert.True(baseline.Result!.Success));
+            Assert.Equal(2, project.Baselines.Count);
+            window.Close();
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+
+        GnssBaseline Fixed(string from, string to) => new()
+        {
+            FromStationName = from,
+            ToStationName = to,
+            Result = new GnssBaselineResult { Success = true, SolutionStatus = GnssSolutionStatus.Fixed, Rms = 0.005, DeltaEcefX = truth[to].X - truth[from].X, DeltaEcefY = truth[to].Y - truth[from].Y, DeltaEcefZ = truth[to].Z - truth[from].Z },
+        };
     }
 
     private static string Header(string content, string label) => content.PadRight(60) + label;

@@ -318,8 +318,9 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private void UpdateProcessingPreview()
     {
         // Runs before Project is read below, so the profile, tool paths and file lists see the
-        // state pushed here.
-        PushStateToProject(true);
+        // state pushed here. The baselines stay out: this runs from the baseline selection, which
+        // a refill of the list clears, and the emptied list would replace the project's.
+        PushStateToProject(false);
         GnssProcessingProfile profile = SelectedProcessingProfile ?? rtklibConfigBuilder.GetActiveProfile(Project);
         GnssBaseline? baseline = SelectedBaseline ?? Baselines.FirstOrDefault(item => item.IsEnabled);
         if (baseline is null)
