@@ -38,7 +38,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         OnPropertyChanged(StringTable.agO());
         OnPropertyChanged(StringTable.agP());
         OnPropertyChanged(StringTable.afI());
-        OnPropertyChanged(StringTable.aGr());
+        OnPropertyChanged(nameof(OutputFolder));
     }
 
     private void AppendLog(string message)
@@ -239,7 +239,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     {
         OnPropertyChanged(StringTable.aAR());
         OnPropertyChanged(StringTable.aDt());
-        OnPropertyChanged(StringTable.aAg());
+        OnPropertyChanged(nameof(SelectedWorkflowOption));
     }
 
     private static string GetControlWorkflowLabel(GnssControlWorkflowType workflowType)

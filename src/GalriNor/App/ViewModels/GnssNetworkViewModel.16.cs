@@ -110,10 +110,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // Property names come from the string table and must equal the bound property names
         // exactly, or the view will not refresh.
         OnPropertyChanged(StringTable.agh());
-        OnPropertyChanged(StringTable.aAm());
-        OnPropertyChanged(StringTable.aAn());
-        OnPropertyChanged(StringTable.aAM());
-        OnPropertyChanged(StringTable.aAo());
+        OnPropertyChanged(nameof(ProjectDescription));
+        OnPropertyChanged(nameof(ProjectLocation));
+        OnPropertyChanged(nameof(GeoidModel));
+        OnPropertyChanged(nameof(ProjectNotes));
         OnPropertyChanged(StringTable.agJ());
         OnPropertyChanged(StringTable.agj());
         OnPropertyChanged(StringTable.agK());
@@ -134,7 +134,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         OnPropertyChanged(StringTable.dZO());
         OnPropertyChanged(StringTable.aef());
         OnPropertyChanged(StringTable.dyT());
-        OnPropertyChanged(StringTable.aeS());
+        OnPropertyChanged(nameof(EpochDiagnosticsText));
         OnPropertyChanged(StringTable.aeG());
         OnPropertyChanged(StringTable.aeI());
         OnPropertyChanged(StringTable.aeK());
@@ -147,7 +147,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         OnPropertyChanged(StringTable.dZo());
         OnPropertyChanged(StringTable.agm());
         OnPropertyChanged(StringTable.agi());
-        OnPropertyChanged(StringTable.adp());
+        OnPropertyChanged(nameof(BaselineQcRecords));
         OnPropertyChanged(StringTable.aeW());
         NotifyWorkspaceProperties();
         OnPropertyChanged(StringTable.agq());

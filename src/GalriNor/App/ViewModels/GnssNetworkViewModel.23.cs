@@ -96,8 +96,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         NotifyBaselineCommands();
         RefreshQcSummary();
         UpdateProcessingPreview();
-        OnPropertyChanged(StringTable.aAf());
-        OnPropertyChanged(StringTable.aGr());
+        OnPropertyChanged(nameof(ProjectName));
+        OnPropertyChanged(nameof(OutputFolder));
         OnPropertyChanged(StringTable.acs());
         OnPropertyChanged(StringTable.acS());
         NotifyAllProperties();

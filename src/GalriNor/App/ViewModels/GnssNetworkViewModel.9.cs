@@ -102,8 +102,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         RefreshQcSummary();
         UpdateProcessingPreview();
         NotifyBaselineCommands();
-        OnPropertyChanged(StringTable.aAf());
-        OnPropertyChanged(StringTable.aGr());
+        OnPropertyChanged(nameof(ProjectName));
+        OnPropertyChanged(nameof(OutputFolder));
         OnPropertyChanged(StringTable.acs());
         OnPropertyChanged(StringTable.acS());
         NotifyAllProperties();
