@@ -130,8 +130,15 @@ public sealed class RecentFileList
             return false;
         }
 
-        return Path.ChangeExtension(normalized, StringTable.bdS()).Equals(normalized, StringComparison.OrdinalIgnoreCase);
+        return IsNativeDrawingPath(normalized);
     }
+
+    /// <summary>
+    /// A native drawing is a path that naming it with the native extension, as the save does,
+    /// leaves unchanged (ignoring case).
+    /// </summary>
+    internal static bool IsNativeDrawingPath(string path) =>
+        Path.ChangeExtension(path, StringTable.bdS()).Equals(path, StringComparison.OrdinalIgnoreCase);
 
     private static bool TryNormalizeRawPath(string? path, out string normalized)
     {

@@ -24,7 +24,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task TryOpenChooserSelectionAsync(string candidatePath, float scale, float margin)
     {
         var extension = Path.GetExtension(candidatePath);
-        if (Path.ChangeExtension(candidatePath, StringTable.bdS()).Equals(candidatePath, StringComparison.OrdinalIgnoreCase))
+        if (Platform.RecentFileList.IsNativeDrawingPath(candidatePath))
         {
             await CheckFileAccessAsync(candidatePath);
             return;
@@ -217,7 +217,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Only the drawing type handled by CheckFileAccessAsync is reopened from the list; other
         // entries are removed.
-        if (!Path.ChangeExtension(filePath, StringTable.bdS()).Equals(filePath, StringComparison.OrdinalIgnoreCase))
+        if (!Platform.RecentFileList.IsNativeDrawingPath(filePath))
         {
             RemoveRecentFile(filePath);
             StatusText = StringTable.Fea() + filePath;
