@@ -26,10 +26,11 @@ public partial class MainView : UserControl
         IProjectStorageService storageService = ViewModel?.ProjectStorageService ?? new WindowsProjectStorageService();
         DrawingDirectoryBrowserViewModel browserViewModel = new(startDirectory, new ProjectFileBrowser(storageService));
         // The prompt answers with the new folder's full path; the browser takes the folder's name.
+        Func<string?, Task<string?>> requestNewFolderName = async initialName => System.IO.Path.GetFileName(await PromptNewFolderNameAsync(browserViewModel.CurrentFolder, initialName ?? string.Empty));
         DrawingDirectoryBrowserContent content = new()
         {
             DataContext = browserViewModel,
-            RequestNewFolderNameAsync = async initialName => System.IO.Path.GetFileName(await PromptNewFolderNameAsync(browserViewModel.CurrentFolder, initialName ?? string.Empty))
+            RequestNewFolderNameAsync = requestNewFolderName
         };
 
         if (IsMobileEnvironment())
@@ -48,7 +49,7 @@ public partial class MainView : UserControl
         // The content above answers the view model's requests while it holds it, from outside
         // any window here; the dialog's own content answers them instead.
         content.DataContext = null;
-        return await new DrawingDirectoryBrowserDialog(browserViewModel, async initialName => System.IO.Path.GetFileName(await PromptNewFolderNameAsync(browserViewModel.CurrentFolder, initialName ?? string.Empty)))
+        return await new DrawingDirectoryBrowserDialog(browserViewModel, requestNewFolderName)
             .ShowDialog<DrawingDirectoryBrowserResult>(DialogOwner);
     }
 
