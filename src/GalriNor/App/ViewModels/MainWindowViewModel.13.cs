@@ -453,19 +453,28 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    public Task UpdateTextHeights()
+    public async Task UpdateTextHeights()
     {
         CommandLineService.Record(StringTable.EGx());
         if (documentService.OpenDocuments.Count == 0)
         {
             CommandLineService.Record(StringTable.EGY());
             commandCompleted?.Invoke();
-            return Task.CompletedTask;
+            return;
         }
 
         CadOpenDocument document = documentService.ActiveDocument;
         TextAnnotationTools tools = new();
-        UpdateTextHeightExecutionResult result = tools.UpdateTextHeights(Engine, document.NodSidecarData, true, true);
+        // The dialog opens on the drawing's stored height settings and returns the options to apply.
+        UpdateTextHeightOptions? options = await ShowUpdateTextHeightDialogAsync!(
+            new UpdateTextHeightDialogViewModel(SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.pl())));
+        if (options is null)
+        {
+            commandCompleted?.Invoke();
+            return;
+        }
+
+        UpdateTextHeightExecutionResult result = tools.UpdateTextHeights(Engine, options, true);
         // Nothing is refreshed or redrawn when no text, circle or callout leader changed.
         if (result.TextCount == 0 && result.CircleCount == 0 && result.CalloutLeaderCount == 0)
         {
@@ -492,7 +501,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         RefreshViewState();
         commandCompleted?.Invoke();
-        return Task.CompletedTask;
     }
 
     public Task StartClaimantLabelsAsync()
