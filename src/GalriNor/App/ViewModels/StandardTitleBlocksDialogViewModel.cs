@@ -70,7 +70,7 @@ namespace GalriNor.App.ViewModels
             }
             set
             {
-                SetProperty(ref drawingName, value, rq());
+                SetProperty(ref drawingName, value);
             }
         }
 
@@ -82,7 +82,7 @@ namespace GalriNor.App.ViewModels
             }
             set
             {
-                SetProperty(ref description, value, lH());
+                SetProperty(ref description, value);
             }
         }
 
@@ -94,7 +94,7 @@ namespace GalriNor.App.ViewModels
             }
             set
             {
-                SetProperty(ref width, value, Btj());
+                SetProperty(ref width, value);
             }
         }
 
@@ -106,7 +106,7 @@ namespace GalriNor.App.ViewModels
             }
             set
             {
-                SetProperty(ref height, value, YI());
+                SetProperty(ref height, value);
             }
         }
 
@@ -118,7 +118,7 @@ namespace GalriNor.App.ViewModels
             }
             set
             {
-                SetProperty(ref scaleBarDeltaX, value, Btl());
+                SetProperty(ref scaleBarDeltaX, value);
             }
         }
 
@@ -130,7 +130,7 @@ namespace GalriNor.App.ViewModels
             }
             set
             {
-                SetProperty(ref scaleBarDeltaY, value, Btm());
+                SetProperty(ref scaleBarDeltaY, value);
             }
         }
 
@@ -152,11 +152,11 @@ namespace GalriNor.App.ViewModels
             {
                 // The three layout flags depend on SelectedTemplate, so change notice is raised
                 // for them only when the value really changed.
-                if (SetProperty(ref selectedTemplate, value, Brz()))
+                if (SetProperty(ref selectedTemplate, value))
                 {
-                    OnPropertyChanged(Btp());
-                    OnPropertyChanged(BtQ());
-                    OnPropertyChanged(BtR());
+                    OnPropertyChanged(nameof(IsDenrTemplate));
+                    OnPropertyChanged(nameof(IsLraTemplate));
+                    OnPropertyChanged(nameof(IsUserDefineTemplate));
                 }
             }
         }
@@ -220,7 +220,7 @@ namespace GalriNor.App.ViewModels
             }
             set
             {
-                SetProperty(ref selectedDeleteName, value, rU());
+                SetProperty(ref selectedDeleteName, value);
             }
         }
 

@@ -57,73 +57,73 @@ public sealed class TextToPointsDialogViewModel : ViewModelBase
     public bool SelectSourceLayerFromText
     {
         get => _selectSourceLayerFromText;
-        set => SetProperty(ref _selectSourceLayerFromText, value, ByH());
+        set => SetProperty(ref _selectSourceLayerFromText, value);
     }
 
     public bool IncludeSingleLineText
     {
         get => _includeSingleLineText;
-        set => SetProperty(ref _includeSingleLineText, value, ByI());
+        set => SetProperty(ref _includeSingleLineText, value);
     }
 
     public bool IncludeMultilineText
     {
         get => _includeMultilineText;
-        set => SetProperty(ref _includeMultilineText, value, ByJ());
+        set => SetProperty(ref _includeMultilineText, value);
     }
 
     public bool NumericTextOnly
     {
         get => _numericTextOnly;
-        set => SetProperty(ref _numericTextOnly, value, Byk());
+        set => SetProperty(ref _numericTextOnly, value);
     }
 
     public bool TrimTextBeforeParsing
     {
         get => _trimTextBeforeParsing;
-        set => SetProperty(ref _trimTextBeforeParsing, value, Byl());
+        set => SetProperty(ref _trimTextBeforeParsing, value);
     }
 
     public bool CreateElevationLabels
     {
         get => _createElevationLabels;
-        set => SetProperty(ref _createElevationLabels, value, Byq());
+        set => SetProperty(ref _createElevationLabels, value);
     }
 
     public string OutputLayerName
     {
         get => _outputLayerName;
-        set => SetProperty(ref _outputLayerName, value, Bqw());
+        set => SetProperty(ref _outputLayerName, value);
     }
 
     public string OutputColorName
     {
         get => _outputColorName;
-        set => SetProperty(ref _outputColorName, value, ByO());
+        set => SetProperty(ref _outputColorName, value);
     }
 
     public string PointStyleName
     {
         get => _pointStyleName;
-        set => SetProperty(ref _pointStyleName, value, ByP());
+        set => SetProperty(ref _pointStyleName, value);
     }
 
     public string PointSizeText
     {
         get => _pointSizeText;
-        set => SetProperty(ref _pointSizeText, value, ByQ());
+        set => SetProperty(ref _pointSizeText, value);
     }
 
     public string LabelLayerName
     {
         get => _labelLayerName;
-        set => SetProperty(ref _labelLayerName, value, ESB());
+        set => SetProperty(ref _labelLayerName, value);
     }
 
     public string StatusText
     {
         get => _statusText;
-        set => SetProperty(ref _statusText, value, dy());
+        set => SetProperty(ref _statusText, value);
     }
 
     /// <summary>
