@@ -592,7 +592,7 @@ public sealed partial class LicenseDashboardViewModel : ViewModelBase
 
         try
         {
-            JsonElement? response = await RequestJsonAsync<JsonElement>(path, token, new
+            JsonElement? response = await RequestJsonAsync<JsonElement?>(path, token, new
             {
                 device_id = row.DeviceId,
                 license_kind = row.Kind == AppRuntime.EmptyValue ? string.Empty : row.Kind,
