@@ -6331,9 +6331,9 @@ namespace Localization
         public static string LocationOverlayStopped() => Cache[34650] ?? LoadString(34650, 0, 0);
         public static string LocationOverlayStoppedForExit() => Cache[34651] ?? LoadString(34651, 0, 0);
         public static string LocationPanelVisiblePropertyName() => Cache[34652] ?? LoadString(34652, 0, 0);
-        public static string LocationProjectionDatumKey() => Cache[34653] ?? LoadString(34653, 0, 0);
+        public static string LocationProjectionDatumKey() => GetString14270();
         public static string LocationProjectionSettingsName() => GetString4939();
-        public static string LocationProjectionZoneKey() => Cache[34655] ?? LoadString(34655, 0, 0);
+        public static string LocationProjectionZoneKey() => GetString14271();
         public static string LocationProviderPropertyName1() => Cache[34656] ?? LoadString(34656, 0, 0);
         public static string LocationProviderPropertyName2() => Cache[34657] ?? LoadString(34657, 0, 0);
         public static string LocationProviderPropertyName3() => Cache[34658] ?? LoadString(34658, 0, 0);

@@ -409,8 +409,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // datum and zone pair.
         if (TryCreateProjectionSettings(state, out var settings) && settings is not null)
         {
-            document.AppMetadata["Location.Datum"] = settings.Datum;
-            document.AppMetadata["Location.Zone"] = settings.Zone;
+            document.AppMetadata[global::Localization.StringTable.LocationProjectionDatumKey()] = settings.Datum;
+            document.AppMetadata[global::Localization.StringTable.LocationProjectionZoneKey()] = settings.Zone;
             SelectedLocationProjectionDatum = settings.Datum;
             SelectedLocationProjectionZone = settings.Zone;
             locationProjectionService.Settings = settings;
