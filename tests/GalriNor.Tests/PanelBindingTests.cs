@@ -191,6 +191,52 @@ public class PanelBindingTests
         Assert.Equal(3, drawnSides);
     }
 
+    /// <summary>
+    /// The one-process workflow dialog, opened from the main window's handler: Next moves to
+    /// steps 4, 5 and 6, each showing its title and its grid (LDC, adjoining, traverse), and that
+    /// grid's Add grid row adds a row.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task OneProcessStepsShowTheirGridsWithAWorkingAddRow()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        OneProcessWorkflowDialog? window = null;
+        viewModel.ShowOneProcessWorkflowDialogAsync = dialog =>
+        {
+            window = new OneProcessWorkflowDialog(dialog);
+            window.Show();
+            return Task.FromResult<bool?>(null);
+        };
+        await Run(viewModel, "ShowOneProcessWorkflowAsync");
+        Dispatcher.UIThread.RunJobs();
+        var dialog = (OneProcessWorkflowDialogViewModel)window!.DataContext!;
+        var buttons = window.GetVisualDescendants().OfType<Button>().ToList();
+        Button next = buttons.First(button => Equals(button.Content, "Next"));
+        var steps = new (string Grid, System.Collections.IList Rows)[] { ("ldc", dialog.LdcRows), ("adjoining", dialog.AdjoiningRows), ("traverse", dialog.TraverseRows) };
+        for (int step = 0; step < 3; step++)
+        {
+            while (dialog.SelectedStepIndex < step + 4)
+            {
+                next.BringIntoView();
+                Dispatcher.UIThread.RunJobs();
+                Click(window, next);
+            }
+
+            Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == dialog.Steps[step + 4].Title);
+            Assert.True(window.GetVisualDescendants().OfType<ListBox>().Single(list => list.ItemsSource == steps[step].Rows).IsEffectivelyVisible);
+            Button add = buttons.Single(button => Equals(button.CommandParameter, steps[step].Grid) && Equals(button.Content, "Add grid row"));
+            Assert.True(add.IsEffectivelyVisible);
+            int rows = steps[step].Rows.Count;
+            add.BringIntoView();
+            Dispatcher.UIThread.RunJobs();
+            Click(window, add);
+            Assert.Equal(rows + 1, steps[step].Rows.Count);
+        }
+
+        window.Hide();
+    }
+
     private static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
 

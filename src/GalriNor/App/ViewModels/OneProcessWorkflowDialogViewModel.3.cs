@@ -593,20 +593,20 @@ namespace GalriNor.App.ViewModels
         private void RaiseDerivedProperties()
         {
             OnPropertyChanged(nameof(HeaderText));
-            OnPropertyChanged(StringTable.BFe());
-            OnPropertyChanged(StringTable.BFF());
-            OnPropertyChanged(StringTable.BIK());
-            OnPropertyChanged(StringTable.BIM());
-            OnPropertyChanged(StringTable.EmC());
-            OnPropertyChanged(StringTable.BIm());
-            OnPropertyChanged(StringTable.BeX());
-            OnPropertyChanged(StringTable.BeY());
-            OnPropertyChanged(StringTable.BeZ());
-            OnPropertyChanged(StringTable.BFA());
-            OnPropertyChanged(StringTable.BFB());
-            OnPropertyChanged(StringTable.BFC());
-            OnPropertyChanged(StringTable.BFD());
-            OnPropertyChanged(StringTable.BIL());
+            OnPropertyChanged(nameof(StepTitle));
+            OnPropertyChanged(nameof(StepSummary));
+            OnPropertyChanged(nameof(StepFooterText));
+            OnPropertyChanged(nameof(PreviousButtonText));
+            OnPropertyChanged(nameof(IsLastStep));
+            OnPropertyChanged(nameof(IsNextVisible));
+            OnPropertyChanged(nameof(IsSurveyInformationSelected));
+            OnPropertyChanged(nameof(IsOcrLamsSelected));
+            OnPropertyChanged(nameof(IsLocationProjectionSelected));
+            OnPropertyChanged(nameof(IsParcelStructureSelected));
+            OnPropertyChanged(nameof(IsBoundaryAdjustmentSelected));
+            OnPropertyChanged(nameof(IsAdjoiningParcelSelected));
+            OnPropertyChanged(nameof(IsTraverseSelected));
+            OnPropertyChanged(nameof(IsTitleStepActionsVisible));
             // The Next button's enabled state depends on the step, so its CanExecute is refreshed
             // here. This only happens when the command is a RelayCommand.
             if (NextCommand is RelayCommand nextRelay)
