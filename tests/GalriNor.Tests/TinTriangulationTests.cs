@@ -1,8 +1,15 @@
+using System.Reflection;
+using Avalonia.Headless.XUnit;
+using GalriNor.App.CAD.Entities;
+using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Terrain;
+using GalriNor.App.ViewModels;
+using Localization;
 using Xunit;
 
 namespace GalriNor.Tests;
 
+[Collection(UserFolderCollection.Name)]
 public class TinTriangulationTests
 {
     // A 10 x 10 square with four inner points. Without the breakline the Delaunay mesh joins
@@ -48,5 +55,36 @@ public class TinTriangulationTests
         }
 
         static bool Between(double x) => x > 1 && x < 9;
+    }
+
+    /// <summary>
+    /// The TIN section command with "Pick section line" over a 5 x 5 grid TIN rising 1 per 10 east:
+    /// two picked points draw the section line and the sampled profile, which rises with the TIN.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task PickSectionLineDrawsTheProfileOverTheTin()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        var grid = Enumerable.Range(0, 25).Select(number => new TinPoint(10 * (number % 5), 10 * (number / 5), 100 + number % 5)).ToList();
+        TinSurface surface = new TinSurfaceService().BuildSurface(grid, null, new TinGenerationOptions());
+        viewModel.Engine.AddEntityWithUndo(new ScTinSurface(surface, surface.LayerName, StringTable.ceP(), StringTable.ceP(), 0.25f));
+        viewModel.ShowTinSectionDialogAsync = dialog =>
+        {
+            var closed = new TaskCompletionSource<TinSectionDialogResult>();
+            dialog.RequestClose += result => closed.TrySetResult(result);
+            dialog.PickSectionLineCommand.Execute(null);
+            return closed.Task;
+        };
+
+        await (Task)typeof(MainWindowViewModel).GetMethod("RunTinSectionAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, null)!;
+        viewModel.CommandManager.SubmitInput("2,20");
+        viewModel.CommandManager.SubmitInput("38,20");
+
+        var line = Assert.Single(viewModel.Engine.Entities.OfType<ScLine>(), entity => entity.LayerName == StringTable.Text29192());
+        Assert.Equal((2d, 20d, 38d, 20d), (line.Start.PreciseX, line.Start.PreciseY, line.End.PreciseX, line.End.PreciseY));
+        var profile = Assert.Single(viewModel.Engine.Entities.OfType<ScPolyline>(), entity => !entity.IsClosed).Vertices;
+        Assert.Equal(9, profile.Count);
+        Assert.Equal(36, profile[^1].PreciseY - profile[0].PreciseY, 6);
     }
 }

@@ -61,25 +61,25 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         RefreshViewState();
         switch (result.Action)
         {
-            case TinSectionDialogAction.Profile:
+            case TinSectionDialogAction.PickSectionLine:
                 commandDispatcher2.StartCommand(new TinSectionPickLineCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
-            case TinSectionDialogAction.OneStation:
+            case TinSectionDialogAction.SelectObject:
                 commandDispatcher2.StartCommand(new TinSectionSelectObjectCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
-            case TinSectionDialogAction.SingleAlignment:
+            case TinSectionDialogAction.PickAlignment:
                 commandDispatcher2.StartCommand(new TinSectionPickAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
-            case TinSectionDialogAction.MultipleAlignment:
+            case TinSectionDialogAction.GenerateSections:
                 commandDispatcher2.StartCommand(new TinSectionMultipleAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.CreateCadDrawings:
                 commandDispatcher2.StartCommand(new TinSectionCreateCadDrawingsCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
-            case TinSectionDialogAction.ProfileAlignment:
+            case TinSectionDialogAction.PickProfileAlignment:
                 commandDispatcher2.StartCommand(new TinSectionProfileAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
-            case TinSectionDialogAction.LoadSaved:
+            case TinSectionDialogAction.UseSection:
                 commandDispatcher2.StartCommand(new TinSectionSelectSavedCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             // An unrecognised action only logs a message. The settings stored above stay in the
