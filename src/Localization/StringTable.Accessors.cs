@@ -6256,7 +6256,7 @@ namespace Localization
         public static string LicenseDashboardHeader() => Cache[34575] ?? LoadString(34575, 0, 0);
         public static string LicenseDashboardStatus() => Cache[34576] ?? LoadString(34576, 0, 0);
         public static string LicenseInfoLoadingMessage() => Cache[34577] ?? LoadString(34577, 0, 0);
-        public static string LicenseInfoName() => Cache[34578] ?? LoadString(34578, 0, 0);
+        public static string LicenseInfoName() => GetString5299();
         public static string LicenseInfoTitle() => Cache[34579] ?? LoadString(34579, 0, 0);
         public static string LicenseSourcePrefix() => Cache[34580] ?? LoadString(34580, 0, 0);
         public static string LineCloseAlias() => Cache[34581] ?? LoadString(34581, 0, 0);
