@@ -208,6 +208,21 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         OnPropertyChanged(StringTable.aFQ());
         OnPropertyChanged(StringTable.aFU());
         OnPropertyChanged(StringTable.aAF());
+        OnPropertyChanged(nameof(CoordinateComparisons));
+        OnPropertyChanged(nameof(AdjustmentResultStations));
+        OnPropertyChanged(nameof(AdjustmentResiduals));
+        OnPropertyChanged(nameof(AdjustmentObservationCount));
+        OnPropertyChanged(nameof(AdjustmentUnknownComponentCount));
+        OnPropertyChanged(nameof(AdjustmentDegreesOfFreedom));
+        OnPropertyChanged(nameof(AdjustmentRedundancy));
+        OnPropertyChanged(nameof(AdjustmentNetworkTypeText));
+        OnPropertyChanged(nameof(HasNoAdjustmentRedundancy));
+        OnPropertyChanged(nameof(AdjustmentRedundancyWarningText));
+        OnPropertyChanged(nameof(HasAdjustmentResult));
+        OnPropertyChanged(nameof(HasAdjustmentRedundancy));
+        OnPropertyChanged(nameof(AdjustmentRedundancyStatusText));
+        OnPropertyChanged(nameof(AdjustmentOverviewText));
+        OnPropertyChanged(nameof(BaselineCount));
     }
 
     private void NotifyDownloadProperties()

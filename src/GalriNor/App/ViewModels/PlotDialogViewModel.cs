@@ -239,6 +239,7 @@ public sealed class PlotDialogViewModel : ViewModelBase
             else
             {
                 FitToPaper = false;
+                AddIfMissing(Scales, pageSetup.ScaleName);
                 SelectedScale = pageSetup.ScaleName;
             }
 
