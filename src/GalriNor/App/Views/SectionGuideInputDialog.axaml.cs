@@ -77,8 +77,8 @@ public partial class SectionGuideInputDialog : Window
     /// Focus is posted instead of set at once so it runs after the opening work has finished.
     /// </summary>
     private void OnOpened(object? sender, EventArgs e)
-        => Dispatcher.UIThread.Post(FocusSectionComboBox);
+        => Dispatcher.UIThread.Post(FocusPlotScaleComboBox);
 
-    private void FocusSectionComboBox()
-        => SectionComboBox.Focus();
+    private void FocusPlotScaleComboBox()
+        => PlotScaleComboBox.Focus();
 }

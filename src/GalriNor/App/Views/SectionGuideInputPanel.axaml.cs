@@ -75,8 +75,8 @@ public partial class SectionGuideInputPanel : UserControl
     /// box can take focus.
     /// </summary>
     private void OnAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
-        => Dispatcher.UIThread.Post(FocusSectionComboBox);
+        => Dispatcher.UIThread.Post(FocusPlotScaleComboBox);
 
-    private void FocusSectionComboBox()
-        => SectionComboBox.Focus();
+    private void FocusPlotScaleComboBox()
+        => PlotScaleComboBox.Focus();
 }
