@@ -69,6 +69,39 @@ public class DialogHeadlessTests
         dialog.Close();
     }
 
+    /// <summary>
+    /// The cross-section settings dialog opened over a stored Outer tick style shows Outer in its
+    /// tick style box; Inner picked there with Save is what the store reads back.
+    /// </summary>
+    [AvaloniaFact]
+    public void CrossSectionSettingsDialogShowsAndStoresThePickedTickStyle()
+    {
+        using var home = new UserFolderScope();
+        Alignment.SupportFileLocator.SetCustomSupportRoot(home.Root);
+        var store = new global::App.Validation.CrossSectionConfigStore();
+        store.Save(new GalriNor.App.Models.Survey.CrossSectionConfig { TickStyle = 1 });
+        var owner = new Window { Width = 800, Height = 600 };
+        owner.Show();
+        var viewModel = new CrossSectionSettingsDialogViewModel(new global::App.Validation.CrossSectionConfigStore());
+        var dialog = new CrossSectionSettingsDialog(viewModel);
+        var shown = dialog.ShowDialog<bool>(owner);
+        Dispatcher.UIThread.RunJobs();
+
+        ComboBox tickStyle = dialog.GetVisualDescendants().OfType<ComboBox>().Single();
+        Assert.Equal(viewModel.TickStyles[1], tickStyle.SelectionBoxItem);
+        tickStyle.Focus();
+        dialog.KeyPressQwerty(PhysicalKey.ArrowUp, RawInputModifiers.None);
+        // The dialog is taller than the headless screen, so Save is reached by the keyboard.
+        ButtonWithText(dialog, "Save").Focus();
+        dialog.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(shown.IsCompleted && shown.Result);
+        Assert.Equal(0, store.Load().TickStyle);
+        Alignment.SupportFileLocator.SetCustomSupportRoot(string.Empty);
+        owner.Close();
+    }
+
     private static TextBox ValueBox(Window dialog) =>
         dialog.GetVisualDescendants().OfType<TextBox>().First(box => box.Text == "1");
 

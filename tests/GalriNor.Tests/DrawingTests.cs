@@ -37,7 +37,7 @@ public class DrawingTests
         TextBox commandBox = window.GetVisualDescendants().OfType<TextBox>().First(box => box.Name == "DockedCommandBox");
         CadCanvas canvas = window.GetVisualDescendants().OfType<CadCanvas>().Single();
         CadInputController commands = viewModel.CommandManager;
-        viewModel.Engine.Viewport.SetView(10.0, 100.0, 300.0);
+        viewModel.Engine.Viewport.SetView(10.0, 100.0, 200.0);
         Point Screen(double x, double y)
         {
             (double sx, double sy) = viewModel.Engine.Viewport.WorldToScreenCoords(new ScPoint(x, y, 0d));
