@@ -1,4 +1,5 @@
 using System.Reflection;
+using Alignment;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -10,6 +11,7 @@ using GalriNor.App.Services.Commands;
 using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
 using Localization;
+using TiePoints;
 using Xunit;
 
 namespace GalriNor.Tests;
@@ -114,6 +116,51 @@ public class DrawingFileTests
         Assert.Equal(6, opened.Count);
         Assert.Equal(opened, reopened.Engine.Entities.Select(Describe).Order());
         window.Hide();
+    }
+
+    /// <summary>
+    /// Two reference points stored in the shared KML list, then Export to KML run from the main
+    /// window: with "Do not use reference point" unticked its dialog lists both, and picking BM-2
+    /// fills the four coordinate boxes with BM-2's values.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task KmlExportDialogListsStoredReferencePointsAndPickingOneFillsItsCoordinates()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        // The list is kept under the support folder; it is pointed into the temporary home.
+        SupportFileLocator.SetCustomSupportRoot(home.Root);
+        try
+        {
+            var store = new KmlReferencePointStore();
+            store.AddReferencePoint(new() { ReferenceName = "BM-2", Northing = "1600020", Easting = "500030", Latitude = "14.4700", Longitude = "121.0300" });
+            store.AddReferencePoint(new() { ReferenceName = "BM-1", Northing = "1600000", Easting = "500000", Latitude = "14.4600", Longitude = "121.0000" });
+
+            Task export = Commands(viewModel).ShowExportToKmlAsync();
+            await Settle(() => window.OwnedWindows.OfType<ExportToKmlDialog>().Any());
+            ExportToKmlDialog dialog = window.OwnedWindows.OfType<ExportToKmlDialog>().Single();
+            DialogHeadlessTests.Click(dialog, dialog.GetVisualDescendants().OfType<CheckBox>().First(box => Equals(box.Content, "Do not use reference point")));
+            ComboBox list = dialog.GetVisualDescendants().OfType<ComboBox>().Single(box => box.ItemsSource == ((ExportToKmlDialogViewModel)dialog.DataContext!).ReferencePointOptions);
+            Assert.True(list.IsEffectivelyEnabled);
+            Assert.Equal(["BM-1", "BM-2"], list.Items.Cast<string>());
+            list.SelectedItem = "BM-2";
+            Dispatcher.UIThread.RunJobs();
+            // The visible boxes start with the output path, then the four coordinates.
+            Assert.Equal(["1600020", "500030", "14.4700", "121.0300"], dialog.GetVisualDescendants().OfType<TextBox>().Where(box => box.IsEffectivelyVisible).Select(box => box.Text).Skip(1).Take(4));
+
+            Button cancel = dialog.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Cancel"));
+            cancel.BringIntoView();
+            Dispatcher.UIThread.RunJobs();
+            DialogHeadlessTests.Click(dialog, cancel);
+            await export;
+        }
+        finally
+        {
+            SupportFileLocator.SetCustomSupportRoot(string.Empty);
+            window.Hide();
+        }
     }
 
     /// <summary>The Import DWG/DXF dialog answered like a user: the file picked in its folder, the

@@ -146,6 +146,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             GetDefaultExportPath(document, settings),
             settings,
             appSettings.SentinelHubApiKey);
+        // The stored reference points are listed before the dialog first shows. With none stored
+        // the refresh leaves its no-match message, which would fill the status line of every
+        // opening (and push the panel's buttons aside), so the opening status is kept.
+        var openingStatus = dialogViewModel.StatusText;
+        dialogViewModel.RefreshReferencePoints();
+        dialogViewModel.StatusText = openingStatus;
 
         while (true)
         {

@@ -76,6 +76,23 @@ public partial class ExportToKmlDialog : Window
         }
     }
 
+    private async void OnEditReferencePointsClick(object? sender, RoutedEventArgs e)
+    {
+        var viewModel = ViewModel;
+        if (viewModel == null)
+        {
+            return;
+        }
+
+        // The editor reports true only when stored points changed; the list is then reloaded and
+        // keeps the point selected in the editor.
+        var editor = new KmlReferencePointDialogViewModel();
+        if (await new KmlReferencePointDialog(editor).ShowDialog<bool>(this))
+        {
+            viewModel.RefreshReferencePoints(editor.SelectedReferencePoint);
+        }
+    }
+
     private void OnValidateClick(object? sender, RoutedEventArgs e)
     {
         HandleCommand(ExportToKmlDialogAction.Validate);
