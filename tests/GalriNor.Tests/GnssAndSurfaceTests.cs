@@ -75,67 +75,6 @@ public class GnssAndSurfaceTests
     }
 
     /// <summary>
-    /// The GNSS workspace window on the same network, opened on its adjustment step: after Adjust
-    /// network the step shows it has a redundant result and the three result grids fill, and the
-    /// baselines step's count follows the rebuilt list, without reopening.
-    /// </summary>
-    [AvaloniaFact]
-    public void AdjustShowsItsResultsInTheOpenWorkspace()
-    {
-        var truth = new Dictionary<string, (double X, double Y, double Z)>
-        {
-            ["A"] = CoordinateConverter.GeodeticToEcef(14.6, 121.0, 50),
-            ["B"] = CoordinateConverter.GeodeticToEcef(14.61, 121.01, 60),
-            ["C"] = CoordinateConverter.GeodeticToEcef(14.595, 121.02, 45),
-        };
-        string folder = Directory.CreateTempSubdirectory("gnss_shown_").FullName;
-        try
-        {
-            var start = new DateTimeOffset(2024, 3, 5, 8, 0, 0, TimeSpan.Zero);
-            var project = new GnssProject { ProjectName = "Net", ProjectFilePath = Path.Combine(folder, "net.gnss") };
-            project.Stations =
-            [
-                new GnssStation { StationName = "A", IsKnownControl = true, Role = GnssStationRole.KnownControl, CoordinateSource = GnssCoordinateSource.ManualWgs84, KnownLatitude = 14.6, KnownLongitude = 121.0, KnownEllipsoidalHeight = 50, Latitude = 14.6, Longitude = 121.0, EllipsoidHeight = 50, ObservationStart = start, ObservationEnd = start.AddHours(3) },
-                new GnssStation { StationName = "B", ApproxEcefX = truth["B"].X + 3, ApproxEcefY = truth["B"].Y, ApproxEcefZ = truth["B"].Z, ObservationStart = start, ObservationEnd = start.AddHours(3) },
-                new GnssStation { StationName = "C", ApproxEcefX = truth["C"].X - 5, ApproxEcefY = truth["C"].Y, ApproxEcefZ = truth["C"].Z, ObservationStart = start, ObservationEnd = start.AddHours(3) },
-            ];
-            project.Baselines = [Fixed("A", "B"), Fixed("A", "C"), Fixed("B", "C")];
-            var viewModel = new GnssNetworkViewModel(project) { SelectedWorkflowIndex = 9 };
-            var window = new Window { Content = new GnssNetworkDialog(viewModel), Width = 1280, Height = 820 };
-            window.Show();
-            viewModel.ShowMessageAsync = (_, _) => Task.CompletedTask;
-            Dispatcher.UIThread.RunJobs();
-            CheckBox hasResult = window.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, "Has adjustment result"));
-            Assert.False(hasResult.IsChecked);
-
-            viewModel.AdjustNetworkCommand.Execute(null);
-            Dispatcher.UIThread.RunJobs();
-
-            Assert.True(hasResult.IsChecked);
-            Assert.Equal(viewModel.AdjustmentRedundancyStatusText, Shown("Adjustment redundancy status text"));
-            Assert.Equal([3, 3, 3], window.GetVisualDescendants().OfType<DataGrid>().Select(grid => grid.ItemsSource!.Cast<object>().Count()));
-            viewModel.SelectedWorkflowIndex = 4;
-            Dispatcher.UIThread.RunJobs();
-            Assert.Equal("2", Shown("Baseline count"));
-            window.Close();
-
-            string? Shown(string label) => window.GetVisualDescendants().OfType<StackPanel>()
-                .First(panel => panel.Children.OfType<TextBlock>().FirstOrDefault()?.Text == label).Children.OfType<TextBlock>().Last().Text;
-        }
-        finally
-        {
-            Directory.Delete(folder, true);
-        }
-
-        GnssBaseline Fixed(string from, string to) => new()
-        {
-            FromStationName = from,
-            ToStationName = to,
-            Result = new GnssBaselineResult { Success = true, SolutionStatus = GnssSolutionStatus.Fixed, Rms = 0.005, DeltaEcefX = truth[to].X - truth[from].X, DeltaEcefY = truth[to].Y - truth[from].Y, DeltaEcefZ = truth[to].Z - truth[from].Z },
-        };
-    }
-
-    /// <summary>
     /// Through the command line: a 25-point PNEZD file (z = 100 + 0.01 E + 0.02 N, one bad row) is
     /// imported and a TIN is generated from the imported points; it spans the 40 x 40 m square
     /// at the points' eastings and northings, with every vertex on the plane.

@@ -85,11 +85,12 @@ public class GnssRinexTests
 
     /// <summary>
     /// The GNSS workspace window on a saved network (known base A, rovers B and C, three fixed
-    /// baselines) with its baselines step in view: after Adjust network the list still holds the
-    /// base-to-rover baselines the star layout rebuilds, with their results.
+    /// baselines) opened on its adjustment step: after Adjust network the step shows it has a
+    /// redundant result and the three result grids fill without reopening, and the baselines step
+    /// lists the base-to-rover baselines the star layout rebuilds, with their results and count.
     /// </summary>
     [AvaloniaFact]
-    public void AdjustKeepsTheProcessedBaselinesInTheWorkspaceList()
+    public void AdjustShowsItsResultsAndKeepsTheProcessedBaselinesInTheWorkspace()
     {
         var truth = new Dictionary<string, (double X, double Y, double Z)>
         {
@@ -109,21 +110,31 @@ public class GnssRinexTests
                 new GnssStation { StationName = "C", ApproxEcefX = truth["C"].X - 5, ApproxEcefY = truth["C"].Y, ApproxEcefZ = truth["C"].Z, ObservationStart = start, ObservationEnd = start.AddHours(3) },
             ];
             project.Baselines = [Fixed("A", "B"), Fixed("A", "C"), Fixed("B", "C")];
-            var viewModel = new GnssNetworkViewModel(project) { SelectedWorkflowIndex = 4 };
+            var viewModel = new GnssNetworkViewModel(project) { SelectedWorkflowIndex = 9 };
             var window = new Window { Content = new GnssNetworkDialog(viewModel), Width = 1280, Height = 820 };
             window.Show();
             viewModel.ShowMessageAsync = (_, _) => Task.CompletedTask;
             Dispatcher.UIThread.RunJobs();
-            ListBox list = window.GetVisualDescendants().OfType<ListBox>().Single(box => ReferenceEquals(box.ItemsSource, viewModel.Baselines));
+            CheckBox hasResult = window.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, "Has adjustment result"));
+            Assert.False(hasResult.IsChecked);
 
             viewModel.AdjustNetworkCommand.Execute(null);
             Dispatcher.UIThread.RunJobs();
 
             Assert.True(project.AdjustmentResult!.Success);
+            Assert.True(hasResult.IsChecked);
+            Assert.Equal(viewModel.AdjustmentRedundancyStatusText, Shown("Adjustment redundancy status text"));
+            Assert.Equal([3, 3, 3], window.GetVisualDescendants().OfType<DataGrid>().Select(grid => grid.ItemsSource!.Cast<object>().Count()));
+            viewModel.SelectedWorkflowIndex = 4;
+            Dispatcher.UIThread.RunJobs();
+            ListBox list = window.GetVisualDescendants().OfType<ListBox>().Single(box => ReferenceEquals(box.ItemsSource, viewModel.Baselines));
             Assert.Equal(["A-B", "A-C"], list.Items.Cast<GnssBaseline>().Select(baseline => $"{baseline.FromStationName}-{baseline.ToStationName}"));
             Assert.All(list.Items.Cast<GnssBaseline>(), baseline => Assert.True(baseline.Result!.Success));
-            Assert.Equal(2, project.Baselines.Count);
+            Assert.Equal("2", Shown("Baseline count"));
             window.Close();
+
+            string? Shown(string label) => window.GetVisualDescendants().OfType<StackPanel>()
+                .First(panel => panel.Children.OfType<TextBlock>().FirstOrDefault()?.Text == label).Children.OfType<TextBlock>().Last().Text;
         }
         finally
         {
