@@ -237,7 +237,7 @@ public class PanelBindingTests
         window.Hide();
     }
 
-    private static Task Run(MainWindowViewModel viewModel, string handler) =>
+    internal static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
 
     private static TextBox BoxShowing(Window window, string text) =>

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Headless.XUnit;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.Models.Survey;
@@ -77,7 +76,7 @@ public class TinTriangulationTests
             return closed.Task;
         };
 
-        await (Task)typeof(MainWindowViewModel).GetMethod("RunTinSectionAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, null)!;
+        await PanelBindingTests.Run(viewModel, "RunTinSectionAsync");
         viewModel.CommandManager.SubmitInput("2,20");
         viewModel.CommandManager.SubmitInput("38,20");
 
