@@ -84,9 +84,10 @@ public class GnssRinexTests
     }
 
     /// <summary>
-    /// The GNSS workspace window on a saved network (known base A, rovers B and C, three fixed
-    /// baselines) opened on its adjustment step: after Adjust network the step shows it has a
-    /// redundant result and the three result grids fill without reopening, and the baselines step
+    /// The GNSS workspace window on a saved network (three fixed baselines) opened on its
+    /// adjustment step, with known base A and rovers B and C added while it is open: after Adjust
+    /// network the step shows it has a redundant result, the known/unknown control counts 1/2 and
+    /// the three result grids fill without reopening, and the baselines step
     /// lists the base-to-rover baselines the star layout rebuilds, with their results and count.
     /// </summary>
     [AvaloniaFact]
@@ -103,7 +104,7 @@ public class GnssRinexTests
         {
             var start = new DateTimeOffset(2024, 3, 5, 8, 0, 0, TimeSpan.Zero);
             var project = new GnssProject { ProjectName = "Net", ProjectFilePath = Path.Combine(folder, "net.gnss") };
-            project.Stations =
+            List<GnssStation> stations =
             [
                 new GnssStation { StationName = "A", IsKnownControl = true, Role = GnssStationRole.KnownControl, CoordinateSource = GnssCoordinateSource.ManualWgs84, KnownLatitude = 14.6, KnownLongitude = 121.0, KnownEllipsoidalHeight = 50, Latitude = 14.6, Longitude = 121.0, EllipsoidHeight = 50, ObservationStart = start, ObservationEnd = start.AddHours(3) },
                 new GnssStation { StationName = "B", ApproxEcefX = truth["B"].X + 3, ApproxEcefY = truth["B"].Y, ApproxEcefZ = truth["B"].Z, ObservationStart = start, ObservationEnd = start.AddHours(3) },
@@ -117,6 +118,7 @@ public class GnssRinexTests
             Dispatcher.UIThread.RunJobs();
             CheckBox hasResult = window.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, "Has adjustment result"));
             Assert.False(hasResult.IsChecked);
+            stations.ForEach(viewModel.Stations.Add);
 
             viewModel.AdjustNetworkCommand.Execute(null);
             Dispatcher.UIThread.RunJobs();
@@ -124,6 +126,7 @@ public class GnssRinexTests
             Assert.True(project.AdjustmentResult!.Success);
             Assert.True(hasResult.IsChecked);
             Assert.Equal(viewModel.AdjustmentRedundancyStatusText, Shown("Adjustment redundancy status text"));
+            Assert.Equal(("1", "2"), (Shown("Adjustment known control count"), Shown("Adjustment unknown control count")));
             Assert.Equal([3, 3, 3], window.GetVisualDescendants().OfType<DataGrid>().Select(grid => grid.ItemsSource!.Cast<object>().Count()));
             viewModel.SelectedWorkflowIndex = 4;
             Dispatcher.UIThread.RunJobs();

@@ -212,6 +212,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         OnPropertyChanged(nameof(AdjustmentResultStations));
         OnPropertyChanged(nameof(AdjustmentResiduals));
         OnPropertyChanged(nameof(AdjustmentObservationCount));
+        OnPropertyChanged(nameof(AdjustmentKnownControlCount));
+        OnPropertyChanged(nameof(AdjustmentUnknownControlCount));
         OnPropertyChanged(nameof(AdjustmentUnknownComponentCount));
         OnPropertyChanged(nameof(AdjustmentDegreesOfFreedom));
         OnPropertyChanged(nameof(AdjustmentRedundancy));
