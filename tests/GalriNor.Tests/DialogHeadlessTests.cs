@@ -71,7 +71,8 @@ public class DialogHeadlessTests
 
     /// <summary>
     /// The cross-section settings dialog opened over a stored Outer tick style shows Outer in its
-    /// tick style box; Inner picked there with Save is what the store reads back.
+    /// tick style box; Inner, the second label style and Down for both label orientations picked
+    /// there with Save are what the store reads back and what the reopened dialog shows.
     /// </summary>
     [AvaloniaFact]
     public void CrossSectionSettingsDialogShowsAndStoresThePickedTickStyle()
@@ -79,7 +80,7 @@ public class DialogHeadlessTests
         using var home = new UserFolderScope();
         Alignment.SupportFileLocator.SetCustomSupportRoot(home.Root);
         var store = new global::App.Validation.CrossSectionConfigStore();
-        store.Save(new GalriNor.App.Models.Survey.CrossSectionConfig { TickStyle = 1 });
+        store.Save(new GalriNor.App.Models.Survey.CrossSectionConfig { TickStyle = 1, DistanceLabelOrientation = 0, ElevationLabelOrientation = 0 });
         var owner = new Window { Width = 800, Height = 600 };
         owner.Show();
         var viewModel = new CrossSectionSettingsDialogViewModel(new global::App.Validation.CrossSectionConfigStore());
@@ -87,17 +88,31 @@ public class DialogHeadlessTests
         var shown = dialog.ShowDialog<bool>(owner);
         Dispatcher.UIThread.RunJobs();
 
-        ComboBox tickStyle = dialog.GetVisualDescendants().OfType<ComboBox>().Single();
+        ComboBox[] boxes = dialog.GetVisualDescendants().OfType<ComboBox>().ToArray();
+        ComboBox tickStyle = boxes[0];
         Assert.Equal(viewModel.TickStyles[1], tickStyle.SelectionBoxItem);
         tickStyle.Focus();
         dialog.KeyPressQwerty(PhysicalKey.ArrowUp, RawInputModifiers.None);
+        foreach (ComboBox box in boxes[1..])
+        {
+            box.Focus();
+            dialog.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
+        }
         // The dialog is taller than the headless screen, so Save is reached by the keyboard.
         ButtonWithText(dialog, "Save").Focus();
         dialog.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         Dispatcher.UIThread.RunJobs();
 
         Assert.True(shown.IsCompleted && shown.Result);
-        Assert.Equal(0, store.Load().TickStyle);
+        var stored = store.Load();
+        Assert.Equal((0, 1, 1, 1), (stored.TickStyle, stored.Style, stored.DistanceLabelOrientation, stored.ElevationLabelOrientation));
+        var reopened = new CrossSectionSettingsDialog(new CrossSectionSettingsDialogViewModel(new global::App.Validation.CrossSectionConfigStore()));
+        _ = reopened.ShowDialog<bool>(owner);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(
+            new object?[] { viewModel.TickStyles[0], viewModel.LabelStyles[1], viewModel.Orientations[1], viewModel.Orientations[1] },
+            reopened.GetVisualDescendants().OfType<ComboBox>().Select(box => box.SelectionBoxItem));
+        reopened.Close();
         Alignment.SupportFileLocator.SetCustomSupportRoot(string.Empty);
         owner.Close();
     }
