@@ -94,6 +94,25 @@ public class DrawingTests
     }
 
     /// <summary>
+    /// At 1024x700 the wrapped toolbar leaves the drawing area shorter than the command history's
+    /// height: the history box stays inside that area, below the toolbar, and still shows.
+    /// </summary>
+    [AvaloniaFact]
+    public void CommandHistoryStaysBelowTheWrappedToolbar()
+    {
+        using var home = new UserFolderScope();
+        var window = new MainWindow { DataContext = new MainWindowViewModel(null, null, null, null, null, null, null), Width = 1024, Height = 700 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Control Find(string name) => window.GetVisualDescendants().OfType<Control>().First(control => control.Name == name);
+        Point historyTop = Find("RightScrollViewer").TranslatePoint(default, window)!.Value;
+        Point areaTop = Find("OverlayGrid").TranslatePoint(default, window)!.Value;
+        Assert.InRange(historyTop.Y, areaTop.Y, double.MaxValue);
+        Assert.True(Find("RightScrollViewer").Bounds.Height > 0);
+        window.Hide();
+    }
+
+    /// <summary>
     /// Typed into an open document's command manager: FILLET R 2 on two lines meeting at a corner
     /// gives an arc tangent to both; ARC through three points passes through the second whichever
     /// way they run; RECTANG F 1 gives corners rounded with radius 1.
