@@ -8,6 +8,7 @@ using Avalonia.VisualTree;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.Models;
 using GalriNor.App.Services.Commands;
+using GalriNor.App.Services.Project;
 using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
 using Localization;
@@ -161,6 +162,51 @@ public class DrawingFileTests
             SupportFileLocator.SetCustomSupportRoot(string.Empty);
             window.Hide();
         }
+    }
+
+    /// <summary>
+    /// Export SDR's picker, opened from the migration dialog's GED browse button: a click on a
+    /// drawing saved as .sdr draws it in the picker's preview pane, and a click on an unreadable
+    /// .sdr then empties the pane.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ExportSdrPickerDrawsTheClickedDrawingInItsPreviewPane()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        viewModel.Engine.AddEntityWithUndo(new ScPolyline([new ScPoint(0, 0, 0), new ScPoint(30, 0, 0), new ScPoint(30, 20, 0)], StringTable.ceP(), isClosed: true));
+        string drawing = Path.Combine(home.Root, "site.sdr");
+        await new SeltaNoProjectService().SaveProjectAsync(drawing, viewModel.Engine, "site");
+        File.WriteAllText(Path.Combine(home.Root, "notes.sdr"), "not a drawing");
+
+        Task migrate = Commands(viewModel).ShowConvertLdxAsync();
+        await Settle(() => window.OwnedWindows.OfType<MigrateToSeltaNoDialog>().Any());
+        MigrateToSeltaNoDialog dialog = window.OwnedWindows.OfType<MigrateToSeltaNoDialog>().Single();
+        DialogHeadlessTests.Click(dialog, dialog.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Browse ged file")));
+        await Settle(() => window.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Any());
+        OpenScalcPreviewDialogContent picker = window.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Single();
+        var pickerViewModel = (OpenScalcPreviewDialogViewModel)picker.DataContext!;
+        pickerViewModel.FolderPath = home.Root;
+        await Settle();
+        ListBox files = picker.GetVisualDescendants().OfType<ListBox>().Single(list => list.Name == "FileListBox");
+        Border pane = picker.GetVisualDescendants().OfType<Border>().Single(border => border.Name == "PreviewBorder");
+
+        DialogHeadlessTests.Click(window, files.ContainerFromItem(pickerViewModel.Files.Single(file => file.FullPath == drawing))!);
+        await Settle(() => pickerViewModel.PreviewEngine is not null);
+        Assert.NotNull(Assert.IsType<Image>(pane.Child).Source);
+
+        DialogHeadlessTests.Click(window, files.ContainerFromItem(pickerViewModel.Files.Single(file => file.DisplayName == "notes.sdr"))!);
+        await Settle(() => !pickerViewModel.IsBusy);
+        Assert.Null(pickerViewModel.PreviewEngine);
+        Assert.Null(((Image)pane.Child!).Source);
+
+        pickerViewModel.CancelCommand.Execute(null);
+        await Settle();
+        DialogHeadlessTests.Click(dialog, dialog.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Close")));
+        await migrate;
+        window.Hide();
     }
 
     /// <summary>The Import DWG/DXF dialog answered like a user: the file picked in its folder, the

@@ -1,11 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using Localization;
 using Platform;
+using GalriNor.App.Services.Plotting;
 using GalriNor.App.ViewModels;
+using SkiaSharp;
+using Workflows;
 
 namespace GalriNor.App.Views;
 
@@ -95,9 +102,11 @@ public partial class OpenScalcPreviewDialogContent : UserControl
             _viewModel.DeleteFolderConfirmationRequested -= OnDeleteFolderConfirmationRequestedAsync;
             _viewModel.RequestClose -= OnRequestClose;
             _viewModel.RequestCloseFiles -= OnRequestCloseFiles;
+            _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
         }
 
         _viewModel = viewModel;
+        RenderPreview();
 
         if (_viewModel != null)
         {
@@ -106,7 +115,39 @@ public partial class OpenScalcPreviewDialogContent : UserControl
             _viewModel.DeleteFolderConfirmationRequested += OnDeleteFolderConfirmationRequestedAsync;
             _viewModel.RequestClose += OnRequestClose;
             _viewModel.RequestCloseFiles += OnRequestCloseFiles;
+            _viewModel.PropertyChanged += OnViewModelPropertyChanged;
         }
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(OpenScalcPreviewDialogViewModel.PreviewEngine))
+        {
+            RenderPreview();
+        }
+    }
+
+    /// <summary>
+    /// Draws the previewed drawing's extents with the plot preview renderer into the preview pane;
+    /// no drawing clears the pane.
+    /// </summary>
+    private void RenderPreview()
+    {
+        if (_viewModel?.PreviewEngine is not { } drawing)
+        {
+            PreviewImage.Source = null;
+            return;
+        }
+
+        using var bitmap = new SKBitmap(580, 440);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            new PlotRenderer().Plot(canvas, drawing, new PlotSettings { PlotStyleTableName = StringTable.ip() }, new SKSize(bitmap.Width, bitmap.Height));
+        }
+
+        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        using var stream = new MemoryStream(png.ToArray());
+        PreviewImage.Source = new Bitmap(stream);
     }
 
     private Task<OpenScalcFolderSelection?> OnBrowseFolderRequestedAsync(string? currentFolderPath)
