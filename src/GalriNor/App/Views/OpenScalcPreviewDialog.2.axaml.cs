@@ -1,18 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Media.Imaging;
 using Localization;
 using Platform;
 using GalriNor.App.Services.Plotting;
 using GalriNor.App.ViewModels;
-using SkiaSharp;
-using Workflows;
 
 namespace GalriNor.App.Views;
 
@@ -139,15 +135,7 @@ public partial class OpenScalcPreviewDialogContent : UserControl
             return;
         }
 
-        using var bitmap = new SKBitmap(580, 440);
-        using (var canvas = new SKCanvas(bitmap))
-        {
-            new PlotRenderer().Plot(canvas, drawing, new PlotSettings { PlotStyleTableName = StringTable.ip() }, new SKSize(bitmap.Width, bitmap.Height));
-        }
-
-        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-        using var stream = new MemoryStream(png.ToArray());
-        PreviewImage.Source = new Bitmap(stream);
+        PreviewImage.Source = PlotPreviewDialog.Draw(drawing, new PlotSettings { PlotStyleTableName = StringTable.ip() });
     }
 
     private Task<OpenScalcFolderSelection?> OnBrowseFolderRequestedAsync(string? currentFolderPath)

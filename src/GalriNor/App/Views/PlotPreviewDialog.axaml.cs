@@ -2,6 +2,8 @@ using System.IO;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
+using CadImport;
+using GalriNor.App.Services.Plotting;
 using GalriNor.App.ViewModels;
 using SkiaSharp;
 using Workflows;
@@ -30,15 +32,23 @@ public partial class PlotPreviewDialog : UserControl
             return;
         }
 
+        PreviewImage.Source = Draw(viewModel.Engine, viewModel.Settings);
+    }
+
+    /// <summary>
+    /// Draws a drawing under plot settings with the plot preview renderer into a picture.
+    /// </summary>
+    internal static Bitmap Draw(CadDrawing drawing, PlotSettings settings)
+    {
         using var bitmap = new SKBitmap(580, 440);
         using (var canvas = new SKCanvas(bitmap))
         {
-            new PlotRenderer().Plot(canvas, viewModel.Engine, viewModel.Settings, new SKSize(bitmap.Width, bitmap.Height));
+            new PlotRenderer().Plot(canvas, drawing, settings, new SKSize(bitmap.Width, bitmap.Height));
         }
 
         using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
         using var stream = new MemoryStream(png.ToArray());
-        PreviewImage.Source = new Bitmap(stream);
+        return new Bitmap(stream);
     }
 
     /// <summary>
