@@ -237,8 +237,71 @@ public class PanelBindingTests
         window.Hide();
     }
 
+    /// <summary>
+    /// The one-process dialog, opened from the main window's handler: values typed in its steps,
+    /// picks in the location, area-unit and title-block lists and the cleanup tick are written to
+    /// the drawing on Close and come back when the dialog is opened again; a location pick shows
+    /// in the Datum box at once.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task OneProcessValuesComeBackWhenTheDialogIsOpenedAgain()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        OneProcessWorkflowDialog? window = null;
+        viewModel.ShowOneProcessWorkflowDialogAsync = dialog =>
+        {
+            window = new OneProcessWorkflowDialog(dialog);
+            window.Show();
+            return Task.FromResult<bool?>(null);
+        };
+        await Run(viewModel, "ShowOneProcessWorkflowAsync");
+        Dispatcher.UIThread.RunJobs();
+        var dialog = (OneProcessWorkflowDialogViewModel)window!.DataContext!;
+        string[] boxes = ["Mother lot no", "Region", "Partition portion count", "Adjust target area", "Adjoining text", "Traverse starting northing"];
+        foreach (string caption in boxes)
+        {
+            TypeInto(window, BoxAfter(window, caption), caption + " 7");
+        }
+
+        void Press(Control control)
+        {
+            control.BringIntoView();
+            Dispatcher.UIThread.RunJobs();
+            Click(window!, control);
+        }
+
+        ListBox ListOf(IReadOnlyList<string> items) => window!.GetVisualDescendants().OfType<ListBox>().Single(list => list.ItemsSource == items);
+        foreach (var items in new[] { dialog.LocationOptions, dialog.AreaUnits, dialog.TitleBlockOptions })
+        {
+            Press(ListOf(items).ContainerFromIndex(1)!);
+        }
+
+        Assert.Equal((dialog.LocationOptions[1], dialog.AreaUnits[1]), (BoxAfter(window, "Datum").Text, BoxAfter(window, "Partition area unit").Text));
+        CheckBox Cleanup() => window!.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, "Cleanup and define mother lot"));
+        bool ticked = Cleanup().IsChecked != true;
+        Press(Cleanup());
+        Press(window.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Close")));
+        Assert.False(window.IsVisible);
+
+        await Run(viewModel, "ShowOneProcessWorkflowAsync");
+        Dispatcher.UIThread.RunJobs();
+        dialog = (OneProcessWorkflowDialogViewModel)window.DataContext!;
+        Assert.All(boxes, caption => Assert.Equal(caption + " 7", BoxAfter(window, caption).Text));
+        Assert.Equal(
+            ((object?)dialog.LocationOptions[1], (object?)dialog.AreaUnits[1], (object?)dialog.TitleBlockOptions[1], (bool?)ticked),
+            (ListOf(dialog.LocationOptions).SelectedItem, ListOf(dialog.AreaUnits).SelectedItem, ListOf(dialog.TitleBlockOptions).SelectedItem, Cleanup().IsChecked));
+        window.Hide();
+    }
+
     internal static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
+
+    private static TextBox BoxAfter(Window window, string caption)
+    {
+        var fields = window.GetVisualDescendants().OfType<StackPanel>().First().Children;
+        return (TextBox)fields[fields.IndexOf(fields.OfType<TextBlock>().First(text => text.Text == caption)) + 1];
+    }
 
     private static TextBox BoxShowing(Window window, string text) =>
         window.GetVisualDescendants().OfType<TextBox>().First(box => box.IsEffectivelyVisible && box.Text == text);

@@ -624,7 +624,7 @@ namespace GalriNor.App.ViewModels
                 : defaultValue;
         }
 
-        private void SetPropertyValue(string? value, [CallerMemberName] string? propertyName = null)
+        private void SetPropertyValue(string? value, [CallerMemberName] string? propertyName = null, [CallerMemberName] string? noticeName = null)
         {
             if (propertyName is null)
             {
@@ -640,7 +640,7 @@ namespace GalriNor.App.ViewModels
             }
 
             caseInsensitiveValues[propertyName] = normalized;
-            OnPropertyChanged(propertyName);
+            OnPropertyChanged(noticeName);
         }
 
         private void SetOcrTextFile(string value)
