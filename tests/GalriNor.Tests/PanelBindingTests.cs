@@ -201,16 +201,8 @@ public class PanelBindingTests
     {
         using var home = new UserFolderScope();
         var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
-        OneProcessWorkflowDialog? window = null;
-        viewModel.ShowOneProcessWorkflowDialogAsync = dialog =>
-        {
-            window = new OneProcessWorkflowDialog(dialog);
-            window.Show();
-            return Task.FromResult<bool?>(null);
-        };
-        await Run(viewModel, "ShowOneProcessWorkflowAsync");
-        Dispatcher.UIThread.RunJobs();
-        var dialog = (OneProcessWorkflowDialogViewModel)window!.DataContext!;
+        OneProcessWorkflowDialog window = await OpenOneProcess(viewModel);
+        var dialog = (OneProcessWorkflowDialogViewModel)window.DataContext!;
         var buttons = window.GetVisualDescendants().OfType<Button>().ToList();
         Button next = buttons.First(button => Equals(button.Content, "Next"));
         var steps = new (string Grid, System.Collections.IList Rows)[] { ("ldc", dialog.LdcRows), ("adjoining", dialog.AdjoiningRows), ("traverse", dialog.TraverseRows) };
@@ -248,16 +240,8 @@ public class PanelBindingTests
     {
         using var home = new UserFolderScope();
         var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
-        OneProcessWorkflowDialog? window = null;
-        viewModel.ShowOneProcessWorkflowDialogAsync = dialog =>
-        {
-            window = new OneProcessWorkflowDialog(dialog);
-            window.Show();
-            return Task.FromResult<bool?>(null);
-        };
-        await Run(viewModel, "ShowOneProcessWorkflowAsync");
-        Dispatcher.UIThread.RunJobs();
-        var dialog = (OneProcessWorkflowDialogViewModel)window!.DataContext!;
+        OneProcessWorkflowDialog window = await OpenOneProcess(viewModel);
+        var dialog = (OneProcessWorkflowDialogViewModel)window.DataContext!;
         string[] boxes = ["Mother lot no", "Region", "Partition portion count", "Adjust target area", "Adjoining text", "Traverse starting northing"];
         foreach (string caption in boxes)
         {
@@ -268,24 +252,23 @@ public class PanelBindingTests
         {
             control.BringIntoView();
             Dispatcher.UIThread.RunJobs();
-            Click(window!, control);
+            Click(window, control);
         }
 
-        ListBox ListOf(IReadOnlyList<string> items) => window!.GetVisualDescendants().OfType<ListBox>().Single(list => list.ItemsSource == items);
+        ListBox ListOf(IReadOnlyList<string> items) => window.GetVisualDescendants().OfType<ListBox>().Single(list => list.ItemsSource == items);
         foreach (var items in new[] { dialog.LocationOptions, dialog.AreaUnits, dialog.TitleBlockOptions })
         {
             Press(ListOf(items).ContainerFromIndex(1)!);
         }
 
         Assert.Equal((dialog.LocationOptions[1], dialog.AreaUnits[1]), (BoxAfter(window, "Datum").Text, BoxAfter(window, "Partition area unit").Text));
-        CheckBox Cleanup() => window!.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, "Cleanup and define mother lot"));
+        CheckBox Cleanup() => window.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, "Cleanup and define mother lot"));
         bool ticked = Cleanup().IsChecked != true;
         Press(Cleanup());
         Press(window.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Close")));
         Assert.False(window.IsVisible);
 
-        await Run(viewModel, "ShowOneProcessWorkflowAsync");
-        Dispatcher.UIThread.RunJobs();
+        window = await OpenOneProcess(viewModel);
         dialog = (OneProcessWorkflowDialogViewModel)window.DataContext!;
         Assert.All(boxes, caption => Assert.Equal(caption + " 7", BoxAfter(window, caption).Text));
         Assert.Equal(
@@ -296,6 +279,21 @@ public class PanelBindingTests
 
     internal static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
+
+    /// <summary>Opens the one-process dialog through the main window's handler, shown as a window.</summary>
+    private static async Task<OneProcessWorkflowDialog> OpenOneProcess(MainWindowViewModel viewModel)
+    {
+        OneProcessWorkflowDialog? window = null;
+        viewModel.ShowOneProcessWorkflowDialogAsync = dialog =>
+        {
+            window = new OneProcessWorkflowDialog(dialog);
+            window.Show();
+            return Task.FromResult<bool?>(null);
+        };
+        await Run(viewModel, "ShowOneProcessWorkflowAsync");
+        Dispatcher.UIThread.RunJobs();
+        return window!;
+    }
 
     private static TextBox BoxAfter(Window window, string caption)
     {
