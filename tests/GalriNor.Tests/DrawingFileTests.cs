@@ -1,6 +1,8 @@
 using System.Reflection;
 using Alignment;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -180,24 +182,29 @@ public class DrawingFileTests
         string drawing = Path.Combine(home.Root, "site.sdr");
         await new SeltaNoProjectService().SaveProjectAsync(drawing, viewModel.Engine, "site");
         File.WriteAllText(Path.Combine(home.Root, "notes.sdr"), "not a drawing");
+        await Settle();
+        foreach (Window reminder in window.OwnedWindows.ToList())
+        {
+            reminder.Close();
+        }
 
         Task migrate = Commands(viewModel).ShowConvertLdxAsync();
         await Settle(() => window.OwnedWindows.OfType<MigrateToSeltaNoDialog>().Any());
         MigrateToSeltaNoDialog dialog = window.OwnedWindows.OfType<MigrateToSeltaNoDialog>().Single();
         DialogHeadlessTests.Click(dialog, dialog.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Browse ged file")));
-        await Settle(() => window.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Any());
-        OpenScalcPreviewDialogContent picker = window.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Single();
+        await Settle(() => dialog.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Any());
+        OpenScalcPreviewDialogContent picker = dialog.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Single();
         var pickerViewModel = (OpenScalcPreviewDialogViewModel)picker.DataContext!;
         pickerViewModel.FolderPath = home.Root;
         await Settle();
         ListBox files = picker.GetVisualDescendants().OfType<ListBox>().Single(list => list.Name == "FileListBox");
         Border pane = picker.GetVisualDescendants().OfType<Border>().Single(border => border.Name == "PreviewBorder");
 
-        DialogHeadlessTests.Click(window, files.ContainerFromItem(pickerViewModel.Files.Single(file => file.FullPath == drawing))!);
+        DialogHeadlessTests.Click(dialog, files.ContainerFromItem(pickerViewModel.Files.Single(file => file.FullPath == drawing))!);
         await Settle(() => pickerViewModel.PreviewEngine is not null);
         Assert.NotNull(Assert.IsType<Image>(pane.Child).Source);
 
-        DialogHeadlessTests.Click(window, files.ContainerFromItem(pickerViewModel.Files.Single(file => file.DisplayName == "notes.sdr"))!);
+        DialogHeadlessTests.Click(dialog, files.ContainerFromItem(pickerViewModel.Files.Single(file => file.DisplayName == "notes.sdr"))!);
         await Settle(() => !pickerViewModel.IsBusy);
         Assert.Null(pickerViewModel.PreviewEngine);
         Assert.Null(((Image)pane.Child!).Source);
@@ -206,6 +213,54 @@ public class DrawingFileTests
         await Settle();
         DialogHeadlessTests.Click(dialog, dialog.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Close")));
         await migrate;
+        window.Hide();
+    }
+
+    /// <summary>
+    /// The geographic calculator's batch-file Browse, opened from the main window: the picker is
+    /// hosted in the calculator's own window (the main window is disabled under it), and a click on
+    /// a file row and on Open brings that file back as the batch file path.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task GeoCalcBatchFilePickerOpensInTheCalculatorAndReturnsTheClickedFile()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        string batch = Path.Combine(home.Root, "points." + StringTable.bdU());
+        File.WriteAllText(batch, "P1");
+        File.WriteAllText(Path.Combine(home.Root, "other." + StringTable.bdU()), "P2");
+        await Settle();
+        foreach (Window reminder in window.OwnedWindows.ToList())
+        {
+            reminder.Close();
+        }
+
+        Task calculator = Commands(viewModel).ShowGeographicCalculatorAsync();
+        await Settle(() => window.OwnedWindows.OfType<GeoCalcDialog>().Any());
+        GeoCalcDialog dialog = window.OwnedWindows.OfType<GeoCalcDialog>().Single();
+        var calculatorModel = (GeoCalcDialogViewModel)dialog.DataContext!;
+        DialogHeadlessTests.Click(dialog, dialog.GetVisualDescendants().OfType<CheckBox>().First(box => Equals(box.Content, "Is batch conversion")));
+        DialogHeadlessTests.Click(dialog, dialog.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Browse")));
+        await Settle(() => dialog.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Any());
+        OpenScalcPreviewDialogContent picker = dialog.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Single();
+        Assert.Empty(window.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>());
+        var pickerViewModel = (OpenScalcPreviewDialogViewModel)picker.DataContext!;
+        pickerViewModel.FolderPath = home.Root;
+        await Settle();
+        ListBox files = picker.GetVisualDescendants().OfType<ListBox>().Single(list => list.Name == "FileListBox");
+
+        DialogHeadlessTests.Click(dialog, files.ContainerFromItem(pickerViewModel.Files.Single(file => file.FullPath == batch))!);
+        // Open sits below the picker's visible part, so the picker is wheeled down to it first.
+        dialog.MouseWheel(picker.TranslatePoint(new Point(picker.Bounds.Width / 2, 20), dialog)!.Value, new Vector(0, -10));
+        DialogHeadlessTests.Click(dialog, picker.GetVisualDescendants().OfType<Button>().Single(button => button.Command == pickerViewModel.OpenCommand));
+        await Settle(() => calculatorModel.BatchFilePath.Length > 0);
+
+        Assert.Equal(batch, calculatorModel.BatchFilePath);
+        Assert.Empty(dialog.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>());
+        dialog.Close();
+        await calculator;
         window.Hide();
     }
 

@@ -494,6 +494,14 @@ internal static partial class CustomPickerPanelHost
 
     private static Panel? GetRequiredRootPanel(Control control)
     {
+        // An open modal dialog disables its owner window, so the overlay is hosted in the
+        // innermost visible dialog instead, where it can take the mouse.
+        while (TopLevel.GetTopLevel(control) is Window window &&
+               window.OwnedWindows.LastOrDefault(owned => owned.IsVisible && owned.IsDialog)?.Content is Control dialogContent)
+        {
+            control = dialogContent;
+        }
+
         // The last visual ancestor that is a Panel is the outermost one. Hosting the overlay there
         // lets it cover the whole window rather than only the calling control's container.
         var visualPanel = control.GetVisualAncestors().OfType<Panel>().LastOrDefault();
