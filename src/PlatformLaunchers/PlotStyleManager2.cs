@@ -294,7 +294,7 @@ public sealed class PlotStyleManager2 : IPlotStyleStore
             cleaned = cleaned.Replace(invalid, '_');
         }
 
-        return Path.GetExtension(cleaned).Equals(StringTable.bJu(), StringComparison.OrdinalIgnoreCase)
+        return cleaned.EndsWith(StringTable.bJu(), StringComparison.OrdinalIgnoreCase)
             ? cleaned
             : cleaned + StringTable.bJu();
     }

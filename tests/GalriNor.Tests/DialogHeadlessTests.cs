@@ -5,8 +5,10 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using CadImport;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.Models;
+using GalriNor.App.Services.Commands;
 using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
 using Localization;
@@ -200,6 +202,35 @@ public class DialogHeadlessTests
         await Settle();
         Assert.True(plot.IsCompleted);
         Assert.DoesNotContain(plotWindow, window.OwnedWindows);
+        window.Hide();
+    }
+
+    /// <summary>
+    /// Batch print blocks on a drawing with two block references, each built as the BLOCK command
+    /// builds it: both are plotted, so the completion window opens on the folder holding one PDF
+    /// per block in row order.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task BatchPrintBlocksWritesOnePdfPerBlock()
+    {
+        using var home = new UserFolderScope();
+        var (viewModel, window) = await MainWindowWithLine();
+        foreach (double x in new[] { 0d, 100d })
+        {
+            var lot = new ScPolyline([new ScPoint(x, 0, 0), new ScPoint(x + 40, 0, 0), new ScPoint(x + 40, 25, 0)], StringTable.ceP(), isClosed: true);
+            viewModel.Engine.AddEntityWithUndo(lot);
+            BlockBuilder.InsertBlockWithMode(viewModel.Engine, BlockBuilder.CreateBlockDefinition(viewModel.Engine, "LOT", new ScPoint(x, 0, 0), [lot]), [lot], TextFindScope.Selection, string.Empty);
+        }
+
+        Task print = new BatchPrintBlocksCommand().ExecuteAsync(Commands(viewModel), string.Empty);
+        await Settle(() => print.IsCompleted || window.OwnedWindows.OfType<ReportCompletionDialog>().Any());
+
+        ReportCompletionDialog completion = Assert.Single(window.OwnedWindows.OfType<ReportCompletionDialog>());
+        string folder = Path.GetDirectoryName(((ReportCompletionDialogViewModel)completion.DataContext!).FullPath)!;
+        Assert.Equal(["001-LOT.pdf", "002-LOT1.pdf"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+        Assert.All(Directory.GetFiles(folder), pdf => Assert.StartsWith("%PDF", File.ReadAllText(pdf)));
+        completion.Close();
+        await print;
         window.Hide();
     }
 
