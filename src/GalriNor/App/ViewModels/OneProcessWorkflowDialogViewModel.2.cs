@@ -384,7 +384,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         // The suppression flag marks this write as coming from the page list, so writing the
         // joined path text does not trigger a rebuild of the pages from that text.
         isOcrPathSuppressed = true;
-        SetPropertyValue(string.Join(StringTable.OcrPathSeparator(), TitleOcrPages.Select(page => page.FilePath)), StringTable.TitleOcrImagePath());
+        OcrImagePath = string.Join(StringTable.OcrPathSeparator(), TitleOcrPages.Select(page => page.FilePath));
         isOcrPathSuppressed = false;
     }
 
