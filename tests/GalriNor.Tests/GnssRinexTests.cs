@@ -89,6 +89,8 @@ public class GnssRinexTests
     /// network the step shows it has a redundant result, the known/unknown control counts 1/2 and
     /// the three result grids fill without reopening, and the baselines step
     /// lists the base-to-rover baselines the star layout rebuilds, with their results and count.
+    /// Demoting A in the stations step then clears the results, and the open window's baseline rows
+    /// and process buttons show it at once.
     /// </summary>
     [AvaloniaFact]
     public void AdjustShowsItsResultsAndKeepsTheProcessedBaselinesInTheWorkspace()
@@ -118,6 +120,7 @@ public class GnssRinexTests
             Dispatcher.UIThread.RunJobs();
             CheckBox hasResult = window.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, "Has adjustment result"));
             Assert.False(hasResult.IsChecked);
+            stations.ForEach(station => File.WriteAllText(station.RinexObservationPath = Path.Combine(folder, station.StationName + ".24o"), ""));
             stations.ForEach(viewModel.Stations.Add);
 
             viewModel.AdjustNetworkCommand.Execute(null);
@@ -134,10 +137,24 @@ public class GnssRinexTests
             Assert.Equal(["A-B", "A-C"], list.Items.Cast<GnssBaseline>().Select(baseline => $"{baseline.FromStationName}-{baseline.ToStationName}"));
             Assert.All(list.Items.Cast<GnssBaseline>(), baseline => Assert.True(baseline.Result!.Success));
             Assert.Equal("2", Shown("Baseline count"));
+            Assert.True(Button("Process static baseline").IsEffectivelyEnabled);
+            viewModel.SelectedWorkflowIndex = 3;
+            Dispatcher.UIThread.RunJobs();
+            window.GetVisualDescendants().OfType<ListBox>().Single(box => ReferenceEquals(box.ItemsSource, viewModel.Stations)).SelectedItem = stations[0];
+            Dispatcher.UIThread.RunJobs();
+            window.GetVisualDescendants().OfType<ComboBox>().Single(box => ReferenceEquals(box.ItemsSource, viewModel.StationRoleOptions)).SelectedItem = GnssStationRole.UnknownControl;
+            viewModel.SelectedWorkflowIndex = 4;
+            Dispatcher.UIThread.RunJobs();
+            Assert.All(project.Baselines, baseline => Assert.Null(baseline.Result));
+            List<ListBoxItem> rows = [.. window.GetVisualDescendants().OfType<ListBox>().Single(box => ReferenceEquals(box.ItemsSource, viewModel.Baselines)).GetVisualDescendants().OfType<ListBoxItem>()];
+            Assert.Equal(2, rows.Count);
+            Assert.All(rows, row => Assert.DoesNotContain("Fixed", row.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text)));
+            Assert.False(Button("Process static baseline").IsEffectivelyEnabled || Button("Process baselines").IsEffectivelyEnabled);
             window.Close();
 
             string? Shown(string label) => window.GetVisualDescendants().OfType<StackPanel>()
                 .First(panel => panel.Children.OfType<TextBlock>().FirstOrDefault()?.Text == label).Children.OfType<TextBlock>().Last().Text;
+            Button Button(string content) => window.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, content));
         }
         finally
         {

@@ -305,6 +305,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         if (roleChanged && hadAdjustmentResults && refreshedStation is not null)
         {
             ResetAdjustmentResults(refreshedStation);
+            RefreshBaselines();
         }
 
         if (refreshedStation is not null)
