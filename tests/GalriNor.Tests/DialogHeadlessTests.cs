@@ -268,7 +268,7 @@ public class DialogHeadlessTests
 
     /// <summary>A shown main window, its start-up reminders closed, with a line drawn from 0,0 to
     /// 40,25 through the line command.</summary>
-    private static async Task<(MainWindowViewModel, MainWindow)> MainWindowWithLine()
+    internal static async Task<(MainWindowViewModel, MainWindow)> MainWindowWithLine()
     {
         var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
         var window = new MainWindow { DataContext = viewModel };

@@ -225,17 +225,10 @@ public class DrawingFileTests
     public async Task GeoCalcBatchFilePickerOpensInTheCalculatorAndReturnsTheClickedFile()
     {
         using var home = new UserFolderScope();
-        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
+        var (viewModel, window) = await DialogHeadlessTests.MainWindowWithLine();
         string batch = Path.Combine(home.Root, "points." + StringTable.bdU());
         File.WriteAllText(batch, "P1");
         File.WriteAllText(Path.Combine(home.Root, "other." + StringTable.bdU()), "P2");
-        await Settle();
-        foreach (Window reminder in window.OwnedWindows.ToList())
-        {
-            reminder.Close();
-        }
 
         Task calculator = Commands(viewModel).ShowGeographicCalculatorAsync();
         await Settle(() => window.OwnedWindows.OfType<GeoCalcDialog>().Any());
