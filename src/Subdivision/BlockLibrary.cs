@@ -12,8 +12,9 @@ using GalriNor.App.Services.Survey;
 namespace Subdivision;
 
 /// <summary>
-/// The traverse report: for each traverse (open polyline) of the drawing, one page with its
-/// stations, their coordinates, and the bearing and distance of each course.
+/// The traverse report: for each traverse (open polyline, or closed loop on the traverse line
+/// layer) of the drawing, one page with its stations, their coordinates, and the bearing and
+/// distance of each course.
 /// </summary>
 public sealed class BlockLibrary
 {

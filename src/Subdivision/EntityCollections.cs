@@ -13,9 +13,10 @@ using GalriNor.App.Services.Survey;
 namespace Subdivision;
 
 /// <summary>
-/// The setting-out report: for each traverse (open polyline) of the drawing, the stations with
-/// their coordinates and the bearing and distance to the next station, written as a report and
-/// as field-note lines. The set-along-boundary station markers are counted beside the traverses.
+/// The setting-out report: for each traverse (open polyline, or closed loop on the traverse line
+/// layer) of the drawing, the stations with their coordinates and the bearing and distance to the
+/// next station, written as a report and as field-note lines. The set-along-boundary station
+/// markers are counted beside the traverses.
 /// </summary>
 public sealed class EntityCollections
 {

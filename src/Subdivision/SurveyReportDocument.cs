@@ -11,8 +11,9 @@ namespace Subdivision;
 
 /// <summary>
 /// Shared pieces of the survey report exports: the parcels (closed polylines) and traverses (open
-/// polylines) of a drawing with their courses, and a plain Word document of headings, paragraphs
-/// and tables. A path that does not end in .docx gets the same content as tab-separated text.
+/// polylines, and closed loops on the traverse line layer) of a drawing with their courses, and a
+/// plain Word document of headings, paragraphs and tables. A path that does not end in .docx gets
+/// the same content as tab-separated text.
 /// </summary>
 public static class SurveyReportDocument
 {
@@ -24,7 +25,7 @@ public static class SurveyReportDocument
         entities.OfType<ScPolyline>().Where(polyline => polyline.IsClosed && polyline.Vertices.Count > 2);
 
     public static IEnumerable<ScPolyline> Traverses(IEnumerable<ScEntity> entities) =>
-        entities.OfType<ScPolyline>().Where(polyline => !polyline.IsClosed && polyline.Vertices.Count > 1);
+        entities.OfType<ScPolyline>().Where(polyline => (!polyline.IsClosed || polyline.LayerName.Equals(TiePoints.TraverseEditorDialogMetadataKeys.TraverseLineLayerName, StringComparison.OrdinalIgnoreCase)) && polyline.Vertices.Count > 1);
 
     /// <summary>Courses from each vertex to the next, closing back to the first on a parcel.</summary>
     public static IReadOnlyList<Course> Courses(ScPolyline polyline, IReadOnlyDictionary<string, string>? settings = null)

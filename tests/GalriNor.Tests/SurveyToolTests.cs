@@ -47,6 +47,43 @@ public class SurveyToolTests
     }
 
     /// <summary>
+    /// The loop the traverse editor draws (four legs, compass, adjust, draw) is a closed polyline
+    /// on the traverse line layer; the traverse report lists its four courses, the last back to 1.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TraverseReportListsTheEditorsClosedLoop()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        string report = Path.Combine(home.Root, "traverse.txt");
+        viewModel.ShowTraverseEditorDialogAsync = dialog =>
+        {
+            TraverseEditorDialogResult? drawn = null;
+            dialog.RequestClose += result => drawn = result;
+            (dialog.LoopNumber, dialog.StartingTraverseNumber, dialog.StartingNorthing, dialog.StartingEasting) = ("1", "1", "1000", "1000");
+            dialog.LoadRows([Leg("0", "100"), Leg("90", "100.02"), Leg("180", "100"), Leg("270", "100.01")]);
+            dialog.CompassAdjustment = true;
+            dialog.AdjustCommand.Execute(null);
+            dialog.DrawCommand.Execute(null);
+            return Task.FromResult(drawn!);
+        };
+        viewModel.ShowTraverseReportDialogAsync = dialog =>
+        {
+            TraverseReportDialogResult? chosen = null;
+            dialog.RequestClose += result => chosen = result;
+            (dialog.OutputFilePath, dialog.OpenFolderAfterExport) = (report, false);
+            dialog.ExportCommand.Execute(null);
+            return Task.FromResult(chosen!);
+        };
+
+        await Handler(viewModel, "RunWorkflowAsync", [typeof(OneProcessWorkflowTraverseState)], [null]);
+        await DrawingFileTests.Commands(viewModel).ShowExportTraverseReportAsync();
+
+        Assert.True(File.Exists(report));
+        Assert.Equal(["1 2", "2 3", "3 4", "4 1"], File.ReadAllLines(report).Skip(2).TakeWhile(line => line.Length > 0).Select(line => string.Join(" ", line.Split('\t').Take(2))));
+    }
+
+    /// <summary>
     /// Points imported from a file (one bad line is skipped) show in the point list with their
     /// number, description and group, and an edited point stays in the list after Apply.
     /// </summary>
