@@ -8,6 +8,7 @@ using Avalonia.VisualTree;
 using CadImport;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.Models;
+using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Commands;
 using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
@@ -202,6 +203,65 @@ public class DialogHeadlessTests
         await Settle();
         Assert.True(plot.IsCompleted);
         Assert.DoesNotContain(plotWindow, window.OwnedWindows);
+        window.Hide();
+    }
+
+    /// <summary>
+    /// Solar observation, one observation added: Save data with "sun a" typed in its picker writes
+    /// sun a.sol, Import data's picker lists it and not a PDF beside it, and the session picked
+    /// there with Open brings the observation back after Clear all.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task SolarObservationSavedDataIsListedAndImportedBack()
+    {
+        using var home = new UserFolderScope();
+        var (viewModel, window) = await MainWindowWithLine();
+        File.WriteAllText(Path.Combine(home.Root, "notes.pdf"), "%PDF-1.4");
+        Task solar = Commands(viewModel).ShowSolarObservationAsync();
+        await Settle(() => window.OwnedWindows.OfType<SolarObservationDialog>().Any());
+        SolarObservationDialog dialog = window.OwnedWindows.OfType<SolarObservationDialog>().Single();
+        var model = (SolarObservationDialogViewModel)dialog.DataContext!;
+        Control After(string label) => dialog.GetVisualDescendants().OfType<StackPanel>().SelectMany(panel => panel.Children.SkipWhile(child => (child as TextBlock)?.Text != label).Skip(1).Take(1)).First();
+        // The buttons sit below the dialog's visible part, so it is wheeled down before each click.
+        void ClickButton(string text)
+        {
+            dialog.MouseWheel(new Point(dialog.Bounds.Width / 2, 400), new Vector(0, -100));
+            Click(dialog, ButtonWithText(dialog, text));
+        }
+
+        After("Input position").Focus();
+        dialog.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
+        TypeInto(dialog, (TextBox)After("Input time"), "2:30:15 PM");
+        TypeInto(dialog, (TextBox)After("Input horizontal angle"), "175.44.30");
+        ClickButton("Add observation");
+        ClickButton("Save data");
+        await Settle(() => dialog.GetVisualDescendants().OfType<SaveAsDialogContent>().Any());
+        SaveAsDialogContent savePicker = dialog.GetVisualDescendants().OfType<SaveAsDialogContent>().Single();
+        var saveModel = (SaveAsDialogViewModel)savePicker.DataContext!;
+        saveModel.SetFolderFromPicker(home.Root, home.Root);
+        TypeInto(dialog, savePicker.GetVisualDescendants().OfType<TextBox>().First(box => box.Text == saveModel.FileName), "sun a");
+        Click(dialog, savePicker.GetVisualDescendants().OfType<Button>().First(button => button.IsDefault));
+        await Settle();
+        Assert.True(File.Exists(Path.Combine(home.Root, "sun a.sol")));
+
+        ClickButton("Clear all");
+        ClickButton("Import data");
+        await Settle(() => dialog.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Any());
+        OpenScalcPreviewDialogContent openPicker = dialog.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Single();
+        var openModel = (OpenScalcPreviewDialogViewModel)openPicker.DataContext!;
+        openModel.FolderPath = home.Root;
+        await Settle();
+        Assert.DoesNotContain(openModel.Files, file => file.DisplayName == "notes.pdf");
+        ListBox files = openPicker.GetVisualDescendants().OfType<ListBox>().Single(list => list.Name == "FileListBox");
+        Click(dialog, files.ContainerFromItem(openModel.Files.Single(file => file.DisplayName == "sun a.sol"))!);
+        dialog.MouseWheel(openPicker.TranslatePoint(new Point(openPicker.Bounds.Width / 2, 20), dialog)!.Value, new Vector(0, -10));
+        Click(dialog, openPicker.GetVisualDescendants().OfType<Button>().Single(button => button.Command == openModel.OpenCommand));
+        await Settle(() => model.Observations.Count > 0);
+
+        SolarObservationRecord observation = Assert.Single(model.Observations);
+        Assert.Equal(("Left Side", "2:30:15 PM", "175.44.30"), (observation.Position, observation.Time, observation.HorizontalAngle));
+        ClickButton("Close");
+        await solar;
         window.Hide();
     }
 

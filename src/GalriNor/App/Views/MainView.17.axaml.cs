@@ -147,5 +147,26 @@ public partial class MainView : UserControl
         var options = new FilePickerOptions { Title = "Open Document", StartFolder = NoInitialTitle(), FileTypeFilter = ["*.pdf"], ShowPreview = false, AllowMultiple = false, RememberFolderSettingKey = "LastOpenDocumentFolder", FileTypeDisplayName = "PDF Documents (*.pdf)" };
         return await PickSingleFileAsync(options);
     }
+
+    private async Task<string?> PickSolarObservationSessionAsync()
+    {
+        var options = new FilePickerOptions { Title = "Solar Observation", StartFolder = NoInitialTitle(), FileTypeFilter = ["*.sol"], ShowPreview = false, AllowMultiple = false, RememberFolderSettingKey = "LastOpenSolarObservationFolder", FileTypeDisplayName = "*.sol" };
+        return await PickSingleFileAsync(options);
+    }
+
+    private async Task<string?> PickSolarObservationSessionSavePathAsync(string initialFileName)
+    {
+        // Only the session type is offered, so a name typed without an extension is saved as .sol.
+        return await ShowSaveAsFileDialogAsync(
+            "Solar Observation",
+            initialFileName,
+            initialFileName,
+            [
+                new SaveAsFileTypeOption(SaveAsFileTypeKind.Custom, "*.sol", "*.sol"),
+            ],
+            SaveAsFileTypeKind.Custom,
+            "*.sol",
+            true);
+    }
     #endregion
 }

@@ -360,9 +360,9 @@ namespace GalriNor.App.Views
             mainViewModel.PickNodJsonFileAsync = PickWorkingFileAsync;
             mainViewModel.PickGedFileAsync = PickExportFileAsync;
             mainViewModel.PickSaveSolarObservationFileAsync =
-                PickImageSavePathAsync;
+                PickSolarObservationSessionSavePathAsync;
             mainViewModel.PickImportSolarObservationFileAsync =
-                PickDocumentAsync;
+                PickSolarObservationSessionAsync;
             mainViewModel.PickOrthophotoFilesAsync = PickMultipleFilesAsync;
             mainViewModel.ShowMessageAsync = ReadPairAsync;
             mainViewModel.ShowLogFolderDialogAsync = ShowLocalFileSavedAsync;
