@@ -316,7 +316,7 @@ public sealed class PlotStyleManager2 : IPlotStyleStore
             throw new InvalidOperationException(StringTable.eBW());
         }
 
-        var fileName = Path.GetExtension(cleaned).Equals(StringTable.bJu(), StringComparison.OrdinalIgnoreCase)
+        var fileName = cleaned.EndsWith(StringTable.bJu(), StringComparison.OrdinalIgnoreCase)
             ? cleaned
             : cleaned + StringTable.bJu();
 

@@ -226,9 +226,9 @@ public class DrawingFileTests
     {
         using var home = new UserFolderScope();
         var (viewModel, window) = await DialogHeadlessTests.MainWindowWithLine();
-        string batch = Path.Combine(home.Root, "points." + StringTable.bdU());
+        string batch = Path.Combine(home.Root, "points" + global::Platform.FileFilter.NormalizeExtension(StringTable.ImportFilePattern1()));
         File.WriteAllText(batch, "P1");
-        File.WriteAllText(Path.Combine(home.Root, "other." + StringTable.bdU()), "P2");
+        File.WriteAllText(Path.Combine(home.Root, "drawing." + StringTable.bdU()), "P2");
 
         Task calculator = Commands(viewModel).ShowGeographicCalculatorAsync();
         await Settle(() => window.OwnedWindows.OfType<GeoCalcDialog>().Any());
@@ -244,6 +244,7 @@ public class DrawingFileTests
         await Settle();
         ListBox files = picker.GetVisualDescendants().OfType<ListBox>().Single(list => list.Name == "FileListBox");
 
+        Assert.DoesNotContain(pickerViewModel.Files, file => file.FullPath.EndsWith(StringTable.bdU()));
         DialogHeadlessTests.Click(dialog, files.ContainerFromItem(pickerViewModel.Files.Single(file => file.FullPath == batch))!);
         // Open sits below the picker's visible part, so the picker is wheeled down to it first.
         dialog.MouseWheel(picker.TranslatePoint(new Point(picker.Bounds.Width / 2, 20), dialog)!.Value, new Vector(0, -10));

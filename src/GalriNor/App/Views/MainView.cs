@@ -351,8 +351,8 @@ namespace GalriNor.App.Views
             mainViewModel.ShowGeographicCalculatorDialogAsync =
                 ShowGeoCalcDialog;
             mainViewModel.PickParcelCsvFileAsync = PickImportFileAsync;
-            mainViewModel.PickGeoCalcBatchFileAsync = PickProjectFileAsync;
-            mainViewModel.PickTopoPointFileAsync = PickExternalFileAsync;
+            mainViewModel.PickGeoCalcBatchFileAsync = PickImportFileAsync;
+            mainViewModel.PickTopoPointFileAsync = PickImportFileAsync;
             mainViewModel.PickFieldDataFileAsync = PromptSetoutPathAsync;
             mainViewModel.PickSurveyReturnsOutputFolderAsync =
                 PickProjectFolderAsync;
