@@ -27,7 +27,7 @@ public static class SurveyReportDocument
     public static IEnumerable<ScPolyline> Traverses(IEnumerable<ScEntity> entities) =>
         entities.OfType<ScPolyline>().Where(polyline => (!polyline.IsClosed || polyline.LayerName.Equals(TiePoints.TraverseEditorDialogMetadataKeys.TraverseLineLayerName, StringComparison.OrdinalIgnoreCase)) && polyline.Vertices.Count > 1);
 
-    /// <summary>Courses from each vertex to the next, closing back to the first on a parcel.</summary>
+    /// <summary>Courses from each vertex to the next, closing back to the first on a closed polyline.</summary>
     public static IReadOnlyList<Course> Courses(ScPolyline polyline, IReadOnlyDictionary<string, string>? settings = null)
     {
         var courses = new List<Course>();
