@@ -258,6 +258,8 @@ public class PanelBindingTests
         ListBox ListOf(IReadOnlyList<string> items) => window.GetVisualDescendants().OfType<ListBox>().Single(list => list.ItemsSource == items);
         foreach (var items in new[] { dialog.LocationOptions, dialog.AreaUnits, dialog.TitleBlockOptions })
         {
+            ListOf(items).BringIntoView();
+            Dispatcher.UIThread.RunJobs();
             Press(ListOf(items).ContainerFromIndex(1)!);
         }
 
