@@ -163,6 +163,32 @@ public class SurveyToolTests
         ], shown);
     }
 
+    /// <summary>
+    /// Text factor 1.5, scale 1:1000, claimant on and area off, applied in the Create TD table
+    /// (complex) dialog, are what the dialog shows when the command opens it again.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TdTableComplexSettingsShowAgainOnReopen()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        var shown = new List<string>();
+        viewModel.ShowCreateTdTableComplexDialogAsync = dialog =>
+        {
+            shown.Add($"{dialog.TextFactor} {dialog.CurrentPlotScale} {dialog.IncludeClaimant} {dialog.IncludeArea}");
+            CreateTdTableComplexDialogResult? result = null;
+            dialog.RequestClose += closed => result = closed;
+            (dialog.TextFactor, dialog.CurrentPlotScale, dialog.IncludeClaimant, dialog.IncludeArea) = ("1.5", "1:1000", true, false);
+            dialog.ApplyCommand.Execute(null);
+            return Task.FromResult(result!);
+        };
+
+        await DrawingFileTests.Commands(viewModel).ShowCreateTdTableComplexAsync();
+        await DrawingFileTests.Commands(viewModel).ShowCreateTdTableComplexAsync();
+
+        Assert.Equal("1.5 1:1000 True False", shown[1]);
+    }
+
     private static TraverseEditorRowSnapshot Leg(string azimuth, string distance) => new("", "", azimuth, distance, "", "");
 
     private static Task Handler(MainWindowViewModel viewModel, string name, Type[] parameters, params object?[] arguments) =>
