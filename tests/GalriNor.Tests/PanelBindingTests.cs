@@ -9,6 +9,9 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalriNor.App.CAD.Entities;
+using GalriNor.App.CAD.Models;
+using GalriNor.App.Editor.Properties;
+using GalriNor.App.Models.Selection;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
@@ -277,6 +280,59 @@ public class PanelBindingTests
             ((object?)dialog.LocationOptions[1], (object?)dialog.AreaUnits[1], (object?)dialog.TitleBlockOptions[1], (bool?)ticked),
             (ListOf(dialog.LocationOptions).SelectedItem, ListOf(dialog.AreaUnits).SelectedItem, ListOf(dialog.TitleBlockOptions).SelectedItem, Cleanup().IsChecked));
         window.Hide();
+    }
+
+    /// <summary>
+    /// Quick select from the object properties window, with three lines and one of them selected:
+    /// the dialog opens on the entire drawing and Include, type Line with Select all counts 3 and
+    /// OK selects all 3. Type Text takes DText and MText alike: Text containing "lot" counts the 2
+    /// texts that hold it and OK selects those 2.
+    /// </summary>
+    [AvaloniaFact]
+    public void QuickSelectSelectsWhatTheDialogCounts()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        string style = StringTable.ceP();
+        ScLine[] lines = [.. Enumerable.Range(0, 3).Select(row => new ScLine(new ScPoint(0, row * 10, 0), new ScPoint(40, row * 10, 0), style, style, style))];
+        foreach (ScLine line in lines)
+        {
+            viewModel.Engine.AddEntityWithUndo(line);
+        }
+
+        viewModel.Engine.Selection.SetSelection(viewModel.Engine.Entities, lines[0]);
+        DrawingFileTests.Commands(viewModel).ShowObjectProperties();
+        (string, ScEntity[]) QuickSelect(string objectType, string property, FilterOperator filterOperator, string value)
+        {
+            QuickSelectDialogViewModel dialog = viewModel.ObjectPropertiesWindow.CreateQuickSelectViewModel()!;
+            dialog.RequestClose = result => viewModel.ObjectPropertiesWindow.ApplyQuickSelect(result);
+            dialog.SelectedObjectType = objectType;
+            dialog.SelectedProperty = property;
+            dialog.SelectedOperator = filterOperator;
+            dialog.FilterValue = value;
+            string count = dialog.MatchCountText;
+            dialog.OkCommand.Execute(null);
+            return (count, [.. viewModel.Engine.Selection.SelectedEntities]);
+        }
+
+        var (lineCount, lineSelection) = QuickSelect("Line", EntityQuery.PropertyByFeature, FilterOperator.SelectAll, "");
+        Assert.Equal($"3{EntityQuery.MatchCountSuffix}", lineCount);
+        Assert.Equal<ScEntity>(lines, lineSelection);
+
+        ScText[] texts =
+        [
+            new ScDText(new ScPoint(0, 40, 0), "lot 1", 2.5f, style, style, style),
+            new ScMText(new ScPoint(0, 50, 0), "Lot 2 north", 2.5f, 20f, style, style, style, CadLineWeight.ByLayer),
+            new ScDText(new ScPoint(0, 60, 0), "road", 2.5f, style, style, style)
+        ];
+        foreach (ScText text in texts)
+        {
+            viewModel.Engine.AddEntityWithUndo(text);
+        }
+
+        var (textCount, textSelection) = QuickSelect("Text", SelectionFilterConstants.Text, FilterOperator.Contains, "lot");
+        Assert.Equal($"2{EntityQuery.MatchCountSuffix}", textCount);
+        Assert.Equal<ScEntity>(texts[..2], textSelection);
     }
 
     internal static Task Run(MainWindowViewModel viewModel, string handler) =>

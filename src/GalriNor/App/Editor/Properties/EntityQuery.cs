@@ -106,7 +106,8 @@ public sealed class EntityQuery
             || objectType.Equals(SurveyObjectEntireData, StringComparison.OrdinalIgnoreCase)
             || objectType.Equals("Any", StringComparison.OrdinalIgnoreCase)
             || objectType.Equals(SelectionFilterConstants.AllObjects, StringComparison.OrdinalIgnoreCase)
-            || objectType.Equals(GetObjectType(entity), StringComparison.OrdinalIgnoreCase);
+            || objectType.Equals(GetObjectType(entity), StringComparison.OrdinalIgnoreCase)
+            || (objectType.Equals("Text", StringComparison.OrdinalIgnoreCase) && entity is ScText);
     }
 
     private static string GetPropertyValue(ScEntity entity, string property)

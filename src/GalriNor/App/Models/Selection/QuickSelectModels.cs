@@ -34,16 +34,16 @@ public enum FilterOperator
 
 public enum QuickSelectApplyMode
 {
-    ApplyToAll,
-    SelectedOnly,
     Include,
-    Exclude
+    Exclude,
+    ApplyToAll,
+    SelectedOnly
 }
 
 public enum QuickSelectApplyScope
 {
-    Property,
-    Check,
     EntireDrawing,
-    CurrentSelection
+    CurrentSelection,
+    Property,
+    Check
 }
