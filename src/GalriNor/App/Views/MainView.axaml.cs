@@ -164,6 +164,7 @@ public partial class MainView : UserControl
 				ForwardPointPicked(engine.Viewport.ScreenToWorld(cursor.X, cursor.Y));
 		};
 		AddHandler(KeyDownEvent, OnKeyDownAsync, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+		heightTextBox2.AddHandler(KeyDownEvent, OnEditorKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 		// Presses, moves and releases anywhere in the view reach the view's drag and editor
 		// handling, also those the canvas, the command boxes and buttons handle themselves.
 		AddHandler(PointerPressedEvent, OnCanvasPointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel, true);
@@ -282,6 +283,9 @@ public partial class MainView : UserControl
 		var completion = new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 		Action<TResult> close = value => completion.TrySetResult(value);
 		attachClose(close);
+		// A dialog opened from a panel already showing here covers it; that panel comes back once this one closes.
+		var covered = contentHost.Content;
+		var (coveredTitle, coveredCentered, coveredSize, coveredInitialized) = (activeCommandName, centerOnCanvas, measuredSize, isInitialized);
 		activeCommandName = title;
 		centerOnCanvas = centered;
 		measuredSize = size;
@@ -296,15 +300,24 @@ public partial class MainView : UserControl
 		finally
 		{
 			detachClose(close);
-			contentHost.Content = null;
-			measuredSize = null;
-			isInitialized = false;
-			ViewportBorder.IsVisible = false;
-			ViewportBorder.IsHitTestVisible = false;
-			SetOverlayDimmed(false);
-			RestoreCanvasHitTest();
-			isToolbarVisible = true;
-			ScheduleLayoutUpdate();
+			contentHost.Content = covered;
+			if (covered != null)
+			{
+				(activeCommandName, centerOnCanvas, measuredSize, isInitialized) = (coveredTitle, coveredCentered, coveredSize, coveredInitialized);
+				ShowPanel();
+				CenterLabelOnCanvas();
+			}
+			else
+			{
+				measuredSize = null;
+				isInitialized = false;
+				ViewportBorder.IsVisible = false;
+				ViewportBorder.IsHitTestVisible = false;
+				SetOverlayDimmed(false);
+				RestoreCanvasHitTest();
+				isToolbarVisible = true;
+				ScheduleLayoutUpdate();
+			}
 		}
 	}
 
