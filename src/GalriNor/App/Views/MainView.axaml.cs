@@ -285,7 +285,10 @@ public partial class MainView : UserControl
 		attachClose(close);
 		// A dialog opened from a panel already showing here covers it; that panel comes back once this one closes.
 		var covered = contentHost.Content;
-		var (coveredTitle, coveredCentered, coveredSize, coveredInitialized) = (activeCommandName, centerOnCanvas, measuredSize, isInitialized);
+		var (coveredTitle, coveredCentered, coveredSize, coveredInitialized, coveredClose) = (activeCommandName, centerOnCanvas, measuredSize, isInitialized, pendingRefreshAction);
+		var (coveredLeft, coveredTop) = (Canvas.GetLeft(minimapBorder), Canvas.GetTop(minimapBorder));
+		// The panel's close button and the back button close it as its window's close box does.
+		pendingRefreshAction = () => completion.TrySetResult(default!);
 		activeCommandName = title;
 		centerOnCanvas = centered;
 		measuredSize = size;
@@ -301,11 +304,12 @@ public partial class MainView : UserControl
 		{
 			detachClose(close);
 			contentHost.Content = covered;
+			pendingRefreshAction = coveredClose;
 			if (covered != null)
 			{
 				(activeCommandName, centerOnCanvas, measuredSize, isInitialized) = (coveredTitle, coveredCentered, coveredSize, coveredInitialized);
 				ShowPanel();
-				CenterLabelOnCanvas();
+				MoveOverlay(coveredLeft, coveredTop);
 			}
 			else
 			{
