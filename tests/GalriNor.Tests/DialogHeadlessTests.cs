@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -323,6 +324,37 @@ public class DialogHeadlessTests
 
         Assert.Equal((5.5, 0d, 40d, 25d), (line.Start.PreciseX, line.Start.PreciseY, line.End.PreciseX, line.End.PreciseY));
         properties.Close();
+        window.Hide();
+    }
+
+    /// <summary>
+    /// A picker opened from an embedded panel takes the panel's place; closing it with a value
+    /// gives that value and brings the panel back, and closing the panel then empties the host.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task EmbeddedPanelCoveredByASecondDialogComesBackWhenItCloses()
+    {
+        using var home = new UserFolderScope();
+        var (_, window) = await MainWindowWithLine();
+        var view = window.GetVisualDescendants().OfType<MainView>().Single();
+        var show = typeof(MainView).GetMethod("ShowEmbeddedControlDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.MakeGenericMethod(typeof(string));
+        ContentControl host = view.FindControl<ContentControl>("contentHost")!;
+        Border border = view.FindControl<Border>("ViewportBorder")!;
+        Task<string> Open(Control content, Action<string>[] closer) =>
+            (Task<string>)show.Invoke(view, ["", content, (Action<Action<string>>)(close => closer[0] = close), (Action<Action<string>>)(_ => { }), null, false, false, true])!;
+        Action<string>[] closePanel = new Action<string>[1], closePicker = new Action<string>[1];
+        var panel = new TextBlock();
+        Task<string> panelShown = Open(panel, closePanel);
+        Task<string> pickerShown = Open(new TextBlock(), closePicker);
+
+        closePicker[0]("picked");
+        Assert.Equal("picked", await pickerShown);
+        Assert.Same(panel, host.Content);
+        Assert.True(border.IsVisible);
+        closePanel[0]("done");
+        Assert.Equal("done", await panelShown);
+        Assert.Null(host.Content);
+        Assert.False(border.IsVisible);
         window.Hide();
     }
 
