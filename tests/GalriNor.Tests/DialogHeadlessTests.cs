@@ -329,7 +329,8 @@ public class DialogHeadlessTests
 
     /// <summary>
     /// A picker opened from an embedded panel takes the panel's place; closing it with a value
-    /// gives that value and brings the panel back, and closing the panel then empties the host.
+    /// gives that value and brings the panel back, and the header's close button then closes the
+    /// panel with no value and empties the host.
     /// </summary>
     [AvaloniaFact]
     public async Task EmbeddedPanelCoveredByASecondDialogComesBackWhenItCloses()
@@ -342,17 +343,21 @@ public class DialogHeadlessTests
         Border border = view.FindControl<Border>("ViewportBorder")!;
         Task<string> Open(Control content, Action<string>[] closer) =>
             (Task<string>)show.Invoke(view, ["", content, (Action<Action<string>>)(close => closer[0] = close), (Action<Action<string>>)(_ => { }), null, false, false, true])!;
-        Action<string>[] closePanel = new Action<string>[1], closePicker = new Action<string>[1];
+        Action<string>[] closePicker = new Action<string>[1];
         var panel = new TextBlock();
-        Task<string> panelShown = Open(panel, closePanel);
+        Task<string> panelShown = Open(panel, new Action<string>[1]);
+        await DrawingFileTests.Settle();
         Task<string> pickerShown = Open(new TextBlock(), closePicker);
 
         closePicker[0]("picked");
         Assert.Equal("picked", await pickerShown);
         Assert.Same(panel, host.Content);
         Assert.True(border.IsVisible);
-        closePanel[0]("done");
-        Assert.Equal("done", await panelShown);
+        await DrawingFileTests.Settle();
+        Click(window, view.FindControl<Grid>("minimapGrid")!.GetVisualDescendants().OfType<Button>().Single());
+        await DrawingFileTests.Settle(() => panelShown.IsCompleted);
+        Assert.True(panelShown.IsCompleted);
+        Assert.Null(panelShown.Result);
         Assert.Null(host.Content);
         Assert.False(border.IsVisible);
         window.Hide();
