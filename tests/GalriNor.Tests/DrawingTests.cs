@@ -113,6 +113,40 @@ public class DrawingTests
     }
 
     /// <summary>
+    /// MTEXT (licensed, so started on the command manager) with a 20 x 6 box typed into the
+    /// command box: the in-place editor opens although its formatting toolbar leaves less than a
+    /// line on the canvas, and Ctrl+Enter there commits the typed text and closes the editor.
+    /// </summary>
+    [AvaloniaFact]
+    public void MTextEditorOnANarrowBoxCommitsOnCtrlEnter()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        TextBox Find(string name) => window.GetVisualDescendants().OfType<TextBox>().First(box => box.Name == name);
+        viewModel.CommandManager.SubmitInput(StringTable.GetString4868());
+        foreach (string corner in new[] { "0,0", "20,6" })
+        {
+            Find("DockedCommandBox").Focus();
+            window.KeyTextInput(corner);
+            window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        window.KeyTextInput("Lot 2 north");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.Control);
+        Dispatcher.UIThread.RunJobs();
+        bool editorOpen = Find("heightTextBox2").IsEffectivelyVisible;
+        // Escape closes an editor left open, so a failure below still lets the run end.
+        window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        window.Hide();
+        Assert.False(editorOpen);
+        Assert.Equal("Lot 2 north", Assert.IsType<ScMText>(Assert.Single(viewModel.Engine.Entities)).Text);
+    }
+
+    /// <summary>
     /// Typed into an open document's command manager: FILLET R 2 on two lines meeting at a corner
     /// gives an arc tangent to both; ARC through three points passes through the second whichever
     /// way they run; RECTANG F 1 gives corners rounded with radius 1.
