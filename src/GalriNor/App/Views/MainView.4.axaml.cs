@@ -411,8 +411,10 @@ public partial class MainView : UserControl
         var width = Math.Clamp(placement.Width, 16d, Math.Max(16d, cadCanvas.Bounds.Width - 24d));
         var formattingToolbarHeight = CalculateChoiceListHeight(isMultiLine, width);
         // The upper bound subtracts the toolbar height so the text area plus toolbar still fits on
-        // the canvas; the toolbar height is then added back so the border covers both.
-        var height = Math.Clamp(placement.Height, Math.Max(placement.LineHeight, 16d), Math.Max(Math.Max(placement.LineHeight, 16d), cadCanvas.Bounds.Height - formattingToolbarHeight - 24d)) + formattingToolbarHeight;
+        // the canvas, but never below the lower bound; the toolbar height is then added back so the
+        // border covers both.
+        var minHeight = Math.Max(placement.LineHeight, 16d);
+        var height = Math.Clamp(placement.Height, minHeight, Math.Max(minHeight, cadCanvas.Bounds.Height - formattingToolbarHeight - 24d)) + formattingToolbarHeight;
         var left = Math.Clamp(placement.Left, 8d, Math.Max(8d, cadCanvas.Bounds.Width - width - 8d));
         // The border is moved up by the toolbar height so the text area itself stays at the
         // placement top, with the toolbar sitting above it.
