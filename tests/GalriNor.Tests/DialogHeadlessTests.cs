@@ -384,4 +384,41 @@ public class DialogHeadlessTests
         await Settle();
         return (viewModel, window);
     }
+
+    /// <summary>
+    /// In the keypad layout the folder picker (SAVE AS's "...") lists folders: a folder typed into
+    /// its path box enables Open, and Open gives back that folder.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task KeypadFolderPickerOpensTheTypedFolder()
+    {
+        using var home = new UserFolderScope();
+        object? baseDirectory = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(home.Root, StringTable.GetString4400().Trim('/'), "x") + "/");
+        try
+        {
+            var window = new MainWindow { DataContext = new MainWindowViewModel(null, null, null, null, null, null, null) };
+            window.Show();
+            await Settle();
+            var view = window.GetVisualDescendants().OfType<MainView>().Single();
+            string folder = Directory.CreateDirectory(Path.Combine(home.Root, "picked")).FullName;
+            var shown = (Task<OpenScalcFolderSelection?>)typeof(MainView).GetMethod("ShowOpenFolderDialogAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(view, ["", home.Root, "", ""])!;
+            ContentControl host = view.FindControl<ContentControl>("contentHost")!;
+            await Settle(() => host.Content is OpenScalcPreviewDialogContent);
+            var picker = (OpenScalcPreviewDialogContent)host.Content!;
+
+            TypeInto(window, picker.GetVisualDescendants().OfType<TextBox>().Single(), folder);
+            Button open = picker.GetVisualDescendants().OfType<Button>().Single(button => button.Command == ((OpenScalcPreviewDialogViewModel)picker.DataContext!).OpenCommand);
+            Assert.True(open.IsEffectivelyEnabled);
+            Click(window, open);
+            await Settle(() => shown.IsCompleted);
+            Assert.Equal(folder, shown.Result?.Path);
+            window.Hide();
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+        }
+    }
 }

@@ -32,8 +32,8 @@ public sealed class FilePickerOptions
         (FileNamePatterns is { Count: > 0 });
 
     /// <summary>
-    /// Only Folder selection makes this a folder picker; the default kind is whatever the enum's
-    /// zero value is.
+    /// Only Folder selection (Directory is the same value) makes this a folder picker; the default
+    /// kind is whatever the enum's zero value is.
     /// </summary>
     public bool IsFolderPicker => SelectionKind == FilePickerSelectionKind.Folder;
 }

@@ -5,7 +5,7 @@ public enum FilePickerSelectionKind
     Selected,
     Cancelled,
     Any,
-    Directory,
     File,
-    Folder
+    Folder,
+    Directory = Folder
 }
