@@ -56,8 +56,8 @@ public partial class MainView : UserControl
             string.IsNullOrWhiteSpace(startFolder)
                 ? ViewModel?.ProjectStorageService.GetStorageRoot()
                 : startFolder,
-            StringTable.SaveAsFolderButtonText(),
-            StringTable.SaveAsFolderKey());
+            StringTable.SaveAsFolderKey(),
+            StringTable.SaveAsFolderButtonText());
         // A null selection means the picker was dismissed, and null is passed back. Otherwise both
         // the path and its bookmark are carried over.
         return selection is null
@@ -155,8 +155,8 @@ public partial class MainView : UserControl
             string.IsNullOrWhiteSpace(startFolder)
                 ? global::Platform.StorageBootstrapper.SupportFilesRoot
                 : startFolder,
-            StringTable.PickFolderButtonText(),
-            StringTable.PickFolderKey());
+            StringTable.PickFolderKey(),
+            StringTable.PickFolderButtonText());
         // Only the path is returned; any bookmark in the selection is discarded. Null means the
         // picker was dismissed.
         return selection?.Path;
@@ -172,8 +172,8 @@ public partial class MainView : UserControl
         OpenScalcFolderSelection selection = await ShowOpenFolderDialogAsync(
             StringTable.PickProjectFolderTitle(),
             startFolder,
-            StringTable.PickProjectFolderButtonText(),
-            StringTable.PickFolderKey());
+            StringTable.PickFolderKey(),
+            StringTable.PickProjectFolderButtonText());
         return selection?.Path;
     }
 
