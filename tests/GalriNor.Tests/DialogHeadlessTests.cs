@@ -8,6 +8,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CadImport;
 using GalriNor.App.CAD.Entities;
+using GalriNor.App.CAD.Models;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Commands;
@@ -361,6 +362,71 @@ public class DialogHeadlessTests
         Assert.Null(host.Content);
         Assert.False(border.IsVisible);
         window.Hide();
+    }
+
+    /// <summary>
+    /// With the keypad layout, a panel asked for while a dialog window is open over the main
+    /// window gets a window of its own instead of the main window's disabled panel host; closing
+    /// it gives its value.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task PanelAskedForUnderADialogWindowGetsItsOwnWindow()
+    {
+        await WithKeypadUnderADialogWindow(async (view, window) =>
+        {
+            var show = typeof(MainView).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Single(m => m.Name == "ShowControlDialog" && m.GetParameters().Length == 9).MakeGenericMethod(typeof(string));
+            Action<string>? close = null;
+            var content = new TextBlock();
+            var shown = (Task<string>)show.Invoke(view, ["", content, (Action<Action<string>>)(c => close = c), (Action<Action<string>>)(_ => { }), null, false, false, false, false])!;
+            await Settle();
+            Assert.NotSame(window, TopLevel.GetTopLevel(content));
+            Assert.Null(view.FindControl<ContentControl>("contentHost")!.Content);
+            close!("picked");
+            Assert.Equal("picked", await shown);
+        });
+    }
+
+    /// <summary>
+    /// Lot info in its 501 by 499 window scrolls its OK button into view, and OK accepts.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task LotInfoWindowScrollsItsOkButtonIntoView()
+    {
+        await WithKeypadUnderADialogWindow(async (view, window) =>
+        {
+            var show = typeof(MainView).GetMethod("ShowLotInfoDialogAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            var shown = (Task<LotInfoDialogResult>)show.Invoke(view, [new LotInfoDialogViewModel(new CadNodSidecarData())])!;
+            await Settle();
+            Window lotInfo = window.OwnedWindows.Last();
+            Button ok = ButtonWithText(lotInfo, "OK");
+            ok.BringIntoView();
+            await Settle();
+            Assert.True(ok.TranslatePoint(new Point(0, ok.Bounds.Height), lotInfo)!.Value.Y <= lotInfo.ClientSize.Height);
+            Click(lotInfo, ok);
+            Assert.Equal(LotInfoDialogAction.Accept, (await shown).Action);
+        });
+    }
+
+    /// <summary>Runs body over a main window with the keypad layout on and a dialog window open
+    /// over it.</summary>
+    private static async Task WithKeypadUnderADialogWindow(Func<MainView, MainWindow, Task> body)
+    {
+        using var home = new UserFolderScope();
+        var (_, window) = await MainWindowWithLine();
+        object? baseDirectory = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(home.Root, StringTable.GetString4400().Trim('/'), "x") + "/");
+        var modal = new Window();
+        _ = modal.ShowDialog(window);
+        try
+        {
+            await body(window.GetVisualDescendants().OfType<MainView>().Single(), window);
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+            modal.Close();
+            window.Hide();
+        }
     }
 
     /// <summary>A shown main window, its start-up reminders closed, with a line drawn from 0,0 to

@@ -207,9 +207,10 @@ public partial class MainView : UserControl
 
 	/// <summary>
 	/// Shows content as a dialog and completes with the result passed to the close callback that
-	/// attachClose receives. With the keypad layout the content sits in the panel over the canvas;
-	/// otherwise it gets its own window owned by DialogOwner. Closing the window or the panel any
-	/// other way gives default(TResult).
+	/// attachClose receives. With the keypad layout, unless a dialog window is open over this
+	/// view's disabled window, the content sits in the panel over the canvas; otherwise it gets its
+	/// own window owned by DialogOwner. Closing the window or the panel any other way gives
+	/// default(TResult).
 	/// </summary>
 	private async Task<TResult> ShowControlDialog<TResult>(
 		string title,
@@ -222,7 +223,7 @@ public partial class MainView : UserControl
 		bool centered,
 		bool closeable)
 	{
-		if (ShouldShowKeypad())
+		if (ShouldShowKeypad() && (TopLevel.GetTopLevel(this) as Window)?.OwnedWindows.Any(owned => owned.IsVisible && owned.IsDialog) != true)
 		{
 			return await ShowEmbeddedControlDialog<TResult>(title, content, attachClose, detachClose, size, resizable, hideTitleBar, centered);
 		}
