@@ -34,13 +34,13 @@ public sealed class TiePointDatabasePanel : UserControl
 
     private static Control BuildBody()
     {
-        // Row 0 takes all remaining height for the scrolling options, and row 1 is given 10 pixels
-        // for the button strip, so in a 586-pixel-tall panel the options get 576.
+        // Row 0 takes all remaining height for the scrolling options, and row 1 takes the height
+        // the button strip needs, so both button rows show in the 586-pixel-tall panel.
         var root = new Grid
         {
             Width = PanelWidth,
             Height = PanelHeight,
-            RowDefinitions = new RowDefinitions("*,10")
+            RowDefinitions = new RowDefinitions("*,Auto")
         };
         var mainBorder = new Border
         {
