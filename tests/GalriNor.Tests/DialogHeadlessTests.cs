@@ -407,6 +407,58 @@ public class DialogHeadlessTests
         });
     }
 
+    /// <summary>
+    /// In the keypad panel of a 1280 by 800 window, which does not scroll, every button of each
+    /// view below, at the size its handler gives, shows whole once brought into view: a hit test
+    /// at its top-left and bottom-right corners finds it.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task KeypadPanelsBringEveryButtonIntoReach()
+    {
+        using var home = new UserFolderScope();
+        object? baseDirectory = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(home.Root, StringTable.GetString4400().Trim('/'), "x") + "/");
+        var (viewModel, window) = await MainWindowWithLine();
+        (window.Width, window.Height) = (1280, 800);
+        try
+        {
+            QuickSelectDialogViewModel quickSelect = viewModel.PropertiesPanel.CreateQuickSelect();
+            var view = window.GetVisualDescendants().OfType<MainView>().Single();
+            var show = typeof(MainView).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Single(m => m.Name == "ShowControlDialog" && m.GetParameters().Length == 9).MakeGenericMethod(typeof(object));
+            var views = new (Control Content, double Width, double Height)[]
+            {
+                (new QuickSelectContent { DataContext = quickSelect }, 570, 520), (new ImportFileDialogContent(), 934, 684), (new LabelParcelNoPanel(), 596, 784),
+                (new SimpleSketchDialogContent(), 903, 700), (new SubdivisionCompliancePanel(), 1000, 777), (new AdjoiningParcelPanel(), 820, 600),
+                (new TinEditorDialogContent(), 520, 420), (new LotInfoPanel(), 501, 499), (new LabelAreaPanel(), 510, 457),
+                (new StandaloneLicenseView(), 997, 760), (new ContourOptionsDialogContent(), 550, 640),
+                (new TiePointDatabasePanel(new TiePointDatabaseDialogViewModel(new TiePoints.TiePointStore(Path.Combine(home.Root, "tie points.json")), SurveyTiePointSelection.FromValues(null), _ => Task.CompletedTask, (_, _) => Task.FromResult(false), (_, _) => Task.CompletedTask)), 480, 586)
+            };
+            foreach (var (content, width, height) in views)
+            {
+                Action<object>? close = null;
+                var shown = (Task<object>)show.Invoke(view, ["", content, (Action<Action<object>>)(c => close = c), (Action<Action<object>>)(_ => { }), new Size(width, height), true, true, false, false])!;
+                await Settle();
+                foreach (Button button in content.GetVisualDescendants().OfType<Button>().Where(b => b.TemplatedParent == null && b.IsEffectivelyVisible).ToList())
+                {
+                    button.BringIntoView();
+                    await Settle();
+                    foreach (Point point in new[] { new Point(1, 1), new Point(button.Bounds.Width - 1, button.Bounds.Height - 1) })
+                    {
+                        Assert.True(window.GetVisualsAt(button.TranslatePoint(point, window)!.Value).Any(hit => hit.GetSelfAndVisualAncestors().Contains(button)), $"{content.GetType().Name}: {button.Content}");
+                    }
+                }
+
+                close!(null!);
+                await shown;
+            }
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+            window.Hide();
+        }
+    }
+
     /// <summary>Runs body over a main window with the keypad layout on and a dialog window open
     /// over it.</summary>
     private static async Task WithKeypadUnderADialogWindow(Func<MainView, MainWindow, Task> body)
