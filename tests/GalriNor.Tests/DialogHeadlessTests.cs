@@ -410,7 +410,7 @@ public class DialogHeadlessTests
     /// <summary>
     /// In the keypad panel of a 1280 by 800 window, which does not scroll, every button of each
     /// view below, at the size its handler gives, shows whole once brought into view: a hit test
-    /// at its top-left and bottom-right corners finds it.
+    /// at the middle of each of its edges finds it.
     /// </summary>
     [AvaloniaFact]
     public async Task KeypadPanelsBringEveryButtonIntoReach()
@@ -441,8 +441,10 @@ public class DialogHeadlessTests
                 foreach (Button button in content.GetVisualDescendants().OfType<Button>().Where(b => b.TemplatedParent == null && b.IsEffectivelyVisible).ToList())
                 {
                     button.BringIntoView();
-                    await Settle();
-                    foreach (Point point in new[] { new Point(1, 1), new Point(button.Bounds.Width - 1, button.Bounds.Height - 1) })
+                    Dispatcher.UIThread.RunJobs();
+                    AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                    Size size = button.Bounds.Size;
+                    foreach (Point point in new[] { new Point(1, size.Height / 2), new Point(size.Width - 1, size.Height / 2), new Point(size.Width / 2, 1), new Point(size.Width / 2, size.Height - 1) })
                     {
                         Assert.True(window.GetVisualsAt(button.TranslatePoint(point, window)!.Value).Any(hit => hit.GetSelfAndVisualAncestors().Contains(button)), $"{content.GetType().Name}: {button.Content}");
                     }
