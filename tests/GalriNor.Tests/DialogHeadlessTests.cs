@@ -487,4 +487,44 @@ public class DialogHeadlessTests
             AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
         }
     }
+
+    /// <summary>
+    /// In the keypad layout the DWG/DXF panel's Browse shows the file picker in the panel's place;
+    /// after a DXF is chosen there the panel comes back, and its Open opens that file.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ImportPanelOpensTheChosenFileAfterItsOwnBrowse()
+    {
+        using var home = new UserFolderScope();
+        string dxf = Path.Combine(home.Root, "two.dxf");
+        File.WriteAllText(dxf, "0\nSECTION\n2\nENTITIES\n0\nLINE\n8\n0\n10\n0\n20\n0\n11\n3\n21\n4\n0\nLINE\n8\n0\n10\n0\n20\n0\n11\n5\n21\n4\n0\nENDSEC\n0\nEOF\n");
+        var (viewModel, window) = await MainWindowWithLine();
+        object? baseDirectory = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(home.Root, StringTable.GetString4400().Trim('/'), "x") + "/");
+        try
+        {
+            ContentControl host = window.GetVisualDescendants().OfType<MainView>().Single().FindControl<ContentControl>("contentHost")!;
+            Task shown = Commands(viewModel).ShowImportDwgDxfAsync();
+            await Settle(() => host.Content is ImportDwgDxfDialogContent);
+            var panel = (ImportDwgDxfDialogContent)host.Content!;
+            var dialog = (ImportDwgDxfDialogViewModel)panel.DataContext!;
+            dialog.BrowseFolderCommand.Execute(null);
+            await Settle(() => host.Content is OpenScalcPreviewDialogContent);
+            var picker = (OpenScalcPreviewDialogViewModel)((Control)host.Content!).DataContext!;
+            // Highlighted directly: the picker's DWG/DXF filter is hidden wording, so it lists no .dxf here.
+            picker.SelectedFile = OpenScalcFileItem.FromFilePath(dxf);
+            picker.OpenCommand.Execute(null);
+            await Settle(() => host.Content == panel);
+            dialog.ImportCommand.Execute(null);
+            await Settle(() => shown.IsCompleted);
+            Assert.True(shown.IsCompleted);
+            Assert.Null(host.Content);
+            Assert.Equal(2, viewModel.Engine.Entities.OfType<ScLine>().Count(line => line.End.Y == 4));
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+            window.Hide();
+        }
+    }
 }

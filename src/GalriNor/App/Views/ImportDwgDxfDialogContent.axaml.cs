@@ -17,8 +17,9 @@ public partial class ImportDwgDxfDialogContent : UserControl
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         // Dropping the view model when detached removes every handler, so a view model that
-        // outlives this control does not keep it alive.
+        // outlives this control does not keep it alive; attaching again takes it back.
         DetachedFromVisualTree += (_, _) => SwapViewModel(null);
+        AttachedToVisualTree += (_, _) => SwapViewModel(DataContext as ImportDwgDxfDialogViewModel);
     }
 
     public event Action<ImportDwgDxfDialogResult>? RequestClose;
