@@ -10,6 +10,7 @@ using CadImport;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
 using GalriNor.App.Models;
+using GalriNor.App.Models.Selection;
 using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Commands;
 using GalriNor.App.ViewModels;
@@ -422,7 +423,14 @@ public class DialogHeadlessTests
         (window.Width, window.Height) = (1280, 800);
         try
         {
+            string style = StringTable.ceP();
+            foreach (int lot in Enumerable.Range(1, 6))
+            {
+                viewModel.Engine.AddEntityWithUndo(new ScDText(new ScPoint(0, lot * 10, 0), $"lot {lot}", 2.5f, style, style, style));
+            }
+
             QuickSelectDialogViewModel quickSelect = viewModel.PropertiesPanel.CreateQuickSelect();
+            quickSelect.SelectedProperty = SelectionFilterConstants.Text;
             var view = window.GetVisualDescendants().OfType<MainView>().Single();
             var show = typeof(MainView).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Single(m => m.Name == "ShowControlDialog" && m.GetParameters().Length == 9).MakeGenericMethod(typeof(object));
             var views = new (Control Content, double Width, double Height)[]
