@@ -589,4 +589,37 @@ public class DialogHeadlessTests
             window.Hide();
         }
     }
+
+    /// <summary>
+    /// OPEN's import window: a second Browse's file is the one kept, and the window's Open opens it.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ImportWindowOpensTheFileOfTheSecondBrowse()
+    {
+        using var home = new UserFolderScope();
+        string line = "0\nLINE\n8\n0\n10\n0\n20\n0\n11\n3\n21\n4\n";
+        File.WriteAllText(Path.Combine(home.Root, "one.dxf"), "0\nSECTION\n2\nENTITIES\n" + line + line + "0\nENDSEC\n0\nEOF\n");
+        File.WriteAllText(Path.Combine(home.Root, "two.dxf"), "0\nSECTION\n2\nENTITIES\n" + line + line + line + "0\nENDSEC\n0\nEOF\n");
+        var (viewModel, window) = await MainWindowWithLine();
+        Task shown = Commands(viewModel).ShowImportDwgDxfAsync();
+        await Settle(() => window.OwnedWindows.OfType<ImportDwgDxfDialog>().Any());
+        ImportDwgDxfDialog importWindow = window.OwnedWindows.OfType<ImportDwgDxfDialog>().Single();
+        var dialog = (ImportDwgDxfDialogViewModel)importWindow.DataContext!;
+        foreach (string name in new[] { "one.dxf", "two.dxf" })
+        {
+            dialog.BrowseFolderCommand.Execute(null);
+            await Settle(() => importWindow.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Any());
+            var picker = (OpenScalcPreviewDialogViewModel)importWindow.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Single().DataContext!;
+            // Highlighted directly: the picker's DWG/DXF filter is hidden wording, so it lists no .dxf here.
+            picker.SelectedFile = OpenScalcFileItem.FromFilePath(Path.Combine(home.Root, name));
+            picker.OpenCommand.Execute(null);
+            await Settle(() => !importWindow.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Any());
+        }
+
+        dialog.ImportCommand.Execute(null);
+        await Settle(() => shown.IsCompleted);
+        Assert.True(shown.IsCompleted);
+        Assert.Equal(3, viewModel.Engine.Entities.OfType<ScLine>().Count(entity => entity.End.Y == 4));
+        window.Hide();
+    }
 }
