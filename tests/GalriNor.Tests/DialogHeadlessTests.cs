@@ -469,6 +469,59 @@ public class DialogHeadlessTests
         }
     }
 
+    /// <summary>
+    /// In the keypad layout the TIN editor panel's "Delete triangle" sets the panel and its dimmed
+    /// overlay aside, so a click on a triangle picks it: the count goes down by one and the panel
+    /// comes back.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task KeypadTinEditorDeletesTheClickedTriangle()
+    {
+        using var home = new UserFolderScope();
+        object? baseDirectory = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(home.Root, StringTable.GetString4400().Trim('/'), "x") + "/");
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel, Width = 1280, Height = 800 };
+        try
+        {
+            window.Show();
+            await Settle();
+            var view = window.GetVisualDescendants().OfType<MainView>().Single();
+            ContentControl host = view.FindControl<ContentControl>("contentHost")!;
+            Border overlay = view.FindControl<Border>("ViewportBorder")!;
+            Click(window, overlay.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "\u2715")));
+            var points = Enumerable.Range(0, 25).Select(number => new GalriNor.App.Services.Terrain.TinPoint(10 * (number % 5), 10 * (number / 5), 100)).ToList();
+            var surface = new GalriNor.App.Services.Terrain.TinSurfaceService().BuildSurface(points, null, new GalriNor.App.Services.Terrain.TinGenerationOptions());
+            viewModel.Engine.AddEntityWithUndo(new ScTinSurface(surface, surface.LayerName, StringTable.ceP(), StringTable.ceP(), 0.25f));
+            Control canvas = view.FindControl<Control>("cadCanvas")!;
+            viewModel.ZoomExtents((float)canvas.Bounds.Width, (float)canvas.Bounds.Height);
+
+            var editing = (Task)typeof(MainWindowViewModel).GetMethod("EditTinSurfaceAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, null)!;
+            await Settle(() => host.Content is TinMeshSelectorDialogContent);
+            Click(window, ((Control)host.Content!).GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "OK")));
+            await Settle(() => host.Content is TinEditorDialogContent);
+            var editor = (TinEditorDialogContent)host.Content!;
+            Click(window, editor.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Delete triangle")));
+            Assert.False(overlay.IsVisible);
+
+            var centre = viewModel.Engine.Viewport.WorldToScreen(new ScPoint(13, 3, 0));
+            Point click = canvas.TranslatePoint(new Point(centre.X, centre.Y), window)!.Value;
+            Assert.Same(canvas, window.InputHitTest(click));
+            window.MouseDown(click, MouseButton.Left);
+            window.MouseUp(click, MouseButton.Left);
+            await Settle(() => overlay.IsVisible);
+            Assert.Equal(31, viewModel.Engine.Entities.OfType<ScTinSurface>().Single().Surface.Triangles.Count);
+            Assert.Same(editor, host.Content);
+            ((TinEditorDialogViewModel)editor.DataContext!).CloseCommand.Execute(null);
+            await editing.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+            window.Hide();
+        }
+    }
+
     /// <summary>Runs body over a main window with the keypad layout on and a dialog window open
     /// over it.</summary>
     private static async Task WithKeypadUnderADialogWindow(Func<MainView, MainWindow, Task> body)

@@ -215,20 +215,39 @@ public partial class MainView
         if (IsMobileEnvironment())
         {
             Action? close = null;
-            await ShowControlDialog<bool>(
-                string.Empty,
-                new TinEditorDialogContent(viewModel),
-                handler =>
-                {
-                    close = () => handler(true);
-                    viewModel.RequestClose += close;
-                },
-                _ => viewModel.RequestClose -= close,
-                new Size(520, 420),
-                true,
-                true,
-                false,
-                false);
+            TaskCompletionSource? pick = null;
+            Action pickStarted = () =>
+            {
+                var wait = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                pick = wait;
+                _ = RunGuardedAsync(() => wait.Task);
+            };
+            Action pickFinished = () => pick?.TrySetResult();
+            viewModel.RequestPickStarted += pickStarted;
+            viewModel.RequestPickFinished += pickFinished;
+            try
+            {
+                await ShowControlDialog<bool>(
+                    string.Empty,
+                    new TinEditorDialogContent(viewModel),
+                    handler =>
+                    {
+                        close = () => handler(true);
+                        viewModel.RequestClose += close;
+                    },
+                    _ => viewModel.RequestClose -= close,
+                    new Size(520, 420),
+                    true,
+                    true,
+                    false,
+                    false);
+            }
+            finally
+            {
+                viewModel.RequestPickStarted -= pickStarted;
+                viewModel.RequestPickFinished -= pickFinished;
+                pick?.TrySetResult();
+            }
             return;
         }
 
