@@ -175,6 +175,49 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// Simple sketch: Mother lot no ML-7 and Survey no 123 typed, OK; the sketch opened again shows
+    /// Survey no 123, and again after a second OK.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task SimpleSketchKeepsTheTypedSurveyNoOverTwoSaves()
+    {
+        using var home = new UserFolderScope();
+        var (viewModel, window) = await MainWindowWithLine();
+        async Task<SimpleSketchDialog> Open()
+        {
+            _ = Commands(viewModel).ShowSimpleSketchAsync();
+            await Settle(() => window.OwnedWindows.OfType<SimpleSketchDialog>().Any());
+            return window.OwnedWindows.OfType<SimpleSketchDialog>().Single();
+        }
+        TextBox After(Window dialog, string label) => dialog.GetVisualDescendants().OfType<StackPanel>().SelectMany(panel => panel.Children.SkipWhile(child => (child as TextBlock)?.Text != label).Skip(1).Take(1)).OfType<TextBox>().First();
+        // OK saves and runs the sketch, whose title block message is closed.
+        async Task Ok(Window dialog)
+        {
+            ButtonWithText(dialog, "OK").Focus();
+            dialog.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+            await Settle(() => window.OwnedWindows.Any(owned => owned is not SimpleSketchDialog));
+            foreach (Window message in window.OwnedWindows.ToList())
+            {
+                message.Close();
+            }
+
+            await Settle();
+        }
+
+        SimpleSketchDialog sketch = await Open();
+        TypeInto(sketch, After(sketch, "Mother lot no"), "ML-7");
+        TypeInto(sketch, After(sketch, "Survey no"), "123");
+        await Ok(sketch);
+        sketch = await Open();
+        Assert.Equal("123", After(sketch, "Survey no").Text);
+        await Ok(sketch);
+        sketch = await Open();
+        Assert.Equal("123", After(sketch, "Survey no").Text);
+        sketch.Close();
+        window.Hide();
+    }
+
+    /// <summary>
     /// PLOT on a drawn line, answered in its windows: the plot window's OK button asks for the
     /// PDF's name in a picker over the plot window, and the name typed there with Save writes the
     /// PDF.

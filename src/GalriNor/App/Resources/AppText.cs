@@ -86,7 +86,7 @@ internal static class AppText
     public const string AutoCADCommandExpectedKey = "AutoCADCommandExpected";
     public const string KeyGenSkpFile = "GenSkpFile";
     public const string KeyAcGeodeticEngineer = "AcGeodeticEngineer";
-    public const string SidecarSurveyNoKey = "SurveyNo";
+    public const string SidecarSurveyNoKey = "Survey No";
     public const string SidecarSurveyNumberKey = "SurveyNumber";
     public const string ReadAreaDashMotherLot = "AreaDashMotherLot";
     public const string AutocadLayoutsRelativePath = "AutocadLayouts.json";
