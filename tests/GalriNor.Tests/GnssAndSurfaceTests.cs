@@ -202,4 +202,48 @@ public class GnssAndSurfaceTests
         await editing.WaitAsync(TimeSpan.FromSeconds(10));
         window.Hide();
     }
+
+    /// <summary>
+    /// TIN editor, Add edge, two vertex points of a 5 x 5 grid moved a little off the grid: the
+    /// edge between them is in the surface and the status shows the edit's message; Undo takes it
+    /// back.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TinEditorAddEdgePutsTheEdgeInTheSurface()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var points = Enumerable.Range(0, 25).Select(n => new TinPoint(10 * (n % 5) + n * 7 % 5 * 0.3, 10 * (n / 5) + n * 3 % 4 * 0.3, 100)).ToList();
+        TinSurface surface = new TinSurfaceService().BuildSurface(points, null, new TinGenerationOptions());
+        viewModel.Engine.AddEntityWithUndo(new ScTinSurface(surface, surface.LayerName, StringTable.ceP(), StringTable.ceP(), 0.25f));
+
+        var editing = (Task)typeof(MainWindowViewModel).GetMethod("EditTinSurfaceAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, null)!;
+        Dispatcher.UIThread.RunJobs();
+        Window selector = window.OwnedWindows.OfType<TinMeshSelectorDialog>().Single();
+        Click(selector, selector.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "OK")));
+        Window editor = window.OwnedWindows.OfType<TinEditorDialog>().Single();
+        var editorViewModel = (TinEditorDialogViewModel)editor.DataContext!;
+        var edge = new TinEdge(points[6], points[18]);
+        bool HasEdge() => viewModel.Engine.Entities.OfType<ScTinSurface>().Single().Surface.Triangles.Any(t => t.Edges.Any(e => e.Matches(edge, 1e-9)));
+        Assert.False(HasEdge());
+
+        Click(editor, editor.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Add edge")));
+        TextBlock status = editor.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == editorViewModel.StatusText);
+        string prompt = status.Text!;
+        viewModel.CommandManager.SubmitInput("10.6,10.6");
+        viewModel.CommandManager.SubmitInput("30.3,30.6");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(HasEdge());
+        Assert.NotEqual(prompt, status.Text);
+        Assert.Equal(editorViewModel.StatusText, status.Text);
+        Click(editor, editor.GetVisualDescendants().OfType<Button>().First(button => Equals(button.Content, "Undo")));
+        Assert.False(HasEdge());
+        editorViewModel.CloseCommand.Execute(null);
+        await editing.WaitAsync(TimeSpan.FromSeconds(10));
+        window.Hide();
+    }
 }

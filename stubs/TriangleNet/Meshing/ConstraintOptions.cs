@@ -9,6 +9,6 @@ public class ConstraintOptions
     /// </summary>
     public bool ConformingDelaunay { get; set; }
 
-    /// <summary>Segment splitting level asked by the caller; NetTopologySuite picks the split points itself.</summary>
+    /// <summary>Segment splitting level asked by the caller; NetTopologySuite picks the split points itself. 2: no segment is split, so no conforming pass (constrained Delaunay).</summary>
     public int SegmentSplitting { get; set; }
 }

@@ -19,7 +19,7 @@ public class GenericMesher
     public Mesh Triangulate(Polygon polygon, ConstraintOptions options)
     {
         var builder = new MeshBuilder(polygon);
-        return builder.Build(options?.ConformingDelaunay ?? false);
+        return builder.Build((options?.ConformingDelaunay ?? false) && options.SegmentSplitting != 2);
     }
 
     private sealed class MeshBuilder
