@@ -513,6 +513,43 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// With the tablet keypad turned off, the object snap settings panel opens in a 376 by 340
+    /// window that scrolls its Node box and Apply button into reach: Node ticked and Apply
+    /// clicked there change the snap settings.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task KeypadOffObjectSnapWindowReachesNodeAndApply()
+    {
+        using var home = new UserFolderScope();
+        object? baseDirectory = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(home.Root, StringTable.GetString4400().Trim('/'), "x") + "/");
+        new Platform.SettingsStore().Save(new AppSettings { TabletKeypadEnabled = false });
+        var (viewModel, window) = await MainWindowWithLine();
+        try
+        {
+            bool node = viewModel.Engine.OsnapSettings.Node;
+            Task shown = Commands(viewModel).ShowObjectSnapSettingsAsync();
+            await Settle(() => window.OwnedWindows.Any());
+            Window panel = window.OwnedWindows.Single();
+            foreach (Control control in new Control[] { panel.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, "Node")), ButtonWithText(panel, "Apply") })
+            {
+                control.BringIntoView();
+                Dispatcher.UIThread.RunJobs();
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                Click(panel, control);
+            }
+
+            await shown.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(!node, viewModel.Engine.OsnapSettings.Node);
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+            window.Hide();
+        }
+    }
+
+    /// <summary>
     /// In the keypad layout the TIN editor panel's "Delete triangle" sets the panel and its dimmed
     /// overlay aside, so a click on a triangle picks it: the count goes down by one and the panel
     /// comes back.

@@ -231,7 +231,7 @@ public partial class MainView : UserControl
 		var window = new Window
 		{
 			Title = title,
-			Content = content,
+			Content = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled },
 			CanResize = resizable,
 			ShowInTaskbar = false,
 			WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -261,7 +261,7 @@ public partial class MainView : UserControl
 		finally
 		{
 			detachClose(close);
-			window.Content = null;
+			((ScrollViewer)window.Content!).Content = null;
 		}
 
 		return result;
