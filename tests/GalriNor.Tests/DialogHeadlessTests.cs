@@ -565,6 +565,55 @@ public class DialogHeadlessTests
         }
     }
 
+    /// <summary>
+    /// With the tablet keypad turned off, the TIN editor's window is out of the way while "Delete
+    /// triangle" waits for a pick, so a click on a triangle deletes it, and the window comes back.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TinEditorWithoutKeypadStepsAsideForThePick()
+    {
+        using var home = new UserFolderScope();
+        object? baseDirectory = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(home.Root, StringTable.GetString4400().Trim('/'), "x") + "/");
+        new Platform.SettingsStore().Save(new AppSettings { TabletKeypadEnabled = false });
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        var window = new MainWindow { DataContext = viewModel, Width = 1280, Height = 800 };
+        try
+        {
+            window.Show();
+            await Settle();
+            var points = Enumerable.Range(0, 25).Select(number => new GalriNor.App.Services.Terrain.TinPoint(10 * (number % 5), 10 * (number / 5), 100)).ToList();
+            var surface = new GalriNor.App.Services.Terrain.TinSurfaceService().BuildSurface(points, null, new GalriNor.App.Services.Terrain.TinGenerationOptions());
+            viewModel.Engine.AddEntityWithUndo(new ScTinSurface(surface, surface.LayerName, StringTable.ceP(), StringTable.ceP(), 0.25f));
+            Control canvas = window.GetVisualDescendants().OfType<MainView>().Single().FindControl<Control>("cadCanvas")!;
+            viewModel.ZoomExtents((float)canvas.Bounds.Width, (float)canvas.Bounds.Height);
+
+            var editing = (Task)typeof(MainWindowViewModel).GetMethod("EditTinSurfaceAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, null)!;
+            await Settle(() => window.OwnedWindows.Any(owned => owned.GetVisualDescendants().OfType<TinMeshSelectorDialogContent>().Any()));
+            Window selector = window.OwnedWindows.Single(owned => owned.GetVisualDescendants().OfType<TinMeshSelectorDialogContent>().Any());
+            Click(selector, ButtonWithText(selector, "OK"));
+            await Settle(() => window.OwnedWindows.Any(owned => owned.GetVisualDescendants().OfType<TinEditorDialogContent>().Any()));
+            Window editor = window.OwnedWindows.Single(owned => owned.GetVisualDescendants().OfType<TinEditorDialogContent>().Any());
+            Click(editor, ButtonWithText(editor, "Delete triangle"));
+            await Settle();
+            Assert.False(editor.IsVisible);
+
+            var centre = viewModel.Engine.Viewport.WorldToScreen(new ScPoint(13, 3, 0));
+            Point click = canvas.TranslatePoint(new Point(centre.X, centre.Y), window)!.Value;
+            window.MouseDown(click, MouseButton.Left);
+            window.MouseUp(click, MouseButton.Left);
+            await Settle(() => editor.IsVisible);
+            Assert.Equal(31, viewModel.Engine.Entities.OfType<ScTinSurface>().Single().Surface.Triangles.Count);
+            Click(editor, ButtonWithText(editor, "Close"));
+            await editing.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+            window.Hide();
+        }
+    }
+
     /// <summary>Runs body over a main window with the keypad layout on and a dialog window open
     /// over it.</summary>
     private static async Task WithKeypadUnderADialogWindow(Func<MainView, MainWindow, Task> body)

@@ -212,7 +212,7 @@ public partial class MainView
 
     private async Task ShowTinEditorDialogAsync(TinEditorDialogViewModel viewModel)
     {
-        if (IsMobileEnvironment())
+        if (ShouldShowKeypad())
         {
             Action? close = null;
             TaskCompletionSource? pick = null;
