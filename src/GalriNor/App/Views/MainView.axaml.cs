@@ -256,7 +256,10 @@ public partial class MainView : UserControl
 		attachClose(close);
 		try
 		{
-			await ShowModalDialogAsync<object?>(window);
+			var closed = new TaskCompletionSource();
+			window.Closed += (_, _) => closed.TrySetResult();
+			window.Show(DialogOwner);
+			await closed.Task;
 		}
 		finally
 		{
