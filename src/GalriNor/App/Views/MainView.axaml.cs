@@ -209,8 +209,8 @@ public partial class MainView : UserControl
 	/// Shows content as a dialog and completes with the result passed to the close callback that
 	/// attachClose receives. With the keypad layout, unless a dialog window is open over this
 	/// view's disabled window, the content sits in the panel over the canvas; otherwise it gets its
-	/// own window owned by DialogOwner. Closing the window or the panel any other way gives
-	/// default(TResult).
+	/// own window owned by DialogOwner, modal outside the mobile environment. Closing the window or
+	/// the panel any other way gives default(TResult).
 	/// </summary>
 	private async Task<TResult> ShowControlDialog<TResult>(
 		string title,
@@ -256,10 +256,17 @@ public partial class MainView : UserControl
 		attachClose(close);
 		try
 		{
-			var closed = new TaskCompletionSource();
-			window.Closed += (_, _) => closed.TrySetResult();
-			window.Show(DialogOwner);
-			await closed.Task;
+			if (IsMobileEnvironment())
+			{
+				var closed = new TaskCompletionSource();
+				window.Closed += (_, _) => closed.TrySetResult();
+				window.Show(DialogOwner);
+				await closed.Task;
+			}
+			else
+			{
+				await ShowModalDialogAsync<object?>(window);
+			}
 		}
 		finally
 		{
