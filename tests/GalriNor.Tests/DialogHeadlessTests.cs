@@ -550,6 +550,38 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// With the keypad turned off a panel window is shown without modality, and a delete-folder
+    /// question hosted on MainView goes into that window, above the main window, where it can be answered.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task KeypadOffDeleteFolderQuestionGoesIntoTheOpenPanelWindow()
+    {
+        using var home = new UserFolderScope();
+        object? baseDirectory = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(home.Root, StringTable.GetString4400().Trim('/'), "x") + "/");
+        new Platform.SettingsStore().Save(new AppSettings { TabletKeypadEnabled = false });
+        var (viewModel, window) = await MainWindowWithLine();
+        try
+        {
+            Task shown = Commands(viewModel).ShowObjectSnapSettingsAsync();
+            await Settle(() => window.OwnedWindows.Any());
+            Window panel = window.OwnedWindows.Single();
+            var view = window.GetVisualDescendants().OfType<MainView>().Single();
+            Task<bool> answer = CustomPickerPanelHost.ConfirmDeleteFolderAsync(view, new Platform.FolderInfo(home.Root, false, false, false));
+            await Settle();
+            Click(panel, ButtonWithText(panel, "Delete"));
+            Assert.True(await answer.WaitAsync(TimeSpan.FromSeconds(10)));
+            panel.Close();
+            await shown.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+            window.Hide();
+        }
+    }
+
+    /// <summary>
     /// In the keypad layout the TIN editor panel's "Delete triangle" sets the panel and its dimmed
     /// overlay aside, so a click on a triangle picks it: the count goes down by one and the panel
     /// comes back.

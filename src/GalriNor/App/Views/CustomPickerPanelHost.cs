@@ -492,12 +492,16 @@ internal static partial class CustomPickerPanelHost
         }
     }
 
+    /// <summary>Marks the panel windows that ShowControlDialog shows without modality.</summary>
+    internal static readonly object PanelWindowTag = new();
+
     private static Panel? GetRequiredRootPanel(Control control)
     {
-        // An open modal dialog disables its owner window, so the overlay is hosted in the
-        // innermost visible dialog instead, where it can take the mouse.
+        // An open modal dialog disables its owner window, and a panel window shown without modality
+        // sits above it, so the overlay is hosted in the innermost visible one of either instead,
+        // where it can be seen and take the mouse.
         while (TopLevel.GetTopLevel(control) is Window window &&
-               window.OwnedWindows.LastOrDefault(owned => owned.IsVisible && owned.IsDialog)?.Content is Control dialogContent)
+               window.OwnedWindows.LastOrDefault(owned => owned.IsVisible && (owned.IsDialog || ReferenceEquals(owned.Tag, PanelWindowTag)))?.Content is Control dialogContent)
         {
             control = dialogContent;
         }

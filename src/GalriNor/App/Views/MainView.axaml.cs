@@ -260,6 +260,7 @@ public partial class MainView : UserControl
 			{
 				var closed = new TaskCompletionSource();
 				window.Closed += (_, _) => closed.TrySetResult();
+				window.Tag = CustomPickerPanelHost.PanelWindowTag;
 				window.Show(DialogOwner);
 				await closed.Task;
 			}
