@@ -881,7 +881,7 @@ namespace Alignment
                 // invariant culture is tried before the current one, so a decimal point is always
                 // accepted.
                 if (SidecarStore.CollectStringValues(sidecar, contextKey).TryGetValue(key, out string? value) &&
-                    (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double parsed) ||
+                    (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ||
                         double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed)))
                 {
                     return parsed;
