@@ -85,7 +85,12 @@ internal sealed class AlignmentBuilder
             }
 
             result.Add(point);
-            AddSurveyReferencePoint(result, indexByPointNumber, point);
+            // A point numbered from the running index has no stored number, so it is not merged
+            // with a point whose stored number happens to match that index.
+            if (!IsFallbackPointNumber(entity, ecApmErrorLabels, point, pointNumber))
+            {
+                AddSurveyReferencePoint(result, indexByPointNumber, point);
+            }
             // The counter advances only for accepted points, so fallback numbers stay consecutive.
             pointNumber++;
         }
@@ -689,6 +694,15 @@ internal sealed class AlignmentBuilder
 
     private static string NormalizePointNumberKey(string pointNumber)
         => string.IsNullOrWhiteSpace(pointNumber) ? string.Empty : pointNumber.Trim();
+
+    private static bool IsFallbackPointNumber(ScEntity entity, IReadOnlyList<ScEntity> ecApmErrorLabels, SurveyPointItem point, int index)
+    {
+        // Built again with another index: a stored number stays the same, a fallback one changes.
+        return point.PointNumber == index.ToString(CultureInfo.InvariantCulture)
+            && TryCreateSurveyPoint(entity, ecApmErrorLabels, index + 1, out SurveyPointItem? probe)
+            && probe != null
+            && probe.PointNumber != point.PointNumber;
+    }
 
     private static bool TryCreateSurveyPointFromLabel(ScText text, IReadOnlyList<ScEntity> ecApmErrorLabels, int index, out SurveyPointItem? point)
     {
