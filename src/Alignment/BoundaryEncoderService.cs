@@ -572,14 +572,15 @@ public sealed class BoundaryEncoderService
 
     private static bool TryParseFlexibleDouble(string? raw, out double value)
     {
-        // Invariant culture is tried first, so "1,234.5" reads as 1234.5. The current culture is
-        // the fallback for locale-style input.
+        // Invariant culture without grouping is tried first. The current culture comes next for
+        // locale-style input, and invariant culture with grouping last, so "1,234.5" reads as 1234.5.
         return double.TryParse(
                    raw,
-                   NumberStyles.Float | NumberStyles.AllowThousands,
+                   NumberStyles.Float,
                    CultureInfo.InvariantCulture,
                    out value) ||
-               double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value);
+               double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value) ||
+               double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
     }
 
     private static void StorePerimeterXData(CadNodSidecarData sidecarData, IReadOnlyList<BdryEncoderRowSnapshot> rows, string startNorthing, string startEasting, string jobName, bool isClosed, int vertexCount, int drawObjectCount)
