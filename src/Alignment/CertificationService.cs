@@ -1329,7 +1329,7 @@ public sealed class CertificationService
         var raw = GetValue(parsedValues, key, string.Empty);
         // The invariant culture is tried first, then the current culture, so "1.5" works
         // everywhere and "1,5" only where comma is the decimal mark.
-        if (!double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value)
+        if (!double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
             && !double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
         {
             return fallback;
