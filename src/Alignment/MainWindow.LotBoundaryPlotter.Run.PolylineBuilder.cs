@@ -37,7 +37,7 @@ internal static partial class LotBoundaryExporter
     // The snap tolerance never drops below 0.02, so finer precision does not tighten it: precision
     // 3 gives 0.002, which is raised to 0.02; precision 1 gives 0.2.
     double distanceProximity = Math.Max(0.02, Math.Pow(10, -calculationPrecision) * 2.0);
-    Dictionary<string, List<OverlayConstraint>> overlayLookup = new(StringComparer.OrdinalIgnoreCase);
+    Dictionary<string, List<OverlayConstraint>> overlayLookup = LoadOverlayingSegmentsLookup(outputFolder, outputBaseName);
     List<SegmentRecord> boundarySegments = BuildOverlayBoundarySegments(ldcBoundaries);
     List<LotRecord> blocks = new();
     string[] lotTypePasses =
@@ -291,9 +291,10 @@ internal static partial class LotBoundaryExporter
 
     SegmentRecord? best = null;
     double bestScore = double.MaxValue;
+    bool bestReverse = false;
     foreach (SegmentRecord segment in boundarySegments)
     {
-      if (!TryScoreBoundarySegmentMatch(line, segment, distanceProximity, out double score, out _))
+      if (!TryScoreBoundarySegmentMatch(line, segment, distanceProximity, out double score, out bool reverse))
       {
         continue;
       }
@@ -302,6 +303,7 @@ internal static partial class LotBoundaryExporter
       {
         bestScore = score;
         best = segment;
+        bestReverse = reverse;
       }
     }
 
@@ -312,10 +314,10 @@ internal static partial class LotBoundaryExporter
 
     // Only the bearing is copied from the boundary segment. The distance stays as measured and is
     // balanced later against best.Distance.
-    line.NS = best.NS ?? line.NS;
+    line.NS = best.NS is null ? line.NS : bestReverse ? ReverseBearingLetter(best.NS, "N", "S") : best.NS;
     line.Degrees = best.Degrees ?? line.Degrees;
     line.Minutes = best.Minutes ?? line.Minutes;
-    line.EW = best.EW ?? line.EW;
+    line.EW = best.EW is null ? line.EW : bestReverse ? ReverseBearingLetter(best.EW, "E", "W") : best.EW;
     line.Adjoining = "Cor " + best.LotNumber;
     line.Source = "added constraints";
     line.OverlayGroupKey = BuildOverlayGroupKey(best.LotNumber, best.Segment);
@@ -979,7 +981,7 @@ internal static partial class LotBoundaryExporter
 
     var ns = parts[0].Substring(0, 1);
     var degRaw = parts[0];
-    var deg = degRaw.Substring(2, degRaw.Length - 2);
+    var deg = degRaw.Substring(1, degRaw.Length - 1);
     return (ns, deg, parts[1], parts[2].Trim());
   }
 
