@@ -98,7 +98,7 @@ public sealed class SignatoryStore
 
     public async Task AddRecordAsync(ApprovingSignatoryRecord record)
     {
-        List<ApprovingSignatoryRecord> records = (await LoadRecordsAsync()).ToList();
+        List<ApprovingSignatoryRecord> records = await ReadRecordsForWriteAsync();
         // No duplicate-region check is made, so two records may share a region; find, update and
         // remove then act on the first.
         records.Add(NormalizeRecord(record));
@@ -107,7 +107,7 @@ public sealed class SignatoryStore
 
     public async Task<bool> UpdateRecordAsync(string originalRegion, ApprovingSignatoryRecord record)
     {
-        List<ApprovingSignatoryRecord> records = (await LoadRecordsAsync()).ToList();
+        List<ApprovingSignatoryRecord> records = await ReadRecordsForWriteAsync();
         // A blank originalRegion means the region is unchanged, so the new record's own region is
         // the key.
         string lookup = string.IsNullOrWhiteSpace(originalRegion) ? record.Region : originalRegion;
@@ -131,7 +131,7 @@ public sealed class SignatoryStore
             return false;
         }
 
-        List<ApprovingSignatoryRecord> records = (await LoadRecordsAsync()).ToList();
+        List<ApprovingSignatoryRecord> records = await ReadRecordsForWriteAsync();
         ApprovingSignatoryRecord? existing = records.FirstOrDefault(item =>
             string.Equals(item.Region, region, StringComparison.OrdinalIgnoreCase));
 
@@ -239,6 +239,17 @@ public sealed class SignatoryStore
                 values[ApprovingSignatoryFieldNames.Zone2] = posRegDept ?? string.Empty;
             }
         }
+    }
+
+    private async Task<List<ApprovingSignatoryRecord>> ReadRecordsForWriteAsync()
+    {
+        // Read errors propagate so that a later save never replaces a file that could not be read.
+        EnsureJsonFileExists();
+        await using FileStream stream = File.Open(JsonFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        SignatoryDocument? document = await JsonSerializer.DeserializeAsync<SignatoryDocument>(stream, JsonOptions);
+        return (document?.ApprovalInformations ?? new List<ApprovingSignatoryRecord>())
+            .Select(record => NormalizeRecord(record))
+            .ToList();
     }
 
     private async Task SaveRecordsAsync(IReadOnlyList<ApprovingSignatoryRecord> records)
