@@ -70,7 +70,7 @@ namespace App.LotAdjustment
                 {
                     // A missing pixel scale does not stop extraction, because the transformation
                     // matrix can still georeference the image. ValidateMetadata later flags the
-                    // zero scale.
+                    // zero scale when no transformation matrix is present.
                     metadata.ValidationMessages.Add("Chýbajú povinné GeoTIFF tagy");
                 }
 
@@ -433,7 +433,7 @@ namespace App.LotAdjustment
             metadata.IsValid = true;
 
             // Validácia pixel scale
-            if (metadata.PixelScaleX == 0 || metadata.PixelScaleY == 0)
+            if (metadata.TransformationMatrix == null && (metadata.PixelScaleX == 0 || metadata.PixelScaleY == 0))
             {
                 metadata.IsValid = false;
                 metadata.ValidationMessages.Add("Neplatný pixel scale");
