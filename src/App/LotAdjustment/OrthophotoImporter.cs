@@ -468,7 +468,7 @@ public sealed class OrthophotoImporter
         string value = ReadWindowsAsciiExifProperty(image, 36867);
         // EXIF stores local time without a zone; AssumeUniversal only fixes how the value is
         // parsed, and only the date part is kept afterwards.
-        return DateTime.TryParseExact(value, "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTime captureDate)
+        return DateTime.TryParseExact(value, "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime captureDate)
             ? captureDate
             : null;
     }
