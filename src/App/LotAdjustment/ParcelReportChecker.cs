@@ -299,8 +299,7 @@ public sealed class ParcelReportChecker
                 line,
                 @"^\s*(?<corner>\d+)-1\s*,\s*l1\s*=\s*(?<northing>[+-]?(?:\d+(?:\.\d*)?|\.\d+))\s*,\s*l2\s*=\s*(?<easting>[+-]?(?:\d+(?:\.\d*)?|\.\d+)).*?/\s*>>?\s*(?<from>\d+)-1\s*&&\s*(?<to>\d+)-1\s*[:=]\s*(?<bearing>[+-]?\d+\d{4})",
                 RegexOptions.IgnoreCase);
-            if (cornerMatch.Success &&
-                TryParseSreefBearingLine(cornerMatch.Groups["bearing"].Value, out var normalized))
+            if (cornerMatch.Success)
             {
                 var cornerNo = cornerMatch.Groups["corner"].Value;
                 var from = cornerMatch.Groups["from"].Value;
@@ -311,11 +310,17 @@ public sealed class ParcelReportChecker
                     ParseInvariantDouble(cornerMatch.Groups["northing"].Value),
                     ParseInvariantDouble(cornerMatch.Groups["easting"].Value));
 
-                current.Segments[from + "-" + to] = new ReportSegmentData(
-                    from,
-                    to,
-                    normalized,
-                    TryFindNextNumericLine(lines, i + 1, 4));
+                // The segment needs a bearing in the normalised form the compared reports use;
+                // bare digits would differ from every one of them.
+                if (TryParseSreefBearingLine(cornerMatch.Groups["bearing"].Value, out var normalized))
+                {
+                    current.Segments[from + "-" + to] = new ReportSegmentData(
+                        from,
+                        to,
+                        normalized,
+                        TryFindNextNumericLine(lines, i + 1, 4));
+                }
+
                 continue;
             }
 
