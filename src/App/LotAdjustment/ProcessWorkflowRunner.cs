@@ -338,8 +338,8 @@ public sealed class ProcessWorkflowRunner
         Merge(source, SidecarStore.CollectStringValues(sidecar, CadNodTags.LastUpstationExchangePoint));
         Merge(source, SidecarStore.CollectStringValues(sidecar, CadNodTags.LastFieldCoordinateNavigationPoint));
         Merge(source, SidecarStore.CollectStringValues(sidecar, CadNodTags.LastAccessChainMappingEdgePoints));
-        bool northFound = TryGetNumber(source, out double north, CadNodTags.LastFieldCoordinateNavigationPointNorth, CadNodTags.LastAccessChainMappingEdgePointANorth, CadNodTags.UpstationX);
-        bool eastFound = TryGetNumber(source, out double east, CadNodTags.LastFieldCoordinateNavigationPointEast, CadNodTags.LastAccessChainMappingEdgePointAEast, CadNodTags.UpstationY);
+        bool northFound = TryGetNumber(source, out double north, CadNodTags.LastFieldCoordinateNavigationPointNorth, CadNodTags.LastAccessChainMappingEdgePointANorth, CadNodTags.UpstationY);
+        bool eastFound = TryGetNumber(source, out double east, CadNodTags.LastFieldCoordinateNavigationPointEast, CadNodTags.LastAccessChainMappingEdgePointAEast, CadNodTags.UpstationX);
         usedArbitraryStart = !northFound || !eastFound;
         if (!northFound)
         {
