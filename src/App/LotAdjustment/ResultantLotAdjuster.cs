@@ -317,12 +317,14 @@ public sealed class ResultantLotAdjuster
             return false;
         }
 
-        // Bisection on t in [0,1] slides both edge ends toward their outer neighbours. It measures
+        // Bisection on t in [0,1] slides both edge ends toward their outer neighbours, or away from
+        // them for a negative adjustment. It measures
         // the strip between the old and the new edge. The search assumes the strip grows with t.
         // Example: a 10 m edge whose neighbours lie 20 m away square to it gives 200 m² at t = 1,
         // so a 50 m² target settles near t = 0.25.
         var lowT = 0d;
         var highT = 1d;
+        var direction = adjustmentSquareMeters < 0d ? -1d : 1d;
         var bestError = double.MaxValue;
         for (var iteration = 0; iteration < 100; iteration++)
         {
@@ -330,11 +332,11 @@ public sealed class ResultantLotAdjuster
             // Candidates are rounded to 2 decimals on every step, whatever precision the drawing
             // uses. The strip area is measured on the rounded points, so the reported best is what
             // will actually be placed.
-            var candidateStart = RoundPoint(Interpolate(selectedStart, previousPoint, candidateT), 2);
-            var candidateEnd = RoundPoint(Interpolate(selectedEnd, nextPoint, candidateT), 2);
+            var candidateStart = RoundPoint(Interpolate(selectedStart, previousPoint, candidateT * direction), 2);
+            var candidateEnd = RoundPoint(Interpolate(selectedEnd, nextPoint, candidateT * direction), 2);
             var candidateArea = CalculateAbsoluteArea(new[] { selectedStart, selectedEnd, candidateEnd, candidateStart });
-            // The sign of the adjustment is dropped here. The strip is always cut from the
-            // selected edge toward the neighbours, whichever way the area should change.
+            // The sign of the adjustment sets the strip's side. A positive adjustment cuts it
+            // toward the neighbours; a negative one adds it beyond the selected edge.
             var error = Math.Abs(candidateArea - Math.Abs(adjustmentSquareMeters));
             if (error < bestError)
             {
