@@ -278,9 +278,9 @@ namespace App.LotAdjustment
                     {
                         // Property names are tried in list order, and the first one present
                         // decides the result. If its value is blank, the method returns false
-                        // without trying later names. GetString throws InvalidOperationException
-                        // for a non-string value, and that exception is not caught here.
-                        result = property.GetString();
+                        // without trying later names. A non-string value is treated the same as
+                        // a blank one.
+                        result = property.ValueKind == JsonValueKind.String ? property.GetString() : null;
                         return !string.IsNullOrWhiteSpace(result);
                     }
                 }
