@@ -52,8 +52,8 @@ public sealed class ResultantLotSplitter
             double decimalPart = resultantLot.Value - Math.Floor(resultantLot.Value);
 
             // When lowering, only lots whose fraction currently rounds up (at least 0.5) can help;
-            // when raising, every lot is considered.
-            bool isValidDecimal = needsAdjustment ? decimalPart >= 0.5 : true;
+            // when raising, only lots whose fraction currently rounds down (below 0.5) can help.
+            bool isValidDecimal = needsAdjustment ? decimalPart >= 0.5 : decimalPart < 0.5;
             if (!isValidDecimal)
             {
                 continue;
