@@ -121,7 +121,7 @@ public sealed partial class SideshotEncoder
 
         return double.TryParse(
                 text,
-                NumberStyles.Float | NumberStyles.AllowThousands | NumberStyles.AllowExponent,
+                NumberStyles.Float | NumberStyles.AllowExponent,
                 CultureInfo.InvariantCulture,
                 out value)
             || double.TryParse(
@@ -167,7 +167,7 @@ public sealed partial class SideshotEncoder
         var deg = (int)azimuth;
         var minPart = (azimuth - deg) * 100d;
         var secPart = (minPart - (int)minPart) * 100d;
-        var dd = deg + minPart / 60d + secPart / 3600d;
+        var dd = deg + (int)minPart / 60d + secPart / 3600d;
         angle = NormalizeAzimuth(dd);
         return true;
     }
