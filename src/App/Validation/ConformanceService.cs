@@ -182,7 +182,7 @@ public sealed class ConformanceService
 
         // Reordering this list changes which stored value wins when several dictionaries hold the
         // same key.
-        foreach (string dictionaryName in new[] { "LDC_EXECUTION", "DXF_HANDOFF_MARKDOWN", "LDC_PROFILE_OVERRIDE", "LDC_WORKSPACE", "DXF_PROFILE_OBSERVED", "DXF_HEADER", "DXF_XDATA", "DXF_EXTRA", "DXF_METADATA" })
+        foreach (string dictionaryName in new[] { "DXF_HANDOFF_MARKDOWN", "LDC_PROFILE_OVERRIDE", "LDC_WORKSPACE", "DXF_PROFILE_OBSERVED", "DXF_HEADER", "DXF_XDATA", "DXF_EXTRA", "DXF_METADATA", "LDC_EXECUTION" })
         {
             if (SidecarStore.CollectSurveyValues(sidecarData, dictionaryName).TryGetValue(key, out string? value)
                 && !string.IsNullOrWhiteSpace(value))
