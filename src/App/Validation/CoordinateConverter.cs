@@ -591,7 +591,7 @@ public sealed class CoordinateConverter
     private static double ParseDms(string value)
     {
         // The input must split into exactly three numeric pieces on d, m, s, °, ' or ". Every part
-        // is added, so a minus sign on the degrees does not apply to the minutes and seconds.
+        // is added to the absolute degrees, and a minus sign on the degrees applies to the whole value.
         var parts = value.Trim().ToLowerInvariant().Split(['d', 'm', 's', '°', '\'', '"'], StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length != 3)
         {
@@ -601,7 +601,8 @@ public sealed class CoordinateConverter
         var degrees = ParseInvariant(parts[0]);
         var minutes = ParseInvariant(parts[1]);
         var seconds = ParseInvariant(parts[2]);
-        return degrees + (minutes / 60d) + (seconds / 3600d);
+        var total = Math.Abs(degrees) + (minutes / 60d) + (seconds / 3600d);
+        return parts[0].TrimStart().StartsWith('-') ? -total : total;
     }
 
     private static string FormatDms(double value)
