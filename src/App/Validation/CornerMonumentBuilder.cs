@@ -428,7 +428,7 @@ public sealed class CornerMonumentBuilder
         string raw = ReadSidecarValue(sidecar, key);
         // Invariant culture is tried first so that "1.8" always parses. Current culture is only
         // the fallback, for values typed in a locale with a comma decimal separator.
-        if (!double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value) &&
+        if (!double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) &&
             !double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
         {
             return defaultValue;
