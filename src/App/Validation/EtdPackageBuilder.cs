@@ -56,9 +56,9 @@ public sealed class EtdPackageBuilder
             return EtdGenerationResult.FromMessage("Please enter the Survey Plan No before generating.");
         }
 
-        // The date uses the current culture, so the separators can follow the user's locale even
-        // though the pattern asks for slashes; the same string is also stored in the sidecar data.
-        string planDate = request.ApprovedSurveyPlanDate.LocalDateTime.ToString("yyyy/MM/dd", CultureInfo.CurrentCulture);
+        // The date uses the invariant culture, so the separators are always slashes; the same
+        // string is also stored in the sidecar data.
+        string planDate = request.ApprovedSurveyPlanDate.LocalDateTime.ToString("yyyy/MM/dd", Culture);
         planMetadata[StringTable.PlanNoKey()] = planNo;
         planMetadata[StringTable.PlanDateKey()] = planDate;
         planMetadata[StringTable.ProcedureTypeKey()] = request.ProcedureType == GenerateEtdProcedureType.Euclid
@@ -665,14 +665,22 @@ public sealed class EtdPackageBuilder
         }
 
         IReadOnlyList<ScPoint> vertices = polyline.Vertices;
-        // Only open edges between consecutive vertices are tested; the closing edge from the last
-        // vertex back to the first is not checked here.
+        // Edges between consecutive vertices are tested, then the closing edge from the last
+        // vertex back to the first when the polyline has one.
         for (int index = 0; index < vertices.Count - 1; index++)
         {
             if (SegmentLiesOn(start, end, vertices[index], vertices[index + 1]))
             {
                 return true;
             }
+        }
+
+        if (vertices.Count > 1
+            && polyline.SegmentCount == vertices.Count
+            && polyline.TryGetSegment(vertices.Count - 1, out ScPoint closeStart, out ScPoint closeEnd)
+            && SegmentLiesOn(start, end, closeStart, closeEnd))
+        {
+            return true;
         }
 
         return false;
@@ -934,9 +942,10 @@ public sealed class EtdPackageBuilder
                 {
                     if (property.Name.Equals(key, StringComparison.OrdinalIgnoreCase))
                     {
-                        // GetString throws InvalidOperationException for a non-string value such
-                        // as a number; only JsonException is caught here.
-                        result = property.Value.GetString();
+                        // A non-string value such as a number is read as its JSON text.
+                        result = property.Value.ValueKind == JsonValueKind.String
+                            ? property.Value.GetString()
+                            : property.Value.ToString();
                         return !string.IsNullOrWhiteSpace(result);
                     }
                 }
