@@ -179,6 +179,7 @@ public sealed class FieldDataImporter
                 };
 
                 watcher.Created += handleChange;
+                watcher.Changed += handleChange;
                 watcher.Renamed += handleRename;
                 watcher.EnableRaisingEvents = true;
                 watchers.Add(watcher);
