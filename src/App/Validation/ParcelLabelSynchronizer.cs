@@ -1277,7 +1277,8 @@ public sealed partial class ParcelLabelSynchronizer
         }
 
         if (!PolygonSidecarLayers.Contains(polyline.LayerName) &&
-            !polyline.XData.ApplicationName.Equals(StringTable.bLc(), StringComparison.OrdinalIgnoreCase))
+            (IsMarkerRing(polyline) ||
+             !polyline.XData.ApplicationName.Equals(StringTable.bLc(), StringComparison.OrdinalIgnoreCase)))
         {
             return polyline.XData.Items.Any(item =>
                 item.StringValue?.Contains(StringTable.HH(), StringComparison.OrdinalIgnoreCase) ?? false);
@@ -1692,7 +1693,7 @@ public sealed partial class ParcelLabelSynchronizer
             if (candidate != null)
             {
                 string text = Convert.ToString(candidate, CultureInfo.InvariantCulture) ?? string.Empty;
-                if (double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value) ||
+                if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ||
                     double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
                 {
                     return value;
