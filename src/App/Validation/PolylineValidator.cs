@@ -111,7 +111,7 @@ namespace App.Validation
                     continue;
                 }
 
-                if (string.IsNullOrWhiteSpace(ExtractXDataValue(polyline)))
+                if (!polyline.XData.Items.Any(static (item) => item.Code == 1000 && !string.IsNullOrWhiteSpace(item.StringValue)) || string.IsNullOrWhiteSpace(ExtractXDataValue(polyline)))
                 {
                     issues.Add(global::Boundary.ValidationIssue.a(polyline.LayerName + Localization.StringTable.CAX() + polyline.EnsureHandle() + Localization.StringTable.CAY()));
                 }
@@ -295,9 +295,9 @@ namespace App.Validation
                 {
                     if (property.Name.Equals(key, StringComparison.OrdinalIgnoreCase))
                     {
-                        // GetString throws InvalidOperationException for non-string JSON values
-                        // such as numbers. That exception is not caught here.
-                        value = property.Value.GetString();
+                        // Non-string JSON values such as numbers give no value, so the caller
+                        // falls back to the plain text.
+                        value = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : null;
                         return !string.IsNullOrWhiteSpace(value);
                     }
                 }
