@@ -297,8 +297,8 @@ namespace App.Validation
         {
             var distance = ScPoint.PreciseDistance(traversePoint, cornerCircle.Center);
             var azimuth = System.Math.Atan2(
-                cornerCircle.Center.PreciseY - traversePoint.PreciseY,
-                cornerCircle.Center.PreciseX - traversePoint.PreciseX) * (180d / Math.PI);
+                cornerCircle.Center.PreciseX - traversePoint.PreciseX,
+                cornerCircle.Center.PreciseY - traversePoint.PreciseY) * (180d / Math.PI);
             // The result lies in [0, 360). For example, -45 becomes 315.
             azimuth = (azimuth + 360d) % 360d;
             var settings = SidecarStore.CollectStringValues(sidecar, StringTable.pl());
