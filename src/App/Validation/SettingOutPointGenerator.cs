@@ -516,11 +516,11 @@ namespace App.Validation
             CadNodSidecarData sidecar)
         {
             var distance = ScPoint.PreciseDistance(traversePoint, cornerCircle.Center);
-            // Atan2 takes (dy, dx) here, so the angle is measured from the +X axis
-            // counter-clockwise, not from north. For dx=0, dy=10 it gives 90.
+            // Atan2 takes (dx, dy) here, so the angle is measured clockwise from north
+            // (the +Y axis). For dx=0, dy=10 it gives 0.
             var azimuth = System.Math.Atan2(
-                cornerCircle.Center.PreciseY - traversePoint.PreciseY,
-                cornerCircle.Center.PreciseX - traversePoint.PreciseX) * (180d / Math.PI);
+                cornerCircle.Center.PreciseX - traversePoint.PreciseX,
+                cornerCircle.Center.PreciseY - traversePoint.PreciseY) * (180d / Math.PI);
             // Maps the range (-180, 180] to [0, 360). For example, -90 becomes 270 and 180 stays
             // 180.
             azimuth = (azimuth + 360d) % 360d;
