@@ -1217,13 +1217,13 @@ public sealed class TopoPointImporter
     {
         text = text.Trim();
 
-        // The current culture is tried first, then the invariant culture with any number style.
-        if (double.TryParse(text, out var result))
+        // The invariant culture with any number style is tried first, then the current culture.
+        if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var result))
         {
             return result;
         }
 
-        if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+        if (double.TryParse(text, out result))
         {
             return result;
         }
