@@ -107,9 +107,9 @@ public sealed class BaselineProcessor
 
         result.Success = true;
         result.SolutionStatus = solutionType;
-        result.RoverEcefX = roverX;
-        result.RoverEcefY = roverY;
-        result.RoverEcefZ = roverZ;
+        result.RoverEcefX = x;
+        result.RoverEcefY = y;
+        result.RoverEcefZ = z;
         result.DeltaEcefX = dx;
         result.DeltaEcefY = dy;
         result.DeltaEcefZ = dz;
