@@ -1989,12 +1989,18 @@ public sealed partial class GnssProjectImporter
             startedProcess;
 
         // Both streams are read to the end before waiting for exit, so the child cannot block on a
-        // full pipe buffer. Stdout is drained fully before stderr is read, though.
+        // full pipe buffer. Stdout and stderr are drained at the same time.
+        Task<string> standardOutputTask =
+            process.StandardOutput.ReadToEndAsync(cancellationToken);
+
+        Task<string> standardErrorTask =
+            process.StandardError.ReadToEndAsync(cancellationToken);
+
         string standardOutput =
-            await process.StandardOutput.ReadToEndAsync(cancellationToken);
+            await standardOutputTask;
 
         string standardError =
-            await process.StandardError.ReadToEndAsync(cancellationToken);
+            await standardErrorTask;
 
         await process.WaitForExitAsync(cancellationToken);
 
