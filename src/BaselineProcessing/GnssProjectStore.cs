@@ -51,14 +51,9 @@ public sealed class GnssProjectStore
 			ResolveRelativePaths(gnssProject2, projectFilePath);
 			return gnssProject2;
 		}
-		catch
+		catch (Exception ex)
 		{
-			GnssProject gnssProject3 = new GnssProject
-			{
-				ProjectName = (string.IsNullOrWhiteSpace(projectName) ? "GNSS Network Project" : projectName)
-			};
-			ApplyProjectFilePath(gnssProject3, projectFilePath);
-			return gnssProject3;
+			throw new InvalidDataException("The stored GNSS network data could not be read.", ex);
 		}
 	}
 
@@ -221,7 +216,7 @@ public sealed class GnssProjectStore
 	{
 		if (!string.IsNullOrWhiteSpace(projectFilePath))
 		{
-			return Path.GetDirectoryName(projectFilePath);
+			return Path.GetDirectoryName(Path.GetFullPath(projectFilePath));
 		}
 		return null;
 	}
