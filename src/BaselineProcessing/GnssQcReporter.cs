@@ -165,7 +165,7 @@ public sealed class GnssQcReporter
 
     private static bool IsSolvedControl(GnssStation item) =>
         !item.IsKnownControl &&
-        (item.CoordinateStatus.Equals(GnssControlCoordinateStatus.NotSolved, StringComparison.OrdinalIgnoreCase) ||
+        !(item.CoordinateStatus.Equals(GnssControlCoordinateStatus.NotSolved, StringComparison.OrdinalIgnoreCase) ||
         item.CoordinateStatus.Equals(GnssControlCoordinateStatus.BlockedByMask, StringComparison.OrdinalIgnoreCase) ||
         item.Status.Contains(GnssControlCoordinateStatus.NotSolved, StringComparison.OrdinalIgnoreCase));
 
