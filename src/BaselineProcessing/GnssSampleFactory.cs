@@ -1003,7 +1003,8 @@ public sealed class GnssSampleFactory
         (baseline.Result?.SolutionStatus ?? baseline.SolutionType).Equals(status, StringComparison.OrdinalIgnoreCase);
 
     private static bool IsRoverStation(GnssStation station) =>
-        station.CoordinateStatus.Equals(GnssVisualPrototypeCopy.Rover, StringComparison.OrdinalIgnoreCase)
+        string.Equals(station.StationType, GnssVisualPrototypeCopy.Rover, StringComparison.OrdinalIgnoreCase)
+        || station.CoordinateStatus.Equals(GnssVisualPrototypeCopy.Rover, StringComparison.OrdinalIgnoreCase)
         || station.CoordinateStatus.Equals(GnssVisualPrototypeCopy.MovingPoints, StringComparison.OrdinalIgnoreCase)
         || station.Status.Contains(GnssVisualPrototypeCopy.Rover, StringComparison.OrdinalIgnoreCase);
 
