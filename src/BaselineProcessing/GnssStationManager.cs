@@ -172,6 +172,10 @@ public sealed class GnssStationManager
                 station.Latitude = ParseDouble(GetField(fields, latIndex));
                 station.Longitude = ParseDouble(GetField(fields, lonIndex));
                 station.EllipsoidHeight = ParseDouble(GetField(fields, heightIndex));
+                station.Easting = null;
+                station.Northing = null;
+                station.ProjectedCoordinate.Easting = null;
+                station.ProjectedCoordinate.Northing = null;
             }
             else
             {
@@ -412,9 +416,8 @@ public sealed class GnssStationManager
             }
 
             // A local grid value has by now been turned into UTM easting and northing, and the
-            // code then always reads them as zone 51 north. It does so even when the origin was
-            // projected into zone 52.
-            crsId = AppText.CoordinateSystemUtmWgs84Zone51N;
+            // code then reads them as north in the same zone the origin was projected into.
+            crsId = LocalGridOriginZone(project) == 52 ? AppText.CoordinateSystemUtmWgs84Zone52N : AppText.CoordinateSystemUtmWgs84Zone51N;
         }
 
         // Only the four UTM 51/52 identifiers are recognised here. Any other CRS returns false,
@@ -431,6 +434,11 @@ public sealed class GnssStationManager
         if (zone == null)
         {
             return false;
+        }
+
+        if (crsId == AppText.CoordinateSystemUtmWgs84Zone51S || crsId == AppText.CoordinateSystemUtmWgs84Zone52S)
+        {
+            northing -= 10000000.0;
         }
 
         (latitude, longitude) = UtmToWgs84(easting, northing, zone.Value);
@@ -464,6 +472,16 @@ public sealed class GnssStationManager
         return true;
     }
 
+    private static int LocalGridOriginZone(GnssProject project)
+    {
+        GnssLocalGridSettings settings = project.CoordinateMetadata.LocalGrid;
+        GnssStation? origin = project.Stations.FirstOrDefault(station =>
+            station.StationName.Equals(settings.OriginStationName, StringComparison.OrdinalIgnoreCase) &&
+            station.GeographicCoordinate.Latitude.HasValue &&
+            station.GeographicCoordinate.Longitude.HasValue);
+        return origin != null && origin.GeographicCoordinate.Longitude!.Value >= 126 ? 52 : 51;
+    }
+
     private static (double Latitude, double Longitude) UtmToWgs84(double easting, double northing, int zone)
     {
         double flattening = 1.0 / Wgs84InverseF;
@@ -477,8 +495,7 @@ public sealed class GnssStationManager
 
         // The footprint latitude is found by the standard series in e1 up to sin(8·mu); mu is the
         // northing scaled by 0.9996 and divided by the meridian-arc factor. Northing is used as
-        // given, with no false northing removed, so southern-hemisphere zone ids reach this
-        // formula with the same arithmetic as northern ones.
+        // given; any southern-hemisphere false northing has already been removed by the caller.
         double footprintLatitude = mu + (3 * e1 / 2 - 27 * Math.Pow(e1, 3) / 32) * Math.Sin(2 * mu) +
                                    (21 * e1 * e1 / 16 - 55 * Math.Pow(e1, 4) / 32) * Math.Sin(4 * mu) +
                                    151 * Math.Pow(e1, 3) / 96 * Math.Sin(6 * mu) +
