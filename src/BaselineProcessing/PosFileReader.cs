@@ -237,9 +237,10 @@ public sealed class PosFileReader
         {
             1 => FixedStatus,
             2 => "Float",
-            4 => "PPP",
+            3 => "SBAS",
+            4 => "DGPS",
             5 => "Single",
-            6 => "SBAS",
+            6 => "PPP",
             _ => "????"
         };
     }
