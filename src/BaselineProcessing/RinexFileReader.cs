@@ -381,7 +381,7 @@ public sealed class RinexFileReader
     }
 
     /// <summary>
-    /// Expects underscore-separated names with "MO" as the second part, a year-day-hour-minute
+    /// Expects underscore-separated names with "MO" as the last part, a year-day-hour-minute
     /// third part, a duration fourth part and an interval fifth part. The last part must end in
     /// "O".
     /// </summary>
@@ -393,7 +393,7 @@ public sealed class RinexFileReader
         var parts = Path.GetFileNameWithoutExtension(filePath)
             .Split('_', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (parts.Length < 5 ||
-            !parts[1].Equals("MO", StringComparison.OrdinalIgnoreCase) ||
+            !parts[^1].Equals("MO", StringComparison.OrdinalIgnoreCase) ||
             !parts[^1].EndsWith("O", StringComparison.OrdinalIgnoreCase) ||
             !TryParseFileNameYearDoyHour(parts[2], out var start) ||
             !TryParseFileNameDuration(parts[3], out var durationSeconds))
