@@ -95,9 +95,9 @@ namespace BaselineProcessing
                 // The line after the epoch line is always consumed as the clock offset, even when
                 // it is blank.
                 var clkLine = ReadClockOffsetLine(reader.ReadLine());
-                // The clock offset goes after the first 35 columns of the epoch record; shorter
+                // The clock offset goes after the first 41 columns of the epoch record; shorter
                 // records are padded to keep it aligned.
-                var epochLine = comment.Length >= 35 ? comment.Substring(0, 35) : comment.PadRight(35);
+                var epochLine = comment.Length >= 41 ? comment.Substring(0, 41) : comment.PadRight(41);
                 writer.WriteLine((epochLine + clkLine).TrimEnd());
 
                 for (var i = 0; i < satelliteCount; i++)
@@ -146,9 +146,9 @@ namespace BaselineProcessing
                     ? headerLine[60..].Trim()
                     : string.Empty;
                 observationType = '\0';
-                // A count is recorded only from a line whose label is END OF HEADER, not from
-                // observation-type lines, so the returned map may end up empty.
-                if (markerLabel.Equals("END OF HEADER", StringComparison.Ordinal) &&
+                // A count is recorded only from an observation-type line that starts with its
+                // system letter; continuation lines start with a blank and are skipped.
+                if (markerLabel.Equals("SYS / # / OBS TYPES", StringComparison.Ordinal) &&
                     headerLine.Length > 0 && headerLine[0] != ' ' &&
                     int.TryParse(headerLine.AsSpan(3, 3), NumberStyles.Integer, CultureInfo.InvariantCulture, out var observationCount))
                 {
@@ -211,9 +211,9 @@ namespace BaselineProcessing
                 }
                 else
                 {
-                    // Fourteen blanks fill the width of a formatted value plus its two flag
+                    // Sixteen blanks fill the width of a formatted value plus its two flag
                     // columns, so later columns stay aligned.
-                    convertedLine.Append("              ");
+                    convertedLine.Append(' ', 16);
                 }
             }
 
