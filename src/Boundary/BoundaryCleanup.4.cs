@@ -87,9 +87,9 @@ public sealed partial class BoundaryCleanup
                 for (int j = i + 1; j < group.Count; j++)
                 {
                     LineInterval other = group[j];
-                    // Only a strictly longer line (by more than 0.001) is removed, and only when
-                    // it overlaps the current one. Equal-length duplicates are never removed here.
-                    if (toRemove.Contains(other.Line) || !(other.Length > current.Length + 0.001))
+                    // Only the strictly longer line (by more than 0.001) of an overlapping pair is
+                    // removed. Equal-length duplicates are never removed here.
+                    if (toRemove.Contains(other.Line) || Math.Abs(other.Length - current.Length) <= 0.001)
                     {
                         continue;
                     }
@@ -97,7 +97,15 @@ public sealed partial class BoundaryCleanup
                     double overlapEnd = Math.Min(other.IntervalEnd, current.IntervalEnd);
                     if (overlapEnd - overlapStart > 0.001)
                     {
-                        toRemove.Add(other.Line);
+                        if (other.Length > current.Length)
+                        {
+                            toRemove.Add(other.Line);
+                        }
+                        else
+                        {
+                            toRemove.Add(current.Line);
+                            break;
+                        }
                     }
                 }
             }
@@ -136,7 +144,7 @@ public sealed partial class BoundaryCleanup
                     double otherLength = ScPoint.PreciseDistance(other.Start, other.End);
                     // The line being tested must be no longer than the other line plus 0.001. A
                     // longer line is never removed as covered.
-                    if (!(lineLength <= otherLength + 0.001) && AreLinesParallel(line, other))
+                    if (lineLength <= otherLength + 0.001 && AreLinesParallel(line, other))
                     {
                         ScPoint midpoint = new ScPoint((line.Start.PreciseX + line.End.PreciseX) * 0.5, (line.Start.PreciseY + line.End.PreciseY) * 0.5, (line.Start.PreciseZ + line.End.PreciseZ) * 0.5);
                         if (IsPointOnSegment(midpoint, other.Start, other.End, 0.03))
