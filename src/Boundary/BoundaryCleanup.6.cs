@@ -53,19 +53,24 @@ namespace Boundary
         /// </summary>
         private static double ParseOrDefault(string value, double fallbackNumber)
         {
-            // Tries invariant culture first so a stored "1,234.5" always reads the same on every
-            // machine; only if that fails is the current culture tried, which lets a value typed
-            // as "1234,5" on a comma-decimal system still parse. With AllowThousands, invariant
-            // parsing of "1,5" succeeds as 15, so the current-culture branch never sees it.
+            // Tries invariant culture first, without group separators, so a stored "1234.5" always
+            // reads the same on every machine; if that fails the current culture is tried, which
+            // lets a value typed as "1234,5" on a comma-decimal system still parse; last, invariant
+            // culture with group separators, so a stored "1,234.5" still reads as 1234.5.
             return double.TryParse(
                     value,
-                    NumberStyles.Float | NumberStyles.AllowThousands,
+                    NumberStyles.Float,
                     CultureInfo.InvariantCulture,
                     out var number)
                    || double.TryParse(
                        value,
                        NumberStyles.Float | NumberStyles.AllowThousands,
                        CultureInfo.CurrentCulture,
+                       out number)
+                   || double.TryParse(
+                       value,
+                       NumberStyles.Float | NumberStyles.AllowThousands,
+                       CultureInfo.InvariantCulture,
                        out number)
                 ? number
                 : fallbackNumber;
