@@ -249,7 +249,7 @@ public sealed partial class BoundaryCleanup
     private static int ApplyPolylineWipeouts(CadDrawing document)
     {
         var polylines = document.Entities.OfType<ScPolyline>()
-            .Where(polyline => !polyline.LayerName.Equals(SheetMatchLineLayer, StringComparison.OrdinalIgnoreCase))
+            .Where(polyline => polyline.LayerName.Equals(SheetMatchLineLayer, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         if (polylines.Count == 0)
