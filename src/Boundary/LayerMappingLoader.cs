@@ -82,8 +82,8 @@ public sealed class LayerMappingLoader
         foreach (var originalLayer in drawing.Layers.Layers.ToList())
         {
             var currentName = originalLayer.Name;
-            // A layer can match either side of a row, so targetName may be the row's source when
-            // the layer already carries the target name.
+            // A layer can match either side of a row, and targetName is always the row's target,
+            // so a layer that already carries the target name keeps it.
             var row = FindMappingRow(currentName, mappingRows, out var targetName);
             if (row == null || string.IsNullOrWhiteSpace(targetName))
             {
@@ -247,7 +247,7 @@ public sealed class LayerMappingLoader
         {
             if (row.Target.Equals(layerName, StringComparison.OrdinalIgnoreCase))
             {
-                targetName = row.Source;
+                targetName = row.Target;
                 return row;
             }
 
