@@ -1372,8 +1372,8 @@ public sealed class LdcBoundaryCalculator
     /// <summary>
     /// Only strings that start with the expected opening character are parsed. Property names are
     /// tried in priority order, and the first name that is present decides the result even if its
-    /// value is blank. A non-string value throws InvalidOperationException, which is not caught
-    /// here.
+    /// value is blank. A numeric value is read as its raw text, and any other non-string value
+    /// counts as blank.
     /// </summary>
     private static bool TryReadJsonProperty(string json, string[] propertyNames, out string result)
     {
@@ -1392,7 +1392,9 @@ public sealed class LdcBoundaryCalculator
                 {
                     if (property.Name.Equals(propertyName, StringComparison.OrdinalIgnoreCase))
                     {
-                        result = property.Value.GetString();
+                        result = property.Value.ValueKind == JsonValueKind.Number
+                            ? property.Value.GetRawText()
+                            : property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : null;
                         return !string.IsNullOrWhiteSpace(result);
                     }
                 }
