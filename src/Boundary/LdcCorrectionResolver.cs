@@ -542,10 +542,10 @@ public sealed class LdcCorrectionResolver
                 // axis.
                 var matchesPoint = Math.Abs(point.PreciseX - line.ToX) <= 0.01 &&
                     Math.Abs(point.PreciseY - line.ToY) <= 0.01;
-                // A line is accepted when it belongs to the lot or its end point matches, so a
-                // line from another lot can be returned. The first data segment in BoundaryData
+                // A line is accepted only when it belongs to the lot and its end point matches.
+                // The first data segment in BoundaryData
                 // order wins.
-                if (!matchesLot && !matchesPoint)
+                if (!matchesLot || !matchesPoint)
                 {
                     continue;
                 }
