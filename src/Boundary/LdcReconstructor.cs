@@ -277,6 +277,11 @@ public sealed class LdcReconstructor
         if (vertexIndex > 0)
             TryUpdateCourseFromCoordinates(edited, vertexIndex - 1, vertexIndex);
 
+        // The moved vertex's own course to the next row is recomputed as well, unless it leads
+        // back to the start token, which is handled below.
+        if (!edited[vertexIndex].To.Trim().Equals(StringTable.JL(), StringComparison.OrdinalIgnoreCase) && vertexIndex + 1 < edited.Count)
+            TryUpdateCourseFromCoordinates(edited, vertexIndex, vertexIndex + 1);
+
         // When this row's To is the StringTable.JL() token, the course from this row to the row
         // whose From is that token is recomputed too.
         if (edited[vertexIndex].To.Trim().Equals(StringTable.JL(), StringComparison.OrdinalIgnoreCase))
@@ -1251,11 +1256,13 @@ public sealed class LdcReconstructor
 
     /// <summary>
     /// Tries the current culture first, then the invariant culture, so "12.5" still reads under a
-    /// comma-decimal culture. Thousands separators are allowed, so "1,234" reads as 1234 under
-    /// en-US.
+    /// comma-decimal culture. Thousands separators are allowed only when neither plain reading
+    /// succeeds, so "1,234" reads as 1234 under en-US.
     /// </summary>
     private static bool TryParseDouble(string value, out double result)
-        => double.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, CultureInfo.CurrentCulture, out result)
+        => double.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.CurrentCulture, out result)
+        || double.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out result)
+        || double.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, CultureInfo.CurrentCulture, out result)
         || double.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out result);
 
     /// <summary>
