@@ -178,8 +178,8 @@ public sealed class LotDescriptionPager
         ScEntity copy = entity.Clone();
         copy.ResetIdentity();
         // Text and block references are moved by rebuilding their insertion point in double
-        // precision; other entities go through Translate, which takes floats, so large coordinates
-        // can lose precision.
+        // precision; other entities go through the double Translate, so large coordinates keep
+        // their precision too.
         if (copy is ScText text)
         {
             text.SetInsertionPoint(ToPageLocalPoint(text.InsertionPoint, origin));
@@ -192,7 +192,7 @@ public sealed class LotDescriptionPager
         }
 
         // Example: with origin (1000, 500) a point at (1012.5, 530) ends up at (12.5, 30).
-        copy.Translate((float)(-origin.PreciseX), (float)(-origin.PreciseY));
+        copy.Translate(-origin.PreciseX, -origin.PreciseY);
         return copy;
     }
 
