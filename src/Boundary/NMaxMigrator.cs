@@ -462,11 +462,12 @@ namespace Boundary {
       if (titleBlock == null)
         return new NMaxBlockToNodResult(false, 0, StringTable.CjI());
 
-      // Tags are trimmed and compared ignoring case. Two attributes whose trimmed tags differ only
-      // in case would make ToDictionary throw.
+      // Tags are trimmed and compared ignoring case. When two attributes have trimmed tags that
+      // differ only in case, the first one's value is kept.
       var fields = BuildTitleBlockFields(
         titleBlock.Attributes.Where(attribute => !string.IsNullOrWhiteSpace(attribute.Tag))
-          .ToDictionary(attribute => attribute.Tag.Trim(), attribute => attribute.Value?.Trim() ?? string.Empty, StringComparer.OrdinalIgnoreCase));
+          .GroupBy(attribute => attribute.Tag.Trim(), StringComparer.OrdinalIgnoreCase)
+          .ToDictionary(group => group.Key, group => group.First().Value?.Trim() ?? string.Empty, StringComparer.OrdinalIgnoreCase));
 
       var titleValues = GetDictionary(sidecarData, StringTable.boq());
       var captured = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
