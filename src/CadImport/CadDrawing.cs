@@ -768,11 +768,15 @@ public sealed class CadDrawing
         // This undo entry passes no block definitions.
         this.PushUndo(new EntitiesUndoAction(StringTable.ddW() + targetLayer + StringTable.ddw(), entities, null));
         HashSet<GalriNor.App.CAD.Entities.ScEntity> exactMatches = new HashSet<GalriNor.App.CAD.Entities.ScEntity>(list);
-        // The matching entities are not removed here. They are moved to the front of the list,
-        // keeping their relative order, and the index is rebuilt.
+        // The matching entities are removed and detached. The rest keep their relative order,
+        // and the index is rebuilt.
         List<GalriNor.App.CAD.Entities.ScEntity> remaining = entities.Where(entity => !exactMatches.Contains(entity)).ToList();
         entities.Clear();
-        entities.AddRange(list);
+        foreach (GalriNor.App.CAD.Entities.ScEntity removed in list)
+        {
+            this.DetachEntity(removed);
+            Selection.RemoveEntity(removed);
+        }
         entities.AddRange(remaining);
         InvalidateSpatialIndex();
         this.MarkDirty();
