@@ -169,7 +169,7 @@ public sealed class LengthFormatter
             CadLengthType.Feet => Format(length, feetAndInches: true),
             CadLengthType.US_Feet => Format(length, feetAndInches: false),
             CadLengthType.Architectural => FormatArchitectural(length),
-            CadLengthType.Fractional => length.ToString($"F{_settings.LengthPrecision}", CultureInfo.InvariantCulture),
+            CadLengthType.Fractional => FormatArchitectural(length),
             _ => length.ToString($"F{_settings.LengthPrecision}", CultureInfo.InvariantCulture)
         };
     }
