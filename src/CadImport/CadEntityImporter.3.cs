@@ -391,7 +391,7 @@ public sealed partial class CadEntityImporter
 
         // Also strip any bare % control-character codes (%%P, %%C, …) that may
         // have survived inside the already-decoded output.
-        return ReplaceSpecialCharacters(result.ToString().Replace("%%", string.Empty, StringComparison.Ordinal));
+        return ReplaceSpecialCharacters(result.ToString()).Replace("%%", string.Empty, StringComparison.Ordinal);
     }
 
     private static string ReadFormatArgument(string value, ref int index)
