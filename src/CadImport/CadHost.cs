@@ -1153,8 +1153,8 @@ public sealed class CadHost {
         string blockName = GetString(pairs, start, end, 2, Sc.Get("cad.dxf.defaultValue")).Trim();
         ScPoint insertPoint = new(GetDouble(pairs, start, end, 10, 0), GetDouble(pairs, start, end, 20, 0), 0);
         float xScale = GetFloat(pairs, start, end, 41, 1f);
-        // A missing Y scale copies X, so a lone 41=2 scales uniformly by 2.
-        float yScale = GetFloat(pairs, start, end, 42, xScale);
+        // A missing Y scale defaults to 1, independent of the X scale.
+        float yScale = GetFloat(pairs, start, end, 42, 1f);
         float rotation = NormalizeAngle(GetFloat(pairs, start, end, 50, 0f));
         diagnostics.AddMessage(Sc.Get("cad.dxf.insertReferencesBlock", blockName, insertPoint.X.ToString(CultureInfo.InvariantCulture), insertPoint.Y.ToString(CultureInfo.InvariantCulture), xScale.ToString(CultureInfo.InvariantCulture), yScale.ToString(CultureInfo.InvariantCulture), rotation.ToString(CultureInfo.InvariantCulture)));
 
