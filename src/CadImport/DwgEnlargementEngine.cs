@@ -260,8 +260,8 @@ public sealed class DwgEnlargementEngine
         // closed flag, bulges and widths.
         if (output.Count == 1 &&
             output[0] is ScPolyline resultPolyline &&
-            resultPolyline.Vertices.Count == polyline.Vertices.Count &&
-            resultPolyline.Vertices.Zip(polyline.Vertices).All(pair => ArePointsEqual(pair.First, pair.Second)))
+            resultPolyline.Vertices.Count == polyline.SegmentCount + 1 &&
+            resultPolyline.Vertices.Zip(polyline.Vertices.Append(polyline.Vertices[0])).All(pair => ArePointsEqual(pair.First, pair.Second)))
         {
             return [polyline];
         }
@@ -1090,7 +1090,7 @@ public sealed class DwgEnlargementEngine
     }
 
     /// <summary>
-    /// For a circle, the test checks only two bounds corners against the radius. For a rectangle,
+    /// For a circle, the test checks the nearest point of the bounds against the radius. For a rectangle,
     /// it checks bounds overlap.
     /// </summary>
     private static bool IsOutsideBoundary(ScEntity entity, EnlargeBoundary boundary)
@@ -1098,10 +1098,11 @@ public sealed class DwgEnlargementEngine
         SKRect bounds = entity.GetCachedBounds();
         if (boundary.Kind == BoundaryKind.Circle)
         {
-            ScPoint topLeft = new(bounds.Left, bounds.Top, 0f);
-            ScPoint bottomRight = new(bounds.Right, bounds.Bottom, 0f);
-            return ScPoint.PreciseDistance(topLeft, boundary.Center) > boundary.Radius + 0.000001 &&
-                   ScPoint.PreciseDistance(bottomRight, boundary.Center) > boundary.Radius + 0.000001;
+            ScPoint closest = new(
+                Math.Max(bounds.Left, Math.Min(boundary.Center.PreciseX, bounds.Right)),
+                Math.Max(bounds.Top, Math.Min(boundary.Center.PreciseY, bounds.Bottom)),
+                0.0);
+            return ScPoint.PreciseDistance(closest, boundary.Center) > boundary.Radius + 0.000001;
         }
 
         SKRect area = boundary.Bounds;
