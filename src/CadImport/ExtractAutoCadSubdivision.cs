@@ -259,9 +259,9 @@ public sealed class DrawingAnalyzer
             return new List<string>();
         }
 
-        // Only group-code 1000 (string) items are kept, and blank ones are skipped. Blanks
-        // therefore shift later values into earlier positions.
-        return xdata.Items.Where(x => x.Code == 1000 && !string.IsNullOrWhiteSpace(x.StringValue)).Select(x => x.StringValue.Trim()).ToList();
+        // Only group-code 1000 (string) items are kept. Blank ones are kept as empty strings, so
+        // later values stay in their positions.
+        return xdata.Items.Where(x => x.Code == 1000).Select(x => (x.StringValue ?? string.Empty).Trim()).ToList();
     }
 
     /// <summary>
