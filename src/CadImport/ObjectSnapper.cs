@@ -312,9 +312,10 @@ public sealed class ObjectSnapper
 
             if (settings.Nearest)
             {
-                // The nearest point on a circle is computed against the untransformed radius. Only
-                // the centre is transformed, so the radius is not scaled inside a scaled block.
-                ScPoint nearest = NearestOnCircle(cursorPoint, center, circle.Radius);
+                // The nearest point on a circle is computed in the circle's own coordinates and
+                // then transformed, so the radius follows the block's scale.
+                ScPoint circleCursor = transform.TryInvert(out AffineTransform circleInverse) ? circleInverse.TransformPoint(cursorPoint) : cursorPoint;
+                ScPoint nearest = transform.TransformPoint(NearestOnCircle(circleCursor, circle.Center, circle.Radius));
                 yield return new CadSnapResult(nearest, OsnapKind.Nearest, circle.Id);
             } // if
         }
@@ -455,9 +456,10 @@ public sealed class ObjectSnapper
 
             if (settings.Nearest)
             {
-                // NearestOnArc works in the arc's own coordinates while the cursor is in drawing
-                // space; only the result is transformed afterwards.
-                yield return new CadSnapResult(transform.TransformPoint(NearestOnArc(cursorPoint, arc)), OsnapKind.Nearest, arc.Id);
+                // NearestOnArc works in the arc's own coordinates, so the cursor is mapped into
+                // them first; the result is transformed back afterwards.
+                ScPoint arcCursor = transform.TryInvert(out AffineTransform arcInverse) ? arcInverse.TransformPoint(cursorPoint) : cursorPoint;
+                yield return new CadSnapResult(transform.TransformPoint(NearestOnArc(arcCursor, arc)), OsnapKind.Nearest, arc.Id);
             } // if
         }
         else if (entity is ScText textEntity)
