@@ -34,7 +34,16 @@ public sealed class ParcelExtractor
 
         foreach (SourceFile file in files.Where(IsReadableDrawing))
         {
-            List<string> paragraphs = _reader.ReadDocxParagraphs(file.Path);
+            List<string> paragraphs;
+            try
+            {
+                paragraphs = _reader.ReadDocxParagraphs(file.Path);
+            }
+            catch (Exception)
+            {
+                continue;
+            }
+
             // The lot key and pending bearing reset per file, so a lot or an unfinished bearing
             // never carries over into the next file.
             string lotKey = string.Empty;
