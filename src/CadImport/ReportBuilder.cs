@@ -100,9 +100,9 @@ public sealed class ReportBuilder
         AddAreaTotalFinding(
             findings, StringTable.eR(), drawingArea2, combinedTotal,
             StringTable.Dqj(), StringTable.DqK(), StringTable.Dqg(), StringTable.Dqk(),
-            new[] { StringTable.jF(), StringTable.jG(), StringTable.jI(), StringTable.jJ() },
-            new[] { firstReportArea1, firstReportArea2, firstReportArea5, firstReportArea6 },
-            new[] { secondReportArea1, secondReportArea2, secondReportArea5, secondReportArea6 });
+            new[] { StringTable.jG(), StringTable.jF(), StringTable.jI(), StringTable.jJ() },
+            new[] { firstReportArea2, firstReportArea1, firstReportArea5, firstReportArea6 },
+            new[] { secondReportArea2, secondReportArea1, secondReportArea5, secondReportArea6 });
 
         double remainderTotal = drawingArea4 + drawingArea5 + drawingArea6;
         if (drawingArea3 > 0.001)
@@ -266,10 +266,10 @@ public sealed class ReportBuilder
     {
         double difference = actualArea - expectedArea;
         bool withinTolerance = Math.Abs(difference) <= 0.001;
-        // The report values are matched by position against expected then actual. So labels[0]
-        // must be the expected layer and labels[1] the actual one, as every caller passes them.
-        bool reportsMatch = AreasMatch(firstReportAreas, new[] { expectedArea, actualArea })
-            && AreasMatch(secondReportAreas, new[] { expectedArea, actualArea });
+        // The first report value is the single total layer and the remaining values are the
+        // layers that add up to it, as every caller passes them.
+        bool reportsMatch = ReportTotalsMatch(firstReportAreas, actualArea)
+            && ReportTotalsMatch(secondReportAreas, actualArea);
 
         Finding finding = new Finding();
         finding.Severity = withinTolerance
@@ -419,6 +419,19 @@ public sealed class ReportBuilder
         }
 
         return true;
+    }
+
+    private static bool ReportTotalsMatch(double?[] reportedAreas, double totalArea)
+    {
+        if (reportedAreas.Length == 0)
+        {
+            return true;
+        }
+
+        double?[] parts = reportedAreas.Skip(1).ToArray();
+        bool totalMatches = !reportedAreas[0].HasValue || Math.Abs(reportedAreas[0]!.Value - totalArea) <= 0.001;
+        bool partsMatch = !parts.Any(area => area.HasValue) || Math.Abs(parts.Sum(area => area.GetValueOrDefault()) - totalArea) <= 0.001;
+        return totalMatches && partsMatch;
     }
 
     private static string FormatReportAreas(string[] labels, double?[] firstReportAreas, double?[] secondReportAreas)
