@@ -211,8 +211,8 @@ public sealed class SketchpadModel
         }
 
         // The eraser and the fill toggle act on existing items at once and never make a preview
-        // item, so they run before the locked-layer check; they can change items on a locked
-        // layer.
+        // item, so they run before the locked-layer check; they pass over items on a locked or
+        // hidden layer.
         if (ActiveTool == GalriNor.App.CAD.Sketching.SketchTool.Eraser)
         {
             return EraseAt(point, tolerance);
@@ -446,10 +446,13 @@ public sealed class SketchpadModel
             CancelActiveOperation();
         }
 
+        CanvasLayer removedLayer = layers[index];
+        System.Collections.Generic.List<CanvasItem> previousItems = items.ToList();
         layers.RemoveAt(index);
-        // Removing a layer deletes its items without a history entry, while entries already on the
-        // stacks may still refer to those items.
+        // Removing a layer deletes its items; the history entry keeps the layer and the whole item
+        // list so that one undo restores both.
         items.RemoveAll(item => item.LayerId == layerId);
+        PushHistory(new HistoryEntry.LayerRemovedEntry(removedLayer, index, previousItems));
         if (activeLayerId == layerId)
         {
             // If the active layer was removed, the first remaining layer becomes active.
@@ -713,7 +716,7 @@ public sealed class SketchpadModel
         // hit first.
         for (int i = items.Count - 1; i >= 0; i--)
         {
-            if (HitTest(items[i], point, tolerance))
+            if (IsItemEditable(items[i]) && HitTest(items[i], point, tolerance))
             {
                 CanvasItem item = items[i];
                 items.RemoveAt(i);
@@ -733,7 +736,7 @@ public sealed class SketchpadModel
         // the point are passed over.
         for (int i = items.Count - 1; i >= 0; i--)
         {
-            if ((items[i] is VariantItemThree or VariantItemFour) && HitTest(items[i], point, tolerance))
+            if ((items[i] is VariantItemThree or VariantItemFour) && IsItemEditable(items[i]) && HitTest(items[i], point, tolerance))
             {
                 CanvasItem item = items[i];
                 bool previous = item.IsFilled;
@@ -871,6 +874,12 @@ public sealed class SketchpadModel
             case HistoryEntry.FillChangedEntry fill:
                 fill.Item.IsFilled = fill.Previous;
                 break;
+            case HistoryEntry.LayerRemovedEntry layerRemoved:
+                layers.Insert(global::System.Math.Clamp(layerRemoved.Index, 0, layers.Count), layerRemoved.Layer);
+                items.Clear();
+                items.AddRange(layerRemoved.Items);
+                LayerRenderVersion++;
+                break;
         }
     }
 
@@ -901,6 +910,16 @@ public sealed class SketchpadModel
                 break;
             case HistoryEntry.FillChangedEntry fill:
                 fill.Item.IsFilled = fill.Current;
+                break;
+            case HistoryEntry.LayerRemovedEntry layerRemoved:
+                layers.Remove(layerRemoved.Layer);
+                items.RemoveAll(item => item.LayerId == layerRemoved.Layer.Id);
+                if (activeLayerId == layerRemoved.Layer.Id)
+                {
+                    activeLayerId = layers[0].Id;
+                }
+
+                LayerRenderVersion++;
                 break;
         }
     }
@@ -1024,6 +1043,9 @@ public sealed class SketchpadModel
 
     private bool IsActiveLayer(CanvasLayer layer) => layer.Id == activeLayerId;
 
+    private bool IsItemEditable(CanvasItem item) =>
+        layers.FirstOrDefault(l => l.Id == item.LayerId) is not CanvasLayer layer || (layer.IsVisible && !layer.IsLocked);
+
     private void ApplyStyle(CanvasItem item) => item.Style = CurrentStyle;
 
     private void ApplyColor(CanvasItem item) => item.Color = CurrentColor;
@@ -1059,5 +1081,7 @@ public sealed class SketchpadModel
         public sealed record ClearedItemsEntry(System.Collections.Generic.List<CanvasItem> Items) : HistoryEntry;
 
         public sealed record FillChangedEntry(CanvasItem Item, bool Previous, bool Current) : HistoryEntry;
+
+        public sealed record LayerRemovedEntry(CanvasLayer Layer, int Index, System.Collections.Generic.List<CanvasItem> Items) : HistoryEntry;
     }
 }
