@@ -67,11 +67,11 @@ public static class CadPointParser
         if (TryParseMfKeyword(text, basePoint, out var keywordPoint, out var keywordError)) return CadPointInputResult.ForRelativePoint(keywordPoint);
         if (HasMfKeywordPrefix(text)) return CadPointInputResult.Failure(keywordError);
 
-        if (normalized.StartsWith('@'))
+        if (normalized.StartsWith('@') || (basePoint is not null && normalized.Contains('<') && !normalized.Contains(',')))
         {
             // Relative input needs an anchor. Without a base point, "@" forms always fail.
             if (basePoint is not { } relativeBase) return CadPointInputResult.Failure(Loc.MfPointNoBase);
-            var relativeText = normalized[1..];
+            var relativeText = normalized.StartsWith('@') ? normalized[1..] : normalized;
             if (relativeText.Contains(','))
             {
                 if (!TryParsePointPair(relativeText, out var delta)) return CadPointInputResult.Failure(Loc.MfPointBadDelta);
@@ -269,7 +269,7 @@ public static class CadPointParser
             && !value.Contains('°')
             && !value.Contains('\'')
             && !value.Contains('"')
-            && value.IndexOf('-', 1) < 0
+            && (value.Length < 2 || value.IndexOf('-', 1) < 0)
             && value.All(ch => !char.IsWhiteSpace(ch)))
         {
             if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var decimalDegrees))
@@ -282,7 +282,7 @@ public static class CadPointParser
         // between fields, such as "44d-45'30", are resolved here.
         if (TryParseAzimuthDistance(value, out var mfAngle))
         {
-            degrees = AdjustAzimuthByDirection(mfAngle, prefix, suffix);
+            degrees = AdjustAzimuthByDirection(value.StartsWith('-') ? -mfAngle : mfAngle, prefix, suffix);
             return true;
         }
 
