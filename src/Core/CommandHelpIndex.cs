@@ -55,11 +55,9 @@ namespace Core {
         }
         public bool TryFindEntry(string commandOrAlias, out GalriNor.App.Models.Help.CommandHelpEntry entry) {
             if (string.IsNullOrWhiteSpace(commandOrAlias)) {
-                // A blank query falls back to the first sorted entry instead of failing. This
-                // throws InvalidOperationException when the index is empty, because First has
-                // nothing to return.
-                entry = System.Linq.Enumerable.First<GalriNor.App.Models.Help.CommandHelpEntry>((System.Collections.Generic.IEnumerable<GalriNor.App.Models.Help.CommandHelpEntry>)entries);
-                return true;
+                // A blank query matches no entry, so the lookup fails and no entry is returned.
+                entry = null;
+                return false;
             }
             // The query is normalised the same way as the stored keys, so lookups match regardless
             // of how the caller formats the name.
