@@ -350,8 +350,8 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
 
         if (inputState == ChamferStep.AwaitingTrimChoice)
         {
-            // An empty answer selects trim, whatever the current setting.
-            if (string.IsNullOrWhiteSpace(input) || input.Equals(StringTable.TrimOption(), StringComparison.OrdinalIgnoreCase) || input.Equals(StringTable.TrimOptionShort(), StringComparison.OrdinalIgnoreCase))
+            // An empty answer keeps the current setting.
+            if ((string.IsNullOrWhiteSpace(input) && trimMode) || input.Equals(StringTable.TrimOption(), StringComparison.OrdinalIgnoreCase) || input.Equals(StringTable.TrimOptionShort(), StringComparison.OrdinalIgnoreCase))
             {
                 trimMode = true;
                 inputState = ChamferStep.Picking;
@@ -359,7 +359,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
                 PromptState();
                 return true;
             }
-            if (input.Equals(StringTable.NoTrimOption(), StringComparison.OrdinalIgnoreCase) || input.Equals(StringTable.NoTrimOptionShort(), StringComparison.OrdinalIgnoreCase) || input.Equals(StringTable.NoTrimMode(), StringComparison.OrdinalIgnoreCase) || input.Equals(StringTable.NoTrimModeLower(), StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrWhiteSpace(input) || input.Equals(StringTable.NoTrimOption(), StringComparison.OrdinalIgnoreCase) || input.Equals(StringTable.NoTrimOptionShort(), StringComparison.OrdinalIgnoreCase) || input.Equals(StringTable.NoTrimMode(), StringComparison.OrdinalIgnoreCase) || input.Equals(StringTable.NoTrimModeLower(), StringComparison.OrdinalIgnoreCase))
             {
                 trimMode = false;
                 inputState = ChamferStep.Picking;
