@@ -55,11 +55,12 @@ namespace GalriNor.App.CAD.Commands
 
         public bool HandleTextInput(string text)
         {
-            // Blank input prints the cancelled message but does not complete the command, so a
-            // click still inserts.
+            // Blank input prints the cancelled message and completes the command, so a
+            // click no longer inserts.
             if (string.IsNullOrWhiteSpace(text))
             {
                 _prompt.Record(StringTable.ConformityCertificationCommand_Cancelled());
+                IsComplete = true;
                 return true;
             }
 
