@@ -39,6 +39,7 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
     /// block work has finished, not when IsComplete first turns true.
     /// </summary>
     private EventHandler? _completed;
+    private bool _completedRaised;
     private bool _isComplete;
 
     public ImportBlformPlottingSetupCommand(
@@ -354,7 +355,7 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
         finally
         {
             _isRunningStep = false;
-            // Completed fires here only if the title block step already set IsComplete; early
+            // Completed fires here only if IsComplete is set and it has not fired yet; early
             // returns leave the command running.
             RaiseCompletedIfComplete();
         }
@@ -511,8 +512,9 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
 
     private void RaiseCompletedIfComplete()
     {
-        if (IsComplete)
+        if (IsComplete && !_completedRaised)
         {
+            _completedRaised = true;
             _completed?.Invoke(this, EventArgs.Empty);
         }
     }
