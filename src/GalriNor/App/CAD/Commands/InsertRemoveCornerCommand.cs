@@ -213,8 +213,8 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
         _drawing.PushUndo(new EntitySnapshotAction("Corner edit", _drawing, _nodData));
 
         var mutation = _requestedAction.Equals(InsertRemoveCornerEditEngine.Remove, StringComparison.OrdinalIgnoreCase)
-            ? _editEngine.InsertCorner(_selectedPolyline, point)
-            : _editEngine.RemoveCorner(_selectedPolyline, point);
+            ? _editEngine.RemoveCorner(_selectedPolyline, point)
+            : _editEngine.InsertCorner(_selectedPolyline, point);
         if (!mutation.Succeeded)
         {
             // Rolls back the snapshot pushed above, so a rejected edit leaves the drawing and
