@@ -198,7 +198,7 @@ public sealed partial class MTextCommand : ICadCommand, ISnapPointProvider
         // corners at x=2 and x=10 give 8, with 0.001 as the smallest value.
         float width = editorWidthFactor ?? MathF.Max(MathF.Abs(opposite.X - first.X), 0.001f);
         ScMText mtext = new(
-            new ScPoint(MathF.Min(first.X, opposite.X), MathF.Min(first.Y, opposite.Y), 0),
+            new ScPoint(MathF.Min(first.X, opposite.X), ScText.ToJustifications(attachmentPoint).Vertical == TextVerticalJustification.Top ? MathF.Max(first.Y, opposite.Y) : MathF.Min(first.Y, opposite.Y), 0),
             NormalizeLineBreaksForStorage(value),
             textHeight,
             width,
