@@ -211,7 +211,8 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
             // places counts as a change. Math.Round on decimal rounds half to even by default. For
             // example, 12.345 to 2 places gives 12.34, and 12.355 gives 12.36.
             var original = ((decimal)point.PreciseX, (decimal)point.PreciseY);
-            var rounded = (Math.Round(original.Item1, decimalPlaces), Math.Round(original.Item2, decimalPlaces));
+            var places = Math.Min(decimalPlaces, 28);
+            var rounded = (Math.Round(original.Item1, places), Math.Round(original.Item2, places));
             if (original == rounded)
                 continue;
 
