@@ -757,7 +757,9 @@ namespace GalriNor.App.CAD.Commands
                 pickCornerOneIndex++;
                 TryCreateLotLabels(
                     new LotInfoCommandOptions(
-                        StringTable.Wg(),
+                        sourceLotInfo.LayerName.Equals(StringTable.jH(), StringComparison.OrdinalIgnoreCase)
+                            ? StringTable.WI()
+                            : StringTable.Wg(),
                         parcel.LayerName,
                         StringTable.aps(),
                         pickedCornerOneValues[0],
