@@ -200,7 +200,7 @@ public abstract class TinSectionCommandBase : TinCommandBase
         {
             var firstProfile = profiles[0].Profile;
             DrawSectionLine(firstProfile.StartPoint, firstProfile.EndPoint, true);
-            var gridOrigin = GetNextGridOrigin(firstProfile.StartPoint, entityCount);
+            var gridOrigin = GetNextGridOrigin(firstProfile.StartPoint, generatedVolumeSections.Count);
             var title = StringTable.StationTitlePrefix() + firstProfile.StationNumber.ToString();
             entityCount += DrawProfileEntities(profiles, gridOrigin, title, false);
             generatedVolumeSections.Add(CreateVolumeSectionProfileData(profiles));
@@ -582,8 +582,8 @@ public abstract class TinSectionCommandBase : TinCommandBase
         var maxDistance = profiles.Max(item => item.Profile.Points.Count != 0
             ? item.Profile.Points.Max(point => point.Distance)
             : 0);
-        var minElevation = profiles.Min(item => item.Profile.Points.Min(point => point.Elevation));
-        var maxElevation = profiles.Max(item => item.Profile.Points.Max(point => point.Elevation));
+        var minElevation = profiles.SelectMany(item => item.Profile.Points).Select(point => point.Elevation).DefaultIfEmpty(0).Min();
+        var maxElevation = profiles.SelectMany(item => item.Profile.Points).Select(point => point.Elevation).DefaultIfEmpty(0).Max();
         // Exaggeration is floored at 0.001 and frame height at 1. This keeps a flat or
         // zero-exaggeration section from producing a zero-height frame.
         var verticalExaggeration = Math.Max(firstProfile.VerticalExaggeration, 0.001);
