@@ -151,6 +151,8 @@ namespace GalriNor.App.CAD.Entities
         public override void Mirror(ScPoint startWorldPoint, ScPoint endWorldPoint)
         {
             Center = ScEntity.ReflectPoint(Center, startWorldPoint, endWorldPoint);
+            var lineAngle = MathF.Atan2(endWorldPoint.Y - startWorldPoint.Y, endWorldPoint.X - startWorldPoint.X) * 180f / MathF.PI;
+            StartAngleDegrees = 2f * lineAngle - StartAngleDegrees;
             SweepAngleDegrees = -SweepAngleDegrees;
             NotifyGeometryChanged();
         }
