@@ -421,7 +421,10 @@ public sealed class ScBlockReference : ScEntity
 	public override void Mirror(ScPoint start, ScPoint end)
 	{
 		InsertionPoint = ReflectPoint(InsertionPoint, start, end);
-		// The mirror is recorded as a negated ScaleX; the rotation is left unchanged.
+		// The mirror is recorded as a negated ScaleX, with the rotation adjusted for the mirror
+		// line's direction.
+		double num = Math.Atan2(end.PreciseY - start.PreciseY, end.PreciseX - start.PreciseX) * 180.0 / Math.PI;
+		RotationDegrees = (float)(2.0 * num - RotationDegrees + 180.0);
 		ScaleX = 0f - ScaleX;
 		NotifyGeometryChanged();
 	}
@@ -599,6 +602,10 @@ public sealed class ScBlockReference : ScEntity
 				ScPoint center = blockTransform.TransformPoint(arc.Center);
 				float radius = arc.Radius * MathF.Abs(ScaleX);
 				float startAngleDegrees = arc.StartAngleDegrees + RotationDegrees;
+				if (ScaleX * ScaleY < 0f)
+				{
+					startAngleDegrees = (ScaleX < 0f ? 180f : 0f) - arc.StartAngleDegrees - arc.SweepAngleDegrees + RotationDegrees;
+				}
 				return CopyEntityMetadata(source, new ScArc(center, radius, startAngleDegrees, arc.SweepAngleDegrees, arc.LayerName, arc.ColorName, arc.LineTypeName, arc.LineWeight));
 			}
 			return CopyEntityMetadata(source, new ScPolyline(GetNonUniformArcPoints(arc).Select((ScPoint point) => blockTransform.TransformPoint(point)), arc.LayerName, arc.ColorName, arc.LineTypeName, arc.LineWeight, false, 0f, null, null));
