@@ -492,7 +492,7 @@ public sealed class ScMText : ScText
             return false;
         }
 
-        return availableWidth < fullWidth;
+        return fullWidth < availableWidth;
     }
 
     /// <summary>
