@@ -64,7 +64,7 @@ public sealed class GnssCompassPlotControl : Control
         base.Render(context);
         // A fixed 10-pixel margin is kept on every side. If the remaining area is 8 pixels or less
         // in either dimension, nothing is drawn.
-        var bounds = Bounds.Deflate(new Thickness(10));
+        var bounds = new Rect(Bounds.Size).Deflate(new Thickness(10));
         if (bounds.Width <= 8 || bounds.Height <= 8)
             return;
 
