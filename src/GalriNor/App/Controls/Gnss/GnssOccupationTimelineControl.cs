@@ -131,13 +131,13 @@ public sealed class GnssOccupationTimelineControl : Control
     {
         base.Render(context);
 
-        var bounds = Bounds.Deflate(new Thickness(10));
+        var bounds = new Rect(Bounds.Size).Deflate(new Thickness(10));
         var rows = Rows ?? Array.Empty<GnssOccupationTimelineRow>();
         // With under 20 px left after the 10 px padding, or with no rows, only the empty text is
         // drawn, centred in the full bounds.
         if (bounds.Width <= 20 || bounds.Height <= 20 || rows.Count == 0)
         {
-            DrawCenteredText(context, EmptyText, Bounds, MutedTextBrush);
+            DrawCenteredText(context, EmptyText, new Rect(Bounds.Size), MutedTextBrush);
             return;
         }
 
@@ -265,7 +265,7 @@ public sealed class GnssOccupationTimelineControl : Control
     private GnssOccupationTimelineRow? GetRowAtPointer(Point point)
     {
         var rows = Rows ?? Array.Empty<GnssOccupationTimelineRow>();
-        var bounds = Bounds.Deflate(new Thickness(10));
+        var bounds = new Rect(Bounds.Size).Deflate(new Thickness(10));
         var timelineTop = bounds.Top + HeaderHeight;
         // The X test spans the full width, label column included, so clicking a station name also
         // selects its row.
