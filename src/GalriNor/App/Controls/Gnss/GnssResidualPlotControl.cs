@@ -107,7 +107,7 @@ public sealed class GnssResidualPlotControl : Control
 
         // Margins of 12 left and right, 10 top and 22 bottom leave room for the axis label and the
         // "epoch" text under the plot.
-        var plot = Bounds.Deflate(new Thickness(12, 10, 12, 22));
+        var plot = new Rect(Bounds.Size).Deflate(new Thickness(12, 10, 12, 22));
         // Too small to draw anything useful, so nothing is drawn, not even the grid or the empty
         // text.
         if (plot.Width <= 8 || plot.Height <= 8)
