@@ -65,7 +65,7 @@ public sealed class GnssTimelineControl : Control {
     public override void Render(DrawingContext context) {
         base.Render(context);
         // The larger bottom margin leaves room below the frame, matching the scatter plot layout.
-        Rect plotRect = Bounds.Deflate(new Thickness(10, 10, 10, 20));
+        Rect plotRect = new Rect(Bounds.Size).Deflate(new Thickness(10, 10, 10, 20));
         if (plotRect.Width <= 8 || plotRect.Height <= 8) {
             return;
         }
