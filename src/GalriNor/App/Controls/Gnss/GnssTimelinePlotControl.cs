@@ -71,7 +71,7 @@ public sealed class GnssTimelinePlotControl : Control
     {
         base.Render(context);
         // The bottom margin is wider than the others.
-        var plotRect = Bounds.Deflate(new Thickness(12, 12, 12, 18));
+        var plotRect = new Rect(Bounds.Size).Deflate(new Thickness(12, 12, 12, 18));
         // Skips drawing when the plot area would be too small to hold the rows.
         if (plotRect.Width <= 8 || plotRect.Height <= 8) return;
 
@@ -185,11 +185,11 @@ public sealed class GnssTimelinePlotControl : Control
     }
 
     /// <summary>
-    /// Matching ignores case; any other status, including an empty one, gives tier 0.
+    /// Matching ignores case; any other status, including an empty one, gives tier 2.
     /// </summary>
     private static int GetStatusTier(string status) =>
-        status.Equals("FIXED", StringComparison.OrdinalIgnoreCase) ? 1 :
-        status.Equals("FLOAT", StringComparison.OrdinalIgnoreCase) ? 2 : 0;
+        status.Equals("FIXED", StringComparison.OrdinalIgnoreCase) ? 0 :
+        status.Equals("FLOAT", StringComparison.OrdinalIgnoreCase) ? 1 : 2;
 
     private static void DrawText(DrawingContext c, string text, Rect r, IBrush? brush)
     {
