@@ -173,9 +173,9 @@ public sealed class AppSettings
         GridSettings gridSettings = GridSettings ?? new GridSettings();
         OsnapSettings objectSnapSettings = ObjectSnapSettings ?? new OsnapSettings();
 
-        // Unlike the other collections, RecentFiles and OpenProjectFavoriteFolders are copied with
-        // ToList() without a null fallback, so a null list there makes CreateCopy throw instead of
-        // yielding an empty copy.
+        // Like the other collections, RecentFiles and OpenProjectFavoriteFolders fall back to an
+        // empty list when null before being copied with ToList(), so a null list there yields an
+        // empty copy.
         return new AppSettings
         {
             DefaultLineWeight = DefaultLineWeight,
@@ -222,8 +222,8 @@ public sealed class AppSettings
             LastSetoutExportFolder = LastSetoutExportFolder ?? string.Empty,
             SentinelHubApiKey = SentinelHubApiKey ?? string.Empty,
             CoordinateCopyDelimiter = CoordinateCopyDelimiter ?? "Comma",
-            RecentFiles = RecentFiles.ToList(),
-            OpenProjectFavoriteFolders = OpenProjectFavoriteFolders.ToList(),
+            RecentFiles = (RecentFiles ?? new()).ToList(),
+            OpenProjectFavoriteFolders = (OpenProjectFavoriteFolders ?? new()).ToList(),
             FilePickerLastFolders = new Dictionary<string, string>(FilePickerLastFolders ?? new()),
 
             CurrentPlotStyleTableName =
