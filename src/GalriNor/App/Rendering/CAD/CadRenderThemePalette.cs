@@ -55,18 +55,31 @@ internal static class CadRenderThemePalette
     }
 
     /// <summary>
-    /// Call on the UI thread before rendering off it so those keys have cached values; on other
-    /// threads it does nothing.
+    /// Call on the UI thread before rendering off it so those keys the theme defines have cached
+    /// values; on other threads it does nothing.
     /// </summary>
     public static void WarmColorCache(params string[] keys)
     {
         if (keys is null || Dispatcher.UIThread.CheckAccess() is false)
             return;
 
+        var app = Application.Current;
+
+        if (app is null)
+            return;
+
+        var variant = app.ActualThemeVariant;
+
         foreach (string key in keys)
         {
-            if (!string.IsNullOrEmpty(key))
-                GetThemeColor(key, default);
+            if (!string.IsNullOrEmpty(key)
+                && (TryResolveColor(app.Resources, key, variant, out SKColor value)
+                    || TryResolveColor(app.Resources, key, null, out value)
+                    || TryResolveColor(app, key, variant, out value)
+                    || TryResolveColor(app, key, null, out value)))
+            {
+                colorCache[key] = value;
+            }
         }
     }
 
