@@ -127,6 +127,9 @@ public sealed class CadSkiaDrawOperation : ICustomDrawOperation
             Bounds.Equals(op.Bounds) &&
             _showGrid == op._showGrid &&
             _showImportedPointsExtents == op._showImportedPointsExtents &&
+            _editorBackgroundColor == op._editorBackgroundColor &&
+            _editorHovergroundColor == op._editorHovergroundColor &&
+            _renderScale == op._renderScale &&
             _zoomScale == op._zoomScale &&
             _panX == op._panX &&
             _panY == op._panY &&
