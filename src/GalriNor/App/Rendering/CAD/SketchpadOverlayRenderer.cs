@@ -819,7 +819,7 @@ public sealed class SketchpadOverlayRenderer : IDisposable
 		string trimmed = value.Trim();
 		// Only #RRGGBB or #RRGGBBAA are accepted. Alpha defaults to opaque, and any other form
 		// falls back to the theme colour.
-		if (!trimmed.StartsWith('#') || trimmed.Length is not (7 or 9))
+		if (!trimmed.StartsWith('#') || trimmed.Length is not (7 or 9) || !trimmed.Skip(1).All(Uri.IsHexDigit))
 		{
 			return false;
 		}
