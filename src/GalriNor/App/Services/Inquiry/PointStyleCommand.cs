@@ -66,9 +66,9 @@ namespace GalriNor.App.Services.Inquiry
                 _out.Record(StringTable.Prompt_ScaleDependentOrKey());
                 return true;
             }
-            // Any answer except the two keys, including an empty entry, selects screen-relative
-            // sizing.
-            var screenRelative = !text.Equals(StringTable.Key_I(), System.StringComparison.OrdinalIgnoreCase) && !text.Equals(StringTable.Key_IWide(), System.StringComparison.OrdinalIgnoreCase);
+            // An empty entry keeps the current setting; any other answer except the two keys
+            // selects screen-relative sizing.
+            var screenRelative = string.IsNullOrWhiteSpace(text) ? _host.PointDisplaySettings.IsScreenRelative : !text.Equals(StringTable.Key_I(), System.StringComparison.OrdinalIgnoreCase) && !text.Equals(StringTable.Key_IWide(), System.StringComparison.OrdinalIgnoreCase);
             // The drawing is changed only here, after all three answers, so cancelling earlier
             // leaves the display style untouched.
             _host.SetPointDisplayStyle(_styleName, _size, screenRelative);
