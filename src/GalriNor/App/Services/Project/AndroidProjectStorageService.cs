@@ -86,11 +86,17 @@ namespace GalriNor.App.Services.Project
 						// default-looking roots keep their files where they are.
 						if(CanMigrateProjectRootPathByDirectoryMove(savedProjectRootPath) == true)
 						{
-							TryMoveExistingProjectRootPath(savedProjectRootPath, fixedProjectRootPath, out migratedRootPath);
+							if(TryMoveExistingProjectRootPath(savedProjectRootPath, fixedProjectRootPath, out migratedRootPath) == false
+								&& Directory.Exists(savedProjectRootPath) == true
+								&& IsSamePath(savedProjectRootPath, fixedProjectRootPath) == false)
+							{
+								// The projects stay in the old folder, so saved paths point back at it.
+								MigrateProjectRootPath(fixedProjectRootPath, savedProjectRootPath);
+								return savedProjectRootPath;
+							}
 						}
 
-						// The result of the move is ignored, so the new default becomes the saved
-						// root even when the move failed.
+						// The new default becomes the saved root once its contents are in place.
 						SetProjectRootBase(fixedProjectRootPath);
 						return fixedProjectRootPath;
 					}
