@@ -83,7 +83,8 @@ namespace App.LotAdjustment
                     continue;
 
                 // Apply range filter
-                if (pointNumber < options.StartPoint || pointNumber > options.EndPoint)
+                if (options.Mode == ExportSetoutPointsMode.Range &&
+                    (pointNumber < options.StartPoint || pointNumber > options.EndPoint))
                     continue;
 
                 // Use circle center as coordinates
