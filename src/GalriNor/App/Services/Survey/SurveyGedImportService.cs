@@ -119,15 +119,15 @@ namespace App.Validation
                 }
 
                 // Coordinate lines are "$"-separated, with X in the second field and Y in the
-                // third. Lines that don't parse as invariant-culture floats are skipped without
+                // third. Lines that don't parse as invariant-culture numbers are skipped without
                 // error, and Z is always 0.
                 if (points is not null && !string.IsNullOrWhiteSpace(trimmed) && trimmed.Contains('$')
                     && !trimmed.StartsWith(SurveyGedFileContract.NonPointLinePrefix, StringComparison.Ordinal))
                 {
                     string[] parts = trimmed.Split('$');
                     if (parts.Length >= 3
-                        && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
-                        && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+                        && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double x)
+                        && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double y))
                     {
                         points.Add(new ScPoint(x, y, 0f));
                     }
