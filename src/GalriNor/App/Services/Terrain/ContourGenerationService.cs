@@ -192,7 +192,7 @@ public sealed class ContourGenerationService
             return points;
         }
 
-        // The threshold angle shrinks with level: level 1 keeps only 170-degree turns, and level
+        // The threshold angle shrinks with level: level 1 gives 170 degrees, and level
         // 10 gives 80 degrees. Turns at or above the threshold keep the vertex as is.
         var strength = (180.0 - Math.Clamp(level, 0, 10) * 10.0) * Math.PI / 180.0;
         var result = new List<TinPoint> { points[0] };
@@ -222,6 +222,10 @@ public sealed class ContourGenerationService
             else if (level >= 3)
             {
                 result.Add(new TinPoint((a.X + b.X + c.X) / 3.0, (a.Y + b.Y + c.Y) / 3.0, b.Z));
+            }
+            else
+            {
+                result.Add(b);
             }
         }
         result.Add(points[^1]);
