@@ -112,9 +112,9 @@ public sealed class CrossSectionService
             }
 
             var effectiveInterval = sampleInterval <= 0 ? Math.Max(segmentLength / 50.0, 1.0) : sampleInterval;
-            // Unlike the straight profile, no extra sample is added, so a segment's end is only
-            // sampled when it falls on an interval.
-            var sampleCount = (int)(segmentLength / effectiveInterval);
+            // The count is rounded up and the last t is clamped to the segment length, so each
+            // segment's end is always sampled, even when the segment is shorter than the interval.
+            var sampleCount = (int)Math.Ceiling(segmentLength / effectiveInterval);
             // Segments after the first skip t=0 because that point ended the previous segment. If
             // that segment was skipped as degenerate, its start goes unsampled.
             var startAtOne = segment != 0;
