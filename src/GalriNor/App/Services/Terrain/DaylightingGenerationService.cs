@@ -123,7 +123,10 @@ namespace GalriNor.App.Services.Terrain
                 // Corner vertex: compute bisector projection (grading from corner).
                 var previous = config.ReferenceVertices[i == 0 ? config.ReferenceVertices.Count - 1 : i - 1];
                 var next = config.ReferenceVertices[(i + 1) % config.ReferenceVertices.Count];
-                AddCornerDaylightPoint(config.ReferenceVertices[i], previous, next, config, daylightPoints, messages);
+                if (!config.IsClosedPolyline && (i == 0 || i == config.ReferenceVertices.Count - 1))
+                    AddOpenEndDaylightPoint(i, config, daylightPoints, messages);
+                else
+                    AddCornerDaylightPoint(config.ReferenceVertices[i], previous, next, config, daylightPoints, messages);
 
                 // Sample along segment i→i+1 at regular intervals with normal projection.
                 if (config.IsClosedPolyline || i != config.ReferenceVertices.Count - 1)
@@ -232,6 +235,27 @@ namespace GalriNor.App.Services.Terrain
             }
         }
 
+        private void AddOpenEndDaylightPoint(
+            int index, DaylightingConfiguration config, List<DaylightPoint> daylightPoints, List<string> messages)
+        {
+            // An end vertex of an open polyline uses the normal of its single adjacent segment.
+            var vertices = config.ReferenceVertices;
+            var direction = index == 0
+                ? Vector3.Between(vertices[0], vertices[1])
+                : Vector3.Between(vertices[index - 1], vertices[index]);
+            var normalCandidate = new Vector3(-direction.Y, direction.X, 0.0);
+            if (!normalCandidate.TryNormalize(out var normal))
+                return;
+
+            var daylightPoint = ComputeDaylightPoint(
+                vertices[index], config.ProjectOutward ? normal : -normal, config, messages);
+            if (daylightPoint is not null)
+            {
+                daylightPoint.SequenceIndex = daylightPoints.Count;
+                daylightPoints.Add(daylightPoint);
+            }
+        }
+
         #endregion
 
         #region Daylight point computation
@@ -254,8 +278,8 @@ namespace GalriNor.App.Services.Terrain
             // Select appropriate slope list and direction.
             var iterationSlopes = (isCut ? config.CutSlopes : config.FillSlopes)
                 .Where(s => s.AppliesTo == SlopeApplication.BOTH
-                    || (isCut && s.AppliesTo == SlopeApplication.FILL)
-                    || (!isCut && s.AppliesTo == SlopeApplication.CUT))
+                    || (isCut && s.AppliesTo == SlopeApplication.CUT)
+                    || (!isCut && s.AppliesTo == SlopeApplication.FILL))
                 .Select(s => s.Clone())
                 .ToList();
 
@@ -421,11 +445,13 @@ namespace GalriNor.App.Services.Terrain
 
             // Separate mixed cut/fill segments.
             var segments = SeparateCutFillSegments(daylightPoints);
-            // When the first and last runs share a type, as happens when a closed loop starts and
-            // ends in the same zone, all runs of that type are joined into one list placed first.
-            // Cut runs keep their order; fill runs are joined in reverse.
-            MergeEndpointsIfAdjacentToOppositeType(segments, true, messages);
-            MergeEndpointsIfAdjacentToOppositeType(segments, false, messages);
+            // When a closed loop starts and ends in the same zone, the last run and then the first
+            // run are joined into one list placed first. The ends of an open line are not adjacent.
+            if (config.IsClosedPolyline)
+            {
+                MergeEndpointsIfAdjacentToOppositeType(segments, true, messages);
+                MergeEndpointsIfAdjacentToOppositeType(segments, false, messages);
+            }
 
             // Runs of a single point cannot form a polyline and are dropped.
             foreach (var segment in segments.Where(s => s.Count >= 2))
@@ -530,15 +556,10 @@ namespace GalriNor.App.Services.Terrain
             if (segments[0][0].IsCut != isCut || segments[^1][0].IsCut != isCut)
                 return;
 
-            var mergedPoints = isCut
-                ? segments.Where(s => s.Count > 0 && s[0].IsCut == isCut).SelectMany(s => s).ToList()
-                : segments.Where(s => s.Count > 0 && s[0].IsCut == isCut).Reverse().SelectMany(s => s).ToList();
+            var mergedPoints = segments[^1].Concat(segments[0]).ToList();
 
-            for (var index = segments.Count - 1; index >= 0; index--)
-            {
-                if (segments[index].Count > 0 && segments[index][0].IsCut == isCut)
-                    segments.RemoveAt(index);
-            }
+            segments.RemoveAt(segments.Count - 1);
+            segments.RemoveAt(0);
 
             segments.Insert(0, mergedPoints);
             messages.Add("将两端开挖/堆填线段合并为一条 At (" + (isCut ? "开挖" : "堆填") + ")");
