@@ -415,7 +415,7 @@ public sealed class SurfacePasteService
 
     /// <summary>
     /// Constrained re-mesh of the seam region. The outer loops are added as boundary contours,
-    /// the inner loops as convex contours, and every collected point as a vertex.
+    /// the inner loops as hole contours, and every collected point as a vertex.
     /// Points created by the mesher take the elevation of the nearest collected point.
     /// </summary>
     private static List<TinTriangle> TriangulateBorderRegion(
@@ -510,9 +510,9 @@ public sealed class SurfacePasteService
                 }
                 if (loopVertices.Count >= 3)
                 {
-                    // The true flag marks the contour as a hole. The library then places a hole
-                    // seed inside it, which it can only do reliably when the contour is convex.
-                    polygon.Add(new TriangleNet.Geometry.Contour(loopVertices, 0, true), false);
+                    // The true flag marks the contour as a hole. The library then searches for a
+                    // hole seed inside it, since the contour need not be convex.
+                    polygon.Add(new TriangleNet.Geometry.Contour(loopVertices, 0, false), true);
                 }
             }
             
