@@ -13,7 +13,7 @@ public sealed class TextToPointsConversionService
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex LabeledValueRegex = new(
-        @"(?<![A-Za-z0-9])(?:z|elevation|level|el|rl)\s*[:=\-]?\s*(?<value>[-+]?(?:\d+(?:\.\d*)?|\.\d+))(?![A-Za-z0-9])",
+        @"(?<![A-Za-z0-9])(?:z|elevation|level|el|rl)(?:\s*[:=]|\s*-(?![\d.])|-)?\s*(?<value>[-+]?(?:\d+(?:\.\d*)?|\.\d+))(?![A-Za-z0-9])",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex TrailingNumberRegex = new(
