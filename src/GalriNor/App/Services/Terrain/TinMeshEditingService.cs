@@ -64,9 +64,12 @@ public sealed class TinMeshEditingService
 
         var newFirst = new TinTriangle(hit.Edge.Start, firstApex.Value, secondApex.Value);
         var newSecond = new TinTriangle(hit.Edge.End, firstApex.Value, secondApex.Value);
-        // A non-convex quadrilateral gives a collapsed or near-zero triangle here. Checking before
+        // A non-convex quadrilateral gives overlapping or near-zero triangles here, so the new
+        // diagonal must strictly cross the old edge. Checking before
         // the undo push keeps the mesh and the history unchanged on failure.
-        if (!IsUsableTriangle(newFirst) || !IsUsableTriangle(newSecond))
+        if (!IsUsableTriangle(newFirst) || !IsUsableTriangle(newSecond)
+            || Cross(firstApex.Value, secondApex.Value, hit.Edge.Start) * Cross(firstApex.Value, secondApex.Value, hit.Edge.End) >= 0
+            || Cross(hit.Edge.Start, hit.Edge.End, firstApex.Value) * Cross(hit.Edge.Start, hit.Edge.End, secondApex.Value) >= 0)
         {
             return TinEditResult.Fail("Unable to swap the selected edge without creating zero-area triangles.");
         }
