@@ -260,8 +260,8 @@ namespace GalriNor.App.Services.Terrain
             var elevation = camera.ElevationDegrees * Math.PI / 180.0;
             var cosElevation = Math.Cos(elevation);
             var sinElevation = Math.Sin(elevation);
-            var tiltedScreenY = rotatedY * cosElevation - z * sinElevation;
-            var depth = rotatedY * sinElevation + z * cosElevation;
+            var tiltedScreenY = rotatedY * cosElevation + z * sinElevation;
+            var depth = z * cosElevation - rotatedY * sinElevation;
 
             var screenX = (float)(size.Width / 2.0 + camera.PanX + rotatedX * baseScale);
             // Screen Y grows downward, so the tilted Y is subtracted to keep higher ground and
