@@ -54,7 +54,7 @@ public sealed class AdjoiningParcelInfoDialogViewModel : ViewModelBase
         string includeMonuments = GetValue(surveyValues, AdjoiningParcelInfoDialogSnapshot.IncludeMonumentsKey);
         if (!string.IsNullOrWhiteSpace(includeMonuments))
         {
-            performCleanup = IsTruthy(includeMonuments);
+            addCornerMonuments = IsTruthy(includeMonuments);
         }
 
         string criteria = GetValue(surveyValues, AdjoiningParcelInfoDialogSnapshot.SearchCriteriaKey);
