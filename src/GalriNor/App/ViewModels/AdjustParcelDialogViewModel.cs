@@ -496,21 +496,26 @@ namespace GalriNor.App.ViewModels
         }
 
         /// <summary>
-        /// Tries the invariant culture first and then the user's culture. A text like "1,234" is
-        /// read as 1234 under the invariant culture, so a comma-decimal culture only applies when
-        /// the invariant parse fails.
+        /// Tries the invariant culture first and then the user's culture. The invariant parse does
+        /// not accept group separators, so a text like "1,5" falls through to the user's culture;
+        /// the invariant culture with group separators comes last, so "1,234.5" still reads.
         /// </summary>
         private static bool TryParseArea(string text, out double area)
         {
             return double.TryParse(
                        text,
-                       NumberStyles.Float | NumberStyles.AllowThousands,
+                       NumberStyles.Float,
                        CultureInfo.InvariantCulture,
                        out area) ||
                    double.TryParse(
                        text,
                        NumberStyles.Float | NumberStyles.AllowThousands,
                        CultureInfo.CurrentCulture,
+                       out area) ||
+                   double.TryParse(
+                       text,
+                       NumberStyles.Float | NumberStyles.AllowThousands,
+                       CultureInfo.InvariantCulture,
                        out area);
         }
     }
