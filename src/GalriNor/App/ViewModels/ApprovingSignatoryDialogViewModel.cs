@@ -45,6 +45,7 @@ public sealed class ApprovingSignatoryDialogViewModel : ViewModelBase
     /// fields from the store.
     /// </summary>
     private bool _suppressRegionSelectionChanged;
+    private int _loadVersion;
     private Action<bool>? _requestClose;
 
     public ApprovingSignatoryDialogViewModel(
@@ -78,11 +79,11 @@ public sealed class ApprovingSignatoryDialogViewModel : ViewModelBase
         get => _selectedRegionalOffice;
         set
         {
-            // The load runs without being awaited. Status and fields are replaced whenever it
-            // completes.
+            // The load runs without being awaited. Status and fields are replaced only if no newer
+            // load or selection happened before it completes.
             if (SetProperty(ref _selectedRegionalOffice, value) && !_suppressRegionSelectionChanged)
             {
-                _ = LoadRegionalOfficeAsync(value);
+                LoadSelectedRegionalOffice(value);
             }
         }
     }
@@ -135,9 +136,34 @@ public sealed class ApprovingSignatoryDialogViewModel : ViewModelBase
         }
     }
 
+    private async void LoadSelectedRegionalOffice(string? regionalOffice)
+    {
+        var task = LoadRegionalOfficeAsync(regionalOffice);
+        var version = _loadVersion;
+        try
+        {
+            await task;
+        }
+        catch (Exception ex)
+        {
+            // A failure of a load that a newer one has replaced is dropped; this method is async
+            // void, so a rethrown exception would end the application.
+            if (version == _loadVersion)
+            {
+                await _showMessageAsync("Approving Signatory", ex.Message);
+            }
+        }
+    }
+
     private async Task LoadRegionalOfficeAsync(string? regionalOffice)
     {
+        var version = ++_loadVersion;
         var record = await _service.FindRecordAsync(regionalOffice!);
+        if (version != _loadVersion)
+        {
+            return;
+        }
+
         // An office with no stored record shows blank fields but keeps its name as the key, so a
         // later update or delete still targets it.
         SetRecord(record ?? new ApprovingSignatoryRecord(), regionalOffice ?? string.Empty);
@@ -165,6 +191,7 @@ public sealed class ApprovingSignatoryDialogViewModel : ViewModelBase
     {
         // Selection is moved after the fields are already set from the built record. Without
         // suppression, the setter would reload from the store and overwrite them.
+        _loadVersion++;
         _suppressRegionSelectionChanged = true;
         try
         {
