@@ -354,7 +354,7 @@ public sealed class BdryEncoderDialogViewModel : ViewModelBase, IOverlayHost
     {
         // Invariant culture is tried first so input with a dot decimal parses the same in every
         // locale; current culture is the fallback.
-        if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariant))
+        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var invariant))
         {
             return invariant.ToString(CultureInfo.InvariantCulture);
         }
