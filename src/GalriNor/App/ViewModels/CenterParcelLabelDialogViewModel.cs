@@ -333,8 +333,8 @@ public sealed class CenterParcelLabelDialogViewModel : ViewModelBase
         BlockLot = ReadBool(preferences, StringTable.CenterParcelLabelBlockPreferenceKey(), true);
         RoadLot = ReadBool(preferences, StringTable.CenterParcelLabelRoadPreferenceKey(), true);
         Alley = ReadBool(preferences, StringTable.CenterParcelLabelAlleyPreferenceKey(), true);
-        SelectedTextLayer = ReadString(preferences, StringTable.CenterParcelLabelTextLayerSettingKey(), SelectedTextLayer);
-        SelectedTextStyle = ReadString(preferences, StringTable.CenterParcelLabelTextStyleSettingKey(), SelectedTextStyle);
+        SelectedTextLayer = ReadString(preferences, StringTable.CenterParcelLabelTextLayerPreferenceKey(), SelectedTextLayer);
+        SelectedTextStyle = ReadString(preferences, StringTable.CenterParcelLabelTextStylePreferenceKey(), SelectedTextStyle);
         TextHeight = ReadString(preferences, StringTable.CenterParcelLabelHeightPreferenceKey(), StringTable.GuardhouseTextHeightDefault());
         UseXDataParcelNo = ReadBool(preferences, StringTable.CenterParcelLabelUseXDataPreferenceKey(), true);
         StripLotPrefix = ReadBool(preferences, StringTable.CenterParcelLabelStripPrefixPreferenceKey(), true);
