@@ -157,10 +157,12 @@ public sealed class ConformanceReportDialogViewModel : ViewModelBase
             static name => name.Contains("_renamed_setout", StringComparison.OrdinalIgnoreCase));
         // The preferred names are tried in order, exact match first; the partial-name fallback
         // skips the setout layer so both fields do not land on the same layer by substring match.
-        StakeLayer = ResolvePreferredLayer(
-            new[] { "_renamed_existing_monuments", "_renamed_existing", "_renamed_existing_monumetns" },
-            name => name.Contains("_renamed_existing_monument", StringComparison.OrdinalIgnoreCase)
-                && !name.Equals(SetoutLayer, StringComparison.OrdinalIgnoreCase));
+        StakeLayer = new[] { "_renamed_existing_monuments", "_renamed_existing", "_renamed_existing_monumetns" }
+            .Select(preferredName => LayerNames.FirstOrDefault(name => name.Equals(preferredName, StringComparison.OrdinalIgnoreCase)))
+            .FirstOrDefault(match => !string.IsNullOrWhiteSpace(match))
+            ?? LayerNames.FirstOrDefault(name => name.Contains("_renamed_existing_monument", StringComparison.OrdinalIgnoreCase)
+                && !name.Equals(SetoutLayer, StringComparison.OrdinalIgnoreCase))
+            ?? string.Empty;
 
         // The stake fallback takes the first layer that differs from the setout layer, and reuses
         // the only layer when just one exists.
