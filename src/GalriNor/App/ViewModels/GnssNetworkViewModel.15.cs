@@ -29,7 +29,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
 
         // Bounds are fitted to a fixed nominal 1000 x 600 view, not the control's actual size. The
-        // scale shown here therefore matches BuildMapScaleText, which uses the same size.
+        // scale shown here therefore does not follow the control's actual size; BuildMapScaleText uses the same size.
         var bounds = mapBoundsCalculator.FitBoundsToStations(MapStationPoints, MapBaselineLines, 1000, 600, IsProjectedGridMapMode);
         return $"H = {bounds.MinEasting:0.000}-{bounds.MaxEasting:0.000} m；V = {bounds.MinNorthing:0.000}-{bounds.MaxNorthing:0.000} m" +
                $"\u3002\u56fe\u9762\u8303\u56f4 = {bounds.Width:0.000} x {bounds.Height:0.000} m；\u6bd4\u4f8b = {bounds.Scale:0.#}" +
@@ -44,7 +44,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
 
         var bounds = mapBoundsCalculator.FitBoundsToStations(MapStationPoints, MapBaselineLines, 1000, 600, IsProjectedGridMapMode);
-        return $"当前显示 {bounds.Scale:0.#} 个点";
+        return $"当前显示 {bounds.StationCount} 个点";
     }
 
     private static string BuildOccupationDurationText(GnssProject project)
