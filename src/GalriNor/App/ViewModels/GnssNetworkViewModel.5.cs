@@ -276,9 +276,9 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             ?? networkResults.FindById(Project.CoordinateMetadata.EpsgCode);
         set
         {
-            // Assumes CrsId is non-null, because Equals is called on it. The id comparison ignores
+            // A null CrsId is allowed and simply never matches a non-null id. The id comparison ignores
             // case, so "abc" and "ABC" count as the same CRS and nothing is reapplied.
-            if (value is null || Project.CoordinateMetadata.CrsId.Equals(value.Id, StringComparison.OrdinalIgnoreCase))
+            if (value is null || string.Equals(Project.CoordinateMetadata.CrsId, value.Id, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
