@@ -333,12 +333,19 @@ public sealed class GridConvergenceDialogViewModel : ViewModelBase
             return fallback;
         }
 
-        // The "Epsg" key may hold a numeric code rather than a member name. "3121" is matched here
-        // before Enum.TryParse, so it maps to Prs92 whatever number that member has.
+        // The "Epsg" key may hold a numeric code rather than a member name. "3121" and "21500" are
+        // matched here before Enum.TryParse, so they map to Prs92 and Luzon1911 whatever numbers
+        // those members have.
         if (typeof(TEnum) == typeof(GridConvergenceDatum) &&
             value.Equals("3121", StringComparison.OrdinalIgnoreCase))
         {
             return (TEnum)(object)GridConvergenceDatum.Prs92;
+        }
+
+        if (typeof(TEnum) == typeof(GridConvergenceDatum) &&
+            value.Equals("21500", StringComparison.OrdinalIgnoreCase))
+        {
+            return (TEnum)(object)GridConvergenceDatum.Luzon1911;
         }
 
         // Matching ignores case. Text that does not parse gives the fallback, so a bad stored
