@@ -394,6 +394,7 @@ public sealed class ImportDwgDxfDialogViewModel : ViewModelBase, IDisposable
         Func<Task<string?>> browseFileAsync)
         : this(interopService, (string?)null, null, null, null)
     {
+        BrowseFileRequested += _ => browseFileAsync();
     }
 
     /// <summary>
@@ -407,6 +408,7 @@ public sealed class ImportDwgDxfDialogViewModel : ViewModelBase, IDisposable
         IProjectStorageService? projectStorageService = null)
         : this(interopService, initialFolder, settingsService, projectStorageService, null)
     {
+        BrowseFileRequested += browseFileAsync;
     }
 
     /// <summary>
