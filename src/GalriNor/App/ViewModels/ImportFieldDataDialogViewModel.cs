@@ -627,7 +627,7 @@ public sealed class ImportFieldDataDialogViewModel : ViewModelBase
         // The current culture is tried first and the invariant culture second. In a culture with a
         // comma decimal separator, "2,5" gives 2.5, and "2.5" can still be read by the invariant
         // pass. NumberStyles.Any lets the invariant pass accept group separators too.
-        return double.TryParse(value, out result)
+        return double.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out result)
             || double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out result);
     }
 
