@@ -50,6 +50,7 @@ namespace GalriNor.App.ViewModels
         private bool _isBusy;
         private bool _hasUnsavedOcrRecordChanges;
         private bool _suppressOcrSelectionHandling;
+        private int _loadedRecordIndex = -1;
         private ImportFileOcrCoordinateRowViewModel? _selectedOcrCoordinate;
         private Action<ImportFileDialogResult>? _requestClose;
         private Action<string, string>? _messageRequested;
@@ -409,6 +410,7 @@ namespace GalriNor.App.ViewModels
             // An index out of range clears the editor and does not throw.
             if (index < 0 || index >= _lotRecords.Count) { ClearSelectedRecord(); return; }
             ImportFileLotRecord record = _lotRecords[index];
+            _loadedRecordIndex = index;
             _suppressOcrSelectionHandling = true;
             // SelectedOcrRecord is set while the suppress flag is up, so the setter does not
             // re-enter LoadSelectedRecord. When Area is null it is derived from the corners. Abs
@@ -422,7 +424,7 @@ namespace GalriNor.App.ViewModels
             // mark it dirty.
             _suppressOcrSelectionHandling = false; _hasUnsavedOcrRecordChanges = false; RefreshCommands();
         }
-        private void ClearSelectedRecord() { _suppressOcrSelectionHandling = true; SelectedOcrRecord = null; OcrLotNumber = string.Empty; OcrSurveyPlan = string.Empty; OcrClaimant = string.Empty; OcrArea = string.Empty; OcrCoordinates.Clear(); SelectedOcrCoordinate = null; _suppressOcrSelectionHandling = false; _hasUnsavedOcrRecordChanges = false; }
+        private void ClearSelectedRecord() { _loadedRecordIndex = -1; _suppressOcrSelectionHandling = true; SelectedOcrRecord = null; OcrLotNumber = string.Empty; OcrSurveyPlan = string.Empty; OcrClaimant = string.Empty; OcrArea = string.Empty; OcrCoordinates.Clear(); SelectedOcrCoordinate = null; _suppressOcrSelectionHandling = false; _hasUnsavedOcrRecordChanges = false; }
         /// <summary>
         /// Writes the edited fields back into the selected record only when something changed. With
         /// no selection the edits are dropped, and the dirty flag is left set.
@@ -434,11 +436,10 @@ namespace GalriNor.App.ViewModels
         /// </summary>
         private ImportFileLotRecord SaveSelectedRecord(ImportFileLotRecord record) { ImportFileLotRecord updatedRecord = _contextBuilder.BuildLotRecord(record, OcrLotNumber, OcrSurveyPlan, OcrClaimant, OcrCoordinates.Select(row => (row.CornerNo, row.Northing, row.Easting))); OcrArea = (updatedRecord.Area ?? 0).ToString(CultureInfo.InvariantCulture); return updatedRecord; }
         /// <summary>
-        /// The selected record is found by its display text, so two records with the same
-        /// DisplayName resolve to the first one. Edits to the second then commit into the first,
-        /// and the Next command stops at it.
+        /// The selected record is the one last loaded into the editor, tracked by its position, so
+        /// records sharing a DisplayName stay distinct.
         /// </summary>
-        private int SelectedRecordIndex => OcrRecords.IndexOf(SelectedOcrRecord ?? string.Empty);
+        private int SelectedRecordIndex => _loadedRecordIndex;
         private void RefreshCommands()
         {
             (SaveApiKeyCommand as RelayCommand)?.RaiseCanExecuteChanged();
