@@ -233,7 +233,7 @@ public sealed class ImportStakePointsDialogViewModel : ViewModelBase
             foreach (var line in previewLines)
             {
                 // Splitting on a bare comma takes no account of quoted fields, so "12,\"a,b\",3"
-                // yields four fields and fails the three-column rule.
+                // yields four fields and shifts the later columns.
                 var fields = line.Split(',');
                 var pointNumber = GetColumnValue(fields, pointNumberIndex);
                 var northing = GetColumnValue(fields, northingIndex);
@@ -316,12 +316,11 @@ public sealed class ImportStakePointsDialogViewModel : ViewModelBase
 
     private static string ValidateRow(IReadOnlyList<string> fields, string pointNumber, string northing, string easting)
     {
-        // A row is valid only when it splits into exactly three fields, whatever columns are
-        // mapped, so a row with an elevation or description column present is reported as
-        // "Expected 3 CSV columns" before its numbers are checked.
-        if (fields.Count != 3)
+        // A row needs at least three fields; extra fields such as elevation or description are
+        // allowed, and a row with fewer is reported before its numbers are checked.
+        if (fields.Count < 3)
         {
-            return "Expected 3 CSV columns";
+            return "Expected at least 3 CSV columns";
         }
 
         // Point numbers must be whole numbers; coordinates accept the float style, so "1e3" and
