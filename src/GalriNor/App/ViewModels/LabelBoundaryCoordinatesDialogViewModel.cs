@@ -27,11 +27,11 @@ public sealed class LabelBoundaryCoordinatesDialogViewModel : ViewModelBase
     private string vertexNumberPrefix = string.Empty;
     private string vertexNumberSuffix = string.Empty;
     /// <summary>
-    /// These defaults label eastings "N" and northings "E". They are passed to the options
+    /// These defaults label eastings "E" and northings "N". They are passed to the options
     /// unchanged.
     /// </summary>
-    private string eastingPrefix = "N";
-    private string northingPrefix = "E";
+    private string eastingPrefix = "E";
+    private string northingPrefix = "N";
     private string coordinateSuffix = string.Empty;
     private string textHeight;
     private string selectedLayerName = "Text";
