@@ -331,13 +331,15 @@ namespace GalriNor.App.ViewModels
         {
             // The fields are copied before the mode flips, so the newly shown mode already holds
             // the user's current edits.
-            SynchronizeSimpleFromComplex();
+            if (!IsSimpleSelected)
+                SynchronizeSimpleFromComplex();
             IsSimpleSelected = true;
         }
 
         private void SelectComplex()
         {
-            SynchronizeComplexFromSimple();
+            if (IsSimpleSelected)
+                SynchronizeComplexFromSimple();
             IsSimpleSelected = false;
         }
 
