@@ -185,6 +185,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (!await ShowConfirmationAsync(StringTable.FGN(), StringTable.FGn()))
         {
             CommandLineService.Record(StringTable.FGO());
+            commandCompleted?.Invoke();
             return;
         }
         await cloudSyncStatusFormatter.InitializeAsync();
