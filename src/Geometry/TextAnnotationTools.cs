@@ -839,11 +839,11 @@ public sealed class TextAnnotationTools
             return fallback;
         }
 
-        // The invariant culture is tried first, then the current culture. For example, "1,000"
-        // parses as 1000 under the invariant culture.
+        // The invariant culture, without group separators, is tried first, then the current
+        // culture. For example, "2,5" reads as 2.5 on a comma-decimal system, not as 25.
         if (double.TryParse(
                 value,
-                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out double parsed)
             || double.TryParse(

@@ -427,10 +427,10 @@ public static class PreferencesSidecar
     private static bool TryParsePositive(string text, out double number)
     {
         const NumberStyles styles = NumberStyles.Float | NumberStyles.AllowThousands;
-        // The invariant culture is tried first, so "1,000" reads as 1000 and "2.5" reads as 2.5.
+        // The invariant culture, without group separators, is tried first, so "2.5" reads as 2.5.
         // The current culture is tried only when the invariant parse fails, such as "2,5" on a
         // comma-decimal system.
-        if (!double.TryParse(text, styles, CultureInfo.InvariantCulture, out number)
+        if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number)
             && !double.TryParse(text, styles, CultureInfo.CurrentCulture, out number))
         {
             return false;

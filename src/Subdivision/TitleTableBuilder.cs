@@ -289,7 +289,7 @@ public sealed class TitleTableBuilder
         // The invariant culture is tried first, so "2.5" reads the same on every machine. The
         // current culture is the second chance, for values typed with a local decimal separator.
         if (dictionary.TryGetValue(key, out var raw)
-            && (double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed)
+            && (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)
                 || double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed)))
         {
             return parsed;

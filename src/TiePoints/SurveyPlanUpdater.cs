@@ -772,7 +772,7 @@ public sealed class SurveyPlanUpdater(
         var value = FirstSidecarValue(sidecar, key);
         // Tries the invariant culture first, then the current culture. A blank or unparsable value
         // gives the fallback.
-        if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed)
+        if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)
             && !double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed))
         {
             return fallback;

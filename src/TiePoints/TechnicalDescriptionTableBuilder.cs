@@ -1830,7 +1830,7 @@ public sealed class TechnicalDescriptionTableBuilder
     {
         var text = GetValue(values, key, string.Empty);
         const NumberStyles styles = NumberStyles.Float | NumberStyles.AllowThousands;
-        if (!double.TryParse(text, styles, CultureInfo.InvariantCulture, out var value)
+        if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
             && !double.TryParse(text, styles, CultureInfo.CurrentCulture, out value))
         {
             return fallback;

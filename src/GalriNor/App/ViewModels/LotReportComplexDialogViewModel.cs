@@ -479,13 +479,12 @@ public sealed class LotReportComplexDialogViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Tries the invariant culture first and falls back to the current culture. For example
-    /// "1,234.5" parses as 1234.5 under the invariant culture, while "12,5" parses as 125 there,
-    /// since the comma is read as a thousands separator, so the fallback is never reached for that
-    /// input.
+    /// Tries the invariant culture first and falls back to the current culture. The invariant
+    /// parse takes no group separators, so "12,5" reaches the current culture instead of reading
+    /// as 125.
     /// </summary>
     private static bool TryParseArea(string input, out double area)
-        => double.TryParse(input, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out area) ||
+        => double.TryParse(input, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out area) ||
            double.TryParse(input, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, CultureInfo.CurrentCulture, out area);
 
     private static string GetPreferenceValue(IReadOnlyDictionary<string, string?>? preferences, string key)

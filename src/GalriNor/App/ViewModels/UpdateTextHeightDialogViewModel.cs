@@ -487,9 +487,9 @@ public sealed class UpdateTextHeightDialogViewModel : ViewModelBase
     private static bool TryParsePositiveDouble(string text, out double value)
     {
         var normalized = text.Trim();
-        // AllowThousands means "1,000" parses as 1000 under invariant culture before any
-        // comma-decimal culture is consulted.
-        return (double.TryParse(normalized, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) ||
+        // The invariant culture takes no group separators, so "2,5" reaches a comma-decimal
+        // culture instead of reading as 25.
+        return (double.TryParse(normalized, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ||
                 double.TryParse(normalized, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)) &&
                value > 0;
     }
