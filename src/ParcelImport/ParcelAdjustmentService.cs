@@ -899,7 +899,8 @@ public sealed partial class ParcelAdjustmentService
             if (document.RootElement.TryGetProperty("lotNumber", out var lot)
                 || document.RootElement.TryGetProperty("L", out lot))
             {
-                lotNumber = lot.GetString() ?? string.Empty;
+                // A non-string value counts as no lot number; GetString would throw for it.
+                lotNumber = lot.ValueKind == System.Text.Json.JsonValueKind.String ? lot.GetString() ?? string.Empty : string.Empty;
             }
 
             return !string.IsNullOrWhiteSpace(lotNumber);
