@@ -59,4 +59,56 @@ public class SurveyMathTests
             Assert.False(math.TryParseBearing(bad, out _, out _), bad);
         }
     }
+
+    /// <summary>
+    /// A sideshot azimuth typed as dd.mmss counts its minutes once (30.3045 is 30°30'45"), and a
+    /// station coordinate typed with a decimal comma on a comma-decimal system keeps it as the
+    /// decimal mark.
+    /// </summary>
+    [Fact]
+    public void SideshotAzimuthAndCommaCoordinateParseToTheirValues()
+    {
+        Assert.True(global::App.LotAdjustment.SideshotEncoder.TryParseAngle("30.3045", out double angle));
+        Assert.Equal(30.5125, angle, 6);
+
+        var previous = System.Globalization.CultureInfo.CurrentCulture;
+        var commaDecimal = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        commaDecimal.NumberFormat.NumberDecimalSeparator = ",";
+        commaDecimal.NumberFormat.NumberGroupSeparator = ".";
+        try
+        {
+            System.Globalization.CultureInfo.CurrentCulture = commaDecimal;
+            Assert.True(global::App.LotAdjustment.SideshotEncoder.TryParseCoordinate("2,5", out double coordinate));
+            Assert.Equal(2.5, coordinate, 9);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = previous;
+        }
+    }
+
+    /// <summary>
+    /// Resultant lots of 100.3 and 198.6 round to 299 in a 300 block; only the lot that rounds
+    /// down can raise the sum, so it alone is suggested, to 100.501.
+    /// </summary>
+    [Fact]
+    public void ResultantLotSplitterSuggestsOnlyLotsThatRoundDownWhenRaising()
+    {
+        static GalriNor.App.CAD.Entities.ScPolyline Box(double x1, double x2) => new(
+            [new(x1, 0, 0), new(x2, 0, 0), new(x2, 10, 0), new(x1, 10, 0)], "0", isClosed: true);
+        var data = new GalriNor.App.Services.Survey.ResultantLotData(
+            new() { ["1"] = new() { ["1"] = 100.3, ["2"] = 198.6 } },
+            new() { ["1"] = 300 },
+            new() { ["1"] = Box(0, 30) },
+            new() { ["1::1"] = Box(0, 10), ["1::2"] = Box(10, 30) },
+            [],
+            [],
+            []);
+
+        var suggestions = new global::App.LotAdjustment.ResultantLotSplitter().GroupSplitsByBlock(data);
+
+        var suggestion = Assert.Single(suggestions["1"]);
+        Assert.Equal("1", suggestion.ResultantLotNumber);
+        Assert.Equal(100.501, suggestion.ProposedArea, 9);
+    }
 }
