@@ -417,15 +417,16 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     /// <summary>
     /// The solution status label the POS reader gives an epoch for a quality code: 1 fixed,
-    /// 2 float, 4 PPP, 5 single, 6 SBAS; any other or missing code gets the default label.
+    /// 2 float, 3 SBAS, 4 DGPS, 5 single, 6 PPP; any other or missing code gets the default label.
     /// </summary>
     private static string InterpretSolutionStatus(int? qualityCode) => qualityCode switch
     {
         1 => "Fix",
         2 => "Float",
-        4 => "PPP",
+        3 => "SBAS",
+        4 => "DGPS",
         5 => "Single",
-        6 => "SBAS",
+        6 => "PPP",
         _ => "????"
     };
 
