@@ -84,6 +84,60 @@ public class GnssRinexTests
     }
 
     /// <summary>
+    /// A compact RINEX 3 record expands to the epoch line with its clock offset in columns 42-56
+    /// and one line per satellite with each observation in a 16-column field.
+    /// </summary>
+    [Fact]
+    public void CompactRinexEpochExpandsToItsObservations()
+    {
+        string compact = string.Join("\n",
+            "3.0           COMPACT RINEX FORMAT",
+            "CRX2RNX",
+            Header("     3.04           OBSERVATION DATA    M", "RINEX VERSION / TYPE"),
+            Header("G    2 C1C L1C", "SYS / # / OBS TYPES"),
+            Header("", "END OF HEADER"),
+            "> 2024 03 05 10 00  0.0000000  0  2".PadRight(41) + "G01G02",
+            "1234567",
+            "3&22345678123 3&1000",
+            " 3&2000");
+
+        string[] lines = new RinexSmoother().Smooth(compact).Split('\n');
+
+        Assert.Equal("> 2024 03 05 10 00  0.0000000  0  2       0.000001234567", lines[3]);
+        Assert.Equal("G01  22345678.123           1.000", lines[4]);
+        Assert.Equal("G02" + new string(' ', 16) + "         2.000", lines[5]);
+    }
+
+    /// <summary>
+    /// Processing base A to rover B reports B's position as the rover position.
+    /// </summary>
+    [Fact]
+    public void ProcessedBaselineReportsTheRoverPosition()
+    {
+        string folder = Directory.CreateTempSubdirectory("galrinor_rtk_").FullName;
+        try
+        {
+            GnssProject project = new() { OutputFolder = folder };
+            project.Stations.Add(new GnssStation { StationName = "A", Latitude = 14.6, Longitude = 121.0, EllipsoidHeight = 50 });
+            project.Stations.Add(new GnssStation { StationName = "B", Latitude = 14.61, Longitude = 121.01, EllipsoidHeight = 60 });
+            GnssBaseline baseline = new() { FromStationName = "A", ToStationName = "B" };
+            project.Baselines.Add(baseline);
+            var rover = CoordinateConverter.GeodeticToEcef(14.61, 121.01, 60);
+
+            GnssBaselineResult result = new BaselineProcessor().ProcessBaseline(project, baseline, 0);
+
+            Assert.True(result.Success);
+            Assert.Equal(rover.X, result.RoverEcefX!.Value, 3);
+            Assert.Equal(rover.Y, result.RoverEcefY!.Value, 3);
+            Assert.Equal(rover.Z, result.RoverEcefZ!.Value, 3);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>
     /// The GNSS workspace window on a saved network (three fixed baselines) opened on its
     /// adjustment step, with known base A and rovers B and C added while it is open: after Adjust
     /// network the step shows it has a redundant result, the known/unknown control counts 1/2 and
