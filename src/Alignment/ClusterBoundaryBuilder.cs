@@ -1665,11 +1665,11 @@ namespace Alignment
         {
             string text = GetNodValue(sidecar, key);
             const NumberStyles styles = NumberStyles.Float | NumberStyles.AllowThousands;
-            // The invariant culture, without group separators, is tried first, then the current
-            // culture, so "1000.5" and locale-formatted input both parse. An empty or missing value
-            // returns the fallback.
+            // The invariant culture is tried first, then the current culture, so "1,000.5" and
+            // locale-formatted input both parse. An empty or missing value returns the fallback.
             if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) &&
-                !double.TryParse(text, styles, CultureInfo.CurrentCulture, out value))
+                !double.TryParse(text, styles, CultureInfo.CurrentCulture, out value) &&
+                !double.TryParse(text, styles, CultureInfo.InvariantCulture, out value))
             {
                 return fallbackValue;
             }

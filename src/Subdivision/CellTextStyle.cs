@@ -427,11 +427,12 @@ public static class PreferencesSidecar
     private static bool TryParsePositive(string text, out double number)
     {
         const NumberStyles styles = NumberStyles.Float | NumberStyles.AllowThousands;
-        // The invariant culture, without group separators, is tried first, so "2.5" reads as 2.5.
-        // The current culture is tried only when the invariant parse fails, such as "2,5" on a
-        // comma-decimal system.
+        // The invariant culture without group separators is tried first, so "2.5" reads as 2.5.
+        // The current culture is tried only when that fails, such as "2,5" on a comma-decimal
+        // system; last, invariant with group separators, so "1,000.5" still reads as 1000.5.
         if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number)
-            && !double.TryParse(text, styles, CultureInfo.CurrentCulture, out number))
+            && !double.TryParse(text, styles, CultureInfo.CurrentCulture, out number)
+            && !double.TryParse(text, styles, CultureInfo.InvariantCulture, out number))
         {
             return false;
         }

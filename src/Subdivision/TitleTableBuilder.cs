@@ -290,7 +290,8 @@ public sealed class TitleTableBuilder
         // current culture is the second chance, for values typed with a local decimal separator.
         if (dictionary.TryGetValue(key, out var raw)
             && (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)
-                || double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed)))
+                || double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed)
+                || double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parsed)))
         {
             return parsed;
         }
