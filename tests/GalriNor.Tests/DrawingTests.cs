@@ -188,4 +188,40 @@ public class DrawingTests
         Assert.All(rectangle.GetSegmentPoints(0), point => Assert.Equal(1d, ScPoint.PreciseDistance(point, new ScPoint(1d, 1d)), 4));
         Assert.All(rectangle.GetSegmentPoints(4), point => Assert.Equal(1d, ScPoint.PreciseDistance(point, new ScPoint(3d, 2d)), 4));
     }
+
+    /// <summary>
+    /// Deleting the entities on a layer takes them out of the drawing and leaves the others.
+    /// </summary>
+    [Fact]
+    public void DeletingALayersEntitiesTakesThemOut()
+    {
+        var drawing = new CadDrawing();
+        var kept = new ScLine(new ScPoint(0d, 0d), new ScPoint(1d, 0d), "ROADS", "Black", "Continuous");
+        drawing.AddEntityInternal(new ScLine(new ScPoint(0d, 1d), new ScPoint(1d, 1d), "NOTES", "Black", "Continuous"));
+        drawing.AddEntityInternal(kept);
+        drawing.AddEntityInternal(new ScLine(new ScPoint(0d, 2d), new ScPoint(1d, 2d), "NOTES", "Black", "Continuous"));
+
+        Assert.Equal(2, drawing.DeleteEntitiesOnLayer("NOTES"));
+        Assert.Equal([kept], drawing.Entities);
+    }
+
+    /// <summary>
+    /// A mapping row OLD=NEW leaves a layer already named NEW, and its entities, on NEW.
+    /// </summary>
+    [Fact]
+    public void LayerMappingLeavesALayerAlreadyOnItsTarget()
+    {
+        using var home = new UserFolderScope();
+        var drawing = new CadDrawing();
+        drawing.Layers.Add(new GalriNor.App.CAD.Models.CadLayer("NEW"));
+        var line = new ScLine(new ScPoint(0d, 0d), new ScPoint(1d, 0d), "NEW", "Black", "Continuous");
+        drawing.AddEntityInternal(line);
+        string path = Path.Combine(home.Root, "LayerMapping.txt");
+        File.WriteAllText(path, "OLD=NEW\n");
+
+        new Boundary.LayerMappingLoader().ApplyMapping(drawing, path);
+        Assert.NotNull(drawing.Layers.TryFindByName("NEW"));
+        Assert.Null(drawing.Layers.TryFindByName("OLD"));
+        Assert.Equal("NEW", line.LayerName);
+    }
 }

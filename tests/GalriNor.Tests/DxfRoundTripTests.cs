@@ -31,4 +31,26 @@ public class DxfRoundTripTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>
+    /// An MTEXT bearing written with the %%d degree code opens with the degree sign.
+    /// </summary>
+    [Fact]
+    public async Task MTextDegreeCodeOpensAsTheDegreeSign()
+    {
+        var document = new ACadSharp.CadDocument(ACadSharp.ACadVersion.AC1032);
+        document.Entities.Add(new ACadSharp.Entities.MText("N 45%%d30' E") { InsertPoint = new CSMath.XYZ(1, 1, 0), Height = 2 });
+        string path = Path.Combine(Path.GetTempPath(), $"galrinor_mtext_{Guid.NewGuid():N}.dxf");
+        try
+        {
+            using (var writer = new ACadSharp.IO.DxfWriter(path, document, false))
+                writer.Write();
+            var result = await new CadEntityImporter().ImportDwgDxfAsync(path);
+            Assert.Equal("N 45°30' E", Assert.Single(result.Entities.OfType<GalriNor.App.CAD.Entities.ScMText>()).Text);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
 }
