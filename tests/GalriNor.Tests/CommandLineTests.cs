@@ -47,6 +47,18 @@ public class CommandLineTests
     }
 
     /// <summary>
+    /// A relative polar entry whose bearing is only a quadrant pair, "@10<NE", is rejected as a
+    /// bad polar entry instead of throwing.
+    /// </summary>
+    [Fact]
+    public void QuadrantOnlyPolarBearingIsRejected()
+    {
+        var result = CadPointParser.ParseInput("@10<NE", new ScPoint(0d, 0d));
+        Assert.False(result.Success);
+        Assert.Equal(Loc.MfPointBadPolar, result.ErrorMessage);
+    }
+
+    /// <summary>
     /// Through the main window's command dispatcher, with the licence gate unlicensed: LINE, which
     /// requires a licence, is refused and reported with the gate's result and starts nothing; the
     /// licence-exempt ESC runs its handler; an unknown name is reported as not handled.

@@ -224,4 +224,35 @@ public class DrawingTests
         Assert.Null(drawing.Layers.TryFindByName("OLD"));
         Assert.Equal("NEW", line.LayerName);
     }
+
+    /// <summary>
+    /// On the sketchpad, the eraser passes over a stroke on a locked layer; removing a layer that
+    /// holds a stroke and undoing brings back both the layer and its stroke.
+    /// </summary>
+    [Fact]
+    public void SketchpadEraserSkipsLockedLayersAndLayerRemovalCanBeUndone()
+    {
+        var sketchpad = new SketchpadModel();
+        sketchpad.Enable();
+        void Stroke(double y)
+        {
+            sketchpad.SetActiveTool(GalriNor.App.CAD.Sketching.SketchTool.Pen);
+            sketchpad.BeginOperationAt(new ScPoint(0d, y), 0.5f);
+            sketchpad.ExtendOperation(new ScPoint(10d, y), 0.5f);
+            sketchpad.TryCommitOperation();
+        }
+
+        Stroke(0d);
+        sketchpad.SetLayerLocked(sketchpad.ActiveLayerId, true);
+        sketchpad.SetActiveTool(GalriNor.App.CAD.Sketching.SketchTool.Eraser);
+        Assert.False(sketchpad.BeginOperationAt(new ScPoint(5d, 0d), 0.5f));
+        Assert.Single(sketchpad.Items);
+
+        Guid second = sketchpad.AddLayer("B");
+        Stroke(5d);
+        Assert.True(sketchpad.RemoveLayer(second));
+        sketchpad.Undo();
+        Assert.Contains(sketchpad.Layers, layer => layer.Id == second);
+        Assert.Contains(sketchpad.Items, item => item.LayerId == second);
+    }
 }

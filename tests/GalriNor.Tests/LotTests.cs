@@ -234,4 +234,25 @@ public class LotTests
         button.Command.Execute(button.CommandParameter);
         Dispatcher.UIThread.RunJobs();
     }
+
+    /// <summary>
+    /// A boundary whose custom XDATA holds lot "7", a blank claimant and block "3" keeps the block
+    /// number and a blank claimant in the drawing analysis.
+    /// </summary>
+    [Fact]
+    public void BoundaryWithBlankClaimantKeepsItsBlockNumber()
+    {
+        var drawing = new GalriNor.App.CAD.Services.CadOpenDocument("Drawing1", 1, new CadImport.ClipboardService()).Engine;
+        var boundary = new ScPolyline(
+            [new ScPoint(0, 0, 0), new ScPoint(30, 0, 0), new ScPoint(30, 20, 0), new ScPoint(0, 20, 0)], CloudSync2.ParcelNormalizer.ChangedBoundaryLayer, isClosed: true);
+        boundary.SetXData(new GalriNor.App.CAD.Models.CadXData
+        {
+            ApplicationName = "SeltaNoCustomData",
+            Items = [GalriNor.App.CAD.Models.CadXDataItem.FromString("7"), GalriNor.App.CAD.Models.CadXDataItem.FromString(""), GalriNor.App.CAD.Models.CadXDataItem.FromString("3")]
+        });
+        drawing.AddEntityWithUndo(boundary);
+
+        var parcel = Assert.Single(new CadImport.DrawingAnalyzer().AnalyzeDrawing(drawing, []).Parcels);
+        Assert.Equal(("7", "", "3"), (parcel.LotNumber, parcel.Claimant, parcel.BlockNumber));
+    }
 }
