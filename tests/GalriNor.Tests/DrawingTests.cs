@@ -255,4 +255,46 @@ public class DrawingTests
         Assert.Contains(sketchpad.Layers, layer => layer.Id == second);
         Assert.Contains(sketchpad.Items, item => item.LayerId == second);
     }
+
+    /// <summary>
+    /// Mirrored about the X axis: an arc from 90 to 180 degrees runs from (0,-1) to (-1,0); a block
+    /// holding a line to (1,1) and an arc from 0 to 90 degrees gives a line to (1,-1) and an arc
+    /// from (0,-1) to (1,0).
+    /// </summary>
+    [Fact]
+    public void MirroredArcsAndBlocksLandOnTheirReflection()
+    {
+        (double X, double Y)[] Ends(ScArc arc) => arc.GetGripPoints().Where((grip, index) => index is 0 or 2)
+            .Select(grip => (Math.Round(grip.WorldPoint.PreciseX, 4), Math.Round(grip.WorldPoint.PreciseY, 4))).Order().ToArray();
+        ScPoint origin = new(0d, 0d), xAxis = new(1d, 0d);
+        var arc = new ScArc(origin, 1f, 90f, 90f, "0", "WHITE", "CONTINUOUS", -1f);
+        arc.Mirror(origin, xAxis);
+        Assert.Equal([(-1d, 0d), (0d, -1d)], Ends(arc));
+
+        var definition = new ScBlockDefinition("B", origin, [new ScLine(origin, new ScPoint(1d, 1d), "0", "WHITE", "CONTINUOUS"), new ScArc(origin, 1f, 0f, 90f, "0", "WHITE", "CONTINUOUS", -1f)]);
+        var block = new ScBlockReference(definition, origin, 1f, 0f, "0", "WHITE", "CONTINUOUS");
+        block.Mirror(origin, xAxis);
+        var flattened = block.GetFlattenedEntities();
+        var line = Assert.IsType<ScLine>(flattened[0]);
+        Assert.Equal((1d, -1d), (Math.Round(line.End.PreciseX, 4), Math.Round(line.End.PreciseY, 4)));
+        Assert.Equal([(0d, -1d), (1d, 0d)], Ends(Assert.IsType<ScArc>(flattened[1])));
+    }
+
+    /// <summary>
+    /// CHAMFER T N, then T and a bare answer at the prompt showing No trim keeps no trim.
+    /// </summary>
+    [Fact]
+    public void ChamferTrimPromptKeepsTheShownSettingOnABareAnswer()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        var chamfer = new GalriNor.App.CAD.Commands.ChamferCommand(document.Engine, document.CommandLine);
+        chamfer.Start2();
+        foreach (string text in new[] { StringTable.TrimOption(), StringTable.NoTrimOption(), StringTable.TrimOption(), "" })
+        {
+            chamfer.HandleTextInput(text);
+        }
+
+        Assert.Equal(2, document.CommandLine.History.Count(line => line == StringTable.NoTrimEnabled()));
+        Assert.DoesNotContain(StringTable.TrimEnabled(), document.CommandLine.History);
+    }
 }
