@@ -196,13 +196,13 @@ public sealed class GnssNetworkDiagramControl : Control
         var nodes = Nodes ?? Array.Empty<GnssNetworkDiagramNode>();
         var edges = Edges ?? Array.Empty<GnssNetworkDiagramEdge>();
         // A 16 px margin is kept around the frame, grid and legend.
-        var diagramBounds = Bounds.Deflate(new Thickness(16));
+        var diagramBounds = new Rect(Bounds.Size).Deflate(new Thickness(16));
 
         // Below 20 px of usable space, or with no stations, only the empty-state text is drawn,
         // and the hit maps keep their previous contents.
         if (diagramBounds.Width <= 20 || diagramBounds.Height <= 20 || nodes.Count == 0)
         {
-            DrawCentered(context, EmptyText, Bounds, MutedTextBrush);
+            DrawCentered(context, EmptyText, new Rect(Bounds.Size), MutedTextBrush);
             return;
         }
 

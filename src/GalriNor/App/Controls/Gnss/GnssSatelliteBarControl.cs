@@ -100,7 +100,7 @@ public sealed class GnssSatelliteBarControl : Control
     {
         base.Render(context);
 
-        var plot = Bounds.Deflate(new Thickness(12, 10, 12, 22));
+        var plot = new Rect(Bounds.Size).Deflate(new Thickness(12, 10, 12, 22));
         if (plot.Width <= 8 || plot.Height <= 8) return;
 
         // Order matters: values and labels are matched by index, so both arrays must list

@@ -94,7 +94,7 @@ public sealed class GnssScatterPlotControl : Control {
     public override void Render(DrawingContext context) {
         base.Render(context);
         // The larger bottom margin leaves room for the "Y +" label drawn below the plot area.
-        Rect plotRect = Bounds.Deflate(new Thickness(10, 8, 10, 18));
+        Rect plotRect = new Rect(Bounds.Size).Deflate(new Thickness(10, 8, 10, 18));
         // Below 8 pixels in either direction nothing is drawn, not even the empty text.
         if (plotRect.Width <= 8 || plotRect.Height <= 8) {
             return;
