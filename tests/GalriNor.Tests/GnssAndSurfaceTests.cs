@@ -246,4 +246,30 @@ public class GnssAndSurfaceTests
         await editing.WaitAsync(TimeSpan.FromSeconds(10));
         window.Hide();
     }
+
+    /// <summary>
+    /// A section along a bent baseline over a plane rising 1 m per metre east: the bend vertex at
+    /// 20.5 m, which is not a multiple of the 2 m interval, is sampled with its elevation.
+    /// </summary>
+    [Fact]
+    public void PolylineSectionSamplesTheBendVertex()
+    {
+        var points = Enumerable.Range(0, 25).Select(n => new TinPoint(10 * (n % 5), 10 * (n / 5), 10 * (n % 5))).ToList();
+        TinSurface surface = new TinSurfaceService().BuildSurface(points, null, new TinGenerationOptions());
+
+        var profile = new CrossSectionService().BuildPolylineProfile(surface, [new TinPoint(5, 5, 0), new TinPoint(25.5, 5, 0), new TinPoint(25.5, 35, 0)], 2);
+
+        SectionPoint bend = Assert.Single(profile.Points, p => Math.Abs(p.Distance - 20.5) < 1e-9);
+        Assert.Equal(25.5, bend.Elevation, 6);
+    }
+
+    /// <summary>
+    /// A spot-height text "EL -2.35" converts to a point 2.35 below datum, not above it.
+    /// </summary>
+    [Fact]
+    public void LabelledNegativeElevationTextKeepsItsSign()
+    {
+        Assert.True(TextToPointsConversionService.TryParseElevation("EL -2.35", false, out double elevation));
+        Assert.Equal(-2.35, elevation, 9);
+    }
 }

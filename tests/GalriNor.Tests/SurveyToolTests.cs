@@ -189,6 +189,26 @@ public class SurveyToolTests
         Assert.Equal("1.5 1:1000 True False", shown[1]);
     }
 
+    /// <summary>
+    /// A GED boundary line with survey-sized coordinates imports with its vertices to the
+    /// millimetre.
+    /// </summary>
+    [Fact]
+    public void GedBoundaryImportKeepsCoordinatesToTheMillimetre()
+    {
+        using var home = new UserFolderScope();
+        string path = Path.Combine(home.Root, "boundary.ged");
+        File.WriteAllLines(path, ["bPlineWithWidth", "0", "1", "12", "p$512345.678$4321098.765", "p$512355.679$4321088.754", "-1"]);
+        var drawing = new CadImport.CadDrawing();
+
+        Assert.True(new global::App.Validation.GedImporter().ImportGedFile(drawing, path).Success);
+
+        var vertices = drawing.Entities.OfType<GalriNor.App.CAD.Entities.ScPolyline>().Single().Vertices;
+        Assert.Equal(512345.678, vertices[0].PreciseX, 6);
+        Assert.Equal(4321098.765, vertices[0].PreciseY, 6);
+        Assert.Equal(4321088.754, vertices[1].PreciseY, 6);
+    }
+
     private static TraverseEditorRowSnapshot Leg(string azimuth, string distance) => new("", "", azimuth, distance, "", "");
 
     private static Task Handler(MainWindowViewModel viewModel, string name, Type[] parameters, params object?[] arguments) =>
