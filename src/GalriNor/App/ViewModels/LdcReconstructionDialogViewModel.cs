@@ -499,7 +499,7 @@ public sealed class LdcReconstructionDialogViewModel : ViewModelBase
     {
         // Tries invariant culture first, then the current culture. Text that fails both is
         // returned unchanged, so a bad entry is kept rather than blanked.
-        return double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double parsed) || double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed)
+        return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) || double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed)
             ? FormatLdcCoordinate(parsed)
             : value ?? string.Empty;
     }
