@@ -175,6 +175,31 @@ public class LotTests
         Assert.Equal(250d, 30 * cut.End.PreciseY, 3);
     }
 
+    /// <summary>
+    /// Lot 1's number is changed to 1A in the import-file dialog and lot 2 is then picked in the
+    /// record list: the edit is kept on lot 1 and lot 2 stays as it was.
+    /// </summary>
+    [AvaloniaFact]
+    public void ImportFileEditStaysOnItsRecordWhenAnotherIsPicked()
+    {
+        using var home = new UserFolderScope();
+        var dialog = new ImportFileDialogViewModel();
+        typeof(ImportFileDialogViewModel).GetMethod("SetLotRecords", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(dialog, [new[] { ImportedLot("1"), ImportedLot("2") }]);
+
+        dialog.OcrLotNumber = "1A";
+        dialog.SelectedOcrRecord = dialog.OcrRecords[1];
+
+        Assert.Equal(["1A", "2"], dialog.LotRecords.Select(record => record.LotNumber));
+        Assert.Equal("2", dialog.OcrLotNumber);
+    }
+
+    private static GalriNor.App.Models.Parcel.ImportFileLotRecord ImportedLot(string lotNumber) => new()
+    {
+        LotNumber = lotNumber,
+        Coordinates = [new() { CornerNumber = 1, Northing = 0, Easting = 0 }, new() { CornerNumber = 2, Northing = 0, Easting = 10 }, new() { CornerNumber = 3, Northing = 10, Easting = 10 }],
+    };
+
     private static async Task MakeLots(MainWindowViewModel vm)
     {
         foreach (var (left, right) in new[] { (0d, 30d), (30d, 60d), (60d, 75d) })

@@ -209,6 +209,31 @@ public class SurveyToolTests
         Assert.Equal(4321088.754, vertices[1].PreciseY, 6);
     }
 
+    /// <summary>
+    /// A stake-point CSV whose rows carry an elevation in a fourth column, mapped as the
+    /// elevation column, previews both rows as valid.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task StakePointPreviewAcceptsRowsWithAnElevationColumn()
+    {
+        using var home = new UserFolderScope();
+        string csv = Path.Combine(home.Root, "stakes.csv");
+        File.WriteAllLines(csv, ["1,1000.5,2000.25,12.3", "2,1010,2010,12.8"]);
+        var viewModel = new MainWindowViewModel();
+        string? status = null;
+        viewModel.ShowImportStakePointsDialogAsync = dialog =>
+        {
+            (dialog.CsvFilePath, dialog.ElevationColumn) = (csv, "4");
+            dialog.OpenPreviewCommand.Execute(null);
+            status = dialog.PreviewStatus;
+            return Task.FromResult<ImportStakePointsDialogResult>(null!);
+        };
+
+        await Handler(viewModel, "ImportStakePointsAsync", Type.EmptyTypes);
+
+        Assert.Equal("Showing 2 preview rows. Valid: 2. Invalid: 0.", status);
+    }
+
     private static TraverseEditorRowSnapshot Leg(string azimuth, string distance) => new("", "", azimuth, distance, "", "");
 
     private static Task Handler(MainWindowViewModel viewModel, string name, Type[] parameters, params object?[] arguments) =>
