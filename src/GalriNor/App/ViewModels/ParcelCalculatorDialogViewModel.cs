@@ -294,6 +294,7 @@ public sealed class ParcelCalculatorDialogViewModel : ViewModelBase
     /// </summary>
     private void Calculate()
     {
+        result = null;
         try
         {
             // Formula text bypasses the mode choice and the positive-number check; the evaluated
@@ -410,12 +411,9 @@ public sealed class ParcelCalculatorDialogViewModel : ViewModelBase
     /// </summary>
     private void UseResult()
     {
-        // With no stored result, one calculation is tried first; result is never cleared, so after
-        // any success an older result is reused without recalculating.
-        if (result == null)
-        {
-            Calculate();
-        }
+        // The result is always recalculated from the current inputs; a failed calculation
+        // leaves no stored result.
+        Calculate();
 
         if (result == null)
         {
