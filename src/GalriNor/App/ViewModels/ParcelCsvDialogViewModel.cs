@@ -19,8 +19,7 @@ public sealed class ParcelCsvDialogViewModel : ViewModelBase
     private readonly ICommand createCommand;
     private readonly ICommand cancelCommand;
     /// <summary>
-    /// When false, creation needs only a non-empty path, and the existence check happens at click
-    /// time in CreateNew.
+    /// When false, creation needs only a non-empty path, and CreateNew makes no existence check.
     /// </summary>
     private bool requireExistingCsvFileForCreate;
 
@@ -133,9 +132,8 @@ public sealed class ParcelCsvDialogViewModel : ViewModelBase
             return;
         }
 
-        // An existing file is required here whatever RequireExistingCsvFileForCreate says, so a
-        // path to a new file never closes the dialog.
-        if (!File.Exists(filePath))
+        // An existing file is required here only when RequireExistingCsvFileForCreate is true.
+        if (RequireExistingCsvFileForCreate && !File.Exists(filePath))
         {
             StatusText = "選択したcsvファイルが見つかりません。";
             return;
