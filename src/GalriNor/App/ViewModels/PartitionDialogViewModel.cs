@@ -88,7 +88,7 @@ public sealed class PartitionDialogViewModel : ViewModelBase
         selectedComplexDirection = lastSingleDirection ? PartitionComplexDirection.SingleDirection : PartitionComplexDirection.Perpendicular;
         selectedComplexMethod = lastComplexByArea ? PartitionComplexMethod.ByArea : PartitionComplexMethod.ByPortions;
         distributeRemainder = lastDistributeRemainder;
-        ApplyCommand = new RelayCommand(_ => Close(PartitionDialogAction.CorrectiveAreaApplied));
+        ApplyCommand = new RelayCommand(_ => Close(PartitionDialogAction.OptionsApplied));
         PickBoundaryCommand = new RelayCommand(_ => Close(PartitionDialogAction.CorrectiveAreaApplied));
         RefreshSelectionCommand = new RelayCommand(_ => PickBoundary());
         CalculatorCommand = new AsyncRelayCommand(_ => OpenCalculatorAsync());
