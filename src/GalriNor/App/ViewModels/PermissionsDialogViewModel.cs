@@ -27,8 +27,8 @@ namespace GalriNor.App.ViewModels
                 Permissions.Add(new PermissionRowViewModel(this, kind, title, description, icon));
             }
 
-            // Continue can execute only while every required permission is granted.
-            ContinueCommand = new RelayCommand(_ => requestClose?.Invoke(), _ => CanContinue);
+            // Continue can always execute; its wording changes when required permissions are missing.
+            ContinueCommand = new RelayCommand(_ => requestClose?.Invoke(), _ => true);
             // Reads the granted state once so rows and the Continue button start correct.
             RefreshState();
         }
