@@ -908,6 +908,7 @@ public sealed class PlotDialogViewModel : ViewModelBase
 
         // Selecting the new setup runs the setter, which applies its paper, orientation, scale and
         // table.
+        _selectedPageSetup = string.Empty;
         SelectedPageSetup = pageSetup.Name;
     }
 
