@@ -70,9 +70,10 @@ public sealed class PlotLineweightEditorViewModel : ViewModelBase
 
     private void AddCustomLineweight()
     {
-        // Text is parsed with the invariant culture and does not strip a trailing "mm", so "1.00
-        // mm" fails and only bare numbers like "0.35" are added.
-        if (!double.TryParse(CustomLineweightText, NumberStyles.Float, CultureInfo.InvariantCulture, out double requested) || requested < 0d)
+        // Text is parsed with the invariant culture after a trailing "mm" is stripped, so both
+        // "1.00 mm" and bare numbers like "0.35" are added.
+        double requested = ParseLineweight(CustomLineweightText ?? string.Empty);
+        if (requested < 0d)
         {
             return;
         }
