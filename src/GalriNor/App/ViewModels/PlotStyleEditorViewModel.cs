@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -164,7 +165,7 @@ namespace GalriNor.App.ViewModels
             {
                 // Each width is shown with two decimals, e.g. 0.25 becomes "0.25 mm" and 1 becomes
                 // "1.00 mm".
-                Lineweights.Add(lw.ToString("0.00") + " mm");
+                Lineweights.Add(lw.ToString("0.00", CultureInfo.InvariantCulture) + " mm");
             }
         }
 
