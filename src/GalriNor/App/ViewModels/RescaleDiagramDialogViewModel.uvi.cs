@@ -81,10 +81,10 @@ public sealed class RescaleDiagramDialogViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// A source layer name applies only to mode 0. The validation below requires it only in that
+    /// A source layer name applies only to mode 2. The validation below requires it only in that
     /// mode.
     /// </summary>
-    public bool IsSourceLayerEnabled => SourceModeIndex == 0;
+    public bool IsSourceLayerEnabled => SourceModeIndex == 2;
 
     public string RescaleFactor
     {
@@ -199,7 +199,7 @@ public sealed class RescaleDiagramDialogViewModel : ViewModelBase
             return false;
         }
 
-        if (SourceModeIndex == 0 && string.IsNullOrWhiteSpace(SourceLayerName))
+        if (SourceModeIndex == 2 && string.IsNullOrWhiteSpace(SourceLayerName))
         {
             error = StringTable.Epl();
             return false;
