@@ -170,9 +170,11 @@ namespace GalriNor.App.ViewModels
                 return;
             }
 
-            // The text is read with the invariant culture, so only a dot works as the decimal
-            // separator. Zero and negative values are refused along with non-numbers.
-            if (!double.TryParse(ScaleText, NumberStyles.Float, CultureInfo.InvariantCulture, out double targetScale) || targetScale <= 0d)
+            // The text is read with the invariant culture after a trailing x is dropped and a comma
+            // is turned into a dot, so both work as the decimal separator. Zero and negative values
+            // are refused along with non-numbers.
+            string normalizedScale = ScaleText.Trim().TrimEnd('X', 'x').Trim().Replace(',', '.');
+            if (!double.TryParse(normalizedScale, NumberStyles.Float, CultureInfo.InvariantCulture, out double targetScale) || targetScale <= 0d)
             {
                 await showInfoDialog("Hatalı ölçek", "Sayısal bir ölçek değeri girin.");
                 return;
