@@ -54,9 +54,9 @@ public sealed class SettingOutReportDialogViewModel : ViewModelBase
         AutomaticTraverseCount = automaticTraverseCount;
         SelectedTraverseCount = selectedTraverseCount;
         SetAlongBoundaryStationCount = setAlongBoundaryStationCount;
-        // The status message depends only on the automatic traverse count and the boundary station
-        // count; the selected traverse count does not affect it.
-        _statusMessage = BuildStatusMessage(automaticTraverseCount, setAlongBoundaryStationCount);
+        // The status message depends only on the selected traverse count and the boundary station
+        // count; the automatic traverse count does not affect it.
+        _statusMessage = BuildStatusMessage(selectedTraverseCount, setAlongBoundaryStationCount);
         BrowseReportCommand = new AsyncRelayCommand(InvokeBrowseReportAsync);
         BrowseFieldNotesCommand = new AsyncRelayCommand(InvokeBrowseFieldNotesAsync);
         // Export is enabled only while both paths are non-blank; the path setters below refresh
