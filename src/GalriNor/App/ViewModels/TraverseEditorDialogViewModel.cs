@@ -561,16 +561,18 @@ public sealed class TraverseEditorDialogViewModel : ViewModelBase
         // The adjusted azimuths and distances are written into the rows with recalculation
         // suspended. Otherwise the row setters would trigger RecalculateGeneratedNeighbors, which
         // would overwrite the adjusted coordinates.
+        var legRows = Rows.Where(row => TryParseAngle(row.Azimuth, out _) &&
+            double.TryParse(row.Distance, NumberStyles.Float, CultureInfo.InvariantCulture, out _)).ToList();
         suspendRecalculation = true;
         try
         {
             for (var i = 0; i < points.Count; i++)
             {
-                Rows[i].Azimuth = FormatAngle(points[i].Azimuth);
-                Rows[i].Distance = points[i].Distance.ToString(EncodingSettings.CoordinateFormat, CultureInfo.InvariantCulture);
+                legRows[i].Azimuth = FormatAngle(points[i].Azimuth);
+                legRows[i].Distance = points[i].Distance.ToString(EncodingSettings.CoordinateFormat, CultureInfo.InvariantCulture);
             }
 
-            BuildAdjustedPoints(startingNorthing, startingEasting, points.Count);
+            BuildAdjustedPoints(startingNorthing, startingEasting, Rows.Count);
         }
         finally
         {
@@ -661,8 +663,8 @@ public sealed class TraverseEditorDialogViewModel : ViewModelBase
             var deltaEasting = points[i].Distance * Math.Sin(azimuthRadians);
             var northingAdjustment = absoluteNorthing <= 0 ? 0 : errorNorthing * Math.Abs(deltaNorthing) / absoluteNorthing;
             var eastingAdjustment = absoluteEasting <= 0 ? 0 : errorEasting * Math.Abs(deltaEasting) / absoluteEasting;
-            var adjustedNorthing = deltaNorthing - (Math.Sign(deltaNorthing) * northingAdjustment);
-            var adjustedEasting = deltaEasting - (Math.Sign(deltaEasting) * eastingAdjustment);
+            var adjustedNorthing = deltaNorthing - northingAdjustment;
+            var adjustedEasting = deltaEasting - eastingAdjustment;
             points[i].Distance = Math.Sqrt(Math.Pow(adjustedNorthing, 2) + Math.Pow(adjustedEasting, 2));
             points[i].Azimuth = (Math.Atan2(adjustedEasting, adjustedNorthing) * 180d / Math.PI + 360d) % 360d;
         }
