@@ -403,7 +403,7 @@ public sealed class VolumeManagerDialogViewModel : ViewModelBase
                 {
                     Overlay = item.Key,
                     Method = VolumeManagerService.GetMethodName(method),
-                    Cut = (-item.Value.Cut).ToString(VolumeAreaFormat, CultureInfo.InvariantCulture),
+                    Cut = item.Value.Cut.ToString(VolumeAreaFormat, CultureInfo.InvariantCulture),
                     Fill = item.Value.Fill.ToString(VolumeAreaFormat, CultureInfo.InvariantCulture),
                     Net = VolumeManagerService.FormatSignedVolume(item.Value.Net)
                 });
