@@ -119,7 +119,7 @@ public sealed class XDataListViewModel : ViewModelBase
         var applicationName = string.IsNullOrWhiteSpace(result.ApplicationName) ? "<none>" : result.ApplicationName;
         // This Contains call is an extension method on the collection; ShowEntityData passes
         // whatever GetRegisteredApplications returns, which is typed as nullable.
-        var objectMatchesApplication = registeredApplications.Contains(applicationName, StringComparer.OrdinalIgnoreCase);
+        var objectMatchesApplication = registeredApplications?.Contains(applicationName, StringComparer.OrdinalIgnoreCase) == true;
         var builder = new StringBuilder();
         builder.AppendLine($"Selected object: {GetEntityTypeName(entity)}");
         builder.AppendLine($"Layer: {entity.LayerName}");
