@@ -1241,8 +1241,8 @@ public partial class GnssNetworkDialog : UserControl
     }
 
     /// <summary>
-    /// The same single-column placement is applied whatever the flag says. BaselineBorder and
-    /// ExportBorder share row 4.
+    /// The same single-column placement is applied whatever the flag says. BaselineBorder takes
+    /// row 4 and ExportBorder row 5.
     /// </summary>
     private void ApplyAndroidResponsiveWidths(bool isAndroid)
     {
@@ -1251,7 +1251,7 @@ public partial class GnssNetworkDialog : UserControl
         SetGridPosition(RinexBorder, 2, 0, 1, 1);
         SetGridPosition(ImportBorder, 3, 0, 1, 1);
         SetGridPosition(BaselineBorder, 4, 0, 1, 1);
-        SetGridPosition(ExportBorder, 4, 0, 1, 1);
+        SetGridPosition(ExportBorder, 5, 0, 1, 1);
     }
 
     private static void SetGridPosition(Control control, int row, int column, int rowSpan, int columnSpan)
