@@ -53,7 +53,7 @@ public partial class MainView : UserControl
         // treated as a submit key.
         if (e.Key == Key.Enter || (e.Key == Key.Space && (ViewModel?.CommandManager.ShouldSubmitCommandLineOnSpace ?? true)))
         {
-            if (sender is TextBox textBox)
+            if (sender is TextBox textBox && ViewModel != null)
             {
                 // The box text is copied into the command line before executing, so the command
                 // sees what was typed here; a null Text becomes an empty string.
