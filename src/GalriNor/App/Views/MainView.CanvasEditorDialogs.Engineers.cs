@@ -35,9 +35,10 @@ public partial class MainView
             // out-of-date message.
             viewModel.InputErrorText = null;
             viewModel.SelectedAction = SeltaNoDialogAction.None;
-            // The same dialog instance is reopened each round, so the fields the user typed are
-            // kept after a failed validation.
+            // The dialog is bound to the same view model each round, so the fields the user typed
+            // are kept after a failed validation.
             await dialog.ShowDialog<object?>(owner);
+            dialog = new GeodeticEngineerInfoDialog { DataContext = viewModel };
             if (viewModel.SelectedAction == SeltaNoDialogAction.Ok &&
                 viewModel.Validate())
             {
@@ -77,6 +78,7 @@ public partial class MainView
             viewModel.InputErrorText = null;
             viewModel.SelectedAction = SeltaNoDialogAction.None;
             await dialog.ShowDialog<object?>(owner);
+            dialog = new GeodeticEngineerInfoDialog { DataContext = viewModel };
             if (viewModel.SelectedAction == SeltaNoDialogAction.Ok &&
                 viewModel.Validate())
             {
@@ -114,6 +116,7 @@ public partial class MainView
             viewModel.InputErrorText = null;
             viewModel.SelectedAction = SeltaNoDialogAction.None;
             await dialog.ShowDialog<object?>(owner);
+            dialog = new ApprovingSignatoryDialog { DataContext = viewModel };
             if (viewModel.SelectedAction == SeltaNoDialogAction.Ok &&
                 viewModel.Validate())
             {
@@ -150,6 +153,7 @@ public partial class MainView
             viewModel.InputErrorText = null;
             viewModel.SelectedAction = SeltaNoDialogAction.None;
             await dialog.ShowDialog<object?>(owner);
+            dialog = new ApprovingSignatoryDialog { DataContext = viewModel };
             if (viewModel.SelectedAction == SeltaNoDialogAction.Ok &&
                 viewModel.Validate())
             {
@@ -210,6 +214,7 @@ public partial class MainView
             viewModel.InputErrorText = null;
             viewModel.SelectedAction = SeltaNoDialogAction.None;
             await dialog.ShowDialog<object?>(owner);
+            dialog = new DarSignatoryDialog { DataContext = viewModel };
             // The record is built only when the action is Ok; any other action yields null.
             var result = viewModel.SelectedAction == SeltaNoDialogAction.Ok
                 ? viewModel.CreateRecord()
