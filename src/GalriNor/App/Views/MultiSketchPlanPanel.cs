@@ -87,7 +87,7 @@ public sealed class MultiSketchPlanPanel : UserControl
             {
                 Radio("Legal Description", nameof(MultiSketchPlanDialogViewModel.LegalDescription), "SurveyType"),
                 Column(Radio("Dedication", nameof(MultiSketchPlanDialogViewModel.Dedication), "SurveyType"), 1),
-                Column(ValueTextBlock(nameof(MultiSketchPlanDialogViewModel.DedicationText)), 2),
+                Column(BoundTextBlock(nameof(MultiSketchPlanDialogViewModel.DedicationText)), 2),
                 Column(ComboBox(nameof(MultiSketchPlanDialogViewModel.HorizontalDatumOptions),
                         nameof(MultiSketchPlanDialogViewModel.HorizontalDatum), nameof(MultiSketchPlanDialogViewModel.CanEditSurvey), 110), 3)
             }
@@ -276,6 +276,13 @@ public sealed class MultiSketchPlanPanel : UserControl
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
             FontSize = 12
         };
+    }
+
+    private static TextBlock BoundTextBlock(string path)
+    {
+        var textBlock = ValueTextBlock(null);
+        textBlock.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(path));
+        return textBlock;
     }
 
     /// <summary>
