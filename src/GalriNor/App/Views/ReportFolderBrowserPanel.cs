@@ -51,7 +51,7 @@ public sealed class ReportFolderBrowserPanel : UserControl
         // list scrolls.
         var listHost = new Grid
         {
-            RowDefinitions = new RowDefinitions("34,Auto"),
+            RowDefinitions = new RowDefinitions("34,*"),
             MinHeight = 360
         };
         // Header and rows share BuildHeaderGrid's column widths "*,170,58,118"; changing one side
