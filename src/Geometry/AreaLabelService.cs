@@ -154,10 +154,10 @@ namespace Geometry;
                 // Story mode without parcel-number alignment offsets the label vertically
                 bool skipParcelAlignment = options.Mode == LabelAreaMode.XdStories && !options.AlignWithParcelNo;
 
-                // A parcel-number text takes precedence over the internal placement point: the
-                // label is offset from that text and turned to its rotation, so both read
-                // together.
-                if (TryFindParcelNoText(drawing, polyline, out var linkedParcelNoText))
+                // Unless story mode skips alignment, a parcel-number text takes precedence over the
+                // internal placement point: the label is offset from that text and turned to its
+                // rotation, so both read together.
+                if (!skipParcelAlignment && TryFindParcelNoText(drawing, polyline, out var linkedParcelNoText))
                 {
                     var text = this.CreateAreaText(drawing, OffsetFromText(linkedParcelNoText, options), area,
                         options with { RotationDegrees = linkedParcelNoText.RotationDegrees }, polyline);
