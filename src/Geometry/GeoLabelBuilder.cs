@@ -384,7 +384,7 @@ public sealed class GeoLabelBuilder
 
         longitude = Math.Atan2(dYKrasovsky, dXKrasovsky) * 180d / Math.PI;
         latitude = Math.Atan2(
-            dZKrasovsky + (esquaredKrassovsky * semiMinorAxisKrassovsky * Math.Pow(Math.Sin(arc), 3d)),
+            dZKrasovsky + ((esquaredKrassovsky / (1d - esquaredKrassovsky)) * semiMinorAxisKrassovsky * Math.Pow(Math.Sin(arc), 3d)),
             hypotenuse - (esquaredKrassovsky * semiMajorAxisKrassovsky * Math.Pow(Math.Cos(arc), 3d))) * 180d / Math.PI;
 
         // Rounding to 8 decimal places keeps about 1 mm of precision, which is finer than the
