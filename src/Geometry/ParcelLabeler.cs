@@ -31,7 +31,7 @@ public sealed class ParcelLabeler
                 string[] keys = [ScStandardCadLayerManager.ParcelLabels, "TxtLabel", StringTable.bVM(), StringTable.aKM()];
                 // The label-text callback runs once per parcel; "LOT 1", "LOT 2" and so on are
                 // only produced when no manual value is given and no matching key is found.
-                return ResolveBlockParcelLabel(polyline, keys, manualValue ?? $"LOT {number++}")!;
+                return ResolveBlockParcelLabel(polyline, keys, manualValue) ?? $"LOT {number++}";
             },
             ScStandardCadLayerManager.ParcelLabels,
             LabelFactory.GetDefaultTextHeight(database),
