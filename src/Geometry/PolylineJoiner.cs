@@ -90,6 +90,7 @@ internal static class PolylineJoiner
                 pieces.Add(new ChainCandidate(polyline, new ArrayReadOnlyList<ScPoint>(polyline.Vertices.ToArray())));
         }
 
+        var joined = pieces.Select(piece => piece.Entity).ToList();
         if (pieces.Count < 2)
         {
             failure = StringTable.GetBoundaryTooFewSegments();
@@ -131,13 +132,13 @@ internal static class PolylineJoiner
 
         var template = primary ?? first.Entity;
         // Editing the primary in place keeps its identity in the drawing. Otherwise a new polyline
-        // copies the template's style and all candidates are removed.
+        // copies the template's style and all joined pieces are removed.
         if (primary is not null && drawing.Entities.Contains(primary))
         {
             primary.SetForeignXData(points);
             primary.SetClosed(isClosed);
             if (primary.IsClosed) EnsureClockwiseOrientation(primary);
-            foreach (var entity in candidates.Where(d => !ReferenceEquals(d, primary)).Distinct().ToList())
+            foreach (var entity in joined.Where(d => !ReferenceEquals(d, primary)).ToList())
                 drawing.RemoveEntity(entity);
 
             result = primary;
@@ -150,7 +151,7 @@ internal static class PolylineJoiner
             boundary.SetLineTypeScale(template.LineTypeScale);
             boundary.SetXData(template.XData);
             if (boundary.IsClosed) EnsureClockwiseOrientation(boundary);
-            foreach (var entity in candidates.Distinct().ToList()) drawing.RemoveEntity(entity);
+            foreach (var entity in joined) drawing.RemoveEntity(entity);
             drawing.AddEntityInternal(boundary);
             result = boundary;
         }
@@ -275,8 +276,8 @@ internal static class PolylineJoiner
 
         var count = polyline.SegmentCount;
         var ordered = new List<ScPoint>(1);
-        ordered.Add(polyline.Vertices[0]);
-        for (var i = polyline.Vertices.Count - 1; i >= 1; i--) ordered.Add(polyline.Vertices[i]);
+        if (isClosed) ordered.Add(polyline.Vertices[0]);
+        for (var i = polyline.Vertices.Count - 1; i >= (isClosed ? 1 : 0); i--) ordered.Add(polyline.Vertices[i]);
 
         // Widths are reordered only, but bulges also change sign, because traversing an arc
         // backwards flips its curvature direction.
