@@ -94,9 +94,20 @@ public sealed class SegmentLabeler2
                 continue;
             }
 
-            // Relinked labels are always moved to the segment midpoint with no side offset, even
-            // if they were first placed beside the segment.
-            label.SetInsertionPoint(TextInsertionAligner.Midpoint(segment.Start, segment.End));
+            // Relinked labels are moved to the segment midpoint, keeping the side offset of the
+            // bearing and distance labels that were first placed beside the segment.
+            var anchor = TextInsertionAligner.Midpoint(segment.Start, segment.End);
+            var detailMode = label.XData.Items.Where(item => item.IntegerValue.HasValue).Select(item => item.IntegerValue).ElementAtOrDefault(3);
+            if (detailMode == (int)ExportFormat.Shp)
+            {
+                anchor = CalculateOffsetPoint(anchor, segment.Start, segment.End, GetDrawingTextHeight(null));
+            }
+            else if (detailMode == (int)ExportFormat.Pdf)
+            {
+                anchor = CalculateOffsetPoint(anchor, segment.Start, segment.End, -GetDrawingTextHeight(null) * 1.2f);
+            }
+
+            label.SetInsertionPoint(anchor);
             label.SetRotationDegrees(GetSegmentAngle(segment.Start, segment.End));
             updated++;
         }
