@@ -291,8 +291,7 @@ public sealed class TrimExtendService
         // Only the picked segment is cut. The remaining vertices stay as they are.
         if (lower <= PreciseGeometryEpsilon)
         {
-            // Moves the segment's start vertex. SetPolylineVertex maps an index equal to the last
-            // vertex onto vertex 0.
+            // Moves the segment's start vertex, which is vertex index.
             SetPolylineVertex(polyline, segmentIndex, Lerp(segmentStart, segmentEnd, upper));
             return TrimExtendResult.Succeed("TRIM POLYLINE");
         }
@@ -857,17 +856,10 @@ public sealed class TrimExtendService
     }
 
     /// <summary>
-    /// When index is the last vertex, vertex 0 is written in its place. Otherwise the vertex at
-    /// index is written.
+    /// The vertex at index is written, including the last vertex of a closed polyline.
     /// </summary>
     private static void SetPolylineVertex(ScPolyline polyline, int index, ScPoint point)
     {
-        if (index == polyline.Vertices.Count - 1)
-        {
-            polyline.SetVertex(0, point);
-            return;
-        }
-
         polyline.SetVertex(index, point);
     }
 
