@@ -216,8 +216,8 @@ public sealed class ParcelSurveyService : ParcelEntityConverter
     {
         var rows = items.ToList();
         var totalArea = rows.Sum(item => item.Area);
-        // The same total is printed twice, rounded to whole units and with four decimals.
-        return $"{rows.Count} selected | {Math.Round(totalArea, 0).ToString("0", CultureInfo.InvariantCulture)} m2 | {totalArea.ToString("0.0000", CultureInfo.InvariantCulture)} ha";
+        // The total is printed in square metres rounded to whole units and in hectares with four decimals.
+        return $"{rows.Count} selected | {Math.Round(totalArea, 0).ToString("0", CultureInfo.InvariantCulture)} m2 | {(totalArea / 10000).ToString("0.0000", CultureInfo.InvariantCulture)} ha";
     }
 
     public IReadOnlyList<ParcelRecord> SearchParcels(IEnumerable<ScEntity> entities, string searchText)
@@ -605,11 +605,12 @@ public sealed class ParcelSurveyService : ParcelEntityConverter
         }
 
         /// <summary>
-        /// Assigns the snapshot's collections by reference onto the live object that other code
+        /// Assigns a fresh copy of the snapshot's collections onto the live object that other code
         /// holds, instead of swapping the object itself.
         /// </summary>
         private static void CopyInto(CadNodSidecarData target, CadNodSidecarData source)
         {
+            source = Clone(source);
             target.ApplicationName = source.ApplicationName;
             target.Dictionaries = source.Dictionaries;
             target.KeyValueData = source.KeyValueData;
