@@ -86,6 +86,7 @@ public sealed partial class BearingMath
         if (closePolygon && vertices.Count > 2 && closureError <= 0.001)
         {
             vertices.RemoveAt(vertices.Count - 1);
+            records[records.Count - 1] = records[records.Count - 1] with { ToCorner = 1 };
             closureError = 0;
         }
 
@@ -280,7 +281,7 @@ public sealed partial class BearingMath
     /// The degree, minute and second markers are optional, so digits can run together. N453015E
     /// splits into 45°30'15" only because each group stops at its digit limit.
     /// </summary>
-    [GeneratedRegex(@"^(?<ns>[NS])(?<deg>\d{1,3})(?:D|°)?(?:(?<min>\d{1,2})(?:'|M)?)?(?:(?<sec>\d{1,2})(?:\""|S)?)?(?<ew>[EW])$")]
+    [GeneratedRegex(@"^(?<ns>[NS])(?<deg>0?\d{1,2})(?:D|°)?(?:(?<min>\d{1,2})(?:'|M)?)?(?:(?<sec>\d{1,2})(?:\""|S)?)?(?<ew>[EW])$")]
     private static partial Regex QuadrantRegex();
 
     [GeneratedRegex(@"^(?<ns>[NS])(?<deg>\d{1,3})\.(?<min>\d{2})(?<sec>\d{2})?(?<ew>[EW])$")]
