@@ -100,8 +100,8 @@ public sealed partial class BoundaryFileReader
             return false;
         }
 
-        // The coordinates are narrowed to float here, so large grid values lose precision.
-        point = new ScPoint((float)x, (float)y, 0);
+        // The coordinates are passed at full double precision.
+        point = new ScPoint(x, y, 0);
         return true;
     }
 
