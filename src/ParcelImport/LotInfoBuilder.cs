@@ -312,8 +312,8 @@ public sealed class LotInfoBuilder
 
         var lotInfoStrings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            [SeltaNoDefinitionsKeys.SchemaVersion] = SeltaNoDefinitionsKeys.LotInfo,
-            [SeltaNoDefinitionsKeys.SchemaVersionCamel] = SeltaNoDefinitionsKeys.LotInfo,
+            [SeltaNoDefinitionsKeys.SchemaVersion] = SeltaNoDefinitionsKeys.SchemaVersionValue,
+            [SeltaNoDefinitionsKeys.SchemaVersionCamel] = SeltaNoDefinitionsKeys.SchemaVersionValue,
             [SeltaNoDefinitionsKeys.LayerName] = metadata.LayerName,
             [SeltaNoDefinitionsKeys.ParcelLayer] = metadata.LayerName,
             [SeltaNoDefinitionsKeys.LotNumber] = metadata.LotNumber,
