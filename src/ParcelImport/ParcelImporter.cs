@@ -445,12 +445,15 @@ public sealed class LotRecordBuilder
 	private static bool TryParseMeasurement(string? text, out double value)
 	{
 		// The local thousands separator is removed first, then parsing tries the invariant culture
-		// and falls back to the current culture, so a comma decimal mark can still be read.
+		// and falls back to the current culture, so a comma decimal mark can still be read, and last
+		// to the invariant culture with digit grouping.
 		string normalized = (text ?? string.Empty).Trim().Replace(StringTable.LocalThousandsSeparator(),
 			string.Empty);
 		return double.TryParse(normalized,
-				NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) ||
+				NumberStyles.Float, CultureInfo.InvariantCulture, out value) ||
 		       double.TryParse(normalized,
-			       NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value);
+			       NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value) ||
+		       double.TryParse(normalized,
+			       NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
 	}
 }
