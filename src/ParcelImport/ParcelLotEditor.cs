@@ -157,23 +157,27 @@ public sealed class ParcelLotEditor
                     continue;
                 }
             }
+            // The first two strings are the old lot number and claimant and are dropped. The
+            // counter counts blank strings too, so a blank claimant is dropped like any other.
+            if (item.Code == 1000 && stringsToSkip > 0)
+            {
+                stringsToSkip--;
+                continue;
+            }
             if (item.Code == 1000 && !string.IsNullOrWhiteSpace(item.StringValue))
             {
                 string text = item.StringValue.Trim();
-                // The first two non-blank strings are the old lot number and claimant and are
-                // dropped. The counter counts blank strings too, so a blank claimant lets one
-                // later string be dropped in its place.
-                if (stringsToSkip > 0)
+                // The old prefixed block string is dropped, because WriteLotXData writes it fresh.
+                if (text.StartsWith(StringTable.CachedText12326(), StringComparison.OrdinalIgnoreCase))
                 {
-                    stringsToSkip--;
                     continue;
                 }
 
-                // Items with these prefixes are dropped, not kept, so only the items written in
-                // WriteLotXData sit at the front and untagged data from other tools is carried
-                // over after them.
+                // Items with these prefixes belong to other features and are kept, carried over
+                // after the items written in WriteLotXData, like untagged data from other tools.
                 if (text.StartsWith(CadXDataSettings.XDataTreeOrderPrefix, StringComparison.OrdinalIgnoreCase) || text.StartsWith(CadXDataSettings.XDataTreeOrderPrefixAlt, StringComparison.OrdinalIgnoreCase) || text.StartsWith(PlanoBatchRules.XDataTextLinkLinePrefix, StringComparison.OrdinalIgnoreCase) || text.StartsWith(LandCommentRules.XDataCommentPhysicalPrefix, StringComparison.OrdinalIgnoreCase) || text.StartsWith(LandCommentRules.XDataCommentDisplayPrefix, StringComparison.OrdinalIgnoreCase))
                 {
+                    kept.Add(item.Clone());
                     continue;
                 }
             }
@@ -527,16 +531,16 @@ public sealed class ParcelLotEditor
         }
 
         /// <summary>
-        /// The snapshot's collections are attached by reference, not copied. Later edits to the
-        /// target then also change the stored snapshot, so an undo after a redo may not see the
-        /// original values.
+        /// The snapshot is copied before its collections are attached, so later edits to the
+        /// target do not change the stored snapshot.
         /// </summary>
         private static void RestoreNodData(CadNodSidecarData target, CadNodSidecarData source)
         {
-            target.ApplicationName = source.ApplicationName;
-            target.Dictionaries = source.Dictionaries;
-            target.KeyValueData = source.KeyValueData;
-            target.SeltaNoData = source.SeltaNoData;
+            CadNodSidecarData copy = CloneNodData(source);
+            target.ApplicationName = copy.ApplicationName;
+            target.Dictionaries = copy.Dictionaries;
+            target.KeyValueData = copy.KeyValueData;
+            target.SeltaNoData = copy.SeltaNoData;
         }
     }
 }
