@@ -77,7 +77,13 @@ public sealed class ParcelPartitioner
         {
             if (options.OffsetMode == PartitionOffsetMode.Area && options.TargetArea > 0)
             {
-                return CutByOffset(polygon, options.TargetArea, options.ComplexDirection, out message);
+                var areaLots = CutByAreas(polygon.Vertices, [options.TargetArea], GetCutDirection(polygon, options.ComplexDirection), out message);
+                if (areaLots.Count > 0)
+                {
+                    message = $"{StringTable.bKQ()}{areaLots.Count}{StringTable.cLn()}";
+                }
+
+                return areaLots;
             }
 
             message = StringTable.cLm();
