@@ -111,7 +111,7 @@ public sealed class AdjoiningLineCleaner
 
         foreach (var earlyLine in redEarlyLines)
         {
-            if (!IsPolylineCoveredByPolylines(earlyLine, redRoads, options.Tolerance, options.FullOverlayRatio))
+            if (!IsPolylineCoveredByPolylines(earlyLine, redRoads.Where(road => !ReferenceEquals(road, earlyLine)).ToList(), options.Tolerance, options.FullOverlayRatio))
             {
                 continue;
             }
