@@ -38,6 +38,7 @@ public sealed class RecentFileList
 
         // Any earlier entry for the same file is removed first so it moves to the front instead of
         // appearing twice.
+        _settings.RecentFiles ??= new List<string>();
         _settings.RecentFiles.RemoveAll(existing => PathsEqual(existing, normalized));
         _settings.RecentFiles.Insert(0, normalized);
         // Trims to MaxRecentFiles and drops invalid entries; saving is left to the next line so it
@@ -53,13 +54,13 @@ public sealed class RecentFileList
             return;
         }
 
-        _settings.RecentFiles.RemoveAll(existing => PathsEqual(existing, path));
+        _settings.RecentFiles?.RemoveAll(existing => PathsEqual(existing, path));
         _settingsService.Save(_settings);
     }
 
     public void ClearRecentFiles()
     {
-        _settings.RecentFiles.Clear();
+        _settings.RecentFiles?.Clear();
         _settingsService.Save(_settings);
     }
 
