@@ -665,9 +665,9 @@ namespace Platform
                 orderedAccessPoints[eastWestCorrectionPoint].Altitude = baseline;
                 jacobian[0, 0] = (loopEAtEw - residual[0]) / DerivativeStep;
                 jacobian[1, 0] = (loopNAtEw - residual[1]) / DerivativeStep;
-                // Row 2 rebuilds the perturbed area error. If the baseline error was zeroed above,
-                // this derivative also absorbs the hidden baseline error.
-                jacobian[2, 0] = (loopAAtEw - desiredArea - residual[2]) / DerivativeStep;
+                // Row 2 differences the area itself, so a baseline error zeroed above does not
+                // enter this derivative.
+                jacobian[2, 0] = (loopAAtEw - loopArea) / DerivativeStep;
 
                 var baseNs = orderedAccessPoints[northSouthCorrectionPoint].Altitude;
 
@@ -687,7 +687,7 @@ namespace Platform
                 orderedAccessPoints[northSouthCorrectionPoint].Altitude = baseNs;
                 jacobian[0, 1] = (loopEAtNs - residual[0]) / DerivativeStep;
                 jacobian[1, 1] = (loopNAtNs - residual[1]) / DerivativeStep;
-                jacobian[2, 1] = (loopAAtNs - desiredArea - residual[2]) / DerivativeStep;
+                jacobian[2, 1] = (loopAAtNs - loopArea) / DerivativeStep;
 
                 var baseLongitude = orderedAccessPoints[areaOppositeCorrectionPoint].LongitudeRadians;
 
@@ -707,7 +707,7 @@ namespace Platform
                 orderedAccessPoints[areaOppositeCorrectionPoint].LongitudeRadians = baseLongitude;
                 jacobian[0, 2] = (loopEAtSub - residual[0]) / longitudeStep;
                 jacobian[1, 2] = (loopNAtSub - residual[1]) / longitudeStep;
-                jacobian[2, 2] = (loopAAtSub - desiredArea - residual[2]) / longitudeStep;
+                jacobian[2, 2] = (loopAAtSub - loopArea) / longitudeStep;
 
                 // The Jacobian is square, so this is a direct Newton step; a near-singular pivot
                 // ends the search for this triple.
