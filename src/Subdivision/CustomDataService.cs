@@ -253,7 +253,7 @@ public sealed class CustomDataService
         var id = ScEntity.Id.ToString(SeltaNoSidecarDictionaryNames.IdFormat);
         var handle = ScEntity.EnsureHandle();
         return ValueMatches(row, SeltaNoSidecarDictionaryNames.Id, id)
-            || ValueMatches(row, SeltaNoSidecarDictionaryNames.Handle, id)
+            || ValueMatches(row, SeltaNoSidecarDictionaryNames.Handle, handle)
             || ValueMatches(row, SeltaNoSidecarDictionaryNames.Feature, handle)
             || !string.IsNullOrWhiteSpace(LotNumber)
                 && (ValueMatches(row, SeltaNoSidecarDictionaryNames.LN, LotNumber)
