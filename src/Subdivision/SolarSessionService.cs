@@ -1043,8 +1043,8 @@ public sealed class SolarSessionService
         var declination = RadiansToDegrees(Math.Asin(Math.Sin(obliquity) * Math.Sin(eclipticRadians)));
 
         // The equation of time is four minutes per degree of the gap between mean longitude and
-        // right ascension, taken through Atan2 of tan(λ) and cos(ε).
-        var equationOfTime = 4.0 * (meanLongitude - 0.0057183 - RadiansToDegrees(Math.Atan2(Math.Tan(eclipticRadians), Math.Cos(obliquity))));
+        // right ascension, taken through Atan2 of cos(ε)·sin(λ) and cos(λ).
+        var equationOfTime = 4.0 * (meanLongitude - 0.0057183 - RadiansToDegrees(Math.Atan2(Math.Cos(obliquity) * Math.Sin(eclipticRadians), Math.Cos(eclipticRadians))));
         // Atan2 returns -180..180 while mean longitude runs 0..360, so the raw difference can be
         // off by a whole turn, which is 1440 minutes. Wrapping into ±20 minutes removes that jump.
         while (equationOfTime > 20)
