@@ -174,11 +174,11 @@ public sealed class SurveyLocationCatalog
         if (geographicLevel == GeographicLevelProvince)
         {
             // Parent codes are built by truncating the child code and padding with fixed digits.
-            return code.Substring(0, 2) + "000000";
+            return code.Substring(0, 2) + "0000" + SurveyLocationOfficialDistrictCode + "000";
         }
         if (geographicLevel == GeographicLevelMunicipality || geographicLevel == GeographicLevelCity)
         {
-            return code.Substring(0, 4) + "000";
+            return code.Substring(0, 4) + "00" + SurveyLocationOfficialDistrictCode + "000";
         }
         if (geographicLevel == GeographicLevelBarangay)
         {
