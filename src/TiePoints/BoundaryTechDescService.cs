@@ -687,10 +687,10 @@ public sealed class BoundaryTechDescService
             throw new InvalidOperationException(StringTable.CxA());
         }
 
-        // The distance is parsed with the current culture first and the invariant culture second.
-        // Input such as "1,234" is read in the current culture first, so its meaning depends on
-        // that culture.
-        if (!double.TryParse(request.Distance, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var distance) && !double.TryParse(request.Distance, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out distance))
+        // The distance is parsed as a plain invariant number first, then with the current culture,
+        // then as an invariant number with group separators. Input such as "1,234" is not a plain
+        // invariant number, so its meaning depends on the current culture.
+        if (!double.TryParse(request.Distance, NumberStyles.Float, CultureInfo.InvariantCulture, out var distance) && !double.TryParse(request.Distance, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out distance) && !double.TryParse(request.Distance, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out distance))
         {
             throw new InvalidOperationException(StringTable.Cxa());
         }
