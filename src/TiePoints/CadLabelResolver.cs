@@ -43,9 +43,8 @@ internal static class CadLabelResolver
         double? measuredLength = null)
     {
         var edge = new LineSegment(edgeStart, edgeEnd);
-        // A measured length, when given, replaces the coordinate tolerance as the gap and overlap
-        // bound for every match below.
-        var tolerance = measuredLength ?? CoordinateTolerance(profile);
+        // The coordinate tolerance is the gap and overlap bound for every match below.
+        var tolerance = CoordinateTolerance(profile);
 
         // Prefer an exact line with parcel identity.
         foreach (var entity in OrderedEntities(renderedEntities, StringTable.bvy()))
@@ -535,9 +534,8 @@ internal static class CadLabelResolver
                 // is blank.
                 if (TryGetJsonProperty(document.RootElement, name, out var property))
                 {
-                    // GetString throws InvalidOperationException for non-string values, which the
-                    // JsonException catch does not handle.
-                    result = property.GetString();
+                    // Non-string values read as no match.
+                    result = property.ValueKind == JsonValueKind.String ? property.GetString() : null;
                     return !string.IsNullOrWhiteSpace(result);
                 }
             }
