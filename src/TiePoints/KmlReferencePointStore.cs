@@ -44,12 +44,7 @@ public sealed class KmlReferencePointStore
     {
         try
         {
-            // Reading may fall back to another location, while writing always targets the local
-            // file, so the first save copies fallback points into the local file.
-            var path = _storage.ResolveWithFallback(FileName, true);
-            var document = System.Text.Json.JsonSerializer.Deserialize<ReferencePointFile>(File.ReadAllText(path), JsonOptions);
-            // Records without a name are dropped on load and so disappear at the next write.
-            return document?.KmlReferencePoint?.Where(record => !string.IsNullOrWhiteSpace(record.ReferenceName)).ToList() ?? new();
+            return ReadReferencePoints();
         }
         catch
         {
@@ -57,6 +52,21 @@ public sealed class KmlReferencePointStore
             // see a read error.
             return Array.Empty<KmlReferencePointRecord>();
         }
+    }
+
+    private List<KmlReferencePointRecord> ReadReferencePoints()
+    {
+        // Reading may fall back to another location, while writing always targets the local
+        // file, so the first save copies fallback points into the local file.
+        var path = _storage.ResolveWithFallback(FileName, false);
+        if (!File.Exists(path))
+        {
+            return new();
+        }
+
+        var document = System.Text.Json.JsonSerializer.Deserialize<ReferencePointFile>(File.ReadAllText(path), JsonOptions);
+        // Records without a name are dropped on load and so disappear at the next write.
+        return document?.KmlReferencePoint?.Where(record => !string.IsNullOrWhiteSpace(record.ReferenceName)).ToList() ?? new();
     }
 
     /// <summary>
@@ -69,7 +79,16 @@ public sealed class KmlReferencePointStore
             return KmlReferencePointSaveResult.Fail("Enter a reference point name before saving.");
         }
 
-        var records = LoadReferencePoints().ToList();
+        List<KmlReferencePointRecord> records;
+        try
+        {
+            records = ReadReferencePoints();
+        }
+        catch
+        {
+            return KmlReferencePointSaveResult.Fail("Saved reference points could not be read. Try again.");
+        }
+
         // Names compare trimmed and case-insensitively, so "Ref1 " conflicts with an existing
         // "ref1".
         if (records.Any(existing => existing.ReferenceName.Equals(record.ReferenceName.Trim(), StringComparison.OrdinalIgnoreCase)))
