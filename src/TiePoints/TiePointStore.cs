@@ -115,7 +115,12 @@ public sealed class TiePointStore
         // blank latitude or longitude throws rather than returning a message, though
         // ValidateSelection has already rejected blanks.
         var normalized = NormalizeSelectionForCalculation(record, requireBothCoordinateSets: true);
-        var records = Load().ToList();
+        var records = LoadForUpdate();
+        if (records is null)
+        {
+            message = "Tie point file could not be read.";
+            return false;
+        }
         // Duplicates are matched on survey number, municipality and monument after trimming and
         // ignoring case. Northing and easting are not compared, whatever the message says.
         if (records.Any(x => IsSameSurveyMonument(x, normalized)))
@@ -140,7 +145,12 @@ public sealed class TiePointStore
         }
 
         var normalized = NormalizeSelectionForCalculation(replacement, requireBothCoordinateSets: false);
-        var records = Load().ToList();
+        var records = LoadForUpdate();
+        if (records is null)
+        {
+            message = "Tie point file could not be read.";
+            return false;
+        }
         // When the key has no value, the row is found by the replacement's own survey,
         // municipality and monument, so the identifying fields cannot change that way.
         var index = records.FindIndex(x => original.HasValue ? original.Matches(x) : IsSameSurveyMonument(x, normalized));
@@ -170,7 +180,11 @@ public sealed class TiePointStore
 
     public bool TryRemove(TiePointKey key, SurveyTiePointSelection selected)
     {
-        var records = Load().ToList();
+        var records = LoadForUpdate();
+        if (records is null)
+        {
+            return false;
+        }
         // Only the first matching row is removed, even when more than one matches.
         var index = records.FindIndex(x => key.HasValue ? key.Matches(x) : IsSameSurveyMonument(x, selected));
         if (index < 0)
@@ -189,6 +203,24 @@ public sealed class TiePointStore
     public SurveyTiePointSelection Normalize(SurveyTiePointSelection record)
     {
         return NormalizeSelectionForCalculation(record, requireBothCoordinateSets: false);
+    }
+
+    private List<SurveyTiePointSelection>? LoadForUpdate()
+    {
+        EnsureJsonFileExists();
+        if (!File.Exists(JsonFilePath))
+        {
+            return new List<SurveyTiePointSelection>();
+        }
+
+        try
+        {
+            return ParseJsonRecords(File.ReadAllText(JsonFilePath)).Select(CloneRecord).ToList();
+        }
+        catch
+        {
+            return null;
+        }
     }
 
     public static bool AreEqualNormalized(string? left, string? right)
