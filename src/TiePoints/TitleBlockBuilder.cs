@@ -1016,7 +1016,7 @@ public sealed class TitleBlockBuilder
     {
         // Tries the current culture first, then the invariant one. Text that parses in neither is
         // returned unchanged.
-        if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowExponent, CultureInfo.CurrentCulture, out double parsed)
+        if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowExponent, CultureInfo.CurrentCulture, out double parsed)
             && !double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out parsed))
         {
             return value;
