@@ -501,8 +501,8 @@ public sealed class TitleBlockInserter(CadHost? cadHost = null, SupportFileLocat
     {
         foreach (var policy in ReadWorkflowSupportDrawingPolicies())
         {
-            if (titleBlockName.Equals(policy.DwgName, StringComparison.OrdinalIgnoreCase)
-                || titleBlockName.Equals(policy.Template, StringComparison.OrdinalIgnoreCase))
+            if (titleBlockName.Equals(Path.GetFileNameWithoutExtension(policy.DwgName?.Trim()), StringComparison.OrdinalIgnoreCase)
+                || titleBlockName.Equals(Path.GetFileNameWithoutExtension(policy.Template?.Trim()), StringComparison.OrdinalIgnoreCase))
             {
                 return (
                     policy.ScaleBarDeltaX ?? 204.5491,
