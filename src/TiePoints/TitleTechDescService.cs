@@ -632,9 +632,11 @@ public sealed class TitleTechDescService
             throw new InvalidOperationException(A.CxA());
         }
 
-        // The current culture is tried first, then the invariant culture. Under a culture that
-        // uses a decimal comma, "1,234" reads as 1.234, not 1234.
-        if (!double.TryParse(line.Distance, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var distance)
+        // The invariant culture is tried first without group separators, then the current culture,
+        // then the invariant culture with group separators. Under a culture that uses a decimal
+        // comma, "1,234" reads as 1.234, not 1234.
+        if (!double.TryParse(line.Distance, NumberStyles.Float, CultureInfo.InvariantCulture, out var distance)
+            && !double.TryParse(line.Distance, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out distance)
             && !double.TryParse(line.Distance, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out distance))
         {
             throw new InvalidOperationException(A.Cxa());
