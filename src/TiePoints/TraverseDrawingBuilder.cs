@@ -645,12 +645,12 @@ public sealed class TraverseDrawingBuilder
 
     private static string BuildTraverseEditorDialogProposedNorthingText(ScPoint proposedPoint)
     {
-        return $"N{proposedPoint.Y.ToString(SeltaNoInputFormatService.GetCoordinateFormat(), CultureInfo.InvariantCulture)}";
+        return $"North{TraverseEditorDialogMetadataKeys.LoopStationMarkerSeparator}{proposedPoint.Y.ToString(SeltaNoInputFormatService.GetCoordinateFormat(), CultureInfo.InvariantCulture)}";
     }
 
     private static string BuildTraverseEditorDialogProposedEastingText(ScPoint proposedPoint)
     {
-        return $"E{proposedPoint.X.ToString(SeltaNoInputFormatService.GetCoordinateFormat(), CultureInfo.InvariantCulture)}";
+        return $"East{TraverseEditorDialogMetadataKeys.LoopStationMarkerSeparator}{proposedPoint.X.ToString(SeltaNoInputFormatService.GetCoordinateFormat(), CultureInfo.InvariantCulture)}";
     }
 
     /// <summary>
