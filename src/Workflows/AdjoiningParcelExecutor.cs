@@ -476,10 +476,16 @@ public sealed class AdjoiningParcelExecutor
     private void NormalizeLotPolylines(CadDrawing document, CadNodSidecarData sidecar, AdjoiningParcelInfoDialogSnapshot snapshot)
     {
         var lotIndex = 0;
-        foreach (var polyline in document.Entities.OfType<ScPolyline>().Where(polyline => polyline.IsClosed).ToList())
+        foreach (var polyline in document.Entities.OfType<ScPolyline>()
+                     .Where(polyline => polyline.IsClosed
+                         && !IsGeneratedConsolidationBoundary(polyline)
+                         && !IsResultantLayer(polyline.LayerName)
+                         && !polyline.LayerName.Equals(StringTable.bhL(), StringComparison.OrdinalIgnoreCase))
+                     .ToList())
         {
             // Lots already on the lot layer with readable lot info are left untouched. Every other
-            // closed polyline is moved onto the lot layer and numbered.
+            // closed polyline, apart from generated boundaries, monuments and resultant lots, is
+            // moved onto the lot layer and numbered.
             if (polyline.LayerName.Equals(StringTable.jG(), StringComparison.OrdinalIgnoreCase)
                 && LotInfoBuilder.TryReadLotInfo(polyline, out _))
             {
