@@ -136,8 +136,9 @@ public static class PlotLayout
         double paperUnits = Math.Max(settings.PaperUnits, 0.001);
         double modelUnits = Math.Max(settings.ModelUnits, 0.001);
         double paperUnitInPoints = settings.PaperUnitName.Equals("in", StringComparison.OrdinalIgnoreCase)
-            ? paperUnits
-            : paperUnits * 25.4d;
+            || settings.PaperUnitName.Equals("Inches", StringComparison.OrdinalIgnoreCase)
+            ? paperUnits * 25.4d
+            : paperUnits;
 
         // The result is floored so the transform never receives a zero or negative scale.
         return (float)Math.Max((paperUnitInPoints * pointsPerMillimeter) / modelUnits, 0.0000001f);
