@@ -176,6 +176,31 @@ public class LotTests
     }
 
     /// <summary>
+    /// The partition dialog's calculator splits 600 into 2, the count is then changed to 3 and Use
+    /// result pressed: the main area gets 200, the split of the inputs shown.
+    /// </summary>
+    [AvaloniaFact]
+    public void PartitionCalculatorUsesTheSplitOfTheInputsShown()
+    {
+        var dialog = new PartitionDialogViewModel(new CadImport.CadDrawing());
+        dialog.ShowParcelCalculatorAsync = calculator =>
+        {
+            var closed = new TaskCompletionSource<ParcelCalculatorResult?>();
+            calculator.RequestClose += result => closed.TrySetResult(result);
+            calculator.MotherLotAreaText = "600";
+            calculator.NumberOfParcelsText = "2";
+            calculator.CalculateCommand.Execute(null);
+            calculator.NumberOfParcelsText = "3";
+            calculator.UseResultCommand.Execute(null);
+            return closed.Task;
+        };
+
+        dialog.CalculatorCommand.Execute(null);
+
+        Assert.Equal("200.00000", dialog.MainAreaText);
+    }
+
+    /// <summary>
     /// Lot 1's number is changed to 1A in the import-file dialog and lot 2 is then picked in the
     /// record list: the edit is kept on lot 1 and lot 2 stays as it was.
     /// </summary>
