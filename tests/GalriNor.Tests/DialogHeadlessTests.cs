@@ -253,6 +253,34 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// A page setup "Site" added with scale 1:2 and then saved again under the same, selected name
+    /// with 1:5: the plot dialog takes the 1:5 of the new setup.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task PlotPageSetupSavedAgainUnderTheSelectedNameIsApplied()
+    {
+        using var home = new UserFolderScope();
+        string scale = "1:2";
+        var plot = new PlotDialogViewModel(new CadDrawing(), "Drawing1", null, (_, _) => Task.CompletedTask, null, null, null, setup =>
+        {
+            var saved = new TaskCompletionSource<Workflows.DialogCloseCode?>();
+            setup.RequestClose += pageSetup => saved.TrySetResult(pageSetup);
+            setup.SetupName = "Site";
+            setup.SelectedScale = scale;
+            setup.SaveCommand.Execute(null);
+            return saved.Task;
+        }, null);
+        await Settle();
+
+        plot.AddPageSetupCommand.Execute(null);
+        scale = "1:5";
+        plot.AddPageSetupCommand.Execute(null);
+        await Settle();
+
+        Assert.Equal(("Site", "1:5", false), (plot.SelectedPageSetup, plot.SelectedScale, plot.FitToPaper));
+    }
+
+    /// <summary>
     /// Solar observation, one observation added: Save data with "sun a" typed in its picker writes
     /// sun a.sol, Import data's picker lists it and not a PDF beside it, and the session picked
     /// there with Open brings the observation back after Clear all.
