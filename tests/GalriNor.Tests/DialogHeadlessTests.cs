@@ -281,6 +281,23 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// The plot lineweight editor over 0.25 and 0.50 mm: Add with its own "1.00 mm" text, then
+    /// Apply, hands back 0.25, 0.5 and 1.
+    /// </summary>
+    [AvaloniaFact]
+    public void PlotLineweightEditorAddsTheWidthTypedWithItsUnit()
+    {
+        var editor = new PlotLineweightEditorViewModel([0.25, 0.5]);
+        IReadOnlyList<double>? applied = null;
+        editor.RequestClose += widths => applied = widths;
+
+        editor.AddCommand.Execute(null);
+        editor.ApplyCommand.Execute(null);
+
+        Assert.Equal([0.25, 0.5, 1d], applied!);
+    }
+
+    /// <summary>
     /// Solar observation, one observation added: Save data with "sun a" typed in its picker writes
     /// sun a.sol, Import data's picker lists it and not a PDF beside it, and the session picked
     /// there with Open brings the observation back after Clear all.
