@@ -297,4 +297,30 @@ public class DrawingTests
         Assert.Equal(2, document.CommandLine.History.Count(line => line == StringTable.NoTrimEnabled()));
         Assert.DoesNotContain(StringTable.TrimEnabled(), document.CommandLine.History);
     }
+
+    /// <summary>
+    /// Scale blocks: the scale 0,5X picked from the dialog's list and applied sets the block
+    /// reference's scale to 0.5.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ScaleBlocksAppliesAScalePickedFromItsList()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        ScPoint origin = new(0d, 0d);
+        var definition = new ScBlockDefinition("tree", origin, [new ScLine(origin, new ScPoint(1d, 1d), "0", "WHITE", "CONTINUOUS")]);
+        var block = new ScBlockReference(definition, origin, 1f, 0f, "0", "WHITE", "CONTINUOUS");
+        viewModel.Engine.AddEntityWithUndo(block);
+        viewModel.ShowMessageAsync = (_, _) => Task.CompletedTask;
+        viewModel.ShowScaleBlocksDialogAsync = dialog =>
+        {
+            dialog.ScaleText = "0,5X";
+            dialog.ApplyScaleCommand.Execute(null);
+            return Task.FromResult(false);
+        };
+
+        await DrawingFileTests.Commands(viewModel).ShowScaleBlocksAsync();
+
+        Assert.Equal(0.5f, block.ScaleX);
+    }
 }
