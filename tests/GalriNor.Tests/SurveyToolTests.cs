@@ -234,6 +234,31 @@ public class SurveyToolTests
         Assert.Equal("Showing 2 preview rows. Valid: 2. Invalid: 0.", status);
     }
 
+    /// <summary>
+    /// The setting-out report opened on a drawing of two open traverses, one of them selected,
+    /// reports the one selected traverse in its status line.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task SettingOutReportStatusCountsTheSelectedTraverses()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        var first = new GalriNor.App.CAD.Entities.ScPolyline([new(0, 0, 0), new(30, 0, 0), new(30, 20, 0)], "0");
+        viewModel.Engine.AddEntityWithUndo(first);
+        viewModel.Engine.AddEntityWithUndo(new GalriNor.App.CAD.Entities.ScPolyline([new(50, 0, 0), new(80, 0, 0)], "0"));
+        viewModel.Engine.Selection.SetSelection(viewModel.Engine.Entities, first);
+        string? status = null;
+        viewModel.ShowSettingOutReportDialogAsync = dialog =>
+        {
+            status = dialog.StatusMessage;
+            return Task.FromResult<SettingOutReportDialogResult>(null!);
+        };
+
+        await Handler(viewModel, "GenerateSettingOutReportAsync", Type.EmptyTypes);
+
+        Assert.Equal("1-line selected-traverse report path.", status);
+    }
+
     private static TraverseEditorRowSnapshot Leg(string azimuth, string distance) => new("", "", azimuth, distance, "", "");
 
     private static Task Handler(MainWindowViewModel viewModel, string name, Type[] parameters, params object?[] arguments) =>
