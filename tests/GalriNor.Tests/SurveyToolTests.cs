@@ -47,6 +47,50 @@ public class SurveyToolTests
     }
 
     /// <summary>
+    /// The same four legs after a blank row, adjusted by the transit rule: the blank row stays
+    /// blank, the first leg's latitude takes 0.02 × 100/200.02 (N 899.990, E unchanged) and the
+    /// loop closes on the start.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TraverseEditorTransitAdjustmentSkipsABlankRowAndClosesTheLoop()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        TraverseEditorDialogViewModel? editor = null;
+        viewModel.ShowTraverseEditorDialogAsync = dialog =>
+        {
+            editor = dialog;
+            (dialog.Encoding, dialog.StartingTraverseNumber, dialog.StartingNorthing, dialog.StartingEasting) = (true, "1", "1000", "1000");
+            dialog.LoadRows([Leg("", ""), Leg("0", "100"), Leg("90", "100"), Leg("180", "100.02"), Leg("270", "99.97")]);
+            dialog.TransitAdjustment = true;
+            dialog.AdjustCommand.Execute(null);
+            return Task.FromResult(dialog.BuildResult(TraverseEditorDialogAction.Close));
+        };
+
+        await Handler(viewModel, "RunWorkflowAsync", [typeof(OneProcessWorkflowTraverseState)], [null]);
+
+        Assert.Equal(("", "899.990", "1000.000"), (editor!.Rows[0].Azimuth, editor.Rows[1].Northing, editor.Rows[1].Easting));
+        Assert.Equal(("1000.000", "1000.000", "0.000"), (editor.Rows[4].Northing, editor.Rows[4].Easting, editor.LinearError));
+    }
+
+    /// <summary>
+    /// A traverse picked on screen (start N 1000 E 2000, then two more stations and a backsight)
+    /// draws from the draft the pick hands back: two stations.
+    /// </summary>
+    [AvaloniaFact]
+    public void TraversePickedOnScreenDrawsFromItsDraft()
+    {
+        var builder = new TiePoints.TraverseDrawingBuilder();
+        var draft = new TraverseEditorDialogViewModel { LoopNumber = "1", StartingTraverseNumber = "1" }.CreateSnapshot();
+        GalriNor.App.CAD.Entities.ScPoint[] picks = [new(2000d, 1000d), new(2000d, 1100d), new(2100d, 1100d)];
+
+        var picked = builder.ApplyPickResult(draft, new GalriNor.App.CAD.Entities.ScPoint(2000d, 900d), picks, picks[^1], 1);
+        var drawn = builder.BuildTraverseDrawing(new CadImport.CadDrawing(), new GalriNor.App.CAD.Models.CadNodSidecarData(), picked.Snapshot);
+
+        Assert.Equal((true, 2), (drawn.Success, drawn.TraverseStationsCreated));
+    }
+
+    /// <summary>
     /// The loop the traverse editor draws (four legs, compass, adjust, draw) is a closed polyline
     /// on the traverse line layer; the traverse report lists its four courses, the last back to 1.
     /// </summary>
