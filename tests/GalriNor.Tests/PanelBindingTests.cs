@@ -335,6 +335,33 @@ public class PanelBindingTests
         Assert.Equal<ScEntity>(texts[..2], textSelection);
     }
 
+    /// <summary>
+    /// The report folder browser on a folder of 40 subfolders: scrolled to the last folder, its
+    /// row shows in the list above the Open button.
+    /// </summary>
+    [AvaloniaFact]
+    public void ReportFolderBrowserScrollsToTheLastFolder()
+    {
+        using var home = new UserFolderScope();
+        string reports = Path.Combine(home.Root, "reports");
+        for (int number = 1; number <= 40; number++)
+        {
+            Directory.CreateDirectory(Path.Combine(reports, $"lot {number:00}"));
+        }
+
+        var panel = new ReportFolderBrowserPanel(new ReportFolderBrowserViewModel(reports, null!, _ => Task.CompletedTask));
+        var window = new Window { Content = panel, Width = ReportFolderBrowserPanel.DefaultWidth, Height = ReportFolderBrowserPanel.DefaultHeight };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        ListBox list = panel.GetVisualDescendants().OfType<ListBox>().Single();
+        list.ScrollIntoView(39);
+        Dispatcher.UIThread.RunJobs();
+        Control row = list.ContainerFromIndex(39)!;
+        Button open = panel.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Open"));
+        Assert.True(row.TranslatePoint(new Point(0, row.Bounds.Height), window)!.Value.Y <= open.TranslatePoint(default, window)!.Value.Y);
+        window.Close();
+    }
+
     internal static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
 
