@@ -680,6 +680,31 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// Enter typed into the command box of a main view shown before its view model is bound, as
+    /// single-view start-up does, is taken as a submit key instead of crashing.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task EnterInTheCommandBoxBeforeTheViewModelIsBoundIsTakenAsSubmit()
+    {
+        using var home = new UserFolderScope();
+        var view = new MainView();
+        var window = new Window { Content = view, Width = 1280, Height = 800 };
+        try
+        {
+            window.Show();
+            await Settle();
+            var enter = new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter };
+            view.FindControl<TextBox>("DockedCommandBox")!.RaiseEvent(enter);
+            await Settle();
+            Assert.True(enter.Handled);
+        }
+        finally
+        {
+            window.Hide();
+        }
+    }
+
+    /// <summary>
     /// With the tablet keypad turned off, the TIN editor's window is out of the way while "Delete
     /// triangle" waits for a pick, so a click on a triangle deletes it, and the window comes back.
     /// </summary>
