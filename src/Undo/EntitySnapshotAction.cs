@@ -65,10 +65,12 @@ internal sealed class EntitySnapshotAction : IUndoAction
 
     /// <summary>
     /// The target instance is updated in place, so anything holding a reference to it sees the
-    /// restored values. The snapshot's collections are assigned directly, not copied.
+    /// restored values. A fresh copy of the snapshot's collections is assigned, so later edits
+    /// leave the snapshot as it was.
     /// </summary>
     private static void CopySidecar(CadNodSidecarData target, CadNodSidecarData snapshot)
     {
+        snapshot = CloneSidecar(snapshot);
         target.ApplicationName = snapshot.ApplicationName;
         target.Dictionaries = snapshot.Dictionaries;
         target.KeyValueData = snapshot.KeyValueData;
