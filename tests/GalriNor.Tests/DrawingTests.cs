@@ -281,6 +281,35 @@ public class DrawingTests
     }
 
     /// <summary>
+    /// PEDIT, Multiple, a window round an open polyline (0,0)-(10,0), a line (10,0)-(10,10) and a
+    /// closed square beside them, then Join: the polyline runs (0,0),(10,0),(10,10) and the square,
+    /// which joins nothing, stays; Reverse then runs the polyline (10,10),(10,0),(0,0).
+    /// </summary>
+    [Fact]
+    public void PEditJoinKeepsAnUnjoinedRingAndReverseRunsThePolylineBack()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        var open = new ScPolyline([new ScPoint(0d, 0d), new ScPoint(10d, 0d)], "0");
+        var square = new ScPolyline([new ScPoint(20d, 0d), new ScPoint(25d, 0d), new ScPoint(25d, 5d), new ScPoint(20d, 5d)], "0", isClosed: true);
+        document.Engine.AddEntityInternal(open);
+        document.Engine.AddEntityInternal(new ScLine(new ScPoint(10d, 0d), new ScPoint(10d, 10d), "0", "WHITE", "CONTINUOUS"));
+        document.Engine.AddEntityInternal(square);
+        (double X, double Y)[] Vertices() => open.Vertices.Select(vertex => (vertex.PreciseX, vertex.PreciseY)).ToArray();
+
+        var pedit = new GalriNor.App.CAD.Commands.PEditCommand(document.Engine, document.CommandLine);
+        pedit.Start2();
+        pedit.HandleTextInput(StringTable.BBx());
+        pedit.SelectWindow(new ScPoint(-1d, -1d), new ScPoint(30d, 11d), false);
+        pedit.HandleTextInput("");
+        pedit.HandleTextInput(StringTable.aZm());
+        Assert.Equal([open, square], document.Engine.Entities);
+        Assert.Equal([(0d, 0d), (10d, 0d), (10d, 10d)], Vertices());
+
+        pedit.HandleTextInput(StringTable.aZl());
+        Assert.Equal([(10d, 10d), (10d, 0d), (0d, 0d)], Vertices());
+    }
+
+    /// <summary>
     /// CHAMFER T N, then T and a bare answer at the prompt showing No trim keeps no trim.
     /// </summary>
     [Fact]
