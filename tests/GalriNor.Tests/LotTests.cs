@@ -286,6 +286,27 @@ public class LotTests
     }
 
     /// <summary>
+    /// Sum Area in the parcel database dialog on one 250 by 100 lot reports 25000 m2, 2.5000 ha.
+    /// </summary>
+    [Fact]
+    public void ParcelDatabaseSumAreaGivesTheTotalInHectares()
+    {
+        using var home = new UserFolderScope();
+        var drawing = new GalriNor.App.CAD.Services.CadOpenDocument("Drawing1", 1, new CadImport.ClipboardService()).Engine;
+        drawing.AddEntityWithUndo(new ScPolyline(
+            [new ScPoint(0, 0, 0), new ScPoint(250, 0, 0), new ScPoint(250, 100, 0), new ScPoint(0, 100, 0)], LicenseGuard.ParcelKeys.LotLayer, isClosed: true));
+        string? result = null;
+        var dialog = new ParcelDatabaseDialogViewModel(drawing, (_, text) =>
+        {
+            result = text;
+            return Task.CompletedTask;
+        });
+
+        dialog.SumAreaCommand.Execute(null);
+        Assert.Equal("1 selected | 25000 m2 | 2.5000 ha", result);
+    }
+
+    /// <summary>
     /// A boundary whose custom XDATA holds lot "7", a blank claimant and block "3" keeps the block
     /// number and a blank claimant in the drawing analysis.
     /// </summary>
