@@ -88,6 +88,24 @@ public class SurveyMathTests
     }
 
     /// <summary>
+    /// A geo label at grid point E 510000, N 1613000 of the 121° zone, taken to Gauss in decimal
+    /// degrees, reads latitude 14.584462 and longitude 121.094166.
+    /// </summary>
+    [Fact]
+    public void GeoLabelOnGaussGivesTheTransformedLatitudeAndLongitude()
+    {
+        var options = new GalriNor.App.Models.GeoLabelOptions(
+            GalriNor.App.Models.GeoLabelDrawingCoordinateSystem.Grid, GalriNor.App.Models.GeoLabelTargetCoordinateSystem.Gauss, "",
+            GalriNor.App.Models.GeoLabelContentMode.Both, GalriNor.App.Models.GeoLabelCoordinateFormat.DecimalDegrees,
+            "", "", "", "", "", "", "", "");
+
+        var label = new Geometry.GeoLabelBuilder().CreateGeoLabel(new CadImport.CadDrawing(), new(510000, 1613000, 0), options);
+
+        Assert.StartsWith("14.584462", label.FormattedLatitude);
+        Assert.StartsWith("121.094166", label.FormattedLongitude);
+    }
+
+    /// <summary>
     /// Resultant lots of 100.3 and 198.6 round to 299 in a 300 block; only the lot that rounds
     /// down can raise the sum, so it alone is suggested, to 100.501.
     /// </summary>
