@@ -135,6 +135,6 @@ public sealed partial class BoundaryFileReader
     /// A course line is matched as a bearing or plain azimuth, then any non-digit separator, then
     /// the distance.
     /// </summary>
-    [GeneratedRegex(@"(?<bearing>[NS]\s*\d{1,3}(?:[D°'"".\s]\d{1,2}){0,3}\s*[EW]|\d+(?:\.\d+)?)\D+(?<distance>\d+(?:\.\d+)?)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?<bearing>[NS]\s*\d{1,3}(?:[D°'"".\s]?\d{1,2}){0,3}\s*[EW]|\d+(?:\.\d+)?)\D+(?<distance>\d+(?:\.\d+)?)", RegexOptions.IgnoreCase)]
     private static partial Regex RecordRegex();
 }
