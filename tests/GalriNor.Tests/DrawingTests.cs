@@ -206,6 +206,20 @@ public class DrawingTests
     }
 
     /// <summary>
+    /// Cleaning up adjoining lines keeps a Boundary polyline that no other outline covers.
+    /// </summary>
+    [Fact]
+    public void AdjoiningLineCleanupKeepsABoundaryPolylineNothingElseCovers()
+    {
+        var drawing = new CadDrawing();
+        var boundary = new ScPolyline([new ScPoint(0d, 0d), new ScPoint(30d, 0d), new ScPoint(30d, 20d), new ScPoint(0d, 20d)], Platform.LayerStandards.Boundary, isClosed: true);
+        drawing.AddEntityInternal(boundary);
+
+        new Platform.AdjoiningLineCleaner().CleanupAdjoiningLines(drawing);
+        Assert.Equal([boundary], drawing.Entities);
+    }
+
+    /// <summary>
     /// A mapping row OLD=NEW leaves a layer already named NEW, and its entities, on NEW.
     /// </summary>
     [Fact]
