@@ -61,6 +61,25 @@ public class SurveyMathTests
     }
 
     /// <summary>
+    /// Courses typed into the boundary encoder with the quadrant digits run together (N900000E is
+    /// N90°00'00"E) traverse from 0,0 into a closed 10 by 10 lot.
+    /// </summary>
+    [Fact]
+    public void BoundaryEncoderSplitsRunTogetherBearingDigits()
+    {
+        var document = new GalriNor.App.CAD.Services.CadOpenDocument("Drawing1", 1, new CadImport.ClipboardService());
+        document.CommandManager.SubmitInput(Localization.StringTable.GetString18973());
+        foreach (string input in new[] { "0,0", "N900000E 10", "S000000E 10", "S900000W 10", "" })
+        {
+            document.CommandManager.SubmitInput(input);
+        }
+
+        var lot = Assert.Single(document.Engine.Entities.OfType<GalriNor.App.CAD.Entities.ScPolyline>());
+        Assert.Equal(4, lot.Vertices.Count);
+        Assert.Equal(100, Math.Abs(new BearingMath().ComputeSignedArea(lot.Vertices)), 6);
+    }
+
+    /// <summary>
     /// A sideshot azimuth typed as dd.mmss counts its minutes once (30.3045 is 30°30'45"), and a
     /// station coordinate typed with a decimal comma on a comma-decimal system keeps it as the
     /// decimal mark.
