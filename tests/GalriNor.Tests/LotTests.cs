@@ -219,6 +219,31 @@ public class LotTests
         Assert.Equal("2", dialog.OcrLotNumber);
     }
 
+    /// <summary>
+    /// Import-file coordinate cells written with a decimal comma on a comma-decimal system keep it
+    /// as the decimal mark: eastings 0, 10,5 and 10,5 with northings 0, 0 and 10 give area 52.5.
+    /// </summary>
+    [Fact]
+    public void ImportFileCoordinatesWithADecimalCommaKeepTheirValue()
+    {
+        var previous = System.Globalization.CultureInfo.CurrentCulture;
+        var commaDecimal = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        commaDecimal.NumberFormat.NumberDecimalSeparator = ",";
+        commaDecimal.NumberFormat.NumberGroupSeparator = ".";
+        try
+        {
+            System.Globalization.CultureInfo.CurrentCulture = commaDecimal;
+            var lot = new ParcelImport.LotRecordBuilder().BuildLotRecord(ImportedLot("1"), "1", "", "", [("1", "0", "0"), ("2", "0", "10,5"), ("3", "10", "10,5")]);
+
+            Assert.Equal([0, 10.5, 10.5], lot.Coordinates.Select(row => row.Easting));
+            Assert.Equal(52.5, lot.Area!.Value, 9);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = previous;
+        }
+    }
+
     private static GalriNor.App.Models.Parcel.ImportFileLotRecord ImportedLot(string lotNumber) => new()
     {
         LotNumber = lotNumber,
