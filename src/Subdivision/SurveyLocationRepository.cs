@@ -182,7 +182,7 @@ public sealed class SurveyLocationCatalog
         }
         if (geographicLevel == GeographicLevelBarangay)
         {
-            return code.Substring(0, 6) + "1000";
+            return code.Substring(0, 6) + SurveyLocationOfficialDistrictCode + "000";
         }
         return string.Empty;
     }
