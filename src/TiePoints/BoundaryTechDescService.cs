@@ -847,7 +847,7 @@ public sealed class BoundaryTechDescService
     {
         foreach (string key in keys)
         {
-            if (values.TryGetValue(key, out var value) && (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var result) || double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result)))
+            if (values.TryGetValue(key, out var value) && (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var result) || double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result) || double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result)))
             {
                 return result;
             }
