@@ -166,6 +166,7 @@ public sealed class MapDataDownloadDialogViewModel : ViewModelBase
     ];
 
     private readonly List<ReferencePointData> referencePointDataList = [];
+    private bool referencePointsUnreadable;
 
     public MapDataDownloadDialogViewModel(MapDataDownloadRequest request, string? statusText = null)
     {
@@ -673,6 +674,13 @@ public sealed class MapDataDownloadDialogViewModel : ViewModelBase
             return;
         }
 
+        // A saved list that could not be read is not overwritten with the new point alone.
+        if (referencePointsUnreadable)
+        {
+            StatusText = Strings.Get("csii._18");
+            return;
+        }
+
         // The name carries a timestamp down to the second, so two points added within the same
         // second get the same name. The data list then holds both, while the options show the name
         // once and selection finds only the first.
@@ -723,6 +731,7 @@ public sealed class MapDataDownloadDialogViewModel : ViewModelBase
         }
         catch
         {
+            referencePointsUnreadable = true;
             referencePointDataList.Clear();
         }
 
