@@ -222,12 +222,8 @@ public sealed class TitleTableBuilder
 
     private static Dictionary<string, string> BuildDictionary(CadNodSidecarData sidecar)
     {
-        // The height and scale defaults are seeded first so DictValue normally finds a value.
-        var dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            [CoordinateTableService.HeightTextKey] = CoordinateTableService.HeightTextDefault,
-            [CoordinateTableService.ScaleViewKey] = CoordinateTableService.ScaleViewDefault
-        };
+        // The height and scale defaults are seeded last so DictValue normally finds a value.
+        var dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         // Side-data sets are applied in this order. A key appearing in a later set overwrites one
         // from an earlier set.
@@ -247,6 +243,9 @@ public sealed class TitleTableBuilder
                 dictionary.TryAdd(item.Key, Convert.ToString(item.Value, CultureInfo.InvariantCulture) ?? string.Empty);
             }
         }
+
+        dictionary.TryAdd(CoordinateTableService.HeightTextKey, CoordinateTableService.HeightTextDefault);
+        dictionary.TryAdd(CoordinateTableService.ScaleViewKey, CoordinateTableService.ScaleViewDefault);
 
         return dictionary;
     }
