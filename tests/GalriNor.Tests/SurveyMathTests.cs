@@ -148,4 +148,30 @@ public class SurveyMathTests
         Assert.Equal("1", suggestion.ResultantLotNumber);
         Assert.Equal(100.501, suggestion.ProposedArea, 9);
     }
+
+    /// <summary>
+    /// Sun shots taken the same way at 3 pm a few days before and after the June solstice, by the
+    /// altitude-azimuth method, give nearly the same bearing: the sun's declination barely moves
+    /// and the equation of time stays within minutes on both days.
+    /// </summary>
+    [Fact]
+    public void SunShotsEitherSideOfTheJuneSolsticeGiveNearlyTheSameBearing()
+    {
+        var service = new Subdivision.SolarSessionService();
+        double Bearing(DateTime date)
+        {
+            var session = service.CreateSampleSession(false);
+            session.LocationData.ObservationDate = date;
+            foreach (var observation in session.Observations)
+            {
+                observation.Time = "15;00;00";
+            }
+
+            var result = service.CalculateBaseline(session);
+            Assert.True(result.Success, result.ErrorMessage);
+            return result.BaselineAzimuth;
+        }
+
+        Assert.Equal(Bearing(new DateTime(2024, 6, 17)), Bearing(new DateTime(2024, 6, 25)), 0.5);
+    }
 }
