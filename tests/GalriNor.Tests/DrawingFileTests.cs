@@ -167,6 +167,34 @@ public class DrawingFileTests
     }
 
     /// <summary>
+    /// A reference point added while another program holds the saved list locked is refused, and
+    /// the saved point is kept; added again once the lock is gone, both points are listed.
+    /// </summary>
+    [Fact]
+    public void KmlReferencePointAddedWhileTheSavedListIsLockedKeepsTheSavedPoints()
+    {
+        using var home = new UserFolderScope();
+        SupportFileLocator.SetCustomSupportRoot(home.Root);
+        try
+        {
+            var store = new KmlReferencePointStore();
+            Assert.True(store.AddReferencePoint(new() { ReferenceName = "BM-1", Northing = "1600000", Easting = "500000", Latitude = "14.4600", Longitude = "121.0000" }).Success);
+            var second = new GalriNor.App.Services.Survey.Kml.KmlReferencePointRecord { ReferenceName = "BM-2", Northing = "1600020", Easting = "500030", Latitude = "14.4700", Longitude = "121.0300" };
+            using (new FileStream(SupportFileLocator.Shared.ResolveWithFallback("KmlRef.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.False(store.AddReferencePoint(second).Success);
+            }
+
+            Assert.True(store.AddReferencePoint(second).Success);
+            Assert.Equal(["BM-1", "BM-2"], store.LoadReferencePoints().Select(point => point.ReferenceName));
+        }
+        finally
+        {
+            SupportFileLocator.SetCustomSupportRoot(string.Empty);
+        }
+    }
+
+    /// <summary>
     /// Export SDR's picker, opened from the migration dialog's GED browse button: a click on a
     /// drawing saved as .sdr draws it in the picker's preview pane, and a click on an unreadable
     /// .sdr then empties the pane.
