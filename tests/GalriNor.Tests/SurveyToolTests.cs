@@ -303,6 +303,45 @@ public class SurveyToolTests
         Assert.Equal("1-line selected-traverse report path.", status);
     }
 
+    /// <summary>
+    /// A location table of nine-digit correspondence codes, one region down to one barangay: the
+    /// region lists its province, the province its municipality and the municipality its barangay.
+    /// </summary>
+    [Fact]
+    public void LocationCatalogListsEachPlaceUnderItsParent()
+    {
+        using var home = new UserFolderScope();
+        Alignment.SupportFileLocator.SetCustomSupportRoot(home.Root);
+        try
+        {
+            static Dictionary<string, string> Row(string name, string code, string level) =>
+                new() { ["Name"] = name, ["Correspondence Code"] = code, ["Geographic Level"] = level };
+            string path = Alignment.SupportFileLocator.Shared.ResolveWithFallback(Localization.StringTable.CVU(), false);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new
+            {
+                GeoLocation = new[]
+                {
+                    Row("Cordillera", "140000000", Localization.StringTable.CVP()),
+                    Row("Abra", "140100000", Localization.StringTable.CVp()),
+                    Row("Bangued", "140101000", Localization.StringTable.CVQ()),
+                    Row("Agtangao", "140101001", Localization.StringTable.CVR())
+                }
+            }));
+
+            var catalog = new Subdivision.SurveyLocationCatalog();
+            SurveyLocationItem province = Assert.Single(catalog.ProvincesOf(Assert.Single(catalog.Regions())));
+            Assert.Equal("Abra", province.Name);
+            SurveyLocationItem municipality = Assert.Single(catalog.MunicipalitiesOf(province));
+            Assert.Equal("Bangued", municipality.Name);
+            Assert.Equal("Agtangao", Assert.Single(catalog.BarangaysOf(municipality)).Name);
+        }
+        finally
+        {
+            Alignment.SupportFileLocator.SetCustomSupportRoot(string.Empty);
+        }
+    }
+
     private static TraverseEditorRowSnapshot Leg(string azimuth, string distance) => new("", "", azimuth, distance, "", "");
 
     private static Task Handler(MainWindowViewModel viewModel, string name, Type[] parameters, params object?[] arguments) =>
