@@ -31,6 +31,8 @@ public sealed class SurveyPlanUpdater(
 {
     private static readonly string[] CornerBoundaryLayers =
     [
+        CadLayerNames.Boundary,
+        CadLayerNames.BoundaryPostSurvey,
         TitleBlockKeys.TitleBlockLayer,
         TitleBlockKeys.Layer,
         TitleBlockKeys.CadDraftingTitleBlockLayer,
