@@ -803,7 +803,8 @@ public sealed class TitleTechDescService
                 continue;
             }
 
-            if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var current) ||
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var current) ||
+                double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out current) ||
                 double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out current))
             {
                 return current;
