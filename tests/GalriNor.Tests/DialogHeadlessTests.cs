@@ -298,6 +298,25 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// A plot at a fixed scale, not fitted to the paper: one paper millimetre to 100 drawing units
+    /// puts a 1000-unit line 10 mm long on the page, and one inch (the plot window's unit) to 100
+    /// units puts it 254 mm long.
+    /// </summary>
+    [Fact]
+    public void FixedScalePlotSizesTheDrawingByItsPaperUnit()
+    {
+        var drawing = new SkiaSharp.SKRect(0, 0, 1000, 10);
+        var paper = new SkiaSharp.SKRect(0, 0, 2000, 2000);
+        float pointsPerMillimeter = (float)Workflows.PlotLayout.MillimetersToPoints;
+        foreach (var (unit, millimeters) in new[] { (new GalriNor.App.Services.Plotting.PlotSettings().PaperUnitName, 10f), ("Inches", 254f) })
+        {
+            var settings = new GalriNor.App.Services.Plotting.PlotSettings { FitToPaper = false, PaperUnits = 1, ModelUnits = 100, PaperUnitName = unit };
+            var placed = Workflows.PlotLayout.TransformRect(Workflows.PlotLayout.ComputeTransform(settings, paper, drawing, pointsPerMillimeter), drawing);
+            Assert.Equal(millimeters * pointsPerMillimeter, placed.Width, 1);
+        }
+    }
+
+    /// <summary>
     /// Solar observation, one observation added: Save data with "sun a" typed in its picker writes
     /// sun a.sol, Import data's picker lists it and not a PDF beside it, and the session picked
     /// there with Open brings the observation back after Clear all.
