@@ -317,6 +317,29 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// Survey Database's Add over a tie point file cut short by an earlier save: the add is refused
+    /// with a message and the file keeps what it held, rather than being rewritten with the new
+    /// record alone.
+    /// </summary>
+    [AvaloniaFact]
+    public void TiePointAddLeavesAnUnreadableTiePointFileAsItWas()
+    {
+        using var home = new UserFolderScope();
+        string path = Path.Combine(home.Root, "tie points.json");
+        const string stored = "{\"records\": [{\"surveyProjectNo\": \"PSD-1\", \"monumentName\": \"BLLM 1\", \"northing\": \"1603546.4413\"";
+        File.WriteAllText(path, stored);
+        string? shown = null;
+        var model = new TiePointDatabaseDialogViewModel(new TiePoints.TiePointStore(path), SurveyTiePointSelection.FromValues(null), _ => Task.CompletedTask, (_, _) => Task.FromResult(false), (_, message) => { shown = message; return Task.CompletedTask; });
+        (model.SurveyProjectNo, model.MonumentName, model.Northing, model.Easting, model.Latitude) = ("PSD-2", "BLLM 2", "1603546.4413", "553896.7816", "14.5");
+        (model.Longitude, model.Province, model.MunCity, model.Projection, model.Bearing) = ("121.5", "Laguna", "Calamba", "PRS92 Zone 3", "N 45 E");
+
+        model.AddCommand.Execute(null);
+
+        Assert.Equal(stored, File.ReadAllText(path));
+        Assert.False(string.IsNullOrWhiteSpace(shown));
+    }
+
+    /// <summary>
     /// Solar observation, one observation added: Save data with "sun a" typed in its picker writes
     /// sun a.sol, Import data's picker lists it and not a PDF beside it, and the session picked
     /// there with Open brings the observation back after Clear all.
