@@ -50,6 +50,27 @@ public class LotTests
     }
 
     /// <summary>
+    /// Adjoining parcel info run twice on one 30x20 lot with corner monuments and a consolidation
+    /// boundary: the second run leaves the monuments and the boundary of the first off the lot
+    /// layer, so the drawing still holds one lot and one boundary.
+    /// </summary>
+    [Fact]
+    public void AdjoiningParcelInfoRunTwiceKeepsOneLotAndOneBoundary()
+    {
+        var document = new GalriNor.App.CAD.Services.CadOpenDocument("Drawing1", 1, new CadImport.ClipboardService());
+        var lot = new ScPolyline([new ScPoint(0, 0, 0), new ScPoint(30, 0, 0), new ScPoint(30, 20, 0), new ScPoint(0, 20, 0)], "0", isClosed: true);
+        document.Engine.AddEntityWithUndo(lot);
+        var snapshot = new AdjoiningParcelInfoDialogSnapshot(false, false, true, false, true, false, "", "1000", "", "1", "", "");
+
+        Assert.True(new Workflows.AdjoiningParcelExecutor().Execute(document.Engine, document.NodSidecarData, lot, snapshot).Succeeded);
+        Assert.True(new Workflows.AdjoiningParcelExecutor().Execute(document.Engine, document.NodSidecarData, lot, snapshot).Succeeded);
+
+        var closed = document.Engine.Entities.OfType<ScPolyline>().Where(polyline => polyline.IsClosed).ToList();
+        Assert.Equal([lot], closed.Where(polyline => polyline.LayerName.Equals(StringTable.jG(), StringComparison.OrdinalIgnoreCase)));
+        Assert.Single(closed, polyline => polyline.LayerName.Equals(StringTable.jq(), StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
     /// The one-process workflow dialog, opened from the main window's handler: clicking the
     /// parcel-structure step and then its lot-info button runs the lot-info workflow, whose
     /// dialog opens; the workflow reports the action finished.
