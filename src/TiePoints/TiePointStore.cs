@@ -21,25 +21,8 @@ public sealed class TiePointStore
 
     public IReadOnlyList<SurveyTiePointSelection> Load()
     {
-        // This may create or reseed the file, so a load can write to disk.
-        EnsureJsonFileExists();
-
-        if (!File.Exists(JsonFilePath))
-        {
-            return Array.Empty<SurveyTiePointSelection>();
-        }
-
-        try
-        {
-            var json = File.ReadAllText(JsonFilePath);
-            var result = new List<SurveyTiePointSelection>();
-            result.AddRange(ParseJsonRecords(json).Select(CloneRecord));
-            return result;
-        }
-        catch
-        {
-            return Array.Empty<SurveyTiePointSelection>();
-        }
+        // A file that cannot be read gives an empty list here.
+        return LoadForUpdate() ?? (IReadOnlyList<SurveyTiePointSelection>)Array.Empty<SurveyTiePointSelection>();
     }
 
     public void Save(IEnumerable<SurveyTiePointSelection> records)
@@ -207,6 +190,7 @@ public sealed class TiePointStore
 
     private List<SurveyTiePointSelection>? LoadForUpdate()
     {
+        // This may create or reseed the file, so a load can write to disk.
         EnsureJsonFileExists();
         if (!File.Exists(JsonFilePath))
         {
