@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace GalriNor.App.Views;
-
-public partial class MainView : UserControl
-{
-}
