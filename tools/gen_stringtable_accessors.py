@@ -37,8 +37,8 @@ keys = re.findall(r'^            \["([^"]+)"\] = (\d+),$', old, re.M)
 written = {name for name, _ in rows}
 next_index = int(re.search(r'EntryCount = (\d+);', old).group(1))
 existing = set(re.findall(r'public static string @?(\w+)\b', open('src/Localization/StringTable.cs', encoding='utf-8-sig').read() +
-                          open('src/Localization/StringTable.2.cs', encoding='utf-8-sig').read() +
-                          open('src/Localization/StringTable.3.cs', encoding='utf-8-sig').read()))
+                          open('src/Localization/StringTable.ExpressionBodiedAccessors.cs', encoding='utf-8-sig').read() +
+                          open('src/Localization/StringTable.TextAccessors.cs', encoding='utf-8-sig').read()))
 new = []
 for name in sorted(uses):
     if name in written or name in existing or name in ('Text', 'LoadString'):
