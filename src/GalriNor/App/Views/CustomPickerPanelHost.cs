@@ -46,7 +46,7 @@ internal static partial class CustomPickerPanelHost
         double maxHeight = 600) =>
         s_customFilePickerService.PickFolderAsync(control, options, initialFolder, maxWidth, maxHeight);
 
-    public static Task<IReadOnlyList<string>> PickFoldersAsync(
+    public static Task<IReadOnlyList<string>> PickFilesAsync(
         Control control,
         FilePickerOptions options,
         string? initialFolder = null,

@@ -351,7 +351,7 @@ public partial class GnssNetworkDialog : UserControl
 
         if (options.AllowMultiple)
         {
-            return await CustomPickerPanelHost.PickFoldersAsync(this, options, null, 920, 600);
+            return await CustomPickerPanelHost.PickFilesAsync(this, options, null, 920, 600);
         }
 
         var singlePath = await CustomPickerPanelHost.PickFolderAsync(this, options, null, 920, 600);

@@ -53,7 +53,7 @@ public partial class ImportFileDialog : Window
     /// </summary>
     private async void AddFilesButton_Click(object? sender, RoutedEventArgs e)
     {
-        var paths = await CustomPickerPanelHost.PickFoldersAsync(this, CreateInputFileOptions(), null, 920, 600);
+        var paths = await CustomPickerPanelHost.PickFilesAsync(this, CreateInputFileOptions(), null, 920, 600);
         if (paths.Count > 0)
             ViewModel?.AddOcrImages(paths);
     }

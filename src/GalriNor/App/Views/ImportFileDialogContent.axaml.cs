@@ -64,7 +64,7 @@ public partial class ImportFileDialogContent : UserControl
         }
 
         // The trailing numbers are the picker panel's width and height.
-        IReadOnlyList<string> fallbackPaths = await CustomPickerPanelHost.PickFoldersAsync(
+        IReadOnlyList<string> fallbackPaths = await CustomPickerPanelHost.PickFilesAsync(
             this,
             CreateDataSourcePickerOptions(),
             null,

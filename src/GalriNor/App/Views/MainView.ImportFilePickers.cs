@@ -129,7 +129,7 @@ public partial class MainView : UserControl
         {
             // Off mobile, the custom picker panel host shows the options directly at 920 by 600,
             // and the binding and preview dialog built below are never used.
-            return await CustomPickerPanelHost.PickFoldersAsync(this, options, null, 920d, 600d);
+            return await CustomPickerPanelHost.PickFilesAsync(this, options, null, 920d, 600d);
         }
 
         // Without a view model this falls back to a new WindowsProjectStorageService, so the

@@ -75,7 +75,7 @@ public partial class MainView : UserControl
                 false) ?? Array.Empty<string>();
         }
 
-        return await CustomPickerPanelHost.PickFoldersAsync(this, options, null, 920, 600);
+        return await CustomPickerPanelHost.PickFilesAsync(this, options, null, 920, 600);
     }
 
     private async Task<string?> PickTargetFolderAsync(string? initialFolder)

@@ -106,7 +106,7 @@ public partial class RinexConverterDialog : UserControl
         // Android builds the in-app preview picker below.
         if (!OperatingSystem.IsAndroid())
         {
-            return await CustomPickerPanelHost.PickFoldersAsync(this, options, null, 920, 600);
+            return await CustomPickerPanelHost.PickFilesAsync(this, options, null, 920, 600);
         }
 
         IProjectStorageService storage = CreateProjectStorageService();
