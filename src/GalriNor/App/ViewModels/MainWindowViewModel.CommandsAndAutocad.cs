@@ -318,6 +318,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        await LoadFileAsync(EnsureDwgExtension(file), true);
+        await ExportDxfToFileAsync(EnsureDwgExtension(file), true);
     }
 }

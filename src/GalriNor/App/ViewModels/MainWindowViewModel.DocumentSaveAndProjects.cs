@@ -263,9 +263,9 @@ namespace GalriNor.App.ViewModels
 
             if (output_ext.Equals(".nex", StringComparison.OrdinalIgnoreCase))
             {
-                // A .nex choice loads the target through LoadFileAsync with a .dwg extension
+                // A .nex choice writes the target through ExportDxfToFileAsync with a .dwg extension
                 // enforced instead of saving the active document.
-                await LoadFileAsync(EnsureDwgExtension(target_file_path), true);
+                await ExportDxfToFileAsync(EnsureDwgExtension(target_file_path), true);
                 return;
             }
 

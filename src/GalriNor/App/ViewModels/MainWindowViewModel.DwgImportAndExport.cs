@@ -84,7 +84,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Writes DXF through snapGrid. Failures are logged but show no dialog. This method never fires
     /// commandCompleted, so callers must do it.
     /// </summary>
-    public async Task LoadFileAsync(string path, bool pinRecent)
+    public async Task ExportDxfToFileAsync(string path, bool pinRecent)
     {
         try
         {
@@ -142,9 +142,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // on. Any other extension goes to plotSetup.
         if (Path.GetExtension(exportPath).Equals(StringTable.DxfExtension(), StringComparison.OrdinalIgnoreCase))
         {
-            // LoadFileAsync handles its own status and refresh, so only completion is signalled
+            // ExportDxfToFileAsync handles its own status and refresh, so only completion is signalled
             // here.
-            await LoadFileAsync(exportPath, true);
+            await ExportDxfToFileAsync(exportPath, true);
             commandCompleted?.Invoke();
             return;
         }

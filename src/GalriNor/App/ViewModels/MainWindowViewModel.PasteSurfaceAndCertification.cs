@@ -177,7 +177,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             throw new System.IO.FileNotFoundException("The drawing has no file to reload.", path);
         }
 
-        await LoadFileAsync(path, false);
+        await ExportDxfToFileAsync(path, false);
     }
 
     private async Task PlanCertificationAsync()
