@@ -77,7 +77,7 @@ namespace GalriNor.App.ViewModels
 
         private async Task SaveAsync()
         {
-            var drawingName = FieldNotesCoverDialogViewModel.OnPropertyChanged(DrawingName);
+            var drawingName = FieldNotesCoverDialogViewModel.ToBareFileName(DrawingName);
             if (drawingName.Length == 0)
             {
                 await showMessageAsync(StringTable.rp(), StringTable.Fls());

@@ -447,7 +447,7 @@ public sealed class FieldNotesCoverDialogViewModel : ViewModelBase
     {
         // Reduces the input to a bare file name, so a path or extension typed by the user is
         // stored as the name alone.
-        var drawingName = OnPropertyChanged(DrawingName);
+        var drawingName = ToBareFileName(DrawingName);
         var description = Description.Trim();
         // Both fields are checked after trimming, so input made only of spaces counts as missing.
         if (drawingName.Length == 0 || description.Length == 0)
@@ -530,7 +530,7 @@ public sealed class FieldNotesCoverDialogViewModel : ViewModelBase
     /// Trims the value and drops the directory and extension, e.g. "  dir/Lot12.dwg " gives
     /// "Lot12". A null value gives "".
     /// </summary>
-    internal static new string OnPropertyChanged(string value)
+    internal static string ToBareFileName(string value)
     {
         var normalized = (value ?? string.Empty).Trim();
         var fileName = Path.GetFileNameWithoutExtension(

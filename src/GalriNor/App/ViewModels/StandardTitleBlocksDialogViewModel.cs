@@ -268,7 +268,7 @@ namespace GalriNor.App.ViewModels
 
         private async Task SaveTemplateAsync()
         {
-            string text = FieldNotesCoverDialogViewModel.OnPropertyChanged(DrawingName);
+            string text = FieldNotesCoverDialogViewModel.ToBareFileName(DrawingName);
             string text2 = Description.Trim();
             if (text.Length == 0 || text2.Length == 0)
             {
