@@ -33,7 +33,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (documentService.OpenDocuments.Count == 0)
         {
             CommandLineService.Record(StringTable.FjT());
-            ClearSelection2();
+            DeselectAllAndRedraw();
             commandCompleted?.Invoke();
             return;
         }
@@ -46,7 +46,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             string emptyMessage = StringTable.CAT();
             CommandLineService.Record(emptyMessage);
             await ShowMessageAsync(StringTable.Dqa(), emptyMessage);
-            ClearSelection2();
+            DeselectAllAndRedraw();
             commandCompleted?.Invoke();
             return;
         }
@@ -57,7 +57,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(outputPath))
         {
             CommandLineService.Record(StringTable.Fjt());
-            ClearSelection2();
+            DeselectAllAndRedraw();
             commandCompleted?.Invoke();
             return;
         }
@@ -73,7 +73,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             {
                 CommandLineService.Record(result.Message);
                 await ShowMessageAsync(StringTable.Dqa(), result.Message);
-                ClearSelection2();
+                DeselectAllAndRedraw();
                 commandCompleted?.Invoke();
                 return;
             }
@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // The finally block clears the selection after the exception paths as well, so
             // catching an error still leaves the command in a clean state.
-            ClearSelection2();
+            DeselectAllAndRedraw();
         }
 
         commandCompleted?.Invoke();

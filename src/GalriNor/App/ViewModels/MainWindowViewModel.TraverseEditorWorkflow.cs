@@ -41,7 +41,7 @@ namespace GalriNor.App.ViewModels
             return Path.Combine(directory, name + ".xlsx");
         }
 
-        private void ClearSelection2()
+        private void DeselectAllAndRedraw()
         {
             // With no open document there is no engine selection to clear, so nothing is done.
             if (documentService.OpenDocuments.Count == 0)
