@@ -161,7 +161,7 @@ namespace GalriNor.App.Views
                 (StringTable.GR(), false, false),
                 (StringTable.dMD(), true, true)
             ], relay.Raise);
-            bool? result = await ShowControlDialogWhenVisible<bool?>(title, content, relay.AddHandler2, relay.RemoveHandler2, new Size(440.0, 170.0), true, true, false, false);
+            bool? result = await ShowControlDialogWhenVisible<bool?>(title, content, relay.AddHandler, relay.RemoveHandler, new Size(440.0, 170.0), true, true, false, false);
             // A dismissed dialog gives null, which counts as "do not overwrite".
             return result ?? false;
         }

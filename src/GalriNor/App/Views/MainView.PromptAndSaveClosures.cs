@@ -568,12 +568,12 @@ public partial class MainView : UserControl
             Callback?.Invoke(value);
         }
 
-        internal void AddHandler2(Action<bool?> handler)
+        internal void AddHandler(Action<bool?> handler)
         {
             Callback += handler;
         }
 
-        internal void RemoveHandler2(Action<bool?> handler)
+        internal void RemoveHandler(Action<bool?> handler)
         {
             Callback -= handler;
         }
@@ -633,12 +633,12 @@ public partial class MainView : UserControl
             Callback?.Invoke(value);
         }
 
-        internal void AddHandler3(Action<bool?> handler)
+        internal void AddHandler(Action<bool?> handler)
         {
             Callback += handler;
         }
 
-        internal void RemoveHandler3(Action<bool?> handler)
+        internal void RemoveHandler(Action<bool?> handler)
         {
             Callback -= handler;
         }
@@ -779,12 +779,12 @@ public partial class MainView : UserControl
             Owner.MessageText.Text = Owner.BuildMessage();
         }
 
-        internal void AddHandler4(Action<SaveChangesChoice?> handler)
+        internal void AddHandler(Action<SaveChangesChoice?> handler)
         {
             Callback += handler;
         }
 
-        internal void RemoveHandler4(Action<SaveChangesChoice?> handler)
+        internal void RemoveHandler(Action<SaveChangesChoice?> handler)
         {
             Callback -= handler;
         }
@@ -829,12 +829,12 @@ public partial class MainView : UserControl
             Callback?.Invoke(choice);
         }
 
-        internal void AddHandler5(Action<SaveChangesChoice?> handler)
+        internal void AddHandler(Action<SaveChangesChoice?> handler)
         {
             Callback += handler;
         }
 
-        internal void RemoveHandler5(Action<SaveChangesChoice?> handler)
+        internal void RemoveHandler(Action<SaveChangesChoice?> handler)
         {
             Callback -= handler;
         }
@@ -868,12 +868,12 @@ public partial class MainView : UserControl
             Callback?.Invoke(value);
         }
 
-        internal void AddHandler6(Action<bool?> handler)
+        internal void AddHandler(Action<bool?> handler)
         {
             Callback += handler;
         }
 
-        internal void RemoveHandler6(Action<bool?> handler)
+        internal void RemoveHandler(Action<bool?> handler)
         {
             Callback -= handler;
         }
