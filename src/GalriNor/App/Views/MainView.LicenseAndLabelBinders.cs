@@ -92,7 +92,7 @@ public partial class MainView : UserControl
         {
             LicenseCloseInvoker invoker = new LicenseCloseInvoker();
             invoker.Handler = handler;
-            CloseHandler = invoker.Invoke6;
+            CloseHandler = invoker.InvokeWithNull;
             // ??= creates the copy delegate only once per owner and then reuses it. This keeps the
             // attached instance and the stored instance identical.
             CopyHandler = Owner.CopyHandler ??= new Action<string>(Owner.CopyTextAsync);
@@ -134,7 +134,7 @@ public partial class MainView : UserControl
     {
         public Action<object?> Handler = null!;
 
-        internal void Invoke6()
+        internal void InvokeWithNull()
         {
             Handler(null);
         }
@@ -190,7 +190,7 @@ public partial class MainView : UserControl
         {
             StatusCloseInvoker invoker = new StatusCloseInvoker();
             invoker.Handler = handler;
-            CloseHandler = invoker.Invoke7;
+            CloseHandler = invoker.InvokeWithNull;
             CopyHandler = Owner.CopyHandler ??= new Action<string>(Owner.CopyTextAsync);
             OpenLicenseFormHandler = Owner.OpenLicenseFormHandler ??= new Action(Owner.RunLicenseFlowAsync);
             Owner.StatusDialogViewModel.RequestClose += CloseHandler;
@@ -227,7 +227,7 @@ public partial class MainView : UserControl
     {
         public Action<object?> Handler = null!;
 
-        internal void Invoke7()
+        internal void InvokeWithNull()
         {
             Handler(null);
         }
@@ -249,7 +249,7 @@ public partial class MainView : UserControl
         {
             LicenseDashboardInvoker invoker = new LicenseDashboardInvoker();
             invoker.Handler = handler;
-            CloseHandler = invoker.Invoke8;
+            CloseHandler = invoker.InvokeWithNull;
             ViewModel23.RequestClose += CloseHandler;
         }
 
@@ -266,7 +266,7 @@ public partial class MainView : UserControl
     {
         public Action<object?> Handler = null!;
 
-        internal void Invoke8()
+        internal void InvokeWithNull()
         {
             Handler(null);
         }

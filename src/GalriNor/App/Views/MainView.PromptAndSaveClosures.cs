@@ -90,7 +90,7 @@ public partial class MainView : UserControl
         {
             var invoker = new ActionInvoker();
             invoker.Callback = handler;
-            CloseHandler = invoker.Invoke4;
+            CloseHandler = invoker.InvokeWithNull;
             Owner.ViewModel3.RequestClose += CloseHandler;
         }
 
@@ -117,7 +117,7 @@ public partial class MainView : UserControl
     {
         public Action<object> Callback = null!;
 
-        internal void Invoke4()
+        internal void InvokeWithNull()
         {
             Callback(null!);
         }
@@ -136,7 +136,7 @@ public partial class MainView : UserControl
         {
             var relay = new ObjectCallbackRelay();
             relay.Callback = handler;
-            CloseHandler = relay.Invoke5;
+            CloseHandler = relay.InvokeWithNull;
             ViewModel4.RequestClose += CloseHandler;
         }
 
@@ -178,7 +178,7 @@ public partial class MainView : UserControl
     {
         public Action<object> Callback = null!;
 
-        internal void Invoke5()
+        internal void InvokeWithNull()
         {
             Callback(null!);
         }
