@@ -285,7 +285,7 @@ public partial class MainView : UserControl
             centerMargin);
     }
 
-    private void RedrawCanvas2()
+    private void InvalidateCanvasVisual()
     {
         cadCanvas.InvalidateVisual();
     }

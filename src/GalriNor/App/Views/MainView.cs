@@ -27,7 +27,7 @@ namespace GalriNor.App.Views
             // longer owns.
             if (mainViewModel is not null)
             {
-                mainViewModel.CanvasInvalidationRequested -= RedrawCanvas2;
+                mainViewModel.CanvasInvalidationRequested -= InvalidateCanvasVisual;
                 mainViewModel.CommandInputFocusRequested -= ScheduleLayoutUpdate;
                 mainViewModel.RequestApplicationClose -= CloseHostWindow;
                 mainViewModel.RequestObjectPropertiesWindow -= ShowObjectProperties;
@@ -382,7 +382,7 @@ namespace GalriNor.App.Views
 
             // Events are subscribed only after every callback is assigned, so a handler fired by
             // the new view model finds all its dialogs and pickers already in place.
-            mainViewModel.CanvasInvalidationRequested += RedrawCanvas2;
+            mainViewModel.CanvasInvalidationRequested += InvalidateCanvasVisual;
             mainViewModel.CommandInputFocusRequested += ScheduleLayoutUpdate;
             mainViewModel.RequestApplicationClose += CloseHostWindow;
             mainViewModel.RequestObjectPropertiesWindow += ShowObjectProperties;
