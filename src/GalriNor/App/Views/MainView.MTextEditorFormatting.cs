@@ -18,7 +18,7 @@ namespace GalriNor.App.Views;
 
 public partial class MainView : UserControl
 {
-    private void OnViewModelPropertyChanged2(object? sender, PropertyChangedEventArgs e)
+    private void OnCommandLinePropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == StringTable.aRw())
         {

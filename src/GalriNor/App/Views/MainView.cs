@@ -35,7 +35,7 @@ namespace GalriNor.App.Views
                 // CommandLine is unhooked from the old view model's instance; if CommandLine could
                 // be swapped on the view model in the meantime, the handler on the earlier
                 // instance would stay attached.
-                mainViewModel.CommandLine.PropertyChanged -= OnViewModelPropertyChanged2;
+                mainViewModel.CommandLine.PropertyChanged -= OnCommandLinePropertyChanged;
                 // Callbacks are replaced with harmless defaults rather than left pointing here, so
                 // an old view model that still runs them no longer touches this view.
                 mainViewModel.ClearEscapeTransientInputState = () => { };
@@ -389,7 +389,7 @@ namespace GalriNor.App.Views
             mainViewModel.PropertyChanged += OnViewModelPropertyChanged;
             // Subscribes to the CommandLine instance present now; the same instance must be the
             // one unhooked later in teardown.
-            mainViewModel.CommandLine.PropertyChanged += OnViewModelPropertyChanged2;
+            mainViewModel.CommandLine.PropertyChanged += OnCommandLinePropertyChanged;
             // Restores the real escape-reset behaviour that teardown replaced with a no-op on the
             // previous view model.
             mainViewModel.ClearEscapeTransientInputState = RedrawCanvas;
