@@ -537,7 +537,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private void OpenRecentFileCommand2(object parameter)
+    private void ExecuteOpenRecentFile(object parameter)
     {
         if (parameter is RecentFileItem item)
         {

@@ -604,7 +604,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         executeCommandLine = new AsyncRelayCommand(CheckLicenseCommandAsync, null, null);
         closeProjectCommand = new RelayCommand(OpenCadDocumentCommand, null);
         closeDocumentCommand = new RelayCommand(ActivateCadDocumentCommand, null);
-        openRecentFileCommand = new RelayCommand(OpenRecentFileCommand2, null);
+        openRecentFileCommand = new RelayCommand(ExecuteOpenRecentFile, null);
         clearRecentFilesCommand = new RelayCommand(ClearCacheCommand, null);
         decreaseCommandPanelWidth = new RelayCommand(ShrinkCommandPanelCommand, null);
         cutCommand = new RelayCommand(GrowCommandPanelCommand, null);
