@@ -409,7 +409,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
     }
 
-    private void ToggleCommandPanelDock2()
+    private void ToggleCommandPanelDockSide()
     {
         IsCommandPanelDockedRight = !IsCommandPanelDockedRight;
         commandCompleted?.Invoke();
@@ -568,7 +568,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void ToggleCommandPanelDockCommand(object parameter)
     {
-        ToggleCommandPanelDock2();
+        ToggleCommandPanelDockSide();
     }
 
     private void ResetCommandLineCommand(object parameter)
