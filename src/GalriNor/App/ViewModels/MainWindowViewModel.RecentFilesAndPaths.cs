@@ -18,15 +18,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 {
     private void LogImportSummary(ImportStatistics report)
     {
-        LogMessage2(
+        LogToCommandLineAndFile(
             $"SDX import finished | file={report.FileName} | bytes={FormatByteSize(report.FileSizeBytes)} | mode={report.ImportMode} | total={report.TotalElapsedMs:0.0}ms | load={report.ImportElapsedMs:0.0}ms");
-        LogMessage2(
+        LogToCommandLineAndFile(
             $"SDX source entities | total={report.SourceEntityCount} | Line={report.SourceLines} | Polyline={report.SourcePolylines} | Circle={report.SourceCircles} | Arc={report.SourceArcs} | Text={report.SourceText} | MText={report.SourceMText} | Hatch={report.SourceHatches} | Insert={report.SourceInserts} | Dimension={report.SourceDimensions} | Leader={report.SourceLeaders} | Spline={report.SourceSplines} | Image={report.SourceImages} | Unknown={report.SourceUnknown}");
-        LogMessage2(
+        LogToCommandLineAndFile(
             $"SDX imported entities | total={report.EntitiesImported} | Line={report.LinesImported} | Polyline={report.PolylinesImported} | Circle={report.CirclesImported} | Arc={report.ArcsImported} | Text={report.TextImported} | MText={report.MTextImported} | Insert={report.InsertsImported} | Dimension={report.DimensionsImported} | Leader={report.LeadersImported} | HatchSkipped={report.HatchesSkipped} | UnsupportedNamed={report.UnsupportedEntityCount}");
-        LogMessage2(
+        LogToCommandLineAndFile(
             $"Document load summary | layers={report.LayerCount} | blocks={report.BlockCount} | vertices={report.TotalVertexCount} | largestPolylineVertices={report.LargestPolylineVertexCount} | previewBytes={FormatByteSize(report.PreviewBitmapBytes)}");
-        LogMessage2(
+        LogToCommandLineAndFile(
             $"Memory snapshot | before={FormatByteSize(report.MemoryBeforeImportBytes)} | afterImport={FormatByteSize(report.MemoryAfterImportBytes)} | afterFirstRender={FormatByteSize(report.MemoryAfterFirstRenderBytes)}");
 
         foreach (string message in report.Messages)
@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// Each line goes both to the in-app command line and to the persistent log file.
     /// </summary>
-    private void LogMessage2(string text)
+    private void LogToCommandLineAndFile(string text)
     {
         CommandLineService.Record(text);
         AppLogger.WriteLog(text);
