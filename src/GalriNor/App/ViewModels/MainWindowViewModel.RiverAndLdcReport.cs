@@ -162,7 +162,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         RinexConverterViewModel dialog = new RinexConverterViewModel(documentPath, null, outputFolder)
         {
-            LogToCommandLine = new Action<string>(ExecuteCommandLine2)
+            LogToCommandLine = new Action<string>(RecordToCommandLine)
         };
         CommandLineService.Record(StringTable.FjY());
         await ShowRinexConverterDialogAsync(dialog);

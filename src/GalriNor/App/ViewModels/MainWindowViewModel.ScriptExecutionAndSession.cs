@@ -229,7 +229,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return new SeltaNoDataField(key, label, null, true, false, null);
     }
 
-    private void ExecuteCommandLine2(string text)
+    private void RecordToCommandLine(string text)
     {
         CommandLineService.Record(text);
     }
