@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
     }
 
-    private async Task ShowApprovingSignatoryDialogAsync2(Func<GeodeticEngineerInfoDialogViewModel, Task<bool>> showDialog)
+    private async Task RunGeodeticEngineerInfoDialogAsync(Func<GeodeticEngineerInfoDialogViewModel, Task<bool>> showDialog)
     {
         // No open-document check is made here, unlike the geo label and grid convergence commands.
         CadOpenDocument document = documentService.ActiveDocument;
@@ -90,7 +90,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     internal async Task ShowGeodeticEngineerInfoAsync()
     {
-        await ShowApprovingSignatoryDialogAsync2(ShowGeodeticEngineerInfoDialogAsync);
+        await RunGeodeticEngineerInfoDialogAsync(ShowGeodeticEngineerInfoDialogAsync);
     }
 
     private async Task ShowGeographicCalculatorAsync()
