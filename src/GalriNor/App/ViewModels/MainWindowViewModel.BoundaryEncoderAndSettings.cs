@@ -80,14 +80,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task ShowApprovingSignatoryAsync()
     {
-        await ShowApprovingSignatoryDialogAsync2(ShowApprovingSignatoryDialogAsync);
+        await RunApprovingSignatoryDialogAsync(ShowApprovingSignatoryDialogAsync);
     }
 
     /// <summary>
     /// The dialog-showing step is passed in, which lets a different presenter be used in its place.
     /// A false result counts as a cancel.
     /// </summary>
-    internal async Task ShowApprovingSignatoryDialogAsync2(Func<ApprovingSignatoryDialogViewModel, Task<bool>> offerSignatory)
+    internal async Task RunApprovingSignatoryDialogAsync(Func<ApprovingSignatoryDialogViewModel, Task<bool>> offerSignatory)
     {
         // Loads the signatory record already stored in the active document, so the dialog opens
         // prefilled. This assumes a document is open, because no count check is made here.

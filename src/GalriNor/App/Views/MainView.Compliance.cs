@@ -296,7 +296,7 @@ public partial class MainView : UserControl
             Owner.ViewModel?.ShowGeodeticEngineerInfoAsync() ?? Task.CompletedTask;
 
         internal Task ShowApprovingSignatoryAsync() =>
-            Owner.ViewModel?.ShowApprovingSignatoryDialogAsync2(Owner.ShowApprovingSignatoryDialog) ?? Task.CompletedTask;
+            Owner.ViewModel?.RunApprovingSignatoryDialogAsync(Owner.ShowApprovingSignatoryDialog) ?? Task.CompletedTask;
 
         internal Task ShowDarSignatoryAsync() =>
             Owner.ViewModel?.EditDarSignatoryAsync(Owner.ShowDarSignatoryDialog) ?? Task.CompletedTask;
@@ -321,7 +321,7 @@ public partial class MainView : UserControl
         internal Task ShowGeodeticEngineerDialogAsync(Window owner) => ShowSurveyInfoAsync();
 
         internal Task ShowApprovingSignatoryWindowAsync(Window owner) =>
-            Owner.ViewModel?.ShowApprovingSignatoryDialogAsync2(vm => Owner.ShowApprovingSignatoryDialogInWindow(vm, owner)) ?? Task.CompletedTask;
+            Owner.ViewModel?.RunApprovingSignatoryDialogAsync(vm => Owner.ShowApprovingSignatoryDialogInWindow(vm, owner)) ?? Task.CompletedTask;
 
         internal Task ShowDarSignatoryWindowAsync(Window owner) =>
             Owner.ViewModel?.EditDarSignatoryAsync(record => Owner.ShowDarSignatoryDialogInWindow(record, owner)) ?? Task.CompletedTask;
