@@ -38,7 +38,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private static readonly string[] CoordinateCopyDelimiters = ["Comma", "Tab", "Space", "Semicolon"];
 
-    public async Task RefreshLayersAsync2()
+    public async Task CopySelectedPointCoordinatesAsync()
     {
         // With nothing in the copy buffer the command does nothing, not even a status message.
         if (!documentService.Clipboard.HasEntities)
