@@ -304,7 +304,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return null;
     }
 
-    private static string GetDocumentFolder2(CadOpenDocument activeDoc)
+    private static string GetDocumentFolderOrNull(CadOpenDocument activeDoc)
     {
         var filePath = activeDoc.FilePath ?? activeDoc.BridgeSourceFilePath;
         if (string.IsNullOrWhiteSpace(filePath))
