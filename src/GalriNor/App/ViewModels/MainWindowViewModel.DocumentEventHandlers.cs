@@ -37,7 +37,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         commandDispatcher2 = document.CommandManager;
         gripService = document.GripService;
         // Prefers FilePath and uses BridgeSourceFilePath only when FilePath is null. An empty
-        // FilePath is passed through as it is, unlike GetDocumentPath2, which also skips blank
+        // FilePath is passed through as it is, unlike GetFullDocumentPathOrDisplayName, which also skips blank
         // paths.
         commandDispatcher2.SetClipboardText(
             document.DrawingName,
@@ -171,7 +171,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
     /// resolves a relative path against the current working directory. If both are null, empty or
     /// whitespace, DisplayName is returned instead of a path.
     /// </summary>
-    private static string GetDocumentPath2(CadOpenDocument document) {
+    private static string GetFullDocumentPathOrDisplayName(CadOpenDocument document) {
         var sourcePath = !string.IsNullOrWhiteSpace(document.FilePath)
             ? document.FilePath
             : document.BridgeSourceFilePath;
@@ -247,7 +247,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             CadCommandManager = commandDispatcher2,
             ActiveNodData = documentService.ActiveDocument.NodSidecarData,
             CommandLine = CommandLineService,
-            GetActiveDocumentPath = () => GetDocumentPath2(documentService.ActiveDocument),
+            GetActiveDocumentPath = () => GetFullDocumentPathOrDisplayName(documentService.ActiveDocument),
             GetActiveDrawingName = () => documentService.ActiveDocument.DrawingName,
             GetDefaultProjectDirectory = () => ResolveProjectFilePath(documentService.ActiveDocument),
             PickDxfFileAsync = PickDxfFileAsync,

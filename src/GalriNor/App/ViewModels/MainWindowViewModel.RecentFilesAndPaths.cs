@@ -467,7 +467,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         CadOpenDocument activeDocument = documentService.ActiveDocument;
         DrawingName = activeDocument.DisplayName;
-        MainWindowTitle = "SeltaNo Standalone - " + GetDocumentPath2(activeDocument);
+        MainWindowTitle = "SeltaNo Standalone - " + GetFullDocumentPathOrDisplayName(activeDocument);
         // While this flag is set, the selected-value setters below are being driven by the refresh
         // rather than the user. It is cleared before the remaining status updates.
         isRefreshing = true;
