@@ -276,7 +276,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         clearDownloadsCommand = new RelayCommand(_ => LoadWorkflowProject(GnssControlWorkflowType.LeapfrogControl), _ => !IsProcessing);
         loadMixedControlNetworkSampleWorkflowCommand = new RelayCommand(_ => LoadWorkflowProject(GnssControlWorkflowType.MixedControlNetwork), _ => !IsProcessing);
         loadNetworkAdjustmentValidationDatasetCommand = new RelayCommand(_ => ApplySingleKnownBaseWorkflow(), _ => !IsProcessing);
-        adjustNetworkCommand2 = new AsyncRelayCommand(_ => ExportReportAsync2(), _ => !IsProcessing);
+        adjustNetworkCommand2 = new AsyncRelayCommand(_ => ExportPrototypeCapturesAsync(), _ => !IsProcessing);
         applyProfileCommand = new RelayCommand(_ => RequestMapFit(true), _ => HasVisualPrototypeData);
         saveProfileCommand = new AsyncRelayCommand(_ => RequireSelectionAsync(), _ => HasVisualPrototypeData);
         loadProfileCommand = new RelayCommand(_ => SetMapZoomAction(GnssMapZoomActions.ZoomIn), _ => HasVisualPrototypeData);

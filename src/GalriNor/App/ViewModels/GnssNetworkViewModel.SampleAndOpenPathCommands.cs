@@ -20,7 +20,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// Writes one SVG capture per prototype scenario into the default GNSS output folder and logs
     /// each written file; a failure is reported like other processing failures.
     /// </summary>
-    private async Task ExportReportAsync2()
+    private async Task ExportPrototypeCapturesAsync()
     {
         try
         {
