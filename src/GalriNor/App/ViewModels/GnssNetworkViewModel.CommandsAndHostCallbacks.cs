@@ -216,7 +216,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public ICommand EditStationCommand => editStationCommand;
 
-    public ICommand UpdateStationSetupCommand => addStationCommand2;
+    public ICommand UpdateStationSetupCommand => updateStationSetupCommand;
 
     public ICommand RemoveStationCommand => removeStationCommand;
 
@@ -312,7 +312,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public ICommand LoadNetworkAdjustmentValidationDatasetCommand => loadNetworkAdjustmentValidationDatasetCommand;
 
-    public ICommand ExportDemoAssetsCommand => adjustNetworkCommand2;
+    public ICommand ExportDemoAssetsCommand => exportDemoAssetsCommand;
 
     public ICommand FitMapToProjectCommand => applyProfileCommand;
 

@@ -227,7 +227,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // no processing runs and the step has what it needs.
         addStationCommand = new RelayCommand(_ => AddStation());
         editStationCommand = new AsyncRelayCommand(_ => EditStationAsync(), _ => IsIdleWithStation());
-        addStationCommand2 = new RelayCommand(_ => SaveSelectedStation(), _ => IsIdleWithStation());
+        updateStationSetupCommand = new RelayCommand(_ => SaveSelectedStation(), _ => IsIdleWithStation());
         removeStationCommand = new RelayCommand(_ => RemoveSelectedStation(), _ => IsIdleWithStation());
         addBaselineCommand = new AsyncRelayCommand(_ => ImportStationCsvFileAsync(), _ => !IsProcessing);
         importGnssProjectFolderCommand = new AsyncRelayCommand(_ => ImportGnssProjectFolderAsync(), _ => !IsProcessing);
@@ -276,7 +276,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         clearDownloadsCommand = new RelayCommand(_ => LoadWorkflowProject(GnssControlWorkflowType.LeapfrogControl), _ => !IsProcessing);
         loadMixedControlNetworkSampleWorkflowCommand = new RelayCommand(_ => LoadWorkflowProject(GnssControlWorkflowType.MixedControlNetwork), _ => !IsProcessing);
         loadNetworkAdjustmentValidationDatasetCommand = new RelayCommand(_ => ApplySingleKnownBaseWorkflow(), _ => !IsProcessing);
-        adjustNetworkCommand2 = new AsyncRelayCommand(_ => ExportPrototypeCapturesAsync(), _ => !IsProcessing);
+        exportDemoAssetsCommand = new AsyncRelayCommand(_ => ExportPrototypeCapturesAsync(), _ => !IsProcessing);
         applyProfileCommand = new RelayCommand(_ => RequestMapFit(true), _ => HasVisualPrototypeData);
         saveProfileCommand = new AsyncRelayCommand(_ => RequireSelectionAsync(), _ => HasVisualPrototypeData);
         loadProfileCommand = new RelayCommand(_ => SetMapZoomAction(GnssMapZoomActions.ZoomIn), _ => HasVisualPrototypeData);

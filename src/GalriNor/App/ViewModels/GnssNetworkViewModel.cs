@@ -108,7 +108,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// </summary>
     private readonly ICommand addStationCommand;
     private readonly ICommand editStationCommand;
-    private readonly ICommand addStationCommand2;
+    private readonly ICommand updateStationSetupCommand;
     private readonly ICommand removeStationCommand;
     private readonly ICommand addBaselineCommand;
     private readonly ICommand importGnssProjectFolderCommand;
@@ -156,7 +156,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private readonly ICommand clearDownloadsCommand;
     private readonly ICommand loadMixedControlNetworkSampleWorkflowCommand;
     private readonly ICommand loadNetworkAdjustmentValidationDatasetCommand;
-    private readonly ICommand adjustNetworkCommand2;
+    private readonly ICommand exportDemoAssetsCommand;
     private readonly ICommand applyProfileCommand;
     private readonly ICommand saveProfileCommand;
     private readonly ICommand loadProfileCommand;
