@@ -44,13 +44,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         internal Task<OneProcessWorkflowTitleOcrPasteResult> GetTitleOcrPasteResultAsync() =>
             Task.FromResult(OneProcessWorkflowTitleOcrPasteResult.CreateFailure(StringTable.TitleOcrPasteUnavailable()));
 
-        internal Task<GenerateSettingPointsDialogResult?> ShowGenerateSettingPointsDialogAsync2(GenerateSettingPointsDialogViewModel dialog) =>
+        internal Task<GenerateSettingPointsDialogResult?> ShowGenerateSettingPointsDialogAsync(GenerateSettingPointsDialogViewModel dialog) =>
             Task.FromResult<GenerateSettingPointsDialogResult?>(null);
 
-        internal Task<CreateSetoutPointsDialogResult?> ShowCreateSetoutPointsDialogAsync2(CreateSetoutPointsDialogViewModel dialog) =>
+        internal Task<CreateSetoutPointsDialogResult?> ShowCreateSetoutPointsDialogAsync(CreateSetoutPointsDialogViewModel dialog) =>
             Task.FromResult<CreateSetoutPointsDialogResult?>(null);
 
-        internal Task<ExportSetoutPointsDialogResult?> ShowExportSetoutPointsDialogAsync3(ExportSetoutPointsDialogViewModel dialog) =>
+        internal Task<ExportSetoutPointsDialogResult?> ShowExportSetoutPointsDialogAsync(ExportSetoutPointsDialogViewModel dialog) =>
             Task.FromResult<ExportSetoutPointsDialogResult?>(null);
 
         internal Task<string?> PromptTextInputAsync(string prompt) =>
@@ -84,79 +84,79 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         internal Task<SetoutPointsBluetoothSendResult> SendSetoutPointsViaBluetoothAsync(string path) =>
             new BluetoothSender(null).SendSetoutFileAsync(path);
 
-        internal Task<ImportFileDialogResult?> ShowImportFileDialogAsync2(ImportFileDialogViewModel dialog) =>
+        internal Task<ImportFileDialogResult?> ShowImportFileDialogAsync(ImportFileDialogViewModel dialog) =>
             Task.FromResult<ImportFileDialogResult?>(null);
 
-        internal Task<GenerateTinSurfaceDialogResult?> ShowGenerateTinSurfaceDialogAsync2(GenerateTinSurfaceDialogViewModel dialog) =>
+        internal Task<GenerateTinSurfaceDialogResult?> ShowGenerateTinSurfaceDialogAsync(GenerateTinSurfaceDialogViewModel dialog) =>
             Task.FromResult<GenerateTinSurfaceDialogResult?>(null);
 
-        internal Task<CreateBreakLineDialogResult?> ShowCreateBreakLineDialogAsync2(CreateBreakLineDialogViewModel dialog) =>
+        internal Task<CreateBreakLineDialogResult?> ShowCreateBreakLineDialogAsync(CreateBreakLineDialogViewModel dialog) =>
             Task.FromResult<CreateBreakLineDialogResult?>(null);
 
-        internal Task<DaylightingDialogResult?> ShowDaylightingDialogAsync2(DaylightingDialogViewModel dialog) =>
+        internal Task<DaylightingDialogResult?> ShowDaylightingDialogAsync(DaylightingDialogViewModel dialog) =>
             Task.FromResult<DaylightingDialogResult?>(null);
 
-        internal Task<ParcelCsvDialogResult?> ShowParcelCsvDialogAsync2(ParcelCsvDialogViewModel dialog) =>
+        internal Task<ParcelCsvDialogResult?> ShowParcelCsvDialogAsync(ParcelCsvDialogViewModel dialog) =>
             Task.FromResult<ParcelCsvDialogResult?>(null);
 
         /// <summary>
         /// False means the dialog did not finish with a confirmed result.
         /// </summary>
-        internal Task<bool> ShowParcelDatabaseDialogAsync2(ParcelDatabaseDialogViewModel dialog) =>
+        internal Task<bool> ShowParcelDatabaseDialogAsync(ParcelDatabaseDialogViewModel dialog) =>
             Task.FromResult(false);
 
         internal Task<string?> PromptStringPairAsync(string first, string second) =>
             Task.FromResult<string?>(null);
 
-        internal Task<TinSectionDialogResult?> ShowTinSectionDialogAsync3(TinSectionDialogViewModel dialog) =>
+        internal Task<TinSectionDialogResult?> ShowTinSectionDialogAsync(TinSectionDialogViewModel dialog) =>
             Task.FromResult<TinSectionDialogResult?>(null);
 
-        internal Task<ContourOptionsDialogResult?> ShowContourOptionsDialogAsync2(ContourOptionsDialogViewModel dialog) =>
+        internal Task<ContourOptionsDialogResult?> ShowContourOptionsDialogAsync(ContourOptionsDialogViewModel dialog) =>
             Task.FromResult<ContourOptionsDialogResult?>(null);
 
         /// <summary>
         /// A null colour index means no colour was chosen.
         /// </summary>
-        internal Task<short?> ShowContourColorDialogAsync2(ContourColorDialogViewModel dialog) =>
+        internal Task<short?> ShowContourColorDialogAsync(ContourColorDialogViewModel dialog) =>
             Task.FromResult<short?>(null);
 
         internal Task<InsertRemoveCornerActionDialogResult?> ShowInsertRemoveCornerDialogAsync(InsertRemoveCornerActionDialogViewModel dialog) =>
             Task.FromResult<InsertRemoveCornerActionDialogResult?>(null);
 
-        internal Task<ModifyBoundaryVertexModeDialogResult?> ShowModifyBoundaryVertexModeDialogAsync2(ModifyBoundaryVertexModeDialogViewModel dialog) =>
+        internal Task<ModifyBoundaryVertexModeDialogResult?> ShowModifyBoundaryVertexModeDialogAsync(ModifyBoundaryVertexModeDialogViewModel dialog) =>
             Task.FromResult<ModifyBoundaryVertexModeDialogResult?>(null);
 
-        internal Task<BlockSelectionModeDialogResult?> ShowBlockSelectionModeDialogAsync2(BlockSelectionModeDialogViewModel dialog) =>
+        internal Task<BlockSelectionModeDialogResult?> ShowBlockSelectionModeDialogAsync(BlockSelectionModeDialogViewModel dialog) =>
             Task.FromResult<BlockSelectionModeDialogResult?>(null);
 
-        internal Task<MapDataDownloadDialogResult?> ShowMapDataDownloadDialogAsync2(MapDataDownloadDialogViewModel dialog) =>
+        internal Task<MapDataDownloadDialogResult?> ShowMapDataDownloadDialogAsync(MapDataDownloadDialogViewModel dialog) =>
             Task.FromResult<MapDataDownloadDialogResult?>(null);
 
-        internal Task<ExportToKmlDialogResult?> ShowExportToKmlDialogAsync2(ExportToKmlDialogViewModel dialog) =>
+        internal Task<ExportToKmlDialogResult?> ShowExportToKmlDialogAsync(ExportToKmlDialogViewModel dialog) =>
             Task.FromResult<ExportToKmlDialogResult?>(null);
 
-        internal Task<bool> ShowEditPointLabelsDialogAsync2(EditPointLabelsDialogViewModel dialog) =>
+        internal Task<bool> ShowEditPointLabelsDialogAsync(EditPointLabelsDialogViewModel dialog) =>
             Task.FromResult(false);
 
-        internal Task<bool> ShowPointListDialogAsync2(PointListDialogViewModel dialog) =>
+        internal Task<bool> ShowPointListDialogAsync(PointListDialogViewModel dialog) =>
             Task.FromResult(false);
 
-        internal Task<bool> ShowBuildingPadDialogAsync2(BuildingPadDialogViewModel dialog) =>
+        internal Task<bool> ShowBuildingPadDialogAsync(BuildingPadDialogViewModel dialog) =>
             Task.FromResult(false);
 
-        internal Task<bool> ShowAdjoiningParcelDialogAsync2(AdjoiningParcelDialogViewModel dialog) =>
+        internal Task<bool> ShowAdjoiningParcelDialogAsync(AdjoiningParcelDialogViewModel dialog) =>
             Task.FromResult(false);
 
-        internal Task<bool> ShowAlignParcelToMonumentsDialogAsync2(AlignParcelToMonumentsDialogViewModel dialog) =>
+        internal Task<bool> ShowAlignParcelToMonumentsDialogAsync(AlignParcelToMonumentsDialogViewModel dialog) =>
             Task.FromResult(false);
 
-        internal Task<bool> ShowAdjustParcelDialogAsync2(AdjustParcelDialogViewModel dialog) =>
+        internal Task<bool> ShowAdjustParcelDialogAsync(AdjustParcelDialogViewModel dialog) =>
             Task.FromResult(false);
 
-        internal Task<ImportTopoPointsDialogResult?> ShowImportTopoPointsDialogAsync2(ImportTopoPointsDialogViewModel dialog) =>
+        internal Task<ImportTopoPointsDialogResult?> ShowImportTopoPointsDialogAsync(ImportTopoPointsDialogViewModel dialog) =>
             Task.FromResult<ImportTopoPointsDialogResult?>(null);
 
-        internal Task<string?> ShowPointGroupSelectorDialogAsync2(PointGroupSelectorDialogViewModel dialog) =>
+        internal Task<string?> ShowPointGroupSelectorDialogAsync(PointGroupSelectorDialogViewModel dialog) =>
             Task.FromResult<string?>(null);
 
         internal Task<ViewTin3dDialogResult?> ShowViewTin3dDialogAsync2(ViewTin3dDialogViewModel dialog) =>
@@ -168,61 +168,61 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         internal Task ShowViewTin3dSceneAsync(ViewTin3dScene scene) =>
             Task.CompletedTask;
 
-        internal Task<RaindropDialogResult?> ShowRaindropDialogAsync2(RaindropDialogViewModel dialog) =>
+        internal Task<RaindropDialogResult?> ShowRaindropDialogAsync(RaindropDialogViewModel dialog) =>
             Task.FromResult<RaindropDialogResult?>(null);
 
-        internal Task<BdryEncoderDialogResult?> ShowBdryEncoderDialogAsync2(BdryEncoderDialogViewModel dialog) =>
+        internal Task<BdryEncoderDialogResult?> ShowBdryEncoderDialogAsync(BdryEncoderDialogViewModel dialog) =>
             Task.FromResult<BdryEncoderDialogResult?>(null);
 
-        internal Task<SideshotEncoderDialogResult?> ShowSideshotEncoderDialogAsync2(SideshotEncoderDialogViewModel dialog) =>
+        internal Task<SideshotEncoderDialogResult?> ShowSideshotEncoderDialogAsync(SideshotEncoderDialogViewModel dialog) =>
             Task.FromResult<SideshotEncoderDialogResult?>(null);
 
         internal Task<Export2CadDialogResult?> ShowExport2CadDialogAsync2(Export2CadDialogViewModel dialog) =>
             Task.FromResult<Export2CadDialogResult?>(null);
 
-        internal Task<ImportDwgDxfDialogResult?> ShowImportDwgDxfDialogAsync2(ImportDwgDxfDialogViewModel dialog) =>
+        internal Task<ImportDwgDxfDialogResult?> ShowImportDwgDxfDialogAsync(ImportDwgDxfDialogViewModel dialog) =>
             Task.FromResult<ImportDwgDxfDialogResult?>(null);
 
-        internal Task<TechDescBoundaryDialogResult?> ShowTechDescBoundaryDialogAsync2(TechDescBoundaryDialogViewModel dialog) =>
+        internal Task<TechDescBoundaryDialogResult?> ShowTechDescBoundaryDialogAsync(TechDescBoundaryDialogViewModel dialog) =>
             Task.FromResult<TechDescBoundaryDialogResult?>(null);
 
-        internal Task<LotDescriptionDialogResult?> ShowLotDescriptionDialogAsync2(LotDescriptionDialogViewModel dialog) =>
+        internal Task<LotDescriptionDialogResult?> ShowLotDescriptionDialogAsync(LotDescriptionDialogViewModel dialog) =>
             Task.FromResult<LotDescriptionDialogResult?>(null);
 
         internal Task<bool> ShowLotReportResultantViewerDialogAsync(LotReportComplexResultantViewerDialogViewModel dialog) =>
             Task.FromResult(false);
 
-        internal Task<bool> ShowLotReportComplexDialogAsync2(LotReportComplexDialogViewModel dialog) =>
+        internal Task<bool> ShowLotReportComplexDialogAsync(LotReportComplexDialogViewModel dialog) =>
             Task.FromResult(false);
 
-        internal Task<CreateTdTableComplexDialogResult?> ShowCreateTdTableComplexDialogAsync2(CreateTdTableComplexDialogViewModel dialog) =>
+        internal Task<CreateTdTableComplexDialogResult?> ShowCreateTdTableComplexDialogAsync(CreateTdTableComplexDialogViewModel dialog) =>
             Task.FromResult<CreateTdTableComplexDialogResult?>(null);
 
-        internal Task<TabularTechDescDialogResult?> ShowTabularTechDescDialogAsync2(TabularTechDescDialogViewModel dialog) =>
+        internal Task<TabularTechDescDialogResult?> ShowTabularTechDescDialogAsync(TabularTechDescDialogViewModel dialog) =>
             Task.FromResult<TabularTechDescDialogResult?>(null);
 
-        internal Task<GenerateEtdDialogResult?> ShowGenerateEtdDialogAsync2(GenerateEtdDialogViewModel dialog) =>
+        internal Task<GenerateEtdDialogResult?> ShowGenerateEtdDialogAsync(GenerateEtdDialogViewModel dialog) =>
             Task.FromResult<GenerateEtdDialogResult?>(null);
 
         internal Task CompleteDialogRequestAsync(ExportCompletionOptions options) =>
             Task.CompletedTask;
 
-        internal Task<SurveyReturnsDialogResult?> ShowSurveyReturnsDialogAsync2(SurveyReturnsDialogViewModel dialog) =>
+        internal Task<SurveyReturnsDialogResult?> ShowSurveyReturnsDialogAsync(SurveyReturnsDialogViewModel dialog) =>
             Task.FromResult<SurveyReturnsDialogResult?>(null);
 
         /// <summary>
         /// Null stands for a dialog that was never answered, as opposed to false for declined.
         /// </summary>
-        internal Task<bool?> ShowOneProcessWorkflowDialogAsync2(OneProcessWorkflowDialogViewModel dialog) =>
+        internal Task<bool?> ShowOneProcessWorkflowDialogAsync(OneProcessWorkflowDialogViewModel dialog) =>
             Task.FromResult<bool?>(null);
 
-        internal Task<SubdivisionComplianceDialogResult?> ShowSubdivisionComplianceDialogAsync2(SubdivisionComplianceDialogViewModel dialog) =>
+        internal Task<SubdivisionComplianceDialogResult?> ShowSubdivisionComplianceDialogAsync(SubdivisionComplianceDialogViewModel dialog) =>
             Task.FromResult<SubdivisionComplianceDialogResult?>(null);
 
-        internal Task ShowAuditReportDrawingDialogAsync2(AuditReportDrawingDialogViewModel dialog) =>
+        internal Task ShowAuditReportDrawingDialogAsync(AuditReportDrawingDialogViewModel dialog) =>
             Task.CompletedTask;
 
-        internal Task<MultiSketchPlanDialogResult?> ShowMultiSketchPlanDialogAsync2(MultiSketchPlanDialogViewModel dialog) =>
+        internal Task<MultiSketchPlanDialogResult?> ShowMultiSketchPlanDialogAsync(MultiSketchPlanDialogViewModel dialog) =>
             Task.FromResult<MultiSketchPlanDialogResult?>(null);
 
         internal Task<NarrativeTechnicalDescriptionDialogResult?> ShowNarrativeTechDescDialogAsync(NarrativeTechnicalDescriptionDialogViewModel dialog) =>
@@ -231,16 +231,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         internal Task<NarrativeTechnicalDescriptionDialogResult?> ShowNarrativeTdConformanceDialogAsync(NarrativeTdComplexConformanceDialogViewModel dialog) =>
             Task.FromResult<NarrativeTechnicalDescriptionDialogResult?>(null);
 
-        internal Task<LdcReconstructionDialogResult?> ShowLdcReconstructionDialogAsync2(LdcReconstructionDialogViewModel dialog) =>
+        internal Task<LdcReconstructionDialogResult?> ShowLdcReconstructionDialogAsync(LdcReconstructionDialogViewModel dialog) =>
             Task.FromResult<LdcReconstructionDialogResult?>(null);
 
-        internal Task ShowStandaloneLicenseDialogAsync2(StandaloneLicenseDialogViewModel dialog) =>
+        internal Task ShowStandaloneLicenseDialogAsync(StandaloneLicenseDialogViewModel dialog) =>
             Task.CompletedTask;
 
         internal Task ShowLicenseDashboardAsync(LicenseDashboardViewModel dialog) =>
             Task.CompletedTask;
 
-        internal Task ShowStandaloneLicenseStatusDialogAsync2(StandaloneLicenseStatusDialogViewModel dialog) =>
+        internal Task ShowStandaloneLicenseStatusDialogAsync(StandaloneLicenseStatusDialogViewModel dialog) =>
             Task.CompletedTask;
 
         /// <summary>
@@ -249,13 +249,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         internal Task<LicenseStartupReminderResult> ShowLicenseStartupReminderAsync(ReminderMessage reminder) =>
             Task.FromResult(LicenseStartupReminderResult.None);
 
-        internal Task<bool> ShowRiverWaterBodyDialogAsync2(RiverWaterBodyDialogViewModel dialog) =>
+        internal Task<bool> ShowRiverWaterBodyDialogAsync(RiverWaterBodyDialogViewModel dialog) =>
             Task.FromResult(false);
 
-        internal Task<TinMeshSelectionResult?> ShowTinMeshSelectorDialogAsync2(TinMeshSelectorDialogViewModel dialog) =>
+        internal Task<TinMeshSelectionResult?> ShowTinMeshSelectorDialogAsync(TinMeshSelectorDialogViewModel dialog) =>
             Task.FromResult<TinMeshSelectionResult?>(null);
 
-        internal Task ShowTinEditorDialogAsync2(TinEditorDialogViewModel dialog) =>
+        internal Task ShowTinEditorDialogAsync(TinEditorDialogViewModel dialog) =>
             Task.CompletedTask;
 
         internal Task<Create3DPointGridDialogResult?> ShowCreate3DPointGridDialogAsync2(Create3DPointGridDialogViewModel dialog) =>
@@ -282,10 +282,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         internal Task<BlockAttributeEditorResult?> ShowBlockAttributeEditorAsync(BlockAttributeEditorDialogViewModel dialog) =>
             Task.FromResult<BlockAttributeEditorResult?>(null);
 
-        internal Task<NodJsonImportDialogResult?> ShowNodJsonImportDialogAsync2(NodJsonImportDialogViewModel dialog) =>
+        internal Task<NodJsonImportDialogResult?> ShowNodJsonImportDialogAsync(NodJsonImportDialogViewModel dialog) =>
             Task.FromResult<NodJsonImportDialogResult?>(null);
 
-        internal Task<ImportStakePointsDialogResult?> ShowImportStakePointsDialogAsync2(ImportStakePointsDialogViewModel dialog) =>
+        internal Task<ImportStakePointsDialogResult?> ShowImportStakePointsDialogAsync(ImportStakePointsDialogViewModel dialog) =>
             Task.FromResult<ImportStakePointsDialogResult?>(null);
 
         internal Task<string?> GetProjectNameAsync() =>
