@@ -27,7 +27,7 @@ public class TinTriangulationTests
     [Fact]
     public void ConstrainedMeshKeepsTheBreaklineAsAnEdge()
     {
-        var triangles = new TriangulationService().Triangulate2(Points, [Breakline], conformingDelaunay: false);
+        var triangles = new TriangulationService().Triangulate(Points, [Breakline], conformingDelaunay: false);
 
         // 8 points, 4 of them on the hull: 2 * 8 - 4 - 2 = 10 triangles, no point added.
         Assert.Equal(10, triangles.Count);
@@ -42,7 +42,7 @@ public class TinTriangulationTests
     [Fact]
     public void ConformingMeshCoversTheHullWithoutCrossingTheBreakline()
     {
-        var triangles = new TriangulationService().Triangulate2(Points, [Breakline], conformingDelaunay: true);
+        var triangles = new TriangulationService().Triangulate(Points, [Breakline], conformingDelaunay: true);
 
         Assert.Equal(100, triangles.Sum(t => t.Area2D), 9);
         foreach (var edge in triangles.SelectMany(t => t.Edges))

@@ -326,7 +326,7 @@ public sealed class TinMeshEditingService
         // Triangulating the cavity point set also fills its convex hull. The loop below drops
         // triangles whose centroid falls outside every original cavity triangle. This trims
         // concave parts of the cavity back to the area that was removed.
-        var replacementTriangles = triangulationService.Triangulate2(cavityPoints, [constraint], true, default);
+        var replacementTriangles = triangulationService.Triangulate(cavityPoints, [constraint], true, default);
         for (var i = replacementTriangles.Count - 1; i >= 0; i--)
         {
             var centroid = replacementTriangles[i].Centroid;

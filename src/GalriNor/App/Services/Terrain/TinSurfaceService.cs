@@ -68,7 +68,7 @@ public sealed class TinSurfaceService
         progress?.Report(StringTable.TinTriangulatingPointGeometry());
 
         var triangles = options.IncludeBreaklines
-            ? triangulationService.Triangulate2(rawPoints, validBreaklines, hasElevation, cancellationToken)
+            ? triangulationService.Triangulate(rawPoints, validBreaklines, hasElevation, cancellationToken)
             : triangulationService.TriangulateIncremental(rawPoints, cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
 

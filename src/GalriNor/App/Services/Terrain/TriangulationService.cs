@@ -9,7 +9,7 @@ public sealed class TriangulationService
     /// Builds the mesh with the meshing library: survey points plus a convex hull contour and
     /// breakline segments as constraints. Fewer than three points yields an empty list.
     /// </summary>
-    public List<TinTriangle> Triangulate2(
+    public List<TinTriangle> Triangulate(
         IReadOnlyList<TinPoint> points,
         IReadOnlyList<TinBreakline> breaklines,
         bool conformingDelaunay,
