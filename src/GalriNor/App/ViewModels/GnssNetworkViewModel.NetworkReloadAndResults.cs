@@ -205,10 +205,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             Project.Stations = Stations.ToList();
         }
 
-        // Coordinates are written before ApplyBaselineResult2 and the view refresh, so both see
+        // Coordinates are written before MergeBaselineResultIntoProject and the view refresh, so both see
         // the updated station.
         ApplyBaselineResult(baseline, result);
-        var selectedBaseline = ApplyBaselineResult2(baseline, result);
+        var selectedBaseline = MergeBaselineResultIntoProject(baseline, result);
         Project.ModifiedAt = DateTimeOffset.UtcNow;
         RefreshBaselineViews(selectedBaseline, allowQcUpdate);
         // This logs the stations of the baseline returned above, which can differ from the one

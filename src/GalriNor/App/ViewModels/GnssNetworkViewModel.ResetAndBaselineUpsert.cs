@@ -341,7 +341,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         }
     }
 
-    private GnssBaseline ApplyBaselineResult2(GnssBaseline baseline, GnssBaselineResult result)
+    private GnssBaseline MergeBaselineResultIntoProject(GnssBaseline baseline, GnssBaselineResult result)
     {
         return MergeBaselineResult(baseline, result, Project.Baselines);
     }
