@@ -56,7 +56,7 @@ public sealed partial class BoundaryCleanup
         {
             var wasAnnotated = false;
 
-            foreach (var edge in GetSegments2(entity))
+            foreach (var edge in GetVertexSegments(entity))
             {
                 var start = edge.Start;
                 var end = edge.End;
@@ -153,7 +153,7 @@ public sealed partial class BoundaryCleanup
         var createdLines = new List<ScLine>();
         foreach (var parcelDivision in parcelDivisions)
         {
-            foreach (var edge in GetSegments2(parcelDivision))
+            foreach (var edge in GetVertexSegments(parcelDivision))
             {
                 var start = edge.Start;
                 var end = edge.End;
@@ -250,7 +250,7 @@ public sealed partial class BoundaryCleanup
                layerName.Equals(StringTable.TickLayer(), StringComparison.OrdinalIgnoreCase);
     }
 
-    private static List<(ScPoint Start, ScPoint End)> GetSegments2(ScEntity entity)
+    private static List<(ScPoint Start, ScPoint End)> GetVertexSegments(ScEntity entity)
     {
         var edges = new List<(ScPoint Start, ScPoint End)>();
         switch (entity)
@@ -437,7 +437,7 @@ public sealed partial class BoundaryCleanup
             : reverseCorner;
 
         var closestDistance = double.MaxValue;
-        foreach (var edge in GetSegments2(boundary))
+        foreach (var edge in GetVertexSegments(boundary))
         {
             var p1 = edge.Start;
             var p2 = edge.End;
@@ -486,12 +486,12 @@ public sealed partial class BoundaryCleanup
     {
         // The test returns on the first crossing found. It finds edge crossings only, so a parcel
         // lying fully inside a right-of-way is not matched.
-        foreach (var reverseEdge in GetSegments2(coordinateReverse))
+        foreach (var reverseEdge in GetVertexSegments(coordinateReverse))
         {
             var reverseStart = reverseEdge.Start;
             var reverseEnd = reverseEdge.End;
 
-            foreach (var boundaryEdge in GetSegments2(boundary))
+            foreach (var boundaryEdge in GetVertexSegments(boundary))
             {
                 var boundaryStart = boundaryEdge.Start;
                 var boundaryEnd = boundaryEdge.End;
