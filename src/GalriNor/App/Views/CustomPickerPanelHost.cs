@@ -38,7 +38,7 @@ internal static partial class CustomPickerPanelHost
     /// </summary>
     internal static bool IsPickerPanel(Control control) => ((IAvaloniaList<string>)control.Classes).Contains(VirtualKeyboardHostName);
 
-    public static Task<string?> PickFolderAsync(
+    public static Task<string?> PickFileAsync(
         Control control,
         FilePickerOptions options,
         string? initialFolder = null,

@@ -354,7 +354,7 @@ public partial class GnssNetworkDialog : UserControl
             return await CustomPickerPanelHost.PickFilesAsync(this, options, null, 920, 600);
         }
 
-        var singlePath = await CustomPickerPanelHost.PickFolderAsync(this, options, null, 920, 600);
+        var singlePath = await CustomPickerPanelHost.PickFileAsync(this, options, null, 920, 600);
         return string.IsNullOrWhiteSpace(singlePath) ? Array.Empty<string>() : new[] { singlePath };
     }
 

@@ -42,7 +42,7 @@ public partial class ImportDwgDxfDialog : Window
     {
         // A file is picked through the folder picker with a file-type filter; the returned string
         // is used as the full path of the chosen file.
-        var preferred = await CustomPickerPanelHost.PickFolderAsync(
+        var preferred = await CustomPickerPanelHost.PickFileAsync(
             this,
             new FilePickerOptions
             {
@@ -76,7 +76,7 @@ public partial class ImportDwgDxfDialog : Window
 
     private async Task<OpenScalcFolderSelection?> HandleBrowseFolder(string startFolder)
     {
-        var preferred = await CustomPickerPanelHost.PickFolderAsync(
+        var preferred = await CustomPickerPanelHost.PickFileAsync(
             this,
             new FilePickerOptions
             {

@@ -76,7 +76,7 @@ public partial class ImportFileDialog : Window
     /// </summary>
     private async Task<string?> RequestOpenTextFilePathAsync()
     {
-        var path = await CustomPickerPanelHost.PickFolderAsync(this, new FilePickerOptions
+        var path = await CustomPickerPanelHost.PickFileAsync(this, new FilePickerOptions
         {
             Title = "放射点座標調整済みデータのフォルダを選択",
             FileTypeFilter = new[] { "*.txt" },

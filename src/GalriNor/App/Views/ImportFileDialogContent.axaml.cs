@@ -105,7 +105,7 @@ public partial class ImportFileDialogContent : UserControl
             return;
         }
 
-        string? fallbackPath = await CustomPickerPanelHost.PickFolderAsync(
+        string? fallbackPath = await CustomPickerPanelHost.PickFileAsync(
             this,
             CreateImagePickerOptions(),
             null,

@@ -27,7 +27,7 @@ public partial class ImportStakePointsDialog : Window
 
     private async void OnBrowseClick(object? sender, RoutedEventArgs e)
     {
-        string? filePath = await CustomPickerPanelHost.PickFolderAsync(
+        string? filePath = await CustomPickerPanelHost.PickFileAsync(
             this,
             new FilePickerOptions
             {

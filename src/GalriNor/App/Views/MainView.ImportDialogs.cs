@@ -238,7 +238,7 @@ public partial class MainView : UserControl
         {
             // On desktop this goes through the custom picker host under a folder-picking name, yet
             // its result is returned as the single chosen file path.
-            return await CustomPickerPanelHost.PickFolderAsync(this, options, null, 920, 600);
+            return await CustomPickerPanelHost.PickFileAsync(this, options, null, 920, 600);
         }
 
         // With no view model attached, a new Windows project storage service stands in, so the

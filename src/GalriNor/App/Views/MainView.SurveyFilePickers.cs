@@ -120,7 +120,7 @@ public partial class MainView : UserControl
 
         // On desktop, export shows previews and accepts three record extensions, but only one file
         // can be picked.
-        return await CustomPickerPanelHost.PickFolderAsync(
+        return await CustomPickerPanelHost.PickFileAsync(
             this,
             new FilePickerOptions
             {

@@ -40,7 +40,7 @@ public partial class NodJsonImportDialog : Window
 
         // The fallback picker opens 920 by 600, starts in the current file's folder when it
         // exists, and cannot browse outside folders.
-        var fallbackPath = await CustomPickerPanelHost.PickFolderAsync(this, new GalriNor.App.Models.FilePickerOptions
+        var fallbackPath = await CustomPickerPanelHost.PickFileAsync(this, new GalriNor.App.Models.FilePickerOptions
         {
             Title = Strings.NOD_JSON_Dialog_Title,
             StartFolder = GetCurrentFileFolder(),

@@ -384,7 +384,7 @@ public partial class SurveyInfoDialog : Window
         ApplyControlValues();
         // A .json file path is expected back even though the method is named PickFolderAsync. Only
         // a blank path aborts the load.
-        var path = await CustomPickerPanelHost.PickFolderAsync(this, new FilePickerOptions
+        var path = await CustomPickerPanelHost.PickFileAsync(this, new FilePickerOptions
         {
             Title = "Open Survey Info",
             FileTypeFilter = new SingleItemList<string>(".json"),

@@ -380,7 +380,7 @@ public partial class SurveyInfoPanel : UserControl
         ReadInputsToModel();
         // Restricted to a single file named SiCon.si, and the last folder is remembered under the
         // given setting key.
-        var selectedFilePath = await CustomPickerPanelHost.PickFolderAsync(this, new FilePickerOptions
+        var selectedFilePath = await CustomPickerPanelHost.PickFileAsync(this, new FilePickerOptions
         {
             Title = "Select SiCon.si file",
             FileTypeFilter = ["SiCon.si"],
