@@ -648,7 +648,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     private void CloseDialog(object? parameter)
     {
         SaveWorkflow();
-        closeCallback2?.Invoke(false);
+        requestCloseHandlers?.Invoke(false);
     }
 
     private bool CanStart(object? parameter)

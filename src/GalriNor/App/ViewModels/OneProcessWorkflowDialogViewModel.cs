@@ -55,7 +55,7 @@ namespace GalriNor.App.ViewModels
         private WorkflowBearingRow? selectedLdcRow;
         private WorkflowTraverseRow? selectedTraverseRow;
         private WorkflowAdjoiningRow? selectedAdjoiningRow;
-        private Action<bool?>? closeCallback2;
+        private Action<bool?>? requestCloseHandlers;
         /// <summary>
         /// The step list and option lists are built once in the constructor. Only the contents of
         /// the observable collections change afterwards.
@@ -291,13 +291,13 @@ namespace GalriNor.App.ViewModels
         }
 
         /// <summary>
-        /// Handlers added here are kept in closeCallback2. That is separate from the close action
+        /// Handlers added here are kept in requestCloseHandlers. That is separate from the close action
         /// passed to the constructor, so both routes for closing exist side by side.
         /// </summary>
         public event Action<bool?>? RequestClose
         {
-            add => closeCallback2 += value;
-            remove => closeCallback2 -= value;
+            add => requestCloseHandlers += value;
+            remove => requestCloseHandlers -= value;
         }
 
         /// <summary>
