@@ -461,7 +461,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var match = SketchColorOptions.FirstOrDefault(option => string.Equals(option.Color, colorHex, StringComparison.OrdinalIgnoreCase));
         if (match is not null)
         {
-            SetProperty(ref selectedSketchColor2, match, nameof(SelectedSketchColorOption));
+            SetProperty(ref selectedSketchColorOption, match, nameof(SelectedSketchColorOption));
         }
 
         redrawRequested?.Invoke();

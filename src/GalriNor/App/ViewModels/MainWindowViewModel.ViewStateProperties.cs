@@ -110,7 +110,7 @@ namespace GalriNor.App.ViewModels
         private IProjectStorageService projectStorage;
         private string searchText;
         private string selectedSketchColor;
-        private SketchColorOption? selectedSketchColor2;
+        private SketchColorOption? selectedSketchColorOption;
         private ObservableCollection<SketchLayerRow> sketchLayers;
         private string sketchNotes;
         private double sketchOpacity;
@@ -577,12 +577,12 @@ namespace GalriNor.App.ViewModels
         }
         public SketchColorOption? SelectedSketchColorOption
         {
-            get => selectedSketchColor2;
+            get => selectedSketchColorOption;
             set
             {
                 // Selecting null updates the option but leaves SelectedSketchColor and the
                 // sketchpad color as they were.
-                if (SetProperty(ref selectedSketchColor2, value) && value != null)
+                if (SetProperty(ref selectedSketchColorOption, value) && value != null)
                 {
                     SelectedSketchColor = value.Color;
                 }

@@ -647,7 +647,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         DrawingSession.OverlayChanged += ScheduleRender;
         // The selected sketch colour is matched by a predicate. If no option matches, the result
         // is null.
-        selectedSketchColor2 = SketchColorOptions.FirstOrDefault(IsSelectedSketchColor);
+        selectedSketchColorOption = SketchColorOptions.FirstOrDefault(IsSelectedSketchColor);
         RefreshComPorts();
         // The toolbar layout is applied after the commands exist, because toolbar items bind to
         // them. The final calls fill history, view state, document tabs and the recent-files menus
