@@ -149,8 +149,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             selectedPolylines => completion.TrySetResult(selectedPolylines));
         // The command must be started on the dispatcher before the tray coordinator attaches to
         // it.
-        commandDispatcher2.StartCommand(command, DialogFieldKind.Text, false);
-        PolylineSelectionTrayCoordinator.Begin(command, Engine, commandDispatcher2);
+        cadInputController.StartCommand(command, DialogFieldKind.Text, false);
+        PolylineSelectionTrayCoordinator.Begin(command, Engine, cadInputController);
         RefreshViewState();
         // Listeners are told the command step is finished as soon as the interactive command has
         // started, not when the selection is made; callers wait on the returned task for the
@@ -167,7 +167,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // with the same rule that only the first result counts.
         var completion = new TaskCompletionSource<AdjoiningParcelInfoSelectionResult>();
         CommandLineService.Record(
-            $"命令 {commandDispatcher2.CurrentCommandName} 运行期间不直接编辑命令线；当前工具：{commandDispatcher2.CurrentTool}。");
+            $"命令 {cadInputController.CurrentCommandName} 运行期间不直接编辑命令线；当前工具：{cadInputController.CurrentTool}。");
         // Always true here, so the tray is always started and the command always works from a
         // selected parcel.
         var useSelectedParcel = true;
@@ -177,10 +177,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService,
             selectionResult => completion.TrySetResult(selectionResult),
             useSelectedParcel);
-        commandDispatcher2.StartCommand(command, DialogFieldKind.Text, false);
+        cadInputController.StartCommand(command, DialogFieldKind.Text, false);
         if (useSelectedParcel)
         {
-            PolylineSelectionTrayCoordinator.Begin(command, Engine, commandDispatcher2);
+            PolylineSelectionTrayCoordinator.Begin(command, Engine, cadInputController);
         }
 
         RefreshViewState();
@@ -297,7 +297,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService,
             activeDocument.NodSidecarData,
             null);
-        commandDispatcher2.StartCommand(command, DialogFieldKind.Decode, false);
+        cadInputController.StartCommand(command, DialogFieldKind.Decode, false);
         RefreshViewState();
         commandCompleted?.Invoke();
         return Task.CompletedTask;
@@ -435,7 +435,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             entities => ApplyAlignMonumentSelection(dialog, entities));
         // The selection is applied to the dialog through the command's callback; completion is
         // signalled once the command has started.
-        commandDispatcher2.StartCommand(command, DialogFieldKind.Text, false);
+        cadInputController.StartCommand(command, DialogFieldKind.Text, false);
         commandCompleted?.Invoke();
     }
 

@@ -249,7 +249,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             case "SelectParcels":
                 CommandLineService.Record("Select objects for the alignment, then press Enter.");
-                commandDispatcher2.StartCommand(
+                cadInputController.StartCommand(
                     new ApmObjectSelectionCommand(Engine, CommandLineService, ReportOutputKind.First, entities =>
                     {
                         dialog.LoadParcelSelection(entities);
@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             case "SelectSurveyPoints":
                 CommandLineService.Record("Select objects for the alignment, then press Enter.");
-                commandDispatcher2.StartCommand(
+                cadInputController.StartCommand(
                     new ApmObjectSelectionCommand(Engine, CommandLineService, ReportOutputKind.FirstAlt, entities =>
                     {
                         dialog.LoadSurveySelection(entities);
@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // The previous base is cleared before picking starts. The survey base target is
                 // passed in so the pick can be related to the point it will be paired with.
                 dialog.ClearParcelBase();
-                commandDispatcher2.StartCommand(
+                cadInputController.StartCommand(
                     new ApmPointPickCommand(CommandLineService, "Pick the parcel base point:", picked =>
                     {
                         dialog.SelectNearestParcelVertex(picked);
@@ -292,7 +292,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // This mirrors the parcel base case: the survey pick is guided by the parcel base
                 // target.
                 dialog.ClearSurveyBase();
-                commandDispatcher2.StartCommand(
+                cadInputController.StartCommand(
                     new ApmPointPickCommand(CommandLineService, "Pick the survey base point:", picked =>
                     {
                         dialog.SelectNearestSurveyPoint(picked);
@@ -304,7 +304,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return true;
 
             case "PickManualRotationPts":
-                commandDispatcher2.StartCommand(
+                cadInputController.StartCommand(
                     new ApmManualRotationPickCommand(
                         CommandLineService,
                         dialog.IsMoveSurvey ? "Pick the survey reference point:" : "Pick the parcel reference point:",
@@ -322,7 +322,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return true;
 
             case "RemoveSurveyPoints":
-                commandDispatcher2.StartCommand(
+                cadInputController.StartCommand(
                     new ApmObjectSelectionCommand(Engine, CommandLineService, ReportOutputKind.Second, entities =>
                     {
                         dialog.RemoveSurveyPoints(entities);
@@ -334,7 +334,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return true;
 
             case "StakePointStartNo":
-                commandDispatcher2.StartCommand(
+                cadInputController.StartCommand(
                     new ApmStakePointStartingNumberCommand(CommandLineService, startNumber =>
                     {
                         // A null start number clears any pending start instead of keeping an older
@@ -356,7 +356,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return true;
 
             case "SelectBoundaryForStakePoints":
-                commandDispatcher2.StartCommand(
+                cadInputController.StartCommand(
                     new ApmObjectSelectionCommand(Engine, CommandLineService, ReportOutputKind.Third, entities =>
                     {
                         dialog.CreateStakePoints(entities);

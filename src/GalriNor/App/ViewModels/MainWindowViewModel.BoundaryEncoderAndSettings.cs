@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else
         {
-            commandDispatcher2.StartCommand(new ArcToSegmentsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Revert);
+            cadInputController.StartCommand(new ArcToSegmentsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Revert);
             RefreshViewState();
             commandCompleted?.Invoke();
         }
@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // command sees the updated sidecar data.
             WriteSidecarRevision(activeDocument, dialogViewModel.ToDictionary());
             CalloutLabelCommand command = new CalloutLabelCommand(Engine, CommandLineService, calloutLabelDialogResult.Options, activeDocument.NodSidecarData);
-            commandDispatcher2.StartCommand(command, DialogFieldKind.Align);
+            cadInputController.StartCommand(command, DialogFieldKind.Align);
             RefreshViewState();
             commandCompleted?.Invoke();
         }

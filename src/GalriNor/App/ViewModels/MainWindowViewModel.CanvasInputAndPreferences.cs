@@ -189,9 +189,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // While a command is collecting objects, the box goes to that command and the view's own
         // selection is left untouched.
-        if (this.commandDispatcher2.IsSelectingObjects)
+        if (this.cadInputController.IsSelectingObjects)
         {
-            this.commandDispatcher2.HandleAutoWindowSelection(start, end, modifiers);
+            this.cadInputController.HandleAutoWindowSelection(start, end, modifiers);
             redrawRequested?.Invoke();
             commandCompleted?.Invoke();
             return;
@@ -199,7 +199,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // An active Advanced tool (erase) is applied to everything in the window instead of
         // selecting it; a right-to-left drag also takes what the box crosses.
-        if (this.commandDispatcher2.CurrentTool == DialogFieldKind.Advanced)
+        if (this.cadInputController.CurrentTool == DialogFieldKind.Advanced)
         {
             int affectedCount = this.Engine.RemoveEntitiesWithUndo(
                 this.Engine.SelectEntitiesInBox(start, end, !Intersections.IsXAscending(start, end)),
@@ -258,7 +258,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var hadSketch = Engine.Sketchpad.IsEnabled;
         var hadGripEdit = gripService.ActiveGrip is not null;
         var hadObjectSelection = Engine.Selection.SelectedEntities.Count > 0;
-        var hadActiveCommandState = commandDispatcher2.HasActiveCommandState;
+        var hadActiveCommandState = cadInputController.HasActiveCommandState;
 
         if (Engine.Sketchpad.HasActiveOperation)
         {
@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Sketch preview and grip edit are cancelled before the dispatcher, so the command sees a
         // settled state when it is cancelled.
-        commandDispatcher2.ResetCommand(hadActiveCommandState, true);
+        cadInputController.ResetCommand(hadActiveCommandState, true);
         var handledByCommand = hadActiveCommandState;
 
         // After a grip edit, Escape only ends the edit and keeps the selection; otherwise the

@@ -30,7 +30,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
         await Task.CompletedTask;
-        if (commandDispatcher2.TryRunCommandName(StringTable.awo()))
+        if (cadInputController.TryRunCommandName(StringTable.awo()))
         {
             documentService.RefreshActiveDocument();
             redrawRequested?.Invoke();
@@ -62,7 +62,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         // The command is built with the chosen options. The view state is refreshed after dispatch
         // so widths changed by the command show up.
-        commandDispatcher2.StartCommand(new TextWidthFactorCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Split, true);
+        cadInputController.StartCommand(new TextWidthFactorCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Split, true);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             context.Options = result.Options ?? CreateDefaultClaimantLabelOptions();
             // Preview hands the context's callbacks to the command, so the text picked later is
             // fed back through the same context whose Owner is this view model.
-            commandDispatcher2.StartCommand(new ClaimantLabelGetTextCommand(Engine, CommandLineService, context.PostClaimantText, context.PostApply), DialogFieldKind.Disable, false);
+            cadInputController.StartCommand(new ClaimantLabelGetTextCommand(Engine, CommandLineService, context.PostClaimantText, context.PostApply), DialogFieldKind.Disable, false);
             RefreshViewState();
             commandCompleted?.Invoke();
             return;
@@ -162,7 +162,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             commandCompleted?.Invoke();
             return;
         }
-        commandDispatcher2.StartCommand(new ClaimantLabelManualSourceTextCommand(Engine, CommandLineService, options, documentService.ActiveDocument.NodSidecarData), DialogFieldKind.Disable, false);
+        cadInputController.StartCommand(new ClaimantLabelManualSourceTextCommand(Engine, CommandLineService, options, documentService.ActiveDocument.NodSidecarData), DialogFieldKind.Disable, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

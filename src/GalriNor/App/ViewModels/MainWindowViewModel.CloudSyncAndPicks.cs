@@ -29,7 +29,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CancelDwgDxfImport();
         }
 
-        commandDispatcher2.ResetCommand(false, true);
+        cadInputController.ResetCommand(false, true);
         Engine.Selection.DeselectAll(Engine.Entities);
         HoverEntity = null;
         IsPropertiesPanelVisible = false;
@@ -128,7 +128,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The pick runs as an interactive tool; redraw and completion fire once when the tool
         // starts and again after the user answers, so the prompt and the result both reach the
         // screen.
-        commandDispatcher2.StartCommand(command, command.Tool, false);
+        cadInputController.StartCommand(command, command.Tool, false);
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
         string layer = await command.LayerTask;
@@ -140,7 +140,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task<IReadOnlyList<ScEntity>> BuildRasterEntitiesAsync(CadDrawing drawing)
     {
         var command = new KmlExportSelectionCommand(drawing, CommandLineService);
-        commandDispatcher2.StartCommand(command, command.Tool, false);
+        cadInputController.StartCommand(command, command.Tool, false);
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
         IReadOnlyList<ScEntity> selection = await command.SelectionTask;
@@ -152,7 +152,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task<MapDataDownloadArea> PickMapDataDownloadAreaAsync()
     {
         var command = new MapDataDownloadAreaSelectionCommand(CommandLineService);
-        commandDispatcher2.StartCommand(command, command.Tool, false);
+        cadInputController.StartCommand(command, command.Tool, false);
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
         MapDataDownloadArea area = await command.SelectionTask;

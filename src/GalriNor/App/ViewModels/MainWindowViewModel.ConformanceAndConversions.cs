@@ -139,7 +139,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var pointRadius = ReadDoubleSetting2(sidecarProperties, ConformityNamesCommand.PointRadiusDocumentPropertyKey, 1000d);
         var pointGap = ReadDoubleSetting2(sidecarProperties, ConformityNamesCommand.PointGapDocumentPropertyKey, 2d);
 
-        commandDispatcher2.StartCommand(new ConformityNamesCommand(Engine, CommandLineService, dialogResult.Name, dialogResult.Relationship, pointRadius, pointGap), DialogFieldKind.Extra, false);
+        cadInputController.StartCommand(new ConformityNamesCommand(Engine, CommandLineService, dialogResult.Name, dialogResult.Relationship, pointRadius, pointGap), DialogFieldKind.Extra, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -155,7 +155,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (dialogResult?.Action == ConvertLayerDialogAction.Create &&
             !string.IsNullOrWhiteSpace(dialogResult.DestinationLayer))
         {
-            commandDispatcher2.StartCommand(new ConvertLayerCommand(
+            cadInputController.StartCommand(new ConvertLayerCommand(
                     Engine,
                     CommandLineService,
                     dialogResult.DestinationLayer,
@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        commandDispatcher2.StartCommand(new CornerTreatmentCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Left, false);
+        cadInputController.StartCommand(new CornerTreatmentCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Left, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

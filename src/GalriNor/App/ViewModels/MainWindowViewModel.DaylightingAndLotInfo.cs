@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 previousDialogResult = dialogResult;
                 CommandLineService.Record(StringTable.DaylightingPickReferencePolyline());
                 var pickCommand = new DaylightingReferencePolylinePickCommand(Engine, CommandLineService);
-                commandDispatcher2.StartCommand(pickCommand, DialogFieldKind.Pin, false);
+                cadInputController.StartCommand(pickCommand, DialogFieldKind.Pin, false);
                 commandCompleted?.Invoke();
                 // The pick command runs through the dispatcher, and its selection task completes
                 // when the user picks or aborts; a null result clears the stored selection rather
@@ -205,7 +205,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // Bridges the callback-based pick command to await; TrySetResult tolerates the
                 // callback firing more than once.
                 var pickTaskSource = new TaskCompletionSource<PolylineLotRecord?>();
-                commandDispatcher2.StartCommand(new EditLotInfoPickCommand(
+                cadInputController.StartCommand(new EditLotInfoPickCommand(
                     Engine,
                     CommandLineService,
                     documentService.ActiveDocument.NodSidecarData,

@@ -56,7 +56,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
 
     private async void OnMTextEditRequested(ScPoint position, ScPoint anchor, float width) {
-        var textTarget = this.commandDispatcher2;
+        var textTarget = this.cadInputController;
         var d = await this.ShowMTextEditorDialogAsync(position, anchor, width, string.Empty);
         // A null result means the editor was cancelled. The pending command is reset instead of
         // committed, but the view refresh and completion events still fire in both branches.
@@ -74,7 +74,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     internal async void OnTextEditRequested(ScText mt) {
-        var textTarget = this.commandDispatcher2;
+        var textTarget = this.cadInputController;
         var d = await this.ShowEditTextDialogAsync(mt);
         // The dialog result is passed on even when it is null; the dispatcher decides how to treat
         // a cancelled edit.

@@ -20,12 +20,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         // Unsubscribing a handler that was never added is a no-op for C# events. This makes the
         // first attach and repeated attaches behave the same.
         CommandLineService.HistoryChanged -= RefreshCommandHistory;
-        commandDispatcher2.StateChanged -= OnCommandStateChanged;
-        commandDispatcher2.ViewCommandRequested -= ExecuteCommand;
-        commandDispatcher2.AppCommandRequested -= ExecuteAppCommandAsync;
-        commandDispatcher2.ZoomWindowRequested -= OnZoomWindowRequested;
-        commandDispatcher2.TextEditRequested -= OnTextEditRequested;
-        commandDispatcher2.MTextEditRequested -= OnMTextEditRequested;
+        cadInputController.StateChanged -= OnCommandStateChanged;
+        cadInputController.ViewCommandRequested -= ExecuteCommand;
+        cadInputController.AppCommandRequested -= ExecuteAppCommandAsync;
+        cadInputController.ZoomWindowRequested -= OnZoomWindowRequested;
+        cadInputController.TextEditRequested -= OnTextEditRequested;
+        cadInputController.MTextEditRequested -= OnMTextEditRequested;
         Engine.Selection.SelectionChanged -= OnSelectionChanged;
         Engine.Sketchpad.Changed -= OnSketchpadChanged;
         Engine.DraftingPropertiesChanged -= OnDraftingPropertiesChanged;
@@ -34,12 +34,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         // before this block finishes, or the handler would land on the outgoing document.
         Engine = document.Engine;
         CommandLineService = document.CommandLine;
-        commandDispatcher2 = document.CommandManager;
+        cadInputController = document.CommandManager;
         gripService = document.GripService;
         // Prefers FilePath and uses BridgeSourceFilePath only when FilePath is null. An empty
         // FilePath is passed through as it is, unlike GetFullDocumentPathOrDisplayName, which also skips blank
         // paths.
-        commandDispatcher2.SetClipboardText(
+        cadInputController.SetClipboardText(
             document.DrawingName,
             document.FilePath ?? document.BridgeSourceFilePath);
         ConfigureEntityDisplay(Engine);
@@ -48,12 +48,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         // added to the other, or switching drawings will either leak handlers or stop delivering
         // them.
         CommandLineService.HistoryChanged += RefreshCommandHistory;
-        commandDispatcher2.StateChanged += OnCommandStateChanged;
-        commandDispatcher2.ViewCommandRequested += ExecuteCommand;
-        commandDispatcher2.AppCommandRequested += ExecuteAppCommandAsync;
-        commandDispatcher2.ZoomWindowRequested += OnZoomWindowRequested;
-        commandDispatcher2.TextEditRequested += OnTextEditRequested;
-        commandDispatcher2.MTextEditRequested += OnMTextEditRequested;
+        cadInputController.StateChanged += OnCommandStateChanged;
+        cadInputController.ViewCommandRequested += ExecuteCommand;
+        cadInputController.AppCommandRequested += ExecuteAppCommandAsync;
+        cadInputController.ZoomWindowRequested += OnZoomWindowRequested;
+        cadInputController.TextEditRequested += OnTextEditRequested;
+        cadInputController.MTextEditRequested += OnMTextEditRequested;
         Engine.Selection.SelectionChanged += OnSelectionChanged;
         Engine.Sketchpad.Changed += OnSketchpadChanged;
         Engine.DraftingPropertiesChanged += OnDraftingPropertiesChanged;
@@ -186,7 +186,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
     /// callbacks still run on every state change.
     /// </summary>
     private void OnCommandStateChanged() {
-        if (commandDispatcher2.IsIdleSelectMode) {
+        if (cadInputController.IsIdleSelectMode) {
             HoverEntity = null;
             gripService.ClearHover();
         }
@@ -244,7 +244,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         return new GalriNor.App.Services.Commands.AppCommandContext {
             IsUiCommandInvocation = isUiCommandInvocation,
             Engine = Engine,
-            CadCommandManager = commandDispatcher2,
+            CadCommandManager = cadInputController,
             ActiveNodData = documentService.ActiveDocument.NodSidecarData,
             CommandLine = CommandLineService,
             GetActiveDocumentPath = () => GetFullDocumentPathOrDisplayName(documentService.ActiveDocument),

@@ -303,7 +303,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             StatusText = StringTable.Export2CadSelectStatus();
             CommandLineService.Record(StringTable.CommandExport2CadSelectPrompt());
-            commandDispatcher2.StartCommand(
+            cadInputController.StartCommand(
                 new ExportSelectedToDxfSelectionCommand(Engine, CommandLineService, ProcessSelectedEntitiesAsync),
                 DialogFieldKind.Text,
                 false);

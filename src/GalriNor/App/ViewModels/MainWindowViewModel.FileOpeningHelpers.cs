@@ -278,7 +278,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         context.Dialog = dialogViewModel;
         context.Completion = new TaskCompletionSource<string>();
         // The boolean tells the command whether the lot number field is the target.
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new LotInfoTextPickCommand(
                 Engine,
                 CommandLineService,

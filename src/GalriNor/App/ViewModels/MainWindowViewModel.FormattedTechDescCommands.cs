@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // The command runs through the dispatcher rather than being called here.
-        commandDispatcher2.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
+        cadInputController.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

@@ -115,7 +115,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (result.Action == LabelParcelNoDialogAction.GetText)
         {
-            commandDispatcher2.StartCommand(new LabelParcelNoGetTextCommand(Engine, CommandLineService, value => ApplyLabelParcelNoText(doc, value)), DialogFieldKind.Toggle, false);
+            cadInputController.StartCommand(new LabelParcelNoGetTextCommand(Engine, CommandLineService, value => ApplyLabelParcelNoText(doc, value)), DialogFieldKind.Toggle, false);
             RefreshViewState();
             commandCompleted?.Invoke();
 
@@ -131,7 +131,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 && bool.TryParse(wasVerticalText, out bool parsedWasVertical)
                 && parsedWasVertical;
 
-            commandDispatcher2.StartCommand(new LabelParcelNoAlignTextCommand(Engine, CommandLineService, wasVertical, value => ApplyLabelParcelNoAlignment(doc, value)), DialogFieldKind.Toggle, false);
+            cadInputController.StartCommand(new LabelParcelNoAlignTextCommand(Engine, CommandLineService, wasVertical, value => ApplyLabelParcelNoAlignment(doc, value)), DialogFieldKind.Toggle, false);
             RefreshViewState();
             commandCompleted?.Invoke();
 
@@ -219,7 +219,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else if (options.IsComplex)
         {
-            commandDispatcher2.StartCommand(
+            cadInputController.StartCommand(
                 new LabelParcelNoComplexFenceCommand(
                     Engine,
                     CommandLineService,
@@ -230,7 +230,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else if (options.AutoLotLabel)
         {
-            commandDispatcher2.StartCommand(
+            cadInputController.StartCommand(
                 new LabelParcelNoPolylineSelectionCommand(
                     Engine,
                     CommandLineService,
@@ -241,7 +241,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else
         {
-            commandDispatcher2.StartCommand(
+            cadInputController.StartCommand(
                 new LabelParcelNoManualPointCommand(
                     Engine,
                     CommandLineService,

@@ -24,7 +24,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // Cancel any command in progress before showing the notice.
-        if (this.commandDispatcher2.HasActiveCommandState)
+        if (this.cadInputController.HasActiveCommandState)
         {
             await CancelActiveCommand();
         }

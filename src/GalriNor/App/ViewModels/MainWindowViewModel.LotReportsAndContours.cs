@@ -160,7 +160,7 @@ private async Task ShowLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? rest
                 () => completion.TrySetResult(),
                 false);
 
-            commandDispatcher2.StartCommand(
+            cadInputController.StartCommand(
                 lotInfoCommand,
                 global::Collections.DialogFieldKind.Text,
                 false);

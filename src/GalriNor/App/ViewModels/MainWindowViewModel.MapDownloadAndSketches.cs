@@ -22,7 +22,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private Task<IReadOnlyList<ScPolyline>?> PickAutomapLinesForSketchPlanAsync()
     {
         var completion = new TaskCompletionSource<IReadOnlyList<ScPolyline>?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new global::GalriNor.App.CAD.Commands.MultiSketchParcelSelectionCommand(
                 Engine,
                 CommandLineService,

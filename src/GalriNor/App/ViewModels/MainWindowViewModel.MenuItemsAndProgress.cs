@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // When no user command is active, null is passed on, and ShowCommandHelpAsync handles that
         // case.
-        var commandName = commandDispatcher2.IsUserCommandActive ? commandDispatcher2.CurrentCommandName : null;
+        var commandName = cadInputController.IsUserCommandActive ? cadInputController.CurrentCommandName : null;
         return ShowCommandHelpAsync(commandName);
     }
 

@@ -244,7 +244,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			// the outcome is written later by HandleSetAlongBoundaryResult when the command's
 			// callback fires. The path falls back to BridgeSourceFilePath only when FilePath is
 			// null, not when it is blank.
-			commandDispatcher2.StartCommand(new TraverseEditorSetAlongBoundaryCommand(Engine, document.NodSidecarData, CommandLineService, terrainState, document.FilePath ?? document.BridgeSourceFilePath, delegate(TraverseEditorSetAlongBoundaryResult r)
+			cadInputController.StartCommand(new TraverseEditorSetAlongBoundaryCommand(Engine, document.NodSidecarData, CommandLineService, terrainState, document.FilePath ?? document.BridgeSourceFilePath, delegate(TraverseEditorSetAlongBoundaryResult r)
 			{
 				HandleSetAlongBoundaryResult(document, dialogResult, r);
 			}, false), DialogFieldKind.Text, false);
@@ -260,7 +260,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		{
 			WriteTraverseSidecar(document, dialogResult, StringTable.FfG());
 			CommandLineService.Record(StringTable.Ffg());
-			commandDispatcher2.StartCommand(new TraverseEditorPickOnScreenCommand(Engine, document.NodSidecarData, CommandLineService, surveyData, dialogResult.Snapshot, delegate(TraverseEditorPickOnScreenResult r)
+			cadInputController.StartCommand(new TraverseEditorPickOnScreenCommand(Engine, document.NodSidecarData, CommandLineService, surveyData, dialogResult.Snapshot, delegate(TraverseEditorPickOnScreenResult r)
 			{
 				HandlePickOnScreenResult(document, r);
 			}), DialogFieldKind.Boolean, false);

@@ -372,7 +372,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The pick completes later through the callback. This method returns right after the
         // command starts, and the result is handled asynchronously in
         // CompleteSideshotStationAsync.
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new SideshotStationPickCommand(
                 CommandLineService,
                 point => _ = CompleteSideshotStationAsync(request, point),

@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The sidecar is written before the partition command runs, so the chosen options are kept
         // in the drawing's metadata even if the command itself does nothing.
         WriteParcelPartitionSidecar(documentService.ActiveDocument, result.Options);
-        commandDispatcher2.StartCommand(new PartitionWorkflowCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Parcel2, false);
+        cadInputController.StartCommand(new PartitionWorkflowCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Parcel2, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -212,7 +212,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record(StringTable.PlanCertificationModePrefix() + GetPlanCertificationText(result.Mode) + StringTable.ClosingSuffix());
         // The dialog's Titled is the service's title mode C; the dialog's other modes name no mode
         // of the service and are passed as they are.
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new PlanCertificationCommand(Engine, CommandLineService, context.Document.NodSidecarData, result.Mode == PlanCertificationMode.Titled ? PlanCertificationMode.C : result.Mode, null, workflowName, context.Names),
             DialogFieldKind.Extra,
             false);
@@ -332,7 +332,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Unlike partition and certification, this command is dispatched with the final flag set
         // to true.
-        commandDispatcher2.StartCommand(new PolylineByDirectionCommand(Engine, CommandLineService, options), DialogFieldKind.Polyline2, true);
+        cadInputController.StartCommand(new PolylineByDirectionCommand(Engine, CommandLineService, options), DialogFieldKind.Polyline2, true);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

@@ -243,7 +243,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var completion = new TaskCompletionSource();
         // The task completes only when the pick command delivers an entity; if the command ends
         // without one, the returned task never completes.
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new LabelAreaAlignObjectPickCommand(Engine, CommandLineService, entity => {
                 dialog.TryUseEntity(entity);
                 completion.TrySetResult();

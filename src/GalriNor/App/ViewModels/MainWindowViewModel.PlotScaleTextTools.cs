@@ -319,7 +319,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return Task.CompletedTask;
         }
 
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new TextTransformCommand(
                 Engine,
                 CommandLineService,
@@ -344,7 +344,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return Task.CompletedTask;
         }
 
-        commandDispatcher2.StartCommand(new AlignTextToSegmentCommand(Engine, CommandLineService), DialogFieldKind.Remove, false);
+        cadInputController.StartCommand(new AlignTextToSegmentCommand(Engine, CommandLineService), DialogFieldKind.Remove, false);
         RefreshViewState();
         commandCompleted?.Invoke();
         return Task.CompletedTask;
@@ -360,7 +360,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return Task.CompletedTask;
         }
 
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new TextTransformCommand(
                 Engine,
                 CommandLineService,

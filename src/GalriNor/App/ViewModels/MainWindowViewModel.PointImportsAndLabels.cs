@@ -251,10 +251,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             switch (dialogResult.Action)
             {
                 case LabelAreaDialogAction.Polyline:
-                    commandDispatcher2.StartCommand(new LabelAreaPolylineSelectionCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
+                    cadInputController.StartCommand(new LabelAreaPolylineSelectionCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
                     break;
                 case LabelAreaDialogAction.Corners:
-                    commandDispatcher2.StartCommand(new LabelAreaPickCornersCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
+                    cadInputController.StartCommand(new LabelAreaPickCornersCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
                     break;
                 default:
                     // Manual point placement needs picks in the drawing, so it is loaded as an
@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     // away.
                     if (dialogResult.Options.Mode == LabelAreaMode.ManualPoint)
                     {
-                        commandDispatcher2.StartCommand(new LabelAreaManualPointCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
+                        cadInputController.StartCommand(new LabelAreaManualPointCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
                     }
                     else
                     {
@@ -316,7 +316,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The block label command is loaded with DialogFieldKind.Deselect, where the label-area
         // commands use Enable.
-        commandDispatcher2.StartCommand(new BlockParcelLabelCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Deselect, false);
+        cadInputController.StartCommand(new BlockParcelLabelCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Deselect, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

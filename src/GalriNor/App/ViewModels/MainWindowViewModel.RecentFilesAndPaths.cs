@@ -493,13 +493,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SelectedLineWeightOption = FindOptionItem(LineWeightOptions, selectedLineWeightName);
         isRefreshing = false;
         // In idle select mode the command part of the tool text is left blank.
-        string commandName = commandDispatcher2.IsIdleSelectMode
+        string commandName = cadInputController.IsIdleSelectMode
             ? string.Empty
-            : commandDispatcher2.CurrentCommandName;
+            : cadInputController.CurrentCommandName;
         bool isQuickCreateToolActive = Engine.Sketchpad.IsEnabled;
         ActiveToolText = isQuickCreateToolActive
             ? $"Quick Create: {GetSketchToolName(Engine.Sketchpad.ActiveTool)}"
-            : $"Tool: {commandDispatcher2.CurrentTool} | Command: {commandName}";
+            : $"Tool: {cadInputController.CurrentTool} | Command: {commandName}";
         LayerStatusText = "Layer: " + Engine.CurrentLayerName;
         ColorStatusText = "Color: " + Engine.CurrentColorName;
         LineTypeStatusText = "Line Type: " + Engine.CurrentLineTypeName;
@@ -509,7 +509,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SelectedCountText = $"Selected: {Engine.Selection.SelectedEntities.Count}";
         RefreshCloudSyncStatusIfStale();
         EntityCountText = $"Objects: {Engine.Entities.Count}";
-        IsPickboxVisible = !Engine.Sketchpad.IsEnabled && CursorModeMapper.IsIdleMode(commandDispatcher2.CursorMode);
+        IsPickboxVisible = !Engine.Sketchpad.IsEnabled && CursorModeMapper.IsIdleMode(cadInputController.CursorMode);
         // The single-entity view is set only when exactly one entity is selected; with zero or
         // several selected it is null.
         SelectedEntity = Engine.Selection.SelectedEntities.Count == 1

@@ -389,7 +389,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         handler.ShouldPost = IsUnsupportedEnvironment();
         // Migration passes both a sidecar writer and a post step to the pick command, while the
         // traverse pick passes null for the post step.
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new BackSightPickCommand(Engine, CommandLineService, tolerance, handler.WriteMigrationSidecar, handler.PostMigration),
             DialogFieldKind.Choice,
             false);
@@ -540,7 +540,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         handler.Owner = this;
         handler.Result = result;
         var tolerance = GetBackSightPickTolerance();
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new BackSightPickCommand(Engine, CommandLineService, tolerance, handler.WriteConvertTraverseSidecar, null),
             DialogFieldKind.Choice,
             false);

@@ -308,7 +308,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // Manual selection hands off to an interactive command and returns at once.
             // commandCompleted fires here even though the mesh is built later by that command,
             // which receives WriteTinSidecar to store its own result.
-            commandDispatcher2.StartCommand(
+            cadInputController.StartCommand(
                 new GenerateTinMeshSelectionCommand(Engine, CommandLineService, handler.Result, handler.WriteTinSidecar),
                 global::Collections.DialogFieldKind.Flip,
                 false);

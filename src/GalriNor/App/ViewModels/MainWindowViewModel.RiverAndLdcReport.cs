@@ -297,7 +297,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record(StringTable.FKg());
         // With nothing selected, an interactive selection command is started that calls
         // SaveSelectedEntitiesAsProjectAsync once the user has picked entities.
-        commandDispatcher2.StartCommand(new SavePartialSelectionCommand(Engine, CommandLineService, new Func<IReadOnlyList<ScEntity>, Task>(SaveSelectedEntitiesAsProjectAsync)), DialogFieldKind.Text, false);
+        cadInputController.StartCommand(new SavePartialSelectionCommand(Engine, CommandLineService, new Func<IReadOnlyList<ScEntity>, Task>(SaveSelectedEntitiesAsProjectAsync)), DialogFieldKind.Text, false);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

@@ -79,7 +79,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // The view refresh and the notifications run whether or not the text was handled, and the
         // handled flag is returned only afterwards.
-        var handled = commandDispatcher2.TrySendTextToCommand(text);
+        var handled = cadInputController.TrySendTextToCommand(text);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -88,7 +88,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void ExecuteCadCommand(ICadCommand command, DialogFieldKind kind)
     {
-        commandDispatcher2.StartCommand(command, kind, false);
+        cadInputController.StartCommand(command, kind, false);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -98,7 +98,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // Resetting the active command is what ends it; the refresh and notifications that follow
         // report the ended state.
-        commandDispatcher2.ResetCommand(false, true);
+        cadInputController.ResetCommand(false, true);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

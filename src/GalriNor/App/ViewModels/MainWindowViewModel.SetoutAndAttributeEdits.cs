@@ -85,7 +85,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        this.commandDispatcher2.StartCommand(new CreateSurveyPointCommand(this.CommandLineService, createSurveyPointDialogResult.Options), DialogFieldKind.Pan, false);
+        this.cadInputController.StartCommand(new CreateSurveyPointCommand(this.CommandLineService, createSurveyPointDialogResult.Options), DialogFieldKind.Pan, false);
         this.RefreshViewState();
         this.commandCompleted?.Invoke();
     }

@@ -161,7 +161,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // removed.
         if (documentService.ActiveDocument == document)
         {
-            commandDispatcher2.ResetCommand(false, true);
+            cadInputController.ResetCommand(false, true);
         }
         documentService.CloseDocument(document);
         StatusText = StringTable.FCB() + document.DisplayName;

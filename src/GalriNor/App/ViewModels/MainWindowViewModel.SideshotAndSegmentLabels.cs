@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The command is queued on the dispatcher and runs on its own; completion is signalled
             // only through its Completed event, which is why a TaskCompletionSource is awaited
             // below.
-            commandDispatcher2.StartCommand(command, global::Collections.DialogFieldKind.Group2, false);
+            cadInputController.StartCommand(command, global::Collections.DialogFieldKind.Group2, false);
 
             // The view is refreshed and the caller notified as soon as the command is queued,
             // before it finishes, so the command line is released while the user picks segments.
@@ -91,7 +91,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return;
             }
 
-            commandDispatcher2.StartCommand(
+            cadInputController.StartCommand(
                 new TemporarySegmentLabelCommand(
                     Engine,
                     CommandLineService,

@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The command finishes later through its callback. This method returns the pending task
         // immediately, after refreshing the view for the started command.
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new SubdivisionComplianceBoundaryPickCommand(
                 Engine,
                 CommandLineService,
@@ -241,7 +241,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 : SubdivisionComplianceDialogAction
                     .ProposedSubdivisionPartitionBoundariesBySurveyComplianceTool;
 
-        commandDispatcher2.StartCommand(
+        cadInputController.StartCommand(
             new SubdivisionComplianceBoundaryCreationCommand(
                 Engine,
                 CommandLineService,

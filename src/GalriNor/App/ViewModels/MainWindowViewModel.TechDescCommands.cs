@@ -259,7 +259,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        commandDispatcher2.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
+        cadInputController.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

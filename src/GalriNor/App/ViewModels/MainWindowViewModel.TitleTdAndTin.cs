@@ -62,25 +62,25 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         switch (result.Action)
         {
             case TinSectionDialogAction.PickSectionLine:
-                commandDispatcher2.StartCommand(new TinSectionPickLineCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionPickLineCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.SelectObject:
-                commandDispatcher2.StartCommand(new TinSectionSelectObjectCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionSelectObjectCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.PickAlignment:
-                commandDispatcher2.StartCommand(new TinSectionPickAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionPickAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.GenerateSections:
-                commandDispatcher2.StartCommand(new TinSectionMultipleAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionMultipleAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.CreateCadDrawings:
-                commandDispatcher2.StartCommand(new TinSectionCreateCadDrawingsCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionCreateCadDrawingsCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.PickProfileAlignment:
-                commandDispatcher2.StartCommand(new TinSectionProfileAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionProfileAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             case TinSectionDialogAction.UseSection:
-                commandDispatcher2.StartCommand(new TinSectionSelectSavedCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionSelectSavedCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
                 break;
             // An unrecognised action only logs a message. The settings stored above stay in the
             // sidecar.
@@ -214,7 +214,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CadOpenDocument activeDocument = documentService.ActiveDocument;
             // This command is built from the active document's own engine and command line rather
             // than the view model's Engine and CommandLineService.
-            commandDispatcher2.StartCommand(new TransmittalCommand(activeDocument.Engine, activeDocument.CommandLine, activeDocument.NodSidecarData, boundaryTool, lotResult), DialogFieldKind.Deprecated, false);
+            cadInputController.StartCommand(new TransmittalCommand(activeDocument.Engine, activeDocument.CommandLine, activeDocument.NodSidecarData, boundaryTool, lotResult), DialogFieldKind.Deprecated, false);
             RefreshViewState();
             commandCompleted?.Invoke();
         }
@@ -289,7 +289,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         // The document is marked and redrawn only when the dispatcher reports success. A failure
         // only logs a message.
-        if (commandDispatcher2.TryRunCommandName(StringTable.GetString16737()))
+        if (cadInputController.TryRunCommandName(StringTable.GetString16737()))
         {
             documentService.RefreshActiveDocument();
             redrawRequested?.Invoke();

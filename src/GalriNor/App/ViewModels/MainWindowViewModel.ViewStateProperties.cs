@@ -67,7 +67,7 @@ namespace GalriNor.App.ViewModels
         private SketchTool activeSketchTool;
         private string cloudSyncMessage;
         private PositionFix cloudSyncState;
-        private CadInputController commandDispatcher2;
+        private CadInputController cadInputController;
         private PolylineSelectionTrayCoordinator commandTargets;
         private CadDrawing currentLayer;
         private double cursorX;
@@ -321,7 +321,7 @@ namespace GalriNor.App.ViewModels
             get => currentLayer;
             private set => SetProperty(ref currentLayer, value);
         }
-        public CadInputController CommandManager => commandDispatcher2;
+        public CadInputController CommandManager => cadInputController;
         public GripEditor GripService => gripService;
         public PolylineSelectionTrayCoordinator PolylineSelectionTrayCoordinator => commandTargets;
         /// <summary>

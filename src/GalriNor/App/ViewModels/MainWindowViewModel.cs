@@ -583,7 +583,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // document before the change handlers are subscribed. AttachDocument then wires that same
         // document, since no switch event fires for the initial one.
         currentLayer = documentService.ActiveDocument.Engine;
-        commandDispatcher2 = documentService.ActiveDocument.CommandManager;
+        cadInputController = documentService.ActiveDocument.CommandManager;
         gripService = documentService.ActiveDocument.GripService;
         CommandLineService = documentService.ActiveDocument.CommandLine;
         documentService.ActiveDocumentChanged += OnDocumentSwitched;
