@@ -572,7 +572,7 @@ public sealed class AdjoiningParcelInfoCommand : ICadCommand, IObjectPickCommand
     private readonly AdjoiningParcelInfoDialogSnapshot _dialog;
     private readonly Action<AdjoiningParcelInfoExecutionResult>? _completed;
     private readonly AdjoiningParcelExecutor _service = new();
-    private bool _completed2;
+    private bool _isComplete;
 
     public AdjoiningParcelInfoCommand(
         CadDrawing editor,
@@ -590,7 +590,7 @@ public sealed class AdjoiningParcelInfoCommand : ICadCommand, IObjectPickCommand
 
     public string Name => StringTable.AdjoiningParcelInfoCommandName();
     public DialogFieldKind Tool => DialogFieldKind.Parcel2;
-    public bool IsComplete { get => _completed2; private set => _completed2 = value; }
+    public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsPickingObject => !IsComplete;
 
     public void Start2()
