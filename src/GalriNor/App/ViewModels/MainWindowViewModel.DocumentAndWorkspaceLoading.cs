@@ -229,13 +229,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private sealed class GroupLayoutClosure
     {
         public RefreshRequest Request = null!;
-        public ToolbarGroupViewModel Group3 = null!;
+        public ToolbarGroupViewModel Group = null!;
 
         public void AddGroupIfCurrent()
         {
             if (Request.IsCurrent)
             {
-                Request.Owner.ToolbarGroups.Add(Group3);
+                Request.Owner.ToolbarGroups.Add(Group);
             }
         }
     }
@@ -254,7 +254,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (closure.Request.Generation != activeTabIndex)
                 return;
 
-            closure.Group3 = CreateToolbarGroup(groupLayout);
+            closure.Group = CreateToolbarGroup(groupLayout);
             await Dispatcher.UIThread.InvokeAsync(closure.AddGroupIfCurrent, DispatcherPriority.Background);
             // The short pause between groups gives other UI work a turn while groups are added one
             // at a time.
