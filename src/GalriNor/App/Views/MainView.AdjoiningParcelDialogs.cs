@@ -144,11 +144,11 @@ namespace GalriNor.App.Views
 
             // This window is shown modeless so the drawing stays usable while aligning. The task
             // completes only from the Closed handler, so the await lasts until the window closes.
-            closure.Dialog2 = new AlignParcelToMonumentsDialog(closure.Dialog);
+            closure.DialogWindow = new AlignParcelToMonumentsDialog(closure.Dialog);
             closure.CompletionSource = new TaskCompletionSource<bool>();
-            closure.Dialog2.Closed += closure.OnDialogClosed;
-            closure.Dialog2.Show(DialogOwner);
-            closure.Dialog2.Activate();
+            closure.DialogWindow.Closed += closure.OnDialogClosed;
+            closure.DialogWindow.Show(DialogOwner);
+            closure.DialogWindow.Activate();
             return await closure.CompletionSource.Task;
         }
 

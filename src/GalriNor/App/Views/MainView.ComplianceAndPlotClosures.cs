@@ -25,7 +25,7 @@ public partial class MainView : UserControl
     private sealed partial class AlignParcelClosure
     {
         public AlignParcelToMonumentsDialogViewModel Dialog = default!;
-        public AlignParcelToMonumentsDialog Dialog2 = default!;
+        public AlignParcelToMonumentsDialog DialogWindow = default!;
         public TaskCompletionSource<bool> CompletionSource = default!;
 
         /// <summary>
@@ -38,7 +38,7 @@ public partial class MainView : UserControl
         /// TrySetResult is used because the task may already be completed; a second close event is
         /// then ignored instead of throwing.
         /// </summary>
-        internal void OnDialogClosed(object? sender, EventArgs e) => CompletionSource.TrySetResult(Dialog2.DialogResult);
+        internal void OnDialogClosed(object? sender, EventArgs e) => CompletionSource.TrySetResult(DialogWindow.DialogResult);
     }
     /// <summary>
     /// Holds the state shared by the returns dialog and the technical description window it can
