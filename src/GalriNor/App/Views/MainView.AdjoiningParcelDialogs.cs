@@ -59,15 +59,15 @@ namespace GalriNor.App.Views
         public async Task<AddSpacesToTextDialogResult?> ShowAddSpacesToTextDialog(AddSpacesToTextDialogViewModel viewModel)
         {
             AddSpacesClosure closure = new();
-            closure.ViewModel22 = viewModel;
+            closure.ViewModel = viewModel;
             // On mobile the dialog is hosted as an in-view panel with the given size. On desktop
             // it is a modal window owned by DialogOwner.
             if (IsMobileEnvironment())
             {
-                return await ShowControlDialog<AddSpacesToTextDialogResult?>(StringTable.BE(), new AddSpacesToTextDialogContent(closure.ViewModel22), closure.Subscribe, closure.Unsubscribe, new Size(340.0, 205.0), true, true, false, false);
+                return await ShowControlDialog<AddSpacesToTextDialogResult?>(StringTable.BE(), new AddSpacesToTextDialogContent(closure.ViewModel), closure.Subscribe, closure.Unsubscribe, new Size(340.0, 205.0), true, true, false, false);
             }
 
-            return await new AddSpacesToTextDialog(closure.ViewModel22).ShowDialog<AddSpacesToTextDialogResult?>(DialogOwner);
+            return await new AddSpacesToTextDialog(closure.ViewModel).ShowDialog<AddSpacesToTextDialogResult?>(DialogOwner);
         }
 
         public async Task<bool> ShowAdjoiningParcelDialogAsync(AdjoiningParcelDialogViewModel viewModel)

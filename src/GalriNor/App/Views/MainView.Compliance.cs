@@ -43,14 +43,14 @@ public partial class MainView : UserControl
     private async Task<SubdivisionComplianceDialogResult?> ShowSubdivisionComplianceDialogAsync(SubdivisionComplianceDialogViewModel model)
     {
         var context = new ComplianceDialogContext();
-        context.ViewModel67 = model;
+        context.ViewModel = model;
         context.Owner = this;
 
         if (IsMobileEnvironment())
         {
             var panelContext = new CompliancePanelContext();
             panelContext.Owner = context;
-            var panel = new SubdivisionCompliancePanel(panelContext.Owner.ViewModel67);
+            var panel = new SubdivisionCompliancePanel(panelContext.Owner.ViewModel);
             return await ShowControlDialog<SubdivisionComplianceDialogResult?>(
                 StringTable.SubdivisionComplianceTitle(),
                 panel,
@@ -64,7 +64,7 @@ public partial class MainView : UserControl
         }
         else
         {
-            context.Dialog = new SubdivisionComplianceDialog(context.ViewModel67);
+            context.Dialog = new SubdivisionComplianceDialog(context.ViewModel);
             // RunContinuationsAsynchronously keeps the awaiting caller from resuming inline inside
             // the window's Closed handler. Without it, caller code would run in the middle of
             // window teardown.
@@ -221,15 +221,15 @@ public partial class MainView : UserControl
     {
         var closure = new ReturnsDialogClosure();
         closure.Owner = this;
-        closure.ViewModel63 = dialogModel;
+        closure.ViewModel = dialogModel;
 
         if (IsMobileEnvironment())
         {
-            var panel = new SurveyReturnsPanel(closure.ViewModel63);
+            var panel = new SurveyReturnsPanel(closure.ViewModel);
             // The tech-description boundary callback is bound to match the surface in use. The
             // overlay panel opens the boundary editor as a panel, and the window opens it as a
             // window.
-            closure.ViewModel63.ShowTechDescBoundaryDialogAsync = closure.ShowTechDescPanelAsync;
+            closure.ViewModel.ShowTechDescBoundaryDialogAsync = closure.ShowTechDescPanelAsync;
             return await ShowControlDialog<SurveyReturnsDialogResult?>(
                 StringTable.SurveyReturnsTitle(),
                 panel,
@@ -243,8 +243,8 @@ public partial class MainView : UserControl
         }
         else
         {
-            closure.Dialog = new SurveyReturnsDialog(closure.ViewModel63);
-            closure.ViewModel63.ShowTechDescBoundaryDialogAsync = closure.ShowTechDescDialogAsync;
+            closure.Dialog = new SurveyReturnsDialog(closure.ViewModel);
+            closure.ViewModel.ShowTechDescBoundaryDialogAsync = closure.ShowTechDescDialogAsync;
             return await closure.Dialog.ShowDialog<SurveyReturnsDialogResult?>(DialogOwner);
         }
     }

@@ -47,7 +47,7 @@ public partial class MainView : UserControl
     private sealed class ReturnsDialogClosure
     {
         public MainView Owner = default!;
-        public SurveyReturnsDialogViewModel ViewModel63 = default!;
+        public SurveyReturnsDialogViewModel ViewModel = default!;
         public SurveyReturnsDialog Dialog = default!;
 
         public ReturnsDialogClosure()
@@ -64,16 +64,16 @@ public partial class MainView : UserControl
             // A fresh closure per call gives each panel its own subscribe and unsubscribe pair
             // bound to its own view model.
             var closure = new TechDescPanelClosure();
-            closure.ViewModel66 = subdlg;
-            var panel = new TechDescBoundaryPanel(closure.ViewModel66);
+            closure.ViewModel = subdlg;
+            var panel = new TechDescBoundaryPanel(closure.ViewModel);
             var r = await Owner.ShowControlDialogWhenVisible<GalriNor.App.Models.Survey.TechDescBoundaryDialogResult>(
                 StringTable.TechDescBoundaryTitle(), panel, closure.SubscribeClose, closure.UnsubscribeClose,
                 new Size(501, 572), true, true, false);
             return r;
         }
 
-        internal void SubscribeReturnsClose(Action<SurveyReturnsDialogResult> handler) => ViewModel63.RequestClose += handler;
-        internal void UnsubscribeReturnsClose(Action<SurveyReturnsDialogResult> handler) => ViewModel63.RequestClose -= handler;
+        internal void SubscribeReturnsClose(Action<SurveyReturnsDialogResult> handler) => ViewModel.RequestClose += handler;
+        internal void UnsubscribeReturnsClose(Action<SurveyReturnsDialogResult> handler) => ViewModel.RequestClose -= handler;
 
         /// <summary>
         /// Opens the technical description as a modal child of the returns dialog. Dialog must
@@ -89,10 +89,10 @@ public partial class MainView : UserControl
     }
     private sealed class TechDescPanelClosure
     {
-        public TechDescBoundaryDialogViewModel ViewModel66 = default!;
+        public TechDescBoundaryDialogViewModel ViewModel = default!;
 
-        internal void SubscribeClose(Action<TechDescBoundaryDialogResult> handler) => ViewModel66.RequestClose += handler;
-        internal void UnsubscribeClose(Action<TechDescBoundaryDialogResult> handler) => ViewModel66.RequestClose -= handler;
+        internal void SubscribeClose(Action<TechDescBoundaryDialogResult> handler) => ViewModel.RequestClose += handler;
+        internal void UnsubscribeClose(Action<TechDescBoundaryDialogResult> handler) => ViewModel.RequestClose -= handler;
     }
     /// <summary>
     /// Shared state for one compliance dialog session. MessageHandler is created once and reused,
@@ -100,7 +100,7 @@ public partial class MainView : UserControl
     /// </summary>
     private sealed class ComplianceDialogContext
     {
-        public SubdivisionComplianceDialogViewModel ViewModel67 = default!;
+        public SubdivisionComplianceDialogViewModel ViewModel = default!;
         public MainView Owner = default!;
         public TaskCompletionSource<SubdivisionComplianceDialogResult> ResultSource = default!;
         public SubdivisionComplianceDialog Dialog = default!;
@@ -133,7 +133,7 @@ public partial class MainView : UserControl
             var actionHandler = new SubdivisionActionHandler();
             actionHandler.Parent = this;
             actionHandler.Handler = handler;
-            Owner.ViewModel67.RequestClose += actionHandler.Handler;
+            Owner.ViewModel.RequestClose += actionHandler.Handler;
             // ??= keeps one ForwardMessage delegate for the session, so subscribing again does not
             // build a second instance that could not be removed.
             MessageRelay = Owner.MessageHandler ??= new Action<string, string>(Owner.ForwardMessage);
@@ -141,9 +141,9 @@ public partial class MainView : UserControl
             // result, so the dialog closes and the caller handles the action.
             BoundarySelectionRelay = actionHandler.RunBoundarySelection;
             BoundaryCreateRelay = actionHandler.RunBoundaryCreation;
-            Owner.ViewModel67.RequestMessage += MessageRelay;
-            Owner.ViewModel67.RequestBoundarySelection += BoundarySelectionRelay;
-            Owner.ViewModel67.RequestCreateBoundary += BoundaryCreateRelay;
+            Owner.ViewModel.RequestMessage += MessageRelay;
+            Owner.ViewModel.RequestBoundarySelection += BoundarySelectionRelay;
+            Owner.ViewModel.RequestCreateBoundary += BoundaryCreateRelay;
         }
 
         /// <summary>
@@ -154,16 +154,16 @@ public partial class MainView : UserControl
         {
             // The caller's handler is removed directly. That is the delegate added in
             // SubscribeEvents, because actionHandler.Handler holds the same reference.
-            Owner.ViewModel67.RequestClose -= handler;
+            Owner.ViewModel.RequestClose -= handler;
             if (MessageRelay != null)
             {
-                Owner.ViewModel67.RequestMessage -= MessageRelay;
+                Owner.ViewModel.RequestMessage -= MessageRelay;
             }
 
             if (BoundarySelectionRelay != null)
-                Owner.ViewModel67.RequestBoundarySelection -= BoundarySelectionRelay;
+                Owner.ViewModel.RequestBoundarySelection -= BoundarySelectionRelay;
             if (BoundaryCreateRelay != null)
-                Owner.ViewModel67.RequestCreateBoundary -= BoundaryCreateRelay;
+                Owner.ViewModel.RequestCreateBoundary -= BoundaryCreateRelay;
         }
     }
     /// <summary>
@@ -243,7 +243,7 @@ public partial class MainView : UserControl
         /// </summary>
         internal Task RunBoundarySelection()
         {
-            Handler(MainView.BuildSubdivisionComplianceResult(Parent.Owner.ViewModel67, SubdivisionComplianceDialogAction.SelectBoundary));
+            Handler(MainView.BuildSubdivisionComplianceResult(Parent.Owner.ViewModel, SubdivisionComplianceDialogAction.SelectBoundary));
             return Task.CompletedTask;
         }
 
@@ -253,7 +253,7 @@ public partial class MainView : UserControl
         /// </summary>
         internal Task RunBoundaryCreation(string boundaryName, string boundaryKind)
         {
-            Handler(MainView.BuildSubdivisionComplianceResult(Parent.Owner.ViewModel67,
+            Handler(MainView.BuildSubdivisionComplianceResult(Parent.Owner.ViewModel,
                 boundaryName.Equals(StringTable.CachedString12928(), StringComparison.OrdinalIgnoreCase)
                     ? SubdivisionComplianceDialogAction.CreateParkPlayground
                     : SubdivisionComplianceDialogAction.CreateCommunityFacilities));
@@ -262,9 +262,9 @@ public partial class MainView : UserControl
     }
     private sealed class AuditReportContext
     {
-        public AuditReportDrawingDialogViewModel ViewModel68 = default!;
-        internal void SubscribeClose(Action handler) => ViewModel68.RequestClose += handler;
-        internal void UnsubscribeClose(Action handler) => ViewModel68.RequestClose -= handler;
+        public AuditReportDrawingDialogViewModel ViewModel = default!;
+        internal void SubscribeClose(Action handler) => ViewModel.RequestClose += handler;
+        internal void UnsubscribeClose(Action handler) => ViewModel.RequestClose -= handler;
     }
     private sealed class MultiSketchPlanClosure
     {
@@ -286,7 +286,7 @@ public partial class MainView : UserControl
     }
     private sealed class FindTextClosure
     {
-        public FindTextViewModel ViewModel69 = default!;
+        public FindTextViewModel ViewModel = default!;
         public Action? CloseHandler;
         /// <summary>
         /// RequestClose carries no value, so it is wrapped in a closure that passes null. The
@@ -295,7 +295,7 @@ public partial class MainView : UserControl
         internal void SubscribeFindClose(Action<object?> handler)
         {
             CloseHandler = () => handler.Invoke(null);
-            ViewModel69.RequestClose += CloseHandler;
+            ViewModel.RequestClose += CloseHandler;
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ public partial class MainView : UserControl
         {
             if (CloseHandler != null)
             {
-                ViewModel69.RequestClose -= CloseHandler;
+                ViewModel.RequestClose -= CloseHandler;
             }
         }
     }
@@ -392,13 +392,13 @@ public partial class MainView : UserControl
 
     private sealed class XDataListCapture
     {
-        public XDataListViewModel ViewModel70 = default!;
+        public XDataListViewModel ViewModel = default!;
         public MainView Owner = default!;
         public Window Window = default!;
 
-        internal void SubscribeClose(Action handler) => ViewModel70.RequestClose += handler;
+        internal void SubscribeClose(Action handler) => ViewModel.RequestClose += handler;
 
-        internal void UnsubscribeClose(Action handler) => ViewModel70.RequestClose -= handler;
+        internal void UnsubscribeClose(Action handler) => ViewModel.RequestClose -= handler;
 
         /// <summary>
         /// async void, so an exception from PickAndShowAsync is not returned to any caller. The
@@ -406,7 +406,7 @@ public partial class MainView : UserControl
         /// </summary>
         internal async void RefreshAsync()
         {
-            await ViewModel70.PickAndShowAsync();
+            await ViewModel.PickAndShowAsync();
             Owner.cadCanvas.InvalidateVisual();
         }
 
@@ -415,7 +415,7 @@ public partial class MainView : UserControl
 
     private sealed class EntitySelectionContext
     {
-        public MainWindowViewModel ViewModel71 = default!;
+        public MainWindowViewModel ViewModel = default!;
         public TaskCompletionSource<ScEntity?> ResultSource = default!;
         public MainView Owner = default!;
         public Action<ScEntity>? EntityHandler;
@@ -427,8 +427,8 @@ public partial class MainView : UserControl
         internal async Task PickEntityAsync()
         {
             // ??= reuses one callback delegate if the pick runs again on the same context.
-            var cmd = new XDataListPickCommand(ViewModel71.Engine, ViewModel71.CommandLineService, EntityHandler ??= OnEntityPicked);
-            ViewModel71.CommandManager.StartCommand(cmd, DialogFieldKind.Text, false);
+            var cmd = new XDataListPickCommand(ViewModel.Engine, ViewModel.CommandLineService, EntityHandler ??= OnEntityPicked);
+            ViewModel.CommandManager.StartCommand(cmd, DialogFieldKind.Text, false);
             // The canvas is redrawn before the wait, so command feedback shows while the user
             // picks.
             Owner.cadCanvas.InvalidateVisual();
@@ -445,7 +445,7 @@ public partial class MainView : UserControl
     {
         public MainView Owner = default!;
         public CadDrawing PlotSettingsSource = default!;
-        public PlotDialogViewModel ViewModel72 = default!;
+        public PlotDialogViewModel ViewModel = default!;
         public Action<Action<bool?>>? CloseSubscriber;
         public Action<Action<bool?>>? CloseUnsubscriber;
         public Action? InvalidateAction;
@@ -462,8 +462,8 @@ public partial class MainView : UserControl
         /// </summary>
         internal (float Width, float Height) GetViewSize() => ((float)Owner.cadCanvas.Bounds.Width, (float)Owner.cadCanvas.Bounds.Height);
         internal void ApplyPlotSettings(PlotSettings s) => Owner.ViewModel?.SavePreviousPlotSettings(s);
-        internal void SubscribeClose(Action<bool?> handler) => ViewModel72.RequestClose += handler;
-        internal void UnsubscribeClose(Action<bool?> handler) => ViewModel72.RequestClose -= handler;
+        internal void SubscribeClose(Action<bool?> handler) => ViewModel.RequestClose += handler;
+        internal void UnsubscribeClose(Action<bool?> handler) => ViewModel.RequestClose -= handler;
         internal void InvalidatePlot() => Owner.cadCanvas.InvalidateVisual();
         internal void ApplyOsnap(OsnapSettings s) => Owner.ViewModel?.ApplyOsnapSettings(s);
         internal void RemoveOsnap(OsnapSettings s) => Owner.ViewModel?.ApplyOsnapSettings(s);
@@ -475,11 +475,11 @@ public partial class MainView : UserControl
     }
     private sealed class PlotPageSetupCapture
     {
-        public PlotPageSetupDialogViewModel ViewModel73 = default!;
+        public PlotPageSetupDialogViewModel ViewModel = default!;
         public Window Window = default!;
 
-        internal void SubscribeClose(Action<DialogCloseCode> handler) => ViewModel73.RequestClose += handler;
-        internal void UnsubscribeClose(Action<DialogCloseCode> handler) => ViewModel73.RequestClose -= handler;
+        internal void SubscribeClose(Action<DialogCloseCode> handler) => ViewModel.RequestClose += handler;
+        internal void UnsubscribeClose(Action<DialogCloseCode> handler) => ViewModel.RequestClose -= handler;
         internal void CloseWithCode(DialogCloseCode code) => Window.Close(code);
     }
     private sealed class PlotPreviewCapture

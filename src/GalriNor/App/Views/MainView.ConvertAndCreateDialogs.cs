@@ -17,7 +17,7 @@ public partial class MainView : UserControl
 		{
 			// The helper receives attach and detach lambdas so it can subscribe to RequestClose
 			// while the panel is shown and unsubscribe afterwards.
-			ConvertLayerDialogClosure closure = new ConvertLayerDialogClosure { ViewModel11 = vm };
+			ConvertLayerDialogClosure closure = new ConvertLayerDialogClosure { ViewModel = vm };
 			return await ShowControlDialog<ConvertLayerDialogResult>(StringTable.NQ(), new ConvertLayerDialogContent(vm), closure.Subscribe, closure.Unsubscribe, new Size(506.0, 175.0), true, true, false, false);
 		}
 		return await new ConvertLayerDialog(vm).ShowDialog<ConvertLayerDialogResult>(DialogOwner);

@@ -133,10 +133,10 @@ public partial class MainView : UserControl
     private async Task<ModifyBoundaryVertexModeDialogResult> ShowModifyBoundaryVertexModeDialog(ModifyBoundaryVertexModeDialogViewModel model)
     {
         ModifyBoundaryVertexModeDialogBinder binder = new ModifyBoundaryVertexModeDialogBinder();
-        binder.ViewModel40 = model;
+        binder.ViewModel = model;
         if (IsMobileEnvironment())
         {
-            ModifyBoundaryVertexModePanel modifyBoundaryVertexModePanel = new ModifyBoundaryVertexModePanel(binder.ViewModel40);
+            ModifyBoundaryVertexModePanel modifyBoundaryVertexModePanel = new ModifyBoundaryVertexModePanel(binder.ViewModel);
             ModifyBoundaryVertexModeDialogResult result =
                 await ShowControlDialog<ModifyBoundaryVertexModeDialogResult>(
                     StringTable.ModifyBoundaryVertexModeTitle(),
@@ -151,7 +151,7 @@ public partial class MainView : UserControl
             return result;
         }
 
-        ModifyBoundaryVertexModeDialog dialog = new ModifyBoundaryVertexModeDialog(binder.ViewModel40);
+        ModifyBoundaryVertexModeDialog dialog = new ModifyBoundaryVertexModeDialog(binder.ViewModel);
 
         ModifyBoundaryVertexModeDialogResult standaloneResult =
             await dialog.ShowDialog<ModifyBoundaryVertexModeDialogResult>(DialogOwner);

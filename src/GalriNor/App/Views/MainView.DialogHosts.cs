@@ -28,12 +28,12 @@ public partial class MainView
 
     private async Task<LayerThawDialogResult> ShowLayerThawDialogAsync(CadDrawing drawing)
     {
-        var closure = new LayerThawClosure { ViewModel12 = new LayerThawDialogViewModel(drawing) };
+        var closure = new LayerThawClosure { ViewModel = new LayerThawDialogViewModel(drawing) };
         if (IsMobileEnvironment())
         {
             return await ShowControlDialog<LayerThawDialogResult>(
                 string.Empty,
-                new LayerThawDialogContent(closure.ViewModel12),
+                new LayerThawDialogContent(closure.ViewModel),
                 closure.Subscribe,
                 closure.Unsubscribe,
                 new Size(420, 460),
@@ -43,7 +43,7 @@ public partial class MainView
                 false);
         }
 
-        return await new LayerThawDialog(closure.ViewModel12).ShowDialog<LayerThawDialogResult>(DialogOwner);
+        return await new LayerThawDialog(closure.ViewModel).ShowDialog<LayerThawDialogResult>(DialogOwner);
     }
 
     private async Task RunLayerPropertiesDialogAsync(CadDrawing drawing)

@@ -28,7 +28,7 @@ public partial class MainView : UserControl
         vm.UpdateCommandStates();
         try
         {
-            var binder = new LicenseDashboardBinder { ViewModel23 = vm };
+            var binder = new LicenseDashboardBinder { ViewModel = vm };
             if (IsMobileEnvironment())
             {
                 await ShowWindowContentDialog<object?>(
@@ -83,7 +83,7 @@ public partial class MainView : UserControl
     private async Task<Models.ClaimantLabelDialogResult?> ShowClaimantLabelDialog(
         ViewModels.ClaimantLabelManualViewModel vm)
     {
-        var binder = new ClaimantLabelManualBinder { ViewModel29 = vm };
+        var binder = new ClaimantLabelManualBinder { ViewModel = vm };
         if (IsMobileEnvironment())
         {
             return await ShowControlDialogWhenVisible<Models.ClaimantLabelDialogResult>(
@@ -104,7 +104,7 @@ public partial class MainView : UserControl
     private async Task<CAD.Annotation.PointCoordinateLabelDialogResult?> ShowLabelPointCoordinatesDialog(
         ViewModels.LabelPointCoordinatesDialogViewModel vm)
     {
-        var binder = new LabelPointCoordinatesDialogBinder { ViewModel35 = vm };
+        var binder = new LabelPointCoordinatesDialogBinder { ViewModel = vm };
         if (IsMobileEnvironment())
         {
             return await ShowControlDialogWhenVisible<CAD.Annotation.PointCoordinateLabelDialogResult>(
@@ -125,7 +125,7 @@ public partial class MainView : UserControl
     private async Task<Models.GeoLabelDialogResult?> ShowGeoLabelDialog(
         ViewModels.GeoLabelDialogViewModel vm)
     {
-        var closure = new GeoLabelClosure { ViewModel36 = vm };
+        var closure = new GeoLabelClosure { ViewModel = vm };
         if (IsMobileEnvironment())
         {
             return await ShowWindowContentDialog<Models.GeoLabelDialogResult>(

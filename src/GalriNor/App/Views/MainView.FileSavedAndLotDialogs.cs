@@ -110,14 +110,14 @@ public partial class MainView : UserControl
     private async Task<LotDescriptionDialogResult> ShowLotDescriptionDialogAsync(LotDescriptionDialogViewModel viewModel)
     {
         var context = new LotDescriptionContext();
-        context.ViewModel54 = viewModel;
+        context.ViewModel = viewModel;
         if (IsMobileEnvironment())
         {
-            var panel = new LotDescriptionPanel(context.ViewModel54);
+            var panel = new LotDescriptionPanel(context.ViewModel);
             return await ShowControlDialog<LotDescriptionDialogResult>(StringTable.aPS(), panel, context.AddRequestCloseHandler, context.RemoveRequestCloseHandler, new Size(728d, 578d), true, true, false, false);
         }
 
-        return await new LotDescriptionDialog(context.ViewModel54).ShowDialog<LotDescriptionDialogResult>(DialogOwner);
+        return await new LotDescriptionDialog(context.ViewModel).ShowDialog<LotDescriptionDialogResult>(DialogOwner);
     }
 
     /// <summary>
@@ -126,14 +126,14 @@ public partial class MainView : UserControl
     private async Task<LotInfoDialogResult> ShowLotInfoDialogAsync(LotInfoDialogViewModel viewModel)
     {
         var context = new LotInfoContext();
-        context.ViewModel49 = viewModel;
+        context.ViewModel = viewModel;
         if (IsMobileEnvironment())
         {
-            var panel = new LotInfoPanel(context.ViewModel49);
+            var panel = new LotInfoPanel(context.ViewModel);
             return await ShowControlDialog<LotInfoDialogResult>(StringTable.vT(), panel, context.AddRequestCloseHandler, context.RemoveRequestCloseHandler, new Size(501d, 499d), true, true, false, false);
         }
 
-        return await new LotInfoDialog(context.ViewModel49).ShowDialog<LotInfoDialogResult>(DialogOwner);
+        return await new LotInfoDialog(context.ViewModel).ShowDialog<LotInfoDialogResult>(DialogOwner);
     }
 
     private async Task<MapDataDownloadDialogResult> ShowMapDataDownloadDialogAsync(MapDataDownloadDialogViewModel viewModel)
@@ -243,18 +243,18 @@ public partial class MainView : UserControl
 
     private sealed class LotDescriptionContext
     {
-        public LotDescriptionDialogViewModel ViewModel54 = null!;
+        public LotDescriptionDialogViewModel ViewModel = null!;
 
-        internal void AddRequestCloseHandler(Action<LotDescriptionDialogResult> handler) => ViewModel54.RequestClose += handler;
-        internal void RemoveRequestCloseHandler(Action<LotDescriptionDialogResult> handler) => ViewModel54.RequestClose -= handler;
+        internal void AddRequestCloseHandler(Action<LotDescriptionDialogResult> handler) => ViewModel.RequestClose += handler;
+        internal void RemoveRequestCloseHandler(Action<LotDescriptionDialogResult> handler) => ViewModel.RequestClose -= handler;
     }
 
     private sealed class LotInfoContext
     {
-        public LotInfoDialogViewModel ViewModel49 = null!;
+        public LotInfoDialogViewModel ViewModel = null!;
 
-        internal void AddRequestCloseHandler(Action<LotInfoDialogResult?> handler) => ViewModel49.RequestClose += handler;
-        internal void RemoveRequestCloseHandler(Action<LotInfoDialogResult?> handler) => ViewModel49.RequestClose -= handler;
+        internal void AddRequestCloseHandler(Action<LotInfoDialogResult?> handler) => ViewModel.RequestClose += handler;
+        internal void RemoveRequestCloseHandler(Action<LotInfoDialogResult?> handler) => ViewModel.RequestClose -= handler;
     }
 
     private sealed class MapDataDownloadBinding

@@ -56,8 +56,8 @@ private async Task<ScEntity?> ReadEntityAsync()
 	{
 		EntitySelectionContext context = new EntitySelectionContext();
 		context.Owner = this;
-		context.ViewModel71 = ViewModel;
-		if (context.ViewModel71 == null)
+		context.ViewModel = ViewModel;
+		if (context.ViewModel == null)
 		{
 			return null;
 		}

@@ -21,11 +21,11 @@ public partial class MainView : UserControl
     /// </summary>
     private sealed class AddSpacesClosure
     {
-        public AddSpacesToTextDialogViewModel ViewModel22 = null!;
+        public AddSpacesToTextDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<AddSpacesToTextDialogResult> handler)
         {
-            ViewModel22.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ public partial class MainView : UserControl
         /// </summary>
         internal void Unsubscribe(Action<AddSpacesToTextDialogResult> handler)
         {
-            ViewModel22.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
@@ -239,7 +239,7 @@ public partial class MainView : UserControl
     /// </summary>
     private sealed class LicenseDashboardBinder
     {
-        public LicenseDashboardViewModel ViewModel23 = null!;
+        public LicenseDashboardViewModel ViewModel = null!;
         public Action? CloseHandler;
 
         /// <summary>
@@ -250,14 +250,14 @@ public partial class MainView : UserControl
             LicenseDashboardInvoker invoker = new LicenseDashboardInvoker();
             invoker.Handler = handler;
             CloseHandler = invoker.InvokeWithNull;
-            ViewModel23.RequestClose += CloseHandler;
+            ViewModel.RequestClose += CloseHandler;
         }
 
         internal void Unsubscribe(Action<object?> handler)
         {
             if (CloseHandler != null)
             {
-                ViewModel23.RequestClose -= CloseHandler;
+                ViewModel.RequestClose -= CloseHandler;
             }
         }
     }
@@ -278,7 +278,7 @@ public partial class MainView : UserControl
     /// </summary>
     private sealed class ConformanceReportBinder
     {
-        public ConformanceReportDialogViewModel ViewModel24 = null!;
+        public ConformanceReportDialogViewModel ViewModel = null!;
         public Action<ConformanceReportDialogResult>? CloseHandler;
         public Action<ConformanceReportLayerPickTarget>? LayerPickHandler;
 
@@ -292,8 +292,8 @@ public partial class MainView : UserControl
             // pass through unchanged.
             CloseHandler = forwarder.ResultHandler;
             LayerPickHandler = forwarder.ForwardLayerPick;
-            ViewModel24.RequestClose += CloseHandler;
-            ViewModel24.RequestLayerPick += LayerPickHandler;
+            ViewModel.RequestClose += CloseHandler;
+            ViewModel.RequestLayerPick += LayerPickHandler;
         }
 
         /// <summary>
@@ -303,12 +303,12 @@ public partial class MainView : UserControl
         {
             if (CloseHandler != null)
             {
-                ViewModel24.RequestClose -= CloseHandler;
+                ViewModel.RequestClose -= CloseHandler;
             }
 
             if (LayerPickHandler != null)
             {
-                ViewModel24.RequestLayerPick -= LayerPickHandler;
+                ViewModel.RequestLayerPick -= LayerPickHandler;
             }
         }
     }
@@ -325,271 +325,271 @@ public partial class MainView : UserControl
 
     private sealed class ConformityDialogBinder
     {
-        public ConformityDialogViewModel ViewModel25 = null!;
+        public ConformityDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<ConformityDialogResult> handler)
         {
-            ViewModel25.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<ConformityDialogResult> handler)
         {
-            ViewModel25.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class ArcToSegmentsContext
     {
-        public ArcToSegmentsDialogViewModel ViewModel26 = null!;
+        public ArcToSegmentsDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<ArcToSegmentsDialogResult> handler)
         {
-            ViewModel26.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<ArcToSegmentsDialogResult> handler)
         {
-            ViewModel26.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class CornerTreatmentDialogBinder
     {
-        public CornerTreatmentDialogViewModel ViewModel27 = null!;
+        public CornerTreatmentDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<CornerTreatmentDialogResult> handler)
         {
-            ViewModel27.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<CornerTreatmentDialogResult> handler)
         {
-            ViewModel27.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class CalloutLabelClosure
     {
-        public CalloutLabelDialogViewModel ViewModel28 = null!;
+        public CalloutLabelDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<CalloutLabelDialogResult> handler)
         {
-            ViewModel28.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<CalloutLabelDialogResult> handler)
         {
-            ViewModel28.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class ClaimantLabelManualBinder
     {
-        public ClaimantLabelManualViewModel ViewModel29 = null!;
+        public ClaimantLabelManualViewModel ViewModel = null!;
 
         internal void Subscribe(Action<ClaimantLabelDialogResult> handler)
         {
-            ViewModel29.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<ClaimantLabelDialogResult> handler)
         {
-            ViewModel29.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class LabelParcelNoDialogBinder
     {
-        public LabelParcelNoDialogViewModel ViewModel30 = null!;
+        public LabelParcelNoDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<LabelParcelNoDialogResult> handler)
         {
-            ViewModel30.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<LabelParcelNoDialogResult> handler)
         {
-            ViewModel30.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class LabelCornerNosDialogBinder
     {
-        public LabelCornerNosDialogViewModel ViewModel31 = null!;
+        public LabelCornerNosDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<LabelCornerNosDialogResult> handler)
         {
-            ViewModel31.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<LabelCornerNosDialogResult> handler)
         {
-            ViewModel31.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class UpdateTextHeightDialogBinder
     {
-        public UpdateTextHeightDialogViewModel ViewModel32 = null!;
+        public UpdateTextHeightDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<UpdateTextHeightOptions> handler)
         {
-            ViewModel32.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<UpdateTextHeightOptions> handler)
         {
-            ViewModel32.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class ChangeTextWidthFactorClosure
     {
-        public ChangeTextWidthFactorDialogViewModel ViewModel33 = null!;
+        public ChangeTextWidthFactorDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<ChangeTextWidthFactorDialogResult> handler)
         {
-            ViewModel33.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<ChangeTextWidthFactorDialogResult> handler)
         {
-            ViewModel33.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class TableClaimantClosure
     {
-        public TableClaimantDialogViewModel ViewModel34 = null!;
+        public TableClaimantDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<TableClaimantDialogResult> handler)
         {
-            ViewModel34.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<TableClaimantDialogResult> handler)
         {
-            ViewModel34.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class LabelPointCoordinatesDialogBinder
     {
-        public LabelPointCoordinatesDialogViewModel ViewModel35 = null!;
+        public LabelPointCoordinatesDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<PointCoordinateLabelDialogResult> handler)
         {
-            ViewModel35.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<PointCoordinateLabelDialogResult> handler)
         {
-            ViewModel35.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class GeoLabelClosure
     {
-        public GeoLabelDialogViewModel ViewModel36 = null!;
+        public GeoLabelDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<GeoLabelDialogResult> handler)
         {
-            ViewModel36.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<GeoLabelDialogResult> handler)
         {
-            ViewModel36.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class GridConvergenceDialogBinder
     {
-        public GridConvergenceDialogViewModel ViewModel37 = null!;
+        public GridConvergenceDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<GridConvergenceDialogResult> handler)
         {
-            ViewModel37.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<GridConvergenceDialogResult> handler)
         {
-            ViewModel37.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class CreatePointsDialogBinder
     {
-        public CreatePointsDialogViewModel ViewModel38 = null!;
+        public CreatePointsDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<CreatePointsDialogResult> handler)
         {
-            ViewModel38.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<CreatePointsDialogResult> handler)
         {
-            ViewModel38.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class InsertRemoveCornerActionDialogBinder
     {
-        public InsertRemoveCornerActionDialogViewModel ViewModel39 = null!;
+        public InsertRemoveCornerActionDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<InsertRemoveCornerActionDialogResult> handler)
         {
-            ViewModel39.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<InsertRemoveCornerActionDialogResult> handler)
         {
-            ViewModel39.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class ModifyBoundaryVertexModeDialogBinder
     {
-        public ModifyBoundaryVertexModeDialogViewModel ViewModel40 = null!;
+        public ModifyBoundaryVertexModeDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<ModifyBoundaryVertexModeDialogResult> handler)
         {
-            ViewModel40.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<ModifyBoundaryVertexModeDialogResult> handler)
         {
-            ViewModel40.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class BlockSelectionModeClosure
     {
-        public BlockSelectionModeDialogViewModel ViewModel41 = null!;
+        public BlockSelectionModeDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<BlockSelectionModeDialogResult> handler)
         {
-            ViewModel41.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<BlockSelectionModeDialogResult> handler)
         {
-            ViewModel41.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class TextToPointsClosure
     {
-        public TextToPointsDialogViewModel ViewModel42 = null!;
+        public TextToPointsDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<TextToPointsDialogResult> handler)
         {
-            ViewModel42.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<TextToPointsDialogResult> handler)
         {
-            ViewModel42.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
@@ -600,7 +600,7 @@ public partial class MainView : UserControl
     private sealed class VolumeExportCapture
     {
         public MainView View = null!;
-        public VolumeManagerDialogViewModel ViewModel43 = null!;
+        public VolumeManagerDialogViewModel ViewModel = null!;
 
         internal async Task<string> ExportReportAsync(VolumeReportExportRequest request)
         {
@@ -637,7 +637,7 @@ public partial class MainView : UserControl
 
         internal void Subscribe(Action handler)
         {
-            ViewModel43.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         /// <summary>
@@ -646,15 +646,15 @@ public partial class MainView : UserControl
         /// </summary>
         internal void Unsubscribe(Action handler)
         {
-            ViewModel43.RequestClose -= handler;
-            ViewModel43.RequestExportPathAsync = null;
+            ViewModel.RequestClose -= handler;
+            ViewModel.RequestExportPathAsync = null;
         }
     }
 
     private sealed partial class ParcelCalculatorDialogRunner
     {
         public MainView View = null!;
-        public PartitionDialogViewModel ViewModel44 = null!;
+        public PartitionDialogViewModel ViewModel = null!;
         public PartitionDialog Dialog = null!;
 
         /// <summary>
@@ -669,7 +669,7 @@ public partial class MainView : UserControl
             }
 
             // The size is stored before posting, so RefreshLayout sees the new size when it runs.
-            View.measuredSize = GetPartitionDialogSize(ViewModel44);
+            View.measuredSize = GetPartitionDialogSize(ViewModel);
             // Posted at Render priority instead of being run inline. The layout is then applied
             // from the dispatcher queue, after the property change handler has returned.
             Dispatcher.UIThread.Post(RefreshLayout, DispatcherPriority.Render);
@@ -685,12 +685,12 @@ public partial class MainView : UserControl
         /// </summary>
         internal void Subscribe(Action<PartitionDialogResult> handler)
         {
-            ViewModel44.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<PartitionDialogResult> handler)
         {
-            ViewModel44.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 }

@@ -62,7 +62,7 @@ public partial class MainView : UserControl
 		AdjustParcelDialog adjustParcelDialog = new AdjustParcelDialog(dialog);
 		// The suggestions callback is bound to this window instance, so a reused view model must
 		// be rebound on each open.
-		ResultantAreaSuggestionHandler suggestionHandler = new ResultantAreaSuggestionHandler { ViewModel3 = dialog, Dialog = adjustParcelDialog };
+		ResultantAreaSuggestionHandler suggestionHandler = new ResultantAreaSuggestionHandler { ViewModel = dialog, Dialog = adjustParcelDialog };
 		dialog.RequestShowSuggestionsAsync = async (IReadOnlyList<AdjustmentSuggestion> suggestions) => await suggestionHandler.ShowSuggestionDialog(suggestions);
 		await adjustParcelDialog.ShowDialog(DialogOwner);
 		return true;

@@ -205,15 +205,15 @@ public partial class MainView : UserControl
     private async Task<PolyDirCoordinatesDialogResult> ShowPolyDirCoordinatesDialogAsync(PolyDirCoordinatesDialogViewModel viewModel)
     {
         PolyDirCoordinatesHolder holder = new PolyDirCoordinatesHolder();
-        holder.ViewModel17 = viewModel;
+        holder.ViewModel = viewModel;
         if (ShouldShowKeypad())
         {
             // This branch depends on ShouldShowKeypad rather than IsMobileEnvironment, so the
             // decision here can differ from the other dialogs.
-            return await ShowControlDialogWhenVisible<PolyDirCoordinatesDialogResult>(StringTable.BmS(), new PolyDirCoordinatesDialogContent(holder.ViewModel17), holder.Subscribe, holder.Unsubscribe, new Size(320.0, 200.0), true, true, false, false);
+            return await ShowControlDialogWhenVisible<PolyDirCoordinatesDialogResult>(StringTable.BmS(), new PolyDirCoordinatesDialogContent(holder.ViewModel), holder.Subscribe, holder.Unsubscribe, new Size(320.0, 200.0), true, true, false, false);
         }
 
-        return await new PolyDirCoordinatesDialog(holder.ViewModel17).ShowDialog<PolyDirCoordinatesDialogResult>(DialogOwner);
+        return await new PolyDirCoordinatesDialog(holder.ViewModel).ShowDialog<PolyDirCoordinatesDialogResult>(DialogOwner);
     }
 
     private sealed class PointGroupSelectorBinding

@@ -39,13 +39,13 @@ namespace GalriNor.App.Views
                 var initialParent = storage.IsAndroidPublicStorage
                     ? StringTable.AndroidPublicStorageRoot()
                     : projectFolder;
-                closure.ViewModel10 = new CreateProjectDialogViewModel(initialParent, storage);
+                closure.ViewModel = new CreateProjectDialogViewModel(initialParent, storage);
                 // Overwrite confirmation goes through this view's ConfirmOverwriteAsync, and the
                 // parent-folder picker goes through the closure, which holds this view and the
                 // view model.
                 closure.Dialog = new CreateProjectDialogContent
                 {
-                    DataContext = closure.ViewModel10,
+                    DataContext = closure.ViewModel,
                     BrowseParentFolderAsync = closure.PickParentFolder,
                     ConfirmAsync = ConfirmOverwriteAsync
                 };

@@ -62,7 +62,7 @@ public partial class MainView : UserControl
 
     private sealed class ResultantAreaSuggestionHandler
     {
-        public AdjustParcelDialogViewModel ViewModel3 = null!;
+        public AdjustParcelDialogViewModel ViewModel = null!;
         public AdjustParcelDialog Dialog = null!;
 
         /// <summary>
@@ -91,7 +91,7 @@ public partial class MainView : UserControl
             var invoker = new ActionInvoker();
             invoker.Callback = handler;
             CloseHandler = invoker.InvokeWithNull;
-            Owner.ViewModel3.RequestClose += CloseHandler;
+            Owner.ViewModel.RequestClose += CloseHandler;
         }
 
         /// <summary>
@@ -105,11 +105,11 @@ public partial class MainView : UserControl
             // would be pointless.
             if (CloseHandler != null)
             {
-                Owner.ViewModel3.RequestClose -= CloseHandler;
+                Owner.ViewModel.RequestClose -= CloseHandler;
             }
-            Owner.ViewModel3.RequestFindTextAsync = null;
-            Owner.ViewModel3.RequestPrintReportAsync = null;
-            Owner.ViewModel3.RequestShowSuggestionsAsync = null;
+            Owner.ViewModel.RequestFindTextAsync = null;
+            Owner.ViewModel.RequestPrintReportAsync = null;
+            Owner.ViewModel.RequestShowSuggestionsAsync = null;
         }
     }
 
@@ -125,7 +125,7 @@ public partial class MainView : UserControl
 
     private sealed class LotReportComplexResultantViewerSubscriber
     {
-        public LotReportComplexResultantViewerDialogViewModel ViewModel4 = null!;
+        public LotReportComplexResultantViewerDialogViewModel ViewModel = null!;
         public Action? CloseHandler;
 
         /// <summary>
@@ -137,7 +137,7 @@ public partial class MainView : UserControl
             var relay = new ObjectCallbackRelay();
             relay.Callback = handler;
             CloseHandler = relay.InvokeWithNull;
-            ViewModel4.RequestClose += CloseHandler;
+            ViewModel.RequestClose += CloseHandler;
         }
 
         /// <summary>
@@ -148,29 +148,29 @@ public partial class MainView : UserControl
         {
             if (CloseHandler != null)
             {
-                ViewModel4.RequestClose -= CloseHandler;
+                ViewModel.RequestClose -= CloseHandler;
             }
-            ViewModel4.RequestCopyTextAsync = null;
-            ViewModel4.RequestSaveReportAsync = null;
-            ViewModel4.RequestFindTextAsync = null;
-            ViewModel4.RequestSelectReportText = null;
-            ViewModel4.RequestPrintReportAsync = null;
-            ViewModel4.RequestShowSuggestionsAsync = null;
+            ViewModel.RequestCopyTextAsync = null;
+            ViewModel.RequestSaveReportAsync = null;
+            ViewModel.RequestFindTextAsync = null;
+            ViewModel.RequestSelectReportText = null;
+            ViewModel.RequestPrintReportAsync = null;
+            ViewModel.RequestShowSuggestionsAsync = null;
         }
     }
 
     private sealed class ResultantLotSuggestionSubscriber
     {
-        public ResultantLotSuggestionDialogViewModel ViewModel5 = null!;
+        public ResultantLotSuggestionDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<bool> handler)
         {
-            ViewModel5.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<bool> handler)
         {
-            ViewModel5.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
@@ -186,11 +186,11 @@ public partial class MainView : UserControl
 
     private sealed class LotReportComplexScope
     {
-        public LotReportComplexDialogViewModel ViewModel6 = null!;
+        public LotReportComplexDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action handler)
         {
-            ViewModel6.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         /// <summary>
@@ -199,27 +199,27 @@ public partial class MainView : UserControl
         /// </summary>
         internal void Unsubscribe(Action handler)
         {
-            ViewModel6.RequestClose -= handler;
-            ViewModel6.RequestCopyTextAsync = null;
-            ViewModel6.RequestSaveReportAsync = null;
-            ViewModel6.RequestFindTextAsync = null;
-            ViewModel6.RequestSelectReportText = null;
-            ViewModel6.RequestPrintReportAsync = null;
+            ViewModel.RequestClose -= handler;
+            ViewModel.RequestCopyTextAsync = null;
+            ViewModel.RequestSaveReportAsync = null;
+            ViewModel.RequestFindTextAsync = null;
+            ViewModel.RequestSelectReportText = null;
+            ViewModel.RequestPrintReportAsync = null;
         }
     }
 
     private sealed class CreateTdTableComplexSubscriber
     {
-        public CreateTdTableComplexDialogViewModel ViewModel7 = null!;
+        public CreateTdTableComplexDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<CreateTdTableComplexDialogResult> handler)
         {
-            ViewModel7.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<CreateTdTableComplexDialogResult> handler)
         {
-            ViewModel7.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
@@ -257,7 +257,7 @@ public partial class MainView : UserControl
 
     private sealed class QuickSelectDialogSubscriber
     {
-        public QuickSelectDialogViewModel ViewModel8 = null!;
+        public QuickSelectDialogViewModel ViewModel = null!;
 
         /// <summary>
         /// RequestClose is assigned here, not added to, so only one handler is active at a time and
@@ -266,12 +266,12 @@ public partial class MainView : UserControl
         /// </summary>
         internal void SetHandler(Action<QuickSelectDialogResult> handler)
         {
-            ViewModel8.RequestClose = handler;
+            ViewModel.RequestClose = handler;
         }
 
         internal void ClearHandler(Action<QuickSelectDialogResult> handler)
         {
-            ViewModel8.RequestClose = null;
+            ViewModel.RequestClose = null;
         }
     }
 
@@ -487,7 +487,7 @@ public partial class MainView : UserControl
     private sealed class DrawingDirectoryBrowserContext
     {
         public MainView View = null!;
-        public DrawingDirectoryBrowserViewModel ViewModel9 = null!;
+        public DrawingDirectoryBrowserViewModel ViewModel = null!;
         public DrawingDirectoryBrowserContent Dialog = null!;
 
         /// <summary>
@@ -496,7 +496,7 @@ public partial class MainView : UserControl
         /// </summary>
         internal Task<string> BrowseFolder(string title)
         {
-            return View.PickSaveFileAsync(ViewModel9.CurrentFolder, title);
+            return View.PickSaveFileAsync(ViewModel.CurrentFolder, title);
         }
 
         internal void Subscribe(Action<DrawingDirectoryBrowserResult> handler)
@@ -511,7 +511,7 @@ public partial class MainView : UserControl
 
         internal Task<string> BrowseFolder2(string title)
         {
-            return View.PickSaveFileAsync(ViewModel9.CurrentFolder, title);
+            return View.PickSaveFileAsync(ViewModel.CurrentFolder, title);
         }
     }
 
@@ -533,7 +533,7 @@ public partial class MainView : UserControl
     private sealed class CreateProjectClosure
     {
         public MainView View = null!;
-        public CreateProjectDialogViewModel ViewModel10 = null!;
+        public CreateProjectDialogViewModel ViewModel = null!;
         public CreateProjectDialogContent Dialog = null!;
 
         /// <summary>
@@ -541,7 +541,7 @@ public partial class MainView : UserControl
         /// </summary>
         internal Task<CreateProjectFolderSelection> PickParentFolder()
         {
-            return View.PickCreateProjectFolderAsync(StringTable.dnR(), ViewModel10.ParentDirectory);
+            return View.PickCreateProjectFolderAsync(StringTable.dnR(), ViewModel.ParentDirectory);
         }
 
         internal void Subscribe(Action<CreateProjectResult> handler)
@@ -932,7 +932,7 @@ public partial class MainView : UserControl
 
     private sealed class ConvertLayerDialogClosure
     {
-        public ConvertLayerDialogViewModel ViewModel11 = null!;
+        public ConvertLayerDialogViewModel ViewModel = null!;
         public Action? SelectObjectsHandler;
         public Action? CloseHandler;
 
@@ -948,8 +948,8 @@ public partial class MainView : UserControl
             invoker.Callback = handler;
             SelectObjectsHandler = invoker.InvokeConvertAction;
             CloseHandler = invoker.InvokeAlternateAction;
-            ViewModel11.RequestSelectObjects += SelectObjectsHandler;
-            ViewModel11.RequestClose += CloseHandler;
+            ViewModel.RequestSelectObjects += SelectObjectsHandler;
+            ViewModel.RequestClose += CloseHandler;
         }
 
         /// <summary>
@@ -960,11 +960,11 @@ public partial class MainView : UserControl
         {
             if (SelectObjectsHandler != null)
             {
-                ViewModel11.RequestSelectObjects -= SelectObjectsHandler;
+                ViewModel.RequestSelectObjects -= SelectObjectsHandler;
             }
             if (CloseHandler != null)
             {
-                ViewModel11.RequestClose -= CloseHandler;
+                ViewModel.RequestClose -= CloseHandler;
             }
         }
     }
@@ -976,27 +976,27 @@ public partial class MainView : UserControl
 
         internal void InvokeConvertAction()
         {
-            Callback(new ConvertLayerDialogResult(ConvertLayerDialogAction.SelectObjects, Owner.ViewModel11.SelectedDestinationLayer));
+            Callback(new ConvertLayerDialogResult(ConvertLayerDialogAction.SelectObjects, Owner.ViewModel.SelectedDestinationLayer));
         }
 
         internal void InvokeAlternateAction()
         {
-            Callback(new ConvertLayerDialogResult(ConvertLayerDialogAction.Close, Owner.ViewModel11.SelectedDestinationLayer));
+            Callback(new ConvertLayerDialogResult(ConvertLayerDialogAction.Close, Owner.ViewModel.SelectedDestinationLayer));
         }
     }
 
     private sealed class LayerThawClosure
     {
-        public LayerThawDialogViewModel ViewModel12 = null!;
+        public LayerThawDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<LayerThawDialogResult> handler)
         {
-            ViewModel12.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<LayerThawDialogResult> handler)
         {
-            ViewModel12.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
@@ -1054,136 +1054,136 @@ public partial class MainView : UserControl
 
     private sealed class ObjectSnapClosure
     {
-        public ObjectSnapSettingsDialogViewModel ViewModel13 = null!;
+        public ObjectSnapSettingsDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<OsnapSettings> handler)
         {
-            ViewModel13.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<OsnapSettings> handler)
         {
-            ViewModel13.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class TextStyleClosure
     {
-        public TextStyleDialogViewModel ViewModel14 = null!;
+        public TextStyleDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<TextStyleDialogResult> handler)
         {
-            ViewModel14.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<TextStyleDialogResult> handler)
         {
-            ViewModel14.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class LabelAreaDialogSubscriber
     {
-        public LabelAreaDialogViewModel ViewModel15 = null!;
+        public LabelAreaDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<LabelAreaDialogResult> handler)
         {
-            ViewModel15.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<LabelAreaDialogResult> handler)
         {
-            ViewModel15.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class PolyDirStartMethodHolder
     {
-        public PolyDirStartMethodDialogViewModel ViewModel16 = null!;
+        public PolyDirStartMethodDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<PolylineByDirectionStartMethod?> handler)
         {
-            ViewModel16.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<PolylineByDirectionStartMethod?> handler)
         {
-            ViewModel16.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class PolyDirCoordinatesHolder
     {
-        public PolyDirCoordinatesDialogViewModel ViewModel17 = null!;
+        public PolyDirCoordinatesDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<PolyDirCoordinatesDialogResult> handler)
         {
-            ViewModel17.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<PolyDirCoordinatesDialogResult> handler)
         {
-            ViewModel17.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class CenterParcelLabelClosure
     {
-        public CenterParcelLabelDialogViewModel ViewModel18 = null!;
+        public CenterParcelLabelDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<CenterParcelLabelDialogResult> handler)
         {
-            ViewModel18.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<CenterParcelLabelDialogResult> handler)
         {
-            ViewModel18.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class LabelBlockParcelHandlers
     {
-        public LabelBlockParcelDialogViewModel ViewModel19 = null!;
+        public LabelBlockParcelDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<LabelBlockParcelDialogResult> handler)
         {
-            ViewModel19.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<LabelBlockParcelDialogResult> handler)
         {
-            ViewModel19.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class SegmentLabelerClosure
     {
-        public SegmentLabelerDialogViewModel ViewModel20 = null!;
+        public SegmentLabelerDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<SegmentLabelerDialogResult> handler)
         {
-            ViewModel20.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<SegmentLabelerDialogResult> handler)
         {
-            ViewModel20.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 
     private sealed class LabelDistanceOnlyHandlers
     {
-        public LabelDistanceOnlyDialogViewModel ViewModel21 = null!;
+        public LabelDistanceOnlyDialogViewModel ViewModel = null!;
 
         internal void Subscribe(Action<LabelDistanceOnlyDialogResult> handler)
         {
-            ViewModel21.RequestClose += handler;
+            ViewModel.RequestClose += handler;
         }
 
         internal void Unsubscribe(Action<LabelDistanceOnlyDialogResult> handler)
         {
-            ViewModel21.RequestClose -= handler;
+            ViewModel.RequestClose -= handler;
         }
     }
 }
