@@ -114,7 +114,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             unitSettings,
             SelectFoundText,
             ZoomToFoundText,
-            ClearSelection,
+            RefreshViewAndRedraw,
             CommandLineService.Record);
         await ShowFindTextDialogAsync(dialog);
         commandCompleted?.Invoke();

@@ -395,7 +395,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
     }
 
-    private void ClearSelection()
+    private void RefreshViewAndRedraw()
     {
         RefreshViewState();
         redrawRequested?.Invoke();
