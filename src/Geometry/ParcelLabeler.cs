@@ -67,7 +67,7 @@ public sealed class ParcelLabeler
     public int LabelBlockReferences(CadDrawing database, IEnumerable<ScBlockReference> parcelBlocks)
     {
         var options = new LabelBlockParcelOptions(
-            AlignmentMode2.Off,
+            BlockParcelLabelMode.Off,
             1,
             string.Empty,
             1f,

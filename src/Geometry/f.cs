@@ -30,7 +30,7 @@ public enum LayerKind
     Overlay = 1,
 }
 
-public enum AlignmentMode2
+public enum BlockParcelLabelMode
 {
     Off = 0,
     On = 1,

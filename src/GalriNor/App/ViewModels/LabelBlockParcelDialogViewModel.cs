@@ -17,7 +17,7 @@ using GalriNor.App.Helpers;
 public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
 {
     private readonly CadDrawing mainWindow;
-    private AlignmentMode2 selectionMode;
+    private BlockParcelLabelMode selectionMode;
     private string startingBlockNumber = "1";
     private string parcelNumber = string.Empty;
     private string textHeightMultiplier = "1.0";
@@ -79,19 +79,19 @@ public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
     /// </summary>
     public bool IsAutomatic
     {
-        get => this.selectionMode == AlignmentMode2.Off;
-        set { if (value) { this.SetSelectionMode(AlignmentMode2.Off); } }
+        get => this.selectionMode == BlockParcelLabelMode.Off;
+        set { if (value) { this.SetSelectionMode(BlockParcelLabelMode.Off); } }
     }
 
     public bool IsManual
     {
-        get => this.selectionMode == AlignmentMode2.On;
-        set { if (value) { this.SetSelectionMode(AlignmentMode2.On); } }
+        get => this.selectionMode == BlockParcelLabelMode.On;
+        set { if (value) { this.SetSelectionMode(BlockParcelLabelMode.On); } }
     }
 
     public bool IsManualFieldsEnabled
     {
-        get => this.selectionMode == AlignmentMode2.On;
+        get => this.selectionMode == BlockParcelLabelMode.On;
     }
 
     public string StartingBlockNumber
@@ -176,7 +176,7 @@ public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
     /// </summary>
     public string SelectionSummary => $"{this.mainWindow.Selection.SelectedEntities.Count} entity(ies) selected";
 
-    private void SetSelectionMode(AlignmentMode2 value)
+    private void SetSelectionMode(BlockParcelLabelMode value)
     {
         // Returning early here avoids resetting the status text and re-raising the three mode
         // notifications when the same radio is chosen again.
@@ -188,12 +188,12 @@ public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
         this.selectionMode = value;
         // Going back to automatic mode undoes the "DEC~~" format only when double spacing is off,
         // because UseDoubleSpace may have set it.
-        if (this.selectionMode == AlignmentMode2.Off && this.LabelFormat == "DEC~~" && this.UseDoubleSpace == false)
+        if (this.selectionMode == BlockParcelLabelMode.Off && this.LabelFormat == "DEC~~" && this.UseDoubleSpace == false)
         {
             this.LabelFormat = "DEC";
         }
 
-        this.StatusText = this.selectionMode == AlignmentMode2.Off
+        this.StatusText = this.selectionMode == BlockParcelLabelMode.Off
             ? "Click OK to place the label."
             : "Enter a parcel number, then click OK to place the label.";
         // IsManualFieldsEnabled has no backing field, so it has to be notified here along with the

@@ -168,7 +168,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             {
                 LabelBlockParcelOptions visualOptions =
                     new(
-                        AlignmentMode2.Off,
+                        BlockParcelLabelMode.Off,
                         1,
                         string.Empty,
                         1f,

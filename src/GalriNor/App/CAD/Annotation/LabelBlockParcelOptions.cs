@@ -6,7 +6,7 @@ namespace GalriNor.App.CAD.Annotation;
 /// 置換記号ラベル生成時の入力値を表す不変レコードです。
 /// </summary>
 public sealed record LabelBlockParcelOptions(
-    AlignmentMode2 Mode,
+    BlockParcelLabelMode Mode,
     int StartingBlockNumber,
     string ParcelNumber,
     float TextHeightMultiplier,

@@ -427,7 +427,7 @@ public sealed class BlockParcelLabelCommand : ICadCommand, ISnapPointProvider
         _history = history;
         // If no options are given, alignment is off, so the command takes the one-pass path in its
         // start method.
-        _options = options ?? new LabelBlockParcelOptions(AlignmentMode2.Off, 1, string.Empty, 1f, StringTable.LayerParcelTie(), document.TextStyles.CurrentStyleName, StringTable.DefaultParcelLabelLayer(), false, false, StringTable.PreviewParcelTie(), StringTable.PreviewParcelTieAlternate());
+        _options = options ?? new LabelBlockParcelOptions(BlockParcelLabelMode.Off, 1, string.Empty, 1f, StringTable.LayerParcelTie(), document.TextStyles.CurrentStyleName, StringTable.DefaultParcelLabelLayer(), false, false, StringTable.PreviewParcelTie(), StringTable.PreviewParcelTieAlternate());
         _number = _options.StartingBlockNumber;
     }
 
@@ -443,7 +443,7 @@ public sealed class BlockParcelLabelCommand : ICadCommand, ISnapPointProvider
         _history.Record(StringTable.CmdBlockParcelLabelWaitingForBlocks());
         // In one-pass mode the command finishes during start and never accepts point or text
         // input.
-        if (_options.Mode == AlignmentMode2.Off)
+        if (_options.Mode == BlockParcelLabelMode.Off)
         {
             ApplyToSelectedBlocks();
             IsComplete = true;
