@@ -74,9 +74,9 @@ public sealed class TextAnnotationTools
 
         List<ScEntity> targets = options.Scope switch
         {
-            LineType2.CurrentLayer => drawing.Entities.Where(entity =>
+            UpdateTextHeightScope.CurrentLayer => drawing.Entities.Where(entity =>
                 entity.LayerName.Equals(drawing.CurrentLayerName, StringComparison.OrdinalIgnoreCase)).ToList(),
-            LineType2.SelectedObjects => drawing.Selection.SelectedEntities.ToList(),
+            UpdateTextHeightScope.SelectedObjects => drawing.Selection.SelectedEntities.ToList(),
             _ => drawing.Entities.ToList(),
         };
 
@@ -176,7 +176,7 @@ public sealed class TextAnnotationTools
             : SidecarStore.CollectStringValues(nodData, StringTable.pl());
 
         return new UpdateTextHeightOptions(
-            LineType2.AllMatchingLayers,
+            UpdateTextHeightScope.AllMatchingLayers,
             GetPositiveDouble(getVar, StringTable.cp(), 1000.0),
             GetPositiveDouble(getVar, StringTable.btB(), 2.0),
             GetPositiveDouble(getVar, StringTable.bnv(), 2.0),

@@ -91,7 +91,7 @@ public enum ExportFormat
     Pdf = 2,
 }
 
-public enum LineType2
+public enum UpdateTextHeightScope
 {
     Solid = 0,
     Dashed = 1,

@@ -375,16 +375,16 @@ public sealed class UpdateTextHeightDialogViewModel : ViewModelBase
     /// CurrentLayer wins over SelectedObjects; if neither is set the result is AllMatchingLayers,
     /// so a missing scope never fails.
     /// </summary>
-    private LineType2 GetScope()
+    private UpdateTextHeightScope GetScope()
     {
         if (CurrentLayerSelected)
         {
-            return LineType2.CurrentLayer;
+            return UpdateTextHeightScope.CurrentLayer;
         }
 
         return SelectedObjectsSelected
-            ? LineType2.SelectedObjects
-            : LineType2.AllMatchingLayers;
+            ? UpdateTextHeightScope.SelectedObjects
+            : UpdateTextHeightScope.AllMatchingLayers;
     }
 
     /// <summary>

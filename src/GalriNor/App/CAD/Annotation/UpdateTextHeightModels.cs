@@ -8,7 +8,7 @@ namespace GalriNor.App.CAD.Annotation;
 /// touch.
 /// </summary>
 public sealed record UpdateTextHeightOptions(
-    LineType2 Scope,
+    UpdateTextHeightScope Scope,
     double PlotScale,
     double LotNoFactor,
     double AdjLotFactor,

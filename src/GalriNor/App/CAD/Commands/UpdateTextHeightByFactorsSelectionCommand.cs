@@ -18,7 +18,7 @@ public sealed class UpdateTextHeightByFactorsSelectionCommand : EntityBatchComma
     /// <summary>
     /// Options are cloned so forcing the scope does not change the caller's instance.
     /// </summary>
-    public UpdateTextHeightByFactorsSelectionCommand(CadDrawing cadRuntime, CommandHistory output, UpdateTextHeightOptions options) : base(cadRuntime, output) { _options = options with { Scope = LineType2.Dotted }; }
+    public UpdateTextHeightByFactorsSelectionCommand(CadDrawing cadRuntime, CommandHistory output, UpdateTextHeightOptions options) : base(cadRuntime, output) { _options = options with { Scope = UpdateTextHeightScope.Dotted }; }
     public override string Name => StringTable.awt();
     public override DialogFieldKind Tool => DialogFieldKind.Merge;
     protected override string SelectionPrompt => StringTable.Fru();
