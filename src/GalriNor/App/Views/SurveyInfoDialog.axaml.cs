@@ -279,7 +279,7 @@ public partial class SurveyInfoDialog : Window
             return;
         }
 
-        _original.AreaMotherLot = AreaCalculator2.FormatArea(area.Value);
+        _original.AreaMotherLot = ClosedShapeArea.FormatArea(area.Value);
         ClearValidationMessage();
         ApplyValuesToControls();
     }
@@ -312,7 +312,7 @@ public partial class SurveyInfoDialog : Window
             || double.TryParse(currentText, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed)
             ? parsed
             : 0d;
-        _original.AreaMotherLot = AreaCalculator2.FormatArea(current + area.Value);
+        _original.AreaMotherLot = ClosedShapeArea.FormatArea(current + area.Value);
         ClearValidationMessage();
         ApplyValuesToControls();
     }

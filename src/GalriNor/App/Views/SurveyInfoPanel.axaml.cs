@@ -350,7 +350,7 @@ public partial class SurveyInfoPanel : UserControl
                 ? parsed
                 : 0;
 
-            _result.AreaMotherLot = AreaCalculator2.FormatArea(current + selectedArea.Value);
+            _result.AreaMotherLot = ClosedShapeArea.FormatArea(current + selectedArea.Value);
             ValidationMessage.Text = string.Empty;
             ValidationMessage.IsVisible = false;
             RefreshEditableFields();
@@ -369,7 +369,7 @@ public partial class SurveyInfoPanel : UserControl
         }
 
         // Unlike the add path, this replaces the area with the measurement even when it is zero.
-        _result.AreaMotherLot = AreaCalculator2.FormatArea(selectedArea.Value);
+        _result.AreaMotherLot = ClosedShapeArea.FormatArea(selectedArea.Value);
         ValidationMessage.Text = string.Empty;
         ValidationMessage.IsVisible = false;
         RefreshEditableFields();

@@ -187,7 +187,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
         var areaSqm = polyline is null ? (double?)null : Math.Abs(GeometryOps.SignedArea(polyline.Vertices));
         Complete(areaSqm,
             areaSqm.HasValue
-                ? $"{StringTable.Select_AreaObjectAreaPrefix}{AreaCalculator2.FormatArea(areaSqm.Value)} m²"
+                ? $"{StringTable.Select_AreaObjectAreaPrefix}{ClosedShapeArea.FormatArea(areaSqm.Value)} m²"
                 : null);
     }
 

@@ -5,7 +5,7 @@ using GalriNor.App.CAD.Entities;
 
 namespace Subdivision;
 
-public static class AreaCalculator2
+public static class ClosedShapeArea
 {
     /// <summary>
     /// Returns false with area 0 for open polylines, shapes under three vertices and unsupported
