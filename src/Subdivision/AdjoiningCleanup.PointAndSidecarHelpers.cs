@@ -241,7 +241,7 @@ namespace Subdivision
       return scPolylineList;
     }
 
-    private static string ResolveScaleText(CadNodSidecarData sidecar, BoundingBox2 bounds)
+    private static string ResolveScaleText(CadNodSidecarData sidecar, PaddedBounds bounds)
     {
       // A positive scale stored in the sidecar wins. Zero, negative or unparsable values fall back
       // to a scale computed from the bounds.
@@ -251,7 +251,7 @@ namespace Subdivision
       return scaleName.Equals(StringTable.CHX(), StringComparison.OrdinalIgnoreCase) ? StringTable.iE() : scaleName;
     }
 
-    private static ScPoint ComputeLabelPosition(BoundingBox2 bounds, CadNodSidecarData sidecar)
+    private static ScPoint ComputeLabelPosition(PaddedBounds bounds, CadNodSidecarData sidecar)
     {
       ScPoint scPoint = new ScPoint((bounds.MaxX + bounds.MinX) / 2.0, (bounds.MaxY + bounds.MinY) / 2.0, 0.0);
       // Snapping happens only when the flag value matches and the grid size is nonzero. A centre x
@@ -259,12 +259,12 @@ namespace Subdivision
       return !LookupSidecarValue(sidecar, StringTable.BNU()).Equals(StringTable.CachedString12882(), StringComparison.OrdinalIgnoreCase) || !double.TryParse(LookupSidecarValue(sidecar, StringTable.BNu()), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result) || !(Math.Abs(result) > 1.0 / 1000000.0) ? scPoint : new ScPoint(Math.Round(scPoint.PreciseX / result) * result, Math.Round(scPoint.PreciseY / result) * result, 0.0);
     }
 
-    private static BoundingBox2 ComputeBounds(IReadOnlyList<ScPoint> points)
+    private static PaddedBounds ComputeBounds(IReadOnlyList<ScPoint> points)
     {
       // With no points, a fixed 100-by-100 box at the origin is returned so that scale lookup
       // still has a size.
       if (points.Count == 0)
-        return new BoundingBox2(0.0, 0.0, 100.0, 100.0, 100.0);
+        return new PaddedBounds(0.0, 0.0, 100.0, 100.0, 100.0);
       double pointsMinX = points.Min(LambdaCache.PointValueSelectorSeven ?? (LambdaCache.PointValueSelectorSeven = new Func<ScPoint, double>(LambdaCache.Instance.GetPreciseXCopyD)));
       double pointsMinY = points.Min(LambdaCache.PointValueSelectorEight ?? (LambdaCache.PointValueSelectorEight = new Func<ScPoint, double>(LambdaCache.Instance.GetPreciseYCopyD)));
       double pointsMaxX = points.Max(LambdaCache.PointValueSelectorNine ?? (LambdaCache.PointValueSelectorNine = new Func<ScPoint, double>(LambdaCache.Instance.GetPreciseXCopyE)));
@@ -279,7 +279,7 @@ namespace Subdivision
       double maxX = pointsMaxX + num;
       double maxY = pointsMaxY + num;
       double maxDistance = Math.Max(maxX - minX, maxY - minY);
-      return new BoundingBox2(minX, minY, maxX, maxY, maxDistance);
+      return new PaddedBounds(minX, minY, maxX, maxY, maxDistance);
     }
 
     private static string EnsureOutputDirectory(string activeDocumentPath, string name)

@@ -135,7 +135,7 @@ public sealed partial class AdjoiningCleanup
 
             // Bounds come from the original guide's vertices, not the cloned entities. Scale and
             // label position therefore follow the section frame only.
-            BoundingBox2 bounds = ComputeBounds(sheet.SectionGuide.Vertices);
+            PaddedBounds bounds = ComputeBounds(sheet.SectionGuide.Vertices);
             string scaleText = ResolveScaleText(sheetData, bounds);
             plotScaleCalculator.WritePlottingMetadata(
                 sheetData,

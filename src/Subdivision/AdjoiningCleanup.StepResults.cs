@@ -133,7 +133,7 @@ namespace Subdivision
         /// Stores an axis-aligned window plus a distance value. The constructor does not check that
         /// MinX &lt;= MaxX or MinY &lt;= MaxY, so an inverted or empty window is stored as given.
         /// </summary>
-        private readonly struct BoundingBox2 : IEquatable<BoundingBox2>
+        private readonly struct PaddedBounds : IEquatable<PaddedBounds>
         {
             private readonly double minX;
             private readonly double minY;
@@ -141,7 +141,7 @@ namespace Subdivision
             private readonly double maxY;
             private readonly double maxDistance;
 
-            public BoundingBox2(
+            public PaddedBounds(
                 double MinX,
                 double MinY,
                 double MaxX,
@@ -216,12 +216,12 @@ namespace Subdivision
                 return true;
             }
 
-            public static bool operator !=(BoundingBox2 left, BoundingBox2 right)
+            public static bool operator !=(PaddedBounds left, PaddedBounds right)
             {
                 return !(left == right);
             }
 
-            public static bool operator ==(BoundingBox2 left, BoundingBox2 right)
+            public static bool operator ==(PaddedBounds left, PaddedBounds right)
             {
                 return left.Equals(right);
             }
@@ -241,11 +241,11 @@ namespace Subdivision
 
             public override bool Equals(object obj)
             {
-                return obj is BoundingBox2 &&
-                    Equals((BoundingBox2)obj);
+                return obj is PaddedBounds &&
+                    Equals((PaddedBounds)obj);
             }
 
-            public bool Equals(BoundingBox2 other)
+            public bool Equals(PaddedBounds other)
             {
                 // The window bounds and MaxDistance are compared as exact doubles. Two windows
                 // computed by different arithmetic paths can be unequal even if they cover the
