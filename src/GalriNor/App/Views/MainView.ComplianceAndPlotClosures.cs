@@ -534,7 +534,7 @@ public partial class MainView : UserControl
             Window.Close();
         }
     }
-    private sealed class ButtonHandlers2
+    private sealed class MobileChoiceRelay
     {
         public Action<string>? Handler;
 

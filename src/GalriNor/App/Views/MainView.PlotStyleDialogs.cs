@@ -81,7 +81,7 @@ public partial class MainView : UserControl
         ButtonHandlers handlers = new ButtonHandlers();
         if (IsMobileEnvironment())
         {
-            ButtonHandlers2 relay = new ButtonHandlers2();
+            MobileChoiceRelay relay = new MobileChoiceRelay();
             relay.Handler = null;
             // Each tuple gives a label, the same second flag the desktop buttons pass to
             // CreateDialogButton, and the value to return. The third button returns null, the same
