@@ -228,10 +228,10 @@ public sealed class TableClaimantDrawer
 
   }
 
-  private static List<ColumnDefinition2> GetColumns(TableClaimantOptions options)
+  private static List<ClaimantTableColumn> GetColumns(TableClaimantOptions options)
   {
 
-    var columns = new List<ColumnDefinition2>();
+    var columns = new List<ClaimantTableColumn>();
 
     if (options.IncludeLotNumber)
 
@@ -343,7 +343,7 @@ public sealed class TableClaimantDrawer
 
   private sealed record LotRecord(string LotNumber, string Claimant, string Area);
 
-  private sealed record ColumnDefinition2(string Header, Func<LotRecord, string?> ValueSelector);
+  private sealed record ClaimantTableColumn(string Header, Func<LotRecord, string?> ValueSelector);
 
 
 
