@@ -796,7 +796,7 @@ namespace CompiledAvaloniaXaml
         /// This class maps each markup namespace key to the list of code namespace and assembly
         /// pairs that are searched when a layout is loaded. It holds two keys.
         /// </summary>
-        internal class CoreXmlNamespaceProvider2 : IAvaloniaXamlIlXmlNamespaceInfoProvider
+        internal class CoreXmlNamespaceProvider : IAvaloniaXamlIlXmlNamespaceInfoProvider
         {
             /// <summary>
             /// This field stays null until XmlNamespaces is first read. After that it holds the
@@ -807,7 +807,7 @@ namespace CompiledAvaloniaXaml
             /// Callers use this one shared provider, so its cached table is built at most once per
             /// instance rather than once per lookup.
             /// </summary>
-            public static IAvaloniaXamlIlXmlNamespaceInfoProvider Instance = new CoreXmlNamespaceProvider2();
+            public static IAvaloniaXamlIlXmlNamespaceInfoProvider Instance = new CoreXmlNamespaceProvider();
 
             /// <summary>
             /// This pairs a code namespace with the assembly that holds it. The same namespace may
@@ -897,10 +897,10 @@ namespace CompiledAvaloniaXaml
             }
         }
         /// <summary>
-        /// This holds the same two keys and lists as CoreXmlNamespaceProvider2, plus a third key
+        /// This holds the same two keys and lists as CoreXmlNamespaceProvider, plus a third key
         /// with one pair of its own. An edit to the shared lists has to be made in both classes.
         /// </summary>
-        internal class ExtendedXmlNamespaceProvider2 : IAvaloniaXamlIlXmlNamespaceInfoProvider
+        internal class ExtendedXmlNamespaceProvider : IAvaloniaXamlIlXmlNamespaceInfoProvider
         {
             /// <summary>
             /// This field stays null until XmlNamespaces is first read, then holds the table for
@@ -911,7 +911,7 @@ namespace CompiledAvaloniaXaml
             /// This single shared instance means its table is cached once instead of being rebuilt
             /// for each layout.
             /// </summary>
-            public static IAvaloniaXamlIlXmlNamespaceInfoProvider Instance = new ExtendedXmlNamespaceProvider2();
+            public static IAvaloniaXamlIlXmlNamespaceInfoProvider Instance = new ExtendedXmlNamespaceProvider();
 
             /// <summary>
             /// This is the same helper as in the core provider: it pairs one code namespace with

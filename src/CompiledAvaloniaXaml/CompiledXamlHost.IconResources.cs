@@ -259,7 +259,7 @@ namespace CompiledAvaloniaXaml
                 {
                     if (xmlNamespaceCache == null)
                     {
-                        xmlNamespaceCache = CoreXmlNamespaceProvider2.Instance.XmlNamespaces;
+                        xmlNamespaceCache = CoreXmlNamespaceProvider.Instance.XmlNamespaces;
                     }
 
                     return xmlNamespaceCache;
