@@ -278,7 +278,7 @@ public partial class MainView : UserControl
         internal void SubscribeClose(Action<string?> handler) => Panel.RequestClose += handler;
         internal void UnsubscribeClose(Action<string?> handler) => Panel.RequestClose -= handler;
     }
-    private sealed class CustomAttributesClosure2
+    private sealed class CustomAttributesPanelContext
     {
         public SeltaNoCustomAttributesPanel Panel = default!;
         internal void SubscribeClose(Action<bool> handler) => Panel.RequestClose += handler;
