@@ -165,7 +165,7 @@ namespace GalriNor.App.Views
         {
             if (ShouldShowKeypad())
             {
-                var closure = new DarSignatoryClosure2();
+                var closure = new DarSignatoryPanelClosure();
                 closure.Panel = new DarSignatoryPanel(existing);
                 return await ShowControlDialogWhenVisible<DarSignatoryRecord?>(
                     "Add/Edit Survey Signatory Details",
@@ -256,7 +256,7 @@ namespace GalriNor.App.Views
             internal void RemoveCloseHandler(Action<bool> handler) => Dialog.RequestClose -= handler;
         }
 
-        private sealed class DarSignatoryClosure2
+        private sealed class DarSignatoryPanelClosure
         {
             public DarSignatoryPanel Panel = null!;
 
