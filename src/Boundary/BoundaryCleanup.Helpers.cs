@@ -245,7 +245,7 @@ public sealed partial class BoundaryCleanup
         }
     }
 
-    private sealed class LayerFilter2
+    private sealed class LayerSetFilter
     {
         public HashSet<string> layerNames;
 
