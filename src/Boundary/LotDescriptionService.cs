@@ -13,18 +13,18 @@ namespace Boundary;
 
 public sealed class LotDescriptionService
 {
-    private readonly LotDescriptionBuilder2 _lsService;
+    private readonly LotDescriptionEntryBuilder _lsService;
     private readonly LotDescriptionBuilder _renderingService;
     private readonly LdcBoundaryCalculator _ldcService;
 
     public LotDescriptionService (
-        LotDescriptionBuilder2? lsService = null,
+        LotDescriptionEntryBuilder? lsService = null,
         LotDescriptionBuilder? renderingService = null,
         LdcBoundaryCalculator? ldcService = null)
     {
         // Each missing dependency is replaced with a default instance, so the fields are never
         // null.
-        _lsService = lsService ?? new LotDescriptionBuilder2();
+        _lsService = lsService ?? new LotDescriptionEntryBuilder();
         _renderingService = renderingService ?? new LotDescriptionBuilder(null, null, null);
         _ldcService = ldcService ?? new LdcBoundaryCalculator();
     }

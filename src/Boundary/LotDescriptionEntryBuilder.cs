@@ -11,7 +11,7 @@ namespace Boundary;
 /// lot label or a bounding-area string, and never empty, because Create falls back to the layer
 /// name.
 /// </summary>
-public sealed class LotDescriptionBuilder2
+public sealed class LotDescriptionEntryBuilder
 {
     public IReadOnlyList<PolylineAnnotation> BuildLotDescriptions(
         CadDrawing drawing,
