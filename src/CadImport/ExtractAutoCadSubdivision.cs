@@ -87,7 +87,7 @@ public sealed class DrawingAnalyzer
         {
             if (entity is ScPolyline polyline && ParcelNormalizer.ParcelLayerNames.Contains(polyline.LayerName))
             {
-                Parcel2? boundary = ReadBoundary(polyline, results);
+                DrawingParcel? boundary = ReadBoundary(polyline, results);
                 if (boundary != null)
                 {
                     result.Parcels.Add(boundary);
@@ -99,7 +99,7 @@ public sealed class DrawingAnalyzer
 
         // Boundaries are de-duplicated by handle, and the first one seen is kept. This runs before
         // AddIssues, so a repeated handle is never reported twice.
-        List<Parcel2> uniqueParcels = result.Parcels
+        List<DrawingParcel> uniqueParcels = result.Parcels
             .GroupBy(x => x.Handle ?? string.Empty, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .ToList();
@@ -114,7 +114,7 @@ public sealed class DrawingAnalyzer
     /// Always returns a parcel. Missing XDATA only adds warnings. XDATA values 0, 1 and 2 are the
     /// lot, the claimant and the block.
     /// </summary>
-    private static Parcel2? ReadBoundary(ScPolyline polyline, List<Finding> results)
+    private static DrawingParcel? ReadBoundary(ScPolyline polyline, List<Finding> results)
     {
         string layer = polyline.LayerName;
         string handle = polyline.EnsureHandle();
@@ -155,7 +155,7 @@ public sealed class DrawingAnalyzer
             });
         }
 
-        return new Parcel2
+        return new DrawingParcel
         {
             LotNumber = lotNumber,
             Claimant = claimant,
@@ -220,7 +220,7 @@ public sealed class DrawingAnalyzer
             results.Add(new Finding { Severity = VerificationSeverityValues.Warning, Category = StringTable.GetString17895(), Message = "No parcel boundaries were found in the shared CAD document.", DrawingSource = "Shared CAD document", DrawingStatus = "0 lot boundaries", Recommendation = "Check that the generated subdivision boundaries match Boundary_* and are not locked, frozen or off." });
         }
 
-        foreach (Parcel2 parcel in result.Parcels)
+        foreach (DrawingParcel parcel in result.Parcels)
         {
             if (!parcel.IsClosed)
             {
@@ -235,9 +235,9 @@ public sealed class DrawingAnalyzer
 
         // Duplicates are keyed on layer plus normalized lot number, ignoring case. Every member of
         // a duplicate group is flagged, not just the extra ones.
-        foreach (IGrouping<string, Parcel2> lotGroup in result.Parcels.Where(x => !string.IsNullOrWhiteSpace(x.LotNumber)).GroupBy(x => x.Layer + "|" + ParcelNormalizer.NormalizeBlockText(x.LotNumber), StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
+        foreach (IGrouping<string, DrawingParcel> lotGroup in result.Parcels.Where(x => !string.IsNullOrWhiteSpace(x.LotNumber)).GroupBy(x => x.Layer + "|" + ParcelNormalizer.NormalizeBlockText(x.LotNumber), StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
         {
-            foreach (Parcel2 parcel in lotGroup)
+            foreach (DrawingParcel parcel in lotGroup)
             {
                 results.Add(new Finding { Severity = VerificationSeverityValues.Warning, Category = VerificationCategoryValues.LotCheck, Parcel = ParcelNormalizer.BuildLotAddress(parcel.Layer, parcel.LotNumber, parcel.BlockNumber), Layer = parcel.Layer, Handle = parcel.Handle, Message = "More than one boundary uses the same lot number on the same layer.", DrawingSource = DrawingSourceValues.Autocad, DrawingStatus = parcel.LotNumber, Recommendation = "Check whether this is a new subdivision or a changed generated boundary." });
             }

@@ -16,11 +16,11 @@ public sealed class ReportBuilder
     {
         // Parcels are ordered by formatted lot id, then by layer, so the findings come out in a
         // stable order.
-        IEnumerable<Parcel2> orderedParcels = drawing.Parcels
+        IEnumerable<DrawingParcel> orderedParcels = drawing.Parcels
             .OrderBy(parcel => ParcelNormalizer.FormatParcelId(parcel.LotNumber))
             .ThenBy(parcel => parcel.Layer, StringComparer.OrdinalIgnoreCase);
 
-        foreach (Parcel2 parcel in orderedParcels)
+        foreach (DrawingParcel parcel in orderedParcels)
         {
             CheckParcelReferences(parcel, drawingText, reportText, reportParcels, findings, useParcelTypes);
         }
@@ -32,15 +32,15 @@ public sealed class ReportBuilder
     /// </summary>
     public void BuildSetChecks(DrawingModel drawing, Dictionary<string, LotSummary> firstReport, Dictionary<string, LotSummary> secondReport, List<Finding> findings, bool useParcelTypes)
     {
-        List<Parcel2> parcels = drawing.Parcels;
+        List<DrawingParcel> parcels = drawing.Parcels;
 
-        IEnumerable<Parcel2> claimParcels = parcels
+        IEnumerable<DrawingParcel> claimParcels = parcels
             .Where(parcel =>
                 string.Equals(parcel.Layer, StringTable.jG(), StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(parcel.Layer, StringTable.jF(), StringComparison.OrdinalIgnoreCase))
             .OrderBy(parcel => ParcelNormalizer.FormatParcelId(parcel.LotNumber));
 
-        foreach (Parcel2 parcel in claimParcels)
+        foreach (DrawingParcel parcel in claimParcels)
         {
             CheckParcelArea(parcel, firstReport, secondReport, findings, useParcelTypes);
         }
@@ -137,7 +137,7 @@ public sealed class ReportBuilder
     /// Lot and claimant presence are checked on their own. A parcel with no usable lot or claimant
     /// terms gets no finding for that part.
     /// </summary>
-    private static void CheckParcelReferences(Parcel2 parcel, string drawingText, string reportText, Dictionary<string, LotSummary> reportParcels, List<Finding> findings, bool useParcelTypes)
+    private static void CheckParcelReferences(DrawingParcel parcel, string drawingText, string reportText, Dictionary<string, LotSummary> reportParcels, List<Finding> findings, bool useParcelTypes)
     {
         string parcelLabel = ParcelNormalizer.BuildLotAddress(parcel.Layer, parcel.LotNumber, parcel.BlockNumber);
         LotSummary? reportParcel = ParcelReportReader.FindParcel(reportParcels, parcel, useParcelTypes);
@@ -201,7 +201,7 @@ public sealed class ReportBuilder
     /// Only the rounded drawing area is compared. Each report is checked only if it has an area, so
     /// one report with no area cannot cause a mismatch.
     /// </summary>
-    private static void CheckParcelArea(Parcel2 parcel, Dictionary<string, LotSummary> firstReport, Dictionary<string, LotSummary> secondReport, List<Finding> findings, bool useParcelTypes)
+    private static void CheckParcelArea(DrawingParcel parcel, Dictionary<string, LotSummary> firstReport, Dictionary<string, LotSummary> secondReport, List<Finding> findings, bool useParcelTypes)
     {
         string parcelLabel = ParcelNormalizer.BuildLotAddress(parcel.Layer, parcel.LotNumber, parcel.BlockNumber);
         LotSummary? firstParcel = ParcelReportReader.FindParcel(firstReport, parcel, useParcelTypes);
@@ -368,7 +368,7 @@ public sealed class ReportBuilder
         return ParcelNormalizer.ContainsAnyTerm(reportText, terms);
     }
 
-    private static double SumDrawingArea(IEnumerable<Parcel2> parcels, string layer)
+    private static double SumDrawingArea(IEnumerable<DrawingParcel> parcels, string layer)
     {
         return parcels
             .Where(parcel => string.Equals(parcel.Layer, layer, StringComparison.OrdinalIgnoreCase) && parcel.Area.HasValue)

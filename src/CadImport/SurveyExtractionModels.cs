@@ -159,7 +159,7 @@ public sealed class ParcelReportReader
     /// Tries the exact label first, then the first entry whose normalized lot number matches,
     /// ignoring block and type; a null dictionary gives null.
     /// </summary>
-    public static LotSummary? FindParcel(Dictionary<string, LotSummary> reportParcels, Parcel2 parcel, bool normalizeBlocks)
+    public static LotSummary? FindParcel(Dictionary<string, LotSummary> reportParcels, DrawingParcel parcel, bool normalizeBlocks)
     {
         if (reportParcels == null)
         {
@@ -207,7 +207,7 @@ public sealed class CadParcelExtractor
 {
     private const string TdTableApplicationName = "SeltaNoTdTableData";
 
-    public SourceGroup BuildCadTableReport(CadDrawing drawing, List<Parcel2> parcels, bool normalizeBlocks)
+    public SourceGroup BuildCadTableReport(CadDrawing drawing, List<DrawingParcel> parcels, bool normalizeBlocks)
     {
         var result = new SourceGroup
         {
@@ -280,7 +280,7 @@ public sealed class CadParcelExtractor
         return result;
     }
 
-    public SourceGroup BuildPolylineReport(CadDrawing drawing, List<Parcel2> parcels, bool normalizeBlocks)
+    public SourceGroup BuildPolylineReport(CadDrawing drawing, List<DrawingParcel> parcels, bool normalizeBlocks)
     {
         var result = new SourceGroup
         {

@@ -227,7 +227,7 @@ public sealed class ParcelNormalizer
         return label;
     }
 
-    public static string BuildParcelLabelFromParcel(Parcel2? parcel, bool withLayer)
+    public static string BuildParcelLabelFromParcel(DrawingParcel? parcel, bool withLayer)
     {
         return parcel == null
             ? string.Empty

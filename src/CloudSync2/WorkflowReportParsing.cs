@@ -5,13 +5,13 @@ namespace CloudSync2
 {
     public sealed class DrawingModel
     {
-        public List<Parcel2> Parcels { get; } = new();
+        public List<DrawingParcel> Parcels { get; } = new();
         public List<TextItem> TextItems { get; } = new();
         public List<string> LayerNames { get; } = new();
         public int EntityCount { get; set; }
     }
 
-    public sealed class Parcel2
+    public sealed class DrawingParcel
     {
         public string LotNumber { get; set; } = string.Empty;
         public string Claimant { get; set; } = string.Empty;
