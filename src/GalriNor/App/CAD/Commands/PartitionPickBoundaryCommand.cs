@@ -16,7 +16,7 @@ public sealed class PartitionPickBoundaryCommand(CadDrawing state,
                                                  CommandHistory commandHost,
                                                  ParcelPartitionOptions options) : ICadCommand, IObjectPickCommand
 {
-    private readonly ParcelPartitioner2 _partitionService = new();
+    private readonly ParcelPartitionExecutor _partitionService = new();
 
     public string Name => StringTable.CMD_PARCEL_SUBDIVISION();
     public DialogFieldKind Tool => DialogFieldKind.Text;

@@ -7,7 +7,7 @@ using GalriNor.App.Services.Parcel;
 
 namespace ParcelImport;
 
-public sealed class ParcelPartitioner2
+public sealed class ParcelPartitionExecutor
 {
     private readonly ParcelPartitioner _subdivisionService = new();
     private readonly ParcelEntityConverter _identificationService = new();
