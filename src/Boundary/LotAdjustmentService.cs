@@ -63,11 +63,11 @@ public sealed class LotAdjustmentService
 		string[] layerNames = SurveyBuilder.SecondaryLayerNames;
 		foreach (string layerName in layerNames)
 		{
-			if (!summary.ParcelsByLayer.TryGetValue(layerName, out System.Collections.Generic.List<ParcelRecord2> parcels))
+			if (!summary.ParcelsByLayer.TryGetValue(layerName, out System.Collections.Generic.List<ClassifiedParcel> parcels))
 			{
 				continue;
 			}
-			foreach (ParcelRecord2 parcel in parcels)
+			foreach (ClassifiedParcel parcel in parcels)
 			{
 				double fraction = parcel.Area - Math.Floor(parcel.Area);
 				// When reducing, only lots at or above a half unit are candidates, since a lot
@@ -114,10 +114,10 @@ public sealed class LotAdjustmentService
 	public LotAdjustmentApplyResult ApplyAdjustment(CadDrawing drawing, CadNodSidecarData nodData, string layerName, string lotNumber, string lineNumber, double areaToSubtract)
 	{
 		ParcelSummary summary = surveyBuilder.BuildSurvey(drawing);
-		ParcelRecord2 target;
-		if (summary.ParcelsByLayer.TryGetValue(layerName, out System.Collections.Generic.List<ParcelRecord2> layerParcels))
+		ClassifiedParcel target;
+		if (summary.ParcelsByLayer.TryGetValue(layerName, out System.Collections.Generic.List<ClassifiedParcel> layerParcels))
 		{
-			target = layerParcels.FirstOrDefault((ParcelRecord2 parcel) => parcel.LotNumber.Equals(lotNumber, StringComparison.OrdinalIgnoreCase));
+			target = layerParcels.FirstOrDefault((ClassifiedParcel parcel) => parcel.LotNumber.Equals(lotNumber, StringComparison.OrdinalIgnoreCase));
 		}
 		else
 		{
@@ -153,9 +153,9 @@ public sealed class LotAdjustmentService
 		// parcel touched below.
 		drawing.RecordUndoCheckpoint();
 		int changedCount = 0;
-		ParcelRecord2[] affectedParcels = summary.ParcelsByLayer.Where((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ParcelRecord2>> entry) => ParcelLayerNames.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)).SelectMany((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ParcelRecord2>> entry) => entry.Value)
+		ClassifiedParcel[] affectedParcels = summary.ParcelsByLayer.Where((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ClassifiedParcel>> entry) => ParcelLayerNames.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)).SelectMany((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ClassifiedParcel>> entry) => entry.Value)
 			.ToArray();
-		foreach (ParcelRecord2 parcel in affectedParcels)
+		foreach (ClassifiedParcel parcel in affectedParcels)
 		{
 			bool changed = false;
 			for (int j = 0; j < parcel.Polyline.Vertices.Count; j++)
@@ -193,7 +193,7 @@ public sealed class LotAdjustmentService
 		return LotAdjustmentApplyResult.Success($"{StringTable.Cef()}{layerName}{StringTable.bEL()}{lotNumber}{StringTable.CeC()}{lineNumber}{StringTable.Cec()}{areaToSubtract:F4}{StringTable.CeG()}{changedCount}{StringTable.Ceg()}");
 	}
 
-	private static int CountAdjacentParcels(ParcelSummary summary, ParcelRecord2 parcel, string lineNumber)
+	private static int CountAdjacentParcels(ParcelSummary summary, ClassifiedParcel parcel, string lineNumber)
 	{
 		if (!TryParseLineNumber(parcel.Polyline, lineNumber, out var startIndex, out var endIndex))
 		{
@@ -202,7 +202,7 @@ public sealed class LotAdjustmentService
 		ScPoint startVertex = parcel.Polyline.Vertices[startIndex];
 		ScPoint endVertex = parcel.Polyline.Vertices[endIndex];
 		int count = 0;
-		foreach (ParcelRecord2 other in summary.ParcelsByLayer.Where((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ParcelRecord2>> entry) => ParcelLayerNames.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)).SelectMany((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ParcelRecord2>> entry) => entry.Value))
+		foreach (ClassifiedParcel other in summary.ParcelsByLayer.Where((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ClassifiedParcel>> entry) => ParcelLayerNames.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)).SelectMany((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ClassifiedParcel>> entry) => entry.Value))
 		{
 			// A parcel counts as adjacent only if it holds both ends of the line. It is compared
 			// by polyline reference, so the lot itself is never counted.
@@ -299,7 +299,7 @@ public sealed class LotAdjustmentService
 
 	private static void RoundParcelVertices(ParcelSummary summary, int digits)
 	{
-		foreach (ParcelRecord2 parcel in summary.ParcelsByLayer.Where((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ParcelRecord2>> entry) => ParcelLayerNames.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)).SelectMany((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ParcelRecord2>> entry) => entry.Value))
+		foreach (ClassifiedParcel parcel in summary.ParcelsByLayer.Where((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ClassifiedParcel>> entry) => ParcelLayerNames.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)).SelectMany((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ClassifiedParcel>> entry) => entry.Value))
 		{
 			for (int j = 0; j < parcel.Polyline.Vertices.Count; j++)
 			{
@@ -316,7 +316,7 @@ public sealed class LotAdjustmentService
 
 	private static void UpdateLotInfo(ParcelSummary summary, CadNodSidecarData nodData)
 	{
-		foreach (ParcelRecord2 parcel in summary.ParcelsByLayer.Where((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ParcelRecord2>> entry) => ParcelLayerNames.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)).SelectMany((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ParcelRecord2>> entry) => entry.Value))
+		foreach (ClassifiedParcel parcel in summary.ParcelsByLayer.Where((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ClassifiedParcel>> entry) => ParcelLayerNames.Contains(entry.Key, StringComparer.OrdinalIgnoreCase)).SelectMany((System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<ClassifiedParcel>> entry) => entry.Value))
 		{
 			// Lots that already carry lot info only have their sidecar synced. The rest get a
 			// fresh record built for them.
@@ -358,5 +358,5 @@ public sealed class LotAdjustmentService
 		return ScPoint.PreciseDistance(first, second) <= tolerance;
 	}
 
-	private sealed record AdjustmentCandidate(ParcelRecord2 Parcel, string LineNumber, double AreaToSubtract, int AdjacentCount);
+	private sealed record AdjustmentCandidate(ClassifiedParcel Parcel, string LineNumber, double AreaToSubtract, int AdjacentCount);
 }

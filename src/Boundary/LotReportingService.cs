@@ -8,7 +8,7 @@ namespace Boundary
     /// <summary>
     /// Classification result for one parcel text entry.
     /// </summary>
-    public sealed record ParcelRecord2(
+    public sealed record ClassifiedParcel(
         string LayerName,
         string LotNumber,
         ScPolyline Polyline,
@@ -19,7 +19,7 @@ namespace Boundary
     /// Aggregated layer summary for display/reporting.
     /// </summary>
     public sealed record ParcelSummary(
-        Dictionary<string, List<ParcelRecord2>> ParcelsByLayer,
+        Dictionary<string, List<ClassifiedParcel>> ParcelsByLayer,
         Dictionary<string, SortedDictionary<string, double>> AreaTotalsByLayer);
 
     /// <summary>

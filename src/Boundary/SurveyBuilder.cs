@@ -24,7 +24,7 @@ public sealed partial class SurveyBuilder
         // ignores case, so "MOTHER_LOT" is collected as "mother_lot".
         var polylinesByLayer = LayerNames.ToDictionary(
             layer => layer,
-            _ => new List<ParcelRecord2>(),
+            _ => new List<ClassifiedParcel>(),
             StringComparer.OrdinalIgnoreCase);
 
         foreach (var polyline in document.Entities.OfType<ScPolyline>())
@@ -48,7 +48,7 @@ public sealed partial class SurveyBuilder
             }
 
             var lotNumber = GetLotNumber(polyline);
-            polylinesByLayer[polyline.LayerName].Add(new ParcelRecord2(
+            polylinesByLayer[polyline.LayerName].Add(new ClassifiedParcel(
                 polyline.LayerName,
                 lotNumber,
                 polyline,

@@ -53,7 +53,7 @@ public sealed class LotReportComplexDialogViewModel : ViewModelBase
     private LotReportResult report = new(
         string.Empty,
         new ParcelSummary(
-            new Dictionary<string, List<ParcelRecord2>>(),
+            new Dictionary<string, List<ClassifiedParcel>>(),
             new Dictionary<string, SortedDictionary<string, double>>()),
         new LotBalance(0, 0, 0, 0, 0, 0, 0, 0));
     private string reportContent = string.Empty;
@@ -66,7 +66,7 @@ public sealed class LotReportComplexDialogViewModel : ViewModelBase
     /// Keys are matched ignoring case, so two parcels whose layer and lot differ only in case get
     /// distinct keys through UniqueKey instead of overwriting each other.
     /// </summary>
-    private readonly Dictionary<string, ParcelRecord2> parcelsByKey = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, ClassifiedParcel> parcelsByKey = new(StringComparer.OrdinalIgnoreCase);
     private readonly ObservableCollection<string> blockLotItems = new();
     private readonly ObservableCollection<string> lineItems = new();
 
