@@ -11,6 +11,6 @@ public static class AppConstants
     public static string DefaultLayerLineType => global::Localization.StringTable.bHv();
     public const string LayerPrefix = "Layer";
     public const string SettingsFileName = "settings.json";
-    public const string DefaultPlotStyleName = PlatformLaunchers.PlotStyleManager2.DefaultCtbFileName;
+    public const string DefaultPlotStyleName = PlatformLaunchers.PlotStyleStore.DefaultCtbFileName;
     public const string ThemeSurfaceBackgroundResourceKey = "ThemeSurfaceBackgroundBrush";
 }

@@ -16,7 +16,7 @@ public sealed class BlockPrintService
     private readonly PdfPlotter _plotService;
 
     public BlockPrintService()
-        : this(new PdfPlotter(new PaperSizeCatalog(), new PlotStyleResolver(new PlotStyleManager2(null)))) { }
+        : this(new PdfPlotter(new PaperSizeCatalog(), new PlotStyleResolver(new PlotStyleStore(null)))) { }
 
     public BlockPrintService(PdfPlotter plotService)
     {

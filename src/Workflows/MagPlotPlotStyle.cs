@@ -65,10 +65,10 @@ public sealed class PlotStyle
 
 public sealed class PlotStyleResolver
 {
-	private readonly PlotStyleManager2 _plotStyleManager;
+	private readonly PlotStyleStore _plotStyleManager;
 	private readonly Dictionary<string, PlotStyleTable> _cache = new Dictionary<string, PlotStyleTable>(StringComparer.OrdinalIgnoreCase);
 
-	public PlotStyleResolver(PlotStyleManager2 plotStyleManager)
+	public PlotStyleResolver(PlotStyleStore plotStyleManager)
 	{
 		_plotStyleManager = plotStyleManager;
 	}

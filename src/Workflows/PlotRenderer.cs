@@ -18,7 +18,7 @@ public sealed class PlotRenderer
     private readonly PlotStyleResolver _styleResolver;
 
     public PlotRenderer()
-        : this(new PaperSizeCatalog(), new PlotStyleResolver(new PlatformLaunchers.PlotStyleManager2(null)))
+        : this(new PaperSizeCatalog(), new PlotStyleResolver(new PlatformLaunchers.PlotStyleStore(null)))
     {
     }
 

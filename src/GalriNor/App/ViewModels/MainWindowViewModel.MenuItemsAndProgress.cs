@@ -194,7 +194,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             || tableName.Equals(StringTable.PlotStyleNoneName(), StringComparison.OrdinalIgnoreCase)
             || tableName.Equals(StringTable.CachedString6670(), StringComparison.OrdinalIgnoreCase)
                 ? StringTable.DefaultPlotStyleTableName()
-                : PlotStyleManager2.NormalizeStyleFileName(tableName, StringTable.DefaultPlotStyleTableName());
+                : PlotStyleStore.NormalizeStyleFileName(tableName, StringTable.DefaultPlotStyleTableName());
     }
 
     public Task RunActiveCommandAsync()

@@ -114,7 +114,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private BoundaryPolylineBuilder undoStack;
     private TextFinder unitSettings;
     private System.Func<System.Threading.Tasks.Task<bool>>? val;
-    private PlotStyleManager2 zoom;
+    private PlotStyleStore zoom;
 
     /// <summary>
     /// Builds the main window's state in a fixed order: services and defaults first, then saved
@@ -148,7 +148,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         fileManager = CommandHelpIndex.CreateDefault();
         projectStorage = new WindowsProjectStorageService();
         layoutMapper = new ToolbarLayoutProvider();
-        zoom = new PlotStyleManager2(null);
+        zoom = new PlotStyleStore(null);
         selection = new ProfileStore(null);
         gridSettings = new SignatoryStore(null);
         picker = new EntityPicker(null);

@@ -25,7 +25,7 @@ public sealed class PlotDialogViewModel : ViewModelBase
     private readonly PaperSizeCatalog _paperSizeCatalog;
     private readonly IItemCatalog _printerCatalog;
     private readonly IPrintService _printService;
-    private readonly PlotStyleManager2 _plotStyleTableService;
+    private readonly PlotStyleStore _plotStyleTableService;
     private readonly PdfPlotter _pdfPlotter;
     private readonly Action<string>? _setCurrentPlotStyleTable;
     private readonly Action<PlotSettings>? _savePreviousPlotSettings;
@@ -124,7 +124,7 @@ public sealed class PlotDialogViewModel : ViewModelBase
         _previousPlotSettings = previousPlotSettings?.Clone();
         _paperSizeCatalog = new PaperSizeCatalog();
         _printerCatalog = printerService ?? new PrinterService();
-        _plotStyleTableService = new PlotStyleManager2(null);
+        _plotStyleTableService = new PlotStyleStore(null);
         var plotStyleResolver = new PlotStyleResolver(_plotStyleTableService);
         var plotContext = new PlotContext(_paperSizeCatalog, plotStyleResolver);
         _pdfPlotter = new PdfPlotter(plotContext);

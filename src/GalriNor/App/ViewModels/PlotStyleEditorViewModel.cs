@@ -17,7 +17,7 @@ namespace GalriNor.App.ViewModels
     /// </summary>
     public sealed class PlotStyleEditorViewModel : ViewModelBase
     {
-        private readonly PlotStyleManager2 styleManager;
+        private readonly PlotStyleStore styleManager;
         private readonly ObservableCollection<PlotStyleColorViewModel> styles = new();
         private readonly ObservableCollection<string> outputColorModes = new() { "Color (aci index)", "Monochrome", "Grayscale" };
         private readonly ObservableCollection<string> lineweights = new();
@@ -39,7 +39,7 @@ namespace GalriNor.App.ViewModels
         private readonly ICommand saveAsCommand;
         private readonly ICommand editLineweightsCommand;
 
-        public PlotStyleEditorViewModel(PlotStyleManager2 manager, string tableName, Func<IReadOnlyList<double>, Task<IReadOnlyList<double>>> showLineweightEditorAsync)
+        public PlotStyleEditorViewModel(PlotStyleStore manager, string tableName, Func<IReadOnlyList<double>, Task<IReadOnlyList<double>>> showLineweightEditorAsync)
         {
             styleManager = manager;
             showLineweightEditor = showLineweightEditorAsync;

@@ -273,7 +273,7 @@ public sealed class PlotStyleManagerViewModel : ViewModelBase
 
         // The file name without its extension is normalized. "ИМПОРТ" is passed as the fallback
         // name.
-        var importName = PlotStyleManager2.NormalizeStyleFileName(Path.GetFileNameWithoutExtension(sourcePath), "ИМПОРТ");
+        var importName = PlotStyleStore.NormalizeStyleFileName(Path.GetFileNameWithoutExtension(sourcePath), "ИМПОРТ");
         var overwrite = false;
         // If the name already exists and the user declines to replace it, they are asked for
         // another name. An empty answer cancels the import.

@@ -14,11 +14,11 @@ namespace GalriNor.App.ViewModels
 {
     /// <summary>
     /// Three-step wizard (begin, file name, finish) that creates a plot style table through
-    /// PlotStyleManager2 and reports the new table's name through RequestClose, or null on cancel.
+    /// PlotStyleStore and reports the new table's name through RequestClose, or null on cancel.
     /// </summary>
     public sealed class PlotStyleWizardViewModel : ViewModelBase
     {
-        private readonly PlotStyleManager2 styleManager;
+        private readonly PlotStyleStore styleManager;
         private int currentStepIndex;
         private PlotStyleMode startMode;
         private string fileName = "New.stb";
@@ -31,7 +31,7 @@ namespace GalriNor.App.ViewModels
         private readonly ICommand cancelCommand;
         private readonly ICommand finishCommand;
 
-        public PlotStyleWizardViewModel(PlotStyleManager2 styleManager, string cloneSourceName = null)
+        public PlotStyleWizardViewModel(PlotStyleStore styleManager, string cloneSourceName = null)
         {
             this.styleManager = styleManager;
             ObservableCollection<string> values = new ObservableCollection<string>();
@@ -217,7 +217,7 @@ namespace GalriNor.App.ViewModels
             set => SetProperty(ref importJsonPresetPath, value);
         }
 
-        public string FinishSummary => StringTable.EPg() + PlotStyleManager2.NormalizeStyleFileName(FileName, StringTable.EPH()) + StringTable.bQH() + styleManager.PlotStylesFolder;
+        public string FinishSummary => StringTable.EPg() + PlotStyleStore.NormalizeStyleFileName(FileName, StringTable.EPH()) + StringTable.bQH() + styleManager.PlotStylesFolder;
 
         public string StatusText
         {

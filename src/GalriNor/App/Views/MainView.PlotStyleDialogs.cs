@@ -17,7 +17,7 @@ public partial class MainView : UserControl
         PlotStyleEditorClosure closure = new PlotStyleEditorClosure();
         // A new manager with a null argument is created on every call, so no manager state carries
         // over between dialog openings.
-        PlotStyleManager2 styleManager = new PlotStyleManager2(null);
+        PlotStyleStore styleManager = new PlotStyleStore(null);
         closure.Editor = new PlotStyleEditor
         {
             DataContext = new PlotStyleEditorViewModel(styleManager, styleText, ShowPlotLineweightEditorAsync)
@@ -50,7 +50,7 @@ public partial class MainView : UserControl
     {
         PanelCloseRelay closure = new PanelCloseRelay();
         closure.Owner = this;
-        PlotStyleManager2 styleManager = new PlotStyleManager2(null);
+        PlotStyleStore styleManager = new PlotStyleStore(null);
         closure.Manager = new PlotStyleManager
         {
             DataContext = new PlotStyleManagerViewModel(styleManager, styleText, ShowPlotStyleWizardAsync, closure.ReadTextAsync, (title, name) => PickSaveFileAsync(name, title), ConfirmAsync, ReadThirdTextAsync, PickPlotStyleTableFileAsync, OpenFolderAsync, ReadPairAsync, closure.SetStatus, IsMobileEnvironment())
@@ -150,7 +150,7 @@ public partial class MainView : UserControl
     private async Task<string?> ShowPlotStyleWizardAsync(string? styleText)
     {
         PlotStyleWizardClosure closure = new PlotStyleWizardClosure();
-        PlotStyleManager2 styleManager = new PlotStyleManager2(null);
+        PlotStyleStore styleManager = new PlotStyleStore(null);
         closure.Wizard = new PlotStyleWizard
         {
             DataContext = new PlotStyleWizardViewModel(styleManager, styleText)

@@ -7,7 +7,7 @@ using Workflows;
 
 namespace PlatformLaunchers;
 
-public sealed class PlotStyleManager2 : IPlotStyleStore
+public sealed class PlotStyleStore : IPlotStyleStore
 {
     public const string NoneStyleOption = "None";
     public const string NewStyleOption = "New...";
@@ -23,7 +23,7 @@ public sealed class PlotStyleManager2 : IPlotStyleStore
 
     private readonly string customFolder;
 
-    public PlotStyleManager2(string? plotStylesFolder = null)
+    public PlotStyleStore(string? plotStylesFolder = null)
     {
         // A blank or whitespace folder leaves this null so PlotStylesFolder falls back to the
         // per-platform default on every read.
