@@ -104,19 +104,19 @@ public sealed class BoundaryDetector
     /// Returns every bounded face whose simplified area is at least the minimum, with duplicates
     /// removed, largest first. A negative minimum acts as zero.
     /// </summary>
-    public IReadOnlyList<Polygon2> FindAllBoundaries(BoundaryRequest snapshot,
+    public IReadOnlyList<DetectedBoundary> FindAllBoundaries(BoundaryRequest snapshot,
         double minimumDetectedArea, CancellationToken cancellationToken = default)
     {
         if (snapshot.Segments.Count == 0)
         {
-            return Array.Empty<Polygon2>();
+            return Array.Empty<DetectedBoundary>();
         }
 
         SegmentGraphBuilder index = new(snapshot.Options);
         PlanarGraph graph = index.BuildGraph(snapshot.Segments, cancellationToken);
         if (graph.HalfEdges.Count == 0)
         {
-            return Array.Empty<Polygon2>();
+            return Array.Empty<DetectedBoundary>();
         }
 
         BoundaryTracer extractor = new(graph, snapshot.Options);
@@ -552,10 +552,10 @@ public sealed class BoundaryDetector
         /// Simplification and the area test come after the sign test. The minimum applies to the
         /// simplified outline, which is also the one returned.
         /// </summary>
-        public IReadOnlyList<Polygon2> FindLoops(double minimumArea, CancellationToken cancellationToken)
+        public IReadOnlyList<DetectedBoundary> FindLoops(double minimumArea, CancellationToken cancellationToken)
         {
             bool[] adhereToVisitedHalfEdges = new bool[graph.HalfEdges.Count];
-            List<Polygon2> detectedBoundaries = new();
+            List<DetectedBoundary> detectedBoundaries = new();
             HashSet<string> uniqueBoundaryKeys = new(StringComparer.Ordinal);
             int iterationLimit = Math.Max(graph.HalfEdges.Count * 4, 32);
             for (int index = 0; index < graph.HalfEdges.Count; index++)
@@ -597,7 +597,7 @@ public sealed class BoundaryDetector
                     continue;
                 }
 
-                detectedBoundaries.Add(new Polygon2(simplified, area));
+                detectedBoundaries.Add(new DetectedBoundary(simplified, area));
             }
 
             // Sorted largest area first.

@@ -39,7 +39,7 @@ public sealed class BoundaryPolylineBuilder
         // the drawing defines them.
         BoundaryDetectionOptions detectionOptions = new BoundaryDetectionOptions((double)scCadDocumentService.BoundaryGapTolerance);
         BoundaryRequest boundaryRequest = m_boundaryDetector.CollectSegments(sources, detectionOptions, cancellationToken);
-        IReadOnlyList<Polygon2> regions = m_boundaryDetector.FindAllBoundaries(boundaryRequest, minArea, cancellationToken);
+        IReadOnlyList<DetectedBoundary> regions = m_boundaryDetector.FindAllBoundaries(boundaryRequest, minArea, cancellationToken);
         if (regions.Count == 0)
         {
             return new ScMultiBPolyExecutionResult(
@@ -51,7 +51,7 @@ public sealed class BoundaryPolylineBuilder
 
         HashSet<string> existingSignatures = CollectExistingClosedRegionSignatures(scCadDocumentService, outputLayer);
         List<ScEntity> createdEntities = new List<ScEntity>();
-        foreach (Polygon2 region in regions)
+        foreach (DetectedBoundary region in regions)
         {
             // Cancellation is checked per region; nothing has been added to the drawing yet, so
             // stopping here leaves it unchanged.

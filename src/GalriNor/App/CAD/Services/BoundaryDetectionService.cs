@@ -39,5 +39,5 @@ namespace CadImport
 
     public readonly record struct LineSegment(ScPoint Start, ScPoint End);
 
-    public sealed record Polygon2(IReadOnlyList<ScPoint> Vertices, double Area);
+    public sealed record DetectedBoundary(IReadOnlyList<ScPoint> Vertices, double Area);
 }
