@@ -143,7 +143,7 @@ public sealed class GeoLabelBuilder
         if (options.DrawingCoordinateSystem == GeoLabelDrawingCoordinateSystem.LatitudeLongitude)
             return ConvertFromLatitudeLongitudeDrawing(selectedPoint, options);
 
-        ProjectionZone2 zone = ResolveProjectedZone(options.Zone);
+        ProjectionZone zone = ResolveProjectedZone(options.Zone);
         (double latitude, double longitude) = ConvertUtmToLatLon(
             selectedPoint.PreciseX,
             selectedPoint.PreciseY,
@@ -184,7 +184,7 @@ public sealed class GeoLabelBuilder
     /// Every unmatched or null zone falls back to central meridian 121. The ellipsoid axes, scale
     /// 0.99995 and 500 000 m false easting are the same for every zone.
     /// </summary>
-    private static ProjectionZone2 ResolveProjectedZone(string? zone)
+    private static ProjectionZone ResolveProjectedZone(string? zone)
     {
         int centralMeridian = zone switch
         {
@@ -198,7 +198,7 @@ public sealed class GeoLabelBuilder
             _ => 121
         };
 
-        return new ProjectionZone2(
+        return new ProjectionZone(
             6_378_206.4,
             6_356_583.8,
             0.99995,
@@ -212,7 +212,7 @@ public sealed class GeoLabelBuilder
     /// northing is subtracted. Easting has FalseEasting removed before it is scaled by ScaleFactor
     /// times the rectifying radius a.
     /// </summary>
-    private static (double Latitude, double Longitude) ConvertUtmToLatLon(double easting, double northing, ProjectionZone2 zone)
+    private static (double Latitude, double Longitude) ConvertUtmToLatLon(double easting, double northing, ProjectionZone zone)
     {
         double eccentricity = Math.Sqrt(1 - Math.Pow(zone.SemiMinorAxis / zone.SemiMajorAxis, 2));
         double n = (zone.SemiMajorAxis - zone.SemiMinorAxis) / (zone.SemiMajorAxis + zone.SemiMinorAxis);
@@ -507,7 +507,7 @@ public sealed class GeoLabelBuilder
             document.CurrentLineWeight);
     }
 
-    private sealed record ProjectionZone2(
+    private sealed record ProjectionZone(
         double SemiMajorAxis,
         double SemiMinorAxis,
         double ScaleFactor,
