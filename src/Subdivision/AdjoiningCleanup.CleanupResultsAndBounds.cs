@@ -290,13 +290,13 @@ public sealed partial class AdjoiningCleanup
         }
     }
 
-    private readonly struct SectionPoint2 : IEquatable<SectionPoint2>
+    private readonly struct AdjoiningSectionLabelPoint : IEquatable<AdjoiningSectionLabelPoint>
     {
         private readonly ScPoint position;
         private readonly int sectionNumber;
         private readonly string debugInfo;
 
-        public SectionPoint2(ScPoint position, int sectionNumber, string debugInfo)
+        public AdjoiningSectionLabelPoint(ScPoint position, int sectionNumber, string debugInfo)
         {
             this.position = position;
             this.sectionNumber = sectionNumber;
@@ -343,18 +343,18 @@ public sealed partial class AdjoiningCleanup
             return true;
         }
 
-        public static bool operator !=(SectionPoint2 left, SectionPoint2 right) => !(left == right);
+        public static bool operator !=(AdjoiningSectionLabelPoint left, AdjoiningSectionLabelPoint right) => !(left == right);
 
-        public static bool operator ==(SectionPoint2 left, SectionPoint2 right) => left.Equals(right);
+        public static bool operator ==(AdjoiningSectionLabelPoint left, AdjoiningSectionLabelPoint right) => left.Equals(right);
 
         public override int GetHashCode()
         {
             return (EqualityComparer<ScPoint>.Default.GetHashCode(position) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(sectionNumber)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(debugInfo);
         }
 
-        public override bool Equals(object? obj) => obj is SectionPoint2 other && Equals(other);
+        public override bool Equals(object? obj) => obj is AdjoiningSectionLabelPoint other && Equals(other);
 
-        public bool Equals(SectionPoint2 other)
+        public bool Equals(AdjoiningSectionLabelPoint other)
         {
             return EqualityComparer<ScPoint>.Default.Equals(position, other.position) && EqualityComparer<int>.Default.Equals(sectionNumber, other.sectionNumber) && EqualityComparer<string>.Default.Equals(debugInfo, other.debugInfo);
         }

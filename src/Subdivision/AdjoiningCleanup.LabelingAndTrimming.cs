@@ -199,7 +199,7 @@ namespace Subdivision
             var sourceSheets = GetSheetSections(sourceDrawing).ToList();
             var sheetLookup = BuildSheetLookup(sourceDrawing, sourceSheets, sectionNumber);
             var clusterPoints = CollectClusterPoints(sourceDrawing);
-            var sectionPoints = new List<SectionPoint2>();
+            var sectionPoints = new List<AdjoiningSectionLabelPoint>();
             var seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var candidateCount = 0;
 
@@ -253,7 +253,7 @@ namespace Subdivision
                     : StringTable.CachedString12807() + adjoiningText;
                 if (seenKeys.Add(key))
                 {
-                    sectionPoints.Add(new SectionPoint2(
+                    sectionPoints.Add(new AdjoiningSectionLabelPoint(
                         selfPoint,
                         targetSectionNumber,
                         string.IsNullOrWhiteSpace(adjoiningText) ? StringTable.CachedString12808() : adjoiningText));
