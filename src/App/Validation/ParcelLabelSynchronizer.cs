@@ -1114,7 +1114,7 @@ public sealed partial class ParcelLabelSynchronizer
                 SyncState state = ReadEnumValue(label, SyncState.Idle);
                 LayerKind kind = ReadEnumValue(label, LayerKind.Base);
                 ExportFormat format = ReadEnumValue(label, ExportFormat.Dxf);
-                string baseText = SegmentLabeler2.BuildLabelText(hit.Start, hit.End, state, settings);
+                string baseText = SegmentLabeler.BuildLabelText(hit.Start, hit.End, state, settings);
 
                 // Labels with this tag only follow the segment's midpoint and angle, and their
                 // text is left alone.
@@ -1203,7 +1203,7 @@ public sealed partial class ParcelLabelSynchronizer
                 {
                     [StringTable.bVv()] = index + 1,
                     [StringTable.bVW()] = index + 2 > polyline.Vertices.Count ? 1 : index + 2,
-                    [StringTable.r()] = SegmentLabeler2.BuildLabelText(
+                    [StringTable.r()] = SegmentLabeler.BuildLabelText(
                             start,
                             end,
                             SyncState.Syncing,
@@ -1319,7 +1319,7 @@ public sealed partial class ParcelLabelSynchronizer
         int segmentIndex = label.XData.Items
             .Where(item => item.Code == 1071)
             .FirstOrDefault()?.IntegerValue ?? 0;
-        hit = SegmentLabeler2.CollectSegments(new SingleItemList<ScEntity>(segment))
+        hit = SegmentLabeler.CollectSegments(new SingleItemList<ScEntity>(segment))
             .FirstOrDefault(candidate => candidate.SegmentIndex == segmentIndex);
         return hit is not null;
     }
@@ -1342,7 +1342,7 @@ public sealed partial class ParcelLabelSynchronizer
         string[] parts = text.Split(',', 2, StringSplitOptions.None);
         if (format != ExportFormat.Shp)
         {
-            return SegmentLabeler2.BuildLabelText(start, end, SyncState.Idle, settings);
+            return SegmentLabeler.BuildLabelText(start, end, SyncState.Idle, settings);
         }
 
         return parts[0].Trim();

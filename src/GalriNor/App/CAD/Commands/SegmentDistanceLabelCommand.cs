@@ -14,7 +14,7 @@ public sealed class SegmentDistanceLabelCommand : EntityBatchCommand
 {
     private readonly LabelDistanceOnlyDialogResult _options;
     private readonly IReadOnlyDictionary<string, string>? _preferences;
-    private readonly SegmentLabeler2 _action = new();
+    private readonly SegmentLabeler _action = new();
 
     public SegmentDistanceLabelCommand(CadDrawing document, CommandHistory prompt)
         : base(document, prompt)
@@ -50,7 +50,7 @@ public sealed class SegmentDistanceLabelCommand : EntityBatchCommand
     {
         var count = _action.AddDimensionLabels(
             document,
-            SegmentLabeler2.CollectSegments(selection),
+            SegmentLabeler.CollectSegments(selection),
             ToTextStyle(_options.Style),
             ToPlacement(_options.Style),
             StyleText(_options.Style),

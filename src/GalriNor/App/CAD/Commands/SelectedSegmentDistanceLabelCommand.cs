@@ -19,7 +19,7 @@ public sealed class SelectedSegmentDistanceLabelCommand : ICadCommand, IObjectPi
     private readonly LabelDistanceOnlyDialogResult _options;
     private readonly IReadOnlyDictionary<string, string>? _preferences;
     private bool _isComplete;
-    private readonly SegmentLabeler2 _action = new();
+    private readonly SegmentLabeler _action = new();
 
     public SelectedSegmentDistanceLabelCommand(
         CadDrawing document,
@@ -201,7 +201,7 @@ public sealed class PickedSegmentDistanceLabelCommand : ICadCommand, IUsesPointI
     private ScPoint? _anchor;
     private ScPoint? _preview;
     private bool _isComplete;
-    private readonly SegmentLabeler2 _action = new();
+    private readonly SegmentLabeler _action = new();
 
     public PickedSegmentDistanceLabelCommand(
         CadDrawing document,

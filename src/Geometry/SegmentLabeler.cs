@@ -11,7 +11,7 @@ using GalriNor.App.CAD.Models;
 
 namespace Geometry;
 
-public sealed class SegmentLabeler2
+public sealed class SegmentLabeler
 {
     private readonly LabelFactory annotations = new();
 
