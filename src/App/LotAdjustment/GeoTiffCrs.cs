@@ -10,7 +10,7 @@ public sealed class GeoTiffCrs
     public double PixelScaleY { get; set; }
     public double PixelScaleZ { get; set; }
 
-    public List<TiePoint2> Tiepoints { get; } = [];
+    public List<GeoTiffTiePoint> Tiepoints { get; } = [];
 
     /// <summary>
     /// The 4×4 ModelTransformation matrix in row order, or null when the file has none.
@@ -57,7 +57,7 @@ public sealed class GeoTiffCrs
 
         if (Tiepoints.Count > 0 && PixelScaleX != 0 && PixelScaleY != 0)
         {
-            TiePoint2 tiePoint = Tiepoints[0];
+            GeoTiffTiePoint tiePoint = Tiepoints[0];
             worldX = tiePoint.WorldX + (pixelX - tiePoint.PixelX) * PixelScaleX;
             worldY = tiePoint.WorldY - (pixelY - tiePoint.PixelY) * PixelScaleY;
             return true;
@@ -132,7 +132,7 @@ public sealed record GeoTiffCompatibility(bool IsCompatible, bool RequiresTransf
 /// <summary>
 /// One ModelTiepoint: a raster position and the world position it sits on.
 /// </summary>
-public sealed class TiePoint2
+public sealed class GeoTiffTiePoint
 {
     public double PixelX { get; set; }
     public double PixelY { get; set; }

@@ -157,7 +157,7 @@ namespace App.LotAdjustment
             for (int i = 0; i < pointCount; i++)
             {
                 int offset = i * 48;
-                var tiepoint = new TiePoint2
+                var tiepoint = new GeoTiffTiePoint
                 {
                     PixelX = ReadDouble(data, offset),
                     PixelY = ReadDouble(data, offset + 8),

@@ -409,7 +409,7 @@ public sealed class OrthophotoImporter
                 // these are the raster anchor, not the image centre.
                 if (geoTiff.Tiepoints.Count > 0)
                 {
-                    TiePoint2 firstPoint = geoTiff.Tiepoints[0];
+                    GeoTiffTiePoint firstPoint = geoTiff.Tiepoints[0];
                     metadata.Longitude = firstPoint.WorldX;
                     metadata.Latitude = firstPoint.WorldY;
                 }
