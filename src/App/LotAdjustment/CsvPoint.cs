@@ -1,6 +1,6 @@
 namespace App.LotAdjustment;
 /// <summary>
-/// Northing comes before Easting, the reverse of SurveyPoint2, so swapped positional arguments
+/// Northing comes before Easting, the reverse of DrawingSurveyPoint, so swapped positional arguments
 /// transpose coordinates without error.
 /// </summary>
 public sealed record CsvPoint

@@ -21,9 +21,9 @@ public sealed class LayerFilter
         this.xDataReader = xDataReader ?? new XDataReader();
     }
 
-    public System.Collections.Generic.IReadOnlyList<SurveyPoint2> ExtractPoints(CadDrawing drawing, string layerName, System.Collections.Generic.IList<string> diagnostics = null)
+    public System.Collections.Generic.IReadOnlyList<DrawingSurveyPoint> ExtractPoints(CadDrawing drawing, string layerName, System.Collections.Generic.IList<string> diagnostics = null)
     {
-        System.Collections.Generic.List<SurveyPoint2> points = new System.Collections.Generic.List<SurveyPoint2>();
+        System.Collections.Generic.List<DrawingSurveyPoint> points = new System.Collections.Generic.List<DrawingSurveyPoint>();
         int nextNumber = 1;
         foreach (ScEntity entity in GetLayerEntities(drawing, layerName))
         {
@@ -37,28 +37,28 @@ public sealed class LayerFilter
                 continue;
             }
             // Numbers are not checked for duplicates, so two points may share one.
-            points.Add(new SurveyPoint2(pointNumber, location.PreciseX, location.PreciseY, entity.Handle));
+            points.Add(new DrawingSurveyPoint(pointNumber, location.PreciseX, location.PreciseY, entity.Handle));
             nextNumber++;
         }
-        System.Collections.Generic.List<SurveyPoint2> sortedPoints = new System.Collections.Generic.List<SurveyPoint2>();
+        System.Collections.Generic.List<DrawingSurveyPoint> sortedPoints = new System.Collections.Generic.List<DrawingSurveyPoint>();
         // OrderBy is stable, so equal numbers keep their drawing order.
         sortedPoints.AddRange(points.OrderBy(e => e.PointNumber));
-        return new ListReadOnlyWrapper<SurveyPoint2>(sortedPoints);
+        return new ListReadOnlyWrapper<DrawingSurveyPoint>(sortedPoints);
     }
 
     /// <summary>
     /// Same numbering as the other overload, but the list stays in drawing order, unsorted.
     /// </summary>
-    public System.Collections.Generic.IReadOnlyList<SurveyPoint2> ExtractPoints(CadDrawing drawing, string layerName)
+    public System.Collections.Generic.IReadOnlyList<DrawingSurveyPoint> ExtractPoints(CadDrawing drawing, string layerName)
     {
-        System.Collections.Generic.List<SurveyPoint2> points = new System.Collections.Generic.List<SurveyPoint2>();
+        System.Collections.Generic.List<DrawingSurveyPoint> points = new System.Collections.Generic.List<DrawingSurveyPoint>();
         int nextNumber = 1;
         foreach (ScEntity entity in GetLayerEntities(drawing, layerName))
         {
             int pointNumber = xDataReader.TryGetPositiveInt(entity, out int storedNumber) ? storedNumber : nextNumber;
             if (TryGetPoint(entity, out ScPoint location))
             {
-                points.Add(new SurveyPoint2(pointNumber, location.PreciseX, location.PreciseY, entity.Handle));
+                points.Add(new DrawingSurveyPoint(pointNumber, location.PreciseX, location.PreciseY, entity.Handle));
                 nextNumber++;
             }
         }

@@ -7,8 +7,8 @@ namespace App.Validation
         /// none lay within the search radius. Deltas are stake minus setout.
         /// </summary>
         private sealed record ValidationIssue(
-            global::App.LotAdjustment.SurveyPoint2 SetoutPoint,
-            global::App.LotAdjustment.SurveyPoint2? StakePoint,
+            global::App.LotAdjustment.DrawingSurveyPoint SetoutPoint,
+            global::App.LotAdjustment.DrawingSurveyPoint? StakePoint,
             double? DeltaNorthing,
             double? DeltaEasting,
             double? Distance,

@@ -43,8 +43,8 @@ namespace App.Validation
             var messages = new List<string>();
             // Only the setout layer lookup receives the messages list; the stake layer lookup is
             // given none.
-            IReadOnlyList<global::App.LotAdjustment.SurveyPoint2> setoutPoints = layerFilter.ExtractPoints(drawing, options.SetoutLayer, messages);
-            IReadOnlyList<global::App.LotAdjustment.SurveyPoint2> stakePoints = layerFilter.ExtractPoints(drawing, options.StakeLayer);
+            IReadOnlyList<global::App.LotAdjustment.DrawingSurveyPoint> setoutPoints = layerFilter.ExtractPoints(drawing, options.SetoutLayer, messages);
+            IReadOnlyList<global::App.LotAdjustment.DrawingSurveyPoint> stakePoints = layerFilter.ExtractPoints(drawing, options.StakeLayer);
 
             // Setout points are checked before stake points, so when both layers are empty only
             // the setout error is reported.
@@ -193,7 +193,7 @@ namespace App.Validation
             return true;
         }
 
-        private static ValidationIssue CreateMatch(global::App.LotAdjustment.SurveyPoint2 setoutPoint, global::App.LotAdjustment.SurveyPoint2? stakePoint, double tolerance)
+        private static ValidationIssue CreateMatch(global::App.LotAdjustment.DrawingSurveyPoint setoutPoint, global::App.LotAdjustment.DrawingSurveyPoint? stakePoint, double tolerance)
         {
             if (stakePoint is null)
             {
@@ -228,12 +228,12 @@ namespace App.Validation
                     : StringTable.bsH());
         }
 
-        private static global::App.LotAdjustment.SurveyPoint2? FindNearestStake(
-            global::App.LotAdjustment.SurveyPoint2 setoutPoint,
-            IReadOnlyList<global::App.LotAdjustment.SurveyPoint2> stakePoints,
+        private static global::App.LotAdjustment.DrawingSurveyPoint? FindNearestStake(
+            global::App.LotAdjustment.DrawingSurveyPoint setoutPoint,
+            IReadOnlyList<global::App.LotAdjustment.DrawingSurveyPoint> stakePoints,
             double? searchRadius)
         {
-            global::App.LotAdjustment.SurveyPoint2? bestCandidate = null;
+            global::App.LotAdjustment.DrawingSurveyPoint? bestCandidate = null;
             double bestDistance = double.MaxValue;
 
             foreach (var candidate in stakePoints)
@@ -258,7 +258,7 @@ namespace App.Validation
             return bestCandidate;
         }
 
-        private static double Distance(global::App.LotAdjustment.SurveyPoint2 first, global::App.LotAdjustment.SurveyPoint2 second)
+        private static double Distance(global::App.LotAdjustment.DrawingSurveyPoint first, global::App.LotAdjustment.DrawingSurveyPoint second)
         {
             double deltaNorthing = first.Northing - second.Northing;
             double deltaEasting = first.Easting - second.Easting;

@@ -2,9 +2,9 @@ namespace App.LotAdjustment;
 /// <summary>
 /// Easting comes before Northing here; Handle ties the point back to its drawing entity.
 /// </summary>
-public sealed record SurveyPoint2
+public sealed record DrawingSurveyPoint
 {
-    public SurveyPoint2(int PointNumber, double Easting, double Northing, string Handle)
+    public DrawingSurveyPoint(int PointNumber, double Easting, double Northing, string Handle)
     {
         this.PointNumber = PointNumber;
         this.Easting = Easting;
