@@ -13,8 +13,8 @@ namespace App.Validation;
 /// <param name="IsWithinTolerance">許容差内であるか</param>
 /// <param name="Remarks">備考</param>
 public sealed record StakeoutDeviation(
-	SurveyPoint2 SetoutPoint,
-	SurveyPoint2 StakePoint,
+	FieldSurveyPoint SetoutPoint,
+	FieldSurveyPoint StakePoint,
 	double? DeltaNorthing,
 	double? DeltaEasting,
 	double? Distance,

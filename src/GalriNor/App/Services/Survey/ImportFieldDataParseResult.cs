@@ -7,5 +7,5 @@ using global::App.Validation;
 /// Errors can be non-empty while Points still holds the lines that parsed.
 /// </summary>
 public sealed record ImportFieldDataParseResult(
-    IReadOnlyList<SurveyPoint2> Points,
+    IReadOnlyList<FieldSurveyPoint> Points,
     IReadOnlyList<string> Errors);

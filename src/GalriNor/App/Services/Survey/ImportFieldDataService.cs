@@ -93,7 +93,7 @@ public sealed class ImportFieldDataService
     /// </summary>
     public ImportFieldDataParseResult ParseFile(string filePath, string format)
     {
-        var points = new List<SurveyPoint2>();
+        var points = new List<FieldSurveyPoint>();
         var errors = new List<string>();
         if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
         {
@@ -118,7 +118,7 @@ public sealed class ImportFieldDataService
             }
 
             string[] fields = line.Split(',').Select(field => field.Trim()).ToArray();
-            SurveyPoint2? point = normalizedFormat == "SIMA" ? ReadSimaRecord(fields) : ReadCsvRecord(fields);
+            FieldSurveyPoint? point = normalizedFormat == "SIMA" ? ReadSimaRecord(fields) : ReadCsvRecord(fields);
             if (point is not null)
             {
                 points.Add(point);
@@ -148,7 +148,7 @@ public sealed class ImportFieldDataService
         float textHeight = (float)(options.TextHeight > 0 ? options.TextHeight : 2d);
         var entities = new List<ScEntity>();
         var positions = new List<ScPoint>();
-        foreach (SurveyPoint2 point in parsed.Points)
+        foreach (FieldSurveyPoint point in parsed.Points)
         {
             double elevation = options.Is3D ? point.Elevation : 0d;
             var position = new ScPoint(point.Easting, point.Northing, elevation);
@@ -216,7 +216,7 @@ public sealed class ImportFieldDataService
     /// <summary>
     /// SIMA A01: code, point number, point name, X (northing), Y (easting), Z.
     /// </summary>
-    private static SurveyPoint2? ReadSimaRecord(string[] fields)
+    private static FieldSurveyPoint? ReadSimaRecord(string[] fields)
     {
         if (!IsSimaCoordinateRecord(fields) || fields.Length < 5
             || !TryParse(fields[3], out double northing) || !TryParse(fields[4], out double easting))
@@ -225,7 +225,7 @@ public sealed class ImportFieldDataService
         }
 
         double elevation = fields.Length > 5 && TryParse(fields[5], out double z) ? z : 0d;
-        return new SurveyPoint2
+        return new FieldSurveyPoint
         {
             PointNumber = fields[1],
             Northing = northing,
@@ -238,7 +238,7 @@ public sealed class ImportFieldDataService
     /// <summary>
     /// CSV: point number, northing, easting, then an optional elevation and description.
     /// </summary>
-    private static SurveyPoint2? ReadCsvRecord(string[] fields)
+    private static FieldSurveyPoint? ReadCsvRecord(string[] fields)
     {
         if (fields.Length < 3 || !TryParse(fields[1], out double northing) || !TryParse(fields[2], out double easting))
         {
@@ -246,7 +246,7 @@ public sealed class ImportFieldDataService
         }
 
         double elevation = fields.Length > 3 && TryParse(fields[3], out double z) ? z : 0d;
-        return new SurveyPoint2
+        return new FieldSurveyPoint
         {
             PointNumber = fields[0],
             Northing = northing,

@@ -3,7 +3,7 @@ namespace App.Validation;
 /// <summary>
 /// Plain coordinate holder; no value is range-checked here.
 /// </summary>
-public sealed class SurveyPoint2
+public sealed class FieldSurveyPoint
 {
     public string PointNumber { get; set; } = string.Empty;
 
