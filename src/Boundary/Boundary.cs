@@ -38,9 +38,9 @@ public sealed class TraverseLoader
             return new TraverseResult(ImportSource.Second, stationRows, false);
         if (nodeRows.Count > 0)
             return new TraverseResult(ImportSource.FirstAlt, nodeRows, false);
-        return new TraverseResult(ImportSource.First, Array.Empty<SurveyPoint2>(), false);
+        return new TraverseResult(ImportSource.First, Array.Empty<SourcedTraverseRow>(), false);
     }
-    private static List<SurveyPoint2> LoadNodeRows(CadNodSidecarData sidecar, string projectPath)
+    private static List<SourcedTraverseRow> LoadNodeRows(CadNodSidecarData sidecar, string projectPath)
     {
         // A file counts only if it yields at least one row; otherwise the next path, then the
         // embedded sidecar keys in order, are tried.
@@ -50,9 +50,9 @@ public sealed class TraverseLoader
         foreach (var key in new string[] { "node_map", "nodes", "layout" })
             if (sidecar.SeltaNoData.TryGetValue(key, out var data) && ParseRows(data, ImportSource.FirstAlt) is var parsed && parsed.Count > 0)
                 return parsed;
-        return new List<SurveyPoint2>();
+        return new List<SourcedTraverseRow>();
     }
-    private static List<SurveyPoint2> LoadStationRows(CadNodSidecarData sidecar, string projectPath)
+    private static List<SourcedTraverseRow> LoadStationRows(CadNodSidecarData sidecar, string projectPath)
     {
         foreach (var path in EnumerateStationMapFiles(sidecar, projectPath))
             if (ReadRowsFromFile(path, ImportSource.Second) is var rows && rows.Count > 0)
@@ -60,7 +60,7 @@ public sealed class TraverseLoader
         foreach (var key in new string[] { "station_map", "stations" })
             if (sidecar.SeltaNoData.TryGetValue(key, out var data) && ParseRows(data, ImportSource.Second) is var parsed && parsed.Count > 0)
                 return parsed;
-        return new List<SurveyPoint2>();
+        return new List<SourcedTraverseRow>();
     }
     private static IEnumerable<string> EnumerateNodeMapFiles(CadNodSidecarData sidecar, string projectPath)
     {
@@ -107,7 +107,7 @@ public sealed class TraverseLoader
                 yield return path;
         }
     }
-    private static List<SurveyPoint2> ReadRowsFromFile(string path, ImportSource source)
+    private static List<SourcedTraverseRow> ReadRowsFromFile(string path, ImportSource source)
     {
         string content;
         try
@@ -121,7 +121,7 @@ public sealed class TraverseLoader
         }
         catch (JsonException)
         {
-            return new List<SurveyPoint2>();
+            return new List<SourcedTraverseRow>();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -137,16 +137,16 @@ public sealed class TraverseLoader
             }
             catch (JsonException)
             {
-                return new List<SurveyPoint2>();
+                return new List<SourcedTraverseRow>();
             }
-        return new List<SurveyPoint2>();
+        return new List<SourcedTraverseRow>();
     }
     /// <summary>
     /// Accepts a JSON array or any enumerable of objects; any other value yields an empty list.
     /// </summary>
-    private static List<SurveyPoint2> ParseRows(object value, ImportSource source)
+    private static List<SourcedTraverseRow> ParseRows(object value, ImportSource source)
     {
-        List<SurveyPoint2> rows = new List<SurveyPoint2>();
+        List<SourcedTraverseRow> rows = new List<SourcedTraverseRow>();
         if (value is JsonElement jsonElement && jsonElement.ValueKind == JsonValueKind.Array)
         {
             foreach (JsonElement item in jsonElement.EnumerateArray())
@@ -174,13 +174,13 @@ public sealed class TraverseLoader
             (row) => row.LotNo,
             (row) => row.Vertex);
     }
-    private static SurveyPoint2 CreateRow(IReadOnlyDictionary<string, string> values, ImportSource source)
+    private static SourcedTraverseRow CreateRow(IReadOnlyDictionary<string, string> values, ImportSource source)
     {
         string text = GetFirstValue(values, "polyline_handle");
         string text2 = GetFirstValue(values, "polyline_label");
         // The handle falls back to point_handle and the lot number to point_label when the primary
         // key is absent, while the polyline handle and label slots take only the polyline keys.
-        return new SurveyPoint2(source, GetFirstValue(values, "sg_spec_id"), GetFirstValue(values, "land_no"), GetFirstValue(values, "polyline_handle", "point_handle"), GetFirstValue(values, "lot_no", "point_label"), GetFirstValue(values, "nod_id"), GetFirstValue(values, "node_key"), GetFirstValue(values, "node_label"), text, text2, GetFirstValue(values, "sg_id"), GetFirstValue(values, "point_uid"), GetFirstValue(values, "station_id"));
+        return new SourcedTraverseRow(source, GetFirstValue(values, "sg_spec_id"), GetFirstValue(values, "land_no"), GetFirstValue(values, "polyline_handle", "point_handle"), GetFirstValue(values, "lot_no", "point_label"), GetFirstValue(values, "nod_id"), GetFirstValue(values, "node_key"), GetFirstValue(values, "node_label"), text, text2, GetFirstValue(values, "sg_id"), GetFirstValue(values, "point_uid"), GetFirstValue(values, "station_id"));
     }
     private static string GetProjectDirectory(string projectPath)
     {
@@ -246,4 +246,4 @@ public sealed class TraverseLoader
             target[item.Name] = (item.Value.ValueKind != JsonValueKind.String) ? item.Value.ToString() : (item.Value.GetString() ?? string.Empty);
     }
 }
-public sealed record TraverseResult(ImportSource SourceKind, IReadOnlyList<SurveyPoint2> Rows, bool HasTraverseLine);
+public sealed record TraverseResult(ImportSource SourceKind, IReadOnlyList<SourcedTraverseRow> Rows, bool HasTraverseLine);

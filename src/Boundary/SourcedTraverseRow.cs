@@ -5,7 +5,7 @@ namespace Boundary;
 /// <summary>
 /// Fields stay raw strings, and any of them may be null.
 /// </summary>
-public sealed record SurveyPoint2(
+public sealed record SourcedTraverseRow(
     ImportSource SourceKind,
     string? LotNo,
     string? Vertex,
