@@ -194,7 +194,7 @@ public partial class MainView : UserControl
         return new CreateProjectFolderSelection(folderPath, folderLabel);
     }
 
-    private partial class XamlClosure_26
+    private partial class MainViewResourceFactories
     {
         public static object CreateCadColorBrush(IServiceProvider serviceProvider)
         {
@@ -272,7 +272,7 @@ public partial class MainView : UserControl
         }
     }
 
-    private partial class XamlClosure_26
+    private partial class MainViewResourceFactories
     {
         /// <summary>
         /// Looks a resource up by the key the bound value names; an unknown key gives no value.
