@@ -4,7 +4,7 @@ namespace SolroVan;
 /// Display defaults of a surface row in the cross-section picker: a surface without its own
 /// colour or line type follows its layer.
 /// </summary>
-public static class BUserData
+public static class SectionSurfaceDisplayDefaults
 {
     public const string DefaultDisplayColor = "ByLayer";
     public const string DefaultLineStyle = "ByLayer";
@@ -13,7 +13,7 @@ public static class BUserData
 /// <summary>
 /// The name shown for a TIN surface that has none.
 /// </summary>
-public static class BTinSurface
+public static class TinSurfaceNameDefaults
 {
     public const string UnnamedTinSurfaceName = "Unnamed";
 }

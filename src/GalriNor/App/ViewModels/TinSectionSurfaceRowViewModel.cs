@@ -18,18 +18,18 @@ namespace GalriNor.App.ViewModels
         private readonly string surfaceName = string.Empty;
         private readonly string layer = string.Empty;
         private readonly string objectHandle = string.Empty;
-        private string displayColor = BUserData.DefaultDisplayColor;
-        private string lineStyle = BUserData.DefaultLineStyle;
+        private string displayColor = SectionSurfaceDisplayDefaults.DefaultDisplayColor;
+        private string lineStyle = SectionSurfaceDisplayDefaults.DefaultLineStyle;
 
         public TinSectionSurfaceRowViewModel(TinSectionDialogViewModel parent, ScTinSurface surface)
         {
             _parent = parent;
             surfaceEntityId = surface.Id;
-            surfaceName = string.IsNullOrWhiteSpace(surface.Surface.Name) ? BTinSurface.UnnamedTinSurfaceName : surface.Surface.Name;
+            surfaceName = string.IsNullOrWhiteSpace(surface.Surface.Name) ? TinSurfaceNameDefaults.UnnamedTinSurfaceName : surface.Surface.Name;
             layer = surface.LayerName;
             objectHandle = surface.Handle;
-            DisplayColor = string.IsNullOrWhiteSpace(surface.ColorName) ? BUserData.DefaultDisplayColor : surface.ColorName;
-            LineStyle = string.IsNullOrWhiteSpace(surface.LineTypeName) ? BUserData.DefaultLineStyle : surface.LineTypeName;
+            DisplayColor = string.IsNullOrWhiteSpace(surface.ColorName) ? SectionSurfaceDisplayDefaults.DefaultDisplayColor : surface.ColorName;
+            LineStyle = string.IsNullOrWhiteSpace(surface.LineTypeName) ? SectionSurfaceDisplayDefaults.DefaultLineStyle : surface.LineTypeName;
         }
 
         public Guid SurfaceEntityId => surfaceEntityId;
@@ -76,7 +76,7 @@ namespace GalriNor.App.ViewModels
             {
                 // Blank input falls back to the default colour and other input is trimmed, so
                 // ColorStyle never shows an empty half.
-                if (SetProperty(ref displayColor, string.IsNullOrWhiteSpace(value) ? BUserData.DefaultDisplayColor : value.Trim(), nameof(DisplayColor)))
+                if (SetProperty(ref displayColor, string.IsNullOrWhiteSpace(value) ? SectionSurfaceDisplayDefaults.DefaultDisplayColor : value.Trim(), nameof(DisplayColor)))
                 {
                     OnPropertyChanged(nameof(ColorStyle));
                 }
@@ -88,7 +88,7 @@ namespace GalriNor.App.ViewModels
             get => lineStyle;
             set
             {
-                if (SetProperty(ref lineStyle, string.IsNullOrWhiteSpace(value) ? BUserData.DefaultLineStyle : value.Trim(), nameof(LineStyle)))
+                if (SetProperty(ref lineStyle, string.IsNullOrWhiteSpace(value) ? SectionSurfaceDisplayDefaults.DefaultLineStyle : value.Trim(), nameof(LineStyle)))
                 {
                     OnPropertyChanged(nameof(ColorStyle));
                 }
