@@ -22,7 +22,7 @@ namespace GalriNor.App.Services.Terrain
             // skipped too.
             if (mesh.Triangles.Count == 0)
             {
-                DrawCenteredMessage(canvas, I.AcadLoc0("259e8847"), size, style.Text);
+                DrawCenteredMessage(canvas, TinView3dTexts.AcadLoc0("259e8847"), size, style.Text);
                 return;
             }
 
@@ -302,7 +302,7 @@ namespace GalriNor.App.Services.Terrain
                 Color = textColor,
                 IsAntialias = true,
                 TextSize = 13,
-                Typeface = SKTypeface.FromFamilyName(I.AcadLoc0("1062c664"))
+                Typeface = SKTypeface.FromFamilyName(TinView3dTexts.AcadLoc0("1062c664"))
             };
             // Drawn at the lower left, 12 px in from the left edge and on a baseline 14 px above
             // the bottom.
@@ -317,7 +317,7 @@ namespace GalriNor.App.Services.Terrain
                 IsAntialias = true,
                 TextSize = 13,
                 TextAlign = SKTextAlign.Center,
-                Typeface = SKTypeface.FromFamilyName(I.AcadLoc0("1062c664"))
+                Typeface = SKTypeface.FromFamilyName(TinView3dTexts.AcadLoc0("1062c664"))
             };
             canvas.DrawText(text, size.Width / 2, size.Height / 2, paint);
         }
