@@ -8,7 +8,7 @@ public sealed partial class GnssProjectImporter
     /// One file found in a project folder: its original and effective (unpacked) path, RINEX
     /// extension, whether it was compressed, and how it was classified.
     /// </summary>
-    private sealed record L(
+    private sealed record RinexFileEntry(
         string OriginalPath,
         string EffectivePath,
         string RinexExtension,

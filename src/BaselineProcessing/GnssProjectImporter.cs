@@ -55,16 +55,16 @@ public sealed partial class GnssProjectImporter
         List<string> compressedFiles = [];
         int createdStationCount = 0;
 
-        List<L> entries = [];
+        List<RinexFileEntry> entries = [];
 
         foreach (string filePath in EnumerateProjectFiles(folderPath))
         {
-            L entry = await ResolveRinexFileAsync(project, folderPath, filePath, rejectedReasons, cancellationToken);
+            RinexFileEntry entry = await ResolveRinexFileAsync(project, folderPath, filePath, rejectedReasons, cancellationToken);
 
             entries.Add(entry);
         }
 
-        foreach (L entry in entries)
+        foreach (RinexFileEntry entry in entries)
         {
             diagnostics.Add(
                 $"File name:{Environment.NewLine}" +
@@ -84,7 +84,7 @@ public sealed partial class GnssProjectImporter
 
         // Stations are imported before navigation files are registered. ProjectName and the
         // stations are prepared only after all files are known.
-        foreach (L entry in from entry in entries where entry.AcceptedAsObservation select entry)
+        foreach (RinexFileEntry entry in from entry in entries where entry.AcceptedAsObservation select entry)
         {
             acceptedObservationCount++;
 
@@ -1076,7 +1076,7 @@ public sealed partial class GnssProjectImporter
         return normalized;
     }
 
-    private async Task<L> ResolveRinexFileAsync(
+    private async Task<RinexFileEntry> ResolveRinexFileAsync(
         GnssProject project,
         string folderPath,
         string filePath,
@@ -1218,7 +1218,7 @@ public sealed partial class GnssProjectImporter
             }
         }
 
-        return new L(
+        return new RinexFileEntry(
             originalPath,
             effectivePath,
             extension,
