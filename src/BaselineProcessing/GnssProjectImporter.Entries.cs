@@ -21,7 +21,7 @@ public sealed partial class GnssProjectImporter
     /// A validation dataset found beside the imported folder: its root folder, its metadata and
     /// the reference result when the dataset has one.
     /// </summary>
-    private sealed record k(string DatasetRoot, DatasetMetadata Metadata, GnssReferenceResult? ReferenceResult);
+    private sealed record ValidationDataset(string DatasetRoot, DatasetMetadata Metadata, GnssReferenceResult? ReferenceResult);
 
     /// <summary>
     /// Thrown when a compressed observation file cannot be unpacked because no converter is

@@ -79,7 +79,7 @@ public sealed partial class GnssProjectImporter
 
         // A folder named "reference" never loads validation metadata, though stations under
         // reference demo paths still get demo coordinates.
-        k? validationDataset = IsNotReferenceFolder(folderPath) ? LoadValidationDataset(folderPath) : null;
+        ValidationDataset? validationDataset = IsNotReferenceFolder(folderPath) ? LoadValidationDataset(folderPath) : null;
         int acceptedObservationCount = 0;
 
         // Stations are imported before navigation files are registered. ProjectName and the
@@ -780,7 +780,7 @@ public sealed partial class GnssProjectImporter
         GnssProject project,
         string effectivePath,
         string originalPath,
-        k? validationDataset,
+        ValidationDataset? validationDataset,
         CancellationToken cancellationToken)
     {
         GnssRinexFile rinexFile =
@@ -3026,7 +3026,7 @@ public sealed partial class GnssProjectImporter
         return fields.ToArray();
     }
 
-    private static k? LoadValidationDataset(
+    private static ValidationDataset? LoadValidationDataset(
         string folderPath)
     {
         // Only the folder itself and its direct parent are searched, and the first folder with a
@@ -3086,7 +3086,7 @@ public sealed partial class GnssProjectImporter
                 {
                     // A metadata file that deserialises to null lets the search move on to the
                     // parent.
-                    return new k(directory, metadata, referenceResult);
+                    return new ValidationDataset(directory, metadata, referenceResult);
                 }
             }
             catch (JsonException)
@@ -3133,7 +3133,7 @@ public sealed partial class GnssProjectImporter
         GnssStation station,
         string effectivePath,
         string originalPath,
-        k? validationDataset)
+        ValidationDataset? validationDataset)
     {
         if (validationDataset is null)
         {
