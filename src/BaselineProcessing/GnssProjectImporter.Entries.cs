@@ -27,10 +27,10 @@ public sealed partial class GnssProjectImporter
     /// Thrown when a compressed observation file cannot be unpacked because no converter is
     /// available.
     /// </summary>
-    private sealed class K : Exception
+    private sealed class ConverterUnavailableException : Exception
     {
-        public K()
-            : base(nameof(K))
+        public ConverterUnavailableException()
+            : base(nameof(ConverterUnavailableException))
         {
         }
     }

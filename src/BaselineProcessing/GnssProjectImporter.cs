@@ -1178,7 +1178,7 @@ public sealed partial class GnssProjectImporter
                         cancellationToken
                     );
             }
-            catch (K)
+            catch (ConverterUnavailableException)
             {
                 // This path is taken when neither the smoother nor an external converter is
                 // available. The reason is deduplicated by file name so repeated imports do not
@@ -1831,7 +1831,7 @@ public sealed partial class GnssProjectImporter
                 out string converterPath
             ))
         {
-            throw new K();
+            throw new ConverterUnavailableException();
         }
 
         return await RunConverterAsync(
