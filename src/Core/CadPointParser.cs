@@ -39,7 +39,7 @@ public static class CadPointParser
         {
             return distance > 0
                 ? CadPointInputResult.ForDistance(distance)
-                : CadPointInputResult.Failure(Loc.CadPointBadMove);
+                : CadPointInputResult.Failure(PointInputMessages.CadPointBadMove);
         }
 
         return ResolvePointInput(text, basePoint);
@@ -62,7 +62,7 @@ public static class CadPointParser
     {
         var normalized = Normalize(text);
         // Unlike ParseInput, empty input here is a cancelled point entry and not an Empty result.
-        if (string.IsNullOrWhiteSpace(normalized)) return CadPointInputResult.Failure(Loc.MfPointInputCancelled);
+        if (string.IsNullOrWhiteSpace(normalized)) return CadPointInputResult.Failure(PointInputMessages.MfPointInputCancelled);
 
         if (TryParseMfKeyword(text, basePoint, out var keywordPoint, out var keywordError)) return CadPointInputResult.ForRelativePoint(keywordPoint);
         if (HasMfKeywordPrefix(text)) return CadPointInputResult.Failure(keywordError);
@@ -70,21 +70,21 @@ public static class CadPointParser
         if (normalized.StartsWith('@') || (basePoint is not null && normalized.Contains('<') && !normalized.Contains(',')))
         {
             // Relative input needs an anchor. Without a base point, "@" forms always fail.
-            if (basePoint is not { } relativeBase) return CadPointInputResult.Failure(Loc.MfPointNoBase);
+            if (basePoint is not { } relativeBase) return CadPointInputResult.Failure(PointInputMessages.MfPointNoBase);
             var relativeText = normalized.StartsWith('@') ? normalized[1..] : normalized;
             if (relativeText.Contains(','))
             {
-                if (!TryParsePointPair(relativeText, out var delta)) return CadPointInputResult.Failure(Loc.MfPointBadDelta);
+                if (!TryParsePointPair(relativeText, out var delta)) return CadPointInputResult.Failure(PointInputMessages.MfPointBadDelta);
                 return CadPointInputResult.ForRelativePoint(new ScPoint(relativeBase.PreciseX + delta.PreciseX, relativeBase.PreciseY + delta.PreciseY));
             }
 
             var at = relativeText.IndexOf('<');
             // The '<' must have text on both sides. "@<45" and "@10<" are both rejected.
-            if (at <= 0 || at == relativeText.Length - 1) return CadPointInputResult.Failure(Loc.MfPointBadPolar);
+            if (at <= 0 || at == relativeText.Length - 1) return CadPointInputResult.Failure(PointInputMessages.MfPointBadPolar);
             var distanceText = relativeText[..at];
             var azimuthText = relativeText[(at + 1)..];
             if (!TryParseDouble(distanceText, out var distance) || !TryParseAzimuthToken(azimuthText, out var azimuth))
-                return CadPointInputResult.Failure(Loc.MfPointBadPolar);
+                return CadPointInputResult.Failure(PointInputMessages.MfPointBadPolar);
 
             // The angle is measured counterclockwise from +X: cos gives X and sin gives Y. For
             // example, 10<90 from (0,0) gives (0,10).
@@ -96,7 +96,7 @@ public static class CadPointParser
 
         if (TryParsePointPair(normalized, out var absolute))
             return CadPointInputResult.ForPoint(absolute);
-        return CadPointInputResult.Failure(Loc.MfPointBadInput);
+        return CadPointInputResult.Failure(PointInputMessages.MfPointBadInput);
     }
 
     /// <summary>MF互換のCAD座標入力として受理できるか判定する。</summary>

@@ -32,7 +32,7 @@ public class CommandLineTests
         input.SubmitInput("3,4.5");
         Assert.Equal((3d, 4.5d), (input.SnapReferencePoint!.Value.PreciseX, input.SnapReferencePoint.Value.PreciseY));
         input.SubmitInput("3,x");
-        Assert.Equal(Loc.MfPointBadInput, document.CommandLine.History[^1]);
+        Assert.Equal(PointInputMessages.MfPointBadInput, document.CommandLine.History[^1]);
         Assert.Equal(3d, input.SnapReferencePoint!.Value.PreciseX);
         input.SubmitInput("6,8.5");
         var line = Assert.IsType<ScLine>(Assert.Single(document.Engine.Entities));
@@ -55,7 +55,7 @@ public class CommandLineTests
     {
         var result = CadPointParser.ParseInput("@10<NE", new ScPoint(0d, 0d));
         Assert.False(result.Success);
-        Assert.Equal(Loc.MfPointBadPolar, result.ErrorMessage);
+        Assert.Equal(PointInputMessages.MfPointBadPolar, result.ErrorMessage);
     }
 
     /// <summary>

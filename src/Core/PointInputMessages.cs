@@ -3,7 +3,7 @@ namespace Core;
 /// <summary>
 /// Messages of the point input parser.
 /// </summary>
-public static class Loc
+public static class PointInputMessages
 {
     public const string CadPointBadMove = "CadPointBadMove";
     public const string MfPointBadDelta = "MfPointBadDelta";
