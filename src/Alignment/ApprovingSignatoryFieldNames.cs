@@ -25,7 +25,7 @@ public static class ApprovingSignatoryFieldNames
 /// <summary>
 /// Values the signatory store stamps on every write.
 /// </summary>
-internal static class RD
+internal static class SignatoryStampValues
 {
     public const string SignatoryExtensionDefaultRegionCode = "00";
     public const string SignatoryDatePattern = "yyyy-MM-dd HH:mm:ss";

@@ -190,8 +190,8 @@ public sealed class SignatoryStore
         Dictionary<string, string> values = record.ToDictionary();
         // Region code and revision time are forced on every write, overriding whatever the
         // record's dictionary held.
-        values[ApprovingSignatoryFieldNames.RegionCode] = RD.SignatoryExtensionDefaultRegionCode;
-        values[ApprovingSignatoryFieldNames.RevisedDate] = DateTimeOffset.UtcNow.ToString(RD.SignatoryDatePattern);
+        values[ApprovingSignatoryFieldNames.RegionCode] = SignatoryStampValues.SignatoryExtensionDefaultRegionCode;
+        values[ApprovingSignatoryFieldNames.RevisedDate] = DateTimeOffset.UtcNow.ToString(SignatoryStampValues.SignatoryDatePattern);
         // The final true is passed to StoreValueSet, so this write always uses the overwrite mode.
         SidecarStore.StoreValueSet(nodInfo, ApproveSigSection, values, true);
     }
