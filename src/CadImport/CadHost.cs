@@ -27,29 +27,29 @@ public sealed class CadHost {
         string filePath,
         IProgress<ProgressReport>? progress = null,
         CancellationToken cancellationToken = default) {
-        progress?.Report(ProgressReport.Create(Sc.Get("progress.reading"), Path.GetFileName(filePath)));
+        progress?.Report(ProgressReport.Create(DxfReaderTexts.Get("progress.reading"), Path.GetFileName(filePath)));
         string content = await File.ReadAllTextAsync(filePath, cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
         // Parsing runs on a worker thread, so the parse-stage progress reports come from that
         // thread, not the caller's. A cancellation check follows each stage, so a cancel takes
         // effect between stages and never in the middle of one.
         ParsedDxfContent parsed = await Task.Run(() => {
-            progress?.Report(ProgressReport.Create(Sc.Get("progress.parsing"), Sc.Get("progress.splittingPairs"), 10d, null, null));
+            progress?.Report(ProgressReport.Create(DxfReaderTexts.Get("progress.parsing"), DxfReaderTexts.Get("progress.splittingPairs"), 10d, null, null));
             List<DxfPair> pairs = ParsePairs(content);
             cancellationToken.ThrowIfCancellationRequested();
-            progress?.Report(ProgressReport.Create(Sc.Get("progress.parsingTables"), Sc.Get("progress.extractingLayers"), 25d, null, null));
+            progress?.Report(ProgressReport.Create(DxfReaderTexts.Get("progress.parsingTables"), DxfReaderTexts.Get("progress.extractingLayers"), 25d, null, null));
             List<CadLayer> layers = ParseTables(pairs);
             cancellationToken.ThrowIfCancellationRequested();
             ImportReport diagnostics = new();
-            progress?.Report(ProgressReport.Create(Sc.Get("progress.parsingBlocks"), Sc.Get("progress.extractingBlocks"), 40d, null, null));
+            progress?.Report(ProgressReport.Create(DxfReaderTexts.Get("progress.parsingBlocks"), DxfReaderTexts.Get("progress.extractingBlocks"), 40d, null, null));
             List<ScBlockDefinition> blocks = ParseBlockDefinitions(pairs, diagnostics);
             cancellationToken.ThrowIfCancellationRequested();
-            progress?.Report(ProgressReport.Create(Sc.Get("progress.parsingEntities"), Sc.Get("progress.extractingEntities"), 55d, null, null));
+            progress?.Report(ProgressReport.Create(DxfReaderTexts.Get("progress.parsingEntities"), DxfReaderTexts.Get("progress.extractingEntities"), 55d, null, null));
             List<ScEntity> entities = ParseEntities(pairs, blocks, diagnostics);
             cancellationToken.ThrowIfCancellationRequested();
             return new ParsedDxfContent(layers, diagnostics, blocks, entities);
         }, cancellationToken);
-        progress?.Report(ProgressReport.Create(Sc.Get("progress.importedEntities"), Sc.Get("progress.countEntities"), 85d, parsed.Entities.Count, parsed.Entities.Count));
+        progress?.Report(ProgressReport.Create(DxfReaderTexts.Get("progress.importedEntities"), DxfReaderTexts.Get("progress.countEntities"), 85d, parsed.Entities.Count, parsed.Entities.Count));
         // The sidecar is read only after the drawing file has parsed and gets no cancellation
         // token. Once parsing finishes, this step always runs to the end.
         CadDxfSidecarLoadResult sidecarLoad = await LoadSidecarAsync(filePath);
@@ -79,9 +79,9 @@ public sealed class CadHost {
             Entities = parsed.Entities,
             BlockDefinitions = parsed.BlockDefinitions,
             Layers = resolvedLayers,
-            CurrentLayer = string.IsNullOrWhiteSpace(sidecarSettings.CurrentLayer) ? Sc.Get("layer.0") : sidecarSettings.CurrentLayer,
-            CurrentColor = string.IsNullOrWhiteSpace(sidecarSettings.CurrentColor) ? Sc.Get("color.byLayer") : sidecarSettings.CurrentColor,
-            CurrentLineType = string.IsNullOrWhiteSpace(sidecarSettings.CurrentLineType) ? Sc.Get("cad.dxf.byLayer") : sidecarSettings.CurrentLineType,
+            CurrentLayer = string.IsNullOrWhiteSpace(sidecarSettings.CurrentLayer) ? DxfReaderTexts.Get("layer.0") : sidecarSettings.CurrentLayer,
+            CurrentColor = string.IsNullOrWhiteSpace(sidecarSettings.CurrentColor) ? DxfReaderTexts.Get("color.byLayer") : sidecarSettings.CurrentColor,
+            CurrentLineType = string.IsNullOrWhiteSpace(sidecarSettings.CurrentLineType) ? DxfReaderTexts.Get("cad.dxf.byLayer") : sidecarSettings.CurrentLineType,
             CurrentLineWeight = CadLineWeight.Normalize(sidecarSettings.CurrentLineWeight),
             DefaultLineWeight = CadLineWeight.ToNonNegative(sidecarSettings.DefaultLineWeight),
             LineWeightDisplayEnabled = sidecarSettings.LineWeightDisplayEnabled,
@@ -111,14 +111,14 @@ public sealed class CadHost {
             // A zero-length file is reported as empty before reading, not left to fail as a JSON
             // error.
             if (fileInfo.Length == 0) {
-                throw new InvalidDataException(Sc.Get("msg.sccad_file_is_empty"));
+                throw new InvalidDataException(DxfReaderTexts.Get("msg.sccad_file_is_empty"));
             }
 
             string json = await File.ReadAllTextAsync(sidecarPath);
             ValidateSidecarSchema(json);
             CadDxfSidecarDocument? document = JsonSerializer.Deserialize<CadDxfSidecarDocument>(json, SidecarJsonOptions);
             if (document is null) {
-                throw new InvalidDataException(Sc.Get("cadDxfImport.invalidSidecarFormat"));
+                throw new InvalidDataException(DxfReaderTexts.Get("cadDxfImport.invalidSidecarFormat"));
             }
 
             return CadDxfSidecarLoadResult.FromDocument(sidecarPath, document);
@@ -132,20 +132,20 @@ public sealed class CadHost {
     private static void ValidateSidecarSchema(string json) {
         string trimmed = json.TrimStart();
         if (string.IsNullOrWhiteSpace(trimmed)) {
-            throw new InvalidDataException(Sc.Get("msg.sccad_file_is_empty"));
+            throw new InvalidDataException(DxfReaderTexts.Get("msg.sccad_file_is_empty"));
         }
 
         char firstCharacter = trimmed[0];
         // Arrays pass this cheap first-character check so JsonDocument can parse them. They are
         // then rejected by the root-object rule with a more specific message.
         if (firstCharacter != '[' && firstCharacter != '{') {
-            throw new InvalidDataException(Sc.Get("msg.sccad_invalid_format"));
+            throw new InvalidDataException(DxfReaderTexts.Get("msg.sccad_invalid_format"));
         }
 
         using JsonDocument document = JsonDocument.Parse(json);
         JsonElement root = document.RootElement;
         if (root.ValueKind != JsonValueKind.Object) {
-            throw new InvalidDataException(Sc.Get("msg.sccad_root_must_be_object"));
+            throw new InvalidDataException(DxfReaderTexts.Get("msg.sccad_root_must_be_object"));
         }
 
         // A missing schemaVersion is accepted and treated as the supported version. Only a version
@@ -157,11 +157,11 @@ public sealed class CadHost {
         // A value that is not an integer, such as 1.5 or a string, is an invalid schema rather
         // than an unsupported version.
         if (schemaVersion.ValueKind != JsonValueKind.Number || !schemaVersion.TryGetInt32(out int version)) {
-            throw new InvalidDataException(Sc.Get("msg.sccad_invalid_schema"));
+            throw new InvalidDataException(DxfReaderTexts.Get("msg.sccad_invalid_schema"));
         }
 
         if (version != SupportedSidecarSchemaVersion) {
-            throw new InvalidDataException(Sc.Get("msg.sccad_unsupported_schema", version));
+            throw new InvalidDataException(DxfReaderTexts.Get("msg.sccad_unsupported_schema", version));
         }
     }
 
@@ -206,14 +206,14 @@ public sealed class CadHost {
         List<CadLayer> layers = new();
 
         for (int i = 0; i < pairs.Count - 1; i++) {
-            if (!IsPair(pairs[i], 0, Sc.Get("cad.dxf.table"))
-                || !IsPair(pairs[i + 1], 2, Sc.Get("cad.dxf.layer"))) {
+            if (!IsPair(pairs[i], 0, DxfReaderTexts.Get("cad.dxf.table"))
+                || !IsPair(pairs[i + 1], 2, DxfReaderTexts.Get("cad.dxf.layer"))) {
                 continue;
             }
 
             i += 2;
-            while (i < pairs.Count && !IsPair(pairs[i], 0, Sc.Get("cad.dxf.endTab"))) {
-                if (!IsPair(pairs[i], 0, Sc.Get("cad.dxf.layer"))) {
+            while (i < pairs.Count && !IsPair(pairs[i], 0, DxfReaderTexts.Get("cad.dxf.endTab"))) {
+                if (!IsPair(pairs[i], 0, DxfReaderTexts.Get("cad.dxf.layer"))) {
                     i++;
                     continue;
                 }
@@ -241,9 +241,9 @@ public sealed class CadHost {
         IReadOnlyList<DxfPair> pairs,
         int start,
         int end) {
-        string name = Sc.Get("layer.0");
-        string colorName = Sc.Get("color.white");
-        string lineTypeName = Sc.Get("cad.dxf.byLayer");
+        string name = DxfReaderTexts.Get("layer.0");
+        string colorName = DxfReaderTexts.Get("color.white");
+        string lineTypeName = DxfReaderTexts.Get("cad.dxf.byLayer");
         // A layer's default line weight is -3, but an entity's is -1 (see EntityCommonData). The
         // two defaults are kept separate on purpose.
         float lineWeight = -3f;
@@ -255,10 +255,10 @@ public sealed class CadHost {
             DxfPair pair = pairs[i];
             switch (pair.Code) {
                 case 2:
-                    name = string.IsNullOrWhiteSpace(pair.Value) ? Sc.Get("layer.0") : pair.Value.Trim();
+                    name = string.IsNullOrWhiteSpace(pair.Value) ? DxfReaderTexts.Get("layer.0") : pair.Value.Trim();
                     break;
                 case 6:
-                    lineTypeName = string.IsNullOrWhiteSpace(pair.Value) ? Sc.Get("cad.dxf.byLayer") : pair.Value.Trim();
+                    lineTypeName = string.IsNullOrWhiteSpace(pair.Value) ? DxfReaderTexts.Get("cad.dxf.byLayer") : pair.Value.Trim();
                     break;
                 case 62:
                     if (TryParseInt(pair.Value, out int colorNumber)) {
@@ -300,17 +300,17 @@ public sealed class CadHost {
         List<ScBlockDefinition> blocks = new();
 
         for (int i = 0; i < pairs.Count - 1; i++) {
-            if (!IsPair(pairs[i], 0, Sc.Get("cad.dxf.section"))
-                || !IsPair(pairs[i + 1], 2, Sc.Get("cad.dxf.blocks"))) {
+            if (!IsPair(pairs[i], 0, DxfReaderTexts.Get("cad.dxf.section"))
+                || !IsPair(pairs[i + 1], 2, DxfReaderTexts.Get("cad.dxf.blocks"))) {
                 continue;
             }
 
             diagnostics.ContainsBlockSection = true;
-            diagnostics.AddMessage(Sc.Get("cad.dxf.bLOCKSSection"));
+            diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.bLOCKSSection"));
 
             i += 2;
-            while (i < pairs.Count && !IsPair(pairs[i], 0, Sc.Get("section.endsec"))) {
-                if (!IsPair(pairs[i], 0, Sc.Get("cad.dxf.block"))) {
+            while (i < pairs.Count && !IsPair(pairs[i], 0, DxfReaderTexts.Get("section.endsec"))) {
+                if (!IsPair(pairs[i], 0, DxfReaderTexts.Get("cad.dxf.block"))) {
                     i++;
                     continue;
                 }
@@ -322,7 +322,7 @@ public sealed class CadHost {
                 try {
                     block = ExtractBlockDefinition(pairs, i + 1, blockEnd, blocks, diagnostics);
                 } catch (Exception exc) when (IsRecoverableImportException(exc)) {
-                    diagnostics.AddErrorMessage(Sc.Get("cad.dxf.block"), pairs[i].LineNumber, exc);
+                    diagnostics.AddErrorMessage(DxfReaderTexts.Get("cad.dxf.block"), pairs[i].LineNumber, exc);
                     block = null;
                 }
 
@@ -350,19 +350,19 @@ public sealed class CadHost {
         int headerEnd = FindFirstEntityAfterHandleSection(pairs, start);
         // The name comes from code 2 in the header, falling back to code 3. Only pairs before the
         // first entity marker count as header.
-        string entityTextHandle = GetString(pairs, start, headerEnd, 2, Sc.Get("cad.dxf.defaultValue"));
+        string entityTextHandle = GetString(pairs, start, headerEnd, 2, DxfReaderTexts.Get("cad.dxf.defaultValue"));
         if (string.IsNullOrWhiteSpace(entityTextHandle))
         {
-            entityTextHandle = GetString(pairs, start, headerEnd, 3, Sc.Get("cad.dxf.defaultValue"));
+            entityTextHandle = GetString(pairs, start, headerEnd, 3, DxfReaderTexts.Get("cad.dxf.defaultValue"));
         }
 
-        entityTextHandle = string.IsNullOrWhiteSpace(entityTextHandle) ? Sc.Get("cad.dxf.unnamedBlock") : entityTextHandle.Trim();
+        entityTextHandle = string.IsNullOrWhiteSpace(entityTextHandle) ? DxfReaderTexts.Get("cad.dxf.unnamedBlock") : entityTextHandle.Trim();
         ScPoint basePoint = new(
             GetFloat(pairs, start, headerEnd, 10, 0f),
             GetFloat(pairs, start, headerEnd, 20, 0f),
             0f);
-        string description = GetString(pairs, start, headerEnd, 1, Sc.Get("cad.dxf.defaultValue"));
-        diagnostics.AddMessage(Sc.Get("cad.dxf.extractedBlockEntityTextHandle", entityTextHandle));
+        string description = GetString(pairs, start, headerEnd, 1, DxfReaderTexts.Get("cad.dxf.defaultValue"));
+        diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.extractedBlockEntityTextHandle", entityTextHandle));
 
         // Nested inserts inside a block can resolve only against blocks defined earlier in the
         // file. When names repeat, ignoring case, the first definition wins.
@@ -387,11 +387,11 @@ public sealed class CadHost {
         // Blocks whose names start with '*' are still parsed, so their diagnostics and entity
         // counts appear. They are then dropped and counted as skipped blocks.
         if (entityTextHandle.StartsWith("*", StringComparison.Ordinal)) {
-            diagnostics.AddMessage(Sc.Get("cad.dxf.skippingAnonymousBlockDefinitionName", entityTextHandle));
+            diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.skippingAnonymousBlockDefinitionName", entityTextHandle));
             return null;
         }
 
-        return new ScBlockDefinition(entityTextHandle, basePoint, entities, description, Sc.Get("block.defaultLayer"), true, attributes);
+        return new ScBlockDefinition(entityTextHandle, basePoint, entities, description, DxfReaderTexts.Get("block.defaultLayer"), true, attributes);
     }
 
     private static BlockContent ExtractEntities(
@@ -411,22 +411,22 @@ public sealed class CadHost {
             }
 
             string entityType = pairs[i].Value.Trim().ToUpperInvariant();
-            if (entityType == Sc.Get("cad.dxf.endBlk") || entityType == Sc.Get("section.endsec")) {
+            if (entityType == DxfReaderTexts.Get("cad.dxf.endBlk") || entityType == DxfReaderTexts.Get("section.endsec")) {
                 break;
             }
 
             // A polyline owns its vertex entities up to its sequence end. The next entity
             // therefore starts after that marker, not at the first vertex.
-            int next = entityType == Sc.Get("cad.dxf.polyline")
+            int next = entityType == DxfReaderTexts.Get("cad.dxf.polyline")
                 ? FindSequenceEnd(pairs, i + 1)
                 : FindNextEntity(pairs, i + 1);
 
-            if (entityType == Sc.Get("cad.dxf.attDef")) {
+            if (entityType == DxfReaderTexts.Get("cad.dxf.attDef")) {
                 ScBlockAttributeDefinition? attributeDefinition = ExtractAttributeDefinition(pairs, i + 1, next, diagnostics, pairs[i].LineNumber);
                 if (attributeDefinition is not null) {
                     attributeDefinitions.Add(attributeDefinition);
                     diagnostics.AttributeDefinitionsImported++;
-                    diagnostics.AddMessage(Sc.Get("cad.dxf.attributeDefinitionBlockAtTextHeightRotation", blockName, attributeDefinition.Tag, attributeDefinition.Height.ToString(CultureInfo.InvariantCulture), attributeDefinition.Height.ToString(CultureInfo.InvariantCulture), attributeDefinition.Position.X.ToString(CultureInfo.InvariantCulture), attributeDefinition.Position.Y.ToString(CultureInfo.InvariantCulture), attributeDefinition.RotationDegrees.ToString(CultureInfo.InvariantCulture)));
+                    diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.attributeDefinitionBlockAtTextHeightRotation", blockName, attributeDefinition.Tag, attributeDefinition.Height.ToString(CultureInfo.InvariantCulture), attributeDefinition.Height.ToString(CultureInfo.InvariantCulture), attributeDefinition.Position.X.ToString(CultureInfo.InvariantCulture), attributeDefinition.Position.Y.ToString(CultureInfo.InvariantCulture), attributeDefinition.RotationDegrees.ToString(CultureInfo.InvariantCulture)));
                 } else {
                     diagnostics.EntitiesSkipped++;
                 }
@@ -466,8 +466,8 @@ public sealed class CadHost {
             .GroupBy(block => block.Name, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < pairs.Count - 1; i++) {
-            if (!IsPair(pairs[i], 0, Sc.Get("cad.dxf.section"))
-                || !IsPair(pairs[i + 1], 2, Sc.Get("cad.dxf.entities"))) {
+            if (!IsPair(pairs[i], 0, DxfReaderTexts.Get("cad.dxf.section"))
+                || !IsPair(pairs[i + 1], 2, DxfReaderTexts.Get("cad.dxf.entities"))) {
                 continue;
             }
 
@@ -497,16 +497,16 @@ public sealed class CadHost {
             }
 
             string entityType = pairs[i].Value.Trim().ToUpperInvariant();
-            if (entityType == Sc.Get("cad.dxf.endBlk") || entityType == Sc.Get("section.endsec")) {
+            if (entityType == DxfReaderTexts.Get("cad.dxf.endBlk") || entityType == DxfReaderTexts.Get("section.endsec")) {
                 break;
             }
 
-            int next = entityType == Sc.Get("cad.dxf.polyline") ? FindSequenceEnd(pairs, i + 1) : FindNextEntity(pairs, i + 1);
+            int next = entityType == DxfReaderTexts.Get("cad.dxf.polyline") ? FindSequenceEnd(pairs, i + 1) : FindNextEntity(pairs, i + 1);
             int insertEnd = next;
             List<ScBlockAttributeReference> attributeReferences = new();
             // Attribute references are gathered only for top-level inserts. They follow the insert
             // as separate entities, so the loop then skips past them using insertEnd.
-            if (!expandEmbeddedInserts && entityType == Sc.Get("cad.dxf.insert")) {
+            if (!expandEmbeddedInserts && entityType == DxfReaderTexts.Get("cad.dxf.insert")) {
                 // Returns next unchanged when no attributes follow, so insertEnd stays at next.
                 int attributesEnd = ExtractAttributeReferences(pairs, next, end, attributeReferences, diagnostics);
                 if (attributesEnd > next) {
@@ -557,7 +557,7 @@ public sealed class CadHost {
         // run without being consumed.
         while (i < end && pairs[i].Code == 0) {
             string entityType = pairs[i].Value.Trim().ToUpperInvariant();
-            if (entityType == Sc.Get("cad.dxf.attrib")) {
+            if (entityType == DxfReaderTexts.Get("cad.dxf.attrib")) {
                 int next = FindNextEntity(pairs, i + 1);
                 ScBlockAttributeReference? attribute = ExtractAttributeReference(pairs, i + 1, next, diagnostics, pairs[i].LineNumber);
                 if (attribute is not null) {
@@ -573,7 +573,7 @@ public sealed class CadHost {
             }
 
             // A sequence end closes the attribute run, and the index moves to the entity after it.
-            if (entityType == Sc.Get("cad.dxf.seqend")) {
+            if (entityType == DxfReaderTexts.Get("cad.dxf.seqend")) {
                 i = FindNextEntity(pairs, i + 1);
                 consumedReferences = true;
                 break;
@@ -597,19 +597,19 @@ public sealed class CadHost {
         IReadOnlyList<ScBlockAttributeReference>? attributes = null,
         string? blockName = null) {
         ScEntity? result = entityType switch {
-            _ when entityType == Sc.Get("cad.dxf.leader") => ExtractLeader(pairs, start, end),
-            _ when entityType == Sc.Get("cad.dxf.line") => ExtractLine(pairs, start, end),
-            _ when entityType == Sc.Get("cad.dxf.polyline") => ExtractPolyline(pairs, start, end),
-            _ when entityType == Sc.Get("cad.dxf.lwPolyline") => ExtractLwPolyline(pairs, start, end),
-            _ when entityType == Sc.Get("cad.dxf.circle") => ExtractCircle(pairs, start, end),
-            _ when entityType == Sc.Get("cad.dxf.arc") => ExtractArc(pairs, start, end),
-            _ when entityType == Sc.Get("cad.dxf.ellipse") => ExtractEllipse(pairs, start, end),
-            _ when entityType == Sc.Get("cad.dxf.point") => ExtractPoint(pairs, start, end),
-            _ when entityType == Sc.Get("cad.dxf.xLine") => ExtractConstructionLine(pairs, start, end, false),
-            _ when entityType == Sc.Get("cad.dxf.rayLine") => ExtractConstructionLine(pairs, start, end, true),
-            _ when entityType == Sc.Get("cad.dxf.text") => ExtractText(pairs, start, end, diagnostics, expandEmbeddedInserts, blockName),
-            _ when entityType == Sc.Get("cad.dxf.mText") => ExtractMText(pairs, start, end, diagnostics, expandEmbeddedInserts, blockName),
-            _ when entityType == Sc.Get("cad.dxf.insert") => ExtractInsert(pairs, start, end, blocks, diagnostics, expandEmbeddedInserts, attributes ?? Array.Empty<ScBlockAttributeReference>()),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.leader") => ExtractLeader(pairs, start, end),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.line") => ExtractLine(pairs, start, end),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.polyline") => ExtractPolyline(pairs, start, end),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.lwPolyline") => ExtractLwPolyline(pairs, start, end),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.circle") => ExtractCircle(pairs, start, end),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.arc") => ExtractArc(pairs, start, end),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.ellipse") => ExtractEllipse(pairs, start, end),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.point") => ExtractPoint(pairs, start, end),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.xLine") => ExtractConstructionLine(pairs, start, end, false),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.rayLine") => ExtractConstructionLine(pairs, start, end, true),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.text") => ExtractText(pairs, start, end, diagnostics, expandEmbeddedInserts, blockName),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.mText") => ExtractMText(pairs, start, end, diagnostics, expandEmbeddedInserts, blockName),
+            _ when entityType == DxfReaderTexts.Get("cad.dxf.insert") => ExtractInsert(pairs, start, end, blocks, diagnostics, expandEmbeddedInserts, attributes ?? Array.Empty<ScBlockAttributeReference>()),
             _ => null
         };
 
@@ -664,7 +664,7 @@ public sealed class CadHost {
 
             if (entity is null) {
                 if (IsSupportedEntityType(entityType)) {
-                    diagnostics.AddSkippedGeometry(entityType, entityLineNumber, Sc.Get("cad.dxf.entityDataIncomplete"));
+                    diagnostics.AddSkippedGeometry(entityType, entityLineNumber, DxfReaderTexts.Get("cad.dxf.entityDataIncomplete"));
                 }
 
                 return null;
@@ -693,7 +693,7 @@ public sealed class CadHost {
         try {
             return ExtractAttributeDefinition(pairs, start, end);
         } catch (Exception exc) when (IsRecoverableImportException(exc)) {
-            diagnostics.AddErrorMessage(Sc.Get("cad.dxf.attDef"), entityLineNumber, exc);
+            diagnostics.AddErrorMessage(DxfReaderTexts.Get("cad.dxf.attDef"), entityLineNumber, exc);
             return null;
         }
     }
@@ -707,7 +707,7 @@ public sealed class CadHost {
         try {
             return ExtractAttributeReference(pairs, start, end);
         } catch (Exception exc) when (IsRecoverableImportException(exc)) {
-            diagnostics.AddErrorMessage(Sc.Get("cad.dxf.attrib"), entityLineNumber, exc);
+            diagnostics.AddErrorMessage(DxfReaderTexts.Get("cad.dxf.attrib"), entityLineNumber, exc);
             return null;
         }
     }
@@ -715,19 +715,19 @@ public sealed class CadHost {
     private static bool HasRenderableGeometry(ScEntity entity, out string reason) {
         try {
             if (!HasBounds(entity.GetCachedBounds())) {
-                reason = Sc.Get("cad.dxf.missingRenderableGeometry");
+                reason = DxfReaderTexts.Get("cad.dxf.missingRenderableGeometry");
                 return false;
             }
 
             foreach (ScPoint point in entity.GetPoints()) {
                 if (!float.IsFinite(point.X) || !float.IsFinite(point.Y)) {
-                    reason = Sc.Get("cad.dxf.nonFiniteGeometryCoordinates");
+                    reason = DxfReaderTexts.Get("cad.dxf.nonFiniteGeometryCoordinates");
                     return false;
                 }
             }
         } catch (Exception exc) when (IsRecoverableImportException(exc)) {
             // The reason text is the exception type name, a separator, then the message.
-            reason = exc.GetType().Name + Sc.Get("cad.inventoryValuesSeparator") + exc.Message;
+            reason = exc.GetType().Name + DxfReaderTexts.Get("cad.inventoryValuesSeparator") + exc.Message;
             return false;
         }
 
@@ -899,7 +899,7 @@ public sealed class CadHost {
         }
 
         for (int i = headerEnd; i < end; i++) {
-            if (!IsPair(pairs[i], 0, Sc.Get("cad.dxf.vertex"))) {
+            if (!IsPair(pairs[i], 0, DxfReaderTexts.Get("cad.dxf.vertex"))) {
                 continue;
             }
 
@@ -1062,10 +1062,10 @@ public sealed class CadHost {
         // ignored. The text then falls back to the first point with left/baseline justification.
         bool alignPointTooFar = expandEmbeddedInserts && usesAlignPoint && IsDistantAlignPoint(firstPoint, alignPoint);
         ScPoint insertionPoint = usesAlignPoint && !alignPointTooFar ? alignPoint : firstPoint;
-        string value = GetString(pairs, start, end, 1, Sc.Get("cad.dxf.defaultValue"));
+        string value = GetString(pairs, start, end, 1, DxfReaderTexts.Get("cad.dxf.defaultValue"));
         float height = MathF.Max(GetFloat(pairs, start, end, 40, 12), 0.001f);
         float rotation = NormalizeAngle(GetFloat(pairs, start, end, 50, 0));
-        string textStyle = GetString(pairs, start, end, 7, Sc.Get("style.standard"));
+        string textStyle = GetString(pairs, start, end, 7, DxfReaderTexts.Get("style.standard"));
         float targetWidth = GetTextWidthFactor(pairs, start, end);
         bool hasAlignedSegment = !alignPointTooFar && hasAlignPoint
             && (startAlign == TextHorizontalJustification.Aligned || startAlign == TextHorizontalJustification.Fit);
@@ -1077,7 +1077,7 @@ public sealed class CadHost {
                 value, firstPoint, alignPoint, startAlign,
                 ref insertionPoint, ref height,
                 ref rotation, ref targetWidth)) {
-            diagnostics.AddMessage(Sc.Get("cad.dxf.adjustedSegmentedMTextRun", startAlign, SanitizeDxfText(value), firstPoint.X.ToString(CultureInfo.InvariantCulture), firstPoint.Y.ToString(CultureInfo.InvariantCulture), alignPoint.X.ToString(CultureInfo.InvariantCulture), alignPoint.Y.ToString(CultureInfo.InvariantCulture), height.ToString(CultureInfo.InvariantCulture), targetWidth.ToString(CultureInfo.InvariantCulture)));
+            diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.adjustedSegmentedMTextRun", startAlign, SanitizeDxfText(value), firstPoint.X.ToString(CultureInfo.InvariantCulture), firstPoint.Y.ToString(CultureInfo.InvariantCulture), alignPoint.X.ToString(CultureInfo.InvariantCulture), alignPoint.Y.ToString(CultureInfo.InvariantCulture), height.ToString(CultureInfo.InvariantCulture), targetWidth.ToString(CultureInfo.InvariantCulture)));
             startAlign = TextHorizontalJustification.Left;
             startValign = TextVerticalJustification.Baseline;
         }
@@ -1091,10 +1091,10 @@ public sealed class CadHost {
         ScDText text = new(insertionPoint, value, height, common.Layer, common.Color, common.LineType, common.LineWeight, null);
         text.SetRotationDegrees(rotation);
         // Flag bit 4 is passed as upside-down and bit 2 as backwards.
-        text.SetTextProperties(textStyle, Sc.Get("font.romans"), Sc.Get("font.normal"), targetWidth, 0f, (textFlags & 4) == 4, (textFlags & 2) == 2, startAlign, startValign, ScText.ToAttachmentPoint(startAlign, startValign));
+        text.SetTextProperties(textStyle, DxfReaderTexts.Get("font.romans"), DxfReaderTexts.Get("font.normal"), targetWidth, 0f, (textFlags & 4) == 4, (textFlags & 2) == 2, startAlign, startValign, ScText.ToAttachmentPoint(startAlign, startValign));
 
         if (expandEmbeddedInserts) {
-            diagnostics.AddMessage(Sc.Get("cad.dxf.extractedEntityCodeInsertAtMUnderlinedoversizeExplodedimensionMTextAligndimension", blockName ?? string.Empty, SanitizeDxfText(value), firstPoint.X.ToString(CultureInfo.InvariantCulture), firstPoint.Y.ToString(CultureInfo.InvariantCulture), alignPoint.X.ToString(CultureInfo.InvariantCulture), alignPoint.Y.ToString(CultureInfo.InvariantCulture), (int)GetFloat(pairs, start, end, 72, 0), (int)GetFloat(pairs, start, end, 73, 0), alignPointTooFar, insertionPoint.X.ToString(CultureInfo.InvariantCulture), insertionPoint.Y.ToString(CultureInfo.InvariantCulture), height.ToString(CultureInfo.InvariantCulture)));
+            diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.extractedEntityCodeInsertAtMUnderlinedoversizeExplodedimensionMTextAligndimension", blockName ?? string.Empty, SanitizeDxfText(value), firstPoint.X.ToString(CultureInfo.InvariantCulture), firstPoint.Y.ToString(CultureInfo.InvariantCulture), alignPoint.X.ToString(CultureInfo.InvariantCulture), alignPoint.Y.ToString(CultureInfo.InvariantCulture), (int)GetFloat(pairs, start, end, 72, 0), (int)GetFloat(pairs, start, end, 73, 0), alignPointTooFar, insertionPoint.X.ToString(CultureInfo.InvariantCulture), insertionPoint.Y.ToString(CultureInfo.InvariantCulture), height.ToString(CultureInfo.InvariantCulture)));
         }
 
         return text;
@@ -1116,7 +1116,7 @@ public sealed class CadHost {
         height = MathF.Max(height * content.LeadingHeightScale, 0.001f);
         float referenceWidth = GetMTextReferenceWidth(pairs, start, end, height);
         float rotation = GetMTextRotation(pairs, start, end);
-        string textStyle = GetString(pairs, start, end, 7, Sc.Get("style.standard"));
+        string textStyle = GetString(pairs, start, end, 7, DxfReaderTexts.Get("style.standard"));
         // Code 71 defaults to 1 when absent.
         TextAttachmentPoint attachmentPoint = DxfExporter.AttachmentPointFromCode((int)GetFloat(pairs, start, end, 71, 1f));
         // Line spacing defaults to 1.5 and never goes below 0.1.
@@ -1127,7 +1127,7 @@ public sealed class CadHost {
         // Only drawing direction 3 marks the text as upside-down.
         bool isUpsideDown = drawingDirection == 3;
         (TextHorizontalJustification horizontal, TextVerticalJustification vertical) = ScText.ToJustifications(attachmentPoint);
-        text.SetTextProperties(textStyle, Sc.Get("font.romans"), Sc.Get("font.normal"), content.LeadingWidthFactor, 0f, isUpsideDown, false, horizontal, vertical, attachmentPoint);
+        text.SetTextProperties(textStyle, DxfReaderTexts.Get("font.romans"), DxfReaderTexts.Get("font.normal"), content.LeadingWidthFactor, 0f, isUpsideDown, false, horizontal, vertical, attachmentPoint);
         text.SetParagraphFormat(0, new CadMTextParagraphFormat {
             ParagraphIndex = 0,
             Alignment = text.HorizontalJustification,
@@ -1135,7 +1135,7 @@ public sealed class CadHost {
         });
 
         if (expandEmbeddedInserts) {
-            diagnostics.AddMessage(Sc.Get("cad.dxf.extractedMTextEntity", blockName ?? string.Empty, SanitizeDxfText(content.Text), insertionPoint.X.ToString(CultureInfo.InvariantCulture), insertionPoint.Y.ToString(CultureInfo.InvariantCulture), referenceWidth.ToString(CultureInfo.InvariantCulture), height.ToString(CultureInfo.InvariantCulture), rotation.ToString(CultureInfo.InvariantCulture)));
+            diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.extractedMTextEntity", blockName ?? string.Empty, SanitizeDxfText(content.Text), insertionPoint.X.ToString(CultureInfo.InvariantCulture), insertionPoint.Y.ToString(CultureInfo.InvariantCulture), referenceWidth.ToString(CultureInfo.InvariantCulture), height.ToString(CultureInfo.InvariantCulture), rotation.ToString(CultureInfo.InvariantCulture)));
         }
 
         return text;
@@ -1150,19 +1150,19 @@ public sealed class CadHost {
         bool expandEmbeddedInserts,
         IReadOnlyList<ScBlockAttributeReference> attributes) {
         EntityCommonData common = ExtractCommon(pairs, start, end);
-        string blockName = GetString(pairs, start, end, 2, Sc.Get("cad.dxf.defaultValue")).Trim();
+        string blockName = GetString(pairs, start, end, 2, DxfReaderTexts.Get("cad.dxf.defaultValue")).Trim();
         ScPoint insertPoint = new(GetDouble(pairs, start, end, 10, 0), GetDouble(pairs, start, end, 20, 0), 0);
         float xScale = GetFloat(pairs, start, end, 41, 1f);
         // A missing Y scale defaults to 1, independent of the X scale.
         float yScale = GetFloat(pairs, start, end, 42, 1f);
         float rotation = NormalizeAngle(GetFloat(pairs, start, end, 50, 0f));
-        diagnostics.AddMessage(Sc.Get("cad.dxf.insertReferencesBlock", blockName, insertPoint.X.ToString(CultureInfo.InvariantCulture), insertPoint.Y.ToString(CultureInfo.InvariantCulture), xScale.ToString(CultureInfo.InvariantCulture), yScale.ToString(CultureInfo.InvariantCulture), rotation.ToString(CultureInfo.InvariantCulture)));
+        diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.insertReferencesBlock", blockName, insertPoint.X.ToString(CultureInfo.InvariantCulture), insertPoint.Y.ToString(CultureInfo.InvariantCulture), xScale.ToString(CultureInfo.InvariantCulture), yScale.ToString(CultureInfo.InvariantCulture), rotation.ToString(CultureInfo.InvariantCulture)));
 
         // An insert whose block was skipped, is anonymous or is undefined is dropped and counted
         // in InsertsSkipped.
         if (string.IsNullOrWhiteSpace(blockName) || !blocks.TryGetValue(blockName, out ScBlockDefinition? block)) {
             diagnostics.InsertsSkipped++;
-            diagnostics.AddMessage(Sc.Get("cad.dxf.targetBlockUnavailableAfterDxfImport", blockName));
+            diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.targetBlockUnavailableAfterDxfImport", blockName));
             return null;
         }
 
@@ -1179,7 +1179,7 @@ public sealed class CadHost {
             ScPoint localPosition = TransformInsertPoint(attribute.Position, insertPoint, xScale, yScale, rotation)
                 .Translate(-block.BasePoint.X, -block.BasePoint.Y);
             float localRotation = NormalizeAngle(attribute.RotationDegrees - rotation);
-            diagnostics.AddMessage(Sc.Get("cad.dxf.insertAttributeTransformed", blockName, attribute.Tag, attribute.Height.ToString(CultureInfo.InvariantCulture), xScale.ToString(CultureInfo.InvariantCulture), yScale.ToString(CultureInfo.InvariantCulture), attribute.Height.ToString(CultureInfo.InvariantCulture), attribute.Position.X.ToString(CultureInfo.InvariantCulture), attribute.Position.Y.ToString(CultureInfo.InvariantCulture), attribute.RotationDegrees.ToString(CultureInfo.InvariantCulture)));
+            diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.insertAttributeTransformed", blockName, attribute.Tag, attribute.Height.ToString(CultureInfo.InvariantCulture), xScale.ToString(CultureInfo.InvariantCulture), yScale.ToString(CultureInfo.InvariantCulture), attribute.Height.ToString(CultureInfo.InvariantCulture), attribute.Position.X.ToString(CultureInfo.InvariantCulture), attribute.Position.Y.ToString(CultureInfo.InvariantCulture), attribute.RotationDegrees.ToString(CultureInfo.InvariantCulture)));
             return attribute.WithPositionRotationHeight(localPosition, localRotation, height);
         }
 
@@ -1195,7 +1195,7 @@ public sealed class CadHost {
             common.LineType,
             common.LineWeight,
             materializedAttributes);
-        diagnostics.AddMessage(Sc.Get("cad.dxf.insertEntityTargetBlockInsertPoint", blockName, block.BasePoint.X.ToString(CultureInfo.InvariantCulture), block.BasePoint.Y.ToString(CultureInfo.InvariantCulture), reference.GetPointSequence(), reference.GetCachedBounds()));
+        diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.insertEntityTargetBlockInsertPoint", blockName, block.BasePoint.X.ToString(CultureInfo.InvariantCulture), block.BasePoint.Y.ToString(CultureInfo.InvariantCulture), reference.GetPointSequence(), reference.GetCachedBounds()));
         return reference;
     }
 
@@ -1258,8 +1258,8 @@ public sealed class CadHost {
             data.IsBackwards,
             data.WidthFactor,
             null,
-            Sc.Get("font.romans"),
-            Sc.Get("font.normal"));
+            DxfReaderTexts.Get("font.romans"),
+            DxfReaderTexts.Get("font.normal"));
     }
 
     private static ScBlockAttributeReference? ExtractAttributeReference(IReadOnlyList<DxfPair> pairs, int start, int end) {
@@ -1287,8 +1287,8 @@ public sealed class CadHost {
             data.IsBackwards,
             data.WidthFactor,
             null,
-            Sc.Get("font.romans"),
-            Sc.Get("font.normal"));
+            DxfReaderTexts.Get("font.romans"),
+            DxfReaderTexts.Get("font.normal"));
     }
 
     private static AttributeTextData ExtractAttributeTextData(IReadOnlyList<DxfPair> pairs, int start, int end, bool includePrompt) {
@@ -1306,13 +1306,13 @@ public sealed class CadHost {
             : new ScPoint(GetDouble(pairs, start, end, 10, 0), GetDouble(pairs, start, end, 20, 0), 0);
         int textFlags = (int)GetFloat(pairs, start, end, 71, 0);
         return new AttributeTextData(
-            GetString(pairs, start, end, 2, Sc.Get("cad.dxf.defaultValue")),
-            includePrompt ? GetString(pairs, start, end, 3, Sc.Get("cad.dxf.defaultValue")) : string.Empty,
-            GetString(pairs, start, end, 1, Sc.Get("cad.dxf.defaultValue")),
+            GetString(pairs, start, end, 2, DxfReaderTexts.Get("cad.dxf.defaultValue")),
+            includePrompt ? GetString(pairs, start, end, 3, DxfReaderTexts.Get("cad.dxf.defaultValue")) : string.Empty,
+            GetString(pairs, start, end, 1, DxfReaderTexts.Get("cad.dxf.defaultValue")),
             position,
             MathF.Max(GetFloat(pairs, start, end, 40, 12), 0.001f),
             NormalizeAngle(GetFloat(pairs, start, end, 50, 0)),
-            GetString(pairs, start, end, 7, Sc.Get("style.standard")),
+            GetString(pairs, start, end, 7, DxfReaderTexts.Get("style.standard")),
             GetTextWidthFactor(pairs, start, end),
             (int)GetFloat(pairs, start, end, 70, 0),
             (textFlags & 4) == 4,
@@ -1329,7 +1329,7 @@ public sealed class CadHost {
             DxfPair pair = pairs[i];
             switch (pair.Code) {
                 case 8:
-                    common.Layer = string.IsNullOrWhiteSpace(pair.Value) ? Sc.Get("layer.0") : pair.Value.Trim();
+                    common.Layer = string.IsNullOrWhiteSpace(pair.Value) ? DxfReaderTexts.Get("layer.0") : pair.Value.Trim();
                     break;
                 case 62:
                     if (TryParseInt(pair.Value, out int colorNumber)) {
@@ -1339,7 +1339,7 @@ public sealed class CadHost {
                     }
                     break;
                 case 6:
-                    common.LineType = string.IsNullOrWhiteSpace(pair.Value) ? Sc.Get("cad.dxf.byLayer") : pair.Value.Trim();
+                    common.LineType = string.IsNullOrWhiteSpace(pair.Value) ? DxfReaderTexts.Get("cad.dxf.byLayer") : pair.Value.Trim();
                     break;
                 case 370:
                     if (TryParseInt(pair.Value, out int lineWeight)) {
@@ -1362,7 +1362,7 @@ public sealed class CadHost {
                 // Only pairs after the first 1001 application marker are collected. A later 1001
                 // renames the data but keeps appending to the same item list.
                 hasApp = true;
-                xData.ApplicationName = string.IsNullOrWhiteSpace(pair.Value) ? Sc.Get("cad.dxf.sccad") : pair.Value.Trim();
+                xData.ApplicationName = string.IsNullOrWhiteSpace(pair.Value) ? DxfReaderTexts.Get("cad.dxf.sccad") : pair.Value.Trim();
                 continue;
             }
 
@@ -1419,32 +1419,32 @@ public sealed class CadHost {
         foreach (string layerName in EnumerateReferencedLayerNames(entities, blocks)) {
             if (!layersByName.ContainsKey(layerName)) {
                 layersByName[layerName] = CreateMissingLayer(layerName);
-                diagnostics.AddMessage(Sc.Get("cad.dxf.createdMissingLayer", layerName));
+                diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.createdMissingLayer", layerName));
             }
         }
 
         // Layer 0 always exists, so the current-layer fallback below always has a target.
-        if (!layersByName.ContainsKey(Sc.Get("layer.0"))) {
-            layersByName[Sc.Get("layer.0")] = new CadLayer(Sc.Get("layer.0"), Sc.Get("color.white"), Sc.Get("cad.dxf.byLayer"), 0f) {
+        if (!layersByName.ContainsKey(DxfReaderTexts.Get("layer.0"))) {
+            layersByName[DxfReaderTexts.Get("layer.0")] = new CadLayer(DxfReaderTexts.Get("layer.0"), DxfReaderTexts.Get("color.white"), DxfReaderTexts.Get("cad.dxf.byLayer"), 0f) {
                 IsCurrent = true
             };
         }
 
         // When no source marked a layer current, layer 0 becomes current.
         if (layersByName.Values.All(layer => !layer.IsCurrent)) {
-            layersByName[Sc.Get("layer.0")].IsCurrent = true;
+            layersByName[DxfReaderTexts.Get("layer.0")].IsCurrent = true;
         }
 
         // Layer 0 comes first, then the rest alphabetically, ignoring case.
         return layersByName.Values
-            .OrderBy(layer => layer.Name.Equals(Sc.Get("layer.0"), StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+            .OrderBy(layer => layer.Name.Equals(DxfReaderTexts.Get("layer.0"), StringComparison.OrdinalIgnoreCase) ? 0 : 1)
             .ThenBy(layer => layer.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
 
     private static CadLayer CreateMissingLayer(string layerName) {
         if (!LayerStandards.TryGetLayerSpec(layerName, out LayerInfo spec)) {
-            return new CadLayer(layerName, Sc.Get("color.white"), Sc.Get("cad.dxf.byLayer"), 0f);
+            return new CadLayer(layerName, DxfReaderTexts.Get("color.white"), DxfReaderTexts.Get("cad.dxf.byLayer"), 0f);
         }
 
         return spec.ToCadLayer();
@@ -1453,7 +1453,7 @@ public sealed class CadHost {
     private static void AddLayerIfMissing(Dictionary<string, CadLayer> layersByName, CadLayer layer) {
         // Blank names collapse to layer 0 and names are trimmed, so " A " and "a" count as one
         // layer.
-        string name = string.IsNullOrWhiteSpace(layer.Name) ? Sc.Get("layer.0") : layer.Name.Trim();
+        string name = string.IsNullOrWhiteSpace(layer.Name) ? DxfReaderTexts.Get("layer.0") : layer.Name.Trim();
         if (layersByName.ContainsKey(name)) {
             return;
         }
@@ -1503,7 +1503,7 @@ public sealed class CadHost {
         List<CadLayer> copies = layers.Select(CopyLayer).ToList();
         // An empty input still yields a current layer 0.
         if (copies.Count == 0) {
-            copies.Add(new CadLayer(Sc.Get("layer.0"), Sc.Get("color.white"), Sc.Get("cad.dxf.byLayer"), 0f) {
+            copies.Add(new CadLayer(DxfReaderTexts.Get("layer.0"), DxfReaderTexts.Get("color.white"), DxfReaderTexts.Get("cad.dxf.byLayer"), 0f) {
                 IsCurrent = true
             });
         }
@@ -1547,7 +1547,7 @@ public sealed class CadHost {
 
     private static int FindSectionEnd(IReadOnlyList<DxfPair> pairs, int start) {
         for (int i = start; i < pairs.Count; i++) {
-            if (IsPair(pairs[i], 0, Sc.Get("section.endsec"))) {
+            if (IsPair(pairs[i], 0, DxfReaderTexts.Get("section.endsec"))) {
                 return i;
             }
         }
@@ -1557,11 +1557,11 @@ public sealed class CadHost {
 
     private static int FindBlockDefinitionEnd(IReadOnlyList<DxfPair> pairs, int start) {
         for (int i = start; i < pairs.Count; i++) {
-            if (IsPair(pairs[i], 0, Sc.Get("cad.dxf.endBlk"))) {
+            if (IsPair(pairs[i], 0, DxfReaderTexts.Get("cad.dxf.endBlk"))) {
                 return i;
             }
 
-            if (IsPair(pairs[i], 0, Sc.Get("section.endsec"))) {
+            if (IsPair(pairs[i], 0, DxfReaderTexts.Get("section.endsec"))) {
                 return i;
             }
         }
@@ -1571,11 +1571,11 @@ public sealed class CadHost {
 
     private static int FindSequenceEnd(IReadOnlyList<DxfPair> pairs, int start) {
         for (int i = start; i < pairs.Count; i++) {
-            if (IsPair(pairs[i], 0, Sc.Get("cad.dxf.seqend"))) {
+            if (IsPair(pairs[i], 0, DxfReaderTexts.Get("cad.dxf.seqend"))) {
                 return FindNextEntity(pairs, i + 1);
             }
 
-            if (IsPair(pairs[i], 0, Sc.Get("section.endsec"))) {
+            if (IsPair(pairs[i], 0, DxfReaderTexts.Get("section.endsec"))) {
                 return i;
             }
         }
@@ -1701,15 +1701,15 @@ public sealed class CadHost {
     }
 
     private static float MeasureText(string text, float height, float widthFactor) {
-        using SKTypeface typeface = SKTypeface.FromFamilyName(Sc.Get("font.romans"));
+        using SKTypeface typeface = SKTypeface.FromFamilyName(DxfReaderTexts.Get("font.romans"));
         using SKPaint paint = new() {
             TextSize = ScText.GetCapHeightScale(height, typeface),
             TextScaleX = MathF.Max(widthFactor, 0.01f),
             Typeface = typeface
         };
         string measured = text
-            .Replace(Sc.Get("cad.dxf.carriageReturn"), string.Empty, StringComparison.Ordinal)
-            .Replace("\n", Sc.Get("cad.dxf.space"), StringComparison.Ordinal);
+            .Replace(DxfReaderTexts.Get("cad.dxf.carriageReturn"), string.Empty, StringComparison.Ordinal)
+            .Replace("\n", DxfReaderTexts.Get("cad.dxf.space"), StringComparison.Ordinal);
         return paint.MeasureText(measured);
     }
 
@@ -1814,11 +1814,11 @@ public sealed class CadHost {
         }
 
         if (removedCodes > 0 || unknownCodes > 0) {
-            diagnostics.AddMessage(Sc.Get("cad.dxf.mTextFormattingRemoved", removedCodes, unknownCodes));
+            diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.mTextFormattingRemoved", removedCodes, unknownCodes));
         }
 
         return new MTextContent(
-            builder.ToString().Replace(Sc.Get("cad.dxf.carriageReturn"), string.Empty, StringComparison.Ordinal),
+            builder.ToString().Replace(DxfReaderTexts.Get("cad.dxf.carriageReturn"), string.Empty, StringComparison.Ordinal),
             leadingHeightScale,
             leadingWidthFactor);
     }
@@ -1839,7 +1839,7 @@ public sealed class CadHost {
 
     private static bool TryParseRelativeScale(string value, out float scale) {
         string trimmed = value.Trim();
-        if (!trimmed.EndsWith(Sc.Get("cad.dxf.relativeScaleSuffix"), StringComparison.OrdinalIgnoreCase)) {
+        if (!trimmed.EndsWith(DxfReaderTexts.Get("cad.dxf.relativeScaleSuffix"), StringComparison.OrdinalIgnoreCase)) {
             scale = 1f;
             return false;
         }
@@ -1861,9 +1861,9 @@ public sealed class CadHost {
 
     private static string SanitizeDxfText(string value) {
         string sanitized = value
-            .Replace(Sc.Get("cad.dxf.carriageReturn"), Sc.Get("cad.dxf.space"), StringComparison.Ordinal)
-            .Replace("\n", Sc.Get("cad.dxf.space"), StringComparison.Ordinal)
-            .Replace(Sc.Get("cad.dxf.paragraphToken"), Sc.Get("cad.dxf.space"), StringComparison.OrdinalIgnoreCase);
+            .Replace(DxfReaderTexts.Get("cad.dxf.carriageReturn"), DxfReaderTexts.Get("cad.dxf.space"), StringComparison.Ordinal)
+            .Replace("\n", DxfReaderTexts.Get("cad.dxf.space"), StringComparison.Ordinal)
+            .Replace(DxfReaderTexts.Get("cad.dxf.paragraphToken"), DxfReaderTexts.Get("cad.dxf.space"), StringComparison.OrdinalIgnoreCase);
         // Diagnostics show at most the first 40 characters of the text.
         return sanitized.Length > 40 ? sanitized.Substring(0, 40) : sanitized;
     }
@@ -1903,27 +1903,27 @@ public sealed class CadHost {
 
     private static bool IsKnownMetadataEntity(string entityType) {
         // End and vertex markers are structural, so they are never counted as unsupported types.
-        return entityType == Sc.Get("cad.dxf.seqend")
-            || entityType == Sc.Get("cad.dxf.vertex")
-            || entityType == Sc.Get("cad.dxf.endBlk")
-            || entityType == Sc.Get("section.endsec");
+        return entityType == DxfReaderTexts.Get("cad.dxf.seqend")
+            || entityType == DxfReaderTexts.Get("cad.dxf.vertex")
+            || entityType == DxfReaderTexts.Get("cad.dxf.endBlk")
+            || entityType == DxfReaderTexts.Get("section.endsec");
     }
 
     private static bool IsSupportedEntityType(string entityType) {
         return entityType is not null
-            && (entityType == Sc.Get("cad.dxf.line")
-                || entityType == Sc.Get("cad.dxf.text")
-                || entityType == Sc.Get("cad.dxf.leader")
-                || entityType == Sc.Get("cad.dxf.circle")
-                || entityType == Sc.Get("cad.dxf.insert")
-                || entityType == Sc.Get("cad.dxf.arc")
-                || entityType == Sc.Get("cad.dxf.rayLine")
-                || entityType == Sc.Get("cad.dxf.point")
-                || entityType == Sc.Get("cad.dxf.xLine")
-                || entityType == Sc.Get("cad.dxf.mText")
-                || entityType == Sc.Get("cad.dxf.polyline")
-                || entityType == Sc.Get("cad.dxf.lwPolyline")
-                || entityType == Sc.Get("cad.dxf.ellipse"));
+            && (entityType == DxfReaderTexts.Get("cad.dxf.line")
+                || entityType == DxfReaderTexts.Get("cad.dxf.text")
+                || entityType == DxfReaderTexts.Get("cad.dxf.leader")
+                || entityType == DxfReaderTexts.Get("cad.dxf.circle")
+                || entityType == DxfReaderTexts.Get("cad.dxf.insert")
+                || entityType == DxfReaderTexts.Get("cad.dxf.arc")
+                || entityType == DxfReaderTexts.Get("cad.dxf.rayLine")
+                || entityType == DxfReaderTexts.Get("cad.dxf.point")
+                || entityType == DxfReaderTexts.Get("cad.dxf.xLine")
+                || entityType == DxfReaderTexts.Get("cad.dxf.mText")
+                || entityType == DxfReaderTexts.Get("cad.dxf.polyline")
+                || entityType == DxfReaderTexts.Get("cad.dxf.lwPolyline")
+                || entityType == DxfReaderTexts.Get("cad.dxf.ellipse"));
     }
 
     private static bool TryParseInt(string value, out int result) {
@@ -2078,11 +2078,11 @@ public sealed class CadHost {
     }
 
     private sealed class EntityCommonData {
-        public string Layer { get; set; } = Sc.Get("layer.0");
+        public string Layer { get; set; } = DxfReaderTexts.Get("layer.0");
 
-        public string Color { get; set; } = Sc.Get("color.byLayer");
+        public string Color { get; set; } = DxfReaderTexts.Get("color.byLayer");
 
-        public string LineType { get; set; } = Sc.Get("cad.dxf.byLayer");
+        public string LineType { get; set; } = DxfReaderTexts.Get("cad.dxf.byLayer");
 
         public float LineWeight { get; set; } = -1;
     }
@@ -2125,8 +2125,8 @@ public sealed class CadHost {
             Document = new CadDxfSidecarDocument(),
             Found = true,
             Failed = true,
-            Warning = Sc.Get("cad.DxfImport.SidecarLoadFailed"),
-            ErrorDetail = exception.GetType().Name + Sc.Get("cad.inventoryValuesSeparator") + exception.Message
+            Warning = DxfReaderTexts.Get("cad.DxfImport.SidecarLoadFailed"),
+            ErrorDetail = exception.GetType().Name + DxfReaderTexts.Get("cad.inventoryValuesSeparator") + exception.Message
         };
     }
 }

@@ -143,7 +143,7 @@ namespace GalriNor.App.ViewModels
                 RefreshViewState();
                 SyncDocumentTabs();
                 commandCompleted?.Invoke();
-                await ShowMessageAsync(Sc.Get("Msg_LoadFailed"), Sc.Get("Msg_LoadFileError") + ex.Message + StringTable.ErrorMessageSuffix());
+                await ShowMessageAsync(DxfReaderTexts.Get("Msg_LoadFailed"), DxfReaderTexts.Get("Msg_LoadFileError") + ex.Message + StringTable.ErrorMessageSuffix());
             }
         }
     }

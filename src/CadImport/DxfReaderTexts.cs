@@ -8,7 +8,7 @@ namespace CadImport;
 /// names) and the defaults it fills in. Its progress and diagnostic messages are not in the
 /// source: a key that is not listed comes back as the key itself.
 /// </summary>
-public static class Sc
+public static class DxfReaderTexts
 {
     private static readonly Dictionary<string, string> Texts = new(StringComparer.Ordinal)
     {
