@@ -23,7 +23,7 @@ public sealed class CrossSectionSettingsDialogViewModel : ViewModelBase
     private string _stationText = string.Empty;
 
     private string _kmSeparator = string.Empty;
-    private string _statusText = Tr.Get("Vp_Radio_Centre");
+    private string _statusText = CrossSectionSettingsTexts.Get("Vp_Radio_Centre");
 
     private int _style;
     private int _distanceLabelOrientation;
@@ -70,15 +70,15 @@ public sealed class CrossSectionSettingsDialogViewModel : ViewModelBase
     /// <summary>
     /// Exposes the fixed label-style list.
     /// </summary>
-    public IReadOnlyList<string> LabelStyles { get; } = [Tr.Get("Vp_Radio_Centre"), Tr.Get("Vp_Radio_Side")];
+    public IReadOnlyList<string> LabelStyles { get; } = [CrossSectionSettingsTexts.Get("Vp_Radio_Centre"), CrossSectionSettingsTexts.Get("Vp_Radio_Side")];
     /// <summary>
     /// Exposes the fixed label-orientation list.
     /// </summary>
-    public IReadOnlyList<string> Orientations { get; } = [Tr.Get("Up"), Tr.Get("Down")];
+    public IReadOnlyList<string> Orientations { get; } = [CrossSectionSettingsTexts.Get("Up"), CrossSectionSettingsTexts.Get("Down")];
     /// <summary>
     /// Exposes the fixed tick-style list.
     /// </summary>
-    public IReadOnlyList<string> TickStyles { get; } = [Tr.Get("Inner"), Tr.Get("Outer")];
+    public IReadOnlyList<string> TickStyles { get; } = [CrossSectionSettingsTexts.Get("Inner"), CrossSectionSettingsTexts.Get("Outer")];
     /// <summary>
     /// Command that applies validated cross-section settings.
     /// </summary>
@@ -216,7 +216,7 @@ public sealed class CrossSectionSettingsDialogViewModel : ViewModelBase
         {
             // On failure the dialog stays open and nothing is persisted. The message is bound
             // through StatusText so the user can correct the value and press Save again.
-            StatusText = Tr.Get("Cross_Settings_Validation_PositiveNumbers");
+            StatusText = CrossSectionSettingsTexts.Get("Cross_Settings_Validation_PositiveNumbers");
             return;
         }
 
@@ -232,19 +232,19 @@ public sealed class CrossSectionSettingsDialogViewModel : ViewModelBase
             HorizontalGridSpacing = Convert.ToDouble(HorizontalGridSpacing),
             DistanceLabelInterval = Convert.ToDouble(DistanceLabelInterval),
             ElevationLabelInterval = Convert.ToDouble(ElevationLabelInterval),
-            DistanceTitle = string.IsNullOrWhiteSpace(DistanceTitle) ? Tr.Get("ChainageAxisDefault") : DistanceTitle.Trim(),
-            ElevationTitle = string.IsNullOrWhiteSpace(ElevationTitle) ? Tr.Get("ElevationAxisDefault") : ElevationTitle.Trim(),
-            SectionTitle = string.IsNullOrWhiteSpace(SectionTitle) ? Tr.Get("CrossSectionDefaultTitle") : SectionTitle.Trim(),
+            DistanceTitle = string.IsNullOrWhiteSpace(DistanceTitle) ? CrossSectionSettingsTexts.Get("ChainageAxisDefault") : DistanceTitle.Trim(),
+            ElevationTitle = string.IsNullOrWhiteSpace(ElevationTitle) ? CrossSectionSettingsTexts.Get("ElevationAxisDefault") : ElevationTitle.Trim(),
+            SectionTitle = string.IsNullOrWhiteSpace(SectionTitle) ? CrossSectionSettingsTexts.Get("CrossSectionDefaultTitle") : SectionTitle.Trim(),
             DatumElevation = Convert.ToDouble(DatumElevation),
-            DatumLabel = string.IsNullOrWhiteSpace(DatumLabel) ? Tr.Get("DatumLabel") : DatumLabel.Trim(),
+            DatumLabel = string.IsNullOrWhiteSpace(DatumLabel) ? CrossSectionSettingsTexts.Get("DatumLabel") : DatumLabel.Trim(),
             DistanceDecimalPlaces = DistanceDecimalPlaces,
             ElevationDecimalPlaces = ElevationDecimalPlaces,
-            TextStyleName = string.IsNullOrWhiteSpace(TextStyleName) ? Tr.Get("TextStyle") : TextStyleName.Trim(),
+            TextStyleName = string.IsNullOrWhiteSpace(TextStyleName) ? CrossSectionSettingsTexts.Get("TextStyle") : TextStyleName.Trim(),
             TextHeight = Convert.ToDouble(TextHeight),
             TickStyle = TickStyle,
             TickLabelOffset = Convert.ToDouble(TickLabelOffset),
-            StationText = string.IsNullOrWhiteSpace(StationText) ? Tr.Get("CrossSectionStationText") : StationText.Trim(),
-            KMSeparator = string.IsNullOrWhiteSpace(KMSeparator) ? Tr.Get("DefaultKMSeparator") : KMSeparator.Trim()
+            StationText = string.IsNullOrWhiteSpace(StationText) ? CrossSectionSettingsTexts.Get("CrossSectionStationText") : StationText.Trim(),
+            KMSeparator = string.IsNullOrWhiteSpace(KMSeparator) ? CrossSectionSettingsTexts.Get("DefaultKMSeparator") : KMSeparator.Trim()
         };
 
         // The store is written before RequestClose fires, so any listener reacting to a true

@@ -4,7 +4,7 @@ namespace GalriNor.App;
 /// Texts of the cross-section settings looked up by key. Their text is not in the source, so each
 /// entry answers its key.
 /// </summary>
-internal static class Tr
+internal static class CrossSectionSettingsTexts
 {
     public static string Get(string key) => key;
 }
