@@ -26,7 +26,7 @@ namespace Alignment
 
         public IReadOnlyList<ScDText> PlaceAdjoiningLabels(CadDrawing drawing,
             ScPolyline resultantLot,
-            IEnumerable<m> requests,
+            IEnumerable<AdjoiningLabelRequest> requests,
             CadTextStyle textStyle,
             double textScaleMillimetres,
             double minimumClearanceMetres,
@@ -44,7 +44,7 @@ namespace Alignment
             List<ObstacleBox> placementObstacles = BuildObstacles(drawing, resultantLot, textScaleMillimetres, existingAdjoiningLines, null);
             List<ScDText> results = new List<ScDText>();
 
-            foreach (m request in requests)
+            foreach (AdjoiningLabelRequest request in requests)
             {
                 // Blank labels are skipped without creating an entity or an obstacle.
                 if (string.IsNullOrWhiteSpace(request.Label)) continue;
@@ -125,7 +125,7 @@ namespace Alignment
             int repaired = 0;
             List<(ScPoint Start, ScPoint End)> existingAdjoiningLines = CollectAdjoiningLines(drawing);
             foreach (var group in labels
-                .Select(label => TryMatchLabel(label, lots, out ScPolyline? lot, out m request)
+                .Select(label => TryMatchLabel(label, lots, out ScPolyline? lot, out AdjoiningLabelRequest request)
                     ? new LabelMatch(label, lot!, request)
                     : null)
                 .OfType<LabelMatch>()
@@ -179,7 +179,7 @@ namespace Alignment
             return repaired;
         }
 
-        private static LabelCandidate SelectCandidate(ScPolyline resultantLot, m request, double textScaleMillimetres, double minimumClearanceMetres, List<ObstacleBox> placementObstacles, IReadOnlyList<(ScPoint Start, ScPoint End)> adjoiningLines, bool checkLotCorners)
+        private static LabelCandidate SelectCandidate(ScPolyline resultantLot, AdjoiningLabelRequest request, double textScaleMillimetres, double minimumClearanceMetres, List<ObstacleBox> placementObstacles, IReadOnlyList<(ScPoint Start, ScPoint End)> adjoiningLines, bool checkLotCorners)
         {
             List<LabelCandidate> candidates = BuildCandidates(resultantLot, request, textScaleMillimetres, minimumClearanceMetres, adjoiningLines);
             if (!checkLotCorners)
@@ -207,7 +207,7 @@ namespace Alignment
                 .First();
         }
 
-        private static List<LabelCandidate> BuildCandidates(ScPolyline resultantLot, m request, double textScaleMillimetres, double minimumClearanceMetres, IReadOnlyList<(ScPoint Start, ScPoint End)> adjoiningLines)
+        private static List<LabelCandidate> BuildCandidates(ScPolyline resultantLot, AdjoiningLabelRequest request, double textScaleMillimetres, double minimumClearanceMetres, IReadOnlyList<(ScPoint Start, ScPoint End)> adjoiningLines)
         {
             ScPoint lineStart = request.Start;
             ScPoint lineEnd = request.End;
@@ -424,7 +424,7 @@ namespace Alignment
             return result;
         }
 
-        private static (double X, double Y) ResolveOutwardDirection(m request,
+        private static (double X, double Y) ResolveOutwardDirection(AdjoiningLabelRequest request,
             double preferredX,
             double preferredY,
             IReadOnlyList<(ScPoint Start, ScPoint End)> adjoiningLines)
@@ -515,7 +515,7 @@ namespace Alignment
             return obstacles;
         }
 
-        private static bool TryMatchLabel(ScDText label, IReadOnlyList<ScPolyline> lots, out ScPolyline? lot, out m request)
+        private static bool TryMatchLabel(ScDText label, IReadOnlyList<ScPolyline> lots, out ScPolyline? lot, out AdjoiningLabelRequest request)
         {
             lot = null;
             request = default;
@@ -533,7 +533,7 @@ namespace Alignment
             }
 
             if (lot is null) return false;
-            request = new m(label.TextString, start, end, ReadSourceLayer(label), label.XData, ReadRotationOverride(label));
+            request = new AdjoiningLabelRequest(label.TextString, start, end, ReadSourceLayer(label), label.XData, ReadRotationOverride(label));
             return true;
         }
 
@@ -593,7 +593,7 @@ namespace Alignment
             return distance;
         }
 
-        private static CadXData BuildXData(m request, LabelCandidate selected)
+        private static CadXData BuildXData(AdjoiningLabelRequest request, LabelCandidate selected)
         {
             CadXData result = request.XData?.Clone() ?? new CadXData { ApplicationName = StringTable.bLc() };
             result.ApplicationName = string.IsNullOrWhiteSpace(result.ApplicationName)
@@ -919,7 +919,7 @@ namespace Alignment
             if (ScPoint.PreciseDistance(start, end) > 1e-09) result.Add((start, end));
         }
 
-        private sealed record LabelMatch(ScDText Label, ScPolyline ResultantLot, m Request);
+        private sealed record LabelMatch(ScDText Label, ScPolyline ResultantLot, AdjoiningLabelRequest Request);
 
         private readonly record struct LabelCandidate(ScPoint Position, double RotationDegrees, double Offset, string Strategy, int Priority, LabelBox Box);
 

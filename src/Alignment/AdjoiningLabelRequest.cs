@@ -5,10 +5,9 @@ namespace Alignment
 {
     /// <summary>
     /// One adjoining label to place: its text, the boundary line it names, the layer it came from,
-    /// the XData it already carries and a rotation the user fixed, if any. The placer calls this
-    /// type m.
+    /// the XData it already carries and a rotation the user fixed, if any.
     /// </summary>
-    public sealed record m(
+    public sealed record AdjoiningLabelRequest(
         string Label,
         ScPoint Start,
         ScPoint End,
