@@ -53,7 +53,7 @@ namespace GalriNor.App.ViewModels
                 && knownKeys.Contains(Path.GetExtension(path));
         }
 
-        // 2026-04-12: Carry app preferences into the first-class workflow window.
+        // Carry app preferences into the first-class workflow window.
         internal OneProcessWorkflowPreferencesState BuildPreferencesState()
         {
             return new OneProcessWorkflowPreferencesState(
@@ -83,7 +83,7 @@ namespace GalriNor.App.ViewModels
                 Easting);
         }
 
-        // 2026-04-12: Carry Step 3 partition settings into the dialog.
+        // Carry Step 3 partition settings into the dialog.
         internal OneProcessWorkflowPartitionState BuildPartitionState()
         {
             return new OneProcessWorkflowPartitionState(
@@ -97,7 +97,7 @@ namespace GalriNor.App.ViewModels
                 DistributeRemainder);
         }
 
-        // 2026-04-12: Carry Step 4 label defaults into the dialog.
+        // Carry label defaults into the dialog.
         internal OneProcessWorkflowLabelParcelNoState BuildLabelParcelNoState()
         {
             return new OneProcessWorkflowLabelParcelNoState(
@@ -114,7 +114,7 @@ namespace GalriNor.App.ViewModels
                 SuffixIncrement);
         }
 
-        // 2026-04-12: Carry Step 5 lot information controls into the dialog.
+        // Carry lot information controls into the dialog.
         internal OneProcessWorkflowLotInfoState BuildLotInfoState()
         {
             return new OneProcessWorkflowLotInfoState(
@@ -125,7 +125,7 @@ namespace GalriNor.App.ViewModels
                 LotInfoClaimant);
         }
 
-        // 2026-04-12: Carry OCR document selections into the dialog.
+        // Carry OCR document selections into the dialog.
         internal OneProcessWorkflowImportFileState BuildImportFileState()
         {
             return new OneProcessWorkflowImportFileState(
@@ -138,7 +138,7 @@ namespace GalriNor.App.ViewModels
                 ResolveParcelTypeName(ParcelType));
         }
 
-        // 2026-04-13: Normalize parcel-type labels.
+        // Normalize parcel-type labels.
         private static string ResolveParcelTypeLabel(string? value)
         {
             // Comparison is exact and case-sensitive after trimming. An unmatched value is
@@ -194,7 +194,7 @@ namespace GalriNor.App.ViewModels
             };
         }
 
-        // 2026-05-26: Added Code To Get, Key, and Carry Survey Returns Output Folder and Format Extension From Preferences
+        // Carry the survey returns output folder and format extension into the dialog.
         internal OneProcessWorkflowSurveyReturnsState BuildSurveyReturnsState()
         {
             return new OneProcessWorkflowSurveyReturnsState(
@@ -203,7 +203,7 @@ namespace GalriNor.App.ViewModels
             );
         }
 
-        // 2026-04-12: Carry adjoining rows and symbol options into the dialog.
+        // Carry adjoining rows and symbol options into the dialog.
         internal OneProcessWorkflowAdjoiningParcelState BuildAdjoiningParcelState()
         {
             var rows = new List<OneProcessWorkflowAdjoiningParcelRow>();
@@ -223,7 +223,7 @@ namespace GalriNor.App.ViewModels
                 new ListReadOnlyWrapper<OneProcessWorkflowAdjoiningParcelRow>(rows));
         }
 
-        // 2026-04-12: Carry Boundary TD bearings and conformance settings into the dialog.
+        // Carry Boundary TD bearings and conformance settings into the dialog.
         internal OneProcessWorkflowBoundaryTdState BuildBoundaryTdState()
         {
             var rows = new List<OneProcessWorkflowBoundaryTdRow>();
@@ -242,7 +242,7 @@ namespace GalriNor.App.ViewModels
                 new ListReadOnlyWrapper<OneProcessWorkflowBoundaryTdRow>(rows));
         }
 
-        // 2026-04-12: Carry adjust-parcel settings and results into the dialog.
+        // Carry adjust-parcel settings and results into the dialog.
         internal OneProcessWorkflowAdjustParcelState BuildAdjustParcelState()
         {
             return new OneProcessWorkflowAdjustParcelState(
@@ -254,7 +254,7 @@ namespace GalriNor.App.ViewModels
                 CheckResult);
         }
 
-        // 2026-04-12: Carry traverse setup and traverse rows into the dialog.
+        // Carry traverse setup and traverse rows into the dialog.
         internal OneProcessWorkflowTraverseState BuildTraverseState()
         {
             var rows = new List<OneProcessWorkflowTraverseRow>();
@@ -564,7 +564,7 @@ namespace GalriNor.App.ViewModels
             return patterns.Any(pattern => string.Equals(value, pattern, StringComparison.OrdinalIgnoreCase));
         }
 
-        // 2026-04-12: Switch the visible step and refresh the properties around it.
+        // Switch the visible step and refresh the properties around it.
         private void SelectStep(int index, bool runWorkflow)
         {
             // The step change is refused when the index is out of range or SetProperty reports no
@@ -574,7 +574,7 @@ namespace GalriNor.App.ViewModels
                 return;
             }
 
-            // 2026-04-14: Update step selection
+            // Update step selection
             foreach (var step in Steps)
             {
                 // Exactly one step is flagged as selected, matched by its Index against the new
@@ -589,7 +589,7 @@ namespace GalriNor.App.ViewModels
             }
         }
 
-        // 2026-04-12: Refresh the properties that depend on step context.
+        // Refresh the properties that depend on step context.
         private void RaiseDerivedProperties()
         {
             OnPropertyChanged(nameof(HeaderText));
