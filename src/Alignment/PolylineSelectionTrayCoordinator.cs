@@ -101,7 +101,7 @@ namespace Alignment
             {
                 return;
             }
-            ((IObjectSelectionCommand)this.command).OnSelectionResult((IReadOnlyList<ScEntity>)new SingleItemList<ScEntity>((ScEntity)p), CadSelectionResultKind.Picked, false);
+            this.command.OnSelectionResult(new SingleItemList<ScEntity>(p), CadSelectionResultKind.Picked, false);
             this.NotifySelectionChanged();
         }
 
@@ -125,7 +125,7 @@ namespace Alignment
             {
                 return;
             }
-            ((IObjectSelectionCommand)this.command).OnSelectionResult((IReadOnlyList<ScEntity>)new SingleItemList<ScEntity>((ScEntity)p), CadSelectionResultKind.Picked, true);
+            this.command.OnSelectionResult(new SingleItemList<ScEntity>(p), CadSelectionResultKind.Picked, true);
             this.NotifySelectionChanged();
         }
 

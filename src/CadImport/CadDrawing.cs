@@ -1050,7 +1050,7 @@ public sealed class CadDrawing
         // on top.
         return hits.OrderBy(hit => hit.Distance)
                     .ThenByDescending(hit => hit.DrawOrder)
-                    .Select(hit => (GalriNor.App.CAD.Entities.ScEntity)hit.Entity)
+                    .Select(hit => hit.Entity)
                     .ToList();
     }
 

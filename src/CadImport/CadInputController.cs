@@ -1545,7 +1545,7 @@ public sealed class CadInputController
             // PickEntityAt.
             if (polylines.Count == 1)
             {
-                ((IObjectSelectionCommand)trayCommand).OnSelectionResult(polylines, CadSelectionResultKind.Picked, false);
+                trayCommand.OnSelectionResult(polylines, CadSelectionResultKind.Picked, false);
                 return;
             }
         }

@@ -295,7 +295,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
         // earlier is dropped when the new pick is added.
         var entities = document.Selection.SelectedEntities.Where(e => e is ScPolyline { IsClosed: true }).ToList();
         // The Contains check keeps a repeated pick of the same polyline from being added twice.
-        if (!entities.Contains((ScEntity)entity)) entities.Add((ScEntity)entity);
+        if (!entities.Contains(entity)) entities.Add(entity);
         document.Selection.SetSelectionRange(document.Entities, entities);
         history.Record(StringTable.ConvertLayerSelectedNext());
     }
