@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         startValues[StringTable.ETh()] = StringTable.Fgh();
         // This is written before the command is dispatched, so the start values are already in the
         // sidecar while the interactive tool is running.
-        SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.aWT(), (IReadOnlyDictionary<string, string>)startValues, true);
+        SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.aWT(), startValues, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         RefreshViewState();
@@ -96,7 +96,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             resultValues[StringTable.Fgl()] = upperRight.PreciseY.ToString(CultureInfo.InvariantCulture);
         }
 
-        SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.aWT(), (IReadOnlyDictionary<string, string>)resultValues, true);
+        SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.aWT(), resultValues, true);
         // Engine.MarkDirty() runs after a successful grid only. The sidecar write above happens for every
         // outcome.
         if (gridExecution.Success)
@@ -171,7 +171,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         context.Document = documentService.ActiveDocument;
         // Earlier building-pad values are read back so the dialog opens with the last settings.
         var dictionary = SidecarStore.CollectStringValues(context.Document.NodSidecarData, StringTable.FbF());
-        var viewModel = new BuildingPadDialogViewModel((IReadOnlyDictionary<string, string>)dictionary);
+        var viewModel = new BuildingPadDialogViewModel(dictionary);
         var result = await ShowBuildingPadDialogAsync(viewModel);
         if (!result)
         {
@@ -194,7 +194,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         };
         // The base metadata is stored before the command starts. context.WritePolylineTo3DSidecar
         // is handed to the command and reads the same context.
-        SidecarStore.StoreValueSet(context.Document.NodSidecarData, StringTable.FbF(), (IReadOnlyDictionary<string, string>)context.BaseMetadata, true);
+        SidecarStore.StoreValueSet(context.Document.NodSidecarData, StringTable.FbF(), context.BaseMetadata, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         RefreshViewState();
@@ -233,7 +233,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             [StringTable.bSH()] = StringTable.FgN(),
             [StringTable.bor()] = DateTimeOffset.UtcNow.ToString(),
         };
-        SidecarStore.StoreValueSet(context.Document.NodSidecarData, StringTable.aWg(), (IReadOnlyDictionary<string, string>)context.BaseMetadata, true);
+        SidecarStore.StoreValueSet(context.Document.NodSidecarData, StringTable.aWg(), context.BaseMetadata, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         RefreshViewState();
@@ -309,8 +309,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var dictionary = SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.pl());
         // The values passed are the fallbacks: a plot scale of 1000 and a display percentage of
         // 70.
-        var plotScale = ReadPositiveDouble((IReadOnlyDictionary<string, string>)dictionary, StringTable.cp(), 1000.0);
-        var displayPercentage = ReadPositiveDouble((IReadOnlyDictionary<string, string>)dictionary, StringTable.Fgs(), 70.0);
+        var plotScale = ReadPositiveDouble(dictionary, StringTable.cp(), 1000.0);
+        var displayPercentage = ReadPositiveDouble(dictionary, StringTable.Fgs(), 70.0);
         var viewModel = new SectionGuideInputDialogViewModel(plotScale, displayPercentage);
         var maybe = await ShowSectionGuideInputDialogAsync(viewModel);
         if (!maybe.HasValue)
@@ -330,7 +330,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         dictionary2[StringTable.boR()] = StringTable.aya();
         // The timestamp is formatted with the format string from StringTable.aRh(), in UTC.
         dictionary2[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
-        SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.pl(), (IReadOnlyDictionary<string, string>)dictionary2, true);
+        SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.pl(), dictionary2, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         CommandLineService.Record(StringTable.FgT() + maybe.Value.PlotScale.ToString(CultureInfo.InvariantCulture));

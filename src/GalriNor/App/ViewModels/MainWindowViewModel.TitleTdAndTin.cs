@@ -321,7 +321,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         dictionary[StringTable.cp()] = result.PlottingScaleText;
         dictionary[StringTable.boR()] = StringTable.aXl();
         dictionary[StringTable.bor()] = DateTimeOffset.UtcNow.ToString();
-        SidecarStore.StoreValueSet(activeDocument.NodSidecarData, StringTable.pl(), (IReadOnlyDictionary<string, string>)dictionary, true);
+        SidecarStore.StoreValueSet(activeDocument.NodSidecarData, StringTable.pl(), dictionary, true);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         CommandLineService.Record(StringTable.ema() + result.PlottingScaleText);
