@@ -39,7 +39,7 @@ namespace BaselineProcessing
             };
 
             // All five entities go in as one undoable step; the return value is always five.
-            doc.AddEntitiesWithUndo((System.Collections.Generic.IEnumerable<ScEntity>)entities, StringTable.cvW());
+            doc.AddEntitiesWithUndo(entities, StringTable.cvW());
             return entities.Count;
         }
     }

@@ -82,7 +82,7 @@ public sealed class BoundaryPolylineBuilder
 
         // The snapshot is pushed before the layer and entities are added, so one undo removes both
         // the new layer and the outlines.
-        scCadDocumentService.PushUndo((IUndoAction)new FullCadUndoAction(
+        scCadDocumentService.PushUndo(new FullCadUndoAction(
             "|||||||",
             scCadDocumentService.Entities,
             scCadDocumentService.Layers.Layers,

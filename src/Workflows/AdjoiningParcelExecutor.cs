@@ -1041,7 +1041,7 @@ public sealed class AdjoiningParcelExecutor
         if (closedLots.Count != 1)
         {
             var points = new List<ScPoint>();
-            points.AddRange(closedLots.SelectMany(lot => (IEnumerable<ScPoint>)lot.Vertices));
+            points.AddRange(closedLots.SelectMany(lot => lot.Vertices));
             return ComputeConvexHull(RemoveDuplicatePoints(new ListReadOnlyWrapper<ScPoint>(points)));
         }
 

@@ -150,7 +150,7 @@ public sealed class ConformityInsertionService
         var claimantTextY = lineY - lineGap;
         AddClaimantBlocks(entities, drawing, claimants, beaconPoint.PreciseX, lineY, claimantTextY, baseHeight);
         // Repeated warnings are collapsed without regard to case.
-        return new ConformityCertificationEntityBuildResult(entities, claimants, ((IEnumerable<string>)warnings).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
+        return new ConformityCertificationEntityBuildResult(entities, claimants, warnings.Distinct(StringComparer.OrdinalIgnoreCase).ToList());
     }
 
     private List<ConformityClaimantBlock> ReadClaimants(CadDrawing drawing, IReadOnlyDictionary<string, string> metadata)
