@@ -239,8 +239,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         var str = !string.IsNullOrWhiteSpace(Project.OutputFolder) ? Project.OutputFolder : Project.ProcessingSettings.OutputFolder;
         // The project folder wins over the processing-settings folder. The temp fallback path is
         // only built here, not created.
-        var result = !string.IsNullOrWhiteSpace(str) ? Path.Combine(str, StringTable.EAt()) : Path.Combine(Path.GetTempPath(), StringTable.aqg(), StringTable.EAt());
-        return result;
+        return !string.IsNullOrWhiteSpace(str) ? Path.Combine(str, StringTable.EAt()) : Path.Combine(Path.GetTempPath(), StringTable.aqg(), StringTable.EAt());
     }
 
     private bool IsActiveProcessingProfile(GnssProcessingProfile gnssProcessingProfile)
@@ -495,8 +494,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         public override bool Equals(object? obj)
         {
             // Null or any other type returns false rather than throwing on the cast.
-            var result = obj is TutorialObservationIdentity && Equals((TutorialObservationIdentity)obj);
-            return result;
+            return obj is TutorialObservationIdentity && Equals((TutorialObservationIdentity)obj);
         }
 
         public bool Equals(TutorialObservationIdentity other)

@@ -480,8 +480,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // example, a prefix followed by ": 12-A -" yields "12-A". A line holding only the
                 // prefix and separators yields an empty string rather than null, and the caller
                 // then skips it.
-                var value = trimmed[prefix.Length..].Trim([' ', ':', '=', '-']);
-                return value;
+                return trimmed[prefix.Length..].Trim([' ', ':', '=', '-']);
             }
         }
 

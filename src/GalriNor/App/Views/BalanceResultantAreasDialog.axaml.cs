@@ -148,8 +148,7 @@ public partial class BalanceResultantAreasDialog : Avalonia.Controls.Window
         {
             var dialog = new ResultantLotSuggestionDialog(suggestionViewModel);
             // Resolves to false when the suggestion dialog closes without a result.
-            var apply = await dialog.ShowDialog<bool>(this).ConfigureAwait(true);
-            return apply;
+            return await dialog.ShowDialog<bool>(this).ConfigureAwait(true);
         };
 
         viewModel.RequestClose += Close;

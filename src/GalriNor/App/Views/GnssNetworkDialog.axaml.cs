@@ -486,8 +486,7 @@ public partial class GnssNetworkDialog : UserControl
     private GalriNor.App.Services.Project.IProjectStorageService GetProjectStorageService()
     {
         var settingsStore = new SettingsStore();
-        var projectStorageService = ProjectStorageServiceFactory.Create(settingsStore.Load(), settingsStore);
-        return projectStorageService;
+        return ProjectStorageServiceFactory.Create(settingsStore.Load(), settingsStore);
     }
 
     /// <summary>

@@ -83,8 +83,7 @@ public partial class MainView : UserControl
             TechDescBoundaryDialogViewModel subdlg)
         {
             var subView = new TechDescBoundaryDialog(subdlg);
-            var r = await subView.ShowDialog<GalriNor.App.Models.Survey.TechDescBoundaryDialogResult>(Dialog);
-            return r;
+            return await subView.ShowDialog<GalriNor.App.Models.Survey.TechDescBoundaryDialogResult>(Dialog);
         }
     }
     private sealed class TechDescPanelClosure
