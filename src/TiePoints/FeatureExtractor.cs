@@ -221,8 +221,7 @@ public sealed class FeatureExtractor
                 if (value.StartsWith(key + StringTable.BbC(), StringComparison.OrdinalIgnoreCase) ||
                     value.StartsWith(key + StringTable.Bbe(), StringComparison.OrdinalIgnoreCase))
                 {
-                    var tagged = value[(key.Length + 1)..].Trim();
-                    return tagged;
+                    return value[(key.Length + 1)..].Trim();
                 }
             }
         }

@@ -123,8 +123,7 @@ public sealed class WaybackCatalog
             // where clause adds a box of 0.02 degrees around the point, longitude first as the
             // service expects x before y.
             string url = release.MetadataUrl!.TrimEnd('/') + "/query?f=json&returnGeometry=false&orderByFields=AcquisitionDate%20DESC&resultRecordCount=1&geometry=" + FormatCoordinate(longitude) + "%2C" + FormatCoordinate(latitude) + ("&geometryType=esriGeometryPoint&spatialRel=esriSpatialRelIntersects&inSR=4326&outFields=WA_FIRST_COMBINED_PATH,WA_BASE_URL&where=WA_COVERAGE%20LIKE%20%27A-Cloudless%20(Reason%27%20AND%20minX<=" + FormatCoordinate(longitude - 0.02) + "%2C" + FormatCoordinate(latitude - 0.02) + "%2C" + FormatCoordinate(longitude + 0.02) + "%2C" + FormatCoordinate(latitude + 0.02));
-            string? tilePath = ParseTileTemplate(await httpClient.GetStringAsync(url, cancellationToken).ConfigureAwait(false));
-            return tilePath;
+            return ParseTileTemplate(await httpClient.GetStringAsync(url, cancellationToken).ConfigureAwait(false));
         }
         catch (OperationCanceledException)
         {
