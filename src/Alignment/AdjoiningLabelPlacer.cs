@@ -216,7 +216,7 @@ namespace Alignment
             double lineLength = Math.Sqrt(deltaX * deltaX + deltaY * deltaY);
             // A zero-length line is treated as a unit horizontal line, so the direction is defined
             // and no division by zero occurs.
-            if (lineLength <= 1e-09)
+            if (lineLength <= Epsilon)
             {
                 deltaX = 1.0;
                 deltaY = 0.0;
@@ -450,7 +450,7 @@ namespace Alignment
                     double otherDeltaX = otherEnd.PreciseX - sharedEnd.PreciseX,
                         otherDeltaY = otherEnd.PreciseY - sharedEnd.PreciseY;
                     double otherLength = Math.Sqrt(otherDeltaX * otherDeltaX + otherDeltaY * otherDeltaY);
-                    if (otherLength <= 1e-09) continue;
+                    if (otherLength <= Epsilon) continue;
                     double otherUnitX = otherDeltaX / otherLength,
                         otherUnitY = otherDeltaY / otherLength;
                     // Only lines leaving a shared end on the outward side count. The 0.2 dot
@@ -469,7 +469,7 @@ namespace Alignment
                 adjoiningY * adjoiningY);
             // When no neighbouring line qualifies, or they cancel out, the outward bisector is
             // kept.
-            if (vectorLength <= 1e-09) return (preferredX, preferredY);
+            if (vectorLength <= Epsilon) return (preferredX, preferredY);
             return (adjoiningX / vectorLength, adjoiningY / vectorLength);
         }
 
@@ -551,7 +551,7 @@ namespace Alignment
             {
                 start = points[0];
                 end = points[1];
-                return ScPoint.PreciseDistance(start, end) > 1e-09;
+                return ScPoint.PreciseDistance(start, end) > Epsilon;
             }
 
             return false;
@@ -746,7 +746,7 @@ namespace Alignment
                 double normalY = Math.Sqrt(axisY * axisY + normalX * normalX);
                 // Degenerate box edges, including the repeated closing edge of a two-point line
                 // box, give no axis and are skipped.
-                if (normalY <= 1e-09) continue;
+                if (normalY <= Epsilon) continue;
                 axisY /= normalY;
                 normalX /= normalY;
                 Project(firstPoints, axisY, normalX, out double firstMin, out double firstMax);
@@ -803,7 +803,7 @@ namespace Alignment
 
             signedArea *= 0.5;
             // A zero-area outline has no area centroid, so the vertex average is used instead.
-            return Math.Abs(signedArea) <= 1e-09
+            return Math.Abs(signedArea) <= Epsilon
                 ? new ScPoint(polyline.Vertices.Average(static vertex => vertex.PreciseX),
                     polyline.Vertices.Average(static vertex => vertex.PreciseY), 0.0)
                 : new ScPoint(centroidX / (6.0 * signedArea), centroidY / (6.0 * signedArea), 0.0);
@@ -828,10 +828,10 @@ namespace Alignment
 
             // Touching or collinear overlapping segments count as intersecting, so a box resting
             // exactly on the outline is rejected.
-            return (Math.Abs(d1) <= 1e-09 && IsWithinSegmentBounds(secondStart, secondEnd, firstStart)) ||
-                (Math.Abs(d2) <= 1e-09 && IsWithinSegmentBounds(secondStart, secondEnd, firstEnd)) ||
-                (Math.Abs(d3) <= 1e-09 && IsWithinSegmentBounds(firstStart, firstEnd, secondStart)) ||
-                (Math.Abs(d4) <= 1e-09 && IsWithinSegmentBounds(firstStart, firstEnd, secondEnd));
+            return (Math.Abs(d1) <= Epsilon && IsWithinSegmentBounds(secondStart, secondEnd, firstStart)) ||
+                (Math.Abs(d2) <= Epsilon && IsWithinSegmentBounds(secondStart, secondEnd, firstEnd)) ||
+                (Math.Abs(d3) <= Epsilon && IsWithinSegmentBounds(firstStart, firstEnd, secondStart)) ||
+                (Math.Abs(d4) <= Epsilon && IsWithinSegmentBounds(firstStart, firstEnd, secondEnd));
         }
 
         private static double Orientation(ScPoint origin, ScPoint target, ScPoint candidate)
@@ -839,17 +839,17 @@ namespace Alignment
                 (candidate.PreciseY - origin.PreciseY) * (target.PreciseX - origin.PreciseX);
 
         private static bool IsWithinSegmentBounds(ScPoint start, ScPoint end, ScPoint point)
-            => Math.Min(start.PreciseX, end.PreciseX) - 1e-09 <= point.PreciseX &&
-                point.PreciseX <= Math.Max(start.PreciseX, end.PreciseX) + 1e-09 &&
-                Math.Min(start.PreciseY, end.PreciseY) - 1e-09 <= point.PreciseY &&
-                point.PreciseY <= Math.Max(start.PreciseY, end.PreciseY) + 1e-09;
+            => Math.Min(start.PreciseX, end.PreciseX) - Epsilon <= point.PreciseX &&
+                point.PreciseX <= Math.Max(start.PreciseX, end.PreciseX) + Epsilon &&
+                Math.Min(start.PreciseY, end.PreciseY) - Epsilon <= point.PreciseY &&
+                point.PreciseY <= Math.Max(start.PreciseY, end.PreciseY) + Epsilon;
 
         private static double DistanceToSegment(ScPoint point, ScPoint start, ScPoint end)
         {
             double x = end.PreciseX - start.PreciseX, y = end.PreciseY - start.PreciseY;
             double lengthSquared = x * x + y * y;
             // A zero-length segment is measured as a point.
-            if (lengthSquared <= 1e-09) return ScPoint.PreciseDistance(point, start);
+            if (lengthSquared <= Epsilon) return ScPoint.PreciseDistance(point, start);
             double t = ((point.PreciseX - start.PreciseX) * x +
                 (point.PreciseY - start.PreciseY) * y) / lengthSquared;
             t = Math.Clamp(t, 0.0, 1.0);
@@ -916,7 +916,7 @@ namespace Alignment
 
         private static void AddSegment(ScPoint start, ScPoint end, ref List<(ScPoint Start, ScPoint End)> result)
         {
-            if (ScPoint.PreciseDistance(start, end) > 1e-09) result.Add((start, end));
+            if (ScPoint.PreciseDistance(start, end) > Epsilon) result.Add((start, end));
         }
 
         private sealed record LabelMatch(ScDText Label, ScPolyline ResultantLot, AdjoiningLabelRequest Request);

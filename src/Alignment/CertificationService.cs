@@ -109,7 +109,7 @@ public sealed class CertificationService
         var warnings = new List<string>();
         // Text height defaults to 1000 and spacing to 2, so lineStep = 1000*2/1000 = 2 drawing
         // units; it never drops below 0.001.
-        var textHeight = GetDouble(values, NodKeys.TextHeight, 1000.0);
+        var textHeight = GetDouble(values, NodKeys.TextHeight, CertificationLabelTextHeight);
         var lineSpacingFactor = GetDouble(values, NodKeys.LineSpacingFactor, 2.0);
         var lineStep = Math.Max(0.001, textHeight * lineSpacingFactor / 1000.0);
         var isBoundaryTitleMode = mode == PlanCertificationMode.D;

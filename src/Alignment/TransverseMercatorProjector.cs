@@ -13,14 +13,14 @@ internal sealed class TransverseMercatorProjector
 
     public GeoCoordinate ToGeographic(double easting, double northing, TransverseMercatorZone zone)
     {
-        var flattening = 1.0 / 294.9786982;
+        var flattening = 1.0 / InverseFlattening;
         // b ≈ 6356583.8, giving e ≈ 0.0822719 and n = (a−b)/(a+b) ≈ 0.0016979.
-        var polarRadiusEm = 6378206.4 * (1.0 - flattening);
-        var ecc = Math.Sqrt(1.0 - Math.Pow(polarRadiusEm / 6378206.4, 2.0));
-        var n = (6378206.4 - polarRadiusEm) / (6378206.4 + polarRadiusEm);
+        var polarRadiusEm = SemiMajorAxis * (1.0 - flattening);
+        var ecc = Math.Sqrt(1.0 - Math.Pow(polarRadiusEm / SemiMajorAxis, 2.0));
+        var n = (SemiMajorAxis - polarRadiusEm) / (SemiMajorAxis + polarRadiusEm);
         // Rectifying radius A, with series coefficients 1/4, 1/64, 1/256 and so on. It comes to
         // about 6367399.7.
-        var rectifyingRadius = 6378206.4 / (1.0 + n) * (1.0
+        var rectifyingRadius = SemiMajorAxis / (1.0 + n) * (1.0
             + 0.25 * Math.Pow(n, 2)
             + 0.015625 * Math.Pow(n, 4)
             + 0.00390625 * Math.Pow(n, 6)
