@@ -316,7 +316,7 @@ public sealed class BoundaryDetector
                 {
                     double left = orderedParameters[index];
                     double right = orderedParameters[index + 1];
-                    if (right - left <= 0.00001)
+                    if (right - left <= PointMergePrecision)
                     {
                         continue;
                     }

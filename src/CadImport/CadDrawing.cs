@@ -1570,7 +1570,7 @@ public sealed class CadDrawing
 
         // The wait is fifty times the last check's duration. For example, a 4 ms hash allows at
         // most one recheck every 200 ms. While a deferred update is open no recheck runs.
-        return Stopwatch.GetElapsedTime(lastSnapshotCheckTimestamp) >= lastSnapshotCheckDuration * 50.0;
+        return Stopwatch.GetElapsedTime(lastSnapshotCheckTimestamp) >= lastSnapshotCheckDuration * SnapshotRecheckFactor;
     }
 
     /// <summary>

@@ -821,9 +821,8 @@ public sealed class SketchpadModel
     private static void PushBounded(global::System.Collections.Generic.List<HistoryEntry> history, HistoryEntry entry)
     {
         history.Add(entry);
-        // The 30 here matches MaxHistoryEntries. The oldest entry is dropped first, so at most 30
-        // steps can be undone.
-        if (history.Count > 30)
+        // The oldest entry is dropped first, so at most MaxHistoryEntries (30) steps can be undone.
+        if (history.Count > MaxHistoryEntries)
         {
             history.RemoveAt(0);
         }
