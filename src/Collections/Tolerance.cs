@@ -14,7 +14,7 @@ public static class Tolerance
     /// <summary>
     /// The comparison is inclusive at the tolerance.
     /// </summary>
-    public static bool IsNearlyEqual(float value, float other, float tolerance = 0.01f)
+    public static bool IsNearlyEqual(float value, float other, float tolerance = Epsilon)
     {
         return MathF.Abs(value - other) <= tolerance;
     }

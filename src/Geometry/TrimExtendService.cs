@@ -388,7 +388,7 @@ public sealed class TrimExtendService
 
         // The picked span starts at the arc start, so the start angle moves to the cut and the
         // sweep shrinks to keep the old end.
-        if (lower <= 0.01f)
+        if (lower <= GeometryEpsilon)
         {
             // The old end angle is taken before anything changes, because the sweep is recomputed
             // from it.
@@ -656,7 +656,7 @@ public sealed class TrimExtendService
                     // Hits at the arc's own ends are dropped, because they would not cut anything
                     // off.
                     if (!TryArcParameterFromAngle(angle, startAngleDegrees, sweepAngleDegrees, out var parameter)
-                        || parameter <= 0.01f
+                        || parameter <= GeometryEpsilon
                         || parameter >= 0.99f)
                     {
                         continue;

@@ -613,8 +613,8 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
             // Segments match in either direction, so A to B and B to A are treated as duplicates.
             // The first occurrence in entity order is kept. This check is quadratic in the number
             // of candidates.
-            if (!deduped.Any(existing => (ArePointsClose(existing.Start, candidate.Start, 1e-6) && ArePointsClose(existing.End, candidate.End, 1e-6)) ||
-                                         (ArePointsClose(existing.Start, candidate.End, 1e-6) && ArePointsClose(existing.End, candidate.Start, 1e-6))))
+            if (!deduped.Any(existing => (ArePointsClose(existing.Start, candidate.Start, Epsilon) && ArePointsClose(existing.End, candidate.End, Epsilon)) ||
+                                         (ArePointsClose(existing.Start, candidate.End, Epsilon) && ArePointsClose(existing.End, candidate.Start, Epsilon))))
             {
                 deduped.Add(candidate);
             }

@@ -289,7 +289,7 @@ public abstract class ScText : ScEntity
     /// </summary>
     public virtual float GetLineSpacing(float styleSize)
     {
-        return Height * 1.5f * styleSize;
+        return Height * LineSpacingFactor * styleSize;
     }
 
     /// <summary>
@@ -630,7 +630,7 @@ public abstract class ScText : ScEntity
         int lineCount = Math.Max(lines.Count, 1);
         // Lines are spaced by Height, not by font metrics. Height 2 gives a 3-unit step between
         // baselines.
-        float lineHeight = Height * 1.5f;
+        float lineHeight = Height * LineSpacingFactor;
         float alignmentY = GetVerticalAlignOffset(metrics, lineHeight, lineCount);
         SKTextAlign textAlign = GetTextAlign();
 
