@@ -22,7 +22,7 @@ public sealed record ThrottlePolicy(
     /// ordinary HTTP errors.
     /// </summary>
     public static ThrottlePolicy ForSlug(string cacheSlug) =>
-        new(cacheSlug, MaxConcurrentRequests: 8, MinRequestInterval: TimeSpan.Zero, AbortWhenBlocked: false);
+        new(cacheSlug, MaxConcurrentRequests: DefaultConcurrency, MinRequestInterval: TimeSpan.Zero, AbortWhenBlocked: false);
 
     /// <summary>
     /// Policy for OpenStreetMap tile requests: polite User-Agent comes from <see cref="AppInfo.UserAgent" />;

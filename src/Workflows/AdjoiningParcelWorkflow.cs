@@ -1866,7 +1866,7 @@ public sealed class AdjoiningParcelWorkflow
                 var farPoint = startTouches ? line.End : line.Start;
                 // A zero-length end line has no direction, so the first touching edge line is
                 // taken.
-                if (directionLength <= 0.001)
+                if (directionLength <= DegenerateLengthTolerance)
                 {
                     return farPoint;
                 }
@@ -1874,7 +1874,7 @@ public sealed class AdjoiningParcelWorkflow
                 var candidateX = farPoint.PreciseX - endpoint.PreciseX;
                 var candidateY = farPoint.PreciseY - endpoint.PreciseY;
                 var candidateLength = Math.Sqrt(candidateX * candidateX + candidateY * candidateY);
-                if (candidateLength > 0.001)
+                if (candidateLength > DegenerateLengthTolerance)
                 {
                     var cosine = (directionX * candidateX + directionY * candidateY) / (directionLength * candidateLength);
                     // Only edge lines that keep going roughly forward, less than 90° from the

@@ -38,7 +38,7 @@ public sealed class SentinelHubBasemap : TileLayer
         if (mosaicEndDate.HasValue) {
             DateOnly endDate = mosaicEndDate.GetValueOrDefault();
             // The window spans the 90 days up to and including the end date.
-            DateOnly startDate = endDate.AddDays(-90);
+            DateOnly startDate = endDate.AddDays(-WindowDays);
             m_timeRange = startDate.ToString(CultureInfo.InvariantCulture) + StringTable.BBL() + endDate.ToString(CultureInfo.InvariantCulture);
         } else {
             m_timeRange = string.Empty;
