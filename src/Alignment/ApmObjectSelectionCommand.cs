@@ -47,7 +47,7 @@ internal sealed class ApmObjectSelectionCommand : ICadCommand, IObjectSelectionC
 
     public bool IsPickingObject => IsSelectingObjects;
 
-    public void Start2()
+    public void Start()
     {
         IsSelectingObjects = true;
         command.Record(StringTable.DialogSelectObjectsPrompt());
@@ -107,7 +107,7 @@ internal sealed class ApmObjectSelectionCommand : ICadCommand, IObjectSelectionC
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsSelectingObjects = false;
         IsComplete = true;

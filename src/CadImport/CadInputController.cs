@@ -764,10 +764,10 @@ public sealed class CadInputController
 
     public void ResetCommand(bool announce, bool restoreSelect)
     {
-        // The async handler is detached before Cancel2 runs, so any Completed event raised during
+        // The async handler is detached before Cancel runs, so any Completed event raised during
         // cancellation never reaches OnAsyncCommandCompleted.
         DetachAsyncCommand();
-        activeCommand?.Cancel2();
+        activeCommand?.Cancel();
         activeCommand = null;
         liveMouseHint = null;
         ClearSelectionShapeState();
@@ -796,7 +796,7 @@ public sealed class CadInputController
     private void SetTool(DialogFieldKind tool, bool announce)
     {
         DetachAsyncCommand();
-        activeCommand?.Cancel2();
+        activeCommand?.Cancel();
         activeCommand = null;
         liveMouseHint = null;
         ClearSelectionShapeState();
@@ -1248,7 +1248,7 @@ public sealed class CadInputController
                 break;
         }
 
-        // The async command is attached before Start2 so that a completion raised during start is
+        // The async command is attached before Start so that a completion raised during start is
         // seen.
         AttachAsyncCommand(activeCommand);
 
@@ -1264,7 +1264,7 @@ public sealed class CadInputController
             // the constructor's initial idle Select.
             if (announce)
             {
-                activeCommand.Start2();
+                activeCommand.Start();
                 CompleteIfFinished();
             }
             else
@@ -1976,12 +1976,12 @@ public sealed class CadInputController
             // Starts the command directly and marks it non-idle so that later text is routed to
             // it. It is not remembered as the last tool.
             DetachAsyncCommand();
-            activeCommand?.Cancel2();
+            activeCommand?.Cancel();
             activeCommand = new XDataCommand(engine, commandLine);
             AttachAsyncCommand(activeCommand);
             currentTool = DialogFieldKind.Text;
             isIdleSelectMode = false;
-            activeCommand.Start2();
+            activeCommand.Start();
             RaiseStateChanged();
             return true;
         }
@@ -1989,12 +1989,12 @@ public sealed class CadInputController
         if (IsAnyOf(upper, StringTable.GetString16735(), StringTable.GetString16736()))
         {
             DetachAsyncCommand();
-            activeCommand?.Cancel2();
+            activeCommand?.Cancel();
             activeCommand = new XDataListCommand(engine, commandLine);
             AttachAsyncCommand(activeCommand);
             currentTool = DialogFieldKind.Text;
             isIdleSelectMode = false;
-            activeCommand.Start2();
+            activeCommand.Start();
             RaiseStateChanged();
             return true;
         }
@@ -2203,12 +2203,12 @@ public sealed class CadInputController
 
     /// <summary>
     /// Replaces any running command, clears shape state and starts the new command immediately. A
-    /// command that finishes during Start2 is completed right away.
+    /// command that finishes during Start is completed right away.
     /// </summary>
     private void StartCustomCommand(ICadCommand command, DialogFieldKind toolKind, bool rememberAsLastTool)
     {
         DetachAsyncCommand();
-        activeCommand?.Cancel2();
+        activeCommand?.Cancel();
         activeCommand = command;
         AttachAsyncCommand(activeCommand);
         liveMouseHint = null;
@@ -2218,7 +2218,7 @@ public sealed class CadInputController
         // Only custom commands started with this flag become the tool that Enter repeats.
         if (rememberAsLastTool)
             currentTask = toolKind;
-        activeCommand.Start2();
+        activeCommand.Start();
         CompleteIfFinished();
         RaiseStateChanged();
     }

@@ -46,7 +46,7 @@ public sealed class PlotWindowSelectionTool : IPlotPreviewRenderer
         // throwing.
         var registration = cancellationToken.Register(() =>
         {
-            command.Cancel2();
+            command.Cancel();
             beginBusy?.Invoke();
         });
 

@@ -376,7 +376,7 @@ public sealed class SurveyReturnsPipeline
             var command = new TransmittalCommand(document, new CommandHistory(), sidecarData, _transmittalBuilder, transmittalInfo);
             // The command must be started before point input. The single point input places the
             // transmittal at corner three.
-            command.Start2();
+            command.Start();
             command.HandlePointInput(cornerPointThree);
             return StringTable.FoW() + FormatPoint(cornerPointThree) + StringTable.aRH();
         }

@@ -311,7 +311,7 @@ public class DrawingTests
         (double X, double Y)[] Vertices() => open.Vertices.Select(vertex => (vertex.PreciseX, vertex.PreciseY)).ToArray();
 
         var pedit = new GalriNor.App.CAD.Commands.PEditCommand(document.Engine, document.CommandLine);
-        pedit.Start2();
+        pedit.Start();
         pedit.HandleTextInput(StringTable.BBx());
         pedit.SelectWindow(new ScPoint(-1d, -1d), new ScPoint(30d, 11d), false);
         pedit.HandleTextInput("");
@@ -331,7 +331,7 @@ public class DrawingTests
     {
         var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
         var chamfer = new GalriNor.App.CAD.Commands.ChamferCommand(document.Engine, document.CommandLine);
-        chamfer.Start2();
+        chamfer.Start();
         foreach (string text in new[] { StringTable.TrimOption(), StringTable.NoTrimOption(), StringTable.TrimOption(), "" })
         {
             chamfer.HandleTextInput(text);

@@ -32,7 +32,7 @@ public sealed class AddSpacesToTextCommand : ICadCommand, IObjectPickCommand
     public CadToolMode InputMode => CadToolMode.Draw;
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         _context.Record(GeoEdit0027.Cad.Commands0.AddSpacesToTextCommand.PickTextPrompt());
         _context.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.NoEntityFoundPrompt());
@@ -69,7 +69,7 @@ public sealed class AddSpacesToTextCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -25,7 +25,7 @@ public sealed class AdjoiningParcelLineCommand(CadDrawing state,
     public bool IsPickingObject => _reference is null;
     public ScPoint? SnapReferencePoint => _reference;
 
-    public void Start2()
+    public void Start()
     {
         commandHost.Record(StringTable.CommandPromptSelectBoundaryForAdjoiningLine());
         commandHost.Record(StringTable.CommandTipSelectBoundary());
@@ -67,7 +67,7 @@ public sealed class AdjoiningParcelLineCommand(CadDrawing state,
     public void HandlePointMove(ScPoint world) { }
     public void Draw(SKCanvas canvas, ViewTransform mapper, bool dark) { }
     /// <summary>Marks the command as complete.</summary>
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     /// <summary>
     /// Returns the line end or polyline vertex closest to the click, or null for any other entity

@@ -54,7 +54,7 @@ public sealed class AdjoiningParcelLinesCommand : ICadCommand, IObjectPickComman
     public CadToolMode InputMode
         => state == PickingStep.PlacingLine ? CadToolMode.Draw : CadToolMode.Select;
 
-    public void Start2() => commandLinePromptState.Record(CADResources.CommandAdjoiningParcelLinesSelectLinePrompt);
+    public void Start() => commandLinePromptState.Record(CADResources.CommandAdjoiningParcelLinesSelectLinePrompt);
 
     public bool HandleTextInput(string text)
     {
@@ -93,7 +93,7 @@ public sealed class AdjoiningParcelLinesCommand : ICadCommand, IObjectPickComman
         canvas.DrawLine(view.WorldToScreen(origin), view.WorldToScreen(target), paint);
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     public bool TryReadPoint(out double dx, out double dy)
     {

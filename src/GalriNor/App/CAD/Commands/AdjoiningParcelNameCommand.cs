@@ -27,7 +27,7 @@ public sealed class AdjoiningParcelNameCommand(CadDrawing state,
     /// </summary>
     public CadToolMode InputMode => _textInsert is null ? CadToolMode.Draw : CadToolMode.Trim;
 
-    public void Start2()
+    public void Start()
     {
         commandHost.Record(StringTable.CommandPromptEnterAdjoiningParcelName());
         commandHost.Record(StringTable.CommandTipEnterAdjoiningParcelName());
@@ -70,5 +70,5 @@ public sealed class AdjoiningParcelNameCommand(CadDrawing state,
     public void HandlePointMove(ScPoint world) { }
     public void Draw(SKCanvas canvas, ViewTransform mapper, bool dark) { }
     /// <summary>Marks the command as complete.</summary>
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

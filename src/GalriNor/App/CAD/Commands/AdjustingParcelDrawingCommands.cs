@@ -40,7 +40,7 @@ public sealed class AdjParcelSegmentCommand : ICadCommand, IObjectPickCommand
     public bool IsComplete { get => _completed; private set => _completed = value; }
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         _log.Record(StringTable.PickAdjoiningSegmentPrompt());
     }
@@ -80,7 +80,7 @@ public sealed class AdjParcelSegmentCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }
@@ -113,7 +113,7 @@ public sealed class AdjParcelCornerCommand : ICadCommand, IUsesPointInputSnapCom
     public bool IsComplete { get => _completed; private set => _completed = value; }
     public CadToolMode InputMode => CadToolMode.Point2;
 
-    public void Start2()
+    public void Start()
     {
         _log.Record(StringTable.PickAdjoiningCornerPrompt());
     }
@@ -147,7 +147,7 @@ public sealed class AdjParcelCornerCommand : ICadCommand, IUsesPointInputSnapCom
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }
@@ -173,7 +173,7 @@ public sealed class AdjParcelGetTextCommand : ICadCommand, IObjectPickCommand
     public CadToolMode InputMode => CadToolMode.Point2;
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         _log.Record(StringTable.PickTextPrompt());
     }
@@ -208,7 +208,7 @@ public sealed class AdjParcelGetTextCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         // Cancelling reports null, so the caller can tell an abort apart from a picked text.
@@ -245,7 +245,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
     public string Name => StringTable.AdjoiningParcelInfoCommandName();
     public DialogFieldKind Tool => DialogFieldKind.Parcel2;
     public bool IsComplete { get; private set; }
-    /// <summary>True while the command collects objects. Set by <see cref="Start2"/>.</summary>
+    /// <summary>True while the command collects objects. Set by <see cref="Start"/>.</summary>
     public bool IsSelectingObjects { get; private set; }
     public bool IsPickingObject => IsSelectingObjects;
     public IReadOnlyList<ScPolyline> SelectedPolylines => _picked;
@@ -257,7 +257,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
         return IsRectangular(polyline);
     }
 
-    public void Start2()
+    public void Start()
     {
         IsSelectingObjects = true;
         _log.Record(StringTable.SelectAdjoiningLinesPrompt());
@@ -401,7 +401,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsSelectingObjects = false;
         Complete(AdjoiningParcelInfoSelectionResult.Cancel());
@@ -593,7 +593,7 @@ public sealed class AdjoiningParcelInfoCommand : ICadCommand, IObjectPickCommand
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         _log.Record(StringTable.PickAdjoiningPolylinePrompt());
     }
@@ -649,7 +649,7 @@ public sealed class AdjoiningParcelInfoCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -44,7 +44,7 @@ public sealed class AlignTextToSegmentCommand : ICadCommand, IObjectPickCommand
     public CadToolMode InputMode => CadToolMode.Select;
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         // With no text type or no segment type enabled no pick can ever succeed, so the command
         // ends at once.
@@ -94,7 +94,7 @@ public sealed class AlignTextToSegmentCommand : ICadCommand, IObjectPickCommand
     /// <summary>
     /// Clears the selection, which held the picked text as feedback.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         _session.Selection.DeselectAll(_session.Entities);
         IsComplete = true;

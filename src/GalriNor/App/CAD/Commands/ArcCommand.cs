@@ -28,7 +28,7 @@ public sealed class ArcCommand : ICadCommand
     public DialogFieldKind Tool => DialogFieldKind.Draw;
     public bool IsComplete => _isComplete;
 
-    public void Start2()
+    public void Start()
     {
         _context.Record(StringTable.GetArcFirstPointPrompt());
         _context.Record(StringTable.GetArcFirstPointStatus());
@@ -89,7 +89,7 @@ public sealed class ArcCommand : ICadCommand
     {
     }
 
-    public void Cancel2() => _isComplete = true;
+    public void Cancel() => _isComplete = true;
 
     private static float GetAngle(ScPoint a, ScPoint b) =>
         MathF.Atan2(b.Y - a.Y, b.X - a.X) * 180f / MathF.PI;

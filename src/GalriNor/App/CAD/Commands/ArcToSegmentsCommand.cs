@@ -30,7 +30,7 @@ public sealed class ArcToSegmentsCommand : ICadCommand, IObjectPickCommand
     public bool IsPickingObject => !IsComplete;
     public CadToolMode InputMode => CadToolMode.Draw;
 
-    public void Start2() { _session.Record(StringTable.ejT()); _session.Record(StringTable.ejt()); }
+    public void Start() { _session.Record(StringTable.ejT()); _session.Record(StringTable.ejt()); }
 
     public bool HandleTextInput(string value) {
         // Only an empty or whitespace entry is handled here, and it ends the command; any other
@@ -81,7 +81,7 @@ public sealed class ArcToSegmentsCommand : ICadCommand, IObjectPickCommand
 
     public void HandlePointMove(ScPoint point) { }
     public void Draw(SKCanvas canvas, ViewTransform transform, bool dark) { }
-    public void Cancel2() { IsComplete = true; }
+    public void Cancel() { IsComplete = true; }
 
     private static IReadOnlyList<ScPoint> GetVertexPoints(ScArc arc, ArcToSegmentsOptions options)
     {

@@ -45,7 +45,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
         ? CadToolMode.Select
         : CadToolMode.Move;
 
-    public void Start2()
+    public void Start()
     {
         _commandLine.Record(StringTable.ArraySelectionHint());
         // Entities already selected in the drawing are taken over. If any exist, the command skips
@@ -227,7 +227,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

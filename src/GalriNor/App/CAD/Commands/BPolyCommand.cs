@@ -44,7 +44,7 @@ namespace GalriNor.App.CAD.Commands
             private set => _complete = value;
         }
 
-        public void Start2()
+        public void Start()
         {
             _prompt.Record(StringTable.BPolyCommand_ClickPrompt());
             _prompt.Record(StringTable.BPolyCommand_ClickPromptShort());
@@ -122,7 +122,7 @@ namespace GalriNor.App.CAD.Commands
         /// Cancelling marks the command complete and clears _busy, so a later click could start a
         /// new detection.
         /// </summary>
-        public void Cancel2()
+        public void Cancel()
         {
             _cts?.Cancel();
             _cts?.Dispose();
@@ -167,10 +167,10 @@ namespace GalriNor.App.CAD.Commands
         private void CompleteOnUiThread(BoundaryDetectionResult result, CancellationToken ct)
         {
             // A cancel that arrives after detection finished but before this UI callback runs must
-            // not add a polyline; Cancel2 has already disposed the token source.
+            // not add a polyline; Cancel has already disposed the token source.
             if (ct.IsCancellationRequested) return;
 
-            // On the normal path the token source is disposed here, because Cancel2 will not be
+            // On the normal path the token source is disposed here, because Cancel will not be
             // called for it.
             _cts?.Dispose();
             _cts = null;

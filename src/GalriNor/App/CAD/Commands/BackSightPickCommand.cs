@@ -33,7 +33,7 @@ public sealed class BackSightPickCommand : ICadCommand, IUsesPointInputSnapComma
     public DialogFieldKind Tool => DialogFieldKind.Choice;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
 
-    public void Start2() {
+    public void Start() {
         _session.Record(StringTable.ejw());
         _session.Record(StringTable.ejX());
     }
@@ -43,7 +43,7 @@ public sealed class BackSightPickCommand : ICadCommand, IUsesPointInputSnapComma
         // coordinates.
         if (!string.IsNullOrWhiteSpace(value)) { return false; }
 
-        Cancel2();
+        Cancel();
         return true;
     }
 
@@ -69,7 +69,7 @@ public sealed class BackSightPickCommand : ICadCommand, IUsesPointInputSnapComma
         canvas.DrawCircle(transform.WorldToScreen(point), _markerRadius * transform.ZoomScale, paint);
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _session.Record(StringTable.ejY());
         // The cancel callback is optional and runs before the command is marked complete.

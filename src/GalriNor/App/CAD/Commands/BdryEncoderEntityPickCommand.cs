@@ -34,7 +34,7 @@ public sealed class BdryEncoderEntityPickCommand : ICadCommand, IObjectPickComma
     private bool _isComplete;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsPickingObject => !IsComplete;
-    public void Start2() { _session.Record(StringTable.cvx() + Name); _session.Record(Prompt); }
+    public void Start() { _session.Record(StringTable.cvx() + Name); _session.Record(Prompt); }
     public bool HandleTextInput(string value) => false;
     public void HandlePointInput(ScPoint point) 
     {
@@ -47,11 +47,11 @@ public sealed class BdryEncoderEntityPickCommand : ICadCommand, IObjectPickComma
     }
     public void HandlePointMove(ScPoint point) { }
     public void Draw(SKCanvas canvas, ViewTransform transform, bool dark) { }
-    public void Cancel2() => Complete(null);
+    public void Cancel() => Complete(null);
 
     private void Complete(ScEntity? entity)
     {
-        // This guard keeps the callback from firing twice, for example when Cancel2 follows a
+        // This guard keeps the callback from firing twice, for example when Cancel follows a
         // successful pick.
         if (_completedInvoked) { return; }
         _completedInvoked = true;

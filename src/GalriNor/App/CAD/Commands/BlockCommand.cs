@@ -31,7 +31,7 @@ public sealed class BlockCommand : ICadCommand, IObjectSelectionCommand, IObject
     public bool IsSelectingObjects { get => _isSelectingObjects; private set => _isSelectingObjects = value; }
     public bool IsPickingObject => IsSelectingObjects;
 
-    public void Start2()
+    public void Start()
     {
         _session.Record(StringTable.ejZ());
         _selectedEntities.Clear();
@@ -81,7 +81,7 @@ public sealed class BlockCommand : ICadCommand, IObjectSelectionCommand, IObject
         if (_awaitingBasePoint) {
             _basePoint = point;
             _awaitingBasePoint = false;
-            // If the selection from Start2 is non-empty, entity picking is skipped and the command
+            // If the selection from Start is non-empty, entity picking is skipped and the command
             // moves directly to the mode prompt.
             if (_selectedEntities.Count > 0) {
                 _session.Record($"{_selectedEntities.Count}{StringTable.dAl()}");
@@ -117,7 +117,7 @@ public sealed class BlockCommand : ICadCommand, IObjectSelectionCommand, IObject
 
     public void HandlePointMove(ScPoint point) { }
     public void Draw(SKCanvas canvas, ViewTransform transform, bool dark) { }
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void ConfirmSelection()
     {

@@ -69,7 +69,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
 
     public bool IsPickingObject => IsSelectingObjects;
 
-    public void Start2()
+    public void Start()
     {
         command.Record(StringTable.BlockDefinitionStartPrompt());
         selectedEntities.Clear();
@@ -191,7 +191,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

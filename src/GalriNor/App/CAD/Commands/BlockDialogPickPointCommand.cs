@@ -33,7 +33,7 @@ public sealed class BlockDialogPickPointCommand : ICadCommand
         private set => complete = value;
     }
 
-    public void Start2()
+    public void Start()
     {
         command.Record(StringTable.BlockpointPrompt());
     }
@@ -59,7 +59,7 @@ public sealed class BlockDialogPickPointCommand : ICadCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }
@@ -106,7 +106,7 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
 
     public bool IsPickingObject => IsSelectingObjects;
 
-    public void Start2()
+    public void Start()
     {
         IsSelectingObjects = true;
         command.Record(StringTable.DialogSelectObjectsPrompt());
@@ -191,7 +191,7 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -38,7 +38,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
     /// </summary>
     public bool IsPickingObject => !IsComplete && !_isSelectingVertices;
 
-    public void Start2()
+    public void Start()
     {
         _output.Record(StringTable.eOO());
         // Only this mode combination batch-labels; an existing selection that yields no labels
@@ -106,7 +106,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
     }
     public void HandlePointMove(S.ScPoint point) { }
     public void Draw(SKCanvas canvas, ViewTransform viewport, bool darkTheme) { }
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private bool LabelSelectedPolylines(IReadOnlyList<S.ScEntity> selectedEntities)
     {

@@ -69,7 +69,7 @@ public sealed class BoundaryEncoderCommand : ICadCommand, ISnapPointProvider, IU
     /// <summary>
     /// Writes the initial prompt.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _output.Record(StringTable.CommandPrefix() + Name);
         _output.Record(StringTable.BoundaryEncoderStartPointPrompt());
@@ -161,7 +161,7 @@ public sealed class BoundaryEncoderCommand : ICadCommand, ISnapPointProvider, IU
     /// <summary>
     /// Completes the command when Escape is pressed.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -85,7 +85,7 @@ public sealed class BoundaryPolylineCommand : ICadCommand
     /// <summary>
     /// Writes the command prompt.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _output.Record(StringTable.CommandPrefix() + Name);
         // Multi mode runs once over every entity as soon as the command starts, with a tolerance
@@ -160,7 +160,7 @@ public sealed class BoundaryPolylineCommand : ICadCommand
     /// <summary>
     /// Completes the command when Escape is pressed.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -37,7 +37,7 @@ namespace GalriNor.App.CAD.Commands
         /// </summary>
         public bool IsPickingObject => !IsComplete;
 
-        public void Start2()
+        public void Start()
         {
             _prompt.Record(StringTable.BreakAtIntersectionsCommand_BreakObjectPrompt());
             _prompt.Record(StringTable.BreakAtIntersectionsCommand_ReturnToCancelPrompt());
@@ -86,6 +86,6 @@ namespace GalriNor.App.CAD.Commands
         // 나머지는 호버·미리보기가 필요 없으므로 비움
         public void HandlePointMove(ScPoint worldPoint) { }
         public void Draw(SKCanvas canvas, ViewTransform transform, bool isDarkMode) { }
-        public void Cancel2() => IsComplete = true;
+        public void Cancel() => IsComplete = true;
     }
 }

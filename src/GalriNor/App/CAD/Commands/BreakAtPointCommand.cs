@@ -30,7 +30,7 @@ public sealed class BreakAtPointCommand : ICadCommand, IObjectPickCommand
     public bool IsPickingObject => sourceEntity == null;
     public CadToolMode InputMode => sourceEntity == null ? CadToolMode.Select : CadToolMode.Draw;
 
-    public void Start2()
+    public void Start()
     {
         _cs.Record(CADResources.CommandBreakAtPointSelectEntityPrompt);
         _cs.Record(CADResources.CommandReGetPoint);
@@ -76,7 +76,7 @@ public sealed class BreakAtPointCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -57,9 +57,9 @@ public sealed class BreakCommand : ICadCommand, IObjectPickCommand
         : CadToolMode.Draw;
 
     /// <summary>
-    /// 執行 Start2 動作。
+    /// 執行 Start 動作。
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _cs.Record(CADResources.CommandBreakSelectEntityPrompt);
         _cs.Record(CADResources.CommandReGetPoint);
@@ -150,9 +150,9 @@ public sealed class BreakCommand : ICadCommand, IObjectPickCommand
     }
 
     /// <summary>
-    /// 執行 Cancel2 動作。
+    /// 執行 Cancel 動作。
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -87,7 +87,7 @@ public sealed class BurstCommand : ICadCommand, IObjectSelectionCommand, IObject
 	/// <summary>
 	/// 폭파 명령을 시작한다.
 	/// </summary>
-	public void Start2()
+	public void Start()
 	{
 		output.Record(StringTable.BurstInputPrompt());
 		selectedEntities.Clear();
@@ -211,7 +211,7 @@ public sealed class BurstCommand : ICadCommand, IObjectSelectionCommand, IObject
 	/// <summary>
 	/// 명령을 닫는다.
 	/// </summary>
-	public void Cancel2()
+	public void Cancel()
 	{
 		IsComplete = true;
 	}

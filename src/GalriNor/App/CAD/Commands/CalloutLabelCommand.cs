@@ -76,7 +76,7 @@ public sealed class CalloutLabelCommand : ICadCommand, IObjectPickCommand, ISnap
     /// The select prompt is recorded before the layer check, so it shows even when the command ends
     /// at once.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _prompt.Record(StringTable.Command_Callout_SelectBoundary());
 
@@ -163,7 +163,7 @@ public sealed class CalloutLabelCommand : ICadCommand, IObjectPickCommand, ISnap
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

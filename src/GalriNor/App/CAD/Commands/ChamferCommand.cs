@@ -63,7 +63,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => inputState == ChamferStep.Picking;
 
-    public void Start2()
+    public void Start()
     {
         _status.Record(StringTable.ChamferStarted());
         _status.Record($"{StringTable.ChamferSettingsPrefix()}{distanceOne.ToString()}{StringTable.ChamferSettingsDistanceTwo()}{distanceTwo.ToString()}{StringTable.ChamferSettingsTrim()}{(trimMode ? StringTable.TrimLabel() : StringTable.NoTrimLabel())}");
@@ -242,7 +242,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     /// <summary>
     /// Handles text for whichever sub-prompt is pending; returns false only while picking, so the

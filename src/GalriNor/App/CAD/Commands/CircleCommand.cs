@@ -49,7 +49,7 @@ namespace GalriNor.App.CAD.Commands
         /// </summary>
         public ScPoint? SnapReferencePoint => _firstPoint;
 
-        public void Start2()
+        public void Start()
         {
             _prompt.Record(StringTable.CircleCommand_RadiusPrompt());
             _prompt.Record(StringTable.CircleCommand_DiameterPrompt());
@@ -243,7 +243,7 @@ namespace GalriNor.App.CAD.Commands
                 paint);
         }
 
-        public void Cancel2()
+        public void Cancel()
         {
             _firstPoint = null;
             _cursorPos = null;

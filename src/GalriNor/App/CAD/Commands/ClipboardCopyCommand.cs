@@ -40,7 +40,7 @@ namespace GalriNor.App.CAD.Commands
             private set => _complete = value;
         }
 
-        public void Start2()
+        public void Start()
         {
             _prompt.Record(StringTable.ClipboardCopyCommand_Start());
 
@@ -62,7 +62,7 @@ namespace GalriNor.App.CAD.Commands
             _prompt.Record(count == 0
                 ? StringTable.ClipboardCopyCommand_MissingAttributes()
                 : StringTable.ClipboardCopyCommand_Done() + count + StringTable.ClipboardCopyCommand_DoneSuffix());
-            // The command completes right away in Start2; it never waits for input.
+            // The command completes right away in Start; it never waits for input.
             IsComplete = true;
         }
 
@@ -71,6 +71,6 @@ namespace GalriNor.App.CAD.Commands
         public void HandlePointInput(ScPoint worldPoint) { }
         public void HandlePointMove(ScPoint worldPoint) { }
         public void Draw(SKCanvas canvas, ViewTransform transform, bool isDarkMode) { }
-        public void Cancel2() => IsComplete = true;
+        public void Cancel() => IsComplete = true;
     }
 }

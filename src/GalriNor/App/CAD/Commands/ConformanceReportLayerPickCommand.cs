@@ -60,7 +60,7 @@ namespace GalriNor.App.CAD.Commands
 
         public CadToolMode InputMode => CadToolMode.Select;
 
-        public void Start2()
+        public void Start()
         {
             _prompt.Record(_panelTitle);
         }
@@ -92,7 +92,7 @@ namespace GalriNor.App.CAD.Commands
         public void HandlePointMove(ScPoint worldPoint) { }
         public void Draw(SKCanvas canvas, ViewTransform transform, bool isDarkMode) { }
 
-        public void Cancel2()
+        public void Cancel()
         {
             Complete(null);
         }

@@ -48,7 +48,7 @@ namespace GalriNor.App.CAD.Commands
         public CadToolMode InputMode => CadToolMode.Point2;
         public bool AllowObjectSnap => true;
 
-        public void Start2()
+        public void Start()
         {
             _prompt.Record(StringTable.ConformityCertificationCommand_PlacePrompt());
         }
@@ -95,7 +95,7 @@ namespace GalriNor.App.CAD.Commands
 
         public void HandlePointMove(ScPoint worldPoint) { }
         public void Draw(SKCanvas canvas, ViewTransform transform, bool isDarkMode) { }
-        public void Cancel2()
+        public void Cancel()
         {
             _prompt.Record(StringTable.ConformityCertificationCommand_Aborted());
             IsComplete = true;

@@ -68,7 +68,7 @@ public sealed class ConformityNamesCommand : ICadCommand,
 
     public CadToolMode InputMode => CadToolMode.Draw;
 
-    public void Start2()
+    public void Start()
     {
         _options.Record(StringTable.CommandOptionsConformity());
         _options.Record(StringTable.SpecifyTextInsertionPoint());
@@ -112,7 +112,7 @@ public sealed class ConformityNamesCommand : ICadCommand,
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -51,7 +51,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
 
     private readonly List<ScEntity> _copyBaseEntities = new();
 
-    public void Start2()
+    public void Start()
     {
         _options.Record(StringTable.CommandOptionsCopyBase());
 
@@ -162,7 +162,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

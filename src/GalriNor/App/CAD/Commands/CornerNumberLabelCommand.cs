@@ -34,7 +34,7 @@ public sealed class CornerNumberLabelCommand : EntityBatchCommand
 
     protected override string SelectionPrompt => StringTable.Command_CornerNo_Select();
 
-    public override void Start2()
+    public override void Start()
     {
         history.Record(StringTable.Command_Prefix() + Name);
         // Shows the scale read from the sidecar data before any labels are made.

@@ -92,7 +92,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
     /// <summary>
     /// 启动命令并输出首个提示。
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _prompt.Record("Chamfer: by layer(LA/LF):");
 
@@ -242,7 +242,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
     /// <summary>
     /// 取消命令并清空选择集。
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         _selectedEntities.Clear();

@@ -51,7 +51,7 @@ public sealed class Create3DPolylineFromPointsCommand : TinCommandBase, IObjectP
     /// </summary>
     public ScPoint? SnapReferencePoint => _pickedPoints.Count > 0 ? _pickedPoints[^1] : null;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(StringTable.enLLine3DCommand1);
         CommandLine.Record(StringTable.enLLine3DCommand2);

@@ -42,7 +42,7 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
     /// Window mode takes every visible unlocked entity at once and finishes immediately, without
     /// waiting for picks.
     /// </summary>
-    public void Start2() {
+    public void Start() {
         _actions.Record("Block command ready");
         _pendingSelection.Clear();
         if (_fixedMode == BlockSelectionMode.Window) {
@@ -124,7 +124,7 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
     public void Draw(SKCanvas canvas, ViewTransform viewport, bool showCursor) {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     /// <summary>
     /// The command always completes here, whether the block was built, nothing qualified, or

@@ -47,7 +47,7 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
         Action<CreateBreaklineResult>? completed = null)
         : base(engine, commandLine, "CREATE BREAKLINE (PLIN)", DialogFieldKind.Mirror)
     {
-        // Options are normalized here and again at Start2, so any options set after construction
+        // Options are normalized here and again at Start, so any options set after construction
         // are normalized too.
         _options = options.Normalized();
         _completed = completed;
@@ -66,7 +66,7 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
             ? _vertices[^1]
             : null;
 
-    public override void Start2()
+    public override void Start()
     {
         _options = _options.Normalized();
         // Reference points are cached once when the command starts. Entities added or hidden after
@@ -174,12 +174,12 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
         return Math.Abs(dx) > 1e-4 || Math.Abs(dy) > 1e-4;
     }
 
-    public override void Cancel2()
+    public override void Cancel()
     {
         _vertices.Clear();
         _rubberBand = null;
         CommandLine.Record("Breakline cancelled.");
-        base.Cancel2();
+        base.Cancel();
     }
 
     private void Finish(bool closed)

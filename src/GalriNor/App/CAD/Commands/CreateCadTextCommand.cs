@@ -44,7 +44,7 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
     public bool IsPickingObject => _step == TextStep.PickExisting && !IsComplete;
     public CadToolMode InputMode => _step == TextStep.PlaceNew ? CadToolMode.Point2 : CadToolMode.Select;
 
-    public void Start2() {
+    public void Start() {
         _actions.Record("AdjoiningParcelNo command ready");
         _actions.Record("Pick the outer end node where the parcel number should be placed");
     }
@@ -79,7 +79,7 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
     public void Draw(SkiaSharp.SKCanvas canvas, ViewTransform viewport, bool showCursor) {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void TryPickNod(ScPoint point) {
         // Only text entities count as a node; any other hit is treated as a miss and the pick is

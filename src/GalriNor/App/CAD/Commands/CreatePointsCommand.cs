@@ -63,7 +63,7 @@ public sealed class CreatePointsCommand : TinCommandBase, IObjectPickCommand, IU
     public bool AllowObjectSnap => true;
 
     /// <inheritdoc />
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(CommandMessages.CreatePointsPrompt);
 
@@ -202,7 +202,7 @@ public sealed class CreatePointsCommand : TinCommandBase, IObjectPickCommand, IU
             double z;
             if (_options.UseTinElevationForPolyline)
             {
-                // The surface is looked up lazily, in case the surface lookup in Start2 was
+                // The surface is looked up lazily, in case the surface lookup in Start was
                 // skipped. Each vertex is re-checked, so a missing surface skips every vertex
                 // rather than aborting.
                 _surface ??= _surfaceService.FindTinSurface(Engine, _options.TinName);

@@ -32,7 +32,7 @@ public sealed class CreateRedParcelsCommand : ICadCommand {
     }
     public CadToolMode InputMode => CadToolMode.Rotate;
 
-    public void Start2() {
+    public void Start() {
         _actions.Record("CreateAdjoiningParcelCommand Drawing Table selected");
         PromptScale();
     }
@@ -73,7 +73,7 @@ public sealed class CreateRedParcelsCommand : ICadCommand {
     public void Draw(SkiaSharp.SKCanvas canvas, ViewTransform viewport, bool showCursor) {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void PromptScale() {
         _actions.Record("Drawing Table");

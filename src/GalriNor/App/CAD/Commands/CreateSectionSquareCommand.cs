@@ -37,7 +37,7 @@ public sealed class CreateSectionSquareCommand : ICadCommand, IUsesPointInputSna
     public bool UsesPointInputSnap => true;
     public bool AllowObjectSnap => true;
 
-    public void Start2() {
+    public void Start() {
         PromptForInput();
     }
 
@@ -88,7 +88,7 @@ public sealed class CreateSectionSquareCommand : ICadCommand, IUsesPointInputSna
     public void Draw(SkiaSharp.SKCanvas canvas, ViewTransform viewport, bool showCursor) {
     }
 
-    public void Cancel2() {
+    public void Cancel() {
         _actions.Record("Canceled create section square. No objects were created.");
         IsComplete = true;
     }

@@ -45,7 +45,7 @@ public sealed class CreateSetoutPointsCommand : ICadCommand, IUsesPointInputSnap
     private int nextNumber;
     private double coordMmSpread;
     /// <summary>
-    /// Resolved once in Start2 from the drawing extent, so every marker in one run has the same
+    /// Resolved once in Start from the drawing extent, so every marker in one run has the same
     /// size.
     /// </summary>
     private SetoutLayout rowDims;
@@ -86,7 +86,7 @@ public sealed class CreateSetoutPointsCommand : ICadCommand, IUsesPointInputSnap
         _ => CadToolMode.Draw
     };
 
-    public void Start2()
+    public void Start()
     {
         commandLine.Record(MainWindow.LogPromptSetoutPointsName);
         setoutService.AddLayers(workspace, sidecarData);
@@ -130,7 +130,7 @@ public sealed class CreateSetoutPointsCommand : ICadCommand, IUsesPointInputSnap
                 // A blank start number cancels the whole command instead of re-prompting.
                 if (string.IsNullOrWhiteSpace(trimmed))
                 {
-                    Cancel2();
+                    Cancel();
                     return true;
                 }
                 commandLine.Record(MainWindow.LogInvalidSetoutStartNumber);
@@ -231,7 +231,7 @@ public sealed class CreateSetoutPointsCommand : ICadCommand, IUsesPointInputSnap
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         commandLine.Record(MainWindow.LogSetoutPointsCancelled);

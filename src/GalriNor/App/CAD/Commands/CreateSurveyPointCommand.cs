@@ -30,7 +30,7 @@ public sealed class CreateSurveyPointCommand : ICadCommand
     public bool IsComplete { get => isComplete; private set => isComplete = value; }
     public CadToolMode InputMode => CadToolMode.Draw;
 
-    public void Start2()
+    public void Start()
     {
         commandLine.Record(MainWindow.LogPromptCreateSurveyPoint);
         commandLine.Record(StringTable.eLK() + options.PointNumber + StringTable.eLk());
@@ -66,7 +66,7 @@ public sealed class CreateSurveyPointCommand : ICadCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -59,7 +59,7 @@ public sealed class CreateTdTableCommand : ICadCommand, IUsesPointInputSnapComma
     public bool AllowObjectSnap => true;
     public CadToolMode InputMode => CadToolMode.Draw;
 
-    public void Start2()
+    public void Start()
     {
         commandLine.Record(MainWindow.LogPromptCreateTdTable);
         PromptForTableLocation();
@@ -143,7 +143,7 @@ public sealed class CreateTdTableCommand : ICadCommand, IUsesPointInputSnapComma
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         commandLine.Record(MainWindow.LogTdTableCancelled);
         IsComplete = true;

@@ -12,7 +12,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class CutCommand : ICadCommand
 {
     /// <summary>
-    /// Completes in Start2 and takes no further input.
+    /// Completes in Start and takes no further input.
     /// </summary>
     private readonly CadDrawing workspace;
     private readonly ClipboardService clipboardHost;
@@ -33,7 +33,7 @@ public sealed class CutCommand : ICadCommand
     public DialogFieldKind Tool => DialogFieldKind.Text;
     public bool IsComplete { get => isComplete; private set => isComplete = value; }
 
-    public void Start2()
+    public void Start()
     {
         commandLine.Record(MainWindow.LogPromptCut);
         // Ineligible entities are filtered out before capture and are neither copied nor deleted.
@@ -59,5 +59,5 @@ public sealed class CutCommand : ICadCommand
     public void HandlePointInput(ScPoint worldPoint) { }
     public void HandlePointMove(ScPoint worldPoint) { }
     public void Draw(SKCanvas canvas, ViewTransform view, bool drawPoints) { }
-    public void Cancel2() => isComplete = true;
+    public void Cancel() => isComplete = true;
 }

@@ -40,7 +40,7 @@ public sealed class DaylightingReferencePolylinePickCommand : ICadCommand, IObje
     public Task<ScPolyline?> SelectionTask => completion.Task;
     public CadToolMode InputMode => CadToolMode.Select;
 
-    public void Start2()
+    public void Start()
     {
         commandLine.Record(MainWindow.LogPromptDaylightingReferencePolyline);
     }
@@ -89,7 +89,7 @@ public sealed class DaylightingReferencePolylinePickCommand : ICadCommand, IObje
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         CompleteCancelled(MainWindow.LogDaylightingReferencePolylineCancelled);
     }

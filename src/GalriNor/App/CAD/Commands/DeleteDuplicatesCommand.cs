@@ -12,7 +12,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class DeleteDuplicatesCommand : ICadCommand
 {
     /// <summary>
-    /// Runs entirely in Start2; no user input is used.
+    /// Runs entirely in Start; no user input is used.
     /// </summary>
     private readonly CadDrawing workspace;
     private readonly CommandHistory commandLine;
@@ -30,7 +30,7 @@ public sealed class DeleteDuplicatesCommand : ICadCommand
     public DialogFieldKind Tool => DialogFieldKind.Unknown;
     public bool IsComplete { get => isComplete; private set => isComplete = value; }
 
-    public void Start2()
+    public void Start()
     {
         commandLine.Record(MainWindow.LogDeleteDuplicatesStarted);
         var result = new DuplicateRemover().RemoveDuplicates(workspace);
@@ -45,5 +45,5 @@ public sealed class DeleteDuplicatesCommand : ICadCommand
     public void HandlePointInput(ScPoint worldPoint) { }
     public void HandlePointMove(ScPoint worldPoint) { }
     public void Draw(SKCanvas canvas, ViewTransform view, bool drawPoints) { }
-    public void Cancel2() => isComplete = true;
+    public void Cancel() => isComplete = true;
 }

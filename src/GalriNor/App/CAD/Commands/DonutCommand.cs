@@ -43,7 +43,7 @@ public sealed class DonutCommand : ICadCommand
     /// </summary>
     public CadToolMode InputMode => _innerDiameter.HasValue && _outerDiameter.HasValue ? CadToolMode.Select : CadToolMode.Move;
 
-    public void Start2()
+    public void Start()
     {
         _commandHost.Record(StringTable.elS());
         _commandHost.Record($"{StringTable.els()}{_defaultInnerDiameter.ToString()}{StringTable.edo()}");
@@ -135,5 +135,5 @@ public sealed class DonutCommand : ICadCommand
     {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

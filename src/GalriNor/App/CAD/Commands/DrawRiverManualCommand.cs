@@ -63,7 +63,7 @@ public sealed class DrawRiverManualCommand : ICadCommand, IUsesPointInputSnapCom
     /// </summary>
     public ScPoint? SnapReferencePoint => _mode == RiverDrawMode.AwaitingConfirm || _points.Count == 0 ? null : _points[^1];
 
-    public void Start2() => _commandHost.Record(StringTable.elw());
+    public void Start() => _commandHost.Record(StringTable.elw());
 
     public bool HandleTextInput(string input)
     {
@@ -164,7 +164,7 @@ public sealed class DrawRiverManualCommand : ICadCommand, IUsesPointInputSnapCom
         }
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _points.Clear();
         _preview = null;

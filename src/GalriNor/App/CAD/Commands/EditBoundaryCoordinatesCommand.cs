@@ -44,7 +44,7 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
     public bool AcceptsRawTextInput => _selectedBoundary != null;
     public CadToolMode InputMode => _selectedBoundary != null ? CadToolMode.Trim : CadToolMode.Select;
 
-    public void Start2()
+    public void Start()
     {
         _workspace.Record(StringTable.EditBoundaryCoordinatesSelect());
         _workspace.Record(StringTable.EditBoundaryCoordinatesHint());
@@ -131,5 +131,5 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
     {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

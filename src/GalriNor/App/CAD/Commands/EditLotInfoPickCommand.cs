@@ -41,7 +41,7 @@ public sealed class EditLotInfoPickCommand : ICadCommand, IObjectPickCommand
     /// </summary>
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2() => _commandHost.Record(StringTable.elZ());
+    public void Start() => _commandHost.Record(StringTable.elZ());
 
     public bool HandleTextInput(string input) => false;
 
@@ -82,11 +82,11 @@ public sealed class EditLotInfoPickCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2() => Complete(null);
+    public void Cancel() => Complete(null);
 
     /// <summary>
     /// IsComplete is set first, and _isCompleting makes sure the callback runs at most once, even
-    /// if Cancel2 follows a successful pick.
+    /// if Cancel follows a successful pick.
     /// </summary>
     private void Complete(PolylineLotRecord? result)
     {

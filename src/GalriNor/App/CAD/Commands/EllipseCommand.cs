@@ -41,7 +41,7 @@ public sealed class EllipseCommand : ICadCommand, ISnapPointProvider
     /// </summary>
     public ScPoint? SnapReferencePoint => majorEnd ?? majorStart;
 
-    public void Start2()
+    public void Start()
     {
         prompt.Record(StringTable.PromptEllipseAxis1());
         prompt.Record(StringTable.PromptEllipseOptions());
@@ -115,7 +115,7 @@ public sealed class EllipseCommand : ICadCommand, ISnapPointProvider
             ellipse!.Draw(canvas, viewport.WorldToScreen, viewport.ZoomScale, isDarkTheme);
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void TryCreate(float minorRadius)
     {

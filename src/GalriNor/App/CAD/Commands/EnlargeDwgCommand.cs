@@ -79,7 +79,7 @@ public sealed class EnlargeDwgCommand : ICadCommand, IObjectPickCommand, IUsesPo
             _ => CadToolMode.Draw,
         };
 
-    public void Start2()
+    public void Start()
     {
         _message.Record(StringTable.EnlargeDwgIntro);
         PromptForCurrentStep();
@@ -274,7 +274,7 @@ public sealed class EnlargeDwgCommand : ICadCommand, IObjectPickCommand, IUsesPo
         }
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _snapReferencePoint = null;
         IsComplete = true;

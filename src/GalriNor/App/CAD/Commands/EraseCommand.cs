@@ -31,7 +31,7 @@ public sealed class EraseCommand : ICadCommand, IObjectSelectionCommand, IObject
     public bool IsSelectingObjects { get => _isSelectingObjects; private set => _isSelectingObjects = value; }
     public bool IsPickingObject => IsSelectingObjects;
 
-    public void Start2()
+    public void Start()
     {
         _message.Record(StringTable.SelectObjectsToErase);
 
@@ -126,7 +126,7 @@ public sealed class EraseCommand : ICadCommand, IObjectSelectionCommand, IObject
         _message.Record(StringTable.SelectObjectsOrPressEnterToEraseSelectedEntities);
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

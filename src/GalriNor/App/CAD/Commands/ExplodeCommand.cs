@@ -67,7 +67,7 @@ public sealed class ExplodeCommand : ICadCommand, IObjectPickCommand
 	/// <summary>
 	/// 폭파 명령을 시작한다.
 	/// </summary>
-	public void Start2()
+	public void Start()
 	{
 		output.Record(StringTable.ExplodeInputPrompt());
 		output.Record(StringTable.ExplodeCommandHint());
@@ -158,7 +158,7 @@ public sealed class ExplodeCommand : ICadCommand, IObjectPickCommand
 	/// <summary>
 	/// 명령을 닫는다.
 	/// </summary>
-	public void Cancel2()
+	public void Cancel()
 	{
 		IsComplete = true;
 	}

@@ -28,7 +28,7 @@ public sealed class ExplodeTravSideShotCommand : ICadCommand, IObjectPickCommand
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsPickingObject => true;
 
-    public void Start2()
+    public void Start()
     {
         _message.Record(StringTable.SelectTraverseSideShotBlock);
         _message.Record(StringTable.ExplodeTravSideShotHelp);
@@ -93,7 +93,7 @@ public sealed class ExplodeTravSideShotCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

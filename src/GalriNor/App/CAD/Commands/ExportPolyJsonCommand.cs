@@ -52,7 +52,7 @@ public sealed partial class ExportPolyJsonCommand : ICadCommand, IObjectSelectio
     /// Polylines already selected are exported at once; otherwise the command waits for a
     /// selection confirmed with Enter.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _commandLine.Record(StringTable.CmdStartedPrefix() + Name);
         _polylines.Clear();
@@ -122,7 +122,7 @@ public sealed partial class ExportPolyJsonCommand : ICadCommand, IObjectSelectio
     /// While an export is running, cancel is ignored so the finally block remains the only place
     /// that completes the command.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         if (!_completing)
         {

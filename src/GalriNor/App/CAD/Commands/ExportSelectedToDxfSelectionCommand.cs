@@ -44,7 +44,7 @@ public sealed class ExportSelectedToDxfSelectionCommand : ICadCommand, IObjectSe
     /// An existing drawing selection is exported at once. Window or pick selection is offered only
     /// when nothing is already selected.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _entities.Clear();
         _entities.AddRange(_document.GetSelectedEntities());
@@ -97,7 +97,7 @@ public sealed class ExportSelectedToDxfSelectionCommand : ICadCommand, IObjectSe
     /// <summary>
     /// Cancel is ignored during export. Otherwise it completes at once and raises Completed.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         if (!_completing) FinishCommand();
     }

@@ -26,7 +26,7 @@ public sealed class FieldNotesCommand : ICadCommand, IAsyncCompletingCadCommand
     public FieldNotesCommand(CadDrawing document, CadNodSidecarData currentNod, CommandHistory commandLine, FieldNotesDrawingBuilder mutationService, string? activeDocumentPath) { _document = document; _currentNod = currentNod; _commandLine = commandLine; _mutationService = mutationService; _activeDocumentPath = activeDocumentPath; }
     public event EventHandler? Completed { add => _completed += value; remove => _completed -= value; }
     public string Name => StringTable.FieldNotesName(); public DialogFieldKind Tool => DialogFieldKind.Text; public bool IsComplete { get; private set; }
-    public void Start2() { _commandLine.Record(StringTable.FieldNotesInsertionPoint()); _commandLine.Record(StringTable.FieldNotesClickInsertionPoint()); }
+    public void Start() { _commandLine.Record(StringTable.FieldNotesInsertionPoint()); _commandLine.Record(StringTable.FieldNotesClickInsertionPoint()); }
     /// <summary>
     /// While building, text input is swallowed with a progress notice. An empty line cancels, but
     /// only sets IsComplete and does not raise Completed.
@@ -47,5 +47,5 @@ public sealed class FieldNotesCommand : ICadCommand, IAsyncCompletingCadCommand
     /// <summary>
     /// Cancel has no effect while the build is running.
     /// </summary>
-    public void Cancel2() { if (!_completing) { IsComplete = true; } }
+    public void Cancel() { if (!_completing) { IsComplete = true; } }
 }

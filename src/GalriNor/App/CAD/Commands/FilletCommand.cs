@@ -43,7 +43,7 @@ public sealed class FilletCommand : ICadCommand, IObjectPickCommand
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => _stage == FilletPromptState.Picking;
 
-    public void Start2()
+    public void Start()
     {
         _prompts.Record(StringTable.FilletStarted());
         _prompts.Record($"{StringTable.FilletSettingsPrefix()}{(_trimMode ? StringTable.TrimKeyword() : StringTable.NoTrimKeyword())}{StringTable.RadiusSettingLabel()}{_filletRadius.ToString()}");
@@ -245,7 +245,7 @@ public sealed class FilletCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -37,7 +37,7 @@ public sealed class GenerateTinMeshCommand : TinCommandBase, IAsyncCompletingCad
     public GenerateTinMeshCommand(CadDrawing engine, CommandHistory cmdLine)
         : base(engine, cmdLine, CadLanguageSelector.S.TinGenerateMeshCommandName(), DialogFieldKind.Flip) { }
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(CadLanguageSelector.S.TinGenerateMeshStartRunning());
         // Marks the build as running, so a cancel made during the build waits for RunAsync to
@@ -46,7 +46,7 @@ public sealed class GenerateTinMeshCommand : TinCommandBase, IAsyncCompletingCad
         _ = RunAsync();
     }
 
-    public override void Cancel2()
+    public override void Cancel()
     {
         // Cancel can arrive after the source has been disposed, so that exception is swallowed.
         try { _cts?.Cancel(); } catch (ObjectDisposedException) { }

@@ -53,7 +53,7 @@ public sealed class GenerateTinMeshSelectionCommand : TinCommandBase, IObjectSel
     /// </summary>
     public bool IsSelectingObjects => !IsComplete && !_selectionConfirmed;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(TinCommandLog.GenerateMeshSelectPointsPrompt);
         CommandLine.Record(TinCommandLog.GenerateMeshSelectModeHint);
@@ -141,14 +141,14 @@ public sealed class GenerateTinMeshSelectionCommand : TinCommandBase, IObjectSel
         }
         finally
         {
-            // Reset so that a Complete triggered by Cancel2 during the build and this one agree on
+            // Reset so that a Complete triggered by Cancel during the build and this one agree on
             // the final state.
             _selectionConfirmed = false;
             Complete();
         }
     }
 
-    public override void Cancel2()
+    public override void Cancel()
     {
         try
         {
@@ -169,7 +169,7 @@ public sealed class GenerateTinMeshSelectionCommand : TinCommandBase, IObjectSel
 
     private void Complete()
     {
-        // Guards against raising Completed twice when both Cancel2 and the build path reach here.
+        // Guards against raising Completed twice when both Cancel and the build path reach here.
         if (IsComplete && _completion.Task.IsCompleted)
             return;
 

@@ -22,7 +22,7 @@ public sealed class GeoCalcCommand : ICadCommand
     public DialogFieldKind Tool => DialogFieldKind.Reset2;
     public bool IsComplete { get; private set; }
 
-    public void Start2()
+    public void Start()
     {
         _context.Record("GeoCALC is open.");
         _context.Record("GeoCALC utilities are displayed to the right, with results on the bottom of the window.");
@@ -46,7 +46,7 @@ public sealed class GeoCalcCommand : ICadCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

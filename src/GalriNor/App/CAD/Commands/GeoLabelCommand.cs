@@ -38,7 +38,7 @@ public sealed class GeoLabelCommand : ICadCommand, ISnapPointProvider, IUsesPoin
     public bool UsesPointInputSnap => true;
     public bool AllowObjectSnap => true;
 
-    public void Start2()
+    public void Start()
     {
         _context.Record("Click label location.");
         _context.Record("Right-click or Enter to finish.");
@@ -73,7 +73,7 @@ public sealed class GeoLabelCommand : ICadCommand, ISnapPointProvider, IUsesPoin
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _context.Record("Finished.");
         IsComplete = true;

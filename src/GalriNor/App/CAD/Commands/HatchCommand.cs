@@ -48,7 +48,7 @@ public sealed class HatchCommand : ICadCommand, IObjectSelectionCommand, IObject
 
     public bool AllowObjectSnap => false;
 
-    public void Start2()
+    public void Start()
     {
         prompt.Record(StringTable.PromptHatchStart());
         prompt.Record(StringTable.CommandHatch());
@@ -168,7 +168,7 @@ public sealed class HatchCommand : ICadCommand, IObjectSelectionCommand, IObject
     {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void CompleteFromSelection()
     {

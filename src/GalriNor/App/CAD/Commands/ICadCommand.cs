@@ -13,14 +13,14 @@ public interface ICadCommand
     DialogFieldKind Tool { get; }
     bool IsComplete { get; }
 
-    void Start2();
+    void Start();
     /// <summary>コマンドラインの生入力。対応しない基本コマンドでは false。</summary>
     bool HandleTextInput(string raw);
     void HandlePointInput(ScPoint document);
 
     void HandlePointMove(ScPoint document);
     void Draw(SKCanvas canvas, ViewTransform viewport, bool darkUi);
-    void Cancel2();
+    void Cancel();
 
     /// <summary>
     /// A command that sets this to true also switches InputMode from Select to Trim.

@@ -95,7 +95,7 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
     /// With a stored centre the point-pick step is skipped and the command goes straight to asking
     /// for the scale at that centre.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _history.Record(StringTable.CadPlottingStatus());
         if (_currentSettings.HasCenter)
@@ -118,7 +118,7 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
         string text = input.Trim();
         if (string.IsNullOrWhiteSpace(text))
         {
-            Cancel2();
+            Cancel();
             return true;
         }
 
@@ -209,7 +209,7 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         if (IsComplete)
         {

@@ -57,7 +57,7 @@ public sealed class ImportParcelTextCommand : ICadCommand
     /// <summary>
     /// Writes the command prompt to the operator.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _output.Record(StringTable.ImportParcelTextPathPrompt());
         _output.Record(StringTable.ImportParcelTextCancelHint());
@@ -149,7 +149,7 @@ public sealed class ImportParcelTextCommand : ICadCommand
     /// <summary>
     /// Completes the command when Escape is pressed.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

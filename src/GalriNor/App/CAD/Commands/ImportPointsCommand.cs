@@ -17,7 +17,7 @@ public sealed class ImportPointsCommand : TinCommandBase
 
     public override CadToolMode InputMode => CadToolMode.Trim;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(TinCommandLog.ImportPointsExample);
         CommandLine.Record(TinCommandLog.ImportPointsSeedFile);

@@ -35,7 +35,7 @@ public sealed class InsertCommand(CadDrawing drawing, CommandHistory history, Sc
         private set => _isComplete = value;
     }
 
-    public void Start2()
+    public void Start()
     {
         history.Record(StringTable.Status_InsertingBlock());
         if (_definition is null)
@@ -129,7 +129,7 @@ public sealed class InsertCommand(CadDrawing drawing, CommandHistory history, Sc
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -56,7 +56,7 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
 
     public CadToolMode InputMode => _state == CornerPickStage.Idle ? CadToolMode.Rotate : CadToolMode.Select;
 
-    public void Start2()
+    public void Start()
     {
         _textSink.Record("Corner edit: select a closed PARCEL/Payat polyline first; existing selected polylines are also accepted.");
         if (_initialAction is not null)
@@ -134,7 +134,7 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
         // No vertex/corner grips are drawn.
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void BeginObjectSelection()
     {

@@ -56,7 +56,7 @@ public sealed class JoinCommand : ICadCommand, IObjectPickCommand
 	/// <summary>
 	/// 결합 명령을 시작한다.
 	/// </summary>
-	public void Start2()
+	public void Start()
 	{
 		output.Record(StringTable.JoinInputPrompt());
 		selectedEntities.Clear();
@@ -133,7 +133,7 @@ public sealed class JoinCommand : ICadCommand, IObjectPickCommand
 	/// <summary>
 	/// 명령을 닫는다.
 	/// </summary>
-	public void Cancel2()
+	public void Cancel()
 	{
 		IsComplete = true;
 	}

@@ -45,7 +45,7 @@ public sealed class LabelAreaManualPointCommand : ICadCommand, IUsesPointInputSn
         _options = options;
     }
 
-    public void Start2()
+    public void Start()
     {
         _prompts.Record(StringTable.emG());
         // Repeats the next-point prompt so the user can keep clicking.
@@ -91,7 +91,7 @@ public sealed class LabelAreaManualPointCommand : ICadCommand, IUsesPointInputSn
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }
@@ -135,7 +135,7 @@ public sealed class LabelAreaPolylineSelectionCommand : ICadCommand, IObjectPick
         _options = options;
     }
 
-    public void Start2()
+    public void Start()
     {
         _prompts.Record(StringTable.emG());
         _prompts.Record(StringTable.emJ());
@@ -182,7 +182,7 @@ public sealed class LabelAreaPolylineSelectionCommand : ICadCommand, IObjectPick
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }
@@ -221,7 +221,7 @@ public sealed class LabelAreaAlignObjectPickCommand : ICadCommand, IObjectPickCo
         _completed = completed;
     }
 
-    public void Start2()
+    public void Start()
     {
         _prompts.Record(StringTable.emL());
     }
@@ -257,14 +257,14 @@ public sealed class LabelAreaAlignObjectPickCommand : ICadCommand, IObjectPickCo
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         Complete(null, StringTable.eml());
     }
 
     /// <summary>
     /// The guard makes completion happen only once, so the callback and the Completed event never
-    /// fire twice, even if Cancel2 follows a pick.
+    /// fire twice, even if Cancel follows a pick.
     /// </summary>
     private void Complete(ScEntity entity, string message)
     {
@@ -331,7 +331,7 @@ public sealed class LabelAreaPickCornersCommand : ICadCommand, ISnapPointProvide
         _options = options;
     }
 
-    public void Start2()
+    public void Start()
     {
         _prompts.Record(StringTable.emG());
         _prompts.Record(StringTable.emN());
@@ -449,7 +449,7 @@ public sealed class LabelAreaPickCornersCommand : ICadCommand, ISnapPointProvide
         }
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _corners.Clear();
         _cursor = null;

@@ -41,7 +41,7 @@ public abstract class EntityBatchCommand : ICadCommand, IObjectSelectionCommand
 
     protected abstract bool ProcessSelection(IReadOnlyList<ScEntity> entities);
 
-    public virtual void Start2()
+    public virtual void Start()
     {
         history.Record(StringTable.CmdStartedPrefix() + Name);
 
@@ -105,7 +105,7 @@ public abstract class EntityBatchCommand : ICadCommand, IObjectSelectionCommand
     public virtual void HandlePointInput(ScPoint point) => SelectAt(point);
     public virtual void HandlePointMove(ScPoint point) { }
     public virtual void Draw(SKCanvas canvas, ViewTransform viewport, bool highlightSelection) { }
-    public virtual void Cancel2() => IsComplete = true;
+    public virtual void Cancel() => IsComplete = true;
 
     /// <summary>
     /// Only closed polylines count as parcel outlines; open ones and other entity kinds are dropped
@@ -207,7 +207,7 @@ public sealed class ClaimantLabelCommand : EntityBatchCommand
     /// This does not call the base start, so a preselection is ignored and the prefix is always
     /// asked for first.
     /// </summary>
-    public override void Start2()
+    public override void Start()
     {
         history.Record(StringTable.CmdEnterClaimantPrefix());
         history.Record(StringTable.CmdClaimantPrefixExample());
@@ -262,7 +262,7 @@ public sealed class ClaimantLabelGetTextCommand : ICadCommand, IObjectPickComman
         _selectionCancelled = selectionCancelled;
     }
 
-    public void Start2()
+    public void Start()
     {
         _history.Record(StringTable.CmdEnterClaimantPrefix());
         _history.Record(StringTable.CmdPickTextForClaimantPrefix());
@@ -294,7 +294,7 @@ public sealed class ClaimantLabelGetTextCommand : ICadCommand, IObjectPickComman
     /// <summary>
     /// The optional cancel callback runs only on cancel, never after a successful pick.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         _selectionCancelled?.Invoke();
@@ -324,7 +324,7 @@ public sealed class ClaimantLabelManualSourceTextCommand : ICadCommand, IObjectP
     public CadToolMode InputMode => CadToolMode.Draw;
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         _history.Record(StringTable.CmdEnterClaimantPrefix());
         _history.Record(StringTable.CmdPickTextForClaimantPrefix());
@@ -350,7 +350,7 @@ public sealed class ClaimantLabelManualSourceTextCommand : ICadCommand, IObjectP
 
     public void HandlePointMove(ScPoint point) { }
     public void Draw(SKCanvas canvas, ViewTransform viewport, bool highlightSelection) { }
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }
 
 
@@ -383,7 +383,7 @@ public sealed class ClaimantTableCommand : ICadCommand, ISnapPointProvider
     public CadToolMode InputMode => CadToolMode.Draw;
     public ScPoint? SnapReferencePoint => null;
 
-    public void Start2()
+    public void Start()
     {
         _history.Record(StringTable.CmdClickTopLeftTablePlacement());
         _history.Record(StringTable.CmdClaimantTableUsesCarryforward());
@@ -402,7 +402,7 @@ public sealed class ClaimantTableCommand : ICadCommand, ISnapPointProvider
 
     public void HandlePointMove(ScPoint point) { }
     public void Draw(SKCanvas canvas, ViewTransform viewport, bool highlightSelection) { }
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }
 
 /// <summary>
@@ -438,7 +438,7 @@ public sealed class BlockParcelLabelCommand : ICadCommand, ISnapPointProvider
     public CadToolMode InputMode => _waitingNumber || _waitingMultiplier ? CadToolMode.Move : CadToolMode.Draw;
     public ScPoint? SnapReferencePoint => null;
 
-    public void Start2()
+    public void Start()
     {
         _history.Record(StringTable.CmdBlockParcelLabelWaitingForBlocks());
         // In one-pass mode the command finishes during start and never accepts point or text
@@ -528,7 +528,7 @@ public sealed class BlockParcelLabelCommand : ICadCommand, ISnapPointProvider
 
     public void HandlePointMove(ScPoint point) { }
     public void Draw(SKCanvas canvas, ViewTransform viewport, bool highlightSelection) { }
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void ApplyToSelectedBlocks()
     {
@@ -591,7 +591,7 @@ public sealed class CenterParcelLabelCommand : ICadCommand
     /// Centres every parcel label in one pass at start, passes progress lines to the history, and
     /// finishes without user input.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _history.Record(StringTable.CmdClickCenterAllParcelBlocks());
         var count = _action.ApplyPolylineLabels(_document, _history.Record);
@@ -603,5 +603,5 @@ public sealed class CenterParcelLabelCommand : ICadCommand
     public void HandlePointInput(ScPoint point) { }
     public void HandlePointMove(ScPoint point) { }
     public void Draw(SKCanvas canvas, ViewTransform viewport, bool highlightSelection) { }
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

@@ -37,7 +37,7 @@ public sealed class LabelCornerNosSelectionCommand : EntityBatchCommand
 
     protected override string SelectionPrompt => StringTable.Command_LabelCornerNos_SelectPrefix() + _labelOptions.ParcelLayerName + StringTable.Command_LabelCornerNos_SelectSuffix();
 
-    public override void Start2()
+    public override void Start()
     {
         history.Record(StringTable.Command_Prefix() + Name);
         history.Record(StringTable.Command_CornerNo_Settings() + Format(_action.ResolveNodScale(_nodData)));

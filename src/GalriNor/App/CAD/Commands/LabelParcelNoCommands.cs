@@ -40,7 +40,7 @@ public sealed class LabelParcelNoGetTextCommand : ICadCommand, IObjectPickComman
         _pickCompleted = pickCompleted;
     }
 
-    public void Start2()
+    public void Start()
     {
         _prompts.Record(StringTable.eiD());
     }
@@ -74,7 +74,7 @@ public sealed class LabelParcelNoGetTextCommand : ICadCommand, IObjectPickComman
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         _pickCompleted(null);
@@ -113,7 +113,7 @@ public sealed class LabelParcelNoAlignTextCommand : ICadCommand, IObjectPickComm
         _pickCompleted = pickCompleted;
     }
 
-    public void Start2()
+    public void Start()
     {
         _prompts.Record(StringTable.emL());
     }
@@ -151,7 +151,7 @@ public sealed class LabelParcelNoAlignTextCommand : ICadCommand, IObjectPickComm
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         _pickCompleted(null);
@@ -270,7 +270,7 @@ public sealed class LabelParcelNoManualPointCommand : ICadCommand, IUsesPointInp
         _persistOptions = persistOptions;
     }
 
-    public void Start2()
+    public void Start()
     {
         _prompts.Record(StringTable.emQ());
         End();
@@ -308,7 +308,7 @@ public sealed class LabelParcelNoManualPointCommand : ICadCommand, IUsesPointInp
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         _persistOptions?.Invoke(_options);

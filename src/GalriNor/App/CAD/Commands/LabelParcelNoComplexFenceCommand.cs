@@ -57,7 +57,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
 
     public bool AllowObjectSnap => true;
 
-    public void Start2()
+    public void Start()
     {
         AppendLog(StringTable.LabelParcelNoFenceWaitForFence);
         AppendLog($"{StringTable.LabelParcelNoFenceStepStart}{_options.Prefix}{StringTable.LogParcelNumberLabel}{_options.ParcelNumber}{StringTable.LogIsAlphabeticLabel}{_options.IsAlphabetic}{StringTable.ListSeparator()}{StringTable.LogIsNumericLabel}{_options.IsNumeric}{StringTable.LogAlphabeticSuffixLabel}{_options.AlphabeticSuffix}{StringTable.LogNumericSuffixLabel}{_options.NumericSuffix}{StringTable.FieldSeparator}{StringTable.LogIncrementLabel}{_options.Increment}{StringTable.LogShowAreaLabel}{_options.ShowArea}{StringTable.LogAreaPrefixLabel}{_options.AreaPrefix}{StringTable.LogAreaSuffixLabel}{_options.AreaSuffix}{StringTable.FieldSeparator}{StringTable.LogTextHeightLabel}{_options.ParcelTextHeight.ToString(CultureInfo.InvariantCulture)}{StringTable.LogDoubleRowLabel}{_options.IsDoubleRow}{StringTable.LogContinuousLabel}{_options.IsContinuesMode}");
@@ -102,7 +102,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
         _fencePreview.Draw(canvas, transform, canUsePreviewInput);
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _fencePreview.ClearPoints();
         FinishWithoutOutput(StringTable.GenericCommandWasCanceled);

@@ -51,7 +51,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
 
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         _host.Record(StringTable.LabelParcelNoSelectPolylinesPrompt());
         if (_context.Selection.SelectedEntities.Count > 0)
@@ -168,7 +168,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
     /// <summary>
     /// Cancelling still saves options but records no finished count.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         _persistOptions?.Invoke(_options);

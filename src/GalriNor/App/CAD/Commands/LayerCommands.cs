@@ -54,9 +54,9 @@ public sealed class LayerPickCommand : ICadCommand, IObjectPickCommand
     public CadToolMode InputMode => CadToolMode.Draw;
 
     /// <summary>Starts the command.</summary>
-    public void Start2()
+    public void Start()
     {
-        // Start2 only prompts; no entity is touched until a point is picked.
+        // Start only prompts; no entity is touched until a point is picked.
         _status.Record(StringTable.CommandPrompt() + Name);
         _status.Record(StringTable.SelectObject());
     }
@@ -99,7 +99,7 @@ public sealed class LayerPickCommand : ICadCommand, IObjectPickCommand
     }
 
     /// <summary>Cancels the command.</summary>
-    public void Cancel2()
+    public void Cancel()
     {
         // Cancelling only marks the command complete; no layer action runs and nothing already
         // applied is undone.
@@ -151,7 +151,7 @@ public sealed class LayerAllCommand : ICadCommand
     }
 
     /// <summary>Applies the layer change and completes the command.</summary>
-    public void Start2()
+    public void Start()
     {
         // The whole change happens at start, so this command never waits for point or text input
         // and completes in the same call.
@@ -188,7 +188,7 @@ public sealed class LayerAllCommand : ICadCommand
     }
 
     /// <summary>Cancels the command.</summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }
@@ -238,7 +238,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
     protected override string SelectionPrompt => _closedPolylineInput ? StringTable.ConvertLayerPickClosedPolyline() : StringTable.ConvertLayerPickEntities();
 
     /// <summary>Starts the command.</summary>
-    public override void Start2()
+    public override void Start()
     {
         history.Record(StringTable.ConvertLayerStarted());
         if (_picking)

@@ -38,7 +38,7 @@ public sealed class LengthenCommand(CadDrawing canvasController, CommandHistory 
         ? CadToolMode.Rotate
         : CadToolMode.Select;
 
-    public void Start2()
+    public void Start()
     {
         _commandLine.Record(StringTable.LengthenPromptHint());
         _commandLine.Record(StringTable.LengthenPromptBase());
@@ -151,7 +151,7 @@ public sealed class LengthenCommand(CadDrawing canvasController, CommandHistory 
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

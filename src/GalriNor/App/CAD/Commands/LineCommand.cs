@@ -47,7 +47,7 @@ public sealed class LineCommand : ICadCommand, ISnapPointProvider, ICoordinateRe
     public ScPoint? SnapReferencePoint => _previousPoint;
 
     /// <summary>Starts the command.</summary>
-    public void Start2()
+    public void Start()
     {
         _status.Record(StringTable.LineStarted());
         _status.Record(StringTable.LineFirstPoint());
@@ -129,7 +129,7 @@ public sealed class LineCommand : ICadCommand, ISnapPointProvider, ICoordinateRe
     }
 
     /// <summary>Cancels the command.</summary>
-    public void Cancel2()
+    public void Cancel()
     {
         _firstPoint = null;
         _previousPoint = null;

@@ -47,7 +47,7 @@ public sealed class LotDescriptionInsertionPointCommand : ICadCommand, IUsesPoin
     public DialogItemKind CursorMode => DialogItemKind.Group;
 
     /// <summary>Starts placement.</summary>
-    public void Start2() => _status.Record(_editExisting ? StringTable.LotDescriptionInsertionMove() : StringTable.LotDescriptionInsertionPlace());
+    public void Start() => _status.Record(_editExisting ? StringTable.LotDescriptionInsertionMove() : StringTable.LotDescriptionInsertionPlace());
 
     /// <summary>Ends placement when empty text input is submitted.</summary>
     /// <param name="value">Raw submitted text.</param>
@@ -57,7 +57,7 @@ public sealed class LotDescriptionInsertionPointCommand : ICadCommand, IUsesPoin
         // other text is left unhandled.
         if (string.IsNullOrWhiteSpace(value))
         {
-            Cancel2();
+            Cancel();
             return true;
         }
 
@@ -90,7 +90,7 @@ public sealed class LotDescriptionInsertionPointCommand : ICadCommand, IUsesPoin
     }
 
     /// <summary>Cancels placement.</summary>
-    public void Cancel2()
+    public void Cancel()
     {
         // Cancel only records a message and completes; the completion callback is never called, so
         // the caller receives no point.

@@ -24,7 +24,7 @@ public sealed class LotInfoTextPickCommand(CadDrawing state,
     public CadToolMode InputMode => CadToolMode.Draw;
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         commandHost.Record(StringTable.CommandPromptSelectTextForLotInfo());
         commandHost.Record(stripPrefix ? StringTable.CommandPromptSelectTextForSectionNumber() : StringTable.CommandPromptSelectTextForLotNumber());
@@ -69,7 +69,7 @@ public sealed class LotInfoTextPickCommand(CadDrawing state,
 
     public void HandlePointMove(ScPoint world) { }
     public void Draw(SKCanvas canvas, ViewTransform mapper, bool dark) { }
-    public void Cancel2()
+    public void Cancel()
     {
         // Cancelling reports null so a waiting caller is always released.
         pickCompleted?.Invoke(null);

@@ -77,7 +77,7 @@ public sealed partial class MTextCommand : ICadCommand, ISnapPointProvider
     /// <summary>Typed input is text content once both corners are picked; before that it is an option.</summary>
     public bool AcceptsRawTextInput => IsEditorReady;
 
-    public void Start2()
+    public void Start()
     {
         prompt.Record(GlobalClass.Preferences.ActiveLanguageStrings.GetOrNull("TEXT_Prompt_MTextFirstCornerRaw"));
         prompt.Record(GlobalClass.Preferences.ActiveLanguageStrings.TextMTextHint);
@@ -159,7 +159,7 @@ public sealed partial class MTextCommand : ICadCommand, ISnapPointProvider
         canvas.DrawRect(rect, stroke);
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

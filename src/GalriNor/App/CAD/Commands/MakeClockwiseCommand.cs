@@ -46,7 +46,7 @@ public sealed class MakeClockwiseCommand : ICadCommand, IObjectSelectionCommand,
 
   public DialogFieldKind Tool => DialogFieldKind.Light;
 
-  public void Start2()
+  public void Start()
   {
     this.transcript.Record(StringTable.eoP());
 
@@ -146,7 +146,7 @@ public sealed class MakeClockwiseCommand : ICadCommand, IObjectSelectionCommand,
   {
   }
 
-  public void Cancel2()
+  public void Cancel()
   {
     this.IsComplete = true;
   }

@@ -16,7 +16,7 @@ public sealed class MakeContoursCommand : TinCommandBase
     {
     }
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record("Make Contours.");
         var surface = CreateSurface();

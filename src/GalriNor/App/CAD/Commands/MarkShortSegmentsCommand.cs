@@ -55,7 +55,7 @@ public sealed class MarkShortSegmentsCommand : ICadCommand, IObjectPickCommand
       ? CadToolMode.Move
       : CadToolMode.Select;
 
-  public void Start2()
+  public void Start()
   {
     this.transcript.Record(StringTable.eoU());
     this.PromptForPolylineSelection();
@@ -134,7 +134,7 @@ public sealed class MarkShortSegmentsCommand : ICadCommand, IObjectPickCommand
   {
   }
 
-  public void Cancel2()
+  public void Cancel()
   {
     this.IsComplete = true;
   }

@@ -40,9 +40,9 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
     public bool IsSelectingObjects => true;
 
     /// <summary>
-    /// 執行 Start2 動作。
+    /// 執行 Start 動作。
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _cs.Record(CADResources.CommandMatchPropertiesStartPrompt);
         _cs.Record(CADResources.CommandMatchPropertiesSelectSourcePrompt);
@@ -87,9 +87,9 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
     }
 
     /// <summary>
-    /// 執行 Cancel2 動作。
+    /// 執行 Cancel 動作。
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

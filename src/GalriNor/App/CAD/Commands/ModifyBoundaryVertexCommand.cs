@@ -54,7 +54,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
     public bool IsPickingObject => _stage is Stage.Idle or Stage.PickLayer;
     public CadToolMode InputMode => _stage == Stage.EnterVertices ? CadToolMode.Trim : CadToolMode.Select;
 
-    public void Start2()
+    public void Start()
     {
         _workspace.Record(StringTable.ModifyBoundaryVertexSelect());
         _workspace.Record(StringTable.ModifyBoundaryVertexHint() +
@@ -110,7 +110,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
     {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void PickBoundary(ScPoint worldPoint)
     {

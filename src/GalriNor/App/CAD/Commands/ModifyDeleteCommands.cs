@@ -58,7 +58,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
     /// <summary>
     /// Elinditja a parancsot es kiirja a kijelolesi felszolitast.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         output.Record(StringTable.StretchStartHint());
         output.Record(StringTable.StretchObjectPrompt());
@@ -297,7 +297,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
     /// <summary>
     /// Befejezi a parancsot.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

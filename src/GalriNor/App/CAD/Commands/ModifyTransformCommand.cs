@@ -61,7 +61,7 @@ public abstract class ModifyTransformCommand : ICadCommand, IObjectSelectionComm
     /// Entities already selected in the drawing become the targets and selection is skipped;
     /// otherwise the command enters object selection.
     /// </summary>
-    public virtual void Start2()
+    public virtual void Start()
     {
         output.Record(StringTable.ModifyCommandStart() + Name);
 
@@ -184,7 +184,7 @@ public abstract class ModifyTransformCommand : ICadCommand, IObjectSelectionComm
     {
     }
 
-    public virtual void Cancel2()
+    public virtual void Cancel()
     {
         IsComplete = true;
     }

@@ -63,7 +63,7 @@ public sealed class MultiSketchParcelSelectionCommand : ICadCommand, IObjectSele
 
     public bool TrySelectPolyline(ScPolyline polyline) => QualifiesPolyline(polyline);
 
-    public void Start2()
+    public void Start()
     {
         IsSelectingObjects = true;
         prompt.Record(GlobalClass.Preferences.ActiveLanguageStrings.GetOrNull("REALPARCEL_Prompt_MultiPickParcelsSelect"));
@@ -178,7 +178,7 @@ public sealed class MultiSketchParcelSelectionCommand : ICadCommand, IObjectSele
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsSelectingObjects = false;
         // Cancel passes a null result to the callback, unlike Finish, which always passes a list,

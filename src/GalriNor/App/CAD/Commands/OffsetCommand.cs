@@ -43,7 +43,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
     }
     public bool IsPickingObject => state == OffsetMode.EntityPicking;
 
-    public void Start2()
+    public void Start()
     {
         host.Record(StringTable.OffsetCommandAskDistanceTitle());
         host.Record(StringTable.OffsetCommandAskDistanceHint());
@@ -282,7 +282,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
     /// <summary>
     /// Marks the command complete without touching the remembered distance.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         firstDirectionPoint = null;
         directionPreviewPoint = null;

@@ -60,7 +60,7 @@ public sealed class PEditCommand : ICadCommand, IObjectPickCommand, IObjectSelec
         }
     }
 
-    public void Start2()
+    public void Start()
     {
         _history.Record(StringTable.eJo());
         _history.Record(StringTable.eJP());
@@ -280,7 +280,7 @@ public sealed class PEditCommand : ICadCommand, IObjectPickCommand, IObjectSelec
     /// <summary>
     /// Cancel in any vertex step returns to the main menu. Anywhere else it ends the command.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         if (_stage is EditStage.VertexMenu or EditStage.MoveVertex or EditStage.AddVertex)
         {

@@ -26,7 +26,7 @@ public sealed class PanCommand : ICadCommand
     /// </summary>
     public bool IsComplete => false;
 
-    public void Start2()
+    public void Start()
     {
         prompt.Record(LocalizationCatalog.PanSpecifySecondPoint);
         prompt.Record(LocalizationCatalog.PanHint);
@@ -49,7 +49,7 @@ public sealed class PanCommand : ICadCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
     }
 }

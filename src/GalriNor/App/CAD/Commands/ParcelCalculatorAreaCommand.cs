@@ -42,7 +42,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
     /// </summary>
     public bool IsPickingObject => _mode == PickState.PickClosedPolyline && !IsComplete;
 
-    public void Start2() => _main.Record(L.T("_PRCOPTS", "Enter an option [Add area/Entity] <Add area>:"));
+    public void Start() => _main.Record(L.T("_PRCOPTS", "Enter an option [Add area/Entity] <Add area>:"));
 
     public bool HandleTextInput(string raw)
     {
@@ -63,7 +63,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
             }
 
             // Unrecognised options reprint the option prompt and keep the command idle.
-            Start2();
+            Start();
             return true;
         }
 
@@ -110,7 +110,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
     {
     }
 
-    public void Cancel2() => Finish(null);
+    public void Cancel() => Finish(null);
 
     private void StartAdd()
     {

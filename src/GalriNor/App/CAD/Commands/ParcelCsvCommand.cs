@@ -45,7 +45,7 @@ public sealed class ParcelCsvCommand : ICadCommand
     public bool AcceptsRawTextInput => true;
 
     /// <inheritdoc />
-    public void Start2()
+    public void Start()
     {
         prompt.Record(GlobalClass.Preferences.ActiveLanguageStrings.ParcelCsvEnterFilePathPrompt);
         prompt.Record(GlobalClass.Preferences.ActiveLanguageStrings.ParcelCsvExpectedSchemaHint);
@@ -105,7 +105,7 @@ public sealed class ParcelCsvCommand : ICadCommand
     }
 
     /// <inheritdoc />
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

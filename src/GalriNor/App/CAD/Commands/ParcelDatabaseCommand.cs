@@ -20,7 +20,7 @@ public sealed class ParcelDatabaseCommand(CadDrawing state,
     public DialogFieldKind Tool => DialogFieldKind.Text;
     public bool IsComplete { get; private set; }
 
-    public void Start2()
+    public void Start()
     {
         commandHost.Record(StringTable.CommandPromptScanParcelDatabase());
 
@@ -50,5 +50,5 @@ public sealed class ParcelDatabaseCommand(CadDrawing state,
     public void HandlePointMove(ScPoint world) { }
     public void Draw(SKCanvas canvas, ViewTransform mapper, bool dark) { }
     /// <summary>Marks the command as complete.</summary>
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

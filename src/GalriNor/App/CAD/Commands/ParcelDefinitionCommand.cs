@@ -132,7 +132,7 @@ namespace GalriNor.App.CAD.Commands
 
         private bool IsAutoDefineMode => startOptions?.Method.Equals(StringTable.apv(), StringComparison.OrdinalIgnoreCase) == true;
 
-        public void Start2()
+        public void Start()
         {
             if (writeStartProgress)
             {
@@ -350,7 +350,7 @@ namespace GalriNor.App.CAD.Commands
             }
         }
 
-        public void Cancel2()
+        public void Cancel()
         {
             cornerPoints.Clear();
             cursorPreview = null;

@@ -34,7 +34,7 @@ public sealed class ParcelSubdivisionCommand(CadDrawing state,
         ? CadToolMode.Select
         : CadToolMode.Move;
 
-    public void Start2()
+    public void Start()
     {
         commandHost.Record(StringTable.CommandPromptSelectClosedPolylineForSubdivision());
         commandHost.Record(StringTable.CommandTipSelectClosedPolyline());
@@ -90,5 +90,5 @@ public sealed class ParcelSubdivisionCommand(CadDrawing state,
     public void HandlePointMove(ScPoint world) { }
     public void Draw(SKCanvas canvas, ViewTransform mapper, bool dark) { }
     /// <summary>Marks the command as complete.</summary>
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

@@ -23,7 +23,7 @@ public sealed class PartitionPickBoundaryCommand(CadDrawing state,
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         commandHost.Record(StringTable.CommandPromptSelectClosedPolylineForSubdivision());
         commandHost.Record(StringTable.CommandTipSelectBoundaryForPartition());
@@ -51,5 +51,5 @@ public sealed class PartitionPickBoundaryCommand(CadDrawing state,
     public void HandlePointMove(ScPoint world) { }
     public void Draw(SKCanvas canvas, ViewTransform mapper, bool dark) { }
     /// <summary>Marks the command as complete.</summary>
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

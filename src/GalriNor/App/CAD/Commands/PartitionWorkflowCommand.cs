@@ -131,7 +131,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
     /// <summary>
     /// Inicia fluxo.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _history.Record(T.eqz());
         _history.Record(T.erG() + PartitionCommandNames.GetPartitionCommand(_options));
@@ -481,7 +481,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
     /// <summary>
     /// Cancelling adds nothing to the drawing; it only marks the command complete.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         _history.Record(T.ern());
         IsComplete = true;

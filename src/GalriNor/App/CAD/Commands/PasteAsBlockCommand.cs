@@ -23,7 +23,7 @@ public sealed class PasteAsBlockCommand : ICadCommand
     public string Name { get { return StringTable.BlockPasteCommand(); } }
     public DialogFieldKind Tool { get { return DialogFieldKind.Text; } }
     public bool IsComplete { get; private set; }
-    public void Start2()
+    public void Start()
     {
         _prompt.Record(StringTable.PromptStartingBlockPaste());
         if (!_clipboardStore.HasEntities || _clipboardStore.CurrentItem == null)
@@ -73,7 +73,7 @@ public sealed class PasteAsBlockCommand : ICadCommand
     public void HandlePointInput(ScPoint point)
     {
         ScBlockDefinition? definition = _pendingDefinition;
-        // This is reached only if Start2 ended early or was never run. The command just finishes.
+        // This is reached only if Start ended early or was never run. The command just finishes.
         if (definition == null)
         {
             IsComplete = true;
@@ -96,7 +96,7 @@ public sealed class PasteAsBlockCommand : ICadCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -37,7 +37,7 @@ public sealed class PasteCommand : ICadCommand
     public string Name { get { return _commandName; } }
     public DialogFieldKind Tool { get { return DialogFieldKind.Text; } }
     public bool IsComplete { get; private set; }
-    public void Start2()
+    public void Start()
     {
         _prompt.Record(StringTable.CommandPromptPrefix() + Name);
         if (!string.IsNullOrWhiteSpace(_startMessage))
@@ -90,7 +90,7 @@ public sealed class PasteCommand : ICadCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

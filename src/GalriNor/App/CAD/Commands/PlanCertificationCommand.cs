@@ -35,7 +35,7 @@ public sealed class PlanCertificationCommand : ICadCommand, IUsesPointInputSnapC
     public DialogFieldKind Tool { get { return DialogFieldKind.Extra; } }
     public bool IsComplete { get; private set; }
     public bool AllowObjectSnap { get { return true; } }
-    public void Start2()
+    public void Start()
     {
         _prompt.Record(StringTable.PromptClickCertificationLocation());
     }
@@ -88,7 +88,7 @@ public sealed class PlanCertificationCommand : ICadCommand, IUsesPointInputSnapC
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _prompt.Record(StringTable.PromptCertificationCancelled());
         IsComplete = true;

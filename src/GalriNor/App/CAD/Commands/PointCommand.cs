@@ -32,7 +32,7 @@ public sealed class PointCommand : ICadCommand
         private set => isComplete = value;
     }
 
-    public void Start2()
+    public void Start()
     {
         prompt.Record(StringTable.PromptPointLocation());
         prompt.Record(StringTable.PromptPointEsc());
@@ -67,5 +67,5 @@ public sealed class PointCommand : ICadCommand
     {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

@@ -40,7 +40,7 @@ public sealed class PointCoordinateLabelCommand : ICadCommand, ISnapPointProvide
     public bool UsesPointInputSnap => _options.LabelMode == GalriNor.App.CAD.Annotation.CoordinateLabelMode.Manual;
     public bool AllowObjectSnap => true;
 
-    public void Start2()
+    public void Start()
     {
         _output.Record(StringTable.eOJ());
         if (_options.LabelMode == GalriNor.App.CAD.Annotation.CoordinateLabelMode.Polyline)
@@ -125,7 +125,7 @@ public sealed class PointCoordinateLabelCommand : ICadCommand, ISnapPointProvide
     /// <summary>
     /// Cancelling drops any half-placed label rather than placing it.
     /// </summary>
-    public void Cancel2() { _pendingAnchor = null; _pendingTextLocation = null; IsComplete = true; }
+    public void Cancel() { _pendingAnchor = null; _pendingTextLocation = null; IsComplete = true; }
     private void LabelPolylines(IEnumerable<S.ScPolyline> polylines)
     { int count = _placer.AddPolylineLabels(_cadRuntime, polylines, _options); _output.Record(count + StringTable.eOM()); }
     private void PromptForAnchor() => _output.Record(StringTable.eOm());

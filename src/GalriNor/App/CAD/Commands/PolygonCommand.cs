@@ -38,7 +38,7 @@ public sealed class PolygonCommand : ICadCommand, ISnapPointProvider
     public DialogFieldKind Tool { get { return DialogFieldKind.Phone; } }
     public bool IsComplete { get; private set; }
     public ScPoint? SnapReferencePoint { get { return _center; } }
-    public void Start2()
+    public void Start()
     {
         _prompt.Record(StringTable.PromptEnterNumberOfSidesForPolygon());
         _prompt.Record(StringTable.PromptNumberOfSidesLine() + _sides + StringTable.PromptEnterToAccept());
@@ -189,7 +189,7 @@ public sealed class PolygonCommand : ICadCommand, ISnapPointProvider
         }
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -87,7 +87,7 @@ public sealed class PolylineByDirectionCommand : ICadCommand, ISnapPointProvider
     /// <summary>
     /// Writes the initial prompt and accepts a manually configured start point when the mode requires it.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _output.Record(StringTable.PickPolylineStart());
 
@@ -254,7 +254,7 @@ public sealed class PolylineByDirectionCommand : ICadCommand, ISnapPointProvider
     /// <summary>
     /// Completes the command.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         _points.Clear();
         IsComplete = true;

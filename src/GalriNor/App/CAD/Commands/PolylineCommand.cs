@@ -62,7 +62,7 @@ namespace GalriNor.App.CAD.Commands
 
         public ScPoint? SnapReferencePoint => _points.Count == 0 ? null : _points[^1];
 
-        public void Start2()
+        public void Start()
         {
             _history.Record(StringTable.CmdPolylineLine1());
             _history.Record(StringTable.CmdPolylineLine2());
@@ -189,7 +189,7 @@ namespace GalriNor.App.CAD.Commands
             }
         }
 
-        public void Cancel2()
+        public void Cancel()
         {
             _points.Clear();
             _segmentWidths.Clear();

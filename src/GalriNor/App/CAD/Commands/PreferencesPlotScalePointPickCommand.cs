@@ -40,7 +40,7 @@ namespace GalriNor.App.CAD.Commands
             private set => _isComplete = value;
         }
 
-        public void Start2()
+        public void Start()
         {
             _history.Record(StringTable.CmdPlotScaleSelectContentBounds());
             _history.Record(StringTable.CmdPlotScaleFirstPoint());
@@ -86,7 +86,7 @@ namespace GalriNor.App.CAD.Commands
             // No command-local visual object.
         }
 
-        public void Cancel2()
+        public void Cancel()
         {
             // Cancelling goes through the same once-only guard, so it does nothing after
             // completion.

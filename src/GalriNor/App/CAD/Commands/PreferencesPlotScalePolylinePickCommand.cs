@@ -58,7 +58,7 @@ namespace GalriNor.App.CAD.Commands
         /// Starts with every drawing entity passed to Selection.ReplaceEntities, and clears any
         /// earlier source.
         /// </summary>
-        public void Start2()
+        public void Start()
         {
             _source = null;
             _drawing.Selection.ResetSelection(_drawing.Entities);
@@ -192,7 +192,7 @@ namespace GalriNor.App.CAD.Commands
             // No command-local visual object.
         }
 
-        public void Cancel2()
+        public void Cancel()
         {
             FailAndComplete(StringTable.CmdPlotScaleNoValidPolyline());
         }

@@ -28,7 +28,7 @@ public override CadToolMode InputMode { get { return CadToolMode.Point2; } }
 public Boolean UsesPointInputSnap { get { return true; } }
 public Boolean AllowObjectSnap { get { return true; } }
 
-public override void Start2() {
+public override void Start() {
 CommandLine.Record(StringTable.Text29091());
 surface = CreateSurface();
 if (surface == null) {
@@ -46,7 +46,7 @@ CommandLine.Record(StringTable.Text29095());
 }
 
 public override void HandlePointInput(ScPoint point) {
-// The surface is created again here in case Start2 did not run or found none, so point input never
+// The surface is created again here in case Start did not run or found none, so point input never
 // traces against null.
 if (surface == null) surface = CreateSurface();
 if (surface == null) {
@@ -87,9 +87,9 @@ return true;
     return false;
 }
 
-public override void Cancel2() {
+public override void Cancel() {
 CommandLine.Record(StringTable.Text29104());
-base.Cancel2();
+base.Cancel();
 }
 
 private CadXData BuildRouteXData(ScTinSurface tinSurface, RaindropTraceResult trace) {
@@ -137,7 +137,7 @@ private ScPoint? firstPoint;
 
 public PasteSurfaceCommand(CadDrawing engine, CommandHistory commandLine) : base(engine, commandLine, StringTable.Text5011(), DialogFieldKind.PasteSurface) {}
 
-public override void Start2() {
+public override void Start() {
 CommandLine.Record(StringTable.Text28034());
 CommandLine.Record(StringTable.Text25270());
 }
@@ -187,7 +187,7 @@ public Boolean UsesPointInputSnap { get { return true; } }
 public Boolean AllowObjectSnap { get { return true; } }
 public Task<Create3DPointGridExecutionResult> Completion { get { return completionSource.Task; } }
 
-public override void Start2() {
+public override void Start() {
 ScTinSurface tinSurface = ResolveSurface();
 if (tinSurface == null) {
 CommandLine.Record(StringTable.Text29027());
@@ -217,7 +217,7 @@ CommandLine.Record(StringTable.Text29127());
 /// </summary>
 public override Boolean HandleTextInput(String text) {
 if (!String.IsNullOrWhiteSpace(text)) return false;
-Cancel2();
+Cancel();
 return true;
 }
 
@@ -262,7 +262,7 @@ path.Close();
 canvas.DrawPath(path, paint);
 }
 
-public override void Cancel2() {
+public override void Cancel() {
 CommandLine.Record(StringTable.Text19552());
 Complete(Create3DPointGridExecutionResult.CreateCancelled());
 }
@@ -333,7 +333,7 @@ entities.Add(pointEntity);
 pointCount++;
 if (options.AddElevationLabel) {
 ScPoint labelPoint = new ScPoint(x + options.OffsetX, y + options.OffsetY, 0d);
-// The format string is built from LabelPrecision; Start2 rejects a negative precision when labels
+// The format string is built from LabelPrecision; Start rejects a negative precision when labels
 // are on. Text height is clamped to at least 0.001.
 ScDText label = new ScDText(labelPoint, elevation.ToString(CultureInfo.InvariantCulture), (Single)Math.Max(options.TextHeight, 0.001d), StringTable.Text27728(), StringTable.Text8882(), StringTable.Text8883(), -1f, textStyle);
 label.SetRotationDegrees((Single)options.RotationDegrees);
@@ -357,13 +357,13 @@ Complete(new Create3DPointGridExecutionResult(true, false, StringTable.Text29136
 
 /// <summary>
 /// A surface named in the options takes precedence; otherwise the base class choice is used. It is
-/// resolved again in CreateGrid, so a surface change between Start2 and the second pick is
+/// resolved again in CreateGrid, so a surface change between Start and the second pick is
 /// honoured.
 /// </summary>
 private ScTinSurface ResolveSurface() => new TinSurfaceService().FindTinSurface(Engine, options.TinName) ?? base.CreateSurface();
 /// <summary>
 /// Guarded by IsComplete so the task result is set and Completed is raised at most once, even if
-/// Cancel2 follows a failure or a finished grid. The result is set before the event fires, so
+/// Cancel follows a failure or a finished grid. The result is set before the event fires, so
 /// handlers already see a completed Completion task.
 /// </summary>
 private void Complete(Create3DPointGridExecutionResult result) {

@@ -33,7 +33,7 @@ public sealed class RayCommand : ICadCommand, ISnapPointProvider
     }
     public ScPoint? SnapReferencePoint => _base;
 
-    public void Start2()
+    public void Start()
     {
         _commandHost.Record(StringTable.elq());
         _commandHost.Record(StringTable.ejp());
@@ -109,5 +109,5 @@ public sealed class RayCommand : ICadCommand, ISnapPointProvider
     /// <summary>
     /// Cancelling only marks the command complete; nothing is added to the drawing.
     /// </summary>
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

@@ -33,7 +33,7 @@ public sealed class ReconstructLdcPolylineCommand : ICadCommand, IObjectPickComm
     /// </summary>
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         _status.Record(StringTable.ReconstructLdcStart);
         _status.Record(StringTable.ReconstructLdcPrompt);
@@ -79,5 +79,5 @@ public sealed class ReconstructLdcPolylineCommand : ICadCommand, IObjectPickComm
 
     public void Draw(SKCanvas canvas, ViewTransform viewport, bool isDarkTheme) { }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

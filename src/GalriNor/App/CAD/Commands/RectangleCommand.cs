@@ -68,7 +68,7 @@ public sealed class RectangleCommand : ICadCommand, ISnapPointProvider, ICoordin
         private set => isComplete = value;
     }
     public ScPoint? SnapReferencePoint => firstCorner;
-    public void Start2() {
+    public void Start() {
         history.Record(StringTable.eTk());
         PromptFirstCorner();
     }
@@ -142,7 +142,7 @@ public sealed class RectangleCommand : ICadCommand, ISnapPointProvider, ICoordin
             }
         }
     }
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
     public bool TryReadPoint(out double dx, out double dy) {
         dx = 0d;
         dy = 0d;

@@ -45,7 +45,7 @@ public sealed class RegionCommand : ICadCommand, IObjectSelectionCommand, IObjec
 
     public bool IsPickingObject => IsSelectingObjects;
 
-    public void Start2()
+    public void Start()
     {
         // Selection starts immediately, so every pick selects an object; there is no
         // boundary-point mode.
@@ -107,7 +107,7 @@ public sealed class RegionCommand : ICadCommand, IObjectSelectionCommand, IObjec
     {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void CompleteFromSelection()
     {

@@ -39,7 +39,7 @@ public sealed class RescaleDiagramCommand : ICadCommand, IUsesPointInputSnapComm
     public CadToolMode InputMode => phase == RescalePhase.AwaitingBasePoint
         ? CadToolMode.Draw
         : CadToolMode.Move;
-    public void Start2() {
+    public void Start() {
         history.Record(StringTable.eTx());
         PromptFactor();
     }
@@ -75,7 +75,7 @@ public sealed class RescaleDiagramCommand : ICadCommand, IUsesPointInputSnapComm
     }
     public void Draw(SKCanvas canvas, ViewTransform camera, bool isTranslucent) {
     }
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
     private void PromptFactor() {
         phase = RescalePhase.AwaitingFactor;
         history.Record(StringTable.eTy());

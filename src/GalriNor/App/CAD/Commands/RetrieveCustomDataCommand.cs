@@ -30,7 +30,7 @@ public sealed class RetrieveCustomDataCommand : ICadCommand {
     }
     public bool AcceptsRawTextInput => true;
     public CadToolMode InputMode => CadToolMode.Trim;
-    public void Start2() {
+    public void Start() {
         history.Record(StringTable.etA());
         history.Record(StringTable.eta());
     }
@@ -56,6 +56,6 @@ public sealed class RetrieveCustomDataCommand : ICadCommand {
     }
     public void Draw(SKCanvas canvas, ViewTransform camera, bool isTranslucent) {
     }
-    public void Cancel2() {
+    public void Cancel() {
     }
 }

@@ -56,7 +56,7 @@ public sealed class SavePartialSelectionCommand : ICadCommand, IObjectSelectionC
 
     #region Public methods
 
-    public void Start2()
+    public void Start()
     {
         _collectingSelection.Clear();
         // If entities are already selected, they are saved at once without entering pick mode.
@@ -135,7 +135,7 @@ public sealed class SavePartialSelectionCommand : ICadCommand, IObjectSelectionC
 
     public void Draw(SKCanvas c, ViewTransform vp, bool dark) { }
 
-    public void Cancel2()
+    public void Cancel()
     {
         // While a save is in flight, cancel does nothing; the finally block of the save completes
         // the command.

@@ -77,7 +77,7 @@ public sealed class ScMultiBPolySelectionCommand : ICadCommand, IObjectSelection
     /// <summary>
     /// Writes the selector prompt and starts object selection.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         // Every entity in the drawing is selected at start.
         _canvas.Selection.ResetSelection(_canvas.Entities);
@@ -170,7 +170,7 @@ public sealed class ScMultiBPolySelectionCommand : ICadCommand, IObjectSelection
     /// <summary>
     /// Completes the command when Escape is pressed.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsSelectingObjects = false;
         IsComplete = true;

@@ -41,7 +41,7 @@ public sealed class SelectCommand : ICadCommand, IObjectSelectionCommand
     /// <summary>Always true for the select tool.</summary>
     public bool IsSelectingObjects => true;
 
-    public void Start2()
+    public void Start()
     {
         _cmd.Record(StringTable.Select_PickOrWindow);
         WritePrompt();
@@ -55,7 +55,7 @@ public sealed class SelectCommand : ICadCommand, IObjectSelectionCommand
 
     public void Draw(SKCanvas c, ViewTransform vp, bool dark) { }
 
-    public void Cancel2() { }
+    public void Cancel() { }
 
     #endregion
 

@@ -47,7 +47,7 @@ public sealed class SelectedSegmentDistanceLabelCommand : ICadCommand, IObjectPi
 
     public CadToolMode InputMode => CadToolMode.Select;
 
-    public void Start2()
+    public void Start()
     {
         _prompt.Record(StringTable.Command_DistanceLabel_Start());
         _prompt.Record(StringTable.Command_DistanceLabel_SelectSegment());
@@ -102,7 +102,7 @@ public sealed class SelectedSegmentDistanceLabelCommand : ICadCommand, IObjectPi
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }
@@ -231,7 +231,7 @@ public sealed class PickedSegmentDistanceLabelCommand : ICadCommand, IUsesPointI
 
     public ScPoint? SnapReferencePoint => _anchor;
 
-    public void Start2()
+    public void Start()
     {
         _prompt.Record(StringTable.Command_DistanceLabel_Start());
         _prompt.Record(StringTable.Command_DistanceLabel_SelectSegmentStart());
@@ -298,7 +298,7 @@ public sealed class PickedSegmentDistanceLabelCommand : ICadCommand, IUsesPointI
         canvas.DrawLine(viewport.WorldToScreen(start), viewport.WorldToScreen(end), paint);
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _anchor = null;
         _preview = null;

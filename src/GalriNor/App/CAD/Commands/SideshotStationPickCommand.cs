@@ -40,14 +40,14 @@ public sealed class SideshotStationPickCommand(
 
     #region Public methods
 
-    public void Start2() => _cmd.Record(StringTable.SideshotStation_Prompt);
+    public void Start() => _cmd.Record(StringTable.SideshotStation_Prompt);
 
     public bool HandleTextInput(string rawInput)
     {
         // Empty input (Enter) cancels the pick.
         if (string.IsNullOrWhiteSpace(rawInput))
         {
-            Cancel2();
+            Cancel();
             return true;
         }
 
@@ -70,7 +70,7 @@ public sealed class SideshotStationPickCommand(
 
     public void Draw(SKCanvas c, ViewTransform vp, bool dark) { }
 
-    public void Cancel2()
+    public void Cancel()
     {
         if (_isInvoked)
             return;

@@ -75,7 +75,7 @@ namespace GalriNor.App.CAD.Commands
 
         public bool PreservesSelectionAfterEnd => true;
 
-        public void Start2()
+        public void Start()
         {
             _selectedPolylines.Clear();
             _page.Selection.ResetSelection(_page.Entities);
@@ -172,7 +172,7 @@ namespace GalriNor.App.CAD.Commands
         /// Cancelling goes through the same path as an empty selection. The caller therefore sees
         /// cancel as a failure with the same message.
         /// </summary>
-        public void Cancel2()
+        public void Cancel()
         {
             Fail(StringTable.FsK());
         }
@@ -292,7 +292,7 @@ namespace GalriNor.App.CAD.Commands
         public bool TrySelectPolyline(ScPolyline polyline)
             => polyline != null && polyline.IsClosed && polyline.Vertices?.Count >= 3;
 
-        public void Start2()
+        public void Start()
         {
             _selectedPolylines.Clear();
             _shell.Record(StringTable.Fsi());
@@ -450,7 +450,7 @@ namespace GalriNor.App.CAD.Commands
             _ = worldPoint;
         }
 
-        public void Cancel2()
+        public void Cancel()
         {
             Fail(StringTable.FsM());
         }

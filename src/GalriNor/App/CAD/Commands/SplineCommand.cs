@@ -39,7 +39,7 @@ public sealed class SplineCommand : ICadCommand, ISnapPointProvider
     /// </summary>
     public ScPoint? SnapReferencePoint => _vertices.Count == 0 ? null : _vertices[^1];
 
-    public void Start2()
+    public void Start()
     {
         _commandContext.Record(StringTable.SplinePrompt());
         _commandContext.Record(StringTable.SplineInteraction());
@@ -107,7 +107,7 @@ public sealed class SplineCommand : ICadCommand, ISnapPointProvider
         }
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -58,7 +58,7 @@ public sealed class SubdivisionComplianceBoundaryCreationCommand : ICadCommand, 
     public bool UsesPointInputSnap => false;
     public bool AllowObjectSnap => false;
 
-    public void Start2()
+    public void Start()
     {
         _commandContext.Record(StringTable.SubdivisionBoundaryCreationPromptPrefix() + _layerSummary + StringTable.SubdivisionBoundaryCreationPromptSuffix());
     }
@@ -118,7 +118,7 @@ public sealed class SubdivisionComplianceBoundaryCreationCommand : ICadCommand, 
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _commandContext.Record(_layerSummary + StringTable.SubdivisionBoundaryCreationFinishedSuffix());
         IsComplete = true;

@@ -61,7 +61,7 @@ public sealed class SubdivisionComplianceBoundaryPickCommand : ICadCommand, IObj
     /// </summary>
     public bool IsPickingObject => IsSelectingObjects;
 
-    public void Start2()
+    public void Start()
     {
         IsSelectingObjects = true;
         _commandContext.Record(StringTable.SubdivisionBoundaryPickInstruction());
@@ -161,7 +161,7 @@ public sealed class SubdivisionComplianceBoundaryPickCommand : ICadCommand, IObj
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsSelectingObjects = false;
         InvokeOnce(SubdivisionBoundarySelectionResult.Canceled);

@@ -38,7 +38,7 @@ public sealed class SumPolylineLengthsCommand : ICadCommand, IObjectSelectionCom
     /// If the drawing already holds a polyline selection, the command finishes right away.
     /// Otherwise it waits for picks and an Enter to confirm.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         _out.Record("SUMPL 選択済みポリラインの長さ合計を算出します。ポリラインを選択してください。");
         var selected = _hit.Selection.SelectedEntities
@@ -115,7 +115,7 @@ public sealed class SumPolylineLengthsCommand : ICadCommand, IObjectSelectionCom
     {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void BeginSelection()
     {

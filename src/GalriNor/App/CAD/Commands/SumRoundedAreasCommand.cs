@@ -45,7 +45,7 @@ public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionComman
         ? CadToolMode.Move
         : CadToolMode.Select;
 
-    public void Start2()
+    public void Start()
     {
         _commandOutputPublisher.Record("SUMRA 選択済みポリラインの角処理済み面積を算出します。ポリラインを選択してください。");
         var selected = _snapController.Selection.SelectedEntities
@@ -145,7 +145,7 @@ public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionComman
     {
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void BeginSelection()
     {

@@ -58,7 +58,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     public bool TrySelectPolyline(ScPolyline p)
         => p is { IsClosed: true, Vertices.Count: >= 3 };
 
-    public void Start2()
+    public void Start()
     {
         _selectedPolylines.Clear();
         _commandOutputPublisher.Record(StringTable.Select_ClosedPolylineArea);
@@ -178,7 +178,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     {
     }
 
-    public void Cancel2() => Complete(null);
+    public void Cancel() => Complete(null);
 
     private void Complete(ScPolyline? polyline)
     {

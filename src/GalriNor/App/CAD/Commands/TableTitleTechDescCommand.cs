@@ -47,7 +47,7 @@ public sealed class TableTitleTechDescCommand : ICadCommand, IUsesPointInputSnap
 
     public CadToolMode InputMode => CadToolMode.Draw;
 
-    public void Start2()
+    public void Start()
     {
         _commandOutputPublisher.Record(StringTable.TT_PickPoint);
         BeginPointInput();
@@ -89,7 +89,7 @@ public sealed class TableTitleTechDescCommand : ICadCommand, IUsesPointInputSnap
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _commandOutputPublisher.Record(StringTable.Command_Cancelled);
         IsComplete = true;

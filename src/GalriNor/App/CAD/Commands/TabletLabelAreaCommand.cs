@@ -54,7 +54,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
     public bool AllowObjectSnap =>
         _optionsCommand is IUsesPointInputSnapCommand options && options.AllowObjectSnap;
 
-    public void Start2()
+    public void Start()
     {
         _output.Record(StringTable.TabletLabelAreaCommandPickStart());
         AnnouncePrompt();
@@ -87,7 +87,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
             // The sub-command is created once and never cleared, so there is no way back to point
             // labelling within this run.
             _optionsCommand = new LabelAreaPolylineSelectionCommand(_plane, _output, _options);
-            _optionsCommand.Start2();
+            _optionsCommand.Start();
             return true;
         }
 
@@ -95,7 +95,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
             trimmed.Equals(StringTable.InputPickCornersLabelAreaShort(), StringComparison.OrdinalIgnoreCase))
         {
             _optionsCommand = new LabelAreaPickCornersCommand(_plane, _output, _options);
-            _optionsCommand.Start2();
+            _optionsCommand.Start();
             return true;
         }
 
@@ -170,9 +170,9 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
     /// The active sub-command is cancelled first so it can tidy up its own state before the cancel
     /// message is recorded.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
-        _optionsCommand?.Cancel2();
+        _optionsCommand?.Cancel();
         _output.Record(StringTable.TabletLabelAreaCommandCanceled());
         IsComplete = true;
     }

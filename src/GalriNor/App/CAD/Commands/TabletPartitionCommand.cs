@@ -54,7 +54,7 @@ public sealed class TabletPartitionCommand : ICadCommand, IObjectSelectionComman
 
     public bool IsPickingObject => _partitionCommand is IObjectPickCommand { IsPickingObject: true };
 
-    public void Start2()
+    public void Start()
     {
         _output.Record(StringTable.TabletPartitionCommandStart());
         _output.Record(StringTable.TabletPartitionCommandIntroObjects());
@@ -191,9 +191,9 @@ public sealed class TabletPartitionCommand : ICadCommand, IObjectSelectionComman
         _partitionCommand?.Draw(canvas, view, textOrientationReversed);
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
-        _partitionCommand?.Cancel2();
+        _partitionCommand?.Cancel();
         // A started workflow records its own cancel message, so this one is recorded only when no
         // workflow exists.
         if (_partitionCommand is null)
@@ -207,7 +207,7 @@ public sealed class TabletPartitionCommand : ICadCommand, IObjectSelectionComman
         // partitioning later succeeds.
         _optionsAccepted?.Invoke(options);
         _partitionCommand = new PartitionWorkflowCommand(_plane, _output, options);
-        _partitionCommand.Start2();
+        _partitionCommand.Start();
     }
 
     private static ParcelPartitionOptions CreateParcelCutNormalOptions()

@@ -28,7 +28,7 @@ public sealed class TemporarySegmentLabelCommand : EntityBatchCommand, IAsyncCom
     public override CadToolMode InputMode => _shouldPromptForRawTextInput ? CadToolMode.Trim : CadToolMode.Select;
     protected override string SelectionPrompt => StringTable.Frs();
     public event EventHandler? Completed;
-    public override void Start2()
+    public override void Start()
     {
         history.Record(StringTable.FrT());
         if (_shouldPromptForRawTextInput) { history.Record(StringTable.Frt()); return; }
@@ -51,9 +51,9 @@ public sealed class TemporarySegmentLabelCommand : EntityBatchCommand, IAsyncCom
         NotifyIfComplete();
         return handled;
     }
-    public override void Cancel2()
+    public override void Cancel()
     {
-        base.Cancel2();
+        base.Cancel();
         NotifyIfComplete();
     }
     protected override bool ProcessSelection(IReadOnlyList<S.ScEntity> selectedEntities)

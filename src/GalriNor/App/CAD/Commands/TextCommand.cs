@@ -153,7 +153,7 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
 
     public ScPoint? SnapReferencePoint => _basePoint;
 
-    public void Start2()
+    public void Start()
     {
         _output.Record(StringTable.TextCommandPickPrompt());
         _output.Record(StringTable.TextCommandCurrentTextStylePrefix()
@@ -336,7 +336,7 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
         // Text commands use immediate-mode text entry, not preview geometry.
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -49,7 +49,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
     public bool IsPickingObject => _selectedText == null;
     private System.Collections.Generic.List<ScEntity>? _undoSnapshot;
 
-    public void Start2()
+    public void Start()
     {
         _cmdLine.Record(CadLanguageSelector.S.TextEditPromptInteractive());
         _cmdLine.Record(CadLanguageSelector.S.TextEditPromptBlockForm());
@@ -166,7 +166,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -18,10 +18,10 @@ public sealed class TextHeightCommand : EntityBatchCommand
     public override string Name => StringTable.awt();
     public override DialogFieldKind Tool => DialogFieldKind.Merge;
     protected override string SelectionPrompt => string.Empty;
-    public override void Start2()
+    public override void Start()
     {
         history.Record(StringTable.EGx());
-        // Runs the update in Start2 and completes immediately, so ProcessSelection is never
+        // Runs the update in Start and completes immediately, so ProcessSelection is never
         // meaningful and only returns true.
         var result = _updater.UpdateTextHeights(document, _nodData, true, true);
         history.Record(StringTable.EGZ() + result.TextCount + StringTable.EGz());

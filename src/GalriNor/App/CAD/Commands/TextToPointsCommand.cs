@@ -50,7 +50,7 @@ public sealed class TextToPointsCommand : TinCommandBase, IObjectPickCommand
     /// </summary>
     public bool IsPickingObject => !IsComplete;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record("文字を点に変換を開始しました。");
         CommandLine.Record("変換対象の文字エンティティを1つクリックしてください。");

@@ -52,7 +52,7 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
         ? GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.PickCreatedText()
         : GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.PickText();
 
-    public override void Start2()
+    public override void Start()
     {
         history.Record(GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.EnterWidthFactorPrompt());
         if (_options != null)

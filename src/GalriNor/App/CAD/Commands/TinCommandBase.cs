@@ -39,12 +39,12 @@ public abstract class TinCommandBase : ICadCommand
     protected CommandHistory CommandLine => _cmdLine;
 
     public virtual CadToolMode InputMode => CadToolMode.Select;
-    public virtual void Start2() { }
+    public virtual void Start() { }
     public virtual bool HandleTextInput(string text) => false;
     public virtual void HandlePointInput(ScPoint worldPoint) { }
     public virtual void HandlePointMove(ScPoint worldPoint) { }
     public virtual void Draw(SKCanvas canvas, ViewTransform viewport, bool isDarkMode) { }
-    public virtual void Cancel2() => IsComplete = true;
+    public virtual void Cancel() => IsComplete = true;
 
     protected ScTinSurface? CreateSurface()
     {

@@ -82,7 +82,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
     /// <summary>True when the next click should pick a polyline boundary object.</summary>
     public bool IsPickingObject => IsModeSelectionStep && step == PickStage.Polyline && !IsComplete;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(StringTable.Text29151());
 
@@ -206,13 +206,13 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
         canvas.DrawLine(viewport.WorldToScreen(firstPoint), viewport.WorldToScreen(previewPoint), paint);
     }
 
-    public override void Cancel2()
+    public override void Cancel()
     {
         swapAxisPreviewPoint = null;
         // The callback is also invoked on cancel, so the listener always receives exactly one
         // result per command run.
         onMeshEditCompleted(TinEditResult.Fail(StringTable.Text29163()));
-        base.Cancel2();
+        base.Cancel();
     }
 
     private TinEditResult TryInsertBreaklineAt(ScPoint pickedPoint, double tolerance)

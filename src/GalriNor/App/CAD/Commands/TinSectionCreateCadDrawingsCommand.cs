@@ -47,7 +47,7 @@ public sealed class TinSectionCreateCadDrawingsCommand : TinSectionCommandBase, 
     /// </summary>
     public override CadToolMode InputMode => stage == PickStage.PointInput ? CadToolMode.Draw : CadToolMode.Select;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(StringTable.PickSectionStart());
         if (TryLoadTinSectionAlignmentFromSidecar(out var exactPoints))

@@ -24,10 +24,10 @@ public sealed class TinSectionMultipleAlignmentCommand : TinSectionCommandBase, 
 
     public bool IsPickingObject => !IsComplete;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(StringTable.PickSectionStart());
-        // On success the command finishes inside Start2, so HandlePointInput is never reached.
+        // On success the command finishes inside Start, so HandlePointInput is never reached.
         if (TryLoadTinSectionAlignmentFromSidecar(out var exactPoints))
         {
             CommandLine.Record(StringTable.Text29275());

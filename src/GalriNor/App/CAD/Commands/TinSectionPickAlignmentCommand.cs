@@ -24,7 +24,7 @@ public sealed class TinSectionPickAlignmentCommand : TinSectionCommandBase, IObj
 
     public bool IsPickingObject => !IsComplete;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(StringTable.PickSectionStart());
         CommandLine.Record(StringTable.Text29269());

@@ -42,7 +42,7 @@ public sealed class TinSectionPickLineCommand : TinSectionCommandBase, ISnapPoin
 
     public override CadToolMode InputMode => CadToolMode.Draw;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(StringTable.PickSectionStart());
         CommandLine.Record(StringTable.Text29263());

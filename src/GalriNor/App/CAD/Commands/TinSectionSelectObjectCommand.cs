@@ -22,7 +22,7 @@ public sealed class TinSectionSelectObjectCommand : TinSectionCommandBase, IObje
 
     public bool IsPickingObject => !IsComplete;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(StringTable.PickSectionStart());
         CommandLine.Record(StringTable.Text29266());

@@ -23,7 +23,7 @@ public sealed class TinSectionSelectSavedCommand : TinSectionCommandBase, IObjec
 
     public bool IsPickingObject => !IsComplete;
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(StringTable.PickSectionStart());
         CommandLine.Record(StringTable.Text29280());

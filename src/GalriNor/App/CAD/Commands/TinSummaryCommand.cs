@@ -22,7 +22,7 @@ public sealed class TinSummaryCommand : TinCommandBase
     /// <summary>
     /// Reports and completes in one step with no user input.
     /// </summary>
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record("コマンド開始: " + Name);
         // A null surface only logs a message; the command still completes.

@@ -15,7 +15,7 @@ public sealed class TrackElevationCommand : TinCommandBase
     {
     }
 
-    public override void Start2()
+    public override void Start()
     {
         CommandLine.Record(StringTable.enLSelectCoordinate);
         CommandLine.Record(StringTable.enLTrackingCommand);

@@ -26,7 +26,7 @@ public sealed class TransferCornerOneCommand(CadDrawing state,
     /// </summary>
     public bool IsPickingObject => _targetPolyline is null && !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         commandHost.Record(StringTable.CommandPromptSelectClosedPolylineForTransfer());
         commandHost.Record(StringTable.CommandTipSelectClosedPolylineForTransfer());
@@ -64,5 +64,5 @@ public sealed class TransferCornerOneCommand(CadDrawing state,
 
     public void HandlePointMove(ScPoint world) { }
     public void Draw(SKCanvas canvas, ViewTransform mapper, bool dark) { }
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 }

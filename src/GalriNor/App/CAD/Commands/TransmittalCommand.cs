@@ -44,7 +44,7 @@ public sealed class TransmittalCommand : ICadCommand, IUsesPointInputSnapCommand
 
     public bool AllowObjectSnap => false;
 
-    public void Start2()
+    public void Start()
     {
         commandLine.Record(StringTable.CommandTransmittalStart());
         commandLine.Record(StringTable.CommandTransmittalPick());
@@ -122,7 +122,7 @@ public sealed class TransmittalCommand : ICadCommand, IUsesPointInputSnapCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         commandLine.Record(StringTable.CommandTransmittalCanceled());
         isComplete = true;

@@ -91,7 +91,7 @@ public sealed class TraverseEditorPickOnScreenCommand : ICadCommand, ISnapPointP
     /// <summary>
     /// Emits the prompts for collecting the first pick-on-screen point.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         history.Record(StringTable.eUZ());
         history.Record(StringTable.eUz());
@@ -131,7 +131,7 @@ public sealed class TraverseEditorPickOnScreenCommand : ICadCommand, ISnapPointP
                 return true;
             }
 
-            Cancel2();
+            Cancel();
             return true;
         }
 
@@ -266,7 +266,7 @@ public sealed class TraverseEditorPickOnScreenCommand : ICadCommand, ISnapPointP
     /// <summary>
     /// Stops the command and reports a cancelled result through the finish callback.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         history.Record(StringTable.euD());
         // The cancelled result still carries the start marker and the stations picked so far, with

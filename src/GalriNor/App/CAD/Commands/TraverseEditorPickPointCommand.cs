@@ -49,7 +49,7 @@ public sealed class TraverseEditorPickPointCommand : ICadCommand, IUsesPointInpu
     /// <summary>
     /// Emits the prompts for collecting the traverse point.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         // The command name is prefixed to the start message, and the caller's prompt text follows
         // on its own line.
@@ -66,7 +66,7 @@ public sealed class TraverseEditorPickPointCommand : ICadCommand, IUsesPointInpu
         // can handle it, for example as typed coordinates.
         if (string.IsNullOrWhiteSpace(raw))
         {
-            Cancel2();
+            Cancel();
             return true;
         }
 
@@ -106,7 +106,7 @@ public sealed class TraverseEditorPickPointCommand : ICadCommand, IUsesPointInpu
     /// Stops the command and invokes the optional cancellation callback.
     /// The target field keeps its previous value.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         history.Record(commandName + StringTable.euh());
         // The cancellation callback is optional. Without it, cancelling only logs the message and

@@ -57,7 +57,7 @@ public sealed class TraverseEditorSetAlongBoundaryCommand :
         _complete = complete;
         this.IsActiveLwPolyline = IsActiveLwPolyline;
         // A caller that sets the flag must start by picking a boundary; otherwise the command goes
-        // straight to point entry, and the Start2 call switches snaps on there.
+        // straight to point entry, and the Start call switches snaps on there.
         _step = IsActiveLwPolyline ? SetAlongStep.SelectBoundary : SetAlongStep.Distance;
     }
 
@@ -92,7 +92,7 @@ public sealed class TraverseEditorSetAlongBoundaryCommand :
         ? DialogItemKind.Textbox
         : DialogItemKind.List;
 
-    public void Start2()
+    public void Start()
     {
         _log.Record(AppText.Get("SKB_SET_ALONG_TRAV_BRD - Построение по границе", "SKB_SET_ALONG_TRAV_BRD - Set along boundary"));
         _log.Record(AppText.Get("Шаг 1: выбери объекты рядом с границей: ломаные, линии, дуги, окружности, текст или игнорируемые поисковые знаки.", "Step 1: select boundary or ignored nearby objects."));
@@ -220,7 +220,7 @@ public sealed class TraverseEditorSetAlongBoundaryCommand :
             canvas.DrawLine(viewport.WorldToScreen(start!.Value), viewport.WorldToScreen(end.Value), paint);
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         RestoreTemporarySnapSettings();
         _log.Record(AppText.Get("add of set along boundary cancelled", "add of set along boundary cancelled"));

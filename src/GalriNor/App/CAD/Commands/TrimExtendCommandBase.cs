@@ -50,7 +50,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
         _ => DialogItemKind.Textbox
     };
 
-    public void Start2()
+    public void Start()
     {
         _output.Record(CadTextLocalizer.Text("命令：") + Name);
         // Extend mode starts at target selection with implicit boundaries. Trim mode asks for
@@ -221,7 +221,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
         }
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         _cuttingEdgePicker.ClearPoints();
         IsComplete = true;

@@ -7,7 +7,7 @@ using GalriNor.App.CAD.Entities;
 namespace GalriNor.App.CAD.Commands;
 
 /// <summary>
-/// One-shot command: it re-assigns corner numbers across the whole drawing in Start2 and ends at
+/// One-shot command: it re-assigns corner numbers across the whole drawing in Start and ends at
 /// once, without any picking.
 /// </summary>
 public sealed class UpdateCornerNoLabelsCommand : ICadCommand
@@ -33,7 +33,7 @@ public sealed class UpdateCornerNoLabelsCommand : ICadCommand
         private set => _isComplete = value;
     }
 
-    public void Start2()
+    public void Start()
     {
         // The count of changed labels comes first in the message, ahead of the suffix text.
         var changed = _action.AssignNearestLabels(_document);
@@ -56,7 +56,7 @@ public sealed class UpdateCornerNoLabelsCommand : ICadCommand
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -22,7 +22,7 @@ public sealed class UpdateTextHeightByFactorsSelectionCommand : EntityBatchComma
     public override string Name => StringTable.awt();
     public override DialogFieldKind Tool => DialogFieldKind.Merge;
     protected override string SelectionPrompt => StringTable.Fru();
-    public override void Start2()
+    public override void Start()
     {
         history.Record(StringTable.EGx());
         awaitingSelection = true;

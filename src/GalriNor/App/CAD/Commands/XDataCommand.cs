@@ -58,7 +58,7 @@ public sealed class XDataCommand : ICadCommand, IObjectPickCommand
     /// With exactly one entity already selected the pick stage is skipped; with none or several the
     /// user must pick.
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         history.Record("XDATA: enter an application name or [Delete/None]. Press Enter for the drawing application.");
         if (drawing.Selection.SelectedEntities.Count == 1)
@@ -119,7 +119,7 @@ public sealed class XDataCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2() { }
+    public void Cancel() { }
 
     private bool HandleTypeCodeInput(string text)
     {

@@ -35,7 +35,7 @@ public sealed class XDataListCommand : ICadCommand, IObjectPickCommand
 
     public bool IsPickingObject => stage == ListStage.PickingEntity;
 
-    public void Start2()
+    public void Start()
     {
         history.Record("XDATALIST: enter an application name or press Enter for all applications.");
         history.Record("Select entity for XDATALIST.");
@@ -80,7 +80,7 @@ public sealed class XDataListCommand : ICadCommand, IObjectPickCommand
     {
     }
 
-    public void Cancel2() { }
+    public void Cancel() { }
 
     private void ReportXData(string text)
     {

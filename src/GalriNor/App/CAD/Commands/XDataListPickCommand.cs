@@ -44,7 +44,7 @@ public sealed class XDataListPickCommand : ICadCommand, IObjectPickCommand, IAsy
     /// </summary>
     public bool IsPickingObject => !IsComplete;
 
-    public void Start2()
+    public void Start()
     {
         history.Record("Select an entity to inspect XDATA.");
         history.Record("Press Esc to cancel.");
@@ -88,7 +88,7 @@ public sealed class XDataListPickCommand : ICadCommand, IObjectPickCommand, IAsy
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         Settle(null, "XDATA playback closed.");
     }

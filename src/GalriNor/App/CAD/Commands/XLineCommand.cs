@@ -36,7 +36,7 @@ public sealed class XLineCommand : ICadCommand, ISnapPointProvider
     }
     public ScPoint? SnapReferencePoint => _base;
 
-    public void Start2()
+    public void Start()
     {
         _commandHost.Record(StringTable.ell());
         _commandHost.Record(StringTable.elM());
@@ -132,7 +132,7 @@ public sealed class XLineCommand : ICadCommand, ISnapPointProvider
         entity.Draw(canvas, viewState.WorldToScreen, viewState.ZoomScale, isOverlay);
     }
 
-    public void Cancel2() => IsComplete = true;
+    public void Cancel() => IsComplete = true;
 
     private void AddConstructionLine(ScPoint start, float dx, float dy)
     {

@@ -33,7 +33,7 @@ public sealed class ZoomCommand : ICadCommand
     public DialogFieldKind Tool => DialogFieldKind.Number;
     public bool IsComplete { get; private set; }
 
-    public void Start2()
+    public void Start()
     {
         history.Record("Zoom: specify corner of window, enter a scale (nX or nXP), type C, or press Enter for Extents.");
         ResetWindow();
@@ -134,7 +134,7 @@ public sealed class ZoomCommand : ICadCommand
         canvas.DrawRect(rectangle, stroke);
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         windowStart = windowEnd = null;
         IsComplete = true;

@@ -50,7 +50,7 @@ namespace GalriNor.App.Services.Inquiry
         /// </summary>
         public ScPoint? SnapReferencePoint => _vertices.Count == 0 ? null : _vertices[^1];
 
-        public void Start2()
+        public void Start()
         {
             _out.Record(StringTable.Info_AreaStart());
             _out.Record(StringTable.Info_SelectClosedPolylineOrVertices());
@@ -172,7 +172,7 @@ namespace GalriNor.App.Services.Inquiry
 
         public void HandlePointMove(ScPoint point) { }
         public void Draw(SKCanvas canvas, ViewTransform view, bool antialias) { }
-        public void Cancel2() => IsComplete = true;
+        public void Cancel() => IsComplete = true;
 
         private void CalculatePrecision()
         {

@@ -50,7 +50,7 @@ public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
     /// </summary>
     public ScPoint? SnapReferencePoint => _firstPoint;
 
-    public void Start2()
+    public void Start()
     {
         _host.Record(StringTable.eDz());
         _host.Record(StringTable.edA());
@@ -93,7 +93,7 @@ public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
         // Distance inquiry renders no overlay graphics.
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

@@ -30,7 +30,7 @@ public sealed class IdCommand(
 
     public ScPoint? SnapReferencePoint => null;
 
-    public void Start2()
+    public void Start()
     {
         _commandLine.Record(StringTable.cvx() + Name);
         _commandLine.Record(StringTable.eDv());
@@ -94,7 +94,7 @@ public sealed class IdCommand(
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
     }

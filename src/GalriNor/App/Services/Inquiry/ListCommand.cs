@@ -40,7 +40,7 @@ public sealed class ListCommand(
 
     public bool IsPickingObject => IsSelectingObjects;
 
-    public void Start2()
+    public void Start()
     {
         _commandLine.Record(StringTable.eDY());
         _inquiryTargets.Clear();
@@ -136,7 +136,7 @@ public sealed class ListCommand(
     {
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsSelectingObjects = false;
         IsComplete = true;

@@ -39,7 +39,7 @@ namespace GalriNor.App.Services.Inquiry
             _ => CadToolMode.Select,
         };
 
-        public void Start2()
+        public void Start()
         {
             _out.Record(StringTable.Prompt_PointsPickOrClickWindow());
             _out.Record(StringTable.Prompt_PointLabelOptions());
@@ -114,7 +114,7 @@ namespace GalriNor.App.Services.Inquiry
         public void HandlePointInput(ScPoint point) { if (_mode == PointLabelStep.Selecting) SelectAt(point); }
         public void HandlePointMove(ScPoint point) { }
         public void Draw(SKCanvas canvas, ViewTransform view, bool antialias) { }
-        public void Cancel2() => IsComplete = true;
+        public void Cancel() => IsComplete = true;
 
         private void AddLabels(float size)
         {

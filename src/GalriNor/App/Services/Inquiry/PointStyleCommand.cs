@@ -30,7 +30,7 @@ namespace GalriNor.App.Services.Inquiry
         /// </summary>
         public CadToolMode InputMode => _mode != PointStyleStep.EnteringSize ? CadToolMode.Rotate : CadToolMode.Move;
 
-        public void Start2()
+        public void Start()
         {
             // The defaults shown in the prompts come from the drawing's current settings, so
             // pressing Enter at each step keeps them.
@@ -80,6 +80,6 @@ namespace GalriNor.App.Services.Inquiry
         public void HandlePointInput(ScPoint point) { }
         public void HandlePointMove(ScPoint point) { }
         public void Draw(SKCanvas canvas, ViewTransform view, bool antialias) { }
-        public void Cancel2() => IsComplete = true;
+        public void Cancel() => IsComplete = true;
     }
 }

@@ -26,7 +26,7 @@ namespace GalriNor.App.Services.Inquiry
         public bool IsComplete { get => _complete; protected set => _complete = value; }
         public bool IsPickingObject => Target == null;
         public CadToolMode InputMode => Target != null ? CadToolMode.Move : CadToolMode.Select;
-        public abstract void Start2();
+        public abstract void Start();
         public abstract bool HandleTextInput(string input);
         /// <summary>
         /// Only lines and polylines can be sampled; once a target is set, further clicks are
@@ -36,7 +36,7 @@ namespace GalriNor.App.Services.Inquiry
         protected abstract void OnEntityPicked();
         public void HandlePointMove(ScPoint point) { }
         public void Draw(SKCanvas canvas, ViewTransform view, bool antialias) { }
-        public void Cancel2() => IsComplete = true;
+        public void Cancel() => IsComplete = true;
         /// <summary>
         /// Every generated point is added in one undoable operation, and the command ends even when
         /// sampling returned nothing.
@@ -61,7 +61,7 @@ namespace GalriNor.App.Services.Inquiry
         public MeasureCommand(CadDrawing h, CommandHistory o) : base(h, o) { }
         public override string Name => StringTable.Cmd_Measure();
         public override DialogFieldKind Tool => DialogFieldKind.Wrap;
-        public override void Start2() { Out.Record(StringTable.Prompt_PickObjectToMeasure()); Out.Record(StringTable.Prompt_MeasureOffset()); }
+        public override void Start() { Out.Record(StringTable.Prompt_PickObjectToMeasure()); Out.Record(StringTable.Prompt_MeasureOffset()); }
         public override bool HandleTextInput(string input)
         {
             if (Target == null) return false;
@@ -81,7 +81,7 @@ namespace GalriNor.App.Services.Inquiry
         public DivideCommand(CadDrawing h, CommandHistory o) : base(h, o) { }
         public override string Name => StringTable.Cmd_Divide();
         public override DialogFieldKind Tool => DialogFieldKind.Fill;
-        public override void Start2() { Out.Record(StringTable.Prompt_PickObjectToDivide()); Out.Record(StringTable.Prompt_DivideCount()); }
+        public override void Start() { Out.Record(StringTable.Prompt_PickObjectToDivide()); Out.Record(StringTable.Prompt_DivideCount()); }
         public override bool HandleTextInput(string input)
         {
             if (Target == null) return false;

@@ -42,7 +42,7 @@ public sealed class PlotWindowSelectionCommand : ICadCommand, ISnapPointProvider
 
     public Task<SKRect?> SelectionTask => selectionSource.Task;
 
-    public void Start2()
+    public void Start()
     {
         commandHistory.Record(StringTable.ebA());
     }
@@ -143,7 +143,7 @@ public sealed class PlotWindowSelectionCommand : ICadCommand, ISnapPointProvider
     /// Completes with null rather than cancelling, so awaiting callers get no rectangle instead of
     /// an exception.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         firstCorner = null;
         currentCorner = null;

@@ -37,7 +37,7 @@ internal sealed class ApmStakePointStartingNumberCommand : ICadCommand
 
     public CadToolMode InputMode => CadToolMode.Move;
 
-    public void Start2()
+    public void Start()
     {
         _engine.Record(StringTable.ApmStakePointAskCommonNumber());
     }
@@ -49,7 +49,7 @@ internal sealed class ApmStakePointStartingNumberCommand : ICadCommand
         // a number.
         if (string.IsNullOrWhiteSpace(input))
         {
-            Cancel2();
+            Cancel();
             return true;
         }
 
@@ -66,7 +66,7 @@ internal sealed class ApmStakePointStartingNumberCommand : ICadCommand
         // Invalid input does not cancel: the error is recorded and the prompt repeats, so the
         // command stays open until a valid number or empty input arrives.
         _engine.Record(StringTable.InvalidNumber());
-        Start2();
+        Start();
         return true;
     }
 
@@ -86,7 +86,7 @@ internal sealed class ApmStakePointStartingNumberCommand : ICadCommand
     /// Every exit path sets IsComplete and invokes the callback exactly once per finish, with null
     /// meaning the user cancelled.
     /// </summary>
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         _onComplete(null);
@@ -135,7 +135,7 @@ internal sealed class ApmPointPickCommand : ICadCommand, IUsesPointInputSnapComm
 
     public bool AllowObjectSnap => _enableObjectSnap;
 
-    public void Start2()
+    public void Start()
     {
         _engine.Record(_prompt);
     }
@@ -144,7 +144,7 @@ internal sealed class ApmPointPickCommand : ICadCommand, IUsesPointInputSnapComm
     {
         if (string.IsNullOrWhiteSpace(text))
         {
-            Cancel2();
+            Cancel();
             return true;
         }
 
@@ -176,7 +176,7 @@ internal sealed class ApmPointPickCommand : ICadCommand, IUsesPointInputSnapComm
         DrawDashedLine(canvas, viewport, reference, preview, isDarkTheme);
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         _onComplete(null);
@@ -252,7 +252,7 @@ internal sealed class ApmManualRotationPickCommand : ICadCommand, IUsesPointInpu
 
     public CadToolMode InputMode => CadToolMode.Point2;
 
-    public void Start2()
+    public void Start()
     {
         _engine.Record(_firstPrompt);
     }
@@ -261,7 +261,7 @@ internal sealed class ApmManualRotationPickCommand : ICadCommand, IUsesPointInpu
     {
         if (string.IsNullOrWhiteSpace(text))
         {
-            Cancel2();
+            Cancel();
             return true;
         }
 
@@ -312,7 +312,7 @@ internal sealed class ApmManualRotationPickCommand : ICadCommand, IUsesPointInpu
         }
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsComplete = true;
         _onComplete(null, null);

@@ -83,7 +83,7 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 	/// <summary>
 	/// Writes initial command-line guidance.
 	/// </summary>
-	public void Start2()
+	public void Start()
 	{
 		_interpreter.Record("Select the first corner of the map data download area.");
 		_interpreter.Record("Hold Ctrl or use Shift+X/Y/I/K/J/M/L/U/O/H for inference, Shift+S for station, Shift+E for elevation.");
@@ -148,7 +148,7 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 		}
 
 		// The result is set before the corners are cleared and the command is marked complete.
-		// TrySetResult keeps a later Cancel2 from throwing once a result exists.
+		// TrySetResult keeps a later Cancel from throwing once a result exists.
 		_selectionCompletionSource.TrySetResult(area);
 		_interpreter.Record($"Map data download area selected: {area.Width:0.###} ft by {area.Height:0.###}");
 		_firstCorner = null;
@@ -244,7 +244,7 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 	/// <summary>
 	/// Cancels the active download selection.
 	/// </summary>
-	public void Cancel2()
+	public void Cancel()
 	{
 		_firstCorner = null;
 		_cursorCorner = null;

@@ -16,7 +16,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
     private readonly List<ScEntity> prerequisiteSelection = [];
     /// <summary>
     /// Continuations run asynchronously so code awaiting SelectionTask does not resume inside
-    /// Cancel2 or CompleteSelection, before the state is set or Completed fires.
+    /// Cancel or CompleteSelection, before the state is set or Completed fires.
     /// </summary>
     private readonly TaskCompletionSource<IReadOnlyList<ScEntity>> selectionSource =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -41,7 +41,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
 
     public Task<IReadOnlyList<ScEntity>> SelectionTask => selectionSource.Task;
 
-    public void Start2()
+    public void Start()
     {
         statusBar.Record(StringTable.Text("Survey.Kml.SelectionStatus.Start"));
 
@@ -132,11 +132,11 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
         statusBar.Record(StringTable.Text("Survey.Kml.SelectionStatus.ContinueOrCancel"));
     }
 
-    public void Cancel2()
+    public void Cancel()
     {
         IsSelectingObjects = false;
         IsComplete = true;
-        // TrySetResult is used because Cancel2 and CompleteSelection can both run, and the first
+        // TrySetResult is used because Cancel and CompleteSelection can both run, and the first
         // result set stays.
         selectionSource.TrySetResult(Array.Empty<ScEntity>());
         statusBar.Record(StringTable.Text("Survey.Kml.SelectionStatus.Cancelled"));
@@ -148,7 +148,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
         IsSelectingObjects = false;
         IsComplete = true;
         // Finishing with nothing selected is reported as a cancel and yields an empty list, the
-        // same result as Cancel2.
+        // same result as Cancel.
         if (prerequisiteSelection.Count == 0)
         {
             statusBar.Record(StringTable.Text("Survey.Kml.SelectionStatus.Cancelled"));
