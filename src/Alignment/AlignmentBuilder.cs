@@ -335,7 +335,7 @@ internal sealed class AlignmentBuilder
         {
             if (degrees != 0d)
             {
-                entity.RotateAbout(origin, degrees);
+                entity.ScaleAbout(origin, degrees);
             }
 
             entity.Translate(result.TranslationX, result.TranslationY);
@@ -1125,11 +1125,11 @@ internal sealed class AlignmentBuilder
                 text.SetRotationDegrees(text.RotationDegrees + (float)rotationDegrees);
                 break;
             case ScBlockReference blockReference:
-                blockReference.RotateAbout(new ScPoint(0f, 0f, 0f), (float)rotationDegrees);
+                blockReference.ScaleAbout(new ScPoint(0f, 0f, 0f), (float)rotationDegrees);
                 blockReference.Translate(result.TranslationX, result.TranslationY);
                 break;
             default:
-                entity.RotateAbout(new ScPoint(0f, 0f, 0f), (float)rotationDegrees);
+                entity.ScaleAbout(new ScPoint(0f, 0f, 0f), (float)rotationDegrees);
                 entity.Translate(result.TranslationX, result.TranslationY);
                 break;
         }

@@ -908,7 +908,7 @@ public sealed class CadDrawing
         this.PushUndo(new RouteEntityGroup(StringTable.ddy(), entities));
         foreach (GalriNor.App.CAD.Entities.ScEntity item in rotatedEntities)
         {
-            item.ScaleAbout(center, angle);
+            item.RotateAbout(center, angle);
         }
 
         this.MarkDirty();
@@ -919,7 +919,7 @@ public sealed class CadDrawing
         this.PushUndo(new RegionEntityGroup(StringTable.ddZ(), entities));
         foreach (GalriNor.App.CAD.Entities.ScEntity item in scaledEntities)
         {
-            item.RotateAbout(center, factor);
+            item.ScaleAbout(center, factor);
         }
 
         this.MarkDirty();

@@ -736,7 +736,7 @@ public sealed class DwgEnlargementEngine
     }
 
     /// <summary>
-    /// Entities not listed above are translated and then passed to RotateAbout with the scale
+    /// Entities not listed above are translated and then passed to ScaleAbout with the scale
     /// factor as its argument.
     /// </summary>
     private static ScEntity ScaleGenericEntity(
@@ -749,7 +749,7 @@ public sealed class DwgEnlargementEngine
         ScEntity cloned = entity.Clone();
         cloned.ResetIdentity();
         cloned.Translate(deltaX, deltaY);
-        cloned.RotateAbout(targetPoint, (float)scaleFactor);
+        cloned.ScaleAbout(targetPoint, (float)scaleFactor);
         return cloned;
     }
 

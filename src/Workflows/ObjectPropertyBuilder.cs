@@ -899,7 +899,7 @@ public sealed class ObjectPropertyBuilder
                             return false;
                         }
 
-                        ApplyPropertyChange(() => blockReference.ScaleAbout(blockReference.InsertionPoint, rotation - blockReference.RotationDegrees));
+                        ApplyPropertyChange(() => blockReference.RotateAbout(blockReference.InsertionPoint, rotation - blockReference.RotationDegrees));
                         return true;
                     })
             };

@@ -54,11 +54,11 @@ public sealed class RescaleDiagramBuilder
         foreach (ScEntity entity in residentEntities) {
             ScEntity clone = entity.Clone();
             clone.ResetIdentity();
-            // Translation must come before rotation: moving the source center onto targetPoint
-            // first makes the rotation pivot on the diagram's own center.
+            // Translation must come before scaling: moving the source center onto targetPoint
+            // first makes the scaling pivot on the diagram's own center.
             clone.Translate(targetPoint.PreciseX - center.PreciseX, targetPoint.PreciseY - center.PreciseY);
-            // The value computed from the coefficient is passed as the rotation argument here.
-            clone.RotateAbout(targetPoint, textFactor);
+            // The value computed from the coefficient is passed as the scale factor here.
+            clone.ScaleAbout(targetPoint, textFactor);
             clone.SetLayerName(SurveyDiagramTemplate.ResultantCadEntities);
             maxRadiusFromCenter = Math.Max(maxRadiusFromCenter, ComputeMaxPointDistanceFrom(clone, targetPoint));
             outputEntities.Add(clone);

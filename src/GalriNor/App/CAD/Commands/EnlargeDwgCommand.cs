@@ -569,7 +569,7 @@ public sealed class EnlargeDwgCommand : ICadCommand, IObjectPickCommand, IUsesPo
             entity =>
             {
                 entity.Translate(deltaX, deltaY);
-                entity.RotateAbout(reference, ratio);
+                entity.ScaleAbout(reference, ratio);
             },
             dashed);
     }

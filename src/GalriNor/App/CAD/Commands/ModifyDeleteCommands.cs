@@ -713,10 +713,10 @@ public sealed class AlignCommand : ModifyTransformCommand
         {
             if (scale)
             {
-                entity.RotateAbout(firstSource, scaleFactor);
+                entity.ScaleAbout(firstSource, scaleFactor);
             }
 
-            entity.ScaleAbout(firstSource, targetAngle - sourceAngle);
+            entity.RotateAbout(firstSource, targetAngle - sourceAngle);
             // The translation comes last. The earlier calls use firstSource as their fixed point,
             // so this step carries firstSource exactly onto firstTarget.
             entity.Translate(firstTarget.X - firstSource.X, firstTarget.Y - firstSource.Y);

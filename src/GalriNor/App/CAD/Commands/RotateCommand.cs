@@ -172,7 +172,7 @@ public sealed class RotateCommand : ModifyTransformCommand
             previewAngle = previewAngle - _referenceAngleDegrees;
 
         EntityDrawing.DrawEntities(c, vp, selectedEntities,
-            e => e.ScaleAbout(pivot, previewAngle), dark);
+            e => e.RotateAbout(pivot, previewAngle), dark);
     }
 
     #endregion

@@ -181,7 +181,7 @@ public sealed class ScaleCommand : ModifyTransformCommand
             scale = Math.Max(ScPoint.PreciseDistance(pivot, mx) / _referenceDistance, 0.01);
 
         EntityDrawing.DrawEntities(c, vp, selectedEntities,
-            e => e.RotateAbout(pivot, scale), dark);
+            e => e.ScaleAbout(pivot, scale), dark);
     }
 
     #endregion

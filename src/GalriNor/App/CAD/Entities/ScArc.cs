@@ -132,16 +132,16 @@ namespace GalriNor.App.CAD.Entities
             NotifyGeometryChanged();
         }
 
-        public override void ScaleAbout(ScPoint basePoint, float angleDegrees)
+        public override void RotateAbout(ScPoint basePoint, float angleDegrees)
         {
             Center = Center.RotateAround(basePoint, angleDegrees);
             StartAngleDegrees += angleDegrees;
             NotifyGeometryChanged();
         }
 
-        public override void RotateAbout(ScPoint basePoint, float factor) => RotateAbout(basePoint, (double)factor);
+        public override void ScaleAbout(ScPoint basePoint, float factor) => ScaleAbout(basePoint, (double)factor);
 
-        public override void RotateAbout(ScPoint basePoint, double factor)
+        public override void ScaleAbout(ScPoint basePoint, double factor)
         {
             Center = Center.ScaleAround(basePoint, factor);
             Radius = (float)Math.Max(Math.Abs(Radius * factor), 0.001);

@@ -296,19 +296,19 @@ public sealed class ScBlockReference : ScEntity
 		NotifyGeometryChanged();
 	}
 
-	public override void ScaleAbout(ScPoint center, float radians)
+	public override void RotateAbout(ScPoint center, float radians)
 	{
 		InsertionPoint = InsertionPoint.RotateAround(center, radians);
 		RotationDegrees += radians;
 		NotifyGeometryChanged();
 	}
 
-	public override void RotateAbout(ScPoint center, float scalar)
+	public override void ScaleAbout(ScPoint center, float scalar)
 	{
-		RotateAbout(center, (double)scalar);
+		ScaleAbout(center, (double)scalar);
 	}
 
-	public override void RotateAbout(ScPoint center, double scalar)
+	public override void ScaleAbout(ScPoint center, double scalar)
 	{
 		InsertionPoint = InsertionPoint.ScaleAround(center, scalar);
 		ScaleX = SanitizeScale(ScaleX * scalar);
@@ -642,16 +642,16 @@ public sealed class ScBlockReference : ScEntity
 		{
 			IReadOnlyList<ScEntity> readOnlyList = blockReference.GetFlattenedEntities();
 			ScEntity scEntity = ((readOnlyList.Count == 1) ? readOnlyList[0].Clone() : blockReference.Clone());
-			scEntity.RotateAbout(new ScPoint(0f, 0f, 0f), num);
-			scEntity.ScaleAbout(new ScPoint(0f, 0f, 0f), RotationDegrees);
+			scEntity.ScaleAbout(new ScPoint(0f, 0f, 0f), num);
+			scEntity.RotateAbout(new ScPoint(0f, 0f, 0f), RotationDegrees);
 			scEntity.Translate(InsertionPoint.X, InsertionPoint.Y);
 			return scEntity;
 		}
 		default:
 		{
 			ScEntity scEntity2 = source.Clone();
-			scEntity2.RotateAbout(new ScPoint(0f, 0f, 0f), num);
-			scEntity2.ScaleAbout(new ScPoint(0f, 0f, 0f), RotationDegrees);
+			scEntity2.ScaleAbout(new ScPoint(0f, 0f, 0f), num);
+			scEntity2.RotateAbout(new ScPoint(0f, 0f, 0f), RotationDegrees);
 			scEntity2.Translate(InsertionPoint.X, InsertionPoint.Y);
 			return scEntity2;
 		}

@@ -129,18 +129,18 @@ public sealed class ScCircle : ScEntity
         this.NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint basePoint, float amount)
+    public override void RotateAbout(ScPoint basePoint, float amount)
     {
         Center = Center.RotateAround(basePoint, amount);
         this.NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint point, float scale)
+    public override void ScaleAbout(ScPoint point, float scale)
     {
-        this.RotateAbout(point, (double)scale);
+        this.ScaleAbout(point, (double)scale);
     }
 
-    public override void RotateAbout(ScPoint basePoint, double scale)
+    public override void ScaleAbout(ScPoint basePoint, double scale)
     {
         Center = Center.ScaleAround(basePoint, scale);
         // The absolute value keeps the radius positive for a negative factor, and the 0.001 floor

@@ -122,7 +122,7 @@ public sealed class ScConstructionLine : ScEntity
     /// The direction is carried as a second point through the same transform and rebuilt by
     /// subtraction, so it stays consistent with the moved base point.
     /// </summary>
-    public override void ScaleAbout(ScPoint basePoint, float amount)
+    public override void RotateAbout(ScPoint basePoint, float amount)
     {
         ScPoint dir = new ScPoint(BasePoint.X + DirectionX, BasePoint.Y + DirectionY, 0f);
         BasePoint = BasePoint.RotateAround(basePoint, amount);
@@ -131,12 +131,12 @@ public sealed class ScConstructionLine : ScEntity
         this.NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint point, float scale)
+    public override void ScaleAbout(ScPoint point, float scale)
     {
-        this.RotateAbout(point, (double)scale);
+        this.ScaleAbout(point, (double)scale);
     }
 
-    public override void RotateAbout(ScPoint basePoint, double scale)
+    public override void ScaleAbout(ScPoint basePoint, double scale)
     {
         BasePoint = BasePoint.ScaleAround(basePoint, scale);
         this.NotifyGeometryChanged();

@@ -97,18 +97,18 @@ public sealed class ScDonut : ScEntity
         this.NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint basePoint, float amount)
+    public override void RotateAbout(ScPoint basePoint, float amount)
     {
         Center = Center.RotateAround(basePoint, amount);
         this.NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint point, float scale)
+    public override void ScaleAbout(ScPoint point, float scale)
     {
-        this.RotateAbout(point, (double)scale);
+        this.ScaleAbout(point, (double)scale);
     }
 
-    public override void RotateAbout(ScPoint basePoint, double scale)
+    public override void ScaleAbout(ScPoint basePoint, double scale)
     {
         Center = Center.ScaleAround(basePoint, scale);
         // Both radii scale by the absolute factor, so a negative factor never flips them; the

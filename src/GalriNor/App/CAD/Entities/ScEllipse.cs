@@ -138,7 +138,7 @@ public sealed class ScEllipse : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint center, float angleDeg)
+    public override void RotateAbout(ScPoint center, float angleDeg)
     {
         Center = Center.RotateAround(center, angleDeg);
         // Rotating the centre alone would leave the axes at their old angle, so the rotation is
@@ -147,10 +147,10 @@ public sealed class ScEllipse : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint origin, float factor)
-        => RotateAbout(origin, (double)factor);
+    public override void ScaleAbout(ScPoint origin, float factor)
+        => ScaleAbout(origin, (double)factor);
 
-    public override void RotateAbout(ScPoint origin, double factor)
+    public override void ScaleAbout(ScPoint origin, double factor)
     {
         Center = Center.ScaleAround(origin, factor);
         // The absolute factor is used because radii are lengths; a negative factor still flips the

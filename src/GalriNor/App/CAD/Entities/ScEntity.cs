@@ -201,17 +201,17 @@ namespace GalriNor.App.CAD.Entities
         public abstract SKRect GetBounds();
         public abstract ScEntity Clone();
         public abstract void Translate(float dx, float dy);
-        public abstract void ScaleAbout(ScPoint origin, float factor);
         public abstract void RotateAbout(ScPoint origin, float degrees);
+        public abstract void ScaleAbout(ScPoint origin, float factor);
         public abstract void Mirror(ScPoint axisStart, ScPoint axisEnd);
 
         public virtual void Translate(double dx, double dy)
         {
             Translate((float)dx, (float)dy);
         }
-        public virtual void RotateAbout(ScPoint origin, double degrees)
+        public virtual void ScaleAbout(ScPoint origin, double factor)
         {
-            RotateAbout(origin, (float)degrees);
+            ScaleAbout(origin, (float)factor);
         }
         public virtual System.Collections.Generic.IEnumerable<ScPoint> GetPointSequence()
         {

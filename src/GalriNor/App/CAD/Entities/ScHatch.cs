@@ -112,7 +112,7 @@ public sealed class ScHatch : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint basePoint, float amount)
+    public override void RotateAbout(ScPoint basePoint, float amount)
     {
         for (int i = 0; i < this.vertices.Count; i++)
             this.vertices[i] = this.vertices[i].RotateAround(basePoint, amount);
@@ -120,12 +120,12 @@ public sealed class ScHatch : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint basePoint, float amount)
+    public override void ScaleAbout(ScPoint basePoint, float amount)
     {
-        RotateAbout(basePoint, (double)amount);
+        ScaleAbout(basePoint, (double)amount);
     }
 
-    public override void RotateAbout(ScPoint basePoint, double factor)
+    public override void ScaleAbout(ScPoint basePoint, double factor)
     {
         for (int i = 0; i < this.vertices.Count; i++)
             this.vertices[i] = this.vertices[i].ScaleAround(basePoint, factor);

@@ -36,7 +36,7 @@ public sealed class ScLeader : ScEntity
         if (vertexList.Count < 2) vertexList = [new ScPoint(0, 0, 0), new ScPoint(0, 0, 0)];
 
         Vertices = vertexList;
-        // The arrow size is floored at 0.001 so it stays positive. SetArrowSize and RotateAbout
+        // The arrow size is floored at 0.001 so it stays positive. SetArrowSize and ScaleAbout
         // apply the same floor.
         ArrowSize = MathF.Max(arrowSize, 0.001f);
     }
@@ -183,18 +183,18 @@ public sealed class ScLeader : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint basePoint, float amount)
+    public override void RotateAbout(ScPoint basePoint, float amount)
     {
         Vertices = [.. Vertices.Select(v => v.RotateAround(basePoint, amount))];
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint basePoint, float amount)
+    public override void ScaleAbout(ScPoint basePoint, float amount)
     {
-        RotateAbout(basePoint, (double)amount);
+        ScaleAbout(basePoint, (double)amount);
     }
 
-    public override void RotateAbout(ScPoint basePoint, double factor)
+    public override void ScaleAbout(ScPoint basePoint, double factor)
     {
         Vertices = [.. Vertices.Select(v => v.ScaleAround(basePoint, factor))];
         // The arrow size is scaled by the absolute factor, so a negative factor still gives a

@@ -150,19 +150,19 @@ public sealed class ScLine : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint basePoint, float amount)
+    public override void RotateAbout(ScPoint basePoint, float amount)
     {
         Start = Start.RotateAround(basePoint, amount);
         End = End.RotateAround(basePoint, amount);
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint basePoint, float amount)
+    public override void ScaleAbout(ScPoint basePoint, float amount)
     {
-        RotateAbout(basePoint, (double)amount);
+        ScaleAbout(basePoint, (double)amount);
     }
 
-    public override void RotateAbout(ScPoint basePoint, double factor)
+    public override void ScaleAbout(ScPoint basePoint, double factor)
     {
         Start = Start.ScaleAround(basePoint, factor);
         End = End.ScaleAround(basePoint, factor);

@@ -136,18 +136,18 @@ public sealed class ScPointEntity : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint center, float angleDegrees)
+    public override void RotateAbout(ScPoint center, float angleDegrees)
     {
         Position = Position.RotateAround(center, angleDegrees);
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint center, float factor)
+    public override void ScaleAbout(ScPoint center, float factor)
     {
-        RotateAbout(center, (double)factor);
+        ScaleAbout(center, (double)factor);
     }
 
-    public override void RotateAbout(ScPoint center, double factor)
+    public override void ScaleAbout(ScPoint center, double factor)
     {
         Position = Position.ScaleAround(center, factor);
         Elevation *= factor;

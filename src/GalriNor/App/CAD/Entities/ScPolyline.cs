@@ -294,16 +294,16 @@ public sealed class ScPolyline : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint pivot, float factor)
+    public override void RotateAbout(ScPoint pivot, float factor)
     {
         for (var i = 0; i < _vertices.Count; i++) _vertices[i] = _vertices[i].RotateAround(pivot, factor);
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint center, float radius) => RotateAbout(center, (double)radius);
+    public override void ScaleAbout(ScPoint center, float radius) => ScaleAbout(center, (double)radius);
 
     /// <summary>Applies a uniform double-precision scale around a world pivot.</summary>
-    public override void RotateAbout(ScPoint center, double factor)
+    public override void ScaleAbout(ScPoint center, double factor)
     {
         for (var i = 0; i < _vertices.Count; i++) _vertices[i] = _vertices[i].ScaleAround(center, factor);
         NotifyGeometryChanged();

@@ -123,7 +123,7 @@ public sealed class ScRasterImage : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint pivot, float factor)
+    public override void RotateAbout(ScPoint pivot, float factor)
     {
         var bottomRight = BottomRight.RotateAround(pivot, factor);
         var topLeft = TopLeft.RotateAround(pivot, factor);
@@ -135,10 +135,10 @@ public sealed class ScRasterImage : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint center, float radius) => RotateAbout(center, (double)radius);
+    public override void ScaleAbout(ScPoint center, float radius) => ScaleAbout(center, (double)radius);
 
     /// <summary>Applies a uniform double-precision scale around a world pivot.</summary>
-    public override void RotateAbout(ScPoint center, double factor)
+    public override void ScaleAbout(ScPoint center, double factor)
     {
         InsertionPoint = InsertionPoint.ScaleAround(center, factor);
         // Scaling the vectors about the origin gives the same result as scaling the corners about

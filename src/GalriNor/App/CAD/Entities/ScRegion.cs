@@ -119,7 +119,7 @@ public sealed class ScRegion : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint origin, float factor)
+    public override void RotateAbout(ScPoint origin, float factor)
     {
         for (var index = 0; index < _vertices.Count; index++)
         {
@@ -129,12 +129,12 @@ public sealed class ScRegion : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint origin, float angleDegrees)
+    public override void ScaleAbout(ScPoint origin, float angleDegrees)
     {
-        RotateAbout(origin, (double)angleDegrees);
+        ScaleAbout(origin, (double)angleDegrees);
     }
 
-    public override void RotateAbout(ScPoint origin, double angleDegrees)
+    public override void ScaleAbout(ScPoint origin, double angleDegrees)
     {
         for (var index = 0; index < _vertices.Count; index++)
         {

@@ -463,7 +463,7 @@ public abstract class ScText : ScEntity
         base.NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint center, float radians)
+    public override void RotateAbout(ScPoint center, float radians)
     {
         InsertionPoint = InsertionPoint.RotateAround(center, radians);
         RotationDegrees += radians;
@@ -471,12 +471,12 @@ public abstract class ScText : ScEntity
         base.NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint center, float scale)
+    public override void ScaleAbout(ScPoint center, float scale)
     {
-        RotateAbout(center, (double)scale);
+        ScaleAbout(center, (double)scale);
     }
 
-    public override void RotateAbout(ScPoint center, double scale)
+    public override void ScaleAbout(ScPoint center, double scale)
     {
         InsertionPoint = InsertionPoint.ScaleAround(center, scale);
         // The absolute value keeps the height positive under a negative factor, and it is floored

@@ -228,17 +228,17 @@ public sealed class ScTinSurface : ScEntity
     /// <summary>
     /// This rotates every point about center by angleDeg degrees, keeping Z unchanged.
     /// </summary>
-    public override void ScaleAbout(ScPoint center, float angleDeg)
+    public override void RotateAbout(ScPoint center, float angleDeg)
         => ApplyPoints(p => Rot(p, center, angleDeg));
 
-    public override void RotateAbout(ScPoint center, float factor)
-        => RotateAbout(center, (double)factor);
+    public override void ScaleAbout(ScPoint center, float factor)
+        => ScaleAbout(center, (double)factor);
 
     /// <summary>
     /// This scales X and Y about center by factor and also multiplies Z by factor. For example,
     /// factor 2 turns Z 10 into Z 20.
     /// </summary>
-    public override void RotateAbout(ScPoint center, double factor)
+    public override void ScaleAbout(ScPoint center, double factor)
     {
         ApplyPoints(p => new TinPoint(
             center.PreciseX + (p.X - center.PreciseX) * factor,

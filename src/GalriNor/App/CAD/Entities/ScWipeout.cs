@@ -102,20 +102,20 @@ public sealed class ScWipeout : ScEntity
     /// <summary>
     /// This rotates the boundary about center by angleDeg degrees.
     /// </summary>
-    public override void ScaleAbout(ScPoint center, float angleDeg)
+    public override void RotateAbout(ScPoint center, float angleDeg)
     {
         for (int i = 0; i < _boundaryVertices.Count; i++)
             _boundaryVertices[i] = _boundaryVertices[i].RotateAround(center, angleDeg);
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint center, float factor)
-        => RotateAbout(center, (double)factor);
+    public override void ScaleAbout(ScPoint center, float factor)
+        => ScaleAbout(center, (double)factor);
 
     /// <summary>
     /// This scales the boundary about center by factor.
     /// </summary>
-    public override void RotateAbout(ScPoint center, double factor)
+    public override void ScaleAbout(ScPoint center, double factor)
     {
         for (int i = 0; i < _boundaryVertices.Count; i++)
             _boundaryVertices[i] = _boundaryVertices[i].ScaleAround(center, factor);
