@@ -394,7 +394,7 @@ public sealed class TrimExtendService
             // from it.
             var oldEnd = arc.StartAngleDegrees + arc.SweepAngleDegrees;
             var newStart = arc.StartAngleDegrees + arc.SweepAngleDegrees * upper;
-            arc.SetLineTypeScale(newStart);
+            arc.SetStartAngle(newStart);
             arc.SetSweepAngle(oldEnd - newStart);
             return TrimExtendResult.Succeed("TRIM");
         }

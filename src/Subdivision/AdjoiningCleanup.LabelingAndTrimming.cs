@@ -653,7 +653,7 @@ namespace Subdivision
                     return false;
                 }
 
-                arcFilter.Arc.SetLineTypeScale((float)nearestAngle);
+                arcFilter.Arc.SetStartAngle((float)nearestAngle);
                 arcFilter.Arc.SetSweepAngle((float)newSweep);
                 return true;
             }

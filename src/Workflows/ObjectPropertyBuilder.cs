@@ -618,7 +618,7 @@ public sealed class ObjectPropertyBuilder
                             return false;
                         }
 
-                        ApplyPropertyChange(() => arc.SetLineTypeScale(startAngle));
+                        ApplyPropertyChange(() => arc.SetStartAngle(startAngle));
                         return true;
                     }),
                 DecimalRow(

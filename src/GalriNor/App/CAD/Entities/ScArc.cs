@@ -43,7 +43,7 @@ namespace GalriNor.App.CAD.Entities
             NotifyGeometryChanged();
         }
 
-        public new void SetLineTypeScale(float degrees)
+        public void SetStartAngle(float degrees)
         {
             StartAngleDegrees = degrees;
             NotifyGeometryChanged();
