@@ -157,7 +157,7 @@ namespace Alignment
                             NormalizeReadableAngle(selected.RotationDegrees)) > 0.0001 ||
                         Math.Abs(association.Label.Height - ToClampedFloat(textHeight)) > 0.0001f)
                     {
-                        association.Label.SetLineTypeScale(ToClampedFloat(textHeight));
+                        association.Label.SetHeight(ToClampedFloat(textHeight));
                         association.Label.SetInsertionPoint(selected.Position);
                         association.Label.SetRotationDegrees(ToClampedFloat(selected.RotationDegrees));
                         association.Label.SetXData(BuildXData(association.Request, selected));

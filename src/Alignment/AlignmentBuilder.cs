@@ -1181,7 +1181,7 @@ internal sealed class AlignmentBuilder
     {
         text.SetLayerName(snapshot.TextString);
         text.SetInsertionPoint(snapshot.InsertionPoint);
-        text.SetLineTypeScale(snapshot.Height);
+        text.SetHeight(snapshot.Height);
         text.SetRotationDegrees(snapshot.RotationDegrees);
         text.SetWidthFactor(snapshot.WidthFactor);
         text.SetObliqueAngle(snapshot.ObliqueAngle);

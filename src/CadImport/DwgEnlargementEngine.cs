@@ -715,7 +715,7 @@ public sealed class DwgEnlargementEngine
     {
         ScDText cloned = (ScDText)text.Clone();
         cloned.SetInsertionPoint(TransformPoint(text.InsertionPoint, targetPoint, deltaX, deltaY, scaleFactor));
-        cloned.SetLineTypeScale((float)(text.Height * Math.Abs(scaleFactor)));
+        cloned.SetHeight((float)(text.Height * Math.Abs(scaleFactor)));
         cloned.ResetIdentity();
         return cloned;
     }
@@ -729,7 +729,7 @@ public sealed class DwgEnlargementEngine
     {
         ScMText cloned = (ScMText)text.Clone();
         ((ScText)cloned).SetInsertionPoint(TransformPoint(text.InsertionPoint, targetPoint, deltaX, deltaY, scaleFactor));
-        ((ScText)cloned).SetLineTypeScale((float)(text.Height * Math.Abs(scaleFactor)));
+        ((ScText)cloned).SetHeight((float)(text.Height * Math.Abs(scaleFactor)));
         cloned.SetLineTypeScale((float)(text.Width * Math.Abs(scaleFactor)));
         cloned.ResetIdentity();
         return cloned;

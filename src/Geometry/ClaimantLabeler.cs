@@ -72,7 +72,7 @@ public sealed class ClaimantLabeler
 
         // Line type scale follows the text height, so patterns stay in proportion with the label
         // size.
-        entity.SetLineTypeScale(height);
+        entity.SetHeight(height);
         entity.SetRotationDegrees(anchor.RotationDegrees);
         entity.SetXData(LabelFactory.BuildXData(StringTable.ClaimantLayer(), Array.Empty<CadXDataItem>()));
         document.AddEntityWithUndo(entity);

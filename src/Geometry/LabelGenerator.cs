@@ -431,7 +431,7 @@ public sealed class LabelGenerator
         if (style is not null)
         {
             entity.ApplyTextStyle(style);
-            entity.SetLineTypeScale(options.TextHeight);
+            entity.SetHeight(options.TextHeight);
         }
 
         return entity;

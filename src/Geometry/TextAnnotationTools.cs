@@ -52,7 +52,7 @@ public sealed class TextAnnotationTools
         drawing.RecordUndoCheckpoint();
         foreach (ScText text in texts)
         {
-            text.SetLineTypeScale(ClampHeight(height));
+            text.SetHeight(ClampHeight(height));
         }
 
         drawing.MarkDirty();
@@ -106,7 +106,7 @@ public sealed class TextAnnotationTools
             if (entity is ScText text
                 && TryGetTextFactor(text, layerFactorKeys, options, out double textFactor))
             {
-                text.SetLineTypeScale(ClampHeight(textFactor));
+                text.SetHeight(ClampHeight(textFactor));
                 if (IsLotNoLayer(text.LayerName))
                 {
                     stackedTexts.Add(text);

@@ -445,7 +445,7 @@ public sealed class TextFinder : ITextFinder
         // Height is scaled along the text's vertical direction (rotation + 90°), so a non-uniform
         // block scale distorts it correctly; the 0.001 floor keeps it positive if the scale
         // collapses to zero.
-        transformed.SetLineTypeScale(
+        transformed.SetHeight(
             (float)Math.Max(
                 text.Height *
                 transform.TransformScale(text.RotationDegrees + 90.0),

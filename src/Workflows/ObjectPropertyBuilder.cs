@@ -731,7 +731,7 @@ public sealed class ObjectPropertyBuilder
                             return false;
                         }
 
-                        ApplyPropertyChange(() => text.SetLineTypeScale(height));
+                        ApplyPropertyChange(() => text.SetHeight(height));
                         return true;
                     }),
                 ListRow(

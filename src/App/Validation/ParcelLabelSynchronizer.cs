@@ -427,7 +427,7 @@ public sealed partial class ParcelLabelSynchronizer
             text.SetInsertionPoint(vertex);
             // Text markers take the arrow scale factor, clamped to at least 0.001 so a zero or
             // negative preference cannot collapse them.
-            text.SetLineTypeScale((float)Math.Max(
+            text.SetHeight((float)Math.Max(
                 PreferencesSidecar.GetArrowScaleFactor(_ensureSidecar(), null),
                 0.001));
             return true;

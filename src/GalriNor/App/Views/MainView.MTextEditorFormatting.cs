@@ -107,7 +107,7 @@ public partial class MainView : UserControl
 
     /// <summary>
     /// Closes the in-place text editor. A null text means cancel and restores the text's earlier
-    /// scale; a non-null text commits it along with cloned paragraph formats and the current base
+    /// height; a non-null text commits it along with cloned paragraph formats and the current base
     /// height. The isClosing guard drops nested calls made while a close is already running.
     /// </summary>
     private void CommitEditor(string? text)
@@ -118,7 +118,7 @@ public partial class MainView : UserControl
         }
 
         // With no pending completion there is nobody to answer, so this only hides the overlay and
-        // un-suppresses the drawn text. The scale is always restored here, even if an edit was
+        // un-suppresses the drawn text. The height is always restored here, even if an edit was
         // under way.
         if (pendingResult == null)
         {
@@ -130,7 +130,7 @@ public partial class MainView : UserControl
             }
             if (activeText != null)
             {
-                activeText.SetLineTypeScale(baseRotation);
+                activeText.SetHeight(baseRotation);
                 activeText.IsRenderSuppressed = false;
                 activeText = null;
                 activeMText = null;
@@ -158,11 +158,11 @@ public partial class MainView : UserControl
 
             if (activeText != null)
             {
-                // On commit the scale set during editing is left in place. Only a cancel reverts
+                // On commit the height set during editing is left in place. Only a cancel reverts
                 // it to baseRotation.
                 if (text == null)
                 {
-                    activeText.SetLineTypeScale(baseRotation);
+                    activeText.SetHeight(baseRotation);
                 }
                 activeText.IsRenderSuppressed = false;
             }
@@ -606,7 +606,7 @@ public partial class MainView : UserControl
         baseTextHeight = height;
         if (activeText != null)
         {
-            activeText.SetLineTypeScale(height);
+            activeText.SetHeight(height);
         }
 
         if (syncInput)

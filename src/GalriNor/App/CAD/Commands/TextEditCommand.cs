@@ -148,7 +148,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
             // A height of zero, a negative height, or no height leaves the existing value as it
             // is.
             if (result.TextHeight.HasValue && result.TextHeight.Value > 0)
-                _selectedText.SetLineTypeScale(result.TextHeight.Value);
+                _selectedText.SetHeight(result.TextHeight.Value);
             mtxt.SetForeignXData(result.ParagraphFormats);
         }
 

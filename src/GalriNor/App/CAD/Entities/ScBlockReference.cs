@@ -630,7 +630,7 @@ public sealed class ScBlockReference : ScEntity
 			scText.SetInsertionPoint(blockTransform.TransformPoint(text.InsertionPoint));
 			// Text height is scaled along the direction perpendicular to the text baseline, which
 			// is the rotation plus 90 degrees. The result has a floor of 0.001.
-			scText.SetLineTypeScale((float)Math.Max((double)text.Height * blockTransform.TransformScale(text.RotationDegrees + 90.0), 0.001));
+			scText.SetHeight((float)Math.Max((double)text.Height * blockTransform.TransformScale(text.RotationDegrees + 90.0), 0.001));
 			scText.SetRotationDegrees((float)blockTransform.TransformAngle(text.RotationDegrees));
 			if (scText is ScMText scMText && text is ScMText scMText2)
 			{

@@ -288,7 +288,7 @@ namespace GalriNor.App.CAD.Entities
                     sourceText.HorizontalJustification,
                     sourceText.VerticalJustification,
                     sourceText.AttachmentPoint);
-                targetText.SetLineTypeScale(sourceText.Height);
+                targetText.SetHeight(sourceText.Height);
             }
         }
         public void SetLineTypeScale(float value)

@@ -165,7 +165,7 @@ public abstract class ScText : ScEntity
         // Only a positive style height overrides the entity height. The other branch still
         // notifies, because the font and width changed.
         if (textStyle.Height > 0f)
-            SetLineTypeScale(textStyle.Height);
+            SetHeight(textStyle.Height);
         else
             base.NotifyGeometryChanged();
     }
@@ -193,7 +193,7 @@ public abstract class ScText : ScEntity
     /// <summary>
     /// Updates font size in drawing units.
     /// </summary>
-    public void SetLineTypeScale(float height)
+    public void SetHeight(float height)
     {
         Height = MathF.Max(height, 0.001f);
         base.NotifyGeometryChanged();
