@@ -1179,7 +1179,7 @@ internal sealed class AlignmentBuilder
 
     private static void RollbackTextEntity(ScText text, ScText snapshot)
     {
-        text.SetLayerName(snapshot.TextString);
+        text.SetText(snapshot.TextString);
         text.SetInsertionPoint(snapshot.InsertionPoint);
         text.SetHeight(snapshot.Height);
         text.SetRotationDegrees(snapshot.RotationDegrees);

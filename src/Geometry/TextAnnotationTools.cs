@@ -267,7 +267,7 @@ public sealed class TextAnnotationTools
         drawing.RecordUndoCheckpoint();
         foreach (ScText text in texts)
         {
-            text.SetLayerName(transform(text.TextString));
+            text.SetText(transform(text.TextString));
         }
 
         drawing.MarkDirty();

@@ -83,7 +83,7 @@ public sealed class ParcelSketchService
                 continue;
             }
 
-            text.SetLayerName(cleaned);
+            text.SetText(cleaned);
             changed++;
         }
 

@@ -71,7 +71,7 @@ public sealed class TextFinder : ITextFinder
             // Checkpoint first, then the edit, then the dirty flag; reversing the first two would
             // leave nothing to undo back to.
             drawing.RecordUndoCheckpoint();
-            text.SetLayerName(replaced);
+            text.SetText(replaced);
             drawing.MarkDirty();
             return true;
         }
@@ -110,7 +110,7 @@ public sealed class TextFinder : ITextFinder
             // entities, not the ones found above.
             if (!TryFindDefinitionText(copiedTextDefinition, textEntityId, out ScText? copiedText))
                 return false;
-            copiedText.SetLayerName(replaced);
+            copiedText.SetText(replaced);
             return drawing.ReplaceBlockDefinitionWithUndo(
                 copiedTextDefinition,
                 StringTable.OperationBlockEditName());
@@ -181,7 +181,7 @@ public sealed class TextFinder : ITextFinder
             {
                 // `replaced` is scoped to this loop pass, so each queued action keeps its own
                 // value.
-                operations.Add(() => text.SetLayerName(replaced));
+                operations.Add(() => text.SetText(replaced));
                 count++;
                 continue;
             }
@@ -261,7 +261,7 @@ public sealed class TextFinder : ITextFinder
                     continue;
                 }
 
-                blockInternalText.SetLayerName(replacement.Value);
+                blockInternalText.SetText(replacement.Value);
                 copiedReplacementCount++;
             }
 

@@ -752,9 +752,9 @@ public sealed class TitleBlockInserter(CadHost? cadHost = null, SupportFileLocat
             ? SupportDrawingSidecarMetadataKeys.Type
             : attributeDefinition.DefaultValue.Trim().ToUpperInvariant();
 
-        // The upper-cased default text is passed to SetLayerName, and an empty default uses the
+        // The upper-cased default text is passed to SetText, and an empty default uses the
         // Type key. The clone is moved up 1.5 drawing units.
-        text.SetLayerName(title);
+        text.SetText(title);
         text.SetInsertionPoint(text.InsertionPoint.Translate(0d, 1.5));
         uppercaseTitleText = text;
         return true;

@@ -662,7 +662,7 @@ public sealed class ObjectPropertyBuilder
                     text is ScMText ? NormalizeMTextLineBreaks(text.Text) : text.Text,
                     value =>
                     {
-                        ApplyPropertyChange(() => text.SetLayerName(text is ScMText
+                        ApplyPropertyChange(() => text.SetText(text is ScMText
                             ? MTextCommand.NormalizeLineBreaksForStorage(value)
                             : value.Replace("\\~", string.Empty).Replace("\\X", " ")));
                         return true;

@@ -186,9 +186,9 @@ public sealed partial class ParcelLabelSynchronizer
                 parcelNo);
             if (!label.TextString.Equals(updatedLabelText, StringComparison.Ordinal))
             {
-                // SetLayerName is the call this class uses everywhere to replace a label's text
+                // SetText is the call this class uses everywhere to replace a label's text
                 // string.
-                label.SetLayerName(updatedLabelText);
+                label.SetText(updatedLabelText);
                 labelChanged = true;
             }
 
@@ -805,7 +805,7 @@ public sealed partial class ParcelLabelSynchronizer
             string targetText = FormatArea(areaSquareMeters, format);
             if (!label.TextString.Equals(targetText, StringComparison.Ordinal))
             {
-                label.SetLayerName(targetText);
+                label.SetText(targetText);
                 changed = true;
             }
 
@@ -859,7 +859,7 @@ public sealed partial class ParcelLabelSynchronizer
                 : string.Empty;
             if (!label.TextString.Equals(targetText, StringComparison.Ordinal))
             {
-                label.SetLayerName(targetText);
+                label.SetText(targetText);
                 changed = true;
             }
 
@@ -926,7 +926,7 @@ public sealed partial class ParcelLabelSynchronizer
                 placedPoints,
                 isBaseLayer);
             placedPoints.Add(position);
-            label.SetLayerName(number);
+            label.SetText(number);
             label.SetInsertionPoint(position);
             label.SetXData(CreateCornerLabelXData(polyline, index + 1, parcelNo, !isBaseLayer));
             changed = true;
@@ -1136,7 +1136,7 @@ public sealed partial class ParcelLabelSynchronizer
                         settings);
                     if (!label.TextString.Equals(targetText, StringComparison.Ordinal))
                     {
-                        label.SetLayerName(targetText);
+                        label.SetText(targetText);
                         changed = true;
                     }
 

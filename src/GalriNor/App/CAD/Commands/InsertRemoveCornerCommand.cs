@@ -275,7 +275,7 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
                 // XData items 4 and 5 hold the prefix and suffix, and item 6 holds the decimal
                 // places. The sidecar setting is used when item 6 is missing.
                 var decimalPlaces = GetIntegerXData(text, 6, ResolveAreaDecimalPlaces());
-                text.SetLayerName(AreaLabelService.FormatArea(areaSquareMeters, prefix, suffix, decimalPlaces));
+                text.SetText(AreaLabelService.FormatArea(areaSquareMeters, prefix, suffix, decimalPlaces));
                 updated++;
             }
         }
@@ -295,7 +295,7 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
                 // number. The anchor is moved in either case.
                 if (LotInfoBuilder.TryReadLotInfo(selectedPolyline, out var lotInfo) && !string.IsNullOrWhiteSpace(lotInfo.LotNumber))
                 {
-                    text.SetLayerName(lotInfo.LotNumber);
+                    text.SetText(lotInfo.LotNumber);
                 }
 
                 text.SetInsertionPoint(PolylineMath.FindLabelAnchor(selectedPolyline));

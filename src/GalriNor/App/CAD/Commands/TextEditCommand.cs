@@ -74,7 +74,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
 
         // Multi-line text keeps its paragraph markup after normalizing; single-line text has "\P"
         // removed and carriage returns turned into spaces, because it holds only one line.
-        _selectedText.SetLayerName(_selectedText is ScMText
+        _selectedText.SetText(_selectedText is ScMText
             ? MTextCommand.NormalizeLineBreaksForStorage(input)
             : input.Replace("\\P", string.Empty).Replace("\r", " "));
 
@@ -139,7 +139,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
             _undoSnapshot ?? _engine.Entities,
             null));
 
-        _selectedText.SetLayerName(_selectedText is ScMText
+        _selectedText.SetText(_selectedText is ScMText
             ? MTextCommand.NormalizeLineBreaksForStorage(result.Text)
             : result.Text.Replace("\\P", string.Empty).Replace("\r", " "));
 

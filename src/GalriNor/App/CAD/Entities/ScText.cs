@@ -141,7 +141,7 @@ public abstract class ScText : ScEntity
     /// <summary>
     /// Updates the rendered text value.
     /// </summary>
-    public void SetLayerName(string textString)
+    public void SetText(string textString)
     {
         TextString = textString;
         base.NotifyGeometryChanged();
