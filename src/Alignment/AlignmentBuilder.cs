@@ -1188,7 +1188,7 @@ internal sealed class AlignmentBuilder
         text.SetAttachmentPoint(snapshot.AttachmentPoint);
         if (text is ScMText mText && snapshot is ScMText msTextSnap)
         {
-            mText.SetLineTypeScale(msTextSnap.Width);
+            mText.SetWidth(msTextSnap.Width);
         }
     }
 

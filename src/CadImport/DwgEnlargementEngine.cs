@@ -730,7 +730,7 @@ public sealed class DwgEnlargementEngine
         ScMText cloned = (ScMText)text.Clone();
         ((ScText)cloned).SetInsertionPoint(TransformPoint(text.InsertionPoint, targetPoint, deltaX, deltaY, scaleFactor));
         ((ScText)cloned).SetHeight((float)(text.Height * Math.Abs(scaleFactor)));
-        cloned.SetLineTypeScale((float)(text.Width * Math.Abs(scaleFactor)));
+        cloned.SetWidth((float)(text.Width * Math.Abs(scaleFactor)));
         cloned.ResetIdentity();
         return cloned;
     }

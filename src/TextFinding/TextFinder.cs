@@ -457,7 +457,7 @@ public sealed class TextFinder : ITextFinder
             text is ScMText sourceMText)
         {
             // Width is scaled along the text's own baseline direction, again floored at 0.001.
-            transformedMText.SetLineTypeScale(
+            transformedMText.SetWidth(
                 (float)Math.Max(
                     sourceMText.Width *
                     transform.TransformScale(text.RotationDegrees),

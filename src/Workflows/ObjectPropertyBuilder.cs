@@ -787,7 +787,7 @@ public sealed class ObjectPropertyBuilder
                         return false;
                     }
 
-                    ApplyPropertyChange(() => mtextProperties.SetLineTypeScale(width));
+                    ApplyPropertyChange(() => mtextProperties.SetWidth(width));
                     return true;
                 }));
                 rows.Add(DecimalRow(CadProperties.LineSpacing, ValueFormatter.FormatFloat(mtextProperties.PrimaryLineSpacingFactor), value =>

@@ -634,7 +634,7 @@ public sealed class ScBlockReference : ScEntity
 			scText.SetRotationDegrees((float)blockTransform.TransformAngle(text.RotationDegrees));
 			if (scText is ScMText scMText && text is ScMText scMText2)
 			{
-				scMText.SetLineTypeScale((float)Math.Max((double)scMText2.Width * blockTransform.TransformScale(text.RotationDegrees), 0.001));
+				scMText.SetWidth((float)Math.Max((double)scMText2.Width * blockTransform.TransformScale(text.RotationDegrees), 0.001));
 			}
 			return scText;
 		}

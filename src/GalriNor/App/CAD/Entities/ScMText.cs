@@ -53,9 +53,9 @@ public sealed class ScMText : ScText
     public float PrimaryLineSpacingFactor => GetParagraphFormat(0).LineSpacingFactor;
 
     /// <summary>
-    /// Despite its name, this sets the wrap width.
+    /// This sets the wrap width.
     /// </summary>
-    public void SetLineTypeScale(float width)
+    public void SetWidth(float width)
     {
         Width = NormalizeWidth(width);
         NotifyGeometryChanged();
@@ -172,7 +172,7 @@ public sealed class ScMText : ScText
         if (grip.Index is 1 or 2)
         {
             var shiftedPoint = WorldToText(worldPoint);
-            SetLineTypeScale(GetWidthBy(shiftedPoint.X));
+            SetWidth(GetWidthBy(shiftedPoint.X));
         }
     }
 
