@@ -565,8 +565,8 @@ public sealed class CadDrawingFileService
         ScMText scMText = new ScMText(insertionPoint, cadEntityGeometryDocument.Text ?? string.Empty, Math.Max(cadEntityGeometryDocument.Height ?? 12f, 0.001f), Math.Max(cadEntityGeometryDocument.Width ?? 120f, 0.001f), document.Layer, document.Color, document.LineType, document.LineWeight);
         scMText.SetRotationDegrees(cadEntityGeometryDocument.RotationDegrees ?? 0f);
         ApplyTextProperties(scMText, cadEntityGeometryDocument);
-        // The saved paragraph formats are handed to SetForeignXData.
-        scMText.SetForeignXData(cadEntityGeometryDocument.ParagraphFormats);
+        // The saved paragraph formats are handed to SetParagraphFormats.
+        scMText.SetParagraphFormats(cadEntityGeometryDocument.ParagraphFormats);
         return scMText;
     }
 

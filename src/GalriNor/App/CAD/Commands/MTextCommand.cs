@@ -211,7 +211,7 @@ public sealed partial class MTextCommand : ICadCommand, ISnapPointProvider
         // the single undo step records them already set.
         mtext.SetRotationDegrees(rotationDegrees);
         mtext.SetAttachmentPoint(attachmentPoint);
-        mtext.SetForeignXData(paragraphFormats);
+        mtext.SetParagraphFormats(paragraphFormats);
         session.AddEntityWithUndo(mtext);
         prompt.Record(GlobalClass.Preferences.ActiveLanguageStrings.TextMTextCommitted);
         IsComplete = true;

@@ -149,7 +149,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
             // is.
             if (result.TextHeight.HasValue && result.TextHeight.Value > 0)
                 _selectedText.SetHeight(result.TextHeight.Value);
-            mtxt.SetForeignXData(result.ParagraphFormats);
+            mtxt.SetParagraphFormats(result.ParagraphFormats);
         }
 
         _engine.MarkDirty();

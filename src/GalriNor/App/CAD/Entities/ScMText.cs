@@ -101,7 +101,7 @@ public sealed class ScMText : ScText
     /// Replaces every stored format. Duplicate indices are kept as given, and lookups then use the
     /// first one after sorting.
     /// </summary>
-    public void SetForeignXData(IEnumerable<CadMTextParagraphFormat>? formats)
+    public void SetParagraphFormats(IEnumerable<CadMTextParagraphFormat>? formats)
     {
         _paragraphFormats.Clear();
         if (formats is not null)
@@ -290,7 +290,7 @@ public sealed class ScMText : ScText
         CopyPropertiesTo(clone);
         // Paragraph formats are copied separately, after CopyPropertiesTo, so that paragraph 0's
         // alignment is applied last.
-        clone.SetForeignXData(_paragraphFormats);
+        clone.SetParagraphFormats(_paragraphFormats);
         return clone;
     }
 
