@@ -158,7 +158,7 @@ namespace Boundary
                 },
                 true);
         }
-        private readonly Geometry.TextAnnotationTools reportBuffer = new();
+        private readonly Geometry.TextAnnotationTools textAnnotationTools = new();
         public BoundaryCleanup() { }
         private sealed record AdjoiningGenerationResult(
             int AdjoiningLines,

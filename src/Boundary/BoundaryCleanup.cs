@@ -243,7 +243,7 @@ public sealed partial class BoundaryCleanup
 
     private UpdateTextHeightExecutionResult UpdateTextHeight(CadDrawing document, CadNodSidecarData sidecar)
     {
-        return reportBuffer.UpdateTextHeights(document, sidecar, true, true);
+        return textAnnotationTools.UpdateTextHeights(document, sidecar, true, true);
     }
 
     private static int ApplyPolylineWipeouts(CadDrawing document)
