@@ -26,12 +26,12 @@ public sealed class LocationOverlayController
 	private readonly NmeaTcpClient _wifiNmeaProvider = new();
 	private readonly SimulatedLocationProvider _mockLocationProvider = new();
 	private readonly HeadingSensor _headingSensor = new();
-	private readonly HeadingSmoother _appSensorAccuracyModel = new();
+	private readonly HeadingSmoother _headingSmoother = new();
 	private readonly IParcelLocator _projectionService;
 	private CancellationTokenSource? _locationCancellationTokenSource;
 	private IDisposable? _locationSubscription;
 	private IParcelLocationSource? _activeProvider;
-	private HeadingReading? _checker;
+	private HeadingReading? _headingReading;
 	private long _lastDirectionUpdateTick = 0;
 	private bool _showDirectionCone = true;
 	private System.Action? _overlayChanged;
@@ -255,8 +255,8 @@ public sealed class LocationOverlayController
 			// Hiding the cone drops the stored reading and the smoother state, so showing it again
 			// starts from fresh heading data.
 			_headingSensor.Reset();
-			_checker = null;
-			_appSensorAccuracyModel.Reset();
+			_headingReading = null;
+			_headingSmoother.Reset();
 		}
 
 		RefreshLocationOverlay();
@@ -290,8 +290,8 @@ public sealed class LocationOverlayController
 		// Heading state is cleared and the subscription disposed before cancelling and stopping
 		// the provider. A fix raised during shutdown therefore no longer reaches HandleLocation.
 		_headingSensor.Reset();
-		_checker = null;
-		_appSensorAccuracyModel.Reset();
+		_headingReading = null;
+		_headingSmoother.Reset();
 		_locationSubscription?.Dispose();
 		_locationSubscription = null;
 		if (_locationCancellationTokenSource is not null)
@@ -345,7 +345,7 @@ public sealed class LocationOverlayController
 
 	private void OnObservedHeadingChanged(HeadingReading observedSensorData)
 	{
-		_checker = observedSensorData;
+		_headingReading = observedSensorData;
 		if (!IsLocationOverlayEnabled)
 		{
 			return;
@@ -394,7 +394,7 @@ public sealed class LocationOverlayController
 
 	private double? GetDisplayHeading(LocationFix? location)
 	{
-		return _appSensorAccuracyModel.SmoothHeading(location, _checker, ShowDirectionCone);
+		return _headingSmoother.SmoothHeading(location, _headingReading, ShowDirectionCone);
 	}
 
 	private void OnProviderStatusChanged(string status)
