@@ -13,7 +13,7 @@ namespace Geometry;
 /// </summary>
 public sealed class GeoLabelBuilder
 {
-    private readonly LabelFactory configService = new();
+    private readonly LabelFactory labelFactory = new();
 
     /// <summary>
     /// 在选中点上生成坐标（X、Y）文字标注。
@@ -24,7 +24,7 @@ public sealed class GeoLabelBuilder
         // string table.
         string content = $"X={selectedPoint.X.ToString("0.000")}{StringTable.dgU()}{selectedPoint.Y.ToString("0.000")}";
 
-        document.AddEntityWithUndo(configService.CreateMText(
+        document.AddEntityWithUndo(labelFactory.CreateMText(
             document,
             labelAnchorPoint,
             content,
@@ -77,7 +77,7 @@ public sealed class GeoLabelBuilder
         // height to the right.
         if (options.ContentMode is GeoLabelContentMode.Both or GeoLabelContentMode.LatitudeOnly)
         {
-            ScDText latitudeEntity = configService.CreateText(
+            ScDText latitudeEntity = labelFactory.CreateText(
                 document,
                 new ScPoint(selectedPoint.PreciseX + (textHeight * 1.5d), selectedPoint.PreciseY + (textHeight * 0.5d), 0),
                 latitudeText,
@@ -102,7 +102,7 @@ public sealed class GeoLabelBuilder
         {
             // Longitude is rotated 90° and right-justified, so it reads upward ending just below
             // the point. Its leader runs straight down from one text height below the point.
-            ScDText longitudeEntity = configService.CreateText(
+            ScDText longitudeEntity = labelFactory.CreateText(
                 document,
                 new ScPoint(selectedPoint.PreciseX - (textHeight * 0.5d), selectedPoint.PreciseY - (textHeight * 1.5d), 0),
                 longitudeText,
