@@ -9,29 +9,29 @@ namespace GalriNor.App.CAD.Entities;
 
 public sealed class ScBlockReference : ScEntity
 {
-	private ScBlockDefinition auww;
+	private ScBlockDefinition _definition;
 
-	private ScPoint auwx;
+	private ScPoint _insertionPoint;
 
-	private float auwy;
+	private float _scaleX;
 
-	private float auwz;
+	private float _scaleY;
 
-	private float auxa;
+	private float _rotationDegrees;
 
-	private IReadOnlyList<ScBlockAttributeReference> auxb;
+	private IReadOnlyList<ScBlockAttributeReference> _attributes;
 
-	private IReadOnlyList<ScEntity> auxc;
+	private IReadOnlyList<ScEntity> _flattenedEntities;
 
 	public ScBlockDefinition Definition
 	{
 		get
 		{
-			return auww;
+			return _definition;
 		}
 		private set
 		{
-			auww = value;
+			_definition = value;
 		}
 	}
 
@@ -41,11 +41,11 @@ public sealed class ScBlockReference : ScEntity
 	{
 		get
 		{
-			return auwx;
+			return _insertionPoint;
 		}
 		private set
 		{
-			auwx = value;
+			_insertionPoint = value;
 		}
 	}
 
@@ -53,11 +53,11 @@ public sealed class ScBlockReference : ScEntity
 	{
 		get
 		{
-			return auwy;
+			return _scaleX;
 		}
 		private set
 		{
-			auwy = value;
+			_scaleX = value;
 		}
 	}
 
@@ -65,11 +65,11 @@ public sealed class ScBlockReference : ScEntity
 	{
 		get
 		{
-			return auwz;
+			return _scaleY;
 		}
 		private set
 		{
-			auwz = value;
+			_scaleY = value;
 		}
 	}
 
@@ -79,11 +79,11 @@ public sealed class ScBlockReference : ScEntity
 	{
 		get
 		{
-			return auxa;
+			return _rotationDegrees;
 		}
 		private set
 		{
-			auxa = value;
+			_rotationDegrees = value;
 		}
 	}
 
@@ -91,11 +91,11 @@ public sealed class ScBlockReference : ScEntity
 	{
 		get
 		{
-			return auxb;
+			return _attributes;
 		}
 		private set
 		{
-			auxb = value;
+			_attributes = value;
 		}
 	}
 
@@ -439,9 +439,9 @@ public sealed class ScBlockReference : ScEntity
 		// The flattened entities are cached per GeometryVersion. OnGeometryUpdated clears the
 		// cache, and every setter that changes placement or attributes calls NotifyGeometryChanged
 		// so the cache is rebuilt.
-		if (auxc != null && auxd == GeometryVersion)
+		if (_flattenedEntities != null && _flattenedVersion == GeometryVersion)
 		{
-			return auxc;
+			return _flattenedEntities;
 		}
 		List<ScEntity> list = new List<ScEntity>();
 		AffineTransform transform = CreateTransform();
@@ -453,18 +453,18 @@ public sealed class ScBlockReference : ScEntity
 		{
 			list.Add(item);
 		}
-		auxc = list;
-		auxd = GeometryVersion;
+		_flattenedEntities = list;
+		_flattenedVersion = GeometryVersion;
 		return list;
 	}
 
 	protected override void OnGeometryUpdated()
 	{
-		auxc = null;
-		auxd = -1L;
+		_flattenedEntities = null;
+		_flattenedVersion = -1L;
 	}
 
-	private long auxd = -1L;
+	private long _flattenedVersion = -1L;
 
 	public IEnumerable<ScPoint> GetSnapPointsWithDepth(int maxDepth = 8)
 	{
