@@ -17,7 +17,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory commandLine)
     : ICadCommand, IObjectSelectionCommand
 {
-    private readonly CadDrawing _canvasController = canvasController;
+    private readonly CadDrawing _drawing = canvasController;
     private readonly CommandHistory _commandLine = commandLine;
     private readonly List<ScEntity> _candidateEntities = [];
     private ArrayStage _step;
@@ -50,7 +50,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
         _commandLine.Record(StringTable.ArraySelectionHint());
         // Entities already selected in the drawing are taken over. If any exist, the command skips
         // straight to the first count prompt.
-        _candidateEntities.AddRange(_canvasController.GetSelectedEntities());
+        _candidateEntities.AddRange(_drawing.GetSelectedEntities());
 
         if (_candidateEntities.Count > 0)
         {
@@ -91,8 +91,8 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
             if (text.Equals(StringTable.AllToken(), StringComparison.OrdinalIgnoreCase))
             {
                 _candidateEntities.Clear();
-                _candidateEntities.AddRange(_canvasController.VisibleEntities);
-                _canvasController.Selection.SetSelectionRange(_canvasController.Entities, _candidateEntities);
+                _candidateEntities.AddRange(_drawing.VisibleEntities);
+                _drawing.Selection.SetSelectionRange(_drawing.Entities, _candidateEntities);
                 _step = ArrayStage.AwaitingColumns;
                 _commandLine.Record($"{_candidateEntities.Count}{StringTable.ArraySelectionCountSuffix()}");
                 _commandLine.Record(StringTable.ArrayRowsPrompt());
@@ -173,7 +173,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
 
     public void SelectAt(ScPoint point)
     {
-        var entity = _canvasController.HitTestEntity(point);
+        var entity = _drawing.HitTestEntity(point);
         if (entity is null)
         {
             _commandLine.Record(StringTable.NoCadObjectHit());
@@ -184,7 +184,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
         // A single pick replaces any earlier candidates rather than adding to them.
         _candidateEntities.Clear();
         _candidateEntities.Add(entity);
-        _canvasController.Selection.SetSelectionRange(_canvasController.Entities, _candidateEntities);
+        _drawing.Selection.SetSelectionRange(_drawing.Entities, _candidateEntities);
         _step = ArrayStage.AwaitingColumns;
         _commandLine.Record(StringTable.ArraySelectionReplacedPrompt());
         _commandLine.Record(StringTable.ArrayRowsPrompt());
@@ -193,7 +193,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
     public void SelectWindow(ScPoint firstCorner, ScPoint secondCorner, bool crossing)
     {
         _candidateEntities.Clear();
-        _candidateEntities.AddRange(_canvasController.SelectEntitiesInBox(firstCorner, secondCorner, crossing));
+        _candidateEntities.AddRange(_drawing.SelectEntitiesInBox(firstCorner, secondCorner, crossing));
         _step = ArrayStage.AwaitingColumns;
         _commandLine.Record($"{(crossing ? StringTable.ArrayDoubleClickInvertPrompt() : StringTable.ArrayDoubleClickPrompt())}{StringTable.CurrentSelectionCountPrefix()}{_candidateEntities.Count}{StringTable.ArraySelectionCountSuffix()}");
         _commandLine.Record(StringTable.ArrayRowsPrompt());
@@ -206,7 +206,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
     {
         // SelectEntities updates _candidateEntities in place, and invert decides how the picked
         // set is combined. Only a non-empty result moves the command on.
-        SelectionHelpers.SelectEntities(_canvasController, _candidateEntities, selection, invert, null);
+        SelectionHelpers.SelectEntities(_drawing, _candidateEntities, selection, invert, null);
         if (_candidateEntities.Count == 0)
         {
             _commandLine.Record(StringTable.ArrayNoSelectionWarning());
@@ -268,7 +268,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
             }
         }
 
-        _canvasController.AddEntitiesWithUndo(copies, StringTable.ArrayRectangularCommand());
+        _drawing.AddEntitiesWithUndo(copies, StringTable.ArrayRectangularCommand());
         _commandLine.Record($"{copies.Count}{StringTable.ArrayResultSuffix()}");
         IsComplete = true;
     }
