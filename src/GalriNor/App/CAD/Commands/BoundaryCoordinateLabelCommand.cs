@@ -19,14 +19,14 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand
 {
     private readonly LabelBoundaryCoordinatesOptions _options;
-    private readonly CadDrawing _cadRuntime;
+    private readonly CadDrawing _drawing;
     private readonly CommandHistory _output;
     private readonly LabelGenerator _placer = new();
     private S.ScPolyline? _selectedPolyline;
     private bool _isSelectingVertices;
     private bool _isComplete;
     public BoundaryCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output) : this(cadRuntime, output, CreateDefaultOptions(cadRuntime)) { }
-    public BoundaryCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output, LabelBoundaryCoordinatesOptions options) { _cadRuntime = cadRuntime; _output = output; _options = options; }
+    public BoundaryCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output, LabelBoundaryCoordinatesOptions options) { _drawing = cadRuntime; _output = output; _options = options; }
     public string Name => StringTable.eOn();
     public DialogFieldKind Tool => DialogFieldKind.Index;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
@@ -45,7 +45,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
         // falls back to interactive selection.
         if (_options.SourceMode == GalriNor.App.Models.LabelBoundaryCoordinateSourceMode.Select && _options.SelectionMode == GalriNor.App.Models.LabelBoundaryVertexSelectionMode.All)
         {
-            if (_cadRuntime.Selection.SelectedEntities.Count > 0 && LabelSelectedPolylines(_cadRuntime.Selection.SelectedEntities)) { IsComplete = true; return; }
+            if (_drawing.Selection.SelectedEntities.Count > 0 && LabelSelectedPolylines(_drawing.Selection.SelectedEntities)) { IsComplete = true; return; }
             _isSelectingVertices = true; _output.Record(StringTable.eOo()); return;
         }
         _output.Record(_options.SourceMode == GalriNor.App.Models.LabelBoundaryCoordinateSourceMode.Pick ? StringTable.eOp() : StringTable.eOP());
@@ -56,7 +56,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
         if (!string.IsNullOrWhiteSpace(input)) return false;
         if (_isSelectingVertices)
         {
-            if (LabelSelectedPolylines(_cadRuntime.Selection.SelectedEntities)) { IsComplete = true; return true; }
+            if (LabelSelectedPolylines(_drawing.Selection.SelectedEntities)) { IsComplete = true; return true; }
             // Nothing labeled, so the command stays open for another selection.
             _output.Record(StringTable.eOQ()); return true;
         }
@@ -66,7 +66,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
     }
     public void SelectAt(S.ScPoint point)
     {
-        var entity = _cadRuntime.SelectEntityAt(point);
+        var entity = _drawing.SelectEntityAt(point);
         _output.Record(entity is S.ScPolyline ? StringTable.eOr() : entity is null ? StringTable.ciB() : StringTable.emk());
     }
     public void HandlePointInput(S.ScPoint point)
@@ -75,17 +75,17 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
         {
             // The click is snapped to the closest vertex; ties keep the lower index.
             var selectedIndex = GetNearestVertexIndex(_selectedPolyline, point);
-            int labeled = _placer.CreateVertexBoundaryLabels(_cadRuntime, _selectedPolyline, selectedIndex, _options);
+            int labeled = _placer.CreateVertexBoundaryLabels(_drawing, _selectedPolyline, selectedIndex, _options);
             // Reported vertex number is offset by the configured starting number, e.g. start 1 and
             // index 3 reports 4.
             _output.Record(labeled > 0 ? StringTable.eOT() + (_options.StartingVertexNumber + selectedIndex) + StringTable.eOt() : StringTable.eOs());
             return;
         }
-        var entity = _cadRuntime.HitTestEntity(point);
+        var entity = _drawing.HitTestEntity(point);
         if (entity is not S.ScPolyline polyline) { _output.Record(entity is null ? StringTable.eOU() : StringTable.emk()); return; }
         // In whole-boundary mode a pick labels that polyline immediately and keeps waiting for
         // more.
-        if (_options.SelectionMode == GalriNor.App.Models.LabelBoundaryVertexSelectionMode.All) { int labeled = _placer.CreateBoundaryLabels(_cadRuntime, new SingleItemList<S.ScPolyline>(polyline), _options); _output.Record(labeled + StringTable.eOu());
+        if (_options.SelectionMode == GalriNor.App.Models.LabelBoundaryVertexSelectionMode.All) { int labeled = _placer.CreateBoundaryLabels(_drawing, new SingleItemList<S.ScPolyline>(polyline), _options); _output.Record(labeled + StringTable.eOu());
             return; }
         // Otherwise the polyline is held so following clicks label single vertices on it.
         _selectedPolyline = polyline;
@@ -93,7 +93,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
     }
     public void SelectWindow(S.ScPoint startPoint, S.ScPoint endPoint, bool crossing)
     {
-        var selected = _cadRuntime.SelectEntitiesInBox(startPoint, endPoint, crossing).OfType<S.ScPolyline>().Count();
+        var selected = _drawing.SelectEntitiesInBox(startPoint, endPoint, crossing).OfType<S.ScPolyline>().Count();
         _output.Record(selected + StringTable.eOS());
     }
     public void OnSelectionResult(IReadOnlyList<S.ScEntity> selectedEntities, CadSelectionResultKind operationKind, bool extendExistingSelection)
@@ -101,8 +101,8 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
         var matchedPolylines = selectedEntities.Where(entity => entity is S.ScPolyline).ToList();
         // Extending adds to the drawing selection; otherwise it is replaced with only the
         // polylines.
-        if (extendExistingSelection) _cadRuntime.Selection.AddToSelection(_cadRuntime.Entities, matchedPolylines); else _cadRuntime.Selection.SetSelectionRange(_cadRuntime.Entities, matchedPolylines);
-        _output.Record(SelectionHelpers.BuildSelectionMessage(operationKind, matchedPolylines.Count, _cadRuntime.Selection.SelectedEntities.Count(entity => entity is S.ScPolyline), extendExistingSelection));
+        if (extendExistingSelection) _drawing.Selection.AddToSelection(_drawing.Entities, matchedPolylines); else _drawing.Selection.SetSelectionRange(_drawing.Entities, matchedPolylines);
+        _output.Record(SelectionHelpers.BuildSelectionMessage(operationKind, matchedPolylines.Count, _drawing.Selection.SelectedEntities.Count(entity => entity is S.ScPolyline), extendExistingSelection));
     }
     public void HandlePointMove(S.ScPoint point) { }
     public void Draw(SKCanvas canvas, ViewTransform viewport, bool darkTheme) { }
@@ -110,7 +110,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
 
     private bool LabelSelectedPolylines(IReadOnlyList<S.ScEntity> selectedEntities)
     {
-        int count = _placer.CreateBoundaryLabels(_cadRuntime, selectedEntities.OfType<S.ScPolyline>(), _options);
+        int count = _placer.CreateBoundaryLabels(_drawing, selectedEntities.OfType<S.ScPolyline>(), _options);
         _output.Record(count + StringTable.eOv());
         return count > 0;
     }
