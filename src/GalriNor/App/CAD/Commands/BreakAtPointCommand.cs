@@ -12,13 +12,13 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class BreakAtPointCommand : ICadCommand, IObjectPickCommand
 {
     private readonly CadDrawing controller;
-    private readonly CommandHistory _cs;
+    private readonly CommandHistory _commandHistory;
     private ScEntity? sourceEntity;
 
     public BreakAtPointCommand(CadDrawing controller, CommandHistory cs)
     {
         this.controller = controller;
-        _cs = cs;
+        _commandHistory = cs;
     }
 
     public string Name => CADResources.BreakAtPointCommandName;
@@ -32,8 +32,8 @@ public sealed class BreakAtPointCommand : ICadCommand, IObjectPickCommand
 
     public void Start()
     {
-        _cs.Record(CADResources.CommandBreakAtPointSelectEntityPrompt);
-        _cs.Record(CADResources.CommandReGetPoint);
+        _commandHistory.Record(CADResources.CommandBreakAtPointSelectEntityPrompt);
+        _commandHistory.Record(CADResources.CommandReGetPoint);
     }
 
     public bool HandleTextInput(string text)
@@ -55,12 +55,12 @@ public sealed class BreakAtPointCommand : ICadCommand, IObjectPickCommand
             sourceEntity = controller.HitTestEntity(worldPoint);
             if (sourceEntity == null)
             {
-                _cs.Record(CADResources.CommandFeedbackNoObjectWithinToleranceRetry);
-                _cs.Record(CADResources.CommandReGetPoint);
+                _commandHistory.Record(CADResources.CommandFeedbackNoObjectWithinToleranceRetry);
+                _commandHistory.Record(CADResources.CommandReGetPoint);
                 return;
             }
 
-            _cs.Record(CADResources.CommandBreakAtPointMapPointPrompt);
+            _commandHistory.Record(CADResources.CommandBreakAtPointMapPointPrompt);
             return;
         }
 
@@ -87,7 +87,7 @@ public sealed class BreakAtPointCommand : ICadCommand, IObjectPickCommand
         // unchanged.
         if (pieces == null || pieces.Count == 0 || sourceEntity == null)
         {
-            _cs.Record(message);
+            _commandHistory.Record(message);
             IsComplete = true;
             return;
         }
@@ -103,7 +103,7 @@ public sealed class BreakAtPointCommand : ICadCommand, IObjectPickCommand
 
         // Clears the selection, which may still hold the removed source entity.
         controller.Selection.SetSelection(controller.Entities, null);
-        _cs.Record(message);
+        _commandHistory.Record(message);
         IsComplete = true;
     }
 }
