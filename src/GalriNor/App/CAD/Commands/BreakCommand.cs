@@ -12,7 +12,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class BreakCommand : ICadCommand, IObjectPickCommand
 {
     private readonly CadDrawing controller;
-    private readonly CommandHistory _cs;
+    private readonly CommandHistory _commandHistory;
     private BreakStep state;
     private ScEntity? sourceEntity;
     /// <summary>
@@ -26,7 +26,7 @@ public sealed class BreakCommand : ICadCommand, IObjectPickCommand
     public BreakCommand(CadDrawing controller, CommandHistory cs)
     {
         this.controller = controller;
-        _cs = cs;
+        _commandHistory = cs;
     }
 
     /// <summary>
@@ -61,8 +61,8 @@ public sealed class BreakCommand : ICadCommand, IObjectPickCommand
     /// </summary>
     public void Start()
     {
-        _cs.Record(CADResources.CommandBreakSelectEntityPrompt);
-        _cs.Record(CADResources.CommandReGetPoint);
+        _commandHistory.Record(CADResources.CommandBreakSelectEntityPrompt);
+        _commandHistory.Record(CADResources.CommandReGetPoint);
     }
 
     /// <summary>
@@ -91,19 +91,19 @@ public sealed class BreakCommand : ICadCommand, IObjectPickCommand
                 sourceEntity = controller.HitTestEntity(worldPoint);
                 if (sourceEntity == null)
                 {
-                    _cs.Record(CADResources.CommandFeedbackNoObjectWithinToleranceRetry);
-                    _cs.Record(CADResources.CommandReGetPoint);
+                    _commandHistory.Record(CADResources.CommandFeedbackNoObjectWithinToleranceRetry);
+                    _commandHistory.Record(CADResources.CommandReGetPoint);
                     break;
                 }
 
                 state = BreakStep.PickingFirstBreak;
-                _cs.Record(CADResources.CommandBreakFirstPointPrompt);
+                _commandHistory.Record(CADResources.CommandBreakFirstPointPrompt);
                 break;
 
             case BreakStep.PickingFirstBreak:
                 firstPoint = worldPoint;
                 state = BreakStep.PickingSecondBreak;
-                _cs.Record(CADResources.CommandBreakSecondPointPrompt);
+                _commandHistory.Record(CADResources.CommandBreakSecondPointPrompt);
                 break;
 
             default:
@@ -113,7 +113,7 @@ public sealed class BreakCommand : ICadCommand, IObjectPickCommand
                 // applied, removing the source.
                 if (pieces == null)
                 {
-                    _cs.Record(message);
+                    _commandHistory.Record(message);
                     IsComplete = true;
                     break;
                 }
@@ -129,7 +129,7 @@ public sealed class BreakCommand : ICadCommand, IObjectPickCommand
 
                 // Clears the selection, which may still reference the removed entity.
                 controller.Selection.SetSelection(controller.Entities, null);
-                _cs.Record(message);
+                _commandHistory.Record(message);
                 IsComplete = true;
                 break;
         }
