@@ -28,7 +28,7 @@ public sealed class ConformityNamesCommand : ICadCommand,
     private const double TextHeightGap = 0.6d;
     private const double MinPreparation = 0.001d;
     private readonly CadDrawing _dwg;
-    private readonly CommandHistory _options;
+    private readonly CommandHistory _commandHistory;
     private readonly string _solutionName;
     private readonly string _preparationName;
     private readonly double _textHeight;
@@ -44,7 +44,7 @@ public sealed class ConformityNamesCommand : ICadCommand,
         double preparation)
     {
         _dwg = dwg;
-        _options = options;
+        _commandHistory = options;
         // Null becomes empty, so the text entities never receive a null string; casing follows the
         // current culture.
         _solutionName = (solutionName ?? string.Empty).ToUpper(CultureInfo.CurrentCulture);
@@ -70,8 +70,8 @@ public sealed class ConformityNamesCommand : ICadCommand,
 
     public void Start()
     {
-        _options.Record(StringTable.CommandOptionsConformity());
-        _options.Record(StringTable.SpecifyTextInsertionPoint());
+        _commandHistory.Record(StringTable.CommandOptionsConformity());
+        _commandHistory.Record(StringTable.SpecifyTextInsertionPoint());
     }
 
     public bool HandleTextInput(string? text) => false;
@@ -99,7 +99,7 @@ public sealed class ConformityNamesCommand : ICadCommand,
         _dwg.AddEntitiesWithUndo([locationText, nameText],
             StringTable.ConformityAction());
 
-        _options.Record(StringTable.NamesSet());
+        _commandHistory.Record(StringTable.NamesSet());
 
         IsComplete = true;
     }
