@@ -20,7 +20,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
 {
     private readonly CadDrawing _dwg;
     private readonly ClipboardService _actions;
-    private readonly CommandHistory _options;
+    private readonly CommandHistory _commandHistory;
     private readonly Func<(string SourceFileName, string SourceDrawingPath)> _getSourceContext;
     private bool _awaitingBasePoint;
 
@@ -32,7 +32,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
     {
         _dwg = dwg;
         _actions = actions;
-        _options = options;
+        _commandHistory = options;
         _getSourceContext = getSourceContext;
     }
 
@@ -53,7 +53,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
 
     public void Start()
     {
-        _options.Record(StringTable.CommandOptionsCopyBase());
+        _commandHistory.Record(StringTable.CommandOptionsCopyBase());
 
         _copyBaseEntities.Clear();
         _copyBaseEntities.AddRange(_dwg.GetSelectedEntities());
@@ -117,7 +117,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
 
         // A zero count still completes the command but records a "nothing copied" message instead
         // of the count.
-        _options.Record(copiedCount != 0
+        _commandHistory.Record(copiedCount != 0
             ? $"{StringTable.CopyToBaseSet()}{copiedCount}"
             : StringTable.NothingCopied());
 
@@ -145,7 +145,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
         // the change and the new total.
         var selectedEntities = SelectionHelpers.SelectEntities(_dwg, _copyBaseEntities, selected, remove, null);
 
-        _options.Record(SelectionHelpers.BuildSelectionMessage(kind, selectedEntities.Count, _copyBaseEntities.Count, remove));
+        _commandHistory.Record(SelectionHelpers.BuildSelectionMessage(kind, selectedEntities.Count, _copyBaseEntities.Count, remove));
 
         ShowObjectSelectionPrompt();
     }
@@ -170,7 +170,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
     private void ShowBasePointPrompt()
     {
         _awaitingBasePoint = true;
-        _options.Record(StringTable.CommandOptionsSpecifyBasePoint());
+        _commandHistory.Record(StringTable.CommandOptionsSpecifyBasePoint());
     }
 
     private void FinishObjectSelection()
@@ -179,7 +179,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
         // selection mode.
         if (_copyBaseEntities.Count == 0)
         {
-            _options.Record(StringTable.NoObjectIsSelected());
+            _commandHistory.Record(StringTable.NoObjectIsSelected());
 
             ShowObjectSelectionPrompt();
             return;
@@ -193,7 +193,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
 
     private void ShowObjectSelectionPrompt()
     {
-        _options.Record(StringTable.CommandOptionsSelectObjectWindow());
+        _commandHistory.Record(StringTable.CommandOptionsSelectObjectWindow());
     }
 
     private int CopyToClipboard(ScPoint? basePoint, bool commit)
