@@ -14,7 +14,7 @@ namespace GalriNor.App.CAD.Commands;
 /// </summary>
 public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand {
     private readonly CadDrawing _document;
-    private readonly CommandHistory _actions;
+    private readonly CommandHistory _commandHistory;
     private readonly BlockSelectionMode? _fixedMode;
     private readonly List<ScEntity> _pendingSelection = new();
     private bool _isComplete;
@@ -22,7 +22,7 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
 
     public CreateBlockFromSelectionCommand(CadDrawing document, CommandHistory actions, BlockSelectionMode? fixedMode = null) {
         _document = document;
-        _actions = actions;
+        _commandHistory = actions;
         _fixedMode = fixedMode;
     }
 
@@ -43,12 +43,12 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
     /// waiting for picks.
     /// </summary>
     public void Start() {
-        _actions.Record("Block command ready");
+        _commandHistory.Record("Block command ready");
         _pendingSelection.Clear();
         if (_fixedMode == BlockSelectionMode.Window) {
             _pendingSelection.AddRange(BlockBuilder.GetVisibleUnlockedEntities(_document));
             _document.Selection.SetSelectionRange(_document.Entities, _pendingSelection);
-            _actions.Record("Select endpoint for window crossing selection");
+            _commandHistory.Record("Select endpoint for window crossing selection");
             ProcessCollectedSelection();
             return;
         }
@@ -62,12 +62,12 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
                 return;
             }
             IsSelectingObjects = true;
-            _actions.Record("Select objects, then press Enter, or right-click to cancel");
+            _commandHistory.Record("Select objects, then press Enter, or right-click to cancel");
             return;
         }
 
         IsSelectingObjects = true;
-        _actions.Record("Select one object");
+        _commandHistory.Record("Select one object");
     }
 
     /// <summary>
@@ -84,7 +84,7 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
                 ProcessPendingSelection();
             }
             else {
-                _actions.Record(_fixedMode == null ? "No objects selected; canceled" : "No objects selected");
+                _commandHistory.Record(_fixedMode == null ? "No objects selected; canceled" : "No objects selected");
                 IsComplete = true;
             }
             return true;
@@ -114,8 +114,8 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
     /// </summary>
     public void OnSelectionResult(IReadOnlyList<ScEntity> objects, CadSelectionResultKind kind, bool additive) {
         var resultingSelection = SelectionHelpers.SelectEntities(_document, _pendingSelection, objects, additive, BlockBuilder.HasBounds);
-        _actions.Record(SelectionHelpers.BuildSelectionMessage(kind, resultingSelection.Count, _pendingSelection.Count, additive));
-        _actions.Record(_fixedMode == null ? "Select objects, then press Enter, or right-click to cancel" : "Select one object");
+        _commandHistory.Record(SelectionHelpers.BuildSelectionMessage(kind, resultingSelection.Count, _pendingSelection.Count, additive));
+        _commandHistory.Record(_fixedMode == null ? "Select objects, then press Enter, or right-click to cancel" : "Select one object");
     }
 
     public void HandlePointMove(ScPoint point) {
@@ -133,15 +133,15 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
     private void ProcessPendingSelection() {
         try {
             if (!BlockBuilder.TryCreateBlock(_document, _pendingSelection, out var block, out var blockObjects)) {
-                _actions.Record(_fixedMode == null ? "No objects selected; canceled" : "No objects selected");
+                _commandHistory.Record(_fixedMode == null ? "No objects selected; canceled" : "No objects selected");
                 IsComplete = true;
                 return;
             }
             BlockBuilder.InsertBlock(_document, block, blockObjects, "CadBlockCreated");
-            _actions.Record($"Block '{block.Name}' created from {blockObjects.Count} objects.");
+            _commandHistory.Record($"Block '{block.Name}' created from {blockObjects.Count} objects.");
         }
         catch (Exception ex) {
-            _actions.Record("CadBlockFailed: " + ex.Message);
+            _commandHistory.Record("CadBlockFailed: " + ex.Message);
         }
         finally {
             IsComplete = true;
@@ -154,7 +154,7 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
     /// </summary>
     private void ProcessCollectedSelection() {
         if (_pendingSelection.Count == 0) {
-            _actions.Record("No objects selected");
+            _commandHistory.Record("No objects selected");
             IsComplete = true;
             return;
         }
