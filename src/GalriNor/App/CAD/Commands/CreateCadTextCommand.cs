@@ -23,7 +23,7 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
 
     private readonly CadDrawing _document;
     private readonly CadNodSidecarData _nod;
-    private readonly CommandHistory _actions;
+    private readonly CommandHistory _commandHistory;
     private readonly CustomDataService _lookup = new();
     private TextStep _step;
     private double _nodeRotationRadians;
@@ -32,7 +32,7 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
     public CreateCadTextCommand(CadDrawing document, CadNodSidecarData nod, CommandHistory actions) {
         _document = document;
         _nod = nod;
-        _actions = actions;
+        _commandHistory = actions;
     }
 
     public string Name => "CAD Text";
@@ -45,8 +45,8 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
     public CadToolMode InputMode => _step == TextStep.PlaceNew ? CadToolMode.Point2 : CadToolMode.Select;
 
     public void Start() {
-        _actions.Record("AdjoiningParcelNo command ready");
-        _actions.Record("Pick the outer end node where the parcel number should be placed");
+        _commandHistory.Record("AdjoiningParcelNo command ready");
+        _commandHistory.Record("Pick the outer end node where the parcel number should be placed");
     }
 
     public bool HandleTextInput(string input) {
@@ -56,10 +56,10 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
         // Enter during the pick step skips it, leaving the rotation at zero for the placed text.
         if (_step == TextStep.PickExisting) {
             _step = TextStep.PlaceNew;
-            _actions.Record("Pick text insertion point");
+            _commandHistory.Record("Pick text insertion point");
             return true;
         }
-        _actions.Record("Cancel or use right-click input to cancel");
+        _commandHistory.Record("Cancel or use right-click input to cancel");
         IsComplete = true;
         return true;
     }
@@ -86,13 +86,13 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
         // prompted again.
         var picked = _document.HitTestEntityWithTolerance(point, _document.PickToleranceScreenPixels) as ScDText;
         if (picked == null) {
-            _actions.Record("No end node found; re-click on a node text");
-            _actions.Record("Pick the outer end node where the parcel number should be placed");
+            _commandHistory.Record("No end node found; re-click on a node text");
+            _commandHistory.Record("Pick the outer end node where the parcel number should be placed");
             return;
         }
         _nodeRotationRadians = picked.RotationDegrees * Math.PI / 180.0;
         _step = TextStep.PlaceNew;
-        _actions.Record("Pick text insertion point");
+        _commandHistory.Record("Pick text insertion point");
     }
 
     private void PlaceText(ScPoint point) {
@@ -110,7 +110,7 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
         _document.AddEntityWithUndo(text);
         // Rotation is logged in radians with invariant formatting so the value reads the same in
         // any culture.
-        _actions.Record($"CadTextCreated {_nodeRotationRadians.ToString(CultureInfo.InvariantCulture)}");
+        _commandHistory.Record($"CadTextCreated {_nodeRotationRadians.ToString(CultureInfo.InvariantCulture)}");
         IsComplete = true;
     }
 
