@@ -14,14 +14,14 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class CreateRedParcelsCommand : ICadCommand {
     private readonly CadDrawing _document;
     private readonly CadNodSidecarData _nod;
-    private readonly CommandHistory _actions;
+    private readonly CommandHistory _commandHistory;
     private readonly RedParcelCreator _workflow = new();
     private bool _isComplete;
 
     public CreateRedParcelsCommand(CadDrawing document, CadNodSidecarData nod, CommandHistory actions) {
         _document = document;
         _nod = nod;
-        _actions = actions;
+        _commandHistory = actions;
     }
 
     public string Name => "Create adjoining parcels";
@@ -33,7 +33,7 @@ public sealed class CreateRedParcelsCommand : ICadCommand {
     public CadToolMode InputMode => CadToolMode.Rotate;
 
     public void Start() {
-        _actions.Record("CreateAdjoiningParcelCommand Drawing Table selected");
+        _commandHistory.Record("CreateAdjoiningParcelCommand Drawing Table selected");
         PromptScale();
     }
 
@@ -43,21 +43,21 @@ public sealed class CreateRedParcelsCommand : ICadCommand {
     /// </summary>
     public bool HandleTextInput(string input) {
         if (!TryParseScale(input, out var drawingTable)) {
-            _actions.Record("Drawing Table");
+            _commandHistory.Record("Drawing Table");
             return true;
         }
 
         try {
             var result = _workflow.CreateRedParcels(_document, _nod, drawingTable);
             if (result.SourceParcelCount == 0) {
-                _actions.Record("No " + result.SourceLayer + " parcels found; no adjoining parcels created");
+                _commandHistory.Record("No " + result.SourceLayer + " parcels found; no adjoining parcels created");
             }
             else {
-                _actions.Record($"{result.SourceParcelCount} adjoining parcels created on {result.SourceLayer}; plot using {result.LineTypeScale.ToString("0.0", CultureInfo.InvariantCulture)}");
+                _commandHistory.Record($"{result.SourceParcelCount} adjoining parcels created on {result.SourceLayer}; plot using {result.LineTypeScale.ToString("0.0", CultureInfo.InvariantCulture)}");
             }
         }
         catch (Exception ex) {
-            _actions.Record("CreateAdjoiningParcelCommand failed: " + ex.Message);
+            _commandHistory.Record("CreateAdjoiningParcelCommand failed: " + ex.Message);
         }
 
         IsComplete = true;
@@ -76,7 +76,7 @@ public sealed class CreateRedParcelsCommand : ICadCommand {
     public void Cancel() => IsComplete = true;
 
     private void PromptScale() {
-        _actions.Record("Drawing Table");
+        _commandHistory.Record("Drawing Table");
     }
 
     /// <summary>
