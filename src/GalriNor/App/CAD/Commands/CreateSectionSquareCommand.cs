@@ -16,14 +16,14 @@ public sealed class CreateSectionSquareCommand : ICadCommand, IUsesPointInputSna
     private const double SquareSideAtA3TileBufferMm = 0.38;
 
     private readonly CadDrawing _document;
-    private readonly CommandHistory _actions;
+    private readonly CommandHistory _commandHistory;
     private readonly double _annotationScale;
     private readonly double _tileBufferMm;
     private bool _isComplete;
 
     public CreateSectionSquareCommand(CadDrawing document, CommandHistory actions, double annotationScale, double tileBufferMm) {
         _document = document;
-        _actions = actions;
+        _commandHistory = actions;
         _annotationScale = annotationScale;
         _tileBufferMm = tileBufferMm;
     }
@@ -49,7 +49,7 @@ public sealed class CreateSectionSquareCommand : ICadCommand, IUsesPointInputSna
             return false;
         }
 
-        _actions.Record("Canceled create section square. No objects were created.");
+        _commandHistory.Record("Canceled create section square. No objects were created.");
         IsComplete = true;
         return true;
     }
@@ -77,8 +77,8 @@ public sealed class CreateSectionSquareCommand : ICadCommand, IUsesPointInputSna
             ]
         });
         _document.AddEntityWithUndo(square);
-        _actions.Record(string.Format(CultureInfo.InvariantCulture, "Created section square centered at {0}, {1} side {2}.", point.PreciseX, point.PreciseY, side));
-        _actions.Record("Created section list " + listId.ToString(CultureInfo.InvariantCulture));
+        _commandHistory.Record(string.Format(CultureInfo.InvariantCulture, "Created section square centered at {0}, {1} side {2}.", point.PreciseX, point.PreciseY, side));
+        _commandHistory.Record("Created section list " + listId.ToString(CultureInfo.InvariantCulture));
         PromptForInput();
     }
 
@@ -89,12 +89,12 @@ public sealed class CreateSectionSquareCommand : ICadCommand, IUsesPointInputSna
     }
 
     public void Cancel() {
-        _actions.Record("Canceled create section square. No objects were created.");
+        _commandHistory.Record("Canceled create section square. No objects were created.");
         IsComplete = true;
     }
 
     private void PromptForInput() {
-        _actions.Record("Pick section square center. Press ESC to cancel.");
+        _commandHistory.Record("Pick section square center. Press ESC to cancel.");
     }
 
     private void EnsureLayer() {
