@@ -18,7 +18,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCommand
 {
     private readonly CadDrawing _document;
-    private readonly CommandHistory _workspace;
+    private readonly CommandHistory _commandHistory;
     private readonly CadNodSidecarData? _nodData;
     private ScPolyline? _selectedBoundary;
     private bool _isComplete;
@@ -29,7 +29,7 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
         CadNodSidecarData? nodData = null)
     {
         _document = document;
-        _workspace = workspace;
+        _commandHistory = workspace;
         _nodData = nodData;
     }
 
@@ -46,8 +46,8 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
 
     public void Start()
     {
-        _workspace.Record(StringTable.EditBoundaryCoordinatesSelect());
-        _workspace.Record(StringTable.EditBoundaryCoordinatesHint());
+        _commandHistory.Record(StringTable.EditBoundaryCoordinatesSelect());
+        _commandHistory.Record(StringTable.EditBoundaryCoordinatesHint());
     }
 
     public bool HandleTextInput(string text)
@@ -65,7 +65,7 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
             if (parts.Length == 0 || !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var vi) ||
                 vi < 1 || vi > _selectedBoundary.Vertices.Count)
             {
-                _workspace.Record(
+                _commandHistory.Record(
                     StringTable.EditBoundaryCoordinatesInvalidVertex()
                     + _selectedBoundary.Vertices.Count
                     + StringTable.EditBoundaryCoordinatesCountSuffix());
@@ -74,7 +74,7 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
 
             _vertexIndex = vi - 1;
             var v = _selectedBoundary.Vertices[_vertexIndex];
-            _workspace.Record(
+            _commandHistory.Record(
                 StringTable.EditBoundaryCoordinatesCurrentVertex() + vi
                 + StringTable.EditBoundaryCoordinatesVertexSeparator()
                 + v.PreciseX.ToString()
@@ -90,7 +90,7 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
             !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) ||
             !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
         {
-            _workspace.Record(StringTable.EditBoundaryCoordinatesInvalidCoordinate());
+            _commandHistory.Record(StringTable.EditBoundaryCoordinatesInvalidCoordinate());
             return true;
         }
 
@@ -99,7 +99,7 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
         _editor.InsertCornerAt(_selectedBoundary, _vertexIndex + 1, x, y);
         LotInfoBuilder.SyncSidecarLotInfo(_nodData, _selectedBoundary);
         _document.MarkDirty();
-        _workspace.Record(
+        _commandHistory.Record(
             StringTable.EditBoundaryCoordinatesUpdated()
             + (_vertexIndex + 1)
             + StringTable.EditBoundaryCoordinatesUpdatedSuffix());
@@ -112,12 +112,12 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
         var hit = _document.HitTestEntity(worldPoint);
         if (hit is not ScPolyline p)
         {
-            _workspace.Record(StringTable.EditBoundaryCoordinatesNoObject());
+            _commandHistory.Record(StringTable.EditBoundaryCoordinatesNoObject());
             return;
         }
 
         _selectedBoundary = p;
-        _workspace.Record(
+        _commandHistory.Record(
             StringTable.EditBoundaryCoordinatesSelected()
             + _selectedBoundary.Vertices.Count
             + StringTable.EditBoundaryCoordinatesCountSuffix());
