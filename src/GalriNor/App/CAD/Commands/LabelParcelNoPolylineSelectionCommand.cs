@@ -17,7 +17,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand
 {
     private readonly CadDrawing _context;
-    private readonly CommandHistory _host;
+    private readonly CommandHistory _commandHistory;
     private readonly LabelParcelNoOptions _options;
     private readonly ParcelNoLabeler _service = new();
     private readonly Action<LabelParcelNoOptions>? _persistOptions;
@@ -34,7 +34,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
         Action<LabelParcelNoOptions>? persistOptions = null)
     {
         _context = context;
-        _host = host;
+        _commandHistory = host;
         _options = options;
         _persistOptions = persistOptions;
     }
@@ -53,7 +53,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
 
     public void Start()
     {
-        _host.Record(StringTable.LabelParcelNoSelectPolylinesPrompt());
+        _commandHistory.Record(StringTable.LabelParcelNoSelectPolylinesPrompt());
         if (_context.Selection.SelectedEntities.Count > 0)
         {
             var closedPolylines = new List<ScPolyline>();
@@ -70,7 +70,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
                 LabelClosedPolylines(distinctPolylines);
                 IsComplete = true;
                 _persistOptions?.Invoke(_options);
-                _host.Record($"{StringTable.LabelParcelNoFinishedPrefix()}{_labelCount}{StringTable.LabelParcelNoFinishedSuffix()}");
+                _commandHistory.Record($"{StringTable.LabelParcelNoFinishedPrefix()}{_labelCount}{StringTable.LabelParcelNoFinishedSuffix()}");
                 return;
             }
         }
@@ -91,7 +91,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
 
         IsComplete = true;
         _persistOptions?.Invoke(_options);
-        _host.Record($"{StringTable.LabelParcelNoFinishedPrefix()}{_labelCount}{StringTable.LabelParcelNoFinishedSuffix()}");
+        _commandHistory.Record($"{StringTable.LabelParcelNoFinishedPrefix()}{_labelCount}{StringTable.LabelParcelNoFinishedSuffix()}");
         return true;
     }
 
@@ -108,15 +108,15 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
         if (entity is ScPolyline { IsClosed: true } closedPolyline)
         {
             LabelClosedPolylines(new SingleItemList<ScPolyline>(closedPolyline));
-            _host.Record(StringTable.LabelParcelNoSelectionUpdated());
+            _commandHistory.Record(StringTable.LabelParcelNoSelectionUpdated());
         }
         else if (entity is ScPolyline)
         {
-            _host.Record(StringTable.LabelParcelNoSelectClosedPolyline());
+            _commandHistory.Record(StringTable.LabelParcelNoSelectClosedPolyline());
         }
         else
         {
-            _host.Record(entity is null ? StringTable.SelectionNoObjectFound() : StringTable.LabelParcelNoSelectPolylinesOnly());
+            _commandHistory.Record(entity is null ? StringTable.SelectionNoObjectFound() : StringTable.LabelParcelNoSelectPolylinesOnly());
         }
 
         PromptForSelection();
@@ -137,14 +137,14 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
         if (removeFromSelection)
         {
             _context.Selection.RemoveFromSelection(_context.Entities, matches);
-            _host.Record(SelectionHelpers.BuildSelectionMessage(kind, matches.Count, _context.Selection.SelectedEntities.Count, removeFromSelection));
+            _commandHistory.Record(SelectionHelpers.BuildSelectionMessage(kind, matches.Count, _context.Selection.SelectedEntities.Count, removeFromSelection));
             PromptForSelection();
             return;
         }
 
         if (matches.Count == 0)
         {
-            _host.Record(hits.Count == 0 ? StringTable.SelectionNoObjectFound() : StringTable.LabelParcelNoNoVisibleObjectFound());
+            _commandHistory.Record(hits.Count == 0 ? StringTable.SelectionNoObjectFound() : StringTable.LabelParcelNoNoVisibleObjectFound());
             PromptForSelection();
             return;
         }
@@ -153,7 +153,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
         // labelled.
         _context.Selection.SetSelectionRange(_context.Entities, matches);
         LabelClosedPolylines(matches);
-        _host.Record(SelectionHelpers.BuildSelectionMessage(kind, matches.Count, _context.Selection.SelectedEntities.Count, false));
+        _commandHistory.Record(SelectionHelpers.BuildSelectionMessage(kind, matches.Count, _context.Selection.SelectedEntities.Count, false));
         PromptForSelection();
     }
 
@@ -185,6 +185,6 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
 
     private void PromptForSelection()
     {
-        _host.Record(StringTable.SelectObjectsCommandPrompt());
+        _commandHistory.Record(StringTable.SelectObjectsCommandPrompt());
     }
 }
