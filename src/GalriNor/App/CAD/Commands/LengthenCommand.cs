@@ -15,7 +15,7 @@ namespace GalriNor.App.CAD.Commands;
 /// </summary>
 public sealed class LengthenCommand(CadDrawing canvasController, CommandHistory commandLine) : ICadCommand, IObjectPickCommand
 {
-    private readonly CadDrawing _canvasController = canvasController;
+    private readonly CadDrawing _drawing = canvasController;
     private readonly CommandHistory _commandLine = commandLine;
     private LengthenStage _step;
     private float _pendingResult;
@@ -96,7 +96,7 @@ public sealed class LengthenCommand(CadDrawing canvasController, CommandHistory 
 
     public void HandlePointInput(ScPoint point)
     {
-        var entity = _canvasController.HitTestEntity(point);
+        var entity = _drawing.HitTestEntity(point);
         if (entity is null)
         {
             _commandLine.Record(StringTable.NoCadObjectHit());
@@ -123,7 +123,7 @@ public sealed class LengthenCommand(CadDrawing canvasController, CommandHistory 
 
         // The checkpoint is recorded before the extender runs so that a failed extension can be
         // rolled back by the Undo call below. Either way the command completes after one pick.
-        _canvasController.RecordUndoCheckpoint();
+        _drawing.RecordUndoCheckpoint();
         if (!EntityExtender.ExtendEntity(
                 entity,
                 point,
@@ -131,12 +131,12 @@ public sealed class LengthenCommand(CadDrawing canvasController, CommandHistory 
                 _pendingResult,
                 out var message))
         {
-            _canvasController.Undo();
+            _drawing.Undo();
             _commandLine.Record(message);
         }
         else
         {
-            _canvasController.MarkDirty();
+            _drawing.MarkDirty();
             _commandLine.Record(message);
         }
 
