@@ -11,7 +11,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionCommand
 {
     private readonly CadDrawing controller;
-    private readonly CommandHistory _cs;
+    private readonly CommandHistory _commandHistory;
     private ScEntity? sourceEntity;
 
     /// <summary>
@@ -20,7 +20,7 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
     public MatchPropertiesCommand(CadDrawing controller, CommandHistory cs)
     {
         this.controller = controller;
-        _cs = cs;
+        _commandHistory = cs;
     }
 
     /// <summary>
@@ -44,8 +44,8 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
     /// </summary>
     public void Start()
     {
-        _cs.Record(CADResources.CommandMatchPropertiesStartPrompt);
-        _cs.Record(CADResources.CommandMatchPropertiesSelectSourcePrompt);
+        _commandHistory.Record(CADResources.CommandMatchPropertiesStartPrompt);
+        _commandHistory.Record(CADResources.CommandMatchPropertiesSelectSourcePrompt);
     }
 
     /// <summary>
@@ -104,8 +104,8 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
         var picked = controller.HitTestEntity(worldPoint);
         if (picked == null)
         {
-            _cs.Record(CADResources.CommandFeedbackNoObjectWithinToleranceRetry);
-            _cs.Record(sourceEntity == null
+            _commandHistory.Record(CADResources.CommandFeedbackNoObjectWithinToleranceRetry);
+            _commandHistory.Record(sourceEntity == null
                 ? CADResources.CommandMatchPropertiesSelectSourcePrompt
                 : CADResources.CommandMatchPropertiesSelectTargetsPrompt);
             return;
@@ -114,12 +114,12 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
         if (sourceEntity == null)
         {
             sourceEntity = picked;
-            _cs.Record(CADResources.CommandMatchPropertiesSelectTargetsPrompt);
+            _commandHistory.Record(CADResources.CommandMatchPropertiesSelectTargetsPrompt);
         }
         else
         {
             ApplyToTargets(new SingleItemList<ScEntity>(picked));
-            _cs.Record(CADResources.CommandMatchPropertiesSelectTargetsPrompt);
+            _commandHistory.Record(CADResources.CommandMatchPropertiesSelectTargetsPrompt);
         }
     }
 
@@ -131,8 +131,8 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
         // Window selection needs a source first and does not choose one itself.
         if (sourceEntity == null)
         {
-            _cs.Record(CADResources.CommandFeedbackMatchPropertiesRequireSource);
-            _cs.Record(CADResources.CommandMatchPropertiesSelectSourcePrompt);
+            _commandHistory.Record(CADResources.CommandFeedbackMatchPropertiesRequireSource);
+            _commandHistory.Record(CADResources.CommandMatchPropertiesSelectSourcePrompt);
             return;
         }
 
@@ -155,20 +155,20 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
             // state.
             if (entities.Count != 1)
             {
-                _cs.Record(CADResources.CommandFeedbackSelectOneObjectOrWindow);
-                _cs.Record(CADResources.CommandMatchPropertiesSelectSourcePrompt);
+                _commandHistory.Record(CADResources.CommandFeedbackSelectOneObjectOrWindow);
+                _commandHistory.Record(CADResources.CommandMatchPropertiesSelectSourcePrompt);
                 return;
             }
 
             sourceEntity = entities[0];
             // Highlights the source so the user can see which object the properties come from.
             controller.Selection.SetSelection(controller.Entities, sourceEntity);
-            _cs.Record(CADResources.CommandMatchPropertiesSelectTargetsPrompt);
+            _commandHistory.Record(CADResources.CommandMatchPropertiesSelectTargetsPrompt);
             return;
         }
 
         ApplyToTargets(entities.Where(entity => !ReferenceEquals(entity, sourceEntity)));
-        _cs.Record(CADResources.CommandMatchPropertiesSelectTargetsPrompt);
+        _commandHistory.Record(CADResources.CommandMatchPropertiesSelectTargetsPrompt);
     }
 
     private void ApplyToTargets(IEnumerable<ScEntity> targets)
@@ -179,7 +179,7 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
         // With no targets nothing is changed and no undo checkpoint is recorded.
         if (list.Count == 0 || sourceEntity == null)
         {
-            _cs.Record(CADResources.CommandFeedbackNoCompatiblePropertiesTargets);
+            _commandHistory.Record(CADResources.CommandFeedbackNoCompatiblePropertiesTargets);
             return;
         }
 
@@ -191,7 +191,7 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
         }
 
         controller.MarkDirty();
-        _cs.Record(string.Format(CADResources.CommandFeedbackMatchPropertiesApplied,
+        _commandHistory.Record(string.Format(CADResources.CommandFeedbackMatchPropertiesApplied,
             list.Count));
     }
 
