@@ -23,7 +23,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickCommand
 {
     private readonly CadDrawing _document;
-    private readonly CommandHistory _workspace;
+    private readonly CommandHistory _commandHistory;
     private readonly CadNodSidecarData? _nodData;
     private readonly ModifyBoundaryVertexMode _mode;
     private readonly LabelFactory _labelService = new();
@@ -38,7 +38,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
         ModifyBoundaryVertexMode mode = ModifyBoundaryVertexMode.Single)
     {
         _document = document;
-        _workspace = workspace;
+        _commandHistory = workspace;
         _nodData = nodData;
         _mode = mode;
         // Multiple mode starts at PickLayer, so one pick selects every polyline on that layer.
@@ -56,12 +56,12 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
 
     public void Start()
     {
-        _workspace.Record(StringTable.ModifyBoundaryVertexSelect());
-        _workspace.Record(StringTable.ModifyBoundaryVertexHint() +
+        _commandHistory.Record(StringTable.ModifyBoundaryVertexSelect());
+        _commandHistory.Record(StringTable.ModifyBoundaryVertexHint() +
             (_mode == ModifyBoundaryVertexMode.Multiple
                 ? StringTable.ModifyBoundaryVertexContinuousHint()
                 : StringTable.ModifyBoundaryVertexEndHint()));
-        _workspace.Record(_mode == ModifyBoundaryVertexMode.Multiple
+        _commandHistory.Record(_mode == ModifyBoundaryVertexMode.Multiple
             ? StringTable.ModifyBoundaryVertexPickLotsPrompt()
             : StringTable.ModifyBoundaryVertexPickPrompt());
     }
@@ -72,7 +72,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
         // Nothing is changed in that case.
         if (string.IsNullOrWhiteSpace(text))
         {
-            _workspace.Record(StringTable.InputApexRequired());
+            _commandHistory.Record(StringTable.InputApexRequired());
             IsComplete = true;
             return true;
         }
@@ -85,8 +85,8 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
         if (!int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var decimalPlaces) ||
             decimalPlaces <= 0)
         {
-            _workspace.Record(StringTable.InputApexPositiveInteger());
-            _workspace.Record(StringTable.ModifyBoundaryVertexApexPrompt());
+            _commandHistory.Record(StringTable.InputApexPositiveInteger());
+            _commandHistory.Record(StringTable.ModifyBoundaryVertexApexPrompt());
             return true;
         }
 
@@ -116,8 +116,8 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
     {
         if (_document.HitTestEntityWithTolerance(worldPoint, _document.PickToleranceScreenPixels) is not ScPolyline boundary)
         {
-            _workspace.Record(StringTable.NoBoundaryFound());
-            _workspace.Record(StringTable.ModifyBoundaryVertexPickPrompt());
+            _commandHistory.Record(StringTable.NoBoundaryFound());
+            _commandHistory.Record(StringTable.ModifyBoundaryVertexPickPrompt());
             return;
         }
 
@@ -130,8 +130,8 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
     {
         if (_document.HitTestEntityWithTolerance(worldPoint, _document.PickToleranceScreenPixels) is not ScPolyline boundary)
         {
-            _workspace.Record(StringTable.NoBoundaryFound());
-            _workspace.Record(StringTable.ModifyBoundaryVertexPickLotsPrompt());
+            _commandHistory.Record(StringTable.NoBoundaryFound());
+            _commandHistory.Record(StringTable.ModifyBoundaryVertexPickLotsPrompt());
             return;
         }
 
@@ -147,7 +147,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
         // that case the command ends without taking a snapshot.
         if (_selectedBoundaries.Count == 0)
         {
-            _workspace.Record(
+            _commandHistory.Record(
                 $"{StringTable.ModifyBoundaryVertexNoMoreLotsPrefix()}" +
                 $"{_boundaryLayerName}" +
                 $"{StringTable.ModifyBoundaryVertexNoMoreLotsSuffix()}");
@@ -161,14 +161,14 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
     private void EnterApexInput()
     {
         _stage = Stage.EnterVertices;
-        _workspace.Record(StringTable.ModifyBoundaryVertexApexPrompt());
+        _commandHistory.Record(StringTable.ModifyBoundaryVertexApexPrompt());
     }
 
     private void Complete(int decimalPlaces)
     {
         if (_selectedBoundaries.Count == 0)
         {
-            _workspace.Record(StringTable.ModifyBoundaryVertexNoVertices());
+            _commandHistory.Record(StringTable.ModifyBoundaryVertexNoVertices());
             IsComplete = true;
             return;
         }
@@ -193,7 +193,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
             RenumberMarkersByLayer(_boundaryLayerName, _selectedBoundaries);
         LogAdjustment(decimalPlaces, modified);
         _document.MarkDirty();
-        _workspace.Record(StringTable.ModifyBoundaryVertexComplete());
+        _commandHistory.Record(StringTable.ModifyBoundaryVertexComplete());
         IsComplete = true;
     }
 
@@ -244,7 +244,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
                      .Where(e => e.LayerName.Equals(textLayerName, StringComparison.OrdinalIgnoreCase))
                      .ToList())
             _document.RemoveEntity(marker);
-        _workspace.Record(
+        _commandHistory.Record(
             StringTable.ModifyMarkerDeletePreviousUndo() + textLayerName +
             StringTable.ModifyMarkerDeletePreviousLots());
 
@@ -255,7 +255,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
             .ToList();
         AddVertexNumbers(layerName, textLayerName, boundaries);
 
-        _workspace.Record(
+        _commandHistory.Record(
             StringTable.ModifyBoundaryVertexLabelPrefix() +
             $"{boundaries.Count}" +
             StringTable.ModifyBoundaryVertexLabelConnector() +
