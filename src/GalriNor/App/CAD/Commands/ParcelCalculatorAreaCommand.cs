@@ -11,8 +11,8 @@ namespace GalriNor.App.CAD.Commands;
 
 public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickCommand
 {
-    private readonly CadDrawing _vm;
-    private readonly CommandHistory _main;
+    private readonly CadDrawing _drawing;
+    private readonly CommandHistory _commandHistory;
     private readonly Action<double?> _onDone;
 
     private PickState _mode = PickState.Idle;
@@ -23,8 +23,8 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
 
     public ParcelCalculatorAreaCommand(CadDrawing vm, CommandHistory main, Action<double?> onDone)
     {
-        _vm = vm;
-        _main = main;
+        _drawing = vm;
+        _commandHistory = main;
         _onDone = onDone;
     }
 
@@ -42,7 +42,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
     /// </summary>
     public bool IsPickingObject => _mode == PickState.PickClosedPolyline && !IsComplete;
 
-    public void Start() => _main.Record(L.T("_PRCOPTS", "Enter an option [Add area/Entity] <Add area>:"));
+    public void Start() => _commandHistory.Record(L.T("_PRCOPTS", "Enter an option [Add area/Entity] <Add area>:"));
 
     public bool HandleTextInput(string raw)
     {
@@ -75,7 +75,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
             return true;
         }
 
-        _main.Record(_mode == PickState.PickingPoint
+        _commandHistory.Record(_mode == PickState.PickingPoint
             ? L.T("_PRCPICK", "Pick points on drawing:")
             : L.T("_PRCSEL", "Select a closed polyline:"));
         return true;
@@ -115,24 +115,24 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
     private void StartAdd()
     {
         _mode = PickState.PickingPoint;
-        _main.Record(L.T("_PRCPICK", "Pick points on drawing:"));
+        _commandHistory.Record(L.T("_PRCPICK", "Pick points on drawing:"));
     }
 
     private void StartPick()
     {
         _mode = PickState.PickClosedPolyline;
-        _main.Record(L.T("_PRCSEL", "Select a closed polyline:"));
+        _commandHistory.Record(L.T("_PRCSEL", "Select a closed polyline:"));
     }
 
     private void AddTracedArea(ScPoint point)
     {
-        PartitionTraceResult result = _partitioner.TracePartitionAt(_vm, point, false);
+        PartitionTraceResult result = _partitioner.TracePartitionAt(_drawing, point, false);
         // A failed trace and a zero or negative area are both rejected; the command stays in point
         // mode so the user can click another region.
         if (!result.Success || result.Area <= 0)
         {
-            _main.Record(L.T("_PRCAINV", "Area is invalid. Try again."));
-            _main.Record(L.T("_PRCPICK", "Pick points on drawing:"));
+            _commandHistory.Record(L.T("_PRCAINV", "Area is invalid. Try again."));
+            _commandHistory.Record(L.T("_PRCPICK", "Pick points on drawing:"));
             return;
         }
 
@@ -143,18 +143,18 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
 
     private void PickClosedPolyline(ScPoint point)
     {
-        ScEntity? entity = _vm.HitTestEntity(point);
+        ScEntity? entity = _drawing.HitTestEntity(point);
         if (entity is null)
         {
-            _main.Record(L.T("_PRCNONE", "None is selected."));
-            _main.Record(L.T("_PRCSEL", "Select a closed polyline:"));
+            _commandHistory.Record(L.T("_PRCNONE", "None is selected."));
+            _commandHistory.Record(L.T("_PRCSEL", "Select a closed polyline:"));
             return;
         }
 
         if (entity is not ScPolyline polyline)
         {
-            _main.Record(L.T("_PRCNOTPL", "The selected entity is not a polyline."));
-            _main.Record(L.T("_PRCSEL", "Select a closed polyline:"));
+            _commandHistory.Record(L.T("_PRCNOTPL", "The selected entity is not a polyline."));
+            _commandHistory.Record(L.T("_PRCSEL", "Select a closed polyline:"));
             return;
         }
 
@@ -162,8 +162,8 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
         // even if its ends happen to meet.
         if (!polyline.IsClosed || polyline.Vertices.Count < 3)
         {
-            _main.Record(L.T("_PRCOPEN", "Polyline is open!"));
-            _main.Record(L.T("_PRCSEL", "Select a closed polyline:"));
+            _commandHistory.Record(L.T("_PRCOPEN", "Polyline is open!"));
+            _commandHistory.Record(L.T("_PRCSEL", "Select a closed polyline:"));
             return;
         }
 
@@ -171,7 +171,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
         // square of side 10 gives -100 and reports 100.
         double area = Math.Abs(_polygonArea.ComputeSignedArea(polyline.Vertices));
         // The measured polyline becomes the current selection before the command completes.
-        _vm.Selection.SetSelection(_vm.Entities, polyline);
+        _drawing.Selection.SetSelection(_drawing.Entities, polyline);
         Finish(area, $"{L.T("_PRCAREA", "Area = ")}{area.ToString(GalriNor.Infrastructure.AppCulture.NumberFormat)} m²");
     }
 
@@ -189,7 +189,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
         IsComplete = true;
         if (!string.IsNullOrWhiteSpace(message))
         {
-            _main.Record(message);
+            _commandHistory.Record(message);
         }
 
         _onDone(area);
