@@ -18,7 +18,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class PointCoordinateLabelCommand : ICadCommand, ISnapPointProvider, IObjectSelectionCommand, IObjectPickCommand, IUsesPointInputSnapCommand
 {
     private readonly GalriNor.App.CAD.Annotation.PointCoordinateLabelOptions _options;
-    private readonly CadDrawing _cadRuntime;
+    private readonly CadDrawing _drawing;
     private readonly CommandHistory _output;
     private readonly PointCoordinateLabeler _placer = new();
     private readonly List<S.ScPolyline> _selectedPolylines = new();
@@ -26,7 +26,7 @@ public sealed class PointCoordinateLabelCommand : ICadCommand, ISnapPointProvide
     private S.ScPoint? _pendingTextLocation;
     private bool _isComplete;
     public PointCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output) : this(cadRuntime, output, new(GalriNor.App.CAD.Annotation.CoordinateLabelMode.Manual, GalriNor.App.CAD.Annotation.PointCoordinateOrder.NorthingThenEasting, GalriNor.App.CAD.Annotation.PointCoordinateNumberFormat.Fixed, 2, StringTable.CNu(), string.Empty, StringTable.CachedText12517(), string.Empty, 1000, 2, LabelFactory.GetDefaultTextHeight(cadRuntime), StringTable.dGH(), cadRuntime.TextStyles.CurrentStyleName, GalriNor.App.CAD.Annotation.PointCoordinateHorizontalAlignment.Auto, 0, 1.2f, 0, 0, true, true, true, false, false, true, StringTable.bhG(), false, StringTable.bHx())) { }
-    public PointCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output, GalriNor.App.CAD.Annotation.PointCoordinateLabelOptions options) { _cadRuntime = cadRuntime; _output = output; _options = options; }
+    public PointCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output, GalriNor.App.CAD.Annotation.PointCoordinateLabelOptions options) { _drawing = cadRuntime; _output = output; _options = options; }
     public string Name => StringTable.aws();
     public DialogFieldKind Tool => DialogFieldKind.Search;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
@@ -46,7 +46,7 @@ public sealed class PointCoordinateLabelCommand : ICadCommand, ISnapPointProvide
         if (_options.LabelMode == GalriNor.App.CAD.Annotation.CoordinateLabelMode.Polyline)
         {
             var selected = new List<S.ScPolyline>();
-            selected.AddRange(_cadRuntime.Selection.SelectedEntities.OfType<S.ScPolyline>());
+            selected.AddRange(_drawing.Selection.SelectedEntities.OfType<S.ScPolyline>());
             IReadOnlyList<S.ScPolyline> polylines = new ListReadOnlyWrapper<S.ScPolyline>(selected);
             // A pre-existing polyline selection is labeled at once and finishes the command
             // without prompting.
@@ -85,27 +85,27 @@ public sealed class PointCoordinateLabelCommand : ICadCommand, ISnapPointProvide
             _pendingAnchor = point; _pendingTextLocation = point;
             // Without a text-location prompt the label sits on the anchor itself and the command
             // loops for the next anchor.
-            if (!_options.PromptForTextLocation) { _placer.AddLabel(_cadRuntime, _pendingAnchor.Value, _pendingAnchor.Value, _options); _output.Record(StringTable.eOL()); _pendingAnchor = null; _pendingTextLocation = null; PromptForAnchor(); return; }
+            if (!_options.PromptForTextLocation) { _placer.AddLabel(_drawing, _pendingAnchor.Value, _pendingAnchor.Value, _options); _output.Record(StringTable.eOL()); _pendingAnchor = null; _pendingTextLocation = null; PromptForAnchor(); return; }
             _output.Record(StringTable.eOl()); return;
         }
         // Second point is the text location for the pending anchor; state resets so the next click
         // starts a new label.
-        _placer.AddLabel(_cadRuntime, _pendingAnchor.Value, point, _options);
+        _placer.AddLabel(_drawing, _pendingAnchor.Value, point, _options);
         _output.Record(StringTable.eOL()); _pendingAnchor = null; _pendingTextLocation = null; PromptForAnchor();
     }
     public void SelectAt(S.ScPoint point)
     {
-        S.ScEntity? entity = _cadRuntime.HitTestEntity(point);
+        S.ScEntity? entity = _drawing.HitTestEntity(point);
         IReadOnlyList<S.ScEntity> hits = entity != null ? new SingleItemList<S.ScEntity>(entity) : Array.Empty<S.ScEntity>();
         OnSelectionResult(hits, CadSelectionResultKind.Picked, false);
     }
-    public void SelectWindow(S.ScPoint startPoint, S.ScPoint endPoint, bool crossing) => OnSelectionResult(_cadRuntime.QueryEntitiesInBox(startPoint, endPoint, crossing), crossing ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
+    public void SelectWindow(S.ScPoint startPoint, S.ScPoint endPoint, bool crossing) => OnSelectionResult(_drawing.QueryEntitiesInBox(startPoint, endPoint, crossing), crossing ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
     public void OnSelectionResult(IReadOnlyList<S.ScEntity> selectedEntities, CadSelectionResultKind operationKind, bool extendExistingSelection)
     {
         // The helper edits this list in place; it is copied back filtered to polylines so only
         // polylines are kept.
         var candidates = _selectedPolylines.Cast<S.ScEntity>().ToList();
-        var matchedEntities = SelectionHelpers.SelectEntities(_cadRuntime, candidates, selectedEntities, extendExistingSelection, entity => entity is S.ScPolyline);
+        var matchedEntities = SelectionHelpers.SelectEntities(_drawing, candidates, selectedEntities, extendExistingSelection, entity => entity is S.ScPolyline);
         _selectedPolylines.Clear(); _selectedPolylines.AddRange(candidates.OfType<S.ScPolyline>());
         _output.Record(SelectionHelpers.BuildSelectionMessage(operationKind, matchedEntities.Count, _selectedPolylines.Count, extendExistingSelection));
         PromptForPolylineSelection();
@@ -127,7 +127,7 @@ public sealed class PointCoordinateLabelCommand : ICadCommand, ISnapPointProvide
     /// </summary>
     public void Cancel() { _pendingAnchor = null; _pendingTextLocation = null; IsComplete = true; }
     private void LabelPolylines(IEnumerable<S.ScPolyline> polylines)
-    { int count = _placer.AddPolylineLabels(_cadRuntime, polylines, _options); _output.Record(count + StringTable.eOM()); }
+    { int count = _placer.AddPolylineLabels(_drawing, polylines, _options); _output.Record(count + StringTable.eOM()); }
     private void PromptForAnchor() => _output.Record(StringTable.eOm());
     private void PromptForPolylineSelection() => _output.Record(StringTable.eON());
 }
