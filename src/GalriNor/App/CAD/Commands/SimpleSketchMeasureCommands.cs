@@ -21,8 +21,8 @@ namespace GalriNor.App.CAD.Commands
     public sealed class SimpleSketchPlotScalePolylinePickCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand, IPolylineTraySelectionCommand
     {
         private readonly List<ScPolyline> _selectedPolylines = new();
-        private readonly CadDrawing _page;
-        private readonly CommandHistory _shell;
+        private readonly CadDrawing _drawing;
+        private readonly CommandHistory _commandHistory;
         private readonly Action<IReadOnlyList<ScPoint>, string, int> _complete;
         private readonly Action<string> _fail;
         private bool _hasCompleted;
@@ -35,8 +35,8 @@ namespace GalriNor.App.CAD.Commands
             Action<IReadOnlyList<ScPoint>, string, int> complete,
             Action<string> fail)
         {
-            _page = page;
-            _shell = shell;
+            _drawing = page;
+            _commandHistory = shell;
             _complete = complete;
             _fail = fail;
         }
@@ -78,10 +78,10 @@ namespace GalriNor.App.CAD.Commands
         public void Start()
         {
             _selectedPolylines.Clear();
-            _page.Selection.ResetSelection(_page.Entities);
+            _drawing.Selection.ResetSelection(_drawing.Entities);
             IsSelectingObjects = true;
-            _shell.Record(StringTable.Fsi());
-            _shell.Record(StringTable.FsJ());
+            _commandHistory.Record(StringTable.Fsi());
+            _commandHistory.Record(StringTable.FsJ());
         }
 
         public bool HandleTextInput(string text)
@@ -90,7 +90,7 @@ namespace GalriNor.App.CAD.Commands
             // empty or whitespace entry finishes or fails it.
             if (!string.IsNullOrWhiteSpace(text))
             {
-                _shell.Record(StringTable.Fsj());
+                _commandHistory.Record(StringTable.Fsj());
                 return true;
             }
 
@@ -113,11 +113,11 @@ namespace GalriNor.App.CAD.Commands
 
         public void SelectAt(ScPoint worldPoint)
         {
-            ScEntity? entity = _page.HitTestEntity(worldPoint);
+            ScEntity? entity = _drawing.HitTestEntity(worldPoint);
             if (entity is not ScPolyline polyline)
             {
-                _shell.Record(StringTable.cib());
-                _shell.Record(StringTable.Fsk());
+                _commandHistory.Record(StringTable.cib());
+                _commandHistory.Record(StringTable.Fsk());
                 return;
             }
 
@@ -132,7 +132,7 @@ namespace GalriNor.App.CAD.Commands
             bool crossing)
         {
             OnSelectionResult(
-                _page.QueryEntitiesInBox(firstWorldPoint, secondWorldPoint, crossing),
+                _drawing.QueryEntitiesInBox(firstWorldPoint, secondWorldPoint, crossing),
                 crossing ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window,
                 includeCurrentSelection: false);
         }
@@ -146,7 +146,7 @@ namespace GalriNor.App.CAD.Commands
             // tracked list is then rebuilt from it, keeping only polylines.
             List<ScEntity> combined = _selectedPolylines.Cast<ScEntity>().ToList();
             IReadOnlyList<ScEntity> added = SelectionHelpers.SelectEntities(
-                _page,
+                _drawing,
                 combined,
                 candidates,
                 includeCurrentSelection,
@@ -155,12 +155,12 @@ namespace GalriNor.App.CAD.Commands
             _selectedPolylines.Clear();
             _selectedPolylines.AddRange(combined.OfType<ScPolyline>());
 
-            _shell.Record(SelectionHelpers.BuildSelectionMessage(
+            _commandHistory.Record(SelectionHelpers.BuildSelectionMessage(
                 resultKind,
                 added.Count,
                 _selectedPolylines.Count,
                 includeCurrentSelection));
-            _shell.Record(StringTable.Fsk());
+            _commandHistory.Record(StringTable.Fsk());
         }
 
         public void HandlePointMove(ScPoint worldPoint)
@@ -230,7 +230,7 @@ namespace GalriNor.App.CAD.Commands
 
             _hasCompleted = true;
             IsSelectingObjects = false;
-            _shell.Record(message);
+            _commandHistory.Record(message);
             _fail(message);
             IsComplete = true;
         }
@@ -243,8 +243,8 @@ namespace GalriNor.App.CAD.Commands
     public sealed class SimpleSketchClosedPolylineAreaPickCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand, IWindowPickCommand, IPolylineTraySelectionCommand, ICursorModeProvider
     {
         private readonly List<ScPolyline> _selectedPolylines = new();
-        private readonly CadDrawing _page;
-        private readonly CommandHistory _shell;
+        private readonly CadDrawing _drawing;
+        private readonly CommandHistory _commandHistory;
         private readonly Action<double> _complete;
         private readonly Action<string> _fail;
         private bool _hasCompleted;
@@ -256,8 +256,8 @@ namespace GalriNor.App.CAD.Commands
             Action<double> complete,
             Action<string> fail)
         {
-            _page = page;
-            _shell = shell;
+            _drawing = page;
+            _commandHistory = shell;
             _complete = complete;
             _fail = fail;
         }
@@ -295,15 +295,15 @@ namespace GalriNor.App.CAD.Commands
         public void Start()
         {
             _selectedPolylines.Clear();
-            _shell.Record(StringTable.Fsi());
-            _shell.Record(StringTable.eqc());
+            _commandHistory.Record(StringTable.Fsi());
+            _commandHistory.Record(StringTable.eqc());
         }
 
         public bool HandleTextInput(string text)
         {
             if (!string.IsNullOrWhiteSpace(text))
             {
-                _shell.Record(StringTable.Fsl());
+                _commandHistory.Record(StringTable.Fsl());
                 return true;
             }
 
@@ -317,7 +317,7 @@ namespace GalriNor.App.CAD.Commands
             // of failing. This lets the user narrow the choice down.
             if (_selectedPolylines.Count > 1)
             {
-                _shell.Record(StringTable.Fsm());
+                _commandHistory.Record(StringTable.Fsm());
                 return true;
             }
 
@@ -332,11 +332,11 @@ namespace GalriNor.App.CAD.Commands
 
         public void HandlePointInput(ScPoint worldPoint)
         {
-            ScEntity? entity = _page.HitTestEntity(worldPoint);
+            ScEntity? entity = _drawing.HitTestEntity(worldPoint);
             if (entity is null)
             {
-                _shell.Record(StringTable.ciB());
-                _shell.Record(StringTable.eqc());
+                _commandHistory.Record(StringTable.ciB());
+                _commandHistory.Record(StringTable.eqc());
                 return;
             }
 
@@ -344,8 +344,8 @@ namespace GalriNor.App.CAD.Commands
             // the same message and re-prompt.
             if (entity is not ScPolyline polyline || !TrySelectPolyline(polyline))
             {
-                _shell.Record(StringTable.erf());
-                _shell.Record(StringTable.eqc());
+                _commandHistory.Record(StringTable.erf());
+                _commandHistory.Record(StringTable.eqc());
                 return;
             }
 
@@ -357,7 +357,7 @@ namespace GalriNor.App.CAD.Commands
             selectionSpan[0] = polyline;
 
             CommitSelection(selection);
-            _shell.Record(StringTable.FsN());
+            _commandHistory.Record(StringTable.FsN());
         }
 
         public void SelectAt(ScPoint worldPoint)
@@ -380,7 +380,7 @@ namespace GalriNor.App.CAD.Commands
         {
             List<ScEntity> combined = _selectedPolylines.Cast<ScEntity>().ToList();
             IReadOnlyList<ScEntity> added = SelectionHelpers.SelectEntities(
-                _page,
+                _drawing,
                 combined,
                 candidates,
                 includeCurrentSelection,
@@ -389,7 +389,7 @@ namespace GalriNor.App.CAD.Commands
             _selectedPolylines.Clear();
             _selectedPolylines.AddRange(combined.OfType<ScPolyline>());
 
-            _shell.Record(SelectionHelpers.BuildSelectionMessage(
+            _commandHistory.Record(SelectionHelpers.BuildSelectionMessage(
                 resultKind,
                 added.Count,
                 _selectedPolylines.Count,
@@ -403,8 +403,8 @@ namespace GalriNor.App.CAD.Commands
         {
             // Hidden entities are dropped before type filtering. Distinct keeps the count shown to
             // the user from counting an entity the query returned twice.
-            List<ScPolyline> polylines = _page.QueryEntitiesInBox(firstWorldPoint, secondWorldPoint, crossing)
-                .Where(_page.IsEntityVisible)
+            List<ScPolyline> polylines = _drawing.QueryEntitiesInBox(firstWorldPoint, secondWorldPoint, crossing)
+                .Where(_drawing.IsEntityVisible)
                 .OfType<ScPolyline>()
                 .Where(TrySelectPolyline)
                 .Distinct()
@@ -418,17 +418,17 @@ namespace GalriNor.App.CAD.Commands
             // reported.
             if (polylines.Count == 0)
             {
-                _shell.Record(SelectionHelpers.BuildSelectionMessage(
+                _commandHistory.Record(SelectionHelpers.BuildSelectionMessage(
                     resultKind,
                     0,
                     _selectedPolylines.Count,
                     false));
-                _shell.Record(StringTable.Fsn());
+                _commandHistory.Record(StringTable.Fsn());
                 return;
             }
 
             CommitSelection(polylines);
-            _shell.Record(SelectionHelpers.BuildSelectionMessage(
+            _commandHistory.Record(SelectionHelpers.BuildSelectionMessage(
                 resultKind,
                 polylines.Count,
                 _selectedPolylines.Count,
@@ -437,11 +437,11 @@ namespace GalriNor.App.CAD.Commands
             // only then can an empty entry produce an area.
             if (_selectedPolylines.Count == 1)
             {
-                _shell.Record(StringTable.FsO());
+                _commandHistory.Record(StringTable.FsO());
             }
             else
             {
-                _shell.Record(StringTable.Fso());
+                _commandHistory.Record(StringTable.Fso());
             }
         }
 
@@ -467,11 +467,11 @@ namespace GalriNor.App.CAD.Commands
             // The previous picks are deselected on the page before the list is replaced, so the
             // page highlight follows only the new picks. The page is then marked dirty so it
             // redraws.
-            _page.Selection.AddToSelection(_page.Entities, _selectedPolylines.Cast<ScEntity>().ToList());
+            _drawing.Selection.AddToSelection(_drawing.Entities, _selectedPolylines.Cast<ScEntity>().ToList());
             _selectedPolylines.Clear();
             _selectedPolylines.AddRange(polylines);
-            _page.Selection.SetSelectionRange(_page.Entities, polylines.Cast<ScEntity>().ToList());
-            _page.MarkDirty();
+            _drawing.Selection.SetSelectionRange(_drawing.Entities, polylines.Cast<ScEntity>().ToList());
+            _drawing.MarkDirty();
         }
 
         private void CompleteWithArea(double area)
@@ -496,7 +496,7 @@ namespace GalriNor.App.CAD.Commands
             }
 
             _hasCompleted = true;
-            _shell.Record(message);
+            _commandHistory.Record(message);
             _fail(message);
             IsComplete = true;
         }
