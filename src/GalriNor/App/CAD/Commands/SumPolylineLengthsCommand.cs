@@ -16,14 +16,14 @@ namespace GalriNor.App.CAD.Commands;
 /// </summary>
 public sealed class SumPolylineLengthsCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand
 {
-    private readonly CadDrawing _hit;
+    private readonly CadDrawing _drawing;
     private readonly CommandHistory _out;
     private readonly PolylineLengthCalculator _svc;
     private readonly List<ScPolyline> _lines = new();
 
     public SumPolylineLengthsCommand(CadDrawing h, CommandHistory o, PolylineLengthCalculator? service = null)
     {
-        _hit = h;
+        _drawing = h;
         _out = o;
         _svc = service ?? new PolylineLengthCalculator();
     }
@@ -41,7 +41,7 @@ public sealed class SumPolylineLengthsCommand : ICadCommand, IObjectSelectionCom
     public void Start()
     {
         _out.Record("SUMPL 選択済みポリラインの長さ合計を算出します。ポリラインを選択してください。");
-        var selected = _hit.Selection.SelectedEntities
+        var selected = _drawing.Selection.SelectedEntities
             .OfType<ScPolyline>()
             .ToList();
 
@@ -78,7 +78,7 @@ public sealed class SumPolylineLengthsCommand : ICadCommand, IObjectSelectionCom
 
         if (input.Equals(StringTable.CommandOption_All, StringComparison.OrdinalIgnoreCase))
         {
-            OnSelectionResult(_hit.VisibleEntities.ToList(), CadSelectionResultKind.All, false);
+            OnSelectionResult(_drawing.VisibleEntities.ToList(), CadSelectionResultKind.All, false);
             return true;
         }
 
@@ -89,18 +89,18 @@ public sealed class SumPolylineLengthsCommand : ICadCommand, IObjectSelectionCom
 
     public void SelectAt(ScPoint p)
     {
-        var entity = _hit.HitTestEntity(p);
+        var entity = _drawing.HitTestEntity(p);
         OnSelectionResult(entity is not null ? new[] { entity } : Array.Empty<ScEntity>(), CadSelectionResultKind.Picked, false);
     }
 
-    public void SelectWindow(ScPoint a, ScPoint b, bool w) => OnSelectionResult(_hit.QueryEntitiesInBox(a, b, w), w ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
+    public void SelectWindow(ScPoint a, ScPoint b, bool w) => OnSelectionResult(_drawing.QueryEntitiesInBox(a, b, w), w ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
 
     public void OnSelectionResult(IReadOnlyList<ScEntity> b, CadSelectionResultKind k, bool n)
     {
         // The current list is copied as entities so the helper can change the copy. The list is
         // then rebuilt from that copy, keeping only polylines.
         var nextLines = _lines.Cast<ScEntity>().ToList();
-        var entities = SelectionHelpers.SelectEntities(_hit, nextLines, b, n, entity => entity is ScPolyline);
+        var entities = SelectionHelpers.SelectEntities(_drawing, nextLines, b, n, entity => entity is ScPolyline);
         _lines.Clear();
         _lines.AddRange(nextLines.OfType<ScPolyline>());
         _out.Record(SelectionHelpers.BuildSelectionMessage(k, entities.Count, _lines.Count, n));
