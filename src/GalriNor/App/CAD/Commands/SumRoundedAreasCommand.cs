@@ -16,7 +16,7 @@ namespace GalriNor.App.CAD.Commands;
 /// </summary>
 public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand
 {
-    private readonly CadDrawing _snapController;
+    private readonly CadDrawing _drawing;
     private readonly CommandHistory _commandOutputPublisher;
     private readonly RoundedAreaCalculator _summaryService;
     private CommandStage _state;
@@ -27,7 +27,7 @@ public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionComman
         CommandHistory commandOutputPublisher,
         RoundedAreaCalculator? summaryService = null)
     {
-        _snapController = snapController;
+        _drawing = snapController;
         _commandOutputPublisher = commandOutputPublisher;
         _summaryService = summaryService ?? new RoundedAreaCalculator();
     }
@@ -48,7 +48,7 @@ public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionComman
     public void Start()
     {
         _commandOutputPublisher.Record("SUMRA 選択済みポリラインの角処理済み面積を算出します。ポリラインを選択してください。");
-        var selected = _snapController.Selection.SelectedEntities
+        var selected = _drawing.Selection.SelectedEntities
             .OfType<ScPolyline>()
             .ToList();
 
@@ -87,7 +87,7 @@ public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionComman
 
             if (input.Equals(StringTable.CommandOption_All, StringComparison.OrdinalIgnoreCase))
             {
-                OnSelectionResult(_snapController.VisibleEntities.ToList(), CadSelectionResultKind.All, false);
+                OnSelectionResult(_drawing.VisibleEntities.ToList(), CadSelectionResultKind.All, false);
                 return true;
             }
 
@@ -119,18 +119,18 @@ public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionComman
 
     public void SelectAt(ScPoint p)
     {
-        var entity = _snapController.HitTestEntity(p);
+        var entity = _drawing.HitTestEntity(p);
         OnSelectionResult(entity is not null ? new[] { entity } : Array.Empty<ScEntity>(), CadSelectionResultKind.Picked, false);
     }
 
-    public void SelectWindow(ScPoint a, ScPoint b, bool w) => OnSelectionResult(_snapController.SelectEntitiesInBox(a, b, w).ToList(), w ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
+    public void SelectWindow(ScPoint a, ScPoint b, bool w) => OnSelectionResult(_drawing.SelectEntitiesInBox(a, b, w).ToList(), w ? CadSelectionResultKind.Crossing : CadSelectionResultKind.Window, false);
 
     public void OnSelectionResult(IReadOnlyList<ScEntity> b, CadSelectionResultKind k, bool n)
     {
         // The current list is copied as entities so the selection helper can add to or remove from
         // the copy. The list is then rebuilt from the result.
         var nextPolys = _roundedPolys.Cast<ScEntity>().ToList();
-        var entities = SelectionHelpers.SelectEntities(_snapController, nextPolys, b, n, entity => entity is ScPolyline);
+        var entities = SelectionHelpers.SelectEntities(_drawing, nextPolys, b, n, entity => entity is ScPolyline);
         _roundedPolys.Clear();
         _roundedPolys.AddRange(nextPolys.OfType<ScPolyline>());
         _commandOutputPublisher.Record(SelectionHelpers.BuildSelectionMessage(k, entities.Count, _roundedPolys.Count, n));
