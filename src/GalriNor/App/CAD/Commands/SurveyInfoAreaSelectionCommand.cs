@@ -18,7 +18,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     /// <summary>
     /// Set once when the command completes, so the callback and the final message run only once.
     /// </summary>
-    private readonly CadDrawing _snapController;
+    private readonly CadDrawing _drawing;
     private readonly CommandHistory _commandOutputPublisher;
     private readonly Action<double?> _onComplete;
     private bool _completed;
@@ -29,7 +29,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
         CommandHistory commandOutputPublisher,
         Action<double?> onComplete)
     {
-        _snapController = snapController;
+        _drawing = snapController;
         _commandOutputPublisher = commandOutputPublisher;
         _onComplete = onComplete;
     }
@@ -89,7 +89,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
 
     public void HandlePointInput(ScPoint point)
     {
-        var hits = _snapController.HitTestEntities(point, _snapController.PickToleranceScreenPixels);
+        var hits = _drawing.HitTestEntities(point, _drawing.PickToleranceScreenPixels);
         if (hits.Count == 0)
         {
             _commandOutputPublisher.Record(StringTable.Select_NoEntityFound);
@@ -121,7 +121,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     {
         var nextSelection = _selectedPolylines.Cast<ScEntity>().ToList();
         var selectedEntities = SelectionHelpers.SelectEntities(
-            _snapController,
+            _drawing,
             nextSelection,
             b,
             n,
@@ -135,8 +135,8 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     {
         // Window picks keep only visible polylines that pass the closed-area test. Duplicate hits
         // are removed before counting.
-        var hits = _snapController.QueryEntitiesInBox(p1, p2, c)
-            .Where(_snapController.IsEntityVisible)
+        var hits = _drawing.QueryEntitiesInBox(p1, p2, c)
+            .Where(_drawing.IsEntityVisible)
             .OfType<ScPolyline>()
             .Where(TrySelectPolyline)
             .Distinct()
@@ -163,11 +163,11 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     {
         // Clears the drawing's highlight for the old picks before storing the new ones. It then
         // highlights the new picks and marks the view for redraw.
-        _snapController.Selection.AddToSelection(_snapController.Entities, _selectedPolylines.Cast<ScEntity>().ToList());
+        _drawing.Selection.AddToSelection(_drawing.Entities, _selectedPolylines.Cast<ScEntity>().ToList());
         _selectedPolylines.Clear();
         _selectedPolylines.AddRange(newSelection);
-        _snapController.Selection.SetSelectionRange(_snapController.Entities, newSelection.Cast<ScEntity>().ToList());
-        _snapController.MarkDirty();
+        _drawing.Selection.SetSelectionRange(_drawing.Entities, newSelection.Cast<ScEntity>().ToList());
+        _drawing.MarkDirty();
     }
 
     public void HandlePointMove(ScPoint p)
