@@ -18,7 +18,7 @@ public sealed class TableTitleTechDescCommand : ICadCommand, IUsesPointInputSnap
     /// <summary>
     /// Places a title table at one clicked point, then ends.
     /// </summary>
-    private readonly CadDrawing _snapController;
+    private readonly CadDrawing _drawing;
     private readonly CadNodSidecarData _nodSidecarData;
     private readonly CommandHistory _commandOutputPublisher;
     private readonly TitleTableBuilder _service;
@@ -31,7 +31,7 @@ public sealed class TableTitleTechDescCommand : ICadCommand, IUsesPointInputSnap
         Func<string?>? getActiveDocumentPath = null,
         TitleTableBuilder? tableService = null)
     {
-        _snapController = snapController;
+        _drawing = snapController;
         _nodSidecarData = nodSidecarData;
         _commandOutputPublisher = commandOutputPublisher;
         // With no path source given, the builder always receives a null document path.
@@ -71,7 +71,7 @@ public sealed class TableTitleTechDescCommand : ICadCommand, IUsesPointInputSnap
         if (IsComplete) return;
 
         var result = _service.BuildTitleTable(
-            _snapController,
+            _drawing,
             _nodSidecarData,
             point,
             _getActiveDocumentPath());
