@@ -17,7 +17,7 @@ using GalriNor.App.Models;
 /// </summary>
 public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand, IUsesPointInputSnapCommand
 {
-    private readonly CadDrawing _plane;
+    private readonly CadDrawing _drawing;
     private readonly CommandHistory _output;
     private readonly LabelAreaOptions _options;
     private readonly AreaLabelService _core = new();
@@ -25,7 +25,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
 
     public TabletLabelAreaCommand(CadDrawing plane, CommandHistory output, LabelAreaOptions options)
     {
-        _plane = plane;
+        _drawing = plane;
         _output = output;
         _options = options;
     }
@@ -86,7 +86,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
         {
             // The sub-command is created once and never cleared, so there is no way back to point
             // labelling within this run.
-            _optionsCommand = new LabelAreaPolylineSelectionCommand(_plane, _output, _options);
+            _optionsCommand = new LabelAreaPolylineSelectionCommand(_drawing, _output, _options);
             _optionsCommand.Start();
             return true;
         }
@@ -94,7 +94,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
         if (trimmed.Equals(StringTable.InputPickCornersLabelArea(), StringComparison.OrdinalIgnoreCase) ||
             trimmed.Equals(StringTable.InputPickCornersLabelAreaShort(), StringComparison.OrdinalIgnoreCase))
         {
-            _optionsCommand = new LabelAreaPickCornersCommand(_plane, _output, _options);
+            _optionsCommand = new LabelAreaPickCornersCommand(_drawing, _output, _options);
             _optionsCommand.Start();
             return true;
         }
@@ -127,7 +127,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
         // pick does not end the command.
         try
         {
-            var result = _core.LabelAreaAtPoint(_plane, point, _options);
+            var result = _core.LabelAreaAtPoint(_drawing, point, _options);
             _output.Record(result.Message);
         }
         catch (Exception ex)
