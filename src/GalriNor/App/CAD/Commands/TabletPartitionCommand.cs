@@ -16,7 +16,7 @@ using GalriNor.App.Models;
 /// </summary>
 public sealed class TabletPartitionCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand, ISnapPointProvider, IUsesPointInputSnapCommand
 {
-    private readonly CadDrawing _plane;
+    private readonly CadDrawing _drawing;
     private readonly CommandHistory _output;
     private readonly Action<ParcelPartitionOptions>? _optionsAccepted;
     private PartitionWorkflowCommand? _partitionCommand;
@@ -24,7 +24,7 @@ public sealed class TabletPartitionCommand : ICadCommand, IObjectSelectionComman
 
     public TabletPartitionCommand(CadDrawing plane, CommandHistory output, Action<ParcelPartitionOptions>? optionsAccepted = null)
     {
-        _plane = plane;
+        _drawing = plane;
         _output = output;
         _optionsAccepted = optionsAccepted;
     }
@@ -206,7 +206,7 @@ public sealed class TabletPartitionCommand : ICadCommand, IObjectSelectionComman
         // The callback sees the chosen options before the workflow starts, whether or not
         // partitioning later succeeds.
         _optionsAccepted?.Invoke(options);
-        _partitionCommand = new PartitionWorkflowCommand(_plane, _output, options);
+        _partitionCommand = new PartitionWorkflowCommand(_drawing, _output, options);
         _partitionCommand.Start();
     }
 
