@@ -19,7 +19,7 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
     // next TEXT command.
     private static float sessionDefaultTextHeight = 12f;
     private static float sessionDefaultRotation;
-    private readonly CadDrawing _plane;
+    private readonly CadDrawing _drawing;
     private readonly CommandHistory _output;
     private ScPoint? _basePoint;
     private ScPoint? _alignSecondPoint;
@@ -125,7 +125,7 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
 
     public TextCommand(CadDrawing plane, CommandHistory output)
     {
-        _plane = plane;
+        _drawing = plane;
         _output = output;
     }
 
@@ -157,7 +157,7 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
     {
         _output.Record(StringTable.TextCommandPickPrompt());
         _output.Record(StringTable.TextCommandCurrentTextStylePrefix()
-            + _plane.TextStyles.CurrentStyleName
+            + _drawing.TextStyles.CurrentStyleName
             + StringTable.TextCommandCurrentHeightPrefix()
             + GetHeightDefault().ToString(CultureInfo.CurrentCulture)
             + StringTable.TextCommandStatusSuffix());
@@ -204,10 +204,10 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
                 return true;
 
             case TextInputStage.StylePrompt:
-                if (_plane.TextStyles.TrySetCurrent(value))
+                if (_drawing.TextStyles.TrySetCurrent(value))
                 {
                     _step = TextInputStage.Idle;
-                    _output.Record(StringTable.TextCommandCurrentTextStylePrefix() + _plane.TextStyles.CurrentStyleName);
+                    _output.Record(StringTable.TextCommandCurrentTextStylePrefix() + _drawing.TextStyles.CurrentStyleName);
                     _output.Record(StringTable.TextCommandEnterNow());
                 }
                 else
@@ -283,16 +283,16 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
                     basePoint,
                     text,
                     _height!.Value,
-                    _plane.CurrentLayerName,
-                    _plane.CurrentColorName,
-                    _plane.CurrentLineTypeName,
-                    _plane.CurrentLineWeight,
-                    _plane.TextStyles.CurrentStyle);
+                    _drawing.CurrentLayerName,
+                    _drawing.CurrentColorName,
+                    _drawing.CurrentLineTypeName,
+                    _drawing.CurrentLineWeight,
+                    _drawing.TextStyles.CurrentStyle);
                 // Rotation and attachment are set after construction, before the entity is added
                 // with undo.
                 entity.SetRotationDegrees(_rotation!.Value);
                 entity.SetAttachmentPoint(_attachment);
-                _plane.AddEntityWithUndo(entity);
+                _drawing.AddEntityWithUndo(entity);
 
                 // Line the next typed string up immediately below this one.
                 _alignSecondPoint = GetNextLinePoint(basePoint, _height!.Value, _rotation!.Value);
@@ -315,9 +315,9 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
         _basePoint = point;
         _alignSecondPoint = point;
         // A style with a fixed height above zero skips the height prompt and uses that height.
-        if (_plane.TextStyles.CurrentStyle.Height > 0f)
+        if (_drawing.TextStyles.CurrentStyle.Height > 0f)
         {
-            _height = _plane.TextStyles.CurrentStyle.Height;
+            _height = _drawing.TextStyles.CurrentStyle.Height;
             _step = TextInputStage.RotationPrompt;
             PromptRotation();
             return;
@@ -347,8 +347,8 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
     /// </summary>
     private float GetHeightDefault()
     {
-        return _plane.TextStyles.CurrentStyle.Height > 0f
-            ? _plane.TextStyles.CurrentStyle.Height
+        return _drawing.TextStyles.CurrentStyle.Height > 0f
+            ? _drawing.TextStyles.CurrentStyle.Height
             : sessionDefaultTextHeight;
     }
 
