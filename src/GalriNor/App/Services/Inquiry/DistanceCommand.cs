@@ -14,7 +14,7 @@ namespace GalriNor.App.Services.Inquiry;
 /// </summary>
 public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
 {
-    private readonly CommandHistory _host;
+    private readonly CommandHistory _commandHistory;
     private readonly UnitFormatters _formatter;
 
     /// <summary>
@@ -28,7 +28,7 @@ public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
         CommandHistory host,
         GalriNor.App.CAD.Models.CadDrawingUnitsSettings unitsSettings = null)
     {
-        _host = host;
+        _commandHistory = host;
         _formatter = UnitFormatters.Create(
             unitsSettings ?? new GalriNor.App.CAD.Models.CadDrawingUnitsSettings());
     }
@@ -52,8 +52,8 @@ public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
 
     public void Start()
     {
-        _host.Record(StringTable.eDz());
-        _host.Record(StringTable.edA());
+        _commandHistory.Record(StringTable.eDz());
+        _commandHistory.Record(StringTable.edA());
     }
 
     public bool HandleTextInput(string commandLine) => false;
@@ -63,7 +63,7 @@ public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
         if (_firstPoint == null)
         {
             _firstPoint = point;
-            _host.Record(StringTable.eda());
+            _commandHistory.Record(StringTable.eda());
             return;
         }
 
@@ -72,13 +72,13 @@ public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
         // Despite its name, dz holds the full distance between the two points, not a Z difference.
         var dz = ScPoint.Distance(_firstPoint.Value, point);
 
-        _host.Record(StringTable.CbN() + _formatter.Length.FormatLength(dz));
-        _host.Record(StringTable.cRR() + _formatter.Length.FormatLength(dx));
-        _host.Record(StringTable.edB() + _formatter.Length.FormatLength(dy));
-        _host.Record(StringTable.CEg() + _formatter.Angle.FormatQuadrantBearing(dx, dy));
+        _commandHistory.Record(StringTable.CbN() + _formatter.Length.FormatLength(dz));
+        _commandHistory.Record(StringTable.cRR() + _formatter.Length.FormatLength(dx));
+        _commandHistory.Record(StringTable.edB() + _formatter.Length.FormatLength(dy));
+        _commandHistory.Record(StringTable.CEg() + _formatter.Angle.FormatQuadrantBearing(dx, dy));
         // Atan2(dx, dy), with the arguments swapped from the usual order, measures clockwise from
         // north. For example, dx=1 and dy=0 gives 90, which is due east.
-        _host.Record(StringTable.LoadString18554() + _formatter.Angle.FormatAngle(NormalizeAngle(Math.Atan2(dx, dy) * 180.0 / Math.PI)));
+        _commandHistory.Record(StringTable.LoadString18554() + _formatter.Angle.FormatAngle(NormalizeAngle(Math.Atan2(dx, dy) * 180.0 / Math.PI)));
 
         IsComplete = true;
     }
