@@ -15,13 +15,13 @@ namespace GalriNor.App.Services.Survey;
 /// </summary>
 internal sealed class ApmStakePointStartingNumberCommand : ICadCommand
 {
-    private readonly CommandHistory _engine;
+    private readonly CommandHistory _commandHistory;
     private readonly Action<int?> _onComplete;
     private bool _complete;
 
     public ApmStakePointStartingNumberCommand(CommandHistory engine, Action<int?> onComplete)
     {
-        _engine = engine;
+        _commandHistory = engine;
         _onComplete = onComplete;
     }
 
@@ -39,7 +39,7 @@ internal sealed class ApmStakePointStartingNumberCommand : ICadCommand
 
     public void Start()
     {
-        _engine.Record(StringTable.ApmStakePointAskCommonNumber());
+        _commandHistory.Record(StringTable.ApmStakePointAskCommonNumber());
     }
 
     public bool HandleTextInput(string text)
@@ -65,7 +65,7 @@ internal sealed class ApmStakePointStartingNumberCommand : ICadCommand
 
         // Invalid input does not cancel: the error is recorded and the prompt repeats, so the
         // command stays open until a valid number or empty input arrives.
-        _engine.Record(StringTable.InvalidNumber());
+        _commandHistory.Record(StringTable.InvalidNumber());
         Start();
         return true;
     }
@@ -99,7 +99,7 @@ internal sealed class ApmStakePointStartingNumberCommand : ICadCommand
 /// </summary>
 internal sealed class ApmPointPickCommand : ICadCommand, IUsesPointInputSnapCommand
 {
-    private readonly CommandHistory _engine;
+    private readonly CommandHistory _commandHistory;
     private readonly string _prompt;
     private readonly Action<ScPoint?> _onComplete;
     private readonly bool _enableObjectSnap;
@@ -114,7 +114,7 @@ internal sealed class ApmPointPickCommand : ICadCommand, IUsesPointInputSnapComm
         bool enableObjectSnap,
         ScPoint? referencePoint = null)
     {
-        _engine = engine;
+        _commandHistory = engine;
         _prompt = prompt;
         _onComplete = onComplete;
         _enableObjectSnap = enableObjectSnap;
@@ -137,7 +137,7 @@ internal sealed class ApmPointPickCommand : ICadCommand, IUsesPointInputSnapComm
 
     public void Start()
     {
-        _engine.Record(_prompt);
+        _commandHistory.Record(_prompt);
     }
 
     public bool HandleTextInput(string text)
@@ -214,7 +214,7 @@ internal sealed class ApmPointPickCommand : ICadCommand, IUsesPointInputSnapComm
 /// </summary>
 internal sealed class ApmManualRotationPickCommand : ICadCommand, IUsesPointInputSnapCommand
 {
-    private readonly CommandHistory _engine;
+    private readonly CommandHistory _commandHistory;
     private readonly string _firstPrompt;
     private readonly string _secondPrompt;
     private readonly ScPoint? _secondPreviewReference;
@@ -232,7 +232,7 @@ internal sealed class ApmManualRotationPickCommand : ICadCommand, IUsesPointInpu
         ScPoint? thirdPreviewReference,
         Action<ScPoint?, ScPoint?> onComplete)
     {
-        _engine = engine;
+        _commandHistory = engine;
         _firstPrompt = firstPrompt;
         _secondPrompt = secondPrompt;
         _secondPreviewReference = secondPreviewReference;
@@ -254,7 +254,7 @@ internal sealed class ApmManualRotationPickCommand : ICadCommand, IUsesPointInpu
 
     public void Start()
     {
-        _engine.Record(_firstPrompt);
+        _commandHistory.Record(_firstPrompt);
     }
 
     public bool HandleTextInput(string text)
@@ -278,7 +278,7 @@ internal sealed class ApmManualRotationPickCommand : ICadCommand, IUsesPointInpu
             // Clearing the preview stops a stale cursor position being drawn against the new
             // reference until the mouse moves again.
             _previewPoint = null;
-            _engine.Record(_secondPrompt);
+            _commandHistory.Record(_secondPrompt);
             return;
         }
 
