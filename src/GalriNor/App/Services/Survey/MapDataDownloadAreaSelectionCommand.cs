@@ -15,7 +15,7 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 	/// <summary>
 	/// Owning command history.
 	/// </summary>
-	private readonly CommandHistory _interpreter;
+	private readonly CommandHistory _commandHistory;
 
 	/// <summary>
 	/// Completion source used by the async download command.
@@ -43,7 +43,7 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 	/// <param name="interpreter">Owning command history.</param>
 	public MapDataDownloadAreaSelectionCommand(CommandHistory interpreter)
 	{
-		_interpreter = interpreter;
+		_commandHistory = interpreter;
 	}
 
 	/// <summary>
@@ -85,8 +85,8 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 	/// </summary>
 	public void Start()
 	{
-		_interpreter.Record("Select the first corner of the map data download area.");
-		_interpreter.Record("Hold Ctrl or use Shift+X/Y/I/K/J/M/L/U/O/H for inference, Shift+S for station, Shift+E for elevation.");
+		_commandHistory.Record("Select the first corner of the map data download area.");
+		_commandHistory.Record("Hold Ctrl or use Shift+X/Y/I/K/J/M/L/U/O/H for inference, Shift+S for station, Shift+E for elevation.");
 	}
 
 	/// <summary>
@@ -103,7 +103,7 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 
 		// With no first corner yet, blank input repeats only the inference hint, not the
 		// first-corner prompt.
-		_interpreter.Record(_firstCorner == null
+		_commandHistory.Record(_firstCorner == null
 			? "Hold Ctrl or use Shift+X/Y/I/K/J/M/L/U/O/H for inference, Shift+S for station, Shift+E for elevation."
 			: "Select the opposite corner of the map data download area.");
 
@@ -122,7 +122,7 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 		{
 			_firstCorner = point;
 			_cursorCorner = point;
-			_interpreter.Record("Select the opposite corner of the map data download area.");
+			_commandHistory.Record("Select the opposite corner of the map data download area.");
 			return;
 		}
 
@@ -142,15 +142,15 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 		// only has to pick the opposite corner again.
 		if (!area.IsValid)
 		{
-			_interpreter.Record("Download area must have non-zero width and height. Select the opposite corner of the map data download area.");
-			_interpreter.Record("Select the opposite corner of the map data download area.");
+			_commandHistory.Record("Download area must have non-zero width and height. Select the opposite corner of the map data download area.");
+			_commandHistory.Record("Select the opposite corner of the map data download area.");
 			return;
 		}
 
 		// The result is set before the corners are cleared and the command is marked complete.
 		// TrySetResult keeps a later Cancel from throwing once a result exists.
 		_selectionCompletionSource.TrySetResult(area);
-		_interpreter.Record($"Map data download area selected: {area.Width:0.###} ft by {area.Height:0.###}");
+		_commandHistory.Record($"Map data download area selected: {area.Width:0.###} ft by {area.Height:0.###}");
 		_firstCorner = null;
 		_cursorCorner = null;
 		IsComplete = true;
@@ -251,7 +251,7 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 		// A null result marks cancellation for the awaiting download command. Because
 		// continuations run asynchronously, that code does not resume inside this call.
 		_selectionCompletionSource.TrySetResult(default);
-		_interpreter.Record("Map data download cancelled.");
+		_commandHistory.Record("Map data download cancelled.");
 		IsComplete = true;
 	}
 }
