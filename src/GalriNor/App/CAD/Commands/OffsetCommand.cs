@@ -19,8 +19,8 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
     /// offered as the default.
     /// </summary>
     private static float? rememberedDistanceMeters;
-    private readonly CadDrawing pickWindowProvider;
-    private readonly CommandHistory host;
+    private readonly CadDrawing drawing;
+    private readonly CommandHistory commandHistory;
     private OffsetMode state = OffsetMode.Idle;
     private float? distanceMeters;
     private ScPoint? firstDirectionPoint;
@@ -30,8 +30,8 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
 
     public OffsetCommand(CadDrawing pickWindowProvider, CommandHistory host)
     {
-        this.pickWindowProvider = pickWindowProvider;
-        this.host = host;
+        this.drawing = pickWindowProvider;
+        this.commandHistory = host;
     }
 
     public string Name                              => StringTable.OffsetCommandName();
@@ -45,8 +45,8 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
 
     public void Start()
     {
-        host.Record(StringTable.OffsetCommandAskDistanceTitle());
-        host.Record(StringTable.OffsetCommandAskDistanceHint());
+        commandHistory.Record(StringTable.OffsetCommandAskDistanceTitle());
+        commandHistory.Record(StringTable.OffsetCommandAskDistanceHint());
         AskDistance();
     }
 
@@ -76,7 +76,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
         if (state == OffsetMode.Idle &&
             IsDistanceOptionInput(cleaned))
         {
-            host.Record(StringTable.OffsetCommandDistanceOptionUnsupported());
+            commandHistory.Record(StringTable.OffsetCommandDistanceOptionUnsupported());
             AskDistance();
             return true;
         }
@@ -93,7 +93,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
         if (state == OffsetMode.EntityPicking &&
             IsUndoInput(cleaned))
         {
-            host.Record(StringTable.OffsetCommandUndoUnsupported());
+            commandHistory.Record(StringTable.OffsetCommandUndoUnsupported());
             AskPickEntity();
             return true;
         }
@@ -108,21 +108,21 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
 
         if (state == OffsetMode.SidePicking && IsMultipleInput(cleaned))
         {
-            host.Record(StringTable.OffsetCommandMultipleUnsupported());
+            commandHistory.Record(StringTable.OffsetCommandMultipleUnsupported());
             AskDirection();
             return true;
         }
 
         if (state == OffsetMode.SidePicking && IsUndoInput(cleaned))
         {
-            host.Record(StringTable.OffsetCommandUndoUnsupported());
+            commandHistory.Record(StringTable.OffsetCommandUndoUnsupported());
             AskDirection();
             return true;
         }
 
         // Unrecognised input is reported but still returns true, so the command stays active in
         // its current state.
-        host.Record(state == OffsetMode.Idle
+        commandHistory.Record(state == OffsetMode.Idle
             ? StringTable.OffsetCommandInvalidDistance()
             : StringTable.OffsetCommandInvalidInput());
         return true;
@@ -139,7 +139,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
             firstDirectionPoint = point;
             directionPreviewPoint = point;
             state = OffsetMode.FirstPointPicked;
-            host.Record(StringTable.OffsetCommandSecondPointHint());
+            commandHistory.Record(StringTable.OffsetCommandSecondPointHint());
             return;
         }
 
@@ -158,9 +158,9 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
             // double click cannot set a near-zero distance.
             if (distance <= 0.01f)
             {
-                host.Record(StringTable.OffsetCommandDistanceTooSmall());
+                commandHistory.Record(StringTable.OffsetCommandDistanceTooSmall());
                 directionPreviewPoint = first;
-                host.Record(StringTable.OffsetCommandSecondPointHint());
+                commandHistory.Record(StringTable.OffsetCommandSecondPointHint());
                 return;
             }
 
@@ -170,10 +170,10 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
 
         if (state == OffsetMode.EntityPicking)
         {
-            pickedEntity = pickWindowProvider.HitTestEntity(point);
+            pickedEntity = drawing.HitTestEntity(point);
             if (pickedEntity == null)
             {
-                host.Record(StringTable.OffsetCommandNoEntity());
+                commandHistory.Record(StringTable.OffsetCommandNoEntity());
                 AskPickEntity();
                 return;
             }
@@ -191,20 +191,20 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
         {
             if (pickedEntity is ScLine line)
             {
-                pickWindowProvider.AddEntityWithUndo(PolylineOffset.OffsetLine(line, distanceMeters.Value, point));
-                host.Record(StringTable.OffsetCommandApplied());
+                drawing.AddEntityWithUndo(PolylineOffset.OffsetLine(line, distanceMeters.Value, point));
+                commandHistory.Record(StringTable.OffsetCommandApplied());
             }
             else if (pickedEntity is ScPolyline poly)
             {
                 var result = PolylineOffset.OffsetPolyline(poly, distanceMeters.Value, point);
                 if (result == null)
                 {
-                    host.Record(StringTable.OffsetCommandNoPolyline());
+                    commandHistory.Record(StringTable.OffsetCommandNoPolyline());
                     BackToPickEntity();
                     return;
                 }
-                pickWindowProvider.AddEntityWithUndo(result);
-                host.Record(StringTable.OffsetCommandAppliedPolyline());
+                drawing.AddEntityWithUndo(result);
+                commandHistory.Record(StringTable.OffsetCommandAppliedPolyline());
             }
             else if (pickedEntity is ScCircle circle)
             {
@@ -216,7 +216,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
                 // A shrink to 0.01 or less is refused, e.g. radius 1 with distance 1 gives 0.
                 if (newRadius <= 0.01f)
                 {
-                    host.Record(StringTable.OffsetCommandRadiusTooSmall());
+                    commandHistory.Record(StringTable.OffsetCommandRadiusTooSmall());
                     BackToPickEntity();
                     return;
                 }
@@ -224,8 +224,8 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
                 // scale.
                 var res = new ScCircle(circle.Center, newRadius, circle.LayerName, circle.ColorName, circle.LineTypeName, circle.LineWeight);
                 res.SetLineTypeScale(circle.LineTypeScale);
-                pickWindowProvider.AddEntityWithUndo(res);
-                host.Record(StringTable.OffsetCommandAppliedCircle());
+                drawing.AddEntityWithUndo(res);
+                commandHistory.Record(StringTable.OffsetCommandAppliedCircle());
             }
             else if (pickedEntity is ScArc arc)
             {
@@ -236,18 +236,18 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
                     : arc.Radius - distanceMeters.Value;
                 if (newRadius <= 0.01f)
                 {
-                    host.Record(StringTable.OffsetCommandRadiusTooSmall());
+                    commandHistory.Record(StringTable.OffsetCommandRadiusTooSmall());
                     BackToPickEntity();
                     return;
                 }
                 var res = new ScArc(arc.Center, newRadius, arc.StartAngleDegrees, arc.SweepAngleDegrees, arc.LayerName, arc.ColorName, arc.LineTypeName, arc.LineWeight);
                 ((ScEntity)res).SetLineTypeScale(arc.LineTypeScale);
-                pickWindowProvider.AddEntityWithUndo(res);
-                host.Record(StringTable.OffsetCommandAppliedArc());
+                drawing.AddEntityWithUndo(res);
+                commandHistory.Record(StringTable.OffsetCommandAppliedArc());
             }
             else
             {
-                host.Record(StringTable.OffsetCommandUnsupportedEntity());
+                commandHistory.Record(StringTable.OffsetCommandUnsupportedEntity());
             }
 
             // After every outcome, including an unsupported entity, the command returns to object
@@ -275,7 +275,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
 
         // The picked entity is highlighted only while a side is awaited and while the drawing
         // reports it visible.
-        if (state == OffsetMode.SidePicking && pickedEntity != null && pickWindowProvider.IsEntityVisible(pickedEntity))
+        if (state == OffsetMode.SidePicking && pickedEntity != null && drawing.IsEntityVisible(pickedEntity))
             EntityDrawing.DrawHighlight(canvas, camera, pickedEntity, worldThemeActive);
     }
 
@@ -292,7 +292,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
     private void AskDistance()
     {
         var defaultValue = rememberedDistanceMeters ?? DefaultDistanceMeters;
-        host.Record($"{StringTable.OffsetCommandDefaultDistancePrefix()}{FormatDistance(defaultValue)}{StringTable.OffsetCommandDefaultDistanceSuffix()}");
+        commandHistory.Record($"{StringTable.OffsetCommandDefaultDistancePrefix()}{FormatDistance(defaultValue)}{StringTable.OffsetCommandDefaultDistanceSuffix()}");
     }
 
     private void SetDistance(float value)
@@ -304,7 +304,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
         firstDirectionPoint = null;
         directionPreviewPoint = null;
         state = OffsetMode.EntityPicking;
-        host.Record($"{StringTable.OffsetCommandAppliedDistancePrefix()}{FormatDistance(value)}");
+        commandHistory.Record($"{StringTable.OffsetCommandAppliedDistancePrefix()}{FormatDistance(value)}");
         AskPickEntity();
     }
 
@@ -317,12 +317,12 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
 
     private void AskPickEntity()
     {
-        host.Record(StringTable.OffsetCommandSelectObjectHint());
+        commandHistory.Record(StringTable.OffsetCommandSelectObjectHint());
     }
 
     private void AskDirection()
     {
-        host.Record(StringTable.OffsetCommandDirectionOnSideHint());
+        commandHistory.Record(StringTable.OffsetCommandDirectionOnSideHint());
     }
 
     /// <summary>
@@ -330,7 +330,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
     /// </summary>
     private string FormatDistance(float value)
     {
-        return new LengthFormatter(pickWindowProvider.DrawingUnits).FormatLength(value);
+        return new LengthFormatter(drawing.DrawingUnits).FormatLength(value);
     }
 
     private static bool IsDistanceOptionInput(string input)
