@@ -15,7 +15,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand
 {
     private readonly CadDrawing document;
-    private readonly CommandHistory command;
+    private readonly CommandHistory commandHistory;
     private readonly string blockName;
     private readonly TextFindScope catalog;
     private readonly string layerName;
@@ -42,7 +42,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         bool autoOrigin)
     {
         this.document = document;
-        this.command = command;
+        this.commandHistory = command;
         this.blockName = blockName;
         this.basePoint = basePoint;
         this.catalog = catalog;
@@ -71,7 +71,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
 
     public void Start()
     {
-        command.Record(StringTable.BlockDefinitionStartPrompt());
+        commandHistory.Record(StringTable.BlockDefinitionStartPrompt());
         selectedEntities.Clear();
         // When autoOrigin is set, the current drawing selection is ignored and objects must be
         // picked afresh.
@@ -85,7 +85,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         if (basePoint is null)
         {
             waitingForBasePoint = true;
-            command.Record(StringTable.BlockpointPrompt());
+            commandHistory.Record(StringTable.BlockpointPrompt());
             return;
         }
 
@@ -108,7 +108,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
             selectedEntities.Clear();
             selectedEntities.AddRange(document.VisibleEntities.Where(entity => entity is not ScBlockReference));
             document.Selection.SetSelectionRange(document.Entities, selectedEntities);
-            command.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
+            commandHistory.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
             FinishSelection();
             return true;
         }
@@ -146,8 +146,8 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         var entity = document.HitTestEntity(point);
         if (entity is null || entity is ScBlockReference)
         {
-            command.Record(StringTable.NoSelectableObject());
-            command.Record(StringTable.DialogSelectObjectsPrompt());
+            commandHistory.Record(StringTable.NoSelectableObject());
+            commandHistory.Record(StringTable.DialogSelectObjectsPrompt());
             return;
         }
 
@@ -156,7 +156,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         selectedEntities.Clear();
         selectedEntities.Add(entity);
         document.Selection.SetSelectionRange(document.Entities, selectedEntities);
-        command.Record(StringTable.ObjectSelected());
+        commandHistory.Record(StringTable.ObjectSelected());
         FinishSelection();
     }
 
@@ -165,14 +165,14 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         selectedEntities.Clear();
         selectedEntities.AddRange(document.SelectEntitiesInBox(first, second, crossing).Where(entity => entity is not ScBlockReference));
         document.Selection.SetSelectionRange(document.Entities, selectedEntities);
-        command.Record($"{(crossing ? StringTable.CrossingWindow() : StringTable.Window())}{StringTable.ObjectsSelectedSeparator()}{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
+        commandHistory.Record($"{(crossing ? StringTable.CrossingWindow() : StringTable.Window())}{StringTable.ObjectsSelectedSeparator()}{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
         FinishSelection();
     }
 
     public void OnSelectionResult(IReadOnlyList<ScEntity> results, CadSelectionResultKind kind, bool crossing)
     {
         SelectionHelpers.SelectEntities(document, selectedEntities, results, crossing, entity => entity is not ScBlockReference);
-        command.Record(SelectionHelpers.BuildSelectionMessage(kind, results.Count, selectedEntities.Count, crossing));
+        commandHistory.Record(SelectionHelpers.BuildSelectionMessage(kind, results.Count, selectedEntities.Count, crossing));
         // An empty result keeps the command picking and repeats the prompt instead of failing.
         if (selectedEntities.Count > 0)
         {
@@ -180,7 +180,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
             return;
         }
 
-        command.Record(StringTable.DialogSelectObjectsPrompt());
+        commandHistory.Record(StringTable.DialogSelectObjectsPrompt());
     }
 
     public void HandlePointMove(ScPoint cursor)
@@ -201,13 +201,13 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         // Objects carried in from the drawing selection skip the picking stage.
         if (!autoOrigin && selectedEntities.Count > 0)
         {
-            command.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
+            commandHistory.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
             FinishSelection();
             return;
         }
 
         IsSelectingObjects = true;
-        command.Record(StringTable.DialogSelectObjectsPrompt());
+        commandHistory.Record(StringTable.DialogSelectObjectsPrompt());
     }
 
     private void FinishSelection()
@@ -216,7 +216,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         // anything.
         if (basePoint is null || selectedEntities.Count == 0)
         {
-            command.Record(StringTable.BlockSelectionFailed());
+            commandHistory.Record(StringTable.BlockSelectionFailed());
             IsComplete = true;
             return;
         }
@@ -232,7 +232,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
             convertToPolylines,
             false);
         BlockBuilder.InsertBlockWithMode(document, definition, selectedEntities, catalog, StringTable.BlockCatalogActivityCreated());
-        command.Record(StringTable.BlockDefinitionCreatedPrefix() + definition.Name + StringTable.BlockDefinitionCreatedSuffix());
+        commandHistory.Record(StringTable.BlockDefinitionCreatedPrefix() + definition.Name + StringTable.BlockDefinitionCreatedSuffix());
         IsComplete = true;
     }
 }
