@@ -13,13 +13,13 @@ namespace GalriNor.App.CAD.Commands;
 /// </summary>
 public sealed class BlockDialogPickPointCommand : ICadCommand
 {
-    private readonly CommandHistory command;
+    private readonly CommandHistory commandHistory;
     private readonly Action<ScPoint> completed;
     private bool complete;
 
     public BlockDialogPickPointCommand(CommandHistory command, Action<ScPoint> completed)
     {
-        this.command = command;
+        this.commandHistory = command;
         this.completed = completed;
     }
 
@@ -35,7 +35,7 @@ public sealed class BlockDialogPickPointCommand : ICadCommand
 
     public void Start()
     {
-        command.Record(StringTable.BlockpointPrompt());
+        commandHistory.Record(StringTable.BlockpointPrompt());
     }
 
     public bool HandleTextInput(string text)
@@ -72,7 +72,7 @@ public sealed class BlockDialogPickPointCommand : ICadCommand
 public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand
 {
     private readonly CadDrawing document;
-    private readonly CommandHistory command;
+    private readonly CommandHistory commandHistory;
     private readonly Action<IReadOnlyList<ScEntity>> completed;
     private readonly List<ScEntity> selectedEntities = [];
     private bool complete;
@@ -84,7 +84,7 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
         Action<IReadOnlyList<ScEntity>> completed)
     {
         this.document = document;
-        this.command = command;
+        this.commandHistory = command;
         this.completed = completed;
     }
 
@@ -109,7 +109,7 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
     public void Start()
     {
         IsSelectingObjects = true;
-        command.Record(StringTable.DialogSelectObjectsPrompt());
+        commandHistory.Record(StringTable.DialogSelectObjectsPrompt());
     }
 
     public bool HandleTextInput(string text)
@@ -130,8 +130,8 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
             selectedEntities.Clear();
             selectedEntities.AddRange(document.VisibleEntities.Where(entity => entity is not ScBlockReference));
             UpdateSelection();
-            command.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
-            command.Record(StringTable.BlockSelectedPrompt());
+            commandHistory.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
+            commandHistory.Record(StringTable.BlockSelectedPrompt());
             return true;
         }
 
@@ -148,14 +148,14 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
         var entity = document.HitTestEntity(point);
         if (entity is null || entity is ScBlockReference)
         {
-            command.Record(StringTable.NoSelectableObject());
-            command.Record(StringTable.DialogSelectObjectsPrompt());
+            commandHistory.Record(StringTable.NoSelectableObject());
+            commandHistory.Record(StringTable.DialogSelectObjectsPrompt());
             return;
         }
 
         AddEntity(entity);
-        command.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
-        command.Record(StringTable.BlockSelectedPrompt());
+        commandHistory.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
+        commandHistory.Record(StringTable.BlockSelectedPrompt());
     }
 
     public void SelectWindow(ScPoint first, ScPoint second, bool crossing)
@@ -165,8 +165,8 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
             AddEntity(entity);
         }
 
-        command.Record($"{(crossing ? StringTable.CrossingWindow() : StringTable.Window())}{StringTable.ObjectsSelectedSeparator()}{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
-        command.Record(StringTable.BlockSelectedPrompt());
+        commandHistory.Record($"{(crossing ? StringTable.CrossingWindow() : StringTable.Window())}{StringTable.ObjectsSelectedSeparator()}{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
+        commandHistory.Record(StringTable.BlockSelectedPrompt());
     }
 
     public void OnSelectionResult(IReadOnlyList<ScEntity> results, CadSelectionResultKind kind, bool crossing)
@@ -179,8 +179,8 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
             entity => entity is not ScBlockReference);
 
         // The message reports how many of this result were kept and the new running total.
-        command.Record(SelectionHelpers.BuildSelectionMessage(kind, filtered.Count, selectedEntities.Count, crossing));
-        command.Record(StringTable.BlockSelectedPrompt());
+        commandHistory.Record(SelectionHelpers.BuildSelectionMessage(kind, filtered.Count, selectedEntities.Count, crossing));
+        commandHistory.Record(StringTable.BlockSelectedPrompt());
     }
 
     public void HandlePointMove(ScPoint cursor)
@@ -202,7 +202,7 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
         // callback sees the final state.
         IsSelectingObjects = false;
         UpdateSelection();
-        command.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
+        commandHistory.Record($"{selectedEntities.Count}{StringTable.ObjectsSelectedSuffix()}");
         IsComplete = true;
         // The callback gets a copy of the list, so later changes to selectedEntities do not change
         // what it was given.
