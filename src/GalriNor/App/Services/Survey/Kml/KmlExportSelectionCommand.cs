@@ -12,7 +12,7 @@ namespace GalriNor.App.Services.Survey.Kml;
 public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand, IAsyncCompletingCadCommand
 {
     private readonly CadDrawing engine;
-    private readonly CommandHistory statusBar;
+    private readonly CommandHistory commandHistory;
     private readonly List<ScEntity> prerequisiteSelection = [];
     /// <summary>
     /// Continuations run asynchronously so code awaiting SelectionTask does not resume inside
@@ -24,7 +24,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
     public KmlExportSelectionCommand(CadDrawing engine, CommandHistory statusBar)
     {
         this.engine = engine;
-        this.statusBar = statusBar;
+        this.commandHistory = statusBar;
     }
 
     public event EventHandler? Completed;
@@ -43,7 +43,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
 
     public void Start()
     {
-        statusBar.Record(StringTable.Text("Survey.Kml.SelectionStatus.Start"));
+        commandHistory.Record(StringTable.Text("Survey.Kml.SelectionStatus.Start"));
 
         // Starts from the visible part of the current selection, with each entity added once even
         // if the selection repeats it.
@@ -60,13 +60,13 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
 
             if (prerequisiteSelection.Count > 0)
             {
-                statusBar.Record(
+                commandHistory.Record(
                     $"{prerequisiteSelection.Count} object(s) remain selected. Select another object to add, or type X to deselect and start with this window.");
             }
         }
 
         IsSelectingObjects = true;
-        statusBar.Record(StringTable.Text("Survey.Kml.SelectionStatus.MethodPrompt"));
+        commandHistory.Record(StringTable.Text("Survey.Kml.SelectionStatus.MethodPrompt"));
     }
 
     public bool HandleTextInput(string textInput)
@@ -128,8 +128,8 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
             addToSelection,
             null);
 
-        statusBar.Record(SelectionHelpers.BuildSelectionMessage(resultKind, newKmlEntities.Count, prerequisiteSelection.Count, addToSelection));
-        statusBar.Record(StringTable.Text("Survey.Kml.SelectionStatus.ContinueOrCancel"));
+        commandHistory.Record(SelectionHelpers.BuildSelectionMessage(resultKind, newKmlEntities.Count, prerequisiteSelection.Count, addToSelection));
+        commandHistory.Record(StringTable.Text("Survey.Kml.SelectionStatus.ContinueOrCancel"));
     }
 
     public void Cancel()
@@ -139,7 +139,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
         // TrySetResult is used because Cancel and CompleteSelection can both run, and the first
         // result set stays.
         selectionSource.TrySetResult(Array.Empty<ScEntity>());
-        statusBar.Record(StringTable.Text("Survey.Kml.SelectionStatus.Cancelled"));
+        commandHistory.Record(StringTable.Text("Survey.Kml.SelectionStatus.Cancelled"));
         Completed?.Invoke(this, EventArgs.Empty);
     }
 
@@ -151,7 +151,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
         // same result as Cancel.
         if (prerequisiteSelection.Count == 0)
         {
-            statusBar.Record(StringTable.Text("Survey.Kml.SelectionStatus.Cancelled"));
+            commandHistory.Record(StringTable.Text("Survey.Kml.SelectionStatus.Cancelled"));
             selectionSource.TrySetResult(Array.Empty<ScEntity>());
         }
         else
@@ -159,7 +159,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
             // The drawing's selection is set to the accepted objects, so they stay highlighted
             // after the command ends.
             engine.Selection.SetSelectionRange(engine.Entities, prerequisiteSelection);
-            statusBar.Record($"{prerequisiteSelection.Count}{StringTable.Text("Survey.Kml.SelectionStatus.Accepted")}");
+            commandHistory.Record($"{prerequisiteSelection.Count}{StringTable.Text("Survey.Kml.SelectionStatus.Accepted")}");
             // A copy is returned so later changes to prerequisiteSelection do not reach the
             // awaiting caller.
             selectionSource.TrySetResult(prerequisiteSelection.ToList());
