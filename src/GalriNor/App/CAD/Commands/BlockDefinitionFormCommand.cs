@@ -17,7 +17,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
     private readonly CadDrawing document;
     private readonly CommandHistory commandHistory;
     private readonly string blockName;
-    private readonly TextFindScope catalog;
+    private readonly TextFindScope insertMode;
     private readonly string layerName;
     private readonly bool convertToPolylines;
     private readonly bool autoOrigin;
@@ -45,7 +45,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
         this.commandHistory = command;
         this.blockName = blockName;
         this.basePoint = basePoint;
-        this.catalog = catalog;
+        this.insertMode = catalog;
         this.layerName = layerName;
         this.convertToPolylines = convertToPolylines;
         this.autoOrigin = autoOrigin;
@@ -231,7 +231,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
             layerName,
             convertToPolylines,
             false);
-        BlockBuilder.InsertBlockWithMode(document, definition, selectedEntities, catalog, StringTable.BlockCatalogActivityCreated());
+        BlockBuilder.InsertBlockWithMode(document, definition, selectedEntities, insertMode, StringTable.BlockCatalogActivityCreated());
         commandHistory.Record(StringTable.BlockDefinitionCreatedPrefix() + definition.Name + StringTable.BlockDefinitionCreatedSuffix());
         IsComplete = true;
     }
