@@ -48,7 +48,7 @@ public sealed class CreateSetoutPointsCommand : ICadCommand, IUsesPointInputSnap
     /// Resolved once in Start from the drawing extent, so every marker in one run has the same
     /// size.
     /// </summary>
-    private SetoutLayout rowDims;
+    private SetoutLayout setoutLayout;
     private int currentDrawingFormat;
     /// <summary>
     /// Keeps number and location of each placed marker in placement order, for the setout table.
@@ -92,7 +92,7 @@ public sealed class CreateSetoutPointsCommand : ICadCommand, IUsesPointInputSnap
         setoutService.AddLayers(workspace, sidecarData);
         // Computed before the marker size is resolved, because ResolveMarkerSize reads it.
         coordMmSpread = setoutService.ComputeArea(sidecarData);
-        rowDims = SetoutPointCreator.ResolveMarkerSize(coordMmSpread, markerSize);
+        setoutLayout = SetoutPointCreator.ResolveMarkerSize(coordMmSpread, markerSize);
         currentDrawingFormat = setoutService.ReadPointCount(sidecarData);
 
         // A preset start number goes straight to point placement, e.g. 5 makes the first marker 5.
@@ -198,7 +198,7 @@ public sealed class CreateSetoutPointsCommand : ICadCommand, IUsesPointInputSnap
                 workspace,
                 worldPoint,
                 nextNumber,
-                rowDims,
+                setoutLayout,
                 CadLayer.SetoutPointsName);
             // Recorded after the marker is added, then the number advances, e.g. start 5 gives 5,
             // 6, 7 for three clicks.
