@@ -35,7 +35,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
     private readonly CornerTreatmentTool _editService;
     private State _state = State.Idle;
     private readonly List<ScEntity> _selectedEntities = new();
-    private PickedEntity? _binding;
+    private PickedEntity? _pickedEntity;
     private ScPoint? _hoveredPoint;
     private bool _isComplete;
 
@@ -157,7 +157,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
 
             if (_state == State.FirstEntityPicked)
             {
-                _binding = null;
+                _pickedEntity = null;
                 BeginNextRound();
                 return true;
             }
@@ -263,7 +263,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
 
         // The preview needs both a first pick and a mouse position. Before the first mouse move it
         // draws nothing.
-        if (_binding is { } binding && _hoveredPoint is { } point)
+        if (_pickedEntity is { } binding && _hoveredPoint is { } point)
         {
             EntityDrawing.DrawDashedLine(canvas, view, binding.PickedPoint, point, isDarkTheme);
         }
@@ -342,7 +342,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
         // corner.
         if (_state == State.Idle)
         {
-            _binding = new PickedEntity(picked, worldPoint);
+            _pickedEntity = new PickedEntity(picked, worldPoint);
             _state = State.FirstEntityPicked;
             _prompt.Record("请点击第二条线（Esc 取消）");
             return;
@@ -350,7 +350,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
 
         // This guards against FirstEntityPicked with no stored binding. It restarts the round
         // instead of applying the corner to a single line.
-        if (_binding is not { } current)
+        if (_pickedEntity is not { } current)
         {
             BeginNextRound();
             return;
@@ -381,7 +381,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
 
         // Resetting to Idle goes straight back to line picking, even in arc mode. BeginNextRound
         // is not used here.
-        _binding = null;
+        _pickedEntity = null;
         _hoveredPoint = null;
         _state = State.Idle;
         _prompt.Record("请点击第一条线（Esc 结束）");
