@@ -20,7 +20,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
     private readonly CadDrawing _drawing;
     private readonly CommandHistory _output;
     private readonly LabelAreaOptions _options;
-    private readonly AreaLabelService _core = new();
+    private readonly AreaLabelService _areaLabelService = new();
     private ICadCommand? _optionsCommand;
 
     public TabletLabelAreaCommand(CadDrawing plane, CommandHistory output, LabelAreaOptions options)
@@ -127,7 +127,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
         // pick does not end the command.
         try
         {
-            var result = _core.LabelAreaAtPoint(_drawing, point, _options);
+            var result = _areaLabelService.LabelAreaAtPoint(_drawing, point, _options);
             _output.Record(result.Message);
         }
         catch (Exception ex)
