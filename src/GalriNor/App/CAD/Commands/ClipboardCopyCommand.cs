@@ -13,7 +13,7 @@ namespace GalriNor.App.CAD.Commands
     public sealed class ClipboardCopyCommand : ICadCommand
     {
         private readonly CadDrawing _session;
-        private readonly ClipboardService _factory;
+        private readonly ClipboardService _clipboardService;
         private readonly CommandHistory _prompt;
         private readonly Func<(string SourceFileName, string SourcePath)> _getSourceContext;
         private bool _complete;
@@ -26,7 +26,7 @@ namespace GalriNor.App.CAD.Commands
             Func<(string SourceFileName, string SourcePath)> getSourceContext)
         {
             _session = session;
-            _factory = factory;
+            _clipboardService = factory;
             _prompt = prompt;
             _getSourceContext = getSourceContext;
         }
@@ -50,7 +50,7 @@ namespace GalriNor.App.CAD.Commands
 
             // The selected entities and all layers go to the clipboard service; the returned count
             // is reported.
-            int count = _factory.LoadEntities(
+            int count = _clipboardService.LoadEntities(
                 _session.GetSelectedEntities(),
                 _session.Layers.Layers,
                 sourceFileName,

@@ -19,7 +19,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObjectPickCommand
 {
     private readonly CadDrawing _dwg;
-    private readonly ClipboardService _actions;
+    private readonly ClipboardService _clipboardService;
     private readonly CommandHistory _commandHistory;
     private readonly Func<(string SourceFileName, string SourceDrawingPath)> _getSourceContext;
     private bool _awaitingBasePoint;
@@ -31,7 +31,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
         Func<(string SourceFileName, string SourceDrawingPath)> getSourceContext)
     {
         _dwg = dwg;
-        _actions = actions;
+        _clipboardService = actions;
         _commandHistory = options;
         _getSourceContext = getSourceContext;
     }
@@ -202,6 +202,6 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
         // as they are at that moment.
         var (sourceFileName, sourceDrawingPath) = _getSourceContext();
 
-        return _actions.LoadEntities(_copyBaseEntities, _dwg.Layers.Layers, sourceFileName, sourceDrawingPath, basePoint, commit);
+        return _clipboardService.LoadEntities(_copyBaseEntities, _dwg.Layers.Layers, sourceFileName, sourceDrawingPath, basePoint, commit);
     }
 }
