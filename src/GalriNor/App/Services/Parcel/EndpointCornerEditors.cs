@@ -122,7 +122,7 @@ namespace ParcelImport
 
     public sealed class PointCornerEditor
     {
-        private readonly VertexLocator _manipulation = new();
+        private readonly VertexLocator _vertexLocator = new();
 
         public bool InsertCornerAt(
             ScPolyline polyline,
@@ -132,7 +132,7 @@ namespace ParcelImport
         {
             // Corner numbers are 1-based; corner 1 maps to vertex index 0.
             var vertexIndex = cornerNumber - 1;
-            return _manipulation.SetVertex(
+            return _vertexLocator.SetVertex(
                 polyline,
                 vertexIndex,
                 new ScPoint(northing, easting, 0d),
