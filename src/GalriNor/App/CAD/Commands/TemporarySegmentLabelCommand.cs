@@ -14,7 +14,7 @@ namespace GalriNor.App.CAD.Commands;
 /// </summary>
 public sealed class TemporarySegmentLabelCommand : EntityBatchCommand, IAsyncCompletingCadCommand
 {
-    private readonly SegmentLabeler _preview = new();
+    private readonly SegmentLabeler _segmentLabeler = new();
     private bool _shouldPromptForRawTextInput;
     private string _forcedText = string.Empty;
     public TemporarySegmentLabelCommand(CadDrawing cadRuntime, CommandHistory output) : base(cadRuntime, output) { _shouldPromptForRawTextInput = true; }
@@ -58,7 +58,7 @@ public sealed class TemporarySegmentLabelCommand : EntityBatchCommand, IAsyncCom
     }
     protected override bool ProcessSelection(IReadOnlyList<S.ScEntity> selectedEntities)
     {
-        int count = _preview.AddTextLabels(document, SegmentLabeler.CollectSegments(selectedEntities), _forcedText);
+        int count = _segmentLabeler.AddTextLabels(document, SegmentLabeler.CollectSegments(selectedEntities), _forcedText);
         history.Record(count + StringTable.FrU());
         // Returning false when nothing was labeled lets the base class treat the selection as
         // unproductive.
