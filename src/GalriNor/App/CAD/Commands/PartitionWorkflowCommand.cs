@@ -53,7 +53,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
     private ScPoint? _previewPoint;
     private double _cutWidth;
     private ScPoint _offsetPoint;
-    private readonly List<ScPoint> _strips = new();
+    private readonly List<ScPoint> _polylinePoints = new();
     private readonly List<int> _selectedCutPortions = new();
 
     public PartitionWorkflowCommand(
@@ -94,8 +94,8 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             ? _firstLinePoint
             : _state == WorkflowState.AwaitingCutPlacement && IsAngleSweep()
                 ? _firstLinePoint
-                : _state == WorkflowState.PickingPolyline && _strips.Count > 0
-                    ? _strips[^1]
+                : _state == WorkflowState.PickingPolyline && _polylinePoints.Count > 0
+                    ? _polylinePoints[^1]
             : null;
 
     /// <summary>
@@ -293,10 +293,10 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
                 FinishCut(point);
                 break;
             case WorkflowState.PickingPolyline:
-                _strips.Add(point);
+                _polylinePoints.Add(point);
                 _previewPoint = null;
-                _history.Record($"{T.erL()}{_strips.Count}{T.erl()}{point.X.ToString()}{T.iR()}{point.Y.ToString()}{T.Bbb()}");
-                _history.Record($"{T.erM()}{_strips.Count + 1}{T.erm()}");
+                _history.Record($"{T.erL()}{_polylinePoints.Count}{T.erl()}{point.X.ToString()}{T.iR()}{point.Y.ToString()}{T.Bbb()}");
+                _history.Record($"{T.erM()}{_polylinePoints.Count + 1}{T.erm()}");
                 break;
             case WorkflowState.AwaitingPolylineConfirm:
                 _sidePoint = point;
@@ -361,13 +361,13 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         }
 
         if (_state == WorkflowState.PickingPolyline &&
-            _strips.Count > 0)
+            _polylinePoints.Count > 0)
         {
             DrawSegment(
                 canvas,
                 transform,
                 refPaint,
-                _strips[^1],
+                _polylinePoints[^1],
                 preview);
             return;
         }
@@ -635,7 +635,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
         }
 
         // Points from an earlier polyline run are cleared.
-        _strips.Clear();
+        _polylinePoints.Clear();
         _state = WorkflowState.PickingPolyline;
         _history.Record(T.eSb());
         _history.Record(T.eSC());
@@ -646,20 +646,20 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
     {
         // Fewer than two points form no strip segment, so picking continues and the next point
         // number is prompted.
-        if (_strips.Count < 2)
+        if (_polylinePoints.Count < 2)
         {
             _history.Record(T.eSD());
-            _history.Record($"{T.erM()}{_strips.Count + 1}{T.erm()}");
+            _history.Record($"{T.erM()}{_polylinePoints.Count + 1}{T.erm()}");
             return;
         }
 
         var totalWidth = 0d;
-        for (var index = 1; index < _strips.Count; index++)
+        for (var index = 1; index < _polylinePoints.Count; index++)
         {
-            totalWidth += ScPoint.PreciseDistance(_strips[index - 1], _strips[index]);
+            totalWidth += ScPoint.PreciseDistance(_polylinePoints[index - 1], _polylinePoints[index]);
         }
 
-        _history.Record($"{T.eSd()}{_strips.Count}{T.eSE()}{totalWidth.ToString()}");
+        _history.Record($"{T.eSd()}{_polylinePoints.Count}{T.eSE()}{totalWidth.ToString()}");
         ContinueComplexSubdivision();
     }
 
@@ -733,7 +733,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
             _history.Record($"{T.eSH()}{index + 1}{T.BBL()}{cutCount}{T.eSh()}{area.ToString()}{T.eSI()}");
 
             var split = _options.ComplexDirection == PartitionComplexDirection.Polyline
-                ? _tracer.SolveSplitAlongPolyline(remaining, start, _strips, area)
+                ? _tracer.SolveSplitAlongPolyline(remaining, start, _polylinePoints, area)
                 : _tracer.SolveSplitThroughVertex(remaining, start, new ScPoint(0f, 0f, 0f), direction, area);
 
             foreach (var logLine in split.Log)
