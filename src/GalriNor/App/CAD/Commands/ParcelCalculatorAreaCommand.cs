@@ -19,7 +19,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
     private bool _finished;
     private bool _isComplete;
     private readonly PartitionTracer _partitioner = new();
-    private readonly BearingMath _polygonArea = new();
+    private readonly BearingMath _bearingMath = new();
 
     public ParcelCalculatorAreaCommand(CadDrawing vm, CommandHistory main, Action<double?> onDone)
     {
@@ -169,7 +169,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
 
         // The signed area depends on vertex winding, so its absolute value is taken; a clockwise
         // square of side 10 gives -100 and reports 100.
-        double area = Math.Abs(_polygonArea.ComputeSignedArea(polyline.Vertices));
+        double area = Math.Abs(_bearingMath.ComputeSignedArea(polyline.Vertices));
         // The measured polyline becomes the current selection before the command completes.
         _drawing.Selection.SetSelection(_drawing.Entities, polyline);
         Finish(area, $"{L.T("_PRCAREA", "Area = ")}{area.ToString(GalriNor.Infrastructure.AppCulture.NumberFormat)} m²");
