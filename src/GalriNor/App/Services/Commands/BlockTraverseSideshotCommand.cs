@@ -4,12 +4,12 @@ namespace GalriNor.App.Services.Commands;
 
 public sealed class BlockTraverseSideshotCommand : IAppCommand
 {
-    private readonly BlockTraverseService injector;
+    private readonly BlockTraverseService blockTraverseService;
 
     public BlockTraverseSideshotCommand(BlockTraverseService? injector = null)
     {
         // Builds its own traverse service when none is passed in.
-        this.injector = injector ?? new BlockTraverseService();
+        this.blockTraverseService = injector ?? new BlockTraverseService();
     }
 
     public string Name => CommandNames.BlkTraSideshot;
@@ -25,7 +25,7 @@ public sealed class BlockTraverseSideshotCommand : IAppCommand
     public Task ExecuteAsync(AppCommandContext context, string argument)
     {
         context.CommandLine.AppendLog(AppSettingsService.IsZhCn() ? $"开始命令 {context.CommandLine.CurrentPrompt}" : $"BEGAN {context.CommandLine.CurrentPrompt}");
-        injector.Build(context.Engine, context.CommandLine.AppendLog);
+        blockTraverseService.Build(context.Engine, context.CommandLine.AppendLog);
         context.InvalidateCanvas();
         context.RefreshShell();
         return Task.CompletedTask;
