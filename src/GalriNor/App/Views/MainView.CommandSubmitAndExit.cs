@@ -312,13 +312,13 @@ public partial class MainView : UserControl
 
     private async void OnRepeatButtonPointerReleased(object sender, PointerReleasedEventArgs e)
     {
-        if (sender != (object)zoomExtentsButton)
+        if (sender != (object)repeatingButton)
         {
             return;
         }
         // Read before StopRepeat, which may reset the flag; no tick having fired means the press
         // was a tap and still owes one key submission.
-        bool wasTap = !isCommandActive;
+        bool wasTap = !isRepeating;
         StopRepeat();
         // Releases pointer capture taken on press so later pointer events reach other controls.
         e.Pointer.Capture(null);
@@ -336,7 +336,7 @@ public partial class MainView : UserControl
     /// </summary>
     private async void OnRepeatTimerTick(object sender, EventArgs e)
     {
-        Button button = zoomExtentsButton;
+        Button button = repeatingButton;
         // A disabled, hidden or removed button ends the repeat instead of submitting keys nobody
         // can see.
         if (button == null || !button.IsEnabled || !button.IsVisible)
@@ -344,15 +344,15 @@ public partial class MainView : UserControl
             StopRepeat();
             return;
         }
-        if (!isCommandActive)
+        if (!isRepeating)
         {
-            isCommandActive = true;
-            longPressTimer.Interval = QuickAnimationDuration;
+            isRepeating = true;
+            repeatTimer.Interval = RepeatInterval;
         }
         await SubmitInputAsync(StringTable.aRn());
         // The submit is awaited, so the button field may have been replaced meanwhile; repeating
         // against a different button would outlive the press.
-        if (zoomExtentsButton == null || zoomExtentsButton != button)
+        if (repeatingButton == null || repeatingButton != button)
         {
             StopRepeat();
         }

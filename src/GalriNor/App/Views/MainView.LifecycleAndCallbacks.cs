@@ -20,8 +20,8 @@ public partial class MainView : UserControl
     private static readonly Size WatermarkExportDialogExpandedMinSize = new(520, 156);
 
     private static readonly Size LargeDialogSize = new(304, 208);
-    private static readonly TimeSpan FastAnimationDuration = TimeSpan.FromMilliseconds(400);
-    private static readonly TimeSpan QuickAnimationDuration = TimeSpan.FromMilliseconds(60);
+    private static readonly TimeSpan RepeatInitialDelay = TimeSpan.FromMilliseconds(400);
+    private static readonly TimeSpan RepeatInterval = TimeSpan.FromMilliseconds(60);
     private static readonly TimeSpan AutoHideDelay = TimeSpan.FromSeconds(30);
 
     /// <summary>

@@ -356,18 +356,18 @@ namespace GalriNor.App.Views
             // Any repeat already in progress is stopped first, because only one key can repeat at
             // a time.
             StopRepeat();
-            zoomExtentsButton = bb;
-            isCommandActive = false;
+            repeatingButton = bb;
+            isRepeating = false;
             // Pointer capture keeps the release and capture-lost events on this button even if the
             // pointer leaves it, so the repeat always ends. Capturing can raise PointerCaptureLost
             // on the previous holder, which calls StopRepeat, so the button is checked again
             // before the timer starts.
             ba.Pointer.Capture(bb);
             ba.Handled = true;
-            if (zoomExtentsButton == bb)
+            if (repeatingButton == bb)
             {
-                longPressTimer.Interval = FastAnimationDuration;
-                longPressTimer.Start();
+                repeatTimer.Interval = RepeatInitialDelay;
+                repeatTimer.Start();
             }
         }
 
@@ -377,7 +377,7 @@ namespace GalriNor.App.Views
         /// </summary>
         private void OnPointerCaptureLost(object sender, PointerCaptureLostEventArgs ba)
         {
-            if (sender == zoomExtentsButton)
+            if (sender == repeatingButton)
             {
                 StopRepeat();
             }
@@ -385,7 +385,7 @@ namespace GalriNor.App.Views
 
         private void OnButtonLostFocus(object sender, RoutedEventArgs ba)
         {
-            if (sender == zoomExtentsButton)
+            if (sender == repeatingButton)
             {
                 StopRepeat();
             }
@@ -393,7 +393,7 @@ namespace GalriNor.App.Views
 
         private void OnButtonDetached(object sender, VisualTreeAttachmentEventArgs ba)
         {
-            if (sender == zoomExtentsButton)
+            if (sender == repeatingButton)
             {
                 StopRepeat();
             }
@@ -401,9 +401,9 @@ namespace GalriNor.App.Views
 
         private void StopRepeat()
         {
-            longPressTimer.Stop();
-            isCommandActive = false;
-            zoomExtentsButton = null;
+            repeatTimer.Stop();
+            isRepeating = false;
+            repeatingButton = null;
         }
 
         private void OnRepeatStopRequested(object sender, EventArgs ba)

@@ -28,10 +28,10 @@ public partial class MainView : UserControl
 
 	// On-screen keypad state: the box it types into, its repeat keys and its layers.
 	private readonly VirtualKeypadController CommandRunner = new();
-	private readonly DispatcherTimer longPressTimer = new();
+	private readonly DispatcherTimer repeatTimer = new();
 	private TextBox? activeInput;
-	private Button? zoomExtentsButton;
-	private bool isCommandActive;
+	private Button? repeatingButton;
+	private bool isRepeating;
 	private bool isKeypadVisible;
 	private bool isToolbarVisible;
 	private bool isActivating;
@@ -149,7 +149,7 @@ public partial class MainView : UserControl
 	{
 		InitializeComponent();
 		OverlayBorder.RenderTransform = originTransform;
-		longPressTimer.Tick += OnRepeatTimerTick;
+		repeatTimer.Tick += OnRepeatTimerTick;
 		AttachedToVisualTree += OnViewAttached;
 		Loaded += OnLoaded;
 		Unloaded += OnViewDetached;
