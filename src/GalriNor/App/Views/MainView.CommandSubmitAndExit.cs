@@ -39,7 +39,7 @@ public partial class MainView : UserControl
         cadCanvas.CancelPendingInput();
         await viewModel.CancelActiveCommandAsync();
         ScheduleRefresh();
-        CommandRunner.Hide();
+        virtualKeypad.Hide();
         UpdateKeypadToggle();
         ScheduleLayoutUpdate();
     }
@@ -197,7 +197,7 @@ public partial class MainView : UserControl
         {
             viewModel.ExecuteCommandLine.Execute(null);
             ScheduleRefresh();
-            CommandRunner.Hide();
+            virtualKeypad.Hide();
             UpdateKeypadToggle();
             ScheduleLayoutUpdate();
             return;
@@ -205,7 +205,7 @@ public partial class MainView : UserControl
         if (commandKey == StringTable.aRo())
         {
             await LoadStateAsync(true);
-            CommandRunner.Hide();
+            virtualKeypad.Hide();
             UpdateKeypadToggle();
             return;
         }
@@ -252,7 +252,7 @@ public partial class MainView : UserControl
             {
                 viewModel.ExecuteCommandLine.Execute(null);
                 ScheduleRefresh();
-                CommandRunner.Hide();
+                virtualKeypad.Hide();
                 UpdateKeypadToggle();
             }
             else if (!TryApplyTextInput(commandKey, viewModel))

@@ -145,7 +145,7 @@ public partial class MainView : UserControl
             var binding = new MapDataDownloadBinding();
             // The command runner is hidden and the keypad toggle refreshed before the panel opens,
             // so the toggle matches the hidden runner while the panel is up.
-            CommandRunner.Hide();
+            virtualKeypad.Hide();
             UpdateKeypadToggle();
             binding.Panel = new MapDataDownloadPanel(viewModel);
             return await ShowControlDialogWhenVisible<MapDataDownloadDialogResult>(StringTable.avZ(), binding.Panel, binding.Subscribe, binding.Unsubscribe, new Size(1060d, 713d), true, true, false, false);

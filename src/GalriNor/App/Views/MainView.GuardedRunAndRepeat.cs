@@ -130,8 +130,8 @@ private async Task RunGuardedAsync(Func<Task> operation)
 		ViewportBorder.IsVisible = false;
 		ViewportBorder.IsHitTestVisible = false;
 		activeInput = null;
-		CommandRunner.ReleaseTarget(null);
-		CommandRunner.Hide();
+		virtualKeypad.ReleaseTarget(null);
+		virtualKeypad.Hide();
 		UpdateKeypadToggle();
 		SetOverlayDimmed(false);
 		RestoreCanvasHitTest();

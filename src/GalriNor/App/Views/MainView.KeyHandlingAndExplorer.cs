@@ -63,7 +63,7 @@ public partial class MainView : UserControl
             ViewModel?.ExecuteCommandLine.Execute(null);
             e.Handled = true;
             ScheduleRefresh();
-            CommandRunner.Hide();
+            virtualKeypad.Hide();
             UpdateKeypadToggle();
             ScheduleLayoutUpdate();
         }
@@ -72,7 +72,7 @@ public partial class MainView : UserControl
             // Escape reloads state with true, where the window-level handler passes false for the
             // same key.
             await LoadStateAsync(true);
-            CommandRunner.Hide();
+            virtualKeypad.Hide();
             UpdateKeypadToggle();
             e.Handled = true;
         }
@@ -162,7 +162,7 @@ public partial class MainView : UserControl
             // handler still processes them.
             if (e.Key == Key.Enter || e.Key == Key.Escape)
             {
-                CommandRunner.Hide();
+                virtualKeypad.Hide();
                 UpdateKeypadToggle();
             }
         }
@@ -183,7 +183,7 @@ public partial class MainView : UserControl
             else if (e.Key == Key.Escape)
             {
                 await LoadStateAsync(false);
-                CommandRunner.Hide();
+                virtualKeypad.Hide();
                 UpdateKeypadToggle();
                 e.Handled = true;
             }
@@ -192,7 +192,7 @@ public partial class MainView : UserControl
                 ViewModel?.ExecuteCommandLine.Execute(null);
                 e.Handled = true;
                 ScheduleRefresh();
-                CommandRunner.Hide();
+                virtualKeypad.Hide();
                 UpdateKeypadToggle();
                 ScheduleLayoutUpdate();
             }

@@ -329,8 +329,8 @@ namespace GalriNor.App.Views
             if (activeInput != null && IsDescendantOf((Control)activeInput, control))
             {
                 activeInput = null;
-                CommandRunner.ReleaseTarget(null);
-                CommandRunner.Hide();
+                virtualKeypad.ReleaseTarget(null);
+                virtualKeypad.Hide();
                 UpdateKeypadToggle();
             }
 
@@ -585,24 +585,24 @@ namespace GalriNor.App.Views
 
         void ShowKeypadFor(Control control, string source)
         {
-            if (CommandRunner.Mode == VirtualKeypadMode.Off)
+            if (virtualKeypad.Mode == VirtualKeypadMode.Off)
             {
                 return;
             }
 
             // This returns early when the keypad already shows for this control, so the same
             // target is not applied twice and the open event is not logged again.
-            if ((object?)CommandRunner.ActiveInputTarget == control && CommandRunner.IsVisible)
+            if ((object?)virtualKeypad.ActiveInputTarget == control && virtualKeypad.IsVisible)
             {
                 return;
             }
 
-            var wasVisible = CommandRunner.IsVisible;
-            CommandRunner.Attach(control);
+            var wasVisible = virtualKeypad.IsVisible;
+            virtualKeypad.Attach(control);
             UpdateKeypadToggle();
 
             // The source is logged only on a change from hidden to shown.
-            if (!wasVisible && CommandRunner.IsVisible)
+            if (!wasVisible && virtualKeypad.IsVisible)
             {
                 global::CloudSync2.AppLogger.WriteLog(global::Localization.StringTable.aqs() + source);
             }
@@ -620,11 +620,11 @@ namespace GalriNor.App.Views
             IInputElement? editingElement = activeOverlay;
             if (editingElement != null)
             {
-                CommandRunner.ReleaseTarget(editingElement);
+                virtualKeypad.ReleaseTarget(editingElement);
             }
             else
             {
-                CommandRunner.ReleaseTarget(grid);
+                virtualKeypad.ReleaseTarget(grid);
             }
 
             if (activeInput != null && IsDescendantOf((Control)activeInput, grid))
@@ -637,7 +637,7 @@ namespace GalriNor.App.Views
 
             if (refreshLayout)
             {
-                CommandRunner.Hide();
+                virtualKeypad.Hide();
             }
 
             UpdateKeypadToggle();
@@ -665,7 +665,7 @@ namespace GalriNor.App.Views
                     }
                 }
 
-                CommandRunner.Show();
+                virtualKeypad.Show();
                 UpdateKeypadToggle();
                 return;
             }
@@ -677,7 +677,7 @@ namespace GalriNor.App.Views
                 ) && IsInteractiveVisible(textBox))
             {
                 FocusTextBox(textBox);
-                CommandRunner.Attach((Control)textBox);
+                virtualKeypad.Attach((Control)textBox);
                 UpdateKeypadToggle();
             }
         }
@@ -686,7 +686,7 @@ namespace GalriNor.App.Views
         {
             if (sender is IInputElement element)
             {
-                CommandRunner.ReleaseTarget(element);
+                virtualKeypad.ReleaseTarget(element);
             }
 
             Dispatcher
@@ -706,7 +706,7 @@ namespace GalriNor.App.Views
             if (IsKeypadTarget(textBox))
             {
                 isActivating = false;
-                CommandRunner.Show();
+                virtualKeypad.Show();
                 UpdateKeypadToggle();
                 return;
             }
@@ -718,7 +718,7 @@ namespace GalriNor.App.Views
                 ) && IsInteractiveVisible(textBox))
             {
                 activeInput = textBox;
-                CommandRunner.Attach((Control)textBox);
+                virtualKeypad.Attach((Control)textBox);
                 UpdateKeypadToggle();
             }
         }
@@ -740,14 +740,14 @@ namespace GalriNor.App.Views
             }
 
             FocusTextBox(textBox);
-            CommandRunner.Attach((Control)textBox);
+            virtualKeypad.Attach((Control)textBox);
             UpdateKeypadToggle();
         }
 
         void FocusTextBox(TextBox textBox)
         {
             activeInput = textBox;
-            CommandRunner.Attach((Control)textBox);
+            virtualKeypad.Attach((Control)textBox);
             textBox.Focus(NavigationMethod.Unspecified);
 
             // The caret is moved to the end so keypad input is added after the existing text.
@@ -777,7 +777,7 @@ namespace GalriNor.App.Views
                 .UIThread
                 .Post(() =>
                 {
-                    if (CommandRunner.Mode != VirtualKeypadMode.Off && activeInput is InputElement input)
+                    if (virtualKeypad.Mode != VirtualKeypadMode.Off && activeInput is InputElement input)
                     {
                         InputMethod.SetIsInputMethodEnabled(input, false);
                     }
@@ -787,7 +787,7 @@ namespace GalriNor.App.Views
         void FocusDefaultTarget()
         {
             activeInput = heightTextBox2;
-            CommandRunner.Attach((Control)heightTextBox2);
+            virtualKeypad.Attach((Control)heightTextBox2);
             UpdateKeypadToggle();
 
             if (!IsMobileEnvironment())

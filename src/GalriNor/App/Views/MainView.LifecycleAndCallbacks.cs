@@ -381,11 +381,11 @@ public partial class MainView : UserControl
         // running; otherwise the whole command is cancelled.
         if (IsAwaitingRawInput())
         {
-            CommandRunner.Show();
+            virtualKeypad.Show();
         }
         else
         {
-            CommandRunner.Hide();
+            virtualKeypad.Hide();
         }
 
         UpdateKeypadToggle();

@@ -55,7 +55,7 @@ public partial class MainView : UserControl
         if (IsAwaitingRawInput())
         {
             isActivating = false;
-            CommandRunner.Show();
+            virtualKeypad.Show();
             UpdateKeypadToggle();
         }
     }

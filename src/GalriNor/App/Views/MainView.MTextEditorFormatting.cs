@@ -62,7 +62,7 @@ public partial class MainView : UserControl
         // Keep keyboard focus in the command input after prompt updates.
         target.Focus(NavigationMethod.Unspecified);
         target.CaretIndex = target.Text?.Length ?? 0;
-        CommandRunner.Show();
+        virtualKeypad.Show();
         UpdateKeypadToggle();
     }
 

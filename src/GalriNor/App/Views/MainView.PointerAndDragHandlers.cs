@@ -303,7 +303,7 @@ public partial class MainView : UserControl
             MainWindowViewModel? vm = ViewModel;
             if (vm != null)
             {
-                CommandRunner.Mode = vm.VirtualKeypadMode;
+                virtualKeypad.Mode = vm.VirtualKeypadMode;
                 UpdateKeypadToggle();
             }
         }
@@ -550,11 +550,11 @@ public partial class MainView : UserControl
         if (IsEventFromControl(e, cadCanvas))
         {
             activeInput = null;
-            CommandRunner.ReleaseTarget(null);
+            virtualKeypad.ReleaseTarget(null);
             if (IsAwaitingRawInput())
-                CommandRunner.Show();
+                virtualKeypad.Show();
             else
-                CommandRunner.Hide();
+                virtualKeypad.Hide();
             UpdateKeypadToggle();
         }
 

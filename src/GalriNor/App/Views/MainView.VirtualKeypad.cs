@@ -34,7 +34,7 @@ namespace GalriNor.App.Views
             ScheduleRefresh();
             // After a command runs the keypad is hidden, and the toggle is refreshed so its
             // highlight, tooltip and panel visibility match the new state.
-            CommandRunner.Hide();
+            virtualKeypad.Hide();
             UpdateKeypadToggle();
             ScheduleLayoutUpdate();
         }
@@ -43,19 +43,19 @@ namespace GalriNor.App.Views
         {
             // Cycles the keypad mode Auto -> Pinned -> Off -> Auto; any value other than Auto or
             // Pinned advances to Auto.
-            SetKeypadMode(NextKeypadMode(CommandRunner.Mode));
+            SetKeypadMode(NextKeypadMode(virtualKeypad.Mode));
         }
 
         private void OnPinToggleClick(object sender, RoutedEventArgs ba)
         {
             // A pinned keypad is switched off entirely, which also updates the toggle and the view
             // model; an unpinned one is only hidden, so its mode is left unchanged.
-            if (CommandRunner.IsPinned)
+            if (virtualKeypad.IsPinned)
             {
                 SetKeypadMode(VirtualKeypadMode.Off);
                 return;
             }
-            CommandRunner.Hide();
+            virtualKeypad.Hide();
             UpdateKeypadToggle();
         }
 
@@ -112,20 +112,20 @@ namespace GalriNor.App.Views
 
         private void SetKeypadMode(VirtualKeypadMode ba)
         {
-            CommandRunner.Mode = ba;
+            virtualKeypad.Mode = ba;
             UpdateKeypadToggle();
             ViewModel?.SetVirtualKeypadMode(ba);
         }
 
         /// <summary>
         /// Keeps the toggle button, its tooltip, the overlay panel and the hosted content in step
-        /// with CommandRunner. The default layer is applied only when the runner becomes visible
+        /// with virtualKeypad. The default layer is applied only when the runner becomes visible
         /// while the overlay is still hidden, so an open keypad keeps its current page.
         /// </summary>
         private void UpdateKeypadToggle()
         {
             bool ba;
-            VirtualKeypadMode bb = CommandRunner.Mode;
+            VirtualKeypadMode bb = virtualKeypad.Mode;
             bool bc;
             if (bb == VirtualKeypadMode.Auto || bb == VirtualKeypadMode.Pinned)
             {
@@ -138,15 +138,15 @@ namespace GalriNor.App.Views
             ba = bc;
             RetryButton.Classes.Set(StringTable.aRJ(), ba);
             Button be = RetryButton;
-            ToolTip.SetTip(be, $"{StringTable.aRj()}{CommandRunner.Mode}");
-            if (CommandRunner.IsVisible && !OverlayBorder.IsVisible)
+            ToolTip.SetTip(be, $"{StringTable.aRj()}{virtualKeypad.Mode}");
+            if (virtualKeypad.IsVisible && !OverlayBorder.IsVisible)
             {
                 ApplyDefaultKeypadState();
             }
             // Layout is not scheduled here; the callers of UpdateKeypadToggle schedule it when
             // they need it.
-            SetKeypadShown(CommandRunner.IsVisible, false);
-            SetContentActive(CommandRunner.IsVisible);
+            SetKeypadShown(virtualKeypad.IsVisible, false);
+            SetContentActive(virtualKeypad.IsVisible);
         }
 
         private void SetContentActive(bool ba)
@@ -483,7 +483,7 @@ namespace GalriNor.App.Views
                 else if (activeInput == heightTextBox2)
                 {
                     activeInput = null;
-                    CommandRunner.ReleaseTarget(heightTextBox2);
+                    virtualKeypad.ReleaseTarget(heightTextBox2);
                 }
                 if (ba == StringTable.aRO() || ba == StringTable.aRo())
                 {
@@ -495,7 +495,7 @@ namespace GalriNor.App.Views
                 }
                 if (bc)
                 {
-                    CommandRunner.Hide();
+                    virtualKeypad.Hide();
                     UpdateKeypadToggle();
                 }
                 return true;
@@ -516,7 +516,7 @@ namespace GalriNor.App.Views
             }
             if (bc)
             {
-                CommandRunner.Hide();
+                virtualKeypad.Hide();
                 UpdateKeypadToggle();
             }
             return true;
@@ -574,7 +574,7 @@ namespace GalriNor.App.Views
             {
                 return activeInput;
             }
-            TextBox? bb = CommandRunner.ActiveInputTarget as TextBox;
+            TextBox? bb = virtualKeypad.ActiveInputTarget as TextBox;
             if (bb != null && TextBoxHelper.IsEditableExcept(bb, new TextBox[]
             {
                 DockedCommandBox,

@@ -27,7 +27,7 @@ public partial class MainView : UserControl
 	private MainWindowViewModel? mainViewModel;
 
 	// On-screen keypad state: the box it types into, its repeat keys and its layers.
-	private readonly VirtualKeypadController CommandRunner = new();
+	private readonly VirtualKeypadController virtualKeypad = new();
 	private readonly DispatcherTimer repeatTimer = new();
 	private TextBox? activeInput;
 	private Button? repeatingButton;
@@ -412,7 +412,7 @@ public partial class MainView : UserControl
 		{
 			viewModel.ExecuteCommandLine.Execute(null);
 			ScheduleRefresh();
-			CommandRunner.Hide();
+			virtualKeypad.Hide();
 			UpdateKeypadToggle();
 			ScheduleLayoutUpdate();
 		}

@@ -396,9 +396,9 @@ namespace GalriNor.App.Views
             // Keypad state is read from the new view model so the on-screen keypad matches it
             // right away instead of waiting for a property change.
             ApplyKeypadVisibilityState(mainViewModel.TabletKeypadAlphaUppercase, false, false);
-            // CommandRunner.Mode is set from the view model here, before the toggle is refreshed,
+            // virtualKeypad.Mode is set from the view model here, before the toggle is refreshed,
             // so UpdateKeypadToggle sees the new mode.
-            CommandRunner.Mode = mainViewModel.VirtualKeypadMode;
+            virtualKeypad.Mode = mainViewModel.VirtualKeypadMode;
             UpdateKeypadToggle();
             // The tray is attached only after the view model is fully wired, mirroring teardown
             // where it is detached after the hooks are removed.
