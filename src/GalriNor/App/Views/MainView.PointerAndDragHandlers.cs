@@ -34,10 +34,10 @@ public partial class MainView : UserControl
             new PolylineSelectionTrayViewModel(c);
         c.ActiveChanged += OnTrayActiveChanged;
         c.StateChanged += OnTrayStateChanged;
-        stylusToolbarState = c;
+        trayCoordinator = c;
         vm.CommandManager
             .PolylineDisambiguationRequested += OnPolylineDisambiguationRequested;
-        stylusScrollRegion = vm.CommandManager;
+        cadInputController = vm.CommandManager;
     }
 
     /// <summary>
@@ -47,21 +47,21 @@ public partial class MainView : UserControl
     /// </summary>
     private void DetachTrayCoordinator()
     {
-        if (stylusToolbarState != null)
+        if (trayCoordinator != null)
         {
-            stylusToolbarState.ActiveChanged -=
+            trayCoordinator.ActiveChanged -=
                 OnTrayActiveChanged;
-            stylusToolbarState.StateChanged -=
+            trayCoordinator.StateChanged -=
                 OnTrayStateChanged;
-            stylusToolbarState = null;
+            trayCoordinator = null;
         }
 
-        if (stylusScrollRegion != null)
+        if (cadInputController != null)
         {
-            stylusScrollRegion
+            cadInputController
                 .PolylineDisambiguationRequested -=
                 OnPolylineDisambiguationRequested;
-            stylusScrollRegion = null;
+            cadInputController = null;
         }
 
         HideCandidatePopup();
@@ -127,7 +127,7 @@ public partial class MainView : UserControl
         // earlier request never remain and the new position takes effect when it reopens.
         Popup popup = EnsureCandidatePopup();
         popup.IsOpen = false;
-        stylusPanel.Children.Clear();
+        candidatePanel.Children.Clear();
 
         foreach (ScPolyline pl in e.Candidates)
         {
@@ -151,7 +151,7 @@ public partial class MainView : UserControl
                     HideCandidatePopup();
                 }
             };
-            stylusPanel.Children.Add(btn);
+            candidatePanel.Children.Add(btn);
         }
 
         PositionPopup(popup, e.WorldPoint);
@@ -183,11 +183,11 @@ public partial class MainView : UserControl
             screen.X + 6f,
             screen.Y + 6f);
         Avalonia.Size overlaySize = cadCanvas.Bounds.Size;
-        Point clampedTopLeft = stylusTracker.ClampToBounds(
+        Point clampedTopLeft = candidatePopupLayout.ClampToBounds(
             desiredTopLeft,
             overlaySize,
             desired,
-            stylusPadding);
+            candidatePopupMargin);
 
         // With a TopLeft anchor, BottomRight gravity and the canvas as target, the offsets act as
         // canvas-relative coordinates of the popup's top-left corner.
@@ -200,15 +200,15 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// Builds the candidate popup on first use and reuses it afterwards; stylusPanel is assigned
+    /// Builds the candidate popup on first use and reuses it afterwards; candidatePanel is assigned
     /// here and nowhere else in this file, so it is only valid once this has run.
     /// </summary>
     private Popup EnsureCandidatePopup()
     {
-        if (stylusPopup != null)
-            return stylusPopup;
+        if (candidatePopup != null)
+            return candidatePopup;
 
-        stylusPanel = new StackPanel
+        candidatePanel = new StackPanel
         {
             Spacing = 2,
         };
@@ -217,7 +217,7 @@ public partial class MainView : UserControl
             Padding = new Thickness(6),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(4),
-            Child = stylusPanel,
+            Child = candidatePanel,
         };
         // The background and border come from dynamic resources so the frame follows theme changes
         // while the popup exists.
@@ -226,7 +226,7 @@ public partial class MainView : UserControl
         frame[!Border.BorderBrushProperty] =
             new DynamicResourceExtension(StringTable.PanelBorderResourceKey());
 
-        stylusPopup = new Popup
+        candidatePopup = new Popup
         {
             Child = frame,
             Placement = PlacementMode.AnchorAndGravity,
@@ -235,14 +235,14 @@ public partial class MainView : UserControl
         };
         // Adding the popup to RootGrid gives it a place in the logical tree, which the dynamic
         // resource lookups above depend on.
-        RootGrid.Children.Add(stylusPopup);
-        return stylusPopup;
+        RootGrid.Children.Add(candidatePopup);
+        return candidatePopup;
     }
 
     private void HideCandidatePopup()
     {
-        if (stylusPopup?.IsOpen == true)
-            stylusPopup.IsOpen = false;
+        if (candidatePopup?.IsOpen == true)
+            candidatePopup.IsOpen = false;
     }
 
     /// <summary>

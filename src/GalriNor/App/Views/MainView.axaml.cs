@@ -119,12 +119,12 @@ public partial class MainView : UserControl
 	private Point stylusLastPosition;
 
 	// Selection tray and its candidate popup.
-	private PolylineSelectionTrayCoordinator? stylusToolbarState;
-	private CadInputController? stylusScrollRegion;
-	private Popup? stylusPopup;
-	private StackPanel? stylusPanel;
-	private readonly AnchorLayoutEngine stylusTracker = new();
-	private Thickness stylusPadding;
+	private PolylineSelectionTrayCoordinator? trayCoordinator;
+	private CadInputController? cadInputController;
+	private Popup? candidatePopup;
+	private StackPanel? candidatePanel;
+	private readonly AnchorLayoutEngine candidatePopupLayout = new();
+	private Thickness candidatePopupMargin;
 
 	// Toolbar tooltip popup.
 	private Popup? toolbarTooltipPopup;
