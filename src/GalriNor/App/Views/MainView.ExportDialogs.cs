@@ -33,7 +33,7 @@ public partial class MainView : UserControl
 
     /// <summary>
     /// Mobile handles the request directly through HandleCommandAsync, with no dialog owner;
-    /// desktop hands it to selectionState with DialogOwner.
+    /// desktop hands it to exportCompletionDialogs with DialogOwner.
     /// </summary>
     private async Task RunCommandDialogAsync(ExportCompletionOptions request)
     {
@@ -42,7 +42,7 @@ public partial class MainView : UserControl
             await HandleCommandAsync(request);
             return;
         }
-        await selectionState.ShowCompletionDialogAsync(DialogOwner, request);
+        await exportCompletionDialogs.ShowCompletionDialogAsync(DialogOwner, request);
     }
 
     /// <summary>

@@ -138,7 +138,7 @@ public partial class MainView : UserControl
 	private TrackElevationDialog? trackElevationDialog;
 	private TrackElevationDialogViewModel? trackElevationViewModel;
 	private string? _lastImportStakePointsPath;
-	private readonly ExportCompletionDialogs selectionState = new();
+	private readonly ExportCompletionDialogs exportCompletionDialogs = new();
 	private readonly LayoutCalculator layoutCalculator = new();
 
 	// Startup runs once, after the view is loaded and has its view model.
