@@ -126,7 +126,7 @@ private async Task RunGuardedAsync(Func<Task> operation)
 		double contentOpacity = OverlayGrid.Opacity;
 		bool inputHitTest = cadCanvas.IsHitTestVisible;
 		isToolbarVisible = true;
-		isKeypadVisible = false;
+		isOverlayDragging = false;
 		ViewportBorder.IsVisible = false;
 		ViewportBorder.IsHitTestVisible = false;
 		activeInput = null;
@@ -148,7 +148,7 @@ private async Task RunGuardedAsync(Func<Task> operation)
 		finally
 		{
 			isToolbarVisible = false;
-			isKeypadVisible = false;
+			isOverlayDragging = false;
 			SetOverlayDimmed(true);
 			OverlayGrid.Opacity = contentOpacity;
 			OverlayGrid.IsHitTestVisible = contentHitTest;

@@ -807,9 +807,9 @@ namespace GalriNor.App.Views
                 return;
             }
 
-            // Despite its name, isKeypadVisible here marks a drag in progress; the move and
+            // isOverlayDragging marks a drag in progress; the move and
             // release handlers ignore events unless it is set.
-            isKeypadVisible = true;
+            isOverlayDragging = true;
             dragAnchor = e.GetPosition(this);
             dragOffsetX = Canvas.GetLeft(minimapBorder);
             dragOffsetY = Canvas.GetTop(minimapBorder);
@@ -821,7 +821,7 @@ namespace GalriNor.App.Views
 
         void OnCanvasPointerMoved2(object? sender, PointerEventArgs e)
         {
-            if (!isKeypadVisible)
+            if (!isOverlayDragging)
             {
                 return;
             }
@@ -839,12 +839,12 @@ namespace GalriNor.App.Views
 
         void OnCanvasPointerReleased2(object? sender, PointerReleasedEventArgs e)
         {
-            if (!isKeypadVisible)
+            if (!isOverlayDragging)
             {
                 return;
             }
 
-            isKeypadVisible = false;
+            isOverlayDragging = false;
 
             RepositionOverlay();
             e.Pointer.Capture(null);

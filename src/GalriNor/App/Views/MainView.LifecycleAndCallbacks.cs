@@ -409,7 +409,7 @@ public partial class MainView : UserControl
     private void ShowPanel()
     {
         isToolbarVisible = false;
-        isKeypadVisible = false;
+        isOverlayDragging = false;
         SetOverlayDimmed(true);
         SuspendCanvasHitTest();
         ViewportBorder.IsVisible = true;

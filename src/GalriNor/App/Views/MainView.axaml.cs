@@ -32,7 +32,7 @@ public partial class MainView : UserControl
 	private TextBox? activeInput;
 	private Button? repeatingButton;
 	private bool isRepeating;
-	private bool isKeypadVisible;
+	private bool isOverlayDragging;
 	private bool isToolbarVisible;
 	private bool isActivating;
 	private bool isAutoSnapEnabled;
