@@ -130,7 +130,7 @@ public partial class MainView : UserControl
             }
             if (activeText != null)
             {
-                activeText.SetHeight(baseRotation);
+                activeText.SetHeight(originalTextHeight);
                 activeText.IsRenderSuppressed = false;
                 activeText = null;
                 activeMText = null;
@@ -159,10 +159,10 @@ public partial class MainView : UserControl
             if (activeText != null)
             {
                 // On commit the height set during editing is left in place. Only a cancel reverts
-                // it to baseRotation.
+                // it to originalTextHeight.
                 if (text == null)
                 {
-                    activeText.SetHeight(baseRotation);
+                    activeText.SetHeight(originalTextHeight);
                 }
                 activeText.IsRenderSuppressed = false;
             }
@@ -618,8 +618,8 @@ public partial class MainView : UserControl
         // The overlay is repositioned because its on-screen size depends on the new height.
         PositionTextEditOverlay(
             insertionPoint,
-            insertionAngle,
-            insertionScale,
+            editorWorldWidth,
+            editorWorldHeight,
             true,
             activeText,
             height);

@@ -281,13 +281,13 @@ public partial class MainView : UserControl
             activeText = editedText;
             activeMText = editedText as ScMText;
             insertionPoint = worldBounds;
-            insertionAngle = worldWidth;
-            insertionScale = worldHeight;
+            editorWorldWidth = worldWidth;
+            editorWorldHeight = worldHeight;
             // An existing text keeps its own height. Otherwise the fallback height is used, or 12
             // when none is given, floored at 0.001 so it is never zero or negative.
-            baseRotation = editedText?.Height
+            originalTextHeight = editedText?.Height
                 ?? MathF.Max(fallbackHeight ?? 12f, 0.001f);
-            baseTextHeight = baseRotation;
+            baseTextHeight = originalTextHeight;
             if (activeText is not null)
             {
                 // The entity is hidden on the canvas while it is being edited, so only the overlay

@@ -55,9 +55,9 @@ public partial class MainView : UserControl
 	private ScText? activeText;
 	private ScMText? activeMText;
 	private ScPoint insertionPoint;
-	private float insertionAngle;
-	private float insertionScale;
-	private float baseRotation;
+	private float editorWorldWidth;
+	private float editorWorldHeight;
+	private float originalTextHeight;
 	private float baseTextHeight;
 	private bool isEditorOpen;
 	private bool isClosing;
