@@ -361,12 +361,12 @@ public partial class MainView : UserControl
         if (vm == null)
             return;
 
-        isLongPressActive = true;
-        longPressOrigin = e.GetPosition(cadCanvas);
-        gripStartX = vm.SketchFloatBarLeft;
-        gripStartY = vm.SketchFloatBarTop;
-        gripOffsetX = toolbarBorder.Bounds.Width;
-        gripOffsetY = toolbarBorder.Bounds.Height;
+        isFloatBarDragging = true;
+        floatBarPressPosition = e.GetPosition(cadCanvas);
+        floatBarStartX = vm.SketchFloatBarLeft;
+        floatBarStartY = vm.SketchFloatBarTop;
+        floatBarWidth = toolbarBorder.Bounds.Width;
+        floatBarHeight = toolbarBorder.Bounds.Height;
         // The pointer is captured so moves and the release still arrive when the pointer leaves
         // the handle. deferredAction holds the matching release, so whichever release path ends
         // the drag frees the capture.
@@ -392,16 +392,16 @@ public partial class MainView : UserControl
     /// </summary>
     private void MoveFloatBar(PointerEventArgs e)
     {
-        if (!isLongPressActive)
+        if (!isFloatBarDragging)
             return;
 
-        Vector delta = e.GetPosition(cadCanvas) - longPressOrigin;
+        Vector delta = e.GetPosition(cadCanvas) - floatBarPressPosition;
         MainWindowViewModel? vm = ViewModel;
         vm?.PlaceSketchFloatBar(
-            gripStartX + delta.X,
-            gripStartY + delta.Y,
-            gripOffsetX,
-            gripOffsetY);
+            floatBarStartX + delta.X,
+            floatBarStartY + delta.Y,
+            floatBarWidth,
+            floatBarHeight);
         e.Handled = true;
     }
 
@@ -411,10 +411,10 @@ public partial class MainView : UserControl
     /// </summary>
     private void ReleaseFloatBar(PointerReleasedEventArgs e)
     {
-        if (!isLongPressActive)
+        if (!isFloatBarDragging)
             return;
 
-        isLongPressActive = false;
+        isFloatBarDragging = false;
         deferredAction?.Invoke();
         deferredAction = null;
         MainWindowViewModel? vm = ViewModel;
@@ -494,7 +494,7 @@ public partial class MainView : UserControl
             return;
         }
 
-        if (isLongPressActive)
+        if (isFloatBarDragging)
         {
             MoveFloatBar(e);
             return;
@@ -591,7 +591,7 @@ public partial class MainView : UserControl
             return;
         }
 
-        if (isLongPressActive)
+        if (isFloatBarDragging)
         {
             ReleaseFloatBar(e);
             return;

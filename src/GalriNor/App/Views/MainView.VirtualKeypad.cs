@@ -678,9 +678,9 @@ namespace GalriNor.App.Views
                 ViewModel?.SaveLocationPanelPosition();
                 return true;
             }
-            if (isLongPressActive)
+            if (isFloatBarDragging)
             {
-                isLongPressActive = false;
+                isFloatBarDragging = false;
                 deferredAction?.Invoke();
                 deferredAction = null;
                 ViewModel?.NotifyStateChanged();

@@ -91,12 +91,12 @@ public partial class MainView : UserControl
 
 	// Pointer drags of the floating bar, sketchpad panel, location panel and toolbar groups.
 	private Action? deferredAction;
-	private bool isLongPressActive;
-	private Point longPressOrigin;
-	private double gripStartX;
-	private double gripStartY;
-	private double gripOffsetX;
-	private double gripOffsetY;
+	private bool isFloatBarDragging;
+	private Point floatBarPressPosition;
+	private double floatBarStartX;
+	private double floatBarStartY;
+	private double floatBarWidth;
+	private double floatBarHeight;
 	private bool hasCapturedPointer;
 	private Point pointerDownPosition;
 	private double panStartX;
