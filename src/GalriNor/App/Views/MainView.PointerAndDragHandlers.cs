@@ -444,9 +444,9 @@ public partial class MainView : UserControl
 
         hasCapturedPointer = true;
         pointerDownPosition = e.GetPosition(cadCanvas);
-        panStartX = vm.SketchpadPanelLeft;
-        panStartY = vm.SketchpadPanelTop;
-        zoomStartDistance = dialogBorder.Bounds.Width;
+        sketchpadPanelStartX = vm.SketchpadPanelLeft;
+        sketchpadPanelStartY = vm.SketchpadPanelTop;
+        _sketchpadPanelDragWidth = dialogBorder.Bounds.Width;
         _sketchpadPanelDragHeight = dialogBorder.Bounds.Height;
         e.Pointer.Capture(handle);
         deferredAction = () => e.Pointer.Capture(null);
@@ -622,9 +622,9 @@ public partial class MainView : UserControl
         Vector delta = e.GetPosition(cadCanvas) - pointerDownPosition;
         MainWindowViewModel? vm = ViewModel;
         vm?.PlaceSketchpadPanel(
-            panStartX + delta.X,
-            panStartY + delta.Y,
-            zoomStartDistance,
+            sketchpadPanelStartX + delta.X,
+            sketchpadPanelStartY + delta.Y,
+            _sketchpadPanelDragWidth,
             _sketchpadPanelDragHeight);
         e.Handled = true;
     }

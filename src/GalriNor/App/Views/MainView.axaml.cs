@@ -99,9 +99,9 @@ public partial class MainView : UserControl
 	private double floatBarHeight;
 	private bool hasCapturedPointer;
 	private Point pointerDownPosition;
-	private double panStartX;
-	private double panStartY;
-	private double zoomStartDistance;
+	private double sketchpadPanelStartX;
+	private double sketchpadPanelStartY;
+	private double _sketchpadPanelDragWidth;
 	private double _sketchpadPanelDragHeight;
 	private bool isZoomGesture;
 	private Point lastPointerPosition;
