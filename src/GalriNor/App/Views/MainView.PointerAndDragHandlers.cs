@@ -488,7 +488,7 @@ public partial class MainView : UserControl
             return;
         }
 
-        if (isZoomGesture)
+        if (isLocationPanelDragging)
         {
             MoveLocationPanel(e);
             return;
@@ -585,7 +585,7 @@ public partial class MainView : UserControl
             return;
         }
 
-        if (isZoomGesture)
+        if (isLocationPanelDragging)
         {
             ReleaseLocationPanel(e);
             return;
@@ -643,8 +643,8 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// Dragging the location panel reuses the isZoomGesture flag and the pointerDelta and
-    /// accumulated fields to store the press position, start position and panel size.
+    /// Dragging the location panel uses the isLocationPanelDragging flag, lastPointerPosition and
+    /// the locationPanel fields to store the press position, start position and panel size.
     /// </summary>
     private void OnLocationPanelPointerPressed(
         object? sender,
@@ -662,12 +662,12 @@ public partial class MainView : UserControl
         if (vm == null)
             return;
 
-        isZoomGesture = true;
+        isLocationPanelDragging = true;
         lastPointerPosition = e.GetPosition(cadCanvas);
-        pointerDeltaX = vm.LocationPanelLeft;
-        pointerDeltaY = vm.LocationPanelTop;
-        accumulatedX = gripBorder.Bounds.Width;
-        accumulatedY = gripBorder.Bounds.Height;
+        locationPanelStartX = vm.LocationPanelLeft;
+        locationPanelStartY = vm.LocationPanelTop;
+        locationPanelWidth = gripBorder.Bounds.Width;
+        locationPanelHeight = gripBorder.Bounds.Height;
         e.Pointer.Capture(handle);
         deferredAction = () => e.Pointer.Capture(null);
         e.Handled = true;
@@ -689,25 +689,25 @@ public partial class MainView : UserControl
 
     private void MoveLocationPanel(PointerEventArgs e)
     {
-        if (!isZoomGesture)
+        if (!isLocationPanelDragging)
             return;
 
         Vector delta = e.GetPosition(cadCanvas) - lastPointerPosition;
         MainWindowViewModel? vm = ViewModel;
         vm?.PlaceLocationPanel(
-            pointerDeltaX + delta.X,
-            pointerDeltaY + delta.Y,
-            accumulatedX,
-            accumulatedY);
+            locationPanelStartX + delta.X,
+            locationPanelStartY + delta.Y,
+            locationPanelWidth,
+            locationPanelHeight);
         e.Handled = true;
     }
 
     private void ReleaseLocationPanel(PointerReleasedEventArgs e)
     {
-        if (!isZoomGesture)
+        if (!isLocationPanelDragging)
             return;
 
-        isZoomGesture = false;
+        isLocationPanelDragging = false;
         deferredAction?.Invoke();
         deferredAction = null;
         MainWindowViewModel? vm = ViewModel;

@@ -670,9 +670,9 @@ namespace GalriNor.App.Views
                 ViewModel?.SaveSketchpadPanelPosition();
                 return true;
             }
-            if (isZoomGesture)
+            if (isLocationPanelDragging)
             {
-                isZoomGesture = false;
+                isLocationPanelDragging = false;
                 deferredAction?.Invoke();
                 deferredAction = null;
                 ViewModel?.SaveLocationPanelPosition();

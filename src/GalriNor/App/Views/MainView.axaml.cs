@@ -103,12 +103,12 @@ public partial class MainView : UserControl
 	private double sketchpadPanelStartY;
 	private double _sketchpadPanelDragWidth;
 	private double _sketchpadPanelDragHeight;
-	private bool isZoomGesture;
+	private bool isLocationPanelDragging;
 	private Point lastPointerPosition;
-	private double pointerDeltaX;
-	private double pointerDeltaY;
-	private double accumulatedX;
-	private double accumulatedY;
+	private double locationPanelStartX;
+	private double locationPanelStartY;
+	private double locationPanelWidth;
+	private double locationPanelHeight;
 	private CancellationTokenSource? longPressCancellation;
 	private bool isHoverActive;
 	private Point hoverPosition;
