@@ -79,7 +79,7 @@ namespace GalriNor.App.Views
         {
             // Flips the letter case, persists it to the view model, and schedules a layout pass
             // only when no text box is active.
-            ApplyKeypadVisibilityState(!isAutoSnapEnabled, true, GetActiveInputBox() == null);
+            ApplyKeypadVisibilityState(!isKeypadUpperCase, true, GetActiveInputBox() == null);
         }
 
         /// <summary>
@@ -164,7 +164,7 @@ namespace GalriNor.App.Views
 
         /// <summary>
         /// Exactly one of the three layers ends up visible. A name that matches none of the three,
-        /// compared case-insensitively, falls back to the aQS layer, so lastUsedFolder always holds
+        /// compared case-insensitively, falls back to the aQS layer, so activeKeypadLayer always holds
         /// one of the three known names.
         /// </summary>
         private void SetActiveLayer(string ba, bool bb = true)
@@ -176,7 +176,7 @@ namespace GalriNor.App.Views
             {
                 bd = true;
             }
-            lastUsedFolder = (bd ? StringTable.aQS() : (be ? StringTable.aRk() : StringTable.aRK()));
+            activeKeypadLayer = (bd ? StringTable.aQS() : (be ? StringTable.aRk() : StringTable.aRK()));
             headerGrid.IsVisible = bc;
             footerGrid.IsVisible = bd;
             commandGrid.IsVisible = be;
@@ -202,7 +202,7 @@ namespace GalriNor.App.Views
         /// </summary>
         private void ApplyKeypadVisibilityState(bool ba, bool bb = true, bool bc = true)
         {
-            isAutoSnapEnabled = ba;
+            isKeypadUpperCase = ba;
             ApplyCaseToTree(footerGrid, ba);
             ApplyCaseToTree(secondaryUniformGrid, ba);
             zoomInButton.Classes.Set(StringTable.aRJ(), !ba);

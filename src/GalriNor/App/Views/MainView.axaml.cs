@@ -35,8 +35,8 @@ public partial class MainView : UserControl
 	private bool isOverlayDragging;
 	private bool isToolbarVisible;
 	private bool isActivating;
-	private bool isAutoSnapEnabled;
-	private string lastUsedFolder = string.Empty;
+	private bool isKeypadUpperCase;
+	private string activeKeypadLayer = string.Empty;
 	private Button? toolbarToggleButton;
 	private CancellationTokenSource? hoverCancellation;
 	private Point hoverAnchor;
