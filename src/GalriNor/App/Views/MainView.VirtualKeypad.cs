@@ -423,33 +423,33 @@ namespace GalriNor.App.Views
             {
                 return;
             }
-            isRefreshing = true;
+            isEditorPanelDragging = true;
             touchAnchor = ba.GetPosition(this);
-            scrollOffsetX = originTransform.X;
-            scrollOffsetY = originTransform.Y;
+            editorPanelStartX = originTransform.X;
+            editorPanelStartY = originTransform.Y;
             ba.Pointer.Capture(sidebarGrid);
             ba.Handled = true;
         }
 
         private void OnDragMoved(object sender, PointerEventArgs ba)
         {
-            if (!isRefreshing)
+            if (!isEditorPanelDragging)
             {
                 return;
             }
             Vector bb = ba.GetPosition(this) - touchAnchor;
-            originTransform.X = scrollOffsetX + bb.X;
-            originTransform.Y = scrollOffsetY + bb.Y;
+            originTransform.X = editorPanelStartX + bb.X;
+            originTransform.Y = editorPanelStartY + bb.Y;
             ba.Handled = true;
         }
 
         private void OnDragEnded(object sender, PointerReleasedEventArgs ba)
         {
-            if (!isRefreshing)
+            if (!isEditorPanelDragging)
             {
                 return;
             }
-            isRefreshing = false;
+            isEditorPanelDragging = false;
             ba.Pointer.Capture(null);
             ba.Handled = true;
         }
@@ -640,9 +640,9 @@ namespace GalriNor.App.Views
         /// </summary>
         private bool TryDismissOverlay()
         {
-            if (isRefreshing)
+            if (isEditorPanelDragging)
             {
-                isRefreshing = false;
+                isEditorPanelDragging = false;
                 return true;
             }
             if (isCursorCaptured)

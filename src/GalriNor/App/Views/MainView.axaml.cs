@@ -68,10 +68,10 @@ public partial class MainView : UserControl
 	private bool isTextSelecting;
 	private bool isMTextDirty;
 	private readonly TranslateTransform originTransform = new();
-	private bool isRefreshing;
+	private bool isEditorPanelDragging;
 	private Point touchAnchor;
-	private double scrollOffsetX;
-	private double scrollOffsetY;
+	private double editorPanelStartX;
+	private double editorPanelStartY;
 
 	// Embedded dialog panel over the canvas.
 	private readonly AnchorLayoutEngine anchorLayout = new();
