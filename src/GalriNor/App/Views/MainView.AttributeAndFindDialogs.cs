@@ -47,14 +47,14 @@ public partial class MainView : UserControl
     
     private Task MigratePublicSupportFiles()
     {
-        // isTextSelecting also acts as a run-once guard here. After the first call on a mobile
+        // hasMigratedSupportFiles acts as a run-once guard here. After the first call on a mobile
         // environment, later calls return at once.
-        if (!IsMobileEnvironment() || isTextSelecting)
+        if (!IsMobileEnvironment() || hasMigratedSupportFiles)
         {
             return Task.CompletedTask;
         }
 
-        isTextSelecting = true;
+        hasMigratedSupportFiles = true;
 
         // This only logs when the old root exists; no files are moved here.
         TryLegacyMove();

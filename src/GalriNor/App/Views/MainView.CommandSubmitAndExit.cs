@@ -275,7 +275,7 @@ public partial class MainView : UserControl
     /// </summary>
     private async Task RequestAndroidPermissionsAsync()
     {
-        if (!IsMobileEnvironment() || isStylusHoverEnabled)
+        if (!IsMobileEnvironment() || hasRequestedPermissions)
         {
             return;
         }
@@ -290,7 +290,7 @@ public partial class MainView : UserControl
         // grant found without the saved flag is persisted so later starts skip the check.
         if (appSettings.AndroidPermissionsPromptCompleted || permissions.RequiredPermissionsGranted)
         {
-            isStylusHoverEnabled = true;
+            hasRequestedPermissions = true;
             if (!appSettings.AndroidPermissionsPromptCompleted && permissions.RequiredPermissionsGranted)
             {
                 appSettings.AndroidPermissionsPromptCompleted = true;
@@ -298,7 +298,7 @@ public partial class MainView : UserControl
             }
             return;
         }
-        isStylusHoverEnabled = true;
+        hasRequestedPermissions = true;
         await ShowPermissionsDialogAsync();
         if (permissions.RequiredPermissionsGranted)
         {

@@ -105,21 +105,21 @@ public partial class MainView : UserControl
             return;
         }
 
-        // isMTextDirty acts as a re-entry guard here, so repeated close requests while a close is
+        // isConfirmingExit acts as a re-entry guard here, so repeated close requests while a close is
         // in progress are ignored.
-        if (isMTextDirty)
+        if (isConfirmingExit)
         {
             return;
         }
 
-        isMTextDirty = true;
+        isConfirmingExit = true;
         try
         {
             await ViewModel.ConfirmExitAndCloseAsync();
         }
         finally
         {
-            isMTextDirty = false;
+            isConfirmingExit = false;
         }
     }
 

@@ -41,7 +41,7 @@ public partial class MainView : UserControl
 	private CancellationTokenSource? hoverCancellation;
 	private Point hoverAnchor;
 	private bool isStylusHovering;
-	private bool isStylusHoverEnabled;
+	private bool hasRequestedPermissions;
 	private bool isStylusPending;
 	private double stylusWorldX;
 	private double stylusWorldY;
@@ -65,8 +65,8 @@ public partial class MainView : UserControl
 	private bool isTextUndoPending;
 	private bool isSyncingUi;
 	private bool isTextEditing;
-	private bool isTextSelecting;
-	private bool isMTextDirty;
+	private bool hasMigratedSupportFiles;
+	private bool isConfirmingExit;
 	private readonly TranslateTransform originTransform = new();
 	private bool isEditorPanelDragging;
 	private Point touchAnchor;
