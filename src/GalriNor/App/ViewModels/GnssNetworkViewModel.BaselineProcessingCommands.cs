@@ -61,8 +61,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             ProcessingProgressText = StringTable.ezX();
             // Mock solving always uses index 0 here. The batch path passes the loop index.
             GnssBaselineResult result = Project.ProcessingSettings.UseDeterministicMockProcessing
-                ? diagramBuilder.ProcessBaseline(Project, fallbackSelection, 0)
-                : await occupationTracker.SolveAsync(Project, fallbackSelection, new Progress<string>(AppendLog), cancellationSource.Token);
+                ? baselineProcessor.ProcessBaseline(Project, fallbackSelection, 0)
+                : await rtklibBaselineSolver.SolveAsync(Project, fallbackSelection, new Progress<string>(AppendLog), cancellationSource.Token);
             ProcessingProgressValue = 85;
             ProcessingProgressText = result.Success ? StringTable.ezx() : StringTable.DBm();
             WriteBaselineDetails(fallbackSelection, result);
@@ -197,8 +197,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
                 try
                 {
                     result = Project.ProcessingSettings.UseDeterministicMockProcessing
-                        ? diagramBuilder.ProcessBaseline(Project, workingBaseline, index)
-                        : await occupationTracker.SolveAsync(Project, workingBaseline, progress, cancellationSource.Token);
+                        ? baselineProcessor.ProcessBaseline(Project, workingBaseline, index)
+                        : await rtklibBaselineSolver.SolveAsync(Project, workingBaseline, progress, cancellationSource.Token);
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {

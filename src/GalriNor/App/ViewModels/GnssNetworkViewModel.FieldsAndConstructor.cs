@@ -21,12 +21,12 @@ namespace GalriNor.App.ViewModels;
 /// </summary>
 public sealed partial class GnssNetworkViewModel : ViewModelBase
 {
-    private readonly RinexFileReader stationSolver = new();
-    private readonly BaselineBuilder mapSupport = new();
-    private readonly RtklibBaselineSolver occupationTracker = new();
-    private readonly BaselineProcessor diagramBuilder = new();
-    private readonly RtklibInstallChecker adjustmentRunner = new();
-    private readonly ConvbinRunner baselineProcessor = new();
+    private readonly RinexFileReader rinexFileReader = new();
+    private readonly BaselineBuilder baselineBuilder = new();
+    private readonly RtklibBaselineSolver rtklibBaselineSolver = new();
+    private readonly BaselineProcessor baselineProcessor = new();
+    private readonly RtklibInstallChecker rtklibInstallChecker = new();
+    private readonly ConvbinRunner convbinRunner = new();
     private readonly RtklibConfigBuilder rtklibConfigBuilder = new();
     private readonly GnssQcReporter exportWriter = new();
     private readonly RealtimeToolResolver readinessEvaluator = new();

@@ -256,7 +256,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// </summary>
     private async Task RunCommandAsync(string path)
     {
-        var imported = await stationSolver.ReadFileAsync(path, CancellationToken.None);
+        var imported = await rinexFileReader.ReadFileAsync(path, CancellationToken.None);
         // An existing entry for the same file is replaced rather than duplicated, so re-importing
         // a file updates it in place.
         var existingIndex = Project.RinexFiles.FindIndex(file => IsSameFile(file.FilePath, path));

@@ -217,7 +217,7 @@ namespace GalriNor.App.ViewModels
 
                     // The default token means a conversion cannot be cancelled from here; only the
                     // timeout ends it.
-                    var conversionResult = await baselineProcessor.RunAsync(
+                    var conversionResult = await convbinRunner.RunAsync(
                         request,
                         new Progress<string>(AppendLog),
                         default);

@@ -73,7 +73,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // This must run before BuildBaselines, which reads Project. Swapping the two would rebuild
         // from the state Project held before.
         PushStateToProject(true);
-        mapSupport.BuildBaselines(Project);
+        baselineBuilder.BuildBaselines(Project);
         Baselines.Clear();
         foreach (var baseline in Project.Baselines)
         {

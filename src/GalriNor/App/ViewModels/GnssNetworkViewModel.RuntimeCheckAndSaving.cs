@@ -9,7 +9,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 {
     private async Task CheckRuntimeAsync()
     {
-        RtklibInstallation installation = await adjustmentRunner.CheckAsync(Project.ProcessingSettings.RtklibDirectory);
+        RtklibInstallation installation = await rtklibInstallChecker.CheckAsync(Project.ProcessingSettings.RtklibDirectory);
         RuntimeStatusText = BuildToolReport(installation);
         // Each installation message is logged on its own line before the single pass/fail summary
         // line.
