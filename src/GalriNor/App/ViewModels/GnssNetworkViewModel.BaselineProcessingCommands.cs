@@ -31,7 +31,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return;
         }
 
-        var validation = mapPresenter.Validate(Project);
+        var validation = gnssValidator.Validate(Project);
         LogValidationResult(validation);
         if (!validation.IsValid)
         {
@@ -123,7 +123,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return;
         }
 
-        var validation = mapPresenter.Validate(Project);
+        var validation = gnssValidator.Validate(Project);
         LogValidationResult(validation);
         if (!validation.IsValid)
         {

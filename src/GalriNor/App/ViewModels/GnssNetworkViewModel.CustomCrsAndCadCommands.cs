@@ -147,7 +147,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 			}
 
 			GnssValidationResult validation;
-			validation = mapPresenter.Validate(Project);
+			validation = gnssValidator.Validate(Project);
 			LogValidationResult(validation);
 			if (!validation.IsValid)
 			{

@@ -28,7 +28,7 @@ namespace GalriNor.App.ViewModels
                 // State is pushed before validating, so the validator and exporter see the current
                 // edits and not the last saved project.
                 this.PushStateToProject(true);
-                var validationResult = this.mapPresenter.Validate(this.Project);
+                var validationResult = this.gnssValidator.Validate(this.Project);
                 this.LogValidationResult(validationResult);
 
                 // When validation fails, no control files are written and no reprocessing runs.
@@ -39,7 +39,7 @@ namespace GalriNor.App.ViewModels
                 }
 
                 // The default token means this export cannot be cancelled.
-                var exportCompletionBase = await this.authorizationService.ExportControlFilesAsync(this.Project, default(System.Threading.CancellationToken));
+                var exportCompletionBase = await this.gnssExporter.ExportControlFilesAsync(this.Project, default(System.Threading.CancellationToken));
                 this.AppendLog(StringTable.eZh() + Path.GetFileName(exportCompletionBase.CsvPath) + StringTable.iR() + Path.GetFileName(exportCompletionBase.JsonPath) + StringTable.iR() + Path.GetFileName(exportCompletionBase.DxfPath) + StringTable.iR() + Path.GetFileName(exportCompletionBase.ControlDiagramDxfPath) + StringTable.iR() + Path.GetFileName(exportCompletionBase.CoordinateTableDxfPath) + StringTable.aRH());
                 this.UpdateWorkspaceStatuses();
                 this.NotifyDownloadProperties();
@@ -76,7 +76,7 @@ namespace GalriNor.App.ViewModels
                 // The QC summary is refreshed after the push and before the report is generated.
                 this.RefreshQcSummary();
 
-                var result = await this.outputPathResolver.ExportReportAsync(this.Project, default(System.Threading.CancellationToken));
+                var result = await this.reportExporter.ExportReportAsync(this.Project, default(System.Threading.CancellationToken));
                 this.AppendLog($"{StringTable.eZL()}{Path.GetFileName(result.HtmlPath)}{StringTable.iR()}{Path.GetFileName(result.TextPath)}{StringTable.iR()}{Path.GetFileName(result.PdfPath)}{StringTable.iR()}{Path.GetFileName(result.BaselineCsvPath)}{StringTable.iR()}{Path.GetFileName(result.AdjustmentJsonPath)}{StringTable.iR()}{Path.GetFileName(result.ControlJsonPath)}");
                 this.AppendLog($"{StringTable.eZl()}{Path.GetFileName(result.NetworkPlotPngPath)}{StringTable.iR()}{Path.GetFileName(result.BaselineMapPngPath)}{StringTable.iR()}{Path.GetFileName(result.ErrorEllipsePngPath)}{StringTable.aRH()}");
                 this.UpdateReportStatus();

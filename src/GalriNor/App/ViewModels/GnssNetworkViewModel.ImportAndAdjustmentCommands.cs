@@ -88,7 +88,7 @@ namespace GalriNor.App.ViewModels
                 AppendLog(StringTable.eyk());
                 AppendLog($"{StringTable.eyL()}{Project.Stations.Count(static station => station.Use)}");
                 AppendLog($"{StringTable.eyl()}{Project.Baselines.Count(static baseline => baseline.IsEnabled && baseline.Result?.Success == true)}");
-                var result = mapPresenter.ValidateForAdjustment(Project);
+                var result = gnssValidator.ValidateForAdjustment(Project);
                 LogValidationResult(result);
                 // An invalid project stops here: the summary text is replaced and the errors are
                 // shown, and the adjustment is not run.
@@ -102,7 +102,7 @@ namespace GalriNor.App.ViewModels
                 }
 
                 AppendLog(StringTable.eyN());
-                var networkResult = cadBridge.Adjust(Project);
+                var networkResult = networkAdjuster.Adjust(Project);
                 SummaryText = networkResult.Summary;
                 AppendLog(networkResult.Success
                     ? StringTable.eyO() + networkResult.Summary

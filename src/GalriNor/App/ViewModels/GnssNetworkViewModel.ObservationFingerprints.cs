@@ -310,7 +310,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private void UpdateRealtimeStatus()
     {
-        RealtimeToolStatus resolution = readinessEvaluator.ResolveRealtimeTools(Project);
+        RealtimeToolStatus resolution = realtimeToolResolver.ResolveRealtimeTools(Project);
         // When tools are not ready, each message goes on its own line.
         RealtimeStatusText = resolution.Ready ? "Realtime tools are ready." : string.Join(Environment.NewLine, resolution.Messages);
     }

@@ -76,15 +76,15 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             BaselineQcRecords = Array.Empty<GnssBaselineQcRecord>();
             QcSummaryText = "暂无质量评价";
             SummaryText = "暂无质量评价";
-            UpdateQcPanels(exportWriter.BuildQcSummary(Project));
+            UpdateQcPanels(qcReporter.BuildQcSummary(Project));
             UpdateWorkspaceStatuses();
             return;
         }
 
         // The summary and records are built before ComputeSolutionStatistics. That call may load a
         // pos solution onto a result and copy statistics into it.
-        var qcSummary = exportWriter.BuildQcSummary(Project);
-        BaselineQcRecords = exportWriter.BuildBaselineQcRecords(Project);
+        var qcSummary = qcReporter.BuildQcSummary(Project);
+        BaselineQcRecords = qcReporter.BuildBaselineQcRecords(Project);
         ComputeSolutionStatistics();
         // Counts any enabled baseline that has a result, failed ones included, so it can exceed
         // fixed plus float.

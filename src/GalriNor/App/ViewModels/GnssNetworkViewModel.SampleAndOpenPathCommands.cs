@@ -25,7 +25,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         try
         {
             string folder = LayerNames.ResolveOutputFolder("GNSS", "Prototype captures");
-            IReadOnlyList<string> written = await Task.Run(() => networkFileFinder.ExportScenarioReports(folder));
+            IReadOnlyList<string> written = await Task.Run(() => reportWriter.ExportScenarioReports(folder));
             foreach (string path in written)
             {
                 AppendLog(path);

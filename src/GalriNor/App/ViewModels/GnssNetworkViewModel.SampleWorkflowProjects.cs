@@ -324,7 +324,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private void ShowNetworkFileStatus()
     {
         string reportFolder = ResolveReportFolder();
-        IReadOnlyList<string> files = networkFileFinder.ExportScenarioReports(reportFolder);
+        IReadOnlyList<string> files = reportWriter.ExportScenarioReports(reportFolder);
         SampleProjectStatusText = $"{StringTable.CcL()}{files.Count}{StringTable.dwP()}{reportFolder}{StringTable.aRH()}";
         AppendLog(StringTable.dwp() + string.Join(StringTable.iR(), files.Select(path => Path.GetFileName(path))));
     }

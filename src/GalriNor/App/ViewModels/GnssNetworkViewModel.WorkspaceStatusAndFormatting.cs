@@ -236,9 +236,9 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private void UpdateWorkflowStatuses()
     {
-        var importReady = mapPresenter.Validate(Project);
-        var networkReady = mapPresenter.ValidateForAdjustment(Project);
-        var cadReady = mapPresenter.ValidateAdjustmentResult(Project);
+        var importReady = gnssValidator.Validate(Project);
+        var networkReady = gnssValidator.ValidateForAdjustment(Project);
+        var cadReady = gnssValidator.ValidateAdjustmentResult(Project);
         var selectedBaselineCount = Baselines.Count(IsSelectedForAdjustment);
         var successfulBaselineCount = Baselines.Count(HasSucceededResult);
         var skippedBaselineCount = Baselines.Count(static x => x.IsEnabled && x.IsBlocked);
