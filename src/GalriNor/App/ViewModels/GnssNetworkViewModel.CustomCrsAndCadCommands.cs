@@ -19,13 +19,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 		option = SelectedProjectCrsOption;
 		if ((option != null && option.IsUserDefined ? 1 : 0) != 0)
 		{
-			networkSession.Delete(option.Id);
+			crsStore.Delete(option.Id);
 			Project.CustomCoordinateSystems.RemoveAll((CustomCoordinateSystemDefinition definition) => definition.Id == option.Id);
 			Project.CoordinateMetadata.SelectedCustomCoordinateSystem = null;
-			GnssCrsOption? baseOption = networkResults.FindById(option.BaseCrsId);
+			GnssCrsOption? baseOption = crsCatalog.FindById(option.BaseCrsId);
 			// If none of the base CRS, the project's EPSG code or EPSG:7844 resolves, the CRS
 			// fields stay as they were and only the custom selection is cleared.
-			if (((baseOption ?? networkResults.FindById(Project.CoordinateMetadata.EpsgCode)) ?? networkResults.FindById("EPSG:7844")) is GnssCrsOption fallback)
+			if (((baseOption ?? crsCatalog.FindById(Project.CoordinateMetadata.EpsgCode)) ?? crsCatalog.FindById("EPSG:7844")) is GnssCrsOption fallback)
 			{
 				Project.CoordinateMetadata.CrsId = fallback.Id;
 				Project.CoordinateMetadata.EpsgCode = fallback.EpsgCode;
@@ -80,7 +80,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 			return;
 		}
 
-		CustomCoordinateSystemDefinition saved = networkSession.Save(edited);
+		CustomCoordinateSystemDefinition saved = crsStore.Save(edited);
 		ApplyCustomCrs(saved);
 		AppendLog("已保存自定义 CRS " + saved.Name);
 	}

@@ -129,7 +129,7 @@ namespace GalriNor.App.ViewModels
 
             try
             {
-                networkSession.Export(definition, savePath);
+                crsStore.Export(definition, savePath);
                 AppendLog($"{StringTable.eZn()}{definition.Name}");
             }
             catch (Exception ex)

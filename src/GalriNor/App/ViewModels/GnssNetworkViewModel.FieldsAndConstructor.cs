@@ -34,7 +34,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private readonly GnssReportExporter reportExporter = new();
     private readonly GnssExporter gnssExporter = new();
     private readonly GnssValidator gnssValidator = new();
-    private readonly PosFileReader crsCatalog = new();
+    private readonly PosFileReader posFileReader = new();
     private readonly GnssSampleFactory optionFactory = new();
     private readonly MapViewFitter mapBoundsCalculator = new();
     private readonly GnssReportWriter reportWriter = new();
@@ -150,10 +150,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public GnssNetworkViewModel(GnssProject project, CustomCrsStore customCrsStore)
     {
-        // networkSession and the CRS catalog are built on the same store, so custom CRS changes
+        // crsStore and the CRS catalog are built on the same store, so custom CRS changes
         // made through either are seen by both.
-        networkSession = customCrsStore;
-        networkResults = new GnssCrsCatalog(customCrsStore);
+        crsStore = customCrsStore;
+        crsCatalog = new GnssCrsCatalog(customCrsStore);
         this.project = project;
         // Null, empty and whitespace-only ids are all replaced by the default before any station
         // or CRS work reads the metadata.

@@ -25,7 +25,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         {
             // If Import throws, ApplyCustomCrs is skipped and the error is shown in a message
             // instead.
-            var definition = networkSession.Import(path);
+            var definition = crsStore.Import(path);
             ApplyCustomCrs(definition);
             AppendLog($"{StringTable.CustomCrsImportedPrefix()}{definition.Name}");
         }

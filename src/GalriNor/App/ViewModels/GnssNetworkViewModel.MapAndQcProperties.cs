@@ -272,8 +272,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // by CRS id, then by EPSG code, so a project with only an EPSG code still resolves.
         get =>
             ProjectCrsOptions.FirstOrDefault(item => IsSameCrs(item.Id, Project.CoordinateMetadata.CrsId))
-            ?? networkResults.FindById(Project.CoordinateMetadata.CrsId)
-            ?? networkResults.FindById(Project.CoordinateMetadata.EpsgCode);
+            ?? crsCatalog.FindById(Project.CoordinateMetadata.CrsId)
+            ?? crsCatalog.FindById(Project.CoordinateMetadata.EpsgCode);
         set
         {
             // A null CrsId is allowed and simply never matches a non-null id. The id comparison ignores

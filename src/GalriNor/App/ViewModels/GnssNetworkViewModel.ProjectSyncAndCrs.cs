@@ -209,8 +209,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// </summary>
     private void ResolveCoordinateMetadata()
     {
-        var preset = networkResults.FindById(Project.CoordinateMetadata.CrsId)
-                     ?? networkResults.FindById(Project.CoordinateMetadata.EpsgCode);
+        var preset = crsCatalog.FindById(Project.CoordinateMetadata.CrsId)
+                     ?? crsCatalog.FindById(Project.CoordinateMetadata.EpsgCode);
         if (preset is not null)
         {
             Project.CoordinateMetadata.CrsId = preset.Id;
@@ -292,12 +292,12 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private void RebuildProjectCrsOptions()
     {
-        var currentSelection = networkResults.FindById(Project.CoordinateMetadata.CrsId)
-                               ?? networkResults.FindById(Project.CoordinateMetadata.EpsgCode);
+        var currentSelection = crsCatalog.FindById(Project.CoordinateMetadata.CrsId)
+                               ?? crsCatalog.FindById(Project.CoordinateMetadata.EpsgCode);
         var selectedCustomDefinition = currentSelection is null
             ? FindCustomCrs(Project.CoordinateMetadata.CrsId)
             : null;
-        var filteredOptions = networkResults.Search(CrsSearchText, 240);
+        var filteredOptions = crsCatalog.Search(CrsSearchText, 240);
 
         ProjectCrsOptions.Clear();
         if (currentSelection is not null && !filteredOptions.Any(option => IsSameCrs(option.Id, currentSelection.Id)))
@@ -361,7 +361,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         var projectDefinition = Project.CustomCoordinateSystems.FirstOrDefault(definition =>
             definition.Id.Equals(identifier, StringComparison.OrdinalIgnoreCase));
-        return projectDefinition ?? networkSession.FindById(identifier);
+        return projectDefinition ?? crsStore.FindById(identifier);
     }
 
     /// <summary>
@@ -429,7 +429,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         var latitude = averageLatitude.Average(item => item.Latitude);
         var longitude = averageLatitude.Average(item => item.Longitude);
-        var suggested = networkResults.GetUtmOption(longitude, latitude);
+        var suggested = crsCatalog.GetUtmOption(longitude, latitude);
         if (suggested is null)
         {
             SuggestedCrsText = NoCrsForCenterText;

@@ -276,7 +276,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             }
 
             var posPath = baseline.Result?.OutputPosPath ?? baseline.OutputPosPath;
-            if (!string.IsNullOrWhiteSpace(posPath) && crsCatalog.TryLoadSolution(posPath, out var loaded, out _))
+            if (!string.IsNullOrWhiteSpace(posPath) && posFileReader.TryLoadSolution(posPath, out var loaded, out _))
             {
                 // A loaded solution is kept on the result so later refreshes skip the file read. A
                 // baseline with no result re-reads the file on every call.

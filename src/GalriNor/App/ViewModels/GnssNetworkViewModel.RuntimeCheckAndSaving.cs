@@ -39,7 +39,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // For a user-defined option, the option itself is the source when the lookup by BaseCrsId
         // returns null.
         var source = SelectedProjectCrsOption.IsUserDefined
-            ? networkResults.FindById(SelectedProjectCrsOption.BaseCrsId) ?? SelectedProjectCrsOption
+            ? crsCatalog.FindById(SelectedProjectCrsOption.BaseCrsId) ?? SelectedProjectCrsOption
             : SelectedProjectCrsOption;
         var toSave = SelectedProjectCrsOption.IsUserDefined
             ? CustomCrsStore.CloneDefinition(FindCustomCrs(SelectedProjectCrsOption.Id) ?? CustomCrsStore.FromCrsOption(source, null))

@@ -129,10 +129,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         {
             // Fallback order: the project's EPSG code, then its CRS id, then a fixed option, then
             // the first listed option. Indexing [0] throws if the list is empty.
-            baseOption = networkResults.FindById(Project.CoordinateMetadata.EpsgCode)
-                         ?? networkResults.FindById(Project.CoordinateMetadata.CrsId)
-                         ?? networkResults.FindById(StringTable.ctM())
-                         ?? networkResults.GetAll()[0];
+            baseOption = crsCatalog.FindById(Project.CoordinateMetadata.EpsgCode)
+                         ?? crsCatalog.FindById(Project.CoordinateMetadata.CrsId)
+                         ?? crsCatalog.FindById(StringTable.ctM())
+                         ?? crsCatalog.GetAll()[0];
         }
         else
         {

@@ -22,8 +22,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// Holds the CustomCrsStore given to the constructor, and the one-argument constructor supplies
     /// a new one. It is readonly, so it cannot be swapped after construction.
     /// </summary>
-    private readonly CustomCrsStore networkSession;
-    private readonly GnssCrsCatalog networkResults;
+    private readonly CustomCrsStore crsStore;
+    private readonly GnssCrsCatalog crsCatalog;
     /// <summary>
     /// Nullable, so code that cancels or disposes through this field has to allow for no source
     /// being present.
