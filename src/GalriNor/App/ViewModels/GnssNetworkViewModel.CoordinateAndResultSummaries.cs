@@ -386,7 +386,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return;
         }
 
-        baselineQcBuilder = baselineComparer.CompareBaseline(pendingDataset.ReferenceResult, result);
+        referenceComparison = datasetValidator.CompareBaseline(pendingDataset.ReferenceResult, result);
         RaiseSummaryPropertiesChanged();
     }
 
@@ -394,7 +394,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     {
         // Clears the dataset before notifying, so bindings read the empty comparison.
         pendingDataset = null;
-        baselineQcBuilder = new ReferenceComparison();
+        referenceComparison = new ReferenceComparison();
         RaiseSummaryPropertiesChanged();
     }
 
@@ -416,10 +416,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return $"Dataset: {pendingDataset.Metadata.DatasetName}\nReference solution: {pendingDataset.ReferenceResult.Solution}\nReference length: {pendingDataset.ReferenceResult.BaselineLength:F3} m\nReference RMS: {pendingDataset.ReferenceResult.RMS:F3} m\nReference ratio: {pendingDataset.ReferenceResult.Ratio:F2}";
         }
 
-        // Besides returning text, this replaces baselineQcBuilder and raises the summary
+        // Besides returning text, this replaces referenceComparison and raises the summary
         // notifications, so building the summary also refreshes the comparison-dependent bindings.
-        var comparison = baselineComparer.CompareBaseline(pendingDataset.ReferenceResult, baseline.Result);
-        baselineQcBuilder = comparison;
+        var comparison = datasetValidator.CompareBaseline(pendingDataset.ReferenceResult, baseline.Result);
+        referenceComparison = comparison;
         RaiseSummaryPropertiesChanged();
 
         return $"Judgment: {comparison.Status}\nJudgment Evidence: {comparison.Notes}\nLength Difference {FormatOptionalWith(comparison.BaselineLengthDifference, "F3")} m / RMS Difference {FormatOptionalWith(comparison.RmsDifference, "F3")} m / Ratio Difference {FormatOptionalWith(comparison.RatioDifference, "F2")}";

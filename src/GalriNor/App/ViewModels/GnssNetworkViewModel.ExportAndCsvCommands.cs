@@ -155,7 +155,7 @@ namespace GalriNor.App.ViewModels
                 return;
             }
 
-            var result = await fileScanner.ImportBaselineCsvAsync(Project, csvPath, default(System.Threading.CancellationToken));
+            var result = await projectImporter.ImportBaselineCsvAsync(Project, csvPath, default(System.Threading.CancellationToken));
 
             // The view reloads from the imported project before the push, so the push writes back
             // state that already includes the new baselines.
@@ -189,7 +189,7 @@ namespace GalriNor.App.ViewModels
             // State is pushed first so the CSV reflects the current edits. The logged count is all
             // stations in the project. WriteAllTextAsync replaces any existing file at savePath.
             PushStateToProject(true);
-            var csvText = projectService.ExportStationsCsv(Project, format);
+            var csvText = stationManager.ExportStationsCsv(Project, format);
             await File.WriteAllTextAsync(savePath, csvText);
 
             AppendLog($"{StringTable.CcL()}{Project.Stations.Count}{StringTable.eZo()}{format}{StringTable.eZP()}{savePath}");

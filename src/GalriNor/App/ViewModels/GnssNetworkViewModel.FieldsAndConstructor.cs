@@ -39,9 +39,9 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private readonly MapViewFitter mapBoundsCalculator = new();
     private readonly GnssReportWriter reportWriter = new();
     private readonly CoordinateTransformer coordinateTransformer = new();
-    private readonly GnssStationManager projectService = new();
-    private readonly GnssProjectImporter fileScanner = new();
-    private readonly GnssDatasetValidator baselineComparer = new(null);
+    private readonly GnssStationManager stationManager = new();
+    private readonly GnssProjectImporter projectImporter = new();
+    private readonly GnssDatasetValidator datasetValidator = new(null);
     private readonly StringBuilder logBuilder = new();
     private string logText = string.Empty;
     private string crsIdText = StringTable.NotSetText();
@@ -121,7 +121,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private string labelTextN = StringTable.ResultNoteText();
     private string labelTextO = StringTable.DashText();
     private string labelTextP = StringTable.DashText();
-    private ReferenceComparison baselineQcBuilder = new();
+    private ReferenceComparison referenceComparison = new();
     private IReadOnlyList<GnssBaselineQcRecord> baselineQcRecords = [];
     private string crsSearchText = string.Empty;
     private string qcStatusText = StringTable.QcStatusDefaultText();
@@ -164,7 +164,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         // Runs before the layer upgrade and before the station collection is copied, so both see
         // the prepared stations.
-        projectService.PrepareAllStations(Project);
+        stationManager.PrepareAllStations(Project);
 
         // The upgrade runs only when the check asks for it, so a project already in the current
         // form is left untouched.

@@ -123,7 +123,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // The view's current state is pushed into the project first, because LoadFromProject below
         // rebuilds the view from the project after the CSV is merged in.
         PushStateToProject(true);
-        var result = await fileScanner.ImportStationFolderCsvAsync(Project, path, CancellationToken.None);
+        var result = await projectImporter.ImportStationFolderCsvAsync(Project, path, CancellationToken.None);
 
         LoadFromProject();
         SuggestCrsFromStations(true);
@@ -158,7 +158,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return;
         }
 
-        var result = await fileScanner.ImportProjectFolderAsync(Project, path, CancellationToken.None);
+        var result = await projectImporter.ImportProjectFolderAsync(Project, path, CancellationToken.None);
         // The folder import covers observation and navigation files; precise products are
         // gathered from the same folder here.
         IReadOnlyList<string> preciseProductFiles = FindPreciseProductFiles(path);

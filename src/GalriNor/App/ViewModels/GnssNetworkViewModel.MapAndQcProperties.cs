@@ -662,7 +662,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     {
         get
         {
-            var reference = baselineQcBuilder.Reference;
+            var reference = referenceComparison.Reference;
             // A blank dataset name is the marker that no reference result has been loaded.
             if (string.IsNullOrWhiteSpace(reference.DatasetName))
             {
@@ -685,18 +685,18 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         {
             // A null length means no result has been produced yet. The other result values may
             // still be null and are formatted as optional.
-            if (baselineQcBuilder.SeltaNoBaselineLength is not double seltaNoBaselineLength)
+            if (referenceComparison.SeltaNoBaselineLength is not double seltaNoBaselineLength)
             {
                 return "Ready to compare with GalriNor output.";
             }
 
             return string.Join(
                 Environment.NewLine,
-                $"Solution: {baselineQcBuilder.SeltaNoSolution}",
+                $"Solution: {referenceComparison.SeltaNoSolution}",
                 $"Baseline length: {seltaNoBaselineLength:0.###}m",
-                $"RMS: {FormatOptionalWith(baselineQcBuilder.SeltaNoRms, "0.###")}m",
-                $"Ratio: {FormatOptionalWith(baselineQcBuilder.SeltaNoRatio, "0.##")}",
-                $"Rover ECEF: {FormatOptionalWith(baselineQcBuilder.SeltaNoRoverEcefX, "0.###")}, {FormatOptionalWith(baselineQcBuilder.SeltaNoRoverEcefY, "0.###")}, {FormatOptionalWith(baselineQcBuilder.SeltaNoRoverEcefZ, "0.###")}");
+                $"RMS: {FormatOptionalWith(referenceComparison.SeltaNoRms, "0.###")}m",
+                $"Ratio: {FormatOptionalWith(referenceComparison.SeltaNoRatio, "0.##")}",
+                $"Rover ECEF: {FormatOptionalWith(referenceComparison.SeltaNoRoverEcefX, "0.###")}, {FormatOptionalWith(referenceComparison.SeltaNoRoverEcefY, "0.###")}, {FormatOptionalWith(referenceComparison.SeltaNoRoverEcefZ, "0.###")}");
         }
     }
 
@@ -706,19 +706,19 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         {
             // Uses the same blank-name check as the reference text, so a comparison is shown only
             // when a reference exists, even if the result values are still null.
-            if (string.IsNullOrWhiteSpace(baselineQcBuilder.Reference.DatasetName))
+            if (string.IsNullOrWhiteSpace(referenceComparison.Reference.DatasetName))
             {
                 return "No comparison available yet.";
             }
 
             return string.Join(
                 Environment.NewLine,
-                $"Comparison: {baselineQcBuilder.Status}",
-                GnssDatasetValidator.FormatSummary("Length", baselineQcBuilder.Reference.BaselineLength, baselineQcBuilder.SeltaNoBaselineLength, baselineQcBuilder.BaselineLengthDifference, "mm"),
-                GnssDatasetValidator.FormatSummary("RMS", baselineQcBuilder.Reference.RMS, baselineQcBuilder.SeltaNoRms, baselineQcBuilder.RmsDifference, "mm"),
-                GnssDatasetValidator.FormatSummary("Ratio", baselineQcBuilder.Reference.Ratio, baselineQcBuilder.SeltaNoRatio, baselineQcBuilder.RatioDifference, "pt"),
-                $"Rover coordinate difference: {FormatOptionalWith(baselineQcBuilder.RoverCoordinateDifference, "0.###")}m",
-                baselineQcBuilder.Notes);
+                $"Comparison: {referenceComparison.Status}",
+                GnssDatasetValidator.FormatSummary("Length", referenceComparison.Reference.BaselineLength, referenceComparison.SeltaNoBaselineLength, referenceComparison.BaselineLengthDifference, "mm"),
+                GnssDatasetValidator.FormatSummary("RMS", referenceComparison.Reference.RMS, referenceComparison.SeltaNoRms, referenceComparison.RmsDifference, "mm"),
+                GnssDatasetValidator.FormatSummary("Ratio", referenceComparison.Reference.Ratio, referenceComparison.SeltaNoRatio, referenceComparison.RatioDifference, "pt"),
+                $"Rover coordinate difference: {FormatOptionalWith(referenceComparison.RoverCoordinateDifference, "0.###")}m",
+                referenceComparison.Notes);
         }
     }
 }

@@ -125,7 +125,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         MapStationPoints = Array.Empty<GnssMapStationPoint>();
         MapBaselineLines = Array.Empty<GnssMapBaselineLine>();
         OccupationOverlapSummaryText = StringTable.dVp();
-        baselineQcBuilder = new ReferenceComparison();
+        referenceComparison = new ReferenceComparison();
         ProcessingProgressValue = 0d;
         ProcessingProgressText = StringTable.cIo();
         SummaryText = StringTable.aaK();

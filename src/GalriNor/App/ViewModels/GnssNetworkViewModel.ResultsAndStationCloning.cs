@@ -486,8 +486,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // Pushes pending editor state into Project first, so the new station is created against
         // current project data.
         PushStateToProject(true);
-        var station = projectService.CreateStation(Project);
-        projectService.AddStation(Project, station);
+        var station = stationManager.CreateStation(Project);
+        stationManager.AddStation(Project, station);
         // The list is refreshed before selecting, so the new station is present in Stations when
         // it becomes the selection.
         RefreshStations();

@@ -79,7 +79,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
         // Must run after the reset and before LoadFromProject, which pulls the scanned data into
         // the view model.
-        GnssProjectFolderImportResult result = await fileScanner.ImportProjectFolderAsync(Project, folder);
+        GnssProjectFolderImportResult result = await projectImporter.ImportProjectFolderAsync(Project, folder);
         LoadFromProject();
         SelectDefaultProcessingProfile();
         SuggestCrsFromStations(true);

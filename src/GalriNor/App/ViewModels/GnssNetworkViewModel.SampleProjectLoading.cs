@@ -18,7 +18,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         {
             // Only I/O, format and access errors are caught here. Any other exception propagates
             // to the caller.
-            dataset = baselineComparer.LoadStaticRinex2005FixturePaths();
+            dataset = datasetValidator.LoadStaticRinex2005FixturePaths();
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
@@ -254,7 +254,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         };
 
         pendingDataset = dataset;
-        baselineQcBuilder = baselineComparer.CompareBaseline(dataset.ReferenceResult, null);
+        referenceComparison = datasetValidator.CompareBaseline(dataset.ReferenceResult, null);
 
         // The bound collections are rebuilt from the project lists after all assignments, so views
         // never see a partial project.

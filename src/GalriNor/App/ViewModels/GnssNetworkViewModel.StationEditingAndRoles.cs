@@ -288,7 +288,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             ?? Project.Stations.FirstOrDefault(station => station.StationName == stationName);
         if (projectStation is not null)
         {
-            projectService.UpdateStation(Project, projectStation);
+            stationManager.UpdateStation(Project, projectStation);
             SyncKnownCoordinates(projectStation);
         }
 
@@ -534,7 +534,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         // The name is captured before removal, since SelectedStation is cleared below.
         var removedName = SelectedStation.StationName;
         PushStateToProject(true);
-        projectService.RemoveStation(Project, SelectedStation.Id);
+        stationManager.RemoveStation(Project, SelectedStation.Id);
         RefreshStations();
         // Baselines is rebuilt from Project.Baselines so the list matches the project after the
         // station is removed.
@@ -566,7 +566,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         ApplyPendingCoordinateFrame(SelectedStation);
         PushStateToProject(true);
         // The view is reselected and logged only when the promotion reports true.
-        if (projectService.PromoteToKnownControl(Project, SelectedStation))
+        if (stationManager.PromoteToKnownControl(Project, SelectedStation))
         {
             ReselectStation(stationId, stationName, previousRole, true);
             AppendLog($"تم تحديث المحطة {stationName} من الصيغة بدون حفظ تلقائي.");
