@@ -17,7 +17,7 @@ namespace GalriNor.App.ViewModels
     /// </summary>
     public sealed class ScaleBlocksDialogViewModel : ViewModelBase
     {
-        private readonly CadDrawing settings;
+        private readonly CadDrawing drawing;
         private readonly BlockReferenceGrouper blockReferenceService;
         private readonly Func<string, string, Task> showInfoDialog;
         private readonly Action<string> writeCommandLine;
@@ -42,7 +42,7 @@ namespace GalriNor.App.ViewModels
             Action<string> writeCommandLine = null,
             BlockReferenceGrouper scaleBlockReferencesService = null)
         {
-            this.settings = settings;
+            this.drawing = settings;
             blockReferenceService = scaleBlockReferencesService ?? new BlockReferenceGrouper();
             this.showInfoDialog = showInfoDialog;
             this.writeCommandLine = writeCommandLine;
@@ -142,7 +142,7 @@ namespace GalriNor.App.ViewModels
             blockOptions.Clear();
 
             List<BlockGroup> blocks = blockReferenceService
-                .GroupBlocks(settings)
+                .GroupBlocks(drawing)
                 .ToList();
             loadedBlocks.AddRange(blocks);
             foreach (BlockGroup block in loadedBlocks)
@@ -190,7 +190,7 @@ namespace GalriNor.App.ViewModels
 
             // A null filter passes every block type to the service.
             string blockNameFilter = SelectAllBlocks ? null : loadedBlocks[SelectedBlockIndex].BlockName;
-            int changedCount = blockReferenceService.CountBlocksAtScale(settings, blockNameFilter, targetScale);
+            int changedCount = blockReferenceService.CountBlocksAtScale(drawing, blockNameFilter, targetScale);
             // A result of zero or less is reported as "not found", and the canvas is neither
             // redrawn nor logged.
             if (changedCount <= 0)
