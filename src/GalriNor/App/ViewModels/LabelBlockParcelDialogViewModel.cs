@@ -16,7 +16,7 @@ using GalriNor.App.Helpers;
 /// </summary>
 public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
 {
-    private readonly CadDrawing mainWindow;
+    private readonly CadDrawing drawing;
     private BlockParcelLabelMode selectionMode;
     private string startingBlockNumber = "1";
     private string parcelNumber = string.Empty;
@@ -33,7 +33,7 @@ public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
 
     public LabelBlockParcelDialogViewModel(CadDrawing mainWindow)
     {
-        this.mainWindow = mainWindow;
+        this.drawing = mainWindow;
         ObservableCollection<string> textStyles = new();
         // DefaultIfEmpty keeps the style list from being empty when the drawing has no styles. The
         // check below still adds "Standard" at the front if the drawing's styles lack it.
@@ -174,7 +174,7 @@ public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
     /// This is computed on every read and never raises a change notification, so the view shows the
     /// count from when it bound.
     /// </summary>
-    public string SelectionSummary => $"{this.mainWindow.Selection.SelectedEntities.Count} entity(ies) selected";
+    public string SelectionSummary => $"{this.drawing.Selection.SelectedEntities.Count} entity(ies) selected";
 
     private void SetSelectionMode(BlockParcelLabelMode value)
     {

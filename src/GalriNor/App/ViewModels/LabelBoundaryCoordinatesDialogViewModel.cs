@@ -17,7 +17,7 @@ using GalriNor.App.Models;
 /// </summary>
 public sealed class LabelBoundaryCoordinatesDialogViewModel : ViewModelBase
 {
-    private readonly CadDrawing mainWindow;
+    private readonly CadDrawing drawing;
     private LabelBoundaryCoordinateSourceMode sourceMode = LabelBoundaryCoordinateSourceMode.Select;
     private LabelBoundaryVertexSelectionMode vertexMode = LabelBoundaryVertexSelectionMode.All;
     private LabelBoundaryCoordinateContentMode contentMode = LabelBoundaryCoordinateContentMode.Coordinates;
@@ -51,15 +51,15 @@ public sealed class LabelBoundaryCoordinatesDialogViewModel : ViewModelBase
 
     public LabelBoundaryCoordinatesDialogViewModel(CadDrawing mainWindow)
     {
-        this.mainWindow = mainWindow;
+        this.drawing = mainWindow;
         // The default text height comes from the drawing and is formatted with invariant culture,
         // so it matches the invariant parse in Ok. For example, 2.5 becomes "2.5".
-        this.textHeight = LabelFactory.GetDefaultTextHeight(this.mainWindow).ToString("0.###", CultureInfo.InvariantCulture);
-        this.selectedTextStyleName = this.mainWindow.TextStyles.CurrentStyleName;
+        this.textHeight = LabelFactory.GetDefaultTextHeight(this.drawing).ToString("0.###", CultureInfo.InvariantCulture);
+        this.selectedTextStyleName = this.drawing.TextStyles.CurrentStyleName;
         // "Text" and the boundary layer name are always offered. Distinct ignores case, so an
         // existing "TEXT" layer hides the added "Text" entry.
-        this.layerNames = new ObservableCollection<string>(this.mainWindow.Layers.Layers.Select(layer => layer.Name).Concat(new[] { "Text", "Text (Boundary Coordinates)" }).Distinct(StringComparer.OrdinalIgnoreCase));
-        this.textStyleNames = new ObservableCollection<string>(this.mainWindow.TextStyles.Styles.Select(style => style.Name));
+        this.layerNames = new ObservableCollection<string>(this.drawing.Layers.Layers.Select(layer => layer.Name).Concat(new[] { "Text", "Text (Boundary Coordinates)" }).Distinct(StringComparer.OrdinalIgnoreCase));
+        this.textStyleNames = new ObservableCollection<string>(this.drawing.TextStyles.Styles.Select(style => style.Name));
         // This offers precisions 0 to 6, while Ok accepts up to 8 when a value is typed.
         this.precisionOptions = new ObservableCollection<string>(Enumerable.Range(0, 7).Select(value => value.ToString(CultureInfo.InvariantCulture)));
         this.alignmentOptions = new ObservableCollection<string>(new[] { "Bottom Right", "Bottom Center", "Bottom Left" });
@@ -324,7 +324,7 @@ public sealed class LabelBoundaryCoordinatesDialogViewModel : ViewModelBase
         string layerName = string.IsNullOrWhiteSpace(this.SelectedLayerName) ? "Text" : this.SelectedLayerName.Trim();
         // A style name not found in the drawing falls back to the drawing's current style, so the
         // result always names a style the drawing can resolve.
-        string textStyle = this.mainWindow.TextStyles.FindStyle(this.SelectedTextStyleName) is null ? this.mainWindow.TextStyles.CurrentStyleName : this.SelectedTextStyleName;
+        string textStyle = this.drawing.TextStyles.FindStyle(this.SelectedTextStyleName) is null ? this.drawing.TextStyles.CurrentStyleName : this.SelectedTextStyleName;
 
         this.closeRequested?.Invoke(new LabelBoundaryCoordinatesDialogResult(new LabelBoundaryCoordinatesOptions(
             SourceMode: this.sourceMode,
