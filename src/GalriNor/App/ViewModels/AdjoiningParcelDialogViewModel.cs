@@ -12,7 +12,7 @@ namespace GalriNor.App.ViewModels;
 
 public sealed class AdjoiningParcelDialogViewModel : ViewModelBase
 {
-    private readonly CadDrawing? _calculatorRunner;
+    private readonly CadDrawing? _drawing;
     private readonly GalriNor.App.CAD.Models.CadNodSidecarData? _sidecar;
     private readonly string? _originalNodPath;
     private readonly AdjoiningParcelWorkflow _adjoiningService;
@@ -77,7 +77,7 @@ public sealed class AdjoiningParcelDialogViewModel : ViewModelBase
         string? originalNodPath,
         AdjoiningParcelWorkflow? adjoiningService = null)
     {
-        _calculatorRunner = calculatorRunner;
+        _drawing = calculatorRunner;
         _sidecar = sidecar;
         _originalNodPath = originalNodPath;
         // Falls back to a new workflow when none is injected.
@@ -297,7 +297,7 @@ public sealed class AdjoiningParcelDialogViewModel : ViewModelBase
         {
             // Changing the lot reloads its rows at once, but only when a drawing and sidecar are
             // present and the value isn't blank; otherwise the table keeps its old rows.
-            if (SetProperty(ref _selectedLotNumber, value) && _calculatorRunner != null && _sidecar != null && !string.IsNullOrWhiteSpace(value))
+            if (SetProperty(ref _selectedLotNumber, value) && _drawing != null && _sidecar != null && !string.IsNullOrWhiteSpace(value))
             {
                 LoadSegments();
             }
@@ -349,12 +349,12 @@ public sealed class AdjoiningParcelDialogViewModel : ViewModelBase
     {
         LotNumbers.Clear();
 
-        if (_calculatorRunner == null)
+        if (_drawing == null)
         {
             return;
         }
 
-        foreach (var lotNumber in _adjoiningService.GetPolylineNames(_calculatorRunner))
+        foreach (var lotNumber in _adjoiningService.GetPolylineNames(_drawing))
         {
             LotNumbers.Add(lotNumber);
         }
@@ -441,11 +441,11 @@ public sealed class AdjoiningParcelDialogViewModel : ViewModelBase
     /// </summary>
     private void Accept()
     {
-        if (IsTableMode && _calculatorRunner != null && _sidecar != null)
+        if (IsTableMode && _drawing != null && _sidecar != null)
         {
             // A missing lot is passed on as an empty string; the workflow is left to decide what
             // that means.
-            var tableResult = _adjoiningService.CommitAdjoiningParcelsAutomatic(_calculatorRunner, _sidecar, SelectedLotNumber ?? string.Empty, GetRowData(), GetAutomaticOptions(), _originalNodPath);
+            var tableResult = _adjoiningService.CommitAdjoiningParcelsAutomatic(_drawing, _sidecar, SelectedLotNumber ?? string.Empty, GetRowData(), GetAutomaticOptions(), _originalNodPath);
             SetStatus(tableResult.Message);
             LastAction = tableResult.Succeeded ? "Attached Adjoining Parcel Table" : "Adjoining Parcel Table Failed";
             if (!tableResult.Succeeded) return;
@@ -476,7 +476,7 @@ public sealed class AdjoiningParcelDialogViewModel : ViewModelBase
 
     private void LoadSegments()
     {
-        if (_calculatorRunner == null || _sidecar == null)
+        if (_drawing == null || _sidecar == null)
         {
             SetStatus("Adjoining parcel table mode did not receive the solved calculator context.");
             LastAction = "Load Segments Failed";
@@ -491,7 +491,7 @@ public sealed class AdjoiningParcelDialogViewModel : ViewModelBase
         }
 
         IReadOnlyList<AdjoiningParcel> rows = _adjoiningService.ResolveAdjoiningRecords(
-            _calculatorRunner,
+            _drawing,
             _sidecar,
             SelectedLotNumber,
             _originalNodPath,
@@ -519,7 +519,7 @@ public sealed class AdjoiningParcelDialogViewModel : ViewModelBase
 
     private void SaveAdjoining()
     {
-        if (_calculatorRunner == null || _sidecar == null)
+        if (_drawing == null || _sidecar == null)
         {
             SetStatus("Adjoining parcel table mode did not receive the solved calculator context.");
             LastAction = "Save Adjoining Failed";
@@ -527,7 +527,7 @@ public sealed class AdjoiningParcelDialogViewModel : ViewModelBase
         }
 
         var result = _adjoiningService.CommitAdjoiningParcels(
-            _calculatorRunner,
+            _drawing,
             _sidecar,
             SelectedLotNumber ?? string.Empty,
             GetRowData(),
