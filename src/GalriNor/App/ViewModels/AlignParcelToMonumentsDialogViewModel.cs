@@ -17,8 +17,8 @@ namespace GalriNor.App.ViewModels
   {
     private const string NoRotationReferenceText = "No rotation reference selected.";
 
-    private readonly AlignmentBuilder _adjustmentAdapter;
-    private readonly CadDrawing _modifier;
+    private readonly AlignmentBuilder _alignmentBuilder;
+    private readonly CadDrawing _drawing;
     private readonly CadNodSidecarData _sidecar;
     private readonly List<ScEntity> _selectedParcelObjects = [];
     private readonly List<ParcelVertexItem> _parcelVertices = [];
@@ -62,8 +62,8 @@ namespace GalriNor.App.ViewModels
         CadDrawing modifier,
         CadNodSidecarData sidecar)
     {
-      _adjustmentAdapter = monumentAdapter;
-      _modifier = modifier;
+      _alignmentBuilder = monumentAdapter;
+      _drawing = modifier;
       _sidecar = sidecar;
       SelectParcelsCommand = new RelayCommand(RequestSelectParcels);
       SelectSurveyPointsCommand = new RelayCommand(RequestSelectSurveyPoints);
@@ -394,7 +394,7 @@ namespace GalriNor.App.ViewModels
 
     public void LoadParcelSelection(IReadOnlyList<ScEntity> selection)
     {
-      ParcelSurveyData parcel = _adjustmentAdapter.BuildParcels(selection);
+      ParcelSurveyData parcel = _alignmentBuilder.BuildParcels(selection);
       _selectedParcelObjects.Clear();
       _selectedParcelObjects.AddRange(parcel.ParcelObjects);
       _parcelVertices.Clear();
@@ -414,7 +414,7 @@ namespace GalriNor.App.ViewModels
     public void LoadSurveySelection(IReadOnlyList<ScEntity> selection)
     {
       _surveyPoints.Clear();
-      _surveyPoints.AddRange(_adjustmentAdapter.CollectAlignmentPoints(selection, _modifier.Entities));
+      _surveyPoints.AddRange(_alignmentBuilder.CollectAlignmentPoints(selection, _drawing.Entities));
       ReplaceItems(SurveyPoints, _surveyPoints);
       ClearSelections();
       Results.Clear();
@@ -597,7 +597,7 @@ namespace GalriNor.App.ViewModels
         return;
       }
 
-      HashSet<ScEntity> selected = new(_adjustmentAdapter.CollectAlignmentPoints(selection, _modifier.Entities).Select(point => point.ObjectEntity));
+      HashSet<ScEntity> selected = new(_alignmentBuilder.CollectAlignmentPoints(selection, _drawing.Entities).Select(point => point.ObjectEntity));
       if (selected.Count == 0)
       {
         Summary = ObjectSelectionText.NoMonuments;
@@ -632,7 +632,7 @@ namespace GalriNor.App.ViewModels
     {
       // The pending starting number is used once and then cleared, so the next stake run falls
       // back to default numbering.
-      int count = _adjustmentAdapter.WriteSetoutPoints(_modifier, _sidecar, selection, _pendingStakePointStartingNumber, null);
+      int count = _alignmentBuilder.WriteSetoutPoints(_drawing, _sidecar, selection, _pendingStakePointStartingNumber, null);
       string startingText;
       int stakeNumber;
       if (_pendingStakePointStartingNumber.HasValue)
@@ -667,7 +667,7 @@ namespace GalriNor.App.ViewModels
       RestoreAndRemoveMarkup(selection);
       if (selection.Count > 0)
       {
-        ParcelSurveyData selectionScope = _adjustmentAdapter.BuildParcels(selection);
+        ParcelSurveyData selectionScope = _alignmentBuilder.BuildParcels(selection);
         if (selectionScope.ParcelObjects.Count > 0)
         {
           LoadParcelSelection(_selectedParcelObjects.Concat(selectionScope.ParcelObjects).Distinct().ToList());
@@ -831,7 +831,7 @@ namespace GalriNor.App.ViewModels
       // Undo writes the before-snapshots back into the drawing, moves the record onto the redo
       // stack, and then takes the applied-transform fields from whatever record is now on top of
       // the undo stack.
-      _adjustmentAdapter.RemoveMatchingEntities(_modifier, record.BeforeSnapshots);
+      _alignmentBuilder.RemoveMatchingEntities(_drawing, record.BeforeSnapshots);
       _sessionState.PushRedo(record);
       RefreshSessionStateFromRecord();
       CommitPendingEditPreview();
@@ -851,7 +851,7 @@ namespace GalriNor.App.ViewModels
 
       // Redo writes the after-snapshots back, so the drawing returns to its post-transform state
       // without solving again.
-      _adjustmentAdapter.RemoveMatchingEntities(_modifier, record.AfterSnapshots);
+      _alignmentBuilder.RemoveMatchingEntities(_drawing, record.AfterSnapshots);
       // The false flag is passed here, while a freshly applied transform passes true. Redo replays
       // history, so it must not be treated as a new edit that would, for example, clear the redo
       // stack.
@@ -923,7 +923,7 @@ namespace GalriNor.App.ViewModels
     /// </summary>
     private int RestoreOriginalObjects()
     {
-      int restoredCount = _adjustmentAdapter.RemoveMatchingEntities(_modifier, _sessionState.OriginalSnapshots);
+      int restoredCount = _alignmentBuilder.RemoveMatchingEntities(_drawing, _sessionState.OriginalSnapshots);
       if (restoredCount > 0)
       {
         RebuildEditablePreview(true);
@@ -938,7 +938,7 @@ namespace GalriNor.App.ViewModels
     /// </summary>
     private void RebuildEditablePreview(bool reloadSurveyPoints)
     {
-      ParcelSurveyData parcel = _adjustmentAdapter.BuildParcels(_selectedParcelObjects);
+      ParcelSurveyData parcel = _alignmentBuilder.BuildParcels(_selectedParcelObjects);
       _selectedParcelObjects.Clear();
       _selectedParcelObjects.AddRange(parcel.ParcelObjects);
       _parcelVertices.Clear();
@@ -949,7 +949,7 @@ namespace GalriNor.App.ViewModels
       {
         IReadOnlyList<ScEntity> surveyObjects = [.. _surveyPoints.Select(point => point.ObjectEntity).Distinct()];
         _surveyPoints.Clear();
-        _surveyPoints.AddRange(_adjustmentAdapter.CollectAlignmentPoints(surveyObjects, _modifier.Entities));
+        _surveyPoints.AddRange(_alignmentBuilder.CollectAlignmentPoints(surveyObjects, _drawing.Entities));
         ReplaceItems(SurveyPoints, _surveyPoints);
       }
 
@@ -981,14 +981,14 @@ namespace GalriNor.App.ViewModels
     /// </summary>
     private int RemoveEntities(IReadOnlyList<ScEntity> selection)
     {
-      int removed = _adjustmentAdapter.DeleteEntitiesById(_modifier, _labelEntityIds);
+      int removed = _alignmentBuilder.DeleteEntitiesById(_drawing, _labelEntityIds);
       _labelEntityIds.Clear();
       return removed;
     }
 
     private void RestoreDrawingSelection()
     {
-      _modifier.Selection.SetSelectionRange(_modifier.Entities, _selectedParcelObjects);
+      _drawing.Selection.SetSelectionRange(_drawing.Entities, _selectedParcelObjects);
     }
 
     private void ClearSurveySelection()
@@ -1302,13 +1302,13 @@ namespace GalriNor.App.ViewModels
       // therefore runs against the moved geometry.
       ApplyReferenceRotationResult(result);
 
-      IReadOnlyList<PairResult> matchedPairs = _adjustmentAdapter.FindNearestPairs(
+      IReadOnlyList<PairResult> matchedPairs = _alignmentBuilder.FindNearestPairs(
           result,
           _parcelVertices,
           _surveyPoints);
       _lastMatchedPairs = matchedPairs;
 
-      AlignmentErrorStats stats = _adjustmentAdapter.ComputeErrorStats(matchedPairs);
+      AlignmentErrorStats stats = _alignmentBuilder.ComputeErrorStats(matchedPairs);
       foreach (PairResult pair in matchedPairs)
       {
         Results.Add(new ApmResultRow(
@@ -1322,8 +1322,8 @@ namespace GalriNor.App.ViewModels
 
       if (LabelErrorsToDrawing)
       {
-        IReadOnlyList<ScEntity> labels = _adjustmentAdapter.CreateErrorLabels(
-            _modifier,
+        IReadOnlyList<ScEntity> labels = _alignmentBuilder.CreateErrorLabels(
+            _drawing,
             matchedPairs,
             result.Target,
             GetAllowableError(),
@@ -1348,7 +1348,7 @@ namespace GalriNor.App.ViewModels
     /// </summary>
     private void RemoveErrorLabels()
     {
-      _adjustmentAdapter.DeleteEntitiesById(_modifier, _labelEntityIds);
+      _alignmentBuilder.DeleteEntitiesById(_drawing, _labelEntityIds);
       _labelEntityIds.Clear();
     }
 
@@ -1372,7 +1372,7 @@ namespace GalriNor.App.ViewModels
       double allowableError = GetAllowableError();
       List<VertexPairing> pairs = IsBestFit
           ? ResolveBestFitPairings(parcel, survey, target, transformAllSurveyPoints)
-          : _adjustmentAdapter.CreateSinglePairList(parcel, survey);
+          : _alignmentBuilder.CreateSinglePairList(parcel, survey);
 
       if (IsManualRotation)
       {
@@ -1390,7 +1390,7 @@ namespace GalriNor.App.ViewModels
             ? survey.Point2d
             : parcel.Point2d;
 
-        return _adjustmentAdapter.AlignWithRotation(
+        return _alignmentBuilder.AlignWithRotation(
             pairs,
             fromParcel,
             new PrecisePoint2d(first.PreciseX, first.PreciseY),
@@ -1403,7 +1403,7 @@ namespace GalriNor.App.ViewModels
 
       if (IsBestFit)
       {
-        return _adjustmentAdapter.AlignByPointSet(
+        return _alignmentBuilder.AlignByPointSet(
             pairs,
             target,
             transformAllSurveyPoints,
@@ -1418,7 +1418,7 @@ namespace GalriNor.App.ViewModels
           return ApmAlignmentResult.Invalid(gridConvergenceError);
         }
 
-        return _adjustmentAdapter.AlignWithGridConvergence(
+        return _alignmentBuilder.AlignWithGridConvergence(
             pairs,
             parcel,
             AlignmentBuilder.ReadGridConvergenceSettings(_sidecar),
@@ -1426,7 +1426,7 @@ namespace GalriNor.App.ViewModels
             allowableError);
       }
 
-      return _adjustmentAdapter.AlignSinglePair(
+      return _alignmentBuilder.AlignSinglePair(
           pairs,
           target,
           transformAllSurveyPoints,
@@ -1444,10 +1444,10 @@ namespace GalriNor.App.ViewModels
         ExportTarget target,
         bool transformAllSurveyPoints)
     {
-      List<VertexPairing> pairs = _adjustmentAdapter.CreateSinglePairList(
+      List<VertexPairing> pairs = _alignmentBuilder.CreateSinglePairList(
           fixedParcelVertex,
           fixedSurveyPoint);
-      ApmAlignmentResult seedResult = _adjustmentAdapter.AlignSinglePair(
+      ApmAlignmentResult seedResult = _alignmentBuilder.AlignSinglePair(
           pairs,
           target,
           transformAllSurveyPoints,
@@ -1456,7 +1456,7 @@ namespace GalriNor.App.ViewModels
       // Matches are added in numeric point-number order. Non-numeric numbers sort last through
       // int.MaxValue and are then ordered case-insensitively, so the pair list is the same for the
       // same input.
-      IEnumerable<PairResult> shiftResults = _adjustmentAdapter.FindNearestPairs(
+      IEnumerable<PairResult> shiftResults = _alignmentBuilder.FindNearestPairs(
               seedResult,
               _parcelVertices,
               _surveyPoints)
@@ -1502,11 +1502,11 @@ namespace GalriNor.App.ViewModels
         ApmAppliedTransformRecord? pendingRecord = PeekPendingUndoRecord();
         if (pendingRecord is not null)
         {
-          _adjustmentAdapter.RemoveMatchingEntities(_modifier, pendingRecord.BeforeSnapshots);
+          _alignmentBuilder.RemoveMatchingEntities(_drawing, pendingRecord.BeforeSnapshots);
         }
       }
 
-      IReadOnlyList<ScEntity> targets = _adjustmentAdapter.SelectRelatedEntities(
+      IReadOnlyList<ScEntity> targets = _alignmentBuilder.SelectRelatedEntities(
           result.Target,
           _selectedParcelObjects,
           _surveyPoints,
@@ -1519,8 +1519,8 @@ namespace GalriNor.App.ViewModels
       // The before and after dictionaries bracket ApplyResult; their order around that call is
       // what lets undo and redo swap between the two states.
       Dictionary<Guid, ScEntity> beforeSnapshots = ApmAlignmentSessionState.ToSnapshotDictionary(targets);
-      _adjustmentAdapter.ApplyResult(
-          _modifier,
+      _alignmentBuilder.ApplyResult(
+          _drawing,
           targets,
           result,
           ObjectSelectionText.SetupLayerName,
