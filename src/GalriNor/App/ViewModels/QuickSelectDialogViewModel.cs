@@ -39,7 +39,7 @@ public sealed class QuickSelectDialogViewModel:
     private readonly ObservableCollection<string> values;
     private readonly ICommand okCommand;
     private readonly ICommand cancelCommand;
-    private readonly EntityQuery catalog = new EntityQuery();
+    private readonly EntityQuery entityQuery = new EntityQuery();
     private Action<QuickSelectDialogResult> requestClose;
     private string selectedObjectType = EntityQuery.SurveyObjectEntireData;
     private string selectedProperty = EntityQuery.PropertyByFeature;
@@ -272,7 +272,7 @@ public sealed class QuickSelectDialogViewModel:
     private void RefreshValues()
     {
         var searchEntities = SearchEntities();
-        var extractedValues = catalog.GetDistinctPropertyValues(searchEntities, SelectedObjectType, SelectedProperty);
+        var extractedValues = entityQuery.GetDistinctPropertyValues(searchEntities, SelectedObjectType, SelectedProperty);
         values.Clear();
         foreach (var value in extractedValues)
         {
@@ -309,7 +309,7 @@ public sealed class QuickSelectDialogViewModel:
     {
         // The count is built from the same filter that OK would return, so the shown number
         // matches what Apply will select in Include mode.
-        var matchCount = catalog.Matches(SearchEntities(), BuildResult().Filter).Count;
+        var matchCount = entityQuery.Matches(SearchEntities(), BuildResult().Filter).Count;
         // Exactly one match uses the singular text; zero and other counts use the number followed
         // by the plural suffix, e.g. "0" or "7" plus the suffix.
         MatchCountText = matchCount == 1
