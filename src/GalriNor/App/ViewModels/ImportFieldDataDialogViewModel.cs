@@ -33,7 +33,7 @@ public sealed class ImportFieldDataDialogViewModel : ViewModelBase
     private readonly ImportFieldDataService _importService;
 
     // Bluetooth 受信処理を行うサービス
-    private readonly FieldDataImporter _bluetoothReceiveService;
+    private readonly FieldDataImporter _fieldDataImporter;
 
     // 引き継いだ画面初期値
     private readonly CadNodSidecarData? _nodData;
@@ -128,7 +128,7 @@ public sealed class ImportFieldDataDialogViewModel : ViewModelBase
         // When no service is injected, a default one is built with a null argument. The same
         // applies to the Bluetooth receiver.
         _importService = importService ?? new ImportFieldDataService(null);
-        _bluetoothReceiveService = bluetoothReceiveService ?? new FieldDataImporter(null);
+        _fieldDataImporter = bluetoothReceiveService ?? new FieldDataImporter(null);
         _pointColors =
         [
             new PointColorOption(1, "1 - 赤"),
@@ -452,7 +452,7 @@ public sealed class ImportFieldDataDialogViewModel : ViewModelBase
             _appendStatusMessage("Bluetooth受信処理開始");
             // The current path, possibly just a folder, is handed to the receiver. Receiving only
             // continues when it reports success and a non-blank file path.
-            var receiveResult = await _bluetoothReceiveService.ImportAsync(FieldDataPath, cancellationTokenSource.Token);
+            var receiveResult = await _fieldDataImporter.ImportAsync(FieldDataPath, cancellationTokenSource.Token);
             if (!receiveResult.Success || string.IsNullOrWhiteSpace(receiveResult.FilePath))
             {
                 await _showErrorDialogAsync("現況平面図データ取込", receiveResult.Message);
