@@ -16,7 +16,7 @@ namespace GalriNor.App.ViewModels;
 
 public sealed class OrthophotoImportDialogViewModel : ViewModelBase
 {
-    private readonly OrthophotoImporter surveyService;
+    private readonly OrthophotoImporter orthophotoImporter;
     private OrthophotoImageItem? selectedOrthophoto;
     private OrthophotoDatumOption selectedDatum;
     private string metadataLatitude = string.Empty;
@@ -60,7 +60,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
 
     public OrthophotoImportDialogViewModel(OrthophotoImporter surveyService, IEnumerable<string> existingLayers, Func<Task<IReadOnlyList<string>>> browseFilesAsync)
     {
-        this.surveyService = surveyService;
+        this.orthophotoImporter = surveyService;
         this.browseFilesAsync = browseFilesAsync;
         datumOptions = new ObservableCollection<OrthophotoDatumOption>(surveyService.DatumOptions);
         targetLayers = new ObservableCollection<string>(DistinctLayers(existingLayers));
@@ -86,14 +86,14 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
                 // case.
                 if (Orthophotos.Any(x => x.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase)))
                     continue;
-                if (!this.surveyService.IsSupportedExtension(path))
+                if (!this.orthophotoImporter.IsSupportedExtension(path))
                 {
                     // This status is overwritten below if any file in the same batch was added.
                     StatusMessage = StringTable.FNZ() + Path.GetFileName(path);
                     continue;
                 }
                 // Metadata is read once, when the file is added, and stays attached to the item.
-                var metadata = this.surveyService.ExtractMetadata(path);
+                var metadata = this.orthophotoImporter.ExtractMetadata(path);
                 var item = new OrthophotoImageItem(path, metadata);
                 Orthophotos.Add(item);
                 // Each added item becomes the selection, so after a multi-file pick the last one
@@ -140,7 +140,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
             // item's own metadata differs.
             foreach (var item in Orthophotos)
             {
-                var preview = this.surveyService.BuildCoordinatePreview(item.Metadata, UseMetadata, ParseNullable(ManualLatitude), ParseNullable(ManualLongitude), SelectedDatum);
+                var preview = this.orthophotoImporter.BuildCoordinatePreview(item.Metadata, UseMetadata, ParseNullable(ManualLatitude), ParseNullable(ManualLongitude), SelectedDatum);
                 // One item without usable coordinates aborts the whole batch. PreparedPlacements
                 // then keeps its earlier value and the dialog stays open.
                 if (!HasInsertCoordinates(item))
@@ -149,7 +149,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
                     NotifyCommands();
                     return;
                 }
-                placements.Add(this.surveyService.BuildPlacementRecord(item, BuildParameters(), preview));
+                placements.Add(this.orthophotoImporter.BuildPlacementRecord(item, BuildParameters(), preview));
             }
             // Placements are published before close is requested, so the caller reads them after
             // receiving true.
@@ -343,7 +343,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
             // The datum follows the image longitude only for geographic metadata. Longitude is
             // assumed non-null whenever HasGeoLocation is true.
             if (metadata.IsGeographic)
-                SelectedDatum = this.surveyService.FindNearestDatum(metadata.Longitude!.Value);
+                SelectedDatum = this.orthophotoImporter.FindNearestDatum(metadata.Longitude!.Value);
         }
         OnPropertyChanged(nameof(IsManualCoordinateEnabled));
         OnPropertyChanged(nameof(IsUseMetadataEnabled));
@@ -374,7 +374,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
             NotifyCommands();
             return;
         }
-        var preview = this.surveyService.BuildCoordinatePreview(SelectedOrthophoto?.Metadata, UseMetadata, ParseNullable(ManualLatitude), ParseNullable(ManualLongitude), SelectedDatum);
+        var preview = this.orthophotoImporter.BuildCoordinatePreview(SelectedOrthophoto?.Metadata, UseMetadata, ParseNullable(ManualLatitude), ParseNullable(ManualLongitude), SelectedDatum);
         PrsLatitude = FormatNullable(preview.PrsLatitude);
         PrsLongitude = FormatNullable(preview.PrsLongitude);
         GridNorthing = FormatWhole(preview.GridNorthing);
@@ -447,7 +447,7 @@ public sealed class OrthophotoImportDialogViewModel : ViewModelBase
         // coordinates are needed.
         if (UseMetadata && item.Metadata.GeoTiffCoordinateSystem?.IsValid == true)
             return true;
-        return surveyService.BuildCoordinatePreview(item.Metadata, UseMetadata, ParseNullable(ManualLatitude), ParseNullable(ManualLongitude), SelectedDatum).HasCoordinates;
+        return orthophotoImporter.BuildCoordinatePreview(item.Metadata, UseMetadata, ParseNullable(ManualLatitude), ParseNullable(ManualLongitude), SelectedDatum).HasCoordinates;
     }
 
     private static bool ValidateNumber(string text, double min, double max, string label, out string? message)
