@@ -16,7 +16,7 @@ namespace GalriNor.App.ViewModels;
 /// </summary>
 public sealed class FindTextViewModel:ViewModelBase
 {
-    private readonly CadDrawing _session;
+    private readonly CadDrawing _drawing;
     private readonly ITextFinder _finder;
     private readonly Action<TextFindResult> _selectResult;
     private readonly Action<TextFindResult> _zoomToResult;
@@ -39,7 +39,7 @@ public sealed class FindTextViewModel:ViewModelBase
 
     public FindTextViewModel(CadDrawing session,ITextFinder finder,Action<TextFindResult> selectResult,Action<TextFindResult> zoomToResult,Action contentChanged,Action<string> status)
     {
-        _session=session;
+        _drawing=session;
         _finder=finder;
         _selectResult=selectResult;
         _zoomToResult=zoomToResult;
@@ -135,7 +135,7 @@ public sealed class FindTextViewModel:ViewModelBase
         // Taken before the replace because the refresh rebuilds Results; the same position then
         // selects the next match, clamped to the new last entry.
         int selectedIndex=Results.IndexOf(SelectedResult);
-        bool replaced=_finder.TryReplace(_session,SelectedResult,new TextFindOptions(FindText,MatchCase,WholeWord),ReplaceText);
+        bool replaced=_finder.TryReplace(_drawing,SelectedResult,new TextFindOptions(FindText,MatchCase,WholeWord),ReplaceText);
         if(!replaced)
         {
             StatusText="未找到符合条件的文字";
@@ -159,7 +159,7 @@ public sealed class FindTextViewModel:ViewModelBase
         // The count from CountMatches is reported as the number of replacements, so it is taken to
         // perform the replace-all as well; zero leaves the drawing untouched and skips the change
         // notice.
-        int replaced=_finder.CountMatches(_session,new TextFindOptions(FindText,MatchCase,WholeWord),ReplaceText);
+        int replaced=_finder.CountMatches(_drawing,new TextFindOptions(FindText,MatchCase,WholeWord),ReplaceText);
         if(replaced==0)
         {
             StatusText="未找到符合条件的文字";
@@ -183,7 +183,7 @@ public sealed class FindTextViewModel:ViewModelBase
             return;
         }
 
-        foreach(TextFindResult result in _finder.FindAll(_session,new TextFindOptions(FindText,MatchCase,WholeWord)))
+        foreach(TextFindResult result in _finder.FindAll(_drawing,new TextFindOptions(FindText,MatchCase,WholeWord)))
             Results.Add(result);
 
         // A preferred index past the shortened list is clamped; for example index 4 with 3 results
