@@ -14,7 +14,7 @@ public sealed class GnssNetworkDiagramControl : Control
     /// This is the visual marker radius; hit tests add a margin to it.
     /// </summary>
     private const double NodeHitRadius = 8;
-    private readonly MapViewFitter geometryEngine;
+    private readonly MapViewFitter mapViewFitter;
     /// <summary>
     /// These maps ignore case to match the OrdinalIgnoreCase name and id comparisons used for
     /// selection and hover.
@@ -94,7 +94,7 @@ public sealed class GnssNetworkDiagramControl : Control
 
     public GnssNetworkDiagramControl()
     {
-        geometryEngine = new MapViewFitter();
+        mapViewFitter = new MapViewFitter();
         ClipToBounds = true;
         Focusable = true;
     }
@@ -365,7 +365,7 @@ public sealed class GnssNetworkDiagramControl : Control
         // This is a second 16 px inset on top of the one in Render, so true-scale stations sit at
         // least 32 px inside the control edge.
         var innerBounds = bounds.Deflate(new Thickness(16));
-        var fit = geometryEngine.FitBoundsToNetwork(nodes, edges, innerBounds.Width, innerBounds.Height);
+        var fit = mapViewFitter.FitBoundsToNetwork(nodes, edges, innerBounds.Width, innerBounds.Height);
         foreach (var node in nodes)
         {
             var (screenX, screenY) = MapViewFitter.ToScreenPoint(
@@ -422,7 +422,7 @@ public sealed class GnssNetworkDiagramControl : Control
 
         // In ring mode, node positions come only from the ring above. The fit is returned so
         // Render can read IsLargeNetworkExtent, but Render acts on it only in true-scale mode.
-        return geometryEngine.FitBoundsToNetwork(nodes, edges, bounds.Width, bounds.Height);
+        return mapViewFitter.FitBoundsToNetwork(nodes, edges, bounds.Width, bounds.Height);
     }
 
     private GnssNetworkDiagramNode? HitNode(Point point)
