@@ -28,7 +28,7 @@ public sealed class LotReportComplexDialogViewModel : ViewModelBase
     private readonly CadDrawing engine;
     private readonly CadNodSidecarData? nodDocument;
     private readonly Action<string>? writeCommandLine;
-    private readonly Action? requestRide;
+    private readonly Action? requestRedraw;
     private bool isReportPathVisible;
     private string? selectedBlockLot;
     private string? selectedLine;
@@ -82,7 +82,7 @@ public sealed class LotReportComplexDialogViewModel : ViewModelBase
         this.engine = engine;
         this.nodDocument = nodDocument;
         this.writeCommandLine = writeCommandLine;
-        this.requestRide = requestRide;
+        this.requestRedraw = requestRide;
         DrawingNameText = "Drawing name:  " + ResolveDrawingName(reportGeneratedAt, drawingDocumentPath);
         findCommand = new AsyncRelayCommand(_ => FindReportTextAsync(), null, null);
         copyCommand = new AsyncRelayCommand(_ => CopyReportAsync(), null, null);
@@ -472,7 +472,7 @@ public sealed class LotReportComplexDialogViewModel : ViewModelBase
         // On success the drawing is redrawn and the report is rebuilt, keeping the current
         // block/lot and line when they still exist. The status is set after Refresh, because
         // Refresh overwrites it with the load summary.
-        requestRide?.Invoke();
+        requestRedraw?.Invoke();
         Refresh(opening: false);
         SetStatus(result.Message);
         WriteCommandLine(result.Message);
