@@ -103,8 +103,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private IReadOnlyList<GnssNetworkDiagramEdge> diagramEdges = [];
     private IReadOnlyList<GnssMapStationPoint> mapStationPoints = [];
     private IReadOnlyList<GnssMapBaselineLine> mapBaselineLines = [];
-    private string labelTextT = StringTable.MapStatusDefaultText();
-    private string labelTextU = string.Empty;
+    private string mapTileStatusText = StringTable.MapStatusDefaultText();
+    private string mapRenderDiagnosticsText = string.Empty;
     private string filterText = string.Empty;
     private string exportText = StringTable.ExportDefaultText();
     private string importText = StringTable.DashText();
@@ -211,7 +211,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         secondaryViewMode = NetworkViewModeOptions.FirstOrDefault(IsAlternateViewMode) ?? NetworkViewModeOptions.FirstOrDefault();
         // Network availability is read once, here; the label does not follow later connectivity
         // changes. With no map provider selected, the default provider id is used instead.
-        labelTextT = SolutionTypeLabel(selectedMapProvider?.Id ?? StringTable.DefaultMapProviderId(), NetworkInterface.GetIsNetworkAvailable());
+        mapTileStatusText = SolutionTypeLabel(selectedMapProvider?.Id ?? StringTable.DefaultMapProviderId(), NetworkInterface.GetIsNetworkAvailable());
         // Created empty so RebuildProjectCrsOptions has a collection to fill;
         // ResolveCoordinateMetadata then runs against the filled options.
         crsOptions = new ObservableCollection<GnssCrsOption>();

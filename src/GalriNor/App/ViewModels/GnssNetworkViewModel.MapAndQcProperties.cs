@@ -238,10 +238,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string MapTileStatusText
     {
-        get => labelTextT;
+        get => mapTileStatusText;
         set
         {
-            if (SetProperty(ref labelTextT, value))
+            if (SetProperty(ref mapTileStatusText, value))
             {
                 OnPropertyChanged(nameof(MapProviderStatusText));
             }
@@ -250,13 +250,13 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string MapRenderDiagnosticsText
     {
-        get => labelTextU;
+        get => mapRenderDiagnosticsText;
         set
         {
             // Only a changed, non-blank value is logged, one log entry per line.
             // StringSplitOptions.None keeps empty lines, so blank lines in the diagnostics appear
             // in the log too.
-            if (SetProperty(ref labelTextU, value) && !string.IsNullOrWhiteSpace(value))
+            if (SetProperty(ref mapRenderDiagnosticsText, value) && !string.IsNullOrWhiteSpace(value))
             {
                 foreach (var line in value.Split(Environment.NewLine, StringSplitOptions.None))
                 {
