@@ -484,26 +484,26 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string PositionScatterStatsText
     {
-        get => detailTextM;
-        private set => SetProperty(ref detailTextM, value);
+        get => positionScatterStatsText;
+        private set => SetProperty(ref positionScatterStatsText, value);
     }
 
     public string EastResidualStatsText
     {
-        get => detailTextN;
-        private set => SetProperty(ref detailTextN, value);
+        get => eastResidualStatsText;
+        private set => SetProperty(ref eastResidualStatsText, value);
     }
 
     public string NorthResidualStatsText
     {
-        get => detailTextO;
-        private set => SetProperty(ref detailTextO, value);
+        get => northResidualStatsText;
+        private set => SetProperty(ref northResidualStatsText, value);
     }
 
     public string HeightResidualStatsText
     {
-        get => detailTextP;
-        private set => SetProperty(ref detailTextP, value);
+        get => heightResidualStatsText;
+        private set => SetProperty(ref heightResidualStatsText, value);
     }
 
     public string TimelineStatsText
@@ -514,62 +514,62 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string SatelliteStatsText
     {
-        get => detailTextR;
-        private set => SetProperty(ref detailTextR, value);
+        get => satelliteStatsText;
+        private set => SetProperty(ref satelliteStatsText, value);
     }
 
     public string BaselineLengthQcText
     {
-        get => detailTextS;
-        private set => SetProperty(ref detailTextS, value);
+        get => baselineLengthQcText;
+        private set => SetProperty(ref baselineLengthQcText, value);
     }
 
     public string OccupationDurationText
     {
-        get => detailTextT;
-        private set => SetProperty(ref detailTextT, value);
+        get => occupationDurationText;
+        private set => SetProperty(ref occupationDurationText, value);
     }
 
     public string FixedPercentText
     {
-        get => detailTextU;
-        private set => SetProperty(ref detailTextU, value);
+        get => fixedPercentText;
+        private set => SetProperty(ref fixedPercentText, value);
     }
 
     public string FloatPercentText
     {
-        get => detailTextV;
-        private set => SetProperty(ref detailTextV, value);
+        get => floatPercentText;
+        private set => SetProperty(ref floatPercentText, value);
     }
 
     public string AverageSatellitesQcText
     {
-        get => detailTextW;
-        private set => SetProperty(ref detailTextW, value);
+        get => averageSatellitesQcText;
+        private set => SetProperty(ref averageSatellitesQcText, value);
     }
 
     public string RatioQcText
     {
-        get => detailTextX;
-        private set => SetProperty(ref detailTextX, value);
+        get => ratioQcText;
+        private set => SetProperty(ref ratioQcText, value);
     }
 
     public string ProcessingStartTimeText
     {
-        get => detailTextY;
-        private set => SetProperty(ref detailTextY, value);
+        get => processingStartTimeText;
+        private set => SetProperty(ref processingStartTimeText, value);
     }
 
     public string ProcessingEndTimeText
     {
-        get => detailTextZ;
-        private set => SetProperty(ref detailTextZ, value);
+        get => processingEndTimeText;
+        private set => SetProperty(ref processingEndTimeText, value);
     }
 
     public string ProcessingEpochCountText
     {
-        get => pathTextA;
-        private set => SetProperty(ref pathTextA, value);
+        get => processingEpochCountText;
+        private set => SetProperty(ref processingEpochCountText, value);
     }
 
     public string ProcessingRmsEastText
@@ -647,8 +647,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string ValidationSummaryText
     {
-        get => statusTextF;
-        private set => SetProperty(ref statusTextF, value);
+        get => validationSummaryText;
+        private set => SetProperty(ref validationSummaryText, value);
     }
 
     public string ValidationDatasetNameText => pendingDataset?.Metadata.DatasetName ?? "-";
