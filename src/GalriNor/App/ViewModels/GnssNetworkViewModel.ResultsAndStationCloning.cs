@@ -142,74 +142,74 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string StaticResultsSummaryBaseGeographicText
     {
-        get => labelTextE;
-        private set => SetProperty(ref labelTextE, value);
+        get => staticResultsSummaryBaseGeographicText;
+        private set => SetProperty(ref staticResultsSummaryBaseGeographicText, value);
     }
 
     public string StaticResultsSummaryBaseSurveyCoordinateText
     {
-        get => labelTextF;
-        private set => SetProperty(ref labelTextF, value);
+        get => staticResultsSummaryBaseSurveyCoordinateText;
+        private set => SetProperty(ref staticResultsSummaryBaseSurveyCoordinateText, value);
     }
 
     public string StaticResultsSummaryBaseEcefText
     {
-        get => labelTextG;
-        private set => SetProperty(ref labelTextG, value);
+        get => staticResultsSummaryBaseEcefText;
+        private set => SetProperty(ref staticResultsSummaryBaseEcefText, value);
     }
 
     public string StaticResultsSummaryRoverStationText
     {
-        get => labelTextH;
-        private set => SetProperty(ref labelTextH, value);
+        get => staticResultsSummaryRoverStationText;
+        private set => SetProperty(ref staticResultsSummaryRoverStationText, value);
     }
 
     public string StaticResultsSummaryComputedCoordinateText
     {
-        get => labelTextI;
-        private set => SetProperty(ref labelTextI, value);
+        get => staticResultsSummaryComputedCoordinateText;
+        private set => SetProperty(ref staticResultsSummaryComputedCoordinateText, value);
     }
 
     public string StaticResultsSummaryRoverGeographicText
     {
-        get => labelTextJ;
-        private set => SetProperty(ref labelTextJ, value);
+        get => staticResultsSummaryRoverGeographicText;
+        private set => SetProperty(ref staticResultsSummaryRoverGeographicText, value);
     }
 
     public string StaticResultsSummaryRoverSurveyCoordinateText
     {
-        get => labelTextK;
-        private set => SetProperty(ref labelTextK, value);
+        get => staticResultsSummaryRoverSurveyCoordinateText;
+        private set => SetProperty(ref staticResultsSummaryRoverSurveyCoordinateText, value);
     }
 
     public string StaticResultsSummaryRoverEcefText
     {
-        get => labelTextL;
-        private set => SetProperty(ref labelTextL, value);
+        get => staticResultsSummaryRoverEcefText;
+        private set => SetProperty(ref staticResultsSummaryRoverEcefText, value);
     }
 
     public string StaticResultsSummaryBaselineLengthText
     {
-        get => labelTextM;
-        private set => SetProperty(ref labelTextM, value);
+        get => staticResultsSummaryBaselineLengthText;
+        private set => SetProperty(ref staticResultsSummaryBaselineLengthText, value);
     }
 
     public string StaticResultsSummarySolutionText
     {
-        get => labelTextN;
-        private set => SetProperty(ref labelTextN, value);
+        get => staticResultsSummarySolutionText;
+        private set => SetProperty(ref staticResultsSummarySolutionText, value);
     }
 
     public string StaticResultsSummaryRatioText
     {
-        get => labelTextO;
-        private set => SetProperty(ref labelTextO, value);
+        get => staticResultsSummaryRatioText;
+        private set => SetProperty(ref staticResultsSummaryRatioText, value);
     }
 
     public string StaticResultsSummaryRmsText
     {
-        get => labelTextP;
-        private set => SetProperty(ref labelTextP, value);
+        get => staticResultsSummaryRmsText;
+        private set => SetProperty(ref staticResultsSummaryRmsText, value);
     }
 
     public string SelectedBaselineBaseObservationText =>
