@@ -105,8 +105,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private IReadOnlyList<GnssMapBaselineLine> mapBaselineLines = [];
     private string mapTileStatusText = StringTable.MapStatusDefaultText();
     private string mapRenderDiagnosticsText = string.Empty;
-    private string filterText = string.Empty;
-    private string exportText = StringTable.ExportDefaultText();
+    private string mapZoomActionId = string.Empty;
+    private string occupationOverlapSummaryText = StringTable.ExportDefaultText();
     private string importText = StringTable.DashText();
     private string downloadText = StringTable.DownloadDefaultText();
     private string staticResultsSummaryBaseGeographicText = StringTable.ResultLabelText();

@@ -334,36 +334,36 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// </summary>
     public int MapFitRequestToken
     {
-        get => importCount;
-        private set => SetProperty(ref importCount, value);
+        get => mapFitRequestToken;
+        private set => SetProperty(ref mapFitRequestToken, value);
     }
 
     public string MapZoomActionId
     {
-        get => filterText;
-        private set => SetProperty(ref filterText, value);
+        get => mapZoomActionId;
+        private set => SetProperty(ref mapZoomActionId, value);
     }
 
     public int MapZoomRequestToken
     {
-        get => downloadCount;
-        private set => SetProperty(ref downloadCount, value);
+        get => mapZoomRequestToken;
+        private set => SetProperty(ref mapZoomRequestToken, value);
     }
 
     public int NetworkFitRequestToken
     {
-        get => stationCount;
-        private set => SetProperty(ref stationCount, value);
+        get => networkFitRequestToken;
+        private set => SetProperty(ref networkFitRequestToken, value);
     }
 
     public int SelectedMapVisualTabIndex
     {
-        get => baselineCount;
+        get => selectedMapVisualTabIndex;
         set
         {
             // The index is clamped to 0..3, so 7 is stored as 3. If the clamped value equals the
             // current one, no refit is requested.
-            if (SetProperty(ref baselineCount, Math.Clamp(value, 0, 3)))
+            if (SetProperty(ref selectedMapVisualTabIndex, Math.Clamp(value, 0, 3)))
             {
                 RequestMapFit(false);
             }
@@ -372,8 +372,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string OccupationOverlapSummaryText
     {
-        get => exportText;
-        private set => SetProperty(ref exportText, value);
+        get => occupationOverlapSummaryText;
+        private set => SetProperty(ref occupationOverlapSummaryText, value);
     }
 
     /// <summary>

@@ -49,10 +49,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private GnssMapScaleOption? selectedMapScale;
     private GnssViewModeOption? selectedViewMode;
     private GnssViewModeOption? secondaryViewMode;
-    private int importCount;
-    private int downloadCount;
-    private int stationCount;
-    private int baselineCount;
+    private int mapFitRequestToken;
+    private int mapZoomRequestToken;
+    private int networkFitRequestToken;
+    private int selectedMapVisualTabIndex;
     private bool hasUnsavedChanges;
     private DatasetPaths pendingDataset;
     private string? exportFolderPath;
