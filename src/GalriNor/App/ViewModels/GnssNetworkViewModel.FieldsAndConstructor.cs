@@ -80,7 +80,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private string eastResidualStatsText = StringTable.NoPlotDataText();
     private string northResidualStatsText = StringTable.NoPlotDataText();
     private string heightResidualStatsText = StringTable.NoPlotDataText();
-    private string axisText = StringTable.AxisDefaultText();
+    private string timelineStatsText = StringTable.AxisDefaultText();
     private string satelliteStatsText = StringTable.PlotDetailDefaultText();
     private string baselineLengthQcText = StringTable.DashText();
     private string occupationDurationText = StringTable.DashText();
@@ -91,12 +91,12 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private string processingStartTimeText = StringTable.DashText();
     private string processingEndTimeText = StringTable.DashText();
     private string processingEpochCountText = StringTable.NoPathText();
-    private string baselineIdText = StringTable.DashText();
-    private string baselineFromText = StringTable.DashText();
-    private string baselineToText = StringTable.DashText();
-    private string baselineLengthText = StringTable.BaselineLengthDefaultText();
-    private string baselineStatusText = StringTable.BaselineStatusDefaultText();
-    private string baselineNoteText = StringTable.BaselineNoteDefaultText();
+    private string processingRmsEastText = StringTable.DashText();
+    private string processingRmsNorthText = StringTable.DashText();
+    private string processingRmsHeightText = StringTable.DashText();
+    private string skyPlotStatusText = StringTable.BaselineLengthDefaultText();
+    private string satelliteTrackStatusText = StringTable.BaselineStatusDefaultText();
+    private string snrPlotStatusText = StringTable.BaselineNoteDefaultText();
     private string baselineSessionText = StringTable.NotSetText();
     private IReadOnlyList<GnssOccupationTimelineRow> occupationTimelineRows = [];
     private IReadOnlyList<GnssNetworkDiagramNode> diagramNodes = [];

@@ -460,26 +460,26 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public double SatelliteAverageCount
     {
-        get => mapViewportLeft;
-        private set => SetProperty(ref mapViewportLeft, value);
+        get => satelliteAverageCount;
+        private set => SetProperty(ref satelliteAverageCount, value);
     }
 
     public double SatelliteMinimumCount
     {
-        get => mapViewportTop;
-        private set => SetProperty(ref mapViewportTop, value);
+        get => satelliteMinimumCount;
+        private set => SetProperty(ref satelliteMinimumCount, value);
     }
 
     public double SatelliteMaximumCount
     {
-        get => mapViewportWidth;
-        private set => SetProperty(ref mapViewportWidth, value);
+        get => satelliteMaximumCount;
+        private set => SetProperty(ref satelliteMaximumCount, value);
     }
 
     public double SatelliteLastCount
     {
-        get => mapViewportHeight;
-        private set => SetProperty(ref mapViewportHeight, value);
+        get => satelliteLastCount;
+        private set => SetProperty(ref satelliteLastCount, value);
     }
 
     public string PositionScatterStatsText
@@ -508,8 +508,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string TimelineStatsText
     {
-        get => axisText;
-        private set => SetProperty(ref axisText, value);
+        get => timelineStatsText;
+        private set => SetProperty(ref timelineStatsText, value);
     }
 
     public string SatelliteStatsText
@@ -574,38 +574,38 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string ProcessingRmsEastText
     {
-        get => baselineIdText;
-        private set => SetProperty(ref baselineIdText, value);
+        get => processingRmsEastText;
+        private set => SetProperty(ref processingRmsEastText, value);
     }
 
     public string ProcessingRmsNorthText
     {
-        get => baselineFromText;
-        private set => SetProperty(ref baselineFromText, value);
+        get => processingRmsNorthText;
+        private set => SetProperty(ref processingRmsNorthText, value);
     }
 
     public string ProcessingRmsHeightText
     {
-        get => baselineToText;
-        private set => SetProperty(ref baselineToText, value);
+        get => processingRmsHeightText;
+        private set => SetProperty(ref processingRmsHeightText, value);
     }
 
     public string SkyPlotStatusText
     {
-        get => baselineLengthText;
-        private set => SetProperty(ref baselineLengthText, value);
+        get => skyPlotStatusText;
+        private set => SetProperty(ref skyPlotStatusText, value);
     }
 
     public string SatelliteTrackStatusText
     {
-        get => baselineStatusText;
-        private set => SetProperty(ref baselineStatusText, value);
+        get => satelliteTrackStatusText;
+        private set => SetProperty(ref satelliteTrackStatusText, value);
     }
 
     public string SnrPlotStatusText
     {
-        get => baselineNoteText;
-        private set => SetProperty(ref baselineNoteText, value);
+        get => snrPlotStatusText;
+        private set => SetProperty(ref snrPlotStatusText, value);
     }
 
     public bool HasBaselineVectors => Baselines.Count > 0;

@@ -39,10 +39,10 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private double progressValue;
     private GnssPosSolution? selectedPosSolution;
     private GnssBaseline? comparisonBaseline;
-    private double mapViewportLeft;
-    private double mapViewportTop;
-    private double mapViewportWidth;
-    private double mapViewportHeight;
+    private double satelliteAverageCount;
+    private double satelliteMinimumCount;
+    private double satelliteMaximumCount;
+    private double satelliteLastCount;
     private GnssVisualPrototypeScenario? selectedVisualPrototypeScenario;
     private GnssWorkflowOption? selectedWorkflowOption;
     private GnssMapProviderOption? selectedMapProvider;
