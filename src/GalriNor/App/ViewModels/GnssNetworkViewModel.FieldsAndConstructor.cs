@@ -44,19 +44,19 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private readonly GnssDatasetValidator datasetValidator = new(null);
     private readonly StringBuilder logBuilder = new();
     private string logText = string.Empty;
-    private string crsIdText = StringTable.NotSetText();
-    private string datumText = StringTable.DatumDefaultText();
+    private string summaryText = StringTable.NotSetText();
+    private string processingProgressText = StringTable.DatumDefaultText();
     private string validationSummaryText = StringTable.CoordinateStatusDefaultText();
-    private string heightText = StringTable.HeightDefaultText();
-    private string geoidText = StringTable.GeoidDefaultText();
-    private string noteText = string.Empty;
-    private string epochText = StringTable.EpochDefaultText();
-    private string elevationMaskText = StringTable.ElevationMaskDefaultText();
+    private string runtimeStatusText = StringTable.HeightDefaultText();
+    private string realtimeStatusText = StringTable.GeoidDefaultText();
+    private string processingCommandPreview = string.Empty;
+    private string qcSummaryText = StringTable.EpochDefaultText();
+    private string epochDiagnosticsText = StringTable.ElevationMaskDefaultText();
     private string corsDownloadStatusText = StringTable.CorsDownloadIdleText();
     private string reportStatusText = StringTable.ReportIdleText();
-    private string sessionText = StringTable.NotStartedText();
-    private string rateText = StringTable.RateDefaultText();
-    private string antennaText = StringTable.AntennaDefaultText();
+    private string staticWorkflowStatusText = StringTable.NotStartedText();
+    private string staticWorkflowNextActionText = StringTable.RateDefaultText();
+    private string staticWorkflowWarningsText = StringTable.AntennaDefaultText();
     private string adjustmentWorkflowStatusText = StringTable.NotStartedText();
     private string adjustmentWorkflowNextActionText = StringTable.AdjustmentNextActionText();
     private string adjustmentWorkflowWarningsText = StringTable.AdjustmentWarningsText();
@@ -66,7 +66,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private string reportWorkflowStatusText = StringTable.NotStartedText();
     private string reportWorkflowNextActionText = StringTable.ReportNextActionText();
     private string reportWorkflowWarningsText = StringTable.ReportWarningsText();
-    private string qualityText = StringTable.QualityDefaultText();
+    private string stationSetupStatusText = StringTable.QualityDefaultText();
     private string stationSetupDetailText = StringTable.StationSetupDetailText();
     /// <summary>
     /// These start as empty lists, not null, so bindings and counts work before any data is loaded.
@@ -97,7 +97,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private string skyPlotStatusText = StringTable.BaselineLengthDefaultText();
     private string satelliteTrackStatusText = StringTable.BaselineStatusDefaultText();
     private string snrPlotStatusText = StringTable.BaselineNoteDefaultText();
-    private string baselineSessionText = StringTable.NotSetText();
+    private string sampleProjectStatusText = StringTable.NotSetText();
     private IReadOnlyList<GnssOccupationTimelineRow> occupationTimelineRows = [];
     private IReadOnlyList<GnssNetworkDiagramNode> diagramNodes = [];
     private IReadOnlyList<GnssNetworkDiagramEdge> diagramEdges = [];
@@ -107,8 +107,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private string mapRenderDiagnosticsText = string.Empty;
     private string mapZoomActionId = string.Empty;
     private string occupationOverlapSummaryText = StringTable.ExportDefaultText();
-    private string importText = StringTable.DashText();
-    private string downloadText = StringTable.DownloadDefaultText();
+    private string staticResultsSummaryBaseStationText = StringTable.DashText();
+    private string staticResultsSummaryBaseCoordinateText = StringTable.DownloadDefaultText();
     private string staticResultsSummaryBaseGeographicText = StringTable.ResultLabelText();
     private string staticResultsSummaryBaseSurveyCoordinateText = StringTable.ResultDetailText();
     private string staticResultsSummaryBaseEcefText = StringTable.ResultHintText();
@@ -124,7 +124,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private ReferenceComparison referenceComparison = new();
     private IReadOnlyList<GnssBaselineQcRecord> baselineQcRecords = [];
     private string crsSearchText = string.Empty;
-    private string qcStatusText = StringTable.QcStatusDefaultText();
+    private string suggestedCrsText = StringTable.QcStatusDefaultText();
     /// <summary>
     /// A fixed list, unlike the enum-wide lists below, so only these three roles are offered, in
     /// this order.

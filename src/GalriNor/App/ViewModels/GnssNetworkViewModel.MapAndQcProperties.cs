@@ -20,8 +20,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string SampleProjectStatusText
     {
-        get => baselineSessionText;
-        private set => SetProperty(ref baselineSessionText, value);
+        get => sampleProjectStatusText;
+        private set => SetProperty(ref sampleProjectStatusText, value);
     }
 
     public GnssVisualPrototypeScenario? SelectedSampleScenario
@@ -635,8 +635,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string ProcessingProgressText
     {
-        get => datumText;
-        private set => SetProperty(ref datumText, value);
+        get => processingProgressText;
+        private set => SetProperty(ref processingProgressText, value);
     }
 
     public double ProcessingProgressValue

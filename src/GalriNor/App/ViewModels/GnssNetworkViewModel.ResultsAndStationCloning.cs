@@ -130,14 +130,14 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string StaticResultsSummaryBaseStationText
     {
-        get => importText;
-        private set => SetProperty(ref importText, value);
+        get => staticResultsSummaryBaseStationText;
+        private set => SetProperty(ref staticResultsSummaryBaseStationText, value);
     }
 
     public string StaticResultsSummaryBaseCoordinateText
     {
-        get => downloadText;
-        private set => SetProperty(ref downloadText, value);
+        get => staticResultsSummaryBaseCoordinateText;
+        private set => SetProperty(ref staticResultsSummaryBaseCoordinateText, value);
     }
 
     public string StaticResultsSummaryBaseGeographicText
@@ -245,8 +245,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public string StationSetupStatusText
     {
-        get => qualityText;
-        private set => SetProperty(ref qualityText, value);
+        get => stationSetupStatusText;
+        private set => SetProperty(ref stationSetupStatusText, value);
     }
 
     public string StationSetupDetailText

@@ -226,8 +226,8 @@ namespace GalriNor.App.ViewModels
 
         public string SuggestedCrsText
         {
-            get => qcStatusText;
-            private set => SetProperty(ref qcStatusText, value);
+            get => suggestedCrsText;
+            private set => SetProperty(ref suggestedCrsText, value);
         }
 
         public string ProjectPathText =>
@@ -724,11 +724,11 @@ namespace GalriNor.App.ViewModels
 
         public string SummaryText
         {
-            get => crsIdText;
+            get => summaryText;
             private set
             {
                 // Every bound property is refreshed only when the summary text actually changes.
-                if (SetProperty(ref crsIdText, value))
+                if (SetProperty(ref summaryText, value))
                 {
                     NotifyAllProperties();
                 }
@@ -737,26 +737,26 @@ namespace GalriNor.App.ViewModels
 
         public string RuntimeStatusText
         {
-            get => heightText;
-            private set => SetProperty(ref heightText, value);
+            get => runtimeStatusText;
+            private set => SetProperty(ref runtimeStatusText, value);
         }
 
         public string RealtimeStatusText
         {
-            get => geoidText;
-            private set => SetProperty(ref geoidText, value);
+            get => realtimeStatusText;
+            private set => SetProperty(ref realtimeStatusText, value);
         }
 
         public string ProcessingCommandPreview
         {
-            get => noteText;
-            private set => SetProperty(ref noteText, value);
+            get => processingCommandPreview;
+            private set => SetProperty(ref processingCommandPreview, value);
         }
 
         public string QcSummaryText
         {
-            get => epochText;
-            private set => SetProperty(ref epochText, value);
+            get => qcSummaryText;
+            private set => SetProperty(ref qcSummaryText, value);
         }
 
         public IReadOnlyList<GnssBaselineQcRecord> BaselineQcRecords
@@ -767,8 +767,8 @@ namespace GalriNor.App.ViewModels
 
         public string EpochDiagnosticsText
         {
-            get => elevationMaskText;
-            private set => SetProperty(ref elevationMaskText, value);
+            get => epochDiagnosticsText;
+            private set => SetProperty(ref epochDiagnosticsText, value);
         }
 
         public string CorsDownloadStatusText
@@ -785,20 +785,20 @@ namespace GalriNor.App.ViewModels
 
         public string StaticWorkflowStatusText
         {
-            get => sessionText;
-            private set => SetProperty(ref sessionText, value);
+            get => staticWorkflowStatusText;
+            private set => SetProperty(ref staticWorkflowStatusText, value);
         }
 
         public string StaticWorkflowNextActionText
         {
-            get => rateText;
-            private set => SetProperty(ref rateText, value);
+            get => staticWorkflowNextActionText;
+            private set => SetProperty(ref staticWorkflowNextActionText, value);
         }
 
         public string StaticWorkflowWarningsText
         {
-            get => antennaText;
-            private set => SetProperty(ref antennaText, value);
+            get => staticWorkflowWarningsText;
+            private set => SetProperty(ref staticWorkflowWarningsText, value);
         }
 
         public string AdjustmentWorkflowStatusText
