@@ -249,9 +249,9 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     private bool IsDifferentFromLastFolder(string str)
     {
-        // A null exportFolderPath never equals a string, so every folder then counts as different.
+        // A null selectedTraverseControlA never equals a string, so every folder then counts as different.
         // Letter case is ignored.
-        return !str.Equals(exportFolderPath, StringComparison.OrdinalIgnoreCase);
+        return !str.Equals(selectedTraverseControlA, StringComparison.OrdinalIgnoreCase);
     }
 
     private bool MatchesCoordinateCrs(GnssCrsOption gnssCrsOption)

@@ -898,12 +898,12 @@ namespace GalriNor.App.ViewModels
 
         public string SelectedTraverseControlA
         {
-            get => exportFolderPath;
+            get => selectedTraverseControlA;
             set
             {
                 // Command availability depends on both traverse ends, so it is refreshed on each
                 // change. Nothing is raised if the command is not an AsyncRelayCommand.
-                if (SetProperty(ref exportFolderPath, value))
+                if (SetProperty(ref selectedTraverseControlA, value))
                 {
                     (CreateTraverseFromGnssControlsCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
                 }
@@ -912,10 +912,10 @@ namespace GalriNor.App.ViewModels
 
         public string SelectedTraverseControlB
         {
-            get => reportFileName;
+            get => selectedTraverseControlB;
             set
             {
-                if (SetProperty(ref reportFileName, value))
+                if (SetProperty(ref selectedTraverseControlB, value))
                 {
                     (CreateTraverseFromGnssControlsCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
                 }
@@ -966,28 +966,28 @@ namespace GalriNor.App.ViewModels
             // With no CAD control points, both traverse ends are cleared to null.
             if (availableControlNames.Count == 0)
             {
-                exportFolderPath = null;
-                reportFileName = null;
+                selectedTraverseControlA = null;
+                selectedTraverseControlB = null;
                 return;
             }
 
             // An end that is blank or no longer among the control names falls back to the first
             // name.
-            if (string.IsNullOrWhiteSpace(exportFolderPath) || !availableControlNames.Contains(exportFolderPath))
+            if (string.IsNullOrWhiteSpace(selectedTraverseControlA) || !availableControlNames.Contains(selectedTraverseControlA))
             {
-                exportFolderPath = availableControlNames[0];
+                selectedTraverseControlA = availableControlNames[0];
             }
 
             // End B is also reset when it names the same point as end A, compared
             // case-insensitively.
-            if (string.IsNullOrWhiteSpace(reportFileName)
-                || !availableControlNames.Contains(reportFileName)
-                || reportFileName.Equals(exportFolderPath, StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrWhiteSpace(selectedTraverseControlB)
+                || !availableControlNames.Contains(selectedTraverseControlB)
+                || selectedTraverseControlB.Equals(selectedTraverseControlA, StringComparison.OrdinalIgnoreCase))
             {
                 // The first name passing IsDifferentFromLastFolder is taken. If none passes, B
                 // falls back to the first name, so with a single control both ends can hold the
                 // same point.
-                reportFileName = availableControlNames.FirstOrDefault(IsDifferentFromLastFolder)
+                selectedTraverseControlB = availableControlNames.FirstOrDefault(IsDifferentFromLastFolder)
                     ?? availableControlNames[0];
             }
         }

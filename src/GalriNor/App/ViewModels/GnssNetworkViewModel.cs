@@ -55,8 +55,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private int selectedMapVisualTabIndex;
     private bool hasUnsavedChanges;
     private DatasetPaths pendingDataset;
-    private string? exportFolderPath;
-    private string? reportFileName;
+    private string? selectedTraverseControlA;
+    private string? selectedTraverseControlB;
     /// <summary>
     /// Readonly, so this view model keeps the same GnssProject instance for its whole lifetime. No
     /// command can replace it with another project object.
