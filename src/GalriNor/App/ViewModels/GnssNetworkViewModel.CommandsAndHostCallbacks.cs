@@ -78,20 +78,20 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     {
         // Each host callback holds a single delegate. Assigning one replaces the previous handler
         // instead of combining with it, and it stays null until a host sets it.
-        get => pickImportPaths;
-        set => pickImportPaths = value;
+        get => pickRinexFilesAsync;
+        set => pickRinexFilesAsync = value;
     }
 
     public Func<Task<IReadOnlyList<string>?>>? PickImportFilesAsync
     {
-        get => pickDownloadedPaths;
-        set => pickDownloadedPaths = value;
+        get => pickImportFilesAsync;
+        set => pickImportFilesAsync = value;
     }
 
     public Func<Task<string?>>? PickStationCsvFileAsync
     {
-        get => pickSaveFilePath;
-        set => pickSaveFilePath = value;
+        get => pickStationCsvFileAsync;
+        set => pickStationCsvFileAsync = value;
     }
 
     public Func<Task<string?>>? PickBaselineCsvFileAsync
@@ -102,8 +102,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public Func<Task<string?>>? PickGnssProjectFolderAsync
     {
-        get => pickExportFolder;
-        set => pickExportFolder = value;
+        get => pickGnssProjectFolderAsync;
+        set => pickGnssProjectFolderAsync = value;
     }
 
     public Func<GnssStationCsvFormat, Task<string?>>? PickStationCsvSavePathAsync

@@ -82,15 +82,15 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// Hooks for file pickers, confirmations and other UI work start out null. Invoking one while
     /// it is still null throws NullReferenceException, so each use needs a null check first.
     /// </summary>
-    private Func<Task<IReadOnlyList<string>>>? pickImportPaths;
-    private Func<Task<IReadOnlyList<string>>>? pickDownloadedPaths;
+    private Func<Task<IReadOnlyList<string>>>? pickRinexFilesAsync;
+    private Func<Task<IReadOnlyList<string>>>? pickImportFilesAsync;
     /// <summary>
     /// A null result from these string-returning pickers carries no path, so it cannot be used as a
     /// file or folder.
     /// </summary>
-    private Func<Task<string?>>? pickSaveFilePath;
+    private Func<Task<string?>>? pickStationCsvFileAsync;
     private Func<Task<string?>>? pickBaselineCsvFileAsync;
-    private Func<Task<string?>>? pickExportFolder;
+    private Func<Task<string?>>? pickGnssProjectFolderAsync;
     private Func<GnssStationCsvFormat, Task<string?>>? exportStationsCsv;
     private Func<GnssStation, Task<bool>>? confirmStationDelete;
     private Func<Task<string?>>? pickOutputFolderAsync;
