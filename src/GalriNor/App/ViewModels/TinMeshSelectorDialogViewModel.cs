@@ -14,7 +14,7 @@ public sealed class TinMeshSelectorDialogViewModel : ViewModelBase
 {
     private readonly IReadOnlyList<ScTinSurface> _allSurfaces;
     private readonly CadDrawing _context;
-    private string _bindingRootName;
+    private string _currentTinName;
     private bool _isMeshSelection = true;
     private bool _isLayerSelection;
     private string _selectedTinName;
@@ -56,7 +56,7 @@ public sealed class TinMeshSelectorDialogViewModel : ViewModelBase
 
         // The backing field is set directly so that RefreshMeshOptions and the first-mesh pick run
         // exactly once here, without firing property notifications during construction.
-        _bindingRootName = TinNames.FirstOrDefault();
+        _currentTinName = TinNames.FirstOrDefault();
         RefreshMeshOptions();
 
         _selectedMeshDisplay = Meshes.FirstOrDefault();
@@ -137,12 +137,12 @@ public sealed class TinMeshSelectorDialogViewModel : ViewModelBase
 
     public string SelectedTinName
     {
-        get => _bindingRootName;
+        get => _currentTinName;
         set
         {
             // Changing the TIN name rebuilds the mesh list and then reselects its first entry, so
             // the old mesh choice never outlives a list it is no longer in.
-            if (SetProperty(ref _bindingRootName, value))
+            if (SetProperty(ref _currentTinName, value))
             {
                 RefreshMeshOptions();
                 SelectedMeshDisplay = Meshes.FirstOrDefault();
