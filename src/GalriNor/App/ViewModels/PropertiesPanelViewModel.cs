@@ -27,7 +27,7 @@ public sealed class PropertiesPanelViewModel:
     private Action requestClose;
     private readonly PolylineVertexSelector objectReader = new PolylineVertexSelector();
     private readonly EntityQuery quickSelect = new EntityQuery();
-    private string selectedProperty = ObjectPropertyKinds.NoSelection;
+    private string selectedType = ObjectPropertyKinds.NoSelection;
     private readonly ObservableCollection<ObjectPropertySection> sections = new ObservableCollection<ObjectPropertySection>();
 
     public PropertiesPanelViewModel()
@@ -48,8 +48,8 @@ public sealed class PropertiesPanelViewModel:
     // Shown as the panel subtitle: a description of the selected entities.
     public string SelectedType
     {
-        get => selectedProperty;
-        private set => SetProperty(ref selectedProperty, value);
+        get => selectedType;
+        private set => SetProperty(ref selectedType, value);
     }
 
     public void Bind(CadDrawing cadDrawing, IReadOnlyList<ScEntity> selectionEntities, Action changed, Action closed)
