@@ -19,13 +19,13 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     public string TraverseBackSightNorthing { get => GetPropertyValue(StringTable.NorthingDefault(), StringTable.TraverseBackSightNorthing()); set => SetPropertyValue(value, StringTable.TraverseBackSightNorthing()); }
     public string TraverseBackSightEasting { get => GetPropertyValue(StringTable.EastingDefault(), StringTable.TraverseBackSightEasting()); set => SetPropertyValue(value, StringTable.TraverseBackSightEasting()); }
     public string SurveyReturnsOutputFolder { get => GetPropertyValue(StringTable.CommonDefault(), StringTable.SurveyReturnsOutputDirectory()); set => SetPropertyValue(value, StringTable.SurveyReturnsOutputDirectory()); }
-    public string TitleType { get => headerTextFormat; set => SetProperty(ref headerTextFormat, value); }
-    public string RegistrationStatus { get => apiKeyDefault; set => SetProperty(ref apiKeyDefault, value); }
+    public string TitleType { get => titleType; set => SetProperty(ref titleType, value); }
+    public string RegistrationStatus { get => registrationStatus; set => SetProperty(ref registrationStatus, value); }
     public string ParcelType { get => parcelTypeValue; set => SetProperty(ref parcelTypeValue, value); }
-    public bool PlotParcelNumber { get => isSurveyInfoEnabled; set => SetProperty(ref isSurveyInfoEnabled, value); }
-    public bool PlotSurveyNumber { get => isOcrEnabled; set => SetProperty(ref isOcrEnabled, value); }
-    public bool PlotClaimant { get => isLocationEnabled; set => SetProperty(ref isLocationEnabled, value); }
-    public bool PlotDefineParcel { get => isParcelEnabled; set => SetProperty(ref isParcelEnabled, value); }
+    public bool PlotParcelNumber { get => plotParcelNumber; set => SetProperty(ref plotParcelNumber, value); }
+    public bool PlotSurveyNumber { get => plotSurveyNumber; set => SetProperty(ref plotSurveyNumber, value); }
+    public bool PlotClaimant { get => plotClaimant; set => SetProperty(ref plotClaimant, value); }
+    public bool PlotDefineParcel { get => plotDefineParcel; set => SetProperty(ref plotDefineParcel, value); }
     public bool ApplyConformance { get => applyConformanceFlag; set => SetProperty(ref applyConformanceFlag, value); }
     public bool AutomaticAdjoiningCreation { get => automaticAdjoiningCreationFlag; set => SetProperty(ref automaticAdjoiningCreationFlag, value); }
     public bool FromParcelDefinition { get => fromParcelDefinitionFlag; set => SetProperty(ref fromParcelDefinitionFlag, value); }

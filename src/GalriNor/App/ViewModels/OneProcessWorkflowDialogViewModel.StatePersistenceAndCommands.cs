@@ -305,8 +305,8 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         CopyValueIfMissing(state, StringTable.BhU(), StringTable.bas());
         CopyValueIfMissing(state, StringTable.BhV(), StringTable.baT());
 
-        headerTextFormat = GetStringOrDefault(state, StringTable.Bfg(), headerTextFormat);
-        apiKeyDefault = GetStringOrDefault(state, StringTable.Bff(), apiKeyDefault);
+        titleType = GetStringOrDefault(state, StringTable.Bfg(), titleType);
+        registrationStatus = GetStringOrDefault(state, StringTable.Bff(), registrationStatus);
         parcelTypeValue = GetStringOrDefault(state, StringTable.tM(), parcelTypeValue);
         ocrImagePathValue = GetStringOrDefault(state, StringTable.BfZ(), ocrImagePathValue);
         secondaryTextValue = GetStringOrDefault(state, StringTable.BgA(), secondaryTextValue);
@@ -315,10 +315,10 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         mapSurveyorDefault = GetStringOrDefault(state, StringTable.BgW(), mapSurveyorDefault);
         fieldNotesDefault = GetStringOrDefault(state, StringTable.EmD(), fieldNotesDefault);
         projectionDefault = GetStringOrDefault(state, StringTable.Emd(), projectionDefault);
-        isSurveyInfoEnabled = GetBoolOrDefault(state, StringTable.Bfw(), isSurveyInfoEnabled);
-        isOcrEnabled = GetBoolOrDefault(state, StringTable.BfX(), isOcrEnabled);
-        isLocationEnabled = GetBoolOrDefault(state, StringTable.Bfx(), isLocationEnabled);
-        isParcelEnabled = GetBoolOrDefault(state, StringTable.Bfy(), isParcelEnabled);
+        plotParcelNumber = GetBoolOrDefault(state, StringTable.Bfw(), plotParcelNumber);
+        plotSurveyNumber = GetBoolOrDefault(state, StringTable.BfX(), plotSurveyNumber);
+        plotClaimant = GetBoolOrDefault(state, StringTable.Bfx(), plotClaimant);
+        plotDefineParcel = GetBoolOrDefault(state, StringTable.Bfy(), plotDefineParcel);
         applyConformanceFlag = GetBoolOrDefault(state, StringTable.BHE(), applyConformanceFlag);
         automaticAdjoiningCreationFlag = GetBoolOrDefault(state, StringTable.Bhb(), automaticAdjoiningCreationFlag);
         fromParcelDefinitionFlag = GetBoolOrDefault(state, StringTable.kO(), fromParcelDefinitionFlag);

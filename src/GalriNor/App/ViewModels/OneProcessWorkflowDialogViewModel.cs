@@ -93,8 +93,8 @@ namespace GalriNor.App.ViewModels
         /// when LoadFromSidecar runs.
         /// </summary>
         private string statusText = StringTable.WaitingForReviewedTitleOcr();
-        private string headerTextFormat = StringTable.TitleTypeOption1();
-        private string apiKeyDefault = StringTable.RegistrationStatusOption1();
+        private string titleType = StringTable.TitleTypeOption1();
+        private string registrationStatus = StringTable.RegistrationStatusOption1();
         /// <summary>
         /// This starting value matches the default that AdjustParcelType falls back to, which is
         /// the second parcel type option.
@@ -107,10 +107,10 @@ namespace GalriNor.App.ViewModels
         private string ocrImagePathValue = StringTable.OcrImagePathDefault();
         private string fieldNotesDefault = StringTable.FieldNotesDefault();
         private string projectionDefault = StringTable.ProjectionDefault();
-        private bool isSurveyInfoEnabled = true;
-        private bool isOcrEnabled = true;
-        private bool isLocationEnabled = true;
-        private bool isParcelEnabled = true;
+        private bool plotParcelNumber = true;
+        private bool plotSurveyNumber = true;
+        private bool plotClaimant = true;
+        private bool plotDefineParcel = true;
         private bool applyConformanceFlag = true;
         private bool automaticAdjoiningCreationFlag = true;
         private bool fromParcelDefinitionFlag = true;
