@@ -29,15 +29,15 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     public bool ApplyConformance { get => applyConformanceFlag; set => SetProperty(ref applyConformanceFlag, value); }
     public bool AutomaticAdjoiningCreation { get => automaticAdjoiningCreationFlag; set => SetProperty(ref automaticAdjoiningCreationFlag, value); }
     public bool FromParcelDefinition { get => fromParcelDefinitionFlag; set => SetProperty(ref fromParcelDefinitionFlag, value); }
-    public bool CreateRiverSymbol { get => canGoNext; set => SetProperty(ref canGoNext, value); }
-    public bool CreateWaterBodySymbol { get => canClose; set => SetProperty(ref canClose, value); }
-    public bool CreateRoadSymbol { get => canAddRows; set => SetProperty(ref canAddRows, value); }
+    public bool CreateRiverSymbol { get => createRiverSymbol; set => SetProperty(ref createRiverSymbol, value); }
+    public bool CreateWaterBodySymbol { get => createWaterBodySymbol; set => SetProperty(ref createWaterBodySymbol, value); }
+    public bool CreateRoadSymbol { get => createRoadSymbol; set => SetProperty(ref createRoadSymbol, value); }
     public bool CleanupAndDefineMotherLot { get => cleanupAndDefineMotherLot; set => SetProperty(ref cleanupAndDefineMotherLot, value); }
     public bool CreateConsolidationBoundary { get => createConsolidationBoundary; set => SetProperty(ref createConsolidationBoundary, value); }
     public bool DistributeRemainder { get => distributeRemainder; set => SetProperty(ref distributeRemainder, value); }
     public bool ConcatenateSurveyNo { get => concatenateSurveyNo; set => SetProperty(ref concatenateSurveyNo, value); }
-    public bool LabelMotherLot { get => isFieldsRefreshing; set => SetProperty(ref isFieldsRefreshing, value); }
-    public bool LabelResultantLot { get => canInsertRows; set => SetProperty(ref canInsertRows, value); }
+    public bool LabelMotherLot { get => labelMotherLot; set => SetProperty(ref labelMotherLot, value); }
+    public bool LabelResultantLot { get => labelResultantLot; set => SetProperty(ref labelResultantLot, value); }
     /// <summary>
     /// TraverseByTraverse and TraverseSetAlongBoundary share one backing flag. Raising the change
     /// for the partner keeps both bound radio buttons in sync.

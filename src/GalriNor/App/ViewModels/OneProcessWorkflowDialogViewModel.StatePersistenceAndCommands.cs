@@ -323,15 +323,15 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         automaticAdjoiningCreationFlag = GetBoolOrDefault(state, StringTable.Bhb(), automaticAdjoiningCreationFlag);
         fromParcelDefinitionFlag = GetBoolOrDefault(state, StringTable.kO(), fromParcelDefinitionFlag);
         canGoPrevious = GetBoolOrDefault(state, StringTable.BIf(), canGoPrevious);
-        canGoNext = GetBoolOrDefault(state, StringTable.BhF(), canGoNext);
-        canClose = GetBoolOrDefault(state, StringTable.Bhg(), canClose);
-        canAddRows = GetBoolOrDefault(state, StringTable.BhI(), canAddRows);
+        createRiverSymbol = GetBoolOrDefault(state, StringTable.BhF(), createRiverSymbol);
+        createWaterBodySymbol = GetBoolOrDefault(state, StringTable.Bhg(), createWaterBodySymbol);
+        createRoadSymbol = GetBoolOrDefault(state, StringTable.BhI(), createRoadSymbol);
         cleanupAndDefineMotherLot = GetBoolOrDefault(state, StringTable.BgJ(), cleanupAndDefineMotherLot);
         createConsolidationBoundary = GetBoolOrDefault(state, StringTable.cK(), createConsolidationBoundary);
         distributeRemainder = GetBoolOrDefault(state, StringTable.BgN(), distributeRemainder);
         concatenateSurveyNo = GetBoolOrDefault(state, StringTable.Bgp(), concatenateSurveyNo);
-        isFieldsRefreshing = GetBoolOrDefault(state, StringTable.BgQ(), isFieldsRefreshing);
-        canInsertRows = GetBoolOrDefault(state, StringTable.Bgq(), canInsertRows);
+        labelMotherLot = GetBoolOrDefault(state, StringTable.BgQ(), labelMotherLot);
+        labelResultantLot = GetBoolOrDefault(state, StringTable.Bgq(), labelResultantLot);
         // The inverted along-boundary flag wins over the direct flag, then the mode text, then the
         // code text. A state that holds only the mode or code entry still restores the choice.
         canDeleteRows = ResolveTraverseByTraverseFlag(state, canDeleteRows);

@@ -40,7 +40,7 @@ namespace GalriNor.App.ViewModels
         private bool createConsolidationBoundary;
         private bool distributeRemainder;
         private bool concatenateSurveyNo;
-        private bool isFieldsRefreshing;
+        private bool labelMotherLot;
         private bool isDefaultsApplied;
         private bool isPreviewVisible;
         private bool isValidationPending;
@@ -115,10 +115,10 @@ namespace GalriNor.App.ViewModels
         private bool automaticAdjoiningCreationFlag = true;
         private bool fromParcelDefinitionFlag = true;
         private bool canGoPrevious = true;
-        private bool canGoNext = true;
-        private bool canClose = true;
-        private bool canAddRows = true;
-        private bool canInsertRows = true;
+        private bool createRiverSymbol = true;
+        private bool createWaterBodySymbol = true;
+        private bool createRoadSymbol = true;
+        private bool labelResultantLot = true;
         private bool canDeleteRows = true;
         private string emptyStatusText = string.Empty;
         private string footerPrefix = StringTable.FooterPrefixDefault();
