@@ -42,22 +42,22 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     /// TraverseByTraverse and TraverseSetAlongBoundary share one backing flag. Raising the change
     /// for the partner keeps both bound radio buttons in sync.
     /// </summary>
-    public bool TraverseByTraverse { get => canDeleteRows; set { if (SetProperty(ref canDeleteRows, value)) OnPropertyChanged(nameof(TraverseSetAlongBoundary)); } }
+    public bool TraverseByTraverse { get => traverseByTraverse; set { if (SetProperty(ref traverseByTraverse, value)) OnPropertyChanged(nameof(TraverseSetAlongBoundary)); } }
     /// <summary>
     /// Only a true value acts here, because radio buttons also write false when deselected. Writing
     /// false would otherwise flip the shared flag back.
     /// </summary>
-    public bool TraverseSetAlongBoundary { get => !canDeleteRows; set { if (value) TraverseByTraverse = false; } }
-    public bool TraverseEncoding { get => isDefaultsApplied; set { if (SetProperty(ref isDefaultsApplied, value)) OnPropertyChanged(nameof(TraversePickOnScreen)); } }
-    public bool TraversePickOnScreen { get => !isDefaultsApplied; set { if (value) TraverseEncoding = false; } }
+    public bool TraverseSetAlongBoundary { get => !traverseByTraverse; set { if (value) TraverseByTraverse = false; } }
+    public bool TraverseEncoding { get => traverseEncoding; set { if (SetProperty(ref traverseEncoding, value)) OnPropertyChanged(nameof(TraversePickOnScreen)); } }
+    public bool TraversePickOnScreen { get => !traverseEncoding; set { if (value) TraverseEncoding = false; } }
     /// <summary>
     /// Compass and transit use separate flags, so both can be false at once. Setting either one to
     /// true clears the other.
     /// </summary>
-    public bool TraverseCompassAdjustment { get => isPreviewVisible; set { if (SetProperty(ref isPreviewVisible, value)) { if (value) TraverseTransitAdjustment = false; } } }
-    public bool TraverseTransitAdjustment { get => isValidationPending; set { if (SetProperty(ref isValidationPending, value) && value) TraverseCompassAdjustment = false; } }
-    public bool SimpleSurveyReturns { get => canGoPrevious; set { if (SetProperty(ref canGoPrevious, value)) OnPropertyChanged(nameof(ComplexSurveyReturns)); } }
-    public bool ComplexSurveyReturns { get => !canGoPrevious; set { if (value) SimpleSurveyReturns = false; } }
+    public bool TraverseCompassAdjustment { get => traverseCompassAdjustment; set { if (SetProperty(ref traverseCompassAdjustment, value)) { if (value) TraverseTransitAdjustment = false; } } }
+    public bool TraverseTransitAdjustment { get => traverseTransitAdjustment; set { if (SetProperty(ref traverseTransitAdjustment, value) && value) TraverseCompassAdjustment = false; } }
+    public bool SimpleSurveyReturns { get => simpleSurveyReturns; set { if (SetProperty(ref simpleSurveyReturns, value)) OnPropertyChanged(nameof(ComplexSurveyReturns)); } }
+    public bool ComplexSurveyReturns { get => !simpleSurveyReturns; set { if (value) SimpleSurveyReturns = false; } }
     /// <summary>
     /// This setter and the ones below it follow the radio-group pattern. The getter compares the
     /// stored value with one option, and only a true write stores that option. A false write is
@@ -85,7 +85,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     /// </summary>
     public WorkflowTitleOcrPage? SelectedTitleOcrPage { get => selectedTitleOcrPage; set { if (SetProperty(ref selectedTitleOcrPage, value)) { RefreshPreview(); RaiseTitleOcrNotifications(); } } }
     public Bitmap? TitleOcrPreviewImage { get => ocrPreviewBitmap; private set { if (SetProperty(ref ocrPreviewBitmap, value)) { OnPropertyChanged(nameof(HasTitleOcrPreviewImage)); OnPropertyChanged(nameof(IsTitleOcrPreviewMessageVisible)); } } }
-    public string TitleOcrPreviewMessage { get => footerPrefix; private set { if (SetProperty(ref footerPrefix, value)) { OnPropertyChanged(nameof(IsTitleOcrPreviewMessageVisible)); } } }
+    public string TitleOcrPreviewMessage { get => titleOcrPreviewMessage; private set { if (SetProperty(ref titleOcrPreviewMessage, value)) { OnPropertyChanged(nameof(IsTitleOcrPreviewMessageVisible)); } } }
     public bool HasTitleOcrPreviewImage => TitleOcrPreviewImage is not null;
     /// <summary>
     /// The message area shows whenever no image is loaded, even if the message text is empty, and

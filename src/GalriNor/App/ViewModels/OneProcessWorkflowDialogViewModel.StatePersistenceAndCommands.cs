@@ -322,7 +322,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         applyConformanceFlag = GetBoolOrDefault(state, StringTable.BHE(), applyConformanceFlag);
         automaticAdjoiningCreationFlag = GetBoolOrDefault(state, StringTable.Bhb(), automaticAdjoiningCreationFlag);
         fromParcelDefinitionFlag = GetBoolOrDefault(state, StringTable.kO(), fromParcelDefinitionFlag);
-        canGoPrevious = GetBoolOrDefault(state, StringTable.BIf(), canGoPrevious);
+        simpleSurveyReturns = GetBoolOrDefault(state, StringTable.BIf(), simpleSurveyReturns);
         createRiverSymbol = GetBoolOrDefault(state, StringTable.BhF(), createRiverSymbol);
         createWaterBodySymbol = GetBoolOrDefault(state, StringTable.Bhg(), createWaterBodySymbol);
         createRoadSymbol = GetBoolOrDefault(state, StringTable.BhI(), createRoadSymbol);
@@ -334,10 +334,10 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         labelResultantLot = GetBoolOrDefault(state, StringTable.Bgq(), labelResultantLot);
         // The inverted along-boundary flag wins over the direct flag, then the mode text, then the
         // code text. A state that holds only the mode or code entry still restores the choice.
-        canDeleteRows = ResolveTraverseByTraverseFlag(state, canDeleteRows);
-        isDefaultsApplied = ResolvePickOnScreenFlag(state, isDefaultsApplied);
-        isPreviewVisible = ResolveCompassAdjustmentFlag(state, isPreviewVisible);
-        isValidationPending = ResolveTransitAdjustmentFlag(state, isValidationPending);
+        traverseByTraverse = ResolveTraverseByTraverseFlag(state, traverseByTraverse);
+        traverseEncoding = ResolvePickOnScreenFlag(state, traverseEncoding);
+        traverseCompassAdjustment = ResolveCompassAdjustmentFlag(state, traverseCompassAdjustment);
+        traverseTransitAdjustment = ResolveTransitAdjustmentFlag(state, traverseTransitAdjustment);
         // Tables with missing, blank, malformed or empty JSON are replaced by blank rows: 10 for
         // the first and third tables, 8 for the second and fourth.
         RestoreCollection(state, StringTable.EmE(), TitleTechDescRows, CreateBearingRows(10));

@@ -41,9 +41,9 @@ namespace GalriNor.App.ViewModels
         private bool distributeRemainder;
         private bool concatenateSurveyNo;
         private bool labelMotherLot;
-        private bool isDefaultsApplied;
-        private bool isPreviewVisible;
-        private bool isValidationPending;
+        private bool traverseEncoding;
+        private bool traverseCompassAdjustment;
+        private bool traverseTransitAdjustment;
         private bool isBusy;
         private bool isActionRunning;
         private bool isOcrPathSuppressed;
@@ -114,14 +114,14 @@ namespace GalriNor.App.ViewModels
         private bool applyConformanceFlag = true;
         private bool automaticAdjoiningCreationFlag = true;
         private bool fromParcelDefinitionFlag = true;
-        private bool canGoPrevious = true;
+        private bool simpleSurveyReturns = true;
         private bool createRiverSymbol = true;
         private bool createWaterBodySymbol = true;
         private bool createRoadSymbol = true;
         private bool labelResultantLot = true;
-        private bool canDeleteRows = true;
+        private bool traverseByTraverse = true;
         private string emptyStatusText = string.Empty;
-        private string footerPrefix = StringTable.FooterPrefixDefault();
+        private string titleOcrPreviewMessage = StringTable.FooterPrefixDefault();
         private OneProcessWorkflowActionHandlers actionHandlers = new OneProcessWorkflowActionHandlers();
         /// <summary>
         /// Keys are compared ignoring case, so two keys that differ only in letter case share one
