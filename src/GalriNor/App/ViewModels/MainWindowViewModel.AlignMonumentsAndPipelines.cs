@@ -97,7 +97,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (pipelineEnabled)
         {
-            var polylines = canvasHost.GetClosedPolylines(Engine);
+            var polylines = closedPolylineCache.GetClosedPolylines(Engine);
             pipelineResult = new ParcelSketchService().BuildAutoSketch(
                 Engine,
                 document.NodSidecarData,
@@ -160,7 +160,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         redrawRequested?.Invoke();
-        canvasHost.Clear();
+        closedPolylineCache.Clear();
     }
 
     private async Task RunGenerateTinSurfaceAsync(TinSurfaceService service, CadOpenDocument document, GenerateTinSurfaceDialogResult options)

@@ -157,7 +157,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The temp subfolder is passed as the starting location for the file pick; 520 by 300 is
         // the size requested for the preview image.
         string filePath = await this.PickImportDwgDxfFileAsync(Path.Combine(Path.GetTempPath(), global::Localization.StringTable.aqg())) ?? string.Empty;
-        CadDwgDxfPreviewResult previewResult = await this.plotSetup.RenderPreviewResultAsync(filePath, 520, 300, default(CancellationToken));
+        CadDwgDxfPreviewResult previewResult = await this.cadEntityImporter.RenderPreviewResultAsync(filePath, 520, 300, default(CancellationToken));
         // The log reports the PNG byte count from the preview result along with its summary.
         this.CommandLineService.Record(global::Localization.StringTable.FLk() + Path.GetFileName(filePath) + global::Localization.StringTable.bIz() + previewResult.PngBytes.Length.ToString() + global::Localization.StringTable.FLL() + previewResult.Summary);
         this.commandCompleted?.Invoke();
@@ -176,7 +176,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Directory.CreateDirectory(outDir);
         string filePath = Path.Combine(outDir, this.documentService.ActiveDocument.DrawingName + global::Localization.StringTable.FLM());
         CadOpenDocument doc = this.documentService.ActiveDocument;
-        CadDwgDxfExportResult result = await this.plotSetup.ExportDwgDxfWithSidecarAsync(
+        CadDwgDxfExportResult result = await this.cadEntityImporter.ExportDwgDxfWithSidecarAsync(
             filePath,
             this.Engine,
             doc.DrawingName,
@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         string filePath = await this.PickImportDwgDxfFileAsync(Path.Combine(Path.GetTempPath(), global::Localization.StringTable.aqg())) ?? string.Empty;
         // No progress reporter is passed, so the import runs without progress updates.
-        CadDwgDxfImportResult importResult = await this.plotSetup.ImportDwgDxfAsync(filePath, default(CancellationToken), (IProgress<ProgressReport>?)null);
+        CadDwgDxfImportResult importResult = await this.cadEntityImporter.ImportDwgDxfAsync(filePath, default(CancellationToken), (IProgress<ProgressReport>?)null);
         this.CommandLineService.Record(global::Localization.StringTable.FLp() + Path.GetFileName(filePath) + global::Localization.StringTable.aRG() + importResult.Summary);
         this.commandCompleted?.Invoke();
     }

@@ -45,7 +45,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            var import = await layerCatalog.ImportAsync(path, progress, cancellationToken);
+            var import = await cadHost.ImportAsync(path, progress, cancellationToken);
             foreach (var layer in import.Layers)
                 before.Layers.Add(layer);
 
@@ -162,7 +162,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // marks, stay in place. The outer handler would report the whole read as failed.
                 try
                 {
-                    var mappingResult = hatchPatterns.ApplyMapping(Engine, null);
+                    var mappingResult = layerMappingLoader.ApplyMapping(Engine, null);
                     documentService.RefreshActiveDocument();
                     CommandLineService.Record($"[JSON] 图层映射已应用 | 检查图层 {mappingResult.ProcessedLayers} 个 | 重命名 {mappingResult.RenamedLayers} 个 | 合并 {mappingResult.MergedLayers} 个 | 映射文件 {Path.GetFileName(mappingResult.MappingFilePath)}{StringTable.StatusSuffix()}");
 

@@ -160,7 +160,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             var MemBefore = System.GC.GetTotalMemory(false);
             this.LogFileOpened(path, StringTable.Ts(), MemBefore);
 
-            var Result = await this.plotSetup.ImportDwgDxfAsync(path, cancelDwgDxf.Token, Progress);
+            var Result = await this.cadEntityImporter.ImportDwgDxfAsync(path, cancelDwgDxf.Token, Progress);
 
             // Throw if user cancelled during parse phase — nothing committed yet
             {

@@ -16,7 +16,7 @@ namespace GalriNor.App.ViewModels;
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
     /// <summary>
-    /// Exports the active document to the prepared path through plotSetup. If path preparation
+    /// Exports the active document to the prepared path through cadEntityImporter. If path preparation
     /// fails, commandCompleted fires. Failures after that point are reported but do not fire it.
     /// </summary>
     public async Task ImportDwgFromPathAsync(string path, bool pinRecent)
@@ -34,7 +34,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         try
         {
             var activeDocument = documentService.ActiveDocument;
-            var exportResult = await plotSetup.ExportDwgDxfWithSidecarAsync(
+            var exportResult = await cadEntityImporter.ExportDwgDxfWithSidecarAsync(
                 exportPath,
                 activeDocument.Engine,
                 activeDocument.DrawingName,
@@ -81,7 +81,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Writes DXF through snapGrid. Failures are logged but show no dialog. This method never fires
+    /// Writes DXF through dxfExporter. Failures are logged but show no dialog. This method never fires
     /// commandCompleted, so callers must do it.
     /// </summary>
     public async Task ExportDxfToFileAsync(string path, bool pinRecent)
@@ -89,7 +89,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         try
         {
             var activeDocument = documentService.ActiveDocument;
-            var result = await snapGrid.ExportAsync(
+            var result = await dxfExporter.ExportAsync(
                 path,
                 activeDocument.Engine,
                 activeDocument.DrawingName,
@@ -139,7 +139,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // A ".dxf"-style extension, compared ignoring case, goes to the DXF writer with pinning
-        // on. Any other extension goes to plotSetup.
+        // on. Any other extension goes to cadEntityImporter.
         if (Path.GetExtension(exportPath).Equals(StringTable.DxfExtension(), StringComparison.OrdinalIgnoreCase))
         {
             // ExportDxfToFileAsync handles its own status and refresh, so only completion is signalled
@@ -152,7 +152,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         try
         {
             var activeDocument = documentService.ActiveDocument;
-            var exportResult = await plotSetup.ExportDwgDxfWithSidecarAsync(
+            var exportResult = await cadEntityImporter.ExportDwgDxfWithSidecarAsync(
                 exportPath,
                 activeDocument.Engine,
                 activeDocument.DrawingName,
@@ -250,7 +250,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            var exportResult = await plotSetup.ExportDwgDxfWithSidecarAsync(
+            var exportResult = await cadEntityImporter.ExportDwgDxfWithSidecarAsync(
                 exportPath,
                 drawing,
                 document.DrawingName,

@@ -34,7 +34,7 @@ namespace GalriNor.App.ViewModels
             CadOpenDocument? newDocumentForRollback = null;
             try
             {
-                CadDxfImportResult openedDocument = await layerCatalog.ImportAsync(filePath, progress, cancellationToken);
+                CadDxfImportResult openedDocument = await cadHost.ImportAsync(filePath, progress, cancellationToken);
                 newDocumentForRollback = documentService.OpenBridgeDocument(filePath, openedDocument.DrawingName);
 
                 CadDrawing engine = newDocumentForRollback.Engine;

@@ -263,7 +263,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task SetCloudSyncStatusAsync(string sourceName, string cancelMessage)
     {
         CommandLineService.Record("Importing " + sourceName);
-        ImportDwgDxfDialogViewModel importDialog = new ImportDwgDxfDialogViewModel(plotSetup, GetActiveDocumentDirectory(), settingsStore, projectStorage, PostCommandLineMessage);
+        ImportDwgDxfDialogViewModel importDialog = new ImportDwgDxfDialogViewModel(cadEntityImporter, GetActiveDocumentDirectory(), settingsStore, projectStorage, PostCommandLineMessage);
         // Folder and file count are logged before the dialog opens, giving the state from the
         // active document's directory.
         CommandLineService.Record("DWG/DXF root settings: Model space only. Layout and paper space will not be imported.");

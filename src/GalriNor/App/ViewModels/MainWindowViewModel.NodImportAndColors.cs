@@ -13,7 +13,7 @@ namespace GalriNor.App.ViewModels
         {
             try
             {
-                CadNodSidecarReadResult sidecar = await plotSetup.ReadNodSidecarAsync(filePath, cancellationToken);
+                CadNodSidecarReadResult sidecar = await cadEntityImporter.ReadNodSidecarAsync(filePath, cancellationToken);
                 // Nothing is merged or logged when the sidecar has neither dictionary data nor
                 // registered applications.
                 if (!sidecar.NodSidecarData.HasData && sidecar.RegisteredApplications.Count == 0)

@@ -129,7 +129,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			isLoading = dialogViewModel.IsAutoSketch;
 			if (cadSimpleSketchDialog == null || cadSimpleSketchDialog.Action == SimpleSketchDialogAction.Close)
 			{
-				canvasHost.Clear();
+				closedPolylineCache.Clear();
 				CommandLineService.Record(StringTable.Ffa());
 				commandCompleted?.Invoke();
 				break;
@@ -215,7 +215,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		// The traverse sidecar is written before drawing, so a state is saved even if BuildTraverseDrawing
 		// throws; each outcome below writes it again with its own label.
 		WriteTraverseSidecar(document, dialogResult, StringTable.Ffd());
-		TraverseEditorDrawResult drawResult = surveyData.BuildTraverseDrawing(Engine, document.NodSidecarData, dialogResult.Snapshot);
+		TraverseEditorDrawResult drawResult = traverseDrawingBuilder.BuildTraverseDrawing(Engine, document.NodSidecarData, dialogResult.Snapshot);
 		if (!drawResult.Success)
 		{
 			WriteTraverseSidecar(document, dialogResult, StringTable.FfE());
@@ -244,7 +244,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			// the outcome is written later by HandleSetAlongBoundaryResult when the command's
 			// callback fires. The path falls back to BridgeSourceFilePath only when FilePath is
 			// null, not when it is blank.
-			cadInputController.StartCommand(new TraverseEditorSetAlongBoundaryCommand(Engine, document.NodSidecarData, CommandLineService, terrainState, document.FilePath ?? document.BridgeSourceFilePath, delegate(TraverseEditorSetAlongBoundaryResult r)
+			cadInputController.StartCommand(new TraverseEditorSetAlongBoundaryCommand(Engine, document.NodSidecarData, CommandLineService, settingAlongBoundaryExporter, document.FilePath ?? document.BridgeSourceFilePath, delegate(TraverseEditorSetAlongBoundaryResult r)
 			{
 				HandleSetAlongBoundaryResult(document, dialogResult, r);
 			}, false), DialogFieldKind.Text, false);
@@ -260,7 +260,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		{
 			WriteTraverseSidecar(document, dialogResult, StringTable.FfG());
 			CommandLineService.Record(StringTable.Ffg());
-			cadInputController.StartCommand(new TraverseEditorPickOnScreenCommand(Engine, document.NodSidecarData, CommandLineService, surveyData, dialogResult.Snapshot, delegate(TraverseEditorPickOnScreenResult r)
+			cadInputController.StartCommand(new TraverseEditorPickOnScreenCommand(Engine, document.NodSidecarData, CommandLineService, traverseDrawingBuilder, dialogResult.Snapshot, delegate(TraverseEditorPickOnScreenResult r)
 			{
 				HandlePickOnScreenResult(document, r);
 			}), DialogFieldKind.Boolean, false);

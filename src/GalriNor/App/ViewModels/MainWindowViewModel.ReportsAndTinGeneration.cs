@@ -111,7 +111,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         var dialog = new FindTextViewModel(
             Engine,
-            unitSettings,
+            textFinder,
             SelectFoundText,
             ZoomToFoundText,
             RefreshViewAndRedraw,

@@ -351,7 +351,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // This immediate run refreshes the document and view but not the engine, unlike the other
         // commands in this file.
-        ScMultiBPolyExecutionResult execution = undoStack.Execute(Engine, options, null, default);
+        ScMultiBPolyExecutionResult execution = boundaryPolylineBuilder.Execute(Engine, options, null, default);
         documentService.RefreshActiveDocument();
         RefreshViewState();
         CommandLineService.Record(execution.Message);
