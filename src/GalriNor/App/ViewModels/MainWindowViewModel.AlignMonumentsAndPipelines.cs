@@ -37,7 +37,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     ? document.DrawingName
                     : Path.GetFileNameWithoutExtension(document.FilePath);
 
-                var builder = fonts;
+                var builder = lotDescriptionService;
                 // Prepares the description off the UI thread so a large drawing doesn't freeze the
                 // window. Only PrepareAsync runs in the background; anything that touches the
                 // document waits for Finish.

@@ -172,7 +172,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // On Android the path comes from the sidecar; if it cannot be prepared, the document must
         // close before continuing, and null means the user kept it open.
-        if (!sidecarStore.HasSourcePath(document))
+        if (!reportPathBuilder.HasSourcePath(document))
         {
             CommandLineService.Record(StringTable.Feg());
             await ShowMessageAsync.Invoke(StringTable.Dqa(), StringTable.FeH());

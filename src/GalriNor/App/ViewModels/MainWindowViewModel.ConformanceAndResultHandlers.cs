@@ -38,7 +38,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument document = documentService.ActiveDocument;
         // The path falls back to the bridge source when the document has never been saved to its
         // own file.
-        ConformanceReportResult result = dimStyle.Generate(Engine, request, document.DrawingName, document.FilePath ?? document.BridgeSourceFilePath);
+        ConformanceReportResult result = conformanceReportGenerator.Generate(Engine, request, document.DrawingName, document.FilePath ?? document.BridgeSourceFilePath);
         // Diagnostics are recorded even when the report fails, so the reason for a failure stays
         // visible in the command line.
         foreach (string line in result.Diagnostics ?? Array.Empty<string>())

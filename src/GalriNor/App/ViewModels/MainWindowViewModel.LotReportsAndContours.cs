@@ -74,7 +74,7 @@ private async Task GenerateLotDescriptionAsync()
             // validation is still recorded.
             WriteLotDescriptionRecord(activeDoc, result.Request);
             CommandLineService.Record(StringTable.Fin());
-            var validation = fonts.Validate(activeDoc.Engine, result.Request);
+            var validation = lotDescriptionService.Validate(activeDoc.Engine, result.Request);
             if (!validation.IsValid) { CommandLineService.Record(validation.Message); commandCompleted?.Invoke(); return; }
             // When the sidecar already holds a placed lot description, the point pick moves it
             // instead of placing a new one.

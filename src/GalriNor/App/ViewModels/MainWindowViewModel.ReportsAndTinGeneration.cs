@@ -148,7 +148,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The ETD record is written to the sidecar before generation runs, so the chosen request
         // is kept even if GenerateEtd reports failure. The output location falls back to
         // BridgeSourceFilePath when the document has no FilePath.
-        var etdResult = commandLog.GenerateEtd(
+        var etdResult = etdPackageBuilder.GenerateEtd(
             document.Engine,
             document.NodSidecarData,
             dialogResult.Request,

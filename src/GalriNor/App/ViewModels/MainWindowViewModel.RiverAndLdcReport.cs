@@ -66,7 +66,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // The report is built from the engine's entities together with the document's sidecar
             // data, so settings recorded beside the drawing feed into the export.
-            LdcReportExportResult result = layerFilterState.A(Engine, document.NodSidecarData, outputPath);
+            LdcReportExportResult result = entityCounter.A(Engine, document.NodSidecarData, outputPath);
             // A failed result is a handled outcome rather than an exception: its message is both
             // logged and shown, and the engine is not refreshed.
             if (!result.Success)

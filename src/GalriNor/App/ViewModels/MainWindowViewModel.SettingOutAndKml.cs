@@ -54,7 +54,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // Export may return Success = false without throwing; that path shows the exporter's
             // own message and stops before the drawing is touched.
-            var exportResult = measures.Export(Engine, activeDocument.NodSidecarData, dialogResult);
+            var exportResult = entityCollections.Export(Engine, activeDocument.NodSidecarData, dialogResult);
             if (!exportResult.Success)
             {
                 CommandLineService.Record(exportResult.Message);

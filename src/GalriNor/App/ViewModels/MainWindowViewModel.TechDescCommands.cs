@@ -93,7 +93,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record(StringTable.LotTabularEntrySubmitted());
         try
         {
-            var tabular = templates.Generate(
+            var tabular = projectTemplateStore.Generate(
                 doc,
                 tabularTechDescEntryRequest);
             foreach (var message in tabular.AdapterMessages)

@@ -210,11 +210,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // caller is released either way.
         try
         {
-            TransmittalInfo lotResult = await boundaryTool.LoadDefinitionAsync();
+            TransmittalInfo lotResult = await transmittalBuilder.LoadDefinitionAsync();
             CadOpenDocument activeDocument = documentService.ActiveDocument;
             // This command is built from the active document's own engine and command line rather
             // than the view model's Engine and CommandLineService.
-            cadInputController.StartCommand(new TransmittalCommand(activeDocument.Engine, activeDocument.CommandLine, activeDocument.NodSidecarData, boundaryTool, lotResult), DialogFieldKind.Deprecated, false);
+            cadInputController.StartCommand(new TransmittalCommand(activeDocument.Engine, activeDocument.CommandLine, activeDocument.NodSidecarData, transmittalBuilder, lotResult), DialogFieldKind.Deprecated, false);
             RefreshViewState();
             commandCompleted?.Invoke();
         }

@@ -55,7 +55,7 @@ namespace GalriNor.App.ViewModels
 
         private string ReadSidecarValue(CadOpenDocument document)
         {
-            return sidecarStore.BuildReportPath(document, StringTable.CXU(), StringTable.Ehn());
+            return reportPathBuilder.BuildReportPath(document, StringTable.CXU(), StringTable.Ehn());
         }
 
         public Task StartDefaultWorkflowAsync()
