@@ -160,7 +160,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.axo(), dialog.ToSettingsDictionary(), true);
         // The previous request is read before the new one is stored so it can be merged into the
         // new request.
-        MapDataDownloadRequest previousRequest = textStyles.Create(document.NodSidecarData);
+        MapDataDownloadRequest previousRequest = mapDataDownloader.Create(document.NodSidecarData);
         MapDataDownloadArea area = await PickMapDataDownloadAreaAsync().ConfigureAwait(continueOnCapturedContext: true);
         if (area == null || !area.IsValid)
         {
@@ -170,7 +170,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         MapDataDownloadRequest request3 = CreateImageryDownloadRequest(previousRequest, request, area, dialog.GetSelectedTileSource(), dialog.SentinelHubApiKey);
         // The request is written with a status before the download starts, so the drawing keeps a
         // record even if the process stops mid-download.
-        textStyles.PersistRequest(document.NodSidecarData, request3, StringTable.FeO());
+        mapDataDownloader.PersistRequest(document.NodSidecarData, request3, StringTable.FeO());
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         // Awaited before the try block, so a failure while starting the download is not caught by
@@ -180,7 +180,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         MapDataDownloadResult result;
         try
         {
-            result = await textStyles.DownloadAndInsertAsync(document, request3, progress, cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: true);
+            result = await mapDataDownloader.DownloadAndInsertAsync(document, request3, progress, cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: true);
             Engine.MarkDirty();
             documentService.RefreshActiveDocument();
             RefreshViewState();
@@ -197,7 +197,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // Cancellation writes its own status over the pending one and returns quietly, with no
             // message box.
-            textStyles.PersistRequest(document.NodSidecarData, request3, StringTable.FeP());
+            mapDataDownloader.PersistRequest(document.NodSidecarData, request3, StringTable.FeP());
             Engine.MarkDirty();
             documentService.RefreshActiveDocument();
             CommandLineService.Record(StringTable.FeP());
@@ -209,7 +209,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // why the download stopped.
             Exception ex2 = ex;
             string text = StringTable.Fep() + ex2.Message;
-            textStyles.PersistRequest(document.NodSidecarData, request3, text);
+            mapDataDownloader.PersistRequest(document.NodSidecarData, request3, text);
             Engine.MarkDirty();
             documentService.RefreshActiveDocument();
             CommandLineService.Record(text);
@@ -259,9 +259,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         CommandLineService.Record(StringTable.FeT());
         CommandLineService.Record(StringTable.Fet());
-        GnssDemoRunResult result = await exportOptions.RunAsync((GnssDemoRunOptions)null, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: true);
+        GnssDemoRunResult result = await gnssDemoRunner.RunAsync((GnssDemoRunOptions)null, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: true);
         // The import is skipped when the run failed, so the count is zero and no refresh happens.
-        int num = (result.Success ? importSettings.BuildDemoDrawing(Engine, result) : 0);
+        int num = (result.Success ? demoDrawingBuilder.BuildDemoDrawing(Engine, result) : 0);
         if (num > 0)
         {
             // This refresh goes through the active document's engine rather than the Engine

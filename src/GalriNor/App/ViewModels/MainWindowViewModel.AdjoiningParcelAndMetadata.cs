@@ -120,7 +120,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private Task SetDmsDecimalConverterAsync()
     {
-        var dialog = new DmsDecimalConverterDialogViewModel(coordinates);
+        var dialog = new DmsDecimalConverterDialogViewModel(solarSessionService);
         return ShowDmsDecimalConverterDialogAsync!(dialog);
     }
 
@@ -458,14 +458,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var activeDocument = documentService.ActiveDocument;
         // Copied into a case-insensitive dictionary so the schema and timestamp keys replace any
         // differently cased keys from the session values.
-        var metadata = coordinates.ToValueDictionary(session)
+        var metadata = solarSessionService.ToValueDictionary(session)
             .ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
         metadata[SeltaNoSidecarKeys.SchemaVersion] = SeltaNoSidecarKeys.SolarObservationContractVersion;
         metadata[SeltaNoSidecarKeys.LastUpdatedUtc] = DateTimeOffset.UtcNow.ToString("O");
         // The session is stored twice: as flat strings in its section and as an object dictionary
         // in the sidecar's survey data.
         SidecarStore.StoreValueSet(activeDocument.NodSidecarData, SeltaNoSidecarKeys.SectionSolarObservation, metadata, true);
-        activeDocument.NodSidecarData.SeltaNoData[SeltaNoSidecarKeys.SolarObservationSession] = coordinates.ToObjectDictionary(session);
+        activeDocument.NodSidecarData.SeltaNoData[SeltaNoSidecarKeys.SolarObservationSession] = solarSessionService.ToObjectDictionary(session);
         Engine.MarkDirty();
         documentService.RefreshActiveDocument();
         CommandLineService.Record("太阳观测记录已保存。");

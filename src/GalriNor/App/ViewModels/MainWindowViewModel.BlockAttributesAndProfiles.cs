@@ -246,11 +246,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument document = this.documentService.ActiveDocument;
         // The project is loaded from the document's sidecar data, and it is written back only when
         // the action succeeds; a failed action leaves the stored project untouched.
-        GnssProject project = this.settingsFile.LoadProject(document.NodSidecarData, document.DrawingName, MainWindowViewModel.GetDocumentPath(document));
+        GnssProject project = this.gnssProjectStore.LoadProject(document.NodSidecarData, document.DrawingName, MainWindowViewModel.GetDocumentPath(document));
         GnssCadWorkspaceActionResult actionResult = await this.ExecuteProjectActionAsync(project, request);
         if (actionResult.Succeeded)
         {
-            this.settingsFile.SaveProject(document.NodSidecarData, project, MainWindowViewModel.GetDocumentPath(document));
+            this.gnssProjectStore.SaveProject(document.NodSidecarData, project, MainWindowViewModel.GetDocumentPath(document));
             document.Engine.MarkDirty();
             this.RefreshViewState();
             this.redrawRequested?.Invoke();

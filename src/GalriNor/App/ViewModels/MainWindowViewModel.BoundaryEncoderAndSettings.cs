@@ -92,7 +92,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Loads the signatory record already stored in the active document, so the dialog opens
         // prefilled. This assumes a document is open, because no count check is made here.
         ApprovingSignatoryRecord record = SignatoryStore.ReadRecordFromSidecar(documentService.ActiveDocument.NodSidecarData, null);
-        ApprovingSignatoryDialogViewModel dialog = new ApprovingSignatoryDialogViewModel(gridSettings, record, SaveApprovingSignatory, ShowConfirmationAsync, ShowMessageAsync);
+        ApprovingSignatoryDialogViewModel dialog = new ApprovingSignatoryDialogViewModel(signatoryStore, record, SaveApprovingSignatory, ShowConfirmationAsync, ShowMessageAsync);
         if (!(await offerSignatory(dialog)))
         {
             CommandLineService.Record(StringTable.FGa());

@@ -198,7 +198,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             };
 
             progress.Report(L("CommandLog.ImportTopoPoints.Started"));
-            result = await mapExporter.ImportTopoPointsAsync(Engine, effectiveRequest, progress);
+            result = await topoPointImporter.ImportTopoPointsAsync(Engine, effectiveRequest, progress);
         }
         catch (Exception ex)
         {

@@ -196,7 +196,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         CommandLineService.Record(StringTable.GnssReloadStarting());
         var document = documentService.ActiveDocument;
-        var project = settingsFile.LoadProject(document.NodSidecarData, document.DrawingName, GetDocumentPath(document));
+        var project = gnssProjectStore.LoadProject(document.NodSidecarData, document.DrawingName, GetDocumentPath(document));
         var importedCount = await ImportGnssProject(project);
         // A count of zero or less is reported as nothing imported.
         CommandLineService.Record(importedCount <= 0

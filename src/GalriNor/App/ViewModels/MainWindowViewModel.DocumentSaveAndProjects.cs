@@ -184,7 +184,7 @@ namespace GalriNor.App.ViewModels
         private async Task OpenProjectAsync(global::GalriNor.App.Models.Gnss.GnssProject project)
         {
             CadOpenDocument active_document = documentService.ActiveDocument;
-            settingsFile.SaveProject(active_document.NodSidecarData, project, GetDocumentPath(active_document));
+            gnssProjectStore.SaveProject(active_document.NodSidecarData, project, GetDocumentPath(active_document));
             active_document.Engine.MarkDirty();
             await Task.CompletedTask;
         }
@@ -197,7 +197,7 @@ namespace GalriNor.App.ViewModels
         {
             CadOpenDocument active_document = documentService.ActiveDocument;
             string project_file_path = GetDocumentPath(active_document);
-            settingsFile.SaveProject(active_document.NodSidecarData, project, project_file_path);
+            gnssProjectStore.SaveProject(active_document.NodSidecarData, project, project_file_path);
             if (!await TryCloseDocumentAsync(active_document))
             {
                 return false;
@@ -215,7 +215,7 @@ namespace GalriNor.App.ViewModels
             // then the drawing is saved once more so the file holds the final settings.
             project.ProjectFilePath = project_file_path;
             global::BaselineProcessing.LayerNames.ApplyDefaults(project);
-            settingsFile.SaveProject(active_document.NodSidecarData, project, project_file_path);
+            gnssProjectStore.SaveProject(active_document.NodSidecarData, project, project_file_path);
             return await SaveDocumentAsync(active_document, project_file_path, true);
         }
 

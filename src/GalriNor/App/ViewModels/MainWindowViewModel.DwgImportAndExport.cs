@@ -199,7 +199,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         CommandLineService.Record(StringTable.CommandExportGnssProject());
         var activeDocument = documentService.ActiveDocument;
-        var gnssProject = settingsFile.LoadProject(
+        var gnssProject = gnssProjectStore.LoadProject(
             activeDocument.NodSidecarData,
             activeDocument.DrawingName,
             GetDocumentPath(activeDocument));

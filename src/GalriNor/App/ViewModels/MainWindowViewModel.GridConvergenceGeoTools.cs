@@ -60,7 +60,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // No open-document check is made here, unlike the geo label and grid convergence commands.
         CadOpenDocument document = documentService.ActiveDocument;
         GeodeticEngineerProfile profile = GeodeticEngineerProfile.FromDictionary(SidecarStore.CollectStringValues(document.NodSidecarData, "geodetic_engineer_info"));
-        GeodeticEngineerInfoDialogViewModel dialog = new GeodeticEngineerInfoDialogViewModel(selection, profile);
+        GeodeticEngineerInfoDialogViewModel dialog = new GeodeticEngineerInfoDialogViewModel(profileStore, profile);
         AppLogger.WriteLog($"[setup-info] dialog-open profiles={dialog.ProfileNames.Count} hasName={!string.IsNullOrWhiteSpace(profile.Name)}");
         bool accepted = await showDialog(dialog);
         AppLogger.WriteLog($"[setup-info] dialog-close dialogResult={accepted}");
@@ -107,7 +107,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument document = documentService.ActiveDocument;
         // The document path is passed alongside the sidecar data so the project can be tied to the
         // drawing it was loaded for.
-        GnssProject project = settingsFile.LoadProject(document.NodSidecarData, document.DrawingName, GetDocumentPath(document));
+        GnssProject project = gnssProjectStore.LoadProject(document.NodSidecarData, document.DrawingName, GetDocumentPath(document));
 
         GnssNetworkViewModel viewModel = new GnssNetworkViewModel(project)
         {

@@ -358,7 +358,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         // count leaves the settings and the view unchanged.
         if (importedCount > 0) {
             CadOpenDocument document = documentService.ActiveDocument;
-            settingsFile.SaveProject(document.NodSidecarData, project, GetDocumentPath(document));
+            gnssProjectStore.SaveProject(document.NodSidecarData, project, GetDocumentPath(document));
             RefreshViewState();
             redrawRequested?.Invoke();
         }

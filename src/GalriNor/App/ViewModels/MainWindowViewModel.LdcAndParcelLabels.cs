@@ -33,7 +33,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         CommandLineService.Record(StringTable.Fez());
         CommandLineService.Record(StringTable.FFA());
-        RtklibInstallation result = await license.CheckAsync(null, default);
+        RtklibInstallation result = await rtklibInstallChecker.CheckAsync(null, default);
         CommandLineService.Record(StringTable.FFa() + GetDisplayPath(result.RtklibRoot));
         CommandLineService.Record(StringTable.FFB() + (File.Exists(result.Rnx2RtkpPath) ? StringTable.FFC() : StringTable.FFb()) + StringTable.bEL() + GetDisplayPath(result.Rnx2RtkpPath));
         CommandLineService.Record(StringTable.FFc() + (File.Exists(result.ConvbinPath) ? StringTable.FFC() : StringTable.FFb()) + StringTable.bEL() + GetDisplayPath(result.ConvbinPath));

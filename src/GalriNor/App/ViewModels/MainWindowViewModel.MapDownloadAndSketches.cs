@@ -63,7 +63,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument document = documentService.ActiveDocument;
 
         // The starting request is built from values stored in the active drawing's sidecar data.
-        MapDataDownloadRequest request = textStyles.Create(document.NodSidecarData);
+        MapDataDownloadRequest request = mapDataDownloader.Create(document.NodSidecarData);
         string statusMessage = StringTable.MainWindowCommandCadReadyToGenerateMapData();
 
         while (true)
@@ -71,7 +71,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             MapDataDownloadDialogViewModel dialog = new MapDataDownloadDialogViewModel(request, statusMessage)
             {
                 DownloadAndInsertAsync = async (dialogRequest, progress, cancellationToken) =>
-                    await textStyles.DownloadAndInsertAsync(
+                    await mapDataDownloader.DownloadAndInsertAsync(
                         document,
                         dialogRequest,
                         progress,
@@ -96,7 +96,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             {
                 // For DownloadAndInsert the dialog already ran the download through its delegate,
                 // so only the request and status are saved here and nothing is fetched again.
-                textStyles.PersistRequest(document.NodSidecarData, request, statusMessage);
+                mapDataDownloader.PersistRequest(document.NodSidecarData, request, statusMessage);
 
                 Engine.MarkDirty();
                 documentService.RefreshActiveDocument();
@@ -111,7 +111,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             {
                 // The request is saved with the pick-area prompt before picking starts, so the
                 // redraw below shows that prompt while the user works in the drawing.
-                textStyles.PersistRequest(
+                mapDataDownloader.PersistRequest(
                     document.NodSidecarData,
                     request,
                     StringTable.MainWindowCommandCadMapDataPickRefinedArea());
@@ -136,7 +136,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
                 // The request is saved a second time so the drawing's sidecar holds the refined
                 // area and its status before the dialog reopens with them.
-                textStyles.PersistRequest(document.NodSidecarData, request, statusMessage);
+                mapDataDownloader.PersistRequest(document.NodSidecarData, request, statusMessage);
                 Engine.MarkDirty();
                 documentService.RefreshActiveDocument();
                 RefreshViewState();
@@ -148,7 +148,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // Any other action downloads here with a progress sink that discards reports and a
             // token that is never cancelled, so this download cannot be stopped from this method.
             Progress<MapDataDownloadProgress> progressPerspective = new Progress<MapDataDownloadProgress>(_ => { });
-            MapDataDownloadResult downloadResult = await textStyles.DownloadAndInsertAsync(
+            MapDataDownloadResult downloadResult = await mapDataDownloader.DownloadAndInsertAsync(
                 document,
                 request,
                 progressPerspective,
@@ -322,7 +322,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         CommandLineService.Record(StringTable.MainWindowCommandCreateSketchPlansGenerating());
 
-        MultiSketchPlanGenerationResult generationResult = await linetypes.GenerateAsync(
+        MultiSketchPlanGenerationResult generationResult = await sketchPlanBuilder.GenerateAsync(
             document.Engine,
             document.NodSidecarData,
             result,

@@ -241,7 +241,7 @@ namespace GalriNor.App.ViewModels
         private async Task ImportOrthophotosAsync()
         {
             CadOpenDocument cadOpenDocument = documentService.ActiveDocument;
-            OrthophotoImportDialogViewModel vm = new OrthophotoImportDialogViewModel(entityGroups, Layers, PickOrthophotoFilesAsync);
+            OrthophotoImportDialogViewModel vm = new OrthophotoImportDialogViewModel(orthophotoImporter, Layers, PickOrthophotoFilesAsync);
             // A false result means the dialog was cancelled. No images are added and no metadata
             // is written.
             if (!await ShowOrthophotoImportDialogAsync(vm).ConfigureAwait(continueOnCapturedContext: true))

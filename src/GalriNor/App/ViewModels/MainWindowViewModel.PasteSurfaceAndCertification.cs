@@ -300,7 +300,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // The holder starts empty. Only a selection captured through the dialog's callback
                 // counts, and an accepted dialog that captured nothing is treated as no selection.
                 holder.Selection = null;
-                var dialog = new TiePointDatabaseDialogViewModel(mapLayers, current, holder.CaptureSelection, ShowConfirmationAsync, ShowMessageAsync);
+                var dialog = new TiePointDatabaseDialogViewModel(tiePointStore, current, holder.CaptureSelection, ShowConfirmationAsync, ShowMessageAsync);
                 bool accepted = await ShowTiePointDatabaseDialogAsync(dialog);
 
                 double northing;

@@ -192,7 +192,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // completion.
         var dialogViewModel = new ImportTopoPointsDialogViewModel(
             PickTopoPointFileAsync,
-            mapExporter.GetMappingNames(),
+            topoPointImporter.GetMappingNames(),
             ExportMapAsync,
             (request, progress) => ImportTopoPointsAsync(request, progress))
         {

@@ -178,7 +178,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private Task<string?> ExportMapAsync()
     {
-        return SelectPointGroupAsync(mapExporter.GetPointLayerCandidates(Engine));
+        return SelectPointGroupAsync(topoPointImporter.GetPointLayerCandidates(Engine));
     }
 
     private void OnMapDownloadProgress(MapDataDownloadProgress progress)

@@ -19,7 +19,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // that get written back are collected again once the dialog closes.
         SurveyTiePointSelection current = SurveyTiePointSelection.FromValues(SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.axp()));
         SurveyTiePointSelection selected = null;
-        TiePointDatabaseDialogViewModel dialog = new TiePointDatabaseDialogViewModel(mapLayers, current, selection =>
+        TiePointDatabaseDialogViewModel dialog = new TiePointDatabaseDialogViewModel(tiePointStore, current, selection =>
         {
             // The dialog reports its choice through this callback, so a null here after the dialog
             // returns means no tie point was confirmed.

@@ -220,12 +220,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The cast picks the dictionary overload of SessionFromValues for the collected sidecar
             // values.
             var trialSessions =
-                coordinates.SessionFromValues(
+                solarSessionService.SessionFromValues(
                     (IReadOnlyDictionary<string, string>)trialResults);
 
             var solarDialog =
                 new SolarObservationDialogViewModel(
-                    coordinates,
+                    solarSessionService,
                     trialSessions,
                     SaveSolarObservationSessionAsync,
                     PickSaveSolarObservationFileAsync,

@@ -20,7 +20,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SurveyTiePointSelection current = SurveyTiePointSelection.A(SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.Cdf()));
         SurveyTiePointSelection? selected = null;
         TiePointDatabaseDialogViewModel databaseDialog = new(
-            mapLayers,
+            tiePointStore,
             current,
             selection => { selected = selection; return Task.CompletedTask; },
             ShowConfirmationAsync,
@@ -70,7 +70,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SurveyTiePointSelection current = SurveyTiePointSelection.A(SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.Cdf()));
         SurveyTiePointSelection? selected = null;
         TiePointDatabaseDialogViewModel databaseDialog = new(
-            mapLayers,
+            tiePointStore,
             current,
             selection => { selected = selection; return Task.CompletedTask; },
             ShowConfirmationAsync,

@@ -273,7 +273,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var selection = SurveyTiePointSelection.FromValues(
             SidecarStore.CollectStringValues(documentService.ActiveDocument.NodSidecarData, StringTable.TiePointSectionKey()));
         var dialogViewModel = new TiePointDatabaseDialogViewModel(
-            mapLayers,
+            tiePointStore,
             selection,
             new Func<SurveyTiePointSelection, Task>(SaveTiePointSelection),
             ShowConfirmationAsync,
