@@ -415,7 +415,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             SelectedLocationProjectionZone = settings.Zone;
             locationProjectionService.Settings = settings;
             this.NotifyLocationPropertiesChanged();
-            DrawingSession.RefreshLocationOverlay();
+            LocationOverlay.RefreshLocationOverlay();
             this.RefreshLocationState();
         }
 

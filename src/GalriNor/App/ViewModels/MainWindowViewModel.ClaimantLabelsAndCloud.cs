@@ -170,7 +170,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public async Task CheckCloudStatusAsync()
     {
         CommandLineService.Record(StringTable.FGl());
-        MailSettings settings = await cloudSyncStatusFormatter.GetProjectsAsync();
+        MailSettings settings = await cloudProjectService.GetProjectsAsync();
         // The refresh happens before the message box, so the status indicator already matches what
         // the dialog reports.
         RefreshCloudSyncStatus();
@@ -188,7 +188,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             commandCompleted?.Invoke();
             return;
         }
-        await cloudSyncStatusFormatter.InitializeAsync();
+        await cloudProjectService.InitializeAsync();
         RefreshCloudSyncStatus();
         await ShowMessageAsync(StringTable.FGN(), StringTable.FGo());
         CommandLineService.Record(StringTable.FGP());
@@ -202,7 +202,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // projects, a cancelled pick, success or an exception.
         try
         {
-            IReadOnlyList<CloudItemInfo> projects = await cloudSyncStatusFormatter.ListProjectsAsync();
+            IReadOnlyList<CloudItemInfo> projects = await cloudProjectService.ListProjectsAsync();
             if (projects.Count == 0)
             {
                 await ShowMessageAsync(StringTable.LS(), StringTable.FGQ());
@@ -217,7 +217,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The conflict dialog is passed as a callback, so conflicts are resolved
             // mid-operation. Progress is reported through the reporter while the project downloads
             // into the sync root.
-            CloudOperationResult result = await cloudSyncStatusFormatter.SyncProjectToFolderAsync(project, GetCloudSyncRoot(), ShowCloudSyncConflictDialogAsync, CreateProgressReporter());
+            CloudOperationResult result = await cloudProjectService.SyncProjectToFolderAsync(project, GetCloudSyncRoot(), ShowCloudSyncConflictDialogAsync, CreateProgressReporter());
             await HandleCloudResultAsync(StringTable.LS(), result, true);
         }
         catch (Exception ex)
@@ -249,9 +249,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string syncRoot = GetCloudSyncRoot();
         // Status is read before the refresh and the diagnostic run. Its text is recorded to the
         // command line only after the message box is dismissed.
-        SyncStatus status = cloudSyncStatusFormatter.ResolveProject(syncRoot);
+        SyncStatus status = cloudProjectService.ResolveProject(syncRoot);
         RefreshCloudSyncStatus();
-        string result = (await cloudSyncStatusFormatter.UploadProjectAsync(syncRoot, null, default(CancellationToken))).Message;
+        string result = (await cloudProjectService.UploadProjectAsync(syncRoot, null, default(CancellationToken))).Message;
         await ShowMessageAsync(StringTable.FGs(), result);
         CommandLineService.Record(status.Text);
     }

@@ -43,7 +43,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Settings are saved and the view refreshed only after the drawing session has finished
         // resetting, so they reflect the emptied workspace.
-        await DrawingSession.StopOverlayAsync();
+        await LocationOverlay.StopOverlayAsync();
         RefreshLocationState();
         settingsStore.Save(appSettings);
         RefreshViewState();
@@ -54,7 +54,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         CommandLineService.Record(StringTable.Fec());
         string syncRoot = GetCloudSyncRoot();
-        CloudOperationResult result = await cloudSyncStatusFormatter.DownloadProjectResolvingAsync(
+        CloudOperationResult result = await cloudProjectService.DownloadProjectResolvingAsync(
             syncRoot, ShowCloudSyncConflictDialogAsync, CreateProgressReporter(), CancellationToken.None);
         await HandleCloudResultAsync(StringTable.Lt(), result, false);
         RefreshCloudSyncStatus();
@@ -87,7 +87,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The dirty document has been saved (or was clean) before this point, so the upload
         // carries the on-disk version rather than a stale file.
-        CloudOperationResult result = await cloudSyncStatusFormatter.UploadProjectAsync(
+        CloudOperationResult result = await cloudProjectService.UploadProjectAsync(
             syncRoot, CreateProgressReporter(), CancellationToken.None);
         await HandleCloudResultAsync(StringTable.Lv(), result, false);
         RefreshCloudSyncStatus();

@@ -391,7 +391,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Entity state is reset and the overlay refreshed after the new settings are in place, so
         // derived positions use the new datum and zone.
         document.Engine.RefreshSpatialIndex();
-        DrawingSession.RefreshLocationOverlay();
+        LocationOverlay.RefreshLocationOverlay();
         RefreshLocationState();
         // Message text, datum, separator text, zone, then closing text; for example datum "A" and
         // zone "B" give prefix + "A" + separator + "B" + suffix.

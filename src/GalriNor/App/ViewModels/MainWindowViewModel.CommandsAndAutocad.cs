@@ -289,7 +289,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     internal async Task ConfirmExitAndCloseAsync()
     {
         CommandLineService.Record(L("MainWindow.Command.CloseRequested"));
-        bool proceed = await shortcutTable.CheckAsync(new ShutdownContext
+        bool proceed = await shutdownPermissionHandler.CheckAsync(new ShutdownContext
         {
             OpenDocuments = documentService.OpenDocuments,
             ConfirmUnsavedChangesAsync = ConfirmExitUnsavedAsync,

@@ -41,7 +41,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             ? null
             : commandText.Trim();
 
-        await ShowCommandHelpDialogAsync(fileManager, normalizedCommand);
+        await ShowCommandHelpDialogAsync(commandHelpIndex, normalizedCommand);
         commandCompleted?.Invoke();
     }
 

@@ -90,7 +90,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The sync folder is created first so the file browser is never asked to open a
             // missing path.
             Directory.CreateDirectory(folderPath);
-            var result = await this.recentFiles.LaunchAsync(folderPath);
+            var result = await this.explorerLauncher.LaunchAsync(folderPath);
             CommandLineService.Record(result.Message);
             if (result.Succeeded)
                 return;

@@ -65,7 +65,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         // Projection is applied before the location overlay and location state are refreshed, so
         // both read the new document's settings.
         ApplyProjectionSettings();
-        DrawingSession.RefreshLocationOverlay();
+        LocationOverlay.RefreshLocationOverlay();
         RefreshLocationState();
 
         // Raises change notifications under the names returned by the string table, so bound

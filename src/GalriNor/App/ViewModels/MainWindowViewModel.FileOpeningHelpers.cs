@@ -111,7 +111,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        var openResult = await projectNavigator.OpenFolderAsync(AppLogger.LogDirectory);
+        var openResult = await fileExplorerLauncher.OpenFolderAsync(AppLogger.LogDirectory);
         CommandLineService.Record(openResult.Message);
         // The failure message repeats the folder path so it can be found by hand.
         if (!openResult.Succeeded)

@@ -104,7 +104,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            CloudProjectCopyResult projectCopyResult = cloudSyncStatusFormatter.ImportProjectFile(projectPath);
+            CloudProjectCopyResult projectCopyResult = cloudProjectService.ImportProjectFile(projectPath);
             // Access to the copied project file is checked before any refresh or transfer, so an
             // unreadable copy stops here with its path shown.
             if (!await CheckFileAccessAsync(projectCopyResult.ProjectFilePath))
@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The status is refreshed before the transfer as well as reported after it.
             RefreshCloudSyncStatus();
             CommandLineService.Record(StringTable.FCf() + projectCopyResult.ProjectFilePath);
-            CloudOperationResult result = await cloudSyncStatusFormatter.UploadProjectAsync(projectCopyResult.ProjectFilePath, CreateProgressReporter());
+            CloudOperationResult result = await cloudProjectService.UploadProjectAsync(projectCopyResult.ProjectFilePath, CreateProgressReporter());
             string text = StringTable.FCG() + projectCopyResult.ProjectFilePath + StringTable.bji() + result.Message;
             CommandLineService.Record(result.Message);
             await ShowMessageAsync(StringTable.FCe(), text);
@@ -135,8 +135,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task<CloudSyncPanelState> GetCloudSyncPanelStateAsync()
     {
         string syncRoot = GetCloudSyncRoot();
-        SyncStatus syncInfo = cloudSyncStatusFormatter.ResolveProject(syncRoot);
-        MailSettings connection = await cloudSyncStatusFormatter.GetCurrentAsync();
+        SyncStatus syncInfo = cloudProjectService.ResolveProject(syncRoot);
+        MailSettings connection = await cloudProjectService.GetCurrentAsync();
         // Not configured shows the connection message; configured but disconnected shows a fixed
         // text; connected shows the email, or a fallback when the email is blank.
         string statusText = connection.IsConfigured
@@ -203,7 +203,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task ImportDxfAsync()
     {
         string projectPath = GetCloudSyncRoot();
-        SyncStatus syncInfo = cloudSyncStatusFormatter.ResolveProject(projectPath);
+        SyncStatus syncInfo = cloudProjectService.ResolveProject(projectPath);
         // Nothing to create when no required folder is missing, so the user is not prompted.
         if (syncInfo.FolderValidation.MissingRequiredFolders.Count == 0)
         {
@@ -218,7 +218,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // Only runs after explicit confirmation listing every missing folder under the sync root.
-        cursor.EnsureFolderStructure(projectPath);
+        cloudFolderValidator.EnsureFolderStructure(projectPath);
         CommandLineService.Record(StringTable.FCM());
         RefreshCloudSyncStatus();
     }
@@ -230,7 +230,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         bool isBluetoothSelected = IsBluetoothLocationProviderSelected;
         bool isWifiSelected = IsWifiLocationProviderSelected;
         bool isAndroidSelected = IsAndroidLocationProviderSelected;
-        await DrawingSession.StopOverlayAsync();
+        await LocationOverlay.StopOverlayAsync();
         CommandLineService.Record(isBluetoothSelected ? StringTable.EfG() : (isWifiSelected ? StringTable.Efi() : (isAndroidSelected ? StringTable.EfH() : StringTable.FCm())));
         RefreshLocationState();
         redrawRequested?.Invoke();

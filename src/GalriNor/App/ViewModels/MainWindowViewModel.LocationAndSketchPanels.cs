@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var selectedPort = SelectedLocationComPort;
 
         LocationComPorts.Clear();
-        foreach (var portName in DrawingSession.GetBluetoothPortNames())
+        foreach (var portName in LocationOverlay.GetBluetoothPortNames())
         {
             LocationComPorts.Add(portName);
         }
@@ -69,13 +69,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void RefreshLocationProviders()
     {
         LocationProviderOptions.Clear();
-        foreach (var providerName in DrawingSession.ProviderNames)
+        foreach (var providerName in LocationOverlay.ProviderNames)
         {
             LocationProviderOptions.Add(providerName);
         }
 
         // Raises change notifications after the field is set so bindings read the new value.
-        drawingAuthor = DrawingSession.SelectedProviderName;
+        drawingAuthor = LocationOverlay.SelectedProviderName;
         OnPropertyChanged(nameof(SelectedLocationProvider));
         OnPropertyChanged(nameof(IsBluetoothLocationProviderSelected));
         OnPropertyChanged(nameof(IsAndroidLocationProviderSelected));
@@ -178,9 +178,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void RefreshLocationState()
     {
-        IsLocationOverlayEnabled = DrawingSession.IsLocationOverlayEnabled;
-        LocationOverlayPosition = DrawingSession.LatestWorldLocation;
-        var resolvedStatus = ResolveStatusText(DrawingSession.StatusText);
+        IsLocationOverlayEnabled = LocationOverlay.IsLocationOverlayEnabled;
+        LocationOverlayPosition = LocationOverlay.LatestWorldLocation;
+        var resolvedStatus = ResolveStatusText(LocationOverlay.StatusText);
         LocationStatusText = resolvedStatus;
         StatusText = resolvedStatus;
         UpdateCoordinateReadout();
@@ -195,7 +195,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return status;
         }
 
-        if (!DrawingSession.IsLocationOverlayEnabled)
+        if (!LocationOverlay.IsLocationOverlayEnabled)
         {
             return StringTable.LocationConnectionOff();
         }
@@ -212,7 +212,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return status;
         }
 
-        var latest = DrawingSession.LatestLocation;
+        var latest = LocationOverlay.LatestLocation;
         if (latest is not null && latest.HasFix)
         {
             // A fix without an accuracy value is still reported as waiting.
@@ -231,17 +231,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void UpdateCoordinateReadout()
     {
-        var latest = DrawingSession.LatestLocation;
+        var latest = LocationOverlay.LatestLocation;
         // The readout is hidden and emptied whenever there is no usable fix, so stale coordinates
         // are never shown.
-        if (!IsAndroid || !DrawingSession.IsLocationOverlayEnabled || latest is null || !latest.HasFix)
+        if (!IsAndroid || !LocationOverlay.IsLocationOverlayEnabled || latest is null || !latest.HasFix)
         {
             IsLocationCoordinateReadoutVisible = false;
             LocationCoordinateReadout = string.Empty;
             return;
         }
 
-        var worldLocation = DrawingSession.LatestWorldLocation;
+        var worldLocation = LocationOverlay.LatestWorldLocation;
         // Projected world coordinates are preferred; latitude/longitude is shown only when no
         // world position is available.
         LocationCoordinateReadout = worldLocation is not null
@@ -543,7 +543,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // The read time is stamped first so the staleness checks measure from this refresh.
         lastCloudStatusTimestamp = Stopwatch.GetTimestamp();
-        CloudSyncStatusText = cloudSyncStatusFormatter.ResolveProject(GetCloudSyncRoot()).Text;
+        CloudSyncStatusText = cloudProjectService.ResolveProject(GetCloudSyncRoot()).Text;
     }
 
     private void RefreshCloudSyncStatusIfStale()

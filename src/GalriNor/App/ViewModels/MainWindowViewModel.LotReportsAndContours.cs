@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // The session reset is awaited before panel state is cleared, so status text is only
             // set once the reset has finished.
-            await DrawingSession.StopOverlayAsync();
+            await LocationOverlay.StopOverlayAsync();
             // After a reset the panel stays visible, while the overlay is turned off and its
             // position cleared.
             IsLocationPanelVisible = true;

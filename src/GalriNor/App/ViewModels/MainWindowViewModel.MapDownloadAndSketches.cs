@@ -340,7 +340,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             if (result.OpenFolderAfterProcessing)
             {
-                FileExplorerLaunchResult openFolder = await projectNavigator.OpenFolderAsync(generationResult.OutputFolder);
+                FileExplorerLaunchResult openFolder = await fileExplorerLauncher.OpenFolderAsync(generationResult.OutputFolder);
                 CommandLineService.Record(openFolder.Message);
             }
 

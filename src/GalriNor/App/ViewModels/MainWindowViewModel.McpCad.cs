@@ -184,7 +184,7 @@ public sealed partial class MainWindowViewModel
     {
         // The overlay is hidden before the panel flags are cleared, so the view never shows panels
         // for an overlay still drawn.
-        await DrawingSession.StopOverlayAsync();
+        await LocationOverlay.StopOverlayAsync();
         IsLocationPanelVisible = false;
         IsLocationProjectionPanelVisible = false;
         IsLocationOverlayEnabled = false;

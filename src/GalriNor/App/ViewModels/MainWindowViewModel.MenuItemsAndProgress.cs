@@ -177,7 +177,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        drawingUnits = tableName;
+        plotStyleTableName = tableName;
         appSettings.CurrentPlotStyleTableName = tableName;
         // The settings are written through on every accepted change.
         settingsStore.Save(appSettings);

@@ -224,7 +224,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // A blank or whitespace answer counts as no change. No command completion is signalled on
         // either path here.
-        string? plotStyle = await ShowPlotStyleManagerDialogAsync(drawingUnits);
+        string? plotStyle = await ShowPlotStyleManagerDialogAsync(plotStyleTableName);
         if (string.IsNullOrWhiteSpace(plotStyle))
         {
             CommandLineService.Record(StringTable.PlotStyleNotChanged());

@@ -196,19 +196,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void PinRecentFile(string path)
     {
-        parcels.AddRecentFile(path);
+        recentFileList.AddRecentFile(path);
         RebuildRecentFileMenus();
     }
 
     private void RemoveRecentFile(string path)
     {
-        parcels.RemoveRecentFile(path);
+        recentFileList.RemoveRecentFile(path);
         RebuildRecentFileMenus();
     }
 
     private void ClearRecentFiles()
     {
-        parcels.ClearRecentFiles();
+        recentFileList.ClearRecentFiles();
         RebuildRecentFileMenus();
         StatusText = "Recent files cleared.";
         CommandLineService.Record(StatusText);
@@ -226,7 +226,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         RecentFiles.Clear();
         RecentFileMenuItems.Clear();
 
-        IReadOnlyList<string> paths = parcels.ListRecentFiles();
+        IReadOnlyList<string> paths = recentFileList.ListRecentFiles();
         if (paths.Count == 0)
         {
             RecentFileMenuItems.Add(new RecentFileMenuItemViewModel("Recent Files...", isEnabled: false));

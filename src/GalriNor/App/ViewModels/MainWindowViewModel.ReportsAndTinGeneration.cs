@@ -77,7 +77,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 string folder = Path.GetDirectoryName(exportResult.OutputPath);
                 if (!string.IsNullOrWhiteSpace(folder))
                 {
-                    var launchResult = await projectNavigator.OpenFolderAsync(folder);
+                    var launchResult = await fileExplorerLauncher.OpenFolderAsync(folder);
                     // Failing to open the folder is only logged. The export already succeeded, so
                     // the completion dialog still shows.
                     if (!launchResult.Succeeded)

@@ -203,7 +203,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task EditPlotStyleAsync()
     {
         // When no drawing unit value is set, a fixed default is passed to the editor.
-        string text = (string.IsNullOrWhiteSpace(this.drawingUnits) ? StringTable.bHn() : this.drawingUnits);
+        string text = (string.IsNullOrWhiteSpace(this.plotStyleTableName) ? StringTable.bHn() : this.plotStyleTableName);
         string text2 = await this.ShowPlotStyleEditorDialogAsync.Invoke(text);
         // An empty result leaves the plot style table unchanged and records nothing.
         if (!string.IsNullOrWhiteSpace(text2))

@@ -88,7 +88,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 var directoryPath = Path.GetDirectoryName(exportResult.OutputPath);
                 if (!string.IsNullOrWhiteSpace(directoryPath))
                 {
-                    var explorerResult = await projectNavigator.OpenFolderAsync(directoryPath);
+                    var explorerResult = await fileExplorerLauncher.OpenFolderAsync(directoryPath);
                     if (!explorerResult.Succeeded)
                     {
                         CommandLineService.Record(explorerResult.Message);
@@ -202,7 +202,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // in both cases the options are saved and the external map is opened on
                 // OutputFilePath.
                 SidecarStore.StoreValueSet(document.NodSidecarData, "KML_OPTS", dialogViewModel.ToSettingsDictionary(), true);
-                var launchResult = pointLookup.OpenMap(document, dialogViewModel.OutputFilePath);
+                var launchResult = layerStateService.OpenMap(document, dialogViewModel.OutputFilePath);
                 CommandLineService.Record(launchResult.Message);
 
                 if (!launchResult.Success)
@@ -217,7 +217,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             else if (dialogResult.Action == ExportToKmlDialogAction.CopyShareableLink)
             {
                 SidecarStore.StoreValueSet(document.NodSidecarData, "KML_OPTS", dialogViewModel.ToSettingsDictionary(), true);
-                var launchResult = pointLookup.CopyShareableLink(document, dialogViewModel.OutputFilePath);
+                var launchResult = layerStateService.CopyShareableLink(document, dialogViewModel.OutputFilePath);
                 if (launchResult.Success && CopyTextToClipboardAsync is not null)
                 {
                     await CopyTextToClipboardAsync(launchResult.Message);

@@ -119,7 +119,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Settings are saved before validation, so a folder that fails the check is still kept and
         // the user only gets a warning.
         settingsStore.Save(appSettings);
-        SyncStatus input = cloudSyncStatusFormatter.ResolveProject(appSettings.CloudSync.SyncRootPath);
+        SyncStatus input = cloudProjectService.ResolveProject(appSettings.CloudSync.SyncRootPath);
         CommandLineService.Record(StringTable.Fbr() + input.SyncRootPath);
         if (!input.FolderValidation.IsValid)
         {
@@ -177,12 +177,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             IsLocationPanelVisible = true;
         }
-        DrawingSession.SelectProvider(SelectedLocationProvider);
-        DrawingSession.SetBluetoothPort(SelectedLocationComPort, SelectedLocationBaudRate);
+        LocationOverlay.SelectProvider(SelectedLocationProvider);
+        LocationOverlay.SetBluetoothPort(SelectedLocationComPort, SelectedLocationBaudRate);
         // The parsed port is reused for the session, the saved settings and the log message; a
         // value below 1 is reported as an invalid port instead of an address.
         int num = ParseWifiPort();
-        DrawingSession.SetWifiEndpoint(LocationWifiHost, num);
+        LocationOverlay.SetWifiEndpoint(LocationWifiHost, num);
         SaveLocationSettings(num);
         if (IsBluetoothLocationProviderSelected)
         {
@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService.Record(StringTable.eCu());
         }
         // The provider, serial and Wi-Fi settings take effect only after this restart.
-        await DrawingSession.StartTrackingAsync();
+        await LocationOverlay.StartTrackingAsync();
         RefreshLocationState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

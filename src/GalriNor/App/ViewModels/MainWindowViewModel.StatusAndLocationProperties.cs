@@ -64,7 +64,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The setting is saved before the session and the view are updated, so the stored
             // value already matches once the redraw runs.
             settingsStore.Save(appSettings);
-            DrawingSession.SetDirectionConeVisible(value);
+            LocationOverlay.SetDirectionConeVisible(value);
 
             OnPropertyChanged();
 
@@ -150,7 +150,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 return;
             }
 
-            DrawingSession.SelectProvider(value);
+            LocationOverlay.SelectProvider(value);
             OnPropertyChanged(nameof(IsBluetoothLocationProviderSelected));
             OnPropertyChanged(nameof(IsAndroidLocationProviderSelected));
             OnPropertyChanged(nameof(IsWifiLocationProviderSelected));
@@ -219,7 +219,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             {
                 // The port and the baud rate are always sent together, so a change to either one
                 // pushes the full pair using the current value of the other.
-                DrawingSession.SetBluetoothPort(value, SelectedLocationBaudRate);
+                LocationOverlay.SetBluetoothPort(value, SelectedLocationBaudRate);
                 commandCompleted?.Invoke();
             }
         }
@@ -232,7 +232,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             if (SetProperty(ref selectedLocationBaudRateValue, value))
             {
-                DrawingSession.SetBluetoothPort(SelectedLocationComPort, value);
+                LocationOverlay.SetBluetoothPort(SelectedLocationComPort, value);
                 commandCompleted?.Invoke();
             }
         }

@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 var (_, text) = report;
                 CommandLineService.Record(text);
             });
-            SurveyReturnsPipelineResult surveyReturnsPipelineResult = await surveyReturnsPipeline.RunAsync(Engine, document.NodSidecarData, dialogResult.Request, document.FilePath ?? document.BridgeSourceFilePath, document.DrawingName, FlushSurveyReturnsHostAsync, (string message) => ShowConfirmAsync(message), projectNavigator, progress);
+            SurveyReturnsPipelineResult surveyReturnsPipelineResult = await surveyReturnsPipeline.RunAsync(Engine, document.NodSidecarData, dialogResult.Request, document.FilePath ?? document.BridgeSourceFilePath, document.DrawingName, FlushSurveyReturnsHostAsync, (string message) => ShowConfirmAsync(message), fileExplorerLauncher, progress);
             // Only failed steps are echoed; steps that succeeded stay silent, and the overall
             // message below summarises the run.
             foreach (MeasurementResult item in surveyReturnsPipelineResult.Steps.Where(step =>

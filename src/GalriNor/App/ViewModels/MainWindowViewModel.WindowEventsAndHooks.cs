@@ -306,18 +306,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Backed by val. It completes with a plain bool, so the window has to map a dismissed dialog
+    /// Backed by confirmExitApplicationAsync. It completes with a plain bool, so the window has to map a dismissed dialog
     /// to true or false itself.
     /// </summary>
     public Func<Task<bool>>? ConfirmExitApplicationAsync
     {
         get
         {
-            return val;
+            return confirmExitApplicationAsync;
         }
     set
     {
-    val = value;
+    confirmExitApplicationAsync = value;
     }
     }
 

@@ -31,7 +31,7 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
-    private LocationOverlayController DrawingSession { get; }
+    private LocationOverlayController LocationOverlay { get; }
     private int activeTabIndex;
     private AppPaths appPathService;
     private AppSettings appSettings;
@@ -40,21 +40,21 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private TransmittalBuilder transmittalBuilder;
     private ClosedPolylineCache closedPolylineCache;
     private string cloudAccount;
-    private CloudProjectService cloudSyncStatusFormatter;
+    private CloudProjectService cloudProjectService;
     private System.Action? commandCompleted;
     private CadCommandDispatcher commandDispatcher;
     private EtdPackageBuilder etdPackageBuilder;
     private SolarSessionService solarSessionService;
-    private CloudFolderValidator cursor;
+    private CloudFolderValidator cloudFolderValidator;
     private ConformanceReportGenerator conformanceReportGenerator;
     private DlsdXmlExporter dlsdXmlExporter;
     private DocumentManager documentService;
-    private string drawingUnits;
+    private string plotStyleTableName;
     private System.Threading.CancellationTokenSource? dwgImportCancellation;
     private OrthophotoImporter orthophotoImporter;
     private GnssDemoRunner gnssDemoRunner;
     private ILicenseGate exportWorker;
-    private CommandHelpIndex fileManager;
+    private CommandHelpIndex commandHelpIndex;
     private LotDescriptionService lotDescriptionService;
     private GnssCadExporter gnssProjectImporter;
     private SignatoryStore signatoryStore;
@@ -82,15 +82,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private System.Action? objectPropertiesChanged;
     private System.Action? onUndoRequested;
     private ColorPalette palette;
-    private RecentFileList parcels;
+    private RecentFileList recentFileList;
     private int pendingOperationCount;
     private EntityPicker picker;
     private CadEntityImporter cadEntityImporter;
-    private LayerStateService pointLookup;
+    private LayerStateService layerStateService;
     private LicenseService printer;
-    private FileExplorerLauncher projectNavigator;
+    private FileExplorerLauncher fileExplorerLauncher;
     private ProjectStore projectRecords;
-    private ExplorerLauncher recentFiles;
+    private ExplorerLauncher explorerLauncher;
     private System.Action? redrawRequested;
     private System.Threading.CancellationTokenSource? renderCancellation;
     private StartupReminder reportWorker;
@@ -98,7 +98,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private SeltaNoProjectService seltaNoProjectService;
     private GnssProjectStore gnssProjectStore;
     private SettingsStore settingsStore;
-    private IPermissionHandler shortcutTable;
+    private IPermissionHandler shutdownPermissionHandler;
     private ReportPathBuilder reportPathBuilder;
     private DxfExporter dxfExporter;
     private IProjectStorageService? storageService;
@@ -110,11 +110,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private TinView3dService tinService;
     private GnssReportExporter gnssReportExporter;
     private ParcelReportChecker parcelReportChecker;
-    private ILifecycleHandler toolbarDock;
+    private ILifecycleHandler appLifecycleHandler;
     private BoundaryPolylineBuilder boundaryPolylineBuilder;
     private TextFinder textFinder;
-    private System.Func<System.Threading.Tasks.Task<bool>>? val;
-    private PlotStyleStore zoom;
+    private System.Func<System.Threading.Tasks.Task<bool>>? confirmExitApplicationAsync;
+    private PlotStyleStore plotStyleStore;
 
     /// <summary>
     /// Builds the main window's state in a fixed order: services and defaults first, then saved
@@ -145,10 +145,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         closedPolylineCache = new ClosedPolylineCache();
         textFinder = new TextFinder();
         settingsStore = new SettingsStore();
-        fileManager = CommandHelpIndex.CreateDefault();
+        commandHelpIndex = CommandHelpIndex.CreateDefault();
         projectStorage = new WindowsProjectStorageService();
         layoutMapper = new ToolbarLayoutProvider();
-        zoom = new PlotStyleStore(null);
+        plotStyleStore = new PlotStyleStore(null);
         profileStore = new ProfileStore(null);
         signatoryStore = new SignatoryStore(null);
         picker = new EntityPicker(null);
@@ -159,7 +159,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         topoPointImporter = new TopoPointImporter(null, null, null);
         layerMappingLoader = new LayerMappingLoader(null);
         tinService = new TinView3dService();
-        pointLookup = new LayerStateService();
+        layerStateService = new LayerStateService();
         blocks = new BlockLibrary();
         entityCollections = new EntityCollections();
         labelStyle = new LabelSettings();
@@ -168,7 +168,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         entityCounter = new EntityCounter();
         reportPathBuilder = new ReportPathBuilder();
         appPathService = new AppPaths();
-        cursor = new CloudFolderValidator();
+        cloudFolderValidator = new CloudFolderValidator();
         palette = new ColorPalette();
         projectTemplateStore = new ProjectTemplateStore();
         dlsdXmlExporter = new DlsdXmlExporter();
@@ -178,7 +178,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         sketchPlanBuilder = new SketchPlanBuilder();
         lotDescriptionService = new LotDescriptionService(null, null, null);
         parcelReportChecker = new ParcelReportChecker();
-        projectNavigator = new FileExplorerLauncher();
+        fileExplorerLauncher = new FileExplorerLauncher();
         gnssProjectStore = new GnssProjectStore();
         gnssProjectImporter = new GnssCadExporter();
         gnssReportExporter = new GnssReportExporter();
@@ -230,7 +230,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         textSpacing = 18d;
         drawingName = StringTable.DefaultDrawingName();
         drawingPath = StringTable.DefaultDrawingPath();
-        drawingUnits = StringTable.DefaultDrawingUnits();
+        plotStyleTableName = StringTable.DefaultDrawingUnits();
         drawingAuthor = StringTable.LocationModeOption1();
         drawingStatus = StringTable.LocationIconOption1();
         drawingDate = string.Empty;
@@ -508,8 +508,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // This storage service may be null here. After settings load, a null value makes the code
         // fall back to a factory-built storage service.
         storageService = projectStorageService;
-        toolbarDock = lifecycleHandler ?? BackNavigation.Current;
-        shortcutTable = permissionHandler ?? new ShutdownCoordinator(toolbarDock, true, null);
+        appLifecycleHandler = lifecycleHandler ?? BackNavigation.Current;
+        shutdownPermissionHandler = permissionHandler ?? new ShutdownCoordinator(appLifecycleHandler, true, null);
         printer = licenseService ?? new LicenseService(null, null, null, null, null, null);
         // The project bundle serves as the license gate when no gate is passed in. Precedence is:
         // the explicit gate, then the bundle, then a new LicenseGate over the license service
@@ -519,11 +519,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The reminder gets the license service assigned just above, which must already be
         // non-null at this point.
         reportWorker = startupReminder ?? new StartupReminder(printer, ShowLicenseStartupReminder, OpenLicenseDashboardAsync, null);
-        recentFiles = new ExplorerLauncher(projectNavigator, null);
-        cloudSyncStatusFormatter = new CloudProjectService(appPathService, null, null, null, null, null, null);
+        explorerLauncher = new ExplorerLauncher(fileExplorerLauncher, null);
+        cloudProjectService = new CloudProjectService(appPathService, null, null, null, null, null, null);
         // The location overlay needs the projector created earlier, and providers are refreshed
         // before the COM port and Wi-Fi settings are applied from saved settings below.
-        DrawingSession = new LocationOverlayController(locationProjectionService);
+        LocationOverlay = new LocationOverlayController(locationProjectionService);
         RefreshLocationProviders();
 
         // Support settings and the support root are applied before the storage service is chosen,
@@ -536,7 +536,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // so the save below stores a value the converter accepts.
         appSettings.AppTheme = AppThemeConverter.ResolveTheme(appSettings.AppTheme);
         AppThemeConverter.ApplyTheme(appSettings.AppTheme);
-        parcels = new RecentFileList(settingsStore, appSettings);
+        recentFileList = new RecentFileList(settingsStore, appSettings);
         // The toolbar layout may be reset first and then resolved. The resolved layout and
         // normalised size are written back into the settings that get saved.
         layoutMapper.ResetToolbarLayoutIfNeeded(appSettings);
@@ -554,8 +554,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // done so far are saved in one write.
         EnsureAppFolders();
         isToolbarDragging = appSettings.ToolbarMoveModeEnabled;
-        drawingUnits = ResolvePlotStyleTableName(appSettings.CurrentPlotStyleTableName);
-        appSettings.CurrentPlotStyleTableName = drawingUnits;
+        plotStyleTableName = ResolvePlotStyleTableName(appSettings.CurrentPlotStyleTableName);
+        appSettings.CurrentPlotStyleTableName = plotStyleTableName;
         settingsStore.Save(appSettings);
 
         // Saved panel offsets below zero are clamped to zero. For the location panel, a negative
@@ -642,9 +642,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Overlay events are subscribed before the first refreshes below, so status messages and
         // redraws raised during startup reach the window.
-        DrawingSession.ShowDirectionCone = appSettings.ShowGpsDirectionCone;
-        DrawingSession.StatusChanged += PostStatusMessage;
-        DrawingSession.OverlayChanged += ScheduleRender;
+        LocationOverlay.ShowDirectionCone = appSettings.ShowGpsDirectionCone;
+        LocationOverlay.StatusChanged += PostStatusMessage;
+        LocationOverlay.OverlayChanged += ScheduleRender;
         // The selected sketch colour is matched by a predicate. If no option matches, the result
         // is null.
         selectedSketchColorOption = SketchColorOptions.FirstOrDefault(IsSelectedSketchColor);
