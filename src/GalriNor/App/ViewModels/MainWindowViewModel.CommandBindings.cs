@@ -22,8 +22,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private ICommand aboutCommand;
     private ICommand addSketchLayerCommand;
     private ICommand applyLocationProjectionSettingsCommand;
-    private Func<string, string, Task>? applyMove;
-    private Func<string, string, Task>? applyRename;
+    private Func<string, string, Task>? showLogFolderDialogAsync;
+    private Func<string, string, Task>? showMessageAsync;
     private ICommand applyToolbarProfileCommand;
     private ICommand applyToolbarSizeCommand;
     private ObservableCollection<string> availableTemplates;
@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private ObservableCollection<CadOptionItem> colorOptions;
     private CommandLineViewModel commandLine;
     private CommandHistory commandLineService;
-    private Func<string, string, Task<bool>>? confirmOverwrite;
+    private Func<string, string, Task<bool>>? showConfirmationAsync;
     private AsyncRelayCommand connectLocationCommand;
     private ICommand copyCommand;
     private ICommand cutCommand;
@@ -66,7 +66,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private ICommand licenseCommand;
     private ObservableCollection<string> lineTypeNames;
     private ObservableCollection<CadOptionItem> lineTypeOptions;
-    private Func<Task<IReadOnlyList<string>?>>? loadAvailableFiles;
+    private Func<Task<IReadOnlyList<string>?>>? pickOrthophotoFilesAsync;
     private ObservableCollection<int> locationBaudRateOptions;
     private ObservableCollection<string> locationComPorts;
     private ObservableCollection<string> locationIconOptions;
@@ -86,16 +86,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private ICommand plotCommand;
     private ICommand previewCommand;
     private ICommand printCommand;
-    private Func<string, Task<string?>>? promptForAlias;
-    private Func<string, Task<string?>>? promptForComment;
-    private Func<string, Task<string?>>? promptForKeyword;
-    private Func<string, Task<string?>>? promptForSymbol;
+    private Func<string, Task<string?>>? showPlotStyleWizardDialogAsync;
+    private Func<string, Task<string?>>? showPlotStyleEditorDialogAsync;
+    private Func<string, Task<string?>>? showPlotStyleManagerDialogAsync;
+    private Func<string, Task<string?>>? saveCanvasScreenshotAsync;
     private PropertiesPanelViewModel propertiesPanel;
     private ObservableCollection<RecentFileItem> recentFileItems;
     private ObservableCollection<RecentFileMenuItemViewModel> recentFileMenuItems;
-    private Func<ExportCompletionOptions, Task>? runAuditReport;
-    private Func<CommandHelpIndex, string, Task>? runFileAction;
-    private Func<CadDrawing, string, Task>? runLayerAction;
+    private Func<ExportCompletionOptions, Task>? showExportCompletionDialogAsync;
+    private Func<CommandHelpIndex, string, Task>? showCommandHelpDialogAsync;
+    private Func<CadDrawing, string, Task>? showPlotDialogAsync;
     private Func<OneProcessWorkflowDialogViewModel, Task<bool?>>? runOneProcessWorkflow;
     private ICommand selectSketchLayerCommand;
     private Func<AuditReportDrawingDialogViewModel, Task>? showAuditReportDrawingDialog;
@@ -144,10 +144,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public Func<TabularTechDescDialogViewModel, Task<TabularTechDescDialogResult>>? ShowTabularTechDescDialogAsync { get => showTabularTechDescDialog; set => showTabularTechDescDialog = value; }
     public Func<GenerateEtdDialogViewModel, Task<GenerateEtdDialogResult>>? ShowGenerateEtdDialogAsync { get => showGenerateEtdDialog; set => showGenerateEtdDialog = value; }
     /// <summary>
-    /// This property reads and writes the runAuditReport field rather than a field named after
-    /// itself. Any change to one of the two names must keep them paired.
+    /// This property reads and writes the showExportCompletionDialogAsync field. Any change to
+    /// one of the two names must keep them paired.
     /// </summary>
-    public Func<ExportCompletionOptions, Task>? ShowExportCompletionDialogAsync { get => runAuditReport; set => runAuditReport = value; }
+    public Func<ExportCompletionOptions, Task>? ShowExportCompletionDialogAsync { get => showExportCompletionDialogAsync; set => showExportCompletionDialogAsync = value; }
     public Func<SurveyReturnsDialogViewModel, Task<SurveyReturnsDialogResult>>? ShowSurveyReturnsDialogAsync { get => showSurveyReturnsDialog; set => showSurveyReturnsDialog = value; }
     public Func<OneProcessWorkflowDialogViewModel, Task<bool?>>? ShowOneProcessWorkflowDialogAsync { get => runOneProcessWorkflow; set => runOneProcessWorkflow = value; }
     public Func<SubdivisionComplianceDialogViewModel, Task<SubdivisionComplianceDialogResult>>? ShowSubdivisionComplianceDialogAsync { get => showSubdivisionComplianceDialog; set => showSubdivisionComplianceDialog = value; }
@@ -181,22 +181,22 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// The result is null or empty when the user cancels the orthophoto picker. Both cases mean no
     /// files.
     /// </summary>
-    public Func<Task<IReadOnlyList<string>?>>? PickOrthophotoFilesAsync { get => loadAvailableFiles; set => loadAvailableFiles = value; }
+    public Func<Task<IReadOnlyList<string>?>>? PickOrthophotoFilesAsync { get => pickOrthophotoFilesAsync; set => pickOrthophotoFilesAsync = value; }
     /// <summary>
     /// The two string arguments are passed through to the view's message hook as given.
     /// </summary>
-    public Func<string, string, Task>? ShowMessageAsync { get => applyRename; set => applyRename = value; }
-    public Func<string, string, Task>? ShowLogFolderDialogAsync { get => applyMove; set => applyMove = value; }
+    public Func<string, string, Task>? ShowMessageAsync { get => showMessageAsync; set => showMessageAsync = value; }
+    public Func<string, string, Task>? ShowLogFolderDialogAsync { get => showLogFolderDialogAsync; set => showLogFolderDialogAsync = value; }
     /// <summary>
     /// The returned bool is the user's answer. Treat a false result as a cancel.
     /// </summary>
-    public Func<string, string, Task<bool>>? ShowConfirmationAsync { get => confirmOverwrite; set => confirmOverwrite = value; }
-    public Func<CommandHelpIndex, string, Task>? ShowCommandHelpDialogAsync { get => runFileAction; set => runFileAction = value; }
-    public Func<CadDrawing, string, Task>? ShowPlotDialogAsync { get => runLayerAction; set => runLayerAction = value; }
-    public Func<string, Task<string?>>? ShowPlotStyleWizardDialogAsync { get => promptForAlias; set => promptForAlias = value; }
-    public Func<string, Task<string?>>? ShowPlotStyleEditorDialogAsync { get => promptForComment; set => promptForComment = value; }
-    public Func<string, Task<string?>>? ShowPlotStyleManagerDialogAsync { get => promptForKeyword; set => promptForKeyword = value; }
-    public Func<string, Task<string?>>? SaveCanvasScreenshotAsync { get => promptForSymbol; set => promptForSymbol = value; }
+    public Func<string, string, Task<bool>>? ShowConfirmationAsync { get => showConfirmationAsync; set => showConfirmationAsync = value; }
+    public Func<CommandHelpIndex, string, Task>? ShowCommandHelpDialogAsync { get => showCommandHelpDialogAsync; set => showCommandHelpDialogAsync = value; }
+    public Func<CadDrawing, string, Task>? ShowPlotDialogAsync { get => showPlotDialogAsync; set => showPlotDialogAsync = value; }
+    public Func<string, Task<string?>>? ShowPlotStyleWizardDialogAsync { get => showPlotStyleWizardDialogAsync; set => showPlotStyleWizardDialogAsync = value; }
+    public Func<string, Task<string?>>? ShowPlotStyleEditorDialogAsync { get => showPlotStyleEditorDialogAsync; set => showPlotStyleEditorDialogAsync = value; }
+    public Func<string, Task<string?>>? ShowPlotStyleManagerDialogAsync { get => showPlotStyleManagerDialogAsync; set => showPlotStyleManagerDialogAsync = value; }
+    public Func<string, Task<string?>>? SaveCanvasScreenshotAsync { get => saveCanvasScreenshotAsync; set => saveCanvasScreenshotAsync = value; }
     /// <summary>
     /// This may be null before the view attaches. Callers must not assume that a canvas size is
     /// available.

@@ -24,7 +24,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private Func<string, Task<CreateProjectResult?>>? createProjectDialog;
     private Func<AppSettings, Task<AppSettings?>>? editAppSettings;
     private Func<SurveyInfoRecord, Task<SurveyInfoRecord?>>? editSurveyInfo;
-    private Func<bool>? hasActiveSelection;
+    private Func<bool>? isApplicationExitBlocked;
     private Func<string, Task<FileOpenResult>>? openDrawingDirectoryExternalFileAsync;
     private Func<string, Task<string?>>? pickCloudSyncRootFolderAsync;
     private Func<Task<string?>>? pickDxfFileAsync;
@@ -33,14 +33,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private Func<Task<string?>>? pickGeoCalcBatchFileAsync;
     private Func<string, Task<string?>>? pickImportDwgDxfFileAsync;
     private Func<Task<string?>>? pickImportDxfFileAsync;
-    private Func<IReadOnlyList<CloudItemInfo>, Task<CloudItemInfo?>>? pickPageLayout;
-    private Func<ProjectConflict, Task<GoogleDriveKind>>? pickPlanInput;
+    private Func<IReadOnlyList<CloudItemInfo>, Task<CloudItemInfo?>>? showCloudProjectsDialogAsync;
+    private Func<ProjectConflict, Task<GoogleDriveKind>>? showCloudSyncConflictDialogAsync;
     private Func<string, Task<SaveAsDialogResult?>>? pickSaveDrawingFileAsync;
     private Func<string, Task<string?>>? pickSupportFilesFolderAsync;
     private Func<SurveyInfoRecord, Task<SurveyLocationSelection?>>? pickSurveyLocation;
-    private Func<string, IEnumerable<string>, string, Task<string?>>? promptForTextStyle;
+    private Func<string, IEnumerable<string>, string, Task<string?>>? showOptionSelectorDialogAsync;
     private Func<string, Task<string?>>? resolvePrefixHandler;
-    private Func<string, string, string, Task>? runBatchAction;
+    private Func<string, string, string, Task>? showTextViewerDialogAsync;
     private Func<AddSpacesToTextDialogViewModel, Task<AddSpacesToTextDialogResult?>>? showAddSpacesDialog;
     private Func<ArcToSegmentsDialogViewModel, Task<ArcToSegmentsDialogResult?>>? showArcToSegmentsDialog;
     private Func<CalloutLabelDialogViewModel, Task<CalloutLabelDialogResult?>>? showCalloutLabelDialog;

@@ -159,9 +159,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// This field is the backing store for PickDlsdXmlFileAsync, despite its name. It yields
     /// DlsdExportOptions rather than a path, so the result is not nullable once the hook is set.
     /// </summary>
-    private Func<string, Task<DlsdExportOptions>>? loadTreeNode;
+    private Func<string, Task<DlsdExportOptions>>? pickDlsdXmlFileAsync;
     public Func<string, Task<DlsdExportOptions>>? PickDlsdXmlFileAsync
-    { get => loadTreeNode; set => loadTreeNode = value; }
+    { get => pickDlsdXmlFileAsync; set => pickDlsdXmlFileAsync = value; }
     private Func<SettingOutReportDialogViewModel, Task<SettingOutReportDialogResult>>? settingOutReportHandler;
     public Func<SettingOutReportDialogViewModel, Task<SettingOutReportDialogResult>> ShowSettingOutReportDialogAsync
     { get => settingOutReportHandler; set => settingOutReportHandler = value; }
@@ -193,9 +193,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// name. The hook may complete with a null list as well as a list of paths, so callers must
     /// treat null differently from an empty list.
     /// </summary>
-    private Func<Task<IReadOnlyList<string>?>>? loadRecentItems;
+    private Func<Task<IReadOnlyList<string>?>>? pickOneProcessWorkflowTitleOcrImagesAsync;
     public Func<Task<IReadOnlyList<string>?>>? PickOneProcessWorkflowTitleOcrImagesAsync
-    { get => loadRecentItems; set => loadRecentItems = value; }
+    { get => pickOneProcessWorkflowTitleOcrImagesAsync; set => pickOneProcessWorkflowTitleOcrImagesAsync = value; }
     /// <summary>
     /// This hook takes no argument and produces an OneProcessWorkflowTitleOcrPasteResult. It is
     /// nullable and may be left unset.

@@ -242,34 +242,34 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Backed by pickPageLayout. The callback receives the list of cloud items and may complete
+    /// Backed by showCloudProjectsDialogAsync. The callback receives the list of cloud items and may complete
     /// with null, since the result type is nullable.
     /// </summary>
     public Func<IReadOnlyList<global::CloudSync2.CloudItemInfo>, Task<global::CloudSync2.CloudItemInfo?>>? ShowCloudProjectsDialogAsync
     {
         get
         {
-            return pickPageLayout;
+            return showCloudProjectsDialogAsync;
         }
     set
     {
-    pickPageLayout = value;
+    showCloudProjectsDialogAsync = value;
     }
     }
 
     /// <summary>
-    /// Backed by pickPlanInput. The callback resolves a ProjectConflict into a GoogleDriveKind
+    /// Backed by showCloudSyncConflictDialogAsync. The callback resolves a ProjectConflict into a GoogleDriveKind
     /// value.
     /// </summary>
     public Func<global::CloudSync2.ProjectConflict, Task<global::CloudSync2.GoogleDriveKind>>? ShowCloudSyncConflictDialogAsync
     {
         get
         {
-            return pickPlanInput;
+            return showCloudSyncConflictDialogAsync;
         }
     set
     {
-    pickPlanInput = value;
+    showCloudSyncConflictDialogAsync = value;
     }
     }
 
@@ -322,18 +322,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Backed by hasActiveSelection. Unlike the other hooks, this one is synchronous, so it answers
+    /// Backed by isApplicationExitBlocked. Unlike the other hooks, this one is synchronous, so it answers
     /// immediately without awaiting any UI.
     /// </summary>
     public Func<bool>? IsApplicationExitBlocked
     {
         get
         {
-            return hasActiveSelection;
+            return isApplicationExitBlocked;
         }
     set
     {
-    hasActiveSelection = value;
+    isApplicationExitBlocked = value;
     }
     }
 
@@ -418,18 +418,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Backed by promptForTextStyle. The callback takes a string, a sequence of options and another
+    /// Backed by showOptionSelectorDialogAsync. The callback takes a string, a sequence of options and another
     /// string, and completes with a selected string or null.
     /// </summary>
     public Func<string, IEnumerable<string>, string, Task<string?>>? ShowOptionSelectorDialogAsync
     {
         get
         {
-            return promptForTextStyle;
+            return showOptionSelectorDialogAsync;
         }
     set
     {
-    promptForTextStyle = value;
+    showOptionSelectorDialogAsync = value;
     }
     }
 
@@ -917,18 +917,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Backed by runBatchAction. The callback takes three strings and completes without a result
+    /// Backed by showTextViewerDialogAsync. The callback takes three strings and completes without a result
     /// value.
     /// </summary>
     public Func<string, string, string, Task>? ShowTextViewerDialogAsync
     {
         get
         {
-            return runBatchAction;
+            return showTextViewerDialogAsync;
         }
     set
     {
-    runBatchAction = value;
+    showTextViewerDialogAsync = value;
     }
     }
 

@@ -262,19 +262,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         showCloudSyncDialog = DelegateCache.Instance.RunCloudSyncDialog;
         pickCloudSyncRootFolderAsync = DelegateCache.Instance.PromptForLabel;
         showProjectNotInSyncDialog = DelegateCache.Instance.ShowProjectNotInSyncFolderDialog;
-        pickPageLayout = DelegateCache.Instance.SelectFromItemList;
-        pickPlanInput = DelegateCache.Instance.ResolveItem;
+        showCloudProjectsDialogAsync = DelegateCache.Instance.SelectFromItemList;
+        showCloudSyncConflictDialogAsync = DelegateCache.Instance.ResolveItem;
         confirmSaveChangesAsync = DelegateCache.Instance.ShowSaveChangesForCadDocument;
         confirmExitUnsavedAsync = DelegateCache.Instance.ShowSaveChangesForIndex;
         confirmActionAsync = DelegateCache.Instance.ConfirmAction;
-        hasActiveSelection = DelegateCache.Instance.HasPendingChanges;
+        isApplicationExitBlocked = DelegateCache.Instance.HasPendingChanges;
         editAppSettings = DelegateCache.Instance.EditAppSettings;
         showLayerDetails = DelegateCache.Instance.ApplyLayerChanges;
         showConvertLayerDialog = DelegateCache.Instance.ShowConvertLayerDialog;
         showLayerThawDialog = DelegateCache.Instance.ShowLayerThawDialog;
         showEditTextDialogAsync = DelegateCache.Instance.ShowMTextEditorForText;
         showMTextEditorDialogAsync = DelegateCache.Instance.ShowMTextEditorAt;
-        promptForTextStyle = DelegateCache.Instance.PromptForTemplateText;
+        showOptionSelectorDialogAsync = DelegateCache.Instance.PromptForTemplateText;
         showLineWeightSettings = DelegateCache.Instance.ShowLineWeightSettings;
         showObjectSnapSettingsDialogAsync = DelegateCache.Instance.EditOsnapSettings;
         showDrawingUnitsDialog = DelegateCache.Instance.EditDrawingUnits;
@@ -315,7 +315,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         showPlanCertificationDialog = DelegateCache.Instance.ShowPlanCertificationDialog;
         showTitleTechDescDialog = DelegateCache.Instance.ShowTitleTechDescDialog;
         showTextStyleDialog = DelegateCache.Instance.ShowTextStyleDialog;
-        runBatchAction = DelegateCache.Instance.ApplyTextSettings;
+        showTextViewerDialogAsync = DelegateCache.Instance.ApplyTextSettings;
         showXDataListDialog = DelegateCache.Instance.RunXDataList;
         editSurveyInfo = DelegateCache.Instance.EditSurveyInfoRecord;
         pickSurveyLocation = DelegateCache.Instance.ShowSurveyLocationSelection;
@@ -355,7 +355,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         pickTraverseEditorWriteFileHandler = DelegateCache.Instance.PromptForSubtitle;
         showTraverseReportDialog = DelegateCache.Instance.ShowTraverseReportDialog;
         pickTraverseReportFileHandler = DelegateCache.Instance.PromptForNote;
-        loadTreeNode = DelegateCache.Instance.ResolveLookupResult;
+        pickDlsdXmlFileAsync = DelegateCache.Instance.ResolveLookupResult;
         settingOutReportHandler = DelegateCache.Instance.ShowSettingOutReportDialog;
         reportCompletionHandler = DelegateCache.Instance.RunRequestAction;
         pickSettingOutReportFileHandler = DelegateCache.Instance.PromptForCaption;
@@ -367,7 +367,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         pickOneProcessWorkflowTitleTdSaveFileHandler = DelegateCache.Instance.PromptForReference;
         // The file-list and recent-item delegates start on members that return empty results, so
         // callers get an empty list rather than null before real handlers are assigned.
-        loadRecentItems = DelegateCache.Instance.GetEmptyStringListAsync;
+        pickOneProcessWorkflowTitleOcrImagesAsync = DelegateCache.Instance.GetEmptyStringListAsync;
         pasteOneProcessWorkflowTitleOcrImagesHandler = DelegateCache.Instance.GetTitleOcrPasteResultAsync;
         generateSettingPointsHandler = DelegateCache.Instance.ShowGenerateSettingPointsDialogAsync;
         createSetoutPointsHandler = DelegateCache.Instance.ShowCreateSetoutPointsDialogAsync;
@@ -415,7 +415,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         showCreateTdTableComplexDialogAsync = DelegateCache.Instance.ShowCreateTdTableComplexDialogAsync;
         showTabularTechDescDialog = DelegateCache.Instance.ShowTabularTechDescDialogAsync;
         showGenerateEtdDialog = DelegateCache.Instance.ShowGenerateEtdDialogAsync;
-        runAuditReport = DelegateCache.Instance.CompleteDialogRequestAsync;
+        showExportCompletionDialogAsync = DelegateCache.Instance.CompleteDialogRequestAsync;
         showSurveyReturnsDialog = DelegateCache.Instance.ShowSurveyReturnsDialogAsync;
         runOneProcessWorkflow = DelegateCache.Instance.ShowOneProcessWorkflowDialogAsync;
         showSubdivisionComplianceDialog = DelegateCache.Instance.ShowSubdivisionComplianceDialogAsync;
@@ -445,16 +445,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         pickGedFileAsync = DelegateCache.Instance.GetDescriptionTextAsync;
         pickSaveSolarObservationFileAsync = DelegateCache.Instance.ResolveNameAsync;
         pickImportSolarObservationFileAsync = DelegateCache.Instance.GetSelectedTextAsync;
-        loadAvailableFiles = DelegateCache.Instance.GetNoStringItemsAsync;
-        applyRename = DelegateCache.Instance.ApplyStringPairAsync;
-        applyMove = DelegateCache.Instance.RecordStringPairAsync;
-        confirmOverwrite = DelegateCache.Instance.ValidateStringPairAsync;
-        runFileAction = DelegateCache.Instance.ApplyEditSessionAsync;
-        runLayerAction = DelegateCache.Instance.ApplyPointSelectionAsync;
-        promptForAlias = DelegateCache.Instance.ResolveLabelAsync;
-        promptForComment = DelegateCache.Instance.ResolveTitleAsync;
-        promptForKeyword = DelegateCache.Instance.ResolveHeadingAsync;
-        promptForSymbol = DelegateCache.Instance.ResolveNoteAsync;
+        pickOrthophotoFilesAsync = DelegateCache.Instance.GetNoStringItemsAsync;
+        showMessageAsync = DelegateCache.Instance.ApplyStringPairAsync;
+        showLogFolderDialogAsync = DelegateCache.Instance.RecordStringPairAsync;
+        showConfirmationAsync = DelegateCache.Instance.ValidateStringPairAsync;
+        showCommandHelpDialogAsync = DelegateCache.Instance.ApplyEditSessionAsync;
+        showPlotDialogAsync = DelegateCache.Instance.ApplyPointSelectionAsync;
+        showPlotStyleWizardDialogAsync = DelegateCache.Instance.ResolveLabelAsync;
+        showPlotStyleEditorDialogAsync = DelegateCache.Instance.ResolveTitleAsync;
+        showPlotStyleManagerDialogAsync = DelegateCache.Instance.ResolveHeadingAsync;
+        saveCanvasScreenshotAsync = DelegateCache.Instance.ResolveNoteAsync;
         getCanvasSize = DelegateCache.Instance.GetDefaultScaleFactors;
         clearEscapeTransientInputState = DelegateCache.Instance.ClearPendingState;
 
