@@ -19,15 +19,15 @@ namespace GalriNor.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
-    private ICommand aboutCommand;
+    private ICommand removeSketchLayerCommand;
     private ICommand addSketchLayerCommand;
     private ICommand applyLocationProjectionSettingsCommand;
     private Func<string, string, Task>? showLogFolderDialogAsync;
     private Func<string, string, Task>? showMessageAsync;
     private ICommand applyToolbarProfileCommand;
     private ICommand applyToolbarSizeCommand;
-    private ObservableCollection<string> availableTemplates;
-    private ObservableCollection<string> blockNames;
+    private ObservableCollection<string> lineWeightNames;
+    private ObservableCollection<string> locationProjectionDatumOptions;
     private ICommand cancelAutoOverlayDownloadCommand;
     private ICommand cancelDwgDxfImportCommand;
     private ICommand centerToLocationCommand;
@@ -37,7 +37,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private ICommand clearRecentFilesCommand;
     private ICommand closeDocumentCommand;
     private ICommand closeLocationProjectionSettingsCommand;
-    private ICommand closeProjectCommand;
+    private ICommand selectDocumentCommand;
     private ICommand closeSketchpadCommand;
     private ICommand closeToolbarCommand;
     private ObservableCollection<string> colorNames;
@@ -46,24 +46,24 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private CommandHistory commandLineService;
     private Func<string, string, Task<bool>>? showConfirmationAsync;
     private AsyncRelayCommand connectLocationCommand;
-    private ICommand copyCommand;
-    private ICommand cutCommand;
+    private ICommand toggleCommandPanelDock;
+    private ICommand increaseCommandPanelWidth;
     private ICommand decreaseCommandPanelWidth;
     private AsyncRelayCommand disconnectLocationCommand;
-    private ICommand drawArcCommand;
-    private ICommand drawCircleCommand;
-    private ICommand drawLineCommand;
-    private ICommand drawPolylineCommand;
-    private ICommand drawTextCommand;
+    private ICommand selectSketchToolCommand;
+    private ICommand toggleSketchFloatBarOrientationCommand;
+    private ICommand toggleToolbarMoveModeCommand;
+    private ICommand selectSketchStyleCommand;
+    private ICommand selectSketchSwatchCommand;
     private ObservableCollection<EntityPropertyItem> entityProperties;
     private AsyncRelayCommand executeAppCommand;
     private ICommand executeCommandLine;
-    private ICommand extendCommand;
-    private ObservableCollection<CadOptionItem> hatchOptions;
-    private AsyncRelayCommand importCommand;
+    private ICommand sketchpadUndoCommand;
+    private ObservableCollection<CadOptionItem> lineWeightOptions;
+    private AsyncRelayCommand sketchpadScreenshotCommand;
     private ObservableCollection<LayerRow> layerRows;
     private ObservableCollection<string> layers;
-    private ICommand licenseCommand;
+    private ICommand refreshLocationPortsCommand;
     private ObservableCollection<string> lineTypeNames;
     private ObservableCollection<CadOptionItem> lineTypeOptions;
     private Func<Task<IReadOnlyList<string>?>>? pickOrthophotoFilesAsync;
@@ -72,7 +72,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private ObservableCollection<string> locationIconOptions;
     private ObservableCollection<string> locationProjectionZoneOptions;
     private ObjectPropertiesWindowViewModel objectProperties;
-    private ICommand offsetCommand;
+    private ICommand sketchpadRedoCommand;
     private ICommand openRecentFileCommand;
     private Func<Task<string?>>? pickFieldDataFileAsync;
     private Func<Task<string?>>? pickGedFileAsync;
@@ -83,9 +83,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private Func<Task<string?>>? pickSurveyReturnsOutputFolderAsync;
     private Func<Task<string?>>? pickTinDrapeImageFileAsync;
     private Func<Task<string?>>? pickTopoPointFileAsync;
-    private ICommand plotCommand;
-    private ICommand previewCommand;
-    private ICommand printCommand;
+    private ICommand toggleSketchLayerVisibilityCommand;
+    private ICommand toggleSketchLayerLockCommand;
+    private ICommand toggleSketchLayersPanelCommand;
     private Func<string, Task<string?>>? showPlotStyleWizardDialogAsync;
     private Func<string, Task<string?>>? showPlotStyleEditorDialogAsync;
     private Func<string, Task<string?>>? showPlotStyleManagerDialogAsync;
@@ -126,8 +126,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private Func<TinEditorDialogViewModel, Task>? showTinEditorDialog;
     private Func<TinMeshSelectorDialogViewModel, Task<TinMeshSelectionResult>>? showTinMeshSelector;
     private ObservableCollection<SketchColorOption> sketchColorOptions;
-    private ICommand sketchpadUndoCommand;
-    private ObservableCollection<string> statusHistory;
+    private ICommand sketchpadClearCommand;
+    private ObservableCollection<string> toolbarProfiles;
     private ICommand toggleToolbarCommand;
     private ToolbarViewModel toolbar;
     private ObservableCollection<ToolbarGroupViewModel> toolbarGroups;
@@ -249,30 +249,29 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public ObservableCollection<RecentFileMenuItemViewModel> RecentFileMenuItems => recentFileMenuItems;
     public ObservableCollection<ToolbarGroupViewModel> ToolbarGroups => toolbarGroups;
     /// <summary>
-    /// This exposes the statusHistory collection under the toolbar profile name. The backing field
-    /// name does not match the property name.
+    /// This exposes the toolbarProfiles collection under the toolbar profile name.
     /// </summary>
-    public ObservableCollection<string> ToolbarProfiles => statusHistory;
+    public ObservableCollection<string> ToolbarProfiles => toolbarProfiles;
     public ObservableCollection<string> Layers => layers;
     public ObservableCollection<LayerRow> ToolbarLayerRows => layerRows;
     public ObservableCollection<string> ColorNames => colorNames;
     public ObservableCollection<string> LineTypeNames => lineTypeNames;
     /// <summary>
-    /// This is backed by availableTemplates. Bindings for line weights read that collection.
+    /// This is backed by lineWeightNames. Bindings for line weights read that collection.
     /// </summary>
-    public ObservableCollection<string> LineWeightNames => availableTemplates;
+    public ObservableCollection<string> LineWeightNames => lineWeightNames;
     public ObservableCollection<CadOptionItem> ColorOptions => colorOptions;
     public ObservableCollection<CadOptionItem> LineTypeOptions => lineTypeOptions;
     /// <summary>
-    /// The line weight options are backed by hatchOptions.
+    /// The line weight options are backed by lineWeightOptions.
     /// </summary>
-    public ObservableCollection<CadOptionItem> LineWeightOptions => hatchOptions;
+    public ObservableCollection<CadOptionItem> LineWeightOptions => lineWeightOptions;
     public ObservableCollection<string> LocationProviderOptions => locationProviderOptions;
     public ObservableCollection<string> LocationIconOptions => locationIconOptions;
     /// <summary>
-    /// The datum options are backed by blockNames.
+    /// The datum options are backed by locationProjectionDatumOptions.
     /// </summary>
-    public ObservableCollection<string> LocationProjectionDatumOptions => blockNames;
+    public ObservableCollection<string> LocationProjectionDatumOptions => locationProjectionDatumOptions;
     public ObservableCollection<string> LocationProjectionZoneOptions => locationProjectionZoneOptions;
     public ObservableCollection<string> LocationComPorts => locationComPorts;
     public ObservableCollection<int> LocationBaudRateOptions => locationBaudRateOptions;
@@ -281,21 +280,20 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public AsyncRelayCommand ExecuteAppCommand => executeAppCommand;
     public ICommand ExecuteCommandLine => executeCommandLine;
     /// <summary>
-    /// The document selection command is the closeProjectCommand instance. Reassigning that field
+    /// The document selection command is the selectDocumentCommand instance. Reassigning that field
     /// changes what tab selection does.
     /// </summary>
-    public ICommand SelectDocumentCommand => closeProjectCommand;
+    public ICommand SelectDocumentCommand => selectDocumentCommand;
     public ICommand CloseDocumentCommand => closeDocumentCommand;
     public ICommand OpenRecentFileCommand => openRecentFileCommand;
     public ICommand ClearRecentFilesCommand => clearRecentFilesCommand;
     public ICommand DecreaseCommandPanelWidth => decreaseCommandPanelWidth;
     /// <summary>
-    /// Several commands below are backed by fields whose names do not match the property names.
-    /// Those include cut, copy, draw*, extend, offset, import, print, plot, preview, about and
-    /// license. The property name is what bindings use, so keep each pair intact when renaming.
+    /// The property name is what bindings use, so keep each property and its backing field paired
+    /// when renaming.
     /// </summary>
-    public ICommand IncreaseCommandPanelWidth => cutCommand;
-    public ICommand ToggleCommandPanelDock => copyCommand;
+    public ICommand IncreaseCommandPanelWidth => increaseCommandPanelWidth;
+    public ICommand ToggleCommandPanelDock => toggleCommandPanelDock;
 
     /// <summary>
     /// This returns null when no plot settings were ever saved. The null-forgiving operator hides
@@ -354,23 +352,23 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public ICommand CloseToolbarCommand => closeToolbarCommand;
     public ICommand ApplyToolbarProfileCommand => applyToolbarProfileCommand;
     public ICommand ApplyToolbarSizeCommand => applyToolbarSizeCommand;
-    public ICommand ToggleToolbarMoveModeCommand => drawLineCommand;
-    public ICommand SelectSketchToolCommand => drawArcCommand;
-    public ICommand SelectSketchStyleCommand => drawPolylineCommand;
-    public ICommand SelectSketchSwatchCommand => drawTextCommand;
-    public ICommand ToggleSketchFloatBarOrientationCommand => drawCircleCommand;
-    public ICommand SketchpadUndoCommand => extendCommand;
-    public ICommand SketchpadRedoCommand => offsetCommand;
-    public ICommand SketchpadClearCommand => sketchpadUndoCommand;
-    public AsyncRelayCommand SketchpadScreenshotCommand => importCommand;
+    public ICommand ToggleToolbarMoveModeCommand => toggleToolbarMoveModeCommand;
+    public ICommand SelectSketchToolCommand => selectSketchToolCommand;
+    public ICommand SelectSketchStyleCommand => selectSketchStyleCommand;
+    public ICommand SelectSketchSwatchCommand => selectSketchSwatchCommand;
+    public ICommand ToggleSketchFloatBarOrientationCommand => toggleSketchFloatBarOrientationCommand;
+    public ICommand SketchpadUndoCommand => sketchpadUndoCommand;
+    public ICommand SketchpadRedoCommand => sketchpadRedoCommand;
+    public ICommand SketchpadClearCommand => sketchpadClearCommand;
+    public AsyncRelayCommand SketchpadScreenshotCommand => sketchpadScreenshotCommand;
     public ICommand CloseSketchpadCommand => closeSketchpadCommand;
-    public ICommand ToggleSketchLayersPanelCommand => printCommand;
-    public ICommand ToggleSketchLayerVisibilityCommand => plotCommand;
-    public ICommand ToggleSketchLayerLockCommand => previewCommand;
+    public ICommand ToggleSketchLayersPanelCommand => toggleSketchLayersPanelCommand;
+    public ICommand ToggleSketchLayerVisibilityCommand => toggleSketchLayerVisibilityCommand;
+    public ICommand ToggleSketchLayerLockCommand => toggleSketchLayerLockCommand;
     public ICommand SelectSketchLayerCommand => selectSketchLayerCommand;
     public ICommand AddSketchLayerCommand => addSketchLayerCommand;
-    public ICommand RemoveSketchLayerCommand => aboutCommand;
-    public ICommand RefreshLocationPortsCommand => licenseCommand;
+    public ICommand RemoveSketchLayerCommand => removeSketchLayerCommand;
+    public ICommand RefreshLocationPortsCommand => refreshLocationPortsCommand;
     public AsyncRelayCommand ConnectLocationCommand => connectLocationCommand;
     public AsyncRelayCommand DisconnectLocationCommand => disconnectLocationCommand;
     public ICommand CenterToLocationCommand => centerToLocationCommand;

@@ -469,15 +469,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         recentFileItems = new ObservableCollection<RecentFileItem>();
         recentFileMenuItems = new ObservableCollection<RecentFileMenuItemViewModel>();
         toolbarGroups = new ObservableCollection<ToolbarGroupViewModel>();
-        statusHistory = new ObservableCollection<string>();
+        toolbarProfiles = new ObservableCollection<string>();
         layers = new ObservableCollection<string>();
         layerRows = new ObservableCollection<LayerRow>();
         colorNames = new ObservableCollection<string>(themeNameKeys);
         lineTypeNames = new ObservableCollection<string>(themeAliasKeys);
-        availableTemplates = new ObservableCollection<string>(CadLineWeight.SelectableValues.Select(DelegateCache.Instance.GetLineWeightLabel));
+        lineWeightNames = new ObservableCollection<string>(CadLineWeight.SelectableValues.Select(DelegateCache.Instance.GetLineWeightLabel));
         colorOptions = new ObservableCollection<CadOptionItem>(themeNameKeys.Select(DelegateCache.Instance.CreateCadOption));
         lineTypeOptions = new ObservableCollection<CadOptionItem>(themeAliasKeys.Select(DelegateCache.Instance.CreateCadOptionWithLayer));
-        hatchOptions = new ObservableCollection<CadOptionItem>(CadLineWeight.SelectableValues.Select(DelegateCache.Instance.CreateCadLineWeightOption));
+        lineWeightOptions = new ObservableCollection<CadOptionItem>(CadLineWeight.SelectableValues.Select(DelegateCache.Instance.CreateCadLineWeightOption));
         locationModeOptions = new ObservableCollection<string> { StringTable.LocationModeOption1(), StringTable.LocationModeOption2() };
         locationIconOptions = new ObservableCollection<string>
         {
@@ -487,7 +487,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             StringTable.LocationIconOption4(),
             StringTable.LocationIconOption5()
         };
-        blockNames = new ObservableCollection<string>(GalriNor.App.Services.Location.LocationProjectionSettings.KnownDatums);
+        locationProjectionDatumOptions = new ObservableCollection<string>(GalriNor.App.Services.Location.LocationProjectionSettings.KnownDatums);
         locationProjectionZoneOptions = new ObservableCollection<string>(GalriNor.App.Services.Location.LocationProjectionSettings.KnownZones);
         locationComPorts = new ObservableCollection<string>();
         // Only these four baud rates can be selected. A saved rate outside this list is replaced
@@ -602,13 +602,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // handlers and can-execute checks read that state.
         executeAppCommand = new AsyncRelayCommand(ExecuteParameterCommandAsync, CanExecuteParameterCommand, CanExecuteTextCommand);
         executeCommandLine = new AsyncRelayCommand(CheckLicenseCommandAsync, null, null);
-        closeProjectCommand = new RelayCommand(OpenCadDocumentCommand, null);
+        selectDocumentCommand = new RelayCommand(OpenCadDocumentCommand, null);
         closeDocumentCommand = new RelayCommand(ActivateCadDocumentCommand, null);
         openRecentFileCommand = new RelayCommand(ExecuteOpenRecentFile, null);
         clearRecentFilesCommand = new RelayCommand(ClearCacheCommand, null);
         decreaseCommandPanelWidth = new RelayCommand(ShrinkCommandPanelCommand, null);
-        cutCommand = new RelayCommand(GrowCommandPanelCommand, null);
-        copyCommand = new RelayCommand(ToggleCommandPanelDockCommand, null);
+        increaseCommandPanelWidth = new RelayCommand(GrowCommandPanelCommand, null);
+        toggleCommandPanelDock = new RelayCommand(ToggleCommandPanelDockCommand, null);
         clearCommandHistory = new RelayCommand(ResetCommandLineCommand, null);
         cancelDwgDxfImportCommand = new RelayCommand(RefreshOverlaysCommand, CanCancelImportCommand);
         cancelAutoOverlayDownloadCommand = new RelayCommand(ExecuteBrowseCommand, CanCancelOverlayDownloadCommand);
@@ -616,23 +616,23 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         closeToolbarCommand = new RelayCommand(ApplyNamedCommand, null);
         applyToolbarProfileCommand = new RelayCommand(NavigateToUrlCommand, null);
         applyToolbarSizeCommand = new RelayCommand(ExecuteCommandLineCommand, null);
-        drawLineCommand = new RelayCommand(ResetViewCommand, null);
-        drawArcCommand = new RelayCommand(NavigateWithTextCommand, null);
-        drawPolylineCommand = new RelayCommand(ExecuteLineCommand, null);
-        drawTextCommand = new RelayCommand(ExecuteMarkerCommand, null);
-        drawCircleCommand = new RelayCommand(ToggleSketchFloatBarCommand, null);
-        sketchpadUndoCommand = new RelayCommand(ClearSketchCommand, null);
-        extendCommand = new RelayCommand(ExecuteSketchCommand, null);
-        offsetCommand = new RelayCommand(CommitSketchCommand, null);
-        importCommand = new AsyncRelayCommand(SaveLayoutCommandAsync, null, null);
+        toggleToolbarMoveModeCommand = new RelayCommand(ResetViewCommand, null);
+        selectSketchToolCommand = new RelayCommand(NavigateWithTextCommand, null);
+        selectSketchStyleCommand = new RelayCommand(ExecuteLineCommand, null);
+        selectSketchSwatchCommand = new RelayCommand(ExecuteMarkerCommand, null);
+        toggleSketchFloatBarOrientationCommand = new RelayCommand(ToggleSketchFloatBarCommand, null);
+        sketchpadClearCommand = new RelayCommand(ClearSketchCommand, null);
+        sketchpadUndoCommand = new RelayCommand(ExecuteSketchCommand, null);
+        sketchpadRedoCommand = new RelayCommand(CommitSketchCommand, null);
+        sketchpadScreenshotCommand = new AsyncRelayCommand(SaveLayoutCommandAsync, null, null);
         closeSketchpadCommand = new RelayCommand(UndoSketchCommand, null);
-        printCommand = new RelayCommand(ToggleSketchLayersCommand, null);
-        plotCommand = new RelayCommand(ZoomCommand, null);
-        previewCommand = new RelayCommand(ExecuteEntityCommand, null);
+        toggleSketchLayersPanelCommand = new RelayCommand(ToggleSketchLayersCommand, null);
+        toggleSketchLayerVisibilityCommand = new RelayCommand(ZoomCommand, null);
+        toggleSketchLayerLockCommand = new RelayCommand(ExecuteEntityCommand, null);
         selectSketchLayerCommand = new RelayCommand(ExecuteDrawCommand, null);
         addSketchLayerCommand = new RelayCommand(ExecuteRecentCommand, null);
-        aboutCommand = new RelayCommand(ExecuteSettingCommand, null);
-        licenseCommand = new RelayCommand(ExecuteSaveCommand, null);
+        removeSketchLayerCommand = new RelayCommand(ExecuteSettingCommand, null);
+        refreshLocationPortsCommand = new RelayCommand(ExecuteSaveCommand, null);
         connectLocationCommand = new AsyncRelayCommand(ExecuteOpenAsyncCommand, null, null);
         disconnectLocationCommand = new AsyncRelayCommand(ExecuteReminderCommandAsync, null, null);
         centerToLocationCommand = new RelayCommand(ExecuteTrimCommand, CanExecuteOverlayCommand);
