@@ -75,7 +75,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // Raises change notifications after the field is set so bindings read the new value.
-        drawingAuthor = LocationOverlay.SelectedProviderName;
+        selectedLocationProvider = LocationOverlay.SelectedProviderName;
         OnPropertyChanged(nameof(SelectedLocationProvider));
         OnPropertyChanged(nameof(IsBluetoothLocationProviderSelected));
         OnPropertyChanged(nameof(IsAndroidLocationProviderSelected));

@@ -11,19 +11,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 {
     private ScEntity? activeEntity;
     private string activeToolText;
-    private string clientName;
+    private string entityCountText;
     private string cloudSyncStatusText;
     private string colorStatusText;
-    private string commandPrompt;
+    private string draftingModesStatusText;
     private string coordinateText;
     private ToolbarCommandItemViewModel? defaultToolbarCommand;
-    private string dimensionText;
-    private string drawingAuthor;
-    private string drawingDate;
-    private string drawingFooter;
-    private string drawingNote;
-    private string drawingStatus;
-    private bool isCloudSyncing;
+    private string selectedLayerNameValue;
+    private string selectedLocationProvider;
+    private string selectedLocationProjectionDatum;
+    private string selectedLocationComPort;
+    private string selectedLocationProjectionZone;
+    private string selectedLocationIcon;
+    private bool isLocationCoordinateReadoutVisible;
     private bool isLocationOverlayEnabledValue;
     private bool isLocationPanelVisibleValue;
     private bool isLocationProjectionPanelVisibleValue;
@@ -31,12 +31,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private string lineTypeStatusText;
     private string locationWifiHostValue;
     private string locationWifiPortValue;
-    private string reportPath;
+    private string zoomText;
     private string selectedColorNameValue;
     private CadOptionItem? selectedColorOptionValue;
     private string selectedCountText;
-    private string selectedFont;
-    private CadOptionItem? selectedHatch;
+    private string selectedLineTypeNameValue;
+    private CadOptionItem? selectedLineTypeOption;
     private LayerRow? selectedLayer;
     private CadOptionItem? selectedLineWeight;
     private string selectedLineWeightNameValue;
@@ -44,8 +44,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public bool IsLocationCoordinateReadoutVisible
     {
-        get => isCloudSyncing;
-        private set => SetProperty(ref isCloudSyncing, value);
+        get => isLocationCoordinateReadoutVisible;
+        private set => SetProperty(ref isLocationCoordinateReadoutVisible, value);
     }
 
     public bool ShowGpsDirectionCone
@@ -140,12 +140,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public string SelectedLocationProvider
     {
-        get => drawingAuthor;
+        get => selectedLocationProvider;
         set
         {
             // Provider-dependent flags and the session are updated only when the value actually
             // changes, so setting the same provider twice does not reselect it.
-            if (!SetProperty(ref drawingAuthor, value))
+            if (!SetProperty(ref selectedLocationProvider, value))
             {
                 return;
             }
@@ -173,10 +173,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public string SelectedLocationIcon
     {
-        get => drawingStatus;
+        get => selectedLocationIcon;
         set
         {
-            if (SetProperty(ref drawingStatus, value))
+            if (SetProperty(ref selectedLocationIcon, value))
             {
                 redrawRequested?.Invoke();
                 commandCompleted?.Invoke();
@@ -186,12 +186,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public string SelectedLocationProjectionDatum
     {
-        get => drawingDate;
+        get => selectedLocationProjectionDatum;
         set
         {
             // Null is stored as an empty string, so readers of the datum and the zone never see
             // null.
-            if (SetProperty(ref drawingDate, value ?? string.Empty))
+            if (SetProperty(ref selectedLocationProjectionDatum, value ?? string.Empty))
             {
                 commandCompleted?.Invoke();
             }
@@ -200,10 +200,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public string SelectedLocationProjectionZone
     {
-        get => drawingNote;
+        get => selectedLocationProjectionZone;
         set
         {
-            if (SetProperty(ref drawingNote, value ?? string.Empty))
+            if (SetProperty(ref selectedLocationProjectionZone, value ?? string.Empty))
             {
                 commandCompleted?.Invoke();
             }
@@ -212,10 +212,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public string SelectedLocationComPort
     {
-        get => drawingFooter;
+        get => selectedLocationComPort;
         set
         {
-            if (SetProperty(ref drawingFooter, value))
+            if (SetProperty(ref selectedLocationComPort, value))
             {
                 // The port and the baud rate are always sent together, so a change to either one
                 // pushes the full pair using the current value of the other.
@@ -260,8 +260,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public string ZoomText
     {
-        get => reportPath;
-        private set => SetProperty(ref reportPath, value);
+        get => zoomText;
+        private set => SetProperty(ref zoomText, value);
     }
 
     public string SelectedCountText
@@ -284,8 +284,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public string EntityCountText
     {
-        get => clientName;
-        private set => SetProperty(ref clientName, value);
+        get => entityCountText;
+        private set => SetProperty(ref entityCountText, value);
     }
 
     public string LayerStatusText
@@ -308,19 +308,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public string DraftingModesStatusText
     {
-        get => commandPrompt;
-        private set => SetProperty(ref commandPrompt, value);
+        get => draftingModesStatusText;
+        private set => SetProperty(ref draftingModesStatusText, value);
     }
 
     public string SelectedLayerName
     {
-        get => dimensionText;
+        get => selectedLayerNameValue;
         set
         {
             // Field and UI are updated first, then the change is applied only outside a refresh
             // and only for a non-blank name. Refresh code can therefore set these properties
             // without writing back to the drawing.
-            if (!SetProperty(ref dimensionText, value) || isRefreshing || string.IsNullOrWhiteSpace(value))
+            if (!SetProperty(ref selectedLayerNameValue, value) || isRefreshing || string.IsNullOrWhiteSpace(value))
             {
                 return;
             }
@@ -375,10 +375,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public string SelectedLineTypeName
     {
-        get => selectedFont;
+        get => selectedLineTypeNameValue;
         set
         {
-            if (!SetProperty(ref selectedFont, value) || isRefreshing || string.IsNullOrWhiteSpace(value))
+            if (!SetProperty(ref selectedLineTypeNameValue, value) || isRefreshing || string.IsNullOrWhiteSpace(value))
             {
                 return;
             }
@@ -392,10 +392,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public CadOptionItem? SelectedLineTypeOption
     {
-        get => selectedHatch;
+        get => selectedLineTypeOption;
         set
         {
-            if (!SetProperty(ref selectedHatch, value) || isRefreshing || value == null)
+            if (!SetProperty(ref selectedLineTypeOption, value) || isRefreshing || value == null)
             {
                 return;
             }

@@ -202,18 +202,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         exportPath = string.Empty;
         isCalculating = true;
         coordinateText = StringTable.DefaultCoordinateText();
-        reportPath = StringTable.DefaultReportPath();
+        zoomText = StringTable.DefaultReportPath();
         selectedCountText = StringTable.DefaultSelectedCountText();
         cloudSyncStatusText = StringTable.DefaultCloudSyncStatusText();
         activeToolText = StringTable.DefaultActiveToolText();
-        clientName = StringTable.DefaultClientName();
+        entityCountText = StringTable.DefaultClientName();
         layerStatusText = StringTable.DefaultLayerStatusText();
         colorStatusText = StringTable.DefaultColorStatusText();
         lineTypeStatusText = StringTable.DefaultLineTypeStatusText();
-        commandPrompt = StringTable.DefaultCommandPrompt();
-        dimensionText = StringTable.DefaultDimensionText();
+        draftingModesStatusText = StringTable.DefaultCommandPrompt();
+        selectedLayerNameValue = StringTable.DefaultDimensionText();
         selectedColorNameValue = StringTable.DefaultPropertyValue();
-        selectedFont = StringTable.DefaultFontName();
+        selectedLineTypeNameValue = StringTable.DefaultFontName();
         selectedLineWeightNameValue = StringTable.DefaultPropertyValue();
         isPlacingEntity = true;
         panelWidth = 900d;
@@ -231,11 +231,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         drawingName = StringTable.DefaultDrawingName();
         drawingPath = StringTable.DefaultDrawingPath();
         plotStyleTableName = StringTable.DefaultDrawingUnits();
-        drawingAuthor = StringTable.LocationModeOption1();
-        drawingStatus = StringTable.LocationIconOption1();
-        drawingDate = string.Empty;
-        drawingNote = string.Empty;
-        drawingFooter = string.Empty;
+        selectedLocationProvider = StringTable.LocationModeOption1();
+        selectedLocationIcon = StringTable.LocationIconOption1();
+        selectedLocationProjectionDatum = string.Empty;
+        selectedLocationProjectionZone = string.Empty;
+        selectedLocationComPort = string.Empty;
         // 9600 is the fallback baud rate. It is one of the entries in the baud-rate option list
         // built below, so the selection always names an entry in that list.
         selectedLocationBaudRateValue = 9600;
@@ -566,7 +566,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         isLocationPanelPlaced = appSettings.LocationPanelLeft >= 0d && appSettings.LocationPanelTop >= 0d;
         pageMargin = Math.Max(0d, appSettings.LocationPanelLeft);
         pageScale = Math.Max(0d, appSettings.LocationPanelTop);
-        drawingFooter = appSettings.LocationComPort ?? string.Empty;
+        selectedLocationComPort = appSettings.LocationComPort ?? string.Empty;
         // A saved baud rate not in the option list, such as 19200, falls back to 9600.
         selectedLocationBaudRateValue = LocationBaudRateOptions.Contains(appSettings.LocationBaudRate) ? appSettings.LocationBaudRate : 9600;
         locationWifiHostValue = string.IsNullOrWhiteSpace(appSettings.LocationWifiHost) ? StringTable.DefaultLocationWifiHost() : appSettings.LocationWifiHost;
