@@ -65,64 +65,64 @@ namespace GalriNor.App.ViewModels
         private const string ToolbarHelpId = MenuNames.HelpMenu;
 
         private SketchTool activeSketchTool;
-        private string cloudSyncMessage;
-        private PositionFix cloudSyncState;
+        private string locationCoordinateReadout;
+        private PositionFix locationOverlayPosition;
         private CadInputController cadInputController;
-        private PolylineSelectionTrayCoordinator commandTargets;
-        private CadDrawing currentLayer;
-        private double cursorX;
-        private double cursorY;
-        private string drawingName;
-        private string drawingPath;
-        private string errorMessage;
-        private string exportPath;
+        private PolylineSelectionTrayCoordinator polylineSelectionTrayCoordinator;
+        private CadDrawing engineValue;
+        private double toolbarDockPreviewLeft;
+        private double toolbarDockPreviewTop;
+        private string selectedToolbarProfile;
+        private string selectedToolbarSize;
+        private string dwgDxfImportProgressStage;
+        private string autoOverlayProgressDetailText;
         private GripEditor gripService;
         private ScEntity? hoveredEntity;
-        private string importStatus;
-        private bool isCalculating;
-        private bool isCommandRunning;
-        private bool isDrawingSelectionBox;
-        private bool isExporting;
-        private bool isMeasuring;
-        private bool isOrthoEnabled;
-        private bool isPanelCollapsed;
-        private bool isPanning;
-        private bool isPlacingEntity;
-        private bool isRefreshPending;
-        private bool isSketchDirty;
-        private bool isSnapEnabled;
-        private bool isStatusBarVisible;
+        private string autoOverlayProgressStatusText;
+        private bool isAutoOverlayProgressIndeterminate;
+        private bool suppressObjectPreHighlight;
+        private bool isDwgDxfImportProgressIndeterminate;
+        private bool isAutoOverlayProgressVisible;
+        private bool isPropertiesPanelVisible;
+        private bool isSketchLayersExpanded;
+        private bool isPickboxVisible;
+        private bool isDwgDxfImportProgressVisible;
+        private bool isCommandPanelDockedRight;
+        private bool canCancelAutoOverlayDownload;
+        private bool isSketchFloatBarVertical;
+        private bool canCancelDwgDxfImport;
+        private bool isSketchpadPanelVisible;
         private bool isToolbarDragging;
-        private string lastDirectory;
-        private string lastFileName;
-        private double lastTolerance;
-        private double lineSpacing;
-        private double minPanelWidth;
-        private double originX;
-        private double originY;
-        private double pageMargin;
-        private double pageScale;
-        private string pageSize;
+        private string statusTextValue;
+        private string dwgDxfImportProgressTitle;
+        private double autoOverlayProgressValue;
+        private double sketchFloatBarLeft;
+        private double commandPanelHeight;
+        private double toolbarDockPreviewWidth;
+        private double toolbarDockPreviewHeight;
+        private double locationPanelLeft;
+        private double locationPanelTop;
+        private string locationStatusText;
         private double panelWidth;
-        private string pendingPath;
-        private ScPoint? pendingPoint;
+        private string mainWindowTitle;
+        private ScPoint? objectPropertiesCurrentVertexMarker;
         private string previousPlotSettingsKey;
         private IProjectStorageService projectStorage;
-        private string searchText;
+        private string dwgDxfImportProgressFileName;
         private string selectedSketchColor;
         private SketchColorOption? selectedSketchColorOption;
         private ObservableCollection<SketchLayerRow> sketchLayers;
         private string sketchNotes;
+        private double sketchTextHeight;
         private double sketchOpacity;
-        private double sketchRotation;
-        private double sketchScale;
-        private string sketchSource;
-        private double textSpacing;
-        private string titleText;
-        private string tooltipText;
-        private double viewportHeight;
-        private double viewportWidth;
-        private double zoomLevel;
+        private double sketchThickness;
+        private string selectedSketchStyle;
+        private double sketchFloatBarTop;
+        private string dwgDxfImportProgressMessage;
+        private string dwgDxfImportProgressEntityText;
+        private double sketchpadPanelTop;
+        private double sketchpadPanelLeft;
+        private double dwgDxfImportProgressValue;
 
         public IEnumerable<ToolbarGroupViewModel> RightToolbarGroups => GetGroupsInZone("Right");
         public IEnumerable<ToolbarGroupViewModel> BottomToolbarGroups => GetGroupsInZone("Bottom");
@@ -189,34 +189,34 @@ namespace GalriNor.App.ViewModels
 
         public double ToolbarDockPreviewLeft
         {
-            get => cursorX;
-            private set => SetProperty(ref cursorX, value);
+            get => toolbarDockPreviewLeft;
+            private set => SetProperty(ref toolbarDockPreviewLeft, value);
         }
 
         public double ToolbarDockPreviewTop
         {
-            get => cursorY;
-            private set => SetProperty(ref cursorY, value);
+            get => toolbarDockPreviewTop;
+            private set => SetProperty(ref toolbarDockPreviewTop, value);
         }
 
         public double ToolbarDockPreviewWidth
         {
-            get => originX;
-            private set => SetProperty(ref originX, value);
+            get => toolbarDockPreviewWidth;
+            private set => SetProperty(ref toolbarDockPreviewWidth, value);
         }
 
         public double ToolbarDockPreviewHeight
         {
-            get => originY;
-            private set => SetProperty(ref originY, value);
+            get => toolbarDockPreviewHeight;
+            private set => SetProperty(ref toolbarDockPreviewHeight, value);
         }
 
         public string SelectedToolbarProfile
         {
-            get => drawingName;
+            get => selectedToolbarProfile;
             private set
             {
-                if (SetProperty(ref drawingName, value))
+                if (SetProperty(ref selectedToolbarProfile, value))
                 {
                     // The view items are re-registered only on a real change of profile.
                     RegisterViewItems();
@@ -236,10 +236,10 @@ namespace GalriNor.App.ViewModels
 
         public string SelectedToolbarSize
         {
-            get => drawingPath;
+            get => selectedToolbarSize;
             private set
             {
-                if (SetProperty(ref drawingPath, value))
+                if (SetProperty(ref selectedToolbarSize, value))
                 {
                     // The edit items are re-registered only on a real change of size.
                     RegisterEditItems();
@@ -318,12 +318,12 @@ namespace GalriNor.App.ViewModels
 
         public CadDrawing Engine
         {
-            get => currentLayer;
-            private set => SetProperty(ref currentLayer, value);
+            get => engineValue;
+            private set => SetProperty(ref engineValue, value);
         }
         public CadInputController CommandManager => cadInputController;
         public GripEditor GripService => gripService;
-        public PolylineSelectionTrayCoordinator PolylineSelectionTrayCoordinator => commandTargets;
+        public PolylineSelectionTrayCoordinator PolylineSelectionTrayCoordinator => polylineSelectionTrayCoordinator;
         /// <summary>
         /// The theme name is compared case-insensitively, so "dark" and "DARK" both count. Any
         /// other value gives a light canvas.
@@ -379,9 +379,9 @@ namespace GalriNor.App.ViewModels
         }
         public bool SuppressObjectPreHighlight
         {
-            get => isCommandRunning;
+            get => suppressObjectPreHighlight;
             // This setter assigns the field directly and raises no change notification.
-            set => isCommandRunning = value;
+            set => suppressObjectPreHighlight = value;
         }
 
         public void SetTabletKeypadAlphaUppercase(bool value)
@@ -444,10 +444,10 @@ namespace GalriNor.App.ViewModels
         public bool IsPolarTrackingEnabled => Engine.PolarTrackingEnabled;
         public bool IsCommandPanelDockedRight
         {
-            get => isPlacingEntity;
+            get => isCommandPanelDockedRight;
             private set
             {
-                if (SetProperty(ref isPlacingEntity, value))
+                if (SetProperty(ref isCommandPanelDockedRight, value))
                 {
                     // The bottom-dock flag is the inverse of this one and is not stored
                     // separately.
@@ -460,8 +460,8 @@ namespace GalriNor.App.ViewModels
         public bool IsCommandPanelDockedBottom => !IsCommandPanelDockedRight;
         public bool IsPropertiesPanelVisible
         {
-            get => isMeasuring;
-            private set => SetProperty(ref isMeasuring, value);
+            get => isPropertiesPanelVisible;
+            private set => SetProperty(ref isPropertiesPanelVisible, value);
         }
         public double CommandPanelWidth => 320;
         /// <summary>
@@ -484,11 +484,11 @@ namespace GalriNor.App.ViewModels
         }
         public double CommandPanelHeight
         {
-            get => minPanelWidth;
+            get => commandPanelHeight;
             private set
             {
                 // The height is clamped to 170..520, so 100 is stored as 170 and 600 as 520.
-                if (SetProperty(ref minPanelWidth, Math.Clamp(value, 170, 520)))
+                if (SetProperty(ref commandPanelHeight, Math.Clamp(value, 170, 520)))
                 {
                     OnPropertyChanged(nameof(CommandPanelSizeText));
                 }
@@ -505,37 +505,37 @@ namespace GalriNor.App.ViewModels
         public string CommandPanelDockToggleText => IsCommandPanelDockedRight ? Strings.CommandPanelDockBottom : Strings.CommandPanelDockRight;
         public bool IsPickboxVisible
         {
-            get => isPanelCollapsed;
-            private set => SetProperty(ref isPanelCollapsed, value);
+            get => isPickboxVisible;
+            private set => SetProperty(ref isPickboxVisible, value);
         }
         public bool IsSketchpadPanelVisible
         {
-            get => isStatusBarVisible;
-            private set => SetProperty(ref isStatusBarVisible, value);
+            get => isSketchpadPanelVisible;
+            private set => SetProperty(ref isSketchpadPanelVisible, value);
         }
         public double SketchpadPanelLeft
         {
-            get => viewportWidth;
+            get => sketchpadPanelLeft;
             // Negative positions are floored to 0, so -15 becomes 0. There is no upper bound.
-            private set => SetProperty(ref viewportWidth, Math.Max(0, value));
+            private set => SetProperty(ref sketchpadPanelLeft, Math.Max(0, value));
         }
         public double LocationPanelLeft
         {
-            get => pageMargin;
+            get => locationPanelLeft;
             // The location panel left edge is floored to 0 in the same way.
-            private set => SetProperty(ref pageMargin, Math.Max(0, value));
+            private set => SetProperty(ref locationPanelLeft, Math.Max(0, value));
         }
         public double LocationPanelTop
         {
-            get => pageScale;
+            get => locationPanelTop;
             // The location panel top edge is floored to 0.
-            private set => SetProperty(ref pageScale, Math.Max(0, value));
+            private set => SetProperty(ref locationPanelTop, Math.Max(0, value));
         }
         public double SketchpadPanelTop
         {
-            get => viewportHeight;
+            get => sketchpadPanelTop;
             // The sketchpad top edge is floored to 0.
-            private set => SetProperty(ref viewportHeight, Math.Max(0, value));
+            private set => SetProperty(ref sketchpadPanelTop, Math.Max(0, value));
         }
         public SketchTool SelectedSketchTool
         {
@@ -590,10 +590,10 @@ namespace GalriNor.App.ViewModels
         }
         public double SketchThickness
         {
-            get => sketchScale;
+            get => sketchThickness;
             set
             {
-                if (SetProperty(ref sketchScale, value))
+                if (SetProperty(ref sketchThickness, value))
                 {
                     // The double is narrowed to float for the sketchpad.
                     Engine.Sketchpad.SetCurrentProperties(null, (float)value, null, null, null);
@@ -602,10 +602,10 @@ namespace GalriNor.App.ViewModels
         }
         public double SketchOpacity
         {
-            get => sketchRotation;
+            get => sketchOpacity;
             set
             {
-                if (SetProperty(ref sketchRotation, value))
+                if (SetProperty(ref sketchOpacity, value))
                 {
                     // Opacity fills the third slot, narrowed to float.
                     Engine.Sketchpad.SetCurrentProperties(null, null, (float)value, null, null);
@@ -614,10 +614,10 @@ namespace GalriNor.App.ViewModels
         }
         public double SketchTextHeight
         {
-            get => sketchOpacity;
+            get => sketchTextHeight;
             set
             {
-                if (SetProperty(ref sketchOpacity, value))
+                if (SetProperty(ref sketchTextHeight, value))
                 {
                     // Text height fills the fourth slot. The display text is derived, so it is
                     // notified here as well.
@@ -658,10 +658,10 @@ namespace GalriNor.App.ViewModels
         public bool IsSketchFillSelected => SelectedSketchTool == SketchTool.Fill;
         public string SelectedSketchStyle
         {
-            get => sketchSource;
+            get => selectedSketchStyle;
             set
             {
-                if (SetProperty(ref sketchSource, value))
+                if (SetProperty(ref selectedSketchStyle, value))
                 {
                     // The style is pushed to the sketchpad only when it differs from the current
                     // one.
@@ -671,16 +671,16 @@ namespace GalriNor.App.ViewModels
         }
         public bool IsSketchLayersExpanded
         {
-            get => isOrthoEnabled;
-            set => SetProperty(ref isOrthoEnabled, value);
+            get => isSketchLayersExpanded;
+            set => SetProperty(ref isSketchLayersExpanded, value);
         }
         public ObservableCollection<SketchLayerRow> SketchLayerRows => sketchLayers;
         public bool IsSketchFloatBarVertical
         {
-            get => isSketchDirty;
+            get => isSketchFloatBarVertical;
             set
             {
-                if (SetProperty(ref isSketchDirty, value))
+                if (SetProperty(ref isSketchFloatBarVertical, value))
                 {
                     // The orientation is derived from the same field, so it has to be notified
                     // alongside this flag.
@@ -691,17 +691,17 @@ namespace GalriNor.App.ViewModels
         /// <summary>
         /// true gives Vertical and false gives Horizontal.
         /// </summary>
-        public Orientation SketchFloatBarOrientation => isSketchDirty ? Orientation.Vertical : Orientation.Horizontal;
+        public Orientation SketchFloatBarOrientation => isSketchFloatBarVertical ? Orientation.Vertical : Orientation.Horizontal;
         public double SketchFloatBarLeft
         {
-            get => lineSpacing;
+            get => sketchFloatBarLeft;
             // The float bar position is also floored to 0 on both axes.
-            private set => SetProperty(ref lineSpacing, Math.Max(0, value));
+            private set => SetProperty(ref sketchFloatBarLeft, Math.Max(0, value));
         }
         public double SketchFloatBarTop
         {
-            get => textSpacing;
-            private set => SetProperty(ref textSpacing, Math.Max(0, value));
+            get => sketchFloatBarTop;
+            private set => SetProperty(ref sketchFloatBarTop, Math.Max(0, value));
         }
         public ScEntity? HoverEntity
         {
@@ -710,17 +710,17 @@ namespace GalriNor.App.ViewModels
         }
         public ScPoint? ObjectPropertiesCurrentVertexMarker
         {
-            get => pendingPoint;
-            private set => SetProperty(ref pendingPoint, value);
+            get => objectPropertiesCurrentVertexMarker;
+            private set => SetProperty(ref objectPropertiesCurrentVertexMarker, value);
         }
         public PositionFix LocationOverlayPosition
         {
-            get => cloudSyncState;
+            get => locationOverlayPosition;
             private set
             {
                 // Whether the center command is available depends on the position. The command is
                 // refreshed only when it is a RelayCommand; other command types are left alone.
-                if (SetProperty(ref cloudSyncState, value))
+                if (SetProperty(ref locationOverlayPosition, value))
                 {
                     (CenterToLocationCommand as RelayCommand)?.RaiseCanExecuteChanged();
                 }
@@ -734,63 +734,63 @@ namespace GalriNor.App.ViewModels
 
         public string MainWindowTitle
         {
-            get => pendingPath;
-            private set => SetProperty(ref pendingPath, value);
+            get => mainWindowTitle;
+            private set => SetProperty(ref mainWindowTitle, value);
         }
 
         public string StatusText
         {
-            get => lastDirectory;
-            private set => SetProperty(ref lastDirectory, value);
+            get => statusTextValue;
+            private set => SetProperty(ref statusTextValue, value);
         }
         public bool IsDwgDxfImportProgressVisible
         {
-            get => isPanning;
-            private set => SetProperty(ref isPanning, value);
+            get => isDwgDxfImportProgressVisible;
+            private set => SetProperty(ref isDwgDxfImportProgressVisible, value);
         }
         public string DwgDxfImportProgressTitle
         {
-            get => lastFileName;
-            private set => SetProperty(ref lastFileName, value);
+            get => dwgDxfImportProgressTitle;
+            private set => SetProperty(ref dwgDxfImportProgressTitle, value);
         }
         public string DwgDxfImportProgressFileName
         {
-            get => searchText;
-            private set => SetProperty(ref searchText, value);
+            get => dwgDxfImportProgressFileName;
+            private set => SetProperty(ref dwgDxfImportProgressFileName, value);
         }
         public string DwgDxfImportProgressStage
         {
-            get => errorMessage;
-            private set => SetProperty(ref errorMessage, value);
+            get => dwgDxfImportProgressStage;
+            private set => SetProperty(ref dwgDxfImportProgressStage, value);
         }
         public string DwgDxfImportProgressMessage
         {
-            get => titleText;
-            private set => SetProperty(ref titleText, value);
+            get => dwgDxfImportProgressMessage;
+            private set => SetProperty(ref dwgDxfImportProgressMessage, value);
         }
         public string DwgDxfImportProgressEntityText
         {
-            get => tooltipText;
-            private set => SetProperty(ref tooltipText, value);
+            get => dwgDxfImportProgressEntityText;
+            private set => SetProperty(ref dwgDxfImportProgressEntityText, value);
         }
         public double DwgDxfImportProgressValue
         {
-            get => zoomLevel;
-            private set => SetProperty(ref zoomLevel, value);
+            get => dwgDxfImportProgressValue;
+            private set => SetProperty(ref dwgDxfImportProgressValue, value);
         }
         public bool IsDwgDxfImportProgressIndeterminate
         {
-            get => isDrawingSelectionBox;
-            private set => SetProperty(ref isDrawingSelectionBox, value);
+            get => isDwgDxfImportProgressIndeterminate;
+            private set => SetProperty(ref isDwgDxfImportProgressIndeterminate, value);
         }
         public bool CanCancelDwgDxfImport
         {
-            get => isSnapEnabled;
+            get => canCancelDwgDxfImport;
             private set
             {
                 // The cancel command's availability follows this flag and is refreshed on a real
                 // change.
-                if (SetProperty(ref isSnapEnabled, value))
+                if (SetProperty(ref canCancelDwgDxfImport, value))
                 {
                     (CancelDwgDxfImportCommand as RelayCommand)?.RaiseCanExecuteChanged();
                 }
@@ -798,36 +798,36 @@ namespace GalriNor.App.ViewModels
         }
         public bool IsAutoOverlayProgressVisible
         {
-            get => isExporting;
-            private set => SetProperty(ref isExporting, value);
+            get => isAutoOverlayProgressVisible;
+            private set => SetProperty(ref isAutoOverlayProgressVisible, value);
         }
         public string AutoOverlayProgressStatusText
         {
-            get => importStatus;
-            private set => SetProperty(ref importStatus, value);
+            get => autoOverlayProgressStatusText;
+            private set => SetProperty(ref autoOverlayProgressStatusText, value);
         }
         public string AutoOverlayProgressDetailText
         {
-            get => exportPath;
-            private set => SetProperty(ref exportPath, value);
+            get => autoOverlayProgressDetailText;
+            private set => SetProperty(ref autoOverlayProgressDetailText, value);
         }
         public double AutoOverlayProgressValue
         {
-            get => lastTolerance;
-            private set => SetProperty(ref lastTolerance, value);
+            get => autoOverlayProgressValue;
+            private set => SetProperty(ref autoOverlayProgressValue, value);
         }
         public bool IsAutoOverlayProgressIndeterminate
         {
-            get => isCalculating;
-            private set => SetProperty(ref isCalculating, value);
+            get => isAutoOverlayProgressIndeterminate;
+            private set => SetProperty(ref isAutoOverlayProgressIndeterminate, value);
         }
         public bool CanCancelAutoOverlayDownload
         {
-            get => isRefreshPending;
+            get => canCancelAutoOverlayDownload;
             private set
             {
                 // The overlay cancel command is refreshed in the same way when this flag changes.
-                if (SetProperty(ref isRefreshPending, value))
+                if (SetProperty(ref canCancelAutoOverlayDownload, value))
                 {
                     (CancelAutoOverlayDownloadCommand as RelayCommand)?.RaiseCanExecuteChanged();
                 }
@@ -835,13 +835,13 @@ namespace GalriNor.App.ViewModels
         }
         public string LocationStatusText
         {
-            get => pageSize;
-            private set => SetProperty(ref pageSize, value);
+            get => locationStatusText;
+            private set => SetProperty(ref locationStatusText, value);
         }
         public string LocationCoordinateReadout
         {
-            get => cloudSyncMessage;
-            private set => SetProperty(ref cloudSyncMessage, value);
+            get => locationCoordinateReadout;
+            private set => SetProperty(ref locationCoordinateReadout, value);
         }
     }
 }

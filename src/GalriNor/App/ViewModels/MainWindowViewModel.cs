@@ -190,17 +190,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // These defaults are set before the saved settings are read. Fields that a later block
         // overwrites from settings keep these values only when the settings give nothing usable.
         previousPlotSettingsKey = StringTable.PreviousPlotSettingsKey();
-        pendingPath = StringTable.DefaultPendingPath();
-        lastDirectory = StringTable.DefaultLastDirectory();
-        lastFileName = StringTable.DefaultLastFileName();
-        searchText = string.Empty;
-        errorMessage = StringTable.DefaultErrorMessage();
-        titleText = StringTable.DefaultTitleText();
-        tooltipText = string.Empty;
-        isDrawingSelectionBox = true;
-        importStatus = StringTable.DefaultImportStatus();
-        exportPath = string.Empty;
-        isCalculating = true;
+        mainWindowTitle = StringTable.DefaultPendingPath();
+        statusTextValue = StringTable.DefaultLastDirectory();
+        dwgDxfImportProgressTitle = StringTable.DefaultLastFileName();
+        dwgDxfImportProgressFileName = string.Empty;
+        dwgDxfImportProgressStage = StringTable.DefaultErrorMessage();
+        dwgDxfImportProgressMessage = StringTable.DefaultTitleText();
+        dwgDxfImportProgressEntityText = string.Empty;
+        isDwgDxfImportProgressIndeterminate = true;
+        autoOverlayProgressStatusText = StringTable.DefaultImportStatus();
+        autoOverlayProgressDetailText = string.Empty;
+        isAutoOverlayProgressIndeterminate = true;
         coordinateText = StringTable.DefaultCoordinateText();
         zoomText = StringTable.DefaultReportPath();
         selectedCountText = StringTable.DefaultSelectedCountText();
@@ -215,21 +215,21 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         selectedColorNameValue = StringTable.DefaultPropertyValue();
         selectedLineTypeNameValue = StringTable.DefaultFontName();
         selectedLineWeightNameValue = StringTable.DefaultPropertyValue();
-        isPlacingEntity = true;
+        isCommandPanelDockedRight = true;
         panelWidth = 900d;
-        minPanelWidth = 260d;
-        viewportWidth = 18d;
-        viewportHeight = 18d;
+        commandPanelHeight = 260d;
+        sketchpadPanelLeft = 18d;
+        sketchpadPanelTop = 18d;
         selectedSketchColor = StringTable.SketchColorValue1();
-        sketchScale = 3d;
-        sketchRotation = 1d;
-        sketchOpacity = 2.5;
+        sketchThickness = 3d;
+        sketchOpacity = 1d;
+        sketchTextHeight = 2.5;
         sketchNotes = StringTable.DefaultSketchNotes();
-        sketchSource = StringTable.DefaultSketchSource();
-        lineSpacing = 18d;
-        textSpacing = 18d;
-        drawingName = StringTable.DefaultDrawingName();
-        drawingPath = StringTable.DefaultDrawingPath();
+        selectedSketchStyle = StringTable.DefaultSketchSource();
+        sketchFloatBarLeft = 18d;
+        sketchFloatBarTop = 18d;
+        selectedToolbarProfile = StringTable.DefaultDrawingName();
+        selectedToolbarSize = StringTable.DefaultDrawingPath();
         plotStyleTableName = StringTable.DefaultDrawingUnits();
         selectedLocationProvider = StringTable.LocationModeOption1();
         selectedLocationIcon = StringTable.LocationIconOption1();
@@ -241,8 +241,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         selectedLocationBaudRateValue = 9600;
         locationWifiHostValue = StringTable.DefaultLocationWifiHost();
         locationWifiPortValue = string.Empty;
-        pageSize = StringTable.DefaultPageSize();
-        cloudSyncMessage = string.Empty;
+        locationStatusText = StringTable.DefaultPageSize();
+        locationCoordinateReadout = string.Empty;
         cloudAccount = string.Empty;
 
         // Dialogs and pickers are held as delegates rather than called directly. Each one points
@@ -502,7 +502,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             new SketchColorOption(StringTable.SketchColorName5(), StringTable.SketchColorValue5(), StringTable.SketchColorKey5())
         };
         entityProperties = new ObservableCollection<EntityPropertyItem>();
-        commandTargets = new PolylineSelectionTrayCoordinator();
+        polylineSelectionTrayCoordinator = new PolylineSelectionTrayCoordinator();
         sketchLayers = new ObservableCollection<SketchLayerRow>();
 
         // This storage service may be null here. After settings load, a null value makes the code
@@ -541,8 +541,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // normalised size are written back into the settings that get saved.
         layoutMapper.ResetToolbarLayoutIfNeeded(appSettings);
         appSettings.ToolbarLayout = ResolveLayout(appSettings.ToolbarLayout);
-        drawingPath = NormalizeToolbarSize(appSettings.ToolbarSize);
-        appSettings.ToolbarSize = drawingPath;
+        selectedToolbarSize = NormalizeToolbarSize(appSettings.ToolbarSize);
+        appSettings.ToolbarSize = selectedToolbarSize;
         // Toolbar move mode is forced off on an unsupported environment. This happens before the
         // move-mode flag is copied into isToolbarDragging.
         if (IsUnsupportedEnvironment())
@@ -561,11 +561,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Saved panel offsets below zero are clamped to zero. For the location panel, a negative
         // saved value means no position has been stored yet, so isLocationPanelPlaced is true only
         // when both coordinates are 0 or above.
-        viewportWidth = Math.Max(0d, appSettings.SketchpadPanelLeft);
-        viewportHeight = Math.Max(0d, appSettings.SketchpadPanelTop);
+        sketchpadPanelLeft = Math.Max(0d, appSettings.SketchpadPanelLeft);
+        sketchpadPanelTop = Math.Max(0d, appSettings.SketchpadPanelTop);
         isLocationPanelPlaced = appSettings.LocationPanelLeft >= 0d && appSettings.LocationPanelTop >= 0d;
-        pageMargin = Math.Max(0d, appSettings.LocationPanelLeft);
-        pageScale = Math.Max(0d, appSettings.LocationPanelTop);
+        locationPanelLeft = Math.Max(0d, appSettings.LocationPanelLeft);
+        locationPanelTop = Math.Max(0d, appSettings.LocationPanelTop);
         selectedLocationComPort = appSettings.LocationComPort ?? string.Empty;
         // A saved baud rate not in the option list, such as 19200, falls back to 9600.
         selectedLocationBaudRateValue = LocationBaudRateOptions.Contains(appSettings.LocationBaudRate) ? appSettings.LocationBaudRate : 9600;
@@ -575,14 +575,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // empty box instead of a number. For example, 8080 is shown as "8080" and 70000 is shown
         // as empty.
         locationWifiPortValue = wifiPort < 1 || wifiPort > 65535 ? string.Empty : wifiPort.ToString();
-        drawingName = appSettings.ToolbarLayout.SelectedProfile;
+        selectedToolbarProfile = appSettings.ToolbarLayout.SelectedProfile;
 
         // The properties panel is given its close handler before any document is attached.
         PropertiesPanel.RequestClose = HidePropertiesPanel;
         // Engine, command manager, grip service and command line are cached from the active
         // document before the change handlers are subscribed. AttachDocument then wires that same
         // document, since no switch event fires for the initial one.
-        currentLayer = documentService.ActiveDocument.Engine;
+        engineValue = documentService.ActiveDocument.Engine;
         cadInputController = documentService.ActiveDocument.CommandManager;
         gripService = documentService.ActiveDocument.GripService;
         CommandLineService = documentService.ActiveDocument.CommandLine;
