@@ -339,12 +339,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private Func<ViewTin3dScene, Task>? showTin3dScene;
     public Func<ViewTin3dScene, Task> ShowViewTin3dViewerAsync { get => showTin3dScene; set => showTin3dScene = value; }
     /// <summary>
-    /// This field is the backing store for ShowTinViewOptionsWhenNoTin, despite its name. It is a
+    /// This field is the backing store for ShowTinViewOptionsWhenNoTin. It is a
     /// plain flag that defaults to false and is not tied to any viewer state in this class.
     /// </summary>
-    private bool isTin3dOpen;
+    private bool showTinViewOptionsWhenNoTin;
     public bool ShowTinViewOptionsWhenNoTin
-    { get => isTin3dOpen; set => isTin3dOpen = value; }
+    { get => showTinViewOptionsWhenNoTin; set => showTinViewOptionsWhenNoTin = value; }
     private Func<RaindropDialogViewModel, Task<RaindropDialogResult>>? raindropHandler;
     public Func<RaindropDialogViewModel, Task<RaindropDialogResult>> ShowRaindropDialogAsync
     { get => raindropHandler; set => raindropHandler = value; }
