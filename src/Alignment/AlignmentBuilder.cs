@@ -1113,7 +1113,7 @@ internal sealed class AlignmentBuilder
                 line.SetEnd(result.Transform(line.End));
                 break;
             case ScPolyline parcelPolyline:
-                parcelPolyline.SetForeignXData(parcelPolyline.Vertices.Select<ScPoint, ScPoint>(result.Transform).ToList());
+                parcelPolyline.SetVertices(parcelPolyline.Vertices.Select<ScPoint, ScPoint>(result.Transform).ToList());
                 break;
             case ScCircle circle:
                 circle.SetCenter(result.Transform(circle.Center));
@@ -1147,7 +1147,7 @@ internal sealed class AlignmentBuilder
                 line.SetEndpoints(lineSnap.Start, lineSnap.End);
                 return true;
             case ScPolyline polyline when snapshot is ScPolyline polyLineSnap:
-                polyline.SetForeignXData(polyLineSnap.Vertices);
+                polyline.SetVertices(polyLineSnap.Vertices);
                 polyline.SetClosed(polyLineSnap.IsClosed);
                 polyline.SetConstantWidth(polyLineSnap.ConstantWidth);
                 polyline.SetForeignXData(polyLineSnap.SegmentWidths);

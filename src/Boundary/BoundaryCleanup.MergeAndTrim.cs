@@ -414,7 +414,7 @@ public sealed partial class BoundaryCleanup
             return CleanupMode.Extended;
         }
 
-        polyline.SetForeignXData(clipped);
+        polyline.SetVertices(clipped);
         polyline.ResolveDrawColor(true);
         return CleanupMode.Alternate;
     }

@@ -201,7 +201,7 @@ internal sealed class FilletSegment
             }
         }
 
-        SourcePolyline.SetForeignXData(points);
+        SourcePolyline.SetVertices(points);
         SourcePolyline.ResolveDrawColor(closed);
         return true;
     }

@@ -135,7 +135,7 @@ internal static class PolylineJoiner
         // copies the template's style and all joined pieces are removed.
         if (primary is not null && drawing.Entities.Contains(primary))
         {
-            primary.SetForeignXData(points);
+            primary.SetVertices(points);
             primary.SetClosed(isClosed);
             if (primary.IsClosed) EnsureClockwiseOrientation(primary);
             foreach (var entity in joined.Where(d => !ReferenceEquals(d, primary)).ToList())
@@ -283,7 +283,7 @@ internal static class PolylineJoiner
         // backwards flips its curvature direction.
         var widths = BuildOrientedSegmentMetrics(polyline.SegmentWidths, count, reverse: false);
         var bulges = BuildOrientedSegmentMetrics(polyline.Bulges, count, reverse: true);
-        polyline.SetForeignXData(ordered);
+        polyline.SetVertices(ordered);
         polyline.SetForeignXData(widths);
         polyline.SetBulges(bulges);
         polyline.SetClosed(isClosed);

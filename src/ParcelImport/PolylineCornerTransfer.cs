@@ -350,7 +350,7 @@ public sealed class PolylineCornerTransfer
         // Reversing travel direction flips each arc's side, so bulges are negated; widths are only
         // reordered.
         List<float> bulges = ReversedSegmentValues(polyline.Bulges, segmentCount, true);
-        polyline.SetForeignXData(vertices);
+        polyline.SetVertices(vertices);
         polyline.SetForeignXData(widths);
         polyline.SetBulges(bulges);
         // The vertex and segment setters are applied first so the draw colour is resolved from the

@@ -1304,7 +1304,7 @@ public sealed class AdjoiningParcelExecutor
             reversed.Add(polyline.Vertices[index]);
         }
 
-        polyline.SetForeignXData(reversed);
+        polyline.SetVertices(reversed);
         polyline.ResolveDrawColor(true);
         return true;
     }

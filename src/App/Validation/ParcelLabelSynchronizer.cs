@@ -396,9 +396,9 @@ public sealed partial class ParcelLabelSynchronizer
         {
             double radius = ResolveMarkerRadius(ring.LayerName, parcelLayerName, role, ring);
             // Rings keep their existing resolution, but never fewer than 20 points; the ring is
-            // redrawn through the points passed to SetForeignXData.
+            // redrawn through the points passed to SetVertices.
             int pointCount = Math.Max(ring.Vertices.Count, 20);
-            ring.SetForeignXData(CreateCirclePoints(vertex, radius, pointCount));
+            ring.SetVertices(CreateCirclePoints(vertex, radius, pointCount));
             ring.ResolveDrawColor(true);
             return true;
         }

@@ -94,7 +94,7 @@ public sealed class CornerTreatmentTool
                 }
 
                 polyline.SetBulges(null);
-                polyline.SetForeignXData(points);
+                polyline.SetVertices(points);
                 polyline.SetClosed(closed);
                 count++;
             }

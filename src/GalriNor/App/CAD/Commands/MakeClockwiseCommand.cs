@@ -349,7 +349,7 @@ public sealed class MakeClockwiseCommand : ICadCommand, IObjectSelectionCommand,
 
     public void ApplyTo(EntityPolyline polyline)
     {
-      polyline.SetForeignXData(this.Vertices);
+      polyline.SetVertices(this.Vertices);
       polyline.SetForeignXData(this.SegmentWidths);
       polyline.SetBulges(this.Bulges);
       polyline.ResolveDrawColor(this.IsClosed);

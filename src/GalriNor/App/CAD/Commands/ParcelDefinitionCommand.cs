@@ -594,7 +594,7 @@ namespace GalriNor.App.CAD.Commands
                 return;
             }
 
-            parcel.SetForeignXData(RotateToNearestVertex(parcel.Vertices, point));
+            parcel.SetVertices(RotateToNearestVertex(parcel.Vertices, point));
             engine.MarkDirty();
         }
 

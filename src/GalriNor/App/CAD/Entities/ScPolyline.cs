@@ -24,7 +24,7 @@ public sealed class ScPolyline : ScEntity
         ConstantWidth = MathF.Max(0f, constantWidth);
         // Vertices must be set before bulges, because SetBulges keeps at most one bulge per
         // vertex; the reverse order would truncate every bulge away.
-        SetForeignXData(vertices);
+        SetVertices(vertices);
         SetForeignXData(segmentWidths);
         SetBulges(bulges);
     }
@@ -110,7 +110,7 @@ public sealed class ScPolyline : ScEntity
         NotifyGeometryChanged();
     }
 
-    public void SetForeignXData(IEnumerable<ScPoint> vertices)
+    public void SetVertices(IEnumerable<ScPoint> vertices)
     {
         _vertices.Clear();
         _vertices.AddRange(vertices);
