@@ -1150,7 +1150,7 @@ internal sealed class AlignmentBuilder
                 polyline.SetVertices(polyLineSnap.Vertices);
                 polyline.SetClosed(polyLineSnap.IsClosed);
                 polyline.SetConstantWidth(polyLineSnap.ConstantWidth);
-                polyline.SetForeignXData(polyLineSnap.SegmentWidths);
+                polyline.SetSegmentWidths(polyLineSnap.SegmentWidths);
                 polyline.SetBulges(polyLineSnap.Bulges);
                 return true;
             case ScCircle circle when snapshot is ScCircle circleSnap:

@@ -284,7 +284,7 @@ internal static class PolylineJoiner
         var widths = BuildOrientedSegmentMetrics(polyline.SegmentWidths, count, reverse: false);
         var bulges = BuildOrientedSegmentMetrics(polyline.Bulges, count, reverse: true);
         polyline.SetVertices(ordered);
-        polyline.SetForeignXData(widths);
+        polyline.SetSegmentWidths(widths);
         polyline.SetBulges(bulges);
         polyline.SetClosed(isClosed);
     }

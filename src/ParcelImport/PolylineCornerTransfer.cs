@@ -351,7 +351,7 @@ public sealed class PolylineCornerTransfer
         // reordered.
         List<float> bulges = ReversedSegmentValues(polyline.Bulges, segmentCount, true);
         polyline.SetVertices(vertices);
-        polyline.SetForeignXData(widths);
+        polyline.SetSegmentWidths(widths);
         polyline.SetBulges(bulges);
         // The vertex and segment setters are applied first so the draw colour is resolved from the
         // final geometry.

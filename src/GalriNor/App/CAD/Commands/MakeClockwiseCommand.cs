@@ -350,7 +350,7 @@ public sealed class MakeClockwiseCommand : ICadCommand, IObjectSelectionCommand,
     public void ApplyTo(EntityPolyline polyline)
     {
       polyline.SetVertices(this.Vertices);
-      polyline.SetForeignXData(this.SegmentWidths);
+      polyline.SetSegmentWidths(this.SegmentWidths);
       polyline.SetBulges(this.Bulges);
       polyline.ResolveDrawColor(this.IsClosed);
     }

@@ -25,7 +25,7 @@ public sealed class ScPolyline : ScEntity
         // Vertices must be set before bulges, because SetBulges keeps at most one bulge per
         // vertex; the reverse order would truncate every bulge away.
         SetVertices(vertices);
-        SetForeignXData(segmentWidths);
+        SetSegmentWidths(segmentWidths);
         SetBulges(bulges);
     }
 
@@ -60,7 +60,7 @@ public sealed class ScPolyline : ScEntity
         NotifyGeometryChanged();
     }
 
-    public void SetForeignXData(IEnumerable<float>? widths)
+    public void SetSegmentWidths(IEnumerable<float>? widths)
     {
         _segmentWidths.Clear();
         // Negative widths are clamped to zero; the list may be shorter than SegmentCount, and
