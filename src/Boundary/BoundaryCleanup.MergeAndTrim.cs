@@ -415,7 +415,7 @@ public sealed partial class BoundaryCleanup
         }
 
         polyline.SetVertices(clipped);
-        polyline.ResolveDrawColor(true);
+        polyline.ApplyClosedState(true);
         return CleanupMode.Alternate;
     }
 

@@ -202,7 +202,7 @@ internal sealed class FilletSegment
         }
 
         SourcePolyline.SetVertices(points);
-        SourcePolyline.ResolveDrawColor(closed);
+        SourcePolyline.ApplyClosedState(closed);
         return true;
     }
 

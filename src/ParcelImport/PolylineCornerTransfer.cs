@@ -355,7 +355,7 @@ public sealed class PolylineCornerTransfer
         polyline.SetBulges(bulges);
         // The vertex and segment setters are applied first so the draw colour is resolved from the
         // final geometry.
-        polyline.ResolveDrawColor(true);
+        polyline.ApplyClosedState(true);
     }
 
     private static List<float> ReversedSegmentValues(IReadOnlyList<float> values, int segmentCount, bool negate)

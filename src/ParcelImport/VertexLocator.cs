@@ -50,7 +50,7 @@ public sealed class VertexLocator
         // closed.
         if (close && wasClosed)
         {
-            polyline.ResolveDrawColor(true);
+            polyline.ApplyClosedState(true);
         }
 
         return true;

@@ -1305,7 +1305,7 @@ public sealed class AdjoiningParcelExecutor
         }
 
         polyline.SetVertices(reversed);
-        polyline.ResolveDrawColor(true);
+        polyline.ApplyClosedState(true);
         return true;
     }
 
@@ -1847,7 +1847,7 @@ public sealed class AdjoiningParcelExecutor
         // Only a lot that is open yet closes within 0.01 is touched.
         if (!lot.IsClosed && GeometryOps.IsPolygonClosed(lot, ClosureTolerance))
         {
-            lot.ResolveDrawColor(true);
+            lot.ApplyClosedState(true);
         }
     }
 

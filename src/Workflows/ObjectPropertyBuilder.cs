@@ -387,7 +387,7 @@ public sealed class ObjectPropertyBuilder
                         return false;
                     }
 
-                    ApplyPropertyChange(() => polyline.ResolveDrawColor(closed));
+                    ApplyPropertyChange(() => polyline.ApplyClosedState(closed));
                     return true;
                 }),
                 DecimalRow(CadProperties.ConstantWidth, FormatLength(polyline.ConstantWidth), value =>

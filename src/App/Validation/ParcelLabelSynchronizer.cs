@@ -399,7 +399,7 @@ public sealed partial class ParcelLabelSynchronizer
             // redrawn through the points passed to SetVertices.
             int pointCount = Math.Max(ring.Vertices.Count, 20);
             ring.SetVertices(CreateCirclePoints(vertex, radius, pointCount));
-            ring.ResolveDrawColor(true);
+            ring.ApplyClosedState(true);
             return true;
         }
 

@@ -352,7 +352,7 @@ public sealed class MakeClockwiseCommand : ICadCommand, IObjectSelectionCommand,
       polyline.SetVertices(this.Vertices);
       polyline.SetSegmentWidths(this.SegmentWidths);
       polyline.SetBulges(this.Bulges);
-      polyline.ResolveDrawColor(this.IsClosed);
+      polyline.ApplyClosedState(this.IsClosed);
     }
   }
 }

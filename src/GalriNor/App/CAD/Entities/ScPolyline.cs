@@ -40,10 +40,10 @@ public sealed class ScPolyline : ScEntity
     /// </summary>
     public int SegmentCount => _vertices.Count < 2 ? 0 : _vertices.Count - 1 + (IsClosed && _vertices.Count > 2 ? 1 : 0);
 
-    /// <summary>Opens or closes the polyline; the same as ResolveDrawColor.</summary>
-    public void SetClosed(bool isClosed) => ResolveDrawColor(isClosed);
+    /// <summary>Opens or closes the polyline; the same as ApplyClosedState.</summary>
+    public void SetClosed(bool isClosed) => ApplyClosedState(isClosed);
 
-    public void ResolveDrawColor(bool isClosed)
+    public void ApplyClosedState(bool isClosed)
     {
         // Closure is only honoured with more than two vertices, matching the rule kept by
         // NormalizeClosure.

@@ -54,7 +54,7 @@ namespace ParcelImport
             // so index 2 reads "vertex 3".
             var insertIndex = bestSegmentIndex + 1;
             polyline.InsertVertex(insertIndex, bestPoint);
-            polyline.ResolveDrawColor(true);
+            polyline.ApplyClosedState(true);
             return new InsertRemoveCornerEditResult(
                 true,
                 $"Inserted point at vertex {insertIndex + 1}.",
@@ -85,7 +85,7 @@ namespace ParcelImport
             // removed.
             var removed = polyline.Vertices[cornerIndex];
             polyline.RemoveVertex(cornerIndex);
-            polyline.ResolveDrawColor(true);
+            polyline.ApplyClosedState(true);
             return new InsertRemoveCornerEditResult(
                 true,
                 $"Removed corner {cornerIndex + 1}.",
