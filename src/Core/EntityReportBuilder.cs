@@ -228,7 +228,7 @@ public sealed class EntityReportBuilder
 
         // An empty result ends the report after the block header. Otherwise each attribute is
         // preceded by a blank line.
-        var visibleAttributes = blockReference.ResolveDrawColor(true);
+        var visibleAttributes = blockReference.CopyEffectiveAttributes(true);
         if (visibleAttributes.Count == 0)
         {
             return;

@@ -20,9 +20,9 @@ public sealed class BlockAttributeEditorDialogViewModel : ViewModelBase
         BlockName = block.BlockName;
         var attributeDefinitions = block.Definition.AttributeDefinitions;
         var rows = new ObservableCollection<BlockAttributeEditorRow>();
-        // Rows follow the order returned by ResolveDrawColor(false), and each one is matched to
+        // Rows follow the order returned by CopyEffectiveAttributes(false), and each one is matched to
         // its definition by tag, ignoring case.
-        foreach (var attribute in block.ResolveDrawColor(false).Select(attribute =>
+        foreach (var attribute in block.CopyEffectiveAttributes(false).Select(attribute =>
         {
             var definition = attributeDefinitions.FirstOrDefault(definition =>
                 definition.Tag.Equals(attribute.Tag, StringComparison.OrdinalIgnoreCase));

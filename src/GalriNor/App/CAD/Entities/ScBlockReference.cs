@@ -406,12 +406,12 @@ public sealed class ScBlockReference : ScEntity
 		return true;
 	}
 
-	/// <summary>Copies of the effective attributes; the same as ResolveDrawColor.</summary>
-	public IReadOnlyList<ScBlockAttributeReference> GetAttributes(bool includeConstants = false) => ResolveDrawColor(includeConstants);
+	/// <summary>Copies of the effective attributes; the same as CopyEffectiveAttributes.</summary>
+	public IReadOnlyList<ScBlockAttributeReference> GetAttributes(bool includeConstants = false) => CopyEffectiveAttributes(includeConstants);
 
-	public IReadOnlyList<ScBlockAttributeReference> GetAttributeReferences(bool includeHidden = false) => ResolveDrawColor(includeHidden);
+	public IReadOnlyList<ScBlockAttributeReference> GetAttributeReferences(bool includeHidden = false) => CopyEffectiveAttributes(includeHidden);
 
-	public IReadOnlyList<ScBlockAttributeReference> ResolveDrawColor(bool includeHidden = false)
+	public IReadOnlyList<ScBlockAttributeReference> CopyEffectiveAttributes(bool includeHidden = false)
 	{
 		List<ScBlockAttributeReference> list = new List<ScBlockAttributeReference>();
 		list.AddRange(GetEffectiveAttributes(includeHidden).Select((EffectiveAttributeReference item) => item.Attribute.Clone()));
