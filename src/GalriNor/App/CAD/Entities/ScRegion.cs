@@ -119,26 +119,26 @@ public sealed class ScRegion : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint origin, float factor)
+    public override void RotateAbout(ScPoint origin, float degrees)
     {
         for (var index = 0; index < _vertices.Count; index++)
         {
-            _vertices[index] = _vertices[index].RotateAround(origin, factor);
+            _vertices[index] = _vertices[index].RotateAround(origin, degrees);
         }
 
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint origin, float angleDegrees)
+    public override void ScaleAbout(ScPoint origin, float factor)
     {
-        ScaleAbout(origin, (double)angleDegrees);
+        ScaleAbout(origin, (double)factor);
     }
 
-    public override void ScaleAbout(ScPoint origin, double angleDegrees)
+    public override void ScaleAbout(ScPoint origin, double factor)
     {
         for (var index = 0; index < _vertices.Count; index++)
         {
-            _vertices[index] = _vertices[index].ScaleAround(origin, angleDegrees);
+            _vertices[index] = _vertices[index].ScaleAround(origin, factor);
         }
 
         NotifyGeometryChanged();
