@@ -294,13 +294,13 @@ public sealed class ScPolyline : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint pivot, float factor)
+    public override void RotateAbout(ScPoint pivot, float degrees)
     {
-        for (var i = 0; i < _vertices.Count; i++) _vertices[i] = _vertices[i].RotateAround(pivot, factor);
+        for (var i = 0; i < _vertices.Count; i++) _vertices[i] = _vertices[i].RotateAround(pivot, degrees);
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint center, float radius) => ScaleAbout(center, (double)radius);
+    public override void ScaleAbout(ScPoint center, float factor) => ScaleAbout(center, (double)factor);
 
     /// <summary>Applies a uniform double-precision scale around a world pivot.</summary>
     public override void ScaleAbout(ScPoint center, double factor)
