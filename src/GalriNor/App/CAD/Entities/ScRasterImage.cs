@@ -123,11 +123,11 @@ public sealed class ScRasterImage : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint pivot, float factor)
+    public override void RotateAbout(ScPoint pivot, float degrees)
     {
-        var bottomRight = BottomRight.RotateAround(pivot, factor);
-        var topLeft = TopLeft.RotateAround(pivot, factor);
-        InsertionPoint = InsertionPoint.RotateAround(pivot, factor);
+        var bottomRight = BottomRight.RotateAround(pivot, degrees);
+        var topLeft = TopLeft.RotateAround(pivot, degrees);
+        InsertionPoint = InsertionPoint.RotateAround(pivot, degrees);
         // Vectors are rebuilt from the transformed corners so rotation also turns the image's
         // axes.
         WidthVector = new ScPoint(bottomRight.X - InsertionPoint.X, bottomRight.Y - InsertionPoint.Y, 0f);
@@ -135,7 +135,7 @@ public sealed class ScRasterImage : ScEntity
         NotifyGeometryChanged();
     }
 
-    public override void ScaleAbout(ScPoint center, float radius) => ScaleAbout(center, (double)radius);
+    public override void ScaleAbout(ScPoint center, float factor) => ScaleAbout(center, (double)factor);
 
     /// <summary>Applies a uniform double-precision scale around a world pivot.</summary>
     public override void ScaleAbout(ScPoint center, double factor)
