@@ -463,10 +463,10 @@ public abstract class ScText : ScEntity
         base.NotifyGeometryChanged();
     }
 
-    public override void RotateAbout(ScPoint center, float radians)
+    public override void RotateAbout(ScPoint center, float degrees)
     {
-        InsertionPoint = InsertionPoint.RotateAround(center, radians);
-        RotationDegrees += radians;
+        InsertionPoint = InsertionPoint.RotateAround(center, degrees);
+        RotationDegrees += degrees;
         RotationDegrees = NormalizeDegrees(RotationDegrees);
         base.NotifyGeometryChanged();
     }
