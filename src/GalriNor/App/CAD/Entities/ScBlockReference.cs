@@ -296,10 +296,10 @@ public sealed class ScBlockReference : ScEntity
 		NotifyGeometryChanged();
 	}
 
-	public override void RotateAbout(ScPoint center, float radians)
+	public override void RotateAbout(ScPoint center, float degrees)
 	{
-		InsertionPoint = InsertionPoint.RotateAround(center, radians);
-		RotationDegrees += radians;
+		InsertionPoint = InsertionPoint.RotateAround(center, degrees);
+		RotationDegrees += degrees;
 		NotifyGeometryChanged();
 	}
 
