@@ -294,14 +294,14 @@ public sealed class ScMText : ScText
         return clone;
     }
 
-    public override void ScaleAbout(ScPoint shift, float factor)
+    public override void ScaleAbout(ScPoint origin, float factor)
     {
-        ScaleAbout(shift, (double)factor);
+        ScaleAbout(origin, (double)factor);
     }
 
-    public override void ScaleAbout(ScPoint shift, double factor)
+    public override void ScaleAbout(ScPoint origin, double factor)
     {
-        base.ScaleAbout(shift, factor);
+        base.ScaleAbout(origin, factor);
         // The width scales with the same factor, using its absolute value so a negative factor
         // cannot make it negative, and it is held at a minimum of 0.001.
         Width = (float)System.Math.Max(System.Math.Abs(Width * factor), 0.001);
