@@ -60,7 +60,7 @@ public sealed partial class MTextCommand : ICadCommand, ISnapPointProvider
     /// Computed on each read, so the mode follows the current corner and option state without a
     /// separate update step.
     /// </summary>
-    public CadToolMode InputMode => RequestMTextInput();
+    public CadToolMode InputMode => ResolveInputMode();
     /// <summary>
     /// True only after both corners are picked and before the command ends; text placement does
     /// nothing until this holds.
@@ -260,7 +260,7 @@ public sealed partial class MTextCommand : ICadCommand, ISnapPointProvider
         return true;
     }
 
-    private CadToolMode RequestMTextInput()
+    private CadToolMode ResolveInputMode()
     {
         // The order of checks matters: a ready editor wins over any pending option state.
         if (IsEditorReady)
