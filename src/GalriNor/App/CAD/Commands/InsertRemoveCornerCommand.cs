@@ -341,7 +341,7 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
             return 0;
         }
 
-        var textHeight = ResolveSurveyCoordinateScaleFactor();
+        var textHeight = ResolveCornerLabelTextHeight();
         LabelFactory.EnsureLayer(_drawing, cornerLayerName, ResolveCornerLabelColor(cornerLayerName), false);
         // This list is shared across all polylines, so each new label position is chosen against
         // every label already placed on the layer.
@@ -458,7 +458,7 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
             : 0;
     }
 
-    private float ResolveSurveyCoordinateScaleFactor()
+    private float ResolveCornerLabelTextHeight()
     {
         var horizontalScale = 1000d;
         var verticalExaggeration = 2d;
