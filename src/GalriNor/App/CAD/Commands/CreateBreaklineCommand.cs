@@ -351,7 +351,7 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
             {
                 // As a last resort, the first attribute value made only of letters, digits, '-' or
                 // '_' is used as the point number.
-                pointNumber = TryParseBlockHandle(block) ?? string.Empty;
+                pointNumber = FindIdentifierAttributeValue(block) ?? string.Empty;
             }
 
             var description = FirstAttributeValue(
@@ -368,8 +368,8 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
 
             var hasPointZ = TryGetPointZ(block, out var pointZ);
             var hasNamedElevation = TryGetNamedElevation(block, out var namedElevation);
-            var hasNamedSegment = TryGetNamedSegment(block, pointNumber, out var namedSegmentElevation);
-            var hasFlattenedSegment = TryGetFlattenedSegmentText(block, pointNumber, out var flattenedSegmentElevation);
+            var hasNamedSegment = TryGetAttributeElevation(block, pointNumber, out var namedSegmentElevation);
+            var hasFlattenedSegment = TryGetBlockTextElevation(block, pointNumber, out var flattenedSegmentElevation);
             var hasInsertionZ = Math.Abs(block.InsertionPoint.PreciseZ) > 1e-9;
             // Elevation source priority for a point block, first match wins: the point Z value in
             // attached data, then a named elevation attribute, then any numeric attribute, then
@@ -435,7 +435,7 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
         return !string.IsNullOrWhiteSpace(value) && TryParseNumber(value, out elevation);
     }
 
-    private static string? TryParseBlockHandle(ScBlockReference block)
+    private static string? FindIdentifierAttributeValue(ScBlockReference block)
     {
         return block
             .GetAttributes(includeConstants: true)
@@ -445,7 +445,7 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
                 && value!.All(c => char.IsLetterOrDigit(c) || c is '-' or '_'));
     }
 
-    private static bool TryGetNamedSegment(ScBlockReference block, string expectedId, out double elevation)
+    private static bool TryGetAttributeElevation(ScBlockReference block, string expectedId, out double elevation)
     {
         return TryGetElevation(
             block.GetAttributes(includeConstants: true).Select(attribute => attribute.Value),
@@ -453,7 +453,7 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
             out elevation);
     }
 
-    private static bool TryGetFlattenedSegmentText(ScBlockReference block, string expectedId, out double elevation)
+    private static bool TryGetBlockTextElevation(ScBlockReference block, string expectedId, out double elevation)
     {
         return TryGetElevation(
             block.GetFlattenedEntities().OfType<ScText>().Select(text => text.TextString),
