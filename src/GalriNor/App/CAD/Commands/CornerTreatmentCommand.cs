@@ -221,7 +221,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
     /// </summary>
     public void OnSelectionResult(IReadOnlyList<ScEntity> items, CadSelectionResultKind kind, bool replaceMode)
     {
-        var changed = SelectionHelpers.SelectEntities(_document, _selectedEntities, items, replaceMode, IsUsablePreview);
+        var changed = SelectionHelpers.SelectEntities(_document, _selectedEntities, items, replaceMode, IsEligibleEntity);
         _prompt.Record(SelectionHelpers.BuildSelectionMessage(kind, changed.Count, _selectedEntities.Count, replaceMode));
     }
 
@@ -232,7 +232,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
     {
         // Only the first usable hit counts, so a click adds at most one entity even where several
         // overlap.
-        var entity = items.FirstOrDefault(IsUsablePreview);
+        var entity = items.FirstOrDefault(IsEligibleEntity);
         IReadOnlyList<ScEntity> filtered = entity is null
             ? Array.Empty<ScEntity>()
             : new SingleItemList<ScEntity>(entity);
@@ -413,7 +413,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
         {
             // The filter runs again here even though entities were filtered when they were added.
             // The options may have changed, so entities added under the other mode are dropped.
-            var arcs = _selectedEntities.Where(IsUsablePreview).ToList();
+            var arcs = _selectedEntities.Where(IsEligibleEntity).ToList();
             if (arcs.Count == 0)
             {
                 _prompt.Record("不符合选择集。命令已撤销。");
@@ -467,7 +467,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
     /// In arc mode a polyline qualifies only if some segment is curved. In line mode any line or
     /// polyline qualifies.
     /// </summary>
-    private bool IsUsablePreview(ScEntity entity) => _options.IsArcMode
+    private bool IsEligibleEntity(ScEntity entity) => _options.IsArcMode
         ? entity is ScArc || entity is ScPolyline polyline && HasArc(polyline)
         : entity is ScLine or ScPolyline;
 
