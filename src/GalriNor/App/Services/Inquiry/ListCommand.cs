@@ -48,7 +48,7 @@ public sealed class ListCommand(
 
         if (_inquiryTargets.Count > 0)
         {
-            _commandLine.Record(Count(_inquiryTargets.Count));
+            _commandLine.Record(FormatTargetCountMessage(_inquiryTargets.Count));
             ShowInquiry();
             IsComplete = true;
 
@@ -75,7 +75,7 @@ public sealed class ListCommand(
         if (option.Equals(StringTable.IW(), StringComparison.OrdinalIgnoreCase))
         {
             SelectAll(_document.VisibleEntities);
-            _commandLine.Record(Count(_inquiryTargets.Count));
+            _commandLine.Record(FormatTargetCountMessage(_inquiryTargets.Count));
             ShowSelectionHint();
 
             return true;
@@ -116,7 +116,7 @@ public sealed class ListCommand(
             _document.Selection.SetSelectionRange(_document.Entities, targets);
         }
 
-        _commandLine.Record(Count(targets.Count));
+        _commandLine.Record(FormatTargetCountMessage(targets.Count));
         ShowSelectionHint();
     }
 
@@ -178,7 +178,7 @@ public sealed class ListCommand(
         _commandLine.Record(StringTable.EUR());
     }
 
-    private static string Count(int count)
+    private static string FormatTargetCountMessage(int count)
     {
         return $"{count}個を取得対象にしました。";
     }
