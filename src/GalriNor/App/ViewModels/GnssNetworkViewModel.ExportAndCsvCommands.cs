@@ -172,7 +172,7 @@ namespace GalriNor.App.ViewModels
 
             await ProcessNetworkAsync(true);
         }
-        private async Task ImportStationsCsvAsync(GnssStationCsvFormat format)
+        private async Task ExportStationsCsvAsync(GnssStationCsvFormat format)
         {
             if (PickStationCsvSavePathAsync is null)
             {

@@ -233,8 +233,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         importGnssProjectFolderCommand = new AsyncRelayCommand(_ => ImportGnssProjectFolderAsync(), _ => !IsProcessing);
         importBaselinesCsvCommand = new AsyncRelayCommand(_ => ImportBaselineCsvAsync(), _ => !IsProcessing);
         exportResultsCommand = new AsyncRelayCommand(_ => ImportNavigationFilesAsync(), _ => !IsProcessing);
-        exportStationsCsvCommand = new AsyncRelayCommand(_ => ImportStationsCsvAsync(GnssStationCsvFormat.Projected), _ => !IsProcessing && Stations.Count > 0);
-        exportStationsGeographicCsvCommand = new AsyncRelayCommand(_ => ImportStationsCsvAsync(GnssStationCsvFormat.Geographic), _ => !IsProcessing && Stations.Count > 0);
+        exportStationsCsvCommand = new AsyncRelayCommand(_ => ExportStationsCsvAsync(GnssStationCsvFormat.Projected), _ => !IsProcessing && Stations.Count > 0);
+        exportStationsGeographicCsvCommand = new AsyncRelayCommand(_ => ExportStationsCsvAsync(GnssStationCsvFormat.Geographic), _ => !IsProcessing && Stations.Count > 0);
         closeProjectCommand = new RelayCommand(_ => ChangeStationRole(SelectedStation!, GnssStationRole.KnownControl), _ => IsIdleWithStation());
         downloadDataCommand = new RelayCommand(_ => ShowStationMap(), _ => IsIdleWithStation());
         addImportFilesCommand = new AsyncRelayCommand(_ => ImportFilesAsync(), _ => !IsProcessing);
@@ -278,7 +278,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         loadNetworkAdjustmentValidationDatasetCommand = new RelayCommand(_ => ApplySingleKnownBaseWorkflow(), _ => !IsProcessing);
         exportDemoAssetsCommand = new AsyncRelayCommand(_ => ExportPrototypeCapturesAsync(), _ => !IsProcessing);
         applyProfileCommand = new RelayCommand(_ => RequestMapFit(true), _ => HasVisualPrototypeData);
-        saveProfileCommand = new AsyncRelayCommand(_ => RequireSelectionAsync(), _ => HasVisualPrototypeData);
+        saveProfileCommand = new AsyncRelayCommand(_ => ZoomMapToSelectedAsync(), _ => HasVisualPrototypeData);
         loadProfileCommand = new RelayCommand(_ => SetMapZoomAction(GnssMapZoomActions.ZoomIn), _ => HasVisualPrototypeData);
         resetProfileCommand = new RelayCommand(_ => SetMapZoomAction(GnssMapZoomActions.ZoomOut), _ => HasVisualPrototypeData);
         exportStationsCommand = new AsyncRelayCommand(_ => PushAndSaveProjectAsync(true), _ => !IsProcessing);

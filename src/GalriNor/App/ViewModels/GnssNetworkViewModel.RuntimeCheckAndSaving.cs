@@ -64,7 +64,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         await ShowMessageAsync(StringTable.FAE(), text);
     }
 
-    private async Task RequireSelectionAsync()
+    private async Task ZoomMapToSelectedAsync()
     {
         // Zooming needs a selected station or baseline. Otherwise the same text is logged and
         // shown.
