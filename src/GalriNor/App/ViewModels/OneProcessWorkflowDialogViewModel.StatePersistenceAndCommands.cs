@@ -627,12 +627,12 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
     }
 
-    private void GoToNextStep(object? parameter)
+    private void GoToPreviousStep(object? parameter)
     {
         GoToPreviousStep();
     }
 
-    private void GoToPreviousStep(object? parameter)
+    private void GoToNextStep(object? parameter)
     {
         GoToNextStep();
     }
@@ -656,27 +656,27 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         return !IsBusy;
     }
 
-    private void OpenFilePath(object? parameter)
+    private void AddGridRow(object? parameter)
     {
         AddRowForGrid(parameter?.ToString());
     }
 
-    private void OpenFolderPath(object? parameter)
+    private void DeleteGridRow(object? parameter)
     {
         RemoveRowForGrid(parameter?.ToString());
     }
 
-    private void ClearBusyState(object? parameter)
+    private void InsertTitleTechDescRowAbove(object? parameter)
     {
         AddTitleTechDescRow(false);
     }
 
-    private void SetBusyState(object? parameter)
+    private void InsertTitleTechDescRowBelow(object? parameter)
     {
         AddTitleTechDescRow(true);
     }
 
-    private void ReloadWorkflow(object? parameter)
+    private void DeleteTitleTechDescRow(object? parameter)
     {
         RemoveTitleTechDescRow();
     }

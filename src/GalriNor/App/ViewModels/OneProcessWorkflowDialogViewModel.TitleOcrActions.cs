@@ -33,7 +33,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
             .ToList();
     }
 
-    private async Task ExecuteAsync(object? input)
+    private async Task RunWorkflowActionAsync(object? input)
     {
         // A null input still runs, under the unknown-action name.
         var path = input?.ToString() ?? CoreUnknownActionText;

@@ -279,15 +279,15 @@ namespace GalriNor.App.ViewModels
             LoadFromSidecar();
 
             selectStepCommand = new RelayCommand(SelectStep, null);
-            previousCommand = new RelayCommand(GoToNextStep);
-            nextCommand = new RelayCommand(GoToPreviousStep, CanGoToNextStep);
+            previousCommand = new RelayCommand(GoToPreviousStep);
+            nextCommand = new RelayCommand(GoToNextStep, CanGoToNextStep);
             closeCommand = new RelayCommand(CloseDialog, null);
-            runWorkflowActionCommand = new AsyncRelayCommand(ExecuteAsync, CanStart, null);
-            addGridRowCommand = new RelayCommand(OpenFilePath, null);
-            deleteGridRowCommand = new RelayCommand(OpenFolderPath, null);
-            insertTitleTechDescRowAboveCommand = new RelayCommand(ClearBusyState, null);
-            insertTitleTechDescRowBelowCommand = new RelayCommand(SetBusyState, null);
-            deleteTitleTechDescRowCommand = new RelayCommand(ReloadWorkflow, null);
+            runWorkflowActionCommand = new AsyncRelayCommand(RunWorkflowActionAsync, CanStart, null);
+            addGridRowCommand = new RelayCommand(AddGridRow, null);
+            deleteGridRowCommand = new RelayCommand(DeleteGridRow, null);
+            insertTitleTechDescRowAboveCommand = new RelayCommand(InsertTitleTechDescRowAbove, null);
+            insertTitleTechDescRowBelowCommand = new RelayCommand(InsertTitleTechDescRowBelow, null);
+            deleteTitleTechDescRowCommand = new RelayCommand(DeleteTitleTechDescRow, null);
         }
 
         /// <summary>
