@@ -643,7 +643,7 @@ namespace GalriNor.App.ViewModels
             OnPropertyChanged(noticeName);
         }
 
-        private void SetOcrTextFile(string value)
+        private void SetOcrSourceMode(string value)
         {
             // Every setter below returns early on an unchanged value, so dependent properties are
             // only notified on a real change.
@@ -653,7 +653,7 @@ namespace GalriNor.App.ViewModels
             OnPropertyChanged(nameof(OcrSourceTextFile));
         }
 
-        private void SetPartitionMotherLot(string value)
+        private void SetPartitionMode(string value)
         {
             if (secondaryTextValue == value) return;
             secondaryTextValue = value;
@@ -662,7 +662,7 @@ namespace GalriNor.App.ViewModels
             OnPropertyChanged(nameof(PartitionOffset));
         }
 
-        private void SetPartitionPortionLabel(string value)
+        private void SetSubdivisionMethod(string value)
         {
             if (surveyDateDefault == value) return;
             surveyDateDefault = value;
@@ -670,7 +670,7 @@ namespace GalriNor.App.ViewModels
             OnPropertyChanged(nameof(SubdivisionByPortions));
         }
 
-        private void SetParcelLabelPrefix(string value)
+        private void SetSuffixMode(string value)
         {
             if (plottingScaleDefault == value) return;
             plottingScaleDefault = value;
@@ -678,7 +678,7 @@ namespace GalriNor.App.ViewModels
             OnPropertyChanged(nameof(SuffixNumeric));
         }
 
-        private void SetLotInfoSurveyNumber(string value)
+        private void SetLotInfoMode(string value)
         {
             if (mapSurveyorDefault == value) return;
             mapSurveyorDefault = value;
@@ -695,7 +695,7 @@ namespace GalriNor.App.ViewModels
             OnPropertyChanged(nameof(AdjoiningAttachTable));
         }
 
-        private void SetAdjoiningLabel(string value)
+        private void SetAdjoiningLabelCase(string value)
         {
             if (projectionDefault == value) return;
             projectionDefault = value;
