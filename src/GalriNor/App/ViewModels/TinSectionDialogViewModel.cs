@@ -70,7 +70,7 @@ public sealed class TinSectionDialogViewModel : ViewModelBase
         GenerateMultiSectionsCommand = new RelayCommand(_ => _requestClose?.Invoke(BuildResult(TinSectionDialogAction.GenerateSections)), _ => HasBaseSurface);
         ViewSelectedSectionCommand = new RelayCommand(_ => LoadVolumeCrossSections());
         SelectSavedSectionCommand = new RelayCommand(_ => _requestClose?.Invoke(BuildResult(TinSectionDialogAction.UseSection)));
-        ExportAllCommand = new RelayCommand(_ => CreateCadDrawings());
+        ExportAllCommand = new RelayCommand(_ => ExportVolumeSectionsCsv());
         CreateCadDrawingsCommand = new RelayCommand(_ => _requestClose?.Invoke(BuildResult(TinSectionDialogAction.CreateCadDrawings)), _ => HasBaseSurface);
         PickProfileAlignmentCommand = new RelayCommand(_ => _requestClose?.Invoke(BuildResult(TinSectionDialogAction.PickProfileAlignment)), _ => HasBaseSurface);
         ProfileSettingsCommand = new AsyncRelayCommand(_ => OpenCrossSectionSettingsAsync());
@@ -288,7 +288,7 @@ public sealed class TinSectionDialogViewModel : ViewModelBase
             string.Join(Environment.NewLine, _generatedSections));
     }
 
-    private void CreateCadDrawings()
+    private void ExportVolumeSectionsCsv()
     {
         // Any failure while loading or writing is reported through MessageRequested rather than
         // thrown to the command.
