@@ -337,8 +337,8 @@ namespace GalriNor.App.ViewModels
 
         private static float GetDefaultArrowSize(IReadOnlyDictionary<string, string> source)
         {
-            float scaleFactor = GetArrowSize(source, DxfLabelSettings.ScaleFactorSetting, 1000f);
-            float lineTypeScale = GetArrowSize(source, DxfLabelSettings.LineTypeScale, 2f);
+            float scaleFactor = GetFloat(source, DxfLabelSettings.ScaleFactorSetting, 1000f);
+            float lineTypeScale = GetFloat(source, DxfLabelSettings.LineTypeScale, 2f);
             // Example: with no settings, 1000 * 2 / 1000 * 1.5 = 3. With a scale factor of 500 and
             // a line-type scale of 1, the result is 0.75.
             return scaleFactor * lineTypeScale / 1000f * 1.5f;
@@ -348,7 +348,7 @@ namespace GalriNor.App.ViewModels
         /// Despite the name, this reads any float setting with an invariant-culture fallback; it is
         /// used for the scale factor and the line-type scale.
         /// </summary>
-        private static float GetArrowSize(IReadOnlyDictionary<string, string> source, string key, float fallback)
+        private static float GetFloat(IReadOnlyDictionary<string, string> source, string key, float fallback)
         {
             if (source is null || !source.TryGetValue(key, out string? value))
             {
