@@ -524,7 +524,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         StationSetupDetailText = $"{station.StationName} — الدور: {station.Role}، المصدر: {station.CoordinateSource}، ارتفاع الهوائي: {station.AntennaHeight:F3} م ({station.AntennaHeightType}).";
     }
 
-    private void RefreshBaselineList()
+    private void RemoveSelectedStationWithBaselines()
     {
         if (SelectedStation is null)
         {
@@ -551,7 +551,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         AppendLog($"تم حذف المحطة {removedName} وأي خطوط مرتبطة بها بعد الحفظ فقط عند الضغط على حفظ.");
     }
 
-    private void RefreshSelectedStation()
+    private void PromoteSelectedStationToKnownControl()
     {
         if (SelectedStation is null)
         {
