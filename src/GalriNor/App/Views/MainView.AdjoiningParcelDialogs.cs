@@ -11,7 +11,7 @@ namespace GalriNor.App.Views
 {
     public partial class MainView : UserControl
     {
-        private async Task<string?> BuildQueryAsync(string title, string suggestedFileName, string fileContent)
+        private async Task<string?> SaveCsvOrTextFileAsync(string title, string suggestedFileName, string fileContent)
         {
             // CSV is listed first and preselected. Text has an empty extension value.
             string? selectedPath = await ShowSaveAsFileDialogAsync(title, suggestedFileName, StringTable.dPg(), [

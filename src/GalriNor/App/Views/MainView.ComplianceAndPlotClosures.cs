@@ -106,10 +106,10 @@ public partial class MainView : UserControl
         public Action<string, string>? MessageHandler;
 
         /// <summary>
-        /// The task returned by ReadPairAsync is discarded, so the view model is not held up while
+        /// The task returned by ShowMessageAsync is discarded, so the view model is not held up while
         /// the message is shown.
         /// </summary>
-        internal void ForwardMessage(string title, string message) => Owner.ReadPairAsync(title, message);
+        internal void ForwardMessage(string title, string message) => Owner.ShowMessageAsync(title, message);
         /// <summary>
         /// Completes the session with the dialog's result when the window closes. If a result was
         /// already set, it stays.

@@ -19,7 +19,7 @@ public partial class MainView : UserControl
     /// is no result value. It also serves as the info callback for the embedded multi-sketch-plan
     /// panel.
     /// </summary>
-    private async Task ReadPairAsync(
+    private async Task ShowMessageAsync(
         string title,
         string messageText)
     {

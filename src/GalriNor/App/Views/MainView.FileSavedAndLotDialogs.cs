@@ -28,7 +28,7 @@ public partial class MainView : UserControl
         {
             // Outside mobile the saved file is reported through a message pair instead of the
             // panel, so none of the buttons or the status text below are built there.
-            await ReadPairAsync(StringTable.ayU(), string.Concat(StringTable.dPy(), context.CopyText, StringTable.dPZ(), context.SourcePath));
+            await ShowMessageAsync(StringTable.ayU(), string.Concat(StringTable.dPy(), context.CopyText, StringTable.dPZ(), context.SourcePath));
             return;
         }
 

@@ -233,7 +233,7 @@ public partial class MainView
         }
 
         // Before the picker opens, the user is told why the default folder was rejected.
-        await ReadPairAsync(
+        await ShowMessageAsync(
             StringTable.SituationNote(),
             $"{initialFailureReason}{Environment.NewLine}{Environment.NewLine}{StringTable.PickerWillOpenRootStorage()}");
 
@@ -252,13 +252,13 @@ public partial class MainView
         var workspacePath = AndroidProjectStorageService.NormalizeProjectPath(folder.Path);
         if (string.IsNullOrWhiteSpace(workspacePath))
         {
-            await ReadPairAsync(StringTable.SituationNote(), StringTable.ExternalWorkspaceRootRequired());
+            await ShowMessageAsync(StringTable.SituationNote(), StringTable.ExternalWorkspaceRootRequired());
             return null;
         }
 
         if (!ProjectPaths.TryVerifyWritable(workspacePath, out var failureReason))
         {
-            await ReadPairAsync(StringTable.SituationNote(), failureReason);
+            await ShowMessageAsync(StringTable.SituationNote(), failureReason);
             return null;
         }
 

@@ -226,7 +226,7 @@ public partial class MainView : UserControl
     {
         string title = "Report";
         string fileName = $"Report {DateTime.Now:yyyyMMddHHmmss}.csv";
-        return BuildQueryAsync(title, fileName, text);
+        return SaveCsvOrTextFileAsync(title, fileName, text);
     }
 
     private Task<string?> PromptDefaultFolderAsync()
@@ -238,7 +238,7 @@ public partial class MainView : UserControl
     {
         string title = "Assigned Points";
         string fileName = $"Assigned Points {DateTime.Now:yyyyMMddHHmmss}.csv";
-        return BuildQueryAsync(title, fileName, text);
+        return SaveCsvOrTextFileAsync(title, fileName, text);
     }
 
     private Task<string?> PromptDefaultPathAsync()
@@ -423,6 +423,6 @@ public partial class MainView : UserControl
 
     private Task<string?> PromptPathAsync(string? path)
     {
-        return PickSaveFileAsync(path ?? string.Empty, "Path");
+        return PromptForTextAsync(path ?? string.Empty, "Path");
     }
 }

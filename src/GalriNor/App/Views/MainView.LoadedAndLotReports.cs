@@ -21,7 +21,7 @@ public partial class MainView : UserControl
 {
     private Task<string> PickFilePathAsync(string initialPath)
     {
-        return PickSaveFileAsync(initialPath, StringTable.vP());
+        return PromptForTextAsync(initialPath, StringTable.vP());
     }
 
     private void InitializeScrollers()
@@ -108,7 +108,7 @@ public partial class MainView : UserControl
     /// </summary>
     private Task HandleMessageAsync(string message)
     {
-        return ReadPairAsync(StringTable.SituationNote(), message);
+        return ShowMessageAsync(StringTable.SituationNote(), message);
     }
 
     private async Task<bool> ShowLotReportViewerDialogAsync(LotReportComplexResultantViewerDialogViewModel vm)

@@ -26,7 +26,7 @@ using Localization;
 namespace GalriNor.App.Views
 {
     public partial class MainView : UserControl    {
-        private async Task<string> PickSaveFileAsync(string initialText, string title) {
+        private async Task<string> PromptForTextAsync(string initialText, string title) {
             if (IsMobileEnvironment()) {
                 Action<string>? onResult = null;
                 var input = new TextBox { Text = initialText ?? string.Empty, Watermark = StringTable.BmC() };
@@ -101,7 +101,7 @@ namespace GalriNor.App.Views
             // Both callbacks are set before the branch so the embedded panel and the modal window
             // get the same file-picking and message hooks.
             vm.PickJsonFileAsync = PickWorkingFileAsync;
-            vm.ShowMessageAsync = ReadPairAsync;
+            vm.ShowMessageAsync = ShowMessageAsync;
             // This branch checks ShouldShowKeypad rather than IsMobileEnvironment, so the embedded
             // panel follows the keypad decision, unlike the other dialogs here.
             if (ShouldShowKeypad()) {

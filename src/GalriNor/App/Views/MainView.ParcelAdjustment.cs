@@ -93,13 +93,13 @@ public partial class MainView : UserControl
 	/// </summary>
 	private async Task<string?> PromptDefaultNameAsync()
 	{
-		await ReadPairAsync(StringTable.dnp(), StringTable.dnQ());
+		await ShowMessageAsync(StringTable.dnp(), StringTable.dnQ());
 		return null;
 	}
 
 	private async Task<string?> PromptFileNameAsync(string text)
 	{
-		await ReadPairAsync(StringTable.dnp(), StringTable.dnQ());
+		await ShowMessageAsync(StringTable.dnp(), StringTable.dnQ());
 		return null;
 	}
 

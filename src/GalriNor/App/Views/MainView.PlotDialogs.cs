@@ -97,7 +97,7 @@ public partial class MainView : UserControl
             drawing,
             value,
             PickSettingsFileAsync,
-            ReadPairAsync,
+            ShowMessageAsync,
             ShowPlotStyleWizardAsync,
             ReadMappedTextAsync,
             ShowPlotStyleManagerAsync,

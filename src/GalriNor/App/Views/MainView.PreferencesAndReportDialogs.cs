@@ -39,7 +39,7 @@ public partial class MainView : UserControl
             // The panel is given the guarded runner and the message reader, so commands it starts
             // and messages it shows go through the main view's own handling.
             preferencesPanel.RunCommandPickWithPanelHiddenAsync = RunGuardedAsync;
-            preferencesPanel.ShowMessageAsync = ReadPairAsync;
+            preferencesPanel.ShowMessageAsync = ShowMessageAsync;
 
             return await ShowControlDialogWhenVisible<bool>(
                 StringTable.Preferences(),

@@ -496,7 +496,7 @@ public partial class MainView : UserControl
         /// </summary>
         internal Task<string> BrowseFolder(string title)
         {
-            return View.PickSaveFileAsync(ViewModel.CurrentFolder, title);
+            return View.PromptForTextAsync(ViewModel.CurrentFolder, title);
         }
 
         internal void Subscribe(Action<DrawingDirectoryBrowserResult> handler)
@@ -511,7 +511,7 @@ public partial class MainView : UserControl
 
         internal Task<string> BrowseFolder2(string title)
         {
-            return View.PickSaveFileAsync(ViewModel.CurrentFolder, title);
+            return View.PromptForTextAsync(ViewModel.CurrentFolder, title);
         }
     }
 

@@ -61,7 +61,7 @@ public partial class MainView : UserControl
     /// </summary>
     private void RelayStatusMessage(string? title, string message)
     {
-        _ = ReadPairAsync(title ?? StringTable.SituationNote(), message);
+        _ = ShowMessageAsync(title ?? StringTable.SituationNote(), message);
     }
 
     private async Task<TinSectionDialogResult> ShowTinSectionDialogAsync(

@@ -177,7 +177,7 @@ public partial class MainView : UserControl
         // project is created.
         if (string.IsNullOrWhiteSpace(folderPath))
         {
-            await ReadPairAsync("폴더 선택", "시작 폴더를 찾을 수 없습니다. 폴더 선택 화면을 열 수 없습니다.");
+            await ShowMessageAsync("폴더 선택", "시작 폴더를 찾을 수 없습니다. 폴더 선택 화면을 열 수 없습니다.");
             return null;
         }
 
@@ -186,7 +186,7 @@ public partial class MainView : UserControl
         if (!ValidateWritableFolder(folderPath, out var error))
         {
             AppLogger.WriteLog($"PickProjectParentFolder done cancel invalidRemoteBase='{folderPath}', reason={error}");
-            await ReadPairAsync("폴더 선택", error);
+            await ShowMessageAsync("폴더 선택", error);
             return null;
         }
 

@@ -364,7 +364,7 @@ namespace GalriNor.App.Views
             mainViewModel.PickImportSolarObservationFileAsync =
                 PickSolarObservationSessionAsync;
             mainViewModel.PickOrthophotoFilesAsync = PickMultipleFilesAsync;
-            mainViewModel.ShowMessageAsync = ReadPairAsync;
+            mainViewModel.ShowMessageAsync = ShowMessageAsync;
             mainViewModel.ShowLogFolderDialogAsync = ShowLocalFileSavedAsync;
             mainViewModel.ShowConfirmationAsync = ConfirmAsync;
             mainViewModel.ShowCommandHelpDialogAsync = ShowCommandHelpAsync;
