@@ -140,7 +140,7 @@ public partial class MainView : UserControl
         // first prompt's result.
         if (_surveyInfoPromptTask != null)
         {
-            ScheduleCommandLineExecution();
+            ScheduleSurveyInfoDialogActivation();
             return await _surveyInfoPromptTask.Task;
         }
 

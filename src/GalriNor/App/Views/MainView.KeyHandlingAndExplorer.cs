@@ -100,7 +100,7 @@ public partial class MainView : UserControl
 
         e.Cancel = true;
         // If a pending command line runs, the close stays cancelled and the window remains open.
-        if (TryExecuteCommandLine())
+        if (TryReactivateSurveyInfoDialog())
         {
             return;
         }

@@ -246,12 +246,12 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// If TryExecuteCommandLine succeeds the window stays open; only otherwise is the host window
+    /// If TryReactivateSurveyInfoDialog succeeds the window stays open; only otherwise is the host window
     /// closed.
     /// </summary>
     private void CloseHostWindow()
     {
-        if (TryExecuteCommandLine())
+        if (TryReactivateSurveyInfoDialog())
         {
             isTextEditing = false;
             return;

@@ -80,7 +80,7 @@ public partial class MainView : UserControl
     /// itself. Otherwise it updates the detail prompt and defers the rest, reporting the command as
     /// consumed.
     /// </summary>
-    private bool TryExecuteCommandLine()
+    private bool TryReactivateSurveyInfoDialog()
     {
         if (surveyInfoDialog is null)
         {
@@ -88,11 +88,11 @@ public partial class MainView : UserControl
         }
 
         ViewModel?.CommandLineService.Record(StringTable.SurveyInfoClosedPrompt());
-        ScheduleCommandLineExecution();
+        ScheduleSurveyInfoDialogActivation();
         return true;
     }
 
-    private void ScheduleCommandLineExecution()
+    private void ScheduleSurveyInfoDialogActivation()
     {
         if (surveyInfoDialog is null)
         {

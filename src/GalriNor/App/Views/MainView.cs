@@ -91,7 +91,7 @@ namespace GalriNor.App.Views
             mainViewModel.ConfirmExitApplicationAsync = () => ConfirmAsync("Exit", "Exit the application?");
             // Replaces the always-false default set during teardown; exit blocking is decided by
             // this view while it is bound.
-            mainViewModel.IsApplicationExitBlocked = TryExecuteCommandLine;
+            mainViewModel.IsApplicationExitBlocked = TryReactivateSurveyInfoDialog;
             mainViewModel.ShowSettingsDialogAsync = EditAppSettingsAsync;
             mainViewModel.ShowLayerPropertiesDialogAsync = RunLayerPropertiesDialogAsync;
             mainViewModel.ShowConvertLayerDialogAsync = ShowConvertLayerDialogAsync;
