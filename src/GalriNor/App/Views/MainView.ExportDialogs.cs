@@ -23,11 +23,11 @@ public partial class MainView : UserControl
         {
             Export2CadContext context = new Export2CadContext();
             // The folder picker is passed in as a delegate, so the panel uses this view's
-            // PickFolderPathAsync to choose the output folder.
-            context.Panel = new Export2CadPanel(dialogViewModel, PickFolderPathAsync);
+            // PickPdfSavePathAsync to choose the output folder.
+            context.Panel = new Export2CadPanel(dialogViewModel, PickPdfSavePathAsync);
             return await ShowControlDialog<Export2CadDialogResult>(StringTable.UG(), context.Panel, context.AddRequestCloseHandler, context.RemoveRequestCloseHandler, new Size(900.0, 430.0), true, true, false, false);
         }
-        Export2CadDialog export2CadDialog = new Export2CadDialog(dialogViewModel, PickFolderPathAsync);
+        Export2CadDialog export2CadDialog = new Export2CadDialog(dialogViewModel, PickPdfSavePathAsync);
         return await export2CadDialog.ShowDialog<Export2CadDialogResult>(DialogOwner);
     }
 

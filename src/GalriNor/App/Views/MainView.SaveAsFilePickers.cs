@@ -166,7 +166,7 @@ namespace GalriNor.App.Views
             return dialogResult?.FilePath;
         }
 
-        private async Task<DlsdExportOptions?> LoadWorkbookAsync(string Directory)
+        private async Task<DlsdExportOptions?> PickDlsdExportOptionsAsync(string Directory)
         {
             var path = await ShowSaveAsFileDialogAsync("Save CSV", Directory, "SaveAs.Csv.LastFolder.v1",
                 [
@@ -243,7 +243,7 @@ namespace GalriNor.App.Views
                 SaveAsFileTypeKind.Txt, "*.txt", false);
         }
 
-        private async Task<string?> PickFolderPathAsync(string FileName)
+        private async Task<string?> PickPdfSavePathAsync(string FileName)
         {
             // Only PDF is offered here, so this picker has no no-extension choice.
             return await ShowSaveAsFileDialogAsync("Save PDF", FileName, "SaveAs.Pdf.LastFolder.v1",
@@ -253,7 +253,7 @@ namespace GalriNor.App.Views
                 SaveAsFileTypeKind.Pdf, "*.pdf", false);
         }
 
-        private async Task<string?> ImportFileAsync(string FileName)
+        private async Task<string?> PickDxfSavePathAsync(string FileName)
         {
             return await ShowSaveAsFileDialogAsync("Save DXF", FileName, "SaveAs.Dxf.LastFolder.v1",
                 [
@@ -263,7 +263,7 @@ namespace GalriNor.App.Views
                 SaveAsFileTypeKind.Dxf, "*.dxf", true);
         }
 
-        private async Task<string?> ExportFileAsync(string FileName)
+        private async Task<string?> PickAjaSavePathAsync(string FileName)
         {
             return await ShowSaveAsFileDialogAsync("Save AJA", FileName, "Sc400.AIR.SaveAs.LastFolder.v1",
                 [

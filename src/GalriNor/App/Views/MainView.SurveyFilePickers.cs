@@ -23,12 +23,12 @@ public partial class MainView : UserControl
         return await PickSingleFileAsync(options);
     }
 
-    private async Task<string?> PickFolderAtPathAsync(string? initialFolder)
+    private async Task<string?> PickPngSavePathAsync(string? initialFolder)
     {
         return await SaveImageAsync("Save Image", initialFolder, "PNG Image (*.png)");
     }
 
-    private async Task<string?> PickExternalFileAsync()
+    private async Task<string?> PickDirectorFileAsync()
     {
         var options = new FilePickerOptions { Title = "Open Director File", StartFolder = NoText(), FileTypeFilter = ["*.sdr"], ShowPreview = false, AllowMultiple = false, RememberFolderSettingKey = "LastOpenDirectorFileFolder", FileTypeDisplayName = "Director Files (*.sdr)", AllowExternalFolderBrowse = false };
         return await PickSingleFileAsync(options);
@@ -78,7 +78,7 @@ public partial class MainView : UserControl
         return await CustomPickerPanelHost.PickFilesAsync(this, options, null, 920, 600);
     }
 
-    private async Task<string?> PickTargetFolderAsync(string? initialFolder)
+    private async Task<string?> PickJpegSavePathAsync(string? initialFolder)
     {
         return await SaveImageAsync("Save Image As", initialFolder, "JPEG Image (*.jpg)");
     }

@@ -64,7 +64,7 @@ namespace GalriNor.App.Views
             // renaming or reusing either side.
             mainViewModel.PickDxfFileAsync = PickSingleFileTypeAsync;
             mainViewModel.PickImportDxfFileAsync = PickImportPathAsync;
-            mainViewModel.PickExportDxfFileAsync = PickFolderPathAsync;
+            mainViewModel.PickExportDxfFileAsync = PickPdfSavePathAsync;
             mainViewModel.PickImportDwgDxfFileAsync = PickDwgDxfPathAsync;
             mainViewModel.PickExportDwgDxfFileAsync = PickExportPathAsync;
             mainViewModel.ShowDrawingDirectoryBrowserAsync =
@@ -239,7 +239,7 @@ namespace GalriNor.App.Views
                 ShowTraverseReportDialogAsync;
             mainViewModel.PickTraverseReportFileAsync =
                 PickOutputPathAsync;
-            mainViewModel.PickDlsdXmlFileAsync = LoadWorkbookAsync;
+            mainViewModel.PickDlsdXmlFileAsync = PickDlsdExportOptionsAsync;
 
             mainViewModel.ShowSettingOutReportDialogAsync =
                 ShowSettingOutReportDialogAsync;
@@ -249,7 +249,7 @@ namespace GalriNor.App.Views
                 PickPdfPathAsync;
             mainViewModel.PickLdcReportFileAsync = PickReportSavePathAsync;
             mainViewModel.PickLdcTdOpenFileAsync = PickDocumentFileAsync;
-            mainViewModel.PickLdcTdSaveFileAsync = ImportFileAsync;
+            mainViewModel.PickLdcTdSaveFileAsync = PickDxfSavePathAsync;
             mainViewModel.PickLdcCoordinatesSaveFileAsync =
                 PromptSaveFileAsync;
             mainViewModel.PickOneProcessWorkflowTitleTdSaveFileAsync =
@@ -265,7 +265,7 @@ namespace GalriNor.App.Views
             mainViewModel.ShowExportSetoutPointsDialogAsync =
                 ShowExportSetoutPointsDialogAsync2;
             mainViewModel.PickExportSetoutPointsFileAsync =
-                ExportFileAsync;
+                PickAjaSavePathAsync;
             mainViewModel.PickExportPolyJsonFileAsync =
                 PromptForScalcAndroidFolderChoiceAsync;
             mainViewModel.ShowExportSetoutPointsCompleteDialogAsync =
