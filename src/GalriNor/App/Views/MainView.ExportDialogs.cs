@@ -32,14 +32,14 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// Mobile handles the request directly through HandleCommandAsync, with no dialog owner;
+    /// Mobile handles the request directly through ShowExportCompletionPanelAsync, with no dialog owner;
     /// desktop hands it to exportCompletionDialogs with DialogOwner.
     /// </summary>
-    private async Task RunCommandDialogAsync(ExportCompletionOptions request)
+    private async Task ShowExportCompletionDialogAsync(ExportCompletionOptions request)
     {
         if (IsMobileEnvironment())
         {
-            await HandleCommandAsync(request);
+            await ShowExportCompletionPanelAsync(request);
             return;
         }
         await exportCompletionDialogs.ShowCompletionDialogAsync(DialogOwner, request);

@@ -18,7 +18,7 @@ public partial class MainView : UserControl
     /// that copy either to the clipboard. Resolves once the dialog closes; the result value is
     /// ignored.
     /// </summary>
-    private async Task HandleCommandAsync(ExportCompletionOptions options)
+    private async Task ShowExportCompletionPanelAsync(ExportCompletionOptions options)
     {
         var text = new TextBlock
         {

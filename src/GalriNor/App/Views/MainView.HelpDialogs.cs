@@ -10,7 +10,7 @@ namespace GalriNor.App.Views
         /// On mobile the text is shown in a hosted panel with a file-open row; on desktop it opens
         /// a modal text viewer owned by DialogOwner.
         /// </summary>
-        private async Task BuildAndWriteFileAsync(string title, string text, string subtitle)
+        private async Task ShowTextViewerDialogAsync(string title, string text, string subtitle)
         {
             if (IsMobileEnvironment())
             {

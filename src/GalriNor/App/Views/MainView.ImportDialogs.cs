@@ -37,7 +37,7 @@ public partial class MainView : UserControl
         return await ShowModalDialogAsync<SurveyLocationSelection?>(dialog, DialogOwner);
     }
 
-    private async Task ProcessGnssNetworkAsync(GnssNetworkViewModel viewModel)
+    private async Task ShowGnssNetworkDialogAsync(GnssNetworkViewModel viewModel)
     {
         var dialog = new GnssNetworkDialog(viewModel);
         if (IsMobileEnvironment())

@@ -186,7 +186,7 @@ public partial class MainView : UserControl
     /// On mobile the converter control is hosted as an inline panel; on desktop it becomes the
     /// content of a new modal window, with a minimum size so its layout is not squeezed.
     /// </summary>
-    private async Task ConvertRinexAsync(RinexConverterViewModel vm)
+    private async Task ShowRinexConverterDialogAsync(RinexConverterViewModel vm)
     {
         var dialog = new RinexConverterDialog(vm);
 

@@ -142,8 +142,8 @@ namespace GalriNor.App.Views
             mainViewModel.ShowCreateSurveyPointDialogAsync =
                 ShowCreateSurveyPointDialog;
             mainViewModel.ShowTextToPointsDialogAsync = ShowTextToPointsDialog;
-            mainViewModel.ShowGnssNetworkDialogAsync = ProcessGnssNetworkAsync;
-            mainViewModel.ShowRinexConverterDialogAsync = ConvertRinexAsync;
+            mainViewModel.ShowGnssNetworkDialogAsync = ShowGnssNetworkDialogAsync;
+            mainViewModel.ShowRinexConverterDialogAsync = ShowRinexConverterDialogAsync;
             mainViewModel.ShowModifyBoundaryVertexModeDialogAsync =
                 ShowModifyBoundaryVertexModeDialog;
             mainViewModel.ShowBlockSelectionModeDialogAsync =
@@ -166,7 +166,7 @@ namespace GalriNor.App.Views
                 ShowTabularTechDescDialogAsync;
             mainViewModel.ShowGenerateEtdDialogAsync = ShowGenerateEtdDialogAsync;
             mainViewModel.ShowExportCompletionDialogAsync =
-                RunCommandDialogAsync;
+                ShowExportCompletionDialogAsync;
             mainViewModel.ShowReportCompletionDialogAsync =
                 ShowReportCompletionDialogAsync;
             mainViewModel.ShowNarrativeTechnicalDescriptionDialogAsync =
@@ -176,7 +176,7 @@ namespace GalriNor.App.Views
             mainViewModel.ShowLdcReconstructionDialogAsync =
                 ShowLdcReconstructionDialogAsync;
             mainViewModel.ShowTextStyleDialogAsync = ShowTextStyleDialogAsync;
-            mainViewModel.ShowTextViewerDialogAsync = BuildAndWriteFileAsync;
+            mainViewModel.ShowTextViewerDialogAsync = ShowTextViewerDialogAsync;
             mainViewModel.ShowXDataListDialogAsync = ShowXDataListDialog;
             mainViewModel.ShowSurveyInfoDialogAsync = ShowSurveyInfoRecordDialogAsync;
             mainViewModel.ShowGeographicLocationDialogAsync =
