@@ -454,7 +454,7 @@ public partial class MainView : UserControl
         /// Plot settings are applied to PlotSettingsSource, the drawing captured when the dialog
         /// opened.
         /// </summary>
-        internal Task PlotAsync(PlotSettings s) => Owner.ApplyPlotSettingsAsync(PlotSettingsSource, s);
+        internal Task PlotAsync(PlotSettings s) => Owner.ShowPlotPreviewAsync(PlotSettingsSource, s);
         internal void SetStatusText(string f) => Owner.ViewModel?.SetPlotStyleTable(f);
         /// <summary>
         /// Returns the canvas size in device-independent units, narrowed from double to float.
@@ -568,7 +568,7 @@ public partial class MainView : UserControl
         /// <summary>
         /// Asks the owning view for text, starting from the suggested plot style name.
         /// </summary>
-        internal async Task<string?> ReadTextAsync(string suggestedName) => await Owner.ReadMappedTextAsync(suggestedName);
+        internal async Task<string?> ReadTextAsync(string suggestedName) => await Owner.ShowPlotStyleEditorAsync(suggestedName);
         /// <summary>
         /// Passing null sets the view model's plot style table to null.
         /// </summary>

@@ -91,7 +91,7 @@ public partial class MainView : UserControl
         return await new PlanCertificationDialog(dialogViewModel).ShowDialog<PlanCertificationDialogResult?>(DialogOwner);
     }
 
-    private async Task ApplyProjectPageAsync(CadDrawing drawing, string value)
+    private async Task ShowPlotDialogAsync(CadDrawing drawing, string value)
     {
         PlotDialogViewModel dialogViewModel = new(
             drawing,
@@ -99,10 +99,10 @@ public partial class MainView : UserControl
             PickSettingsFileAsync,
             ShowMessageAsync,
             ShowPlotStyleWizardAsync,
-            ReadMappedTextAsync,
+            ShowPlotStyleEditorAsync,
             ShowPlotStyleManagerAsync,
             ShowPlotPageSetupDialog,
-            settings => ApplyPlotSettingsAsync(drawing, settings),
+            settings => ShowPlotPreviewAsync(drawing, settings),
             tableName => ViewModel?.SetPlotStyleTable(tableName),
             null,
             ReadThirdTextAsync,
@@ -228,7 +228,7 @@ public partial class MainView : UserControl
     /// The plot dialog calls this with its built settings and shows a preview of the drawing under
     /// them.
     /// </summary>
-    private async Task ApplyPlotSettingsAsync(CadDrawing drawing, PlotSettings plotSettings)
+    private async Task ShowPlotPreviewAsync(CadDrawing drawing, PlotSettings plotSettings)
     {
         Window? standalonePreviewWindow = null;
 

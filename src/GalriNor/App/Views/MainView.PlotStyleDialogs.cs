@@ -12,7 +12,7 @@ namespace GalriNor.App.Views;
 
 public partial class MainView : UserControl
 {
-    private async Task<string?> ReadMappedTextAsync(string? styleText)
+    private async Task<string?> ShowPlotStyleEditorAsync(string? styleText)
     {
         PlotStyleEditorClosure closure = new PlotStyleEditorClosure();
         // A new manager with a null argument is created on every call, so no manager state carries

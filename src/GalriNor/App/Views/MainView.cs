@@ -368,11 +368,11 @@ namespace GalriNor.App.Views
             mainViewModel.ShowLogFolderDialogAsync = ShowLocalFileSavedAsync;
             mainViewModel.ShowConfirmationAsync = ConfirmAsync;
             mainViewModel.ShowCommandHelpDialogAsync = ShowCommandHelpAsync;
-            mainViewModel.ShowPlotDialogAsync = ApplyProjectPageAsync;
+            mainViewModel.ShowPlotDialogAsync = ShowPlotDialogAsync;
             mainViewModel.ShowPlotStyleWizardDialogAsync =
                 ShowPlotStyleWizardAsync;
             mainViewModel.ShowPlotStyleEditorDialogAsync =
-                ReadMappedTextAsync;
+                ShowPlotStyleEditorAsync;
             mainViewModel.ShowPlotStyleManagerDialogAsync =
                 ShowPlotStyleManagerAsync;
             mainViewModel.SaveCanvasScreenshotAsync = SaveViewAsImageAsync;
