@@ -25,7 +25,7 @@ public partial class MainView : UserControl
     /// Cancels pending canvas input and the active command, then refreshes the view. clearInput
     /// also empties the typed command text.
     /// </summary>
-    private async Task LoadStateAsync(bool clearInput)
+    private async Task CancelCommandInputAsync(bool clearInput)
     {
         MainWindowViewModel viewModel = ViewModel;
         if (viewModel == null)
@@ -38,10 +38,10 @@ public partial class MainView : UserControl
         }
         cadCanvas.CancelPendingInput();
         await viewModel.CancelActiveCommandAsync();
-        ScheduleRefresh();
+        ScheduleScrollToBottom();
         virtualKeypad.Hide();
         UpdateKeypadToggle();
-        ScheduleLayoutUpdate();
+        ScheduleCommandBoxFocus();
     }
 
     /// <summary>
@@ -154,13 +154,13 @@ public partial class MainView : UserControl
         }
         if (TryDismissOverlay())
         {
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return true;
         }
         if (cadCanvas.TryCancelInteraction())
         {
             ViewModel?.ShowReadyStatus();
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return true;
         }
         if (ViewModel == null)
@@ -169,7 +169,7 @@ public partial class MainView : UserControl
         }
         if (isToolbarVisible)
         {
-            await LoadStateAsync(false);
+            await CancelCommandInputAsync(false);
             return true;
         }
         // Runs the pending action if there is one; otherwise the overlay-closing path decides the
@@ -196,15 +196,15 @@ public partial class MainView : UserControl
         if (commandKey == StringTable.aRO())
         {
             viewModel.ExecuteCommandLine.Execute(null);
-            ScheduleRefresh();
+            ScheduleScrollToBottom();
             virtualKeypad.Hide();
             UpdateKeypadToggle();
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return;
         }
         if (commandKey == StringTable.aRo())
         {
-            await LoadStateAsync(true);
+            await CancelCommandInputAsync(true);
             virtualKeypad.Hide();
             UpdateKeypadToggle();
             return;
@@ -222,7 +222,7 @@ public partial class MainView : UserControl
                 string text = viewModel.CommandLine.InputText;
                 commandLine.InputText = text.Substring(0, text.Length - 1);
             }
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return;
         }
         if (commandKey == StringTable.BBo())
@@ -232,7 +232,7 @@ public partial class MainView : UserControl
                 return;
             }
             viewModel.CommandLine.InputText = string.Empty;
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return;
         }
         if (commandKey == StringTable.BCK())
@@ -241,7 +241,7 @@ public partial class MainView : UserControl
             {
                 return;
             }
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return;
         }
         if (commandKey == StringTable.BBn())
@@ -251,7 +251,7 @@ public partial class MainView : UserControl
             if (viewModel.CommandManager.ShouldSubmitCommandLineOnSpace)
             {
                 viewModel.ExecuteCommandLine.Execute(null);
-                ScheduleRefresh();
+                ScheduleScrollToBottom();
                 virtualKeypad.Hide();
                 UpdateKeypadToggle();
             }
@@ -259,14 +259,14 @@ public partial class MainView : UserControl
             {
                 viewModel.CommandLine.InputText += StringTable.bDQ();
             }
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return;
         }
         if (!TryApplyTextInput(commandKey, viewModel))
         {
             viewModel.CommandLine.InputText += commandKey;
         }
-        ScheduleLayoutUpdate();
+        ScheduleCommandBoxFocus();
     }
 
     /// <summary>

@@ -72,13 +72,13 @@ public partial class MainView : UserControl
         copyFolderButton.Click += async (_, _) =>
         {
             await CopyTextIfAvailableAsync(folderPath, "Copied folder path.");
-            ResetMessageDialogState();
+            RefocusMessageDialog();
         };
 
         copyFilesButton.Click += async (_, _) =>
         {
             await CopyTextIfAvailableAsync(filesText, "Copied file paths.");
-            ResetMessageDialogState();
+            RefocusMessageDialog();
         };
 
         // Two columns: labels sized to content, values take the rest so long paths wrap instead of
@@ -199,7 +199,7 @@ public partial class MainView : UserControl
     /// <summary>
     /// Gives focus back to the hosted message dialog, which stays open after a copy.
     /// </summary>
-    private void ResetMessageDialogState()
+    private void RefocusMessageDialog()
     {
         FocusContentHost();
     }

@@ -138,7 +138,7 @@ private async Task RunGuardedAsync(Func<Task> operation)
 		cadCanvas.IsHitTestVisible = true;
 		cadCanvas.InvalidateVisual();
 		cadCanvas.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
-		ScheduleLayoutUpdate();
+		ScheduleCommandBoxFocus();
 		// The restore sits in finally so a throwing or cancelled operation still leaves the
 		// overlay visible and the canvas hit-test as it was.
 		try

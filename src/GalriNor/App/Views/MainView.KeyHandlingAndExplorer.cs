@@ -62,16 +62,16 @@ public partial class MainView : UserControl
 
             ViewModel?.ExecuteCommandLine.Execute(null);
             e.Handled = true;
-            ScheduleRefresh();
+            ScheduleScrollToBottom();
             virtualKeypad.Hide();
             UpdateKeypadToggle();
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
         }
         else if (e.Key == Key.Escape)
         {
             // Escape reloads state with true, where the window-level handler passes false for the
             // same key.
-            await LoadStateAsync(true);
+            await CancelCommandInputAsync(true);
             virtualKeypad.Hide();
             UpdateKeypadToggle();
             e.Handled = true;
@@ -137,13 +137,13 @@ public partial class MainView : UserControl
             {
                 await viewModel.RunActiveCommandAsync();
                 e.Handled = true;
-                ScheduleLayoutUpdate();
+                ScheduleCommandBoxFocus();
             }
         }
         else if (e.Key == Key.Escape && TryDismissOverlay())
         {
             e.Handled = true;
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
         }
         else if (TryGetCtrlShortcut(e, out string ctrlCommand))
         {
@@ -152,8 +152,8 @@ public partial class MainView : UserControl
             {
                 await viewModel.SwitchProfileAsync(ctrlCommand, true);
                 e.Handled = true;
-                ScheduleRefresh();
-                ScheduleLayoutUpdate();
+                ScheduleScrollToBottom();
+                ScheduleCommandBoxFocus();
             }
         }
         else if (e.Source is TextBox)
@@ -176,13 +176,13 @@ public partial class MainView : UserControl
                 {
                     await ViewModel.SwitchProfileAsync(altCommand, true);
                     e.Handled = true;
-                    ScheduleRefresh();
-                    ScheduleLayoutUpdate();
+                    ScheduleScrollToBottom();
+                    ScheduleCommandBoxFocus();
                 }
             }
             else if (e.Key == Key.Escape)
             {
-                await LoadStateAsync(false);
+                await CancelCommandInputAsync(false);
                 virtualKeypad.Hide();
                 UpdateKeypadToggle();
                 e.Handled = true;
@@ -191,10 +191,10 @@ public partial class MainView : UserControl
             {
                 ViewModel?.ExecuteCommandLine.Execute(null);
                 e.Handled = true;
-                ScheduleRefresh();
+                ScheduleScrollToBottom();
                 virtualKeypad.Hide();
                 UpdateKeypadToggle();
-                ScheduleLayoutUpdate();
+                ScheduleCommandBoxFocus();
             }
         }
     }
@@ -282,8 +282,8 @@ public partial class MainView : UserControl
         }
 
         await viewModel.SwitchProfileAsync(fileName, true);
-        ScheduleRefresh();
-        ScheduleLayoutUpdate();
+        ScheduleScrollToBottom();
+        ScheduleCommandBoxFocus();
     }
 
     /// <summary>

@@ -270,7 +270,7 @@ public partial class MainView : UserControl
         if (pendingRefreshAction is not null && ViewportBorder.IsVisible)
         {
             pendingRefreshAction.Invoke();
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return true;
         }
 

@@ -24,7 +24,7 @@ public partial class MainView : UserControl
         return PromptForTextAsync(initialPath, StringTable.vP());
     }
 
-    private void InitializeScrollers()
+    private void ScrollBothViewersToBottom()
     {
         ScrollToBottom(LeftScrollViewer);
         ScrollToBottom(RightScrollViewer);
@@ -95,7 +95,7 @@ public partial class MainView : UserControl
 
         AttachButtonHandlers(this);
         HookEditableDescendants(this);
-        ScheduleLayoutUpdate();
+        ScheduleCommandBoxFocus();
         isFormatPanelOpen = true;
         // Runs after every handler and layout hook is in place, so reloaded state sees a fully
         // wired view.

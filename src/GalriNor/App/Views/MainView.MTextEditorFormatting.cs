@@ -22,14 +22,14 @@ public partial class MainView : UserControl
     {
         if (e.PropertyName == StringTable.aRw())
         {
-            ScheduleRefresh();
+            ScheduleScrollToBottom();
         }
     }
 
-    private void ScheduleRefresh()
+    private void ScheduleScrollToBottom()
     {
         // Posted at Background priority so it runs after the pending layout pass.
-        Dispatcher.UIThread.Post(InitializeScrollers, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(ScrollBothViewersToBottom, DispatcherPriority.Background);
     }
 
     private static void ScrollToBottom(ScrollViewer scrollViewer)
@@ -39,7 +39,7 @@ public partial class MainView : UserControl
         scrollViewer.Offset = new Vector(0d, offset);
     }
 
-    private void ScheduleLayoutUpdate()
+    private void ScheduleCommandBoxFocus()
     {
         Dispatcher.UIThread.Post(FocusCommandBox, DispatcherPriority.Background);
     }

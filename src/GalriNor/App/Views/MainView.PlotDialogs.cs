@@ -174,7 +174,7 @@ public partial class MainView : UserControl
             PlotWindowSelectionTool selectionTool = new(
                 commandManager,
                 () => ViewModel?.MarkHostDirty(),
-                ScheduleLayoutUpdate,
+                ScheduleCommandBoxFocus,
                 settings => ViewModel?.ApplyOsnapSettings(settings),
                 settings => ViewModel?.ApplyOsnapSettings(settings));
             // The pick is bounded by the current plot settings. The returned rectangle may be

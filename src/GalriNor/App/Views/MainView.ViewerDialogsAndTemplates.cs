@@ -97,7 +97,7 @@ public partial class MainView : UserControl
             await hostTask;
             // The main view layout is refreshed after the embedded panel closes, as it is in the
             // desktop path.
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return;
         }
 
@@ -121,7 +121,7 @@ public partial class MainView : UserControl
         finally
         {
             vm.RequestClose -= window.Close;
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
         }
     }
 

@@ -31,12 +31,12 @@ namespace GalriNor.App.Views
                 }
             }
             ViewModel?.ExecuteCommandLine.Execute(null);
-            ScheduleRefresh();
+            ScheduleScrollToBottom();
             // After a command runs the keypad is hidden, and the toggle is refreshed so its
             // highlight, tooltip and panel visibility match the new state.
             virtualKeypad.Hide();
             UpdateKeypadToggle();
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
         }
 
         private void OnModeButtonClick(object sender, RoutedEventArgs ba)
@@ -191,7 +191,7 @@ namespace GalriNor.App.Views
             windowButton.Classes.Set(StringTable.aRJ(), be);
             if (bb)
             {
-                ScheduleLayoutUpdate();
+                ScheduleCommandBoxFocus();
             }
         }
 
@@ -221,7 +221,7 @@ namespace GalriNor.App.Views
             }
             if (bc)
             {
-                ScheduleLayoutUpdate();
+                ScheduleCommandBoxFocus();
             }
         }
 
@@ -285,7 +285,7 @@ namespace GalriNor.App.Views
             OverlayBorder.IsVisible = ba;
             if (bb)
             {
-                ScheduleLayoutUpdate();
+                ScheduleCommandBoxFocus();
             }
         }
 
@@ -294,7 +294,7 @@ namespace GalriNor.App.Views
             SetKeypadMode(ba ? VirtualKeypadMode.Pinned : VirtualKeypadMode.Off);
             if (bb)
             {
-                ScheduleLayoutUpdate();
+                ScheduleCommandBoxFocus();
             }
         }
 
@@ -630,7 +630,7 @@ namespace GalriNor.App.Views
                 return false;
             }
             bb.CommandLine.InputText = (bc.Text ?? string.Empty);
-            ScheduleLayoutUpdate();
+            ScheduleCommandBoxFocus();
             return true;
         }
 

@@ -332,7 +332,7 @@ public partial class MainView : UserControl
 				SetOverlayDimmed(false);
 				RestoreCanvasHitTest();
 				isToolbarVisible = true;
-				ScheduleLayoutUpdate();
+				ScheduleCommandBoxFocus();
 			}
 		}
 	}
@@ -411,10 +411,10 @@ public partial class MainView : UserControl
 		if (viewModel != null)
 		{
 			viewModel.ExecuteCommandLine.Execute(null);
-			ScheduleRefresh();
+			ScheduleScrollToBottom();
 			virtualKeypad.Hide();
 			UpdateKeypadToggle();
-			ScheduleLayoutUpdate();
+			ScheduleCommandBoxFocus();
 		}
 	}
 

@@ -28,7 +28,7 @@ namespace GalriNor.App.Views
             if (mainViewModel is not null)
             {
                 mainViewModel.CanvasInvalidationRequested -= InvalidateCanvasVisual;
-                mainViewModel.CommandInputFocusRequested -= ScheduleLayoutUpdate;
+                mainViewModel.CommandInputFocusRequested -= ScheduleCommandBoxFocus;
                 mainViewModel.RequestApplicationClose -= CloseHostWindow;
                 mainViewModel.RequestObjectPropertiesWindow -= ShowObjectProperties;
                 mainViewModel.PropertyChanged -= OnViewModelPropertyChanged;
@@ -383,7 +383,7 @@ namespace GalriNor.App.Views
             // Events are subscribed only after every callback is assigned, so a handler fired by
             // the new view model finds all its dialogs and pickers already in place.
             mainViewModel.CanvasInvalidationRequested += InvalidateCanvasVisual;
-            mainViewModel.CommandInputFocusRequested += ScheduleLayoutUpdate;
+            mainViewModel.CommandInputFocusRequested += ScheduleCommandBoxFocus;
             mainViewModel.RequestApplicationClose += CloseHostWindow;
             mainViewModel.RequestObjectPropertiesWindow += ShowObjectProperties;
             mainViewModel.PropertyChanged += OnViewModelPropertyChanged;
@@ -405,7 +405,7 @@ namespace GalriNor.App.Views
             AttachTrayCoordinator(mainViewModel);
             // A refresh is scheduled last so the first draw reflects the new view model with all
             // handlers and keypad state already set.
-            ScheduleRefresh();
+            ScheduleScrollToBottom();
         }
     }
 }
