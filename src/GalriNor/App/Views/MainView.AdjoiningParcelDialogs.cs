@@ -39,7 +39,7 @@ namespace GalriNor.App.Views
             return color;
         }
 
-        private async Task<double?> ShowValueDialogAsync()
+        private async Task<double?> PickParcelAreaAsync()
         {
             DialogClosure closure = new();
             closure.View = this;

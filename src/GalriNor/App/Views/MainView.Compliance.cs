@@ -152,7 +152,7 @@ public partial class MainView : UserControl
         {
             context.InfoPanel = new SurveyInfoPanel(
                 current,
-                ShowValueDialogAsync,
+                PickParcelAreaAsync,
                 context.ShowSurveyInfoAsync,
                 context.ShowApprovingSignatoryAsync,
                 context.ShowDarSignatoryAsync,
@@ -161,7 +161,7 @@ public partial class MainView : UserControl
                 context.SelectTiePointAsync,
                 context.ResolveNameAsync,
                 context.EditSurveyInfoAsync);
-            context.InfoPanel.CanvasInputBlockChanged += SetCanvasHitTestEnabled;
+            context.InfoPanel.CanvasInputBlockChanged += SetCanvasInputBlocked;
         }
         else
         {
@@ -174,7 +174,7 @@ public partial class MainView : UserControl
                 context.ShowCustomAttributesWindowAsync);
 
             surveyInfoDialog = context.Dialog;
-            context.Dialog.CanvasInputBlockChanged += SetCanvasHitTestEnabled;
+            context.Dialog.CanvasInputBlockChanged += SetCanvasInputBlocked;
         }
 
         // The pending completion is stored before either surface is shown. Any re-entrant call
@@ -186,7 +186,7 @@ public partial class MainView : UserControl
         {
             // Canvas hit testing is toggled on once the prompt surface is in place. After that,
             // CanvasInputBlockChanged events from the panel or dialog drive it.
-            SetCanvasHitTestEnabled(true);
+            SetCanvasInputBlocked(true);
             var result = await ShowControlDialog<SurveyInfoRecord?>(
                 StringTable.SurveyInfoTitle(),
                 context.InfoPanel,
@@ -213,7 +213,7 @@ public partial class MainView : UserControl
         // task completes only when HandleInfoDialogResult resolves Completion.
         context.Dialog.Closed += context.HandleInfoDialogResult;
         context.Dialog.Show(DialogOwner);
-        SetCanvasHitTestEnabled(true);
+        SetCanvasInputBlocked(true);
         return await context.Completion.Task;
     }
 
@@ -316,7 +316,7 @@ public partial class MainView : UserControl
         internal async Task<SurveyInfoRecord> EditSurveyInfoAsync(SurveyInfoRecord record) =>
             (await Owner.EditSurveyInfoMoreAsync(record))!;
 
-        internal Task<double?> GetNullableValueAsync() => Owner.ShowValueDialogAsync();
+        internal Task<double?> GetNullableValueAsync() => Owner.PickParcelAreaAsync();
 
         internal Task ShowGeodeticEngineerDialogAsync(Window owner) => ShowSurveyInfoAsync();
 
@@ -347,10 +347,10 @@ public partial class MainView : UserControl
         {
             if (InfoPanel != null)
             {
-                InfoPanel.CanvasInputBlockChanged -= Owner.SetCanvasHitTestEnabled;
+                InfoPanel.CanvasInputBlockChanged -= Owner.SetCanvasInputBlocked;
             }
 
-            Owner.SetCanvasHitTestEnabled(false);
+            Owner.SetCanvasInputBlocked(false);
             if (ReferenceEquals(Owner._surveyInfoPromptTask, Completion))
             {
                 Owner._surveyInfoPromptTask = null;
@@ -367,7 +367,7 @@ public partial class MainView : UserControl
             }
 
             Dialog.Closed -= HandleInfoDialogResult;
-            Dialog.CanvasInputBlockChanged -= Owner.SetCanvasHitTestEnabled;
+            Dialog.CanvasInputBlockChanged -= Owner.SetCanvasInputBlocked;
             if (ReferenceEquals(Owner.surveyInfoDialog, Dialog))
             {
                 Owner.surveyInfoDialog = null;

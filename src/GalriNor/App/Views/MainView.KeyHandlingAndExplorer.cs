@@ -145,7 +145,7 @@ public partial class MainView : UserControl
             e.Handled = true;
             ScheduleCommandBoxFocus();
         }
-        else if (TryGetCtrlShortcut(e, out string ctrlCommand))
+        else if (TryGetFunctionKeyCommand(e, out string ctrlCommand))
         {
             MainWindowViewModel viewModel = ViewModel;
             if (viewModel != null)

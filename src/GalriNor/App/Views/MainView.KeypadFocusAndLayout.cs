@@ -537,7 +537,7 @@ namespace GalriNor.App.Views
             // when no text box matches.
             var descendantTextBox = control.GetVisualDescendants()
                 .OfType<TextBox>()
-                .FirstOrDefault(IsCommandTextBox);
+                .FirstOrDefault(IsEditableNonCommandTextBox);
 
             if (descendantTextBox != null)
             {

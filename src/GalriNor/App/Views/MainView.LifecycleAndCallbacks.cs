@@ -143,7 +143,7 @@ public partial class MainView : UserControl
     /// The pending stylus flag is cleared before the hover target is recomputed from the last
     /// stylus world position and action.
     /// </summary>
-    private void ShowDefaultPanels()
+    private void ApplyQueuedStylusHover()
     {
         isStylusPending = false;
         UpdateHoverTarget(stylusWorldX, stylusWorldY, stylusAction);
@@ -164,7 +164,7 @@ public partial class MainView : UserControl
         }
 
         isStylusPending = true;
-        Dispatcher.UIThread.Post(ShowDefaultPanels);
+        Dispatcher.UIThread.Post(ApplyQueuedStylusHover);
     }
 
     /// <summary>
@@ -352,7 +352,7 @@ public partial class MainView : UserControl
         }
     }
 
-    private bool IsCommandTextBox(TextBox textBox)
+    private bool IsEditableNonCommandTextBox(TextBox textBox)
     {
         return TextBoxHelper.IsEditableExcept(textBox, new TextBox[] { DockedCommandBox, FloatingCommandBox });
     }

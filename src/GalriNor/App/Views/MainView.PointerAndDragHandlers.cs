@@ -313,7 +313,7 @@ public partial class MainView : UserControl
             MainWindowViewModel? vm = ViewModel;
             if (vm != null)
             {
-                ApplyKeypadVisibilityState(
+                ApplyKeypadLetterCase(
                     vm.TabletKeypadAlphaUppercase,
                     false,
                     false);

@@ -48,12 +48,12 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// Suppresses or restores canvas hit-testing around a modal surface. Despite its name, true
+    /// Suppresses or restores canvas hit-testing around a modal surface. True
     /// means disable input. Calls may nest: only the first suppress records the canvas's prior
     /// state, so a second suppress before a restore keeps the original value instead of saving
     /// false.
     /// </summary>
-    private void SetCanvasHitTestEnabled(bool suppressed)
+    private void SetCanvasInputBlocked(bool suppressed)
     {
         if (suppressed)
         {

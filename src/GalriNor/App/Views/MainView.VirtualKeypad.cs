@@ -79,7 +79,7 @@ namespace GalriNor.App.Views
         {
             // Flips the letter case, persists it to the view model, and schedules a layout pass
             // only when no text box is active.
-            ApplyKeypadVisibilityState(!isKeypadUpperCase, true, GetActiveInputBox() == null);
+            ApplyKeypadLetterCase(!isKeypadUpperCase, true, GetActiveInputBox() == null);
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace GalriNor.App.Views
         private void ApplyDefaultKeypadState()
         {
             SetActiveLayer(StringTable.aQS(), false);
-            ApplyKeypadVisibilityState(true, false, false);
+            ApplyKeypadLetterCase(true, false, false);
         }
 
         private static VirtualKeypadMode NextKeypadMode(VirtualKeypadMode ba)
@@ -200,7 +200,7 @@ namespace GalriNor.App.Views
         /// shift-style keys. bb controls whether the choice is persisted to the view model, and bc
         /// controls whether a layout pass is scheduled.
         /// </summary>
-        private void ApplyKeypadVisibilityState(bool ba, bool bb = true, bool bc = true)
+        private void ApplyKeypadLetterCase(bool ba, bool bb = true, bool bc = true)
         {
             isKeypadUpperCase = ba;
             ApplyCaseToTree(footerGrid, ba);
@@ -755,10 +755,10 @@ namespace GalriNor.App.Views
         }
 
         /// <summary>
-        /// Despite the name, this maps unmodified F3, F7, F8, F9 and F10 to commands. Any modifier,
+        /// This maps unmodified F3, F7, F8, F9 and F10 to commands. Any modifier,
         /// and any other key, yields false with an empty command.
         /// </summary>
-        private static bool TryGetCtrlShortcut(KeyEventArgs ba, out string bb)
+        private static bool TryGetFunctionKeyCommand(KeyEventArgs ba, out string bb)
         {
             bb = string.Empty;
             if (ba.KeyModifiers != KeyModifiers.None)

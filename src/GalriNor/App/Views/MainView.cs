@@ -395,7 +395,7 @@ namespace GalriNor.App.Views
             mainViewModel.ClearEscapeTransientInputState = RedrawCanvas;
             // Keypad state is read from the new view model so the on-screen keypad matches it
             // right away instead of waiting for a property change.
-            ApplyKeypadVisibilityState(mainViewModel.TabletKeypadAlphaUppercase, false, false);
+            ApplyKeypadLetterCase(mainViewModel.TabletKeypadAlphaUppercase, false, false);
             // virtualKeypad.Mode is set from the view model here, before the toggle is refreshed,
             // so UpdateKeypadToggle sees the new mode.
             virtualKeypad.Mode = mainViewModel.VirtualKeypadMode;
