@@ -909,24 +909,24 @@ public partial class GnssNetworkDialog : UserControl
 
     private void OnCloseClick(object? sender, RoutedEventArgs e)
     {
-        ExecuteAfterLanguageCommit(vm => vm.CloseCommand);
+        ExecuteViewModelCommand(vm => vm.CloseCommand);
     }
 
     private void OnSaveProjectClick(object? sender, RoutedEventArgs e)
     {
-        ExecuteAfterLanguageCommit(vm => vm.SaveProjectCommand);
+        ExecuteViewModelCommand(vm => vm.SaveProjectCommand);
     }
 
     private void OnClearGnssProjectClick(object? sender, RoutedEventArgs e)
     {
-        ExecuteAfterLanguageCommit(vm => vm.ClearGnssProjectCommand);
+        ExecuteViewModelCommand(vm => vm.ClearGnssProjectCommand);
     }
 
     /// <summary>
     /// A command runs only when a view model is attached and its CanExecute allows it. Otherwise
     /// the click is ignored without any message.
     /// </summary>
-    private void ExecuteAfterLanguageCommit(Func<GnssNetworkViewModel, System.Windows.Input.ICommand> selector)
+    private void ExecuteViewModelCommand(Func<GnssNetworkViewModel, System.Windows.Input.ICommand> selector)
     {
         if (DataContext is not GnssNetworkViewModel viewModel)
         {
