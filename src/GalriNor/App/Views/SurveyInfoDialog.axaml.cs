@@ -69,7 +69,7 @@ public partial class SurveyInfoDialog : Window
         NormalizeLegacyComboValues(_original);
         DataContext = _original;
         InitializeCombos();
-        ShowCanvas(MotherLotTabButton);
+        SelectTab(MotherLotTabButton);
         ApplySelectionState();
     }
 
@@ -103,14 +103,14 @@ public partial class SurveyInfoDialog : Window
     private void NavButton_OnClick(object sender, RoutedEventArgs e)
     {
         if (sender is not Button button) return;
-        ShowCanvas(button);
+        SelectTab(button);
     }
 
     /// <summary>
     /// Exactly one tab button is outlined and exactly one panel is visible. Any button other than
     /// the six tab buttons hides every panel.
     /// </summary>
-    private void ShowCanvas(Button activeButton)
+    private void SelectTab(Button activeButton)
     {
         MotherLotTabButton.Classes.Set("SelectedOutlineButton", activeButton == MotherLotTabButton);
         SurveyTabButton.Classes.Set("SelectedOutlineButton", activeButton == SurveyTabButton);
