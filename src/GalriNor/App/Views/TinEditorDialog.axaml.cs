@@ -41,7 +41,7 @@ public partial class TinEditorDialog : Window
         // The dialog is hidden so the owner window is free for point picking.
         Hide();
         // Background priority lets the hide finish before the owner is activated.
-        Dispatcher.UIThread.Post(MinimizeOwnerAndRestoreDialog, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(ActivateOwner, DispatcherPriority.Background);
     }
 
     private void OnPickFinished()
@@ -56,7 +56,7 @@ public partial class TinEditorDialog : Window
         PositionNearOwner();
     }
 
-    private void MinimizeOwnerAndRestoreDialog()
+    private void ActivateOwner()
     {
         Owner?.Activate();
     }
