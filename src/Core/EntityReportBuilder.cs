@@ -223,8 +223,8 @@ public sealed class EntityReportBuilder
         lines.Add(StringTable.crH() + FormatAngle(blockReference.RotationDegrees));
         lines.Add(StringTable.crh());
         // The value passed here is true when |ScaleX| and |ScaleY| are within 1e-6 of each other.
-        lines.Add(StringTable.crI() + FormatMirror(Math.Abs(Math.Abs(blockReference.ScaleX) - Math.Abs(blockReference.ScaleY)) <= 1e-6));
-        lines.Add(StringTable.cri() + FormatMirror(blockReference.Definition.AllowExplode));
+        lines.Add(StringTable.crI() + FormatYesNo(Math.Abs(Math.Abs(blockReference.ScaleX) - Math.Abs(blockReference.ScaleY)) <= 1e-6));
+        lines.Add(StringTable.cri() + FormatYesNo(blockReference.Definition.AllowExplode));
 
         // An empty result ends the report after the block header. Otherwise each attribute is
         // preceded by a blank line.
@@ -364,7 +364,7 @@ public sealed class EntityReportBuilder
             .Replace(StringTable.bMp(), StringTable.bMP(), StringComparison.Ordinal);
     }
 
-    private static string FormatMirror(bool value)
+    private static string FormatYesNo(bool value)
     {
         return value ? StringTable.cGL() : StringTable.bST();
     }
