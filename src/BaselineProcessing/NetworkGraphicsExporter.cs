@@ -121,7 +121,7 @@ public sealed class NetworkGraphicsExporter
 
     private static void DrawGrid(SKCanvas canvas, SKRect viewport)
     {
-        using var gridPaint = TextPaint(StringTable.cXD(), 1);
+        using var gridPaint = StrokePaint(StringTable.cXD(), 1);
         // Five lines on each axis divide the viewport into sixths.
         for (var index = 1; index < 6; index++)
         {
@@ -135,7 +135,7 @@ public sealed class NetworkGraphicsExporter
     private static void DrawBaselines(SKCanvas canvas, IReadOnlyList<GnssBaseline> baselines, IReadOnlyDictionary<string, SKPoint> points)
     {
         using var labelPaint = TextPaint(StringTable.cXB(), 12, false);
-        using var labelBackgroundPaint = TextPaint(StringTable.cXf());
+        using var labelBackgroundPaint = FillPaint(StringTable.cXf());
 
         foreach (var baseline in baselines)
         {
@@ -147,7 +147,7 @@ public sealed class NetworkGraphicsExporter
 
             // The processed solution status takes precedence over the baseline's own solution
             // type.
-            using var paint = TextPaint(GetVectorColor(baseline.Result?.SolutionStatus ?? baseline.SolutionType), 3);
+            using var paint = StrokePaint(GetVectorColor(baseline.Result?.SolutionStatus ?? baseline.SolutionType), 3);
             canvas.DrawLine(from, to, paint);
 
             // The line is still drawn when no length is known; only the label is omitted.
@@ -170,7 +170,7 @@ public sealed class NetworkGraphicsExporter
 
     private static void DrawEllipses(SKCanvas canvas, IReadOnlyList<GnssErrorEllipse> ellipses, IReadOnlyDictionary<string, SKPoint> points)
     {
-        using var ellipsePaint = TextPaint(StringTable.cXG(), 2);
+        using var ellipsePaint = StrokePaint(StringTable.cXG(), 2);
         using var emptyTextPaint = TextPaint(StringTable.cXC(), 14, false);
         var drawn = 0;
 
@@ -208,7 +208,7 @@ public sealed class NetworkGraphicsExporter
     {
         using var namePaint = TextPaint(StringTable.cXB(), 15, true);
         using var statusPaint = TextPaint(StringTable.cXb(), 11, false);
-        using var outlinePaint = TextPaint(StringTable.cXB(), 1.5f);
+        using var outlinePaint = StrokePaint(StringTable.cXB(), 1.5f);
 
         foreach (var point in points)
         {
@@ -217,7 +217,7 @@ public sealed class NetworkGraphicsExporter
                 continue;
             }
 
-            using var fillPaint = TextPaint(point.IsKnownControl ? StringTable.cXG() : StringTable.cXH());
+            using var fillPaint = FillPaint(point.IsKnownControl ? StringTable.cXG() : StringTable.cXH());
             if (point.IsKnownControl)
             {
                 canvas.DrawRoundRect(new SKRect(drawingPoint.X - 10, drawingPoint.Y - 10, drawingPoint.X + 10, drawingPoint.Y + 10), 2, 2, fillPaint);
@@ -237,8 +237,8 @@ public sealed class NetworkGraphicsExporter
     private static void DrawLegend(SKCanvas canvas, SKRect viewport, bool showBaselines, bool showEllipses)
     {
         using var paint = TextPaint(StringTable.cXb(), 12, false);
-        using var knownHatchPaint = TextPaint(StringTable.cXG());
-        using var newHatchPaint = TextPaint(StringTable.cXH());
+        using var knownHatchPaint = FillPaint(StringTable.cXG());
+        using var newHatchPaint = FillPaint(StringTable.cXH());
         var left = viewport.Left + 18;
         var bottom = viewport.Bottom - 24;
 
@@ -249,14 +249,14 @@ public sealed class NetworkGraphicsExporter
 
         if (showBaselines)
         {
-            using var vectorPaint = TextPaint(StringTable.cXH(), 3);
+            using var vectorPaint = StrokePaint(StringTable.cXH(), 3);
             canvas.DrawLine(left + 322, bottom - 5, left + 354, bottom - 5, vectorPaint);
             canvas.DrawText(StringTable.cXi(), left + 362, bottom, paint);
         }
 
         if (showEllipses)
         {
-            using var ellipsePaint = TextPaint(StringTable.cXG(), 2);
+            using var ellipsePaint = StrokePaint(StringTable.cXG(), 2);
             canvas.DrawOval(new SKRect(left + 486, bottom - 13, left + 522, bottom + 5), ellipsePaint);
             canvas.DrawText(StringTable.cXJ(), left + 532, bottom, paint);
         }
@@ -324,15 +324,15 @@ public sealed class NetworkGraphicsExporter
     }
 
     /// <summary>
-    /// These overloads differ by intent: a colour alone gives fill, a colour and width give stroke,
+    /// These helpers differ by intent: a colour alone gives fill, a colour and width give stroke,
     /// and a colour, size and weight give text.
     /// </summary>
-    private static SKPaint TextPaint(string color)
+    private static SKPaint FillPaint(string color)
     {
         return new SKPaint { Color = Color(color), IsAntialias = true, Style = SKPaintStyle.Fill };
     }
 
-    private static SKPaint TextPaint(string color, float strokeWidth)
+    private static SKPaint StrokePaint(string color, float strokeWidth)
     {
         return new SKPaint { Color = Color(color, SKColors.Black), IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = strokeWidth };
     }
