@@ -84,7 +84,7 @@ public sealed class PlotRenderer
         // frame.
         if (visibleEntities.Count == 0)
         {
-            DrawPrintableArea(canvas, printableRect, LocalizationManager.Default.GetLocalizedString("plot.preview_no_content"), colors);
+            DrawPrintableAreaMessage(canvas, printableRect, LocalizationManager.Default.GetLocalizedString("plot.preview_no_content"), colors);
             DrawPlotStamp(canvas, settings, sheetRect, colors);
             DrawPrintableArea(canvas, sheetRect, printableRect, colors);
             return;
@@ -94,7 +94,7 @@ public sealed class PlotRenderer
         SKRect? modelBounds = PlotGeometry.ResolvePlotWindow(drawing, settings, visibleEntities);
         if (modelBounds is not { Width: > 0, Height: > 0 })
         {
-            DrawPrintableArea(canvas, printableRect, LocalizationManager.Default.GetLocalizedString("plot.preview_outside_area"), colors);
+            DrawPrintableAreaMessage(canvas, printableRect, LocalizationManager.Default.GetLocalizedString("plot.preview_outside_area"), colors);
             DrawPlotStamp(canvas, settings, sheetRect, colors);
             DrawPrintableArea(canvas, sheetRect, printableRect, colors);
             return;
@@ -109,7 +109,7 @@ public sealed class PlotRenderer
         SKRect paperRect = PlotLayout.TransformRect(modelMapping, modelBounds.Value);
         if (printableEntityList.Count == 0)
         {
-            DrawPrintableArea(canvas, printableRect, LocalizationManager.Default.GetLocalizedString("plot.preview_outside_area"), colors);
+            DrawPrintableAreaMessage(canvas, printableRect, LocalizationManager.Default.GetLocalizedString("plot.preview_outside_area"), colors);
             DrawPlotStamp(canvas, settings, sheetRect, colors);
             DrawPrintableArea(canvas, sheetRect, printableRect, colors);
             return;
@@ -291,7 +291,7 @@ public sealed class PlotRenderer
     /// <summary>
     /// The message is centred on the printable area at a fixed 12 px, whatever the preview scale.
     /// </summary>
-    private static void DrawPrintableArea(SKCanvas canvas, SKRect printableRect, string text, PlotPalette colors)
+    private static void DrawPrintableAreaMessage(SKCanvas canvas, SKRect printableRect, string text, PlotPalette colors)
     {
         using var paint = new SKPaint
         {
