@@ -1197,7 +1197,7 @@ public sealed class TitleBlockBuilder
 
             if (isLastLine)
             {
-                lines.Add(TruncateAlphaMouseText(paragraphText, maxLineLength));
+                lines.Add(TruncateWithMarker(paragraphText, maxLineLength));
                 break;
             }
 
@@ -1225,7 +1225,7 @@ public sealed class TitleBlockBuilder
         return whitespaceIndex > 0 ? whitespaceIndex : searchLength;
     }
 
-    private static string TruncateAlphaMouseText(string text, int maxLength)
+    private static string TruncateWithMarker(string text, int maxLength)
     {
         if (text.Length <= maxLength)
         {
