@@ -521,7 +521,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return SubmitCommandLineAsync();
     }
 
-    private void OpenCadDocumentCommand(object parameter)
+    private void ActivateCadDocumentCommand(object parameter)
     {
         if (parameter is CadOpenDocument document)
         {
@@ -529,7 +529,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private void ActivateCadDocumentCommand(object parameter)
+    private void CloseCadDocumentCommand(object parameter)
     {
         if (parameter is CadOpenDocument document)
         {
@@ -551,7 +551,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private void ClearCacheCommand(object parameter)
+    private void ClearRecentFileListCommand(object parameter)
     {
         ClearRecentFiles();
     }
@@ -576,7 +576,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ResetCommandLine();
     }
 
-    private void RefreshOverlaysCommand(object parameter)
+    private void CancelImportCommand(object parameter)
     {
         CancelDwgDxfImport();
     }
@@ -586,7 +586,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return CanCancelDwgDxfImport;
     }
 
-    private void ExecuteBrowseCommand(object parameter)
+    private void CancelOverlayDownloadCommand(object parameter)
     {
         CancelAutoOverlayDownload();
     }

@@ -602,16 +602,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // handlers and can-execute checks read that state.
         executeAppCommand = new AsyncRelayCommand(ExecuteParameterCommandAsync, CanExecuteParameterCommand, CanExecuteTextCommand);
         executeCommandLine = new AsyncRelayCommand(CheckLicenseCommandAsync, null, null);
-        selectDocumentCommand = new RelayCommand(OpenCadDocumentCommand, null);
-        closeDocumentCommand = new RelayCommand(ActivateCadDocumentCommand, null);
+        selectDocumentCommand = new RelayCommand(ActivateCadDocumentCommand, null);
+        closeDocumentCommand = new RelayCommand(CloseCadDocumentCommand, null);
         openRecentFileCommand = new RelayCommand(ExecuteOpenRecentFile, null);
-        clearRecentFilesCommand = new RelayCommand(ClearCacheCommand, null);
+        clearRecentFilesCommand = new RelayCommand(ClearRecentFileListCommand, null);
         decreaseCommandPanelWidth = new RelayCommand(ShrinkCommandPanelCommand, null);
         increaseCommandPanelWidth = new RelayCommand(GrowCommandPanelCommand, null);
         toggleCommandPanelDock = new RelayCommand(ToggleCommandPanelDockCommand, null);
         clearCommandHistory = new RelayCommand(ResetCommandLineCommand, null);
-        cancelDwgDxfImportCommand = new RelayCommand(RefreshOverlaysCommand, CanCancelImportCommand);
-        cancelAutoOverlayDownloadCommand = new RelayCommand(ExecuteBrowseCommand, CanCancelOverlayDownloadCommand);
+        cancelDwgDxfImportCommand = new RelayCommand(CancelImportCommand, CanCancelImportCommand);
+        cancelAutoOverlayDownloadCommand = new RelayCommand(CancelOverlayDownloadCommand, CanCancelOverlayDownloadCommand);
         toggleToolbarCommand = new RelayCommand(ExecuteNamedCommand, null);
         closeToolbarCommand = new RelayCommand(ApplyNamedCommand, null);
         applyToolbarProfileCommand = new RelayCommand(NavigateToUrlCommand, null);
