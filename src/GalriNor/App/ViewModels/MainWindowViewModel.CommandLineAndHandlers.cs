@@ -596,27 +596,27 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return CanCancelAutoOverlayDownload;
     }
 
-    private void ExecuteNamedCommand(object parameter)
+    private void ToggleToolbarGroupCommand(object parameter)
     {
         ToggleGroupVisibility(parameter?.ToString());
     }
 
-    private void ApplyNamedCommand(object parameter)
+    private void HideToolbarGroupCommand(object parameter)
     {
         SetGroupVisibility(parameter?.ToString(), false);
     }
 
-    private void NavigateToUrlCommand(object parameter)
+    private void LoadToolbarProfileCommand(object parameter)
     {
         LoadProfile(parameter?.ToString());
     }
 
-    private void ExecuteCommandLineCommand(object parameter)
+    private void SetToolbarSizeCommand(object parameter)
     {
         SetToolbarSize(parameter?.ToString());
     }
 
-    private void ResetViewCommand(object parameter)
+    private void ToggleMoveModeCommand(object parameter)
     {
         ToggleMoveMode();
     }

@@ -612,11 +612,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         clearCommandHistory = new RelayCommand(ResetCommandLineCommand, null);
         cancelDwgDxfImportCommand = new RelayCommand(CancelImportCommand, CanCancelImportCommand);
         cancelAutoOverlayDownloadCommand = new RelayCommand(CancelOverlayDownloadCommand, CanCancelOverlayDownloadCommand);
-        toggleToolbarCommand = new RelayCommand(ExecuteNamedCommand, null);
-        closeToolbarCommand = new RelayCommand(ApplyNamedCommand, null);
-        applyToolbarProfileCommand = new RelayCommand(NavigateToUrlCommand, null);
-        applyToolbarSizeCommand = new RelayCommand(ExecuteCommandLineCommand, null);
-        toggleToolbarMoveModeCommand = new RelayCommand(ResetViewCommand, null);
+        toggleToolbarCommand = new RelayCommand(ToggleToolbarGroupCommand, null);
+        closeToolbarCommand = new RelayCommand(HideToolbarGroupCommand, null);
+        applyToolbarProfileCommand = new RelayCommand(LoadToolbarProfileCommand, null);
+        applyToolbarSizeCommand = new RelayCommand(SetToolbarSizeCommand, null);
+        toggleToolbarMoveModeCommand = new RelayCommand(ToggleMoveModeCommand, null);
         selectSketchToolCommand = new RelayCommand(NavigateWithTextCommand, null);
         selectSketchStyleCommand = new RelayCommand(ExecuteLineCommand, null);
         selectSketchSwatchCommand = new RelayCommand(ExecuteMarkerCommand, null);
