@@ -621,17 +621,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ToggleMoveMode();
     }
 
-    private void NavigateWithTextCommand(object parameter)
+    private void ApplySketchToolCommand(object parameter)
     {
         ApplySketchTool(parameter?.ToString());
     }
 
-    private void ExecuteLineCommand(object parameter)
+    private void ApplySketchStyleCommand(object parameter)
     {
         ApplySketchStyle(parameter?.ToString());
     }
 
-    private void ExecuteMarkerCommand(object parameter)
+    private void ApplySketchColorCommand(object parameter)
     {
         ApplySketchColor(parameter?.ToString());
     }
@@ -646,22 +646,22 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ClearSketchpad();
     }
 
-    private void ExecuteSketchCommand(object parameter)
+    private void UndoSketchCommand(object parameter)
     {
         UndoSketch();
     }
 
-    private void CommitSketchCommand(object parameter)
+    private void RedoSketchCommand(object parameter)
     {
         RedoSketch();
     }
 
-    private Task SaveLayoutCommandAsync(object parameter)
+    private Task CaptureScreenshotCommandAsync(object parameter)
     {
         return CaptureScreenshotAsync();
     }
 
-    private void UndoSketchCommand(object parameter)
+    private void CloseSketchCommand(object parameter)
     {
         CloseSketchpad();
     }
