@@ -671,29 +671,29 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         IsSketchLayersExpanded = !IsSketchLayersExpanded;
     }
 
-    private void ZoomCommand(object parameter)
+    private void ToggleLayerVisibilityCommand(object parameter)
     {
         ToggleLayerVisibility(parameter);
     }
 
-    private void ExecuteEntityCommand(object parameter)
+    private void ToggleLayerLockCommand(object parameter)
     {
         ToggleLayerLock(parameter);
     }
 
-    private void ExecuteDrawCommand(object parameter)
+    private void ActivateSketchLayerCommand(object parameter)
     {
         ActivateSketchLayer(parameter);
     }
 
-    private void ExecuteRecentCommand(object parameter)
+    private void CreateSketchLayerCommand(object parameter)
     {
-        ClearActiveSketchLayer();
+        AddSketchLayer();
     }
 
-    private void ExecuteSettingCommand(object parameter)
+    private void DuplicateSketchLayerCommand(object parameter)
     {
-        RemoveSketchLayer(parameter);
+        DuplicateSketchLayer(parameter);
     }
 
     private void ExecuteSaveCommand(object parameter)

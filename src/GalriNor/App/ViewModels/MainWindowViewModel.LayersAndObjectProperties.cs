@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         commandCompleted?.Invoke();
     }
 
-    private void ClearActiveSketchLayer() {
+    private void AddSketchLayer() {
         Engine.Sketchpad.AddLayer((string?)null);
         IsSketchLayersExpanded = true;
         CommandLineService.Record(Str("sk.layer.created", "Created a new sketch layer."));
@@ -145,7 +145,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
         commandCompleted?.Invoke();
     }
 
-    private void RemoveSketchLayer(object? parameter) {
+    private void DuplicateSketchLayer(object? parameter) {
         Guid layerId;
         switch (parameter) {
             case Guid id:

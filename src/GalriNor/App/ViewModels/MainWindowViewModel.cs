@@ -627,11 +627,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         sketchpadScreenshotCommand = new AsyncRelayCommand(CaptureScreenshotCommandAsync, null, null);
         closeSketchpadCommand = new RelayCommand(CloseSketchCommand, null);
         toggleSketchLayersPanelCommand = new RelayCommand(ToggleSketchLayersCommand, null);
-        toggleSketchLayerVisibilityCommand = new RelayCommand(ZoomCommand, null);
-        toggleSketchLayerLockCommand = new RelayCommand(ExecuteEntityCommand, null);
-        selectSketchLayerCommand = new RelayCommand(ExecuteDrawCommand, null);
-        addSketchLayerCommand = new RelayCommand(ExecuteRecentCommand, null);
-        removeSketchLayerCommand = new RelayCommand(ExecuteSettingCommand, null);
+        toggleSketchLayerVisibilityCommand = new RelayCommand(ToggleLayerVisibilityCommand, null);
+        toggleSketchLayerLockCommand = new RelayCommand(ToggleLayerLockCommand, null);
+        selectSketchLayerCommand = new RelayCommand(ActivateSketchLayerCommand, null);
+        addSketchLayerCommand = new RelayCommand(CreateSketchLayerCommand, null);
+        removeSketchLayerCommand = new RelayCommand(DuplicateSketchLayerCommand, null);
         refreshLocationPortsCommand = new RelayCommand(ExecuteSaveCommand, null);
         connectLocationCommand = new AsyncRelayCommand(ExecuteOpenAsyncCommand, null, null);
         disconnectLocationCommand = new AsyncRelayCommand(ExecuteReminderCommandAsync, null, null);
