@@ -218,7 +218,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        await this.SetLocationPanelVisibilityAsync(false);
+        await this.ResetLocationOverlayAsync(false);
         // No path through this method invokes commandCompleted.
         if (this.IsAndroidLocationProviderSelected)
         {

@@ -696,12 +696,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         DuplicateSketchLayer(parameter);
     }
 
-    private void ExecuteSaveCommand(object parameter)
+    private void RefreshComPortsCommand(object parameter)
     {
         RefreshComPorts();
     }
 
-    private Task ExecuteOpenAsyncCommand(object parameter)
+    private Task ApplyLocationSettingsCommandAsync(object parameter)
     {
         return ApplyLocationSettingsAsync();
     }
@@ -711,7 +711,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return StopLocationOverlayOnExitAsync();
     }
 
-    private void ExecuteTrimCommand(object parameter)
+    private void ZoomToLocationCommand(object parameter)
     {
         ZoomToLocation();
     }
@@ -721,17 +721,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return LocationOverlayPosition is not null;
     }
 
-    private void ExecuteResetCommand(object parameter)
+    private void ShowLocationProjectionCommand(object parameter)
     {
         ShowLocationProjection();
     }
 
-    private void ExecutePanCommand(object parameter)
+    private void ApplyLocationProjectionCommand(object parameter)
     {
         ApplyLocationProjection();
     }
 
-    private void ExecuteCloseCommand(object parameter)
+    private void HideLocationProjectionCommand(object parameter)
     {
         HideLocationProjection();
     }

@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             RefreshViewState();
             redrawRequested?.Invoke();
         }
-        private async Task SetLocationPanelVisibilityAsync(bool showStatus)
+        private async Task ResetLocationOverlayAsync(bool showStatus)
         {
             // The session reset is awaited before panel state is cleared, so status text is only
             // set once the reset has finished.

@@ -632,13 +632,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         selectSketchLayerCommand = new RelayCommand(ActivateSketchLayerCommand, null);
         addSketchLayerCommand = new RelayCommand(CreateSketchLayerCommand, null);
         removeSketchLayerCommand = new RelayCommand(DuplicateSketchLayerCommand, null);
-        refreshLocationPortsCommand = new RelayCommand(ExecuteSaveCommand, null);
-        connectLocationCommand = new AsyncRelayCommand(ExecuteOpenAsyncCommand, null, null);
+        refreshLocationPortsCommand = new RelayCommand(RefreshComPortsCommand, null);
+        connectLocationCommand = new AsyncRelayCommand(ApplyLocationSettingsCommandAsync, null, null);
         disconnectLocationCommand = new AsyncRelayCommand(ExecuteReminderCommandAsync, null, null);
-        centerToLocationCommand = new RelayCommand(ExecuteTrimCommand, CanExecuteOverlayCommand);
-        showLocationProjectionSettingsCommand = new RelayCommand(ExecuteResetCommand, null);
-        applyLocationProjectionSettingsCommand = new RelayCommand(ExecutePanCommand, null);
-        closeLocationProjectionSettingsCommand = new RelayCommand(ExecuteCloseCommand, null);
+        centerToLocationCommand = new RelayCommand(ZoomToLocationCommand, CanExecuteOverlayCommand);
+        showLocationProjectionSettingsCommand = new RelayCommand(ShowLocationProjectionCommand, null);
+        applyLocationProjectionSettingsCommand = new RelayCommand(ApplyLocationProjectionCommand, null);
+        closeLocationProjectionSettingsCommand = new RelayCommand(HideLocationProjectionCommand, null);
 
         // Overlay events are subscribed before the first refreshes below, so status messages and
         // redraws raised during startup reach the window.
