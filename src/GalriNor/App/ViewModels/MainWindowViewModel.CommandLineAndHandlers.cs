@@ -768,7 +768,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record(text);
     }
 
-    private void RaiseOverlayRefresh()
+    private void RaiseApplicationCloseRequest()
     {
         onUndoRequested?.Invoke();
     }

@@ -296,7 +296,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             SaveDocumentAsync = TryCloseDocumentAsync,
             IsExitBlocked = IsApplicationExitBlocked,
             CleanupBeforeExitAsync = StopLocationOverlayOnExitAsync,
-            RequestCloseMainWindow = RaiseOverlayRefresh,
+            RequestCloseMainWindow = RaiseApplicationCloseRequest,
             ReportStatus = LogCommandLineMessage
         });
 
