@@ -176,7 +176,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             CommandLineService.Record(StringTable.Feg());
             await ShowMessageAsync.Invoke(StringTable.Dqa(), StringTable.FeH());
-            if (!await TryCloseDocumentAsync(document))
+            if (!await TrySaveDocumentAsync(document))
             {
                 return null;
             }

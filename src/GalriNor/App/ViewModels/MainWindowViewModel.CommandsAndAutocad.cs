@@ -293,7 +293,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             OpenDocuments = documentService.OpenDocuments,
             ConfirmUnsavedChangesAsync = ConfirmExitUnsavedAsync,
-            SaveDocumentAsync = TryCloseDocumentAsync,
+            SaveDocumentAsync = TrySaveDocumentAsync,
             IsExitBlocked = IsApplicationExitBlocked,
             CleanupBeforeExitAsync = StopLocationOverlayOnExitAsync,
             RequestCloseMainWindow = RaiseApplicationCloseRequest,

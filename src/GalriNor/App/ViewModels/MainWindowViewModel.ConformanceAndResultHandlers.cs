@@ -29,7 +29,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             !string.IsNullOrWhiteSpace(result.ProjectFilePath) &&
             File.Exists(result.ProjectFilePath))
         {
-            await CheckFileAccessAsync(result.ProjectFilePath);
+            await OpenDrawingFileAsync(result.ProjectFilePath);
         }
     }
 
@@ -121,7 +121,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             case DrawingDirectoryBrowserAction.LoadScalc1:
                 // A true result means the project was handled, so the not-found message is shown
                 // only when the check returns false.
-                if (await CheckFileAccessAsync(result.Path))
+                if (await OpenDrawingFileAsync(result.Path))
                     return;
 
                 await ShowMessageAsync(StringTable.Tu(), StringTable.Fdd() + Environment.NewLine + Environment.NewLine + result.Path);

@@ -256,7 +256,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             SaveDrawingAsync = SaveDocumentAsync,
             SaveDrawingAsAsync = SaveDocumentAsAsync,
             ShowSavePartialAsync = SavePartialSelectionAsync,
-            CloseDrawingAsync = OpenActiveDocumentAsync,
+            CloseDrawingAsync = CloseActiveDocumentAsync,
             ImportDrawingAsync = async () => { if (await PickImportDxfFileAsync!() is { Length: > 0 } path) await OpenDocumentAsync(path, null, default); },
             ExportDrawingAsync = ExportDxfAsync,
             ShowImportDwgDxfAsync = ImportDwgDxfModelSpaceAsync,

@@ -152,7 +152,7 @@ namespace GalriNor.App.ViewModels
         /// project first; cancelling that dialog or a failed project creation returns false and
         /// nothing is written.
         /// </summary>
-        private async Task<bool> TryCloseDocumentAsync(CadOpenDocument open_document)
+        private async Task<bool> TrySaveDocumentAsync(CadOpenDocument open_document)
         {
             if (!string.IsNullOrWhiteSpace(open_document.FilePath))
             {
@@ -198,12 +198,12 @@ namespace GalriNor.App.ViewModels
             CadOpenDocument active_document = documentService.ActiveDocument;
             string project_file_path = GetDocumentPath(active_document);
             gnssProjectStore.SaveProject(active_document.NodSidecarData, project, project_file_path);
-            if (!await TryCloseDocumentAsync(active_document))
+            if (!await TrySaveDocumentAsync(active_document))
             {
                 return false;
             }
 
-            // The path is read again because TryCloseDocumentAsync may have just given an unsaved
+            // The path is read again because TrySaveDocumentAsync may have just given an unsaved
             // document its first FilePath.
             project_file_path = GetDocumentPath(active_document);
             if (string.IsNullOrWhiteSpace(project_file_path))
@@ -227,7 +227,7 @@ namespace GalriNor.App.ViewModels
             CadOpenDocument active_document = documentService.ActiveDocument;
             if (string.IsNullOrWhiteSpace(active_document.FilePath))
             {
-                await TryCloseDocumentAsync(active_document);
+                await TrySaveDocumentAsync(active_document);
                 return;
             }
 

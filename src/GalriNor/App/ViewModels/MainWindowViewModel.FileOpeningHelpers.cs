@@ -26,7 +26,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var extension = Path.GetExtension(candidatePath);
         if (Platform.RecentFileList.IsNativeDrawingPath(candidatePath))
         {
-            await CheckFileAccessAsync(candidatePath);
+            await OpenDrawingFileAsync(candidatePath);
             return;
         }
 
@@ -65,7 +65,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 continue;
             }
 
-            if (await CheckFileAccessAsync(path))
+            if (await OpenDrawingFileAsync(path))
             {
                 openedCount++;
                 continue;
@@ -124,7 +124,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         RefreshViewState();
     }
 
-    private async Task<bool> CheckFileAccessAsync(string path)
+    private async Task<bool> OpenDrawingFileAsync(string path)
     {
         // An already-open drawing is only activated and pinned, so opening the same path twice
         // never adds a second document.
@@ -215,7 +215,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        // Only the drawing type handled by CheckFileAccessAsync is reopened from the list; other
+        // Only the drawing type handled by OpenDrawingFileAsync is reopened from the list; other
         // entries are removed.
         if (!Platform.RecentFileList.IsNativeDrawingPath(filePath))
         {
@@ -226,7 +226,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        if (await CheckFileAccessAsync(filePath))
+        if (await OpenDrawingFileAsync(filePath))
         {
             CommandLineService.Record(StringTable.FeB() + Path.GetFileName(filePath));
         }

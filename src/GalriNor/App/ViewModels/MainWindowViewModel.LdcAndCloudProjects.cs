@@ -107,7 +107,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CloudProjectCopyResult projectCopyResult = cloudProjectService.ImportProjectFile(projectPath);
             // Access to the copied project file is checked before any refresh or transfer, so an
             // unreadable copy stops here with its path shown.
-            if (!await CheckFileAccessAsync(projectCopyResult.ProjectFilePath))
+            if (!await OpenDrawingFileAsync(projectCopyResult.ProjectFilePath))
             {
                 await ShowMessageAsync(StringTable.FCe(), StringTable.FCF() + projectCopyResult.ProjectFilePath);
                 return;

@@ -169,7 +169,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Reloads the active drawing from its file, for the certification dialog's title-info step.
     /// A drawing that was never saved, or whose file is gone, cannot be reloaded.
     /// </summary>
-    private async Task RefreshRecentProjectsAsync()
+    private async Task ResaveActiveDrawingAsync()
     {
         string? path = documentService.ActiveDocument?.FilePath;
         if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path))
@@ -200,7 +200,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string workflowName = PickPreferredSurveyReturnsSidecarRoot(context.Names);
         context.Service = new global::Alignment.CertificationService(null);
 
-        var dialog = new PlanCertificationDialogViewModel(RefreshRecentProjectsAsync, context.RunCertificationCheck, ShowMessageAsync);
+        var dialog = new PlanCertificationDialogViewModel(ResaveActiveDrawingAsync, context.RunCertificationCheck, ShowMessageAsync);
         PlanCertificationDialogResult? result = await ShowPlanCertificationDialogAsync(dialog);
         if (result is null)
         {

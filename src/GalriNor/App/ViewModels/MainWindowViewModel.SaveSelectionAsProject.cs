@@ -82,7 +82,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Runs only after a successful save, since both failure branches return before reaching
         // it.
-        await CheckFileAccessAsync(projectFilePath);
+        await OpenDrawingFileAsync(projectFilePath);
         StatusText = StringTable.FfT() + objectCount + StringTable.Fft() + fileStem + StringTable.aRH();
         CommandLineService.Record(StatusText);
         commandCompleted?.Invoke();

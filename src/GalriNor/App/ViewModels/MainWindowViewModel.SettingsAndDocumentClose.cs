@@ -128,7 +128,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         RefreshCloudSyncStatus();
     }
 
-    private async Task OpenActiveDocumentAsync()
+    private async Task CloseActiveDocumentAsync()
     {
         await CloseDocumentAsync(documentService.ActiveDocument);
     }
@@ -144,12 +144,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 CommandLineService.Record(StringTable.FCa());
                 return;
             }
-            // The document closes only on Don't Save, or on Save when TryCloseDocumentAsync
+            // The document closes only on Don't Save, or on Save when TrySaveDocumentAsync
             // succeeds; a failed save aborts the close and is logged the same way as Cancel.
             bool flag = saveChangesChoice == SaveChangesChoice.Save;
             if (flag)
             {
-                flag = !(await TryCloseDocumentAsync(document));
+                flag = !(await TrySaveDocumentAsync(document));
             }
             if (flag)
             {
