@@ -425,7 +425,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             ShowStandaloneLicenseStatusAsync = ExportAsync,
             OpenLogFolderAsync = OpenLogFolderAsync,
             ShowCommandHelpAsync = ShowCommandHelpAsync,
-            ShowGnssNetworkAsync = RunInitialLoad,
+            ShowGnssNetworkAsync = ShowGnssNetworkFirstTabAsync,
             ShowGnssWorkspaceAsync = ShowGnssNetworkAsync,
             ShowRinexConverterAsync = OpenRinexConverterAsync,
             InsertGnssControlPointsAsync = ReloadGnssWorkspaceAsync,

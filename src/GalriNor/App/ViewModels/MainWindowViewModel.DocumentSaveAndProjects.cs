@@ -181,7 +181,7 @@ namespace GalriNor.App.ViewModels
             return await SaveDocumentAsync(open_document, EnsureNativeExtension(create_result.ProjectFilePath), true);
         }
 
-        private async Task OpenProjectAsync(global::GalriNor.App.Models.Gnss.GnssProject project)
+        private async Task SaveGnssProjectAsync(global::GalriNor.App.Models.Gnss.GnssProject project)
         {
             CadOpenDocument active_document = documentService.ActiveDocument;
             gnssProjectStore.SaveProject(active_document.NodSidecarData, project, GetDocumentPath(active_document));
@@ -193,7 +193,7 @@ namespace GalriNor.App.ViewModels
         /// The project settings are written into the sidecar before the close-or-save step, so that
         /// a first save already carries them.
         /// </summary>
-        private async Task<bool> ValidateProjectAsync(global::GalriNor.App.Models.Gnss.GnssProject project)
+        private async Task<bool> SaveGnssProjectFileAsync(global::GalriNor.App.Models.Gnss.GnssProject project)
         {
             CadOpenDocument active_document = documentService.ActiveDocument;
             string project_file_path = GetDocumentPath(active_document);

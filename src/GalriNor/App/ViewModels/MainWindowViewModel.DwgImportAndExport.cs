@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Both paths come back from one export call; the DXF path is shown as the single extra
         // item in the report.
         var (dwgPath, dxfPath) = await gnssReportExporter.ExportReportPathsAsync(gnssProject, default);
-        await OpenProjectAsync(gnssProject);
+        await SaveGnssProjectAsync(gnssProject);
 
         CommandLineService.Record(StringTable.GnssProjectExportedPrefix() + Path.GetFileName(dwgPath) + StringTable.GnssProjectExportedSeparator() + Path.GetFileName(dxfPath));
         await ShowReportCompletionAsync(

@@ -112,17 +112,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         GnssNetworkViewModel viewModel = new GnssNetworkViewModel(project)
         {
             SelectedWorkflowIndex = GnssWorkspaceTabs.ClampTabIndex(workspaceTabIndex),
-            RequestSaveProjectAsync = OpenProjectAsync,
-            RequestSaveProjectFileAsync = ValidateProjectAsync,
+            RequestSaveProjectAsync = SaveGnssProjectAsync,
+            RequestSaveProjectFileAsync = SaveGnssProjectFileAsync,
             RequestInsertToCadAsync = ImportGnssProject,
             RequestCadActionAsync = ExecuteProjectActionAsync,
         };
 
         CommandLineService.Record("Opening GNSS network. " + GnssWorkspaceTabs.GetTabTitle(workspaceTabIndex));
         await ShowGnssNetworkDialogAsync(viewModel);
-        // The project is handed to OpenProjectAsync after the dialog closes whatever way it was
+        // The project is handed to SaveGnssProjectAsync after the dialog closes whatever way it was
         // closed; this path never calls commandCompleted.
-        await OpenProjectAsync(project);
+        await SaveGnssProjectAsync(project);
         RefreshViewState();
         redrawRequested?.Invoke();
     }

@@ -348,7 +348,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
             : 1d;
     }
 
-    private Task RunInitialLoad() {
+    private Task ShowGnssNetworkFirstTabAsync() {
         return ShowGnssNetworkAsync(0);
     }
 
