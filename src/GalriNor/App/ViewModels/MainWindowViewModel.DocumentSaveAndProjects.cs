@@ -30,7 +30,7 @@ namespace GalriNor.App.ViewModels
         /// Reads traverse rows from a user-picked file into the dialog and records the step in the
         /// sidecar history. commandCompleted fires on every path, including cancel and failure.
         /// </summary>
-        private async Task CommitTraverseAsync(CadOpenDocument document, TraverseEditorDialogViewModel dialog, global::GalriNor.App.Models.Survey.TraverseEditorDialogResult result)
+        private async Task ReadTraverseFileAsync(CadOpenDocument document, TraverseEditorDialogViewModel dialog, global::GalriNor.App.Models.Survey.TraverseEditorDialogResult result)
         {
             string? file_path = await PickTraverseEditorReadFileAsync();
             if (string.IsNullOrWhiteSpace(file_path))
@@ -66,7 +66,7 @@ namespace GalriNor.App.ViewModels
         /// Writes the dialog's current snapshot to a user-picked file. Cancel, success and failure
         /// all end with commandCompleted.
         /// </summary>
-        private async Task WriteTraverseSidecarAsync(CadOpenDocument document, TraverseEditorDialogViewModel dialog, global::GalriNor.App.Models.Survey.TraverseEditorDialogResult result)
+        private async Task WriteTraverseFileAsync(CadOpenDocument document, TraverseEditorDialogViewModel dialog, global::GalriNor.App.Models.Survey.TraverseEditorDialogResult result)
         {
             string? file_path = await PickTraverseEditorWriteFileAsync();
             if (string.IsNullOrWhiteSpace(file_path))

@@ -159,10 +159,10 @@ public sealed partial class MainWindowViewModel
                 await ApplyTraverseResultAsync(document, result);
                 break;
             case TraverseEditorDialogAction.Edit:
-                await CommitTraverseAsync(document, dialog, result);
+                await ReadTraverseFileAsync(document, dialog, result);
                 break;
             case TraverseEditorDialogAction.TraverseCoordinates:
-                await WriteTraverseSidecarAsync(document, dialog, result);
+                await WriteTraverseFileAsync(document, dialog, result);
                 break;
             case TraverseEditorDialogAction.PickStartingPoint:
                 // Starting point and backsight share one picker; the flag selects backsight when
