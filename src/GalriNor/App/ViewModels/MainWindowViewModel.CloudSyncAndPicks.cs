@@ -161,9 +161,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return area;
     }
 
-    private async Task<string> GetDocumentNameAsync(CadOpenDocument document)
+    private async Task<string> PickLdcReportPathAsync(CadOpenDocument document)
     {
-        string suggestedPath = ReadSidecarValue(document);
+        string suggestedPath = BuildDefaultReportPath(document);
         // Outside Android a file picker supplies the path, seeded with the stored sidecar value.
         if (!OperatingSystem.IsAndroid())
         {
@@ -183,7 +183,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // The sidecar is read again because the step above may have written it.
-        string reportPath = ReadSidecarValue(document);
+        string reportPath = BuildDefaultReportPath(document);
         CommandLineService.Record(string.Concat(StringTable.Feh(), reportPath));
         return reportPath;
     }

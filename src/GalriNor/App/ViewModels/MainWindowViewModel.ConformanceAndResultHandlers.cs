@@ -199,7 +199,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // the sidecar, so the unsaved edits are not dropped.
         if (string.Equals(choice, StringTable.Mg(), StringComparison.OrdinalIgnoreCase))
         {
-            if (!await TryApplyLdcAsync(transientDialogViewModel, document))
+            if (!await TrySaveLdcTraverseDataAsync(transientDialogViewModel, document))
             {
                 await ReconstructLdcAsync(transientDialogViewModel);
                 return true;

@@ -49,25 +49,25 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             case LdcReconstructionDialogAction.LoadTraverseData:
             case LdcReconstructionDialogAction.CommandLinePreview:
-                await ValidateLdcAsync(dialog);
+                await LoadLdcTraverseDataAsync(dialog);
                 await ReconstructLdcAsync(dialog);
                 break;
 
             case LdcReconstructionDialogAction.SaveTraverseData:
             case LdcReconstructionDialogAction.Draw:
-                await TryApplyLdcAsync(dialog, document);
+                await TrySaveLdcTraverseDataAsync(dialog, document);
                 await ReconstructLdcAsync(dialog);
                 break;
 
             case LdcReconstructionDialogAction.SaveCoordinates:
             case LdcReconstructionDialogAction.CommandLineDraw:
-                await ApplyLdcAsync(dialog, document);
+                await SaveLdcCoordinatesAsync(dialog, document);
                 await ReconstructLdcAsync(dialog);
                 break;
 
             case LdcReconstructionDialogAction.DrawParcel:
             case LdcReconstructionDialogAction.PreviewDraw:
-                await ExportLdcAsync(dialog, document);
+                await CreateLdcParcelEntitiesAsync(dialog, document);
                 await ReconstructLdcAsync(dialog);
                 break;
 

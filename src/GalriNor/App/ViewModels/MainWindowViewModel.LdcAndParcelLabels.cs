@@ -261,7 +261,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// sidecar record is written whether or not reconstruction succeeds; only the status string
     /// differs. The export summary is stored only on success.
     /// </summary>
-    private async Task ExportLdcAsync(LdcReconstructionDialogViewModel vm, CadOpenDocument doc)
+    private async Task CreateLdcParcelEntitiesAsync(LdcReconstructionDialogViewModel vm, CadOpenDocument doc)
     {
         vm.Calculate(false);
 
@@ -324,7 +324,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Loads a chosen file's text into the dialog view model. A blank or cancelled path exits
     /// early, and any read or parse exception is logged and shown instead of propagating.
     /// </summary>
-    private async Task ValidateLdcAsync(LdcReconstructionDialogViewModel vm)
+    private async Task LoadLdcTraverseDataAsync(LdcReconstructionDialogViewModel vm)
     {
         string? path =
             await PickLdcTdOpenFileAsync();
@@ -359,7 +359,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Saves calculated coordinates to a user-chosen file, suggesting the backup path. The sidecar
     /// is updated only after the write succeeds.
     /// </summary>
-    private async Task ApplyLdcAsync(LdcReconstructionDialogViewModel vm, CadOpenDocument doc)
+    private async Task SaveLdcCoordinatesAsync(LdcReconstructionDialogViewModel vm, CadOpenDocument doc)
     {
         string? path =
             await PickLdcCoordinatesSaveFileAsync(GetBackupPath(doc));
@@ -398,7 +398,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// commandCompleted, but on success or failure it does not, so the caller must complete the
     /// command.
     /// </summary>
-    private async Task<bool> TryApplyLdcAsync(LdcReconstructionDialogViewModel vm, CadOpenDocument doc)
+    private async Task<bool> TrySaveLdcTraverseDataAsync(LdcReconstructionDialogViewModel vm, CadOpenDocument doc)
     {
         string? path =
             await PickLdcTdSaveFileAsync(GetReportPath(doc));

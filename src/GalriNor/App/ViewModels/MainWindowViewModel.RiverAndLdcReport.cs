@@ -51,7 +51,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        string outputPath = await GetDocumentNameAsync(document);
+        string outputPath = await PickLdcReportPathAsync(document);
         // A blank or whitespace path means the user backed out of the name prompt; this is logged
         // and the method returns without writing anything.
         if (string.IsNullOrWhiteSpace(outputPath))

@@ -53,7 +53,7 @@ namespace GalriNor.App.ViewModels
             redrawRequested?.Invoke();
         }
 
-        private string ReadSidecarValue(CadOpenDocument document)
+        private string BuildDefaultReportPath(CadOpenDocument document)
         {
             return reportPathBuilder.BuildReportPath(document, StringTable.CXU(), StringTable.Ehn());
         }
