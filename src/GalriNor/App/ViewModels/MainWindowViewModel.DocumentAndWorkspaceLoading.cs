@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 StringTable.DxfImportUndoLabel());
             // This runs after layers and entities are already added, so if it throws, the general
             // handler rolls those additions back too.
-            await ImportDocumentAsync(path, documentSnapshot, cancellationToken);
+            await ImportNodSidecarAsync(path, documentSnapshot, cancellationToken);
             // The drawing is marked dirty only once every import step has succeeded. On rollback,
             // only the captured flag decides.
             before.MarkDirty();

@@ -71,7 +71,7 @@ namespace GalriNor.App.ViewModels
                 // Without a loaded sidecar the document goes through the extra import step, which
                 // may also be cancelled and then rolls back this new tab.
                 if (!openedDocument.SidecarLoaded)
-                    await ImportDocumentAsync(filePath, newDocumentForRollback, cancellationToken);
+                    await ImportNodSidecarAsync(filePath, newDocumentForRollback, cancellationToken);
 
                 engine.MarkDirty();
                 AttachDocument(newDocumentForRollback);

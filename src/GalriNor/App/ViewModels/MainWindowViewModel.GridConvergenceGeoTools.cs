@@ -257,10 +257,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // The source name is logged after "Importing ", and the cancel message is written only
         // when the dialog is dismissed or returns no file.
-        await SetCloudSyncStatusAsync("DWG/DXF modeling space.", "Import cancelled.");
+        await RunImportDwgDxfDialogAsync("DWG/DXF modeling space.", "Import cancelled.");
     }
 
-    private async Task SetCloudSyncStatusAsync(string sourceName, string cancelMessage)
+    private async Task RunImportDwgDxfDialogAsync(string sourceName, string cancelMessage)
     {
         CommandLineService.Record("Importing " + sourceName);
         ImportDwgDxfDialogViewModel importDialog = new ImportDwgDxfDialogViewModel(cadEntityImporter, GetActiveDocumentDirectory(), settingsStore, projectStorage, PostCommandLineMessage);

@@ -199,6 +199,6 @@ public sealed partial class MainWindowViewModel
 
     private async Task BeginDefaultSettingsLoadAsync()
     {
-        await SetCloudSyncStatusAsync(StringTable.CloudSyncCheckTitle(), StringTable.CloudSyncCheckDetail());
+        await RunImportDwgDxfDialogAsync(StringTable.CloudSyncCheckTitle(), StringTable.CloudSyncCheckDetail());
     }
 }

@@ -9,7 +9,7 @@ namespace GalriNor.App.ViewModels
 {
     public sealed partial class MainWindowViewModel : ViewModelBase
     {
-        private async Task ImportDocumentAsync(string filePath, CadOpenDocument document, CancellationToken cancellationToken)
+        private async Task ImportNodSidecarAsync(string filePath, CadOpenDocument document, CancellationToken cancellationToken)
         {
             try
             {
