@@ -188,7 +188,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             LoginAsync = CheckCloudStatusAsync,
             LogoutAsync = RunConfirmedCloudActionAsync,
             ChangeSyncFolderAsync = SelectCloudSyncRootAsync,
-            CreateMissingFoldersAsync = ImportDxfAsync,
+            CreateMissingFoldersAsync = CreateMissingCloudFoldersAsync,
             CloudProjectsAsync = OpenCloudProjectAsync,
             PullLatestAsync = SyncCloudAsync,
             PushSeltaNoFolderAsync = SyncActiveDocumentToCloudAsync,
@@ -200,7 +200,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return result;
     }
 
-    private async Task ImportDxfAsync()
+    private async Task CreateMissingCloudFoldersAsync()
     {
         string projectPath = GetCloudSyncRoot();
         SyncStatus syncInfo = cloudProjectService.ResolveProject(projectPath);
