@@ -172,7 +172,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var dialog = new MappingFileDialogViewModel(
             ShowMessageAsync,
             ShowConfirmationAsync,
-            ExecuteCommandText,
+            RecordMappingFileStatus,
             null);
 
         await ShowMappingFileDialogAsync(dialog);
@@ -327,7 +327,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             document.NodSidecarData,
             result,
             document.FilePath,
-            ExecuteScriptText,
+            RecordSavedSketchPlanPath,
             selectedBoundaryLines);
 
         CommandLineService.Record(generationResult.Message);

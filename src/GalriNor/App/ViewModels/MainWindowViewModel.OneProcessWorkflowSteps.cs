@@ -94,9 +94,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 		}
 		try
 		{
-			// OCR progress lines are passed to ExecuteScriptFile; Progress<T> posts them to the
+			// OCR progress lines are passed to RecordTitleOcrProgress; Progress<T> posts them to the
 			// context that was current when it was created.
-			Progress<string> progress = new Progress<string>(ExecuteScriptFile);
+			Progress<string> progress = new Progress<string>(RecordTitleOcrProgress);
 			OneProcessWorkflowTitleOcrRunResult oneProcessWorkflowTitleOcrRunResult = await new OneProcessWorkflowTitleOcrService(null, null).RunOcrAsync(renderedPagePaths, progress, default);
 			CommandLineService.Record(oneProcessWorkflowTitleOcrRunResult.Message);
 			return oneProcessWorkflowTitleOcrRunResult;

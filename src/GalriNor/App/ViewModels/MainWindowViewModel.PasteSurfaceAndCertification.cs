@@ -77,7 +77,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 result.NewTinName,
                 result.NewLayerName,
                 result.CreateWireframe,
-                ExecuteCommandInFolder);
+                RecordSurfacePasteMessage);
         }
         catch (Exception ex)
         {

@@ -362,7 +362,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // The dialog receives callbacks for messages, change notification and running command
         // files, so it can act on the drawing on its own.
-        ScaleBlocksDialogViewModel dialog = new ScaleBlocksDialogViewModel(Engine, ShowMessageAsync, new Action(RaiseChanged), new Action<string>(ExecuteCommandFile), null);
+        ScaleBlocksDialogViewModel dialog = new ScaleBlocksDialogViewModel(Engine, ShowMessageAsync, new Action(RaiseChanged), new Action<string>(RecordScaleBlocksMessage), null);
         await ShowScaleBlocksDialogAsync(dialog);
         commandCompleted?.Invoke();
     }

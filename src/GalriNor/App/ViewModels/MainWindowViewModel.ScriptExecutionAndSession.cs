@@ -58,12 +58,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         RefreshViewState();
     }
 
-    private void ExecuteScriptFile(string text)
+    private void RecordTitleOcrProgress(string text)
     {
         CommandLineService.Record(text);
     }
 
-    private void ExecuteScriptText(string text)
+    private void RecordSavedSketchPlanPath(string text)
     {
         CommandLineService.Record(text);
     }
@@ -152,12 +152,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
     }
 
-    private void ExecuteCommandFile(string text)
+    private void RecordScaleBlocksMessage(string text)
     {
         CommandLineService.Record(text);
     }
 
-    private void ExecuteCommandText(string text)
+    private void RecordMappingFileStatus(string text)
     {
         CommandLineService.Record(text);
     }
@@ -166,7 +166,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// The text is prefixed before it reaches the command line; the other script and command
     /// helpers pass their text through unchanged.
     /// </summary>
-    private void ExecuteCommandInFolder(string text)
+    private void RecordSurfacePasteMessage(string text)
     {
         CommandLineService.Record(StringTable.ELW() + text);
     }
