@@ -247,7 +247,7 @@ private async Task GenerateLotReportResultantAsync()
                 reportSettings,
                 CommandLineService.Record,
                 activeDocument.NodSidecarData,
-                CloseProject,
+                RedrawAndRefreshActiveDocument,
                 activeDocument.FilePath ?? activeDocument.BridgeSourceFilePath);
 
             await ShowLotReportComplexResultantDialogAsync(dialog);

@@ -319,7 +319,7 @@ namespace GalriNor.App.ViewModels
             CadOpenDocument cadOpenDocument = documentService.ActiveDocument;
             // The dialog receives callbacks for messages, CSV export, recording, viewport fitting,
             // clearing the workspace and save choices. It does not act on the window directly.
-            await ShowParcelDatabaseDialogAsync(new ParcelDatabaseDialogViewModel(Engine, cadOpenDocument.NodSidecarData, ShowMessageAsync, ExportParcelDatabaseCsvAsync, CommandLineService.Record, new Func<SKRect, bool>(FitViewportToRect), ClearWorkspace, GetSaveChoiceAsync)).ConfigureAwait(continueOnCapturedContext: true);
+            await ShowParcelDatabaseDialogAsync(new ParcelDatabaseDialogViewModel(Engine, cadOpenDocument.NodSidecarData, ShowMessageAsync, ExportParcelDatabaseCsvAsync, CommandLineService.Record, new Func<SKRect, bool>(FitViewportToRect), RefreshActiveDocumentAndView, GetSaveChoiceAsync)).ConfigureAwait(continueOnCapturedContext: true);
             // This is recorded after the dialog closes, whatever the user did in it.
             CommandLineService.Record(StringTable.FjC());
             commandCompleted?.Invoke();

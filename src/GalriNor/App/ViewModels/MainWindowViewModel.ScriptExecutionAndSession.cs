@@ -46,7 +46,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
     }
 
-    private void CloseProject()
+    private void RedrawAndRefreshActiveDocument()
     {
         redrawRequested?.Invoke();
         documentService.RefreshActiveDocument();
@@ -130,7 +130,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return true;
     }
 
-    private void ClearWorkspace()
+    private void RefreshActiveDocumentAndView()
     {
         documentService.RefreshActiveDocument();
         RefreshViewState();
