@@ -140,8 +140,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         AuditReport parcelAreaResult = new AuditReportBuilder().A(documentService.ActiveDocument);
         AuditReportDrawingDialogViewModel dialog = new AuditReportDrawingDialogViewModel(
             parcelAreaResult,
-            SelectEntityByHandle,
-            ZoomToEntityHandle);
+            SelectTextEntityByValue,
+            ZoomToTextEntityByValue);
         await ShowAuditReportDrawingDialogAsync(dialog);
         CommandLineService.Record(StringTable.FGc() + parcelAreaResult.Summary.FailCount + StringTable.bcX() + parcelAreaResult.Summary.WarningCount + StringTable.bcx() + parcelAreaResult.Summary.PassCount + StringTable.bcY() + parcelAreaResult.Summary.InfoCount);
         commandCompleted?.Invoke();

@@ -266,9 +266,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return resultSource.Task;
     }
 
-    private void SelectEntityByHandle(string text)
+    private void SelectTextEntityByValue(string text)
     {
-        ScEntity? entity = FindEntityByHandle(text);
+        ScEntity? entity = FindTextEntityByValue(text);
 
         if (entity is null)
         {
@@ -401,9 +401,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
     }
 
-    private void ZoomToEntityHandle(string text)
+    private void ZoomToTextEntityByValue(string text)
     {
-        ScEntity? entity = FindEntityByHandle(text);
+        ScEntity? entity = FindTextEntityByValue(text);
 
         if (entity is null)
         {
@@ -413,7 +413,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // This repeats the lookup, selects the entity and redraws before the view changes. It also
         // logs "Text selected" in addition to the "located" message below.
-        SelectEntityByHandle(text);
+        SelectTextEntityByValue(text);
 
         SKRect bounds = entity.GetCachedBounds();
 
@@ -473,7 +473,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
     }
 
-    private ScEntity? FindEntityByHandle(string text)
+    private ScEntity? FindTextEntityByValue(string text)
     {
         // This compares the displayed text value, case-insensitively, and returns the first match
         // in entity order. Entities that are not text are never matched.
