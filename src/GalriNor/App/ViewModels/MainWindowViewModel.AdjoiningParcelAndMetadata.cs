@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             segment.BermElevation.ToString(CultureInfo.InvariantCulture));
     }
 
-    private Task SetDmsDecimalConverterAsync()
+    private Task ShowDmsDecimalConverterAsync()
     {
         var dialog = new DmsDecimalConverterDialogViewModel(solarSessionService);
         return ShowDmsDecimalConverterDialogAsync!(dialog);

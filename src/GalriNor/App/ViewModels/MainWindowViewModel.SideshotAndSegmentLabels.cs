@@ -230,7 +230,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     SaveSolarObservationSessionAsync,
                     PickSaveSolarObservationFileAsync,
                     PickImportSolarObservationFileAsync,
-                    SetDmsDecimalConverterAsync,
+                    ShowDmsDecimalConverterAsync,
                     ShowTextViewerAsync,
                     ShowMessageAsync);
 
