@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return layer;
     }
 
-    private async Task<IReadOnlyList<ScEntity>> BuildRasterEntitiesAsync(CadDrawing drawing)
+    private async Task<IReadOnlyList<ScEntity>> PickKmlExportEntitiesAsync(CadDrawing drawing)
     {
         var command = new KmlExportSelectionCommand(drawing, CommandLineService);
         cadInputController.StartCommand(command, command.Tool, false);

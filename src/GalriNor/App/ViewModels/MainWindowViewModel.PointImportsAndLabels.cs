@@ -193,7 +193,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var dialogViewModel = new ImportTopoPointsDialogViewModel(
             PickTopoPointFileAsync,
             topoPointImporter.GetMappingNames(),
-            ExportMapAsync,
+            SelectTopoPointGroupAsync,
             (request, progress) => ImportTopoPointsAsync(request, progress))
         {
             BlockSize = TopoPointImporter.GetNodBlockSize(documentService.ActiveDocument.NodSidecarData, null).ToString("0.####", CultureInfo.InvariantCulture),

@@ -176,7 +176,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         redrawRequested?.Invoke();
     }
 
-    private Task<string?> ExportMapAsync()
+    private Task<string?> SelectTopoPointGroupAsync()
     {
         return SelectPointGroupAsync(topoPointImporter.GetPointLayerCandidates(Engine));
     }
