@@ -118,10 +118,10 @@ public sealed partial class MainWindowViewModel
                 return true;
             case SimpleSketchDialogAction.GetArea:
                 // GetArea and AddArea differ only in the flag passed, false and true.
-                await SetDocumentFlagAsync(document, false);
+                await PickAndStoreAreaAsync(document, false);
                 return true;
             case SimpleSketchDialogAction.AddArea:
-                await SetDocumentFlagAsync(document, true);
+                await PickAndStoreAreaAsync(document, true);
                 return true;
             case SimpleSketchDialogAction.Generate:
                 await RunSimpleSketchAutoPipelineAsync(document);

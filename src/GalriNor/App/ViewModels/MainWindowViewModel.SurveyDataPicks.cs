@@ -108,7 +108,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Sets the parcel area from a picked closed polyline, or adds it to the stored area when
     /// additive is true; a cancelled pick leaves the data unchanged.
     /// </summary>
-    private async Task SetDocumentFlagAsync(CadOpenDocument document, bool additive)
+    private async Task PickAndStoreAreaAsync(CadOpenDocument document, bool additive)
     {
         double? pickedArea = await PickClosedPolylineAreaAsync();
         if (!pickedArea.HasValue)
