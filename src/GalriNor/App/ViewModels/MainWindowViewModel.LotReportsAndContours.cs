@@ -78,7 +78,7 @@ private async Task GenerateLotDescriptionAsync()
             if (!validation.IsValid) { CommandLineService.Record(validation.Message); commandCompleted?.Invoke(); return; }
             // When the sidecar already holds a placed lot description, the point pick moves it
             // instead of placing a new one.
-            bool showCoords = HasPendingSidecarStatus(activeDoc.NodSidecarData);
+            bool showCoords = HasLotDescriptionInsertionPoint(activeDoc.NodSidecarData);
 
             CommandManager.StartCommand(
                 new LotDescriptionInsertionPointCommand(
@@ -94,7 +94,7 @@ private async Task GenerateLotDescriptionAsync()
         /// True when a lot description was placed before, so the insertion point moves it instead
         /// of placing a new one.
         /// </summary>
-        private static bool HasPendingSidecarStatus(CadNodSidecarData sidecar)
+        private static bool HasLotDescriptionInsertionPoint(CadNodSidecarData sidecar)
             => global::Subdivision.SidecarStore.CollectStringValues(sidecar, global::Boundary.AppGlobals.LOT_DESCRIPTION_LAYER)
                 .ContainsKey(global::Boundary.AppGlobals.KEY_INSERTION_X);
 private async Task ShowLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? restoredState)
