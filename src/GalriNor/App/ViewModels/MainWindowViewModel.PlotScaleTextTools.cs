@@ -221,7 +221,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The scale comes from the larger side of the axis-aligned bounding box. For example, X
         // from 100 to 340 and Y from 50 to 200 give spans of 240 and 150, so 240 is used.
         double maxSpanFeet = Math.Max(maxX - minX, maxY - minY);
-        string computedPlotScale = FormatDistance(maxSpanFeet, method);
+        string computedPlotScale = FormatPlotScaleName(maxSpanFeet, method);
         // When the calculator returns this sentinel name, no scale fits the span and the pick
         // fails with the span in the message.
         if (computedPlotScale.Equals(StringTable.CHX(), StringComparison.OrdinalIgnoreCase))
@@ -252,7 +252,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             yText);
     }
 
-    private static string FormatDistance(double factor, string method)
+    private static string FormatPlotScaleName(double factor, string method)
     {
         return PlotScaleCalculator.ResolvePlotScaleName(factor, method);
     }
