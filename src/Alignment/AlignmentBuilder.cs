@@ -1170,7 +1170,7 @@ internal sealed class AlignmentBuilder
                 // outright, so any rotate and translate applied to the block is undone in one
                 // step.
                 blockReference.SetTransform(blockSnap.InsertionPoint, blockSnap.ScaleX, blockSnap.ScaleY, blockSnap.RotationDegrees);
-                blockReference.SetForeignXData(blockSnap.Attributes);
+                blockReference.SetAttributes(blockSnap.Attributes);
                 return true;
             default:
                 return false;

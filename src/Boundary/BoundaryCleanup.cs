@@ -228,7 +228,7 @@ public sealed partial class BoundaryCleanup
                 continue;
             }
 
-            block.SetForeignXData(syncedAttributes);
+            block.SetAttributes(syncedAttributes);
             markersUpdated++;
             textsUpdated += syncedAttributes.Count;
         }

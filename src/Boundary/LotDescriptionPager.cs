@@ -97,7 +97,7 @@ public sealed class LotDescriptionPager
 
             // The updated attributes go to foreign extended data; the frame's own attribute
             // collection is left unchanged.
-            reference.SetForeignXData(attributes);
+            reference.SetAttributes(attributes);
         }
     }
 

@@ -156,7 +156,7 @@ public sealed class SurveyPlanUpdater(
                 continue;
             }
 
-            reference.SetForeignXData(updatedAttributes);
+            reference.SetAttributes(updatedAttributes);
             updatedCount += observableChangeCount;
         }
 

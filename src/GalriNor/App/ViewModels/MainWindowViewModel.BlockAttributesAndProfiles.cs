@@ -152,7 +152,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The undo action is pushed before the attributes are replaced, so undoing restores the
         // pre-edit state.
         this.Engine.PushUndo(undoAction);
-        blockReference.SetForeignXData((IEnumerable<ScBlockAttributeReference>)list);
+        blockReference.SetAttributes((IEnumerable<ScBlockAttributeReference>)list);
         this.Engine.MarkDirty();
         this.CommandLineService.Record(StringTable.FCP());
         this.RefreshViewState();

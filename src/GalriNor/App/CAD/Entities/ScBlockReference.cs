@@ -332,7 +332,7 @@ public sealed class ScBlockReference : ScEntity
 		NotifyGeometryChanged();
 	}
 
-	public void SetForeignXData(IEnumerable<ScBlockAttributeReference> attributes)
+	public void SetAttributes(IEnumerable<ScBlockAttributeReference> attributes)
 	{
 		List<ScBlockAttributeReference> list = new List<ScBlockAttributeReference>();
 		list.AddRange(attributes.Select((ScBlockAttributeReference attribute) => attribute.Clone()));
