@@ -414,7 +414,7 @@ public sealed partial class ParcelLabelSynchronizer
         {
             // Wipeouts are always sized as the default-layer marker, whatever layer they are on.
             double radius = ResolveMarkerRadius(StringTable.bhL(), parcelLayerName, role, null);
-            wipeout.SetForeignXData(CreateCirclePoints(
+            wipeout.SetBoundaryVertices(CreateCirclePoints(
                 vertex,
                 radius,
                 Math.Max(wipeout.BoundaryVertices.Count, 20)));

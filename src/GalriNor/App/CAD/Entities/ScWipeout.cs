@@ -11,7 +11,7 @@ namespace GalriNor.App.CAD.Entities;
 public sealed class ScWipeout : ScEntity
 {
     /// <summary>
-    /// This list is owned here. The constructor and SetForeignXData copy from the given sequence
+    /// This list is owned here. The constructor and SetBoundaryVertices copy from the given sequence
     /// rather than keeping it.
     /// </summary>
     private readonly List<ScPoint> _boundaryVertices;
@@ -32,7 +32,7 @@ public sealed class ScWipeout : ScEntity
     /// <summary>
     /// This replaces the boundary in place, so readers of BoundaryVertices see the new points.
     /// </summary>
-    public void SetForeignXData(IEnumerable<ScPoint> boundaryVertices)
+    public void SetBoundaryVertices(IEnumerable<ScPoint> boundaryVertices)
     {
         _boundaryVertices.Clear();
         _boundaryVertices.AddRange(boundaryVertices);
