@@ -480,7 +480,7 @@ public sealed class ScBlockReference : ScEntity
 		return AffineTransform.FromBlockReference(this);
 	}
 
-	public int GetPointSequence()
+	public int GetDefinitionEntityCount()
 	{
 		return Definition.Entities.Count;
 	}
