@@ -1195,7 +1195,7 @@ public sealed class CadHost {
             common.LineType,
             common.LineWeight,
             materializedAttributes);
-        diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.insertEntityTargetBlockInsertPoint", blockName, block.BasePoint.X.ToString(CultureInfo.InvariantCulture), block.BasePoint.Y.ToString(CultureInfo.InvariantCulture), reference.GetDefinitionEntityCount(), reference.GetCachedBounds()));
+        diagnostics.AddMessage(DxfReaderTexts.Get("cad.dxf.insertEntityTargetBlockInsertPoint", blockName, block.BasePoint.X.ToString(CultureInfo.InvariantCulture), block.BasePoint.Y.ToString(CultureInfo.InvariantCulture), reference.GetDefinitionEntityCount(), reference.GetVisibleAttributeCount()));
         return reference;
     }
 

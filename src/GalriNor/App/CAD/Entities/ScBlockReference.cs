@@ -485,7 +485,7 @@ public sealed class ScBlockReference : ScEntity
 		return Definition.Entities.Count;
 	}
 
-	public int GetCachedBounds()
+	public int GetVisibleAttributeCount()
 	{
 		return Attributes.Count((ScBlockAttributeReference attribute) => attribute.IsVisible) + Definition.AttributeDefinitions.Count(IsVisibleConstantAttribute);
 	}
