@@ -150,7 +150,7 @@ public sealed class ScMText : ScText
             this,
             DialogCommandKind.Print,
             5,
-            GetPointSequence());
+            GetRotationGripWorldPoint());
     }
 
     public override void MoveGrip(CadGripPoint grip, ScPoint worldPoint)

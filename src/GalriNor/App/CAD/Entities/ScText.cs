@@ -211,7 +211,7 @@ public abstract class ScText : ScEntity
     /// <summary>
     /// Gets the rotation grip point in world coordinates.
     /// </summary>
-    public ScPoint GetPointSequence() => TextToWorld(GetRotationGripPoint(GetLocalBounds()));
+    public ScPoint GetRotationGripWorldPoint() => TextToWorld(GetRotationGripPoint(GetLocalBounds()));
 
     /// <summary>
     /// Gets the insertion point.
@@ -425,7 +425,7 @@ public abstract class ScText : ScEntity
         yield return new CadGripPoint(Id, this, DialogCommandKind.Corner, 4, TextToWorld(new ScPoint(bounds.Left, bounds.Bottom, 0f)));
         // This grip sits past the top-right corner (see GetRotationGripPoint) and drives rotation
         // in MoveGrip.
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Print, 5, GetPointSequence());
+        yield return new CadGripPoint(Id, this, DialogCommandKind.Print, 5, GetRotationGripWorldPoint());
     }
 
     public override void MoveGrip(CadGripPoint gripPoint, ScPoint point)
