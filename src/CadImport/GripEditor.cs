@@ -57,7 +57,7 @@ public sealed partial class GripEditor
 
     public ScPoint? ActiveDraftingConstraintBase =>
         _activeGrip is { GripType: DialogCommandKind.Print, Entity: ScText text }
-            ? text.GetCachedBounds()
+            ? text.GetInsertionPoint()
             : null;
 
     public CadGripPoint? FindGripAt(SKPoint screenPoint)
@@ -417,7 +417,7 @@ public sealed partial class GripEditor
         // When text is rotating, the line runs from the text's cached bounds point, which is the
         // pivot. Otherwise it runs from the drag start.
         var from = IsRotatingText && activeGrip.Entity is ScText activeText
-            ? _editor.Viewport.WorldToScreen(activeText.GetCachedBounds())
+            ? _editor.Viewport.WorldToScreen(activeText.GetInsertionPoint())
             : _editor.Viewport.WorldToScreen(_activeGripSourcePoint.Value);
         var to = _editor.Viewport.WorldToScreen(activeGrip.WorldPoint);
         using var relationPaint = new SKPaint

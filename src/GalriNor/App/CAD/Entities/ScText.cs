@@ -216,7 +216,7 @@ public abstract class ScText : ScEntity
     /// <summary>
     /// Gets the insertion point.
     /// </summary>
-    public ScPoint GetCachedBounds() => InsertionPoint;
+    public ScPoint GetInsertionPoint() => InsertionPoint;
 
     /// <summary>
     /// Updates horizontal text width factor.
@@ -732,7 +732,7 @@ public abstract class ScText : ScEntity
         // as in LocalToWorld.
         double unRotatedGripAngle = Math.Atan2(IsUpsideDown ? -unRotatedGrip.PreciseY : unRotatedGrip.PreciseY, xForAngle) * 180 / Math.PI;
 
-        ScPoint insertion = GetCachedBounds();
+        ScPoint insertion = GetInsertionPoint();
         double dx = point.PreciseX - insertion.PreciseX;
         double dy = point.PreciseY - insertion.PreciseY;
         // A cursor on the anchor has no direction, so the current rotation is kept.
