@@ -716,7 +716,7 @@ public sealed class DwgEnlargementEngine
         ScDText cloned = (ScDText)text.Clone();
         cloned.SetInsertionPoint(TransformPoint(text.InsertionPoint, targetPoint, deltaX, deltaY, scaleFactor));
         cloned.SetHeight((float)(text.Height * Math.Abs(scaleFactor)));
-        cloned.ResetIdentity();
+        cloned.GetTextSpaceBounds();
         return cloned;
     }
 
@@ -731,7 +731,7 @@ public sealed class DwgEnlargementEngine
         ((ScText)cloned).SetInsertionPoint(TransformPoint(text.InsertionPoint, targetPoint, deltaX, deltaY, scaleFactor));
         ((ScText)cloned).SetHeight((float)(text.Height * Math.Abs(scaleFactor)));
         cloned.SetWidth((float)(text.Width * Math.Abs(scaleFactor)));
-        cloned.ResetIdentity();
+        cloned.GetTextSpaceBounds();
         return cloned;
     }
 

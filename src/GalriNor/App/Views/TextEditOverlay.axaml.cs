@@ -25,7 +25,7 @@ internal static class TextEditOverlayPlacementCalculator
     {
         // Local box of the text before rotation; its top-left corner is the anchor the overlay is
         // placed at.
-        var local = text.ResetIdentity();
+        var local = text.GetTextSpaceBounds();
         if (local.IsEmpty)
         {
             // Empty bounds still yield a usable box: four text heights wide, a quarter height

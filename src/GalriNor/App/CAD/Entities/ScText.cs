@@ -268,7 +268,7 @@ public abstract class ScText : ScEntity
     /// <summary>
     /// Gets the layout bounds in text space before rotation.
     /// </summary>
-    public SKRect ResetIdentity() => GetLocalBounds();
+    public SKRect GetTextSpaceBounds() => GetLocalBounds();
 
     /// <summary>
     /// Transforms a text-relative point into world coordinates.
