@@ -522,7 +522,7 @@ public abstract class ScText : ScEntity
         return MathF.Max(value.Length * Height * 0.6f * WidthFactor, Height);
     }
 
-    protected SKRect EnsureHandle()
+    protected SKRect GetAlignedTextBox()
     {
         (float defaultWidth, float currentHeight) = GetTextBoxSize();
         // The offsets are negated so the box is placed relative to the anchor. For example, right
