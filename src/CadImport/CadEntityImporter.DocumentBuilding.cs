@@ -474,7 +474,7 @@ public sealed partial class CadEntityImporter
             verticalJustification,
             ToAttachmentPoint(ToHorizontalAlignment(horizontalJustification), ToVerticalAlignment(verticalJustification)));
 
-        return probe.NotifyGeometryChanged();
+        return probe.GetFirstBaselineStart();
     }
 
     private static void ApplyEntityProperties(
@@ -578,7 +578,7 @@ public sealed partial class CadEntityImporter
         return new TextEntity
         {
             Value = source.TextString,
-            InsertPoint = ToXyz(source.NotifyGeometryChanged()),
+            InsertPoint = ToXyz(source.GetFirstBaselineStart()),
             AlignmentPoint = ToXyz(source.InsertionPoint),
             Height = source.Height,
             Rotation = ToRadians(source.RotationDegrees),

@@ -58,7 +58,7 @@ public sealed class ScMText : ScText
     public void SetWidth(float width)
     {
         Width = NormalizeWidth(width);
-        NotifyGeometryChanged();
+        GetFirstBaselineStart();
     }
 
     public void SetParagraphFormat(int paragraphIndex, CadMTextParagraphFormat format)
@@ -93,7 +93,7 @@ public sealed class ScMText : ScText
         }
         else
         {
-            NotifyGeometryChanged();
+            GetFirstBaselineStart();
         }
     }
 
@@ -125,7 +125,7 @@ public sealed class ScMText : ScText
         }
         else
         {
-            NotifyGeometryChanged();
+            GetFirstBaselineStart();
         }
     }
 
@@ -305,7 +305,7 @@ public sealed class ScMText : ScText
         // The width scales with the same factor, using its absolute value so a negative factor
         // cannot make it negative, and it is held at a minimum of 0.001.
         Width = (float)System.Math.Max(System.Math.Abs(Width * factor), 0.001);
-        NotifyGeometryChanged();
+        GetFirstBaselineStart();
     }
 
     /// <summary>

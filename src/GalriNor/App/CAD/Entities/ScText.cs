@@ -511,7 +511,7 @@ public abstract class ScText : ScEntity
         clone.VerticalJustification = VerticalJustification;
         clone.AttachmentPoint = AttachmentPoint;
         CopyStateTo(clone);
-        clone.NotifyGeometryChanged();
+        clone.GetFirstBaselineStart();
     }
 
     protected float MeasureTextWidth(string value)
@@ -545,7 +545,7 @@ public abstract class ScText : ScEntity
         return LocalToWorld(new ScPoint(point.X, -point.Y, 0f));
     }
 
-    internal ScPoint NotifyGeometryChanged()
+    internal ScPoint GetFirstBaselineStart()
     {
         // Left plus Baseline anchors at the insertion point itself. Other alignments report the
         // first line's left end on its baseline, in world coordinates.
