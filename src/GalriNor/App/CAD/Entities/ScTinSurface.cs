@@ -271,7 +271,7 @@ public sealed class ScTinSurface : ScEntity
     }
 
     /// <summary>Apply coordinate, Z, expression, or face result changes to a TIN entity.</summary>
-    public void GetPointSequence()
+    public void MarkSurfaceEdited()
     {
         Surface.UpdatedAt = DateTimeOffset.UtcNow;
         TinSurfaceSpatialIndexCache.Invalidate(this);

@@ -443,7 +443,7 @@ public sealed class TinMeshEditingService
 
         surface.ContourCache.Clear();
         surface.IsDirty = true;
-        surfaceEntity.GetPointSequence();
+        surfaceEntity.MarkSurfaceEdited();
         TinSurfaceSpatialIndexCache.Rebuild(surfaceEntity).LinkAdjacentTriangles(surface.Triangles);
         surfaceEntity.SetXData(TinSurfaceService.BuildXData(surfaceEntity.Surface));
     }
