@@ -6,27 +6,27 @@ namespace GalriNor.App.Services.Survey;
 /// </summary>
 public sealed class SeltaNoLotInfoLookupResult : System.IEquatable<SeltaNoLotInfoLookupResult>
 {
-    private readonly ParcelImport.LotInfoEntity AplId;
-    private readonly System.Collections.Generic.Dictionary<string, object> AplDictionary;
+    private readonly ParcelImport.LotInfoEntity xDataLotInfo;
+    private readonly System.Collections.Generic.Dictionary<string, object> seltaNoDataRow;
 
     public SeltaNoLotInfoLookupResult(ParcelImport.LotInfoEntity XDataLotInfo, System.Collections.Generic.Dictionary<string, object> SeltaNoDataRow)
     {
-        AplId = XDataLotInfo;
-        AplDictionary = SeltaNoDataRow;
+        xDataLotInfo = XDataLotInfo;
+        seltaNoDataRow = SeltaNoDataRow;
     }
 
     private System.Type EqualityContract => typeof(SeltaNoLotInfoLookupResult);
 
     public ParcelImport.LotInfoEntity XDataLotInfo
     {
-        get => AplId;
-        init => AplId = value;
+        get => xDataLotInfo;
+        init => xDataLotInfo = value;
     }
 
     public System.Collections.Generic.Dictionary<string, object> SeltaNoDataRow
     {
-        get => AplDictionary;
-        init => AplDictionary = value;
+        get => seltaNoDataRow;
+        init => seltaNoDataRow = value;
     }
 
     /// <summary>
@@ -78,7 +78,7 @@ public sealed class SeltaNoLotInfoLookupResult : System.IEquatable<SeltaNoLotInf
 
     public override int GetHashCode()
     {
-        return (System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + System.Collections.Generic.EqualityComparer<ParcelImport.LotInfoEntity>.Default.GetHashCode(AplId)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Collections.Generic.Dictionary<string, object>>.Default.GetHashCode(AplDictionary);
+        return (System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + System.Collections.Generic.EqualityComparer<ParcelImport.LotInfoEntity>.Default.GetHashCode(xDataLotInfo)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Collections.Generic.Dictionary<string, object>>.Default.GetHashCode(seltaNoDataRow);
     }
 
     public override bool Equals(object other)
@@ -92,7 +92,7 @@ public sealed class SeltaNoLotInfoLookupResult : System.IEquatable<SeltaNoLotInf
     /// </summary>
     public bool Equals(SeltaNoLotInfoLookupResult other)
     {
-        return ReferenceEquals(this, other) || other is not null && EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<ParcelImport.LotInfoEntity>.Default.Equals(AplId, other.AplId) && System.Collections.Generic.EqualityComparer<System.Collections.Generic.Dictionary<string, object>>.Default.Equals(AplDictionary, other.AplDictionary);
+        return ReferenceEquals(this, other) || other is not null && EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<ParcelImport.LotInfoEntity>.Default.Equals(xDataLotInfo, other.xDataLotInfo) && System.Collections.Generic.EqualityComparer<System.Collections.Generic.Dictionary<string, object>>.Default.Equals(seltaNoDataRow, other.seltaNoDataRow);
     }
 
     /// <summary>
@@ -105,8 +105,8 @@ public sealed class SeltaNoLotInfoLookupResult : System.IEquatable<SeltaNoLotInf
 
     private SeltaNoLotInfoLookupResult(SeltaNoLotInfoLookupResult other)
     {
-        AplId = other.AplId;
-        AplDictionary = other.AplDictionary;
+        xDataLotInfo = other.xDataLotInfo;
+        seltaNoDataRow = other.seltaNoDataRow;
     }
 
     /// <summary>
