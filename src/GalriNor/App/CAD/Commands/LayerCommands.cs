@@ -198,14 +198,14 @@ public sealed class LayerAllCommand : ICadCommand
 public sealed class ConvertLayerCommand : EntityBatchCommand
 {
     private readonly bool _closedPolylineInput;
-    private bool _picking;
+    private bool _acceptsRawTextInput;
     private readonly LayerManager _convertLayer = new();
     private string _convertFileName = string.Empty;
 
     /// <summary>Creates a Layer Convert command.</summary>
     /// <param name="document">The document.</param>
     /// <param name="status">The status.</param>
-    public ConvertLayerCommand(CadDrawing document, CommandHistory status) : base(document, status) { _picking = true; }
+    public ConvertLayerCommand(CadDrawing document, CommandHistory status) : base(document, status) { _acceptsRawTextInput = true; }
 
     /// <summary>Creates a Layer Convert command.</summary>
     /// <param name="document">The document.</param>
@@ -219,7 +219,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
         _closedPolylineInput = closedPolylineInput;
         // A blank or whitespace file name falls back to asking for one as text, the same path the
         // two-argument constructor always takes.
-        _picking = string.IsNullOrWhiteSpace(fileName);
+        _acceptsRawTextInput = string.IsNullOrWhiteSpace(fileName);
     }
 
     /// <summary>Gets the name.</summary>
@@ -229,10 +229,10 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
     public override DialogFieldKind Tool => DialogFieldKind.Encode;
 
     /// <summary>Gets the value indicating whether accepts raw text input.</summary>
-    public override bool AcceptsRawTextInput => _picking;
+    public override bool AcceptsRawTextInput => _acceptsRawTextInput;
 
     /// <summary>Gets the input mode.</summary>
-    public override CadToolMode InputMode => _picking ? CadToolMode.Trim : CadToolMode.Select;
+    public override CadToolMode InputMode => _acceptsRawTextInput ? CadToolMode.Trim : CadToolMode.Select;
 
     /// <summary>Gets the selection prompt.</summary>
     protected override string SelectionPrompt => _closedPolylineInput ? StringTable.ConvertLayerPickClosedPolyline() : StringTable.ConvertLayerPickEntities();
@@ -241,7 +241,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
     public override void Start()
     {
         history.Record(StringTable.ConvertLayerStarted());
-        if (_picking)
+        if (_acceptsRawTextInput)
         {
             history.Record(StringTable.ConvertLayerChooseFile());
             return;
@@ -256,12 +256,12 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
     /// <param name="text">The text.</param>
     public override bool HandleTextInput(string text)
     {
-        if (_picking)
+        if (_acceptsRawTextInput)
         {
             // Any text is taken as the file name once trimmed, including an empty string; after
             // this, further text goes to the base selection handling.
             _convertFileName = text.Trim();
-            _picking = false;
+            _acceptsRawTextInput = false;
             // Selection can only begin after a file name is known, so picking and selection are
             // never active at the same time.
             awaitingSelection = true;
