@@ -736,7 +736,7 @@ public sealed class CadInputController
 
         // Geometry-aware commands get the raw box first. If one accepts it, no entity query runs.
         if (activeCommand is IObjectSelectionGeometryCommand geometrySelection &&
-            geometrySelection.IsInSelectionBox(start, end, crossing, append))
+            geometrySelection.TryHandleSelectionBox(start, end, crossing, append))
         {
             CompleteIfFinished();
             RaiseStateChanged();
@@ -1460,7 +1460,7 @@ public sealed class CadInputController
             // A command can consume the fence geometry itself. It then receives no entity list and
             // is only checked for completion.
             if (activeCommand is IFenceSelectionCommand fenceCommand &&
-                fenceCommand.IsInsideFence(freeformSelectionPoints.Points, false))
+                fenceCommand.TryHandleFence(freeformSelectionPoints.Points, false))
             {
                 ClearSelectionShapeState();
                 CompleteIfFinished();
@@ -1494,7 +1494,7 @@ public sealed class CadInputController
             // As with the fence, a geometry-aware command may take the polygon directly. Otherwise
             // entities are queried by polygon.
             if (activeCommand is IObjectSelectionGeometryCommand geometrySelection &&
-                geometrySelection.IsInSelectionPolygon(selectionShapePoints, crossing, false))
+                geometrySelection.TryHandleSelectionPolygon(selectionShapePoints, crossing, false))
             {
                 commandLine.Record(StringTable.GetString18952());
                 ClearSelectionShapeState();

@@ -9,7 +9,7 @@ public interface IFenceSelectionCommand
     /// <summary>
     /// The fence is a point list. selectWhollyInside chooses between full containment and touching.
     /// </summary>
-    bool IsInsideFence(
+    bool TryHandleFence(
         System.Collections.Generic.IReadOnlyList<GalriNor.App.CAD.Entities.ScPoint> fencePoints,
         bool selectWhollyInside);
 }

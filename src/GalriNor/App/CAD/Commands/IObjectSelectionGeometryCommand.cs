@@ -10,7 +10,7 @@ public interface IObjectSelectionGeometryCommand
     /// Corners may be given in either order. Window mode and the wholly-inside flag together set
     /// the containment rule.
     /// </summary>
-    bool IsInSelectionBox(
+    bool TryHandleSelectionBox(
         GalriNor.App.CAD.Entities.ScPoint firstCorner,
         GalriNor.App.CAD.Entities.ScPoint secondCorner,
         bool selectWindowMode,
@@ -19,7 +19,7 @@ public interface IObjectSelectionGeometryCommand
     /// <summary>
     /// Polygon form of the box test, using the corner points in order.
     /// </summary>
-    bool IsInSelectionPolygon(
+    bool TryHandleSelectionPolygon(
         System.Collections.Generic.IReadOnlyList<GalriNor.App.CAD.Entities.ScPoint> windowCornerPoints,
         bool selectWindowMode,
         bool selectWhollyInside);

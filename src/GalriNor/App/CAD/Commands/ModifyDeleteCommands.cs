@@ -181,7 +181,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
     /// <summary>
     /// Ervenyesiti az objektumok kivalasztasat.
     /// </summary>
-    public bool IsInSelectionBox(
+    public bool TryHandleSelectionBox(
         ScPoint start, ScPoint end, bool crossing, bool usePolygon)
     {
         if (usePolygon)
@@ -198,7 +198,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
     /// <summary>
     /// Ervenyesiti egy pickelos/polygon kijeloles eredmenyet.
     /// </summary>
-    public bool IsInSelectionPolygon(
+    public bool TryHandleSelectionPolygon(
         IReadOnlyList<ScPoint> points, bool usePolygon, bool useCrossing)
     {
         if (!usePolygon)

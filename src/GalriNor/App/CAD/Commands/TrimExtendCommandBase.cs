@@ -258,7 +258,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
         PickTarget(point, _extend, entity);
     }
 
-    public bool IsInsideFence(IReadOnlyList<ScPoint> polygon, bool addToSelection)
+    public bool TryHandleFence(IReadOnlyList<ScPoint> polygon, bool addToSelection)
     {
         PickCuttingEdges(polygon);
         return true;
