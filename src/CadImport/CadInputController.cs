@@ -1529,7 +1529,7 @@ public sealed class CadInputController
         {
             List<ScPolyline> polylines = candidates
                 .OfType<ScPolyline>()
-                .Where(trayCommand.TrySelectPolyline)
+                .Where(trayCommand.CanSelectPolyline)
                 .Where(polyline => !trayCommand.SelectedPolylines.Contains(polyline))
                 .ToList();
 

@@ -252,7 +252,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
     public bool DeferCompletion => _deferCompletion;
     public bool PreservesSelectionAfterEnd => _deferCompletion;
 
-    public bool TrySelectPolyline(ScPolyline polyline)
+    public bool CanSelectPolyline(ScPolyline polyline)
     {
         return IsRectangular(polyline);
     }

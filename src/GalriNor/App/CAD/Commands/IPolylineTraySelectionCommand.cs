@@ -7,7 +7,7 @@ public interface IPolylineTraySelectionCommand : ICadCommand, IObjectSelectionCo
 {
     IReadOnlyList<ScPolyline> SelectedPolylines { get; }
 
-    bool TrySelectPolyline(ScPolyline polyline);
+    bool CanSelectPolyline(ScPolyline polyline);
 
     /// <summary>
     /// When true, the command stays active after a polyline is selected.

@@ -61,7 +61,7 @@ public sealed class MultiSketchParcelSelectionCommand : ICadCommand, IObjectSele
 
     public bool PreservesSelectionAfterEnd => true;
 
-    public bool TrySelectPolyline(ScPolyline polyline) => QualifiesPolyline(polyline);
+    public bool CanSelectPolyline(ScPolyline polyline) => QualifiesPolyline(polyline);
 
     public void Start()
     {

@@ -187,7 +187,7 @@ namespace GalriNor.App.CAD.Commands
         public bool IsSelected(ScPolyline polyline)
             => _selectedPolylines.Contains(polyline);
 
-        public bool TrySelectPolyline(ScPolyline polyline)
+        public bool CanSelectPolyline(ScPolyline polyline)
             => polyline != null && polyline.IsClosed && polyline.Vertices?.Count >= 3;
 
         private void Complete()
@@ -289,7 +289,7 @@ namespace GalriNor.App.CAD.Commands
 
         public bool PreservesSelectionAfterEnd => false;
 
-        public bool TrySelectPolyline(ScPolyline polyline)
+        public bool CanSelectPolyline(ScPolyline polyline)
             => polyline != null && polyline.IsClosed && polyline.Vertices?.Count >= 3;
 
         public void Start()
@@ -342,7 +342,7 @@ namespace GalriNor.App.CAD.Commands
 
             // Both non-polylines and polylines that are open or have fewer than three vertices get
             // the same message and re-prompt.
-            if (entity is not ScPolyline polyline || !TrySelectPolyline(polyline))
+            if (entity is not ScPolyline polyline || !CanSelectPolyline(polyline))
             {
                 _commandHistory.Record(StringTable.erf());
                 _commandHistory.Record(StringTable.eqc());
@@ -406,7 +406,7 @@ namespace GalriNor.App.CAD.Commands
             List<ScPolyline> polylines = _drawing.QueryEntitiesInBox(firstWorldPoint, secondWorldPoint, crossing)
                 .Where(_drawing.IsEntityVisible)
                 .OfType<ScPolyline>()
-                .Where(TrySelectPolyline)
+                .Where(CanSelectPolyline)
                 .Distinct()
                 .ToList();
 
@@ -502,6 +502,6 @@ namespace GalriNor.App.CAD.Commands
         }
 
         private bool IsClosedPolyline(ScEntity? entity)
-            => entity is ScPolyline polyline && TrySelectPolyline(polyline);
+            => entity is ScPolyline polyline && CanSelectPolyline(polyline);
     }
 }

@@ -55,7 +55,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     /// <summary>
     /// Only closed polylines with at least 3 vertices count as area objects.
     /// </summary>
-    public bool TrySelectPolyline(ScPolyline p)
+    public bool CanSelectPolyline(ScPolyline p)
         => p is { IsClosed: true, Vertices.Count: >= 3 };
 
     public void Start()
@@ -138,7 +138,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
         var hits = _drawing.QueryEntitiesInBox(p1, p2, c)
             .Where(_drawing.IsEntityVisible)
             .OfType<ScPolyline>()
-            .Where(TrySelectPolyline)
+            .Where(CanSelectPolyline)
             .Distinct()
             .ToList();
 
@@ -207,5 +207,5 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     }
 
     private bool IsSelectablePolyline(ScEntity entity)
-        => entity is ScPolyline polyline && TrySelectPolyline(polyline);
+        => entity is ScPolyline polyline && CanSelectPolyline(polyline);
 }
