@@ -59,7 +59,7 @@ public sealed class TinSectionDialogViewModel : ViewModelBase
             // Writes the sections and then empties the in-memory list, so the next view reloads
             // the summary from disk.
             var service = new TinSectionOutputService();
-            var sectionCount = service.WriteSection(_document);
+            var sectionCount = service.RemoveTinSectionEntities(_document);
             SectionInfo = "TIN vol";
             GeneratedSections.Clear();
             StatusText = sectionCount != 0

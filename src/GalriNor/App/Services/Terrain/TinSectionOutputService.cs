@@ -6,7 +6,7 @@ namespace GalriNor.App.Services.Terrain;
 
 public sealed class TinSectionOutputService
 {
-    public int WriteSection(CadDrawing drawing)
+    public int RemoveTinSectionEntities(CadDrawing drawing)
     {
         // Materialized into a list first so removal does not mutate the collection being
         // enumerated.
