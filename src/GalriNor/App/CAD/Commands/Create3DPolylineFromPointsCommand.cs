@@ -299,7 +299,7 @@ public sealed class Create3DPolylineFromPointsCommand : TinCommandBase, IObjectP
             // Object-picked sequences go through the path that can consume source entities;
             // clicked points use the plain creation path.
             var result = deleteSourceEntities
-                ? _service.CreatePointSequence(Engine, _pickedPoints, _options, close)
+                ? _service.CreateFromPointsKeepingZ(Engine, _pickedPoints, _options, close)
                 : _service.CreateFromPoints(Engine, _pickedPoints, _options, close);
             Report(result);
             _created?.Invoke(result);

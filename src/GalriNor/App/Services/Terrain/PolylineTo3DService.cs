@@ -39,7 +39,7 @@ public sealed class PolylineTo3DService
     /// Unlike CreateFromPoints, the points are passed through unchanged, so each keeps its own Z
     /// instead of options.ZValue.
     /// </summary>
-    public PolylineTo3DResult CreatePointSequence(CadDrawing drawing, System.Collections.Generic.IEnumerable<ScPoint> points, PolylineTo3DOptions options, bool closed)
+    public PolylineTo3DResult CreateFromPointsKeepingZ(CadDrawing drawing, System.Collections.Generic.IEnumerable<ScPoint> points, PolylineTo3DOptions options, bool closed)
         => CreateCore(drawing, points, options, closed, "PolylineTo3D", "Static ash wall");
 
     public PolylineTo3DResult CreateFromPolyline(CadDrawing drawing, ScPolyline polyline, PolylineTo3DOptions options)
