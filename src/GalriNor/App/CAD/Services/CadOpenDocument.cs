@@ -95,7 +95,7 @@ public sealed class CadOpenDocument {
 
     public string TabTitle => ShouldShowDirtyMarker() ? DisplayName + StringTable.bW() : DisplayName;
 
-    public bool HasEngineChanges() => Engine.HasEntities();
+    public bool HasEntities() => Engine.HasEntities();
 
     public bool HasUnsavedChanges() => IsDirtyAfterOptionalSave(false);
 
@@ -116,7 +116,7 @@ public sealed class CadOpenDocument {
     /// <summary>
     /// True only for an empty engine with unchanged state.
     /// </summary>
-    public bool NeedsAutoSave() => Engine.IsEmpty() && !HasStateChanged();
+    public bool IsEmptyAndUnchanged() => Engine.IsEmpty() && !HasStateChanged();
 
     public void MarkStateSaved() {
         Engine.MarkSaved();
