@@ -40,7 +40,7 @@ public sealed class CreateProjectDialogViewModel : ViewModelBase
             : currentProjectFileName;
         // The storage service's result for the initial name is used as the proposed folder name,
         // and the file name is derived from it below.
-        _projectFolderName = projectStorageService.GetProjectFilePath(_parentDirectory, initialFileName);
+        _projectFolderName = projectStorageService.ResolveUniqueProjectName(_parentDirectory, initialFileName);
         _fileName = string.IsNullOrWhiteSpace(currentProjectPath)
             ? EnsureScpxExtension(_projectFolderName)
             : EnsureScpxExtension(_projectFolderName);

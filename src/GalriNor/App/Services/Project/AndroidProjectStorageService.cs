@@ -178,7 +178,7 @@ namespace GalriNor.App.Services.Project
 		/// <param name="baseFolderPath">프로젝트 루트 폴더명 또는 공개 폴더명</param>
 		/// <param name="folderName">프로젝트 폴더명</param>
 		/// <returns>프로젝트 경로</returns>
-		public string GetProjectFilePath(string baseFolderPath, string folderName)
+		public string ResolveUniqueProjectName(string baseFolderPath, string folderName)
 		{
 			return ProjectStorageNaming.ResolveUniqueName(baseFolderPath, folderName);
 		}

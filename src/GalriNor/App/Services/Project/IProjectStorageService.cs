@@ -9,7 +9,7 @@ public interface IProjectStorageService
     bool IsAndroidPublicStorage { get; }
     string GetStorageRoot();
     string GetProjectPath(string projectName);
-    string GetProjectFilePath(string projectFolder, string fileName);
+    string ResolveUniqueProjectName(string projectFolder, string fileName);
     /// <summary>
     /// isPersistent and folderBookmark let storage locations be kept across app restarts where the
     /// platform needs a bookmark.

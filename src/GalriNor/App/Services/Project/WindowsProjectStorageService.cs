@@ -21,7 +21,7 @@ public sealed class WindowsProjectStorageService : IProjectStorageService
         return path;
     }
 
-    public string GetProjectFilePath(string requestedProjectName, string parentDirectory)
+    public string ResolveUniqueProjectName(string requestedProjectName, string parentDirectory)
     {
         return ProjectStorageNaming.ResolveUniqueName(requestedProjectName, parentDirectory);
     }
