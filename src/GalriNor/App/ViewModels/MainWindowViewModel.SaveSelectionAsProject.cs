@@ -68,7 +68,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // guards this access.
             var document = documentService.ActiveDocument;
             // 保存部分CAD（仅属于该项目的实体）
-            var saveResult = await projectRecords.A(entities, document.Engine, projectFilePath, fileStem, document.AppMetadata, document.NodSidecarData, document.RegisteredApplications);
+            var saveResult = await projectRecords.SaveEntitiesAsProjectAsync(entities, document.Engine, projectFilePath, fileStem, document.AppMetadata, document.NodSidecarData, document.RegisteredApplications);
             objectCount = saveResult.ObjectCount;
         }
         catch (Exception E)

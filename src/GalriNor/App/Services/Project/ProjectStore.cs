@@ -23,7 +23,7 @@ public sealed class ProjectStore
         this.projectService = projectService ?? new SeltaNoProjectService();
     }
 
-    public async Task<ProjectSaveResult> A(
+    public async Task<ProjectSaveResult> SaveEntitiesAsProjectAsync(
         IReadOnlyList<ScEntity> entities,
         CadDrawing source,
         string filePath,
