@@ -439,7 +439,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
 
         if (_options.IsArcMode)
         {
-            var count = _editService.ApplyFilletsToEntities(entities, _options.ParameterValue, _options.UseSegments);
+            var count = _editService.ConvertArcsToSegments(entities, _options.ParameterValue, _options.UseSegments);
             _prompt.Record(count != 0
                 ? $"已处理圆弧 {count}。"
                 : "没有圆弧被处理。");

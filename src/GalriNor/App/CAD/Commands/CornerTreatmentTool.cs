@@ -61,7 +61,7 @@ public sealed class CornerTreatmentTool
     /// Replaces every arc by a polyline and straightens the curved segments of every polyline.
     /// Returns the number of entities changed.
     /// </summary>
-    public int ApplyFilletsToEntities(IReadOnlyList<ScEntity> entities, double parameterValue, bool useSegments)
+    public int ConvertArcsToSegments(IReadOnlyList<ScEntity> entities, double parameterValue, bool useSegments)
     {
         int count = 0;
         foreach (ScEntity entity in entities.ToList())
