@@ -187,7 +187,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // dispatcher can resolve it, and is never dispatched as a command.
             if (await this.TryRunCadCommandAsync(commandName))
             {
-                if (this.commandDispatcher.TryExecute(commandName, out string resolvedInput))
+                if (this.commandDispatcher.TryRecordRepeatCommand(commandName, out string resolvedInput))
                 {
                     this.SendCommandLineInput(commandName, resolvedInput, true, StringTable.aB());
                 }

@@ -112,7 +112,7 @@ public sealed class CadCommandDispatcher
     /// <summary>
     /// 繰返し可能なコマンドを解決し、直前の繰返しコマンドとして記録する。
     /// </summary>
-    public bool TryExecute(string commandText, out string commandName)
+    public bool TryRecordRepeatCommand(string commandText, out string commandName)
     {
         commandName = string.Empty;
         var command = commandText.Trim();
