@@ -158,7 +158,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             document.NodSidecarData = drawing.NodEquivalentData;
             document.RegisteredApplications = drawing.RegisteredApplications.ToList();
 
-            seltaNoProjectService.SaveDrawing(document.Engine, drawing);
+            seltaNoProjectService.ApplyDocument(document.Engine, drawing);
             TopoPointImporter.ShowBlockExtentsOverlay(document.Engine);
             AttachDocument(document);
             ApplySettingsToEngine();

@@ -979,7 +979,7 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
             {
                 var drawing = new CadDrawing();
                 var document = await _projectService.LoadDrawingAsync(filePath);
-                _projectService.SaveDrawing(drawing, document);
+                _projectService.ApplyDocument(drawing, document);
                 return drawing;
             }, cancellationToken);
 

@@ -15,7 +15,7 @@ public sealed partial class ScalcProjectService
     public const string ProjectFormat = "SeltaNo Project";
     public const string FileExtension = ".scalc";
 
-    public void WriteDocument(CadDrawing drawing, CadDrawingDocument document)
+    public void ApplyDocument(CadDrawing drawing, CadDrawingDocument document)
     {
         documentWriter.ApplyDocument(drawing, document);
     }

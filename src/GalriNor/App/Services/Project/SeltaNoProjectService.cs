@@ -26,8 +26,8 @@ public sealed class SeltaNoProjectService
     /// <summary>
     /// Unlike the other members, this call is synchronous.
     /// </summary>
-    public void SaveDrawing(CadDrawing drawing, CadDrawingDocument document)
+    public void ApplyDocument(CadDrawing drawing, CadDrawingDocument document)
     {
-        scalcProjectService.WriteDocument(drawing, document);
+        scalcProjectService.ApplyDocument(drawing, document);
     }
 }
