@@ -424,7 +424,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public void SelectStation(GnssStation station)
     {
-        station.NotifyAllPropertiesChanged();
+        station.NotifyCoordinatePropertiesChanged();
         RefreshStations();
         OnPropertyChanged(nameof(Stations));
         // The backing field is set to the instance in Stations, matched by Id then by name, so the
@@ -434,7 +434,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             ?? Stations.FirstOrDefault(s => s.StationName == station.StationName)
             ?? station;
         selectedStation = canonical;
-        canonical.NotifyAllPropertiesChanged();
+        canonical.NotifyCoordinatePropertiesChanged();
         OnPropertyChanged(nameof(SelectedStation));
         RefreshLocalizedHeaders();
         NotifyAllProperties();
@@ -442,7 +442,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         RefreshStaticResults();
         UpdateWorkspaceStatuses();
         RefreshQcSummary();
-        canonical.NotifyAllPropertiesChanged();
+        canonical.NotifyCoordinatePropertiesChanged();
         NotifyCommandsCanExecuteChanged();
         AppendLog($"محطة مختارة: {canonical.StationName}.");
     }

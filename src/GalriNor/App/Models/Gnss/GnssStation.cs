@@ -47,7 +47,7 @@ public sealed class GnssStation : INotifyPropertyChanged
 
     /// <summary>
     /// Any new coordinate or derived coordinate property must be added here, or bound views will
-    /// not refresh it on NotifyAllPropertiesChanged.
+    /// not refresh it on NotifyCoordinatePropertiesChanged.
     /// </summary>
     private static readonly string[] CoordinatePropertyNames =
     [
@@ -68,7 +68,7 @@ public sealed class GnssStation : INotifyPropertyChanged
     /// Raises change events only for the coordinate-related names listed above, including derived
     /// ones like CadEasting and HeaderApproxPosition; other properties raise none here.
     /// </summary>
-    public void NotifyAllPropertiesChanged()
+    public void NotifyCoordinatePropertiesChanged()
     {
         foreach (var propertyName in CoordinatePropertyNames)
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
