@@ -96,7 +96,7 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
 
         // The snapshot is taken before the edit and the sidecar sync, so undo restores both.
         _document.PushUndo(new EntitySnapshotAction(StringTable.EditBoundaryCoordinatesUndoName(), _document, _nodData));
-        _editor.InsertCornerAt(_selectedBoundary, _vertexIndex + 1, x, y);
+        _editor.SetCornerCoordinates(_selectedBoundary, _vertexIndex + 1, x, y);
         LotInfoBuilder.SyncSidecarLotInfo(_nodData, _selectedBoundary);
         _document.MarkDirty();
         _commandHistory.Record(

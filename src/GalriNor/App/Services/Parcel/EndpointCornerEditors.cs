@@ -124,7 +124,7 @@ namespace ParcelImport
     {
         private readonly VertexLocator _vertexLocator = new();
 
-        public bool InsertCornerAt(
+        public bool SetCornerCoordinates(
             ScPolyline polyline,
             int cornerNumber,
             double northing,
