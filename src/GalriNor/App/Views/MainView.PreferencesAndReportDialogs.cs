@@ -166,9 +166,9 @@ public partial class MainView : UserControl
             return;
         }
 
-        // On desktop the report completion request is handed to layoutCalculator instead of being
+        // On desktop the report completion request is handed to reportCompletionDialogLauncher instead of being
         // shown in a local dialog.
-        await layoutCalculator.ShowAsync(DialogOwner, request);
+        await reportCompletionDialogLauncher.ShowAsync(DialogOwner, request);
     }
 
 

@@ -139,7 +139,7 @@ public partial class MainView : UserControl
 	private TrackElevationDialogViewModel? trackElevationViewModel;
 	private string? _lastImportStakePointsPath;
 	private readonly ExportCompletionDialogs exportCompletionDialogs = new();
-	private readonly LayoutCalculator layoutCalculator = new();
+	private readonly ReportCompletionDialogLauncher reportCompletionDialogLauncher = new();
 
 	// Startup runs once, after the view is loaded and has its view model.
 	private bool isFormatPanelOpen;

@@ -6,7 +6,7 @@ using GalriNor.App.ViewModels;
 
 namespace Alignment;
 
-public sealed class LayoutCalculator
+public sealed class ReportCompletionDialogLauncher
 {
     /// <summary>
     /// Shows the dialog modally over owner; the task completes when the dialog closes.
