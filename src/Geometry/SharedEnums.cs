@@ -69,7 +69,7 @@ public enum CadToolMode
     Relative = 9,
 }
 
-public enum ProjectStatus
+public enum TinMeshPickMode
 {
     Unknown = 0,
     Synced = 1,

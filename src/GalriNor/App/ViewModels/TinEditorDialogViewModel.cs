@@ -146,11 +146,11 @@ public sealed class TinEditorDialogViewModel : ViewModelBase
         // The default arm covers any other mode value, since Clear2 has already returned.
         var (label, modeKind) = mode switch
         {
-            TinEditMode.FlipEdge => (StringTable.TinMode_FlipEdge_D4692A5C, ProjectStatus.Unknown),
-            TinEditMode.DeleteEdge => (StringTable.TinEditMode_DeleteEdge_57806623, ProjectStatus.Synced),
-            TinEditMode.DeleteTriangle => (StringTable.TinMode_DeleteTriangle_9AF7247A, ProjectStatus.Modified),
-            TinEditMode.AddEdge => (StringTable.TinEditMode_AddEdge_F6573DB1, ProjectStatus.Conflicted),
-            _ => (StringTable.TinEditMode_ClearSelection_45D072C1, ProjectStatus.Unknown)
+            TinEditMode.FlipEdge => (StringTable.TinMode_FlipEdge_D4692A5C, TinMeshPickMode.Unknown),
+            TinEditMode.DeleteEdge => (StringTable.TinEditMode_DeleteEdge_57806623, TinMeshPickMode.Synced),
+            TinEditMode.DeleteTriangle => (StringTable.TinMode_DeleteTriangle_9AF7247A, TinMeshPickMode.Modified),
+            TinEditMode.AddEdge => (StringTable.TinEditMode_AddEdge_F6573DB1, TinMeshPickMode.Conflicted),
+            _ => (StringTable.TinEditMode_ClearSelection_45D072C1, TinMeshPickMode.Unknown)
         };
 
         StatusText = mode == TinEditMode.DeleteEdge

@@ -29,7 +29,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
     }
 
     private readonly TinMeshEditingService tinMeshEditingService;
-    private readonly ProjectStatus mode;
+    private readonly TinMeshPickMode mode;
     private readonly Action<TinEditResult> onMeshEditCompleted;
     private TinPoint? selectedSourcePoint;
     private PickStage step = PickStage.Options;
@@ -41,7 +41,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
         CadDrawing drawing,
         CommandHistory commandLine,
         TinMeshEditingService tinMeshEditingService,
-        ProjectStatus mode,
+        TinMeshPickMode mode,
         Action<TinEditResult> onMeshEditCompleted) : base(drawing, commandLine, StringTable.MeshEditCommandName(), DialogFieldKind.Snap)
     {
         this.tinMeshEditingService = tinMeshEditingService;
@@ -53,7 +53,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
     /// Only Synced takes the option-driven path (length, line, polygon, pick). Every other mode
     /// acts directly on a single picked point.
     /// </summary>
-    private bool IsModeSelectionStep => mode == ProjectStatus.Synced;
+    private bool IsModeSelectionStep => mode == TinMeshPickMode.Synced;
 
     public override CadToolMode InputMode =>
         !IsModeSelectionStep
@@ -88,10 +88,10 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
 
         switch (mode)
         {
-            case ProjectStatus.Unknown:
+            case TinMeshPickMode.Unknown:
                 CommandLine.Record(StringTable.Text29152());
                 break;
-            case ProjectStatus.Synced:
+            case TinMeshPickMode.Synced:
                 CommandLine.Record(StringTable.Text29153());
                 CommandLine.Record(StringTable.Text29154());
                 CommandLine.Record(StringTable.Text29155());
@@ -99,10 +99,10 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
                 CommandLine.Record(StringTable.Text29157());
                 CommandLine.Record(StringTable.Text29158());
                 break;
-            case ProjectStatus.Modified:
+            case TinMeshPickMode.Modified:
                 CommandLine.Record(StringTable.Text29159());
                 break;
-            case ProjectStatus.Conflicted:
+            case TinMeshPickMode.Conflicted:
                 CommandLine.Record(StringTable.Text29160());
                 break;
         }
@@ -121,13 +121,13 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
 
         switch (mode)
         {
-            case ProjectStatus.Unknown:
+            case TinMeshPickMode.Unknown:
                 result = tinMeshEditingService.FlipEdgeAt(point, tolerance);
                 break;
-            case ProjectStatus.Modified:
+            case TinMeshPickMode.Modified:
                 result = tinMeshEditingService.DeleteTriangleAt(point);
                 break;
-            case ProjectStatus.Conflicted:
+            case TinMeshPickMode.Conflicted:
                 result = TryInsertBreaklineAt(point, tolerance);
                 break;
             default:
@@ -138,7 +138,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
         // A failed breakline pick after the first vertex is held keeps the command open and the
         // held vertex unchanged, so the user can retry the second vertex. Any other outcome,
         // success or failure, ends the command and is reported.
-        if (mode == ProjectStatus.Conflicted &&
+        if (mode == TinMeshPickMode.Conflicted &&
             selectedSourcePoint is not null &&
             !result.Success)
         {
