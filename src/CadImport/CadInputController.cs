@@ -419,9 +419,9 @@ public sealed class CadInputController
     }
 
     public void HandlePointPick(ScPoint point)
-        => HandlePointPickWithModifiers(point, ExportOptions.None);
+        => HandlePointPickWithModifiers(point, PickModifierKeys.None);
 
-    public void HandlePointPickWithModifiers(ScPoint point, ExportOptions modifiers)
+    public void HandlePointPickWithModifiers(ScPoint point, PickModifierKeys modifiers)
     {
         if (activeCommand is null)
         {
@@ -687,11 +687,11 @@ public sealed class CadInputController
     }
 
     public void HandleSelectionPick(ScPoint point)
-        => HandleSelectionPickWithModifiers(point, ExportOptions.None);
+        => HandleSelectionPickWithModifiers(point, PickModifierKeys.None);
 
     public void HandleSelectionPickWithModifiers(
         ScPoint point,
-        ExportOptions modifiers)
+        PickModifierKeys modifiers)
     {
         if (activeCommand is not IObjectSelectionCommand selectionCommand ||
             !selectionCommand.IsSelectingObjects)
@@ -704,27 +704,27 @@ public sealed class CadInputController
 
         // The IncludeLabels modifier flag is what means "add to selection" here and in
         // HandleSelectionWindow.
-        bool append = modifiers.HasFlag(ExportOptions.IncludeLabels);
+        bool append = modifiers.HasFlag(PickModifierKeys.IncludeLabels);
         SelectObject(selectionCommand, point, append);
         CompleteIfFinished();
         RaiseStateChanged();
     }
 
     public void HandleWindowSelection(ScPoint start, ScPoint end, bool crossing)
-        => HandleSelectionWindow(start, end, crossing, ExportOptions.None);
+        => HandleSelectionWindow(start, end, crossing, PickModifierKeys.None);
 
     /// <summary>
     /// Crossing is chosen from drag direction: crossing when X ascends from start to end, window
     /// otherwise.
     /// </summary>
-    public void HandleAutoWindowSelection(ScPoint start, ScPoint end, ExportOptions modifiers)
+    public void HandleAutoWindowSelection(ScPoint start, ScPoint end, PickModifierKeys modifiers)
         => HandleSelectionWindow(start, end, Intersections.IsXAscending(start, end), modifiers);
 
     public void HandleSelectionWindow(
         ScPoint start,
         ScPoint end,
         bool crossing,
-        ExportOptions modifiers)
+        PickModifierKeys modifiers)
     {
         if (activeCommand is not IObjectSelectionCommand selectionCommand ||
             !selectionCommand.IsSelectingObjects)
@@ -732,7 +732,7 @@ public sealed class CadInputController
             return;
         }
 
-        bool append = modifiers.HasFlag(ExportOptions.IncludeLabels);
+        bool append = modifiers.HasFlag(PickModifierKeys.IncludeLabels);
 
         // Geometry-aware commands get the raw box first. If one accepts it, no entity query runs.
         if (activeCommand is IObjectSelectionGeometryCommand geometrySelection &&
@@ -1417,7 +1417,7 @@ public sealed class CadInputController
         return false;
     }
 
-    private bool TryHandleSelectionShapePoint(ScPoint point, ExportOptions modifiers)
+    private bool TryHandleSelectionShapePoint(ScPoint point, PickModifierKeys modifiers)
     {
         if (activeCommand is not IObjectSelectionCommand selectionCommand ||
             !selectionCommand.IsSelectingObjects)

@@ -6,7 +6,7 @@ using System;
 /// Flags enum; combine values with bitwise OR, and None means no extras.
 /// </summary>
 [Flags]
-public enum ExportOptions
+public enum PickModifierKeys
 {
     None = 0,
     IncludeLabels = 1,

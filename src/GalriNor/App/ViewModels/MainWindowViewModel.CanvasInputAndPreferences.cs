@@ -130,7 +130,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             input.EraserEndAction != AndroidStylusEraserAction.None;
     }
 
-    public void PerformSelectionAt(ScPoint point, ExportOptions modifiers = ExportOptions.None)
+    public void PerformSelectionAt(ScPoint point, PickModifierKeys modifiers = PickModifierKeys.None)
     {
         var hitCandidates = Engine.HitTestEntities(point, (float)PickboxSize);
         // The pickbox is in screen pixels, so dividing by the zoom scale converts it to drawing
@@ -143,7 +143,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             Engine.Selection.DeselectAll(Engine.Entities);
         }
-        else if (modifiers.HasFlag(ExportOptions.IncludeLabels))
+        else if (modifiers.HasFlag(PickModifierKeys.IncludeLabels))
         {
             // The modifier toggles the clicked entity: a selected one is removed, any other added.
             if (Engine.Selection.SelectedEntities.Contains(clicked))
@@ -164,7 +164,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         HoverEntity = null;
         StatusText = clicked == null
             ? LangGlobal.Get("CAD_ObjectSelectionNone", "No object selected.")
-            : modifiers.HasFlag(ExportOptions.IncludeLabels)
+            : modifiers.HasFlag(PickModifierKeys.IncludeLabels)
                 ? string.Format(LangGlobal.Get("CAD_SelectionUnselectedFormat", "Unselected entity: {0}"), clicked.GetType().Name)
                 : string.Format(LangGlobal.Get("CAD_SelectionSelectedFormat", "Selected entity: {0}"), clicked.GetType().Name);
 
@@ -172,12 +172,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         commandCompleted?.Invoke();
     }
 
-    public void CompleteSelectionBox(ScPoint start, ScPoint end, bool isShiftPressed, ExportOptions modifiers = ExportOptions.None)
+    public void CompleteSelectionBox(ScPoint start, ScPoint end, bool isShiftPressed, PickModifierKeys modifiers = PickModifierKeys.None)
     {
         this.CompleteSelectionBox(start, end, modifiers);
     }
 
-    public void CompleteSelectionBox(ScPoint start, ScPoint end, ExportOptions modifiers = ExportOptions.None)
+    public void CompleteSelectionBox(ScPoint start, ScPoint end, PickModifierKeys modifiers = PickModifierKeys.None)
     {
         // Window or crossing mode depends on whether the drag goes left to right; the label is
         // used only in the status text.
@@ -216,13 +216,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Entities are always gathered by crossing here, whatever label selectionMode shows.
         var selectedEntities = this.Engine.QueryEntitiesInBox(start, end, true);
-        this.Engine.ApplySelection(selectedEntities, modifiers.HasFlag(ExportOptions.IncludeLabels));
+        this.Engine.ApplySelection(selectedEntities, modifiers.HasFlag(PickModifierKeys.IncludeLabels));
 
         this.StatusText = string.Format(
             LangGlobal.Get("CAD_SelectionResult", "{0}: {1} objects{2}."),
             selectionMode,
             selectedEntities.Count,
-            modifiers.HasFlag(ExportOptions.IncludeLabels) ? LangGlobal.Get("Common_WithShiftSuffix", " with Shift") : string.Empty);
+            modifiers.HasFlag(PickModifierKeys.IncludeLabels) ? LangGlobal.Get("Common_WithShiftSuffix", " with Shift") : string.Empty);
         this.CommandLineService.Record(this.StatusText);
 
         this.RefreshViewState();

@@ -92,13 +92,13 @@ public partial class MainView : UserControl
     /// The selection changes without a layout pass, so the canvas is invalidated explicitly to
     /// repaint.
     /// </summary>
-    private void ForwardPointChanged(ScPoint point, ExportOptions options)
+    private void ForwardPointChanged(ScPoint point, PickModifierKeys options)
     {
         ViewModel?.PerformSelectionAt(point, options);
         cadCanvas.InvalidateVisual();
     }
 
-    private void ForwardSegmentChanged(ScPoint originalPoint, ScPoint newPoint, ExportOptions options)
+    private void ForwardSegmentChanged(ScPoint originalPoint, ScPoint newPoint, PickModifierKeys options)
     {
         ViewModel?.CompleteSelectionBox(originalPoint, newPoint, options);
         cadCanvas.InvalidateVisual();

@@ -164,10 +164,10 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
 
     public void HandlePointInput(ScPoint point)
     {
-        PickWithModifiers(point, ExportOptions.None);
+        PickWithModifiers(point, PickModifierKeys.None);
     }
 
-    public void PickWithModifiers(ScPoint point, ExportOptions modifier)
+    public void PickWithModifiers(ScPoint point, PickModifierKeys modifier)
     {
         switch (_state)
         {
@@ -187,7 +187,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
                 PickFence(_fenceProjection, point);
                 break;
             default:
-                var isNestedPick = modifier.HasFlag(ExportOptions.IncludeLabels);
+                var isNestedPick = modifier.HasFlag(PickModifierKeys.IncludeLabels);
                 // A nested-pick modifier flips the mode for this one pick: in trim mode it
                 // extends, and in extend mode it trims.
                 PickTarget(point, _extend ^ isNestedPick);
