@@ -12,13 +12,13 @@ public enum PickModifierKeys
     IncludeLabels = 1,
 }
 
-public enum LabelPosition
+public enum TrimExtendMode
 {
     Above = 0,
     Below = 1,
 }
 
-public enum ProjectLoadResult
+public enum TrimEdgeExtendMode
 {
     Left = 0,
     Right = 1,
@@ -42,9 +42,9 @@ public enum ReportFormat
 }
 
 /// <summary>
-/// Cancel is zero, so a default value means no conflict choice was made.
+/// Cancel is zero, so a default value means no projection choice was made.
 /// </summary>
-public enum ConflictChoice
+public enum TrimExtendProjection
 {
     Cancel = 0,
     KeepLocal = 1,

@@ -209,7 +209,7 @@ public sealed class TrimExtendService
         IReadOnlyList<ScEntity> cuttingEdges,
         TrimExtendSettings settings)
     {
-        var intersections = CollectLineIntervalIntersections(line.Start, line.End, cuttingEdges, settings.Edge == ProjectLoadResult.Right);
+        var intersections = CollectLineIntervalIntersections(line.Start, line.End, cuttingEdges, settings.Edge == TrimEdgeExtendMode.Right);
         if (intersections.Count == 0)
         {
             if (settings.EraseWhenNoCuttingEdge)
@@ -270,7 +270,7 @@ public sealed class TrimExtendService
             return TrimExtendResult.Fail("Nearest polyline segment is too short.");
         }
 
-        var intersections = CollectLineIntervalIntersections(segmentStart, segmentEnd, cuttingEdges, settings.Edge == ProjectLoadResult.Right);
+        var intersections = CollectLineIntervalIntersections(segmentStart, segmentEnd, cuttingEdges, settings.Edge == TrimEdgeExtendMode.Right);
         if (intersections.Count == 0)
         {
             if (settings.EraseWhenNoCuttingEdge)
@@ -558,7 +558,7 @@ public sealed class TrimExtendService
         var best = double.MaxValue;
         foreach (var edge in cuttingEdges)
         {
-            foreach (var endpoint in GetBoundaryEndpoints(start, end, edge, settings.Edge == ProjectLoadResult.Right))
+            foreach (var endpoint in GetBoundaryEndpoints(start, end, edge, settings.Edge == TrimEdgeExtendMode.Right))
             {
                 var ratio = ProjectionRatio(endpoint, start, end);
                 if (startIsNearest)

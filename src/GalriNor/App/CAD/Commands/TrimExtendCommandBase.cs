@@ -16,7 +16,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
     private readonly CadDrawing _document;
     private readonly CommandHistory _output;
     private readonly bool _extend;
-    private readonly TrimExtendSettings _settings = new() { Edge = ProjectLoadResult.Left };
+    private readonly TrimExtendSettings _settings = new() { Edge = TrimEdgeExtendMode.Left };
     private readonly TrimExtendService _service = new();
     private readonly List<ScEntity> _edgeSelection = [];
     private readonly PolylineBuilder _cuttingEdgePicker = new();
@@ -62,7 +62,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
             return;
         }
 
-        if (_settings.Mode == LabelPosition.Below)
+        if (_settings.Mode == TrimExtendMode.Below)
         {
             PromptSettings();
             BeginEdgeSelection();
@@ -748,7 +748,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
         // implicit edges are used.
         if (string.IsNullOrWhiteSpace(option) || option is "T" or "修剪")
         {
-            _settings.Mode = LabelPosition.Above;
+            _settings.Mode = TrimExtendMode.Above;
             _edgeSelection.Clear();
             _state = CommandState.SelectingObjects;
             PromptSettings();
@@ -756,7 +756,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
         }
         else if (option is "E" or "延伸")
         {
-            _settings.Mode = LabelPosition.Below;
+            _settings.Mode = TrimExtendMode.Below;
             BeginEdgeSelection();
         }
         else
@@ -775,15 +775,15 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
         // unchanged but still returns to selection.
         if (string.IsNullOrWhiteSpace(option) || option is "U" or "UCS")
         {
-            _settings.Projection = ConflictChoice.KeepLocal;
+            _settings.Projection = TrimExtendProjection.KeepLocal;
         }
         else if (option is "N" or "无")
         {
-            _settings.Projection = ConflictChoice.Cancel;
+            _settings.Projection = TrimExtendProjection.Cancel;
         }
         else if (option is "V" or "视图")
         {
-            _settings.Projection = ConflictChoice.KeepRemote;
+            _settings.Projection = TrimExtendProjection.KeepRemote;
         }
         else
         {
@@ -800,11 +800,11 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
         // An empty answer selects extend for implicit edges.
         if (string.IsNullOrWhiteSpace(option) || option is "E" or "延伸")
         {
-            _settings.Edge = ProjectLoadResult.Right;
+            _settings.Edge = TrimEdgeExtendMode.Right;
         }
         else if (option is "N" or "不延伸" or "NOEXTEND" or "NO")
         {
-            _settings.Edge = ProjectLoadResult.Left;
+            _settings.Edge = TrimEdgeExtendMode.Left;
         }
         else
         {
@@ -1157,8 +1157,8 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
     private static string Normalize(string value) =>
         value.Trim().Replace("_", string.Empty).ToUpperInvariant();
 
-    private static string EdgeText(ProjectLoadResult edge) =>
-        edge == ProjectLoadResult.Right ? CadTextLocalizer.Text("延伸") : CadTextLocalizer.Text("不延伸");
+    private static string EdgeText(TrimEdgeExtendMode edge) =>
+        edge == TrimEdgeExtendMode.Right ? CadTextLocalizer.Text("延伸") : CadTextLocalizer.Text("不延伸");
 
     /// <summary>
     /// Keeps both transforms so a world-space edit can be mapped back without inverting again.

@@ -5,9 +5,9 @@ namespace GalriNor.App.CAD.Services;
 
 public sealed class TrimExtendSettings
 {
-    public LabelPosition Mode { get; set; }
-    public ConflictChoice Projection { get; set; } = ConflictChoice.KeepLocal;
-    public ProjectLoadResult Edge { get; set; }
+    public TrimExtendMode Mode { get; set; }
+    public TrimExtendProjection Projection { get; set; } = TrimExtendProjection.KeepLocal;
+    public TrimEdgeExtendMode Edge { get; set; }
     public bool EraseWhenNoCuttingEdge { get; set; }
 }
 
