@@ -15,7 +15,7 @@ public sealed class SegmentLabeler
 {
     private readonly LabelFactory annotations = new();
 
-    public int AddDimensionLabels(CadDrawing package, IEnumerable<SegmentHit> segments, SyncState labelMode, LayerKind placementMode, string layerName, IReadOnlyDictionary<string, string>? preferences = null)
+    public int AddDimensionLabels(CadDrawing package, IEnumerable<SegmentHit> segments, SegmentLabelTextMode labelMode, SegmentLabelPlacement placementMode, string layerName, IReadOnlyDictionary<string, string>? preferences = null)
     {
         var createdEntities = new List<ScEntity>();
         var textHeightValue = GetDrawingTextHeight(preferences);
@@ -24,12 +24,12 @@ public sealed class SegmentLabeler
             // Base placement, or the Idle mode that shows distance only, puts a single label on
             // the segment. The other placements split the bearing and the distance into two offset
             // labels.
-            if (placementMode == LayerKind.Base || labelMode == SyncState.Idle)
+            if (placementMode == SegmentLabelPlacement.Base || labelMode == SegmentLabelTextMode.Idle)
             {
                 string value = BuildLabelText(segment.Start, segment.End, labelMode, preferences);
                 var anchor = TextInsertionAligner.Midpoint(segment.Start, segment.End);
                 var onlineText = annotations.CreateText(package, anchor, value, new LabelCreationOptions(layerName, textHeightValue, StringTable.bHx(), TextAttachmentPoint.BottomCenter, GetSegmentAngle(segment.Start, segment.End), StringTable.dgm()));
-                ApplyOutputMarker(onlineText, segment, labelMode, placementMode, ExportFormat.Dxf);
+                ApplyOutputMarker(onlineText, segment, labelMode, placementMode, SegmentLabelPart.Dxf);
                 createdEntities.Add(onlineText);
                 continue;
             }
@@ -39,13 +39,13 @@ public sealed class SegmentLabeler
             // bearing sits one height away. With a height of 2 these are -2.4 and +2.0 from the
             // midpoint.
             var reverseOffsetDirection = CalculateOffsetPoint(TextInsertionAligner.Midpoint(segment.Start, segment.End), segment.Start, segment.End, -textHeightValue * 1.2f);
-            var angleText = labelMode == SyncState.Syncing ? FormatBearingDms(segment.Start, segment.End, preferences) : FormatBearingDecimal(segment.Start, segment.End, preferences);
+            var angleText = labelMode == SegmentLabelTextMode.Syncing ? FormatBearingDms(segment.Start, segment.End, preferences) : FormatBearingDecimal(segment.Start, segment.End, preferences);
             var forward = annotations.CreateText(package, offsetDirection, angleText, new LabelCreationOptions(layerName, textHeightValue, StringTable.bHx(), TextAttachmentPoint.MiddleCenter, angle, StringTable.dgm()));
             var reverse = annotations.CreateText(package, reverseOffsetDirection, FormatDistance(segment.Start, segment.End, preferences), new LabelCreationOptions(layerName, textHeightValue, StringTable.bHx(), TextAttachmentPoint.MiddleCenter, angle, StringTable.dgm()));
             // Each label of the pair gets its own export format in its marker, so the two labels
             // from one segment stay distinct.
-            ApplyOutputMarker(forward, segment, labelMode, placementMode, ExportFormat.Shp);
-            ApplyOutputMarker(reverse, segment, labelMode, placementMode, ExportFormat.Pdf);
+            ApplyOutputMarker(forward, segment, labelMode, placementMode, SegmentLabelPart.Shp);
+            ApplyOutputMarker(reverse, segment, labelMode, placementMode, SegmentLabelPart.Pdf);
             createdEntities.Add(forward);
             createdEntities.Add(reverse);
         }
@@ -60,7 +60,7 @@ public sealed class SegmentLabeler
         foreach (var segment in segments)
         {
             var text = annotations.CreateText(package, TextInsertionAligner.Midpoint(segment.Start, segment.End), labelText, new LabelCreationOptions(StringTable.CachedText12537(), textHeightValue, StringTable.bHx(), TextAttachmentPoint.MiddleCenter, TextInsertionAligner.ComputeAngleDegrees(segment.Start, segment.End), StringTable.dgn()));
-            ApplyOutputMarker(text, segment, SyncState.Idle, LayerKind.Base, ExportFormat.Dxf);
+            ApplyOutputMarker(text, segment, SegmentLabelTextMode.Idle, SegmentLabelPlacement.Base, SegmentLabelPart.Dxf);
             createdEntities.Add(text);
         }
         package.AddEntitiesWithUndo(createdEntities, StringTable.dgO());
@@ -98,11 +98,11 @@ public sealed class SegmentLabeler
             // bearing and distance labels that were first placed beside the segment.
             var anchor = TextInsertionAligner.Midpoint(segment.Start, segment.End);
             var detailMode = label.XData.Items.Where(item => item.IntegerValue.HasValue).Select(item => item.IntegerValue).ElementAtOrDefault(3);
-            if (detailMode == (int)ExportFormat.Shp)
+            if (detailMode == (int)SegmentLabelPart.Shp)
             {
                 anchor = CalculateOffsetPoint(anchor, segment.Start, segment.End, GetDrawingTextHeight(null));
             }
-            else if (detailMode == (int)ExportFormat.Pdf)
+            else if (detailMode == (int)SegmentLabelPart.Pdf)
             {
                 anchor = CalculateOffsetPoint(anchor, segment.Start, segment.End, -GetDrawingTextHeight(null) * 1.2f);
             }
@@ -142,18 +142,18 @@ public sealed class SegmentLabeler
         return segments;
     }
 
-    public static string BuildLabelText(ScPoint start, ScPoint end, SyncState labelMode, IReadOnlyDictionary<string, string>? preferences = null)
+    public static string BuildLabelText(ScPoint start, ScPoint end, SegmentLabelTextMode labelMode, IReadOnlyDictionary<string, string>? preferences = null)
     {
         string distanceLabel = FormatDistance(start, end, preferences);
         return labelMode switch
         {
-            SyncState.Syncing => FormatBearingDms(start, end, preferences) + StringTable.dgo() + distanceLabel,
-            SyncState.Failed => FormatBearingDecimal(start, end, preferences) + StringTable.dgo() + distanceLabel,
+            SegmentLabelTextMode.Syncing => FormatBearingDms(start, end, preferences) + StringTable.dgo() + distanceLabel,
+            SegmentLabelTextMode.Failed => FormatBearingDecimal(start, end, preferences) + StringTable.dgo() + distanceLabel,
             _ => distanceLabel
         };
     }
 
-    private static void ApplyOutputMarker(ScText text, SegmentHit segment, SyncState labelMode, LayerKind placementMode, ExportFormat detailMode)
+    private static void ApplyOutputMarker(ScText text, SegmentHit segment, SegmentLabelTextMode labelMode, SegmentLabelPlacement placementMode, SegmentLabelPart detailMode)
     {
         text.SetXData(LabelFactory.BuildXData(
             text.XData.Items.FirstOrDefault()?.StringValue ?? StringTable.dgm(),

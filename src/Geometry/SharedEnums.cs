@@ -24,7 +24,7 @@ public enum TrimEdgeExtendMode
     Right = 1,
 }
 
-public enum LayerKind
+public enum SegmentLabelPlacement
 {
     Base = 0,
     Overlay = 1,
@@ -77,14 +77,14 @@ public enum TinMeshPickMode
     Conflicted = 3,
 }
 
-public enum SyncState
+public enum SegmentLabelTextMode
 {
     Idle = 0,
     Syncing = 1,
     Failed = 2,
 }
 
-public enum ExportFormat
+public enum SegmentLabelPart
 {
     Dxf = 0,
     Shp = 1,

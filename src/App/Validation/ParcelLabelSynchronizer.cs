@@ -1111,9 +1111,9 @@ public sealed partial class ParcelLabelSynchronizer
             // a missing item selects segment 0.
             if (TryGetSegmentHit(segment, label, out SegmentHit? hit) && hit != null)
             {
-                SyncState state = ReadEnumValue(label, SyncState.Idle);
-                LayerKind kind = ReadEnumValue(label, LayerKind.Base);
-                ExportFormat format = ReadEnumValue(label, ExportFormat.Dxf);
+                SegmentLabelTextMode state = ReadEnumValue(label, SegmentLabelTextMode.Idle);
+                SegmentLabelPlacement kind = ReadEnumValue(label, SegmentLabelPlacement.Base);
+                SegmentLabelPart format = ReadEnumValue(label, SegmentLabelPart.Dxf);
                 string baseText = SegmentLabeler.BuildLabelText(hit.Start, hit.End, state, settings);
 
                 // Labels with this tag only follow the segment's midpoint and angle, and their
@@ -1143,13 +1143,13 @@ public sealed partial class ParcelLabelSynchronizer
                     float angle = TextInsertionAligner.ComputeAngleDegrees(hit.Start, hit.End);
                     // Overlay labels are shifted perpendicular to the segment: one text height to
                     // the left for Shp, and 1.2 heights to the right for Pdf.
-                    ScPoint position = kind == LayerKind.Overlay && format == ExportFormat.Shp
+                    ScPoint position = kind == SegmentLabelPlacement.Overlay && format == SegmentLabelPart.Shp
                         ? OffsetPerpendicular(
                             TextInsertionAligner.Midpoint(hit.Start, hit.End),
                             hit.Start,
                             hit.End,
                             label.Height)
-                        : kind == LayerKind.Overlay && format == ExportFormat.Pdf
+                        : kind == SegmentLabelPlacement.Overlay && format == SegmentLabelPart.Pdf
                             ? OffsetPerpendicular(
                                 TextInsertionAligner.Midpoint(hit.Start, hit.End),
                                 hit.Start,
@@ -1206,7 +1206,7 @@ public sealed partial class ParcelLabelSynchronizer
                     [StringTable.r()] = SegmentLabeler.BuildLabelText(
                             start,
                             end,
-                            SyncState.Syncing,
+                            SegmentLabelTextMode.Syncing,
                             SidecarStore.CollectStringValues(data, StringTable.pl()))
                         .Split(',', StringSplitOptions.None)[0]
                         .Trim(),
@@ -1326,23 +1326,23 @@ public sealed partial class ParcelLabelSynchronizer
 
     private static string BuildSegmentLabelText(
         string text,
-        SyncState state,
-        LayerKind kind,
-        ExportFormat format,
+        SegmentLabelTextMode state,
+        SegmentLabelPlacement kind,
+        SegmentLabelPart format,
         ScPoint start,
         ScPoint end,
         IReadOnlyDictionary<string, string> settings)
     {
         // Base layers, Dxf output and the idle state keep the base text unchanged.
-        if (kind == LayerKind.Base || format == ExportFormat.Dxf || state == SyncState.Idle)
+        if (kind == SegmentLabelPlacement.Base || format == SegmentLabelPart.Dxf || state == SegmentLabelTextMode.Idle)
         {
             return text;
         }
 
         string[] parts = text.Split(',', 2, StringSplitOptions.None);
-        if (format != ExportFormat.Shp)
+        if (format != SegmentLabelPart.Shp)
         {
-            return SegmentLabeler.BuildLabelText(start, end, SyncState.Idle, settings);
+            return SegmentLabeler.BuildLabelText(start, end, SegmentLabelTextMode.Idle, settings);
         }
 
         return parts[0].Trim();

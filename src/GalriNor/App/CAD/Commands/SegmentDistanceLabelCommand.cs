@@ -63,24 +63,24 @@ public sealed class SegmentDistanceLabelCommand : EntityBatchCommand
     /// Calculated and Road have their own mappings; any other style falls to Idle. These three
     /// mappings are shared by the pick-based distance commands, so changing them changes all three.
     /// </summary>
-    internal static SyncState ToTextStyle(LabelDistanceOnlyStyle style)
+    internal static SegmentLabelTextMode ToTextStyle(LabelDistanceOnlyStyle style)
     {
         return style switch
         {
-            LabelDistanceOnlyStyle.Calculated => SyncState.Syncing,
-            LabelDistanceOnlyStyle.Road => SyncState.Failed,
-            _ => SyncState.Idle
+            LabelDistanceOnlyStyle.Calculated => SegmentLabelTextMode.Syncing,
+            LabelDistanceOnlyStyle.Road => SegmentLabelTextMode.Failed,
+            _ => SegmentLabelTextMode.Idle
         };
     }
 
     /// <summary>
     /// Only MeasuredOffCalculated goes on Base; every other style goes on Overlay.
     /// </summary>
-    internal static LayerKind ToPlacement(LabelDistanceOnlyStyle style)
+    internal static SegmentLabelPlacement ToPlacement(LabelDistanceOnlyStyle style)
     {
         return style == LabelDistanceOnlyStyle.MeasuredOffCalculated
-            ? LayerKind.Base
-            : LayerKind.Overlay;
+            ? SegmentLabelPlacement.Base
+            : SegmentLabelPlacement.Overlay;
     }
 
     internal static string StyleText(LabelDistanceOnlyStyle style)
