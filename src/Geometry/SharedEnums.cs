@@ -35,7 +35,7 @@ public enum BlockParcelLabelMode
     Off = 0,
     On = 1,
 }
-public enum ReportFormat
+public enum LabelBlockParcelDialogAction
 {
     Summary = 0,
     Detailed = 1,

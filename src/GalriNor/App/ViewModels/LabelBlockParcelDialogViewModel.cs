@@ -246,7 +246,7 @@ public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
 
         // The report format is always Summary from this dialog. ParcelNumber is passed through
         // even when empty.
-        this.closeRequested?.Invoke(new LabelBlockParcelDialogResult(ReportFormat.Summary, result));
+        this.closeRequested?.Invoke(new LabelBlockParcelDialogResult(LabelBlockParcelDialogAction.Summary, result));
     }
 
     private void Cancel()

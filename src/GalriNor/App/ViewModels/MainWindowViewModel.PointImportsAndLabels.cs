@@ -307,7 +307,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         LabelBlockParcelDialogResult? dialogResult = await ShowLabelBlockParcelDialogAsync(dialogViewModel);
         // A Detailed result from the block-parcel dialog is treated as a cancel, the same as a
         // null result.
-        if (dialogResult is null || dialogResult.Action == ReportFormat.Detailed)
+        if (dialogResult is null || dialogResult.Action == LabelBlockParcelDialogAction.Detailed)
         {
             CommandLineService.Record("Canceled: Label lots in block.");
             commandCompleted?.Invoke();

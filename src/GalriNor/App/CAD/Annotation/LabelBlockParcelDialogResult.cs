@@ -7,5 +7,5 @@ namespace GalriNor.App.CAD.Annotation;
 /// 置換記号ラベルのダイアログ結果を表す不変レコードです。
 /// </summary>
 public sealed record LabelBlockParcelDialogResult(
-    ReportFormat Action,
+    LabelBlockParcelDialogAction Action,
     LabelBlockParcelOptions? Options);
