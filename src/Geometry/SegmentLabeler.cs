@@ -42,7 +42,7 @@ public sealed class SegmentLabeler
             var angleText = labelMode == SegmentLabelTextMode.Syncing ? FormatBearingDms(segment.Start, segment.End, preferences) : FormatBearingDecimal(segment.Start, segment.End, preferences);
             var forward = annotations.CreateText(package, offsetDirection, angleText, new LabelCreationOptions(layerName, textHeightValue, StringTable.bHx(), TextAttachmentPoint.MiddleCenter, angle, StringTable.dgm()));
             var reverse = annotations.CreateText(package, reverseOffsetDirection, FormatDistance(segment.Start, segment.End, preferences), new LabelCreationOptions(layerName, textHeightValue, StringTable.bHx(), TextAttachmentPoint.MiddleCenter, angle, StringTable.dgm()));
-            // Each label of the pair gets its own export format in its marker, so the two labels
+            // Each label of the pair gets its own label part in its marker, so the two labels
             // from one segment stay distinct.
             ApplyOutputMarker(forward, segment, labelMode, placementMode, SegmentLabelPart.Shp);
             ApplyOutputMarker(reverse, segment, labelMode, placementMode, SegmentLabelPart.Pdf);

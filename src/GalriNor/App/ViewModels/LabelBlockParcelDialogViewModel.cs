@@ -244,7 +244,7 @@ public sealed class LabelBlockParcelDialogViewModel : ViewModelBase
             HorizontalAlignment: this.SelectedHorizontalAlignment,
             VerticalAlignment: this.SelectedVerticalAlignment);
 
-        // The report format is always Summary from this dialog. ParcelNumber is passed through
+        // The dialog action is always Summary from this dialog. ParcelNumber is passed through
         // even when empty.
         this.closeRequested?.Invoke(new LabelBlockParcelDialogResult(LabelBlockParcelDialogAction.Summary, result));
     }
