@@ -1,6 +1,6 @@
 namespace App.LotAdjustment;
 
-public enum LineKind
+public enum GeoTiffModelType
 {
     Unknown = 0,
     Straight = 1,
@@ -9,9 +9,9 @@ public enum LineKind
 }
 
 /// <summary>
-/// Error codes sit in the 9100 range, apart from the ResultCode values in the 9000 range.
+/// Angular unit codes sit in the 9100 range, apart from the GeoTiffLinearUnit values in the 9000 range.
 /// </summary>
-public enum ErrorCode
+public enum GeoTiffAngularUnit
 {
     InvalidInput = 9101,
     InvalidState = 9102,
@@ -19,7 +19,7 @@ public enum ErrorCode
     Timeout = 9104,
 }
 
-public enum ResultCode
+public enum GeoTiffLinearUnit
 {
     Success = 9001,
     Warning = 9002,

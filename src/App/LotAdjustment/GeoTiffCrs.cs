@@ -22,20 +22,20 @@ public sealed class GeoTiffCrs
     /// <summary>
     /// Curved is projected, Straight geographic, Closed geocentric.
     /// </summary>
-    public LineKind SystemType { get; set; } = LineKind.Unknown;
+    public GeoTiffModelType SystemType { get; set; } = GeoTiffModelType.Unknown;
 
     public string Citation { get; set; } = string.Empty;
     public int? EpsgCode { get; set; }
     public string ProjectionName { get; set; } = string.Empty;
     public string DatumName { get; set; } = string.Empty;
-    public ResultCode? LinearUnits { get; set; }
+    public GeoTiffLinearUnit? LinearUnits { get; set; }
 
     /// <summary>
     /// Metres per linear unit of a projected raster; 1 when the file does not say.
     /// </summary>
     public double LinearUnitSize { get; set; } = 1d;
 
-    public ErrorCode? AngularUnits { get; set; }
+    public GeoTiffAngularUnit? AngularUnits { get; set; }
     public Dictionary<string, double> ProjectionParameters { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     public bool IsValid { get; set; }
@@ -109,9 +109,9 @@ public sealed class GeoTiffCrs
 
         switch (SystemType)
         {
-            case LineKind.Straight:
+            case GeoTiffModelType.Straight:
                 return new GeoTiffCompatibility(true, true, UnitKind.Imperial, string.Empty);
-            case LineKind.Curved:
+            case GeoTiffModelType.Curved:
                 bool sameProjection = string.IsNullOrWhiteSpace(targetDestination)
                     || (!string.IsNullOrWhiteSpace(ProjectionName)
                         && ProjectionName.Contains(targetDestination.Trim(), StringComparison.OrdinalIgnoreCase));

@@ -313,13 +313,13 @@ namespace App.LotAdjustment
             {
                 var modelType = GetIntValue(modelTypeKey);
                 // GeoTIFF model types are 1 = projected, 2 = geographic and 3 = geocentric. They
-                // are mapped onto the LineKind values as shown.
+                // are mapped onto the GeoTiffModelType values as shown.
                 metadata.SystemType = modelType switch
                 {
-                    1 => LineKind.Curved,    // Projected
-                    2 => LineKind.Straight,  // Geodetic
-                    3 => LineKind.Closed,    // Geocentric
-                    _ => LineKind.Unknown
+                    1 => GeoTiffModelType.Curved,    // Projected
+                    2 => GeoTiffModelType.Straight,  // Geodetic
+                    3 => GeoTiffModelType.Closed,    // Geocentric
+                    _ => GeoTiffModelType.Unknown
                 };
             }
 
@@ -330,7 +330,7 @@ namespace App.LotAdjustment
             }
 
             // PROJEKTOVANÝ SYSTÉM (napr. PrsJTSK)
-            if (metadata.SystemType == LineKind.Curved)
+            if (metadata.SystemType == GeoTiffModelType.Curved)
             {
                 // EPSG kód projekcie
                 if (metadata.GeoKeys.TryGetValue(ProjectedCRSGeoKey, out var projectedCrsKey))
@@ -356,7 +356,7 @@ namespace App.LotAdjustment
                 // Lineárne jednotky
                 if (metadata.GeoKeys.TryGetValue(ProjLinearUnitsGeoKey, out var linearUnitsKey))
                 {
-                    metadata.LinearUnits = (ResultCode)GetIntValue(linearUnitsKey);
+                    metadata.LinearUnits = (GeoTiffLinearUnit)GetIntValue(linearUnitsKey);
                 }
 
                 // Veľkosť lineárnej jednotky
@@ -371,7 +371,7 @@ namespace App.LotAdjustment
             }
 
             // GEOGRAFICKÝ SYSTÉM
-            if (metadata.SystemType == LineKind.Straight)
+            if (metadata.SystemType == GeoTiffModelType.Straight)
             {
                 // EPSG kód datumu
                 if (metadata.GeoKeys.TryGetValue(GeodeticCRSGeoKey, out var geodeticCrsKey))
@@ -388,7 +388,7 @@ namespace App.LotAdjustment
                 // Uhlové jednotky
                 if (metadata.GeoKeys.TryGetValue(GeogAngularUnitsGeoKey, out var angularUnitsKey))
                 {
-                    metadata.AngularUnits = (ErrorCode)GetIntValue(angularUnitsKey);
+                    metadata.AngularUnits = (GeoTiffAngularUnit)GetIntValue(angularUnitsKey);
                 }
             }
         }
@@ -447,7 +447,7 @@ namespace App.LotAdjustment
             }
 
             // Validácia coordinate system
-            if (metadata.SystemType == LineKind.Unknown)
+            if (metadata.SystemType == GeoTiffModelType.Unknown)
             {
                 metadata.IsValid = false;
                 metadata.ValidationMessages.Add("Neznámy typ súradnicového systému");

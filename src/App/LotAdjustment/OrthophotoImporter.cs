@@ -398,7 +398,7 @@ public sealed class OrthophotoImporter
             metadata.ProjectionName = string.IsNullOrWhiteSpace(geoTiff.ProjectionName) ? geoTiff.Citation : geoTiff.ProjectionName;
             // Geographic means pixel scales are in degrees, which later need a latitude-dependent
             // conversion to meters.
-            metadata.IsGeographic = geoTiff.SystemType == LineKind.Straight;
+            metadata.IsGeographic = geoTiff.SystemType == GeoTiffModelType.Straight;
             metadata.CoordinateSystem = "GeoTIFF 내부 태그";
             metadata.ValidationMessage = string.Join(" · ", geoTiff.ValidationMessages);
 
