@@ -30,7 +30,7 @@ public enum GeoTiffLinearUnit
     Cancelled = 9036,
 }
 
-public enum UnitKind
+public enum GeoTiffTransformationKind
 {
     Metric = 0,
     Imperial = 1,

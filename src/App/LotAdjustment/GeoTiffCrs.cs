@@ -104,22 +104,22 @@ public sealed class GeoTiffCrs
     {
         if (!IsValid)
         {
-            return new GeoTiffCompatibility(false, false, UnitKind.Metric, string.Join(" · ", ValidationMessages));
+            return new GeoTiffCompatibility(false, false, GeoTiffTransformationKind.Metric, string.Join(" · ", ValidationMessages));
         }
 
         switch (SystemType)
         {
             case GeoTiffModelType.Straight:
-                return new GeoTiffCompatibility(true, true, UnitKind.Imperial, string.Empty);
+                return new GeoTiffCompatibility(true, true, GeoTiffTransformationKind.Imperial, string.Empty);
             case GeoTiffModelType.Curved:
                 bool sameProjection = string.IsNullOrWhiteSpace(targetDestination)
                     || (!string.IsNullOrWhiteSpace(ProjectionName)
                         && ProjectionName.Contains(targetDestination.Trim(), StringComparison.OrdinalIgnoreCase));
                 return sameProjection
-                    ? new GeoTiffCompatibility(true, false, UnitKind.Metric, string.Empty)
-                    : new GeoTiffCompatibility(true, true, UnitKind.Survey, string.Empty);
+                    ? new GeoTiffCompatibility(true, false, GeoTiffTransformationKind.Metric, string.Empty)
+                    : new GeoTiffCompatibility(true, true, GeoTiffTransformationKind.Survey, string.Empty);
             default:
-                return new GeoTiffCompatibility(false, false, UnitKind.Metric, SystemType.ToString());
+                return new GeoTiffCompatibility(false, false, GeoTiffTransformationKind.Metric, SystemType.ToString());
         }
     }
 }
@@ -127,7 +127,7 @@ public sealed class GeoTiffCrs
 /// <summary>
 /// Result of GeoTiffCrs.CheckCompatibility.
 /// </summary>
-public sealed record GeoTiffCompatibility(bool IsCompatible, bool RequiresTransformation, UnitKind TransformationType, string Message);
+public sealed record GeoTiffCompatibility(bool IsCompatible, bool RequiresTransformation, GeoTiffTransformationKind TransformationType, string Message);
 
 /// <summary>
 /// One ModelTiepoint: a raster position and the world position it sits on.

@@ -16,7 +16,7 @@ namespace GalriNor.App.Services.Survey
     {
         public bool Success { get; set; }
         public string Message { get; set; } = string.Empty;
-        public UnitKind TransformationType { get; set; }
+        public GeoTiffTransformationKind TransformationType { get; set; }
         public MapPoint InsertionPoint { get; set; }
         public MapVector WidthVector { get; set; }
         public MapVector HeightVector { get; set; }
@@ -73,24 +73,24 @@ namespace App.LotAdjustment
                     result.WidthVector = widthVector;
                     result.HeightVector = heightVector;
                     result.Message = StringTable.Cme();
-                    result.TransformationType = UnitKind.Metric;
+                    result.TransformationType = GeoTiffTransformationKind.Metric;
                 }
                 else
                 {
                     // Transformácia geodetické → PrsJTSK
                     switch (compatibilityResult.TransformationType)
                     {
-                        case UnitKind.Imperial:
+                        case GeoTiffTransformationKind.Imperial:
                             // This replaces the whole result, so SourceBounds set above is lost on
                             // this path.
                             bool success = TransformWgsPrsDirect(metadata, imageWidth, imageHeight, targetDestination, out result);
                             result.Success = success;
                             // On failure the message set inside TransformWgsPrsDirect is kept.
                             result.Message = result.Success ? StringTable.CmF() : result.Message;
-                            result.TransformationType = UnitKind.Imperial;
+                            result.TransformationType = GeoTiffTransformationKind.Imperial;
                             break;
                           
-                        case UnitKind.Survey:
+                        case GeoTiffTransformationKind.Survey:
                             result.Success = TransformGeodeticToPrsJtskBounds(metadata, imageWidth, imageHeight, sourceBounds,
                                 out var insertionPoint2, out var widthVector2, out var heightVector2);
 
@@ -101,7 +101,7 @@ namespace App.LotAdjustment
                              StringTable.CmG() :
                                 StringTable.Cmf();
 
-                            result.TransformationType = UnitKind.Survey;
+                            result.TransformationType = GeoTiffTransformationKind.Survey;
                             break;
                         default:
                             result.Message = StringTable.Cmg();
