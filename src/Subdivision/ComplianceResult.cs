@@ -15,11 +15,11 @@ public sealed class ComplianceResult
 
     public double AverageLotSizeSqm { get; set; }
 
-    public HelpSection InputMethod { get; set; }
+    public LotCountInputMethod InputMethod { get; set; }
 
-    public HelpTopic HousingType { get; set; }
+    public SubdivisionHousingCategory HousingType { get; set; }
 
-    public SetoutKind RegulationType { get; set; }
+    public SubdivisionRegulationType RegulationType { get; set; }
 
     public double Density
     {
@@ -55,7 +55,7 @@ public sealed class ComplianceResult
             double total = RequiredParksPlaygroundSqm + RequiredCommunityFacilitiesSqm + EstimatedRoadAreaSqm;
             // For First the requirement never drops below 30% of gross. Example: 10,000 sqm with
             // 2,000 summed gives 3,000.
-            return RegulationType == SetoutKind.First
+            return RegulationType == SubdivisionRegulationType.First
                 ? Math.Max(total, GrossAreaSqm * 0.30)
                 : total;
         }
@@ -66,7 +66,7 @@ public sealed class ComplianceResult
         get
         {
             // For First, saleable area never exceeds 70% of gross.
-            return RegulationType == SetoutKind.First
+            return RegulationType == SubdivisionRegulationType.First
                 ? Math.Min(GrossAreaSqm - TotalRequiredNonSaleableSqm, GrossAreaSqm * 0.70)
                 : GrossAreaSqm - TotalRequiredNonSaleableSqm;
         }

@@ -19,17 +19,17 @@ public sealed class HousingTypeCatalog
         double grossAreaHectares,
         int lotCount,
         int dwellingUnits,
-        HelpTopic housingType,
-        HelpSection inputMethod,
+        SubdivisionHousingCategory housingType,
+        LotCountInputMethod inputMethod,
         double averageLotSize)
     {
         // Lot count is recomputed only for FirstAlt input with a positive average lot size;
         // otherwise the caller's lotCount stands.
-        if (inputMethod == HelpSection.FirstAlt && averageLotSize > 0)
+        if (inputMethod == LotCountInputMethod.FirstAlt && averageLotSize > 0)
         {
             // Fraction of gross area kept back from lots. Example: 2 ha at 200 sqm with 0.25 gives
             // floor(20,000 × 0.75 / 200) = 75 lots.
-            double buffer = housingType == HelpTopic.First ? 0.30 : 0.25;
+            double buffer = housingType == SubdivisionHousingCategory.First ? 0.30 : 0.25;
             lotCount = CalculateLotCount(grossAreaHectares * 10000.0, averageLotSize, buffer);
         }
 
@@ -43,7 +43,7 @@ public sealed class HousingTypeCatalog
             AverageLotSizeSqm = averageLotSize,
             InputMethod = inputMethod,
             HousingType = housingType,
-            RegulationType = housingType == HelpTopic.First ? SetoutKind.First : SetoutKind.FirstAlt
+            RegulationType = housingType == SubdivisionHousingCategory.First ? SubdivisionRegulationType.First : SubdivisionRegulationType.FirstAlt
         };
 
         // Calculate areas
@@ -63,10 +63,10 @@ public sealed class HousingTypeCatalog
         return (int)Math.Floor(grossAreaSqm * (1.0 - bufferPercent) / averageLotSizeSqm);
     }
 
-    public double CalculateParksPlaygroundSqm(double grossAreaSqm, double density, SetoutKind reg)
+    public double CalculateParksPlaygroundSqm(double grossAreaSqm, double density, SubdivisionRegulationType reg)
     {
         double percent;
-        if (reg == SetoutKind.First)
+        if (reg == SubdivisionRegulationType.First)
         {
             if (density <= 20) percent = 3.5;
             else if (density <= 65) percent = 7.0;
@@ -84,14 +84,14 @@ public sealed class HousingTypeCatalog
 
         double area = grossAreaSqm * (percent / 100.0);
         // FirstAlt never requires less than 100 sqm, even on very small sites.
-        if (reg == SetoutKind.FirstAlt && area < 100) return 100;
+        if (reg == SubdivisionRegulationType.FirstAlt && area < 100) return 100;
         return area;
     }
 
-    public double CalculateCommunityFacilitiesSqm(double grossAreaSqm, double density, SetoutKind reg)
+    public double CalculateCommunityFacilitiesSqm(double grossAreaSqm, double density, SubdivisionRegulationType reg)
     {
         // Only FirstAlt requires community facilities area.
-        if (reg != SetoutKind.FirstAlt) return 0;
+        if (reg != SubdivisionRegulationType.FirstAlt) return 0;
 
         double percent;
         if (density <= 150) percent = 1.0;
@@ -101,25 +101,25 @@ public sealed class HousingTypeCatalog
         return grossAreaSqm * (percent / 100.0);
     }
 
-    public double CalculateOpenSpaceSqm(double grossAreaSqm, SetoutKind reg)
+    public double CalculateOpenSpaceSqm(double grossAreaSqm, SubdivisionRegulationType reg)
     {
         // Only First requires open space, fixed at 30% of gross.
-        if (reg != SetoutKind.First) return 0;
+        if (reg != SubdivisionRegulationType.First) return 0;
         return grossAreaSqm * 0.30;
     }
 
-    public double CalculateRoadAreaSqm(double grossAreaSqm, HelpTopic housingType)
+    public double CalculateRoadAreaSqm(double grossAreaSqm, SubdivisionHousingCategory housingType)
     {
         double percent;
         switch (housingType)
         {
-            case HelpTopic.First:
+            case SubdivisionHousingCategory.First:
                 percent = 0.15;
                 break;
-            case HelpTopic.FirstAlt:
+            case SubdivisionHousingCategory.FirstAlt:
                 percent = 0.18;
                 break;
-            case HelpTopic.Second:
+            case SubdivisionHousingCategory.Second:
                 percent = 0.20;
                 break;
             // Unlisted housing types fall back to the First rate of 15%.
@@ -131,31 +131,31 @@ public sealed class HousingTypeCatalog
         return grossAreaSqm * percent;
     }
 
-    public HelpTopic ClassifyHousingType(double averageLotSizeSqm)
+    public SubdivisionHousingCategory ClassifyHousingType(double averageLotSizeSqm)
     {
-        if (averageLotSizeSqm <= 20) return HelpTopic.First;
-        if (averageLotSizeSqm <= 65) return HelpTopic.FirstAlt;
-        return HelpTopic.Second;
+        if (averageLotSizeSqm <= 20) return SubdivisionHousingCategory.First;
+        if (averageLotSizeSqm <= 65) return SubdivisionHousingCategory.FirstAlt;
+        return SubdivisionHousingCategory.Second;
     }
 
-    public string GetHousingTypeLabel(HelpTopic type)
+    public string GetHousingTypeLabel(SubdivisionHousingCategory type)
     {
         return type switch
         {
-            HelpTopic.First => HousingTypeLabels[0],
-            HelpTopic.FirstAlt => HousingTypeLabels[1],
-            HelpTopic.Second => HousingTypeLabels[2],
+            SubdivisionHousingCategory.First => HousingTypeLabels[0],
+            SubdivisionHousingCategory.FirstAlt => HousingTypeLabels[1],
+            SubdivisionHousingCategory.Second => HousingTypeLabels[2],
             _ => string.Empty
         };
     }
 
-    public HelpTopic ParseHousingType(string? s)
+    public SubdivisionHousingCategory ParseHousingType(string? s)
     {
         // Null or unmatched input yields First. Prefixes are tested in order, case-insensitively,
         // and the first match wins.
         string val = s ?? string.Empty;
-        if (val.StartsWith(StringTable.CachedString12910(), StringComparison.OrdinalIgnoreCase)) return HelpTopic.FirstAlt;
-        if (val.StartsWith(StringTable.CachedString12911(), StringComparison.OrdinalIgnoreCase)) return HelpTopic.Second;
-        return HelpTopic.First;
+        if (val.StartsWith(StringTable.CachedString12910(), StringComparison.OrdinalIgnoreCase)) return SubdivisionHousingCategory.FirstAlt;
+        if (val.StartsWith(StringTable.CachedString12911(), StringComparison.OrdinalIgnoreCase)) return SubdivisionHousingCategory.Second;
+        return SubdivisionHousingCategory.First;
     }
 }

@@ -20,7 +20,7 @@ public sealed record class HousingTypeStandards(
     int MaxRowHouseUnits,
     double MaxAlleyPathwalkLength)
 {
-    public static HousingTypeStandards CreateDefault(HelpTopic housingType)
+    public static HousingTypeStandards CreateDefault(SubdivisionHousingCategory housingType)
     {
         // Returns these same figures for every housingType value.
         return new HousingTypeStandards(

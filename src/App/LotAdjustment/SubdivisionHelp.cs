@@ -1,6 +1,6 @@
 namespace App.LotAdjustment;
 
-public enum SetoutKind
+public enum SubdivisionRegulationType
 {
     First,
     FirstAlt
@@ -34,14 +34,14 @@ public static class SubdivisionHelp
     public const string MaximumBlockLengthHelp = "MAXIMUM BLOCK LENGTH\n\n- Without alley: 250 m maximum\n- With alley: 400 m maximum\n- Row houses: 100 m or 20 units, whichever limit is reached first\n- Alley/pathwalk: 60 m maximum length";
 }
 
-public enum HelpTopic
+public enum SubdivisionHousingCategory
 {
     First,
     FirstAlt,
     Second
 }
 
-public enum HelpSection
+public enum LotCountInputMethod
 {
     First,
     FirstAlt

@@ -601,7 +601,7 @@ public sealed class SubdivisionComplianceDialogViewModel : ViewModelBase
             lotCount,
             dwellingUnits,
             housingTypeCatalog.ParseHousingType(SelectedHousingType),
-            IsByAverageLotSize ? HelpSection.FirstAlt : HelpSection.First,
+            IsByAverageLotSize ? LotCountInputMethod.FirstAlt : LotCountInputMethod.First,
             averageLotSizeValue);
         return true;
     }
