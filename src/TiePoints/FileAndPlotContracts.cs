@@ -24,7 +24,7 @@ public interface IFileExplorerLauncher
     Task<FileExplorerLaunchResult> RevealFileAsync(string filePath);
 }
 
-public enum BackupKind
+public enum BatchPrintScaleMode
 {
     First,
     FirstAlt
@@ -46,7 +46,7 @@ public interface IFileOpener
     Task<FileOpenResult> OpenFileWithDefaultAsync(string filePath);
 }
 
-public enum FolderKind
+public enum BatchPrintOrientation
 {
     First,
     FirstAlt

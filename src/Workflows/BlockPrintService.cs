@@ -251,8 +251,8 @@ public sealed class BlockPrintService
             PlotArea = "Window",
             PlotWindow = isolatedExtents,
             CenterPlot = true,
-            FitToPaper = options.ScaleMode == BackupKind.First,
-            ScaleName = options.ScaleMode == BackupKind.First ? "满布缩放" : "按比例缩放",
+            FitToPaper = options.ScaleMode == BatchPrintScaleMode.First,
+            ScaleName = options.ScaleMode == BatchPrintScaleMode.First ? "满布缩放" : "按比例缩放",
             PaperUnits = 1,
             PaperUnitName = "像素",
             ModelUnits = 1,
@@ -260,7 +260,7 @@ public sealed class BlockPrintService
             PlotToFile = true,
             PlotObjectLineweights = true,
             PlotWithPlotStyles = true,
-            IsLandscape = options.Orientation == FolderKind.FirstAlt,
+            IsLandscape = options.Orientation == BatchPrintOrientation.FirstAlt,
         };
     }
 

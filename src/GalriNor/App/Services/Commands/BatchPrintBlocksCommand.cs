@@ -93,8 +93,8 @@ public sealed class BatchPrintBlocksCommand : IAppCommand
         return new BatchPrintBlocksOptions
         {
             UseSelectedBlocks = usedSelection,
-            Orientation = FolderKind.First,
-            ScaleMode = BackupKind.First,
+            Orientation = BatchPrintOrientation.First,
+            ScaleMode = BatchPrintScaleMode.First,
             Spacing = 0.0,
             PaperSizeName = AppSettingsService.DefaultPrintPaperSize()
             ,

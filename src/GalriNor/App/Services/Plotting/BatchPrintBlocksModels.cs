@@ -17,9 +17,9 @@ public sealed class BatchPrintBlocksOptions
 
     public bool UseSelectedBlocks { get; set; }
 
-    public FolderKind Orientation { get; set; }
+    public BatchPrintOrientation Orientation { get; set; }
 
-    public BackupKind ScaleMode { get; set; }
+    public BatchPrintScaleMode ScaleMode { get; set; }
 
     public string PlotStyleTableName { get; set; } = "无.ctb";
 }
