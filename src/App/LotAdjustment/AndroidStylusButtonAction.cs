@@ -38,7 +38,7 @@ public enum GeoTiffTransformationKind
     Custom = 3,
 }
 
-public enum AngleKind
+public enum ParcelReportSourceType
 {
     Bearing = 0,
     Azimuth = 1,

@@ -7,7 +7,7 @@ namespace App.LotAdjustment;
 /// </summary>
 public sealed record ComparisonRow(
     string FilePath,
-    AngleKind SourceType,
+    ParcelReportSourceType SourceType,
     string LotNo,
     string SegmentOrCorner,
     string FieldName,

@@ -66,7 +66,7 @@ public sealed class ParcelReportChecker
             return missingSreefResult;
         }
 
-        var authority = ParseComparisonSource(sreefPath, AngleKind.Bearing);
+        var authority = ParseComparisonSource(sreefPath, ParcelReportSourceType.Bearing);
 
         warnings.AddRange(authority.Warnings);
 
@@ -147,20 +147,20 @@ public sealed class ParcelReportChecker
         var lotPointListPath = FindSingleSource(reportRoot, new[] { "JCulLotPointList.XML", "LotPointList.XML" }, recursive: true);
         if (!string.IsNullOrWhiteSpace(lotPointListPath))
         {
-            yield return new ReportSource(lotPointListPath, AngleKind.Azimuth);
+            yield return new ReportSource(lotPointListPath, ParcelReportSourceType.Azimuth);
         }
 
         var blockReportPath = FindSingleSource(reportRoot, new[] { "LOT_SCHEDULE.sreef", "SCHEDULE.sreef" }, recursive: true);
         // The authority file is excluded so it is never compared against itself.
         if (!string.IsNullOrWhiteSpace(blockReportPath) && !IsSamePath(blockReportPath, sreefPath))
         {
-            yield return new ReportSource(blockReportPath, AngleKind.Deflection);
+            yield return new ReportSource(blockReportPath, ParcelReportSourceType.Deflection);
         }
 
         var flaggedReportPath = FindSingleSource(reportRoot, new[] { "LOT_REPORT.sreef", "REPORT.sreef", "C01.sreef" }, recursive: true);
         if (!string.IsNullOrWhiteSpace(flaggedReportPath) && !IsSamePath(flaggedReportPath, sreefPath))
         {
-            yield return new ReportSource(flaggedReportPath, AngleKind.Interior);
+            yield return new ReportSource(flaggedReportPath, ParcelReportSourceType.Interior);
         }
 
         var attachmentsDir = Path.Combine(reportRoot, "attachments");
@@ -169,7 +169,7 @@ public sealed class ParcelReportChecker
             foreach (var path in Directory.GetFiles(attachmentsDir, "*.xml", SearchOption.TopDirectoryOnly)
                 .OrderBy(file => file, StringComparer.OrdinalIgnoreCase))
             {
-                yield return new ReportSource(path, AngleKind.Exterior);
+                yield return new ReportSource(path, ParcelReportSourceType.Exterior);
             }
         }
     }
@@ -191,17 +191,17 @@ public sealed class ParcelReportChecker
             .FirstOrDefault();
     }
 
-    private static ReportSourceFile ParseComparisonSource(string path, AngleKind sourceType)
+    private static ReportSourceFile ParseComparisonSource(string path, ParcelReportSourceType sourceType)
     {
         try
         {
             return sourceType switch
             {
-                AngleKind.Bearing => ParseReportSreef(path, sourceType),
-                AngleKind.Deflection => ParseBlockReport(path, sourceType),
-                AngleKind.Interior => ParseFlaggedReport(path, sourceType),
-                AngleKind.Azimuth => ParseJCulLotPointList(path, sourceType),
-                AngleKind.Exterior => ParseCampXml(path, sourceType),
+                ParcelReportSourceType.Bearing => ParseReportSreef(path, sourceType),
+                ParcelReportSourceType.Deflection => ParseBlockReport(path, sourceType),
+                ParcelReportSourceType.Interior => ParseFlaggedReport(path, sourceType),
+                ParcelReportSourceType.Azimuth => ParseJCulLotPointList(path, sourceType),
+                ParcelReportSourceType.Exterior => ParseCampXml(path, sourceType),
                 _ => new ReportSourceFile(path, sourceType, Array.Empty<ReportParcelData>(), new[] { $"Unsupported source type {sourceType}" })
             };
         }
@@ -215,7 +215,7 @@ public sealed class ParcelReportChecker
         }
     }
 
-    private static ReportSourceFile ParseReportSreef(string path, AngleKind sourceType)
+    private static ReportSourceFile ParseReportSreef(string path, ParcelReportSourceType sourceType)
     {
         var lines = LoadSreefLines(path);
         var parcels = new List<ReportParcelData>();
@@ -345,7 +345,7 @@ public sealed class ParcelReportChecker
         return new ReportSourceFile(path, sourceType, parcels, warnings);
     }
 
-    private static ReportSourceFile ParseBlockReport(string path, AngleKind sourceType)
+    private static ReportSourceFile ParseBlockReport(string path, ParcelReportSourceType sourceType)
     {
         var lines = LoadSreefLines(path);
         var parcels = new List<ReportParcelData>();
@@ -436,7 +436,7 @@ public sealed class ParcelReportChecker
             : Array.Empty<string>());
     }
 
-    private static ReportSourceFile ParseFlaggedReport(string path, AngleKind sourceType)
+    private static ReportSourceFile ParseFlaggedReport(string path, ParcelReportSourceType sourceType)
     {
         var lines = LoadSreefLines(path);
         var parcels = new List<ReportParcelData>();
@@ -528,7 +528,7 @@ public sealed class ParcelReportChecker
             : Array.Empty<string>());
     }
 
-    private static ReportSourceFile ParseJCulLotPointList(string path, AngleKind sourceType)
+    private static ReportSourceFile ParseJCulLotPointList(string path, ParcelReportSourceType sourceType)
     {
         var doc = XDocument.Load(path);
         var parcelsByLot = new Dictionary<string, ParcelBuilder>(StringComparer.OrdinalIgnoreCase);
@@ -584,7 +584,7 @@ public sealed class ParcelReportChecker
             : Array.Empty<string>());
     }
 
-    private static ReportSourceFile ParseCampXml(string path, AngleKind sourceType)
+    private static ReportSourceFile ParseCampXml(string path, ParcelReportSourceType sourceType)
     {
         var doc = XDocument.Load(path);
         var campElement = doc.Descendants()
@@ -792,22 +792,22 @@ public sealed class ParcelReportChecker
 
     private static IEnumerable<string> ValidateComparedReports(IReadOnlyList<ReportSourceFile> comparedReports)
     {
-        if (!comparedReports.Any(report => report.SourceType == AngleKind.Azimuth))
+        if (!comparedReports.Any(report => report.SourceType == ParcelReportSourceType.Azimuth))
         {
             yield return "No lot point list was found for comparison.";
         }
 
-        if (!comparedReports.Any(report => report.SourceType == AngleKind.Deflection))
+        if (!comparedReports.Any(report => report.SourceType == ParcelReportSourceType.Deflection))
         {
             yield return "No block report was found for comparison.";
         }
 
-        if (!comparedReports.Any(report => report.SourceType == AngleKind.Interior))
+        if (!comparedReports.Any(report => report.SourceType == ParcelReportSourceType.Interior))
         {
             yield return "No flagged report was found for comparison.";
         }
 
-        if (!comparedReports.Any(report => report.SourceType == AngleKind.Exterior))
+        if (!comparedReports.Any(report => report.SourceType == ParcelReportSourceType.Exterior))
         {
             yield return "No attachment XML report was found for comparison.";
         }
@@ -1073,7 +1073,7 @@ public sealed class ParcelReportChecker
         public Dictionary<string, ReportCornerData> Corners { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, ReportSegmentData> Segments { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-        public ReportParcelData ToParcelData(string filePath, AngleKind sourceType)
+        public ReportParcelData ToParcelData(string filePath, ParcelReportSourceType sourceType)
         {
             // Corners and segments are ordered numerically. Non-numeric corner numbers sort last.
             return new ReportParcelData(
@@ -1087,7 +1087,7 @@ public sealed class ParcelReportChecker
         }
     }
 
-    private sealed record ReportSource(string Path, AngleKind SourceType);
+    private sealed record ReportSource(string Path, ParcelReportSourceType SourceType);
 
     private static ParcelBuilder GetOrCreateParcelBuilder(Dictionary<string, ParcelBuilder> parcelsByLot, string lotNo)
     {

@@ -8,7 +8,7 @@ namespace GalriNor.App.Services.Survey
 {
     public sealed record ReportParcelData(
         string FilePath,
-        AngleKind SourceType,
+        ParcelReportSourceType SourceType,
         string? LotNo,
         string? Claimant,
         double? Area,
@@ -37,7 +37,7 @@ namespace App.LotAdjustment
 {
     public sealed record ReportSourceFile(
         string FilePath,
-        AngleKind SourceType,
+        ParcelReportSourceType SourceType,
         IReadOnlyList<ReportParcelData> Parcels,
         IReadOnlyList<string> Warnings);
 }
