@@ -1,6 +1,6 @@
 namespace App.Validation;
 
-public enum DocumentFormat
+public enum FieldDataObjectType
 {
     Native = 0,
     Exported = 1,

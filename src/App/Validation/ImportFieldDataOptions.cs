@@ -9,7 +9,7 @@ public sealed record ImportFieldDataOptions(
     string FilePath,
     string Format,
     double TextHeight,
-    DocumentFormat ObjectType,
+    FieldDataObjectType ObjectType,
     short PointColorIndex,
     bool Is3D,
     bool CreateLineworks,

@@ -396,10 +396,10 @@ public sealed class ImportFieldDataDialogViewModel : ViewModelBase
                 return;
             }
 
-            // Circle display is recognised by ObjectType equal to DocumentFormat.Exported.
+            // Circle display is recognised by ObjectType equal to FieldDataObjectType.Exported.
             // CreateImportFieldDataSettings uses the same test when mapping back to the stored
             // object type.
-            string modeName = executionResult.ObjectType == DocumentFormat.Exported
+            string modeName = executionResult.ObjectType == FieldDataObjectType.Exported
                 ? "ポイント円直径"
                 : "ポイント";
             _appendStatusMessage("データ読み込み " + executionResult.ParsedPointCount);
@@ -584,9 +584,9 @@ public sealed class ImportFieldDataDialogViewModel : ViewModelBase
         double parsedTextHeight = textHeight;
         int objectMode = IsCircleObject ? 1 : 0;
         short color = SelectedPointColor?.Index ?? 7;
-        // objectMode 1 for circle and 0 for point is cast straight to DocumentFormat, so the
+        // objectMode 1 for circle and 0 for point is cast straight to FieldDataObjectType, so the
         // numeric values of that enum must stay aligned with this mapping.
-        return new ImportFieldDataOptions(path, format, parsedTextHeight, (DocumentFormat)objectMode, color, Is3D, CreateLineworks, GetImportMode(), _nodData);
+        return new ImportFieldDataOptions(path, format, parsedTextHeight, (FieldDataObjectType)objectMode, color, Is3D, CreateLineworks, GetImportMode(), _nodData);
     }
 
     private ImportFieldDataSettings CreateImportFieldDataSettings(ImportFieldDataOptions request)
@@ -597,7 +597,7 @@ public sealed class ImportFieldDataDialogViewModel : ViewModelBase
             Is3D = request.Is3D,
             TextHeight = request.TextHeight,
             CreateLineworks = request.CreateLineworks,
-            ObjectType = request.ObjectType == DocumentFormat.Exported ? FieldDataPoint.CircleObjectType : FieldDataPoint.PointObjectType,
+            ObjectType = request.ObjectType == FieldDataObjectType.Exported ? FieldDataPoint.CircleObjectType : FieldDataPoint.PointObjectType,
             PointColorIndex = request.PointColorIndex,
             LastFolderPath = ImportFieldDataService.NormalizeFolderPath(request.FilePath) ?? string.Empty
         };

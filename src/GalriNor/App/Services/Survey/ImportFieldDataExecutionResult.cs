@@ -7,7 +7,7 @@ public sealed record ImportFieldDataExecutionResult(
     int ParsedPointCount,
     int CreatedEntityCount,
     int CreatedLineworkCount,
-    DocumentFormat ObjectType,
+    FieldDataObjectType ObjectType,
     bool Is3D,
     IReadOnlyList<string> Warnings,
     string SourceFileName)
@@ -27,7 +27,7 @@ public sealed record ImportFieldDataExecutionResult(
             ParsedPointCount: 0,
             CreatedEntityCount: 0,
             CreatedLineworkCount: 0,
-            ObjectType: DocumentFormat.Native,
+            ObjectType: FieldDataObjectType.Native,
             Is3D: false,
             Warnings: warnings,
             SourceFileName: string.Empty);

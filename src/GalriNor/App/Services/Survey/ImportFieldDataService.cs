@@ -153,7 +153,7 @@ public sealed class ImportFieldDataService
             double elevation = options.Is3D ? point.Elevation : 0d;
             var position = new ScPoint(point.Easting, point.Northing, elevation);
             positions.Add(position);
-            entities.Add(options.ObjectType == DocumentFormat.Exported
+            entities.Add(options.ObjectType == FieldDataObjectType.Exported
                 ? new ScCircle(position, textHeight / 2f, PointLayerName, colorName, "ByLayer")
                 : new ScPointEntity(position, PointLayerName, colorName, "ByLayer", CadLineWeight.ByLayer, null, elevation));
             entities.Add(new ScDText(
