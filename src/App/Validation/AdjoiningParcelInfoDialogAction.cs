@@ -6,7 +6,7 @@ public enum FieldDataObjectType
     Exported = 1,
 }
 
-public enum DocumentMode
+public enum RedParcelSheetSize
 {
     View = 0,
     Edit = 1,

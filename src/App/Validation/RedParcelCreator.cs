@@ -16,11 +16,11 @@ public sealed class RedParcelCreator
     private const double FallbackScale = 2.0;
     private readonly CustomDataService _fields = new();
 
-    public CreateRedParcelsResult CreateRedParcels(CadDrawing document, CadNodSidecarData? sidecar, DocumentMode mode)
+    public CreateRedParcelsResult CreateRedParcels(CadDrawing document, CadNodSidecarData? sidecar, RedParcelSheetSize mode)
     {
         // View mode reads the single-parcel layer, while any other mode reads the duplicate
         // single-parcel layer; the match ignores case.
-        var sourceLayer = mode == DocumentMode.View ? "단필지" : "중복단필지";
+        var sourceLayer = mode == RedParcelSheetSize.View ? "단필지" : "중복단필지";
         var sourceParcels = document.Entities.OfType<ScPolyline>()
             .Where(polyline => polyline.LayerName.Equals(sourceLayer, StringComparison.OrdinalIgnoreCase))
             .ToList();

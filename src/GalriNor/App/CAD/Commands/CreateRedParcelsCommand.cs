@@ -82,15 +82,15 @@ public sealed class CreateRedParcelsCommand : ICadCommand {
     /// <summary>
     /// A1 or "1" maps to View and A3 or "3" to Edit, case-insensitive; anything else is rejected.
     /// </summary>
-    private static bool TryParseScale(string input, out DocumentMode scale) {
-        scale = DocumentMode.Edit;
+    private static bool TryParseScale(string input, out RedParcelSheetSize scale) {
+        scale = RedParcelSheetSize.Edit;
         var normalized = (input ?? string.Empty).Trim();
         if (normalized.Equals("A1", StringComparison.OrdinalIgnoreCase) || normalized.Equals("1", StringComparison.OrdinalIgnoreCase)) {
-            scale = DocumentMode.View;
+            scale = RedParcelSheetSize.View;
             return true;
         }
         if (normalized.Equals("A3", StringComparison.OrdinalIgnoreCase) || normalized.Equals("3", StringComparison.OrdinalIgnoreCase)) {
-            scale = DocumentMode.Edit;
+            scale = RedParcelSheetSize.Edit;
             return true;
         }
         return false;
