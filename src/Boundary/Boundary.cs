@@ -32,33 +32,33 @@ public sealed class TraverseLoader
         // A traverse line in the drawing always selects node rows, even when they are empty, and
         // station rows are then never loaded.
         if (hasTraverseLine)
-            return new TraverseResult(ImportSource.FirstAlt, nodeRows, true);
+            return new TraverseResult(TraverseRowSourceKind.FirstAlt, nodeRows, true);
         var stationRows = LoadStationRows(sidecar, projectPath);
         if (stationRows.Count > 0)
-            return new TraverseResult(ImportSource.Second, stationRows, false);
+            return new TraverseResult(TraverseRowSourceKind.Second, stationRows, false);
         if (nodeRows.Count > 0)
-            return new TraverseResult(ImportSource.FirstAlt, nodeRows, false);
-        return new TraverseResult(ImportSource.First, Array.Empty<SourcedTraverseRow>(), false);
+            return new TraverseResult(TraverseRowSourceKind.FirstAlt, nodeRows, false);
+        return new TraverseResult(TraverseRowSourceKind.First, Array.Empty<SourcedTraverseRow>(), false);
     }
     private static List<SourcedTraverseRow> LoadNodeRows(CadNodSidecarData sidecar, string projectPath)
     {
         // A file counts only if it yields at least one row; otherwise the next path, then the
         // embedded sidecar keys in order, are tried.
         foreach (var path in EnumerateNodeMapFiles(sidecar, projectPath))
-            if (ReadRowsFromFile(path, ImportSource.FirstAlt) is var rows && rows.Count > 0)
+            if (ReadRowsFromFile(path, TraverseRowSourceKind.FirstAlt) is var rows && rows.Count > 0)
                 return rows;
         foreach (var key in new string[] { "node_map", "nodes", "layout" })
-            if (sidecar.SeltaNoData.TryGetValue(key, out var data) && ParseRows(data, ImportSource.FirstAlt) is var parsed && parsed.Count > 0)
+            if (sidecar.SeltaNoData.TryGetValue(key, out var data) && ParseRows(data, TraverseRowSourceKind.FirstAlt) is var parsed && parsed.Count > 0)
                 return parsed;
         return new List<SourcedTraverseRow>();
     }
     private static List<SourcedTraverseRow> LoadStationRows(CadNodSidecarData sidecar, string projectPath)
     {
         foreach (var path in EnumerateStationMapFiles(sidecar, projectPath))
-            if (ReadRowsFromFile(path, ImportSource.Second) is var rows && rows.Count > 0)
+            if (ReadRowsFromFile(path, TraverseRowSourceKind.Second) is var rows && rows.Count > 0)
                 return rows;
         foreach (var key in new string[] { "station_map", "stations" })
-            if (sidecar.SeltaNoData.TryGetValue(key, out var data) && ParseRows(data, ImportSource.Second) is var parsed && parsed.Count > 0)
+            if (sidecar.SeltaNoData.TryGetValue(key, out var data) && ParseRows(data, TraverseRowSourceKind.Second) is var parsed && parsed.Count > 0)
                 return parsed;
         return new List<SourcedTraverseRow>();
     }
@@ -107,7 +107,7 @@ public sealed class TraverseLoader
                 yield return path;
         }
     }
-    private static List<SourcedTraverseRow> ReadRowsFromFile(string path, ImportSource source)
+    private static List<SourcedTraverseRow> ReadRowsFromFile(string path, TraverseRowSourceKind source)
     {
         string content;
         try
@@ -144,7 +144,7 @@ public sealed class TraverseLoader
     /// <summary>
     /// Accepts a JSON array or any enumerable of objects; any other value yields an empty list.
     /// </summary>
-    private static List<SourcedTraverseRow> ParseRows(object value, ImportSource source)
+    private static List<SourcedTraverseRow> ParseRows(object value, TraverseRowSourceKind source)
     {
         List<SourcedTraverseRow> rows = new List<SourcedTraverseRow>();
         if (value is JsonElement jsonElement && jsonElement.ValueKind == JsonValueKind.Array)
@@ -174,7 +174,7 @@ public sealed class TraverseLoader
             (row) => row.LotNo,
             (row) => row.Vertex);
     }
-    private static SourcedTraverseRow CreateRow(IReadOnlyDictionary<string, string> values, ImportSource source)
+    private static SourcedTraverseRow CreateRow(IReadOnlyDictionary<string, string> values, TraverseRowSourceKind source)
     {
         string text = GetFirstValue(values, "polyline_handle");
         string text2 = GetFirstValue(values, "polyline_label");
@@ -246,4 +246,4 @@ public sealed class TraverseLoader
             target[item.Name] = (item.Value.ValueKind != JsonValueKind.String) ? item.Value.ToString() : (item.Value.GetString() ?? string.Empty);
     }
 }
-public sealed record TraverseResult(ImportSource SourceKind, IReadOnlyList<SourcedTraverseRow> Rows, bool HasTraverseLine);
+public sealed record TraverseResult(TraverseRowSourceKind SourceKind, IReadOnlyList<SourcedTraverseRow> Rows, bool HasTraverseLine);

@@ -8,7 +8,7 @@ using GalriNor.App.Models.Survey;
 using GalriNor.App.Services.Survey;
 using CadDrawing = CadImport.CadDrawing;
 using GeoMath = Subdivision.GeoMath;
-using ImportStatus = App.Validation.ImportStatus;
+using LotDescriptionFormKind = App.Validation.LotDescriptionFormKind;
 using NameFormatter = App.Validation.NameFormatter;
 using SegmentCorrector = Subdivision.SegmentCorrector;
 using StringTable = Localization.StringTable;
@@ -40,7 +40,7 @@ public sealed class LotDescriptionBuilder
     {
         // The form type chooses between the alternate and the standard first template. The
         // comparison ignores case.
-        var template = templateLocator.CreateTemplate(request.FormType.Equals(StringTable.AlternateFormType(), StringComparison.OrdinalIgnoreCase) ? ImportStatus.FirstAlt : ImportStatus.First);
+        var template = templateLocator.CreateTemplate(request.FormType.Equals(StringTable.AlternateFormType(), StringComparison.OrdinalIgnoreCase) ? LotDescriptionFormKind.FirstAlt : LotDescriptionFormKind.First);
         pager.SetFilePrefix(request.Procedure.Equals(StringTable.GroupedProcedure(), StringComparison.OrdinalIgnoreCase) ? StringTable.LookupString23908() : StringTable.LookupString23907());
         var entities = new List<ScEntity>();
         var definitions = new List<ScBlockDefinition>();

@@ -13,7 +13,7 @@ namespace Boundary
         /// laid out left to right in constructor order.
         /// </summary>
         public PageTemplate(
-            ImportStatus kind,
+            LotDescriptionFormKind kind,
             string templateFileName,
             double gridLeftX,
             double gridBottomY,
@@ -46,7 +46,7 @@ namespace Boundary
             AreaWidth = areaWidth;
         }
 
-        public ImportStatus Kind { get; }
+        public LotDescriptionFormKind Kind { get; }
         public string TemplateFileName { get; }
 
         public double GridLeftX { get; }

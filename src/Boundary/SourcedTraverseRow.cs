@@ -6,7 +6,7 @@ namespace Boundary;
 /// Fields stay raw strings, and any of them may be null.
 /// </summary>
 public sealed record SourcedTraverseRow(
-    ImportSource SourceKind,
+    TraverseRowSourceKind SourceKind,
     string? LotNo,
     string? Vertex,
     string? AzimuthAngle,
@@ -25,7 +25,7 @@ public sealed record SourcedTraverseRow(
     /// also filled.
     /// </summary>
     public string? StationIdentifier =>
-        SourceKind == ImportSource.Second
+        SourceKind == TraverseRowSourceKind.Second
             ? StationNo
             : TraverseNo;
 }

@@ -26,11 +26,11 @@ namespace Boundary
         /// Only FirstAlt gets the alternate form; every other kind builds the main form and is
         /// stored as First, so Kind may differ from the argument.
         /// </summary>
-        public PageTemplate CreateTemplate(ImportStatus kind)
+        public PageTemplate CreateTemplate(LotDescriptionFormKind kind)
         {
             PageTemplate template;
             // The alternate form has no land-use or coordinate columns, so both widths are null.
-            if (kind == ImportStatus.FirstAlt)
+            if (kind == LotDescriptionFormKind.FirstAlt)
             {
                 template = new PageTemplate(
                     kind,
@@ -42,7 +42,7 @@ namespace Boundary
             else
             {
                 template = new PageTemplate(
-                    ImportStatus.First,
+                    LotDescriptionFormKind.First,
                     FirstExistingFileName(StringTable.MainFormTemplateName()),
                     9.855, 98.5, 17, 8.5, 215.0, 11.79, 27.58,
                     11.44, 26.18,

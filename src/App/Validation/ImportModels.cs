@@ -1,13 +1,13 @@
 namespace App.Validation;
 
-public enum ImportSource
+public enum TraverseRowSourceKind
 {
     First,
     FirstAlt,
     Second
 }
 
-public enum ImportStatus
+public enum LotDescriptionFormKind
 {
     First,
     FirstAlt
