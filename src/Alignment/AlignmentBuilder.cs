@@ -105,7 +105,7 @@ internal sealed class AlignmentBuilder
 
     public ApmAlignmentResult AlignSinglePair(
         IReadOnlyList<VertexPairing> rows,
-        ExportTarget mode,
+        ApmAlignmentTarget mode,
         bool preserveMisclosure,
         double scale)
     {
@@ -120,10 +120,10 @@ internal sealed class AlignmentBuilder
         VertexPairing first = validRows[0];
         // Target First moves the parcel onto the survey point. The other mode moves the survey
         // point onto the parcel vertex.
-        PrecisePoint2d movingPoint = mode == ExportTarget.First ? first.ParcelVertex.Point2d : first.SurveyPoint.Point2d;
-        PrecisePoint2d targetPoint = mode == ExportTarget.First ? first.SurveyPoint.Point2d : first.ParcelVertex.Point2d;
+        PrecisePoint2d movingPoint = mode == ApmAlignmentTarget.First ? first.ParcelVertex.Point2d : first.SurveyPoint.Point2d;
+        PrecisePoint2d targetPoint = mode == ApmAlignmentTarget.First ? first.SurveyPoint.Point2d : first.ParcelVertex.Point2d;
         ApmAlignmentResult result = ApmAlignmentResult.Valid(
-            ReportExportFormat.First,
+            ApmAlignmentMethod.First,
             mode,
             validRows,
             0d,
@@ -142,7 +142,7 @@ internal sealed class AlignmentBuilder
         PrecisePoint2d movingPointB,
         PrecisePoint2d targetPointA,
         PrecisePoint2d targetPointB,
-        ExportTarget mode,
+        ApmAlignmentTarget mode,
         bool preserveMisclosure,
         double scale)
     {
@@ -163,7 +163,7 @@ internal sealed class AlignmentBuilder
             return ApmAlignmentResult.Invalid(StringTable.AlignParcelTwoPointConstraint());
         }
 
-        ApmAlignmentResult result = ApmAlignmentResult.Valid(ReportExportFormat.FirstAlt, mode, validRows, rotationRadians, translation.X, translation.Y, preserveMisclosure, scale);
+        ApmAlignmentResult result = ApmAlignmentResult.Valid(ApmAlignmentMethod.FirstAlt, mode, validRows, rotationRadians, translation.X, translation.Y, preserveMisclosure, scale);
         result.Residuals.AddRange(BuildResiduals(result, validRows));
         result.RefreshRmsAndMaxError();
         return result;
@@ -171,7 +171,7 @@ internal sealed class AlignmentBuilder
 
     public ApmAlignmentResult AlignByPointSet(
         IReadOnlyList<VertexPairing> rows,
-        ExportTarget mode,
+        ApmAlignmentTarget mode,
         bool preserveMisclosure,
         double scale,
         bool useFirstPointAnchor)
@@ -187,7 +187,7 @@ internal sealed class AlignmentBuilder
         List<PrecisePoint2d> targetPoints = [];
         foreach (VertexPairing validRow in validRows)
         {
-            if (mode == ExportTarget.First)
+            if (mode == ApmAlignmentTarget.First)
             {
                 sourcePoints.Add(validRow.ParcelVertex.Point2d);
                 targetPoints.Add(validRow.SurveyPoint.Point2d);
@@ -210,7 +210,7 @@ internal sealed class AlignmentBuilder
         }
 
         ApmAlignmentResult result = ApmAlignmentResult.Valid(
-            ReportExportFormat.Second,
+            ApmAlignmentMethod.Second,
             mode,
             validRows,
             rotationRadians,
@@ -258,8 +258,8 @@ internal sealed class AlignmentBuilder
         // Grid convergence always moves the parcel (target First). It rotates about the anchor
         // point and never preserves misclosure, whatever the caller asks for.
         ApmAlignmentResult result = ApmAlignmentResult.Valid(
-            ReportExportFormat.SecondAlt,
-            ExportTarget.First,
+            ApmAlignmentMethod.SecondAlt,
+            ApmAlignmentTarget.First,
             rows,
             convergence.AppliedRotationRad,
             anchorPoint.Point,
@@ -288,7 +288,7 @@ internal sealed class AlignmentBuilder
             // The moving side is transformed. For target First, each survey point takes the
             // nearest moved parcel vertex. Otherwise each moved survey point takes the nearest
             // parcel vertex.
-            PairResult? pair = result.Target == ExportTarget.First
+            PairResult? pair = result.Target == ApmAlignmentTarget.First
                 ? FindClosestToSurveyPoint(result, parcelVertices, surveyPoint)
                 : FindClosestToParcelVertex(result, parcelVertices, surveyPoint);
             if (pair != null)
@@ -377,13 +377,13 @@ internal sealed class AlignmentBuilder
     }
 
     public IReadOnlyList<ScEntity> SelectRelatedEntities(
-        ExportTarget target,
+        ApmAlignmentTarget target,
         IReadOnlyList<ScEntity> entities,
         IReadOnlyList<SurveyPointItem> surveyPoints,
         IReadOnlyList<VertexPairing> pairs,
         bool includeAllSurveyPoints)
     {
-        if (target == ExportTarget.First)
+        if (target == ApmAlignmentTarget.First)
         {
             // When the parcel moves, all selected entities move. When the survey moves, only the
             // entities related to survey points move.
@@ -400,7 +400,7 @@ internal sealed class AlignmentBuilder
     public IReadOnlyList<ScEntity> CreateErrorLabels(
         CadDrawing drawing,
         IReadOnlyList<PairResult> pairs,
-        ExportTarget target,
+        ApmAlignmentTarget target,
         double errorThreshold,
         double displayScale,
         bool clearExisting = true)
@@ -427,7 +427,7 @@ internal sealed class AlignmentBuilder
         {
             // The label sits at the moved point only for FirstAlt. Otherwise it sits at the survey
             // point.
-            PrecisePoint2d anchor = target == ExportTarget.FirstAlt ? pair.MovingPointAfterTransform : pair.SurveyPoint.Point2d;
+            PrecisePoint2d anchor = target == ApmAlignmentTarget.FirstAlt ? pair.MovingPointAfterTransform : pair.SurveyPoint.Point2d;
             string color = pair.Error > errorThreshold ? StringTable.AlignParcelErrorLabelColor() : StringTable.AlignParcelOkLabelColor();
             string labelText = pair.Error.ToString(CultureInfo.InvariantCulture);
 
@@ -937,8 +937,8 @@ internal sealed class AlignmentBuilder
         List<ApmResidualArrow> residuals = [];
         foreach (VertexPairing row in rows)
         {
-            PrecisePoint2d end = result.Target == ExportTarget.First ? row.ParcelVertex.Point2d : row.SurveyPoint.Point2d;
-            PrecisePoint2d target = result.Target == ExportTarget.First ? row.SurveyPoint.Point2d : row.ParcelVertex.Point2d;
+            PrecisePoint2d end = result.Target == ApmAlignmentTarget.First ? row.ParcelVertex.Point2d : row.SurveyPoint.Point2d;
+            PrecisePoint2d target = result.Target == ApmAlignmentTarget.First ? row.SurveyPoint.Point2d : row.ParcelVertex.Point2d;
             // Despite their names, "end" is the untransformed point and "start" is the transformed
             // one. The residual is target minus the transformed point.
             PrecisePoint2d start = result.Transform(end);

@@ -61,9 +61,9 @@ internal sealed class ApmAlignmentResult
 
     public string Message { get; }
 
-    public ReportExportFormat Method { get; private init; }
+    public ApmAlignmentMethod Method { get; private init; }
 
-    public ExportTarget Target { get; private init; }
+    public ApmAlignmentTarget Target { get; private init; }
 
     public IReadOnlyList<VertexPairing> Pairs { get; private init; } = [];
 
@@ -91,8 +91,8 @@ internal sealed class ApmAlignmentResult
     public static ApmAlignmentResult Invalid(string message) => new(false, message);
 
     public static ApmAlignmentResult Valid(
-        ReportExportFormat method,
-        ExportTarget target,
+        ApmAlignmentMethod method,
+        ApmAlignmentTarget target,
         IReadOnlyList<VertexPairing> pairs,
         double rotationRadians,
         double translationX,
@@ -116,8 +116,8 @@ internal sealed class ApmAlignmentResult
     /// keeps the pivot in place.
     /// </summary>
     public static ApmAlignmentResult Valid(
-        ReportExportFormat method,
-        ExportTarget target,
+        ApmAlignmentMethod method,
+        ApmAlignmentTarget target,
         IReadOnlyList<VertexPairing> pairs,
         double rotationRadians,
         ScPoint pivot,

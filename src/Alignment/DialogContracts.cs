@@ -17,7 +17,7 @@ public interface IReportCompletionHandler
     Task<ReportCompletionActionResult> HandleShowAsync(string path);
 }
 
-internal enum ReportExportFormat
+internal enum ApmAlignmentMethod
 {
     First,
     FirstAlt,
@@ -41,7 +41,7 @@ public enum DialogChoice
     Second
 }
 
-internal enum ExportTarget
+internal enum ApmAlignmentTarget
 {
     First,
     FirstAlt

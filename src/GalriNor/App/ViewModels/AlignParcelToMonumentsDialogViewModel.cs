@@ -1244,7 +1244,7 @@ namespace GalriNor.App.ViewModels
       // A parcel vertex shows its transformed position only when the last valid result moved the
       // parcel. When the survey moved instead, the vertex is returned unchanged.
       ApmAlignmentResult? result = _appliedReferenceRotationResult;
-      if (result is not null && result.IsValid && result.Target == ExportTarget.First)
+      if (result is not null && result.IsValid && result.Target == ApmAlignmentTarget.First)
       {
         return result.TransformPoint(vertex.Point);
       }
@@ -1258,7 +1258,7 @@ namespace GalriNor.App.ViewModels
       // The transform is applied only when the last result moved the survey side. When the parcel
       // was moved, survey points keep their raw position.
       ApmAlignmentResult? result = _appliedReferenceRotationResult;
-      if (result is not null && result.IsValid && result.Target == ExportTarget.FirstAlt)
+      if (result is not null && result.IsValid && result.Target == ApmAlignmentTarget.FirstAlt)
       {
         return result.TransformPoint(point);
       }
@@ -1364,9 +1364,9 @@ namespace GalriNor.App.ViewModels
         return null;
       }
 
-      ExportTarget target = IsMoveSurvey
-          ? ExportTarget.FirstAlt
-          : ExportTarget.First;
+      ApmAlignmentTarget target = IsMoveSurvey
+          ? ApmAlignmentTarget.FirstAlt
+          : ApmAlignmentTarget.First;
       // All survey points are always carried along with the transform, not only the paired ones.
       bool transformAllSurveyPoints = true;
       double allowableError = GetAllowableError();
@@ -1383,10 +1383,10 @@ namespace GalriNor.App.ViewModels
 
         // The source and target of the manual rotation swap with the moving side. When survey
         // points move, the survey point is the origin and the parcel vertex is the destination.
-        PrecisePoint2d fromParcel = target == ExportTarget.First
+        PrecisePoint2d fromParcel = target == ApmAlignmentTarget.First
             ? parcel.Point2d
             : survey.Point2d;
-        PrecisePoint2d fromTarget = target == ExportTarget.First
+        PrecisePoint2d fromTarget = target == ApmAlignmentTarget.First
             ? survey.Point2d
             : parcel.Point2d;
 
@@ -1441,7 +1441,7 @@ namespace GalriNor.App.ViewModels
     private List<VertexPairing> ResolveBestFitPairings(
         ParcelVertexItem fixedParcelVertex,
         SurveyPointItem fixedSurveyPoint,
-        ExportTarget target,
+        ApmAlignmentTarget target,
         bool transformAllSurveyPoints)
     {
       List<VertexPairing> pairs = _alignmentBuilder.CreateSinglePairList(
@@ -1644,8 +1644,8 @@ namespace GalriNor.App.ViewModels
       ApmAlignmentResult? result = _appliedReferenceRotationResult;
       if (result is not null &&
           result.IsValid &&
-          result.Target == ExportTarget.First &&
-          result.Method != ReportExportFormat.SecondAlt &&
+          result.Target == ApmAlignmentTarget.First &&
+          result.Method != ApmAlignmentMethod.SecondAlt &&
           Math.Abs(result.RotationRadians) > 0.000001)
       {
         message = BuildPreviousRotationRequiredMessage(result.RotationRadians);
