@@ -21,14 +21,14 @@ internal sealed class ApmObjectSelectionCommand : ICadCommand, IObjectSelectionC
 {
     private readonly CadDrawing document;
     private readonly CommandHistory command;
-    private readonly ReportOutputKind kind;
+    private readonly ApmObjectSelectionKind kind;
     private readonly Action<IReadOnlyList<ScEntity>> completed;
     private readonly List<ScEntity> selectedEntities = [];
 
     public ApmObjectSelectionCommand(
         CadDrawing document,
         CommandHistory command,
-        ReportOutputKind kind,
+        ApmObjectSelectionKind kind,
         Action<IReadOnlyList<ScEntity>> completed)
     {
         this.document = document;
@@ -117,8 +117,8 @@ internal sealed class ApmObjectSelectionCommand : ICadCommand, IObjectSelectionC
     {
         return kind switch
         {
-            ReportOutputKind.First or ReportOutputKind.Third => entity is ScPolyline { IsClosed: true },
-            ReportOutputKind.FirstAlt or ReportOutputKind.Second => entity is ScPointEntity,
+            ApmObjectSelectionKind.First or ApmObjectSelectionKind.Third => entity is ScPolyline { IsClosed: true },
+            ApmObjectSelectionKind.FirstAlt or ApmObjectSelectionKind.Second => entity is ScPointEntity,
             _ => entity is not ScBlockReference
         };
     }

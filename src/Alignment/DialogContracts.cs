@@ -25,7 +25,7 @@ internal enum ApmAlignmentMethod
     SecondAlt
 }
 
-internal enum ReportOutputKind
+internal enum ApmObjectSelectionKind
 {
     First,
     FirstAlt,

@@ -431,7 +431,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var command = new ApmObjectSelectionCommand(
             Engine,
             CommandLineService,
-            ReportOutputKind.SecondAlt,
+            ApmObjectSelectionKind.SecondAlt,
             entities => ApplyAlignMonumentSelection(dialog, entities));
         // The selection is applied to the dialog through the command's callback; completion is
         // signalled once the command has started.

@@ -250,7 +250,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             case "SelectParcels":
                 CommandLineService.Record("Select objects for the alignment, then press Enter.");
                 cadInputController.StartCommand(
-                    new ApmObjectSelectionCommand(Engine, CommandLineService, ReportOutputKind.First, entities =>
+                    new ApmObjectSelectionCommand(Engine, CommandLineService, ApmObjectSelectionKind.First, entities =>
                     {
                         dialog.LoadParcelSelection(entities);
                         Resume();
@@ -263,7 +263,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             case "SelectSurveyPoints":
                 CommandLineService.Record("Select objects for the alignment, then press Enter.");
                 cadInputController.StartCommand(
-                    new ApmObjectSelectionCommand(Engine, CommandLineService, ReportOutputKind.FirstAlt, entities =>
+                    new ApmObjectSelectionCommand(Engine, CommandLineService, ApmObjectSelectionKind.FirstAlt, entities =>
                     {
                         dialog.LoadSurveySelection(entities);
                         Resume();
@@ -323,7 +323,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             case "RemoveSurveyPoints":
                 cadInputController.StartCommand(
-                    new ApmObjectSelectionCommand(Engine, CommandLineService, ReportOutputKind.Second, entities =>
+                    new ApmObjectSelectionCommand(Engine, CommandLineService, ApmObjectSelectionKind.Second, entities =>
                     {
                         dialog.RemoveSurveyPoints(entities);
                         Resume();
@@ -357,7 +357,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             case "SelectBoundaryForStakePoints":
                 cadInputController.StartCommand(
-                    new ApmObjectSelectionCommand(Engine, CommandLineService, ReportOutputKind.Third, entities =>
+                    new ApmObjectSelectionCommand(Engine, CommandLineService, ApmObjectSelectionKind.Third, entities =>
                     {
                         dialog.CreateStakePoints(entities);
                         Resume();

@@ -56,7 +56,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         this.CommandLineService.Record(StringTable.eLD());
         // Picking happens in a separate command; the setout points are only created inside the
         // callback once entities have been selected, and that callback signals completion again.
-        this.CommandManager.StartCommand(new ApmObjectSelectionCommand(this.Engine, this.CommandLineService, ReportOutputKind.SecondAlt, delegate(IReadOnlyList<ScEntity> entities)
+        this.CommandManager.StartCommand(new ApmObjectSelectionCommand(this.Engine, this.CommandLineService, ApmObjectSelectionKind.SecondAlt, delegate(IReadOnlyList<ScEntity> entities)
         {
             this.CommandManager.StartCommand(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, null, result.StartingPointNumber, result.MarkerSize), DialogFieldKind.Readonly, false);
             this.commandCompleted?.Invoke();
