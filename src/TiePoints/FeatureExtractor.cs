@@ -41,17 +41,17 @@ public sealed class FeatureExtractor
     private static IEnumerable<ScEntity> SelectCandidates(CadDrawing drawing, KmlExportOptions options)
         => options.Scope switch
         {
-            StorageKind.Local => drawing.Selection.SelectedEntities.Count > 0
+            KmlExportScope.Local => drawing.Selection.SelectedEntities.Count > 0
                 ? drawing.Selection.SelectedEntities
                 : drawing.VisibleEntities.Where(entity => IsClosedLotPolygon(entity)),
 
-            StorageKind.Remote => drawing.VisibleEntities.Where(entity
+            KmlExportScope.Remote => drawing.VisibleEntities.Where(entity
                 => IsClosedLotPolygon(entity)),
 
-            StorageKind.Backup => drawing.VisibleEntities.Where(entity
+            KmlExportScope.Backup => drawing.VisibleEntities.Where(entity
                 => entity.LayerName.Equals(options.LayerName, StringComparison.OrdinalIgnoreCase)),
 
-            StorageKind.Cache => drawing.VisibleEntities,
+            KmlExportScope.Cache => drawing.VisibleEntities,
 
             _ => drawing.VisibleEntities.Where(entity
                 => IsClosedLotPolygon(entity)),

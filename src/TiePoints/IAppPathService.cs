@@ -1,6 +1,6 @@
 namespace TiePoints;
 
-public enum StorageKind
+public enum KmlExportScope
 {
     Local = 0,
     Remote = 1,

@@ -12,7 +12,7 @@ public sealed record KmlExportOptions
 
     public string Zone { get; init; } = StringTable.Text("Survey.Kml.DefaultZone");
 
-    public StorageKind Scope { get; init; }
+    public KmlExportScope Scope { get; init; }
 
     public string LayerName { get; init; } = string.Empty;
 

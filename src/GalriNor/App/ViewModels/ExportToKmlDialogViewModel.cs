@@ -670,16 +670,16 @@ public sealed class ExportToKmlDialogViewModel : ViewModelBase
 
     /// <summary>
     /// Matches the exact scope display strings by case. Any other text, including "Selected
-    /// entities", maps to StorageKind.Local.
+    /// entities", maps to KmlExportScope.Local.
     /// </summary>
-    private static StorageKind MapScope(string value)
+    private static KmlExportScope MapScope(string value)
     {
         return value switch
         {
-            "Visible parcel polylines" => StorageKind.Remote,
-            "All visible supported entities" => StorageKind.Cache,
-            "Layer" => StorageKind.Backup,
-            _ => StorageKind.Local
+            "Visible parcel polylines" => KmlExportScope.Remote,
+            "All visible supported entities" => KmlExportScope.Cache,
+            "Layer" => KmlExportScope.Backup,
+            _ => KmlExportScope.Local
         };
     }
 

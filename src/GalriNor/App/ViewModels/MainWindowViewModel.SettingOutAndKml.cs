@@ -272,7 +272,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // else launches it here.
                 var googleEarthRequest = request with
                 {
-                    Scope = StorageKind.Local,
+                    Scope = KmlExportScope.Local,
                     OpenFileAfterExport = false
                 };
 
