@@ -42,7 +42,7 @@ public interface IStorageRoots
     string GetFullPath(string fileNameOrPath);
 }
 
-public enum StorageMode
+public enum ImageryProviderKind
 {
     Default = 0,
     Readonly = 1,

@@ -8,7 +8,7 @@ namespace TiePoints;
 /// One imagery source a job can be configured with: its tile URL template, attribution and highest zoom
 /// level, and whether it needs a Sentinel Hub key or may be offered as a KML basemap.
 /// </summary>
-public sealed record ImagerySource(StorageMode Source, string DisplayName, string TileUrlTemplate, string Attribution, int MaxZoom, bool RequiresSentinelHubKey = false, bool IncludeAsKmlBasemap = false)
+public sealed record ImagerySource(ImageryProviderKind Source, string DisplayName, string TileUrlTemplate, string Attribution, int MaxZoom, bool RequiresSentinelHubKey = false, bool IncludeAsKmlBasemap = false)
 {
     /// <summary>
     /// Parameter order is zoom, y, x, unlike TileLayer.GetTileUrl, which takes zoom, x, y. Ordinal,

@@ -16,14 +16,14 @@ public static class ImagerySourceCatalog
     /// </summary>
     private static readonly IReadOnlyList<ImagerySource> sources = new ArrayReadOnlyList<ImagerySource>(new ImagerySource[]
     {
-        new ImagerySource(StorageMode.Readonly, StringTable.cex(), StringTable.ceY(), StringTable.cey(), 18),
-        new ImagerySource(StorageMode.ReadWrite, StringTable.ceZ(), StringTable.cez(), StringTable.cFA(), 19, IncludeAsKmlBasemap: true),
-        new ImagerySource(StorageMode.Shared, StringTable.cFa(), StringTable.cFB(), StringTable.cey(), 19, IncludeAsKmlBasemap: true),
-        new ImagerySource(StorageMode.Exclusive, StringTable.cFb(), StringTable.cFC(), StringTable.cey(), 19, IncludeAsKmlBasemap: true),
-        new ImagerySource(StorageMode.Default, StringTable.cFc(), string.Empty, StringTable.cFD(), 14, RequiresSentinelHubKey: true)
+        new ImagerySource(ImageryProviderKind.Readonly, StringTable.cex(), StringTable.ceY(), StringTable.cey(), 18),
+        new ImagerySource(ImageryProviderKind.ReadWrite, StringTable.ceZ(), StringTable.cez(), StringTable.cFA(), 19, IncludeAsKmlBasemap: true),
+        new ImagerySource(ImageryProviderKind.Shared, StringTable.cFa(), StringTable.cFB(), StringTable.cey(), 19, IncludeAsKmlBasemap: true),
+        new ImagerySource(ImageryProviderKind.Exclusive, StringTable.cFb(), StringTable.cFC(), StringTable.cey(), 19, IncludeAsKmlBasemap: true),
+        new ImagerySource(ImageryProviderKind.Default, StringTable.cFc(), string.Empty, StringTable.cFD(), 14, RequiresSentinelHubKey: true)
     });
 
-    public static ImagerySource FindBySource(StorageMode mode)
+    public static ImagerySource FindBySource(ImageryProviderKind mode)
     {
         // Never returns null; an unknown mode falls back to the first entry.
         return All.FirstOrDefault((ImagerySource source) => source.Source == mode) ?? All[0];

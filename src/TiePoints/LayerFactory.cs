@@ -10,18 +10,18 @@ public static class LayerFactory
     /// <summary>
     /// Creates the tile layer for the supplied source kind.
     /// </summary>
-    public static TileLayer Create(StorageMode kind, string? sentinelHubApiKey = null, DateOnly? date = default(DateOnly?) )
+    public static TileLayer Create(ImageryProviderKind kind, string? sentinelHubApiKey = null, DateOnly? date = default(DateOnly?) )
     {
         TileLayer layer;
         switch (kind)
         {
         // Without an explicit date the Sentinel layer uses two days before today in UTC.
-        case StorageMode.Default:
+        case ImageryProviderKind.Default:
             string? apiKey = sentinelHubApiKey;
             DateOnly? requestedDate = date;
             layer = new SentinelHubBasemap(apiKey, null, new DateOnly?(requestedDate.HasValue ? requestedDate.GetValueOrDefault() : GetDefaultSentinelDate()));
             break;
-        case StorageMode.Readonly:
+        case ImageryProviderKind.Readonly:
             layer = new EsriWorldImagery(null);
             break;
         // Every other kind is looked up in the imagery catalog and must have a tile template, or

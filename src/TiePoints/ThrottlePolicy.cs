@@ -37,8 +37,8 @@ public sealed record ThrottlePolicy(
     /// <summary>
     /// Returns <see cref="OpenStreetMap" /> for OpenStreetMap tiles, otherwise the default policy for the given cache slug.
     /// </summary>
-    public static ThrottlePolicy ForProvider(StorageMode kind, string cacheSlug) =>
-        kind == StorageMode.ReadWrite
+    public static ThrottlePolicy ForProvider(ImageryProviderKind kind, string cacheSlug) =>
+        kind == ImageryProviderKind.ReadWrite
             ? OpenStreetMap
             : ForSlug(cacheSlug);
 

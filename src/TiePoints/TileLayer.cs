@@ -9,7 +9,7 @@ namespace TiePoints;
 /// </summary>
 public interface TileLayer
 {
-    StorageMode Source { get; }
+    ImageryProviderKind Source { get; }
 
     string DisplayName { get; }
 

@@ -30,7 +30,7 @@ public sealed class EsriWorldImagery : TileLayer
         m_restHarvestClient = catalog ?? WaybackCatalog.Shared;
     }
 
-    public StorageMode Source => StorageMode.Readonly;
+    public ImageryProviderKind Source => ImageryProviderKind.Readonly;
 
     public string DisplayName => StringTable.cex();
 

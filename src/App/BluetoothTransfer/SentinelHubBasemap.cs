@@ -45,7 +45,7 @@ public sealed class SentinelHubBasemap : TileLayer
         }
     }
 
-    public StorageMode Source => StorageMode.Default;
+    public ImageryProviderKind Source => ImageryProviderKind.Default;
 
     public string DisplayName => StringTable.eaJ();
 

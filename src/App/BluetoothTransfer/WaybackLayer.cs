@@ -13,7 +13,7 @@ public sealed class WaybackLayer : TileLayer
     /// <summary>
     /// All members forward to the imagery source, so the layer holds no state of its own.
     /// </summary>
-    public StorageMode Source => source.Source;
+    public ImageryProviderKind Source => source.Source;
 
     public string DisplayName => source.DisplayName;
 

@@ -315,7 +315,7 @@ public sealed class ExportToKmlDialogViewModel : ViewModelBase
 
     public ImagerySource GetSelectedImagery() => ImagerySourceCatalog.FindByDisplayName(SelectedImagerySource);
 
-    public StorageMode GetSelectedTileSource() => GetSelectedImagery().Source;
+    public ImageryProviderKind GetSelectedTileSource() => GetSelectedImagery().Source;
 
     public bool ValidateSentinelHubKey(out string message)
     {

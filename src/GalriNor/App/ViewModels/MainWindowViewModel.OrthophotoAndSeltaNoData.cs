@@ -147,7 +147,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         MapDataDownloadRequest template,
         KmlExportOptions options,
         MapDataDownloadArea area,
-        StorageMode imagerySource,
+        ImageryProviderKind imagerySource,
         string sentinelHubApiKey)
     {
         return template with

@@ -31,7 +31,7 @@ public sealed record MapDataDownloadRequest
     /// <summary>
     /// Null means no override, so the choice follows SatelliteSource.
     /// </summary>
-    public TiePoints.StorageMode? ImagerySourceOverride { get; init; }
+    public TiePoints.ImageryProviderKind? ImagerySourceOverride { get; init; }
     public string SentinelHubApiKey { get; init; } = string.Empty;
     public bool DownloadDem { get; init; }
     public bool AddHillshade { get; init; }
