@@ -16,7 +16,7 @@ public sealed class StubPermissions : IPlatformPermissions
     /// </summary>
     public bool IsSupported => false;
 
-    public bool HasPermission(PermissionStatus plugin)
+    public bool HasPermission(PermissionPurpose plugin)
     {
         return true;
     }
@@ -24,14 +24,14 @@ public sealed class StubPermissions : IPlatformPermissions
     /// <summary>
     /// This returns false while HasPermission returns true for the same input.
     /// </summary>
-    public bool HasPermissionAsync(PermissionStatus plugin)
+    public bool HasPermissionAsync(PermissionPurpose plugin)
     {
         return false;
     }
 
     public bool RequiredPermissionsGranted => true;
 
-    public Task<bool> RequestPermissionAsync(PermissionStatus plugin)
+    public Task<bool> RequestPermissionAsync(PermissionPurpose plugin)
     {
         return Task.FromResult(true);
     }

@@ -1,22 +1,22 @@
 namespace Platform;
 
 /// <summary>
-/// Permission checks and requests are keyed by a PermissionStatus value.
+/// Permission checks and requests are keyed by a PermissionPurpose value.
 /// </summary>
 public interface IPlatformPermissions
 {
     bool IsSupported { get; }
 
-    bool HasPermission(PermissionStatus purpose);
+    bool HasPermission(PermissionPurpose purpose);
 
-    bool HasPermissionAsync(PermissionStatus purpose);
+    bool HasPermissionAsync(PermissionPurpose purpose);
 
     bool RequiredPermissionsGranted { get; }
 
     /// <summary>
     /// Completes with whether the permission was granted after the request.
     /// </summary>
-    System.Threading.Tasks.Task<bool> RequestPermissionAsync(PermissionStatus purpose);
+    System.Threading.Tasks.Task<bool> RequestPermissionAsync(PermissionPurpose purpose);
 }
 
 /// <summary>
@@ -110,7 +110,7 @@ public interface IFolderPicker
 /// Numeric values are explicit so stored or compared statuses keep their meaning if members are
 /// reordered.
 /// </summary>
-public enum PermissionStatus
+public enum PermissionPurpose
 {
     Unknown = 0,
     Denied = 1,

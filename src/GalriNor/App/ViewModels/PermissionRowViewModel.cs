@@ -10,14 +10,14 @@ namespace GalriNor.App.ViewModels
         private readonly PermissionsDialogViewModel owner;
         private bool isGranted;
         private bool isBusy;
-        private readonly PermissionStatus kind;
+        private readonly PermissionPurpose kind;
         private readonly string title;
         private readonly string description;
         private readonly string icon;
         private readonly bool isRequired;
         private readonly ICommand allowCommand;
 
-        public PermissionRowViewModel(PermissionsDialogViewModel owner, PermissionStatus kind, string title, string description, string icon)
+        public PermissionRowViewModel(PermissionsDialogViewModel owner, PermissionPurpose kind, string title, string description, string icon)
         {
             this.owner = owner;
             this.kind = kind;
@@ -31,7 +31,7 @@ namespace GalriNor.App.ViewModels
             allowCommand = new AsyncRelayCommand(_ => AllowAsync(), _ => !IsGranted && !IsBusy);
         }
 
-        public PermissionStatus Kind => kind;
+        public PermissionPurpose Kind => kind;
         public string Title => title;
         public string Description => description;
         public string Icon => icon;

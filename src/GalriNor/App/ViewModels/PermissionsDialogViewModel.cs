@@ -87,12 +87,12 @@ namespace GalriNor.App.ViewModels
             (ContinueCommand as RelayCommand)?.RaiseCanExecuteChanged();
         }
 
-        private static (PermissionStatus Kind, string Title, string Description, string Icon)[] Descriptors =>
+        private static (PermissionPurpose Kind, string Title, string Description, string Icon)[] Descriptors =>
         [
-            (PermissionStatus.Denied, Strings.PermDrawing, Strings.PermDrawingDescription, Strings.PermDrawingIcon),
-            (PermissionStatus.Unknown, Strings.PermOutput, Strings.PermOutputDescription, Strings.PermOutputIcon),
-            (PermissionStatus.Granted, Strings.PermMultitasking, Strings.PermMultitaskingDescription, Strings.PermMultitaskingIcon),
-            (PermissionStatus.Restricted, Strings.PermTriangulation, Strings.PermTriangulationDescription, Strings.PermTriangulationIcon)
+            (PermissionPurpose.Denied, Strings.PermDrawing, Strings.PermDrawingDescription, Strings.PermDrawingIcon),
+            (PermissionPurpose.Unknown, Strings.PermOutput, Strings.PermOutputDescription, Strings.PermOutputIcon),
+            (PermissionPurpose.Granted, Strings.PermMultitasking, Strings.PermMultitaskingDescription, Strings.PermMultitaskingIcon),
+            (PermissionPurpose.Restricted, Strings.PermTriangulation, Strings.PermTriangulationDescription, Strings.PermTriangulationIcon)
         ];
     }
 }
