@@ -123,7 +123,7 @@ public interface IPathProvider
     string GetPath();
 }
 
-public enum PermissionKind
+public enum SupportDrawingMatchKind
 {
     Read = 0,
     Write = 1,

@@ -43,7 +43,7 @@ public sealed class SupportDrawingResolver
                 string candidate = Path.Combine(root, folder, baseName + StringTable.ShareFileExtension());
                 if (File.Exists(candidate))
                 {
-                    return SupportDrawingResolveResult.Found(baseName, candidate, PermissionKind.Write, wasFallback: false, candidates);
+                    return SupportDrawingResolveResult.Found(baseName, candidate, SupportDrawingMatchKind.Write, wasFallback: false, candidates);
                 }
 
                 // Only paths that did not exist are recorded, in search order.
@@ -58,9 +58,9 @@ public sealed class SupportDrawingResolver
                 string candidate = Path.Combine(root, folder, baseName + StringTable.FallbackShareFileExtension());
                 if (File.Exists(candidate))
                 {
-                    // A fallback match is marked with PermissionKind.Manage and wasFallback set. A
+                    // A fallback match is marked with SupportDrawingMatchKind.Manage and wasFallback set. A
                     // primary match uses Write.
-                    return SupportDrawingResolveResult.Found(baseName, candidate, PermissionKind.Manage, wasFallback: true, candidates);
+                    return SupportDrawingResolveResult.Found(baseName, candidate, SupportDrawingMatchKind.Manage, wasFallback: true, candidates);
                 }
 
                 candidates.Add(candidate);

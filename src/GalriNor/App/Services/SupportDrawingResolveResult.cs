@@ -14,7 +14,7 @@ namespace GalriNor.App.Services;
 public sealed record SupportDrawingResolveResult(
     bool Exists,
     string Path,
-    PermissionKind Format,
+    SupportDrawingMatchKind Format,
     string BaseName,
     bool WasFallback,
     IReadOnlyList<string> MissingCandidates)
@@ -23,7 +23,7 @@ public sealed record SupportDrawingResolveResult(
     /// The candidate list is copied into an array, so later changes to the caller's list do not
     /// affect the result.
     /// </summary>
-    public static SupportDrawingResolveResult Found(string baseName, string path, PermissionKind format, bool wasFallback, IReadOnlyList<string> missingCandidates) =>
+    public static SupportDrawingResolveResult Found(string baseName, string path, SupportDrawingMatchKind format, bool wasFallback, IReadOnlyList<string> missingCandidates) =>
         new(
             Exists: true,
             Path: path,
@@ -33,19 +33,19 @@ public sealed record SupportDrawingResolveResult(
             MissingCandidates: new ArrayReadOnlyList<string>(missingCandidates.ToArray()));
 
     /// <summary>
-    /// A missing result carries an empty path and PermissionKind.Read, and WasFallback is false.
+    /// A missing result carries an empty path and SupportDrawingMatchKind.Read, and WasFallback is false.
     /// </summary>
     public static SupportDrawingResolveResult NotFound(string baseName, IReadOnlyList<string> missingCandidates) =>
         new(
             false,
             string.Empty,
-            PermissionKind.Read,
+            SupportDrawingMatchKind.Read,
             baseName,
             false,
             new ArrayReadOnlyList<string>(missingCandidates.ToArray()));
 
     /// <summary>
-    /// The default PermissionKind value gives an empty name rather than the enum member's text.
+    /// The default SupportDrawingMatchKind value gives an empty name rather than the enum member's text.
     /// </summary>
     public string FormatName => Format == default ? string.Empty : Format.ToString();
 
