@@ -22,23 +22,23 @@ namespace Alignment
         private static readonly object SyncRoot = new();
         private static SupportFileLocator? sharedInstance;
         private static string? configuredSupportRoot;
-        private static readonly Dictionary<PermissionScope, string[]> ScopeFolders = new()
+        private static readonly Dictionary<SupportFileKind, string[]> ScopeFolders = new()
         {
-            [PermissionScope.None] = [string.Empty],
-            [PermissionScope.Local] = [StringTable.bgV(), StringTable.bgv(), StringTable.bgU(), StringTable.bgu()],
-            [PermissionScope.Shared] = [StringTable.bgV(), StringTable.bgv(), StringTable.BrZ(), StringTable.bgu()],
-            [PermissionScope.Network] = [StringTable.bHB(), string.Empty],
-            [PermissionScope.Cloud] = [StringTable.bgW(), string.Empty],
-            [PermissionScope.Archive] = [StringTable.bHE(), StringTable.bJP(), StringTable.bJp(), string.Empty],
-            [PermissionScope.Temp] = [Path.Combine(StringTable.bgy(), StringTable.bgz()), Path.Combine(StringTable.bgy(), StringTable.bgZ()), StringTable.bgX()],
-            [PermissionScope.Cache] = [StringTable.bgV(), StringTable.bgv(), StringTable.bHD(), StringTable.bgU()],
-            [PermissionScope.Extended] = [StringTable.eM(), StringTable.bHa(), string.Empty],
-            [PermissionScope.User] = [StringTable.bgY(), string.Empty],
-            [PermissionScope.Admin] = [StringTable.bHA(), string.Empty],
-            [PermissionScope.Guest] = [StringTable.bHb(), StringTable.bJp(), StringTable.bJQ(), StringTable.bJq(), StringTable.bJP(), StringTable.bgx(), StringTable.bgw(), StringTable.BrZ(), StringTable.ath(), string.Empty],
-            [PermissionScope.Public] = [StringTable.bHd()],
-            [PermissionScope.Private] = [StringTable.bHa()],
-            [PermissionScope.Custom] = [StringTable.bHe(), StringTable.bgV(), StringTable.bgv()]
+            [SupportFileKind.None] = [string.Empty],
+            [SupportFileKind.Local] = [StringTable.bgV(), StringTable.bgv(), StringTable.bgU(), StringTable.bgu()],
+            [SupportFileKind.Shared] = [StringTable.bgV(), StringTable.bgv(), StringTable.BrZ(), StringTable.bgu()],
+            [SupportFileKind.Network] = [StringTable.bHB(), string.Empty],
+            [SupportFileKind.Cloud] = [StringTable.bgW(), string.Empty],
+            [SupportFileKind.Archive] = [StringTable.bHE(), StringTable.bJP(), StringTable.bJp(), string.Empty],
+            [SupportFileKind.Temp] = [Path.Combine(StringTable.bgy(), StringTable.bgz()), Path.Combine(StringTable.bgy(), StringTable.bgZ()), StringTable.bgX()],
+            [SupportFileKind.Cache] = [StringTable.bgV(), StringTable.bgv(), StringTable.bHD(), StringTable.bgU()],
+            [SupportFileKind.Extended] = [StringTable.eM(), StringTable.bHa(), string.Empty],
+            [SupportFileKind.User] = [StringTable.bgY(), string.Empty],
+            [SupportFileKind.Admin] = [StringTable.bHA(), string.Empty],
+            [SupportFileKind.Guest] = [StringTable.bHb(), StringTable.bJp(), StringTable.bJQ(), StringTable.bJq(), StringTable.bJP(), StringTable.bgx(), StringTable.bgw(), StringTable.BrZ(), StringTable.ath(), string.Empty],
+            [SupportFileKind.Public] = [StringTable.bHd()],
+            [SupportFileKind.Private] = [StringTable.bHa()],
+            [SupportFileKind.Custom] = [StringTable.bHe(), StringTable.bgV(), StringTable.bgv()]
         };
         private readonly string? supportFilesRoot;
         private readonly string userDataRoot;
@@ -88,15 +88,15 @@ namespace Alignment
 
         public string ResolveFile(string fileName, bool throwIfMissing = true) => ResolveSupportPath(fileName, throwIfMissing);
 
-        public string ResolveCatalogFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(PermissionScope.Archive, fileName, throwIfMissing);
+        public string ResolveCatalogFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(SupportFileKind.Archive, fileName, throwIfMissing);
 
         public string ResolveDefaultFile(string fileName, bool throwIfMissing = true) => ResolveSupportPath(fileName, throwIfMissing);
 
         public string ResolvePrimaryFile(string fileName, bool throwIfMissing = true) => ResolveSupportPath(fileName, throwIfMissing);
 
-        public string ResolveSettingsFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(PermissionScope.User, fileName, throwIfMissing);
+        public string ResolveSettingsFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(SupportFileKind.User, fileName, throwIfMissing);
 
-        public string ResolveInBaseFolder(string fileName, bool throwIfMissing = true) => ResolveKindFile(PermissionScope.Network, fileName, throwIfMissing);
+        public string ResolveInBaseFolder(string fileName, bool throwIfMissing = true) => ResolveKindFile(SupportFileKind.Network, fileName, throwIfMissing);
 
         public string ResolveAnyLocation(string fileName, bool throwIfMissing = true) => ResolveWithFallback(fileName, throwIfMissing);
 
@@ -132,15 +132,15 @@ namespace Alignment
                 : Path.Combine(SupportFilesRoot, StringTable.bgy(), StringTable.bgz(), fileName);
         }
 
-        public string ResolveSharedAsset(string fileName, bool throwIfMissing = true) => ResolveKindFile(PermissionScope.Cloud, fileName, throwIfMissing);
+        public string ResolveSharedAsset(string fileName, bool throwIfMissing = true) => ResolveKindFile(SupportFileKind.Cloud, fileName, throwIfMissing);
 
-        public string ResolveExtendedAsset(string fileName, bool throwIfMissing = true) => ResolveKindFile(PermissionScope.Extended, fileName, throwIfMissing);
+        public string ResolveExtendedAsset(string fileName, bool throwIfMissing = true) => ResolveKindFile(SupportFileKind.Extended, fileName, throwIfMissing);
 
-        public string ResolveTemplateFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(PermissionScope.Private, fileName, throwIfMissing);
+        public string ResolveTemplateFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(SupportFileKind.Private, fileName, throwIfMissing);
 
-        public string ResolveSpecialFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(PermissionScope.Guest, fileName, throwIfMissing);
+        public string ResolveSpecialFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(SupportFileKind.Guest, fileName, throwIfMissing);
 
-        public string ResolveArchiveFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(PermissionScope.Public, fileName, throwIfMissing);
+        public string ResolveArchiveFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(SupportFileKind.Public, fileName, throwIfMissing);
 
         public string ResolveConditionalFile(string fileName, bool throwIfMissing = true)
         {
@@ -148,7 +148,7 @@ namespace Alignment
             // resolver.
             if (!IsDrawingFile(fileName))
             {
-                return ResolveKindFile(PermissionScope.Custom, fileName, throwIfMissing);
+                return ResolveKindFile(SupportFileKind.Custom, fileName, throwIfMissing);
             }
             return ResolveSupportPath(fileName, throwIfMissing);
         }
@@ -159,9 +159,9 @@ namespace Alignment
         /// </summary>
         public string ReadSupportText(string fileName) => File.ReadAllText(ResolveAnyLocation(fileName, true));
 
-        public string ResolveLayerFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(PermissionScope.Admin, fileName, throwIfMissing);
+        public string ResolveLayerFile(string fileName, bool throwIfMissing = true) => ResolveKindFile(SupportFileKind.Admin, fileName, throwIfMissing);
 
-        public string ResolveKindFile(PermissionScope scope, string fileName, bool throwIfMissing = true)
+        public string ResolveKindFile(SupportFileKind scope, string fileName, bool throwIfMissing = true)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(fileName, StringTable.bJM());
 
@@ -192,9 +192,9 @@ namespace Alignment
             return Path.Combine(SupportFilesRoot, firstFolder, fileName);
         }
 
-        public bool TryResolveAny(string fileName, out string resolvedPath) => TryResolveKindFile(PermissionScope.None, fileName, out resolvedPath);
+        public bool TryResolveAny(string fileName, out string resolvedPath) => TryResolveKindFile(SupportFileKind.None, fileName, out resolvedPath);
 
-        public bool TryResolveKindFile(PermissionScope scope, string fileName, out string resolvedPath)
+        public bool TryResolveKindFile(SupportFileKind scope, string fileName, out string resolvedPath)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(fileName, StringTable.bJM());
 
@@ -243,7 +243,7 @@ namespace Alignment
         }
 
         /// <summary>取用户数据目录下的文件；不存在时从支持文件复制一份。</summary>
-        public string CopyToUserData(string relativePath, PermissionScope scope = PermissionScope.Temp)
+        public string CopyToUserData(string relativePath, SupportFileKind scope = SupportFileKind.Temp)
         {
             string full = CreateUserDataPath(relativePath);
             // A copy is made only when the user file is missing and a source is found in the given
@@ -329,7 +329,7 @@ namespace Alignment
         /// <summary>
         /// An unknown scope falls back to the None list and searches the roots themselves.
         /// </summary>
-        private static IReadOnlyList<string> GetScopeFolders(PermissionScope scope) => ScopeFolders.TryGetValue(scope, out string[]? folders) ? folders : ScopeFolders[PermissionScope.None];
+        private static IReadOnlyList<string> GetScopeFolders(SupportFileKind scope) => ScopeFolders.TryGetValue(scope, out string[]? folders) ? folders : ScopeFolders[SupportFileKind.None];
 
         private bool TryResolveNormalizedFile(string fileName, out string resolvedPath)
         {

@@ -34,7 +34,7 @@ public sealed class LayerMappingLoader
             return userPath;
         }
 
-        if (_supportFileLocator.TryResolveKindFile(PermissionScope.Private, DefaultFileName, out var privatePath))
+        if (_supportFileLocator.TryResolveKindFile(SupportFileKind.Private, DefaultFileName, out var privatePath))
         {
             return privatePath;
         }

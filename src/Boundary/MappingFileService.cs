@@ -207,7 +207,7 @@ public sealed class MappingFileService
 		global::System.String text3;
 		// Reaching this branch means there was no user copy, so a match here is a bundled file and
 		// is left untouched.
-		if (supportFileLocator.TryResolveKindFile(global::Platform.PermissionScope.Private, text, out text3))
+		if (supportFileLocator.TryResolveKindFile(global::Platform.SupportFileKind.Private, text, out text3))
 		{
 			return new global::GalriNor.App.Services.Survey.MappingFileDeleteResult(global::System.IO.Path.GetFileNameWithoutExtension(text3), text3, false, global::Localization.StringTable.CGc());
 		}

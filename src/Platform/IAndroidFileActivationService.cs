@@ -133,7 +133,7 @@ public enum SupportDrawingMatchKind
 /// <summary>
 /// Values 0 to 14 are explicit; add new scopes at the end so existing numbers don't shift.
 /// </summary>
-public enum PermissionScope
+public enum SupportFileKind
 {
     None = 0,
     Local = 1,

@@ -193,7 +193,7 @@ namespace GalriNor.App.ViewModels
 
         private void ReportMissingDrawing(string drawingName)
         {
-            if (!SupportFileLocator.Shared.TryResolveKindFile(PermissionScope.Shared, drawingName, out _))
+            if (!SupportFileLocator.Shared.TryResolveKindFile(SupportFileKind.Shared, drawingName, out _))
                 setResultMessage(StringTable.Elm() + drawingName + StringTable.ElG() + SupportFileLocator.Shared.ResolveSupportPath(drawingName, false));
         }
 

@@ -513,7 +513,7 @@ public sealed class FieldNotesCoverDialogViewModel : ViewModelBase
 
     private void LogIfDrawingMissing(string drawingName, string label)
     {
-        if (!SupportFileLocator.Shared.TryResolveKindFile(PermissionScope.Local, drawingName, out _))
+        if (!SupportFileLocator.Shared.TryResolveKindFile(SupportFileKind.Local, drawingName, out _))
         {
             var expectedPath = SupportFileLocator.Shared.ResolveSupportPath(drawingName, false);
             _publishLog($"{label}{Lolo.FieldNotesCoverDrawingMissingInfix}{drawingName}{Lolo.FieldNotesCoverExpectedPathInfix}{expectedPath}");

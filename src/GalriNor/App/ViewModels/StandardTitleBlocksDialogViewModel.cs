@@ -380,7 +380,7 @@ namespace GalriNor.App.ViewModels
         /// </summary>
         private void EnsureSupportFile(string name)
         {
-            if (!SupportFileLocator.Shared.TryResolveKindFile(PermissionScope.Shared, name, out _))
+            if (!SupportFileLocator.Shared.TryResolveKindFile(SupportFileKind.Shared, name, out _))
             {
                 log(ElO() + name + ElG() + SupportFileLocator.Shared.ResolveSupportPath(name, false));
             }
