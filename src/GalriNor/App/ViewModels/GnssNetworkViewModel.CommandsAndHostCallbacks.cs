@@ -220,25 +220,25 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public ICommand RemoveStationCommand => removeStationCommand;
 
-    public ICommand ImportStationsCsvCommand => addBaselineCommand;
+    public ICommand ImportStationsCsvCommand => importStationsCsvCommand;
 
     public ICommand ImportGnssProjectFolderCommand => importGnssProjectFolderCommand;
 
     public ICommand ImportBaselinesCsvCommand => importBaselinesCsvCommand;
 
-    public ICommand ImportNavigationFileCommand => exportResultsCommand;
+    public ICommand ImportNavigationFileCommand => importNavigationFileCommand;
 
     public ICommand ExportStationsCsvCommand => exportStationsCsvCommand;
 
     public ICommand ExportStationsGeographicCsvCommand => exportStationsGeographicCsvCommand;
 
-    public ICommand PromoteStationToKnownCommand => closeProjectCommand;
+    public ICommand PromoteStationToKnownCommand => promoteStationToKnownCommand;
 
-    public ICommand ZoomToStationCommand => downloadDataCommand;
+    public ICommand ZoomToStationCommand => zoomToStationCommand;
 
     public ICommand AddImportFilesCommand => addImportFilesCommand;
 
-    public ICommand ConvertImportFilesCommand => addProfileCommand;
+    public ICommand ConvertImportFilesCommand => convertImportFilesCommand;
 
     public ICommand DownloadCorsDataCommand => downloadCorsDataCommand;
 
@@ -276,17 +276,17 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public ICommand ExportReportCommand => exportReportCommand;
 
-    public ICommand RunRuntimeCheckCommand => copyResultsCommand;
+    public ICommand RunRuntimeCheckCommand => runRuntimeCheckCommand;
 
     public ICommand CheckRealtimeCapabilityCommand => checkRealtimeCapabilityCommand;
 
-    public ICommand PreviewProcessingCommand => editCrsCommand;
+    public ICommand PreviewProcessingCommand => previewProcessingCommand;
 
-    public ICommand NewCustomCrsCommand => importCrsCommand;
+    public ICommand NewCustomCrsCommand => newCustomCrsCommand;
 
     public ICommand EditCustomCrsCommand => editCustomCrsCommand;
 
-    public ICommand SaveAsCustomCrsCommand => addDashboardCardCommand;
+    public ICommand SaveAsCustomCrsCommand => saveAsCustomCrsCommand;
 
     public ICommand DeleteCustomCrsCommand => deleteCustomCrsCommand;
 
@@ -294,7 +294,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public ICommand ExportCustomCrsCommand => exportCustomCrsCommand;
 
-    public ICommand NavigateWorkflowCommand => closePlotPanelCommand;
+    public ICommand NavigateWorkflowCommand => navigateWorkflowCommand;
 
     public ICommand LoadSampleProjectCommand => loadSampleProjectCommand;
 
@@ -306,7 +306,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public ICommand LoadTwoKnownControlsSampleWorkflowCommand => loadTwoKnownControlsSampleWorkflowCommand;
 
-    public ICommand LoadLeapfrogSampleWorkflowCommand => clearDownloadsCommand;
+    public ICommand LoadLeapfrogSampleWorkflowCommand => loadLeapfrogSampleWorkflowCommand;
 
     public ICommand LoadMixedControlNetworkSampleWorkflowCommand => loadMixedControlNetworkSampleWorkflowCommand;
 
@@ -314,21 +314,21 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public ICommand ExportDemoAssetsCommand => exportDemoAssetsCommand;
 
-    public ICommand FitMapToProjectCommand => applyProfileCommand;
+    public ICommand FitMapToProjectCommand => fitMapToProjectCommand;
 
-    public ICommand ZoomMapToSelectedCommand => saveProfileCommand;
+    public ICommand ZoomMapToSelectedCommand => zoomMapToSelectedCommand;
 
-    public ICommand ZoomMapInCommand => loadProfileCommand;
+    public ICommand ZoomMapInCommand => zoomMapInCommand;
 
-    public ICommand ZoomMapOutCommand => resetProfileCommand;
+    public ICommand ZoomMapOutCommand => zoomMapOutCommand;
 
-    public ICommand SaveProjectCommand => exportStationsCommand;
+    public ICommand SaveProjectCommand => saveProjectCommand;
 
     public ICommand ClearLogCommand => clearLogCommand;
 
     public ICommand OpenOutputFolderCommand => openOutputFolderCommand;
 
-    public ICommand OpenRtklibOutputCommand => moveStationCommand;
+    public ICommand OpenRtklibOutputCommand => openRtklibOutputCommand;
 
     public ICommand OpenGeneratedConfigCommand => openGeneratedConfigCommand;
 
