@@ -65,12 +65,12 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     /// <summary>
     /// Adding or removing a RequestClose handler actually adds it to or removes it from
-    /// refreshViews. Any invocation of refreshViews reaches every RequestClose subscriber.
+    /// requestClose. Any invocation of requestClose reaches every RequestClose subscriber.
     /// </summary>
     public event Action? RequestClose
     {
-        add => refreshViews += value;
-        remove => refreshViews -= value;
+        add => requestClose += value;
+        remove => requestClose -= value;
     }
 
     /// <summary>Returns multiple RINEX file paths. Returns null if the user cancels.</summary>
@@ -108,14 +108,14 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public Func<GnssStationCsvFormat, Task<string?>>? PickStationCsvSavePathAsync
     {
-        get => exportStationsCsv;
-        set => exportStationsCsv = value;
+        get => pickStationCsvSavePathAsync;
+        set => pickStationCsvSavePathAsync = value;
     }
 
     public Func<GnssStation, Task<bool>>? RequestEditStationAsync
     {
-        get => confirmStationDelete;
-        set => confirmStationDelete = value;
+        get => requestEditStationAsync;
+        set => requestEditStationAsync = value;
     }
 
     /// <summary>Returns the output folder path. Returns null if the user cancels.</summary>
@@ -127,8 +127,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public Func<GnssProject, Task<int>>? RequestInsertToCadAsync
     {
-        get => countProjectItems;
-        set => countProjectItems = value;
+        get => requestInsertToCadAsync;
+        set => requestInsertToCadAsync = value;
     }
 
     public Func<GnssProject, ControlActionPair, Task<GnssCadWorkspaceActionResult>>? RequestCadActionAsync
@@ -139,8 +139,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public Func<GnssProject, Task>? RequestSaveProjectAsync
     {
-        get => reprocessProject;
-        set => reprocessProject = value;
+        get => requestSaveProjectAsync;
+        set => requestSaveProjectAsync = value;
     }
 
     public Func<CustomCoordinateSystemDefinition, Task<CustomCoordinateSystemDefinition?>>? RequestEditCustomCrsAsync
@@ -175,14 +175,14 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
 
     public Func<GnssProject, Task<bool>>? RequestSaveProjectFileAsync
     {
-        get => confirmProjectClose;
-        set => confirmProjectClose = value;
+        get => requestSaveProjectFileAsync;
+        set => requestSaveProjectFileAsync = value;
     }
 
     public Func<string, string, Task>? ShowMessageAsync
     {
-        get => pathPromptFunc;
-        set => pathPromptFunc = value;
+        get => showMessageAsync;
+        set => showMessageAsync = value;
     }
 
     /// <summary>Opens a folder path in the OS. Returns null if opening fails.</summary>

@@ -142,7 +142,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     /// </summary>
     private Func<Task<bool>> confirmSaveProjectFunc = ReturnsFalseAsync;
     private Func<Task<bool>> confirmDiscardFunc = ReturnsFalseTaskAsync;
-    private Func<string, string, Task> pathPromptFunc = CompleteTaskAsync;
+    private Func<string, string, Task> showMessageAsync = CompleteTaskAsync;
     private Func<string, Task<GnssPathOpenResult>> launchFolderPathAsync = OpenFolderDefaultAsync;
     private Func<string, Task<GnssPathOpenResult>> launchFilePathAsync = RevealFileDefaultAsync;
     private Func<GnssValidationResult, Task<GnssStationSetupDecision>> requestStationSetupReviewAsync = ContinueAfterValidation;
@@ -290,8 +290,8 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         browseOutputFolderCommand = new AsyncRelayCommand(_ => BrowseOutputFolderAsync(), _ => !IsProcessing);
         // Cancelling is offered only while processing runs.
         cancelProcessingCommand = new RelayCommand(_ => cancellationSource?.Cancel(), _ => IsProcessing);
-        // Closing raises the view's RequestClose, whose handlers are kept in refreshViews.
-        closeCommand = new RelayCommand(_ => refreshViews?.Invoke());
+        // Closing raises the view's RequestClose, whose handlers are kept in requestClose.
+        closeCommand = new RelayCommand(_ => requestClose?.Invoke());
 
         // The refresh steps run only after every collection, selection and command has been
         // assigned, so each of them sees the fully built state.

@@ -91,17 +91,17 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private Func<Task<string?>>? pickStationCsvFileAsync;
     private Func<Task<string?>>? pickBaselineCsvFileAsync;
     private Func<Task<string?>>? pickGnssProjectFolderAsync;
-    private Func<GnssStationCsvFormat, Task<string?>>? exportStationsCsv;
-    private Func<GnssStation, Task<bool>>? confirmStationDelete;
+    private Func<GnssStationCsvFormat, Task<string?>>? pickStationCsvSavePathAsync;
+    private Func<GnssStation, Task<bool>>? requestEditStationAsync;
     private Func<Task<string?>>? pickOutputFolderAsync;
-    private Func<GnssProject, Task<int>>? countProjectItems;
+    private Func<GnssProject, Task<int>>? requestInsertToCadAsync;
     private Func<GnssProject, ControlActionPair, Task<GnssCadWorkspaceActionResult>>? runCadWorkspaceAction;
-    private Func<GnssProject, Task>? reprocessProject;
+    private Func<GnssProject, Task>? requestSaveProjectAsync;
     private Func<CustomCoordinateSystemDefinition, Task<CustomCoordinateSystemDefinition?>>? editCoordinateSystem;
     private Func<Task<string?>>? pickCoordinateSystemFile;
     private Func<CustomCoordinateSystemDefinition, Task<string?>>? exportCoordinateSystem;
-    private Func<GnssProject, Task<bool>>? confirmProjectClose;
-    private Action? refreshViews;
+    private Func<GnssProject, Task<bool>>? requestSaveProjectFileAsync;
+    private Action? requestClose;
     /// <summary>
     /// Commands are readonly, so each one is assigned only during construction. A bound control
     /// keeps the same command instance for the view model's lifetime.
