@@ -84,7 +84,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
         }
         else if (lower.Contains(StringTable.FMu(), StringComparison.OrdinalIgnoreCase))
         {
-            await OpenTitleOcrPathAsync(emptyStatusText ?? string.Empty, command, StringTable.FMV());
+            await OpenTitleOcrPathAsync(titleOcrDebugLogPath ?? string.Empty, command, StringTable.FMV());
         }
         else if (lower.Contains(StringTable.FMv(), StringComparison.OrdinalIgnoreCase))
         {

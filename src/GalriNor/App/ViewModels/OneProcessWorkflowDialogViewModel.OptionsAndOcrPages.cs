@@ -63,22 +63,22 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     /// stored value with one option, and only a true write stores that option. A false write is
     /// ignored, so deselecting one button never clears the group's value.
     /// </summary>
-    public bool OcrSourceReviewed { get => ocrImagePathValue == StringTable.TitleOcrSourceReviewed(); set { if (value) SetOcrSourceMode(StringTable.TitleOcrSourceReviewed()); } }
-    public bool OcrSourceTextFile { get => ocrImagePathValue == StringTable.TitleOcrSourceTextFile(); set { if (value) SetOcrSourceMode(StringTable.TitleOcrSourceTextFile()); } }
-    public bool PartitionSimple { get => secondaryTextValue == StringTable.SimpleFormatValue(); set { if (value) SetPartitionMode(StringTable.SimpleFormatValue()); } }
-    public bool PartitionComplex { get => secondaryTextValue == StringTable.ComplexFormatValue(); set { if (value) SetPartitionMode(StringTable.ComplexFormatValue()); } }
-    public bool PartitionOffset { get => secondaryTextValue == StringTable.OffsetPartitionPlanValue(); set { if (value) SetPartitionMode(StringTable.OffsetPartitionPlanValue()); } }
-    public bool SubdivisionByArea { get => surveyDateDefault == StringTable.SubdivisionByArea(); set { if (value) SetSubdivisionMethod(StringTable.SubdivisionByArea()); } }
-    public bool SubdivisionByPortions { get => surveyDateDefault == StringTable.SubdivisionByPortions(); set { if (value) SetSubdivisionMethod(StringTable.SubdivisionByPortions()); } }
-    public bool SuffixAlphabetic { get => plottingScaleDefault == StringTable.SuffixAlphabetic(); set { if (value) SetSuffixMode(StringTable.SuffixAlphabetic()); } }
-    public bool SuffixNumeric { get => plottingScaleDefault == StringTable.SuffixNumeric(); set { if (value) SetSuffixMode(StringTable.SuffixNumeric()); } }
-    public bool LotInfoSimple { get => mapSurveyorDefault == StringTable.SimpleFormatValue(); set { if (value) SetLotInfoMode(StringTable.SimpleFormatValue()); } }
-    public bool LotInfoComplex { get => mapSurveyorDefault == StringTable.ComplexFormatValue(); set { if (value) SetLotInfoMode(StringTable.ComplexFormatValue()); } }
-    public bool AdjoiningAttachSegment { get => fieldNotesDefault == StringTable.AdjoiningAttachSegment(); set { if (value) SetAdjoiningSource(StringTable.AdjoiningAttachSegment()); } }
-    public bool AdjoiningAttachCorner { get => fieldNotesDefault == StringTable.AdjoiningAttachCorner(); set { if (value) SetAdjoiningSource(StringTable.AdjoiningAttachCorner()); } }
-    public bool AdjoiningAttachTable { get => fieldNotesDefault == StringTable.AdjoiningAttachTable(); set { if (value) SetAdjoiningSource(StringTable.AdjoiningAttachTable()); } }
-    public bool AdjoiningCaseUpper { get => projectionDefault == StringTable.AdjoiningCaseUpper(); set { if (value) SetAdjoiningLabelCase(StringTable.AdjoiningCaseUpper()); } }
-    public bool AdjoiningCaseTitle { get => projectionDefault == StringTable.AdjoiningCaseTitle(); set { if (value) SetAdjoiningLabelCase(StringTable.AdjoiningCaseTitle()); } }
+    public bool OcrSourceReviewed { get => ocrSourceMode == StringTable.TitleOcrSourceReviewed(); set { if (value) SetOcrSourceMode(StringTable.TitleOcrSourceReviewed()); } }
+    public bool OcrSourceTextFile { get => ocrSourceMode == StringTable.TitleOcrSourceTextFile(); set { if (value) SetOcrSourceMode(StringTable.TitleOcrSourceTextFile()); } }
+    public bool PartitionSimple { get => partitionMode == StringTable.SimpleFormatValue(); set { if (value) SetPartitionMode(StringTable.SimpleFormatValue()); } }
+    public bool PartitionComplex { get => partitionMode == StringTable.ComplexFormatValue(); set { if (value) SetPartitionMode(StringTable.ComplexFormatValue()); } }
+    public bool PartitionOffset { get => partitionMode == StringTable.OffsetPartitionPlanValue(); set { if (value) SetPartitionMode(StringTable.OffsetPartitionPlanValue()); } }
+    public bool SubdivisionByArea { get => subdivisionMethod == StringTable.SubdivisionByArea(); set { if (value) SetSubdivisionMethod(StringTable.SubdivisionByArea()); } }
+    public bool SubdivisionByPortions { get => subdivisionMethod == StringTable.SubdivisionByPortions(); set { if (value) SetSubdivisionMethod(StringTable.SubdivisionByPortions()); } }
+    public bool SuffixAlphabetic { get => suffixMode == StringTable.SuffixAlphabetic(); set { if (value) SetSuffixMode(StringTable.SuffixAlphabetic()); } }
+    public bool SuffixNumeric { get => suffixMode == StringTable.SuffixNumeric(); set { if (value) SetSuffixMode(StringTable.SuffixNumeric()); } }
+    public bool LotInfoSimple { get => lotInfoMode == StringTable.SimpleFormatValue(); set { if (value) SetLotInfoMode(StringTable.SimpleFormatValue()); } }
+    public bool LotInfoComplex { get => lotInfoMode == StringTable.ComplexFormatValue(); set { if (value) SetLotInfoMode(StringTable.ComplexFormatValue()); } }
+    public bool AdjoiningAttachSegment { get => adjoiningSource == StringTable.AdjoiningAttachSegment(); set { if (value) SetAdjoiningSource(StringTable.AdjoiningAttachSegment()); } }
+    public bool AdjoiningAttachCorner { get => adjoiningSource == StringTable.AdjoiningAttachCorner(); set { if (value) SetAdjoiningSource(StringTable.AdjoiningAttachCorner()); } }
+    public bool AdjoiningAttachTable { get => adjoiningSource == StringTable.AdjoiningAttachTable(); set { if (value) SetAdjoiningSource(StringTable.AdjoiningAttachTable()); } }
+    public bool AdjoiningCaseUpper { get => adjoiningLabelCase == StringTable.AdjoiningCaseUpper(); set { if (value) SetAdjoiningLabelCase(StringTable.AdjoiningCaseUpper()); } }
+    public bool AdjoiningCaseTitle { get => adjoiningLabelCase == StringTable.AdjoiningCaseTitle(); set { if (value) SetAdjoiningLabelCase(StringTable.AdjoiningCaseTitle()); } }
     /// <summary>
     /// A change of selection reloads the preview and re-raises the OCR availability flags, such as
     /// whether the raw OCR text can be opened.
@@ -94,7 +94,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
     public bool IsTitleOcrPreviewMessageVisible => !HasTitleOcrPreviewImage || !string.IsNullOrWhiteSpace(TitleOcrPreviewMessage);
     public bool CanOpenSelectedTitleRawOcr => !string.IsNullOrWhiteSpace(SelectedTitleOcrPage?.RawTextPath);
     public bool CanOpenTitleParserDebug => !string.IsNullOrWhiteSpace(titleOcrResult?.CombinedDebugPath);
-    public bool CanOpenTitleOcrDebug => !string.IsNullOrWhiteSpace(emptyStatusText);
+    public bool CanOpenTitleOcrDebug => !string.IsNullOrWhiteSpace(titleOcrDebugLogPath);
 
     public WorkflowBearingRow? SelectedTitleTechDescRow { get => selectedTitleTechDescRow; set => SetProperty(ref selectedTitleTechDescRow, value); }
 
@@ -177,7 +177,7 @@ public sealed partial class OneProcessWorkflowDialogViewModel : ViewModelBase
 
     private void ApplyOcrRunResult(OneProcessWorkflowTitleOcrRunResult result)
     {
-        emptyStatusText = result.OcrDebugLogPath ?? string.Empty;
+        titleOcrDebugLogPath = result.OcrDebugLogPath ?? string.Empty;
         // A run without an extraction keeps the previous result rather than clearing it.
         if (result.Extraction is not null) titleOcrResult = result.Extraction;
         if (result.Pages.Count > 0)

@@ -19,7 +19,7 @@ namespace GalriNor.App.ViewModels
             // Clears the cached OCR result and each page's per-page output and error. The
             // notifications below then make bound views drop the stale values.
             titleOcrResult = null;
-            emptyStatusText = string.Empty;
+            titleOcrDebugLogPath = string.Empty;
             foreach (var page in TitleOcrPages)
             {
                 page.RawTextPath = string.Empty;
@@ -87,8 +87,8 @@ namespace GalriNor.App.ViewModels
         internal OneProcessWorkflowPartitionState BuildPartitionState()
         {
             return new OneProcessWorkflowPartitionState(
-                secondaryTextValue,
-                surveyDateDefault,
+                partitionMode,
+                subdivisionMethod,
                 PartitionAreaPerPortion,
                 PartitionAreaUnit,
                 PartitionPortionCount,
@@ -108,7 +108,7 @@ namespace GalriNor.App.ViewModels
                 FromParcelDefinition,
                 LabelMotherLot,
                 LabelResultantLot,
-                plottingScaleDefault,
+                suffixMode,
                 AlphabeticSuffixValue,
                 NumericSuffixValue,
                 SuffixIncrement);
@@ -118,7 +118,7 @@ namespace GalriNor.App.ViewModels
         internal OneProcessWorkflowLotInfoState BuildLotInfoState()
         {
             return new OneProcessWorkflowLotInfoState(
-                mapSurveyorDefault,
+                lotInfoMode,
                 ResolveParcelTypeLabel(ParcelType),
                 LotInfoLotNumber,
                 LotInfoSurveyNumber,
@@ -130,7 +130,7 @@ namespace GalriNor.App.ViewModels
         {
             return new OneProcessWorkflowImportFileState(
                 OcrTextFile,
-                ocrImagePathValue,
+                ocrSourceMode,
                 PlotParcelNumber,
                 PlotSurveyNumber,
                 PlotClaimant,
@@ -211,8 +211,8 @@ namespace GalriNor.App.ViewModels
             // editable row instances.
             rows.AddRange(AdjoiningRows.Select(row => new OneProcessWorkflowAdjoiningParcelRow(row.From, row.To, row.AdjoiningParcel)));
             return new OneProcessWorkflowAdjoiningParcelState(
-                fieldNotesDefault,
-                projectionDefault,
+                adjoiningSource,
+                adjoiningLabelCase,
                 AdjoiningText,
                 PredefinedAdjoiningLabel,
                 SelectedAdjoiningLotNumber,
@@ -647,16 +647,16 @@ namespace GalriNor.App.ViewModels
         {
             // Every setter below returns early on an unchanged value, so dependent properties are
             // only notified on a real change.
-            if (ocrImagePathValue == value) return;
-            ocrImagePathValue = value;
+            if (ocrSourceMode == value) return;
+            ocrSourceMode = value;
             OnPropertyChanged(nameof(OcrSourceReviewed));
             OnPropertyChanged(nameof(OcrSourceTextFile));
         }
 
         private void SetPartitionMode(string value)
         {
-            if (secondaryTextValue == value) return;
-            secondaryTextValue = value;
+            if (partitionMode == value) return;
+            partitionMode = value;
             OnPropertyChanged(nameof(PartitionSimple));
             OnPropertyChanged(nameof(PartitionComplex));
             OnPropertyChanged(nameof(PartitionOffset));
@@ -664,32 +664,32 @@ namespace GalriNor.App.ViewModels
 
         private void SetSubdivisionMethod(string value)
         {
-            if (surveyDateDefault == value) return;
-            surveyDateDefault = value;
+            if (subdivisionMethod == value) return;
+            subdivisionMethod = value;
             OnPropertyChanged(nameof(SubdivisionByArea));
             OnPropertyChanged(nameof(SubdivisionByPortions));
         }
 
         private void SetSuffixMode(string value)
         {
-            if (plottingScaleDefault == value) return;
-            plottingScaleDefault = value;
+            if (suffixMode == value) return;
+            suffixMode = value;
             OnPropertyChanged(nameof(SuffixAlphabetic));
             OnPropertyChanged(nameof(SuffixNumeric));
         }
 
         private void SetLotInfoMode(string value)
         {
-            if (mapSurveyorDefault == value) return;
-            mapSurveyorDefault = value;
+            if (lotInfoMode == value) return;
+            lotInfoMode = value;
             OnPropertyChanged(nameof(LotInfoSimple));
             OnPropertyChanged(nameof(LotInfoComplex));
         }
 
         private void SetAdjoiningSource(string value)
         {
-            if (fieldNotesDefault == value) return;
-            fieldNotesDefault = value;
+            if (adjoiningSource == value) return;
+            adjoiningSource = value;
             OnPropertyChanged(nameof(AdjoiningAttachSegment));
             OnPropertyChanged(nameof(AdjoiningAttachCorner));
             OnPropertyChanged(nameof(AdjoiningAttachTable));
@@ -697,8 +697,8 @@ namespace GalriNor.App.ViewModels
 
         private void SetAdjoiningLabelCase(string value)
         {
-            if (projectionDefault == value) return;
-            projectionDefault = value;
+            if (adjoiningLabelCase == value) return;
+            adjoiningLabelCase = value;
             OnPropertyChanged(nameof(AdjoiningCaseUpper));
             OnPropertyChanged(nameof(AdjoiningCaseTitle));
         }

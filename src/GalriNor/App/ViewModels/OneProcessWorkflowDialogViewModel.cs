@@ -100,13 +100,13 @@ namespace GalriNor.App.ViewModels
         /// the second parcel type option.
         /// </summary>
         private string parcelTypeValue = StringTable.ParcelTypeOption2();
-        private string secondaryTextValue = StringTable.ModeOption1();
-        private string surveyDateDefault = StringTable.SurveyDateDefault();
-        private string plottingScaleDefault = StringTable.PlottingScaleDefault();
-        private string mapSurveyorDefault = StringTable.ModeOption1();
-        private string ocrImagePathValue = StringTable.OcrImagePathDefault();
-        private string fieldNotesDefault = StringTable.FieldNotesDefault();
-        private string projectionDefault = StringTable.ProjectionDefault();
+        private string partitionMode = StringTable.ModeOption1();
+        private string subdivisionMethod = StringTable.SurveyDateDefault();
+        private string suffixMode = StringTable.PlottingScaleDefault();
+        private string lotInfoMode = StringTable.ModeOption1();
+        private string ocrSourceMode = StringTable.OcrImagePathDefault();
+        private string adjoiningSource = StringTable.FieldNotesDefault();
+        private string adjoiningLabelCase = StringTable.ProjectionDefault();
         private bool plotParcelNumber = true;
         private bool plotSurveyNumber = true;
         private bool plotClaimant = true;
@@ -120,7 +120,7 @@ namespace GalriNor.App.ViewModels
         private bool createRoadSymbol = true;
         private bool labelResultantLot = true;
         private bool traverseByTraverse = true;
-        private string emptyStatusText = string.Empty;
+        private string titleOcrDebugLogPath = string.Empty;
         private string titleOcrPreviewMessage = StringTable.FooterPrefixDefault();
         private OneProcessWorkflowActionHandlers actionHandlers = new OneProcessWorkflowActionHandlers();
         /// <summary>
