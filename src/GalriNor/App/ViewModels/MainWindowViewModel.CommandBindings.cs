@@ -301,7 +301,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public PlotSettings GetPreviousPlotSettings()
     {
-        return appSettings.PreviousPlotSettings?.ToPlotSettings(previousPlotSettingsKey)!;
+        return appSettings.PreviousPlotSettings?.ToPlotSettings(drawingNameValue)!;
     }
 
     /// <summary>

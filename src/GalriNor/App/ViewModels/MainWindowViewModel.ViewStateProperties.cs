@@ -92,7 +92,7 @@ namespace GalriNor.App.ViewModels
         private bool isSketchFloatBarVertical;
         private bool canCancelDwgDxfImport;
         private bool isSketchpadPanelVisible;
-        private bool isToolbarDragging;
+        private bool isToolbarMoveModeEnabled;
         private string statusTextValue;
         private string dwgDxfImportProgressTitle;
         private double autoOverlayProgressValue;
@@ -103,10 +103,10 @@ namespace GalriNor.App.ViewModels
         private double locationPanelLeft;
         private double locationPanelTop;
         private string locationStatusText;
-        private double panelWidth;
+        private double commandPanelHistoryWidth;
         private string mainWindowTitle;
         private ScPoint? objectPropertiesCurrentVertexMarker;
-        private string previousPlotSettingsKey;
+        private string drawingNameValue;
         private IProjectStorageService projectStorage;
         private string dwgDxfImportProgressFileName;
         private string selectedSketchColor;
@@ -148,12 +148,12 @@ namespace GalriNor.App.ViewModels
 
         public bool IsToolbarMoveModeEnabled
         {
-            get => isToolbarDragging;
+            get => isToolbarMoveModeEnabled;
             private set
             {
                 // Items are re-registered only when the move mode actually changes, because
                 // SetProperty returns false for an equal value.
-                if (SetProperty(ref isToolbarDragging, value))
+                if (SetProperty(ref isToolbarMoveModeEnabled, value))
                 {
                     RegisterToolItems();
                 }
@@ -183,8 +183,8 @@ namespace GalriNor.App.ViewModels
         {
             // The dock preview properties only change through private setters during toolbar
             // dragging logic in this class.
-            get => isGridVisible;
-            private set => SetProperty(ref isGridVisible, value);
+            get => isToolbarDockPreviewVisible;
+            private set => SetProperty(ref isToolbarDockPreviewVisible, value);
         }
 
         public double ToolbarDockPreviewLeft
@@ -470,13 +470,13 @@ namespace GalriNor.App.ViewModels
         public string CommandPanelWidthText => $"{CommandPanelWidth:0}px";
         public double CommandPanelHistoryWidth
         {
-            get => panelWidth;
+            get => commandPanelHistoryWidth;
             private set
             {
                 // The incoming value is clamped to 320..1600 before the comparison, so 2000 is
                 // stored as 1600. Setting 2000 again after that raises no change and no size-text
                 // update.
-                if (SetProperty(ref panelWidth, Math.Clamp(value, 320, 1600)))
+                if (SetProperty(ref commandPanelHistoryWidth, Math.Clamp(value, 320, 1600)))
                 {
                     OnPropertyChanged(nameof(CommandPanelSizeText));
                 }
@@ -728,8 +728,8 @@ namespace GalriNor.App.ViewModels
         }
         public string DrawingName
         {
-            get => previousPlotSettingsKey;
-            private set => SetProperty(ref previousPlotSettingsKey, value);
+            get => drawingNameValue;
+            private set => SetProperty(ref drawingNameValue, value);
         }
 
         public string MainWindowTitle

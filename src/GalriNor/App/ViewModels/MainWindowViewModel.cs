@@ -61,7 +61,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private LayerMappingLoader layerMappingLoader;
     private DemoDrawingBuilder demoDrawingBuilder;
     private bool isDirty;
-    private bool isGridVisible;
+    private bool isToolbarDockPreviewVisible;
     private bool isLoading;
     private bool isLocationPanelPlaced;
     private bool isRefreshing;
@@ -189,7 +189,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // These defaults are set before the saved settings are read. Fields that a later block
         // overwrites from settings keep these values only when the settings give nothing usable.
-        previousPlotSettingsKey = StringTable.PreviousPlotSettingsKey();
+        drawingNameValue = StringTable.PreviousPlotSettingsKey();
         mainWindowTitle = StringTable.DefaultPendingPath();
         statusTextValue = StringTable.DefaultLastDirectory();
         dwgDxfImportProgressTitle = StringTable.DefaultLastFileName();
@@ -216,7 +216,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         selectedLineTypeNameValue = StringTable.DefaultFontName();
         selectedLineWeightNameValue = StringTable.DefaultPropertyValue();
         isCommandPanelDockedRight = true;
-        panelWidth = 900d;
+        commandPanelHistoryWidth = 900d;
         commandPanelHeight = 260d;
         sketchpadPanelLeft = 18d;
         sketchpadPanelTop = 18d;
@@ -544,7 +544,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         selectedToolbarSize = NormalizeToolbarSize(appSettings.ToolbarSize);
         appSettings.ToolbarSize = selectedToolbarSize;
         // Toolbar move mode is forced off on an unsupported environment. This happens before the
-        // move-mode flag is copied into isToolbarDragging.
+        // move-mode flag is copied into isToolbarMoveModeEnabled.
         if (IsUnsupportedEnvironment())
         {
             appSettings.ToolbarMoveModeEnabled = false;
@@ -553,7 +553,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Folders are ensured before the plot style table name is resolved. All normalisations
         // done so far are saved in one write.
         EnsureAppFolders();
-        isToolbarDragging = appSettings.ToolbarMoveModeEnabled;
+        isToolbarMoveModeEnabled = appSettings.ToolbarMoveModeEnabled;
         plotStyleTableName = ResolvePlotStyleTableName(appSettings.CurrentPlotStyleTableName);
         appSettings.CurrentPlotStyleTableName = plotStyleTableName;
         settingsStore.Save(appSettings);
