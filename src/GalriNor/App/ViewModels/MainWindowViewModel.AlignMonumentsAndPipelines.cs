@@ -183,7 +183,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // Publishing the source lets other code cancel this build. It is cleared in the
             // finally block so that nothing can cancel a source that has already been disposed.
-            renderCancellation = cancellation;
+            tinGenerationCancellation = cancellation;
             try
             {
                 var token = cancellation.Token;
@@ -230,7 +230,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
             finally
             {
-                renderCancellation = null;
+                tinGenerationCancellation = null;
             }
         }
     }

@@ -204,11 +204,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public Func<(float width, float height)>? GetCanvasSize { get => getCanvasSize; set => getCanvasSize = value; }
     public Action? ClearEscapeTransientInputState { get => clearEscapeTransientInputState; set => clearEscapeTransientInputState = value; }
     /// <summary>
-    /// A TIN build counts as running exactly while renderCancellation holds a token source. Whoever
+    /// A TIN build counts as running exactly while tinGenerationCancellation holds a token source. Whoever
     /// starts and finishes the build must set the field and clear it again, or this flag stays
     /// true.
     /// </summary>
-    public bool IsTinGenerationRunning => renderCancellation is not null;
+    public bool IsTinGenerationRunning => tinGenerationCancellation is not null;
 
     /// <summary>
     /// This asks a running TIN surface build to stop. It returns false only when no build is in
@@ -218,7 +218,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // The field is copied into a local once so that the null check and the Cancel call both
         // act on the same source. The build may clear the field at any moment.
-        var cts = renderCancellation;
+        var cts = tinGenerationCancellation;
         if (cts is null)
         {
             return false;

@@ -92,7 +92,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private ProjectStore projectRecords;
     private ExplorerLauncher explorerLauncher;
     private System.Action? redrawRequested;
-    private System.Threading.CancellationTokenSource? renderCancellation;
+    private System.Threading.CancellationTokenSource? tinGenerationCancellation;
     private StartupReminder reportWorker;
     private ProfileStore profileStore;
     private SeltaNoProjectService seltaNoProjectService;
