@@ -101,7 +101,7 @@ namespace GalriNor.App.ViewModels
         /// Every early return below is silent. Only the writing step is inside the try, so a
         /// failure in the picker propagates to the caller.
         /// </summary>
-        public async Task ExportCoordinatesFromCustomCrsAsync()
+        public async Task ExportCustomCrsAsync()
         {
             if (PickCustomCrsExportPathAsync is null)
             {

@@ -266,7 +266,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
         saveAsCustomCrsCommand = new AsyncRelayCommand(_ => SaveSelectedCrsAsCustomAsync(), _ => !IsProcessing && CanSaveSelectedCrsAsCustom);
         deleteCustomCrsCommand = new AsyncRelayCommand(_ => DeleteCustomCrsAsync(), _ => !IsProcessing && CanDeleteSelectedCustomCrs);
         importCustomCrsCommand = new AsyncRelayCommand(_ => ImportCustomCrsAsync(), _ => !IsProcessing);
-        exportCustomCrsCommand = new AsyncRelayCommand(_ => ExportCoordinatesFromCustomCrsAsync(), _ => !IsProcessing && CanExportSelectedCustomCrs);
+        exportCustomCrsCommand = new AsyncRelayCommand(_ => ExportCustomCrsAsync(), _ => !IsProcessing && CanExportSelectedCustomCrs);
         navigateWorkflowCommand = new RelayCommand(parameter => SetWorkflowIndex(parameter!));
         loadSampleProjectCommand = new RelayCommand(_ => LoadSampleProject(), _ => !IsProcessing);
         loadRtklibSampleWorkflowCommand = new AsyncRelayCommand(_ => LoadSampleProjectAsync(), _ => !IsProcessing);
