@@ -108,7 +108,7 @@ public sealed class BlockAttributeEditorDialogViewModel : ViewModelBase
     /// Sets the buffer and commits it to the selected row in one step; with no row selected, only
     /// the buffer changes.
     /// </summary>
-    public void OnPropertyChanged(string value)
+    public void SetAndCommitSelectedValue(string value)
     {
         SelectedValue = value;
         CommitSelectedValue();

@@ -47,7 +47,7 @@ public partial class BlockAttributeEditorDialog : Window
             string value = await new BlockAttributeMultilineEditorDialog(row.Tag, row.Value).ShowDialog<string>(this);
             if (value != null)
             {
-                blockAttributeEditorDialogViewModel.OnPropertyChanged(value);
+                blockAttributeEditorDialogViewModel.SetAndCommitSelectedValue(value);
             }
         }
     }
