@@ -177,7 +177,7 @@ public sealed class ConformanceReportDialogViewModel : ViewModelBase
     /// Sets the status message.
     /// </summary>
     /// <param name="message">The message.</param>
-    public new void OnPropertyChanged(string message)
+    public void SetStatusMessage(string message)
     {
         StatusMessage = message;
     }

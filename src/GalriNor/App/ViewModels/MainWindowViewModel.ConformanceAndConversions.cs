@@ -87,7 +87,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             var pickedLayer = await PickConformanceReportLayerAsync(dialogResult.PickTarget);
             if (string.IsNullOrWhiteSpace(pickedLayer))
             {
-                dialog.OnPropertyChanged("Conf. ready.");
+                dialog.SetStatusMessage("Conf. ready.");
                 continue;
             }
 
@@ -102,12 +102,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (dialogResult.PickTarget == ConformanceReportLayerPickTarget.Setout)
             {
                 dialog.SetoutLayer = pickedLayer;
-                dialog.OnPropertyChanged($"Conf. set to point layer {pickedLayer}.");
+                dialog.SetStatusMessage($"Conf. set to point layer {pickedLayer}.");
             }
             else
             {
                 dialog.StakeLayer = pickedLayer;
-                dialog.OnPropertyChanged($"Conf. set to point layer {pickedLayer}.");
+                dialog.SetStatusMessage($"Conf. set to point layer {pickedLayer}.");
             }
         }
     }
