@@ -199,10 +199,9 @@ public sealed class CreateProjectDialogViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Hides the base member: this overload sets ValidationMessage instead of raising a
-    /// property-change notification.
+    /// Sets ValidationMessage; it raises no property-change notification of its own.
     /// </summary>
-    public new void OnPropertyChanged(string message)
+    public void SetValidationMessage(string message)
     {
         ValidationMessage = message;
     }

@@ -102,7 +102,7 @@ namespace GalriNor.App.Views
             catch (Exception ex)
             {
                 AppLogger.LogException(ex, "폴더 선택 오류");
-                ViewModel?.OnPropertyChanged("선택 중 오류가 발생했습니다. 선택창을 다시 열어주세요.");
+                ViewModel?.SetValidationMessage("선택 중 오류가 발생했습니다. 선택창을 다시 열어주세요.");
             }
         }
 
@@ -155,7 +155,7 @@ namespace GalriNor.App.Views
             catch (Exception ex)
             {
                 AppLogger.LogException(ex, "확인 처리 오류");
-                ViewModel?.OnPropertyChanged("처리 중 오류가 발생했습니다.");
+                ViewModel?.SetValidationMessage("처리 중 오류가 발생했습니다.");
             }
         }
 

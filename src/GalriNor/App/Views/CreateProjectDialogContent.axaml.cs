@@ -189,7 +189,7 @@ public partial class CreateProjectDialogContent : UserControl
         {
             AppLogger.LogException(ex, Strings.CreateProjectDialogBrowseDiagnosticSource);
             // Failures are logged and surfaced through the view model rather than rethrown.
-            viewModel.OnPropertyChanged(Strings.CreateProjectDialogBrowseFailedMessage);
+            viewModel.SetValidationMessage(Strings.CreateProjectDialogBrowseFailedMessage);
         }
     }
 }
