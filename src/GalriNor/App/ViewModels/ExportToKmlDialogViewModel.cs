@@ -462,11 +462,10 @@ public sealed class ExportToKmlDialogViewModel : ViewModelBase
         };
 
     /// <summary>
-    /// This hides the base OnPropertyChanged and only writes a status message. Every setter that
-    /// must raise a change notice for a derived property therefore calls base.OnPropertyChanged
-    /// explicitly; calling it without "base." would set StatusText instead.
+    /// Only writes a status message. Setters that must raise a change notice for a derived
+    /// property call base.OnPropertyChanged.
     /// </summary>
-    public new void OnPropertyChanged(string message)
+    public void SetSavedSettingsStatus(string message)
     {
         StatusText = $"{message} Restart the app to use the saved settings in the next export dialog.";
     }
