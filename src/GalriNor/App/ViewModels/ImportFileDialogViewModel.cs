@@ -172,10 +172,10 @@ namespace GalriNor.App.ViewModels
         }
 
         /// <summary>
-        /// Hides the base notifier with a method that treats its argument as a file path. It loads
-        /// records from that path, and passing null clears FilePath before parsing.
+        /// Treats its argument as a file path. It loads records from that path, and passing null
+        /// clears FilePath before parsing.
         /// </summary>
-        public new void OnPropertyChanged(string? path)
+        public void LoadRecordsFromFile(string? path)
         {
             FilePath = path ?? string.Empty;
             // A failed parse leaves the previously loaded records in place and only reports the
@@ -186,7 +186,7 @@ namespace GalriNor.App.ViewModels
         public async Task BrowseFileAsync()
         {
             string? path = await RequestOpenTextFilePathAsync();
-            if (!string.IsNullOrWhiteSpace(path)) OnPropertyChanged(path);
+            if (!string.IsNullOrWhiteSpace(path)) LoadRecordsFromFile(path);
         }
 
         public void MarkLotEdited()
@@ -381,8 +381,7 @@ namespace GalriNor.App.ViewModels
             RefreshRecordList(_lotRecords.Count > 0 ? 0 : -1);
             if (_lotRecords.Count > 0) LoadRecord(0); else ClearSelectedRecord();
             _hasUnsavedOcrRecordChanges = false;
-            // Raised through the base notifier, because this class hides OnPropertyChanged with
-            // the file-loading overload.
+            // Raised through the base notifier.
             base.OnPropertyChanged(nameof(LotRecords));
             RefreshCommands();
         }

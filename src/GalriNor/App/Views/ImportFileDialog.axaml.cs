@@ -67,7 +67,7 @@ public partial class ImportFileDialog : Window
         var path = await RequestOpenTextFilePathAsync();
 
         if (!string.IsNullOrWhiteSpace(path))
-            ViewModel?.OnPropertyChanged(path);
+            ViewModel?.LoadRecordsFromFile(path);
     }
 
     /// <summary>

@@ -99,7 +99,7 @@ public partial class ImportFileDialogContent : UserControl
             string? path = await PickDataSourceFileAsync();
             if (!string.IsNullOrWhiteSpace(path))
             {
-                ViewModel?.OnPropertyChanged(path);
+                ViewModel?.LoadRecordsFromFile(path);
             }
 
             return;
@@ -114,7 +114,7 @@ public partial class ImportFileDialogContent : UserControl
 
         if (!string.IsNullOrWhiteSpace(fallbackPath))
         {
-            ViewModel?.OnPropertyChanged(fallbackPath);
+            ViewModel?.LoadRecordsFromFile(fallbackPath);
         }
     }
 
