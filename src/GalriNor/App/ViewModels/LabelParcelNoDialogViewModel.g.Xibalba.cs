@@ -398,12 +398,10 @@ namespace GalriNor.App.ViewModels
         }
 
         /// <summary>
-        /// This member hides the base OnPropertyChanged with "new". Calls made through a
-        /// ViewModelBase reference reach the base method instead, which is why the setters above
-        /// call base.OnPropertyChanged explicitly. A null or empty value only sets a status
-        /// message. Any other value overwrites the parcel number in both modes.
+        /// A null or empty value only sets a status message. Any other value overwrites the
+        /// parcel number in both modes.
         /// </summary>
-        public new void OnPropertyChanged(string survey)
+        public void SetParcelNumber(string survey)
         {
             if (string.IsNullOrEmpty(survey))
             {
