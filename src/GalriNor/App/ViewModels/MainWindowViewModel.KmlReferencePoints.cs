@@ -33,9 +33,9 @@ public sealed class KmlReferencePointDialogViewModel : ViewModelBase
 
     public KmlReferencePointDialogViewModel()
     {
-        // Calls the hiding OnPropertyChanged below, which loads the stored points and selects the
+        // Calls ReloadReferencePoints below, which loads the stored points and selects the
         // first name alphabetically; it raises no property notification by itself.
-        OnPropertyChanged();
+        ReloadReferencePoints();
     }
 
     public ObservableCollection<string> ReferencePointOptions => referencePointOptions;
@@ -101,10 +101,10 @@ public sealed class KmlReferencePointDialogViewModel : ViewModelBase
     private List<KmlReferencePointRecord> ReferencePoints => referencePoints;
 
     /// <summary>
-    /// Hides the base notifier; this overload reloads the list from the store and reselects, rather
-    /// than raising a change event. With no argument it falls back to the first option.
+    /// Reloads the list from the store and reselects, rather than raising a change event. With no
+    /// argument it falls back to the first option.
     /// </summary>
-    public new void OnPropertyChanged(string? selectedName = null)
+    public void ReloadReferencePoints(string? selectedName = null)
     {
         ReferencePoints.Clear();
         ReferencePoints.AddRange(service.LoadReferencePoints());
@@ -156,7 +156,7 @@ public sealed class KmlReferencePointDialogViewModel : ViewModelBase
 
         HasChanges = true;
         // Reloads and keeps the record that was just saved selected.
-        OnPropertyChanged(record.ReferenceName);
+        ReloadReferencePoints(record.ReferenceName);
         return true;
     }
 
@@ -172,7 +172,7 @@ public sealed class KmlReferencePointDialogViewModel : ViewModelBase
         HasChanges = true;
         // After deletion the removed name is gone, so selection moves to the first remaining
         // point.
-        OnPropertyChanged();
+        ReloadReferencePoints();
         return true;
     }
 
