@@ -153,13 +153,13 @@ public partial class MainView : UserControl
             context.InfoPanel = new SurveyInfoPanel(
                 current,
                 PickParcelAreaAsync,
-                context.ShowSurveyInfoAsync,
+                context.ShowGeodeticEngineerInfoAsync,
                 context.ShowApprovingSignatoryAsync,
                 context.ShowDarSignatoryAsync,
                 context.ShowCustomAttributesAsync,
                 context.SelectLocationAsync,
                 context.SelectTiePointAsync,
-                context.ResolveNameAsync,
+                context.SelectSurveyorAsync,
                 context.EditSurveyInfoAsync);
             context.InfoPanel.CanvasInputBlockChanged += SetCanvasInputBlocked;
         }
@@ -167,7 +167,7 @@ public partial class MainView : UserControl
         {
             context.Dialog = new SurveyInfoDialog(
                 current,
-                context.GetNullableValueAsync,
+                context.PickParcelAreaAsync,
                 context.ShowGeodeticEngineerDialogAsync,
                 context.ShowApprovingSignatoryWindowAsync,
                 context.ShowDarSignatoryWindowAsync,
@@ -292,7 +292,7 @@ public partial class MainView : UserControl
         public SurveyInfoDialog? Dialog;
         public SurveyInfoPanel? InfoPanel;
 
-        internal Task ShowSurveyInfoAsync() =>
+        internal Task ShowGeodeticEngineerInfoAsync() =>
             Owner.ViewModel?.ShowGeodeticEngineerInfoAsync() ?? Task.CompletedTask;
 
         internal Task ShowApprovingSignatoryAsync() =>
@@ -310,15 +310,15 @@ public partial class MainView : UserControl
         internal async Task<SurveyTiePointSelection> SelectTiePointAsync(SurveyInfoRecord record) =>
             (await Owner.SelectTiePointAsync(record))!;
 
-        internal async Task<string> ResolveNameAsync(string surveyor) =>
+        internal async Task<string> SelectSurveyorAsync(string surveyor) =>
             (await Owner.SelectSurveyorAsync(surveyor))!;
 
         internal async Task<SurveyInfoRecord> EditSurveyInfoAsync(SurveyInfoRecord record) =>
             (await Owner.EditSurveyInfoMoreAsync(record))!;
 
-        internal Task<double?> GetNullableValueAsync() => Owner.PickParcelAreaAsync();
+        internal Task<double?> PickParcelAreaAsync() => Owner.PickParcelAreaAsync();
 
-        internal Task ShowGeodeticEngineerDialogAsync(Window owner) => ShowSurveyInfoAsync();
+        internal Task ShowGeodeticEngineerDialogAsync(Window owner) => ShowGeodeticEngineerInfoAsync();
 
         internal Task ShowApprovingSignatoryWindowAsync(Window owner) =>
             Owner.ViewModel?.RunApprovingSignatoryDialogAsync(vm => Owner.ShowApprovingSignatoryDialogInWindow(vm, owner)) ?? Task.CompletedTask;
