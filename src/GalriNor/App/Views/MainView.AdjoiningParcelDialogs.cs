@@ -52,7 +52,7 @@ namespace GalriNor.App.Views
 
             closure.Value = null;
             // The result is null unless the guarded load sets it, which includes when it fails.
-            await RunGuardedAsync(closure.LoadValueAsync);
+            await RunGuardedAsync(closure.PickParcelAreaAsync);
             return closure.Value;
         }
 

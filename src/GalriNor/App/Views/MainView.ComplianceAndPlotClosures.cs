@@ -180,7 +180,7 @@ public partial class MainView : UserControl
         /// Lets the user pick a parcel area on the drawing; the value stays null until a pick
         /// completes.
         /// </summary>
-        internal async Task LoadValueAsync()
+        internal async Task PickParcelAreaAsync()
         {
             if (View.ViewModel is { } viewModel)
             {
@@ -454,13 +454,13 @@ public partial class MainView : UserControl
         /// Plot settings are applied to PlotSettingsSource, the drawing captured when the dialog
         /// opened.
         /// </summary>
-        internal Task PlotAsync(PlotSettings s) => Owner.ShowPlotPreviewAsync(PlotSettingsSource, s);
-        internal void SetStatusText(string f) => Owner.ViewModel?.SetPlotStyleTable(f);
+        internal Task ShowPlotPreviewAsync(PlotSettings s) => Owner.ShowPlotPreviewAsync(PlotSettingsSource, s);
+        internal void SetPlotStyleTable(string f) => Owner.ViewModel?.SetPlotStyleTable(f);
         /// <summary>
         /// Returns the canvas size in device-independent units, narrowed from double to float.
         /// </summary>
         internal (float Width, float Height) GetViewSize() => ((float)Owner.cadCanvas.Bounds.Width, (float)Owner.cadCanvas.Bounds.Height);
-        internal void ApplyPlotSettings(PlotSettings s) => Owner.ViewModel?.SavePreviousPlotSettings(s);
+        internal void SavePreviousPlotSettings(PlotSettings s) => Owner.ViewModel?.SavePreviousPlotSettings(s);
         internal void SubscribeClose(Action<bool?> handler) => ViewModel.RequestClose += handler;
         internal void UnsubscribeClose(Action<bool?> handler) => ViewModel.RequestClose -= handler;
         internal void InvalidatePlot() => Owner.cadCanvas.InvalidateVisual();
@@ -568,11 +568,11 @@ public partial class MainView : UserControl
         /// <summary>
         /// Asks the owning view for text, starting from the suggested plot style name.
         /// </summary>
-        internal async Task<string?> ReadTextAsync(string suggestedName) => await Owner.ShowPlotStyleEditorAsync(suggestedName);
+        internal async Task<string?> ShowPlotStyleEditorAsync(string suggestedName) => await Owner.ShowPlotStyleEditorAsync(suggestedName);
         /// <summary>
         /// Passing null sets the view model's plot style table to null.
         /// </summary>
-        internal void SetStatus(string? plotStyleName) => Owner.ViewModel?.SetPlotStyleTable(plotStyleName);
+        internal void SetPlotStyleTable(string? plotStyleName) => Owner.ViewModel?.SetPlotStyleTable(plotStyleName);
         internal void SubscribeClosePanel(Action<string> handler) => Manager.RequestClosePanel += handler;
         internal void UnsubscribeClosePanel(Action<string> handler) => Manager.RequestClosePanel -= handler;
         internal void CloseWithResult(string p) => OwnerWindow.Close(p);

@@ -53,7 +53,7 @@ public partial class MainView : UserControl
         PlotStyleStore styleManager = new PlotStyleStore(null);
         closure.Manager = new PlotStyleManager
         {
-            DataContext = new PlotStyleManagerViewModel(styleManager, styleText, ShowPlotStyleWizardAsync, closure.ReadTextAsync, (title, name) => PromptForTextAsync(name, title), ConfirmAsync, ReadThirdTextAsync, PickPlotStyleTableFileAsync, OpenFolderAsync, ShowMessageAsync, closure.SetStatus, IsMobileEnvironment())
+            DataContext = new PlotStyleManagerViewModel(styleManager, styleText, ShowPlotStyleWizardAsync, closure.ShowPlotStyleEditorAsync, (title, name) => PromptForTextAsync(name, title), ConfirmAsync, ReadThirdTextAsync, PickPlotStyleTableFileAsync, OpenFolderAsync, ShowMessageAsync, closure.SetPlotStyleTable, IsMobileEnvironment())
         };
         if (IsMobileEnvironment())
         {
