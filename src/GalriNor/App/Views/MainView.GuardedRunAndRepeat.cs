@@ -94,7 +94,7 @@ private async Task RunRepeatAsync(Button button, IPointer pointer, string label,
 				{
 					return;
 				}
-				await Dispatcher.UIThread.InvokeAsync(new Func<Task>(highlight.ApplyHighlightAsync));
+				await Dispatcher.UIThread.InvokeAsync(new Func<Task>(highlight.RepeatSubmitInputAsync));
 			}
 			catch (OperationCanceledException)
 			{
@@ -212,7 +212,7 @@ private async Task<string?> SaveViewAsImageAsync(string fileName)
 
 		internal void ApplyHighlight() => HighlightButton.Classes.Add(StringTable.aRP());
 
-		internal async Task ApplyHighlightAsync()
+		internal async Task RepeatSubmitInputAsync()
 		{
 			while (!CancelToken.IsCancellationRequested)
 			{
