@@ -465,10 +465,9 @@ public partial class MainView : UserControl
         }
 
         /// <summary>
-        /// Despite sharing its name with the picker overload, this one asks for confirmation before
-        /// deleting the given folder.
+        /// Asks for confirmation before deleting the given folder.
         /// </summary>
-        internal Task<bool> PickFolder(FolderInfo folder)
+        internal Task<bool> ConfirmDeleteFolder(FolderInfo folder)
         {
             return CustomPickerPanelHost.ConfirmDeleteFolderAsync(View, folder);
         }
