@@ -413,9 +413,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         internal double GetFourthPreciseY(ScPoint point) => point.PreciseY;
 
         /// <summary>
-        /// Despite the name, the value is whatever FormatTexts returns for these entities.
+        /// The value is whatever TextAnnotationTools.FormatTexts returns for these entities.
         /// </summary>
-        internal int CountMatchingEntities(TextAnnotationTools tools, CadDrawing drawing, IEnumerable<ScEntity> entities) =>
+        internal int FormatTexts(TextAnnotationTools tools, CadDrawing drawing, IEnumerable<ScEntity> entities) =>
             tools.FormatTexts(drawing, entities);
 
         /// <summary>
@@ -426,9 +426,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             $"{StringTable.LineWeightMessagePrefix()}{count}{StringTable.LineWeightMessageSuffix()}";
 
         /// <summary>
-        /// The value is whatever ApplyCaseStyleToTexts returns, not a selection count.
+        /// The value is whatever TextAnnotationTools.ApplyCaseStyleToTexts returns.
         /// </summary>
-        internal int CountSelectedEntities(TextAnnotationTools tools, CadDrawing drawing, IEnumerable<ScEntity> entities) =>
+        internal int ApplyCaseStyleToTexts(TextAnnotationTools tools, CadDrawing drawing, IEnumerable<ScEntity> entities) =>
             tools.ApplyCaseStyleToTexts(drawing, entities);
 
         internal string BuildSecondaryLineWeightMessage(int count) =>
