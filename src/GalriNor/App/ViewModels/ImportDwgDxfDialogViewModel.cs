@@ -508,7 +508,7 @@ public sealed class ImportDwgDxfDialogViewModel : ViewModelBase, IDisposable
         {
             if (!string.IsNullOrWhiteSpace(parentFolder))
             {
-                Files.Add(OpenScalcFileItem.FromPath(parentFolder));
+                Files.Add(OpenScalcFileItem.ForParentDirectory(parentFolder));
             }
         }
         else

@@ -136,7 +136,7 @@ public sealed class OpenScalcFileItem
     /// <summary>
     /// Builds the ".." entry. The timestamp is read from the folder at fullPath itself.
     /// </summary>
-    public static OpenScalcFileItem FromPath(string fullPath) =>
+    public static OpenScalcFileItem ForParentDirectory(string fullPath) =>
         new(
             fullPath,
             "..",

@@ -469,7 +469,7 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
         var parentDirectory = GetParentDirectory(FolderPath);
         if (parentDirectory is not null)
         {
-            Files.Add(OpenScalcFileItem.FromPath(parentDirectory.FullName));
+            Files.Add(OpenScalcFileItem.ForParentDirectory(parentDirectory.FullName));
         }
 
         foreach (var directory in directories)
