@@ -19,7 +19,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Exports the active document to the prepared path through cadEntityImporter. If path preparation
     /// fails, commandCompleted fires. Failures after that point are reported but do not fire it.
     /// </summary>
-    public async Task ImportDwgFromPathAsync(string path, bool pinRecent)
+    public async Task ExportDwgDxfToFileAsync(string path, bool pinRecent)
     {
         // Everything after this uses exportPath, the prepared form of the path, not the raw
         // argument.

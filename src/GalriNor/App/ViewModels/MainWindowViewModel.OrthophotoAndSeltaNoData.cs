@@ -97,7 +97,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private static string ReplaceSeparators(string text, string separator) => text.Replace("\t", separator);
 
-    public async Task RefreshTinSurfacesAsync()
+    public async Task ExportActiveDocumentToKmlAsync()
     {
         CadOpenDocument pdfDocument = documentService.ActiveDocument;
         // Export needs an open drawing with at least one entity. An empty drawing stops here with
