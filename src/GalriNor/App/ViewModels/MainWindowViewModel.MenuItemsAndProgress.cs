@@ -197,7 +197,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 : PlotStyleStore.NormalizeStyleFileName(tableName, StringTable.DefaultPlotStyleTableName());
     }
 
-    public Task RunActiveCommandAsync()
+    public Task ShowActiveCommandHelpAsync()
     {
         // When no user command is active, null is passed on, and ShowCommandHelpAsync handles that
         // case.

@@ -135,7 +135,7 @@ public partial class MainView : UserControl
             MainWindowViewModel viewModel = ViewModel;
             if (viewModel != null)
             {
-                await viewModel.RunActiveCommandAsync();
+                await viewModel.ShowActiveCommandHelpAsync();
                 e.Handled = true;
                 ScheduleCommandBoxFocus();
             }
