@@ -390,7 +390,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Migration passes both a sidecar writer and a post step to the pick command, while the
         // traverse pick passes null for the post step.
         cadInputController.StartCommand(
-            new BackSightPickCommand(Engine, CommandLineService, tolerance, handler.WriteMigrationSidecar, handler.PostMigration),
+            new BackSightPickCommand(Engine, CommandLineService, tolerance, handler.WriteMigrationSidecar, handler.HandlePickCancelled),
             DialogFieldKind.Choice,
             false);
     }
@@ -410,7 +410,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             Owner.WriteMigrationSidecar(Owner.documentService.ActiveDocument, Result, FormatBackSight(point));
         }
 
-        public void PostMigration()
+        public void HandlePickCancelled()
         {
             Owner.CommandLineService.Record("Cancelled.");
             // On the mobile layout the view is refreshed on the UI thread after the pick ends.
