@@ -195,7 +195,7 @@ public sealed class TinSectionDialogViewModel : ViewModelBase
     /// Makes the given row the only base surface and marks it shown. Every other row has its base
     /// flag cleared.
     /// </summary>
-    public void ShowSurfaceRow(TinSectionSurfaceRowViewModel row)
+    public void MakeBaseSurfaceRow(TinSectionSurfaceRowViewModel row)
     {
         foreach (var other in _surfaceRows)
             other.ApplyBaseFlag(other == row);
@@ -238,15 +238,15 @@ public sealed class TinSectionDialogViewModel : ViewModelBase
         }
 
         // Keep the surface that was already the base after copying state. Otherwise fall back to
-        // the first row. In both cases ShowSurfaceRow leaves exactly one base row.
+        // the first row. In both cases MakeBaseSurfaceRow leaves exactly one base row.
         if (!_surfaceRows.Any(row => row.IsBase))
         {
-            ShowSurfaceRow(_surfaceRows[0]);
+            MakeBaseSurfaceRow(_surfaceRows[0]);
         }
         else
         {
             var existingBase = _surfaceRows.First(row => row.IsBase);
-            ShowSurfaceRow(existingBase);
+            MakeBaseSurfaceRow(existingBase);
         }
 
         SurfaceSelectionStatus = $"{_surfaceRows.Count}" + " TIN s";

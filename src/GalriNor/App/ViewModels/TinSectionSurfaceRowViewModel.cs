@@ -47,7 +47,7 @@ namespace GalriNor.App.ViewModels
                 // again, so the base surface always stays visible.
                 if (IsBase && value == false)
                 {
-                    _parent.ShowSurfaceRow(this);
+                    _parent.MakeBaseSurfaceRow(this);
                     return;
                 }
                 SetProperty(ref show, value, nameof(Show));
@@ -64,7 +64,7 @@ namespace GalriNor.App.ViewModels
                 // applies the change through ApplyBaseFlag.
                 if (value)
                 {
-                    _parent.ShowSurfaceRow(this);
+                    _parent.MakeBaseSurfaceRow(this);
                 }
             }
         }
