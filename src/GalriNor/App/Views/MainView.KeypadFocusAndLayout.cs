@@ -362,7 +362,7 @@ namespace GalriNor.App.Views
                 .UIThread
                 .Post
                 (
-                    preparedState.ApplyFocus,
+                    preparedState.HookEditableDescendants,
                     DispatcherPriority.Background
                 );
         }
@@ -387,7 +387,7 @@ namespace GalriNor.App.Views
                 .UIThread
                 .Post
                 (
-                    refocusRequest.ApplyFocus,
+                    refocusRequest.HookEditableDescendants,
                     DispatcherPriority.Background
                 );
         }
@@ -938,7 +938,7 @@ namespace GalriNor.App.Views
             public MainView Owner = null!;
             public Control Target = null!;
 
-            internal void ApplyFocus() => Owner.HookEditableDescendants(Target);
+            internal void HookEditableDescendants() => Owner.HookEditableDescendants(Target);
         }
 
         /// <summary>
@@ -949,7 +949,7 @@ namespace GalriNor.App.Views
             public MainView Owner = null!;
             public Control? Target;
 
-            internal void ApplyFocus()
+            internal void HookEditableDescendants()
             {
                 if (Target != null)
                 {
