@@ -24,7 +24,7 @@ public sealed class EntityPicker
     public string JsonFilePath => filePathOverride ?? SupportFileLocator.Shared.CreateUserDataPath(FileName);
 
     /// <summary>Reads the remembered record.</summary>
-    public DarSignatoryRecord A()
+    public DarSignatoryRecord LoadRecord()
     {
         try
         {
@@ -46,7 +46,7 @@ public sealed class EntityPicker
     }
 
     /// <summary>Remembers <paramref name="record"/> for the next edit.</summary>
-    public void A(DarSignatoryRecord record)
+    public void SaveRecord(DarSignatoryRecord record)
     {
         try
         {

@@ -254,7 +254,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument document = this.documentService.ActiveDocument;
         // Values from the picker are merged into the record read from the drawing, so the dialog
         // opens pre-filled with both.
-        DarSignatoryRecord initial = DarSignatoryRecord.FromDictionary(SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.FHB())).Merge(this.picker.A());
+        DarSignatoryRecord initial = DarSignatoryRecord.FromDictionary(SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.FHB())).Merge(this.picker.LoadRecord());
         DarSignatoryRecord? darSignatoryRecord = await queue(initial);
         if (darSignatoryRecord == null)
         {
@@ -273,7 +273,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.FHB(), dictionary, true);
         // The picker is given the confirmed record, which makes it available to the merge on the
         // next edit.
-        this.picker.A(darSignatoryRecord);
+        this.picker.SaveRecord(darSignatoryRecord);
         this.Engine.MarkDirty();
         this.documentService.RefreshActiveDocument();
         this.CommandLineService.Record(StringTable.FHc());
