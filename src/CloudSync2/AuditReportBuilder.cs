@@ -12,7 +12,7 @@ public sealed class AuditReportBuilder
 {
     private const string AuditFolderName = "Audit";
 
-    public AuditReport A(CadOpenDocument document)
+    public AuditReport BuildAndWriteReport(CadOpenDocument document)
     {
         var findings = new List<Finding>();
         // An unsaved drawing falls back to its bridge source; with neither there is no report

@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The report is built once and reused both for the dialog and for the fail, warning, pass
         // and info counts written after the dialog closes.
-        AuditReport parcelAreaResult = new AuditReportBuilder().A(documentService.ActiveDocument);
+        AuditReport parcelAreaResult = new AuditReportBuilder().BuildAndWriteReport(documentService.ActiveDocument);
         AuditReportDrawingDialogViewModel dialog = new AuditReportDrawingDialogViewModel(
             parcelAreaResult,
             SelectTextEntityByValue,
