@@ -22,7 +22,7 @@ public sealed class ColorPalette
     private const string NoOutputFile = nameof(NoOutputFile);
     private const string NoParcel = nameof(NoParcel);
 
-    public NarrativeTechnicalDescriptionExportResult A(
+    public NarrativeTechnicalDescriptionExportResult Export(
         CadDrawing drawing,
         CadNodSidecarData sidecar,
         NarrativeTechnicalDescriptionRequest request,

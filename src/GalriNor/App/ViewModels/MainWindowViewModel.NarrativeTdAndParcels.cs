@@ -78,7 +78,7 @@ namespace GalriNor.App.ViewModels
                     WriteConformanceNarrative(activeDocument, narrativeTechnicalDescriptionDialogResult.Request);
                     // Unlike the plain narrative command, this export uses the second sidecar
                     // group for both group arguments and passes an empty last argument.
-                    NarrativeTechnicalDescriptionExportResult narrativeTechnicalDescriptionExportResult = palette.A(Engine, activeDocument.NodSidecarData, narrativeTechnicalDescriptionDialogResult.Request, BuildReportFilePath(activeDocument, StringTable.FJp()), StringTable.aYz(), StringTable.aYz(), string.Empty);
+                    NarrativeTechnicalDescriptionExportResult narrativeTechnicalDescriptionExportResult = palette.Export(Engine, activeDocument.NodSidecarData, narrativeTechnicalDescriptionDialogResult.Request, BuildReportFilePath(activeDocument, StringTable.FJp()), StringTable.aYz(), StringTable.aYz(), string.Empty);
                     CommandLineService.Record(StringTable.FJQ());
                     // AdapterMessages may be null, and that is treated as an empty list.
                     foreach (string adapterMessage in narrativeTechnicalDescriptionExportResult.AdapterMessages ?? Array.Empty<string>())
@@ -139,7 +139,7 @@ namespace GalriNor.App.ViewModels
                     WriteNarrativeDescription(activeDocument, narrativeTechnicalDescriptionDialogResult.Request);
                     // The report file name argument differs from the conformance command. The
                     // first sidecar group is used for both group arguments.
-                    NarrativeTechnicalDescriptionExportResult narrativeTechnicalDescriptionExportResult = palette.A(Engine, activeDocument.NodSidecarData, narrativeTechnicalDescriptionDialogResult.Request, BuildReportFilePath(activeDocument, StringTable.FJT()), StringTable.axl(), StringTable.axl(), StringTable.cTA());
+                    NarrativeTechnicalDescriptionExportResult narrativeTechnicalDescriptionExportResult = palette.Export(Engine, activeDocument.NodSidecarData, narrativeTechnicalDescriptionDialogResult.Request, BuildReportFilePath(activeDocument, StringTable.FJT()), StringTable.axl(), StringTable.axl(), StringTable.cTA());
                     CommandLineService.Record(StringTable.FJt());
                     CommandLineService.Record(narrativeTechnicalDescriptionExportResult.Message);
                     if (narrativeTechnicalDescriptionExportResult.Success && !string.IsNullOrWhiteSpace(narrativeTechnicalDescriptionExportResult.OutputPath))
