@@ -24,10 +24,10 @@ public sealed class EntityCollections
     private const string NoTraverse = nameof(NoTraverse);
 
     /// <summary>Number of traverses among <paramref name="entities"/>.</summary>
-    public static int FindAll(IEnumerable<ScEntity> entities) => SurveyReportDocument.Traverses(entities).Count();
+    public static int CountTraverses(IEnumerable<ScEntity> entities) => SurveyReportDocument.Traverses(entities).Count();
 
     /// <summary>Number of set-along-boundary station markers among <paramref name="entities"/>.</summary>
-    public static int FindLayers(IEnumerable<ScEntity> entities) =>
+    public static int CountStationMarkers(IEnumerable<ScEntity> entities) =>
         entities.Count(entity => SettingAlongBoundaryExporter.GetAppXDataText(entity) != null);
 
     public SettingOutReportExportResult Export(CadDrawing drawing, CadNodSidecarData sidecar, SettingOutReportDialogResult dialogResult) =>
@@ -84,7 +84,7 @@ public sealed class EntityCollections
     }
 
     /// <summary>Field-note lines of the traverses chosen by <paramref name="mode"/>.</summary>
-    public SettingOutFieldNotesBuildResult A(CadDrawing drawing, CadNodSidecarData sidecar, SettingOutReportSelectionMode mode)
+    public SettingOutFieldNotesBuildResult BuildFieldNotes(CadDrawing drawing, CadNodSidecarData sidecar, SettingOutReportSelectionMode mode)
     {
         List<ScPolyline> traverses = SelectTraverses(drawing, mode);
         if (traverses.Count == 0)

@@ -244,7 +244,7 @@ namespace App.Validation {
                 }
             }
             var buildResult =
-                entityCollections.A(drawing, sidecarData,
+                entityCollections.BuildFieldNotes(drawing, sidecarData,
                         SettingOutReportSelectionMode.All);
             if (buildResult.AdapterMessages is not null) {
                 messages.AddRange(buildResult.AdapterMessages);

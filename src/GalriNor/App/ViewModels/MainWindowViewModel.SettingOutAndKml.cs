@@ -36,9 +36,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var dialogViewModel = new SettingOutReportDialogViewModel(
             GetProjectExportPath(activeDocument),
             BuildDefaultSavePath(activeDocument),
-            EntityCollections.FindAll(Engine.Entities),
-            EntityCollections.FindAll(Engine.Selection.SelectedEntities),
-            EntityCollections.FindLayers(Engine.Entities),
+            EntityCollections.CountTraverses(Engine.Entities),
+            EntityCollections.CountTraverses(Engine.Selection.SelectedEntities),
+            EntityCollections.CountStationMarkers(Engine.Entities),
             PickSettingOutReportFileAsync,
             PickSettingOutFieldNotesFileAsync);
 
