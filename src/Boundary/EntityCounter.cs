@@ -27,17 +27,17 @@ public sealed class EntityCounter
     private const float LineHeight = 14f;
 
     /// <summary>Number of entities the report could be built from.</summary>
-    public static int A(IEnumerable<ScEntity> entities) => entities.Count();
+    public static int CountEntities(IEnumerable<ScEntity> entities) => entities.Count();
 
-    public LdcReportExportResult A(CadDrawing drawing, CadNodSidecarData sidecar, string outputPath) => a(drawing, sidecar, outputPath);
+    public LdcReportExportResult A(CadDrawing drawing, CadNodSidecarData sidecar, string outputPath) => ExportLdcReport(drawing, sidecar, outputPath);
 
-    public LdcReportExportResult WriteCornerDrawing(CadDrawing drawing, CadNodSidecarData sidecar, string outputPath) => a(drawing, sidecar, outputPath);
+    public LdcReportExportResult WriteCornerDrawing(CadDrawing drawing, CadNodSidecarData sidecar, string outputPath) => ExportLdcReport(drawing, sidecar, outputPath);
 
     /// <summary>
     /// Builds the sheets and writes them to <paramref name="outputPath"/>; the drawing's lot layers
     /// decide which sheets are mother-lot sheets and which resultant-lot sheets.
     /// </summary>
-    public LdcReportExportResult a(CadDrawing drawing, CadNodSidecarData sidecar, string outputPath)
+    public LdcReportExportResult ExportLdcReport(CadDrawing drawing, CadNodSidecarData sidecar, string outputPath)
     {
         ArgumentNullException.ThrowIfNull(drawing);
         if (string.IsNullOrWhiteSpace(outputPath))

@@ -23,7 +23,7 @@ namespace App.Validation
 
         public GalriNor.App.Services.Survey.LdcReportExportResult ExportReportWithSidecar(global::CadImport.CadDrawing drawing, GalriNor.App.CAD.Models.CadNodSidecarData sidecar, string outputPath)
         {
-            return exporter.a(drawing, sidecar, outputPath);
+            return exporter.ExportLdcReport(drawing, sidecar, outputPath);
         }
     }
 }

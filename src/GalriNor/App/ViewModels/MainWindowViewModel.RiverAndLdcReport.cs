@@ -41,7 +41,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument document = documentService.ActiveDocument;
         // An open document with no entities is rejected before the user is asked for an output
         // path, so an empty drawing never produces a file prompt.
-        if (EntityCounter.A(Engine.Entities) == 0)
+        if (EntityCounter.CountEntities(Engine.Entities) == 0)
         {
             string emptyMessage = StringTable.CAT();
             CommandLineService.Record(emptyMessage);
