@@ -47,7 +47,7 @@ namespace App.LotAdjustment
         ///     Reads the workbook table size convention:
         ///     TableScale * LabelScale / 1000.
         /// </summary>
-        public double ComputeArea(CadNodSidecarData? nodData)
+        public double ReadTableSize(CadNodSidecarData? nodData)
         {
             // Missing or unparsable values fall back to 1000 and 2, giving a size of 1000 * 2 /
             // 1000 = 2.0. A table scale of 500 with a label scale of 2.5 gives 1.25.
@@ -61,7 +61,7 @@ namespace App.LotAdjustment
         ///     Reads the error class used by the setting-out table. Missing metadata keeps the
         ///     two-decimal behaviour.
         /// </summary>
-        public int ReadPointCount(CadNodSidecarData? nodData)
+        public int ReadErrorClass(CadNodSidecarData? nodData)
         {
             IReadOnlyDictionary<string, string> values = SidecarStore.CollectStringValues(nodData, StringTable.pl());
             // The result is used as the count of decimal places in the table's "F" format. When
@@ -231,7 +231,7 @@ namespace App.LotAdjustment
             }
 
             AddLayers(document, nodData);
-            SetoutLayout metrics = ResolveMarkerSize(ComputeArea(nodData), markerSize);
+            SetoutLayout metrics = ResolveMarkerSize(ReadTableSize(nodData), markerSize);
             // Existing marker circles seed the dedup set, so vertices already carrying a marker,
             // and vertices repeated across or within the chosen entities, are marked once only.
             // Only circles on the point layer count; other circles are ignored.

@@ -32,7 +32,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CadOpenDocument document = this.documentService.ActiveDocument;
         Dictionary<string, string> dictionary = SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.axY());
         // The value returned here is given to the dialog as its default starting point.
-        double defaultStartingPoint = new SetoutPointCreator().ComputeArea(document.NodSidecarData);
+        double defaultStartingPoint = new SetoutPointCreator().ReadTableSize(document.NodSidecarData);
         string text = MainWindowViewModel.GetInsertionScaleUnit(this.Engine.DrawingUnits.InsertionScale);
         CreateSetoutPointsDialogViewModel dialogViewModel = new CreateSetoutPointsDialogViewModel(this.Engine, dictionary, defaultStartingPoint, text);
         CreateSetoutPointsDialogResult? result = await this.ShowCreateSetoutPointsDialogAsync.Invoke(dialogViewModel);

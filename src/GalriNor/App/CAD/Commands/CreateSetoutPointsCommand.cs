@@ -91,9 +91,9 @@ public sealed class CreateSetoutPointsCommand : ICadCommand, IUsesPointInputSnap
         commandLine.Record(MainWindow.LogPromptSetoutPointsName);
         setoutService.AddLayers(workspace, sidecarData);
         // Computed before the marker size is resolved, because ResolveMarkerSize reads it.
-        coordMmSpread = setoutService.ComputeArea(sidecarData);
+        coordMmSpread = setoutService.ReadTableSize(sidecarData);
         setoutLayout = SetoutPointCreator.ResolveMarkerSize(coordMmSpread, markerSize);
-        currentDrawingFormat = setoutService.ReadPointCount(sidecarData);
+        currentDrawingFormat = setoutService.ReadErrorClass(sidecarData);
 
         // A preset start number goes straight to point placement, e.g. 5 makes the first marker 5.
         if (startSetoutNumber.HasValue && startSetoutNumber.Value > 0)
