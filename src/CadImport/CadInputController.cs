@@ -152,7 +152,7 @@ public sealed class CadInputController
     public void StartCommand(ICadCommand command, DialogFieldKind toolKind, bool announce = false)
         => StartCustomCommand(command, toolKind, announce);
 
-    public void RestartWithText(string? composeText = null)
+    public void StartZoomCommand(string? composeText = null)
     {
         // The zoom command is started under the Number kind and is never remembered as the last
         // tool.
@@ -529,7 +529,7 @@ public sealed class CadInputController
     /// Stores the cursor position that direction entry and shape previews use, and forwards it to
     /// the command's preview.
     /// </summary>
-    public void SetBasePoint(ScPoint point)
+    public void UpdateCursorPoint(ScPoint point)
     {
         liveMouseHint = point;
         activeCommand?.HandlePointMove(point);
@@ -1935,7 +1935,7 @@ public sealed class CadInputController
 
         if (IsAnyOf(upper, StringTable.GetString5556(), StringTable.GetString4723()))
         {
-            RestartWithText(null);
+            StartZoomCommand(null);
             return true;
         }
 

@@ -45,7 +45,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             case "ZOOM_WINDOW":
                 // Zoom window needs two picked corners, so it only restarts the dispatcher with
                 // the ZOOM_W text and zooms later, after the user picks.
-                cadInputController.RestartWithText("ZOOM_W");
+                cadInputController.StartZoomCommand("ZOOM_W");
                 break;
             case "ZOOM_PREVIOUS":
                 ZoomToPreviousView();
