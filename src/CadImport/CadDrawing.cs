@@ -1521,7 +1521,7 @@ public sealed class CadDrawing
     public bool HasEntities()
         => entities.Count > 0;
 
-    public bool Editing()
+    public bool HasSnapshotChanged()
         => CheckSnapshotChanged(false);
 
     /// <summary>
@@ -1577,7 +1577,7 @@ public sealed class CadDrawing
     /// An empty drawing has no entities and no detected changes since the last save.
     /// </summary>
     public bool IsEmpty()
-        => !HasEntities() && !Editing();
+        => !HasEntities() && !HasSnapshotChanged();
 
     /// <summary>
     /// Builds a content hash with the view, grid, snap, current drawing properties, metadata and
