@@ -66,7 +66,7 @@ namespace CadImport
             return ExportDwgDxfWithSidecarAsync(path, template, templateName, nodSidecarData: null, foreignApplicationNames: null, nodForeignData: null, useGeodeticMetadataCarrier: false, cancellationToken: cancellationToken);
         }
 
-        public Task<string> ReadDocumentTextAsync(string path, CancellationToken cancellationToken = default)
+        public Task<string> WriteSampleDrawingAsync(string path, CancellationToken cancellationToken = default)
         {
             var job = new SampleDrawingWriter
             {
