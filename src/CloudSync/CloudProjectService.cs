@@ -50,7 +50,7 @@ public sealed class CloudProjectService : ICloudProjectService
                 projectPath);
         }
 
-        if (!_storageRoots.Exists(projectPath))
+        if (!_storageRoots.IsInsideProjectsFolder(projectPath))
         {
             return new ProjectEntry(
                 GoogleDriveFileKind.SecondAlt,
@@ -287,7 +287,7 @@ public sealed class CloudProjectService : ICloudProjectService
             StringTable.FQP() + _authService.GetAuthState().Details,
             StringTable.FQu() + _storageRoots.ProjectsRoot,
             StringTable.FQV() + (string.IsNullOrWhiteSpace(displayPath) ? StringTable.bhZ() : displayPath),
-            StringTable.FQv() + (string.IsNullOrWhiteSpace(projectPath) ? StringTable.bST() : _storageRoots.Exists(projectPath) ? StringTable.cGL() : StringTable.bST()),
+            StringTable.FQv() + (string.IsNullOrWhiteSpace(projectPath) ? StringTable.bST() : _storageRoots.IsInsideProjectsFolder(projectPath) ? StringTable.cGL() : StringTable.bST()),
             StringTable.FQW() + entry.Text
         };
 
@@ -718,7 +718,7 @@ public sealed class CloudProjectService : ICloudProjectService
             return new GalriNor.App.Services.Cloud.CloudOperationResult(false, StringTable.Fqi(), 0, 0, 0, 0, 0, null);
         }
 
-        if (!_storageRoots.Exists(projectPath))
+        if (!_storageRoots.IsInsideProjectsFolder(projectPath))
         {
             return new GalriNor.App.Services.Cloud.CloudOperationResult(false, StringTable.FqJ(), 0, 0, 0, 0, 0, null);
         }

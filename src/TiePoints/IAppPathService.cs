@@ -28,14 +28,14 @@ public interface IStorageRoots
 
     string TempRoot { get; }
 
-    bool Exists(string filePath);
+    bool IsInsideProjectsFolder(string filePath);
 
     /// <summary>
     /// Accepts either a bare file name or a path, as the parameter name says.
     /// </summary>
     string ResolvePath(string fileNameOrPath);
 
-    string CreateDirectory(string fileNameOrPath);
+    string GetProjectFilePath(string fileNameOrPath);
 
     GalriNor.App.Services.Storage.AppPathEnsureResult EnsurePaths();
 

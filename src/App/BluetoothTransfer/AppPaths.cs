@@ -61,7 +61,7 @@ public sealed class AppPaths : IStorageRoots
     /// True only when the path lies strictly inside the projects folder; the projects folder
     /// itself, empty input and paths that fail to resolve all return false.
     /// </summary>
-    public bool Exists(string path)
+    public bool IsInsideProjectsFolder(string path)
     {
         if (string.IsNullOrWhiteSpace(path))
         {
@@ -94,7 +94,7 @@ public sealed class AppPaths : IStorageRoots
     /// The sanitized name is used both as the project folder and as the base of the file name
     /// inside it.
     /// </summary>
-    public string CreateDirectory(string projectName)
+    public string GetProjectFilePath(string projectName)
     {
         string safeName = SanitizeProjectName(projectName);
         return Path.Combine(ResolvePath(safeName), safeName + StringTable.bdS());
