@@ -110,7 +110,7 @@ public static class LayerNames
     /// <summary>
     /// True when the RTKLIB post-processor the project points at is there.
     /// </summary>
-    public static bool TryGetValidatedToolPaths(GnssProject project)
+    public static bool HasPostProcessorExecutable(GnssProject project)
     {
         string path = project.ProcessingSettings.Rnx2RtkpExecutablePath;
         if (string.IsNullOrWhiteSpace(path))

@@ -339,7 +339,7 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
             return;
         }
 
-        if (!LayerNames.TryGetValidatedToolPaths(Project))
+        if (!LayerNames.HasPostProcessorExecutable(Project))
         {
             ProcessingCommandPreview = "RTKLIB not installed. Set RTKLIB folder with rnx2rtkp.exe before running this baseline.";
             return;
