@@ -1188,7 +1188,7 @@ public sealed class CadInputController
                     DialogFieldKind.Commit,
                     static (layers, drawing, history, entity) =>
                     {
-                        int changedCount = layers.SelectEntitiesOnSameLayer(drawing, entity);
+                        int changedCount = layers.RemoveEntitiesOnSameLayer(drawing, entity);
                         history.Record($"{changedCount}{StringTable.GetString25142()}{entity.LayerName}{StringTable.GetString4486()}");
                     });
                 break;
@@ -1218,7 +1218,7 @@ public sealed class CadInputController
                     DialogFieldKind.Normalize,
                     static (layers, drawing, history, entity) =>
                     {
-                        int changedCount = layers.LockEntityLayer(drawing, entity);
+                        int changedCount = layers.DeleteEntitiesOnEntityLayer(drawing, entity);
                         history.Record($"{changedCount}{StringTable.GetString25145()}{entity.LayerName}{StringTable.GetString25146()}");
                     });
                 break;

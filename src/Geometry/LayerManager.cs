@@ -26,7 +26,7 @@ public sealed class LayerManager
         return document.SetLayerFrozen(layer, false) ? 1 : 0;
     }
 
-    public int SelectEntitiesOnSameLayer(global::CadImport.CadDrawing document, global::GalriNor.App.CAD.Entities.ScEntity entity)
+    public int RemoveEntitiesOnSameLayer(global::CadImport.CadDrawing document, global::GalriNor.App.CAD.Entities.ScEntity entity)
     {
         return document.RemoveEntitiesWithUndo(
             document.Entities.Where(item => item.LayerName.Equals(entity.LayerName, StringComparison.OrdinalIgnoreCase)),
@@ -109,7 +109,7 @@ public sealed class LayerManager
         return changed;
     }
 
-    public int LockEntityLayer(global::CadImport.CadDrawing document, global::GalriNor.App.CAD.Entities.ScEntity entity)
+    public int DeleteEntitiesOnEntityLayer(global::CadImport.CadDrawing document, global::GalriNor.App.CAD.Entities.ScEntity entity)
     {
         return document.DeleteEntitiesOnLayer(entity.LayerName);
     }
