@@ -38,7 +38,7 @@ internal static class SegmentIntersection
     return GeometryOps.TryGetLineIntersection(start1, end1, start2, end2, out intersection);
   }
 
-  public static ScPoint CircumCenter(ScPoint first, ScPoint second, ScPoint third)
+  public static ScPoint ClosestPointOnSegment(ScPoint first, ScPoint second, ScPoint third)
   {
     return GeometryOps.ClosestPointOnSegment(first, second, third);
   }
