@@ -34,7 +34,7 @@ namespace ParcelImport
                 // Despite the name, this returns the index of the vertex nearest the click, not a
                 // centroid; the outline is then rotated so that vertex becomes index 0, which the
                 // solvers use as their origin.
-                int closestIndex = this.ComputeCentroidOfPoints(detected.Vertices, clickPoint);
+                int closestIndex = this.FindClosestVertexIndex(detected.Vertices, clickPoint);
                 IReadOnlyList<ScPoint> boundary = RotateToStart(detected.Vertices, closestIndex);
                 double area = Math.Abs(this.bearingMath.ComputeSignedArea(boundary));
                 double perimeter = Perimeter(boundary);
@@ -246,7 +246,7 @@ namespace ParcelImport
                 return PartitionTraceResult.Failure(StringTable.cNZ());
             }
 
-            int closestIndex = this.ComputeCentroidOfPoints(polyline.Vertices, clickPoint);
+            int closestIndex = this.FindClosestVertexIndex(polyline.Vertices, clickPoint);
             IReadOnlyList<ScPoint> boundary = RotateToStart(polyline.Vertices, closestIndex);
             double area = Math.Abs(this.bearingMath.ComputeSignedArea(boundary));
             double perimeter = Perimeter(boundary);
@@ -267,7 +267,7 @@ namespace ParcelImport
             }
 
             ScPolyline containing = candidates[0];
-            int closestIndex = this.ComputeCentroidOfPoints(containing.Vertices, clickPoint);
+            int closestIndex = this.FindClosestVertexIndex(containing.Vertices, clickPoint);
             IReadOnlyList<ScPoint> boundary = RotateToStart(containing.Vertices, closestIndex);
             double area = Math.Abs(this.bearingMath.ComputeSignedArea(boundary));
             double perimeter = Perimeter(boundary);
@@ -277,7 +277,7 @@ namespace ParcelImport
         /// <summary>
         /// 클릭한 위치에 가장 가까운 폐곡선 꼭짓점의 인덱스를 반환합니다.
         /// </summary>
-        public int ComputeCentroidOfPoints(IReadOnlyList<ScPoint> vertices, ScPoint point)
+        public int FindClosestVertexIndex(IReadOnlyList<ScPoint> vertices, ScPoint point)
         {
             // Returns -1 for an empty vertex list; RotateToStart treats any index at or below 0 as
             // no rotation.
