@@ -20,10 +20,10 @@ namespace Subdivision
             // Fewer than two distinct crossings cannot split the circle into pieces, so the circle
             // is left untouched.
             if (allPoints.Count < 2) return false;
-            // Maps every crossing point to its polar angle about the centre (via DistanceToCenter)
+            // Maps every crossing point to its polar angle about the centre (via PolarAngleAboutCenter)
             // and sorts ascending, so each neighbouring pair in the list bounds one gap of the
             // circle between crossings.
-            var sortedAngles = global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.OrderBy(global::System.Linq.Enumerable.Select(allPoints, new global::System.Func<global::GalriNor.App.CAD.Entities.ScPoint, double>(centerDistance.DistanceToCenter)), new global::System.Func<double, double>(LambdaCache.Instance.PassThroughDouble)));
+            var sortedAngles = global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.OrderBy(global::System.Linq.Enumerable.Select(allPoints, new global::System.Func<global::GalriNor.App.CAD.Entities.ScPoint, double>(centerDistance.PolarAngleAboutCenter)), new global::System.Func<double, double>(LambdaCache.Instance.PassThroughDouble)));
             // Angles are merged a second time at 0.001 degrees, because two points that are
             // distinct in space can still give almost the same angle on a large radius.
             RemoveClosePoints(sortedAngles, 0.001);

@@ -150,7 +150,7 @@ namespace Subdivision
             public ScCircle Circle { get; set; } = null!;
 
             // The polar angle of the point about the circle's centre, in degrees.
-            public double DistanceToCenter(ScPoint point) => AngleBetween(Circle.Center, point);
+            public double PolarAngleAboutCenter(ScPoint point) => AngleBetween(Circle.Center, point);
         }
 
         private sealed class ArcContainsFilter
