@@ -1207,7 +1207,7 @@ public sealed class CadDrawing
 
     public List<GalriNor.App.CAD.Entities.ScEntity> QueryEntitiesInBox(GalriNor.App.CAD.Entities.ScPoint corner1, GalriNor.App.CAD.Entities.ScPoint corner2, bool crossing)
     {
-        DialogLayout mode = crossing ? DialogLayout.Vertical : DialogLayout.Horizontal;
+        RectSelectionMode mode = crossing ? RectSelectionMode.Vertical : RectSelectionMode.Horizontal;
         return this.QueryEntitiesInRect(corner1, corner2, mode);
     }
 
@@ -1216,7 +1216,7 @@ public sealed class CadDrawing
         return this.QueryEntitiesInRect(corner1, corner2, Intersections.CompareByX(corner1, corner2));
     }
 
-    private List<GalriNor.App.CAD.Entities.ScEntity> QueryEntitiesInRect(GalriNor.App.CAD.Entities.ScPoint corner1, GalriNor.App.CAD.Entities.ScPoint corner2, DialogLayout mode)
+    private List<GalriNor.App.CAD.Entities.ScEntity> QueryEntitiesInRect(GalriNor.App.CAD.Entities.ScPoint corner1, GalriNor.App.CAD.Entities.ScPoint corner2, RectSelectionMode mode)
     {
         SKRect bounds = CreateRect(corner1, corner2);
         List<GalriNor.App.CAD.Entities.ScEntity> list = new List<GalriNor.App.CAD.Entities.ScEntity>();

@@ -35,7 +35,7 @@ public sealed class CadInputController
     private string? copiedMTextPlain;
     private bool isIdleSelectMode = true;
     private ScPoint? liveMouseHint;
-    private DialogSizeMode selectionInputMode = DialogSizeMode.Fixed;
+    private SelectionShapeMode selectionInputMode = SelectionShapeMode.Fixed;
     private readonly List<ScPoint> selectionShapePoints = new();
     private readonly PolylineBuilder freeformSelectionPoints = new();
     private CadNodSidecarData? nodSidecarData;
@@ -94,8 +94,8 @@ public sealed class CadInputController
     public bool IsPickingWindow
         => activeCommand is IWindowPickCommand { IsPickingWindow: true };
     public bool IsSelectionShapeInputActive
-        => selectionInputMode != DialogSizeMode.Fixed;
-    public DialogSizeMode SelectionInputMode => selectionInputMode;
+        => selectionInputMode != SelectionShapeMode.Fixed;
+    public SelectionShapeMode SelectionInputMode => selectionInputMode;
     /// <summary>
     /// True while a user command waits for a plain point rather than for an object pick or
     /// selection.
@@ -105,7 +105,7 @@ public sealed class CadInputController
            activeCommand is not SelectCommand &&
            !IsSelectingObjects &&
            !IsPickingObject;
-    public DialogItemKind CursorMode => ComputeCursorMode();
+    public CadCursorMode CursorMode => ComputeCursorMode();
     /// <summary>
     /// Idle state and any Select command both report Select mode, whatever the command's own mode.
     /// </summary>
@@ -129,7 +129,7 @@ public sealed class CadInputController
         (activeCommand is not IRequiresObjectSnapPointInputCommand objectSnapCommand ||
          !objectSnapCommand.RequiresObjectSnapPointInput ||
          !objectSnapCommand.SuppressGestureEnterWhileWaitingForSnapPoint) &&
-        (selectionInputMode != DialogSizeMode.Fixed ||
+        (selectionInputMode != SelectionShapeMode.Fixed ||
          IsSelectingObjects ||
          activeCommand is PolylineCommand { CanFinish: true } ||
          activeCommand is SplineCommand or LineCommand or PanCommand ||
@@ -465,7 +465,7 @@ public sealed class CadInputController
 
         // Enter during shape input finishes the shape. This is checked before the polyline and
         // spline handling, so Enter closes the selection shape rather than ending those commands.
-        if (selectionInputMode != DialogSizeMode.Fixed)
+        if (selectionInputMode != SelectionShapeMode.Fixed)
         {
             CompleteObjectSelectionShape();
             RaiseStateChanged();
@@ -678,7 +678,7 @@ public sealed class CadInputController
         return true;
     }
 
-    private DialogItemKind ComputeCursorMode()
+    private CadCursorMode ComputeCursorMode()
     {
         return CursorModeMapper.GetCursorMode(
             activeCommand,
@@ -1337,12 +1337,12 @@ public sealed class CadInputController
         // While a fence or polygon is being entered, only the two undo words are accepted as
         // options. They drop the last vertex. If no vertex is left, the prompt is simply shown
         // again. Any other text falls through to the normal input routing.
-        if (selectionInputMode != DialogSizeMode.Fixed)
+        if (selectionInputMode != SelectionShapeMode.Fixed)
         {
             if (upper != StringTable.GetString5546() && upper != StringTable.GetString4406())
                 return false;
 
-            if (selectionInputMode == DialogSizeMode.Auto)
+            if (selectionInputMode == SelectionShapeMode.Auto)
                 freeformSelectionPoints.RemoveLastPoint();
             else if (selectionShapePoints.Count > 0)
                 selectionShapePoints.RemoveAt(selectionShapePoints.Count - 1);
@@ -1354,7 +1354,7 @@ public sealed class CadInputController
         // emptied so that a new fence never inherits vertices from an earlier shape.
         if (upper == "F" || upper == StringTable.GetString18936())
         {
-            selectionInputMode = DialogSizeMode.Auto;
+            selectionInputMode = SelectionShapeMode.Auto;
             freeformSelectionPoints.ClearPoints();
             selectionShapePoints.Clear();
             commandLine.Record(StringTable.GetString18946());
@@ -1369,7 +1369,7 @@ public sealed class CadInputController
         {
             // Stretch mode collects a window polygon and Minimum collects a crossing polygon. See
             // the crossing flag in CompleteObjectSelectionShape.
-            selectionInputMode = DialogSizeMode.Stretch;
+            selectionInputMode = SelectionShapeMode.Stretch;
             selectionShapePoints.Clear();
             commandLine.Record(StringTable.GetString18947());
             return true;
@@ -1381,7 +1381,7 @@ public sealed class CadInputController
                 StringTable.GetString18943(),
                 StringTable.GetString18944()))
         {
-            selectionInputMode = DialogSizeMode.Minimum;
+            selectionInputMode = SelectionShapeMode.Minimum;
             selectionShapePoints.Clear();
             commandLine.Record(StringTable.GetString18948());
             return true;
@@ -1425,10 +1425,10 @@ public sealed class CadInputController
             return false;
         }
 
-        if (selectionInputMode == DialogSizeMode.Fixed)
+        if (selectionInputMode == SelectionShapeMode.Fixed)
             return false;
 
-        if (selectionInputMode == DialogSizeMode.Auto)
+        if (selectionInputMode == SelectionShapeMode.Auto)
             freeformSelectionPoints.AddPoint(point);
         else
             selectionShapePoints.Add(point);
@@ -1446,7 +1446,7 @@ public sealed class CadInputController
             return;
         }
 
-        if (selectionInputMode == DialogSizeMode.Auto)
+        if (selectionInputMode == SelectionShapeMode.Auto)
         {
             // Fence completion depends on the builder's own rule for a usable point count. Until
             // it is met, Enter only re-prompts.
@@ -1477,7 +1477,7 @@ public sealed class CadInputController
             return;
         }
 
-        if (selectionInputMode is DialogSizeMode.Stretch or DialogSizeMode.Minimum)
+        if (selectionInputMode is SelectionShapeMode.Stretch or SelectionShapeMode.Minimum)
         {
             // A polygon needs at least three vertices. With fewer, Enter records a warning and
             // keeps collecting instead of selecting.
@@ -1490,7 +1490,7 @@ public sealed class CadInputController
 
             // Minimum means crossing, where touching the polygon is enough. Stretch means window,
             // where an entity must lie inside.
-            bool crossing = selectionInputMode == DialogSizeMode.Minimum;
+            bool crossing = selectionInputMode == SelectionShapeMode.Minimum;
             // As with the fence, a geometry-aware command may take the polygon directly. Otherwise
             // entities are queried by polygon.
             if (activeCommand is IObjectSelectionGeometryCommand geometrySelection &&
@@ -1602,7 +1602,7 @@ public sealed class CadInputController
 
     private void PromptSelectionShape()
     {
-        int count = selectionInputMode == DialogSizeMode.Auto
+        int count = selectionInputMode == SelectionShapeMode.Auto
             ? freeformSelectionPoints.Count
             : selectionShapePoints.Count;
 
@@ -1612,9 +1612,9 @@ public sealed class CadInputController
         {
             commandLine.Record(selectionInputMode switch
             {
-                DialogSizeMode.Auto => StringTable.GetString18946(),
-                DialogSizeMode.Stretch => StringTable.GetString18947(),
-                DialogSizeMode.Minimum => StringTable.GetString18948(),
+                SelectionShapeMode.Auto => StringTable.GetString18946(),
+                SelectionShapeMode.Stretch => StringTable.GetString18947(),
+                SelectionShapeMode.Minimum => StringTable.GetString18948(),
                 _ => StringTable.GetString18960()
             });
             return;
@@ -1622,9 +1622,9 @@ public sealed class CadInputController
 
         string shapeName = selectionInputMode switch
         {
-            DialogSizeMode.Auto => StringTable.GetString18961(),
-            DialogSizeMode.Stretch => StringTable.GetString10422(),
-            DialogSizeMode.Minimum => StringTable.GetString18962(),
+            SelectionShapeMode.Auto => StringTable.GetString18961(),
+            SelectionShapeMode.Stretch => StringTable.GetString10422(),
+            SelectionShapeMode.Minimum => StringTable.GetString18962(),
             _ => StringTable.GetString18963()
         };
         commandLine.Record($"{count}{StringTable.GetString8456()}{shapeName}{StringTable.GetString18964()}");
@@ -1637,14 +1637,14 @@ public sealed class CadInputController
 
     private void ClearSelectionShapeState()
     {
-        selectionInputMode = DialogSizeMode.Fixed;
+        selectionInputMode = SelectionShapeMode.Fixed;
         selectionShapePoints.Clear();
         freeformSelectionPoints.ClearPoints();
     }
 
     private void DrawSelectionShapePreview(SKCanvas canvas, bool loadActive)
     {
-        if (selectionInputMode == DialogSizeMode.Auto)
+        if (selectionInputMode == SelectionShapeMode.Auto)
         {
             // With no live cursor position, the rubber segment is anchored to the last fence
             // point. If there are no points, the default point is used.
@@ -1653,13 +1653,13 @@ public sealed class CadInputController
             return;
         }
 
-        if (selectionInputMode == DialogSizeMode.Fixed || selectionShapePoints.Count == 0)
+        if (selectionInputMode == SelectionShapeMode.Fixed || selectionShapePoints.Count == 0)
             return;
 
         SKColor color = selectionInputMode switch
         {
-            DialogSizeMode.Minimum => loadActive ? new SKColor(85, 229, 157) : new SKColor(0, 118, 70),
-            DialogSizeMode.Stretch => loadActive ? new SKColor(34, 216, 200) : new SKColor(0, 120, 130),
+            SelectionShapeMode.Minimum => loadActive ? new SKColor(85, 229, 157) : new SKColor(0, 118, 70),
+            SelectionShapeMode.Stretch => loadActive ? new SKColor(34, 216, 200) : new SKColor(0, 120, 130),
             _ => loadActive ? SKColors.White : SKColors.Black
         };
 
@@ -1669,7 +1669,7 @@ public sealed class CadInputController
             IsAntialias = false,
             StrokeWidth = 1f,
             Style = SKPaintStyle.Stroke,
-            PathEffect = selectionInputMode == DialogSizeMode.Minimum
+            PathEffect = selectionInputMode == SelectionShapeMode.Minimum
                 ? SKPathEffect.CreateDash(new[] { 6f, 4f }, 0f)
                 : null
         };
@@ -2307,7 +2307,7 @@ public sealed class CadInputController
     /// </summary>
     public bool TryCancelSelection()
     {
-        if (selectionInputMode != DialogSizeMode.Fixed)
+        if (selectionInputMode != SelectionShapeMode.Fixed)
             return false;
 
         // A Select command started from a command name (not idle) keeps its selection. Only the

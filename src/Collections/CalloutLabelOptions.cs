@@ -11,13 +11,13 @@ namespace Collections
         Start
     }
 
-    public enum DialogLayout
+    public enum RectSelectionMode
     {
         Horizontal = 0,
         Vertical = 1,
     }
 
-    public enum DialogSizeMode
+    public enum SelectionShapeMode
     {
         Fixed = 0,
         Auto = 1,
@@ -29,7 +29,7 @@ namespace Collections
     /// Label and Button both have the value 0, so a stored or switched-on value cannot tell them
     /// apart.
     /// </summary>
-    public enum DialogItemKind
+    public enum CadCursorMode
     {
         Label = 0,
         Button = 0,

@@ -18,14 +18,14 @@ public static class Intersections
     /// Returns Horizontal when the direction point is not left of the start point, including when
     /// the X values are equal, and Vertical only when it lies strictly to the left.
     /// </summary>
-    public static DialogLayout CompareByX(ScPoint startPoint, ScPoint directionPoint)
+    public static RectSelectionMode CompareByX(ScPoint startPoint, ScPoint directionPoint)
     {
         if (!(directionPoint.PreciseX < startPoint.PreciseX))
         {
-            return DialogLayout.Horizontal;
+            return RectSelectionMode.Horizontal;
         }
 
-        return DialogLayout.Vertical;
+        return RectSelectionMode.Vertical;
     }
 
     /// <summary>
@@ -34,14 +34,14 @@ public static class Intersections
     /// </summary>
     public static bool IsXAscending(ScPoint startPoint, ScPoint directionPoint)
     {
-        return CompareByX(startPoint, directionPoint) == DialogLayout.Vertical;
+        return CompareByX(startPoint, directionPoint) == RectSelectionMode.Vertical;
     }
 
     /// <summary>
     /// The cached bounds test is a cheap early reject; only entities whose box overlaps the
     /// rectangle get the per-segment checks.
     /// </summary>
-    public static bool IsEntityWithinRect(ScEntity entity, SKRect bounds, DialogLayout layout)
+    public static bool IsEntityWithinRect(ScEntity entity, SKRect bounds, RectSelectionMode layout)
     {
         if (!RectsOverlap(entity.GetCachedBounds(), bounds))
         {
@@ -159,7 +159,7 @@ public static class Intersections
     /// One visible nested entity that qualifies is enough to select the whole block;
     /// render-suppressed nested entities are ignored.
     /// </summary>
-    private static bool IsBlockReferenceWithinRect(ScBlockReference blockReference, SKRect bounds, DialogLayout layout)
+    private static bool IsBlockReferenceWithinRect(ScBlockReference blockReference, SKRect bounds, RectSelectionMode layout)
     {
         foreach (var nestedEntity in blockReference.GetFlattenedEntities())
         {
@@ -172,11 +172,11 @@ public static class Intersections
         return false;
     }
 
-    private static bool IsEntityGeometryWithinRect(ScEntity entity, SKRect bounds, DialogLayout layout)
+    private static bool IsEntityGeometryWithinRect(ScEntity entity, SKRect bounds, RectSelectionMode layout)
     {
         // Any layout other than Vertical requires full containment, while Vertical accepts an
         // entity that merely touches the rectangle.
-        if (layout != DialogLayout.Vertical)
+        if (layout != RectSelectionMode.Vertical)
         {
             return AreAllPointsInRect(entity, bounds);
         }

@@ -114,8 +114,8 @@ namespace Collections
 
     public static class TransformChecks
     {
-        public static bool IsInteractiveMode(DialogItemKind kind) => CadImport.CursorModeMapper.IsInteractiveMode(kind);
+        public static bool IsInteractiveMode(CadCursorMode kind) => CadImport.CursorModeMapper.IsInteractiveMode(kind);
 
-        public static bool IsIdleMode(DialogItemKind kind) => CadImport.CursorModeMapper.IsIdleMode(kind);
+        public static bool IsIdleMode(CadCursorMode kind) => CadImport.CursorModeMapper.IsIdleMode(kind);
     }
 }

@@ -5,5 +5,5 @@ namespace Geometry;
 /// </summary>
 public interface ICursorModeProvider
 {
-    global::Collections.DialogItemKind CursorMode { get; }
+    global::Collections.CadCursorMode CursorMode { get; }
 }

@@ -56,7 +56,7 @@ namespace GalriNor.App.CAD.Commands
 
         public bool IsPickingObject => !IsComplete;
 
-        public DialogItemKind CursorMode => DialogItemKind.Textbox;
+        public CadCursorMode CursorMode => CadCursorMode.Textbox;
 
         public CadToolMode InputMode => CadToolMode.Select;
 

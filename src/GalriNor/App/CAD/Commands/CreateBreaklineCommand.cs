@@ -54,7 +54,7 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
     }
 
     public override CadToolMode InputMode => CadToolMode.Draw;
-    public DialogItemKind CursorMode => DialogItemKind.List;
+    public CadCursorMode CursorMode => CadCursorMode.List;
 
     public bool IsPickingObject => !IsComplete;
     public bool UsesPointInputSnap => true;

@@ -44,7 +44,7 @@ public sealed class LotDescriptionInsertionPointCommand : ICadCommand, IUsesPoin
     public CadToolMode InputMode => CadToolMode.Draw;
 
     /// <summary>Gets the cursor mode.</summary>
-    public DialogItemKind CursorMode => DialogItemKind.Group;
+    public CadCursorMode CursorMode => CadCursorMode.Group;
 
     /// <summary>Starts placement.</summary>
     public void Start() => _status.Record(_editExisting ? StringTable.LotDescriptionInsertionMove() : StringTable.LotDescriptionInsertionPlace());

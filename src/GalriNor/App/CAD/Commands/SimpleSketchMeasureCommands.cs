@@ -281,7 +281,7 @@ namespace GalriNor.App.CAD.Commands
 
         public bool IsPickingWindow => !IsComplete;
 
-        public DialogItemKind CursorMode => DialogItemKind.Textbox;
+        public CadCursorMode CursorMode => CadCursorMode.Textbox;
 
         public IReadOnlyList<ScPolyline> SelectedPolylines => _selectedPolylines;
 

@@ -44,7 +44,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     public bool IsPickingObject => !IsComplete;
     public bool IsSelectingObjects => false;
     public bool IsPickingWindow => !IsComplete;
-    public DialogItemKind CursorMode => DialogItemKind.Textbox;
+    public CadCursorMode CursorMode => CadCursorMode.Textbox;
 
     public IReadOnlyList<ScPolyline> SelectedPolylines => _selectedPolylines;
 

@@ -88,9 +88,9 @@ public sealed class TraverseEditorSetAlongBoundaryCommand :
         ? _traverseStart
         : null;
 
-    public DialogItemKind CursorMode => _step == SetAlongStep.SelectBoundary
-        ? DialogItemKind.Textbox
-        : DialogItemKind.List;
+    public CadCursorMode CursorMode => _step == SetAlongStep.SelectBoundary
+        ? CadCursorMode.Textbox
+        : CadCursorMode.List;
 
     public void Start()
     {

@@ -43,11 +43,11 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
 
     public bool IsPickingWindow => _state == CommandState.PickingWindow;
 
-    public DialogItemKind CursorMode => _state switch
+    public CadCursorMode CursorMode => _state switch
     {
-        CommandState.FencePicking => DialogItemKind.Combo,
-        CommandState.PickingWindow or CommandState.WindowCornerPicking => DialogItemKind.Slider,
-        _ => DialogItemKind.Textbox
+        CommandState.FencePicking => CadCursorMode.Combo,
+        CommandState.PickingWindow or CommandState.WindowCornerPicking => CadCursorMode.Slider,
+        _ => CadCursorMode.Textbox
     };
 
     public void Start()
