@@ -47,7 +47,7 @@ public sealed partial class GripEditor
 
     public bool IsEditing => _activeGrip != null;
 
-    public bool IsRotatingText => _activeGrip is { GripType: DialogCommandKind.Print, Entity: ScText };
+    public bool IsRotatingText => _activeGrip is { GripType: CadGripKind.Print, Entity: ScText };
 
     /// <summary>
     /// True only after the most recently completed edit was a text rotation
@@ -56,7 +56,7 @@ public sealed partial class GripEditor
     public bool LastCompletedEditWasTextRotation => _completedTextRotationEdit;
 
     public ScPoint? ActiveDraftingConstraintBase =>
-        _activeGrip is { GripType: DialogCommandKind.Print, Entity: ScText text }
+        _activeGrip is { GripType: CadGripKind.Print, Entity: ScText text }
             ? text.GetInsertionPoint()
             : null;
 
@@ -109,10 +109,10 @@ public sealed partial class GripEditor
         // Label handlers are skipped for Print grips, which rotate text. A coordinate-label state
         // and a parcel-label state can both be captured, but Update applies only the first
         // non-null one.
-        if (grip.Value.GripType != DialogCommandKind.Print && _coordinateLabelGripController.TryBeginGripEdit(_editor, grip.Value, entity => IsEntityEditable(entity), out var labelState))
+        if (grip.Value.GripType != CadGripKind.Print && _coordinateLabelGripController.TryBeginGripEdit(_editor, grip.Value, entity => IsEntityEditable(entity), out var labelState))
             _activeCoordinateLabelState = labelState;
 
-        if (grip.Value.GripType != DialogCommandKind.Print && _parcelLabelGripController.TryCreateGripState(_editor, grip.Value, entity => IsEntityEditable(entity), out var parcelLabelState))
+        if (grip.Value.GripType != CadGripKind.Print && _parcelLabelGripController.TryCreateGripState(_editor, grip.Value, entity => IsEntityEditable(entity), out var parcelLabelState))
             _activeParcelLabelState = parcelLabelState;
         return true;
     }
@@ -274,7 +274,7 @@ public sealed partial class GripEditor
 
     private List<OriginalVertex> CapturePolylineVertexGripSourcesIfNeeded(CadGripPoint grip)
     {
-        if (grip.GripType != DialogCommandKind.SaveAs || grip.Entity is not ScPolyline)
+        if (grip.GripType != CadGripKind.SaveAs || grip.Entity is not ScPolyline)
             return [];
 
         var originalPoint = grip.WorldPoint;
@@ -352,7 +352,7 @@ public sealed partial class GripEditor
         var isHover = _hoverGrip?.EntityId == grip.EntityId && _hoverGrip.Value.GripType == grip.GripType && _hoverGrip.Value.Index == grip.Index;
         var screenPoint = grip.GetBounds(_editor.Viewport.WorldToScreen, GripDrawSize);
         // Print grips are drawn as a rotate symbol instead of a square.
-        if (grip.GripType == DialogCommandKind.Print)
+        if (grip.GripType == CadGripKind.Print)
         {
             RenderArcCenterGrip(canvas, screenPoint, isHot, isHover, isDarkTheme);
             return;

@@ -47,7 +47,7 @@ namespace Collections
         Progress = 12,
     }
 
-    public enum DialogCommandKind
+    public enum CadGripKind
     {
         Open = 0,
         Close = 1,

@@ -93,7 +93,7 @@ public sealed class CoordinateLabelGripHandler
         var deltaY = currentWorldPoint.PreciseY - state.SelectedGripStartPoint.PreciseY;
         // A leader grip of type Open marks a frame-corner drag. Then only that leader's start
         // moves, and texts and outlines stay where they are.
-        var editingBoxGrip = grip.Entity is ScLeader && grip.GripType == DialogCommandKind.Open;
+        var editingBoxGrip = grip.Entity is ScLeader && grip.GripType == CadGripKind.Open;
 
         foreach (var (entityId, startPoint) in state.TextStartPositions)
         {

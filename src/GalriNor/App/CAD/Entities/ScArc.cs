@@ -83,29 +83,29 @@ namespace GalriNor.App.CAD.Entities
 
         public override IEnumerable<CadGripPoint> GetGripPoints()
         {
-            yield return new CadGripPoint(Id, this, DialogCommandKind.Open, 0, PointAtAngle(StartAngleDegrees));
+            yield return new CadGripPoint(Id, this, CadGripKind.Open, 0, PointAtAngle(StartAngleDegrees));
             // This middle grip sits halfway along the sweep. Dragging it only changes the radius,
             // as MoveGrip shows.
-            yield return new CadGripPoint(Id, this, DialogCommandKind.Find, 0, PointAtAngle(StartAngleDegrees + SweepAngleDegrees / 2f));
-            yield return new CadGripPoint(Id, this, DialogCommandKind.Save, 0, PointAtAngle(StartAngleDegrees + SweepAngleDegrees));
-            yield return new CadGripPoint(Id, this, DialogCommandKind.Copy, 0, Center);
+            yield return new CadGripPoint(Id, this, CadGripKind.Find, 0, PointAtAngle(StartAngleDegrees + SweepAngleDegrees / 2f));
+            yield return new CadGripPoint(Id, this, CadGripKind.Save, 0, PointAtAngle(StartAngleDegrees + SweepAngleDegrees));
+            yield return new CadGripPoint(Id, this, CadGripKind.Copy, 0, Center);
         }
 
         public override void MoveGrip(CadGripPoint grip, ScPoint worldPoint)
         {
             switch (grip.GripType)
             {
-                case DialogCommandKind.Copy:
+                case CadGripKind.Copy:
                     Center = worldPoint;
                     NotifyGeometryChanged();
                     break;
-                case DialogCommandKind.Open:
+                case CadGripKind.Open:
                     SetStartPoint(worldPoint);
                     break;
-                case DialogCommandKind.Save:
+                case CadGripKind.Save:
                     SetEndPoint(worldPoint);
                     break;
-                case DialogCommandKind.Find:
+                case CadGripKind.Find:
                     SetRadius(ScPoint.Distance(Center, worldPoint));
                     break;
             }

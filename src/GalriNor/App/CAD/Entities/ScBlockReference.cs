@@ -196,13 +196,13 @@ public sealed class ScBlockReference : ScEntity
 	{
 		// Grip 0 moves the insertion point. The grips that follow are numbered by their position
 		// in the visible effective attribute list.
-		yield return new CadGripPoint(Id, this, DialogCommandKind.Position, 0, InsertionPoint);
+		yield return new CadGripPoint(Id, this, CadGripKind.Position, 0, InsertionPoint);
 		AffineTransform transform = CreateTransform();
 		IReadOnlyList<EffectiveAttributeReference> references = GetEffectiveAttributes(includeHidden: false);
 		for (int i = 0; i < references.Count; i++)
 		{
 			EffectiveAttributeReference effectiveAttributeReference = references[i];
-			yield return new CadGripPoint(Id, this, DialogCommandKind.AttributePoint, i, transform.TransformPoint(effectiveAttributeReference.Attribute.Position));
+			yield return new CadGripPoint(Id, this, CadGripKind.AttributePoint, i, transform.TransformPoint(effectiveAttributeReference.Attribute.Position));
 			if (!(effectiveAttributeReference.Attribute.ToText() is ScMText scMText))
 			{
 				continue;
@@ -210,26 +210,26 @@ public sealed class ScBlockReference : ScEntity
 			// Only corners 1 and 2 of the attribute's MText are exposed, and they are mapped into
 			// world space. SetAttributeVertexPoint ignores any other corner index.
 			foreach (CadGripPoint localGrip in from item in scMText.GetGripPoints()
-				where item.GripType == DialogCommandKind.Corner && item.Index is >= 1 and <= 2
+				where item.GripType == CadGripKind.Corner && item.Index is >= 1 and <= 2
 				select item)
 			{
-				yield return new CadGripPoint(Id, this, DialogCommandKind.VertexPoint, EncodeAttributeVertexGrip(i, localGrip.Index), transform.TransformPoint(localGrip.WorldPoint));
+				yield return new CadGripPoint(Id, this, CadGripKind.VertexPoint, EncodeAttributeVertexGrip(i, localGrip.Index), transform.TransformPoint(localGrip.WorldPoint));
 			}
 		}
 	}
 
 	public override void MoveGrip(CadGripPoint grip, ScPoint newPoint)
 	{
-		if (grip.GripType == DialogCommandKind.Position)
+		if (grip.GripType == CadGripKind.Position)
 		{
 			InsertionPoint = newPoint;
 			NotifyGeometryChanged();
 		}
-		else if (grip.GripType == DialogCommandKind.AttributePoint)
+		else if (grip.GripType == CadGripKind.AttributePoint)
 		{
 			SetAttributePosition(grip.Index, newPoint);
 		}
-		else if (grip.GripType == DialogCommandKind.VertexPoint)
+		else if (grip.GripType == CadGripKind.VertexPoint)
 		{
 			SetAttributeVertexPoint(grip.Index, newPoint);
 		}
@@ -812,8 +812,8 @@ public sealed class ScBlockReference : ScEntity
 			ScPoint position = ToDefinitionLocalPoint(newPoint);
 			// The corner is looked up again on a freshly built MText. If it is not found, the
 			// default grip fails the Corner check below and the move is dropped.
-			CadGripPoint cadGripPoint = scMText.GetGripPoints().FirstOrDefault((CadGripPoint grip) => grip.GripType == DialogCommandKind.Corner && grip.Index == vertexGripIndex);
-			if (cadGripPoint.GripType != DialogCommandKind.Corner)
+			CadGripPoint cadGripPoint = scMText.GetGripPoints().FirstOrDefault((CadGripPoint grip) => grip.GripType == CadGripKind.Corner && grip.Index == vertexGripIndex);
+			if (cadGripPoint.GripType != CadGripKind.Corner)
 			{
 				break;
 			}

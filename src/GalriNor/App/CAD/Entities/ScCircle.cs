@@ -57,11 +57,11 @@ public sealed class ScCircle : ScEntity
     /// </summary>
     public override IEnumerable<CadGripPoint> GetGripPoints()
     {
-        yield return new CadGripPoint(Id, this, global::Collections.DialogCommandKind.Copy, 0, Center);
-        yield return new CadGripPoint(Id, this, global::Collections.DialogCommandKind.Paste, 0, new ScPoint(Center.X - Radius, Center.Y, 0f));
-        yield return new CadGripPoint(Id, this, global::Collections.DialogCommandKind.Cut, 0, new ScPoint(Center.X + Radius, Center.Y, 0f));
-        yield return new CadGripPoint(Id, this, global::Collections.DialogCommandKind.Undo, 0, new ScPoint(Center.X, Center.Y + Radius, 0f));
-        yield return new CadGripPoint(Id, this, global::Collections.DialogCommandKind.Redo, 0, new ScPoint(Center.X, Center.Y - Radius, 0f));
+        yield return new CadGripPoint(Id, this, global::Collections.CadGripKind.Copy, 0, Center);
+        yield return new CadGripPoint(Id, this, global::Collections.CadGripKind.Paste, 0, new ScPoint(Center.X - Radius, Center.Y, 0f));
+        yield return new CadGripPoint(Id, this, global::Collections.CadGripKind.Cut, 0, new ScPoint(Center.X + Radius, Center.Y, 0f));
+        yield return new CadGripPoint(Id, this, global::Collections.CadGripKind.Undo, 0, new ScPoint(Center.X, Center.Y + Radius, 0f));
+        yield return new CadGripPoint(Id, this, global::Collections.CadGripKind.Redo, 0, new ScPoint(Center.X, Center.Y - Radius, 0f));
     }
 
     /// <summary>
@@ -70,7 +70,7 @@ public sealed class ScCircle : ScEntity
     /// </summary>
     public override void MoveGrip(CadGripPoint gripPoint, ScPoint targetPoint)
     {
-        if (gripPoint.GripType == global::Collections.DialogCommandKind.Copy)
+        if (gripPoint.GripType == global::Collections.CadGripKind.Copy)
         {
             Center = targetPoint;
             this.NotifyGeometryChanged();

@@ -62,16 +62,16 @@ public sealed class ScEllipse : ScEntity
 
     public override IEnumerable<CadGripPoint> GetGripPoints()
     {
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Copy, 0, Center);
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Cut, 0, PointOnEllipse(0));
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Undo, 0, PointOnEllipse(90));
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Paste, 0, PointOnEllipse(180));
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Redo, 0, PointOnEllipse(270));
+        yield return new CadGripPoint(Id, this, CadGripKind.Copy, 0, Center);
+        yield return new CadGripPoint(Id, this, CadGripKind.Cut, 0, PointOnEllipse(0));
+        yield return new CadGripPoint(Id, this, CadGripKind.Undo, 0, PointOnEllipse(90));
+        yield return new CadGripPoint(Id, this, CadGripKind.Paste, 0, PointOnEllipse(180));
+        yield return new CadGripPoint(Id, this, CadGripKind.Redo, 0, PointOnEllipse(270));
     }
 
     public override void MoveGrip(CadGripPoint grip, ScPoint newWorldPos)
     {
-        if (grip.GripType == DialogCommandKind.Copy)
+        if (grip.GripType == CadGripKind.Copy)
         {
             Center = newWorldPos;
             NotifyGeometryChanged();
@@ -85,7 +85,7 @@ public sealed class ScEllipse : ScEntity
         float angle = MathF.Atan2(dy, dx) * 180f / MathF.PI;
         float newRadius = ScPoint.Distance(Center, newWorldPos);
 
-        if (grip.GripType is DialogCommandKind.Cut or DialogCommandKind.Paste)
+        if (grip.GripType is CadGripKind.Cut or CadGripKind.Paste)
         {
             // Major-axis endpoint.
             MajorRadius = MathF.Max(newRadius, 0.01f);

@@ -230,7 +230,7 @@ namespace GalriNor.App.CAD.Entities
             // MoveGrip expects.
             foreach (ScPoint point in GetPointSequence())
             {
-                yield return new CadGripPoint(Id, this, DialogCommandKind.Corner, index, point);
+                yield return new CadGripPoint(Id, this, CadGripKind.Corner, index, point);
                 index++;
             }
         }

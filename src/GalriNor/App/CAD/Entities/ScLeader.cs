@@ -126,24 +126,24 @@ public sealed class ScLeader : ScEntity
 
     public override IEnumerable<CadGripPoint> GetGripPoints()
     {
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Open, 0, Start);
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Close, 0, Midpoint);
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Save, 0, End);
+        yield return new CadGripPoint(Id, this, CadGripKind.Open, 0, Start);
+        yield return new CadGripPoint(Id, this, CadGripKind.Close, 0, Midpoint);
+        yield return new CadGripPoint(Id, this, CadGripKind.Save, 0, End);
     }
 
     public override void MoveGrip(CadGripPoint grip, ScPoint dxDy)
     {
         switch (grip.GripType)
         {
-            case DialogCommandKind.Open:
+            case CadGripKind.Open:
                 SetStart(dxDy);
                 NotifyGeometryChanged();
                 break;
-            case DialogCommandKind.Save:
+            case CadGripKind.Save:
                 SetEnd(dxDy);
                 NotifyGeometryChanged();
                 break;
-            case DialogCommandKind.Close:
+            case CadGripKind.Close:
                 // The middle grip moves the whole leader by the offset from the current Start–End
                 // midpoint to the dragged position. Interior vertices move with it even though the
                 // midpoint ignores them.

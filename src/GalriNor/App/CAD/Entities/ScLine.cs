@@ -88,9 +88,9 @@ public sealed class ScLine : ScEntity
 
     public override IEnumerable<CadGripPoint> GetGripPoints()
     {
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Open, 0, Start);
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Close, 0, Midpoint);
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Save, 0, End);
+        yield return new CadGripPoint(Id, this, CadGripKind.Open, 0, Start);
+        yield return new CadGripPoint(Id, this, CadGripKind.Close, 0, Midpoint);
+        yield return new CadGripPoint(Id, this, CadGripKind.Save, 0, End);
     }
 
     public override void MoveGrip(CadGripPoint grip, ScPoint dxDy)
@@ -99,15 +99,15 @@ public sealed class ScLine : ScEntity
         {
             // The end grips take the dragged position as the new absolute endpoint, not as an
             // offset.
-            case DialogCommandKind.Open:
+            case CadGripKind.Open:
                 Start = dxDy;
                 NotifyGeometryChanged();
                 break;
-            case DialogCommandKind.Save:
+            case CadGripKind.Save:
                 End = dxDy;
                 NotifyGeometryChanged();
                 break;
-            case DialogCommandKind.Close:
+            case CadGripKind.Close:
                 // The middle grip translates both endpoints by the offset from the current
                 // midpoint to the dragged position, so the length and direction are kept.
                 var mdx = dxDy.X - Midpoint.X;

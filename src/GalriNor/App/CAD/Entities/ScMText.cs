@@ -132,37 +132,37 @@ public sealed class ScMText : ScText
     public override IEnumerable<CadGripPoint> GetGripPoints()
     {
         var bounds = GetBoundingBox();
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Position, 0, InsertionPoint);
+        yield return new CadGripPoint(Id, this, CadGripKind.Position, 0, InsertionPoint);
         yield return new CadGripPoint(
             Id,
             this,
-            DialogCommandKind.SaveAs,
+            CadGripKind.SaveAs,
             1,
             TextToWorld(new ScPoint(bounds.Right, bounds.MidY, 0)));
         yield return new CadGripPoint(
             Id,
             this,
-            DialogCommandKind.SaveAs,
+            CadGripKind.SaveAs,
             2,
             TextToWorld(new ScPoint(bounds.Right, bounds.Bottom, 0)));
         yield return new CadGripPoint(
             Id,
             this,
-            DialogCommandKind.Print,
+            CadGripKind.Print,
             5,
             GetRotationGripWorldPoint());
     }
 
     public override void MoveGrip(CadGripPoint grip, ScPoint worldPoint)
     {
-        if (grip.GripType == DialogCommandKind.Print)
+        if (grip.GripType == CadGripKind.Print)
         {
             base.MoveGrip(grip, worldPoint);
             return;
         }
 
         // Index 0 is handled as the insertion point even when its grip type differs.
-        if (grip.GripType == DialogCommandKind.Position || grip.Index == 0)
+        if (grip.GripType == CadGripKind.Position || grip.Index == 0)
         {
             SetInsertionPoint(worldPoint);
             return;

@@ -83,7 +83,7 @@ public sealed class ScPointEntity : ScEntity
 
     public override IEnumerable<CadGripPoint> GetGripPoints()
     {
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Corner, 0, Position);
+        yield return new CadGripPoint(Id, this, CadGripKind.Corner, 0, Position);
     }
 
     public override void MoveGrip(CadGripPoint grip, ScPoint worldPoint)

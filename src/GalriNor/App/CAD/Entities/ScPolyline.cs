@@ -219,7 +219,7 @@ public sealed class ScPolyline : ScEntity
     public override IEnumerable<CadGripPoint> GetGripPoints()
     {
         for (var i = 0; i < _vertices.Count; i++)
-            yield return new CadGripPoint(Id, this, DialogCommandKind.Corner, i, _vertices[i]);
+            yield return new CadGripPoint(Id, this, CadGripKind.Corner, i, _vertices[i]);
     }
 
     /// <summary>Moves a vertex grip or an edge grip.</summary>
@@ -227,11 +227,11 @@ public sealed class ScPolyline : ScEntity
     {
         switch (grip.GripType)
         {
-            case DialogCommandKind.Corner:
+            case CadGripKind.Corner:
                 SetVertex(grip.Index, worldPoint);
                 break;
 
-            case DialogCommandKind.Delete:
+            case CadGripKind.Delete:
                 MoveEdge(grip.Index, worldPoint);
                 break;
         }

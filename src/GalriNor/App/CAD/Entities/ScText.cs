@@ -418,25 +418,25 @@ public abstract class ScText : ScEntity
         // The origin of text space is the insertion point. Its grip is only offered when it lies
         // within one text height of the box, so a far-off anchor adds no stray grip.
         if (DistanceToLocalBounds(new ScPoint(0f, 0f, 0f), bounds) <= Height)
-            yield return new CadGripPoint(Id, this, DialogCommandKind.Position, 0, InsertionPoint);
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Corner, 1, TextToWorld(new ScPoint(bounds.Left, bounds.Top, 0f)));
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Corner, 2, TextToWorld(new ScPoint(bounds.Right, bounds.Top, 0f)));
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Corner, 3, TextToWorld(new ScPoint(bounds.Right, bounds.Bottom, 0f)));
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Corner, 4, TextToWorld(new ScPoint(bounds.Left, bounds.Bottom, 0f)));
+            yield return new CadGripPoint(Id, this, CadGripKind.Position, 0, InsertionPoint);
+        yield return new CadGripPoint(Id, this, CadGripKind.Corner, 1, TextToWorld(new ScPoint(bounds.Left, bounds.Top, 0f)));
+        yield return new CadGripPoint(Id, this, CadGripKind.Corner, 2, TextToWorld(new ScPoint(bounds.Right, bounds.Top, 0f)));
+        yield return new CadGripPoint(Id, this, CadGripKind.Corner, 3, TextToWorld(new ScPoint(bounds.Right, bounds.Bottom, 0f)));
+        yield return new CadGripPoint(Id, this, CadGripKind.Corner, 4, TextToWorld(new ScPoint(bounds.Left, bounds.Bottom, 0f)));
         // This grip sits past the top-right corner (see GetRotationGripPoint) and drives rotation
         // in MoveGrip.
-        yield return new CadGripPoint(Id, this, DialogCommandKind.Print, 5, GetRotationGripWorldPoint());
+        yield return new CadGripPoint(Id, this, CadGripKind.Print, 5, GetRotationGripWorldPoint());
     }
 
     public override void MoveGrip(CadGripPoint gripPoint, ScPoint point)
     {
-        if (gripPoint.GripType == DialogCommandKind.Position)
+        if (gripPoint.GripType == CadGripKind.Position)
             SetInsertionPoint(point);
-        else if (gripPoint.GripType == DialogCommandKind.Corner)
+        else if (gripPoint.GripType == CadGripKind.Corner)
             SetInsertionPoint(InsertionPoint.Translate(
                 point.PreciseX - gripPoint.WorldPoint.PreciseX,
                 point.PreciseY - gripPoint.WorldPoint.PreciseY));
-        else if (gripPoint.GripType == DialogCommandKind.Print)
+        else if (gripPoint.GripType == CadGripKind.Print)
             SetRotationDegrees(ComputeRotationDegrees(point));
     }
 

@@ -426,7 +426,7 @@ public sealed class CadNodSidecarData
 public readonly record struct CadGripPoint(
     Guid EntityId,
     ScEntity Entity,
-    DialogCommandKind GripType,
+    CadGripKind GripType,
     int Index,
     ScPoint WorldPoint)
 {
