@@ -39,7 +39,7 @@ internal sealed class ApmObjectSelectionCommand : ICadCommand, IObjectSelectionC
 
     public string Name => "APMSELECT";
 
-    public DialogFieldKind Tool => DialogFieldKind.Deprecated;
+    public CadToolKind Tool => CadToolKind.Deprecated;
 
     public bool IsComplete { get; private set; }
 

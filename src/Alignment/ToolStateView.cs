@@ -12,7 +12,7 @@ public sealed class ToolStateView
     _controller = controller;
   }
 
-  public DialogFieldKind ActiveTool => _controller.CurrentTool;
+  public CadToolKind ActiveTool => _controller.CurrentTool;
 
   public string ActiveCommandName => _controller.CurrentCommandName;
 

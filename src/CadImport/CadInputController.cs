@@ -29,8 +29,8 @@ public sealed class CadInputController
     private readonly ClipboardService clipboard;
     private ICadCommand? activeCommand;
     private IAsyncCompletingCadCommand? activeAsyncCommand;
-    private DialogFieldKind currentTool;
-    private DialogFieldKind? currentTask;
+    private CadToolKind currentTool;
+    private CadToolKind? currentTask;
     private string? copiedText;
     private string? copiedMTextPlain;
     private bool isIdleSelectMode = true;
@@ -53,7 +53,7 @@ public sealed class CadInputController
         this.commandLine = commandLine;
         this.clipboard = clipboard;
         this.nodSidecarData = nodSidecarData;
-        SetTool(DialogFieldKind.Text, announce: false);
+        SetTool(CadToolKind.Text, announce: false);
     }
 
     public event Action? StateChanged;
@@ -67,7 +67,7 @@ public sealed class CadInputController
     public CadDrawing Engine => engine;
     public CommandHistory CommandLine => commandLine;
     public ClipboardService Clipboard => clipboard;
-    public DialogFieldKind CurrentTool => currentTool;
+    public CadToolKind CurrentTool => currentTool;
     public string CurrentCommandName
         => (activeCommand?.Name ?? currentTool.ToString().ToUpperInvariant());
     public bool IsIdleSelectMode => isIdleSelectMode;
@@ -146,17 +146,17 @@ public sealed class CadInputController
     public static bool IsNumericStateInputMode(CadToolMode mode)
         => mode is CadToolMode.Trim or CadToolMode.Extend;
 
-    public void SetTool(DialogFieldKind tool)
+    public void SetTool(CadToolKind tool)
         => SetTool(tool, announce: true);
 
-    public void StartCommand(ICadCommand command, DialogFieldKind toolKind, bool announce = false)
+    public void StartCommand(ICadCommand command, CadToolKind toolKind, bool announce = false)
         => StartCustomCommand(command, toolKind, announce);
 
     public void StartZoomCommand(string? composeText = null)
     {
         // The zoom command is started under the Number kind and is never remembered as the last
         // tool.
-        StartCustomCommand(CreateZoomCommand(), DialogFieldKind.Number, false);
+        StartCustomCommand(CreateZoomCommand(), CadToolKind.Number, false);
         // Text given with the restart is composed into the new zoom command as if typed.
         if (!string.IsNullOrWhiteSpace(composeText))
             ComposeCommandText(composeText);
@@ -777,7 +777,7 @@ public sealed class CadInputController
         // Restoring Select puts the idle Select command back. Otherwise no command remains active.
         if (restoreSelect)
         {
-            currentTool = DialogFieldKind.Text;
+            currentTool = CadToolKind.Text;
             SetActiveCommand(new SelectCommand(engine, commandLine));
             isIdleSelectMode = true;
             commandLine.Reset();
@@ -793,7 +793,7 @@ public sealed class CadInputController
         RaiseStateChanged();
     }
 
-    private void SetTool(DialogFieldKind tool, bool announce)
+    private void SetTool(CadToolKind tool, bool announce)
     {
         DetachAsyncCommand();
         activeCommand?.Cancel();
@@ -804,181 +804,181 @@ public sealed class CadInputController
         // Idle select mode holds only for the Text tool set without announcing, as the constructor
         // and internal resets do. The public SetTool always announces, so choosing Text from
         // outside starts a non-idle SelectCommand.
-        isIdleSelectMode = tool == DialogFieldKind.Text && !announce;
+        isIdleSelectMode = tool == CadToolKind.Text && !announce;
 
         switch (tool)
         {
-            case DialogFieldKind.Time:
+            case CadToolKind.Time:
                 activeCommand = new LineCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Boolean:
+            case CadToolKind.Boolean:
                 activeCommand = new PolylineCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Choice:
+            case CadToolKind.Choice:
                 activeCommand = new CircleCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Email:
+            case CadToolKind.Email:
                 activeCommand = new RectangleCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Phone:
+            case CadToolKind.Phone:
                 activeCommand = new PolygonCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Url:
+            case CadToolKind.Url:
                 activeCommand = new BPolyCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Arc:
+            case CadToolKind.Arc:
                 activeCommand = new ArcCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Multiline:
+            case CadToolKind.Multiline:
                 activeCommand = new SplineCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Readonly:
+            case CadToolKind.Readonly:
                 activeCommand = new PointCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Hidden:
+            case CadToolKind.Hidden:
                 activeCommand = new HatchCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Required:
+            case CadToolKind.Required:
                 activeCommand = new RegionCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Optional:
+            case CadToolKind.Optional:
                 activeCommand = new EllipseCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Default:
+            case CadToolKind.Default:
                 activeCommand = new XLineCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Custom:
+            case CadToolKind.Custom:
                 activeCommand = new RayCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Other:
+            case CadToolKind.Other:
                 activeCommand = new DonutCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Extra:
+            case CadToolKind.Extra:
                 activeCommand = new TextCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Reserved:
+            case CadToolKind.Reserved:
                 activeCommand = new MTextCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Legacy:
+            case CadToolKind.Legacy:
                 activeCommand = new TextEditCommand(engine, commandLine, RequestTextEdit);
                 break;
-            case DialogFieldKind.Deprecated:
+            case CadToolKind.Deprecated:
                 activeCommand = new BlockCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Text:
+            case CadToolKind.Text:
                 activeCommand = new SelectCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Advanced:
+            case CadToolKind.Advanced:
                 activeCommand = new EraseCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Unknown:
+            case CadToolKind.Unknown:
                 activeCommand = new DeleteDuplicatesCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Date:
+            case CadToolKind.Date:
                 activeCommand = new PanCommand(commandLine);
                 break;
-            case DialogFieldKind.Path:
+            case CadToolKind.Path:
                 activeCommand = new MoveCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Color:
+            case CadToolKind.Color:
                 activeCommand = new CopyCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Font:
+            case CadToolKind.Font:
                 activeCommand = new RotateCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Range:
+            case CadToolKind.Range:
                 activeCommand = new ScaleCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Decode:
+            case CadToolKind.Decode:
                 // An empty sidecar is substituted so that this command always gets a non-null
                 // instance.
                 activeCommand = new RescaleDiagramCommand(engine, commandLine, nodSidecarData ?? new CadNodSidecarData(), null);
                 break;
-            case DialogFieldKind.Basic:
+            case CadToolKind.Basic:
                 activeCommand = new OffsetCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Primary:
+            case CadToolKind.Primary:
                 activeCommand = new TrimCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Secondary:
+            case CadToolKind.Secondary:
                 activeCommand = new ExtendCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Tertiary:
+            case CadToolKind.Tertiary:
                 activeCommand = new JoinCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Quaternary:
+            case CadToolKind.Quaternary:
                 activeCommand = new ExplodeCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Start:
+            case CadToolKind.Start:
                 activeCommand = new BurstCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Finish:
+            case CadToolKind.Finish:
                 activeCommand = new MirrorCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Left:
+            case CadToolKind.Left:
                 activeCommand = new FilletCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Right:
+            case CadToolKind.Right:
                 activeCommand = new ChamferCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Top:
+            case CadToolKind.Top:
                 activeCommand = new StretchCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Bottom:
+            case CadToolKind.Bottom:
                 activeCommand = new ArrayCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Center:
+            case CadToolKind.Center:
                 activeCommand = new BreakCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Middle:
+            case CadToolKind.Middle:
                 activeCommand = new BreakAtPointCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Wide:
+            case CadToolKind.Wide:
                 activeCommand = new BreakAtIntersectionsCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Narrow:
+            case CadToolKind.Narrow:
                 activeCommand = new LengthenCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Small:
+            case CadToolKind.Small:
                 activeCommand = new AlignCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Large:
+            case CadToolKind.Large:
                 activeCommand = new PEditCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Light:
+            case CadToolKind.Light:
                 activeCommand = new MakeClockwiseCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Dark:
+            case CadToolKind.Dark:
                 activeCommand = new MatchPropertiesCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Grid:
+            case CadToolKind.Grid:
                 activeCommand = new AreaCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.List2:
+            case CadToolKind.List2:
                 activeCommand = new DistanceCommand(commandLine, engine.DrawingUnits);
                 break;
-            case DialogFieldKind.Flow:
-                activeCommand = new IdCommand(commandLine, CreateListCoordinateFormatter(), StringTable.GetString4947(), DialogFieldKind.Flow);
+            case CadToolKind.Flow:
+                activeCommand = new IdCommand(commandLine, CreateListCoordinateFormatter(), StringTable.GetString4947(), CadToolKind.Flow);
                 break;
-            case DialogFieldKind.Stack:
+            case CadToolKind.Stack:
                 activeCommand = new ListCommand(engine, commandLine, new EntityListReporter(engine.DrawingUnits));
                 break;
-            case DialogFieldKind.Wrap:
+            case CadToolKind.Wrap:
                 activeCommand = new MeasureCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Fill:
+            case CadToolKind.Fill:
                 activeCommand = new DivideCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Fit:
+            case CadToolKind.Fit:
                 activeCommand = new PointStyleCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Scroll:
+            case CadToolKind.Scroll:
                 activeCommand = new PointLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Zoom:
+            case CadToolKind.Zoom:
                 activeCommand = new ImportPointsCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Pan:
+            case CadToolKind.Pan:
                 activeCommand = new CreatePointsCommand(engine, commandLine, new CreatePointsOptions(
                     CreatePointsMode.ExistingEntitiesSelection,
                     0.0,
@@ -987,137 +987,137 @@ public sealed class CadInputController
                     StringTable.GetString18923(),
                     false), nodSidecarData);
                 break;
-            case DialogFieldKind.Rotate:
+            case CadToolKind.Rotate:
                 activeCommand = new TinSummaryCommand(
                     engine,
                     commandLine,
                     StringTable.GetString4999(),
-                    DialogFieldKind.Rotate,
+                    CadToolKind.Rotate,
                     StringTable.GetString18924());
                 break;
-            case DialogFieldKind.Skew:
+            case CadToolKind.Skew:
                 activeCommand = new TinSummaryCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5003(),
-                    DialogFieldKind.Skew,
+                    CadToolKind.Skew,
                     StringTable.GetString18925());
                 break;
-            case DialogFieldKind.Mirror:
+            case CadToolKind.Mirror:
                 activeCommand = new CreateBreaklineCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Flip:
+            case CadToolKind.Flip:
                 activeCommand = new GenerateTinMeshCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Snap:
+            case CadToolKind.Snap:
                 activeCommand = new TinSummaryCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5009(),
-                    DialogFieldKind.Snap,
+                    CadToolKind.Snap,
                     StringTable.GetString18926());
                 break;
-            case DialogFieldKind.Grid2:
+            case CadToolKind.Grid2:
                 activeCommand = new PasteSurfaceCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Ortho:
+            case CadToolKind.Ortho:
                 activeCommand = new MakeContoursCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Polar:
+            case CadToolKind.Polar:
                 activeCommand = new TinSummaryCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5015(),
-                    DialogFieldKind.Polar,
+                    CadToolKind.Polar,
                     StringTable.GetString18927());
                 break;
-            case DialogFieldKind.Track:
+            case CadToolKind.Track:
                 activeCommand = new RaindropCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Lock:
+            case CadToolKind.Lock:
                 activeCommand = new TinSummaryCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5020(),
-                    DialogFieldKind.Lock,
+                    CadToolKind.Lock,
                     StringTable.GetString18928());
                 break;
-            case DialogFieldKind.Unlock:
+            case CadToolKind.Unlock:
                 activeCommand = new TinSummaryCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5022(),
-                    DialogFieldKind.Unlock,
+                    CadToolKind.Unlock,
                     StringTable.GetString18929());
                 break;
-            case DialogFieldKind.Pin:
+            case CadToolKind.Pin:
                 activeCommand = new TinSummaryCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5024(),
-                    DialogFieldKind.Pin,
+                    CadToolKind.Pin,
                     StringTable.GetString18930());
                 break;
-            case DialogFieldKind.Unpin:
+            case CadToolKind.Unpin:
                 activeCommand = new TinSummaryCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5026(),
-                    DialogFieldKind.Unpin,
+                    CadToolKind.Unpin,
                     StringTable.GetString18931());
                 break;
-            case DialogFieldKind.Dock:
+            case CadToolKind.Dock:
                 activeCommand = new TinSummaryCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5028(),
-                    DialogFieldKind.Dock,
+                    CadToolKind.Dock,
                     StringTable.GetString18932());
                 break;
-            case DialogFieldKind.Float:
+            case CadToolKind.Float:
                 activeCommand = new TrackElevationCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Hide:
+            case CadToolKind.Hide:
                 activeCommand = new Create3DPointGridCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Show:
+            case CadToolKind.Show:
                 activeCommand = new TextToPointsCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Toggle:
+            case CadToolKind.Toggle:
                 activeCommand = new ParcelNumberLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Enable:
+            case CadToolKind.Enable:
                 activeCommand = new AreaLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Disable:
+            case CadToolKind.Disable:
                 activeCommand = new ClaimantLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Select:
+            case CadToolKind.Select:
                 activeCommand = new ClaimantTableCommand(
                     engine,
                     nodSidecarData,
                     commandLine,
                     new TableClaimantOptions(true, true, true, true, true, true, true));
                 break;
-            case DialogFieldKind.Deselect:
+            case CadToolKind.Deselect:
                 activeCommand = new BlockParcelLabelCommand(engine, commandLine, null);
                 break;
-            case DialogFieldKind.Group2:
+            case CadToolKind.Group2:
                 activeCommand = new TemporarySegmentLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Ungroup:
+            case CadToolKind.Ungroup:
                 activeCommand = new CenterParcelLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Align:
+            case CadToolKind.Align:
                 activeCommand = new CalloutLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Distribute:
+            case CadToolKind.Distribute:
                 activeCommand = new CornerNumberLabelCommand(engine, commandLine, nodSidecarData);
                 break;
-            case DialogFieldKind.Sort:
+            case CadToolKind.Sort:
                 activeCommand = new UpdateCornerNoLabelsCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Filter:
+            case CadToolKind.Filter:
                 activeCommand = new SegmentDistanceLabelCommand(
                     engine,
                     commandLine,
@@ -1128,74 +1128,74 @@ public sealed class CadInputController
                         ? null
                         : SidecarStore.CollectStringValues(nodSidecarData, StringTable.GetString1635()));
                 break;
-            case DialogFieldKind.Search:
+            case CadToolKind.Search:
                 activeCommand = new PointCoordinateLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Index:
+            case CadToolKind.Index:
                 activeCommand = new BoundaryCoordinateLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Merge:
+            case CadToolKind.Merge:
                 activeCommand = new TextHeightCommand(engine, commandLine, nodSidecarData);
                 break;
-            case DialogFieldKind.Split:
+            case CadToolKind.Split:
                 activeCommand = new TextWidthFactorCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Insert:
+            case CadToolKind.Insert:
                 activeCommand = new TextTransformCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5087(),
-                    DialogFieldKind.Insert,
+                    CadToolKind.Insert,
                     (tools, drawing, entities) => tools.NormalizeSpacing(drawing, entities),
                     null,
                     null);
                 break;
-            case DialogFieldKind.Append:
+            case CadToolKind.Append:
                 activeCommand = new TextTransformCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5091(),
-                    DialogFieldKind.Append,
+                    CadToolKind.Append,
                     (tools, drawing, entities) => tools.FormatTexts(drawing, entities),
                     StringTable.GetString18933(),
                     value => $"{StringTable.GetString25140()}{value}{StringTable.GetString22788()}");
                 break;
-            case DialogFieldKind.Prepend:
+            case CadToolKind.Prepend:
                 activeCommand = new TextTransformCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5093(),
-                    DialogFieldKind.Prepend,
+                    CadToolKind.Prepend,
                     (tools, drawing, entities) => tools.ApplyCaseStyleToTexts(drawing, entities),
                     StringTable.GetString18934(),
                     value => $"{StringTable.GetString25141()}{value}{StringTable.GetString22788()}");
                 break;
-            case DialogFieldKind.Remove:
+            case CadToolKind.Remove:
                 activeCommand = new AlignTextToSegmentCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Clear2:
+            case CadToolKind.Clear2:
                 activeCommand = new GeoLabelCommand(engine, commandLine);
                 break;
-            case DialogFieldKind.Reset2:
+            case CadToolKind.Reset2:
                 activeCommand = new GeoCalcCommand(commandLine);
                 break;
-            case DialogFieldKind.Apply:
-                activeCommand = new IdCommand(commandLine, CreateListCoordinateFormatter(), StringTable.GetString17348(), DialogFieldKind.Apply);
+            case CadToolKind.Apply:
+                activeCommand = new IdCommand(commandLine, CreateListCoordinateFormatter(), StringTable.GetString17348(), CadToolKind.Apply);
                 break;
-            case DialogFieldKind.Commit:
+            case CadToolKind.Commit:
                 activeCommand = CreateLayerPickCommand(
                     StringTable.GetString5102(),
-                    DialogFieldKind.Commit,
+                    CadToolKind.Commit,
                     static (layers, drawing, history, entity) =>
                     {
                         int changedCount = layers.RemoveEntitiesOnSameLayer(drawing, entity);
                         history.Record($"{changedCount}{StringTable.GetString25142()}{entity.LayerName}{StringTable.GetString4486()}");
                     });
                 break;
-            case DialogFieldKind.Rollback:
+            case CadToolKind.Rollback:
                 activeCommand = CreateLayerPickCommand(
                     StringTable.GetString5104(),
-                    DialogFieldKind.Rollback,
+                    CadToolKind.Rollback,
                     static (layers, drawing, history, entity) =>
                     {
                         bool frozen = layers.FreezeEntityLayer(drawing, entity);
@@ -1204,43 +1204,43 @@ public sealed class CadInputController
                             : StringTable.GetString9985() + entity.LayerName + StringTable.GetString25143());
                     });
                 break;
-            case DialogFieldKind.Validate:
+            case CadToolKind.Validate:
                 activeCommand = new LayerAllCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5106(),
-                    DialogFieldKind.Validate,
+                    CadToolKind.Validate,
                     static (layers, drawing) => layers.ThawAllLayers(drawing));
                 break;
-            case DialogFieldKind.Normalize:
+            case CadToolKind.Normalize:
                 activeCommand = CreateLayerPickCommand(
                     StringTable.GetString5108(),
-                    DialogFieldKind.Normalize,
+                    CadToolKind.Normalize,
                     static (layers, drawing, history, entity) =>
                     {
                         int changedCount = layers.DeleteEntitiesOnEntityLayer(drawing, entity);
                         history.Record($"{changedCount}{StringTable.GetString25145()}{entity.LayerName}{StringTable.GetString25146()}");
                     });
                 break;
-            case DialogFieldKind.Format:
+            case CadToolKind.Format:
                 activeCommand = CreateLayerPickCommand(
                     StringTable.GetString5110(),
-                    DialogFieldKind.Format,
+                    CadToolKind.Format,
                     static (layers, drawing, history, entity) =>
                     {
                         int changedCount = layers.IsolateEntityLayer(drawing, entity);
                         history.Record($"{changedCount}{StringTable.GetString25147()}{entity.LayerName}{StringTable.GetString25148()}");
                     });
                 break;
-            case DialogFieldKind.Parse:
+            case CadToolKind.Parse:
                 activeCommand = new LayerAllCommand(
                     engine,
                     commandLine,
                     StringTable.GetString5112(),
-                    DialogFieldKind.Parse,
+                    CadToolKind.Parse,
                     static (layers, drawing) => layers.TurnOnAllLayers(drawing));
                 break;
-            case DialogFieldKind.Encode:
+            case CadToolKind.Encode:
                 activeCommand = new ConvertLayerCommand(engine, commandLine);
                 break;
             default:
@@ -1298,16 +1298,16 @@ public sealed class CadInputController
     /// Text and Date are never remembered as the tool that Enter repeats. Every other announced
     /// tool is.
     /// </summary>
-    private static bool IsRepeatableTool(DialogFieldKind tool)
-        => tool != DialogFieldKind.Text && tool != DialogFieldKind.Date;
+    private static bool IsRepeatableTool(CadToolKind tool)
+        => tool != CadToolKind.Text && tool != CadToolKind.Date;
 
-    private static bool IsDrawingTool(DialogFieldKind tool)
+    private static bool IsDrawingTool(CadToolKind tool)
     {
-        return tool is DialogFieldKind.Time or DialogFieldKind.Boolean or DialogFieldKind.Choice
-            or DialogFieldKind.Email or DialogFieldKind.Phone or DialogFieldKind.Url
-            or DialogFieldKind.Arc or DialogFieldKind.Multiline or DialogFieldKind.Readonly
-            or DialogFieldKind.Optional or DialogFieldKind.Default or DialogFieldKind.Custom
-            or DialogFieldKind.Other or DialogFieldKind.Extra or DialogFieldKind.Reserved;
+        return tool is CadToolKind.Time or CadToolKind.Boolean or CadToolKind.Choice
+            or CadToolKind.Email or CadToolKind.Phone or CadToolKind.Url
+            or CadToolKind.Arc or CadToolKind.Multiline or CadToolKind.Readonly
+            or CadToolKind.Optional or CadToolKind.Default or CadToolKind.Custom
+            or CadToolKind.Other or CadToolKind.Extra or CadToolKind.Reserved;
     }
 
     private bool TryHandleCancelKeyword(string text)
@@ -1715,7 +1715,7 @@ public sealed class CadInputController
 
         // Tool names are matched before app tool names and the special commands below. A name that
         // appears in more than one table always resolves to the first match.
-        foreach ((DialogFieldKind tool, string[] names) in GetToolCommandNames())
+        foreach ((CadToolKind tool, string[] names) in GetToolCommandNames())
         {
             if (IsAnyOf(upper, names))
             {
@@ -1724,7 +1724,7 @@ public sealed class CadInputController
             }
         }
 
-        foreach ((DialogFieldKind tool, string[] names) in GetAppToolCommandNames())
+        foreach ((CadToolKind tool, string[] names) in GetAppToolCommandNames())
         {
             if (!IsAnyOf(upper, names))
                 continue;
@@ -1740,7 +1740,7 @@ public sealed class CadInputController
 
         if (IsAnyOf(upper, StringTable.GetString5547(), StringTable.GetString4874()))
         {
-            StartCustomCommand(new InsertCommand(engine, commandLine, null), DialogFieldKind.Deprecated, true);
+            StartCustomCommand(new InsertCommand(engine, commandLine, null), CadToolKind.Deprecated, true);
             return true;
         }
 
@@ -1755,31 +1755,31 @@ public sealed class CadInputController
 
         if (upper == StringTable.GetString4514())
         {
-            StartCustomCommand(new ClipboardCopyCommand(engine, clipboard, commandLine, GetClipboardText), DialogFieldKind.Text, false);
+            StartCustomCommand(new ClipboardCopyCommand(engine, clipboard, commandLine, GetClipboardText), CadToolKind.Text, false);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString9181(), StringTable.GetString4512()))
         {
-            StartCustomCommand(new CutCommand(engine, clipboard, commandLine, GetClipboardText), DialogFieldKind.Text, false);
+            StartCustomCommand(new CutCommand(engine, clipboard, commandLine, GetClipboardText), CadToolKind.Text, false);
             return true;
         }
 
         if (upper == StringTable.GetString4513())
         {
-            StartCustomCommand(new CopyBaseCommand(engine, clipboard, commandLine, GetClipboardText), DialogFieldKind.Text, false);
+            StartCustomCommand(new CopyBaseCommand(engine, clipboard, commandLine, GetClipboardText), CadToolKind.Text, false);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString18966(), StringTable.GetString17684(), StringTable.GetString4516()))
         {
-            StartCustomCommand(new PasteCommand(engine, clipboard, commandLine, false, null, StringTable.GetString4711(), null, null), DialogFieldKind.Text, false);
+            StartCustomCommand(new PasteCommand(engine, clipboard, commandLine, false, null, StringTable.GetString4711(), null, null), CadToolKind.Text, false);
             return true;
         }
 
         if (upper == StringTable.GetString4718())
         {
-            StartCustomCommand(new PasteCommand(engine, clipboard, commandLine, true, null, StringTable.GetString4711(), null, null), DialogFieldKind.Text, false);
+            StartCustomCommand(new PasteCommand(engine, clipboard, commandLine, true, null, StringTable.GetString4711(), null, null), CadToolKind.Text, false);
             return true;
         }
 
@@ -1793,7 +1793,7 @@ public sealed class CadInputController
 
         if (IsAnyOf(upper, StringTable.GetString4515(), StringTable.GetString18967(), StringTable.GetString17687()))
         {
-            StartCustomCommand(new PasteAsBlockCommand(engine, clipboard, commandLine), DialogFieldKind.Text, false);
+            StartCustomCommand(new PasteAsBlockCommand(engine, clipboard, commandLine), CadToolKind.Text, false);
             return true;
         }
 
@@ -1807,109 +1807,109 @@ public sealed class CadInputController
 
         if (IsAnyOf(upper, StringTable.GetString16753(), StringTable.GetString18969()))
         {
-            StartCustomCommand(new BoundaryEncoderCommand(engine, commandLine, StringTable.GetString5035()), DialogFieldKind.Boolean, true);
+            StartCustomCommand(new BoundaryEncoderCommand(engine, commandLine, StringTable.GetString5035()), CadToolKind.Boolean, true);
             return true;
         }
 
         if (upper == StringTable.GetString18970())
         {
-            StartCustomCommand(new ImportParcelTextCommand(engine, commandLine), DialogFieldKind.Text, false);
+            StartCustomCommand(new ImportParcelTextCommand(engine, commandLine), CadToolKind.Text, false);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString16795(), StringTable.GetString18971()))
         {
-            StartCustomCommand(new ParcelCsvCommand(engine, commandLine), DialogFieldKind.Text, false);
+            StartCustomCommand(new ParcelCsvCommand(engine, commandLine), CadToolKind.Text, false);
             return true;
         }
 
         if (upper == StringTable.GetString5041())
         {
-            StartCustomCommand(new PolylineByDirectionCommand(engine, commandLine), DialogFieldKind.Boolean, true);
+            StartCustomCommand(new PolylineByDirectionCommand(engine, commandLine), CadToolKind.Boolean, true);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString16751(), StringTable.GetString18972()))
         {
-            StartCustomCommand(new ParcelSubdivisionCommand(engine, commandLine), DialogFieldKind.Text, false);
+            StartCustomCommand(new ParcelSubdivisionCommand(engine, commandLine), CadToolKind.Text, false);
             return true;
         }
 
         if (upper == StringTable.GetString18973())
         {
-            StartCustomCommand(new BoundaryEncoderCommand(engine, commandLine, StringTable.GetString5044()), DialogFieldKind.Boolean, false);
+            StartCustomCommand(new BoundaryEncoderCommand(engine, commandLine, StringTable.GetString5044()), CadToolKind.Boolean, false);
             return true;
         }
 
         if (upper == StringTable.GetString18974())
         {
-            StartCustomCommand(new AdjoiningParcelLineCommand(engine, commandLine), DialogFieldKind.Text, true);
+            StartCustomCommand(new AdjoiningParcelLineCommand(engine, commandLine), CadToolKind.Text, true);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString14565(), StringTable.GetString18975()))
         {
-            StartCustomCommand(new AdjoiningParcelNameCommand(engine, commandLine), DialogFieldKind.Extra, true);
+            StartCustomCommand(new AdjoiningParcelNameCommand(engine, commandLine), CadToolKind.Extra, true);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString15530(), StringTable.GetString5050()))
         {
-            StartCustomCommand(new ParcelDefinitionCommand(engine, commandLine, false, null, null, null, true), DialogFieldKind.Text, false);
+            StartCustomCommand(new ParcelDefinitionCommand(engine, commandLine, false, null, null, null, true), CadToolKind.Text, false);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString16752(), StringTable.GetString18976()))
         {
-            StartCustomCommand(new ParcelDefinitionCommand(engine, commandLine, true, null, null, null, true), DialogFieldKind.Text, false);
+            StartCustomCommand(new ParcelDefinitionCommand(engine, commandLine, true, null, null, null, true), CadToolKind.Text, false);
             return true;
         }
 
         if (upper == StringTable.GetString16796())
         {
-            StartCustomCommand(new ParcelDatabaseCommand(engine, commandLine), DialogFieldKind.Text, false);
+            StartCustomCommand(new ParcelDatabaseCommand(engine, commandLine), CadToolKind.Text, false);
             return true;
         }
 
         if (upper == StringTable.GetString5056())
         {
-            StartCustomCommand(new BoundaryPolylineCommand(engine, commandLine, true), DialogFieldKind.Text, false);
+            StartCustomCommand(new BoundaryPolylineCommand(engine, commandLine, true), CadToolKind.Text, false);
             return true;
         }
 
         if (upper == StringTable.GetString16780())
         {
-            StartCustomCommand(new BoundaryPolylineCommand(engine, commandLine, false), DialogFieldKind.Text, false);
+            StartCustomCommand(new BoundaryPolylineCommand(engine, commandLine, false), CadToolKind.Text, false);
             return true;
         }
 
         if (upper == StringTable.GetString18977())
         {
-            StartCustomCommand(new ReconstructLdcPolylineCommand(engine, commandLine), DialogFieldKind.Text, false);
+            StartCustomCommand(new ReconstructLdcPolylineCommand(engine, commandLine), CadToolKind.Text, false);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString16778(), StringTable.GetString18978()))
         {
-            StartCustomCommand(new TransferCornerOneCommand(engine, commandLine, nodSidecarData), DialogFieldKind.Text, false);
+            StartCustomCommand(new TransferCornerOneCommand(engine, commandLine, nodSidecarData), CadToolKind.Text, false);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString17567(), StringTable.GetString18979()))
         {
-            StartCustomCommand(new InsertRemoveCornerCommand(engine, commandLine, nodSidecarData, null), DialogFieldKind.Text, false);
+            StartCustomCommand(new InsertRemoveCornerCommand(engine, commandLine, nodSidecarData, null), CadToolKind.Text, false);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString16779(), StringTable.GetString18980()))
         {
-            StartCustomCommand(new ModifyBoundaryVertexCommand(engine, commandLine, null, ModifyBoundaryVertexMode.Move), DialogFieldKind.Text, false);
+            StartCustomCommand(new ModifyBoundaryVertexCommand(engine, commandLine, null, ModifyBoundaryVertexMode.Move), CadToolKind.Text, false);
             return true;
         }
 
         if (IsAnyOf(upper, StringTable.GetString16782(), StringTable.GetString18981()))
         {
-            StartCustomCommand(new EditBoundaryCoordinatesCommand(engine, commandLine, null), DialogFieldKind.Text, false);
+            StartCustomCommand(new EditBoundaryCoordinatesCommand(engine, commandLine, null), CadToolKind.Text, false);
             return true;
         }
 
@@ -1979,7 +1979,7 @@ public sealed class CadInputController
             activeCommand?.Cancel();
             activeCommand = new XDataCommand(engine, commandLine);
             AttachAsyncCommand(activeCommand);
-            currentTool = DialogFieldKind.Text;
+            currentTool = CadToolKind.Text;
             isIdleSelectMode = false;
             activeCommand.Start();
             RaiseStateChanged();
@@ -1992,7 +1992,7 @@ public sealed class CadInputController
             activeCommand?.Cancel();
             activeCommand = new XDataListCommand(engine, commandLine);
             AttachAsyncCommand(activeCommand);
-            currentTool = DialogFieldKind.Text;
+            currentTool = CadToolKind.Text;
             isIdleSelectMode = false;
             activeCommand.Start();
             RaiseStateChanged();
@@ -2002,118 +2002,118 @@ public sealed class CadInputController
         return TryHandleUnavailableCommand(upper);
     }
 
-    private static (DialogFieldKind Tool, string[] Names)[] GetToolCommandNames()
+    private static (CadToolKind Tool, string[] Names)[] GetToolCommandNames()
     {
-        return new (DialogFieldKind, string[])[]
+        return new (CadToolKind, string[])[]
         {
-            (DialogFieldKind.Time, new[] { StringTable.GetString5323(), StringTable.GetString4834() }),
-            (DialogFieldKind.Boolean, new[] { StringTable.GetString5604(), StringTable.GetString4835(), StringTable.GetString17083() }),
-            (DialogFieldKind.Choice, new[] { StringTable.GetString5325(), StringTable.GetString4836() }),
-            (DialogFieldKind.Email, new[] { StringTable.GetString17088(), StringTable.GetString17089(), StringTable.GetString4838() }),
-            (DialogFieldKind.Phone, new[] { StringTable.GetString17092(), StringTable.GetString4840() }),
-            (DialogFieldKind.Url, new[] { StringTable.GetString17106(), StringTable.GetString17105(), StringTable.GetString4850() }),
-            (DialogFieldKind.Arc, new[] { StringTable.GetString5549(), StringTable.GetString4841() }),
-            (DialogFieldKind.Multiline, new[] { StringTable.GetString17097(), StringTable.GetString4843() }),
-            (DialogFieldKind.Readonly, new[] { StringTable.GetString17100(), StringTable.GetString4844() }),
-            (DialogFieldKind.Hidden, new[] { StringTable.GetString1819(), StringTable.GetString4848() }),
-            (DialogFieldKind.Required, new[] { StringTable.GetString17109(), StringTable.GetString4857() }),
-            (DialogFieldKind.Optional, new[] { StringTable.GetString17112(), StringTable.GetString4859() }),
-            (DialogFieldKind.Default, new[] { StringTable.GetString17115(), StringTable.GetString4861() }),
-            (DialogFieldKind.Custom, new[] { StringTable.GetString4863() }),
-            (DialogFieldKind.Other, new[] { StringTable.GetString17120(), StringTable.GetString4865() }),
-            (DialogFieldKind.Extra, new[] { StringTable.GetString5544(), StringTable.GetString4866(), StringTable.GetString17123() }),
-            (DialogFieldKind.Reserved, new[] { StringTable.GetString17126(), StringTable.GetString4868() }),
-            (DialogFieldKind.Legacy, new[] { StringTable.GetString17284(), StringTable.GetString17285(), StringTable.GetString4916(), StringTable.GetString17286() }),
-            (DialogFieldKind.Deprecated, new[] { StringTable.GetString5558(), StringTable.GetString4872() }),
-            (DialogFieldKind.Advanced, new[] { StringTable.GetString3445(), StringTable.GetString4407(), StringTable.GetString17222(), StringTable.GetString5636() }),
-            (DialogFieldKind.Unknown, new[] { StringTable.GetString4899(), StringTable.GetString17289(), StringTable.GetString17290() }),
-            (DialogFieldKind.Text, new[] { StringTable.GetString8794() }),
-            (DialogFieldKind.Date, new[] { StringTable.GetString5548(), StringTable.GetString8797() }),
-            (DialogFieldKind.Path, new[] { StringTable.GetString5559(), StringTable.GetString4879() }),
-            (DialogFieldKind.Color, new[] { StringTable.GetString17227(), StringTable.GetString15973(), StringTable.GetString4877() }),
-            (DialogFieldKind.Font, new[] { StringTable.GetString17230(), StringTable.GetString4881() }),
-            (DialogFieldKind.Range, new[] { StringTable.GetString17169(), StringTable.GetString4882() }),
-            (DialogFieldKind.Decode, new[] { StringTable.GetString16776(), StringTable.GetString16777() }),
-            (DialogFieldKind.Basic, new[] { StringTable.GetString4487(), StringTable.GetString4886() }),
-            (DialogFieldKind.Primary, new[] { StringTable.GetString17240(), StringTable.GetString4888() }),
-            (DialogFieldKind.Secondary, new[] { StringTable.GetString17243(), StringTable.GetString4890() }),
-            (DialogFieldKind.Tertiary, new[] { StringTable.GetString5329(), StringTable.GetString4895() }),
-            (DialogFieldKind.Quaternary, new[] { StringTable.GetString5417(), StringTable.GetString4897() }),
-            (DialogFieldKind.Start, new[] { StringTable.GetString17256(), StringTable.GetString17254() }),
-            (DialogFieldKind.Finish, new[] { StringTable.GetString17235(), StringTable.GetString4884() }),
-            (DialogFieldKind.Left, new[] { StringTable.GetString5331(), StringTable.GetString4892() }),
-            (DialogFieldKind.Right, new[] { StringTable.GetString17248(), StringTable.GetString4893() }),
-            (DialogFieldKind.Top, new[] { StringTable.GetString5550(), StringTable.GetString4901() }),
-            (DialogFieldKind.Bottom, new[] { StringTable.GetString3134(), StringTable.GetString4903() }),
-            (DialogFieldKind.Center, new[] { StringTable.GetString17263(), StringTable.GetString4905() }),
-            (DialogFieldKind.Middle, new[] { StringTable.GetString4907() }),
-            (DialogFieldKind.Wide, new[] { StringTable.GetString17574(), StringTable.GetString18968() }),
-            (DialogFieldKind.Narrow, new[] { StringTable.GetString17268(), StringTable.GetString4909() }),
-            (DialogFieldKind.Small, new[] { StringTable.GetString16783(), StringTable.GetString4911() }),
-            (DialogFieldKind.Large, new[] { StringTable.GetString17273(), StringTable.GetString4913() }),
-            (DialogFieldKind.Light, new[] { StringTable.GetString17277(), StringTable.GetString17275(), StringTable.GetString17278() }),
-            (DialogFieldKind.Dark, new[] { StringTable.GetString17281(), StringTable.GetString4915() }),
-            (DialogFieldKind.Grid, new[] { StringTable.GetString16809(), StringTable.GetString4944() }),
-            (DialogFieldKind.List2, new[] { StringTable.GetString17456(), StringTable.GetString4945() }),
-            (DialogFieldKind.Wrap, new[] { StringTable.GetString4852() }),
-            (DialogFieldKind.Fill, new[] { StringTable.GetString17461(), StringTable.GetString4854() }),
-            (DialogFieldKind.Fit, new[] { StringTable.GetString4846(), StringTable.GetString17467() }),
-            (DialogFieldKind.Scroll, new[] { StringTable.GetString17464(), StringTable.GetString4856() }),
-            (DialogFieldKind.Track, new[] { StringTable.GetString16791() }),
-            (DialogFieldKind.Toggle, new[] { StringTable.GetString15545(), StringTable.GetString18982() }),
-            (DialogFieldKind.Enable, new[] { StringTable.GetString16740(), StringTable.GetString18983() }),
-            (DialogFieldKind.Disable, new[] { StringTable.GetString16750(), StringTable.GetString18984() }),
-            (DialogFieldKind.Select, new[] { StringTable.GetString16749(), StringTable.GetString18985() }),
-            (DialogFieldKind.Deselect, new[] { StringTable.GetString18986() }),
-            (DialogFieldKind.Group2, new[] { StringTable.GetString18987() }),
-            (DialogFieldKind.Ungroup, new[] { StringTable.GetString18988() }),
-            (DialogFieldKind.Align, new[] { StringTable.GetString18989() }),
-            (DialogFieldKind.Distribute, new[] { StringTable.GetString18990() }),
-            (DialogFieldKind.Sort, new[] { StringTable.GetString18991() }),
-            (DialogFieldKind.Filter, new[] { StringTable.GetString16742(), StringTable.GetString18992() }),
-            (DialogFieldKind.Search, new[] { StringTable.GetString18993() }),
-            (DialogFieldKind.Index, new[] { StringTable.GetString18994(), StringTable.GetString18995() }),
-            (DialogFieldKind.Merge, new[] { StringTable.GetString16738(), StringTable.GetString18996() }),
-            (DialogFieldKind.Split, new[] { StringTable.GetString16739(), StringTable.GetString18997() }),
-            (DialogFieldKind.Insert, new[] { StringTable.GetString16741(), StringTable.GetString5087() }),
-            (DialogFieldKind.Append, new[] { StringTable.GetString16743(), StringTable.GetString18998() }),
-            (DialogFieldKind.Prepend, new[] { StringTable.GetString16744(), StringTable.GetString18999() }),
-            (DialogFieldKind.Remove, new[] { StringTable.GetString16745(), StringTable.GetString19000() }),
-            (DialogFieldKind.Clear2, new[] { StringTable.GetString16747(), StringTable.GetString19001() }),
-            (DialogFieldKind.Apply, new[] { StringTable.GetString17347(), StringTable.GetString19002(), StringTable.GetString19003() }),
-            (DialogFieldKind.Commit, new[] { StringTable.GetString17351(), StringTable.GetString19004() }),
-            (DialogFieldKind.Rollback, new[] { StringTable.GetString17354(), StringTable.GetString19005() }),
-            (DialogFieldKind.Validate, new[] { StringTable.GetString16717(), StringTable.GetString19006() }),
-            (DialogFieldKind.Normalize, new[] { StringTable.GetString17359(), StringTable.GetString19007() }),
-            (DialogFieldKind.Format, new[] { StringTable.GetString17362(), StringTable.GetString19008() }),
-            (DialogFieldKind.Parse, new[] { StringTable.GetString19009() }),
-            (DialogFieldKind.Encode, new[] { StringTable.GetString16716(), StringTable.GetString19010() }),
-            (DialogFieldKind.Stack, new[] { StringTable.GetString17408(), StringTable.GetString4949() }),
-            (DialogFieldKind.Flow, new[] { StringTable.GetString4947(), StringTable.GetString17411() }),
+            (CadToolKind.Time, new[] { StringTable.GetString5323(), StringTable.GetString4834() }),
+            (CadToolKind.Boolean, new[] { StringTable.GetString5604(), StringTable.GetString4835(), StringTable.GetString17083() }),
+            (CadToolKind.Choice, new[] { StringTable.GetString5325(), StringTable.GetString4836() }),
+            (CadToolKind.Email, new[] { StringTable.GetString17088(), StringTable.GetString17089(), StringTable.GetString4838() }),
+            (CadToolKind.Phone, new[] { StringTable.GetString17092(), StringTable.GetString4840() }),
+            (CadToolKind.Url, new[] { StringTable.GetString17106(), StringTable.GetString17105(), StringTable.GetString4850() }),
+            (CadToolKind.Arc, new[] { StringTable.GetString5549(), StringTable.GetString4841() }),
+            (CadToolKind.Multiline, new[] { StringTable.GetString17097(), StringTable.GetString4843() }),
+            (CadToolKind.Readonly, new[] { StringTable.GetString17100(), StringTable.GetString4844() }),
+            (CadToolKind.Hidden, new[] { StringTable.GetString1819(), StringTable.GetString4848() }),
+            (CadToolKind.Required, new[] { StringTable.GetString17109(), StringTable.GetString4857() }),
+            (CadToolKind.Optional, new[] { StringTable.GetString17112(), StringTable.GetString4859() }),
+            (CadToolKind.Default, new[] { StringTable.GetString17115(), StringTable.GetString4861() }),
+            (CadToolKind.Custom, new[] { StringTable.GetString4863() }),
+            (CadToolKind.Other, new[] { StringTable.GetString17120(), StringTable.GetString4865() }),
+            (CadToolKind.Extra, new[] { StringTable.GetString5544(), StringTable.GetString4866(), StringTable.GetString17123() }),
+            (CadToolKind.Reserved, new[] { StringTable.GetString17126(), StringTable.GetString4868() }),
+            (CadToolKind.Legacy, new[] { StringTable.GetString17284(), StringTable.GetString17285(), StringTable.GetString4916(), StringTable.GetString17286() }),
+            (CadToolKind.Deprecated, new[] { StringTable.GetString5558(), StringTable.GetString4872() }),
+            (CadToolKind.Advanced, new[] { StringTable.GetString3445(), StringTable.GetString4407(), StringTable.GetString17222(), StringTable.GetString5636() }),
+            (CadToolKind.Unknown, new[] { StringTable.GetString4899(), StringTable.GetString17289(), StringTable.GetString17290() }),
+            (CadToolKind.Text, new[] { StringTable.GetString8794() }),
+            (CadToolKind.Date, new[] { StringTable.GetString5548(), StringTable.GetString8797() }),
+            (CadToolKind.Path, new[] { StringTable.GetString5559(), StringTable.GetString4879() }),
+            (CadToolKind.Color, new[] { StringTable.GetString17227(), StringTable.GetString15973(), StringTable.GetString4877() }),
+            (CadToolKind.Font, new[] { StringTable.GetString17230(), StringTable.GetString4881() }),
+            (CadToolKind.Range, new[] { StringTable.GetString17169(), StringTable.GetString4882() }),
+            (CadToolKind.Decode, new[] { StringTable.GetString16776(), StringTable.GetString16777() }),
+            (CadToolKind.Basic, new[] { StringTable.GetString4487(), StringTable.GetString4886() }),
+            (CadToolKind.Primary, new[] { StringTable.GetString17240(), StringTable.GetString4888() }),
+            (CadToolKind.Secondary, new[] { StringTable.GetString17243(), StringTable.GetString4890() }),
+            (CadToolKind.Tertiary, new[] { StringTable.GetString5329(), StringTable.GetString4895() }),
+            (CadToolKind.Quaternary, new[] { StringTable.GetString5417(), StringTable.GetString4897() }),
+            (CadToolKind.Start, new[] { StringTable.GetString17256(), StringTable.GetString17254() }),
+            (CadToolKind.Finish, new[] { StringTable.GetString17235(), StringTable.GetString4884() }),
+            (CadToolKind.Left, new[] { StringTable.GetString5331(), StringTable.GetString4892() }),
+            (CadToolKind.Right, new[] { StringTable.GetString17248(), StringTable.GetString4893() }),
+            (CadToolKind.Top, new[] { StringTable.GetString5550(), StringTable.GetString4901() }),
+            (CadToolKind.Bottom, new[] { StringTable.GetString3134(), StringTable.GetString4903() }),
+            (CadToolKind.Center, new[] { StringTable.GetString17263(), StringTable.GetString4905() }),
+            (CadToolKind.Middle, new[] { StringTable.GetString4907() }),
+            (CadToolKind.Wide, new[] { StringTable.GetString17574(), StringTable.GetString18968() }),
+            (CadToolKind.Narrow, new[] { StringTable.GetString17268(), StringTable.GetString4909() }),
+            (CadToolKind.Small, new[] { StringTable.GetString16783(), StringTable.GetString4911() }),
+            (CadToolKind.Large, new[] { StringTable.GetString17273(), StringTable.GetString4913() }),
+            (CadToolKind.Light, new[] { StringTable.GetString17277(), StringTable.GetString17275(), StringTable.GetString17278() }),
+            (CadToolKind.Dark, new[] { StringTable.GetString17281(), StringTable.GetString4915() }),
+            (CadToolKind.Grid, new[] { StringTable.GetString16809(), StringTable.GetString4944() }),
+            (CadToolKind.List2, new[] { StringTable.GetString17456(), StringTable.GetString4945() }),
+            (CadToolKind.Wrap, new[] { StringTable.GetString4852() }),
+            (CadToolKind.Fill, new[] { StringTable.GetString17461(), StringTable.GetString4854() }),
+            (CadToolKind.Fit, new[] { StringTable.GetString4846(), StringTable.GetString17467() }),
+            (CadToolKind.Scroll, new[] { StringTable.GetString17464(), StringTable.GetString4856() }),
+            (CadToolKind.Track, new[] { StringTable.GetString16791() }),
+            (CadToolKind.Toggle, new[] { StringTable.GetString15545(), StringTable.GetString18982() }),
+            (CadToolKind.Enable, new[] { StringTable.GetString16740(), StringTable.GetString18983() }),
+            (CadToolKind.Disable, new[] { StringTable.GetString16750(), StringTable.GetString18984() }),
+            (CadToolKind.Select, new[] { StringTable.GetString16749(), StringTable.GetString18985() }),
+            (CadToolKind.Deselect, new[] { StringTable.GetString18986() }),
+            (CadToolKind.Group2, new[] { StringTable.GetString18987() }),
+            (CadToolKind.Ungroup, new[] { StringTable.GetString18988() }),
+            (CadToolKind.Align, new[] { StringTable.GetString18989() }),
+            (CadToolKind.Distribute, new[] { StringTable.GetString18990() }),
+            (CadToolKind.Sort, new[] { StringTable.GetString18991() }),
+            (CadToolKind.Filter, new[] { StringTable.GetString16742(), StringTable.GetString18992() }),
+            (CadToolKind.Search, new[] { StringTable.GetString18993() }),
+            (CadToolKind.Index, new[] { StringTable.GetString18994(), StringTable.GetString18995() }),
+            (CadToolKind.Merge, new[] { StringTable.GetString16738(), StringTable.GetString18996() }),
+            (CadToolKind.Split, new[] { StringTable.GetString16739(), StringTable.GetString18997() }),
+            (CadToolKind.Insert, new[] { StringTable.GetString16741(), StringTable.GetString5087() }),
+            (CadToolKind.Append, new[] { StringTable.GetString16743(), StringTable.GetString18998() }),
+            (CadToolKind.Prepend, new[] { StringTable.GetString16744(), StringTable.GetString18999() }),
+            (CadToolKind.Remove, new[] { StringTable.GetString16745(), StringTable.GetString19000() }),
+            (CadToolKind.Clear2, new[] { StringTable.GetString16747(), StringTable.GetString19001() }),
+            (CadToolKind.Apply, new[] { StringTable.GetString17347(), StringTable.GetString19002(), StringTable.GetString19003() }),
+            (CadToolKind.Commit, new[] { StringTable.GetString17351(), StringTable.GetString19004() }),
+            (CadToolKind.Rollback, new[] { StringTable.GetString17354(), StringTable.GetString19005() }),
+            (CadToolKind.Validate, new[] { StringTable.GetString16717(), StringTable.GetString19006() }),
+            (CadToolKind.Normalize, new[] { StringTable.GetString17359(), StringTable.GetString19007() }),
+            (CadToolKind.Format, new[] { StringTable.GetString17362(), StringTable.GetString19008() }),
+            (CadToolKind.Parse, new[] { StringTable.GetString19009() }),
+            (CadToolKind.Encode, new[] { StringTable.GetString16716(), StringTable.GetString19010() }),
+            (CadToolKind.Stack, new[] { StringTable.GetString17408(), StringTable.GetString4949() }),
+            (CadToolKind.Flow, new[] { StringTable.GetString4947(), StringTable.GetString17411() }),
         };
     }
 
-    private static (DialogFieldKind Tool, string[] Names)[] GetAppToolCommandNames()
+    private static (CadToolKind Tool, string[] Names)[] GetAppToolCommandNames()
     {
-        return new (DialogFieldKind, string[])[]
+        return new (CadToolKind, string[])[]
         {
-            (DialogFieldKind.Zoom, new[] { StringTable.GetString4996() }),
-            (DialogFieldKind.Pan, new[] { StringTable.GetString16785() }),
-            (DialogFieldKind.Rotate, new[] { StringTable.GetString16792() }),
-            (DialogFieldKind.Skew, new[] { StringTable.GetString5003() }),
-            (DialogFieldKind.Mirror, new[] { StringTable.GetString16775() }),
-            (DialogFieldKind.Flip, new[] { StringTable.GetString5007() }),
-            (DialogFieldKind.Snap, new[] { StringTable.GetString5009() }),
-            (DialogFieldKind.Grid2, new[] { StringTable.GetString5011() }),
-            (DialogFieldKind.Ortho, new[] { StringTable.GetString5013() }),
-            (DialogFieldKind.Polar, new[] { StringTable.GetString16789(), StringTable.GetString16790() }),
-            (DialogFieldKind.Lock, new[] { StringTable.GetString5020() }),
-            (DialogFieldKind.Unlock, new[] { StringTable.GetString5022() }),
-            (DialogFieldKind.Unpin, new[] { StringTable.GetString5026() }),
-            (DialogFieldKind.Dock, new[] { StringTable.GetString5028() }),
-            (DialogFieldKind.Float, new[] { StringTable.GetString5018() }),
-            (DialogFieldKind.Hide, new[] { StringTable.GetString16784() }),
-            (DialogFieldKind.Show, new[] { StringTable.GetString16788() }),
+            (CadToolKind.Zoom, new[] { StringTable.GetString4996() }),
+            (CadToolKind.Pan, new[] { StringTable.GetString16785() }),
+            (CadToolKind.Rotate, new[] { StringTable.GetString16792() }),
+            (CadToolKind.Skew, new[] { StringTable.GetString5003() }),
+            (CadToolKind.Mirror, new[] { StringTable.GetString16775() }),
+            (CadToolKind.Flip, new[] { StringTable.GetString5007() }),
+            (CadToolKind.Snap, new[] { StringTable.GetString5009() }),
+            (CadToolKind.Grid2, new[] { StringTable.GetString5011() }),
+            (CadToolKind.Ortho, new[] { StringTable.GetString5013() }),
+            (CadToolKind.Polar, new[] { StringTable.GetString16789(), StringTable.GetString16790() }),
+            (CadToolKind.Lock, new[] { StringTable.GetString5020() }),
+            (CadToolKind.Unlock, new[] { StringTable.GetString5022() }),
+            (CadToolKind.Unpin, new[] { StringTable.GetString5026() }),
+            (CadToolKind.Dock, new[] { StringTable.GetString5028() }),
+            (CadToolKind.Float, new[] { StringTable.GetString5018() }),
+            (CadToolKind.Hide, new[] { StringTable.GetString16784() }),
+            (CadToolKind.Show, new[] { StringTable.GetString16788() }),
         };
     }
 
@@ -2205,7 +2205,7 @@ public sealed class CadInputController
     /// Replaces any running command, clears shape state and starts the new command immediately. A
     /// command that finishes during Start is completed right away.
     /// </summary>
-    private void StartCustomCommand(ICadCommand command, DialogFieldKind toolKind, bool rememberAsLastTool)
+    private void StartCustomCommand(ICadCommand command, CadToolKind toolKind, bool rememberAsLastTool)
     {
         DetachAsyncCommand();
         activeCommand?.Cancel();
@@ -2228,7 +2228,7 @@ public sealed class CadInputController
 
     private LayerPickCommand CreateLayerPickCommand(
         string prompt,
-        DialogFieldKind toolKind,
+        CadToolKind toolKind,
         Action<global::Geometry.LayerManager, CadDrawing, CommandHistory, ScEntity> layerAction)
     {
         // One LayerManager is created per command and shared by every pick through the closure.
@@ -2292,7 +2292,7 @@ public sealed class CadInputController
         DetachAsyncCommand();
         activeCommand = null;
         ClearSelectionShapeState();
-        currentTool = DialogFieldKind.Text;
+        currentTool = CadToolKind.Text;
         SetActiveCommand(new SelectCommand(engine, commandLine));
         isIdleSelectMode = true;
         if (!PreservesSelection(finishedCommand))

@@ -74,7 +74,7 @@ namespace Collections
     /// Values run contiguously from 0 to 112. Names ending in 2 avoid clashes with earlier members,
     /// and Unknown stays last.
     /// </summary>
-    public enum DialogFieldKind
+    public enum CadToolKind
     {
         Text = 0,
         Number = 1,

@@ -5,7 +5,7 @@ namespace GalriNor.App.CAD.Tools;
 
 public interface ICadTool
 {
-    DialogFieldKind Tool { get; }
+    CadToolKind Tool { get; }
     string Name { get; }
 
     void Execute();

@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (adjoiningParcelDialog.LastAction.Equals(StringTable.dRr(), StringComparison.OrdinalIgnoreCase))
         {
             CommandLineService.Record(StringTable.FeJ());
-            cadInputController.StartCommand(new AdjParcelGetTextCommand(Engine, CommandLineService, text => ApplyAdjoiningParcelText(adjoiningParcelDialog, cadOpenDocument, text)), DialogFieldKind.Text, false);
+            cadInputController.StartCommand(new AdjParcelGetTextCommand(Engine, CommandLineService, text => ApplyAdjoiningParcelText(adjoiningParcelDialog, cadOpenDocument, text)), CadToolKind.Text, false);
             commandCompleted?.Invoke();
             return;
         }
@@ -102,14 +102,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (adjoiningParcelDialog.LastAction.Equals(StringTable.cJR(), StringComparison.OrdinalIgnoreCase))
         {
             CommandLineService.Record(StringTable.FeJ());
-            cadInputController.StartCommand(new AdjParcelSegmentCommand(Engine, cadOpenDocument.NodSidecarData, CommandLineService, adjoiningParcelDialog.AdjoiningParcelText, adjoiningParcelDialog.IsTitleCase), DialogFieldKind.Text, false);
+            cadInputController.StartCommand(new AdjParcelSegmentCommand(Engine, cadOpenDocument.NodSidecarData, CommandLineService, adjoiningParcelDialog.AdjoiningParcelText, adjoiningParcelDialog.IsTitleCase), CadToolKind.Text, false);
         }
         else if (adjoiningParcelDialog.LastAction.Equals(StringTable.cJt(), StringComparison.OrdinalIgnoreCase))
         {
             CommandLineService.Record(StringTable.FeJ());
             // The corner command passes a lot number, falling back to an empty string when none is
             // selected, and uses a read-only field kind where the segment command uses text.
-            cadInputController.StartCommand(new AdjParcelCornerCommand(Engine, cadOpenDocument.NodSidecarData, CommandLineService, adjoiningParcelDialog.AdjoiningParcelText, adjoiningParcelDialog.SelectedLotNumber ?? string.Empty, adjoiningParcelDialog.IsTitleCase), DialogFieldKind.Readonly, false);
+            cadInputController.StartCommand(new AdjParcelCornerCommand(Engine, cadOpenDocument.NodSidecarData, CommandLineService, adjoiningParcelDialog.AdjoiningParcelText, adjoiningParcelDialog.SelectedLotNumber ?? string.Empty, adjoiningParcelDialog.IsTitleCase), CadToolKind.Readonly, false);
         }
         else
         {

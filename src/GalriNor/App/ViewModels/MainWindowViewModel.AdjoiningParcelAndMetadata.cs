@@ -149,7 +149,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             selectedPolylines => completion.TrySetResult(selectedPolylines));
         // The command must be started on the dispatcher before the tray coordinator attaches to
         // it.
-        cadInputController.StartCommand(command, DialogFieldKind.Text, false);
+        cadInputController.StartCommand(command, CadToolKind.Text, false);
         PolylineSelectionTrayCoordinator.Begin(command, Engine, cadInputController);
         RefreshViewState();
         // Listeners are told the command step is finished as soon as the interactive command has
@@ -177,7 +177,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService,
             selectionResult => completion.TrySetResult(selectionResult),
             useSelectedParcel);
-        cadInputController.StartCommand(command, DialogFieldKind.Text, false);
+        cadInputController.StartCommand(command, CadToolKind.Text, false);
         if (useSelectedParcel)
         {
             PolylineSelectionTrayCoordinator.Begin(command, Engine, cadInputController);
@@ -297,7 +297,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService,
             activeDocument.NodSidecarData,
             null);
-        cadInputController.StartCommand(command, DialogFieldKind.Decode, false);
+        cadInputController.StartCommand(command, CadToolKind.Decode, false);
         RefreshViewState();
         commandCompleted?.Invoke();
         return Task.CompletedTask;
@@ -435,7 +435,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             entities => ApplyAlignMonumentSelection(dialog, entities));
         // The selection is applied to the dialog through the command's callback; completion is
         // signalled once the command has started.
-        cadInputController.StartCommand(command, DialogFieldKind.Text, false);
+        cadInputController.StartCommand(command, CadToolKind.Text, false);
         commandCompleted?.Invoke();
     }
 

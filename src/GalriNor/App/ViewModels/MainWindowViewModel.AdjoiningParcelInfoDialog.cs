@@ -122,7 +122,7 @@ public sealed partial class MainWindowViewModel
         CommandLineService.Record(StringTable.Ffx());
         // Unlike the other workflows, this accesses the active document without first checking
         // that any document is open.
-        CommandManager.StartCommand(new AdjoiningParcelLinesCommand(Engine, documentService.ActiveDocument.NodSidecarData, CommandLineService), DialogFieldKind.Parcel2, false);
+        CommandManager.StartCommand(new AdjoiningParcelLinesCommand(Engine, documentService.ActiveDocument.NodSidecarData, CommandLineService), CadToolKind.Parcel2, false);
         commandCompleted?.Invoke();
         await Task.CompletedTask;
     }

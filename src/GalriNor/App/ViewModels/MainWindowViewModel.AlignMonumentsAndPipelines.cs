@@ -255,7 +255,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                         dialog.LoadParcelSelection(entities);
                         Resume();
                     }),
-                    DialogFieldKind.Text,
+                    CadToolKind.Text,
                     false);
                 commandCompleted?.Invoke();
                 return true;
@@ -268,7 +268,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                         dialog.LoadSurveySelection(entities);
                         Resume();
                     }),
-                    DialogFieldKind.Text,
+                    CadToolKind.Text,
                     false);
                 commandCompleted?.Invoke();
                 return true;
@@ -283,7 +283,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                         dialog.SelectNearestParcelVertex(picked);
                         Resume();
                     }, true, dialog.GetSurveyBaseTarget()),
-                    DialogFieldKind.Readonly,
+                    CadToolKind.Readonly,
                     false);
                 commandCompleted?.Invoke();
                 return true;
@@ -298,7 +298,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                         dialog.SelectNearestSurveyPoint(picked);
                         Resume();
                     }, true, dialog.GetParcelBaseTarget()),
-                    DialogFieldKind.Readonly,
+                    CadToolKind.Readonly,
                     false);
                 commandCompleted?.Invoke();
                 return true;
@@ -316,7 +316,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                             dialog.SetManualRotation(first, second);
                             Resume();
                         }),
-                    DialogFieldKind.Readonly,
+                    CadToolKind.Readonly,
                     false);
                 commandCompleted?.Invoke();
                 return true;
@@ -328,7 +328,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                         dialog.RemoveSurveyPoints(entities);
                         Resume();
                     }),
-                    DialogFieldKind.Text,
+                    CadToolKind.Text,
                     false);
                 commandCompleted?.Invoke();
                 return true;
@@ -350,7 +350,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
                         Resume();
                     }),
-                    DialogFieldKind.Readonly,
+                    CadToolKind.Readonly,
                     false);
                 commandCompleted?.Invoke();
                 return true;
@@ -362,7 +362,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                         dialog.CreateStakePoints(entities);
                         Resume();
                     }),
-                    DialogFieldKind.Text,
+                    CadToolKind.Text,
                     false);
                 commandCompleted?.Invoke();
                 return true;

@@ -155,7 +155,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         WriteCenterParcelLabels(document, result.Options);
-        cadInputController.StartCommand(new global::GalriNor.App.CAD.Commands.CenterParcelLabelCommand(Engine, CommandLineService), DialogFieldKind.Ungroup, false);
+        cadInputController.StartCommand(new global::GalriNor.App.CAD.Commands.CenterParcelLabelCommand(Engine, CommandLineService), CadToolKind.Ungroup, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         else
         {
-            cadInputController.StartCommand(new ArcToSegmentsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Revert);
+            cadInputController.StartCommand(new ArcToSegmentsCommand(Engine, CommandLineService, result.Options), CadToolKind.Revert);
             RefreshViewState();
             commandCompleted?.Invoke();
         }
@@ -237,7 +237,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                             // The pick callback may run outside the UI thread, so the encoding is
                             // applied through the UI dispatcher.
                             Dispatcher.UIThread.Post(() => ApplyEncodingToEntity(dialogViewModel, writer, entity));
-                        }), DialogFieldKind.Text);
+                        }), CadToolKind.Text);
                         // This method returns as soon as the pick command is queued. Applying the
                         // encoding to the picked entity happens later, in the callback.
                         commandCompleted?.Invoke();
@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // command sees the updated sidecar data.
             WriteSidecarRevision(activeDocument, dialogViewModel.ToDictionary());
             CalloutLabelCommand command = new CalloutLabelCommand(Engine, CommandLineService, calloutLabelDialogResult.Options, activeDocument.NodSidecarData);
-            cadInputController.StartCommand(command, DialogFieldKind.Align);
+            cadInputController.StartCommand(command, CadToolKind.Align);
             RefreshViewState();
             commandCompleted?.Invoke();
         }

@@ -199,7 +199,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // An active Advanced tool (erase) is applied to everything in the window instead of
         // selecting it; a right-to-left drag also takes what the box crosses.
-        if (this.cadInputController.CurrentTool == DialogFieldKind.Advanced)
+        if (this.cadInputController.CurrentTool == CadToolKind.Advanced)
         {
             int affectedCount = this.Engine.RemoveEntitiesWithUndo(
                 this.Engine.SelectEntitiesInBox(start, end, !Intersections.IsXAscending(start, end)),
@@ -357,7 +357,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // completed.
             completion.TrySetResult(area);
         });
-        CommandManager.StartCommand(command, DialogFieldKind.Text, false);
+        CommandManager.StartCommand(command, CadToolKind.Text, false);
         if (attachTray)
         {
             PolylineSelectionTrayCoordinator.Begin(command, Engine, CommandManager);
@@ -373,7 +373,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var completion = new TaskCompletionSource<double?>();
         CommandManager.StartCommand(
             new ParcelCalculatorAreaCommand(Engine, CommandLineService, area => completion.TrySetResult(area)),
-            DialogFieldKind.Text,
+            CadToolKind.Text,
             false);
         commandCompleted?.Invoke();
         redrawRequested?.Invoke();
@@ -599,7 +599,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 CommandLineService,
                 (points, text) => PickPlotScaleAndReport(polylineCompletion, points, precision, unitLabel, text),
                 message => polylineCompletion.TrySetResult(default!));
-            CommandManager.StartCommand(polylineCommand, DialogFieldKind.Text, false);
+            CommandManager.StartCommand(polylineCommand, CadToolKind.Text, false);
             commandCompleted?.Invoke();
             return polylineCompletion.Task;
         }
@@ -609,7 +609,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService,
             (points, text) => PickPlotScaleAndReport(completion, points, precision, unitLabel, text),
             message => completion.TrySetResult(default!));
-        CommandManager.StartCommand(pointCommand, DialogFieldKind.Text, false);
+        CommandManager.StartCommand(pointCommand, CadToolKind.Text, false);
         commandCompleted?.Invoke();
         return completion.Task;
     }

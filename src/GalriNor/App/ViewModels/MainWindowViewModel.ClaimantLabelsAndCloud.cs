@@ -62,7 +62,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         // The command is built with the chosen options. The view state is refreshed after dispatch
         // so widths changed by the command show up.
-        cadInputController.StartCommand(new TextWidthFactorCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Split, true);
+        cadInputController.StartCommand(new TextWidthFactorCommand(Engine, CommandLineService, result.Options), CadToolKind.Split, true);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             context.Options = result.Options ?? CreateDefaultClaimantLabelOptions();
             // Preview hands the context's callbacks to the command, so the text picked later is
             // fed back through the same context whose Owner is this view model.
-            cadInputController.StartCommand(new ClaimantLabelGetTextCommand(Engine, CommandLineService, context.PostClaimantText, context.PostApply), DialogFieldKind.Disable, false);
+            cadInputController.StartCommand(new ClaimantLabelGetTextCommand(Engine, CommandLineService, context.PostClaimantText, context.PostApply), CadToolKind.Disable, false);
             RefreshViewState();
             commandCompleted?.Invoke();
             return;
@@ -162,7 +162,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             commandCompleted?.Invoke();
             return;
         }
-        cadInputController.StartCommand(new ClaimantLabelManualSourceTextCommand(Engine, CommandLineService, options, documentService.ActiveDocument.NodSidecarData), DialogFieldKind.Disable, false);
+        cadInputController.StartCommand(new ClaimantLabelManualSourceTextCommand(Engine, CommandLineService, options, documentService.ActiveDocument.NodSidecarData), CadToolKind.Disable, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

@@ -139,7 +139,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var pointRadius = ReadDoubleSetting2(sidecarProperties, ConformityNamesCommand.PointRadiusDocumentPropertyKey, 1000d);
         var pointGap = ReadDoubleSetting2(sidecarProperties, ConformityNamesCommand.PointGapDocumentPropertyKey, 2d);
 
-        cadInputController.StartCommand(new ConformityNamesCommand(Engine, CommandLineService, dialogResult.Name, dialogResult.Relationship, pointRadius, pointGap), DialogFieldKind.Extra, false);
+        cadInputController.StartCommand(new ConformityNamesCommand(Engine, CommandLineService, dialogResult.Name, dialogResult.Relationship, pointRadius, pointGap), CadToolKind.Extra, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -160,7 +160,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     CommandLineService,
                     dialogResult.DestinationLayer,
                     true),
-                DialogFieldKind.Encode,
+                CadToolKind.Encode,
                 false);
         }
         else
@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        cadInputController.StartCommand(new CornerTreatmentCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Left, false);
+        cadInputController.StartCommand(new CornerTreatmentCommand(Engine, CommandLineService, dialogResult.Options), CadToolKind.Left, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

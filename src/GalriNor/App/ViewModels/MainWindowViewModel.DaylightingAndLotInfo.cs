@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 previousDialogResult = dialogResult;
                 CommandLineService.Record(StringTable.DaylightingPickReferencePolyline());
                 var pickCommand = new DaylightingReferencePolylinePickCommand(Engine, CommandLineService);
-                cadInputController.StartCommand(pickCommand, DialogFieldKind.Pin, false);
+                cadInputController.StartCommand(pickCommand, CadToolKind.Pin, false);
                 commandCompleted?.Invoke();
                 // The pick command runs through the dispatcher, and its selection task completes
                 // when the user picks or aborts; a null result clears the stored selection rather
@@ -210,7 +210,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     CommandLineService,
                     documentService.ActiveDocument.NodSidecarData,
                     lotEditor,
-                    record => pickTaskSource.TrySetResult(record)), DialogFieldKind.Text, false);
+                    record => pickTaskSource.TrySetResult(record)), CadToolKind.Text, false);
                 // Refreshed before and after awaiting the pick so the view reflects the pick mode
                 // and then the picked state.
                 RefreshViewState();

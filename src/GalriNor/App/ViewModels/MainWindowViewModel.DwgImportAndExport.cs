@@ -305,7 +305,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService.Record(StringTable.CommandExport2CadSelectPrompt());
             cadInputController.StartCommand(
                 new ExportSelectedToDxfSelectionCommand(Engine, CommandLineService, ProcessSelectedEntitiesAsync),
-                DialogFieldKind.Text,
+                CadToolKind.Text,
                 false);
             RefreshViewState();
             redrawRequested?.Invoke();

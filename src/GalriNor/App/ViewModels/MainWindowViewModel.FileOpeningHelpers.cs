@@ -9,7 +9,7 @@ using GalriNor.App.CAD.Commands;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Services.UI;
 using AppLogger = global::CloudSync2.AppLogger;
-using DialogFieldKind = global::Collections.DialogFieldKind;
+using CadToolKind = global::Collections.CadToolKind;
 using StringTable = global::Localization.StringTable;
 using TopoPointImporter = global::App.Validation.TopoPointImporter;
 
@@ -285,7 +285,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 context.Target == LotInfoTextPickTarget.LotNumber,
                 context.SetTarget,
                 context.CompleteText),
-            DialogFieldKind.Text,
+            CadToolKind.Text,
             false);
         RefreshViewState();
         commandCompleted?.Invoke();

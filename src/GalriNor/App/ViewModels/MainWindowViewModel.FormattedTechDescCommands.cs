@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         // The command runs through the dispatcher rather than being called here.
-        cadInputController.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
+        cadInputController.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), CadToolKind.Show, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -335,7 +335,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             selection.Surface,
             new Action<string>(CommandLineService.Record),
             new Func<string, bool>(TryRunCommand),
-            new Action<ICadCommand, DialogFieldKind>(ExecuteCadCommand),
+            new Action<ICadCommand, CadToolKind>(ExecuteCadCommand),
             new Action(CommitChanges),
             new Action(ResetSession));
         await ShowTinEditorDialogAsync(editorViewModel);

@@ -50,7 +50,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The stored option map comes from the dialog view model, while the command runs with
         // result.Options; the two are built separately.
         SidecarStore.StoreValueSet(document.NodSidecarData, "geo_label", dialog.BuildOptionMap(), true);
-        cadInputController.StartCommand(new GeoLabelCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Clear2, false);
+        cadInputController.StartCommand(new GeoLabelCommand(Engine, CommandLineService, result.Options), CadToolKind.Clear2, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

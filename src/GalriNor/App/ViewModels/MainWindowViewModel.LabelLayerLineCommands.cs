@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel
         // document modified nor requests a redraw.
         if (filter.Options.LabelOnlySelectedObjects)
         {
-            this.cadInputController.StartCommand(new global::GalriNor.App.CAD.Commands.LabelCornerNosSelectionCommand(this.Engine, this.CommandLineService, filter.Options, cadOpenDocument.NodSidecarData), global::Collections.DialogFieldKind.Distribute, false);
+            this.cadInputController.StartCommand(new global::GalriNor.App.CAD.Commands.LabelCornerNosSelectionCommand(this.Engine, this.CommandLineService, filter.Options, cadOpenDocument.NodSidecarData), global::Collections.CadToolKind.Distribute, false);
             this.RefreshViewState();
             this.commandCompleted?.Invoke();
         }
@@ -126,7 +126,7 @@ public sealed partial class MainWindowViewModel
             Models.LabelDistanceOnlyMethod.SelectedSegment => new global::GalriNor.App.CAD.Commands.SelectedSegmentDistanceLabelCommand(this.Engine, this.CommandLineService, labelDistanceOnlyDialogResult, dictionary), 
             _ => new global::GalriNor.App.CAD.Commands.SegmentDistanceLabelCommand(this.Engine, this.CommandLineService, labelDistanceOnlyDialogResult, dictionary), 
         };
-        this.cadInputController.StartCommand(commandToQueue, global::Collections.DialogFieldKind.Filter, false);
+        this.cadInputController.StartCommand(commandToQueue, global::Collections.CadToolKind.Filter, false);
         this.RefreshViewState();
         this.commandCompleted?.Invoke();
     }
@@ -206,7 +206,7 @@ public sealed partial class MainWindowViewModel
         // The chosen options are written back to the document before the command starts, so the
         // next run of this dialog opens with them.
         this.ApplyPointLabelSettings(cadOpenDocument, options);
-        this.cadInputController.StartCommand(new global::GalriNor.App.CAD.Commands.PointCoordinateLabelCommand(this.Engine, this.CommandLineService, options), global::Collections.DialogFieldKind.Search, false);
+        this.cadInputController.StartCommand(new global::GalriNor.App.CAD.Commands.PointCoordinateLabelCommand(this.Engine, this.CommandLineService, options), global::Collections.CadToolKind.Search, false);
         this.RefreshViewState();
         this.commandCompleted?.Invoke();
     }

@@ -115,7 +115,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         if (result.Action == LabelParcelNoDialogAction.GetText)
         {
-            cadInputController.StartCommand(new LabelParcelNoGetTextCommand(Engine, CommandLineService, value => ApplyLabelParcelNoText(doc, value)), DialogFieldKind.Toggle, false);
+            cadInputController.StartCommand(new LabelParcelNoGetTextCommand(Engine, CommandLineService, value => ApplyLabelParcelNoText(doc, value)), CadToolKind.Toggle, false);
             RefreshViewState();
             commandCompleted?.Invoke();
 
@@ -131,7 +131,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 && bool.TryParse(wasVerticalText, out bool parsedWasVertical)
                 && parsedWasVertical;
 
-            cadInputController.StartCommand(new LabelParcelNoAlignTextCommand(Engine, CommandLineService, wasVertical, value => ApplyLabelParcelNoAlignment(doc, value)), DialogFieldKind.Toggle, false);
+            cadInputController.StartCommand(new LabelParcelNoAlignTextCommand(Engine, CommandLineService, wasVertical, value => ApplyLabelParcelNoAlignment(doc, value)), CadToolKind.Toggle, false);
             RefreshViewState();
             commandCompleted?.Invoke();
 
@@ -225,7 +225,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     CommandLineService,
                     options,
                     value => PersistLabelParcelNoOptions(doc, value)),
-                DialogFieldKind.Toggle,
+                CadToolKind.Toggle,
                 false);
         }
         else if (options.AutoLotLabel)
@@ -236,7 +236,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     CommandLineService,
                     options,
                     value => PersistLabelParcelNoOptions(doc, value)),
-                DialogFieldKind.Toggle,
+                CadToolKind.Toggle,
                 false);
         }
         else
@@ -247,7 +247,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     CommandLineService,
                     options,
                     value => PersistLabelParcelNoOptions(doc, value)),
-                DialogFieldKind.Toggle,
+                CadToolKind.Toggle,
                 false);
         }
 

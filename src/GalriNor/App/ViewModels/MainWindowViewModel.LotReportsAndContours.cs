@@ -85,7 +85,7 @@ private async Task GenerateLotDescriptionAsync()
                     CommandLineService,
                     showCoords,
                     point => Dispatcher.UIThread.Post(() => _ = RunLotDescriptionAsync(activeDoc, result.Request, point))),
-                global::Collections.DialogFieldKind.Deprecated,
+                global::Collections.CadToolKind.Deprecated,
                 false);
             RefreshViewState();
         }
@@ -162,7 +162,7 @@ private async Task ShowLotInfoWorkflowAsync(OneProcessWorkflowLotInfoState? rest
 
             cadInputController.StartCommand(
                 lotInfoCommand,
-                global::Collections.DialogFieldKind.Text,
+                global::Collections.CadToolKind.Text,
                 false);
 
             // commandCompleted is raised before the command finishes, because the loop stays

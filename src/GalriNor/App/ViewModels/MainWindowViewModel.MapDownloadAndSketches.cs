@@ -27,7 +27,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 Engine,
                 CommandLineService,
                 polylines => completion.TrySetResult(polylines.Count == 0 ? null : polylines)),
-            global::Collections.DialogFieldKind.Text,
+            global::Collections.CadToolKind.Text,
             false);
         RefreshViewState();
         return completion.Task;

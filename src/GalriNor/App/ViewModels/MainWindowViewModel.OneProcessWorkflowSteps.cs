@@ -247,7 +247,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			cadInputController.StartCommand(new TraverseEditorSetAlongBoundaryCommand(Engine, document.NodSidecarData, CommandLineService, settingAlongBoundaryExporter, document.FilePath ?? document.BridgeSourceFilePath, delegate(TraverseEditorSetAlongBoundaryResult r)
 			{
 				HandleSetAlongBoundaryResult(document, dialogResult, r);
-			}, false), DialogFieldKind.Text, false);
+			}, false), CadToolKind.Text, false);
 			commandCompleted?.Invoke();
 		}
 		else if (!dialogResult.Snapshot.PickOnScreen)
@@ -263,7 +263,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 			cadInputController.StartCommand(new TraverseEditorPickOnScreenCommand(Engine, document.NodSidecarData, CommandLineService, traverseDrawingBuilder, dialogResult.Snapshot, delegate(TraverseEditorPickOnScreenResult r)
 			{
 				HandlePickOnScreenResult(document, r);
-			}), DialogFieldKind.Boolean, false);
+			}), CadToolKind.Boolean, false);
 			commandCompleted?.Invoke();
 		}
 		else

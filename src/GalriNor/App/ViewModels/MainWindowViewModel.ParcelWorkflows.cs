@@ -377,7 +377,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 CommandLineService,
                 point => _ = CompleteSideshotStationAsync(request, point),
                 message => PostStatusMessage(message)),
-            global::Collections.DialogFieldKind.Text,
+            global::Collections.CadToolKind.Text,
             false);
         RefreshViewState();
         commandCompleted?.Invoke();

@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The sidecar is written before the partition command runs, so the chosen options are kept
         // in the drawing's metadata even if the command itself does nothing.
         WriteParcelPartitionSidecar(documentService.ActiveDocument, result.Options);
-        cadInputController.StartCommand(new PartitionWorkflowCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Parcel2, false);
+        cadInputController.StartCommand(new PartitionWorkflowCommand(Engine, CommandLineService, result.Options), CadToolKind.Parcel2, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -214,7 +214,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // of the service and are passed as they are.
         cadInputController.StartCommand(
             new PlanCertificationCommand(Engine, CommandLineService, context.Document.NodSidecarData, result.Mode == PlanCertificationMode.Titled ? PlanCertificationMode.C : result.Mode, null, workflowName, context.Names),
-            DialogFieldKind.Extra,
+            CadToolKind.Extra,
             false);
         RefreshViewState();
         commandCompleted?.Invoke();
@@ -332,7 +332,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Unlike partition and certification, this command is dispatched with the final flag set
         // to true.
-        cadInputController.StartCommand(new PolylineByDirectionCommand(Engine, CommandLineService, options), DialogFieldKind.Polyline2, true);
+        cadInputController.StartCommand(new PolylineByDirectionCommand(Engine, CommandLineService, options), CadToolKind.Polyline2, true);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -392,7 +392,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task RaindropAsync()
     {
         CommandLineService.Record(StringTable.RaindropStarted());
-        CommandManager.StartCommand(new RaindropCommand(Engine, CommandLineService), DialogFieldKind.RaindropTrace, true);
+        CommandManager.StartCommand(new RaindropCommand(Engine, CommandLineService), CadToolKind.RaindropTrace, true);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();

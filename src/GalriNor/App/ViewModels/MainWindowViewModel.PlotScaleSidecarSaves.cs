@@ -248,7 +248,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 dialog.TryUseEntity(entity);
                 completion.TrySetResult();
             }),
-            DialogFieldKind.Enable,
+            CadToolKind.Enable,
             false);
         // commandCompleted fires right after the pick command starts, not when the pick finishes.
         commandCompleted?.Invoke();

@@ -10,7 +10,7 @@ using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Services.Survey;
-using DialogFieldKind = Collections.DialogFieldKind;
+using CadToolKind = Collections.CadToolKind;
 using DuplicateRemover = Subdivision.DuplicateRemover;
 using NaturalStringComparer = Platform.NaturalStringComparer;
 using PlotScaleCalculator = Subdivision.PlotScaleCalculator;
@@ -71,7 +71,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     SavePlotScaleSidecar(failure, method);
                     tcs.TrySetResult(failure);
                 });
-            CommandManager.StartCommand(polylineCommand, DialogFieldKind.Text, false);
+            CommandManager.StartCommand(polylineCommand, CadToolKind.Text, false);
             // The tray is scheduled only after StartCommand, because the command must already be
             // active when the tray attaches to it.
             PolylineSelectionTrayCoordinator.Begin(polylineCommand, Engine, CommandManager);
@@ -99,7 +99,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 SavePlotScaleSidecar(failure, method);
                 twoPointTcs.TrySetResult(failure);
             });
-        CommandManager.StartCommand(command, DialogFieldKind.Text, false);
+        CommandManager.StartCommand(command, CadToolKind.Text, false);
         commandCompleted?.Invoke();
         return twoPointTcs.Task;
     }
@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService,
             complete: value => Done(value),
             fail: _ => Done(null));
-        CommandManager.StartCommand(polylineCommand, DialogFieldKind.Text, false);
+        CommandManager.StartCommand(polylineCommand, CadToolKind.Text, false);
         PolylineSelectionTrayCoordinator.Begin(polylineCommand, Engine, CommandManager);
         commandCompleted?.Invoke();
         return await tcs.Task;
@@ -324,11 +324,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 Engine,
                 CommandLineService,
                 StringTable.awx(),
-                DialogFieldKind.Append,
+                CadToolKind.Append,
                 (tools, drawing, entities) => tools.NormalizeSpacing(drawing, entities),
                 StringTable.dAc(),
                 count => count.ToString(CultureInfo.CurrentCulture)),
-            DialogFieldKind.Append,
+            CadToolKind.Append,
             true);
         RefreshViewState();
         commandCompleted?.Invoke();
@@ -344,7 +344,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return Task.CompletedTask;
         }
 
-        cadInputController.StartCommand(new AlignTextToSegmentCommand(Engine, CommandLineService), DialogFieldKind.Remove, false);
+        cadInputController.StartCommand(new AlignTextToSegmentCommand(Engine, CommandLineService), CadToolKind.Remove, false);
         RefreshViewState();
         commandCompleted?.Invoke();
         return Task.CompletedTask;
@@ -365,11 +365,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 Engine,
                 CommandLineService,
                 StringTable.awy(),
-                DialogFieldKind.Prepend,
+                CadToolKind.Prepend,
                 (tools, drawing, entities) => tools.FormatTexts(drawing, entities),
                 StringTable.dAD(),
                 count => count.ToString(CultureInfo.CurrentCulture)),
-            DialogFieldKind.Prepend,
+            CadToolKind.Prepend,
             true);
         RefreshViewState();
         commandCompleted?.Invoke();

@@ -251,10 +251,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             switch (dialogResult.Action)
             {
                 case LabelAreaDialogAction.Polyline:
-                    cadInputController.StartCommand(new LabelAreaPolylineSelectionCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
+                    cadInputController.StartCommand(new LabelAreaPolylineSelectionCommand(Engine, CommandLineService, dialogResult.Options), CadToolKind.Enable, false);
                     break;
                 case LabelAreaDialogAction.Corners:
-                    cadInputController.StartCommand(new LabelAreaPickCornersCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
+                    cadInputController.StartCommand(new LabelAreaPickCornersCommand(Engine, CommandLineService, dialogResult.Options), CadToolKind.Enable, false);
                     break;
                 default:
                     // Manual point placement needs picks in the drawing, so it is loaded as an
@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     // away.
                     if (dialogResult.Options.Mode == LabelAreaMode.ManualPoint)
                     {
-                        cadInputController.StartCommand(new LabelAreaManualPointCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Enable, false);
+                        cadInputController.StartCommand(new LabelAreaManualPointCommand(Engine, CommandLineService, dialogResult.Options), CadToolKind.Enable, false);
                     }
                     else
                     {
@@ -314,9 +314,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        // The block label command is loaded with DialogFieldKind.Deselect, where the label-area
+        // The block label command is loaded with CadToolKind.Deselect, where the label-area
         // commands use Enable.
-        cadInputController.StartCommand(new BlockParcelLabelCommand(Engine, CommandLineService, dialogResult.Options), DialogFieldKind.Deselect, false);
+        cadInputController.StartCommand(new BlockParcelLabelCommand(Engine, CommandLineService, dialogResult.Options), CadToolKind.Deselect, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

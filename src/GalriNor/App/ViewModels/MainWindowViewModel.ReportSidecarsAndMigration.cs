@@ -391,7 +391,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // traverse pick passes null for the post step.
         cadInputController.StartCommand(
             new BackSightPickCommand(Engine, CommandLineService, tolerance, handler.WriteMigrationSidecar, handler.HandlePickCancelled),
-            DialogFieldKind.Choice,
+            CadToolKind.Choice,
             false);
     }
 
@@ -542,7 +542,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var tolerance = GetBackSightPickTolerance();
         cadInputController.StartCommand(
             new BackSightPickCommand(Engine, CommandLineService, tolerance, handler.WriteConvertTraverseSidecar, null),
-            DialogFieldKind.Choice,
+            CadToolKind.Choice,
             false);
     }
 

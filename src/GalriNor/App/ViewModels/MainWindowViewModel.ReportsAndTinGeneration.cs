@@ -310,7 +310,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // which receives WriteTinSidecar to store its own result.
             cadInputController.StartCommand(
                 new GenerateTinMeshSelectionCommand(Engine, CommandLineService, handler.Result, handler.WriteTinSidecar),
-                global::Collections.DialogFieldKind.Flip,
+                global::Collections.CadToolKind.Flip,
                 false);
             commandCompleted?.Invoke();
             return;

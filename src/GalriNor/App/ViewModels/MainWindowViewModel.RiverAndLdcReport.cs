@@ -229,7 +229,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             RefreshViewState();
             // Manual mode hands control to an interactive command; commandCompleted is raised
             // below without waiting for that command to finish.
-            CommandManager.StartCommand(new DrawRiverManualCommand(Engine, document.NodSidecarData, CommandLineService, new AdjoiningParcelWorkflow()), DialogFieldKind.Boolean, false);
+            CommandManager.StartCommand(new DrawRiverManualCommand(Engine, document.NodSidecarData, CommandLineService, new AdjoiningParcelWorkflow()), CadToolKind.Boolean, false);
         }
         else
         {
@@ -297,7 +297,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         CommandLineService.Record(StringTable.FKg());
         // With nothing selected, an interactive selection command is started that calls
         // SaveSelectedEntitiesAsProjectAsync once the user has picked entities.
-        cadInputController.StartCommand(new SavePartialSelectionCommand(Engine, CommandLineService, new Func<IReadOnlyList<ScEntity>, Task>(SaveSelectedEntitiesAsProjectAsync)), DialogFieldKind.Text, false);
+        cadInputController.StartCommand(new SavePartialSelectionCommand(Engine, CommandLineService, new Func<IReadOnlyList<ScEntity>, Task>(SaveSelectedEntitiesAsProjectAsync)), CadToolKind.Text, false);
         RefreshViewState();
         redrawRequested?.Invoke();
         commandCompleted?.Invoke();
@@ -344,7 +344,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (options.Mode == SelectionMode.Select)
         {
             CommandLineService.Record(StringTable.FKN());
-            CommandManager.StartCommand(new ScMultiBPolySelectionCommand(Engine, CommandLineService, options, new Action<ScMultiBPolyExecutionResult>(ApplyExecutionResult)), DialogFieldKind.Text, false);
+            CommandManager.StartCommand(new ScMultiBPolySelectionCommand(Engine, CommandLineService, options, new Action<ScMultiBPolyExecutionResult>(ApplyExecutionResult)), CadToolKind.Text, false);
             commandCompleted?.Invoke();
             return;
         }

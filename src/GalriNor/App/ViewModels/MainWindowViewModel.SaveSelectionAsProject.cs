@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // Text changes go through the dispatcher so they run as a command; the view is refreshed
         // afterwards so edits become visible.
-        cadInputController.StartCommand(new AddSpacesToTextCommand(Engine, CommandLineService, result.NumberOfSpaces), DialogFieldKind.Insert, false);
+        cadInputController.StartCommand(new AddSpacesToTextCommand(Engine, CommandLineService, result.NumberOfSpaces), CadToolKind.Insert, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

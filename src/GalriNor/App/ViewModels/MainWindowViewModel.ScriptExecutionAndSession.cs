@@ -86,7 +86,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return handled;
     }
 
-    private void ExecuteCadCommand(ICadCommand command, DialogFieldKind kind)
+    private void ExecuteCadCommand(ICadCommand command, CadToolKind kind)
     {
         cadInputController.StartCommand(command, kind, false);
         RefreshViewState();

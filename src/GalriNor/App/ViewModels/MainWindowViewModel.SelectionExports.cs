@@ -136,7 +136,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService.Record(StringTable.FDF());
             // The callback passed here is the same one the already-selected path uses, so both
             // routes export identically.
-            cadInputController.StartCommand(new ExportSelectedToDxfSelectionCommand(Engine, CommandLineService, ProcessSelectedEntitiesAsync), DialogFieldKind.Text, false);
+            cadInputController.StartCommand(new ExportSelectedToDxfSelectionCommand(Engine, CommandLineService, ProcessSelectedEntitiesAsync), CadToolKind.Text, false);
             RefreshViewState();
             redrawRequested?.Invoke();
             // commandCompleted is not invoked in the else branch. Completion is left to

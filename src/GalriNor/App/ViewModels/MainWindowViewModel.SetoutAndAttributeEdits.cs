@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // A null entity list makes the command take its points from the screen instead of from
             // selected entities.
-            this.CommandManager.StartCommand(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, null, result.StartingPointNumber, result.MarkerSize), DialogFieldKind.Readonly, false);
+            this.CommandManager.StartCommand(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, null, result.StartingPointNumber, result.MarkerSize), CadToolKind.Readonly, false);
             this.commandCompleted?.Invoke();
             return;
         }
@@ -58,9 +58,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // callback once entities have been selected, and that callback signals completion again.
         this.CommandManager.StartCommand(new ApmObjectSelectionCommand(this.Engine, this.CommandLineService, ApmObjectSelectionKind.SecondAlt, delegate(IReadOnlyList<ScEntity> entities)
         {
-            this.CommandManager.StartCommand(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, null, result.StartingPointNumber, result.MarkerSize), DialogFieldKind.Readonly, false);
+            this.CommandManager.StartCommand(new CreateSetoutPointsCommand(this.Engine, this.CommandLineService, document.NodSidecarData, null, result.StartingPointNumber, result.MarkerSize), CadToolKind.Readonly, false);
             this.commandCompleted?.Invoke();
-        }), DialogFieldKind.Text, false);
+        }), CadToolKind.Text, false);
         // Completion is signalled right after queuing the selection command, without waiting for
         // the callback to run.
         this.commandCompleted?.Invoke();
@@ -85,7 +85,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        this.cadInputController.StartCommand(new CreateSurveyPointCommand(this.CommandLineService, createSurveyPointDialogResult.Options), DialogFieldKind.Pan, false);
+        this.cadInputController.StartCommand(new CreateSurveyPointCommand(this.CommandLineService, createSurveyPointDialogResult.Options), CadToolKind.Pan, false);
         this.RefreshViewState();
         this.commandCompleted?.Invoke();
     }

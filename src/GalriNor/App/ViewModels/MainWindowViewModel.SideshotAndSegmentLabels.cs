@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The command is queued on the dispatcher and runs on its own; completion is signalled
             // only through its Completed event, which is why a TaskCompletionSource is awaited
             // below.
-            cadInputController.StartCommand(command, global::Collections.DialogFieldKind.Group2, false);
+            cadInputController.StartCommand(command, global::Collections.CadToolKind.Group2, false);
 
             // The view is refreshed and the caller notified as soon as the command is queued,
             // before it finishes, so the command line is released while the user picks segments.
@@ -96,7 +96,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     Engine,
                     CommandLineService,
                     dialogResult.LabelText),
-                global::Collections.DialogFieldKind.Group2,
+                global::Collections.CadToolKind.Group2,
                 false);
 
             RefreshViewState();

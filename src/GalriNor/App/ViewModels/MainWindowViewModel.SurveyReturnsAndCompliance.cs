@@ -74,7 +74,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             string undo = ((!isFirstKind) ? StringTable.ErM() : StringTable.Erl());
             // The boundary sidecar is written from the command's creation callback, so it is
             // recorded only when the command reports a created boundary, not when it is queued.
-            cadInputController.StartCommand(new SubdivisionComplianceBoundaryCreationCommand(Engine, CommandLineService, prompt, undo, new SubdivisionBoundaryBuilder(), creation => WriteSubdivisionBoundarySidecar(document, subdivisionComplianceDialogResult.Action, creation), null), DialogFieldKind.Boolean, false);
+            cadInputController.StartCommand(new SubdivisionComplianceBoundaryCreationCommand(Engine, CommandLineService, prompt, undo, new SubdivisionBoundaryBuilder(), creation => WriteSubdivisionBoundarySidecar(document, subdivisionComplianceDialogResult.Action, creation), null), CadToolKind.Boolean, false);
             RefreshViewState();
             commandCompleted?.Invoke();
         }
@@ -258,7 +258,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Options are saved before the command is dispatched, so the next run opens with these
         // values even if the table command is abandoned.
         SidecarStore.StoreValueSet(document.NodSidecarData, StringTable.awn(), tableClaimantDialogResult.Options.ToDictionary(), false);
-        cadInputController.StartCommand(new ClaimantTableCommand(Engine, document.NodSidecarData, CommandLineService, tableClaimantDialogResult.Options), DialogFieldKind.Select, false);
+        cadInputController.StartCommand(new ClaimantTableCommand(Engine, document.NodSidecarData, CommandLineService, tableClaimantDialogResult.Options), CadToolKind.Select, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

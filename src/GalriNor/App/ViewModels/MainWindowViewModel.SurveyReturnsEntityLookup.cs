@@ -212,7 +212,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 Engine,
                 CommandLineService,
                 result => resultSource.TrySetResult(result)),
-            DialogFieldKind.Text,
+            CadToolKind.Text,
             false);
 
         RefreshViewState();
@@ -257,7 +257,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     resultSource.TrySetResult(result.Success);
                 },
                 () => resultSource.TrySetResult(false)),
-            DialogFieldKind.Boolean,
+            CadToolKind.Boolean,
             false);
 
         RefreshViewState();

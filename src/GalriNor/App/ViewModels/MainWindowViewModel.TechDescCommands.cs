@@ -259,7 +259,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        cadInputController.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), DialogFieldKind.Show, false);
+        cadInputController.StartCommand(new TextToPointsCommand(Engine, CommandLineService, result.Options), CadToolKind.Show, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }
@@ -330,7 +330,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             selection.Surface,
             new Action<string>(CommandLineService.Record),
             new Func<string, bool>(TryRunCommand),
-            new Action<ICadCommand, DialogFieldKind>(ExecuteCadCommand),
+            new Action<ICadCommand, CadToolKind>(ExecuteCadCommand),
             new Action(CommitChanges),
             new Action(ResetSession));
         await ShowTinEditorDialogAsync(editorViewModel);

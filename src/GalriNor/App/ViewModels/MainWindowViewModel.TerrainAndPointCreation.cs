@@ -203,7 +203,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CommandLineService,
             new PolylineTo3DOptions((double)viewModel.ZValue, viewModel.MakeTinable, viewModel.LayerName.Trim()),
             context.WritePolylineTo3DSidecar);
-        cadInputController.StartCommand(command, DialogFieldKind.Unlock, false);
+        cadInputController.StartCommand(command, CadToolKind.Unlock, false);
         commandCompleted?.Invoke();
     }
     private async Task CreateBreakLineAsync()
@@ -239,7 +239,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         RefreshViewState();
 
         var command = new CreateBreaklineCommand(Engine, CommandLineService, options, context.WriteBreaklineSidecar);
-        cadInputController.StartCommand(command, DialogFieldKind.Mirror, false);
+        cadInputController.StartCommand(command, CadToolKind.Mirror, false);
         commandCompleted?.Invoke();
     }
     private async Task CreateCornerMonumentsAsync()
@@ -297,7 +297,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        cadInputController.StartCommand(new CreatePointsCommand(Engine, CommandLineService, result.Options, documentService.ActiveDocument.NodSidecarData), DialogFieldKind.Pan, false);
+        cadInputController.StartCommand(new CreatePointsCommand(Engine, CommandLineService, result.Options, documentService.ActiveDocument.NodSidecarData), CadToolKind.Pan, false);
         // Unlike the other commands, no sidecar write happens here. The sidecar data is passed to
         // the command instead.
         RefreshViewState();
@@ -337,7 +337,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // string.Format uses the invariant culture here too, so the echoed percentage matches the
         // stored text.
         CommandLineService.Record(string.Format(CultureInfo.InvariantCulture, StringTable.Fgt(), maybe.Value.DisplayPercentage));
-        cadInputController.StartCommand(new CreateSectionSquareCommand(Engine, CommandLineService, maybe.Value.PlotScale, maybe.Value.DisplayPercentage), DialogFieldKind.Email, false);
+        cadInputController.StartCommand(new CreateSectionSquareCommand(Engine, CommandLineService, maybe.Value.PlotScale, maybe.Value.DisplayPercentage), CadToolKind.Email, false);
         RefreshViewState();
         commandCompleted?.Invoke();
     }

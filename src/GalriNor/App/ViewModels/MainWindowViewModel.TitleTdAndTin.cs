@@ -62,25 +62,25 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         switch (result.Action)
         {
             case TinSectionDialogAction.PickSectionLine:
-                cadInputController.StartCommand(new TinSectionPickLineCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionPickLineCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), CadToolKind.Unpin, false);
                 break;
             case TinSectionDialogAction.SelectObject:
-                cadInputController.StartCommand(new TinSectionSelectObjectCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionSelectObjectCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), CadToolKind.Unpin, false);
                 break;
             case TinSectionDialogAction.PickAlignment:
-                cadInputController.StartCommand(new TinSectionPickAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionPickAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), CadToolKind.Unpin, false);
                 break;
             case TinSectionDialogAction.GenerateSections:
-                cadInputController.StartCommand(new TinSectionMultipleAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionMultipleAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), CadToolKind.Unpin, false);
                 break;
             case TinSectionDialogAction.CreateCadDrawings:
-                cadInputController.StartCommand(new TinSectionCreateCadDrawingsCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionCreateCadDrawingsCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), CadToolKind.Unpin, false);
                 break;
             case TinSectionDialogAction.PickProfileAlignment:
-                cadInputController.StartCommand(new TinSectionProfileAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionProfileAlignmentCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), CadToolKind.Unpin, false);
                 break;
             case TinSectionDialogAction.UseSection:
-                cadInputController.StartCommand(new TinSectionSelectSavedCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), DialogFieldKind.Unpin, false);
+                cadInputController.StartCommand(new TinSectionSelectSavedCommand(Engine, CommandLineService, result, selectedMainPointLayer, cadOpenDocument.NodSidecarData), CadToolKind.Unpin, false);
                 break;
             // An unrecognised action only logs a message. The settings stored above stay in the
             // sidecar.
@@ -214,7 +214,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             CadOpenDocument activeDocument = documentService.ActiveDocument;
             // This command is built from the active document's own engine and command line rather
             // than the view model's Engine and CommandLineService.
-            cadInputController.StartCommand(new TransmittalCommand(activeDocument.Engine, activeDocument.CommandLine, activeDocument.NodSidecarData, transmittalBuilder, lotResult), DialogFieldKind.Deprecated, false);
+            cadInputController.StartCommand(new TransmittalCommand(activeDocument.Engine, activeDocument.CommandLine, activeDocument.NodSidecarData, transmittalBuilder, lotResult), CadToolKind.Deprecated, false);
             RefreshViewState();
             commandCompleted?.Invoke();
         }

@@ -250,7 +250,7 @@ namespace GalriNor.App.ViewModels
                     () => PostToUiThread(dialog));
                 // Backsight picking uses a tolerance so it can select near an existing point; both
                 // commands reopen the dialog through PostToUiThread when they end without a pick.
-                cadInputController.StartCommand(backSightCommand, DialogFieldKind.Choice, false);
+                cadInputController.StartCommand(backSightCommand, CadToolKind.Choice, false);
                 return;
             }
 
@@ -260,7 +260,7 @@ namespace GalriNor.App.ViewModels
                 "Station Occupied",
                 point => ApplyPickedPoint(dialog, result, point, false),
                 () => PostToUiThread(dialog));
-            cadInputController.StartCommand(command, DialogFieldKind.Text, false);
+            cadInputController.StartCommand(command, CadToolKind.Text, false);
         }
 
         private void ApplyPickedPoint(

@@ -18,7 +18,7 @@ public sealed class TinEditorDialogViewModel : ViewModelBase
     private readonly TinMeshEditingService _editingService;
     private readonly Action<string> _appendCommandLine;
     private readonly Func<string, bool> _tryRunSendCommand;
-    private readonly Action<ICadCommand, DialogFieldKind> _startCadCommand;
+    private readonly Action<ICadCommand, CadToolKind> _startCadCommand;
     private readonly Action _pauseCommandLineInput;
     private readonly Action _resumeCommandLineInput;
 
@@ -44,7 +44,7 @@ public sealed class TinEditorDialogViewModel : ViewModelBase
         ScTinSurface tin,
         Action<string> appendCommandLine,
         Func<string, bool> tryRunSendCommand,
-        Action<ICadCommand, DialogFieldKind> startCadCommand,
+        Action<ICadCommand, CadToolKind> startCadCommand,
         Action pauseCommandLineInput,
         Action resumeCommandLineInput)
     {
@@ -160,7 +160,7 @@ public sealed class TinEditorDialogViewModel : ViewModelBase
         // CompletePicking runs when the pick command finishes, whether or not the edit succeeded.
         _startCadCommand(
             new TinMeshEditPickCommand(_drawing, _commandHistory, _editingService, modeKind, CompletePicking),
-            DialogFieldKind.Snap);
+            CadToolKind.Snap);
 
         // For DeleteEdge the options panel is shown instead of signalling a pick start. The pick
         // is signalled later by SelectDeleteOption once an option is chosen.

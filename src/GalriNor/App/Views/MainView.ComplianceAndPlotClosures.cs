@@ -16,7 +16,7 @@ using StringTable = global::Localization.StringTable;
 using AppLogger = global::CloudSync2.AppLogger;
 using CadDrawing = global::CadImport.CadDrawing;
 using DialogCloseCode = global::Workflows.DialogCloseCode;
-using DialogFieldKind = global::Collections.DialogFieldKind;
+using CadToolKind = global::Collections.CadToolKind;
 
 namespace GalriNor.App.Views;
 
@@ -427,7 +427,7 @@ public partial class MainView : UserControl
         {
             // ??= reuses one callback delegate if the pick runs again on the same context.
             var cmd = new XDataListPickCommand(ViewModel.Engine, ViewModel.CommandLineService, EntityHandler ??= OnEntityPicked);
-            ViewModel.CommandManager.StartCommand(cmd, DialogFieldKind.Text, false);
+            ViewModel.CommandManager.StartCommand(cmd, CadToolKind.Text, false);
             // The canvas is redrawn before the wait, so command feedback shows while the user
             // picks.
             Owner.cadCanvas.InvalidateVisual();

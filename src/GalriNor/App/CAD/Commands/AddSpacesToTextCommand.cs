@@ -27,7 +27,7 @@ public sealed class AddSpacesToTextCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => GeoEdit0027.Cad.Commands0.AddSpacesToTextCommand.Name();
-    public DialogFieldKind Tool => DialogFieldKind.Insert;
+    public CadToolKind Tool => CadToolKind.Insert;
     public bool IsComplete { get; private set; }
     public CadToolMode InputMode => CadToolMode.Draw;
     public bool IsPickingObject => !IsComplete;

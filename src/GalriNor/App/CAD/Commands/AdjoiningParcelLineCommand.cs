@@ -20,7 +20,7 @@ public sealed class AdjoiningParcelLineCommand(CadDrawing state,
     private ScPoint? _reference;
 
     public string Name => StringTable.CMD_ADJOINING_PARCEL_LINE();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => _reference is null;
     public ScPoint? SnapReferencePoint => _reference;

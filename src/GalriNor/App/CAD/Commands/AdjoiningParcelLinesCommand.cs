@@ -40,7 +40,7 @@ public sealed class AdjoiningParcelLinesCommand : ICadCommand, IObjectPickComman
     }
 
     public string Name => CADResources.AdjoiningParcelLinesCommandName;
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     /// <summary>
     /// False once the command completes, so a click after cancel is not treated as an object pick.

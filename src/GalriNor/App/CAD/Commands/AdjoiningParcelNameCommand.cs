@@ -20,7 +20,7 @@ public sealed class AdjoiningParcelNameCommand(CadDrawing state,
     private ScPoint? _textInsert;
 
     public string Name => StringTable.CMD_ADJOINING_PARCEL_NAME();
-    public DialogFieldKind Tool => DialogFieldKind.Extra;
+    public CadToolKind Tool => CadToolKind.Extra;
     public bool IsComplete { get; private set; }
     /// <summary>
     /// The input mode changes once an insertion point exists, so the next input is taken as text.

@@ -36,7 +36,7 @@ public sealed class AdjParcelSegmentCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => StringTable.AdjoiningParcelCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
     public bool IsComplete { get => _completed; private set => _completed = value; }
     public bool IsPickingObject => !IsComplete;
 
@@ -109,7 +109,7 @@ public sealed class AdjParcelCornerCommand : ICadCommand, IUsesPointInputSnapCom
     }
 
     public string Name => StringTable.AdjoiningParcelCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Corner;
+    public CadToolKind Tool => CadToolKind.Corner;
     public bool IsComplete { get => _completed; private set => _completed = value; }
     public CadToolMode InputMode => CadToolMode.Point2;
 
@@ -168,7 +168,7 @@ public sealed class AdjParcelGetTextCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => StringTable.AdjoiningParcelCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
     public bool IsComplete { get => _completed; private set => _completed = value; }
     public CadToolMode InputMode => CadToolMode.Point2;
     public bool IsPickingObject => !IsComplete;
@@ -243,7 +243,7 @@ public sealed class AdjoiningParcelInfoSelectionCommand : ICadCommand, IObjectSe
     }
 
     public string Name => StringTable.AdjoiningParcelInfoCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
     public bool IsComplete { get; private set; }
     /// <summary>True while the command collects objects. Set by <see cref="Start"/>.</summary>
     public bool IsSelectingObjects { get; private set; }
@@ -589,7 +589,7 @@ public sealed class AdjoiningParcelInfoCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => StringTable.AdjoiningParcelInfoCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsPickingObject => !IsComplete;
 

@@ -39,7 +39,7 @@ public sealed class AlignTextToSegmentCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => "Align Text to Segment";
-    public DialogFieldKind Tool => DialogFieldKind.Remove;
+    public CadToolKind Tool => CadToolKind.Remove;
     public bool IsComplete { get; private set; }
     public CadToolMode InputMode => CadToolMode.Select;
     public bool IsPickingObject => !IsComplete;

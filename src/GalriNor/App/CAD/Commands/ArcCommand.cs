@@ -25,7 +25,7 @@ public sealed class ArcCommand : ICadCommand
     }
 
     public string Name => StringTable.GetArcCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Draw;
+    public CadToolKind Tool => CadToolKind.Draw;
     public bool IsComplete => _isComplete;
 
     public void Start()

@@ -25,7 +25,7 @@ public sealed class ArcToSegmentsCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => StringTable.aXu();
-    public DialogFieldKind Tool => DialogFieldKind.Revert;
+    public CadToolKind Tool => CadToolKind.Revert;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsPickingObject => !IsComplete;
     public CadToolMode InputMode => CadToolMode.Draw;

@@ -27,7 +27,7 @@ public sealed class ArrayCommand(CadDrawing canvasController, CommandHistory com
     private bool _isComplete;
 
     public string Name => StringTable.ArrayCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Bottom;
+    public CadToolKind Tool => CadToolKind.Bottom;
 
     public bool IsComplete
     {

@@ -37,7 +37,7 @@ namespace GalriNor.App.CAD.Commands
         public event EventHandler? Completed;
 
         public string Name => StringTable.GetString17106();
-        public DialogFieldKind Tool => DialogFieldKind.Url;
+        public CadToolKind Tool => CadToolKind.Url;
         public bool IsComplete
         {
             get => _complete;

@@ -30,7 +30,7 @@ public sealed class BackSightPickCommand : ICadCommand, IUsesPointInputSnapComma
     }
 
     public string Name => StringTable.ejW();
-    public DialogFieldKind Tool => DialogFieldKind.Choice;
+    public CadToolKind Tool => CadToolKind.Choice;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
 
     public void Start() {

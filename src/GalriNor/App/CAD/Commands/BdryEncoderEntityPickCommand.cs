@@ -30,7 +30,7 @@ public sealed class BdryEncoderEntityPickCommand : ICadCommand, IObjectPickComma
 
     public string Name => _name;
     public string Prompt => _prompt;
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     private bool _isComplete;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsPickingObject => !IsComplete;

@@ -26,7 +26,7 @@ public sealed class BlockCommand : ICadCommand, IObjectSelectionCommand, IObject
     public BlockCommand(CadDrawing document, CommandHistory session) { _document = document; _session = session; }
 
     public string Name => StringTable.auS();
-    public DialogFieldKind Tool => DialogFieldKind.Deprecated;
+    public CadToolKind Tool => CadToolKind.Deprecated;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsSelectingObjects { get => _isSelectingObjects; private set => _isSelectingObjects = value; }
     public bool IsPickingObject => IsSelectingObjects;

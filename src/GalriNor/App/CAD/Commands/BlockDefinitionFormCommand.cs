@@ -53,7 +53,7 @@ public sealed class BlockDefinitionFormCommand : ICadCommand, IObjectSelectionCo
 
     public string Name => StringTable.BlockCommandName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Deprecated;
+    public CadToolKind Tool => CadToolKind.Deprecated;
 
     public bool IsComplete
     {

@@ -25,7 +25,7 @@ public sealed class BlockDialogPickPointCommand : ICadCommand
 
     public string Name => StringTable.BlockCommandName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Deprecated;
+    public CadToolKind Tool => CadToolKind.Deprecated;
 
     public bool IsComplete
     {
@@ -90,7 +90,7 @@ public sealed class BlockDialogSelectionCommand : ICadCommand, IObjectSelectionC
 
     public string Name => StringTable.BlockCommandName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Deprecated;
+    public CadToolKind Tool => CadToolKind.Deprecated;
 
     public bool IsComplete
     {

@@ -28,7 +28,7 @@ public sealed class BoundaryCoordinateLabelCommand : ICadCommand, IObjectSelecti
     public BoundaryCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output) : this(cadRuntime, output, CreateDefaultOptions(cadRuntime)) { }
     public BoundaryCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output, LabelBoundaryCoordinatesOptions options) { _drawing = cadRuntime; _output = output; _options = options; }
     public string Name => StringTable.eOn();
-    public DialogFieldKind Tool => DialogFieldKind.Index;
+    public CadToolKind Tool => CadToolKind.Index;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public CadToolMode InputMode => CadToolMode.Select;
     public bool IsSelectingObjects => _isSelectingVertices && !IsComplete;

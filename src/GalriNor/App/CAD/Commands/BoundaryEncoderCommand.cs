@@ -45,7 +45,7 @@ public sealed class BoundaryEncoderCommand : ICadCommand, ISnapPointProvider, IU
     /// <summary>
     /// Gets the tool represented by this command.
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Polyline2;
+    public CadToolKind Tool => CadToolKind.Polyline2;
 
     /// <summary>
     /// Gets a value indicating whether the boundary has been committed.

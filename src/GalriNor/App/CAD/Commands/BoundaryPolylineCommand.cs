@@ -71,7 +71,7 @@ public sealed class BoundaryPolylineCommand : ICadCommand
     /// <summary>
     /// Gets the tool represented by this command.
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
 
     /// <summary>
     /// Gets a value indicating whether the command has completed.

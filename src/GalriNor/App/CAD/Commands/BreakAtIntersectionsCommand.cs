@@ -24,7 +24,7 @@ namespace GalriNor.App.CAD.Commands
         }
 
         public string Name => StringTable.BreakAtIntersectionsCommand_Name();
-        public DialogFieldKind Tool => DialogFieldKind.Wide;
+        public CadToolKind Tool => CadToolKind.Wide;
 
         public bool IsComplete
         {

@@ -22,7 +22,7 @@ public sealed class BreakAtPointCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => CADResources.BreakAtPointCommandName;
-    public DialogFieldKind Tool => DialogFieldKind.Middle;
+    public CadToolKind Tool => CadToolKind.Middle;
     public bool IsComplete { get; private set; }
     /// <summary>
     /// Object picking lasts only until the first hit; after that every point is a break point.

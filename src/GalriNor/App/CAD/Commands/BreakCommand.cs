@@ -37,7 +37,7 @@ public sealed class BreakCommand : ICadCommand, IObjectPickCommand
     /// <summary>
     /// 取得 Tool 工具。
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Center;
+    public CadToolKind Tool => CadToolKind.Center;
 
     /// <summary>
     /// 取得 IsComplete 是否 complete。

@@ -59,7 +59,7 @@ public sealed class BurstCommand : ICadCommand, IObjectSelectionCommand, IObject
 	/// <summary>
 	/// 활성 도구이다.
 	/// </summary>
-	public DialogFieldKind Tool => DialogFieldKind.Start;
+	public CadToolKind Tool => CadToolKind.Start;
 
 	/// <summary>
 	/// 명령 완료 여부이다.

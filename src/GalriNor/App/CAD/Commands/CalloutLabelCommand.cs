@@ -50,7 +50,7 @@ public sealed class CalloutLabelCommand : ICadCommand, IObjectPickCommand, ISnap
 
     public string Name => StringTable.CommandCalloutLabelsName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Align;
+    public CadToolKind Tool => CadToolKind.Align;
 
     public bool IsComplete { get; private set; }
 

@@ -59,7 +59,7 @@ public sealed class ChamferCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => StringTable.ChamferCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Right;
+    public CadToolKind Tool => CadToolKind.Right;
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => inputState == ChamferStep.Picking;
 

@@ -36,7 +36,7 @@ namespace GalriNor.App.CAD.Commands
         }
 
         public string Name => StringTable.CircleCommand_Name();
-        public DialogFieldKind Tool => DialogFieldKind.Choice;
+        public CadToolKind Tool => CadToolKind.Choice;
 
         public bool IsComplete
         {

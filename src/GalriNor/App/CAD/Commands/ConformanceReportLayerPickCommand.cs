@@ -46,7 +46,7 @@ namespace GalriNor.App.CAD.Commands
         public event EventHandler? Completed;
 
         public string Name => StringTable.ConformanceReportLayerPickCommand_Name();
-        public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+        public CadToolKind Tool => CadToolKind.Parcel2;
 
         public bool IsComplete
         {

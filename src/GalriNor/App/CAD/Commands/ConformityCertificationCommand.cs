@@ -37,7 +37,7 @@ namespace GalriNor.App.CAD.Commands
         }
 
         public string Name => StringTable.ConformityCertificationCommand_Name();
-        public DialogFieldKind Tool => DialogFieldKind.Extra;
+        public CadToolKind Tool => CadToolKind.Extra;
 
         public bool IsComplete
         {

@@ -58,7 +58,7 @@ public sealed class ConformityNamesCommand : ICadCommand,
 
     public string Name => StringTable.Conformity();
 
-    public DialogFieldKind Tool => DialogFieldKind.Extra;
+    public CadToolKind Tool => CadToolKind.Extra;
 
     public bool IsComplete
     {

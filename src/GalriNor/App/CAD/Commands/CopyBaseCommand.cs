@@ -38,7 +38,7 @@ public sealed class CopyBaseCommand : ICadCommand, IObjectSelectionCommand, IObj
 
     public string Name => StringTable.CopyBase();
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete { get; private set; }
 

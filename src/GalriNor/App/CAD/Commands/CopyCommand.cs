@@ -22,7 +22,7 @@ public sealed class CopyCommand : ModifyTransformCommand
     }
 
     public override string Name => StringTable.Copy();
-    public override DialogFieldKind Tool => DialogFieldKind.Color;
+    public override CadToolKind Tool => CadToolKind.Color;
 
     protected override void PromptForBasePoint()
     {

@@ -30,7 +30,7 @@ public sealed class CornerNumberLabelCommand : EntityBatchCommand
 
     public override string Name => StringTable.CommandCornerNosName();
 
-    public override DialogFieldKind Tool => DialogFieldKind.Distribute;
+    public override CadToolKind Tool => CadToolKind.Distribute;
 
     protected override string SelectionPrompt => StringTable.Command_CornerNo_Select();
 

@@ -63,7 +63,7 @@ public sealed class CornerTreatmentCommand : ICadCommand, IObjectPickCommand, IO
     /// <summary>
     /// 当前命令对应的草图绘制工具。
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Left;
+    public CadToolKind Tool => CadToolKind.Left;
     /// <summary>
     /// 当前命令是否已经完成。
     /// </summary>

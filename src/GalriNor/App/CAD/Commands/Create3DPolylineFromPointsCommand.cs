@@ -31,7 +31,7 @@ public sealed class Create3DPolylineFromPointsCommand : TinCommandBase, IObjectP
         CadDrawing engine,
         CommandHistory commandLine,
         PolylineTo3DOptions options,
-        Action<PolylineTo3DResult>? created = null) : base(engine, commandLine, StringTable.enLTo3D, DialogFieldKind.Unlock)
+        Action<PolylineTo3DResult>? created = null) : base(engine, commandLine, StringTable.enLTo3D, CadToolKind.Unlock)
     {
         _options = options;
         _created = created;

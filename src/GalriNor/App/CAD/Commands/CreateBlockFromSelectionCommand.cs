@@ -27,7 +27,7 @@ public sealed class CreateBlockFromSelectionCommand : ICadCommand, IObjectSelect
     }
 
     public string Name => "Create block from selection";
-    public DialogFieldKind Tool => DialogFieldKind.Deprecated;
+    public CadToolKind Tool => CadToolKind.Deprecated;
     public bool IsComplete {
         get => _isComplete;
         private set => _isComplete = value;

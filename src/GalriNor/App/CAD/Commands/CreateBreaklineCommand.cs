@@ -45,7 +45,7 @@ public sealed class CreateBreaklineCommand : TinCommandBase, IObjectPickCommand,
         CommandHistory commandLine,
         BreaklineCreationOptions options,
         Action<CreateBreaklineResult>? completed = null)
-        : base(engine, commandLine, "CREATE BREAKLINE (PLIN)", DialogFieldKind.Mirror)
+        : base(engine, commandLine, "CREATE BREAKLINE (PLIN)", CadToolKind.Mirror)
     {
         // Options are normalized here and again at Start, so any options set after construction
         // are normalized too.

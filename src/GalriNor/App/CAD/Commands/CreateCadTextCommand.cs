@@ -36,7 +36,7 @@ public sealed class CreateCadTextCommand : ICadCommand, IObjectPickCommand, IUse
     }
 
     public string Name => "CAD Text";
-    public DialogFieldKind Tool => DialogFieldKind.Extra;
+    public CadToolKind Tool => CadToolKind.Extra;
     public bool IsComplete {
         get => _isComplete;
         private set => _isComplete = value;

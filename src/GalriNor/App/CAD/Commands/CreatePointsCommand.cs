@@ -39,7 +39,7 @@ public sealed class CreatePointsCommand : TinCommandBase, IObjectPickCommand, IU
     }
 
     public CreatePointsCommand(CadDrawing engine, CommandHistory commandLine, CreatePointsOptions options, CadNodSidecarData? nodData = null)
-        : base(engine, commandLine, CadCommandKeywords.CreatePoints, DialogFieldKind.Pan)
+        : base(engine, commandLine, CadCommandKeywords.CreatePoints, CadToolKind.Pan)
     {
         _options = options;
         _nodData = nodData;

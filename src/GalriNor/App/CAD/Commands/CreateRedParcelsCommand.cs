@@ -25,7 +25,7 @@ public sealed class CreateRedParcelsCommand : ICadCommand {
     }
 
     public string Name => "Create adjoining parcels";
-    public DialogFieldKind Tool => DialogFieldKind.Polyline2;
+    public CadToolKind Tool => CadToolKind.Polyline2;
     public bool IsComplete {
         get => _isComplete;
         private set => _isComplete = value;

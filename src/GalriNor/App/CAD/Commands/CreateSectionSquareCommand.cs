@@ -29,7 +29,7 @@ public sealed class CreateSectionSquareCommand : ICadCommand, IUsesPointInputSna
     }
 
     public string Name => "Create section square";
-    public DialogFieldKind Tool => DialogFieldKind.Email;
+    public CadToolKind Tool => CadToolKind.Email;
     public bool IsComplete {
         get => _isComplete;
         private set => _isComplete = value;

@@ -73,7 +73,7 @@ public sealed class CreateSetoutPointsCommand : ICadCommand, IUsesPointInputSnap
     }
 
     public string Name => MainWindow.CreateSetoutPointsCommandName;
-    public DialogFieldKind Tool => DialogFieldKind.Readonly;
+    public CadToolKind Tool => CadToolKind.Readonly;
     public bool IsComplete { get => isComplete; private set => isComplete = value; }
     /// <summary>
     /// The input mode follows the phase, so the host switches cursor behaviour as the phase

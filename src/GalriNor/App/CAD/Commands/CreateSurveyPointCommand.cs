@@ -26,7 +26,7 @@ public sealed class CreateSurveyPointCommand : ICadCommand
     }
 
     public string Name => MainWindow.CreateSurveyPointCommandName;
-    public DialogFieldKind Tool => DialogFieldKind.Pan;
+    public CadToolKind Tool => CadToolKind.Pan;
     public bool IsComplete { get => isComplete; private set => isComplete = value; }
     public CadToolMode InputMode => CadToolMode.Draw;
 

@@ -54,7 +54,7 @@ public sealed class CreateTdTableCommand : ICadCommand, IUsesPointInputSnapComma
     }
 
     public string Name => MainWindow.CreateTdTableCommandName;
-    public DialogFieldKind Tool => DialogFieldKind.Readonly;
+    public CadToolKind Tool => CadToolKind.Readonly;
     public bool IsComplete { get => isComplete; private set => isComplete = value; }
     public bool AllowObjectSnap => true;
     public CadToolMode InputMode => CadToolMode.Draw;

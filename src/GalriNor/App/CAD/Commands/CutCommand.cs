@@ -30,7 +30,7 @@ public sealed class CutCommand : ICadCommand
     }
 
     public string Name => MainWindow.CutCommandName;
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get => isComplete; private set => isComplete = value; }
 
     public void Start()

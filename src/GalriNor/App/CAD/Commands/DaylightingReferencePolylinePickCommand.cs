@@ -31,7 +31,7 @@ public sealed class DaylightingReferencePolylinePickCommand : ICadCommand, IObje
     public event EventHandler? Completed;
 
     public string Name => MainWindow.DaylightingReferencePolylinePickCommandName;
-    public DialogFieldKind Tool => DialogFieldKind.Pin;
+    public CadToolKind Tool => CadToolKind.Pin;
     public bool IsComplete { get => isComplete; private set => isComplete = value; }
     /// <summary>
     /// Stays in object-pick mode until a polyline is chosen or the command is cancelled.

@@ -27,7 +27,7 @@ public sealed class DeleteDuplicatesCommand : ICadCommand
     }
 
     public string Name => MainWindow.DeleteDuplicatesCommandName;
-    public DialogFieldKind Tool => DialogFieldKind.Unknown;
+    public CadToolKind Tool => CadToolKind.Unknown;
     public bool IsComplete { get => isComplete; private set => isComplete = value; }
 
     public void Start()

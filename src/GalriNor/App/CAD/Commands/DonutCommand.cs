@@ -32,7 +32,7 @@ public sealed class DonutCommand : ICadCommand
     }
 
     public string Name => StringTable.auo();
-    public DialogFieldKind Tool => DialogFieldKind.Other;
+    public CadToolKind Tool => CadToolKind.Other;
     public bool IsComplete
     {
         get => _isCompleted;

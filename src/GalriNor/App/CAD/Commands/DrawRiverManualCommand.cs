@@ -40,7 +40,7 @@ public sealed class DrawRiverManualCommand : ICadCommand, IUsesPointInputSnapCom
     }
 
     public string Name => StringTable.CB();
-    public DialogFieldKind Tool => DialogFieldKind.Polyline2;
+    public CadToolKind Tool => CadToolKind.Polyline2;
     public bool IsComplete
     {
         get => _isCompleted;

@@ -34,7 +34,7 @@ public sealed class EditBoundaryCoordinatesCommand : ICadCommand, IObjectPickCom
     }
 
     public string Name => StringTable.EditBoundaryCoordinatesName();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     /// <summary>
     /// Picking stays active until a polyline has been hit. After that, points are ignored as

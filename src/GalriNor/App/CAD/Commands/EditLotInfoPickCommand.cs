@@ -30,7 +30,7 @@ public sealed class EditLotInfoPickCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => StringTable.dAY();
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
     public bool IsComplete
     {
         get => _isCompleted;

@@ -28,7 +28,7 @@ public sealed class EllipseCommand : ICadCommand, ISnapPointProvider
 
     public string Name => StringTable.CommandEllipse();
 
-    public DialogFieldKind Tool => DialogFieldKind.Optional;
+    public CadToolKind Tool => CadToolKind.Optional;
 
     public bool IsComplete
     {

@@ -56,7 +56,7 @@ public sealed class EnlargeDwgCommand : ICadCommand, IObjectPickCommand, IUsesPo
     }
 
     public string Name => StringTable.EnlargeDwgCommand;
-    public DialogFieldKind Tool => DialogFieldKind.Range;
+    public CadToolKind Tool => CadToolKind.Range;
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => _step == EnlargeState.Idle && !IsComplete;
     public bool AllowObjectSnap => _step != EnlargeState.Idle;

@@ -26,7 +26,7 @@ public sealed class EraseCommand : ICadCommand, IObjectSelectionCommand, IObject
     }
 
     public string Name => StringTable.EraseCommand;
-    public DialogFieldKind Tool => DialogFieldKind.Advanced;
+    public CadToolKind Tool => CadToolKind.Advanced;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsSelectingObjects { get => _isSelectingObjects; private set => _isSelectingObjects = value; }
     public bool IsPickingObject => IsSelectingObjects;

@@ -48,7 +48,7 @@ public sealed class ExplodeCommand : ICadCommand, IObjectPickCommand
 	/// <summary>
 	/// 활성 도구이다.
 	/// </summary>
-	public DialogFieldKind Tool => DialogFieldKind.Quaternary;
+	public CadToolKind Tool => CadToolKind.Quaternary;
 
 	/// <summary>
 	/// 명령 완료 여부이다.

@@ -24,7 +24,7 @@ public sealed class ExplodeTravSideShotCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => StringTable.TraverseSideShotExplodeCommand;
-    public DialogFieldKind Tool => DialogFieldKind.Quaternary;
+    public CadToolKind Tool => CadToolKind.Quaternary;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public bool IsPickingObject => true;
 

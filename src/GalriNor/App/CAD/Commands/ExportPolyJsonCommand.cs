@@ -43,7 +43,7 @@ public sealed partial class ExportPolyJsonCommand : ICadCommand, IObjectSelectio
         remove => _completed -= value;
     }
     public string Name => StringTable.ExportPolyJsonName();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     public bool IsSelectingObjects { get; private set; }
     public bool IsPickingObject => IsSelectingObjects;

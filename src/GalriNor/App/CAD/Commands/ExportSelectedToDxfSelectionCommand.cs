@@ -35,7 +35,7 @@ public sealed class ExportSelectedToDxfSelectionCommand : ICadCommand, IObjectSe
         remove => _completed -= value;
     }
     public string Name => StringTable.ExportDxfSelName();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     public bool IsSelectingObjects { get; private set; }
     public bool IsPickingObject => IsSelectingObjects;

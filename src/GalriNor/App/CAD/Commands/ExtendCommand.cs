@@ -15,5 +15,5 @@ public sealed class ExtendCommand : TrimExtendCommandBase
     }
 
     public override string Name => StringTable.ExtendCommandName();
-    public override DialogFieldKind Tool => DialogFieldKind.Secondary;
+    public override CadToolKind Tool => CadToolKind.Secondary;
 }

@@ -25,7 +25,7 @@ public sealed class FieldNotesCommand : ICadCommand, IAsyncCompletingCadCommand
     /// </summary>
     public FieldNotesCommand(CadDrawing document, CadNodSidecarData currentNod, CommandHistory commandLine, FieldNotesDrawingBuilder mutationService, string? activeDocumentPath) { _document = document; _currentNod = currentNod; _commandLine = commandLine; _mutationService = mutationService; _activeDocumentPath = activeDocumentPath; }
     public event EventHandler? Completed { add => _completed += value; remove => _completed -= value; }
-    public string Name => StringTable.FieldNotesName(); public DialogFieldKind Tool => DialogFieldKind.Text; public bool IsComplete { get; private set; }
+    public string Name => StringTable.FieldNotesName(); public CadToolKind Tool => CadToolKind.Text; public bool IsComplete { get; private set; }
     public void Start() { _commandLine.Record(StringTable.FieldNotesInsertionPoint()); _commandLine.Record(StringTable.FieldNotesClickInsertionPoint()); }
     /// <summary>
     /// While building, text input is swallowed with a progress notice. An empty line cancels, but

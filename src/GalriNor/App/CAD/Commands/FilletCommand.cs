@@ -39,7 +39,7 @@ public sealed class FilletCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => StringTable.FilletCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Left;
+    public CadToolKind Tool => CadToolKind.Left;
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => _stage == FilletPromptState.Picking;
 

@@ -35,7 +35,7 @@ public sealed class GenerateTinMeshCommand : TinCommandBase, IAsyncCompletingCad
     public Task Completion => _completionSource.Task;
 
     public GenerateTinMeshCommand(CadDrawing engine, CommandHistory cmdLine)
-        : base(engine, cmdLine, CadLanguageSelector.S.TinGenerateMeshCommandName(), DialogFieldKind.Flip) { }
+        : base(engine, cmdLine, CadLanguageSelector.S.TinGenerateMeshCommandName(), CadToolKind.Flip) { }
 
     public override void Start()
     {

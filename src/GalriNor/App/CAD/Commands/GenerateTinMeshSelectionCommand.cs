@@ -33,7 +33,7 @@ public sealed class GenerateTinMeshSelectionCommand : TinCommandBase, IObjectSel
         CommandHistory commandLine,
         GenerateTinSurfaceDialogResult options,
         Action<TinMeshGenerationResult>? generated = null)
-        : base(engine, commandLine, TinCommandLog.GenerateMeshPrompt, DialogFieldKind.Flip)
+        : base(engine, commandLine, TinCommandLog.GenerateMeshPrompt, CadToolKind.Flip)
     {
         _options = options;
         _generated = generated;

@@ -19,7 +19,7 @@ public sealed class GeoCalcCommand : ICadCommand
     }
 
     public string Name => "GeoCALC";
-    public DialogFieldKind Tool => DialogFieldKind.Reset2;
+    public CadToolKind Tool => CadToolKind.Reset2;
     public bool IsComplete { get; private set; }
 
     public void Start()

@@ -31,7 +31,7 @@ public sealed class GeoLabelCommand : ICadCommand, ISnapPointProvider, IUsesPoin
     }
 
     public string Name => "Place Lat Long label";
-    public DialogFieldKind Tool => DialogFieldKind.Clear2;
+    public CadToolKind Tool => CadToolKind.Clear2;
     public bool IsComplete { get; private set; }
     public CadToolMode InputMode => CadToolMode.Draw;
     public ScPoint? SnapReferencePoint => null;

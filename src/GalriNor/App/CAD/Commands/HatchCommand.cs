@@ -30,7 +30,7 @@ public sealed class HatchCommand : ICadCommand, IObjectSelectionCommand, IObject
 
     public string Name => StringTable.CommandHatch();
 
-    public DialogFieldKind Tool => DialogFieldKind.Hidden;
+    public CadToolKind Tool => CadToolKind.Hidden;
 
     public bool IsComplete
     {

@@ -10,7 +10,7 @@ namespace GalriNor.App.CAD.Commands;
 public interface ICadCommand
 {
     string Name { get; }
-    DialogFieldKind Tool { get; }
+    CadToolKind Tool { get; }
     bool IsComplete { get; }
 
     void Start();

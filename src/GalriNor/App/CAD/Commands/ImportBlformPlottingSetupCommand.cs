@@ -74,7 +74,7 @@ public sealed partial class ImportBlformPlottingSetupCommand : ICadCommand, IObj
 
     public string Name => StringTable.CadPlottingCommandName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete
     {

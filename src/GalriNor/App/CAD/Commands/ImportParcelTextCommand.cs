@@ -38,7 +38,7 @@ public sealed class ImportParcelTextCommand : ICadCommand
     /// <summary>
     /// Gets the tool represented by this command.
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
 
     /// <summary>
     /// Gets a value indicating whether the import has completed.

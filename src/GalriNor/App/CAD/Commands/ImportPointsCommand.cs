@@ -11,7 +11,7 @@ namespace GalriNor.App.CAD.Commands;
 public sealed class ImportPointsCommand : TinCommandBase
 {
     public ImportPointsCommand(CadDrawing engine, CommandHistory commandLine)
-        : base(engine, commandLine, TinCommandLog.ImportPointsPrompt, DialogFieldKind.Zoom)
+        : base(engine, commandLine, TinCommandLog.ImportPointsPrompt, CadToolKind.Zoom)
     {
     }
 

@@ -28,7 +28,7 @@ public sealed class InsertCommand(CadDrawing drawing, CommandHistory history, Sc
     private bool _isComplete;
 
     public string Name => StringTable.CadInsertBlockCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Deprecated;
+    public CadToolKind Tool => CadToolKind.Deprecated;
     public bool IsComplete
     {
         get => _isComplete;

@@ -41,7 +41,7 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
 
     public string Name => "Insert/Remove Corner";
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete
     {

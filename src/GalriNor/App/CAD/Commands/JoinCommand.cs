@@ -37,7 +37,7 @@ public sealed class JoinCommand : ICadCommand, IObjectPickCommand
 	/// <summary>
 	/// 활성 도구이다.
 	/// </summary>
-	public DialogFieldKind Tool => DialogFieldKind.Tertiary;
+	public CadToolKind Tool => CadToolKind.Tertiary;
 
 	/// <summary>
 	/// 명령 완료 여부이다.

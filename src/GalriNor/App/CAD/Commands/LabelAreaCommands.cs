@@ -28,7 +28,7 @@ public sealed class LabelAreaManualPointCommand : ICadCommand, IUsesPointInputSn
 
     public string Name => StringTable.wa();
 
-    public DialogFieldKind Tool => DialogFieldKind.Enable;
+    public CadToolKind Tool => CadToolKind.Enable;
 
     public bool IsComplete { get; private set; }
 
@@ -118,7 +118,7 @@ public sealed class LabelAreaPolylineSelectionCommand : ICadCommand, IObjectPick
 
     public string Name => StringTable.wa();
 
-    public DialogFieldKind Tool => DialogFieldKind.Enable;
+    public CadToolKind Tool => CadToolKind.Enable;
 
     public bool IsComplete { get; private set; }
 
@@ -202,7 +202,7 @@ public sealed class LabelAreaAlignObjectPickCommand : ICadCommand, IObjectPickCo
 
     public string Name => StringTable.wa();
 
-    public DialogFieldKind Tool => DialogFieldKind.Enable;
+    public CadToolKind Tool => CadToolKind.Enable;
 
     public bool IsComplete { get; private set; }
 
@@ -300,7 +300,7 @@ public sealed class LabelAreaPickCornersCommand : ICadCommand, ISnapPointProvide
 
     public string Name => StringTable.wa();
 
-    public DialogFieldKind Tool => DialogFieldKind.Enable;
+    public CadToolKind Tool => CadToolKind.Enable;
 
     public bool IsComplete { get; private set; }
 

@@ -29,7 +29,7 @@ public abstract class EntityBatchCommand : ICadCommand, IObjectSelectionCommand
 
     public abstract string Name { get; }
     public bool IsComplete { get; protected set; }
-    public abstract DialogFieldKind Tool { get; }
+    public abstract CadToolKind Tool { get; }
     public virtual bool AcceptsRawTextInput => false;
     public virtual CadToolMode InputMode => CadToolMode.Select;
     /// <summary>
@@ -124,7 +124,7 @@ public sealed class ParcelNumberLabelCommand : EntityBatchCommand
     public ParcelNumberLabelCommand(CadDrawing document, CommandHistory history) : base(document, history) { }
 
     public override string Name => StringTable.CmdParcelNumberLabel();
-    public override DialogFieldKind Tool => DialogFieldKind.Toggle;
+    public override CadToolKind Tool => CadToolKind.Toggle;
     /// <summary>
     /// Raw text is accepted only while an area is awaited, so keyword and blank-confirm input
     /// behave normally the rest of the time.
@@ -178,7 +178,7 @@ public sealed class AreaLabelCommand : EntityBatchCommand
     public AreaLabelCommand(CadDrawing document, CommandHistory history) : base(document, history) { }
 
     public override string Name => StringTable.CmdAreaLabel();
-    public override DialogFieldKind Tool => DialogFieldKind.Enable;
+    public override CadToolKind Tool => CadToolKind.Enable;
     protected override string SelectionPrompt => StringTable.CmdSelectAreaLabelPolylines();
 
     protected override bool ProcessSelection(IReadOnlyList<ScEntity> entities)
@@ -198,7 +198,7 @@ public sealed class ClaimantLabelCommand : EntityBatchCommand
     public ClaimantLabelCommand(CadDrawing document, CommandHistory history) : base(document, history) { }
 
     public override string Name => StringTable.CmdClaimantLabel();
-    public override DialogFieldKind Tool => DialogFieldKind.Disable;
+    public override CadToolKind Tool => CadToolKind.Disable;
     public override bool AcceptsRawTextInput => AskPrefix;
     public override CadToolMode InputMode => AskPrefix ? CadToolMode.Trim : CadToolMode.Select;
     protected override string SelectionPrompt => StringTable.CmdSelectClaimantPolylines();
@@ -249,7 +249,7 @@ public sealed class ClaimantLabelGetTextCommand : ICadCommand, IObjectPickComman
 
     private bool _isComplete;
     public string Name => StringTable.CmdClaimantLabel();
-    public DialogFieldKind Tool => DialogFieldKind.Disable;
+    public CadToolKind Tool => CadToolKind.Disable;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public CadToolMode InputMode => CadToolMode.Draw;
     public bool IsPickingObject => !IsComplete;
@@ -319,7 +319,7 @@ public sealed class ClaimantLabelManualSourceTextCommand : ICadCommand, IObjectP
     }
 
     public string Name => StringTable.CmdClaimantLabel();
-    public DialogFieldKind Tool => DialogFieldKind.Disable;
+    public CadToolKind Tool => CadToolKind.Disable;
     public bool IsComplete { get => _complete; private set => _complete = value; }
     public CadToolMode InputMode => CadToolMode.Draw;
     public bool IsPickingObject => !IsComplete;
@@ -378,7 +378,7 @@ public sealed class ClaimantTableCommand : ICadCommand, ISnapPointProvider
     }
 
     public string Name => StringTable.CmdClaimantTable();
-    public DialogFieldKind Tool => DialogFieldKind.Select;
+    public CadToolKind Tool => CadToolKind.Select;
     public bool IsComplete { get => _complete; private set => _complete = value; }
     public CadToolMode InputMode => CadToolMode.Draw;
     public ScPoint? SnapReferencePoint => null;
@@ -432,7 +432,7 @@ public sealed class BlockParcelLabelCommand : ICadCommand, ISnapPointProvider
     }
 
     public string Name => StringTable.CmdBlockParcelLabel();
-    public DialogFieldKind Tool => DialogFieldKind.Deselect;
+    public CadToolKind Tool => CadToolKind.Deselect;
     public bool IsComplete { get => _complete; private set => _complete = value; }
     public bool AcceptsRawTextInput => true;
     public CadToolMode InputMode => _waitingNumber || _waitingMultiplier ? CadToolMode.Move : CadToolMode.Draw;
@@ -584,7 +584,7 @@ public sealed class CenterParcelLabelCommand : ICadCommand
     }
 
     public string Name => StringTable.CmdCenterParcelLabel();
-    public DialogFieldKind Tool => DialogFieldKind.Ungroup;
+    public CadToolKind Tool => CadToolKind.Ungroup;
     public bool IsComplete { get => _complete; private set => _complete = value; }
 
     /// <summary>

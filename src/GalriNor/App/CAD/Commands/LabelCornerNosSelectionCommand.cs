@@ -33,7 +33,7 @@ public sealed class LabelCornerNosSelectionCommand : EntityBatchCommand
 
     public override string Name => StringTable.CommandCornerNosName();
 
-    public override DialogFieldKind Tool => DialogFieldKind.Distribute;
+    public override CadToolKind Tool => CadToolKind.Distribute;
 
     protected override string SelectionPrompt => StringTable.Command_LabelCornerNos_SelectPrefix() + _labelOptions.ParcelLayerName + StringTable.Command_LabelCornerNos_SelectSuffix();
 

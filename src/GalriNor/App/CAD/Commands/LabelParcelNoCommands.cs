@@ -25,7 +25,7 @@ public sealed class LabelParcelNoGetTextCommand : ICadCommand, IObjectPickComman
 
     public string Name => StringTable.wA();
 
-    public DialogFieldKind Tool => DialogFieldKind.Toggle;
+    public CadToolKind Tool => CadToolKind.Toggle;
 
     public bool IsComplete { get; private set; }
 
@@ -97,7 +97,7 @@ public sealed class LabelParcelNoAlignTextCommand : ICadCommand, IObjectPickComm
 
     public string Name => StringTable.wA();
 
-    public DialogFieldKind Tool => DialogFieldKind.Toggle;
+    public CadToolKind Tool => CadToolKind.Toggle;
 
     public bool IsComplete { get; private set; }
 
@@ -252,7 +252,7 @@ public sealed class LabelParcelNoManualPointCommand : ICadCommand, IUsesPointInp
 
     public string Name => StringTable.wA();
 
-    public DialogFieldKind Tool => DialogFieldKind.Toggle;
+    public CadToolKind Tool => CadToolKind.Toggle;
 
     public bool IsComplete { get; private set; }
 

@@ -43,7 +43,7 @@ public sealed class LabelParcelNoComplexFenceCommand : ICadCommand, IUsesPointIn
 
     public string Name => StringTable.LabelParcelNoComplexFenceCommandName;
 
-    public DialogFieldKind Tool => DialogFieldKind.Toggle;
+    public CadToolKind Tool => CadToolKind.Toggle;
 
     public bool IsComplete
     {

@@ -41,7 +41,7 @@ public sealed class LabelParcelNoPolylineSelectionCommand : ICadCommand, IObject
 
     public string Name => StringTable.LabelParcelNoPolylineSelectionCommand();
 
-    public DialogFieldKind Tool => DialogFieldKind.Toggle;
+    public CadToolKind Tool => CadToolKind.Toggle;
 
     public bool IsComplete { get; private set; }
 

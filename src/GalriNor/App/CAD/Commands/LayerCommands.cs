@@ -16,7 +16,7 @@ public sealed class LayerPickCommand : ICadCommand, IObjectPickCommand
     private readonly CommandHistory _status;
     private readonly Action<CadDrawing, CommandHistory, ScEntity> _applyLayer;
     private readonly string _name;
-    private readonly DialogFieldKind _tool;
+    private readonly CadToolKind _tool;
     private bool _isComplete;
 
     /// <summary>Creates a Layer Pick command.</summary>
@@ -25,7 +25,7 @@ public sealed class LayerPickCommand : ICadCommand, IObjectPickCommand
     /// <param name="name">The name.</param>
     /// <param name="tool">The tool.</param>
     /// <param name="applyLayer">The apply layer.</param>
-    public LayerPickCommand(CadDrawing document, CommandHistory status, string name, DialogFieldKind tool, Action<CadDrawing, CommandHistory, ScEntity> applyLayer)
+    public LayerPickCommand(CadDrawing document, CommandHistory status, string name, CadToolKind tool, Action<CadDrawing, CommandHistory, ScEntity> applyLayer)
     {
         _document = document;
         _status = status;
@@ -38,7 +38,7 @@ public sealed class LayerPickCommand : ICadCommand, IObjectPickCommand
     public string Name => _name;
 
     /// <summary>Gets the tool.</summary>
-    public DialogFieldKind Tool => _tool;
+    public CadToolKind Tool => _tool;
 
     /// <summary>Gets the value indicating whether this instance is complete.</summary>
     public bool IsComplete
@@ -113,7 +113,7 @@ public sealed class LayerAllCommand : ICadCommand
     private readonly CadDrawing _document;
     private readonly CommandHistory _status;
     private readonly string _name;
-    private readonly DialogFieldKind _tool;
+    private readonly CadToolKind _tool;
     private readonly Func<LayerManager, CadDrawing, int> _applyLayerToAll;
     /// <summary>
     /// Each command instance builds its own LayerManager, which is passed to the callback so the
@@ -128,7 +128,7 @@ public sealed class LayerAllCommand : ICadCommand
     /// <param name="name">The name.</param>
     /// <param name="tool">The tool.</param>
     /// <param name="applyLayerToAll">The apply layer to all.</param>
-    public LayerAllCommand(CadDrawing document, CommandHistory status, string name, DialogFieldKind tool, Func<LayerManager, CadDrawing, int> applyLayerToAll)
+    public LayerAllCommand(CadDrawing document, CommandHistory status, string name, CadToolKind tool, Func<LayerManager, CadDrawing, int> applyLayerToAll)
     {
         _document = document;
         _status = status;
@@ -141,7 +141,7 @@ public sealed class LayerAllCommand : ICadCommand
     public string Name => _name;
 
     /// <summary>Gets the tool.</summary>
-    public DialogFieldKind Tool => _tool;
+    public CadToolKind Tool => _tool;
 
     /// <summary>Gets the value indicating whether this instance is complete.</summary>
     public bool IsComplete
@@ -226,7 +226,7 @@ public sealed class ConvertLayerCommand : EntityBatchCommand
     public override string Name => StringTable.ConvertLayerCommandName();
 
     /// <summary>Gets the tool.</summary>
-    public override DialogFieldKind Tool => DialogFieldKind.Encode;
+    public override CadToolKind Tool => CadToolKind.Encode;
 
     /// <summary>Gets the value indicating whether accepts raw text input.</summary>
     public override bool AcceptsRawTextInput => _acceptsRawTextInput;

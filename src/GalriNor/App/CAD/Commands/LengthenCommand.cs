@@ -22,7 +22,7 @@ public sealed class LengthenCommand(CadDrawing canvasController, CommandHistory 
     private bool _isComplete;
 
     public string Name => StringTable.LengthenCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Narrow;
+    public CadToolKind Tool => CadToolKind.Narrow;
 
     public bool IsComplete
     {

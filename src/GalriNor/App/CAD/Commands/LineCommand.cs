@@ -36,7 +36,7 @@ public sealed class LineCommand : ICadCommand, ISnapPointProvider, ICoordinateRe
     public string Name => StringTable.LineCommandName();
 
     /// <summary>Gets the tool.</summary>
-    public DialogFieldKind Tool => DialogFieldKind.Time;
+    public CadToolKind Tool => CadToolKind.Time;
     /// <summary>Gets the value indicating whether this instance is complete.</summary>
     public bool IsComplete
     {

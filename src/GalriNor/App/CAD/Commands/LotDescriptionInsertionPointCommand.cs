@@ -31,7 +31,7 @@ public sealed class LotDescriptionInsertionPointCommand : ICadCommand, IUsesPoin
     public string Name => StringTable.LotDescriptionInsertionPointName();
 
     /// <summary>Gets the command tool.</summary>
-    public DialogFieldKind Tool => DialogFieldKind.Deprecated;
+    public CadToolKind Tool => CadToolKind.Deprecated;
 
     /// <summary>Gets a value indicating whether this command is complete.</summary>
     public bool IsComplete

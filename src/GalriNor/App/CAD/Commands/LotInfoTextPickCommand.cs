@@ -19,7 +19,7 @@ public sealed class LotInfoTextPickCommand(CadDrawing state,
                                            Action<string?>? pickCompleted = null) : ICadCommand, IObjectPickCommand
 {
     public string Name => StringTable.CMD_LOT_INFO();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     public CadToolMode InputMode => CadToolMode.Draw;
     public bool IsPickingObject => !IsComplete;

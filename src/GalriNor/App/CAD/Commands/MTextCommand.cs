@@ -49,7 +49,7 @@ public sealed partial class MTextCommand : ICadCommand, ISnapPointProvider
     }
 
     public string Name => GlobalClass.Preferences.ActiveLanguageStrings.TextMultipleLinesCommand;
-    public DialogFieldKind Tool => DialogFieldKind.Reserved;
+    public CadToolKind Tool => CadToolKind.Reserved;
     public bool IsComplete
     {
         get => isComplete;

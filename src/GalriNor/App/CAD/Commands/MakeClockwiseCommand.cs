@@ -44,7 +44,7 @@ public sealed class MakeClockwiseCommand : ICadCommand, IObjectSelectionCommand,
 
   public string Name => StringTable.DKf();
 
-  public DialogFieldKind Tool => DialogFieldKind.Light;
+  public CadToolKind Tool => CadToolKind.Light;
 
   public void Start()
   {

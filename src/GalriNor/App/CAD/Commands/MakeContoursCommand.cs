@@ -12,7 +12,7 @@ public sealed class MakeContoursCommand : TinCommandBase
 {
     private readonly ContourGenerationService contourService = new();
 
-    public MakeContoursCommand(CadDrawing engine, CommandHistory commandLine) : base(engine, commandLine, "Make Contours", DialogFieldKind.Ortho)
+    public MakeContoursCommand(CadDrawing engine, CommandHistory commandLine) : base(engine, commandLine, "Make Contours", CadToolKind.Ortho)
     {
     }
 

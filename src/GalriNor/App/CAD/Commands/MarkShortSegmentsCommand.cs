@@ -42,7 +42,7 @@ public sealed class MarkShortSegmentsCommand : ICadCommand, IObjectPickCommand
 
   public string Name => StringTable.ayp();
 
-  public DialogFieldKind Tool => DialogFieldKind.Text;
+  public CadToolKind Tool => CadToolKind.Text;
 
   public bool IsComplete { get; private set; }
 

@@ -31,7 +31,7 @@ public sealed class MatchPropertiesCommand : ICadCommand, IObjectSelectionComman
     /// <summary>
     /// 取得 Tool 工具。
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Dark;
+    public CadToolKind Tool => CadToolKind.Dark;
 
     /// <summary>
     /// 取得 IsComplete 是否 complete。

@@ -19,7 +19,7 @@ public sealed class MirrorCommand : ModifyTransformCommand
 
 	public override string Name => StringTable.MirrorCommandName();
 
-	public override DialogFieldKind Tool => DialogFieldKind.Finish;
+	public override CadToolKind Tool => CadToolKind.Finish;
 	protected override void PromptForBasePoint()
 	{
 		output.Record(StringTable.MirrorFirstPointPrompt());

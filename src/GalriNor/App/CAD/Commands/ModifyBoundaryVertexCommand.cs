@@ -49,7 +49,7 @@ public sealed class ModifyBoundaryVertexCommand : ICadCommand, IObjectPickComman
     }
 
     public string Name => StringTable.ModifyBoundaryVertexName();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => _stage is Stage.Idle or Stage.PickLayer;
     public CadToolMode InputMode => _stage == Stage.EnterVertices ? CadToolMode.Trim : CadToolMode.Select;

@@ -34,7 +34,7 @@ public sealed class StretchCommand : ICadCommand, IObjectSelectionCommand, IObje
 
     public string Name => StringTable.StretchCommandName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Top;
+    public CadToolKind Tool => CadToolKind.Top;
 
     /// <summary>
     /// Jelzi, hogy a parancs befejezodott-e.
@@ -585,7 +585,7 @@ public sealed class AlignCommand : ModifyTransformCommand
 
     public override string Name => StringTable.AlignCommandName();
 
-    public override DialogFieldKind Tool => DialogFieldKind.Small;
+    public override CadToolKind Tool => CadToolKind.Small;
 
     /// <summary>
     /// The input mode switches only after the second target point, when the yes/no scale answer is

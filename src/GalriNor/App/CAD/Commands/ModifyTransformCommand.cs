@@ -37,7 +37,7 @@ public abstract class ModifyTransformCommand : ICadCommand, IObjectSelectionComm
     }
 
     public abstract string Name { get; }
-    public abstract DialogFieldKind Tool { get; }
+    public abstract CadToolKind Tool { get; }
 
     public bool IsComplete
     {

@@ -14,7 +14,7 @@ public sealed class MoveCommand(CadDrawing canvas, CommandHistory status) : Modi
     private readonly ParcelLabelCalloutService _targetCollector = new();
 
     public override string Name => StringTable.Move();
-    public override DialogFieldKind Tool => DialogFieldKind.Path;
+    public override CadToolKind Tool => CadToolKind.Path;
 
     /// <summary>
     /// Move does not print the preselected count.

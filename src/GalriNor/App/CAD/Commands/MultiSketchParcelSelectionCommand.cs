@@ -44,7 +44,7 @@ public sealed class MultiSketchParcelSelectionCommand : ICadCommand, IObjectSele
     public event EventHandler? Completed;
 
     public string Name => LocalizationCatalog.MultiPickSelectCommand;
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete
     {
         get => isComplete;

@@ -35,7 +35,7 @@ public sealed class OffsetCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name                              => StringTable.OffsetCommandName();
-    public DialogFieldKind Tool                     => DialogFieldKind.Basic;
+    public CadToolKind Tool                     => CadToolKind.Basic;
     public bool IsComplete
     {
         get => isComplete;

@@ -32,7 +32,7 @@ public sealed class PEditCommand : ICadCommand, IObjectPickCommand, IObjectSelec
 
     public string Name => StringTable.aVm();
 
-    public DialogFieldKind Tool => DialogFieldKind.Large;
+    public CadToolKind Tool => CadToolKind.Large;
 
     public bool IsComplete
     {

@@ -20,7 +20,7 @@ public sealed class PanCommand : ICadCommand
     }
 
     public string Name => LocalizationCatalog.PanCommand;
-    public DialogFieldKind Tool => DialogFieldKind.Date;
+    public CadToolKind Tool => CadToolKind.Date;
     /// <summary>
     /// Never completes on its own; it runs until the host replaces or cancels it.
     /// </summary>

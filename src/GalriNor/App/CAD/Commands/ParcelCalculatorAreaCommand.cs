@@ -29,7 +29,7 @@ public sealed class ParcelCalculatorAreaCommand : ICadCommand, IObjectPickComman
     }
 
     public string Name => L.T("_PRCARE", "Parcel area");
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
     public bool IsComplete
     {
         get => _isComplete;

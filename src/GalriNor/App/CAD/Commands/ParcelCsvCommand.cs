@@ -32,7 +32,7 @@ public sealed class ParcelCsvCommand : ICadCommand
     public string Name => LocalizationCatalog.ParcelCsvCommand;
 
     /// <inheritdoc />
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     /// <inheritdoc />
     public bool IsComplete

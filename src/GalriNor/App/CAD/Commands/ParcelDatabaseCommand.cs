@@ -17,7 +17,7 @@ public sealed class ParcelDatabaseCommand(CadDrawing state,
     private readonly ParcelEntityConverter _scanner = new();
 
     public string Name => StringTable.GetString16796();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
 
     public void Start()

@@ -62,7 +62,7 @@ namespace GalriNor.App.CAD.Commands
 
         public string Name => replaceFirstRequest ? StringTable.dAY() : StringTable.awD();
 
-        public DialogFieldKind Tool => DialogFieldKind.Text;
+        public CadToolKind Tool => CadToolKind.Text;
 
         public bool IsComplete
         {

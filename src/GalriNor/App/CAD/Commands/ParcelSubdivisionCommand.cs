@@ -21,7 +21,7 @@ public sealed class ParcelSubdivisionCommand(CadDrawing state,
     private ScPolyline? _targetPolyline;
 
     public string Name => StringTable.CMD_PARCEL_SUBDIVISION();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => _targetPolyline is null;
     /// <summary>

@@ -19,7 +19,7 @@ public sealed class PartitionPickBoundaryCommand(CadDrawing state,
     private readonly ParcelPartitionExecutor _partitionService = new();
 
     public string Name => StringTable.CMD_PARCEL_SUBDIVISION();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     public bool IsPickingObject => !IsComplete;
 

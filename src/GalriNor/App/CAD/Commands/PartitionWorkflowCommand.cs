@@ -71,7 +71,7 @@ public sealed class PartitionWorkflowCommand : ICadCommand, ISnapPointProvider, 
     /// </summary>
     public string Name => T.dAW();
 
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
 
     /// <summary>
     /// Concluído.

@@ -21,7 +21,7 @@ public sealed class PasteAsBlockCommand : ICadCommand
     }
 
     public string Name { get { return StringTable.BlockPasteCommand(); } }
-    public DialogFieldKind Tool { get { return DialogFieldKind.Text; } }
+    public CadToolKind Tool { get { return CadToolKind.Text; } }
     public bool IsComplete { get; private set; }
     public void Start()
     {

@@ -35,7 +35,7 @@ public sealed class PasteCommand : ICadCommand
     }
 
     public string Name { get { return _commandName; } }
-    public DialogFieldKind Tool { get { return DialogFieldKind.Text; } }
+    public CadToolKind Tool { get { return CadToolKind.Text; } }
     public bool IsComplete { get; private set; }
     public void Start()
     {

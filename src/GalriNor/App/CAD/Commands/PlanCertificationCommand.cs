@@ -32,7 +32,7 @@ public sealed class PlanCertificationCommand : ICadCommand, IUsesPointInputSnapC
     }
 
     public string Name { get { return StringTable.PlanCertificationCommand(); } }
-    public DialogFieldKind Tool { get { return DialogFieldKind.Extra; } }
+    public CadToolKind Tool { get { return CadToolKind.Extra; } }
     public bool IsComplete { get; private set; }
     public bool AllowObjectSnap { get { return true; } }
     public void Start()

@@ -24,7 +24,7 @@ public sealed class PointCommand : ICadCommand
 
     public string Name => StringTable.CommandPoint();
 
-    public DialogFieldKind Tool => DialogFieldKind.Readonly;
+    public CadToolKind Tool => CadToolKind.Readonly;
 
     public bool IsComplete
     {

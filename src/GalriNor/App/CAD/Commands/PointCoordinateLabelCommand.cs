@@ -28,7 +28,7 @@ public sealed class PointCoordinateLabelCommand : ICadCommand, ISnapPointProvide
     public PointCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output) : this(cadRuntime, output, new(GalriNor.App.CAD.Annotation.CoordinateLabelMode.Manual, GalriNor.App.CAD.Annotation.PointCoordinateOrder.NorthingThenEasting, GalriNor.App.CAD.Annotation.PointCoordinateNumberFormat.Fixed, 2, StringTable.CNu(), string.Empty, StringTable.CachedText12517(), string.Empty, 1000, 2, LabelFactory.GetDefaultTextHeight(cadRuntime), StringTable.dGH(), cadRuntime.TextStyles.CurrentStyleName, GalriNor.App.CAD.Annotation.PointCoordinateHorizontalAlignment.Auto, 0, 1.2f, 0, 0, true, true, true, false, false, true, StringTable.bhG(), false, StringTable.bHx())) { }
     public PointCoordinateLabelCommand(CadDrawing cadRuntime, CommandHistory output, GalriNor.App.CAD.Annotation.PointCoordinateLabelOptions options) { _drawing = cadRuntime; _output = output; _options = options; }
     public string Name => StringTable.aws();
-    public DialogFieldKind Tool => DialogFieldKind.Search;
+    public CadToolKind Tool => CadToolKind.Search;
     public bool IsComplete { get => _isComplete; private set => _isComplete = value; }
     public CadToolMode InputMode => _options.LabelMode == GalriNor.App.CAD.Annotation.CoordinateLabelMode.Manual ? CadToolMode.Draw : CadToolMode.Select;
     public S.ScPoint? SnapReferencePoint => _pendingAnchor;

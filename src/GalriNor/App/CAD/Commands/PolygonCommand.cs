@@ -35,7 +35,7 @@ public sealed class PolygonCommand : ICadCommand, ISnapPointProvider
     }
 
     public string Name { get { return StringTable.PolygonCommand(); } }
-    public DialogFieldKind Tool { get { return DialogFieldKind.Phone; } }
+    public CadToolKind Tool { get { return CadToolKind.Phone; } }
     public bool IsComplete { get; private set; }
     public ScPoint? SnapReferencePoint { get { return _center; } }
     public void Start()

@@ -58,7 +58,7 @@ public sealed class PolylineByDirectionCommand : ICadCommand, ISnapPointProvider
     /// <summary>
     /// Gets the tool represented by this command.
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Polyline2;
+    public CadToolKind Tool => CadToolKind.Polyline2;
 
     /// <summary>
     /// Gets a value indicating whether the polyline has been committed.

@@ -50,7 +50,7 @@ namespace GalriNor.App.CAD.Commands
 
         public string Name => StringTable.CommandPolyline();
 
-        public DialogFieldKind Tool => DialogFieldKind.Polyline2;
+        public CadToolKind Tool => CadToolKind.Polyline2;
 
         public bool IsComplete
         {

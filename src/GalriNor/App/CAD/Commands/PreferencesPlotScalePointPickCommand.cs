@@ -32,7 +32,7 @@ namespace GalriNor.App.CAD.Commands
 
         public string Name => StringTable.CommandPreferencesPlotScale();
 
-        public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+        public CadToolKind Tool => CadToolKind.Parcel2;
 
         public bool IsComplete
         {

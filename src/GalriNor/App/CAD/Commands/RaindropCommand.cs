@@ -23,7 +23,7 @@ private const Int32 RouteColorIndex = 151;
 private ScTinSurface surface;
 private readonly TerrainAnalysisService terrainAnalysis = new TerrainAnalysisService();
 
-public RaindropCommand(CadDrawing engine, CommandHistory commandLine) : base(engine, commandLine, StringTable.Text5017(), DialogFieldKind.RaindropTrace) {}
+public RaindropCommand(CadDrawing engine, CommandHistory commandLine) : base(engine, commandLine, StringTable.Text5017(), CadToolKind.RaindropTrace) {}
 public override CadToolMode InputMode { get { return CadToolMode.Point2; } }
 public Boolean UsesPointInputSnap { get { return true; } }
 public Boolean AllowObjectSnap { get { return true; } }
@@ -135,7 +135,7 @@ public sealed class PasteSurfaceCommand : TinCommandBase {
 
 private ScPoint? firstPoint;
 
-public PasteSurfaceCommand(CadDrawing engine, CommandHistory commandLine) : base(engine, commandLine, StringTable.Text5011(), DialogFieldKind.PasteSurface) {}
+public PasteSurfaceCommand(CadDrawing engine, CommandHistory commandLine) : base(engine, commandLine, StringTable.Text5011(), CadToolKind.PasteSurface) {}
 
 public override void Start() {
 CommandLine.Record(StringTable.Text28034());
@@ -179,7 +179,7 @@ private ScPoint? firstCorner;
 private ScPoint? cursorPoint;
 
 public Create3DPointGridCommand(CadDrawing engine, CommandHistory commandLine) : this(engine, commandLine, new Create3DPointGridDialogResult(Create3DPointGridDialogAction.Create, String.Empty, 10d, 10d, false, StringTable.Text2324(), 2d, 2, 0d, 0d, 0d)) {}
-public Create3DPointGridCommand(CadDrawing engine, CommandHistory commandLine, Create3DPointGridDialogResult dialogResult) : base(engine, commandLine, StringTable.Text5030(), DialogFieldKind.Create3DPointGrid) => options = dialogResult;
+public Create3DPointGridCommand(CadDrawing engine, CommandHistory commandLine, Create3DPointGridDialogResult dialogResult) : base(engine, commandLine, StringTable.Text5030(), CadToolKind.Create3DPointGrid) => options = dialogResult;
 
 public event EventHandler Completed;
 public override CadToolMode InputMode { get { return CadToolMode.Point2; } }

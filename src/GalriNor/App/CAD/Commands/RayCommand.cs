@@ -25,7 +25,7 @@ public sealed class RayCommand : ICadCommand, ISnapPointProvider
     }
 
     public string Name => StringTable.aun();
-    public DialogFieldKind Tool => DialogFieldKind.Custom;
+    public CadToolKind Tool => CadToolKind.Custom;
     public bool IsComplete
     {
         get => _isCompleted;

@@ -22,7 +22,7 @@ public sealed class ReconstructLdcPolylineCommand : ICadCommand, IObjectPickComm
     }
 
     public string Name => StringTable.ReconstructLdcName;
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
     public bool IsComplete
     {
         get => _isComplete;

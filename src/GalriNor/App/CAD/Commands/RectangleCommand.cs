@@ -62,7 +62,7 @@ public sealed class RectangleCommand : ICadCommand, ISnapPointProvider, ICoordin
         history = log;
     }
     public string Name => StringTable.auB();
-    public DialogFieldKind Tool => DialogFieldKind.Email;
+    public CadToolKind Tool => CadToolKind.Email;
     public bool IsComplete {
         get => isComplete;
         private set => isComplete = value;

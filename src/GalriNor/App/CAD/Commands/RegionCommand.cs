@@ -29,7 +29,7 @@ public sealed class RegionCommand : ICadCommand, IObjectSelectionCommand, IObjec
 
     public string Name => StringTable.CommandRegion();
 
-    public DialogFieldKind Tool => DialogFieldKind.Required;
+    public CadToolKind Tool => CadToolKind.Required;
 
     public bool IsComplete
     {

@@ -31,7 +31,7 @@ public sealed class RescaleDiagramCommand : ICadCommand, IUsesPointInputSnapComm
         rescaleBuilder = rescaleService ?? new RescaleDiagramBuilder();
     }
     public string Name => StringTable.Cns();
-    public DialogFieldKind Tool => DialogFieldKind.Decode;
+    public CadToolKind Tool => CadToolKind.Decode;
     public bool IsComplete {
         get => isComplete;
         private set => isComplete = value;

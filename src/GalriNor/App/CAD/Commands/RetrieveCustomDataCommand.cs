@@ -23,7 +23,7 @@ public sealed class RetrieveCustomDataCommand : ICadCommand {
         customDataService = seltaNoDataService ?? new CustomDataService();
     }
     public string Name => StringTable.aXX();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete {
         get => isComplete;
         private set => isComplete = value;

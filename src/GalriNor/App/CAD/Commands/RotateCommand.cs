@@ -46,7 +46,7 @@ public sealed class RotateCommand : ModifyTransformCommand
     #region ICadCommand
 
     public override string Name => StringTable.Cmd_Rotate;
-    public override DialogFieldKind Tool => DialogFieldKind.Font;
+    public override CadToolKind Tool => CadToolKind.Font;
 
     public override bool HandleTextInput(string rawInput)
     {

@@ -44,7 +44,7 @@ public sealed class SavePartialSelectionCommand : ICadCommand, IObjectSelectionC
 
     public string Name => StringTable.Cmd_Pick;
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete { get; private set; }
 

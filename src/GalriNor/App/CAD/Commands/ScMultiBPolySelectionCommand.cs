@@ -49,7 +49,7 @@ public sealed class ScMultiBPolySelectionCommand : ICadCommand, IObjectSelection
     /// <summary>
     /// Gets the tool marker.
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
 
     /// <summary>
     /// Gets a value indicating whether the command has completed.

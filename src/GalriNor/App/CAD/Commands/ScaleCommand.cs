@@ -45,7 +45,7 @@ public sealed class ScaleCommand : ModifyTransformCommand
     #region ICadCommand
 
     public override string Name => StringTable.Cmd_Scale;
-    public override DialogFieldKind Tool => DialogFieldKind.Range;
+    public override CadToolKind Tool => CadToolKind.Range;
 
     public override bool HandleTextInput(string rawInput)
     {

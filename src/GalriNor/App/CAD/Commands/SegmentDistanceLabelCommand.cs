@@ -36,7 +36,7 @@ public sealed class SegmentDistanceLabelCommand : EntityBatchCommand
 
     public override string Name => StringTable.CommandSegmentDistanceName();
 
-    public override DialogFieldKind Tool => DialogFieldKind.Filter;
+    public override CadToolKind Tool => CadToolKind.Filter;
 
     /// <summary>
     /// The Calculated method asks for a polyline; every other method asks for a line.

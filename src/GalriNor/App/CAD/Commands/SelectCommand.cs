@@ -34,7 +34,7 @@ public sealed class SelectCommand : ICadCommand, IObjectSelectionCommand
 
     public string Name => StringTable.Cmd_Select;
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete => false;
 

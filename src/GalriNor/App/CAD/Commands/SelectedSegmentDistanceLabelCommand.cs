@@ -35,7 +35,7 @@ public sealed class SelectedSegmentDistanceLabelCommand : ICadCommand, IObjectPi
 
     public string Name => StringTable.CommandSegmentDistanceName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Filter;
+    public CadToolKind Tool => CadToolKind.Filter;
 
     public bool IsComplete
     {
@@ -217,7 +217,7 @@ public sealed class PickedSegmentDistanceLabelCommand : ICadCommand, IUsesPointI
 
     public string Name => StringTable.CommandSegmentDistanceName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Filter;
+    public CadToolKind Tool => CadToolKind.Filter;
 
     public bool IsComplete
     {

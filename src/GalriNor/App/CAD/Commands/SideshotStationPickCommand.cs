@@ -32,7 +32,7 @@ public sealed class SideshotStationPickCommand(
 
     public string Name => StringTable.SideshotStation_CommandName;
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete { get; private set; }
 

@@ -43,7 +43,7 @@ namespace GalriNor.App.CAD.Commands
 
         public string Name => StringTable.axp();
 
-        public DialogFieldKind Tool => DialogFieldKind.Text;
+        public CadToolKind Tool => CadToolKind.Text;
 
         public bool IsComplete
         {
@@ -264,7 +264,7 @@ namespace GalriNor.App.CAD.Commands
 
         public string Name => StringTable.axp();
 
-        public DialogFieldKind Tool => DialogFieldKind.Text;
+        public CadToolKind Tool => CadToolKind.Text;
 
         public bool IsComplete
         {

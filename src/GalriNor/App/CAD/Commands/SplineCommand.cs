@@ -26,7 +26,7 @@ public sealed class SplineCommand : ICadCommand, ISnapPointProvider
     }
 
     public string Name => StringTable.CommandSpline();
-    public DialogFieldKind Tool => DialogFieldKind.Multiline;
+    public CadToolKind Tool => CadToolKind.Multiline;
     public bool IsComplete
     {
         get => _complete;

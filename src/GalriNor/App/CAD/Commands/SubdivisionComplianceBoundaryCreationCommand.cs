@@ -44,7 +44,7 @@ public sealed class SubdivisionComplianceBoundaryCreationCommand : ICadCommand, 
     }
 
     public string Name => StringTable.CommandSubdivisionBoundaryCreation();
-    public DialogFieldKind Tool => DialogFieldKind.Polyline2;
+    public CadToolKind Tool => CadToolKind.Polyline2;
     public bool IsComplete
     {
         get => _complete;

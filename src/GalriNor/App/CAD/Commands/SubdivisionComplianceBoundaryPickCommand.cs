@@ -42,7 +42,7 @@ public sealed class SubdivisionComplianceBoundaryPickCommand : ICadCommand, IObj
     }
 
     public string Name => StringTable.CommandSubdivisionBoundaryPick();
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
     public bool IsComplete
     {
         get => _complete;

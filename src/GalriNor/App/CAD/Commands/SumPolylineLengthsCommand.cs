@@ -29,7 +29,7 @@ public sealed class SumPolylineLengthsCommand : ICadCommand, IObjectSelectionCom
     }
 
     public string Name => "SUMPL";
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     public bool IsSelectingObjects { get; private set; }
     public bool IsPickingObject => IsSelectingObjects;

@@ -33,7 +33,7 @@ public sealed class SumRoundedAreasCommand : ICadCommand, IObjectSelectionComman
     }
 
     public string Name => "SUMRA";
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     public bool IsSelectingObjects => _state == CommandStage.SelectingObjects;
     public bool IsPickingObject => IsSelectingObjects;

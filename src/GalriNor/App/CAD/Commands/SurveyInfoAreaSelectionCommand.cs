@@ -35,7 +35,7 @@ public sealed class SurveyInfoAreaSelectionCommand : ICadCommand, IObjectSelecti
     }
 
     public string Name => "SurveyFlyoutArea";
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     /// <summary>
     /// Point and window picks stay active until completion. The general object selection is turned

@@ -41,7 +41,7 @@ public sealed class TableTitleTechDescCommand : ICadCommand, IUsesPointInputSnap
     }
 
     public string Name => "TableTitle";
-    public DialogFieldKind Tool => DialogFieldKind.Readonly;
+    public CadToolKind Tool => CadToolKind.Readonly;
     public bool IsComplete { get; private set; }
     public bool AllowObjectSnap => true;
 

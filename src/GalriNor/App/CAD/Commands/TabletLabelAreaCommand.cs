@@ -32,7 +32,7 @@ public sealed class TabletLabelAreaCommand : ICadCommand, IObjectSelectionComman
 
     public string Name => StringTable.TabletLabelAreaCommandName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Enable;
+    public CadToolKind Tool => CadToolKind.Enable;
 
     public bool IsComplete { get; private set; }
 

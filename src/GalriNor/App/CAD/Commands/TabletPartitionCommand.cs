@@ -31,7 +31,7 @@ public sealed class TabletPartitionCommand : ICadCommand, IObjectSelectionComman
 
     public string Name => StringTable.TabletPartitionCommandName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete { get; private set; }
 

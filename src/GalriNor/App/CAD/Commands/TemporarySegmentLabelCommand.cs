@@ -23,7 +23,7 @@ public sealed class TemporarySegmentLabelCommand : EntityBatchCommand, IAsyncCom
     /// </summary>
     public TemporarySegmentLabelCommand(CadDrawing cadRuntime, CommandHistory output, string forcedSegmentText) : base(cadRuntime, output) { _forcedText = forcedSegmentText.Trim(); _shouldPromptForRawTextInput = false; }
     public override string Name => StringTable.GetString16746();
-    public override DialogFieldKind Tool => DialogFieldKind.Group2;
+    public override CadToolKind Tool => CadToolKind.Group2;
     public override bool AcceptsRawTextInput => _shouldPromptForRawTextInput;
     public override CadToolMode InputMode => _shouldPromptForRawTextInput ? CadToolMode.Trim : CadToolMode.Select;
     protected override string SelectionPrompt => StringTable.Frs();

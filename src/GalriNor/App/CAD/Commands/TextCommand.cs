@@ -131,7 +131,7 @@ public sealed class TextCommand : ICadCommand, ISnapPointProvider
 
     public string Name => StringTable.TextCommandName();
 
-    public DialogFieldKind Tool => DialogFieldKind.Extra;
+    public CadToolKind Tool => CadToolKind.Extra;
 
     public bool IsComplete { get; private set; }
 

@@ -32,7 +32,7 @@ public sealed class TextEditCommand : ICadCommand, IObjectPickCommand
     }
 
     public string Name => CadLanguageSelector.S.TextEditCommandName();
-    public DialogFieldKind Tool => DialogFieldKind.Legacy;
+    public CadToolKind Tool => CadToolKind.Legacy;
     public bool IsComplete { get; private set; }
 
     /// <summary>

@@ -16,7 +16,7 @@ public sealed class TextHeightCommand : EntityBatchCommand
     private readonly TextAnnotationTools _updater = new();
     public TextHeightCommand(CadDrawing cadRuntime, CommandHistory output, global::GalriNor.App.CAD.Models.CadNodSidecarData? nodData = null) : base(cadRuntime, output) { _nodData = nodData; }
     public override string Name => StringTable.awt();
-    public override DialogFieldKind Tool => DialogFieldKind.Merge;
+    public override CadToolKind Tool => CadToolKind.Merge;
     protected override string SelectionPrompt => string.Empty;
     public override void Start()
     {

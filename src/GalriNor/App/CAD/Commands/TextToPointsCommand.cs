@@ -39,7 +39,7 @@ public sealed class TextToPointsCommand : TinCommandBase, IObjectPickCommand
         CadDrawing engine,
         CommandHistory commandLine,
         TextToPointsOptions options)
-        : base(engine, commandLine, "文字を点に変換", DialogFieldKind.Show)
+        : base(engine, commandLine, "文字を点に変換", CadToolKind.Show)
     {
         Options = options;
     }

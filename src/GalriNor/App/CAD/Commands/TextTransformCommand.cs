@@ -19,14 +19,14 @@ public sealed class TextTransformCommand : EntityBatchCommand
     private readonly string _name;
     private readonly Func<int, string>? _completionMessage;
     private readonly string? _selectionPrompt;
-    private readonly DialogFieldKind _tool;
+    private readonly CadToolKind _tool;
     private readonly TextAnnotationTools _service = new();
 
     public TextTransformCommand(
         CadDrawing session,
         CommandHistory context,
         string name,
-        DialogFieldKind tool,
+        CadToolKind tool,
         Func<TextAnnotationTools, CadDrawing, IEnumerable<ScEntity>, int> apply,
         string? selectionPrompt = null,
         Func<int, string>? completionMessage = null)
@@ -40,7 +40,7 @@ public sealed class TextTransformCommand : EntityBatchCommand
     }
 
     public override string Name => _name;
-    public override DialogFieldKind Tool => _tool;
+    public override CadToolKind Tool => _tool;
     /// <summary>
     /// Without a custom prompt this reuses the width-factor command's pick-text prompt.
     /// </summary>

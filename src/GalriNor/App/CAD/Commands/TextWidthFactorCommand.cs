@@ -39,7 +39,7 @@ public sealed class TextWidthFactorCommand : EntityBatchCommand
     }
 
     public override string Name => GeoEdit0027.Cad.Commands0.TextWidthFactorCommand.Name();
-    public override DialogFieldKind Tool => DialogFieldKind.Split;
+    public override CadToolKind Tool => CadToolKind.Split;
     /// <summary>
     /// Input mode changes once the factor is known: Move while waiting for the number, Select
     /// afterwards.

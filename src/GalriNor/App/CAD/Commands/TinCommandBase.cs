@@ -14,12 +14,12 @@ namespace GalriNor.App.CAD.Commands;
 public abstract class TinCommandBase : ICadCommand
 {
     private readonly string _name;
-    private readonly DialogFieldKind _tool;
+    private readonly CadToolKind _tool;
     private bool _isComplete;
     private readonly CadDrawing _engine;
     private readonly CommandHistory _cmdLine;
 
-    protected TinCommandBase(CadDrawing engine, CommandHistory cmdLine, string name, DialogFieldKind tool)
+    protected TinCommandBase(CadDrawing engine, CommandHistory cmdLine, string name, CadToolKind tool)
     {
         _engine = engine;
         _cmdLine = cmdLine;
@@ -28,7 +28,7 @@ public abstract class TinCommandBase : ICadCommand
     }
 
     public string Name => _name;
-    public DialogFieldKind Tool => _tool;
+    public CadToolKind Tool => _tool;
     public bool IsComplete
     {
         get => _isComplete;

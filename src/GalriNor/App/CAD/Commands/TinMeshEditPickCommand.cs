@@ -42,7 +42,7 @@ public sealed class TinMeshEditPickCommand : TinCommandBase, IUsesPointInputSnap
         CommandHistory commandLine,
         TinMeshEditingService tinMeshEditingService,
         TinMeshPickMode mode,
-        Action<TinEditResult> onMeshEditCompleted) : base(drawing, commandLine, StringTable.MeshEditCommandName(), DialogFieldKind.Snap)
+        Action<TinEditResult> onMeshEditCompleted) : base(drawing, commandLine, StringTable.MeshEditCommandName(), CadToolKind.Snap)
     {
         this.tinMeshEditingService = tinMeshEditingService;
         this.mode = mode;

@@ -40,7 +40,7 @@ public abstract class TinSectionCommandBase : TinCommandBase
         TinSectionDialogResult options,
         string? activeDrawingPath = null,
         CadNodSidecarData? nodSidecarData = null)
-        : base(drawing, commandLine, commandInput, DialogFieldKind.Unpin)
+        : base(drawing, commandLine, commandInput, CadToolKind.Unpin)
     {
         _options = options;
         _activeDrawingPath = activeDrawingPath;

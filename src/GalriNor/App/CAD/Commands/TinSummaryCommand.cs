@@ -12,7 +12,7 @@ public sealed class TinSummaryCommand : TinCommandBase
         CadDrawing engine,
         CommandHistory commandLine,
         string name,
-        DialogFieldKind kind,
+        CadToolKind kind,
         string summaryPrefix)
         : base(engine, commandLine, name, kind)
     {

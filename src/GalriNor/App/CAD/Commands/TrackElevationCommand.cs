@@ -11,7 +11,7 @@ namespace GalriNor.App.CAD.Commands;
 /// </summary>
 public sealed class TrackElevationCommand : TinCommandBase
 {
-    public TrackElevationCommand(CadDrawing engine, CommandHistory commandLine) : base(engine, commandLine, StringTable.enLTracking, DialogFieldKind.Float)
+    public TrackElevationCommand(CadDrawing engine, CommandHistory commandLine) : base(engine, commandLine, StringTable.enLTracking, CadToolKind.Float)
     {
     }
 

@@ -19,7 +19,7 @@ public sealed class TransferCornerOneCommand(CadDrawing state,
     private ScPolyline? _targetPolyline;
 
     public string Name => StringTable.CMD_TRANSFER_CORNER_1();
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
     public bool IsComplete { get; private set; }
     /// <summary>
     /// Picking ends once a boundary is held, so the second click is read as a point, not an entity.

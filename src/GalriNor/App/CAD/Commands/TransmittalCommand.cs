@@ -38,7 +38,7 @@ public sealed class TransmittalCommand : ICadCommand, IUsesPointInputSnapCommand
 
     public string Name => StringTable.CommandTransmittal();
 
-    public DialogFieldKind Tool => DialogFieldKind.Deprecated;
+    public CadToolKind Tool => CadToolKind.Deprecated;
 
     public bool IsComplete => isComplete;
 

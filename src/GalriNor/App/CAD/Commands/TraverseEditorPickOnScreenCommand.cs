@@ -75,7 +75,7 @@ public sealed class TraverseEditorPickOnScreenCommand : ICadCommand, ISnapPointP
     /// <summary>
     /// Gets the CAD tool to activate while this command collects traverse picks.
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Polyline2;
+    public CadToolKind Tool => CadToolKind.Polyline2;
 
     /// <summary>
     /// Gets a value indicating whether the pick-on-screen command has stopped.

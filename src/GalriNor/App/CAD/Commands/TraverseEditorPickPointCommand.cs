@@ -39,7 +39,7 @@ public sealed class TraverseEditorPickPointCommand : ICadCommand, IUsesPointInpu
     /// <summary>
     /// Gets the CAD tool to activate while this command collects the traverse point.
     /// </summary>
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
 
     /// <summary>
     /// Gets a value indicating whether the point prompt has completed.

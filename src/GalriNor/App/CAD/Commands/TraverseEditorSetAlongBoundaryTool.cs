@@ -63,7 +63,7 @@ public sealed class TraverseEditorSetAlongBoundaryCommand :
 
     public string Name => AppText.Get("Вдоль границы (Create Point)", "SKB_SET_ALONG_TRAV_BRD");
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete
     {

@@ -15,5 +15,5 @@ public sealed class TrimCommand : TrimExtendCommandBase
     }
 
     public override string Name => StringTable.TrimCommandName();
-    public override DialogFieldKind Tool => DialogFieldKind.Primary;
+    public override CadToolKind Tool => CadToolKind.Primary;
 }

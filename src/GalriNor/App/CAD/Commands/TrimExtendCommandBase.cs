@@ -33,7 +33,7 @@ public abstract class TrimExtendCommandBase : ICadCommand, IModifierAwareObjectP
 
     public abstract string Name { get; }
 
-    public abstract DialogFieldKind Tool { get; }
+    public abstract CadToolKind Tool { get; }
 
     public bool IsComplete { get; private set; }
 

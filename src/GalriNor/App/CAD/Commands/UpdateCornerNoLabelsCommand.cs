@@ -25,7 +25,7 @@ public sealed class UpdateCornerNoLabelsCommand : ICadCommand
 
     public string Name => StringTable.GetString16737();
 
-    public DialogFieldKind Tool => DialogFieldKind.Sort;
+    public CadToolKind Tool => CadToolKind.Sort;
 
     public bool IsComplete
     {

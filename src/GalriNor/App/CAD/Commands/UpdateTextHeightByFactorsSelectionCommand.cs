@@ -20,7 +20,7 @@ public sealed class UpdateTextHeightByFactorsSelectionCommand : EntityBatchComma
     /// </summary>
     public UpdateTextHeightByFactorsSelectionCommand(CadDrawing cadRuntime, CommandHistory output, UpdateTextHeightOptions options) : base(cadRuntime, output) { _options = options with { Scope = UpdateTextHeightScope.Dotted }; }
     public override string Name => StringTable.awt();
-    public override DialogFieldKind Tool => DialogFieldKind.Merge;
+    public override CadToolKind Tool => CadToolKind.Merge;
     protected override string SelectionPrompt => StringTable.Fru();
     public override void Start()
     {

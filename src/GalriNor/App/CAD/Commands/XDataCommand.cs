@@ -32,7 +32,7 @@ public sealed class XDataCommand : ICadCommand, IObjectPickCommand
 
     public string Name => "XDATA";
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete { get; private set; }
 

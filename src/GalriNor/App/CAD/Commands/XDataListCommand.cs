@@ -25,7 +25,7 @@ public sealed class XDataListCommand : ICadCommand, IObjectPickCommand
 
     public string Name => "XDATALIST";
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete
     {

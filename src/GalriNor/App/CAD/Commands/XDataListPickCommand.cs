@@ -31,7 +31,7 @@ public sealed class XDataListPickCommand : ICadCommand, IObjectPickCommand, IAsy
 
     public string Name => "XDATALISTPICK";
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete
     {

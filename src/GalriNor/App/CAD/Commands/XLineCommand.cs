@@ -28,7 +28,7 @@ public sealed class XLineCommand : ICadCommand, ISnapPointProvider
     }
 
     public string Name => StringTable.aum();
-    public DialogFieldKind Tool => DialogFieldKind.Default;
+    public CadToolKind Tool => CadToolKind.Default;
     public bool IsComplete
     {
         get => _isCompleted;

@@ -30,7 +30,7 @@ public sealed class ZoomCommand : ICadCommand
     }
 
     public string Name => "ZOOM";
-    public DialogFieldKind Tool => DialogFieldKind.Number;
+    public CadToolKind Tool => CadToolKind.Number;
     public bool IsComplete { get; private set; }
 
     public void Start()

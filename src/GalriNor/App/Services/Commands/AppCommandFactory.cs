@@ -156,7 +156,7 @@ public static class AppCommandFactory
                     // The callback only starts the interactive command and returns a completed
                     // task. It does not wait for the started command to finish, and the same
                     // pattern is used by every StartCommand entry below.
-                    context.CadCommandManager.StartCommand(new TransferCornerOneCommand(context.Engine, context.CommandLine, context.ActiveNodData), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new TransferCornerOneCommand(context.Engine, context.CommandLine, context.ActiveNodData), CadToolKind.Text, false);
                     return Task.CompletedTask;
                 }, [StringTable.GetString16778()]),
                 new SimpleCallbackCommand(StringTable.ModifyBoundaryVertexName(), async context =>
@@ -175,23 +175,23 @@ public static class AppCommandFactory
 
                     // The chosen mode is passed into the command, so the dialog has to come first
                     // and be awaited before the command can be built.
-                    context.CadCommandManager.StartCommand(new ModifyBoundaryVertexCommand(context.Engine, context.CommandLine, context.ActiveNodData, result.Mode), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new ModifyBoundaryVertexCommand(context.Engine, context.CommandLine, context.ActiveNodData, result.Mode), CadToolKind.Text, false);
                 }, [StringTable.GetString16779()]),
                 new SimpleCallbackCommand(StringTable.BoundaryPolylineName(), context =>
                 {
                     // The false argument is fixed for this entry. Registering the same command
                     // with the other value would need a separate entry.
-                    context.CadCommandManager.StartCommand(new BoundaryPolylineCommand(context.Engine, context.CommandLine, false), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new BoundaryPolylineCommand(context.Engine, context.CommandLine, false), CadToolKind.Text, false);
                     return Task.CompletedTask;
                 }, [StringTable.GetString16780()]),
                 new SimpleCallbackCommand(StringTable.GetString16781(), context =>
                 {
-                    context.CadCommandManager.StartCommand(new ReconstructLdcPolylineCommand(context.Engine, context.CommandLine), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new ReconstructLdcPolylineCommand(context.Engine, context.CommandLine), CadToolKind.Text, false);
                     return Task.CompletedTask;
                 }, []),
                 new SimpleCallbackCommand(StringTable.EditBoundaryCoordinatesName(), context =>
                 {
-                    context.CadCommandManager.StartCommand(new EditBoundaryCoordinatesCommand(context.Engine, context.CommandLine, context.ActiveNodData), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new EditBoundaryCoordinatesCommand(context.Engine, context.CommandLine, context.ActiveNodData), CadToolKind.Text, false);
                     return Task.CompletedTask;
                 }, [StringTable.GetString16782()]),
                 new SimpleCallbackCommand(StringTable.TrackElevationName(), context => context.ShowTrackElevationAsync(), []),
@@ -229,9 +229,9 @@ public static class AppCommandFactory
                     // The prompt is written before StartCommand, so it appears ahead of anything
                     // the started command writes.
                     context.CommandLine.WriteLine(StringTable.ConformityCertificationPrompt());
-                    // Unlike most interactive entries, this one starts with DialogFieldKind.Extra.
+                    // Unlike most interactive entries, this one starts with CadToolKind.Extra.
                     // The kind is chosen per command and is not shared.
-                    context.CadCommandManager.StartCommand(new ConformityCertificationCommand(context.Engine, context.CommandLine, context.ActiveNodData, null), DialogFieldKind.Extra, false);
+                    context.CadCommandManager.StartCommand(new ConformityCertificationCommand(context.Engine, context.CommandLine, context.ActiveNodData, null), CadToolKind.Extra, false);
                     return Task.CompletedTask;
                 }, [StringTable.GetString16803()]),
                 new ShellPlaceholderCommand(StringTable.ShellPlaceholderName(), StringTable.GetString16804(), [StringTable.GetString16805()]),
@@ -239,15 +239,15 @@ public static class AppCommandFactory
                 new BlockTraverseSideshotCommand(null),
                 new SimpleCallbackCommand(StringTable.ExplodeTravSideShotName(), context =>
                 {
-                    // This command is started with DialogFieldKind.Quaternary, not Text.
-                    context.CadCommandManager.StartCommand(new ExplodeTravSideShotCommand(context.Engine, context.CommandLine), DialogFieldKind.Quaternary, false);
+                    // This command is started with CadToolKind.Quaternary, not Text.
+                    context.CadCommandManager.StartCommand(new ExplodeTravSideShotCommand(context.Engine, context.CommandLine), CadToolKind.Quaternary, false);
                     return Task.CompletedTask;
                 }, [StringTable.GetString16806()]),
                 new ShellPlaceholderCommand(StringTable.GetString16807(), StringTable.GetString16808(), [StringTable.GetString16809()]),
                 new SimpleCallbackCommand(StringTable.EnlargeDwgName(), context =>
                 {
-                    // This command is started with DialogFieldKind.Range.
-                    context.CadCommandManager.StartCommand(new EnlargeDwgCommand(context.Engine, context.CommandLine, context.ActiveNodData, null), DialogFieldKind.Range, false);
+                    // This command is started with CadToolKind.Range.
+                    context.CadCommandManager.StartCommand(new EnlargeDwgCommand(context.Engine, context.CommandLine, context.ActiveNodData, null), CadToolKind.Range, false);
                     return Task.CompletedTask;
                 }, [StringTable.GetString16810()]),
                 new ShellPlaceholderCommand(StringTable.GetString16811(), StringTable.GetString16812(), []),
@@ -291,12 +291,12 @@ public static class AppCommandFactory
                 new SimpleCallbackCommand(StringTable.GnssWorkspaceMode12Name(), context => context.ShowGnssWorkspaceAsync(12), []),
                 new SimpleCallbackCommand(StringTable.SumRoundedAreasName(), context =>
                 {
-                    context.CadCommandManager.StartCommand(new SumRoundedAreasCommand(context.Engine, context.CommandLine, null), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new SumRoundedAreasCommand(context.Engine, context.CommandLine, null), CadToolKind.Text, false);
                     return Task.CompletedTask;
                 }, [StringTable.GetString16842()]),
                 new SimpleCallbackCommand(StringTable.SumPolylineLengthsName(), context =>
                 {
-                    context.CadCommandManager.StartCommand(new SumPolylineLengthsCommand(context.Engine, context.CommandLine, null), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new SumPolylineLengthsCommand(context.Engine, context.CommandLine, null), CadToolKind.Text, false);
                     return Task.CompletedTask;
                 }, []),
                 new SimpleCallbackCommand(StringTable.FindTextName(), context => context.ShowFindTextAsync(), []),
@@ -305,7 +305,7 @@ public static class AppCommandFactory
                     // The file picker and the document-path lookup are passed as delegates, not as
                     // values. The command reads them when it needs them, so it sees the document
                     // path at that moment, not at registration.
-                    context.CadCommandManager.StartCommand(new ExportPolyJsonCommand(context.Engine, context.CommandLine, context.PickExportPolyJsonFileAsync, context.GetActiveDocumentPath, null), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new ExportPolyJsonCommand(context.Engine, context.CommandLine, context.PickExportPolyJsonFileAsync, context.GetActiveDocumentPath, null), CadToolKind.Text, false);
                     return Task.CompletedTask;
                 }, []),
                 new BatchPrintBlocksCommand(),
@@ -313,15 +313,15 @@ public static class AppCommandFactory
                 {
                     context.CommandLine.WriteLine(StringTable.TableTitleTechDescPrompt());
                     // The prompt is written before the command starts, and the command is started
-                    // with DialogFieldKind.Readonly.
-                    context.CadCommandManager.StartCommand(new TableTitleTechDescCommand(context.Engine, context.ActiveNodData, context.CommandLine, context.GetActiveDocumentPath, null), DialogFieldKind.Readonly, false);
+                    // with CadToolKind.Readonly.
+                    context.CadCommandManager.StartCommand(new TableTitleTechDescCommand(context.Engine, context.ActiveNodData, context.CommandLine, context.GetActiveDocumentPath, null), CadToolKind.Readonly, false);
                     return Task.CompletedTask;
                 }, []),
                 new InsertRemoveCornerAppCommand(),
                 new SimpleCallbackCommand(StringTable.CornerTreatmentName(), context => context.ShowCornerTreatmentAsync(), [StringTable.GetString16843()]),
                 new SimpleCallbackCommand(StringTable.MarkShortSegmentsName(), context =>
                 {
-                    context.CadCommandManager.StartCommand(new MarkShortSegmentsCommand(context.Engine, context.CommandLine, null), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new MarkShortSegmentsCommand(context.Engine, context.CommandLine, null), CadToolKind.Text, false);
                     return Task.CompletedTask;
                 }, []),
                 new CleanupAdjoiningLinesCommand(null),
@@ -337,7 +337,7 @@ public static class AppCommandFactory
                     // The context's preferences-page and message dialogs are handed in as
                     // delegates, so the command can open them while it runs. The three null
                     // arguments stay null for every run of this entry.
-                    context.CadCommandManager.StartCommand(new CreateTdTableCommand(context.Engine, context.ActiveNodData, context.CommandLine, context.ShowPreferencesPageAsync, context.GetActiveDocumentPath, null, null, null, context.ShowMessageAsync), DialogFieldKind.Readonly, false);
+                    context.CadCommandManager.StartCommand(new CreateTdTableCommand(context.Engine, context.ActiveNodData, context.CommandLine, context.ShowPreferencesPageAsync, context.GetActiveDocumentPath, null, null, null, context.ShowMessageAsync), CadToolKind.Readonly, false);
                     return Task.CompletedTask;
                 }, [StringTable.CreateTdTableAlias()]),
                 new SimpleCallbackCommand(StringTable.PlanCertificationName(), context => context.ShowPlanCertificationAsync(), [StringTable.GetString16849()]),
@@ -345,14 +345,14 @@ public static class AppCommandFactory
                 new SimpleCallbackCommand(StringTable.CreateCadTextName(), context =>
                 {
                     context.CommandLine.WriteLine(StringTable.CreateCadTextPrompt());
-                    context.CadCommandManager.StartCommand(new CreateCadTextCommand(context.Engine, context.ActiveNodData, context.CommandLine), DialogFieldKind.Extra, false);
+                    context.CadCommandManager.StartCommand(new CreateCadTextCommand(context.Engine, context.ActiveNodData, context.CommandLine), CadToolKind.Extra, false);
                     return Task.CompletedTask;
                 }, [StringTable.GetString16850()]),
                 new SimpleCallbackCommand(StringTable.CreateRedParcelsName(), context =>
                 {
                     context.CommandLine.WriteLine(StringTable.CreateRedParcelsPrompt());
-                    // This command is started with DialogFieldKind.Boolean.
-                    context.CadCommandManager.StartCommand(new CreateRedParcelsCommand(context.Engine, context.ActiveNodData, context.CommandLine), DialogFieldKind.Boolean, false);
+                    // This command is started with CadToolKind.Boolean.
+                    context.CadCommandManager.StartCommand(new CreateRedParcelsCommand(context.Engine, context.ActiveNodData, context.CommandLine), CadToolKind.Boolean, false);
                     return Task.CompletedTask;
                 }, []),
                 new SimpleCallbackCommand(StringTable.CreateCornerMonName(), context => context.ShowCreateCornerMonAsync(), [StringTable.GetString16851()]),
@@ -373,7 +373,7 @@ public static class AppCommandFactory
                 {
                     context.CommandLine.WriteLine(StringTable.RetrieveCustomDataPrompt());
                     // This command receives no engine, only the active data and the command line.
-                    context.CadCommandManager.StartCommand(new RetrieveCustomDataCommand(context.ActiveNodData, context.CommandLine, null), DialogFieldKind.Text, false);
+                    context.CadCommandManager.StartCommand(new RetrieveCustomDataCommand(context.ActiveNodData, context.CommandLine, null), CadToolKind.Text, false);
                     return Task.CompletedTask;
                 }, [StringTable.RetrieveCustomDataAlias()]),
                 new SimpleCallbackCommand(StringTable.TechDescBoundaryName(), context => context.ShowTechDescBoundaryAsync(), [StringTable.TechDescBoundaryAlias()]),
@@ -495,7 +495,7 @@ public static class AppCommandFactory
         }
 
         // The chosen mode goes into the command. This is the only entry that starts with
-        // DialogFieldKind.Deprecated.
-        context.CadCommandManager.StartCommand(new CreateBlockFromSelectionCommand(context.Engine, context.CommandLine, result.Mode), DialogFieldKind.Deprecated, false);
+        // CadToolKind.Deprecated.
+        context.CadCommandManager.StartCommand(new CreateBlockFromSelectionCommand(context.Engine, context.CommandLine, result.Mode), CadToolKind.Deprecated, false);
     }
 }

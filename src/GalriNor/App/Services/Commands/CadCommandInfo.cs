@@ -13,7 +13,7 @@ public sealed class CadCommandInfo
         string? menuPath = null,
         string? toolbarKey = null,
         string? shortcut = null,
-        DialogFieldKind? tool = null,
+        CadToolKind? tool = null,
         string? viewCommand = null,
         bool isRepeatable = true,
         bool requiresLicense = true,
@@ -52,7 +52,7 @@ public sealed class CadCommandInfo
 
     public string? KeyboardShortcut { get; }
 
-    public DialogFieldKind? Tool { get; }
+    public CadToolKind? Tool { get; }
 
     public string? ViewCommand { get; }
 

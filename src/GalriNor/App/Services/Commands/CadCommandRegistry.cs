@@ -159,31 +159,31 @@ public sealed class CadCommandRegistry
     }
 
     /// <summary>
-    /// Type-set commands. All are Native, and each passes a DialogFieldKind as the input kind.
+    /// Type-set commands. All are Native, and each passes a CadToolKind as the input kind.
     /// </summary>
     private void RegisterTypeSetCommands()
     {
-        Register(new CadCommandInfo(GetString4834(), CadCommandHandlerKind.Native, GetString17080(), new SingleItemList<string>(GetString5323()), GetString17081(), GetString4834(), null, DialogFieldKind.Time, null, true, true, null));
-        Register(new CadCommandInfo(GetString4835(), CadCommandHandlerKind.Native, GetString17082(), new ArrayReadOnlyList<string>([GetString5604(), GetString17083()]), GetString17084(), GetString4835(), null, DialogFieldKind.Boolean, null, true, true, null));
-        Register(new CadCommandInfo(GetString4836(), CadCommandHandlerKind.Native, GetString17085(), new SingleItemList<string>(GetString5325()), GetString17086(), GetString4836(), null, DialogFieldKind.Choice, null, true, true, null));
-        Register(new CadCommandInfo(GetString4838(), CadCommandHandlerKind.Native, GetString17087(), new ArrayReadOnlyList<string>([GetString17088(), GetString17089()]), GetString17090(), GetString4838(), null, DialogFieldKind.Email, null, true, true, null));
-        Register(new CadCommandInfo(GetString4840(), CadCommandHandlerKind.Native, GetString17091(), new SingleItemList<string>(GetString17092()), GetString17093(), null, null, DialogFieldKind.Phone, null, true, true, null));
-        Register(new CadCommandInfo(GetString4841(), CadCommandHandlerKind.Native, GetString17094(), new SingleItemList<string>(GetString5549()), GetString17095(), null, null, DialogFieldKind.Password, null, true, true, null));
-        Register(new CadCommandInfo(GetString4843(), CadCommandHandlerKind.Native, GetString17096(), new SingleItemList<string>(GetString17097()), GetString17098(), null, null, DialogFieldKind.Multiline, null, true, true, null));
-        Register(new CadCommandInfo(GetString4844(), CadCommandHandlerKind.Native, GetString17099(), new SingleItemList<string>(GetString17100()), GetString17101(), null, null, DialogFieldKind.Readonly, null, true, true, null));
-        Register(new CadCommandInfo(GetString4848(), CadCommandHandlerKind.Native, GetString17102(), new SingleItemList<string>(GetShortString1819()), GetString17103(), null, null, DialogFieldKind.Hidden, null, true, true, null));
-        Register(new CadCommandInfo(GetString4850(), CadCommandHandlerKind.Native, GetString17104(), new ArrayReadOnlyList<string>([GetString17105(), GetString17106()]), GetString17107(), null, null, DialogFieldKind.Url, null, true, true, null));
-        Register(new CadCommandInfo(GetString4857(), CadCommandHandlerKind.Native, GetString17108(), new SingleItemList<string>(GetString17109()), GetString17110(), null, null, DialogFieldKind.Required, null, true, true, null));
-        Register(new CadCommandInfo(GetString4859(), CadCommandHandlerKind.Native, GetString17111(), new SingleItemList<string>(GetString17112()), GetString17113(), null, null, DialogFieldKind.Optional, null, true, true, null));
-        Register(new CadCommandInfo(GetString4861(), CadCommandHandlerKind.Native, GetString17114(), new SingleItemList<string>(GetString17115()), GetString17116(), null, null, DialogFieldKind.Default, null, true, true, null));
-        Register(new CadCommandInfo(GetString4863(), CadCommandHandlerKind.Native, GetString17117(), null, GetString17118(), null, null, DialogFieldKind.Custom, null, true, true, null));
-        Register(new CadCommandInfo(GetString4865(), CadCommandHandlerKind.Native, GetString17119(), new SingleItemList<string>(GetString17120()), GetString17121(), null, null, DialogFieldKind.Other, null, true, true, null));
-        Register(new CadCommandInfo(GetString4866(), CadCommandHandlerKind.Native, GetString17122(), new ArrayReadOnlyList<string>([GetString5544(), GetString17123()]), GetString17124(), null, null, DialogFieldKind.Extra, null, true, true, null));
-        Register(new CadCommandInfo(GetString4868(), CadCommandHandlerKind.Native, GetString17125(), new SingleItemList<string>(GetString17126()), GetString17127(), null, null, DialogFieldKind.Reserved, null, true, true, null));
-        // This entry and the next both use DialogFieldKind.Deprecated. They differ in name,
+        Register(new CadCommandInfo(GetString4834(), CadCommandHandlerKind.Native, GetString17080(), new SingleItemList<string>(GetString5323()), GetString17081(), GetString4834(), null, CadToolKind.Time, null, true, true, null));
+        Register(new CadCommandInfo(GetString4835(), CadCommandHandlerKind.Native, GetString17082(), new ArrayReadOnlyList<string>([GetString5604(), GetString17083()]), GetString17084(), GetString4835(), null, CadToolKind.Boolean, null, true, true, null));
+        Register(new CadCommandInfo(GetString4836(), CadCommandHandlerKind.Native, GetString17085(), new SingleItemList<string>(GetString5325()), GetString17086(), GetString4836(), null, CadToolKind.Choice, null, true, true, null));
+        Register(new CadCommandInfo(GetString4838(), CadCommandHandlerKind.Native, GetString17087(), new ArrayReadOnlyList<string>([GetString17088(), GetString17089()]), GetString17090(), GetString4838(), null, CadToolKind.Email, null, true, true, null));
+        Register(new CadCommandInfo(GetString4840(), CadCommandHandlerKind.Native, GetString17091(), new SingleItemList<string>(GetString17092()), GetString17093(), null, null, CadToolKind.Phone, null, true, true, null));
+        Register(new CadCommandInfo(GetString4841(), CadCommandHandlerKind.Native, GetString17094(), new SingleItemList<string>(GetString5549()), GetString17095(), null, null, CadToolKind.Password, null, true, true, null));
+        Register(new CadCommandInfo(GetString4843(), CadCommandHandlerKind.Native, GetString17096(), new SingleItemList<string>(GetString17097()), GetString17098(), null, null, CadToolKind.Multiline, null, true, true, null));
+        Register(new CadCommandInfo(GetString4844(), CadCommandHandlerKind.Native, GetString17099(), new SingleItemList<string>(GetString17100()), GetString17101(), null, null, CadToolKind.Readonly, null, true, true, null));
+        Register(new CadCommandInfo(GetString4848(), CadCommandHandlerKind.Native, GetString17102(), new SingleItemList<string>(GetShortString1819()), GetString17103(), null, null, CadToolKind.Hidden, null, true, true, null));
+        Register(new CadCommandInfo(GetString4850(), CadCommandHandlerKind.Native, GetString17104(), new ArrayReadOnlyList<string>([GetString17105(), GetString17106()]), GetString17107(), null, null, CadToolKind.Url, null, true, true, null));
+        Register(new CadCommandInfo(GetString4857(), CadCommandHandlerKind.Native, GetString17108(), new SingleItemList<string>(GetString17109()), GetString17110(), null, null, CadToolKind.Required, null, true, true, null));
+        Register(new CadCommandInfo(GetString4859(), CadCommandHandlerKind.Native, GetString17111(), new SingleItemList<string>(GetString17112()), GetString17113(), null, null, CadToolKind.Optional, null, true, true, null));
+        Register(new CadCommandInfo(GetString4861(), CadCommandHandlerKind.Native, GetString17114(), new SingleItemList<string>(GetString17115()), GetString17116(), null, null, CadToolKind.Default, null, true, true, null));
+        Register(new CadCommandInfo(GetString4863(), CadCommandHandlerKind.Native, GetString17117(), null, GetString17118(), null, null, CadToolKind.Custom, null, true, true, null));
+        Register(new CadCommandInfo(GetString4865(), CadCommandHandlerKind.Native, GetString17119(), new SingleItemList<string>(GetString17120()), GetString17121(), null, null, CadToolKind.Other, null, true, true, null));
+        Register(new CadCommandInfo(GetString4866(), CadCommandHandlerKind.Native, GetString17122(), new ArrayReadOnlyList<string>([GetString5544(), GetString17123()]), GetString17124(), null, null, CadToolKind.Extra, null, true, true, null));
+        Register(new CadCommandInfo(GetString4868(), CadCommandHandlerKind.Native, GetString17125(), new SingleItemList<string>(GetString17126()), GetString17127(), null, null, CadToolKind.Reserved, null, true, true, null));
+        // This entry and the next both use CadToolKind.Deprecated. They differ in name,
         // handler and alias.
-        Register(new CadCommandInfo(GetString4872(), CadCommandHandlerKind.Native, GetString17128(), new SingleItemList<string>(GetString5558()), GetString17129(), null, null, DialogFieldKind.Deprecated, null, true, true, null));
-        Register(new CadCommandInfo(GetString4874(), CadCommandHandlerKind.Native, GetString17130(), new SingleItemList<string>(GetString5547()), GetString17131(), null, null, DialogFieldKind.Deprecated, null, true, true, null));
+        Register(new CadCommandInfo(GetString4872(), CadCommandHandlerKind.Native, GetString17128(), new SingleItemList<string>(GetString5558()), GetString17129(), null, null, CadToolKind.Deprecated, null, true, true, null));
+        Register(new CadCommandInfo(GetString4874(), CadCommandHandlerKind.Native, GetString17130(), new SingleItemList<string>(GetString5547()), GetString17131(), null, null, CadToolKind.Deprecated, null, true, true, null));
     }
 
     /// <summary>
@@ -198,16 +198,16 @@ public sealed class CadCommandRegistry
         Register(new CadCommandInfo(GetString5121(), CadCommandHandlerKind.LegacyPlaceholder, GetString17138(), new SingleItemList<string>(GetString13287()), GetString17139(), GetString5121(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5123(), CadCommandHandlerKind.LegacyPlaceholder, GetString17140(), new SingleItemList<string>(GetString16849()), GetString17141(), GetString5123(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5125(), CadCommandHandlerKind.LegacyPlaceholder, GetString17142(), null, GetString17143(), GetString5125(), null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5127(), CadCommandHandlerKind.LegacyPlaceholder, GetString17144(), new SingleItemList<string>(GetString16850()), GetString17145(), GetString5127(), null, DialogFieldKind.Extra, null, true, true, null));
-        Register(new CadCommandInfo(GetShortString1268(), CadCommandHandlerKind.LegacyPlaceholder, GetString17146(), new SingleItemList<string>(GetString16774()), GetString17147(), GetShortString1268(), null, DialogFieldKind.Extra, null, true, true, null));
-        Register(new CadCommandInfo(GetString5130(), CadCommandHandlerKind.LegacyPlaceholder, GetString17148(), null, GetString17149(), GetString5130(), null, DialogFieldKind.Boolean, null, true, true, null));
+        Register(new CadCommandInfo(GetString5127(), CadCommandHandlerKind.LegacyPlaceholder, GetString17144(), new SingleItemList<string>(GetString16850()), GetString17145(), GetString5127(), null, CadToolKind.Extra, null, true, true, null));
+        Register(new CadCommandInfo(GetShortString1268(), CadCommandHandlerKind.LegacyPlaceholder, GetString17146(), new SingleItemList<string>(GetString16774()), GetString17147(), GetShortString1268(), null, CadToolKind.Extra, null, true, true, null));
+        Register(new CadCommandInfo(GetString5130(), CadCommandHandlerKind.LegacyPlaceholder, GetString17148(), null, GetString17149(), GetString5130(), null, CadToolKind.Boolean, null, true, true, null));
         Register(new CadCommandInfo(GetString5132(), CadCommandHandlerKind.LegacyPlaceholder, GetString17150(), new SingleItemList<string>(GetString16851()), GetString17151(), GetString5132(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5134(), CadCommandHandlerKind.LegacyPlaceholder, GetString17152(), null, GetString17153(), GetString5134(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5136(), CadCommandHandlerKind.LegacyPlaceholder, GetString17154(), new SingleItemList<string>(GetString17155()), GetString17156(), GetString5136(), null, null, null, true, true, null));
         // The third argument GetString17137 is also used by entries 134, 146, 147 and 148. Those
         // commands share that value while keeping distinct names.
         Register(new CadCommandInfo(GetString16852(), CadCommandHandlerKind.LegacyPlaceholder, GetString17137(), null, GetString17157(), null, null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5253(), CadCommandHandlerKind.LegacyPlaceholder, GetString17158(), new SingleItemList<string>(GetString16854()), GetString17159(), GetString5253(), null, DialogFieldKind.Email, null, true, true, null));
+        Register(new CadCommandInfo(GetString5253(), CadCommandHandlerKind.LegacyPlaceholder, GetString17158(), new SingleItemList<string>(GetString16854()), GetString17159(), GetString5253(), null, CadToolKind.Email, null, true, true, null));
         Register(new CadCommandInfo(GetString16855(), CadCommandHandlerKind.LegacyPlaceholder, GetString17137(), new SingleItemList<string>(GetString11870()), GetString17160(), null, null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString16857(), CadCommandHandlerKind.LegacyPlaceholder, GetString17137(), new SingleItemList<string>(GetString16859()), GetString17161(), null, null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString16860(), CadCommandHandlerKind.LegacyPlaceholder, GetString17137(), null, GetString17162(), null, null, null, null, true, true, null));
@@ -218,8 +218,8 @@ public sealed class CadCommandRegistry
         // group. The block-library entry that lists the same alias gets no lookup key for it.
         Register(new CadCommandInfo(GetString5255(), CadCommandHandlerKind.LegacyPlaceholder, GetString17168(), new SingleItemList<string>(GetString17169()), GetString17170(), GetString5255(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5257(), CadCommandHandlerKind.LegacyPlaceholder, GetString17171(), null, GetString17172(), GetString5257(), null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5137(), CadCommandHandlerKind.LegacyPlaceholder, GetString17173(), null, GetString17174(), GetString5137(), null, DialogFieldKind.Revert, null, true, true, null));
-        Register(new CadCommandInfo(GetShortString210(), CadCommandHandlerKind.LegacyPlaceholder, GetString17175(), new SingleItemList<string>(GetString14507()), GetString17176(), GetShortString210(), null, DialogFieldKind.Boolean, null, true, true, null));
+        Register(new CadCommandInfo(GetString5137(), CadCommandHandlerKind.LegacyPlaceholder, GetString17173(), null, GetString17174(), GetString5137(), null, CadToolKind.Revert, null, true, true, null));
+        Register(new CadCommandInfo(GetShortString210(), CadCommandHandlerKind.LegacyPlaceholder, GetString17175(), new SingleItemList<string>(GetString14507()), GetString17176(), GetShortString210(), null, CadToolKind.Boolean, null, true, true, null));
         Register(new CadCommandInfo(GetString5140(), CadCommandHandlerKind.LegacyPlaceholder, GetString17177(), new ArrayReadOnlyList<string>([GetString16776(), GetString16777()]), GetString17178(), null, null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5142(), CadCommandHandlerKind.LegacyPlaceholder, GetString17179(), new SingleItemList<string>(GetString8834()), GetString17180(), GetString5142(), null, null, null, true, true, null));
     }
@@ -251,39 +251,39 @@ public sealed class CadCommandRegistry
     }
 
     /// <summary>
-    /// Block-library commands. All are Native with a DialogFieldKind input kind.
+    /// Block-library commands. All are Native with a CadToolKind input kind.
     /// </summary>
     private void RegisterBlockLibraryCommands()
     {
-        Register(new CadCommandInfo(GetString4407(), CadCommandHandlerKind.Native, GetString17221(), new ArrayReadOnlyList<string>([GetString3445(), GetString5636(), GetString17222()]), GetString17223(), GetString4407(), null, DialogFieldKind.Advanced, null, true, true, null));
-        Register(new CadCommandInfo(GetString4879(), CadCommandHandlerKind.Native, GetString17224(), new SingleItemList<string>(GetString5559()), GetString17225(), GetString4879(), null, DialogFieldKind.Path, null, true, true, null));
-        Register(new CadCommandInfo(GetString4877(), CadCommandHandlerKind.Native, GetString17226(), new ArrayReadOnlyList<string>([GetString17227(), GetString15973()]), GetString17228(), null, null, DialogFieldKind.Color, null, true, true, null));
-        Register(new CadCommandInfo(GetString4881(), CadCommandHandlerKind.Native, GetString17229(), new SingleItemList<string>(GetString17230()), GetString17231(), null, null, DialogFieldKind.Font, null, true, true, null));
+        Register(new CadCommandInfo(GetString4407(), CadCommandHandlerKind.Native, GetString17221(), new ArrayReadOnlyList<string>([GetString3445(), GetString5636(), GetString17222()]), GetString17223(), GetString4407(), null, CadToolKind.Advanced, null, true, true, null));
+        Register(new CadCommandInfo(GetString4879(), CadCommandHandlerKind.Native, GetString17224(), new SingleItemList<string>(GetString5559()), GetString17225(), GetString4879(), null, CadToolKind.Path, null, true, true, null));
+        Register(new CadCommandInfo(GetString4877(), CadCommandHandlerKind.Native, GetString17226(), new ArrayReadOnlyList<string>([GetString17227(), GetString15973()]), GetString17228(), null, null, CadToolKind.Color, null, true, true, null));
+        Register(new CadCommandInfo(GetString4881(), CadCommandHandlerKind.Native, GetString17229(), new SingleItemList<string>(GetString17230()), GetString17231(), null, null, CadToolKind.Font, null, true, true, null));
         // Alias GetString17169 is already claimed by an area command registered earlier, so it
         // resolves there, not to this entry.
-        Register(new CadCommandInfo(GetString4882(), CadCommandHandlerKind.Native, GetString17232(), new SingleItemList<string>(GetString17169()), GetString17233(), null, null, DialogFieldKind.Range, null, true, true, null));
-        Register(new CadCommandInfo(GetString4884(), CadCommandHandlerKind.Native, GetString17234(), new SingleItemList<string>(GetString17235()), GetString17236(), null, null, DialogFieldKind.Finish, null, true, true, null));
-        Register(new CadCommandInfo(GetString4886(), CadCommandHandlerKind.Native, GetString17237(), new SingleItemList<string>(GetString4487()), GetString17238(), null, null, DialogFieldKind.Basic, null, true, true, null));
-        Register(new CadCommandInfo(GetString4888(), CadCommandHandlerKind.Native, GetString17239(), new SingleItemList<string>(GetString17240()), GetString17241(), null, null, DialogFieldKind.Primary, null, true, true, null));
-        Register(new CadCommandInfo(GetString4890(), CadCommandHandlerKind.Native, GetString17242(), new SingleItemList<string>(GetString17243()), GetString17244(), null, null, DialogFieldKind.Secondary, null, true, true, null));
-        Register(new CadCommandInfo(GetString4892(), CadCommandHandlerKind.Native, GetString17245(), new SingleItemList<string>(GetString5331()), GetString17246(), null, null, DialogFieldKind.Left, null, true, true, null));
-        Register(new CadCommandInfo(GetString4893(), CadCommandHandlerKind.Native, GetString17247(), new SingleItemList<string>(GetString17248()), GetString17249(), null, null, DialogFieldKind.Right, null, true, true, null));
-        Register(new CadCommandInfo(GetString4895(), CadCommandHandlerKind.Native, GetString17250(), new SingleItemList<string>(GetString5329()), GetString17251(), null, null, DialogFieldKind.Tertiary, null, true, true, null));
-        Register(new CadCommandInfo(GetString4897(), CadCommandHandlerKind.Native, GetString17252(), new SingleItemList<string>(GetString5417()), GetString17253(), null, null, DialogFieldKind.Quaternary, null, true, true, null));
-        Register(new CadCommandInfo(GetString17254(), CadCommandHandlerKind.Native, GetString17255(), new SingleItemList<string>(GetString17256()), GetString17257(), GetString17254(), null, DialogFieldKind.Start, null, true, true, null));
+        Register(new CadCommandInfo(GetString4882(), CadCommandHandlerKind.Native, GetString17232(), new SingleItemList<string>(GetString17169()), GetString17233(), null, null, CadToolKind.Range, null, true, true, null));
+        Register(new CadCommandInfo(GetString4884(), CadCommandHandlerKind.Native, GetString17234(), new SingleItemList<string>(GetString17235()), GetString17236(), null, null, CadToolKind.Finish, null, true, true, null));
+        Register(new CadCommandInfo(GetString4886(), CadCommandHandlerKind.Native, GetString17237(), new SingleItemList<string>(GetString4487()), GetString17238(), null, null, CadToolKind.Basic, null, true, true, null));
+        Register(new CadCommandInfo(GetString4888(), CadCommandHandlerKind.Native, GetString17239(), new SingleItemList<string>(GetString17240()), GetString17241(), null, null, CadToolKind.Primary, null, true, true, null));
+        Register(new CadCommandInfo(GetString4890(), CadCommandHandlerKind.Native, GetString17242(), new SingleItemList<string>(GetString17243()), GetString17244(), null, null, CadToolKind.Secondary, null, true, true, null));
+        Register(new CadCommandInfo(GetString4892(), CadCommandHandlerKind.Native, GetString17245(), new SingleItemList<string>(GetString5331()), GetString17246(), null, null, CadToolKind.Left, null, true, true, null));
+        Register(new CadCommandInfo(GetString4893(), CadCommandHandlerKind.Native, GetString17247(), new SingleItemList<string>(GetString17248()), GetString17249(), null, null, CadToolKind.Right, null, true, true, null));
+        Register(new CadCommandInfo(GetString4895(), CadCommandHandlerKind.Native, GetString17250(), new SingleItemList<string>(GetString5329()), GetString17251(), null, null, CadToolKind.Tertiary, null, true, true, null));
+        Register(new CadCommandInfo(GetString4897(), CadCommandHandlerKind.Native, GetString17252(), new SingleItemList<string>(GetString5417()), GetString17253(), null, null, CadToolKind.Quaternary, null, true, true, null));
+        Register(new CadCommandInfo(GetString17254(), CadCommandHandlerKind.Native, GetString17255(), new SingleItemList<string>(GetString17256()), GetString17257(), GetString17254(), null, CadToolKind.Start, null, true, true, null));
         // Alias GetString5550 is claimed here first. The edit entry that also lists it, registered
         // later, does not get it.
-        Register(new CadCommandInfo(GetString4901(), CadCommandHandlerKind.Native, GetString17258(), new SingleItemList<string>(GetString5550()), GetString17259(), null, null, DialogFieldKind.Top, null, true, true, null));
-        Register(new CadCommandInfo(GetString4903(), CadCommandHandlerKind.Native, GetString17260(), new SingleItemList<string>(GetString3134()), GetString17261(), null, null, DialogFieldKind.Bottom, null, true, true, null));
-        Register(new CadCommandInfo(GetString4905(), CadCommandHandlerKind.Native, GetString17262(), new SingleItemList<string>(GetString17263()), GetString17264(), null, null, DialogFieldKind.Center, null, true, true, null));
-        Register(new CadCommandInfo(GetString4907(), CadCommandHandlerKind.Native, GetString17265(), null, GetString17266(), null, null, DialogFieldKind.Middle, null, true, true, null));
-        Register(new CadCommandInfo(GetString4909(), CadCommandHandlerKind.Native, GetString17267(), new SingleItemList<string>(GetString17268()), GetString17269(), null, null, DialogFieldKind.Narrow, null, true, true, null));
-        Register(new CadCommandInfo(GetString4911(), CadCommandHandlerKind.Native, GetString17270(), null, GetString17271(), null, null, DialogFieldKind.Small, null, true, true, null));
-        Register(new CadCommandInfo(GetString4913(), CadCommandHandlerKind.Native, GetString17272(), new SingleItemList<string>(GetString17273()), GetString17274(), null, null, DialogFieldKind.Large, null, true, true, null));
-        Register(new CadCommandInfo(GetString17275(), CadCommandHandlerKind.Native, GetString17276(), new ArrayReadOnlyList<string>([GetString17277(), GetString17278()]), GetString17279(), GetString17275(), null, DialogFieldKind.Light, null, true, true, null));
-        Register(new CadCommandInfo(GetString4915(), CadCommandHandlerKind.Native, GetString17280(), new SingleItemList<string>(GetString17281()), GetString17282(), null, null, DialogFieldKind.Dark, null, true, true, null));
-        Register(new CadCommandInfo(GetString4916(), CadCommandHandlerKind.Native, GetString17283(), new ArrayReadOnlyList<string>([GetString17284(), GetString17285(), GetString17286()]), GetString17287(), null, null, DialogFieldKind.Legacy, null, true, true, null));
-        Register(new CadCommandInfo(GetString4899(), CadCommandHandlerKind.Native, GetString17288(), new ArrayReadOnlyList<string>([GetString17289(), GetString17290()]), GetString17291(), null, null, DialogFieldKind.Unknown, null, true, true, null));
+        Register(new CadCommandInfo(GetString4901(), CadCommandHandlerKind.Native, GetString17258(), new SingleItemList<string>(GetString5550()), GetString17259(), null, null, CadToolKind.Top, null, true, true, null));
+        Register(new CadCommandInfo(GetString4903(), CadCommandHandlerKind.Native, GetString17260(), new SingleItemList<string>(GetString3134()), GetString17261(), null, null, CadToolKind.Bottom, null, true, true, null));
+        Register(new CadCommandInfo(GetString4905(), CadCommandHandlerKind.Native, GetString17262(), new SingleItemList<string>(GetString17263()), GetString17264(), null, null, CadToolKind.Center, null, true, true, null));
+        Register(new CadCommandInfo(GetString4907(), CadCommandHandlerKind.Native, GetString17265(), null, GetString17266(), null, null, CadToolKind.Middle, null, true, true, null));
+        Register(new CadCommandInfo(GetString4909(), CadCommandHandlerKind.Native, GetString17267(), new SingleItemList<string>(GetString17268()), GetString17269(), null, null, CadToolKind.Narrow, null, true, true, null));
+        Register(new CadCommandInfo(GetString4911(), CadCommandHandlerKind.Native, GetString17270(), null, GetString17271(), null, null, CadToolKind.Small, null, true, true, null));
+        Register(new CadCommandInfo(GetString4913(), CadCommandHandlerKind.Native, GetString17272(), new SingleItemList<string>(GetString17273()), GetString17274(), null, null, CadToolKind.Large, null, true, true, null));
+        Register(new CadCommandInfo(GetString17275(), CadCommandHandlerKind.Native, GetString17276(), new ArrayReadOnlyList<string>([GetString17277(), GetString17278()]), GetString17279(), GetString17275(), null, CadToolKind.Light, null, true, true, null));
+        Register(new CadCommandInfo(GetString4915(), CadCommandHandlerKind.Native, GetString17280(), new SingleItemList<string>(GetString17281()), GetString17282(), null, null, CadToolKind.Dark, null, true, true, null));
+        Register(new CadCommandInfo(GetString4916(), CadCommandHandlerKind.Native, GetString17283(), new ArrayReadOnlyList<string>([GetString17284(), GetString17285(), GetString17286()]), GetString17287(), null, null, CadToolKind.Legacy, null, true, true, null));
+        Register(new CadCommandInfo(GetString4899(), CadCommandHandlerKind.Native, GetString17288(), new ArrayReadOnlyList<string>([GetString17289(), GetString17290()]), GetString17291(), null, null, CadToolKind.Unknown, null, true, true, null));
     }
 
     /// <summary>
@@ -305,36 +305,36 @@ public sealed class CadCommandRegistry
     /// </summary>
     private void RegisterToolsCommands()
     {
-        Register(new CadCommandInfo(GetShortString2340(), CadCommandHandlerKind.LegacyPlaceholder, GetString17308(), new SingleItemList<string>(GetString15545()), GetString17309(), GetShortString2340(), null, DialogFieldKind.Toggle, null, true, true, null));
-        Register(new CadCommandInfo(GetShortString2341(), CadCommandHandlerKind.LegacyPlaceholder, GetString17310(), new SingleItemList<string>(GetString16740()), GetString17311(), GetShortString2341(), null, DialogFieldKind.Enable, null, true, true, null));
-        Register(new CadCommandInfo(GetString5069(), CadCommandHandlerKind.LegacyPlaceholder, GetString17312(), new SingleItemList<string>(GetString16748()), GetString17313(), GetString5069(), null, DialogFieldKind.Disable, null, true, true, null));
-        Register(new CadCommandInfo(GetString5071(), CadCommandHandlerKind.LegacyPlaceholder, GetString17314(), new SingleItemList<string>(GetString16749()), GetString17315(), GetString5071(), null, DialogFieldKind.Select, null, true, true, null));
-        Register(new CadCommandInfo(GetString5072(), CadCommandHandlerKind.LegacyPlaceholder, GetString17316(), null, GetString17317(), GetString5072(), null, DialogFieldKind.Deselect, null, true, true, null));
-        Register(new CadCommandInfo(GetString16746(), CadCommandHandlerKind.LegacyPlaceholder, GetString17318(), null, null, GetString16746(), null, DialogFieldKind.Group2, null, true, true, null));
-        Register(new CadCommandInfo(GetString5073(), CadCommandHandlerKind.LegacyPlaceholder, GetString17319(), null, GetString17320(), GetString5073(), null, DialogFieldKind.Ungroup, null, true, true, null));
-        Register(new CadCommandInfo(GetString5075(), CadCommandHandlerKind.LegacyPlaceholder, GetString17321(), null, GetString17322(), GetString5075(), null, DialogFieldKind.Align, null, true, true, null));
-        Register(new CadCommandInfo(GetString5077(), CadCommandHandlerKind.LegacyPlaceholder, GetString17323(), null, GetString17324(), GetString5077(), null, DialogFieldKind.Distribute, null, true, true, null));
-        Register(new CadCommandInfo(GetString16737(), CadCommandHandlerKind.LegacyPlaceholder, GetString17325(), null, null, GetString16737(), null, DialogFieldKind.Sort, null, true, true, null));
-        Register(new CadCommandInfo(GetString5079(), CadCommandHandlerKind.LegacyPlaceholder, GetString17326(), new SingleItemList<string>(GetString16742()), GetString17327(), GetString5079(), null, DialogFieldKind.Filter, null, true, true, null));
-        Register(new CadCommandInfo(GetString5081(), CadCommandHandlerKind.LegacyPlaceholder, GetString17328(), new SingleItemList<string>(GetString16750()), GetString17329(), GetString5081(), null, DialogFieldKind.Search, null, true, true, null));
-        Register(new CadCommandInfo(GetString5083(), CadCommandHandlerKind.LegacyPlaceholder, GetString17330(), new SingleItemList<string>(GetString16738()), GetString17331(), GetString5083(), null, DialogFieldKind.Merge, null, true, true, null));
-        Register(new CadCommandInfo(GetString5085(), CadCommandHandlerKind.LegacyPlaceholder, GetString17332(), new SingleItemList<string>(GetString16739()), GetString17333(), GetString5085(), null, DialogFieldKind.Split, null, true, true, null));
-        Register(new CadCommandInfo(GetString5087(), CadCommandHandlerKind.LegacyPlaceholder, GetString17334(), new SingleItemList<string>(GetString16741()), GetString17335(), GetString5087(), null, DialogFieldKind.Insert, null, true, true, null));
-        Register(new CadCommandInfo(GetString5091(), CadCommandHandlerKind.LegacyPlaceholder, GetString17336(), new SingleItemList<string>(GetString16743()), GetString17337(), GetString5091(), null, DialogFieldKind.Append, null, true, true, null));
-        Register(new CadCommandInfo(GetString5093(), CadCommandHandlerKind.LegacyPlaceholder, GetString17338(), new SingleItemList<string>(GetString16744()), GetString17339(), GetString5093(), null, DialogFieldKind.Prepend, null, true, true, null));
-        Register(new CadCommandInfo(GetString5095(), CadCommandHandlerKind.LegacyPlaceholder, GetString17340(), new SingleItemList<string>(GetString16745()), GetString17341(), GetString5095(), null, DialogFieldKind.Remove, null, true, true, null));
-        Register(new CadCommandInfo(GetString5097(), CadCommandHandlerKind.LegacyPlaceholder, GetString17342(), new SingleItemList<string>(GetString16747()), GetString17343(), GetString5097(), null, DialogFieldKind.Clear2, null, true, true, null));
-        Register(new CadCommandInfo(GetString5098(), CadCommandHandlerKind.LegacyPlaceholder, GetString17344(), null, GetString17345(), GetString5098(), null, DialogFieldKind.Reset2, null, true, true, null));
-        Register(new CadCommandInfo(GetString5100(), CadCommandHandlerKind.Native, GetString17346(), new ArrayReadOnlyList<string>([GetString17347(), GetString17348()]), GetString17349(), GetString5100(), null, DialogFieldKind.Apply, null, true, true, null));
-        Register(new CadCommandInfo(GetString5102(), CadCommandHandlerKind.Native, GetString17350(), new SingleItemList<string>(GetString17351()), GetString17352(), GetString5102(), null, DialogFieldKind.Commit, null, true, true, null));
-        Register(new CadCommandInfo(GetString5104(), CadCommandHandlerKind.Native, GetString17353(), new SingleItemList<string>(GetString17354()), GetString17355(), GetString5104(), null, DialogFieldKind.Rollback, null, true, true, null));
-        Register(new CadCommandInfo(GetString5106(), CadCommandHandlerKind.LegacyPlaceholder, GetString17356(), new ArrayReadOnlyList<string>([GetString16717(), GetString16718()]), GetString17357(), GetString5106(), null, DialogFieldKind.Validate, null, true, true, null));
-        Register(new CadCommandInfo(GetString5108(), CadCommandHandlerKind.Native, GetString17358(), new SingleItemList<string>(GetString17359()), GetString17360(), GetString5108(), null, DialogFieldKind.Normalize, null, true, true, null));
-        Register(new CadCommandInfo(GetString5110(), CadCommandHandlerKind.Native, GetString17361(), new SingleItemList<string>(GetString17362()), GetString17363(), GetString5110(), null, DialogFieldKind.Format, null, true, true, null));
-        Register(new CadCommandInfo(GetString5112(), CadCommandHandlerKind.Native, GetString17364(), null, GetString17365(), GetString5112(), null, DialogFieldKind.Parse, null, true, true, null));
+        Register(new CadCommandInfo(GetShortString2340(), CadCommandHandlerKind.LegacyPlaceholder, GetString17308(), new SingleItemList<string>(GetString15545()), GetString17309(), GetShortString2340(), null, CadToolKind.Toggle, null, true, true, null));
+        Register(new CadCommandInfo(GetShortString2341(), CadCommandHandlerKind.LegacyPlaceholder, GetString17310(), new SingleItemList<string>(GetString16740()), GetString17311(), GetShortString2341(), null, CadToolKind.Enable, null, true, true, null));
+        Register(new CadCommandInfo(GetString5069(), CadCommandHandlerKind.LegacyPlaceholder, GetString17312(), new SingleItemList<string>(GetString16748()), GetString17313(), GetString5069(), null, CadToolKind.Disable, null, true, true, null));
+        Register(new CadCommandInfo(GetString5071(), CadCommandHandlerKind.LegacyPlaceholder, GetString17314(), new SingleItemList<string>(GetString16749()), GetString17315(), GetString5071(), null, CadToolKind.Select, null, true, true, null));
+        Register(new CadCommandInfo(GetString5072(), CadCommandHandlerKind.LegacyPlaceholder, GetString17316(), null, GetString17317(), GetString5072(), null, CadToolKind.Deselect, null, true, true, null));
+        Register(new CadCommandInfo(GetString16746(), CadCommandHandlerKind.LegacyPlaceholder, GetString17318(), null, null, GetString16746(), null, CadToolKind.Group2, null, true, true, null));
+        Register(new CadCommandInfo(GetString5073(), CadCommandHandlerKind.LegacyPlaceholder, GetString17319(), null, GetString17320(), GetString5073(), null, CadToolKind.Ungroup, null, true, true, null));
+        Register(new CadCommandInfo(GetString5075(), CadCommandHandlerKind.LegacyPlaceholder, GetString17321(), null, GetString17322(), GetString5075(), null, CadToolKind.Align, null, true, true, null));
+        Register(new CadCommandInfo(GetString5077(), CadCommandHandlerKind.LegacyPlaceholder, GetString17323(), null, GetString17324(), GetString5077(), null, CadToolKind.Distribute, null, true, true, null));
+        Register(new CadCommandInfo(GetString16737(), CadCommandHandlerKind.LegacyPlaceholder, GetString17325(), null, null, GetString16737(), null, CadToolKind.Sort, null, true, true, null));
+        Register(new CadCommandInfo(GetString5079(), CadCommandHandlerKind.LegacyPlaceholder, GetString17326(), new SingleItemList<string>(GetString16742()), GetString17327(), GetString5079(), null, CadToolKind.Filter, null, true, true, null));
+        Register(new CadCommandInfo(GetString5081(), CadCommandHandlerKind.LegacyPlaceholder, GetString17328(), new SingleItemList<string>(GetString16750()), GetString17329(), GetString5081(), null, CadToolKind.Search, null, true, true, null));
+        Register(new CadCommandInfo(GetString5083(), CadCommandHandlerKind.LegacyPlaceholder, GetString17330(), new SingleItemList<string>(GetString16738()), GetString17331(), GetString5083(), null, CadToolKind.Merge, null, true, true, null));
+        Register(new CadCommandInfo(GetString5085(), CadCommandHandlerKind.LegacyPlaceholder, GetString17332(), new SingleItemList<string>(GetString16739()), GetString17333(), GetString5085(), null, CadToolKind.Split, null, true, true, null));
+        Register(new CadCommandInfo(GetString5087(), CadCommandHandlerKind.LegacyPlaceholder, GetString17334(), new SingleItemList<string>(GetString16741()), GetString17335(), GetString5087(), null, CadToolKind.Insert, null, true, true, null));
+        Register(new CadCommandInfo(GetString5091(), CadCommandHandlerKind.LegacyPlaceholder, GetString17336(), new SingleItemList<string>(GetString16743()), GetString17337(), GetString5091(), null, CadToolKind.Append, null, true, true, null));
+        Register(new CadCommandInfo(GetString5093(), CadCommandHandlerKind.LegacyPlaceholder, GetString17338(), new SingleItemList<string>(GetString16744()), GetString17339(), GetString5093(), null, CadToolKind.Prepend, null, true, true, null));
+        Register(new CadCommandInfo(GetString5095(), CadCommandHandlerKind.LegacyPlaceholder, GetString17340(), new SingleItemList<string>(GetString16745()), GetString17341(), GetString5095(), null, CadToolKind.Remove, null, true, true, null));
+        Register(new CadCommandInfo(GetString5097(), CadCommandHandlerKind.LegacyPlaceholder, GetString17342(), new SingleItemList<string>(GetString16747()), GetString17343(), GetString5097(), null, CadToolKind.Clear2, null, true, true, null));
+        Register(new CadCommandInfo(GetString5098(), CadCommandHandlerKind.LegacyPlaceholder, GetString17344(), null, GetString17345(), GetString5098(), null, CadToolKind.Reset2, null, true, true, null));
+        Register(new CadCommandInfo(GetString5100(), CadCommandHandlerKind.Native, GetString17346(), new ArrayReadOnlyList<string>([GetString17347(), GetString17348()]), GetString17349(), GetString5100(), null, CadToolKind.Apply, null, true, true, null));
+        Register(new CadCommandInfo(GetString5102(), CadCommandHandlerKind.Native, GetString17350(), new SingleItemList<string>(GetString17351()), GetString17352(), GetString5102(), null, CadToolKind.Commit, null, true, true, null));
+        Register(new CadCommandInfo(GetString5104(), CadCommandHandlerKind.Native, GetString17353(), new SingleItemList<string>(GetString17354()), GetString17355(), GetString5104(), null, CadToolKind.Rollback, null, true, true, null));
+        Register(new CadCommandInfo(GetString5106(), CadCommandHandlerKind.LegacyPlaceholder, GetString17356(), new ArrayReadOnlyList<string>([GetString16717(), GetString16718()]), GetString17357(), GetString5106(), null, CadToolKind.Validate, null, true, true, null));
+        Register(new CadCommandInfo(GetString5108(), CadCommandHandlerKind.Native, GetString17358(), new SingleItemList<string>(GetString17359()), GetString17360(), GetString5108(), null, CadToolKind.Normalize, null, true, true, null));
+        Register(new CadCommandInfo(GetString5110(), CadCommandHandlerKind.Native, GetString17361(), new SingleItemList<string>(GetString17362()), GetString17363(), GetString5110(), null, CadToolKind.Format, null, true, true, null));
+        Register(new CadCommandInfo(GetString5112(), CadCommandHandlerKind.Native, GetString17364(), null, GetString17365(), GetString5112(), null, CadToolKind.Parse, null, true, true, null));
         // The only entry in this group with no input kind and the tenth argument false.
         Register(new CadCommandInfo(GetString16719(), CadCommandHandlerKind.LegacyPlaceholder, GetString17366(), new SingleItemList<string>(GetString16720()), GetString17367(), GetString16719(), null, null, null, false, true, null));
-        Register(new CadCommandInfo(GetString5114(), CadCommandHandlerKind.LegacyPlaceholder, GetString17368(), new SingleItemList<string>(GetString16716()), GetString17369(), GetString5114(), null, DialogFieldKind.Encode, null, true, true, null));
+        Register(new CadCommandInfo(GetString5114(), CadCommandHandlerKind.LegacyPlaceholder, GetString17368(), new SingleItemList<string>(GetString16716()), GetString17369(), GetString5114(), null, CadToolKind.Encode, null, true, true, null));
     }
 
     /// <summary>
@@ -345,10 +345,10 @@ public sealed class CadCommandRegistry
     {
         // Alias GetString5550 was already claimed in RegisterBlockLibraryCommands, so this alias
         // does not resolve here.
-        Register(new CadCommandInfo(GetString8794(), CadCommandHandlerKind.Native, GetString17370(), new SingleItemList<string>(GetString5550()), null, GetString8794(), null, DialogFieldKind.Text, null, true, true, null));
+        Register(new CadCommandInfo(GetString8794(), CadCommandHandlerKind.Native, GetString17370(), new SingleItemList<string>(GetString5550()), null, GetString8794(), null, CadToolKind.Text, null, true, true, null));
         // Alias GetString5548 is claimed here. RegisterEditCommands runs after
         // RegisterFdToolsCommands, so the FD tools entry that also lists it holds the key instead.
-        Register(new CadCommandInfo(GetString8797(), CadCommandHandlerKind.Native, GetString17371(), new SingleItemList<string>(GetString5548()), null, GetString8797(), null, DialogFieldKind.Date, null, true, true, null));
+        Register(new CadCommandInfo(GetString8797(), CadCommandHandlerKind.Native, GetString17371(), new SingleItemList<string>(GetString5548()), null, GetString8797(), null, CadToolKind.Date, null, true, true, null));
         Register(new CadCommandInfo(GetString4929(), CadCommandHandlerKind.LegacyPlaceholder, GetString17372(), new SingleItemList<string>(GetString16733()), GetString17373(), null, null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString4924(), CadCommandHandlerKind.LegacyPlaceholder, GetString17374(), new ArrayReadOnlyList<string>([GetString16730(), GetString16731(), GetString16732()]), GetString17375(), null, null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString4695(), CadCommandHandlerKind.LegacyPlaceholder, GetString17376(), null, GetString17377(), GetString4695(), null, null, null, true, true, null));
@@ -370,13 +370,13 @@ public sealed class CadCommandRegistry
         Register(new CadCommandInfo(GetString4939(), CadCommandHandlerKind.LegacyPlaceholder, GetString17402(), new SingleItemList<string>(GetString16883()), GetString17403(), GetString4939(), null, null, null, true, true, null));
         // One alias comes from CachedText12553 rather than a GetString call.
         Register(new CadCommandInfo(GetString4962(), CadCommandHandlerKind.LegacyPlaceholder, GetString17404(), new ArrayReadOnlyList<string>([GetString5891(), GetString17405(), CachedText12553(), GetString8821()]), GetString17406(), GetString5891(), null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString4949(), CadCommandHandlerKind.Native, GetString17407(), new SingleItemList<string>(GetString17408()), GetString17409(), null, null, DialogFieldKind.Stack, null, true, true, null));
-        Register(new CadCommandInfo(GetString4947(), CadCommandHandlerKind.Native, GetString17410(), new SingleItemList<string>(GetString17411()), GetString17412(), null, null, DialogFieldKind.Flow, null, true, true, null));
+        Register(new CadCommandInfo(GetString4949(), CadCommandHandlerKind.Native, GetString17407(), new SingleItemList<string>(GetString17408()), GetString17409(), null, null, CadToolKind.Stack, null, true, true, null));
+        Register(new CadCommandInfo(GetString4947(), CadCommandHandlerKind.Native, GetString17410(), new SingleItemList<string>(GetString17411()), GetString17412(), null, null, CadToolKind.Flow, null, true, true, null));
     }
 
     /// <summary>
     /// FD tools commands. They are mostly LegacyPlaceholder, with a Native run at the end carrying
-    /// DialogFieldKind values.
+    /// CadToolKind values.
     /// </summary>
     private void RegisterFdToolsCommands()
     {
@@ -404,12 +404,12 @@ public sealed class CadCommandRegistry
         Register(new CadCommandInfo(GetString4993(), CadCommandHandlerKind.LegacyPlaceholder, GetString17451(), new ArrayReadOnlyList<string>([GetString16800(), GetString16801()]), GetString17452(), GetString4993(), null, null, null, true, true, null));
         // Alias GetString16809 is claimed here first. The project entry using it, registered
         // later, loses it.
-        Register(new CadCommandInfo(GetString4944(), CadCommandHandlerKind.Native, GetString17453(), new SingleItemList<string>(GetString16809()), GetString17454(), null, null, DialogFieldKind.Grid, null, true, true, null));
-        Register(new CadCommandInfo(GetString4945(), CadCommandHandlerKind.Native, GetString17455(), new SingleItemList<string>(GetString17456()), GetString17457(), null, null, DialogFieldKind.List2, null, true, true, null));
-        Register(new CadCommandInfo(GetString4852(), CadCommandHandlerKind.Native, GetString17458(), null, GetString17459(), null, null, DialogFieldKind.Wrap, null, true, true, null));
-        Register(new CadCommandInfo(GetString4854(), CadCommandHandlerKind.Native, GetString17460(), new SingleItemList<string>(GetString17461()), GetString17462(), null, null, DialogFieldKind.Fill, null, true, true, null));
-        Register(new CadCommandInfo(GetString4856(), CadCommandHandlerKind.Native, GetString17463(), new SingleItemList<string>(GetString17464()), GetString17465(), null, null, DialogFieldKind.Scroll, null, true, true, null));
-        Register(new CadCommandInfo(GetString4846(), CadCommandHandlerKind.Native, GetString17466(), new SingleItemList<string>(GetString17467()), GetString17468(), null, null, DialogFieldKind.Fit, null, true, true, null));
+        Register(new CadCommandInfo(GetString4944(), CadCommandHandlerKind.Native, GetString17453(), new SingleItemList<string>(GetString16809()), GetString17454(), null, null, CadToolKind.Grid, null, true, true, null));
+        Register(new CadCommandInfo(GetString4945(), CadCommandHandlerKind.Native, GetString17455(), new SingleItemList<string>(GetString17456()), GetString17457(), null, null, CadToolKind.List2, null, true, true, null));
+        Register(new CadCommandInfo(GetString4852(), CadCommandHandlerKind.Native, GetString17458(), null, GetString17459(), null, null, CadToolKind.Wrap, null, true, true, null));
+        Register(new CadCommandInfo(GetString4854(), CadCommandHandlerKind.Native, GetString17460(), new SingleItemList<string>(GetString17461()), GetString17462(), null, null, CadToolKind.Fill, null, true, true, null));
+        Register(new CadCommandInfo(GetString4856(), CadCommandHandlerKind.Native, GetString17463(), new SingleItemList<string>(GetString17464()), GetString17465(), null, null, CadToolKind.Scroll, null, true, true, null));
+        Register(new CadCommandInfo(GetString4846(), CadCommandHandlerKind.Native, GetString17466(), new SingleItemList<string>(GetString17467()), GetString17468(), null, null, CadToolKind.Fit, null, true, true, null));
     }
 
     /// <summary>
@@ -429,24 +429,24 @@ public sealed class CadCommandRegistry
     private void RegisterProjectSupplementalCommands()
     {
         Register(new CadCommandInfo(GetString5179(), CadCommandHandlerKind.LegacyPlaceholder, GetString17475(), null, GetString17476(), GetString5179(), null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5180(), CadCommandHandlerKind.LegacyPlaceholder, GetString17477(), new SingleItemList<string>(GetString16803()), GetString17478(), GetString5180(), null, DialogFieldKind.Extra, null, true, true, null));
+        Register(new CadCommandInfo(GetString5180(), CadCommandHandlerKind.LegacyPlaceholder, GetString17477(), new SingleItemList<string>(GetString16803()), GetString17478(), GetString5180(), null, CadToolKind.Extra, null, true, true, null));
         Register(new CadCommandInfo(GetString5182(), CadCommandHandlerKind.LegacyPlaceholder, GetString17479(), new SingleItemList<string>(GetString15522()), GetString17480(), GetString5182(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString15521(), CadCommandHandlerKind.LegacyPlaceholder, GetString17481(), new SingleItemList<string>(GetString16805()), GetString17482(), null, null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5184(), CadCommandHandlerKind.LegacyPlaceholder, GetString17483(), new SingleItemList<string>(GetString16802()), GetString17484(), GetString5184(), null, DialogFieldKind.Deprecated, null, true, true, null));
+        Register(new CadCommandInfo(GetString5184(), CadCommandHandlerKind.LegacyPlaceholder, GetString17483(), new SingleItemList<string>(GetString16802()), GetString17484(), GetString5184(), null, CadToolKind.Deprecated, null, true, true, null));
         Register(new CadCommandInfo(GetString5186(), CadCommandHandlerKind.LegacyPlaceholder, GetString17485(), null, GetString17486(), GetString5186(), null, null, null, true, true, null));
         // Here the menu-text argument, GetString5188, differs from the command name,
         // GetString17487. Most entries in this group reuse their name for menu text.
         Register(new CadCommandInfo(GetString17487(), CadCommandHandlerKind.LegacyPlaceholder, GetString17488(), null, GetString17489(), GetString5188(), null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5190(), CadCommandHandlerKind.LegacyPlaceholder, GetString17490(), new SingleItemList<string>(GetString16806()), GetString17491(), GetString5190(), null, DialogFieldKind.Quaternary, null, true, true, null));
+        Register(new CadCommandInfo(GetString5190(), CadCommandHandlerKind.LegacyPlaceholder, GetString17490(), new SingleItemList<string>(GetString16806()), GetString17491(), GetString5190(), null, CadToolKind.Quaternary, null, true, true, null));
         // Alias GetString16809 is already claimed by an FD tools command, so it does not resolve
         // to this entry.
         Register(new CadCommandInfo(GetString16807(), CadCommandHandlerKind.LegacyPlaceholder, GetString17492(), new SingleItemList<string>(GetString16809()), GetString17493(), null, null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5192(), CadCommandHandlerKind.LegacyPlaceholder, GetString17494(), new SingleItemList<string>(GetString16810()), GetString17495(), GetString5192(), null, DialogFieldKind.Range, null, true, true, null));
+        Register(new CadCommandInfo(GetString5192(), CadCommandHandlerKind.LegacyPlaceholder, GetString17494(), new SingleItemList<string>(GetString16810()), GetString17495(), GetString5192(), null, CadToolKind.Range, null, true, true, null));
         Register(new CadCommandInfo(GetString3461(), CadCommandHandlerKind.LegacyPlaceholder, GetString17496(), null, GetString17497(), GetString3461(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5194(), CadCommandHandlerKind.LegacyPlaceholder, GetString17498(), new SingleItemList<string>(GetString16799()), GetString17499(), GetString5194(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString16786(), CadCommandHandlerKind.LegacyPlaceholder, GetString17500(), null, GetString17501(), GetString16786(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString16811(), CadCommandHandlerKind.LegacyPlaceholder, GetString17502(), null, GetString17503(), null, null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5196(), CadCommandHandlerKind.LegacyPlaceholder, GetString17504(), new SingleItemList<string>(GetString16772()), GetString17505(), GetString5196(), null, DialogFieldKind.Readonly, null, true, true, null));
+        Register(new CadCommandInfo(GetString5196(), CadCommandHandlerKind.LegacyPlaceholder, GetString17504(), new SingleItemList<string>(GetString16772()), GetString17505(), GetString5196(), null, CadToolKind.Readonly, null, true, true, null));
         Register(new CadCommandInfo(GetString5198(), CadCommandHandlerKind.LegacyPlaceholder, GetString17506(), new SingleItemList<string>(GetString16813()), GetString17507(), GetString5198(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString16814(), CadCommandHandlerKind.LegacyPlaceholder, GetString17508(), new SingleItemList<string>(GetString16815()), GetString17509(), GetString16814(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5200(), CadCommandHandlerKind.LegacyPlaceholder, GetString17510(), new SingleItemList<string>(GetString16787()), GetString17511(), GetString5200(), null, null, null, true, true, null));
@@ -497,9 +497,9 @@ public sealed class CadCommandRegistry
         Register(new CadCommandInfo(GetString5275(), CadCommandHandlerKind.LegacyPlaceholder, GetString17561(), new SingleItemList<string>(GetString17562()), GetString17563(), GetString5275(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5277(), CadCommandHandlerKind.LegacyPlaceholder, GetString17564(), null, GetString17565(), GetString5277(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5279(), CadCommandHandlerKind.LegacyPlaceholder, GetString17566(), new SingleItemList<string>(GetString17567()), GetString17568(), GetString5279(), null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5281(), CadCommandHandlerKind.LegacyPlaceholder, GetString17569(), new SingleItemList<string>(GetString16843()), GetString17570(), GetString5281(), null, DialogFieldKind.Left, null, true, true, null));
+        Register(new CadCommandInfo(GetString5281(), CadCommandHandlerKind.LegacyPlaceholder, GetString17569(), new SingleItemList<string>(GetString16843()), GetString17570(), GetString5281(), null, CadToolKind.Left, null, true, true, null));
         Register(new CadCommandInfo(GetString5283(), CadCommandHandlerKind.LegacyPlaceholder, GetString17571(), null, GetString17572(), GetString5283(), null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5285(), CadCommandHandlerKind.Native, GetString17573(), new SingleItemList<string>(GetString17574()), GetString17575(), GetString5285(), null, DialogFieldKind.Wide, null, true, true, null));
+        Register(new CadCommandInfo(GetString5285(), CadCommandHandlerKind.Native, GetString17573(), new SingleItemList<string>(GetString17574()), GetString17575(), GetString5285(), null, CadToolKind.Wide, null, true, true, null));
         Register(new CadCommandInfo(GetString5287(), CadCommandHandlerKind.LegacyPlaceholder, GetString17576(), null, GetString17577(), GetString5287(), null, null, null, true, true, null));
     }
 
@@ -508,26 +508,26 @@ public sealed class CadCommandRegistry
     /// </summary>
     private void RegisterViewCommands()
     {
-        Register(new CadCommandInfo(GetString4996(), CadCommandHandlerKind.LegacyPlaceholder, GetString17578(), new SingleItemList<string>(GetString17579()), GetString17580(), GetString4996(), null, DialogFieldKind.Zoom, null, true, true, null));
-        Register(new CadCommandInfo(GetString4997(), CadCommandHandlerKind.LegacyPlaceholder, GetString17581(), new SingleItemList<string>(GetString16785()), GetString17582(), GetString4997(), null, DialogFieldKind.Pan, null, true, true, null));
+        Register(new CadCommandInfo(GetString4996(), CadCommandHandlerKind.LegacyPlaceholder, GetString17578(), new SingleItemList<string>(GetString17579()), GetString17580(), GetString4996(), null, CadToolKind.Zoom, null, true, true, null));
+        Register(new CadCommandInfo(GetString4997(), CadCommandHandlerKind.LegacyPlaceholder, GetString17581(), new SingleItemList<string>(GetString16785()), GetString17582(), GetString4997(), null, CadToolKind.Pan, null, true, true, null));
         Register(new CadCommandInfo(GetString4999(), CadCommandHandlerKind.LegacyPlaceholder, GetString17583(), new SingleItemList<string>(GetString16792()), GetString17584(), GetString4999(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5001(), CadCommandHandlerKind.LegacyPlaceholder, GetString17585(), new ArrayReadOnlyList<string>([GetString16793(), GetString16794()]), GetString17586(), GetString5001(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5003(), CadCommandHandlerKind.LegacyPlaceholder, GetString17587(), null, GetString17588(), GetString5003(), null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5005(), CadCommandHandlerKind.LegacyPlaceholder, GetString17589(), new SingleItemList<string>(GetString16775()), GetString17590(), GetString5005(), null, DialogFieldKind.Mirror, null, true, true, null));
-        Register(new CadCommandInfo(GetString5007(), CadCommandHandlerKind.LegacyPlaceholder, GetString17591(), null, GetString17592(), GetString5007(), null, DialogFieldKind.Flip, null, true, true, null));
-        Register(new CadCommandInfo(GetString5009(), CadCommandHandlerKind.LegacyPlaceholder, GetString17593(), null, GetString17594(), GetString5009(), null, DialogFieldKind.Snap, null, true, true, null));
-        Register(new CadCommandInfo(GetString5011(), CadCommandHandlerKind.LegacyPlaceholder, GetString17595(), null, GetString17596(), GetString5011(), null, DialogFieldKind.Grid2, null, true, true, null));
-        Register(new CadCommandInfo(GetString5013(), CadCommandHandlerKind.LegacyPlaceholder, GetString17597(), null, GetString17598(), GetString5013(), null, DialogFieldKind.Ortho, null, true, true, null));
-        Register(new CadCommandInfo(GetString5015(), CadCommandHandlerKind.LegacyPlaceholder, GetString17599(), new ArrayReadOnlyList<string>([GetString16789(), GetString16790()]), GetString17600(), GetString5015(), null, DialogFieldKind.Polar, null, true, true, null));
-        Register(new CadCommandInfo(GetString5017(), CadCommandHandlerKind.Native, GetString17601(), new SingleItemList<string>(GetString16791()), GetString17602(), GetString5017(), null, DialogFieldKind.Track, null, true, true, null));
+        Register(new CadCommandInfo(GetString5005(), CadCommandHandlerKind.LegacyPlaceholder, GetString17589(), new SingleItemList<string>(GetString16775()), GetString17590(), GetString5005(), null, CadToolKind.Mirror, null, true, true, null));
+        Register(new CadCommandInfo(GetString5007(), CadCommandHandlerKind.LegacyPlaceholder, GetString17591(), null, GetString17592(), GetString5007(), null, CadToolKind.Flip, null, true, true, null));
+        Register(new CadCommandInfo(GetString5009(), CadCommandHandlerKind.LegacyPlaceholder, GetString17593(), null, GetString17594(), GetString5009(), null, CadToolKind.Snap, null, true, true, null));
+        Register(new CadCommandInfo(GetString5011(), CadCommandHandlerKind.LegacyPlaceholder, GetString17595(), null, GetString17596(), GetString5011(), null, CadToolKind.Grid2, null, true, true, null));
+        Register(new CadCommandInfo(GetString5013(), CadCommandHandlerKind.LegacyPlaceholder, GetString17597(), null, GetString17598(), GetString5013(), null, CadToolKind.Ortho, null, true, true, null));
+        Register(new CadCommandInfo(GetString5015(), CadCommandHandlerKind.LegacyPlaceholder, GetString17599(), new ArrayReadOnlyList<string>([GetString16789(), GetString16790()]), GetString17600(), GetString5015(), null, CadToolKind.Polar, null, true, true, null));
+        Register(new CadCommandInfo(GetString5017(), CadCommandHandlerKind.Native, GetString17601(), new SingleItemList<string>(GetString16791()), GetString17602(), GetString5017(), null, CadToolKind.Track, null, true, true, null));
         Register(new CadCommandInfo(GetString5020(), CadCommandHandlerKind.LegacyPlaceholder, GetString17603(), null, GetString17604(), GetString5020(), null, null, null, true, true, null));
         Register(new CadCommandInfo(GetString5022(), CadCommandHandlerKind.LegacyPlaceholder, GetString17605(), new ArrayReadOnlyList<string>([GetString16797(), GetString16798()]), GetString17606(), GetString5022(), null, null, null, true, true, null));
-        Register(new CadCommandInfo(GetString5024(), CadCommandHandlerKind.LegacyPlaceholder, GetString17607(), null, GetString17608(), GetString5024(), null, DialogFieldKind.Pin, null, true, true, null));
-        Register(new CadCommandInfo(GetString5026(), CadCommandHandlerKind.LegacyPlaceholder, GetString17609(), null, GetString17610(), GetString5026(), null, DialogFieldKind.Unpin, null, true, true, null));
-        Register(new CadCommandInfo(GetString5028(), CadCommandHandlerKind.LegacyPlaceholder, GetString17611(), null, GetString17612(), GetString5028(), null, DialogFieldKind.Dock, null, true, true, null));
-        Register(new CadCommandInfo(GetString5018(), CadCommandHandlerKind.LegacyPlaceholder, GetString17613(), null, GetString17614(), GetString5018(), null, DialogFieldKind.Float, null, true, true, null));
-        Register(new CadCommandInfo(GetString5030(), CadCommandHandlerKind.LegacyPlaceholder, GetString17615(), new SingleItemList<string>(GetString16784()), GetString17616(), GetString5030(), null, DialogFieldKind.Hide, null, true, true, null));
-        Register(new CadCommandInfo(GetString5032(), CadCommandHandlerKind.LegacyPlaceholder, GetString17617(), new SingleItemList<string>(GetString16788()), GetString17618(), GetString5032(), null, DialogFieldKind.Show, null, true, true, null));
+        Register(new CadCommandInfo(GetString5024(), CadCommandHandlerKind.LegacyPlaceholder, GetString17607(), null, GetString17608(), GetString5024(), null, CadToolKind.Pin, null, true, true, null));
+        Register(new CadCommandInfo(GetString5026(), CadCommandHandlerKind.LegacyPlaceholder, GetString17609(), null, GetString17610(), GetString5026(), null, CadToolKind.Unpin, null, true, true, null));
+        Register(new CadCommandInfo(GetString5028(), CadCommandHandlerKind.LegacyPlaceholder, GetString17611(), null, GetString17612(), GetString5028(), null, CadToolKind.Dock, null, true, true, null));
+        Register(new CadCommandInfo(GetString5018(), CadCommandHandlerKind.LegacyPlaceholder, GetString17613(), null, GetString17614(), GetString5018(), null, CadToolKind.Float, null, true, true, null));
+        Register(new CadCommandInfo(GetString5030(), CadCommandHandlerKind.LegacyPlaceholder, GetString17615(), new SingleItemList<string>(GetString16784()), GetString17616(), GetString5030(), null, CadToolKind.Hide, null, true, true, null));
+        Register(new CadCommandInfo(GetString5032(), CadCommandHandlerKind.LegacyPlaceholder, GetString17617(), new SingleItemList<string>(GetString16788()), GetString17618(), GetString5032(), null, CadToolKind.Show, null, true, true, null));
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ public sealed class FieldNotesAppCommand : IAppCommand
                 context.CommandLine,
                 _fieldNotesService,
                 context.GetActiveDocumentPath()),
-            DialogFieldKind.Text,
+            CadToolKind.Text,
             false);
 
         return Task.CompletedTask;

@@ -58,7 +58,7 @@ public sealed class ImportBlformCommand : IAppCommand
                     context.InvalidateCanvas,
                     context.RefreshShell,
                     plottingSettings),
-                DialogFieldKind.Text,
+                CadToolKind.Text,
                 false);
 
             // Returns right after queuing setup; insertion is left to the setup command.

@@ -56,7 +56,7 @@ public sealed class InsertRemoveCornerAppCommand : IAppCommand
                 context.CommandLine,
                 context.ActiveNodData,
                 action),
-            DialogFieldKind.Text,
+            CadToolKind.Text,
             false);
     }
 }

@@ -39,7 +39,7 @@ namespace GalriNor.App.Services.Inquiry
         public AreaCommand(CadDrawing h, CommandHistory o) { _host = h; _out = o; _formatter = new LengthFormatter(h.DrawingUnits); }
 
         public string Name => StringTable.Cmd_Area();
-        public DialogFieldKind Tool => DialogFieldKind.Grid;
+        public CadToolKind Tool => CadToolKind.Grid;
         public bool IsComplete { get => _complete; private set => _complete = value; }
         public bool IsSelectingObjects => _osMode != AreaSelectionMode.None;
         public bool IsPickingObject => IsSelectingObjects;

@@ -35,7 +35,7 @@ public sealed class DistanceCommand : ICadCommand, ISnapPointProvider
 
     public string Name => StringTable.avc();
 
-    public DialogFieldKind Tool => DialogFieldKind.List2;
+    public CadToolKind Tool => CadToolKind.List2;
 
     public bool IsComplete
     {

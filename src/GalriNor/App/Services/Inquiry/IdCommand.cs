@@ -13,7 +13,7 @@ public sealed class IdCommand(
     CommandHistory commandLine,
     EntityListReporter inquiryService,
     string name = "ID",
-    DialogFieldKind tool = DialogFieldKind.Flow) :
+    CadToolKind tool = CadToolKind.Flow) :
     ICadCommand, ISnapPointProvider
 {
     private readonly CommandHistory _commandLine = commandLine;
@@ -22,7 +22,7 @@ public sealed class IdCommand(
 
     public string Name => name;
 
-    public DialogFieldKind Tool => tool;
+    public CadToolKind Tool => tool;
 
     public bool IsComplete { get; private set; }
 

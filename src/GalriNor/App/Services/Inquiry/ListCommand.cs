@@ -24,7 +24,7 @@ public sealed class ListCommand(
 
     public string Name => StringTable.ave();
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete
     {

@@ -27,7 +27,7 @@ namespace GalriNor.App.Services.Inquiry
 
         public PointLabelCommand(CadDrawing h, CommandHistory o) { _host = h; _out = o; }
         public string Name => StringTable.Cmd_PointLabel();
-        public DialogFieldKind Tool => DialogFieldKind.Scroll;
+        public CadToolKind Tool => CadToolKind.Scroll;
         public bool IsComplete { get => _complete; private set => _complete = value; }
         public bool IsSelectingObjects => _mode == PointLabelStep.Selecting;
         public bool IsPickingObject => IsSelectingObjects;

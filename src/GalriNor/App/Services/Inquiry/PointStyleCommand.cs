@@ -23,7 +23,7 @@ namespace GalriNor.App.Services.Inquiry
 
         public PointStyleCommand(CadDrawing h, CommandHistory o) { _host = h; _out = o; }
         public string Name => StringTable.Cmd_PointStyle();
-        public DialogFieldKind Tool => DialogFieldKind.Fit;
+        public CadToolKind Tool => CadToolKind.Fit;
         public bool IsComplete { get => _complete; private set => _complete = value; }
         /// <summary>
         /// Only the size step uses Move mode; the idle and screen-mode steps use Rotate.

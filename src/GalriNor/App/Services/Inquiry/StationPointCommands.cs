@@ -22,7 +22,7 @@ namespace GalriNor.App.Services.Inquiry
         private bool _complete;
         protected StationPointCommandBase(CadDrawing host, CommandHistory output) { Host = host; Out = output; }
         public abstract string Name { get; }
-        public abstract DialogFieldKind Tool { get; }
+        public abstract CadToolKind Tool { get; }
         public bool IsComplete { get => _complete; protected set => _complete = value; }
         public bool IsPickingObject => Target == null;
         public CadToolMode InputMode => Target != null ? CadToolMode.Move : CadToolMode.Select;
@@ -60,7 +60,7 @@ namespace GalriNor.App.Services.Inquiry
     {
         public MeasureCommand(CadDrawing h, CommandHistory o) : base(h, o) { }
         public override string Name => StringTable.Cmd_Measure();
-        public override DialogFieldKind Tool => DialogFieldKind.Wrap;
+        public override CadToolKind Tool => CadToolKind.Wrap;
         public override void Start() { Out.Record(StringTable.Prompt_PickObjectToMeasure()); Out.Record(StringTable.Prompt_MeasureOffset()); }
         public override bool HandleTextInput(string input)
         {
@@ -80,7 +80,7 @@ namespace GalriNor.App.Services.Inquiry
     {
         public DivideCommand(CadDrawing h, CommandHistory o) : base(h, o) { }
         public override string Name => StringTable.Cmd_Divide();
-        public override DialogFieldKind Tool => DialogFieldKind.Fill;
+        public override CadToolKind Tool => CadToolKind.Fill;
         public override void Start() { Out.Record(StringTable.Prompt_PickObjectToDivide()); Out.Record(StringTable.Prompt_DivideCount()); }
         public override bool HandleTextInput(string input)
         {

@@ -28,7 +28,7 @@ public sealed class PlotWindowSelectionCommand : ICadCommand, ISnapPointProvider
 
     public string Name => StringTable.eBz();
 
-    public DialogFieldKind Tool => DialogFieldKind.Number;
+    public CadToolKind Tool => CadToolKind.Number;
 
     public bool IsComplete
     {

@@ -27,7 +27,7 @@ internal sealed class ApmStakePointStartingNumberCommand : ICadCommand
 
     public string Name => StringTable.StakePoints();
 
-    public DialogFieldKind Tool => DialogFieldKind.Parcel2;
+    public CadToolKind Tool => CadToolKind.Parcel2;
 
     public bool IsComplete
     {
@@ -123,7 +123,7 @@ internal sealed class ApmPointPickCommand : ICadCommand, IUsesPointInputSnapComm
 
     public string Name => StringTable.StakePoints();
 
-    public DialogFieldKind Tool => DialogFieldKind.Corner;
+    public CadToolKind Tool => CadToolKind.Corner;
 
     public bool IsComplete
     {
@@ -242,7 +242,7 @@ internal sealed class ApmManualRotationPickCommand : ICadCommand, IUsesPointInpu
 
     public string Name => StringTable.StakePoints();
 
-    public DialogFieldKind Tool => DialogFieldKind.Corner;
+    public CadToolKind Tool => CadToolKind.Corner;
 
     public bool IsComplete
     {

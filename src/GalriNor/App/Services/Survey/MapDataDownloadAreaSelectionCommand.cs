@@ -54,7 +54,7 @@ public sealed class MapDataDownloadAreaSelectionCommand : ICadCommand, IUsesPoin
 	/// <summary>
 	/// Command tool type.
 	/// </summary>
-	public DialogFieldKind Tool => DialogFieldKind.Number;
+	public CadToolKind Tool => CadToolKind.Number;
 
 	/// <summary>
 	/// Whether selection has completed or been cancelled.

@@ -7,7 +7,7 @@ namespace GalriNor.App.CAD.Tools.Draw;
 /// </summary>
 public sealed class LineTool : ICadTool
 {
-    public DialogFieldKind Tool => DialogFieldKind.Time;
+    public CadToolKind Tool => CadToolKind.Time;
 
     public string Name => "Line";
 

@@ -7,7 +7,7 @@ namespace GalriNor.App.CAD.Tools.Modify;
 /// </summary>
 public sealed class MoveTool : ICadTool
 {
-    public DialogFieldKind Tool => DialogFieldKind.Path;
+    public CadToolKind Tool => CadToolKind.Path;
 
     public string Name => "Move";
 

@@ -31,7 +31,7 @@ public sealed class KmlExportSelectionCommand : ICadCommand, IObjectSelectionCom
 
     public string Name => StringTable.Text("Command.KmlExport.Name");
 
-    public DialogFieldKind Tool => DialogFieldKind.Text;
+    public CadToolKind Tool => CadToolKind.Text;
 
     public bool IsComplete { get; private set; }
 
