@@ -45,7 +45,7 @@ public sealed class CloudProjectService : ICloudProjectService
         if (string.IsNullOrWhiteSpace(projectPath))
         {
             return new ProjectEntry(
-                GoogleDriveFileKind.First,
+                CloudSyncState.First,
                 StringTable.Ect(),
                 projectPath);
         }
@@ -53,7 +53,7 @@ public sealed class CloudProjectService : ICloudProjectService
         if (!_storageRoots.IsInsideProjectsFolder(projectPath))
         {
             return new ProjectEntry(
-                GoogleDriveFileKind.SecondAlt,
+                CloudSyncState.SecondAlt,
                 StringTable.eGu(),
                 projectPath);
         }
@@ -61,7 +61,7 @@ public sealed class CloudProjectService : ICloudProjectService
         if (!authState.IsConfigured)
         {
             return new ProjectEntry(
-                GoogleDriveFileKind.Sixth,
+                CloudSyncState.Sixth,
                 StringTable.eGV(),
                 projectPath);
         }
@@ -70,7 +70,7 @@ public sealed class CloudProjectService : ICloudProjectService
         if (descriptor.Files.Values.Any(static file => file.Conflict))
         {
             return new ProjectEntry(
-                GoogleDriveFileKind.FourthAlt,
+                CloudSyncState.FourthAlt,
                 StringTable.eGv(),
                 projectPath);
         }
@@ -80,7 +80,7 @@ public sealed class CloudProjectService : ICloudProjectService
         if (string.IsNullOrWhiteSpace(descriptor.CloudFolderId) || (descriptor.LastPushedAt is null && descriptor.LastPulledAt is null))
         {
             return new ProjectEntry(
-                GoogleDriveFileKind.Third,
+                CloudSyncState.Third,
                 StringTable.eGW(),
                 projectPath);
         }
@@ -88,13 +88,13 @@ public sealed class CloudProjectService : ICloudProjectService
         if (!HasLocalChanges(projectPath, descriptor))
         {
             return new ProjectEntry(
-                GoogleDriveFileKind.ThirdAlt,
+                CloudSyncState.ThirdAlt,
                 StringTable.eGw(),
                 projectPath);
         }
 
         return new ProjectEntry(
-            GoogleDriveFileKind.Fourth,
+            CloudSyncState.Fourth,
             StringTable.eGX(),
             projectPath);
     }
@@ -112,8 +112,8 @@ public sealed class CloudProjectService : ICloudProjectService
         var authState = _authService.GetAuthState();
         if (string.IsNullOrWhiteSpace(syncRootValidation.RootPath))
         {
-            var invalidRootState = GoogleDriveFileKind.FirstAlt;
-            var invalidRootIncrementalStatus = GoogleDriveScope.SecondAlt;
+            var invalidRootState = CloudSyncState.FirstAlt;
+            var invalidRootIncrementalStatus = CloudSyncActivityKind.SecondAlt;
             var invalidRootStatusText = StringTable.eGx();
             return new SyncStatus(
                 invalidRootState,
@@ -136,25 +136,25 @@ public sealed class CloudProjectService : ICloudProjectService
         // Precedence is invalid root, then conflicts, then pending files. Pending files are
         // counted only for a valid root.
         var incrementalStatus = !syncRootValidation.IsValid
-            ? GoogleDriveScope.SecondAlt
-            : conflictCount > 0 ? GoogleDriveScope.Second : dirtyCount > 0 ? GoogleDriveScope.FirstAlt : GoogleDriveScope.First;
+            ? CloudSyncActivityKind.SecondAlt
+            : conflictCount > 0 ? CloudSyncActivityKind.Second : dirtyCount > 0 ? CloudSyncActivityKind.FirstAlt : CloudSyncActivityKind.First;
         // Auth is checked after root validity but before conflicts, so an unconfigured account
         // hides conflicts and pending changes.
         var state = !syncRootValidation.IsValid
-            ? GoogleDriveFileKind.Second
+            ? CloudSyncState.Second
             : !authState.IsConfigured
-                ? GoogleDriveFileKind.Sixth
+                ? CloudSyncState.Sixth
                 : conflictCount > 0
-                    ? GoogleDriveFileKind.FourthAlt
+                    ? CloudSyncState.FourthAlt
                     : dirtyCount > 0
-                        ? GoogleDriveFileKind.Fourth
-                        : GoogleDriveFileKind.ThirdAlt;
+                        ? CloudSyncState.Fourth
+                        : CloudSyncState.ThirdAlt;
         var statusText = state switch
         {
-            GoogleDriveFileKind.Second => StringTable.eGY(),
-            GoogleDriveFileKind.Sixth => StringTable.eGV(),
-            GoogleDriveFileKind.FourthAlt => StringTable.eGv(),
-            GoogleDriveFileKind.Fourth => StringTable.eGy(),
+            CloudSyncState.Second => StringTable.eGY(),
+            CloudSyncState.Sixth => StringTable.eGV(),
+            CloudSyncState.FourthAlt => StringTable.eGv(),
+            CloudSyncState.Fourth => StringTable.eGy(),
             _ => StringTable.eGw()
         };
 
@@ -214,7 +214,7 @@ public sealed class CloudProjectService : ICloudProjectService
 
     public async Task<GalriNor.App.Services.Cloud.CloudOperationResult> SyncProjectAsync(
         CloudItemInfo project,
-        Func<ProjectConflict, Task<GoogleDriveKind>> resolveConflict,
+        Func<ProjectConflict, Task<CloudConflictResolution>> resolveConflict,
         IProgress<SyncProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
@@ -235,7 +235,7 @@ public sealed class CloudProjectService : ICloudProjectService
     public async Task<GalriNor.App.Services.Cloud.CloudOperationResult> SyncProjectToFolderAsync(
         CloudItemInfo project,
         string destinationRootPath,
-        Func<ProjectConflict, Task<GoogleDriveKind>> resolveConflict,
+        Func<ProjectConflict, Task<CloudConflictResolution>> resolveConflict,
         IProgress<SyncProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
@@ -254,7 +254,7 @@ public sealed class CloudProjectService : ICloudProjectService
 
     public async Task<GalriNor.App.Services.Cloud.CloudOperationResult> DownloadProjectResolvingAsync(
         string projectPath,
-        Func<ProjectConflict, Task<GoogleDriveKind>> resolveConflict,
+        Func<ProjectConflict, Task<CloudConflictResolution>> resolveConflict,
         IProgress<SyncProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
@@ -343,7 +343,7 @@ public sealed class CloudProjectService : ICloudProjectService
         string localProjectPath,
         string descriptorPath,
         string? cloudFolderId,
-        Func<ProjectConflict, Task<GoogleDriveKind>> resolveConflict,
+        Func<ProjectConflict, Task<CloudConflictResolution>> resolveConflict,
         IProgress<SyncProgress>? progress,
         CancellationToken cancellationToken)
     {
@@ -406,15 +406,15 @@ public sealed class CloudProjectService : ICloudProjectService
             // project folder.
             var decision = divergent.Count > 0
                 ? await resolveConflict(new ProjectConflict(projectName, divergent, localProjectPath, effectiveFolderId!)).ConfigureAwait(false)
-                : GoogleDriveKind.Second;
-            if (decision == GoogleDriveKind.First)
+                : CloudConflictResolution.Second;
+            if (decision == CloudConflictResolution.First)
             {
                 descriptor.LastError = StringTable.FQy();
                 _metadataStore.SaveMetadata(descriptor);
                 return new GalriNor.App.Services.Cloud.CloudOperationResult(false, descriptor.LastError, 0, 0, 0, 0, divergent.Count, null);
             }
 
-            if (decision == GoogleDriveKind.FirstAlt)
+            if (decision == CloudConflictResolution.FirstAlt)
             {
                 descriptor.LastError = StringTable.FQZ();
                 _metadataStore.SaveMetadata(descriptor);
@@ -423,7 +423,7 @@ public sealed class CloudProjectService : ICloudProjectService
 
             // In the SecondAlt case the descriptor still records checksums keyed by relative path,
             // even though the files were written to the copy folder.
-            var destinationPath = decision == GoogleDriveKind.SecondAlt
+            var destinationPath = decision == CloudConflictResolution.SecondAlt
                 ? GetCopyFolderPath(localProjectPath)
                 : localProjectPath;
 
@@ -462,7 +462,7 @@ public sealed class CloudProjectService : ICloudProjectService
 
                 // A local backup is taken only under the default decision. With SecondAlt the
                 // destination is a new folder, so nothing there needs backing up.
-                if (File.Exists(localPath) && decision == GoogleDriveKind.Second)
+                if (File.Exists(localPath) && decision == CloudConflictResolution.Second)
                 {
                     BackupLocalFile(localPath, localProjectPath);
                 }
@@ -502,10 +502,10 @@ public sealed class CloudProjectService : ICloudProjectService
             descriptor.Dirty = false;
             descriptor.LastError = string.Empty;
             _metadataStore.SaveMetadata(descriptor);
-            var status = decision == GoogleDriveKind.SecondAlt
+            var status = decision == CloudConflictResolution.SecondAlt
                 ? StringTable.FqB() + destinationPath + StringTable.Fqb() + downloaded + StringTable.dci() + skipped + StringTable.aRH()
                 : StringTable.Fqa() + downloaded + StringTable.dci() + skipped + StringTable.aRH();
-            var visibleProjectPath = decision == GoogleDriveKind.SecondAlt
+            var visibleProjectPath = decision == CloudConflictResolution.SecondAlt
                 ? FindProjectFile(destinationPath) ?? descriptorPath
                 : FindProjectFile(localProjectPath) ?? descriptorPath;
             return new GalriNor.App.Services.Cloud.CloudOperationResult(true, status, 0, 0, downloaded, skipped, divergent.Count, visibleProjectPath);
@@ -521,7 +521,7 @@ public sealed class CloudProjectService : ICloudProjectService
 
     public async Task<GalriNor.App.Services.Cloud.CloudOperationResult> UploadProjectResolvingAsync(
         string? syncRootPath,
-        Func<ProjectConflict, Task<GoogleDriveKind>> resolveConflict,
+        Func<ProjectConflict, Task<CloudConflictResolution>> resolveConflict,
         IProgress<SyncProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
@@ -583,15 +583,15 @@ public sealed class CloudProjectService : ICloudProjectService
 
             var decision = divergent.Count > 0
                 ? await resolveConflict(new ProjectConflict(StringTable.FqE(), divergent, syncRootValidation.RootPath!, cloudRootFolderId!)).ConfigureAwait(false)
-                : GoogleDriveKind.Second;
-            if (decision == GoogleDriveKind.First)
+                : CloudConflictResolution.Second;
+            if (decision == CloudConflictResolution.First)
             {
                 descriptor.LastError = StringTable.FQy();
                 _manifestStore.SaveManifest(syncRootValidation.RootPath!, descriptor);
                 return new GalriNor.App.Services.Cloud.CloudOperationResult(false, descriptor.LastError, 0, 0, 0, 0, divergent.Count, null);
             }
 
-            if (decision == GoogleDriveKind.FirstAlt)
+            if (decision == CloudConflictResolution.FirstAlt)
             {
                 descriptor.LastError = StringTable.FQZ();
                 _manifestStore.SaveManifest(syncRootValidation.RootPath!, descriptor);
@@ -639,7 +639,7 @@ public sealed class CloudProjectService : ICloudProjectService
                 var restorePath = localPath;
                 if (File.Exists(localPath) && divergent.Contains(cloudFile.RelativePath, StringComparer.OrdinalIgnoreCase))
                 {
-                    if (decision == GoogleDriveKind.SecondAlt)
+                    if (decision == CloudConflictResolution.SecondAlt)
                     {
                         restorePath = BuildConflictCopyPath(localPath, StringTable.FqF());
                     }
@@ -648,7 +648,7 @@ public sealed class CloudProjectService : ICloudProjectService
                         PreserveConflictCopy(localPath, syncRootValidation.RootPath!, _deviceIdentityStore.LoadOrCreate().DeviceName);
                     }
                 }
-                else if (File.Exists(localPath) && decision == GoogleDriveKind.Second)
+                else if (File.Exists(localPath) && decision == CloudConflictResolution.Second)
                 {
                     BackupLocalFile(localPath, syncRootValidation.RootPath!);
                 }

@@ -2,7 +2,7 @@ using Google.Apis.Auth.OAuth2;
 
 namespace CloudSync2;
 
-public enum GoogleDriveKind
+public enum CloudConflictResolution
 {
     First,
     FirstAlt,
@@ -10,7 +10,7 @@ public enum GoogleDriveKind
     SecondAlt
 }
 
-public enum GoogleDriveScope
+public enum CloudSyncActivityKind
 {
     First,
     FirstAlt,
@@ -77,7 +77,7 @@ public interface IManifestStore
     bool ManifestExists(string rootPath);
 }
 
-public enum GoogleDriveFileKind
+public enum CloudSyncState
 {
     First,
     FirstAlt,

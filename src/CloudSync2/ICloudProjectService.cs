@@ -28,17 +28,17 @@ public interface ICloudProjectService
     /// The resolver is awaited for each conflict, and its returned choice decides how that conflict
     /// is settled.
     /// </summary>
-    Task<CloudOperationResult> UploadProjectResolvingAsync(string projectPath, Func<ProjectConflict, Task<GoogleDriveKind>> conflictResolver, IProgress<SyncProgress> progress = null, CancellationToken cancellationToken = default(CancellationToken));
+    Task<CloudOperationResult> UploadProjectResolvingAsync(string projectPath, Func<ProjectConflict, Task<CloudConflictResolution>> conflictResolver, IProgress<SyncProgress> progress = null, CancellationToken cancellationToken = default(CancellationToken));
     Task<CloudOperationResult> DownloadProjectAsync(string projectPath, IProgress<SyncProgress> progress = null, CancellationToken cancellationToken = default(CancellationToken));
-    Task<CloudOperationResult> DownloadProjectResolvingAsync(string projectPath, Func<ProjectConflict, Task<GoogleDriveKind>> conflictResolver, IProgress<SyncProgress> progress = null, CancellationToken cancellationToken = default(CancellationToken));
+    Task<CloudOperationResult> DownloadProjectResolvingAsync(string projectPath, Func<ProjectConflict, Task<CloudConflictResolution>> conflictResolver, IProgress<SyncProgress> progress = null, CancellationToken cancellationToken = default(CancellationToken));
     /// <summary>
     /// Takes a listed cloud entry rather than a local path, so it pairs with ListProjectsAsync.
     /// </summary>
-    Task<CloudOperationResult> SyncProjectAsync(CloudItemInfo project, Func<ProjectConflict, Task<GoogleDriveKind>> conflictResolver, IProgress<SyncProgress> progress = null, CancellationToken cancellationToken = default(CancellationToken));
+    Task<CloudOperationResult> SyncProjectAsync(CloudItemInfo project, Func<ProjectConflict, Task<CloudConflictResolution>> conflictResolver, IProgress<SyncProgress> progress = null, CancellationToken cancellationToken = default(CancellationToken));
     /// <summary>
     /// Same as SyncProjectAsync, but the local copy is placed under targetFolder.
     /// </summary>
-    Task<CloudOperationResult> SyncProjectToFolderAsync(CloudItemInfo project, string targetFolder, Func<ProjectConflict, Task<GoogleDriveKind>> conflictResolver, IProgress<SyncProgress> progress = null, CancellationToken cancellationToken = default(CancellationToken));
+    Task<CloudOperationResult> SyncProjectToFolderAsync(CloudItemInfo project, string targetFolder, Func<ProjectConflict, Task<CloudConflictResolution>> conflictResolver, IProgress<SyncProgress> progress = null, CancellationToken cancellationToken = default(CancellationToken));
     Task<string> ReadProjectNameAsync(string projectPath, CancellationToken cancellationToken = default(CancellationToken));
     Task<string> ReadProjectIdAsync(string projectPath, CancellationToken cancellationToken = default(CancellationToken));
 }

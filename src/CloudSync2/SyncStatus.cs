@@ -6,8 +6,8 @@ namespace CloudSync2;
 /// 클라우드 동기화 상태와 현재 실행 세션 정보를 보관하는 레코드.
 /// </summary>
 public sealed record SyncStatus(
-    GoogleDriveFileKind Kind,
-    GoogleDriveScope ActivityKind,
+    CloudSyncState Kind,
+    CloudSyncActivityKind ActivityKind,
     string Text,
     string? SyncRootPath,
     string? DisplaySyncRootPath,

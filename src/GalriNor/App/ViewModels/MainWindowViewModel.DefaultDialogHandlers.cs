@@ -34,7 +34,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private Func<string, Task<string?>>? pickImportDwgDxfFileAsync;
     private Func<Task<string?>>? pickImportDxfFileAsync;
     private Func<IReadOnlyList<CloudItemInfo>, Task<CloudItemInfo?>>? showCloudProjectsDialogAsync;
-    private Func<ProjectConflict, Task<GoogleDriveKind>>? showCloudSyncConflictDialogAsync;
+    private Func<ProjectConflict, Task<CloudConflictResolution>>? showCloudSyncConflictDialogAsync;
     private Func<string, Task<SaveAsDialogResult?>>? pickSaveDrawingFileAsync;
     private Func<string, Task<string?>>? pickSupportFilesFolderAsync;
     private Func<SurveyInfoRecord, Task<SurveyLocationSelection?>>? pickSurveyLocation;
@@ -178,10 +178,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             Task.FromResult<CloudItemInfo?>(null);
 
         /// <summary>
-        /// Always resolves the conflict with GoogleDriveKind.First, so the first side wins with no
+        /// Always resolves the conflict with CloudConflictResolution.First, so the first side wins with no
         /// user choice. Code that reaches this expects an answer, not a cancellation.
         /// </summary>
-        internal Task<GoogleDriveKind> ResolveItem(ProjectConflict conflict) => Task.FromResult(GoogleDriveKind.First);
+        internal Task<CloudConflictResolution> ResolveItem(ProjectConflict conflict) => Task.FromResult(CloudConflictResolution.First);
 
         /// <summary>
         /// Always answers Discard, so a caller that acts on the answer drops the document's unsaved

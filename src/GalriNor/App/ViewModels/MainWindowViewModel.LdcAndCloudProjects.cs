@@ -147,9 +147,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         DateTimeOffset? lastActivity = syncInfo.LastPushedAt > syncInfo.LastPulledAt ? syncInfo.LastPushedAt : syncInfo.LastPulledAt;
         string activityText = syncInfo.ActivityKind switch
         {
-            GoogleDriveScope.Second => StringTable.FCI(),
-            GoogleDriveScope.SecondAlt => StringTable.FCi(),
-            GoogleDriveScope.FirstAlt => StringTable.bDO(),
+            CloudSyncActivityKind.Second => StringTable.FCI(),
+            CloudSyncActivityKind.SecondAlt => StringTable.FCi(),
+            CloudSyncActivityKind.FirstAlt => StringTable.bDO(),
             _ => StringTable.FCJ(),
         };
         string email = connection.Email;

@@ -258,10 +258,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Backed by showCloudSyncConflictDialogAsync. The callback resolves a ProjectConflict into a GoogleDriveKind
+    /// Backed by showCloudSyncConflictDialogAsync. The callback resolves a ProjectConflict into a CloudConflictResolution
     /// value.
     /// </summary>
-    public Func<global::CloudSync2.ProjectConflict, Task<global::CloudSync2.GoogleDriveKind>>? ShowCloudSyncConflictDialogAsync
+    public Func<global::CloudSync2.ProjectConflict, Task<global::CloudSync2.CloudConflictResolution>>? ShowCloudSyncConflictDialogAsync
     {
         get
         {

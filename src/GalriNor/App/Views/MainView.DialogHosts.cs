@@ -149,22 +149,22 @@ public partial class MainView
     /// (Second), download into a copy folder (SecondAlt), keep them and skip (FirstAlt) or stop
     /// (First). A dismissed dialog stops, like Cancel.
     /// </summary>
-    private async Task<GoogleDriveKind> ShowCloudSyncConflictDialogAsync(ProjectConflict conflict)
+    private async Task<CloudConflictResolution> ShowCloudSyncConflictDialogAsync(ProjectConflict conflict)
     {
-        Action<GoogleDriveKind>? callback = null;
+        Action<CloudConflictResolution>? callback = null;
         var message = $"{conflict.ProjectName}: {conflict.ConflictingFiles.Count}"
             + Environment.NewLine + string.Join(Environment.NewLine, conflict.ConflictingFiles.Take(8));
-        var content = BuildChoiceLayout<GoogleDriveKind>(
+        var content = BuildChoiceLayout<CloudConflictResolution>(
             string.Empty,
             message,
             [
-                (DownloadAsCopy, true, GoogleDriveKind.SecondAlt),
-                (OverwriteLocal, false, GoogleDriveKind.Second),
-                (KeepLocal, false, GoogleDriveKind.FirstAlt),
-                ("Cancel", false, GoogleDriveKind.First)
+                (DownloadAsCopy, true, CloudConflictResolution.SecondAlt),
+                (OverwriteLocal, false, CloudConflictResolution.Second),
+                (KeepLocal, false, CloudConflictResolution.FirstAlt),
+                ("Cancel", false, CloudConflictResolution.First)
             ],
             choice => callback?.Invoke(choice));
-        return await ShowControlDialog<GoogleDriveKind>(
+        return await ShowControlDialog<CloudConflictResolution>(
             string.Empty,
             content,
             handler => callback += handler,
