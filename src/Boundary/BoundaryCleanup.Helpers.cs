@@ -399,7 +399,7 @@ public sealed partial class BoundaryCleanup
         }
     }
 
-    private enum CleanupMode
+    private enum PolygonClipResult
     {
         Default = 0,
         Alternate = 1,

@@ -322,11 +322,11 @@ public sealed partial class BoundaryCleanup
             if (entity is ScPolyline numberedPolyline && TryParsePositiveNumber(numberedPolyline.LayerName, out _))
             {
                 var mode = MergeClosedPolylines(numberedPolyline, boundary);
-                if (mode == CleanupMode.Alternate)
+                if (mode == PolygonClipResult.Alternate)
                 {
                     crossingsTrimmed++;
                 }
-                else if (mode == CleanupMode.Extended)
+                else if (mode == PolygonClipResult.Extended)
                 {
                     entitiesToRemove.Add(entity);
                 }
@@ -394,29 +394,29 @@ public sealed partial class BoundaryCleanup
     /// clipped outline was stored on the polyline. Extended means nothing with area is left, so the
     /// caller deletes it. Default means the inputs could not be clipped.
     /// </summary>
-    private static CleanupMode MergeClosedPolylines(ScPolyline polyline, ScPolyline boundary)
+    private static PolygonClipResult MergeClosedPolylines(ScPolyline polyline, ScPolyline boundary)
     {
         if (!polyline.IsClosed || !boundary.IsClosed || !HasValidSegments(polyline) || !HasValidSegments(boundary))
         {
-            return CleanupMode.Default;
+            return PolygonClipResult.Default;
         }
 
         var vertices = RemoveDuplicatePoints(polyline.Vertices, 1e-6);
         var clipPolygon = RemoveDuplicatePoints(boundary.Vertices, 1e-6);
         if (vertices.Count < 3 || clipPolygon.Count < 3)
         {
-            return CleanupMode.Default;
+            return PolygonClipResult.Default;
         }
 
         var clipped = RemoveDuplicatePoints(ClipPolygon(vertices, clipPolygon), 1e-6);
         if (clipped.Count < 3)
         {
-            return CleanupMode.Extended;
+            return PolygonClipResult.Extended;
         }
 
         polyline.SetVertices(clipped);
         polyline.ApplyClosedState(true);
-        return CleanupMode.Alternate;
+        return PolygonClipResult.Alternate;
     }
 
     private static bool HasValidSegments(ScPolyline polyline)
