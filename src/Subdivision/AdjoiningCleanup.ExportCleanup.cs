@@ -267,7 +267,7 @@ namespace Subdivision
         /// Default for those fully inside, Alternate for those outside. Any exception classifies
         /// the entity as Extended.
         /// </summary>
-        private static ExportMode ClassifyEntity(global::GalriNor.App.CAD.Entities.ScEntity entity, global::GalriNor.App.CAD.Entities.ScPolyline cutter, global::System.Collections.Generic.IReadOnlyList<LineSegment> boundarySegments, out string reason, ClassificationCounts stats)
+        private static CutterPlacement ClassifyEntity(global::GalriNor.App.CAD.Entities.ScEntity entity, global::GalriNor.App.CAD.Entities.ScPolyline cutter, global::System.Collections.Generic.IReadOnlyList<LineSegment> boundarySegments, out string reason, ClassificationCounts stats)
         {
             try
             {
@@ -284,18 +284,18 @@ namespace Subdivision
                     var parts = new global::System.Collections.Generic.List<string>();
                     if (intersects) parts.Add(global::Localization.StringTable.SegmentIntersectionReason());
                     if (sampling.HasIntersection) parts.Add(global::Localization.StringTable.CachedString12869());
-                    reason = string.Join(global::Localization.StringTable.ReasonSeparator(), parts); return ExportMode.Extended;
+                    reason = string.Join(global::Localization.StringTable.ReasonSeparator(), parts); return CutterPlacement.Extended;
                 }
                 // Only reached when nothing crosses the boundary, so samples that are all inside
                 // mean the entity lies wholly within it.
-                if (sampling.AllPointsInside) { reason = global::Localization.StringTable.CachedString12870(); return ExportMode.Default; }
-                if (!boundingPass || sampling.AllPointsOutside) { reason = global::Localization.StringTable.OutsideReason(); return ExportMode.Alternate; }
+                if (sampling.AllPointsInside) { reason = global::Localization.StringTable.CachedString12870(); return CutterPlacement.Default; }
+                if (!boundingPass || sampling.AllPointsOutside) { reason = global::Localization.StringTable.OutsideReason(); return CutterPlacement.Alternate; }
                 // An entity that fits none of the cases above but comes within 0.001 of the
                 // boundary is treated as touching it.
-                if (IsWithinTolerance(entity, boundarySegments, 0.001)) { reason = global::Localization.StringTable.CachedString12871(); return ExportMode.Extended; }
-                reason = global::Localization.StringTable.OutsideReason(); return ExportMode.Alternate;
+                if (IsWithinTolerance(entity, boundarySegments, 0.001)) { reason = global::Localization.StringTable.CachedString12871(); return CutterPlacement.Extended; }
+                reason = global::Localization.StringTable.OutsideReason(); return CutterPlacement.Alternate;
             }
-            catch { reason = global::Localization.StringTable.CachedString12872(); return ExportMode.Extended; }
+            catch { reason = global::Localization.StringTable.CachedString12872(); return CutterPlacement.Extended; }
         }
 
         private static bool CrossesSegments(global::GalriNor.App.CAD.Entities.ScEntity entity, global::System.Collections.Generic.IReadOnlyList<LineSegment> boundarySegments)

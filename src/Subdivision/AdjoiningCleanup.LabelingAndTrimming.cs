@@ -65,7 +65,7 @@ namespace Subdivision
                 pendingMoveCount++;
                 // Entities classified as Alternate against the boundary are left on their own
                 // layer and count only as pending, not as moved or skipped.
-                if (ClassifyEntity(entity, boundary, boundarySegments, out _, new ClassificationCounts()) == ExportMode.Alternate)
+                if (ClassifyEntity(entity, boundary, boundarySegments, out _, new ClassificationCounts()) == CutterPlacement.Alternate)
                 {
                     continue;
                 }
@@ -150,7 +150,7 @@ namespace Subdivision
                 var classification = ClassifyEntity(source, boundary, boundarySegments, out _, new ClassificationCounts());
                 // Only sheets classified as Default or Extended against the boundary get a label.
                 // Alternate sheets are counted as candidates but not labelled.
-                if (classification == ExportMode.Default || classification == ExportMode.Extended)
+                if (classification == CutterPlacement.Default || classification == CutterPlacement.Extended)
                 {
                     replacements.Add((GetCentroid(source), text!));
                 }
@@ -427,14 +427,14 @@ namespace Subdivision
                 processedCount++;
                 switch (ClassifyEntity(entity, clipPolyline, clipSegments, out _, new ClassificationCounts()))
                 {
-                    case ExportMode.Alternate:
+                    case CutterPlacement.Alternate:
                         removableEntities.Add(entity);
                         deletedCount++;
                         continue;
-                    case ExportMode.Default:
+                    case CutterPlacement.Default:
                         keptCount++;
                         continue;
-                    case ExportMode.Extended:
+                    case CutterPlacement.Extended:
                         break;
                     default:
                         continue;

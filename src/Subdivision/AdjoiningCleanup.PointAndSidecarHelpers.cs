@@ -233,8 +233,8 @@ namespace Subdivision
         // polylines.
         if (TryParsePrefixedNumber(polyline.LayerName, out int _))
         {
-          ExportMode classification = ClassifyEntity(polyline, sheet.SectionGuide, segments, out string _, counts);
-          if (classification == ExportMode.Default || classification == ExportMode.Extended)
+          CutterPlacement classification = ClassifyEntity(polyline, sheet.SectionGuide, segments, out string _, counts);
+          if (classification == CutterPlacement.Default || classification == CutterPlacement.Extended)
             scPolylineList.Add(polyline);
         }
       }

@@ -243,7 +243,7 @@ public sealed partial class AdjoiningCleanup
         yield return entity.Clone();
     }
 
-    private enum ExportMode
+    private enum CutterPlacement
     {
         Default,
         Alternate,

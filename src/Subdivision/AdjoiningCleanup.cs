@@ -148,14 +148,14 @@ namespace Subdivision
 
                 // Items classified as Alternate are left out of the export and out of every total
                 // except TotalProcessed.
-                if (mode == ExportMode.Alternate)
+                if (mode == CutterPlacement.Alternate)
                 {
                     continue;
                 }
 
                 sheet.ObjectsToExport.Add(entity);
 
-                if (mode == ExportMode.Default)
+                if (mode == CutterPlacement.Default)
                 {
                     counts.CompletelyInside++;
                 }
@@ -326,7 +326,7 @@ namespace Subdivision
                 // A throwaway counts object is passed because only the mode matters here; the
                 // per-sheet statistics are kept by ExportSheetEntities.
                 var mode = ClassifyEntity(entity, sectionBoundary, segments, out _, new ClassificationCounts());
-                var isAdjoining = mode == ExportMode.Default || mode == ExportMode.Extended;
+                var isAdjoining = mode == CutterPlacement.Default || mode == CutterPlacement.Extended;
 
                 // Fallback for items the outline test rejects: anything within 10 drawing units of
                 // a section segment still counts as adjoining, so a parcel edge that only nearly
