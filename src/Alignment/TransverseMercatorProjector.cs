@@ -26,9 +26,15 @@ internal sealed class TransverseMercatorProjector
             + 0.00390625 * Math.Pow(n, 6)
             + 0.00152587890625 * Math.Pow(n, 8)
             + 0.0007476806640625 * Math.Pow(n, 10));
-        // Removing the false offsets and dividing by k0·A gives the dimensionless ξ and η that the
-        // series expects.
-        var adjustedNorthing = (northing - zone.FalseNorthing) / (zone.ScaleFactor * rectifyingRadius);
+        // Removing the false offsets and dividing by k0·A, then adding the rectifying latitude of
+        // the origin (its meridian arc over A), gives the dimensionless ξ and η that the series
+        // expects.
+        var originLatitudeRad = zone.LatitudeOfOriginDeg * Math.PI / 180.0;
+        var adjustedNorthing = (northing - zone.FalseNorthing) / (zone.ScaleFactor * rectifyingRadius) + originLatitudeRad
+            - (1.5 * n - 0.5625 * Math.Pow(n, 3)) * Math.Sin(2.0 * originLatitudeRad)
+            + (0.9375 * Math.Pow(n, 2) - 0.46875 * Math.Pow(n, 4)) * Math.Sin(4.0 * originLatitudeRad)
+            - 0.729166666666666667 * Math.Pow(n, 3) * Math.Sin(6.0 * originLatitudeRad)
+            + 0.615234375 * Math.Pow(n, 4) * Math.Sin(8.0 * originLatitudeRad);
         var adjustedEasting = (easting - zone.FalseEasting) / (zone.ScaleFactor * rectifyingRadius);
         var beta2 = 0.5 * n
             - 0.666666666666666666 * Math.Pow(n, 2)

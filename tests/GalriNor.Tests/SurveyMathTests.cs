@@ -174,4 +174,26 @@ public class SurveyMathTests
 
         Assert.Equal(Bearing(new DateTime(2024, 6, 17)), Bearing(new DateTime(2024, 6, 25)), 0.5);
     }
+
+    /// <summary>
+    /// In a zone whose latitude of origin is 30°, the false origin converts back to 30° on the
+    /// central meridian, and a point off it lands where the same point does in an equator-origin
+    /// zone once the meridian arc to 30° (k0·M, Clarke 1866) is added to its northing.
+    /// </summary>
+    [Fact]
+    public void TransverseMercatorZoneWithAnOriginLatitudeCountsNorthingFromThatLatitude()
+    {
+        var projector = new Alignment.TransverseMercatorProjector();
+        var zone30 = new Alignment.TransverseMercatorZone("Z30", 121.0, 0, 30.0, 0.99995, 500000.0, 0.0);
+        var zone0 = zone30 with { LatitudeOfOriginDeg = 0.0 };
+
+        var origin = projector.ToGeographic(500000.0, 0.0, zone30);
+        Assert.Equal(30.0, origin.LatitudeDeg, 7);
+        Assert.Equal(121.0, origin.LongitudeDeg, 7);
+
+        var point = projector.ToGeographic(520000.0, 15000.0, zone30);
+        var same = projector.ToGeographic(520000.0, 15000.0 + 3319767.302, zone0);
+        Assert.Equal(same.LatitudeDeg, point.LatitudeDeg, 7);
+        Assert.Equal(same.LongitudeDeg, point.LongitudeDeg, 7);
+    }
 }
