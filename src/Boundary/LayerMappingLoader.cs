@@ -226,8 +226,8 @@ public sealed class LayerMappingLoader
             rows.Add(new LayerLink(
                 source,
                 target,
-                requestedColor,
-                requestedLinetype));
+                requestedLinetype,
+                requestedColor));
         }
 
         return rows;

@@ -91,4 +91,30 @@ public class AcadDxfTests
             File.Delete(path);
         }
     }
+
+    /// <summary>
+    /// A mapping row OLD=NEW|red|DASHED gives the renamed layer colour red and linetype DASHED.
+    /// </summary>
+    [Fact]
+    public void LayerMappingRowSetsTheColourAndLinetypeItNames()
+    {
+        var drawing = new CadImport.CadDrawing();
+        drawing.Layers.Add(new GalriNor.App.CAD.Models.CadLayer("OLD"));
+        string path = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(path, "OLD=NEW|red|DASHED\n");
+            var result = new Boundary.LayerMappingLoader().ApplyMapping(drawing, path);
+            var layer = drawing.Layers.TryFindByName("NEW");
+            Assert.NotNull(layer);
+            Assert.Equal("DASHED", layer.LineTypeName);
+            Assert.Equal(Platform.LayerStandards.ColorAciToName(1), layer.ColorName);
+            Assert.Equal(1, result.StyledLayers);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
 }
