@@ -139,7 +139,7 @@ namespace Boundary {
           // Only two legacy polyline layers map here. Any other layer is kept, and the comparison
           // below then sees no change.
           var layerName = polyline.LayerName.Equals(StringTable.CJz(), StringComparison.OrdinalIgnoreCase) ? StringTable.jF()
-            : polyline.LayerName.Equals(StringTable.CjA(), StringComparison.OrdinalIgnoreCase) ? StringTable.jG()
+            : polyline.LayerName.Equals(StringTable.Cjb(), StringComparison.OrdinalIgnoreCase) ? StringTable.jG()
             : polyline.LayerName;
           // The comparison ignores case, so a polyline already on the target layer in different
           // casing is not renamed or counted.

@@ -117,4 +117,24 @@ public class AcadDxfTests
         }
     }
 
+    /// <summary>
+    /// A parcel (non consolidation-subdivision) NMAX conversion moves polylines off the legacy
+    /// boundary layer onto the parcel boundary layer, and does not put polylines from the legacy
+    /// layer that consolidation-subdivision treats as tie lines there.
+    /// </summary>
+    [Fact]
+    public void NMaxParcelConversionMovesOnlyLegacyBoundaryPolylinesToTheParcelBoundaryLayer()
+    {
+        GalriNor.App.CAD.Entities.ScPolyline On(string layer) => new([new(0d, 0d), new(10d, 0d), new(10d, 5d)], layer);
+        var drawing = new CadImport.CadDrawing();
+        var boundary = On(Localization.StringTable.Cjb());
+        var tieLine = On(Localization.StringTable.CjA());
+        drawing.AddEntityInternal(boundary);
+        drawing.AddEntityInternal(tieLine);
+
+        var result = new Boundary.NMaxMigrator().MigrateDrawing(drawing, new GalriNor.App.CAD.Models.CadNodSidecarData(), GalriNor.App.Models.Survey.NMaxConversionType.Parcel, false, null);
+        Assert.True(result.Success);
+        Assert.Equal(Localization.StringTable.jG(), boundary.LayerName);
+        Assert.NotEqual(Localization.StringTable.jG(), tieLine.LayerName);
+    }
 }
