@@ -649,9 +649,8 @@ namespace Boundary {
         // A line is kept only when its label holds a positive station number and both coordinates
         // parse with the invariant culture.
         if (stationNumber > 0 && TryParseCoordinate(parts[2], out var y) && TryParseCoordinate(parts[3], out var x)) {
-          // The coordinates are narrowed from double to float, so large coordinates lose
-          // precision.
-          stations.Add(new TraverseStation(label, stationNumber, new ScPoint((float)x, (float)y, 0f)));
+          // The coordinates are kept as doubles, so large coordinates keep their precision.
+          stations.Add(new TraverseStation(label, stationNumber, new ScPoint(x, y, 0d)));
         }
       }
 
