@@ -57,6 +57,27 @@ public class TinTriangulationTests
     }
 
     /// <summary>
+    /// Enter on a selection holding a polyline whose XData has a null item: reading the inputs
+    /// fails, the command reports it and still completes instead of hanging with picks disabled.
+    /// </summary>
+    [AvaloniaFact]
+    public void GenerateMeshCompletesWhenReadingTheSelectionFails()
+    {
+        var drawing = new CadImport.CadDrawing();
+        var polyline = new ScPolyline([new(0, 0, 1), new(10, 0, 2), new(10, 10, 3)], "0");
+        polyline.XData.Items.Add(null!);
+        drawing.AddEntityWithUndo(polyline);
+        var command = new GalriNor.App.CAD.Commands.GenerateTinMeshSelectionCommand(drawing, new CadImport.CommandHistory(),
+            new GenerateTinSurfaceDialogResult(GenerateTinSurfaceDialogAction.Generate, true, null, GenerateTinSurfaceMeshType.Net, "T1", null));
+        command.OnSelectionResult([polyline], GalriNor.App.CAD.Models.CadSelectionResultKind.Picked, false);
+
+        Assert.True(command.HandleTextInput(""));
+
+        Assert.True(command.Completion.IsCompleted);
+        Assert.True(command.IsComplete);
+    }
+
+    /// <summary>
     /// The TIN section command with "Pick section line" over a 5 x 5 grid TIN rising 1 per 10 east:
     /// two picked points draw the section line and the sampled profile, which rises with the TIN.
     /// </summary>

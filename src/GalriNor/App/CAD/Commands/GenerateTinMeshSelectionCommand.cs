@@ -90,13 +90,13 @@ public sealed class GenerateTinMeshSelectionCommand : TinCommandBase, IObjectSel
         var token = _cts.Token;
         IProgress<string> progress = new Progress<string>(message => CommandLine.Record(message));
 
-        // Inputs are collected on the calling thread, before the background task, so the entity
-        // list is read while the drawing is not being changed by the mesh build.
-        var inputs = _tinSurfaceService.CollectInputs(_selectedEntities);
-        CommandLine.Record($"Found {inputs.Points.Count} tinable point(s). Meshing in background...");
-
         try
         {
+            // Inputs are collected on the calling thread, before the background task, so the entity
+            // list is read while the drawing is not being changed by the mesh build.
+            var inputs = _tinSurfaceService.CollectInputs(_selectedEntities);
+            CommandLine.Record($"Found {inputs.Points.Count} tinable point(s). Meshing in background...");
+
             var surface = await Task.Run(
                 () => _tinSurfaceService.BuildSurface(
                     inputs.Points,
