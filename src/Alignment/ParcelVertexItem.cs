@@ -24,7 +24,7 @@ public sealed class ParcelVertexItem
     public int Index { get; }
 
     /// <summary>
-    /// The vertex position; an applied alignment moves it through UpdatePoint.
+    /// The vertex position as collected; an applied alignment does not move it.
     /// </summary>
     public ScPoint Point { get; private set; }
 

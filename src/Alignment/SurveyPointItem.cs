@@ -37,7 +37,7 @@ public sealed class SurveyPointItem
     public string Description { get; }
 
     /// <summary>
-    /// The mark position; an applied alignment moves it through UpdatePoint.
+    /// The mark position as collected; an applied alignment does not move it.
     /// </summary>
     public PrecisePoint2d Point2d { get; private set; }
 

@@ -1,4 +1,5 @@
 using System.Reflection;
+using Alignment;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -9,6 +10,7 @@ using Avalonia.VisualTree;
 using CadImport;
 using GalriNor.App.CAD.Entities;
 using GalriNor.App.CAD.Models;
+using GalriNor.App.CAD.Services;
 using GalriNor.App.Models;
 using GalriNor.App.Models.Selection;
 using GalriNor.App.Models.Survey;
@@ -947,5 +949,38 @@ public class DialogHeadlessTests
         Assert.True(shown.IsCompleted);
         Assert.Equal(3, viewModel.Engine.Entities.OfType<ScLine>().Count(entity => entity.End.Y == 4));
         window.Hide();
+    }
+
+    /// <summary>
+    /// Align parcel to monuments, shift only: a 10 x 10 parcel is moved onto four monuments 100
+    /// units north-east of its corners. The base pair shows no error, the base target is where
+    /// the moved corner is drawn, a pick on the moved second corner selects it, and after undo
+    /// the base target is back on the corner as drawn.
+    /// </summary>
+    [AvaloniaFact]
+    public void AlignParcelShiftKeepsResultsPicksAndUndoOnTheDrawnParcel()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        ScPoint[] corners = [new(0, 0, 0), new(10, 0, 0), new(10, 10, 0), new(0, 10, 0)];
+        var parcel = new ScPolyline(corners, StringTable.ceP(), isClosed: true);
+        document.Engine.AddEntityWithUndo(parcel);
+        List<ScEntity> monuments = [.. corners.Select(corner => new ScCircle(new ScPoint(corner.X + 100, corner.Y + 100, 0), 0.5f, StringTable.ceP(), "ByLayer", "ByLayer"))];
+        monuments.ForEach(document.Engine.AddEntityWithUndo);
+        var dialog = new AlignParcelToMonumentsDialogViewModel(new AlignmentBuilder(), document.Engine, document.NodSidecarData);
+        dialog.LoadParcelSelection([parcel]);
+        dialog.LoadSurveySelection(monuments);
+
+        dialog.SelectedParcelVertex = dialog.ParcelVertices[0];
+        dialog.SelectedSurveyPoint = dialog.SurveyPoints[0];
+        Assert.Equal(new ScPoint(100, 100, 0), parcel.Vertices[0]);
+        Assert.All(dialog.Results, row => Assert.Equal("0", row.Error));
+        Assert.Equal(parcel.Vertices[0], dialog.GetParcelBaseTarget());
+
+        dialog.SelectNearestParcelVertex(new ScPoint(110, 100, 0));
+        Assert.Same(dialog.ParcelVertices[1], dialog.SelectedParcelVertex);
+
+        dialog.UndoCommand.Execute(null);
+        Assert.Equal(corners[1], parcel.Vertices[1]);
+        Assert.Equal(parcel.Vertices[1], dialog.GetParcelBaseTarget());
     }
 }

@@ -918,8 +918,7 @@ namespace GalriNor.App.ViewModels
     }
 
     /// <summary>
-    /// Editable items are rebuilt only when something was restored, since item coordinates were
-    /// overwritten with transformed values.
+    /// Editable items are rebuilt from the drawing only when something was restored.
     /// </summary>
     private int RestoreOriginalObjects()
     {
@@ -1298,8 +1297,8 @@ namespace GalriNor.App.ViewModels
         return;
       }
 
-      // Applying the result changes the drawing and the item coordinates. Pair matching below
-      // therefore runs against the moved geometry.
+      // Applying the result changes the drawing, not the item coordinates. Pair matching below
+      // applies the same result to the items, so it runs against the moved geometry.
       ApplyReferenceRotationResult(result);
 
       IReadOnlyList<PairResult> matchedPairs = _alignmentBuilder.FindNearestPairs(
@@ -1546,23 +1545,12 @@ namespace GalriNor.App.ViewModels
     }
 
     /// <summary>
-    /// Vertex and survey items are rewritten in place with their transformed coordinates, so later
-    /// nearest-point searches and labels measure against the moved geometry.
+    /// Vertex and survey items keep their collected coordinates, which a new solve starts from
+    /// after the previous preview is rolled back. Lookups apply the recorded result to them, and
+    /// undo and redo only swap that result, so the items are not moved here.
     /// </summary>
     private void CommitPendingEditPreview()
     {
-      foreach (ParcelVertexItem vertex in _parcelVertices)
-      {
-        ScPoint transformedPoint = GetTransformedVertexPoint(vertex);
-        vertex.UpdatePoint(transformedPoint);
-      }
-
-      foreach (SurveyPointItem surveyPoint in _surveyPoints)
-      {
-        ScPoint transformedPoint = GetTransformedMonumentPoint(surveyPoint);
-        surveyPoint.UpdatePoint(new PrecisePoint2d(transformedPoint.PreciseX, transformedPoint.PreciseY));
-      }
-
       // Rebuilding the list items is posted to the UI thread instead of run inline. This method
       // runs inside property setters while the bound lists may still be handling a selection
       // change, and clearing them synchronously there would reset the selection mid-update.
