@@ -362,6 +362,26 @@ public class PanelBindingTests
         window.Close();
     }
 
+    /// <summary>
+    /// The cloud sync panel is shown with no folder warning; a refreshed snapshot that carries a
+    /// folder structure warning makes the warning line visible with its text.
+    /// </summary>
+    [AvaloniaFact]
+    public void CloudSyncPanelShowsTheFolderWarningOfARefreshedSnapshot()
+    {
+        var viewModel = new CloudSyncViewModel();
+        var window = new Window { Content = new CloudSyncDialogContent { DataContext = viewModel } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        viewModel.ApplyPanelState(CloudSyncPanelState.Empty with { FolderStructureWarning = "Projects folder missing" });
+        Dispatcher.UIThread.RunJobs();
+
+        TextBlock warning = window.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == "Projects folder missing");
+        Assert.True(warning.IsVisible);
+        window.Close();
+    }
+
     internal static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
 

@@ -228,9 +228,9 @@ public sealed class CloudSyncViewModel : ViewModelBase
         OAuthStatusMessage = state.OAuthStatusMessage;
         FolderStructureStatus = state.FolderStructureStatus;
         FolderStructureWarning = state.FolderStructureWarning;
-        // Raised again even when the value is unchanged. HasFolderStructureWarning is computed
-        // from it, and this extra notice also lets bindings to the derived flag re-read it.
-        OnPropertyChanged(nameof(FolderStructureWarning));
+        // Raised even when the value is unchanged. HasFolderStructureWarning is computed from
+        // FolderStructureWarning, and this notice lets bindings to the derived flag re-read it.
+        OnPropertyChanged(nameof(HasFolderStructureWarning));
         IsFolderValid = state.IsFolderValid;
         CanCreateMissingFolders = state.CanCreateMissingFolders;
         SyncActivityStatus = state.SyncActivityStatus;
