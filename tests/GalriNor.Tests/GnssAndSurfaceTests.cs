@@ -166,6 +166,30 @@ public class GnssAndSurfaceTests
     }
 
     /// <summary>
+    /// With three baselines selected for adjustment, two of them fixed, the workspace's processing
+    /// step counts all three, the same as the results step: 2 fixed of 3.
+    /// </summary>
+    [Fact]
+    public void WorkspaceProcessingStepCountsEverySelectedBaseline()
+    {
+        var project = new GnssProject();
+        project.Baselines = [Solved("B", GnssSolutionStatus.Fixed), Solved("C", GnssSolutionStatus.Fixed), Solved("D", GnssSolutionStatus.Float)];
+        var viewModel = new GnssNetworkViewModel(project);
+
+        string processing = viewModel.WorkspaceSteps.Single(step => step.TabIndex == 5).Status;
+        Assert.StartsWith("2", processing);
+        Assert.Contains("3", processing);
+        Assert.Equal(viewModel.WorkspaceSteps.Single(step => step.TabIndex == 7).Status, processing);
+
+        static GnssBaseline Solved(string rover, string status) => new()
+        {
+            FromStationName = "A",
+            ToStationName = rover,
+            Result = new GnssBaselineResult { Success = true, SolutionStatus = status },
+        };
+    }
+
+    /// <summary>
     /// The TIN editor as its command opens it, over a 32-triangle TIN of a 5 x 5 point grid picked
     /// in the mesh selector: Delete triangle, then a pick inside one triangle, and the editor's
     /// statistics line reads 31 triangles.

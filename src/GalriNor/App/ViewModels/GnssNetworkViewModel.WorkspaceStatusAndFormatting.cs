@@ -338,11 +338,6 @@ public sealed partial class GnssNetworkViewModel : ViewModelBase
     private string BuildBaselineCountText(bool fixedOnly)
     {
         var selectedBaselines = Baselines.Where(IsSelectedForAdjustment);
-        if (fixedOnly)
-        {
-            selectedBaselines = selectedBaselines.Take(1);
-        }
-
         var items = selectedBaselines.ToList();
         if (items.Count == 0)
         {
