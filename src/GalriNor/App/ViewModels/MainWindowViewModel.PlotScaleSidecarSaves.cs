@@ -241,8 +241,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private Task PickLabelAreaAsync(LabelAreaDialogViewModel dialog) {
         var completion = new TaskCompletionSource();
-        // The task completes only when the pick command delivers an entity; if the command ends
-        // without one, the returned task never completes.
+        // The task completes when the pick command ends: the callback gets the picked entity, or
+        // null when the command ends without one.
         cadInputController.StartCommand(
             new LabelAreaAlignObjectPickCommand(Engine, CommandLineService, entity => {
                 dialog.TryUseEntity(entity);
