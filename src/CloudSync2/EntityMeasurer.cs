@@ -161,16 +161,21 @@ public sealed class EntityMeasurer
                 ];
                 break;
             case ScArc arc:
-                points =
-                [
-                    new ScPoint(
-                        arc.Center.PreciseX - arc.Radius,
-                        arc.Center.PreciseY - arc.Radius),
-                    new ScPoint(
-                        arc.Center.PreciseX + arc.Radius,
-                        arc.Center.PreciseY + arc.Radius)
-                ];
-                break;
+                {
+                    // The arc's two ends and each axis direction its sweep passes bound the arc.
+                    var fromDegrees = Math.Min(arc.StartAngleDegrees, arc.StartAngleDegrees + (double)arc.SweepAngleDegrees);
+                    var toDegrees = Math.Max(arc.StartAngleDegrees, arc.StartAngleDegrees + (double)arc.SweepAngleDegrees);
+                    var angles = new List<double> { fromDegrees, toDegrees };
+                    for (var axisDegrees = Math.Ceiling(fromDegrees / 90.0) * 90.0; axisDegrees < toDegrees; axisDegrees += 90.0)
+                    {
+                        angles.Add(axisDegrees);
+                    }
+
+                    points = angles.Select(degrees => new ScPoint(
+                        arc.Center.PreciseX + arc.Radius * Math.Cos(degrees * Math.PI / 180.0),
+                        arc.Center.PreciseY + arc.Radius * Math.Sin(degrees * Math.PI / 180.0))).ToList();
+                    break;
+                }
             case ScRegion region:
                 points = region.Vertices.ToList();
                 break;

@@ -363,6 +363,29 @@ public class PanelBindingTests
     }
 
     /// <summary>
+    /// The properties panel bounds a quarter arc (90° to 180°, radius 10, either sweep direction)
+    /// by the arc itself: the same centre, width and height as the line across its two ends.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task PropertiesPanelBoundsAQuarterArcByTheArcItself()
+    {
+        using var home = new UserFolderScope();
+        var (viewModel, window) = await MainWindowWithLine();
+        string style = StringTable.ceP();
+        ScEntity[] entities = [new ScLine(new ScPoint(-10, 0, 0), new ScPoint(0, 10, 0), style, style, style, 0f), new ScArc(new ScPoint(0, 0, 0), 10f, 90f, 90f, style, style, style, 0f), new ScArc(new ScPoint(0, 0, 0), 10f, 180f, -90f, style, style, style, 0f)];
+        string[] Bounds(ScEntity entity)
+        {
+            viewModel.Engine.Selection.SetSelection([entity], entity);
+            viewModel.RefreshViewState();
+            return [.. viewModel.PropertiesPanel.Sections.Single(section => section.Name == Workflows.CadProperties.BoundingBox).Rows.Select(row => row.Value)];
+        }
+
+        Assert.Equal(Bounds(entities[0]), Bounds(entities[1]));
+        Assert.Equal(Bounds(entities[0]), Bounds(entities[2]));
+        window.Hide();
+    }
+
+    /// <summary>
     /// The cloud sync panel is shown with no folder warning; a refreshed snapshot that carries a
     /// folder structure warning makes the warning line visible with its text.
     /// </summary>
