@@ -122,6 +122,26 @@ public class DrawingFileTests
     }
 
     /// <summary>
+    /// SAVE on a new drawing with a line in it asks for a project named after the drawing, not
+    /// after a generated untitled name.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task SavingANewDrawingWithEntitiesProposesItsOwnName()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        string? proposed = null;
+        viewModel.ShowCreateProjectDialogAsync = name =>
+        {
+            proposed = name;
+            return Task.FromResult<GalriNor.App.Models.CreateProjectResult?>(null);
+        };
+        viewModel.Engine.AddEntityWithUndo(new ScLine(new ScPoint(0d, 0d), new ScPoint(10d, 0d), "LOTS", "Black", "Continuous"));
+        await Commands(viewModel).SaveDrawingAsync();
+        Assert.Equal(Commands(viewModel).GetActiveDrawingName() + StringTable.bdS(), proposed);
+    }
+
+    /// <summary>
     /// Two reference points stored in the shared KML list, then Export to KML run from the main
     /// window: with "Do not use reference point" unticked its dialog lists both, and picking BM-2
     /// fills the four coordinate boxes with BM-2's values.

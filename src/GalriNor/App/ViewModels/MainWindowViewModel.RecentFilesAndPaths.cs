@@ -258,13 +258,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private string GetDocumentDisplayName(CadOpenDocument document)
     {
-        // A document with a path or any entities gets a generated "Untitled-N" title, where N is
-        // one more than the number of open documents. Otherwise the drawing name is used. Either
-        // way the native extension StringTable.bdS() is appended.
+        // A document with a path or any entities keeps its drawing name. Otherwise it gets a
+        // generated "Untitled-N" title, where N is one more than the number of open documents.
+        // Either way the native extension StringTable.bdS() is appended.
         string title = !string.IsNullOrWhiteSpace(document.FilePath)
             || document.Engine.Entities.Count != 0
-                ? $"Untitled-{documentService.OpenDocuments.Count + 1}"
-                : document.DrawingName;
+                ? document.DrawingName
+                : $"Untitled-{documentService.OpenDocuments.Count + 1}";
         return $"{title}{StringTable.bdS()}";
     }
 
