@@ -142,6 +142,26 @@ public class DrawingFileTests
     }
 
     /// <summary>
+    /// EXPORT of a drawing with a line in it, with out.dxf picked, writes out.dxf, which opens
+    /// again with the line.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task DxfExportWritesTheDxfFileThatWasPicked()
+    {
+        using var home = new UserFolderScope();
+        string target = Path.Combine(home.Root, "out.dxf");
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        viewModel.PickExportDxfFileAsync = _ => Task.FromResult<string?>(target);
+        viewModel.Engine.AddEntityWithUndo(new ScLine(new ScPoint(0d, 0d), new ScPoint(10d, 0d), "LOTS", "Black", "Continuous"));
+        await Commands(viewModel).ExportDrawingAsync();
+        var drawn = viewModel.Engine;
+        viewModel.ShowImportDwgDxfDialogAsync = dialog => AnswerImportDialog(dialog, home.Root, target, true);
+        await Commands(viewModel).ShowImportDwgDxfAsync();
+        Assert.NotSame(drawn, viewModel.Engine);
+        Assert.Single(viewModel.Engine.Entities.OfType<ScLine>());
+    }
+
+    /// <summary>
     /// Two reference points stored in the shared KML list, then Export to KML run from the main
     /// window: with "Do not use reference point" unticked its dialog lists both, and picking BM-2
     /// fills the four coordinate boxes with BM-2's values.

@@ -318,6 +318,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        await ExportDxfToFileAsync(EnsureDwgExtension(file), true);
+        await ExportDxfToFileAsync(EnsureDxfExtension(file), true);
     }
 }
