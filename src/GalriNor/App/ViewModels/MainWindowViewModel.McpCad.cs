@@ -25,7 +25,7 @@ public sealed partial class MainWindowViewModel
                 await ImportFileAsync(projectPath);
                 break;
             case ProjectNotInSyncFolderDialogResult.MoveCopyOriginalAndStop:
-                await OpenExplorerAsync();
+                await OpenCloudProjectAsync(projectPath);
                 break;
             default:
                 CommandLineService.Record(StringTable.ContinuingOutsideManagedProjectsFolder());
