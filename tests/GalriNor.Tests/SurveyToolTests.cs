@@ -342,6 +342,33 @@ public class SurveyToolTests
         }
     }
 
+    /// <summary>
+    /// Label area with Flip checked, aligned to a selected line running east (0 degrees), then
+    /// applied: the labels turn once, to 180 degrees.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task LabelAreaFlipTurnsAnAlignedAngleOnce()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        var line = new GalriNor.App.CAD.Entities.ScLine(new(0d, 0d), new(10d, 0d), "0", "Black", "Continuous");
+        viewModel.Engine.AddEntityWithUndo(line);
+        viewModel.Engine.Selection.SetSelection(viewModel.Engine.Entities, line);
+        GalriNor.App.Models.LabelAreaDialogResult? applied = null;
+        viewModel.ShowLabelAreaDialogAsync = dialog =>
+        {
+            dialog.RequestClose += result => applied = result;
+            dialog.Flip = true;
+            dialog.AlignToSelectedCommand.Execute(null);
+            dialog.ApplyCommand.Execute(null);
+            return Task.FromResult<GalriNor.App.Models.LabelAreaDialogResult?>(null);
+        };
+
+        await Handler(viewModel, "LabelAreaAsync", Type.EmptyTypes);
+
+        Assert.Equal(180d, applied!.Options.RotationDegrees);
+    }
+
     private static TraverseEditorRowSnapshot Leg(string azimuth, string distance) => new("", "", azimuth, distance, "", "");
 
     private static Task Handler(MainWindowViewModel viewModel, string name, Type[] parameters, params object?[] arguments) =>

@@ -473,20 +473,15 @@ public sealed class LabelAreaDialogViewModel : ViewModelBase
 
     /// <summary>
     /// Computes the label angle (degrees, 0..360) from <paramref name="entity"/> — a 2-point line, or the polyline's
-    /// first segment — and writes it to <see cref="AngleText"/> (reflected 180° when <see cref="Flip"/> is set).
+    /// first segment — and writes it to <see cref="AngleText"/>; <see cref="Flip"/> is applied later, to the final angle.
     /// Returns whether the angle was set; otherwise sets <see cref="StatusText"/> explaining the problem.
     /// </summary>
     public bool TryUseEntity(ScEntity? entity)
     {
         if (entity is ScLine line)
         {
-            // Stored as text rounded to 4 decimals; the flip step below parses that rounded text
-            // back.
+            // Stored as text rounded to 4 decimals.
             AngleText = AngleBetween(line.Start, line.End).ToString("0.####", CultureInfo.InvariantCulture);
-            if (Flip && double.TryParse(AngleText, NumberStyles.Float, CultureInfo.InvariantCulture, out double flipped))
-            {
-                AngleText = NormalizeAngle(flipped + 180).ToString("0.####", CultureInfo.InvariantCulture);
-            }
 
             StatusText = "Label angle aligned with the selected boundary line.";
             return true;
@@ -497,10 +492,6 @@ public sealed class LabelAreaDialogViewModel : ViewModelBase
         if (entity is ScPolyline polyline && polyline.TryGetSegment(0, out ScPoint start, out ScPoint end))
         {
             AngleText = AngleBetween(start, end).ToString("0.####", CultureInfo.InvariantCulture);
-            if (Flip && double.TryParse(AngleText, NumberStyles.Float, CultureInfo.InvariantCulture, out double flipped))
-            {
-                AngleText = NormalizeAngle(flipped + 180).ToString("0.####", CultureInfo.InvariantCulture);
-            }
 
             StatusText = "Label angle aligned with the selected boundary polyline.";
             return true;
