@@ -369,6 +369,47 @@ public class SurveyToolTests
         Assert.Equal(180d, applied!.Options.RotationDegrees);
     }
 
+    /// <summary>
+    /// Title TD on a drawing with a path: an owner saved for lot 7, then Preview (answered by the
+    /// dialog host), shows the saved owner when the dialog reopens.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task TitleTechDescPreviewKeepsTheSavedRecord()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        var documents = (CadImport.DocumentManager)typeof(MainWindowViewModel).GetField("documentService", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(viewModel)!;
+        documents.ActiveDocument.FilePath = Path.Combine(home.Root, "plan.dwg");
+        viewModel.ShowMessageAsync = (_, _) => Task.CompletedTask;
+        var owners = new List<string>();
+        viewModel.ShowTitleTechDescDialogAsync = dialog =>
+        {
+            var closed = new TaskCompletionSource<TitleTechDescDialogResult?>();
+            dialog.RequestClose += result => closed.TrySetResult(result);
+            owners.Add(dialog.Owner);
+            if (owners.Count == 1)
+            {
+                (dialog.SelectedLotNumber, dialog.Owner) = ("7", "Ana");
+                dialog.SaveCommand.Execute(null);
+            }
+            else if (owners.Count == 2)
+            {
+                return Task.FromResult<TitleTechDescDialogResult?>(new(TitleTechDescDialogAction.Preview, new TitleTechDescRequest { SelectedLotNumber = "7" }));
+            }
+            else
+            {
+                dialog.CloseCommand.Execute(null);
+            }
+
+            return closed.Task;
+        };
+
+        await Handler(viewModel, "RunTitleTechDescAsync", Type.EmptyTypes);
+        await Handler(viewModel, "RunTitleTechDescAsync", Type.EmptyTypes);
+
+        Assert.Equal("Ana", owners[2]);
+    }
+
     private static TraverseEditorRowSnapshot Leg(string azimuth, string distance) => new("", "", azimuth, distance, "", "");
 
     private static Task Handler(MainWindowViewModel viewModel, string name, Type[] parameters, params object?[] arguments) =>

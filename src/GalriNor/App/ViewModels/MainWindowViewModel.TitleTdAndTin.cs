@@ -133,11 +133,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     case TitleTechDescDialogAction.Save:
                         summary = workflow.SaveTitleTechDescRequest(activeDocument, result.Request);
                         break;
+                    case TitleTechDescDialogAction.Preview:
                     case TitleTechDescDialogAction.Print:
                     case TitleTechDescDialogAction.RefreshBoundary:
                         summary = workflow.BuildSummary(activeDocument);
                         break;
-                    case TitleTechDescDialogAction.Preview:
                     case TitleTechDescDialogAction.RefreshOct:
                         summary = workflow.ClearTitleData(activeDocument);
                         break;
