@@ -1188,7 +1188,7 @@ public sealed class CadInputController
                     CadToolKind.Commit,
                     static (layers, drawing, history, entity) =>
                     {
-                        int changedCount = layers.RemoveEntitiesOnSameLayer(drawing, entity);
+                        int changedCount = layers.SelectEntitiesOnSameLayer(drawing, entity);
                         history.Record($"{changedCount}{StringTable.GetString25142()}{entity.LayerName}{StringTable.GetString4486()}");
                     });
                 break;
@@ -2325,11 +2325,12 @@ public sealed class CadInputController
     }
 
     /// <summary>
-    /// Select and tray commands that ask for it keep their selection after finishing. All other
-    /// commands clear it on completion.
+    /// Select commands, the select-on-same-layer pick and tray commands that ask for it keep their
+    /// selection after finishing. All other commands clear it on completion.
     /// </summary>
     private static bool PreservesSelection(ICadCommand command)
         => command is SelectCommand ||
+           command is LayerPickCommand { Tool: CadToolKind.Commit } ||
            command is IPolylineTraySelectionCommand { PreservesSelectionAfterEnd: true };
 
     private void SetActiveCommand(ICadCommand command)

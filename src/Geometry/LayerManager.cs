@@ -26,11 +26,11 @@ public sealed class LayerManager
         return document.SetLayerFrozen(layer, false) ? 1 : 0;
     }
 
-    public int RemoveEntitiesOnSameLayer(global::CadImport.CadDrawing document, global::GalriNor.App.CAD.Entities.ScEntity entity)
+    public int SelectEntitiesOnSameLayer(global::CadImport.CadDrawing document, global::GalriNor.App.CAD.Entities.ScEntity entity)
     {
-        return document.RemoveEntitiesWithUndo(
+        return document.ApplySelection(
             document.Entities.Where(item => item.LayerName.Equals(entity.LayerName, StringComparison.OrdinalIgnoreCase)),
-            global::Localization.StringTable.dgz() + entity.LayerName);
+            false).Count;
     }
 
     public bool FreezeEntityLayer(global::CadImport.CadDrawing document, global::GalriNor.App.CAD.Entities.ScEntity entity)

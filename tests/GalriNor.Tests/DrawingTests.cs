@@ -206,6 +206,28 @@ public class DrawingTests
     }
 
     /// <summary>
+    /// The select-on-same-layer tool, on a pick of one NOTES line, selects both NOTES lines and
+    /// keeps every entity in the drawing.
+    /// </summary>
+    [Fact]
+    public void SelectOnSameLayerSelectsThePickedLayersEntities()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        var notes = new ScLine(new ScPoint(0d, 0d), new ScPoint(10d, 0d), "NOTES", "Black", "Continuous");
+        var other = new ScLine(new ScPoint(0d, 5d), new ScPoint(10d, 5d), "NOTES", "Black", "Continuous");
+        document.Engine.AddEntityInternal(notes);
+        document.Engine.AddEntityInternal(other);
+        document.Engine.AddEntityInternal(new ScLine(new ScPoint(0d, 9d), new ScPoint(10d, 9d), "ROADS", "Black", "Continuous"));
+        document.Engine.Viewport.SetView(20.0, 0.0, 0.0);
+
+        document.CommandManager.SetTool(Collections.CadToolKind.Commit);
+        document.CommandManager.HandlePointPick(new ScPoint(5d, 0d));
+
+        Assert.Equal(3, document.Engine.Entities.Count);
+        Assert.Equal([notes, other], document.Engine.Selection.SelectedEntities);
+    }
+
+    /// <summary>
     /// Cleaning up adjoining lines keeps a Boundary polyline that no other outline covers.
     /// </summary>
     [Fact]
