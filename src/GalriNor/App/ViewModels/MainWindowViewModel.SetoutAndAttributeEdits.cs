@@ -31,10 +31,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         CadOpenDocument document = this.documentService.ActiveDocument;
         Dictionary<string, string> dictionary = SidecarStore.CollectStringValues(document.NodSidecarData, StringTable.axY());
-        // The value returned here is given to the dialog as its default starting point.
-        double defaultStartingPoint = new SetoutPointCreator().ReadTableSize(document.NodSidecarData);
+        // The table size pre-fills the dialog's actual marker sizes (circle diameter, text at half);
+        // the starting point number comes from the saved values or the dialog's default.
+        double tableSize = new SetoutPointCreator().ReadTableSize(document.NodSidecarData);
         string text = MainWindowViewModel.GetInsertionScaleUnit(this.Engine.DrawingUnits.InsertionScale);
-        CreateSetoutPointsDialogViewModel dialogViewModel = new CreateSetoutPointsDialogViewModel(this.Engine, dictionary, defaultStartingPoint, text);
+        CreateSetoutPointsDialogViewModel dialogViewModel = new CreateSetoutPointsDialogViewModel(this.Engine, dictionary, tableSize, text);
         CreateSetoutPointsDialogResult? result = await this.ShowCreateSetoutPointsDialogAsync.Invoke(dialogViewModel);
         // A closed dialog (null result) is handled the same way as an explicit cancel.
         if (result == null || result.Action == CreateSetoutPointsDialogAction.Cancel)
