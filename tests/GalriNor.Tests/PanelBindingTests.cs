@@ -405,6 +405,33 @@ public class PanelBindingTests
         window.Close();
     }
 
+    /// <summary>
+    /// The one-process dialog, opened from the main window's handler, with adjoining rows "Lot 1"
+    /// and "Lot 2" added and the first selected: Move Down swaps the two adjoining parcels.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task OneProcessAdjoiningMoveDownSwapsTheParcels()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        OneProcessWorkflowDialog window = await OpenOneProcess(viewModel);
+        var dialog = (OneProcessWorkflowDialogViewModel)window.DataContext!;
+        var rows = new List<WorkflowAdjoiningRow>();
+        foreach (string lot in new[] { "Lot 1", "Lot 2" })
+        {
+            dialog.AddGridRowCommand.Execute("adjoining");
+            rows.Add(dialog.SelectedAdjoiningRow!);
+            rows[^1].AdjoiningParcel = lot;
+        }
+
+        dialog.SelectedAdjoiningRow = rows[0];
+        Button down = window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.CommandParameter, OneProcessWorkflowActions.AdjoiningDown));
+        down.Command!.Execute(down.CommandParameter);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["Lot 2", "Lot 1"], rows.Select(row => row.AdjoiningParcel));
+        window.Hide();
+    }
+
     internal static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
 

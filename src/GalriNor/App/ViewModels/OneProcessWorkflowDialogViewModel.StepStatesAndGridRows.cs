@@ -431,9 +431,8 @@ namespace GalriNor.App.ViewModels
                 return;
             }
 
-            // Only the current row's AdjoiningParcel is overwritten with the neighbour's value;
-            // From and To stay on both rows, and the neighbour row is left as it was.
-            AdjoiningRows[currentIndex].AdjoiningParcel = AdjoiningRows[otherIndex].AdjoiningParcel;
+            // The two rows swap their AdjoiningParcel values; From and To stay on both rows.
+            (AdjoiningRows[currentIndex].AdjoiningParcel, AdjoiningRows[otherIndex].AdjoiningParcel) = (AdjoiningRows[otherIndex].AdjoiningParcel, AdjoiningRows[currentIndex].AdjoiningParcel);
             SaveWorkflow();
             SetStatus(
                 moveUp ? "Move Up" : "Move Down",
