@@ -432,6 +432,25 @@ public class PanelBindingTests
         window.Hide();
     }
 
+    /// <summary>
+    /// The project picker on a folder holding a subfolder and a project file: picking the file
+    /// starts its preview load, and picking the subfolder while it loads leaves the picker not busy.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task OpenPickerFolderPickDuringAPreviewEndsBusy()
+    {
+        using var home = new UserFolderScope();
+        string folder = Directory.CreateDirectory(Path.Combine(home.Root, "site")).FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "old"));
+        File.WriteAllText(Path.Combine(folder, "lot.scalc"), "{}");
+        var picker = new OpenScalcPreviewDialogViewModel(folder);
+        picker.SelectedFile = picker.Files.Single(file => file.DisplayName == "lot.scalc");
+        Assert.True(picker.IsBusy);
+        picker.SelectedFile = picker.Files.Single(file => file.DisplayName == "old");
+        await DrawingFileTests.Settle();
+        Assert.False(picker.IsBusy);
+    }
+
     internal static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
 

@@ -152,11 +152,12 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
 
             SelectedFilePath = value?.FullPath ?? string.Empty;
 
-            // Selecting a folder cancels any pending preview by bumping the request id and shows
-            // the browse hint instead.
+            // Selecting a folder cancels any pending preview by bumping the request id, clears the
+            // busy flag that the superseded load no longer clears, and shows the browse hint instead.
             if (value?.IsDirectory == true)
             {
                 _previewRequestId++;
+                IsBusy = false;
                 PreviewEngine = null;
                 PreviewMessage = value.GetSummary();
                 IsPreviewMessageVisible = true;
@@ -169,6 +170,7 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
             if (!IsPreviewVisible)
             {
                 _previewRequestId++;
+                IsBusy = false;
                 PreviewEngine = null;
                 RaiseCommandStates();
                 return;
@@ -905,6 +907,8 @@ public sealed class OpenScalcPreviewDialogViewModel : ViewModelBase
         requestCts.CancelAfter(PreviewMemoryCacheTimeout);
         var cancellationToken = requestCts.Token;
 
+        // A superseded load no longer clears IsBusy, so each new request starts from not busy.
+        IsBusy = false;
         PreviewEngine = null;
 
         if (string.IsNullOrWhiteSpace(filePath))
