@@ -353,6 +353,33 @@ public class LotTests
     }
 
     /// <summary>
+    /// Export in the parcel database dialog on one lot, to a target that cannot be written (a
+    /// folder): the dialog reports the export failure instead of letting the error escape.
+    /// </summary>
+    [AvaloniaFact]
+    public void ParcelDatabaseExportToAnUnwritableTargetReportsTheFailure()
+    {
+        using var home = new UserFolderScope();
+        var drawing = new GalriNor.App.CAD.Services.CadOpenDocument("Drawing1", 1, new CadImport.ClipboardService()).Engine;
+        drawing.AddEntityWithUndo(new ScPolyline(
+            [new ScPoint(0, 0, 0), new ScPoint(250, 0, 0), new ScPoint(250, 100, 0), new ScPoint(0, 100, 0)], LicenseGuard.ParcelKeys.LotLayer, isClosed: true));
+        string? title = null;
+        var dialog = new ParcelDatabaseDialogViewModel(drawing, null, (caption, _) =>
+        {
+            title = caption;
+            return Task.CompletedTask;
+        }, async (_, csv) =>
+        {
+            await File.WriteAllTextAsync(home.Root, csv);
+            return home.Root;
+        }, _ => { }, _ => false, () => { });
+
+        dialog.ExportCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Export Failed", title);
+    }
+
+    /// <summary>
     /// A boundary whose custom XDATA holds lot "7", a blank claimant and block "3" keeps the block
     /// number and a blank claimant in the drawing analysis.
     /// </summary>

@@ -321,19 +321,19 @@ public sealed class ParcelDatabaseDialogViewModel : ViewModelBase
     private async Task ExportAsync()
     {
         var suggestedFileName = "Parcel_Database.csv";
-        // Exports every loaded row, not just the filtered ones, and ignores the current search.
-        var csv = ParcelSurveyService.GetRecords(Rows.Select(r => r.ToModel()));
-        var saved = await exportCsvAsync(suggestedFileName, csv);
-
-        // A null or blank path from the export callback is treated as the user cancelling.
-        if (string.IsNullOrWhiteSpace(saved))
-        {
-            writeLog("Export cancelled.");
-            return;
-        }
-
         try
         {
+            // Exports every loaded row, not just the filtered ones, and ignores the current search.
+            var csv = ParcelSurveyService.GetRecords(Rows.Select(r => r.ToModel()));
+            var saved = await exportCsvAsync(suggestedFileName, csv);
+
+            // A null or blank path from the export callback is treated as the user cancelling.
+            if (string.IsNullOrWhiteSpace(saved))
+            {
+                writeLog("Export cancelled.");
+                return;
+            }
+
             writeLog($"Exported parcel database row(s) to {saved}");
             await savePanelResultAsync("Export", "Exported parcel row(s).");
         }
