@@ -223,5 +223,31 @@ public class GnssRinexTests
         };
     }
 
+    /// <summary>
+    /// Converting with the output folder box cleared fails at the folder: the failure goes to the
+    /// command line and the converter dialog's Add files and Convert buttons are enabled again.
+    /// </summary>
+    [AvaloniaFact]
+    public void ConvertWithAClearedOutputFolderEnablesTheButtonsAgain()
+    {
+        var logged = new List<string>();
+        var viewModel = new RinexConverterViewModel(Path.Combine(Path.GetTempPath(), "site.dwg")) { LogToCommandLine = logged.Add };
+        var window = new Window { Content = new RinexConverterDialog(viewModel) };
+        window.Show();
+        viewModel.PickReceiverFilesAsync = () => Task.FromResult<IReadOnlyList<string>>(["base.dat"]);
+        viewModel.AddReceiverFilesCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Name == "OutputPathTextBox").Text = string.Empty;
+        Button convert = window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Convert"));
+
+        convert.Command!.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains("(Parameter 'path')", logged[^1]);
+        Assert.True(convert.IsEffectivelyEnabled);
+        Assert.True(window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Add files")).IsEffectivelyEnabled);
+        window.Hide();
+    }
+
     private static string Header(string content, string label) => content.PadRight(60) + label;
 }

@@ -185,14 +185,15 @@ public sealed class RinexConverterViewModel : ViewModelBase
     private async Task ConvertAsync()
     {
         // Setting IsConverting raises the command states, which disables Add, Convert and Clear
-        // before the first await. The finally block re-enables them even if conversion throws.
+        // before the first await. A failure, such as an output folder that cannot be created, is
+        // logged to the command line, and the finally block re-enables the commands.
         IsConverting = true;
-        Directory.CreateDirectory(OutputFolder);
         var logLines = new List<string>();
         bool allSucceeded = true;
 
         try
         {
+            Directory.CreateDirectory(OutputFolder);
             // Files are converted one at a time in list order. Add and Clear are disabled while
             // IsConverting is true, so the collection is not modified during this enumeration.
             foreach (RinexConverterFileViewModel receiverFile in ReceiverFiles)
@@ -230,6 +231,10 @@ public sealed class RinexConverterViewModel : ViewModelBase
             LogToCommandLine(allSucceeded ? "轉換成功" : "轉換完成但有錯誤");
             await ShowConversionMessageAsync(allSucceeded ? "轉換成功" : "轉換完成但有錯誤",
                 allSucceeded ? "轉換成功" : "轉換完成但有錯誤", OutputFolder);
+        }
+        catch (Exception ex)
+        {
+            LogToCommandLine(ex.Message);
         }
         finally
         {
