@@ -1,11 +1,19 @@
 using System.Runtime.CompilerServices;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using CadImport;
 using Checks;
 using Core;
 using GalriNor.App.CAD.Entities;
+using GalriNor.App.CAD.Models;
 using GalriNor.App.CAD.Services;
 using GalriNor.App.Services.Commands;
 using GalriNor.App.Services.Licensing;
+using GalriNor.App.ViewModels;
+using GalriNor.App.Views;
 using LicenseGuard;
 using Localization;
 using Xunit;
@@ -116,6 +124,33 @@ public class CommandLineTests
         Assert.False(recorded[^1].Handled);
         Assert.Equal(StringTable.efA() + "QQZX", document.CommandLine.History[^1]);
         Assert.Single(reported);
+    }
+
+    /// <summary>
+    /// In the text style dialog, a style name typed key by key, with a space and starting with
+    /// another style's name, is kept as typed once the name box is left.
+    /// </summary>
+    [AvaloniaFact]
+    public void TextStyleNameTypedKeyByKeyIsKeptAsTyped()
+    {
+        var viewModel = new TextStyleDialogViewModel([new CadTextStyle("STANDARD"), new CadTextStyle("Notes")], "STANDARD");
+        var window = new TextStyleDialog(viewModel);
+        window.Show();
+        viewModel.SelectedStyle = viewModel.Styles[1];
+        Dispatcher.UIThread.RunJobs();
+        TextBox[] boxes = [.. window.GetVisualDescendants().OfType<TextBox>().Where(box => box.IsVisible)];
+        boxes[0].Focus();
+        boxes[0].SelectAll();
+
+        foreach (char key in "Standard Bold")
+        {
+            window.KeyTextInput(key.ToString());
+        }
+
+        boxes[2].Focus();
+
+        Assert.Equal(("Standard Bold", "Standard Bold"), (viewModel.Styles[1].Name, boxes[0].Text));
+        window.Hide();
     }
 
     /// <summary>
