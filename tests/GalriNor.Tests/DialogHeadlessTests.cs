@@ -952,6 +952,31 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// The import panel's image Browse, with no host picker, opens the image file picker: it
+    /// starts in the folder last used for images, not the one last used for data sources.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ImportPanelImageBrowseOpensTheImagePicker()
+    {
+        using var home = new UserFolderScope();
+        string images = Directory.CreateDirectory(Path.Combine(home.Root, "images")).FullName;
+        var settings = new Platform.SettingsStore().Load();
+        settings.FilePickerLastFolders[GalriNor.App.AppSettingKeys.ImportImageLastFolder] = images;
+        settings.FilePickerLastFolders[GalriNor.App.AppSettingKeys.ImportDataSourceLastFolder] = Directory.CreateDirectory(Path.Combine(home.Root, "data")).FullName;
+        new Platform.SettingsStore().Save(settings);
+        var window = new Window { Content = new ImportFileDialogContent(), Width = 934, Height = 684 };
+        window.Show();
+        await Settle();
+
+        window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Browse pdf")).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await Settle(() => window.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Any());
+        var picker = (OpenScalcPreviewDialogViewModel)window.GetVisualDescendants().OfType<OpenScalcPreviewDialogContent>().Single().DataContext!;
+        Assert.Equal(images, picker.FolderPath);
+        Assert.True(picker.IsMultiSelect);
+        window.Hide();
+    }
+
+    /// <summary>
     /// Align parcel to monuments, shift only: a 10 x 10 parcel is moved onto four monuments 100
     /// units north-east of its corners. The base pair shows no error, the base target is where
     /// the moved corner is drawn, a pick on the moved second corner selects it, and after undo

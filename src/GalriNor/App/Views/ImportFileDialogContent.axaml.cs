@@ -66,7 +66,7 @@ public partial class ImportFileDialogContent : UserControl
         // The trailing numbers are the picker panel's width and height.
         IReadOnlyList<string> fallbackPaths = await CustomPickerPanelHost.PickFilesAsync(
             this,
-            CreateDataSourcePickerOptions(),
+            CreateImagePickerOptions(),
             null,
             920,
             600);
@@ -84,6 +84,7 @@ public partial class ImportFileDialogContent : UserControl
             Title = BussinessLogic.Localization.L("dialogs.import.image.title"),
             FileTypeFilter = [BussinessLogic.Localization.L("dialogs.import.image.filter")],
             ShowPreview = false,
+            AllowMultiple = true,
             FileTypeDisplayName = BussinessLogic.Localization.L("dialogs.import.image.display"),
             RememberFolderSettingKey = AppSettingKeys.ImportImageLastFolder,
             AllowExternalFolderBrowse = false
@@ -107,7 +108,7 @@ public partial class ImportFileDialogContent : UserControl
 
         string? fallbackPath = await CustomPickerPanelHost.PickFileAsync(
             this,
-            CreateImagePickerOptions(),
+            CreateDataSourcePickerOptions(),
             null,
             920,
             600);
@@ -132,7 +133,6 @@ public partial class ImportFileDialogContent : UserControl
                 BussinessLogic.Localization.L("dialogs.import.type.vex")
             ],
             ShowPreview = false,
-            AllowMultiple = true,
             FileTypeDisplayName = BussinessLogic.Localization.L("dialogs.import.source.display"),
             RememberFolderSettingKey = AppSettingKeys.ImportDataSourceLastFolder,
             AllowExternalFolderBrowse = false
