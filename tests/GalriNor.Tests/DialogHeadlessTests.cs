@@ -977,6 +977,26 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// The main view's save-file picker opens in the folder it is given, with the given file name
+    /// in its name box.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task SaveFilePickerStartsInTheGivenFolderWithTheGivenName()
+    {
+        using var home = new UserFolderScope();
+        string folder = Directory.CreateDirectory(Path.Combine(home.Root, "trims")).FullName;
+        var (_, window) = await MainWindowWithLine();
+        var view = window.GetVisualDescendants().OfType<MainView>().Single();
+
+        _ = view.ShowSaveFileDialogAsync("Save", folder, "plan.trm");
+        await Settle(() => window.GetVisualDescendants().OfType<SaveAsDialogContent>().Any());
+        var picker = (SaveAsDialogViewModel)window.GetVisualDescendants().OfType<SaveAsDialogContent>().Single().DataContext!;
+        Assert.Equal(folder, picker.CurrentFolder);
+        Assert.Equal("plan.trm", picker.FileName);
+        window.Hide();
+    }
+
+    /// <summary>
     /// Align parcel to monuments, shift only: a 10 x 10 parcel is moved onto four monuments 100
     /// units north-east of its corners. The base pair shows no error, the base target is where
     /// the moved corner is drawn, a pick on the moved second corner selects it, and after undo

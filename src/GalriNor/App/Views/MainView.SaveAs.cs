@@ -179,10 +179,11 @@ public partial class MainView : UserControl
 
     internal async Task<string> ShowSaveFileDialogAsync(string title, string initialFolder, string initialFileName)
     {
-        // The caller supplies the start folder here, and Trim is the preselected type.
+        // The caller supplies the start folder here, as the folder of the suggested path, and Trim
+        // is the preselected type.
         return await ShowSaveAsFileDialogAsync(
             title,
-            initialFolder,
+            System.IO.Path.Combine(initialFolder, initialFileName),
             initialFileName,
             [
                 new SaveAsFileTypeOption(SaveAsFileTypeKind.Trim, StringTable.TrimFileTypeName(), StringTable.TrimFilePattern()),
@@ -190,7 +191,7 @@ public partial class MainView : UserControl
             ],
             SaveAsFileTypeKind.Trim,
             StringTable.TrimFilePattern(),
-            true);
+            false);
     }
 
     internal async Task<string> PickDataFileAsync()
