@@ -26,7 +26,7 @@ public partial class NodJsonImportDialog : Window
 
     private async void OnBrowse(object? sender, RoutedEventArgs e)
     {
-        // The view model's picker comes first; a blank path falls through to the custom folder
+        // The view model's picker comes first; a blank path falls through to the custom file
         // picker.
         if (ViewModel != null)
         {
