@@ -235,7 +235,7 @@ public sealed class CloudCredentialLocator : IWorkspaceProvider
 
             return new CredentialValidation(false, "missing a usable native or web OAuth client configuration.");
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException)
         {
             return new CredentialValidation(false, ex.Message);
         }

@@ -451,6 +451,29 @@ public class PanelBindingTests
         Assert.False(picker.IsBusy);
     }
 
+    /// <summary>
+    /// The cloud sign-in status, read from a credential file whose root is a list, whose type is a
+    /// number or whose client id is a number, is not ready instead of failing.
+    /// </summary>
+    [Fact]
+    public void CloudStatusOfAMistypedCredentialFileIsNotReady()
+    {
+        string path = Path.GetTempFileName();
+        try
+        {
+            var auth = new CloudSync.GoogleDriveSync(new CloudSync.CloudCredentialLocator(getEnvironmentVariable: _ => path));
+            foreach (string json in new[] { "[]", "{\"type\": 5}", "{\"installed\": {\"client_id\": 1, \"client_secret\": \"s\"}}" })
+            {
+                File.WriteAllText(path, json);
+                Assert.False(auth.GetAuthState().IsConfigured);
+            }
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
     internal static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
 
