@@ -656,10 +656,12 @@ public sealed class CloudProjectService : ICloudProjectService
                 await _driveSync.DownloadFileAsync(credential, cloudFile.FileId, restorePath, cancellationToken).ConfigureAwait(false);
                 var info = new FileInfo(restorePath);
                 var checksum = _manifestStore.GetManifestDirectory(restorePath);
-                // The tracked base is updated only when the download replaced the local file. A
-                // side copy leaves the old base and adds a conflict record pointing at both paths.
+                // The tracked base is updated, and the file's conflict record dropped, only when the
+                // download replaced the local file. A side copy leaves the old base and adds a
+                // conflict record pointing at both paths.
                 if (string.Equals(restorePath, localPath, StringComparison.OrdinalIgnoreCase))
                 {
+                    descriptor.Conflicts.RemoveAll(conflict => string.Equals(conflict.RelativePath, cloudFile.RelativePath, StringComparison.OrdinalIgnoreCase));
                     descriptor.Files[cloudFile.RelativePath] = new TrackedFile
                     {
                         RelativePath = cloudFile.RelativePath,
@@ -969,6 +971,7 @@ public sealed class CloudProjectService : ICloudProjectService
                     CloudModifiedAt = remoteFile.ModifiedAt,
                     LastUploadedAt = DateTimeOffset.UtcNow
                 };
+                descriptor.Conflicts.RemoveAll(conflict => string.Equals(conflict.RelativePath, relativePath, StringComparison.OrdinalIgnoreCase));
                 completed++;
                 progress?.Report(new SyncProgress(StringTable.FqO(), relativePath, completed, localFiles.Length));
             }
