@@ -199,11 +199,6 @@ public sealed class PlotRenderer
             ScEntity.SetColorResolver((entity, appearanceEnabled) => _styleResolver.ResolveColor(drawing, entity, settings));
 
             canvas.Save();
-            canvas.ClipRect(sheetRect, SKClipOperation.Intersect);
-            canvas.ClipRect(printableRect, SKClipOperation.Intersect);
-            // The three clips stack, so content may only appear where the sheet, the printable
-            // margin and the mapped plot window all overlap.
-            canvas.ClipRect(paperRect, SKClipOperation.Intersect);
             if (settings.PlotUpsideDown)
             {
                 // Translating by the sheet's left+right and top+bottom and then turning 180° maps
@@ -212,6 +207,13 @@ public sealed class PlotRenderer
                 canvas.Translate(sheetRect.Left + sheetRect.Right, sheetRect.Top + sheetRect.Bottom);
                 canvas.RotateDegrees(180f);
             }
+
+            canvas.ClipRect(sheetRect, SKClipOperation.Intersect);
+            canvas.ClipRect(printableRect, SKClipOperation.Intersect);
+            // The three clips stack, so content may only appear where the sheet, the printable
+            // margin and the mapped plot window all overlap. They are set after the turn, so they
+            // spin with the content.
+            canvas.ClipRect(paperRect, SKClipOperation.Intersect);
 
             foreach (ScEntity entity in printableEntities)
             {

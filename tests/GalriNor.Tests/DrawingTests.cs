@@ -12,6 +12,7 @@ using GalriNor.App.Services.UI;
 using GalriNor.App.ViewModels;
 using GalriNor.App.Views;
 using Localization;
+using SkiaSharp;
 using Xunit;
 
 namespace GalriNor.Tests;
@@ -361,6 +362,27 @@ public class DrawingTests
 
         Assert.Equal(2, document.CommandLine.History.Count(line => line == StringTable.NoTrimEnabled()));
         Assert.DoesNotContain(StringTable.TrimEnabled(), document.CommandLine.History);
+    }
+
+    /// <summary>
+    /// A 20 x 10 rectangle plotted upside down, fitted, with a 30 mm X offset, on a 200 x 200 point
+    /// page at 1 point per mm: turned about the page centre it spans x -22 to 162, and its edge near
+    /// the top of the page shows from the printable margin at x 8, not only from x 38 where the
+    /// unturned plot window starts.
+    /// </summary>
+    [Fact]
+    public void UpsideDownPlotWithAnOffsetKeepsTheTurnedContent()
+    {
+        var drawing = new CadDrawing();
+        drawing.AddEntityInternal(new ScPolyline([new ScPoint(0d, 0d), new ScPoint(20d, 0d), new ScPoint(20d, 10d), new ScPoint(0d, 10d)], "0", isClosed: true));
+        var settings = new GalriNor.App.Services.Plotting.PlotSettings { PlotUpsideDown = true, OffsetXMillimeters = 30 };
+        using var bitmap = new SKBitmap(200, 200);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            new Workflows.PlotRenderer().RenderPage(canvas, drawing, settings, 200f, 200f, 1f);
+        }
+
+        Assert.NotEqual(SKColors.White, bitmap.GetPixel(20, 54));
     }
 
     /// <summary>
