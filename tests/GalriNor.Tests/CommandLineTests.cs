@@ -127,6 +127,26 @@ public class CommandLineTests
     }
 
     /// <summary>
+    /// The save-partial-selection command on an open document's command manager, with a line
+    /// picked and Enter typed, when the save fails on a write error: the failure and its message
+    /// are written to the command history, and the command still ends.
+    /// </summary>
+    [Fact]
+    public void SavePartialSelectionReportsAFailedSave()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        document.Engine.AddEntityInternal(new ScLine(new ScPoint(0d, 0d), new ScPoint(10d, 0d), "0", "WHITE", "CONTINUOUS"));
+        document.Engine.Viewport.SetView(20.0, 0.0, 0.0);
+        var command = new GalriNor.App.CAD.Commands.SavePartialSelectionCommand(document.Engine, document.CommandLine, _ => Task.FromException(new IOException("disk full")));
+        document.CommandManager.StartCommand(command, Collections.CadToolKind.Text);
+        document.CommandManager.HandlePointPick(new ScPoint(5d, 0d));
+        document.CommandManager.SubmitInput("");
+
+        Assert.Contains(StringTable.FfR() + "disk full", document.CommandLine.History);
+        Assert.True(command.IsComplete);
+    }
+
+    /// <summary>
     /// In the text style dialog, a style name typed key by key, with a space and starting with
     /// another style's name, is kept as typed once the name box is left.
     /// </summary>

@@ -162,10 +162,14 @@ public sealed class SavePartialSelectionCommand : ICadCommand, IObjectSelectionC
             // callback.
             await _savePartialSelectionAsync(_collectingSelection.ToArray());
         }
+        catch (Exception ex)
+        {
+            _cmd.Record(StringTable.FfR() + ex.Message);
+        }
         finally
         {
-            // Completion always runs, even if the save throws. The exception then stays on the
-            // discarded task.
+            // Completion always runs, even if the save throws; the failure is recorded above
+            // first.
             _completionRequested = false;
             CompleteCollecting();
         }
