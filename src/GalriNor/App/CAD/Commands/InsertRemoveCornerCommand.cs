@@ -232,7 +232,7 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
         var lotNumberLabelsUpdated = UpdateLotNumberLabels(_selectedPolyline);
         var cornerLabelsMoved = MoveExistingCornerLabels(oldLayerName);
         WriteNodMetadata(mutation, areaLabelsUpdated, lotNumberLabelsUpdated, cornerLabelsMoved, metadataUpdated);
-        // After the edit, the whole drawing is selected, not just the edited polyline.
+        // After the edit, every entity in the drawing is deselected.
         _drawing.Selection.ResetSelection(_drawing.Entities);
         _drawing.MarkDirty();
         _textSink.Record(mutation.Message);
@@ -262,8 +262,8 @@ public sealed class InsertRemoveCornerCommand : ICadCommand, IObjectPickCommand,
         var polylineHandle = selectedPolyline.EnsureHandle();
         var areaSquareMeters = Math.Abs(PolylineMath.AbsoluteArea(selectedPolyline));
         var updated = 0;
-        // The query is materialised first because the loop changes each text's layer name, which
-        // is the property the filter tests.
+        // The query is materialised first, so the loop walks a fixed list while it changes the
+        // texts' content.
         foreach (var text in _drawing.Entities.OfType<ScText>().Where(IsCornerLayerText).ToList())
         {
             // Only texts whose linked handle matches this polyline are touched. Handles are
