@@ -536,9 +536,9 @@ public sealed class GnssReportExporter
             .Take(56)
             .ToArray();
         var sb = new StringBuilder();
-        sb.AppendLine("%PDF-1.4");
-        sb.AppendLine("1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj");
-        sb.AppendLine("2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj");
+        sb.AppendLine("BT");
+        sb.AppendLine("/F1 10 Tf 12 TL");
+        sb.AppendLine("40 760 Td");
         foreach (var line in safeLines)
         {
             // Each line becomes a string operand for a text-showing operator, so its parentheses
@@ -555,8 +555,8 @@ public sealed class GnssReportExporter
         {
             "1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n",
             "2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n",
-            "4 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 5 0 R >> endobj\n",
-            "3 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj\n",
+            "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >> endobj\n",
+            "4 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj\n",
             $"5 0 obj << /Length {content.Length} >> stream\n{sb} endstream endobj\n"
         };
 

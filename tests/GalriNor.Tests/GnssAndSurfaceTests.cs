@@ -188,6 +188,34 @@ public class GnssAndSurfaceTests
             Result = new GnssBaselineResult { Success = true, SolutionStatus = status },
         };
     }
+    /// <summary>
+    /// The PDF report's page content is a text stream: it begins text, selects the page's font
+    /// and shows the report lines, and holds no file header or object text.
+    /// </summary>
+    [Fact]
+    public async Task PdfReportPageContentIsATextStreamInThePagesFont()
+    {
+        string folder = Directory.CreateTempSubdirectory("gnss_pdf_").FullName;
+        try
+        {
+            var project = new GnssProject { ProjectName = "Net", ProjectFilePath = Path.Combine(folder, "net.gnss") };
+            string pdf = File.ReadAllText(await new GnssReportExporter().ExportPdfReportAsync(project));
+            string content = pdf[(pdf.IndexOf(">> stream\n", StringComparison.Ordinal) + 10)..pdf.IndexOf("endstream", StringComparison.Ordinal)];
+
+            Assert.StartsWith("BT", content);
+            Assert.Contains("/F1 10 Tf", content);
+            Assert.Contains("(Project: Net) Tj", content);
+            Assert.DoesNotContain("%PDF", content);
+            Assert.DoesNotContain(" obj", content);
+            Assert.Contains("/Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 4 0 R >> >>", pdf);
+            Assert.Contains("4 0 obj << /Type /Font", pdf);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
 
     /// <summary>
     /// The TIN editor as its command opens it, over a 32-triangle TIN of a 5 x 5 point grid picked
