@@ -1302,13 +1302,9 @@ public sealed partial class GnssProjectImporter
             return false;
         }
 
-        // Every ".rnx" file counts as navigation here, including observation .rnx files. Such a
-        // file is therefore both accepted as observation and added to NavigationFilePaths.
+        // A ".rnx" file counts as navigation only by a navigation product suffix, the same test
+        // that keeps it from being read as observation, so each .rnx file takes one role.
         return extension.Equals(
-                   ".rnx",
-                   StringComparison.OrdinalIgnoreCase
-               ) ||
-               extension.Equals(
                    ".nav",
                    StringComparison.OrdinalIgnoreCase
                ) ||

@@ -84,6 +84,39 @@ public class GnssRinexTests
     }
 
     /// <summary>
+    /// A project folder holding one RINEX 4 observation file named with ".rnx" imports it as an
+    /// observation file only: no navigation file is counted or listed.
+    /// </summary>
+    [Fact]
+    public async Task RnxObservationFileInAProjectFolderIsNotNavigation()
+    {
+        string folder = Directory.CreateTempSubdirectory("gnss_rnx_").FullName;
+        try
+        {
+            File.WriteAllLines(Path.Combine(folder, "BASE00XXX_R_20240650000_01D_30S_MO.rnx"),
+            [
+                Header("     4.01           OBSERVATION DATA    M", "RINEX VERSION / TYPE"),
+                Header("BASE", "MARKER NAME"),
+                Header("  -3178544.1234  5369612.4321  1594325.9876", "APPROX POSITION XYZ"),
+                Header("  2024     3     5    10     0    0.0000000     GPS", "TIME OF FIRST OBS"),
+                Header("", "END OF HEADER"),
+                "> 2024 03 05 10 00  0.0000000  0  1",
+                "G01  22345678.123",
+            ]);
+            var project = new GnssProject { ProjectFilePath = Path.Combine(folder, "net.gnss") };
+
+            var result = await new GnssProjectImporter().ImportProjectFolderAsync(project, folder);
+
+            Assert.Equal((1, 0), (result.ObservationFileCount, result.NavigationFileCount));
+            Assert.Empty(project.NavigationFilePaths);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>
     /// A compact RINEX 3 record expands to the epoch line with its clock offset in columns 42-56
     /// and one line per satellite with each observation in a 16-column field.
     /// </summary>
