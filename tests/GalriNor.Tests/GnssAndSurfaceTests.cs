@@ -188,6 +188,7 @@ public class GnssAndSurfaceTests
             Result = new GnssBaselineResult { Success = true, SolutionStatus = status },
         };
     }
+
     /// <summary>
     /// The PDF report's page content is a text stream: it begins text, selects the page's font
     /// and shows the report lines, and holds no file header or object text.
@@ -215,7 +216,6 @@ public class GnssAndSurfaceTests
             Directory.Delete(folder, true);
         }
     }
-
 
     /// <summary>
     /// The TIN editor as its command opens it, over a 32-triangle TIN of a 5 x 5 point grid picked
