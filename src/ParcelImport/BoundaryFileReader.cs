@@ -84,7 +84,9 @@ public sealed partial class BoundaryFileReader
         // With three or more fields, the first is taken as a point id. The next two are read as
         // northing and then easting.
         var parts = Regex.Split(line, @"[,\t ]+").Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
-        if (parts.Length < 2)
+        // A course line whose bearing is written with spaces (N 45 30 E 100.5) would read as point
+        // N at northing 45, easting 30, so a quadrant bearing course is left to the course reader.
+        if (parts.Length < 2 || RecordRegex().Match(line) is { Success: true } course && char.IsLetter(course.Groups["bearing"].Value[0]))
         {
             return false;
         }
@@ -114,7 +116,10 @@ public sealed partial class BoundaryFileReader
             return false;
         }
 
-        var bearing = match.Groups["bearing"].Value;
+        // Spaces between the degrees, minutes and seconds of a bearing stand for their marks, in
+        // that order, as the bearing parser reads no spaces: N 45 30 15 E is N45D30'15"E.
+        var marks = new Queue<string>(["D", "'", "\""]);
+        var bearing = Regex.Replace(Regex.Replace(match.Groups["bearing"].Value, @"(?<=\d)\s+(?=\d)", _ => marks.Dequeue()), @"\s+", string.Empty);
         // Zero and negative distances are rejected so that no degenerate course enters the
         // traverse.
         if (!double.TryParse(match.Groups["distance"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var distance) || distance <= 0)

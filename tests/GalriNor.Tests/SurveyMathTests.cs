@@ -36,6 +36,33 @@ public class SurveyMathTests
     }
 
     /// <summary>
+    /// A boundary file of courses whose bearings are written with spaces (N 90 00 00 E 10) is
+    /// traversed into the closed 10 by 10 lot, not read as coordinate lines; a file of "id N E"
+    /// lines still gives its corners.
+    /// </summary>
+    [Fact]
+    public void BoundaryFileCoursesWithSpacedBearingsAreCoursesNotPoints()
+    {
+        string path = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllLines(path, ["N 0 0 E 10", "N 90 00 00 E 10", "S 0 00 E 10", "S 90 W 10"]);
+            var lot = new BoundaryFileReader().LoadBoundary(path);
+
+            Assert.Equal(4, lot.Courses.Count);
+            Assert.Equal(["N00°00'00\"E", "N90°00'00\"E", "S00°00'00\"E", "N90°00'00\"W"], lot.Courses.Select(course => course.Bearing));
+            Assert.Equal(100, lot.Area, 6);
+
+            File.WriteAllLines(path, ["1 0 0", "2 0 10", "3 10 10", "4 10 0"]);
+            Assert.Equal(new[] { (0d, 0d), (10d, 0d), (10d, 10d), (0d, 10d) }, new BoundaryFileReader().LoadBoundary(path).Points.Select(point => (point.PreciseX, point.PreciseY)));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    /// <summary>
     /// Quadrant bearings become azimuths in the right quadrant, seconds that round to 60 carry,
     /// and bearings out of range or of unknown form are refused.
     /// </summary>
