@@ -125,10 +125,11 @@ public sealed class LotInfoBuilder
     public static bool TryReadLotInfo(ScEntity entity, out LotInfoEntity metadata)
     {
         metadata = LotInfoEntity.FromEntity(entity);
-        // Returns false only when the application name differs and there are no items. A matching
-        // name with no items also ends as false at the empty-strings check. On any false return,
-        // metadata still holds the FromEntity values.
+        // Returns false when the XData belongs to another application, or when there are no items.
+        // The parcel import writes the same items under its own application name, so that name is
+        // read too. On any false return, metadata still holds the FromEntity values.
         if (!entity.XData.ApplicationName.Equals(LotInfoContract.LegacyApplicationName, StringComparison.OrdinalIgnoreCase) &&
+            !entity.XData.ApplicationName.Equals(StringTable.ParcelXDataAppName(), StringComparison.OrdinalIgnoreCase) ||
             entity.XData.Items.Count == 0)
         {
             return false;

@@ -71,6 +71,26 @@ public class LotTests
     }
 
     /// <summary>
+    /// Syncing lot info on a closed polyline whose XData belongs to another application, with
+    /// string items, finds no lot info and leaves that XData as it was.
+    /// </summary>
+    [Fact]
+    public void LotInfoSyncLeavesAnotherApplicationsXDataAlone()
+    {
+        var polyline = new ScPolyline(
+            [new ScPoint(0, 0, 0), new ScPoint(30, 0, 0), new ScPoint(30, 20, 0), new ScPoint(0, 20, 0)], "0", isClosed: true);
+        polyline.SetXData(new GalriNor.App.CAD.Models.CadXData
+        {
+            ApplicationName = "OtherApplication",
+            Items = [GalriNor.App.CAD.Models.CadXDataItem.FromString("ROAD"), GalriNor.App.CAD.Models.CadXDataItem.FromString("ASPHALT")]
+        });
+
+        Assert.False(ParcelImport.LotInfoBuilder.SyncSidecarLotInfo(null, polyline));
+        Assert.Equal("OtherApplication", polyline.XData.ApplicationName);
+        Assert.Equal(["ROAD", "ASPHALT"], polyline.XData.Items.Select(item => item.StringValue));
+    }
+
+    /// <summary>
     /// The one-process workflow dialog, opened from the main window's handler: clicking the
     /// parcel-structure step and then its lot-info button runs the lot-info workflow, whose
     /// dialog opens; the workflow reports the action finished.
