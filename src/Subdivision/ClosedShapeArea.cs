@@ -16,7 +16,8 @@ public static class ClosedShapeArea
         switch (entity)
         {
         case ScPolyline scPolyline when scPolyline.IsClosed && scPolyline.Vertices.Count >= 3:
-            area = Math.Abs(SignedArea(scPolyline.Vertices));
+            // Arc segments (bulges) add or take away the area between their chord and arc.
+            area = new CloudSync2.EntityMeasurer().PolygonArea(scPolyline);
             return true;
         // Regions, hatches and wipeouts are treated as closed without an IsClosed check.
         case ScRegion scRegion when scRegion.Vertices.Count >= 3:

@@ -107,6 +107,20 @@ public class SurveyMathTests
     }
 
     /// <summary>
+    /// A closed 10 by 10 polyline whose top side is a half-circle arc (bulge 1) measures the
+    /// square plus the half disc of radius 5, about 139.27.
+    /// </summary>
+    [Fact]
+    public void ClosedShapeAreaCountsTheArcSegmentsOfAPolyline()
+    {
+        var polyline = new GalriNor.App.CAD.Entities.ScPolyline(
+            [new(0, 0, 0), new(10, 0, 0), new(10, 10, 0), new(0, 10, 0)], "0", isClosed: true, bulges: [0f, 0f, 1f, 0f]);
+
+        Assert.True(Subdivision.ClosedShapeArea.TryGetArea(polyline, out double area));
+        Assert.Equal(100 + Math.PI * 25 / 2, area, 6);
+    }
+
+    /// <summary>
     /// A sideshot azimuth typed as dd.mmss counts its minutes once (30.3045 is 30°30'45"), and a
     /// station coordinate typed with a decimal comma on a comma-decimal system keeps it as the
     /// decimal mark.
