@@ -628,7 +628,8 @@ public sealed class ParcelLabelCalloutService // 圃場枠ラベルと引出線�
             return new ScPoint(bounds.Right, centerY, 0);
         }
 
-        if (leaderStart.PreciseY > bounds.Top)
+        // Top is the box's lowest Y, because world Y points up.
+        if (leaderStart.PreciseY < bounds.Top)
         {
             return new ScPoint((bounds.Left + bounds.Right) / 2d, bounds.Top, 0);
         }

@@ -71,6 +71,31 @@ public class LotTests
     }
 
     /// <summary>
+    /// A parcel-number label moved above its 30x20 parcel, within its width: the callout's leader
+    /// from inside the parcel ends on the bottom edge of the label box, the edge that faces it.
+    /// </summary>
+    [Fact]
+    public void CalloutLeaderFromBelowTheLabelEndsOnTheBoxsBottomEdge()
+    {
+        var drawing = new CadImport.CadDrawing();
+        var boundary = new ScPolyline(
+            [new ScPoint(0, 0, 0), new ScPoint(30, 0, 0), new ScPoint(30, 20, 0), new ScPoint(0, 20, 0)], StringTable.LayerBdy(), isClosed: true);
+        drawing.AddEntityInternal(boundary);
+        var callouts = new Geometry.ParcelLabelCalloutService();
+        var label = new ScDText(new ScPoint(15, 40, 0), "1", 2f, StringTable.Wz(), "ByLayer", "ByLayer");
+        callouts.ApplyCalloutXData(label, boundary, true);
+        drawing.AddEntityInternal(label);
+
+        var settings = GalriNor.App.CAD.Annotation.ParcelLabelCalloutSettings.FromPreferences(null) with { DrawRectangle = true };
+        Assert.True(callouts.TryUpdateParcelLabels(drawing, boundary, _ => true, settings));
+
+        var leader = Assert.Single(drawing.Entities.OfType<ScLeader>());
+        var box = Assert.Single(drawing.Entities.OfType<ScPolyline>(), polyline => polyline != boundary);
+        Assert.True(leader.Start.PreciseY < 20);
+        Assert.Equal(box.Vertices.Min(vertex => vertex.PreciseY), leader.End.PreciseY, 3);
+    }
+
+    /// <summary>
     /// Syncing lot info on a closed polyline whose XData belongs to another application, with
     /// string items, finds no lot info and leaves that XData as it was.
     /// </summary>
