@@ -1079,14 +1079,16 @@ public sealed class CloudProjectService : ICloudProjectService
 
     /// <summary>
     /// Counts local files whose hash or size differs from the manifest, or that have no entry at
-    /// all. Any I/O error yields 0, which makes the state look clean.
+    /// all. The manifest file is left out, as in the upload. Any I/O error yields 0, which makes
+    /// the state look clean.
     /// </summary>
     private int CountPendingFiles(string rootPath, SyncDatabase descriptor)
     {
         try
         {
             var count = 0;
-            foreach (var localFile in _manifestStore.ListManifests(rootPath))
+            foreach (var localFile in _manifestStore.ListManifests(rootPath)
+                .Where(localPath => !IsManifestFile(rootPath, localPath)))
             {
                 var relativePath = ToRelativePath(rootPath, localFile);
                 var checksum = _manifestStore.GetManifestDirectory(localFile);

@@ -174,6 +174,37 @@ public class CommandLineTests
     }
 
     /// <summary>
+    /// The cloud status of a sync folder whose two files are as last uploaded shows nothing
+    /// pending, though the manifest was saved again after its own hash was recorded, as upload does.
+    /// </summary>
+    [Fact]
+    public void CloudStatusAfterAnUploadShowsNothingPending()
+    {
+        using var home = new UserFolderScope();
+        string root = Path.Combine(home.Root, "sync");
+        new CloudSync.CloudFolderValidator().EnsureFolderStructure(root);
+        var store = new CloudSync.SyncStateStore();
+        var manifest = new CloudSync2.SyncDatabase();
+        void Track(string path)
+        {
+            string relative = Path.GetRelativePath(root, path).Replace('\\', '/');
+            manifest.Files[relative] = new CloudSync2.TrackedFile { RelativePath = relative, Hash = store.GetManifestDirectory(path), Size = new FileInfo(path).Length };
+        }
+
+        foreach (string path in new[] { Path.Combine(root, "a.txt"), Path.Combine(root, CloudSync.SeltaNoManagedFolders.Projects, "b.txt") })
+        {
+            File.WriteAllText(path, path);
+            Track(path);
+        }
+
+        store.SaveManifest(root, manifest);
+        Track(store.GetManifestPath(root));
+        store.SaveManifest(root, manifest);
+
+        Assert.Equal(0, new CloudSync.CloudProjectService().ResolveProject(root).PendingFiles);
+    }
+
+    /// <summary>
     /// The context has dozens of required hooks for dialogs; the dispatcher paths used here need
     /// only the ones given, so the rest stay unset.
     /// </summary>

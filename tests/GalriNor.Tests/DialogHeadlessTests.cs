@@ -749,6 +749,36 @@ public class DialogHeadlessTests
     }
 
     /// <summary>
+    /// FIND TEXT on a main view that no window hosts, as in single-view start-up, ends without an
+    /// error.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task FindTextOutsideAWindowEndsWithoutAnError()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel(null, null, null, null, null, null, null);
+        _ = new MainView { DataContext = viewModel };
+
+        await Commands(viewModel).ShowFindTextAsync();
+    }
+
+    /// <summary>
+    /// The conformance report panel's two acknowledgement buttons, confirm and cancel, show
+    /// different captions.
+    /// </summary>
+    [AvaloniaFact]
+    public void ConformanceReportPanelCancelButtonIsNotASecondOk()
+    {
+        var panel = new ConformanceReportPanel(new ConformanceReportDialogViewModel());
+        var window = new Window { Content = panel };
+        window.Show();
+
+        object?[] captions = [.. panel.GetVisualDescendants().OfType<Button>().Where(button => button.TabIndex is 16 or 17).Select(button => button.Content)];
+        Assert.Equal([StringTable.BtnOk(), StringTable.Cancel()], captions);
+        window.Hide();
+    }
+
+    /// <summary>
     /// With the tablet keypad turned off, the TIN editor's window is out of the way while "Delete
     /// triangle" waits for a pick, so a click on a triangle deletes it, and the window comes back.
     /// </summary>

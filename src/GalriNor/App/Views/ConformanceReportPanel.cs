@@ -49,7 +49,7 @@ public sealed class ConformanceReportPanel : UserControl
         AddTextBox(acknowledgement, StringTable.CompanyName(), left: 141, top: 105, width: 114, tabIndex: 14);
         AddTextBox(acknowledgement, StringTable.AuthorisedSignatoryName(), left: 350, top: 105, width: 107, tabIndex: 15);
         AddButton(acknowledgement, StringTable.BtnOk(), StringTable.UpdateCommand(), left: 378, top: 25, width: 75, height: 32, tabIndex: 16);
-        AddButton(acknowledgement, StringTable.BtnOk(), StringTable.CancelCommand(), left: 378, top: 62, width: 75, height: 34, tabIndex: 17);
+        AddButton(acknowledgement, StringTable.Cancel(), StringTable.CancelCommand(), left: 378, top: 62, width: 75, height: 34, tabIndex: 17);
 
         // This section spans 190 to 280 vertically, inside the 300-high panel. That leaves a
         // 15-pixel gap below the first section, which ends at 20 + 155 = 175.

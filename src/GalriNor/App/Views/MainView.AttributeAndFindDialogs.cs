@@ -9,7 +9,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Avalonia.VisualTree;
 using CloudSync2;
 using Localization;
 using Platform;
@@ -140,6 +139,12 @@ public partial class MainView : UserControl
 
     private async Task ShowFindText(FindTextViewModel viewModel)
     {
+        var owner = TopLevel.GetTopLevel(this) as Window;
+        if (owner is null)
+        {
+            return;
+        }
+
         var view = new FindTextDialogContent
         {
             DataContext = viewModel
@@ -157,13 +162,11 @@ public partial class MainView : UserControl
             Content = view
         };
 
-        // The owner comes from the visual root and may be null when this view is not hosted in a
-        // Window.
         // The view model's close request closes the window.
         viewModel.RequestClose += window.Close;
         try
         {
-            await window.ShowDialog(this.GetVisualRoot() as Window);
+            await window.ShowDialog(owner);
         }
         finally
         {
