@@ -474,6 +474,28 @@ public class PanelBindingTests
         }
     }
 
+    /// <summary>
+    /// In the plot style editor, picking "Off" and then "Custom" from the output colour mode list
+    /// stores each mode for the selected style and the list keeps showing the picked entry.
+    /// </summary>
+    [AvaloniaFact]
+    public void PlotStyleEditorKeepsThePickedOutputColorMode()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new PlotStyleEditorViewModel(new PlatformLaunchers.PlotStyleStore(Path.Combine(home.Root, "styles")), "", _ => Task.FromResult<IReadOnlyList<double>>([]));
+        var window = new Window { Content = new PlotStyleEditor { DataContext = viewModel } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var modes = window.GetVisualDescendants().OfType<ComboBox>().First(box => box.ItemsSource == viewModel.OutputColorModes);
+        modes.SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("NotApplicable", "Off"), (viewModel.SelectedStyle.Style.OutputColor, modes.SelectedItem));
+        modes.SelectedIndex = 2;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("#", "Custom"), (viewModel.SelectedStyle.Style.OutputColor[..1], modes.SelectedItem));
+        window.Close();
+    }
+
     internal static Task Run(MainWindowViewModel viewModel, string handler) =>
         (Task)typeof(MainWindowViewModel).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(viewModel, null)!;
 

@@ -19,7 +19,7 @@ namespace GalriNor.App.ViewModels
     {
         private readonly PlotStyleStore styleManager;
         private readonly ObservableCollection<PlotStyleColorViewModel> styles = new();
-        private readonly ObservableCollection<string> outputColorModes = new() { "Color (aci index)", "Monochrome", "Grayscale" };
+        private readonly ObservableCollection<string> outputColorModes = new() { "Use object color", "Off", "Custom" };
         private readonly ObservableCollection<string> lineweights = new();
         private readonly ObservableCollection<string> linetypeOptions = new()
         {
