@@ -1218,7 +1218,7 @@ public sealed class CadInputController
                     CadToolKind.Normalize,
                     static (layers, drawing, history, entity) =>
                     {
-                        int changedCount = layers.DeleteEntitiesOnEntityLayer(drawing, entity);
+                        int changedCount = layers.LockEntityLayer(drawing, entity);
                         history.Record($"{changedCount}{StringTable.GetString25145()}{entity.LayerName}{StringTable.GetString25146()}");
                     });
                 break;

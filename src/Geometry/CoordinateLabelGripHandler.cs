@@ -107,13 +107,14 @@ public sealed class CoordinateLabelGripHandler
         {
             if (drawing.Entities.FirstOrDefault(entity => entity.Id == entityId) is ScLeader leader && isEditable(leader))
             {
-                // Only the dragged leader gets its start moved. Every other leader keeps its start
-                // and moves its end by the same delta, so they follow the label.
+                // On a leader Open grip drag only the dragged leader gets its start moved, and
+                // every other leader stays. Otherwise each leader keeps its start and moves its
+                // end by the same delta, so they follow the label.
                 if (editingBoxGrip && entityId == grip.EntityId)
                 {
                     leader.SetStart(leaderPoints.FirstLeader.Translate(deltaX, deltaY));
                 }
-                else
+                else if (!editingBoxGrip)
                 {
                     leader.SetEnd(leaderPoints.SecondLeader.Translate(deltaX, deltaY));
                 }

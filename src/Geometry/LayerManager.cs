@@ -109,9 +109,18 @@ public sealed class LayerManager
         return changed;
     }
 
-    public int DeleteEntitiesOnEntityLayer(global::CadImport.CadDrawing document, global::GalriNor.App.CAD.Entities.ScEntity entity)
+    public int LockEntityLayer(global::CadImport.CadDrawing document, global::GalriNor.App.CAD.Entities.ScEntity entity)
     {
-        return document.DeleteEntitiesOnLayer(entity.LayerName);
+        // This returns 1 only when the picked entity's layer was found unlocked and is locked now.
+        global::GalriNor.App.CAD.Models.CadLayer? layer = document.Layers.FindLayer(entity.LayerName);
+        if (layer == null || layer.IsLocked)
+        {
+            return 0;
+        }
+
+        layer.IsLocked = true;
+        document.MarkDirty();
+        return 1;
     }
 
     public int MoveEntitiesToLayer(global::CadImport.CadDrawing document, IEnumerable<global::GalriNor.App.CAD.Entities.ScEntity> entities, string? layerName)

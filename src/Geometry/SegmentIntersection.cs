@@ -28,14 +28,14 @@ internal static class SegmentIntersection
       out ScPoint intersection,
       bool includeEndpoints = false)
   {
-    // When endpoints are included, the infinite-line test is used, so the result is not limited to
-    // the segment bounds.
+    // When endpoints are included, the segment test is used as well. It counts a point on either
+    // end, with 0.01 slack, so the result lies within both segments.
     if (!includeEndpoints)
     {
       return GeometryOps.TryGetSegmentIntersection(start1, end1, start2, end2, out intersection);
     }
 
-    return GeometryOps.TryGetLineIntersection(start1, end1, start2, end2, out intersection);
+    return GeometryOps.TryGetSegmentIntersection(start1, end1, start2, end2, out intersection);
   }
 
   public static ScPoint ClosestPointOnSegment(ScPoint first, ScPoint second, ScPoint third)

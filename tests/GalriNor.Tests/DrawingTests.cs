@@ -410,4 +410,63 @@ public class DrawingTests
 
         Assert.Equal(0.5f, block.ScaleX);
     }
+
+    /// <summary>
+    /// Dragging the start grip of one of two leaders in a coordinate label group moves only that
+    /// leader's start; the other leader stays on the label.
+    /// </summary>
+    [Fact]
+    public void LeaderStartGripDragInALabelGroupLeavesTheOtherLeader()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        CadDrawing drawing = document.Engine;
+        drawing.Viewport.SetView(20.0, 0.0, 0.0);
+        var dragged = new ScLeader(new ScPoint(0d, 0d), new ScPoint(5d, 4d), 1f, "COORD", "ByLayer", "Continuous", 0f);
+        var other = new ScLeader(new ScPoint(-4d, 0d), new ScPoint(5d, 4d), 1f, "COORD", "ByLayer", "Continuous", 0f);
+        foreach (ScLeader leader in new[] { dragged, other })
+        {
+            leader.SetXData(new GalriNor.App.CAD.Models.CadXData { ApplicationName = StringTable.dGG(), Items = [GalriNor.App.CAD.Models.CadXDataItem.FromString(StringTable.dgT()), GalriNor.App.CAD.Models.CadXDataItem.FromString("GroupId=1")] });
+            drawing.AddEntityInternal(leader);
+        }
+
+        drawing.Selection.SetSelection(drawing.Entities, dragged);
+        Assert.True(document.GripService.BeginEdit(drawing.Viewport.WorldToScreen(dragged.Start)));
+        document.GripService.ApplyEdit(new ScPoint(1d, -2d));
+        document.GripService.EndEdit();
+
+        Assert.Equal((1d, -2d), (dragged.Start.PreciseX, dragged.Start.PreciseY));
+        Assert.Equal((5d, 4d), (other.End.PreciseX, other.End.PreciseY));
+    }
+
+    /// <summary>
+    /// The lock-layer-of-picked-entity tool, on a pick of one NOTES line, locks NOTES and keeps
+    /// both NOTES lines in the drawing.
+    /// </summary>
+    [Fact]
+    public void LockLayerOfPickedEntityLocksItAndKeepsItsEntities()
+    {
+        var document = new CadOpenDocument("Drawing1", 1, new ClipboardService());
+        document.Engine.Layers.Add(new GalriNor.App.CAD.Models.CadLayer("NOTES"));
+        document.Engine.AddEntityInternal(new ScLine(new ScPoint(0d, 0d), new ScPoint(10d, 0d), "NOTES", "Black", "Continuous"));
+        document.Engine.AddEntityInternal(new ScLine(new ScPoint(0d, 5d), new ScPoint(10d, 5d), "NOTES", "Black", "Continuous"));
+        document.Engine.Viewport.SetView(20.0, 0.0, 0.0);
+
+        document.CommandManager.SetTool(Collections.CadToolKind.Normalize);
+        document.CommandManager.HandlePointPick(new ScPoint(5d, 0d));
+
+        Assert.Equal(2, document.Engine.Entities.Count);
+        Assert.True(document.Engine.Layers.FindLayer("NOTES")!.IsLocked);
+    }
+
+    /// <summary>
+    /// Segment intersection with endpoints counted finds (10,0) where two segments meet end to end,
+    /// and nothing for (0,0)-(10,0) and (20,1)-(20,5), whose lines meet outside both.
+    /// </summary>
+    [Fact]
+    public void SegmentIntersectionWithEndpointsStaysWithinBothSegments()
+    {
+        Assert.True(Geometry.SegmentIntersection.IntersectSegments(new ScPoint(0d, 0d), new ScPoint(10d, 0d), new ScPoint(10d, 0d), new ScPoint(10d, 5d), out ScPoint corner, true));
+        Assert.Equal((10d, 0d), (corner.PreciseX, corner.PreciseY));
+        Assert.False(Geometry.SegmentIntersection.IntersectSegments(new ScPoint(0d, 0d), new ScPoint(10d, 0d), new ScPoint(20d, 1d), new ScPoint(20d, 5d), out _, true));
+    }
 }

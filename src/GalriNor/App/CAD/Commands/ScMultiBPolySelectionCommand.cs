@@ -79,7 +79,7 @@ public sealed class ScMultiBPolySelectionCommand : ICadCommand, IObjectSelection
     /// </summary>
     public void Start()
     {
-        // Every entity in the drawing is selected at start.
+        // Every entity in the drawing is deselected at start.
         _canvas.Selection.ResetSelection(_canvas.Entities);
         _isSelecting = true;
         _output.Record(StringTable.SelectLinesPolylinesOrPressEnter());
