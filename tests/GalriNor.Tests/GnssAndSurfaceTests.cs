@@ -117,6 +117,29 @@ public class GnssAndSurfaceTests
     }
 
     /// <summary>
+    /// The grid-of-sections detail report of three sections (fill areas 10, 20 and 5 at stations
+    /// 0, 10 and 30) totals the grid volumes 10 x 10 + 20 x 20 = 500, not the average end areas' 400.
+    /// </summary>
+    [Fact]
+    public void GridOfSectionsDetailReportTotalsTheGridVolumes()
+    {
+        var project = new VolumeCrossSectionProject();
+        foreach (var (station, height) in new[] { (0d, 1d), (10d, 2d), (30d, 0.5d) })
+        {
+            project.Sections.Add(new VolumeSectionProfileData
+            {
+                StationNumber = station,
+                BaseProfile = new VolumeTinProfileData { SurfaceName = "Base", Points = [new() { Distance = 0 }, new() { Distance = 10 }] },
+                OverlayProfiles = [new VolumeTinProfileData { SurfaceName = "Top", Points = [new() { Distance = 0, Elevation = height }, new() { Distance = 10, Elevation = height }] }]
+            });
+        }
+
+        string report = VolumeManagerService.FormatAnalysisReport(new VolumeManagerService().AnalyzeVolumes(project, []), VolumeComputationMethod.Second);
+
+        Assert.Contains("TOTAL VOLUME: 500.000 FILL m3", report);
+    }
+
+    /// <summary>
     /// From the GNSS view model's export report command: a project with two fixed baselines
     /// (382 and 249 of 400 epochs fixed) writes the HTML, PDF, text, CSV and JSON reports and the
     /// plots it lists, and the HTML shows each baseline's fixed percentage.

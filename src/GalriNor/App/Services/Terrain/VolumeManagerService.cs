@@ -304,9 +304,9 @@ public sealed class VolumeManagerService
             double distance = Math.Max(currentStation - previousStation, 0);
             double currentNetArea = GetNetArea(slices[i]);
             double netVolume = ResolveNetVolume(segments, previousStation, method);
-            // For FirstAlt the average area is derived back from the volume, e.g. 150 over 10
-            // gives 15. The other methods use the mean of the two net areas.
-            double averageArea = method == VolumeComputationMethod.FirstAlt
+            // For FirstAlt and Second the average area is derived back from the volume, e.g. 150
+            // over 10 gives 15. Average end area uses the mean of the two net areas.
+            double averageArea = method is VolumeComputationMethod.FirstAlt or VolumeComputationMethod.Second
                 ? distance > 0 ? netVolume / distance : 0
                 : (previousNetArea + currentNetArea) / 2;
             cumulativeVolume += netVolume;
@@ -691,7 +691,9 @@ public sealed class VolumeManagerService
 
         return method == VolumeComputationMethod.FirstAlt
             ? segment.NetPrismoidal
-            : segment.NetAverageEndArea;
+            : method == VolumeComputationMethod.Second
+                ? segment.NetGrid
+                : segment.NetAverageEndArea;
     }
 
     private static string FormatStation(double station)
