@@ -162,6 +162,37 @@ public class SurveyToolTests
     }
 
     /// <summary>
+    /// A point-northing-easting file (one bad line is skipped) reads each point at its northing
+    /// and easting.
+    /// </summary>
+    [Fact]
+    public void PointNorthingEastingFileReadsNorthingBeforeEasting()
+    {
+        using var home = new UserFolderScope();
+        string file = Path.Combine(home.Root, "points.txt");
+        File.WriteAllLines(file, ["1,5000.5,2000.25", "2,5010,2020", "3,x,2030"]);
+
+        var points = new GalriNor.App.Services.Terrain.PointImportService().ReadPoints(file, "PNE");
+
+        Assert.Equal([(5000.5, 2000.25), (5010d, 2020d)], points.Select(point => (point.Northing, point.Easting)));
+    }
+
+    /// <summary>
+    /// A point-northing-easting-elevation file keeps each point's elevation.
+    /// </summary>
+    [Fact]
+    public void PointNorthingEastingElevationFileKeepsTheElevation()
+    {
+        using var home = new UserFolderScope();
+        string file = Path.Combine(home.Root, "points.txt");
+        File.WriteAllLines(file, ["1,5000.5,2000.25,101.5", "2,5010,2020,102"]);
+
+        var points = new GalriNor.App.Services.Terrain.PointImportService().ReadPoints(file, "PNEZ");
+
+        Assert.Equal([101.5, 102d], points.Select(point => point.Elevation));
+    }
+
+    /// <summary>
     /// Calculate in the grid convergence dialog shows the convergence of its base point in the
     /// zone picked from its list when the dialog opens again: 0.5 degrees east of zone III's
     /// meridian (121) at 14.5 N it is atan(tan 0.5 * sin 14.5) = 0.125193 degrees, negated grid to

@@ -80,14 +80,14 @@ public sealed class PointImportService
                     description = parts.Length > 4 ? string.Join(" ", parts.Skip(4)) : string.Empty;
                     break;
                 case "PNEZ":
-                    if (parts.Length < 3) return false;
-                    // PNEZ reads no elevation, so it stays zero.
-                    number = parts[0]; northing = Parse(parts[1]); easting = Parse(parts[2]); description = string.Empty;
+                    if (parts.Length < 4) return false;
+                    // PNEZ has no description column, so it stays empty.
+                    number = parts[0]; northing = Parse(parts[1]); easting = Parse(parts[2]); elevation = Parse(parts[3]); description = string.Empty;
                     break;
                 case "PNE":
                     if (parts.Length < 3) return false;
                     // Three fields only; elevation stays zero.
-                    number = parts[0]; easting = Parse(parts[1]); northing = Parse(parts[2]); description = string.Empty;
+                    number = parts[0]; northing = Parse(parts[1]); easting = Parse(parts[2]); description = string.Empty;
                     break;
                 case "PENDZ":
                 default:
