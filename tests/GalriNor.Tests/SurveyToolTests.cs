@@ -162,6 +162,32 @@ public class SurveyToolTests
     }
 
     /// <summary>
+    /// Deleting P1 in the point list removes its labels but keeps those of P2, imported 3 m east
+    /// of it (inside the 6 m search radius).
+    /// </summary>
+    [AvaloniaFact]
+    public async Task DeletingAPointInThePointListKeepsItsNeighboursLabels()
+    {
+        using var home = new UserFolderScope();
+        var viewModel = new MainWindowViewModel();
+        string file = Path.Combine(home.Root, "points.csv");
+        File.WriteAllLines(file, ["P1,1000,2000,10.5,TREE", "P2,1000,2003,11,POST"]);
+        var request = new ImportTopoPointsRequest { PointFile = file, PointFormat = "NEZ", PointGroup = "TOPO", BlockSize = "1", MappingFile = "", LabelPointNumber = true, LabelElevation = true };
+        await Handler(viewModel, "ImportTopoPointsAsync", [typeof(ImportTopoPointsRequest), typeof(IProgress<string>)], request, new Progress<string>());
+        viewModel.ShowPointListDialogAsync = dialog =>
+        {
+            dialog.SelectedRow = dialog.AllRows[0];
+            dialog.DeleteCommand.Execute(null);
+            dialog.ApplyCommand.Execute(null);
+            return Task.FromResult(true);
+        };
+
+        await Handler(viewModel, "ShowPointListAsync", Type.EmptyTypes);
+
+        Assert.Equal(["P2", "11.000"], viewModel.Engine.Entities.OfType<GalriNor.App.CAD.Entities.ScText>().Select(text => text.Text));
+    }
+
+    /// <summary>
     /// A point-northing-easting file (one bad line is skipped) reads each point at its northing
     /// and easting.
     /// </summary>

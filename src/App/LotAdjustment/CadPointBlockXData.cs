@@ -17,9 +17,9 @@ public static class CadPointBlockXData
 }
 
 /// <summary>
-/// The layer the point number labels are drawn on.
+/// The layer the point import (TopoPointImporter) draws the point labels on.
 /// </summary>
 public static class PointLabelsService
 {
-    public const string PointLabelsLayerName = GalriNor.App.CAD.Commands.CadStyleDefaults.PointNumbersLayer;
+    public const string PointLabelsLayerName = App.Validation.TopoPointImporter.PointLabelLayer;
 }

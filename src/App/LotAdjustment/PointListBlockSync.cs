@@ -191,11 +191,18 @@ public sealed class PointListBlockSync
         // 9.0; scale 0.2 or 0 gives 3.0.
         var maxDistance = Math.Max(Math.Abs(pointReference.ScaleFactor), 0.5f) * 6.0;
         
-        // Every label-layer text within the radius is matched, whichever point it belongs to.
+        // The import places a point's labels twice its scale to the right of it, so a label-layer
+        // text within the radius is matched only when no other imported point has its label spot
+        // nearer to the text.
+        var otherPoints = modelSpace.Entities.OfType<ScBlockReference>().Where(other => other != pointReference && TopoPointImporter.IsImportedBlockReference(other)).ToList();
         return modelSpace.Entities.Where(entity =>
             entity is ScText text &&
             text.LayerName.Equals(PointLabelsService.PointLabelsLayerName, StringComparison.OrdinalIgnoreCase) &&
-            ScPoint.PreciseDistance(text.InsertionPoint, pointReference.InsertionPoint) <= maxDistance);
+            ScPoint.PreciseDistance(text.InsertionPoint, pointReference.InsertionPoint) <= maxDistance &&
+            otherPoints.All(other => LabelSpotDistance(text, other) >= LabelSpotDistance(text, pointReference)));
+
+        static double LabelSpotDistance(ScText text, ScBlockReference point) =>
+            ScPoint.PreciseDistance(text.InsertionPoint, new ScPoint(point.InsertionPoint.PreciseX + point.ScaleFactor * 2.0, point.InsertionPoint.PreciseY));
     }
 
     private static CadXData BuildPointXData(string pointNumber, string description, string pointGroup, double elevation, string currentType, string currentTinable)
