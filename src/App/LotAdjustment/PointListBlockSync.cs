@@ -199,7 +199,8 @@ public sealed class PointListBlockSync
             entity is ScText text &&
             text.LayerName.Equals(PointLabelsService.PointLabelsLayerName, StringComparison.OrdinalIgnoreCase) &&
             ScPoint.PreciseDistance(text.InsertionPoint, pointReference.InsertionPoint) <= maxDistance &&
-            otherPoints.All(other => LabelSpotDistance(text, other) >= LabelSpotDistance(text, pointReference)));
+            LabelSpotDistance(text, pointReference) is var ownSpotDistance &&
+            otherPoints.All(other => LabelSpotDistance(text, other) >= ownSpotDistance));
 
         static double LabelSpotDistance(ScText text, ScBlockReference point) =>
             ScPoint.PreciseDistance(text.InsertionPoint, new ScPoint(point.InsertionPoint.PreciseX + point.ScaleFactor * 2.0, point.InsertionPoint.PreciseY));
