@@ -28,13 +28,8 @@ internal static class SegmentIntersection
       out ScPoint intersection,
       bool includeEndpoints = false)
   {
-    // When endpoints are included, the segment test is used as well. It counts a point on either
-    // end, with 0.01 slack, so the result lies within both segments.
-    if (!includeEndpoints)
-    {
-      return GeometryOps.TryGetSegmentIntersection(start1, end1, start2, end2, out intersection);
-    }
-
+    // The segment test serves with or without includeEndpoints. It counts a point on either end,
+    // with 0.01 slack, so the result lies within both segments.
     return GeometryOps.TryGetSegmentIntersection(start1, end1, start2, end2, out intersection);
   }
 
